@@ -807,13 +807,64 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
-        /// Cancels the receipt of a TMS order (BaseInfoService.29 CancelReceiptAndShippingOrderForTMS): receipt keeps no
-        /// TMS order or shipment id (only shipping_order has TMS_ORDER_ID / TMS_SHIPMENT_ID), so which receipt belongs
-        /// to the TMS order is not shown in this tree.
+        /// Cancels the receipt of a TMS shipment (BaseInfoService.29 CancelReceiptAndShippingOrderForTMS), as
+        /// OutboundInfoService.CancelShippingOrderForTMS cancels its shipping order: the receipt is the one whose transport
+        /// carries the shipment as its waybill (receipt_transport.WAYBILL_NO, as the TMS's transport updates find it,
+        /// ZaltezaService); a new one is cancelled with its lines and flow steps (as CancelReceipt does) and logged, in the
+        /// caller's unit of work, which commits it. No such receipt is nothing to cancel.
         /// </summary>
         public SyncResult CancelReceiptForTMS(TMSOrderReqeustDTO tmsOrder, IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork)
         {
-            throw new NotSupportedException("InboundInfoService.CancelReceiptForTMS is not in this tree.");
+            var result = new SyncResult { IS_OK = "Y" };
+            var crud = unity.Resolve<CrudRepositoryBase>();
+            var transport = string.IsNullOrWhiteSpace(tmsOrder.SHIPMENT_ID) ? null
+                : crud.GetByQuery<receipt_transport>(t => t.WAYBILL_NO == tmsOrder.SHIPMENT_ID).FirstOrDefault();
+            var receiptModel = transport == null ? null : crud.GetByID<receipt>(transport.RECEIPT_ID);
+            if (receiptModel == null)
+            {
+                return result;
+            }
+            result.DATA_ID = receiptModel.RECEIPT_ID;
+            try
+            {
+                if (!receiptModel.RECEIPT_STATUS_SC.Equals(DTO.Enum.ReceiptStatus.New))
+                {
+                    throw new BusinessException(receiptModel.RECEIPT_ID + "," + C.R("InboundInfoService_000096"));
+                }
+                var receiptId = receiptModel.RECEIPT_ID;
+                receiptModel.RECEIPT_STATUS_SC = (int)DTO.Enum.CommonStatus.Cancelled;
+                AutoFillModelData(receiptModel);
+                crud.Update(receiptModel);
+                foreach (var detail in crud.GetByQuery<receipt_detail>(d => d.RECEIPT_ID == receiptId))
+                {
+                    detail.RECEIPT_STATUS_SC = (int)DTO.Enum.CommonStatus.Cancelled;
+                    AutoFillModelData(detail);
+                    crud.Update(detail);
+                }
+                var processList = crud.GetByQuery<receipt_process_list>(d => d.RECEIPT_ID == receiptId);
+                foreach (var step in processList)
+                {
+                    var isDone = step.EXECUTE_RPSTEP_SC == (int)DTO.Enum.CommonStatus.Cancelled || step.EXECUTE_RPSTEP_SC == (int)DTO.Enum.CommonStatus.New;
+                    step.PROCESS_STATUS = isDone ? (int)DTO.Enum.ProcessStatus.Complete : (int)DTO.Enum.ProcessStatus.New;
+                    step.EXECUTE_B_DATE = isDone ? step.EXECUTE_B_DATE ?? DateTime.Now : null;
+                    step.EXECUTE_E_DATE = isDone ? step.EXECUTE_E_DATE ?? DateTime.Now : null;
+                    crud.Update(step);
+                }
+                var process = crud.GetByID<receipt_process>(receiptId);
+                if (process != null)
+                {
+                    process.RECEIPT_OPERATION_FLOW = CommonMethod.GetOperationFlowStatus(receiptId, process.RECEIPT_OPERATION_FLOW, processList, "IN", false);
+                    crud.Update(process);
+                }
+                unity.Resolve<Inbound.InboundCommonMethod>().ReceiptOperationNew(receiptId, string.Empty, "InboundInfoService_000333", "{1} {2}",
+                    "BaseInfoService_000066,InboundInfoService_000333", unity, unitOfWork);
+            }
+            catch (Exception ex)
+            {
+                result.IS_OK = "N";
+                result.ERROR_MSG = ex.Message;
+            }
+            return result;
         }
 
         /// <summary>

@@ -353,9 +353,8 @@ namespace SCM.WMS7.Service
         /// </summary>
         private void CheckBatchEditIsCancel(ShippingOrderEditDTO item, shipping_order shippingmodel, List<BatchEditRuleDetailQueryDTO> fieldInfoList)
         {
-            // fieldInfoList defaults to null in the caller, and FirstOrDefault on null throws, so
-            // a rule list must be supplied whenever orders and fields are passed.
-            var ruleDetailCancelModel = fieldInfoList.FirstOrDefault(n => n.FIELD_ID == "IS_CANCEL");
+            // fieldInfoList defaults to null in the caller: no rule list is no IS_CANCEL rule.
+            var ruleDetailCancelModel = fieldInfoList?.FirstOrDefault(n => n.FIELD_ID == "IS_CANCEL");
             if (ruleDetailCancelModel == null)
             {
                 return;

@@ -85,9 +85,11 @@ namespace SCM.WMS7.Service.Common
 
         /// <summary>
         /// Copies the source's properties onto the target's same-named writable properties and returns the target:
-        /// every property when <paramref name="fields"/> is empty, else the comma-separated list. A null DateTime
-        /// value is skipped with <paramref name="isIgnoreNullDate"/>, a null or empty string with
-        /// <paramref name="isIgnoreNullString"/>, and a null decimal is written as 0 with <paramref name="isDecimalNotNull"/>.
+        /// every property when <paramref name="fields"/> is empty, else the comma-separated list. A value the source
+        /// does not give (null) leaves the target's as it is, as the receipt's batch edit maps (CommonMethod.MapData,
+        /// NotNullUpdate): a field that an edit blanks is written by its rule (CommonMethod.SetValueByWay). An empty
+        /// string is skipped with <paramref name="isIgnoreNullString"/>; <paramref name="isIgnoreNullDate"/> and
+        /// <paramref name="isDecimalNotNull"/> then have no null to act on.
         /// Only plain values (text, numbers, dates, bool, enums, Guid) are copied.
         /// </summary>
         public static T2 MapData<T1, T2>(this T1 source, T2 target, string fields, bool isIgnoreNullDate, bool isIgnoreNullString, bool isDecimalNotNull)
@@ -119,11 +121,6 @@ namespace SCM.WMS7.Service.Common
                 var value = from.GetValue(source);
                 if (value == null)
                 {
-                    if (toType == typeof(DateTime) && isIgnoreNullDate) continue;
-                    if (toType == typeof(string) && isIgnoreNullString) continue;
-                    if (toType == typeof(decimal) && isDecimalNotNull) { to.SetValue(target, 0m); continue; }
-                    if (to.PropertyType.IsValueType && Nullable.GetUnderlyingType(to.PropertyType) == null) continue;
-                    to.SetValue(target, null);
                     continue;
                 }
                 if (value is string text && text.Length == 0 && isIgnoreNullString && toType == typeof(string))

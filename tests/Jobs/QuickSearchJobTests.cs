@@ -53,5 +53,25 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.False(ok);
             Assert.Contains("FunctionStatusProxyService_000017", text);
         }
+
+        /// <summary>
+        /// BaseInfoService.GetConvertValueStatusText gives the receipt's and the shipping order's status columns the texts
+        /// of their code tables (ReceiptStatus, OrderStatus), as stored.
+        /// </summary>
+        [Fact]
+        public async Task Q3_receipt_and_shipping_order_statuses_convert_by_their_code_tables()
+        {
+            foreach (var (type, code) in new[] { ("ReceiptStatus", "40"), ("OrderStatus", "150") })
+                await host.Client.Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = type, SYS_CODE = code, SYS_CODE_DESCR_CH = type + code, IS_ACTIVE = "Y" });
+
+            var items = (JArray)await host.Client.Post("BaseInfoService/GetConvertValueStatusText", new
+            {
+                properties = new[] { new { EntityClassName = "receipt", PropertyName = "RECEIPT_STATUS_SC" }, new { EntityClassName = "shipping_order", PropertyName = "ORDER_STATUS_SC" } },
+                whConfigDto = new { WH_GID = "T1.W1", WH_ID = "W1" }
+            });
+
+            Assert.Equal("ReceiptStatus40", (string)items[0]["ConvertValues"]["40"]);
+            Assert.Equal("OrderStatus150", (string)items[1]["ConvertValues"]["150"]);
+        }
     }
 }

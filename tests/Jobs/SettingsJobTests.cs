@@ -293,6 +293,23 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Contains("Inbound_000227", text);
         }
 
+        /// <summary>
+        /// ShippingService.BatchEditShippingOrderFields writes the fields it is given on each order and keeps the others
+        /// (owner, order type); an edit sent without its rules' field list works as one with no rules.
+        /// </summary>
+        [Fact]
+        public async Task S6_batch_edit_changes_the_given_fields_of_two_shipping_orders_and_keeps_the_others()
+        {
+            var data = await OutboundData.Create(host);
+            var orders = new[] { await data.CreateOrder(2, 3), await data.CreateOrder(1, 1) };
+            const string read = "SELECT SHIPPING_ORDER_ID, OWNER_ID, ORDER_TYPE_SC, PRIORITY, CUSTOMER_ID FROM shipping_order WHERE OWNER_ID = @o ORDER BY SHIPPING_ORDER_ID";
+
+            await host.Client.Post("ShippingService/BatchEditShippingOrderFields", new { shippingOrderList = orders.Select(o => new { SHIPPING_ORDER_ID = o, PRIORITY = "7", CUSTOMER_ID = "C1" }), fieldList = new[] { "PRIORITY", "CUSTOMER_ID" }, fieldInfoList = new object[0] });
+            await host.Client.Post("ShippingService/BatchEditShippingOrderFields", new { shippingOrderList = new[] { new { SHIPPING_ORDER_ID = orders[0], PRIORITY = "9" } }, fieldList = new[] { "PRIORITY" } });
+
+            Assert.Equal(orders.OrderBy(o => o).Select(o => $"{o}|{data.Owner}|{OutboundData.OrderType}|{(o == orders[0] ? 9 : 7)}|C1"), await Rows(read, ("@o", data.Owner)));
+        }
+
         [Fact]
         public async Task S3_the_sku_filters_of_a_sku_container_rule_line_are_listed_with_their_owner_skus()
         {

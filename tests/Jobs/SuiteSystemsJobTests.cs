@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -43,6 +44,36 @@ namespace SCM.WMS7.Tests.Jobs
 
             await data.Post("MIBENEXService/SyncDataToTMS", new { shippingOrderId = order, syncType = "SyncShippingHistoryDetailToTMS" });
             Assert.Equal("Y", await Udf(data, order, "SO_UDF9"));
+        }
+
+        /// <summary>
+        /// X3: BaseInfoService.CancelReceiptAndShippingOrderForTMS cancels, for a TMS shipment, the receipt whose transport
+        /// carries it as waybill and the shipping order of the shipment (each with its lines), one at a time; a receipt that
+        /// has arrived is refused and kept.
+        /// </summary>
+        [Fact]
+        public async Task X3_a_tms_shipments_receipt_and_shipping_order_are_cancelled_and_an_arrived_receipt_is_refused()
+        {
+            var goods = InboundData.NewGoodsOfTwo();
+            var data = await OutboundData.Create(host);
+            var shipments = new[] { InboundData.Key("TS"), InboundData.Key("TS"), InboundData.Key("TS") };
+            async Task<string> Receipt(string waybill) => (string)(await data.Post("ReceiptAppService/CreateReceiptAsPossible", new
+            {
+                editDTOs = new[] { new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual", WAYBILL_NO = waybill, ReceiptDetailList = new[] { new { SKU_ID = goods.Sku, EXPECTED_QTY = 4m, UOM_ID = "EA" }, new { SKU_ID = goods.Sku2, EXPECTED_QTY = 3m, UOM_ID = "EA" } } } }
+            }))[0]["DATA_ID"];
+            var (receipt, arrived, order) = (await Receipt(shipments[0]), await Receipt(shipments[2]), InboundData.Key("SO"));
+            await data.Post("ShippingOrderService/CreateOrder", new { SHIPPING_ORDER_ID = order, OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType, TMS_SHIPMENT_ID = shipments[1], ShippingOrderDetailList = new[] { new { SKU_ID = data.Sku, ORDER_QTY = 2m } } });
+            await data.Post("ArrivalService/BatchExecute", new { datas = new[] { new { RECEIPT_ID = arrived } } });
+
+            async Task<JToken> Cancel(string shipment) => await data.Post("BaseInfoService/CancelReceiptAndShippingOrderForTMS", new { tmsOrder = new { SHIPMENT_ID = shipment } });
+            var (first, second) = (await Cancel(shipments[0]), await Cancel(shipments[1]));
+            Assert.Equal((receipt, "Y", order, "Y"), ((string)first["RECEIPT_ID"], (string)first["EXEC_RESULT"], (string)second["SHIPPING_ORDER_ID"], (string)second["EXEC_RESULT"]));
+            var refused = await Cancel(shipments[2]);
+
+            Assert.Equal(("N", arrived + ",InboundInfoService_000096"), ((string)refused["EXEC_RESULT"], (string)refused["EXEC_MESSAGE"]));
+            Assert.Equal("160|160|160", string.Join("|", InboundData.Rows("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @r UNION ALL SELECT RECEIPT_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @r", new { r = receipt }).Select(r => r["RECEIPT_STATUS_SC"])));
+            Assert.Equal(20, Convert.ToInt32(InboundData.Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @arrived", new { arrived })));
+            Assert.Equal("160|Y", string.Join("|", InboundData.Rows("SELECT ORDER_STATUS_SC, IS_CANCEL FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order }).Single().Values));
         }
 
         [Fact]

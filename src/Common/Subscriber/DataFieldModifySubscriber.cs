@@ -170,9 +170,10 @@ namespace SCM.WMS7.Service.Common.Subscriber
         }
 
         /// <summary>
-        /// For each changed object of a topic type (Modified in the unit of work): the tracked fields of its type whose current value
-        /// differs from the original one are written as one operation log of its module, keyed by its key fields, as JSON
-        /// {field: [old, new]}; objects with no such change write nothing.
+        /// For the changed objects of the topic types (Modified in the unit of work), one operation log per business key
+        /// and module: the tracked fields whose current value differs from the original one, each once, though several
+        /// objects of the key carry it (a SKU and its rule both hold SKU_NAME), as {field: [old, new]}; a key with no such
+        /// change writes nothing.
         /// </summary>
         public void Notifies(System.Collections.IList objs)
         {
@@ -182,6 +183,7 @@ namespace SCM.WMS7.Service.Common.Subscriber
             }
             var context = unity.Resolve<global::Quantum.FrameWorkCore.EFEx.UnitOfWork<scmwmsContext>>().DataContext;
             var logProcessor = unity.Resolve<SCM.WMS7.Service.OperationLog.IOperationLogProcessor>();
+            var logs = new Dictionary<(string, SCM.WMS7.Service.OperationLog.OperationModule), Dictionary<string, object[]>>();
             foreach (var obj in objs)
             {
                 if (obj == null || !IsTopic(obj.GetType()))
@@ -194,11 +196,15 @@ namespace SCM.WMS7.Service.Common.Subscriber
                 {
                     continue;
                 }
-                var changes = new Dictionary<string, object[]>();
+                var logKey = (GetIdVal(obj, type), (SCM.WMS7.Service.OperationLog.OperationModule)fieldModifyConfig2[type].Module);
+                if (!logs.TryGetValue(logKey, out var changes))
+                {
+                    logs[logKey] = changes = new Dictionary<string, object[]>();
+                }
                 foreach (var field in fieldModifyConfig[type])
                 {
                     var property = entry.Metadata.FindProperty(field);
-                    if (property == null)
+                    if (property == null || changes.ContainsKey(field))
                     {
                         continue;
                     }
@@ -209,16 +215,15 @@ namespace SCM.WMS7.Service.Common.Subscriber
                         changes[field] = new[] { oldValue, newValue };
                     }
                 }
-                if (changes.Count == 0)
-                {
-                    continue;
-                }
+            }
+            foreach (var log in logs.Where(n => n.Value.Count > 0))
+            {
                 logProcessor.UdfLog(new SCM.WMS7.Service.OperationLog.UdfOperationInfo
                 {
-                    BussnessId = GetIdVal(obj, type),
-                    OperationModule = (SCM.WMS7.Service.OperationLog.OperationModule)fieldModifyConfig2[type].Module,
+                    BussnessId = log.Key.Item1,
+                    OperationModule = log.Key.Item2,
                     // The log text names each field as a #key# (the form UdfOperationProcessor reads), then its old and new value.
-                    OperationLog = string.Join(",", changes.Select(c => "#" + c.Key + "#:" + c.Value[0] + "->" + c.Value[1]))
+                    OperationLog = string.Join(",", log.Value.Select(c => "#" + c.Key + "#:" + c.Value[0] + "->" + c.Value[1]))
                 });
             }
         }

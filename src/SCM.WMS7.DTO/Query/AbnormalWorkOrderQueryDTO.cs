@@ -7,6 +7,7 @@ namespace SCM.WMS7.DTO.Query
     /// </summary>
     public class AbnormalWorkOrderQueryDTO
     {
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "AbnormalStatus")]
         public string ABNORMAL_STATUS_SC { get; set; }
         public string ABNORMAL_WORK_ORDER_ID { get; set; }
         public string ABNORMAL_ESCALATION_BY { get; set; }

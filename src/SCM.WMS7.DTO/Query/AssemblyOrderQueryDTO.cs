@@ -16,6 +16,7 @@ namespace SCM.WMS7.DTO.Query
         public string ASSEMBLY_PUTAWAY_LOC { get; set; }
         public decimal? ASSEMBLY_QTY { get; set; }
         public string ASSEMBLY_REMARK { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "AssemblyStatus")]
         public int ASSEMBLY_STATUS { get; set; }
         public string ASSEMBLY_UDF1 { get; set; }
         public string ASSEMBLY_UDF2 { get; set; }

@@ -18,6 +18,7 @@ namespace SCM.WMS7.DTO.Query
         public string IS_AUTO_AUDIT_CREDENCE { get; set; }
         public string IS_TAX_INCLUDED { get; set; }
         public string RECEIVABLE_TYPE_SC { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "BillingContractStatus")]
         public decimal? STATUS { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }

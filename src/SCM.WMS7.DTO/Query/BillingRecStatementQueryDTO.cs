@@ -20,6 +20,7 @@ namespace SCM.WMS7.DTO.Query
         public string STATEMENT_BY { get; set; }
         public DateTime? STATEMENT_DATE { get; set; }
         public string STATEMENT_ID { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "BillingRecStatementStatus")]
         public int STATEMENT_STATUS { get; set; }
         public decimal TOTAL_ORIGINAL_AMOUNT { get; set; }
         public decimal TOTAL_TAX_AMOUNT { get; set; }

@@ -37,6 +37,7 @@ namespace SCM.WMS7.DTO.Query
         public string STATEMENT_BY { get; set; }
         public System.DateTime? STATEMENT_DATE { get; set; }
         public string STATEMENT_ID { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "BillingInvoiceStatus")]
         public decimal STATUS { get; set; }
         public decimal TAX_CHARGE { get; set; }
         public decimal TOTAL_BILLING_QTY { get; set; }

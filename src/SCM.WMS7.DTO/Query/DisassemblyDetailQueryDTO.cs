@@ -14,6 +14,7 @@ namespace SCM.WMS7.DTO.Query
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public decimal DISASSEMBLY_CONFIRM_QTY { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "DisassemblyDetailStatus")]
         public string DISASSEMBLY_DETAIL_STATUS { get; set; }
         public string DISASSEMBLY_DREMARK { get; set; }
         public string DISASSEMBLY_DUDF1 { get; set; }

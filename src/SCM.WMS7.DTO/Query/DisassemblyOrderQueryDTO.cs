@@ -24,6 +24,7 @@ namespace SCM.WMS7.DTO.Query
         public string DISASSEMBLY_PUTAWAY_LOC { get; set; }
         public decimal? DISASSEMBLY_QTY { get; set; }
         public string DISASSEMBLY_REMARK { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "DisassemblyStatus")]
         public int DISASSEMBLY_STATUS { get; set; }
         public string DISASSEMBLY_UDF1 { get; set; }
         public string DISASSEMBLY_UDF2 { get; set; }

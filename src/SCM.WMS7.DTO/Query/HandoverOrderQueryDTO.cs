@@ -13,6 +13,7 @@ namespace SCM.WMS7.DTO.Query
         public string HANDOVER_BY { get; set; }
         public DateTime? HANDOVER_DATE { get; set; }
         public string HANDOVER_ID { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "HandoverStatus")]
         public string HANDOVER_STATUS { get; set; }
         public string H_UDF1 { get; set; }
         public decimal TOTAL_ORDER_COUNT { get; set; }

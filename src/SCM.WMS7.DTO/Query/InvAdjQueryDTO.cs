@@ -7,6 +7,7 @@ namespace SCM.WMS7.DTO.Query
         public DateTime? ADJ_DATE { get; set; }
         public string ADJ_ID { get; set; }
         public string ADJ_REASON_SC { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "AdjStatus")]
         public int ADJ_STATUS_SC { get; set; }
         public string ADJ_TYPE { get; set; }
         public string ADJ_UDF10 { get; set; }

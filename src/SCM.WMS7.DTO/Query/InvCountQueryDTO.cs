@@ -23,6 +23,7 @@ namespace SCM.WMS7.DTO.Query
         public string INVCOUNT_PATTERN_SC { get; set; }
         public System.DateTime? INVCOUNT_REQUEST_DATE { get; set; }
         public string INVCOUNT_RULE_ID { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "InvCountStatus")]
         public int INVCOUNT_STATUS_SC { get; set; }
         public string INVCOUNT_TYPE_SC { get; set; }
         public string INV_COUNT_PLAN_ID { get; set; }

@@ -4,6 +4,7 @@ namespace SCM.WMS7.DTO.Query
     {
         public string MOVE_MODE_SC { get; set; }
         public string MOVE_STATUS_CODE { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "MoveStatus")]
         public string MOVE_STATUS_SC { get; set; }
         public string OWNER_ID { get; set; }
         public System.DateTime? CREATED_DATE { get; set; }

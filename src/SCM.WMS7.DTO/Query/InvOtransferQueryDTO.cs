@@ -16,6 +16,7 @@ namespace SCM.WMS7.DTO.Query
         public DateTime? OTRANSFER_CONFIRM_DATE { get; set; }
         public DateTime? OTRANSFER_DATE { get; set; }
         public string OTRANSFER_ID { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "OTransferStatus")]
         public string OTRANSFER_STATUS_SC { get; set; }
         public string OTRANSFER_TYPE_SC { get; set; }
         public string OTR_REMARK { get; set; }

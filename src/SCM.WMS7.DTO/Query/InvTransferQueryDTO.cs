@@ -27,6 +27,7 @@ namespace SCM.WMS7.DTO.Query
         public string TRANSFER_MODE_SC { get; set; }
         public string TRANSFER_REASON_DESCR { get; set; }
         public string TRANSFER_REASON_SC { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "TransferStatus")]
         public int TRANSFER_STATUS_SC { get; set; }
         public string TRANSFER_TYPE_SC { get; set; }
         public string TR_REMARK { get; set; }

@@ -14,6 +14,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal MAINTAINED_LOC_QTY { get; set; }
         public string MAINTENANCE_DIMENSION { get; set; }
         public string MAINTENANCE_ITEM { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "MaintenanceOrderStatus")]
         public int MAINTENANCE_ORDER_STATUS_SC { get; set; }
         public int MO_GENERATE_TYPE_SC { get; set; }
         public decimal ORIGINAL_QTY { get; set; }

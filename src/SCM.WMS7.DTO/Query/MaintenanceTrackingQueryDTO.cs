@@ -19,6 +19,7 @@ namespace SCM.WMS7.DTO.Query
         public string SKU_OWNER_ID { get; set; }
         public string SRC_PORT { get; set; }
         public string TRACKING_ID { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "MaintenanceTrackingStatus")]
         public int TRACKING_STATUS_SC { get; set; }
         public string TRACKING_TYPE_SC { get; set; }
         public string TRANSPORT_MODE_GID { get; set; }

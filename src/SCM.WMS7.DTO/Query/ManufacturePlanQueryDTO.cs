@@ -13,6 +13,7 @@ namespace SCM.WMS7.DTO.Query
         public string MANUFACTURE_ORDER_ID { get; set; }
         public DateTime? MANUFACTURE_PLAN_BEGIN_DATE { get; set; }
         public string MANUFACTURE_PLAN_ID { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "ManufacturePlanStatus")]
         public int MANUFACTURE_PLAN_STATUS_SC { get; set; }
         public string MANUFACTURE_PROCESSES { get; set; }
         public string MANUFACTURE_REQUIRED_ID { get; set; }

@@ -7,6 +7,7 @@ namespace SCM.WMS7.DTO.Query
         public string IS_RECEIPT_ARRIVAL { get; set; }
         public string RECEIPT_ID { get; set; }
         public string RECEIPT_STATUS_CODE { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "ReceiptStatus")]
         public string RECEIPT_STATUS_SC { get; set; }
         public string RECEIPT_TYPE_CODE { get; set; }
         public string RECEIPT_TYPE_SC { get; set; }

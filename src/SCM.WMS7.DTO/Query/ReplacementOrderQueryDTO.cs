@@ -15,6 +15,7 @@ namespace SCM.WMS7.DTO.Query
         public string RCUSTOMER_ZIP { get; set; }
         public string RECEIPT_ID { get; set; }
         public string REPLACEMENT_ORDER_ID { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "ReplacementOrderStatus")]
         public int? REPLACEMENT_ORDER_STATUS { get; set; }
         public string SHIPPING_ORDER_ID { get; set; }
     }

@@ -12,6 +12,7 @@ namespace SCM.WMS7.DTO.Query
         public string SAMPCONTAINER_UDF1 { get; set; }
         public string SAMPLING_CONTAINER_ID { get; set; }
         public string SHIPPING_CONTAINER_ID { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "SamplingContainerStatus")]
         public int STATUS { get; set; }
         public decimal? TOTAL_QTY { get; set; }
         public decimal? TOTAL_SAMPLING_QTY { get; set; }

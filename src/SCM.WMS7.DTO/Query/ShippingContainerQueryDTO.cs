@@ -11,6 +11,7 @@ namespace SCM.WMS7.DTO.Query
         public string SCONTAINER_UDF1 { get; set; }
         public string SCONTAINER_UDF2 { get; set; }
         public string SHIPPING_CONTAINER_ID { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "ShippingContainerStatus")]
         public int? STATUS { get; set; }
         public string STATUS_DESC { get; set; }
         public decimal? TOTAL_QTY { get; set; }

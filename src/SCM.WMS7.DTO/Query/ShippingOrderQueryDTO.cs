@@ -15,6 +15,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal? LINE_COUNT { get; set; }
         public string ORDER_FROM_SC { get; set; }
         public string ORDER_STATUS_DESC { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "OrderStatus")]
         public int ORDER_STATUS_SC { get; set; }
         public string ORDER_TYPE_DESC { get; set; }
         public string ORDER_TYPE_SC { get; set; }

@@ -32,6 +32,7 @@ namespace SCM.WMS7.DTO.Query
         public string WORK_ORDER_REMARK { get; set; }
         public string WORK_ORDER_UDF10 { get; set; }
         public string WORK_ORDER_UDF20 { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "TallyWorkStatus")]
         public int WORK_STATUS { get; set; }
     }
 }

@@ -40,6 +40,7 @@ namespace SCM.WMS7.DTO.Query
         public decimal? TASK_ASSIGN_RULE_LINE_ID { get; set; }
         public decimal TASK_LINE_COUNT { get; set; }
         public string TASK_OPERATION_MODE { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "TaskStatus")]
         public string TASK_STATUS { get; set; }
         public string TASK_TYPE { get; set; }
         public string TASK_UDF1 { get; set; }

@@ -10,6 +10,7 @@ namespace SCM.WMS7.DTO.Query
         public string WAVE_ID { get; set; }
         public string LOC_CONVERGE { get; set; }
         public string WAVE_TEMPLATE_ID { get; set; }
+        [Quantum.FrameWorkCore.WebUI.AttributeTool.ConvertValue(typeof(SCM.Contract.ConvertValue.WMS7.IConvertSysCode), "WaveStatus")]
         public string WAVE_STATUS_SC { get; set; }
         public string WAVE_STATUS_SC_DESC { get; set; }
 

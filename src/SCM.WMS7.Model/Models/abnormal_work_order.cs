@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table abnormal_work_order: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(ABNORMAL_WORK_ORDER_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.AbnormalWorkOrderQueryDTO))]
     [Table("abnormal_work_order")]
     public partial class abnormal_work_order
     {

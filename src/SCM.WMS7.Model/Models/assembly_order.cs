@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table assembly_order: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(ASSEMBLY_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.AssemblyOrderQueryDTO))]
     [Table("assembly_order")]
     public partial class assembly_order : global::SCM.WMS7.Model.WhKPIData.IWhKPIData
     {

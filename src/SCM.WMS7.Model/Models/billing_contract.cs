@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table billing_contract: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(CONTRACT_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.BillingContractQueryDTO))]
     [Table("billing_contract")]
     public partial class billing_contract
     {

@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table billing_pay_statement: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(STATEMENT_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.BillingPayStatementQueryDTO))]
     [Table("billing_pay_statement")]
     public partial class billing_pay_statement
     {

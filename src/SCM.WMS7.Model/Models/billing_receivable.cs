@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table billing_receivable: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(RECEIVABLE_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.BillingReceivableQueryDTO))]
     [Table("billing_receivable")]
     public partial class billing_receivable
     {

@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table disassembly_detail: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(DISASSEMBLY_ID), nameof(LINE_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.DisassemblyDetailQueryDTO))]
     [Table("disassembly_detail")]
     public partial class disassembly_detail
     {

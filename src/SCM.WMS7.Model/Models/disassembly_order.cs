@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table disassembly_order: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(DISASSEMBLY_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.DisassemblyOrderQueryDTO))]
     [Table("disassembly_order")]
     public partial class disassembly_order : global::SCM.WMS7.Model.WhKPIData.IWhKPIData
     {

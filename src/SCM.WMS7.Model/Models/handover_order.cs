@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table handover_order: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(HANDOVER_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.HandoverOrderQueryDTO))]
     [Table("handover_order")]
     public partial class handover_order
     {

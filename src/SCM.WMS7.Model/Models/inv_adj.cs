@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table inv_adj: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(ADJ_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.InvAdjQueryDTO))]
     [Table("inv_adj")]
     public partial class inv_adj
     {

@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table inv_arrange: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(ARRANGE_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.InvArrangeQueryDTO))]
     [Table("inv_arrange")]
     public partial class inv_arrange
     {

@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table inv_count: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(INVCOUNT_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.InvCountQueryDTO))]
     [Table("inv_count")]
     public partial class inv_count : global::SCM.WMS7.Model.WhKPIData.IWhKPIData
     {

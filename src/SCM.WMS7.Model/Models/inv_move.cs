@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table inv_move: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(MOVE_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.InvMoveQueryDTO))]
     [Table("inv_move")]
     public partial class inv_move
     {

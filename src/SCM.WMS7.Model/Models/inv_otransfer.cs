@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table inv_otransfer: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(OTRANSFER_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.InvOtransferQueryDTO))]
     [Table("inv_otransfer")]
     public partial class inv_otransfer
     {

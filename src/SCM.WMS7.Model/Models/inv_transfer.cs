@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table inv_transfer: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(TRANSFER_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.InvTransferQueryDTO))]
     [Table("inv_transfer")]
     public partial class inv_transfer
     {

@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table maintenance_order: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(MAINTENANCE_ORDER_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.MaintenanceOrderQueryDTO))]
     [Table("maintenance_order")]
     public partial class maintenance_order
     {

@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table maintenance_tracking: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(TRACKING_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.MaintenanceTrackingQueryDTO))]
     [Table("maintenance_tracking")]
     public partial class maintenance_tracking
     {

@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table manufacture_plan: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(MANUFACTURE_PLAN_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.ManufacturePlanQueryDTO))]
     [Table("manufacture_plan")]
     public partial class manufacture_plan
     {

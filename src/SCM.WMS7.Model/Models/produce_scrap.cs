@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table produce_scrap: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(PRODUCE_SCRAP_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.ProduceScrapQueryDTO))]
     [Table("produce_scrap")]
     public partial class produce_scrap
     {

@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table receipt: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(RECEIPT_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.ReceiptQueryDTO))]
     [Table("receipt")]
     public partial class receipt
     {

@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table replacement_order: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(REPLACEMENT_ORDER_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.ReplacementOrderQueryDTO))]
     [Table("replacement_order")]
     public partial class replacement_order
     {

@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table sampling_container: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(SAMPLING_CONTAINER_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.SamplingContainerQueryDTO))]
     [Table("sampling_container")]
     public partial class sampling_container
     {

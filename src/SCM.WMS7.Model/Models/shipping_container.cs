@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table shipping_container: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(SHIPPING_CONTAINER_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.ShippingContainerQueryDTO))]
     [Table("shipping_container")]
     public partial class shipping_container
     {

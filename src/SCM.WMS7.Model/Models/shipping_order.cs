@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table shipping_order: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(SHIPPING_ORDER_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.ShippingOrderQueryDTO))]
     [Table("shipping_order")]
     public partial class shipping_order
     {

@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table tally_work_order: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(WORK_ORDER_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.TallyWorkOrderQueryDTO))]
     [Table("tally_work_order")]
     public partial class tally_work_order
     {

@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table wave: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(WAVE_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.WaveQueryDTO))]
     [Table("wave")]
     public partial class wave
     {

@@ -7,6 +7,7 @@ namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table wave_pick_task: the columns the service layer reads and writes.</summary>
     [PrimaryKey(nameof(TASK_ID))]
+    [SCM.WMS7.DTO.Print.EfEntityToDtoMapping(typeof(SCM.WMS7.DTO.Query.WavePickTaskQueryDTO))]
     [Table("wave_pick_task")]
     public partial class wave_pick_task
     {
