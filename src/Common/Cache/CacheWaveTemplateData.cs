@@ -39,12 +39,6 @@ namespace SCM.WMS7.Service.Common.Cache
         private List<wave_template_sku_filter> waveTemplateSkuFilters;
         private List<road_order_detail> roadOrderDetails;
 
-        /// <summary>The repository its field holds, from the container (no constructor set it).</summary>
-        public CacheWaveTemplateData(CrudRepositoryBase repo)
-        {
-            this.repo = repo;
-        }
-
  
         public string WaveTemplateId
         {
