@@ -256,7 +256,7 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task O7_a_waves_pick_tasks_are_generated_from_the_picks_of_its_two_lines_and_distributed()
+        public async Task O7_a_waves_pick_tasks_are_generated_from_the_picks_of_its_two_lines_distributed_split_assigned_and_cancelled()
         {
             var data = await OutboundData.Create(host);
             await data.Stock(10);
@@ -283,6 +283,20 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Empty((JArray)await data.Post("WavePickTaskService/Distribute", new { ids = new[] { task } }));
             Assert.Equal("20", InboundData.Scalar("SELECT TASK_STATUS FROM wave_pick_task WHERE TASK_ID = @task", new { task }));
             Assert.Equal("N", (string)Assert.Single((JArray)await data.Post("WavePickTaskService/Distribute", new { ids = new[] { task } }))["IS_OK"]);
+
+            // Each task line keeps its order line; line 2 split off to a task of its own, assigned by hand; line 1's
+            // cancel gives back its allocation.
+            var lines = InboundData.Rows("SELECT GUID, ORDER_LINE_ID FROM wave_pick_task_detail WHERE TASK_ID = @task ORDER BY ORDER_LINE_ID", new { task });
+            Assert.Equal(new[] { 1m, 2m }, lines.Select(l => StockData.Dec(l["ORDER_LINE_ID"])));
+            await data.Post("WavePickTaskService", new object[] { new { method = "Init", args = new { taskId = task } }, new { method = "SplitWavePickTaskDetail", args = new { guIds = new[] { lines[1]["GUID"] } } } });
+            var split = (string)InboundData.Scalar("SELECT TASK_ID FROM wave_pick_task_detail WHERE SHIPPING_ORDER_ID = @orderId AND ORDER_LINE_ID = 2", new { orderId });
+            Assert.NotEqual(task, split);
+            await data.Post("WavePickTaskService/ManualAssign", new { taskId = split, userId = "admin" });
+            Assert.Equal("admin", InboundData.Scalar("SELECT ASSIGN_BY FROM wave_pick_task WHERE TASK_ID = @split", new { split }));
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("WaveAppService/CancelWavePickTaskDetail", new { orderInfos = new[] { new { OrderId = task, GuIds = new[] { lines[0]["GUID"] } } } }))["IS_OK"]);
+            Assert.Equal(0m, data.Line(orderId, 1, "ALLOCATED_QTY"));
+            Assert.Equal(0m, StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"]));
+            Assert.Equal(3m, StockData.Dec(data.StockLine2(data.Loc)["ALLOCATED_QTY"]));
         }
 
         [Fact]

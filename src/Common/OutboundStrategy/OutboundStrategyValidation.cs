@@ -32,6 +32,7 @@ namespace SCM.WMS7.Service.Common.OutboundStrategy
         {
             _unity = unity;
             _repo = unity.Resolve<CrudRepositoryBase>();
+            evviro = unity.Resolve<CacheOwnerInfo>();
             _rule = rule;
             _detail = detail;
             _picks = picks;

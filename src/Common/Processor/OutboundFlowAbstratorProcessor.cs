@@ -963,12 +963,13 @@ namespace SCM.WMS7.Service.Common.Processor
 
         /// <summary>
         /// Readies the processor for a run inside the caller's unit of work, as the inbound flow's
-        /// Prepare does: the options (default InitOption) are set and auto-commit is turned off.
+        /// Prepare does: the options (default InitOption) are set and auto-commit is turned off, its
+        /// detail processors joining that unit of work (DisabledAutoCommit).
         /// </summary>
         public virtual void Prepare(ShippingOrderOptions options)
         {
             SetOptions(options ?? InitOption());
-            SetIsAutoCommit(false);
+            DisabledAutoCommit();
         }
 
         public ShippingOrderOptions Options => orderOptions;

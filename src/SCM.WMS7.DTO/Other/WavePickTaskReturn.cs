@@ -21,5 +21,9 @@ namespace SCM.WMS7.DTO.Other
         public string UDF1 { get; set; }
         public string CUSTOMER_ID { get; set; }
         public string LOC_GROUP { get; set; }
+        public decimal? ORDER_LINE_ID { get; set; }
+        public string SKU_NAME { get; set; }
+        public string REPLENISHMENT_TASK_ID { get; set; }
+        public string REPLENISHMENT_STATUS { get; set; }
     }
 }

@@ -21,10 +21,12 @@ namespace SCM.WMS7.Service.TaskPerformance.WavePickTask
 		protected AssemblyService assemblyService;
 		private UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
 
-	    /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
-	    public AssemblyOrderProcess(UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap)
+	    /// <summary>The services its fields hold and the task lines' assembly orders (CancelWavePickTaskFactory makes it with the work context and the lines).</summary>
+	    public AssemblyOrderProcess(Quantum.Framework.IWmsWorkContext unity, List<wave_pick_task_detail> details) : base(unity)
 	    {
-	        this.unitOfWorkWrap = unitOfWorkWrap;
+	        this.unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+	        assemblyService = unity.Resolve<AssemblyService>();
+	        processDataIds = GenerateOrderIdInfos(details);
 	    }
 
         /// <summary>

@@ -19,6 +19,12 @@ namespace SCM.WMS7.Service.TaskPerformance.WavePickTask
 	{
 		protected AllocationProcessor allocationProcessor;
 
+        public ShippingOrderAllocateProcess(Quantum.Framework.IWmsWorkContext unity, List<wave_pick_task_detail> details) : base(unity)
+        {
+            allocationProcessor = unity.Resolve<AllocationProcessor>();
+            processDataIds = GenerateOrderIdInfos(details);
+        }
+
         public override void Cancel()
         {
             if (StringHelper.IsEmpty(processDataIds))

@@ -19,6 +19,12 @@ namespace SCM.WMS7.Service.TaskPerformance.WavePickTask
 	{
         protected PreAllocationProcessor preAllocationProcessor;
 
+        public ShippingOrderPreAllocateProcess(Quantum.Framework.IWmsWorkContext unity, List<wave_pick_task_detail> details) : base(unity)
+        {
+            preAllocationProcessor = unity.Resolve<PreAllocationProcessor>();
+            processDataIds = GenerateOrderIdInfos(details);
+        }
+
         public override void Cancel()
         {
             if (StringHelper.IsEmpty(processDataIds))

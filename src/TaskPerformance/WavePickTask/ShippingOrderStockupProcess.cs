@@ -20,6 +20,12 @@ namespace SCM.WMS7.Service.TaskPerformance.WavePickTask
     {
         public StockupProcessor stockupProcessor;
 
+        public ShippingOrderStockupProcess(Quantum.Framework.IWmsWorkContext unity, List<wave_pick_task_detail> details) : base(unity)
+        {
+            stockupProcessor = unity.Resolve<StockupProcessor>();
+            processDataIds = GenerateOrderIdInfos(details);
+        }
+
         public override void Cancel()
         {
             if (StringHelper.IsEmpty(processDataIds))

@@ -44,6 +44,16 @@ namespace SCM.WMS7.Service.TaskPerformance.WavePickTask
         /// </summary>
         protected UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
 
+        /// <summary>
+        /// The request's order cache and unit of work (CancelWavePickTaskFactory makes the processes with the work
+        /// context and the task lines).
+        /// </summary>
+        protected WavePickTaskRelatedOrderProcess(Quantum.Framework.IWmsWorkContext unity)
+        {
+            relatedData = unity.Resolve<SCM.WMS7.Service.Common.Cache.CacheShippingOrderRelatedData>();
+            unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
+        }
+
         public abstract void Cancel();
 
         public abstract void CancelTask();
