@@ -198,12 +198,13 @@ namespace SCM.WMS7.Tests.Jobs
 
         /// <summary>
         /// The owner's SO orders created from now on are stocked up (IS_STOCKUP, stock-up step 80, before the allocation)
-        /// by a stock-up rule of its own, set on the owner and its SKUs.
+        /// by an active stock-up rule of its own tracking the location and lot (StockupRuleService), set on the owner and its SKUs.
         /// </summary>
         public async Task StockupFlow()
         {
+            var tracking = new[] { "LOC", "LOT" }.Select(f => new { FIELD_ID = f, IS_STOCKUP_TRACKING = "Y", IS_STOCKUP_SCAN = "N", IS_STOCKUP_SHOW = "N", IS_STOCKUP_LOTATTR = "N" }).ToArray();
+            Assert.True((bool)await Post("StockupRuleService/SaveStockupRule", new { STOCKUP_RULE_ID = "SR" + Run, IS_ACTIVE = "Y", StockupRuleDetailList = tracking }));
             await Exec("INSERT INTO owner_op_setting_list (GUID, OOPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES (CONCAT(@o, '-80'), @o, 80, 18, 'T1.W1');" +
-                       "INSERT INTO stockup_rule (STOCKUP_RULE_ID) VALUES (@r);" +
                        "UPDATE sku_rule SET STOCKUP_RULE_ID = @r WHERE OWNER_ID = @o;" +
                        "UPDATE owner SET STOCKUP_RULE_ID = @r WHERE OWNER_ID = @o;" +
                        "UPDATE owner_op_setting SET IS_STOCKUP = 'Y' WHERE OOPS_GUID = @o;", ("@o", Owner), ("@r", "SR" + Run));

@@ -340,6 +340,12 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(7m, data.Order(orderId, "TOTAL_STOCKUP_QTY"));
             Assert.Equal(30m, data.Order(orderId, "STOCKUP_STATUS_SC"));
             Assert.Equal(30, data.Step(orderId, 80));
+            // The rows keep the stock's location and lot, which the rule tracks, and hold that stock from a second order.
+            Assert.Equal(data.Loc + "/" + data.Lot, InboundData.Scalar("SELECT CONCAT(LOC, '/', LOT) FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @orderId AND SKU_ID = @sku", new { orderId, sku = data.Sku }));
+            var second = await data.CreateOrder(8, 8);
+            await data.Post("OutboundInfoService/AutoStockup", new { shippingorderids = second });
+            Assert.Equal(6m, data.Line(second, 1, "STOCKUP_QTY"));
+            Assert.Equal(7m, data.Line(second, 2, "STOCKUP_QTY"));
 
             // Each SKU's stock-up is confirmed into picked pick lines of its order line; the first SKU alone leaves the
             // order part picked, its pick step in progress.

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table stockup_rule_detail: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(STOCKUP_RULE_ID))]
+    [PrimaryKey(nameof(STOCKUP_RULE_ID), nameof(FIELD_ID))]
     [Table("stockup_rule_detail")]
     public partial class stockup_rule_detail
     {
