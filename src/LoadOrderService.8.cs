@@ -196,7 +196,7 @@ namespace SCM.WMS7.Service
                                 var serialDetails = shippingSerialNews.Where(n => n.OWNER_ID == shippingOrder.OWNER_ID
                                                                              && skuIds.Contains(n.SKU_ID))
                                                          .GroupBy(n => n.SKU_ID)
-                                                         .ToDictionary(g => g.Key, g => g.Sum(n => n.ACTUAL_QTY));
+                                                         .ToDictionary(g => g.Key, g => g.Sum(n => CommonMethod.GetDecValue(n.PACK_QTY) == 0 ? 1 : n.PACK_QTY.Value));
 
                                 var skuPicks = orderDetailPick
                                                    .Where(n => n.OWNER_ID == shippingOrder.OWNER_ID
@@ -292,8 +292,8 @@ namespace SCM.WMS7.Service
                                     // lot, and saved against the history rows the processor just
                                     // wrote for that same line.
                                     var serialDetailList = shippingSerialNews.Where(n => n.SHIPPING_ORDER_ID == orderDetail.SHIPPING_ORDER_ID
-                                                                                     && n.SHIPPING_ORDER_LINE == orderDetail.ORDER_LINE
-                                                                                     && n.LOT == orderDetail.LOT).ToList();
+                                                                                     && n.ORDER_LINE_ID == orderDetail.LINE_ID
+                                                                                     && detailLotIds.Contains(n.LOT)).ToList();
 
                                     if (serialDetailList.Any())
                                     {
@@ -301,8 +301,8 @@ namespace SCM.WMS7.Service
 
                                         serialService.SaveShippingSerialDetail(
                                                                                 processor.Histoies.Where(n => n.SHIPPING_ORDER_ID == orderDetail.SHIPPING_ORDER_ID
-                                                                                                           && n.SHIPPING_ORDER_LINE == orderDetail.ORDER_LINE
-                                                                                                           && n.LOT == orderDetail.LOT).ToList(),
+                                                                                                           && n.ORDER_LINE_ID == orderDetail.LINE_ID
+                                                                                                           && detailLotIds.Contains(n.LOT)).ToList(),
                                                                                 serialDetailList);
                                     }
 

@@ -574,6 +574,29 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O16_the_serials_scanned_on_two_picks_ship_with_the_load_they_are_loaded_on()
+        {
+            var data = await OutboundData.Create(host);
+            await data.LoadFlow();
+            await data.Stock(10);
+            await data.Exec("UPDATE sku_rule SET IS_SERIAL = 'Y' WHERE OWNER_ID = @o", ("@o", data.Owner));
+            var (orderId, picks) = await data.PickedOrder(1, 1);
+            var serials = new[] { await data.StockSerial(), await data.StockSerial(true) };
+            for (var i = 0; i < 2; i++)
+                await data.Post("BaseInfoService/SaveShippingSerialDetail", new { pickId = picks[i], serialNos = new[] { serials[i] } });
+            var load = (string)await data.Post("LoadOrderService/AddLoadOrder", new { LOAD_MODE = "20" });
+            await data.Post("LoadOrderService/AddLoadOrderDetails", new { odDto = picks.Select(p => new { LOAD_ID = load, PICK_ID = p }).ToArray(), isCompleteLoad = true });
+            await data.Post("LoadOrderService/LoadCompleteById", new { loadIds = new[] { load }, loadStatus = "30" });
+
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("LoadOrderService/ShippingNew", new { orderIds = new[] { load } }))["IS_OK"]);
+            Assert.Equal(60, await Status(data, orderId));
+            var shipped = InboundData.Rows("SELECT SHIPPING_SERIAL_STATUS, SDH_GUID FROM shipping_serial_detail_history WHERE SHIPPING_ORDER_ID = @orderId", new { orderId });
+            Assert.Equal(2, shipped.Count);
+            Assert.All(shipped, r => { Assert.Equal(30, Convert.ToInt32(r["SHIPPING_SERIAL_STATUS"])); Assert.NotNull(r["SDH_GUID"]); });
+            Assert.Equal(0L, InboundData.Scalar("SELECT COUNT(*) FROM inv_serial WHERE SERIAL_NO IN (@a, @b)", new { a = serials[0], b = serials[1] }));
+        }
+
+        [Fact]
         public async Task O17_a_picked_order_of_two_lines_is_intercepted_cancelled_and_its_goods_moved_back_to_stock_and_a_reviewed_one_undone()
         {
             var data = await OutboundData.Create(host);
