@@ -1290,9 +1290,7 @@ namespace SCM.WMS7.Service.Tools
 #if CANNOT_COMPILE // no class implements IPutawayTaskDetailWorkbenchService
             services.AddScoped<IPutawayTaskDetailWorkbenchService, PutawayTaskDetailWorkbenchService>();
 #endif
-#if CANNOT_COMPILE // no class implements IAssignWorkbenchOrderDataPreLoadProcessor
             services.AddScoped<IAssignWorkbenchOrderDataPreLoadProcessor, AssignWorkbenchOrderDataPreLoadProcessor>();
-#endif
             services.AddScoped<ILargeLanguageModelProcessor, LargeLanguageModelProcessor>();
             services.AddScoped<IJobProcessorService, JobProcessorService>();
             services.AddScoped<ITimerManager, TimerManager>();

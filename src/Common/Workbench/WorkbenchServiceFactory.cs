@@ -29,7 +29,12 @@ namespace SCM.WMS7.Service.Common.Workbench
                 case SCM.WMS7.DTO.Enum.Module.REPLENISHMENT:
                     return workContext.Resolve<IReplenishmentWorkbenchService>();
                 case SCM.WMS7.DTO.Enum.Module.拣货播种:
-                    return workContext.Resolve<IPickAndSowingWorkbenchService>();
+                    // Its orders come from the shipping order data source, as PickAndSowingWorkbenchAppService gives it.
+                    var service = workContext.Resolve<IPickAndSowingWorkbenchService>();
+                    var dataSourceFactory = workContext.Resolve<Outbound.PickAndSowing.DataSource.IDataSourceFactory>();
+                    dataSourceFactory.Init(typeof(Outbound.PickAndSowing.DataSource.ShippingOrderDataSource));
+                    service.SetDataSourceFactory(dataSourceFactory);
+                    return service;
                 default:
                     throw new System.NotSupportedException($"No workbench service for module {module}");
             }

@@ -4,6 +4,14 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class WorkstationAssignmentRuleDetailEditDTO
     {
+        public string API_ADDRESS { get; set; }
+        public decimal EXECUTION_ORDER { get; set; }
+        public string IS_ACTIVE { get; set; }
+        public decimal MAXIMUM_ORDER_QUANTITY { get; set; }
+        public string PROC_NAME { get; set; }
+        public decimal? SIMILARITY_RATIO { get; set; }
+        public string TASK_ASSIGNMENT_WAY { get; set; }
+        public string TASK_DIMENSION { get; set; }
         public string EQUIPMENT_CONSTRAINT_ID { get; set; }
         public List<ConstraintsDetailEditDTO> EquipmentConstraintDetails { get; set; }
         public decimal LINE_ID { get; set; }

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table workstation_assignment_rule_detail: the columns the service layer reads and writes.</summary>
-    [Keyless]
+    [PrimaryKey(nameof(WS_ASSIGNMENT_RULE_ID), nameof(LINE_ID))]
     [Table("workstation_assignment_rule_detail")]
     public partial class workstation_assignment_rule_detail
     {

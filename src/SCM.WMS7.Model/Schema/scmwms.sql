@@ -14329,11 +14329,12 @@ CREATE TABLE IF NOT EXISTS `workstation_assignment_rule_detail` (
   `SIMILARITY_RATIO` decimal(18,6) NULL,
   `TASK_ASSIGNMENT_WAY` varchar(255) NULL,
   `TASK_DIMENSION` varchar(255) NULL,
-  `WS_ASSIGNMENT_RULE_ID` varchar(64) NULL,
+  `WS_ASSIGNMENT_RULE_ID` varchar(64) NOT NULL,
   `SORT_FIELD1` varchar(255) NULL,
   `SORT_SC1` varchar(255) NULL,
   `SORT_FIELD2` varchar(255) NULL,
-  `SORT_SC2` varchar(255) NULL
+  `SORT_SC2` varchar(255) NULL,
+  PRIMARY KEY (`WS_ASSIGNMENT_RULE_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `workstation_assignment_rule_sort` (

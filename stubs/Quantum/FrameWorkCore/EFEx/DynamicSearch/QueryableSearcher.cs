@@ -140,8 +140,12 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
             }
             var param = Expression.Parameter(typeof(T), "x");
             Expression all = null;
-            var groups = new Dictionary<string, Expression>(StringComparer.Ordinal);
+            // An OrGroup "A,B" belongs to the outer group A and, inside it, to the AND-group "A,B" (as
+            // SearchParameters.GetSqlWhereEnhanceGroup writes it); the conditions of a plain OrGroup are each
+            // their own AND-group, so they are joined with OR.
+            var groups = new Dictionary<string, Dictionary<string, Expression>>(StringComparer.Ordinal);
             var groupOrder = new List<string>();
+            var index = 0;
             foreach (var item in queryModel.Items)
             {
                 if (item == null) continue;
@@ -160,20 +164,20 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch
                 }
                 else
                 {
-                    if (groups.TryGetValue(item.OrGroup, out var g))
+                    var outer = item.OrGroup.Split(',')[0];
+                    var inner = item.OrGroup.Contains(',') ? item.OrGroup : item.OrGroup + "#" + index++;
+                    if (!groups.TryGetValue(outer, out var g))
                     {
-                        groups[item.OrGroup] = Expression.OrElse(g, body);
+                        groups[outer] = g = new Dictionary<string, Expression>(StringComparer.Ordinal);
+                        groupOrder.Add(outer);
                     }
-                    else
-                    {
-                        groups[item.OrGroup] = body;
-                        groupOrder.Add(item.OrGroup);
-                    }
+                    g[inner] = g.TryGetValue(inner, out var and) ? Expression.AndAlso(and, body) : body;
                 }
             }
             foreach (var key in groupOrder)
             {
-                all = all == null ? groups[key] : Expression.AndAlso(all, groups[key]);
+                var or = groups[key].Values.Aggregate(Expression.OrElse);
+                all = all == null ? or : Expression.AndAlso(all, or);
             }
             return all == null ? null : Expression.Lambda<Func<T, bool>>(all, param);
         }
