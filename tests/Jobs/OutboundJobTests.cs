@@ -130,6 +130,11 @@ namespace SCM.WMS7.Tests.Jobs
 
             Assert.Equal(15, Convert.ToInt32(await data.Scalar("SELECT PACKING_STATUS_SC FROM shipping_packing WHERE SHIPPING_PACKING_ID = @p", ("@p", packingId))));
             Assert.Equal(1, Convert.ToInt32(await data.Scalar("SELECT TOTAL_CARTON_COUNT FROM shipping_packing WHERE SHIPPING_PACKING_ID = @p", ("@p", packingId))));
+            // The list carries its order's owner and the total of its cartons; an unknown order has none.
+            Assert.Equal(data.Owner + "/5.000000", await data.Scalar("SELECT CONCAT(OWNER_ID, '/', TOTAL_PACKING_QTY) FROM shipping_packing WHERE SHIPPING_PACKING_ID = @p", ("@p", packingId)));
+            var (ok, error) = await data.Try("ShippingPackingService/AddPacking", new { SHIPPING_PACKING_ID = packingId + "X", SHIPPING_ORDER_ID = "NO" + orderId });
+            Assert.False(ok);
+            Assert.Contains("ReviewService_000037", (string)error["error"]);
             Assert.Equal(5m, await data.Scalar("SELECT CARTON_QTY FROM shipping_packing_detail WHERE SHIPPING_PACKING_ID = @p AND CARTON_NO = @c", ("@p", packingId), ("@c", carton)));
             Assert.Equal(5m, await data.Scalar("SELECT SUM(PACKING_QTY) FROM shipping_packing_detail_list WHERE CARTON_NO = @c", ("@c", carton)));
         }
