@@ -42,7 +42,7 @@ namespace SCM.WMS7.Host
         /// <summary>
         /// The entities that the services hand to their unit of work (UnitOfWork.Notify) go, when it commits, to the
         /// topic subscribers that src/Tools/ServiceRegister.cs registers (ISubscriberTopic: field, system-data and
-        /// billing-field changes), each taking the types it subscribes to, as the framework's unit of work handed
+        /// billing-field changes), each taking the entities of a topic it subscribes to together (a SKU and its rule row are one change), as the framework's unit of work handed
         /// them on; nothing in the tree does.
         /// </summary>
         private static void NotifyTopicSubscribers(object unitOfWork, IWorkContext work, System.Collections.Generic.IReadOnlyList<object> entities)
@@ -50,7 +50,8 @@ namespace SCM.WMS7.Host
             if (work is not IWmsWorkContext unity)
                 return;
             foreach (var subscriber in unity.ResolveAll<SCM.WMS7.Service.Common.Subscriber.ISubscriberTopic>())
-                foreach (var group in entities.GroupBy(Castle.DynamicProxy.ProxyUtil.GetUnproxiedType).Where(g => subscriber.IsTopic(g.Key)))
+                foreach (var group in entities.Where(e => subscriber.IsTopic(Castle.DynamicProxy.ProxyUtil.GetUnproxiedType(e)))
+                             .GroupBy(e => subscriber.Topic(Castle.DynamicProxy.ProxyUtil.GetUnproxiedType(e))))
                     subscriber.Notifies((System.Collections.IList)group.ToList());
         }
 

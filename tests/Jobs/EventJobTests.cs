@@ -31,9 +31,8 @@ namespace SCM.WMS7.Tests.Jobs
             var errors = (JArray)await client.Post("SkuService/SaveSku", new[] { edit });
             Assert.True(errors.Count == 0, errors.ToString());
 
-            var log = (string)await Scalar("SELECT OPERATION_LOG FROM inventory_operation WHERE INVENTORY_ID = @id AND OPERATION_TYPE = 'SKU'",
-                ("@id", owner + "|^|" + sku));
-            Assert.NotNull(log);
+            var log = Assert.Single(await Rows("SELECT OPERATION_LOG FROM inventory_operation WHERE INVENTORY_ID = @id AND OPERATION_TYPE = 'SKU'",
+                ("@id", owner + "|^|" + sku)));
             Assert.Contains("renamed " + sku, log);
         }
 
