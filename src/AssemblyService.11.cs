@@ -446,7 +446,7 @@ namespace SCM.WMS7.Service
 
                     if (assemblyOrder == null)
                     {
-                        omsAssemblyOrderIds.Add(AddAssemblyOrder(item,null));
+                        omsAssemblyOrderIds.Add(AddAssemblyOrder(item, param));
                     }
                     else
                     {

@@ -391,7 +391,7 @@ namespace SCM.WMS7.Service
                     var existOrder = existOrders.FirstOrDefault(n => n.OMS_ORDER_ID == item.OMS_ORDER_ID && n.OMS_LINE_ID == item.OMS_LINE_ID);
                     if (existOrder == null)
                     {
-                        result.Add(AddDisassemblyOrder2(item, null, false));
+                        result.Add(AddDisassemblyOrder2(item, param, false));
                     }
                     else
                     {

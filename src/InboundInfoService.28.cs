@@ -764,7 +764,7 @@ namespace SCM.WMS7.Service
                             // background task.
                             var userssid = UserContext.GetUserSessionID();
                             //客户单号更新日志
-                            ScopedTask.Run(t => SCM.WMS7.Service.Common.Log.LogMethod.SyncQtyLogByPalletized(receiptmodel.RECEIPT_ID, unity, unitOfWork,
+                            ScopedTask.Run(t => SCM.WMS7.Service.Common.Log.LogMethod.SyncQtyLogByPalletized(receiptmodel.RECEIPT_ID, t, t.Resolve<UnitOfWork<scmwmsContext>>(),
                         null, null, userssid));
                         }
                         // Custom field data is saved on both the insert and update paths, into the
@@ -870,7 +870,7 @@ namespace SCM.WMS7.Service
                                 //发送入库单消息
                                 item = SCM.WMS7.Service.Common.CommonMethod.MapData<receipt, ReceiptEditDTO>(receiptmodel, item, null, "", false, false, true);
 
-                                ScopedTask.Run(t => SCM.WMS7.Service.Common.Log.LogMethod.SyncQtyLogByPalletized(item.RECEIPT_ID, unity, unitOfWork,
+                                ScopedTask.Run(t => SCM.WMS7.Service.Common.Log.LogMethod.SyncQtyLogByPalletized(item.RECEIPT_ID, t, t.Resolve<UnitOfWork<scmwmsContext>>(),
                                 item.ReceiptDetailList.Select(r => new SkuQtyQueryDTO { BATCH_NO = r.BATCH_NO, LOT_ATT01 = r.LOT_ATT01, LOT_ATT02 = r.LOT_ATT02, LOT_ATT03 = r.LOT_ATT03, LOT_ATT04 = r.LOT_ATT04, LOT_ATT05 = r.LOT_ATT05, LOT_ATT06 = r.LOT_ATT06, LOT_ATT07 = r.LOT_ATT07, LOT_ATT08 = r.LOT_ATT08, LOT_ATT09 = r.LOT_ATT09, LOT_ATT10 = r.LOT_ATT10, LOT_ATT11 = r.LOT_ATT11, LOT_ATT12 = r.LOT_ATT12, LOT_ATT13 = r.LOT_ATT13, LOT_ATT14 = r.LOT_ATT14, LOT_ATT15 = r.LOT_ATT15, LOT_ATT16 = r.LOT_ATT16, LOT_ATT17 = r.LOT_ATT17, LOT_ATT18 = r.LOT_ATT18, LOT_ATT19 = r.LOT_ATT19, LOT_ATT20 = r.LOT_ATT20, LOT_ATT21 = r.LOT_ATT21, LOT_ATT22 = r.LOT_ATT22, LOT_ATT23 = r.LOT_ATT23, LOT_ATT24 = r.LOT_ATT24, LOT_ATT25 = r.LOT_ATT25, LOT_ATT26 = r.LOT_ATT26, LOT_ATT27 = r.LOT_ATT27, LOT_ATT28 = r.LOT_ATT28, LOT_ATT29 = r.LOT_ATT29, LOT_ATT30 = r.LOT_ATT30, LOT_ATT31 = r.LOT_ATT31, LOT_ATT32 = r.LOT_ATT32, LOT_ATT33 = r.LOT_ATT33, LOT_ATT34 = r.LOT_ATT34, LOT_ATT35 = r.LOT_ATT35, LOT_ATT36 = r.LOT_ATT36, LOT_ATT37 = r.LOT_ATT37, LOT_ATT38 = r.LOT_ATT38, LOT_ATT39 = r.LOT_ATT39, LOT_ATT40 = r.LOT_ATT40 }).First(),
                                 null, userssid));
                                 SendReceiptAppointmentMessage(appointmentInfo, wh, user, userssid, true);

@@ -291,6 +291,7 @@ namespace SCM.WMS7.Service
 
                     var lot = _lotRepository.GetByQuery(d => d.RECEIPT_ID == item.RECEIPT_ID && d.LINE_ID == item.LINE_ID).FirstOrDefault();
                     WmsAutoMapper.Mapper.Map(lot, rdh);
+                    rdh.RECEIPT_LINE_ID = detail.LINE_ID;
 
                     //清空创建信息以及修改信息
                     CommonMethod.ClearInDtoUserInfo<receipt_detail_history>(rdh);

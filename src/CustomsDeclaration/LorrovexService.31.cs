@@ -186,13 +186,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     throw new BusinessException(Resources.TallyWorkErrorTallyWorkPackingPlanNoHasExist.FormatTo(packingPlan.GUID));
                 }
+                var orginalType = target.CASE_TYPE;
                 AutoMapperTool.Map(packingPlan, target);
                 AutoFull(target);
-                if (target.CASE_TYPE != packingPlan.CASE_TYPE)//编辑箱型
+                if (orginalType != packingPlan.CASE_TYPE)//编辑箱型
                 {
                     var workOrderId = target.WORK_ORDER_ID;
                     var details = _repo.GetByQuery<tally_packing_plan_detail>(n => n.PACKING_PLAN_GUID == packingPlan.GUID && !string.IsNullOrEmpty(n.CHILD_CASE_TYPE), true);
-                    var orginalType = target.CASE_TYPE;
 
 
 

@@ -594,7 +594,7 @@ namespace SCM.WMS7.Service.Inbound
         }
 
         /// <summary>
-        /// 更新入库单的上架进度: 上架明细的上架量汇总到 TOTAL_PUTAWAY_QTY; PT_STATUS_SC 在全部明细上架完成时为完成,
+        /// 更新入库单的上架进度: 已完成上架明细的上架量汇总到 TOTAL_PUTAWAY_QTY (上架确认累加的同一数量); PT_STATUS_SC 在全部明细上架完成时为完成,
         /// 有上架量或上架中的明细时为上架中, 否则为新建
         /// </summary>
         public void UpdateReceiptPTStatus(string receiptId, WHConfigQueryDTO wh = null)
@@ -606,7 +606,7 @@ namespace SCM.WMS7.Service.Inbound
                 return;
             }
             var putawayDetails = crud.GetByQuery<putaway_detail>(d => d.RECEIPT_ID == receiptId, true, true);
-            receiptModel.TOTAL_PUTAWAY_QTY = putawayDetails.Sum(d => d.PUTAWAY_QTY ?? 0);
+            receiptModel.TOTAL_PUTAWAY_QTY = putawayDetails.Where(d => d.PT_STATUS_SC == PutawayStatus.Complete).Sum(d => d.PUTAWAY_QTY ?? 0);
             receiptModel.PT_STATUS_SC = putawayDetails.Any() && putawayDetails.All(d => d.PT_STATUS_SC == PutawayStatus.Complete || d.PT_STATUS_SC == PutawayStatus.Closed)
                 ? PutawayStatus.Complete
                 : receiptModel.TOTAL_PUTAWAY_QTY > 0 || putawayDetails.Any(d => d.PT_STATUS_SC == PutawayStatus.Processing) ? PutawayStatus.Processing : PutawayStatus.New;

@@ -807,6 +807,8 @@ namespace SCM.WMS7.Service.Inbound
             this.CloseProcessor.SetRelatedData(this.RelatedData);
             this.CloseProcessor.SetProcessData(lineIds);
             this.CloseProcessor.SetCloseReason(closeReason, remark);
+            // The close writes the header (status, closed date, Closed step) from the lines it closed.
+            this.CloseProcessor.SetIsUpdateOrder(true);
             this.CloseProcessor.Exceute(this.ReceiptId);
             // The close post event is registered only when the whole order ended up Closed.
             // Closing only some lines leaves it out.

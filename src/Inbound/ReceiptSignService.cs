@@ -174,6 +174,8 @@ namespace SCM.WMS7.Service.Inbound
             // The line is fully signed only when the total exactly equals the received quantity;
             // any smaller total is partly signed.
             receiptDetailHistory.RDH_UDF7 = total == receiptDetailHistory.RECEIVED_QTY ? "已签收" : "部分签收";
+            // A sign given without its date is dated when it is signed.
+            receiptSign.SIGN_DATE = receiptSign.SIGN_DATE ?? DateTime.Now;
             receiptDetailHistory.RDH_UDF8 = receiptSign.SIGN_DATE.ToString();
             receiptDetailHistory.RDH_UDF9 = UserContext.GetLoginUser().UserID;
         }

@@ -7,6 +7,7 @@ using Quantum.FrameWorkCore.EFEx.DynamicSearch.Model;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO.Edit;
+using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Other;
 using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.Cache;
@@ -191,10 +192,21 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             UnitOfWorkWrap.ProhibitCommit();
             var option =processor.InitOption();
             processor.Prepare(option);
+            // Each receipt's header and palletizing step follow its lines.
+            processor.SetIsUpdateOrder(true);
 
-            // generate is only ever assigned through SetGenerateProcess, so that must be called
-            // first.
-            var processData = generate.GetProcessData();
+            // Without a generate process set by the caller, each receipt's open quantity of the SKU goes
+            // onto the pallet (DefaultGenerateReceiptDetailLpnProcess, one receipt at a time).
+            var processData = generate?.GetProcessData() ?? receiptIds.SelectMany(r =>
+            {
+                var receiptLpns = Unity.Resolve<DefaultGenerateReceiptDetailLpnProcess>();
+                relatedData.Register(r);
+                var openQty = relatedData.GetDetails().Where(n => n.SKU_ID == skuId && n.RECEIPT_STATUS_SC != CommonStatus.Cancelled && n.RECEIPT_STATUS_SC != CommonStatus.Closed)
+                    .Sum(n => n.EXPECTED_QTY.GetValueOrDefault() - n.PALLETIZED_QTY.GetValueOrDefault());
+                receiptLpns.Init(r, skuId, openQty, new InvKeyDTO { LPN_ID = lpnId });
+                receiptLpns.SetOrderProcessor(processor);
+                return receiptLpns.GetProcessData();
+            }).ToList();
             CheckHasRdls(processData);
             processor.SetLotAttributeInfo(lotAttributeInfo);
             foreach (var group in processData.GroupBy(n => n.RECEIPT_ID))
@@ -219,6 +231,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 UnitOfWorkWrap.ProhibitCommit();
                 var option = processor.InitOption();
                 processor.Prepare(option);
+                // The receipt's header and palletizing step follow its lines.
+                processor.SetIsUpdateOrder(true);
 
                 relatedData.Register(receiptId);
 

@@ -72,7 +72,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
     /// take locks, load the receipt cache, block intermediate commits, run the processor, and
     /// commit once with a callback that starts follow-up flows and event messages. The setters swap
     /// in components. SetGenerateProcess must be called before any method that reads generate or
-    /// historys.
+    /// historys, except Receiving, which receives the whole receipt when none was set.
     /// </summary>
     public class ReceiptReceivingAppService : AppServiceBase
     {
@@ -232,6 +232,15 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         queslmSerial.Lock();
                     }
 
+                    // Without a generate process set by the caller, every open line of the receipt is
+                    // received for its open quantity (DefaultReceivingGenerateDataProcess.Init).
+                    if (generate == null)
+                    {
+                        var receiveAll = Unity.Resolve<DefaultReceivingGenerateDataProcess>();
+                        receiveAll.Init(receiptId);
+                        SetGenerateProcess(receiveAll);
+                    }
+
                     // The receipt is registered in the cache before its process data is generated
                     // and received.
                     relatedData.Register(receiptId);
@@ -241,6 +250,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     CheckHasRdhs(processData, receiptId);
 
                     processor.InitProcess(options);
+                    // The receipt's header and receiving step follow its lines (as a receiving of one
+                    // receipt sets it, PrilalixService).
+                    processor.SetIsUpdateOrder(true);
                     processor.SetCustomizeProcess(customizeProcess);
 
                     if (lotInfo != null)

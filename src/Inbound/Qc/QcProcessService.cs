@@ -825,6 +825,18 @@ namespace SCM.WMS7.Service.Inbound.Qc
 
             nowConfirmDetailDatas.ForEach(f =>
             {
+                // The line's status after this confirm, from its results and the quantity checked when
+                // they were entered; the lines are read untracked, so it is written by its key.
+                int lineStatus = GetQcDetailStatus(f, nowConfirmQcHistoryDatasAllLines.Where(w => w.QC_LINE_ID == f.LINE_ID).ToList());
+                f.QC_STATUS_SC = lineStatus;
+                unitOfWork.BatchUpdate<qc_detail>(new QueryModel
+                {
+                    Items = new List<ConditionItem>
+                    {
+                        new ConditionItem { Field = "QC_ID", Method = QueryMethod.EQ, Value = Order.QC_ID },
+                        new ConditionItem { Field = "LINE_ID", Method = QueryMethod.EQ, Value = f.LINE_ID }
+                    }
+                }, u => new qc_detail { QC_STATUS_SC = lineStatus, UPDATED_BY = userId, UPDATED_DATE = DateTime.Now });
                 //质检确认 收货明细 修改 可质检数 质检确认数 质检确认状态
                 qc_detail_history historyModel = confirmQcHistoryDatas.Where(c => c.QC_LINE_ID == f.LINE_ID).First();
                 f.QC_QTY = CommonMethod.GetDecReduce(f.QC_QTY, historyModel.QC_QTY);

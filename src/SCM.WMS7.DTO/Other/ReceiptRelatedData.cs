@@ -478,11 +478,17 @@ namespace SCM.WMS7.DTO.Other
             return GetDetails().FirstOrDefault(n => n.LINE_ID == lineId);
         }
 
-        /// <summary>The distinct statuses of the receipt's lines other than the given ones.</summary>
+        /// <summary>
+        /// The distinct statuses of the receipt's lines other than the given ones: of the lines read, and of the
+        /// lines a registered filter or SKU left unread, as stored.
+        /// </summary>
         public List<int> GetOtherDetailStatus(ICollection<decimal> lineIds)
         {
-            return GetDetails().Where(n => !lineIds.Any(l => l == n.LINE_ID))
-                .Select(n => n.RECEIPT_STATUS_SC).Distinct().ToList();
+            var details = GetDetails();
+            var readIds = details.Select(n => n.LINE_ID).Concat(lineIds).ToList();
+            var unread = IsRegistered ? Repo.GetQueryableByQuery<receipt_detail>(n => n.RECEIPT_ID == OrderId && !readIds.Contains(n.LINE_ID), true).Select(n => n.RECEIPT_STATUS_SC).ToList() : new List<int>();
+            return details.Where(n => !lineIds.Any(l => l == n.LINE_ID))
+                .Select(n => n.RECEIPT_STATUS_SC).Concat(unread).Distinct().ToList();
         }
 
         public virtual List<receipt_detail_lot> GetDetailLots()

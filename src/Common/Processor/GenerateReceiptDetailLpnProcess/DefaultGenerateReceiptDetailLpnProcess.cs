@@ -30,6 +30,15 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailLpnProcess
 
 
         string skuId;
+
+        /// <summary>
+        /// Made by the container with the work context's receipt data (as GenerateNewReceiptLpnDetailProcess takes it).
+        /// </summary>
+        public DefaultGenerateReceiptDetailLpnProcess(CacheReceiptRelatedData relatedData)
+        {
+            this.relatedData = relatedData;
+        }
+
         /// <summary>
         /// 初始化
         /// </summary>

@@ -335,10 +335,14 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
             {
                 if (processDataDic == null) return;
                 detailProcessorNew.EnableUnitOfWorkWrap();
+                // As the lines of the rule-based branch below: the order is updated once, by this processor.
+                var newOptions = Options;
+                newOptions.SyncUpdateOrder = false;
                 foreach (var item in processDataDic)
                 {
                     var detail = item.Key;
                     var processData = item.Value;
+                    detailProcessorNew.SetOptions(newOptions);
                     detailProcessorNew.SetProcessData(processData);
                     detailProcessorNew.Init(detail);
                     detailProcessorNew.Exceute();
