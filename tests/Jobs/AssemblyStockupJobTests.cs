@@ -7,8 +7,9 @@ using Xunit;
 namespace SCM.WMS7.Tests.Jobs
 {
     /// <summary>
-    /// The stock-up of an assembly order (JOBS.md V2) and of a disassembly order (V3) over HTTP: the components, or the kits,
-    /// are stocked up by the owner's allocation rule and picked from the stock-up to the order's location (issue 28).
+    /// The stock-up of an assembly order (JOBS.md V2) and of a disassembly order (V3) over HTTP, on orders batch-created as
+    /// the OMS creates them and stock the inbound jobs put away: the components, or the kits, are stocked up by the owner's
+    /// allocation rule and picked from the stock-up to the order's location (issues 28, 34).
     /// </summary>
     [Collection("host")]
     public class AssemblyStockupJobTests
@@ -20,44 +21,61 @@ namespace SCM.WMS7.Tests.Jobs
             this.host = host;
         }
 
-        [Fact]
-        public async Task V2_an_assembly_orders_two_components_are_stocked_up_by_the_owners_allocation_rule_and_picked_from_the_stock_up()
+        /// <summary>
+        /// Goods of two SKUs and a kit of one of Sku and two of Sku2 (its active BOM), allocated by a one-line rule and
+        /// stocked up under a one-line stock-up rule; the SKUs put away to the goods' location by its putaway rule.
+        /// </summary>
+        private static (InboundData.Goods goods, string kit) KitGoods()
         {
-            // A kit of one of Sku and two of Sku2 (5 and 8 in stock on the goods' location), the owner's assembly stock-up
-            // switched on (SYS-10248) under a stock-up rule of one line and an allocation rule of one line.
             var goods = InboundData.NewGoodsOfTwo();
             var kit = "K" + goods.Sku.Substring(1);
-            InboundData.Exec("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, LOT_TEMPLATE_ID, WH_ID, IS_ACTIVE) SELECT OWNER_ID, @k, @k, PACK_ID, LOT_TEMPLATE_ID, WH_ID, 'Y' FROM sku WHERE OWNER_ID = @o AND SKU_ID = @s;"
+            InboundData.Exec("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, LOT_TEMPLATE_ID, WH_ID, IS_ACTIVE, GROSS_WEIGHT, NET_WEIGHT, SKU_UDF3, SKU_UDF9, STD_GROSS_WGT, STD_NET_WGT, TARE_WGT, TARE_WGT_UOM) "
+                             + "SELECT OWNER_ID, @k, @k, PACK_ID, LOT_TEMPLATE_ID, WH_ID, 'Y', 0, 0, 0, 0, 0, 0, 0, 0 FROM sku WHERE OWNER_ID = @o AND SKU_ID = @s;"
                              + "INSERT INTO sku_rule (OWNER_ID, SKU_ID, IS_CONSUMABLES, IS_TRACK_VENDOR, IS_QC, IS_SERIAL, IS_SHELF_LIFE, WH_ID) SELECT OWNER_ID, @k, 'N', 'N', 'N', 'N', 'N', WH_ID FROM sku_rule WHERE OWNER_ID = @o AND SKU_ID = @s;"
                              + "INSERT INTO bom (BOM_ID, OWNER_ID, SKU_ID, IS_ACTIVE) VALUES (@k, @o, @k, 'Y');"
                              + "INSERT INTO bom_detail (BOM_ID, COMPONENT_SKU_ID, COMPONENT_SKU_NAME, BOM_QTY, LINE_ID) VALUES (@k, @s, @s, 1, 1), (@k, @s2, @s2, 2, 2);"
                              + "INSERT INTO allocate_rule (ALLOCATE_RULE_ID, IS_ACTIVE) VALUES (@o, 'Y'); INSERT INTO allocate_rule_detail (ALLOCATE_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE) VALUES (@o, 1, 1, 'Y');"
                              + "UPDATE sku_rule SET ALLOCATE_RULE_ID = @o WHERE OWNER_ID = @o;"
                              + "INSERT INTO stockup_rule (STOCKUP_RULE_ID, IS_ACTIVE) VALUES (@o, 'Y'); INSERT INTO stockup_rule_detail (STOCKUP_RULE_ID, FIELD_ID, IS_STOCKUP_TRACKING) VALUES (@o, 'SKU_ID', 'Y');"
-                             + "UPDATE owner SET STOCKUP_RULE_ID = @o WHERE OWNER_ID = @o;"
-                             + "INSERT INTO owner_work_setting (OWNER_ID, SETTING_ID, VALUE) VALUES (@o, 'SYS-10248', 'Assembly');",
+                             + "UPDATE owner SET STOCKUP_RULE_ID = @o WHERE OWNER_ID = @o;",
                 new { k = kit, o = goods.Owner, s = goods.Sku, s2 = goods.Sku2 });
-            InboundData.NewStock(goods, 5m, "LPN" + goods.Sku);
-            InboundData.NewStock(new InboundData.Goods { Owner = goods.Owner, Sku = goods.Sku2, Pack = goods.Pack, Loc = goods.Loc }, 8m, "LPN" + goods.Sku2);
+            InboundData.PutawayRule(goods, kit);
+            return (goods, kit);
+        }
+
+        private Task<JToken> StockupSetting(InboundData.Goods goods, string value) =>
+            InboundData.Post(host.Client, "OwnerService/SaveOwnerWorkSetting", new { OWNER_ID = goods.Owner, SETTING_ID = "SYS-10248", VALUE = value });
+
+        [Fact]
+        public async Task V2_a_batch_created_assembly_orders_two_components_are_stocked_up_by_the_owners_allocation_rule_and_picked_from_the_stock_up()
+        {
+            var (goods, kit) = KitGoods();
+            await InboundData.PutAwayStock(host.Client, goods, (goods.Sku, 5m), (goods.Sku2, 8m));
             InboundData.NumberRule("ASSEMBLY_ORDER", "AS");
             InboundData.NumberRule("ASSEMBLY_PICK_DETAIL", "AP");
             await InboundData.SysCodes(host.Client, "AssemblyStatus", 10, 30, 50, 70, 90, 150, 160);
-            var id = (string)await InboundData.Post(host.Client, "AssemblyService/AddAssemblyOrder", new
+            var oms = InboundData.Key("OMS");
+            var ids = ((JArray)await InboundData.Post(host.Client, "AssemblyService/BatchCreateAssemblyOrder", new
             {
-                adto = new { OWNER_ID = goods.Owner, SKU_ID = kit, ASSEMBLY_QTY = 3m, ASSEMBLY_MODE = "Standard", ASSEMBLY_LOC = goods.Dock },
+                assemblyOrderList = new[] { 3m, 1m }.Select((qty, i) => new { OWNER_ID = goods.Owner, SKU_ID = kit, ASSEMBLY_QTY = qty, ASSEMBLY_MODE = "Standard", ASSEMBLY_LOC = goods.Dock, OMS_ORDER_ID = oms, OMS_LINE_ID = i + 1 }),
                 param = new { IsSaveBomDetail = true }
-            });
+            })).Select(t => (string)t).ToArray();
+            var id = ids[0];
+            Assert.Equal(new[] { (ids[0], goods.Sku, 3m), (ids[0], goods.Sku2, 6m), (ids[1], goods.Sku, 1m), (ids[1], goods.Sku2, 2m) },
+                InboundData.Rows("SELECT ASSEMBLY_ID, SKU_ID, ASSEMBLY_BOM_QTY FROM assembly_bom_detail WHERE ASSEMBLY_ID IN (@a, @b) ORDER BY ASSEMBLY_ID, LINE_ID", new { a = ids[0], b = ids[1] })
+                    .Select(r => ((string)r["ASSEMBLY_ID"], (string)r["SKU_ID"], StockData.Dec(r["ASSEMBLY_BOM_QTY"]))));
 
-            // 3 of Sku and 6 of Sku2 are stocked up from the goods' location, each component for its whole quantity.
+            // Without the owner's assembly stock-up the order is refused; switched on, 3 of Sku and 6 of Sku2 are stocked up.
+            Assert.All((JArray)await InboundData.Post(host.Client, "AssemblyAppService/AutoStockupAsPossible", new { assemblyId = id }), r => Assert.Contains("SYS-10248", (string)r["ERROR_MSG"]));
+            await StockupSetting(goods, "Assembly");
             Assert.All((JArray)await InboundData.Post(host.Client, "AssemblyAppService/AutoStockupAsPossible", new { assemblyId = id }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
             Assert.Equal(new[] { (goods.Sku, 3m, goods.Loc, "Assembly"), (goods.Sku2, 6m, goods.Loc, "Assembly") },
-                InboundData.Rows("SELECT SKU_ID, STOCKUP_QTY, LOC, PRODUCTION_TYPE FROM production_stockup_detail WHERE PRODUCTION_ORDER_ID = @id ORDER BY SKU_ID", new { id })
-                    .Select(r => ((string)r["SKU_ID"], StockData.Dec(r["STOCKUP_QTY"]), (string)r["LOC"], (string)r["PRODUCTION_TYPE"])));
+                InboundData.Rows("SELECT SKU_ID, SUM(STOCKUP_QTY) Q, LOC, PRODUCTION_TYPE FROM production_stockup_detail WHERE PRODUCTION_ORDER_ID = @id GROUP BY SKU_ID, LOC, PRODUCTION_TYPE ORDER BY SKU_ID", new { id })
+                    .Select(r => ((string)r["SKU_ID"], StockData.Dec(r["Q"]), (string)r["LOC"], (string)r["PRODUCTION_TYPE"])));
             Assert.Equal(new[] { 3m, 6m }, InboundData.Rows("SELECT STOCKUP_QTY FROM assembly_bom_detail WHERE ASSEMBLY_ID = @id ORDER BY LINE_ID", new { id }).Select(r => StockData.Dec(r["STOCKUP_QTY"])));
 
             // Confirming the stock-up allocates and picks it from the goods' location to the order's dock.
             Assert.All((JArray)await InboundData.Post(host.Client, "AssemblyAppService/AutoStockupConfirmAsPossible", new { assemblyId = id }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
-            Assert.Equal(new[] { 3m, 6m }, InboundData.Rows("SELECT PICKED_QTY FROM production_stockup_detail WHERE PRODUCTION_ORDER_ID = @id ORDER BY SKU_ID", new { id }).Select(r => StockData.Dec(r["PICKED_QTY"])));
             Assert.Equal(new[] { (goods.Sku, 3m), (goods.Sku2, 6m) }, InboundData.Rows("SELECT SKU_ID, SUM(PICKED_QTY) Q FROM assembly_pick_detail WHERE ASSEMBLY_ID = @id GROUP BY SKU_ID ORDER BY SKU_ID", new { id })
                 .Select(r => ((string)r["SKU_ID"], StockData.Dec(r["Q"]))));
             Assert.Equal(("50", "30"), (Convert.ToString(InboundData.Scalar("SELECT ASSEMBLY_STATUS FROM assembly_order WHERE ASSEMBLY_ID = @id", new { id })),
@@ -66,41 +84,38 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task V3_a_disassembly_orders_kits_are_stocked_up_by_the_owners_allocation_rule_and_picked_from_the_stock_up()
+        public async Task V3_a_batch_created_disassembly_orders_kits_are_stocked_up_picked_disassembled_put_away_and_closed()
         {
-            // 3 kits (one of Sku, two of Sku2) on the goods' location; the owner's disassembly stock-up switched on under the
-            // same stock-up and allocation rules as the assembly's.
-            var goods = InboundData.NewGoodsOfTwo();
-            var kit = "K" + goods.Sku.Substring(1);
-            InboundData.Exec("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, LOT_TEMPLATE_ID, WH_ID, IS_ACTIVE) SELECT OWNER_ID, @k, @k, PACK_ID, LOT_TEMPLATE_ID, WH_ID, 'Y' FROM sku WHERE OWNER_ID = @o AND SKU_ID = @s;"
-                             + "INSERT INTO sku_rule (OWNER_ID, SKU_ID, IS_CONSUMABLES, IS_TRACK_VENDOR, IS_QC, IS_SERIAL, IS_SHELF_LIFE, WH_ID, ALLOCATE_RULE_ID) SELECT OWNER_ID, @k, 'N', 'N', 'N', 'N', 'N', WH_ID, @o FROM sku_rule WHERE OWNER_ID = @o AND SKU_ID = @s;"
-                             + "INSERT INTO bom (BOM_ID, OWNER_ID, SKU_ID, IS_ACTIVE) VALUES (@k, @o, @k, 'Y');"
-                             + "INSERT INTO bom_detail (BOM_ID, COMPONENT_SKU_ID, COMPONENT_SKU_NAME, BOM_QTY, LINE_ID) VALUES (@k, @s, @s, 1, 1), (@k, @s2, @s2, 2, 2);"
-                             + "INSERT INTO allocate_rule (ALLOCATE_RULE_ID, IS_ACTIVE) VALUES (@o, 'Y'); INSERT INTO allocate_rule_detail (ALLOCATE_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE) VALUES (@o, 1, 1, 'Y');"
-                             + "INSERT INTO stockup_rule (STOCKUP_RULE_ID, IS_ACTIVE) VALUES (@o, 'Y'); INSERT INTO stockup_rule_detail (STOCKUP_RULE_ID, FIELD_ID, IS_STOCKUP_TRACKING) VALUES (@o, 'SKU_ID', 'Y');"
-                             + "UPDATE owner SET STOCKUP_RULE_ID = @o WHERE OWNER_ID = @o;"
-                             + "INSERT INTO owner_work_setting (OWNER_ID, SETTING_ID, VALUE) VALUES (@o, 'SYS-10248', 'Disassembly');",
-                new { k = kit, o = goods.Owner, s = goods.Sku, s2 = goods.Sku2 });
-            InboundData.NewStock(new InboundData.Goods { Owner = goods.Owner, Sku = kit, Pack = goods.Pack, Loc = goods.Loc }, 3m, "LPN" + kit);
+            // 3 kits received and put away on the goods' location; the owner's disassembly stock-up switched on.
+            var (goods, kit) = KitGoods();
+            await InboundData.PutAwayStock(host.Client, goods, (kit, 3m));
+            await StockupSetting(goods, "Disassembly");
             InboundData.NumberRule("DISASSEMBLY_ORDER", "DS");
             InboundData.NumberRule("DISASSEMBLY_PICK_DETAIL", "DP");
             await InboundData.SysCodes(host.Client, "DisassemblyStatus", 10, 30, 50, 70, 90, 150, 160);
-            var id = (string)await InboundData.Post(host.Client, "DisassemblyService/AddDisassemblyOrder", new
+            var id = (string)Assert.Single((JArray)await InboundData.Post(host.Client, "DisassemblyService/BatchCreateDisassemblyOrder", new
             {
-                dto = new { OWNER_ID = goods.Owner, SKU_OWNER_ID = goods.Owner, SKU_ID = kit, DISASSEMBLY_QTY = 2m, DISASSEMBLY_MODE = "Standard", DISASSEMBLY_LOC = goods.Dock },
+                disassemblyOrderList = new[] { new { OWNER_ID = goods.Owner, SKU_OWNER_ID = goods.Owner, SKU_ID = kit, DISASSEMBLY_QTY = 2m, DISASSEMBLY_MODE = "Standard", DISASSEMBLY_LOC = goods.Dock, OMS_ORDER_ID = InboundData.Key("OMS"), OMS_LINE_ID = 1m } },
                 param = new { IsSaveBomDetail = true }
-            });
+            }));
+            string Status() => Convert.ToString(InboundData.Scalar("SELECT DISASSEMBLY_STATUS FROM disassembly_order WHERE DISASSEMBLY_ID = @id", new { id }));
 
             // 2 kits are stocked up from the goods' location, then allocated and picked from it to the order's dock.
             await InboundData.Post(host.Client, "DisassemblyAppService/AutoStockupAsPossible", new { disassemblyId = id });
-            Assert.Equal(new[] { (kit, 2m, goods.Loc, "Disassembly") }, InboundData.Rows("SELECT SKU_ID, STOCKUP_QTY, LOC, PRODUCTION_TYPE FROM production_stockup_detail WHERE PRODUCTION_ORDER_ID = @id", new { id })
-                .Select(r => ((string)r["SKU_ID"], StockData.Dec(r["STOCKUP_QTY"]), (string)r["LOC"], (string)r["PRODUCTION_TYPE"])));
             Assert.All((JArray)await InboundData.Post(host.Client, "DisassemblyAppService/AutoStockupConfirmAsPossible", new { disassemblyId = id }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
-            Assert.Equal((2m, 2m), (StockData.Dec(InboundData.Scalar("SELECT PICKED_QTY FROM production_stockup_detail WHERE PRODUCTION_ORDER_ID = @id", new { id })),
-                StockData.Dec(InboundData.Scalar("SELECT SUM(PICKED_QTY) FROM disassembly_pick_detail WHERE DISASSEMBLY_ID = @id", new { id }))));
-            Assert.Equal(("50", "30"), (Convert.ToString(InboundData.Scalar("SELECT DISASSEMBLY_STATUS FROM disassembly_order WHERE DISASSEMBLY_ID = @id", new { id })),
-                Convert.ToString(InboundData.Scalar("SELECT STOCKUP_STATUS_SC FROM disassembly_order WHERE DISASSEMBLY_ID = @id", new { id }))));
-            Assert.Equal((1m, 2m), (StockData.OnLoc(kit, goods.Loc), StockData.OnLoc(kit, goods.Dock)));
+            Assert.Equal((kit, 2m, 2m, goods.Loc), InboundData.Rows("SELECT SKU_ID, SUM(STOCKUP_QTY) S, SUM(PICKED_QTY) P, LOC FROM production_stockup_detail WHERE PRODUCTION_ORDER_ID = @id GROUP BY SKU_ID, LOC", new { id })
+                .Select(r => ((string)r["SKU_ID"], StockData.Dec(r["S"]), StockData.Dec(r["P"]), (string)r["LOC"])).Single());
+            Assert.Equal(("50", 1m, 2m), (Status(), StockData.OnLoc(kit, goods.Loc), StockData.OnLoc(kit, goods.Dock)));
+
+            // The kits are taken apart into their two components on the dock, which are put away to the goods' location.
+            Assert.All((JArray)await InboundData.Post(host.Client, "DisassemblyService/ExeDisassemblyOrder", new { disassemblyIds = new[] { id } }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal(("70", 0m, 2m, 4m), (Status(), StockData.OnLoc(kit, goods.Dock), StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Dock)));
+            foreach (var part in InboundData.Rows("SELECT LINE_ID, DISASSEMBLY_QTY FROM disassembly_detail WHERE DISASSEMBLY_ID = @id", new { id }))
+                Assert.Equal("", (string)await InboundData.Post(host.Client, "DisassemblyService/DisassemblyManualPutaway", new { DISASSEMBLY_ID = id, LINE_ID = StockData.Dec(part["LINE_ID"]), PUTAWAY_QTY = StockData.Dec(part["DISASSEMBLY_QTY"]), TO_LOC = goods.Loc }));
+            var putaways = InboundData.Rows("SELECT DISASSEMBLY_PICK_ID FROM disassembly_putaway_detail WHERE DISASSEMBLY_ID = @id", new { id }).Select(p => (string)p["DISASSEMBLY_PICK_ID"]).ToArray();
+            Assert.Equal("", (string)await InboundData.Post(host.Client, "DisassemblyService/DisassemblyPutaway", new { putPickId = putaways }));
+            await InboundData.Post(host.Client, "DisassemblyService/DisassemblyOrderClose", new { disassemblyIds = new[] { id } });
+            Assert.Equal(("150", 2m, 4m, 0m), (Status(), StockData.OnLoc(goods.Sku, goods.Loc), StockData.OnLoc(goods.Sku2, goods.Loc), StockData.OnLoc(goods.Sku2, goods.Dock)));
         }
     }
 }

@@ -77,9 +77,9 @@ namespace SCM.WMS7.Tests.Jobs
         /// <summary>
         /// Goods of two SKUs (Sku and Sku2, one pack) for receipts created through the host: each SKU with its SKU rule
         /// (no QC, serials or shelf life), the lot template's attribute not shown on screens, the owner's PO flow with
-        /// palletizing, and the number rules of receipts and receiving.
+        /// palletizing (or, unpalletized, without its palletizing step), and the number rules of receipts and receiving.
         /// </summary>
-        public static Goods NewGoodsOfTwo()
+        public static Goods NewGoodsOfTwo(bool palletized = true)
         {
             var goods = NewGoods();
             goods.Sku2 = "T" + goods.Sku.Substring(1);
@@ -88,15 +88,20 @@ namespace SCM.WMS7.Tests.Jobs
             Exec("INSERT INTO sku_rule (OWNER_ID, SKU_ID, IS_TRACK_VENDOR, IS_QC, IS_SERIAL, IS_SHELF_LIFE, WH_ID) VALUES (@o, @s, 'N', 'N', 'N', 'N', @wh), (@o, @s2, 'N', 'N', 'N', 'N', @wh)",
                 new { o = goods.Owner, s = goods.Sku, s2 = goods.Sku2, wh = Warehouse });
             Exec("UPDATE lot_template_detail SET LOT_ATTR_WEB_VISIBLE = 'N' WHERE LOT_TEMPLATE_ID = (SELECT LOT_TEMPLATE_ID FROM sku WHERE OWNER_ID = @o AND SKU_ID = @s)", new { o = goods.Owner, s = goods.Sku });
-            Exec("UPDATE owner_rp_setting SET IS_PALLETIZED = 'Y' WHERE OWNER_ID = @o", new { o = goods.Owner });
+            Exec(palletized ? "UPDATE owner_rp_setting SET IS_PALLETIZED = 'Y' WHERE OWNER_ID = @o"
+                : "DELETE l FROM owner_rp_setting_list l JOIN owner_rp_setting s ON s.ORPS_GUID = l.ORPS_GUID WHERE s.OWNER_ID = @o AND l.EXECUTE_STEP_SC = 30", new { o = goods.Owner });
             ReceivingRules();
             NumberRule("RECEIPT", "RE");
             return goods;
         }
 
-        /// <summary>A manual PO receipt created through the host (ReceiptAppService): a line of 4 of Sku and one of 3 of Sku2, in eaches.</summary>
-        public static async Task<string> CreateReceipt(HttpClient client, Goods goods)
+        /// <summary>
+        /// A manual PO receipt created through the host (ReceiptAppService), in eaches: the lines given, else a line of 4 of
+        /// Sku and one of 3 of Sku2.
+        /// </summary>
+        public static async Task<string> CreateReceipt(HttpClient client, Goods goods, params (string sku, decimal qty)[] lines)
         {
+            lines = lines.Length > 0 ? lines : new[] { (goods.Sku, 4m), (goods.Sku2, 3m) };
             var created = Assert.Single((JArray)await Post(client, "ReceiptAppService/CreateReceiptAsPossible", new
             {
                 editDTOs = new[]
@@ -104,7 +109,7 @@ namespace SCM.WMS7.Tests.Jobs
                     new
                     {
                         OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual",
-                        ReceiptDetailList = new[] { new { SKU_ID = goods.Sku, EXPECTED_QTY = 4m, UOM_ID = "EA" }, new { SKU_ID = goods.Sku2, EXPECTED_QTY = 3m, UOM_ID = "EA" } }
+                        ReceiptDetailList = lines.Select(l => new { SKU_ID = l.sku, EXPECTED_QTY = l.qty, UOM_ID = "EA" })
                     }
                 }
             }));
@@ -118,13 +123,28 @@ namespace SCM.WMS7.Tests.Jobs
         /// </summary>
         public static async Task<string> ReceiveOnPallets(HttpClient client, Goods goods, string receiptId = null)
         {
-            if (receiptId == null)
-            {
-                receiptId = await CreateReceipt(client, goods);
-                await Post(client, "ArrivalService/BatchExecute", new { datas = new[] { new { RECEIPT_ID = receiptId } } });
-            }
+            receiptId ??= await Arrived(client, goods);
             foreach (var step in new[] { "ReceiptPalletizedAppService/AutoPalletizedAsPossible", "ReceiptReceivingAppService/AutoReceivingAsPossible" })
                 Assert.All((JArray)await Post(client, step, new { receiptId }), r => Assert.True((string)r["IS_OK"] == "Y", step + ": " + (string)r["ERROR_MSG"]));
+            return receiptId;
+        }
+
+        /// <summary>
+        /// Stock of the goods put on their location by the inbound jobs: a receipt of the lines given, arrived, palletized,
+        /// received, put away by the goods' putaway rule (PutawayRule, for each SKU of the lines) and confirmed.
+        /// </summary>
+        public static async Task PutAwayStock(HttpClient client, Goods goods, params (string sku, decimal qty)[] lines)
+        {
+            var receiptId = await ReceiveOnPallets(client, goods, await Arrived(client, goods, lines));
+            foreach (var step in new[] { "ReceiptPutawayAppService/AutoPutawayAsPossible", "ReceiptPutawayAppService/AutoConfirmAsPossible" })
+                Assert.All((JArray)await Post(client, step, new { receiptId }), r => Assert.True((string)r["IS_OK"] == "Y", step + ": " + (string)r["ERROR_MSG"]));
+        }
+
+        /// <summary>A receipt created (CreateReceipt, with the lines given) and arrived through the host.</summary>
+        public static async Task<string> Arrived(HttpClient client, Goods goods, params (string sku, decimal qty)[] lines)
+        {
+            var receiptId = await CreateReceipt(client, goods, lines);
+            await Post(client, "ArrivalService/BatchExecute", new { datas = new[] { new { RECEIPT_ID = receiptId } } });
             return receiptId;
         }
 
@@ -132,15 +152,31 @@ namespace SCM.WMS7.Tests.Jobs
         /// A putaway rule for the goods' SKUs (sku_rule): one line that sends goods to the goods' location
         /// (TO_LOC), under a configured-rule strategy whose query lists the locations that pass the line.
         /// </summary>
-        public static void PutawayRule(Goods goods)
+        public static void PutawayRule(Goods goods, params string[] moreSkus)
         {
             var rule = "PU" + goods.Sku;
             Exec("INSERT INTO putaway_strategy (PUTAWAY_STRATEGY_ID, IS_ACTIVE, BUSINESS_TYPE, STRATEGY_SQL, RULE_PARAMETER, WH_ID) VALUES (@rule, 'Y', 'Putaway', 'SELECT LOCATION.LOC FROM LOCATION WHERE 1 = 1 @RULE', '@RULE', @wh)", new { rule, wh = Warehouse });
             Exec("INSERT INTO putaway_rule (PUTAWAY_RULE_ID, IS_ACTIVE, WH_ID) VALUES (@rule, 'Y', @wh)", new { rule, wh = Warehouse });
             Exec("INSERT INTO putaway_rule_detail (PUTAWAY_RULE_ID, LINE_ID, SEQ_NO, IS_ACTIVE, PUTAWAY_STRATEGY_ID, TO_LOC, LOC_GROUP_MODE, WH_ID) VALUES (@rule, 1, 1, 'Y', @rule, @loc, 'NoneLocGroup', @wh)", new { rule, loc = goods.Loc, wh = Warehouse });
-            foreach (var sku in new[] { goods.Sku, goods.Sku2 }.Where(n => n != null))
+            foreach (var sku in new[] { goods.Sku, goods.Sku2 }.Concat(moreSkus).Where(n => n != null))
                 Exec("INSERT INTO sku_rule (OWNER_ID, SKU_ID, PUTAWAY_RULE_ID, IS_TRACK_VENDOR, IS_QC, IS_SERIAL, IS_SHELF_LIFE, WH_ID) VALUES (@o, @s, @rule, 'N', 'N', 'N', 'N', @wh) ON DUPLICATE KEY UPDATE PUTAWAY_RULE_ID = @rule",
                     new { o = goods.Owner, s = sku, rule, wh = Warehouse });
+        }
+
+        /// <summary>
+        /// The owner's SO flow (new, allocated, picked, shipped, closed, cancelled) with a one-line allocation rule for its
+        /// SKUs, and the order status and step codes, for orders created through ShippingOrderService.CreateOrder.
+        /// </summary>
+        public static async Task SalesOrderFlow(HttpClient client, Goods goods)
+        {
+            Exec("INSERT INTO allocate_rule (ALLOCATE_RULE_ID, IS_ACTIVE) VALUES (@o, 'Y'); INSERT INTO allocate_rule_detail (ALLOCATE_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE) VALUES (@o, 1, 1, 'Y');"
+                 + "UPDATE sku_rule SET ALLOCATE_RULE_ID = @o WHERE OWNER_ID = @o;"
+                 + "INSERT INTO owner_op_setting (OOPS_GUID, OWNER_ID, ORDER_TYPE_SC, IS_ACTIVE, IS_MANUL, WH_ID, IS_REVIEW, IS_LOADING, IS_WAVE, IS_STOCKUP, IS_HANDOVER, IS_WEIGHT) VALUES (@o, @o, 'SO', 'Y', 'Y', @wh, 'N', 'N', 'N', 'N', 'N', 'N')",
+                new { o = goods.Owner, wh = Warehouse });
+            foreach (var (step, seq) in new[] { (10, 10), (20, 20), (30, 30), (60, 40), (150, 50), (160, 60) })
+                Exec("INSERT INTO owner_op_setting_list (GUID, OOPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES (@id, @o, @step, @seq, @wh)", new { id = goods.Owner + "-" + step, o = goods.Owner, step, seq, wh = Warehouse });
+            foreach (var type in new[] { "OrderStatus", "ExecuteOpStep" })
+                await SysCodes(client, type, 10, 20, 30, 60, 150, 160);
         }
 
         /// <summary>A manual PO receipt in the given status with one line of the goods' SKU; without palletizing, its flow has no palletizing step.</summary>

@@ -76,10 +76,30 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task I1_a_received_receipt_is_closed_one_line_then_whole_and_its_header_takes_the_closed_status_date_and_step()
+        {
+            var goods = NewGoodsOfTwo();
+            var receiptId = await ReceiveOnPallets(host.Client, goods);
+            object Header() => Rows("SELECT RECEIPT_STATUS_SC, CLOSED_DATE IS NOT NULL AS CLOSED, (SELECT PROCESS_STATUS FROM receipt_process_list WHERE RECEIPT_ID = @receiptId AND EXECUTE_RPSTEP_SC = 150) AS STEP FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })
+                .Select(h => (Convert.ToInt32(h["RECEIPT_STATUS_SC"]), Convert.ToInt32(h["CLOSED"]), Convert.ToInt32(h["STEP"]))).Single();
+
+            await Post(host.Client, "ReceiptAppService/CloseReceipt", new { receiptId, lineIds = new[] { 1m } });
+
+            Assert.Equal(new[] { 150, 40 }, Lines(receiptId, "RECEIVED_QTY").Select(l => l.Item2));
+            Assert.Equal((40, 0, 10), Header());
+
+            var closed = Assert.Single((JArray)await Post(host.Client, "ReceiptAppService/CloseReceiptAsPossible", new { receiptIds = new[] { receiptId } }));
+
+            Assert.True((string)closed["IS_OK"] == "Y", (string)closed["ERROR_MSG"]);
+            Assert.Equal(new[] { 150, 150 }, Lines(receiptId, "RECEIVED_QTY").Select(l => l.Item2));
+            Assert.Equal((150, 1, 30), Header());
+        }
+
+        [Fact]
         public async Task I2_a_location_is_booked_for_a_receipt_and_held()
         {
-            var goods = NewGoods();
-            var receiptId = NewReceipt(goods);
+            var goods = NewGoodsOfTwo();
+            var receiptId = await CreateReceipt(host.Client, goods);
 
             await Post(host.Client, "ReceiptAppService/LocAppointment", new
             {
@@ -122,29 +142,52 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task I4_an_arrived_receipt_is_received_onto_the_receiving_location_and_the_receiving_is_reversed()
+        public async Task I4_an_arrived_receipt_received_on_its_own_has_both_lines_on_the_dock_and_cancelling_one_leaves_it_part_received()
         {
-            ReceivingRules();
-            var goods = NewGoods();
-            var receiptId = NewReceipt(goods, status: 20, expected: 5, palletized: false);
+            var goods = NewGoodsOfTwo(palletized: false);
+            var receiptId = await Arrived(host.Client, goods);
+            (int, decimal, int) Header() => Rows("SELECT r.RECEIPT_STATUS_SC, r.TOTAL_RECEIVED_QTY, l.PROCESS_STATUS FROM receipt r JOIN receipt_process_list l ON l.RECEIPT_ID = r.RECEIPT_ID AND l.EXECUTE_RPSTEP_SC = 40 WHERE r.RECEIPT_ID = @receiptId", new { receiptId })
+                .Select(h => (Convert.ToInt32(h["RECEIPT_STATUS_SC"]), Dec(h["TOTAL_RECEIVED_QTY"]), Convert.ToInt32(h["PROCESS_STATUS"]))).Single();
 
-            var received = (JArray)await Post(host.Client, "ReceiptReceivingAppService/AutoReceivingAsPossible", new { receiptId });
+            await Post(host.Client, "ReceiptReceivingAppService/Receiving", new { receiptId });
 
-            Assert.All(received, r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
-            Assert.Equal(40, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
-            Assert.Equal(5m, Dec(Scalar("SELECT RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receiptId", new { receiptId })));
-            Assert.Equal(5m, OnLoc(goods.Sku, goods.Dock));
+            Assert.Equal(new[] { (4m, 40), (3m, 40) }, Lines(receiptId, "RECEIVED_QTY"));
+            Assert.Equal((40, 7m, 30), Header());
+            Assert.Equal((4m, 3m), (OnLoc(goods.Sku, goods.Dock), OnLoc(goods.Sku2, goods.Dock)));
             // Nothing is left to receive: a second run refuses and receives nothing more.
-            var again = Assert.Single((JArray)await Post(host.Client, "ReceiptReceivingAppService/AutoReceivingAsPossible", new { receiptId }));
-            Assert.Equal("ReceiptAppService_Check5", (string)again["ERROR_MSG"]);
-            Assert.Equal(5m, OnLoc(goods.Sku, goods.Dock));
+            var again = await TryPost(host.Client, "ReceiptReceivingAppService/Receiving", new { receiptId });
+            Assert.False(again.ok);
+            Assert.Contains("没有可收货明细", again.text);
 
-            var reversed = (JArray)await Post(host.Client, "ReceiptReceivingAppService/AutoCancelReceivingAsPossible", new { receiptId });
+            await Post(host.Client, "ReceiptReceivingAppService/CancelReceving", new { id = receiptId, lineIds = new[] { 2m } });
 
-            Assert.All(reversed, r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal(new[] { (4m, 40), (0m, 20) }, Lines(receiptId, "RECEIVED_QTY"));
+            Assert.Equal((35, 4m, 20), Header());
+            Assert.Equal((4m, 0m), (OnLoc(goods.Sku, goods.Dock), OnLoc(goods.Sku2, goods.Dock)));
+
+            Assert.All((JArray)await Post(host.Client, "ReceiptReceivingAppService/AutoCancelReceivingAsPossible", new { receiptId }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
             Assert.Equal(0m, OnLoc(goods.Sku, goods.Dock));
-            Assert.Equal(0m, Dec(Scalar("SELECT RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receiptId", new { receiptId })));
             Assert.Equal(20, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+        }
+
+        [Fact]
+        public async Task I4_one_of_two_lines_received_leaves_the_receipt_part_received_and_the_rf_scan_of_the_other_is_kept_on_its_line()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            await SysCodes(host.Client, "ReceiptStatus", 10, 20, 35, 40);
+            var receiptId = await Arrived(host.Client, goods);
+
+            Assert.All((JArray)await Post(host.Client, "ReceiptReceivingAppService/AutoReceivingAsPossible", new { receiptId, lineIds = new[] { 1m } }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+
+            Assert.Equal(new[] { (4m, 40), (0m, 20) }, Lines(receiptId, "RECEIVED_QTY"));
+            Assert.Equal(35, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+            Assert.Equal(20, Convert.ToInt32(Scalar("SELECT PROCESS_STATUS FROM receipt_process_list WHERE RECEIPT_ID = @receiptId AND EXECUTE_RPSTEP_SC = 40", new { receiptId })));
+
+            await Post(host.Client, "BaseInfoService/ReceivingBySKU", new { asnid = receiptId, skuid = goods.Sku2, tolpnid = "RF" + goods.Sku2, tolocid = goods.Dock, qty = 3m, errmsg = "" });
+
+            Assert.Equal(new[] { (goods.Sku, 1m, 4m), (goods.Sku2, 2m, 3m) }, Rows("SELECT SKU_ID, RECEIPT_LINE_ID, RECEIVED_QTY FROM receipt_detail_history WHERE RECEIPT_ID = @receiptId ORDER BY SKU_ID", new { receiptId })
+                .Select(h => ((string)h["SKU_ID"], Dec(h["RECEIPT_LINE_ID"]), Dec(h["RECEIVED_QTY"]))));
+            Assert.Equal(40, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
         }
 
         [Fact]
@@ -173,6 +216,29 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task I5_each_sku_is_palletized_by_hand_onto_its_own_pallet_and_the_header_follows_its_lines()
+        {
+            var goods = NewGoodsOfTwo();
+            var receiptId = await Arrived(host.Client, goods);
+            object Manual(string sku) => new { receiptIds = new[] { receiptId }, skuId = sku, lpnId = "LP" + sku };
+
+            await Post(host.Client, "ReceiptPalletizedAppService/ManualPalletized", Manual(goods.Sku));
+
+            Assert.Equal(new[] { (4m, 30), (0m, 20) }, Lines(receiptId, "PALLETIZED_QTY"));
+            Assert.Equal(25, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+
+            await Post(host.Client, "ReceiptPalletizedAppService/ManualPalletized", Manual(goods.Sku2));
+
+            Assert.Equal(new[] { (goods.Sku, "LP" + goods.Sku, 4m), (goods.Sku2, "LP" + goods.Sku2, 3m) }, Rows("SELECT SKU_ID, LPN_ID, PALLETIZED_QTY FROM receipt_detail_lpn WHERE RECEIPT_ID = @receiptId ORDER BY SKU_ID", new { receiptId })
+                .Select(p => ((string)p["SKU_ID"], (string)p["LPN_ID"], Dec(p["PALLETIZED_QTY"]))));
+            Assert.Equal((30, 30), (Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })),
+                Convert.ToInt32(Scalar("SELECT PROCESS_STATUS FROM receipt_process_list WHERE RECEIPT_ID = @receiptId AND EXECUTE_RPSTEP_SC = 30", new { receiptId }))));
+            var again = await TryPost(host.Client, "ReceiptPalletizedAppService/ManualPalletized", Manual(goods.Sku2));
+            Assert.False(again.ok);
+            Assert.Contains("没有可码盘明细数据", again.text);
+        }
+
+        [Fact]
         public async Task I6_received_pallets_get_a_qc_order_and_a_one_key_good_result_is_confirmed_on_each()
         {
             var goods = NewGoodsOfTwo();
@@ -189,7 +255,13 @@ namespace SCM.WMS7.Tests.Jobs
             var details = Rows("SELECT LINE_ID, SKU_ID, QC_QTY FROM qc_detail WHERE QC_ID = @qcId ORDER BY SKU_ID, QC_QTY DESC", new { qcId });
             Assert.Equal(new[] { (goods.Sku, 2m), (goods.Sku, 2m), (goods.Sku2, 2m), (goods.Sku2, 1m) }, details.Select(d => ((string)d["SKU_ID"], Dec(d["QC_QTY"]))));
 
-            await Post(host.Client, "QcAppService/DetailOnekeyConfirm", new { orderIdInfo = new { OrderId = qcId, LineIds = details.Select(d => Dec(d["LINE_ID"])) }, isGood = true, qcResultSc = "OK" });
+            // The pallets of Sku first: those lines are done and the order is in progress; then the rest completes it.
+            foreach (var sku in new[] { goods.Sku, goods.Sku2 })
+            {
+                await Post(host.Client, "QcAppService/DetailOnekeyConfirm", new { orderIdInfo = new { OrderId = qcId, LineIds = details.Where(d => (string)d["SKU_ID"] == sku).Select(d => Dec(d["LINE_ID"])) }, isGood = true, qcResultSc = "OK" });
+                Assert.Equal(sku == goods.Sku ? new[] { 10, 10, 30, 30 } : new[] { 30, 30, 30, 30 }, Rows("SELECT QC_STATUS_SC FROM qc_detail WHERE QC_ID = @qcId ORDER BY QC_STATUS_SC", new { qcId }).Select(d => Convert.ToInt32(d["QC_STATUS_SC"])));
+                Assert.Equal(sku == goods.Sku ? 20 : 30, Convert.ToInt32(Scalar("SELECT QC_STATUS_SC FROM qc WHERE QC_ID = @qcId", new { qcId })));
+            }
 
             var results = Rows("SELECT d.QC_QTY, d.GOOD_QTY, h.QC_QTY AS RESULT_QTY, h.QC_RESULT_SC, h.STATUS_SC FROM qc_detail d JOIN qc_detail_history h ON h.QC_ID = d.QC_ID AND h.QC_LINE_ID = d.LINE_ID WHERE d.QC_ID = @qcId", new { qcId });
             Assert.Equal(4, results.Count);
@@ -245,6 +317,14 @@ namespace SCM.WMS7.Tests.Jobs
 
             Assert.Equal((2m, 2m, 0m), (OnLoc(goods.Sku, other), OnLoc(goods.Sku, goods.Dock), OnLoc(goods.Sku, goods.Loc)));
             Assert.Equal((3m, 0m), (OnLoc(goods.Sku2, goods.Loc), OnLoc(goods.Sku2, goods.Dock)));
+            (decimal, int) Putaway() => Rows("SELECT TOTAL_PUTAWAY_QTY, PT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId }).Select(r => (Dec(r["TOTAL_PUTAWAY_QTY"]), Convert.ToInt32(r["PT_STATUS_SC"]))).Single();
+            Assert.Equal((5m, 20), Putaway());
+
+            // The cancelled pallet is put away again: the whole receipt is then put away.
+            foreach (var step in new[] { "ReceiptPutawayAppService/AutoPutawayAsPossible", "ReceiptPutawayAppService/AutoConfirmAsPossible" })
+                await Post(host.Client, step, new { receiptId });
+            Assert.Equal((0m, 2m), (OnLoc(goods.Sku, goods.Dock), OnLoc(goods.Sku, goods.Loc)));
+            Assert.Equal((7m, 30), Putaway());
         }
 
         [Fact]
@@ -271,27 +351,26 @@ namespace SCM.WMS7.Tests.Jobs
         [Fact]
         public async Task I10_received_goods_are_distributed_straight_to_an_open_order_line_as_its_allocation()
         {
-            // The received goods (a lot on an LPN at a location) and an open order of the same SKU.
-            var data = await OutboundData.Create(host);
-            await data.Stock(5);
-            var orderId = await data.CreateOrder(3);
-            var receiptId = NewReceipt(new Goods { Owner = data.Owner, Sku = data.Sku, Pack = data.Pack }, status: 40, expected: 5, received: 5);
-            Exec("INSERT INTO receipt_detail_history (GUID, RECEIPT_ID, LINE_ID, RECEIPT_LINE_ID, OWNER_ID, SKU_ID, LOC, LOT, KEY_LOT, LPN_ID, CASE_ID, RECEIVED_QTY) VALUES (@g, @r, 1, 1, @o, @s, @l, @lot, CONCAT('K', @lot), @lpn, '*', 5)",
-                new { g = Key("H"), r = receiptId, o = data.Owner, s = data.Sku, l = data.Loc, lot = data.Lot, lpn = data.Lpn });
+            // The receipt's first line received on its two pallets of 2, and an open order of 3 of the same SKU.
+            var goods = NewGoodsOfTwo();
+            await SalesOrderFlow(host.Client, goods);
+            var receiptId = await ReceiveOnPallets(host.Client, goods);
+            var orderId = Key("SO");
+            await Post(host.Client, "ShippingOrderService/CreateOrder", new { SHIPPING_ORDER_ID = orderId, OWNER_ID = goods.Owner, ORDER_TYPE_SC = "SO", ShippingOrderDetailList = new[] { new { SKU_ID = goods.Sku, ORDER_QTY = 3m } } });
 
             var result = Assert.Single((JArray)await Post(host.Client, "SCM.WMS7.Service.InboundInfoService/DistributeOnly", new
             {
                 id = receiptId, lineId = 1,
-                details = new[] { new { SHIPPING_ORDER_ID = orderId, LINE_ID = 1, OWNER_ID = data.Owner, SKU_ID = data.Sku, DISTRIBUTE_QTY = 3 } }
+                details = new[] { new { SHIPPING_ORDER_ID = orderId, LINE_ID = 1, OWNER_ID = goods.Owner, SKU_ID = goods.Sku, DISTRIBUTE_QTY = 3 } }
             }));
 
             Assert.True((string)result["IS_OK"] == "Y", (string)result["ERROR_MSG"]);
-            var pick = Assert.Single(Rows("SELECT ALLOCATED_QTY, LOC, LPN_ID, PICK_UDF3 FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @orderId", new { orderId }));
-            Assert.Equal(3m, Dec(pick["ALLOCATED_QTY"]));
-            Assert.Equal((data.Loc, data.Lpn, receiptId), ((string)pick["LOC"], (string)pick["LPN_ID"], (string)pick["PICK_UDF3"]));
-            Assert.Equal(3m, data.Order(orderId, "ALLOCATED_QTY", line: true));
-            Assert.Equal(20m, data.Order(orderId, "ORDER_STATUS_SC"));
-            Assert.Equal(30, Convert.ToInt32(Scalar("SELECT DISTRIBUTE_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+            var picks = Rows("SELECT ALLOCATED_QTY, LOC, LPN_ID, PICK_UDF3 FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @orderId", new { orderId });
+            Assert.Equal(3m, picks.Sum(p => Dec(p["ALLOCATED_QTY"])));
+            var pallets = Rows("SELECT LPN_ID FROM receipt_detail_history WHERE RECEIPT_ID = @receiptId AND RECEIPT_LINE_ID = 1", new { receiptId }).Select(h => (string)h["LPN_ID"]).ToList();
+            Assert.All(picks, p => Assert.Equal((goods.Dock, true, receiptId), ((string)p["LOC"], pallets.Contains((string)p["LPN_ID"]), (string)p["PICK_UDF3"])));
+            Assert.Equal((20, 3m), Rows("SELECT ORDER_STATUS_SC, TOTAL_ALLOCATED_QTY FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId }).Select(o => (Convert.ToInt32(o["ORDER_STATUS_SC"]), Dec(o["TOTAL_ALLOCATED_QTY"]))).Single());
+            Assert.Equal(new[] { 30, 10 }, Rows("SELECT DISTRIBUTE_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId }).Select(l => Convert.ToInt32(l["DISTRIBUTE_STATUS_SC"])));
         }
 
         [Fact]
@@ -307,15 +386,18 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { (goods.Sku, 4m), (goods.Sku2, 3m) }, Rows("SELECT SKU_ID, EXPECTED_QTY FROM receipt_detail WHERE RECEIPT_ID = @copy ORDER BY LINE_ID", new { copy })
                 .Select(l => ((string)l["SKU_ID"], Dec(l["EXPECTED_QTY"]))));
 
-            var receiptId = NewReceipt(NewGoods(), status: 35, expected: 5, received: 2);
+            // Of the original, one pallet of 2 of Sku is received: the receipt is part received.
+            await Post(host.Client, "ArrivalService/BatchExecute", new { datas = new[] { new { RECEIPT_ID = original } } });
+            await Post(host.Client, "ReceiptPalletizedAppService/AutoPalletizedAsPossible", new { receiptId = original });
+            var pallet = (string)Scalar("SELECT MIN(LINE_ID) FROM receipt_detail_lpn WHERE RECEIPT_ID = @original AND SKU_ID = @sku", new { original, sku = goods.Sku });
+            await Post(host.Client, "ReceiptReceivingAppService/AutoReceivingAsPossible", new { receiptId = original, palletizedlineIds = new[] { pallet } });
 
-            await Post(host.Client, "ReceiptService/Split", new { receiptId });
+            var rest = (string)await Post(host.Client, "ReceiptService/Split", new { receiptId = original });
 
-            var lines = Rows("SELECT RECEIPT_ID, EXPECTED_QTY FROM receipt_detail WHERE RECEIPT_ID LIKE CONCAT(@receiptId, '%') ORDER BY RECEIPT_ID", new { receiptId });
-            Assert.Equal(2, lines.Count);
-            Assert.Equal(receiptId, (string)lines[0]["RECEIPT_ID"]);
-            Assert.Equal(2m, Dec(lines[0]["EXPECTED_QTY"]));
-            Assert.Equal(3m, Dec(lines[1]["EXPECTED_QTY"]));
+            var lines = Rows("SELECT RECEIPT_ID, SKU_ID, EXPECTED_QTY, RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID IN (@original, @rest) ORDER BY RECEIPT_ID, LINE_ID", new { original, rest });
+            Assert.Equal(new[] { (original, goods.Sku, 2m, 2m), (rest, goods.Sku, 2m, 0m), (rest, goods.Sku2, 3m, 0m) },
+                lines.Select(l => ((string)l["RECEIPT_ID"], (string)l["SKU_ID"], Dec(l["EXPECTED_QTY"]), Dec(l["RECEIVED_QTY"]))));
+            Assert.Equal((40, 10), (Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @original", new { original })), Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @rest", new { rest }))));
         }
 
         [Fact]
@@ -353,6 +435,20 @@ namespace SCM.WMS7.Tests.Jobs
             var over = await TryPost(host.Client, "TallyWorkPackingPlanDetailService/Create", new { WORK_ORDER_ID = workOrder, ORDER_LINE_ID = 1, PACKING_PLAN_GUID = (string)plan["GUID"], PACKING_QTY = 3 });
             Assert.False(over.ok);
             Assert.Contains("包装数有误", over.text);
+
+            // A second case of the carton, then the first case is edited to another carton: it is numbered in its new
+            // type and the carton's remaining case is renumbered 1.
+            var carton2 = Key("CT");
+            Exec("INSERT INTO carton (CARTON_ID, IS_ACTIVE, LENGTH, WIDTH, HEIGHT, VOLUME, GROSS_WGT, NET_WGT, TARE_WGT) VALUES (@carton2, 'Y', 20, 20, 20, 0, 0, 0, 2)", new { carton2 });
+            await Post(host.Client, "TallyWorkPackingPlanService/BatchCreate", new
+            {
+                editDtos = new[] { new { WORK_ORDER_ID = workOrder, CASE_ID = workOrder + "-2", CASE_TYPE = carton, CREATE_MODE = "SPU", IS_CHILD_CASE_ID = "N", SEQ_NO = 2 } },
+                datas = new[] { new { WORK_ORDER_ID = workOrder, ORDER_LINE_ID = 1, PACKING_QTY = 2 } },
+                isAllMak = true
+            });
+            await Post(host.Client, "LorrovexService/ModifyTallyPackingPlan", new { packingPlan = new { GUID = (string)plan["GUID"], WORK_ORDER_ID = workOrder, CASE_ID = workOrder + "-1", CASE_TYPE = carton2, CREATE_MODE = "SPU", IS_CHILD_CASE_ID = "N", SEQ_NO = 1 } });
+            Assert.Equal(new[] { (workOrder + "-1", carton2, 1m), (workOrder + "-2", carton, 1m) }, Rows("SELECT CASE_ID, CASE_TYPE, SEQ_NO FROM tally_work_packing_plan WHERE WORK_ORDER_ID = @workOrder ORDER BY CASE_ID", new { workOrder })
+                .Select(p => ((string)p["CASE_ID"], (string)p["CASE_TYPE"], Dec(p["SEQ_NO"]))));
         }
 
         [Fact]

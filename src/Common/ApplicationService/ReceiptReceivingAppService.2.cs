@@ -832,6 +832,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 }
 
                 processor.InitProcess(options);
+                // The receipt's header and receiving step follow its lines, as on Receiving.
+                processor.SetIsUpdateOrder(true);
 
                 UnitOfWorkWrap.ProhibitCommit();
                 processor.SetCancelProcessData(rdhs);
