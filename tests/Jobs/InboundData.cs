@@ -165,7 +165,7 @@ namespace SCM.WMS7.Tests.Jobs
 
         /// <summary>
         /// The owner's SO flow (new, allocated, picked, shipped, closed, cancelled) with a one-line allocation rule for its
-        /// SKUs, and the order status and step codes, for orders created through ShippingOrderService.CreateOrder.
+        /// SKUs, the order status and step codes and the picks' number rule, for orders created through ShippingOrderService.CreateOrder.
         /// </summary>
         public static async Task SalesOrderFlow(HttpClient client, Goods goods)
         {
@@ -177,6 +177,7 @@ namespace SCM.WMS7.Tests.Jobs
                 Exec("INSERT INTO owner_op_setting_list (GUID, OOPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES (@id, @o, @step, @seq, @wh)", new { id = goods.Owner + "-" + step, o = goods.Owner, step, seq, wh = Warehouse });
             foreach (var type in new[] { "OrderStatus", "ExecuteOpStep" })
                 await SysCodes(client, type, 10, 20, 30, 60, 150, 160);
+            NumberRule("SHIPPING_PICK_DETAIL", "PK");
         }
 
         /// <summary>A manual PO receipt in the given status with one line of the goods' SKU; without palletizing, its flow has no palletizing step.</summary>

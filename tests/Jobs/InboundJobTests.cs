@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -328,24 +329,48 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task I9_a_captured_serial_is_corrected_and_resent_but_a_received_one_is_refused()
+        public async Task I9_serials_imported_onto_a_receipt_pass_its_check_and_are_received_and_a_captured_one_is_corrected()
         {
-            var goods = NewGoods();
-            var receiptId = NewReceipt(goods);
-            var captured = Key("SG");
-            var received = Key("SG");
-            foreach (var (guid, status) in new[] { (captured, 10), (received, 30) })
-                Exec("INSERT INTO receipt_serial_detail_history (SERIAL_GUID, SERIAL_NO, RECEIPT_ID, RECEIPT_LINE_ID, OWNER_ID, SKU_ID, RECEIPT_SERIAL_STATUS, IS_EDI_SYNC_FLG) VALUES (@guid, @guid, @receiptId, 1, @o, @s, @status, 'Y')",
-                    new { guid, receiptId, o = goods.Owner, s = goods.Sku, status });
+            // Sku is serial-controlled on receiving PO receipts (its serial rule checks that a serial is on the receipt).
+            var goods = NewGoodsOfTwo();
+            var rule = "SR" + goods.Sku;
+            Exec("UPDATE owner SET SERIAL_CONTROL = '40' WHERE OWNER_ID = @o; UPDATE sku_rule SET IS_SERIAL = 'Y', SERIAL_RULE_ID = @rule WHERE OWNER_ID = @o AND SKU_ID = @s;"
+                 + "INSERT INTO serial_rule (SERIAL_RULE_ID, SERIAL_BUSINESS) VALUES (@rule, '10'); INSERT INTO serial_rule_receipt_type (RULE_ID, LINE_ID, RECEIPT_TYPE_SC, IS_RECEIVING_CHECK) VALUES (@rule, 1, 'PO', 'Y')",
+                new { o = goods.Owner, s = goods.Sku, rule });
+            var receiptId = await CreateReceipt(host.Client, goods, (goods.Sku, 2m), (goods.Sku2, 1m));
+            var serials = new[] { goods.Sku + "-A", goods.Sku + "-B" };
 
-            await Post(host.Client, "ReceiptSerialDetailHistoryService/Edit", new { SERIAL_GUID = captured, SERIAL_NO = captured + "X", RECEIPT_ID = receiptId, OWNER_ID = goods.Owner, SKU_ID = goods.Sku });
+            var failed = await Post(host.Client, "SCM.WMS7.Service.InboundInfoService/SaveImportReceiptSerialDetail", new
+            {
+                id = receiptId,
+                objectList = serials.Select(n => new Dictionary<string, object> { ["$type"] = "ReceiptSerialDetailEditDTO", ["SKU_ID"] = goods.Sku, ["SERIAL_NO"] = n, ["RECEIPT_LINE_ID"] = 1 })
+            });
 
-            var serial = Assert.Single(Rows("SELECT SERIAL_NO, IS_EDI_SYNC_FLG FROM receipt_serial_detail_history WHERE SERIAL_GUID = @captured", new { captured }));
-            Assert.Equal(captured + "X", serial["SERIAL_NO"]);
-            Assert.Equal("N", serial["IS_EDI_SYNC_FLG"]);
-            var refused = await TryPost(host.Client, "ReceiptSerialDetailHistoryService/Edit", new { SERIAL_GUID = received, SERIAL_NO = received + "X", RECEIPT_ID = receiptId, OWNER_ID = goods.Owner, SKU_ID = goods.Sku });
+            Assert.Empty(failed);
+            string Serials() => string.Join(",", Rows("SELECT SERIAL_NO, SERIAL_STATUS, OWNER_ID FROM receipt_serial_detail WHERE RECEIPT_ID = @receiptId ORDER BY SERIAL_NO", new { receiptId }).Select(r => $"{r["SERIAL_NO"]}:{r["SERIAL_STATUS"]}:{r["OWNER_ID"]}"));
+            Assert.Equal($"{serials[0]}:10:{goods.Owner},{serials[1]}:10:{goods.Owner}", Serials());
+            // The receiving check takes the imported serials and refuses one that is not on the receipt.
+            object Check(params string[] list) => new object[]
+            {
+                new { method = "SetProcessData", args = new { ownerId = goods.Owner, skuId = goods.Sku, orderId = receiptId } },
+                new { method = "SetSerialData", args = new { serialList = list, receiptType = "PO" } },
+                new { method = "CheckSerial", args = new { } }
+            };
+            await Post(host.Client, "CheckReceiptSerialService", Check(serials));
+            var refused = await TryPost(host.Client, "CheckReceiptSerialService", Check(serials[0], goods.Sku + "-Z"));
             Assert.False(refused.ok);
-            Assert.Equal(received, Scalar("SELECT SERIAL_NO FROM receipt_serial_detail_history WHERE SERIAL_GUID = @received", new { received }));
+            Assert.Contains("Processor_Serial_000003", refused.text);
+
+            // A serial captured on the RF form is corrected and marked for resending.
+            await Post(host.Client, "BaseInfoService/CheckSerialReceiptAfter", new { ownerId = goods.Owner, serialEntities = new[] { new { SERIAL_NO = goods.Sku + "-C" } }, serial1 = "", orderId = receiptId, skuId = goods.Sku });
+            var captured = (string)Scalar("SELECT SERIAL_GUID FROM receipt_serial_detail_history WHERE RECEIPT_ID = @receiptId AND SERIAL_NO = @n", new { receiptId, n = goods.Sku + "-C" });
+            await Post(host.Client, "ReceiptSerialDetailHistoryService/Edit", new { SERIAL_GUID = captured, SERIAL_NO = goods.Sku + "-D", RECEIPT_ID = receiptId, OWNER_ID = goods.Owner, SKU_ID = goods.Sku });
+            Assert.Equal((goods.Sku + "-D", "N"), Rows("SELECT SERIAL_NO, IS_EDI_SYNC_FLG FROM receipt_serial_detail_history WHERE SERIAL_GUID = @captured", new { captured }).Select(r => ((string)r["SERIAL_NO"], (string)r["IS_EDI_SYNC_FLG"])).Single());
+
+            // Received, the imported serials are received with the line.
+            await Post(host.Client, "ArrivalService/BatchExecute", new { datas = new[] { new { RECEIPT_ID = receiptId } } });
+            await ReceiveOnPallets(host.Client, goods, receiptId);
+            Assert.Equal($"{serials[0]}:30:{goods.Owner},{serials[1]}:30:{goods.Owner}", Serials());
         }
 
         [Fact]

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table receipt_serial_detail: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(RECEIPT_ID))]
+    [PrimaryKey(nameof(SERIAL_GUID))]
     [Table("receipt_serial_detail")]
     public partial class receipt_serial_detail
     {

@@ -8512,7 +8512,7 @@ CREATE TABLE IF NOT EXISTS `receipt_serial_detail` (
   `RECEIPT_SERIAL_UDF7` varchar(255) NULL,
   `RECEIPT_SERIAL_UDF8` varchar(255) NULL,
   `RECEIPT_SERIAL_UDF9` varchar(255) NULL,
-  `SERIAL_GUID` varchar(64) NULL,
+  `SERIAL_GUID` varchar(64) NOT NULL,
   `SERIAL_NO` varchar(64) NULL,
   `SERIAL_STATUS` int NOT NULL DEFAULT 0,
   `SKU_ID` varchar(64) NULL,
@@ -8521,7 +8521,7 @@ CREATE TABLE IF NOT EXISTS `receipt_serial_detail` (
   `UPDATED_BY` varchar(255) NULL,
   `UPDATED_DATE` datetime NULL,
   `WH_ID` varchar(64) NULL,
-  PRIMARY KEY (`RECEIPT_ID`)
+  PRIMARY KEY (`SERIAL_GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `receipt_serial_detail_history` (
