@@ -102,7 +102,7 @@ namespace SCM.WMS7.Tests.Jobs
                 var receipt = NewReceipt(goods, status: 20, palletized: false);
                 Exec("UPDATE receipt SET FROM_WH_ID = @wh, EXTERNAL_RECEIPT_ID2 = @so WHERE RECEIPT_ID = @r", new { wh = Warehouse, so = shippingOrder, r = receipt });
                 Exec("UPDATE receipt_detail SET ORIGINAL_LINE_ID = LINE_ID, ORIGINAL_QTY = EXPECTED_QTY WHERE RECEIPT_ID = @r", new { r = receipt });
-                Exec("INSERT INTO receipt_serial_detail (RECEIPT_ID, RECEIPT_LINE_ID, SERIAL_NO, OWNER_ID, SKU_ID, WH_ID) VALUES (@r, 1, @serial, @o, @s, @wh)", new { r = receipt, serial, o = goods.Owner, s = goods.Sku, wh = Warehouse });
+                Exec("INSERT INTO receipt_serial_detail (RECEIPT_ID, RECEIPT_LINE_ID, SERIAL_NO, OWNER_ID, SKU_ID, WH_ID, SERIAL_GUID) VALUES (@r, 1, @serial, @o, @s, @wh, UUID())", new { r = receipt, serial, o = goods.Owner, s = goods.Sku, wh = Warehouse });
                 var errors = await Post(host.Client, "SCM.WMS7.Service.InboundInfoService/SaveImportReceiptSerialDetailHistory",
                     new { objectList = new[] { new { RECEIPT_ID = receipt, OWNER_ID = goods.Owner, SKU_ID = goods.Sku, SERIAL_NO = serial, PACK_QTY = 1 } } });
                 // Each error comes as [row, message].

@@ -98,7 +98,7 @@ namespace SCM.WMS7.Tests.Jobs
             var (owner, pushed, unknown) = ("O" + key, "Q" + key, "N" + key);
             Exec("INSERT INTO sku_tc_qr (QR_NUMBER, OWNER_ID, SKU_ID, LINE_ID, STATE, FLAG) VALUES (@pushed, @owner, @sku, 1, 'W', 'N'), (@unknown, @owner, @sku, 2, 'W', 'N')",
                 new { pushed, owner, unknown, sku = "S" + key });
-            Exec("INSERT INTO receipt_serial_detail (RECEIPT_ID, RECEIPT_LINE_ID, SERIAL_NO) VALUES (@receipt, 1, @pushed)", new { receipt = "R" + key, pushed });
+            Exec("INSERT INTO receipt_serial_detail (RECEIPT_ID, RECEIPT_LINE_ID, SERIAL_NO, SERIAL_GUID) VALUES (@receipt, 1, @pushed, UUID())", new { receipt = "R" + key, pushed });
             var db = new MySqlConnectionStringBuilder(MasterData.ConnectionString);
             var warehouse = new { WH_GID = Warehouse, WH_ID = "W1", WH_SERVER = db.Server, WH_DB_PORT = db.Port.ToString(), WH_DATABASE = db.Database, WH_DB_LOGIN_ID = db.UserID, WH_DB_LOGIN_PWD = db.Password, WH_DATABASE_TYPE = "MySql" };
 

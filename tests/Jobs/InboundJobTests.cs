@@ -136,9 +136,9 @@ namespace SCM.WMS7.Tests.Jobs
             }));
             Assert.True((string)signed["IS_OK"] == "Y", (string)signed["ERROR_MSG"]);
 
-            var signs = Rows("SELECT RECEIPT_HISTORY_GUID, RECEIPT_ID, SIGN_QTY, SIGNER FROM receipt_sign_detail WHERE RECEIPT_ID = @receiptId ORDER BY RECEIPT_HISTORY_GUID", new { receiptId });
+            var signs = Rows("SELECT RECEIPT_HISTORY_GUID, RECEIPT_ID, SIGN_QTY, SIGNER, SIGN_DATE FROM receipt_sign_detail WHERE RECEIPT_ID = @receiptId ORDER BY RECEIPT_HISTORY_GUID", new { receiptId });
             Assert.Equal(new[] { (pallets[0], 2m), (pallets[1], 1m) }, signs.Select(n => ((string)n["RECEIPT_HISTORY_GUID"], Dec(n["SIGN_QTY"]))));
-            Assert.All(signs, n => Assert.Equal("admin", n["SIGNER"]));
+            Assert.All(signs, n => Assert.Equal(("admin", true), ((string)n["SIGNER"], n["SIGN_DATE"] is DateTime)));
             Assert.Equal(new[] { "已签收", "部分签收" }, pallets.Select(guid => (string)Scalar("SELECT RDH_UDF7 FROM receipt_detail_history WHERE GUID = @guid", new { guid })));
         }
 
