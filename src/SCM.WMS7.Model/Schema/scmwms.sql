@@ -757,13 +757,13 @@ CREATE TABLE IF NOT EXISTS `billing_pay_statement_detail` (
 CREATE TABLE IF NOT EXISTS `billing_pay_statement_status` (
   `EXECUTE_BY` varchar(255) NULL,
   `EXECUTE_DATE` datetime NULL,
-  `GUID` varchar(64) NULL,
+  `GUID` varchar(64) NOT NULL,
   `ORDER_ID` varchar(64) NULL,
   `PROCESS_STATUS` int NOT NULL DEFAULT 0,
   `SEQ_NO` decimal(18,6) NOT NULL DEFAULT 0,
   `STATUS_DESC` varchar(64) NULL,
   `STATUS_ID` int NOT NULL DEFAULT 0,
-  PRIMARY KEY (`STATUS_ID`)
+  PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `billing_payable` (
@@ -997,13 +997,13 @@ CREATE TABLE IF NOT EXISTS `billing_rec_statement_detail` (
 CREATE TABLE IF NOT EXISTS `billing_rec_statement_status` (
   `EXECUTE_BY` varchar(255) NULL,
   `EXECUTE_DATE` datetime NULL,
-  `GUID` varchar(64) NULL,
+  `GUID` varchar(64) NOT NULL,
   `ORDER_ID` varchar(64) NULL,
   `PROCESS_STATUS` int NOT NULL DEFAULT 0,
   `SEQ_NO` decimal(18,6) NOT NULL DEFAULT 0,
   `STATUS_DESC` varchar(64) NULL,
   `STATUS_ID` int NOT NULL DEFAULT 0,
-  PRIMARY KEY (`STATUS_ID`)
+  PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `billing_receivable` (
@@ -1297,7 +1297,7 @@ CREATE TABLE IF NOT EXISTS `carrier` (
   `INTERFACE_URL` text NULL,
   `IS_ACTIVE` varchar(64) NULL,
   `IS_CROSS_PLATFORM` varchar(64) NULL,
-  `IS_ELECTRO_WAYBILL` varchar(64) NULL,
+  `IS_ELECTRO_WAYBILL` varchar(64) NULL DEFAULT 'N',
   `IS_GENERATE_ORDER` varchar(64) NULL,
   `START_NO` varchar(64) NULL,
   `WAYBILL_CALL_NAME` varchar(255) NULL,
@@ -2460,7 +2460,9 @@ CREATE TABLE IF NOT EXISTS `equipment_cargo` (
   `CARGO_LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `EQUIPMENT_CODE` varchar(64) NULL,
   `EQUIPMENT_ID` varchar(64) NULL,
+  `EXECUTE_SEQ_NO` decimal(18,6) NULL,
   `GUID` varchar(64) NOT NULL,
+  `IS_ACTIVE` varchar(64) NULL,
   PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
@@ -3486,12 +3488,15 @@ CREATE TABLE IF NOT EXISTS `inv_count_plan` (
   `CYCLE_STRATEGY` varchar(255) NULL,
   `EFFECTIVE_DATE` datetime NULL,
   `EXPIRE_DATE` datetime NULL,
+  `INVCOUNT_RULE_ID` varchar(64) NULL,
+  `INVCOUNT_TYPE_SC` varchar(64) NULL,
   `INV_COUNT_PLAN_ID` varchar(64) NOT NULL,
   `INV_COUNT_PLAN_NAME` varchar(255) NULL,
   `IS_ACTIVE` varchar(64) NULL,
   `LOC_SORT_FIELD` varchar(255) NULL,
   `LOC_SORT_TYPE` varchar(64) NULL,
   `ORDER_CONSTRAINT_ID` varchar(64) NULL,
+  `OWNER_ID` varchar(64) NULL,
   `PERIOD_SETTING_ID` varchar(64) NULL,
   `PLAN_EXEC_COUNT` int NULL,
   `STATUS` int NOT NULL DEFAULT 0,
@@ -3508,7 +3513,7 @@ CREATE TABLE IF NOT EXISTS `inv_count_plan_status` (
   `STATUS` int NOT NULL DEFAULT 0,
   `STATUS_NAME` varchar(64) NULL,
   `UPDATED_BY` varchar(255) NULL,
-  PRIMARY KEY (`INV_COUNT_PLAN_ID`)
+  PRIMARY KEY (`INV_COUNT_PLAN_ID`, `STATUS`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `inv_count_rule` (
@@ -5654,7 +5659,7 @@ CREATE TABLE IF NOT EXISTS `lot_template_detail` (
   `LOT_ATTR_SEQNO` decimal(18,6) NULL,
   `LOT_ATTR_TYPE` varchar(64) NULL,
   `LOT_ATTR_VALUE` text NULL,
-  `LOT_ATTR_WEB_VISIBLE` varchar(255) NULL,
+  `LOT_ATTR_WEB_VISIBLE` varchar(255) NULL DEFAULT 'N',
   `LOT_TEMPLATE_ID` varchar(64) NOT NULL,
   `WCS_USE_FIELD` varchar(255) NULL,
   `WH_ID` varchar(64) NULL,
@@ -6396,9 +6401,9 @@ CREATE TABLE IF NOT EXISTS `owner_op_setting` (
   `IS_IMPORT` varchar(64) NULL,
   `IS_LOADING` varchar(64) NULL,
   `IS_MANUL` varchar(64) NULL,
-  `IS_OMS` varchar(64) NULL,
+  `IS_OMS` varchar(64) NULL DEFAULT 'Y',
   `IS_REVIEW` varchar(64) NULL,
-  `IS_SO` varchar(64) NULL,
+  `IS_SO` varchar(64) NULL DEFAULT 'N',
   `IS_STOCKUP` varchar(64) NULL,
   `IS_WAVE` varchar(64) NULL,
   `IS_WAVE_AFTER_ALLOCATE` varchar(64) NULL,
@@ -6478,7 +6483,7 @@ CREATE TABLE IF NOT EXISTS `owner_rp_setting` (
   `IS_IMPORT` varchar(64) NULL,
   `IS_LOT_REQUIRED` varchar(64) NULL,
   `IS_MANUL` varchar(64) NULL,
-  `IS_OMS` varchar(64) NULL,
+  `IS_OMS` varchar(64) NULL DEFAULT 'Y',
   `IS_PALLETIZED` varchar(64) NULL,
   `IS_PO` varchar(64) NULL,
   `IS_PREQC` varchar(64) NULL,
@@ -12206,6 +12211,11 @@ CREATE TABLE IF NOT EXISTS `sys_code_detail` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 INSERT IGNORE INTO `sys_code_detail` (`SYS_CODE_TYPE`, `SYS_CODE`, `SYS_CODE_DESCR_CH`, `SEQ_NO`, `IS_ACTIVE`) VALUES ('TallyWorkStatus', '10', '新建', 10, 'Y'), ('TallyWorkStatus', '15', '部分制单', 15, 'Y'), ('TallyWorkStatus', '20', '制单', 20, 'Y'), ('TallyWorkStatus', '25', '部分理货', 25, 'Y'), ('TallyWorkStatus', '30', '理货', 30, 'Y'), ('TallyWorkStatus', '35', '部分复核', 35, 'Y'), ('TallyWorkStatus', '40', '复核', 40, 'Y'), ('TallyWorkStatus', '45', '部分称重', 45, 'Y'), ('TallyWorkStatus', '50', '称重', 50, 'Y'), ('TallyWorkStatus', '55', '部分FQC', 55, 'Y'), ('TallyWorkStatus', '60', 'FQC', 60, 'Y');
+-- The steps of a receivable statement, which ReceiveStatementService.Create copies onto each statement (its processors'
+-- BillingRecStatementStatus codes: the part-received status right before the received one), and of a slotting order
+-- (SlottingAdjProcessService.GenerateProcessStatus: each SlottingAdjStatus member, by its value).
+INSERT IGNORE INTO `sys_code_detail` (`SYS_CODE_TYPE`, `SYS_CODE`, `SYS_CODE_DESCR_CH`, `SEQ_NO`, `IS_ACTIVE`) VALUES ('BillingRecStatementStatus', '10', 'New', 10, 'Y'), ('BillingRecStatementStatus', '15', 'Submit', 15, 'Y'), ('BillingRecStatementStatus', '20', 'Approved', 20, 'Y'), ('BillingRecStatementStatus', '70', 'PartRecipient', 40, 'Y'), ('BillingRecStatementStatus', '50', 'Recipient', 50, 'Y'), ('BillingRecStatementStatus', '150', 'Closed', 150, 'Y');
+INSERT IGNORE INTO `sys_code_detail` (`SYS_CODE_TYPE`, `SYS_CODE`, `SYS_CODE_DESCR_CH`, `SEQ_NO`, `IS_ACTIVE`) VALUES ('SlottingAdjStatus', '0', 'New', 10, 'Y'), ('SlottingAdjStatus', '1', 'Started', 20, 'Y'), ('SlottingAdjStatus', '2', 'Done', 30, 'Y'), ('SlottingAdjStatus', '3', 'Close', 40, 'Y'), ('SlottingAdjStatus', '4', 'PutawayComplete', 50, 'Y');
 
 CREATE TABLE IF NOT EXISTS `sys_dic` (
   `TYPE` varchar(255) NULL,
@@ -14482,7 +14492,7 @@ SELECT t0.`ALLOCATED_QTY` AS `ALLOCATED_QTY`,
 CREATE OR REPLACE VIEW `v_abc_analysis_detail` AS
 SELECT t0.`ABC_ANALYSIS_ID` AS `ABC_ANALYSIS_ID`,
        t0.`ABC_ANALYSIS_LEVEL` AS `ABC_ANALYSIS_LEVEL`,
-       t0.`ORIGINAL_SKU_ABC` AS `ORIGINAL_SKU_ABC`,
+       CAST(t0.`ORIGINAL_SKU_ABC` AS DECIMAL(18,6)) AS `ORIGINAL_SKU_ABC`,
        t0.`SEQ_NO` AS `SEQ_NO`,
        t0.`SKU_ID` AS `SKU_ID`,
        t0.`SKU_OWNER_ID` AS `SKU_OWNER_ID`
@@ -14491,7 +14501,7 @@ SELECT t0.`ABC_ANALYSIS_ID` AS `ABC_ANALYSIS_ID`,
 CREATE OR REPLACE VIEW `v_abc_analysis_detail_list` AS
 SELECT t0.`ABC_ANALYSIS_ID` AS `ABC_ANALYSIS_ID`,
        t0.`ABC_ANALYSIS_LEVEL` AS `ABC_ANALYSIS_LEVEL`,
-       t0.`ORIGINAL_SKU_ABC` AS `ORIGINAL_SKU_ABC`,
+       CAST(t0.`ORIGINAL_SKU_ABC` AS DECIMAL(18,6)) AS `ORIGINAL_SKU_ABC`,
        t0.`SEQ_NO` AS `SEQ_NO`
   FROM `abc_analysis_detail` t0;
 
@@ -14619,7 +14629,7 @@ SELECT rc.`ATTRIBUTE_FIELD1` AS `ATTRIBUTE_FIELD1`,
        CAST(NULL AS CHAR(255)) AS `LOCATION_TYPE_ID`,
        CAST(NULL AS CHAR(255)) AS `LOCATION_TYPE_NAME`,
        r.`LOW_CHARGE` AS `LOW_CHARGE`,
-       CAST(NULL AS CHAR(255)) AS `OWNER_ID`,
+       t0.`CHARGE_OBJECT_ID` AS `OWNER_ID`,
        CAST(0 AS DECIMAL(18,6)) AS `PRICE`,
        r.`PRICE_METHOD_ID` AS `PRICE_METHOD_ID`,
        CAST(NULL AS CHAR(255)) AS `RATE_APPLY_LEVEL`,
@@ -14801,12 +14811,15 @@ SELECT t0.`ALREADY_EXEC_COUNT` AS `ALREADY_EXEC_COUNT`,
        t0.`CYCLE_STRATEGY` AS `CYCLE_STRATEGY`,
        t0.`EFFECTIVE_DATE` AS `EFFECTIVE_DATE`,
        t0.`EXPIRE_DATE` AS `EXPIRE_DATE`,
+       t0.`INVCOUNT_RULE_ID` AS `INVCOUNT_RULE_ID`,
+       t0.`INVCOUNT_TYPE_SC` AS `INVCOUNT_TYPE_SC`,
        t0.`INV_COUNT_PLAN_ID` AS `INV_COUNT_PLAN_ID`,
        t0.`INV_COUNT_PLAN_NAME` AS `INV_COUNT_PLAN_NAME`,
        t0.`IS_ACTIVE` AS `IS_ACTIVE`,
        t0.`LOC_SORT_FIELD` AS `LOC_SORT_FIELD`,
        t0.`LOC_SORT_TYPE` AS `LOC_SORT_TYPE`,
        t0.`ORDER_CONSTRAINT_ID` AS `ORDER_CONSTRAINT_ID`,
+       t0.`OWNER_ID` AS `OWNER_ID`,
        t0.`PERIOD_SETTING_ID` AS `PERIOD_SETTING_ID`,
        t0.`PLAN_EXEC_COUNT` AS `PLAN_EXEC_COUNT`,
        t0.`STATUS` AS `STATUS`,
