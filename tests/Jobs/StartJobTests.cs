@@ -100,7 +100,7 @@ namespace SCM.WMS7.Tests.Jobs
         {
             var client = host.Client;
             var generator = Key("LG");
-            Assert.True((bool)await client.Post("NextNumberGenService/SaveNextNumberGen", new { KEY_NAME = generator, ALPHA_PREFIX = "LB", LEADING_ZEROS = "Y", TOTAL_LENGTH = 8 }));
+            Assert.True((bool)await client.Post("NextNumberGenService/SaveNextNumberGen", new { KEY_NAME = generator, ALPHA_PREFIX = generator, LEADING_ZEROS = "Y", TOTAL_LENGTH = 16 }));
             var labels = ((JArray)await client.Post("LabelService/BatchCreateLabel", new { rule = new { LABEL_RULE_ID = generator, LABEL_RULE_TYPE = "SKU", IS_ACTIVE = "Y" }, count = 2 })).Select(l => (string)l).ToList();
             Assert.Equal(labels.Select(l => l + "|SKU"),
                 await Rows("SELECT LABEL_ID, LABEL_TYPE FROM label WHERE LABEL_RULE_ID = @rule ORDER BY LABEL_ID", ("@rule", generator)));

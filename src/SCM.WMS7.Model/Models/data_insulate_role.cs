@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table data_insulate_role: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(ROLE_ID))]
+    [PrimaryKey(nameof(DI_ID), nameof(LINE_ID))]
     [Table("data_insulate_role")]
     public partial class data_insulate_role
     {

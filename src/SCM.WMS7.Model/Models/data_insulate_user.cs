@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table data_insulate_user: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(USER_ID))]
+    [PrimaryKey(nameof(DI_ID), nameof(LINE_ID))]
     [Table("data_insulate_user")]
     public partial class data_insulate_user
     {
