@@ -43,8 +43,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         /// <summary>
         /// RECRIPT_TYPE "3" receives through the receipt detail view and manual receiving. Any
-        /// other value receives the pallet's unreceived lines. Returns the suggested location, or
-        /// an empty string when receiving reports a failure.
+        /// other value receives the pallet's unreceived lines. Returns the suggested location; type
+        /// "3" raises manual receiving's error, the others give an empty string when receiving reports a failure.
         /// </summary>
         public string ReceivingReceiptLpnDetail(string LPN,decimal? Qty,string RECRIPT_TYPE)
         {
@@ -96,10 +96,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 dthdto = AutoMapperTool.Map<ReceiptDetailEditDTO, ReceiptDetailHistoryEditDTO>(rddto, dthdto);
 
                 dthdto.RECEIVED_QTY = Qty;
+                dthdto.RECEIPT_LINE_ID = detail.LINE_ID; // the history's receipt line, as ReturnReceiptReceving (DALBEDEXService.23) sets it
               
-                // ManualReceiving signals success with a blank string. Any other return skips the
-                // location lookup and leaves Loc empty.
-                if (string.IsNullOrWhiteSpace(_unity.Resolve<InboundInfoService>()
+                // ManualReceiving signals success with a blank string; any other return is its
+                // error, raised as ReturnReceiptReceving (DALBEDEXService.23) raises it.
+                string msg;
+                if (string.IsNullOrWhiteSpace(msg = _unity.Resolve<InboundInfoService>()
                     .ManualReceiving(_unity, dthdto,
                     AutoMapperTool.Map<receipt_detail_lot, LotAttributeDTO>(
                         AutoMapperTool.Map<ReceiptDetailEditDTO, receipt_detail_lot>(rddto, new receipt_detail_lot()),
@@ -108,6 +110,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // Passes false, so no putaway detail is created here. Only pending rows that
                     // already exist for this line are used.
                     Loc = GetLocByReceiptIDAndLinds(detail.RECEIPT_ID, detail.LINE_ID,false);
+                }
+                else
+                {
+                    throw new BusinessException(msg);
                 }
             }
               

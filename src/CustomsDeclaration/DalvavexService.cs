@@ -613,6 +613,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 cacheOrderRelatedData.Fill(new List<string>() { dbor.id }, new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>(), new List<shipping_order_detail>(), null, null, null, null, null, null, null, n => n.SHIPPING_ORDER_ID == dbor.id && !invalidStatus.Contains(n.ORDER_STATUS_SC) && n.ORDER_QTY > n.ALLOCATED_QTY + n.PICKED_QTY + n.SHIPPED_QTY, null, null, null, null, null, null);
 
                 cacheOrderRelatedData.Register(dbor.id);
+                // The lots received above are saved only by the commit at the end: the shipment reads them from here.
+                var receivedLots = receivingProcessor.Data.Select(d => d.LOT).Distinct().ToList();
+                cacheOrderRelatedData.FillLotAttr(_unitofWork.DataContext.lot_attribute.Local.Where(l => receivedLots.Contains(l.LOT)).ToList());
                 var details = cacheOrderRelatedData.GetDetails();
 
                 if (!details.Any())
@@ -626,6 +629,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                 // Status checks are disabled because the order's status changes within this same
                 // unit of work before anything is committed.
+                allocationProcessor.SetRelatedData(cacheOrderRelatedData);
                 allocationProcessor.SkipStep = OrderOptionStep.Pick;
                 allocationProcessor.IsUsedNewUpdateOrder = true;
                 ((OutboundFlowAbstratorProcessor)allocationProcessor).SetOptions(new ShippingOrderOptions() { IsCheckOrderStatus = false });
@@ -637,7 +641,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 pickProcessor.IsUsedNewUpdateOrder = true;
 
                 shippingProcessor.SetRelatedData(cacheOrderRelatedData);
-                shippingProcessor.SetOptions(new ShippingOrderOptions() { IsNotReloadDetail = true, IsCheckOrderStatus = false });
+                // The picks are not saved before the shipment (one commit at the end), so they are shipped in
+                // the context, not by SQL, as this service's InitOptions has its processors do.
+                shippingProcessor.SetOptions(new ShippingOrderOptions() { IsNotReloadDetail = true, IsCheckOrderStatus = false, IsNoUsingSqlUpdatePick = true });
                 shippingProcessor.SkipStep = OrderOptionStep.Shipping;
                 shippingProcessor.SetIsProcessIgnoreStatus(true);
                 shippingProcessor.IsUsedNewUpdateOrder = true;

@@ -140,6 +140,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             //!先判断是否存在pack和sku数据
             // 判断哪些ID还未处理
+            skuIds = skuIds.Distinct().ToList(); // once each: the orders (or receipts) of a batch may share a SKU
             List<string> packIds = skuIds;
             // Pack ids are the same as SKU ids, so every SKU needs a pack of the same id, and it
             // is created before the SKU itself.

@@ -114,6 +114,39 @@ namespace SCM.WMS7.Tests.Jobs
             return order;
         }
 
+        /// <summary>
+        /// The goods' PO receipts are received without arrival or palletizing, and their receiving makes their putaway
+        /// lines (the owner's SYS-10005); the putaway rule of PutawayRule is a configured-rule strategy.
+        /// </summary>
+        public static void ReceivedIntoPutaway(Goods goods)
+        {
+            Exec("DELETE FROM owner_rp_setting_list WHERE ORPS_GUID = (SELECT ORPS_GUID FROM owner_rp_setting WHERE OWNER_ID = @o) AND EXECUTE_STEP_SC IN (20, 30)", new { o = goods.Owner });
+            Exec("UPDATE owner_rp_setting SET IS_ARRIVAL = 'N', IS_PALLETIZED = 'N' WHERE OWNER_ID = @o", new { o = goods.Owner });
+            Exec("INSERT INTO owner_work_setting (OWNER_ID, SETTING_ID, VALUE) VALUES (@o, 'SYS-10005', 'Y')", new { o = goods.Owner });
+            Exec("UPDATE putaway_strategy SET PROCESS_LOGIC_SC = 'ConfigureRule' WHERE PUTAWAY_STRATEGY_ID = @r", new { r = "PU" + goods.Sku });
+        }
+
+        /// <summary>
+        /// The outbound data's owner receives receipts of type IP01 (New, Receiving, Putaway, Closed) onto a receiving
+        /// location of its own (IN_LOC), with the number rules of receipts and receiving; the location.
+        /// </summary>
+        public static string CrossWarehouseReceiving(OutboundData data)
+        {
+            var (dock, flow) = ("D" + data.Run, "G" + data.Run);
+            Exec("INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, IS_MIXSKU, IS_MIXLOT, VOLUME, Y_COORD) VALUES (@dock, @dock, 'Y', 'OK', 'Y', 'Y', 0, 0)", new { dock });
+            Exec("UPDATE owner SET IN_LOC = @dock WHERE OWNER_ID = @o", new { dock, o = data.Owner });
+            Exec("INSERT INTO lot_template (LOT_TEMPLATE_ID) VALUES (@flow); UPDATE sku SET LOT_TEMPLATE_ID = @flow WHERE OWNER_ID = @o;"
+                 + " UPDATE sku_rule SET IS_TRACK_VENDOR = 'N', IS_QC = 'N', IS_SERIAL = 'N', IS_SHELF_LIFE = 'N' WHERE OWNER_ID = @o;"
+                 + " INSERT INTO lot_template_detail (LOT_TEMPLATE_ID, LOT_ATTR_FIELD, LOT_ATTR_NO, LOT_ATTR_SEQNO, LOT_ATTR_MANDATORY_KEY, LOT_ATTR_MANDATORY_IN, IS_ACTIVE, LOT_ATTR_WEB_VISIBLE) VALUES (@flow, 'LOT_ATTR01', '01', 1, 'Y', 'N', 'Y', 'N')", new { flow, o = data.Owner });
+            Exec("INSERT INTO owner_rp_setting (ORPS_GUID, OWNER_ID, RECEIPT_TYPE_SC, IS_ACTIVE, IS_MANUL, IS_PO, IS_OMS, IS_EDI, IS_IMPORT, IS_ARRIVAL, IS_PUTAWAY, IS_QC, IS_PREQC, IS_PTQC, IS_PALLETIZED, WH_ID, EXECUTE_SEQ_NO)"
+                 + " VALUES (@flow, @o, 'IP01', 'Y', 'Y', 'Y', 'Y', 'Y', 'Y', 'N', 'Y', 'N', 'N', 'N', 'N', @wh, 1)", new { flow, o = data.Owner, wh = Warehouse });
+            foreach (var step in new[] { 10, 40, 60, 150 })
+                Exec("INSERT INTO owner_rp_setting_list (GUID, ORPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES (@id, @flow, @step, @step, @wh)", new { id = flow + "-" + step, flow, step, wh = Warehouse });
+            ReceivingRules();
+            NumberRule("RECEIPT", "RE");
+            return dock;
+        }
+
         /// <summary>A new shipping order (the columns its list view reads as numbers set) with lines 1..lines.</summary>
         public static string ShippingOrder(int lines, string externalOrderId = null)
         {

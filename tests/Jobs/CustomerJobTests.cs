@@ -106,6 +106,25 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K3_DALBEDEX_receiving_by_pallet_receives_the_line_on_each_pallet_and_answers_its_putaway_location()
+        {
+            var goods = NewGoodsOfTwo();
+            PutawayRule(goods);
+            ReceivedIntoPutaway(goods);
+            var (first, second) = (Key("LA"), Key("LB"));
+            var receipt = (string)Assert.Single((JArray)await Post("ReceiptAppService/CreateReceiptAsPossible", new { editDTOs = new[] { new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual",
+                ReceiptDetailList = new[] { new { SKU_ID = goods.Sku, EXPECTED_QTY = 4m, UOM_ID = "EA", LPN_ID = first }, new { SKU_ID = goods.Sku2, EXPECTED_QTY = 3m, UOM_ID = "EA", LPN_ID = second } } } } }))["DATA_ID"];
+
+            Assert.Equal(goods.Loc, (string)await Post("DALBEDEXService/ReceivingReceiptLpnDetail", new { LPN = first, Qty = 4m, RECRIPT_TYPE = "3" }));
+            Assert.Equal(goods.Loc, (string)await Post("DALBEDEXService/ReceivingReceiptLpnDetail", new { LPN = second, Qty = 3m, RECRIPT_TYPE = "3" }));
+
+            var lines = Rows("SELECT d.RECEIVED_QTY, d.RECEIPT_STATUS_SC, h.LPN_ID, h.LOC FROM receipt_detail d JOIN receipt_detail_history h ON h.RECEIPT_ID = d.RECEIPT_ID AND h.RECEIPT_LINE_ID = d.LINE_ID WHERE d.RECEIPT_ID = @receipt ORDER BY d.LINE_ID", new { receipt });
+            Assert.Equal(new[] { (4m, 40, first, goods.Dock), (3m, 40, second, goods.Dock) }, lines.ConvertAll(l => ((decimal)l["RECEIVED_QTY"], Convert.ToInt32(l["RECEIPT_STATUS_SC"]), (string)l["LPN_ID"], (string)l["LOC"])));
+            Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM putaway_detail WHERE RECEIPT_ID = @receipt AND PT_STATUS_SC = 10", new { receipt }));
+            Assert.Equal("未找到需要收货的明细", await Refusal("DALBEDEXService/ReceivingReceiptLpnDetail", new { LPN = first, Qty = 4m, RECRIPT_TYPE = "3" }));
+        }
+
+        [Fact]
         public async Task K4_Garbetro_the_totes_of_a_consolidation_location_are_flagged_done_only_once_all_its_customers_are_completed()
         {
             var key = Key("");
@@ -189,6 +208,25 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal("Y", row["IS_ACTIVE"]);
             Assert.Equal("Y", row["RECEIVING_FROZEN"]);
             Assert.Contains(value, await Refusal("SonyService/SaveMachiningConditionList", new { MAINTENANCE_TYPE = "SKU", MAINTENANCE_VALUE = value }));
+        }
+
+        [Fact]
+        public async Task K8_SonySIH_a_batch_of_two_orders_sharing_a_new_sku_stores_each_order_and_the_sku_once()
+        {
+            var data = await OutboundData.Create(host);
+            Exec("UPDATE owner_op_setting SET IS_SO = 'N', IS_OMS = 'N', IS_EDI = 'N', IS_IMPORT = 'N' WHERE OWNER_ID = @o", new { o = data.Owner });
+            NumberRule("SHIPPING_ORDER", "SO");
+            var (shared, other) = ("X" + data.Run, "Y" + data.Run);
+            object Order(string external, params (string sku, decimal qty)[] lines) => new { EXTERNAL_ORDER_ID = external, OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType, ShippingOrderDetailList = lines.Select(l => new { SKU_ID = l.sku, ORDER_QTY = l.qty }) };
+            var batch = new[] { Order("a" + data.Run, (shared, 2m), (other, 3m)), Order("b" + data.Run, (shared, 4m)) };
+
+            Assert.All((JArray)await Post("SonySIHService/BatchSaveShippingOrders", new { datas = batch }), r => Assert.Equal("Y", (string)r["IS_OK"]));
+
+            var lines = Rows("SELECT o.EXTERNAL_ORDER_ID, o.ORDER_STATUS_SC, d.SKU_ID, d.PACK_ID, d.ORDER_QTY FROM shipping_order o JOIN shipping_order_detail d ON d.SHIPPING_ORDER_ID = o.SHIPPING_ORDER_ID WHERE o.OWNER_ID = @o ORDER BY o.EXTERNAL_ORDER_ID, d.LINE_ID", new { o = data.Owner });
+            Assert.Equal(new[] { ("A" + data.Run, shared, 2m), ("A" + data.Run, other, 3m), ("B" + data.Run, shared, 4m) }, lines.ConvertAll(l => ((string)l["EXTERNAL_ORDER_ID"], (string)l["SKU_ID"], (decimal)l["ORDER_QTY"])));
+            Assert.All(lines, l => Assert.Equal((10, (string)l["SKU_ID"]), (Convert.ToInt32(l["ORDER_STATUS_SC"]), (string)l["PACK_ID"])));
+            Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM sku WHERE OWNER_ID = @o AND SKU_ID = @shared AND PACK_ID = @shared", new { o = data.Owner, shared }));
+            Assert.Equal("数据不允许覆盖", (string)Assert.Single((JArray)await Post("SonySIHService/BatchSaveShippingOrders", new { datas = batch.Take(1) }))["ERROR_MSG"]);
         }
 
         [Fact]
@@ -370,6 +408,28 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K15_Dalvavex_a_cross_warehouse_delivery_receives_the_orders_lines_and_ships_them_from_the_receipt()
+        {
+            var data = await OutboundData.Create(host);
+            var order = await data.CreateOrder(3, 2);
+            var dock = CrossWarehouseReceiving(data);
+            InboundData.NumberRule("SHIPPING_PICK_DETAIL", "PK");
+
+            await Post("DalvavexService/CrossWarehouseDelivery", new { id = order });
+
+            var receipt = (string)Scalar("SELECT RECEIPT_ID FROM receipt WHERE EXTERNAL_RECEIPT_ID = @order", new { order });
+            Assert.Equal(new[] { (data.Sku, 3m, 40), (data.Sku2, 2m, 40) }, Rows("SELECT SKU_ID, RECEIVED_QTY, RECEIPT_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receipt ORDER BY LINE_ID", new { receipt })
+                .ConvertAll(l => ((string)l["SKU_ID"], (decimal)l["RECEIVED_QTY"], Convert.ToInt32(l["RECEIPT_STATUS_SC"]))));
+            Assert.Equal(new[] { (3m, 0m, 60), (2m, 0m, 60) }, Rows("SELECT SHIPPED_QTY, PICKED_QTY, ORDER_STATUS_SC FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY LINE_ID", new { order })
+                .ConvertAll(l => ((decimal)l["SHIPPED_QTY"], (decimal)l["PICKED_QTY"], Convert.ToInt32(l["ORDER_STATUS_SC"]))));
+            Assert.Equal(new[] { (dock, 3m), (dock, 2m) }, Rows("SELECT LOC, SHIPPED_QTY FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY ORDER_LINE_ID", new { order }).ConvertAll(p => ((string)p["LOC"], (decimal)p["SHIPPED_QTY"])));
+            Assert.Equal(60, Convert.ToInt32(Scalar("SELECT ORDER_STATUS_SC FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order })));
+            // The received lots went in and out again.
+            Assert.Equal(new[] { 0m, 0m }, Rows("SELECT l.INV_QTY FROM inv_lot l JOIN receipt_detail_history h ON h.LOT = l.LOT WHERE h.RECEIPT_ID = @receipt", new { receipt }).ConvertAll(l => (decimal)l["INV_QTY"]));
+            Assert.Contains(order, await Refusal("DalvavexService/CrossWarehouseDelivery", new { id = order }));
+        }
+
+        [Fact]
         public async Task K16_Dorletix_a_location_that_takes_no_mixed_lots_refuses_stock_of_two_lots_and_takes_one()
         {
             var goods = NewGoods();
@@ -461,6 +521,7 @@ namespace SCM.WMS7.Tests.Jobs
             var to = "M" + data.Loc;
             Exec("INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, VOLUME, Y_COORD, LOC_LEVEL) VALUES (@to, @to, 'Y', 'OK', 0, 0, 1)", new { to });
             NumberRule("INV_MOVE", "MV");
+            await SysCodes(host.Client, "MoveStatus", 10, 20, 30, 40, 50, 60, 70, 150);
             object Move(string lpn, string position) => new { LPN_ID = lpn, FROM_POSITION = new { LOC = data.Loc, POSITION = position }, TO_POSITION = new { LOC = to, POSITION = position } };
 
             await Post("TELTETECService/MultipleLpnMove", new { LpnMoveDTOs = new[] { Move(data.Lpn, "1"), Move(data.Lpn2, "2") } });
