@@ -195,8 +195,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             InitDeviceTaskComplete(taskId);
             InvMoveAppService invMoveAppService = _unity.Resolve<InvMoveAppService>();
             // Each equipment code gets its own branch. A code that matches none of them changes
-            // nothing.
-            if (deviceTask.EQUIPMENT_CODE == EquipmentCode.EmptyLpnOutbound)
+            // nothing. A task keeps its equipment's code in DEVICE_TYPE (as the device task's
+            // FillEqumentInfo writes it and the count-outbound lookup below reads it).
+            if (deviceTask.DEVICE_TYPE == EquipmentCode.EmptyLpnOutbound)
             {
                 // 1、托盘出库完成后，原储位状态改为ok
                 srcLocation.STATUS = "OK";
@@ -207,7 +208,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // One commit saves both the location and the pallet changes together.
                 _unitofWork.Commit();
             }
-            else if (deviceTask.EQUIPMENT_CODE == EquipmentCode.EmptyLpnInbound)
+            else if (deviceTask.DEVICE_TYPE == EquipmentCode.EmptyLpnInbound)
             {
                 // 2、空托盘入库完成后，目的储位状态改为EmptyLpnUse
                 destLocation.STATUS = "EmptyLpnUse";
@@ -216,13 +217,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 updateLpn.LPN_LOCATION = "10";
                 _unitofWork.Commit();
             }
-            else if (deviceTask.EQUIPMENT_CODE == EquipmentCode.PickReturnLoc)
+            else if (deviceTask.DEVICE_TYPE == EquipmentCode.PickReturnLoc)
             {
                 // 3、空托盘用于拣货，拣货结束完成托盘回库后
                 updateLpn.LPN_UDF3 = string.Empty; // 取消任务
                 _unitofWork.Commit();
             }
-            else if (deviceTask.EQUIPMENT_CODE == EquipmentCode.ReceiptPutaway)
+            else if (deviceTask.DEVICE_TYPE == EquipmentCode.ReceiptPutaway)
             {
                 // 4、智能设备完成上架后
                 updateLpn.LPN_UDF3 = string.Empty; // 取消任务
@@ -232,7 +233,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     EquipmentCode.TallyingMove,
                     EquipmentCode.InvMove
-                }.Contains(deviceTask.EQUIPMENT_CODE))
+                }.Contains(deviceTask.DEVICE_TYPE))
             {
                 // 5、理货移库、移库任务确认
                 var keyDTO = new InvKeyDTO { LPN_ID = deviceTask.LPN_ID, LOC = deviceTask.TO_LOC };
@@ -251,7 +252,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                 invMoveAppService.Confirm(new List<string> { deviceTask.DIT_UDF1 }, keyDTO);
             }
-            else if (deviceTask.EQUIPMENT_CODE == EquipmentCode.InvCountReturnLoc)
+            else if (deviceTask.DEVICE_TYPE == EquipmentCode.InvCountReturnLoc)
             {
                 // 6、盘点结束执行盘点结果
                 var mivirioCommon = _unity.Resolve<MivirioCommonProcess>();
@@ -265,7 +266,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 invCountCompleteAdditionalProcess.Init(deviceTask.DEVICE_INTERACTIVE_TASK_ID, findDeviceTask?.DIT_UDF1);
                 invCountCompleteAdditionalProcess.Exceute();
             }
-            else if (deviceTask.EQUIPMENT_CODE == EquipmentCode.Outbound)
+            else if (deviceTask.DEVICE_TYPE == EquipmentCode.Outbound)
             {
                 //出库,发货成功后改变托盘是否堆集下架状态LPNUDF3
                 updateLpn.LPN_UDF3 = "Y";

@@ -371,6 +371,27 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K14_Mivirio_a_finished_outbound_task_flags_its_pallet_and_a_finished_count_return_task_completes()
+        {
+            var key = Key("");
+            NumberRule("DEVICE_INTERACTIVE_TASK", "DT");
+            var (counted, shipped) = ("PA" + key, "PB" + key);
+            Exec("INSERT INTO lpn (LPN_ID, LPN_UDF6) VALUES (@counted, @key), (@shipped, @key)", new { counted, shipped, key });
+            async Task<string> DeviceTask(string equipment, string lpn) => (string)await Post("DeviceTaskAppService/CreateUdfDeviceTask",
+                new { task = new { TASK_TYPE = "Carry", ORDER_ID = key, DEVICE_TYPE = equipment }, taskDetails = new[] { new { LOC = "L1", TO_LOC = "L2", LPN_ID = lpn, QTY = 1m } } });
+            var tasks = new[] { await DeviceTask("盘点回库", counted), await DeviceTask("出库", shipped) };
+            Assert.Contains(tasks[0], await Refusal("MivirioService/AfterDeviceTaskComplete", new { taskId = tasks[0] }));
+
+            foreach (var status in new[] { "SendToDeviceSucceed", "Succeed" })
+                await Post("DeviceTaskAppService/SendDeviceTaskResult", new { taskIDs = tasks, status, responseMessage = status });
+            foreach (var task in tasks)
+                await Post("MivirioService/AfterDeviceTaskComplete", new { taskId = task });
+
+            Assert.Equal("Y", Scalar("SELECT LPN_UDF3 FROM lpn WHERE LPN_ID = @shipped", new { shipped }));
+            Assert.Null(Scalar("SELECT LPN_UDF3 FROM lpn WHERE LPN_ID = @counted", new { counted }));
+        }
+
+        [Fact]
         public async Task K15_Dalvavex_each_order_line_takes_the_first_sku_of_its_substitute_group_and_keeps_its_own_in_the_udf()
         {
             var data = await OutboundData.Create(host);

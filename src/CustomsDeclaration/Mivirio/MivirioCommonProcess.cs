@@ -37,8 +37,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
             this.repo = unity.Resolve<CrudRepositoryBase>();
         }
 
-        /// <summary>Day offset (added to now) of the device-task search window; its value is not shown in this tree.</summary>
-        public int BackwardDays => throw new NotSupportedException("MivirioCommonProcess.BackwardDays is not in this tree.");
+        /// <summary>
+        /// Day offset (added to now) of the device-task search window: the last seven days, the window in which a
+        /// pallet's earlier device task is found back when the pallet returns (as PELRIRELService.GetDeviceTask does).
+        /// </summary>
+        public int BackwardDays => -7;
 
         /// <summary>
         /// Only stores the keys; the lpn and location are loaded lazily on first access, so call
