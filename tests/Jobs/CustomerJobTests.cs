@@ -583,6 +583,30 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K19_Mitano_the_received_pallets_of_an_orders_device_task_are_pushed_to_the_wcs_at_its_docks()
+        {
+            var goods = NewGoodsOfTwo();
+            var receipt = await ReceiveOnPallets(host.Client, goods);
+            var pallets = Rows("SELECT DISTINCT LPN_ID FROM receipt_detail_history WHERE RECEIPT_ID = @receipt AND SKU_ID = @sku ORDER BY LPN_ID", new { receipt, sku = goods.Sku }).ConvertAll(r => (string)r["LPN_ID"]);
+            var order = await (await OutboundData.Create(host)).CreateOrder(2);
+            NumberRule("DEVICE_INTERACTIVE_TASK", "DT");
+            var dock = goods.Loc;
+            object Line(string lpn) => new { LOC = goods.Dock, TO_LOC = dock, LPN_ID = lpn, ORDER_ID = order, QTY = 2m };
+            await Post("DeviceTaskAppService/CreateUdfDeviceTask", new { task = new { TASK_TYPE = "Carry", ORDER_ID = order }, taskDetails = pallets.Select(Line) });
+            var push = new { shippingOrderId = order, Locs = new[] { dock }, dock = "D1", priority = "1", destination = "OUT" };
+            Assert.Equal("没有可以下发的托盘", await Refusal("MitanoService/PushTaskToWCS", push));
+
+            // The WCS reports the order's task lines received (DeviceExcuteStatus.Received) through the task console.
+            await Post("DeviceTaskAppService/ModifyTaskControlProcess", new { taskOptionsDto = new { OrderId = order, ExcuteStatus = "Received" }, IsSearchOpenStatus = true, IsCheckProcess = false, isReverseProcess = false });
+            var pushed = Assert.Single((JArray)await Post("MitanoService/PushTaskToWCS", push));
+
+            Assert.Equal("Y", (string)pushed["IS_OK"]);
+            Assert.Equal(pallets, ((string)pushed["DATA_ID"]).Split(',').OrderBy(p => p));
+            var udf = Rows("SELECT SO_UDF1, SO_UDF2 FROM shipping_udf WHERE SHIPPING_ORDER_ID = @order", new { order })[0];
+            Assert.Equal((dock, "1"), ((string)udf["SO_UDF1"], (string)udf["SO_UDF2"]));
+        }
+
+        [Fact]
         public async Task K20_IXNOREX_a_transfer_batch_is_created_new_with_its_status_steps_once_per_oms_order()
         {
             NumberRule("INV_TRANSFER_BATCH", "TB");

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using MySqlConnector;
 using Newtonsoft.Json.Linq;
@@ -122,13 +123,24 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Theory]
-        [InlineData("RecStatementPushBms", "billing_rec_statement")]
-        [InlineData("PayStatementPushBms", "billing_pay_statement")]
-        public async Task K21_CALDEFEN_an_approved_statement_is_pushed_to_the_bms_and_an_unapproved_one_is_refused(string method, string table)
+        [InlineData("RecStatementPushBms", "ReceiveStatementService", "BillingService/SaveReceivableAjust", "BillingService/UpdateReceivableStatus", "RECEIVABLE")]
+        [InlineData("PayStatementPushBms", "PaymentStatementService", "BillingService/SaveBillingPayable", "BillingService/UpdatePayableStatus", "PAYABLE")]
+        public async Task K21_CALDEFEN_an_approved_statement_is_pushed_to_the_bms_and_an_unapproved_one_is_refused(string method, string statements, string charge, string confirm, string kind)
         {
-            var (approved, open) = (Key("ST"), Key("ST"));
+            var data = await OutboundData.Create(host);
             Setting("SYS-CALDEFEN-10002", At("/SCM.DEC/"));
-            Exec($"INSERT INTO {table} (STATEMENT_ID, STATEMENT_STATUS) VALUES (@approved, 20), (@open, 10)", new { approved, open });
+            NumberRule("BILLING_PAYABLE", "PV");
+            NumberRule("BILLING_PAY_STATEMENT", "PS");
+            foreach (var type in new[] { "BillingRecStatementStatus", "BillingPayStatementStatus" })
+                await SysCodes(host.Client, type, 10, 15, 20);
+            // A confirmed charge of the owner on a statement, submitted and approved (20); a second statement left new (10).
+            var id = (string)await Post(charge, kind == "RECEIVABLE" ? new { adjustDTO = new { CHARGE_OBJECT_ID = data.Owner, RECEIVABLE_CHARGE = 12.5m }, operation = "new" } : (object)new { CHARGE_OBJECT_ID = data.Owner, BillingPayableDetailList = new object[0] });
+            await Post(confirm, new { Ids = new[] { id }, status = 20, forward = true });
+            var approved = (string)await Post(statements + "/Create", new { dto = new { BILLING_OBJECT_ID = data.Owner, BILLING_OBJECT_NAME = data.Owner },
+                detailDtos = new[] { new Dictionary<string, object> { [kind + "_ID"] = id, [kind + "_AMOUNT"] = 12.5m } } });
+            foreach (var step in new[] { "Submit", "Approved" })
+                Assert.Equal("Y", (string)Assert.Single((JArray)await Post(statements + "/" + step, new[] { approved }))["IS_OK"]);
+            var open = (string)await Post(statements + "/Create", new { BILLING_OBJECT_NAME = data.Owner });
 
             await Post("CALDEFENService/" + method, new { id = approved });
 

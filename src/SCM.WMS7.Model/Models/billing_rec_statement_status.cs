@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace SCM.WMS7.Model.Models
 {
     /// <summary>The table billing_rec_statement_status: the columns the service layer reads and writes.</summary>
-    [PrimaryKey(nameof(STATUS_ID))]
+    [PrimaryKey(nameof(GUID))]
     [Table("billing_rec_statement_status")]
     public partial class billing_rec_statement_status
     {

@@ -757,13 +757,13 @@ CREATE TABLE IF NOT EXISTS `billing_pay_statement_detail` (
 CREATE TABLE IF NOT EXISTS `billing_pay_statement_status` (
   `EXECUTE_BY` varchar(255) NULL,
   `EXECUTE_DATE` datetime NULL,
-  `GUID` varchar(64) NULL,
+  `GUID` varchar(64) NOT NULL,
   `ORDER_ID` varchar(64) NULL,
   `PROCESS_STATUS` int NOT NULL DEFAULT 0,
   `SEQ_NO` decimal(18,6) NOT NULL DEFAULT 0,
   `STATUS_DESC` varchar(64) NULL,
   `STATUS_ID` int NOT NULL DEFAULT 0,
-  PRIMARY KEY (`STATUS_ID`)
+  PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `billing_payable` (
@@ -997,13 +997,13 @@ CREATE TABLE IF NOT EXISTS `billing_rec_statement_detail` (
 CREATE TABLE IF NOT EXISTS `billing_rec_statement_status` (
   `EXECUTE_BY` varchar(255) NULL,
   `EXECUTE_DATE` datetime NULL,
-  `GUID` varchar(64) NULL,
+  `GUID` varchar(64) NOT NULL,
   `ORDER_ID` varchar(64) NULL,
   `PROCESS_STATUS` int NOT NULL DEFAULT 0,
   `SEQ_NO` decimal(18,6) NOT NULL DEFAULT 0,
   `STATUS_DESC` varchar(64) NULL,
   `STATUS_ID` int NOT NULL DEFAULT 0,
-  PRIMARY KEY (`STATUS_ID`)
+  PRIMARY KEY (`GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `billing_receivable` (
