@@ -12,6 +12,7 @@ using SCM.WMS7.DTO.Enum;
 using SCM.WMS7.DTO.Query;
 using SCM.WMS7.DTO.QueryParameter;
 using SCM.WMS7.Model.Models;
+using SCM.WMS7.Service;
 using SCM.WMS7.Service.Common;
 using SCM.WMS7.Service.Common.Configurer;
 using SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy;
@@ -68,8 +69,40 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
             };
         }
 
+        /// <summary>
+        /// The steps its checks and its sibling (TALNEDOR's WaveTemplateCreatOrderAndStockupProcess) show: the zones'
+        /// locations, no wave still being stocked up on them, the new (V1) templates of the request that only group
+        /// waves (generation time 60), the waves of each template (a template that fails is logged and skipped),
+        /// then the stock-up of the waves made (a wave that fails is logged).
+        /// </summary>
         protected override void Handle()
         {
+            var locIds = CheckZoneIsHaveLoc(repository);
+            CheckZoneIsHavaPickingWave(repository, locIds);
+            var waveTemplates = repository.GetByPage<wave_template>(BuildSearchParameters<wave_template>()).ToList();
+            CheckWaveTemplates(waveTemplates);
+            _waveTemplateIds = waveTemplates.Select(c => c.WAVE_TEMPLATE_ID).ToList();
+
+            var waveIds = new List<string>();
+            foreach (var waveTemplateId in _waveTemplateIds)
+            {
+                try
+                {
+                    waveIds.AddRange(unityContainer.Resolve<IShippingWaveService>().ExecWave(waveTemplateId, true));
+                }
+                catch (Exception ex)
+                {
+                    AddErrorLog($"波次模板(新)：{waveTemplateId} 生成的波次单失败：{ex.Message}");
+                }
+            }
+            if (waveIds.Count == 0)
+            {
+                return;
+            }
+            foreach (var result in unityContainer.Resolve<IWaveStockupService>().WaveAutoStockup(waveIds, WhConfigQueryDTO).Where(a => a.IS_OK == "N"))
+            {
+                AddErrorLog($"波次单：{result.DATA_ID} 备货失败：{result.ERROR_MSG}");
+            }
         }
 
         List<string> CheckZoneIsHaveLoc(CrudRepository repo)
@@ -94,7 +127,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
             };
             // A zone is blocked while any wave stock-up line on its locations is new or part
             // stocked up.
-            if (repo.GetQueryableByQuery<v_shipping_stockup_detail>(c => locIds.Contains(c.LOC) && stockStatus.Contains(c.STOCKUP_STATUS_SC) && c.WAVE_ID.IsNotNullOrEmpty(), true).Count() > 0)
+            if (repo.GetQueryableByQuery<v_shipping_stockup_detail>(c => locIds.Contains(c.LOC) && stockStatus.Contains(c.STOCKUP_STATUS_SC) && !string.IsNullOrEmpty(c.WAVE_ID), true).Count() > 0)
             {
                 throw new BusinessException("储区" + request.ZONE_ID + " 下存在拣货中的波次单");
             }
