@@ -76,6 +76,21 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K1_SolnoRen_auto_waving_refuses_a_zone_without_locations_an_unknown_template_and_one_that_stocks_up()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(5);
+            var template = await data.WaveTemplate("ORDER");
+            var zone = "Z" + data.Run;
+            Exec("UPDATE location SET ZONE_ID = @zone WHERE LOC = @loc; UPDATE wave_template SET ROW_VERSION = 'V1', WAVE_GENERATE_TIME = '50' WHERE WAVE_TEMPLATE_ID = @template", new { zone, loc = data.Loc, template });
+            const string job = "AutoGeneratingWaveOrderAndStockup/Execute";
+
+            Assert.Contains("X" + zone, await Refusal(job, new { WAVE_TEMPLATE = template, ZONE_ID = "X" + zone }));
+            Assert.Equal("请配置波次模板(新)", await Refusal(job, new { WAVE_TEMPLATE = "X" + template, ZONE_ID = zone }));
+            Assert.Equal("请配置波次生成时机为: 只组播不备货的波次模板", await Refusal(job, new { WAVE_TEMPLATE = template, ZONE_ID = zone }));
+        }
+
+        [Fact]
         public async Task K2_Lorrovex_fqc_check_confirms_a_weighed_case_and_its_tally_work_order_once()
         {
             var (order, plan) = WeighedTallyWorkOrder(5);
