@@ -550,6 +550,26 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K17_SOLTETOR_a_scanned_case_lists_its_open_stockup_lines_and_one_without_any_is_refused()
+        {
+            var data = await OutboundData.Create(host);
+            await data.StockupFlow();
+            // The stock-up rule tracks the pallet, so each stock-up line names the case (LPN) it takes its goods from.
+            Exec("UPDATE stockup_rule SET IS_ACTIVE = 'Y' WHERE STOCKUP_RULE_ID = @r; INSERT INTO stockup_rule_detail (STOCKUP_RULE_ID, FIELD_ID, IS_STOCKUP_TRACKING) VALUES (@r, 'LPN_ID', 'Y')", new { r = "SR" + data.Run });
+            await data.Stock(10);
+            var order = await data.CreateOrder(4, 3);
+            Assert.DoesNotContain((JArray)await data.Post("OutboundInfoService/AutoStockup", new { shippingorderids = order }), r => (string)r["IS_OK"] == "N");
+            object[] Scan(string caseId) => new object[] { new { method = "SetParam", args = new { caseId } }, new { method = "CheckAndGetStockupDetailByCaseId" } };
+
+            foreach (var (caseId, sku, qty) in new[] { (data.Lpn, data.Sku, 4m), (data.Lpn2, data.Sku2, 3m) })
+            {
+                var line = Assert.Single((JArray)await Post("SOLTETORService", Scan(caseId)));
+                Assert.Equal((order, caseId, sku, qty, 0m), ((string)line["SHIPPING_ORDER_ID"], (string)line["LPN_ID"], (string)line["SKU_ID"], (decimal)line["STOCKUP_QTY"], (decimal)line["PICKED_QTY"]));
+            }
+            Assert.Contains("X" + data.Lpn, await Refusal("SOLTETORService", Scan("X" + data.Lpn)));
+        }
+
+        [Fact]
         public async Task K18_TELTETEC_two_pallets_moved_at_once_take_their_stock_to_their_new_location()
         {
             var data = await OutboundData.Create(host);
