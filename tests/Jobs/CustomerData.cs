@@ -126,6 +126,15 @@ namespace SCM.WMS7.Tests.Jobs
             Exec("UPDATE putaway_strategy SET PROCESS_LOGIC_SC = 'ConfigureRule' WHERE PUTAWAY_STRATEGY_ID = @r", new { r = "PU" + goods.Sku });
         }
 
+        /// <summary>The outbound data's SKUs take a lot template (LOT_ATTR01) and a receiving rule without QC, serials, vendors or shelf life.</summary>
+        public static void SkuLotTemplate(OutboundData data)
+        {
+            var template = "LT" + data.Run;
+            Exec("INSERT INTO lot_template (LOT_TEMPLATE_ID) VALUES (@template); UPDATE sku SET LOT_TEMPLATE_ID = @template WHERE OWNER_ID = @o;"
+                 + " UPDATE sku_rule SET IS_TRACK_VENDOR = 'N', IS_QC = 'N', IS_SERIAL = 'N', IS_SHELF_LIFE = 'N' WHERE OWNER_ID = @o;"
+                 + " INSERT INTO lot_template_detail (LOT_TEMPLATE_ID, LOT_ATTR_FIELD, LOT_ATTR_NO, LOT_ATTR_SEQNO, LOT_ATTR_MANDATORY_KEY, LOT_ATTR_MANDATORY_IN, IS_ACTIVE, LOT_ATTR_WEB_VISIBLE) VALUES (@template, 'LOT_ATTR01', '01', 1, 'Y', 'N', 'Y', 'N')", new { template, o = data.Owner });
+        }
+
         /// <summary>
         /// The outbound data's owner receives receipts of type IP01 (New, Receiving, Putaway, Closed) onto a receiving
         /// location of its own (IN_LOC), with the number rules of receipts and receiving; the location.
@@ -135,9 +144,7 @@ namespace SCM.WMS7.Tests.Jobs
             var (dock, flow) = ("D" + data.Run, "G" + data.Run);
             Exec("INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, IS_MIXSKU, IS_MIXLOT, VOLUME, Y_COORD) VALUES (@dock, @dock, 'Y', 'OK', 'Y', 'Y', 0, 0)", new { dock });
             Exec("UPDATE owner SET IN_LOC = @dock WHERE OWNER_ID = @o", new { dock, o = data.Owner });
-            Exec("INSERT INTO lot_template (LOT_TEMPLATE_ID) VALUES (@flow); UPDATE sku SET LOT_TEMPLATE_ID = @flow WHERE OWNER_ID = @o;"
-                 + " UPDATE sku_rule SET IS_TRACK_VENDOR = 'N', IS_QC = 'N', IS_SERIAL = 'N', IS_SHELF_LIFE = 'N' WHERE OWNER_ID = @o;"
-                 + " INSERT INTO lot_template_detail (LOT_TEMPLATE_ID, LOT_ATTR_FIELD, LOT_ATTR_NO, LOT_ATTR_SEQNO, LOT_ATTR_MANDATORY_KEY, LOT_ATTR_MANDATORY_IN, IS_ACTIVE, LOT_ATTR_WEB_VISIBLE) VALUES (@flow, 'LOT_ATTR01', '01', 1, 'Y', 'N', 'Y', 'N')", new { flow, o = data.Owner });
+            SkuLotTemplate(data);
             Exec("INSERT INTO owner_rp_setting (ORPS_GUID, OWNER_ID, RECEIPT_TYPE_SC, IS_ACTIVE, IS_MANUL, IS_PO, IS_OMS, IS_EDI, IS_IMPORT, IS_ARRIVAL, IS_PUTAWAY, IS_QC, IS_PREQC, IS_PTQC, IS_PALLETIZED, WH_ID, EXECUTE_SEQ_NO)"
                  + " VALUES (@flow, @o, 'IP01', 'Y', 'Y', 'Y', 'Y', 'Y', 'Y', 'N', 'Y', 'N', 'N', 'N', 'N', @wh, 1)", new { flow, o = data.Owner, wh = Warehouse });
             foreach (var step in new[] { 10, 40, 60, 150 })

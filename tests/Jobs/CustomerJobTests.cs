@@ -659,6 +659,33 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K20_IXNOREX_a_transfer_batch_saves_its_lines_on_a_transfer_of_the_batch_and_adds_their_qty()
+        {
+            NumberRule("INV_TRANSFER_BATCH", "TB");
+            NumberRule("INV_TRANSFER", "IT");
+            await SysCodes(host.Client, "TransferStatus", 10, 20, 60, 150);
+            var data = await OutboundData.Create(host);
+            await data.Stock(5);
+            SkuLotTemplate(data);
+            Exec("UPDATE owner SET SKU_OWNER_ID = OWNER_ID WHERE OWNER_ID = @o", new { o = data.Owner });
+            var to = "M" + data.Loc;
+            Exec("INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, VOLUME, Y_COORD) VALUES (@to, @to, 'Y', 'OK', 0, 0)", new { to });
+            object Line(string sku, string lot, string lpn, decimal qty) => new { OWNER_ID = data.Owner, SKU_OWNER_ID = data.Owner, SKU_ID = sku, PACK_ID = data.Pack, UOM_ID = "EA", FROM_LOT = lot,
+                FROM_LOC = data.Loc, FROM_LPN_ID = lpn, FROM_CASE_ID = "*", TO_LOC = to, TO_LPN_ID = lpn, TO_CASE_ID = "*", TRANSFER_QTY = qty };
+            var batch = (string)await Post("InvTransferBatchService/Create", new { OMS_TRANSFER_ID = Key("OMS") });
+            object[] Save(string id) => new object[] { new { method = "Init", args = new { transferBatchId = id } },
+                new { method = "SaveInvTransferInfoDetail", args = new { details = new[] { Line(data.Sku, data.Lot, data.Lpn, 2), Line(data.Sku2, data.Lot2, data.Lpn2, 1) } } } };
+
+            await Post("InvTransferBatchService", Save(batch));
+
+            var lines = Rows("SELECT t.OWNER_ID, t.TRANSFER_STATUS_SC, d.SKU_ID, d.FROM_LPN_ID, d.TO_LOC, d.TRANSFER_QTY FROM inv_transfer t JOIN inv_transfer_detail d ON d.TRANSFER_ID = t.TRANSFER_ID WHERE t.EXTERNAL_TRANSFER_ID = @batch ORDER BY d.LINE_ID", new { batch });
+            Assert.Equal(new[] { (data.Sku, data.Lpn, 2m), (data.Sku2, data.Lpn2, 1m) }, lines.ConvertAll(l => ((string)l["SKU_ID"], (string)l["FROM_LPN_ID"], (decimal)l["TRANSFER_QTY"])));
+            Assert.All(lines, l => Assert.Equal((data.Owner, to), ((string)l["OWNER_ID"], (string)l["TO_LOC"])));
+            Assert.Equal(3m, (decimal)Scalar("SELECT TOTAL_TRANSFER_BATCH_QTY FROM inv_transfer_batch WHERE TRANSFER_BATCH_ID = @batch", new { batch }));
+            Assert.NotNull(await Refusal("InvTransferBatchService", Save("X" + batch)));
+        }
+
+        [Fact]
         public async Task K21_AreaUseCartonSetting_routes_are_saved_with_their_area_and_packaging_and_a_route_twice_is_refused()
         {
             var (from, to) = (Key("F"), Key("T"));
