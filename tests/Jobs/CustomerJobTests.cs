@@ -76,6 +76,21 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K1_SolnoRen_auto_waving_refuses_a_zone_without_locations_an_unknown_template_and_one_that_stocks_up()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(5);
+            var template = await data.WaveTemplate("ORDER");
+            var zone = "Z" + data.Run;
+            Exec("UPDATE location SET ZONE_ID = @zone WHERE LOC = @loc; UPDATE wave_template SET ROW_VERSION = 'V1', WAVE_GENERATE_TIME = '50' WHERE WAVE_TEMPLATE_ID = @template", new { zone, loc = data.Loc, template });
+            const string job = "AutoGeneratingWaveOrderAndStockup/Execute";
+
+            Assert.Contains("X" + zone, await Refusal(job, new { WAVE_TEMPLATE = template, ZONE_ID = "X" + zone }));
+            Assert.Equal("请配置波次模板(新)", await Refusal(job, new { WAVE_TEMPLATE = "X" + template, ZONE_ID = zone }));
+            Assert.Equal("请配置波次生成时机为: 只组播不备货的波次模板", await Refusal(job, new { WAVE_TEMPLATE = template, ZONE_ID = zone }));
+        }
+
+        [Fact]
         public async Task K2_Lorrovex_fqc_check_confirms_a_weighed_case_and_its_tally_work_order_once()
         {
             var (order, plan) = WeighedTallyWorkOrder(5);
@@ -103,6 +118,25 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(("散装", 80m, 1m, 80m), ((string)costs[1]["COST_TYPE"], (decimal)costs[1]["UNIT_PRICE"], (decimal)costs[1]["TOTAL_GROSS_WEIGHT_TON"], (decimal)costs[1]["AMOUNT_PRICE"]));
             Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM shipping_detail_udf WHERE SHIPPING_ORDER_ID = @order AND SOD_UDF12 = 'Y'", new { order }));
             Assert.Equal("未获取到满足条件的明细", (string)await Post("DALBEDEXService/SaveSkuMaterialCostCreate", create));
+        }
+
+        [Fact]
+        public async Task K3_DALBEDEX_receiving_by_pallet_receives_the_line_on_each_pallet_and_answers_its_putaway_location()
+        {
+            var goods = NewGoodsOfTwo();
+            PutawayRule(goods);
+            ReceivedIntoPutaway(goods);
+            var (first, second) = (Key("LA"), Key("LB"));
+            var receipt = (string)Assert.Single((JArray)await Post("ReceiptAppService/CreateReceiptAsPossible", new { editDTOs = new[] { new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual",
+                ReceiptDetailList = new[] { new { SKU_ID = goods.Sku, EXPECTED_QTY = 4m, UOM_ID = "EA", LPN_ID = first }, new { SKU_ID = goods.Sku2, EXPECTED_QTY = 3m, UOM_ID = "EA", LPN_ID = second } } } } }))["DATA_ID"];
+
+            Assert.Equal(goods.Loc, (string)await Post("DALBEDEXService/ReceivingReceiptLpnDetail", new { LPN = first, Qty = 4m, RECRIPT_TYPE = "3" }));
+            Assert.Equal(goods.Loc, (string)await Post("DALBEDEXService/ReceivingReceiptLpnDetail", new { LPN = second, Qty = 3m, RECRIPT_TYPE = "3" }));
+
+            var lines = Rows("SELECT d.RECEIVED_QTY, d.RECEIPT_STATUS_SC, h.LPN_ID, h.LOC FROM receipt_detail d JOIN receipt_detail_history h ON h.RECEIPT_ID = d.RECEIPT_ID AND h.RECEIPT_LINE_ID = d.LINE_ID WHERE d.RECEIPT_ID = @receipt ORDER BY d.LINE_ID", new { receipt });
+            Assert.Equal(new[] { (4m, 40, first, goods.Dock), (3m, 40, second, goods.Dock) }, lines.ConvertAll(l => ((decimal)l["RECEIVED_QTY"], Convert.ToInt32(l["RECEIPT_STATUS_SC"]), (string)l["LPN_ID"], (string)l["LOC"])));
+            Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM putaway_detail WHERE RECEIPT_ID = @receipt AND PT_STATUS_SC = 10", new { receipt }));
+            Assert.Equal("未找到需要收货的明细", await Refusal("DALBEDEXService/ReceivingReceiptLpnDetail", new { LPN = first, Qty = 4m, RECRIPT_TYPE = "3" }));
         }
 
         [Fact]
@@ -189,6 +223,25 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal("Y", row["IS_ACTIVE"]);
             Assert.Equal("Y", row["RECEIVING_FROZEN"]);
             Assert.Contains(value, await Refusal("SonyService/SaveMachiningConditionList", new { MAINTENANCE_TYPE = "SKU", MAINTENANCE_VALUE = value }));
+        }
+
+        [Fact]
+        public async Task K8_SonySIH_a_batch_of_two_orders_sharing_a_new_sku_stores_each_order_and_the_sku_once()
+        {
+            var data = await OutboundData.Create(host);
+            Exec("UPDATE owner_op_setting SET IS_SO = 'N', IS_OMS = 'N', IS_EDI = 'N', IS_IMPORT = 'N' WHERE OWNER_ID = @o", new { o = data.Owner });
+            NumberRule("SHIPPING_ORDER", "SO");
+            var (shared, other) = ("X" + data.Run, "Y" + data.Run);
+            object Order(string external, params (string sku, decimal qty)[] lines) => new { EXTERNAL_ORDER_ID = external, OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType, ShippingOrderDetailList = lines.Select(l => new { SKU_ID = l.sku, ORDER_QTY = l.qty }) };
+            var batch = new[] { Order("a" + data.Run, (shared, 2m), (other, 3m)), Order("b" + data.Run, (shared, 4m)) };
+
+            Assert.All((JArray)await Post("SonySIHService/BatchSaveShippingOrders", new { datas = batch }), r => Assert.Equal("Y", (string)r["IS_OK"]));
+
+            var lines = Rows("SELECT o.EXTERNAL_ORDER_ID, o.ORDER_STATUS_SC, d.SKU_ID, d.PACK_ID, d.ORDER_QTY FROM shipping_order o JOIN shipping_order_detail d ON d.SHIPPING_ORDER_ID = o.SHIPPING_ORDER_ID WHERE o.OWNER_ID = @o ORDER BY o.EXTERNAL_ORDER_ID, d.LINE_ID", new { o = data.Owner });
+            Assert.Equal(new[] { ("A" + data.Run, shared, 2m), ("A" + data.Run, other, 3m), ("B" + data.Run, shared, 4m) }, lines.ConvertAll(l => ((string)l["EXTERNAL_ORDER_ID"], (string)l["SKU_ID"], (decimal)l["ORDER_QTY"])));
+            Assert.All(lines, l => Assert.Equal((10, (string)l["SKU_ID"]), (Convert.ToInt32(l["ORDER_STATUS_SC"]), (string)l["PACK_ID"])));
+            Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM sku WHERE OWNER_ID = @o AND SKU_ID = @shared AND PACK_ID = @shared", new { o = data.Owner, shared }));
+            Assert.Equal("数据不允许覆盖", (string)Assert.Single((JArray)await Post("SonySIHService/BatchSaveShippingOrders", new { datas = batch.Take(1) }))["ERROR_MSG"]);
         }
 
         [Fact]
@@ -333,6 +386,27 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K14_Mivirio_a_finished_outbound_task_flags_its_pallet_and_a_finished_count_return_task_completes()
+        {
+            var key = Key("");
+            NumberRule("DEVICE_INTERACTIVE_TASK", "DT");
+            var (counted, shipped) = ("PA" + key, "PB" + key);
+            Exec("INSERT INTO lpn (LPN_ID, LPN_UDF6) VALUES (@counted, @key), (@shipped, @key)", new { counted, shipped, key });
+            async Task<string> DeviceTask(string equipment, string lpn) => (string)await Post("DeviceTaskAppService/CreateUdfDeviceTask",
+                new { task = new { TASK_TYPE = "Carry", ORDER_ID = key, DEVICE_TYPE = equipment }, taskDetails = new[] { new { LOC = "L1", TO_LOC = "L2", LPN_ID = lpn, QTY = 1m } } });
+            var tasks = new[] { await DeviceTask("盘点回库", counted), await DeviceTask("出库", shipped) };
+            Assert.Contains(tasks[0], await Refusal("MivirioService/AfterDeviceTaskComplete", new { taskId = tasks[0] }));
+
+            foreach (var status in new[] { "SendToDeviceSucceed", "Succeed" })
+                await Post("DeviceTaskAppService/SendDeviceTaskResult", new { taskIDs = tasks, status, responseMessage = status });
+            foreach (var task in tasks)
+                await Post("MivirioService/AfterDeviceTaskComplete", new { taskId = task });
+
+            Assert.Equal("Y", Scalar("SELECT LPN_UDF3 FROM lpn WHERE LPN_ID = @shipped", new { shipped }));
+            Assert.Null(Scalar("SELECT LPN_UDF3 FROM lpn WHERE LPN_ID = @counted", new { counted }));
+        }
+
+        [Fact]
         public async Task K15_Dalvavex_each_order_line_takes_the_first_sku_of_its_substitute_group_and_keeps_its_own_in_the_udf()
         {
             var data = await OutboundData.Create(host);
@@ -367,6 +441,28 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(goods.Owner, Scalar("SELECT OWNER_ID FROM lot_attribute WHERE LOT = @lot", new { lot }));
             var none = new { Items = new[] { new { Field = "LOC", Method = "Equal", Value = "X" + goods.Loc } } };
             Assert.NotNull(await Refusal("DalvavexService/UpdateLotAttributeByQeury", new { filter = none, lotAttribute = new { LOT_ATTR05 = "D05" } }));
+        }
+
+        [Fact]
+        public async Task K15_Dalvavex_a_cross_warehouse_delivery_receives_the_orders_lines_and_ships_them_from_the_receipt()
+        {
+            var data = await OutboundData.Create(host);
+            var order = await data.CreateOrder(3, 2);
+            var dock = CrossWarehouseReceiving(data);
+            InboundData.NumberRule("SHIPPING_PICK_DETAIL", "PK");
+
+            await Post("DalvavexService/CrossWarehouseDelivery", new { id = order });
+
+            var receipt = (string)Scalar("SELECT RECEIPT_ID FROM receipt WHERE EXTERNAL_RECEIPT_ID = @order", new { order });
+            Assert.Equal(new[] { (data.Sku, 3m, 40), (data.Sku2, 2m, 40) }, Rows("SELECT SKU_ID, RECEIVED_QTY, RECEIPT_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receipt ORDER BY LINE_ID", new { receipt })
+                .ConvertAll(l => ((string)l["SKU_ID"], (decimal)l["RECEIVED_QTY"], Convert.ToInt32(l["RECEIPT_STATUS_SC"]))));
+            Assert.Equal(new[] { (3m, 0m, 60), (2m, 0m, 60) }, Rows("SELECT SHIPPED_QTY, PICKED_QTY, ORDER_STATUS_SC FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY LINE_ID", new { order })
+                .ConvertAll(l => ((decimal)l["SHIPPED_QTY"], (decimal)l["PICKED_QTY"], Convert.ToInt32(l["ORDER_STATUS_SC"]))));
+            Assert.Equal(new[] { (dock, 3m), (dock, 2m) }, Rows("SELECT LOC, SHIPPED_QTY FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY ORDER_LINE_ID", new { order }).ConvertAll(p => ((string)p["LOC"], (decimal)p["SHIPPED_QTY"])));
+            Assert.Equal(60, Convert.ToInt32(Scalar("SELECT ORDER_STATUS_SC FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order })));
+            // The received lots went in and out again.
+            Assert.Equal(new[] { 0m, 0m }, Rows("SELECT l.INV_QTY FROM inv_lot l JOIN receipt_detail_history h ON h.LOT = l.LOT WHERE h.RECEIPT_ID = @receipt", new { receipt }).ConvertAll(l => (decimal)l["INV_QTY"]));
+            Assert.Contains(order, await Refusal("DalvavexService/CrossWarehouseDelivery", new { id = order }));
         }
 
         [Fact]
@@ -454,6 +550,26 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K17_SOLTETOR_a_scanned_case_lists_its_open_stockup_lines_and_one_without_any_is_refused()
+        {
+            var data = await OutboundData.Create(host);
+            await data.StockupFlow();
+            // The stock-up rule tracks the pallet, so each stock-up line names the case (LPN) it takes its goods from.
+            Exec("UPDATE stockup_rule SET IS_ACTIVE = 'Y' WHERE STOCKUP_RULE_ID = @r; INSERT INTO stockup_rule_detail (STOCKUP_RULE_ID, FIELD_ID, IS_STOCKUP_TRACKING) VALUES (@r, 'LPN_ID', 'Y')", new { r = "SR" + data.Run });
+            await data.Stock(10);
+            var order = await data.CreateOrder(4, 3);
+            Assert.DoesNotContain((JArray)await data.Post("OutboundInfoService/AutoStockup", new { shippingorderids = order }), r => (string)r["IS_OK"] == "N");
+            object[] Scan(string caseId) => new object[] { new { method = "SetParam", args = new { caseId } }, new { method = "CheckAndGetStockupDetailByCaseId" } };
+
+            foreach (var (caseId, sku, qty) in new[] { (data.Lpn, data.Sku, 4m), (data.Lpn2, data.Sku2, 3m) })
+            {
+                var line = Assert.Single((JArray)await Post("SOLTETORService", Scan(caseId)));
+                Assert.Equal((order, caseId, sku, qty, 0m), ((string)line["SHIPPING_ORDER_ID"], (string)line["LPN_ID"], (string)line["SKU_ID"], (decimal)line["STOCKUP_QTY"], (decimal)line["PICKED_QTY"]));
+            }
+            Assert.Contains("X" + data.Lpn, await Refusal("SOLTETORService", Scan("X" + data.Lpn)));
+        }
+
+        [Fact]
         public async Task K18_TELTETEC_two_pallets_moved_at_once_take_their_stock_to_their_new_location()
         {
             var data = await OutboundData.Create(host);
@@ -461,6 +577,7 @@ namespace SCM.WMS7.Tests.Jobs
             var to = "M" + data.Loc;
             Exec("INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, VOLUME, Y_COORD, LOC_LEVEL) VALUES (@to, @to, 'Y', 'OK', 0, 0, 1)", new { to });
             NumberRule("INV_MOVE", "MV");
+            await SysCodes(host.Client, "MoveStatus", 10, 20, 30, 40, 50, 60, 70, 150);
             object Move(string lpn, string position) => new { LPN_ID = lpn, FROM_POSITION = new { LOC = data.Loc, POSITION = position }, TO_POSITION = new { LOC = to, POSITION = position } };
 
             await Post("TELTETECService/MultipleLpnMove", new { LpnMoveDTOs = new[] { Move(data.Lpn, "1"), Move(data.Lpn2, "2") } });
@@ -501,6 +618,30 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K19_Mitano_the_received_pallets_of_an_orders_device_task_are_pushed_to_the_wcs_at_its_docks()
+        {
+            var goods = NewGoodsOfTwo();
+            var receipt = await ReceiveOnPallets(host.Client, goods);
+            var pallets = Rows("SELECT DISTINCT LPN_ID FROM receipt_detail_history WHERE RECEIPT_ID = @receipt AND SKU_ID = @sku ORDER BY LPN_ID", new { receipt, sku = goods.Sku }).ConvertAll(r => (string)r["LPN_ID"]);
+            var order = await (await OutboundData.Create(host)).CreateOrder(2);
+            NumberRule("DEVICE_INTERACTIVE_TASK", "DT");
+            var dock = goods.Loc;
+            object Line(string lpn) => new { LOC = goods.Dock, TO_LOC = dock, LPN_ID = lpn, ORDER_ID = order, QTY = 2m };
+            await Post("DeviceTaskAppService/CreateUdfDeviceTask", new { task = new { TASK_TYPE = "Carry", ORDER_ID = order }, taskDetails = pallets.Select(Line) });
+            var push = new { shippingOrderId = order, Locs = new[] { dock }, dock = "D1", priority = "1", destination = "OUT" };
+            Assert.Equal("没有可以下发的托盘", await Refusal("MitanoService/PushTaskToWCS", push));
+
+            // The WCS reports the order's task lines received (DeviceExcuteStatus.Received) through the task console.
+            await Post("DeviceTaskAppService/ModifyTaskControlProcess", new { taskOptionsDto = new { OrderId = order, ExcuteStatus = "Received" }, IsSearchOpenStatus = true, IsCheckProcess = false, isReverseProcess = false });
+            var pushed = Assert.Single((JArray)await Post("MitanoService/PushTaskToWCS", push));
+
+            Assert.Equal("Y", (string)pushed["IS_OK"]);
+            Assert.Equal(pallets, ((string)pushed["DATA_ID"]).Split(',').OrderBy(p => p));
+            var udf = Rows("SELECT SO_UDF1, SO_UDF2 FROM shipping_udf WHERE SHIPPING_ORDER_ID = @order", new { order })[0];
+            Assert.Equal((dock, "1"), ((string)udf["SO_UDF1"], (string)udf["SO_UDF2"]));
+        }
+
+        [Fact]
         public async Task K20_IXNOREX_a_transfer_batch_is_created_new_with_its_status_steps_once_per_oms_order()
         {
             NumberRule("INV_TRANSFER_BATCH", "TB");
@@ -515,6 +656,33 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(4L, Scalar("SELECT COUNT(*) FROM inv_transfer_batch_status WHERE ORDER_ID = @id", new { id }));
             Assert.Equal("admin", Scalar("SELECT EXECUTE_BY FROM inv_transfer_batch_status WHERE ORDER_ID = @id AND STATUS = 10", new { id }));
             Assert.Contains("InvTransferServiceNew_00011", await Refusal("InvTransferBatchService/Create", new { OMS_TRANSFER_ID = oms }));
+        }
+
+        [Fact]
+        public async Task K20_IXNOREX_a_transfer_batch_saves_its_lines_on_a_transfer_of_the_batch_and_adds_their_qty()
+        {
+            NumberRule("INV_TRANSFER_BATCH", "TB");
+            NumberRule("INV_TRANSFER", "IT");
+            await SysCodes(host.Client, "TransferStatus", 10, 20, 60, 150);
+            var data = await OutboundData.Create(host);
+            await data.Stock(5);
+            SkuLotTemplate(data);
+            Exec("UPDATE owner SET SKU_OWNER_ID = OWNER_ID WHERE OWNER_ID = @o", new { o = data.Owner });
+            var to = "M" + data.Loc;
+            Exec("INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, VOLUME, Y_COORD) VALUES (@to, @to, 'Y', 'OK', 0, 0)", new { to });
+            object Line(string sku, string lot, string lpn, decimal qty) => new { OWNER_ID = data.Owner, SKU_OWNER_ID = data.Owner, SKU_ID = sku, PACK_ID = data.Pack, UOM_ID = "EA", FROM_LOT = lot,
+                FROM_LOC = data.Loc, FROM_LPN_ID = lpn, FROM_CASE_ID = "*", TO_LOC = to, TO_LPN_ID = lpn, TO_CASE_ID = "*", TRANSFER_QTY = qty };
+            var batch = (string)await Post("InvTransferBatchService/Create", new { OMS_TRANSFER_ID = Key("OMS") });
+            object[] Save(string id) => new object[] { new { method = "Init", args = new { transferBatchId = id } },
+                new { method = "SaveInvTransferInfoDetail", args = new { details = new[] { Line(data.Sku, data.Lot, data.Lpn, 2), Line(data.Sku2, data.Lot2, data.Lpn2, 1) } } } };
+
+            await Post("InvTransferBatchService", Save(batch));
+
+            var lines = Rows("SELECT t.OWNER_ID, t.TRANSFER_STATUS_SC, d.SKU_ID, d.FROM_LPN_ID, d.TO_LOC, d.TRANSFER_QTY FROM inv_transfer t JOIN inv_transfer_detail d ON d.TRANSFER_ID = t.TRANSFER_ID WHERE t.EXTERNAL_TRANSFER_ID = @batch ORDER BY d.LINE_ID", new { batch });
+            Assert.Equal(new[] { (data.Sku, data.Lpn, 2m), (data.Sku2, data.Lpn2, 1m) }, lines.ConvertAll(l => ((string)l["SKU_ID"], (string)l["FROM_LPN_ID"], (decimal)l["TRANSFER_QTY"])));
+            Assert.All(lines, l => Assert.Equal((data.Owner, to), ((string)l["OWNER_ID"], (string)l["TO_LOC"])));
+            Assert.Equal(3m, (decimal)Scalar("SELECT TOTAL_TRANSFER_BATCH_QTY FROM inv_transfer_batch WHERE TRANSFER_BATCH_ID = @batch", new { batch }));
+            Assert.NotNull(await Refusal("InvTransferBatchService", Save("X" + batch)));
         }
 
         [Fact]
