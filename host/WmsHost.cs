@@ -91,6 +91,8 @@ namespace SCM.WMS7.Host
                 container.RegisterType<WmsSysCodeConverter>().As<SCM.Contract.ConvertValue.WMS7.IConvertSysCode>().SingleInstance();
                 container.RegisterType<WmsAttrCodeConverter>().As<SCM.Contract.ConvertValue.WMS7.IConvertAttrCode>().SingleInstance();
                 container.RegisterType<SCM.StandIns.SuitePrivateSysCodeConverter>().As<SCM.Contract.ConvertValue.Configration.IPrivateSysCodeConvert>().SingleInstance();
+                // It keeps the type SetType names, so each resolve gets its own.
+                container.RegisterType<SCM.StandIns.SuiteManufactureProcessConverter>().As<SCM.Contract.ConvertValue.Configration.IConvertManufactureProcesses>().InstancePerDependency();
                 container.RegisterType<SCM.StandIns.ConfigrationBaseInfoService>().As<SCM.Configration.Service.Interface.IBaseInfoService>().SingleInstance();
                 container.RegisterType<SCM.StandIns.EAPHandlerService595>().As<SCM.EAP.ServiceContract.Service.Interface.IEAPHandlerService595>().SingleInstance();
                 container.RegisterType<SCM.TMS7.Service.TMS7Service>().AsSelf().SingleInstance();

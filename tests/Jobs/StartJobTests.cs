@@ -108,6 +108,17 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task B3_a_payable_adjustment_held_in_the_wrap_is_stored()
+        {
+            var client = host.Client;
+            await client.Post("NextNumberGenService/SaveNextNumberGen", new { KEY_NAME = "BILLING_PAYABLE", ALPHA_PREFIX = "AP", LEADING_ZEROS = "Y", TOTAL_LENGTH = 12 });
+            var carrier = Key("CR");
+            var payable = (string)await client.Post("BillingService/SavePayableAjust", new { adjustDTO = new { CHARGE_OBJECT_ID = carrier, CONTRACT_TYPE_SC = "20", TOTAL_RPAYABLE_CHARGE = 12.5m } });
+            Assert.Equal(new[] { $"{carrier}|10|12.5" },
+                await Rows("SELECT CHARGE_OBJECT_ID, STATUS, TOTAL_RPAYABLE_CHARGE FROM billing_payable WHERE PAYABLE_ID = @id", ("@id", payable)));
+        }
+
+        [Fact]
         public async Task K10_a_service_class_parameter_is_the_requests_service()
         {
             // SYDATECService.QcConfirm takes the InboundInfoService that does the confirm: an unknown QC order is

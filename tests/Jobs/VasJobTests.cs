@@ -174,6 +174,59 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(10, Convert.ToInt32(await data.Scalar("SELECT PRODUCE_SCRAP_STATUS_SC FROM produce_scrap WHERE PRODUCE_SCRAP_ID = @id", ("@id", id))));
         }
 
+        [Fact]
+        public async Task V4_an_orders_two_lines_become_requirements_of_the_types_standard_process_and_a_plan_makes_their_vas_order()
+        {
+            var client = host.Client;
+            // Goods of two SKUs whose lot template holds the Pack service's group (G2).
+            var goods = InboundData.NewGoodsOfTwo();
+            InboundData.Exec("INSERT INTO lot_template_detail (LOT_TEMPLATE_ID, LOT_ATTR_FIELD, LOT_ATTR_NO, LOT_ATTR_SEQNO, IS_ACTIVE, LOT_ATTR_WEB_VISIBLE, LOT_ATTR_TYPE, LOT_ATTR_VALUE) "
+                             + "SELECT LOT_TEMPLATE_ID, 'LOT_ATTR02', '02', 2, 'Y', 'Y', '40', 'G2' FROM sku WHERE OWNER_ID = @o AND SKU_ID = @s", new { o = goods.Owner, s = goods.Sku });
+            var flow = "OP" + goods.Owner;
+            Assert.True((bool)await InboundData.Post(client, "OwnerService/SaveOwnerOpFlow", new
+            {
+                OOPS_GUID = flow, OWNER_ID = goods.Owner, WH_ID = "W1", ORDER_TYPE_SC = "SO", IS_ACTIVE = "Y",
+                OpSettingList = new[] { new { OOPS_GUID = flow, EXECUTE_STEP_SC = 20, SEQ_NO = 1m }, new { OOPS_GUID = flow, EXECUTE_STEP_SC = 60, SEQ_NO = 2m } }
+            }));
+            var order = "SO" + goods.Owner;
+            await InboundData.Post(client, "ShippingOrderService/CreateOrder", new
+            {
+                SHIPPING_ORDER_ID = order, OWNER_ID = goods.Owner, ORDER_TYPE_SC = "SO",
+                ShippingOrderDetailList = new[] { new { SKU_ID = goods.Sku, ORDER_QTY = 3m }, new { SKU_ID = goods.Sku2, ORDER_QTY = 4m } }
+            });
+            InboundData.NumberRule("MANUFACTURE_REQUIRED", "MR");
+            InboundData.NumberRule("MANUFACTURE_PLAN", "MP");
+            InboundData.NumberRule("VAS_ORDER", "VO");
+
+            // The type's standard process comes from the configuration centre (Suite:ManufactureTypes: Outbound, PACK).
+            var submitted = (JArray)await InboundData.Post(client, "BaseInfoService/SubmitManufactureRequirement", new { shippingOrderIds = new[] { order } });
+            Assert.Equal("Y", (string)submitted.Single()["IS_OK"]);
+            var required = InboundData.Rows("SELECT MANUFACTURE_REQUIRED_ID, MANUFACTURE_REQUIRED_TYPE_SC, ORDER_LINE_ID, SKU_ID, REQUIREMENT_QTY, MANUFACTURE_STANDARD_PROCESSES FROM manufacture_required WHERE SHIPPING_ORDER_ID = @order ORDER BY ORDER_LINE_ID", new { order });
+            Assert.Equal(new[] { ("Outbound", 1m, goods.Sku, 3m, "PACK"), ("Outbound", 2m, goods.Sku2, 4m, "PACK") },
+                required.Select(r => ((string)r["MANUFACTURE_REQUIRED_TYPE_SC"], (decimal)r["ORDER_LINE_ID"], (string)r["SKU_ID"], (decimal)r["REQUIREMENT_QTY"], (string)r["MANUFACTURE_STANDARD_PROCESSES"])));
+            Assert.Equal("Y", InboundData.Scalar("SELECT IS_PRODUCT_SUBMIT FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order }));
+
+            var line = "PL" + goods.Owner;
+            Assert.Empty((JArray)await InboundData.Post(client, "BaseInfoService/SaveProductLine", new
+            {
+                objectList = new[] { new JObject { ["$type"] = "ProductionLineEditDTO", ["PRODUCTION_LINE_ID"] = line, ["PRODUCTION_LOC"] = goods.Loc, ["COMPLETE_LOC"] = goods.Dock, ["PERWEEK_WORK_DAYS"] = 5 } }
+            }));
+            var requirement = (string)required[0]["MANUFACTURE_REQUIRED_ID"];
+            object Plan(string processes) => new { model = new { MANUFACTURE_REQUIRED_ID = requirement, PLAN_DAY_QTY = 3m, PRODUCTION_LINE_ID = line, MANUFACTURE_PLAN_BEGIN_DATE = DateTime.Today.AddDays(1), MANUFACTURE_PROCESSES = processes } };
+            // A plan without the standard process is refused.
+            var (ok, text) = await InboundData.TryPost(client, "ManufacturePlanService/Create", Plan("LABEL"));
+            Assert.False(ok);
+            Assert.Contains("VAS_000198", text);
+            await InboundData.Post(client, "ManufacturePlanService/Create", Plan("PACK"));
+            var plan = (string)InboundData.Scalar("SELECT MANUFACTURE_PLAN_ID FROM manufacture_plan WHERE MANUFACTURE_REQUIRED_ID = @requirement", new { requirement });
+            await InboundData.Post(client, "ManufacturePlanService/Confirm", new { manufacturePlanId = plan });
+            var vas = (string)InboundData.Scalar("SELECT MANUFACTURE_ORDER_ID FROM manufacture_plan WHERE MANUFACTURE_PLAN_ID = @plan AND MANUFACTURE_PLAN_STATUS_SC = 20", new { plan });
+            Assert.Equal(("PACK", goods.Loc, order), InboundData.Rows("SELECT VAS_CLASS_TYPE, VAS_LOC, SHIPPING_ORDER_ID FROM vas_order WHERE VAS_ORDER_ID = @vas", new { vas })
+                .Select(r => ((string)r["VAS_CLASS_TYPE"], (string)r["VAS_LOC"], (string)r["SHIPPING_ORDER_ID"])).Single());
+            Assert.Equal((goods.Sku, 3m), InboundData.Rows("SELECT SKU_ID, VAS_QTY FROM vas_order_detail WHERE VAS_ORDER_ID = @vas", new { vas })
+                .Select(r => ((string)r["SKU_ID"], (decimal)r["VAS_QTY"])).Single());
+        }
+
         /// <summary>
         /// A disassembly order of 2 of a kit of the goods' owner (BOM: one of Sku, two of Sku2; 2 in stock on the goods'
         /// location), allocated and picked to the goods' dock.

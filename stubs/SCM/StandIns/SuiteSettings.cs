@@ -13,6 +13,7 @@
 //   "BillingPrintSites": [ { "BILLING_PARTY": "BP1", "PRINT_SITE_NO": "PS1", "AUTHORIZED_USERS": "admin" } ],
 //   "Owners":     [ { "OwnerID": "OW1", "OwnerGID": "T1.PUBLIC.OW1", "OwnerName": "..." } ],
 //   "Docks":      [ { "DockId": "D1", "DockName": "..." } ],
+//   "ManufactureTypes": [ { "TYPE": "Outbound", "STANDARD_PROCESSES": "PACK", "LINK": null, "PROCESSES": { "PACK": "..." } } ],
 //   "Urls":       { "Oms": "http://127.0.0.1:5080", "Configration": "http://127.0.0.1:5080" },
 //   "CodeNames":  { "TI": "..." },
 //   "PublicCodes": { "LENGTH_UNIT": { "CM": "..." }, "VOLUME_UNIT": { ... }, "WEIGHT_UNIT": { ... } },
@@ -44,6 +45,8 @@ namespace SCM.StandIns
         public static List<SuiteOwner> Owners { get; set; } = new List<SuiteOwner>();
         /// <summary>The appointment system's docks.</summary>
         public static List<AmsDock> Docks { get; set; } = new List<AmsDock>();
+        /// <summary>The configuration service's manufacture-required types with their processes.</summary>
+        public static List<SuiteManufactureType> ManufactureTypes { get; set; } = new List<SuiteManufactureType>();
         public static Dictionary<string, string> Urls { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Display names of the suite's codes (SCM.CONSTS.GetCnName).</summary>
         public static Dictionary<string, string> CodeNames { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -67,6 +70,7 @@ namespace SCM.StandIns
             BillingPrintSites = section.GetSection("BillingPrintSites").Get<List<SuiteBillingPrintSite>>() ?? new List<SuiteBillingPrintSite>();
             Owners = section.GetSection("Owners").Get<List<SuiteOwner>>() ?? new List<SuiteOwner>();
             Docks = section.GetSection("Docks").Get<List<AmsDock>>() ?? new List<AmsDock>();
+            ManufactureTypes = section.GetSection("ManufactureTypes").Get<List<SuiteManufactureType>>() ?? new List<SuiteManufactureType>();
             Urls = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var url in section.GetSection("Urls").GetChildren())
                 Urls[url.Key] = url.Value;

@@ -1,6 +1,9 @@
+// Stand-in for another system of the suite (SCM.Contract.ConvertValue.Configration), which can't be had: the
+// configuration service's converter of a manufacture-required type to its processes (VAS classes), resolved through
+// the framework's ConvertValueRegister by ManufactureRequiredService and ManufacturePlanService.
 using System.Collections.Generic;
 
-namespace SCM.WMS7.DTO.Api
+namespace SCM.Contract.ConvertValue.Configration
 {
     public interface IConvertManufactureProcesses
     {
