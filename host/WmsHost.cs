@@ -42,7 +42,7 @@ namespace SCM.WMS7.Host
         /// <summary>
         /// The entities that the services hand to their unit of work (UnitOfWork.Notify) go, when it commits, to the
         /// topic subscribers that src/Tools/ServiceRegister.cs registers (ISubscriberTopic: field, system-data and
-        /// billing-field changes), each taking the types it subscribes to, as the framework's unit of work handed
+        /// billing-field changes), each taking the entities of a topic it subscribes to together (a SKU and its rule row are one change), as the framework's unit of work handed
         /// them on; nothing in the tree does.
         /// </summary>
         private static void NotifyTopicSubscribers(object unitOfWork, IWorkContext work, System.Collections.Generic.IReadOnlyList<object> entities)
@@ -50,7 +50,8 @@ namespace SCM.WMS7.Host
             if (work is not IWmsWorkContext unity)
                 return;
             foreach (var subscriber in unity.ResolveAll<SCM.WMS7.Service.Common.Subscriber.ISubscriberTopic>())
-                foreach (var group in entities.GroupBy(Castle.DynamicProxy.ProxyUtil.GetUnproxiedType).Where(g => subscriber.IsTopic(g.Key)))
+                foreach (var group in entities.Where(e => subscriber.IsTopic(Castle.DynamicProxy.ProxyUtil.GetUnproxiedType(e)))
+                             .GroupBy(e => subscriber.Topic(Castle.DynamicProxy.ProxyUtil.GetUnproxiedType(e))))
                     subscriber.Notifies((System.Collections.IList)group.ToList());
         }
 
@@ -90,6 +91,8 @@ namespace SCM.WMS7.Host
                 container.RegisterType<WmsSysCodeConverter>().As<SCM.Contract.ConvertValue.WMS7.IConvertSysCode>().SingleInstance();
                 container.RegisterType<WmsAttrCodeConverter>().As<SCM.Contract.ConvertValue.WMS7.IConvertAttrCode>().SingleInstance();
                 container.RegisterType<SCM.StandIns.SuitePrivateSysCodeConverter>().As<SCM.Contract.ConvertValue.Configration.IPrivateSysCodeConvert>().SingleInstance();
+                // It keeps the type SetType names, so each resolve gets its own.
+                container.RegisterType<SCM.StandIns.SuiteManufactureProcessConverter>().As<SCM.Contract.ConvertValue.Configration.IConvertManufactureProcesses>().InstancePerDependency();
                 container.RegisterType<SCM.StandIns.ConfigrationBaseInfoService>().As<SCM.Configration.Service.Interface.IBaseInfoService>().SingleInstance();
                 container.RegisterType<SCM.StandIns.EAPHandlerService595>().As<SCM.EAP.ServiceContract.Service.Interface.IEAPHandlerService595>().SingleInstance();
                 container.RegisterType<SCM.TMS7.Service.TMS7Service>().AsSelf().SingleInstance();

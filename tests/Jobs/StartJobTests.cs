@@ -100,11 +100,22 @@ namespace SCM.WMS7.Tests.Jobs
         {
             var client = host.Client;
             var generator = Key("LG");
-            Assert.True((bool)await client.Post("NextNumberGenService/SaveNextNumberGen", new { KEY_NAME = generator, ALPHA_PREFIX = "LB", LEADING_ZEROS = "Y", TOTAL_LENGTH = 8 }));
+            Assert.True((bool)await client.Post("NextNumberGenService/SaveNextNumberGen", new { KEY_NAME = generator, ALPHA_PREFIX = generator, LEADING_ZEROS = "Y", TOTAL_LENGTH = 16 }));
             var labels = ((JArray)await client.Post("LabelService/BatchCreateLabel", new { rule = new { LABEL_RULE_ID = generator, LABEL_RULE_TYPE = "SKU", IS_ACTIVE = "Y" }, count = 2 })).Select(l => (string)l).ToList();
             Assert.Equal(labels.Select(l => l + "|SKU"),
                 await Rows("SELECT LABEL_ID, LABEL_TYPE FROM label WHERE LABEL_RULE_ID = @rule ORDER BY LABEL_ID", ("@rule", generator)));
             Assert.Equal(2, labels.Count);
+        }
+
+        [Fact]
+        public async Task B3_a_payable_adjustment_held_in_the_wrap_is_stored()
+        {
+            var client = host.Client;
+            await client.Post("NextNumberGenService/SaveNextNumberGen", new { KEY_NAME = "BILLING_PAYABLE", ALPHA_PREFIX = "AP", LEADING_ZEROS = "Y", TOTAL_LENGTH = 12 });
+            var carrier = Key("CR");
+            var payable = (string)await client.Post("BillingService/SavePayableAjust", new { adjustDTO = new { CHARGE_OBJECT_ID = carrier, CONTRACT_TYPE_SC = "20", TOTAL_RPAYABLE_CHARGE = 12.5m } });
+            Assert.Equal(new[] { $"{carrier}|10|12.5" },
+                await Rows("SELECT CHARGE_OBJECT_ID, STATUS, TOTAL_RPAYABLE_CHARGE FROM billing_payable WHERE PAYABLE_ID = @id", ("@id", payable)));
         }
 
         [Fact]

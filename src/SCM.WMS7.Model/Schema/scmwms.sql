@@ -1741,11 +1741,11 @@ CREATE TABLE IF NOT EXISTS `data_insulate` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `data_insulate_role` (
-  `DI_ID` varchar(64) NULL,
+  `DI_ID` varchar(64) NOT NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `ROLE_ID` varchar(64) NOT NULL,
   `ROLE_NAME` varchar(255) NULL,
-  PRIMARY KEY (`ROLE_ID`)
+  PRIMARY KEY (`DI_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `data_insulate_rule` (
@@ -1761,11 +1761,11 @@ CREATE TABLE IF NOT EXISTS `data_insulate_rule` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `data_insulate_user` (
-  `DI_ID` varchar(64) NULL,
+  `DI_ID` varchar(64) NOT NULL,
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
   `USER_ID` varchar(64) NOT NULL,
   `USER_NAME` varchar(255) NULL,
-  PRIMARY KEY (`USER_ID`)
+  PRIMARY KEY (`DI_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `data_update_setting` (
@@ -8517,7 +8517,7 @@ CREATE TABLE IF NOT EXISTS `receipt_serial_detail` (
   `RECEIPT_SERIAL_UDF7` varchar(255) NULL,
   `RECEIPT_SERIAL_UDF8` varchar(255) NULL,
   `RECEIPT_SERIAL_UDF9` varchar(255) NULL,
-  `SERIAL_GUID` varchar(64) NULL,
+  `SERIAL_GUID` varchar(64) NOT NULL,
   `SERIAL_NO` varchar(64) NULL,
   `SERIAL_STATUS` int NOT NULL DEFAULT 0,
   `SKU_ID` varchar(64) NULL,
@@ -8526,7 +8526,7 @@ CREATE TABLE IF NOT EXISTS `receipt_serial_detail` (
   `UPDATED_BY` varchar(255) NULL,
   `UPDATED_DATE` datetime NULL,
   `WH_ID` varchar(64) NULL,
-  PRIMARY KEY (`RECEIPT_ID`)
+  PRIMARY KEY (`SERIAL_GUID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `receipt_serial_detail_history` (
