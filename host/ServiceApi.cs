@@ -241,9 +241,10 @@ namespace SCM.WMS7.Host
                 result = target.ReturnType.IsGenericType ? resultProperty?.GetValue(task) : null;
             }
             // As an app service commits its work (AppServiceCommon.Commit: the wrap's pending rows and SQL, then the
-            // unit of work, in one transaction); a call outside a warehouse (no sign-in) has no database to save to.
+            // unit of work, in one transaction), when it left work to save; a call outside a warehouse (no sign-in) has no database to save to.
             if (Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser()?.CurDeskWareHouse != null
-                && (Quantum.Framework.UnitOfWorkAttribute.IsUnitOfWork(target) || !AnswersFailure(result)))
+                && (Quantum.Framework.UnitOfWorkAttribute.IsUnitOfWork(target) || !AnswersFailure(result))
+                && context.RequestServices.GetRequiredService<SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext>>().HasPendingWork)
                 SCM.WMS7.Service.Common.ApplicationService.AppServiceCommon.Commit(context.RequestServices.GetRequiredService<Quantum.Framework.IWmsWorkContext>());
             return result;
         }

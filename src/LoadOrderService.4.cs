@@ -319,7 +319,7 @@ namespace SCM.WMS7.Service
             if (loadIdList.Count > 0)
             {
                 var taskCotent = new Common.TaskContextWithWh(_unity);
-                var task = new Task((d) =>
+                var task = new ScopedTask((d) =>
                 {
                     taskCotent.SetTaskContext();
                     this.ReleaseUnusedLocationConverge(d as List<string>);

@@ -47,8 +47,10 @@ namespace SCM.WMS7.Service
         /// <param name="loadIds"></param>
         private void ReleaseUnusedLocationConverge(List<string> loadIds)
         {
-            var coRepository = _unity.Resolve<CrudRepositoryBase>();
-            var uow = _unity.Resolve<UnitOfWork<scmwmsContext>>();
+            // It runs in its background task's own work context (LoadCompleteById), not the request's.
+            var unity = QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>();
+            var coRepository = unity.Resolve<CrudRepositoryBase>();
+            var uow = unity.Resolve<UnitOfWork<scmwmsContext>>();
             var shippingOrderIds = coRepository.GetQueryableByQuery<load_order_detail>(n => loadIds.Contains(n.LOAD_ID)).Select(n => n.SHIPPING_ORDER_ID).Distinct().ToList();
             // Shipping orders with no wave have no wave staging spots and are skipped.
             var shippings = coRepository.GetQueryableByQuery<v_shipping_list>(n => shippingOrderIds.Contains(n.SHIPPING_ORDER_ID) && !string.IsNullOrEmpty(n.WAVE_ID));

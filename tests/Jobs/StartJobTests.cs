@@ -111,7 +111,7 @@ namespace SCM.WMS7.Tests.Jobs
         public async Task B3_a_payable_adjustment_held_in_the_wrap_is_stored()
         {
             var client = host.Client;
-            await client.Post("NextNumberGenService/SaveNextNumberGen", new { KEY_NAME = "BILLING_PAYABLE", ALPHA_PREFIX = "AP", LEADING_ZEROS = "Y", TOTAL_LENGTH = 12 });
+            InboundData.NumberRule("BILLING_PAYABLE", "AP");
             var carrier = Key("CR");
             var payable = (string)await client.Post("BillingService/SavePayableAjust", new { adjustDTO = new { CHARGE_OBJECT_ID = carrier, CONTRACT_TYPE_SC = "20", TOTAL_RPAYABLE_CHARGE = 12.5m } });
             Assert.Equal(new[] { $"{carrier}|10|12.5" },

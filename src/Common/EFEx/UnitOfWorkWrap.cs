@@ -168,6 +168,17 @@ namespace SCM.WMS7.Service.Common.EFEx
         }
 
         /// <summary>
+        /// Whether Commit has anything to write: queued entities, stock rows or SQL, or changes tracked by the contexts
+        /// (the web host commits a served call's work only when there is some).
+        /// </summary>
+        public bool HasPendingWork =>
+            inserts.Values.Any(l => l.Count > 0) || deletes.Values.Any(l => l.Count > 0) || batchDeletes.Count > 0
+            || (invHolds?.Count ?? 0) > 0 || (invTrans?.Count ?? 0) > 0 || (operations?.Count ?? 0) > 0
+            || ExecuteSql.Length > 0 || (ExecuteVersionSql?.Length ?? 0) > 0 || ExecuteTimestampSql.Count > 0
+            || UnitOfWork.DataContext.ChangeTracker.HasChanges()
+            || (InsertAndDeleteUnitOfWork?.DataContext.ChangeTracker.HasChanges() ?? false);
+
+        /// <summary>
         /// Drops all pending work: the queued entities and SQL, and the changes tracked by the
         /// contexts, so nothing of it is written later.
         /// </summary>
