@@ -69,6 +69,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             prepareData.Init(orderIds, orders, processes, processList, tradePartner, transport, udf, null, null, null, null, null, null);
             var allocatableDetails = allOrderDetails.Where(q => (q.ORDER_QTY - q.ALLOCATED_QTY - q.PICKED_QTY - q.SHIPPED_QTY) > 0 && q.ORDER_STATUS_SC != CommonStatus.Closed).GroupBy(n => n.SHIPPING_ORDER_ID).ToDictionary(n => n.Key, n => n.ToArray());
 
+            // The pick takes the order line as the allocation just left it (not saved yet), as
+            // Jalvavia's pick by pallet does: neither reloads it from the database.
+            var options = new ShippingOrderOptions { IsNotReloadDetail = true };
+            allocationProcessor.SetOptions(options);
+            pickProcessor.SetOptions(options);
             allocationProcessor.SetRelatedData(header);
             allocationProcessor.BatchOperations();
             allocationProcessor.SkipStep = OrderOptionStep.Pick;

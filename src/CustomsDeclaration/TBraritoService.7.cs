@@ -44,12 +44,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             UpdateWave(new[] { waveId });
         }
 
-        /// <summary>Recalculates each given wave's status (OutboundCommonMethod.UpdateWaveStatus), skipping empty ids.</summary>
+        /// <summary>
+        /// Recalculates each given wave's status (OutboundCommonMethod.UpdateWaveStatus), skipping empty ids, through
+        /// the current work context: a background task's own, where the picks run it after their request ended.
+        /// </summary>
         private void UpdateWave(IEnumerable<string> waveIds)
         {
+            var unity = Quantum.Framework.QuantumContexts.Context.GetCurrentWorkContxt<IWmsWorkContext>() ?? _unity;
             foreach (var waveId in (waveIds ?? new string[0]).Where(n => !string.IsNullOrEmpty(n)).Distinct())
             {
-                _unity.Resolve<SCM.WMS7.Service.Outbound.OutboundCommonMethod>().UpdateWaveStatus("", waveId, CommonMethod.GetWh(_unity), _unity, true);
+                unity.Resolve<SCM.WMS7.Service.Outbound.OutboundCommonMethod>().UpdateWaveStatus("", waveId, CommonMethod.GetWh(unity), unity, true);
             }
         }
 

@@ -1,4 +1,7 @@
 using System;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
 using static SCM.WMS7.Tests.Jobs.InboundData;
 
 namespace SCM.WMS7.Tests.Jobs
@@ -152,6 +155,43 @@ namespace SCM.WMS7.Tests.Jobs
             ReceivingRules();
             NumberRule("RECEIPT", "RE");
             return dock;
+        }
+
+        /// <summary>
+        /// Orders of one line each (the outbound data's SKU, of qtys) for a customer of their own, waved by a template that
+        /// stocks up by store (WAVE_STOCKUP_MODE STORE, pick then sow, pallets split by location group) and stocked up
+        /// through the wave (WaveStockupService.WaveAutoStockup) onto one pallet, which DistributeStockup makes a shipping
+        /// container of pickMode. Put in first, the settings a user gives: the stock-up rule active and tracking the
+        /// location, a distribute rule, the customer's pallet limits, the pack's case size and weight level, the container
+        /// status codes; the stock's lot is OK, as receiving leaves it. The data, the orders and the container.
+        /// </summary>
+        public static async Task<(OutboundData data, string[] orders, string container)> StoreStockup(HostFixture host, string pickMode, params decimal[] qtys)
+        {
+            var data = await OutboundData.Create(host);
+            await data.StockupFlow();
+            var template = await data.WaveTemplate("STORE");
+            await data.Stock(20);
+            var customer = "C" + data.Run;
+            Exec("UPDATE stockup_rule SET IS_ACTIVE = 'Y' WHERE STOCKUP_RULE_ID = @sr; INSERT INTO stockup_rule_detail (STOCKUP_RULE_ID, FIELD_ID, IS_STOCKUP_TRACKING) VALUES (@sr, 'LOC', 'Y');"
+                 + " UPDATE lot_attribute SET SKU_PROPERTY = 'OK' WHERE LOT = @lot; INSERT INTO distribute_rule (DISTRIBUTE_RULE_ID, IS_ACTIVE) VALUES (@t, 'Y'); INSERT INTO distribute_rule_detail (DISTRIBUTE_RULE_ID, LINE_ID) VALUES (@t, 1);"
+                 + " UPDATE wave_template SET DISTRIBUTE_RULE_ID = @t, WAVE_OPERATION_MODE = 'PICKTHENSOW', IS_LPN_SPLIT = 'Y' WHERE WAVE_TEMPLATE_ID = @t;"
+                 + " INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@customer, @customer, 1000, 1000);"
+                 + " UPDATE pack_detail SET LENGTH = 10, WIDTH = 10, HEIGHT = 10 WHERE PACK_ID = @pack AND PACK_LEVEL = '3';"
+                 + " INSERT INTO pack_detail (PACK_ID, PACK_LEVEL, QTY, PACK_QTY, UOM, UOM_ID, UOM_RATE, WH_ID) VALUES (@pack, '6', 1, 1, 'KG', 'KG', 1, 'T1.W1')",
+                new { sr = "SR" + data.Run, lot = data.Lot, t = template, customer, pack = data.Pack });
+            foreach (var status in new[] { 10, 25, 30, 40, 50, 60 })
+                await data.Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "ShippingContainerStatus", SYS_CODE = status.ToString(), SEQ_NO = status, IS_ACTIVE = "Y" });
+            NumberRule("SHIPPING_CONTAINER", "SC");
+            var orders = new string[qtys.Length];
+            for (var i = 0; i < qtys.Length; i++)
+                orders[i] = (string)await data.Post("ShippingOrderService/CreateOrder", new { SHIPPING_ORDER_ID = Key("SO"), OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType, CUSTOMER_ID = customer,
+                    ShippingOrderDetailList = new[] { new { SKU_ID = data.Sku, ORDER_QTY = qtys[i] } } });
+            await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = orders });
+            var wave = (string)Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order = orders[0] });
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("WaveStockupService/WaveAutoStockup", new { Waveids = new[] { wave } }))["IS_OK"]);
+            var container = (string)Assert.Single(Rows("SELECT DISTINCT TO_LPN_ID FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @order", new { order = orders[0] }))["TO_LPN_ID"];
+            await data.Post("WaveStockupService/DistributeStockup", new { waveId = wave, containerIds = new[] { container }, pickMode });
+            return (data, orders, container);
         }
 
         /// <summary>A new shipping order (the columns its list view reads as numbers set) with lines 1..lines.</summary>

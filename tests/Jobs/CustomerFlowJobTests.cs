@@ -129,22 +129,41 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K17_TBrarito_a_vlm_pick_allocates_and_picks_the_stockup_lines_of_its_container_over_their_orders()
+        {
+            var (data, orders, container) = await CustomerData.StoreStockup(host, "40", 3, 2);
+            var pickInfo = new { OWNER_ID = data.Owner, SKU_ID = data.Sku, TO_LPN_ID = container, PACK_ID = data.Pack, UOM_ID = "EA" };
+
+            Assert.False((bool)await Post("TBraritoService/StockupVLMPick", new { pickInfo, pickedQty = 2 }));
+            Assert.Equal(25, Convert.ToInt32(Scalar("SELECT STATUS FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @container", new { container })));
+            Assert.True((bool)await Post("TBraritoService/StockupVLMPick", new { pickInfo, pickedQty = 3 }));
+
+            foreach (var (order, qty) in new[] { (orders[0], 3m), (orders[1], 2m) })
+            {
+                var line = Rows("SELECT ALLOCATED_QTY, PICKED_QTY, ORDER_STATUS_SC FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @order", new { order })[0];
+                Assert.Equal((0m, qty, 30), (Convert.ToDecimal(line["ALLOCATED_QTY"]), Convert.ToDecimal(line["PICKED_QTY"]), Convert.ToInt32(line["ORDER_STATUS_SC"])));
+                var stockup = Rows("SELECT PICKED_QTY, STOCKUP_STATUS_SC FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @order", new { order })[0];
+                Assert.Equal((qty, 30), (Convert.ToDecimal(stockup["PICKED_QTY"]), Convert.ToInt32(stockup["STOCKUP_STATUS_SC"])));
+                Assert.Equal(qty, Convert.ToDecimal(Scalar("SELECT SUM(PICKED_QTY) FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order AND TO_LPN_ID = @container", new { order, container })));
+            }
+            Assert.Equal(30, Convert.ToInt32(Scalar("SELECT STATUS FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @container", new { container })));
+            Assert.Equal(15m, StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]));
+            Assert.Contains(container, await Refusal("TBraritoService/StockupVLMPick", new { pickInfo, pickedQty = 1 }));
+        }
+
+        [Fact]
         public async Task K17_TBrarito_a_short_pick_closes_the_open_stockup_lines_of_its_container_and_marks_it_picked()
         {
-            var key = Key("");
-            var (order, container, sku) = ("SO" + key, "C" + key, "S" + key);
-            Exec("INSERT INTO shipping_container (SHIPPING_CONTAINER_ID, STATUS) VALUES (@container, 10)", new { container });
-            Exec("INSERT INTO shipping_container_status (GUID, ORDER_ID, STATUS, SEQ_NO) VALUES (@guid, @container, 30, 30)", new { guid = container + "-30", container });
-            Exec("INSERT INTO shipping_stockup_detail (SHIPPING_ORDER_ID, LINE_ID, ORDER_LINE_ID, OWNER_ID, SKU_ID, LOC, TO_LPN_ID, PACK_ID, UOM_ID, STOCKUP_STATUS_SC, STOCKUP_QTY, PICKED_QTY)"
-                 + " VALUES (@order, 1, 1, 'O', @sku, 'L1', @container, 'P', 'EA', 10, 5, 0), (@order, 2, 2, 'O', @sku, 'L1', @container, 'P', 'EA', 25, 4, 1)", new { order, sku, container });
-            var pickInfo = new { OWNER_ID = "O", SKU_ID = sku, LOC = "L1", TO_LPN_ID = container, PACK_ID = "P", UOM_ID = "EA" };
+            var (data, orders, container) = await CustomerData.StoreStockup(host, "40", 3, 2);
+            var pickInfo = new { OWNER_ID = data.Owner, SKU_ID = data.Sku, LOC = data.Loc, TO_LPN_ID = container, PACK_ID = data.Pack, UOM_ID = "EA" };
+            await Post("TBraritoService/StockupVLMPick", new { pickInfo, pickedQty = 1 });
 
             await Post("TBraritoService/StockupShortagePick", pickInfo);
 
-            var lines = Rows("SELECT STOCKUP_STATUS_SC, PICKED_QTY, UPDATED_BY FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY LINE_ID", new { order });
-            Assert.Equal(new[] { 30, 30 }, new[] { Convert.ToInt32(lines[0]["STOCKUP_STATUS_SC"]), Convert.ToInt32(lines[1]["STOCKUP_STATUS_SC"]) });
-            Assert.Equal(new[] { 0m, 1m }, new[] { Convert.ToDecimal(lines[0]["PICKED_QTY"]), Convert.ToDecimal(lines[1]["PICKED_QTY"]) });
-            Assert.Equal("admin", lines[1]["UPDATED_BY"]);
+            var lines = Rows("SELECT STOCKUP_STATUS_SC, PICKED_QTY, UPDATED_BY FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID IN (@a, @b)", new { a = orders[0], b = orders[1] });
+            Assert.All(lines, l => Assert.Equal(30, Convert.ToInt32(l["STOCKUP_STATUS_SC"])));
+            Assert.Equal(new[] { 0m, 1m }, lines.Select(l => Convert.ToDecimal(l["PICKED_QTY"])).OrderBy(q => q));
+            Assert.Equal("admin", lines[0]["UPDATED_BY"]);
             Assert.Equal(30, Convert.ToInt32(Scalar("SELECT STATUS FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @container", new { container })));
             Assert.Equal("没有备货信息", await Refusal("TBraritoService/StockupShortagePick", pickInfo));
         }

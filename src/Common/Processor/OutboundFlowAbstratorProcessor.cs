@@ -160,6 +160,8 @@ namespace SCM.WMS7.Service.Common.Processor
             this.orderDetailOrginalInfos = new Dictionary<shipping_order_detail, object>();
             this.orderInterceptionManager = unity.Resolve<SCM.WMS7.Service.Common.OrderInterception.IOrderInterceptionManager>();
             this.dataProvide = unity.Resolve<SCM.WMS7.Service.Common.OrderInterception.Provide.IOutboundProcessDataProvide>();
+            this.waveRelatedData = unity.Resolve<WaveRelatedData>();
+            this.waveTemplateData = unity.Resolve<CacheWaveTemplateData>();
         }
 
         /// <summary>
