@@ -19,7 +19,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private IWmsWorkContext unity;
         private CrudRepositoryBase repo;
         private UnitOfWorkWrap<scmwmsContext> unitOfWork;
-        private UnitOfWorkWrap<scmwmsContext> UnitOfWork => unitOfWork ??= new UnitOfWorkWrap<scmwmsContext>();
+        // The request's own wrap, so a caller that holds its commits back (ProhibitCommit) holds these too.
+        private UnitOfWorkWrap<scmwmsContext> UnitOfWork => unitOfWork ??= unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
         private BaseService baseService;
         private BaseService BaseService => baseService ??= new BaseService();
         tt_dalbedex_quality quality;

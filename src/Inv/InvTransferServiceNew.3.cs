@@ -367,7 +367,7 @@ namespace SCM.WMS7.Service.Inv
 
         private void UpdateDetailAllocate(inv_transfer_detail detail, decimal allocatedQty)
         {
-            detail.TRANSFER_ALLOCATED_QTY = detail.TRANSFER_ALLOCATED_QTY + allocatedQty;
+            detail.TRANSFER_ALLOCATED_QTY = detail.TRANSFER_ALLOCATED_QTY.GetValueOrDefault() + allocatedQty;
             // Allocation never downgrades a line that is already part or fully confirmed.
             if (detail.TRANSFER_STATUS_SC.IsNotIn
                 (InvTransferStatus.PartConfirmed, InvTransferStatus.Confirmed
@@ -386,9 +386,9 @@ namespace SCM.WMS7.Service.Inv
         {
             // Confirming moves quantity from allocated to confirmed. The sum of the two stays the
             // same.
-            detail.TRANSFER_ALLOCATED_QTY = detail.TRANSFER_ALLOCATED_QTY - confirmQty;
+            detail.TRANSFER_ALLOCATED_QTY = detail.TRANSFER_ALLOCATED_QTY.GetValueOrDefault() - confirmQty;
 
-            detail.TRANSFER_CONFIRM_QTY = detail.TRANSFER_CONFIRM_QTY + confirmQty;
+            detail.TRANSFER_CONFIRM_QTY = detail.TRANSFER_CONFIRM_QTY.GetValueOrDefault() + confirmQty;
 
             // A line is Confirmed only when the confirmed quantity equals TRANSFER_QTY. Any other
             // amount gives PartConfirmed.

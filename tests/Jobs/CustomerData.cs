@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -192,6 +194,25 @@ namespace SCM.WMS7.Tests.Jobs
             var container = (string)Assert.Single(Rows("SELECT DISTINCT TO_LPN_ID FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @order", new { order = orders[0] }))["TO_LPN_ID"];
             await data.Post("WaveStockupService/DistributeStockup", new { waveId = wave, containerIds = new[] { container }, pickMode });
             return (data, orders, container);
+        }
+
+        /// <summary>
+        /// Lots of the goods' SKU received through the host (unpalletized goods: a manual PO receipt created, arrived and
+        /// received): factory F1, team T1, machine M1, produced 2026-12-01, product property OK, one lot per pallet period
+        /// (LOT_ATTR06 to LOT_ATTR07) of the given (start, qty), each ten days long; the lot template keeps these
+        /// attributes, as a DALBEDEX quality notice matches stock by them. The receipt.
+        /// </summary>
+        public static async Task<string> QualityLots(HttpClient client, Goods goods, params (DateTime start, decimal qty)[] lots)
+        {
+            foreach (var (field, no) in new[] { ("LOT_ATTR02", 2), ("LOT_ATTR03", 3), ("LOT_ATTR06", 6), ("LOT_ATTR07", 7), ("PRODUCE_DATE", 11), ("SKU_PROPERTY", 12) })
+                Exec("INSERT INTO lot_template_detail (LOT_TEMPLATE_ID, LOT_ATTR_FIELD, LOT_ATTR_NO, LOT_ATTR_SEQNO, LOT_ATTR_MANDATORY_KEY, LOT_ATTR_MANDATORY_IN, IS_ACTIVE, LOT_ATTR_WEB_VISIBLE)"
+                     + " SELECT LOT_TEMPLATE_ID, @field, @no, @no, 'Y', 'N', 'Y', 'N' FROM sku WHERE OWNER_ID = @o AND SKU_ID = @s", new { field, no = no.ToString("00"), o = goods.Owner, s = goods.Sku });
+            var receipt = (string)Assert.Single((JArray)await Post(client, "ReceiptAppService/CreateReceiptAsPossible", new { editDTOs = new[] { new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual",
+                ReceiptDetailList = lots.Select(l => new { SKU_ID = goods.Sku, EXPECTED_QTY = l.qty, UOM_ID = "EA", LOT_ATTR01 = "F1", LOT_ATTR02 = "T1", LOT_ATTR03 = "M1", PRODUCE_DATE = new DateTime(2026, 12, 1),
+                    SKU_PROPERTY = "OK", LOT_ATTR06 = l.start.ToString("yyyy-MM-dd"), LOT_ATTR07 = l.start.AddDays(9).ToString("yyyy-MM-dd") }) } } }))["DATA_ID"];
+            await Post(client, "ArrivalService/BatchExecute", new { datas = new[] { new { RECEIPT_ID = receipt } } });
+            Assert.Equal("Y", (string)Assert.Single((JArray)await Post(client, "ReceiptReceivingAppService/AutoReceivingAsPossible", new { receiptId = receipt }))["IS_OK"]);
+            return receipt;
         }
 
         /// <summary>A new shipping order (the columns its list view reads as numbers set) with lines 1..lines.</summary>

@@ -140,6 +140,32 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K3_DALBEDEX_a_quality_notice_lists_the_received_lots_of_its_period_and_its_confirm_transfers_them_to_qc()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            await QualityLots(host.Client, goods, (new DateTime(2026, 12, 1), 4m), (new DateTime(2026, 12, 5), 3m), (new DateTime(2026, 12, 20), 2m));
+            await SysCodes(host.Client, "TransferStatus", 10, 20, 60, 150);
+            NumberRule("INV_TRANSFER", "TF");
+            const string service = "SCM.WMS7.Service.CustomsDeclaration.DALBEDEX.";
+            var id = Key("QA");
+            var notice = new { QUALITY_ID = id, ORDER_TYPE = "QT", FACTORY = "F1", PRODUCTION_TEAM = "T1", MACHINE_NUMBER = "M1", ORDER_STATUS_SC = "10", QUALITY_STATUS_SC = "10", NOTICE_DATE = DateTime.Today,
+                SKU_ID = goods.Sku, PRODUCE_DATE = new DateTime(2026, 12, 1), START_DATE = new DateTime(2026, 12, 8), END_DATE = new DateTime(2026, 12, 12) };
+            object[] Confirm() => new object[] { new { method = "Init", args = new { id } }, new { method = "ConfirmAsPossible" } };
+
+            await Post(service + "QualityAppService", new object[] { new { method = "Init", args = new { order = notice } }, new { method = "CreateAsPossible" } });
+            await Post(service + "QualityConfirmAppService", Confirm());
+
+            Assert.Equal(("QT", "20"), ((string)Scalar("SELECT ORDER_TYPE FROM tt_dalbedex_quality WHERE QUALITY_ID = @id", new { id }), (string)Scalar("SELECT ORDER_STATUS_SC FROM tt_dalbedex_quality WHERE QUALITY_ID = @id", new { id })));
+            var lines = Rows("SELECT INV_CODE, PRODUCTION_TEAM, MACHINE_NUMBER, LPN_SKU_START_DATE, TRANSFER_QTY, ORDER_STATUS_SC FROM tt_dalbedex_quality_detail WHERE QUALITY_ID = @id ORDER BY LINE_ID", new { id });
+            Assert.Equal(new[] { (new DateTime(2026, 12, 1), 4m), (new DateTime(2026, 12, 5), 3m) }, lines.Select(l => ((DateTime)l["LPN_SKU_START_DATE"], (decimal)l["TRANSFER_QTY"])).OrderBy(l => l.Item1));
+            Assert.All(lines, l => Assert.Equal(("F1", "T1", "M1", "20"), ((string)l["INV_CODE"], (string)l["PRODUCTION_TEAM"], (string)l["MACHINE_NUMBER"], (string)l["ORDER_STATUS_SC"])));
+            var stock = Rows("SELECT a.LOT_ATTR06, a.SKU_PROPERTY, SUM(s.INV_QTY) AS QTY FROM inv_lot_loc_lpn_case s JOIN lot_attribute a ON a.LOT = s.LOT WHERE s.OWNER_ID = @o AND s.INV_QTY > 0 GROUP BY a.LOT_ATTR06, a.SKU_PROPERTY ORDER BY a.LOT_ATTR06", new { o = goods.Owner });
+            Assert.Equal(new[] { ("2026-12-01", "QC", 4m), ("2026-12-05", "QC", 3m), ("2026-12-20", "OK", 2m) }, stock.Select(r => ((string)r["LOT_ATTR06"], (string)r["SKU_PROPERTY"], (decimal)r["QTY"])));
+            Assert.Equal(60, Convert.ToInt32(Scalar("SELECT TRANSFER_STATUS_SC FROM inv_transfer WHERE OWNER_ID = @o", new { o = goods.Owner })));
+            Assert.Equal("质检通知单不是开放状态不能确认", await Refusal(service + "QualityConfirmAppService", Confirm()));
+        }
+
+        [Fact]
         public async Task K4_Garbetro_the_totes_of_a_consolidation_location_are_flagged_done_only_once_all_its_customers_are_completed()
         {
             var key = Key("");
