@@ -168,6 +168,7 @@ namespace SCM.WMS7.Service {
                         // equal to the source fields because the result does not move stock.
                         history = WmsAutoMapper.Mapper.Map<qc_detail, qc_detail_history>(qc_detail);
                         history.GUID = Guid.NewGuid().ToString("N");
+                        history.QC_LINE_ID = qc_detail.LINE_ID;
                         history.STATUS_SC = QcStatus.Processing;
                         history.TO_CASE_ID = history.CASE_ID;
                         history.TO_KEY_LOT = history.KEY_LOT;
@@ -222,6 +223,7 @@ namespace SCM.WMS7.Service {
                         var history = new qc_detail_history();
                         history = WmsAutoMapper.Mapper.Map<qc_detail, qc_detail_history>(qc_detail);
                         history.GUID = Guid.NewGuid().ToString("N");
+                        history.QC_LINE_ID = qc_detail.LINE_ID;
                         history.STATUS_SC = QcStatus.Processing;
                         history.TO_CASE_ID = history.CASE_ID;
                         history.TO_KEY_LOT = history.KEY_LOT;
@@ -284,6 +286,7 @@ namespace SCM.WMS7.Service {
                             var history = new qc_detail_history();
                             history = WmsAutoMapper.Mapper.Map<qc_detail, qc_detail_history>(qc_detail);
                             history.GUID = Guid.NewGuid().ToString("N");
+                            history.QC_LINE_ID = qc_detail.LINE_ID;
                             history.STATUS_SC = QcStatus.Processing;
                             history.TO_CASE_ID = history.CASE_ID;
                             history.TO_KEY_LOT = history.KEY_LOT;

@@ -319,6 +319,37 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K10_SYDATEC_qc_confirm_confirms_the_results_entered_on_a_received_qc_order_and_completes_their_lines()
+        {
+            var goods = NewGoodsOfTwo();
+            NumberRule("QC", "QC");
+            Exec("INSERT INTO qc_rule (QC_RULE_ID, IS_ACTIVE, WH_ID) VALUES (@rule, 'Y', @wh); UPDATE sku_rule SET IS_QC = 'Y', QC_RULE_ID = @rule WHERE OWNER_ID = @o;"
+                 + " INSERT INTO qc_rule_detail (QC_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE, IS_QC, RECEIPT_TYPE_SC, MIN_SKU_QTY, MAX_SKU_QTY, QC_PERCENTAGE, WH_ID) VALUES (@rule, 1, 1, 'Y', 'Y', 'PO', 0, 999999, 100, @wh)",
+                new { rule = "QR" + goods.Sku, wh = Warehouse, o = goods.Owner });
+            var receiptId = await ReceiveOnPallets(host.Client, goods);
+            await Post("ReceiptQcAppService/CreateRecivedQcDetails", new { receiptId });
+            var qcId = (string)Scalar("SELECT QC_ID FROM qc WHERE RECEIPT_ID = @receiptId", new { receiptId });
+            decimal Pallet(string sku) => (decimal)Rows("SELECT LINE_ID FROM qc_detail WHERE QC_ID = @qcId AND SKU_ID = @sku AND QC_QTY = 2 ORDER BY LINE_ID", new { qcId, sku })[0]["LINE_ID"];
+            var (first, second) = (Pallet(goods.Sku), Pallet(goods.Sku2));
+            // The results of a pallet of each SKU (2 good; 1 good and 1 damaged), entered line by line.
+            await Post("InboundInfoService/QcDetailHistorySave", new { id = qcId, lineid = first.ToString(), goodqty = "2", damageqty = "0", IS_SKIP_QC = "", damagereason = "", remark = "" });
+            await Post("InboundInfoService/QcDetailHistorySave", new { id = qcId, lineid = second.ToString(), goodqty = "1", damageqty = "1", IS_SKIP_QC = "", damagereason = "D1", remark = "" });
+            var guids = Rows("SELECT GUID FROM qc_detail_history WHERE QC_ID = @qcId", new { qcId }).Select(r => (string)r["GUID"]).ToArray();
+
+            await Post("SYDATECService/QcConfirm", new { qcId, qcGuIds = guids });
+
+            var results = Rows("SELECT QC_LINE_ID, QC_RESULT_SC, QC_QTY, STATUS_SC, CONFIRM_BY FROM qc_detail_history WHERE QC_ID = @qcId ORDER BY QC_LINE_ID, QC_RESULT_SC", new { qcId });
+            Assert.Equal(new[] { (first, "OK", 2m), (second, "DAMAGE", 1m), (second, "OK", 1m) }.OrderBy(r => r.Item1).ThenBy(r => r.Item2), results.Select(r => ((decimal)r["QC_LINE_ID"], (string)r["QC_RESULT_SC"], (decimal)r["QC_QTY"])));
+            Assert.All(results, r => Assert.Equal((30, "admin"), (Convert.ToInt32(r["STATUS_SC"]), (string)r["CONFIRM_BY"])));
+            var lines = Rows("SELECT LINE_ID, GOOD_QTY, DAMAGE_QTY, QC_STATUS_SC FROM qc_detail WHERE QC_ID = @qcId", new { qcId });
+            Assert.Equal((2m, 0m, 30), lines.Where(l => (decimal)l["LINE_ID"] == first).Select(l => ((decimal)l["GOOD_QTY"], (decimal)l["DAMAGE_QTY"], Convert.ToInt32(l["QC_STATUS_SC"]))).Single());
+            Assert.Equal((1m, 1m, 30), lines.Where(l => (decimal)l["LINE_ID"] == second).Select(l => ((decimal)l["GOOD_QTY"], (decimal)l["DAMAGE_QTY"], Convert.ToInt32(l["QC_STATUS_SC"]))).Single());
+            Assert.Equal(2, lines.Count(l => Convert.ToInt32(l["QC_STATUS_SC"]) == 10));
+            Assert.Equal(20, Convert.ToInt32(Scalar("SELECT QC_STATUS_SC FROM qc WHERE QC_ID = @qcId", new { qcId })));
+            Assert.EndsWith("InboundInfoService_000266", await Refusal("SYDATECService/QcConfirm", new { qcId, qcGuIds = guids }));
+        }
+
+        [Fact]
         public async Task K11_MIVETRO_batch_closing_all_lines_of_an_order_closes_the_order_and_a_started_line_is_refused()
         {
             var external = Key("EXT");
