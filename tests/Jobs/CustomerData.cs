@@ -215,6 +215,19 @@ namespace SCM.WMS7.Tests.Jobs
             return receipt;
         }
 
+        /// <summary>
+        /// A PO receipt of the goods (received straight into putaway: ReceivedIntoPutaway) with a line of each SKU on a
+        /// pallet of its own (4 of Sku on first, 3 of Sku2 on second), received through the host: its putaway lines
+        /// (PT_STATUS_SC 10) name the pallets. The receipt.
+        /// </summary>
+        public static async Task<string> ReceivedPallets(HttpClient client, Goods goods, string first, string second)
+        {
+            var receipt = (string)Assert.Single((JArray)await Post(client, "ReceiptAppService/CreateReceiptAsPossible", new { editDTOs = new[] { new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual",
+                ReceiptDetailList = new[] { new { SKU_ID = goods.Sku, EXPECTED_QTY = 4m, UOM_ID = "EA", LPN_ID = first }, new { SKU_ID = goods.Sku2, EXPECTED_QTY = 3m, UOM_ID = "EA", LPN_ID = second } } } } }))["DATA_ID"];
+            Assert.Equal("Y", (string)Assert.Single((JArray)await Post(client, "ReceiptReceivingAppService/AutoReceivingAsPossible", new { receiptId = receipt }))["IS_OK"]);
+            return receipt;
+        }
+
         /// <summary>A new shipping order (the columns its list view reads as numbers set) with lines 1..lines.</summary>
         public static string ShippingOrder(int lines, string externalOrderId = null)
         {

@@ -663,15 +663,23 @@ namespace SCM.WMS7.Tests.Jobs
         [Fact]
         public async Task K19_Fennoza_a_container_arrival_marks_the_running_putaway_tasks_of_its_location_group()
         {
-            var key = Key("");
-            Exec("INSERT INTO location (LOC, LOC_GROUP) VALUES (@loc, @group)", new { loc = "L" + key, group = "G" + key });
-            Exec("INSERT INTO putaway_task_detail (GUID, LOC, PT_STATUS_SC) VALUES (@running, @loc, 20), (@open, @loc, 10)", new { running = "A" + key, open = "B" + key, loc = "L" + key });
+            var goods = NewGoodsOfTwo();
+            PutawayRule(goods);
+            ReceivedIntoPutaway(goods);
+            var group = Key("G");
+            Exec("UPDATE location SET LOC_GROUP = @group WHERE LOC = @dock", new { group, dock = goods.Dock });
+            var (running, done) = (await ReceivedPallets(host.Client, goods, Key("LA"), Key("LB")), await ReceivedPallets(host.Client, goods, Key("LC"), Key("LD")));
+            await Post("ReceiptPutawayAppService/AutoPutawayAsPossible", new { receiptId = running });
+            foreach (var step in new[] { "ReceiptPutawayAppService/AutoPutawayAsPossible", "ReceiptPutawayAppService/AutoConfirmAsPossible" })
+                await Post(step, new { receiptId = done });
 
-            await Post("FennozaService/UpdatePutawayTaskDetailByContainerCode", new { containerCode = "G" + key });
+            await Post("FennozaService/UpdatePutawayTaskDetailByContainerCode", new { containerCode = group });
 
-            Assert.Contains("Y-箱子到达", (string)Scalar("SELECT PTD_UDF2 FROM putaway_task_detail WHERE GUID = @id", new { id = "A" + key }));
-            Assert.Null(Scalar("SELECT PTD_UDF2 FROM putaway_task_detail WHERE GUID = @id", new { id = "B" + key }));
-            Assert.Contains("G" + key, await Refusal("FennozaService/UpdatePutawayTaskDetailByContainerCode", new { containerCode = "G" + key }));
+            var tasks = Rows("SELECT RECEIPT_ID, PT_STATUS_SC, PTD_UDF2 FROM putaway_task_detail WHERE RECEIPT_ID IN (@running, @done)", new { running, done });
+            Assert.Equal(4, tasks.Count);
+            Assert.All(tasks.Where(t => (string)t["RECEIPT_ID"] == running), t => Assert.Contains("Y-箱子到达", (string)t["PTD_UDF2"]));
+            Assert.All(tasks.Where(t => (string)t["RECEIPT_ID"] == done), t => Assert.Equal((30, null), (Convert.ToInt32(t["PT_STATUS_SC"]), (string)t["PTD_UDF2"])));
+            Assert.Contains(group, await Refusal("FennozaService/UpdatePutawayTaskDetailByContainerCode", new { containerCode = group }));
         }
 
         [Fact]

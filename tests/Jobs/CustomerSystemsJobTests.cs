@@ -68,15 +68,21 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task K19_PELRIREL_the_wcs_confirms_a_pallet_with_putaway_work_and_its_refusal_is_passed_on()
+        public async Task K19_PELRIREL_the_wcs_confirms_a_received_pallet_with_putaway_work_and_its_refusal_is_passed_on()
         {
-            var lpn = Key("").Substring(0, 8);
+            var goods = NewGoodsOfTwo();
+            PutawayRule(goods);
+            CustomerData.ReceivedIntoPutaway(goods);
+            var (first, second) = (Key("").Substring(0, 8), Key("").Substring(0, 8));
             await SubConfig("ReceiptConfirmUrl", At("/Pelrirel/WCS/ReceiptConfirm"));
-            Exec("INSERT INTO putaway_detail (RECEIPT_ID, LINE_ID, RECEIPT_LINE_ID, LPN_ID, PT_STATUS_SC) VALUES (@receipt, 1, 1, @lpn, 10)", new { receipt = Key("R"), lpn });
+            var receipt = await CustomerData.ReceivedPallets(host.Client, goods, first, second);
 
-            await Post("PELRIRELService/ReceiptConfirm", new { lpnId = lpn, inboundPosition = "IN1" });
+            foreach (var lpn in new[] { first, second })
+                await Post("PELRIRELService/ReceiptConfirm", new { lpnId = lpn, inboundPosition = "IN1" });
 
-            Assert.Contains("inbound_position", await Refusal("PELRIRELService/ReceiptConfirm", new { lpnId = lpn, inboundPosition = "" }));
+            Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM putaway_detail WHERE RECEIPT_ID = @receipt AND LPN_ID IN (@first, @second) AND PT_STATUS_SC = 10", new { receipt, first, second }));
+            Assert.Contains("inbound_position", await Refusal("PELRIRELService/ReceiptConfirm", new { lpnId = first, inboundPosition = "" }));
+            Assert.Contains("无上架任务", await Refusal("PELRIRELService/ReceiptConfirm", new { lpnId = "X" + first.Substring(1), inboundPosition = "IN1" }));
         }
 
         [Fact]
