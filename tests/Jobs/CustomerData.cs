@@ -165,7 +165,8 @@ namespace SCM.WMS7.Tests.Jobs
         /// through the wave (WaveStockupService.WaveAutoStockup) onto one pallet, which DistributeStockup makes a shipping
         /// container of pickMode. Put in first, the settings a user gives: the stock-up rule active and tracking the
         /// location, a distribute rule, the customer's pallet limits, the pack's case size and weight level, the container
-        /// status codes; the stock's lot is OK, as receiving leaves it. The data, the orders and the container.
+        /// status codes; the stock's lot takes product property OK (what receiving gives a lot whose template keeps
+        /// SKU_PROPERTY, as QualityLots shows). The data, the orders and the container.
         /// </summary>
         public static async Task<(OutboundData data, string[] orders, string container)> StoreStockup(HostFixture host, string pickMode, params decimal[] qtys)
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using MySqlConnector;
 using Newtonsoft.Json.Linq;
@@ -49,22 +50,33 @@ namespace SCM.WMS7.Tests.Jobs
         [Fact]
         public async Task K19_Mitano_a_count_task_granted_through_the_wcs_gets_its_location_and_puts_the_pallet_in_the_body()
         {
-            var key = Key("");
-            var (count, task, lpn, device) = ("IC" + key, "CT" + key, "L" + key, "D" + key);
+            var goods = NewGoodsOfTwo();
+            await ReceiveOnPallets(host.Client, goods);
             Setting("SYS-Mitano-10004", At("/Mitano/OpenApi"));
-            Exec("INSERT INTO lpn (LPN_ID) VALUES (@lpn)", new { lpn });
-            for (var line = 1; line <= 2; line++)
-            {
-                Exec("INSERT INTO inv_count_detail (INVCOUNT_ID, LINE_ID, INVCOUNT_TASK_ID, DEVICE_INTERACTIVE_TASK_ID, LPN_ID) VALUES (@count, @line, @task, @device, @lpn)",
-                    new { count, line, task, device, lpn });
-                Exec("INSERT INTO device_interactive_task_detail (GUID, DEVICE_INTERACTIVE_TASK_ID, DETAIL_LINE_ID, LPN_ID, EXECUTE_STATUS) VALUES (@guid, @device, @line, @lpn, 1029)",
-                    new { guid = device + "-" + line, device, line, lpn });
-            }
+            NumberRule("INV_COUNT", "CT");
+            NumberRule("INVCOUNT_TASK", "CK");
+            NumberRule("DEVICE_INTERACTIVE_TASK", "DT");
+            await SysCodes(host.Client, "InvCountStatus", 10, 15, 20, 30, 55, 60, 150);
+            // A count of the received pallets, one task per location (the rule's task dimension).
+            var rule = Key("CR");
+            Exec("INSERT INTO inv_count_rule (INVCOUNT_RULE_ID, INV_COUNT_MODE_SC, IS_ACTIVE, TASK_GENERATION_DIMENSION, WH_ID) VALUES (@rule, 'Blind', 'Y', 'LOC', @wh);"
+                 + " INSERT INTO inv_count_rule_detail (INVCOUNT_RULE_ID, SEQ_NO, FIELD_ID, IS_FST_COUNT_TRACKING, IS_REC_COUNT_TRACKING, WH_ID) VALUES (@rule, 1, 'LPN_ID', 'Y', 'Y', @wh)", new { rule, wh = Warehouse });
+            var count = (string)await Post("SCM.WMS7.Service.InvInfoService/CreateInvCount", new { invCountDTO = new { OWNER_ID = goods.Owner, INVCOUNT_RULE_ID = rule, INVCOUNT_TYPE_SC = "PhysicalCount", INVCOUNT_PATTERN_SC = "10" }, constraintList = new object[0], isUsingAllRule = true });
+            await Post("InvCountAppService/GenFirstCountDetail", new { invCountId = count });
+            var lines = Rows("SELECT LINE_ID, INVCOUNT_TASK_ID, LOC, LPN_ID, INV_QTY FROM inv_count_detail WHERE INVCOUNT_ID = @count ORDER BY LINE_ID", new { count });
+            // The device task of the count's pallets, a line per count line.
+            var device = (string)await Post("DeviceTaskAppService/CreateUdfDeviceTask", new { task = new { TASK_TYPE = "Carry", ORDER_ID = count },
+                taskDetails = lines.Select(l => new { LOC = l["LOC"], TO_LOC = l["LOC"], LPN_ID = l["LPN_ID"], ORDER_ID = count, QTY = l["INV_QTY"], DETAIL_LINE_ID = l["LINE_ID"] }) });
+            // What nothing in the tree writes for Mitano: the count lines' device task, and its lines waiting in NoStatus.
+            Exec("UPDATE inv_count_detail SET DEVICE_INTERACTIVE_TASK_ID = @device WHERE INVCOUNT_ID = @count; UPDATE device_interactive_task_detail SET EXECUTE_STATUS = 1029 WHERE DEVICE_INTERACTIVE_TASK_ID = @device", new { device, count });
+            var grant = new { invCountId = count, invCountTaskId = (string)lines[0]["INVCOUNT_TASK_ID"], loc = "OUT1" };
 
-            await Post("MitanoService/InvCountGrant", new { invCountId = count, invCountTaskId = task, loc = "OUT1" });
+            await Post("MitanoService/InvCountGrant", grant);
 
-            Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM device_interactive_task_detail WHERE DEVICE_INTERACTIVE_TASK_ID = @device AND TO_LOC = 'OUT1'", new { device }));
-            Assert.Equal("Body", Scalar("SELECT LPN_LOCATION FROM lpn WHERE LPN_ID = @lpn", new { lpn }));
+            Assert.Equal(4, lines.Count);
+            Assert.Equal(4L, Scalar("SELECT COUNT(*) FROM device_interactive_task_detail WHERE DEVICE_INTERACTIVE_TASK_ID = @device AND TO_LOC = 'OUT1'", new { device }));
+            Assert.Equal("Body", Scalar("SELECT LPN_LOCATION FROM lpn WHERE LPN_ID = @lpn", new { lpn = lines[0]["LPN_ID"] }));
+            Assert.Contains((string)lines[0]["LPN_ID"], await Refusal("MitanoService/InvCountGrant", grant));
         }
 
         [Fact]
