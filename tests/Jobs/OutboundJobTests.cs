@@ -74,7 +74,7 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task O3_an_order_of_two_lines_is_allocated_line_by_line_and_its_cancel_gives_the_stock_back()
+        public async Task O3_an_order_of_two_lines_is_allocated_line_by_line_and_its_cancel_line_by_line_gives_the_stock_back()
         {
             var data = await OutboundData.Create(host);
             var orderId = await data.CreateOrder(5, 8);
@@ -95,6 +95,12 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(8m, StockData.Dec(data.StockLine2(data.Loc)["ALLOCATED_QTY"]));
             Assert.Equal(2, data.Picks(orderId).Length);
 
+            // Cancelling line 2 leaves the order part allocated with its allocation step in progress; then the rest.
+            Assert.Contains((JArray)await data.Post("AllocationAppService/CancelAllocateAsPossible", new { shippingOrderId = orderId, lineIds = new[] { 2m } }), r => (string)r["IS_OK"] == "Y");
+            Assert.Equal(15, await Status(data, orderId));
+            Assert.Equal(20, data.Step(orderId, 20));
+            Assert.Equal(5m, data.Line(orderId, 1, "ALLOCATED_QTY"));
+            Assert.Equal(0m, StockData.Dec(data.StockLine2(data.Loc)["ALLOCATED_QTY"]));
             Assert.Contains((JArray)await data.Post("AllocationAppService/CancelAllocateAsPossible", new { shippingOrderId = orderId }), r => (string)r["IS_OK"] == "Y");
             Assert.Equal(10, await Status(data, orderId));
             Assert.Equal(0m, data.Line(orderId, 1, "ALLOCATED_QTY"));
@@ -124,6 +130,11 @@ namespace SCM.WMS7.Tests.Jobs
 
             Assert.Equal(15, Convert.ToInt32(await data.Scalar("SELECT PACKING_STATUS_SC FROM shipping_packing WHERE SHIPPING_PACKING_ID = @p", ("@p", packingId))));
             Assert.Equal(1, Convert.ToInt32(await data.Scalar("SELECT TOTAL_CARTON_COUNT FROM shipping_packing WHERE SHIPPING_PACKING_ID = @p", ("@p", packingId))));
+            // The list carries its order's owner and the total of its cartons; an unknown order has none.
+            Assert.Equal(data.Owner + "/5.000000", await data.Scalar("SELECT CONCAT(OWNER_ID, '/', TOTAL_PACKING_QTY) FROM shipping_packing WHERE SHIPPING_PACKING_ID = @p", ("@p", packingId)));
+            var (ok, error) = await data.Try("ShippingPackingService/AddPacking", new { SHIPPING_PACKING_ID = packingId + "X", SHIPPING_ORDER_ID = "NO" + orderId });
+            Assert.False(ok);
+            Assert.Contains("ReviewService_000037", (string)error["error"]);
             Assert.Equal(5m, await data.Scalar("SELECT CARTON_QTY FROM shipping_packing_detail WHERE SHIPPING_PACKING_ID = @p AND CARTON_NO = @c", ("@p", packingId), ("@c", carton)));
             Assert.Equal(5m, await data.Scalar("SELECT SUM(PACKING_QTY) FROM shipping_packing_detail_list WHERE CARTON_NO = @c", ("@c", carton)));
         }
@@ -175,6 +186,56 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O4_to_O14_an_order_of_two_lines_goes_from_its_wave_through_pick_review_weighing_and_loading_to_shipping()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var template = await data.WaveTemplate();
+            await data.ReviewFlow();
+            await data.WeightFlow();
+            await data.LoadFlow();
+            var orderId = await data.CreateOrder(2, 1);
+            async Task Stage(int status, int step, decimal qty1, decimal qty2, string column, string loc)
+            {
+                Assert.Equal(status, await Status(data, orderId));
+                Assert.Equal(30, data.Step(orderId, step));
+                Assert.Equal(qty1, StockData.Dec(data.StockLine(loc)?[column]));
+                Assert.Equal(qty2, StockData.Dec(data.StockLine2(loc)?[column]));
+            }
+
+            await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { orderId } });
+            await Stage(20, 20, 2, 1, "ALLOCATED_QTY", data.Loc);
+            var picks = data.Picks(orderId);
+            var toLoc = (string)InboundData.Scalar("SELECT TO_LOC FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick = picks[0] });
+
+            Assert.All((JArray)await data.Post("ShippingPickService/ConfirmPick", new { pickIds = picks }), r => Assert.Equal("Y", (string)r["IS_OK"]));
+            await Stage(30, 30, 2, 1, "PICKED_QTY", toLoc);
+            Assert.Equal(8m, StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]));
+
+            // The review packs each scanned unit into a carton and leaves the order to its next step, the weighing.
+            foreach (var (pick, sku) in new[] { (picks[0], data.Sku), (picks[0], data.Sku), (picks[1], data.Sku2) })
+                Assert.Equal("", (string)await data.Post("ReviewService/SaveOrderSkuReview", new { pickID = pick, cartonType = "", skuBarcode = sku, weightQty = 0m }));
+            await Stage(40, 40, 2, 1, "PICKED_QTY", toLoc);
+            Assert.Equal(0m, data.Order(orderId, "TOTAL_SHIPPED_QTY"));
+
+            foreach (var carton in InboundData.Rows("SELECT CARTON_NO FROM shipping_packing_detail WHERE SHIPPING_ORDER_ID = @orderId", new { orderId }))
+                await data.Post("ShippingOrderReviewAppService/WeightCarton", new { cartonNo = carton["CARTON_NO"], weightInfo = new { Weight = 1.5m, IsWeight = true } });
+            await Stage(42, 42, 2, 1, "PICKED_QTY", toLoc);
+
+            var load = (string)await data.Post("LoadOrderService/AddLoadOrder", new { LOAD_MODE = "20" });
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("LoadOrderService/AddLoadOrderDetails", new { odDto = picks.Select(p => new { LOAD_ID = load, PICK_ID = p }).ToArray(), isCompleteLoad = true }))["IS_OK"]);
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("LoadOrderService/LoadCompleteById", new { loadIds = new[] { load }, loadStatus = "30" }))["IS_OK"]);
+            await Stage(50, 50, 2, 1, "PICKED_QTY", toLoc);
+
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("LoadOrderService/ShippingNew", new { orderIds = new[] { load } }))["IS_OK"]);
+            await Stage(60, 60, 0, 0, "INV_QTY", toLoc);
+            Assert.Equal(2m, data.Line(orderId, 1, "SHIPPED_QTY"));
+            Assert.Equal(1m, data.Line(orderId, 2, "SHIPPED_QTY"));
+            Assert.Equal(8m, StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]));
+            Assert.Equal(9m, StockData.Dec(data.StockLine2(data.Loc)["INV_QTY"]));
+        }
+
+        [Fact]
         public async Task O4_a_wave_run_on_an_order_allocates_it_and_binds_it_to_a_new_wave_of_the_template_once()
         {
             var data = await OutboundData.Create(host);
@@ -200,7 +261,7 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task O7_a_waves_pick_tasks_are_generated_from_the_picks_of_its_two_lines_and_distributed()
+        public async Task O7_a_waves_pick_tasks_are_generated_from_the_picks_of_its_two_lines_distributed_split_assigned_and_cancelled()
         {
             var data = await OutboundData.Create(host);
             await data.Stock(10);
@@ -227,6 +288,20 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Empty((JArray)await data.Post("WavePickTaskService/Distribute", new { ids = new[] { task } }));
             Assert.Equal("20", InboundData.Scalar("SELECT TASK_STATUS FROM wave_pick_task WHERE TASK_ID = @task", new { task }));
             Assert.Equal("N", (string)Assert.Single((JArray)await data.Post("WavePickTaskService/Distribute", new { ids = new[] { task } }))["IS_OK"]);
+
+            // Each task line keeps its order line; line 2 split off to a task of its own, assigned by hand; line 1's
+            // cancel gives back its allocation.
+            var lines = InboundData.Rows("SELECT GUID, ORDER_LINE_ID FROM wave_pick_task_detail WHERE TASK_ID = @task ORDER BY ORDER_LINE_ID", new { task });
+            Assert.Equal(new[] { 1m, 2m }, lines.Select(l => StockData.Dec(l["ORDER_LINE_ID"])));
+            await data.Post("WavePickTaskService", new object[] { new { method = "Init", args = new { taskId = task } }, new { method = "SplitWavePickTaskDetail", args = new { guIds = new[] { lines[1]["GUID"] } } } });
+            var split = (string)InboundData.Scalar("SELECT TASK_ID FROM wave_pick_task_detail WHERE SHIPPING_ORDER_ID = @orderId AND ORDER_LINE_ID = 2", new { orderId });
+            Assert.NotEqual(task, split);
+            await data.Post("WavePickTaskService/ManualAssign", new { taskId = split, userId = "admin" });
+            Assert.Equal("admin", InboundData.Scalar("SELECT ASSIGN_BY FROM wave_pick_task WHERE TASK_ID = @split", new { split }));
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("WaveAppService/CancelWavePickTaskDetail", new { orderInfos = new[] { new { OrderId = task, GuIds = new[] { lines[0]["GUID"] } } } }))["IS_OK"]);
+            Assert.Equal(0m, data.Line(orderId, 1, "ALLOCATED_QTY"));
+            Assert.Equal(0m, StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"]));
+            Assert.Equal(3m, StockData.Dec(data.StockLine2(data.Loc)["ALLOCATED_QTY"]));
         }
 
         [Fact]
@@ -270,6 +345,12 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(7m, data.Order(orderId, "TOTAL_STOCKUP_QTY"));
             Assert.Equal(30m, data.Order(orderId, "STOCKUP_STATUS_SC"));
             Assert.Equal(30, data.Step(orderId, 80));
+            // The rows keep the stock's location and lot, which the rule tracks, and hold that stock from a second order.
+            Assert.Equal(data.Loc + "/" + data.Lot, InboundData.Scalar("SELECT CONCAT(LOC, '/', LOT) FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @orderId AND SKU_ID = @sku", new { orderId, sku = data.Sku }));
+            var second = await data.CreateOrder(8, 8);
+            await data.Post("OutboundInfoService/AutoStockup", new { shippingorderids = second });
+            Assert.Equal(6m, data.Line(second, 1, "STOCKUP_QTY"));
+            Assert.Equal(7m, data.Line(second, 2, "STOCKUP_QTY"));
 
             // Each SKU's stock-up is confirmed into picked pick lines of its order line; the first SKU alone leaves the
             // order part picked, its pick step in progress.
@@ -367,17 +448,24 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task O10_the_scanned_picks_of_two_lines_are_reviewed_into_cartons_and_shipped_as_they_are_reviewed()
+        public async Task O10_the_scanned_picks_of_two_lines_are_reviewed_into_cartons_and_shipped_when_their_review_closes()
         {
             var data = await OutboundData.Create(host);
             await data.ReviewFlow();
             await data.Stock(10);
             var (orderId, picks) = await data.PickedOrder(1, 2);
+            // The barcode of another SKU is refused on a pick.
+            var (wrong, refusal) = await data.Try("ReviewService/SaveOrderSkuReview", new { pickID = picks[0], cartonType = "", skuBarcode = data.Sku2, weightQty = 0m });
+            Assert.False(wrong);
+            Assert.Contains("ReviewService_000062", (string)refusal["error"]);
 
             // Each scan reviews one unit of its pick into a carton of the order's packing list and answers the empty
-            // message on success.
-            foreach (var (pick, sku) in new[] { (picks[0], data.Sku), (picks[1], data.Sku2), (picks[1], data.Sku2) })
+            // message on success; nothing ships before the review closes.
+            foreach (var (pick, sku) in new[] { (picks[0], data.Sku), (picks[1], data.Sku2) })
                 Assert.Equal("", (string)await data.Post("ReviewService/SaveOrderSkuReview", new { pickID = pick, cartonType = "", skuBarcode = sku, weightQty = 0m }));
+            Assert.Equal(0m, data.Order(orderId, "TOTAL_SHIPPED_QTY"));
+            Assert.Equal("", (string)await data.Post("ReviewService/SaveOrderSkuReview", new { pickID = picks[1], cartonType = "", skuBarcode = data.Sku2, weightQty = 0m }));
+            Assert.Equal(3m, StockData.Dec(InboundData.Scalar("SELECT TOTAL_CARTON_COUNT FROM shipping_packing WHERE SHIPPING_ORDER_ID = @orderId", new { orderId })));
             Assert.Equal(1m, data.Line(orderId, 1, "REVIEWED_QTY"));
             Assert.Equal(2m, data.Line(orderId, 2, "REVIEWED_QTY"));
             Assert.Equal(2m, StockData.Dec(InboundData.Scalar("SELECT REVIEWED_QTY FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick = picks[1] })));
@@ -491,6 +579,29 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O16_the_serials_scanned_on_two_picks_ship_with_the_load_they_are_loaded_on()
+        {
+            var data = await OutboundData.Create(host);
+            await data.LoadFlow();
+            await data.Stock(10);
+            await data.Exec("UPDATE sku_rule SET IS_SERIAL = 'Y' WHERE OWNER_ID = @o", ("@o", data.Owner));
+            var (orderId, picks) = await data.PickedOrder(1, 1);
+            var serials = new[] { await data.StockSerial(), await data.StockSerial(true) };
+            for (var i = 0; i < 2; i++)
+                await data.Post("BaseInfoService/SaveShippingSerialDetail", new { pickId = picks[i], serialNos = new[] { serials[i] } });
+            var load = (string)await data.Post("LoadOrderService/AddLoadOrder", new { LOAD_MODE = "20" });
+            await data.Post("LoadOrderService/AddLoadOrderDetails", new { odDto = picks.Select(p => new { LOAD_ID = load, PICK_ID = p }).ToArray(), isCompleteLoad = true });
+            await data.Post("LoadOrderService/LoadCompleteById", new { loadIds = new[] { load }, loadStatus = "30" });
+
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("LoadOrderService/ShippingNew", new { orderIds = new[] { load } }))["IS_OK"]);
+            Assert.Equal(60, await Status(data, orderId));
+            var shipped = InboundData.Rows("SELECT SHIPPING_SERIAL_STATUS, SDH_GUID FROM shipping_serial_detail_history WHERE SHIPPING_ORDER_ID = @orderId", new { orderId });
+            Assert.Equal(2, shipped.Count);
+            Assert.All(shipped, r => { Assert.Equal(30, Convert.ToInt32(r["SHIPPING_SERIAL_STATUS"])); Assert.NotNull(r["SDH_GUID"]); });
+            Assert.Equal(0L, InboundData.Scalar("SELECT COUNT(*) FROM inv_serial WHERE SERIAL_NO IN (@a, @b)", new { a = serials[0], b = serials[1] }));
+        }
+
+        [Fact]
         public async Task O17_a_picked_order_of_two_lines_is_intercepted_cancelled_and_its_goods_moved_back_to_stock_and_a_reviewed_one_undone()
         {
             var data = await OutboundData.Create(host);
@@ -510,19 +621,19 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(10m, StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]));
             Assert.Equal(10m, StockData.Dec(data.StockLine2(data.Loc)["INV_QTY"]));
 
-            // The one-key undo of an order whose first line is reviewed (and so shipped) one unit of two: the
-            // unreviewed picked unit and its allocation go back to stock, the reviewed unit stays shipped.
+            // The one-key undo of an order whose first line is reviewed one unit of two: the unreviewed picked unit and
+            // its allocation go back to stock, the reviewed unit stays picked at the pick location.
             await data.ReviewFlow();
             var (undoId, undoPicks) = await data.PickedOrder(2, 3);
             Assert.Equal("", (string)await data.Post("ReviewService/SaveOrderSkuReview", new { pickID = undoPicks[0], cartonType = "", skuBarcode = data.Sku, weightQty = 0m }));
             Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("OutboundInfoService/OneKeyCancel", new { Orders = new[] { new { OrderId = undoId } } }))["IS_OK"]);
-            Assert.Equal(0m, data.Line(undoId, 1, "PICKED_QTY"));
+            Assert.Equal(1m, data.Line(undoId, 1, "PICKED_QTY"));
             Assert.Equal(0m, data.Line(undoId, 1, "ALLOCATED_QTY"));
-            Assert.Equal(1m, data.Line(undoId, 1, "SHIPPED_QTY"));
+            Assert.Equal(0m, data.Line(undoId, 1, "SHIPPED_QTY"));
             Assert.Equal(3m, data.Line(undoId, 2, "PICKED_QTY"));
-            Assert.Equal(3m, data.Order(undoId, "TOTAL_PICKED_QTY"));
+            Assert.Equal(4m, data.Order(undoId, "TOTAL_PICKED_QTY"));
             Assert.Equal(9m, StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]));
-            Assert.Equal(0m, StockData.Dec(data.StockLine(toLoc)?["PICKED_QTY"]));
+            Assert.Equal(1m, StockData.Dec(data.StockLine(toLoc)?["PICKED_QTY"]));
         }
 
         private static int SerialStatus(string guid)
