@@ -163,8 +163,8 @@ namespace SCM.WMS7.Tests.Jobs
         /// Orders of one line each (the outbound data's SKU, of qtys) for a customer of their own, waved by a template that
         /// stocks up by store (WAVE_STOCKUP_MODE STORE, pick then sow, pallets split by location group) and stocked up
         /// through the wave (WaveStockupService.WaveAutoStockup) onto one pallet, which DistributeStockup makes a shipping
-        /// container of pickMode. Put in first, the settings a user gives: the stock-up rule active and tracking the
-        /// location, a distribute rule, the customer's pallet limits, the pack's case size and weight level, the container
+        /// container of pickMode. Put in first, the settings a user gives (the stock-up rule StockupFlow saves tracks the
+        /// location): a distribute rule, the customer's pallet limits, the pack's case size and weight level, the container
         /// status codes; the stock's lot takes product property OK (what receiving gives a lot whose template keeps
         /// SKU_PROPERTY, as QualityLots shows). The data, the orders and the container.
         /// </summary>
@@ -175,13 +175,12 @@ namespace SCM.WMS7.Tests.Jobs
             var template = await data.WaveTemplate("STORE");
             await data.Stock(20);
             var customer = "C" + data.Run;
-            Exec("UPDATE stockup_rule SET IS_ACTIVE = 'Y' WHERE STOCKUP_RULE_ID = @sr; INSERT INTO stockup_rule_detail (STOCKUP_RULE_ID, FIELD_ID, IS_STOCKUP_TRACKING) VALUES (@sr, 'LOC', 'Y');"
-                 + " UPDATE lot_attribute SET SKU_PROPERTY = 'OK' WHERE LOT = @lot; INSERT INTO distribute_rule (DISTRIBUTE_RULE_ID, IS_ACTIVE) VALUES (@t, 'Y'); INSERT INTO distribute_rule_detail (DISTRIBUTE_RULE_ID, LINE_ID) VALUES (@t, 1);"
+            Exec("UPDATE lot_attribute SET SKU_PROPERTY = 'OK' WHERE LOT = @lot; INSERT INTO distribute_rule (DISTRIBUTE_RULE_ID, IS_ACTIVE) VALUES (@t, 'Y'); INSERT INTO distribute_rule_detail (DISTRIBUTE_RULE_ID, LINE_ID) VALUES (@t, 1);"
                  + " UPDATE wave_template SET DISTRIBUTE_RULE_ID = @t, WAVE_OPERATION_MODE = 'PICKTHENSOW', IS_LPN_SPLIT = 'Y' WHERE WAVE_TEMPLATE_ID = @t;"
                  + " INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@customer, @customer, 1000, 1000);"
                  + " UPDATE pack_detail SET LENGTH = 10, WIDTH = 10, HEIGHT = 10 WHERE PACK_ID = @pack AND PACK_LEVEL = '3';"
                  + " INSERT INTO pack_detail (PACK_ID, PACK_LEVEL, QTY, PACK_QTY, UOM, UOM_ID, UOM_RATE, WH_ID) VALUES (@pack, '6', 1, 1, 'KG', 'KG', 1, 'T1.W1')",
-                new { sr = "SR" + data.Run, lot = data.Lot, t = template, customer, pack = data.Pack });
+                new { lot = data.Lot, t = template, customer, pack = data.Pack });
             foreach (var status in new[] { 10, 25, 30, 40, 50, 60 })
                 await data.Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "ShippingContainerStatus", SYS_CODE = status.ToString(), SEQ_NO = status, IS_ACTIVE = "Y" });
             NumberRule("SHIPPING_CONTAINER", "SC");
