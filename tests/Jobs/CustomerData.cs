@@ -1,4 +1,9 @@
 using System;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
 using static SCM.WMS7.Tests.Jobs.InboundData;
 
 namespace SCM.WMS7.Tests.Jobs
@@ -152,6 +157,75 @@ namespace SCM.WMS7.Tests.Jobs
             ReceivingRules();
             NumberRule("RECEIPT", "RE");
             return dock;
+        }
+
+        /// <summary>
+        /// Orders of one line each (the outbound data's SKU, of qtys) for a customer of their own, waved by a template that
+        /// stocks up by store (WAVE_STOCKUP_MODE STORE, pick then sow, pallets split by location group) and stocked up
+        /// through the wave (WaveStockupService.WaveAutoStockup) onto one pallet, which DistributeStockup makes a shipping
+        /// container of pickMode. Put in first, the settings a user gives (the stock-up rule StockupFlow saves tracks the
+        /// location): a distribute rule, the customer's pallet limits, the pack's case size and weight level, the container
+        /// status codes; the stock's lot takes product property OK (what receiving gives a lot whose template keeps
+        /// SKU_PROPERTY, as QualityLots shows). The data, the orders and the container.
+        /// </summary>
+        public static async Task<(OutboundData data, string[] orders, string container)> StoreStockup(HostFixture host, string pickMode, params decimal[] qtys)
+        {
+            var data = await OutboundData.Create(host);
+            await data.StockupFlow();
+            var template = await data.WaveTemplate("STORE");
+            await data.Stock(20);
+            var customer = "C" + data.Run;
+            Exec("UPDATE lot_attribute SET SKU_PROPERTY = 'OK' WHERE LOT = @lot; INSERT INTO distribute_rule (DISTRIBUTE_RULE_ID, IS_ACTIVE) VALUES (@t, 'Y'); INSERT INTO distribute_rule_detail (DISTRIBUTE_RULE_ID, LINE_ID) VALUES (@t, 1);"
+                 + " UPDATE wave_template SET DISTRIBUTE_RULE_ID = @t, WAVE_OPERATION_MODE = 'PICKTHENSOW', IS_LPN_SPLIT = 'Y' WHERE WAVE_TEMPLATE_ID = @t;"
+                 + " INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@customer, @customer, 1000, 1000);"
+                 + " UPDATE pack_detail SET LENGTH = 10, WIDTH = 10, HEIGHT = 10 WHERE PACK_ID = @pack AND PACK_LEVEL = '3';"
+                 + " INSERT INTO pack_detail (PACK_ID, PACK_LEVEL, QTY, PACK_QTY, UOM, UOM_ID, UOM_RATE, WH_ID) VALUES (@pack, '6', 1, 1, 'KG', 'KG', 1, 'T1.W1')",
+                new { lot = data.Lot, t = template, customer, pack = data.Pack });
+            foreach (var status in new[] { 10, 25, 30, 40, 50, 60 })
+                await data.Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "ShippingContainerStatus", SYS_CODE = status.ToString(), SEQ_NO = status, IS_ACTIVE = "Y" });
+            NumberRule("SHIPPING_CONTAINER", "SC");
+            var orders = new string[qtys.Length];
+            for (var i = 0; i < qtys.Length; i++)
+                orders[i] = (string)await data.Post("ShippingOrderService/CreateOrder", new { SHIPPING_ORDER_ID = Key("SO"), OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType, CUSTOMER_ID = customer,
+                    ShippingOrderDetailList = new[] { new { SKU_ID = data.Sku, ORDER_QTY = qtys[i] } } });
+            await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = orders });
+            var wave = (string)Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order = orders[0] });
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("WaveStockupService/WaveAutoStockup", new { Waveids = new[] { wave } }))["IS_OK"]);
+            var container = (string)Assert.Single(Rows("SELECT DISTINCT TO_LPN_ID FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @order", new { order = orders[0] }))["TO_LPN_ID"];
+            await data.Post("WaveStockupService/DistributeStockup", new { waveId = wave, containerIds = new[] { container }, pickMode });
+            return (data, orders, container);
+        }
+
+        /// <summary>
+        /// Lots of the goods' SKU received through the host (unpalletized goods: a manual PO receipt created, arrived and
+        /// received): factory F1, team T1, machine M1, produced 2026-12-01, product property OK, one lot per pallet period
+        /// (LOT_ATTR06 to LOT_ATTR07) of the given (start, qty), each ten days long; the lot template keeps these
+        /// attributes, as a DALBEDEX quality notice matches stock by them. The receipt.
+        /// </summary>
+        public static async Task<string> QualityLots(HttpClient client, Goods goods, params (DateTime start, decimal qty)[] lots)
+        {
+            foreach (var (field, no) in new[] { ("LOT_ATTR02", 2), ("LOT_ATTR03", 3), ("LOT_ATTR06", 6), ("LOT_ATTR07", 7), ("PRODUCE_DATE", 11), ("SKU_PROPERTY", 12) })
+                Exec("INSERT INTO lot_template_detail (LOT_TEMPLATE_ID, LOT_ATTR_FIELD, LOT_ATTR_NO, LOT_ATTR_SEQNO, LOT_ATTR_MANDATORY_KEY, LOT_ATTR_MANDATORY_IN, IS_ACTIVE, LOT_ATTR_WEB_VISIBLE)"
+                     + " SELECT LOT_TEMPLATE_ID, @field, @no, @no, 'Y', 'N', 'Y', 'N' FROM sku WHERE OWNER_ID = @o AND SKU_ID = @s", new { field, no = no.ToString("00"), o = goods.Owner, s = goods.Sku });
+            var receipt = (string)Assert.Single((JArray)await Post(client, "ReceiptAppService/CreateReceiptAsPossible", new { editDTOs = new[] { new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual",
+                ReceiptDetailList = lots.Select(l => new { SKU_ID = goods.Sku, EXPECTED_QTY = l.qty, UOM_ID = "EA", LOT_ATTR01 = "F1", LOT_ATTR02 = "T1", LOT_ATTR03 = "M1", PRODUCE_DATE = new DateTime(2026, 12, 1),
+                    SKU_PROPERTY = "OK", LOT_ATTR06 = l.start.ToString("yyyy-MM-dd"), LOT_ATTR07 = l.start.AddDays(9).ToString("yyyy-MM-dd") }) } } }))["DATA_ID"];
+            await Post(client, "ArrivalService/BatchExecute", new { datas = new[] { new { RECEIPT_ID = receipt } } });
+            Assert.Equal("Y", (string)Assert.Single((JArray)await Post(client, "ReceiptReceivingAppService/AutoReceivingAsPossible", new { receiptId = receipt }))["IS_OK"]);
+            return receipt;
+        }
+
+        /// <summary>
+        /// A PO receipt of the goods (received straight into putaway: ReceivedIntoPutaway) with a line of each SKU on a
+        /// pallet of its own (4 of Sku on first, 3 of Sku2 on second), received through the host: its putaway lines
+        /// (PT_STATUS_SC 10) name the pallets. The receipt.
+        /// </summary>
+        public static async Task<string> ReceivedPallets(HttpClient client, Goods goods, string first, string second)
+        {
+            var receipt = (string)Assert.Single((JArray)await Post(client, "ReceiptAppService/CreateReceiptAsPossible", new { editDTOs = new[] { new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual",
+                ReceiptDetailList = new[] { new { SKU_ID = goods.Sku, EXPECTED_QTY = 4m, UOM_ID = "EA", LPN_ID = first }, new { SKU_ID = goods.Sku2, EXPECTED_QTY = 3m, UOM_ID = "EA", LPN_ID = second } } } } }))["DATA_ID"];
+            Assert.Equal("Y", (string)Assert.Single((JArray)await Post(client, "ReceiptReceivingAppService/AutoReceivingAsPossible", new { receiptId = receipt }))["IS_OK"]);
+            return receipt;
         }
 
         /// <summary>A new shipping order (the columns its list view reads as numbers set) with lines 1..lines.</summary>

@@ -140,6 +140,32 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K3_DALBEDEX_a_quality_notice_lists_the_received_lots_of_its_period_and_its_confirm_transfers_them_to_qc()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            await QualityLots(host.Client, goods, (new DateTime(2026, 12, 1), 4m), (new DateTime(2026, 12, 5), 3m), (new DateTime(2026, 12, 20), 2m));
+            await SysCodes(host.Client, "TransferStatus", 10, 20, 60, 150);
+            NumberRule("INV_TRANSFER", "TF");
+            const string service = "SCM.WMS7.Service.CustomsDeclaration.DALBEDEX.";
+            var id = Key("QA");
+            var notice = new { QUALITY_ID = id, ORDER_TYPE = "QT", FACTORY = "F1", PRODUCTION_TEAM = "T1", MACHINE_NUMBER = "M1", ORDER_STATUS_SC = "10", QUALITY_STATUS_SC = "10", NOTICE_DATE = DateTime.Today,
+                SKU_ID = goods.Sku, PRODUCE_DATE = new DateTime(2026, 12, 1), START_DATE = new DateTime(2026, 12, 8), END_DATE = new DateTime(2026, 12, 12) };
+            object[] Confirm() => new object[] { new { method = "Init", args = new { id } }, new { method = "ConfirmAsPossible" } };
+
+            await Post(service + "QualityAppService", new object[] { new { method = "Init", args = new { order = notice } }, new { method = "CreateAsPossible" } });
+            await Post(service + "QualityConfirmAppService", Confirm());
+
+            Assert.Equal(("QT", "20"), ((string)Scalar("SELECT ORDER_TYPE FROM tt_dalbedex_quality WHERE QUALITY_ID = @id", new { id }), (string)Scalar("SELECT ORDER_STATUS_SC FROM tt_dalbedex_quality WHERE QUALITY_ID = @id", new { id })));
+            var lines = Rows("SELECT INV_CODE, PRODUCTION_TEAM, MACHINE_NUMBER, LPN_SKU_START_DATE, TRANSFER_QTY, ORDER_STATUS_SC FROM tt_dalbedex_quality_detail WHERE QUALITY_ID = @id ORDER BY LINE_ID", new { id });
+            Assert.Equal(new[] { (new DateTime(2026, 12, 1), 4m), (new DateTime(2026, 12, 5), 3m) }, lines.Select(l => ((DateTime)l["LPN_SKU_START_DATE"], (decimal)l["TRANSFER_QTY"])).OrderBy(l => l.Item1));
+            Assert.All(lines, l => Assert.Equal(("F1", "T1", "M1", "20"), ((string)l["INV_CODE"], (string)l["PRODUCTION_TEAM"], (string)l["MACHINE_NUMBER"], (string)l["ORDER_STATUS_SC"])));
+            var stock = Rows("SELECT a.LOT_ATTR06, a.SKU_PROPERTY, SUM(s.INV_QTY) AS QTY FROM inv_lot_loc_lpn_case s JOIN lot_attribute a ON a.LOT = s.LOT WHERE s.OWNER_ID = @o AND s.INV_QTY > 0 GROUP BY a.LOT_ATTR06, a.SKU_PROPERTY ORDER BY a.LOT_ATTR06", new { o = goods.Owner });
+            Assert.Equal(new[] { ("2026-12-01", "QC", 4m), ("2026-12-05", "QC", 3m), ("2026-12-20", "OK", 2m) }, stock.Select(r => ((string)r["LOT_ATTR06"], (string)r["SKU_PROPERTY"], (decimal)r["QTY"])));
+            Assert.Equal(60, Convert.ToInt32(Scalar("SELECT TRANSFER_STATUS_SC FROM inv_transfer WHERE OWNER_ID = @o", new { o = goods.Owner })));
+            Assert.Equal("质检通知单不是开放状态不能确认", await Refusal(service + "QualityConfirmAppService", Confirm()));
+        }
+
+        [Fact]
         public async Task K4_Garbetro_the_totes_of_a_consolidation_location_are_flagged_done_only_once_all_its_customers_are_completed()
         {
             var key = Key("");
@@ -290,6 +316,37 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal("初检完成", Scalar("SELECT R_UDF3 FROM receipt_udf WHERE RECEIPT_ID = @receipt", new { receipt }));
             var equipment = Rows("SELECT EQUIPMENT_NO, EQUIPMENT_UDF5 FROM receipt_equipment_detail WHERE RECEIPT_ID = @receipt ORDER BY LINE_ID", new { receipt });
             Assert.Equal(new[] { (first, "5"), (second, "3") }, equipment.ConvertAll(e => ((string)e["EQUIPMENT_NO"], (string)e["EQUIPMENT_UDF5"])));
+        }
+
+        [Fact]
+        public async Task K10_SYDATEC_qc_confirm_confirms_the_results_entered_on_a_received_qc_order_and_completes_their_lines()
+        {
+            var goods = NewGoodsOfTwo();
+            NumberRule("QC", "QC");
+            Exec("INSERT INTO qc_rule (QC_RULE_ID, IS_ACTIVE, WH_ID) VALUES (@rule, 'Y', @wh); UPDATE sku_rule SET IS_QC = 'Y', QC_RULE_ID = @rule WHERE OWNER_ID = @o;"
+                 + " INSERT INTO qc_rule_detail (QC_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE, IS_QC, RECEIPT_TYPE_SC, MIN_SKU_QTY, MAX_SKU_QTY, QC_PERCENTAGE, WH_ID) VALUES (@rule, 1, 1, 'Y', 'Y', 'PO', 0, 999999, 100, @wh)",
+                new { rule = "QR" + goods.Sku, wh = Warehouse, o = goods.Owner });
+            var receiptId = await ReceiveOnPallets(host.Client, goods);
+            await Post("ReceiptQcAppService/CreateRecivedQcDetails", new { receiptId });
+            var qcId = (string)Scalar("SELECT QC_ID FROM qc WHERE RECEIPT_ID = @receiptId", new { receiptId });
+            decimal Pallet(string sku) => (decimal)Rows("SELECT LINE_ID FROM qc_detail WHERE QC_ID = @qcId AND SKU_ID = @sku AND QC_QTY = 2 ORDER BY LINE_ID", new { qcId, sku })[0]["LINE_ID"];
+            var (first, second) = (Pallet(goods.Sku), Pallet(goods.Sku2));
+            // The results of a pallet of each SKU (2 good; 1 good and 1 damaged), entered line by line.
+            await Post("InboundInfoService/QcDetailHistorySave", new { id = qcId, lineid = first.ToString(), goodqty = "2", damageqty = "0", IS_SKIP_QC = "", damagereason = "", remark = "" });
+            await Post("InboundInfoService/QcDetailHistorySave", new { id = qcId, lineid = second.ToString(), goodqty = "1", damageqty = "1", IS_SKIP_QC = "", damagereason = "D1", remark = "" });
+            var guids = Rows("SELECT GUID FROM qc_detail_history WHERE QC_ID = @qcId", new { qcId }).Select(r => (string)r["GUID"]).ToArray();
+
+            await Post("SYDATECService/QcConfirm", new { qcId, qcGuIds = guids });
+
+            var results = Rows("SELECT QC_LINE_ID, QC_RESULT_SC, QC_QTY, STATUS_SC, CONFIRM_BY FROM qc_detail_history WHERE QC_ID = @qcId ORDER BY QC_LINE_ID, QC_RESULT_SC", new { qcId });
+            Assert.Equal(new[] { (first, "OK", 2m), (second, "DAMAGE", 1m), (second, "OK", 1m) }.OrderBy(r => r.Item1).ThenBy(r => r.Item2), results.Select(r => ((decimal)r["QC_LINE_ID"], (string)r["QC_RESULT_SC"], (decimal)r["QC_QTY"])));
+            Assert.All(results, r => Assert.Equal((30, "admin"), (Convert.ToInt32(r["STATUS_SC"]), (string)r["CONFIRM_BY"])));
+            var lines = Rows("SELECT LINE_ID, GOOD_QTY, DAMAGE_QTY, QC_STATUS_SC FROM qc_detail WHERE QC_ID = @qcId", new { qcId });
+            Assert.Equal((2m, 0m, 30), lines.Where(l => (decimal)l["LINE_ID"] == first).Select(l => ((decimal)l["GOOD_QTY"], (decimal)l["DAMAGE_QTY"], Convert.ToInt32(l["QC_STATUS_SC"]))).Single());
+            Assert.Equal((1m, 1m, 30), lines.Where(l => (decimal)l["LINE_ID"] == second).Select(l => ((decimal)l["GOOD_QTY"], (decimal)l["DAMAGE_QTY"], Convert.ToInt32(l["QC_STATUS_SC"]))).Single());
+            Assert.Equal(2, lines.Count(l => Convert.ToInt32(l["QC_STATUS_SC"]) == 10));
+            Assert.Equal(20, Convert.ToInt32(Scalar("SELECT QC_STATUS_SC FROM qc WHERE QC_ID = @qcId", new { qcId })));
+            Assert.EndsWith("InboundInfoService_000266", await Refusal("SYDATECService/QcConfirm", new { qcId, qcGuIds = guids }));
         }
 
         [Fact]
@@ -606,15 +663,23 @@ namespace SCM.WMS7.Tests.Jobs
         [Fact]
         public async Task K19_Fennoza_a_container_arrival_marks_the_running_putaway_tasks_of_its_location_group()
         {
-            var key = Key("");
-            Exec("INSERT INTO location (LOC, LOC_GROUP) VALUES (@loc, @group)", new { loc = "L" + key, group = "G" + key });
-            Exec("INSERT INTO putaway_task_detail (GUID, LOC, PT_STATUS_SC) VALUES (@running, @loc, 20), (@open, @loc, 10)", new { running = "A" + key, open = "B" + key, loc = "L" + key });
+            var goods = NewGoodsOfTwo();
+            PutawayRule(goods);
+            ReceivedIntoPutaway(goods);
+            var group = Key("G");
+            Exec("UPDATE location SET LOC_GROUP = @group WHERE LOC = @dock", new { group, dock = goods.Dock });
+            var (running, done) = (await ReceivedPallets(host.Client, goods, Key("LA"), Key("LB")), await ReceivedPallets(host.Client, goods, Key("LC"), Key("LD")));
+            await Post("ReceiptPutawayAppService/AutoPutawayAsPossible", new { receiptId = running });
+            foreach (var step in new[] { "ReceiptPutawayAppService/AutoPutawayAsPossible", "ReceiptPutawayAppService/AutoConfirmAsPossible" })
+                await Post(step, new { receiptId = done });
 
-            await Post("FennozaService/UpdatePutawayTaskDetailByContainerCode", new { containerCode = "G" + key });
+            await Post("FennozaService/UpdatePutawayTaskDetailByContainerCode", new { containerCode = group });
 
-            Assert.Contains("Y-箱子到达", (string)Scalar("SELECT PTD_UDF2 FROM putaway_task_detail WHERE GUID = @id", new { id = "A" + key }));
-            Assert.Null(Scalar("SELECT PTD_UDF2 FROM putaway_task_detail WHERE GUID = @id", new { id = "B" + key }));
-            Assert.Contains("G" + key, await Refusal("FennozaService/UpdatePutawayTaskDetailByContainerCode", new { containerCode = "G" + key }));
+            var tasks = Rows("SELECT RECEIPT_ID, PT_STATUS_SC, PTD_UDF2 FROM putaway_task_detail WHERE RECEIPT_ID IN (@running, @done)", new { running, done });
+            Assert.Equal(4, tasks.Count);
+            Assert.All(tasks.Where(t => (string)t["RECEIPT_ID"] == running), t => Assert.Contains("Y-箱子到达", (string)t["PTD_UDF2"]));
+            Assert.All(tasks.Where(t => (string)t["RECEIPT_ID"] == done), t => Assert.Equal((30, null), (Convert.ToInt32(t["PT_STATUS_SC"]), (string)t["PTD_UDF2"])));
+            Assert.Contains(group, await Refusal("FennozaService/UpdatePutawayTaskDetailByContainerCode", new { containerCode = group }));
         }
 
         [Fact]
