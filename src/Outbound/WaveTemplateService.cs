@@ -372,7 +372,8 @@ namespace SCM.WMS7.Service.Outbound
             //do-while保证RunNumber大于0时能够运行至少一次
             do
             {
-                sql = DBSql.GetOutBoundSql("WAVE_TEMPLATE_RETURN", unitofWork.DataContext.Database, this.sqlWhere, this.sqlHaving + sqlOrderby, RunNumber.ToString(), orderf);
+                // The LIMIT takes a whole number (the template's WAVE_RUN_MAX_QTY is a decimal).
+                sql = DBSql.GetOutBoundSql("WAVE_TEMPLATE_RETURN", unitofWork.DataContext.Database, this.sqlWhere, this.sqlHaving + sqlOrderby, RunNumber.ToString("0"), orderf);
 
                 LogEx.LogInfo("波次模板-SearchWaveRenturn-sql:" + sql);
                 var returns = crud.SqlQuery<WaveRenturn>(sql);

@@ -857,6 +857,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     options.IsExecuteDetailTimestamp = false;
                     options.ProhibitUpdateOrder = false;
                     InitProcess(allocationProc, options);
+                    // The header takes the stored status of the order's other lines with the new one of the SKU's lines
+                    // (AllDetailStatus), as CancelAllocate's does: the related data holds the SKU's lines only.
+                    allocationProc.IsUsedNewUpdateOrder = true;
                     // All allocation changes stay in the unit of work until the single commit
                     // below.
                     UnitOfWorkWrap.ProhibitCommit();

@@ -114,6 +114,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             IBusinessLog businessLog = unity.Resolve<IBusinessLog>();
             // 一次性出库单操作，减少效能损耗
             waveProcessor.Prepare(new ShippingOrderOptions());
+            waveProcessor.SetRelatedData(relatedShippingData);
             foreach (var id in ids)
             {
                 try
@@ -282,6 +283,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             IBusinessLog businessLog = unity.Resolve<IBusinessLog>();
             // 一次性出库单操作，减少效能损耗
             waveProcessor.Prepare(new ShippingOrderOptions());
+            waveProcessor.SetRelatedData(relatedShippingData);
             // All requested templates are loaded in one batch before the loop; each pass then only
             // registers its own id, so the cache must be filled before Register is called.
             waveTemplateData.Fill(ids);

@@ -153,7 +153,9 @@ namespace SCM.WMS7.Service.Inv.AllocationInvProvide
             {
                 return this;
             }
-            var queryModel = CommonMethod.BuildConditionItems(invKey);
+            // An unset key (empty or "N/A", as an order line's LPN and case are) is no condition, as in the allocation's
+            // own stock query (CommonMethod.CheckIsNull).
+            var queryModel = CommonMethod.BuildConditionItems(invKey, null, false);
             // true prefixes every field with the INV_LOT_LOC_LPN_CASE table alias.
             return this.SetOtherCondition(queryModel, true);
         }
@@ -211,6 +213,8 @@ namespace SCM.WMS7.Service.Inv.AllocationInvProvide
             // The three dates cleared above are left out here and added back as range items just
             // below.
             var queryModel = CommonMethod.BuildConditionItems(lotCondition, null, false, trackingLotFields);
+            // A numeric lot attribute of zero is unset, as the allocation's lot conditions read it (GetLotAttrSql).
+            queryModel.Items.RemoveAll(n => n.Value is decimal value && value == 0);
             queryModel.Items.AddRange(CommonMethod.BuildDateRangeConditionItems("PRODUCE_DATE", produceDate));
             queryModel.Items.AddRange(CommonMethod.BuildDateRangeConditionItems("EXPIRE_DATE", expireDate));
             queryModel.Items.AddRange(CommonMethod.BuildDateRangeConditionItems("RECEIPT_DATE", receiptDate));
