@@ -59,13 +59,15 @@ namespace SCM.WMS7.Service.Outbound
         private UnitOfWorkWrap<scmwmsContext> unitOfWork = new UnitOfWorkWrap<scmwmsContext>();//当前事务
 
         /// <summary>
-        /// Made by the container (registered for IWaveService): the request's work context and its shipping order
-        /// cache, which the wave's order checks read.
+        /// Made by the container (registered for IWaveService): the request's work context, its shipping order
+        /// cache, which the wave's order checks read, and its unit of work.
         /// </summary>
         public WaveService(IWmsWorkContext unity)
         {
             this.unity = unity;
             this.orderRelatedData = unity.Resolve<CacheShippingOrderRelatedData>();
+            // The request's unit of work, whose commit saves the wave (a wrap of its own is never committed).
+            this.unitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
         }
 
         private wave order;
@@ -168,7 +170,8 @@ namespace SCM.WMS7.Service.Outbound
         {
             this.log = log ?? this.log;
             var template = repo.GetByID<wave_template>(templateId);
-            var waveId = repo.GetByQuery<shipping_order>(n => shippingOrderIds.Contains(n.SHIPPING_ORDER_ID)).Select(n => n.WAVE_ID).FirstOrDefault(n => !string.IsNullOrEmpty(n));
+            // Read through the request's order cache: the orders' wave id is set in memory before the wave is made.
+            var waveId = shippingOrderIds.Select(n => { orderRelatedData.Register(n); return orderRelatedData.GetOrder()?.WAVE_ID; }).FirstOrDefault(n => !string.IsNullOrEmpty(n));
             var waveModel = new wave
             {
                 WAVE_ID = !string.IsNullOrEmpty(waveId) ? waveId : unity.Resolve<NextNumGenService>().GenNextNumStr(Quantum.FrameWorkCore.Enum.ManualSeqKeyCodeEnum.WAVE.ToString(), null),

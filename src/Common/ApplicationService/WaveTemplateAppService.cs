@@ -114,6 +114,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             IBusinessLog businessLog = unity.Resolve<IBusinessLog>();
             // 一次性出库单操作，减少效能损耗
             waveProcessor.Prepare(new ShippingOrderOptions());
+            // As the wave task's processes do after Prepare: the new order update (the wave step is done, the order
+            // status left to the other steps: WaveProcessor.AllDetailStatus) and the order data of the work context.
+            waveProcessor.IsUsedNewUpdateOrder = true;
             waveProcessor.SetRelatedData(relatedShippingData);
             foreach (var id in ids)
             {
@@ -142,7 +145,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     //先提交这儿操作的更新
                     UnitOfWorkWrap.ProhibitCommit();
                     var orderIds = waveRenturns.Select(n => n.SHIPPING_ORDER_ID).ToList();
-                    relatedShippingData.Fill(orderIds);
+                    // The orders, their steps and step lines are kept in memory, so the instances tracked for each order take its wave
+                    // id and steps (SetWaveId, DeleteProcessList) until the commit.
+                    relatedShippingData.Fill(orderIds, new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>());
                     if (template.WAVE_GENERATE_TIME.IsIn(WaveGenerateTime.PlacedOrder.OrdinalCode(), WaveGenerateTime.Immediately.OrdinalCode()))
                     {
                         waveProcessor.SetIsProcessIgnoreStatus(true);
@@ -283,6 +288,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             IBusinessLog businessLog = unity.Resolve<IBusinessLog>();
             // 一次性出库单操作，减少效能损耗
             waveProcessor.Prepare(new ShippingOrderOptions());
+            // As the wave task's processes do after Prepare: the new order update (the wave step is done, the order
+            // status left to the other steps: WaveProcessor.AllDetailStatus) and the order data of the work context.
+            waveProcessor.IsUsedNewUpdateOrder = true;
             waveProcessor.SetRelatedData(relatedShippingData);
             // All requested templates are loaded in one batch before the loop; each pass then only
             // registers its own id, so the cache must be filled before Register is called.
@@ -321,7 +329,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     //先提交这儿操作的更新
                     UnitOfWorkWrap.ProhibitCommit();
                     var orderIds = waveRenturns.Select(n => n.SHIPPING_ORDER_ID).ToList();
-                    relatedShippingData.Fill(orderIds);
+                    // The orders, their steps and step lines are kept in memory, so the instances tracked for each order take its wave
+                    // id and steps (SetWaveId, DeleteProcessList) until the commit.
+                    relatedShippingData.Fill(orderIds, new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>());
                     // For the placed-order and immediate modes the processor is told to ignore
                     // order status, because in those modes orders reach the template before their
                     // usual status.
@@ -371,11 +381,16 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         }
                     }
 
-                    // Only waveRenturns is pruned here. The waves dictionary was built before this
-                    // loop, so a failed order can still appear in waves and in orderIds.
+                    // The waves were split before this loop, so a failed order is taken out of its wave (and a wave
+                    // left without orders is dropped).
                     if (removeOrderIds.Count > 0)
                     {
                         waveRenturns.RemoveAll(n => removeOrderIds.Contains(n.SHIPPING_ORDER_ID));
+                        foreach (var wave in waves.ToList())
+                        {
+                            wave.Value.RemoveAll(n => removeOrderIds.Contains(n.SHIPPING_ORDER_ID));
+                            if (wave.Value.Count == 0) waves.Remove(wave.Key);
+                        }
                     }
 
                     // The log gets the order count from before splitting and the count actually
