@@ -342,7 +342,7 @@ namespace SCM.WMS7.Service.Outbound
                 .Where(f => tableNames.Contains((Read(f, "WAVE_FILTER_TABLE") ?? string.Empty).ToUpper()))
                 .Select(f => new Quantum.FrameWorkCore.WebUI.RuleSetValue
                 {
-                    SortId = Convert.ToInt32(Read(f, "LINE_ID")),
+                    SortId = Convert.ToInt32(typeof(T).GetProperty("LINE_ID")?.GetValue(f)),
                     FiledValue = Read(f, "WAVE_FILTER_TABLE") + "." + Read(f, "WAVE_FILTER_FIELD"),
                     Group = Read(f, "WAVE_GROUP"),
                     Logic = Read(f, "WAVE_LOGIC"),

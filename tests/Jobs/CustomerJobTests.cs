@@ -91,6 +91,35 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K1_SolnoRen_auto_waving_makes_the_templates_wave_of_two_orders_and_stocks_it_up_then_refuses_the_busy_zone()
+        {
+            var data = await OutboundData.Create(host);
+            await data.StockupFlow();
+            await data.Stock(10);
+            var template = await data.WaveTemplate("ORDER");
+            await data.TemplateRun(template);
+            var zone = "Z" + data.Run;
+            Exec("UPDATE location SET ZONE_ID = @zone WHERE LOC = @loc; UPDATE wave_template SET ROW_VERSION = 'V1', WAVE_GENERATE_TIME = '60' WHERE WAVE_TEMPLATE_ID = @template", new { zone, loc = data.Loc, template });
+            var orders = new[] { await data.CreateOrder(4, 3), await data.CreateOrder(2, 1) };
+            const string job = "AutoGeneratingWaveOrderAndStockup/Execute";
+
+            await Post(job, new { WAVE_TEMPLATE = template, ZONE_ID = zone });
+
+            var waveId = (string)Scalar("SELECT WAVE_ID FROM wave WHERE WAVE_TEMPLATE_ID = @template", new { template });
+            Assert.Equal(orders.Order(), Rows("SELECT d.SHIPPING_ORDER_ID FROM wave_detail d JOIN shipping_order o ON o.SHIPPING_ORDER_ID = d.SHIPPING_ORDER_ID AND o.WAVE_ID = d.WAVE_ID AND o.IS_WAVE = 'Y'"
+                                     + " WHERE d.WAVE_ID = @waveId ORDER BY d.SHIPPING_ORDER_ID", new { waveId }).Select(r => (string)r["SHIPPING_ORDER_ID"]));
+            var stocked = Rows("SELECT SHIPPING_ORDER_ID, SKU_ID, LOT, LOC, STOCKUP_QTY FROM shipping_stockup_detail WHERE WAVE_ID = @waveId", new { waveId });
+            Assert.Equal(new[] { (orders[0], data.Sku, data.Lot, 4m), (orders[0], data.Sku2, data.Lot2, 3m), (orders[1], data.Sku, data.Lot, 2m), (orders[1], data.Sku2, data.Lot2, 1m) }.OrderBy(r => r.ToString()),
+                stocked.Select(r => ((string)r["SHIPPING_ORDER_ID"], (string)r["SKU_ID"], (string)r["LOT"], (decimal)r["STOCKUP_QTY"])).OrderBy(r => r.ToString()));
+            Assert.All(stocked, r => Assert.Equal(data.Loc, r["LOC"]));
+            Assert.Equal(new[] { 4m, 3m }, new[] { 1m, 2m }.Select(line => data.Line(orders[0], line, "STOCKUP_QTY")));
+            Assert.All(orders, order => Assert.Equal((30, 30), (data.Step(order, 200), data.Step(order, 80))));
+
+            // The zone now has a wave being stocked up.
+            Assert.Equal("储区" + zone + " 下存在拣货中的波次单", await Refusal(job, new { WAVE_TEMPLATE = template, ZONE_ID = zone }));
+        }
+
+        [Fact]
         public async Task K2_Lorrovex_fqc_check_confirms_a_weighed_case_and_its_tally_work_order_once()
         {
             var (order, plan) = WeighedTallyWorkOrder(5);

@@ -173,6 +173,17 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         /// <summary>
+        /// The template's own run (WaveTemplateAppService.CreateWaves) takes up to 10 orders, of the owner only (its order
+        /// filter, as the template's order constraint is stored).
+        /// </summary>
+        public Task TemplateRun(string template)
+        {
+            return Exec("UPDATE wave_template SET WAVE_RUN_MAX_QTY = 10 WHERE WAVE_TEMPLATE_ID = @t;" +
+                        "INSERT INTO wave_template_order_filter (WAVE_TEMPLATE_ID, LINE_ID, WAVE_FILTER_TABLE, WAVE_FILTER_FIELD, OPERATOR, WAVE_FILTER_VALUE) VALUES (@t, 1, 'SHIPPING_ORDER', 'OWNER_ID', '=', @o)",
+                ("@t", template), ("@o", Owner));
+        }
+
+        /// <summary>
         /// The owner's SO flow takes a review step (40) after the pick, for the orders created from now on; the number
         /// rules of the packing lists and their cartons.
         /// </summary>

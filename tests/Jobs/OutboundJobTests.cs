@@ -112,6 +112,35 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O3_manual_allocation_of_each_sku_of_an_order_allocates_its_line_from_its_stock_and_then_the_order()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var orderId = await data.CreateOrder(4, 3);
+
+            // The line's unset LPN, case and lot attributes select no stock; the other line keeps the order part allocated.
+            await data.Post("AllocationAppService/ManualAllocate", new { shippingOrderId = orderId, skuId = data.Sku });
+            Assert.Equal((4m, 0m), (data.Line(orderId, 1, "ALLOCATED_QTY"), data.Line(orderId, 2, "ALLOCATED_QTY")));
+            Assert.Equal(15, await Status(data, orderId));
+            Assert.Equal(20, data.Step(orderId, 20));
+            Assert.Equal(4m, StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"]));
+
+            await data.Post("AllocationAppService/ManualAllocate", new { shippingOrderId = orderId, skuId = data.Sku2 });
+            Assert.Equal(3m, data.Line(orderId, 2, "ALLOCATED_QTY"));
+            Assert.Equal(20, await Status(data, orderId));
+            Assert.Equal(30, data.Step(orderId, 20));
+            Assert.Equal(3m, StockData.Dec(data.StockLine2(data.Loc)["ALLOCATED_QTY"]));
+            var picks = InboundData.Rows("SELECT ORDER_LINE_ID, LOT, LPN_ID, ALLOCATED_QTY FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @orderId ORDER BY ORDER_LINE_ID", new { orderId });
+            Assert.Equal(new[] { (1m, data.Lot, data.Lpn, 4m), (2m, data.Lot2, data.Lpn2, 3m) },
+                picks.Select(p => (StockData.Dec(p["ORDER_LINE_ID"]), (string)p["LOT"], (string)p["LPN_ID"], StockData.Dec(p["ALLOCATED_QTY"]))));
+
+            // An allocated line is not allocated again.
+            var (ok, error) = await data.Try("AllocationAppService/ManualAllocate", new { shippingOrderId = orderId, skuId = data.Sku });
+            Assert.False(ok);
+            Assert.Contains(data.Sku, (string)error["error"]);
+        }
+
+        [Fact]
         public async Task O11_a_packing_list_is_saved_with_its_cartons_and_their_lines()
         {
             var data = await OutboundData.Create(host);
@@ -258,6 +287,32 @@ namespace SCM.WMS7.Tests.Jobs
             var again = Assert.Single((JArray)await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { orderId } }));
             Assert.Equal("N", (string)again["IS_OK"]);
             Assert.Equal("Outbound_001177", (string)again["ERROR_MSG"]);
+        }
+
+        [Fact]
+        public async Task O4_a_templates_own_run_binds_its_two_orders_to_one_new_wave_and_marks_their_wave_step_once()
+        {
+            var data = await OutboundData.Create(host);
+            var template = await data.WaveTemplate();
+            await data.TemplateRun(template);
+            var orders = new[] { await data.CreateOrder(4, 3), await data.CreateOrder(2, 1) };
+
+            var run = Assert.Single((JArray)await data.Post("WaveTemplateAppService/CreateWaves", new { ids = new[] { template } }));
+            Assert.Equal("Y", (string)run["IS_OK"]);
+            var waveId = (string)run["NEW_ID"];
+            Assert.Equal((template, 2m), ((string)InboundData.Scalar("SELECT WAVE_TEMPLATE_ID FROM wave WHERE WAVE_ID = @waveId", new { waveId }),
+                StockData.Dec(InboundData.Scalar("SELECT ORDER_COUNT FROM wave WHERE WAVE_ID = @waveId", new { waveId }))));
+            Assert.Equal(orders.Order(), InboundData.Rows("SELECT SHIPPING_ORDER_ID FROM wave_detail WHERE WAVE_ID = @waveId ORDER BY SHIPPING_ORDER_ID", new { waveId }).Select(r => (string)r["SHIPPING_ORDER_ID"]));
+            foreach (var orderId in orders)
+            {
+                Assert.Equal(("Y", waveId), ((string)InboundData.Scalar("SELECT IS_WAVE FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId }),
+                    (string)InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId })));
+                Assert.Equal(30, data.Step(orderId, 200));
+            }
+
+            // The waved orders are not taken again: the run finds none.
+            var again = Assert.Single((JArray)await data.Post("WaveTemplateAppService/CreateWaves", new { ids = new[] { template } }));
+            Assert.Equal(("N", "Outbound_000278"), ((string)again["IS_OK"], (string)again["ERROR_MSG"]));
         }
 
         [Fact]
