@@ -259,6 +259,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 }
                 catch (Exception ex)
                 {
+                    // The failed template's pending work (its orders flagged in memory, a wave not yet saved) is
+                    // dropped, so no later commit of the request writes it.
+                    UnitOfWorkWrap.Reset();
                     rtn.Add(new SyncResult() { IS_OK = "N", ERROR_MSG = ex.Message, DATA_ID = id });
                     LogExExt.LogFullException("执行波次模板失败", ex);
                 }
@@ -475,6 +478,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 }
                 catch (Exception ex)
                 {
+                    // The failed template's pending work (its orders flagged in memory, a wave not yet saved) is
+                    // dropped, so no later commit of the request writes it.
+                    UnitOfWorkWrap.Reset();
                     rtn.Add(new SyncResult() { IS_OK = "N", ERROR_MSG = ex.Message, DATA_ID = id });
                     LogExExt.LogFullException("执行波次模板失败", ex);
                 }
