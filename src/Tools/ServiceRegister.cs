@@ -1315,9 +1315,7 @@ namespace SCM.WMS7.Service.Tools
             services.AddScoped<IReplenishmentWorkbenchService, ReplenishmentWorkbenchService>();
             services.AddScoped<IPickAndSowingWorkbenchService, PickAndSowingWorkbenchService>();
             services.AddScoped<IDataSourceFactory, DataSourceFactory>();
-#if CANNOT_COMPILE // no class implements IDataMappingFactory (nor IDataMapping)
             services.AddScoped<IDataMappingFactory, DataMappingFactory>();
-#endif
             services.AddScoped<IAssignWorkbenchProcessor, AssignWorkbenchProcessor>();
             services.AddScoped<IStrategyFacade, StrategyFacade>();
             services.AddScoped<ITaskDimensionFactory, TaskDimensionFactory>();

@@ -258,18 +258,30 @@ namespace SCM.WMS7.Tests.Jobs
 
         /// <summary>
         /// A pick-and-sow workstation of its own (EquipmentManagementService: equipment type 100, module 拣货播种, its
-        /// shipping setting keeping the workbench status in SO_UDF20), the order assigned to it and launched there (its
-        /// WORKBENCH, and the status 32 picking in SO_UDF20: nothing in the tree assigns nor launches); the container
-        /// statuses and number rule of the sowing containers.
+        /// shipping setting keeping the workbench status in SO_UDF20); an active assignment rule of the module whose
+        /// line gives the owner's orders (its order constraint) to that workstation (its equipment constraint), up to 5
+        /// (WorkstationAssignmentRuleService, WorkstationAssignmentRuleAppService.CreateDetail); the container statuses
+        /// and number rule of the sowing containers. The rule's id.
         /// </summary>
-        public async Task PickAndSowWorkbench(string orderId)
+        public async Task<string> PickAndSowWorkbench()
         {
             await Post("EquipmentManagementService/AddOrUpdateEuqipment", new { esquipmentManagementEditDTO = new { EQUIPMENT_CODE = Workbench, EQUIPMENT_TYPE = "100", MODULE = "拣货播种" } });
             await Post("EquipmentManagementService/CreateWorkBenchSetting", new { equipmentCode = Workbench, module = "Shipping", type = "", jsonData = "{\"EXECUTE_STATUS_TAG\":\"SO_UDF20\"}" });
             foreach (var status in new[] { 10, 25, 30, 40, 50, 60 })
                 await Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "ShippingContainerStatus", SYS_CODE = status.ToString(), SEQ_NO = status, IS_ACTIVE = "Y" });
             InboundData.NumberRule("SHIPPING_CONTAINER", "SC");
-            await Exec("UPDATE shipping_order SET WORKBENCH = @w WHERE SHIPPING_ORDER_ID = @id; UPDATE shipping_udf SET SO_UDF20 = '32' WHERE SHIPPING_ORDER_ID = @id", ("@w", Workbench), ("@id", orderId));
+            var rule = "WR" + Run;
+            await Post("WorkstationAssignmentRuleService/Create", new { entity = new { WS_ASSIGNMENT_RULE_ID = rule, IS_ACTIVE = "Y", MODULE = "拣货播种" } });
+            await Post("WorkstationAssignmentRuleAppService/CreateDetail", new
+            {
+                detail = new
+                {
+                    WS_ASSIGNMENT_RULE_ID = rule, IS_ACTIVE = "Y", EXECUTION_ORDER = 1, MAXIMUM_ORDER_QUANTITY = 5, TASK_ASSIGNMENT_WAY = "Empty", TASK_DIMENSION = "SO",
+                    OrderConstraintDetails = new[] { new { TABLE_NAME_SC = "SHIPPING_ORDER", TABLE_FIELD = "OWNER_ID", OPERATOR = "=", VALUE = Owner } },
+                    EquipmentConstraintDetails = new[] { new { TABLE_NAME_SC = "EQUIPMENT_MANAGEMENT", TABLE_FIELD = "EQUIPMENT_CODE", OPERATOR = "=", VALUE = Workbench } }
+                }
+            });
+            return rule;
         }
 
         /// <summary>A serial number of the SKU (or, with second, of the second SKU) in stock (inv_serial, status New) on its stock line of Stock; its number.</summary>

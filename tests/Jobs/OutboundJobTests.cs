@@ -417,14 +417,30 @@ namespace SCM.WMS7.Tests.Jobs
             var customer = "CU" + data.Run;
             await data.Exec("INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@c, @c, 0, 0)", ("@c", customer));
             var orderId = await data.AllocatedOrder(4, 6, customer);
-            await data.PickAndSowWorkbench(orderId);
+            var rule = await data.PickAndSowWorkbench();
+            // Assignment puts the owner's order on the workstation; enqueue queues it there, launch starts its picking.
+            string Udf20(string id) => (string)InboundData.Scalar("SELECT SO_UDF20 FROM shipping_udf WHERE SHIPPING_ORDER_ID = @id", new { id });
+            var options = new { StatusField = "SO_UDF20", MaxProcessingOrderQty = 1 };
+            async Task AssignEnqueueLaunch()
+            {
+                await data.Post("AssignWorkbenchProcessorAppService/Assign", new { ruleId = rule });
+                await data.Post("PickAndSowingWorkbenchAppService/Enqueue", new { workbench = data.Workbench, options });
+                await data.Post("PickAndSowingWorkbenchAppService/Launch", new { workbench = data.Workbench, options });
+            }
+            await AssignEnqueueLaunch();
+            Assert.Equal(data.Workbench, InboundData.Scalar("SELECT WORKBENCH FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId }));
+            Assert.Equal("12", Udf20(orderId));
+            // A second order is queued (Enqueue's 10) but not launched: the workstation picks one order at a time.
+            var second = await data.AllocatedOrder(1, 1, customer);
+            await AssignEnqueueLaunch();
+            Assert.Equal((data.Workbench, "10"), ((string)InboundData.Scalar("SELECT WORKBENCH FROM shipping_order WHERE SHIPPING_ORDER_ID = @second", new { second }), Udf20(second)));
             object Sow(string sku, decimal qty, string workbench = null) => new
             {
                 workbench = workbench ?? data.Workbench,
                 orderId,
                 pickInfo = new { OwnerId = data.Owner, SkuId = sku, LocId = data.Loc, Sowings = new[] { new { GridPortId = "G" + data.Run, ContainerLpnNo = "C" + data.Run, PortSowingInfos = new[] { new { ShippingOrderId = orderId, PickedQty = qty } } } } },
                 cancelInfos = new object[0],
-                options = new { StatusField = "SO_UDF20" }
+                options
             };
 
             // Another workstation may not sow the order.

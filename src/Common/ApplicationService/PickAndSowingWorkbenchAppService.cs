@@ -9,6 +9,7 @@ using SCM.WMS7.Model.Models;
 using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Common.Processor;
 using SCM.WMS7.Service.Common.Workbench;
+using SCM.WMS7.Service.Common.Workbench.Outbound.PickAndSowing;
 using SCM.WMS7.Service.Common.Workbench.Outbound.PickAndSowing.DataSource;
 
 namespace SCM.WMS7.Service.Common.ApplicationService
@@ -16,13 +17,12 @@ namespace SCM.WMS7.Service.Common.ApplicationService
     public partial class PickAndSowingWorkbenchAppService : AppServiceBase
     {
         /// <summary>
-        /// Must be set through SetLaunchGenerateDataProcess before Launch, which calls it without a
-        /// null check.
+        /// Set through SetLaunchGenerateDataProcess; without it Launch takes the workbench's waiting orders
+        /// (PickAndSowingLaunchGenerateDataProcess).
         /// </summary>
         private IGenerateDataProcessNew<List<string>> launchGenerateDataProcess;
         /// <summary>
-        /// Must be set through SetLaunchAdditionProcess before Launch, which calls it without a
-        /// null check.
+        /// Set through SetLaunchAdditionProcess; Launch runs it when one is set, as Pick runs its addition process.
         /// </summary>
         private IDataProcessor<string> launchAdditionProcess;
         private IDataSourceFactory dataSourceFactory;
@@ -171,6 +171,12 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 service.Init(workbench);
                 service.SetDataSourceFactory(dataSourceFactory);
                 service.SetOptions(options);
+                if (launchGenerateDataProcess == null)
+                {
+                    var process = this.unity.Resolve<PickAndSowingLaunchGenerateDataProcess>();
+                    process.Init(service, options?.MaxProcessingOrderQty ?? 0);
+                    launchGenerateDataProcess = process;
+                }
                 var orderIds = launchGenerateDataProcess.GetProcessData();
                 foreach (var orderId in orderIds)
                 {
@@ -180,7 +186,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
                 // The addition process receives the full list of launched order ids after the
                 // loop.
-                launchAdditionProcess.Exceute(orderIds);
+                launchAdditionProcess?.Exceute(orderIds);
                 this.Commit();
             }
         }

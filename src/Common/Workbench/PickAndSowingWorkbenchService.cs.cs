@@ -723,11 +723,13 @@ namespace SCM.WMS7.Service.Common.Workbench
         }
 
         /// <summary>
-        /// The data source comes from the factory (as Init'ed by the caller); none leaves DataSource unset.
+        /// The data source comes from the factory (as Init'ed by the caller); none leaves DataSource unset. The orders
+        /// are mapped to the workbench's rows by the data source's mapper.
         /// </summary>
         public void SetDataSourceFactory(IDataSourceFactory factory)
         {
             this.dataSource = factory?.Create();
+            this.dataMapping = workContext.Resolve<IDataMappingFactory>().Create(this.dataSource);
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using Quantum.Framework;
 using Quantum.FrameWorkCore;
 using Quantum.FrameWorkCore.BaseClass.Service;
 using Quantum.FrameWorkCore.EFEx;
+using Quantum.FrameWorkCore.EFEx.DynamicSearch;
 using Quantum.FrameWorkCore.ExceptionEx;
 using Quantum.FrameWorkCore.WebUI;
 using SCM.WMS7.DTO.Attributes;
@@ -180,10 +181,21 @@ namespace SCM.WMS7.Service.Common.Workbench.Assign
             }
         }
 
-        /// <summary>The workbench equipment of the rule's module (equipment_management.MODULE), ordered by equipment id.</summary>
+        /// <summary>
+        /// The workbench equipment of the rule's module (equipment_management.MODULE) that the line's equipment
+        /// constraint admits (as its order constraint admits its orders, ConfigureTaskDataProvider), ordered by equipment id.
+        /// </summary>
         private List<equipment_management> GetEquipments(workstation_assignment_rule rule, workstation_assignment_rule_detail detail)
         {
-            return this.repo.GetByQuery<equipment_management>(n => n.MODULE == rule.MODULE, true).OrderBy(n => n.EQUIPMENT_ID).ToList();
+            var equipments = this.repo.GetQueryableByQuery<equipment_management>(n => n.MODULE == rule.MODULE);
+            if (!string.IsNullOrEmpty(detail.EQUIPMENT_CONSTRAINT_ID))
+            {
+                equipments = equipments.Where(this.workContext.Resolve<SCM.WMS7.Service.IService.IConstraintService>()
+                    .GetDetailsById(detail.EQUIPMENT_CONSTRAINT_ID)
+                    .ToRuleSetValue(false)
+                    .ToSearchQuery());
+            }
+            return equipments.OrderBy(n => n.EQUIPMENT_ID).ToList();
         }
 
         private void CheckRuleIsActive()
