@@ -114,6 +114,10 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             IBusinessLog businessLog = unity.Resolve<IBusinessLog>();
             // 一次性出库单操作，减少效能损耗
             waveProcessor.Prepare(new ShippingOrderOptions());
+            // As the wave task's processes do after Prepare: the new order update (the wave step is done, the order
+            // status left to the other steps: WaveProcessor.AllDetailStatus) and the order data of the work context.
+            waveProcessor.IsUsedNewUpdateOrder = true;
+            waveProcessor.SetRelatedData(relatedShippingData);
             foreach (var id in ids)
             {
                 try
@@ -141,7 +145,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     //先提交这儿操作的更新
                     UnitOfWorkWrap.ProhibitCommit();
                     var orderIds = waveRenturns.Select(n => n.SHIPPING_ORDER_ID).ToList();
-                    relatedShippingData.Fill(orderIds);
+                    // The orders, their steps and step lines are kept in memory, so the instances tracked for each order take its wave
+                    // id and steps (SetWaveId, DeleteProcessList) until the commit.
+                    relatedShippingData.Fill(orderIds, new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>());
                     if (template.WAVE_GENERATE_TIME.IsIn(WaveGenerateTime.PlacedOrder.OrdinalCode(), WaveGenerateTime.Immediately.OrdinalCode()))
                     {
                         waveProcessor.SetIsProcessIgnoreStatus(true);
@@ -253,6 +259,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 }
                 catch (Exception ex)
                 {
+                    // The failed template's pending work (its orders flagged in memory, a wave not yet saved) is
+                    // dropped, so no later commit of the request writes it.
+                    UnitOfWorkWrap.Reset();
                     rtn.Add(new SyncResult() { IS_OK = "N", ERROR_MSG = ex.Message, DATA_ID = id });
                     LogExExt.LogFullException("执行波次模板失败", ex);
                 }
@@ -282,6 +291,10 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             IBusinessLog businessLog = unity.Resolve<IBusinessLog>();
             // 一次性出库单操作，减少效能损耗
             waveProcessor.Prepare(new ShippingOrderOptions());
+            // As the wave task's processes do after Prepare: the new order update (the wave step is done, the order
+            // status left to the other steps: WaveProcessor.AllDetailStatus) and the order data of the work context.
+            waveProcessor.IsUsedNewUpdateOrder = true;
+            waveProcessor.SetRelatedData(relatedShippingData);
             // All requested templates are loaded in one batch before the loop; each pass then only
             // registers its own id, so the cache must be filled before Register is called.
             waveTemplateData.Fill(ids);
@@ -319,7 +332,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     //先提交这儿操作的更新
                     UnitOfWorkWrap.ProhibitCommit();
                     var orderIds = waveRenturns.Select(n => n.SHIPPING_ORDER_ID).ToList();
-                    relatedShippingData.Fill(orderIds);
+                    // The orders, their steps and step lines are kept in memory, so the instances tracked for each order take its wave
+                    // id and steps (SetWaveId, DeleteProcessList) until the commit.
+                    relatedShippingData.Fill(orderIds, new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>());
                     // For the placed-order and immediate modes the processor is told to ignore
                     // order status, because in those modes orders reach the template before their
                     // usual status.
@@ -369,11 +384,16 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         }
                     }
 
-                    // Only waveRenturns is pruned here. The waves dictionary was built before this
-                    // loop, so a failed order can still appear in waves and in orderIds.
+                    // The waves were split before this loop, so a failed order is taken out of its wave (and a wave
+                    // left without orders is dropped).
                     if (removeOrderIds.Count > 0)
                     {
                         waveRenturns.RemoveAll(n => removeOrderIds.Contains(n.SHIPPING_ORDER_ID));
+                        foreach (var wave in waves.ToList())
+                        {
+                            wave.Value.RemoveAll(n => removeOrderIds.Contains(n.SHIPPING_ORDER_ID));
+                            if (wave.Value.Count == 0) waves.Remove(wave.Key);
+                        }
                     }
 
                     // The log gets the order count from before splitting and the count actually
@@ -458,6 +478,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 }
                 catch (Exception ex)
                 {
+                    // The failed template's pending work (its orders flagged in memory, a wave not yet saved) is
+                    // dropped, so no later commit of the request writes it.
+                    UnitOfWorkWrap.Reset();
                     rtn.Add(new SyncResult() { IS_OK = "N", ERROR_MSG = ex.Message, DATA_ID = id });
                     LogExExt.LogFullException("执行波次模板失败", ex);
                 }
