@@ -146,7 +146,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     moveConfirmQty += this._invMovePickDetailParam.MOVE_QTY;
 
                     //更新已完成数量
-                    replenishmentAdviceOrderDetail.COMPLETED_QTY += this._invMovePickDetailParam.MOVE_QTY;
+                    replenishmentAdviceOrderDetail.COMPLETED_QTY = CommonMethod.GetDecPlus(replenishmentAdviceOrderDetail.COMPLETED_QTY, this._invMovePickDetailParam.MOVE_QTY);
                     //更新状态
                     if (CommonMethod.GetDecReduce(replenishmentAdviceOrderDetail.COMPLETED_QTY, replenishmentAdviceOrderDetail.PLAN_QTY) >= 0)
                     {

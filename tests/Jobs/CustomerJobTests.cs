@@ -300,6 +300,43 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K8_Sony_a_replenishment_advice_of_two_skus_is_moved_line_by_line_onto_its_pick_face()
+        {
+            NumberRule("REPLENISHMENT", "RP");
+            NumberRule("INV_MOVE", "MV");
+            NumberRule("REPLENISHMENT_ADVICE_ORDER", "RA");
+            await SysCodes(host.Client, "MoveStatus", 10, 20, 30, 40, 50, 60, 70, 150);
+            var goods = NewGoodsOfTwo();
+            Exec("UPDATE location SET LOC_USAGE_SC = CASE LOC WHEN @pick THEN 'PICK_LOC' ELSE 'AccountLoc' END WHERE LOC IN (@pick, @store)", new { pick = goods.Dock, store = goods.Loc });
+            NewStock(goods, 20, Key("LPN"));
+            NewStock(new Goods { Owner = goods.Owner, Sku = goods.Sku2, Pack = goods.Pack, Loc = goods.Loc }, 15, Key("LPN"));
+            Exec("UPDATE lot_attribute SET SKU_PROPERTY = 'OK' WHERE OWNER_ID = @o", new { o = goods.Owner });
+            foreach (var sku in new[] { goods.Sku, goods.Sku2 })
+                Exec("INSERT INTO sku_replenishment (OWNER_ID, SKU_ID, SKU_OWNER_ID, LINE_ID, LOC, LOC_MIN_QTY, LOC_MAX_QTY, FROM_LOC_USAGE, TO_LOC_USAGE, IS_ACTIVE, UOM_ID, REPLENISHMEN_LEVEL, WH_ID)"
+                     + " VALUES (@o, @s, @o, 1, @pick, 2, 6, 'AccountLoc', 'PICK_LOC', 'Y', 'EA', '1', @wh)", new { o = goods.Owner, s = sku, pick = goods.Dock, wh = Warehouse });
+            var template = Key("RT");
+            Exec("INSERT INTO replenishment_template (REPLENISHMENT_TEMPLATE_ID, REPLENISHMENT_TEMPLATE_NAME, REPLENISHMENT_MODE, REPLENISHMENT_TYPE, OWNER_ID, IS_ACTIVE, TRACKING, WH_ID) VALUES (@template, @template, 'STD', 'PACK', @o, 'Y', 'SKU_PROPERTY', @wh)",
+                new { template, o = goods.Owner, wh = Warehouse });
+            await Post("SCM.WMS7.Service.InvInfoService/ExecReplenishment", new { reptemplateids = template });
+            var identity = (string)Scalar("SELECT MAX(REPLENISHMENT_IDENTITY) FROM replenishment WHERE REPLENISHMENT_TEMPLATE_ID = @template", new { template });
+            Assert.Equal("Y", (string)Assert.Single((JArray)await Post("SonyService/ReplenishmentProposalGeneration", new { ids = identity }))["IS_OK"]);
+            var advice = (string)Scalar("SELECT REPLENISHMENT_ADVICE_ID FROM replenishment_advice_order WHERE EXTERNAL_ORDER_ID = @identity", new { identity });
+
+            // Each line is moved by its SKU, location and product property (SetMoveParam, then the move on one instance).
+            object[] Move(string sku, decimal qty) => new object[] { new { method = "SetMoveParam", args = new { invMovePickDetailParam = new { OWNER_ID = goods.Owner, SKU_ID = sku, LOC = goods.Loc, TO_LOC = goods.Dock, MOVE_QTY = qty }, skulot = new { SKU_PROPERTY = "OK" } } },
+                new { method = "MoveByReplenishmentAdviceOrder", args = new { replenishmentAdviceId = advice, moveType = "Replenishment" } } };
+            var plan = Rows("SELECT SKU_ID, PLAN_QTY FROM replenishment_advice_order_detail WHERE REPLENISHMENT_ADVICE_ID = @advice ORDER BY SKU_ID", new { advice }).ToDictionary(l => (string)l["SKU_ID"], l => StockData.Dec(l["PLAN_QTY"]));
+            await Post("SonyService", Move(goods.Sku, plan[goods.Sku]));
+            await Post("SonyService", Move(goods.Sku2, plan[goods.Sku2] - 1));
+
+            Assert.Equal(new[] { (goods.Sku, plan[goods.Sku], "20"), (goods.Sku2, plan[goods.Sku2] - 1, "15") }, Rows("SELECT SKU_ID, COMPLETED_QTY, STATUS FROM replenishment_advice_order_detail WHERE REPLENISHMENT_ADVICE_ID = @advice ORDER BY SKU_ID", new { advice })
+                .Select(l => ((string)l["SKU_ID"], StockData.Dec(l["COMPLETED_QTY"]), (string)l["STATUS"])));
+            Assert.Equal("15", (string)Scalar("SELECT REPLENISHMENT_ADVICE_STATUS FROM replenishment_advice_order WHERE REPLENISHMENT_ADVICE_ID = @advice", new { advice }));
+            Assert.Equal(new[] { plan[goods.Sku], plan[goods.Sku2] - 1 }, new[] { StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Dock) });
+            Assert.Contains("已补货", await Refusal("SonyService", Move(goods.Sku, 1)));
+        }
+
+        [Fact]
         public async Task K9_AlreLia_arrivals_are_gathered_on_their_receipt_lines_up_to_the_expected_qty_and_their_lots_updated()
         {
             var goods = NewGoods();
