@@ -720,6 +720,11 @@ namespace SCM.WMS7.Service.Tools
             // are both OutboundShippingProcessor.
             services.AddScoped<ITaskDataRepository, OutboundPickTaskDataRepository>(CommonMethod.GenerateUniqueKey(new string[] { Module.Outbound.ToString(), "Pick" }));
             services.AddScoped<ITaskDataRepository, OutboundPickTaskDataRepository>(CommonMethod.GenerateUniqueKey(new string[] { Module.Outbound.ToString(), "Carry" }));
+            // DeviceTaskAppService launches the shipping order's stock-up, allocate and pick device tasks under Module.Stockup:
+            // the shipping order's device task and its task data, as under Module.Outbound.
+            services.AddScoped<ITaskDataRepository, StockupTaskDataRepository>(CommonMethod.GenerateUniqueKey(new string[] { Module.Stockup.ToString(), "Stockup" }));
+            services.AddScoped<ITaskDataRepository, OutboundAllocateTaskDataRepository>(CommonMethod.GenerateUniqueKey(new string[] { Module.Stockup.ToString(), "Allocate" }));
+            services.AddScoped<ITaskDataRepository, OutboundPickTaskDataRepository>(CommonMethod.GenerateUniqueKey(new string[] { Module.Stockup.ToString(), "Pick" }));
             // This key is a plain string not passed through GenerateUniqueKey, so callers must ask
             // for "SaveDeviceTask" literally.
             services.AddScoped<ITaskDataRepository, SaveTaskDataRepository>("SaveDeviceTask");
@@ -748,6 +753,7 @@ namespace SCM.WMS7.Service.Tools
             services.AddScoped<DeviceInteractiveTaskBase, InvLocDeviceInteractiveTask>((Module.Location.ToString()));
             services.AddScoped<DeviceInteractiveTaskBase, InBoundDeviceInteractiveTask>((Module.Inbound.ToString()));
             services.AddScoped<DeviceInteractiveTaskBase, OutBoundDeviceInteractiveTask>((Module.Out.ToString()));
+            services.AddScoped<DeviceInteractiveTaskBase, OutBoundDeviceInteractiveTask>((Module.Stockup.ToString()));
             services.AddScoped<DeviceInteractiveTaskBase, InvMoveDeviceInteractiveTask>((Module.InvMove.ToString()));
             services.AddScoped<DeviceInteractiveTaskBase, ShippingContainerDeviceInteractiveTask>((Module.ShippingContainer.ToString()));
             services.AddScoped<DeviceInteractiveTaskBase, InvCountDeviceInteractiveTask>((Module.InvCount.ToString()));

@@ -530,6 +530,24 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K14_Mivirio_launching_an_orders_picks_at_a_port_of_their_zone_flags_each_pallets_line_launched_once()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var order = await data.AllocatedOrder(3, 2);
+            // The stacker and dense-storage zone settings (zones before the ';'), and a port in the dense zone of the stock's location group.
+            var (port, zone) = ("P" + data.Run, "Z" + data.Run);
+            Exec("INSERT INTO sys_setting (SYS_SETTING_ID, IS_AUTHORIZE_ROLE, VALUE) VALUES ('duiDuoJiSettingId', 'N', 'ZDDJ;'), ('miJiSettingId', 'N', 'ZMJ;') ON DUPLICATE KEY UPDATE VALUE = VALUE;"
+                 + " INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, VOLUME, Y_COORD) VALUES (@port, @port, 'Y', 'OK', 0, 0);"
+                 + " UPDATE location SET ZONE_ID = @zone, LOC_GROUP = @zone, IS_SYS_CREATED = 'N' WHERE LOC IN (@port, @loc)", new { port, zone, loc = data.Loc });
+
+            Assert.Equal(2, (int)await Post("MivirioService/LaunchShippingPickDeviceTask", new { putdownPort = port, shippingOrderId = order }));
+
+            Assert.All(Rows("SELECT IS_CREATE_DEVICE_TASK, PICK_UDF3 FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order", new { order }), p => Assert.Equal(("Y", "Y"), ((string)p["IS_CREATE_DEVICE_TASK"], (string)p["PICK_UDF3"])));
+            Assert.Equal("分配明细为空", await Refusal("MivirioService/LaunchShippingPickDeviceTask", new { putdownPort = port, shippingOrderId = order }));
+        }
+
+        [Fact]
         public async Task K15_Dalvavex_each_order_line_takes_the_first_sku_of_its_substitute_group_and_keeps_its_own_in_the_udf()
         {
             var data = await OutboundData.Create(host);
