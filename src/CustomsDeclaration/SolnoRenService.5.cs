@@ -216,9 +216,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             var shippingOrderIds = new List<string>();
 
-            // With system settings off, only the current order is checked; otherwise the order set
-            // comes from the configured partner and transport grouping.
-            if (!isLoadBySysSetting)
+            // With system settings off, or no grouping configured (no consolidated loads, as
+            // GetSysettingDefaultParamter reads it), only the current order is checked; otherwise
+            // the order set comes from the configured partner and transport grouping.
+            if (!isLoadBySysSetting || !GetSysettingDefaultParamter().Any())
             {
                 var order = shippingReatedData.GetOrder();
                 shippingOrderIds.Add(order.SHIPPING_ORDER_ID);

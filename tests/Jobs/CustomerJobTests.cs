@@ -73,6 +73,14 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(2, stored.Count);
             Assert.Equal("10", Scalar("SELECT LOAD_MODE FROM load_order WHERE LOAD_ID = @load", new { load = stored[0]["LOAD_ID"] }));
             Assert.Equal(stored[0]["LOAD_ID"], stored[1]["LOAD_ID"]);
+
+            // Another customer's order, with no load grouping configured (SYS-Solnoren-10010), is packed on a load of its own.
+            var other = customer + "B";
+            Exec("INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@other, @other, 0, 0)", new { other });
+            var (second, _) = await data.PickedOrder(1, 1, other);
+            Exec("UPDATE shipping_trade_partner SET CUSTOMER_NAME = @other WHERE SHIPPING_ORDER_ID = @second", new { other, second });
+            var box = (string)Assert.Single((JArray)await Post("SolnoRenService/ScanAndSealingPacking", scan with { customerId = other, shippingOrderId = second, scontainerQty = 1m, scontainerCount = 1m }));
+            Assert.NotEqual(stored[0]["LOAD_ID"], Scalar("SELECT LOAD_ID FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @box", new { box }));
         }
 
         [Fact]
