@@ -10,6 +10,7 @@ using SCM.WMS7.Service.Common.EFEx;
 using SCM.WMS7.Service.Copy.CopyConfig;
 using SCM.WMS7.Service.Copy.CopyConfig.CommonConfig;
 using SCM.WMS7.Service.Copy.DataConversion;
+using SCM.WMS7.Service.Copy.ExtendConversionField;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -55,6 +56,13 @@ namespace SCM.WMS7.Service.Copy
         /// </summary>
         public void Excute() {
             CheckRequire();
+            // The module's own extra fields (its IExtendConversionFieldProcessor), unless the caller set them.
+            if (extendConversionVal == null)
+            {
+                var processor = unity.Resolve<IExtendConversionFieldFactory>().GetInstance(moduleID);
+                processor?.Init(fromID, copyID);
+                extendConversionVal = processor?.GetProcessData() ?? new Dictionary<string, object>();
+            }
             InitConfig();
             CheckConfigExist();
             IDynamicRepository crudRepository = CreateRepo(config.TableType);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -349,6 +350,27 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task M7_an_import_of_two_pick_routes_keeps_their_containers_and_one_is_deleted_by_its_id()
+        {
+            var client = host.Client;
+            var (first, second, box) = (Key("PR"), Key("PR"), Key("CT"));
+            await client.Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "ContainersType", SYS_CODE = box, SYS_CODE_DESCR_CH = "box", SEQ_NO = 1, IS_ACTIVE = "Y" });
+            Assert.Empty((JArray)await client.Post("LocationPickRouteService/Import", new
+            {
+                data = new[] { first, second }.Select((route, i) => new Dictionary<string, object>
+                {
+                    ["$type"] = "LocationPickRouteEditDTO", ["PICK_ROUTE_ID"] = route, ["PICK_ROUTE_NAME"] = "route " + i,
+                    ["PickRouteContainers"] = new[] { new { PICK_ROUTE_ID = route, CONTAINER_SYS_CODE = box, VOLUME_LIMIT = 3 + i, IS_MAIN = "Y" } }
+                })
+            }));
+            Assert.Equal(new[] { $"{first}|box|3", $"{second}|box|4" },
+                await Rows("SELECT PICK_ROUTE_ID, CONTAINER_DESCRIPTION, VOLUME_LIMIT FROM location_pick_route_container WHERE CONTAINER_SYS_CODE = @box ORDER BY VOLUME_LIMIT", ("@box", box)));
+            var id = await Scalar("SELECT ID FROM location_pick_route WHERE PICK_ROUTE_ID = @first", ("@first", first));
+            await client.Post("LocationPickRouteService/Delete", new { ids = id.ToString() });
+            Assert.Equal(new[] { "route 1" }, await Rows("SELECT PICK_ROUTE_NAME FROM location_pick_route WHERE PICK_ROUTE_ID IN (@a, @b)", ("@a", first), ("@b", second)));
+        }
+
+        [Fact]
         public async Task M8_consolidation_location_is_occupied_once_and_refused_while_occupied()
         {
             var client = host.Client;
@@ -368,6 +390,27 @@ namespace SCM.WMS7.Tests.Jobs
             await host.Client.Post("WhConfigService/Save", new { WH_GID = "T1.W1" });
             Assert.Equal("W1", await Scalar("SELECT WH_ID FROM wh_config WHERE WH_GID = @gid", ("@gid", "T1.W1")));
             Assert.Equal(new MySqlConnector.MySqlConnectionStringBuilder(ConnectionString).Database, await Scalar("SELECT WH_DATABASE FROM wh_config WHERE WH_GID = @gid", ("@gid", "T1.W1")));
+        }
+
+        [Fact]
+        public async Task M12_an_equipment_is_cloned_with_its_two_workbench_settings_by_Init_and_Excute()
+        {
+            var client = host.Client;
+            var (from, copy) = (Key("EQ"), Key("EQ"));
+            await client.Post("EquipmentManagementService/SaveEuqipment", new { EQUIPMENT_ID = from, EQUIPMENT_CODE = from, EQUIPMENT_TYPE = "100", MODULE = "M12" });
+            foreach (var module in new[] { "Receipt", "Shipping" })
+                await client.Post("EquipmentManagementService/CreateWorkBenchSetting", new { equipmentCode = from, module, type = "", jsonData = "{\"M\":\"" + module + "\"}" });
+            // The module's copy setting, as a user configures it: the equipment by its code, its settings by theirs.
+            await Execute("INSERT IGNORE INTO copy_data_config (COPY_CONFIG, COPY_DATA_CONFIG_ID) VALUES (@config, 'EquipmentManagement')", ("@config",
+                "{\"TableName\":\"equipment_management\",\"PrimaryField\":\"EQUIPMENT_CODE\",\"DataSettings\":[{\"TableName\":\"equipment_work_bench_setting\",\"ReferenceField\":\"EQUIPMENT_CODE\",\"HasGUID\":true}]}"));
+            await client.Post("CloneSourceDataService", new object[]
+            {
+                new { method = "Init", args = new { fromID = from, copyID = copy, moduleID = "EquipmentManagement" } },
+                new { method = "Excute" }
+            });
+            Assert.Equal(new[] { $"{copy}|{copy}|100|M12" }, await Rows("SELECT EQUIPMENT_ID, EQUIPMENT_CODE, EQUIPMENT_TYPE, MODULE FROM equipment_management WHERE EQUIPMENT_CODE = @copy", ("@copy", copy)));
+            Assert.Equal(new[] { "Receipt|{\"M\":\"Receipt\"}", "Shipping|{\"M\":\"Shipping\"}" },
+                await Rows("SELECT MODULE, PAGE_CONFIG FROM equipment_work_bench_setting WHERE EQUIPMENT_CODE = @copy ORDER BY MODULE", ("@copy", copy)));
         }
 
         [Fact]

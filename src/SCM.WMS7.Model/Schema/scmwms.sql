@@ -5440,7 +5440,7 @@ CREATE TABLE IF NOT EXISTS `location_detail` (
 
 CREATE TABLE IF NOT EXISTS `location_pick_route` (
   `AREA_ID` varchar(64) NULL,
-  `ID` int NOT NULL DEFAULT 0,
+  `ID` int NOT NULL AUTO_INCREMENT,
   `IS_ACTIVE` varchar(64) NULL,
   `LOC_GROUP_WH_STATUS` varchar(64) NULL,
   `PACKAGE_LEVEL` varchar(255) NULL,
@@ -5458,7 +5458,7 @@ CREATE TABLE IF NOT EXISTS `location_pick_route` (
   `UPDATED_BY` varchar(255) NULL,
   `UPDATED_DATE` datetime NULL,
   `ZONE_ID` varchar(64) NULL,
-  PRIMARY KEY (`PICK_ROUTE_ID`)
+  PRIMARY KEY (`PICK_ROUTE_ID`), KEY (`ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `location_pick_route_authorization` (
@@ -5470,7 +5470,7 @@ CREATE TABLE IF NOT EXISTS `location_pick_route_authorization` (
 CREATE TABLE IF NOT EXISTS `location_pick_route_container` (
   `CONTAINER_DESCRIPTION` text NULL,
   `CONTAINER_SYS_CODE` varchar(64) NULL,
-  `ID` int NOT NULL DEFAULT 0,
+  `ID` int NOT NULL AUTO_INCREMENT,
   `IS_MAIN` varchar(64) NULL,
   `PICK_ROUTE_ID` varchar(64) NULL,
   `SKU_COUNT_LIMIT` int NULL,
