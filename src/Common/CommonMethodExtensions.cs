@@ -86,8 +86,8 @@ namespace SCM.WMS7.Service.Common
         /// <summary>
         /// Copies the source's properties onto the target's same-named writable properties and returns the target:
         /// every property when <paramref name="fields"/> is empty, else the comma-separated list. A value the source
-        /// does not give (null) leaves the target's as it is, as the receipt's batch edit maps (CommonMethod.MapData,
-        /// NotNullUpdate): a field that an edit blanks is written by its rule (CommonMethod.SetValueByWay). An empty
+        /// does not give (null, a zero number, an unset date) leaves the target's as it is, as the receipt's batch edit maps
+        /// (CommonMethod.MapData, NotNullUpdate): a field that an edit blanks is written by its rule (CommonMethod.SetValueByWay). An empty
         /// string is skipped with <paramref name="isIgnoreNullString"/>; <paramref name="isIgnoreNullDate"/> and
         /// <paramref name="isDecimalNotNull"/> then have no null to act on.
         /// Only plain values (text, numbers, dates, bool, enums, Guid) are copied.
@@ -119,7 +119,8 @@ namespace SCM.WMS7.Service.Common
                     continue;
                 }
                 var value = from.GetValue(source);
-                if (value == null)
+                // A zero number or an unset date leaves the target's as it is, as CommonMethod.MapData maps them.
+                if (value == null || value is decimal d && d == 0m || value is int i && i == 0 || value is DateTime t && t == DateTime.MinValue)
                 {
                     continue;
                 }

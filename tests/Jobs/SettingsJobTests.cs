@@ -283,10 +283,10 @@ namespace SCM.WMS7.Tests.Jobs
         public async Task S6_batch_edit_changes_the_field_of_each_receipt_and_refuses_an_unknown_receipt()
         {
             var client = host.Client;
-            var receipt = Key("RC");
-            await Execute("INSERT INTO receipt (RECEIPT_ID, OWNER_ID, PO_ID, CREATED_BY, CREATED_DATE) VALUES (@id, 'OW', 'PO-OLD', 'admin', NOW())", ("@id", receipt));
+            var goods = InboundData.NewGoodsOfTwo();
+            var receipt = await InboundData.CreateReceipt(client, goods);
             await client.Post("ReceiptService/BatchEditReceiptFields", new { receiptList = new[] { new { RECEIPT_ID = receipt, PO_ID = "PO-NEW" } }, fieldList = new[] { "PO_ID" } });
-            Assert.Equal("PO-NEW", await Scalar("SELECT PO_ID FROM receipt WHERE RECEIPT_ID = @id", ("@id", receipt)));
+            Assert.Equal(new[] { $"PO-NEW|{goods.Owner}|PO" }, await Rows("SELECT PO_ID, OWNER_ID, RECEIPT_TYPE_SC FROM receipt WHERE RECEIPT_ID = @id", ("@id", receipt)));
 
             var (ok, text) = await client.TryPost("ReceiptService/BatchEditReceiptFields", new { receiptList = new[] { new { RECEIPT_ID = Key("RC"), PO_ID = "PO-NEW" } }, fieldList = new[] { "PO_ID" } });
             Assert.False(ok);
@@ -295,19 +295,23 @@ namespace SCM.WMS7.Tests.Jobs
 
         /// <summary>
         /// ShippingService.BatchEditShippingOrderFields writes the fields it is given on each order and keeps the others
-        /// (owner, order type); an edit sent without its rules' field list works as one with no rules.
+        /// (owner, order type, the transport's carton count); an edit sent without its rules' field list works as one with no rules.
         /// </summary>
         [Fact]
         public async Task S6_batch_edit_changes_the_given_fields_of_two_shipping_orders_and_keeps_the_others()
         {
             var data = await OutboundData.Create(host);
-            var orders = new[] { await data.CreateOrder(2, 3), await data.CreateOrder(1, 1) };
+            var orders = new[] { Key("SO"), Key("SO") };
+            foreach (var order in orders)
+                await data.Post("ShippingOrderService/CreateOrder", new { SHIPPING_ORDER_ID = order, OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType, CONTAINER_QTY = 4m,
+                    ShippingOrderDetailList = new[] { new { SKU_ID = data.Sku, ORDER_QTY = 2m }, new { SKU_ID = data.Sku2, ORDER_QTY = 3m } } });
             const string read = "SELECT SHIPPING_ORDER_ID, OWNER_ID, ORDER_TYPE_SC, PRIORITY, CUSTOMER_ID FROM shipping_order WHERE OWNER_ID = @o ORDER BY SHIPPING_ORDER_ID";
 
             await host.Client.Post("ShippingService/BatchEditShippingOrderFields", new { shippingOrderList = orders.Select(o => new { SHIPPING_ORDER_ID = o, PRIORITY = "7", CUSTOMER_ID = "C1" }), fieldList = new[] { "PRIORITY", "CUSTOMER_ID" }, fieldInfoList = new object[0] });
             await host.Client.Post("ShippingService/BatchEditShippingOrderFields", new { shippingOrderList = new[] { new { SHIPPING_ORDER_ID = orders[0], PRIORITY = "9" } }, fieldList = new[] { "PRIORITY" } });
 
             Assert.Equal(orders.OrderBy(o => o).Select(o => $"{o}|{data.Owner}|{OutboundData.OrderType}|{(o == orders[0] ? 9 : 7)}|C1"), await Rows(read, ("@o", data.Owner)));
+            Assert.Equal(new[] { "4", "4" }, await Rows("SELECT CONTAINER_QTY FROM shipping_transport WHERE SHIPPING_ORDER_ID IN (@a, @b)", ("@a", orders[0]), ("@b", orders[1])));
         }
 
         [Fact]
