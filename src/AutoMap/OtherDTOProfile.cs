@@ -31,6 +31,10 @@ namespace SCM.WMS7.Service.AutoMap
                 .ForMember(d => d.SETTING_DESCR_CH, o => o.MapFrom(s => s.SYS_SETTING_DESCR_CH))
                 .ForMember(d => d.SETTING_DESCR_EN, o => o.MapFrom(s => s.SYS_SETTING_DESCR_EN))
                 .ForMember(d => d.SETTING_UDF_DESCR, o => o.MapFrom(s => s.UDF_DESCR));
+            // A stock row handed to the moves (BaseInfoService.MoveByLPN, InvInfoService.MoveForRF): its usable quantity is
+            // the row's available one.
+            CreateMap<vinventory, SCM.WMS7.DTO.Query.InvQueryDTO>()
+                .ForMember(d => d.USABLE_QTY, o => o.MapFrom(s => s.AVAILABLE_QTY ?? 0m));
 
 
         }

@@ -115,6 +115,29 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(2m, Dec(Line(otherLot, goods.Dock, otherLpn)["INV_QTY"]));
         }
 
+        /// <summary>
+        /// BaseInfoService.MoveByLPN moves a put-away pallet's stock to another location: a part, or all of it with 0 (its rows'
+        /// usable quantity is their available one); more than the pallet holds is refused.
+        /// </summary>
+        [Fact]
+        public async Task N2_a_move_by_lpn_takes_part_or_all_of_a_put_away_pallet_to_another_location_and_more_than_it_holds_is_refused()
+        {
+            NumberRule("INV_MOVE", "MV");
+            await SysCodes(host.Client, "MoveStatus", 10, 20, 30, 40, 50, 60, 70, 150);
+            var goods = NewGoodsOfTwo();
+            PutawayRule(goods);
+            await PutAwayStock(host.Client, goods);
+            var pallets = Rows("SELECT LPN_ID FROM inv_lot_loc_lpn_case WHERE OWNER_ID = @o AND INV_QTY = 2 ORDER BY SKU_ID", new { o = goods.Owner }).Select(p => (string)p["LPN_ID"]).ToList();
+            object Move(string lpn, decimal qty) => new { fromlpnid = lpn, tolpnid = "", toloc = goods.Dock, qty, wh = new { WH_GID = Warehouse } };
+
+            await Post(host.Client, "BaseInfoService/MoveByLPN", Move(pallets[0], 1));
+            await Post(host.Client, "BaseInfoService/MoveByLPN", Move(pallets[2], 0));
+
+            Assert.Equal(new[] { 1m, 2m, 3m, 1m }, new[] { OnLoc(goods.Sku, goods.Dock), OnLoc(goods.Sku2, goods.Dock), OnLoc(goods.Sku, goods.Loc), OnLoc(goods.Sku2, goods.Loc) });
+            Assert.False((await TryPost(host.Client, "BaseInfoService/MoveByLPN", Move(pallets[1], 5))).ok);
+            Assert.Equal(3m, OnLoc(goods.Sku, goods.Loc));
+        }
+
         [Fact]
         public async Task N8_a_standard_template_previews_and_makes_a_task_for_each_of_two_skus_below_their_pick_face_minimum_and_they_are_confirmed_onto_it()
         {
