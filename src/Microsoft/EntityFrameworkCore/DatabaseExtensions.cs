@@ -35,10 +35,10 @@ namespace Microsoft.EntityFrameworkCore
         /// </summary>
         public static IEnumerable<T> SqlQuery<T>(this DatabaseFacade database, string sqlString, params object[] param)
         {
-            // With no arguments, parameters stays null and the SQL is sent unformatted, so literal
-            // braces in it survive.
+            // With no arguments (none, or null as in SqlQuery<T>(sql, null)), parameters stays null and the SQL is sent
+            // unformatted, so literal braces in it survive.
             DynamicParameters parameters = null;
-            if (param.Length != 0)
+            if (param != null && param.Length != 0)
             {
                 parameters = new DynamicParameters();
                 string[] names = Enumerable.Range(0, param.Length).Select(x => string.Format("@IN{0}", x)).ToArray();
