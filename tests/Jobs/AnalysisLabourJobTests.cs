@@ -87,7 +87,7 @@ namespace SCM.WMS7.Tests.Jobs
         public async Task A1_a_rules_notice_mails_its_results_as_an_excel_file_put_on_the_ftp_server_and_logs_the_event()
         {
             // The analysis's output (results of two owners, as A1's analysis test stores them)
-            // and a notice line by e-mail with the results as a file (CreateNotice takes no NOTICE_EMAIL).
+            // and a notice line by e-mail with the results as a file (CreateNotice).
             var id = Key("EW");
             var template = Key("NT");
             var email = id + "@example.com";
@@ -98,8 +98,7 @@ namespace SCM.WMS7.Tests.Jobs
                 NOTICE_TEMPLATE_ID = template, NOTICE_TEMPLATE_NAME = "template " + template, EARLY_WARNING_MODULE = "Inv", EARLY_WARNING_TYPE = "Expire", EMAIL_TITLE = "expiring", NOTICE_CONTENT = "see file"
             });
             Assert.Equal("template " + template, await Scalar("SELECT NOTICE_TEMPLATE_NAME FROM early_warning_notice_template WHERE NOTICE_TEMPLATE = @t AND EMAIL_TITLE = 'expiring'", ("@t", template)));
-            await Execute("INSERT INTO early_warning_rule_notice (GUID, EARLY_WARNING_RULE_ID, LINE_ID, NOTICE_EMAIL, NOTICE_FORM, NOTICE_MODE, NOTICE_TEMPLATE) VALUES (@g, @id, 1, @e, 'File', 'Email', @t)",
-                ("@g", Key("NG")), ("@id", id), ("@e", email), ("@t", template));
+            await host.Client.Post("EarlyWarningRuleAppService/CreateNotice", new { EARLY_WARNING_RULE_ID = id, NOTICE_EMAIL = email, NOTICE_FORM = "File", NOTICE_MODE = "Email", NOTICE_TEMPLATE = template });
             foreach (var owner in owners)
                 await Execute("INSERT INTO early_warning_result_inv (GUID, EARLY_WARNING_RULE_ID, EARLY_WARNING_RULE_LINE_ID, OWNER_ID, AVAILABLE_QTY) VALUES (@g, @id, 1, @o, 3)",
                     ("@g", Key("RG")), ("@id", id), ("@o", owner));
