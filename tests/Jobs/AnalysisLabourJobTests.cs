@@ -347,9 +347,8 @@ namespace SCM.WMS7.Tests.Jobs
             for (var i = 0; i < users.Length; i++)
             {
                 var rule = Key("TR");
-                await Execute("INSERT INTO task_assign_rule (TASK_ASSIGN_RULE_ID, IS_ACTIVE) VALUES (@r, 'Y')", ("@r", rule));
-                await Execute("INSERT INTO task_assign_rule_detail (TASK_ASSIGN_RULE_ID, LINE_ID, TASK_ASSIGN_TYPE, TASK_GET_MODE, IS_AUTO_ASSIGN_TASK, TASK_ASSIGN_MODE, TASK_ASSIGN_STRATEGY, TASK_ASSIGN_NUMBER, EXECUTE_ZONE, ORDER_TYPE_SC, IS_ACTIVE)"
-                    + " VALUES (@r, 1, 'PK', '10', 'Y', '4', '1', 1, @z, @t, 'Y')", ("@r", rule), ("@z", zone), ("@t", i == 0 ? "SO" : null));
+                await host.Client.Post("TaskAssignRuleService/SaveTaskAssignRule", new { TASK_ASSIGN_RULE_ID = rule, IS_ACTIVE = "Y", TASK_ASSIGN_TYPE = "PK", TASK_GET_MODE = "10", IS_AUTO_ASSIGN_TASK = "Y",
+                    TASK_ASSIGN_MODE = "4", TASK_ASSIGN_STRATEGY = "1", TASK_ASSIGN_NUMBER = 1m, EXECUTE_ZONE = zone, ORDER_TYPE_SC = i == 0 ? "SO" : null });
                 await License(users[i], rule, i + 1);
             }
             // Two orders (a sales and a return order) with open stock-up lines (two owners' SKUs) on the zone's location.
@@ -376,9 +375,7 @@ namespace SCM.WMS7.Tests.Jobs
             var (zone, loc, rule) = (Key("Z"), Key("L"), Key("TR"));
             await Execute("INSERT INTO zone (ZONE_ID, AREA_ID) VALUES (@z, @a)", ("@z", zone), ("@a", Key("AR")));
             await Execute("INSERT INTO location (LOC, ZONE_ID, IS_ACTIVE, LOC_USAGE_SC) VALUES (@l, @z, 'Y', 'PICK')", ("@l", loc), ("@z", zone));
-            await Execute("INSERT INTO task_assign_rule (TASK_ASSIGN_RULE_ID, IS_ACTIVE) VALUES (@r, 'Y')", ("@r", rule));
-            await Execute("INSERT INTO task_assign_rule_detail (TASK_ASSIGN_RULE_ID, LINE_ID, TASK_ASSIGN_TYPE, TASK_GET_MODE, TASK_ASSIGN_MODE, TASK_ASSIGN_NUMBER, EXECUTE_ZONE, IS_ACTIVE) VALUES (@r, 1, 'PK', '20', '1', 1, @z, 'Y')",
-                ("@r", rule), ("@z", zone));
+            await host.Client.Post("TaskAssignRuleService/SaveTaskAssignRule", new { TASK_ASSIGN_RULE_ID = rule, IS_ACTIVE = "Y", TASK_ASSIGN_TYPE = "PK", TASK_GET_MODE = "20", TASK_ASSIGN_MODE = "1", TASK_ASSIGN_NUMBER = 1m, EXECUTE_ZONE = zone });
             var users = new[] { Key("U"), Key("U") };
             for (var i = 0; i < users.Length; i++)
             {
