@@ -87,7 +87,7 @@ namespace SCM.WMS7.Tests.Jobs
         public async Task A1_a_rules_notice_mails_its_results_as_an_excel_file_put_on_the_ftp_server_and_logs_the_event()
         {
             // The analysis's output (results of two owners, as A1's analysis test stores them)
-            // and a notice line by e-mail with the results as a file (CreateNotice takes no NOTICE_EMAIL).
+            // and a notice line by e-mail with the results as a file (CreateNotice).
             var id = Key("EW");
             var template = Key("NT");
             var email = id + "@example.com";
@@ -98,8 +98,7 @@ namespace SCM.WMS7.Tests.Jobs
                 NOTICE_TEMPLATE_ID = template, NOTICE_TEMPLATE_NAME = "template " + template, EARLY_WARNING_MODULE = "Inv", EARLY_WARNING_TYPE = "Expire", EMAIL_TITLE = "expiring", NOTICE_CONTENT = "see file"
             });
             Assert.Equal("template " + template, await Scalar("SELECT NOTICE_TEMPLATE_NAME FROM early_warning_notice_template WHERE NOTICE_TEMPLATE = @t AND EMAIL_TITLE = 'expiring'", ("@t", template)));
-            await Execute("INSERT INTO early_warning_rule_notice (GUID, EARLY_WARNING_RULE_ID, LINE_ID, NOTICE_EMAIL, NOTICE_FORM, NOTICE_MODE, NOTICE_TEMPLATE) VALUES (@g, @id, 1, @e, 'File', 'Email', @t)",
-                ("@g", Key("NG")), ("@id", id), ("@e", email), ("@t", template));
+            await host.Client.Post("EarlyWarningRuleAppService/CreateNotice", new { EARLY_WARNING_RULE_ID = id, NOTICE_EMAIL = email, NOTICE_FORM = "File", NOTICE_MODE = "Email", NOTICE_TEMPLATE = template });
             foreach (var owner in owners)
                 await Execute("INSERT INTO early_warning_result_inv (GUID, EARLY_WARNING_RULE_ID, EARLY_WARNING_RULE_LINE_ID, OWNER_ID, AVAILABLE_QTY) VALUES (@g, @id, 1, @o, 3)",
                     ("@g", Key("RG")), ("@id", id), ("@o", owner));
@@ -315,6 +314,27 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Contains("INVALID_DATA" + unknown, text);
         }
 
+        /// <summary>A user licensed for a zone's picking searches shipping orders: the licence's pick-task query runs (it took a null argument list).</summary>
+        [Fact]
+        public async Task L1_a_user_licensed_for_a_zones_picking_finds_the_order_allocated_there()
+        {
+            var (data, zone, rule) = (await OutboundData.Create(host), Key("Z"), Key("TR"));
+            await data.Stock(10);
+            await Execute("UPDATE location SET ZONE_ID = @z WHERE LOC = @l", ("@z", zone), ("@l", data.Loc));
+            var order = await data.AllocatedOrder(2, 1);
+            await host.Client.Post("TaskAssignRuleService/SaveTaskAssignRule", new { TASK_ASSIGN_RULE_ID = rule, IS_ACTIVE = "Y", TASK_ASSIGN_TYPE = "PK", TASK_GET_MODE = "20", TASK_ASSIGN_MODE = "1", EXECUTE_ZONE = zone });
+            await host.Client.Post("UserLisenseService/UserLisenseSetAuthorization", new { saveList = new[] { new { USER_ID = "admin", userlisensedetail = new[] { new { TASK_ASSIGN_RULE_ID = rule, TASK_ASSIGN_SEQUENCE = 1m } } } }, ruleid = rule });
+            try
+            {
+                var found = (JArray)await host.Client.Post("BaseInfoService/GetShippingOrderListByQuery", new { queryparameters = Search("SHIPPING_ORDER_ID", order) });
+                Assert.Equal(order, (string)Assert.Single(found)["SHIPPING_ORDER_ID"]);
+            }
+            finally
+            {
+                await host.Client.Post("UserLisenseService/SaveUserLisense", new { model = new { USER_ID = "admin", IS_ACTIVE = "N" } });
+            }
+        }
+
         [Fact]
         public async Task L1_the_automatic_assignment_hands_two_orders_stock_up_lines_to_two_licensed_users_one_order_each()
         {
@@ -327,9 +347,8 @@ namespace SCM.WMS7.Tests.Jobs
             for (var i = 0; i < users.Length; i++)
             {
                 var rule = Key("TR");
-                await Execute("INSERT INTO task_assign_rule (TASK_ASSIGN_RULE_ID, IS_ACTIVE) VALUES (@r, 'Y')", ("@r", rule));
-                await Execute("INSERT INTO task_assign_rule_detail (TASK_ASSIGN_RULE_ID, LINE_ID, TASK_ASSIGN_TYPE, TASK_GET_MODE, IS_AUTO_ASSIGN_TASK, TASK_ASSIGN_MODE, TASK_ASSIGN_STRATEGY, TASK_ASSIGN_NUMBER, EXECUTE_ZONE, ORDER_TYPE_SC, IS_ACTIVE)"
-                    + " VALUES (@r, 1, 'PK', '10', 'Y', '4', '1', 1, @z, @t, 'Y')", ("@r", rule), ("@z", zone), ("@t", i == 0 ? "SO" : null));
+                await host.Client.Post("TaskAssignRuleService/SaveTaskAssignRule", new { TASK_ASSIGN_RULE_ID = rule, IS_ACTIVE = "Y", TASK_ASSIGN_TYPE = "PK", TASK_GET_MODE = "10", IS_AUTO_ASSIGN_TASK = "Y",
+                    TASK_ASSIGN_MODE = "4", TASK_ASSIGN_STRATEGY = "1", TASK_ASSIGN_NUMBER = 1m, EXECUTE_ZONE = zone, ORDER_TYPE_SC = i == 0 ? "SO" : null });
                 await License(users[i], rule, i + 1);
             }
             // Two orders (a sales and a return order) with open stock-up lines (two owners' SKUs) on the zone's location.
@@ -356,9 +375,7 @@ namespace SCM.WMS7.Tests.Jobs
             var (zone, loc, rule) = (Key("Z"), Key("L"), Key("TR"));
             await Execute("INSERT INTO zone (ZONE_ID, AREA_ID) VALUES (@z, @a)", ("@z", zone), ("@a", Key("AR")));
             await Execute("INSERT INTO location (LOC, ZONE_ID, IS_ACTIVE, LOC_USAGE_SC) VALUES (@l, @z, 'Y', 'PICK')", ("@l", loc), ("@z", zone));
-            await Execute("INSERT INTO task_assign_rule (TASK_ASSIGN_RULE_ID, IS_ACTIVE) VALUES (@r, 'Y')", ("@r", rule));
-            await Execute("INSERT INTO task_assign_rule_detail (TASK_ASSIGN_RULE_ID, LINE_ID, TASK_ASSIGN_TYPE, TASK_GET_MODE, TASK_ASSIGN_MODE, TASK_ASSIGN_NUMBER, EXECUTE_ZONE, IS_ACTIVE) VALUES (@r, 1, 'PK', '20', '1', 1, @z, 'Y')",
-                ("@r", rule), ("@z", zone));
+            await host.Client.Post("TaskAssignRuleService/SaveTaskAssignRule", new { TASK_ASSIGN_RULE_ID = rule, IS_ACTIVE = "Y", TASK_ASSIGN_TYPE = "PK", TASK_GET_MODE = "20", TASK_ASSIGN_MODE = "1", TASK_ASSIGN_NUMBER = 1m, EXECUTE_ZONE = zone });
             var users = new[] { Key("U"), Key("U") };
             for (var i = 0; i < users.Length; i++)
             {
