@@ -373,6 +373,8 @@ namespace SCM.WMS7.Service
 
                     receipt_serial_detail receiptSerialDetailModel = new receipt_serial_detail();
                     WmsAutoMapper.Mapper.Map(receiptSerialDetail, receiptSerialDetailModel);
+                    // A row's key is its SERIAL_GUID: the import gives each row one, a row saved here directly gets its own.
+                    receiptSerialDetailModel.SERIAL_GUID ??= Guid.NewGuid().ToString();
                     //17.填充
                     AutoFillModelData(receiptSerialDetailModel);
                     receiptSerialDetailCrud.Insert(receiptSerialDetailModel);

@@ -192,6 +192,20 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task I4_a_palletized_receipt_received_on_its_own_takes_each_of_its_pallets_whole()
+        {
+            var goods = NewGoodsOfTwo();
+            var receiptId = await Arrived(host.Client, goods);
+            await Post(host.Client, "ReceiptPalletizedAppService/AutoPalletizedAsPossible", new { receiptId });
+
+            await Post(host.Client, "ReceiptReceivingAppService/Receiving", new { receiptId });
+
+            Assert.Equal(new[] { (4m, 40), (3m, 40) }, Lines(receiptId, "RECEIVED_QTY"));
+            Assert.Equal((4m, 3m), (OnLoc(goods.Sku, goods.Dock), OnLoc(goods.Sku2, goods.Dock)));
+            Assert.Equal(new[] { "Y" }, Rows("SELECT DISTINCT IS_RECEIVED FROM receipt_detail_lpn WHERE RECEIPT_ID = @receiptId", new { receiptId }).Select(l => (string)l["IS_RECEIVED"]));
+        }
+
+        [Fact]
         public async Task I5_both_lines_are_palletized_one_lpn_per_full_pallet_and_the_palletizing_is_cancelled()
         {
             var goods = NewGoodsOfTwo();
@@ -371,6 +385,23 @@ namespace SCM.WMS7.Tests.Jobs
             await Post(host.Client, "ArrivalService/BatchExecute", new { datas = new[] { new { RECEIPT_ID = receiptId } } });
             await ReceiveOnPallets(host.Client, goods, receiptId);
             Assert.Equal($"{serials[0]}:30:{goods.Owner},{serials[1]}:30:{goods.Owner}", Serials());
+        }
+
+        [Fact]
+        public async Task I9_serials_saved_on_a_receipts_serial_form_are_stored_each_on_its_line()
+        {
+            var goods = NewGoodsOfTwo();
+            var receiptId = await CreateReceipt(host.Client, goods);
+
+            var failed = await Post(host.Client, "SCM.WMS7.Service.InboundInfoService/SaveReceiptSerialDetail", new
+            {
+                objectList = new[] { (goods.Sku, 1), (goods.Sku2, 2) }.Select(l => new Dictionary<string, object> { ["$type"] = "ReceiptSerialDetailEditDTO", ["RECEIPT_ID"] = receiptId, ["SKU_ID"] = l.Item1, ["SERIAL_NO"] = l.Item1 + "-S", ["RECEIPT_LINE_ID"] = l.Item2 })
+            });
+
+            Assert.Empty(failed);
+            var rows = Rows("SELECT SERIAL_GUID, RECEIPT_LINE_ID, SKU_ID, SERIAL_NO, OWNER_ID FROM receipt_serial_detail WHERE RECEIPT_ID = @receiptId ORDER BY RECEIPT_LINE_ID", new { receiptId });
+            Assert.Equal(new[] { (1m, goods.Sku, goods.Sku + "-S", goods.Owner), (2m, goods.Sku2, goods.Sku2 + "-S", goods.Owner) }, rows.Select(r => (Dec(r["RECEIPT_LINE_ID"]), (string)r["SKU_ID"], (string)r["SERIAL_NO"], (string)r["OWNER_ID"])));
+            Assert.Equal(2, rows.Select(r => (string)r["SERIAL_GUID"]).Distinct().Count());
         }
 
         [Fact]

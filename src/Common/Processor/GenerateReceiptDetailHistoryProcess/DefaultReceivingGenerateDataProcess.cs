@@ -399,7 +399,8 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess
             }
             var resultMap = new Dictionary<receipt_detail_lpn, decimal>();
             var detailLpns = GetDetailLpns().Where(n => n.IS_RECEIVED != "Y").ToList();
-            var surplusQty = totalReceivedQty;
+            // The receive-all Init takes every pallet not yet received, whole.
+            var surplusQty = isReceivingAll ? detailLpns.Sum(n => n.PALLETIZED_QTY.GetValueOrDefault()) : totalReceivedQty;
             if (surplusQty > 0)
             {
                 // A pallet is taken only when the remaining quantity covers its full palletized
