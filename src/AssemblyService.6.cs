@@ -211,8 +211,8 @@ namespace SCM.WMS7.Service
           return;
         }
       });
-      // Only the first entry of each lot is kept.
-      resulfList = resulfList.GroupBy(g => g.LOT).Select(w => w.First()).ToList();
+      // The entries of each lot become one, of their total quantity (a lot picked from several pallets gives several).
+      resulfList = resulfList.GroupBy(g => g.LOT).Select(w => { var first = w.First(); first.ASSEMBLY_QTY = w.Sum(s => s.ASSEMBLY_QTY); return first; }).ToList();
       resulfList.ForEach(m =>
       {
         var outentity = new AssemblyOrderReceivedReqeustDTO();

@@ -65,6 +65,8 @@ namespace SCM.WMS7.Tests.Jobs
                 InboundData.Rows("SELECT ASSEMBLY_ID, SKU_ID, ASSEMBLY_BOM_QTY FROM assembly_bom_detail WHERE ASSEMBLY_ID IN (@a, @b) ORDER BY ASSEMBLY_ID, LINE_ID", new { a = ids[0], b = ids[1] })
                     .Select(r => ((string)r["ASSEMBLY_ID"], (string)r["SKU_ID"], StockData.Dec(r["ASSEMBLY_BOM_QTY"]))));
 
+            // Sku is the main component, whose lot the kits take.
+            await InboundData.Post(host.Client, "AssemblyService/UpdateBomDetailIsMainAssembly", new { assemblyId = id, lineIds = new[] { 1m } });
             // Without the owner's assembly stock-up the order is refused; switched on, 3 of Sku and 6 of Sku2 are stocked up.
             Assert.All((JArray)await InboundData.Post(host.Client, "AssemblyAppService/AutoStockupAsPossible", new { assemblyId = id }), r => Assert.Contains("SYS-10248", (string)r["ERROR_MSG"]));
             await StockupSetting(goods, "Assembly");
@@ -81,6 +83,11 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(("50", "30"), (Convert.ToString(InboundData.Scalar("SELECT ASSEMBLY_STATUS FROM assembly_order WHERE ASSEMBLY_ID = @id", new { id })),
                 Convert.ToString(InboundData.Scalar("SELECT STOCKUP_STATUS_SC FROM assembly_order WHERE ASSEMBLY_ID = @id", new { id }))));
             Assert.Equal((2m, 2m, 3m, 6m), (StockData.OnLoc(goods.Sku, goods.Loc), StockData.OnLoc(goods.Sku2, goods.Loc), StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Dock)));
+
+            // The RF form assembles the three kits from the components picked from the stock-up.
+            await InboundData.Post(host.Client, "BaseInfoService/ExeAssemblyOrder", new { assemblyId = id, receiveds = new[] { new { ASSEMBLY_QTY = 3m, LOC = goods.Dock, LPN_ID = "RF" + kit } } });
+            Assert.Equal("70", Convert.ToString(InboundData.Scalar("SELECT ASSEMBLY_STATUS FROM assembly_order WHERE ASSEMBLY_ID = @id", new { id })));
+            Assert.Equal((0m, 0m, 3m), (StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Dock), StockData.OnLoc(kit, goods.Dock)));
         }
 
         [Fact]

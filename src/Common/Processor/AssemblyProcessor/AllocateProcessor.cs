@@ -113,6 +113,8 @@ namespace SCM.WMS7.Service.Common.Processor.AssemblyProcessor
             // the input, carries a quantity.
             pick.ASSEMBLY_STATUS = AssemblyOrderStatus.New.ToString();
             pick.HANDOVER_STATUS_SC = 10;
+            // Not a consumable's over-allocation, as the order's own allocation marks its picks (the assembly reads "N").
+            pick.IS_CONSUMABLES_OVER_ALLOCATE = "N";
             pick.PICKED_QTY = 0;
             pick.ASSEMBLED_QTY = 0;
             pick.AutoFillModelData(unity, true, true);
