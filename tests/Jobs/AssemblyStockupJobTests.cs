@@ -55,9 +55,14 @@ namespace SCM.WMS7.Tests.Jobs
             InboundData.NumberRule("ASSEMBLY_PICK_DETAIL", "AP");
             await InboundData.SysCodes(host.Client, "AssemblyStatus", 10, 30, 50, 70, 90, 150, 160);
             var oms = InboundData.Key("OMS");
+            var line = "PL" + goods.Owner;
+            Assert.Empty((JArray)await InboundData.Post(host.Client, "BaseInfoService/SaveProductLine", new
+            {
+                objectList = new[] { new JObject { ["$type"] = "ProductionLineEditDTO", ["PRODUCTION_LINE_ID"] = line, ["PRODUCTION_LOC"] = goods.Loc, ["COMPLETE_LOC"] = goods.Dock, ["PERWEEK_WORK_DAYS"] = 5 } }
+            }));
             var ids = ((JArray)await InboundData.Post(host.Client, "AssemblyService/BatchCreateAssemblyOrder", new
             {
-                assemblyOrderList = new[] { 3m, 1m }.Select((qty, i) => new { OWNER_ID = goods.Owner, SKU_ID = kit, ASSEMBLY_QTY = qty, ASSEMBLY_MODE = "Standard", ASSEMBLY_LOC = goods.Dock, OMS_ORDER_ID = oms, OMS_LINE_ID = i + 1 }),
+                assemblyOrderList = new[] { 3m, 1m }.Select((qty, i) => new { OWNER_ID = goods.Owner, SKU_ID = kit, ASSEMBLY_QTY = qty, ASSEMBLY_MODE = "Standard", ASSEMBLY_LOC = goods.Dock, OMS_ORDER_ID = oms, OMS_LINE_ID = i + 1, PRODUCTION_LINE = line, ACTUAL_PRODUCT_DATE = DateTime.Today }),
                 param = new { IsSaveBomDetail = true }
             })).Select(t => (string)t).ToArray();
             var id = ids[0];
@@ -88,6 +93,12 @@ namespace SCM.WMS7.Tests.Jobs
             await InboundData.Post(host.Client, "BaseInfoService/ExeAssemblyOrder", new { assemblyId = id, receiveds = new[] { new { ASSEMBLY_QTY = 3m, LOC = goods.Dock, LPN_ID = "RF" + kit } } });
             Assert.Equal("70", Convert.ToString(InboundData.Scalar("SELECT ASSEMBLY_STATUS FROM assembly_order WHERE ASSEMBLY_ID = @id", new { id })));
             Assert.Equal((0m, 0m, 3m), (StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Dock), StockData.OnLoc(kit, goods.Dock)));
+
+            // The day's scrap report of the order on its production line is saved and verified.
+            InboundData.NumberRule("PRODUCE_SCRAP", "PS");
+            var scrap = (string)await InboundData.Post(host.Client, "ProduceScrapService/SaveProduceScrap", new { PRODUCE_PROCESS_DATE = DateTime.Today, PRODUCE_LINE_ID = line, PRODUCE_ORDER_ID = id });
+            Assert.Equal("Y", (string)Assert.Single((JArray)await InboundData.Post(host.Client, "ProduceScrapService/Verify", new { ids = new[] { scrap } }))["IS_OK"]);
+            Assert.Equal(20, Convert.ToInt32(InboundData.Scalar("SELECT PRODUCE_SCRAP_STATUS_SC FROM produce_scrap WHERE PRODUCE_SCRAP_ID = @scrap", new { scrap })));
         }
 
         [Fact]

@@ -5,17 +5,28 @@ namespace SCM.WMS7.DTO.Edit
 {
     public class AssemblyOrderEditDTO
     {
+        public DateTime? ACTUAL_PRODUCT_DATE { get; set; }
+        public string ALLOCATE_RULE_ID { get; set; }
+        public DateTime? ASSEMBLY_DATE { get; set; }
         public string ASSEMBLY_ID { get; set; }
         public string ASSEMBLY_LOC { get; set; }
         public string ASSEMBLY_MODE { get; set; }
         public List<AssemblyBomDetailEditDTO> ASSEMBLY_ORDER_BOM_DETAILS { get; set; }
         public string ASSEMBLY_PUTAWAY_LOC { get; set; }
         public decimal? ASSEMBLY_QTY { get; set; }
+        public string ASSEMBLY_REMARK { get; set; }
         public string ASSEMBLY_STATUS { get; set; }
+        public string ASSEMBLY_UDF1 { get; set; }
+        public string ASSEMBLY_UDF2 { get; set; }
+        public string ASSEMBLY_UDF3 { get; set; }
+        public string ASSEMBLY_UDF7 { get; set; }
         public string CREATED_BY { get; set; }
         public DateTime? CREATED_DATE { get; set; }
         public List<AssemblyBomDetailEditDTO> DETAILS { get; set; }
         public string EXTERNAL_ASSEMBLY_ID { get; set; }
+        public string IS_BILLING { get; set; }
+        public string IS_CONSUMABLES_OVER_ALLOCATE { get; set; }
+        public string IS_EDI_SYNC { get; set; }
         public string MANUFACTURE_PLAN_ID { get; set; }
         public string OMS_LINE_ID { get; set; }
         public string OMS_ORDER_ID { get; set; }
@@ -26,6 +37,7 @@ namespace SCM.WMS7.DTO.Edit
         public string SKU_ID { get; set; }
         public string SKU_NAME { get; set; }
         public string SKU_OWNER_ID { get; set; }
+        public int? STOCKUP_STATUS_SC { get; set; }
         public string UPDATED_BY { get; set; }
         public DateTime? UPDATED_DATE { get; set; }
         public string WH_ID { get; set; }
