@@ -30,8 +30,8 @@ namespace SCM.WMS7.Tests.Jobs
                              + "SELECT LOT_TEMPLATE_ID, 'LOT_ATTR02', '02', 2, 'Y', 'Y', '40', 'G2' FROM sku WHERE OWNER_ID = @o AND SKU_ID = @s;"
                              + "INSERT INTO allocate_rule (ALLOCATE_RULE_ID, IS_ACTIVE) VALUES (@o, 'Y'); INSERT INTO allocate_rule_detail (ALLOCATE_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE) VALUES (@o, 1, 1, 'Y');"
                              + "UPDATE sku_rule SET ALLOCATE_RULE_ID = @o WHERE OWNER_ID = @o", new { o = goods.Owner, s = goods.Sku });
-            InboundData.NewStock(goods, 5m, "LPN" + goods.Sku);
-            InboundData.NewStock(new InboundData.Goods { Owner = goods.Owner, Sku = goods.Sku2, Pack = goods.Pack, Loc = goods.Loc }, 5m, "LPN" + goods.Sku2);
+            InboundData.PutawayRule(goods);
+            await InboundData.PutAwayStock(host.Client, goods, (goods.Sku, 5m), (goods.Sku2, 5m));
             InboundData.NumberRule("VAS_ORDER", "VO");
             await InboundData.SysCodes(host.Client, "VasStatus", 10, 30, 50, 70, 90, 150);
 
@@ -57,7 +57,7 @@ namespace SCM.WMS7.Tests.Jobs
             await InboundData.Post(host.Client, "BaseInfoService/FinishVasOrder", Received(goods.Sku2, 4m));
             Assert.Equal(("70", 7m), (VasStatus(id), StockData.Dec(InboundData.Scalar("SELECT TOTAL_VASED_QTY FROM vas_order WHERE VAS_ORDER_ID = @id", new { id }))));
             var finished = InboundData.Rows("SELECT VAS_FINISH_GUID, LINE_ID, SKU_ID, VASED_QTY, TO_LPN_ID FROM vas_finish_detail WHERE VAS_ORDER_ID = @id ORDER BY SKU_ID", new { id });
-            Assert.Equal(new[] { (1, goods.Sku, 3m, "FIN" + goods.Sku), (2, goods.Sku2, 4m, "FIN" + goods.Sku) }, finished.Select(f => (Convert.ToInt32(f["LINE_ID"]), (string)f["SKU_ID"], StockData.Dec(f["VASED_QTY"]), (string)f["TO_LPN_ID"])));
+            Assert.Equal(new[] { (1, goods.Sku, 3m, "FIN" + goods.Sku), (2, goods.Sku2, 4m, "FIN" + goods.Sku) }, finished.GroupBy(f => (Convert.ToInt32(f["LINE_ID"]), (string)f["SKU_ID"], (string)f["TO_LPN_ID"])).Select(g => (g.Key.Item1, g.Key.Item2, g.Sum(f => StockData.Dec(f["VASED_QTY"])), g.Key.Item3)));
 
             // Each finished line is put away to the goods' location, then the putaways are confirmed.
             foreach (var f in finished)
@@ -82,8 +82,8 @@ namespace SCM.WMS7.Tests.Jobs
                              + "INSERT INTO stockup_rule (STOCKUP_RULE_ID, IS_ACTIVE) VALUES (@o, 'Y'); INSERT INTO stockup_rule_detail (STOCKUP_RULE_ID, FIELD_ID, IS_STOCKUP_TRACKING) VALUES (@o, 'SKU_ID', 'Y');"
                              + "UPDATE owner SET STOCKUP_RULE_ID = @o WHERE OWNER_ID = @o;"
                              + "INSERT INTO owner_work_setting (OWNER_ID, SETTING_ID, VALUE) VALUES (@o, 'SYS-10248', 'PrepVasShippingOrder');", new { o = goods.Owner, s = goods.Sku });
-            InboundData.NewStock(goods, 5m, "LPN" + goods.Sku);
-            InboundData.NewStock(new InboundData.Goods { Owner = goods.Owner, Sku = goods.Sku2, Pack = goods.Pack, Loc = goods.Loc }, 5m, "LPN" + goods.Sku2);
+            InboundData.PutawayRule(goods);
+            await InboundData.PutAwayStock(host.Client, goods, (goods.Sku, 5m), (goods.Sku2, 5m));
             InboundData.NumberRule("VAS_ORDER", "VO");
             await InboundData.SysCodes(host.Client, "VasStatus", 10, 30, 50, 70, 90, 150);
             var id = (string)await InboundData.Post(host.Client, "VasOrderService/CreateVasOrder",
@@ -93,7 +93,7 @@ namespace SCM.WMS7.Tests.Jobs
 
             // 3 of Sku and 4 of Sku2 are stocked up from the goods' location, each line for its whole quantity.
             Assert.All((JArray)await InboundData.Post(host.Client, "VasAppService/AutoStockupAsPossible", new { vasOrderId = id }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
-            var stockups = InboundData.Rows("SELECT SKU_ID, STOCKUP_QTY, LOC, PRODUCTION_TYPE FROM production_stockup_detail WHERE PRODUCTION_ORDER_ID = @id ORDER BY SKU_ID", new { id });
+            var stockups = InboundData.Rows("SELECT SKU_ID, SUM(STOCKUP_QTY) STOCKUP_QTY, LOC, PRODUCTION_TYPE FROM production_stockup_detail WHERE PRODUCTION_ORDER_ID = @id GROUP BY SKU_ID, LOC, PRODUCTION_TYPE ORDER BY SKU_ID", new { id });
             Assert.Equal(new[] { (goods.Sku, 3m, goods.Loc, "PrepVasShippingOrder"), (goods.Sku2, 4m, goods.Loc, "PrepVasShippingOrder") },
                 stockups.Select(r => ((string)r["SKU_ID"], StockData.Dec(r["STOCKUP_QTY"]), (string)r["LOC"], (string)r["PRODUCTION_TYPE"])));
             Assert.Equal(new[] { 3m, 4m }, InboundData.Rows("SELECT STOCKUP_QTY FROM vas_order_detail WHERE VAS_ORDER_ID = @id ORDER BY SKU_ID", new { id }).Select(r => StockData.Dec(r["STOCKUP_QTY"])));
@@ -101,7 +101,7 @@ namespace SCM.WMS7.Tests.Jobs
 
             // Confirming the stock-up allocates and picks it from the goods' location to the order's dock.
             Assert.All((JArray)await InboundData.Post(host.Client, "VasAppService/AutoStockupConfirmAsPossible", new { vasOrderId = id }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
-            Assert.Equal(new[] { 3m, 4m }, InboundData.Rows("SELECT PICKED_QTY FROM production_stockup_detail WHERE PRODUCTION_ORDER_ID = @id ORDER BY SKU_ID", new { id }).Select(r => StockData.Dec(r["PICKED_QTY"])));
+            Assert.Equal(new[] { 3m, 4m }, InboundData.Rows("SELECT SUM(PICKED_QTY) PICKED_QTY FROM production_stockup_detail WHERE PRODUCTION_ORDER_ID = @id GROUP BY SKU_ID ORDER BY SKU_ID", new { id }).Select(r => StockData.Dec(r["PICKED_QTY"])));
             Assert.Equal((2m, 1m, 3m, 4m), (StockData.OnLoc(goods.Sku, goods.Loc), StockData.OnLoc(goods.Sku2, goods.Loc), StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Dock)));
             Assert.Equal("50", VasStatus(id));
         }
@@ -119,8 +119,8 @@ namespace SCM.WMS7.Tests.Jobs
                              + "INSERT INTO bom (BOM_ID, OWNER_ID, SKU_ID, IS_ACTIVE) VALUES (@k, @o, @k, 'Y');"
                              + "INSERT INTO bom_detail (BOM_ID, COMPONENT_SKU_ID, COMPONENT_SKU_NAME, BOM_QTY, LINE_ID) VALUES (@k, @s, @s, 1, 1), (@k, @s2, @s2, 2, 2)",
                 new { k = kit, o = goods.Owner, s = goods.Sku, s2 = goods.Sku2 });
-            InboundData.NewStock(goods, 5m, "LPN" + goods.Sku);
-            InboundData.NewStock(new InboundData.Goods { Owner = goods.Owner, Sku = goods.Sku2, Pack = goods.Pack, Loc = goods.Loc }, 8m, "LPN" + goods.Sku2);
+            InboundData.PutawayRule(goods);
+            await InboundData.PutAwayStock(host.Client, goods, (goods.Sku, 5m), (goods.Sku2, 8m));
             InboundData.NumberRule("ASSEMBLY_ORDER", "AS");
             InboundData.NumberRule("ASSEMBLY_PICK_DETAIL", "AP");
             // The order's steps come from the assembly status codes: new, allocated, picked, assembled, put away, closed.
@@ -239,7 +239,8 @@ namespace SCM.WMS7.Tests.Jobs
                              + "INSERT INTO bom (BOM_ID, OWNER_ID, SKU_ID, IS_ACTIVE) VALUES (@k, @o, @k, 'Y');"
                              + "INSERT INTO bom_detail (BOM_ID, COMPONENT_SKU_ID, COMPONENT_SKU_NAME, BOM_QTY, LINE_ID) VALUES (@k, @s, @s, 1, 1), (@k, @s2, @s2, 2, 2)",
                 new { k = kit, o = goods.Owner, s = goods.Sku, s2 = goods.Sku2 });
-            InboundData.NewStock(new InboundData.Goods { Owner = goods.Owner, Sku = kit, Pack = goods.Pack, Loc = goods.Loc }, 2m, "LPN" + kit);
+            InboundData.PutawayRule(goods, kit);
+            await InboundData.PutAwayStock(host.Client, goods, (kit, 2m));
             InboundData.NumberRule("DISASSEMBLY_ORDER", "DS");
             InboundData.NumberRule("DISASSEMBLY_PICK_DETAIL", "DP");
             // The order's steps come from the disassembly status codes: new, allocated, picked, disassembled, put away, closed.
