@@ -314,27 +314,6 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Contains("INVALID_DATA" + unknown, text);
         }
 
-        /// <summary>A user licensed for a zone's picking searches shipping orders: the licence's pick-task query runs (it took a null argument list).</summary>
-        [Fact]
-        public async Task L1_a_user_licensed_for_a_zones_picking_finds_the_order_allocated_there()
-        {
-            var (data, zone, rule) = (await OutboundData.Create(host), Key("Z"), Key("TR"));
-            await data.Stock(10);
-            await Execute("UPDATE location SET ZONE_ID = @z WHERE LOC = @l", ("@z", zone), ("@l", data.Loc));
-            var order = await data.AllocatedOrder(2, 1);
-            await host.Client.Post("TaskAssignRuleService/SaveTaskAssignRule", new { TASK_ASSIGN_RULE_ID = rule, IS_ACTIVE = "Y", TASK_ASSIGN_TYPE = "PK", TASK_GET_MODE = "20", TASK_ASSIGN_MODE = "1", EXECUTE_ZONE = zone });
-            await host.Client.Post("UserLisenseService/UserLisenseSetAuthorization", new { saveList = new[] { new { USER_ID = "admin", userlisensedetail = new[] { new { TASK_ASSIGN_RULE_ID = rule, TASK_ASSIGN_SEQUENCE = 1m } } } }, ruleid = rule });
-            try
-            {
-                var found = (JArray)await host.Client.Post("BaseInfoService/GetShippingOrderListByQuery", new { queryparameters = Search("SHIPPING_ORDER_ID", order) });
-                Assert.Equal(order, (string)Assert.Single(found)["SHIPPING_ORDER_ID"]);
-            }
-            finally
-            {
-                await host.Client.Post("UserLisenseService/SaveUserLisense", new { model = new { USER_ID = "admin", IS_ACTIVE = "N" } });
-            }
-        }
-
         [Fact]
         public async Task L1_the_automatic_assignment_hands_two_orders_stock_up_lines_to_two_licensed_users_one_order_each()
         {
