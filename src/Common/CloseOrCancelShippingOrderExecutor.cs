@@ -271,15 +271,14 @@ namespace SCM.WMS7.Service.Common
         /// </summary>
         private void ExecuteOrder()
         {
-            // The dates are written with DateTime's default ToString, so the text depends on the
-            // current culture. When the action is not a cancel, IS_CANCEL = IS_CANCEL keeps the
+            // The dates are written as yyyy-MM-dd HH:mm:ss, whatever the current culture. When the action is not a cancel, IS_CANCEL = IS_CANCEL keeps the
             // stored value, and CLOSED_DATE works the same way when the action is not a close.
             var shippingOrderBaseSql = new StringBuilder().Append($"UPDATE {Constant.TAB_SHIPPING_ORDER} ")
                         .AppendFormat($"SET ORDER_STATUS_SC = '{operationStatus}'")
-                        .AppendFormat($", UPDATED_DATE = '{operationDateTime}'")
+                        .AppendFormat($", UPDATED_DATE = '{operationDateTime:yyyy-MM-dd HH:mm:ss}'")
                         .AppendFormat(", UPDATED_BY = '{0}'", EscapeSqlValue(user.UserID))
                         .AppendFormat($", IS_CANCEL = {(dataInfo.IsCancel ? "'Y'" : "IS_CANCEL")}")
-                        .AppendFormat($", CLOSED_DATE = {(dataInfo.IsClose ? $"'{operationDateTime}'" : "CLOSED_DATE")}")
+                        .AppendFormat($", CLOSED_DATE = {(dataInfo.IsClose ? $"'{operationDateTime:yyyy-MM-dd HH:mm:ss}'" : "CLOSED_DATE")}")
                         .Append(" WHERE SHIPPING_ORDER_ID IN ({0}); ").ToString();
             BuildExecuteSql(shippingOrderIds, shippingOrderBaseSql);
         }
@@ -293,8 +292,8 @@ namespace SCM.WMS7.Service.Common
             {
                 var shippingProcessBaseSql = new StringBuilder().Append($"UPDATE {Constant.TAB_SHIPPING_PROCESS_LIST} ")
                     .AppendFormat($"SET PROCESS_STATUS = {Constant.TARGE_30} ")
-                    .AppendFormat($", EXECUTE_B_DATE = '{operationDateTime}'")
-                    .AppendFormat($", EXECUTE_E_DATE = '{operationDateTime}'")
+                    .AppendFormat($", EXECUTE_B_DATE = '{operationDateTime:yyyy-MM-dd HH:mm:ss}'")
+                    .AppendFormat($", EXECUTE_E_DATE = '{operationDateTime:yyyy-MM-dd HH:mm:ss}'")
                     .Append($" WHERE GUID IN ({{0}}); ").ToString();
                 BuildExecuteSql(processGuidList, shippingProcessBaseSql);
             }
@@ -308,7 +307,7 @@ namespace SCM.WMS7.Service.Common
             {
                 var shippingPickBaseSql = new StringBuilder().Append($"UPDATE {Constant.TAB_SHIPPING_PICK_DETAIL} ")
                     .AppendFormat($"SET ORDER_STATUS_SC = '{operationStatus}'")
-                    .AppendFormat($", UPDATED_DATE = '{operationDateTime}'")
+                    .AppendFormat($", UPDATED_DATE = '{operationDateTime:yyyy-MM-dd HH:mm:ss}'")
                     .AppendFormat(", UPDATED_BY = '{0}' ", EscapeSqlValue(user.UserID))
                     .Append(" WHERE PICK_ID IN ({0}); ").ToString();
                 BuildExecuteSql(pickIdList, shippingPickBaseSql);
@@ -327,7 +326,7 @@ namespace SCM.WMS7.Service.Common
             {
                 var shippingOrderDetailSql = new StringBuilder().Append($"UPDATE {Constant.TAB_SHIPPING_ORDER_DETAIL} ")
                     .AppendFormat($"SET ORDER_STATUS_SC = '{operationStatus}'")
-                    .AppendFormat($", UPDATED_DATE = '{operationDateTime}'")
+                    .AppendFormat($", UPDATED_DATE = '{operationDateTime:yyyy-MM-dd HH:mm:ss}'")
                     .AppendFormat(", UPDATED_BY = '{0}'", EscapeSqlValue(user.UserID))
                     .Append(" WHERE SHIPPING_ORDER_ID IN ({0}); ").ToString();
                 BuildExecuteSql(shippingOrderIds, shippingOrderDetailSql);
@@ -353,7 +352,7 @@ namespace SCM.WMS7.Service.Common
             {
                 var shippingStockBaseSql = new StringBuilder().Append($"UPDATE {Constant.TAB_SHIPPING_STOCKUP_DETAIL} ")
                     .AppendFormat($"SET STOCKUP_STATUS_SC = '{operationStatus}'")
-                    .AppendFormat($", UPDATED_DATE = '{operationDateTime}'")
+                    .AppendFormat($", UPDATED_DATE = '{operationDateTime:yyyy-MM-dd HH:mm:ss}'")
                     .AppendFormat(", UPDATED_BY = '{0}'", EscapeSqlValue(user.UserID))
                     .Append(" WHERE SHIPPING_ORDER_ID IN ({0}); ").ToString();
                 BuildExecuteSql(shippingOrderIds, shippingStockBaseSql);

@@ -285,7 +285,9 @@ namespace SCM.WMS7.Service.Outbound
             {
                 return false;
             }
-            if (ReviewProcess.PROCESS_STATUS != ProcessStatus.Complete)
+            // A flow without a review step has no review to wait for (WeightProcessor takes a null step so).
+            var reviewProcess = ReviewProcess;
+            if (reviewProcess != null && reviewProcess.PROCESS_STATUS != ProcessStatus.Complete)
             {
                 return false;
             }

@@ -141,6 +141,30 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O3_pre_allocation_of_an_order_of_two_lines_reserves_each_line_once_and_its_cancel_gives_them_back()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            // The SKUs' pre-allocation rule (by SKU), which the order lines take when created.
+            await data.Exec("INSERT INTO preallocate_rule (PREALLOCATE_RULE_ID, IS_ACTIVE, PREALLOCATE_LEVEL_SC) VALUES (@o, 'Y', 'BySku');" +
+                            "INSERT INTO preallocate_rule_detail (PREALLOCATE_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, PACKAGE_LEVEL_SC) VALUES (@o, 1, 1, '1');" +
+                            "UPDATE sku_rule SET PREALLOCATE_RULE_ID = @o WHERE OWNER_ID = @o;", ("@o", data.Owner));
+            InboundData.NumberRule("SHIPPING_PREALLOCATE_DETAIL", "PA");
+            var orderId = await data.CreateOrder(2, 3);
+            string Rows() => string.Join(",", InboundData.Rows("SELECT ORDER_LINE_ID, PREALLOCATED_QTY FROM shipping_preallocate_detail WHERE SHIPPING_ORDER_ID = @orderId ORDER BY ORDER_LINE_ID", new { orderId })
+                .Select(r => StockData.Dec(r["ORDER_LINE_ID"]).ToString("0") + ":" + StockData.Dec(r["PREALLOCATED_QTY"]).ToString("0")));
+
+            Assert.Contains((JArray)await data.Post("PreAllocationAppService/AutoProAllocateAsPossible", new { shippingOrderId = orderId }), r => (string)r["IS_OK"] == "Y");
+            Assert.Equal("1:2,2:3", Rows());
+            Assert.Equal((2m, 3m, 5m), (data.Line(orderId, 1, "PREALLOCATED_QTY"), data.Line(orderId, 2, "PREALLOCATED_QTY"), data.Order(orderId, "TOTAL_PREALLOCATED_QTY")));
+            Assert.Equal(30m, data.Order(orderId, "PREALLOCATED_STATUS_SC"));
+
+            Assert.Contains((JArray)await data.Post("PreAllocationAppService/CancelAllocateAsPossible", new { shippingOrderId = orderId, lineIds = new[] { 1m, 2m } }), r => (string)r["IS_OK"] == "Y");
+            Assert.Equal("", Rows());
+            Assert.Equal((0m, 0m, 0m), (data.Line(orderId, 1, "PREALLOCATED_QTY"), data.Line(orderId, 2, "PREALLOCATED_QTY"), data.Order(orderId, "TOTAL_PREALLOCATED_QTY")));
+        }
+
+        [Fact]
         public async Task O11_a_packing_list_is_saved_with_its_cartons_and_their_lines()
         {
             var data = await OutboundData.Create(host);
@@ -166,6 +190,28 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Contains("ReviewService_000037", (string)error["error"]);
             Assert.Equal(5m, await data.Scalar("SELECT CARTON_QTY FROM shipping_packing_detail WHERE SHIPPING_PACKING_ID = @p AND CARTON_NO = @c", ("@p", packingId), ("@c", carton)));
             Assert.Equal(5m, await data.Scalar("SELECT SUM(PACKING_QTY) FROM shipping_packing_detail_list WHERE CARTON_NO = @c", ("@c", carton)));
+        }
+
+        [Fact]
+        public async Task O11_the_two_cartons_of_a_packing_list_in_a_flow_without_review_are_weighed_one_by_one()
+        {
+            var data = await OutboundData.Create(host);
+            await data.WeightFlow();
+            await data.Stock(10);
+            var (orderId, _) = await data.PickedOrder(2, 3);
+            var packingId = "PL" + data.Run;
+            object Carton(string carton, string sku, decimal qty) => new { CARTON_NO = carton, packingdetaillist = new[] { new { SHIPPING_ORDER_ID = orderId, CARTON_NO = carton, SKU_ID = sku, PACKING_QTY = qty } } };
+            await data.Post("ShippingPackingService/AddPacking", new { SHIPPING_PACKING_ID = packingId, SHIPPING_ORDER_ID = orderId, packingdetail = new[] { Carton("CA" + data.Run, data.Sku, 2), Carton("CB" + data.Run, data.Sku2, 3) } });
+            async Task<(int, int)> Weigh(string carton, decimal weight)
+            {
+                await data.Post("ShippingOrderReviewAppService/WeightCarton", new { cartonNo = carton + data.Run, weightInfo = new { Weight = weight, IsWeight = true } });
+                Assert.Equal(weight, await data.Scalar("SELECT CARTON_WEIGHT FROM shipping_packing_detail WHERE CARTON_NO = @c", ("@c", carton + data.Run)));
+                return (Convert.ToInt32(await data.Scalar("SELECT PACKING_STATUS_SC FROM shipping_packing WHERE SHIPPING_PACKING_ID = @p", ("@p", packingId))), data.Step(orderId, 42));
+            }
+
+            // Part weighed (41, step in progress), then weighed (42, step done).
+            Assert.Equal((41, 20), await Weigh("CA", 2.5m));
+            Assert.Equal((42, 30), await Weigh("CB", 3.5m));
         }
 
         [Fact]
@@ -313,6 +359,27 @@ namespace SCM.WMS7.Tests.Jobs
             // The waved orders are not taken again: the run finds none.
             var again = Assert.Single((JArray)await data.Post("WaveTemplateAppService/CreateWaves", new { ids = new[] { template } }));
             Assert.Equal(("N", "Outbound_000278"), ((string)again["IS_OK"], (string)again["ERROR_MSG"]));
+        }
+
+        [Fact]
+        public async Task O4_a_wave_is_closed_with_its_order_only_once_its_allocation_is_cancelled()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var template = await data.WaveTemplate();
+            var orderId = await data.CreateOrder(1, 2);
+            await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { orderId } });
+            var waveId = (string)InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId });
+            async Task<JToken> Close() => Assert.Single((JArray)await data.Post("ShippingWaveService/NewCloseWave", new { waveIds = waveId }));
+
+            var refused = await Close();
+            Assert.Equal(("N", "Outbound_000487"), ((string)refused["IS_OK"], (string)refused["ERROR_MSG"]));
+            await data.Post("AllocationAppService/CancelAllocateAsPossible", new { shippingOrderId = orderId });
+            Assert.Equal("Y", (string)(await Close())["IS_OK"]);
+            Assert.Equal("150", InboundData.Scalar("SELECT WAVE_STATUS_SC FROM wave WHERE WAVE_ID = @waveId", new { waveId }));
+            Assert.Equal(150, await Status(data, orderId));
+            Assert.Equal(150m, data.Line(orderId, 2, "ORDER_STATUS_SC"));
+            Assert.NotNull(await data.Scalar("SELECT CLOSED_DATE FROM shipping_order WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId)));
         }
 
         [Fact]

@@ -144,7 +144,10 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 // With auto-commit off, the processor does not commit each line itself.
                 preAllocationProc.DisabledAutoCommit();
                 preAllocationProc.IsUsedNewUpdateOrder = true;
+                // The processor pre-allocates the lines the cache gives: this group's line only, then all lines again.
+                shippingRelatedData.RegisterLines(data.First().LINE_ID);
                 preAllocationProc.Exceute(shippingOrderId);
+                shippingRelatedData.RegisterLines(null);
 
                 // The allocated total for this line is returned to OrderProcessAsPossible.
                 return preAllocationProc.TotalAllocatedQty;
@@ -244,6 +247,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 // The processor gets every preallocation row of this order line before Cancel
                 // runs.
                 preallocationProc.SetShippingPreallocateDetail(data);
+                // The header is updated once for all lines, after them (as the pre-allocation's own run).
+                preallocationProc.IsUsedNewUpdateOrder = true;
                 preallocationProc.Cancel(shippingOrderId);
 
                 return preallocationProc.TotalAllocatedQty;
