@@ -532,6 +532,25 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O8_manual_pick_of_each_sku_of_an_order_picks_its_allocated_line_and_then_the_order()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var orderId = await data.AllocatedOrder(1, 2);
+            var toLoc = (string)InboundData.Scalar("SELECT TO_LOC FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @orderId LIMIT 1", new { orderId });
+
+            // The other line keeps the order part picked, its pick step in progress.
+            await data.Post("PickAppService/ManualPick", new { shippingOrderId = orderId, skuId = data.Sku });
+            Assert.Equal((1m, 0m), (data.Line(orderId, 1, "PICKED_QTY"), data.Line(orderId, 2, "PICKED_QTY")));
+            Assert.Equal((25, 20), (await Status(data, orderId), data.Step(orderId, 30)));
+            await data.Post("PickAppService/ManualPick", new { shippingOrderId = orderId, skuId = data.Sku2 });
+            Assert.Equal(2m, data.Line(orderId, 2, "PICKED_QTY"));
+            Assert.Equal((30, 30), (await Status(data, orderId), data.Step(orderId, 30)));
+            Assert.Equal((1m, 2m), (StockData.Dec(data.StockLine(toLoc)["PICKED_QTY"]), StockData.Dec(data.StockLine2(toLoc)["PICKED_QTY"])));
+            Assert.Equal(0m, StockData.Dec(data.StockLine2(data.Loc)["ALLOCATED_QTY"]));
+        }
+
+        [Fact]
         public async Task O9_the_two_lines_picked_at_a_workstation_are_sown_into_the_container_of_their_grid_port()
         {
             var data = await OutboundData.Create(host);

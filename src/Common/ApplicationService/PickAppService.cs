@@ -252,7 +252,18 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     }
 
                     preProcess?.Exceute();
-                    var picks = generateProcess.GetProcessData();
+                    // Where the caller sets no generate process, the order's allocated picks of the SKU are picked in full
+                    // (the open pick statuses of DefaultPickGenerateDataProcess), as ManualAllocate takes the SKU's open lines.
+                    var pickSource = generateProcess;
+                    if (pickSource == null)
+                    {
+                        var vaildStatus = new[] { OrderStatus.New, OrderStatus.PartPicked, OrderStatus.PartShipped };
+                        var skuProcess = new Common.Processor.GenerateShippingPickProcess.DefaultPickDataGenerateDataProcess();
+                        skuProcess.Init(_repo.GetQueryableByQuery<shipping_pick_detail>(n => n.SHIPPING_ORDER_ID == shippingOrderId && n.SKU_ID == skuId
+                            && vaildStatus.Contains(n.ORDER_STATUS_SC) && n.ALLOCATED_QTY > 0).ToList());
+                        pickSource = skuProcess;
+                    }
+                    var picks = pickSource.GetProcessData();
                     // Throws a BusinessException when the generator returns no rows, before any
                     // order data is loaded.
                     CheckHasPicks(picks);
@@ -281,6 +292,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         options.IsExecuteDetailTimestamp = false;
                         options.ProhibitUpdateOrder = false;
                         InitProcess(pickProc, options);
+                        // The header takes the stored status of the order's other lines with the new one of the picked lines
+                        // (AllDetailStatus), as ManualAllocate's does: the related data holds the picked lines only.
+                        pickProc.IsUsedNewUpdateOrder = true;
                         // Re-registers the cache, now restricted to the lines being picked, after
                         // the earlier empty registration.
                         shippingRelatedData.Register(shippingOrderId, n => orderLineIds.Contains(n.LINE_ID));
