@@ -74,6 +74,8 @@ namespace SCM.WMS7.Service.Outbound
             this.user = UserContext.GetLoginUser();
             this.repo = repo;
             this.unity = unity;
+            // The request's unit of work, which its caller commits (as ShippingPackingServiceAbstract takes its own).
+            this.unitOfWork = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
         }
 
         /// <summary>
@@ -131,11 +133,16 @@ namespace SCM.WMS7.Service.Outbound
         }
 
         /// <summary>
-        /// The defaults of a sign detail before it is saved: which fields take which defaults is shown nowhere in the tree.
+        /// The defaults of a sign detail before it is saved: the signed-in user signs now where the caller names no
+        /// signer or date (as ShippingSignAppService's sign details are made).
         /// </summary>
         private void SetDefault(ShippingSignDetailEditDTO sign)
         {
-            throw new System.NotSupportedException("ShippingSignService.SetDefault is not in this tree.");
+            if (string.IsNullOrEmpty(sign.SIGNER))
+            {
+                sign.SIGNER = user.UserID;
+            }
+            sign.SIGN_DATE ??= System.DateTime.Now;
         }
 
         /// <summary>

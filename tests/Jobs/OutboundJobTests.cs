@@ -702,6 +702,24 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O15_the_two_shipped_lines_of_an_order_are_signed_for_each_in_a_sign_detail_of_its_own()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var (orderId, _) = await data.PickedOrder(2, 3);
+            await data.Post("ShippingAppService/BatchShipping", new { ids = new[] { orderId } });
+            var histories = InboundData.Rows("SELECT SHIPPING_HISTORY_ID, SHIPPED_QTY FROM shipping_detail_history WHERE SHIPPING_ORDER_ID = @orderId ORDER BY ORDER_LINE_ID", new { orderId });
+
+            foreach (var history in histories)
+                await data.Post("ShippingSignService/CreateDetail", new { SHIPPING_ORDER_ID = orderId, SHIPPING_HISTORY_ID = history["SHIPPING_HISTORY_ID"], SIGN_NUM = "N" + data.Run, SIGN_QTY = history["SHIPPED_QTY"] });
+            var signs = InboundData.Rows("SELECT s.SIGN_QTY, s.CREATED_BY FROM shipping_sign_detail s JOIN shipping_detail_history h ON h.SHIPPING_HISTORY_ID = s.SHIPPING_HISTORY_ID WHERE s.SHIPPING_ORDER_ID = @orderId ORDER BY h.ORDER_LINE_ID", new { orderId });
+            Assert.Equal(new[] { (2m, "admin"), (3m, "admin") }, signs.Select(r => (StockData.Dec(r["SIGN_QTY"]), (string)r["CREATED_BY"])));
+            var (ok, error) = await data.Try("ShippingSignService/CreateDetail", new { SHIPPING_ORDER_ID = orderId, SIGN_QTY = 1m });
+            Assert.False(ok);
+            Assert.Contains("SHIPPING_HISTORY_ID", (string)error["error"]);
+        }
+
+        [Fact]
         public async Task O16_the_serials_scanned_on_two_picks_ship_with_them_and_a_serials_cancel_puts_serial_and_quantity_back()
         {
             var data = await OutboundData.Create(host);

@@ -18,6 +18,14 @@ namespace SCM.WMS7.Service.Common.ApplicationService
     {
         public ShippingSignAppService(IWmsWorkContext unity, UnitOfWork<scmwmsContext> unitOfWork, SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap) : base(unity, unitOfWork, unitOfWorkWrap)
         {
+            // The services and data the sign steps read, of the request, as the other app services take theirs.
+            this.unity = unity;
+            repo = unity.Resolve<CrudRepositoryBase>();
+            user = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
+            signService = unity.Resolve<IShippingSignService>();
+            historyService = unity.Resolve<IShippingHistoryService>();
+            shippingOrderService = unity.Resolve<IShippingOrderService>();
+            orderRelateData = unity.Resolve<CacheShippingOrderRelatedData>();
         }
 
         private IShippingSignService signService = null;

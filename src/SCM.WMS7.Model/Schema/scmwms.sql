@@ -10971,7 +10971,7 @@ CREATE TABLE IF NOT EXISTS `shipping_sign_detail` (
   `UDF5` varchar(255) NULL,
   `UPDATED_BY` varchar(255) NULL,
   `UPDATED_DATE` datetime NULL,
-  `Id` bigint NOT NULL DEFAULT 0,
+  `Id` bigint NOT NULL AUTO_INCREMENT,
   PRIMARY KEY (`Id`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
