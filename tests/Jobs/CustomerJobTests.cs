@@ -73,6 +73,14 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(2, stored.Count);
             Assert.Equal("10", Scalar("SELECT LOAD_MODE FROM load_order WHERE LOAD_ID = @load", new { load = stored[0]["LOAD_ID"] }));
             Assert.Equal(stored[0]["LOAD_ID"], stored[1]["LOAD_ID"]);
+
+            // Another customer's order, with no load grouping configured (SYS-Solnoren-10010), is packed on a load of its own.
+            var other = customer + "B";
+            Exec("INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@other, @other, 0, 0)", new { other });
+            var (second, _) = await data.PickedOrder(1, 1, other);
+            Exec("UPDATE shipping_trade_partner SET CUSTOMER_NAME = @other WHERE SHIPPING_ORDER_ID = @second", new { other, second });
+            var box = (string)Assert.Single((JArray)await Post("SolnoRenService/ScanAndSealingPacking", scan with { customerId = other, shippingOrderId = second, scontainerQty = 1m, scontainerCount = 1m }));
+            Assert.NotEqual(stored[0]["LOAD_ID"], Scalar("SELECT LOAD_ID FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @box", new { box }));
         }
 
         [Fact]
@@ -300,6 +308,43 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K8_Sony_a_replenishment_advice_of_two_skus_is_moved_line_by_line_onto_its_pick_face()
+        {
+            NumberRule("REPLENISHMENT", "RP");
+            NumberRule("INV_MOVE", "MV");
+            NumberRule("REPLENISHMENT_ADVICE_ORDER", "RA");
+            await SysCodes(host.Client, "MoveStatus", 10, 20, 30, 40, 50, 60, 70, 150);
+            var goods = NewGoodsOfTwo();
+            Exec("UPDATE location SET LOC_USAGE_SC = CASE LOC WHEN @pick THEN 'PICK_LOC' ELSE 'AccountLoc' END WHERE LOC IN (@pick, @store)", new { pick = goods.Dock, store = goods.Loc });
+            NewStock(goods, 20, Key("LPN"));
+            NewStock(new Goods { Owner = goods.Owner, Sku = goods.Sku2, Pack = goods.Pack, Loc = goods.Loc }, 15, Key("LPN"));
+            Exec("UPDATE lot_attribute SET SKU_PROPERTY = 'OK' WHERE OWNER_ID = @o", new { o = goods.Owner });
+            foreach (var sku in new[] { goods.Sku, goods.Sku2 })
+                Exec("INSERT INTO sku_replenishment (OWNER_ID, SKU_ID, SKU_OWNER_ID, LINE_ID, LOC, LOC_MIN_QTY, LOC_MAX_QTY, FROM_LOC_USAGE, TO_LOC_USAGE, IS_ACTIVE, UOM_ID, REPLENISHMEN_LEVEL, WH_ID)"
+                     + " VALUES (@o, @s, @o, 1, @pick, 2, 6, 'AccountLoc', 'PICK_LOC', 'Y', 'EA', '1', @wh)", new { o = goods.Owner, s = sku, pick = goods.Dock, wh = Warehouse });
+            var template = Key("RT");
+            Exec("INSERT INTO replenishment_template (REPLENISHMENT_TEMPLATE_ID, REPLENISHMENT_TEMPLATE_NAME, REPLENISHMENT_MODE, REPLENISHMENT_TYPE, OWNER_ID, IS_ACTIVE, TRACKING, WH_ID) VALUES (@template, @template, 'STD', 'PACK', @o, 'Y', 'SKU_PROPERTY', @wh)",
+                new { template, o = goods.Owner, wh = Warehouse });
+            await Post("SCM.WMS7.Service.InvInfoService/ExecReplenishment", new { reptemplateids = template });
+            var identity = (string)Scalar("SELECT MAX(REPLENISHMENT_IDENTITY) FROM replenishment WHERE REPLENISHMENT_TEMPLATE_ID = @template", new { template });
+            Assert.Equal("Y", (string)Assert.Single((JArray)await Post("SonyService/ReplenishmentProposalGeneration", new { ids = identity }))["IS_OK"]);
+            var advice = (string)Scalar("SELECT REPLENISHMENT_ADVICE_ID FROM replenishment_advice_order WHERE EXTERNAL_ORDER_ID = @identity", new { identity });
+
+            // Each line is moved by its SKU, location and product property (SetMoveParam, then the move on one instance).
+            object[] Move(string sku, decimal qty) => new object[] { new { method = "SetMoveParam", args = new { invMovePickDetailParam = new { OWNER_ID = goods.Owner, SKU_ID = sku, LOC = goods.Loc, TO_LOC = goods.Dock, MOVE_QTY = qty }, skulot = new { SKU_PROPERTY = "OK" } } },
+                new { method = "MoveByReplenishmentAdviceOrder", args = new { replenishmentAdviceId = advice, moveType = "Replenishment" } } };
+            var plan = Rows("SELECT SKU_ID, PLAN_QTY FROM replenishment_advice_order_detail WHERE REPLENISHMENT_ADVICE_ID = @advice ORDER BY SKU_ID", new { advice }).ToDictionary(l => (string)l["SKU_ID"], l => StockData.Dec(l["PLAN_QTY"]));
+            await Post("SonyService", Move(goods.Sku, plan[goods.Sku]));
+            await Post("SonyService", Move(goods.Sku2, plan[goods.Sku2] - 1));
+
+            Assert.Equal(new[] { (goods.Sku, plan[goods.Sku], "20"), (goods.Sku2, plan[goods.Sku2] - 1, "15") }, Rows("SELECT SKU_ID, COMPLETED_QTY, STATUS FROM replenishment_advice_order_detail WHERE REPLENISHMENT_ADVICE_ID = @advice ORDER BY SKU_ID", new { advice })
+                .Select(l => ((string)l["SKU_ID"], StockData.Dec(l["COMPLETED_QTY"]), (string)l["STATUS"])));
+            Assert.Equal("15", (string)Scalar("SELECT REPLENISHMENT_ADVICE_STATUS FROM replenishment_advice_order WHERE REPLENISHMENT_ADVICE_ID = @advice", new { advice }));
+            Assert.Equal(new[] { plan[goods.Sku], plan[goods.Sku2] - 1 }, new[] { StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Dock) });
+            Assert.Contains("已补货", await Refusal("SonyService", Move(goods.Sku, 1)));
+        }
+
+        [Fact]
         public async Task K9_AlreLia_arrivals_are_gathered_on_their_receipt_lines_up_to_the_expected_qty_and_their_lots_updated()
         {
             var goods = NewGoods();
@@ -490,6 +535,24 @@ namespace SCM.WMS7.Tests.Jobs
 
             Assert.Equal("Y", Scalar("SELECT LPN_UDF3 FROM lpn WHERE LPN_ID = @shipped", new { shipped }));
             Assert.Null(Scalar("SELECT LPN_UDF3 FROM lpn WHERE LPN_ID = @counted", new { counted }));
+        }
+
+        [Fact]
+        public async Task K14_Mivirio_launching_an_orders_picks_at_a_port_of_their_zone_flags_each_pallets_line_launched_once()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var order = await data.AllocatedOrder(3, 2);
+            // The stacker and dense-storage zone settings (zones before the ';'), and a port in the dense zone of the stock's location group.
+            var (port, zone) = ("P" + data.Run, "Z" + data.Run);
+            Exec("INSERT INTO sys_setting (SYS_SETTING_ID, IS_AUTHORIZE_ROLE, VALUE) VALUES ('duiDuoJiSettingId', 'N', 'ZDDJ;'), ('miJiSettingId', 'N', 'ZMJ;') ON DUPLICATE KEY UPDATE VALUE = VALUE;"
+                 + " INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, VOLUME, Y_COORD) VALUES (@port, @port, 'Y', 'OK', 0, 0);"
+                 + " UPDATE location SET ZONE_ID = @zone, LOC_GROUP = @zone, IS_SYS_CREATED = 'N' WHERE LOC IN (@port, @loc)", new { port, zone, loc = data.Loc });
+
+            Assert.Equal(2, (int)await Post("MivirioService/LaunchShippingPickDeviceTask", new { putdownPort = port, shippingOrderId = order }));
+
+            Assert.All(Rows("SELECT IS_CREATE_DEVICE_TASK, PICK_UDF3 FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order", new { order }), p => Assert.Equal(("Y", "Y"), ((string)p["IS_CREATE_DEVICE_TASK"], (string)p["PICK_UDF3"])));
+            Assert.Equal("分配明细为空", await Refusal("MivirioService/LaunchShippingPickDeviceTask", new { putdownPort = port, shippingOrderId = order }));
         }
 
         [Fact]
