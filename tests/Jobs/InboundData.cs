@@ -150,12 +150,12 @@ namespace SCM.WMS7.Tests.Jobs
 
         /// <summary>
         /// A putaway rule for the goods' SKUs (sku_rule): one line that sends goods to the goods' location
-        /// (TO_LOC), under a configured-rule strategy whose query lists the locations that pass the line.
+        /// (TO_LOC), under a configured-rule strategy (PROCESS_LOGIC_SC ConfigureRule) whose query lists the locations that pass the line.
         /// </summary>
         public static void PutawayRule(Goods goods, params string[] moreSkus)
         {
             var rule = "PU" + goods.Sku;
-            Exec("INSERT INTO putaway_strategy (PUTAWAY_STRATEGY_ID, IS_ACTIVE, BUSINESS_TYPE, STRATEGY_SQL, RULE_PARAMETER, WH_ID) VALUES (@rule, 'Y', 'Putaway', 'SELECT LOCATION.LOC FROM LOCATION WHERE 1 = 1 @RULE', '@RULE', @wh)", new { rule, wh = Warehouse });
+            Exec("INSERT INTO putaway_strategy (PUTAWAY_STRATEGY_ID, IS_ACTIVE, BUSINESS_TYPE, PROCESS_LOGIC_SC, STRATEGY_SQL, RULE_PARAMETER, WH_ID) VALUES (@rule, 'Y', 'Putaway', 'ConfigureRule', 'SELECT LOCATION.LOC FROM LOCATION WHERE 1 = 1 @RULE', '@RULE', @wh)", new { rule, wh = Warehouse });
             Exec("INSERT INTO putaway_rule (PUTAWAY_RULE_ID, IS_ACTIVE, WH_ID) VALUES (@rule, 'Y', @wh)", new { rule, wh = Warehouse });
             Exec("INSERT INTO putaway_rule_detail (PUTAWAY_RULE_ID, LINE_ID, SEQ_NO, IS_ACTIVE, PUTAWAY_STRATEGY_ID, TO_LOC, LOC_GROUP_MODE, WH_ID) VALUES (@rule, 1, 1, 'Y', @rule, @loc, 'NoneLocGroup', @wh)", new { rule, loc = goods.Loc, wh = Warehouse });
             foreach (var sku in new[] { goods.Sku, goods.Sku2 }.Concat(moreSkus).Where(n => n != null))

@@ -312,6 +312,21 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task I7_putaway_tasks_created_for_the_whole_receipt_go_to_the_rules_location_and_are_confirmed_there()
+        {
+            var goods = NewGoodsOfTwo();
+            PutawayRule(goods);
+            var receiptId = await ReceiveOnPallets(host.Client, goods);
+
+            Assert.All((JArray)await Post(host.Client, "ReceiptPutawayAppService/CreatePutawayTask", new { receiptId }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal(new[] { (goods.Sku, 4m), (goods.Sku2, 3m) }, Rows("SELECT SKU_ID, SUM(PUTAWAY_QTY) Q FROM putaway_task_detail WHERE RECEIPT_ID = @receiptId AND SUGGEST_LOC = @loc GROUP BY SKU_ID ORDER BY SKU_ID", new { receiptId, loc = goods.Loc })
+                .Select(t => ((string)t["SKU_ID"], Dec(t["Q"]))));
+
+            await Post(host.Client, "ReceiptPutawayAppService/ConfirmPutaway", new { receiptId });
+            Assert.Equal((4m, 3m, 0m, 0m), (OnLoc(goods.Sku, goods.Loc), OnLoc(goods.Sku2, goods.Loc), OnLoc(goods.Sku, goods.Dock), OnLoc(goods.Sku2, goods.Dock)));
+        }
+
+        [Fact]
         public async Task I8_a_putaway_task_is_moved_to_another_location_and_one_is_cancelled_before_the_rest_are_confirmed()
         {
             var goods = NewGoodsOfTwo();

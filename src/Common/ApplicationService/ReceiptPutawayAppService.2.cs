@@ -109,6 +109,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 qlm.SetWhId(CommonMethod.GetWhGid(Unity));
                 qlm.Lock();
                 UnitOfWorkWrap.ProhibitCommit();
+                processor.SetNewUnitofWork(UnitOfWorkWrap);
                 processor.SetProcessData(receiptId, false);
                 // The filter takes every detail whose status orders below Complete, so it depends
                 // on the numeric order of PutawayStatus.
