@@ -538,7 +538,7 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task K14_Mivirio_launching_an_orders_picks_at_a_port_of_their_zone_flags_each_pallets_line_launched_once()
+        public async Task K14_Mivirio_launching_an_orders_picks_at_a_port_of_their_zone_makes_each_pallet_its_outbound_device_task_once()
         {
             var data = await OutboundData.Create(host);
             await data.Stock(10);
@@ -548,10 +548,15 @@ namespace SCM.WMS7.Tests.Jobs
             Exec("INSERT INTO sys_setting (SYS_SETTING_ID, IS_AUTHORIZE_ROLE, VALUE) VALUES ('duiDuoJiSettingId', 'N', 'ZDDJ;'), ('miJiSettingId', 'N', 'ZMJ;') ON DUPLICATE KEY UPDATE VALUE = VALUE;"
                  + " INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, VOLUME, Y_COORD) VALUES (@port, @port, 'Y', 'OK', 0, 0);"
                  + " UPDATE location SET ZONE_ID = @zone, LOC_GROUP = @zone, IS_SYS_CREATED = 'N' WHERE LOC IN (@port, @loc)", new { port, zone, loc = data.Loc });
+            // The outbound equipment (code 出库, working, one task per location and pallet) and the task numbers.
+            NumberRule("DEVICE_INTERACTIVE_TASK", "DT");
+            await Post("EquipmentManagementService/SaveEuqipment", new { EQUIPMENT_ID = "出库", EQUIPMENT_CODE = "出库", EQUIPMENT_STATE = "10", EXECUTION_WAY = "20" });
 
             Assert.Equal(2, (int)await Post("MivirioService/LaunchShippingPickDeviceTask", new { putdownPort = port, shippingOrderId = order }));
 
-            Assert.All(Rows("SELECT IS_CREATE_DEVICE_TASK, PICK_UDF3 FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order", new { order }), p => Assert.Equal(("Y", "Y"), ((string)p["IS_CREATE_DEVICE_TASK"], (string)p["PICK_UDF3"])));
+            var picks = Rows("SELECT p.IS_CREATE_DEVICE_TASK, p.PICK_UDF3, p.EQUIPMENT_CODE, t.LPN_ID FROM shipping_pick_detail p LEFT JOIN device_interactive_task t ON t.DEVICE_INTERACTIVE_TASK_ID = p.DEVICE_INTERACTIVE_TASK_ID WHERE p.SHIPPING_ORDER_ID = @order ORDER BY p.LPN_ID", new { order });
+            Assert.Equal(new[] { data.Lpn2, data.Lpn }, picks.Select(p => (string)p["LPN_ID"]));
+            Assert.All(picks, p => Assert.Equal(("Y", "Y", "出库"), ((string)p["IS_CREATE_DEVICE_TASK"], (string)p["PICK_UDF3"], (string)p["EQUIPMENT_CODE"])));
             Assert.Equal("分配明细为空", await Refusal("MivirioService/LaunchShippingPickDeviceTask", new { putdownPort = port, shippingOrderId = order }));
         }
 

@@ -27,7 +27,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
         /// Launches the order's device pick tasks for its current location group (the checks and
         /// the batch as Check makes them), with the orders of the blocking pallets; outside the
         /// dense store the blocking stock is also moved aside by a stock move sent as an InvMove
-        /// device task (MivirioPickGenerateInvMoveProcess). Everything is committed together.
+        /// device task (MivirioPickGenerateInvMoveProcess). The launch flags are committed first, the rest together.
         /// Returns the number of pick lines launched.
         /// </summary>
         public int Execute()
@@ -40,8 +40,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
             this.SetObstacleShippingOrder();
 
             var svc = unity.Resolve<DeviceTaskAppService>();
-            this.unitofWorkWrap.ProhibitCommit();
+            // The lines' launch flags and the port are saved first (as MivirioService.CreateWesInvMoveTask
+            // saves its lines' flags): the outbound task data reads the lines flagged in the database.
             this.BeforeLaunchExecute();
+            this.unitofWork.Commit();
+            this.unitofWorkWrap.ProhibitCommit();
             this.BuildDeviceTaskRequest().ForEach(svc.LaunchShippingOrderAllocateDeviceTask);
             if (!StringHelper.IsEmpty(this.obstacleLpnIds) && !this.mivirioCommonProcess.IsMiJiZoneId(this.zoneId))
             {

@@ -1400,6 +1400,14 @@ namespace SCM.WMS7.Model.Models
                 b.Property<long>("ID").ValueGeneratedOnAdd();
                 b.HasKey("ID");
             });
+            // A new task data row waits for its device task with EQUIPMENT_CODE '' (the column's default), as the
+            // device task data sources read it; the row is inserted without the column while the code sets none.
+            modelBuilder.Entity<shipping_pick_detail>().Property(e => e.EQUIPMENT_CODE).HasDefaultValueSql("''");
+            modelBuilder.Entity<shipping_stockup_detail>().Property(e => e.EQUIPMENT_CODE).HasDefaultValueSql("''");
+            modelBuilder.Entity<putaway_task_detail>().Property(e => e.EQUIPMENT_CODE).HasDefaultValueSql("''");
+            modelBuilder.Entity<inv_move_pick_detail>().Property(e => e.EQUIPMENT_CODE).HasDefaultValueSql("''");
+            modelBuilder.Entity<inv_count_detail>().Property(e => e.EQUIPMENT_CODE).HasDefaultValueSql("''");
+            modelBuilder.Entity<replenishment>().Property(e => e.EQUIPMENT_CODE).HasDefaultValueSql("''");
             OnModelCreatingPartial(modelBuilder);
         }
 

@@ -50,7 +50,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Rule
 
         public virtual void SendTask(DeviceInteractiveTaskBase deviceInteractiveTask, string operation, DeviceInteractiveTaskOptions options, Dictionary<string, object> masters, List<ITaskData> waitPushData)
         {
-            var strategy = DeviceInteractiveStrategyFactory.CreateInstance(operation, deviceInteractiveTask, DeviceInteractiveTaskStrategy.Operation);
+            var strategy = DeviceInteractiveStrategyFactory.CreateInstance(operation, deviceInteractiveTask, DeviceInteractiveTaskStrategy.All);
             List<string> ruleKeys = this.GetRuleKeys(waitPushData);
             // If nothing can be grouped, every item is marked unmatched and no tasks are loaded or
             // locked.
