@@ -106,8 +106,8 @@ namespace SCM.WMS7.Service.Inv
         /// <param name="lpnQty"></param>
         public void BatchSplitLpn(decimal lpnQty)
         {
-            // Everything here runs in one database transaction, so the new pallet lines are
-            // inserted and the old lines deleted together; a failure at any step leaves the move
+            // Everything here runs in one database transaction, so the old lines are deleted and
+            // the new pallet lines inserted together; a failure at any step leaves the move
             // unchanged.
             using (var trans = _unitofWork.DataContext.Database.BeginTransaction())
             {
@@ -127,13 +127,15 @@ namespace SCM.WMS7.Service.Inv
                     // TO_LPN_ID are kept as they are.
                     var oldDetails = Details.Where(w => Common.CommonMethod.CheckIsNull(w.TO_LPN_ID)).ToList();
                     #endregion
-                    if (newDetails.Any())
-                    {
-                        _repo.BatchInsert(newDetails.ToArray());
-                    }
+                    // The old lines are removed before the new ones are added: the new lines are
+                    // numbered from 1 again and take the keys (MOVE_ID, LINE_ID) of the old ones.
                     if (oldDetails.Any())
                     {
                         oldDetails.ForEach(f => _repo.Delete(f));
+                    }
+                    if (newDetails.Any())
+                    {
+                        _repo.BatchInsert(newDetails.ToArray());
                     }
                     // The unit of work is saved first and the transaction committed after it, so
                     // the saved changes become permanent only at trans.Commit.

@@ -115,6 +115,27 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(2m, Dec(Line(otherLot, goods.Dock, otherLpn)["INV_QTY"]));
         }
 
+        [Fact]
+        public async Task N2_a_batch_lpn_split_puts_the_loose_stock_of_a_move_order_on_new_pallets_of_the_given_quantity()
+        {
+            NumberRule("INV_MOVE", "MV");
+            NumberRule("LPN_ID", "LP");
+            await SysCodes(host.Client, "MoveStatus", 10, 20, 30, 40, 50, 60, 70, 150);
+            // Loose stock (no pallet: LPN N/A) of two SKUs, moved to the dock by a move order of two lines.
+            var goods = NewGoodsOfTwo();
+            var lots = new[] { NewStock(goods, 10, "N/A"), NewStock(new Goods { Owner = goods.Owner, Sku = goods.Sku2, Pack = goods.Pack, Loc = goods.Loc }, 4, "N/A") };
+            object Line(string sku, string lot, decimal qty) => new { OWNER_ID = goods.Owner, SKU_ID = sku, LOT = lot, LOC = goods.Loc, LPN_ID = "N/A", CASE_ID = "*", TO_LOC = goods.Dock, MOVE_QTY = qty };
+            var moveId = Key("MV");
+            await Post(host.Client, "InvMoveServiceNew", new object[] { new { method = "Create", args = new { dto = new { MOVE_ID = moveId, OWNER_ID = goods.Owner } } },
+                new { method = "CreateDetails", args = new { dtos = new[] { Line(goods.Sku, lots[0], 10), Line(goods.Sku2, lots[1], 4) } } } });
+
+            await Post(host.Client, "InvMoveService", new object[] { new { method = "SetData", args = new { moveid = moveId } }, new { method = "BatchSplitLpn", args = new { lpnQty = 4m } } });
+
+            var lines = Rows("SELECT SKU_ID, MOVE_QTY, TO_LPN_ID FROM inv_move_detail WHERE MOVE_ID = @moveId ORDER BY SKU_ID, MOVE_QTY DESC", new { moveId });
+            Assert.Equal(new[] { (goods.Sku, 4m), (goods.Sku, 4m), (goods.Sku, 2m), (goods.Sku2, 4m) }, lines.Select(l => ((string)l["SKU_ID"], Dec(l["MOVE_QTY"]))));
+            Assert.Equal(4, lines.Select(l => (string)l["TO_LPN_ID"]).Where(l => l.StartsWith("LP")).Distinct().Count());
+        }
+
         /// <summary>
         /// BaseInfoService.MoveByLPN moves a put-away pallet's stock to another location: a part, or all of it with 0 (its rows'
         /// usable quantity is their available one); more than the pallet holds is refused.
