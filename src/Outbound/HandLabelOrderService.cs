@@ -773,10 +773,10 @@ namespace SCM.WMS7.Service.Outbound
             handMdl.WH_ID = packDetail.WH_ID;
             handMdl.GUID = Guid.NewGuid().ToString("N");
             handMdl.HANDLABEL_ID = _order.HANDLABEL_ID;
-            // Next line id is the current maximum plus one, starting at 1. Example: existing lines
-            // 1, 2, 5 give line 6. HandLabelDetails may be filtered by the request, so only
-            // matching lines count here.
-            handMdl.LINE_ID = HandLabelDetails == null || !HandLabelDetails.Any() ? 1 : (decimal)HandLabelDetails.Max(p => p.LINE_ID) + 1;
+            // Next line id is the current maximum of all the label's lines plus one, starting at 1. Example: existing
+            // lines 1, 2, 5 give line 6. (HandLabelDetails holds only the scanned package's lines.)
+            var lineIds = _repo.GetQueryableByQuery<handlabel_order_detail>(n => n.HANDLABEL_ID == _order.HANDLABEL_ID).Select(p => p.LINE_ID).ToList();
+            handMdl.LINE_ID = lineIds.Any() ? lineIds.Max() + 1 : 1;
             handMdl.CARTON_NO = packDetail.CARTON_NO;
             handMdl.CARTON_TYPE = packDetail.CARTON_TYPE;
             handMdl.WAYBILL_NO = packDetail.WAYBILL_NO;

@@ -720,6 +720,37 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O15_the_two_reviewed_cartons_of_an_order_are_palletized_on_a_hand_label_in_lines_1_and_2_and_handed_over()
+        {
+            var data = await OutboundData.Create(host);
+            await data.ReviewFlow();
+            await data.Stock(10);
+            var (orderId, picks) = await data.PickedOrder(1, 1);
+            foreach (var (pick, sku) in new[] { (picks[0], data.Sku), (picks[1], data.Sku2) })
+                await data.Post("ReviewService/SaveOrderSkuReview", new { pickID = pick, cartonType = "", skuBarcode = sku, weightQty = 0m });
+            var cartons = InboundData.Rows("SELECT CARTON_NO FROM shipping_packing_detail WHERE SHIPPING_ORDER_ID = @orderId ORDER BY CARTON_NO", new { orderId }).Select(r => (string)r["CARTON_NO"]).ToArray();
+            InboundData.NumberRule("HANDLABEL_ORDER", "HL");
+            foreach (var code in new[] { 10, 20, 30, 40, 50, 150 })
+                await data.Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "HandLabelStatus", SYS_CODE = code.ToString(), SEQ_NO = code, IS_ACTIVE = "Y" });
+
+            // The label is made on the first carton and palletized before its print, as its options allow.
+            object Options() => new { method = "SetOptions", args = new { options = new { IsAllowCodeTrayWithoutPrint = true } } };
+            var label = (string)await data.Post("HandLabelOrderService", new[] { Options(), new { method = "Create", args = (object)new { handLabelOrderId = "", request = new { CARTON_NO = cartons[0] } } } });
+            await data.Post("HandLabelOrderService", new[] { Options(), new { method = "PackageCodeTray", args = (object)new { requestDto = new { HANDLABEL_ID = label, CARTON_NO = cartons[0] } } } });
+            await data.Post("HandLabelOrderService/PackageCodeTray", new { requestDto = new { HANDLABEL_ID = label, CARTON_NO = cartons[1] } });
+            await data.Post("HandLabelOrderService/CodeTrayComplete", new { handLabelId = label });
+            await data.Post("HandLabelOrderService/HandoverComplete", new { handLabelId = label });
+
+            var lines = InboundData.Rows("SELECT CARTON_NO, LINE_ID FROM handlabel_order_detail WHERE HANDLABEL_ID = @label ORDER BY LINE_ID", new { label });
+            Assert.Equal(new[] { (cartons[0], 1m), (cartons[1], 2m) }, lines.Select(r => ((string)r["CARTON_NO"], StockData.Dec(r["LINE_ID"]))));
+            Assert.Equal("50", InboundData.Scalar("SELECT HANDLABEL_STATUS FROM handlabel_order WHERE HANDLABEL_ID = @label", new { label }));
+            Assert.NotNull(InboundData.Scalar("SELECT EXECUTE_E_DATE FROM handlabel_order_status WHERE ORDER_ID = @label AND STATUS = 50", new { label }));
+            var (ok, error) = await data.Try("HandLabelOrderService/HandoverComplete", new { handLabelId = label });
+            Assert.False(ok);
+            Assert.Contains("Outbound_000019", (string)error["error"]);
+        }
+
+        [Fact]
         public async Task O16_the_serials_scanned_on_two_picks_ship_with_them_and_a_serials_cancel_puts_serial_and_quantity_back()
         {
             var data = await OutboundData.Create(host);
