@@ -685,6 +685,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             AlreLiaShippingOrderAppService service = this.Unity.Resolve<AlreLiaShippingOrderAppService>();
             ManualPackingAdditionalProcess process = this.Unity.Resolve<ManualPackingAdditionalProcess>();
             process.Init(manualPacking, skuId, shippingOrderDetailUdf);
+            // The scanned order's data, loaded from its id as ShippingOrderReviewAppService.ScanOrderId loads it.
+            dataProvide ??= this.Unity.Resolve<ILoadDataProvideManager>().GetProvide(manualPacking.OrderIdInfo.OrderId);
             // Here the process runs as the additional step, unlike ManualPacking, which uses it as
             // the pre-step.
             service.SetAdditionalProcess(process);

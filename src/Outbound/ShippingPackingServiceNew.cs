@@ -103,7 +103,8 @@ namespace SCM.WMS7.Service.Outbound
         public void Seal(string cartonNo)
         {
             CheckExist();
-            SetCartonNo(cartonNo);
+            // The carton packed last is kept (PackInto): a new one is not in the database before the commit.
+            if (this.cartonNo != cartonNo) SetCartonNo(cartonNo);
             CheckDetailExist();
             Detail.CARTON_STATUS = CartonStatus.Complete;
             AutoFillService.AutoFillModelData(Detail, true);
@@ -239,6 +240,7 @@ namespace SCM.WMS7.Service.Outbound
             }
             AutoFillService.AutoFillModelData(carton, true);
             repo.Update(carton);
+            Detail = carton;
             loadDataProvide?.FlagPackingDetail(carton);
             AutoFillService.AutoFillModelData(Order, true);
             repo.Update(Order);

@@ -374,6 +374,31 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K9_AlreLia_whole_case_packing_packs_and_seals_a_carton_per_case_and_the_rest_in_the_scanned_carton()
+        {
+            var data = await OutboundData.Create(host);
+            await data.ReviewFlow();
+            await data.Stock(30);
+            var (order, picks) = await data.PickedOrder(25, 1);
+            // A unit of the second SKU reviewed at the station makes the order's packing list.
+            await Post("ReviewService/SaveOrderSkuReview", new { pickID = picks[1], cartonType = "", skuBarcode = data.Sku2, weightQty = 0m });
+            var packing = (string)Scalar("SELECT SHIPPING_PACKING_ID FROM shipping_packing WHERE SHIPPING_ORDER_ID = @order", new { order });
+
+            await Post("AlreLiaService/WholeCaseManualPacking", new
+            {
+                manualPacking = new { CartonNo = "C" + data.Run, ReviewQty = 25m, OrderIdInfo = new { OrderId = order, ShippingOrderId = order, ShippingPackingId = packing } },
+                skuId = data.Sku
+            });
+
+            var cartons = Rows("SELECT d.CARTON_NO, d.CARTON_STATUS, l.PACKING_QTY FROM shipping_packing_detail d JOIN shipping_packing_detail_list l ON l.SHIPPING_PACKING_ID = d.SHIPPING_PACKING_ID AND l.CARTON_NO = d.CARTON_NO"
+                                + " WHERE d.SHIPPING_PACKING_ID = @packing AND l.SKU_ID = @sku ORDER BY l.PACKING_QTY", new { packing, sku = data.Sku });
+            Assert.Equal(new[] { 5m, 10m, 10m }, cartons.Select(c => (decimal)c["PACKING_QTY"]));
+            Assert.Equal("C" + data.Run, cartons[0]["CARTON_NO"]);
+            Assert.All(cartons.Skip(1), c => Assert.Equal(30, Convert.ToInt32(c["CARTON_STATUS"])));
+            Assert.Equal(25m, Scalar("SELECT REVIEWED_QTY FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick = picks[0] }));
+        }
+
+        [Fact]
         public async Task K10_SYDATEC_initial_inspections_book_each_skus_received_and_rejected_qty_and_the_last_one_ends_the_inspection()
         {
             var (first, second) = (Key("S"), Key("S"));
