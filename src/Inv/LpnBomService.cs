@@ -77,7 +77,7 @@ namespace SCM.WMS7.Service.Inv
         public void AutoFillModelData<T>(T oraModel)
         {
             CommonMethod.AutoFillModelData(oraModel, _unity);
-            this.AutoFillModelData(oraModel);
+            base.AutoFillModelData(oraModel);
         }
 
         #endregion

@@ -314,6 +314,23 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task N10_lpn_boms_count_the_kits_their_pallets_stock_and_one_without_a_bom_is_refused()
+        {
+            var (goods, _, lpn) = NewStockLine(10);
+            var (bom, empty) = (Key("BOM"), Key("LPN"));
+            Exec("INSERT INTO bom (BOM_ID, OWNER_ID, SKU_ID, IS_ACTIVE) VALUES (@bom, @o, @bom, 'Y');"
+                 + "INSERT INTO bom_detail (BOM_ID, COMPONENT_SKU_ID, COMPONENT_SKU_NAME, BOM_QTY, LINE_ID) VALUES (@bom, @s, @s, 2, 1)", new { bom, o = goods.Owner, s = goods.Sku });
+
+            foreach (var id in new[] { lpn, empty })
+                await Post(host.Client, "LpnBomService/Save", new { lpnBomEdityDTO = new { BOM_ID = bom, LPN_ID = id, OWNER_ID = goods.Owner, BOM_NAME = bom } });
+
+            // 10 of the component on the pallet make 5 kits of 2; the pallet without it none.
+            Assert.Equal(new[] { (5m, 30), (0m, 10) }, new[] { lpn, empty }.Select(id => Rows("SELECT COMPLETE_SET_QTY, COMPLETE_SET_STATUS FROM lpn_bom WHERE BOM_ID = @bom AND LPN_ID = @id", new { bom, id })[0])
+                .Select(r => (Dec(r["COMPLETE_SET_QTY"]), Convert.ToInt32(r["COMPLETE_SET_STATUS"]))));
+            Assert.Contains("LpnBomService_00001", (await TryPost(host.Client, "LpnBomService/Save", new { lpnBomEdityDTO = new { LPN_ID = lpn, OWNER_ID = goods.Owner } })).text);
+        }
+
+        [Fact]
         public async Task N11_a_maintenance_plan_is_saved_new_and_one_without_an_id_is_refused()
         {
             var planId = Key("MP");
