@@ -207,7 +207,7 @@ namespace SCM.WMS7.Service
 
         private abnormal_work_order GetExist(string orderId)
         {
-            var order = Get(orderId);
+            var order = Get(orderId) ?? unitOfWorkWrap.GetByQuery<abnormal_work_order>(n => n.ABNORMAL_WORK_ORDER_ID == orderId).FirstOrDefault();
             if (order == null)
             {
                 throw new BusinessException(string.Format(C.R("{0}[{1}]不存在或已删除"), C.R("ABNORMAL_WORK_ORDER_ID"), orderId));

@@ -474,12 +474,14 @@ namespace SCM.WMS7.Service.Outbound
             foreach (var d in dic)
             {
                 pickProc.SetProcessData(orderRelatedData.OrderId, d.Key.Value, true, true);
+                pickProc.SetProcessRelatedData(details: orderRelatedData.GetDetails(), process: orderRelatedData.GetAllProcess());
                 // Auto-commit is turned off on both processors so the cancellations stay in the
                 // surrounding unit of work.
                 pickProc.SetIsAutoCommit(false);
                 pickProc.SetPickDetails(d.Value);
                 pickProc.Cancel(d.Value.Keys.ToList());
                 allocationProc.SetProcessData(pickProc.Detail, null, true, false, false, true, true, true);
+                allocationProc.SetProcessRelatedData(details: orderRelatedData.GetDetails(), process: orderRelatedData.GetAllProcess());
                 allocationProc.SetIsAutoCommit(false);
                 allocationProc.SetPickDetailDic(d.Value);
                 allocationProc.Cancel(d.Value.Keys.ToList());

@@ -811,6 +811,32 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(1m, StockData.Dec(data.StockLine(toLoc)?["PICKED_QTY"]));
         }
 
+        [Fact]
+        public async Task O17_the_damaged_goods_of_a_picked_order_reported_at_review_go_to_the_damage_location_with_an_abnormal_work_order()
+        {
+            var data = await OutboundData.Create(host);
+            await data.ReviewFlow();
+            await data.InterceptData();
+            await data.Stock(10);
+            var (orderId, _) = await data.PickedOrder(2, 3);
+            var loc = "DL" + data.Run;
+            await data.Exec("INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, VOLUME, Y_COORD) VALUES (@l, @l, 'Y', 'OK', 0, 0)", ("@l", loc));
+            InboundData.NumberRule("ABNORMAL_WORK_ORDER", "AW");
+            await InboundData.SysCodes(host.Client, "AbnormalStatus", 10, 20, 30);
+
+            await data.Post("ShippingOrderReviewAppService/DiseaseUp", new
+            {
+                DiseaseTypes = new[] { "Breaking" }, ToLoc = loc, OrderIdInfo = new { ShippingOrderId = orderId },
+                OutReviewDiseaseUpInfos = new[] { new { SkuId = data.Sku, DamageQty = 2m }, new { SkuId = data.Sku2, DamageQty = 3m } }
+            });
+
+            Assert.Equal((0m, 0m), (data.Line(orderId, 1, "PICKED_QTY"), data.Line(orderId, 2, "PICKED_QTY")));
+            Assert.Equal((2m, 3m), (StockData.OnLoc(data.Sku, loc), StockData.OnLoc(data.Sku2, loc)));
+            var order = Assert.Single(InboundData.Rows("SELECT ABNORMAL_WORK_ORDER_ID, ABNORMAL_REASON, ASSOCIATED_ID FROM abnormal_work_order WHERE SOURCE_ORDER_ID = @orderId", new { orderId }));
+            Assert.Equal(("Breaking", 60), ((string)order["ABNORMAL_REASON"], Convert.ToInt32(InboundData.Scalar("SELECT MOVE_STATUS_SC FROM inv_move WHERE MOVE_ID = @m", new { m = order["ASSOCIATED_ID"] }))));
+            Assert.Equal(new[] { 2m, 3m }, InboundData.Rows("SELECT ABNORMAL_QTY FROM abnormal_work_order_detail WHERE ABNORMAL_WORK_ORDER_ID = @id ORDER BY LINE_ID", new { id = order["ABNORMAL_WORK_ORDER_ID"] }).Select(r => StockData.Dec(r["ABNORMAL_QTY"])));
+        }
+
         private static int SerialStatus(string guid)
         {
             return Convert.ToInt32(InboundData.Scalar("SELECT SHIPPING_SERIAL_STATUS FROM shipping_serial_detail_history WHERE SERIAL_GUID = @guid", new { guid }));
