@@ -87,8 +87,9 @@ namespace SCM.WMS7.Host
 
         public Type Find(string name) => services.TryGetValue(name, out var type) ? type : null;
 
-        /// <summary>Whether a registration of the container names the class (InboundInfoService, ...).</summary>
-        public bool IsRegisteredClass(Type type) => registeredClasses.Contains(type);
+        /// <summary>Whether the class is a service that a registration of the container names (InboundInfoService, ...;
+        /// not a DTO or model it registers, such as WHConfigQueryDTO).</summary>
+        public bool IsRegisteredClass(Type type) => registeredClasses.Contains(type) && IsServed(type);
 
         public static IEnumerable<MethodInfo> Methods(Type type, string name)
         {
