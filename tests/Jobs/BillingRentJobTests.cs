@@ -7,7 +7,7 @@ namespace SCM.WMS7.Tests.Jobs
 {
     /// <summary>
     /// Rent billing (JOBS.md B5) over HTTP: a rent contract saved by BillingRentService.SaveBillingRent, read
-    /// back from the database by its own key.
+    /// back from the database by its own key; its receivable type is checked against the ReceivableType codes the schema ships.
     /// </summary>
     [Collection("host")]
     public class BillingRentJobTests
@@ -26,7 +26,6 @@ namespace SCM.WMS7.Tests.Jobs
             var owner = await Owner(client);
             InboundData.NumberRule("BILLING_RECEIVABLE", "RV");
             await InboundData.SysCodes(client, "BillingInvoiceStatus", 10, 20, 30);
-            await client.Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "ReceivableType", SYS_CODE = "Receivable", IS_ACTIVE = "Y" });
             var rent = Key("RENT");
             var answer = (string)await client.Post("BillingRentService/SaveBillingRent", new
             {

@@ -175,7 +175,6 @@ namespace SCM.WMS7.Tests.Jobs
         public async Task I4_one_of_two_lines_received_leaves_the_receipt_part_received_and_the_rf_scan_of_the_other_is_kept_on_its_line()
         {
             var goods = NewGoodsOfTwo(palletized: false);
-            await SysCodes(host.Client, "ReceiptStatus", 10, 20, 35, 40);
             var receiptId = await Arrived(host.Client, goods);
 
             Assert.All((JArray)await Post(host.Client, "ReceiptReceivingAppService/AutoReceivingAsPossible", new { receiptId, lineIds = new[] { 1m } }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
@@ -188,6 +187,39 @@ namespace SCM.WMS7.Tests.Jobs
 
             Assert.Equal(new[] { (goods.Sku, 1m, 4m), (goods.Sku2, 2m, 3m) }, Rows("SELECT SKU_ID, RECEIPT_LINE_ID, RECEIVED_QTY FROM receipt_detail_history WHERE RECEIPT_ID = @receiptId ORDER BY SKU_ID", new { receiptId })
                 .Select(h => ((string)h["SKU_ID"], Dec(h["RECEIPT_LINE_ID"]), Dec(h["RECEIVED_QTY"]))));
+            Assert.Equal(40, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+        }
+
+        [Fact]
+        public async Task I4_rf_receiving_of_each_of_two_lines_puts_its_scan_on_the_dock_and_receives_the_receipt()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            var receiptId = await Arrived(host.Client, goods);
+
+            // InboundInfoService.ReceivingForRF called on its own: its optional warehouse comes from the request (none).
+            foreach (var (sku, qty) in new[] { (goods.Sku, 4m), (goods.Sku2, 3m) })
+                Assert.Equal("", (string)await Post(host.Client, "InboundInfoService/ReceivingForRF", new { asnid = receiptId, fromskuid = sku, tolpnid = "RF" + sku, tolocid = goods.Dock, qty }));
+
+            Assert.Equal(new[] { (4m, 40), (3m, 40) }, Lines(receiptId, "RECEIVED_QTY"));
+            Assert.Equal(new[] { (goods.Sku, 1m, "RF" + goods.Sku), (goods.Sku2, 2m, "RF" + goods.Sku2) }, Rows("SELECT SKU_ID, RECEIPT_LINE_ID, LPN_ID FROM receipt_detail_history WHERE RECEIPT_ID = @receiptId ORDER BY SKU_ID", new { receiptId })
+                .Select(h => ((string)h["SKU_ID"], Dec(h["RECEIPT_LINE_ID"]), (string)h["LPN_ID"])));
+            Assert.Equal(40, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+            Assert.Equal((4m, 3m), (OnLoc(goods.Sku, goods.Dock), OnLoc(goods.Sku2, goods.Dock)));
+        }
+
+        [Fact]
+        public async Task I4_rf_scans_by_sku_of_two_lines_answer_the_receipts_status_from_the_shipped_codes()
+        {
+            // A new warehouse's ReceiptStatus codes come with the schema: the answer's status text is read from them.
+            var goods = NewGoodsOfTwo(palletized: false);
+            var receiptId = await Arrived(host.Client, goods);
+
+            var answers = new List<JToken>();
+            foreach (var (sku, qty) in new[] { (goods.Sku, 4m), (goods.Sku2, 3m) })
+                answers.Add(await Post(host.Client, "BaseInfoService/ReceivingBySKU", new { asnid = receiptId, skuid = sku, tolpnid = "RF" + sku, tolocid = goods.Dock, qty, errmsg = "" }));
+
+            Assert.Equal(new[] { "35", "40" }, answers.Select(a => (string)a["Status"]));
+            Assert.Equal(new[] { (4m, 40), (3m, 40) }, Lines(receiptId, "RECEIVED_QTY"));
             Assert.Equal(40, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
         }
 

@@ -12217,6 +12217,11 @@ INSERT IGNORE INTO `sys_code_detail` (`SYS_CODE_TYPE`, `SYS_CODE`, `SYS_CODE_DES
 -- (SlottingAdjProcessService.GenerateProcessStatus: each SlottingAdjStatus member, by its value).
 INSERT IGNORE INTO `sys_code_detail` (`SYS_CODE_TYPE`, `SYS_CODE`, `SYS_CODE_DESCR_CH`, `SEQ_NO`, `IS_ACTIVE`) VALUES ('BillingRecStatementStatus', '10', 'New', 10, 'Y'), ('BillingRecStatementStatus', '15', 'Submit', 15, 'Y'), ('BillingRecStatementStatus', '20', 'Approved', 20, 'Y'), ('BillingRecStatementStatus', '70', 'PartRecipient', 40, 'Y'), ('BillingRecStatementStatus', '50', 'Recipient', 50, 'Y'), ('BillingRecStatementStatus', '150', 'Closed', 150, 'Y');
 INSERT IGNORE INTO `sys_code_detail` (`SYS_CODE_TYPE`, `SYS_CODE`, `SYS_CODE_DESCR_CH`, `SEQ_NO`, `IS_ACTIVE`) VALUES ('SlottingAdjStatus', '0', 'New', 10, 'Y'), ('SlottingAdjStatus', '1', 'Started', 20, 'Y'), ('SlottingAdjStatus', '2', 'Done', 30, 'Y'), ('SlottingAdjStatus', '3', 'Close', 40, 'Y'), ('SlottingAdjStatus', '4', 'PutawayComplete', 50, 'Y');
+-- The receipt statuses, whose texts the RF receiving answers with (BaseInfoService.ReceivingBySKU, ReceivingProcessor:
+-- each ReceiptStatus member, by its value), and the receivable types a rent contract is checked against
+-- (BillingRentService.SaveBillingRent: the ReceivableType members).
+INSERT IGNORE INTO `sys_code_detail` (`SYS_CODE_TYPE`, `SYS_CODE`, `SYS_CODE_DESCR_CH`, `SEQ_NO`, `IS_ACTIVE`) VALUES ('ReceiptStatus', '10', 'New', 10, 'Y'), ('ReceiptStatus', '15', 'PartArrival', 15, 'Y'), ('ReceiptStatus', '20', 'Arrival', 20, 'Y'), ('ReceiptStatus', '25', 'PartPalletized', 25, 'Y'), ('ReceiptStatus', '30', 'Palletized', 30, 'Y'), ('ReceiptStatus', '35', 'PartReceived', 35, 'Y'), ('ReceiptStatus', '40', 'Received', 40, 'Y'), ('ReceiptStatus', '45', 'ReceiptProcessing', 45, 'Y'), ('ReceiptStatus', '60', 'Putaway', 60, 'Y'), ('ReceiptStatus', '150', 'Closed', 150, 'Y'), ('ReceiptStatus', '160', 'Cancelled', 160, 'Y'), ('ReceiptStatus', '170', 'Scrap', 170, 'Y');
+INSERT IGNORE INTO `sys_code_detail` (`SYS_CODE_TYPE`, `SYS_CODE`, `SYS_CODE_DESCR_CH`, `SEQ_NO`, `IS_ACTIVE`) VALUES ('ReceivableType', 'Receivable', 'Receivable', 10, 'Y'), ('ReceivableType', 'Payable', 'Payable', 20, 'Y');
 
 CREATE TABLE IF NOT EXISTS `sys_dic` (
   `TYPE` varchar(255) NULL,
