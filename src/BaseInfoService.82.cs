@@ -584,6 +584,11 @@ namespace SCM.WMS7.Service
                     BomEditDTO dto = CommonMethod.MapData<Object, BomEditDTO>(item, new BomEditDTO());
                     try
                     {
+                        // An empty SKU owner is derived from the owner, as BomService.SaveBom does.
+                        if (string.IsNullOrEmpty(dto.SKU_OWNER_ID))
+                        {
+                            dto.SKU_OWNER_ID = CommonMethod.ConvertSkuOwner(dto.OWNER_ID, rootScope.GetWorkContext<IWmsWorkContext>());
+                        }
                         var exists = bomRepository.GetByID(dto.BOM_ID);
                         if (exists == null)
                         {

@@ -267,7 +267,7 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task M11_bom_and_its_two_component_lines_are_saved_with_their_quantities()
+        public async Task M11_bom_and_its_two_component_lines_are_saved_with_their_quantities_and_two_synced_boms_are_stored_and_renamed()
         {
             var client = host.Client;
             var owner = await Owner(client);
@@ -281,6 +281,21 @@ namespace SCM.WMS7.Tests.Jobs
 
             Assert.Equal(kit, await Scalar("SELECT SKU_ID FROM bom WHERE BOM_ID = @id", ("@id", bom)));
             Assert.Equal(new[] { part + "|2", other + "|3" }, await Rows("SELECT COMPONENT_SKU_ID, BOM_QTY FROM bom_detail WHERE BOM_ID = @id ORDER BY BOM_QTY", ("@id", bom)));
+
+            // Two BOMs synced by BaseInfoService.SyncBom take the owner's SKU owner, as SaveBom's do; a second sync renames
+            // them as the field settings (Suite:FieldSettings) let it, and BOM_UDF1, which they forbid it to cover, keeps its value.
+            var (first, second) = (Key("BM"), Key("BM"));
+            async Task<JArray> Sync(string name, string udf) => JArray.Parse((string)await client.Post("BaseInfoService/SyncBom", new
+            {
+                list = new[] { (first, kit), (second, part) }.Select(b => new JObject(new JProperty("$type", "BomEditDTO"),
+                    new JProperty("BOM_ID", b.Item1), new JProperty("BOM_NAME", name + b.Item1), new JProperty("BOM_UDF1", udf), new JProperty("OWNER_ID", owner), new JProperty("SKU_ID", b.Item2)))
+            }));
+            Assert.All(await Sync("bom ", "first"), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal(new[] { $"{first}|bom {first}|{owner}|{kit}", $"{second}|bom {second}|{owner}|{part}" }.OrderBy(b => b),
+                await Rows("SELECT BOM_ID, BOM_NAME, SKU_OWNER_ID, SKU_ID FROM bom WHERE BOM_ID IN (@a, @b) ORDER BY BOM_ID", ("@a", first), ("@b", second)));
+            Assert.All(await Sync("renamed ", "second"), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal(new[] { $"{first}|renamed {first}|first", $"{second}|renamed {second}|first" }.OrderBy(b => b),
+                await Rows("SELECT BOM_ID, BOM_NAME, BOM_UDF1 FROM bom WHERE BOM_ID IN (@a, @b) ORDER BY BOM_ID", ("@a", first), ("@b", second)));
         }
 
         [Fact]

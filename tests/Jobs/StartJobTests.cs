@@ -28,7 +28,7 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task M1_an_import_of_two_skus_and_a_sync_of_two_owners_take_their_items_by_type()
+        public async Task M1_an_import_of_two_skus_and_a_sync_of_two_owners_take_their_items_by_type_and_a_second_sync_renames_them()
         {
             var client = host.Client;
             var owner = await Owner(client);
@@ -51,11 +51,20 @@ namespace SCM.WMS7.Tests.Jobs
             var pack = await Pack(client);
             var synced = JArray.Parse((string)await client.Post("BaseInfoService/SyncData", new
             {
-                objList = new[] { ownerA, ownerB }.Select(o => Typed("OwnerEditDTO", new { OWNER_ID = o, OWNER_NAME = "synced " + o, WH_ID = "T1.W1", PACK_ID = pack }))
+                objList = new[] { ownerA, ownerB }.Select(o => Typed("OwnerEditDTO", new { OWNER_ID = o, OWNER_NAME = "synced " + o, OWNER_UDF1 = "first", WH_ID = "T1.W1", PACK_ID = pack }))
             }));
             Assert.All(synced, r => Assert.Equal("Y", (string)r["IS_OK"]));
             Assert.Equal(new[] { $"{ownerA}|synced {ownerA}|{pack}", $"{ownerB}|synced {ownerB}|{pack}" }.OrderBy(s => s),
                 await Rows("SELECT OWNER_ID, OWNER_NAME, PACK_ID FROM owner WHERE OWNER_ID IN (@a, @b) ORDER BY OWNER_ID", ("@a", ownerA), ("@b", ownerB)));
+            // A second sync renames them as the field settings (Suite:FieldSettings) let it; OWNER_UDF1, which they
+            // forbid it to cover, keeps its value.
+            synced = JArray.Parse((string)await client.Post("BaseInfoService/SyncData", new
+            {
+                objList = new[] { ownerA, ownerB }.Select(o => Typed("OwnerEditDTO", new { OWNER_ID = o, OWNER_NAME = "renamed " + o, OWNER_UDF1 = "second", WH_ID = "T1.W1", PACK_ID = pack }))
+            }));
+            Assert.All(synced, r => Assert.Equal("Y", (string)r["IS_OK"]));
+            Assert.Equal(new[] { $"{ownerA}|renamed {ownerA}|first", $"{ownerB}|renamed {ownerB}|first" }.OrderBy(s => s),
+                await Rows("SELECT OWNER_ID, OWNER_NAME, OWNER_UDF1 FROM owner WHERE OWNER_ID IN (@a, @b) ORDER BY OWNER_ID", ("@a", ownerA), ("@b", ownerB)));
 
             // A "$type" that names no class of the service assembly is refused.
             var (ok, text) = await client.TryPost("BaseInfoService/SyncData", new { objList = new[] { Typed("System.IO.FileInfo, System.IO", new { OWNER_ID = ownerA }) } });

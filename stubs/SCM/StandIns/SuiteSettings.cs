@@ -17,7 +17,8 @@
 //   "Urls":       { "Oms": "http://127.0.0.1:5080", "Configration": "http://127.0.0.1:5080" },
 //   "CodeNames":  { "TI": "..." },
 //   "PublicCodes": { "LENGTH_UNIT": { "CM": "..." }, "VOLUME_UNIT": { ... }, "WEIGHT_UNIT": { ... } },
-//   "Codes":      { "SysCode": { "ExecuteOpStep": { "10": "..." } }, "AttrCode": { ... }, "PrivateSysCode": { ... } }
+//   "Codes":      { "SysCode": { "ExecuteOpStep": { "10": "..." } }, "AttrCode": { ... }, "PrivateSysCode": { ... } },
+//   "FieldSettings": { "T1": { "OWNER": { "OWNER_NAME": "N", "OWNER_UDF1": "Y" } } }
 // }
 using System;
 using System.Collections.Generic;
@@ -54,6 +55,11 @@ namespace SCM.StandIns
         public static Dictionary<string, Dictionary<string, string>> PublicCodes { get; set; } = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
         /// <summary>The configuration service's code tables: kind (SysCode, AttrCode, PrivateSysCode), then code type, then code, then text.</summary>
         public static Dictionary<string, Dictionary<string, Dictionary<string, string>>> Codes { get; set; } = new Dictionary<string, Dictionary<string, Dictionary<string, string>>>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>
+        /// The configuration service's warehouse field settings: tenant, then table, then field, then its IS_FORBID_COVER
+        /// (a sync covers a listed field unless it is "Y"; a field not listed keeps its stored value).
+        /// </summary>
+        public static Dictionary<string, Dictionary<string, Dictionary<string, string>>> FieldSettings { get; set; } = new Dictionary<string, Dictionary<string, Dictionary<string, string>>>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>Reads the "Suite" section; a list that is absent stays empty.</summary>
         public static void Load(IConfiguration configuration)
@@ -81,6 +87,9 @@ namespace SCM.StandIns
             Codes = new Dictionary<string, Dictionary<string, Dictionary<string, string>>>(StringComparer.OrdinalIgnoreCase);
             foreach (var kind in section.GetSection("Codes").GetChildren())
                 Codes[kind.Key] = ReadTables(kind);
+            FieldSettings = new Dictionary<string, Dictionary<string, Dictionary<string, string>>>(StringComparer.OrdinalIgnoreCase);
+            foreach (var tenant in section.GetSection("FieldSettings").GetChildren())
+                FieldSettings[tenant.Key] = ReadTables(tenant);
         }
 
         /// <summary>The codes of one type in one kind of code table; empty when none are listed.</summary>

@@ -1,7 +1,7 @@
 // Stand-in for another system of the suite: the configuration service's base-data proxy
 // (SCM.Contract.Configration.IService.Proxy), which can't be had. It keeps what it is given and answers from
-// what it keeps (SCM.StandIns.SuiteStore) and from the host's settings (the storage locations): attachments, transport modes, holidays, items, customer
-// locations, storage locations, field settings, system settings and serial number statuses.
+// what it keeps (SCM.StandIns.SuiteStore) and from the host's settings (the storage locations and the field settings): attachments, transport
+// modes, holidays, items, customer locations, storage locations, field settings, system settings and serial number statuses.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -81,11 +81,12 @@ namespace SCM.Contract.Configration.IService.Proxy
             return SuiteStore.All<CustomerLocationQueryDTO>().Where(l => ids.Contains(l.CustomerID)).ToList();
         }
 
+        /// <summary>The fields of the tenant's table that the settings list (Suite:FieldSettings), each with its IS_FORBID_COVER.</summary>
         public List<WhFieldSettingDetailEditDTO> GetWhFieldSettingDetail(string ttid, string tableName)
         {
-            return SuiteStore.All<WhFieldSettingDetailEditDTO>()
-                .Where(d => d.TTID == ttid && string.Equals(d.WH_TABLE_NAME, tableName, StringComparison.OrdinalIgnoreCase))
-                .ToList();
+            if (ttid == null || tableName == null || !SuiteSettings.FieldSettings.TryGetValue(ttid, out var tables) || !tables.TryGetValue(tableName, out var fields))
+                return new List<WhFieldSettingDetailEditDTO>();
+            return fields.Select(f => new WhFieldSettingDetailEditDTO { TTID = ttid, WH_TABLE_NAME = tableName, WH_FIELD_NAME = f.Key, IS_FORBID_COVER = f.Value }).ToList();
         }
 
         public List<SysSettingApiDTO> GetSysSettingList(SearchParameters searchParameters, string ttid)
