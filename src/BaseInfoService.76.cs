@@ -178,7 +178,7 @@ namespace SCM.WMS7.Service
                 var skuBarList = WmsAutoMapper.Mapper.Map<List<SkuEditDTO>, List<sku_barcode>>(objList.Select(n => (SkuEditDTO)n).ToList());
                 skuBarcodeListList.AddRange(GetSkuBarcodeList(skuBarList, wmsWorkContext));
                 allPackIds = allPackIds.Distinct().ToList();
-                packList = packRepository.GetByQuery(n => allPackIds.Contains(n.PACK_ID));
+                packList = packRepository.GetByQuery(n => allPackIds.Contains(n.PACK_CODE));
                 vendorIds = vendorIds.Distinct().ToList();
                 vendorList = vendorRepository.GetByQuery(p => vendorIds.Contains(p.VENDOR_ID));
                 List<SkuEditDTO> allinsertSkuList = new List<SkuEditDTO>();

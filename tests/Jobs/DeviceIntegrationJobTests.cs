@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -252,6 +253,29 @@ namespace SCM.WMS7.Tests.Jobs
 
             await client.Post("BaseInfoService/SyncOwnerWorkSetting", new { SYS_SETTING_ID = setting, IS_OWNER = "N" });
             Assert.Equal(0L, await Scalar("SELECT COUNT(*) FROM owner_work_setting WHERE SETTING_ID = @s", ("@s", setting)));
+        }
+
+        [Fact]
+        public async Task X1_two_skus_synced_on_a_pack_named_by_its_code_are_stored_with_the_packs_id()
+        {
+            var client = host.Client;
+            var owner = await Owner(client);
+            var (pack, code) = (Key("PK"), Key("PC"));
+            Assert.Empty((JArray)await client.Post("PackService/SavePack", new[] { new { PACK_ID = pack, PACK_CODE = code, PACK_NAME = "pack " + pack, PackDetailList = new[] { new { PACK_LEVEL = "1", PACK_QTY = 1, UOM_ID = "EA" } } } }));
+            var template = await Scalar("SELECT LOT_TEMPLATE_ID FROM owner WHERE OWNER_ID = @o", ("@o", owner));
+            var (skuA, skuB) = (Key("SK"), Key("SK"));
+
+            // The sync names the pack by its code (SkuEditDTO.PACK_ID) and stores the pack's id.
+            var synced = JArray.Parse((string)await client.Post("BaseInfoService/SyncData", new
+            {
+                objList = new[] { skuA, skuB }.Select(s => new JObject(new JProperty("$type", "SkuEditDTO"), new JProperty("OWNER_ID", owner), new JProperty("SKU_ID", s),
+                    new JProperty("SKU_NAME", "sku " + s), new JProperty("PACK_ID", code), new JProperty("LOT_TEMPLATE_ID", template), new JProperty("WH_ID", "T1.W1")))
+            }));
+            Assert.All(synced, r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal(new[] { $"{skuA}|sku {skuA}|{pack}", $"{skuB}|sku {skuB}|{pack}" }.OrderBy(s => s),
+                await Rows("SELECT SKU_ID, SKU_NAME, PACK_ID FROM sku WHERE OWNER_ID = @o ORDER BY SKU_ID", ("@o", owner)));
+            Assert.Equal(new[] { $"{skuA}|{pack}", $"{skuB}|{pack}" }.OrderBy(s => s),
+                await Rows("SELECT SKU_ID, PACK_ID FROM sku_pack WHERE OWNER_ID = @o ORDER BY SKU_ID", ("@o", owner)));
         }
 
         [Fact]
