@@ -27,8 +27,9 @@ namespace SCM.WMS7.Service.Inv
         /// 生成拆份标签需要的MoveDetail记录集
         /// </summary>
         /// <param name="lpnQty">拆份数量</param>
+        /// <param name="replacedDetails">filled with the lines the split lines replace</param>
         /// <returns></returns>
-        private List<inv_move_detail> GenerateSplitLpnDetails(decimal lpnQty)
+        private List<inv_move_detail> GenerateSplitLpnDetails(decimal lpnQty, List<inv_move_detail> replacedDetails)
         {
             // Lines that already carry a TO_LPN_ID were split earlier. They are left out of
             // grouping and are only used to continue the LINE_ID numbering.
@@ -47,7 +48,11 @@ namespace SCM.WMS7.Service.Inv
                 // Stock is restricted to the LPNs named in this group's lines and to rows with
                 // AVAILABLE_QTY above zero. These rows are decremented in memory as labels are
                 // cut.
-                var vInvs = _repo.GetByQuery<vinventory>(q => q.SKU_ID == item.Key.SKU_ID && q.LOC == item.Key.LOC && q.SKU_PROPERTY == item.Key.SKU_PROPERTY && q.LOT_ATTR01 == item.Key.LOT_ATTR01 && q.LOT_ATTR02 == item.Key.LOT_ATTR02 && lpnIds.Contains(q.LPN_ID) && q.AVAILABLE_QTY > 0, true, true);//根据库位，SKU，库存状态，批次属性查询库存表
+                var vInvs = _repo.GetByQuery<vinventory>(q => q.SKU_ID == item.Key.SKU_ID && q.LOC == item.Key.LOC && (string.IsNullOrEmpty(item.Key.SKU_PROPERTY) || q.SKU_PROPERTY == item.Key.SKU_PROPERTY) && (string.IsNullOrEmpty(item.Key.LOT_ATTR01) || q.LOT_ATTR01 == item.Key.LOT_ATTR01) && (string.IsNullOrEmpty(item.Key.LOT_ATTR02) || q.LOT_ATTR02 == item.Key.LOT_ATTR02) && lpnIds.Contains(q.LPN_ID) && q.AVAILABLE_QTY > 0, true, true);//根据库位，SKU，库存状态，批次属性查询库存表
+                // A group with no available stock gets no split lines: its lines stay, and the new
+                // lines are numbered after them.
+                if (!vInvs.Any()) { exsitsNewLpnDetails.AddRange(item); continue; }
+                replacedDetails.AddRange(item);
                 // The group total counts planned quantity, not stock. Every label cut below
                 // reduces it, so after the first pass it holds only the leftover still to place.
                 var totalMoveQty = item.Sum(s => s.MOVE_QTY);//计划调整总数量

@@ -122,10 +122,10 @@ namespace SCM.WMS7.Service.Inv
                     CheckMoveDetail();
 
 
-                    var newDetails = GenerateSplitLpnDetails(lpnQty);
-                    // Only lines without a target pallet are replaced; lines that already carry
-                    // TO_LPN_ID are kept as they are.
-                    var oldDetails = Details.Where(w => Common.CommonMethod.CheckIsNull(w.TO_LPN_ID)).ToList();
+                    // Only lines without a target pallet whose stock is found are replaced; lines
+                    // that already carry TO_LPN_ID, or find no stock, are kept as they are.
+                    var oldDetails = new List<inv_move_detail>();
+                    var newDetails = GenerateSplitLpnDetails(lpnQty, oldDetails);
                     #endregion
                     // The old lines are removed before the new ones are added: the new lines are
                     // numbered from 1 again and take the keys (MOVE_ID, LINE_ID) of the old ones.

@@ -116,24 +116,26 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task N2_a_batch_lpn_split_puts_the_loose_stock_of_a_move_order_on_new_pallets_of_the_given_quantity()
+        public async Task N2_a_batch_lpn_split_puts_received_loose_stock_of_a_move_order_on_new_pallets_and_keeps_a_line_whose_stock_is_held()
         {
             NumberRule("INV_MOVE", "MV");
-            NumberRule("LPN_ID", "LP");
+            NumberRule("INV_HOLD", "HD");
             await SysCodes(host.Client, "MoveStatus", 10, 20, 30, 40, 50, 60, 70, 150);
-            // Loose stock (no pallet: LPN N/A) of two SKUs, moved to the dock by a move order of two lines.
-            var goods = NewGoodsOfTwo();
-            var lots = new[] { NewStock(goods, 10, "N/A"), NewStock(new Goods { Owner = goods.Owner, Sku = goods.Sku2, Pack = goods.Pack, Loc = goods.Loc }, 4, "N/A") };
-            object Line(string sku, string lot, decimal qty) => new { OWNER_ID = goods.Owner, SKU_ID = sku, LOT = lot, LOC = goods.Loc, LPN_ID = "N/A", CASE_ID = "*", TO_LOC = goods.Dock, MOVE_QTY = qty };
+            // Loose stock (no pallet) of two SKUs received by the inbound jobs onto the dock, to the location by a move
+            // order of two lines; the second SKU's stock is then held.
+            var goods = NewGoodsOfTwo(palletized: false);
+            await Post(host.Client, "ReceiptReceivingAppService/Receiving", new { receiptId = await Arrived(host.Client, goods, (goods.Sku, 10m), (goods.Sku2, 4m)) });
+            var stock = Rows("SELECT SKU_ID, LOT, KEY_LOT, LPN_ID, CASE_ID FROM inv_lot_loc_lpn_case WHERE OWNER_ID = @o ORDER BY SKU_ID", new { o = goods.Owner });
             var moveId = Key("MV");
             await Post(host.Client, "InvMoveServiceNew", new object[] { new { method = "Create", args = new { dto = new { MOVE_ID = moveId, OWNER_ID = goods.Owner } } },
-                new { method = "CreateDetails", args = new { dtos = new[] { Line(goods.Sku, lots[0], 10), Line(goods.Sku2, lots[1], 4) } } } });
+                new { method = "CreateDetails", args = new { dtos = stock.Select(l => new { OWNER_ID = goods.Owner, SKU_ID = l["SKU_ID"], LOT = l["LOT"], LOC = goods.Dock, LPN_ID = l["LPN_ID"], CASE_ID = l["CASE_ID"], TO_LOC = goods.Loc, MOVE_QTY = l["SKU_ID"].Equals(goods.Sku) ? 10m : 4m }) } } });
+            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/ExecuteHold", new { invHoldList = new[] { new { OWNER_ID = goods.Owner, SKU_OWNER_ID = goods.Owner, SKU_ID = goods.Sku2, LOT = stock[1]["LOT"], KEY_LOT = stock[1]["KEY_LOT"], LOC = goods.Dock, LPN_ID = stock[1]["LPN_ID"], CASE_ID = stock[1]["CASE_ID"], HOLD_QTY = 4, HOLD_REASON_SC = "QC" } } });
 
             await Post(host.Client, "InvMoveService", new object[] { new { method = "SetData", args = new { moveid = moveId } }, new { method = "BatchSplitLpn", args = new { lpnQty = 4m } } });
 
-            var lines = Rows("SELECT SKU_ID, MOVE_QTY, TO_LPN_ID FROM inv_move_detail WHERE MOVE_ID = @moveId ORDER BY SKU_ID, MOVE_QTY DESC", new { moveId });
-            Assert.Equal(new[] { (goods.Sku, 4m), (goods.Sku, 4m), (goods.Sku, 2m), (goods.Sku2, 4m) }, lines.Select(l => ((string)l["SKU_ID"], Dec(l["MOVE_QTY"]))));
-            Assert.Equal(4, lines.Select(l => (string)l["TO_LPN_ID"]).Where(l => l.StartsWith("LP")).Distinct().Count());
+            var lines = Rows("SELECT LINE_ID, SKU_ID, MOVE_QTY, TO_LPN_ID FROM inv_move_detail WHERE MOVE_ID = @moveId ORDER BY LINE_ID", new { moveId });
+            Assert.Equal(new[] { (2m, goods.Sku2, 4m), (3m, goods.Sku, 4m), (4m, goods.Sku, 4m), (5m, goods.Sku, 2m) }, lines.Select(l => (Dec(l["LINE_ID"]), (string)l["SKU_ID"], Dec(l["MOVE_QTY"]))));
+            Assert.Equal(3, lines.Select(l => (string)l["TO_LPN_ID"]).Where(l => l.StartsWith("LP")).Distinct().Count());
         }
 
         /// <summary>
@@ -160,7 +162,7 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task N8_a_standard_template_previews_and_makes_a_task_for_each_of_two_skus_below_their_pick_face_minimum_and_they_are_confirmed_onto_it()
+        public async Task N8_a_standard_template_previews_and_makes_a_task_for_each_of_two_skus_below_their_pick_face_minimum_and_they_are_confirmed_onto_it_in_full_and_short()
         {
             NumberRule("REPLENISHMENT", "RP");
             NumberRule("INV_MOVE", "MV");
@@ -197,16 +199,17 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.InRange(Dec(tasks[0]["REP_QTY"]), 8m, 20m);
             Assert.InRange(Dec(tasks[1]["REP_QTY"]), 6m, 15m);
 
-            // Confirmed, each task moves what it names onto the pick face (its move confirmed in the background) and is
-            // completed with that quantity confirmed.
-            var ids = Rows("SELECT REPLENISHMENT_ID FROM replenishment WHERE REPLENISHMENT_TEMPLATE_ID = @template", new { template }).Select(t => t["REPLENISHMENT_ID"]).ToList();
-            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/ReplenishmentConfirm", new { keyValues = ids });
-            var total = tasks.Sum(t => Dec(t["REP_QTY"]));
-            for (var i = 0; i < 50 && OnLoc(goods.Sku, goods.Dock) + OnLoc(goods.Sku2, goods.Dock) < total; i++)
+            // Confirmed, the first task in full and the second short by 2, each moves what is confirmed onto the pick face
+            // (its move confirmed in the background) and is completed with that quantity confirmed and no difference left.
+            var ids = Rows("SELECT REPLENISHMENT_ID FROM replenishment WHERE REPLENISHMENT_TEMPLATE_ID = @template ORDER BY SKU_ID", new { template }).Select(t => t["REPLENISHMENT_ID"]).ToList();
+            var confirmed = new[] { Dec(tasks[0]["REP_QTY"]), Dec(tasks[1]["REP_QTY"]) - 2 };
+            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/ReplenishmentConfirm", new { keyValues = new[] { ids[0] } });
+            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/ReplenishmentConfirm", new { keyValues = new[] { ids[1] }, repqty = confirmed[1] });
+            for (var i = 0; i < 50 && OnLoc(goods.Sku, goods.Dock) + OnLoc(goods.Sku2, goods.Dock) < confirmed.Sum(); i++)
                 await Task.Delay(200);
-            Assert.Equal(new[] { Dec(tasks[0]["REP_QTY"]), Dec(tasks[1]["REP_QTY"]) }, new[] { OnLoc(goods.Sku, goods.Dock), OnLoc(goods.Sku2, goods.Dock) });
-            Assert.All(Rows("SELECT REP_QTY, REP_CONFIRM_QTY, REPLENISHMENT_STATUS_SC, EXECUTE_BY FROM replenishment WHERE REPLENISHMENT_TEMPLATE_ID = @template", new { template }),
-                t => Assert.Equal((Dec(t["REP_QTY"]), "40", "admin"), (Dec(t["REP_CONFIRM_QTY"]), (string)t["REPLENISHMENT_STATUS_SC"], (string)t["EXECUTE_BY"])));
+            Assert.Equal(confirmed, new[] { OnLoc(goods.Sku, goods.Dock), OnLoc(goods.Sku2, goods.Dock) });
+            Assert.Equal(confirmed.Select(q => (q, q, 0m, "40", "admin")), Rows("SELECT REP_QTY, REP_CONFIRM_QTY, COMPLETED_DIFFERENCE, REPLENISHMENT_STATUS_SC, EXECUTE_BY FROM replenishment WHERE REPLENISHMENT_TEMPLATE_ID = @template ORDER BY SKU_ID", new { template })
+                .Select(t => (Dec(t["REP_QTY"]), Dec(t["REP_CONFIRM_QTY"]), Dec(t["COMPLETED_DIFFERENCE"]), (string)t["REPLENISHMENT_STATUS_SC"], (string)t["EXECUTE_BY"])));
         }
 
         [Fact]
