@@ -406,6 +406,9 @@ namespace SCM.WMS7.Service
                                         }
                                         FillingLotAttribute(realLpnRepList);
                                         var invMoveList = ReplenishmentMove(wh, unity, unitOfWork, realLpnRepList, out var isNewInvMove);
+                                        // Each task's move takes its REP_QTY: that is the quantity
+                                        // confirmed, before the difference is taken from it.
+                                        ownerReplenishments.Value.ForEach(rep => rep.REP_CONFIRM_QTY = rep.REP_QTY);
 
                                         ownerReplenishments.Value.ForEach(SetReplenishmentMergeInfo);
                                         ownerReplenishments.Value.ForEach(CopyReplenishmentToProcessedHistory);
@@ -655,11 +658,10 @@ namespace SCM.WMS7.Service
 
         /// <summary>
         /// Marks a confirmed replenishment task complete, as ReplenishmentServiceNew completes a task
-        /// after its move: the quantity its move took confirmed, status Conmplete, executed by the user now, audit fields filled.
+        /// after its move: status Conmplete, executed by the user now, audit fields filled.
         /// </summary>
         private void SetCompletedReplenishment(replenishment rep)
         {
-            rep.REP_CONFIRM_QTY = rep.REP_QTY;
             rep.REPLENISHMENT_STATUS_SC = ReplenishmentStatus.Conmplete.ToString();
             rep.EXECUTE_BY = UserContext.GetLoginUser()?.UserID;
             rep.EXECUTE_DATE = DateTime.Now;
