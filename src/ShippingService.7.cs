@@ -226,14 +226,15 @@ namespace SCM.WMS7.Service
                         item.MapData(shippingmodel, fields: "", isIgnoreNullDate: false, isIgnoreNullString: false, isDecimalNotNull: true);
                         CommonMethod.SetValueByWay(fieldInfoList, differences, shippingmodel);
                         // Decimal fields are rewritten from the recorded new value after MapData
-                        // and SetValueByWay, so the value saved is the parsed difference, not
-                        // whatever the mapping left there. Fields whose name contains LINE_ID are
-                        // skipped so key columns are never overwritten here.
-                        differences.ForEach(f =>
+                        // and SetValueByWay, on each row the edit writes, so the value saved is the
+                        // parsed difference (a zero too, which MapData skips), not whatever the
+                        // mapping left there. Fields whose name contains LINE_ID are skipped so key
+                        // columns are never overwritten here.
+                        void StoreDecimals(object row) => differences.ForEach(f =>
                         {
                             if (!f.FieldName.Contains("LINE_ID"))
                             {
-                                PropertyInfo property = shippingmodel.GetType().GetProperty(f.FieldName);
+                                PropertyInfo property = row.GetType().GetProperty(f.FieldName);
                                 if (property != null)
                                 {
                                     if (property.PropertyType == typeof(decimal?)
@@ -242,17 +243,18 @@ namespace SCM.WMS7.Service
                                     {
                                         if (property.PropertyType == typeof(decimal?) && string.IsNullOrWhiteSpace(f.NewValue))
                                         {
-                                            property.SetValue(shippingmodel, null);
+                                            property.SetValue(row, null);
                                         }
                                         else
                                         {
                                             var fieldValue = string.IsNullOrWhiteSpace(f.NewValue) ? "0" : f.NewValue;
-                                            property.SetValue(shippingmodel, Convert.ToDecimal(fieldValue));
+                                            property.SetValue(row, Convert.ToDecimal(fieldValue));
                                         }
                                     }
                                 }
                             }
                         });
+                        StoreDecimals(shippingmodel);
                         tempCrud.Update(shippingmodel);
                         var tempOperateInfo = new OperateInfo()
                         {
@@ -269,6 +271,7 @@ namespace SCM.WMS7.Service
                             //差异处理,
                             differences.AddRange(CommonMethod.CompareDiffFields(trans, item, fields));
                             item.MapData(trans, fields: "", isIgnoreNullDate: false, isIgnoreNullString: false, isDecimalNotNull: true);
+                            StoreDecimals(trans);
                             tempShippingTransport.Insert(trans);
                         }
                         else
@@ -277,6 +280,7 @@ namespace SCM.WMS7.Service
                             differences.AddRange(CommonMethod.CompareDiffFields(trans, item, fields));
                             item.MapData(trans, fields: "", isIgnoreNullDate: false, isIgnoreNullString: false, isDecimalNotNull: true);
                             CommonMethod.SetValueByWay(fieldInfoList, differences, trans);
+                            StoreDecimals(trans);
                             tempShippingTransport.Update(trans);
                         }
                         //贸易伙伴信息
@@ -286,6 +290,7 @@ namespace SCM.WMS7.Service
                             trade = new shipping_trade_partner();
                             differences.AddRange(CommonMethod.CompareDiffFields(trade, item, fields));
                             item.MapData(trade, fields: "", isIgnoreNullDate: false, isIgnoreNullString: false, isDecimalNotNull: true);
+                            StoreDecimals(trade);
                             tempShippingTradePartner.Insert(trade);
                         }
                         else
@@ -293,6 +298,7 @@ namespace SCM.WMS7.Service
                             differences.AddRange(CommonMethod.CompareDiffFields(trade, item, fields));
                             item.MapData(trade, fields: "", isIgnoreNullDate: false, isIgnoreNullString: false, isDecimalNotNull: true);
                             CommonMethod.SetValueByWay(fieldInfoList, differences, trade);
+                            StoreDecimals(trade);
                             tempShippingTradePartner.Update(trade);
                         }
                         var udf = tempCrud.GetByID<shipping_udf>(item.SHIPPING_ORDER_ID);
@@ -301,6 +307,7 @@ namespace SCM.WMS7.Service
                             udf = new shipping_udf();
                             differences.AddRange(CommonMethod.CompareDiffFields(udf, item, fields));
                             item.MapData(udf, fields: "", isIgnoreNullDate: false, isIgnoreNullString: false, isDecimalNotNull: true);
+                            StoreDecimals(udf);
                             tempCrud.Insert(udf);
                         }
                         else
@@ -308,6 +315,7 @@ namespace SCM.WMS7.Service
                             differences.AddRange(CommonMethod.CompareDiffFields(udf, item, fields));
                             item.MapData(udf, fields: "", isIgnoreNullDate: false, isIgnoreNullString: false, isDecimalNotNull: true);
                             CommonMethod.SetValueByWay(fieldInfoList, differences, udf);
+                            StoreDecimals(udf);
                             tempCrud.Update(udf);
                         }
                         // Only fields the caller asked to edit are logged, and each field name

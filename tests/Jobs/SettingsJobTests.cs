@@ -295,15 +295,16 @@ namespace SCM.WMS7.Tests.Jobs
 
         /// <summary>
         /// ShippingService.BatchEditShippingOrderFields writes the fields it is given on each order and keeps the others
-        /// (owner, order type, the transport's carton count); an edit sent without its rules' field list works as one with no rules.
+        /// (owner, order type, the transport's carton count); an edit sent without its rules' field list works as one with no rules;
+        /// a zero given is stored on the order and on its transport as it is logged.
         /// </summary>
         [Fact]
-        public async Task S6_batch_edit_changes_the_given_fields_of_two_shipping_orders_and_keeps_the_others()
+        public async Task S6_batch_edit_changes_the_given_fields_of_two_shipping_orders_keeps_the_others_and_stores_a_zero()
         {
             var data = await OutboundData.Create(host);
             var orders = new[] { Key("SO"), Key("SO") };
             foreach (var order in orders)
-                await data.Post("ShippingOrderService/CreateOrder", new { SHIPPING_ORDER_ID = order, OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType, CONTAINER_QTY = 4m,
+                await data.Post("ShippingOrderService/CreateOrder", new { SHIPPING_ORDER_ID = order, OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType, CONTAINER_QTY = 4m, TOTAL_GROSS_WGT = 12.5m,
                     ShippingOrderDetailList = new[] { new { SKU_ID = data.Sku, ORDER_QTY = 2m }, new { SKU_ID = data.Sku2, ORDER_QTY = 3m } } });
             const string read = "SELECT SHIPPING_ORDER_ID, OWNER_ID, ORDER_TYPE_SC, PRIORITY, CUSTOMER_ID FROM shipping_order WHERE OWNER_ID = @o ORDER BY SHIPPING_ORDER_ID";
 
@@ -312,6 +313,11 @@ namespace SCM.WMS7.Tests.Jobs
 
             Assert.Equal(orders.OrderBy(o => o).Select(o => $"{o}|{data.Owner}|{OutboundData.OrderType}|{(o == orders[0] ? 9 : 7)}|C1"), await Rows(read, ("@o", data.Owner)));
             Assert.Equal(new[] { "4", "4" }, await Rows("SELECT CONTAINER_QTY FROM shipping_transport WHERE SHIPPING_ORDER_ID IN (@a, @b)", ("@a", orders[0]), ("@b", orders[1])));
+
+            // A zero is stored as it is logged: on the order (its weight) and on its transport (the carton count).
+            await host.Client.Post("ShippingService/BatchEditShippingOrderFields", new { shippingOrderList = orders.Select(o => new { SHIPPING_ORDER_ID = o, TOTAL_GROSS_WGT = 0m, CONTAINER_QTY = 0m }), fieldList = new[] { "TOTAL_GROSS_WGT", "CONTAINER_QTY" } });
+            Assert.Equal(orders.OrderBy(o => o).Select(o => $"{o}|0|0"), await Rows("SELECT o.SHIPPING_ORDER_ID, o.TOTAL_GROSS_WGT, t.CONTAINER_QTY FROM shipping_order o JOIN shipping_transport t ON t.SHIPPING_ORDER_ID = o.SHIPPING_ORDER_ID WHERE o.OWNER_ID = @o ORDER BY o.SHIPPING_ORDER_ID", ("@o", data.Owner)));
+            Assert.Equal(2, (await Rows("SELECT OPERATION_LOG FROM shipping_operation WHERE SHIPPING_ORDER_ID IN (@a, @b) AND OPERATION_LOG LIKE '%CONTAINER_QTY[4.000000->0]%'", ("@a", orders[0]), ("@b", orders[1]))).Count);
         }
 
         [Fact]
