@@ -347,6 +347,38 @@ namespace SCM.WMS7.Tests.Jobs
                     ("@o", orders[i].order), ("@s", orders[i].sku)));
         }
 
+        /// <summary>
+        /// Two users licensed by automatic rules over no zone, each holding one area (UserLisenseService.AreaSetAuthorization)
+        /// that a zone saved by ZoneService.SaveZone belongs to: the automatic assignment gives each the stock-up line on
+        /// the location of their area's zone.
+        /// </summary>
+        [Fact]
+        public async Task L1_the_automatic_assignment_gives_each_of_two_users_the_stock_up_line_of_the_area_they_hold()
+        {
+            var users = new[] { Key("U"), Key("U") };
+            var lines = users.Select(_ => (zone: Key("Z"), area: Key("AR"), loc: Key("L"), order: Key("SO"), owner: Key("O"))).ToArray();
+            for (var i = 0; i < users.Length; i++)
+            {
+                await host.Client.Post("ZoneService/SaveZone", new { model = new { ZONE_ID = lines[i].zone, AREA_ID = lines[i].area } });
+                await Execute("INSERT INTO location (LOC, ZONE_ID, IS_ACTIVE, LOC_USAGE_SC) VALUES (@l, @z, 'Y', 'PICK')", ("@l", lines[i].loc), ("@z", lines[i].zone));
+                var rule = Key("TR");
+                await host.Client.Post("TaskAssignRuleService/SaveTaskAssignRule", new { TASK_ASSIGN_RULE_ID = rule, IS_ACTIVE = "Y", TASK_ASSIGN_TYPE = "PK", TASK_GET_MODE = "10", IS_AUTO_ASSIGN_TASK = "Y",
+                    TASK_ASSIGN_MODE = "4", TASK_ASSIGN_STRATEGY = "1", TASK_ASSIGN_NUMBER = 1m });
+                await License(users[i], rule, i + 1);
+                await host.Client.Post("UserLisenseService/AreaSetAuthorization", new { saveList = new[] { new { USER_ID = users[i], AREA_ID = lines[i].area } }, userid = users[i] });
+                await Execute("INSERT INTO shipping_order (SHIPPING_ORDER_ID, OWNER_ID, ORDER_TYPE_SC) VALUES (@o, @w, 'SO')", ("@o", lines[i].order), ("@w", lines[i].owner));
+                await Execute("INSERT INTO shipping_stockup_detail (SHIPPING_ORDER_ID, LINE_ID, OWNER_ID, SKU_ID, LOC, STOCKUP_STATUS_SC) VALUES (@o, 1, @w, 'S1', @l, 10)",
+                    ("@o", lines[i].order), ("@w", lines[i].owner), ("@l", lines[i].loc));
+            }
+
+            await host.Client.Post("ShippingStockupService/AutoAssignOrderStockupTask", new
+            {
+                stockupDetails = lines.Select(line => new { SHIPPING_ORDER_ID = line.order, LINE_ID = 1m, OWNER_ID = line.owner, SKU_ID = "S1", LOC = line.loc, STOCKUP_STATUS_SC = 10 })
+            });
+            for (var i = 0; i < lines.Length; i++)
+                Assert.Equal(users[i], await Scalar("SELECT DESIGNATE_BY FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @o AND LINE_ID = 1 AND IS_DESIGNATE = 'Y'", ("@o", lines[i].order)));
+        }
+
         [Fact]
         public async Task L1_two_users_licensed_by_one_rule_get_one_open_order_each_when_tasks_are_assigned_by_the_rule()
         {
