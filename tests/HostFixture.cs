@@ -23,7 +23,8 @@ namespace SCM.WMS7.Tests
 
         public async Task InitializeAsync()
         {
-            App = WmsHost.CreateApp(new[] { "--Host:Port=0" });
+            // The configuration centre's field settings as a user sets them: a sync may not cover OWNER_UDF1 and BOM_UDF1.
+            App = WmsHost.CreateApp(new[] { "--Host:Port=0", "--Suite:FieldSettings:T1:OWNER:OWNER_UDF1=Y", "--Suite:FieldSettings:T1:BOM:BOM_UDF1=Y" });
             await App.StartAsync();
             var address = App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
             Client = new HttpClient { BaseAddress = new Uri(address) };

@@ -151,7 +151,7 @@ namespace SCM.WMS7.Tests.Jobs
             PutawayRule(goods);
             await PutAwayStock(host.Client, goods);
             var pallets = Rows("SELECT LPN_ID FROM inv_lot_loc_lpn_case WHERE OWNER_ID = @o AND INV_QTY = 2 ORDER BY SKU_ID", new { o = goods.Owner }).Select(p => (string)p["LPN_ID"]).ToList();
-            object Move(string lpn, decimal qty) => new { fromlpnid = lpn, tolpnid = "", toloc = goods.Dock, qty, wh = new { WH_GID = Warehouse } };
+            object Move(string lpn, decimal qty) => new { fromlpnid = lpn, tolpnid = "", toloc = goods.Dock, qty };
 
             await Post(host.Client, "BaseInfoService/MoveByLPN", Move(pallets[0], 1));
             await Post(host.Client, "BaseInfoService/MoveByLPN", Move(pallets[2], 0));

@@ -106,6 +106,8 @@ namespace SCM.WMS7.DTO.Other
                 {
                     if (!_zoneAreas.ContainsKey(d.ZONE_ID)) _zoneAreas[d.ZONE_ID] = d.AREA_ID;
                 }
+                // The zone's own area (zone.AREA_ID, as the zone is saved) comes before its area_detail row.
+                foreach (var z in _repo.GetByQuery<zone>(n => n.AREA_ID != null && n.AREA_ID != "", true, true)) _zoneAreas[z.ZONE_ID] = z.AREA_ID;
             }
             return _zoneAreas.TryGetValue(zoneId, out var areaId) ? areaId : null;
         }
