@@ -90,7 +90,9 @@ namespace SCM.WMS7.Service
                         foreach (var item in distinctitems)
                         {
                             //订单中的明细行全部锭货完成，开始创建容器单拣货
-                            pickProcessor.SetProcessData(item.SHIPPING_ORDER_ID, item.ORDER_LINE_ID.Value, picks, false, true, false, true);
+                            // Batched (the line by its own SQL, the header left to the order's steps below), as the
+                            // other callers of ExecSql and UpdateDetailsStatus set it up (BaseInfoService.137).
+                            pickProcessor.SetProcessData(item.SHIPPING_ORDER_ID, item.ORDER_LINE_ID.Value, picks, true, true, false, true, true, false);
                             if (string.IsNullOrEmpty(pickSearchDto.WAVE_ID) && !string.IsNullOrEmpty(pickProcessor.Order.WAVE_ID))
                             {
                                 pickSearchDto.WAVE_ID = pickProcessor.Order.WAVE_ID;

@@ -110,11 +110,20 @@ namespace SCM.WMS7.Service.Outbound
             order = Get(id);
         }
         /// <summary>
-        /// The defaults of an edited shipping history row: which fields take which defaults is shown nowhere in the tree.
+        /// The defaults of an edited shipping history row, as ShippingSignService.SetDefault gives a sign detail: a signed
+        /// row (SIGN_QTY above 0) is signed by the signed-in user now where the caller names no signer or date; a row
+        /// signed back to nothing keeps the signer and date its caller (ShippingSignAppService) cleared.
         /// </summary>
         private void SetDefault(ShippingDetailHistoryEditDTO editDto)
         {
-            throw new System.NotSupportedException("ShippingHistoryService.SetDefault is not in this tree.");
+            if (editDto.SIGN_QTY > 0)
+            {
+                if (string.IsNullOrEmpty(editDto.SIGNER))
+                {
+                    editDto.SIGNER = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser().UserID;
+                }
+                editDto.SIGN_DATE ??= System.DateTime.Now;
+            }
         }
 
         /// <summary>

@@ -220,6 +220,31 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K4_Garbetro_a_case_pick_of_two_case_lines_picks_each_into_a_container_and_the_order_once()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(100);
+            var customer = "CU" + data.Run;
+            Exec("INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@customer, @customer, 0, 0)", new { customer });
+            await SysCodes(host.Client, "ShippingContainerStatus", 10, 25, 30, 40, 50, 60);
+            NumberRule("SHIPPING_CONTAINER", "SC");
+            // An order of 2 and 3 cases (of 10 each), its lines imported by case, allocated.
+            var order = Key("SO");
+            await Post("ShippingOrderService/CreateOrder", new { SHIPPING_ORDER_ID = order, OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType, CUSTOMER_ID = customer, ShippingOrderDetailList = new object[0] });
+            object CaseLine(string sku, decimal cases) => new Dictionary<string, object> { ["$type"] = "ShippingOrderDetailEditDTO", ["OWNER_ID"] = data.Owner, ["SKU_ID"] = sku, ["ORDER_QTY"] = cases, ["UOM_ID"] = "CS" };
+            await Post("OutboundInfoService/SaveImportShippingOrderDetail", new { id = order, operation = "add", objectList = new[] { CaseLine(data.Sku, 2), CaseLine(data.Sku2, 3) } });
+            Assert.Contains((JArray)await Post("AllocationAppService/AutoAllocateAsPossible", new { shippingOrderId = order }), r => (string)r["IS_OK"] == "Y");
+
+            Assert.Equal("CustomsDeclaration_000080", (string)(await Post("GarbetroService/BatchCasePick", new { pickDatas = new[] { new { SearchDto = new { }, SaveDto = new { } } } }))["ERROR_MSG"]);
+            var picked = await Post("GarbetroService/BatchCasePick", new { pickDatas = new[] { new { SearchDto = new { SHIPPING_ORDER_ID = order }, SaveDto = new { } } } });
+
+            Assert.Equal(("Y", 2), ((string)picked["EXEC_RESULT"], ((string)picked["ID"]).Split(',').Length));
+            Assert.Equal((50m, 0m, 30m), (data.Order(order, "TOTAL_PICKED_QTY"), data.Order(order, "TOTAL_ALLOCATED_QTY"), data.Order(order, "ORDER_STATUS_SC")));
+            var lines = Rows("SELECT PICKED_QTY, ALLOCATED_QTY, ORDER_STATUS_SC FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY LINE_ID", new { order });
+            Assert.Equal(new[] { (20m, 0m, 30), (30m, 0m, 30) }, lines.Select(l => ((decimal)l["PICKED_QTY"], (decimal)l["ALLOCATED_QTY"], Convert.ToInt32(l["ORDER_STATUS_SC"]))));
+        }
+
+        [Fact]
         public async Task K5_Solviria_a_grid_port_no_pick_task_of_the_wave_holds_is_released()
         {
             var key = Key("");

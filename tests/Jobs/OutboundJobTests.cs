@@ -702,7 +702,7 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task O15_the_two_shipped_lines_of_an_order_are_signed_for_each_in_a_sign_detail_of_its_own()
+        public async Task O15_the_two_shipped_lines_of_an_order_are_signed_for_each_in_a_sign_detail_of_its_own_and_the_order_sign_signs_their_history()
         {
             var data = await OutboundData.Create(host);
             await data.Stock(10);
@@ -717,6 +717,16 @@ namespace SCM.WMS7.Tests.Jobs
             var (ok, error) = await data.Try("ShippingSignService/CreateDetail", new { SHIPPING_ORDER_ID = orderId, SIGN_QTY = 1m });
             Assert.False(ok);
             Assert.Contains("SHIPPING_HISTORY_ID", (string)error["error"]);
+
+            // The order sign replaces the details by one a line of its shipped quantity and signs the lines' history.
+            await data.Post("ShippingSignAppService/Sign", new { orderId });
+            Assert.Equal(new[] { 2m, 3m }, InboundData.Rows("SELECT s.SIGN_QTY FROM shipping_sign_detail s JOIN shipping_detail_history h ON h.SHIPPING_HISTORY_ID = s.SHIPPING_HISTORY_ID WHERE s.SHIPPING_ORDER_ID = @orderId ORDER BY h.ORDER_LINE_ID", new { orderId }).Select(r => StockData.Dec(r["SIGN_QTY"])));
+            var signed = InboundData.Rows("SELECT SIGN_QTY, SIGN_STATUS, SIGNER, SIGN_DATE FROM shipping_detail_history WHERE SHIPPING_ORDER_ID = @orderId ORDER BY ORDER_LINE_ID", new { orderId });
+            Assert.Equal(new[] { (2m, 20, "admin", true), (3m, 20, "admin", true) }, signed.Select(r => (StockData.Dec(r["SIGN_QTY"]), Convert.ToInt32(r["SIGN_STATUS"]), (string)r["SIGNER"], r["SIGN_DATE"] != null)));
+            Assert.Equal(5m, data.Order(orderId, "TOTAL_SIGN_QTY"));
+            (ok, error) = await data.Try("ShippingSignAppService/Sign", new { orderId });
+            Assert.False(ok);
+            Assert.Contains(orderId, (string)error["error"]);
         }
 
         [Fact]
@@ -849,7 +859,8 @@ namespace SCM.WMS7.Tests.Jobs
             await data.ReviewFlow();
             await data.InterceptData();
             await data.Stock(10);
-            var (orderId, _) = await data.PickedOrder(2, 3);
+            var (orderId, picks) = await data.PickedOrder(3, 3);
+            var toLoc = (string)InboundData.Scalar("SELECT TO_LOC FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick = picks[0] });
             var loc = "DL" + data.Run;
             await data.Exec("INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, VOLUME, Y_COORD) VALUES (@l, @l, 'Y', 'OK', 0, 0)", ("@l", loc));
             InboundData.NumberRule("ABNORMAL_WORK_ORDER", "AW");
@@ -861,7 +872,10 @@ namespace SCM.WMS7.Tests.Jobs
                 OutReviewDiseaseUpInfos = new[] { new { SkuId = data.Sku, DamageQty = 2m }, new { SkuId = data.Sku2, DamageQty = 3m } }
             });
 
-            Assert.Equal((0m, 0m), (data.Line(orderId, 1, "PICKED_QTY"), data.Line(orderId, 2, "PICKED_QTY")));
+            // 2 of the first pick's 3 and the whole second pick: the third unit stays picked on the order.
+            Assert.Equal((1m, 0m), (data.Line(orderId, 1, "PICKED_QTY"), data.Line(orderId, 2, "PICKED_QTY")));
+            Assert.Equal((0m, 0m, 1m), (data.Line(orderId, 1, "ALLOCATED_QTY"), data.Order(orderId, "TOTAL_ALLOCATED_QTY"), data.Order(orderId, "TOTAL_PICKED_QTY")));
+            Assert.Equal((1m, 1m), (StockData.Dec(InboundData.Scalar("SELECT PICKED_QTY FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick = picks[0] })), StockData.Dec(data.StockLine(toLoc)["PICKED_QTY"])));
             Assert.Equal((2m, 3m), (StockData.OnLoc(data.Sku, loc), StockData.OnLoc(data.Sku2, loc)));
             var order = Assert.Single(InboundData.Rows("SELECT ABNORMAL_WORK_ORDER_ID, ABNORMAL_REASON, ASSOCIATED_ID FROM abnormal_work_order WHERE SOURCE_ORDER_ID = @orderId", new { orderId }));
             Assert.Equal(("Breaking", 60), ((string)order["ABNORMAL_REASON"], Convert.ToInt32(InboundData.Scalar("SELECT MOVE_STATUS_SC FROM inv_move WHERE MOVE_ID = @m", new { m = order["ASSOCIATED_ID"] }))));

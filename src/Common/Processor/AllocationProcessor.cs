@@ -1054,9 +1054,10 @@ namespace SCM.WMS7.Service.Common.Processor
         }
 
         /// <summary>
-        /// Cancels the allocation of the picks of the line set by SetProcessData: their stock is
-        /// released, each pick is removed (or reset when it holds picked or shipped quantity), and
-        /// the allocated quantities of the line and, with isUpdateOrder, of the order are reduced.
+        /// Cancels the allocation of the picks of the line set by SetProcessData (of each, the quantity
+        /// SetPickDetailDic hands on, else all it holds): that stock is released, each pick is removed
+        /// (or keeps the rest when it holds picked, shipped or allocated quantity), and the allocated
+        /// quantities of the line and, with isUpdateOrder, of the order are reduced.
         /// </summary>
         public void Cancel(List<shipping_pick_detail> picks)
         {
@@ -1084,7 +1085,10 @@ namespace SCM.WMS7.Service.Common.Processor
             CheckShippingOrderStatus(IsForward);
             if (checkStatus)
             {
-                picks.ForEach(CheckPickStatus);
+                // A pick handed on with a quantity (SetPickDetailDic: the part a pick cancel has just given back, which
+                // leaves the rest of the pick picked) has only that part cancelled, within its allocation; the others
+                // must be only allocated.
+                picks.ForEach(p => { if (_pickDetailsDic == null) CheckPickStatus(p); else CheckAllocatedCancelQty(p, _pickDetailsDic[p]); });
             }
             _pickDetails = picks;
             // The quantities are kept before the picks are reset, for the line and order updates.
@@ -1092,8 +1096,8 @@ namespace SCM.WMS7.Service.Common.Processor
             UpdateDetail(picks);
             foreach (var pick in picks)
             {
-                CancelInventory(aiqn, pick);
-                RemoveOrResetPick(pick);
+                CancelInventory(aiqn, pick, _pickDetailsDic[pick]);
+                RemoveOrResetPick(pick, _pickDetailsDic[pick]);
             }
             if (updateOrder)
             {
@@ -1338,7 +1342,7 @@ namespace SCM.WMS7.Service.Common.Processor
 
         }
 
-        private void CancelInventory(InvTransRecord invTransRecord, shipping_pick_detail pick)
+        private void CancelInventory(InvTransRecord invTransRecord, shipping_pick_detail pick, decimal? qty = null)
         {
             // Through the unit of work's wrap when it is on, as UpdateInventory allocates.
             invTransRecord.ExecuteSpInventory(aiql,
@@ -1346,7 +1350,7 @@ namespace SCM.WMS7.Service.Common.Processor
                                               "shipping_pick_detail",
                                               "N",
                                               InvOperationType.Allocate,
-                                              CommonMethod.GetDecReduce(0, pick.ALLOCATED_QTY),
+                                              CommonMethod.GetDecReduce(0, qty ?? pick.ALLOCATED_QTY),
                                               updateSql: _isEnableUnitWorkWrap ? _unitOfWorkWrap?.ExecuteSql : _execSql,
                                               inventoryExecuteType: this.InventoryExecuteType,
                                               newUnitofWork: _isEnableUnitWorkWrap ? _unitOfWorkWrap : null);
@@ -1408,15 +1412,15 @@ namespace SCM.WMS7.Service.Common.Processor
             this.inventoryRestrict = inventoryRestrict;
         }
 
-        private void RemoveOrResetPick(shipping_pick_detail f)
+        private void RemoveOrResetPick(shipping_pick_detail f, decimal qty)
         {
-            if (f.PICKED_QTY == 0 && f.SHIPPED_QTY == 0)
+            f.ALLOCATED_QTY = CommonMethod.GetDecReduce(f.ALLOCATED_QTY, qty);
+            if (f.PICKED_QTY == 0 && f.SHIPPED_QTY == 0 && f.ALLOCATED_QTY == 0)
             {
                 aiqm.Delete(f);
             }
             else
             {
-                f.ALLOCATED_QTY = 0;
                 f.ORDER_STATUS_SC = aiqi.GetShippingPickdetailStatus(f.PICK_ID, aiqh, f);
             }
         }
