@@ -42,7 +42,7 @@ namespace SCM.WMS7.Service
 
             var result = new List<SyncResult>();
 
-            using (var scope = WhConfigDto.GetCreateChildContainer())
+            using (var scope = UnityTool.GetCreateChildContainer(ref WhConfigDto))
             {
                 var repo = scope.Resolve<CrudRepository<receipt_detail>>();
                 var shipRepo = scope.Resolve<CrudRepository<shipping_order_detail>>();
@@ -134,7 +134,7 @@ namespace SCM.WMS7.Service
 
             var result = new List<SyncResult>();
 
-            using (var scope = WhConfigDto.GetCreateChildContainer())
+            using (var scope = UnityTool.GetCreateChildContainer(ref WhConfigDto))
             {
                 var repo = scope.Resolve<CrudRepository<pack>>();
                 var repoDt = scope.Resolve<CrudRepository<pack_detail>>();
@@ -326,7 +326,7 @@ namespace SCM.WMS7.Service
 
             var result = new List<SyncResult>();
 
-            using (var scope = WhConfigDto.GetCreateChildContainer())
+            using (var scope = UnityTool.GetCreateChildContainer(ref WhConfigDto))
             {
                 var skuRepo = scope.Resolve<CrudRepository<sku>>();
                 var sku_packRepo = scope.Resolve<CrudRepository<sku_pack>>();
@@ -394,7 +394,7 @@ namespace SCM.WMS7.Service
         {
             CommonMethod.SetLogicalLoginUser(loginUser, userssid);
             var result = new List<SyncResult>();
-            using (var scope = WhConfigDto.GetCreateChildContainer())
+            using (var scope = UnityTool.GetCreateChildContainer(ref WhConfigDto))
             {
                 var repo = scope.Resolve<CrudRepository<vendor>>();
                 var uow = scope.Resolve<UnitOfWork<scmwmsContext>>();

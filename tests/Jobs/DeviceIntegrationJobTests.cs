@@ -279,6 +279,23 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task X1_a_batch_sync_of_two_vendors_in_the_session_warehouse_stores_them_in_it_and_a_second_one_renames_them()
+        {
+            var client = host.Client;
+            var (first, second) = (Key("VD"), Key("VD"));
+            foreach (var name in new[] { "vendor ", "renamed " })
+            {
+                var synced = (JArray)await client.Post("BaseInfoService/BatchSyncData", new
+                {
+                    data = new[] { first, second }.Select(v => new JObject(new JProperty("$type", "VendorEditDTO"), new JProperty("VENDOR_ID", v), new JProperty("VENDOR_NAME", name + v)))
+                });
+                Assert.All(synced, r => Assert.True((string)r["IS_OK"] == "Y" && (string)r["WH_ID"] == "T1.W1", (string)r["ERROR_MSG"]));
+                Assert.Equal(new[] { $"{first}|{name}{first}|T1.W1", $"{second}|{name}{second}|T1.W1" }.OrderBy(v => v),
+                    await Rows("SELECT VENDOR_ID, VENDOR_NAME, WH_ID FROM vendor WHERE VENDOR_ID IN (@a, @b) ORDER BY VENDOR_ID", ("@a", first), ("@b", second)));
+            }
+        }
+
+        [Fact]
         public async Task X2_failed_interface_line_is_reset_for_resending_and_a_synced_one_is_refused()
         {
             var client = host.Client;
