@@ -238,6 +238,28 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task I4_receiving_with_the_owners_auto_putaway_on_makes_each_lines_putaway_line_whose_task_goes_to_the_rules_location()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            PutawayRule(goods);
+            await Post(host.Client, "OwnerService/SaveOwnerWorkSetting", new { OWNER_ID = goods.Owner, SETTING_ID = "SYS-10005", VALUE = "Y" });
+            var receiptId = await Arrived(host.Client, goods);
+
+            await Post(host.Client, "ReceiptReceivingAppService/Receiving", new { receiptId });
+
+            // The putaway lines are made in the background after the call returns.
+            (string, decimal, decimal, int)[] PutawayLines() => Rows("SELECT SKU_ID, RECEIPT_LINE_ID, RECEIVED_QTY, PT_STATUS_SC FROM putaway_detail WHERE RECEIPT_ID = @receiptId AND LOC = @dock ORDER BY LINE_ID", new { receiptId, dock = goods.Dock })
+                .Select(p => ((string)p["SKU_ID"], Dec(p["RECEIPT_LINE_ID"]), Dec(p["RECEIVED_QTY"]), Convert.ToInt32(p["PT_STATUS_SC"]))).ToArray();
+            for (var i = 0; i < 50 && PutawayLines().Length < 2; i++, await Task.Delay(200)) { }
+            Assert.Equal(new[] { (goods.Sku, 1m, 4m, 10), (goods.Sku2, 2m, 3m, 10) }, PutawayLines());
+            Assert.All(Rows("SELECT IS_GENERATE_PT FROM receipt_detail_history WHERE RECEIPT_ID = @receiptId", new { receiptId }), h => Assert.Equal("Y", (string)h["IS_GENERATE_PT"]));
+
+            Assert.All((JArray)await Post(host.Client, "ReceiptPutawayAppService/CreatePutawayTask", new { receiptId }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal(new[] { (goods.Sku, 4m), (goods.Sku2, 3m) }, Rows("SELECT SKU_ID, PUTAWAY_QTY FROM putaway_task_detail WHERE RECEIPT_ID = @receiptId AND TO_LOC = @loc ORDER BY SKU_ID", new { receiptId, loc = goods.Loc })
+                .Select(t => ((string)t["SKU_ID"], Dec(t["PUTAWAY_QTY"]))));
+        }
+
+        [Fact]
         public async Task I5_both_lines_are_palletized_one_lpn_per_full_pallet_and_the_palletizing_is_cancelled()
         {
             var goods = NewGoodsOfTwo();

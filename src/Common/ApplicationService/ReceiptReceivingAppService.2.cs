@@ -286,7 +286,10 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
                             if (options == null || !options.IsSyncCreateQcOrPutaway)
                             {
-                                CommonMethod.ReceivingDoNextAutoExecFlowSync(taskUnity, receiptId, processor.Data, putawayDetailSuggestLocProcess);
+                                // The task reads this receiving's histories again, in their order, through its own work context.
+                                var guids = processor.Data.Select(n => n.GUID).ToList();
+                                var histories = taskUnity.Resolve<CrudRepositoryBase>().GetByQuery<receipt_detail_history>(n => guids.Contains(n.GUID)).OrderBy(n => guids.IndexOf(n.GUID)).ToList();
+                                CommonMethod.ReceivingDoNextAutoExecFlowSync(taskUnity, receiptId, histories, putawayDetailSuggestLocProcess);
                             }
                         });
                     });
