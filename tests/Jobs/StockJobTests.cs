@@ -139,6 +139,34 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         /// <summary>
+        /// InvMoveAppService.AutoAllocateAsPossible allocates a move order of two SKUs received by the inbound jobs: each
+        /// line takes its stock (a pick line to the target location), the stock lines and lots hold it as allocated, and the
+        /// order is at 20; an unknown move has nothing to allocate.
+        /// </summary>
+        [Fact]
+        public async Task N2_a_move_order_of_two_received_skus_is_allocated_from_their_stock_and_an_unknown_move_is_refused()
+        {
+            NumberRule("INV_MOVE", "MV");
+            await SysCodes(host.Client, "MoveStatus", 10, 20, 30, 40, 50, 60, 70, 150);
+            var goods = NewGoodsOfTwo(palletized: false);
+            await Post(host.Client, "ReceiptReceivingAppService/Receiving", new { receiptId = await Arrived(host.Client, goods, (goods.Sku, 10m), (goods.Sku2, 4m)) });
+            var stock = Rows("SELECT SKU_ID, LOT, LPN_ID, CASE_ID FROM inv_lot_loc_lpn_case WHERE OWNER_ID = @o ORDER BY SKU_ID", new { o = goods.Owner });
+            var moveId = Key("MV");
+            await Post(host.Client, "InvMoveServiceNew", new object[] { new { method = "Create", args = new { dto = new { MOVE_ID = moveId, OWNER_ID = goods.Owner } } },
+                new { method = "CreateDetails", args = new { dtos = stock.Select(l => new { OWNER_ID = goods.Owner, SKU_ID = l["SKU_ID"], LOT = l["LOT"], LOC = goods.Dock, LPN_ID = l["LPN_ID"], CASE_ID = l["CASE_ID"], TO_LOC = goods.Loc, MOVE_QTY = l["SKU_ID"].Equals(goods.Sku) ? 6m : 4m }) } } });
+
+            Assert.All((JArray)await Post(host.Client, "InvMoveAppService/AutoAllocateAsPossible", new { moveId }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+
+            Assert.Equal(new[] { 6m, 4m }, Rows("SELECT ALLOCATED_QTY FROM inv_lot_loc_lpn_case WHERE OWNER_ID = @o ORDER BY SKU_ID", new { o = goods.Owner }).Select(l => Dec(l["ALLOCATED_QTY"])));
+            Assert.Equal(new[] { 6m, 4m }, stock.Select(l => Dec(Lot((string)l["LOT"])["ALLOCATED_QTY"])));
+            var picks = Rows("SELECT SKU_ID, LOC, TO_LOC, MOVE_QTY FROM inv_move_pick_detail WHERE MOVE_ID = @moveId ORDER BY SKU_ID", new { moveId });
+            Assert.Equal(new[] { (goods.Sku, goods.Dock, goods.Loc, 6m), (goods.Sku2, goods.Dock, goods.Loc, 4m) }, picks.Select(p => ((string)p["SKU_ID"], (string)p["LOC"], (string)p["TO_LOC"], Dec(p["MOVE_QTY"]))));
+            Assert.Equal(20, Convert.ToInt32(Scalar("SELECT MOVE_STATUS_SC FROM inv_move WHERE MOVE_ID = @moveId", new { moveId })));
+            var unknown = Assert.Single((JArray)await Post(host.Client, "InvMoveAppService/AutoAllocateAsPossible", new { moveId = Key("MV") }));
+            Assert.Equal(("N", "没有需要处理的信息"), ((string)unknown["IS_OK"], (string)unknown["ERROR_MSG"]));
+        }
+
+        /// <summary>
         /// BaseInfoService.MoveByLPN moves a put-away pallet's stock to another location: a part, or all of it with 0 (its rows'
         /// usable quantity is their available one); more than the pallet holds is refused.
         /// </summary>

@@ -450,10 +450,11 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor.InvMove
             IQueryable<vinventory> invQuery;
             // When the caller has preloaded stock rows the same filter is applied in memory
             // instead of querying the database, so reductions made by earlier lines on that list
-            // take effect.
+            // take effect. Rows read from the view are not tracked, so the AVAILABLE_QTY
+            // reductions below stay in memory and are never written back to the view.
             if (_invDatas == null)
             {
-                invQuery = _repo.GetQueryableByQuery<vinventory>().Where(_QueryFilter.QueryModel);
+                invQuery = _repo.GetQueryableByQuery<vinventory>().AsNoTracking().Where(_QueryFilter.QueryModel);
             }
             else
             {
