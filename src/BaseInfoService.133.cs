@@ -176,7 +176,7 @@ namespace SCM.WMS7.Service
                         //将拣货数量均摊到所有商品明细上
                         foreach (var item in pick_detailsGrp)
                         {
-                            pickProcessor.SetProcessData(item.SHIPPING_ORDER_ID, item.ORDER_LINE_ID.Value, pick_details1, false, true, false, true, true, false);
+                            pickProcessor.SetProcessData(item.SHIPPING_ORDER_ID, item.ORDER_LINE_ID.Value, pick_details1, false, true, true, true, true, false);
                             var pickDetails = details.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == item.ORDER_LINE_ID).ToList();
 
                             // When an order line's filtered picks total less than the remaining

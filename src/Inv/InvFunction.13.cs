@@ -94,7 +94,7 @@ namespace SCM.WMS7.Service.Inv
             foreach (var moveDetail in moveDetails)
             {
                 var QTY = moveDetail.MOVE_QTY;
-                foreach (var inv in invList)
+                foreach (var inv in invList.Where(n => n.OWNER_ID == moveDetail.OWNER_ID && n.SKU_ID == moveDetail.SKU_ID))
                 {
                     // A row can reach zero here after an earlier move detail used it up, even
                     // though the list was filtered above.

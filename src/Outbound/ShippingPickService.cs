@@ -461,9 +461,11 @@ namespace SCM.WMS7.Service.Outbound
                         pick.SetProcessData(d, true, true, order, true);
                         pick.SetPickDetails(removePick.ToDictionary(k => k, v => datas.First(f => f.PICK_ID == v.PICK_ID).PICKED_QTY));
                         pick.Cancel(removePick);
-                        allocationCancel.SetProcessData(d, true, true, order, true);
+                        allocationCancel.SetProcessData(d, true, false, order, true);
                         allocationCancel.SetPickDetailDic(removePick.ToDictionary(k => k, v => datas.First(f => f.PICK_ID == v.PICK_ID).PICKED_QTY));
                         allocationCancel.Cancel(removePick);
+                        // The order after the line is saved (Cancel commits it), as the pick cancel does: its status step reloads the lines.
+                        allocationCancel.UpdateOrder(true);
                     }
 
                     // TO_CASE_ID TO_LPN_ID TO_LOC 同时Storageless
@@ -664,9 +666,10 @@ namespace SCM.WMS7.Service.Outbound
                         removePick = dataList;
                     }
                     var listRecord = removePick.ToDictionary(n => n, n => n.ALLOCATED_QTY ?? 0);
-                    allocationCancel.SetProcessData(d, true, true, order, true);
+                    allocationCancel.SetProcessData(d, true, false, order, true);
                     allocationCancel.SetPickDetailDic(listRecord);
                     allocationCancel.Cancel(removePick);
+                    allocationCancel.UpdateOrder(true);
                 }
             }
             _unitofWork.Commit(true);

@@ -55,6 +55,20 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O1_a_picked_line_cut_by_the_split_gives_back_its_pick_and_allocation()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var (orderId, _) = await data.PickedOrder(4, 5);
+
+            // Taking 2 off line 1 (4 picked) cancels the pick that covers them, whole, and its allocation.
+            var line = new { SHIPPING_ORDER_ID = orderId, LINE_ID = 1m, ORDER_QTY = 4m, ALLOCATED_QTY = 0m, PICKED_QTY = 4m, SHIPPED_QTY = 0m };
+            Assert.True((bool)(await data.Post("BaseInfoService/SplitShippingOrderDetail", new { orderDetail = line, SubtractQty = 2m, userId = "admin" }))["Type"]);
+            Assert.Equal((2m, 0m, 0m, 10m), (data.Line(orderId, 1, "ORDER_QTY"), data.Line(orderId, 1, "ALLOCATED_QTY"), data.Line(orderId, 1, "PICKED_QTY"), data.Line(orderId, 1, "ORDER_STATUS_SC")));
+            Assert.Equal((5m, 10m, 0m), (data.Line(orderId, 2, "PICKED_QTY"), StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]), StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"])));
+        }
+
+        [Fact]
         public async Task O2_a_closed_order_is_reopened_and_only_a_closed_order_can_be()
         {
             var data = await OutboundData.Create(host);
@@ -551,6 +565,30 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O8_an_rf_wave_pallet_pick_picks_both_lines_and_a_cancel_by_pick_ids_gives_back_their_picks_and_allocation()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var orderId = await data.AllocatedOrder(4, 5);
+            var picks = data.Picks(orderId);
+            var toLoc = (string)InboundData.Scalar("SELECT TO_LOC FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick = picks[0] });
+            string Lines() => string.Join(";", InboundData.Rows("SELECT ORDER_STATUS_SC, ALLOCATED_QTY, PICKED_QTY FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @orderId ORDER BY LINE_ID", new { orderId })
+                .Select(l => $"{l["ORDER_STATUS_SC"]} {StockData.Dec(l["ALLOCATED_QTY"]):0} {StockData.Dec(l["PICKED_QTY"]):0}"));
+
+            Assert.Equal("Y", (string)(await data.Post("BaseInfoService/WavePickByToLpn", new { orderids = new[] { orderId }, suppPickQty = 0m }))["EXEC_RESULT"]);
+            Assert.Equal("30 0 4;30 0 5", Lines());
+            Assert.Equal((30, 30, 0m, 9m), (await Status(data, orderId), data.Step(orderId, 30), data.Order(orderId, "TOTAL_ALLOCATED_QTY"), data.Order(orderId, "TOTAL_PICKED_QTY")));
+            Assert.Equal((4m, 5m), (StockData.Dec(data.StockLine(toLoc)["PICKED_QTY"]), StockData.Dec(data.StockLine2(toLoc)["PICKED_QTY"])));
+
+            // 2 of line 1's pick and all of line 2's go back to stock, picked and allocated.
+            await data.Post("ShippingPickService/CancelPickByIds", new { orderid = orderId, datas = new[] { new { PICK_ID = picks[0], PICKED_QTY = 2m }, new { PICK_ID = picks[1], PICKED_QTY = 5m } } });
+            Assert.Equal("25 0 2;10 0 0", Lines());
+            Assert.Equal((25, 0m, 2m), (await Status(data, orderId), data.Order(orderId, "TOTAL_ALLOCATED_QTY"), data.Order(orderId, "TOTAL_PICKED_QTY")));
+            Assert.Equal((8m, 0m, 10m, 0m), (StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]), StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"]),
+                StockData.Dec(data.StockLine2(data.Loc)["INV_QTY"]), StockData.Dec(data.StockLine2(data.Loc)["ALLOCATED_QTY"])));
+        }
+
+        [Fact]
         public async Task O9_the_two_lines_picked_at_a_workstation_are_sown_into_the_container_of_their_grid_port()
         {
             var data = await OutboundData.Create(host);
@@ -880,6 +918,10 @@ namespace SCM.WMS7.Tests.Jobs
             var order = Assert.Single(InboundData.Rows("SELECT ABNORMAL_WORK_ORDER_ID, ABNORMAL_REASON, ASSOCIATED_ID FROM abnormal_work_order WHERE SOURCE_ORDER_ID = @orderId", new { orderId }));
             Assert.Equal(("Breaking", 60), ((string)order["ABNORMAL_REASON"], Convert.ToInt32(InboundData.Scalar("SELECT MOVE_STATUS_SC FROM inv_move WHERE MOVE_ID = @m", new { m = order["ASSOCIATED_ID"] }))));
             Assert.Equal(new[] { 2m, 3m }, InboundData.Rows("SELECT ABNORMAL_QTY FROM abnormal_work_order_detail WHERE ABNORMAL_WORK_ORDER_ID = @id ORDER BY LINE_ID", new { id = order["ABNORMAL_WORK_ORDER_ID"] }).Select(r => StockData.Dec(r["ABNORMAL_QTY"])));
+            // The second move (PickReviewMove) allocates each SKU's damaged quantity on that SKU's own stock.
+            var reviewMove = InboundData.Rows("SELECT d.SKU_ID, d.LOT, d.MOVE_QTY FROM inv_move_detail d JOIN inv_move m ON m.MOVE_ID = d.MOVE_ID WHERE m.EXTERNAL_MOVE_ID = @orderId AND m.MOVE_TYPE_SC = 'PickReviewMove' ORDER BY d.LINE_ID", new { orderId });
+            Assert.Equal(new[] { (data.Sku, data.Lot, 2m), (data.Sku2, data.Lot2, 3m) }, reviewMove.Select(r => ((string)r["SKU_ID"], (string)r["LOT"], StockData.Dec(r["MOVE_QTY"]))));
+            Assert.Equal((2m, 3m), (StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"]), StockData.Dec(data.StockLine2(data.Loc)["ALLOCATED_QTY"])));
         }
 
         private static int SerialStatus(string guid)
