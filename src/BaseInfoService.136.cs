@@ -140,6 +140,8 @@ namespace SCM.WMS7.Service
                             }
                             //执行拣货动作
                             pickProcessor.ManualExceute(itempicks, true, pick => { });
+                            // The line's stock SQL runs now: the next line's SetProcessData starts a new batch.
+                            pickProcessor.ExecSql();
                             resultlist.AddRange(pickProcessor.PickDetails);
                             pickedqty += pickProcessor.PickDetails.Sum(s => s.PICKED_QTY) ?? 0; //订单已拣货数量
                             // Once the requested quantity is met, the other lines of this order

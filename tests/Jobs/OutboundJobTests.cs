@@ -589,6 +589,25 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O8_a_container_pick_of_an_orders_two_lines_moves_the_stock_of_both_to_the_pick_target()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var customer = "CU" + data.Run;
+            await data.Exec("INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@c, @c, 0, 0)", ("@c", customer));
+            await InboundData.SysCodes(host.Client, "ShippingContainerStatus", 10, 25, 30, 40, 50, 60);
+            var orderId = await data.AllocatedOrder(4, 5, customer);
+            var toLoc = (string)InboundData.Scalar("SELECT TO_LOC FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick = data.Picks(orderId)[0] });
+
+            var picked = await data.Post("BaseInfoService/PickBindingContainer", new { pickSearchDto = new { SHIPPING_ORDER_ID = orderId, SHIPPING_CONTAINER_ID = "C" + data.Run }, pickSaveDto = new { } });
+
+            Assert.Equal("Y", (string)picked["EXEC_RESULT"]);
+            Assert.Equal((4m, 5m), (StockData.Dec(data.StockLine(toLoc)["PICKED_QTY"]), StockData.Dec(data.StockLine2(toLoc)["PICKED_QTY"])));
+            Assert.Equal((0m, 0m), (StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"]), StockData.Dec(data.StockLine2(data.Loc)["ALLOCATED_QTY"])));
+            Assert.Equal((30, 9m), (await Status(data, orderId), data.Order(orderId, "TOTAL_PICKED_QTY")));
+        }
+
+        [Fact]
         public async Task O9_the_two_lines_picked_at_a_workstation_are_sown_into_the_container_of_their_grid_port()
         {
             var data = await OutboundData.Create(host);
