@@ -159,6 +159,8 @@ namespace SCM.WMS7.Tests.Jobs
             var again = await TryPost(host.Client, "ReceiptReceivingAppService/Receiving", new { receiptId });
             Assert.False(again.ok);
             Assert.Contains("没有可收货明细", again.text);
+            // An unknown receipt is refused the same way.
+            Assert.Contains("没有可收货明细", (await TryPost(host.Client, "ReceiptReceivingAppService/Receiving", new { receiptId = receiptId + "X" })).text);
 
             await Post(host.Client, "ReceiptReceivingAppService/CancelReceving", new { id = receiptId, lineIds = new[] { 2m } });
 

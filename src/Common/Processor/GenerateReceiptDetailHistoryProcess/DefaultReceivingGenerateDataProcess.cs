@@ -517,9 +517,9 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess
                 var details = GetDetails().Where(n => n.EXPECTED_QTY > n.RECEIVED_QTY + (isIncludeRejectedQty ? n.REJECTED_QTY : 0M))
                     .ToList();
                 // When setting SYS-10030 is on for the owner, fully received lines still count as
-                // receivable, which allows receiving beyond the expected quantity. Order must be
-                // loaded here.
-                if (!details.Any() && CacheSysSetting.IsSettingSwitchOn(unity, "SYS-10030", Order.OWNER_ID))
+                // receivable, which allows receiving beyond the expected quantity. An unknown
+                // receipt (no Order) has no lines and is refused below.
+                if (!details.Any() && CacheSysSetting.IsSettingSwitchOn(unity, "SYS-10030", Order?.OWNER_ID))
                 {
                     details = GetDetails();
                 }
