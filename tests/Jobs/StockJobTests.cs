@@ -141,10 +141,11 @@ namespace SCM.WMS7.Tests.Jobs
         /// <summary>
         /// InvMoveAppService.AutoAllocateAsPossible allocates a move order of two SKUs received by the inbound jobs: each
         /// line takes its stock (a pick line to the target location), the stock lines and lots hold it as allocated, and the
-        /// order is at 20; an unknown move has nothing to allocate.
+        /// order is at 20; an unknown move has nothing to allocate. AutoConfirmAsPossible then moves the stock to the target
+        /// location: the lines and the order are confirmed (60), the order counting the 10 moved once.
         /// </summary>
         [Fact]
-        public async Task N2_a_move_order_of_two_received_skus_is_allocated_from_their_stock_and_an_unknown_move_is_refused()
+        public async Task N2_a_move_order_of_two_received_skus_is_allocated_from_their_stock_and_confirmed_onto_its_target_and_an_unknown_move_is_refused()
         {
             NumberRule("INV_MOVE", "MV");
             await SysCodes(host.Client, "MoveStatus", 10, 20, 30, 40, 50, 60, 70, 150);
@@ -164,6 +165,15 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(20, Convert.ToInt32(Scalar("SELECT MOVE_STATUS_SC FROM inv_move WHERE MOVE_ID = @moveId", new { moveId })));
             var unknown = Assert.Single((JArray)await Post(host.Client, "InvMoveAppService/AutoAllocateAsPossible", new { moveId = Key("MV") }));
             Assert.Equal(("N", "没有需要处理的信息"), ((string)unknown["IS_OK"], (string)unknown["ERROR_MSG"]));
+
+            Assert.All((JArray)await Post(host.Client, "InvMoveAppService/AutoConfirmAsPossible", new { moveId }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+
+            Assert.Equal(new[] { 4m, 0m, 6m, 4m }, new[] { OnLoc(goods.Sku, goods.Dock), OnLoc(goods.Sku2, goods.Dock), OnLoc(goods.Sku, goods.Loc), OnLoc(goods.Sku2, goods.Loc) });
+            Assert.Equal(new[] { 0m, 0m }, stock.Select(l => Dec(Lot((string)l["LOT"])["ALLOCATED_QTY"])));
+            Assert.Equal(new[] { (60, 6m, 0m), (60, 4m, 0m) }, Rows("SELECT MOVE_STATUS_SC, MOVE_CONFIRM_QTY, MOVE_ALLOCATED_QTY FROM inv_move_detail WHERE MOVE_ID = @moveId ORDER BY SKU_ID", new { moveId })
+                .Select(l => (Convert.ToInt32(l["MOVE_STATUS_SC"]), Dec(l["MOVE_CONFIRM_QTY"]), Dec(l["MOVE_ALLOCATED_QTY"]))));
+            var order = Rows("SELECT MOVE_STATUS_SC, TOTAL_MOVE_QTY, TOTAL_CONFIRM_QTY FROM inv_move WHERE MOVE_ID = @moveId", new { moveId })[0];
+            Assert.Equal((60, 10m, 10m), (Convert.ToInt32(order["MOVE_STATUS_SC"]), Dec(order["TOTAL_MOVE_QTY"]), Dec(order["TOTAL_CONFIRM_QTY"])));
         }
 
         /// <summary>

@@ -532,8 +532,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         {
             //初始化相关信息
             var cacheInvMoveRelatedData = Unity.Resolve<CacheInvMoveRelatedData>();
-            // Processors must not commit or skip the header update themselves. The batch loops
-            // commit each batch, and UpdateMove updates the header once at the end.
+            // Without auto-commit the processors neither commit nor update the header themselves: the
+            // batch loops commit each batch, and UpdateMove updates the header once at the end.
             processor.SetRelatedData(cacheInvMoveRelatedData);
             processor.SetIgnoreUpdateOrder(false);
             processor.SetIsAutoCommit(false);

@@ -222,7 +222,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvMove
 
         /// <summary>
         /// Runs the step (or, with isCancel, its cancel) on the order, as the outbound flow does:
-        /// the checks, the step itself, the order update, the event log and the commit.
+        /// the checks, the step itself, the order update (with auto-commit), the event log and the commit.
         /// </summary>
         private void DoProcess(string id, bool isCancel = false)
         {
@@ -247,7 +247,12 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvMove
             {
                 Processor();
             }
-            UpdateMoveOrder();
+            // Without auto-commit the caller commits the batches and updates the header once for all of them
+            // (InvMoveAppService.UpdateMove, with their total), as the outbound flow leaves it to its caller.
+            if (isAutoCommit)
+            {
+                UpdateMoveOrder();
+            }
             SendEventLog();
             Commit();
         }
