@@ -105,7 +105,8 @@ namespace SCM.WMS7.Host
     /// <summary>
     /// Route scheme: GET or POST /api/{Service}/{Method}. Arguments come by parameter name from the
     /// query string or from a JSON object in the body; a method with one complex parameter also
-    /// takes that object as the whole body. The result is written as JSON. POST /api/{Service} with a
+    /// takes that object as the whole body. The result is written as JSON; a method with ref or out parameters
+    /// answers {"result": its result, and each such parameter's value under its name}. POST /api/{Service} with a
     /// JSON array of calls ({"method": ..., "args": {...}}) calls them in order on one instance of the
     /// service, in one scope, and answers the last result.
     /// </summary>
@@ -247,7 +248,14 @@ namespace SCM.WMS7.Host
                 && (Quantum.Framework.UnitOfWorkAttribute.IsUnitOfWork(target) || !AnswersFailure(result))
                 && context.RequestServices.GetRequiredService<SCM.WMS7.Service.Common.EFEx.UnitOfWorkWrap<SCM.WMS7.Model.Models.scmwmsContext>>().HasPendingWork)
                 SCM.WMS7.Service.Common.ApplicationService.AppServiceCommon.Commit(context.RequestServices.GetRequiredService<Quantum.Framework.IWmsWorkContext>());
-            return result;
+            // A method's ref and out values are answered beside its result, by parameter name: {"result": ..., "errmsg": ...}.
+            var byRef = target.GetParameters().Where(p => p.ParameterType.IsByRef).ToList();
+            if (byRef.Count == 0)
+                return result;
+            var answer = new Dictionary<string, object> { ["result"] = result };
+            foreach (var p in byRef)
+                answer[p.Name] = args[p.Position];
+            return answer;
         }
 
         /// <summary>Whether the result, or an item of it, is a row with IS_OK "N" (SyncResult and its kind).</summary>

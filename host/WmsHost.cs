@@ -36,8 +36,38 @@ namespace SCM.WMS7.Host
                 SplitAssemblyNames.Contains(new AssemblyName(e.Name).Name) ? ServiceAssembly : null;
             SCM.WMS7.Service.Tools.SystemListener.Start();
             UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>.Notified += NotifyTopicSubscribers;
+            System.Diagnostics.DiagnosticListener.AllListeners.Subscribe(new RolledBackChanges());
             return true;
         });
+
+        /// <summary>
+        /// A transaction that a service rolls back (its own catch: Rollback, then an answer) drops the changes its
+        /// context still tracks, as UnitOfWorkWrap.Reset drops them, so that the request's commit does not write
+        /// what the service rolled back.
+        /// </summary>
+        private sealed class RolledBackChanges : IObserver<System.Diagnostics.DiagnosticListener>, IObserver<System.Collections.Generic.KeyValuePair<string, object>>
+        {
+            private static readonly string RolledBack = Microsoft.EntityFrameworkCore.Diagnostics.RelationalEventId.TransactionRolledBack.Name;
+
+            public void OnNext(System.Diagnostics.DiagnosticListener listener)
+            {
+                if (listener.Name == Microsoft.EntityFrameworkCore.DbLoggerCategory.Name)
+                    listener.Subscribe(this, name => name == RolledBack);
+            }
+
+            public void OnNext(System.Collections.Generic.KeyValuePair<string, object> e)
+            {
+                if (e.Key != RolledBack || e.Value is not Microsoft.EntityFrameworkCore.Diagnostics.TransactionEndEventData { Context: { } context })
+                    return;
+                foreach (var entry in context.ChangeTracker.Entries().Where(x => x.State is Microsoft.EntityFrameworkCore.EntityState.Added
+                             or Microsoft.EntityFrameworkCore.EntityState.Modified or Microsoft.EntityFrameworkCore.EntityState.Deleted).ToList())
+                    entry.State = Microsoft.EntityFrameworkCore.EntityState.Detached;
+            }
+
+            public void OnCompleted() { }
+
+            public void OnError(Exception error) { }
+        }
 
         /// <summary>
         /// The entities that the services hand to their unit of work (UnitOfWork.Notify) go, when it commits, to the

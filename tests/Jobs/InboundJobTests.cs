@@ -200,7 +200,7 @@ namespace SCM.WMS7.Tests.Jobs
 
             // InboundInfoService.ReceivingForRF called on its own: its optional warehouse comes from the request (none).
             foreach (var (sku, qty) in new[] { (goods.Sku, 4m), (goods.Sku2, 3m) })
-                Assert.Equal("", (string)await Post(host.Client, "InboundInfoService/ReceivingForRF", new { asnid = receiptId, fromskuid = sku, tolpnid = "RF" + sku, tolocid = goods.Dock, qty }));
+                Assert.Equal("", (string)(await Post(host.Client, "InboundInfoService/ReceivingForRF", new { asnid = receiptId, fromskuid = sku, tolpnid = "RF" + sku, tolocid = goods.Dock, qty }))["result"]);
 
             Assert.Equal(new[] { (4m, 40), (3m, 40) }, Lines(receiptId, "RECEIVED_QTY"));
             Assert.Equal(new[] { (goods.Sku, 1m, "RF" + goods.Sku), (goods.Sku2, 2m, "RF" + goods.Sku2) }, Rows("SELECT SKU_ID, RECEIPT_LINE_ID, LPN_ID FROM receipt_detail_history WHERE RECEIPT_ID = @receiptId ORDER BY SKU_ID", new { receiptId })
@@ -216,11 +216,17 @@ namespace SCM.WMS7.Tests.Jobs
             var goods = NewGoodsOfTwo(palletized: false);
             var receiptId = await Arrived(host.Client, goods);
 
+            // A scan over the line's expected quantity is refused: its errmsg is answered beside the empty result.
+            var over = await Post(host.Client, "BaseInfoService/ReceivingBySKU", new { asnid = receiptId, skuid = goods.Sku, tolpnid = "RF" + goods.Sku, tolocid = goods.Dock, qty = 5m, errmsg = "" });
+            Assert.False(string.IsNullOrEmpty((string)over["errmsg"]));
+            Assert.Null((string)over["result"]["Status"]);
+            Assert.Equal(new[] { (0m, 20), (0m, 20) }, Lines(receiptId, "RECEIVED_QTY"));
+
             var answers = new List<JToken>();
             foreach (var (sku, qty) in new[] { (goods.Sku, 4m), (goods.Sku2, 3m) })
                 answers.Add(await Post(host.Client, "BaseInfoService/ReceivingBySKU", new { asnid = receiptId, skuid = sku, tolpnid = "RF" + sku, tolocid = goods.Dock, qty, errmsg = "" }));
 
-            Assert.Equal(new[] { "35", "40" }, answers.Select(a => (string)a["Status"]));
+            Assert.Equal(new[] { "35", "40" }, answers.Select(a => (string)a["result"]["Status"]));
             Assert.Equal(new[] { (4m, 40), (3m, 40) }, Lines(receiptId, "RECEIVED_QTY"));
             Assert.Equal(40, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
         }
@@ -506,9 +512,10 @@ namespace SCM.WMS7.Tests.Jobs
             var goods = NewGoodsOfTwo();
             var original = await CreateReceipt(host.Client, goods);
 
-            await Post(host.Client, "SCM.WMS7.Service.InboundInfoService/CopyReceiptInfo", new { id = original });
+            // The copy's new id is answered beside the result.
+            var copy = (string)(await Post(host.Client, "SCM.WMS7.Service.InboundInfoService/CopyReceiptInfo", new { id = original }))["newId"];
 
-            var copy = (string)Scalar("SELECT RECEIPT_ID FROM receipt WHERE OWNER_ID = @o AND RECEIPT_ID <> @original", new { o = goods.Owner, original });
+            Assert.Equal(copy, (string)Scalar("SELECT RECEIPT_ID FROM receipt WHERE OWNER_ID = @o AND RECEIPT_ID <> @original", new { o = goods.Owner, original }));
             Assert.Equal(10, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @copy", new { copy })));
             Assert.Equal(new[] { (goods.Sku, 4m), (goods.Sku2, 3m) }, Rows("SELECT SKU_ID, EXPECTED_QTY FROM receipt_detail WHERE RECEIPT_ID = @copy ORDER BY LINE_ID", new { copy })
                 .Select(l => ((string)l["SKU_ID"], Dec(l["EXPECTED_QTY"]))));

@@ -678,6 +678,9 @@ namespace SCM.WMS7.Tests.Jobs
             foreach (var (pick, sku) in new[] { (picks[0], data.Sku), (picks[1], data.Sku2) })
                 Assert.Equal("", (string)await data.Post("ReviewService/SaveOrderSkuReview", new { pickID = pick, cartonType = "", skuBarcode = sku, weightQty = 0m }));
             Assert.Equal(0m, data.Order(orderId, "TOTAL_SHIPPED_QTY"));
+            // A scan over the reviewed pick is refused, and the review's rollback holds: nothing of it is stored.
+            Assert.Contains("ReviewService_000039", (string)await data.Post("ReviewService/SaveOrderSkuReview", new { pickID = picks[0], cartonType = "", skuBarcode = data.Sku, weightQty = 0m }));
+            Assert.Equal((1m, 2m), (data.Line(orderId, 1, "REVIEWED_QTY"), data.Order(orderId, "TOTAL_REVIEWED_QTY")));
             Assert.Equal("", (string)await data.Post("ReviewService/SaveOrderSkuReview", new { pickID = picks[1], cartonType = "", skuBarcode = data.Sku2, weightQty = 0m }));
             Assert.Equal(3m, StockData.Dec(InboundData.Scalar("SELECT TOTAL_CARTON_COUNT FROM shipping_packing WHERE SHIPPING_ORDER_ID = @orderId", new { orderId })));
             Assert.Equal(1m, data.Line(orderId, 1, "REVIEWED_QTY"));
