@@ -302,6 +302,24 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K7_QUARETOR_receiving_a_transfers_cartons_by_sku_receives_each_line_and_brings_the_receipt_header_along()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            var receipt = await Arrived(host.Client, goods, (goods.Sku, 6m), (goods.Sku2, 4m));
+            await Post("ReceiptAppointmentDetailService/Create", new { datas = new[] { new { RECEIPT_ID = receipt, APPOINTMENT_UDF2 = "CA", APPOINTMENT_UDF4 = goods.Sku, APPOINTMENT_UDF6 = "6" },
+                new { RECEIPT_ID = receipt, APPOINTMENT_UDF2 = "CB", APPOINTMENT_UDF4 = goods.Sku2, APPOINTMENT_UDF6 = "4" } } });
+
+            await Post("QUARETORService/ReceivingTransferBySku", new { receiptId = receipt, skuId = goods.Sku, receivingQty = 4m, cartonNo = "CA", lpnId = "LA" + goods.Sku });
+            await Post("QUARETORService/ReceivingTransferBySku", new { receiptId = receipt, skuId = goods.Sku2, receivingQty = 4m, cartonNo = "CB", lpnId = "LB" + goods.Sku });
+
+            Assert.Equal(new[] { (4m, 35), (4m, 40) }, Rows("SELECT RECEIVED_QTY, RECEIPT_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receipt ORDER BY LINE_ID", new { receipt })
+                .ConvertAll(l => ((decimal)l["RECEIVED_QTY"], Convert.ToInt32(l["RECEIPT_STATUS_SC"]))));
+            var header = Rows("SELECT r.RECEIPT_STATUS_SC, r.TOTAL_RECEIVED_QTY, p.PROCESS_STATUS FROM receipt r JOIN receipt_process_list p ON p.RECEIPT_ID = r.RECEIPT_ID AND p.EXECUTE_RPSTEP_SC = 40 WHERE r.RECEIPT_ID = @receipt", new { receipt })[0];
+            Assert.Equal((35, 8m, 20), (Convert.ToInt32(header["RECEIPT_STATUS_SC"]), (decimal)header["TOTAL_RECEIVED_QTY"], Convert.ToInt32(header["PROCESS_STATUS"])));
+            Assert.Contains("CA", await Refusal("QUARETORService/ReceivingTransferBySku", new { receiptId = receipt, skuId = goods.Sku, receivingQty = 3m, cartonNo = "CA", lpnId = "LA" + goods.Sku }));
+        }
+
+        [Fact]
         public async Task K8_Sony_a_machining_condition_is_saved_active_and_frozen_once_per_type_and_value()
         {
             var value = Key("V");
@@ -660,6 +678,8 @@ namespace SCM.WMS7.Tests.Jobs
             var receipt = (string)Scalar("SELECT RECEIPT_ID FROM receipt WHERE EXTERNAL_RECEIPT_ID = @order", new { order });
             Assert.Equal(new[] { (data.Sku, 3m, 40), (data.Sku2, 2m, 40) }, Rows("SELECT SKU_ID, RECEIVED_QTY, RECEIPT_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receipt ORDER BY LINE_ID", new { receipt })
                 .ConvertAll(l => ((string)l["SKU_ID"], (decimal)l["RECEIVED_QTY"], Convert.ToInt32(l["RECEIPT_STATUS_SC"]))));
+            var header = Rows("SELECT r.RECEIPT_STATUS_SC, r.TOTAL_RECEIVED_QTY, p.PROCESS_STATUS FROM receipt r JOIN receipt_process_list p ON p.RECEIPT_ID = r.RECEIPT_ID AND p.EXECUTE_RPSTEP_SC = 40 WHERE r.RECEIPT_ID = @receipt", new { receipt })[0];
+            Assert.Equal((40, 5m, 30), (Convert.ToInt32(header["RECEIPT_STATUS_SC"]), (decimal)header["TOTAL_RECEIVED_QTY"], Convert.ToInt32(header["PROCESS_STATUS"])));
             Assert.Equal(new[] { (3m, 0m, 60), (2m, 0m, 60) }, Rows("SELECT SHIPPED_QTY, PICKED_QTY, ORDER_STATUS_SC FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY LINE_ID", new { order })
                 .ConvertAll(l => ((decimal)l["SHIPPED_QTY"], (decimal)l["PICKED_QTY"], Convert.ToInt32(l["ORDER_STATUS_SC"]))));
             Assert.Equal(new[] { (dock, 3m), (dock, 2m) }, Rows("SELECT LOC, SHIPPED_QTY FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY ORDER_LINE_ID", new { order }).ConvertAll(p => ((string)p["LOC"], (decimal)p["SHIPPED_QTY"])));
