@@ -595,8 +595,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 CheckHasRdhs(rdhs, receipt.RECEIPT_ID);
 
                 receivingProcessor.InitProcess();
-                // The receipt's header and receiving step follow its lines.
-                receivingProcessor.SetIsUpdateOrder(true);
                 receivingProcessor.SetProcessData(rdhs);
                 receivingProcessor.Exceute(receipt.RECEIPT_ID);
                 //出库单剩余操作

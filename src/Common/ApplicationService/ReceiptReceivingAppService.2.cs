@@ -444,8 +444,6 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     CheckHasRdhs(processData);
 
                     processor.InitProcess(options);
-                    // The receipt's header and receiving step follow its lines, as on Receiving.
-                    processor.SetIsUpdateOrder(true);
                     processor.SetCustomizeProcess(customizeProcess);
 
                     if (lotInfo != null)

@@ -907,7 +907,8 @@ namespace SCM.WMS7.Service.Common.Processor
 
         /// <summary>
         /// Readies the processor for a run inside the caller's unit of work: the options (default
-        /// InitOption) are set to track details and auto-commit is turned off.
+        /// InitOption) are set to track details, auto-commit is turned off, and the receipt's header
+        /// follows its lines (a caller that updates the header itself turns that off afterwards).
         /// </summary>
         public virtual void Prepare(ReceiptOptions options)
         {
@@ -915,6 +916,7 @@ namespace SCM.WMS7.Service.Common.Processor
             options.TrackDetail = true;
             SetOptions(options);
             SetIsAutoCommit(false);
+            SetIsUpdateOrder(true);
         }
 
         /// <summary>
