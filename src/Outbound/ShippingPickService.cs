@@ -606,7 +606,7 @@ namespace SCM.WMS7.Service.Outbound
                 && lienids.Contains(q.LINE_ID));
             foreach (var d in detais)
             {
-                var removePick = query.Where(w => w.ORDER_LINE_ID == d.LINE_ID && w.PICKED_QTY > 0).ToList();
+                var removePick = query.Where(w => w.ORDER_LINE_ID == d.LINE_ID && (cancelPick ? w.PICKED_QTY > 0 : w.ALLOCATED_QTY > 0)).ToList();
                 pick.SetProcessData(d, true, true, order, true);
                 if (cancelPick)
                 {

@@ -69,6 +69,20 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O1_an_allocated_line_cut_by_the_split_gives_back_the_allocation_that_covers_the_cut()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var orderId = await data.AllocatedOrder(4, 5);
+
+            // Taking 2 off line 1 (4 allocated, nothing picked) cancels its allocation, whole; line 2 keeps its own.
+            var line = new { SHIPPING_ORDER_ID = orderId, LINE_ID = 1m, ORDER_QTY = 4m, ALLOCATED_QTY = 4m, PICKED_QTY = 0m, SHIPPED_QTY = 0m };
+            Assert.True((bool)(await data.Post("BaseInfoService/SplitShippingOrderDetail", new { orderDetail = line, SubtractQty = 2m, userId = "admin" }))["Type"]);
+            Assert.Equal((2m, 0m, 10m), (data.Line(orderId, 1, "ORDER_QTY"), data.Line(orderId, 1, "ALLOCATED_QTY"), data.Line(orderId, 1, "ORDER_STATUS_SC")));
+            Assert.Equal((5m, 5m, 0m), (data.Line(orderId, 2, "ALLOCATED_QTY"), data.Order(orderId, "TOTAL_ALLOCATED_QTY"), StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"])));
+        }
+
+        [Fact]
         public async Task O2_a_closed_order_is_reopened_and_only_a_closed_order_can_be()
         {
             var data = await OutboundData.Create(host);
