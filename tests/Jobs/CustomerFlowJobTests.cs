@@ -56,6 +56,27 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K5_Solviria_pallets_received_by_its_sale_return_receiving_ship_whole_with_the_order_picked_from_them()
+        {
+            var data = await OutboundData.Create(host);
+            var dock = CustomerData.CrossWarehouseReceiving(data);
+            NumberRule("SHIPPING_PICK_DETAIL", "PK");
+            // The owner's SO flow has the stock-up step (80) whose status the whole shipping sets.
+            Exec("INSERT INTO owner_op_setting_list (GUID, OOPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES (CONCAT(@o, '-80'), @o, 80, 18, @wh)", new { o = data.Owner, wh = Warehouse });
+            var receipt = (string)Assert.Single((JArray)await Post("ReceiptAppService/CreateReceiptAsPossible", new { editDTOs = new[] { new { OWNER_ID = data.Owner, RECEIPT_TYPE_SC = "IP01", RECEIPT_FROM_SC = "FromManual",
+                ReceiptDetailList = new[] { new { SKU_ID = data.Sku, EXPECTED_QTY = 4m, UOM_ID = "EA" }, new { SKU_ID = data.Sku2, EXPECTED_QTY = 3m, UOM_ID = "EA" } } } } }))["DATA_ID"];
+            foreach (var (sku, qty, lpn) in new[] { (data.Sku, 4m, data.Lpn), (data.Sku2, 3m, data.Lpn2) })
+                await Post("SolviriaService/SaleReturnReceiving", new { receiptId = receipt, skuId = sku, receivedQty = qty, invInfo = new { LOC = dock, LPN_ID = lpn }, lot = new { LOT_ATTR01 = "B1" } });
+            var (orderId, _) = await data.PickedOrder(3, 2);
+
+            await Post("SolviriaService/WholeShipping", new { orderIds = new[] { orderId } });
+
+            Assert.Equal((3m, 2m, 60m), (data.Line(orderId, 1, "SHIPPED_QTY"), data.Line(orderId, 2, "SHIPPED_QTY"), data.Order(orderId, "ORDER_STATUS_SC")));
+            // Each pallet's case record keeps what was not shipped.
+            Assert.Equal(new[] { 1m, 1m }, new[] { data.Lpn, data.Lpn2 }.Select(lpn => (decimal)Scalar("SELECT QTY FROM lpn_detail WHERE TO_LPN_ID = @lpn", new { lpn })));
+        }
+
+        [Fact]
         public async Task K2_Lorrovex_an_asn_lists_its_lines_per_sku_with_their_expected_qty_and_by_sku_on_request()
         {
             var goods = NewGoods();

@@ -14,10 +14,12 @@ namespace SCM.WMS7.DTO.Enum
         Receipt = 15,
         ReceiptOnly = 16,
         LpnDetail_20 = 20,
-        收货 = 21,
+        // One received status under Solviria's names: its receivings write 三方实收, its shipping takes
+        // Received, its shipping cancel gives back 收货 (which its receiving cancel takes), its case pick takes 已收货.
+        收货 = 30,
         Received = 30,
-        已收货 = 31,
-        三方实收 = 32,
+        已收货 = 30,
+        三方实收 = 30,
         Inbounded = 40,
         InInventory = 50,
         Allocatedd = 60,
