@@ -218,7 +218,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     var pickDetail = new List<shipping_pick_detail>();
                     foreach (var detail in details)
                     {
-                        pickProcessor.SetProcessData(detail, order: order);
+                        pickProcessor.SetProcessData(detail, isUpdateOrder: false, order: order);
                         // Wave update is switched off per line; the wave is refreshed once after
                         // the transaction ends.
                         pickProcessor.UpdateWave = false;

@@ -133,6 +133,20 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K6_LF_a_pick_by_sku_of_each_of_an_orders_two_lines_moves_the_order_totals_once()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var orderId = await data.AllocatedOrder(5, 3);
+
+            await Post("LFService/PickBySku", new { pickDto = new { SHIPPING_ORDER_ID = orderId, SKU_ID = data.Sku, PICKED_QTY = 4m } });
+            await Post("LFService/PickBySku", new { pickDto = new { SHIPPING_ORDER_ID = orderId, SKU_ID = data.Sku2, PICKED_QTY = 3m } });
+
+            Assert.Equal((4m, 3m), (data.Line(orderId, 1, "PICKED_QTY"), data.Line(orderId, 2, "PICKED_QTY")));
+            Assert.Equal((7m, 1m), (data.Order(orderId, "TOTAL_PICKED_QTY"), data.Order(orderId, "TOTAL_ALLOCATED_QTY")));
+        }
+
+        [Fact]
         public async Task K7_QUARETOR_receipts_arrive_on_a_waybill_which_each_records_as_arrived_equipment()
         {
             var goods = NewGoods();
