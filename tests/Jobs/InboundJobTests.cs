@@ -240,6 +240,26 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task I4_a_case_scan_and_an_lpn_scan_receive_their_two_lines_on_the_schemas_own_settings()
+        {
+            // The receipt date's format (SYS-10011) that case and pallet receiving read comes with the schema; no test sets it.
+            var goods = NewGoodsOfTwo(palletized: false);
+            var receiptId = (string)Assert.Single((JArray)await Post(host.Client, "ReceiptAppService/CreateReceiptAsPossible", new
+            {
+                editDTOs = new[] { new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual", ReceiptDetailList = new object[]
+                    { new { SKU_ID = goods.Sku, EXPECTED_QTY = 4m, UOM_ID = "EA", CASE_ID = "C" + goods.Sku }, new { SKU_ID = goods.Sku2, EXPECTED_QTY = 3m, UOM_ID = "EA", LPN_ID = "P" + goods.Sku2 } } } }
+            }))["DATA_ID"];
+            await Post(host.Client, "ArrivalService/BatchExecute", new { datas = new[] { new { RECEIPT_ID = receiptId } } });
+
+            await Post(host.Client, "BaseInfoService/ReceivingByCase", new { asnid = receiptId, fromcaseid = "C" + goods.Sku, tolocid = goods.Dock, errmsg = "" });
+            await Post(host.Client, "BaseInfoService/ReceivingByLPN", new { asnid = receiptId, fromlpnid = "P" + goods.Sku2, tolocid = goods.Dock, errmsg = "" });
+
+            Assert.Equal(new[] { (4m, 40), (3m, 40) }, Lines(receiptId, "RECEIVED_QTY"));
+            Assert.Equal(new[] { ("C" + goods.Sku, "N/A", 4m), ("N/A", "P" + goods.Sku2, 3m) }, Rows("SELECT CASE_ID, LPN_ID, INV_QTY FROM inv_lot_loc_lpn_case WHERE OWNER_ID = @o AND LOC = @dock ORDER BY SKU_ID", new { o = goods.Owner, dock = goods.Dock })
+                .Select(i => ((string)i["CASE_ID"], (string)i["LPN_ID"], Dec(i["INV_QTY"]))));
+        }
+
+        [Fact]
         public async Task I4_receiving_with_the_owners_auto_putaway_on_makes_each_lines_putaway_line_whose_task_goes_to_the_rules_location()
         {
             var goods = NewGoodsOfTwo(palletized: false);

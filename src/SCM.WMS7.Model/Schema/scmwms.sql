@@ -12252,8 +12252,9 @@ CREATE TABLE IF NOT EXISTS `sys_setting` (
 -- System settings that the code reads without a null check, at their plain value: SYS-10205 (check the lots a QC
 -- result picks, QcProcessService.CheckQcHistoryLotData) off; SYS-10039 (a whole-receipt palletizing cancel only reopens
 -- the lines, InboundInfoService.CancelPalletized) off; SYS-10097 (a disassembly order's BOM ratios may be changed,
--- DisassemblyService.IsCanModifyDisassemblyBomQty) off.
-INSERT IGNORE INTO `sys_setting` (`SYS_SETTING_ID`, `VALUE`, `VALUE_DEFAULT`, `IS_OWNER`) VALUES ('SYS-10205', 'N', 'N', 'Y'), ('SYS-10039', 'N', 'N', 'Y'), ('SYS-10097', 'N', 'N', 'Y');
+-- DisassemblyService.IsCanModifyDisassemblyBomQty) off; SYS-10011 (the receipt date's format, read by pallet and case
+-- receiving, InboundInfoService.ReceivingForLPNOrCase) empty: no format, the date is kept as it is.
+INSERT IGNORE INTO `sys_setting` (`SYS_SETTING_ID`, `VALUE`, `VALUE_DEFAULT`, `IS_OWNER`) VALUES ('SYS-10205', 'N', 'N', 'Y'), ('SYS-10039', 'N', 'N', 'Y'), ('SYS-10097', 'N', 'N', 'Y'), ('SYS-10011', '', '', 'Y');
 
 CREATE TABLE IF NOT EXISTS `sys_vas_sku_class` (
   `IS_ACTIVE` varchar(64) NULL,
