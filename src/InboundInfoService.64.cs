@@ -373,7 +373,7 @@ namespace SCM.WMS7.Service
                                 // An explicit ReceivingTime overrides every date rule above,
                                 // including the not-before-today check, because it is applied
                                 // after that check.
-                                if (ReceivingTime != null)
+                                if (!string.IsNullOrEmpty(ReceivingTime))
                                 {
                                     dh.RECEIPT_DATE = Convert.ToDateTime(ReceivingTime);//如果有更改收货时间上架
                                 }

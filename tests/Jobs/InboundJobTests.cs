@@ -260,6 +260,22 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task I4_a_pallet_of_each_line_scanned_without_a_receiving_time_is_received_onto_the_dock()
+        {
+            var goods = NewGoodsOfTwo();
+            var receiptId = await Arrived(host.Client, goods);
+            await Post(host.Client, "ReceiptPalletizedAppService/AutoPalletizedAsPossible", new { receiptId });
+            var pallets = Rows("SELECT MIN(LPN_ID) AS LPN FROM receipt_detail_lpn WHERE RECEIPT_ID = @receiptId GROUP BY RECEIPT_LINE_ID ORDER BY RECEIPT_LINE_ID", new { receiptId }).Select(l => (string)l["LPN"]).ToArray();
+
+            foreach (var lpn in pallets)
+                await Post(host.Client, "BaseInfoService/ReceivingByLPN", new { asnid = receiptId, fromlpnid = lpn, tolpnid = lpn, tolocid = goods.Dock, errmsg = "" });
+
+            Assert.Equal(new[] { (2m, 35), (2m, 35) }, Lines(receiptId, "RECEIVED_QTY"));
+            Assert.Equal(new[] { (goods.Sku, pallets[0], 2m), (goods.Sku2, pallets[1], 2m) }, Rows("SELECT SKU_ID, LPN_ID, INV_QTY FROM inv_lot_loc_lpn_case WHERE OWNER_ID = @o AND LOC = @dock ORDER BY SKU_ID", new { o = goods.Owner, dock = goods.Dock })
+                .Select(i => ((string)i["SKU_ID"], (string)i["LPN_ID"], Dec(i["INV_QTY"]))));
+        }
+
+        [Fact]
         public async Task I4_receiving_with_the_owners_auto_putaway_on_makes_each_lines_putaway_line_whose_task_goes_to_the_rules_location()
         {
             var goods = NewGoodsOfTwo(palletized: false);
