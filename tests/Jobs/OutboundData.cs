@@ -398,5 +398,36 @@ namespace SCM.WMS7.Tests.Jobs
                 command.Parameters.AddWithValue(name, value);
             return command;
         }
+
+        /// <summary>The owner's receiving location (IN_LOC), where Received puts the goods.</summary>
+        public string Dock => "DK" + Run;
+
+        /// <summary>
+        /// Stock of the two SKUs received by the inbound jobs onto the Dock: a PO receipt of qty1 and qty2 with lot attribute 01
+        /// attr (a lot of each receipt's own), arrived and received loose; the owner's PO flow, a lot template keyed on
+        /// attribute 01 and the SKU rules' flags that receiving reads are set up (kept if they exist).
+        /// </summary>
+        public async Task Received(string attr, decimal qty1, decimal qty2)
+        {
+            await Exec("INSERT IGNORE INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, IS_MIXSKU, IS_MIXLOT, VOLUME, Y_COORD) VALUES (@d, @d, 'Y', 'OK', 'Y', 'Y', 0, 0);" +
+                       "INSERT IGNORE INTO lot_template (LOT_TEMPLATE_ID) VALUES (@o);" +
+                       "INSERT IGNORE INTO lot_template_detail (LOT_TEMPLATE_ID, LOT_ATTR_FIELD, LOT_ATTR_NO, LOT_ATTR_SEQNO, LOT_ATTR_MANDATORY_KEY, LOT_ATTR_MANDATORY_IN, IS_ACTIVE, LOT_ATTR_WEB_VISIBLE) VALUES (@o, 'LOT_ATTR01', '01', 1, 'Y', 'N', 'Y', 'N');" +
+                       "UPDATE sku SET LOT_TEMPLATE_ID = @o WHERE OWNER_ID = @o; UPDATE owner SET IN_LOC = @d WHERE OWNER_ID = @o;" +
+                       "UPDATE sku_rule SET IS_TRACK_VENDOR = 'N', IS_QC = 'N', IS_SERIAL = 'N', IS_SHELF_LIFE = 'N' WHERE OWNER_ID = @o;" +
+                       "INSERT IGNORE INTO owner_rp_setting (ORPS_GUID, OWNER_ID, RECEIPT_TYPE_SC, IS_ACTIVE, IS_MANUL, IS_PO, IS_OMS, IS_EDI, IS_IMPORT, IS_ARRIVAL, IS_PUTAWAY, IS_QC, IS_PREQC, IS_PTQC, IS_PALLETIZED, WH_ID, EXECUTE_SEQ_NO) " +
+                       "VALUES (@o, @o, 'PO', 'Y', 'Y', 'Y', 'Y', 'Y', 'Y', 'Y', 'Y', 'N', 'N', 'N', 'N', 'T1.W1', 1);" +
+                       "INSERT IGNORE INTO owner_rp_setting_list (GUID, ORPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) VALUES (CONCAT(@o, '-R10'), @o, 10, 10, 'T1.W1'), " +
+                       "(CONCAT(@o, '-R20'), @o, 20, 20, 'T1.W1'), (CONCAT(@o, '-R40'), @o, 40, 40, 'T1.W1'), (CONCAT(@o, '-R60'), @o, 60, 60, 'T1.W1'), (CONCAT(@o, '-R150'), @o, 150, 150, 'T1.W1');",
+                ("@o", Owner), ("@d", Dock));
+            InboundData.ReceivingRules();
+            InboundData.NumberRule("RECEIPT", "RE");
+            var receiptId = (string)Assert.Single((JArray)await Post("ReceiptAppService/CreateReceiptAsPossible", new
+            {
+                editDTOs = new[] { new { OWNER_ID = Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual",
+                    ReceiptDetailList = new[] { (Sku, qty1), (Sku2, qty2) }.Select(l => new { SKU_ID = l.Item1, EXPECTED_QTY = l.Item2, UOM_ID = "EA", LOT_ATTR01 = attr }) } }
+            }))["DATA_ID"];
+            await Post("ArrivalService/BatchExecute", new { datas = new[] { new { RECEIPT_ID = receiptId } } });
+            await Post("ReceiptReceivingAppService/Receiving", new { receiptId });
+        }
     }
 }

@@ -943,6 +943,32 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal((2m, 3m), (StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"]), StockData.Dec(data.StockLine2(data.Loc)["ALLOCATED_QTY"])));
         }
 
+        [Fact]
+        public async Task O17_damage_on_two_picks_that_took_their_whole_received_stock_lines_moves_the_damaged_part_and_keeps_the_rest_picked()
+        {
+            var data = await OutboundData.Create(host);
+            await data.ReviewFlow();
+            await data.InterceptData();
+            await data.Received("A", 4, 3);
+            var (orderId, picks) = await data.PickedOrder(4, 3);
+            // A later receipt (lots of its own) holds the stock that the damaged quantities are allocated on again.
+            await data.Received("B", 5, 5);
+            var loc = "DL" + data.Run;
+            await data.Exec("INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, VOLUME, Y_COORD) VALUES (@l, @l, 'Y', 'OK', 0, 0)", ("@l", loc));
+            InboundData.NumberRule("ABNORMAL_WORK_ORDER", "AW");
+            await InboundData.SysCodes(host.Client, "AbnormalStatus", 10, 20, 30);
+
+            await data.Post("ShippingOrderReviewAppService/DiseaseUp", new
+            {
+                DiseaseTypes = new[] { "Breaking" }, ToLoc = loc, OrderIdInfo = new { ShippingOrderId = orderId },
+                OutReviewDiseaseUpInfos = new[] { new { SkuId = data.Sku, DamageQty = 1m }, new { SkuId = data.Sku2, DamageQty = 2m } }
+            });
+
+            Assert.Equal(new[] { 3m, 1m }, picks.Select(pick => StockData.Dec(InboundData.Scalar("SELECT PICKED_QTY FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick }))));
+            Assert.Equal((1m, 2m), (StockData.OnLoc(data.Sku, loc), StockData.OnLoc(data.Sku2, loc)));
+            Assert.Equal(new[] { 1m, 2m }, new[] { data.Sku, data.Sku2 }.Select(sku => StockData.Dec(InboundData.Scalar("SELECT SUM(ALLOCATED_QTY) FROM inv_lot_loc_lpn_case WHERE SKU_ID = @sku AND LOC = @dock", new { sku, dock = data.Dock }))));
+        }
+
         private static int SerialStatus(string guid)
         {
             return Convert.ToInt32(InboundData.Scalar("SELECT SHIPPING_SERIAL_STATUS FROM shipping_serial_detail_history WHERE SERIAL_GUID = @guid", new { guid }));

@@ -138,6 +138,29 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(3, lines.Select(l => (string)l["TO_LPN_ID"]).Where(l => l.StartsWith("LP")).Distinct().Count());
         }
 
+        [Fact]
+        public async Task N2_a_split_move_order_of_received_loose_stock_is_allocated_and_confirmed_in_full_and_its_remainders_go_onto_their_new_lpns()
+        {
+            NumberRule("INV_MOVE", "MV");
+            await SysCodes(host.Client, "MoveStatus", 10, 20, 30, 40, 50, 60, 70, 150);
+            var goods = NewGoodsOfTwo(palletized: false);
+            await Post(host.Client, "ReceiptReceivingAppService/Receiving", new { receiptId = await Arrived(host.Client, goods, (goods.Sku, 10m), (goods.Sku2, 6m)) });
+            var stock = Rows("SELECT SKU_ID, LOT, LPN_ID, CASE_ID FROM inv_lot_loc_lpn_case WHERE OWNER_ID = @o ORDER BY SKU_ID", new { o = goods.Owner });
+            var moveId = Key("MV");
+            await Post(host.Client, "InvMoveServiceNew", new object[] { new { method = "Create", args = new { dto = new { MOVE_ID = moveId, OWNER_ID = goods.Owner } } },
+                new { method = "CreateDetails", args = new { dtos = stock.Select(l => new { OWNER_ID = goods.Owner, SKU_ID = l["SKU_ID"], LOT = l["LOT"], LOC = goods.Dock, LPN_ID = l["LPN_ID"], CASE_ID = l["CASE_ID"], TO_LOC = goods.Loc, MOVE_QTY = l["SKU_ID"].Equals(goods.Sku) ? 10m : 6m }) } } });
+            await Post(host.Client, "InvMoveService", new object[] { new { method = "SetData", args = new { moveid = moveId } }, new { method = "BatchSplitLpn", args = new { lpnQty = 4m } } });
+
+            foreach (var step in new[] { "AutoAllocateAsPossible", "AutoConfirmAsPossible" })
+                Assert.All((JArray)await Post(host.Client, "InvMoveAppService/" + step, new { moveId }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+
+            Assert.Equal((60, 16m), Rows("SELECT MOVE_STATUS_SC, TOTAL_CONFIRM_QTY FROM inv_move WHERE MOVE_ID = @moveId", new { moveId }).Select(o => (Convert.ToInt32(o["MOVE_STATUS_SC"]), Dec(o["TOTAL_CONFIRM_QTY"]))).Single());
+            Assert.Equal(new[] { 8m, 4m }, new[] { OnLoc(goods.Sku, goods.Loc), OnLoc(goods.Sku2, goods.Loc) });
+            // Each remainder (2 of each SKU) is moved onto its new LPN in its own location.
+            var remainders = Rows("SELECT d.MOVE_STATUS_SC, s.INV_QTY FROM inv_move_detail d JOIN inv_lot_loc_lpn_case s ON s.LPN_ID = d.TO_LPN_ID AND s.LOC = d.TO_LOC WHERE d.MOVE_ID = @moveId AND d.TO_LOC = @dock", new { moveId, dock = goods.Dock });
+            Assert.Equal(new[] { (60, 2m), (60, 2m) }, remainders.Select(r => (Convert.ToInt32(r["MOVE_STATUS_SC"]), Dec(r["INV_QTY"]))));
+        }
+
         /// <summary>
         /// InvMoveAppService.AutoAllocateAsPossible allocates a move order of two SKUs received by the inbound jobs: each
         /// line takes its stock (a pick line to the target location), the stock lines and lots hold it as allocated, and the
@@ -274,6 +297,29 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.False(refused.ok);
             Assert.Contains("InvTransferServiceNew_00005", refused.text);
             Assert.Equal(6m, Dec(Line(lot, goods.Loc, lpn)["INV_QTY"]));
+        }
+
+        [Fact]
+        public async Task N3_an_rf_transfer_of_two_received_lines_is_confirmed_and_one_over_a_lines_stock_is_refused()
+        {
+            NumberRule("INV_TRANSFER", "TF");
+            await SysCodes(host.Client, "TransferStatus", 10, 20, 60, 150);
+            var goods = NewGoodsOfTwo(palletized: false);
+            await Post(host.Client, "ReceiptReceivingAppService/Receiving", new { receiptId = await Arrived(host.Client, goods, (goods.Sku, 7m), (goods.Sku2, 5m)) });
+            var stock = Rows("SELECT SKU_ID, LOT, KEY_LOT, LPN_ID, CASE_ID FROM inv_lot_loc_lpn_case WHERE OWNER_ID = @o ORDER BY SKU_ID", new { o = goods.Owner });
+            object Transfer(decimal qty) => new
+            {
+                data = new { OWNER_ID = goods.Owner, TRANSFER_STATUS_SC = "60", InvTransferDetails = stock.Select(l => new { OWNER_ID = goods.Owner, SKU_OWNER_ID = goods.Owner, SKU_ID = l["SKU_ID"], FROM_LOT = l["LOT"], FROM_KEY_LOT = l["KEY_LOT"], FROM_LOC = goods.Dock,
+                    FROM_LPN_ID = l["LPN_ID"], FROM_CASE_ID = l["CASE_ID"], TO_LOC = goods.Loc, TO_LPN_ID = l["LPN_ID"], TO_CASE_ID = l["CASE_ID"], TO_LOT_ATTR01 = "B", TRANSFER_QTY = l["SKU_ID"].Equals(goods.Sku) ? qty : 2m }) },
+                isAllTransfer = false
+            };
+
+            var refused = await TryPost(host.Client, "InvTransferService/RFTransfer", Transfer(20));
+            Assert.False(refused.ok);
+            Assert.Contains("Inventory short", refused.text);
+            Assert.Equal(new[] { 7m, 5m }, new[] { OnLoc(goods.Sku, goods.Dock), OnLoc(goods.Sku2, goods.Dock) });
+            Assert.All((JArray)await Post(host.Client, "InvTransferService/RFTransfer", Transfer(5)), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal(new[] { 2m, 3m, 5m, 2m }, new[] { OnLoc(goods.Sku, goods.Dock), OnLoc(goods.Sku2, goods.Dock), OnLoc(goods.Sku, goods.Loc), OnLoc(goods.Sku2, goods.Loc) });
         }
 
         [Fact]

@@ -67,8 +67,8 @@ namespace SCM.WMS7.Model.Models
         public string MOVED_UDF3 { get; set; }
         public string MOVED_UDF4 { get; set; }
         public string MOVED_UDF9 { get; set; }
-        public decimal? MOVE_ALLOCATED_QTY { get; set; }
-        public decimal? MOVE_CONFIRM_QTY { get; set; }
+        public decimal? MOVE_ALLOCATED_QTY { get; set; } = 0;
+        public decimal? MOVE_CONFIRM_QTY { get; set; } = 0;
         public string MOVE_DETAIL_ID { get; set; }
         public string MOVE_ID { get; set; }
         public string MOVE_LINE_NR { get; set; }

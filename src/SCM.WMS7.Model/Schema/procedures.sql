@@ -3,7 +3,8 @@
 
 -- SP_INVENTORY_ROW: adds the given deltas to one stock line (lot, location, LPN, case) of inv_lot_loc_lpn_case,
 -- to its lot in inv_lot and to its owner, SKU and location in inv_sku_loc, creating the rows when missing.
--- A stock line whose quantities all come back to zero is removed.
+-- A stock line whose quantities all come back to zero is kept (the callers read it after a whole pick and leave
+-- zero lines out themselves); its inv_sku_loc row is removed.
 CREATE OR REPLACE PROCEDURE SP_INVENTORY_ROW (
     IN P_LOT VARCHAR(64), IN P_KEY_LOT VARCHAR(64), IN P_LOC VARCHAR(64), IN P_LPN_ID VARCHAR(64), IN P_CASE_ID VARCHAR(64),
     IN P_OWNER_ID VARCHAR(64), IN P_SKU_OWNER_ID VARCHAR(64), IN P_SKU_ID VARCHAR(64), IN P_WH_ID VARCHAR(64), IN P_USER_ID VARCHAR(255),
@@ -23,11 +24,6 @@ BEGIN
     ON DUPLICATE KEY UPDATE INV_QTY = INV_QTY + D_INV, ALLOCATED_QTY = ALLOCATED_QTY + D_ALLOCATED,
         PICKED_QTY = PICKED_QTY + D_PICKED, PUTAWAY_QTY = IFNULL(PUTAWAY_QTY, 0) + D_PUTAWAY, HOLD_QTY = HOLD_QTY + D_HOLD,
         UPDATED_BY = P_USER_ID, UPDATED_DATE = NOW();
-
-    DELETE FROM inv_lot_loc_lpn_case
-     WHERE LOT = P_LOT AND LOC = P_LOC AND LPN_ID = P_LPN_ID AND CASE_ID = P_CASE_ID
-       AND INV_QTY = 0 AND ALLOCATED_QTY = 0 AND PICKED_QTY = 0 AND IFNULL(PUTAWAY_QTY, 0) = 0
-       AND HOLD_QTY = 0 AND STOCKUP_QTY = 0 AND TAKEUP_QTY = 0;
 
     INSERT INTO inv_sku_loc (OWNER_ID, SKU_ID, LOC, LOT, SKU_OWNER_ID, INV_QTY, ALLOCATED_QTY, PICKED_QTY, PUTAWAY_QTY, TAKEUP_QTY)
     VALUES (P_OWNER_ID, P_SKU_ID, P_LOC, P_LOT, P_SKU_OWNER_ID, D_INV, D_ALLOCATED, D_PICKED, D_PUTAWAY, 0)
@@ -57,9 +53,9 @@ END;
 --   PutawayTask                 source INV - qty; target INV and PUTAWAY + qty (on its way to the target)
 --   Putaway                     target PUTAWAY - qty (the putaway done; a cancel gives it back)
 -- P_IS_CHECK_INV = 'Y' refuses the operation when the line it draws on holds less than it takes: the source
--- available quantity for the operations on free stock, its allocated quantity for Pick, MoveConfirm and
--- TransferConfirm, its picked quantity for TransferPickConfirm, the target picked quantity for Shipping and
--- the target available quantity for a Putaway cancel.
+-- available quantity for the operations on free stock, its allocated quantity as far as its stock holds it for
+-- Pick, MoveConfirm and TransferConfirm, its picked quantity for TransferPickConfirm, the target picked quantity
+-- for Shipping and the target available quantity for a Putaway cancel.
 CREATE OR REPLACE PROCEDURE SP_INVENTORY_EXECUTE (
     IN P_OPERATION_TYPE VARCHAR(64), IN P_IS_CHECK_INV VARCHAR(8), IN P_USER_ID VARCHAR(255), IN P_WH_ID VARCHAR(64),
     IN P_FROM_OWNER_ID VARCHAR(64), IN P_FROM_SKU_ID VARCHAR(64), IN P_FROM_LOT VARCHAR(64), IN P_FROM_KEY_LOT VARCHAR(64),
@@ -106,7 +102,7 @@ BEGIN
         END IF;
 
         IF V_NEED > 0 THEN
-            SELECT IFNULL(SUM(CASE V_KIND WHEN 'ALLOCATED' THEN ALLOCATED_QTY WHEN 'PICKED' THEN PICKED_QTY
+            SELECT IFNULL(SUM(CASE V_KIND WHEN 'ALLOCATED' THEN LEAST(ALLOCATED_QTY, INV_QTY) WHEN 'PICKED' THEN PICKED_QTY
                        ELSE INV_QTY - ALLOCATED_QTY - PICKED_QTY - IFNULL(PUTAWAY_QTY, 0) - HOLD_QTY - TAKEUP_QTY END), 0)
               INTO V_HAVE
               FROM inv_lot_loc_lpn_case
