@@ -125,6 +125,8 @@ namespace SCM.WMS7.Service.Inv
 
             // An empty detail list throws here, before anything is inserted.
             CheckHasDetails(details);
+            // The analysis takes the one fixed id, so the earlier analysis's lines go once the new one has passed its checks.
+            DeleteDetails();
             BuildOrder(request);
             GenerateDetail();
             UnitofWorkWrap.Insert(details);

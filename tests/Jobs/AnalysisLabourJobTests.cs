@@ -261,6 +261,27 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task A4_a_refused_abc_analysis_leaves_the_stored_ones_lines_of_two_shipped_skus()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Received("A", 5, 3);
+            var (orderId, _) = await data.PickedOrder(5, 3);
+            await data.Post("ShippingAppService/BatchShipping", new { ids = new[] { orderId } });
+            var id = Key("AB");
+            await host.Client.Post("ABCRuleService/Create", new { ABC_RULE_ID = id, ABC_RULE_NAME = id, IS_ACTIVE = "Y", ABC_PICK_FREQUENCY_WEIGHT = 100, ReceiptOrderConstraintDetails = new object[0], ShippingOrderConstraintDetails = new object[0] });
+            foreach (var (level, percent) in new[] { (1m, 80m), (2m, 100m) })
+                await host.Client.Post("ABCRuleService/CreateDetail", new { ABC_RULE_ID = id, ABC_LEVEL = level, ABC_ACCUMULATIVE_TOTAL_PERCENT = percent });
+            var request = new { ABC_RULE_ID = id, OWNER_ID = data.Owner, ABC_ANALYSIS_START_DATE = System.DateTime.Today.AddDays(-7), ABC_ANALYSIS_END_DATE = System.DateTime.Today };
+            var analysis = (string)await host.Client.Post("ABCAnalysisAppService/Create", request);
+
+            // A new analysis while this one is still new is refused, and this one keeps its lines.
+            var refused = await host.Client.TryPost("ABCAnalysisAppService/Create", request);
+            Assert.Contains("ABCAnalysisService_00001", refused.text);
+            Assert.Equal(new[] { data.Sku + "|5", data.Sku2 + "|3" }, await Rows("SELECT SKU_ID, SHIPPED_QTY FROM abc_analysis_detail WHERE ABC_ANALYSIS_ID = @a AND OWNER_ID = @o ORDER BY SKU_ID", ("@a", analysis), ("@o", data.Owner)));
+            await host.Client.Post("ABCAnalysisAppService/Analysis", new { id = analysis });
+        }
+
+        [Fact]
         public async Task A5_terminal_operation_statistics_are_saved_and_their_scan_records_marked_counted()
         {
             var record = Key("TR");

@@ -52,8 +52,6 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             // Commits inside the service call are held back, so the new record is saved only by
             // the single Commit after ResetCommit.
             UnitOfWorkWrap.ProhibitCommit();
-            // The analysis takes the one fixed id, so the earlier analysis's lines go with the new one's commit.
-            ABCAnalysisService.DeleteDetails();
             LogEx.LogInfo($"ABCAnalysisService-app-Delete,耗时{(DateTime.Now - dtStart).TotalMilliseconds}ms");
             var result = ABCAnalysisService.Create(request, queryModel);
             LogEx.LogInfo($"ABCAnalysisService-app-Create,耗时{(DateTime.Now - dtStart).TotalMilliseconds}ms");
