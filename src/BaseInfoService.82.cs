@@ -629,7 +629,7 @@ namespace SCM.WMS7.Service
                 UnitOfWork<scmwmsContext> uow = rootScope.Resolve<UnitOfWork<scmwmsContext>>();
                 foreach (object item in objList ?? new List<object>())
                 {
-                    SCM.WMS7.DTO.BomInfo info = CommonMethod.MapData<Object, SCM.WMS7.DTO.BomInfo>(item, new SCM.WMS7.DTO.BomInfo());
+                    SCM.WMS7.DTO.BomInfo info = item as SCM.WMS7.DTO.BomInfo ?? new SCM.WMS7.DTO.BomInfo();
                     var bomId = info.Bom?.BOM_ID;
                     try
                     {

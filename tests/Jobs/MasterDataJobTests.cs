@@ -299,6 +299,27 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task M11_two_boms_synced_with_their_component_lines_by_sync_bom_info_are_stored_with_their_lines()
+        {
+            var client = host.Client;
+            var owner = await Owner(client);
+            var (kit, kit2, part, other) = (await Sku(client, owner), await Sku(client, owner), await Sku(client, owner), await Sku(client, owner));
+            var (first, second) = (Key("BM"), Key("BM"));
+            object Info(string bom, string sku, decimal qty) => new Dictionary<string, object>
+            {
+                ["$type"] = "BomInfo", ["Bom"] = new { BOM_ID = bom, BOM_NAME = "bom " + bom, OWNER_ID = owner, SKU_OWNER_ID = owner, SKU_ID = sku },
+                ["Details"] = new[] { new { LINE_ID = 1m, COMPONENT_SKU_ID = part, BOM_QTY = qty }, new { LINE_ID = 2m, COMPONENT_SKU_ID = other, BOM_QTY = qty + 1 } }
+            };
+
+            var synced = JArray.Parse((string)await client.Post("BaseInfoService/SyncBomInfo", new { list = new[] { Info(first, kit, 2), Info(second, kit2, 4) } }));
+
+            Assert.All(synced, r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal(new[] { $"{first}|bom {first}|{kit}", $"{second}|bom {second}|{kit2}" }.OrderBy(b => b), await Rows("SELECT BOM_ID, BOM_NAME, SKU_ID FROM bom WHERE BOM_ID IN (@a, @b) ORDER BY BOM_ID", ("@a", first), ("@b", second)));
+            Assert.Equal(new[] { $"{first}|{part}|2", $"{first}|{other}|3", $"{second}|{part}|4", $"{second}|{other}|5" },
+                await Rows("SELECT BOM_ID, COMPONENT_SKU_ID, BOM_QTY FROM bom_detail WHERE BOM_ID IN (@a, @b) ORDER BY BOM_QTY", ("@a", first), ("@b", second)));
+        }
+
+        [Fact]
         public async Task M5_owner_receipt_and_order_flows_keep_their_types_steps_and_summary()
         {
             var client = host.Client;
