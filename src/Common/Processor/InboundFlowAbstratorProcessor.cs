@@ -73,7 +73,7 @@ namespace SCM.WMS7.Service.Common.Processor
         /// <summary>
         /// 是否每笔明细单独更新单头
         /// </summary>
-        private bool isUpdateOrder;
+        private bool isUpdateOrder = true;
 
         private List<int> allDetailStatus;
 
@@ -907,8 +907,7 @@ namespace SCM.WMS7.Service.Common.Processor
 
         /// <summary>
         /// Readies the processor for a run inside the caller's unit of work: the options (default
-        /// InitOption) are set to track details, auto-commit is turned off, and the receipt's header
-        /// follows its lines (a caller that updates the header itself turns that off afterwards).
+        /// InitOption) are set to track details and auto-commit is turned off.
         /// </summary>
         public virtual void Prepare(ReceiptOptions options)
         {
@@ -916,7 +915,6 @@ namespace SCM.WMS7.Service.Common.Processor
             options.TrackDetail = true;
             SetOptions(options);
             SetIsAutoCommit(false);
-            SetIsUpdateOrder(true);
         }
 
         /// <summary>
