@@ -110,30 +110,36 @@ namespace SCM.WMS7.Tests
         }
 
         [Fact]
-        public async Task P6_shipped_orders_go_to_the_oms_as_receipts_of_the_warehouse_their_factory_and_location_name()
+        public async Task P6_a_shipped_order_goes_to_the_oms_as_a_receipt_of_the_warehouse_of_its_factory_and_location_name()
         {
-            var owner = Key("OW");
-            var (shipped, unpicked) = ("A" + owner, "B" + owner);
-            const string orders = "INSERT INTO shipping_order (SHIPPING_ORDER_ID, EXTERNAL_ORDER_ID, OWNER_ID, ORDER_TYPE_SC, ORDER_STATUS_SC, WH_ID, PRODUCT_LINEID_TICKET_SEQ_NO, " +
-                                  "TOTAL_ALLOCATED_QTY, TOTAL_GROSS_WGT, TOTAL_PICKED_QTY, TOTAL_REVIEWED_QTY, TOTAL_SHIPPED_QTY, TOTAL_STOCKUP_QTY) VALUES " +
-                                  "(@a, CONCAT('E', @a), @o, 'TO01', 60, 'T1.W1', 0, 4, 0, 4, 0, 4, 0), (@b, CONCAT('E', @b), @o, 'TO01', 60, 'T1.W1', 0, 0, 0, 0, 0, 0, 0);" +
-                                  // The factory and storage location of the settings' warehouse T1.W1 (Suite:WarehouseLocations).
-                                  "INSERT INTO shipping_udf (SHIPPING_ORDER_ID, SO_UDF6, SO_UDF7) VALUES (@a, 'F1', 'L1'), (@b, 'F1', 'L1');" +
-                                  "INSERT INTO shipping_order_detail (SHIPPING_ORDER_ID, LINE_ID, EXTERNAL_LINE_ID, OWNER_ID, SKU_ID, ORDER_QTY, WH_ID) VALUES " +
-                                  "(@a, 1, 1, @o, CONCAT('S', @o), 4, 'T1.W1'), (@b, 1, 1, @o, CONCAT('S', @o), 4, 'T1.W1');" +
-                                  "INSERT INTO shipping_pick_detail (PICK_ID, SHIPPING_ORDER_ID, LINE_ID, SKU_ID, ALLOCATED_QTY, PACK_QTY, PICKED_QTY, REVIEWED_QTY, SHIPPED_QTY, SKU_PROPERTY, EA_UOM_ID, WH_ID) " +
-                                  "VALUES (CONCAT('PK', @a), @a, 1, CONCAT('S', @o), 4, 4, 4, 0, 4, 'N', 'EA', 'T1.W1')";
-            await Execute(orders, ("@a", shipped), ("@b", unpicked), ("@o", owner));
+            // Two SKUs received as product property OK (their lot template keeps it), then ordered, allocated, picked and
+            // shipped through the host for factory F1, storage location L1 (the settings' warehouse T1.W1, Suite:WarehouseLocations).
+            var goods = Jobs.InboundData.NewGoodsOfTwo(palletized: false);
+            await Execute("INSERT INTO lot_template_detail (LOT_TEMPLATE_ID, LOT_ATTR_FIELD, LOT_ATTR_NO, LOT_ATTR_SEQNO, LOT_ATTR_MANDATORY_KEY, LOT_ATTR_MANDATORY_IN, IS_ACTIVE, LOT_ATTR_WEB_VISIBLE) " +
+                          "SELECT DISTINCT LOT_TEMPLATE_ID, 'SKU_PROPERTY', '12', '12', 'Y', 'N', 'Y', 'N' FROM sku WHERE OWNER_ID = @o", ("@o", goods.Owner));
+            await Jobs.InboundData.SalesOrderFlow(program.Client, goods);
+            var receipt = (string)Assert.Single((JArray)await program.Client.Post("ReceiptAppService/CreateReceiptAsPossible", new { editDTOs = new[] { new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO",
+                RECEIPT_FROM_SC = "FromManual", ReceiptDetailList = new[] { goods.Sku, goods.Sku2 }.Select(sku => new { SKU_ID = sku, EXPECTED_QTY = 3m, UOM_ID = "EA", SKU_PROPERTY = "OK" }) } } }))["DATA_ID"];
+            await program.Client.Post("ArrivalService/BatchExecute", new { datas = new[] { new { RECEIPT_ID = receipt } } });
+            Assert.Equal("Y", (string)Assert.Single((JArray)await program.Client.Post("ReceiptReceivingAppService/AutoReceivingAsPossible", new { receiptId = receipt }))["IS_OK"]);
+            var order = Key("SO");
+            var unpicked = Key("SO");
+            foreach (var id in new[] { order, unpicked })
+                await program.Client.Post("ShippingOrderService/CreateOrder", new { SHIPPING_ORDER_ID = id, EXTERNAL_ORDER_ID = "E" + id, OWNER_ID = goods.Owner, ORDER_TYPE_SC = "SO", SO_UDF6 = "F1", SO_UDF7 = "L1",
+                    ShippingOrderDetailList = new[] { new { SKU_ID = goods.Sku, ORDER_QTY = 2m }, new { SKU_ID = goods.Sku2, ORDER_QTY = 3m } } });
+            await program.Client.Post("AllocationAppService/AutoAllocateAsPossible", new { shippingOrderId = order });
+            var picks = Jobs.InboundData.Rows("SELECT PICK_ID FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order", new { order }).Select(r => (string)r["PICK_ID"]).ToArray();
+            await program.Client.Post("ShippingPickService/ConfirmPick", new { pickIds = picks });
+            Assert.Equal("Y", (string)Assert.Single((JArray)await program.Client.Post("ShippingAppService/BatchShipping", new { ids = new[] { order } }))["IS_OK"]);
 
             await program.Client.Post("BaseInfoService/ExcuteAutoCreateOMSReceiptJob", new
             {
-                wareHouse = Warehouse(), InWhIds = "", OrderTypeSc = "", OrderStatusSc = "", IS_EDI_SYNC = "", OrderIds = shipped + "," + unpicked, ttid = "T1"
+                wareHouse = Warehouse(), InWhIds = "", OrderTypeSc = "", OrderStatusSc = "", IS_EDI_SYNC = "", OrderIds = order + "," + unpicked, ttid = "T1"
             });
 
             // The OMS takes the receipt of the shipped order and refuses the one without picks: sent again on a later run.
-            const string mark = "SELECT SO_UDF25 FROM shipping_udf WHERE SHIPPING_ORDER_ID = @id";
-            Assert.Equal("Y", await Scalar(mark, ("@id", shipped)));
-            Assert.Equal("N", await Scalar(mark, ("@id", unpicked)));
+            Assert.Equal("Y", await Scalar("SELECT SO_UDF25 FROM shipping_udf WHERE SHIPPING_ORDER_ID = @id", ("@id", order)));
+            Assert.Equal("N", await Scalar("SELECT SO_UDF25 FROM shipping_udf WHERE SHIPPING_ORDER_ID = @id", ("@id", unpicked)));
         }
 
         [Fact]
