@@ -76,8 +76,13 @@ namespace SCM.WMS7.Service.AnalysisOptimize.EarlyWarning.Notice.BuildNoticeData
             var groupResults = GroupResults(ruleNotice).GroupBy(x => x.NoticeObject);
             foreach (var groupResult in groupResults)
             {
-                // Key.Value throws when the notice object is null, for example an unmapped
-                // contract type.
+                // Results whose notice object is null, for example an unmapped
+                // contract type, have no recipients and are skipped.
+                if (!groupResult.Key.HasValue)
+                {
+                    continue;
+                }
+
                 var matchUser = matchUserFactory.Create(groupResult.Key.Value);
                 foreach (var result in groupResult)
                 {
