@@ -20,7 +20,7 @@ using System.Collections.Generic;
 
 namespace SCM.WMS7.Service.AnalysisOptimize.OptimizeExecute
 {
-    public class OptimizeExecuteProcessor : AppServiceBase
+    public partial class OptimizeExecuteProcessor : AppServiceBase
     {
         CrudRepositoryBase repo;
         ISkuPieceLocOptimizeAdjRelatedData relatedData;
