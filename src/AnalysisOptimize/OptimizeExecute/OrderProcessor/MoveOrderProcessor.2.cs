@@ -18,7 +18,7 @@ namespace SCM.WMS7.Service.AnalysisOptimize.OptimizeExecute.OrderProcessor
     /// Turns an approved pick-location optimisation into putdown and putaway moves and groups their
     /// pick details into tasks.
     /// </summary>
-    public class MoveOrderProcessor : IOrderProcessor
+    public partial class MoveOrderProcessor : IOrderProcessor
     {
         private Quantum.FrameWorkCore.EFEx.CrudRepositoryBase repo;
         private UnitOfWorkWrap<scmwmsContext> unitOfWorkWrap;
