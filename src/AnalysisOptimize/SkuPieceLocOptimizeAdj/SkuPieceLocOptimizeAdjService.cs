@@ -372,6 +372,7 @@ namespace SCM.WMS7.Service.AnalysisOptimize.SkuPieceLocOptimizeAdj
             CheckRequired(entity);
             Init(entity.SKU_PIECE_LOC_OPTIMIZE_ADJ_ID);
             CheckExists();
+            CheckStausIsOpen();
             var order = relatedData.GetOrder();
             // Maps onto the cached entity in place, so fields the DTO does not carry keep their
             // stored values.
