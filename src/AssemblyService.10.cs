@@ -131,7 +131,10 @@ namespace SCM.WMS7.Service
                             SKU_ID = detail.SKU_ID,
                             SKU_NAME = detail.SKU_NAME,
 
-                            PUTAWAY_QTY = Convert.ToDecimal(detail.ASSEMBLY_QTY),
+                            PUTAWAY_QTY = Convert.ToDecimal(detail.ASSEMBLY_QTY) -
+                                          _repo.GetByQuery<assembly_putaway_detail>(n =>
+                                                  n.ASSEMBLY_ID == detail.ASSEMBLY_ID && n.LINE_ID == detail.LINE_ID)
+                                              .Sum(p => p.PUTAWAY_QTY ?? 0),
                             LOC = detail.LOC,
                             LPN_ID = detail.LPN_ID,
                             CASE_ID = detail.CASE_ID,
@@ -146,8 +149,8 @@ namespace SCM.WMS7.Service
                         AutoFillModelData(putawayDetail);
                         putawayDetailList.Add(putawayDetail);
                         // The source line is marked Complete in the tracked entity, and the
-                        // unit-of-work commit below persists it. The full ASSEMBLY_QTY counts as
-                        // put away in one step.
+                        // unit-of-work commit below persists it. The remaining open quantity
+                        // counts as put away in one step.
                         detail.PT_STATUS_SC = PutawayStatus.Complete.ToString();
                     }
                     #endregion

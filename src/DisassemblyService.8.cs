@@ -180,7 +180,10 @@ namespace SCM.WMS7.Service
                                 SKU_OWNER_ID= item.SKU_OWNER_ID,
                                 SKU_ID = item.SKU_ID,
                                 SKU_NAME = item.SKU_NAME,
-                                PUTAWAY_QTY = Convert.ToDecimal(item.DISASSEMBLY_QTY),
+                                PUTAWAY_QTY = Convert.ToDecimal(item.DISASSEMBLY_QTY) -
+                                              _repo.GetByQuery<disassembly_putaway_detail>(n =>
+                                                      n.DISASSEMBLY_ID == item.DISASSEMBLY_ID && n.LINE_ID == item.LINE_ID)
+                                                  .Sum(p => p.PUTAWAY_QTY ?? 0),
                                 LOC = item.LOC,
                                 LPN_ID = item.LPN_ID,
                                 CASE_ID = item.CASE_ID,

@@ -214,9 +214,9 @@ namespace SCM.WMS7.Service
                             // zero, so no new put-away line is made.
                             if (CommonMethod.GetDecReduce(finishDetail.VASED_QTY) == decimal.Zero || (CommonMethod.GetDecReduce(finishDetail.VASED_QTY, finishDetail.PUTAWAY_QTY) == decimal.Zero))
                                 continue;
-                            // Each line is put away for its whole VASED_QTY, not just the
-                            // remainder. With VASED_QTY 5 and PUTAWAY_QTY 2, a new line of 5 is
-                            // recorded and PUTAWAY_QTY becomes 5.
+                            // Each line is put away for the remainder. With VASED_QTY 5 and
+                            // PUTAWAY_QTY 2, a new line of 3 is recorded and PUTAWAY_QTY becomes 5.
+                            var putawayQty = CommonMethod.GetDecReduce(finishDetail.VASED_QTY, finishDetail.PUTAWAY_QTY);
                             finishDetail.PUTAWAY_QTY = finishDetail.VASED_QTY;
                             var putawayItem = new vas_putaway_detail()
                             {
@@ -229,7 +229,7 @@ namespace SCM.WMS7.Service
                                 OWNER_ID = finishDetail.OWNER_ID,
                                 SKU_ID = finishDetail.SKU_ID,
                                 SKU_NAME = finishDetail.SKU_NAME,
-                                PUTAWAY_QTY = finishDetail.VASED_QTY,
+                                PUTAWAY_QTY = putawayQty,
                                 LOC = finishDetail.TO_LOC,
                                 LPN_ID = finishDetail.TO_LPN_ID,
                                 CASE_ID = finishDetail.TO_CASE_ID,

@@ -101,6 +101,44 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(20, Convert.ToInt32(InboundData.Scalar("SELECT PRODUCE_SCRAP_STATUS_SC FROM produce_scrap WHERE PRODUCE_SCRAP_ID = @scrap", new { scrap })));
         }
 
+        /// <summary>
+        /// A batch-created assembly order of 3 kits (Sku the main component) whose 3 of Sku and 6 of Sku2 are stocked up and
+        /// picked from the stock-up to the order's dock, as in the test above.
+        /// </summary>
+        private async Task<(InboundData.Goods goods, string kit, string id)> PickedAssemblyOrder()
+        {
+            var (goods, kit) = KitGoods();
+            await InboundData.PutAwayStock(host.Client, goods, (goods.Sku, 5m), (goods.Sku2, 8m));
+            InboundData.NumberRule("ASSEMBLY_ORDER", "AS");
+            InboundData.NumberRule("ASSEMBLY_PICK_DETAIL", "AP");
+            await InboundData.SysCodes(host.Client, "AssemblyStatus", 10, 30, 50, 70, 90, 150, 160);
+            await StockupSetting(goods, "Assembly");
+            var id = (string)Assert.Single((JArray)await InboundData.Post(host.Client, "AssemblyService/BatchCreateAssemblyOrder", new
+            {
+                assemblyOrderList = new[] { new { OWNER_ID = goods.Owner, SKU_ID = kit, ASSEMBLY_QTY = 3m, ASSEMBLY_MODE = "Standard", ASSEMBLY_LOC = goods.Dock, OMS_ORDER_ID = InboundData.Key("OMS"), OMS_LINE_ID = 1 } },
+                param = new { IsSaveBomDetail = true }
+            }));
+            await InboundData.Post(host.Client, "AssemblyService/UpdateBomDetailIsMainAssembly", new { assemblyId = id, lineIds = new[] { 1m } });
+            foreach (var step in new[] { "AssemblyAppService/AutoStockupAsPossible", "AssemblyAppService/AutoStockupConfirmAsPossible" })
+                Assert.All((JArray)await InboundData.Post(host.Client, step, new { assemblyId = id }), r => Assert.True((string)r["IS_OK"] == "Y", step + ": " + (string)r["ERROR_MSG"]));
+            return (goods, kit, id);
+        }
+
+        [Fact]
+        public async Task V2_the_putaway_confirm_of_an_assembled_line_with_one_kit_put_away_by_hand_puts_away_the_other_two()
+        {
+            var (goods, kit, id) = await PickedAssemblyOrder();
+            await InboundData.Post(host.Client, "BaseInfoService/ExeAssemblyOrder", new { assemblyId = id, receiveds = new[] { new { ASSEMBLY_QTY = 3m, LOC = goods.Dock, LPN_ID = "RF" + kit } } });
+
+            // 1 of the 3 kits is put away by hand; the confirm of the order's line to the goods' location puts away the other 2.
+            Assert.Equal("", (string)await InboundData.Post(host.Client, "AssemblyService/AssemblyManualPutaway", new { ASSEMBLY_ID = id, LINE_ID = 1m, PUTAWAY_QTY = 1m, TO_LOC = goods.Loc }));
+            var confirmed = await InboundData.Post(host.Client, "AssemblyService/AssemblyPutawayToConfirm", new { putawayDto = new { ASSEMBLY_ID = id, TO_LOC = goods.Loc } });
+            Assert.True((string)confirmed["EXEC_RESULT"] == "Y", (string)confirmed["ERROR_MSG"]);
+            Assert.Equal(new[] { (1m, "20"), (2m, "30") }, InboundData.Rows("SELECT PUTAWAY_QTY, PT_STATUS_SC FROM assembly_putaway_detail WHERE ASSEMBLY_ID = @id ORDER BY PT_STATUS_SC", new { id })
+                .Select(r => (StockData.Dec(r["PUTAWAY_QTY"]), (string)r["PT_STATUS_SC"])));
+            Assert.Equal(("90", 3m, 0m), (Convert.ToString(InboundData.Scalar("SELECT ASSEMBLY_STATUS FROM assembly_order WHERE ASSEMBLY_ID = @id", new { id })), StockData.OnLoc(kit, goods.Loc), StockData.OnLoc(kit, goods.Dock)));
+        }
+
         [Fact]
         public async Task V3_a_batch_created_disassembly_orders_kits_are_stocked_up_picked_disassembled_put_away_and_closed()
         {
