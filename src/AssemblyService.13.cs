@@ -313,6 +313,7 @@ namespace SCM.WMS7.Service
                     }
                     else
                     {
+                        _unitofWork.Reset();
                         transaction.Rollback();
                     }
                 }

@@ -273,6 +273,7 @@ namespace SCM.WMS7.Service
                     }
                     else
                     {
+                        _unitofWork.Reset();
                         transaction.Rollback();
                     }
                 }
