@@ -459,7 +459,7 @@ namespace SCM.WMS7.Service
                     assemblySerialDetail.SUIT_CODE = _assemblyOrder.SKU_ID;
                     //配套状态10
                     assemblySerialDetail.SERIAL_STATUS = 10;
-                    // A new GUID is set for each pick line. These GUIDs are the keys used by
+                    // A new GUID is set for the serial row. These GUIDs are the keys used by
                     // DelAssemblySerialDetail.
                     assemblySerialDetail.GUID = Guid.NewGuid().ToString("N");
                     //子表Id
@@ -468,6 +468,7 @@ namespace SCM.WMS7.Service
                     assemblySerialDetail.ASSEMBLY_PICK_ID = item.ASSEMBLY_PICK_ID;
                     AutoFillModelData(assemblySerialDetail);
                     _repo.Insert(assemblySerialDetail);
+                    break;
                 }
             }
             else
