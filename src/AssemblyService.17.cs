@@ -193,7 +193,7 @@ namespace SCM.WMS7.Service
 
 			//检查加工单明细，必须存在且不能被关闭
 			var sourceDetail = _repo.Get<assembly_detail>(s => s.ASSEMBLY_ID == putawayDto.ASSEMBLY_ID && s.LINE_ID == putawayDto.LINE_ID, false);
-			if (sourceDetail.PT_STATUS_SC == PutawayStatus.Closed.ToString())
+			if (sourceDetail != null && sourceDetail.PT_STATUS_SC == PutawayStatus.Closed.ToString())
 			{
 				return C.R("VAS_000069");
 			}
