@@ -355,6 +355,7 @@ namespace SCM.WMS7.Service
                 }
                 catch (Exception e)
                 {
+                    _unitofWork.Reset();
                     result.ERROR_MSG = e.Message;
                 }
                 results.Add(result);

@@ -386,6 +386,7 @@ namespace SCM.WMS7.Service
                 }
                 catch (Exception ex)
                 {
+                    _unitofWork.Reset();
                     syncResult.ERROR_MSG = ex.Message;
                 }
                 result.Add(syncResult);
