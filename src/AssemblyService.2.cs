@@ -189,7 +189,7 @@ namespace SCM.WMS7.Service {
                             bomDetail.IS_INHERIT_LOT = item.IS_INHERIT_LOT;
                             // Each component is expected to have a sku_rule for this owner.
                             // FirstOrDefault returns null when one is missing.
-                            bomDetail.IS_CONSUMABLES = skuRules.FirstOrDefault(s => s.SKU_ID == item.COMPONENT_SKU_ID).IS_CONSUMABLES;
+                            bomDetail.IS_CONSUMABLES = skuRules.FirstOrDefault(s => s.SKU_ID == item.COMPONENT_SKU_ID)?.IS_CONSUMABLES;
                             this.AutoFillModelData(bomDetail);
                             _repo.Insert(bomDetail);
                             i++;
@@ -460,18 +460,18 @@ namespace SCM.WMS7.Service {
                 if(sumAssembly > _assemblyOrder.ASSEMBLY_QTY - sumAssembled) {
                     throw new BusinessException(string.Format(C.R("VAS_000015"), sumAssembly, (_assemblyOrder.ASSEMBLY_QTY - sumAssembled), _assemblyOrder.ASSEMBLY_QTY, sumAssembled));
                 }
-                // Each received line is checked on its own against picked stock, so two lines of 5
-                // each need only the picked quantity for 5, not for 10.
+                // Picked stock is checked against the total of all received lines, so two lines of 5
+                // each need the picked quantity for 10.
                 foreach(var item in receiveds) {
 
                     if(IsStandardAssembly) {
                         foreach(var bom in BomDetailInfo) {
-                            CheckPickedBomEnough(bom.BOM_QTY, item.ASSEMBLY_QTY, bom.OWNER_ID, bom.COMPONENT_SKU_ID);
+                            CheckPickedBomEnough(bom.BOM_QTY, sumAssembly, bom.OWNER_ID, bom.COMPONENT_SKU_ID);
                         }
                     }
                     else {
                         foreach(var bom in BomDetails) {
-                            CheckPickedBomEnough(bom.BOM_QTY.Value, item.ASSEMBLY_QTY, bom.OWNER_ID, bom.SKU_ID);
+                            CheckPickedBomEnough(bom.BOM_QTY.Value, sumAssembly, bom.OWNER_ID, bom.SKU_ID);
                         }
                     }
                 }
