@@ -82,7 +82,7 @@ namespace SCM.WMS7.Service
 
                     // When the target LPN, case or location differs, a copy with a new number is
                     // inserted for the picked part and the later updates go to that copy; the
-                    // original row is left as it was.
+                    // original row keeps only the remaining allocation.
                     if (oldPick.TO_LPN_ID != moveTransaction.TO_LPN_ID
                         || oldPick.TO_CASE_ID != moveTransaction.TO_CASE_ID
                         || oldPick.TO_LOC != moveTransaction.TO_LOC)
@@ -97,6 +97,8 @@ namespace SCM.WMS7.Service
                         this.AutoFillModelData(newpickinfo);
                         _repo.Insert(newpickinfo);
                         newpick = newpickinfo;
+                        oldPick.ALLOCATED_QTY = GetDecReduce(oldPick.ALLOCATED_QTY, pickQty);
+                        _repo.Update(oldPick);
                     }
 
                     List<assembly_bom_detail> boms = _repo.GetByQuery<assembly_bom_detail>(s => s.ASSEMBLY_ID == moveTransaction.ASSEMBLY_ID);
@@ -170,8 +172,8 @@ namespace SCM.WMS7.Service
                     newpick.TO_LOC = _assemblyOrder.ASSEMBLY_LOC;
                     newpick.PICKED_QTY = moveTransaction.PICKED_QTY;
                     // The remaining allocation is the old allocation less pickQty; 10 minus 4
-                    // leaves 6.
-                    newpick.ALLOCATED_QTY = GetDecReduce(oldPick.ALLOCATED_QTY, pickQty); //被拣数量扣减原分配库存
+                    // leaves 6. A copied row holds no allocation, as the original keeps the rest.
+                    newpick.ALLOCATED_QTY = newpick == oldPick ? GetDecReduce(oldPick.ALLOCATED_QTY, pickQty) : 0; //被拣数量扣减原分配库存
                     // Lines picked while over-allocating consumables go straight to Moved instead
                     // of Picked.
                     newpick.ASSEMBLY_STATUS = newpick.IS_CONSUMABLES_OVER_ALLOCATE == "Y" ? AssemblyOrderStatus.Moved.ToString() : AssemblyOrderStatus.Picked.ToString();
@@ -326,9 +328,9 @@ namespace SCM.WMS7.Service
 
                     _repo.Update(pickDetail);
 
-                    // The reversal is recorded with the pick's PICKED_QTY after it has been
+                    // The reversal is recorded with the pick's PICKED_QTY as it was before it was
                     // reduced.
-                    _invTransRecord.SaveCancelAssemblyInvTrans(_unity, _unitofWork, pickDetail, pickDetail.PICKED_QTY.GetDecValue());
+                    _invTransRecord.SaveCancelAssemblyInvTrans(_unity, _unitofWork, pickDetail, PickedQty.GetDecValue());
                     //解除拣货库存
                     var newpick = WmsAutoMapper.Mapper.Map<assembly_pick_detail, shipping_pick_detail>(pickDetail);
 

@@ -105,9 +105,9 @@ namespace SCM.WMS7.Service
                             item.CANCELLED_USER = _unity.UserId;
                             _repo.Update(item);
                         });
-                        // PICKED_QTY has already been reduced by this point, so the amount passed
-                        // here is the remaining picked quantity, not currentPickQty.
-                        _invTransRecord.SaveCancelDisassemblyInvTrans(_unity, _unitofWork, pickDetail, CommonMethod.GetDecValue(pickDetail.PICKED_QTY));
+                        // PICKED_QTY has already been reduced by this point, so the cancelled
+                        // quantity captured before, currentPickQty, is passed.
+                        _invTransRecord.SaveCancelDisassemblyInvTrans(_unity, _unitofWork, pickDetail, CommonMethod.GetDecValue(currentPickQty));
 
                         shipping_pick_detail shippingPickDetail = WmsAutoMapper.Mapper.Map<disassembly_pick_detail, shipping_pick_detail>(pickDetail);
                         // The pick is mapped to a shipping pick line so the shared inventory

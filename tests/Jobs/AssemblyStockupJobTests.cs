@@ -140,6 +140,20 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task V2_cancelling_an_assembly_orders_picks_records_the_moves_back_of_the_picked_quantities()
+        {
+            var (goods, kit, id) = await PickedAssemblyOrder();
+            var picks = InboundData.Rows("SELECT ASSEMBLY_PICK_ID FROM assembly_pick_detail WHERE ASSEMBLY_ID = @id", new { id }).Select(p => (string)p["ASSEMBLY_PICK_ID"]).ToArray();
+            Assert.All((JArray)await InboundData.Post(host.Client, "AssemblyService/CancelAssemblyPick", new { assemblyPickId = picks }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+
+            // Each cancelled pick moves its quantity from the dock back to the goods' location: 3 of Sku and 6 of Sku2.
+            Assert.Equal(new[] { (goods.Sku, "MoveAdd", 3m), (goods.Sku, "MoveSub", -3m), (goods.Sku2, "MoveAdd", 6m), (goods.Sku2, "MoveSub", -6m) },
+                InboundData.Rows("SELECT SKU_ID, SOURCE_TRANS_TYPE, SUM(TRANS_QTY) Q FROM inv_trans WHERE ORDER_ID = @id AND FROM_TABLE = 'ASSEMBLY_PICK_DETAIL' AND LOT_PACK_ID = 'STD' GROUP BY SKU_ID, SOURCE_TRANS_TYPE ORDER BY SKU_ID, SOURCE_TRANS_TYPE", new { id })
+                    .Select(r => ((string)r["SKU_ID"], (string)r["SOURCE_TRANS_TYPE"], StockData.Dec(r["Q"]))));
+            Assert.Equal((5m, 8m, 0m, 0m), (StockData.OnLoc(goods.Sku, goods.Loc), StockData.OnLoc(goods.Sku2, goods.Loc), StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Dock)));
+        }
+
+        [Fact]
         public async Task V3_a_batch_created_disassembly_orders_kits_are_stocked_up_picked_disassembled_put_away_and_closed()
         {
             // 3 kits received and put away on the goods' location; the owner's disassembly stock-up switched on.
