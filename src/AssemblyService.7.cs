@@ -157,10 +157,10 @@ namespace SCM.WMS7.Service
                             }
                         }
                     }
-                    else
+                    else if (tmpLot == null)
                     {
-                        // No lot was supplied and none is inherited: a default lot is built with
-                        // property OK and both receipt dates set to the current time.
+                        // No lot was supplied, none is inherited and none is generated: a default
+                        // lot is built with property OK and both receipt dates set to the current time.
                         DateTime dt = DateTime.Now;
                         tmpLot = new LotAttributeEditDTO()
                         {
@@ -314,7 +314,7 @@ namespace SCM.WMS7.Service
                         LogEx.LogDebug(e.Message);
                     }
                     LogEx.LogError(ex);
-                    return new WebApiResult { EXEC_RESULT = "N", ERROR_MSG = string.Format(C.R("组装拣货失败,失败信息") + string.Format(":{0}", 0), ex.Message) };
+                    return new WebApiResult { EXEC_RESULT = "N", ERROR_MSG = string.Format(C.R("组装拣货失败,失败信息") + ":{0}", ex.Message) };
                 }
             }
         }
