@@ -123,19 +123,26 @@ namespace SCM.WMS7.Service
             foreach (var pickItem in pickDetails.Where(n => n.OWNER_ID == ownerId && n.SKU_ID == skuId).ToList())
             {
                 decimal min;
-                if (needQty >= pickItem.PICKED_QTY)
+                decimal used;
+                dicPickQty.TryGetValue(pickItem, out used);
+                var remain = pickItem.PICKED_QTY.Value - used;
+                if (remain <= 0)
                 {
-                    min = pickItem.PICKED_QTY.Value;
-                    needQty -= pickItem.PICKED_QTY.Value;
+                    continue;
+                }
+                if (needQty >= remain)
+                {
+                    min = remain;
+                    needQty -= remain;
                 }
                 else
                 {
                     min = needQty;
                     needQty = 0;
                 }
-                // Dictionary.Add throws if the same pick line is added twice. That happens when
-                // two BOM rows share owner and SKU and the first row left quantity on that line.
-                dicPickQty.Add(pickItem, min);
+                // When two BOM rows share owner and SKU, the same pick line accumulates the
+                // quantities taken, and later rows draw only on what is left on that line.
+                dicPickQty[pickItem] = used + min;
                 // If pick lines run out before the need is met, the shortfall is dropped silently.
                 // Only the quantities found are consumed.
                 if (needQty <= 0)
@@ -254,11 +261,19 @@ namespace SCM.WMS7.Service
                         // for a rolled-back order.
                         _unitofWork.Commit();
                         unitOfWork.Commit();
-                        SendFinishDetailMessageToOms();
-                        SendAssemblyMessage();
+                        try
+                        {
+                            SendFinishDetailMessageToOms();
+                            SendAssemblyMessage();
+                        }
+                        catch (Exception ex)
+                        {
+                            LogEx.LogDebug(ex.Message);
+                        }
                     }
                     catch (Exception ex)
                     {
+                        _unitofWork.Reset();
                         unitOfWork.Rollback();
                         // WH_ID is empty here, because the order may have failed to load before
                         // the warehouse was known.
