@@ -635,9 +635,12 @@ namespace SCM.WMS7.Service
                                     else if (match.Groups[1] != null &&
                                              !string.IsNullOrEmpty(match.Groups[1].ToString().Trim()))
                                     {
-                                        // This branch needs jalvaviaDto to already exist. If no
-                                        // earlier expression with FIELD_NAME created it,
-                                        // AddDynamicField receives null.
+                                        // jalvaviaDto is created here if no earlier expression
+                                        // with FIELD_NAME created it.
+                                        if (jalvaviaDto == null)
+                                        {
+                                            jalvaviaDto = new ExpandoObject();
+                                        }
                                         AddDynamicField(jalvaviaDto, barcodetype, match.Groups[1].ToString().Trim());
                                     }
                                 }
@@ -1027,9 +1030,11 @@ namespace SCM.WMS7.Service
                                 }
                             }
 
-                            // outerCode stays null until GetRegularCode creates it. If a non-gtin
-                            // pair comes before gtin, AddDynamicField receives null and the cast
-                            // fails.
+                            // outerCode is created here if no earlier pair has created it.
+                            if (outerCode == null)
+                            {
+                                outerCode = new ExpandoObject();
+                            }
                             AddDynamicField(outerCode, sendstr, sendstr1);
                         }
                     }
@@ -1076,6 +1081,10 @@ namespace SCM.WMS7.Service
         /// </summary>
         public object SetSkuID(dynamic d)
         {
+            if (d == null)
+            {
+                return null;
+            }
             string key = "SKU_ID";
             ICollection<KeyValuePair<string, object>> dynamicAsDictionary = d as ICollection<KeyValuePair<string, object>>;
             var dictionary = dynamicAsDictionary.ToDictionary(k => k.Key, v => v.Value);
@@ -1164,6 +1173,10 @@ namespace SCM.WMS7.Service
                         }
                         else if (match.Groups[1] != null && !string.IsNullOrEmpty(match.Groups[1].ToString().Trim()))
                         {
+                            if (d == null)
+                            {
+                                d = new ExpandoObject();
+                            }
                             AddDynamicField(d, barcodetype, match.Groups[1].ToString().Trim());
                         }
                     }
