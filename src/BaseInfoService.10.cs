@@ -656,8 +656,7 @@ namespace SCM.WMS7.Service
                     break;
                 case "LpnLocUsedEditDTO":
                 // Both type names use this block, and each row is cast to LpnLocUsedImportEditDTO.
-                // Failures are only logged and never added to the result, so these rows never come
-                // back as failed.
+                // Failures are logged and added to the result, so these rows come back as failed.
                 case "LpnLocUsedImportEditDTO":
                     {
                         var service = UnityTool.GetUnityContainer().Resolve<ILpnLocUsedService>();
@@ -670,6 +669,7 @@ namespace SCM.WMS7.Service
                             catch (Exception ex)
                             {
                                 LogEx.LogInfo("Improt LpnLocUsedEditDTO错误:" + Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(ex));
+                                result.Add(new List<object> { item, ex.Message });
                             }
                         }
                         break;
