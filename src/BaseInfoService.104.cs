@@ -188,6 +188,10 @@ namespace SCM.WMS7.Service
                             // Rolls back only this setting. Settings committed earlier stay in
                             // place.
                             trans.Rollback();
+                            foreach (var entry in tounitOfWork.DataContext.ChangeTracker.Entries().ToList())
+                            {
+                                entry.State = EntityState.Detached;
+                            }
                             result.Add(new SyncResult
                             {
                                 WH_ID = "",
