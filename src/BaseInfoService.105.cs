@@ -90,10 +90,9 @@ namespace SCM.WMS7.Service
                 }
                 var detailSearchForm = new SearchParameters()
                 {
-                    PageInfo = { PageSize = PageSize, CurrentPage = PageIndex }
+                    PageInfo = { PageSize = int.MaxValue, CurrentPage = 1 }
                 };
-                // Details are filtered to this page's rule ids and are paged with the same size
-                // and index as the rules.
+                // Details are filtered to this page's rule ids and are all read in one page.
                 detailSearchForm.QueryModel.Items.Add(new ConditionItem()
                 {
                     Field = "QC_RULE_ID",
@@ -275,11 +274,10 @@ namespace SCM.WMS7.Service
 
                 }
 
-                // Child rows are filtered by this page's strategy ids and paged with the same size
-                // and index as the strategies.
+                // Child rows are filtered by this page's strategy ids and are all read in one page.
                 var putaway_strategy_detailListFrom = putaway_strategy_detailRepFrom.GetByPage(new SearchParameters()
                 {
-                    PageInfo = { PageSize = PageSize, CurrentPage = PageIndex },
+                    PageInfo = { PageSize = int.MaxValue, CurrentPage = 1 },
                     QueryModel =
                 {
                     Items =
@@ -307,7 +305,7 @@ namespace SCM.WMS7.Service
 
                 var putaway_strategy_sortList = putaway_strategy_sortRepFrom.GetByPage(new SearchParameters()
                 {
-                    PageInfo = { PageSize = PageSize, CurrentPage = PageIndex },
+                    PageInfo = { PageSize = int.MaxValue, CurrentPage = 1 },
                     QueryModel =
                 {
                     Items =
@@ -335,7 +333,7 @@ namespace SCM.WMS7.Service
 
                 var putaway_strategy_sqlListFrom = putaway_strategy_sqlRepFrom.GetByPage(new SearchParameters()
                 {
-                    PageInfo = { PageSize = PageSize, CurrentPage = PageIndex },
+                    PageInfo = { PageSize = int.MaxValue, CurrentPage = 1 },
                     QueryModel =
                 {
                     Items =
