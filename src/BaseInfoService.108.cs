@@ -77,12 +77,13 @@ new validation_ot_rule());
                         }
 
 
-                        var validationOtRuleItems = new SearchParameters()
-                        { PageInfo = { PageSize = PageSize, CurrentPage = PageIndex } }.QueryModel.Items;
+                        var validationOtRuleDetailParameters = new SearchParameters()
+                        { PageInfo = { PageSize = int.MaxValue, CurrentPage = 1 } };
+                        var validationOtRuleItems = validationOtRuleDetailParameters.QueryModel.Items;
                         validationOtRuleItems.Add(new ConditionItem()
                         { Field = nameof(validation_ot_rule.VALIDATION_OT_RULE_ID), Method = QueryMethod.InList, Value = validationOtRuleIds });
 
-                        var validationOtRuleDetailFromList=ValidationOtRuleDetailFromRepository.GetByPage(searchParameters).ToList();
+                        var validationOtRuleDetailFromList=ValidationOtRuleDetailFromRepository.GetByPage(validationOtRuleDetailParameters).ToList();
                         foreach (var item in validationOtRuleDetailFromList)
                         {
                             var ValidationOtRuleDetail = item.MapData<validation_ot_rule_detail, validation_ot_rule_detail>(
@@ -158,13 +159,14 @@ new merge_rule());
                             MergeRuleToRepository.Insert(mergeRule);
                         }
 
-                        var MergeRuleItems = new SearchParameters()
-                        { PageInfo = { PageSize = PageSize, CurrentPage = PageIndex } }.QueryModel.Items;
+                        var MergeRuleDetailParameters = new SearchParameters()
+                        { PageInfo = { PageSize = int.MaxValue, CurrentPage = 1 } };
+                        var MergeRuleItems = MergeRuleDetailParameters.QueryModel.Items;
                         MergeRuleItems.Add(new ConditionItem()
                         { Field = nameof(merge_rule.MERGE_RULE_ID), Method = QueryMethod.InList, Value = MergeRuleIds });
 
 
-                        var MergeRuleDetailFromList=MergeRuleDetailFromRepository.GetByPage(searchParameters).ToList();
+                        var MergeRuleDetailFromList=MergeRuleDetailFromRepository.GetByPage(MergeRuleDetailParameters).ToList();
                         foreach (var item in MergeRuleDetailFromList)
                         {
                             var MergeRuleDetail = item.MapData<merge_rule_detail, merge_rule_detail>(
@@ -174,13 +176,14 @@ new merge_rule());
                             MergeRuleDetailToRepository.Insert(MergeRuleDetail);
                         }
 
-                        var MergeRuleFilterDetailItems = new SearchParameters()
-                        { PageInfo = { PageSize = PageSize, CurrentPage = PageIndex } }.QueryModel.Items;
+                        var MergeRuleFilterDetailParameters = new SearchParameters()
+                        { PageInfo = { PageSize = int.MaxValue, CurrentPage = 1 } };
+                        var MergeRuleFilterDetailItems = MergeRuleFilterDetailParameters.QueryModel.Items;
                         MergeRuleFilterDetailItems.Add(new ConditionItem()
                         { Field = nameof(merge_rule.MERGE_RULE_ID), Method = QueryMethod.InList, Value = MergeRuleIds });
                         // Filter details are inserted after the plain details. All three tables
                         // then share the single commit below.
-                        var MergeRuleFilterDetailFromList=MergeRuleFilterDetailFromRepository.GetByPage(searchParameters).ToList();
+                        var MergeRuleFilterDetailFromList=MergeRuleFilterDetailFromRepository.GetByPage(MergeRuleFilterDetailParameters).ToList();
                         foreach (var item in MergeRuleFilterDetailFromList)
                         {
                             var MergeRuleFilterDetail = item.MapData<merge_rule_filter_detail, merge_rule_filter_detail>(
@@ -307,12 +310,13 @@ new serial_rule());
                             InvCountRuleToRepository.Insert(invCountRule);
                         }
 
-                        var invCountRuleItems = new SearchParameters()
-                        { PageInfo = { PageSize = PageSize, CurrentPage = PageIndex } }.QueryModel.Items;
+                        var invCountRuleDetailParameters = new SearchParameters()
+                        { PageInfo = { PageSize = int.MaxValue, CurrentPage = 1 } };
+                        var invCountRuleItems = invCountRuleDetailParameters.QueryModel.Items;
                         invCountRuleItems.Add(new ConditionItem()
                         { Field = nameof(inv_count_rule.INVCOUNT_RULE_ID), Method = QueryMethod.InList, Value = invCountRuleIds });
 
-                        var invCountRuleDetailFromList = InvCountRuleDetailFromRepository.GetByPage(searchParameters).ToList();
+                        var invCountRuleDetailFromList = InvCountRuleDetailFromRepository.GetByPage(invCountRuleDetailParameters).ToList();
                         foreach (var item in invCountRuleDetailFromList)
                         {
                             var invCountRuleDetail = item.MapData<inv_count_rule_detail, inv_count_rule_detail>(new inv_count_rule_detail());
