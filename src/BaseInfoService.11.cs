@@ -135,8 +135,13 @@ namespace SCM.WMS7.Service
                 foreach (var detailline in receiptdetail.GroupBy(n => n.RECEIPT_LINE_ID))
                 {
                     // FirstOrDefault returns null when the line is already received or its SKU was
-                    // filtered out; the next statement dereferences detail without a check.
+                    // filtered out; such serials are reported back as failed results.
                     var detail = receiptDetails.Where(n => n.RECEIPT_ID.Equals(receiptdetail.Key) && n.LINE_ID.Equals(detailline.Key)).FirstOrDefault();
+                    if (detail == null)
+                    {
+                        list.AddRange(detailline.Select(n => new SyncResult { DATA_ID = n.SERIAL_NO, ERROR_MSG = C.R("BaseInfoService_000022"), IS_OK = WebUIConst.YesOrNo.NO }));
+                        continue;
+                    }
 
                     var serialBatch = unity.Resolve<InvSerialService>();
                     serialBatch.SetSerialsProcessData(detailline.Select(n => n.SERIAL_NO).ToList(), detail.SKU_OWNER_ID, detail.SKU_ID, null);
