@@ -115,33 +115,26 @@ namespace SCM.WMS7.Service
             }
 
             // When both door and area filters are given, the result is narrowed to orders in both
-            // sets; if the intersection is empty the door result is kept unchanged rather than
-            // cleared.
+            // sets; if the intersection is empty the result is cleared.
             if (!pickDoorlist.IsEmpty() && !pickAreaidlist.IsEmpty() && resultStock.Any())
             {
                 var ids = resultStock.Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
                 if (ShippingOrders.Any()) {
                     var doorids = ShippingOrders.Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
-                    var OrderIds = doorids.Intersect(ids);
-                    if (OrderIds.Any())
-                    {
-                        ShippingOrders = ShippingOrders.Where(q => OrderIds.Contains(q.SHIPPING_ORDER_ID)).ToList();
-                    }
+                    var OrderIds = doorids.Intersect(ids).ToList();
+                    ShippingOrders = ShippingOrders.Where(q => OrderIds.Contains(q.SHIPPING_ORDER_ID)).ToList();
                 }
             }
 
             // Order numbers only narrow an existing result; if none of them match, the list is
-            // returned unfiltered instead of empty.
+            // returned empty.
             if (!shippingOrderids.IsEmpty() && ShippingOrders.Any())
             {
                 var ids = ShippingOrders.Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
 
-                var OrderIds = ids.Intersect(shippingOrderids);
+                var OrderIds = ids.Intersect(shippingOrderids).ToList();
 
-                if (OrderIds.Any())
-                {
-                    ShippingOrders = ShippingOrders.Where(q => OrderIds.Contains(q.SHIPPING_ORDER_ID)).ToList();
-                }
+                ShippingOrders = ShippingOrders.Where(q => OrderIds.Contains(q.SHIPPING_ORDER_ID)).ToList();
             }
             var result = new List<ShippingOrderQueryDTO>();
             foreach (var item in ShippingOrders)
