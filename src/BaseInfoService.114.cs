@@ -117,6 +117,10 @@ namespace SCM.WMS7.Service
 
                     //分配库存
                     var detailAllocateError = _outboundInfoService.DetailAutoAllocate(shippOrderDto.SHIPPING_ORDER_ID, palletshipDto.LINE_ID.ToString());
+                    if (!string.IsNullOrEmpty(detailAllocateError?.ToString()))
+                    {
+                        throw new BusinessException(detailAllocateError.ToString());
+                    }
 
                     LogEx.LogInfo("_outboundInfoService.DetailAutoAllocate");
 
