@@ -121,12 +121,12 @@ namespace SCM.WMS7.Service
                         var Hisqtys = hist.ToList();
                         decimal minValue = 0;
                         decimal? valLower = minValue;
-                        // Only history rows whose RECEIVED_QTY alone can cover qty are kept, and
+                        // History rows with a positive RECEIVED_QTY are kept in order, and
                         // the loop stops once their sum reaches qty. For qty 10 and rows of 5, 12
-                        // and 8, the 5 is skipped, the 12 is taken and the loop ends.
+                        // and 8, the 5 and the 12 are taken and the loop ends.
                         foreach (var item in Hisqtys)
                         {
-                            if (item.RECEIVED_QTY >= qty)
+                            if (item.RECEIVED_QTY > minValue)
                             {
                                 receiptDetailHistoryInfo.Add(item);
                                 valLower += item.RECEIVED_QTY;
