@@ -243,7 +243,7 @@ namespace SCM.WMS7.Service
                     allocationProcessor.UpdateOrderStatus();
 
                     if (allocationProcessor.ShppingOperations != null && allocationProcessor.ShppingOperations.Any())
-                        _unitofWork.DataContext.shipping_operation.AddRange(pickProcessor.ShppingOperations);
+                        _unitofWork.DataContext.shipping_operation.AddRange(allocationProcessor.ShppingOperations);
 
                     _unitofWork.Commit();
 

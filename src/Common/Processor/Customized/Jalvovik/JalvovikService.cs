@@ -321,11 +321,9 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
 
                 //更新订单状态
                 outboundAllocationProcessor.UpdateOrderStatus();
-                // The check reads the allocation processor's operations, but the rows added come
-                // from the pick processor.
                 if (outboundAllocationProcessor.ShppingOperations != null && outboundAllocationProcessor.ShppingOperations.Any())
                 {
-                    unitOfWork.DataContext.shipping_operation.AddRange(outboundPickProcessor.ShppingOperations);
+                    unitOfWork.DataContext.shipping_operation.AddRange(outboundAllocationProcessor.ShppingOperations);
                 }
                 //在这里统一保存下关联操作,下面不保存
                 unitOfWork.Commit();
