@@ -80,6 +80,7 @@ namespace SCM.WMS7.Service
                 }
 
                 var successIds = new List<string>();
+                var failedIds = new List<string>();
                 if (orderList.Count > 0)
                 {
                     Dictionary<string, List<lpn_detail>> wStockIfnoes = new Dictionary<string, List<lpn_detail>>();
@@ -133,11 +134,9 @@ namespace SCM.WMS7.Service
                             }
                             else
                             {
-                                // The first warehouse stores the list instance itself, and a later
-                                // AddRange on that key appends to it, so a warehouse first filled
-                                // from one order can carry another order's rows into that shared
-                                // list.
-                                wStockIfnoes.Add(wh.WH_GID, wsInfo);
+                                // Each warehouse stores its own copy of the list, so a later
+                                // AddRange on that key appends only to that warehouse's rows.
+                                wStockIfnoes.Add(wh.WH_GID, new List<lpn_detail>(wsInfo));
                             }
                         }
                     }
@@ -201,6 +200,7 @@ namespace SCM.WMS7.Service
                                 catch (Exception exSave)
                                 {
                                     LogEx.LogError("exSave：保存错误信息：" + exSave.Message, exSave);
+                                    failedIds.AddRange(whInfo.Value.Select(x => x.SHIPPING_ORDER_ID));
                                 }
                             }
                         }
@@ -208,9 +208,11 @@ namespace SCM.WMS7.Service
                         {
                             LogEx.LogError($"目标仓库{whInfo.Key}同步失败：" + ExceptionExtHelper.GetExMsg(exs));
                             LogEx.LogError(exs);
+                            failedIds.AddRange(whInfo.Value.Select(x => x.SHIPPING_ORDER_ID));
                         }
                     }
                     //udf14重新赋值 是否下发
+                    successIds = successIds.Except(failedIds).ToList();
                     var udfs = shippingUdfCrud.GetByQuery(x => successIds.Contains(x.SHIPPING_ORDER_ID), true, false);
                     foreach (var udf in udfs)
                     {
