@@ -116,7 +116,7 @@ namespace SCM.WMS7.Service
                                 ResList.Add(new SyncResult
                                 {
                                     WH_ID = WhConfigDto.WH_GID,
-                                    DATA_ID = item.PACK_ID,
+                                    DATA_ID = item.SKU_CLASS_ID,
                                     IS_OK = "Y",
                                     ERROR_MSG = ""
                                 });
@@ -126,7 +126,7 @@ namespace SCM.WMS7.Service
                                 ResList.Add(new SyncResult
                                 {
                                     WH_ID = WhConfigDto.WH_GID,
-                                    DATA_ID = item.PACK_ID,
+                                    DATA_ID = item.SKU_CLASS_ID,
                                     IS_OK = "N",
                                     ERROR_MSG = bex.Message
                                 });
@@ -426,11 +426,7 @@ namespace SCM.WMS7.Service
                     // Status rows keyed by ORDER_ID equal to this statistical id are removed
                     // before the status is saved again for the record.
                     productionStatisticalStatusCrud.Delete(p => p.ORDER_ID == model.PRODUCTION_STATISTICAL_ID);
-                    var productionStatisticalStatus = productionStatisticalStatusCrud.GetByQuery(p => p.ORDER_ID == model.PRODUCTION_STATISTICAL_ID, true);
-                    if (productionStatisticalStatus == null || productionStatisticalStatus.Count == 0)
-                    {
-                        SaveProductionStatisticalStatus(productionStatistical.PRODUCTION_STATISTICAL_ID);
-                    }
+                    SaveProductionStatisticalStatus(productionStatistical.PRODUCTION_STATISTICAL_ID);
                     productionStatisticalCrud.Insert(productionStatistical);
                     // One commit covers the delete, the status changes and the insert for this
                     // record.
