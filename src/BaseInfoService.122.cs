@@ -79,9 +79,9 @@ namespace SCM.WMS7.Service
             UnitOfWork<scmwmsContext> uof = unity.Resolve<UnitOfWork<scmwmsContext>>();
             CrudRepositoryBase ext = unity.Resolve<CrudRepositoryBase>();
             var commonMethd = new SCM.WMS7.Service.Common.CommonMethod();
-            var extOrderIds = data.Select(x => x.externalOrderId).Distinct().ToList();
-            // Orders are loaded only by the externalOrderId values in the batch. A soUdf26 lookup
-            // therefore finds only orders whose external id is also among those values.
+            var extOrderIds = data.Select(x => x.externalOrderId).Concat(data.Where(x => !StringHelper.IsEmpty(x.soUdf26)).Select(x => x.soUdf26)).Distinct().ToList();
+            // Orders are loaded by the externalOrderId and soUdf26 values in the batch, so a
+            // soUdf26 lookup finds its order as well.
             List<shipping_order> shippingorderInfo = ext.GetByQuery<shipping_order>(x => extOrderIds.Contains(x.EXTERNAL_ORDER_ID));
             var shippingOrderIds = shippingorderInfo.Select(x => x.SHIPPING_ORDER_ID).Distinct().ToList();
             List<shipping_udf> shippingudfs = ext.GetByQuery<shipping_udf>(x => shippingOrderIds.Contains(x.SHIPPING_ORDER_ID));
@@ -169,6 +169,7 @@ namespace SCM.WMS7.Service
                                 var details = shippingDetails.FindAll(x => x.SHIPPING_ORDER_ID == shippingOrder.SHIPPING_ORDER_ID);
                                 if (!details.Any())
                                 {
+                                    returns.Add(new SyncResult { DATA = item, DATA_ID = item.externalOrderId, IS_OK = "Y" });
                                     continue;
                                 }
                                 // The new line takes the next free LINE_ID. For example, existing
