@@ -106,6 +106,7 @@ namespace SCM.WMS7.Service
                 catch (System.Exception ex)
                 {
                     // Any exception only fails this record; the loop goes on with the next one.
+                    unitOfWork.Reset();
                     dd.Add(new List<object> { editData, ex.Message });
                 }
             }
@@ -180,6 +181,7 @@ namespace SCM.WMS7.Service
                 }
                 catch (System.Exception ex)
                 {
+                    unitOfWork.Reset();
                     dd.Add(new List<object> { editData, ex.Message });
                 }
             }
