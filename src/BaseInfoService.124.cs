@@ -80,6 +80,7 @@ namespace SCM.WMS7.Service
             itemlist.Add(new ConditionItem() { Field = "OTRANSFER_STATUS_SC", Method = QueryMethod.In, Value = new[] { InvOtransferStatus.Confirmed, InvOtransferStatus.Closed } });
             sp.QueryModel.Items.Add(new ConditionItem() { Field = "OTRANSFER_CONFIRM_BY", Method = QueryMethod.NotEqual, Value =null });
             sp.QueryModel.Items.Add(new ConditionItem() { Field = "OTR_UDF10", Method = QueryMethod.NotEqual, Value = "Y", OrGroup = "UDF10" });
+            sp.QueryModel.Items.Add(new ConditionItem() { Field = "OTR_UDF10", Method = QueryMethod.Equal, Value = null, OrGroup = "UDF10" });
             sp.QueryModel.Items.Add(new ConditionItem() { Field = "OTR_UDF1", Method = QueryMethod.NotEqual, Value = null });
             sp.QueryModel.Items.Add(new ConditionItem() { Field = "OTR_UDF2", Method = QueryMethod.NotEqual, Value = null });
 
