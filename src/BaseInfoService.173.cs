@@ -281,9 +281,9 @@ namespace SCM.WMS7.Service
                 string itemMsg = string.IsNullOrEmpty(item.WAYBILL_NO) ? item.APPOINTMENT_ORDER_ID : item.WAYBILL_NO;
                 try
                 {
-                    // The appointment order id is tried first. The waybill number is used only
-                    // when nothing matches, and a null id matches orders whose id is null.
-                    List<shipping_order> csOrders = shippingOrdersInDB.Where(n => n.APPOINTMENT_ORDER_ID == item.APPOINTMENT_ORDER_ID).ToList();
+                    // The appointment order id is tried first when one is given. The waybill
+                    // number is used only when nothing matches.
+                    List<shipping_order> csOrders = string.IsNullOrEmpty(item.APPOINTMENT_ORDER_ID) ? new List<shipping_order>() : shippingOrdersInDB.Where(n => n.APPOINTMENT_ORDER_ID == item.APPOINTMENT_ORDER_ID).ToList();
                     if (!csOrders.Any())
                     {
                         csOrders = shippingOrdersInDB.Where(n => n.WAYBILL_NO == item.WAYBILL_NO).ToList();
@@ -294,16 +294,17 @@ namespace SCM.WMS7.Service
                         throw new BusinessException("未找到出库订单");
                     }
 
+                    bool hasShippedOrder = false;
                     foreach (var order in csOrders)
                     {
                         var shippingTransportPartner = shippingTradePartners.FirstOrDefault(n => n.SHIPPING_ORDER_ID == order.SHIPPING_ORDER_ID);
                         var shippingUdf = shippingUdfs.FirstOrDefault(n => n.SHIPPING_ORDER_ID == order.SHIPPING_ORDER_ID);
                         var shippingTransport = shippingTransports.FirstOrDefault(n => n.SHIPPING_ORDER_ID == order.SHIPPING_ORDER_ID);
                         // Orders at or past Shipped are reported as failed and left unchanged. The
-                        // outer result row for the item is still added afterwards, so one item can
-                        // get both an "N" and a "Y" row.
+                        // item then gets no "Y" row.
                         if (order.ORDER_STATUS_SC >= DTO.Enum.OrderStatus.Shipped)
                         {
+                            hasShippedOrder = true;
                             result.Add(new SyncResult() { IS_OK = "N", DATA_ID = itemMsg, ERROR_MSG = R("WebApiService_000425") ?? "", DATA = item });
                             continue;
                         }
@@ -358,7 +359,10 @@ namespace SCM.WMS7.Service
                             shippingTransport.DRIVER_NAME = item.DRIVER_NAME;
                         }
                     }
-                    result.Add(new SyncResult() { IS_OK = "Y", DATA_ID = itemMsg, DATA = item });
+                    if (!hasShippedOrder)
+                    {
+                        result.Add(new SyncResult() { IS_OK = "Y", DATA_ID = itemMsg, DATA = item });
+                    }
                 }
                 catch (Exception ex)
                 {

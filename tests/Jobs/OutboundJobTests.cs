@@ -1012,6 +1012,34 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O1_the_transport_of_two_orders_given_by_their_waybill_numbers_alone_goes_to_each_order()
+        {
+            var data = await OutboundData.Create(host);
+            var carrier = "CA" + data.Run;
+            Assert.True((bool)await data.Post("CarrierService/SaveCarrier", new { CARRIER_ID = carrier, CARRIER_NAME = carrier }));
+            var orders = new[] { "SO1" + data.Run, "SO2" + data.Run };
+            foreach (var n in new[] { 1, 2 })
+                Assert.Equal(orders[n - 1], (string)await data.Post("ShippingOrderService/CreateOrder", new
+                {
+                    SHIPPING_ORDER_ID = orders[n - 1],
+                    OWNER_ID = data.Owner,
+                    ORDER_TYPE_SC = OutboundData.OrderType,
+                    WAYBILL_NO = "WB" + n + data.Run,
+                    ShippingOrderDetailList = new[] { new { SKU_ID = data.Sku, ORDER_QTY = 1m } }
+                }));
+
+            var results = (JArray)await data.Post("BaseInfoService/UpdateShippingOrderTransportInfo", new
+            {
+                data = new[] { new { WAYBILL_NO = "WB1" + data.Run, CARRIER_ID = carrier, DRIVER_NAME = "D1" }, new { WAYBILL_NO = "WB2" + data.Run, CARRIER_ID = carrier, DRIVER_NAME = "D2" } }
+            });
+
+            Assert.All(results, r => Assert.Equal("Y", (string)r["IS_OK"]));
+            foreach (var n in new[] { 1, 2 })
+                Assert.Equal("WB" + n + data.Run + "/" + carrier + "/D" + n, await data.Scalar("SELECT CONCAT(s.WAYBILL_NO, '/', p.CARRIER_ID, '/', t.DRIVER_NAME) FROM shipping_order s " +
+                    "JOIN shipping_trade_partner p ON p.SHIPPING_ORDER_ID = s.SHIPPING_ORDER_ID JOIN shipping_transport t ON t.SHIPPING_ORDER_ID = s.SHIPPING_ORDER_ID WHERE s.SHIPPING_ORDER_ID = @id", ("@id", orders[n - 1])));
+        }
+
+        [Fact]
         public async Task O1_two_orders_keep_the_customer_order_and_udfs_they_were_given_and_the_order_search_answers_them()
         {
             var data = await OutboundData.Create(host);
