@@ -118,10 +118,10 @@ namespace SCM.WMS7.Service
                         var pick = assembly_pick_details.Where(s => lotIds.Contains(s.LOT)).ToList();
                         if (!pick.IsEmpty())
                         {
-                            // lotIds[0] is the key even when several lots match, so a second
-                            // serial group that resolves to the same first lot makes Add throw and
-                            // the whole assembly rolls back.
-                            lotPairs.Add(lotIds[0], item.QTY);//将组装指定的对应组装任务的LOT Qty配对。
+                            if (lotPairs.ContainsKey(lotIds[0]))
+                            { lotPairs[lotIds[0]] += item.QTY; }
+                            else
+                            { lotPairs.Add(lotIds[0], item.QTY); }//将组装指定的对应组装任务的LOT Qty配对。
                             qty = 0;//计算有效的lot，将原本需要增加NOLOT的数量清空
                         }
                     }
@@ -140,7 +140,10 @@ namespace SCM.WMS7.Service
                             var pick = assembly_pick_details.Where(s => lotIds.Contains(s.LOT)).ToList();
                             if (!pick.IsEmpty())
                             {
-                                lotPairs.Add(lotIds[0], item.QTY);//将组装指定的对应组装任务的LOT Qty配对。
+                                if (lotPairs.ContainsKey(lotIds[0]))
+                                { lotPairs[lotIds[0]] += item.QTY; }
+                                else
+                                { lotPairs.Add(lotIds[0], item.QTY); }//将组装指定的对应组装任务的LOT Qty配对。
                                 qty = 0;//计算有效的lot，将原本需要增加NOLOT的数量清空
                             }
                         }
@@ -170,16 +173,17 @@ namespace SCM.WMS7.Service
 
                 foreach (var item in lotPairs)
                 {
+                    LotAttributeEditDTO pairLotAttr = lotAttr;
                     //有对应的测试组装任务
                     if (item.Key != nlot)
                     {
                         var lotEdit = _crud.GetByQuery<lot_attribute>(s => s.LOT == item.Key).First();
-                        WmsAutoMapper.Mapper.Map<lot_attribute, LotAttributeEditDTO>(lotEdit);
+                        pairLotAttr = WmsAutoMapper.Mapper.Map<lot_attribute, LotAttributeEditDTO>(lotEdit);
                     }
                     // Only the first received row carries the quantity; it is overwritten on each
                     // pass, so each CreatedAssemblyDetail call assembles one lot pair's count.
                     receiveds[0].ASSEMBLY_QTY = item.Value;
-                    var assembly = serivce.CreatedAssemblyDetail(assemblyId, receiveds, lotAttr);
+                    var assembly = serivce.CreatedAssemblyDetail(assemblyId, receiveds, pairLotAttr);
                     assemblies.AddRange(assembly);
                 }
                 // All detail lines from every lot pair are executed in one call inside the same
