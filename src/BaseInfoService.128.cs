@@ -197,10 +197,9 @@ namespace SCM.WMS7.Service
                             //按函数处理
                             if (functionName == C.R("WebApiService_000090"))
                             {
-                                // TYPE_NAME is passed on whole and compared with CHECK_FUNCTION
-                                // inside, so with more than one name in it the extension lookup
-                                // there finds nothing and those orders are skipped.
-                                AddConverge(wh, unity, TYPE_NAME, queryparameters1);
+                                // The function name is passed on and compared with CHECK_FUNCTION
+                                // inside.
+                                AddConverge(wh, unity, functionName, queryparameters1);
                             }
                             else if (functionName == C.R("WebApiService_000091"))
                             {
@@ -281,8 +280,8 @@ namespace SCM.WMS7.Service
                         // is chosen depends on the query result order.
                         var location = locationList.FirstOrDefault();
                         // The location is set on the order and marked taken before the step checks
-                        // below; if a later check hits continue, the changes are neither committed
-                        // nor rolled back here, and they may be saved with a later order's commit.
+                        // below; if a later check hits continue, the changes are not committed
+                        // here, and they may be saved with a later order's commit.
                         orderData.LOC_CONVERGE = location.LOC_CONVERGE;
                         location.LOC_CONVERGE_STATUS = 30;
                         var shippingOrderProcesss = shippingOrderProcessCRUD.GetByQuery(o => orderId == o.ORDER_ID,true)?.FirstOrDefault();//客户单据工单
@@ -319,15 +318,19 @@ namespace SCM.WMS7.Service
                             shippingOrderProcesss.LAST_STATUS = orderData.ORDER_STATUS_SC;
                             OutboundCommon.ShippingOrderOperationNew(currentprocess1.ORDER_ID, "", currentprocess1.EXECUTE_OPSTEP_DESCR, "", "WebApiService_000099", unity, trans);
                         }
-                        // The database transaction is committed before the unit of work; the unit
-                        // of work commit writes the tracked changes.
-                        tranInstance.Commit();
+                        // The unit of work commit writes the tracked changes first; then the
+                        // database transaction is committed.
                         trans.Commit(true);
+                        tranInstance.Commit();
                     }
                     catch (Exception ex)
                     {
                         LogEx.LogError(string.Format(C.R("WebApiService_000100"), shippingOrder.SHIPPING_ORDER_ID, ex.Message));
                         tranInstance.Rollback();
+                    }
+                    finally
+                    {
+                        tranInstance.Dispose();
                     }
                 }
             }
