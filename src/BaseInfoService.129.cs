@@ -86,9 +86,9 @@ namespace SCM.WMS7.Service
 
 					if (existOwner == null)
 					{
-						// With any non-empty operation, a client that does not exist yet is
-						// reported rather than created.
-						if (!string.IsNullOrEmpty(operation))
+						// With any non-empty operation but 'new' or 'upsert', a client that does
+						// not exist yet is reported rather than created.
+						if (!string.IsNullOrEmpty(operation) && operation != "new" && operation != "upsert")
 						{//修改操作
 							result.Add(new List<object>() { ownerEditDTO, string.Format(C.R("BaseInfoService_000122"),ownerEditDTO.OWNER_ID) });
 							continue;
