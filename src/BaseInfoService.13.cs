@@ -331,7 +331,7 @@ namespace SCM.WMS7.Service
                     }
                     // Sums the picked quantity over this order's pick details that pass the
                     // filters above, have PICKED_QTY > 0 and have a LOT in lotList.
-                    var pikcNum = crudRepository.GetByQuery<shipping_pick_detail>(n => n.SHIPPING_ORDER_ID == orderId, true, false).Where(where.Compile()).Where(w => w.PICKED_QTY > 0 && lotList.Contains(w.LOT)).OrderBy(o => o.PICKED_QTY).ToList().Sum(s => s.PICKED_QTY);//pick_detail不分QTY 和PICKED_QTY 
+                    var pikcNum = crudRepository.GetByQuery<shipping_pick_detail>(n => n.SHIPPING_ORDER_ID == orderId, true, false).Where(where.Compile()).Where(w => w.PICKED_QTY > 0 && (string.IsNullOrEmpty(skuProperty) || lotList.Contains(w.LOT))).OrderBy(o => o.PICKED_QTY).ToList().Sum(s => s.PICKED_QTY);//pick_detail不分QTY 和PICKED_QTY 
                     // Serials already recorded for the order, SKU and property but not yet packed,
                     // excluding the ones in this scan, use up part of the picked quantity.
                     var pickserial =
