@@ -102,6 +102,10 @@ namespace SCM.WMS7.Service
             }
 
             var shippingorder = shippingRepository.GetByID(shippingorderid);
+            if (shippingorder == null)
+            {
+                return new WebApiResult { EXEC_RESULT = "N", ERROR_MSG = C.R("WebApiService_000109") }.JsonSerializer();
+            }
 
             // 计划发货日期校验
             var setting = CacheMethod.GetSetting("SYS-10044", shippingorder.OWNER_ID, unity);
