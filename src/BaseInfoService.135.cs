@@ -202,6 +202,10 @@ namespace SCM.WMS7.Service
                 }
                 return new WebApiResult { EXEC_RESULT = "N", ERROR_MSG = ex.Message };
             }
+            finally
+            {
+                trans.Dispose();
+            }
             return new WebApiResult { EXEC_RESULT = "Y" };
         }
     }
