@@ -145,8 +145,7 @@ namespace SCM.WMS7.Service
                             resultlist.AddRange(pickProcessor.PickDetails);
                             pickedqty += pickProcessor.PickDetails.Sum(s => s.PICKED_QTY) ?? 0; //订单已拣货数量
                             // Once the requested quantity is met, the other lines of this order
-                            // are skipped and later orders in the loop start with a remaining
-                            // quantity of 0.
+                            // are skipped and later orders in the loop are not processed.
                             if (needpickqty == 0)
                             {
                                 break;
@@ -169,6 +168,10 @@ namespace SCM.WMS7.Service
                         // An order's number is added only after its commit, so the returned list
                         // names just the orders that were saved.
                         orderids.Add(orderitem.Key);
+                        if (needpickqty == 0)
+                        {
+                            break;
+                        }
                     }
                     // Container binding runs after every order loop has finished; if it throws,
                     // the orders are already committed and the result still carries an error.

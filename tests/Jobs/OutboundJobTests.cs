@@ -622,6 +622,26 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O8_a_container_pick_of_a_quantity_the_first_of_two_orders_covers_picks_and_binds_it_and_leaves_the_other_allocated()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var customer = "CU" + data.Run;
+            await data.Exec("INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@c, @c, 0, 0)", ("@c", customer));
+            await InboundData.SysCodes(host.Client, "ShippingContainerStatus", 10, 25, 30, 40, 50, 60);
+            var other = await data.AllocatedOrder(4, 5, customer);
+            var orderId = await data.AllocatedOrder(1, 1, customer);
+
+            // The smaller allocation comes first: 1 of the SKU is the second order's line 1 alone.
+            var picked = await data.Post("BaseInfoService/PickBindingContainer", new { pickSearchDto = new { SKU_ID = data.Sku, CUSTOMER_ID = customer, PICKED_QTY = 1m, SHIPPING_CONTAINER_ID = "C" + data.Run }, pickSaveDto = new { } });
+
+            Assert.Equal("Y", (string)picked["EXEC_RESULT"]);
+            Assert.Equal((1m, 0m, 0m), (data.Line(orderId, 1, "PICKED_QTY"), data.Line(orderId, 1, "ALLOCATED_QTY"), data.Line(orderId, 2, "PICKED_QTY")));
+            Assert.Equal(1m, Convert.ToDecimal(await data.Scalar("SELECT SUM(SCONTAINER_QTY) FROM shipping_container_detail WHERE SHIPPING_CONTAINER_ID = @c AND SHIPPING_ORDER_ID = @id", ("@c", "C" + data.Run), ("@id", orderId))));
+            Assert.Equal((20, 9m, 0m), (await Status(data, other), data.Order(other, "TOTAL_ALLOCATED_QTY"), data.Order(other, "TOTAL_PICKED_QTY")));
+        }
+
+        [Fact]
         public async Task O9_the_two_lines_picked_at_a_workstation_are_sown_into_the_container_of_their_grid_port()
         {
             var data = await OutboundData.Create(host);
