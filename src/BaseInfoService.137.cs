@@ -190,14 +190,14 @@ namespace SCM.WMS7.Service
                                     continue;
                                 }
                                 // With a single matching order line, First throws if the SKU has
-                                // no order line at all. The whole pickWithoutLot list is passed,
-                                // not only this SKU's picks, and it is summed again on each loop
-                                // pass.
+                                // no order line at all. Only this SKU's picks are passed and
+                                // summed.
                                 pickProcessor.SetProcessData(orders.First(), pickDetails, false, true, true, true, true, false);
-                                if (pickWithoutLot.Any())
+                                var skuPicks = pickWithoutLot.Where(pickDetail => pickDetail.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && pickDetail.SKU_ID == item.SKU_ID).ToList();
+                                if (skuPicks.Any())
                                 {
-                                    tempAllQty += pickWithoutLot.Sum(s => s.ALLOCATED_QTY) ?? 0;
-                                    pickProcessor.CustomizedExceute(pickWithoutLot);
+                                    tempAllQty += skuPicks.Sum(s => s.ALLOCATED_QTY) ?? 0;
+                                    pickProcessor.CustomizedExceute(skuPicks);
                                 }
                             }
                         }
