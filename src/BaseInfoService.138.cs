@@ -127,6 +127,7 @@ namespace SCM.WMS7.Service
                 }
                 //开启事务
                 var currentTransaction = context.DataContext.Database.BeginTransaction();
+                bool committed = false;
                 try
                 {
                     decimal Qty = 0m;
@@ -152,6 +153,7 @@ namespace SCM.WMS7.Service
                     // these two would commit before the changes are written.
                     context.Commit();
                     currentTransaction.Commit();
+                    committed = true;
                     // The OMS message is sent only after both commits, so a failure during posting
                     // never produces it.
                     shp.SendMessageToOMS();
@@ -183,8 +185,13 @@ namespace SCM.WMS7.Service
                 }
                 catch (Exception ex)
                 {
-                    // Any failure turns the result into "N" with the exception message appended
-                    // after the fixed prefix.
+                    // Any failure before the commits turns the result into "N" with the exception
+                    // message appended after the fixed prefix.
+                    if (committed)
+                    {
+                        LogEx.LogDebug(ex.Message);
+                        return new WebApiResult { EXEC_RESULT = "Y" };
+                    }
                     ErrorMsg += C.R("WebApiService_000108:") + ex.Message;
                     try
                     {
