@@ -170,15 +170,18 @@ namespace SCM.WMS7.Service
                         }
                         catch (Exception e)
                         {
-                            // Rollback undoes only this area. The exception is not rethrown, so
-                            // the loop continues with the next id.
+                            // Rollback undoes only this area. The exception is rethrown, so the
+                            // remaining ids are not attempted.
                             tran.Rollback();
+                            CacheMethod.ClearCache<area>(true);
+                            CacheMethod.ClearCache<area_detail>(true);
+                            throw;
                         }
                     }
                 }
             }
 
-            // Caches are cleared even when the list is empty or every area failed.
+            // Caches are cleared even when the list is empty, and also when an area fails.
             CacheMethod.ClearCache<area>(true);
             CacheMethod.ClearCache<area_detail>(true);
         }
