@@ -772,7 +772,7 @@ namespace SCM.WMS7.Service
                     if (stockupdetaillist.Count > 0)
                     {
                         //! 查询完成
-                        if (stockupdetaillist.Sum(p => p.STOCKUP_QTY) > 0)
+                        if (stockupdetaillist.Any(d => d.STOCKUP_QTY - d.PICKED_QTY > 0))
                         {
                             apiresult.CHN_STATUS = "N";
                             //! 当前位置未备完
@@ -792,8 +792,8 @@ namespace SCM.WMS7.Service
                         }
                         else
                         {
-                            // CHN_STATUS "Y" is set only when the summed stock-up quantity of the
-                            // order is not above zero.
+                            // CHN_STATUS "Y" is set only when no stock-up line of the order has
+                            // quantity left to pick.
                             apiresult.CHN_STATUS = "Y";
                             apiresult.STATUS = "Y";
                         }
