@@ -52,6 +52,7 @@ namespace SCM.WMS7.Service
             if (string.IsNullOrEmpty(orderId) && !string.IsNullOrEmpty(externalid))
             {
                 orderId = sbsrv.GetIdByExtID(unity, externalid).FirstOrDefault();
+                _orderId = orderId;
             }
             var order = crud.GetByID<shipping_order>(orderId);
             _order = order;
