@@ -273,10 +273,9 @@ namespace SCM.WMS7.Service
                             {
                                 var myunity = scope.WorkContext as IWmsWorkContext;
                                 var outboundinfoService = scope.Resolve<OutboundInfoService>();
-                                // This rollback uses shippingorderid, not the resolved orderid. An
-                                // order reached only through externalid is therefore passed here
-                                // as an empty id.
-                                var cancelpickresult = outboundinfoService.CancelPick(shippingorderid,wh, myunity);
+                                // This rollback uses the resolved orderid, so an order reached
+                                // only through externalid is rolled back as well.
+                                var cancelpickresult = outboundinfoService.CancelPick(orderid,wh, myunity);
                                 LogEx.LogInfo("ShipByOrder.CancelPick:" + JsonConvert.JsonSerializer(cancelpickresult));
                             }
                                 
@@ -285,7 +284,7 @@ namespace SCM.WMS7.Service
                             {
                                 var myunity = scope.WorkContext as IWmsWorkContext;
                                 var outboundinfoService = scope.Resolve<OutboundInfoService>();
-                                var cancelallocateresult = outboundinfoService.CancelAllocate(shippingorderid,wh, myunity);
+                                var cancelallocateresult = outboundinfoService.CancelAllocate(orderid,wh, myunity);
                                 LogEx.LogInfo("ShipByOrder.CancelAllocate:" + JsonConvert.JsonSerializer(cancelallocateresult));
                             }
                                 
@@ -307,7 +306,7 @@ namespace SCM.WMS7.Service
                                 // The order id field can hold several comma-separated ids; each
                                 // becomes its own one-element parameter row. For example, "A,,B"
                                 // gives [["A"],["B"]].
-                                var soinfos = shippingorderid.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList().Select((s) => new object[] { s }).ToList();
+                                var soinfos = orderid.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList().Select((s) => new object[] { s }).ToList();
                                 string out_massage = _outboundInfoService.ShippingOrderStatusUpdate(soinfos, CommonStatus.Closed, wh);
                                 LogEx.LogInfo("ShipByOrder.Close:" + out_massage);
                                 // A non-empty message from the status update replaces the ship
@@ -351,7 +350,11 @@ namespace SCM.WMS7.Service
                 //自动关闭
                 if (!String.IsNullOrEmpty(isautoclose) && isautoclose.Equals("Y"))
                 {
-                    var soinfos = shippingorderid.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList().Select((s) => new object[] { s }).ToList();
+                    string closeid = shippingorderid;
+                    if (string.IsNullOrEmpty(shippingorderid) && !string.IsNullOrEmpty(externalid)) {
+                        closeid = _outboundInfoService.GetIdByExtID(unity, externalid).FirstOrDefault();
+                    }
+                    var soinfos = (closeid ?? string.Empty).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList().Select((s) => new object[] { s }).ToList();
                     string out_massage = _outboundInfoService.ShippingOrderStatusUpdate(soinfos, CommonStatus.Closed, wh);
                     LogEx.LogInfo("ShipByOrder.Close:" + out_massage);
                     if (!string.IsNullOrEmpty(out_massage))
