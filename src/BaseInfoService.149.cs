@@ -213,10 +213,10 @@ namespace SCM.WMS7.Service
 
             if (string.IsNullOrEmpty(shippingorderids) && !string.IsNullOrEmpty(externalids))
             {
-                // External ids are resolved through _inboundInfoService, not _outboundInfoService
-                // as in the other methods. If nothing matches, shippingorderids stays empty and is
+                // External ids are resolved through _outboundInfoService, as in the other methods.
+                // If nothing matches, shippingorderids stays empty and is
                 // passed on as is.
-                var keyValues = _inboundInfoService.GetIdByExtID(unity, externalids).ToArray();
+                var keyValues = _outboundInfoService.GetIdByExtID(unity, externalids).ToArray();
                 if (keyValues.Length > 0)
                 {
                     shippingorderids = string.Join(",", keyValues);
