@@ -67,7 +67,7 @@ namespace SCM.WMS7.Service
             }
 
             var wave = waveRepositury.GetByQuery(p => p.WAVE_ID == waveIdsMulti.FirstOrDefault());
-            if (wave == null)
+            if (wave == null || !wave.Any())
             {
                 throw new BusinessException("执行调度单号不存在");
             }
