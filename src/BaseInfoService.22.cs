@@ -648,6 +648,11 @@ namespace SCM.WMS7.Service
                     packService.Init(pack.PACK_ID);
                     try
                     {
+                        var missingLevel = edits.FirstOrDefault(e => packService.GetPackDetail(e.PACK_LEVEL) == null);
+                        if (missingLevel != null)
+                        {
+                            throw new BusinessException(string.Format(C.R("包装明细层级[{0}]不存在"), missingLevel.PACK_LEVEL));
+                        }
                         foreach (var packDetail in edits)
                         {
                             var model = packService.GetPackDetail(packDetail.PACK_LEVEL);
