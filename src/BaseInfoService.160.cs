@@ -204,7 +204,7 @@ namespace SCM.WMS7.Service
                 var queryPlant = repository.GetQueryableByQuery<shipping_pick_detail>(n => n.LPN_ID == lpnId && (n.ORDER_STATUS_SC == 10 || n.ORDER_STATUS_SC == 25));
                 if (queryPlant != null && queryPlant.Any())
                     return new WebApiResult { EXEC_RESULT = "N", ERROR_MSG = string.Format(C.R("CustomizationWebApiService_000087"), ownerId, lpnId) };
-                var queryReplenishment = repository.GetQueryableByQuery<replenishment>(n => n.FROM_LPN_ID == lpnId && (n.REPLENISHMENT_STATUS_SC != "40" || n.REPLENISHMENT_STATUS_SC != "150"));
+                var queryReplenishment = repository.GetQueryableByQuery<replenishment>(n => n.FROM_LPN_ID == lpnId && (n.REPLENISHMENT_STATUS_SC != "40" && n.REPLENISHMENT_STATUS_SC != "150"));
                 if (queryReplenishment != null && queryReplenishment.Any())
                     return new WebApiResult { EXEC_RESULT = "N", ERROR_MSG = string.Format(C.R("CustomizationWebApiService_000088"), ownerId, lpnId) };
                 var queryReplenishmentLPN = repository.GetQueryableByQuery<shipping_stockup_detail>(n => n.LPN_ID == lpnId && (n.STOCKUP_STATUS_SC == 10 || n.STOCKUP_STATUS_SC == 20));
