@@ -113,14 +113,14 @@ namespace SCM.WMS7.Service
                     var load_shipping_containers = load_order_details.GroupBy(c => c.LOAD_ID).ToDictionary(c => c.Key, c => c.ToList());
                     var shippingContainerIdsInLoad = load_order_details.Where(c => !string.IsNullOrEmpty(c.SHIPPING_CONTAINER_ID))
                         .Select(c => c.SHIPPING_CONTAINER_ID).Distinct().ToList(); ;
-                    // The sum counts each "*GS*" id twice, once prefixed in the full id list and
-                    // once stripped, so this is a count comparison and not a set check. When it
-                    // differs from the distinct container ids found on loads, only transfer
-                    // details whose CONTAINER_ID matches one of those ids are kept for marking as
+                    // The number of stripped ids searched is compared, so this is a count
+                    // comparison and not a set check. When it differs from the distinct
+                    // container ids found on loads, only transfer details whose CONTAINER_ID
+                    // matches one of those ids with its "*GS*" prefix are kept for marking as
                     // done.
-                    if (load_shipping_container_ids.Count + other_shipping_Container_ids.Count != shippingContainerIdsInLoad.Count)
+                    if (load_shipping_container_ids.Count != shippingContainerIdsInLoad.Count)
                     {
-                        load_order_transfer_details = load_order_transfer_details.Where(c => shippingContainerIdsInLoad.Any(d => d == c.CONTAINER_ID)).ToList();
+                        load_order_transfer_details = load_order_transfer_details.Where(c => shippingContainerIdsInLoad.Any(d => "*GS*" + d == c.CONTAINER_ID)).ToList();
                     }
 
 
