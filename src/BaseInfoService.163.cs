@@ -155,10 +155,11 @@ namespace SCM.WMS7.Service
                                         if (disCustomer == null)
                                         {
                                             // With no stored record, the default built from the
-                                            // group key becomes a new row. Its CUSTOMER_ID is not
-                                            // set from LastDistrbuteCustomerId here, only in the
+                                            // group key becomes a new row. Its CUSTOMER_ID is
+                                            // set from LastDistrbuteCustomerId, as in the
                                             // update branch.
                                             disCustomer = defaultCustomer;
+                                            disCustomer.CUSTOMER_ID = invService.LastDistrbuteCustomerId;
                                             disCustomer.GUID = CommonMethod.GenerateGUID();
                                             AutoFillModelData(disCustomer);
                                             addDisCustomers.Add(disCustomer.Map<DistributeCustomerQueryDTO>());
