@@ -40,7 +40,7 @@ namespace SCM.WMS7.Service
                     _repo.Update(susd);
 
                     //更新叫料单总数量
-                    var orderLine = _repo.GetByQuery<SCM.WMS7.Model.Models.shipping_order_detail>(s => s.SHIPPING_ORDER_ID == orderIds).Select(x => new { x.ORDER_QTY, x.STOCKUP_QTY }).ToList();
+                    var orderLine = _repo.GetByQuery<SCM.WMS7.Model.Models.shipping_order_detail>(s => s.SHIPPING_ORDER_ID == orderIds && !(s.LINE_ID == lineId && s.SKU_ID == skuId)).Select(x => new { x.ORDER_QTY, x.STOCKUP_QTY }).ToList();
 
                     decimal totalOrderQty = 0;
                     decimal totalStockupQty = 0;
@@ -51,6 +51,7 @@ namespace SCM.WMS7.Service
                         totalStockupQty = orderLine.Sum(x => x.STOCKUP_QTY.HasValue ? x.STOCKUP_QTY.Value : 0);
                     }
                     totalOrderQty += sod.ORDER_QTY.Value;
+                    totalStockupQty += sod.STOCKUP_QTY.Value;
 
                     var so = _repo.GetByID<SCM.WMS7.Model.Models.shipping_order>(orderIds);
                     so.TOTAL_ORDER_QTY = totalOrderQty;
