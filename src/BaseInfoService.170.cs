@@ -140,12 +140,15 @@ namespace SCM.WMS7.Service
                 if (receiptEditDto.ReceiptDetailList != null)
                 {
                     var receiptDetail = receiptEditDto.ReceiptDetailList.Find(x => x.LINE_ID == receiptDetailModel.LINE_ID);
-                    receiptDetailModel.EXTERNAL_LINE_ID = receiptDetail.EXTERNAL_LINE_ID;
-                    // PO_LINE_ID is overwritten only when a value is sent, while EXTERNAL_LINE_ID
-                    // is always overwritten, with null if that is what was sent.
-                    if (receiptDetail.PO_LINE_ID.HasValue)
+                    if (receiptDetail != null)
                     {
-                        receiptDetailModel.PO_LINE_ID = receiptDetail.PO_LINE_ID;
+                        receiptDetailModel.EXTERNAL_LINE_ID = receiptDetail.EXTERNAL_LINE_ID;
+                        // PO_LINE_ID is overwritten only when a value is sent, while EXTERNAL_LINE_ID
+                        // is always overwritten, with null if that is what was sent.
+                        if (receiptDetail.PO_LINE_ID.HasValue)
+                        {
+                            receiptDetailModel.PO_LINE_ID = receiptDetail.PO_LINE_ID;
+                        }
                     }
                 }
                 repo.Update(receiptDetailModel);
@@ -206,6 +209,10 @@ namespace SCM.WMS7.Service
             {
                 // 获取发货订单明细
                 var shippingDetailModel = shippingOrderDetailList.Where(p => p.LINE_ID == item.LINE_ID).FirstOrDefault();
+                if (shippingDetailModel == null)
+                {
+                    continue;
+                }
                 // 更改订单
                 shippingDetailModel.BUYER_PO = item.BUYER_PO;
                 repo.Update(shippingDetailModel);

@@ -638,6 +638,23 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task I1_the_external_ids_given_to_a_receipt_and_one_of_its_two_lines_are_stored_and_the_other_line_keeps_its_own()
+        {
+            var goods = NewGoodsOfTwo();
+            var receiptId = await CreateReceipt(host.Client, goods);
+
+            var result = await Post(host.Client, "BaseInfoService/UpdateReceiptExternalInfo", new
+            {
+                receiptEditDto = new { RECEIPT_ID = receiptId, EXTERNAL_RECEIPT_ID = "E" + receiptId, ReceiptDetailList = new[] { new { LINE_ID = 2m, EXTERNAL_LINE_ID = 20m, PO_LINE_ID = 7m } } }
+            });
+
+            Assert.True((string)result["IS_OK"] == "Y", (string)result["ERROR_MSG"]);
+            var lines = Rows("SELECT EXTERNAL_RECEIPT_ID, EXTERNAL_LINE_ID, PO_LINE_ID FROM receipt_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId });
+            Assert.Equal(new[] { ("E" + receiptId, 0m, 0m), ("E" + receiptId, 20m, 7m) }, lines.Select(l => ((string)l["EXTERNAL_RECEIPT_ID"], Dec(l["EXTERNAL_LINE_ID"]), Dec(l["PO_LINE_ID"]))));
+            Assert.Equal("E" + receiptId, Scalar("SELECT EXTERNAL_RECEIPT_ID FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId }));
+        }
+
+        [Fact]
         public async Task I2_two_dock_appointments_of_a_receipt_keep_their_dock_driver_and_quantity()
         {
             var goods = NewGoodsOfTwo();
