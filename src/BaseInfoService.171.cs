@@ -72,7 +72,7 @@ namespace SCM.WMS7.Service
             if (!isNeedSameData)
             {
                 var locloda = repository.GetByQuery<location>(x => lprlist.Contains(x.LOC) && x.ZONE_ID != "DOCK").ToList();
-                var loclocda2 = locloda.Select(x => x.LOC_GROUP);
+                var loclocda2 = locloda.Select(x => x.LOC);
                 var vinlocda = repository.GetByQuery<vinventory>(x => loclocda2.Contains(x.LOC)).Select(x => x.LOC).ToList();
                 var locgroupList = locloda.FindAll(x => vinlocda.Contains(x.LOC)).Select(x => x.LOC_GROUP);
                 // Drops groups that already hold inventory, so loose goods are not suggested into
