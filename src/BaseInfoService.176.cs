@@ -64,6 +64,7 @@ namespace SCM.WMS7.Service
                 Common.Processor.OrderProcessor.ReceivingProcessor orderProcessor = unity.Resolve<Common.Processor.OrderProcessor.ReceivingProcessor>(); //同步订单锚点
 
                 var trans = unity.Resolve<UnitOfWork<scmwmsContext>>().DataContext.Database.BeginTransaction();
+                var committed = false;
                 try
                 {
 
@@ -117,6 +118,7 @@ namespace SCM.WMS7.Service
                     // Commit comes before order matching, so the palletized and history rows are
                     // kept regardless of what the matching flow does.
                     trans.Commit();
+                    committed = true;
                     #endregion
 
                     #region   //执行匹配作业
@@ -131,7 +133,8 @@ namespace SCM.WMS7.Service
                 }
                 catch (Exception ex)
                 {
-                    trans.Rollback();
+                    if (!committed)
+                        trans.Rollback();
                     data.ResultStatus = "N";
                     data.msg = ex.Message.ToString();
                 }
@@ -184,7 +187,7 @@ namespace SCM.WMS7.Service
             {
                 // Each shipment is handled under its own lock, but all shipments share one
                 // transaction. A failure in any of them rolls back the whole batch.
-                foreach (var shippingId in data.Select(c => c.Code))
+                foreach (var shippingId in data.Select(c => c.Code).Distinct())
                 {
                     using (var lockManager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("ShippingOrderLockById", shippingId))
                     {
@@ -402,10 +405,9 @@ namespace SCM.WMS7.Service
                     if (finalStatus.Contains(container.STATUS.Value))
                     {
                         LogEx.LogBusiness($"容器号:{containerId},容器状态已经为（拣货、复核、装车、发货、关闭）中的任意一种状态");
-                        // This returns from the whole method, so later containers and later
-                        // records are not processed once one container is already in a final
-                        // status.
-                        return;
+                        // Only this container is skipped; later containers and later records
+                        // are still processed.
+                        continue;
                     }
                     //更新容器复核拣货状态
                     shippingContainerSrv.SetData(containerId);
