@@ -80,7 +80,7 @@ namespace SCM.WMS7.Service
                 PackDetailEditDTO packone = null;
                 foreach (var packdto in packdtos)
                 {
-                    var temp = packdto.PackDetailList.FirstOrDefault(p => p.PACK_LEVEL == "1"); //中包含等于1的代表最小包装的长宽高设置在商品档中
+                    var temp = packdto.PackDetailList?.FirstOrDefault(p => p.PACK_LEVEL == "1"); //中包含等于1的代表最小包装的长宽高设置在商品档中
                     if (temp != null)
                     {
                         // The level "1" row is taken out of the pack's detail list, so the detail
@@ -121,11 +121,12 @@ namespace SCM.WMS7.Service
                 {
                     //保质期天数
                     var skuRule = cacheOwnerInfo.GetSkuRule(ownerId, skuId);
-                    // The value is set only on the rule object returned by the cache. Nothing in
-                    // this method passes that object to _crud.Update.
+                    // The value is set on the rule object returned by the cache, and that object
+                    // is passed to _crud.Update so it is saved with the commit.
                     if (skuRule != null)
                     {
                         skuRule.SHELF_LIFE_DAYS = shelfLifeDays;
+                        _crud.Update(skuRule);
                         skuPackInfo.SHELF_LIFE_DAYS = shelfLifeDays;
                     }
                 }

@@ -84,6 +84,25 @@ namespace SCM.WMS7.Tests.Jobs
                 await Rows("SELECT UOM_NAME, UOM_GROUP FROM uom WHERE UOM_ID IN (@each, @box) ORDER BY UOM_ID = @box", ("@each", each), ("@box", box)));
         }
 
+        /// <summary>
+        /// BaseInfoService.UpdatePack, the pack update of the outside interface: a pack sent without levels takes its new name, and
+        /// the shelf life sent goes onto the SKU's rule.
+        /// </summary>
+        [Fact]
+        public async Task M2_a_pack_update_without_levels_renames_the_pack_and_stores_the_skus_shelf_life()
+        {
+            var client = host.Client;
+            var owner = await Owner(client);
+            var sku = await Sku(client, owner);
+            var pack = await Pack(client);
+
+            var result = await client.Post("BaseInfoService/UpdatePack", new { packdtos = new[] { new { PACK_ID = pack, PACK_NAME = "box of 12" } }, skuId = sku, ownerId = owner, shelfLifeDays = 30m });
+
+            Assert.True((string)result["EXEC_RESULT"] == "Y", (string)result["ERROR_MSG"]);
+            Assert.Equal("box of 12", await Scalar("SELECT PACK_NAME FROM pack WHERE PACK_ID = @pack", ("@pack", pack)));
+            Assert.Equal(30m, Convert.ToDecimal(await Scalar("SELECT SHELF_LIFE_DAYS FROM sku_rule WHERE OWNER_ID = @owner AND SKU_ID = @sku", ("@owner", owner), ("@sku", sku))));
+        }
+
         [Fact]
         public async Task M3_sku_class_is_saved_under_its_parent_and_refused_as_its_own_parent()
         {
