@@ -76,6 +76,7 @@ namespace SCM.WMS7.Service
                 }
                 catch (Exception ex)
                 {
+                    Quantum.FrameWorkCore.Log.LogEx.LogError(ex.ToString());
                 }
             });
             s.Start();
