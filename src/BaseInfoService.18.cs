@@ -419,7 +419,7 @@ namespace SCM.WMS7.Service
 
                                 // A carton with one SKU and one pack/UOM gets its count in pack
                                 // units. Example: 24 units packed at 12 per pack gives 2. A zero
-                                // or null PACK_QTY throws a divide-by-zero error.
+                                // or null PACK_QTY counts as 1 unit per pack.
                                 if (isSKUPackCoustant && isSKUSPackUOMCoustant)
                                 {
                                     var skuClass = spDetailList.First();
@@ -433,7 +433,7 @@ namespace SCM.WMS7.Service
                                         ITEM_GID = order.OWNER_ID,
                                         ITEM_NAME = skuClass.SKU_NAME,
                                         ITEM_ID = skuClass.SKU_ID,
-                                        ORL_COUNT = spDetailList.Sum(n=>n.PACKING_QTY.GetValueOrDefault()/n.PACK_QTY.GetValueOrDefault()),
+                                        ORL_COUNT = spDetailList.Sum(n=>n.PACK_QTY.GetValueOrDefault()==decimal.Zero ? n.PACKING_QTY.GetValueOrDefault() : n.PACKING_QTY.GetValueOrDefault()/n.PACK_QTY.GetValueOrDefault()),
                                         
                                     }
                                 };
@@ -525,14 +525,14 @@ namespace SCM.WMS7.Service
                                         lineItem.WEIGHT = skuInfo.GROSS_WGT.GetValueOrDefault();
                                         lineItem.WEIGHT_UOM = grossCodes.GetDetailName(skuInfo.GROSS_WGT_UOM);
 
-                                        // Line totals are the unit values times ORL_COUNT. When
-                                        // that count is in pack units, the result is per-unit
-                                        // value times pack count.
-                                        lineItem.OLI_VOLUME = skuInfo.VOLUME.GetValueOrDefault() * lineItem.ORL_COUNT;
+                                        // Line totals are the unit values times the base-unit
+                                        // quantity of this SKU packed in the carton.
+                                        var baseQty = spList.Where(n => n.CARTON_NO == orderLine.PACKAGE_REMARK && n.SKU_ID == lineItem.ITEM_ID).Sum(n => n.PACKING_QTY.GetValueOrDefault());
+                                        lineItem.OLI_VOLUME = skuInfo.VOLUME.GetValueOrDefault() * baseQty;
                                         lineItem.OLI_VOLUME_UOM = volumesCodes.GetDetailName(skuInfo.VOLUME_UOM);
-                                        lineItem.OLI_NET_WEIGHT = skuInfo.NET_WGT.GetValueOrDefault() * lineItem.ORL_COUNT;
+                                        lineItem.OLI_NET_WEIGHT = skuInfo.NET_WGT.GetValueOrDefault() * baseQty;
                                         lineItem.OLI_NET_WEIGHT_UOM = grossCodes.GetDetailName(skuInfo.NET_WGT_UOM);
-                                        lineItem.OLI_WEIGHT = skuInfo.GROSS_WGT.GetValueOrDefault() * lineItem.ORL_COUNT;
+                                        lineItem.OLI_WEIGHT = skuInfo.GROSS_WGT.GetValueOrDefault() * baseQty;
                                         lineItem.OLI_WEIGHT_UOM = grossCodes.GetDetailName(skuInfo.GROSS_WGT_UOM);
                                     }
                                 }
