@@ -388,9 +388,14 @@ namespace SCM.WMS7.Service
                     }
 
                     // Holds are released smallest-first.
+                    decimal remainQty = unHoldQty;
                     foreach (var item in key.Value.OrderBy(p => p.HOLD_QTY))
                     {
-                        invInfoService.ExecutePartialUnHoldById(item.HOLD_ID, item.UNHOLD_QTY.Value, "", "", "");
+                        if (remainQty <= 0) break;
+                        decimal releaseQty = Math.Min(remainQty, item.HOLD_QTY.GetValueOrDefault());
+                        if (releaseQty <= 0) continue;
+                        invInfoService.ExecutePartialUnHoldById(item.HOLD_ID, releaseQty, "", "", "");
+                        remainQty -= releaseQty;
                     }
                 }
 
