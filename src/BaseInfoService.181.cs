@@ -49,10 +49,9 @@ namespace SCM.WMS7.Service
             var shippingContainerRepository = unity.Resolve<CrudRepository<shipping_container>>();
             var waveService = unity.Resolve<WaveStockupService>();
             var existingContainers = shippingContainerRepository.GetByQuery(c => containerIds.Contains(c.SHIPPING_CONTAINER_ID), true);
-            // When every distinct box code already has a container, the list is returned here.
-            // Priority and transport type are then refreshed only in calls that also create at
-            // least one container.
-            if (existingContainers.Count >= containerIds.Count())
+            // When there are no box codes, the list is returned here.
+            // Otherwise existing containers are refreshed and missing ones are created below.
+            if (containerIds.Count == 0)
             {
                 return existingContainers;
             }
