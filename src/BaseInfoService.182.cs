@@ -107,13 +107,19 @@ namespace SCM.WMS7.Service
                 // line's remaining quantity in turn. For example, lines with 5 and 10 still open
                 // and a decline of 8 give 5 on the first line and 3 on the second. The inner loop
                 // restarts at the first line for every decline, so a second decline is also
-                // offered the first line again.
+                // offered the first line again, less what earlier declines already took from it.
                 foreach (var toDecline in declines)
                 {
                     foreach (var detail in details)
                     {
-                        // Every line visited gets an entry, even when its remaining quantity is
-                        // zero, so a line can receive an entry of 0.
+                        // This is the quantity still open on the line (expected minus already
+                        // rejected minus what earlier declines here took), not the quantity already declined.
+                        var declined = detail.EXPECTED_QTY - detail.REJECTED_QTY - toDeclineDtos.Where(n => n.LineId == detail.LINE_ID).Sum(n => n.Qty);
+                        // A line that earlier declines already took in full gets no entry.
+                        if (declined <= 0)
+                        {
+                            continue;
+                        }
                         var toDeclineItem = new ReceiptDetailDeclineDTO
                         {
                             LineId = detail.LINE_ID,
@@ -122,9 +128,6 @@ namespace SCM.WMS7.Service
                             Remark = toDecline.Remark
                         };
                         toDeclineDtos.Add(toDeclineItem);
-                        // This is the quantity still open on the line (expected minus already
-                        // rejected), not the quantity already declined.
-                        var declined = detail.EXPECTED_QTY - detail.REJECTED_QTY;
                         if (toDecline.Qty > declined)
                         {
                             toDeclineItem.Qty = declined;
@@ -187,11 +190,11 @@ namespace SCM.WMS7.Service
                 var crudContext = unity.Resolve<CrudRepositoryBase>();
                 try
                 {
-                    // Every QC row is sent the full total declined across all lines, not the share
-                    // declined on its own line.
+                    // Every QC row is sent the quantity declined on its own line.
                     var qty = totalDeclineQty;
                     foreach (var detail in details)
                     {
+                        qty = toDeclineDtos.Where(n => n.LineId == detail.LINE_ID).Sum(n => n.Qty);
                         // The QC notification runs after the lock is released and the transaction
                         // is committed. Any failure here is swallowed, so a notification error
                         // never undoes or fails the decline.
