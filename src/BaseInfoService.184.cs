@@ -149,9 +149,9 @@ namespace SCM.WMS7.Service
                 Detail = packDetailSkuList.Where(r => r.SHIPPING_PACKING_ID == l.SHIPPING_PACKING_ID && r.CARTON_NO == l.CARTON_NO).Select(r =>
                 {
                     var sku = skus.FirstOrDefault(a => a.OWNER_ID == r.OWNER_ID && a.SKU_ID == r.SKU_ID);
-                    // Order detail is matched on owner and SKU only, not on the order, so the
-                    // first row for that SKU among the loaded orders supplies the unit price.
-                    var orderDetail = orderDetails.FirstOrDefault(a => a.OWNER_ID == r.OWNER_ID && a.SKU_ID == r.SKU_ID);
+                    // Order detail is matched on the carton's order, owner and SKU, so the unit
+                    // price comes from that order's own detail row.
+                    var orderDetail = orderDetails.FirstOrDefault(a => a.SHIPPING_ORDER_ID == l.SHIPPING_ORDER_ID && a.OWNER_ID == r.OWNER_ID && a.SKU_ID == r.SKU_ID);
                     return new SkuDetail
                     {
                         So_Id = orders.FirstOrDefault(a => a.SHIPPING_ORDER_ID == l.SHIPPING_ORDER_ID)?.SO_ID,
