@@ -148,7 +148,7 @@ namespace SCM.WMS7.Service
                 var afferentorderTypeList = order_Type.Split(',').ToList();
                 orderTypeList = orderTypeList.Where(o => afferentorderTypeList.Contains(o)).ToList();
             }
-            ownerIdList = ownerOpSettingList.Select(oo => oo.OWNER_ID).ToList();
+            ownerIdList = ownerIdList.Where(o => ownerOpSettingList.Any(oo => oo.OWNER_ID == o)).ToList();
             // Only locations with status 10 form the pool. If the pool is empty, the method
             // returns and orderIDList is left as the caller passed it.
             var op_SettingList = _location_convergeRepository.GetByQuery(l => l.LOC_CONVERGE_STATUS == 10);
