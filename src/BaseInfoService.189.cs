@@ -65,6 +65,10 @@ namespace SCM.WMS7.Service
                 {
                     shippingOrderids = shippingOrderids.Union(querywaveshippingOrderids).ToList();
                 }
+                else
+                {
+                    return new List<ShippingOrderQueryDTO>();
+                }
                 queryparameters.QueryModel.Items.Remove(querywaveid);
             }
             var querysku = queryparameters.QueryModel.Items.FirstOrDefault(f => f.Field == "SKU_ID");
@@ -89,11 +93,14 @@ namespace SCM.WMS7.Service
                     //这里判断是否为条码，是则转换为货品ID
                     execskuids.AddRange(CommonMethod.GetSkuIDBySkuBarcode(ownerid,f,wh));
                 });
+                // When nothing converts (no owner given), the typed values are taken as product ids.
+                if (execskuids.Count == 0) execskuids = skuids;
               
                 var queryskuids = detailRepository.GetByQuery(q => execskuids.Contains(q.SKU_ID),true).Select(s => { return s.SHIPPING_ORDER_ID; }).Distinct().ToArray();
-                if (queryskuids != null && queryskuids.Length > 0)
+                shippingOrderids = querywaveid != null ? shippingOrderids.Intersect(queryskuids).ToList() : queryskuids.ToList();
+                if (shippingOrderids.Count == 0)
                 {
-                    shippingOrderids = shippingOrderids.Union(queryskuids).ToList();
+                    return new List<ShippingOrderQueryDTO>();
                 }
                 queryparameters.QueryModel.Items.Remove(querysku);
             }
@@ -127,7 +134,9 @@ namespace SCM.WMS7.Service
                                 }
                             }
                             if (queryshippingids != null) {
-                                shippingOrderids = shippingOrderids.Union(queryshippingids).ToList();
+                                shippingOrderids = shippingOrderids.Intersect(queryshippingids).ToList();
+                                if (shippingOrderids.Count == 0)
+                                    return new List<ShippingOrderQueryDTO>();
                                 efShippingOrderids.Value = shippingOrderids;
                             }
                         }
@@ -210,6 +219,10 @@ namespace SCM.WMS7.Service
                     if (queryshippingids != null && queryshippingids.Length > 0)
                     {
                         queryparameters.QueryModel.Items.Add(new ConditionItem("SHIPPING_ORDER_ID", QueryMethod.In, queryshippingids));
+                    }
+                    else
+                    {
+                        return new List<ShippingOrderDetailQueryDTO>();
                     }
                     queryparameters.QueryModel.Items.Remove(querywaveid);
                 }
