@@ -200,7 +200,7 @@ namespace SCM.WMS7.Service
                             decimal remainQty = decimal.Parse(qty);
                             var newGuids = new List<string>();
                             // Pick details are consumed in list order until qty is covered. For
-                            // example, with picks of 3 and 5 and qty 4, the first pick is copied
+                            // example, with picks of 3 and 5 and qty 4, the first pick is moved
                             // whole (3) and the second is split into a new pick of 1, leaving 4 on
                             // the original.
                             foreach (var pick in pick_details)
@@ -211,15 +211,17 @@ namespace SCM.WMS7.Service
                                     newPick.GUID = Guid.NewGuid().ToString("N");
                                     newPick.LINE_ID = newLineId;
                                     newPick.TO_LOC = toLoc.Trim();
-                                    // A pick smaller than the remaining quantity is copied to the
+                                    // A pick smaller than the remaining quantity is moved to the
                                     // new line in full.
                                     if (pick.MOVE_QTY < remainQty)
                                     {
-                                        // The copied pick's original row is left unchanged; only
+                                        // The whole pick row is repointed to the new line; only
                                         // the last, partially used pick has its quantity reduced.
                                         remainQty -= CommonMethod.GetDecValue(pick.MOVE_QTY);
-                                        _inv_move_pick_detailCrud.Insert(newPick);
-                                        newGuids.Add(newPick.GUID);
+                                        pick.LINE_ID = newLineId;
+                                        pick.TO_LOC = toLoc.Trim();
+                                        _inv_move_pick_detailCrud.Update(pick);
+                                        newGuids.Add(pick.GUID);
                                     }
                                     else
                                     {

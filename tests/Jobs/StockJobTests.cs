@@ -222,6 +222,40 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(3m, OnLoc(goods.Sku, goods.Loc));
         }
 
+        /// <summary>
+        /// BaseInfoService.ExecCancelOrderPutaway sends part of an allocated move line to another location: that part goes onto a new
+        /// line, takes picks of its quantity and is confirmed there; the line keeps picks of only what it still moves.
+        /// </summary>
+        [Fact]
+        public async Task N2_part_of_an_allocated_move_line_sent_elsewhere_takes_its_picks_along_and_the_line_keeps_picks_of_the_rest()
+        {
+            NumberRule("INV_MOVE", "MV");
+            await SysCodes(host.Client, "MoveStatus", 10, 20, 30, 40, 50, 60, 70, 150);
+            var goods = NewGoodsOfTwo(palletized: false);
+            var receiptId = await Arrived(host.Client, goods);
+            Assert.All((JArray)await Post(host.Client, "ReceiptReceivingAppService/AutoReceivingAsPossible", new { receiptId }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            var stock = Rows("SELECT LOT, KEY_LOT, LPN_ID, CASE_ID FROM inv_lot_loc_lpn_case WHERE SKU_ID = @s", new { s = goods.Sku }).Single();
+            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/SaveInvMove", new { InvModelDto = new { OWNER_ID = goods.Owner, SKU_OWNER_ID = goods.Owner, MOVE_TYPE_SC = "Normal" } });
+            var moveId = (string)Scalar("SELECT MOVE_ID FROM inv_move WHERE OWNER_ID = @o", new { o = goods.Owner });
+            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/SaveInvMoveInfo", new
+            {
+                operation = "New", allocation = "N",
+                invMoveDetailList = new[] { new { MOVE_ID = moveId, OWNER_ID = goods.Owner, SKU_OWNER_ID = goods.Owner, SKU_ID = goods.Sku, PACK_ID = goods.Pack, LOC = goods.Dock, LPN_ID = stock["LPN_ID"], CASE_ID = stock["CASE_ID"], LOT = stock["LOT"], KEY_LOT = stock["KEY_LOT"], MOVE_QTY = 4, TO_LOC = goods.Loc } }
+            });
+            // The line of 4 is allocated from picks of 1, 1 and 2.
+            var allocated = Assert.Single((JArray)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/ManualAllocate", new { moveid = moveId, lineid = "1",
+                pickList = new[] { 1m, 1m, 2m }.Select(q => new { OWNER_ID = goods.Owner, SKU_ID = goods.Sku, LOT = stock["LOT"], LOC = goods.Dock, LPN_ID = stock["LPN_ID"], CASE_ID = stock["CASE_ID"], ALLOCATED_QTY = q }) }));
+            Assert.True((string)allocated["IS_OK"] == "Y", (string)allocated["ERROR_MSG"]);
+            var other = NewGoods().Loc;
+
+            var result = JObject.Parse((string)await Post(host.Client, "BaseInfoService/ExecCancelOrderPutaway", new { moveId, lineId = "1", skuId = goods.Sku, toLoc = other, qty = "3" }));
+
+            Assert.True((string)result["EXEC_RESULT"] == "Y", (string)result["ERROR_MSG"]);
+            Assert.Equal(new[] { (1m, 1m), (2m, 3m) }, Rows("SELECT LINE_ID, MOVE_QTY FROM inv_move_detail WHERE MOVE_ID = @moveId ORDER BY LINE_ID", new { moveId }).Select(l => (Dec(l["LINE_ID"]), Dec(l["MOVE_QTY"]))));
+            Assert.Equal(new[] { (1m, 1m), (2m, 3m) }, Rows("SELECT LINE_ID, SUM(MOVE_QTY) AS QTY FROM inv_move_pick_detail WHERE MOVE_ID = @moveId GROUP BY LINE_ID ORDER BY LINE_ID", new { moveId }).Select(l => (Dec(l["LINE_ID"]), Dec(l["QTY"]))));
+            Assert.Equal((3m, 1m), (OnLoc(goods.Sku, other), OnLoc(goods.Sku, goods.Dock)));
+        }
+
         [Fact]
         public async Task N8_a_standard_template_previews_and_makes_a_task_for_each_of_two_skus_below_their_pick_face_minimum_and_they_are_confirmed_onto_it_in_full_and_short()
         {
