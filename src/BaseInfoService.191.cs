@@ -116,6 +116,7 @@ namespace SCM.WMS7.Service
                 // lines stay in place.
                 try
                 {
+                    res = new List<SyncResult>();
                     var crs_move_pk_details = worker.CR(_inv_move_pick_detailCrud).GetQueryableByQuery(s => s.MOVE_ID == moveId && s.LINE_ID== moveDetail.LINE_ID).ToList();
 
                     // With no line number every status-20 line is moved whole and the quantity is
@@ -147,6 +148,7 @@ namespace SCM.WMS7.Service
                         crs_move_pk_details.ForEach(m =>
                         {
                             m.TO_LOC = toLoc.Trim();
+                            _inv_move_pick_detailCrud.Update(m);
                         });
 
                         // The bin change is committed before DetailConfirm runs, so the
@@ -217,9 +219,9 @@ namespace SCM.WMS7.Service
                         List<string> alc_pd_guids = new List<string>();
                         // The pick records of the original line are walked in the order they were
                         // read, until the split quantity is used up. Picks smaller than what
-                        // remains are copied whole onto the new line. The pick that reaches the
-                        // remainder is split. For example, picks of 3 and 5 with qty 4 give a copy
-                        // of 3, then a copy of 1, and the second pick drops to 4.
+                        // remains are moved whole onto the new line. The pick that reaches the
+                        // remainder is split. For example, picks of 3 and 5 with qty 4 move the
+                        // 3, then copy 1, and the second pick drops to 4.
                         foreach (var item in crs_move_pk_details)
                         {
                             inv_move_pick_detail alloc_det = new inv_move_pick_detail();
@@ -228,17 +230,16 @@ namespace SCM.WMS7.Service
                                 if (item.MOVE_QTY < alc_qty)
                                 {
                                     //关系数量大于分配明细数量 新增推荐数据，并调整操作数
-                                    alloc_det = item.MapData(new inv_move_pick_detail());
-                                    alloc_det.GUID = Guid.NewGuid().ToString("N");
-                                    alloc_det.LINE_ID = _lineId;
-                                    alloc_det.TO_LOC = toLoc.Trim();
+                                    // The whole pick record is repointed to the new line.
+                                    item.LINE_ID = _lineId;
+                                    item.TO_LOC = toLoc.Trim();
                                     // GetDecValue turns a null pick quantity into a number, so the
                                     // remainder can be reduced.
                                     alc_qty -= item.MOVE_QTY.GetDecValue();
 
-                                    _inv_move_pick_detailCrud.Insert(alloc_det);
+                                    _inv_move_pick_detailCrud.Update(item);
 
-                                    alc_pd_guids.Add(alloc_det.GUID);
+                                    alc_pd_guids.Add(item.GUID);
 
                                 }
                                 else
@@ -292,11 +293,12 @@ namespace SCM.WMS7.Service
                             EXEC_RESULT = "N",
                             ERROR_MSG = C.R($"moveId:{moveDetail.MOVE_ID},LINE_ID:{moveDetail.LINE_ID}没有可取消上架的数据")
                         });
+                        continue;
                     }
 
 
-                    // The result comes from the latest DetailConfirm output held in res. When no
-                    // confirmation ran on this pass, res still holds the value it had before.
+                    // The result comes from the DetailConfirm output held in res for this line. When no
+                    // confirmation ran on this pass, res is empty.
                     if (res.FirstOrDefault(f => f.IS_OK == "N") == null)
                     {
                         _Res.Add(new WebApiResult
