@@ -95,6 +95,10 @@ namespace SCM.WMS7.Service
             if (string.IsNullOrEmpty(putawayInfo.Receipt_Id) && !string.IsNullOrEmpty(putawayInfo.External_Id))
             {
                 putawayInfo.Receipt_Id = _inboundInfoService.GetIdByExtID(unitycontainer, putawayInfo.External_Id).FirstOrDefault();
+                if (string.IsNullOrEmpty(putawayInfo.Receipt_Id))
+                {
+                    return null;
+                }
             }
             if (putawayInfo.ReceiptIds != null)
             {
@@ -266,13 +270,13 @@ namespace SCM.WMS7.Service
                 }
                 else
                 {
-                    // Rows that share lot, location, pallet and case are merged into one, so the
+                    // Rows of one receipt that share lot, location, pallet and case are merged into one, so the
                     // task generator sees one line per combination. Example: two rows with
                     // received 3 and 5 on the same key become a single row with received 8.
-                    var keyidlist = putawaydetaillist.Select(inv => inv.LOT + inv.LOC + inv.LPN_ID + inv.CASE_ID).Distinct().ToList();
+                    var keyidlist = putawaydetaillist.Select(inv => inv.RECEIPT_ID + "|" + inv.LOT + inv.LOC + inv.LPN_ID + inv.CASE_ID).Distinct().ToList();
                     for (int i = 0; i < keyidlist.Count; i++)
                     {
-                        var tmpinv = putawaydetaillist.Where(w => (w.LOT + w.LOC + w.LPN_ID + w.CASE_ID) == keyidlist[i]).ToList();
+                        var tmpinv = putawaydetaillist.Where(w => (w.RECEIPT_ID + "|" + w.LOT + w.LOC + w.LPN_ID + w.CASE_ID) == keyidlist[i]).ToList();
                         var sysp = tmpinv.FirstOrDefault();
                         // The first row of each group is reused as the merged row, and its
                         // received and putaway quantities are overwritten with the group totals.
