@@ -242,9 +242,8 @@ namespace SCM.WMS7.Service
             List<putaway_task_detail> items;
             if (!isAssign)
             {
-                parame.QueryModel.Items.Add(new ConditionItem { Field = "PT_STATUS_SC", Method = QueryMethod.In, Value = new int[] { PutawayStatus.Complete, PutawayStatus.Closed } });
                 var resultsTask = _unitofWork.DataContext.putaway_detail.AsNoTracking().Where(parame.QueryModel, "")
-                    .Where(w => w.RECEIVED_QTY > w.PUTAWAY_QTY).ToList();
+                    .Where(w => w.RECEIVED_QTY > w.PUTAWAY_QTY && w.PT_STATUS_SC != PutawayStatus.Complete && w.PT_STATUS_SC != PutawayStatus.Closed).ToList();
                 if (plotdateExp != null)
                 {
                     resultsTask = resultsTask.Where(plotdateExp.Compile()).ToList();
@@ -325,7 +324,7 @@ namespace SCM.WMS7.Service
                         itemResult.ERROR_MSG = C.R("WebApiService_000063");//上架数不能大于可用收货数！
                         return itemResult;
                     }
-                    decimal reworkqty = Convert.ToDecimal(putawayqty);
+                    decimal reworkqty = string.IsNullOrEmpty(putawayqty) ? decimal.Zero : Convert.ToDecimal(putawayqty);
                     if (reworkqty == decimal.Zero) { reworkqty = putawayqtydecimal; }//未传上架数量，默认以可用收货数进行上架 
                     List<putaway_task_detail> longList = new List<putaway_task_detail>();
                     foreach (var item in resultsTask)
@@ -405,7 +404,7 @@ namespace SCM.WMS7.Service
             if (items != null && items.Count > 0)
             {
                 var putawayqtydecimal = items.Sum(s => s.PUTAWAY_QTY).Value;
-                decimal reworkqty = Convert.ToDecimal(putawayqty);
+                decimal reworkqty = string.IsNullOrEmpty(putawayqty) ? decimal.Zero : Convert.ToDecimal(putawayqty);
                 if (!string.IsNullOrEmpty(putawayqty) && Convert.ToDecimal(putawayqty) > putawayqtydecimal)
                 {
                     itemResult.ID = "";

@@ -409,6 +409,28 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(30, Convert.ToInt32(Scalar("SELECT PROCESS_STATUS FROM receipt_process_list WHERE RECEIPT_ID = @receiptId AND EXECUTE_RPSTEP_SC = 60", new { receiptId })));
         }
 
+        /// <summary>
+        /// BaseInfoService.PutawayConfirmNew, the RF putaway confirm, confirms the open putaway task of the pallet scanned on the
+        /// location it is put on (no quantity: the whole task); the other pallets' tasks stay open, and more than a pallet's task is refused.
+        /// </summary>
+        [Fact]
+        public async Task I7_an_rf_putaway_confirm_of_a_pallet_confirms_its_open_task_and_leaves_the_other_pallets_open()
+        {
+            var goods = NewGoodsOfTwo();
+            PutawayRule(goods);
+            var receiptId = await ReceiveOnPallets(host.Client, goods);
+            Assert.True((string)Assert.Single((JArray)await Post(host.Client, "ReceiptPutawayAppService/AutoPutawayAsPossible", new { receiptId }))["IS_OK"] == "Y");
+            var pallets = Rows("SELECT LPN_ID FROM putaway_task_detail WHERE RECEIPT_ID = @receiptId ORDER BY SKU_ID, LPN_ID", new { receiptId }).Select(t => (string)t["LPN_ID"]).ToArray();
+            object Confirm(string lpn, string qty) => new { receiptId, lpnId = lpn, ownerId = goods.Owner, actualptLoc = goods.Loc, putawayqty = qty };
+
+            var confirmed = await Post(host.Client, "BaseInfoService/PutawayConfirmNew", Confirm(pallets[0], ""));
+
+            Assert.True((string)confirmed["EXEC_RESULT"] == "Y", (string)confirmed["ERROR_MSG"]);
+            Assert.Equal(new[] { 30, 20, 20, 20 }, pallets.Select(p => Convert.ToInt32(Scalar("SELECT PT_STATUS_SC FROM putaway_task_detail WHERE RECEIPT_ID = @receiptId AND LPN_ID = @p", new { receiptId, p }))));
+            var refused = await Post(host.Client, "BaseInfoService/PutawayConfirmNew", Confirm(pallets[1], "9"));
+            Assert.Equal(("N", "WebApiService_000064"), ((string)refused["EXEC_RESULT"], (string)refused["ERROR_MSG"]));
+        }
+
         [Fact]
         public async Task I7_putaway_tasks_created_for_the_whole_receipt_go_to_the_rules_location_and_are_confirmed_there()
         {
