@@ -286,9 +286,10 @@ namespace SCM.WMS7.Service
                 }
                 catch (Exception ex)
                 {
-                    // The catch block discards staged changes and records the message. Execution
-                    // continues, so status update and follow-up still run.
+                    // The catch block discards staged changes, drops the collected history rows
+                    // and records the message. Execution continues, so the status update still runs.
                     _unitofWork2.Reset();
+                    Himodels.Clear();
                     lists.Add(new SyncResult() { IS_OK = "N", ERROR_MSG = ex.Message });
 
                 }
