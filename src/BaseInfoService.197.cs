@@ -80,7 +80,7 @@ namespace SCM.WMS7.Service
                     var updateModel = CommonMethod.MapData(info, new qc_detail());
                     // "N" fails every line and any other value passes every line. For example,
                     // with expected 10 and skipped 2, a fail gives good 0 and damage 8. A pass
-                    // with damage 3 already recorded gives good 5 and damage 0.
+                    // with damage 3 already recorded gives good 5 and keeps damage 3.
                     if (qcresult == "N")
                     {
                         updateModel.GOOD_QTY = 0;
@@ -89,10 +89,8 @@ namespace SCM.WMS7.Service
                     }
                     else
                     {
-                        // This must run before DAMAGE_QTY is zeroed, because it reads the recorded
-                        // damage.
+                        // The recorded damage is kept; the rest of the line passes as good.
                         updateModel.GOOD_QTY = updateModel.EXPECTED_QTY - updateModel.QC_SKIP_QTY - updateModel.DAMAGE_QTY;
-                        updateModel.DAMAGE_QTY = 0;
                     }
                     
                     List<qc_detail_history> moveQcPutAway = null;
