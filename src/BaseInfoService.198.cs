@@ -111,7 +111,7 @@ namespace SCM.WMS7.Service
             QcList = QcList.Where(where.Compile()).ToList();
             List<string> lotList = new List<string>();
             string skuID = "";
-            if (!string.IsNullOrEmpty(skuid))
+            if (!string.IsNullOrEmpty(skuid) && QcList.Count > 0)
             {
                 // The item value is resolved through the check's owner, taken from the first
                 // remaining line, so this step needs at least one line left after the pallet and
@@ -130,9 +130,9 @@ namespace SCM.WMS7.Service
                         return JsonConvert.JsonSerializer(result, false);
                     }
                 }
-                // Lines are kept only if their lot is in lotList, so when no lot model was applied
-                // lotList stays empty and this removes every line.
-                if (QcList.Count > 0)
+                // Lines are narrowed to the item, and further to lotList when a lot model was applied.
+                QcList = QcList.Where(where.Compile()).ToList();
+                if (lotList.Count > 0)
                     QcList = QcList.Where(w => lotList.Contains(w.LOT)).ToList();
 
             }
@@ -143,15 +143,14 @@ namespace SCM.WMS7.Service
                 QcList = QcList.Where(w => w.LINE_ID == decimal.Parse(lineid)).ToList();
             }
             // Completing a check overrides the quantities sent in: a pass makes good equal to the
-            // total QC quantity minus the given damage, and a fail books the whole QC quantity as
+            // open QC quantity minus the given damage, and a fail books the whole QC quantity as
             // damaged.
             if (iscompleteqc != null && iscompleteqc.Equals("Y"))
             {
                 if (qcresult != null && qcresult.Equals("Y"))
                 {
-                   // This uses the full QC quantity, not the open remainder, so it is rejected by
-                   // the open-quantity check below whenever part of a line was already confirmed.
-                   var QCQTY= QcList.Sum(s=>s.QC_QTY);
+                   // This uses the open remainder, not the full QC quantity.
+                   var QCQTY= QcList.Sum(s => s.QC_QTY - s.GOOD_QTY - s.DAMAGE_QTY);
 
                     goodqty = (QCQTY.Value-Convert.ToDecimal(damageqty)).ToString();
                 }
@@ -180,11 +179,13 @@ namespace SCM.WMS7.Service
                     return JsonConvert.JsonSerializer(result, false);
                 }
                 IDbContextTransaction transaction = _WmsUnity.DataContext.Database.BeginTransaction(IsolationLevel.ReadCommitted);
+                bool committed = false;
                 
                 try
                  {
                      decimal goodQty = Convert.ToDecimal(string.IsNullOrEmpty(goodqty) ? "0" : goodqty);
                      decimal damaQty = Convert.ToDecimal(string.IsNullOrEmpty(damageqty) ? "0" : damageqty);
+                     bool qtyGiven = goodQty > 0m || damaQty > 0;
                    
                      // Lines are filled in list order: the good quantity is spread over lines
                      // first, and damage is applied only once the good quantity is fully placed.
@@ -195,9 +196,8 @@ namespace SCM.WMS7.Service
                          // Work on a mapped copy so the entity in QcList is not changed directly;
                          // only the copy is passed on to confirmation.
                          qc_detail detailqc = CommonMethod.MapData<qc_detail, qc_detail>(qc, new qc_detail());
-                         // When both requested quantities are zero, for example after an earlier
-                         // line used them up or when none were given, every remaining line is
-                         // confirmed as fully good.
+                         // When no quantities were given, every line is confirmed as fully good;
+                         // once given quantities are used up, the remaining lines are skipped.
                          if (goodQty > 0m || damaQty > 0)
                          {
                              if (goodQty > 0m)
@@ -233,6 +233,10 @@ namespace SCM.WMS7.Service
                          }
                          else
                          {
+                             if (qtyGiven)
+                             {
+                                 continue;
+                             }
                              detailqc.GOOD_QTY = detailqc.GOOD_QTY + CommonMethod.GetDecReduce(detailqc.QC_QTY, detailqc.GOOD_QTY, detailqc.DAMAGE_QTY);
                          }
 
@@ -256,6 +260,7 @@ namespace SCM.WMS7.Service
                     _WmsUnity.Commit();
 
                     transaction.Commit();
+                    committed = true;
 
                     // The status update and put-away hand-off run after commit, so a failure in
                     // them is reported as an error even though the quantities are already stored.
@@ -269,7 +274,10 @@ namespace SCM.WMS7.Service
                 }
                 catch (Exception ex)
                 {
-                    transaction.Rollback();
+                    if (!committed)
+                    {
+                        transaction.Rollback();
+                    }
                     syncResult.Add(new SyncResult() { IS_OK = "N", ERROR_MSG = ex.Message });
                 }
                 finally
