@@ -205,7 +205,7 @@ namespace SCM.WMS7.Service
                                 detailModel.QCD_REMARK = historyDetail.DAMAGE_REASON_SC + ",";
 
                                 // QCD_QTY grows before the check below, so the comparison uses the
-                                // quantity still left after this row.
+                                // quantity that was left before these rows.
                                 detailModel.QCD_QTY = detailModel.QCD_QTY + historyDetail.QC_QTY;
                                 detailModel.DAMAGE_QTY = detailModel.DAMAGE_QTY + historyDetail.QC_QTY;
                                 // targetReceiptDto is null when the receipt line was not loaded,
@@ -213,7 +213,7 @@ namespace SCM.WMS7.Service
                                 targetReceiptDto.REJECTED_QTY = targetReceiptDto.REJECTED_QTY + historyDetail.QC_QTY;
                                 if ("物流" == historyDetail.UDF1)
                                 {
-                                    if (qtySum == receiptQty - detailModel.QCD_QTY)
+                                    if (qtySum == validQty)
                                     {
                                         detailModel.QC_STATUS_SC = QcStatus.Complete;
                                         // continue keeps the Complete status. Falling through
