@@ -335,6 +335,7 @@ namespace SCM.WMS7.Service
                         if (!repo.GetQueryableByQuery<passage>(x => x.PASSAGE_ID == item.PASSAGE).Any())
                         {
                             failReturnList.Add(new List<object>() { item, C.R("巷道不存在") });
+                            continue;
                         }
                     }
                     // Each zone ID is looked up at most once per import. A missing zone is created

@@ -405,6 +405,25 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task M7_an_import_of_two_locations_stores_the_one_in_a_known_passage_and_refuses_the_other()
+        {
+            var client = host.Client;
+            var (zone, known, unknown) = (Key("ZN"), Key("LC"), Key("LC"));
+            var passage = Math.Abs(Guid.NewGuid().GetHashCode()) % 100000 + 1;
+            await client.Post("PassageService/Create", new { editDto = new { PASSAGE_ID = passage, PASSAGE_NAME = "aisle " + passage, STATUS = "OK" } });
+            var failed = (JArray)await client.Post("BaseInfoService/SaveLocationInfo", new
+            {
+                operation = "",
+                objectList = new[] { (loc: known, passage), (loc: unknown, passage: passage + 100000) }.Select(l => new Dictionary<string, object>
+                {
+                    ["$type"] = "LocationEditDTO", ["LOC"] = l.loc, ["ZONE_ID"] = zone, ["LOC_TEMPLATE_ID"] = "T1", ["IS_ACTIVE"] = "Y", ["PASSAGE"] = l.passage
+                })
+            });
+            Assert.Equal(unknown, (string)Assert.Single(failed)[0]["LOC"]);
+            Assert.Equal(new[] { known + "|" + passage }, await Rows("SELECT LOC, PASSAGE FROM location WHERE ZONE_ID = @zone", ("@zone", zone)));
+        }
+
+        [Fact]
         public async Task M7_an_import_of_two_pick_routes_keeps_their_containers_and_one_is_deleted_by_its_id()
         {
             var client = host.Client;
