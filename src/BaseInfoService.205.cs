@@ -103,16 +103,16 @@ namespace SCM.WMS7.Service
                 {
                     foreach (var osiitem in stockdetail)
                     {
-                        // Matches pick rows on order and line only, not on LOC. When two stock-up
-                        // records share an order and line, each has the same whole allocation
-                        // subtracted.
+                        // Matches pick rows on order, line and LOC, so stock-up records sharing an
+                        // order and line each have only their own location's allocation subtracted.
                         var pickitem = pickDetils.Where(w =>
                             w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID &&
-                            w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID);
+                            w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID &&
+                            w.LOC == osiitem.LOC);
                         if (pickitem != null && pickitem.ToList().Count > 0)
                         {
                             // Subtracts from STOCKUP_QTY the sum of ALLOCATED_QTY over pick rows
-                            // with the same order and line. For example, a record with STOCKUP_QTY
+                            // with the same order, line and LOC. For example, a record with STOCKUP_QTY
                             // 10 and two pick rows allocating 3 and 4 is left with 3.
                             osiitem.STOCKUP_QTY = CommonMethod.GetDecReduce(osiitem.STOCKUP_QTY,
                                 pickitem.Sum(s => s.ALLOCATED_QTY));
@@ -208,11 +208,12 @@ namespace SCM.WMS7.Service
                 {
                     foreach (var osiitem in stockdetail)
                     {
-                        // Here too the match ignores LOC, even though the pick query was narrowed
-                        // to the stock-up locations.
+                        // Here too the match includes LOC, so picks at one location are not
+                        // subtracted from another.
                         var pickitem = pickDetils.Where(w =>
                             w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID &&
-                            w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID);
+                            w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID &&
+                            w.LOC == osiitem.LOC);
                         if (pickitem != null && pickitem.ToList().Count > 0)
                         {
                             osiitem.STOCKUP_QTY = CommonMethod.GetDecReduce(osiitem.STOCKUP_QTY,

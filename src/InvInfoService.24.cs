@@ -41,7 +41,7 @@ namespace SCM.WMS7.Service
 
                 foreach (var osiitem in stockdetail)
                 {
-                    var detaiitems = pickdetaildto.Where(w => w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID);
+                    var detaiitems = pickdetaildto.Where(w => w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID && w.LOC == osiitem.LOC);
                     if (detaiitems != null && detaiitems.ToList().Count > 0)
                     {
                         // Picking already allocated part of this line, so only the rest still ties

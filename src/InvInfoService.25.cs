@@ -64,11 +64,11 @@ namespace SCM.WMS7.Service
             {
                 foreach (var osiitem in stockdetail)
                 {
-                    var temppickitem = sopickdetail.Where(w => w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID);
+                    var temppickitem = sopickdetail.Where(w => w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID && w.LOC == osiitem.LOC);
                     if (temppickitem != null && temppickitem.ToList().Count > 0)
                     {
                         // Reserved quantity for a stock-up line is reduced by the total already
-                        // allocated on picks for the same order and order line, so allocated stock
+                        // allocated on picks for the same order, order line and location, so allocated stock
                         // is not counted twice.
                         osiitem.STOCKUP_QTY = CommonMethod.GetDecReduce(osiitem.STOCKUP_QTY, temppickitem.Sum(s => s.ALLOCATED_QTY));
                     }
