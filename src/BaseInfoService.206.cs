@@ -49,7 +49,7 @@ namespace SCM.WMS7.Service
             {
                 // With no SKU list and no other filter, an empty summary is returned unless a full
                 // total is asked for, so an unfiltered request does not scan all stock.
-                if (!IsTotalSum && string.IsNullOrEmpty(loc)
+                if (!IsTotalSum && string.IsNullOrEmpty(loc) && string.IsNullOrEmpty(skuName)
                     && string.IsNullOrEmpty(lpnId.GetRealString()) && string.IsNullOrEmpty(caseId.GetRealString()) && string.IsNullOrEmpty(vendor_id) && string.IsNullOrEmpty(vendor_name))
                 {
                     //如果为空，直接返回，如果IsTotalSum 为true 则汇总统计，如果查询字段都为空默认返回一行空数据
