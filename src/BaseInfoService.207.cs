@@ -101,6 +101,9 @@ namespace SCM.WMS7.Service
 
             IList<owner> owners = _repository.GetByQuery<owner>(q => ownerids.Contains(q.OWNER_ID), true, false);
 
+            // Quantity still to be moved for each request line, shared across owner groups.
+            var remainQty = datas.Distinct().ToDictionary(d => d, d => d.MOVE_QTY);
+
             // 事物创建
             IDbContextTransaction transaction = this._unitofWork.DataContext.Database.BeginTransaction(System.Data.IsolationLevel.ReadCommitted);
 
@@ -108,6 +111,9 @@ namespace SCM.WMS7.Service
             {
                 foreach (var item in ownerGroup)
                 {         
+                    // A group whose pallets earlier groups already moved in full opens no order.
+                    if (!datas.Any(d => item.Any(i => i.LPN_ID == d.LPN_ID) && remainQty[d] > 0)) continue;
+
                     // One confirmed move order per stock owner. The flag passed with it starts a
                     // new order, and its MOVE_ID is then copied onto each detail in this group.
                     service.SetData(new InvMoveEditDTO
@@ -128,9 +134,9 @@ namespace SCM.WMS7.Service
                     var invLpnIds = itemInvs.Select(s => s.LPN_ID).Distinct().ToList();
 
                     // A request line is only handled in the group whose stock holds its pallet. A
-                    // pallet that holds stock for two owners is handled in both groups with the
-                    // full quantity.
-                    var ditems = datas.Where(d => invLpnIds.Contains(d.LPN_ID)).ToList();
+                    // pallet that holds stock for two owners is handled in both groups, each taking
+                    // only what is still left of the request.
+                    var ditems = datas.Where(d => invLpnIds.Contains(d.LPN_ID) && remainQty[d] > 0).ToList();
 
                     var addDetailList = new List<InvMoveDetailEditDTO>();
 
@@ -150,7 +156,7 @@ namespace SCM.WMS7.Service
                         ditem.OWNER_ID = service.Order.OWNER_ID;
                         ditem.SKU_OWNER_ID = service.Order.SKU_OWNER_ID;
 
-                        var curqty = ditem.MOVE_QTY;
+                        var curqty = remainQty[ditem];
 
                         foreach (var t in thisinvs)
                         {
@@ -196,12 +202,14 @@ namespace SCM.WMS7.Service
 
                             addDetailList.Add(newditem);
                             // Stop once the request is covered. If every row runs out first, the
-                            // remainder is dropped without any error.
+                            // remainder is left for other owner groups and checked after them.
                             if (curqty == 0)
                             {
                                 break;
                             }
                         }
+
+                        remainQty[ditem] = curqty;
 
                     }
 
@@ -254,6 +262,12 @@ namespace SCM.WMS7.Service
                         LogEx.LogInfo($"{"WebApiService_000143:".R()}{ex.Message}");
                     }
 
+                }
+
+                if (remainQty.Any(r => r.Value > 0))
+                {
+                    var lackItem = remainQty.First(r => r.Value > 0).Key;
+                    throw new BusinessException($"{"LPN_ID".R()}:{lackItem.LPN_ID},{"未查询到可用的库存".R()}");
                 }
 
                 // Committed before queuing the lock tasks, so a failure after this point cannot
