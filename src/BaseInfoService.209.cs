@@ -117,7 +117,7 @@ namespace SCM.WMS7.Service
                     msg = C.R("WebApiService_000290(") + qty.ToString() + C.R(")WebApiService_000291");
                     break;
                 }
-                var i = 1;
+                var i = invmovelist.Count + 1;
                 foreach (var item in invQueryList)
                 {
                     if (mqty > 0)
@@ -136,10 +136,10 @@ namespace SCM.WMS7.Service
                         // named.
                         movedetail.TO_CASE_ID = string.IsNullOrEmpty(tempdeatil.tocaseid) ? item.CASE_ID : tempdeatil.tocaseid;
                         movedetail.TO_LPN_ID = string.IsNullOrEmpty(tempdeatil.tolpnid) ? item.LPN_ID : tempdeatil.tolpnid;
-                        movedetail.MOVE_ID = item.MOVE_ID;
+                        movedetail.MOVE_ID = invMoveData.MOVE_ID;
                         invmovelist.Add(movedetail);
-                        // LINE_ID restarts at 1 for every request detail, so two details in the
-                        // same call can both produce a line 1.
+                        // LINE_ID continues across request details, so each line in the same call
+                        // gets its own number.
                         movedetail.LINE_ID = i++;
                     }
                 }
@@ -290,12 +290,13 @@ namespace SCM.WMS7.Service
                                 data.ERROR_MSG = complatedstr;
                                 data.IS_OK = "N";
                                 result.Add(data);
+                                unitOfWork.Reset();
+                                continue;
                             }
 
                             #region 分配移库单库存
-                            // Allocation runs and is committed even when saving the details
-                            // returned an error message. Its own results are added to the same
-                            // list.
+                            // Allocation only runs when saving the details succeeded. Its own
+                            // results are added to the same list.
                             var ZalnolorMoveAllocates = _invInfoService.ZalnolorMoveAllocate(unity, unitOfWork, modelEdit.MOVE_ID, LocUsage);
                             result.AddRange(ZalnolorMoveAllocates);
                             unitOfWork.Commit(true);
@@ -326,6 +327,7 @@ namespace SCM.WMS7.Service
                         }
                         catch (Exception ex)
                         {
+                            unitOfWork.Reset();
                             result.Add(new SyncResult() { WH_ID = "", DATA_ID = shOrder.SHIPPING_ORDER_ID, DATA_LINE_ID = "", LOG_ID = "", IS_OK = "N", ERROR_MSG = string.Format(C.R("WebApiService_000297"), ex.Message.ToString()) });
                         }
                     }
