@@ -272,6 +272,7 @@ namespace SCM.WMS7.Service
                 {
 
                     result.Add(new List<object> { impData, e.Message });
+                    _unitofWork.Reset();
                 }
             }
             return result;
