@@ -207,6 +207,8 @@ namespace SCM.WMS7.Service
                                 r0.ERROR_MSG = errMsg;
                                 r0.IS_OK = "N";
                                 dResult.Add(r0);
+                                uow.DataContext.ChangeTracker.Clear();
+                                continue;
                             }
                             // Allocation runs only when the wave's IS_PRINT_ORDERINVOICE is "N";
                             // other waves keep the move in the state left by the completion step.
@@ -258,6 +260,7 @@ namespace SCM.WMS7.Service
                         }
                         catch (Exception efx)
                         {
+                            uow.DataContext.ChangeTracker.Clear();
                             dResult.Add(new()
                             {
                                 WH_ID = "",
