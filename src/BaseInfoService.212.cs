@@ -344,7 +344,7 @@ namespace SCM.WMS7.Service
 
             if (replenishmentmode.Where(q => q.FROM_CASE_ID != "N/A").Select(s => s.FROM_CASE_ID).Distinct().ToList().Count > 0)
             {
-                pendreps = pendreps.Where(s => fromlpnids.Contains(s.FROM_CASE_ID)).ToList(); 
+                pendreps = pendreps.Where(s => replenishmentmode.Any(q => q.FROM_CASE_ID != "N/A" && q.FROM_CASE_ID == s.FROM_CASE_ID)).ToList(); 
             }
             var replentIds = replenishmentmode.Select(s => s.REPLENISHMENT_ID).Distinct().ToList();
             // The tasks being checked are removed by exact ID. The backward loop then also removes
