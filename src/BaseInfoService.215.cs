@@ -89,6 +89,7 @@ namespace SCM.WMS7.Service
                         pickDetails.ForEach(a =>
                         {
                             a.QTY = 0;
+                            WorkContextExtensions.CR(childContainer, _inv_move_pick_detailCrud).Update(a);
                         });
                         moveDetail.TO_LOC = toLoc;
                         // The location rules are checked after TO_LOC is set and before Update and
