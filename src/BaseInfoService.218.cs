@@ -208,7 +208,7 @@ namespace SCM.WMS7.Service
                 // Remaining need of this distribution line; lines already fully distributed are
                 // skipped without changing their DISTRIBUTE_QTY.
                 decimal balanceDistribute = item.ORDER_QTY - item.DISTRIBUTED_QTY;
-                if (balanceDistribute == decimal.Zero)
+                if (balanceDistribute <= decimal.Zero)
                 {
                     continue;
                 }
