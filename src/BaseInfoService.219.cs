@@ -155,7 +155,7 @@ namespace SCM.WMS7.Service
             // Order-line and receipt-line marks are committed together in one unit of work, so a
             // failure in the loop leaves both untouched.
             unitOfWork.Commit(true);
-            unitOfWork.DataContext.ChangeTracker.AutoDetectChangesEnabled = false;
+            unitOfWork.DataContext.ChangeTracker.AutoDetectChangesEnabled = true;
             #endregion
 
         }

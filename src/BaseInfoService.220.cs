@@ -313,7 +313,7 @@ namespace SCM.WMS7.Service
             // All receipt and order udf updates are saved together in this one commit, only after
             // every receipt line has been processed.
             unitOfWork.Commit(true);
-            unitOfWork.DataContext.ChangeTracker.AutoDetectChangesEnabled = false;
+            unitOfWork.DataContext.ChangeTracker.AutoDetectChangesEnabled = true;
         }
         #endregion
     }
