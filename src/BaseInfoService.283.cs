@@ -585,7 +585,10 @@ namespace SCM.WMS7.Service
             var sodUdfList = BaseRepos.GetByQuery<shipping_detail_udf>(n => shippingOrderIds.Contains(n.SHIPPING_ORDER_ID) && n.LINE_ID >= minLineId && n.LINE_ID <= maxLineId);
             // Change detection is switched off, so only the entities passed to Update are written
             // on commit.
+            var autoDetectChanges = uow.DataContext.ChangeTracker.AutoDetectChangesEnabled;
             uow.DataContext.ChangeTracker.AutoDetectChangesEnabled = false;
+            try
+            {
             // RD_UDF5 keeps the previous total plus what was handed out now. Example: previous 10,
             // remaining 30, leftover 5 gives 10 + 30 - 5 = 35.
             receiptDetailUDFModel.RD_UDF5 = (rdUdfDistQty + cRecQty - distributeQty).ToString();
@@ -603,7 +606,11 @@ namespace SCM.WMS7.Service
                 BaseRepos.Update<shipping_detail_udf>(sodUdf);
             }
             uow.Commit(true);
-            uow.DataContext.ChangeTracker.AutoDetectChangesEnabled = false;
+            }
+            finally
+            {
+                uow.DataContext.ChangeTracker.AutoDetectChangesEnabled = autoDetectChanges;
+            }
         }
     }
 }
