@@ -318,8 +318,8 @@ namespace SCM.WMS7.Service
             var shippickdetails =
                 WmsAutoMapper.Mapper.Map<List<ShippingPickDetailQueryDTO>, List<shipping_pick_detail>>(
                     SearchPicks(new List<string> { lpn }, null, null, null,new List<string>{toLpnId}));
-            // validation has a default of null, so callers must pass it or this call throws.
-            validation.Valid(shippickdetails);
+            // validation has a default of null; when it is omitted no validation runs.
+            validation?.Valid(shippickdetails);
         }
 
         /// <summary>
