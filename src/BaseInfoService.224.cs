@@ -174,8 +174,8 @@ namespace SCM.WMS7.Service
 
             // Grouping on a bool and ordering by key puts the false group first and the true group
             // last, so a code matched by both ends up "Y". Every row passed in from the caller has
-            // STATUS 30, so only the true group occurs there.
-            var rentGroupGroupByActive = billRentList.GroupBy(o => o.STATUS == 30).OrderBy(o => o.Key);
+            // STATUS 30, so the group there depends on whether the contract covers the current time.
+            var rentGroupGroupByActive = billRentList.GroupBy(o => o.STATUS == 30 && o.EFFECTIVE_DATE <= DateTime.Now && o.EXPIRATION_DATE >= DateTime.Now).OrderBy(o => o.Key);
             foreach (var rentItem in rentGroupGroupByActive)
             {
                 var isActive = rentItem.Key ? "Y" : "N";
