@@ -148,7 +148,7 @@ namespace SCM.WMS7.Service
                                 {
                                     var packDetail = CacheMethod.GetPackDetail(row.PACK_ID, "3", unity);
                                     sp2.WEIGHT = Convert.ToDecimal(row.LOT_ATTR03);
-                                    sp2.WEIGHT_SEQUENCE = Convert.ToDecimal(row.LOT_ATTR04);
+                                    sp2.WEIGHT_SEQUENCE = decimal.TryParse(row.LOT_ATTR04, out decimal weightSequence) ? weightSequence : 1;
                                     sp2.IS_WEIGHTED = true;
                                     // Weighed rows take their quantities from the single row
                                     // rather than the group sums. Received here is REVIEWED_QTY
