@@ -139,9 +139,9 @@ namespace SCM.WMS7.Service
                             // The lists are narrowed only when at least one container was
                             // promoted. When none was, they keep every container, and the early
                             // return below then depends on results holding a failure.
-                            containers = containers.Where(x => ShippingContainerIds.Contains(x.SHIPPING_CONTAINER_ID)).ToList();
-                            containerDetails = containerDetails.Where(x => ShippingContainerIds.Contains(x.SHIPPING_CONTAINER_ID)).ToList();
-                            containerStatus = containerStatus.Where(x => ShippingContainerIds.Contains(x.ORDER_ID)).ToList();
+                            containers = containers.Where(x => !results.Any(r => r.DATA_ID == x.SHIPPING_CONTAINER_ID)).ToList();
+                            containerDetails = containerDetails.Where(x => !results.Any(r => r.DATA_ID == x.SHIPPING_CONTAINER_ID)).ToList();
+                            containerStatus = containerStatus.Where(x => !results.Any(r => r.DATA_ID == x.ORDER_ID)).ToList();
                         }
                     }
 
@@ -263,9 +263,9 @@ namespace SCM.WMS7.Service
                     }
                     if (ShippingContainerIds.Any())
                     {
-                        containers = containers.Where(x => ShippingContainerIds.Contains(x.SHIPPING_CONTAINER_ID)).ToList();
-                        containerDetails = containerDetails.Where(x => ShippingContainerIds.Contains(x.SHIPPING_CONTAINER_ID)).ToList();
-                        containerStatus = containerStatus.Where(x => ShippingContainerIds.Contains(x.ORDER_ID)).ToList();
+                        containers = containers.Where(x => !results.Any(r => r.DATA_ID == x.SHIPPING_CONTAINER_ID)).ToList();
+                        containerDetails = containerDetails.Where(x => !results.Any(r => r.DATA_ID == x.SHIPPING_CONTAINER_ID)).ToList();
+                        containerStatus = containerStatus.Where(x => !results.Any(r => r.DATA_ID == x.ORDER_ID)).ToList();
                     }
                 }
                 #endregion
