@@ -22,8 +22,8 @@ namespace SCM.WMS7.Service
     {
         /// <summary>
         /// Finishes a VAS order in one ReadCommitted transaction. The plan and requirement can be
-        /// completed along the way. Any failure rolls everything back and is rethrown to the
-        /// caller.
+        /// completed along the way. A failure before the commit rolls everything back; any failure
+        /// is rethrown to the caller.
         /// </summary>
         public void FinishVasOrder(string vasOrderId, VasOrderReceivedReqeustDTO received, bool ckSerialLot = false,
             string fromLpnId = null)
@@ -33,6 +33,7 @@ namespace SCM.WMS7.Service
             IManufacturePlanService planService = unity.Resolve<IManufacturePlanService>();
             var tran = _unitofWork.DataContext.Database.BeginTransaction(System.Data.IsolationLevel.ReadCommitted);
             var repos = unity.Resolve<CrudRepositoryBase>();
+            bool committed = false;
             try
             {
                 var details = new List<vas_finish_detail>();
@@ -78,13 +79,15 @@ namespace SCM.WMS7.Service
                 // finish.
                 additionalProcess?.Exceute(received?.LPN_ID);
                 tran.Commit();
+                committed = true;
                 // This is sent only after the commit, so OMS is never told about a finish that was
                 // rolled back.
                 vasService.SendFinishDetailMessageToOms(details);
             }
             catch (Exception e)
             {
-                tran.Rollback();
+                if (!committed)
+                    tran.Rollback();
                 throw e;
             }
             finally
