@@ -352,7 +352,7 @@ namespace SCM.WMS7.Service
         public List<ShippingContainerDetailQueryDTO> GetShippingContainerDetails(List<string> shippingContainerIds)
         {
             var service = new ShippingContainerService(unity);
-            var parameters = CommonMethod.BuildSearchParameters(1,
+            var parameters = CommonMethod.BuildSearchParameters(int.MaxValue,
                 new ConditionItem
                 {
                     Field = "SHIPPING_CONTAINER_ID",
