@@ -44,8 +44,8 @@ namespace SCM.WMS7.Service
                     LogEx.LogInfo($"正在处理{invSerials.Count}个库存序列号");
                     if (invSerials.Count == 0)
                     {
-                        // 没数据要同步直接退出
-                        return;
+                        // 没数据要同步，继续下一个仓库
+                        continue;
                     }
 
                     // The remote receipt update runs before the local flag is written. If it
@@ -376,7 +376,7 @@ namespace SCM.WMS7.Service
                     if (qrsDic.Count == 0)
                     {
                         LogEx.LogInfo("仓库id【" + wareHouse.WH_ID + "】没有需要同步的数据");
-                        break;
+                        continue;
                     }
 
                     ExtSyncQrList(token, skutcQrsDic, qrsDic, dbconnQr, db, url);
