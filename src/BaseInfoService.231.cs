@@ -123,9 +123,9 @@ namespace SCM.WMS7.Service
                             // details are the only source of the dictionary's keys.
                             dynamic packDetail = packDetails[detail.PACK_ID];
 
-                            dynamic packQty = packDetail.PACK_QTY;
-                            // The stored pack row keeps its original PACK_QTY, so zero is mapped
-                            // to 1 here as well.
+                            dynamic packQty = packDetail.PACK_QTY ?? 0;
+                            // The stored pack row keeps its original PACK_QTY, so a missing or
+                            // zero value is mapped to 1 here as well.
                             if (packQty == 0)
                             {
                                 packQty = 1;
@@ -189,8 +189,8 @@ namespace SCM.WMS7.Service
         public ShippingContainerReviewSummarySkuDTO SearchShippingContainerReviewSummarySku(string customerId, string shippingContainerId, string skuId)
         {
             var details = this.SearchShippingContainerReview(customerId, null, true, true, null, null, null);
-            // First throws when the customer has no review rows. The header fields come from the
-            // first row, not from the requested container or SKU.
+            // First throws when the customer has no review rows. The customer comes from the
+            // first row, and the container and SKU are the requested ones.
             var first = details.First();
 
             var parentSCId = details.Where(n => n.SHIPPING_CONTAINER_ID == shippingContainerId);
@@ -199,8 +199,8 @@ namespace SCM.WMS7.Service
             return new ShippingContainerReviewSummarySkuDTO
             {
                 CUSTOMER_ID = first.CUSTOMER_ID,
-                SHIPPING_CONTAINER_ID = first.SHIPPING_CONTAINER_ID,
-                SKU_ID = first.SKU_ID,
+                SHIPPING_CONTAINER_ID = shippingContainerId,
+                SKU_ID = skuId,
                 REVIEWED_QTY = parentSCId.Sum(n => n.REVIEWED_QTY),
                 UNREVIEWED_QTY = parentSCId.Sum(n => n.UNREVIEW_QTY),
                 TOTAL_REVIEWED_QTY = details.Sum(n => n.REVIEWED_QTY),
