@@ -69,6 +69,7 @@ namespace SCM.WMS7.Service
             var detailSaved = crud.GetByQuery<shipping_equipment_detail>(s => orderIds.Contains(s.SHIPPING_ORDER_ID));
             foreach (var item in orderIds)
             {
+                order = new ShippingEquipmentDetailEditDTO();
                 // Each order takes the saved detail with the lowest LINE_ID. Equipment, driver and
                 // order id below are always overwritten with the passed values.
                 var shippingEquipmentDetail = detailSaved?.OrderBy(o => o.LINE_ID)?.FirstOrDefault(s => s.SHIPPING_ORDER_ID == item);
