@@ -138,6 +138,14 @@ namespace SCM.WMS7.Service
             var containers = _repo.GetByQuery<shipping_container>(n => containerIds.Contains(n.SHIPPING_CONTAINER_ID), true, false);
             foreach (var c in containers)
             {
+                if (!groups.ContainsKey(c.SHIPPING_CONTAINER_ID))
+                {
+                    c.TOTAL_QTY = 0;
+                    c.TOTAL_NET_WGT = 0;
+                    c.TOTAL_GROSS_WGT = 0;
+                    c.TOTAL_VOLUME = 0;
+                    continue;
+                }
                 c.TOTAL_QTY = groups[c.SHIPPING_CONTAINER_ID].SCONTAINER_QTY;
                 c.TOTAL_NET_WGT = groups[c.SHIPPING_CONTAINER_ID].TOTAL_NET_WGT;
                 c.TOTAL_GROSS_WGT = groups[c.SHIPPING_CONTAINER_ID].TOTAL_GROSS_WGT;
