@@ -203,7 +203,7 @@ namespace SCM.WMS7.Service
                         // The last element of each row is the ';'-joined warehouse id list; it is
                         // removed below so only key values reach the handler. The caller's lists
                         // are modified in place.
-                        List<string> vals = obj[obj.Count - 1].Split(';').ToList();
+                        List<string> vals = obj[obj.Count - 1].Split(';').Where(w => w != "").ToList();
 
                         obj.RemoveAt(obj.Count - 1);
 

@@ -89,7 +89,7 @@ namespace SCM.WMS7.Service
                             // WH_ID holds one or more warehouse ids separated by ';'. A record
                             // naming several warehouses is added to each of their buckets, so the
                             // same object is synced once per warehouse.
-                            var whIds = whStr.Split(';').ToList();
+                            var whIds = (whStr ?? "").Split(';').ToList();
                             foreach (var whId in whIds)
                             {
                                 // Empty segments, such as the one after a trailing ';' in
@@ -223,7 +223,7 @@ namespace SCM.WMS7.Service
                         // The last entry of each inner list is the ';'-separated warehouse list.
                         // It is removed in place, so the caller's lists lose it, and the remaining
                         // entries are copied to an array for each warehouse.
-                        var whIds = vo[vo.Count - 1].Split(';').ToList();
+                        var whIds = vo[vo.Count - 1].Split(';').Where(w => w != "").ToList();
                         vo.RemoveAt(vo.Count - 1);
                         foreach (var whId in whIds)
                         {
