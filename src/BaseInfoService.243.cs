@@ -168,6 +168,7 @@ namespace SCM.WMS7.Service
                     }
 
                     //更新发运单状态为发运
+                    if (failOrderIds.Count == 0)
                     foreach (var detail in ob.shippingorderids)
                     {
                         string msg = outboundFunction.UpdateOrderStatus(detail, OrderOptionStep.Shipping, false, new List<SyncResult> { new SyncResult { DATA_ID = detail, IS_OK = "Y" } },wh);
