@@ -318,7 +318,7 @@ namespace SCM.WMS7.Service
                                 ope.OPERATION_LOG = String.Format(C.R("WebApiService_000179"), ope.OPERATION_LOG, shippingContainerId);
                             }
                         }
-                        _unitofWork.DataContext.shipping_operation.AddRange(pickProcessor.ShppingOperations);
+                        _unitofWork.DataContext.shipping_operation.AddRange(allocateProcessor.ShppingOperations);
                     }
                     _unitofWork.Commit();
 

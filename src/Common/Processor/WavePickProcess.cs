@@ -285,7 +285,7 @@ namespace SCM.WMS7.Service.Common.Processor
                                 item.OPERATION_LOG = string.Format(C.R("Processor_000065"), item.OPERATION_LOG, _shippingContainerId);
                             }
                         }
-                        _unitofWork.DataContext.shipping_operation.AddRange(pickProc.ShppingOperations);
+                        _unitofWork.DataContext.shipping_operation.AddRange(allocationProc.ShppingOperations);
                     }
                     _unitofWork.Commit();
                     //发送拆件任务
@@ -545,7 +545,7 @@ namespace SCM.WMS7.Service.Common.Processor
                                 item.OPERATION_LOG = string.Format(C.R("Processor_000065"), item.OPERATION_LOG, _shippingContainerId);
                             }
                         }
-                        _unitofWork.DataContext.shipping_operation.AddRange(pickProc.ShppingOperations);
+                        _unitofWork.DataContext.shipping_operation.AddRange(allocationProc.ShppingOperations);
                     }
                     _unitofWork.Commit();
                     //发送拆件任务
