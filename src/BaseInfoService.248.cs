@@ -216,15 +216,13 @@ namespace SCM.WMS7.Service
                                 // of the 4th and later SKUs are dropped from this wave's summary.
                                 skuWeights = skuWeights.Take(num).ToList();
                             }
-                            var samePriorityskuIds = skuWeights.Select(s => s.SKU_ID).ToList();
                             //上面的数据要按照优先级重排
                             List<ShippingStockupDetailQueryDTO> sortedData = new List<ShippingStockupDetailQueryDTO>();
                             // The details are rebuilt in priority order. Matching is on SKU_ID
-                            // only, so a SKU_ID shared by two owners adds both owners' details
-                            // once for each occurrence of that id.
-                            foreach (var item in samePriorityskuIds)
+                            // and SKU_OWNER_ID, so each owner's SKU adds only its own details.
+                            foreach (var item in skuWeights)
                             {
-                                sortedData.AddRange(shippingStockupDetails.Where(w => w.SKU_ID == item).ToList());
+                                sortedData.AddRange(shippingStockupDetails.Where(w => w.SKU_ID == item.SKU_ID && w.SKU_OWNER_ID == item.SKU_OWNER_ID).ToList());
                             }
                             shippingStockupDetails = sortedData;
                         }
