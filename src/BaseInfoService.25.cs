@@ -24,7 +24,7 @@ namespace SCM.WMS7.Service
         /// <summary>
         /// Reads unconverted shipped serial history, groups it by shipping order, enriches each
         /// serial and hands each page to ExtSyncQrList. The returned list is always empty: result
-        /// is never filled, and the early exit also returns an empty list.
+        /// is never filled.
         /// </summary>
         private List<string> SyncSerialHistory(string token, WHConfigQueryDTO wareHouse, WHConfigQueryDTO dbconnQr2, int maxCount, string ownerIds, string exOrderTypes, string url, string whereexecDays)
         {
@@ -231,10 +231,10 @@ namespace SCM.WMS7.Service
                                     SyncQRList.Add("S", datasusse);
                                 }
 
-                                // Returns from the whole method, not just this page. If one page
-                                // yields no rows, for example because every order lookup failed,
-                                // the remaining pages and orders are never processed.
-                                if (SyncQR.Count == 0) { LogEx.LogInfo("仓库id【" + wareHouse.WH_ID + "】没有需要同步的数据"); return new List<string>(); }
+                                // Skips only this page. If one page yields no rows, for example
+                                // because every order lookup failed, the remaining pages and
+                                // orders are still processed.
+                                if (SyncQR.Count == 0) { LogEx.LogInfo("仓库id【" + wareHouse.WH_ID + "】没有需要同步的数据"); continue; }
 
                                 ExtSyncQrList(token, SyncQRList, SyncQR, dbconnQr2, _unitOfWork, url);
                             }
