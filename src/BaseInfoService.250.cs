@@ -115,14 +115,13 @@ namespace SCM.WMS7.Service
                                 {
                                     n.SetValue(skuMin, n.GetValue(first));
                                 }
-                                // A merged line where everything is picked is Complete and a
-                                // partly picked one is Processing. New is reached only when more
-                                // is picked than stocked up.
-                                if (skuMin.STOCKUP_QTY == skuMin.PICKED_QTY)
+                                // A merged line where everything (or more) is picked is Complete,
+                                // a partly picked one is Processing, and an unpicked one is New.
+                                if (skuMin.PICKED_QTY >= skuMin.STOCKUP_QTY)
                                 {
                                     skuMin.STOCKUP_STATUS_SC = ProcessStatus.Complete;
                                 }
-                                else if (skuMin.STOCKUP_QTY > skuMin.PICKED_QTY)
+                                else if (skuMin.PICKED_QTY > 0)
                                 {
                                     skuMin.STOCKUP_STATUS_SC = ProcessStatus.Processing;
                                 }
