@@ -934,7 +934,7 @@ namespace SCM.WMS7.Service
                     LPN_ID = LP.LPN_ID,
                     SERIAL_NO = LP.SERIAL_NO
                 }).ToList() as List<shipping_sort_detail>;
-            });
+            }, shippingOrder);
 
             // If the joined query finds nothing, for example when no LPN rows exist yet, it falls
             // back to sort detail alone under a separate cache key. Those rows carry only what
@@ -943,7 +943,7 @@ namespace SCM.WMS7.Service
                 sortList = await this.QueryMapCacheLst<shipping_sort_detail>("GetSelectAllShippingPickDetail1", () =>
                 {
                     return Db.Queryable<shipping_sort_detail>().Where(SSD1 => SSD1.SHIPPING_ORDER_ID == shippingOrder && SSD1.SORT_QTY > 0 && SSD1.PICKED_QTY > 0).ToList() as List<shipping_sort_detail>;
-                });
+                }, shippingOrder);
             }
 
             // Returns null, not an empty list, when neither query finds rows. Callers must check
