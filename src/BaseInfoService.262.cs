@@ -118,6 +118,7 @@ namespace SCM.WMS7.Service
                     {
                         AutoMapper.Extend(queryTransport, item.Transport);
                         queryTransport.AutoFillModelData(unity, true, true);
+                        crud.Update(queryTransport);
                     }
                 }
             }
