@@ -456,6 +456,7 @@ namespace SCM.WMS7.Service
             var receiptResposity = unitOfWork.Resolve<CrudRepository<receipt>>();
             var receiptmodel = receiptResposity.GetByID(asnid);
 
+            receiptResposity.Reload(receiptmodel);
             rs.Status = receiptmodel.RECEIPT_STATUS_SC.ToString();
 
             var basSrv = unitOfWork.Resolve<IBaseInfoService>();
