@@ -113,6 +113,14 @@ namespace SCM.WMS7.Service
 
             // Read after every case has run, so the status reflects all cases that succeeded.
             var receiptmodel = crud.GetByID(asnid);
+            if (receiptmodel == null)
+            {
+                if (errlist.Count() > 0)
+                {
+                    errmsg = errlist.JsonSerializer();
+                }
+                return result;
+            }
             result.Status = receiptmodel.RECEIPT_STATUS_SC.ToString();
             var service = unity.Resolve<IBaseInfoService>();
             var status = CommonMethod.GetSysCodeDictonary("ReceiptStatus", unity);
