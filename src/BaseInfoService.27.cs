@@ -303,7 +303,7 @@ namespace SCM.WMS7.Service
             {
                 LogPostData(MaskToken(jsonStr));
             });
-            HttpClient http = new HttpClient();
+            using HttpClient http = new HttpClient();
             // 6,000,000,000 ticks is 600 seconds.
             http.Timeout = new TimeSpan(6000000000);
 

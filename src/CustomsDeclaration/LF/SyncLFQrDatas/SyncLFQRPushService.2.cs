@@ -309,7 +309,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF.SyncLFQrDatas
             });
             // TimeSpan ticks are 100 ns each, so 6,000,000,000 ticks is a 600-second (10-minute)
             // timeout for the whole post and response.
-            var req = new HttpClient() { Timeout = new TimeSpan(6000000000L) };
+            using var req = new HttpClient() { Timeout = new TimeSpan(6000000000L) };
             var content = new StringContent(jsonStr, Encoding.UTF8, "application/json");
             var res = req.PostAsync(_pushUrl, content).Result;
             string str = res.Content.ReadAsStringAsync().Result;
