@@ -153,6 +153,16 @@ namespace SCM.WMS7.Service
                 ts.Rollback();
                 result = e.Message;
             }
+            finally
+            {
+                // A transaction still open (pack line or item not found) is rolled back, so
+                // nothing of it is saved later.
+                if (uof.DataContext.Database.CurrentTransaction != null)
+                {
+                    ts.Rollback();
+                }
+                ts.Dispose();
+            }
             return result;
         }
 
