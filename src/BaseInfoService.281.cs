@@ -64,7 +64,7 @@ namespace SCM.WMS7.Service {
 				// Open quantity is expected minus received minus rejected. A null in any of them
 				// counts as 0 and the line is skipped.
 				var notDistributeQty = (receiptDetail.EXPECTED_QTY - receiptDetail.RECEIVED_QTY - receiptDetail.REJECTED_QTY).GetValueOrDefault();
-				if (notDistributeQty != 0) {
+				if (notDistributeQty > 0) {
 					var resDistributes = new List<DistributeDetailQueryDTO>();
 					GenerateDistributes(receiptId, receiptDetail, customerId, notDistributeQty, crudRepository, resDistributes, distributes.Where(n => n.RECEIPT_LINE_ID == receiptDetail.LINE_ID).ToList());
 					receiptDetailResultList.Add(receiptDetail);
