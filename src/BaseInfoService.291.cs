@@ -214,7 +214,7 @@ namespace SCM.WMS7.Service
                 if (!string.IsNullOrEmpty(customerId))
                 {
                     //筛选指定客户ID的备货详情 
-                    shippingWaveDetails = shippingWaveDetails.Where(n => !string.IsNullOrEmpty(n.CUSTOMER_ID) && n.CUSTOMER_ID.Contains(customerId)).ToList();
+                    shippingWaveDetails = shippingWaveDetails.Where(n => !string.IsNullOrEmpty(n.CUSTOMER_ID) && n.CUSTOMER_ID == customerId).ToList();
                 }
 
                 //出库单列表
