@@ -259,9 +259,9 @@ namespace SCM.WMS7.Service
                                 z_oditem.LOT.LOT_ATTR03 =CaseId.Substring(10, 1);
                             }
 
-                            // This runs whatever the length of CaseId, so a case id shorter than
-                            // 11 characters throws here.
-                            z_oditem.LOT.LOT_ATTR01 = CaseId.Substring(0, 11);
+                            // This only runs when CaseId has at least 11 characters.
+                            if (CaseId.Length >= 11)
+                                z_oditem.LOT.LOT_ATTR01 = CaseId.Substring(0, 11);
 
                             //外部批号解析生产日期
                             try
