@@ -113,7 +113,7 @@ namespace SCM.WMS7.Service
                 receiptid = receiptIdItem.Value.ToString();
 
                 var ownerIdItem = hissearchParameters.QueryModel.Items.FirstOrDefault(x => x.ColumnName == "OWNER_ID");
-                if (ownerIdItem != null)
+                if (ownerIdItem != null && ownerIdItem.Value != null)
                 {
                     ownerid = ownerIdItem.Value.ToString();
                 }
