@@ -229,10 +229,6 @@ namespace SCM.WMS7.Service
                                     // fields unchanged.
                                     if (poundDetail.POUND_COUNT <= 2)
                                     {
-                                        // .Value throws when POUND_WEIGHT is null, and inside the
-                                        // try block that rolls back the whole save.
-                                        var save1 = poundDetail.POUND_WEIGHT.Value;
-
                                         poundDetail.POUND_WEIGHT = deciPOUND_COUNT;
                                         poundDetail.POUND_BY = user.UserID;
                                         poundDetail.POUND_DATE = DateTime.Now;
