@@ -130,9 +130,9 @@ namespace SCM.WMS7.Service
                 }
                 var vinlist = crud.GetByQuery<vinventory>(q => lpnids.Contains(q.LPN_ID));
                 var detaillpnlist = crud.GetByQuery<receipt_detail_lpn>(q => lpnids.Contains(q.LPN_ID));
-                // These are existing detail-LPN rows for a requested LPN whose receipt differs
-                // from the receipt the batch gives for that same LPN.
-                var vlpnlist = detaillpnlist.Where(q => q.RECEIPT_ID != lpnlist.FirstOrDefault(s => s.LPN_ID == q.LPN_ID)?.RECEIPT_ID).ToList();
+                // These are existing detail-LPN rows for a requested LPN whose receipt matches
+                // the receipt the batch gives for that same LPN.
+                var vlpnlist = detaillpnlist.Where(q => q.RECEIPT_ID == lpnlist.FirstOrDefault(s => s.LPN_ID == q.LPN_ID)?.RECEIPT_ID).ToList();
                 var loclist = crud.GetByQuery<location>(q => locids.Contains(q.LOC));
                 var lpnlist1 = crud.GetByQuery<lpn>(q => lpnids.Contains(q.LPN_ID));
                 var equipment = crud.GetByQuery<receipt_equipment_detail>(q => receiptids.Contains(q.RECEIPT_ID));
@@ -461,7 +461,7 @@ namespace SCM.WMS7.Service
                 {
                     // This uses the in-memory receipt lines as updated above, not a fresh read.
                     var arrivalpickedqty = palledlist.Where(w => w.RECEIPT_ID == item.RECEIPT_ID).ToList().Sum(s => s.PALLETIZED_QTY);
-                    var receiptProcessList = msgid.FirstOrDefault(q => q.EXECUTE_RPSTEP_SC == ReceiptStep.Palletized);
+                    var receiptProcessList = msgid.FirstOrDefault(q => q.RECEIPT_ID == item.RECEIPT_ID && q.EXECUTE_RPSTEP_SC == ReceiptStep.Palletized);
                     if (receiptProcessList != null)
                     {
                         if (arrivalpickedqty > 0)
