@@ -164,7 +164,7 @@ namespace SCM.WMS7.Service
             var nowprocessModel = processModelList.FirstOrDefault(f => f.EXECUTE_RPSTEP_SC == ReceiptStatus.Palletized);//重新查下process状态
             if (nowprocessModel != null)
             {//操作垫板 货物状态本来就是垫板完成
-                var model = processModelList.FirstOrDefault(f => f.SEQ_NO > nowprocessModel.SEQ_NO);//取更高步骤的列表判断有没实际完成时间
+                var model = processModelList.FirstOrDefault(f => f.SEQ_NO > nowprocessModel.SEQ_NO && f.EXECUTE_E_DATE != null);//取更高步骤的列表判断有没实际完成时间
                 if (model != null && model.EXECUTE_E_DATE != null && model.EXECUTE_E_DATE != null)
                 {
                     return new WebApiResult { EXEC_RESULT = "N", ERROR_MSG = string.Format(C.R("CustomizationWebApiService_000019"), model.EXECUTE_RPSTEP_DESCR) };

@@ -75,7 +75,7 @@ namespace SCM.WMS7.Service
                 {
                     // If any later step has already finished, palletizing can no longer be
                     // changed, and the whole batch is rejected before anything is written.
-                    var exestep = processList.FirstOrDefault(f => f.SEQ_NO > nowprocessModel.SEQ_NO);
+                    var exestep = processList.FirstOrDefault(f => f.EXECUTE_E_DATE != null && processList.Any(p => p.RECEIPT_ID == f.RECEIPT_ID && p.EXECUTE_RPSTEP_SC == ReceiptStatus.Palletized && f.SEQ_NO > p.SEQ_NO));
                     if (exestep != null && exestep.EXECUTE_E_DATE != null)
                     {
                         webApiResult= new WebApiResult() { EXEC_RESULT = "N", ERROR_MSG = string.Format(Quantum.FrameWorkCore.WebUI.C.R("CustomizationWebApiService_000019"), exestep.EXECUTE_RPSTEP_DESCR) };
@@ -236,6 +236,7 @@ namespace SCM.WMS7.Service
                         lpnmodel.RDL_UDF9 = lpnmodel.LPN_DTO.LPN_UDF1;
                         lpnmodel.RDL_UDF10 = lpnmodel.LPN_DTO.LPN_UDF2;
                     }
+                    detailLpn = CommonMethod.MapData(lpnmodel, detailLpn);
                     if (detailLpn == null)
                     {
                         detailLpn = new receipt_detail_lpn();

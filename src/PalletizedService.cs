@@ -441,7 +441,7 @@ namespace SCM.WMS7.Service
                 // ended.
                 if (nowprocessModel != null)
                 {
-                    var next = processDatas.FirstOrDefault(f => f.SEQ_NO > nowprocessModel.SEQ_NO);
+                    var next = processDatas.FirstOrDefault(f => f.EXECUTE_E_DATE.HasValue && f.EXECUTE_E_DATE != DateTime.MinValue && processDatas.Any(p => p.RECEIPT_ID == f.RECEIPT_ID && p.EXECUTE_RPSTEP_SC == ReceiptStatus.Palletized && f.SEQ_NO > p.SEQ_NO));
                     if (next != null && next.EXECUTE_E_DATE.HasValue && next.EXECUTE_E_DATE != DateTime.MinValue)
                     {
                         throw new BusinessException(string.Format(C.R("PalletizedService_Check8"), next.EXECUTE_RPSTEP_DESCR));
