@@ -111,17 +111,17 @@ namespace SCM.WMS7.Service
             if (!string.IsNullOrEmpty(ShippingPickDetailDto.SHIPPING_ORDER_ID) && !string.IsNullOrEmpty(ShippingPickDetailDto.LPN_ID))
             {
                 shipping_pick_detailModel = repo.GetByQuery(q => q.SHIPPING_ORDER_ID == ShippingPickDetailDto.SHIPPING_ORDER_ID && q.LPN_ID == ShippingPickDetailDto.LPN_ID
-                ).FirstOrDefault();
+                ).FirstOrDefault() ?? shipping_pick_detailModel;
             }
             if (!string.IsNullOrEmpty(ShippingPickDetailDto.SHIPPING_ORDER_ID) && !string.IsNullOrEmpty(ShippingPickDetailDto.CASE_ID))
             {
                 shipping_pick_detailModel = repo.GetByQuery(q => q.SHIPPING_ORDER_ID == ShippingPickDetailDto.SHIPPING_ORDER_ID && q.CASE_ID == ShippingPickDetailDto.CASE_ID
-                ).FirstOrDefault();
+                ).FirstOrDefault() ?? shipping_pick_detailModel;
             }
             if (!string.IsNullOrEmpty(ShippingPickDetailDto.SHIPPING_ORDER_ID) && !string.IsNullOrEmpty(ShippingPickDetailDto.SKU_ID))
             {
                 shipping_pick_detailModel = repo.GetByQuery(q => q.SHIPPING_ORDER_ID == ShippingPickDetailDto.SHIPPING_ORDER_ID && q.SKU_ID == ShippingPickDetailDto.SKU_ID
-                ).FirstOrDefault();
+                ).FirstOrDefault() ?? shipping_pick_detailModel;
             }
             // Properties are selected by name, so any property whose name contains PICK_UDF
             // becomes a candidate slot, in reflection order.
@@ -219,10 +219,10 @@ namespace SCM.WMS7.Service
                         if (shippingSerialDetailList.Any())
                         {
                             // For serial-tracked items the serial history count wins: the
-                            // requested quantity becomes serial count minus what the remaining
-                            // lines already hold in PICK_UDF1. Example: 10 serials, lines holding
+                            // requested quantity becomes serial count minus what all the matched
+                            // pick lines already hold in PICK_UDF1. Example: 10 serials, lines holding
                             // 3 and 4, gives 3.
-                            ShippingPickDetailDto.PICK_UDF1 = (shippingSerialDetailList.Count() - shippingDetailsList.Sum(w => decimal.Parse(string.IsNullOrEmpty(w.PICK_UDF1) ? "0" : w.PICK_UDF1))).ToString();
+                            ShippingPickDetailDto.PICK_UDF1 = (shippingSerialDetailList.Count() - repo.GetByQuery<shipping_pick_detail>(q => pickids.Contains(q.PICK_ID)).Sum(w => decimal.TryParse(string.IsNullOrEmpty(w.PICK_UDF1) ? "0" : w.PICK_UDF1, out temp) ? temp : 0)).ToString();
                         }
                     }
 
