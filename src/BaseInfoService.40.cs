@@ -132,6 +132,8 @@ namespace SCM.WMS7.Service
                         var date = DateTime.Now;
                         foreach (var item in orderdetails)
                         {
+                            var detailOrderId = item.SHIPPING_ORDER_ID;
+                            var detailLineId = item.LINE_ID;
                             #region 临期
 
                             //订单临期天数设置判断                            
@@ -212,8 +214,8 @@ namespace SCM.WMS7.Service
                             {
                                 Items = new List<ConditionItem>
                                     {
-                                        new ConditionItem{ Field= "SHIPPING_ORDER_ID", Method= QueryMethod.Equal, Value=item.SHIPPING_ORDER_ID },
-                                        new ConditionItem{ Field= "LINE_ID", Method= QueryMethod.Equal, Value=item.LINE_ID },
+                                        new ConditionItem{ Field= "SHIPPING_ORDER_ID", Method= QueryMethod.Equal, Value=detailOrderId },
+                                        new ConditionItem{ Field= "LINE_ID", Method= QueryMethod.Equal, Value=detailLineId },
                                     }
                             }, n => new shipping_order_detail
                             {
