@@ -85,10 +85,9 @@ namespace SCM.WMS7.Service
                 var  receiptdetails = repReceiptDetail.GetByQuery(q=> receiptids.Contains(q.RECEIPT_ID)).ToList() ;
                 var execStatus = new List<string>();
                 var appointreceiptdic = new Dictionary<string, List<receipt_appointment_detail>>();
-                // Dock ids are gathered only from entries whose operation status is "30". An entry
-                // with a dock id but another status finds nothing in the empty dock list and is
-                // reported as a missing dock.
-                var dockids = editdata.Where(w=>w.APPOINTMENT_STATUS == "30").Select(s => s.ACTUAL_DOCK_ID).ToList();
+                // Dock ids are gathered from every entry that carries one, whatever its operation
+                // status.
+                var dockids = editdata.Where(w=>!string.IsNullOrEmpty(w.ACTUAL_DOCK_ID)).Select(s => s.ACTUAL_DOCK_ID).ToList();
                 var docks = new List<AMSDockQuertDTO>();
                 if (dockids.Count > 0)
                 {
@@ -134,11 +133,9 @@ namespace SCM.WMS7.Service
                     var operatestatusint = int.Parse(dataitem.APPOINTMENT_STATUS);
                     try
                     {
-                        // The stored detail is matched by receipt id alone, not by appointment id.
-                        // If one receipt appears under several of the loaded appointments, the
-                        // first match is the one updated. Entries with no stored match are skipped
-                        // silently.
-                        var dbitem = apppintdetails.FirstOrDefault(s => s.RECEIPT_ID == dataitem.RECEIPT_ID);
+                        // The stored detail is matched by receipt id and appointment id. Entries
+                        // with no stored match are skipped silently.
+                        var dbitem = apppintdetails.FirstOrDefault(s => s.RECEIPT_ID == dataitem.RECEIPT_ID && s.APPOINTMENT_ID == dataitem.APPOINTMENT_ID);
                         if (dbitem == null)
                         {
                             continue;
@@ -285,7 +282,7 @@ namespace SCM.WMS7.Service
                                             msg.UserSession = userssid;
                                             msg.WH_ID = wh.WH_ID;
                                             msg.CustomerID = wh.CustomerId;
-                                            msg.Message = new Quantum.FrameWorkCore.WebUI.Message.MessageOperationInfo() { Info = new object() };
+                                            msg.Message = new Quantum.FrameWorkCore.WebUI.Message.MessageOperationInfo() { Info = messsageModel };
                                             msg.TransactionID = Quantum.FrameWorkCore.Other.GuidTool.Next();
                                             wmscontext.RegisterMessage(msg);
                                             // The message is committed before its log entry is

@@ -698,6 +698,35 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task I2_of_two_appointments_of_a_receipt_one_is_booked_and_the_other_arrives_each_at_its_own_dock()
+        {
+            var goods = NewGoodsOfTwo();
+            var receiptId = await CreateReceipt(host.Client, goods);
+            Assert.Empty((JArray)await Post(host.Client, "SCM.WMS7.Service.InboundInfoService/SaveAppointmentDetail", new
+            {
+                objectList = new[]
+                {
+                    new { RECEIPT_ID = receiptId, APPOINTMENT_ID = receiptId + "-1", DOCK_ID = "D1", APPOINTMENT_QTY = 4m },
+                    new { RECEIPT_ID = receiptId, APPOINTMENT_ID = receiptId + "-2", DOCK_ID = "D2", APPOINTMENT_QTY = 3m }
+                }
+            }));
+
+            // D1 and D2 are docks the AMS holds (host settings Suite:Docks).
+            var result = await Post(host.Client, "BaseInfoService/ExecAppoinment", new
+            {
+                editdata = new[]
+                {
+                    new { APPOINTMENT_ID = receiptId + "-1", RECEIPT_ID = receiptId, APPOINTMENT_STATUS = "20", APPOINTMENT_STATUS_CODE = "10", ACTUAL_DOCK_ID = "D1" },
+                    new { APPOINTMENT_ID = receiptId + "-2", RECEIPT_ID = receiptId, APPOINTMENT_STATUS = "30", APPOINTMENT_STATUS_CODE = "20", ACTUAL_DOCK_ID = "D2" }
+                }
+            });
+            Assert.True((string)result["EXEC_RESULT"] == "Y", (string)result["ERROR_MSG"]);
+            var appointments = Rows("SELECT APPOINTMENT_ID, APPOINTMENT_STATUS, ACTUAL_DOCK_NAME FROM receipt_appointment_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId });
+            Assert.Equal(new[] { (receiptId + "-1", 20, "Dock 1"), (receiptId + "-2", 30, "Dock 2") },
+                appointments.Select(a => ((string)a["APPOINTMENT_ID"], Convert.ToInt32(a["APPOINTMENT_STATUS"]), (string)a["ACTUAL_DOCK_NAME"])));
+        }
+
+        [Fact]
         public async Task I4_the_reversed_receiving_of_two_lines_is_answered_with_its_lines_skus_and_quantities()
         {
             var goods = NewGoodsOfTwo();
