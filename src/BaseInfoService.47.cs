@@ -105,11 +105,10 @@ namespace SCM.WMS7.Service
                             if (eqty > item1.Sum(s => s.ORDER_QTY))
                                 continue;
 
-                            // The rule is looked up by the owner of the first detail in this
-                            // receipt, not by item1.Key.OWNER_ID. If that owner is missing from
-                            // the owners table, the dictionary lookup throws and this receipt
-                            // rolls back.
-                            svcDist.Initialize(item1.ToList(), ownerXdisributes[ds.First().OWNER_ID], null);
+                            // The rule is looked up by this group's owner, item1.Key.OWNER_ID.
+                            // If that owner is missing from the owners table, the dictionary
+                            // lookup throws and this receipt rolls back.
+                            svcDist.Initialize(item1.ToList(), ownerXdisributes[item1.Key.OWNER_ID], null);
 
                             // 计算分货
                             svcDist.CalcDistributeQty(eqty.GetValueOrDefault());
@@ -130,8 +129,9 @@ namespace SCM.WMS7.Service
                             });
                         }
 
-                        // If no group produced any SQL, this runs an empty string.
-                        _unitofWork.DataContext.Database.ExecuteSqlRaw(ExecSql.ToString());
+                        // The batch runs only when some group produced SQL.
+                        if (ExecSql.Length > 0)
+                            _unitofWork.DataContext.Database.ExecuteSqlRaw(ExecSql.ToString());
 
                         _unitofWork.Commit();
                         // Each receipt has its own transaction, so a failure rolls back only that
