@@ -421,10 +421,10 @@ namespace SCM.WMS7.Service
 
                                 var shippingudf = crudShippingUdfRepos.GetByQuery(s => s.SHIPPING_ORDER_ID == shipping_order_id, true, false).ToList();
 
-                                // Assumes a udf row exists and SO_UDF14 is non-null. The value
+                                // A missing udf row or a null SO_UDF14 sends the empty reply. The value
                                 // must hold a colon after at least one character. For ":x",
                                 // IndexOf returns 0 and the empty reply is sent.
-                                if (shippingudf[0].SO_UDF14.IndexOf(':') > 0)
+                                if (shippingudf.Count > 0 && shippingudf[0].SO_UDF14 != null && shippingudf[0].SO_UDF14.IndexOf(':') > 0)
                                 {
                                     var returnData = shippingudf[0].SO_UDF14;
                                     var rspCode = returnData.Split(':')[0];
@@ -490,11 +490,11 @@ namespace SCM.WMS7.Service
                             {
                                 string shipping_order_id = shippingorder[0].SHIPPING_ORDER_ID;
 
-                                // FirstOrDefault gives null when no udf row exists, and the next
-                                // line then throws. The exception is wrapped by the outer catch.
+                                // FirstOrDefault gives null when no udf row exists, and the check
+                                // below then leaves the empty reply.
                                 var shippingudf = crudShippingUdfRepos.GetByQuery(s => s.SHIPPING_ORDER_ID == shipping_order_id, true, false).FirstOrDefault();
 
-                                if (shippingudf.SO_UDF15.IndexOf(':') > 0)
+                                if (shippingudf != null && shippingudf.SO_UDF15 != null && shippingudf.SO_UDF15.IndexOf(':') > 0)
                                 {
                                     var returnData = shippingudf.SO_UDF15;
                                     var rspCode = returnData.Split(':')[0];

@@ -224,6 +224,26 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task X4_a_customs_declaration_result_is_answered_empty_before_the_entry_response_and_with_it_after()
+        {
+            var client = host.Client;
+            var data = await OutboundData.Create(host);
+            var order = await data.CreateOrder(2);
+            var (external, entry) = (Key("EX"), Key("EC"));
+            await Execute("UPDATE shipping_order SET EXTERNAL_ORDER_ID = @x WHERE SHIPPING_ORDER_ID = @o", ("@x", external), ("@o", order));
+            await Execute("INSERT INTO shipping_udf (SHIPPING_ORDER_ID, SO_UDF17) VALUES (@o, @e) ON DUPLICATE KEY UPDATE SO_UDF17 = @e", ("@o", order), ("@e", entry));
+
+            var before = JObject.Parse((string)await client.Post("BaseInfoService/QueryCustomsDecResult", new { data = external, whgids = new string[0] }));
+            Assert.Equal(("", ""), ((string)before["rspCode"], (string)before["rspMsg"]));
+
+            var response = new { wEntryResponse = new[] { new { entryCode = entry, rspCode = "B001", rspMsg = "checked", entryID = "E1" } } };
+            Assert.Empty((JArray)await client.Post("BaseInfoService/wEntryResponse", new { data = JsonConvert.SerializeObject(response), whgids = new string[0] }));
+            Assert.Equal("B001:checked", await Scalar("SELECT SO_UDF15 FROM shipping_udf WHERE SHIPPING_ORDER_ID = @o", ("@o", order)));
+            var after = JObject.Parse((string)await client.Post("BaseInfoService/QueryCustomsDecResult", new { data = external, whgids = new string[0] }));
+            Assert.Equal(("B001", "checked"), ((string)after["rspCode"], (string)after["rspMsg"]));
+        }
+
+        [Fact]
         public async Task X6_resetting_a_receipts_flow_writes_its_operation_log_and_a_closed_receipt_is_refused()
         {
             var client = host.Client;
