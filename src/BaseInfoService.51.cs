@@ -58,6 +58,7 @@ namespace SCM.WMS7.Service
                             {
                                 var shippingID = billinglist[0].SHIPPING_ORDER_ID;
                                 var shipudf = cr_shippingudf.GetByQuery(s => (s.SHIPPING_ORDER_ID == shippingID), true, false).ToList();
+                                if (shipudf.Count > 0)
                                 result = Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(new SCM.WMS7.DTO.Other.Udc_InterfaceResult()
                                 {
                                     rspCode = shipudf[0].SO_UDF12,
@@ -80,7 +81,7 @@ namespace SCM.WMS7.Service
             }
             catch (Exception ex)
             {
-                // Any failure, including a missing udf row, is rethrown as a new exception. It
+                // Any failure is rethrown as a new exception. It
                 // carries only the localized prefix and the original message.
                 throw new Exception(C.R("CustomizationWebApiService_000108") + ex.Message.ToString());
             }
@@ -130,6 +131,7 @@ namespace SCM.WMS7.Service
                             {
                                 var receipt_id = receiptlist[0].RECEIPT_ID;
                                 var receiptudf = cr_recepitudf.GetByQuery(s => (s.RECEIPT_ID == receipt_id), true, false).ToList();
+                                if (receiptudf.Count > 0)
                                 result = Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(new SCM.WMS7.DTO.Other.Udc_InterfaceResult()
                                 {
                                     rspCode = receiptudf[0].R_UDF12,

@@ -108,7 +108,8 @@ namespace SCM.WMS7.Service {
 								List<shipping_udf> objectList = containService1.GetByQuery(q => q.SHIPPING_ORDER_ID == SHIPPING_ORDER_ID).ToList();
 								// A later warehouse with a matching order overwrites the result,
 								// so the last match in lstWH order is returned.
-								result = JsonConvert.JsonSerializer(new Udc_InterfaceResult() { rspCode = objectList[0].SO_UDF12, rspMsg = objectList[0].SO_UDF13 });
+								if (objectList.Count > 0)
+									result = JsonConvert.JsonSerializer(new Udc_InterfaceResult() { rspCode = objectList[0].SO_UDF12, rspMsg = objectList[0].SO_UDF13 });
 							}
 						}
 
@@ -172,7 +173,8 @@ namespace SCM.WMS7.Service {
 							{
 								var RECEIPT_ID = shippingOrderModelList[0].RECEIPT_ID;
 								List<receipt_udf> objectList = containService1.GetByQuery(q => q.RECEIPT_ID == RECEIPT_ID).ToList();
-								result = JsonConvert.JsonSerializer(new Udc_InterfaceResult() { rspCode = objectList[0].R_UDF12, rspMsg = objectList[0].R_UDF13 });
+								if (objectList.Count > 0)
+									result = JsonConvert.JsonSerializer(new Udc_InterfaceResult() { rspCode = objectList[0].R_UDF12, rspMsg = objectList[0].R_UDF13 });
 							}
 						}
 
