@@ -60,9 +60,9 @@ namespace SCM.WMS7.Service
             // 0.
             decimal qty = shippingPickModel.ALLOCATED_QTY.GetValueOrDefault();
 
-            // PICKED_QTY is only raised when nothing has been picked yet. A line that already
-            // holds a picked quantity keeps it, while allocation is still cleared below.
-            if (shippingPickModel.PICKED_QTY == 0)
+            // PICKED_QTY is raised by the picked qty, adding to any quantity the line already
+            // holds, while allocation is cleared below.
+            if (qty != 0)
             {
                 // 更新pick信息
                 shippingPickModel.PICKED_QTY = new decimal?(CommonMethod.GetDecPlus(new decimal?[]
