@@ -59,10 +59,10 @@ namespace SCM.WMS7.Service
                     }
                     else
                     {
-                        // With no free location row for this SKU, the serial count alone is
+                        // With no free location row for this SKU, the cap is zero, so zero is
                         // reported.
                         items.Add(new LFInvQuery
-                        { SKU_ID = item.Key, INV_QTY = item.Count(), IS_SERIAL = "Y" });
+                        { SKU_ID = item.Key, INV_QTY = 0, IS_SERIAL = "Y" });
                     }
                 }
 
