@@ -111,7 +111,7 @@ namespace SCM.WMS7.Service
                                     LIMIT {3},{4}";
             string[] typeList = orderType.Split(',');
             var crud = unity.Resolve<WMSCrudRepository>();
-            List<ReceiptDetailHistoryDto> queryResult = crud.SqlQueryByParams<ReceiptDetailHistoryDto>(receiptSql, new object[] { orderStatus, typeList.ToList(), ownerID, page.CurrentPage == 1 ? 0 : (page.CurrentPage - 1) * page.PageSize - 1, page.PageSize });
+            List<ReceiptDetailHistoryDto> queryResult = crud.SqlQueryByParams<ReceiptDetailHistoryDto>(receiptSql, new object[] { orderStatus, typeList.ToList(), ownerID, page.CurrentPage == 1 ? 0 : (page.CurrentPage - 1) * page.PageSize, page.PageSize });
             if (!queryResult.Any())
             {
                 return new List<ReceiptDetailHistoryDto>();
@@ -188,7 +188,7 @@ namespace SCM.WMS7.Service
             string[] typeList = orderType.Split(',');
             var crud = unity.Resolve<WMSCrudRepository>();
             var shippingOrders = crud
-                .SqlQueryByParams<ShippingDetailHistoryDTO>(shippingSql, new object[] { orderStatus, typeList, ownerIDs, page.CurrentPage == 1 ? 0 : (page.CurrentPage - 1) * page.PageSize - 1, page.PageSize });
+                .SqlQueryByParams<ShippingDetailHistoryDTO>(shippingSql, new object[] { orderStatus, typeList, ownerIDs, page.CurrentPage == 1 ? 0 : (page.CurrentPage - 1) * page.PageSize, page.PageSize });
 
             if (shippingOrders == null || !shippingOrders.Any())
             {
