@@ -140,8 +140,8 @@ namespace SCM.WMS7.Service
                 }
                 owner owner = null;
                 // When the owner is not found, the problem is recorded and owner stays null.
-                // Later, OWNER_ID is cleared and owner.SO_ALPHA_PREFIX is read when a new order id
-                // has to be generated.
+                // Later, OWNER_ID is cleared, and the order is refused when a new order id has to
+                // be generated.
                 if (!ownerDic.ContainsKey(shippingordereditdto.OWNER_ID))
                 {
                     owner = ownerRepo.GetByID(shippingordereditdto.OWNER_ID);
@@ -390,6 +390,11 @@ namespace SCM.WMS7.Service
                         if (wh != null && !string.IsNullOrEmpty(wh.WH_GID))
                         {
                             whDTO = wh;
+                        }
+
+                        if (owner == null)
+                        {
+                            throw new BusinessException(C.R("CustomizationWebApiService_000159"));
                         }
 
                         item.SHIPPING_ORDER_ID = owner.SO_ALPHA_PREFIX + NextNumGenService.GetInstance().GenNextNumStr("SHIPPING_ORDER", whDTO);
