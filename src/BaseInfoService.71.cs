@@ -85,10 +85,11 @@ namespace SCM.WMS7.Service
                 sp.PageInfo.CurrentPage = PageIndex;
                 var skuDtos = sku_dalfrom.GetByPage(sp, "").ToList();
                 // Owners and item ids are gathered separately. The child queries filter on each
-                // list independently, so a child row matches any owner on the page combined with
-                // any item id on the page. It does not have to match an exact owner and item pair.
+                // list independently, and their results are then narrowed to the exact owner and
+                // item pairs on the page.
                 var owners = skuDtos.Select(s => s.OWNER_ID).Distinct().ToArray();
                 var skus = skuDtos.Select(s => s.SKU_ID).Distinct().ToArray();
+                var pairs = skuDtos.Select(s => (s.OWNER_ID, s.SKU_ID)).ToHashSet();
                 iCopyCount = skuDtos.Count;
 
                 foreach (var item in skuDtos)
@@ -109,7 +110,7 @@ namespace SCM.WMS7.Service
                 sp1.PageInfo.PageSize = 9999;
                 sp1.QueryModel.Items.Add(new ConditionItem() { Field = "OWNER_ID", Method = QueryMethod.In, Value = owners });
                 sp1.QueryModel.Items.Add(new ConditionItem() { Field = "SKU_ID", Method = QueryMethod.In, Value = skus });
-                var skuAlias = sku_alias_dalfrom.GetByPage(sp1, "");
+                var skuAlias = sku_alias_dalfrom.GetByPage(sp1, "").AsEnumerable().Where(a => pairs.Contains((a.OWNER_ID, a.SKU_ID))).ToList();
                 foreach (var item in skuAlias)
                 {
                     var temp = CommonMethod.MapData<sku_alias, sku_alias>(item, new sku_alias(), null);
@@ -123,7 +124,7 @@ namespace SCM.WMS7.Service
                 sp2.PageInfo.PageSize = 9999;
                 sp2.QueryModel.Items.Add(new ConditionItem() { Field = "OWNER_ID", Method = QueryMethod.In, Value = owners });
                 sp2.QueryModel.Items.Add(new ConditionItem() { Field = "SKU_ID", Method = QueryMethod.In, Value = skus });
-                var skuLoc = sku_loc_dalfrom.GetByPage(sp2, "");
+                var skuLoc = sku_loc_dalfrom.GetByPage(sp2, "").AsEnumerable().Where(a => pairs.Contains((a.OWNER_ID, a.SKU_ID))).ToList();
                 foreach (var item in skuLoc)
                 {
                     var temp = CommonMethod.MapData<sku_loc, sku_loc>(item, new sku_loc(), null);
@@ -137,7 +138,7 @@ namespace SCM.WMS7.Service
                 sp3.PageInfo.PageSize = 9999;
                 sp3.QueryModel.Items.Add(new ConditionItem() { Field = "OWNER_ID", Method = QueryMethod.In, Value = owners });
                 sp3.QueryModel.Items.Add(new ConditionItem() { Field = "SKU_ID", Method = QueryMethod.In, Value = skus });
-                var skuPack = sku_pack_dalfrom.GetByPage(sp3, "");
+                var skuPack = sku_pack_dalfrom.GetByPage(sp3, "").AsEnumerable().Where(a => pairs.Contains((a.OWNER_ID, a.SKU_ID))).ToList();
                 foreach (var item in skuPack)
                 {
                     var temp = CommonMethod.MapData<sku_pack, sku_pack>(item, new sku_pack(), null);
@@ -150,7 +151,7 @@ namespace SCM.WMS7.Service
                 sp4.PageInfo.PageSize = 9999;
                 sp4.QueryModel.Items.Add(new ConditionItem() { Field = "OWNER_ID", Method = QueryMethod.In, Value = owners });
                 sp4.QueryModel.Items.Add(new ConditionItem() { Field = "SKU_ID", Method = QueryMethod.In, Value = skus });
-                var skuRep = sku_replenishment_dalfrom.GetByPage(sp4, "");
+                var skuRep = sku_replenishment_dalfrom.GetByPage(sp4, "").AsEnumerable().Where(a => pairs.Contains((a.OWNER_ID, a.SKU_ID))).ToList();
                 foreach (var item in skuRep)
                 {
                     var temp = CommonMethod.MapData<sku_replenishment, sku_replenishment>(item, new sku_replenishment(), null);
@@ -163,7 +164,7 @@ namespace SCM.WMS7.Service
                 sp5.PageInfo.PageSize = 9999;
                 sp5.QueryModel.Items.Add(new ConditionItem() { Field = "OWNER_ID", Method = QueryMethod.In, Value = owners });
                 sp5.QueryModel.Items.Add(new ConditionItem() { Field = "SKU_ID", Method = QueryMethod.In, Value = skus });
-                var skuRule = sku_rule_dalfrom.GetByPage(sp5, "");
+                var skuRule = sku_rule_dalfrom.GetByPage(sp5, "").AsEnumerable().Where(a => pairs.Contains((a.OWNER_ID, a.SKU_ID))).ToList();
                 foreach (var item in skuRule)
                 {
                     var temp = CommonMethod.MapData<sku_rule, sku_rule>(item, new sku_rule(), null);
@@ -176,7 +177,7 @@ namespace SCM.WMS7.Service
                 sp7.PageInfo.PageSize = 9999;
                 sp7.QueryModel.Items.Add(new ConditionItem() { Field = "OWNER_ID", Method = QueryMethod.In, Value = owners });
                 sp7.QueryModel.Items.Add(new ConditionItem() { Field = "SKU_ID", Method = QueryMethod.In, Value = skus });
-                var skuBarcode = sku_barcode_dalfrom.GetByPage(sp7, "");
+                var skuBarcode = sku_barcode_dalfrom.GetByPage(sp7, "").AsEnumerable().Where(a => pairs.Contains((a.OWNER_ID, a.SKU_ID))).ToList();
                 foreach (var item in skuBarcode)
                 {
                     var temp = CommonMethod.MapData<sku_barcode, sku_barcode>(item, new sku_barcode(), null);
@@ -189,7 +190,7 @@ namespace SCM.WMS7.Service
                 sp6.PageInfo.PageSize = 9999;
                 sp6.QueryModel.Items.Add(new ConditionItem() { Field = "OWNER_ID", Method = QueryMethod.In, Value = owners });
                 sp6.QueryModel.Items.Add(new ConditionItem() { Field = "SKU_ID", Method = QueryMethod.In, Value = skus });
-                var skuUdf = sku_udf_dalfrom.GetByPage(sp6, "");
+                var skuUdf = sku_udf_dalfrom.GetByPage(sp6, "").AsEnumerable().Where(a => pairs.Contains((a.OWNER_ID, a.SKU_ID))).ToList();
                 foreach (var item in skuUdf)
                 {
                     var temp = CommonMethod.MapData<sku_udf, sku_udf>(item, new sku_udf(), null);
