@@ -55,7 +55,7 @@ namespace SCM.WMS7.Service
                 )
                 LIMIT {0},{1}";
 			var crudRepository = unity.Resolve<CrudRepositoryBase>();
-			List<qc> qcList = crudRepository.SqlQuery<qc>(string.Format(sql, page.CurrentPage == 1 ? 0 : (page.CurrentPage - 1) * page.PageSize - 1, page.PageSize));
+			List<qc> qcList = crudRepository.SqlQuery<qc>(string.Format(sql, page.CurrentPage == 1 ? 0 : (page.CurrentPage - 1) * page.PageSize, page.PageSize));
 			if(qcList.Count > 0)
 			{
 				var qcIds = qcList.Select(n => n.QC_ID).ToArray();
@@ -110,7 +110,7 @@ namespace SCM.WMS7.Service
                             GROUP BY INV.WH_ID,INV.TRANSFER_ID,INV.OWNER_ID
                 LIMIT {0},{1}";
 			var crudRepository = unity.Resolve<CrudRepositoryBase>();
-			List<InvTransferQueryDTO> invTransferList = crudRepository.SqlQuery<InvTransferQueryDTO>(string.Format(sql, page.CurrentPage == 1 ? 0 : (page.CurrentPage - 1) * page.PageSize - 1, page.PageSize));
+			List<InvTransferQueryDTO> invTransferList = crudRepository.SqlQuery<InvTransferQueryDTO>(string.Format(sql, page.CurrentPage == 1 ? 0 : (page.CurrentPage - 1) * page.PageSize, page.PageSize));
 			if(invTransferList.Count > 0)
 			{
 				var transferIDs = invTransferList.Select(n => n.TRANSFER_ID);
@@ -148,7 +148,14 @@ namespace SCM.WMS7.Service
                             AND DETAIL.FROM_EXTERNAL_LOT=DETAIL.TO_EXTERNAL_LOT
                             AND DETAIL.FROM_SKU_PROPERTY=DETAIL.TO_SKU_PROPERTY
                             AND DETAIL.FROM_PRODUCE_DATE=DETAIL.TO_PRODUCE_DATE
-                            AND DETAIL.FROM_EXPIRE_DATE=DETAIL.TO_EXPIRE_DATE;";
+                            AND DETAIL.FROM_EXPIRE_DATE=DETAIL.TO_EXPIRE_DATE
+                            AND NOT EXISTS (SELECT 1 FROM INV_TRANSFER_DETAIL D2
+                            WHERE D2.TRANSFER_ID=INV.TRANSFER_ID
+                            AND D2.TRANSFER_QTY>0
+                            AND (D2.FROM_EXTERNAL_LOT<>D2.TO_EXTERNAL_LOT
+                            OR D2.FROM_SKU_PROPERTY<>D2.TO_SKU_PROPERTY
+                            OR D2.FROM_PRODUCE_DATE<>D2.TO_PRODUCE_DATE
+                            OR D2.FROM_EXPIRE_DATE<>D2.TO_EXPIRE_DATE));";
 			var crudRepository = unity.Resolve<CrudRepositoryBase>();
 			int result = crudRepository.ExecuteSqlCommand(updateSql);
 			return result;
@@ -172,7 +179,7 @@ namespace SCM.WMS7.Service
                             GROUP BY MAST.INVCOUNT_ID,MAST.WH_ID,MAST.OWNER_ID
                 LIMIT {0},{1}";
 			var crudRepository = unity.Resolve<CrudRepositoryBase>();
-			List<InvCountQueryDTO> invTransferList = crudRepository.SqlQuery<InvCountQueryDTO>(string.Format(sql, page.CurrentPage == 1 ? 0 : (page.CurrentPage - 1) * page.PageSize - 1, page.PageSize));
+			List<InvCountQueryDTO> invTransferList = crudRepository.SqlQuery<InvCountQueryDTO>(string.Format(sql, page.CurrentPage == 1 ? 0 : (page.CurrentPage - 1) * page.PageSize, page.PageSize));
 			if (invTransferList.Count > 0)
 			{
 				var countIDs = invTransferList.Select(n => n.INVCOUNT_ID);
@@ -206,7 +213,10 @@ namespace SCM.WMS7.Service
                             WHERE (MAST.IS_EDI_SYNC_FLG IS NULL 
                             OR MAST.IS_EDI_SYNC_FLG ='N')
                             AND MAST.INVCOUNT_STATUS_SC IN ('150','60')
-                            AND DETAIL.DIFF_QTY=0;";
+                            AND DETAIL.DIFF_QTY=0
+                            AND NOT EXISTS (SELECT 1 FROM INV_COUNT_DETAIL D2
+                            WHERE D2.INVCOUNT_ID=MAST.INVCOUNT_ID
+                            AND D2.DIFF_QTY<>0);";
 			var crudRepository = unity.Resolve<CrudRepositoryBase>();
 			int result = crudRepository.ExecuteSqlCommand(updateSql);
 			return result;
@@ -301,9 +311,9 @@ namespace SCM.WMS7.Service
 								var parIds = dt.AsEnumerable().Select(x => x[parKey].ToString()).ToList();
 								var detailWhereSql = string.Format(" AND {0} IN ('{1}') ", parKey.Trim(), string.Join("','", parIds.Select(x => x.Replace("\\", "\\\\").Replace("'", "''")).ToArray()));
 								var excDetailSql = string.Format(@" SELECT * FROM  {0}  WHERE 1=1 {1} ", tables[1], detailWhereSql);
-								commonMethod.ShippingOrderOperationNew(parIds[0], string.Empty, "CustomizationWebApiService_000100", "{0}" + string.Format("excDetailSql:{0}", excDetailSql), "CustomizationWebApiService_000100", scopeUnity, unitOfWork, null, null, "SHIPPING_ORDER");
+								commonMethod.ShippingOrderOperationNew(parIds.FirstOrDefault() ?? string.Empty, string.Empty, "CustomizationWebApiService_000100", "{0}" + string.Format("excDetailSql:{0}", excDetailSql), "CustomizationWebApiService_000100", scopeUnity, unitOfWork, null, null, "SHIPPING_ORDER");
 								var dtql = CommonMethod.GetDataDt(unitOfWork.DataContext, excDetailSql);
-								commonMethod.ShippingOrderOperationNew(parIds[0], string.Empty, "CustomizationWebApiService_000100", "{0}" + string.Format("resDetailData:{0}", dtql.Rows.Count), "CustomizationWebApiService_000100", scopeUnity, unitOfWork, null, null, "SHIPPING_ORDER");
+								commonMethod.ShippingOrderOperationNew(parIds.FirstOrDefault() ?? string.Empty, string.Empty, "CustomizationWebApiService_000100", "{0}" + string.Format("resDetailData:{0}", dtql.Rows.Count), "CustomizationWebApiService_000100", scopeUnity, unitOfWork, null, null, "SHIPPING_ORDER");
 								dtql.TableName = tables[1];
 								resultList.Add(dtql);
 							}
@@ -313,6 +323,7 @@ namespace SCM.WMS7.Service
 					catch (Exception eEE)
 					{
 						LogEx.LogDebug(eEE.Message);
+						throw;
 					}
 				}
 			}

@@ -209,6 +209,43 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(-1m, Convert.ToDecimal(adjustment["DIFF_QTY"]));
         }
 
+        [Fact]
+        public async Task N7_a_confirmed_count_with_one_of_two_lines_short_is_not_marked_as_without_difference_and_its_short_line_is_fed_back()
+        {
+            NumberRule("INV_COUNT", "CT");
+            NumberRule("INV_ADJ", "AJ");
+            await SysCodes(host.Client, "InvCountStatus", 10, 15, 20, 30, 55, 60, 150);
+            await SysCodes(host.Client, "AdjStatus", 10, 60);
+            var goods = NewGoods();
+            SkuRule(goods);
+            var (lpn, otherLpn) = (Key("LPN"), Key("LPN"));
+            NewStock(goods, 10, lpn);
+            NewStock(goods, 6, otherLpn);
+            var rule = Key("CR");
+            Exec("INSERT INTO inv_count_rule (INVCOUNT_RULE_ID, INV_COUNT_MODE_SC, IS_ACTIVE, WH_ID) VALUES (@rule, 'Blind', 'Y', @wh)", new { rule, wh = Warehouse });
+            Exec("INSERT INTO inv_count_rule_detail (INVCOUNT_RULE_ID, SEQ_NO, FIELD_ID, IS_FST_COUNT_TRACKING, IS_REC_COUNT_TRACKING, WH_ID) VALUES (@rule, 1, 'LPN_ID', 'Y', 'Y', @wh)", new { rule, wh = Warehouse });
+            var countId = (string)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/CreateInvCount", new
+            {
+                invCountDTO = new { OWNER_ID = goods.Owner, INVCOUNT_RULE_ID = rule, INVCOUNT_TYPE_SC = "PhysicalCount", INVCOUNT_PATTERN_SC = "10" },
+                constraintList = new object[0],
+                isUsingAllRule = true
+            });
+            await Post(host.Client, "InvCountAppService/GenFirstCountDetail", new { invCountId = countId });
+            // The first LPN is counted one short, the other in full.
+            var counted = Rows("SELECT LINE_ID, SKU_ID, LOC, LPN_ID, INV_QTY FROM inv_count_detail WHERE INVCOUNT_ID = @countId ORDER BY INV_QTY DESC", new { countId })
+                .Select((l, i) => new { INVCOUNT_ID = countId, LINE_ID = l["LINE_ID"], SKU_ID = l["SKU_ID"], LOC = l["LOC"], LPN_ID = l["LPN_ID"], OWNER_ID = goods.Owner, COUNT_QTY = Convert.ToDecimal(l["INV_QTY"]) - (i == 0 ? 1 : 0) });
+            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/SaveInvCountDetails", new { invCountId = countId, type = "FST", detailDtos = counted });
+            await Post(host.Client, "InvCountService/InvCountConfirm", new { invCountId = countId });
+
+            await Post(host.Client, "BaseInfoService/UpdateInvCountNoFeedBack", new { });
+
+            Assert.Equal((60, "N"), Rows("SELECT INVCOUNT_STATUS_SC, IFNULL(IS_EDI_SYNC_FLG, 'N') AS FLG FROM inv_count WHERE INVCOUNT_ID = @countId", new { countId })
+                .Select(c => (Convert.ToInt32(c["INVCOUNT_STATUS_SC"]), (string)c["FLG"])).Single());
+            var fedBack = ((JArray)await Post(host.Client, "BaseInfoService/SearchInvCountFeedback", new { page = new { CurrentPage = 1, PageSize = 100000 } }))
+                .Single(f => (string)f["invCount"]["INVCOUNT_ID"] == countId);
+            Assert.Equal((lpn, -1m), ((string)Assert.Single((JArray)fedBack["invCountDetail"])["LPN_ID"], (decimal)fedBack["invCountDetail"][0]["DIFF_QTY"]));
+        }
+
         /// <summary>
         /// InvCompareAppService.Compare sets the warehouse stock, grouped as the compare set says (owner and SKU), beside the
         /// stock the ERP answered for the pull; a compare that ran is not run again.
