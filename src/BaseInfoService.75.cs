@@ -222,7 +222,7 @@ namespace SCM.WMS7.Service
                         }
                         catch (Exception ce)
                         {
-                            syncresult.Add(new SyncResult() { WH_ID = WhConfigDto.WH_ID, DATA_ID = string.Join(",", delItem), IS_OK = "N", ERROR_MSG = ce.Message });
+                            syncresult.Add(new SyncResult() { WH_ID = WhConfigDto.WH_ID, DATA_ID = string.Join(",", delItem ?? new string[0]), IS_OK = "N", ERROR_MSG = ce.Message });
                         }
                     }
                 }
@@ -300,9 +300,10 @@ namespace SCM.WMS7.Service
                         catch (Exception ce)
                         {
                             syncresult.Add(new SyncResult() { WH_ID = WhConfigDto.WH_GID, DATA_ID = curitem.CUSTOMER_ID, IS_OK = "N", ERROR_MSG = ce.Message });
+                            continue;
                         }
-                        // A record whose mapping or lookup failed above still reaches this commit,
-                        // so it can get both an N and a Y entry in the results.
+                        // A record whose mapping or lookup failed above has been reported and
+                        // skipped, so it never reaches this commit.
                         if (!isBatch)
                         {
                             try
@@ -325,8 +326,8 @@ namespace SCM.WMS7.Service
                         }
                         else
                         {
-                            // Records are queued even when the try block above failed, so a failed
-                            // record is still reported again with the batch commit's outcome.
+                            // Only records whose try block above succeeded are queued, so each is
+                            // reported once with the batch commit's outcome.
                             bulkInsertList.Add(curitem);
                         }
                     }
@@ -415,7 +416,7 @@ namespace SCM.WMS7.Service
                         }
                         catch (Exception ex)
                         {
-                            syncresult.Add(new SyncResult() { WH_ID = WhConfigDto.WH_GID, DATA_ID = string.Join(",", delItem), IS_OK = "N", ERROR_MSG = ex.Message });
+                            syncresult.Add(new SyncResult() { WH_ID = WhConfigDto.WH_GID, DATA_ID = string.Join(",", delItem ?? new string[0]), IS_OK = "N", ERROR_MSG = ex.Message });
                         }
                     }
                 }
