@@ -159,6 +159,9 @@ namespace SCM.WMS7.Service
 
                     foreach (var item in items)
                     {
+                        var packAddCount = packAddList.Count;
+                        var packDetailAddCount = packDetailAddList.Count;
+
                         try
                         {
                             // An item with no matching header is created as new. An existing
@@ -233,6 +236,8 @@ namespace SCM.WMS7.Service
                         {
                             // A mapping failure reports only this item as failed, and continue
                             // keeps it out of saveList and out of the commit below.
+                            packAddList.RemoveRange(packAddCount, packAddList.Count - packAddCount);
+                            packDetailAddList.RemoveRange(packDetailAddCount, packDetailAddList.Count - packDetailAddCount);
                             result.Add(new SyncResult() { WH_ID = WhConfigDto.WH_GID, DATA_ID = item.PACK_ID, IS_OK = "N", ERROR_MSG = ex.Message });
 
                             LogEx.LogError($"SyncPack报错:{ex}");
