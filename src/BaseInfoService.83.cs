@@ -215,7 +215,7 @@ namespace SCM.WMS7.Service
                                 if (loadQty > d.REVIEWED_QTY - d.GENERAL_LOAD_QTY)
                                 {
                                     d.SERIAL_LOAD_QTY += d.REVIEWED_QTY - d.GENERAL_LOAD_QTY;
-                                    loadQty = loadQty - d.SERIAL_LOAD_QTY;
+                                    loadQty = loadQty - (d.REVIEWED_QTY - d.GENERAL_LOAD_QTY);
                                 }
                                 else
                                 {
