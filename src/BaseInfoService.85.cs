@@ -115,8 +115,10 @@ namespace SCM.WMS7.Service {                                                    
                             }
                             catch (Exception ex)
                             {
-                                // The unit of work is not reset after a failure, so changes still
-                                // pending can be retried by the next entry's Commit.
+                                // The unit of work is reset after a failure, so changes still
+                                // pending are not retried by the next entry's Commit.
+                                unitWork.Reset();
+                                list_add.Clear();
                                 ResList.Add(new SyncResult() { WH_ID = WhConfigDto.WH_GID, DATA_ID = item.SKU_CLASS_ID, IS_OK = "N", ERROR_MSG = ex.Message, });
                             }
                         }
