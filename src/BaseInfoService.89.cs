@@ -428,6 +428,10 @@ namespace SCM.WMS7.Service
                                 crudRepository_sku_replenishment.Update(now);
                                 unitOfWork.Commit();
                             }
+                            if (!string.IsNullOrEmpty(item.LOC) && !string.IsNullOrEmpty(item.TO_LOC_USAGE) && dicNoquery.ContainsKey(item.TO_LOC_USAGE) && dicLocUsage[item.TO_LOC_USAGE].Any(l => l.LOC == item.LOC))
+                            {
+                                dicNoquery[item.TO_LOC_USAGE].Add(now);
+                            }
                         }
                         catch (Exception ex)
                         {

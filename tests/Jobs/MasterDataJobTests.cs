@@ -176,6 +176,26 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task M3_an_import_of_replenishment_settings_of_two_skus_on_one_pick_face_that_mixes_no_skus_keeps_the_first_and_refuses_the_second()
+        {
+            var client = host.Client;
+            var owner = await Owner(client);
+            var (first, second) = (await Sku(client, owner), await Sku(client, owner));
+            var face = Key("PF");
+            Assert.True((bool)await client.Post("LocationService/SaveLocation", new { model = new { LOC = face, LOC_NAME = "face " + face, LOC_USAGE_SC = "PICK", LOC_VAILDATION = "10", IS_MIXSKU = "N", IS_ACTIVE = "Y", STATUS = "OK" } }));
+
+            var refused = (JArray)await client.Post("BaseInfoService/SaveSkuReplenishment", new
+            {
+                operation = "",
+                importData = new[] { new { SKU_ID = first, LOC_MIN_QTY = 2m, LOC_MAX_QTY = 8m }, new { SKU_ID = second, LOC_MIN_QTY = 3m, LOC_MAX_QTY = 6m } }
+                    .Select(s => new { OWNER_ID = owner, s.SKU_ID, LOC = face, TO_LOC_USAGE = "PICK", s.LOC_MIN_QTY, s.LOC_MAX_QTY })
+            });
+
+            Assert.Equal((second, "BaseInfoService_000116"), ((string)Assert.Single(refused)["DATA"]["SKU_ID"], (string)refused[0]["ERROR_MSG"]));
+            Assert.Equal(new[] { $"{first}|2|8" }, await Rows("SELECT SKU_ID, LOC_MIN_QTY, LOC_MAX_QTY FROM sku_replenishment WHERE LOC = @face", ("@face", face)));
+        }
+
+        [Fact]
         public async Task M3_a_customers_store_skus_and_the_skus_vendor_links_are_saved_with_their_names()
         {
             var client = host.Client;
