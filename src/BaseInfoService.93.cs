@@ -63,15 +63,15 @@ namespace SCM.WMS7.Service
                 .GetByQuery(q =>q.OOPS_GUID == oopsguid , true);
             owner_op_setting_udf udfItem=null;
             // A name clash on either the button name or the reverse button name rejects the save;
-            // empty names are not checked. The check also runs on updates, so resaving a record
-            // with its own unchanged name is rejected.
+            // empty names are not checked. On updates the record itself is not counted as a
+            // clash.
             if (!string.IsNullOrEmpty(opudfDto.BUTTON_NAME)) 
             { 
-                udfItem = setlist.Where(p => (p.BUTTON_NAME == opudfDto.BUTTON_NAME)).FirstOrDefault();
+                udfItem = setlist.Where(p => (p.BUTTON_NAME == opudfDto.BUTTON_NAME) && p.GUID != opudfDto.GUID).FirstOrDefault();
             }
             if (udfItem == null&&!string.IsNullOrEmpty(opudfDto.REV_BUTTON_NAME)) 
             { 
-                udfItem= setlist.Where(p => (p.REV_BUTTON_NAME == opudfDto.REV_BUTTON_NAME)).FirstOrDefault();
+                udfItem= setlist.Where(p => (p.REV_BUTTON_NAME == opudfDto.REV_BUTTON_NAME) && p.GUID != opudfDto.GUID).FirstOrDefault();
             }
             if (udfItem != null)
             {
@@ -191,11 +191,11 @@ namespace SCM.WMS7.Service
             owner_rp_setting_udf udfItem = null;
             if (!string.IsNullOrEmpty(rpudfDto.BUTTON_NAME)) 
             { 
-                udfItem = setlist.Where(p => (p.BUTTON_NAME == rpudfDto.BUTTON_NAME )).FirstOrDefault();
+                udfItem = setlist.Where(p => (p.BUTTON_NAME == rpudfDto.BUTTON_NAME ) && p.GUID != rpudfDto.GUID).FirstOrDefault();
             }
             if (udfItem == null && !string.IsNullOrEmpty(rpudfDto.REV_BUTTON_NAME)) 
             { 
-                udfItem= setlist.Where(p => (p.REV_BUTTON_NAME == rpudfDto.REV_BUTTON_NAME)).FirstOrDefault();
+                udfItem= setlist.Where(p => (p.REV_BUTTON_NAME == rpudfDto.REV_BUTTON_NAME) && p.GUID != rpudfDto.GUID).FirstOrDefault();
             }
             if (udfItem != null)
             {
