@@ -224,13 +224,13 @@ namespace SCM.WMS7.Service
                 var isReceipt = false;
 
                 // Only WaybillNo is used in the lookups below. An order with just ExternalId or
-                // ShippingOrderId passes this check but matches by its WaybillNo.
+                // ShippingOrderId passes this check but matches nothing.
                 if (StringHelper.IsEmpty(order.WaybillNo) && StringHelper.IsEmpty(order.ExternalId) && StringHelper.IsEmpty(order.ShippingOrderId))
                 {
                     resultList.Add(new SyncResult { IS_OK = "N", ERROR_MSG = "操作单号不能为空" });
                     continue;
                 }
-                var receiptList = crud.GetByQuery<v_receipt_list>(s => s.WAYBILL_NO == order.WaybillNo);
+                var receiptList = StringHelper.IsEmpty(order.WaybillNo) ? new List<v_receipt_list>() : crud.GetByQuery<v_receipt_list>(s => s.WAYBILL_NO == order.WaybillNo);
                 // isReceipt is true when no receipt matched, which sends the waybill on to the
                 // outbound lookup.
                 if (StringHelper.IsEmpty(receiptList))
@@ -259,7 +259,7 @@ namespace SCM.WMS7.Service
                 // nothing.
                 if (isReceipt)
                 {
-                    var shippingList = crud.GetByQuery<shipping_order>(s => s.WAYBILL_NO == order.WaybillNo);
+                    var shippingList = StringHelper.IsEmpty(order.WaybillNo) ? new List<shipping_order>() : crud.GetByQuery<shipping_order>(s => s.WAYBILL_NO == order.WaybillNo);
                     if (!StringHelper.IsEmpty(shippingList))
                     {
                         if (!StringHelper.IsEmpty(shippingList))

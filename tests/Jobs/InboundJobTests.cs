@@ -97,6 +97,27 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task I1_a_delete_by_waybill_takes_that_waybills_receipt_and_one_by_external_id_alone_takes_no_other_receipt()
+        {
+            var goods = NewGoodsOfTwo();
+            var kept = await CreateReceipt(host.Client, goods);
+            var waybill = Key("WB");
+            var created = Assert.Single((JArray)await Post(host.Client, "ReceiptAppService/CreateReceiptAsPossible", new
+            {
+                editDTOs = new[] { new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual", WAYBILL_NO = waybill, ReceiptDetailList = new[] { new { SKU_ID = goods.Sku, EXPECTED_QTY = 4m, UOM_ID = "EA" } } } }
+            }));
+            var deleted = (string)created["DATA_ID"];
+            (string, int)[] Receipts() => Rows("SELECT RECEIPT_ID, RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID IN (@kept, @deleted) ORDER BY RECEIPT_ID", new { kept, deleted })
+                .Select(r => ((string)r["RECEIPT_ID"], Convert.ToInt32(r["RECEIPT_STATUS_SC"]))).ToArray();
+
+            await Post(host.Client, "BaseInfoService/DeleteOrderByExtIds", new { orderExts = new[] { new { ExternalId = Key("EX") } } });
+            Assert.Equal(new[] { (kept, 10), (deleted, 10) }, Receipts());
+
+            await Post(host.Client, "BaseInfoService/DeleteOrderByExtIds", new { orderExts = new[] { new { WaybillNo = waybill } } });
+            Assert.Equal(new[] { (kept, 10) }, Receipts());
+        }
+
+        [Fact]
         public async Task I2_a_location_is_booked_for_a_receipt_and_held()
         {
             var goods = NewGoodsOfTwo();
