@@ -67,15 +67,15 @@ namespace SCM.WMS7.Service
 
             var udfsettingList = invsettingudfRepo.GetByQuery(q => q.INV_PS_GUID == invpsguid);
             owner_inv_setting_udf existSettingInDb = null;
-            // A matching BUTTON_NAME or REV_BUTTON_NAME among this process's buttons rejects the
-            // save, and this check runs before the update branch too; empty names are skipped.
+            // A matching BUTTON_NAME or REV_BUTTON_NAME among this process's other buttons rejects
+            // the save, and this check runs before the update branch too; empty names are skipped.
             if (!string.IsNullOrEmpty(invudfDto.BUTTON_NAME))
             {
-                existSettingInDb = udfsettingList.Where(q => q.BUTTON_NAME == invudfDto.BUTTON_NAME).FirstOrDefault();
+                existSettingInDb = udfsettingList.Where(q => q.BUTTON_NAME == invudfDto.BUTTON_NAME && q.GUID != invudfDto.GUID).FirstOrDefault();
             }
             if (existSettingInDb == null && !string.IsNullOrEmpty(invudfDto.REV_BUTTON_NAME))
             {
-                existSettingInDb = udfsettingList.Where(q => q.REV_BUTTON_NAME == invudfDto.REV_BUTTON_NAME).FirstOrDefault();
+                existSettingInDb = udfsettingList.Where(q => q.REV_BUTTON_NAME == invudfDto.REV_BUTTON_NAME && q.GUID != invudfDto.GUID).FirstOrDefault();
             }
             if (existSettingInDb != null)
             {
@@ -93,10 +93,10 @@ namespace SCM.WMS7.Service
             else
             {
                 var existLine = invsettinglistRepo.GetByQuery(q => q.INV_PS_GUID == invpsguid).ToList();
-                // New steps are numbered 10 past the highest existing SEQ_NO, e.g. a max of 150
+                // New steps are numbered 10 past the highest existing step code, e.g. a max of 150
                 // gives 160, which is then raised to the floor of 170. Throws if the process has
-                // no list rows or every SEQ_NO is null.
-                invudfDto.EXECUTE_STEP_CODE = existLine.Max(kk => kk.SEQ_NO).Value + stepFactor;
+                // no list rows.
+                invudfDto.EXECUTE_STEP_CODE = existLine.Max(kk => kk.EXECUTE_STEP_SC) + stepFactor;
                 if (invudfDto.EXECUTE_STEP_CODE < 170)
                 {
                     invudfDto.EXECUTE_STEP_CODE = 170;
