@@ -90,11 +90,10 @@ namespace SCM.WMS7.Service
                             newData.WH_ID = towh.WH_GID;
                             toServiceImport.Insert(newData);
                         }
-                        // Child rows for one page are capped at 9999 per table. Rows beyond that
-                        // are not copied.
+                        // Child rows for one page are read per table with no practical row limit.
                         var sp2 = new SearchParameters()
                         {
-                            PageInfo = { PageSize = 9999 }
+                            PageInfo = { PageSize = int.MaxValue }
                         };
                         sp2.QueryModel.Items.Add(new ConditionItem()
                         {
@@ -112,7 +111,7 @@ namespace SCM.WMS7.Service
                         }
                         var sp3 = new SearchParameters()
                         {
-                            PageInfo = { PageSize = 9999 }
+                            PageInfo = { PageSize = int.MaxValue }
                         };
                         sp3.QueryModel.Items.Add(new ConditionItem()
                         {
@@ -130,7 +129,7 @@ namespace SCM.WMS7.Service
 
                         var sp4 = new SearchParameters()
                         {
-                            PageInfo = { PageSize = 9999 }
+                            PageInfo = { PageSize = int.MaxValue }
                         };
                         sp4.QueryModel.Items.Add(new ConditionItem()
                         {
@@ -222,10 +221,10 @@ namespace SCM.WMS7.Service
                             AutoFillModelData(newData);
                             toServiceDataInsulate.Insert(newData);
                         }
-                        // Child rows per table are capped at 9999 for one page.
+                        // Child rows per table are read for one page with no practical row limit.
                         var sp2 = new SearchParameters()
                         {
-                            PageInfo = { PageSize = 9999 }
+                            PageInfo = { PageSize = int.MaxValue }
                         };
                         sp2.QueryModel.Items.Add(new ConditionItem()
                         {
@@ -242,7 +241,7 @@ namespace SCM.WMS7.Service
                         }
                         var sp3 = new SearchParameters()
                         {
-                            PageInfo = { PageSize = 9999 }
+                            PageInfo = { PageSize = int.MaxValue }
                         };
                         sp3.QueryModel.Items.Add(new ConditionItem()
                         {
@@ -259,7 +258,7 @@ namespace SCM.WMS7.Service
 
                         var sp4 = new SearchParameters()
                         {
-                            PageInfo = { PageSize = 9999 }
+                            PageInfo = { PageSize = int.MaxValue }
                         };
                         sp4.QueryModel.Items.Add(new ConditionItem()
                         {

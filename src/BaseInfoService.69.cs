@@ -97,8 +97,8 @@ namespace SCM.WMS7.Service
 
                 //复制客户账户库内效期
                 var p1 = new SearchParameters();
-                // Settings are read in a single page of up to 9999 rows for this page's accounts.
-                p1.PageInfo.PageSize = 9999;
+                // Settings for this page's accounts are read in one page with no practical row limit.
+                p1.PageInfo.PageSize = int.MaxValue;
                 p1.QueryModel.Items.Add(new ConditionItem()
                 {
                     Field = "OWNER_ID",
@@ -116,7 +116,7 @@ namespace SCM.WMS7.Service
 
                 //复制客户账户类型
                 var p2 = new SearchParameters();
-                p2.PageInfo.PageSize = 9999;
+                p2.PageInfo.PageSize = int.MaxValue;
                 p2.QueryModel.Items.Add(new ConditionItem()
                 {
                     Field = "OWNER_ID",
@@ -134,7 +134,7 @@ namespace SCM.WMS7.Service
 
                 //复制客户账户库存属性
                 var p3 = new SearchParameters();
-                p3.PageInfo.PageSize = 9999;
+                p3.PageInfo.PageSize = int.MaxValue;
                 p3.QueryModel.Items.Add(new ConditionItem()
                 {
                     Field = "OWNER_ID",
@@ -155,7 +155,7 @@ namespace SCM.WMS7.Service
 
                 //复制客户账户库存属性子表
                 var p4 = new SearchParameters();
-                p4.PageInfo.PageSize = 9999;
+                p4.PageInfo.PageSize = int.MaxValue;
                 p4.QueryModel.Items.Add(new ConditionItem()
                 {
                     Field = "ORPS_GUID",
@@ -174,7 +174,7 @@ namespace SCM.WMS7.Service
 
                 //复制客户账户库存异动
                 var p5 = new SearchParameters();
-                p5.PageInfo.PageSize = 9999;
+                p5.PageInfo.PageSize = int.MaxValue;
                 p5.QueryModel.Items.Add(new ConditionItem()
                 {
                     Field = "OWNER_ID",
@@ -194,7 +194,7 @@ namespace SCM.WMS7.Service
 
                 //复制客户账户库存异动子表
                 var p6 = new SearchParameters();
-                p6.PageInfo.PageSize = 9999;
+                p6.PageInfo.PageSize = int.MaxValue;
                 p6.QueryModel.Items.Add(new ConditionItem()
                 {
                     Field = "OOPS_GUID",
@@ -213,7 +213,7 @@ namespace SCM.WMS7.Service
 
                 //复制专业服务费
                 var p7 = new SearchParameters();
-                p7.PageInfo.PageSize = 9999;
+                p7.PageInfo.PageSize = int.MaxValue;
                 p7.QueryModel.Items.Add(new ConditionItem()
                 {
                     Field = "OWNER_ID",

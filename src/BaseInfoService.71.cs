@@ -104,10 +104,9 @@ namespace SCM.WMS7.Service
                     temp.WH_ID = towh.WH_GID;
                     sku_dalto.Insert(temp);
                 }
-                // The child rows come back as a single page of at most 9999. Any matching rows
-                // beyond that count are not copied for this page.
+                // The child rows come back as a single page with no practical row limit.
                 SearchParameters sp1 = new SearchParameters();
-                sp1.PageInfo.PageSize = 9999;
+                sp1.PageInfo.PageSize = int.MaxValue;
                 sp1.QueryModel.Items.Add(new ConditionItem() { Field = "OWNER_ID", Method = QueryMethod.In, Value = owners });
                 sp1.QueryModel.Items.Add(new ConditionItem() { Field = "SKU_ID", Method = QueryMethod.In, Value = skus });
                 var skuAlias = sku_alias_dalfrom.GetByPage(sp1, "").AsEnumerable().Where(a => pairs.Contains((a.OWNER_ID, a.SKU_ID))).ToList();
@@ -121,7 +120,7 @@ namespace SCM.WMS7.Service
                 }
 
                 SearchParameters sp2 = new SearchParameters();
-                sp2.PageInfo.PageSize = 9999;
+                sp2.PageInfo.PageSize = int.MaxValue;
                 sp2.QueryModel.Items.Add(new ConditionItem() { Field = "OWNER_ID", Method = QueryMethod.In, Value = owners });
                 sp2.QueryModel.Items.Add(new ConditionItem() { Field = "SKU_ID", Method = QueryMethod.In, Value = skus });
                 var skuLoc = sku_loc_dalfrom.GetByPage(sp2, "").AsEnumerable().Where(a => pairs.Contains((a.OWNER_ID, a.SKU_ID))).ToList();
@@ -135,7 +134,7 @@ namespace SCM.WMS7.Service
                 }
 
                 SearchParameters sp3 = new SearchParameters();
-                sp3.PageInfo.PageSize = 9999;
+                sp3.PageInfo.PageSize = int.MaxValue;
                 sp3.QueryModel.Items.Add(new ConditionItem() { Field = "OWNER_ID", Method = QueryMethod.In, Value = owners });
                 sp3.QueryModel.Items.Add(new ConditionItem() { Field = "SKU_ID", Method = QueryMethod.In, Value = skus });
                 var skuPack = sku_pack_dalfrom.GetByPage(sp3, "").AsEnumerable().Where(a => pairs.Contains((a.OWNER_ID, a.SKU_ID))).ToList();
@@ -148,7 +147,7 @@ namespace SCM.WMS7.Service
                 }
 
                 SearchParameters sp4 = new SearchParameters();
-                sp4.PageInfo.PageSize = 9999;
+                sp4.PageInfo.PageSize = int.MaxValue;
                 sp4.QueryModel.Items.Add(new ConditionItem() { Field = "OWNER_ID", Method = QueryMethod.In, Value = owners });
                 sp4.QueryModel.Items.Add(new ConditionItem() { Field = "SKU_ID", Method = QueryMethod.In, Value = skus });
                 var skuRep = sku_replenishment_dalfrom.GetByPage(sp4, "").AsEnumerable().Where(a => pairs.Contains((a.OWNER_ID, a.SKU_ID))).ToList();
@@ -161,7 +160,7 @@ namespace SCM.WMS7.Service
                 }
 
                 SearchParameters sp5 = new SearchParameters();
-                sp5.PageInfo.PageSize = 9999;
+                sp5.PageInfo.PageSize = int.MaxValue;
                 sp5.QueryModel.Items.Add(new ConditionItem() { Field = "OWNER_ID", Method = QueryMethod.In, Value = owners });
                 sp5.QueryModel.Items.Add(new ConditionItem() { Field = "SKU_ID", Method = QueryMethod.In, Value = skus });
                 var skuRule = sku_rule_dalfrom.GetByPage(sp5, "").AsEnumerable().Where(a => pairs.Contains((a.OWNER_ID, a.SKU_ID))).ToList();
@@ -174,7 +173,7 @@ namespace SCM.WMS7.Service
                 }
 
                 SearchParameters sp7 = new SearchParameters();
-                sp7.PageInfo.PageSize = 9999;
+                sp7.PageInfo.PageSize = int.MaxValue;
                 sp7.QueryModel.Items.Add(new ConditionItem() { Field = "OWNER_ID", Method = QueryMethod.In, Value = owners });
                 sp7.QueryModel.Items.Add(new ConditionItem() { Field = "SKU_ID", Method = QueryMethod.In, Value = skus });
                 var skuBarcode = sku_barcode_dalfrom.GetByPage(sp7, "").AsEnumerable().Where(a => pairs.Contains((a.OWNER_ID, a.SKU_ID))).ToList();
@@ -187,7 +186,7 @@ namespace SCM.WMS7.Service
                 }
 
                 SearchParameters sp6 = new SearchParameters();
-                sp6.PageInfo.PageSize = 9999;
+                sp6.PageInfo.PageSize = int.MaxValue;
                 sp6.QueryModel.Items.Add(new ConditionItem() { Field = "OWNER_ID", Method = QueryMethod.In, Value = owners });
                 sp6.QueryModel.Items.Add(new ConditionItem() { Field = "SKU_ID", Method = QueryMethod.In, Value = skus });
                 var skuUdf = sku_udf_dalfrom.GetByPage(sp6, "").AsEnumerable().Where(a => pairs.Contains((a.OWNER_ID, a.SKU_ID))).ToList();

@@ -101,9 +101,9 @@ namespace SCM.WMS7.Service
                         }
 
                         SearchParameters sc2 = new SearchParameters();
-                        // All detail rows for this page's headers are read as one page of at most
-                        // 9999 rows.
-                        sc2.PageInfo.PageSize = 9999;
+                        // All detail rows for this page's headers are read as one page with no
+                        // practical row limit.
+                        sc2.PageInfo.PageSize = int.MaxValue;
                         sc2.QueryModel.Items.Add(new ConditionItem
                         { Field = "PACK_ID", Method = QueryMethod.In, Value = rid });
                         var remainsdetail = fromRepodetail.GetByPage(sc2).ToList();
@@ -321,9 +321,9 @@ namespace SCM.WMS7.Service
                         }
 
                         SearchParameters sc2 = new SearchParameters();
-                        // Details for this page's templates are read as one page of at most 9999
-                        // rows.
-                        sc2.PageInfo.PageSize = 9999;
+                        // Details for this page's templates are read as one page with no
+                        // practical row limit.
+                        sc2.PageInfo.PageSize = int.MaxValue;
                         sc2.QueryModel.Items.Add(new ConditionItem
                         { Field = "LOT_TEMPLATE_ID", Method = QueryMethod.In, Value = rid });
                         var remainsdetail = fromRepodetail.GetByPage(sc2).ToList();
