@@ -103,7 +103,7 @@ namespace SCM.WMS7.Service
                             //判断是否称重商品，且称重商品带入重量
                             var isSetWeight = false;
                             var skuRule = crudRepository.GetByID<sku_rule>(first.OWNER_ID, first.SKU_ID);
-                            if (skuRule != null && skuRule.IS_WEIGHTED == "Y" && !String.IsNullOrWhiteSpace(first.LOT_ATTR03) && !String.IsNullOrWhiteSpace(first.LOT_ATTR04))
+                            if (skuRule != null && skuRule.IS_WEIGHTED == "Y" && shippingPickDetail.All(x => !String.IsNullOrWhiteSpace(x.LOT_ATTR03) && !String.IsNullOrWhiteSpace(x.LOT_ATTR04)))
                             {
                                 // For weighed goods each pick row becomes its own line, ordered by
                                 // the weighing sequence in LOT_ATTR04. A value that does not parse

@@ -98,7 +98,7 @@ namespace SCM.WMS7.Service
                             var weight = false;
                             // The rule is read per SKU and pallet group and is not cached.
                             var sku_rule = getdb.GetByID<sku_rule>(firstItem.OWNER_ID, firstItem.SKU_ID);
-                            if (sku_rule != null && sku_rule.IS_WEIGHTED == "Y" && !string.IsNullOrWhiteSpace(firstItem.LOT_ATTR03) && !string.IsNullOrWhiteSpace(firstItem.LOT_ATTR04))
+                            if (sku_rule != null && sku_rule.IS_WEIGHTED == "Y" && pick.All(x => !string.IsNullOrWhiteSpace(x.LOT_ATTR03) && !string.IsNullOrWhiteSpace(x.LOT_ATTR04)))
                             {
                                 // For weighed goods each pick line becomes its own row, ordered by
                                 // the sequence in LOT_ATTR04. A sequence that is not an integer
@@ -145,10 +145,10 @@ namespace SCM.WMS7.Service
                                 {
                                     var pack = CacheMethod.GetPackDetail(newItem.PACK_ID, "3", unity);
                                     // Convert.ToDecimal throws on text that is not numeric. The
-                                    // guard above only checked the first line of the group, so
-                                    // other lines in it can still be blank.
+                                    // guard above checked every line of the group for blank
+                                    // text.
                                     newshippingPickDTO.WEIGHT = Convert.ToDecimal(newItem.LOT_ATTR03);
-                                    newshippingPickDTO.WEIGHT_SEQUENCE = Convert.ToDecimal(newItem.LOT_ATTR04);
+                                    newshippingPickDTO.WEIGHT_SEQUENCE = decimal.TryParse(newItem.LOT_ATTR04, out decimal weightSequence) ? weightSequence : 1;
                                     newshippingPickDTO.IS_WEIGHTED = true;
                                     // Weighed rows carry their own line's quantities instead of
                                     // the group totals. The received quantity here uses
