@@ -114,8 +114,9 @@ namespace SCM.WMS7.Service
                     // other keys in scandic are ignored.
                     if (ruledetails.Where(w => w.IS_STOCKUP_SCAN.Equals("Y")).FirstOrDefault(f => f.FIELD_ID == item.Key) != null)//只有打包扫描字段才参与查询
                     {
-                        param.QueryModel.Items.Add(new ConditionItem { Field = item.Key, Method = QueryMethod.Equal, Value = item.Value });//不精确查询
-                        // A date field also gets a whole-day range, so 2024/05/03 matches values
+                        if (!item.Key.Contains("_DATE"))
+                            param.QueryModel.Items.Add(new ConditionItem { Field = item.Key, Method = QueryMethod.Equal, Value = item.Value });//不精确查询
+                        // A date field gets a whole-day range instead, so 2024/05/03 matches values
                         // from 2024/05/03 inclusive up to 2024/05/04 exclusive.
                         if (item.Key.Contains("_DATE"))//时间要特殊处理  大于传入时间  小于传入时间+1
                         {
