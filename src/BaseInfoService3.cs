@@ -96,9 +96,9 @@ namespace SCM.WMS7.Service
                     _tar_item.WH_ID = towh.WH_GID;
                     repopuaway_rule_NEW.Insert(_tar_item);
                 }
-                var _queryDetail = new SearchParameters { PageInfo = { PageSize = PageSize, CurrentPage = PageIndex } }.QueryModel.Items;
-                _queryDetail.Add(new ConditionItem { Field = "PUTAWAY_RULE_ID", Method = QueryMethod.In, Value = _p_ids });
-                var pudetails = repoouawirule_detail.GetByPage(query).ToList();
+                var _queryDetail = new SearchParameters { PageInfo = { SortField = "PUTAWAY_RULE_ID", PageSize = int.MaxValue, CurrentPage = 1 } };
+                _queryDetail.QueryModel.Items.Add(new ConditionItem { Field = "PUTAWAY_RULE_ID", Method = QueryMethod.In, Value = _p_ids });
+                var pudetails = repoouawirule_detail.GetByPage(_queryDetail).ToList();
                 foreach (var pd in pudetails)
                 {
                     var _tar_pd = CommonMethod.MapData<putaway_rule_detail, putaway_rule_detail>(pd, new putaway_rule_detail());
@@ -107,9 +107,9 @@ namespace SCM.WMS7.Service
                     repopuaway_rule_detail_NEW.Insert(_tar_pd);
                 }
 
-                var _queryPara = new SearchParameters { PageInfo = { PageSize = PageSize, CurrentPage = PageIndex } }.QueryModel.Items;
-                _queryPara.Add(new ConditionItem { Field = "PUTAWAY_RULE_ID", Method = QueryMethod.In, Value = _p_ids });
-                var _sources = repoputawayrule_paras_detail.GetByPage(query).ToList();
+                var _queryPara = new SearchParameters { PageInfo = { SortField = "PUTAWAY_RULE_ID", PageSize = int.MaxValue, CurrentPage = 1 } };
+                _queryPara.QueryModel.Items.Add(new ConditionItem { Field = "PUTAWAY_RULE_ID", Method = QueryMethod.In, Value = _p_ids });
+                var _sources = repoputawayrule_paras_detail.GetByPage(_queryPara).ToList();
                 foreach (var _s in _sources)
                 {
                     var _tar_item = CommonMethod.MapData<putaway_rule_paras_detail, putaway_rule_paras_detail>(_s, new putaway_rule_paras_detail());
@@ -185,9 +185,9 @@ namespace SCM.WMS7.Service
                     _tar_item.WH_ID = towh.WH_GID;
                     reporotation_rule_NEW.Insert(_tar_item);
                 }
-                var _queryDetail = new SearchParameters { PageInfo = { PageSize = PageSize, CurrentPage = PageIndex } }.QueryModel.Items;
-                _queryDetail.Add(new ConditionItem { Field = "ROTATION_RULE_ID", Method = QueryMethod.In, Value = _p_ids });
-                var pudetails = reporotationrule_detail.GetByPage(query).ToList();
+                var _queryDetail = new SearchParameters { PageInfo = { SortField = "ROTATION_RULE_ID", PageSize = int.MaxValue, CurrentPage = 1 } };
+                _queryDetail.QueryModel.Items.Add(new ConditionItem { Field = "ROTATION_RULE_ID", Method = QueryMethod.In, Value = _p_ids });
+                var pudetails = reporotationrule_detail.GetByPage(_queryDetail).ToList();
                 foreach (var pd in pudetails)
                 {
                     var _tar_pd = CommonMethod.MapData<rotation_rule_detail, rotation_rule_detail>(pd, new rotation_rule_detail());
@@ -252,9 +252,9 @@ namespace SCM.WMS7.Service
                     _tar_item.WH_ID = towh.WH_GID;
                     repreallocate_rule_NEW.Insert(_tar_item);
                 }
-                var _queryDetail = new SearchParameters { PageInfo = { PageSize = PageSize, CurrentPage = PageIndex } }.QueryModel.Items;
-                _queryDetail.Add(new ConditionItem { Field = "PREALLOCATE_RULE_ID", Method = QueryMethod.In, Value = _p_ids });
-                var pudetails = repoallocate_rule_detail.GetByPage(query).ToList();
+                var _queryDetail = new SearchParameters { PageInfo = { SortField = "PREALLOCATE_RULE_ID", PageSize = int.MaxValue, CurrentPage = 1 } };
+                _queryDetail.QueryModel.Items.Add(new ConditionItem { Field = "PREALLOCATE_RULE_ID", Method = QueryMethod.In, Value = _p_ids });
+                var pudetails = repoallocate_rule_detail.GetByPage(_queryDetail).ToList();
                 foreach (var pd in pudetails)
                 {
                     var _tar_pd = CommonMethod.MapData<preallocate_rule_detail, preallocate_rule_detail>(pd, new preallocate_rule_detail());
@@ -325,9 +325,9 @@ namespace SCM.WMS7.Service
                     _tar_item.WH_ID = towh.WH_GID;
                     repoallocate_rule_NEW.Insert(_tar_item);
                 }
-                var _queryDetail = new SearchParameters { PageInfo = { PageSize = PageSize, CurrentPage = PageIndex } }.QueryModel.Items;
-                _queryDetail.Add(new ConditionItem { Field = "ALLOCATE_RULE_ID", Method = QueryMethod.In, Value = _p_ids });
-                var pudetails = repoallocate_rule_detail.GetByPage(query).ToList();
+                var _queryDetail = new SearchParameters { PageInfo = { SortField = "ALLOCATE_RULE_ID", PageSize = int.MaxValue, CurrentPage = 1 } };
+                _queryDetail.QueryModel.Items.Add(new ConditionItem { Field = "ALLOCATE_RULE_ID", Method = QueryMethod.In, Value = _p_ids });
+                var pudetails = repoallocate_rule_detail.GetByPage(_queryDetail).ToList();
                 foreach (var pd in pudetails)
                 {
                     var _tar_pd = CommonMethod.MapData<allocate_rule_detail, allocate_rule_detail>(pd, new allocate_rule_detail());
