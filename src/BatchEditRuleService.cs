@@ -198,7 +198,7 @@ namespace SCM.WMS7.Service
                     if (!string.IsNullOrEmpty(item.REFERENCE_CODE))
                     {
                         Dictionary<string, string> dict = CommonMethod.GetSysCodeDictonary(item.REFERENCE_CODE, _unity);
-                        if (dict.ContainsKey(item.REFERENCE_DEFAULT))
+                        if (item.REFERENCE_DEFAULT != null && dict.ContainsKey(item.REFERENCE_DEFAULT))
                         {
                             item.REFERENCE_DEFAULT = dict[item.REFERENCE_DEFAULT];
                         }
@@ -534,11 +534,11 @@ namespace SCM.WMS7.Service
                 var mainPrimaryKey = string.IsNullOrWhiteSpace(filterTable.PrimaryKey) ? pk : filterTable.PrimaryKey;
                 var sql = $"SELECT {mainPrimaryKey} FROM {filterTableName} WHERE {mainPrimaryKey} IN ({ string.Join(",", quoteKeys)}) { where}";
                 var sqlResult = _crud.SqlQuery(sql);
-                foreach (var mainpk in sqlResult)
+                foreach (var mainpk in sqlResult.Distinct())
                 {
                     if (sPrimaryKeys.ContainsKey(mainpk))
                     {
-                        foreach (var primaryKey in sPrimaryKeys)
+                        foreach (var primaryKey in sPrimaryKeys.Where(p => p.Key == mainpk))
                         {
                             result.AddRange(primaryKey.Value.Select((x) =>
                             {
@@ -585,11 +585,11 @@ namespace SCM.WMS7.Service
             }
             var sql = $"SELECT LOAD_ID FROM LOAD_ORDER WHERE LOAD_ID IN ({ string.Join(",", quoteKeys)}) { where}";
             var sqlResult = _crud.SqlQuery(sql);
-            foreach (var mainpk in sqlResult)
+            foreach (var mainpk in sqlResult.Distinct())
             {
                 if (sPrimaryKeys.ContainsKey(mainpk))
                 {
-                    foreach (var primaryKey in sPrimaryKeys)
+                    foreach (var primaryKey in sPrimaryKeys.Where(p => p.Key == mainpk))
                     {
                         result.AddRange(primaryKey.Value.Select((x) =>
                         {
