@@ -399,6 +399,12 @@ namespace SCM.WMS7.Service.Billing
             // this check. For example, IDs [A, A] return one row, and 2 ≠ 1.
             CheckPayableExist(payableIds, payables);
             CheckPayableStatus(payables);
+            // A statement without a payable status takes it from its first payables, so that the
+            // status can be restored when the lines are removed.
+            if (string.IsNullOrEmpty(_order.PAYABLE_STATUS))
+            {
+                _order.PAYABLE_STATUS = payables.First().STATUS.ToString();
+            }
             // The payables must agree with each other and with the statement's PAYABLE_STATUS,
             // CONTRACT_TYPE, BILLING_OBJECT_ID and PAYMENT_MODE, wherever those are set.
             CheckPayableConsistency(payables);

@@ -570,6 +570,12 @@ namespace SCM.WMS7.Service.Billing
             var receivables = GetReceivable(receivableIds);
             CheckReceivableExist(receivableIds, receivables);
             CheckReceivableStatus(receivables);
+            // A statement without a receivable status takes it from its first receivables, so
+            // that the status can be restored when the lines are removed.
+            if (string.IsNullOrEmpty(_order.RECEIVABLE_STATUS))
+            {
+                _order.RECEIVABLE_STATUS = receivables.First().STATUS.ToString();
+            }
             CheckReceivableConsistency(receivables);
 
             decimal lastMaxLineId = 0;

@@ -229,6 +229,36 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(5L, Convert.ToInt64(await data.Scalar("SELECT COUNT(*) FROM billing_rec_statement_status WHERE ORDER_ID = @id AND PROCESS_STATUS = 30 AND EXECUTE_BY = 'admin'", ("@id", id))));
         }
 
+        /// <summary>
+        /// A payment statement made with its two confirmed payables (20) marks them paid (40); a line taken off again gives
+        /// its payable back the status it had, the other staying on the statement.
+        /// </summary>
+        [Fact]
+        public async Task B4_a_payable_taken_off_a_payment_statement_gets_back_its_confirmed_status()
+        {
+            var data = await OutboundData.Create(host);
+            InboundData.NumberRule("BILLING_PAYABLE", "PY");
+            InboundData.NumberRule("BILLING_PAY_STATEMENT", "PS");
+            var payables = new System.Collections.Generic.List<string>();
+            foreach (var amount in new[] { 57.3m, 22.4m })
+                payables.Add((string)await data.Post("BillingService/SavePayableAjust", new { adjustDTO = new { CHARGE_OBJECT_ID = data.Owner, TOTAL_RPAYABLE_CHARGE = amount }, operation = "new" }));
+            await data.Post("BillingService/UpdatePayableStatus", new { Ids = payables, status = 20, forward = true });
+            var statement = (string)await data.Post("PaymentStatementService/Create", new
+            {
+                dto = new { BILLING_OBJECT_ID = data.Owner, BILLING_OBJECT_NAME = data.Owner },
+                detailDtos = new[] { new { PAYABLE_ID = payables[0], PAYABLE_AMOUNT = 57.3m }, new { PAYABLE_ID = payables[1], PAYABLE_AMOUNT = 22.4m } }
+            });
+            Assert.Equal(40m, await data.Scalar("SELECT STATUS FROM billing_payable WHERE PAYABLE_ID = @id", ("@id", payables[0])));
+
+            await data.Post("PaymentStatementService/Delete", new { statementId = statement, lineIds = new[] { 1 } });
+
+            Assert.Equal(20m, await data.Scalar("SELECT STATUS FROM billing_payable WHERE PAYABLE_ID = @id", ("@id", payables[0])));
+            Assert.Null(await data.Scalar("SELECT STATEMENT_ID FROM billing_payable WHERE PAYABLE_ID = @id", ("@id", payables[0])));
+            Assert.Equal((40m, statement), ((decimal)await data.Scalar("SELECT STATUS FROM billing_payable WHERE PAYABLE_ID = @id", ("@id", payables[1])),
+                (string)await data.Scalar("SELECT STATEMENT_ID FROM billing_payable WHERE PAYABLE_ID = @id", ("@id", payables[1]))));
+            Assert.Equal(22.4m, await data.Scalar("SELECT PAYABLE_AMOUNT FROM billing_pay_statement WHERE STATEMENT_ID = @id", ("@id", statement)));
+        }
+
         [Fact]
         public async Task B3_new_receivables_are_sent_to_the_oms_with_their_charge_object_amount_and_charge_lines()
         {
