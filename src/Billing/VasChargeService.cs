@@ -118,6 +118,7 @@ namespace SCM.WMS7.Service.Billing
             {
                 try
                 {
+                    int errorCountBefore = error.Count;
                     vas_charge vasCharge;
                     //更新已经存在的状态单据
                     if (!string.IsNullOrEmpty(item.VAS_CHARGE_ID))
@@ -275,7 +276,7 @@ namespace SCM.WMS7.Service.Billing
                     }
 
                     //直接审核
-                    if (IsExamine && error.Count <= 0)
+                    if (IsExamine && error.Count <= errorCountBefore)
                     {
                         _unity.Resolve<BillingService>()
                             .UpdateVasChargeStatus(new List<string>() { item.VAS_CHARGE_ID }, ProcessStatus.Processing, true);

@@ -67,6 +67,32 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(2L, Convert.ToInt64(await data.Scalar("SELECT COUNT(*) FROM vas_charge_detail WHERE VAS_CHARGE_ID = @c", ("@c", charge))));
         }
 
+        /// <summary>
+        /// VasChargeService.SaveVasCharge with approval: in a batch whose first charge is refused (it was approved before),
+        /// the next charge is saved with its two lines and approved (20).
+        /// </summary>
+        [Fact]
+        public async Task B2_a_vas_charge_saved_for_approval_after_a_refused_one_in_the_same_batch_is_approved()
+        {
+            var data = await OutboundData.Create(host);
+            await InboundData.SysCodes(host.Client, "VasChargeStatus", 10, 20, 30);
+            InboundData.NumberRule("VAS_CHARGE", "VC");
+            object Line(string type, decimal price, decimal qty) => new { CHARGE_TYPE_SC = type, IS_BYRATE = "N", UNIT_PRICE = price, CHARGE_QTY = qty, TOTAL_AMOUNT = price * qty };
+            await data.Post("VasChargeService/SaveVasCharge", new { vasChargs = new object[] { new { CHARGE_OBJECT_ID = data.Owner, DetailList = new[] { Line("Label", 2m, 3m) } },
+                new { CHARGE_OBJECT_ID = data.Owner, DetailList = new[] { Line("Pack", 1.5m, 4m) } } }, IsExamine = false });
+            var charges = await MasterData.Rows("SELECT VAS_CHARGE_ID FROM vas_charge WHERE CHARGE_OBJECT_ID = @o ORDER BY VAS_CHARGE_ID", ("@o", data.Owner));
+            await data.Post("VasChargeService/SaveVasCharge", new { vasChargs = new[] { new { VAS_CHARGE_ID = charges[0], CHARGE_OBJECT_ID = data.Owner, DetailList = new[] { Line("Label", 2m, 3m) } } }, IsExamine = true });
+
+            var answer = (string)await data.Post("VasChargeService/SaveVasCharge", new { vasChargs = new[] {
+                new { VAS_CHARGE_ID = charges[0], CHARGE_OBJECT_ID = data.Owner, DetailList = new[] { Line("Label", 2m, 3m) } },
+                new { VAS_CHARGE_ID = charges[1], CHARGE_OBJECT_ID = data.Owner, DetailList = new[] { Line("Pack", 1.5m, 4m), Line("Sort", 0.5m, 12m) } } }, IsExamine = true });
+
+            Assert.Contains("Billing_000046", answer);
+            Assert.Equal(20m, await data.Scalar("SELECT VAS_CHARGE_STATUS FROM vas_charge WHERE VAS_CHARGE_ID = @c", ("@c", charges[1])));
+            Assert.Equal(12m, await data.Scalar("SELECT SUM(TOTAL_AMOUNT) FROM vas_charge_detail WHERE VAS_CHARGE_ID = @c", ("@c", charges[1])));
+            Assert.NotNull(await data.Scalar("SELECT EXECUTE_B_DATE FROM vas_charge_status WHERE VAS_CHARGE_ID = @c AND STATUS = 20", ("@c", charges[1])));
+        }
+
         [Fact]
         public async Task B2_a_received_receipt_of_two_lines_is_charged_by_its_owners_contract_rate_once()
         {
