@@ -219,7 +219,7 @@ namespace SCM.WMS7.Service
                             if (keyInAll.Count > 0)
                             {
                                 //业务对象编码
-                                bilRateFilter.FILTER_TABLE = keyInAll.First().Value;
+                                bilRateFilter.FILTER_TABLE = keyInAll.OrderByDescending(f => f.Key.Length).First().Value;
                             }
                             else
                             {
