@@ -333,6 +333,10 @@ namespace SCM.WMS7.Service
                 }
                 catch (Exception ex)
                 {
+                    foreach (var entry in cUnitOfWork.DataContext.ChangeTracker.Entries().ToList())
+                    {
+                        entry.State = Microsoft.EntityFrameworkCore.EntityState.Detached;
+                    }
                     List<object> list = new List<object>();
                     list.Add(editDto);
                     list.Add(ex.Message);

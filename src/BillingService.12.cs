@@ -304,6 +304,10 @@ namespace SCM.WMS7.Service
                     {
                         // Any exception, whether a business check or a lookup, turns into a result
                         // entry, and the loop moves on to the next record.
+                        foreach (var entry in uow.DataContext.ChangeTracker.Entries().ToList())
+                        {
+                            entry.State = Microsoft.EntityFrameworkCore.EntityState.Detached;
+                        }
                         range.Add(new List<object> { model, exp.Message });
                     }
                 }
@@ -428,6 +432,10 @@ namespace SCM.WMS7.Service
                 }
                 catch (Exception exp)
                 {
+                    foreach (var entry in uow.DataContext.ChangeTracker.Entries().ToList())
+                    {
+                        entry.State = Microsoft.EntityFrameworkCore.EntityState.Detached;
+                    }
                     range.Add(new List<object> { model, exp.Message });
                 }
             }
