@@ -549,7 +549,7 @@ namespace SCM.WMS7.Service
                         billinTariffFilter.WH_ID = whModel.WH_GID;
                         billinTariffFilter.RATE_ID = rateDTO.RATE_ID;
                         billinTariffFilter.LINE_ID = ++filterSortNo;
-                        billinTariffFilter.FILTER_TABLE = dataFilter.tableValueSC;
+                        billinTariffFilter.FILTER_TABLE = ConvertTableByTableDto(dataFilter.tableValueSC);
                         billinTariffFilter.FILTER_FIELD = dataFilter.filedValue;
                         billinTariffFilter.OPERATOR = dataFilter.op;
                         billinTariffFilter.FILTER_VALUE = dataFilter.val;
