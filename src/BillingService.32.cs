@@ -321,14 +321,14 @@ namespace SCM.WMS7.Service
                         if (sqldt != null && sqldt.Any())
                         {
 
-                            if (bcParam != null && bcParam.IsTakeOne)
+                            if (bcParam != null)
                             {
                                 foreach (var item in sqldt)
                                 {
                                     // The take-one rule lifts a fractional quantity between 0 and
                                     // 1 up to 1, so a part-unit is billed as a whole unit; zero
                                     // and negative quantities are left as they are.
-                                    if (item.Qty > 0 && item.Qty < 1)
+                                    if (bcParam.IsTakeOne && item.Qty > 0 && item.Qty < 1)
                                     {
                                         item.Qty = 1;
                                     }
