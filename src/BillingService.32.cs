@@ -290,13 +290,17 @@ namespace SCM.WMS7.Service
                                     throw new BusinessException(C.R("BillingService_000154") + contractRate.TIME_FRAME_ID + "," + C.R("BillingService_000155") + ":" + firstEmpty.TimeFrame);
                                 }
 
-                                var groupData = sqldt.GroupBy(n => new { n.Constraint, n.Group, n.TimePeriod });
+                                var groupData = sqldt.GroupBy(n => new { n.Constraint, n.Constraint2, n.Constraint3, n.Constraint4, n.Constraint5, n.Group, n.TimePeriod });
                                 var newSqlData = new List<PriceMethodGroup>();
                                 foreach (var item in groupData)
                                 {
                                     newSqlData.Add(new PriceMethodGroup()
                                     {
                                         Constraint = item.Key.Constraint,
+                                        Constraint2 = item.Key.Constraint2,
+                                        Constraint3 = item.Key.Constraint3,
+                                        Constraint4 = item.Key.Constraint4,
+                                        Constraint5 = item.Key.Constraint5,
                                         Group = item.Key.Group,
                                         TimePeriod = item.Key.TimePeriod,
                                         Qty = item.Sum(n => n.Qty)

@@ -295,6 +295,10 @@ namespace SCM.WMS7.Service
                         newGroupList.Add(new PriceMethodGroup()
                         {
                             Constraint = n.Key.Constraint,
+                            Constraint2 = n.Key.Constraint2,
+                            Constraint3 = n.Key.Constraint3,
+                            Constraint4 = n.Key.Constraint4,
+                            Constraint5 = n.Key.Constraint5,
                             Group = n.Key.Group,
                             TimeFrame = n.Key.TimeFrame,
                             Qty = n.Sum(m => m.Qty)
