@@ -364,12 +364,14 @@ namespace SCM.WMS7.Service
                 case "Month-Day"://固定天
                 case "Month":
                     #region 月
-                    // This clamps the start day in February only, so a day above 28 still reaches
-                    // the date parse in other short months.
+                    // This clamps the start day to 28 in February and to the month's last day in
+                    // other short months.
                     if (beignPeriod > 28 && time.Month == 2)
                     {
                         beignPeriod = 28;
                     }
+                    if (beignPeriod > DateTime.DaysInMonth(time.Year, time.Month))
+                        beignPeriod = DateTime.DaysInMonth(time.Year, time.Month);
                     time = new DateTime(time.Year, time.Month, time.Day);
                     DateTime beginDate = Convert.ToDateTime(time.Year + "-" + time.Month + "-" + beignPeriod);
                     DateTime endDate1 = beginDate.AddMonths(1).AddDays(-1);
@@ -394,14 +396,16 @@ namespace SCM.WMS7.Service
                 case "Quarter":
                     #region 季度
                     time = new DateTime(time.Year, time.Month, time.Day);
-                    // The quarter blocks are counted from the configured starting month. A date on
-                    // that first day matches no branch and keeps endDate as today.
+                    // The quarter blocks are counted from the configured starting month. A date
+                    // before that month this year counts from the previous year's start.
                     begainDate = new DateTime(time.Year, beignPeriod, 1);
+                    if (time < begainDate)
+                        begainDate = begainDate.AddYears(-1);
                     DateTime quarter1 = begainDate.AddMonths(3).AddDays(-1);
                     DateTime quarter2 = begainDate.AddMonths(6).AddDays(-1);
                     DateTime quarter3 = begainDate.AddMonths(9).AddDays(-1);
                     DateTime quarter4 = begainDate.AddMonths(12).AddDays(-1);
-                    if (time > begainDate && time <= quarter1)
+                    if (time >= begainDate && time <= quarter1)
                         endDate = quarter1;
                     if (time > quarter1 && time <= quarter2)
                     {
@@ -426,9 +430,8 @@ namespace SCM.WMS7.Service
                     begainDate = Convert.ToDateTime(halfYear1.ToString() + "-" + beignPeriod + "-" + "1");
                     endDate = begainDate.AddMonths(6).AddDays(-1);
                     DateTime halfYear2 = begainDate.AddMonths(12).AddDays(-1);
-                    // The month is taken from the short-date string at positions 5-6, so this
-                    // relies on a yyyy-MM-dd style culture format.
-                    if (Convert.ToInt32(time.ToShortDateString().Substring(5, 2)) > endDate.Month)
+                    // The month is taken directly from the current date.
+                    if (time.Month > endDate.Month)
                     {
                         begainDate = endDate.AddDays(1);
                         endDate = halfYear2;
