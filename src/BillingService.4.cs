@@ -92,9 +92,13 @@ namespace SCM.WMS7.Service
                 CommonMethod.SetWhconfigsCache(whList);
                 //取值赋值
                 var whModel = whList.FirstOrDefault();
+                if (isGlobalWh && TempwhModel == null)
+                {
+                    TempwhModel = CommonMethod.GetGlobalWhInfo();
+                }
                 // When no warehouse was found from rights, the first configured warehouse becomes
                 // the default, filled with the login user's ids.
-                if (whModel != null && TempwhModel == null)
+                if (whModel != null && TempwhModel == null && !isGlobalWh)
                 {
                     TempwhModel = CommonMethod.MapData<WHConfigQueryDTO, DTO_WMS_WAREHOUSE_INFO>(whModel, new DTO_WMS_WAREHOUSE_INFO());
                     TempwhModel.IS_DEFAULT = YESORNO.Y.ToString();
@@ -120,7 +124,7 @@ namespace SCM.WMS7.Service
                 }
             }
             //去掉选中的父级仓库
-            return whList.Where(w => w.WH_GID != TempwhModel.WH_GID).ToList();
+            return whList.Where(w => TempwhModel == null || w.WH_GID != TempwhModel.WH_GID).ToList();
         }
         #endregion
 

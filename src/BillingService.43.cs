@@ -360,9 +360,15 @@ namespace SCM.WMS7.Service
                 whlistsWhconfig = SCMRoleManageClinet.GetInstance().GetWHConfigData(searchParameters);
                 SCM.WMS7.Service.Common.CommonMethod.SetWhconfigsCache(whlistsWhconfig);
                 var model = whlistsWhconfig.FirstOrDefault();
+                // For a global request, the global warehouse becomes the one left out of the
+                // result, as on a cache hit.
+                if (isGlobalWh && TempwhModel == null)
+                {
+                    TempwhModel = SCM.WMS7.Service.Common.CommonMethod.GetGlobalWhInfo();
+                }
                 // If no current warehouse is known by now, the first config is promoted to the
                 // default and stamped with the user's identity.
-                if (model != null && TempwhModel == null)
+                if (model != null && TempwhModel == null && !isGlobalWh)
                 {
                     TempwhModel = SCM.WMS7.Service.Common.CommonMethod.MapData<WHConfigQueryDTO, DTO_WMS_WAREHOUSE_INFO>(model, new DTO_WMS_WAREHOUSE_INFO());
                     TempwhModel.IS_DEFAULT = "Y";
@@ -386,8 +392,9 @@ namespace SCM.WMS7.Service
                 TempwhModel = SCM.WMS7.Service.Common.CommonMethod.GetGlobalWhInfo();
             }
 
-            // The result is every configured warehouse except the current one.
-            return whlistsWhconfig.Where(w => w.WH_GID != TempwhModel.WH_GID).ToList();
+            // The result is every configured warehouse except the current one, or all of them
+            // when there is none.
+            return whlistsWhconfig.Where(w => TempwhModel == null || w.WH_GID != TempwhModel.WH_GID).ToList();
         }
 
         /// <summary>
