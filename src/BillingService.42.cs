@@ -166,6 +166,7 @@ namespace SCM.WMS7.Service
                     catch (Exception e)
                     {
                         transaction.Rollback();
+                        result.Clear();
                         foreach (var receivable in items)
                         {
                             result.Add(new SyncResult { DATA_ID = receivable.RECEIVABLE_ID, IS_OK = "N", ERROR_MSG = e.Message });
@@ -231,6 +232,7 @@ namespace SCM.WMS7.Service
                     catch (Exception e)
                     {
                         transaction.Rollback();
+                        result.Clear();
                         foreach (var payable in items)
                         {
                             result.Add(new SyncResult { DATA_ID = payable.PAYABLE_ID, IS_OK = "N", ERROR_MSG = e.Message });
