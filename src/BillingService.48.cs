@@ -463,11 +463,11 @@ namespace SCM.WMS7.Service
                     // A null rateids becomes a one-item list holding "0", so Contains always has a
                     // list to test. A non-null empty list matches nothing and copies no rates.
                     notAddContractIds = rateids == null ? (new string[] { "0" }).ToList() : rateids;
-                    // A rate row is copied only when its CONTRACT_ID is in this list. The rows
+                    // A rate row is copied only when its RATE_ID is in this list. The rows
                     // were fetched by CONTRACT_ID equal to the old contract id. With null rateids
-                    // the list is ["0"], so a rate is copied only if the old contract id is itself
+                    // the list is ["0"], so a rate is copied only if its rate id is itself
                     // "0".
-                    var queryLoop = find.rows.Where(a => notAddContractIds.Contains(a.CONTRACT_ID)).ToList();
+                    var queryLoop = find.rows.Where(a => notAddContractIds.Contains(a.RATE_ID)).ToList();
                     queryLoop.ForEach(a =>
                     {
                         string rateId = a.RATE_ID;
