@@ -103,7 +103,7 @@ namespace SCM.WMS7.Service
                             //判断是否称重商品，且称重商品带入重量
                             var isSetWeight = false;
                             var skuRule = crudRepository.GetByID<sku_rule>(first.OWNER_ID, first.SKU_ID);
-                            if (skuRule != null && skuRule.IS_WEIGHTED == "Y" && !String.IsNullOrWhiteSpace(first.LOT_ATTR03) && !String.IsNullOrWhiteSpace(first.LOT_ATTR04))
+                            if (skuRule != null && skuRule.IS_WEIGHTED == "Y" && shippingPickDetail.All(x => !String.IsNullOrWhiteSpace(x.LOT_ATTR03) && !String.IsNullOrWhiteSpace(x.LOT_ATTR04)))
                             {
                                 // For weighed goods each pick row becomes its own line, ordered by
                                 // the weighing sequence in LOT_ATTR04. A value that does not parse
@@ -148,7 +148,7 @@ namespace SCM.WMS7.Service
                                 {
                                     var packDetail = CacheMethod.GetPackDetail(row.PACK_ID, "3", unity);
                                     sp2.WEIGHT = Convert.ToDecimal(row.LOT_ATTR03);
-                                    sp2.WEIGHT_SEQUENCE = Convert.ToDecimal(row.LOT_ATTR04);
+                                    sp2.WEIGHT_SEQUENCE = decimal.TryParse(row.LOT_ATTR04, out decimal weightSequence) ? weightSequence : 1;
                                     sp2.IS_WEIGHTED = true;
                                     // Weighed rows take their quantities from the single row
                                     // rather than the group sums. Received here is REVIEWED_QTY

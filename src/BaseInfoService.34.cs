@@ -164,7 +164,7 @@ namespace SCM.WMS7.Service
             var nowprocessModel = processModelList.FirstOrDefault(f => f.EXECUTE_RPSTEP_SC == ReceiptStatus.Palletized);//重新查下process状态
             if (nowprocessModel != null)
             {//操作垫板 货物状态本来就是垫板完成
-                var model = processModelList.FirstOrDefault(f => f.SEQ_NO > nowprocessModel.SEQ_NO);//取更高步骤的列表判断有没实际完成时间
+                var model = processModelList.FirstOrDefault(f => f.SEQ_NO > nowprocessModel.SEQ_NO && f.EXECUTE_E_DATE != null);//取更高步骤的列表判断有没实际完成时间
                 if (model != null && model.EXECUTE_E_DATE != null && model.EXECUTE_E_DATE != null)
                 {
                     return new WebApiResult { EXEC_RESULT = "N", ERROR_MSG = string.Format(C.R("CustomizationWebApiService_000019"), model.EXECUTE_RPSTEP_DESCR) };
@@ -229,10 +229,6 @@ namespace SCM.WMS7.Service
                                     // fields unchanged.
                                     if (poundDetail.POUND_COUNT <= 2)
                                     {
-                                        // .Value throws when POUND_WEIGHT is null, and inside the
-                                        // try block that rolls back the whole save.
-                                        var save1 = poundDetail.POUND_WEIGHT.Value;
-
                                         poundDetail.POUND_WEIGHT = deciPOUND_COUNT;
                                         poundDetail.POUND_BY = user.UserID;
                                         poundDetail.POUND_DATE = DateTime.Now;

@@ -219,7 +219,7 @@ namespace SCM.WMS7.Service
                             if (keyInAll.Count > 0)
                             {
                                 //业务对象编码
-                                bilRateFilter.FILTER_TABLE = keyInAll.First().Value;
+                                bilRateFilter.FILTER_TABLE = keyInAll.OrderByDescending(f => f.Key.Length).First().Value;
                             }
                             else
                             {
@@ -333,6 +333,10 @@ namespace SCM.WMS7.Service
                 }
                 catch (Exception ex)
                 {
+                    foreach (var entry in cUnitOfWork.DataContext.ChangeTracker.Entries().ToList())
+                    {
+                        entry.State = Microsoft.EntityFrameworkCore.EntityState.Detached;
+                    }
                     List<object> list = new List<object>();
                     list.Add(editDto);
                     list.Add(ex.Message);

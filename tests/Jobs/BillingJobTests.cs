@@ -67,6 +67,32 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(2L, Convert.ToInt64(await data.Scalar("SELECT COUNT(*) FROM vas_charge_detail WHERE VAS_CHARGE_ID = @c", ("@c", charge))));
         }
 
+        /// <summary>
+        /// VasChargeService.SaveVasCharge with approval: in a batch whose first charge is refused (it was approved before),
+        /// the next charge is saved with its two lines and approved (20).
+        /// </summary>
+        [Fact]
+        public async Task B2_a_vas_charge_saved_for_approval_after_a_refused_one_in_the_same_batch_is_approved()
+        {
+            var data = await OutboundData.Create(host);
+            await InboundData.SysCodes(host.Client, "VasChargeStatus", 10, 20, 30);
+            InboundData.NumberRule("VAS_CHARGE", "VC");
+            object Line(string type, decimal price, decimal qty) => new { CHARGE_TYPE_SC = type, IS_BYRATE = "N", UNIT_PRICE = price, CHARGE_QTY = qty, TOTAL_AMOUNT = price * qty };
+            await data.Post("VasChargeService/SaveVasCharge", new { vasChargs = new object[] { new { CHARGE_OBJECT_ID = data.Owner, DetailList = new[] { Line("Label", 2m, 3m) } },
+                new { CHARGE_OBJECT_ID = data.Owner, DetailList = new[] { Line("Pack", 1.5m, 4m) } } }, IsExamine = false });
+            var charges = await MasterData.Rows("SELECT VAS_CHARGE_ID FROM vas_charge WHERE CHARGE_OBJECT_ID = @o ORDER BY VAS_CHARGE_ID", ("@o", data.Owner));
+            await data.Post("VasChargeService/SaveVasCharge", new { vasChargs = new[] { new { VAS_CHARGE_ID = charges[0], CHARGE_OBJECT_ID = data.Owner, DetailList = new[] { Line("Label", 2m, 3m) } } }, IsExamine = true });
+
+            var answer = (string)await data.Post("VasChargeService/SaveVasCharge", new { vasChargs = new[] {
+                new { VAS_CHARGE_ID = charges[0], CHARGE_OBJECT_ID = data.Owner, DetailList = new[] { Line("Label", 2m, 3m) } },
+                new { VAS_CHARGE_ID = charges[1], CHARGE_OBJECT_ID = data.Owner, DetailList = new[] { Line("Pack", 1.5m, 4m), Line("Sort", 0.5m, 12m) } } }, IsExamine = true });
+
+            Assert.Contains("Billing_000046", answer);
+            Assert.Equal(20m, await data.Scalar("SELECT VAS_CHARGE_STATUS FROM vas_charge WHERE VAS_CHARGE_ID = @c", ("@c", charges[1])));
+            Assert.Equal(12m, await data.Scalar("SELECT SUM(TOTAL_AMOUNT) FROM vas_charge_detail WHERE VAS_CHARGE_ID = @c", ("@c", charges[1])));
+            Assert.NotNull(await data.Scalar("SELECT EXECUTE_B_DATE FROM vas_charge_status WHERE VAS_CHARGE_ID = @c AND STATUS = 20", ("@c", charges[1])));
+        }
+
         [Fact]
         public async Task B2_a_received_receipt_of_two_lines_is_charged_by_its_owners_contract_rate_once()
         {
@@ -227,6 +253,36 @@ namespace SCM.WMS7.Tests.Jobs
                 Assert.Equal(left, await data.Scalar("SELECT UNRECEIPTED_AMOUNT FROM billing_rec_statement WHERE STATEMENT_ID = @id", ("@id", id)));
             }
             Assert.Equal(5L, Convert.ToInt64(await data.Scalar("SELECT COUNT(*) FROM billing_rec_statement_status WHERE ORDER_ID = @id AND PROCESS_STATUS = 30 AND EXECUTE_BY = 'admin'", ("@id", id))));
+        }
+
+        /// <summary>
+        /// A payment statement made with its two confirmed payables (20) marks them paid (40); a line taken off again gives
+        /// its payable back the status it had, the other staying on the statement.
+        /// </summary>
+        [Fact]
+        public async Task B4_a_payable_taken_off_a_payment_statement_gets_back_its_confirmed_status()
+        {
+            var data = await OutboundData.Create(host);
+            InboundData.NumberRule("BILLING_PAYABLE", "PY");
+            InboundData.NumberRule("BILLING_PAY_STATEMENT", "PS");
+            var payables = new System.Collections.Generic.List<string>();
+            foreach (var amount in new[] { 57.3m, 22.4m })
+                payables.Add((string)await data.Post("BillingService/SavePayableAjust", new { adjustDTO = new { CHARGE_OBJECT_ID = data.Owner, TOTAL_RPAYABLE_CHARGE = amount }, operation = "new" }));
+            await data.Post("BillingService/UpdatePayableStatus", new { Ids = payables, status = 20, forward = true });
+            var statement = (string)await data.Post("PaymentStatementService/Create", new
+            {
+                dto = new { BILLING_OBJECT_ID = data.Owner, BILLING_OBJECT_NAME = data.Owner },
+                detailDtos = new[] { new { PAYABLE_ID = payables[0], PAYABLE_AMOUNT = 57.3m }, new { PAYABLE_ID = payables[1], PAYABLE_AMOUNT = 22.4m } }
+            });
+            Assert.Equal(40m, await data.Scalar("SELECT STATUS FROM billing_payable WHERE PAYABLE_ID = @id", ("@id", payables[0])));
+
+            await data.Post("PaymentStatementService/Delete", new { statementId = statement, lineIds = new[] { 1 } });
+
+            Assert.Equal(20m, await data.Scalar("SELECT STATUS FROM billing_payable WHERE PAYABLE_ID = @id", ("@id", payables[0])));
+            Assert.Null(await data.Scalar("SELECT STATEMENT_ID FROM billing_payable WHERE PAYABLE_ID = @id", ("@id", payables[0])));
+            Assert.Equal((40m, statement), ((decimal)await data.Scalar("SELECT STATUS FROM billing_payable WHERE PAYABLE_ID = @id", ("@id", payables[1])),
+                (string)await data.Scalar("SELECT STATEMENT_ID FROM billing_payable WHERE PAYABLE_ID = @id", ("@id", payables[1]))));
+            Assert.Equal(22.4m, await data.Scalar("SELECT PAYABLE_AMOUNT FROM billing_pay_statement WHERE STATEMENT_ID = @id", ("@id", statement)));
         }
 
         [Fact]

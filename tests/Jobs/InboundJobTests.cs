@@ -97,6 +97,27 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task I1_a_delete_by_waybill_takes_that_waybills_receipt_and_one_by_external_id_alone_takes_no_other_receipt()
+        {
+            var goods = NewGoodsOfTwo();
+            var kept = await CreateReceipt(host.Client, goods);
+            var waybill = Key("WB");
+            var created = Assert.Single((JArray)await Post(host.Client, "ReceiptAppService/CreateReceiptAsPossible", new
+            {
+                editDTOs = new[] { new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual", WAYBILL_NO = waybill, ReceiptDetailList = new[] { new { SKU_ID = goods.Sku, EXPECTED_QTY = 4m, UOM_ID = "EA" } } } }
+            }));
+            var deleted = (string)created["DATA_ID"];
+            (string, int)[] Receipts() => Rows("SELECT RECEIPT_ID, RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID IN (@kept, @deleted) ORDER BY RECEIPT_ID", new { kept, deleted })
+                .Select(r => ((string)r["RECEIPT_ID"], Convert.ToInt32(r["RECEIPT_STATUS_SC"]))).ToArray();
+
+            await Post(host.Client, "BaseInfoService/DeleteOrderByExtIds", new { orderExts = new[] { new { ExternalId = Key("EX") } } });
+            Assert.Equal(new[] { (kept, 10), (deleted, 10) }, Receipts());
+
+            await Post(host.Client, "BaseInfoService/DeleteOrderByExtIds", new { orderExts = new[] { new { WaybillNo = waybill } } });
+            Assert.Equal(new[] { (kept, 10) }, Receipts());
+        }
+
+        [Fact]
         public async Task I2_a_location_is_booked_for_a_receipt_and_held()
         {
             var goods = NewGoodsOfTwo();
@@ -409,6 +430,28 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(30, Convert.ToInt32(Scalar("SELECT PROCESS_STATUS FROM receipt_process_list WHERE RECEIPT_ID = @receiptId AND EXECUTE_RPSTEP_SC = 60", new { receiptId })));
         }
 
+        /// <summary>
+        /// BaseInfoService.PutawayConfirmNew, the RF putaway confirm, confirms the open putaway task of the pallet scanned on the
+        /// location it is put on (no quantity: the whole task); the other pallets' tasks stay open, and more than a pallet's task is refused.
+        /// </summary>
+        [Fact]
+        public async Task I7_an_rf_putaway_confirm_of_a_pallet_confirms_its_open_task_and_leaves_the_other_pallets_open()
+        {
+            var goods = NewGoodsOfTwo();
+            PutawayRule(goods);
+            var receiptId = await ReceiveOnPallets(host.Client, goods);
+            Assert.True((string)Assert.Single((JArray)await Post(host.Client, "ReceiptPutawayAppService/AutoPutawayAsPossible", new { receiptId }))["IS_OK"] == "Y");
+            var pallets = Rows("SELECT LPN_ID FROM putaway_task_detail WHERE RECEIPT_ID = @receiptId ORDER BY SKU_ID, LPN_ID", new { receiptId }).Select(t => (string)t["LPN_ID"]).ToArray();
+            object Confirm(string lpn, string qty) => new { receiptId, lpnId = lpn, ownerId = goods.Owner, actualptLoc = goods.Loc, putawayqty = qty };
+
+            var confirmed = await Post(host.Client, "BaseInfoService/PutawayConfirmNew", Confirm(pallets[0], ""));
+
+            Assert.True((string)confirmed["EXEC_RESULT"] == "Y", (string)confirmed["ERROR_MSG"]);
+            Assert.Equal(new[] { 30, 20, 20, 20 }, pallets.Select(p => Convert.ToInt32(Scalar("SELECT PT_STATUS_SC FROM putaway_task_detail WHERE RECEIPT_ID = @receiptId AND LPN_ID = @p", new { receiptId, p }))));
+            var refused = await Post(host.Client, "BaseInfoService/PutawayConfirmNew", Confirm(pallets[1], "9"));
+            Assert.Equal(("N", "WebApiService_000064"), ((string)refused["EXEC_RESULT"], (string)refused["ERROR_MSG"]));
+        }
+
         [Fact]
         public async Task I7_putaway_tasks_created_for_the_whole_receipt_go_to_the_rules_location_and_are_confirmed_there()
         {
@@ -638,6 +681,23 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task I1_the_external_ids_given_to_a_receipt_and_one_of_its_two_lines_are_stored_and_the_other_line_keeps_its_own()
+        {
+            var goods = NewGoodsOfTwo();
+            var receiptId = await CreateReceipt(host.Client, goods);
+
+            var result = await Post(host.Client, "BaseInfoService/UpdateReceiptExternalInfo", new
+            {
+                receiptEditDto = new { RECEIPT_ID = receiptId, EXTERNAL_RECEIPT_ID = "E" + receiptId, ReceiptDetailList = new[] { new { LINE_ID = 2m, EXTERNAL_LINE_ID = 20m, PO_LINE_ID = 7m } } }
+            });
+
+            Assert.True((string)result["IS_OK"] == "Y", (string)result["ERROR_MSG"]);
+            var lines = Rows("SELECT EXTERNAL_RECEIPT_ID, EXTERNAL_LINE_ID, PO_LINE_ID FROM receipt_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId });
+            Assert.Equal(new[] { ("E" + receiptId, 0m, 0m), ("E" + receiptId, 20m, 7m) }, lines.Select(l => ((string)l["EXTERNAL_RECEIPT_ID"], Dec(l["EXTERNAL_LINE_ID"]), Dec(l["PO_LINE_ID"]))));
+            Assert.Equal("E" + receiptId, Scalar("SELECT EXTERNAL_RECEIPT_ID FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId }));
+        }
+
+        [Fact]
         public async Task I2_two_dock_appointments_of_a_receipt_keep_their_dock_driver_and_quantity()
         {
             var goods = NewGoodsOfTwo();
@@ -656,6 +716,35 @@ namespace SCM.WMS7.Tests.Jobs
             var booked = Rows("SELECT APPOINTMENT_ID, DOCK_ID, DRIVER_NAME, APPOINTMENT_QTY FROM receipt_appointment_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId });
             Assert.Equal(new[] { (receiptId + "-1", "D1", "Driver one", 4m), (receiptId + "-2", "D2", "Driver two", 3m) },
                 booked.Select(b => ((string)b["APPOINTMENT_ID"], (string)b["DOCK_ID"], (string)b["DRIVER_NAME"], Dec(b["APPOINTMENT_QTY"]))));
+        }
+
+        [Fact]
+        public async Task I2_of_two_appointments_of_a_receipt_one_is_booked_and_the_other_arrives_each_at_its_own_dock()
+        {
+            var goods = NewGoodsOfTwo();
+            var receiptId = await CreateReceipt(host.Client, goods);
+            Assert.Empty((JArray)await Post(host.Client, "SCM.WMS7.Service.InboundInfoService/SaveAppointmentDetail", new
+            {
+                objectList = new[]
+                {
+                    new { RECEIPT_ID = receiptId, APPOINTMENT_ID = receiptId + "-1", DOCK_ID = "D1", APPOINTMENT_QTY = 4m },
+                    new { RECEIPT_ID = receiptId, APPOINTMENT_ID = receiptId + "-2", DOCK_ID = "D2", APPOINTMENT_QTY = 3m }
+                }
+            }));
+
+            // D1 and D2 are docks the AMS holds (host settings Suite:Docks).
+            var result = await Post(host.Client, "BaseInfoService/ExecAppoinment", new
+            {
+                editdata = new[]
+                {
+                    new { APPOINTMENT_ID = receiptId + "-1", RECEIPT_ID = receiptId, APPOINTMENT_STATUS = "20", APPOINTMENT_STATUS_CODE = "10", ACTUAL_DOCK_ID = "D1" },
+                    new { APPOINTMENT_ID = receiptId + "-2", RECEIPT_ID = receiptId, APPOINTMENT_STATUS = "30", APPOINTMENT_STATUS_CODE = "20", ACTUAL_DOCK_ID = "D2" }
+                }
+            });
+            Assert.True((string)result["EXEC_RESULT"] == "Y", (string)result["ERROR_MSG"]);
+            var appointments = Rows("SELECT APPOINTMENT_ID, APPOINTMENT_STATUS, ACTUAL_DOCK_NAME FROM receipt_appointment_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId });
+            Assert.Equal(new[] { (receiptId + "-1", 20, "Dock 1"), (receiptId + "-2", 30, "Dock 2") },
+                appointments.Select(a => ((string)a["APPOINTMENT_ID"], Convert.ToInt32(a["APPOINTMENT_STATUS"]), (string)a["ACTUAL_DOCK_NAME"])));
         }
 
         [Fact]

@@ -84,6 +84,25 @@ namespace SCM.WMS7.Tests.Jobs
                 await Rows("SELECT UOM_NAME, UOM_GROUP FROM uom WHERE UOM_ID IN (@each, @box) ORDER BY UOM_ID = @box", ("@each", each), ("@box", box)));
         }
 
+        /// <summary>
+        /// BaseInfoService.UpdatePack, the pack update of the outside interface: a pack sent without levels takes its new name, and
+        /// the shelf life sent goes onto the SKU's rule.
+        /// </summary>
+        [Fact]
+        public async Task M2_a_pack_update_without_levels_renames_the_pack_and_stores_the_skus_shelf_life()
+        {
+            var client = host.Client;
+            var owner = await Owner(client);
+            var sku = await Sku(client, owner);
+            var pack = await Pack(client);
+
+            var result = await client.Post("BaseInfoService/UpdatePack", new { packdtos = new[] { new { PACK_ID = pack, PACK_NAME = "box of 12" } }, skuId = sku, ownerId = owner, shelfLifeDays = 30m });
+
+            Assert.True((string)result["EXEC_RESULT"] == "Y", (string)result["ERROR_MSG"]);
+            Assert.Equal("box of 12", await Scalar("SELECT PACK_NAME FROM pack WHERE PACK_ID = @pack", ("@pack", pack)));
+            Assert.Equal(30m, Convert.ToDecimal(await Scalar("SELECT SHELF_LIFE_DAYS FROM sku_rule WHERE OWNER_ID = @owner AND SKU_ID = @sku", ("@owner", owner), ("@sku", sku))));
+        }
+
         [Fact]
         public async Task M3_sku_class_is_saved_under_its_parent_and_refused_as_its_own_parent()
         {
@@ -154,6 +173,26 @@ namespace SCM.WMS7.Tests.Jobs
             await client.Post("LifecycleService/SaveLifeCycleDetail", new { PROCESS_ID = first, CHG_TYPE = "OUT", STATUS = "20" });
             Assert.Equal(new[] { "IN|10", "OUT|20" }, await Rows("SELECT CHG_TYPE, STATUS FROM lifecycle_detail WHERE PROCESS_ID = @a ORDER BY STATUS", ("@a", first)));
             Assert.True((bool)await client.Post("LifecycleService/CreateValidateLifeCyclaDetail", new { PROCESS_ID = first, CHG_TYPE = "IN", STATUS = "10" }));
+        }
+
+        [Fact]
+        public async Task M3_an_import_of_replenishment_settings_of_two_skus_on_one_pick_face_that_mixes_no_skus_keeps_the_first_and_refuses_the_second()
+        {
+            var client = host.Client;
+            var owner = await Owner(client);
+            var (first, second) = (await Sku(client, owner), await Sku(client, owner));
+            var face = Key("PF");
+            Assert.True((bool)await client.Post("LocationService/SaveLocation", new { model = new { LOC = face, LOC_NAME = "face " + face, LOC_USAGE_SC = "PICK", LOC_VAILDATION = "10", IS_MIXSKU = "N", IS_ACTIVE = "Y", STATUS = "OK" } }));
+
+            var refused = (JArray)await client.Post("BaseInfoService/SaveSkuReplenishment", new
+            {
+                operation = "",
+                importData = new[] { new { SKU_ID = first, LOC_MIN_QTY = 2m, LOC_MAX_QTY = 8m }, new { SKU_ID = second, LOC_MIN_QTY = 3m, LOC_MAX_QTY = 6m } }
+                    .Select(s => new { OWNER_ID = owner, s.SKU_ID, LOC = face, TO_LOC_USAGE = "PICK", s.LOC_MIN_QTY, s.LOC_MAX_QTY })
+            });
+
+            Assert.Equal((second, "BaseInfoService_000116"), ((string)Assert.Single(refused)["DATA"]["SKU_ID"], (string)refused[0]["ERROR_MSG"]));
+            Assert.Equal(new[] { $"{first}|2|8" }, await Rows("SELECT SKU_ID, LOC_MIN_QTY, LOC_MAX_QTY FROM sku_replenishment WHERE LOC = @face", ("@face", face)));
         }
 
         [Fact]
@@ -383,6 +422,25 @@ namespace SCM.WMS7.Tests.Jobs
             await client.Post("LocationService/BatchModifyLocstatus", new { listKey = new[] { prefix + "-01" }, status = "Hold", statusRes = "count" });
             Assert.Equal("Hold", await Scalar("SELECT STATUS FROM location WHERE LOC = @loc", ("@loc", prefix + "-01")));
             Assert.Equal("count", await Scalar("SELECT STATUS_REASON FROM location WHERE LOC = @loc", ("@loc", prefix + "-01")));
+        }
+
+        [Fact]
+        public async Task M7_an_import_of_two_locations_stores_the_one_in_a_known_passage_and_refuses_the_other()
+        {
+            var client = host.Client;
+            var (zone, known, unknown) = (Key("ZN"), Key("LC"), Key("LC"));
+            var passage = Math.Abs(Guid.NewGuid().GetHashCode()) % 100000 + 1;
+            await client.Post("PassageService/Create", new { editDto = new { PASSAGE_ID = passage, PASSAGE_NAME = "aisle " + passage, STATUS = "OK" } });
+            var failed = (JArray)await client.Post("BaseInfoService/SaveLocationInfo", new
+            {
+                operation = "",
+                objectList = new[] { (loc: known, passage), (loc: unknown, passage: passage + 100000) }.Select(l => new Dictionary<string, object>
+                {
+                    ["$type"] = "LocationEditDTO", ["LOC"] = l.loc, ["ZONE_ID"] = zone, ["LOC_TEMPLATE_ID"] = "T1", ["IS_ACTIVE"] = "Y", ["PASSAGE"] = l.passage
+                })
+            });
+            Assert.Equal(unknown, (string)Assert.Single(failed)[0]["LOC"]);
+            Assert.Equal(new[] { known + "|" + passage }, await Rows("SELECT LOC, PASSAGE FROM location WHERE ZONE_ID = @zone", ("@zone", zone)));
         }
 
         [Fact]

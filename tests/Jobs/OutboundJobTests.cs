@@ -622,6 +622,26 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O8_a_container_pick_of_a_quantity_the_first_of_two_orders_covers_picks_and_binds_it_and_leaves_the_other_allocated()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var customer = "CU" + data.Run;
+            await data.Exec("INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@c, @c, 0, 0)", ("@c", customer));
+            await InboundData.SysCodes(host.Client, "ShippingContainerStatus", 10, 25, 30, 40, 50, 60);
+            var other = await data.AllocatedOrder(4, 5, customer);
+            var orderId = await data.AllocatedOrder(1, 1, customer);
+
+            // The smaller allocation comes first: 1 of the SKU is the second order's line 1 alone.
+            var picked = await data.Post("BaseInfoService/PickBindingContainer", new { pickSearchDto = new { SKU_ID = data.Sku, CUSTOMER_ID = customer, PICKED_QTY = 1m, SHIPPING_CONTAINER_ID = "C" + data.Run }, pickSaveDto = new { } });
+
+            Assert.Equal("Y", (string)picked["EXEC_RESULT"]);
+            Assert.Equal((1m, 0m, 0m), (data.Line(orderId, 1, "PICKED_QTY"), data.Line(orderId, 1, "ALLOCATED_QTY"), data.Line(orderId, 2, "PICKED_QTY")));
+            Assert.Equal(1m, Convert.ToDecimal(await data.Scalar("SELECT SUM(SCONTAINER_QTY) FROM shipping_container_detail WHERE SHIPPING_CONTAINER_ID = @c AND SHIPPING_ORDER_ID = @id", ("@c", "C" + data.Run), ("@id", orderId))));
+            Assert.Equal((20, 9m, 0m), (await Status(data, other), data.Order(other, "TOTAL_ALLOCATED_QTY"), data.Order(other, "TOTAL_PICKED_QTY")));
+        }
+
+        [Fact]
         public async Task O9_the_two_lines_picked_at_a_workstation_are_sown_into_the_container_of_their_grid_port()
         {
             var data = await OutboundData.Create(host);
@@ -1009,6 +1029,34 @@ namespace SCM.WMS7.Tests.Jobs
             }));
             Assert.Equal("WB1" + data.Run + "/R1", await data.Scalar("SELECT CONCAT(WAYBILL_NO, '/', ROUTE_ID) FROM shipping_order WHERE SHIPPING_ORDER_ID = @id", ("@id", first)));
             Assert.Equal("WB2" + data.Run + "/R2", await data.Scalar("SELECT CONCAT(WAYBILL_NO, '/', ROUTE_ID) FROM shipping_order WHERE SHIPPING_ORDER_ID = @id", ("@id", second)));
+        }
+
+        [Fact]
+        public async Task O1_the_transport_of_two_orders_given_by_their_waybill_numbers_alone_goes_to_each_order()
+        {
+            var data = await OutboundData.Create(host);
+            var carrier = "CA" + data.Run;
+            Assert.True((bool)await data.Post("CarrierService/SaveCarrier", new { CARRIER_ID = carrier, CARRIER_NAME = carrier }));
+            var orders = new[] { "SO1" + data.Run, "SO2" + data.Run };
+            foreach (var n in new[] { 1, 2 })
+                Assert.Equal(orders[n - 1], (string)await data.Post("ShippingOrderService/CreateOrder", new
+                {
+                    SHIPPING_ORDER_ID = orders[n - 1],
+                    OWNER_ID = data.Owner,
+                    ORDER_TYPE_SC = OutboundData.OrderType,
+                    WAYBILL_NO = "WB" + n + data.Run,
+                    ShippingOrderDetailList = new[] { new { SKU_ID = data.Sku, ORDER_QTY = 1m } }
+                }));
+
+            var results = (JArray)await data.Post("BaseInfoService/UpdateShippingOrderTransportInfo", new
+            {
+                data = new[] { new { WAYBILL_NO = "WB1" + data.Run, CARRIER_ID = carrier, DRIVER_NAME = "D1" }, new { WAYBILL_NO = "WB2" + data.Run, CARRIER_ID = carrier, DRIVER_NAME = "D2" } }
+            });
+
+            Assert.All(results, r => Assert.Equal("Y", (string)r["IS_OK"]));
+            foreach (var n in new[] { 1, 2 })
+                Assert.Equal("WB" + n + data.Run + "/" + carrier + "/D" + n, await data.Scalar("SELECT CONCAT(s.WAYBILL_NO, '/', p.CARRIER_ID, '/', t.DRIVER_NAME) FROM shipping_order s " +
+                    "JOIN shipping_trade_partner p ON p.SHIPPING_ORDER_ID = s.SHIPPING_ORDER_ID JOIN shipping_transport t ON t.SHIPPING_ORDER_ID = s.SHIPPING_ORDER_ID WHERE s.SHIPPING_ORDER_ID = @id", ("@id", orders[n - 1])));
         }
 
         [Fact]
