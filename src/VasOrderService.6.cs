@@ -333,7 +333,8 @@ namespace SCM.WMS7.Service
                 Commit(()=>this._unitOfWork.SaveChanges(), out msg);
                 // The production plan is closed in a separate commit after the order is saved.
                 // Only the whole-order confirm does this; per-line confirm does not.
-                Commit(() => this.ProcessManufacturePlan());
+                if (string.IsNullOrEmpty(msg))
+                    Commit(() => this.ProcessManufacturePlan());
                 if (string.IsNullOrEmpty(msg) == false)
                 {
                     ResList.Add(new SyncResult
