@@ -597,7 +597,7 @@ namespace SCM.WMS7.Service
         /// <param name="searchParameters"></param>
         private void StructureSearchParameters(SearchParameters searchParameters)
         {
-            var taskIds = new List<string>();
+            List<string> taskIds = null;
             var conditionItems = searchParameters.QueryModel.Items;
             //客户编号 波次取货点
             var coditions = new Dictionary<string, List<string>>() {
@@ -619,10 +619,9 @@ namespace SCM.WMS7.Service
                         }
                         if (item.Method == QueryMethod.IN)
                         {
-                            // Only the first element of an IN value array is used. For
-                            // ["C1","C2"], only C1 is collected.
-                            var values = ((string[])item.Value)[0];
-                            coditions[item.Field].Add(values);
+                            // Every element of an IN value array is collected.
+                            var values = (string[])item.Value;
+                            coditions[item.Field].AddRange(values);
                         }
                     }
                     if (item.Field == "CREATED_DATE" && item.Method == QueryMethod.LT)
@@ -642,7 +641,7 @@ namespace SCM.WMS7.Service
                     throw new Exception(string.Format(C.R("TaskPerformance_000866"), C.R("PICK_AREA"), C.R("CUSTOMER_ID")));
                 }
                 List<ConditionItem> items = new List<ConditionItem>();
-                items.Add(new ConditionItem { Field = "CREATED_DATE", Method = QueryMethod.GTE, Value = endTime });
+                if (endTime != DateTime.MaxValue) items.Add(new ConditionItem { Field = "CREATED_DATE", Method = QueryMethod.GTE, Value = endTime });
                 items.Add(new ConditionItem { Field = "CREATED_DATE", Method = QueryMethod.LT, Value = startTime });
                 foreach (var item in coditions)
                 {
@@ -658,10 +657,9 @@ namespace SCM.WMS7.Service
 
             }
             // These fields are always stripped, because the task view cannot filter on them. When
-            // the detail lookup yields no tasks, no TASK_ID filter is added and only the other
-            // conditions apply.
+            // the detail lookup ran, its task ids become a TASK_ID filter, even when empty.
             searchParameters.QueryModel.Items.RemoveAll(s => s.Field == "CUSTOMER_ID" || s.Field == "PICK_AREA");
-            if (taskIds.Any())
+            if (taskIds != null)
             {
                 searchParameters.QueryModel.Items.Add(
                     new ConditionItem

@@ -455,6 +455,34 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O7_a_task_search_by_a_customer_no_task_line_has_and_no_date_finds_no_task()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var template = await data.WaveTemplate();
+            var orderId = await data.CreateOrder(2, 3);
+            await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { orderId } });
+            var waveId = (string)InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId });
+            await data.Exec("INSERT INTO generate_task_rule (GENERATE_TASK_RULE_ID, BILL_TYPE, EXCUTE_MODE) VALUES (@t, 'ShippingOrder', 'Allocated');" +
+                            "INSERT INTO generate_task_rule_detail (GENERATE_TASK_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE, TASK_DIMENSION, TASK_STATUS, PICK_TASK_TYPE) VALUES (@t, 1, 1, 'Y', 'OWNER_ID', '10', 'PIECE');" +
+                            "UPDATE wave_template SET GENERATE_TASK_RULE_ID = @t WHERE WAVE_TEMPLATE_ID = @t;" +
+                            "UPDATE location SET ZONE_ID = @t WHERE LOC = @l; INSERT INTO area_detail (AREA_ID, LINE_ID, ZONE_ID) VALUES (@t, 1, @t)", ("@t", template), ("@l", data.Loc));
+            InboundData.NumberRule("WAVE_PICK_TASK", "WT");
+            await data.Post("WaveAppService/CreateWavePickTask", new { waveId });
+            Assert.NotNull(InboundData.Scalar("SELECT TASK_ID FROM wave_pick_task WHERE WAVE_ID = @waveId", new { waveId }));
+
+            // The customer filter holds although no creation date bounds the search: the task of this wave is not found.
+            Assert.Empty((JArray)await data.Post("WavePickTaskService/SeachTask", new
+            {
+                searchParameters = new
+                {
+                    QueryModel = new { Items = new[] { new { Field = "CUSTOMER_ID", Method = "EQ", Value = "C" + data.Run } } },
+                    PageInfo = new { CurrentPage = 1, PageSize = 10, SortField = "TASK_ID", SortDirection = "ASC" }
+                }
+            }));
+        }
+
+        [Fact]
         public async Task O5_the_two_lines_of_a_waves_order_are_stocked_up_by_the_wave_and_its_cancel_takes_the_stock_up_back()
         {
             var data = await OutboundData.Create(host);
