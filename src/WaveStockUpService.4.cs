@@ -179,12 +179,6 @@ namespace SCM.WMS7.Service
                                             // CreatStockDetail returns the inventory quantity
                                             // still unused after creating the records.
                                             _invkeyQty = CreatStockDetail(wavetemp, pisr, detailList, billstockuplist, item, pi, vdic, _invkeyQty, ordertypelist);
-
-                                            if (_invkeyQty <= 0)
-                                            {
-                                                //说明该物料的已经分配完毕，可以直接跳出该物料
-                                                break;
-                                            }
                                         }
                                     }
                                     if (billstockuplist.Count > 0)
@@ -251,13 +245,6 @@ namespace SCM.WMS7.Service
                                                     z.ORIGINAL_QTY = item.ORIGINAL_QTY;
                                                     break;
                                                 }
-                                            }
-                                            // Inventory used up, so the next inventory entry is
-                                            // processed; this break only leaves the copy-back
-                                            // loop's enclosing match step when nothing is left.
-                                            if (_invkeyQty <= 0)
-                                            {
-                                                break;
                                             }
                                         }
                                     }
