@@ -79,7 +79,7 @@ namespace SCM.WMS7.Service
                 {
                     var sku = skus.Where(s => s.OWNER_ID == item.OWNER_ID && s.SKU_ID == item.SKU_ID).FirstOrDefault();
                     var skurule = skuRules.Where(s => s.OWNER_ID == item.OWNER_ID && s.SKU_ID == item.SKU_ID).FirstOrDefault();
-                    decimal? packqty = packdetails.Where(s => s.PACK_ID == sku.PACK_ID).FirstOrDefault().PACK_QTY;
+                    decimal? packqty = packdetails.Where(s => s.PACK_ID == sku?.PACK_ID).FirstOrDefault()?.PACK_QTY;
 
                     // Loose-piece remainder of the merged quantity for this owner, SKU and
                     // location. A case pack of 0 falls back to 1, so the remainder is 0 and the
@@ -89,20 +89,21 @@ namespace SCM.WMS7.Service
                     var stockupDetailsOriginalList = stockupDetails.Where(s => s.OWNER_ID == item.OWNER_ID && s.SKU_ID == item.SKU_ID && s.LOC == item.LOC).ToList();
                     // Bulk goods are never split: every line keeps its full quantity as CASE even
                     // when the total leaves a remainder.
-                    if (remainder > 0&& skurule.IS_BULK_GOODS!="Y")
+                    if (remainder > 0&& skurule?.IS_BULK_GOODS!="Y")
                     {
                         foreach (var stockupDetailsOriginal in stockupDetailsOriginalList)
                         {
                             // The merged remainder is spread over the original order lines in
                             // query order; once it reaches 0, every later line is marked CASE.
-                            if (stockupDetailsOriginal.STOCKUP_QTY >= remainder && remainder > 0)
+                            if (stockupDetailsOriginal.STOCKUP_QTY > 0 && remainder > 0)
                             {
-                                // A line holding exactly the remaining loose pieces turns wholly
-                                // into PIECE with no new row, which ends the remainder.
-                                if (stockupDetailsOriginal.STOCKUP_QTY == remainder)
+                                // A line holding no more than the remaining loose pieces turns
+                                // wholly into PIECE with no new row, and its quantity comes off
+                                // the remainder.
+                                if (stockupDetailsOriginal.STOCKUP_QTY <= remainder)
                                 {
                                     UpdateCasdStoctupDateil("PIECE", wavetemp.CARTON_ID, stockupDetailsOriginal);
-                                    remainder = 0;
+                                    remainder = remainder - stockupDetailsOriginal.STOCKUP_QTY;
                                     continue;
                                 }
 

@@ -507,6 +507,33 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O5_the_loose_pieces_of_two_orders_of_a_customer_stocked_up_by_a_store_wave_that_splits_cases_are_all_stocked_up_as_pieces()
+        {
+            var data = await OutboundData.Create(host);
+            await data.StockupFlow();
+            await data.Stock(10);
+            var template = await data.WaveTemplate("STORE");
+            var customer = "CU" + data.Run;
+            // A customer, the owner's distribute rule, the stock's lots of usable goods (SKU_PROPERTY OK, which the store
+            // stock-up takes), and the template picks then sows and splits the stock-up into cases and pieces.
+            await data.Exec("UPDATE lot_attribute SET SKU_PROPERTY = 'OK' WHERE OWNER_ID = @o;" +
+                            "INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@c, @c, 0, 0);" +
+                            "INSERT INTO distribute_rule (DISTRIBUTE_RULE_ID, IS_ACTIVE) VALUES (@o, 'Y');" +
+                            "INSERT INTO distribute_rule_detail (DISTRIBUTE_RULE_ID, LINE_ID, IS_CONTAINS_ORDERPOOL) VALUES (@o, 1, 'N');" +
+                            "UPDATE wave_template SET WAVE_OPERATION_MODE = 'PICKTHENSOW', IS_STOCKUP_SPLIT = 'Y', DISTRIBUTE_RULE_ID = @o WHERE WAVE_TEMPLATE_ID = @t",
+                ("@c", customer), ("@o", data.Owner), ("@t", template));
+            var orders = new[] { await data.CreateOrder(3, 3, customer), await data.CreateOrder(3, 3, customer) };
+            await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = orders });
+            var waveId = (string)InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId = orders[0] });
+
+            Assert.DoesNotContain((JArray)await data.Post("WaveStockupService/WaveAutoStockup", new { Waveids = new[] { waveId } }), r => (string)r["IS_OK"] == "N");
+            // 3 + 3 of each SKU on the location is less than a case of 10, so every stock-up line is loose pieces.
+            foreach (var orderId in orders)
+                Assert.Equal(new[] { "PIECE/3", "PIECE/3" }, InboundData.Rows("SELECT CONCAT(STOCKUP_MODE, '/', CAST(STOCKUP_QTY AS SIGNED)) AS R FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @orderId ORDER BY SKU_ID", new { orderId })
+                    .Select(r => (string)r["R"]));
+        }
+
+        [Fact]
         public async Task O6_an_order_of_two_lines_is_stocked_up_in_full_and_confirmed_into_picks()
         {
             var data = await OutboundData.Create(host);

@@ -61,7 +61,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store.Generate
                     decimal qty = detail.STOCKUP_QTY.GetValueOrDefault() % packQty;
                     var rule = OwnerData.GetSkuRule(detail.SKU_OWNER_ID, detail.SKU_ID);
                     // Bulk goods never split out a loose-piece part.
-                    if (qty > 0 && rule.IS_BULK_GOODS != "Y")
+                    if (qty > 0 && rule?.IS_BULK_GOODS != "Y")
                     {
                         // A line smaller than one case is turned into a piece line as it stands.
                         if (detail.STOCKUP_QTY == qty)
