@@ -195,6 +195,8 @@ namespace SCM.WMS7.Service
                             // opened. The continue further down then retries the same line on it.
                             if (can_stockup_qty < 1)
                             {
+                                // An empty pallet cannot take even one unit, so the line is left as it is.
+                                if (stockupLpn.LPN_WGT == 0 && stockupLpn.LPN_VOL == 0) break;//异常处理
                                 lpnFullMethod(stockupLpnList, stockupLpn);
                             }
                             else
@@ -209,6 +211,7 @@ namespace SCM.WMS7.Service
 
                                     //按体积再校正可装数量
                                     can_stockup_qty = forupdteQty(CommonMethod.GetDecPlus(can_stockup_qty), CommonMethod.GetDecPlus(stockupLpn.LPN_VOL, oVol), stockupLpn.LPN_VOL_LIMIT, CommonMethod.GetDecPlus(dec_vol));
+                                    if (can_stockup_qty < 1 && stockupLpn.LPN_WGT == 0 && stockupLpn.LPN_VOL == 0) break;//异常处理
 
                                     // Volume and weight are recomputed from the corrected
                                     // quantity, so both totals reflect the units actually loaded.
@@ -282,6 +285,8 @@ namespace SCM.WMS7.Service
                     // retries on a new one.
                     if (can_vol_qty < 1)
                     {
+                        // An empty pallet cannot take even one unit, so the line is left as it is.
+                        if (stockupLpn.LPN_WGT == 0 && stockupLpn.LPN_VOL == 0) break;//异常处理
                         lpnFullMethod(stockupLpnList, stockupLpn);
                     }
                     else
