@@ -18,16 +18,18 @@ namespace SCM.WMS7.Service
             //受限条件id分组
             foreach (string ctid in skurepList.Select(s => s.CONSTRAINT_ID).Distinct().ToList())
             {
-                // This filter gives the conditions belonging to the current rule. Their order in
-                // condetailList matters, because the last evaluated condition decides the outcome.
+                // This filter gives the conditions belonging to the current rule, in the order of
+                // condetailList, which is the order they are joined in.
                 List<constraints_detail> lists = condetailList.Where(s => s.CONSTRAINT_ID == ctid).ToList();
-                // Each condition that has a value on both sides overwrites this flag, so the last
-                // such condition in the list decides the rule's result. Earlier results are
-                // discarded. A rule with no conditions, or with only blank values, stays false and
-                // contributes no locations.
-                bool ischeck = false;
+                // Each condition that has a value on both sides is joined to the result so far by
+                // its CONDITIONS (OR, else AND), left to right, and the loop ends once the next
+                // condition cannot change the result. A rule with no conditions, or with only blank
+                // values, stays unset and contributes no locations.
+                bool? ischeck = null;
                 foreach (constraints_detail con in lists)
                 {
+                    if (ischeck != null && ischeck == "OR".Equals(con.CONDITIONS, StringComparison.OrdinalIgnoreCase))
+                        break;
                     //LOT_ATTR01
                     if (con.TABLE_FIELD == "LOT_ATTR01")
                     {
@@ -229,7 +231,7 @@ namespace SCM.WMS7.Service
                         }
                     }
                 }
-                if (ischeck)
+                if (ischeck == true)
                 {
                     // The SKU list covers every line in the wave, not only the lines whose values
                     // satisfied the rule, so any SKU in the wave that has a replenishment entry
