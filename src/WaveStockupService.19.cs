@@ -139,7 +139,7 @@ namespace SCM.WMS7.Service
 
                     // 更新replenishments
                     if (storageLocs.Count > 0)
-                        replenishments = replenishments.Where(n => !storageLocIds.Contains(n.TO_LOC)).ToList();
+                        replenishments = replenishments.Where(n => !storageLocs.Contains(n.TO_LOC)).ToList();
                 }
 
                 // Null AVAILABLE_QTY, REP_TASK_QTY and STOCKUP_QTY values count as 0. With no
