@@ -438,7 +438,7 @@ namespace SCM.WMS7.Service
                             }
                             // Shipping order ids are passed as one comma-separated string. For
                             // example, details on S1, S1 and S2 give "S1,S2".
-                            rt = _outboundService.AutoStockup(string.Join(",", shippingid), wh, "WAVE", false);
+                            rt.AddRange(_outboundService.AutoStockup(string.Join(",", shippingid), wh, "WAVE", false));
                         }
                         else if (wte != null && !string.IsNullOrEmpty(wte.WAVE_STOCKUP_MODE))
                         {
@@ -447,12 +447,12 @@ namespace SCM.WMS7.Service
                             // other mode adds no result.
                             if (wte.WAVE_STOCKUP_MODE == "STORE")
                             {
-                                rt = ExcWaveAutoDisStockup(waveid, wte, wh);
+                                rt.AddRange(ExcWaveAutoDisStockup(waveid, wte, wh));
                             }
                             else if (wte.WAVE_STOCKUP_MODE == "ORDER")
                             {
                                 List<string> shippingid = _repo.GetByQuery<wave_detail>(s => s.WAVE_ID == waveid, isContainEntityTypeKey: true, isNoTracking: false).Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
-                                rt = _outboundService.AutoStockup(string.Join(",", shippingid), wh, "WAVE", false);
+                                rt.AddRange(_outboundService.AutoStockup(string.Join(",", shippingid), wh, "WAVE", false));
                             }
                         }
                     }

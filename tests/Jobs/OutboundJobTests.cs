@@ -507,6 +507,28 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O5_two_waves_stocked_up_in_one_call_answer_for_both_the_closed_one_refused_and_the_open_one_stocked_up()
+        {
+            var data = await OutboundData.Create(host);
+            await data.StockupFlow();
+            await data.Stock(10);
+            var template = await data.WaveTemplate("ORDER");
+            var waves = new string[2];
+            foreach (var i in new[] { 0, 1 })
+            {
+                var orderId = await data.CreateOrder(4, 3);
+                await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { orderId } });
+                waves[i] = (string)InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId });
+            }
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("ShippingWaveService/NewCloseWave", new { waveIds = waves[0] }))["IS_OK"]);
+
+            var results = (JArray)await data.Post("WaveStockupService/WaveAutoStockup", new { Waveids = waves });
+            var refused = Assert.Single(results, r => (string)r["DATA_ID"] == waves[0]);
+            Assert.Equal(("N", "Outbound_000494"), ((string)refused["IS_OK"], (string)refused["ERROR_MSG"]));
+            Assert.Equal(7m, StockData.Dec(InboundData.Scalar("SELECT SUM(STOCKUP_QTY) FROM shipping_stockup_detail WHERE WAVE_ID = @w", new { w = waves[1] })));
+        }
+
+        [Fact]
         public async Task O5_the_loose_pieces_of_two_orders_of_a_customer_stocked_up_by_a_store_wave_that_splits_cases_are_all_stocked_up_as_pieces()
         {
             var data = await OutboundData.Create(host);
