@@ -101,6 +101,7 @@ namespace SCM.WMS7.Service
                     .Where(spsearchPara.QueryModel).ToList();
                 if (pickDetils.Count > 0)
                 {
+                    var deducted = new Dictionary<string, decimal>();
                     foreach (var osiitem in stockdetail)
                     {
                         // Matches pick rows on order, line and LOC, so stock-up records sharing an
@@ -112,10 +113,9 @@ namespace SCM.WMS7.Service
                         if (pickitem != null && pickitem.ToList().Count > 0)
                         {
                             // Subtracts from STOCKUP_QTY the sum of ALLOCATED_QTY over pick rows
-                            // with the same order, line and LOC. For example, a record with STOCKUP_QTY
-                            // 10 and two pick rows allocating 3 and 4 is left with 3.
-                            osiitem.STOCKUP_QTY = CommonMethod.GetDecReduce(osiitem.STOCKUP_QTY,
-                                pickitem.Sum(s => s.ALLOCATED_QTY));
+                            // with the same order, line and LOC, once across the records sharing them. For
+                            // example, a record with STOCKUP_QTY 10 and two pick rows allocating 3 and 4 is left with 3.
+                            osiitem.STOCKUP_QTY = CommonMethod.GetDecReduceOnce(deducted, osiitem.SHIPPING_ORDER_ID + "|" + osiitem.ORDER_LINE_ID + "|" + osiitem.LOC, osiitem.STOCKUP_QTY, pickitem.Sum(s => s.ALLOCATED_QTY));
                         }
                     }
                 }
@@ -206,6 +206,7 @@ namespace SCM.WMS7.Service
                     .Where(spsearchPara.QueryModel).ToList();
                 if (pickDetils.Count > 0)
                 {
+                    var deducted = new Dictionary<string, decimal>();
                     foreach (var osiitem in stockdetail)
                     {
                         // Here too the match includes LOC, so picks at one location are not
@@ -216,8 +217,7 @@ namespace SCM.WMS7.Service
                             w.LOC == osiitem.LOC);
                         if (pickitem != null && pickitem.ToList().Count > 0)
                         {
-                            osiitem.STOCKUP_QTY = CommonMethod.GetDecReduce(osiitem.STOCKUP_QTY,
-                                pickitem.Sum(s => s.ALLOCATED_QTY));
+                            osiitem.STOCKUP_QTY = CommonMethod.GetDecReduceOnce(deducted, osiitem.SHIPPING_ORDER_ID + "|" + osiitem.ORDER_LINE_ID + "|" + osiitem.LOC, osiitem.STOCKUP_QTY, pickitem.Sum(s => s.ALLOCATED_QTY));
                         }
                     }
                 }

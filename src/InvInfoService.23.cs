@@ -209,6 +209,7 @@ namespace SCM.WMS7.Service
                                     var pickIds = shOrerids1.Where(q => osiids.Contains(q.SHIPPING_ORDER_ID) && osilineids.Contains(q.ORDER_LINE_ID)).ToList();
                                     if (pickIds.Count > 0)
                                     {
+                                        var deducted = new Dictionary<string, decimal>();
                                         foreach (var osiitem in osItems)
                                         {
                                             var tmpPickList = pickIds.Where(w => w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID);
@@ -219,7 +220,7 @@ namespace SCM.WMS7.Service
                                                 // twice. Example: stock-up 10 with 4 allocated
                                                 // leaves 6 to reserve. The change is made on the
                                                 // cached list and lasts for later plans.
-                                                osiitem.STOCKUP_QTY = CommonMethod.GetDecReduce(osiitem.STOCKUP_QTY, tmpPickList.Sum(s => s.ALLOCATED_QTY));
+                                                osiitem.STOCKUP_QTY = CommonMethod.GetDecReduceOnce(deducted, osiitem.SHIPPING_ORDER_ID + "|" + osiitem.ORDER_LINE_ID, osiitem.STOCKUP_QTY, tmpPickList.Sum(s => s.ALLOCATED_QTY));
                                             }
                                         }
                                     }

@@ -39,6 +39,7 @@ namespace SCM.WMS7.Service
             if (pickdetaildto.Count > 0)
             {
 
+                var deducted = new Dictionary<string, decimal>();
                 foreach (var osiitem in stockdetail)
                 {
                     var detaiitems = pickdetaildto.Where(w => w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID && w.LOC == osiitem.LOC);
@@ -47,7 +48,7 @@ namespace SCM.WMS7.Service
                         // Picking already allocated part of this line, so only the rest still ties
                         // up stock, e.g. STOCKUP_QTY 10 with 4 allocated leaves 6. This must run
                         // before the sums below read STOCKUP_QTY.
-                        osiitem.STOCKUP_QTY = CommonMethod.GetDecReduce(osiitem.STOCKUP_QTY, detaiitems.Sum(s => s.ALLOCATED_QTY));
+                        osiitem.STOCKUP_QTY = CommonMethod.GetDecReduceOnce(deducted, osiitem.SHIPPING_ORDER_ID + "|" + osiitem.ORDER_LINE_ID + "|" + osiitem.LOC, osiitem.STOCKUP_QTY, detaiitems.Sum(s => s.ALLOCATED_QTY));
                     }
                 }
 

@@ -62,15 +62,16 @@ namespace SCM.WMS7.Service
             var sopickdetail = WmsAutoMapper.Mapper.Map<List<shipping_pick_detail>, List<ShippingPickDetailQueryDTO>>(pickdetail);
             if (sopickdetail.Count > 0)
             {
+                var deducted = new Dictionary<string, decimal>();
                 foreach (var osiitem in stockdetail)
                 {
                     var temppickitem = sopickdetail.Where(w => w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID && w.LOC == osiitem.LOC);
                     if (temppickitem != null && temppickitem.ToList().Count > 0)
                     {
-                        // Reserved quantity for a stock-up line is reduced by the total already
-                        // allocated on picks for the same order, order line and location, so allocated stock
-                        // is not counted twice.
-                        osiitem.STOCKUP_QTY = CommonMethod.GetDecReduce(osiitem.STOCKUP_QTY, temppickitem.Sum(s => s.ALLOCATED_QTY));
+                        // Reserved quantity for a stock-up line is reduced by what is left of the total
+                        // already allocated on picks for the same order, order line and location, so
+                        // allocated stock is not counted twice.
+                        osiitem.STOCKUP_QTY = CommonMethod.GetDecReduceOnce(deducted, osiitem.SHIPPING_ORDER_ID + "|" + osiitem.ORDER_LINE_ID + "|" + osiitem.LOC, osiitem.STOCKUP_QTY, temppickitem.Sum(s => s.ALLOCATED_QTY));
                     }
                 }
             }

@@ -241,13 +241,14 @@ namespace SCM.WMS7.Service
                                 List<shipping_pick_detail> shipselectlist = shipdetails.Where(q => osiids.Contains(q.SHIPPING_ORDER_ID) && osilineids.Contains(q.ORDER_LINE_ID)).ToList();
                                 if (shipselectlist.Count > 0)
                                 {
+                                    var deducted = new Dictionary<string, decimal>();
                                     foreach (var osiitem in osiitems)
                                     {
                                         var detail = shipselectlist.Where(w => w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID);
                                         if (detail != null && detail.ToList().Count > 0)
                                         {
                                             // 数量计算
-                                            osiitem.STOCKUP_QTY = CommonMethod.GetDecReduce(osiitem.STOCKUP_QTY, detail.Sum(s => s.ALLOCATED_QTY)); // 减去已拣数量,(表头已拣数量还没回写)
+                                            osiitem.STOCKUP_QTY = CommonMethod.GetDecReduceOnce(deducted, osiitem.SHIPPING_ORDER_ID + "|" + osiitem.ORDER_LINE_ID, osiitem.STOCKUP_QTY, detail.Sum(s => s.ALLOCATED_QTY)); // 减去已拣数量,(表头已拣数量还没回写)
                                         }
                                     }
                                 }

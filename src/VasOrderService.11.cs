@@ -71,6 +71,7 @@ namespace SCM.WMS7.Service
                     List<shipping_pick_detail> picks = crud.GetByQuery<shipping_pick_detail>(q => osiids.Contains(q.SHIPPING_ORDER_ID) && osilineids.Contains(q.ORDER_LINE_ID), true, false);
                     if (picks.Count > 0)
                     {
+                        var deducted = new Dictionary<string, decimal>();
                         foreach (var osiitem in otherStockupDetails)
                         {
                             var pickItem = picks.Where(w => w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID);
@@ -81,7 +82,7 @@ namespace SCM.WMS7.Service
                                 // 3 already allocated to picks leaves 7 to discount. This changes
                                 // the caller's list items in place, so later use of
                                 // otherStockupDetails sees the reduced quantities.
-                                osiitem.STOCKUP_QTY = CommonMethod.GetDecReduce(osiitem.STOCKUP_QTY, pickItem.Sum(s => s.ALLOCATED_QTY));
+                                osiitem.STOCKUP_QTY = CommonMethod.GetDecReduceOnce(deducted, osiitem.SHIPPING_ORDER_ID + "|" + osiitem.ORDER_LINE_ID, osiitem.STOCKUP_QTY, pickItem.Sum(s => s.ALLOCATED_QTY));
                             }
                         }
                     }

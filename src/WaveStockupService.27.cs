@@ -326,6 +326,7 @@ namespace SCM.WMS7.Service
                     osilineids.Contains(q.ORDER_LINE_ID));
                 if (shippings.Count > 0)
                 {
+                    var deducted = new Dictionary<string, decimal>();
                     foreach (var osiitem in soitem)
                     {
                         var temp = shippings.Where(w => w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID &&
@@ -333,9 +334,9 @@ namespace SCM.WMS7.Service
                         if (temp != null && temp.ToList().Count > 0)
                         {
                             // Quantity already allocated to picking for the same order line is
-                            // taken off, so only the part not yet sent to picking remains.
-                            osiitem.STOCKUP_QTY = CommonMethod.GetDecReduce(osiitem.STOCKUP_QTY,
-                                temp.Sum(s => s.ALLOCATED_QTY));
+                            // taken off once across its lines, so only the part not yet sent to
+                            // picking remains.
+                            osiitem.STOCKUP_QTY = CommonMethod.GetDecReduceOnce(deducted, osiitem.SHIPPING_ORDER_ID + "|" + osiitem.ORDER_LINE_ID, osiitem.STOCKUP_QTY, temp.Sum(s => s.ALLOCATED_QTY));
                         }
                     }
                 }
@@ -364,8 +365,8 @@ namespace SCM.WMS7.Service
                     q.ORDER_LINE_ID == orderdetail.LINE_ID);
             // The order line ID is truncated and must fit in an int.
             int lineid = int.Parse(Math.Truncate(orderdetail.LINE_ID).ToString());
-            var supdetailOfmaxId = stockuplist.Where(w => w.LINE_ID < lineid + 1).Count() == 0 ? 0m : stockuplist
-                .Where(w => w.LINE_ID < lineid + 1)
+            var supdetailOfmaxId = stockuplist.Where(w => w.LINE_ID < (lineid + 1) * 10000m).Count() == 0 ? 0m : stockuplist
+                .Where(w => w.LINE_ID < (lineid + 1) * 10000m)
                 .Max(m => m.LINE_ID);
             if (supdetailOfmaxId == 0)
                 supdetailOfmaxId = orderdetail.LINE_ID * 10000;

@@ -423,6 +423,19 @@ namespace SCM.WMS7.Service.Common
         }
 
         /// <summary>
+        /// Takes a total off a value once across the values that share a key: each value gives up at
+        /// most its own amount, and what taken already holds for the key is not taken again. For
+        /// example, a total of 4 over two values of 3 under one key leaves 0, then 2.
+        /// </summary>
+        public static decimal GetDecReduceOnce(Dictionary<string, decimal> taken, string key, decimal? value, decimal? total)
+        {
+            taken.TryGetValue(key, out decimal done);
+            decimal take = Math.Max(0m, Math.Min(GetDecValue(total) - done, GetDecValue(value)));
+            taken[key] = done + take;
+            return GetDecReduce(value, take);
+        }
+
+        /// <summary>
         ///字符串防转泛型报错
         /// </summary>
         /// <param name="value"></param>

@@ -32,6 +32,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var pickList = _unitofWork.DataContext.shipping_pick_detail.AsNoTracking().Where(q => osiids.Contains(q.SHIPPING_ORDER_ID) && osilineids.Contains(q.ORDER_LINE_ID)).ToList();
                 if (pickList.Count > 0)
                 {
+                    var deducted = new Dictionary<string, decimal>();
                     foreach (var osiitem in outboundStockupList)
                     {
                         var sumpicklist = pickList.Where(w => w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID);
@@ -42,7 +43,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             // with pick rows allocating 4 leaves 6 still to deduct. The entity
                             // comes from an AsNoTracking query, so this change only feeds the
                             // calculation below.
-                            osiitem.STOCKUP_QTY = CommonMethod.GetDecReduce(osiitem.STOCKUP_QTY, sumpicklist.Sum(s => s.ALLOCATED_QTY));
+                            osiitem.STOCKUP_QTY = CommonMethod.GetDecReduceOnce(deducted, osiitem.SHIPPING_ORDER_ID + "|" + osiitem.ORDER_LINE_ID, osiitem.STOCKUP_QTY, sumpicklist.Sum(s => s.ALLOCATED_QTY));
                         }
                     }
                 }

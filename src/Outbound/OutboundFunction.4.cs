@@ -50,6 +50,7 @@ namespace SCM.WMS7.Service.Outbound
                 List<shipping_pick_detail> olist = _unitofWork.DataContext.shipping_pick_detail.AsNoTracking().Where(q => osiids.Contains(q.SHIPPING_ORDER_ID) && osilineids.Contains(q.ORDER_LINE_ID)).ToList();
                 if (olist.Count > 0)
                 {
+                    var deducted = new Dictionary<string, decimal>();
                     foreach (var osiitem in storageorderlist)
                     {
                         var dd = olist.Where(w => w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID);
@@ -58,7 +59,7 @@ namespace SCM.WMS7.Service.Outbound
                             // Reservations are loaded with AsNoTracking, so this reduction changes
                             // only the in-memory copy used below. Example: reserved 10 with 4
                             // allocated leaves 6 to hold back.
-                            osiitem.STOCKUP_QTY = CommonMethod.GetDecReduce(osiitem.STOCKUP_QTY, dd.Sum(s => s.ALLOCATED_QTY));
+                            osiitem.STOCKUP_QTY = CommonMethod.GetDecReduceOnce(deducted, osiitem.SHIPPING_ORDER_ID + "|" + osiitem.ORDER_LINE_ID, osiitem.STOCKUP_QTY, dd.Sum(s => s.ALLOCATED_QTY));
                         }
                     }
                 }

@@ -325,6 +325,7 @@ namespace SCM.WMS7.Service.Outbound
 
                     if (picks.Count > 0)
                     {
+                        var deducted = new Dictionary<string, decimal>();
                         foreach (var osiitem in otherStockupInfo)
                         {
                             var osiitemPicks = picks.Where(w => w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID &&
@@ -335,8 +336,7 @@ namespace SCM.WMS7.Service.Outbound
                                 // pick details have already allocated. This mutates the caller's
                                 // objects before the inventory provider receives them through
                                 // SetOtherStockups.
-                                osiitem.STOCKUP_QTY = CommonMethod.GetDecReduce(osiitem.STOCKUP_QTY,
-                                    osiitemPicks.Sum(s => s.ALLOCATED_QTY));
+                                osiitem.STOCKUP_QTY = CommonMethod.GetDecReduceOnce(deducted, osiitem.SHIPPING_ORDER_ID + "|" + osiitem.ORDER_LINE_ID, osiitem.STOCKUP_QTY, osiitemPicks.Sum(s => s.ALLOCATED_QTY));
                             }
                         }
                     }

@@ -170,6 +170,19 @@ namespace SCM.WMS7.Tests.Jobs
         /// </summary>
         public static async Task<(OutboundData data, string[] orders, string container)> StoreStockup(HostFixture host, string pickMode, params decimal[] qtys)
         {
+            var (data, orders, wave) = await StoreWave(host, qtys);
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("WaveStockupService/WaveAutoStockup", new { Waveids = new[] { wave } }))["IS_OK"]);
+            var container = (string)Assert.Single(Rows("SELECT DISTINCT TO_LPN_ID FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @order", new { order = orders[0] }))["TO_LPN_ID"];
+            await data.Post("WaveStockupService/DistributeStockup", new { waveId = wave, containerIds = new[] { container }, pickMode });
+            return (data, orders, container);
+        }
+
+        /// <summary>
+        /// What StoreStockup puts in before the stock-up: the orders of one line each (the outbound data's SKU, of qtys)
+        /// waved by the STORE template, with its settings and 20 of the SKU in stock. The data, the orders and the wave.
+        /// </summary>
+        public static async Task<(OutboundData data, string[] orders, string wave)> StoreWave(HostFixture host, params decimal[] qtys)
+        {
             var data = await OutboundData.Create(host);
             await data.StockupFlow();
             var template = await data.WaveTemplate("STORE");
@@ -190,10 +203,7 @@ namespace SCM.WMS7.Tests.Jobs
                     ShippingOrderDetailList = new[] { new { SKU_ID = data.Sku, ORDER_QTY = qtys[i] } } });
             await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = orders });
             var wave = (string)Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order = orders[0] });
-            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("WaveStockupService/WaveAutoStockup", new { Waveids = new[] { wave } }))["IS_OK"]);
-            var container = (string)Assert.Single(Rows("SELECT DISTINCT TO_LPN_ID FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @order", new { order = orders[0] }))["TO_LPN_ID"];
-            await data.Post("WaveStockupService/DistributeStockup", new { waveId = wave, containerIds = new[] { container }, pickMode });
-            return (data, orders, container);
+            return (data, orders, wave);
         }
 
         /// <summary>

@@ -507,6 +507,22 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O5_an_order_line_stocked_up_by_the_wave_from_two_locations_gets_a_stockup_line_numbered_from_each()
+        {
+            // 20 of the SKU in its location and 10 received onto the dock: the line of 25 takes stock from both.
+            var (data, orders, wave) = await CustomerData.StoreWave(host, 25);
+            await data.Received("A", 10, 1);
+            await data.Exec("UPDATE lot_attribute SET SKU_PROPERTY = 'OK' WHERE OWNER_ID = @o", ("@o", data.Owner));
+
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("WaveStockupService/WaveAutoStockup", new { Waveids = new[] { wave } }))["IS_OK"]);
+            var lines = InboundData.Rows("SELECT LINE_ID, LOC, STOCKUP_QTY FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY LINE_ID", new { order = orders[0] });
+            Assert.Equal(new[] { 10001m, 10002m }, lines.Select(l => StockData.Dec(l["LINE_ID"])));
+            Assert.Equal(new[] { data.Dock, data.Loc }.OrderBy(l => l), lines.Select(l => (string)l["LOC"]).OrderBy(l => l));
+            Assert.Equal(25m, lines.Sum(l => StockData.Dec(l["STOCKUP_QTY"])));
+            Assert.Equal(25m, data.Line(orders[0], 1, "STOCKUP_QTY"));
+        }
+
+        [Fact]
         public async Task O5_two_waves_stocked_up_in_one_call_answer_for_both_the_closed_one_refused_and_the_open_one_stocked_up()
         {
             var data = await OutboundData.Create(host);
