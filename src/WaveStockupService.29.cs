@@ -345,6 +345,7 @@ namespace SCM.WMS7.Service
                 // If the wave is missing, a single "N" result with no DATA_ID is returned and no
                 // container is deleted.
                 list.Add(new SyncResult() { IS_OK = "N", ERROR_MSG = ex.Message });
+                if (containerIds != null) excepts.AddRange(containerIds);
             }
             // The cancel is written to the wave's operation log whether or not the deletes
             // succeeded.
