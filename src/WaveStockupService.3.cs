@@ -378,11 +378,18 @@ namespace SCM.WMS7.Service
                             if (!string.IsNullOrEmpty(wavetemp.IS_EXCEED_STOCKUP) && wavetemp.IS_EXCEED_STOCKUP == "Y" && _picLoc.Count > 0)
                             {
                                 // "N" queries inventory without the allocation-strategy-first
-                                // option; an empty result leaves this item and moves to the next
-                                // item, and any loose lines not yet saved are not committed.
+                                // option; an empty result saves any loose lines of this item and
+                                // moves to the next item.
                                 List<vinventory> vlistdic = Getvinventory(item, wavetemp, "N", invwhere);
                                 if (vlistdic == null || vlistdic.Count < 1)
+                                {
+                                    if (stockupdetail1.Count > 0)
+                                    {
+                                        _unitofWork.DataContext.shipping_stockup_detail.AddRange(stockupdetail1);
+                                        _unitofWork.Commit(true);
+                                    }
                                     continue;
+                                }
 
                                 Dictionary<string, Dictionary<vinventory, decimal>> invSkudics = new Dictionary<string, Dictionary<vinventory, decimal>>();
                                 var _invfield = DedInvStockup<IEnumerable<PropertyInfo>>(shippingdetailInfos, stockup_rule_detailList, locattrlist, vlistdic, invSkudics, onwerIdlist, SkuIdlist, null, stockupdetail1);
