@@ -122,7 +122,15 @@ namespace SCM.WMS7.Service
                 // own OWNER_ID is what gets passed to the stock-up service.
                 var skuOwnerId = CommonMethod.ConvertSkuOwner(wave.OWNER_ID, unity);
                 List<sku_replenishment> skuReplenishments = shippingStockupDetailRepository.GetByQuery<sku_replenishment>(q => skuOwnerId == q.OWNER_ID && skuId == q.SKU_ID && picLocs.Contains(q.LOC));
-                wsdservice.ExcReplenishment(wavetemplate, waveId, skuReplenishments, picLocs, new List<string>() { wave.OWNER_ID }, new List<string>() { skuId });
+                // A failed replenishment is logged and does not stop the pick or report that asked for it.
+                try
+                {
+                    wsdservice.ExcReplenishment(wavetemplate, waveId, skuReplenishments, picLocs, new List<string>() { wave.OWNER_ID }, new List<string>() { skuId });
+                }
+                catch (Exception e)
+                {
+                    Quantum.FrameWorkCore.Log.LogEx.LogError(e);
+                }
             }
         }
 

@@ -278,9 +278,8 @@ namespace SCM.WMS7.Service
             }
             catch (Exception e)
             {
-                // Any failure is recorded as a SyncResult and not rethrown, so the wave build goes
-                // on without replenishment. Because syncResult is local, the error is not visible
-                // to the caller.
+                // Any failure is recorded as a SyncResult and rethrown, so the caller sees that
+                // replenishment did not complete.
                 syncResult.Add(new SyncResult
                 {
                     WH_ID = "",
@@ -289,6 +288,7 @@ namespace SCM.WMS7.Service
                     IS_OK = "N",
                     ERROR_MSG = C.R("Outbound_000512") + ":" + e.Message
                 });
+                throw;
             }
         }
         #endregion
