@@ -177,8 +177,13 @@ namespace SCM.WMS7.Service
                                     }
                                     if (caseRemainder1 < decimal.One) //放不下
                                     {
-                                        // Not even one case fits. The pallet is passed to
+                                        // Not even one case fits. On an empty pallet the loop
+                                        // stops. Otherwise the pallet is passed to
                                         // PalletFullMethod and the same line is retried.
+                                        if (stockupPallet.LPN_WEIGHT == decimal.Zero)
+                                        {
+                                            break;
+                                        }
                                         PalletFullMethod(stockupPalletList, stockupPallet);
                                         continue;
                                     }
@@ -196,6 +201,10 @@ namespace SCM.WMS7.Service
                                         // volume stays within PALLET_VOLUME_LIMIT. Volume and
                                         // weight are then recomputed from the returned count.
                                         caseRemainder1 = forupdteQty(CommonMethod.GetDecPlus(caseRemainder1), CommonMethod.GetDecPlus(stockupPallet.LPN_VOLUME, preCal1), stockupPallet.PALLET_VOLUME_LIMIT, CommonMethod.GetDecPlus(unitVolume));
+                                        if (caseRemainder1 < decimal.One && stockupPallet.LPN_VOLUME == decimal.Zero)
+                                        {
+                                            break;
+                                        }
                                         preCal1 = (caseRemainder1 / _PackDetail.PACK_QTY) * caseVolume;
                                         preCalCounte = caseRemainder1 * caseRemainder;
                                         stockupPallet.LPN_VOLUME = CommonMethod.GetDecPlus(stockupPallet.LPN_VOLUME, preCal1);
@@ -234,6 +243,10 @@ namespace SCM.WMS7.Service
                                     decimal EARemainder1 = Convert.ToDecimal(Math.Truncate(CommonMethod.GetDecValue(remainder / _EAPackDetail.PACK_QTY)));
                                     if (EARemainder1 <= decimal.Zero)
                                     {
+                                        if (stockupPallet.LPN_WEIGHT == decimal.Zero)
+                                        {
+                                            break;
+                                        }
                                         PalletFullMethod(stockupPalletList, stockupPallet);
                                         continue;
                                     }
@@ -264,6 +277,10 @@ namespace SCM.WMS7.Service
                                         // The unit count is passed through forupdteQty against the
                                         // volume limit in the same way as in the case branch.
                                         EARemainder1 = forupdteQty(EARemainder1, CommonMethod.GetDecPlus(stockupPallet.LPN_VOLUME, preCal1), stockupPallet.PALLET_VOLUME_LIMIT, CommonMethod.GetDecPlus(unitVolume));
+                                        if (EARemainder1 <= decimal.Zero && stockupPallet.LPN_VOLUME == decimal.Zero)
+                                        {
+                                            break;
+                                        }
                                         preCal1 = EARemainder1 * unitVolume;
                                         preCal1 = Convert.ToDecimal(Math.Round(CommonMethod.GetDecValue(preCal1), 6));
                                         preCalCounte = EARemainder1 * _EAPackDetail.PACK_QTY;
@@ -321,9 +338,13 @@ namespace SCM.WMS7.Service
                                 }
                                 if (caseRemainder2 < decimal.One)
                                 {
-                                    // There is no continue here. The while loop still runs again
-                                    // on the next open pallet, because nothing after this branch
-                                    // breaks.
+                                    // On an empty pallet the loop stops. Otherwise there is no
+                                    // continue here. The while loop still runs again on the next
+                                    // open pallet, because nothing after this branch breaks.
+                                    if (stockupPallet.LPN_VOLUME == decimal.Zero)
+                                    {
+                                        break;
+                                    }
                                     PalletFullMethod(stockupPalletList, stockupPallet);
                                 }
                                 else if (caseRemainder2 >= decimal.One)
@@ -365,6 +386,10 @@ namespace SCM.WMS7.Service
                                 decimal peCalVolume1Remainder = (Convert.ToDecimal(Math.Truncate(CommonMethod.GetDecValue(peCalVolume1))));
                                 if (peCalVolume1Remainder <= decimal.Zero)
                                 {
+                                    if (stockupPallet.LPN_VOLUME == decimal.Zero)
+                                    {
+                                        break;
+                                    }
                                     PalletFullMethod(stockupPalletList, stockupPallet);
                                 }
                                 else if (peCalVolume1Remainder > decimal.Zero)

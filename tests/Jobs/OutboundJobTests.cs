@@ -506,6 +506,43 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(10, data.Step(orderId, 80));
         }
 
+        [Theory]
+        [InlineData("Y", false)]
+        [InlineData("N", false)]
+        [InlineData("N", true)]
+        public async Task O5_a_store_wave_whose_units_each_outweigh_the_customers_empty_pallet_or_carton_answers_and_keeps_its_two_lines_whole(string caseSplit, bool carton)
+        {
+            // As CustomerData.StoreStockup, but the customer's pallet (or, with carton, the template's carton for the loose
+            // pieces) holds 0.05 while a piece weighs 0.1 and a case 1.
+            var data = await OutboundData.Create(host);
+            await data.StockupFlow();
+            var template = await data.WaveTemplate("STORE");
+            await data.Stock(20);
+            var customer = "C" + data.Run;
+            await data.Exec("UPDATE lot_attribute SET SKU_PROPERTY = 'OK' WHERE LOT IN (@lot, @lot2); INSERT INTO distribute_rule (DISTRIBUTE_RULE_ID, IS_ACTIVE) VALUES (@t, 'Y'); INSERT INTO distribute_rule_detail (DISTRIBUTE_RULE_ID, LINE_ID) VALUES (@t, 1);" +
+                            "UPDATE wave_template SET DISTRIBUTE_RULE_ID = @t, WAVE_OPERATION_MODE = 'PICKTHENSOW', IS_LPN_SPLIT = 'Y', IS_CASE_SPLIT = @split WHERE WAVE_TEMPLATE_ID = @t;" +
+                            "INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@c, @c, 1000, 0.05);" +
+                            "UPDATE pack_detail SET LENGTH = 10, WIDTH = 10, HEIGHT = 10 WHERE PACK_ID = @p AND PACK_LEVEL = '3';" +
+                            "INSERT INTO pack_detail (PACK_ID, PACK_LEVEL, QTY, PACK_QTY, UOM, UOM_ID, UOM_RATE, WH_ID) VALUES (@p, '6', 1, 1, 'KG', 'KG', 1, 'T1.W1')",
+                ("@lot", data.Lot), ("@lot2", data.Lot2), ("@t", template), ("@split", caseSplit), ("@c", customer), ("@p", data.Pack));
+            InboundData.NumberRule("SHIPPING_CONTAINER", "SC");
+            if (carton)
+            {
+                await data.Exec("UPDATE wave_template SET IS_LPN_SPLIT = 'N', IS_STOCKUP_SPLIT = 'Y', CARTON_ID = @t WHERE WAVE_TEMPLATE_ID = @t;" +
+                                "INSERT INTO carton (CARTON_ID, CAPACITY_FACTOR, GROSS_WGT, NET_WGT, TARE_WGT, USE_SEQ, WEIGHT_FACTOR, WEIGHT_LIMIT, VOLUME_LIMIT) VALUES (@t, 1, 0, 0, 0, 1, 1, 0.05, 1000)", ("@t", template));
+                InboundData.NumberRule("LPN_ID", "LP");
+            }
+            var orderId = await data.CreateOrder(3, 2, customer);
+            await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { orderId } });
+            var waveId = (string)InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId });
+
+            // The stock-up answers (no pallet after pallet for a unit none can take), and each line stays one row of its quantity.
+            var run = await data.Post("WaveStockupService/WaveAutoStockup", new { Waveids = new[] { waveId } }).WaitAsync(TimeSpan.FromMinutes(1));
+            Assert.Equal("Y", (string)Assert.Single((JArray)run)["IS_OK"]);
+            Assert.Equal(new[] { (1m, 3m), (2m, 2m) }, InboundData.Rows("SELECT ORDER_LINE_ID, STOCKUP_QTY FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @orderId ORDER BY ORDER_LINE_ID", new { orderId })
+                .Select(r => (StockData.Dec(r["ORDER_LINE_ID"]), StockData.Dec(r["STOCKUP_QTY"]))));
+        }
+
         [Fact]
         public async Task O5_an_order_line_stocked_up_by_the_wave_from_two_locations_gets_a_stockup_line_numbered_from_each()
         {
