@@ -133,8 +133,8 @@ namespace SCM.WMS7.Service
                     else if (Qty == rpleft.PALLET_QTY + (caseMin.PACK_QTY * caseQty))
                     {
                         //查询出来的托盘数量是否已经超量
-                        rpleft.LPN_VOLUME = pallvol.GetDecValue();
-                        rpleft.LPN_WEIGHT = skuWgt.GetDecValue();
+                        rpleft.LPN_VOLUME = CommonMethod.GetDecPlus(rpleft.LPN_VOLUME, pallvol.GetDecValue());
+                        rpleft.LPN_WEIGHT = CommonMethod.GetDecPlus(rpleft.LPN_WEIGHT, skuWgt.GetDecValue());
                         rpleft.PALLET_QTY = CommonMethod.GetDecPlus(rpleft.PALLET_QTY, caseMin.PACK_QTY * caseQty);
                         rpleft.FULL = CommonConst.STRING_Y;
                     }
