@@ -276,9 +276,9 @@ namespace SCM.WMS7.Service
                         // 删除balcode
                         _repo.BatchDelete<wave_stockup_lpn_sampled_dtl>(x => x.WAVE_ID == item.WAVE_ID);
                         //更新订单单据备货状态
-                        var waveStockupEnumable = waveStockupList.GroupBy(a => new { a.SHIPPING_ORDER_ID, a.ORDER_LINE_ID }).ToDictionary(k => k.Key, v => v.ToList());
-                        // This groups every loaded wave stock-up row, not just this wave's, so
-                        // order details of other requested waves are also reset on each pass.
+                        var waveStockupEnumable = waveStockupList.Where(w => waveDetailCurrent.Any(d => d.SHIPPING_ORDER_ID == w.SHIPPING_ORDER_ID)).GroupBy(a => new { a.SHIPPING_ORDER_ID, a.ORDER_LINE_ID }).ToDictionary(k => k.Key, v => v.ToList());
+                        // Only the wave stock-up rows of this wave's orders are grouped, so order
+                        // details of other requested waves are left to their own pass.
                         foreach (var groupWaveStockup in waveStockupEnumable)
                         {
                             var orderdet = orderDetailList.FirstOrDefault(f => f.SHIPPING_ORDER_ID == groupWaveStockup.Value.First().SHIPPING_ORDER_ID && f.LINE_ID == groupWaveStockup.Value.First().ORDER_LINE_ID);
