@@ -191,7 +191,7 @@ namespace SCM.WMS7.Service
                                     _outboundService.AssignAllocateRuleId = waveTemp.ALLOCATED_RULE_ID;
                                     _outboundService.SetRotationRuleId(waveTemp.ROTATION_RULE);
                                 }
-                                resultList = _outboundService.AutoStockup(string.Join(",", shipIdList), wh, "WAVE");
+                                resultList.AddRange(_outboundService.AutoStockup(string.Join(",", shipIdList), wh, "WAVE"));
                             }
                             else if (waveTemp != null && !string.IsNullOrEmpty(waveTemp.WAVE_STOCKUP_MODE))
                             {
@@ -200,12 +200,12 @@ namespace SCM.WMS7.Service
                                 // result for this wave.
                                 if (waveTemp.WAVE_STOCKUP_MODE == "STORE")//门店优先备货规则
                                 {
-                                    resultList = ExcWaveAutoDisStockup(waveid, waveTemp, wh);
+                                    resultList.AddRange(ExcWaveAutoDisStockup(waveid, waveTemp, wh));
                                 }
                                 else if (waveTemp.WAVE_STOCKUP_MODE == "ORDER")//订单原单备货
                                 {
                                     var shipIdList = _repo.GetByQuery<wave_detail>(s => s.WAVE_ID == waveid, true).Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
-                                    resultList = _outboundService.AutoStockup(string.Join(",", shipIdList), wh, "WAVE");
+                                    resultList.AddRange(_outboundService.AutoStockup(string.Join(",", shipIdList), wh, "WAVE"));
                                 }
                             }
                         }
