@@ -32,10 +32,10 @@ namespace SCM.WMS7.Service.WebUI.Input
     private void ReloadConvertAttribute(PropertyInfo propertyInfo)
     {
       string cacheKey = ((propertyInfo.DeclaringType != null) ? $"{propertyInfo.DeclaringType.Name}{propertyInfo.Name}ConvertValueAttribute" : $"{propertyInfo.Name}ConvertValueAttribute");
-      // Key format matches DTOEditAttributeService.RemoveCache. Because the update delegate
-      // returns the existing value, an entry already in the cache is kept, and only a missing key
-      // gets the new source.
-      ReflectionTool.cacheConvertValue.AddOrUpdate(cacheKey, new ConvertValueAttribute(typeof(IPrivateSysCodeConvert), editUdfSetting.DropdownlistSource), (string key, System.Attribute attr) => attr);
+      // Key format matches DTOEditAttributeService.RemoveCache. The update delegate replaces
+      // an entry already in the cache, so both existing and missing keys get the new source.
+      ConvertValueAttribute convertValueAttribute = new ConvertValueAttribute(typeof(IPrivateSysCodeConvert), editUdfSetting.DropdownlistSource);
+      ReflectionTool.cacheConvertValue.AddOrUpdate(cacheKey, convertValueAttribute, (string key, System.Attribute attr) => convertValueAttribute);
     }
 
     private static ConvertValueAttribute GetConvertValueAttribute(PropertyInfo propertyInfo)
