@@ -42,9 +42,8 @@ namespace SCM.WMS7.Service.WhConfig
             if (_whconfig == null)
             {
                 _whconfig = WmsAutoMapper.Mapper.Map<WhConfigEditDTO, wh_config>(editDto, new wh_config());
-                // Auto-fill runs on the DTO after the mapping, so the inserted entity does not
-                // receive the filled values.
-                new BaseService().AutoFillModelData(editDto);
+                // Auto-fill runs on the mapped entity so the inserted row receives the filled values.
+                new BaseService().AutoFillModelData(_whconfig);
                 _crud.Insert(_whconfig);
             }
             else
