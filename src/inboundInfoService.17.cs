@@ -91,11 +91,11 @@ namespace SCM.WMS7.Service
                             // Narrows the pick details produced by ConfirmOnly to the order lines
                             // packed into this container, so that SetPickData only sees picks that
                             // belong here.
-                            var pickDetails = distributeService.PickDetails;
+                            var pickDetails = new List<shipping_pick_detail>();
                             foreach (var shippingOrder in order.Value.GroupBy(n => n.SHIPPING_ORDER_ID))
                             {
                                 var lineIds = shippingOrder.Select(n => (decimal?)n.LINE_ID).ToList();
-                                pickDetails = pickDetails.Where(n => n.SHIPPING_ORDER_ID == shippingOrder.Key && lineIds.Contains(n.ORDER_LINE_ID)).ToList();
+                                pickDetails.AddRange(distributeService.PickDetails.Where(n => n.SHIPPING_ORDER_ID == shippingOrder.Key && lineIds.Contains(n.ORDER_LINE_ID)));
                             }
                             var first = order.Value.First();
                             var containerId = order.Key;

@@ -586,6 +586,33 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task I10_received_goods_distributed_into_one_container_for_two_orders_are_packed_into_it_for_each_order()
+        {
+            // The receipt's first line (4) received, two open orders of one customer, 1 and 2 of the same SKU, and that customer's container.
+            var goods = NewGoodsOfTwo();
+            await SalesOrderFlow(host.Client, goods);
+            var receiptId = await ReceiveOnPallets(host.Client, goods);
+            var customer = Key("CU");
+            Exec("INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@customer, @customer, 0, 0)", new { customer });
+            await SysCodes(host.Client, "ShippingContainerStatus", 10, 25, 30, 40, 50, 60);
+            NumberRule("SHIPPING_CONTAINER", "SC");
+            var container = (string)Assert.Single((JArray)await Post(host.Client, "ShippingContainerService/BatchCreate", new { dtoList = new[] { new { CUSTOMER_ID = customer, CONTAINER_CREATION_MODE = "10" } } }));
+            var orders = new[] { (Key("SO"), 1m), (Key("SO"), 2m) };
+            foreach (var (orderId, qty) in orders)
+                await Post(host.Client, "ShippingOrderService/CreateOrder", new { SHIPPING_ORDER_ID = orderId, OWNER_ID = goods.Owner, CUSTOMER_ID = customer, ORDER_TYPE_SC = "SO", ShippingOrderDetailList = new[] { new { SKU_ID = goods.Sku, ORDER_QTY = qty } } });
+
+            var result = Assert.Single((JArray)await Post(host.Client, "SCM.WMS7.Service.InboundInfoService/DistributeOnly", new
+            {
+                id = receiptId, lineId = 1,
+                details = orders.Select(o => new { SHIPPING_ORDER_ID = o.Item1, LINE_ID = 1, OWNER_ID = goods.Owner, SKU_ID = goods.Sku, CUSTOMER_ID = customer, SHIPPING_CONTAINER_ID = container, DISTRIBUTE_QTY = o.Item2 })
+            }));
+
+            Assert.True((string)result["IS_OK"] == "Y", (string)result["ERROR_MSG"]);
+            var packed = Rows("SELECT SHIPPING_ORDER_ID, SUM(SCONTAINER_QTY) AS QTY FROM shipping_container_detail WHERE SHIPPING_CONTAINER_ID = @container GROUP BY SHIPPING_ORDER_ID ORDER BY SUM(SCONTAINER_QTY)", new { container });
+            Assert.Equal(orders, packed.Select(p => ((string)p["SHIPPING_ORDER_ID"], Dec(p["QTY"]))));
+        }
+
+        [Fact]
         public async Task I11_a_receipt_of_two_lines_is_copied_and_a_part_received_one_is_split_into_the_received_part_and_a_new_receipt_for_the_rest()
         {
             var goods = NewGoodsOfTwo();
