@@ -455,6 +455,34 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O7_a_task_search_by_a_customer_no_task_line_has_and_no_date_finds_no_task()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var template = await data.WaveTemplate();
+            var orderId = await data.CreateOrder(2, 3);
+            await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { orderId } });
+            var waveId = (string)InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId });
+            await data.Exec("INSERT INTO generate_task_rule (GENERATE_TASK_RULE_ID, BILL_TYPE, EXCUTE_MODE) VALUES (@t, 'ShippingOrder', 'Allocated');" +
+                            "INSERT INTO generate_task_rule_detail (GENERATE_TASK_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE, TASK_DIMENSION, TASK_STATUS, PICK_TASK_TYPE) VALUES (@t, 1, 1, 'Y', 'OWNER_ID', '10', 'PIECE');" +
+                            "UPDATE wave_template SET GENERATE_TASK_RULE_ID = @t WHERE WAVE_TEMPLATE_ID = @t;" +
+                            "UPDATE location SET ZONE_ID = @t WHERE LOC = @l; INSERT INTO area_detail (AREA_ID, LINE_ID, ZONE_ID) VALUES (@t, 1, @t)", ("@t", template), ("@l", data.Loc));
+            InboundData.NumberRule("WAVE_PICK_TASK", "WT");
+            await data.Post("WaveAppService/CreateWavePickTask", new { waveId });
+            Assert.NotNull(InboundData.Scalar("SELECT TASK_ID FROM wave_pick_task WHERE WAVE_ID = @waveId", new { waveId }));
+
+            // The customer filter holds although no creation date bounds the search: the task of this wave is not found.
+            Assert.Empty((JArray)await data.Post("WavePickTaskService/SeachTask", new
+            {
+                searchParameters = new
+                {
+                    QueryModel = new { Items = new[] { new { Field = "CUSTOMER_ID", Method = "EQ", Value = "C" + data.Run } } },
+                    PageInfo = new { CurrentPage = 1, PageSize = 10, SortField = "TASK_ID", SortDirection = "ASC" }
+                }
+            }));
+        }
+
+        [Fact]
         public async Task O5_the_two_lines_of_a_waves_order_are_stocked_up_by_the_wave_and_its_cancel_takes_the_stock_up_back()
         {
             var data = await OutboundData.Create(host);
@@ -476,6 +504,108 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(0m, data.Order(orderId, "TOTAL_STOCKUP_QTY"));
             Assert.Equal(0L, InboundData.Scalar("SELECT COUNT(*) FROM shipping_stockup_detail WHERE WAVE_ID = @waveId", new { waveId }));
             Assert.Equal(10, data.Step(orderId, 80));
+        }
+
+        [Theory]
+        [InlineData("Y", false)]
+        [InlineData("N", false)]
+        [InlineData("N", true)]
+        public async Task O5_a_store_wave_whose_units_each_outweigh_the_customers_empty_pallet_or_carton_answers_and_keeps_its_two_lines_whole(string caseSplit, bool carton)
+        {
+            // As CustomerData.StoreStockup, but the customer's pallet (or, with carton, the template's carton for the loose
+            // pieces) holds 0.05 while a piece weighs 0.1 and a case 1.
+            var data = await OutboundData.Create(host);
+            await data.StockupFlow();
+            var template = await data.WaveTemplate("STORE");
+            await data.Stock(20);
+            var customer = "C" + data.Run;
+            await data.Exec("UPDATE lot_attribute SET SKU_PROPERTY = 'OK' WHERE LOT IN (@lot, @lot2); INSERT INTO distribute_rule (DISTRIBUTE_RULE_ID, IS_ACTIVE) VALUES (@t, 'Y'); INSERT INTO distribute_rule_detail (DISTRIBUTE_RULE_ID, LINE_ID) VALUES (@t, 1);" +
+                            "UPDATE wave_template SET DISTRIBUTE_RULE_ID = @t, WAVE_OPERATION_MODE = 'PICKTHENSOW', IS_LPN_SPLIT = 'Y', IS_CASE_SPLIT = @split WHERE WAVE_TEMPLATE_ID = @t;" +
+                            "INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@c, @c, 1000, 0.05);" +
+                            "UPDATE pack_detail SET LENGTH = 10, WIDTH = 10, HEIGHT = 10 WHERE PACK_ID = @p AND PACK_LEVEL = '3';" +
+                            "INSERT INTO pack_detail (PACK_ID, PACK_LEVEL, QTY, PACK_QTY, UOM, UOM_ID, UOM_RATE, WH_ID) VALUES (@p, '6', 1, 1, 'KG', 'KG', 1, 'T1.W1')",
+                ("@lot", data.Lot), ("@lot2", data.Lot2), ("@t", template), ("@split", caseSplit), ("@c", customer), ("@p", data.Pack));
+            InboundData.NumberRule("SHIPPING_CONTAINER", "SC");
+            if (carton)
+            {
+                await data.Exec("UPDATE wave_template SET IS_LPN_SPLIT = 'N', IS_STOCKUP_SPLIT = 'Y', CARTON_ID = @t WHERE WAVE_TEMPLATE_ID = @t;" +
+                                "INSERT INTO carton (CARTON_ID, CAPACITY_FACTOR, GROSS_WGT, NET_WGT, TARE_WGT, USE_SEQ, WEIGHT_FACTOR, WEIGHT_LIMIT, VOLUME_LIMIT) VALUES (@t, 1, 0, 0, 0, 1, 1, 0.05, 1000)", ("@t", template));
+                InboundData.NumberRule("LPN_ID", "LP");
+            }
+            var orderId = await data.CreateOrder(3, 2, customer);
+            await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { orderId } });
+            var waveId = (string)InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId });
+
+            // The stock-up answers (no pallet after pallet for a unit none can take), and each line stays one row of its quantity.
+            var run = await data.Post("WaveStockupService/WaveAutoStockup", new { Waveids = new[] { waveId } }).WaitAsync(TimeSpan.FromMinutes(1));
+            Assert.Equal("Y", (string)Assert.Single((JArray)run)["IS_OK"]);
+            Assert.Equal(new[] { (1m, 3m), (2m, 2m) }, InboundData.Rows("SELECT ORDER_LINE_ID, STOCKUP_QTY FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @orderId ORDER BY ORDER_LINE_ID", new { orderId })
+                .Select(r => (StockData.Dec(r["ORDER_LINE_ID"]), StockData.Dec(r["STOCKUP_QTY"]))));
+        }
+
+        [Fact]
+        public async Task O5_an_order_line_stocked_up_by_the_wave_from_two_locations_gets_a_stockup_line_numbered_from_each()
+        {
+            // 20 of the SKU in its location and 10 received onto the dock: the line of 25 takes stock from both.
+            var (data, orders, wave) = await CustomerData.StoreWave(host, 25);
+            await data.Received("A", 10, 1);
+            await data.Exec("UPDATE lot_attribute SET SKU_PROPERTY = 'OK' WHERE OWNER_ID = @o", ("@o", data.Owner));
+
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("WaveStockupService/WaveAutoStockup", new { Waveids = new[] { wave } }))["IS_OK"]);
+            var lines = InboundData.Rows("SELECT LINE_ID, LOC, STOCKUP_QTY FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY LINE_ID", new { order = orders[0] });
+            Assert.Equal(new[] { 10001m, 10002m }, lines.Select(l => StockData.Dec(l["LINE_ID"])));
+            Assert.Equal(new[] { data.Dock, data.Loc }.OrderBy(l => l), lines.Select(l => (string)l["LOC"]).OrderBy(l => l));
+            Assert.Equal(25m, lines.Sum(l => StockData.Dec(l["STOCKUP_QTY"])));
+            Assert.Equal(25m, data.Line(orders[0], 1, "STOCKUP_QTY"));
+        }
+
+        [Fact]
+        public async Task O5_two_waves_stocked_up_in_one_call_answer_for_both_the_closed_one_refused_and_the_open_one_stocked_up()
+        {
+            var data = await OutboundData.Create(host);
+            await data.StockupFlow();
+            await data.Stock(10);
+            var template = await data.WaveTemplate("ORDER");
+            var waves = new string[2];
+            foreach (var i in new[] { 0, 1 })
+            {
+                var orderId = await data.CreateOrder(4, 3);
+                await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { orderId } });
+                waves[i] = (string)InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId });
+            }
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("ShippingWaveService/NewCloseWave", new { waveIds = waves[0] }))["IS_OK"]);
+
+            var results = (JArray)await data.Post("WaveStockupService/WaveAutoStockup", new { Waveids = waves });
+            var refused = Assert.Single(results, r => (string)r["DATA_ID"] == waves[0]);
+            Assert.Equal(("N", "Outbound_000494"), ((string)refused["IS_OK"], (string)refused["ERROR_MSG"]));
+            Assert.Equal(7m, StockData.Dec(InboundData.Scalar("SELECT SUM(STOCKUP_QTY) FROM shipping_stockup_detail WHERE WAVE_ID = @w", new { w = waves[1] })));
+        }
+
+        [Fact]
+        public async Task O5_the_loose_pieces_of_two_orders_of_a_customer_stocked_up_by_a_store_wave_that_splits_cases_are_all_stocked_up_as_pieces()
+        {
+            var data = await OutboundData.Create(host);
+            await data.StockupFlow();
+            await data.Stock(10);
+            var template = await data.WaveTemplate("STORE");
+            var customer = "CU" + data.Run;
+            // A customer, the owner's distribute rule, the stock's lots of usable goods (SKU_PROPERTY OK, which the store
+            // stock-up takes), and the template picks then sows and splits the stock-up into cases and pieces.
+            await data.Exec("UPDATE lot_attribute SET SKU_PROPERTY = 'OK' WHERE OWNER_ID = @o;" +
+                            "INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@c, @c, 0, 0);" +
+                            "INSERT INTO distribute_rule (DISTRIBUTE_RULE_ID, IS_ACTIVE) VALUES (@o, 'Y');" +
+                            "INSERT INTO distribute_rule_detail (DISTRIBUTE_RULE_ID, LINE_ID, IS_CONTAINS_ORDERPOOL) VALUES (@o, 1, 'N');" +
+                            "UPDATE wave_template SET WAVE_OPERATION_MODE = 'PICKTHENSOW', IS_STOCKUP_SPLIT = 'Y', DISTRIBUTE_RULE_ID = @o WHERE WAVE_TEMPLATE_ID = @t",
+                ("@c", customer), ("@o", data.Owner), ("@t", template));
+            var orders = new[] { await data.CreateOrder(3, 3, customer), await data.CreateOrder(3, 3, customer) };
+            await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = orders });
+            var waveId = (string)InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId = orders[0] });
+
+            Assert.DoesNotContain((JArray)await data.Post("WaveStockupService/WaveAutoStockup", new { Waveids = new[] { waveId } }), r => (string)r["IS_OK"] == "N");
+            // 3 + 3 of each SKU on the location is less than a case of 10, so every stock-up line is loose pieces.
+            foreach (var orderId in orders)
+                Assert.Equal(new[] { "PIECE/3", "PIECE/3" }, InboundData.Rows("SELECT CONCAT(STOCKUP_MODE, '/', CAST(STOCKUP_QTY AS SIGNED)) AS R FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @orderId ORDER BY SKU_ID", new { orderId })
+                    .Select(r => (string)r["R"]));
         }
 
         [Fact]
