@@ -118,6 +118,8 @@ namespace SCM.WMS7.Service
                 PriceMethodPara para = new PriceMethodPara(); ;
                 para.PrimaryName = "RENT_ID";
                 para.PrimaryValue = editDTO.RENT_ID;
+                para.TypeSC = editDTO.CONTRACT_TYPE_SC;
+                para.ObjectId = editDTO.CHARGE_OBJECT_ID;
                 foreach (var item in billingRentDetails)//迭代包仓单明细一条一条判断
                 {
                     if (item.IS_BYRATE == "Y")//按合同规则计算
