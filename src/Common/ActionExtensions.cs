@@ -214,7 +214,7 @@ namespace SCM.WMS7.Service.Common
                     }
                     // This builds an instance even when none of the keys match, so a class
                     // parameter can come back as an empty object rather than null.
-                    if (dictValues?.Count > 0 && value == null)
+                    if (dictValues?.Count > 0 && value == null && !mParameter.ParameterType.IsAbstract && mParameter.ParameterType.GetConstructor(Type.EmptyTypes) != null)
                     {
                         var mProperties = mParameter.ParameterType.GetProperties();
                         value = Activator.CreateInstance(mParameter.ParameterType);
@@ -297,7 +297,7 @@ namespace SCM.WMS7.Service.Common
             try
             {
                 Dictionary<string, object> dict = new Dictionary<string, object>();
-                foreach (var mKey in collectionValues.AllKeys.OrderBy(x => x))
+                foreach (var mKey in collectionValues.AllKeys.OrderBy(x => Regex.Replace(x ?? "", @"\d+", m => m.Value.PadLeft(10, '0'))))
                 {
                     var mArray = Regex.Matches(mKey, @"([\w]+)|\[([\w]+)\]", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
                     if (mArray.Count > 0)
