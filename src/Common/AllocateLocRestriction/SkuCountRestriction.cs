@@ -88,7 +88,7 @@ namespace SCM.WMS7.Service.Common.AllocateLocRestriction
                 SELECT 1
                 FROM INV_LOT_LOC_LPN_CASE inv_group
                 INNER JOIN LOCATION inv_loc_group ON inv_group.LOC=inv_loc_group.LOC
-                WHERE inv_loc_group.LOC = INV_LOT_LOC_LPN_CASE.LOC
+                WHERE inv_loc_group.LOC_GROUP = (SELECT row_loc.LOC_GROUP FROM LOCATION row_loc WHERE row_loc.LOC = INV_LOT_LOC_LPN_CASE.LOC)
                 AND inv_group.INV_QTY > 0
                 GROUP BY inv_loc_group.LOC_GROUP
                 HAVING COUNT(DISTINCT SKU_ID) {operatorStr} {count}) ";
