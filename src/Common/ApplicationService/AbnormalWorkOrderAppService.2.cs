@@ -26,8 +26,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         }
 
         /// <summary>
-        /// On failure, pending changes are discarded and the exception is logged but not rethrown,
-        /// so the caller sees no error.
+        /// On failure, pending changes are discarded and the exception is logged and rethrown,
+        /// so the caller sees the error.
         /// </summary>
         public void Create(AbnormalWorkOrderEditDTO abnormalOrder)
         {
@@ -51,6 +51,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             {
                 UnitOfWorkWrap.Reset();
                 LogEx.LogInfo("AbnormalWorkOrderAppService."+ nameof(Create) + ":" + Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(ex, false));
+                throw;
             }
         }
 
