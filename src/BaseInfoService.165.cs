@@ -150,9 +150,8 @@ namespace SCM.WMS7.Service
                 }
                 catch (Exception ex)
                 {
-                    // A failed order is recorded with "N" and the exception's stack trace, which
-                    // is an empty string when the trace is null.
-                    state.Add(new SyncResult { IS_OK = "N", ERROR_MSG = ex.StackTrace ?? "" });
+                    // A failed order is recorded with "N" and the exception's message.
+                    state.Add(new SyncResult { IS_OK = "N", ERROR_MSG = ex.Message ?? "" });
                 }
             }
             return state;

@@ -1119,7 +1119,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     {
                         // On an exception, the order gets an N result followed by whatever line
                         // results the processor had collected.
-                        result.Add(new SyncResult() { IS_OK = "N", DATA_ID = shippingOrderId, ERROR_MSG = ex.StackTrace ?? "" });
+                        result.Add(new SyncResult() { IS_OK = "N", DATA_ID = shippingOrderId, ERROR_MSG = ex.Message ?? "" });
                         result.AddRange(allocationProc.GetProcessResult());
                     }
                 }

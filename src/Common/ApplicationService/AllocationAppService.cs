@@ -289,9 +289,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     }
                     catch (Exception ex)
                     {
-                        // The stack trace is recorded instead of the message, and any results the
+                        // The exception message is recorded, and any results the
                         // processor produced before the exception are still appended.
-                        result.Add(new SyncResult { IS_OK = "N", DATA_ID = shippingOrderId, ERROR_MSG = ex.StackTrace ?? "" });
+                        result.Add(new SyncResult { IS_OK = "N", DATA_ID = shippingOrderId, ERROR_MSG = ex.Message ?? "" });
                         var processResult = allocationProc.GetProcessResult();
                         result.AddRange(processResult);
                     }
