@@ -467,6 +467,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             // result count can be smaller than the GUID count.
             if (StringHelper.IsEmpty((IList) assemblyPickDetailList))
             {
+              this.UnitOfWorkWrap.Reset();
+              assemblyOrderRelatedData.Reset();
               continue;
             }
             assemblyPickDataProvide.SetProcessData(assemblyPickDetailList);
@@ -857,6 +859,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             catch (Exception ex)
             {
               LogEx.LogError(ex);
+              this.UnitOfWorkWrap.Reset();
               assemblyOrderRelatedData.Reset();
               r.Add(new SyncResult()
               {
