@@ -132,6 +132,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         {
             using (FunctionStatusProxyService.QuantumLockManagerProxy manager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("EditBomValidationRuleDetail", rule.BOM_VALIDATION_RULE_ID))
             {
+                manager.SetWhId(CommonMethod.GetWhGid(Unity));
+                manager.Lock();
                 ConstraintService contraintService = Unity.Resolve<ConstraintService>();
                 UnitOfWorkWrap.ProhibitCommit();
                 if (!string.IsNullOrEmpty(rule.ORDER_CONSTRAINT_ID))
@@ -139,6 +141,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     // The existing constraint is removed before a replacement is built under an id
                     // derived from this detail's own LINE_ID.
                     DeleteConstraints(new List<string> { rule.ORDER_CONSTRAINT_ID });
+                    rule.ORDER_CONSTRAINT_ID = null;
                 }
                 if (!StringHelper.IsEmpty(rule.OrderConstraintDetails))
                 {
