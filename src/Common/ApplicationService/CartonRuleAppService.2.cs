@@ -153,6 +153,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 }
                 catch (Exception ex)
                 {
+                    UnitOfWorkWrap.Reset();
                     results.Add(new SyncResult { IS_OK = "N", DATA_ID = lineId.ToString(), ERROR_MSG = ex.Message });
                 }
             }
