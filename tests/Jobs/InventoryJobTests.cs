@@ -423,6 +423,23 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { "Y", "Y" }, Rows("SELECT CONSUMP_CONFIRM FROM consumables_history WHERE OWNER_ID = @o", new { o = goods.Owner }).Select(r => (string)r["CONSUMP_CONFIRM"]));
         }
 
+        [Fact]
+        public async Task N12_reversing_an_orders_consumables_uses_marks_only_that_orders_uses()
+        {
+            var goods = NewGoodsOfTwo();
+            var order = Key("SO");
+            foreach (var id in new[] { order, order + "0" })
+            {
+                Exec("INSERT INTO shipping_order (SHIPPING_ORDER_ID, OWNER_ID, SKU_OWNER_ID, ORDER_STATUS_SC, ORDER_TYPE_SC, WH_ID) VALUES (@so, @o, @o, 60, 'SO', @wh)", new { so = id, o = goods.Owner, wh = Warehouse });
+                await Post(host.Client, "ConsumablesHistoryService/Create", new { ORDER_ID = id, OWNER_ID = goods.Owner, CONSUMABLES_ID = goods.Sku, CONSUMABLES_NAME = goods.Sku, USE_QTY = 1m, CONSUMP_CONFIRM = "N", BUSINESS_TYPE = "0" });
+            }
+
+            await Post(host.Client, "ConsumablesHistoryAppService/ConsumablesShippingReverseMarking", new { orderId = order });
+
+            Assert.Equal(new[] { (order, "Y"), (order + "0", "") }, Rows("SELECT ORDER_ID, REVERSE_MARKING FROM consumables_history WHERE OWNER_ID = @o ORDER BY ORDER_ID", new { o = goods.Owner })
+                .Select(r => ((string)r["ORDER_ID"], r["REVERSE_MARKING"] as string ?? "")));
+        }
+
         /// <summary>
         /// ConsumablesHistoryAppService.Create records consumables use by a match rule: its shipping line's generator takes
         /// the packed cartons the request searches and, counting per carton (PACKING), records each carton and the rule's

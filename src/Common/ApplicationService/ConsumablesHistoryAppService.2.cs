@@ -90,12 +90,12 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 Value = ConsumableModule.Consumable_Shipping.OrdinalCode()
             });
 
-            // A Contains match, so every consumables-shipping history whose ORDER_ID contains the
-            // given text is marked, not only exact matches.
+            // An exact match, so only consumables-shipping histories whose ORDER_ID equals the
+            // given id are marked.
             queryModel.Items.Add(new Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.ConditionItem()
             {
                 Field = "ORDER_ID",
-                Method = QueryMethod.Contains,
+                Method = QueryMethod.Equal,
                 Value = orderId
             });
 
