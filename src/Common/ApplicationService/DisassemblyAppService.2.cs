@@ -315,7 +315,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     allocateProvide.SetProcessData(SPDQ);
                     var pickDetails = processor.Allocate();
                     if (pickDetails.IsEmpty())
+                    {
+                        UnitOfWorkWrap.Reset();
+                        cache.Reset();
                         continue;
+                    }
 
                     //拣货
                     pickProvide.SetProcessData(pickDetails);
@@ -465,6 +469,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 catch (Exception e)
                 {
                     LogEx.LogError(e);
+                    UnitOfWorkWrap.Reset();
                     cache.Reset();
                     results.Add(new SyncResult {IS_OK = "N", DATA_ID = id, ERROR_MSG = e.Message});
                 }
