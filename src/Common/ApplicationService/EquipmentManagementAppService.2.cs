@@ -146,6 +146,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 }
                 catch (Exception e)
                 {
+                    //重置当前作用，撤销操作
+                    UnitOfWorkWrap.Reset();
                     results.Add(new SyncResult
                     {
                         IS_OK = "N", 
@@ -195,6 +197,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 }
                 catch (Exception e)
                 {
+                    //重置当前作用，撤销操作
+                    UnitOfWorkWrap.Reset();
                     results.Add(new SyncResult
                     {
                         IS_OK = "N",
