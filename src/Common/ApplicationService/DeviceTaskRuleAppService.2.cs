@@ -79,6 +79,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 // The old constraint is removed before the new one is created. If no constraint
                 // rows are given, the line just loses its old constraint rows.
                 DeleteConstraints(new List<string> { data.ORDER_CONSTRAINTS_ID });
+                data.ORDER_CONSTRAINTS_ID = null;
             }
             if (!data.ConstraintsDetailEditDTOs.IsEmpty())
             {
@@ -281,6 +282,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             if (!string.IsNullOrEmpty(data.CONSTRAINTS_ID))
             {
                 DeleteConstraints(new List<string> { data.CONSTRAINTS_ID });
+                data.CONSTRAINTS_ID = null;
             }
             if (!data.ConstraintsDetailEditDTOs.IsEmpty())
             {

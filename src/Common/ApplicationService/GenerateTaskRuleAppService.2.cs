@@ -83,6 +83,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
                 // Blank ids are dropped, so only categories that had a constraint are deleted.
                 DeleteConstraints(list.Where(w => !string.IsNullOrWhiteSpace(w)).ToList());
+                data.LOCATION_CONSTRAINT_ID = data.CUSTOMER_CONSTRAINT_ID = data.ORDER_CONSTRAINT_ID = data.SKU_CONSTRAINT_ID = data.OUTBOUND_CONSTRAINT_ID = null;
 
                 CreateContraints(data, service.Rule, lineId);
                 service.EditDetail(data);

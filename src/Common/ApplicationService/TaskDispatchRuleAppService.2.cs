@@ -72,6 +72,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             if (!string.IsNullOrEmpty(data.CONSTRAINTS_ID))
             {
                 DeleteConstraints(new List<string> { data.CONSTRAINTS_ID });
+                data.CONSTRAINTS_ID = null;
             }
 
             var contraintService = this.Unity.Resolve<ConstraintService>();

@@ -112,6 +112,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             if (!string.IsNullOrEmpty(rule.CONSTRAINTS_ID))
             {
                 DeleteConstraints(new System.Collections.Generic.List<string>() { rule.CONSTRAINTS_ID });
+                rule.CONSTRAINTS_ID = null;
             }
 
 
