@@ -133,6 +133,23 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task S2_a_grid_port_detail_whose_customer_filter_is_cleared_loses_its_constraint_and_a_changed_one_keeps_the_new_one()
+        {
+            var client = host.Client;
+            var rule = Key("GR");
+            string Filter(string customer) => "[{\"filedName\":\"CUSTOMER_ID\",\"filedValue\":\"CUSTOMER_ID\",\"op\":\"=\",\"val\":\"" + customer + "\",\"sortId\":1,\"logic\":\"and\",\"group\":\"\"}]";
+            await client.Post("GridPortRuleService/InsertGridPortRule", new { editDto = new { GRID_PORT_RULE_ID = rule, GRID_PORT_RULE_NAME = "put wall" } });
+            foreach (var type in new[] { "A", "B" })
+                await client.Post("GridPortRuleAppService/CreateDetail", new { data = new { GRID_PORT_RULE_ID = rule, GRID_PORT_TYPE = type, CustomerContraintValue = Filter("C1") } });
+            async Task<object> Constraint(decimal line) => await Scalar("SELECT CUSTOMER_CONSTRAINT_ID FROM grid_port_rule_detail WHERE GRID_PORT_RULE_ID = @r AND LINE_ID = @l", ("@r", rule), ("@l", line));
+
+            await client.Post("GridPortRuleAppService/EditDetail", new { data = new { GRID_PORT_RULE_ID = rule, LINE_ID = 1m, GRID_PORT_TYPE = "A", CUSTOMER_CONSTRAINT_ID = await Constraint(1m), CustomerContraintValue = "[]" } });
+            await client.Post("GridPortRuleAppService/EditDetail", new { data = new { GRID_PORT_RULE_ID = rule, LINE_ID = 2m, GRID_PORT_TYPE = "B", CUSTOMER_CONSTRAINT_ID = await Constraint(2m), CustomerContraintValue = Filter("C2") } });
+
+            Assert.Equal(new[] { "A|1|", "B|0|C2" }, await Rows("SELECT d.GRID_PORT_TYPE, d.CUSTOMER_CONSTRAINT_ID IS NULL, c.VALUE FROM grid_port_rule_detail d LEFT JOIN constraints_detail c ON c.CONSTRAINT_ID = d.CUSTOMER_CONSTRAINT_ID WHERE d.GRID_PORT_RULE_ID = @r ORDER BY d.LINE_ID", ("@r", rule)));
+        }
+
+        [Fact]
         public async Task S3_consolidation_location_rules_keep_their_names()
         {
             var client = host.Client;

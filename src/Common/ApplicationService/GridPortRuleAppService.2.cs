@@ -92,11 +92,13 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 {
                     constraintService.Delete(data.CUSTOMER_CONSTRAINT_ID);
                     constraintService.DeleteDetails(data.CUSTOMER_CONSTRAINT_ID);
+                    data.CUSTOMER_CONSTRAINT_ID = null;
                 }
                 if (!string.IsNullOrEmpty(data.SHIPPING_ORDER_CONSTRAINT_ID))
                 {
                     constraintService.Delete(data.SHIPPING_ORDER_CONSTRAINT_ID);
                     constraintService.DeleteDetails(data.SHIPPING_ORDER_CONSTRAINT_ID);
+                    data.SHIPPING_ORDER_CONSTRAINT_ID = null;
                 }
 
                 if (!string.IsNullOrEmpty(data.CustomerContraintValue) && !"[]".Equals(data.CustomerContraintValue))
