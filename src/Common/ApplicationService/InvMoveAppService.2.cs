@@ -725,6 +725,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     try
                     {
                         decimal batchQty;
+                        var batchData = batchProcessor.GetProcessData();
                         // The guard only checks that nobody else holds the move's resources, and
                         // it is released before the batch runs. In the whole-order variant it
                         // stays held until after the commit.
@@ -741,7 +742,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         UnitOfWorkWrap.ProhibitCommit();
 
                         //执行批处理逻辑
-                        batchQty = batchProcessFunc(batchProcessor.GetProcessData());
+                        batchQty = batchProcessFunc(batchData);
 
                         //提交本次处理的结果
 
@@ -1707,10 +1708,19 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             // process was set.
             service.SetInvMoveInvs(buildInventoryProcess?.GetVinventories());
             var moveDetails = new List<inv_move_pick_detail>();
+            var editOwnerId = editDTO?.OWNER_ID;
+            var editSkuOwnerId = editDTO?.SKU_OWNER_ID;
+            var editMoveId = editDTO?.MOVE_ID;
             // One move order is created per owner. Each is allocated and confirmed before the
             // next, and all of them are committed together.
             foreach (var owners in datas.GroupBy(x => x.OWNER_ID))//按货主拆分移动单
             {
+                if (editDTO != null)
+                {
+                    editDTO.OWNER_ID = editOwnerId;
+                    editDTO.SKU_OWNER_ID = editSkuOwnerId;
+                    editDTO.MOVE_ID = editMoveId;
+                }
                 service.Create(GenerateMoveEditDTO(owners.Key, options, editDTO));
                 service.CreateDetails(owners.ToList());
                 service.Allocate(null, false);
