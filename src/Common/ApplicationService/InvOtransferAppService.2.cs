@@ -186,6 +186,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     try
                     {
                         decimal batchQty;
+                        var processData = searcher.GetProcessData();
                         // Before each chunk, checks that no other operation holds the order's
                         // atomic cache entry (one retry). The scope closes before the chunk runs.
                         using (var atomicCacheManager = QuantumAtomicCacheManagerProxy.GetQuantumAtomicCacheManager<InvOperationDesc>(
@@ -200,7 +201,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
                         // Blocks commits while the chunk runs, so only the Commit below writes it.
                         UnitOfWorkWrap.ProhibitCommit();
-                        batchQty = batchProcessFunc.Invoke(searcher.GetProcessData());
+                        batchQty = batchProcessFunc.Invoke(processData);
                         this.Commit(operationDescri);
                         totalQty += batchQty;
                         // Checked after every committed chunk against the order lock's lifetime.
