@@ -576,12 +576,15 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
                 }
                 //最后处理主单
                 if (processCount.TotalQty > 0) {
-                    result.Add(new SyncResult {
+                    var orderResult = new SyncResult {
                         IS_OK = "Y",
                         DATA_ID = shippingOrderId
-                    });
+                    };
+                    result.Add(orderResult);
                     //存在过单次数为0，允许重复操作，批量操作可能数量已经处理为0
                     if (!UpdateShippingOrder(shippingOrderId, processCount.TotalQty, processor)) {
+                        orderResult.IS_OK = "N";
+                        orderResult.ERROR_MSG = "更新主单[" + shippingOrderId + "]失败";
                         return result;
                     }
                     waveId = processor.Order.WAVE_ID;

@@ -620,10 +620,15 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 if (processResult.TotalQty > 0)
                 {
                     //成功
-                    retSR.Add(new SyncResult() { IS_OK = "Y", DATA_ID = moveId });
+                    var orderResult = new SyncResult() { IS_OK = "Y", DATA_ID = moveId };
+                    retSR.Add(orderResult);
                     //更新订单
                     if (!UpdateMove(moveId, processResult.TotalQty, processor))
+                    {
+                        orderResult.IS_OK = "N";
+                        orderResult.ERROR_MSG = "更新主单[" + moveId + "]失败";
                         return retSR;
+                    }
                 }
             }
             finally

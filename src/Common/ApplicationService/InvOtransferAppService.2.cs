@@ -108,17 +108,22 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     UnitOfWorkWrap.ResetDetachedCommitted();
                 }
 
-                // The "Y" result is added before the header update. If UpdateOtranfer fails, only
-                // a log entry records it, and the "Y" stays in the result.
+                // The "Y" result is added before the header update. If UpdateOtranfer fails, it
+                // is turned into an "N" result for the order.
                 if (batchResult.TotalQty > 0)
                 {
-                    global.Add(new SyncResult
+                    var orderResult = new SyncResult
                     {
                         IS_OK = "Y",
                         DATA_ID = otransferId
-                    });
+                    };
+                    global.Add(orderResult);
                     if (!UpdateOtranfer(otransferId, batchResult.TotalQty, processor))
+                    {
+                        orderResult.IS_OK = "N";
+                        orderResult.ERROR_MSG = "更新主单[" + otransferId + "]失败";
                         return global;
+                    }
                 }
             }
 

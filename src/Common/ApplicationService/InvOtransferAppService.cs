@@ -139,9 +139,12 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 // quantity was processed; zero total leaves the header untouched.
                 if (totalQty.TotalQty > 0)
                 {
-                    result.Add(new SyncResult { IS_OK = "Y", DATA_ID = otransferId });
+                    var orderResult = new SyncResult { IS_OK = "Y", DATA_ID = otransferId };
+                    result.Add(orderResult);
                     if (!this.UpdateOtranfer(otransferId, totalQty.TotalQty, processor))
                     {
+                        orderResult.IS_OK = "N";
+                        orderResult.ERROR_MSG = "更新主单[" + otransferId + "]失败";
                         return result;
                     }
                 }

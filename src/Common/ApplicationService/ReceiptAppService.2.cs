@@ -1218,15 +1218,17 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 {
                     // The header is updated only when some quantity was processed. With a zero
                     // total, no Y entry is added and the order is left as it was.
-                    result.Add(new SyncResult
+                    var orderResult = new SyncResult
                     {
                         IS_OK = YORN.Y.ToString(),
                         DATA_ID = receiptId,
-                    });
-                    // If the header update fails, UpdateReceipt only logs it. The Y entry above
-                    // stays in the result, and both paths return the same list.
+                    };
+                    result.Add(orderResult);
+                    // If the header update fails, the Y entry above is turned into an N entry.
                     if (!UpdateReceipt(receiptId, processRes.TotalQty, processor))
                     {
+                        orderResult.IS_OK = YORN.N.ToString();
+                        orderResult.ERROR_MSG = "更新主单[" + receiptId + "]失败";
                         return result;
                     }
                 }
