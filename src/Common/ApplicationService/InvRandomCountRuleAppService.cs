@@ -38,10 +38,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 }
                 catch (Exception ex)
                 {
-                    // The failure entry is added but then rethrown, so the caller gets the
-                    // exception, not this list.
+                    // The failure entry is added and the loop goes on with the next id, so the
+                    // caller gets this list.
+                    UnitOfWorkWrap.Reset();
+                    UnitOfWorkWrap.ResetCommit();
                     actionResults.Add(new DTO.Other.SyncResult() { DATA_ID = ruleId, IS_OK = "N", ERROR_MSG = ex.Message });
-                    throw;
                 }
             }
 
