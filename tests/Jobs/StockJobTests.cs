@@ -334,6 +334,26 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task N3_cancelling_one_pick_of_a_two_line_transfers_allocation_leaves_the_other_line_allocated()
+        {
+            NumberRule("INV_TRANSFER", "TF");
+            ReceivingRules();
+            await SysCodes(host.Client, "TransferStatus", 10, 20, 60, 150);
+            var (goods, lot, lpn) = NewStockLine(10);
+            var lpn2 = Key("LPN");
+            var lot2 = NewStock(goods, 10, lpn2);
+            object Detail(string l, string p) => new { OWNER_ID = goods.Owner, SKU_ID = goods.Sku, FROM_LOT = l, FROM_LOC = goods.Loc, FROM_LPN_ID = p, FROM_CASE_ID = "*", TO_LOT_ATTR01 = "B", TRANSFER_QTY = 4m, TRANSFER_ALLOCATED_QTY = 0m, TRANSFER_CONFIRM_QTY = 0m };
+            await Post(host.Client, "InvTransferAppService/OnekeyAllocate", new { OWNER_ID = goods.Owner, InvTransferDetails = new[] { Detail(lot, lpn), Detail(lot2, lpn2) } });
+            var id = (string)Scalar("SELECT TRANSFER_ID FROM inv_transfer WHERE OWNER_ID = @o", new { o = goods.Owner });
+            var pick = (string)Scalar("SELECT GUID FROM inv_transfer_pick_detail WHERE TRANSFER_ID = @id AND LPN_ID = @lpn", new { id, lpn });
+
+            await Post(host.Client, "InvTransferAppService/CancelTransferAllocateAsPossible", new { invTransferId = id, pickIds = new[] { pick } });
+
+            Assert.Equal(new[] { 0m, 4m }, Rows("SELECT TRANSFER_ALLOCATED_QTY FROM inv_transfer_detail WHERE TRANSFER_ID = @id ORDER BY LINE_ID", new { id }).Select(r => Dec(r["TRANSFER_ALLOCATED_QTY"])));
+            Assert.Equal((0m, 4m), (Dec(Line(lot, goods.Loc, lpn)["ALLOCATED_QTY"]), Dec(Line(lot2, goods.Loc, lpn2)["ALLOCATED_QTY"])));
+        }
+
+        [Fact]
         public async Task N3_an_rf_transfer_of_two_received_lines_is_confirmed_and_one_over_a_lines_stock_is_refused()
         {
             NumberRule("INV_TRANSFER", "TF");

@@ -426,9 +426,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             List<SyncResult> processList = new List<SyncResult>();
             using (var quantumLock = QuantumLockManagerProxy.GetQuantumLockManager("InvTransferAllocate", null, null))
             {
-                // Same lock name as allocation, but it expires after 3000 ms (3 seconds) instead
-                // of 30 minutes.
-                quantumLock.SetExpireTime(3000);
+                // Same lock name and the same 30-minute expiry as allocation.
+                quantumLock.SetExpireTime(1800000);
                 quantumLock.SetWhId(CommonMethod.GetWhGid(Unity));
                 if (lineIds == null)
                 {
@@ -477,17 +476,20 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 var lineIdList = details.Select(n => n.LINE_ID).ToList();
                 //按1000（可以修改）条后分批次零散释放
                 int skipCount = 1000;
+                bool isNullPickIdsFilter = pickIds == null || pickIds.Count == 0;
+                var pickIdList = pickIds ?? new List<string>();
                 var batchRelease = new BatchProcess<decimal>(lineIdList, skipCount);
                 while (!batchRelease.IsProcessEnd)
                 {
                     var orderLineIds = batchRelease.GetProcessData();
                     // Details and picks for only this batch of line IDs are reloaded into the
-                    // cache before each release. Unlike the first Fill, this reload does not
-                    // reapply the allocated-quantity or pick-ID filters.
+                    // cache before each release. Like the first Fill, this reload applies the
+                    // allocated-quantity and pick-ID filters.
                     relatedData.Fill(new List<string>() { invTransferId },
                         null, null,
                         new List<inv_transfer_detail>(), new List<inv_transfer_pick_detail>(), null,
-                        n => orderLineIds.Contains(n.LINE_ID), n => orderLineIds.Contains(n.LINE_ID));
+                        n => orderLineIds.Contains(n.LINE_ID) && n.TRANSFER_ALLOCATED_QTY > (int?)0,
+                        n => orderLineIds.Contains(n.LINE_ID) && (isNullPickIdsFilter || pickIdList.Contains(n.GUID)));
                     relatedData.Register(invTransferId);
                     var order = relatedData.GetOrder();
                     transferProc.Init(order);
@@ -506,6 +508,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         relatedData.FillLocation(new List<Model.Models.location>());
                     }
                     transferProc.SetReleaseData(relatedData);
+                    transferProc.SetProcessData(relatedData.GetPicks());
                     // Each batch is handled on its own. A failure is caught, the unit of work is
                     // reset and an "N" result is recorded, then the next batch still runs.
                     AppServiceCommon.Commit(() =>
