@@ -140,6 +140,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         processors.Init(orderId);
                         processors.Shipping();
 
+                        this.additionalProcess?.Exceute(cache.GetOrder());
+
                         // A failed shipping order does not stop this load: containers and load
                         // status are still shipped and committed, and the load is reported "N"
                         // with messages such as "SO1[msg],SO2[msg]".
@@ -174,6 +176,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     catch (Exception ex)
                     {
                         LogEx.LogError("LoadOrderAppService-BatchShippingWholeOrder-" + orderId, ex);
+                        results.RemoveAll(r => r.DATA_ID == orderId);
                         results.Add(new SyncResult { IS_OK = "N", DATA_ID = orderId, ERROR_MSG = ex.Message });
                     }
                 }
@@ -247,8 +250,6 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                             }
                         }
 
-                        results.Add(new SyncResult { IS_OK = "Y", DATA_ID = orderId });
-
                         if (order.LOAD_MODE == LoadOrderMode.ShippingContainer)
                         {
                             List<string> containerIds = this.GetShippingContainerIds(details.Where(c => c.LOAD_ID == orderId).ToList());
@@ -272,6 +273,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                                 taskUnity.Resolve<MessageTool>().SendEventLog(taskUnity);
                             });
                         });
+
+                        results.Add(new SyncResult { IS_OK = "Y", DATA_ID = orderId });
                     }
                     catch (Exception ex)
                     {
