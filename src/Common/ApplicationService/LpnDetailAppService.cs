@@ -105,8 +105,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
             LogEx.LogInfo($"ImportLpnDetail--check耗时{(DateTime.Now - now).TotalMilliseconds}ms");
 
-            // Owners and SKUs come from every input record, including ones already rejected above.
-            var map = details.GroupBy(n => n.OWNER_ID).ToDictionary(n => n.Key, n => n.Select(a => a.SKU_ID).Distinct().ToArray());
+            // Owners and SKUs come from every input record that has an owner, including ones already rejected above.
+            var map = details.Where(n => n.OWNER_ID != null).GroupBy(n => n.OWNER_ID).ToDictionary(n => n.Key, n => n.Select(a => a.SKU_ID).Distinct().ToArray());
 
             var cacheOwnerInfo = this.Unity.Resolve<CacheOwnerInfo>();
             cacheOwnerInfo.AddOwners(map.Keys.ToArray());
