@@ -444,6 +444,20 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task M7_a_status_change_of_a_known_and_an_unknown_passage_is_refused_whole_and_leaves_the_known_one_unchanged()
+        {
+            var client = host.Client;
+            var passage = Math.Abs(Guid.NewGuid().GetHashCode()) % 100000 + 1;
+            await client.Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "LocStatus", SYS_CODE = "Hold", SEQ_NO = 2, IS_ACTIVE = "Y" });
+            await client.Post("PassageService/Create", new { editDto = new { PASSAGE_ID = passage, PASSAGE_NAME = "aisle " + passage, STATUS = "OK" } });
+
+            var (ok, error) = await client.TryPost("PassageAppService/ModifyPassageStatus", new { passageIds = new[] { passage, passage + 100000 }, status = "Hold" });
+            Assert.False(ok);
+            Assert.Contains((passage + 100000).ToString(), error);
+            Assert.Equal(new[] { passage + "|OK" }, await Rows("SELECT PASSAGE_ID, STATUS FROM passage WHERE PASSAGE_ID = @p", ("@p", passage)));
+        }
+
+        [Fact]
         public async Task M7_an_import_of_two_pick_routes_keeps_their_containers_and_one_is_deleted_by_its_id()
         {
             var client = host.Client;

@@ -142,6 +142,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     qlm.Init(Convert.ToString(passageId));
                     qlm.Lock();
                 }
+                this.UnitOfWorkWrap.ProhibitCommit();
                 var service = Unity.Resolve<IPassageService>();
                 // One DTO, and so one REPORTING_DATE, is shared by all aisles in the call.
                 var entityDto = new PassageStatusDTO()
