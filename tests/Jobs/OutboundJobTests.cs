@@ -193,6 +193,23 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O3_a_cancel_of_pre_allocation_without_line_ids_gives_back_both_lines_of_the_order()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            await data.Exec("INSERT INTO preallocate_rule (PREALLOCATE_RULE_ID, IS_ACTIVE, PREALLOCATE_LEVEL_SC) VALUES (@o, 'Y', 'BySku');" +
+                            "INSERT INTO preallocate_rule_detail (PREALLOCATE_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, PACKAGE_LEVEL_SC) VALUES (@o, 1, 1, '1');" +
+                            "UPDATE sku_rule SET PREALLOCATE_RULE_ID = @o WHERE OWNER_ID = @o;", ("@o", data.Owner));
+            InboundData.NumberRule("SHIPPING_PREALLOCATE_DETAIL", "PA");
+            var orderId = await data.CreateOrder(2, 3);
+            Assert.Contains((JArray)await data.Post("PreAllocationAppService/AutoProAllocateAsPossible", new { shippingOrderId = orderId }), r => (string)r["IS_OK"] == "Y");
+
+            Assert.Contains((JArray)await data.Post("PreAllocationAppService/CancelAllocateAsPossible", new { shippingOrderId = orderId }), r => (string)r["IS_OK"] == "Y");
+            Assert.Equal(0m, Convert.ToDecimal(InboundData.Scalar("SELECT COUNT(*) FROM shipping_preallocate_detail WHERE SHIPPING_ORDER_ID = @orderId", new { orderId })));
+            Assert.Equal((0m, 0m, 0m), (data.Line(orderId, 1, "PREALLOCATED_QTY"), data.Line(orderId, 2, "PREALLOCATED_QTY"), data.Order(orderId, "TOTAL_PREALLOCATED_QTY")));
+        }
+
+        [Fact]
         public async Task O11_a_packing_list_is_saved_with_its_cartons_and_their_lines()
         {
             var data = await OutboundData.Create(host);

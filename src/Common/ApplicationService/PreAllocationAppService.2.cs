@@ -180,11 +180,15 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
 
             var preallocateDetails = new List<shipping_preallocate_detail>();
-            // With lineIds null or empty, the list stays empty and the check below throws, so line
-            // ids are required to cancel.
+            // With lineIds null, every preallocation row of the query is loaded; with an empty list
+            // none is loaded and the check below throws.
             if (lineIds != null)
             {
                 preallocateDetails = query.Where(n => lineIds.Contains(n.ORDER_LINE_ID.Value)).ToList();
+            }
+            else
+            {
+                preallocateDetails = query.ToList();
             }
 
             if (preallocateDetails == null || !preallocateDetails.Any())
