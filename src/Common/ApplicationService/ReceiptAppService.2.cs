@@ -234,6 +234,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 }
                 catch (Exception ex)
                 {
+                    UnitOfWorkWrap.Reset();
                     result.Add(new SyncResult
                     {
                         IS_OK = YORN.N.ToString(),
@@ -1293,6 +1294,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 {
                     try
                     {
+                        var processData = batchTool.GetProcessData();
                         using (var lockManager = FunctionStatusProxyService.QuantumAtomicCacheManagerProxy.GetQuantumAtomicCacheManager<ReceiptOperationDesc>("ReceiptManualProcessingDescr", receiptId))
                         {
                             lockManager.SetWhId(CommonMethod.GetWhGid(unity));
@@ -1303,7 +1305,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                             lockManager.MakesureNoUsing(FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);//在循环中,引用计数增加
                         }
                         UnitOfWorkWrap.ProhibitCommit();
-                        var total = batchProcessFunc(batchTool.GetProcessData());//业务分组处理                
+                        var total = batchProcessFunc(processData);//业务分组处理                
                         AppServiceCommon.Commit(this, checkConcurrencyMsg);
                         totalQty += total;
                         // The time limit is checked only after a batch commits. Once the elapsed
