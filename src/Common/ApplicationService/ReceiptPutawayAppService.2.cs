@@ -140,6 +140,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     }
                     catch (Exception ex)
                     {
+                        UnitOfWorkWrap.Reset();
                         // syncResults gets one entry per detail, failed or not, in query order.
                         syncResults.Add(new SyncResult { IS_OK = YesOrNo.N, ERROR_MSG = $"上架明细行号{detail.LINE_ID},{ex.Message}" });
                     }
@@ -1110,6 +1111,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 processor2.SetRelatedData(relatedData);
                 processor2.SetCancelProcessData(putawayDetails);
                 processor2.Cancel(receiptId);
+                taskdetails.AddRange(putawayDetails);
                 additionalProcess?.Exceute(taskdetails);
                 this.Commit(() =>
                 {
