@@ -109,7 +109,10 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         /// </summary>
         public void AutoCreateReceivingQcDetailsNoCommit(string receiptId, string qcFlow, bool isAutoCreateOrder = true, List<putaway_task_detail> tasks = null, bool setNoCheckDetailIsExist = false)
         {
-            (Unity.Resolve<IQcProcessService>(qcFlow) as IPutawayQcProcessProvider)?.SetProcessData(tasks);
+            if (tasks != null)
+            {
+                (Unity.Resolve<IQcProcessService>(qcFlow) as IPutawayQcProcessProvider)?.SetProcessData(tasks);
+            }
             // Resolved a second time by flow name, so this depends on the container returning the
             // same instance the data was set on.
             var qcProcessService = Unity.Resolve<IQcProcessService>(qcFlow);
