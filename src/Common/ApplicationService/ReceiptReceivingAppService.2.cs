@@ -1789,7 +1789,6 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     processor.SetLotAttributeInfo(lotInfo);
                 }
 
-                preReceivingProcess?.Exceute();
                 processor.SetProcessData(processData);
                 processor.Exceute(receiptId);
 
