@@ -603,7 +603,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         t1.Start();
 
                         // 拣货加发货数量等于订单分配数量说明是全发订单，进行优化
-                        var canExecuteWholeShipped = process.PickCancelDatas.OrderCanceled && process.ShippingCanceled;
+                        var canExecuteWholeShipped = !process.PickCancelDatas.OrderCanceled && !process.ShippingCanceled;
 
                         // 全发优化算法
                         if (canExecuteWholeShipped)
