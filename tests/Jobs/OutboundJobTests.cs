@@ -913,6 +913,22 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O14_equipment_details_of_two_orders_are_saved_each_on_its_order_and_answered_with_one_result_an_order()
+        {
+            var data = await OutboundData.Create(host);
+            var (first, second, unknown) = (await data.CreateOrder(1), await data.CreateOrder(2), "SO" + data.Run);
+
+            var results = (JArray)await data.Post("ShippingAppService/BatchSaveShippingEquipmentDetails", new
+            {
+                shippingEquipmentDetails = new[] { (first, "EQ1"), (second, "EQ2"), (unknown, "EQ3") }.Select(e => new { SHIPPING_ORDER_ID = e.Item1, EQUIPMENT_NO = e.Item2 + data.Run, DRIVER_NAME = "driver" })
+            });
+            Assert.Equal(new[] { first + "|Y", second + "|Y", unknown + "|N" }, results.Select(r => (string)r["DATA_ID"] + "|" + (string)r["IS_OK"]));
+            Assert.Equal(new[] { first + "|EQ1" + data.Run + "|1", second + "|EQ2" + data.Run + "|1" },
+                InboundData.Rows("SELECT SHIPPING_ORDER_ID, EQUIPMENT_NO, LINE_ID FROM shipping_equipment_detail WHERE SHIPPING_ORDER_ID IN (@first, @second, @unknown) ORDER BY EQUIPMENT_NO", new { first, second, unknown })
+                    .Select(r => r["SHIPPING_ORDER_ID"] + "|" + r["EQUIPMENT_NO"] + "|" + StockData.Dec(r["LINE_ID"]).ToString("0")));
+        }
+
+        [Fact]
         public async Task O15_a_packed_waybill_is_scanned_onto_a_handover_order_of_its_carrier_and_handed_over()
         {
             var data = await OutboundData.Create(host);

@@ -117,6 +117,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         temp.IS_OK = "N";
                         temp.ERROR_MSG = ex.Message;
                     }
+                    result.Add(temp);
                 }
 
 
