@@ -243,7 +243,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 // 订单没有明细
                 if (shippingOrderDetails.Count == 0)
                 {
-                    break;
+                    continue;
                 }
                 UnitOfWorkWrap.SetDetachedCommitted(isNoTracking);
                 int[] invalidStatus = new int[] {
@@ -344,7 +344,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             IEnumerable<IGrouping<decimal, shipping_pick_detail>> pickGroups = shippingRelatedData.GetPicks().GroupBy(n => n.ORDER_LINE_ID.Value);
             // Picks are grouped by ORDER_LINE_ID.Value, so every pick must have a line id. A null
             // one makes .Value throw.
-            BatchProcess<decimal> batchProcess = LineMultiProcess(pickGroups.Select(n => n.Key).ToList(), (batch) =>
+            BatchProcess<decimal> batchProcess = LineMultiProcess(processLineIds, (batch) =>
             {
                 List<decimal> batchLineIds = batch.GetProcessData();
                 decimal[] orderLineIds = batchLineIds.Cast<decimal>().ToArray();
