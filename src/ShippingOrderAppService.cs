@@ -1450,7 +1450,10 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
                             TrackingOrder(shippingRelatedData);
                         }
 
-                        UpdateShippingOrder(shippingOrderId, shippingProc.GetTotalQty(), shippingProc);
+                        if (!UpdateShippingOrder(shippingOrderId, shippingProc.GetTotalQty(), shippingProc))
+                        {
+                            throw new BusinessException("更新主单[" + shippingOrderId + "]失败");
+                        }
                         if (shippingProc.IsUpdateWaveId(out string waveId))
                         {
                             waveIds.Add(waveId);

@@ -315,7 +315,10 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                             TrackingOrder(shippingRelatedData);
                         }
 
-                        UpdateShippingOrder(shippingOrderId, shippingProc.GetTotalQty(), shippingProc);
+                        if (!UpdateShippingOrder(shippingOrderId, shippingProc.GetTotalQty(), shippingProc))
+                        {
+                            throw new BusinessException("更新主单[" + shippingOrderId + "]失败");
+                        }
                         if (shippingProc.IsUpdateWaveId(out string waveId))
                         {
                             waveIds.Add(waveId);
