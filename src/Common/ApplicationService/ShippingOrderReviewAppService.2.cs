@@ -291,6 +291,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             using (var l = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("GetPackingCartonNo", outReviewOrderIdInfo.ShippingPackingId, null,
                 FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes))
             {
+                l.SetWhId(Unity.GetWhGid());
+                l.Lock();
                 var service = Unity.Resolve<ShippingPackingServiceNew>();
                 service.Init(outReviewOrderIdInfo.ShippingPackingId);
                 return service.GenerateCartonNo();
