@@ -254,11 +254,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     // not roll back the review. It is sent before SaveChanges, so it can run even
                     // if the save later fails.
                     Task.Run(async () => await WaveConnect.Api(packingIds, ShippingOrderStatus.C.GetDBStatus(),PackComputeStatus.xjts.GetDBStatus(), Unity));
-                    // Pending context changes are dropped before the result check and the save, so
-                    // only work already persisted by the queued processors remains.
-                    Unity.DiscardChanges();
                     // A failure recorded by the review processor during queued work aborts the
-                    // call after the changes have already been discarded.
+                    // call before the save.
                     if(!reivewProc.ProcessResult.Success)
                         throw new MessageException(reivewProc.ProcessResult.Message,
                             CarrierExceptionCode.ORDER_WORK_ADDITION_DATA_WRITE_FAILURE);
@@ -527,10 +524,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             Unity.SaveChangesWrap(
                 () => UnitOfWorkWrap.Context.Database
                     .UseTransaction(that.UnitOfWorkWrap.Context));
-            // The new result object carries only ShippingOrderIds from the request, so
-            // ShippingOrderId, SkuInfos and CartonNo start from their defaults inside the
-            // implementation.
-            results=ImplementBachReviewShippingOrder(results);
+            // The request itself is passed on, so ShippingOrderId, SkuInfos and CartonNo reach
+            // the implementation.
+            results=ImplementBachReviewShippingOrder(result);
             return results.Result;
         }
         private PackageReviewResult ImplementBachReviewShippingOrder(PackageReviewResult result)
@@ -553,9 +549,15 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 foreach (var d in result.SkuInfos)
                 {
                     var updateData = GetSkuQuery(result.ShippingOrderId, d.SkuId, false).ToList();
-                    // Every matching line of the sku is set to the same ReviewQty; the quantity is
-                    // not split across lines.
-                    updateData.ForEach(a => a.REVIEWED_QTY = d.ReviewQty);
+                    // ReviewQty is added across the matching lines, filling each up to its order
+                    // quantity; any remainder goes to the last line.
+                    var remain = Convert.ToDecimal(d.ReviewQty);
+                    foreach (var a in updateData)
+                    {
+                        var add = a == updateData.Last() ? remain : Math.Min(remain, Math.Max(0, Convert.ToDecimal(a.ORDER_QTY) - Convert.ToDecimal(a.REVIEWED_QTY)));
+                        a.REVIEWED_QTY = Convert.ToDecimal(a.REVIEWED_QTY) + add;
+                        remain -= add;
+                    }
                 }
                 var processData = new CarrierProcessData(result, new ShippingOrderOptions());
                 CarrierProcessor<shipping_order_detail>.CheckDetailsStatus(
@@ -824,8 +826,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 }
                 
               
-                // result stays false, so this always throws once it is reached, and the code after
-                // it does not run.
+                // result follows the review processor's outcome; on failure this throws and the
+                // code after it does not run.
+                result = reivewProc.ProcessResult.Success;
                 if (!result)
                     throw new MessageException(detailProcessor.ProcessResult.Message,
                         detailProcessor.ProcessResult.MessageCode);
