@@ -556,6 +556,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             {
                 allocateLock.SetWhId(CommonMethod.GetWhGid(Unity));
                 pickLock.SetWhId(CommonMethod.GetWhGid(Unity));
+                allocateLock.Lock();
                 // Taking the pick lock on this order and SKU prevents two pick generations for the
                 // same order and SKU from running together.
                 pickLock.Lock();
@@ -685,7 +686,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             var orderLineIds = stockUpDic.Keys.Select((p) => p.ORDER_LINE_ID).Distinct().ToList();
             // An empty dictionary makes FirstOrDefault return null, and reading OWNER_ID on it
             // throws.
-            var owner = stockUpDic.Keys.FirstOrDefault().OWNER_ID;
+            var owner = stockUpDic.Keys.FirstOrDefault().SKU_OWNER_ID ?? stockUpDic.Keys.FirstOrDefault().OWNER_ID;
             // With the using declaration, both locks are held until the method returns, including
             // the commit and the wave update.
             using var allocateLock = QuantumLockManagerProxy.GetQuantumLockManager("AutoAllocate");
@@ -1134,14 +1135,15 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                             shippingProcessor.Exceute(shippingOrderId);
                         }
                         pickdata.AddRange(allocationProcessor.PickDetails);
+                        AddWaveId(pickProcessor.Order.WAVE_ID);
                     }
 
                     additionalProcess?.Exceute(pickdata);
                     // A single commit covers all orders, so a failure in any order rolls back the
                     // whole batch.
                     AppServiceCommon.Commit(this);
-                    // Only the last processed order's wave is updated.
-                    UpdateWave(pickProcessor.Order.WAVE_ID);
+                    // The waves of all processed orders are updated.
+                    UpdateWave(WaveIds);
                 }
             }
         }
