@@ -120,7 +120,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             var d = AutoMapperTool.Map<shipping_detail_history, ShippingDetailHistoryEditDTO>(history);
             d.SIGNER = user.UserID;
             d.SIGN_DATE = DateTime.Now;
-            d.SIGN_QTY = history.SIGN_QTY + changeSignQty;
+            d.SIGN_QTY = (history.SIGN_QTY ?? 0) + changeSignQty;
             // A negative change larger than the signed amount floors at zero instead of going
             // below it.
             d.SIGN_QTY = d.SIGN_QTY > 0 ? d.SIGN_QTY : 0;
@@ -183,7 +183,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         {
             // Passes when at least one line still has shipped quantity above signed quantity; a
             // null list is rejected too.
-            if (hiss == null || hiss.Any(a => a.SHIPPED_QTY - a.SIGN_QTY > 0) == false)
+            if (hiss == null || hiss.Any(a => a.SHIPPED_QTY - (a.SIGN_QTY ?? 0) > 0) == false)
             {
                 throw new BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("{0}[{1}]没有可签收的收货明细"), Quantum.FrameWorkCore.WebUI.C.R("SHIPPING_ORDER_ID"), order.SHIPPING_ORDER_ID));
             }
