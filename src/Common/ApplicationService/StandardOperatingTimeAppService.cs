@@ -82,6 +82,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         {
             using (var @lock = QuantumLockManagerProxy.GetQuantumLockManager("Edit", data.WSWH_ID))
             {
+                @lock.SetWhId(CommonMethod.GetWhGid(this.Unity));
+                @lock.Lock();
                 UnitOfWorkWrap.ProhibitCommit();
                 service.Edit(data);
                 UnitOfWorkWrap.ResetCommit();
