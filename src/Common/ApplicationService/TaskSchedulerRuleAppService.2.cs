@@ -103,6 +103,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         public void EditDetail(TaskSchedulerRuleDetailEditDTO rule)
         {
             using var t = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("EditTaskSchedulerRuleDetail", rule.TASK_SCHEDULER_RULE_ID, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);
+            t.SetWhId(CommonMethod.GetWhGid(Unity));
+            t.Lock();
             var contraintService = Unity.Resolve<ConstraintService>();
             UnitOfWorkWrap.ProhibitCommit();
             processService.Init(rule.TASK_SCHEDULER_RULE_ID);
@@ -155,6 +157,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             // NoWait fails at once if another caller holds this rule, instead of retrying like the
             // detail create and edit.
             using var t = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("AdjustProcessExecuteSeqNo", ruleId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait);
+            t.SetWhId(CommonMethod.GetWhGid(Unity));
+            t.Lock();
             var contraintService = Unity.Resolve<ConstraintService>();
             UnitOfWorkWrap.ProhibitCommit();
             processService.Init(ruleId);
