@@ -62,12 +62,12 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             {
                 try
                 {  
-                    // Every record gets a Y entry before processing. Records whose START_SIGN is
-                    // not "Y" keep only that entry. A record that fails later also gets an N entry
-                    // with the same DATA_ID.
-                    result.Add(new SyncResult() { IS_OK = "Y", DATA_ID = record.GUID });
+                    // Every record gets a Y entry once it is handled. Records whose START_SIGN is
+                    // not "Y" get it at once. A record that fails gets only an N entry
+                    // with its DATA_ID.
                     if(record.START_SIGN != "Y")
                     {
+                        result.Add(new SyncResult() { IS_OK = "Y", DATA_ID = record.GUID });
                         continue;
                     }
                     UnitOfWorkWrap.ProhibitCommit();
@@ -77,6 +77,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     statisticsProcessor.Excute();
                     UnitOfWorkWrap.ResetCommit();
                     UnitOfWorkWrap.Commit();
+                    result.Add(new SyncResult() { IS_OK = "Y", DATA_ID = record.GUID });
                 }
                 catch (Exception ex)
                 {                  
