@@ -379,7 +379,12 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         // When allocation returns no pick rows, the guid is skipped with continue.
                         // Nothing is committed for it and no result entry is added, so the result
                         // list can hold fewer entries than guids.
-                        if (StringHelper.IsEmpty(pick)) continue;
+                        if (StringHelper.IsEmpty(pick))
+                        {
+                            UnitOfWorkWrap.Reset();
+                            cache.Reset();
+                            continue;
+                        }
 
                         //拣货
                         dataProvidePick.SetProcessData(pick);
@@ -485,10 +490,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
                 if (StringHelper.IsEmpty(pickIds))
                 {
-                    // Without pickIds, every pick row with a picked quantity is taken. The list is
-                    // not de-duplicated, so a pick guid that spans several rows appears once per
-                    // row.
-                    pickIds = cache.GetPickDetails().Where(n => n.PICKED_QTY > 0).Select(n => n.VAS_PICK_GUID).ToList();
+                    // Without pickIds, every pick with a picked quantity is taken. The list is
+                    // de-duplicated, so a pick guid that spans several rows appears once.
+                    pickIds = cache.GetPickDetails().Where(n => n.PICKED_QTY > 0).Select(n => n.VAS_PICK_GUID).Distinct().ToList();
                 }
                 
                 var order = cache.GetOrder();
@@ -527,6 +531,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     {
                         ex.LogError();
                         //回退工作单
+                        UnitOfWorkWrap.Reset();
                         cache.Reset();
                         result.Add(new SyncResult() { IS_OK = "N", DATA_ID = id, ERROR_MSG = ex.Message });
                         continue;
