@@ -306,6 +306,10 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 // The line id is computed before the create, while MaxDeductPointLineId still has
                 // its old value.
                 var lineId = string.IsNullOrEmpty(item.GUID) ? service.MaxDeductPointLineId + 1 : item.LINE_ID;
+                var oldConstraintId = item.ORDER_CONSTRAINTS_ID;
+                // A new constraint is created only for lines whose ORDER_CONSTRAINTS is not
+                // empty, before the line is saved.
+                item.ORDER_CONSTRAINTS_ID = StringHelper.IsEmpty(item.ORDER_CONSTRAINTS) ? default : CreateContraint("DPO", item.ORDER_CONSTRAINTS, data.KPI_RULE_ID, lineId);
                 if (string.IsNullOrEmpty(item.GUID))
                 {
                     item.KPI_RULE_ID = data.KPI_RULE_ID;
@@ -313,19 +317,16 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 }
                 else
                 {
-                    DeleteConstraint(item.ORDER_CONSTRAINTS_ID);
+                    DeleteConstraint(oldConstraintId);
                     service.EditDeductPoint(item);
                 }
-                // A new constraint is created for every line, including lines whose
-                // ORDER_CONSTRAINTS is empty.
-                item.ORDER_CONSTRAINTS_ID = CreateContraint("DPO", item.ORDER_CONSTRAINTS, data.KPI_RULE_ID, lineId);
             });
             data.TIME_EFFECTIVENESS_LIST?.ForEach(item =>
             {
                 // The old id is kept because the next line overwrites ORDER_CONSTRAINTS_ID before
                 // the edit branch deletes the old constraint.
                 var oldConstraintId = item.ORDER_CONSTRAINTS_ID;
-                item.ORDER_CONSTRAINTS_ID = CreateContraint("TEO", item.ORDER_CONSTRAINTS, data.KPI_RULE_ID, service.MaxDeductPointLineId + 1);
+                item.ORDER_CONSTRAINTS_ID = CreateContraint("TEO", item.ORDER_CONSTRAINTS, data.KPI_RULE_ID, string.IsNullOrEmpty(item.GUID) ? service.MaxDeductPointLineId + 1 : item.LINE_ID);
                 if (string.IsNullOrEmpty(item.GUID))
                 {
                     item.KPI_RULE_ID = data.KPI_RULE_ID;
