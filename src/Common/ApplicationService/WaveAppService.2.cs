@@ -1492,6 +1492,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             using (var lockKey = QuantumLockManagerProxy.GetQuantumLockManager("CreateExcessAllocateStockupComplete", null, null, QuantumLockManagerProxy.LockCondition.RetryOneTimes))
             {
                 lockKey.SetWhId(CommonMethod.GetWhGid(this.Unity));
+                lockKey.Lock();
                 var process = this.Unity.Resolve<WaveExcessStockupPrepareDataProcess>();
                 stockupService.ExcessAllocateComplete();
                 this.Commit();
