@@ -154,6 +154,32 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task V2_a_standard_assembly_order_of_a_kit_kept_under_another_sku_owner_is_created_with_the_kits_name_and_bom_lines()
+        {
+            // The kit is a SKU of a second owner (the order's SKU owner); its active BOM is the order owner's.
+            var goods = InboundData.NewGoodsOfTwo();
+            var skuOwner = InboundData.NewGoods().Owner;
+            var kit = "K" + goods.Sku.Substring(1);
+            InboundData.Exec("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, LOT_TEMPLATE_ID, WH_ID, IS_ACTIVE) SELECT @so, @k, @k, PACK_ID, LOT_TEMPLATE_ID, WH_ID, 'Y' FROM sku WHERE OWNER_ID = @o AND SKU_ID = @s;"
+                             + "INSERT INTO bom (BOM_ID, OWNER_ID, SKU_ID, IS_ACTIVE) VALUES (@k, @o, @k, 'Y');"
+                             + "INSERT INTO bom_detail (BOM_ID, OWNER_ID, COMPONENT_SKU_ID, COMPONENT_SKU_NAME, BOM_QTY, LINE_ID) VALUES (@k, @o, @s, @s, 1, 1), (@k, @o, @s2, @s2, 2, 2)",
+                new { k = kit, o = goods.Owner, so = skuOwner, s = goods.Sku, s2 = goods.Sku2 });
+            InboundData.NumberRule("ASSEMBLY_ORDER", "AS");
+            await InboundData.SysCodes(host.Client, "AssemblyStatus", 10, 30, 50, 70, 90, 150, 160);
+
+            // The app service reads the standard mode as its code, "10".
+            const string AssemblyStandard = "10";
+            var id = (string)await InboundData.Post(host.Client, "AssemblyAppService/Create", new
+            {
+                order = new { OWNER_ID = goods.Owner, SKU_OWNER_ID = skuOwner, SKU_ID = kit, ASSEMBLY_QTY = 3m, ASSEMBLY_MODE = AssemblyStandard, ASSEMBLY_LOC = goods.Dock, ASSEMBLY_PUTAWAY_LOC = goods.Loc }
+            });
+            var order = Assert.Single(InboundData.Rows("SELECT SKU_OWNER_ID, SKU_ID, SKU_NAME FROM assembly_order WHERE ASSEMBLY_ID = @id", new { id }));
+            Assert.Equal((skuOwner, kit, kit), ((string)order["SKU_OWNER_ID"], (string)order["SKU_ID"], (string)order["SKU_NAME"]));
+            Assert.Equal(new[] { (goods.Sku, 3m), (goods.Sku2, 6m) }, InboundData.Rows("SELECT SKU_ID, ASSEMBLY_BOM_QTY FROM assembly_bom_detail WHERE ASSEMBLY_ID = @id ORDER BY LINE_ID", new { id })
+                .Select(b => ((string)b["SKU_ID"], StockData.Dec(b["ASSEMBLY_BOM_QTY"]))));
+        }
+
+        [Fact]
         public async Task V4_a_scrap_report_of_a_produced_assembly_order_on_its_line_is_saved_new()
         {
             var data = await OutboundData.Create(host);

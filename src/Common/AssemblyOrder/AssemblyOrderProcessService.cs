@@ -270,6 +270,7 @@ namespace SCM.WMS7.Service.Common.AssemblyOrder
         {
             if (order.ASSEMBLY_MODE == AssemblyOrderMode.Standard)
             {
+                GetBom(order.OWNER_ID, order.SKU_ID);
                 CheckBomExist();
                 CheckBomDetailExist();
                 return BuildStandardBomDetail();
@@ -507,9 +508,9 @@ namespace SCM.WMS7.Service.Common.AssemblyOrder
         {
             if (string.IsNullOrEmpty(editDTO.SKU_NAME))
             {
-                // This assumes the SKU exists for OWNER_ID; it runs after CheckSkuExist, which may
-                // have checked SKU_OWNER_ID instead.
-                editDTO.SKU_NAME = cacheOwnerInfo.GetSku(editDTO.OWNER_ID, editDTO.SKU_ID).SKU_NAME;
+                // This uses the same SKU owner that CheckSkuExist already checked.
+                var skuOwnerId = string.IsNullOrEmpty(editDTO.SKU_OWNER_ID) ? editDTO.OWNER_ID : editDTO.SKU_OWNER_ID;
+                editDTO.SKU_NAME = cacheOwnerInfo.GetSku(skuOwnerId, editDTO.SKU_ID).SKU_NAME;
             }
             editDTO.ASSEMBLY_STATUS = AssemblyOrderStatus.New.ToString();
             editDTO.WH_ID = CommonMethod.GetWhGid(unity);
