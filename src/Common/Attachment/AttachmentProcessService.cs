@@ -78,15 +78,17 @@ namespace SCM.WMS7.Service.Common.Attachment
             }
 
             // With no active setting, or a setting with no default rows, the record is returned
-            // with the working GUID still set.
+            // with the working GUID cleared, as on the normal path.
             var setting = GetAttachmentSetting();
             if (setting == null)
             {
+                attachmentInfo.GUID = null;
                 return attachmentInfo;
             }
             var settingDefaults = GetAttachmentSettingDefaults(setting.GUID);
             if (!settingDefaults.Any())
             {
+                attachmentInfo.GUID = null;
                 return attachmentInfo;
             }
 
