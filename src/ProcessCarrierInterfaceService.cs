@@ -416,7 +416,7 @@ namespace SCM.WMS7.Service
                     processData.Add(dataList);
                 }
             }
-            Task[] tasks = new Task[threadCount];
+            Task[] tasks = new Task[processData.Count];
 
             for (int i = 0; i < tasks.Length; i++)
             {

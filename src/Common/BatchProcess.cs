@@ -165,8 +165,9 @@ namespace SCM.WMS7.Service.Common
         public void DivideEqually(int cardinal)
         {
             if (_data == null || TotalCount == 0) { return; }
-            // cardinal must be non-zero, or the division throws. If TotalCount is less than
-            // cardinal, the page size becomes 0.
+            // cardinal must be non-zero, or the division throws. More shares than items give one
+            // item a share.
+            if (cardinal > TotalCount) { cardinal = TotalCount; }
             int pageSize = TotalCount / cardinal;
             _remainder = TotalCount % cardinal;
             // From here on, TotalCount reports one share's size, not the item count.
