@@ -66,7 +66,7 @@ namespace SCM.WMS7.Service.Common.BusinessFunctionData.Simulate.SimulateFunction
             // shared output object but do not collect again.
             if (!dataCollectFactory.Data.Contains(fnId))
             {
-                dataCollectFactory.Create(fnId, step).Collect(data.WaveId, output);
+                dataCollectFactory.Create(fnId, step).Collect(waveId, output);
             }
         }
 

@@ -68,7 +68,7 @@ namespace SCM.WMS7.Service.Common.BusinessFunctionData.Simulate.SimulateFunction
             // second call does not add the step again.
             if (!dataCollectFactory.Data.Contains(FunctionName.SearchWaveOrderData))
             {
-                dataCollectFactory.Create(FunctionName.SearchWaveOrderData, SearchWaveOrderDataStep.SearchOrder.Code()).Collect(data.WaveId, output);
+                dataCollectFactory.Create(FunctionName.SearchWaveOrderData, SearchWaveOrderDataStep.SearchOrder.Code()).Collect(waveId, output);
             }
             #endregion
         }
