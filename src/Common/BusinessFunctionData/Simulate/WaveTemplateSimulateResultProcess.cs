@@ -959,7 +959,7 @@ namespace SCM.WMS7.Service.Common.BusinessFunctionData.Simulate
                 }
                 else if (step.StepName == CreateWaveStep.SplitWaveAndSaveWaveData.Code())
                 {
-                    var output = step.Output as List<string>;
+                    var output = (step.Output as SplitAndCreateWaveOutputDTO)?.Waves?.Select(n => n.WaveId).ToList();
                     output = output ?? new List<string>();
                     return new List<string>
                 {
