@@ -229,8 +229,8 @@ namespace SCM.WMS7.Service.Common.Cache
             }
             else//没有获取全部的明细，数据库获取较高效
             {
-                // The filter is stored and not cleared here, so later calls to GetBomDetails()
-                // that reload the list apply the same line filter.
+                // The filter is stored for the load below and, when the partial list is kept,
+                // stays set until Reset.
                 bomDetailFilter = n => lindIds.Contains(n.LINE_ID);
                 res = GetBomDetails();
                 // With syncAllDetails false, the partial list is not kept as the cache. The next
@@ -238,6 +238,7 @@ namespace SCM.WMS7.Service.Common.Cache
                 if (!syncAllDetails)
                 {
                     bomDetails = null;
+                    bomDetailFilter = null;
                 }
             }
 
