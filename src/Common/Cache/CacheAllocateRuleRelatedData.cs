@@ -89,7 +89,7 @@ namespace SCM.WMS7.Service.Common.Cache
                     // same rule throws on Add.
                     this.relations.Add(d.RULE_ID, d);
                     // The flow is parsed when loaded, so GetFlow later needs no database access.
-                    this.relationsDTO.Add(d.RULE_ID, GetFlow(d));
+                    this.relationsDTO[d.RULE_ID] = GetFlow(d);
                 }
 
                 // This reassignment only affects the local parameter.
