@@ -39,8 +39,8 @@ namespace SCM.WMS7.Service.Common.Cache
             // Constraints already in the store are added to the list first. Detail lines already
             // cached are not copied here, because FillExists receives no detail list.
             FillExists(ids, constraintList);
-            // Both queries below still use the full id list, because FillExists changes only its
-            // own copy of it. Cached constraints therefore end up in the result list twice.
+            // The constraint query skips ids already in the store, because FillExists has added
+            // those. The detail query still uses the full id list.
             if (ids == null || ids.Count == 0)
             {
                 return;
@@ -51,7 +51,8 @@ namespace SCM.WMS7.Service.Common.Cache
             // that list and added to the store.
             if (constraintList != null)
             {
-                var w = repo.GetByQuery<constraints>(n => ids.Contains(n.CONSTRAINT_ID), true, false);
+                var newIds = ids.Except(constraints.Keys).ToList();
+                var w = repo.GetByQuery<constraints>(n => newIds.Contains(n.CONSTRAINT_ID), true, false);
                 constraintList.AddRange(w);
                 FillConstraints(w);
             }
