@@ -39,12 +39,12 @@ namespace SCM.WMS7.Service.Common.Cache
                 return;
             }
 
-            // The query below still uses every id in the caller's list, because the trimmed list
-            // in FillExists is local to that method. Ids already cached are therefore read again
-            // and can show up twice in the output lists.
+            // Each query below uses only the ids not yet cached for that kind, because the trimmed
+            // list in FillExists is local to that method.
             if (rules != null)
             {
-                var newRules = repo.GetByQuery<data_default_rule>(n => ids.Contains(n.DATA_DEFAULT_RULE_ID));
+                var missingIds = ids.Where(id => !dataDefaultRules.ContainsKey(id)).ToList();
+                var newRules = repo.GetByQuery<data_default_rule>(n => missingIds.Contains(n.DATA_DEFAULT_RULE_ID));
                 rules.AddRange(newRules);
 
                 FillRules(newRules);
@@ -52,7 +52,8 @@ namespace SCM.WMS7.Service.Common.Cache
 
             if (details != null)
             {
-                var newDetails = repo.GetByQuery<data_default_rule_detail>(n => ids.Contains(n.DATA_DEFAULT_RULE_ID));
+                var missingIds = ids.Where(id => !dataDefaultRuleDetails.ContainsKey(id)).ToList();
+                var newDetails = repo.GetByQuery<data_default_rule_detail>(n => missingIds.Contains(n.DATA_DEFAULT_RULE_ID));
                 details.AddRange(newDetails);
 
                 FillRuleDetails(newDetails);
@@ -60,7 +61,8 @@ namespace SCM.WMS7.Service.Common.Cache
 
             if (settings != null)
             {
-                var newSettings = repo.GetByQuery<data_default_rule_setting>(n => ids.Contains(n.DATA_DEFAULT_RULE_ID));
+                var missingIds = ids.Where(id => !dataDefaultRuleSettings.ContainsKey(id)).ToList();
+                var newSettings = repo.GetByQuery<data_default_rule_setting>(n => missingIds.Contains(n.DATA_DEFAULT_RULE_ID));
                 settings.AddRange(newSettings);
 
                 FillRuleSettings(newSettings);
