@@ -80,7 +80,8 @@ namespace SCM.WMS7.Service.Common.Cache
 
                 passage = repo.GetByID<passage>(PassageId);
 
-                passages.Add(passage);
+                if (passage != null)
+                    passages.Add(passage);
             }
 
             return passage;
