@@ -118,6 +118,23 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task I1_two_receipts_of_one_workbench_are_created_in_one_call_each_with_its_line_and_the_workbench()
+        {
+            var goods = NewGoodsOfTwo();
+            var workbench = Key("WB");
+            Exec("INSERT INTO equipment_management (EQUIPMENT_ID, EQUIPMENT_CODE, EQUIPMENT_TYPE, EQUIPMENT_STATE) VALUES (@e, @e, '100', '10')", new { e = workbench });
+
+            var created = (JArray)await Post(host.Client, "ReceiptAppService/CreateReceiptAsPossible", new
+            {
+                editDTOs = new[] { goods.Sku, goods.Sku2 }.Select(sku => new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual", WORKBENCH = workbench, ReceiptDetailList = new[] { new { SKU_ID = sku, EXPECTED_QTY = 4m, UOM_ID = "EA" } } })
+            });
+            Assert.All(created, r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal(new[] { (workbench, goods.Sku, 4m), (workbench, goods.Sku2, 4m) },
+                Rows("SELECT r.WORKBENCH, d.SKU_ID, d.EXPECTED_QTY FROM receipt r JOIN receipt_detail d ON d.RECEIPT_ID = r.RECEIPT_ID WHERE r.OWNER_ID = @o ORDER BY d.SKU_ID", new { o = goods.Owner })
+                    .Select(r => ((string)r["WORKBENCH"], (string)r["SKU_ID"], Dec(r["EXPECTED_QTY"]))));
+        }
+
+        [Fact]
         public async Task I2_a_location_is_booked_for_a_receipt_and_held()
         {
             var goods = NewGoodsOfTwo();

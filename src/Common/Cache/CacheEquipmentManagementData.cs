@@ -70,7 +70,7 @@ namespace SCM.WMS7.Service.Common.Cache
             // Codes already in the map are skipped, so only new codes reach the database.
             foreach (var code in equipmentCodes)
             {
-                if (_equipmentMap.ContainsKey(code))
+                if (_equipmentMap.ContainsKey(code) || newEquipmentCodes.Contains(code))
                 {
                     continue;
                 }
