@@ -216,10 +216,9 @@ namespace SCM.WMS7.Service.Common.Cache
         {
             var currentProcess = GetProcess(stepCode);
             if (currentProcess == null) return null;
-            // Last throws when no step has a lower SEQ_NO, so asking for the first step's
-            // predecessor raises InvalidOperationException instead of returning null; an unknown
+            // Returns null when no step has a lower SEQ_NO, as for the first step; an unknown
             // stepCode returns null earlier.
-            return GetAllProcess().Last(n => n.SEQ_NO < currentProcess.SEQ_NO);
+            return GetAllProcess().LastOrDefault(n => n.SEQ_NO < currentProcess.SEQ_NO);
         }
 
         public inv_move_status GetProcess(int stepCode)
