@@ -254,9 +254,9 @@ namespace SCM.WMS7.Service.Common.Cache
                 return null;
             }
 
-            // Last throws when no step has a lower SEQ_NO, for example when stepCode is the first
+            // Returns null when no step has a lower SEQ_NO, for example when stepCode is the first
             // step. Because the list is sorted by SEQ_NO, the result is the step just before it.
-            return GetAllProcess().Last(n => n.SEQ_NO < step.SEQ_NO);
+            return GetAllProcess().LastOrDefault(n => n.SEQ_NO < step.SEQ_NO);
         }
 
         public inv_otransfer_status GetProcess(int stepCode)
