@@ -35,7 +35,7 @@ namespace SCM.WMS7.Service.Common.Cache
                 {
                     _locSkuIds.Add(item.Key, item.Value);
                 }
-                skuIds = locs.Where(w => _locSkuIds.ContainsKey(w)).SelectMany(s => _locSkuIds[s]).ToList();
+                skuIds.AddRange(locs.Where(w => _locSkuIds.ContainsKey(w)).SelectMany(s => _locSkuIds[s]));
             }
         }
         public override List<string> GetSkuIds()
