@@ -80,8 +80,8 @@ namespace SCM.WMS7.Service.Common.Cache
         {
             if (_isIncludeInvLot)
             {
-                // The first load builds the map. Later loads add to it, relying on the caller to
-                // pass only new ids.
+                // The first load builds the map. Later loads add to it, replacing any entry
+                // already cached for the same id.
                 if (_invLots == null)
                 {
                     _invLots = _repo.GetByQuery<inv_lot>(n => lotIds.Contains(n.LOT), true, false)
@@ -90,7 +90,7 @@ namespace SCM.WMS7.Service.Common.Cache
                 }
                 foreach (var item in _repo.GetByQuery<inv_lot>(n => lotIds.Contains(n.LOT), true, false))
                 {
-                    _invLots.Add(item.LOT, item);
+                    _invLots[item.LOT] = item;
                 }
             }
         }
