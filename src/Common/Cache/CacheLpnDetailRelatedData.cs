@@ -18,35 +18,31 @@ namespace SCM.WMS7.Service.Common.Cache
         }
 
         /// <summary>
-        /// One list for the object's lifetime. The first query's result serves every later call.
+        /// One list for the object's lifetime, holding the rows of every LPN id loaded so far.
         /// </summary>
         private List<lpn_detail> details;
+
+        private readonly HashSet<string> loadedLpnIds = new HashSet<string>();
         
         public List<lpn_detail> GetDetailsByLpnId(string lpnId)
         {
-            if (details != null)
+            if (details != null && loadedLpnIds.Contains(lpnId))
             {
-                // After the first load, results come only from the rows fetched then. Other LPN
-                // ids are not queried.
+                // Rows of an LPN id already loaded come from the list; other LPN ids are queried.
                 return details.Where(x=>x.LPN_ID == lpnId).ToList();
             }
             
-            details = repo.GetByQuery<lpn_detail>(x => x.LPN_ID == lpnId,true,false);
+            var rows = repo.GetByQuery<lpn_detail>(x => x.LPN_ID == lpnId,true,false);
+            details = details ?? new List<lpn_detail>();
+            details.AddRange(rows);
+            loadedLpnIds.Add(lpnId);
 
-            return details;
+            return rows;
         }
 
         public List<lpn_detail> SearchLpnDetails(QueryModel search)
         {
-            if (details != null)
-            {
-                // Once loaded, the search argument is ignored and the cached list is returned.
-                return details;
-            }
-
-            details = QueryableExtensions.Where(repo.GetQueryableByQuery<lpn_detail>(), search, "").ToList();
-
-            return details;
+            return QueryableExtensions.Where(repo.GetQueryableByQuery<lpn_detail>(), search, "").ToList();
         }
     }
 }
