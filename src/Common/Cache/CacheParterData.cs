@@ -48,7 +48,7 @@ namespace SCM.WMS7.Service.Common.Cache
                 List<string> newCustomerIds = new List<string>();
                 foreach (var item in customerIds)
                 {
-                    if (!_customerMap.ContainsKey(item))
+                    if (!_customerMap.ContainsKey(item) && !newCustomerIds.Contains(item))
                     {
                         newCustomerIds.Add(item);
                     }
