@@ -100,9 +100,9 @@ namespace SCM.WMS7.Service.Common.Cache
                 {
                     query = query.Where(detailFilter);
                 }
-                // The result is cached in details, so later calls take the in-memory branch above.
-                details = query.ToList();
-                details = FilterDetail(details);
+                // The result covers only the requested lines, so it is returned without being cached
+                // in details.
+                return FilterDetail(query.ToList());
             }
 
             return details;
@@ -120,7 +120,7 @@ namespace SCM.WMS7.Service.Common.Cache
 
             if (IsRegistered)
             {
-                detailLots = repo.GetByQuery<Model.Models.receipt_detail_lot>(n => n.RECEIPT_ID == OrderId && lineIds.Contains(n.LINE_ID), true, false);
+                return repo.GetByQuery<Model.Models.receipt_detail_lot>(n => n.RECEIPT_ID == OrderId && lineIds.Contains(n.LINE_ID), true, false);
             }
 
             return detailLots;
@@ -233,6 +233,7 @@ namespace SCM.WMS7.Service.Common.Cache
 
             // This reuses the SKU ids computed by GetSkuIds for this receipt earlier in the
             // cache's life.
+            detailSkuIds = null;
             if (!string.IsNullOrEmpty(receiptId) && AllDetailSkuIds.ContainsKey(receiptId))
             {
                 detailSkuIds = AllDetailSkuIds[receiptId];
