@@ -733,7 +733,7 @@ namespace SCM.WMS7.Service.Common.Cache
                 }
                 // Ids with no rows get an empty list, so later lookups are answered from the cache
                 // instead of the database.
-                var noGivens = newRuleIds.Where(n => !ruleDic.ContainsKey(n)).ToArray();
+                var noGivens = newRuleIds.Where(n => !ruleDic.ContainsKey(n)).Distinct().ToArray();
                 foreach (var noGiven in noGivens)
                 {
                     ruleDic.Add(noGiven, new List<allocate_rule_detail>());
@@ -762,7 +762,7 @@ namespace SCM.WMS7.Service.Common.Cache
                     ruleDic.Add(rule.Key, temp);
                 }
                 // An id with no filters gets an empty line map, so it is not queried again.
-                var noGivens = newRuleIds.Where(n => !ruleDic.ContainsKey(n)).ToArray();
+                var noGivens = newRuleIds.Where(n => !ruleDic.ContainsKey(n)).Distinct().ToArray();
                 foreach (var noGiven in noGivens)
                 {
                     ruleDic.Add(noGiven, new Dictionary<decimal, List<allocate_rule_order_filter>>());
@@ -789,7 +789,7 @@ namespace SCM.WMS7.Service.Common.Cache
                     }
                     ruleDic.Add(rule.Key, temp);
                 }
-                var noGivens = newRuleIds.Where(n => !ruleDic.ContainsKey(n)).ToArray();
+                var noGivens = newRuleIds.Where(n => !ruleDic.ContainsKey(n)).Distinct().ToArray();
                 foreach (var noGiven in noGivens)
                 {
                     ruleDic.Add(noGiven, new Dictionary<decimal, List<allocate_rule_sku_filter>>());
@@ -855,7 +855,7 @@ namespace SCM.WMS7.Service.Common.Cache
                     ruleDic.Add(rule.Key, rule.ToList());
                 }
                 // Recording empty lists for ids without rows stops repeat queries for them.
-                var noGivens = newRuleIds.Where(n => !ruleDic.ContainsKey(n)).ToArray();
+                var noGivens = newRuleIds.Where(n => !ruleDic.ContainsKey(n)).Distinct().ToArray();
                 foreach (var noGiven in noGivens)
                 {
                     ruleDic.Add(noGiven, new List<rotation_rule_detail>());
@@ -876,7 +876,7 @@ namespace SCM.WMS7.Service.Common.Cache
                 {
                     ruleDic.Add(rule.Key, rule.ToList());
                 }
-                var noGivens = newRuleIds.Where(n => !ruleDic.ContainsKey(n)).ToArray();
+                var noGivens = newRuleIds.Where(n => !ruleDic.ContainsKey(n)).Distinct().ToArray();
                 foreach (var noGiven in noGivens)
                 {
                     ruleDic.Add(noGiven, new List<rotation_rule_group>());
@@ -903,7 +903,7 @@ namespace SCM.WMS7.Service.Common.Cache
                 // empty list, so GetQcRuleDetails can index them.
                 if (qcRuleDetails.Length != newRuleIds.Length)
                 {
-                    var noGivens = newRuleIds.Where(n => !QcRuleDetails.ContainsKey(n)).ToArray();
+                    var noGivens = newRuleIds.Where(n => !QcRuleDetails.ContainsKey(n)).Distinct().ToArray();
                     foreach (var noGiven in noGivens)
                     {
                         QcRuleDetails.Add(noGiven, new List<qc_rule_detail>());
@@ -930,7 +930,7 @@ namespace SCM.WMS7.Service.Common.Cache
                 // without checking.
                 if (stockupRuleDetails.Length != newRuleIds.Length)
                 {
-                    var noGivens = newRuleIds.Where(n => !StockupRuleDetails.ContainsKey(n)).ToArray();
+                    var noGivens = newRuleIds.Where(n => !StockupRuleDetails.ContainsKey(n)).Distinct().ToArray();
                     foreach (var noGiven in noGivens)
                     {
                         _stockupRuleDetails.Add(noGiven, new List<stockup_rule_detail>());
@@ -978,7 +978,7 @@ namespace SCM.WMS7.Service.Common.Cache
                 // without checking.
                 if (putawayRuleDetails.Length != newRuleIds.Length)
                 {
-                    var noGivens = newRuleIds.Where(n => !PutawayRuleDetails.ContainsKey(n)).ToArray();
+                    var noGivens = newRuleIds.Where(n => !PutawayRuleDetails.ContainsKey(n)).Distinct().ToArray();
                     foreach (var noGiven in noGivens)
                     {
                         _putawayRuleDetails.Add(noGiven, new List<putaway_rule_detail>());
@@ -1027,7 +1027,7 @@ namespace SCM.WMS7.Service.Common.Cache
                 // checking.
                 if (putawayRuleOrderFilters.Length != newRuleIds.Length)
                 {
-                    var noGivens = newRuleIds.Where(n => !PutawayRuleOrderFilters.ContainsKey(n)).ToArray();
+                    var noGivens = newRuleIds.Where(n => !PutawayRuleOrderFilters.ContainsKey(n)).Distinct().ToArray();
                     foreach (var noGiven in noGivens)
                     {
                         _putawayRuleOrderFilters.Add(noGiven, new List<putaway_rule_order_filter>());
@@ -1054,7 +1054,7 @@ namespace SCM.WMS7.Service.Common.Cache
                 // without checking.
                 if (putawayRuleReceivingFilters.Length != newRuleIds.Length)
                 {
-                    var noGivens = newRuleIds.Where(n => !PutawayRuleReceivingFilters.ContainsKey(n)).ToArray();
+                    var noGivens = newRuleIds.Where(n => !PutawayRuleReceivingFilters.ContainsKey(n)).Distinct().ToArray();
                     foreach (var noGiven in noGivens)
                     {
                         _putawayRuleReceivingFilters.Add(noGiven, new List<putaway_rule_receiving_filter>());
@@ -1081,7 +1081,7 @@ namespace SCM.WMS7.Service.Common.Cache
                 // checking.
                 if (putawayRuleSkuFilters.Length != newRuleIds.Length)
                 {
-                    var noGivens = newRuleIds.Where(n => !PutawayRuleSkuFilters.ContainsKey(n)).ToArray();
+                    var noGivens = newRuleIds.Where(n => !PutawayRuleSkuFilters.ContainsKey(n)).Distinct().ToArray();
                     foreach (var noGiven in noGivens)
                     {
                         _putawayRuleSkuFilters.Add(noGiven, new List<putaway_rule_sku_filter>());
@@ -1108,7 +1108,7 @@ namespace SCM.WMS7.Service.Common.Cache
                 // without checking.
                 if (putawayRuleSorts.Length != newRuleIds.Length)
                 {
-                    var noGivens = newRuleIds.Where(n => !PutawayRuleSorts.ContainsKey(n)).ToArray();
+                    var noGivens = newRuleIds.Where(n => !PutawayRuleSorts.ContainsKey(n)).Distinct().ToArray();
                     foreach (var noGiven in noGivens)
                     {
                         _putawayRuleSorts.Add(noGiven, new List<putaway_rule_sort>());
@@ -1169,7 +1169,7 @@ namespace SCM.WMS7.Service.Common.Cache
                 {
                     // Ids with no active row are stored as null, so GetCountDiffRule returns null
                     // for them from the cache.
-                    var noGivens = newRuleIds.Where(n => !_countDiffRule.ContainsKey(n)).ToArray();
+                    var noGivens = newRuleIds.Where(n => !_countDiffRule.ContainsKey(n)).Distinct().ToArray();
                     foreach (var noGiven in noGivens)
                     {
                         _countDiffRule.Add(noGiven, null);
@@ -1212,7 +1212,7 @@ namespace SCM.WMS7.Service.Common.Cache
                 if (_countRule.Count != newRuleIds.Length)
                 {
                     // Ids with no active row are stored as null, not omitted.
-                    var noGivens = newRuleIds.Where(n => !_countRule.ContainsKey(n)).ToArray();
+                    var noGivens = newRuleIds.Where(n => !_countRule.ContainsKey(n)).Distinct().ToArray();
                     foreach (var noGiven in noGivens)
                     {
                         _countRule.Add(noGiven, null);
@@ -1254,7 +1254,7 @@ namespace SCM.WMS7.Service.Common.Cache
                 }
                 if (_countRuleDetails.Count != newRuleIds.Length)
                 {
-                    var noGivens = newRuleIds.Where(n => !_countRuleDetails.ContainsKey(n)).ToArray();
+                    var noGivens = newRuleIds.Where(n => !_countRuleDetails.ContainsKey(n)).Distinct().ToArray();
                     foreach (var noGiven in noGivens)
                     {
                         // Unlike the other detail loaders, this stores null instead of an empty
