@@ -231,8 +231,8 @@ namespace SCM.WMS7.Service.Common.Cache
                         locUsageLocInvs = PlusRepQty(locInvs[item.SKU_ID], repsFilterLoc.ToDictionary(n => n.Key, n => n.Value.Where(m => m.SKU_ID == item.SKU_ID).Sum(m => m.REP_TASK_QTY).GetValueOrDefault()));
                     }
 
-                    // Add throws on a repeated SKU and usage pair within the same batch.
-                    SkuLocInvs[item.SKU_ID].LocUsageLocInvs.Add(locUsage, new LocUsageLocInv { LocUsageLocInvs = locUsageLocInvs });
+                    // A repeated SKU and usage pair replaces the entry already cached.
+                    SkuLocInvs[item.SKU_ID].LocUsageLocInvs[locUsage] = new LocUsageLocInv { LocUsageLocInvs = locUsageLocInvs };
                 }
             }
         }
@@ -276,8 +276,8 @@ namespace SCM.WMS7.Service.Common.Cache
                         locGroupLocInvs = PlusRepQty(locInvs[item.SKU_ID], repsFilterLoc.ToDictionary(n => n.Key, n => n.Value.Where(m => m.SKU_ID == item.SKU_ID).Sum(m => m.REP_TASK_QTY).GetValueOrDefault()));
                     }
 
-                    // Add throws on a repeated SKU and location group pair within the same batch.
-                    SkuLocInvs[item.SKU_ID].LocGroupLocInvs.Add(locGroup, new LocGroupLocInv { LocGroupLocInvs = locGroupLocInvs });
+                    // A repeated SKU and location group pair replaces the entry already cached.
+                    SkuLocInvs[item.SKU_ID].LocGroupLocInvs[locGroup] = new LocGroupLocInv { LocGroupLocInvs = locGroupLocInvs };
                 }
             }
         }
