@@ -105,12 +105,19 @@ namespace SCM.WMS7.Service.Common.Cache
         }
         /// <summary>
         /// Temporarily swaps the registered owner so Get's owner check passes, then restores it.
-        /// The owner-keyed caches are not reset, so values cached for the previous owner may be
-        /// served for the new one. With no owner it reads the separate owner-ignoring cache.
+        /// A different owner reads through temporary owner-keyed caches, and the registered owner's
+        /// caches are restored afterwards. With no owner it reads the separate owner-ignoring cache.
         /// </summary>
         public string GetSettingValueNew(string sysId, string ownerId = null)
         {
             var oldOwnerId = _ownerId;
+            var oldSettings = _settings;
+            var oldSettings2 = _settings2;
+            if (ownerId != oldOwnerId)
+            {
+                _settings = new Dictionary<string, owner_work_setting>();
+                _settings2 = new Dictionary<string, sys_setting>();
+            }
             _ownerId = ownerId;
             string value = null;
             if (!string.IsNullOrEmpty(_ownerId))
@@ -123,6 +130,8 @@ namespace SCM.WMS7.Service.Common.Cache
                 value = GetSettingOnly(sysId);
             }
             _ownerId = oldOwnerId;
+            _settings = oldSettings;
+            _settings2 = oldSettings2;
             return value;
         }
         /// <summary>
