@@ -74,9 +74,9 @@ namespace SCM.WMS7.Service.Common.Cache
         protected override void Reset()
         {
             base.Reset();
-            // Only categories is cleared here, so containerLimits remains the list parsed for the
-            // previous rule.
+            // Both cached lists are cleared here so they are parsed again for the current rule.
             categories =null;
+            containerLimits = null;
         }
 
         public CacheTaskContainerRuleRelatedData(CrudRepositoryBase repo) : base(repo)
