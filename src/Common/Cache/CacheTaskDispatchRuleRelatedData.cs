@@ -113,9 +113,9 @@ namespace SCM.WMS7.Service.Common.Cache
         /// <returns></returns>
         public List<task_dispatch_rule_detail_sort> GetDetailSorts(decimal lineId)
         {
-            // This returns an empty list when there is no sort row for the line. It throws if
+            // This returns an empty list when there is no sort row for the line, or when
             // GetSorts returned null because no order was found.
-            return GetSorts().Where(n => n.LINE_ID == lineId).ToList();
+            return GetSorts()?.Where(n => n.LINE_ID == lineId).ToList() ?? new List<task_dispatch_rule_detail_sort>();
         }
 
         /// <summary>
