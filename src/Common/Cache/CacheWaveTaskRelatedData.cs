@@ -53,6 +53,7 @@ namespace SCM.WMS7.Service.Common.Cache
             if (tasks != null)
             {
                 var items = repo.GetQueryableByQuery<wave_pick_task>(n=> taskIds.Contains(n.TASK_ID));
+                if (taskFilter != null) items = items.Where(taskFilter);
                 tasks.AddRange(items.ToList());
                 allTasks = tasks;
             }
