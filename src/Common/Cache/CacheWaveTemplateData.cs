@@ -158,13 +158,13 @@ namespace SCM.WMS7.Service.Common.Cache
                 this.waveTemplateSkuFilters = query.ToList();
             }
 
-            // This reads the waveTemplates argument, not the loaded field, so it needs the caller
-            // to pass a populated template list alongside roadOrderDetails; the route ids come
-            // from its LU_SHUN values.
+            // The route ids come from the LU_SHUN values of the templates loaded above, or of the
+            // templates for the given ids when no template list was requested.
             if (roadOrderDetails != null)
             {
                 //获取 路途规则
-                var luShuns = waveTemplates.Where(p => !string.IsNullOrWhiteSpace(p.LU_SHUN)).Select(p => p.LU_SHUN).Distinct().ToList();
+                var luShuns = (waveTemplates != null ? this.waveTemplates : repo.GetQueryableByQuery<wave_template>(n => waveTemplateIds.Contains(n.WAVE_TEMPLATE_ID)).AsNoTracking().ToList())
+                    .Where(p => !string.IsNullOrWhiteSpace(p.LU_SHUN)).Select(p => p.LU_SHUN).Distinct().ToList();
                 // Only active route rows, IS_ACTIVE equal to "Y", are kept.
                 var query = repo.GetQueryableByQuery<road_order_detail>(n => luShuns.Contains(n.ROAD_ORDER_ID) && n.IS_ACTIVE == "Y");
                 if (IsNoTracking)
@@ -187,9 +187,18 @@ namespace SCM.WMS7.Service.Common.Cache
                 return;
             }
 
+            var wasRegistered = this.IsRegistered;
+
             if (waveTemplateId != this.waveTemplateId || string.IsNullOrEmpty(this.waveTemplateId))
             {
                 this.waveTemplateId = waveTemplateId;
+            }
+
+            // Slices for an earlier id are already narrowed, so they are dropped and the getters
+            // load the new id's data.
+            if (wasRegistered)
+            {
+                this.SetData(null, null, null, null, null, null, null);
             }
 
             // Slices come from the bulk lists loaded by Fill; a list that was never loaded stays
@@ -412,9 +421,8 @@ namespace SCM.WMS7.Service.Common.Cache
 
             if (this.IsRegistered)
             {
-                // The route id is read from the cached waveTemplate field only, so GetWaveTemplate
-                // must have loaded it first or nothing is queried.
-                if(!string.IsNullOrWhiteSpace( this.waveTemplate?.LU_SHUN))
+                // The route id is read from the template, which GetWaveTemplate loads if needed.
+                if(!string.IsNullOrWhiteSpace( GetWaveTemplate()?.LU_SHUN))
                 {
                     var query = repo.GetQueryableByQuery<road_order_detail>(n => n.ROAD_ORDER_ID == this.waveTemplate.LU_SHUN && n.IS_ACTIVE == "Y");
                     if (IsNoTracking)
