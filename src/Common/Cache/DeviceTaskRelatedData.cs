@@ -233,13 +233,15 @@ namespace SCM.WMS7.Service.Common.Cache
 
             if (tasks != null)
             {
-                tasks.AddRange(repo.GetByQuery<device_interactive_task>(n => taskIds.Contains(n.DEVICE_INTERACTIVE_TASK_ID)));
+                var found = repo.GetByQuery<device_interactive_task>(n => taskIds.Contains(n.DEVICE_INTERACTIVE_TASK_ID));
+                tasks.AddRange(found);
                 // When the database has fewer tasks than requested, the unit of work is queried as
-                // well so that pending tasks are included. Rows already found may be added a
-                // second time.
-                if (tasks.Count < taskIds.Count)
+                // well so that pending tasks are included. Rows already found are not added again.
+                if (found.Count < taskIds.Count)
                 {
-                    tasks.AddRange(unitOfWork.GetByQuery<device_interactive_task>(n => taskIds.Contains(n.DEVICE_INTERACTIVE_TASK_ID)));
+                    var foundIds = found.Select(n => n.DEVICE_INTERACTIVE_TASK_ID).ToList();
+                    tasks.AddRange(unitOfWork.GetByQuery<device_interactive_task>(n => taskIds.Contains(n.DEVICE_INTERACTIVE_TASK_ID))
+                        .Where(n => !foundIds.Contains(n.DEVICE_INTERACTIVE_TASK_ID)));
                 }
             }
 
