@@ -111,8 +111,8 @@ namespace SCM.WMS7.Service.Common.Cache
                 {
                     locGroupLocIds.Add(item.Key, item.Value);
                 }
-                locs = locGroupIds.Where(w => locGroupLocIds.ContainsKey(w))
-                    .SelectMany(s => locGroupLocIds[s]).ToList();
+                locs.AddRange(locGroupIds.Where(w => locGroupLocIds.ContainsKey(w))
+                    .SelectMany(s => locGroupLocIds[s]));
             }
         }
 
