@@ -57,5 +57,11 @@ namespace SCM.WMS7.Service.Common.Cache.Rule
 
             return detailSorts ?? new List<destination_loc_rule_sort>();
         }
+
+        protected override void Reset()
+        {
+            base.Reset();
+            detailSorts = null;
+        }
     }
 }
