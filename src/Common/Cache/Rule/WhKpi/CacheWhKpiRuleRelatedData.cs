@@ -34,7 +34,7 @@ namespace SCM.WMS7.Service.Common.Cache.Rule.WhKpi
 
             if (orders != null)
             {
-                repo.GetByQuery<wh_kpi_rule>(n => ruleIds.Contains(n.KPI_RULE_ID));
+                orders = repo.GetByQuery<wh_kpi_rule>(n => ruleIds.Contains(n.KPI_RULE_ID));
                 this.rules = orders;
             }
 
