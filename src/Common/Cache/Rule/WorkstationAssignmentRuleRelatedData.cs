@@ -45,5 +45,11 @@ namespace SCM.WMS7.Service.Common.Cache.Rule
 
             return detailSorts ?? new List<workstation_assignment_rule_sort>();
         }
+
+        protected override void Reset()
+        {
+            base.Reset();
+            detailSorts = null;
+        }
     }
 }
