@@ -179,8 +179,8 @@ namespace SCM.WMS7.Service.Common.Cache
             }
             // Only rows with INV_QTY above zero are summed, so a location holding no stock is
             // absent from the result rather than present with 0.
-            var invs = repo.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => n.OWNER_ID == ownerId 
-            && n.SKU_ID == skuId && locIds.Contains(n.LOC)
+            var invs = repo.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => (string.IsNullOrEmpty(ownerId) || n.OWNER_ID == ownerId)
+            && (string.IsNullOrEmpty(skuId) || n.SKU_ID == skuId) && locIds.Contains(n.LOC)
             && n.INV_QTY > 0).GroupBy(n => n.LOC).Select(n => new
             {
                 LOC = n.Key,
