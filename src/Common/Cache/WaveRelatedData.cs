@@ -329,6 +329,7 @@ namespace SCM.WMS7.Service.Common.Cache
             // Whatever is passed replaces the cache, with null meaning not loaded, so the getters
             // fall back to querying by WaveId.
             this.order = order;
+            this.isLoadOrder = order != null;
             this.details = details;
         }
     }
