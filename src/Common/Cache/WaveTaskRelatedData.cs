@@ -162,10 +162,9 @@ namespace SCM.WMS7.Service.Common.Cache
             var items = repo.GetQueryableByQuery<wave_pick_task_detail>(n => n.SHIPPING_ORDER_ID == shippingOrderId);
             if (detailsFilter != null) items = items.Where(detailsFilter);
             if (detailsQueryFilter != null) items = items.Where(detailsQueryFilter);
-            // The result replaces the cached details, so a later GetDetails returns these order
-            // lines until the next reset.
-            taskDetails = items.OrderBy(n => n.SHIPPING_ORDER_ID).ToList();
-            return taskDetails ?? new List<wave_pick_task_detail>();
+            // The result is not cached, so a later GetDetails still returns the task's own lines.
+            var orderDetails = items.OrderBy(n => n.SHIPPING_ORDER_ID).ToList();
+            return orderDetails ?? new List<wave_pick_task_detail>();
         }
 
         /// <summary>
