@@ -75,7 +75,7 @@ namespace SCM.WMS7.Service.Common
                     //控制缓存大小
                     if (_locDic.Count > 1000)
                     {
-                        _locDic.Remove(_locDic.First().Key);
+                        _locDic.Remove(_locDic.Keys.First(k => k != item.LOC));
                     }
                 }
             }
