@@ -344,7 +344,8 @@ namespace SCM.WMS7.Service.Common
         }
         public void Remove(string key)
         {
-            // Unlike Get and Set, the key here gets no warehouse prefix.
+            // As with Get and Set, the key here gets the warehouse prefix.
+            key = GetKey(key);
             client.Remove(key);
         }
 
