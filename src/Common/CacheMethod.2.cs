@@ -187,10 +187,10 @@ namespace SCM.WMS7.Service.Common
         {
             if (obj != null)
             {
-                var whConfigs = obj as List<WHConfigQueryDTO>;
+                var whConfigs = obj is WHConfigQueryDTO single ? new List<WHConfigQueryDTO> { single } : (obj as IEnumerable<object>)?.OfType<WHConfigQueryDTO>().ToList();
                 // A null or empty list, or a null first entry, reloads through the session
                 // container instead.
-                if (whConfigs.Count > 0 && whConfigs.FirstOrDefault() != null)
+                if (whConfigs != null && whConfigs.Count > 0 && whConfigs.FirstOrDefault() != null)
                 {
                     var wh = whConfigs.FirstOrDefault();
                     GetData<TModel>(null, false, wh);
