@@ -183,9 +183,10 @@ namespace SCM.WMS7.Service.Common {
                 if (_skuDTOs == null) {
                     _skuDTOs = new Dictionary<string, SkuEditDTO>();
                 }
-                // DTOs are keyed by skuId alone, not by owner. Registering the same skuId under a
-                // second owner returns the DTO built for the first.
-                if (!_skuDTOs.ContainsKey(skuId)) {
+                // DTOs are keyed by owner and skuId together, so the same skuId under another
+                // owner gets its own DTO.
+                var dtoKey = ownerId + "\u0000" + skuId;
+                if (!_skuDTOs.ContainsKey(dtoKey)) {
                     var skumodel = GetSku(ownerId, skuId);
                     if (skumodel == null) {
                         // Nothing is cached on a miss, so the next BuildDTO for this sku queries
@@ -202,9 +203,9 @@ namespace SCM.WMS7.Service.Common {
                     WmsAutoMapper.Mapper.Map(GetSkuBarcode(ownerId, skuId), skudto);
                     WmsAutoMapper.Mapper.Map(GetSkuRule(ownerId, skuId), skudto);
                     WmsAutoMapper.Mapper.Map(GetSkuUdf(ownerId, skuId), skudto);
-                    _skuDTOs.Add(skuId, skudto);
+                    _skuDTOs.Add(dtoKey, skudto);
                 }
-                return _skuDTOs[skuId];
+                return _skuDTOs[dtoKey];
             }
             return null;
         }
@@ -386,11 +387,11 @@ namespace SCM.WMS7.Service.Common {
             if (_skuRules.ContainsKey(ownerId)) {
                 var skuRuleList = _skuRules[ownerId].Where(n => skuIds.Contains(n.SKU_ID)).ToList();
                 //如果仓库中缓存的信息数量和入参数量不同则获取缺失数据
-                if (skuRuleList.Any() && skuRuleList.Count != skuIds.Distinct().Count()) {
+                if (skuRuleList.Count != skuIds.Distinct().Count()) {
                     var serachSkus = skuIds.Where(w => !skuRuleList.Select(s => s.SKU_ID).Distinct().Contains(w)).ToArray();
                     AddSkuRules(ownerId, serachSkus);
                     if (_skuRules.ContainsKey(ownerId)) {
-                        skuRuleList = _skuRules[ownerId].Where(n => serachSkus.Contains(n.SKU_ID)).ToList();
+                        skuRuleList = _skuRules[ownerId].Where(n => skuIds.Contains(n.SKU_ID)).ToList();
                     } else {
                         return null;
                     }
@@ -635,7 +636,7 @@ namespace SCM.WMS7.Service.Common {
         /// <returns></returns>
         public owner_op_setting_udf GetOwnerOpSettingUdf(string oopsGuid, Func<owner_op_setting_udf, bool> func) {
             var list = GetOwnerOpSettingUdfs(oopsGuid);
-            if (list.Count == 0) {
+            if (list == null || list.Count == 0) {
                 return null;
             }
             return list.FirstOrDefault(func);
@@ -1493,7 +1494,7 @@ namespace SCM.WMS7.Service.Common {
                 // When skus were registered, this list is returned whatever ownerId is passed.
                 return regSkuIds;
             }
-            if(!_owner.ContainsKey(ownerId)) {
+            if(!_owner.ContainsKey(ownerId) || !_skus.ContainsKey(ownerId)) {
                 return new List<string>();
             }
             return _skus[ownerId].Select(n => n.SKU_ID).ToList();
@@ -1503,7 +1504,7 @@ namespace SCM.WMS7.Service.Common {
 
         public owner_rp_setting_udf GetOwnerRpSettingUdf(string orpsGuid, Func<owner_rp_setting_udf, bool> func) {
             var list = GetOwnerRpSettingUdfs(orpsGuid);
-            if(list.Count == 0) {
+            if(list == null || list.Count == 0) {
                 return null;
             }
             return list.FirstOrDefault(func);
