@@ -141,9 +141,10 @@ namespace SCM.WMS7.Service.Common
                     // Created lazily, so instances that never build a DTO allocate nothing for it.
                     _skuDTOs = new Dictionary<string, SkuEditDTO>();
                 }
-                // The DTO cache is keyed by skuId alone. After RegisterSku switches to another
-                // owner with the same skuId, the DTO built for the first owner is returned.
-                if (!_skuDTOs.ContainsKey(skuId))
+                // The DTO cache is keyed by ownerId and skuId together, so owners sharing a skuId
+                // each get their own DTO.
+                var dtoKey = ownerId + "|" + skuId;
+                if (!_skuDTOs.ContainsKey(dtoKey))
                 {
                     var m = this.GetSku(ownerId, skuId);
                     if (m == null)
@@ -162,11 +163,11 @@ namespace SCM.WMS7.Service.Common
                     WmsAutoMapper.Mapper.Map<sku_barcode, SkuEditDTO>(GetSkuBarcode(ownerId, skuId), dto);
                     WmsAutoMapper.Mapper.Map<sku_rule, SkuEditDTO>(GetSkuRule(ownerId, skuId), dto);
                     WmsAutoMapper.Mapper.Map<sku_udf, SkuEditDTO>(GetSkuUdf(ownerId, skuId), dto);
-                    // The DTO is built only once per skuId, so later changes to the cached
-                    // entities do not show in it.
-                    _skuDTOs.Add(skuId, dto);
+                    // The DTO is built only once per owner and skuId, so later changes to the
+                    // cached entities do not show in it.
+                    _skuDTOs.Add(dtoKey, dto);
                 }
-                return _skuDTOs[skuId];
+                return _skuDTOs[dtoKey];
             }
             return null;
         }
@@ -354,11 +355,10 @@ namespace SCM.WMS7.Service.Common
             if (_skuRules.ContainsKey(ownerId))
             {
                 var skuRuleList = _skuRules[ownerId].Where(n => skuIds.Contains(n.SKU_ID)).ToList();
-                // A second load runs only when some rules were found but fewer than the distinct
-                // requested ids. When nothing matched at all, the empty list is returned without
-                // querying again. Duplicate ids in skuIds are ignored in this count, so ["A","A"]
+                // A second load runs when fewer rules were found than the distinct requested
+                // ids. Duplicate ids in skuIds are ignored in this count, so ["A","A"]
                 // with one rule for A counts as complete.
-                if (skuRuleList.Any() && skuRuleList.Count != skuIds.Distinct().Count())
+                if (skuRuleList.Count != skuIds.Distinct().Count())
                 {
                     // 补充扫描missing sku.
                     var serachSkus = skuIds.Where(w => !skuRuleList.Select(s => s.SKU_ID).Distinct().Contains(w)).ToArray();
@@ -366,7 +366,7 @@ namespace SCM.WMS7.Service.Common
                     AddSkuRules(ownerId, serachSkus);
                     if (_skuRules.ContainsKey(ownerId))
                     {
-                        skuRuleList = _skuRules[ownerId].Where(n => serachSkus.Contains(n.SKU_ID)).ToList();
+                        skuRuleList.AddRange(_skuRules[ownerId].Where(n => serachSkus.Contains(n.SKU_ID)));
                     }
                     else
                     {
@@ -605,7 +605,7 @@ namespace SCM.WMS7.Service.Common
         /// <returns></returns>
         public List<owner_op_setting_udf> GetOwnerOpSettingUdfs(string oopsGuid)
         {
-            if (!_ownerOpSettings.ContainsKey(oopsGuid))
+            if (!_ownerOpSettingUdfs.ContainsKey(oopsGuid))
             {
                 AddOwnerOpSettingUdfs(new List<string> { oopsGuid }.ToArray());
             }
@@ -637,7 +637,7 @@ namespace SCM.WMS7.Service.Common
         /// <returns></returns>
         public List<owner_op_setting_list> GetOwnerOpSettingLists(string oopsGuid)
         {
-            if (!_ownerOpSettings.ContainsKey(oopsGuid))
+            if (!_ownerOpSettingLists.ContainsKey(oopsGuid))
             {
                 AddOwnerOpSettingLists(new List<string> { oopsGuid }.ToArray());
             }
@@ -646,7 +646,7 @@ namespace SCM.WMS7.Service.Common
 
         public List<owner_op_setting_filter> GetOwnerOpSettingFilters(string oopsGuid)
         {
-            if (!_ownerOpSettings.ContainsKey(oopsGuid))
+            if (!_ownerOpSettingFilters.ContainsKey(oopsGuid))
             {
                 AddOwnerOpSettingFilters(new List<string> { oopsGuid }.ToArray());
             }
@@ -977,9 +977,8 @@ namespace SCM.WMS7.Service.Common
         public List<string> GetRegisterSkuIds(string ownerId)
         {
             // A registered list is returned as is, even for a different ownerId. Without one, this
-            // reads _skus[ownerId] after checking only _owner, so it throws when the owner is
-            // cached but its skus are not.
-            return regSkuIds ?? (!_owner.ContainsKey(ownerId) ? new List<string>() : _skus[ownerId].Select(n => n.SKU_ID).ToList());
+            // returns the cached sku ids of the owner, or an empty list when none are cached.
+            return regSkuIds ?? (!_skus.ContainsKey(ownerId) ? new List<string>() : _skus[ownerId].Select(n => n.SKU_ID).ToList());
         }
 
         public owner_rp_setting_udf GetOwnerRpSettingUdf(string orpsGuid, Func<owner_rp_setting_udf, bool> func)
@@ -994,7 +993,7 @@ namespace SCM.WMS7.Service.Common
 
         public List<owner_rp_setting_udf> GetOwnerRpSettingUdfs(string orpsGuid)
         {
-            if (!_ownerOpSettings.ContainsKey(orpsGuid))
+            if (!_ownerRpSettingUdfs.ContainsKey(orpsGuid))
             {
                 AddOwnerRpSettingUdfs(new List<string> { orpsGuid }.ToArray());
             }
