@@ -99,14 +99,14 @@ namespace SCM.WMS7.Service.Common
         /// <param name="skuIds">商品编码</param>
         public static void CacheAllocateRuleInfo(this CacheOwnerInfo ownerData, CacheRuleInfo allocateRuleData, string skuOwnerId, string[] skuIds)
         {
-            // owner is used without a null check, so the goods owner must exist in the cache, or
-            // this throws.
+            // owner may be null when the goods owner is not in the cache; its default rules are
+            // then skipped.
             var skuRules = ownerData.GetSkuRules(skuOwnerId, skuIds);
             var owner = ownerData.GetOwner(skuOwnerId, false);
             // Collects the allocation rules from the goods rules plus the owner's default rule,
             // with duplicates removed, so each rule is loaded once.
             var allocateRuleIds = skuRules.Where(n => !string.IsNullOrEmpty(n.ALLOCATE_RULE_ID)).Select(n => n.ALLOCATE_RULE_ID).ToList();
-            if (!string.IsNullOrEmpty(owner.ALLOCATE_RULE_ID))
+            if (!string.IsNullOrEmpty(owner?.ALLOCATE_RULE_ID))
             {
                 allocateRuleIds.Add(owner.ALLOCATE_RULE_ID);
             }
@@ -123,7 +123,7 @@ namespace SCM.WMS7.Service.Common
             {
                 allocateRuleData.AddRotationRules(allocateStrategy.ToArray());
             }
-            if (!string.IsNullOrEmpty(owner.ROTATION_RULE_ID))
+            if (!string.IsNullOrEmpty(owner?.ROTATION_RULE_ID))
             {
                 allocateRuleData.AddRotationRules(new string[] { owner.ROTATION_RULE_ID });
                 allocateRuleData.AddRotationRuleDetails(new string[] { owner.ROTATION_RULE_ID });
