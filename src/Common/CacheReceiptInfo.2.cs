@@ -469,15 +469,18 @@ namespace SCM.WMS7.Service.Common
                             receipt_trade_partner partner = null,
                             receipt_udf udf = null)
         {
-            // Does not set the load flags, so the transport, partner and udf given here are
-            // replaced on first read unless Load already ran. A null receipt or process falls back
-            // to lazy loading.
+            // The load flags are set for a non-null transport, partner or udf, so the values given
+            // here are kept. A null one, like a null receipt or process, falls back to lazy
+            // loading.
             _receipt = receipt;
             _process = process;
             _processList = processList;
             _receiptTransport = transport;
             _receiptUdf = udf;
             _receiptTradePartner = partner;
+            isTransportCache = transport != null;
+            isUdfCache = udf != null;
+            isTradePartnerCache = partner != null;
         }
 
         /// <summary>

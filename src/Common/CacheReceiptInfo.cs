@@ -216,8 +216,9 @@ namespace SCM.WMS7.Service.Common
         }
 
         /// <summary>
-        /// The flags are not set, so a null passed for udf, transport or partner is queried again
-        /// on the next read. Receipt, process and process list stay cached only when not null.
+        /// The flags are set only for a non-null udf, transport or partner, so a null passed for
+        /// one is queried on the next read. Receipt, process and process list stay cached only
+        /// when not null.
         /// </summary>
         public void SetData(receipt receipt = null, receipt_process process = null,
             List<receipt_process_list> processList = null, receipt_transport transport = null,
@@ -229,6 +230,9 @@ namespace SCM.WMS7.Service.Common
             _receiptTransport = transport;
             _receiptUdf = udf;
             _receiptTradePartner = partner;
+            isTransportCache = transport != null;
+            isUdfCache = udf != null;
+            isTradePartnerCache = partner != null;
         }
 
         public receipt_detail GetDetailByExtId(decimal? extLineId)
