@@ -214,25 +214,26 @@ namespace SCM.WMS7.Service.Common
             var queryModel = new QueryModel();
 
             // All conditions on a field are merged into one: date fields become a single range
-            // from the smallest >= value to the largest < value, and other fields become one array
-            // match of all values. Min or Max throws if a date field has no condition with that
-            // method.
+            // from the smallest >= value to the largest end value, and other fields become one array
+            // match of all values. A bound is left out if a date field has no condition for it.
             var dates = search.QueryModel.Items.GroupBy(g => g.Field);
             foreach (var g in dates)
             {
                 if (g.Key.Contains("_DATE"))
                 {
+                    if (g.Any(w => w.Method == QueryMethod.GreaterThanOrEqualTo))
                     queryModel.Items.Add(new ConditionItem()
                     {
                         Field = g.Key,
                         Method = QueryMethod.GreaterThanOrEqualTo,
                         Value = g.Where(w => w.Method == QueryMethod.GreaterThanOrEqualTo).Min(w => Convert.ToDateTime(w.Value)).ToString("yyyy/MM/dd"),
                     });
+                    if (g.Any(w => w.Method == QueryMethod.LessThan || w.Method == QueryMethod.LessThanOrEqualTo))
                     queryModel.Items.Add(new ConditionItem()
                     {
                         Field = g.Key,
                         Method = QueryMethod.LessThan,
-                        Value = g.Where(w => w.Method == QueryMethod.LessThan).Max(w => Convert.ToDateTime(w.Value)).ToString("yyyy/MM/dd"),
+                        Value = g.Where(w => w.Method == QueryMethod.LessThan || w.Method == QueryMethod.LessThanOrEqualTo).Max(w => w.Method == QueryMethod.LessThan ? Convert.ToDateTime(w.Value) : Convert.ToDateTime(w.Value).Date.AddDays(1)).ToString("yyyy/MM/dd"),
                     });
                 }
                 else
@@ -241,7 +242,7 @@ namespace SCM.WMS7.Service.Common
                     {
                         Field = g.Key,
                         Method = QueryMethod.ArrayEqualTo,
-                        Value = g.Select(s => s.Value).ToArray()
+                        Value = g.SelectMany(s => s.Value as object[] ?? new[] { s.Value }).ToArray()
                     });
                 }
             }
@@ -263,17 +264,19 @@ namespace SCM.WMS7.Service.Common
             {
                 if (g.Key.Contains("_DATE"))
                 {
+                    if (g.Any(w => w.Method == QueryMethod.GreaterThanOrEqualTo))
                     serachpara.QueryModel.Items.Add(new ConditionItem()
                     {
                         Field = g.Key,
                         Method = QueryMethod.GreaterThanOrEqualTo,
                         Value = g.Where(w => w.Method == QueryMethod.GreaterThanOrEqualTo).Min(w => Convert.ToDateTime(w.Value)).ToString("yyyy/MM/dd"),
                     });
+                    if (g.Any(w => w.Method == QueryMethod.LessThan || w.Method == QueryMethod.LessThanOrEqualTo))
                     serachpara.QueryModel.Items.Add(new ConditionItem()
                     {
                         Field = g.Key,
                         Method = QueryMethod.LessThan,
-                        Value = g.Where(w => w.Method == QueryMethod.LessThan).Max(w => Convert.ToDateTime(w.Value)).ToString("yyyy/MM/dd"),
+                        Value = g.Where(w => w.Method == QueryMethod.LessThan || w.Method == QueryMethod.LessThanOrEqualTo).Max(w => w.Method == QueryMethod.LessThan ? Convert.ToDateTime(w.Value) : Convert.ToDateTime(w.Value).Date.AddDays(1)).ToString("yyyy/MM/dd"),
                     });
                 }
                 else
