@@ -307,11 +307,17 @@ namespace SCM.WMS7.Service.Common
                                 {
                                     if (isOr)
                                     {
-                                        AddOrGrp(dicor, paras.OrGroup, string.Format(" {0}.{1} IN ('{2}') ", typedis.Key.ReplaceSpecialCharacter(), paras.Field.ReplaceSpecialCharacter(), string.Join("','", (paras.Value as IEnumerable<string>).Select(v => $"{v}".ReplaceSQLInject()))));
+                                        var inValue = paras.Value is System.Collections.IEnumerable inValues && !(paras.Value is string)
+                                            ? string.Join("','", inValues.Cast<object>().Select(v => $"{v}".ReplaceSQLInject()))
+                                            : $"{paras.Value}".ReplaceSQLInject();
+                                        AddOrGrp(dicor, paras.OrGroup, string.Format(" {0}.{1} IN ('{2}') ", typedis.Key.ReplaceSpecialCharacter(), paras.Field.ReplaceSpecialCharacter(), inValue));
                                     }
                                     else
                                     {
-                                        sqlWhere += string.Format("{0}.{1} IN ('{2}') AND ", typedis.Key.ReplaceSpecialCharacter(), paras.Field.ReplaceSpecialCharacter(), string.Join("','", ((string[])paras.Value).Select(v => $"{v}".ReplaceSQLInject())));
+                                        var inAndValue = paras.Value is System.Collections.IEnumerable inAndValues && !(paras.Value is string)
+                                            ? string.Join("','", inAndValues.Cast<object>().Select(v => $"{v}".ReplaceSQLInject()))
+                                            : $"{paras.Value}".ReplaceSQLInject();
+                                        sqlWhere += string.Format("{0}.{1} IN ('{2}') AND ", typedis.Key.ReplaceSpecialCharacter(), paras.Field.ReplaceSpecialCharacter(), inAndValue);
                                     }
                                 }
                                 //拼接上IN查询语句
@@ -329,7 +335,10 @@ namespace SCM.WMS7.Service.Common
                                     }
                                     else
                                     {
-                                        sqlWhere += string.Format("{0}.{1} NOT IN ('{2}') AND ", typedis.Key.ReplaceSpecialCharacter(), paras.Field.ReplaceSpecialCharacter(), string.Join("','", ((string[])paras.Value).Select(v => $"{v}".ReplaceSQLInject())));
+                                        var notInAndValue = paras.Value is System.Collections.IEnumerable notInAndValues && !(paras.Value is string)
+                                            ? string.Join("','", notInAndValues.Cast<object>().Select(v => $"{v}".ReplaceSQLInject()))
+                                            : $"{paras.Value}".ReplaceSQLInject();
+                                        sqlWhere += string.Format("{0}.{1} NOT IN ('{2}') AND ", typedis.Key.ReplaceSpecialCharacter(), paras.Field.ReplaceSpecialCharacter(), notInAndValue);
                                     }
                                 }
                                 break;
