@@ -79,7 +79,7 @@ namespace SCM.WMS7.Service.Common
                             DataRow dr = dataTable.NewRow();
                             for (int i = 0; i < dataTable.Columns.Count; i++)
                             {
-                                dr[i] = GetValue(dataTable.Columns[i].DataType, dataReader[i].ToString());
+                                dr[i] = GetValue(dataTable.Columns[i].DataType, dataReader[i].ToString()) ?? dataReader[i];
                             }
 
                             dataTable.Rows.Add(dr);
@@ -91,10 +91,11 @@ namespace SCM.WMS7.Service.Common
             }
             finally
             {
-                if (context.Database.IsOracle() && conn.State != ConnectionState.Closed)
+                if (conn.State != ConnectionState.Closed)
                 {
                     conn.Close();
                 }
+                dc.Dispose();
             }
             return dataTable;
         }
@@ -176,7 +177,7 @@ namespace SCM.WMS7.Service.Common
                     }
                     else
                     {
-                        returnValue = true;
+                        returnValue = !value.Trim().Equals(bool.FalseString, StringComparison.OrdinalIgnoreCase);
                     }
                     break;
                 case "System.DBNull":
@@ -500,7 +501,7 @@ namespace SCM.WMS7.Service.Common
                 {
                     if (isIngnoreMethodMap && isZeroMap)
                     {
-                        if (t1propertie.GetValue(t2)?.ToString() == "0")
+                        if (t2properties.FirstOrDefault(f => f.Name == t1propertie.Name)?.GetValue(t2)?.ToString() == "0")
                         {
                             continue;
                         }
