@@ -755,7 +755,7 @@ namespace SCM.WMS7.Service.Common
                 }
 
                 //不从其他表中带值,仅设置默认值
-                props.SetValue(data, Convert.ChangeType(def.DEFAULT_VALUE, props.PropertyType));
+                props.SetValue(data, Convert.ChangeType(def.DEFAULT_VALUE, Nullable.GetUnderlyingType(props.PropertyType) ?? props.PropertyType));
             }
         }
 

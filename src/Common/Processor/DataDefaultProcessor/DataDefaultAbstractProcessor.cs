@@ -93,9 +93,9 @@ namespace SCM.WMS7.Service.Common.Processor.DataDefaultProcessor
                 return false;
             }
 
-            // Convert.ChangeType throws for a Nullable target type or a value that cannot convert,
-            // for example "abc" into an int.
-            targetProp.SetValue(item, Convert.ChangeType(fromValue, targetProp.PropertyType));
+            // A Nullable target converts to its underlying type. Convert.ChangeType throws for a
+            // value that cannot convert, for example "abc" into an int.
+            targetProp.SetValue(item, Convert.ChangeType(fromValue, Nullable.GetUnderlyingType(targetProp.PropertyType) ?? targetProp.PropertyType));
             return true;
         }
 
