@@ -511,7 +511,7 @@ namespace SCM.WMS7.Service.Common
             }
 
             // The result is cut to at most length characters, which may split the last value.
-            if (orgStr.Length > length)
+            if (orgStr != null && orgStr.Length > length)
                 orgStr = orgStr.Substring(0, length);
 
             return orgStr;
@@ -646,7 +646,7 @@ namespace SCM.WMS7.Service.Common
 
             foreach (var property in allprops)
             {
-                var isexName = data.GroupBy(i => property)?.Count();
+                var isexName = data.GroupBy(i => property.GetValue(i))?.Count();
 
                 if (isexName > 1)
                 {
