@@ -546,11 +546,11 @@ namespace SCM.WMS7.Service.Common
                 throw new BusinessException(C.R("排序参数有误"));
             }
             var firstIndex = sortIdList.IndexOf(currentVal); var nextVal = string.Empty;
+            // IndexOf returns the first occurrence, so with duplicate values the step starts
+            // from the earliest copy.
+            var index = firstIndex;
             while (true)
             {
-                // IndexOf returns the first occurrence, so with duplicate values the step always
-                // restarts from the earliest copy.
-                var index = sortIdList.IndexOf(currentVal);
                 if (direction == SCM.WMS7.DTO.Enum.LocDirection.Desc)
                 {
                     if (sortIdList.Count - 1 == index) index = 0;
