@@ -249,7 +249,7 @@ namespace SCM.WMS7.Service.Common
             else if (setting.FROM_TABLE_NAME.StartsWith("RECEIPT_DETAIL"))
             {
                 //如果该字段存在于本单据表中，直接取值
-                if (GetTableName("Sku").Contains(setting.TABLE_NAME))
+                if (GetTableName("Inbound").Contains(setting.TABLE_NAME))
                 {
                     ProcessField(data, setting);
                     return null;
