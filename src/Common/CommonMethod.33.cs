@@ -64,34 +64,24 @@ namespace SCM.WMS7.Service.Common
         public int Compare(string x, string y)
         {
             // 提取字符串中的数字部分进行比较
-            int xValue = ExtractNumber(x);
-            int yValue = ExtractNumber(y);
+            string xDigits = ExtractDigits(x).TrimStart('0');
+            string yDigits = ExtractDigits(y).TrimStart('0');
 
-            return xValue.CompareTo(yValue);
+            int lengthCompare = xDigits.Length.CompareTo(yDigits.Length);
+            return lengthCompare != 0 ? lengthCompare : string.CompareOrdinal(xDigits, yDigits);
         }
 
-        private int ExtractNumber(string input)
+        private static string ExtractDigits(string input)
         {
-            string numberPart = string.Empty;
-
+            var digits = new System.Text.StringBuilder();
             foreach (char c in input)
             {
-                if (char.IsDigit(c))
+                if (c >= '0' && c <= '9')
                 {
-                    numberPart += c;
+                    digits.Append(c);
                 }
             }
-
-            // 处理空字符串的情况
-            if (string.IsNullOrEmpty(numberPart))
-            {
-                // A code with no digits sorts as 0, the same as a code whose digits are all zeros.
-                return 0;
-            }
-
-            // All digits anywhere in the string are joined, so "A1-B2" yields 12; more than about
-            // ten digits exceed int range and int.Parse throws OverflowException.
-            return int.Parse(numberPart);
+            return digits.ToString();
         }
     }
 
