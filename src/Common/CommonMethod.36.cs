@@ -171,7 +171,7 @@ namespace SCM.WMS7.Service.Common
                         // filter) || label contains the filter. Since detail is already non-null,
                         // a row passes when no label filter was given or its template label
                         // contains it.
-                        if(detail != null && string.IsNullOrEmpty(lotAttriButeLable)  || detail.LOT_ATTR_LABEL.Contains(lotAttriButeLable))
+                        if(detail != null && string.IsNullOrEmpty(lotAttriButeLable)  || detail.LOT_ATTR_LABEL?.Contains(lotAttriButeLable) == true)
                         {
                             // Type "40" holds a single code, replaced in place by its name from
                             // group LOT_ATTR_VALUE. A code with no match sets the property to
@@ -203,7 +203,7 @@ namespace SCM.WMS7.Service.Common
                                     || detail.LOT_ATTR_TYPE == "40")
                                 {
                                     lotAttrDetails = lotAttrcodelist.Where(l => l.GROUP_ID == detail.LOT_ATTR_VALUE)
-                                        .Select(s => new LotAttributeDetail { CODE_ID = s.GROUP_ID, CODE_NAME = s.GROUP_NAME })
+                                        .Select(s => new LotAttributeDetail { CODE_ID = s.CODE_ID, CODE_NAME = s.CODE_NAME })
                                         .ToList();
                                 }
                                 SetValue(data, resultFiledName, new LotTemplateDetailConvertDTO
@@ -348,7 +348,7 @@ namespace SCM.WMS7.Service.Common
             if (unity != null)
             {
                 WhInfo = unity.Resolve<WHConfigQueryDTO>();
-                LogEx.LogInfo($"GetWh:unity不为空，仓库信息：{WhInfo.WH_GID},{WhInfo.WH_NAME},{WhInfo.WH_DATABASE}");
+                LogEx.LogInfo($"GetWh:unity不为空，仓库信息：{WhInfo?.WH_GID},{WhInfo?.WH_NAME},{WhInfo?.WH_DATABASE}");
             }
            
             // Falls back to Utility.GetWahouseInfo when the resolved warehouse is missing or has
