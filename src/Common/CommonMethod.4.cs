@@ -44,6 +44,11 @@ namespace SCM.WMS7.Service.Common
             {
                 listMaster = new List<string>();
             }            
+            // With no stored trail every step is appended, as with IsNew.
+            if (listMaster.Count == 0)
+            {
+                IsNew = true;
+            }
             if (flowType=="IN")
             {
                var processList=objprocessList as List<receipt_process_list>;
