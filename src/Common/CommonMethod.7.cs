@@ -282,12 +282,12 @@ namespace SCM.WMS7.Service.Common
                     AutoFillModelData(keylotattrModel, unity, true);
                 }
                 // The mapping is recorded only when a source key lot row was found and is not yet
-                // cached. Otherwise the key lot is read back from the cache by fromkeyLot.
+                // cached. Otherwise, when fromkeyLot is already cached, the key lot is read back from the cache.
                 if (keyLotModel != null && (!keyLotCache.ContainsKey(fromkeyLot)))
                 {
                     keyLotCache.Add(keyLotModel.KEY_LOT, keylotattrModel.KEY_LOT);
                 }
-                else
+                else if (!string.IsNullOrEmpty(fromkeyLot) && keyLotCache.ContainsKey(fromkeyLot))
                 {
                     keylotattrModel = new lot_key_attribute() { KEY_LOT = keyLotCache[fromkeyLot] };
                 }
