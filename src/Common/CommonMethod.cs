@@ -724,12 +724,12 @@ namespace SCM.WMS7.Service.Common
             }
             finally
             {
-                // The connection is closed here only when the context is Oracle; on other
-                // providers the cloned connection is left in whatever state the command left it.
-                if (context.Database.IsOracle() && conn.State != ConnectionState.Closed)
+                // The cloned connection is closed here and the temporary context is disposed.
+                if (conn.State != ConnectionState.Closed)
                 {
                     conn.Close();
                 }
+                storedb.Dispose();
             }
 
             return dt;
