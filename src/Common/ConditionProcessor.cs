@@ -170,7 +170,7 @@ namespace SCM.WMS7.Service.Common
                 {"RECEIPT", new ReceiptOraData<T>(repo,type)},
                 {"CUSTOMER", new CustomerOraData<T>(repo,type)},
                 {"VENDOR", new VendorOraData<T>(repo,type)},
-                {"LOT_ATTRIBUTE", new CustomerOraData<T>(repo,type)},
+                {"LOT_ATTRIBUTE", new LotAttrubuteOraData<T>(repo,type)},
                 {"ASSEMBLYORDEREDITDTO", new AssemblyOrderOraData<T>(repo,type)},
                 {"DISASSEMBLYORDEREDITDTO", new DisassemblyOrderOraData<T>(repo,type)},
                 {"VASORDEREDITDTO", new VasOrderOraData<T>(repo,type)},
