@@ -52,14 +52,15 @@ namespace SCM.WMS7.Service.Common.ConstraintMatch
                 string skuOwnerIdVal = null;
                 if (skuOwnerId != null)
                 {
-                    skuOwnerIdVal = Convert.ToString(skuOwnerId.GetValue(data));
+                    var skuOwnerIdObj = skuOwnerId.GetValue(data);
+                    skuOwnerIdVal = skuOwnerIdObj == null ? null : Convert.ToString(skuOwnerIdObj);
                 }
 
                 var ownerIdVal = Convert.ToString(ownerId.GetValue(data));
                 var skuIdVal = Convert.ToString(skuId.GetValue(data));
 
-                // Convert.ToString returns an empty string rather than null for a null value, so
-                // the fallback to OWNER_ID applies only when the SKU_OWNER_ID property is missing.
+                // A null SKU_OWNER_ID value is kept as null, so the fallback to OWNER_ID applies
+                // when the SKU_OWNER_ID property is missing or its value is null.
                 this.ownerInfo.RegisterSku(skuOwnerIdVal ?? ownerIdVal, skuIdVal);
             }
 
