@@ -97,10 +97,11 @@ namespace SCM.WMS7.Service.Common
                         customerIds = lt.Select(s => s.CUSTOMER_ID).ToArray();
                         return;
                     }
+                    customerIds = new string[0];
+                    return;
                 }
             }
-            // Also reached when the shipping-order lookup finds no trade partners; the keys are
-            // then read from the SHIPPING_ORDER_ID values themselves.
+            // Reached when the rows carry CUSTOMER_ID, or carry neither key property.
             if (orderIdProp == null)
                 throw new ArgumentException(C.R("Common_000068"));
             customerIds = this.OraData.Select(n => Convert.ToString(orderIdProp.GetValue(n))).Distinct().ToArray();

@@ -90,10 +90,11 @@ namespace SCM.WMS7.Service.Common
                         customerIds = lt.Select(s => s.VENDOR_ID).ToArray();
                         return;
                     }
+                    customerIds = new string[0];
+                    return;
                 }
             }
-            // Also reached when no receipt trade partners are found; keys then fall back to the
-            // RECEIPT_ID values.
+            // Reached when the rows carry VENDOR_ID, or carry neither key property.
             if (orderIdProp == null)
                 throw new ArgumentException(C.R("Common_000069"));
             customerIds = this.OraData.Select(n => Convert.ToString(orderIdProp.GetValue(n))).Distinct().ToArray();
