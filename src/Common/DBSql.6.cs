@@ -61,9 +61,9 @@ namespace SCM.WMS7.Service.Common
         public static string out_AllocateWhereOracle = @"AND (CASE WHEN NVL(SKU_RULE.IS_SHELF_LIFE,'N')='Y' THEN 
                                                               (
                                                                   CASE WHEN  LOT_ATTRIBUTE.EXPIRE_DATE IS NOT NULL THEN
-                                                                    (CASE WHEN ROUND(SYSDATE-LOT_ATTRIBUTE.EXPIRE_DATE) >= {0} THEN 1 ELSE 2 END)
+                                                                    (CASE WHEN ROUND(LOT_ATTRIBUTE.EXPIRE_DATE-SYSDATE) >= {0} THEN 1 ELSE 2 END)
                                                                    WHEN  LOT_ATTRIBUTE.PRODUCE_DATE IS NOT NULL THEN
-                                                                    (CASE WHEN ROUND(SYSDATE - (LOT_ATTRIBUTE.PRODUCE_DATE + NVL(SKU_RULE.SHELF_LIFE_DAYS, 0))) >= {0} THEN 1 ELSE 2 END)
+                                                                    (CASE WHEN ROUND((LOT_ATTRIBUTE.PRODUCE_DATE + NVL(SKU_RULE.SHELF_LIFE_DAYS, 0)) - SYSDATE) >= {0} THEN 1 ELSE 2 END)
                                                                     ELSE 1 END
                                                               )
                                                               ELSE 1 END) =1";
@@ -177,12 +177,12 @@ namespace SCM.WMS7.Service.Common
                                         GROUP BY LOCATION.LOC
                                         ORDER BY IFNULL(SUM(INV_SKU_LOC.INV_QTY),0) ASC,  LOCATION.LOC";
 
-        public static string inv_DpieceOracle = @"SELECT TOP {1} LOCATION.LOC FROM LOCATION LOCATION
+        public static string inv_DpieceOracle = @"SELECT * FROM (SELECT LOCATION.LOC FROM LOCATION LOCATION
                                         LEFT JOIN INV_SKU_LOC INV_SKU_LOC ON INV_SKU_LOC.LOC=LOCATION.LOC AND INV_SKU_LOC.INV_QTY>0
                                         WHERE LOCATION.LOC NOT IN (SELECT TO_LOC FROM REPLENISHMENT WHERE REPLENISHMENT_STATUS_SC IN('10','20','30') AND TO_LOC<> 'UNKNOWN')
-                                        AND ROWNUM <= {1}
+                                        {0}
                                         GROUP BY LOCATION.LOC
-                                        ORDER BY IFNULL(SUM(INV_SKU_LOC.INV_QTY),0) ASC,LOCATION.LOC";
+                                        ORDER BY NVL(SUM(INV_SKU_LOC.INV_QTY),0) ASC,LOCATION.LOC) WHERE ROWNUM <= {1}";
         #endregion
 
         #region INV
@@ -403,18 +403,21 @@ SELECT
   lot_attribute.FACTORY_CODE    AS FACTORY_CODE,
   lot_attribute.STORAGE_LOCATION AS STORAGE_LOCATION,
   lot_attribute.RECEIPT_DATE    AS RECEIPT_DATE,
+  lot_attribute.LOT_SOURCE      AS LOT_SOURCE,
   lot_attribute.VENDOR_ID       AS VENDOR_ID,
   vendor.VENDOR_NAME            AS VENDOR_NAME,
   sku.SKU_CLASS_ID              AS SKU_CLASS_ID,
   MAX(CAST(IFNULL(sku_rule.SHELF_LIFE_DAYS,0) AS DECIMAL(9,0))) AS SHELF_LIFE_DAYS,
   MAX(CAST(IFNULL(sku_rule.INV_WARNING_DAYS,0) AS DECIMAL(9,0))) AS INV_WARNING_DAYS,
   MAX(CAST((CASE WHEN ISNULL(lot_attribute.RECEIPT_DATE) THEN 0 ELSE TIMESTAMPDIFF(DAY,lot_attribute.RECEIPT_DATE,NOW()) END) AS DECIMAL(9,0))) AS INV_DAYS,
-  MAX(CAST((CASE IFNULL(sku_rule.SHELF_LIFE_DAYS,0) WHEN 0 THEN 0 ELSE (CASE WHEN ISNULL(lot_attribute.EXPIRE_DATE) THEN (CASE WHEN ISNULL(lot_attribute.PRODUCE_DATE) THEN 0 ELSE (IFNULL(sku_rule.SHELF_LIFE_DAYS,0) - TIMESTAMPDIFF(DAY,lot_attribute.PRODUCE_DATE,NOW())) END) ELSE TIMESTAMPDIFF(DAY,lot_attribute.EXPIRE_DATE,NOW()) END) END) AS DECIMAL(9,0))) AS EXPIRE_DAYS,
+  MAX(CAST((CASE WHEN (ISNULL(lot_attribute.EXPIRE_DATE) AND
+      ISNULL(lot_attribute.PRODUCE_DATE)) THEN NULL ELSE (CASE WHEN (ISNULL(lot_attribute.EXPIRE_DATE) = 0) THEN (TIMESTAMPDIFF(DAY, DATE_FORMAT(NOW(), '%Y-%m-%d'), DATE_FORMAT(lot_attribute.EXPIRE_DATE, '%Y-%m-%d'))) WHEN (ISNULL(lot_attribute.PRODUCE_DATE) = 0) THEN (TIMESTAMPDIFF(DAY, DATE_FORMAT(NOW(), '%Y-%m-%d'), (DATE_FORMAT(lot_attribute.PRODUCE_DATE, '%Y-%m-%d') + INTERVAL IFNULL(sku_rule.SHELF_LIFE_DAYS, 0) DAY))) ELSE NULL END) END) AS decimal(9, 0))) AS EXPIRE_DAYS,
   sku_barcode.B_UDF1            AS B_UDF1,
   location.ZONE_ID              AS ZONE_ID,
   pack_detail.UOM_ID            AS UOM_ID,
   uom.UOM_NAME                  AS UOM_NAME,
-  lot_attribute.FIRST_RECEIPT_DATE    AS FIRST_RECEIPT_DATE
+  lot_attribute.FIRST_RECEIPT_DATE    AS FIRST_RECEIPT_DATE,
+  location.LOC_GROUP              AS LOC_GROUP
 FROM inv_lot_loc_lpn_case
            JOIN lot_attribute
              ON lot_attribute.LOT = inv_lot_loc_lpn_case.LOT
