@@ -63,7 +63,7 @@ namespace SCM.WMS7.Service.Common
                                             LEFT JOIN PACK_DETAIL PD3 ON SKU.PACK_ID=PD3.PACK_ID AND PD3.PACK_LEVEL='3'
                                             WHERE INV_LOT_LOC_LPN_CASE.INV_QTY > 0 AND INV_LOT_LOC_LPN_CASE.OWNER_ID='{0}'AND INV_LOT_LOC_LPN_CASE.SKU_ID='{1}' AND INV_LOT_LOC_LPN_CASE.STATUS='OK' AND LOCATION.STATUS='OK' 
                                             AND (INV_LOT_LOC_LPN_CASE.INV_QTY-INV_LOT_LOC_LPN_CASE.ALLOCATED_QTY-INV_LOT_LOC_LPN_CASE.PICKED_QTY-INV_LOT_LOC_LPN_CASE.PUTAWAY_QTY-INV_LOT_LOC_LPN_CASE.TAKEUP_QTY-INV_LOT_LOC_LPN_CASE.HOLD_QTY) > 0
-                                             {2} ", Para);
+                                             {2} ", EscapeSqlLiteral(Para[0]), EscapeSqlLiteral(Para[1]), Para[2]);
 
                 case "GETMANUALALLOCATENEW"://获取手动分配数据优化新增AREA_DETAIL关联查询
                     return string.Format(@"
@@ -89,7 +89,7 @@ namespace SCM.WMS7.Service.Common
                                             @JOIN_TABLE@
                                             WHERE INV_LOT_LOC_LPN_CASE.INV_QTY > 0 AND INV_LOT_LOC_LPN_CASE.OWNER_ID='{0}'AND INV_LOT_LOC_LPN_CASE.SKU_ID='{1}' AND INV_LOT_LOC_LPN_CASE.STATUS='OK' AND LOCATION.STATUS='OK' 
                                             AND (INV_LOT_LOC_LPN_CASE.INV_QTY-INV_LOT_LOC_LPN_CASE.ALLOCATED_QTY-INV_LOT_LOC_LPN_CASE.PICKED_QTY-INV_LOT_LOC_LPN_CASE.PUTAWAY_QTY-INV_LOT_LOC_LPN_CASE.TAKEUP_QTY-INV_LOT_LOC_LPN_CASE.HOLD_QTY) > 0
-                                            {2} ", Para);
+                                            {2} ", EscapeSqlLiteral(Para[0]), EscapeSqlLiteral(Para[1]), Para[2]);
 
                 case "GETGRAYBOXALLOCATENEW"://获取Gray Box手动分配数据优化新增AREA_DETAIL关联查询
                     return string.Format(@"
@@ -118,7 +118,7 @@ namespace SCM.WMS7.Service.Common
                                             @JOIN_TABLE@
                                             WHERE INV_LOT_LOC_LPN_CASE.INV_QTY > 0 AND INV_LOT_LOC_LPN_CASE.OWNER_ID='{0}'AND INV_LOT_LOC_LPN_CASE.SKU_ID='{1}' AND INV_LOT_LOC_LPN_CASE.STATUS='OK' AND LOCATION.STATUS='OK' 
                                             AND (INV_LOT_LOC_LPN_CASE.INV_QTY-INV_LOT_LOC_LPN_CASE.ALLOCATED_QTY-INV_LOT_LOC_LPN_CASE.PICKED_QTY-INV_LOT_LOC_LPN_CASE.PUTAWAY_QTY-INV_LOT_LOC_LPN_CASE.TAKEUP_QTY-INV_LOT_LOC_LPN_CASE.HOLD_QTY) > 0
-                                            {2} ", Para);
+                                            {2} ", EscapeSqlLiteral(Para[0]), EscapeSqlLiteral(Para[1]), Para[2]);
 
                 case "GETINVARRANGE":
                     return string.Format(@"
@@ -139,7 +139,7 @@ namespace SCM.WMS7.Service.Common
                                             GROUP BY INV_LOT_LOC_LPN_CASE.LOC
                                             ,INV_LOT_LOC_LPN_CASE.OWNER_ID
                                             ,INV_LOT_LOC_LPN_CASE.SKU_ID
-                                            ,SKU.SKU_NAME,SKU.SKU_NAME2,LOT_ATTRIBUTE.SKU_PROPERTY,LOT_ATTRIBUTE.LOT_ATTR07,LOT_ATTRIBUTE.LOT_ATTR10,LOT_ATTRIBUTE.LOT_ATTR11,LOT_ATTRIBUTE.LOT_ATTR12,LOT_ATTRIBUTE.LOT_ATTR15 {2} ", Para);
+                                            ,SKU.SKU_NAME,SKU.SKU_NAME2,LOT_ATTRIBUTE.SKU_PROPERTY,LOT_ATTRIBUTE.LOT_ATTR07,LOT_ATTRIBUTE.LOT_ATTR10,LOT_ATTRIBUTE.LOT_ATTR11,LOT_ATTRIBUTE.LOT_ATTR12,LOT_ATTRIBUTE.LOT_ATTR15 {2} ", EscapeSqlLiteral(Para[0]), Para[1], Para[2]);
 
                 case "WAVE_TEMPLATE_RETURN":
                     if (Database.IsMySql())

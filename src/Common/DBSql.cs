@@ -215,7 +215,12 @@ namespace SCM.WMS7.Service.Common
                                             LEFT JOIN RECEIPT ON RECEIPT.RECEIPT_ID = LOT_ATTRIBUTE.RECEIPT_ID
                                             WHERE INV_LOT_LOC_LPN_CASE.STATUS='OK' AND LOCATION.STATUS='OK' 
                                 AND (INV_LOT_LOC_LPN_CASE.INV_QTY-INV_LOT_LOC_LPN_CASE.ALLOCATED_QTY-INV_LOT_LOC_LPN_CASE.PICKED_QTY-INV_LOT_LOC_LPN_CASE.PUTAWAY_QTY-INV_LOT_LOC_LPN_CASE.TAKEUP_QTY-INV_LOT_LOC_LPN_CASE.HOLD_QTY) > 0
-                                AND INV_LOT_LOC_LPN_CASE.OWNER_ID='{0}'AND INV_LOT_LOC_LPN_CASE.SKU_ID IN ({1}) {2}", ownerId, string.Join(",", skuIds.Select(n => { return "'" + n + "'"; })), whereAndorderBy);
+                                AND INV_LOT_LOC_LPN_CASE.OWNER_ID='{0}'AND INV_LOT_LOC_LPN_CASE.SKU_ID IN ({1}) {2}", EscapeSqlLiteral(ownerId), string.Join(",", skuIds.Select(n => { return "'" + EscapeSqlLiteral(n) + "'"; })), whereAndorderBy);
+        }
+
+        private static string EscapeSqlLiteral(string value)
+        {
+            return value?.Replace("\\", "\\\\").Replace("'", "''");
         }
 
         /// <summary>
@@ -248,7 +253,7 @@ namespace SCM.WMS7.Service.Common
                                             LEFT JOIN RECEIPT ON RECEIPT.RECEIPT_ID = LOT_ATTRIBUTE.RECEIPT_ID
                                             WHERE INV_LOT_LOC_LPN_CASE.STATUS='OK' AND LOCATION.STATUS='OK' 
                                 AND (INV_LOT_LOC_LPN_CASE.INV_QTY-INV_LOT_LOC_LPN_CASE.ALLOCATED_QTY-INV_LOT_LOC_LPN_CASE.PICKED_QTY-INV_LOT_LOC_LPN_CASE.PUTAWAY_QTY-INV_LOT_LOC_LPN_CASE.TAKEUP_QTY-INV_LOT_LOC_LPN_CASE.HOLD_QTY) > 0
-                                AND INV_LOT_LOC_LPN_CASE.OWNER_ID='{0}'AND INV_LOT_LOC_LPN_CASE.SKU_ID IN ({1}) {2}", ownerId, string.Join(",", skuIds.Select(n => { return "'" + n + "'"; })), whereAndorderBy);
+                                AND INV_LOT_LOC_LPN_CASE.OWNER_ID='{0}'AND INV_LOT_LOC_LPN_CASE.SKU_ID IN ({1}) {2}", EscapeSqlLiteral(ownerId), string.Join(",", skuIds.Select(n => { return "'" + EscapeSqlLiteral(n) + "'"; })), whereAndorderBy);
         }
         /// <summary>
         /// 手工分配Sql 查询库存
@@ -283,7 +288,7 @@ namespace SCM.WMS7.Service.Common
                                             {0}
                                             AND INV_LOT_LOC_LPN_CASE.OWNER_ID='{1}'AND INV_LOT_LOC_LPN_CASE.SKU_ID='{2}' {3} ",
                                 isFilterZeroInv ? "AND (INV_LOT_LOC_LPN_CASE.INV_QTY-INV_LOT_LOC_LPN_CASE.ALLOCATED_QTY-INV_LOT_LOC_LPN_CASE.PICKED_QTY-INV_LOT_LOC_LPN_CASE.PUTAWAY_QTY-INV_LOT_LOC_LPN_CASE.TAKEUP_QTY-INV_LOT_LOC_LPN_CASE.HOLD_QTY) > 0" : string.Empty,
-                                                                    ownerId, skuId, whereAndorderBy);
+                                                                    EscapeSqlLiteral(ownerId), EscapeSqlLiteral(skuId), whereAndorderBy);
         }
 
         /// <summary>

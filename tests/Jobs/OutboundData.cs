@@ -27,7 +27,9 @@ namespace SCM.WMS7.Tests.Jobs
 
         public string Owner => "O" + Run;
 
-        public string Sku => "S" + Run;
+        public string Sku => skuPrefix + Run;
+
+        private string skuPrefix = "S";
 
         /// <summary>The owner's second SKU (same pack and allocate rule), for the orders of two lines.</summary>
         public string Sku2 => "T" + Run;
@@ -44,9 +46,9 @@ namespace SCM.WMS7.Tests.Jobs
         /// Cancelled; the order status, order step and invoice status codes (SysCodeService), which the status
         /// roll-back, the order steps and the receivables read.
         /// </summary>
-        public static async Task<OutboundData> Create(HostFixture host)
+        public static async Task<OutboundData> Create(HostFixture host, string skuPrefix = "S")
         {
-            var data = new OutboundData(host);
+            var data = new OutboundData(host) { skuPrefix = skuPrefix };
             Assert.True((bool)await data.Post("OwnerService/SaveOwnerAndLotAttr", new { OWNER_ID = data.Owner, OWNER_NAME = data.Owner }));
             await data.Exec("INSERT INTO pack (PACK_ID, WH_ID) VALUES (@p, 'T1.W1');" +
                             "INSERT INTO pack_detail (PACK_ID, PACK_LEVEL, QTY, PACK_QTY, UOM, UOM_ID, UOM_RATE, WH_ID) VALUES " +

@@ -523,6 +523,22 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(10, data.Step(orderId, 80));
         }
 
+        [Fact]
+        public async Task O5_a_waves_order_whose_first_sku_code_holds_a_quote_is_stocked_up_by_the_wave_on_both_lines()
+        {
+            var data = await OutboundData.Create(host, "S'");
+            await data.StockupFlow();
+            await data.Stock(10);
+            var template = await data.WaveTemplate("ORDER");
+            var orderId = await data.CreateOrder(4, 3);
+            await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { orderId } });
+            var waveId = (string)InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId });
+
+            await data.Post("WaveAppService/WaveStockup", new { waveId });
+            Assert.Equal((4m, 3m), (data.Line(orderId, 1, "STOCKUP_QTY"), data.Line(orderId, 2, "STOCKUP_QTY")));
+            Assert.Equal(4m, StockData.Dec(InboundData.Scalar("SELECT SUM(STOCKUP_QTY) FROM shipping_stockup_detail WHERE WAVE_ID = @waveId AND SKU_ID = @sku", new { waveId, sku = data.Sku })));
+        }
+
         [Theory]
         [InlineData("Y", false)]
         [InlineData("N", false)]
