@@ -145,7 +145,8 @@ namespace SCM.WMS7.Service.Common
                 // model assembly. For example, "SHIPPING_ORDER" resolves to
                 // SCM.WMS7.Model.Models.shipping_order. The model needs a public parameterless
                 // constructor.
-                var o = Activator.CreateInstance(Type.GetType(@"SCM.WMS7.Model.Models." + tableName.ToLower() + ",SCM.WMS7.Model", false, true));
+                var oType = Type.GetType(@"SCM.WMS7.Model.Models." + tableName.ToLower() + ",SCM.WMS7.Model", false, true);
+                var o = oType == null ? null : Activator.CreateInstance(oType);
                 if (o != null)
                 {
 
@@ -208,7 +209,8 @@ namespace SCM.WMS7.Service.Common
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
             if (!string.IsNullOrEmpty(tableName))
             {
-                var o = Activator.CreateInstance(Type.GetType(@"SCM.WMS7.Model.Models." + tableName.ToLower() + ",SCM.WMS7.Model", false, true));
+                var oType = Type.GetType(@"SCM.WMS7.Model.Models." + tableName.ToLower() + ",SCM.WMS7.Model", false, true);
+                var o = oType == null ? null : Activator.CreateInstance(oType);
                 if (o != null)
                 {
                     var pros = o.GetType().GetProperties().Where(n => !n.GetAccessors().Any(m => m.IsVirtual));
@@ -270,7 +272,8 @@ namespace SCM.WMS7.Service.Common
         {
             if (!string.IsNullOrEmpty(tableName))
             {
-                var o = Activator.CreateInstance(Type.GetType(@"SCM.WMS7.Model.Models." + tableName.ToLower() + ",SCM.WMS7.Model", false, true));
+                var oType = Type.GetType(@"SCM.WMS7.Model.Models." + tableName.ToLower() + ",SCM.WMS7.Model", false, true);
+                var o = oType == null ? null : Activator.CreateInstance(oType);
                 if (o != null)
                 {
 
@@ -294,7 +297,7 @@ namespace SCM.WMS7.Service.Common
             {
                 var dtoType = GetDtoType(tableName);
                 // Creating an instance requires a parameterless constructor on the resolved DTO.
-                var o = Activator.CreateInstance(dtoType);
+                var o = dtoType == null ? null : Activator.CreateInstance(dtoType);
                 if (o != null)
                 {
 
