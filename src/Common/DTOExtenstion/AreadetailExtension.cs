@@ -39,18 +39,18 @@ namespace SCM.WMS7.Service.Common.DTOExtenstion
 
             var details = repo.GetByQuery<area_detail>(n => zoneIds.Contains(n.ZONE_ID));
 
-            // When ZONE_IDs repeat, only the first DTO with that id is assigned, and it is
-            // assigned more than once. The other DTOs with the same id get nothing.
-            foreach (var zoneId in zoneIds)
+            // Each DTO is assigned its own list of the details that share its ZONE_ID,
+            // including DTOs whose ZONE_ID repeats.
+            foreach (var entry in orderMap)
             {
+                var zoneId = entry.Item1;
                 var list = Activator.CreateInstance(typeof(List<>).MakeGenericType(new Type[] { this.DtoType })) as IList;
                 foreach (var detail in details.Where(n => n.ZONE_ID == zoneId))
                 {
                     list.Add(WmsAutoMapper.Mapper.Map<area_detail, object>(detail, Activator.CreateInstance(DtoType)));
                 }
-                // A null target from FirstOrDefault cannot occur here, because every zone id came
-                // from orderMap.
-                prop.SetValue(orderMap.Where(n => n.Item1 == zoneId).Select(n => n.Item2).FirstOrDefault(), list);
+                // The target is the DTO that the zone id was read from.
+                prop.SetValue(entry.Item2, list);
             }
             
         }
