@@ -25,7 +25,7 @@ namespace SCM.WMS7.Service.Common.DTOExtenstion
                 string[] param = null;
                 string name = null;
                 // Given "Name_a_b", name is "Name" and param is {"a","b"}. The name is then
-                // overwritten below, so only param survives this branch.
+                // used below for the property lookup.
                 if (ext.Contains("_"))
                 {
                     var sp = ext.Split('_');
@@ -35,13 +35,13 @@ namespace SCM.WMS7.Service.Common.DTOExtenstion
                 }
 
                 // A dot becomes an underscore, so "A.B" looks up property "A_B". Without a dot,
-                // name is the whole entry, underscores and parameters included.
+                // name is the entry without its parameters.
                 if (ext.Contains("."))
                 {
-                    name = ext.Replace(".", "_");
+                    name = (name ?? ext).Replace(".", "_");
                 }
                 else
-                    name = ext;
+                    name = name ?? ext;
                 // Primitive properties are skipped, since only related objects or collections can
                 // be extended.
                 var pr = prop.FirstOrDefault(n => n.Name == name && !n.PropertyType.IsPrimitive);
