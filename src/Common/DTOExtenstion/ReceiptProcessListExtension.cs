@@ -43,8 +43,10 @@ namespace SCM.WMS7.Service.Common.DTOExtenstion
             {
                 return;
             }
-            foreach (var receipt in receiptList)
+            for (var i = 0; i < receiptList.Count; i++)
             {
+                var receipt = receiptList[i];
+                var dto = objs[i];
                 // Filtering is repeated for each receipt, so cost grows as receipts times process
                 // rows.
                 var listNew = list.Where(p => p.RECEIPT_ID == receipt.RECEIPT_ID).ToList();
@@ -54,11 +56,11 @@ namespace SCM.WMS7.Service.Common.DTOExtenstion
                     {
                         // The ArrayList is created lazily on the first matching process row, so
                         // receipts without rows keep a null value.
-                        if (prop.GetValue(receipt) == null)
+                        if (prop.GetValue(dto) == null)
                         {
-                            prop.SetValue(receipt, new ArrayList());
+                            prop.SetValue(dto, new ArrayList());
                         }
-                        var pList = (IList)prop.GetValue(receipt);
+                        var pList = (IList)prop.GetValue(dto);
                         //使用AutoMapper获得指定DTO类型的新的DTO对象
                         var mappedSourceObj = WmsAutoMapper.Mapper.Map(detailProcess, Activator.CreateInstance(DtoType));
                         pList.Add(mappedSourceObj);
