@@ -92,7 +92,7 @@ namespace SCM.WMS7.Service.Common.DTOExtenstion
 					list.Add(WmsAutoMapper.Mapper.Map(receiptDetail, Activator.CreateInstance(DtoType)));
 				});
 
-				detailExList.Where(n => n.EXTERNAL_RECEIPT_ID == detail.EXTERNAL_RECEIPT_ID && !String.IsNullOrEmpty(n.EXTERNAL_RECEIPT_ID)).OrderBy(p => p.LINE_ID).ToList().ForEach(receiptDetail =>
+				detailExList.Where(n => n.EXTERNAL_RECEIPT_ID == detail.EXTERNAL_RECEIPT_ID && !String.IsNullOrEmpty(n.EXTERNAL_RECEIPT_ID) && !(n.RECEIPT_ID == detail.RECEIPT_ID && !String.IsNullOrEmpty(n.RECEIPT_ID))).OrderBy(p => p.LINE_ID).ToList().ForEach(receiptDetail =>
 				{
 					list.Add(WmsAutoMapper.Mapper.Map(receiptDetail, Activator.CreateInstance(DtoType)));
 				});
