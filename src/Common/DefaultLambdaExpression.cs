@@ -41,13 +41,12 @@ namespace SCM.WMS7.Service.Common
 			if (lambda == null) return;
 			BinaryExpression exp = lambda.Body as BinaryExpression;
 			if (exp == null) return;
-			// An AndAlso body is split and each side retried, but a side is a plain expression
-			// rather than a lambda, so the cast yields null and that recursive call returns
-			// without adding anything.
+			if (body == null) parameter = lambda.Parameters.First();
+			// An AndAlso body is split and each side retried as a lambda over the same parameter.
 			if (lambda.Body.NodeType == ExpressionType.AndAlso)
 			{
-				Append(exp.Left as Expression<Func<T, bool>>);
-				Append(exp.Right as Expression<Func<T, bool>>);
+				Append(Expression.Lambda<Func<T, bool>>(exp.Left, lambda.Parameters));
+				Append(Expression.Lambda<Func<T, bool>>(exp.Right, lambda.Parameters));
 				return;
 			}
 			Append(exp);
@@ -158,10 +157,12 @@ namespace SCM.WMS7.Service.Common
 		public void Contains(PropertyInfo prop, IList val)
 		{
 			MemberExpression left = Expression.Property(parameter, prop);
-			// This overload closes Contains over T, not over the property type.
+			// This overload closes Contains over the property type.
 			MethodInfo method = typeof(Enumerable).GetMethods().First(n => n.Name == "Contains" && n.GetParameters().Count() == 2)
-				.MakeGenericMethod(new Type[] { typeof(T) });
-			Expression contains = Expression.Call(method, Expression.Constant(val), left);
+				.MakeGenericMethod(new Type[] { prop.PropertyType });
+			Array values = Array.CreateInstance(prop.PropertyType, val.Count);
+			val.CopyTo(values, 0);
+			Expression contains = Expression.Call(method, Expression.Constant(values), left);
 
 			if (body == null)
 			{
