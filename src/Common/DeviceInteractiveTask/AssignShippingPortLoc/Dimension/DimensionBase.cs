@@ -90,7 +90,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.AssignShippingPortLoc.Di
                     ON dit.{nameof(device_interactive_task.DEVICE_INTERACTIVE_TASK_ID)} = ditd.{nameof(device_interactive_task_detail.DEVICE_INTERACTIVE_TASK_ID)}
                     {BuildInnerJoin()}
                     WHERE dit.{nameof(device_interactive_task.MODULE)} = @Module
-                    AND dit.{nameof(device_interactive_task.EXECUTE_STATUS)} NOT IN ({DeviceExcuteStatus.Ended.Ordinal()},{DeviceExcuteStatus.Ended.Ordinal()})";
+                    AND dit.{nameof(device_interactive_task.EXECUTE_STATUS)} NOT IN ({DeviceExcuteStatus.Ended.Ordinal()},{DeviceExcuteStatus.Completed.Ordinal()})";
                 return sql;
             }
         }
