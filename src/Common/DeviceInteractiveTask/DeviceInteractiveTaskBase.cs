@@ -277,6 +277,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask
         public void MulitOrderComplete(string operation)
         {
             var taskInfo = GetTaskInfo(operation);
+            if (taskInfo is null) return;
             var sendTask = GetSendTask(taskInfo);
             if (sendTask is null) return;
             if (task is null && sendTask.Task is null) return;
