@@ -81,7 +81,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask
 
         public void SetEquipmentsFilter2(Expression<Func<equipment_management, bool>> equipmentFilter)
         {
-            this.equipmentFilter = equipmentFilter;
+            this.equipmentFilter2 = equipmentFilter;
         }
 
         /// <summary>
@@ -136,6 +136,10 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask
 
         private List<equipment_management> FilterEquipment(List<equipment_management> equipments)
         {
+            if (equipmentFilter2 != null)
+            {
+                equipments = equipments.Where(equipmentFilter2.Compile()).ToList();
+            }
             // With no filter set, every equipment record is kept.
             if (equipmentFilter == null)
             {
@@ -190,7 +194,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask
                 {
                     deviceTaskId = v.Key,
                     exeStatus = exeStatus,
-                    details = v.GroupBy(g => new { LOC = taskLoc.LocField.GetValue(g).ToString(), g.SKU_ID, g.LPN_ID }).Select(s =>
+                    details = v.GroupBy(g => new { LOC = taskLoc.LocField.GetValue(g)?.ToString(), g.SKU_ID, g.LPN_ID }).Select(s =>
                     {
                         var loc = s.Key.LOC;
                         // loc_group is null when the location is not found in the cache.
