@@ -41,7 +41,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask
         }
         public void SetEquipmentsFilter2(Expression<Func<equipment_management, bool>> equipmentFilter)
         {
-            this.equipmentFilter = equipmentFilter;
+            this.equipmentFilter2 = equipmentFilter;
         }
         public void SetCanMergeProcess(IDeviceTaskIsCanMergeProcess canMergeProcess)
         {
