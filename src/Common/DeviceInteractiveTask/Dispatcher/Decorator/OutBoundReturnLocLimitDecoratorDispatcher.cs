@@ -51,7 +51,8 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Dispatcher.Decorator
 				return taskIds;
 			}
 			// 去除有重复任务的
-			taskIds = repo.GetQueryableByQuery<device_interactive_task_detail>(n => taskIds.Contains(n.DEVICE_INTERACTIVE_TASK_ID) && !string.IsNullOrEmpty(n.LPN_ID) && !lpnIds.Contains(n.LPN_ID), false).Select(n => n.DEVICE_INTERACTIVE_TASK_ID).Distinct().ToList();
+			var busyTaskIds = repo.GetQueryableByQuery<device_interactive_task_detail>(n => taskIds.Contains(n.DEVICE_INTERACTIVE_TASK_ID) && lpnIds.Contains(n.LPN_ID), false).Select(n => n.DEVICE_INTERACTIVE_TASK_ID).Distinct().ToList();
+			taskIds = taskIds.Where(n => !busyTaskIds.Contains(n)).ToList();
 			return taskIds;
 		}
 	}
