@@ -86,7 +86,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Dispatcher
 			// Paging is off, otherwise only the first page of open tasks would be considered for
 			// pushing.
 			search.PageInfo.IsPaging = false; 
-			filter.Add(new ConditionItem
+			search.QueryModel.Items.Add(new ConditionItem
 			{
 				Field = nameof(device_interactive_task.EXECUTE_STATUS),
 				Value = SendTask.ExecuteStatus.Open.Ordinal()
