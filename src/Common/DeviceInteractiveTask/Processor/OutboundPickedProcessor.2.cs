@@ -457,7 +457,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
         public override void AfterExecute(bool isRunAsync = false)
         {
             // 重新计算波次状态
-            if (this.waveIds.Count > 0)
+            if (this.waveIds != null && this.waveIds.Count > 0)
             {
                 if (isRunAsync)
                 {

@@ -180,7 +180,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
 
         public override void AfterExecute(bool isRunAsync = false)
         {
-            if (waveIds.Count > 0)
+            if (waveIds != null && waveIds.Count > 0)
             {
                 if (isRunAsync)
                 {
