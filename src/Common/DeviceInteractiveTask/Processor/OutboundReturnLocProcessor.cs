@@ -175,7 +175,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
         private void InvMoveConfirm(string loc)
         {
             var order = relatedData.GetOrder();
-            var orderId = order.ORDER_ID;
+            var orderId = order?.ORDER_ID;
 
             // With no order id, no move order is confirmed, but the LPN location and status
             // updates still run.
@@ -261,7 +261,13 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
                 Method = QueryMethod.In,
                 Value = taskIds
             });
-            // A bulk update of every detail of the matched tasks, not only the rows for this LPN.
+            queryModel.Items.Add(new ConditionItem
+            {
+                Field = "LPN_ID",
+                Method = QueryMethod.In,
+                Value = new List<string> { lpnId }
+            });
+            // A bulk update of the details for this LPN in the matched tasks.
             unitOfWorkWrap.BatchUpdate<device_interactive_task_detail>(queryModel, n => new device_interactive_task_detail { LOC = loc });
         }
 
