@@ -202,7 +202,7 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Processor
         {
             // waveIds is only set by Execute or Cancel; if AfterExecute runs before either of
             // them, it is null.
-            if (waveIds.Count > 0)
+            if (waveIds != null && waveIds.Count > 0)
             {
                 if (isRunAsync)
                 {
