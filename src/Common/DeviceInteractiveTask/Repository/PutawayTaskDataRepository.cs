@@ -25,10 +25,10 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.Repository
 
         public override List<string> GetTaskLocs()
         {
-            // Preloaded Datas take priority over the database, so locations come from the data
-            // already handed in when it is set.
+            // Preloaded putaway Datas take priority over the database, so locations come from the
+            // data already handed in when it is non-empty and of the putaway type.
             var puttawayDatas = Datas?.Select(n => n as putaway_task_detail).ToList();
-            if (puttawayDatas != null)
+            if (Datas != null && Datas.Length > 0 && Datas[0] is putaway_task_detail)
             {
                 return puttawayDatas.Select(n => n.SUGGEST_LOC).Distinct().ToList();
             }
