@@ -52,10 +52,9 @@ namespace SCM.WMS7.Service.Common.DistributeOnlyFilterDetail
                 if (validDetails.Count() > 0)
                 {
                     receipt_detail_lot closestLineId = null;
-                    // The lot rows are looked up from all of details, not only the unreceived
-                    // ones. So when received lines are excluded, the line picked can still be a
-                    // received one.
-                    var search = CommonMethod.BuildKeyOrGroupSearchParameters(details,
+                    // The lot rows are looked up only from the lines kept above, so when
+                    // received lines are excluded, the line picked is never a received one.
+                    var search = CommonMethod.BuildKeyOrGroupSearchParameters(validDetails.ToList(),
                         (field, d) =>
                            {
                                if (field == "RECEIPT_ID") return d.RECEIPT_ID;
