@@ -18,7 +18,7 @@ namespace SCM.WMS7.Service.Common.DistributeOnlyFilterDetail
         /// <summary>
         /// 是否检测到有效匹配
         /// </summary>
-        public bool IsValid { get; }
+        public bool IsValid { get; } = true;
 
         /// <summary>
         /// 拆方的LOT信息
