@@ -630,6 +630,27 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task I10_an_order_line_wanting_more_than_the_received_pallets_hold_is_given_all_they_hold()
+        {
+            // The receipt's first line received on its two pallets of 2, and an open order of 5 of the same SKU.
+            var goods = NewGoodsOfTwo();
+            await SalesOrderFlow(host.Client, goods);
+            var receiptId = await ReceiveOnPallets(host.Client, goods);
+            var orderId = Key("SO");
+            await Post(host.Client, "ShippingOrderService/CreateOrder", new { SHIPPING_ORDER_ID = orderId, OWNER_ID = goods.Owner, ORDER_TYPE_SC = "SO", ShippingOrderDetailList = new[] { new { SKU_ID = goods.Sku, ORDER_QTY = 5m } } });
+
+            var result = Assert.Single((JArray)await Post(host.Client, "SCM.WMS7.Service.InboundInfoService/DistributeOnly", new
+            {
+                id = receiptId, lineId = 1,
+                details = new[] { new { SHIPPING_ORDER_ID = orderId, LINE_ID = 1, OWNER_ID = goods.Owner, SKU_ID = goods.Sku, DISTRIBUTE_QTY = 5 } }
+            }));
+
+            Assert.True((string)result["IS_OK"] == "Y", (string)result["ERROR_MSG"]);
+            Assert.Equal(4m, Rows("SELECT ALLOCATED_QTY FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @orderId", new { orderId }).Sum(p => Dec(p["ALLOCATED_QTY"])));
+            Assert.Equal(4m, Dec(Scalar("SELECT TOTAL_ALLOCATED_QTY FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId })));
+        }
+
+        [Fact]
         public async Task I11_a_receipt_of_two_lines_is_copied_and_a_part_received_one_is_split_into_the_received_part_and_a_new_receipt_for_the_rest()
         {
             var goods = NewGoodsOfTwo();

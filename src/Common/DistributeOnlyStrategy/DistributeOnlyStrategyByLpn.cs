@@ -112,9 +112,9 @@ namespace SCM.WMS7.Service.Common.DistributeOnlyStrategy
                 distributeQty -= matchOneLpn.Value;
             }
 
-            // Recurses until the quantity is met. Each pass takes either one covering LPN or the
-            // single largest one.
-            if (distributeQty > 0)
+            // Recurses until the quantity is met or no LPN balance remains. Each pass takes either
+            // one covering LPN or the single largest one.
+            if (distributeQty > 0 && lpnQtyMap.Any(n => n.Value > 0))
             {
                 MatchHistories(ret, distributeQty, lpnQtyMap, lpnHistoryMap);
             }
