@@ -565,6 +565,7 @@ namespace SCM.WMS7.Service.Common.DistributeOnlyStrategy
                                 //将一个明细作为单独结果返回
                                 results.Add(new KeyValuePair<List<DistributeDetailQueryDTO>, List<receipt_detail_history>>(surplusTotals.Keys.ToList(), surplusTotals.Values.SelectMany(n => n).ToList()));
                                 surplusTotals.Clear();
+                                break;
                             }
                             if (receivedHistoryQty == 0)
                             {
