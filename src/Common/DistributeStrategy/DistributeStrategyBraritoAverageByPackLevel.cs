@@ -148,6 +148,7 @@ namespace SCM.WMS7.Service.Common.DistributeStrategy
             }
 
             var removeList = new List<DistributeOneByOneGroup>();
+            var lastServedItems = new Dictionary<DistributeOneByOneGroup, DistributeDetailQueryDTO>();
 
             // Snapshot of each group's full ordered list, taken before removals shrink Items, so
             // the last-served store can still be looked up by DistributeIndex afterwards.
@@ -182,6 +183,7 @@ namespace SCM.WMS7.Service.Common.DistributeStrategy
                         item.DISTRIBUTE_QTY += item.PACK_QTY;
 
                         groupDetail.DistributeIndex = index + 1;
+                        lastServedItems[groupDetail] = item;
                         if (initQty <= 0)
                         {
                             break;
@@ -218,6 +220,8 @@ namespace SCM.WMS7.Service.Common.DistributeStrategy
                 // Restores the full lists so RecordLastDistributeItem indexes the same ordering
                 // SortGroup built, not the pruned one.
                 group.Key.Items = group.Value;
+                DistributeDetailQueryDTO lastServed;
+                group.Key.DistributeIndex = lastServedItems.TryGetValue(group.Key, out lastServed) ? group.Value.IndexOf(lastServed) + 1 : 0;
             }
 
             distributeOneByOneGroup = dicDistributeOneByOne.Keys.ToList();
