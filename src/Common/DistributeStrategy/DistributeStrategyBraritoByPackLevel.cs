@@ -50,7 +50,7 @@ namespace SCM.WMS7.Service.Common.DistributeStrategy
         {
             var newList = new List<DistributeDetailQueryDTO>();
             // 先按packid包装等级分组,倒序排序，然后把数量大的排在前面
-            var groups = list.GroupBy(n => new { n.PACK_ID, n.PACK_LEVEL }).OrderByDescending(n => n.Key.PACK_LEVEL).OrderByDescending(n => n.First().PACK_QTY);
+            var groups = list.GroupBy(n => new { n.PACK_ID, n.PACK_LEVEL }).OrderByDescending(n => n.Key.PACK_LEVEL).ThenByDescending(n => n.First().PACK_QTY);
 
             // A customer's distribution rank comes from CUSTOMER_UDF3 parsed as an integer; blank
             // or non-numeric values rank last as int.MaxValue.
