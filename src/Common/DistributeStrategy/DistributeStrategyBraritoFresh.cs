@@ -81,7 +81,7 @@ namespace SCM.WMS7.Service.Common.DistributeStrategy
             foreach (var item in groupList)
             {
                 var packItem = item.First();
-                if (packItem.DISTRIBUTED_QTY == 0)
+                if (item.All(m => m.DISTRIBUTED_QTY == 0))
                 {
                     packItem.DISTRIBUTE_QTY += packQty;
                     surplusQty -= packQty;
