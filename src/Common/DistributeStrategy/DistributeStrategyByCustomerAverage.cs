@@ -112,14 +112,24 @@ namespace SCM.WMS7.Service.Common.DistributeStrategy
                     string lastDistrbuteCustomer = null;
                     for (int i = nextDistributeCustomerIndex; i < customerData.Count; i++)
                     {
-                        lastDistrbuteCustomer=customerData[i].CUSTOMER_ID;
-                        if (!distributeCustomers.ContainsKey(lastDistrbuteCustomer))
+                        string customerId = customerData[i].CUSTOMER_ID;
+                        if (!distributeCustomers.ContainsKey(customerId))
                         {
-                            distributeCustomers.Add(lastDistrbuteCustomer, 0);
+                            distributeCustomers.Add(customerId, 0);
                         }
-                        distributeCustomers[lastDistrbuteCustomer]++;
-                        totalUomQty -= this.PackUomToEA(1, packQty);
-                        if (totalUomQty<=0)
+                        // One pack, or less when the customer's remaining need is smaller.
+                        decimal extraQty = Math.Min(1m, customerData[i].TOTAL_QTY - distributeCustomers[customerId]);
+                        if (extraQty > 0)
+                        {
+                            lastDistrbuteCustomer = customerId;
+                            distributeCustomers[customerId] += extraQty;
+                            totalUomQty -= this.PackUomToEA(extraQty, packQty);
+                            if (distributeCustomers[customerId] == customerData[i].TOTAL_QTY)
+                            {
+                                distributeCompleteCustomerIds.Add(customerId);
+                            }
+                        }
+                        if (totalUomQty<=0 || distributeCompleteCustomerIds.Count == customerData.Count)
                         {
                             break;
                         }
@@ -130,6 +140,7 @@ namespace SCM.WMS7.Service.Common.DistributeStrategy
                     }
                     // Saved so the next call continues the rotation.
                     this.RuleService.SetLastDistrbuteCustomer(lastDistrbuteCustomer);
+                    customerData.RemoveAll(n => distributeCompleteCustomerIds.Contains(n.CUSTOMER_ID));
                 }
                 else
                 {
