@@ -368,7 +368,7 @@ namespace SCM.WMS7.Service.Common.DistributeStrategy
 
                             break;
                         }
-                        else if (n_unDistributeQty - n.DISTRIBUTE_QTY != 0)//当前订单行的未分配数量 如果和分配数量不相等
+                        else if (n_unDistributeQty - n.DISTRIBUTE_QTY > 0 || (!this.IsSupportExceedDistribute && n_unDistributeQty - n.DISTRIBUTE_QTY != 0))//当前订单行的未分配数量 如果和分配数量不相等
                         {
                             // The surplus fits within this line's remaining room, so it is placed
                             // whole and the walk stops. Otherwise the line is filled to its
@@ -381,8 +381,9 @@ namespace SCM.WMS7.Service.Common.DistributeStrategy
                             }
                             else
                             {
-                                // Lines whose room is negative (already holding more than their
-                                // demand) reduce DISTRIBUTE_QTY and add to suplusQty here.
+                                // When over-allocation is off, lines whose room is negative (already
+                                // holding more than their demand) reduce DISTRIBUTE_QTY and add to
+                                // suplusQty here.
                                 suplusQty -= (n_unDistributeQty - n.DISTRIBUTE_QTY);
                                 n.DISTRIBUTE_QTY = n_unDistributeQty;
                             }
