@@ -106,8 +106,8 @@ namespace SCM.WMS7.Service.Common
 			{
 				var last = groupFields[level];
 				IEnumerable<IGrouping<string, T>> groups = GroupList(list, last.Field, last.Name);
-				// Any exception while grouping, including from deeper levels, is swallowed and
-				// that branch simply produces no rows.
+				// Any exception while grouping, including from deeper levels, is passed on to
+				// the caller.
 				try
 				{
 					foreach (IGrouping<string, T> group in groups)
@@ -119,7 +119,7 @@ namespace SCM.WMS7.Service.Common
 				}
 				catch (Exception)
 				{
-
+					throw;
 				}
 			}
 			else
