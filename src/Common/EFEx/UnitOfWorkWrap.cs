@@ -1238,7 +1238,7 @@ namespace SCM.WMS7.Service.Common.EFEx
 
             foreach (var child in conditionGroup.Childrens)
             {
-                sb.Append(" AND ( ");
+                sb.Append(sb.Length > 0 ? " AND ( " : " ( ");
                 foreach (var group in child.Groups)
                 {
                     sb.Append(" ( ");
