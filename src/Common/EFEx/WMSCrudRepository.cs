@@ -133,7 +133,7 @@ namespace SCM.WMS7.Service.Common.EFEx
                 var builder = new StringBuilder();
                 var OrGrp = new Dictionary<string, string>();
                 var Specparms = new List<object>();
-                var paramindex = 0;
+                var paramindex = searchParams.Count(w => w.Item2 != null);
                 foreach (var item in search.QueryModel.Items)
                 {
                     var needaddor = false;
@@ -433,12 +433,12 @@ namespace SCM.WMS7.Service.Common.EFEx
             catch (Exception ex)
             {
                 LogEx.LogError(ex);
+                throw;
             }
             finally
             {
                 Reset();
             }
-            return new List<T>();
         }
 
         public (string, dynamic) SqlFormat(string sql, params object[] objs)
