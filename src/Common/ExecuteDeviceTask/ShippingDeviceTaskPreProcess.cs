@@ -33,11 +33,12 @@ namespace SCM.WMS7.Service.Common.ExecuteDeviceTask
         private readonly string[] types = { DeviceInteractiveTask.DeviceInteractiveTaskBase.Operator.Pick, DeviceInteractiveTask.DeviceInteractiveTaskBase.Operator.Carry };
 
         /// <summary>
-        /// Loads the data first because the checks read pickDetails. Any failed check throws a
+        /// Checks the task exists, then loads the data before the other checks because they read pickDetails. Any failed check throws a
         /// BusinessException and stops the device task.
         /// </summary>
         public void Exceute()
         {
+            CheckTaskExist();
             SetRelatedData();
             Validation();
         }
@@ -64,11 +65,11 @@ namespace SCM.WMS7.Service.Common.ExecuteDeviceTask
 
         private void CheckTaskExist()
         {
-            // SetRelatedData already dereferences Task, so by this point Task is not null.
+            // Runs before SetRelatedData, which dereferences Task.
             if (taskControlService.Task == null)
                 throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(
                     Quantum.FrameWorkCore.WebUI.C.R("设备任务编号[{0}]的任务不存在"),
-                    taskControlService.Task.DEVICE_INTERACTIVE_TASK_ID));
+                    string.Empty));
         }
 
         private void CheckTaskModule()
