@@ -215,7 +215,8 @@ namespace SCM.WMS7.Service.Common
                 {
                     lotDicItem.Add(_firstReceiptDateProp.Name, _firstReceiptDateProp.GetValue(obj));
                 }
-                var uniqueKey = GenerateUniqueKey(lotDicItem);
+                // Receipt dates group by day, as GenerateLot matches a saved lot by day.
+                var uniqueKey = GenerateUniqueKey(lotDicItem.ToDictionary(n => n.Key, n => n.Value != null && (n.Key == "RECEIPT_DATE" || n.Key == "FIRST_RECEIPT_DATE") ? Convert.ToDateTime(n.Value).Date : n.Value));
                 if (!lotItems.ContainsKey(uniqueKey))
                 {
                     lotItems.Add(uniqueKey, lotDicItem);
