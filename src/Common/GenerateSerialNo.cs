@@ -69,9 +69,9 @@ namespace SCM.WMS7.Service.Common
                 var number = 0;
                 if (!string.IsNullOrEmpty(str))
                 {
-                    // Reads the last three characters as the current number. Text that is not
+                    // Reads the last numberLength characters as the current number. Text that is not
                     // numeric makes Generate return null.
-                    if (!int.TryParse(str.Substring(str.Length - 3, 3), out number))
+                    if (!int.TryParse(str.Substring(str.Length - numberLength, numberLength), out number))
                     {
                         return null;
                     }
@@ -85,6 +85,10 @@ namespace SCM.WMS7.Service.Common
             }
             // Following calls increment in memory without calling the function again, e.g. seed
             // "X005" with id "A" and separator "-" gives "A-006", then "A-007".
+            if (maxSerialNo >= maxNumber)
+            {
+                return null;
+            }
             maxSerialNo++;
             return id + separator + maxSerialNo.ToString().PadLeft(numberLength, '0');
         }
