@@ -197,6 +197,7 @@ namespace SCM.WMS7.Service.Common
         {
             int index = 0;
             T itemConvertValue = default(T);
+            positionItemIsFirst = false;
             if (skipSetting.Position != null)
             {
                 var matchData = data.AsQueryable().Where(skipSetting.Position);
