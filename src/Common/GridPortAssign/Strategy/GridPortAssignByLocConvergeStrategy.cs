@@ -71,7 +71,7 @@ namespace SCM.WMS7.Service.Common.GridPortAssign.Strategy
             }
             else if (this.Rule.ASSIGN_DIMENSION == GridPortAssignDimension.Customer.OrdinalCode())
             {
-                List<String> ids = data.Select(n => n.CustomerId).ToList();
+                List<String> ids = data.Select(n => n.CustomerId).Distinct().ToList();
                 querySearch.Items.Add(new ConditionItem()
                 {
                     Field = "CUSTOMER_ID",
@@ -242,8 +242,8 @@ namespace SCM.WMS7.Service.Common.GridPortAssign.Strategy
             {
                 List<String> ids =assiginLocConverges.GroupBy(n => n.CUSTOMER_ID).Select(n=>n.Key).ToList();
                 IEnumerable<String> searchIds = search.Items.First(n => n.Field == "CUSTOMER_ID").Value as IEnumerable<String>;
-                // Comparing counts assumes the searched ids are distinct; repeated ids in the data
-                // can trigger the error even when every id has a staging location.
+                // Comparing counts assumes the searched ids are distinct; the wave query builds
+                // them without repeats.
                 if (searchIds.Count() > ids.Count)
                 {
                     var notExistIds = searchIds.Except(ids);
