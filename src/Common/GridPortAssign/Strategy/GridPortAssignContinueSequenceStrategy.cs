@@ -128,16 +128,16 @@ namespace SCM.WMS7.Service.Common.GridPortAssign.Strategy
                         int ind = 0;
                         // Hands out one unit at a time round-robin across ports until each reaches
                         // its capacity, so 5 units on ports with capacity 3 and 2 end as 3 and 2.
-                        // The loop stops when no port in the remaining range has room.
+                        // The loop stops when no port has room.
                         while (true)
                         {
                             if (ind == assignDatasList.Count()) 
                             {
                                 ind = 0;
                             }
-                            // The search scans only from the current position to the end; the wrap
-                            // to zero happens on the next pass.
-                            var first= assignDatasList.GetRange(ind, assignDatasList.Count()-ind).Where(n => n.AssignNum < n.AVAILABLE_NUM).FirstOrDefault();
+                            // The search scans from the current position to the end, then wraps to
+                            // the start of the list.
+                            var first= assignDatasList.GetRange(ind, assignDatasList.Count()-ind).Concat(assignDatasList.GetRange(0, ind)).Where(n => n.AssignNum < n.AVAILABLE_NUM).FirstOrDefault();
                             if (first == null) 
                             {
                                 break;
@@ -147,17 +147,19 @@ namespace SCM.WMS7.Service.Common.GridPortAssign.Strategy
                             ind = ind + 1;
                         }
                         int startIndex=0;
+                        int end = 0;
+                        int row = 0;
                         foreach (var getGridPort in assignDatasList)
                         {
-                            int end = startIndex + getGridPort.AssignNum;
-                            // Rows are filled in list order, one row per unit, so this assumes
-                            // every row's REQ_QTY is 1; otherwise the row count and the unit total
-                            // disagree and the index can run past the list.
-                            for (int i = startIndex; i < end; i++)
+                            end += getGridPort.AssignNum;
+                            // Rows are filled in list order; each row takes as many units as its
+                            // REQ_QTY.
+                            while (startIndex < end)
                             {
-                                d.Value[i].GridPortId = getGridPort.GRID_PORT_ID;
+                                d.Value[row].GridPortId = getGridPort.GRID_PORT_ID;
+                                startIndex += d.Value[row].REQ_QTY;
+                                row++;
                             }
-                            startIndex += getGridPort.AssignNum;
                         }
                     }
                     // Throws if the dimension group produced no sequences; otherwise the last port
