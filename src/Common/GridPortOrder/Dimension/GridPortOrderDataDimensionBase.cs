@@ -15,7 +15,7 @@ namespace SCM.WMS7.Service.Common.GridPortOrder.Dimension
     {
 
         /// <summary>
-        /// Null until GroupData is first read.
+        /// Null until GroupData is first read, and again after each Init.
         /// </summary>
         private List<wave_pick_task_customer_split> groupData;
         private IWmsWorkContext wmsWorkContext;
@@ -47,6 +47,7 @@ namespace SCM.WMS7.Service.Common.GridPortOrder.Dimension
         public void Init(wave_pick_task_customer_split gridPortOrderData)
         {
             this.gridPortOrderData = gridPortOrderData;
+            this.groupData = null;
         }
 
         List<wave_pick_task_customer_split> GetGroupData() {
