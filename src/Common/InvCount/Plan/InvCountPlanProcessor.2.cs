@@ -24,7 +24,7 @@ namespace SCM.WMS7.Service.Common.InvCount.Plan
     /// Runs one scheduled count plan. It validates the plan, then either expires it or, when the
     /// period is due, replaces its count with a new filtered one.
     /// </summary>
-    public class InvCountPlanProcessor
+    public partial class InvCountPlanProcessor
     {
         private IWmsWorkContext unity;
         private CrudRepositoryBase repo;
