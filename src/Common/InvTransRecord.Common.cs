@@ -21,6 +21,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using SCM.WMS7.Service.Common.EFEx;
 using Dapper;
 using Microsoft.EntityFrameworkCore;
@@ -489,21 +490,28 @@ namespace SCM.WMS7.Service.Common
                     CommonMethod.MapData<T, SP_INVENTORY_EXECUTE>(model, new SP_INVENTORY_EXECUTE(), null, "", false,
                         false, true);
                     sql = DBSql.GetUpdateInventorySql();
+                    var paramValues = new Dictionary<string, string>();
                     foreach (var p in modelOP.GetType().GetProperties())
                     {
                         if (p.PropertyType == typeof(string))
                         {
                             var val = p.GetValue(modelOP, null);
                             var tempval = val == null ? "''" : "'" + val.ToString().Replace("\\", "\\\\").Replace("'", "''") + "'";
-                            sql = sql.Replace($"@{p.Name}", tempval);
+                            paramValues[p.Name] = tempval;
                         }
 
                         if (p.PropertyType == typeof(decimal) || p.PropertyType == typeof(decimal?))
                         {
                             var val = p.GetValue(modelOP, null);
                             var tempval = val == null ? 0 : (decimal)val;
-                            sql = sql.Replace($"@{p.Name}", tempval.ToString());
+                            paramValues[p.Name] = tempval.ToString();
                         }
+                    }
+
+                    if (paramValues.Count > 0)
+                    {
+                        var pattern = "@(" + string.Join("|", paramValues.Keys.OrderByDescending(k => k.Length).Select(k => Regex.Escape(k))) + ")";
+                        sql = Regex.Replace(sql, pattern, m => paramValues.TryGetValue(m.Groups[1].Value, out var v) ? v : m.Value);
                     }
 
                     LogEx.LogInfo("ExecuteSpInventorySql:" + sql);
