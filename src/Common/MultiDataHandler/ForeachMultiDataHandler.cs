@@ -35,7 +35,9 @@ namespace SCM.WMS7.Service.Common.MultiDataHandler
         {
 
             var syncResult = new List<SyncResult>();
-            foreach (var item in data)
+            var list = data as List<T> ?? new List<T>(data);
+            initContent?.Invoke(list);
+            foreach (var item in list)
             {
                 // The transaction is disposed at the end of each iteration, whether it committed
                 // or rolled back.
