@@ -34,6 +34,10 @@ namespace SCM.WMS7.Service.Common.MultiDataHandler
         {
             if (data == null || data.Count() < MulitThreadCount)
             {
+                if (data != null)
+                {
+                    initContent?.Invoke(data.ToList());
+                }
                 return OtherHandler.Handler<T>(data, action);
             }
 
@@ -46,6 +50,7 @@ namespace SCM.WMS7.Service.Common.MultiDataHandler
             {
                 var taskCotent = new TaskContextWithWh(_unity);
                 var batchData = processor.GetProcessData();
+                initContent?.Invoke(batchData);
                 var task = new ScopedTask(state =>
                 {
                     taskCotent.SetTaskContext();
