@@ -53,7 +53,7 @@ namespace SCM.WMS7.Service.Common
 					DefaultDatas = new Dictionary<Type, IList>();
 				}
 
-				DefaultDatas.Add(fieldInfo.Table, ogReportIDS.Select(n => new load_order() { LOAD_ID = n }).ToList());
+				DefaultDatas.Add(fieldInfo.Table, ogReportIDS.Select(n => new og_report() { OUTGOING_ID = n }).ToList());
 				return;
 			}
 
