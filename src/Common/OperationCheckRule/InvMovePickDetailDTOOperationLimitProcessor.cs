@@ -120,8 +120,8 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
                 var lots = this.GetFilterIds<LotAttributeQueryDTO>(datas, tableName, conditions, true, "LOT");
                 if (!StringHelper.IsEmpty(lots))
                 {
-                    // Failing lots are mapped back to pick GUIDs through the cached pick details.
-                    ids = this._invMoveRelatedData.GetAllPickDetails().Where(x => lots.Contains(x.LOT)).Select(x => x.GUID).Distinct().ToList();
+                    // Failing lots are mapped back to pick GUIDs through the lots held on each line.
+                    ids = datas.Where(x => x.LOT_ATTRIBUTE != null && x.LOT_ATTRIBUTE.Any(l => lots.Contains(l.LOT))).Select(x => x.GUID).Distinct().ToList();
                 }
             }
             return ids;
