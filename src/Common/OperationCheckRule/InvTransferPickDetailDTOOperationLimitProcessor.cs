@@ -110,15 +110,14 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
                   conditions,
                   true,
                   "LOT");
-                // Lot matches are looked up in the transfer cache's pick lines; with no failing
+                // Lot matches are looked up in each pick line's lot attributes; with no failing
                 // lots the result stays empty.
                 if (!lots.IsEmpty())
                 {
                     // Unlike the transfer rule, lot conditions apply here to every operation, with
                     // no operation filter.
                     result =
-                    this._invTransferRelatedData.GetAllPicks()
-                        .Where(x => lots.Contains(x.LOT))
+                    datas.Where(x => x.LOT_ATTRIBUTE != null && x.LOT_ATTRIBUTE.Any(l => lots.Contains(l.LOT)))
                         .Select(x => x.GUID).Distinct().ToList();
                 }
             }
