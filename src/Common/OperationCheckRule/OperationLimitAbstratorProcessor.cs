@@ -232,11 +232,12 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
             order = opertaionLimitInfo.Order;
 
             // The cached rule lists are cleared so that a reused instance reloads them for the new
-            // owners. The role and user caches are not cleared here, so they keep the lists from
-            // the first load.
+            // owners.
             rules = null;
             ruleDetails = null;
             ruleFilterDetails = null;
+            ruleRoleDetails = null;
+            ruleUserDetails = null;
 
         }
 
