@@ -82,7 +82,7 @@ namespace SCM.WMS7.Service.Common.OperationCheckRule
             }
             else if (tableName == "SHIPPING_DETAIL_HISTORY")
             {
-                result = GetFilterIds<ShippingPickDetailQueryDTO>(datas, tableName, conditions, checkList: true);
+                result = GetFilterIds<ShippingDetailHistoryQueryDTO>(datas, tableName, conditions, checkList: true);
             }
             return result;
         }
