@@ -52,7 +52,7 @@ namespace SCM.WMS7.Service.Common.Period.Calendar
         public DateRange GetPreviousDateRange()
         {
             DateTime today = DateTime.Today;
-            DateTime start = today.AddDays(-6 - (int)today.DayOfWeek);
+            DateTime start = today.AddDays(-7 - ((int)today.DayOfWeek + 6) % 7);
             DateTime end = start.AddDays(7).AddMilliseconds(-1);
 
             return new DateRange
