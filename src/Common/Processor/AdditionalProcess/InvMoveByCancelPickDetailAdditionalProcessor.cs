@@ -89,9 +89,9 @@ namespace SCM.WMS7.Service.Common.Processor.AdditionalProcess
                 relatedData.Register(group.Key);
                 var invMoveData = group.ToList().ToDictionary(n => n.Key, n => n.Value);
                 var generateResult = invMoveService.GenerateByPicks(GenerateMove("CancelPicked", "PickAbnormal"), invMoveData, toLoc);
-                // The inventory list is built from every entry in moveData, across all orders, not
-                // only this group's picks, and it is set again on each pass.
-                invMoveService.SetInvMoveInvs(moveData.Select(n => n.Key.ToInv(n.Value)).ToList());
+                // The inventory list is built from this group's picks only, and it is set again on
+                // each pass.
+                invMoveService.SetInvMoveInvs(invMoveData.Select(n => n.Key.ToInv(n.Value)).ToList());
                 invMoveService.CreateAndOneClickConfirm(generateResult.Item1, generateResult.Item2);
             }
         }
