@@ -118,6 +118,23 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task I1_two_receipts_of_one_workbench_are_created_in_one_call_each_with_its_line_and_the_workbench()
+        {
+            var goods = NewGoodsOfTwo();
+            var workbench = Key("WB");
+            Exec("INSERT INTO equipment_management (EQUIPMENT_ID, EQUIPMENT_CODE, EQUIPMENT_TYPE, EQUIPMENT_STATE) VALUES (@e, @e, '100', '10')", new { e = workbench });
+
+            var created = (JArray)await Post(host.Client, "ReceiptAppService/CreateReceiptAsPossible", new
+            {
+                editDTOs = new[] { goods.Sku, goods.Sku2 }.Select(sku => new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual", WORKBENCH = workbench, ReceiptDetailList = new[] { new { SKU_ID = sku, EXPECTED_QTY = 4m, UOM_ID = "EA" } } })
+            });
+            Assert.All(created, r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal(new[] { (workbench, goods.Sku, 4m), (workbench, goods.Sku2, 4m) },
+                Rows("SELECT r.WORKBENCH, d.SKU_ID, d.EXPECTED_QTY FROM receipt r JOIN receipt_detail d ON d.RECEIPT_ID = r.RECEIPT_ID WHERE r.OWNER_ID = @o ORDER BY d.SKU_ID", new { o = goods.Owner })
+                    .Select(r => ((string)r["WORKBENCH"], (string)r["SKU_ID"], Dec(r["EXPECTED_QTY"]))));
+        }
+
+        [Fact]
         public async Task I2_a_location_is_booked_for_a_receipt_and_held()
         {
             var goods = NewGoodsOfTwo();
@@ -610,6 +627,27 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.True((string)result["IS_OK"] == "Y", (string)result["ERROR_MSG"]);
             var packed = Rows("SELECT SHIPPING_ORDER_ID, SUM(SCONTAINER_QTY) AS QTY FROM shipping_container_detail WHERE SHIPPING_CONTAINER_ID = @container GROUP BY SHIPPING_ORDER_ID ORDER BY SUM(SCONTAINER_QTY)", new { container });
             Assert.Equal(orders, packed.Select(p => ((string)p["SHIPPING_ORDER_ID"], Dec(p["QTY"]))));
+        }
+
+        [Fact]
+        public async Task I10_an_order_line_wanting_more_than_the_received_pallets_hold_is_given_all_they_hold()
+        {
+            // The receipt's first line received on its two pallets of 2, and an open order of 5 of the same SKU.
+            var goods = NewGoodsOfTwo();
+            await SalesOrderFlow(host.Client, goods);
+            var receiptId = await ReceiveOnPallets(host.Client, goods);
+            var orderId = Key("SO");
+            await Post(host.Client, "ShippingOrderService/CreateOrder", new { SHIPPING_ORDER_ID = orderId, OWNER_ID = goods.Owner, ORDER_TYPE_SC = "SO", ShippingOrderDetailList = new[] { new { SKU_ID = goods.Sku, ORDER_QTY = 5m } } });
+
+            var result = Assert.Single((JArray)await Post(host.Client, "SCM.WMS7.Service.InboundInfoService/DistributeOnly", new
+            {
+                id = receiptId, lineId = 1,
+                details = new[] { new { SHIPPING_ORDER_ID = orderId, LINE_ID = 1, OWNER_ID = goods.Owner, SKU_ID = goods.Sku, DISTRIBUTE_QTY = 5 } }
+            }));
+
+            Assert.True((string)result["IS_OK"] == "Y", (string)result["ERROR_MSG"]);
+            Assert.Equal(4m, Rows("SELECT ALLOCATED_QTY FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @orderId", new { orderId }).Sum(p => Dec(p["ALLOCATED_QTY"])));
+            Assert.Equal(4m, Dec(Scalar("SELECT TOTAL_ALLOCATED_QTY FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId })));
         }
 
         [Fact]

@@ -193,6 +193,23 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O3_a_cancel_of_pre_allocation_without_line_ids_gives_back_both_lines_of_the_order()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            await data.Exec("INSERT INTO preallocate_rule (PREALLOCATE_RULE_ID, IS_ACTIVE, PREALLOCATE_LEVEL_SC) VALUES (@o, 'Y', 'BySku');" +
+                            "INSERT INTO preallocate_rule_detail (PREALLOCATE_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, PACKAGE_LEVEL_SC) VALUES (@o, 1, 1, '1');" +
+                            "UPDATE sku_rule SET PREALLOCATE_RULE_ID = @o WHERE OWNER_ID = @o;", ("@o", data.Owner));
+            InboundData.NumberRule("SHIPPING_PREALLOCATE_DETAIL", "PA");
+            var orderId = await data.CreateOrder(2, 3);
+            Assert.Contains((JArray)await data.Post("PreAllocationAppService/AutoProAllocateAsPossible", new { shippingOrderId = orderId }), r => (string)r["IS_OK"] == "Y");
+
+            Assert.Contains((JArray)await data.Post("PreAllocationAppService/CancelAllocateAsPossible", new { shippingOrderId = orderId }), r => (string)r["IS_OK"] == "Y");
+            Assert.Equal(0m, Convert.ToDecimal(InboundData.Scalar("SELECT COUNT(*) FROM shipping_preallocate_detail WHERE SHIPPING_ORDER_ID = @orderId", new { orderId })));
+            Assert.Equal((0m, 0m, 0m), (data.Line(orderId, 1, "PREALLOCATED_QTY"), data.Line(orderId, 2, "PREALLOCATED_QTY"), data.Order(orderId, "TOTAL_PREALLOCATED_QTY")));
+        }
+
+        [Fact]
         public async Task O11_a_packing_list_is_saved_with_its_cartons_and_their_lines()
         {
             var data = await OutboundData.Create(host);
@@ -504,6 +521,22 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(0m, data.Order(orderId, "TOTAL_STOCKUP_QTY"));
             Assert.Equal(0L, InboundData.Scalar("SELECT COUNT(*) FROM shipping_stockup_detail WHERE WAVE_ID = @waveId", new { waveId }));
             Assert.Equal(10, data.Step(orderId, 80));
+        }
+
+        [Fact]
+        public async Task O5_a_waves_order_whose_first_sku_code_holds_a_quote_is_stocked_up_by_the_wave_on_both_lines()
+        {
+            var data = await OutboundData.Create(host, "S'");
+            await data.StockupFlow();
+            await data.Stock(10);
+            var template = await data.WaveTemplate("ORDER");
+            var orderId = await data.CreateOrder(4, 3);
+            await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { orderId } });
+            var waveId = (string)InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId });
+
+            await data.Post("WaveAppService/WaveStockup", new { waveId });
+            Assert.Equal((4m, 3m), (data.Line(orderId, 1, "STOCKUP_QTY"), data.Line(orderId, 2, "STOCKUP_QTY")));
+            Assert.Equal(4m, StockData.Dec(InboundData.Scalar("SELECT SUM(STOCKUP_QTY) FROM shipping_stockup_detail WHERE WAVE_ID = @waveId AND SKU_ID = @sku", new { waveId, sku = data.Sku })));
         }
 
         [Theory]
@@ -893,6 +926,22 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(0m, data.Order(orderId, "TOTAL_SHIPPED_QTY"));
             Assert.Equal(2m, StockData.Dec(data.StockLine(toLoc)["PICKED_QTY"]));
             Assert.Equal(3m, StockData.Dec(data.StockLine2(toLoc)["PICKED_QTY"]));
+        }
+
+        [Fact]
+        public async Task O14_equipment_details_of_two_orders_are_saved_each_on_its_order_and_answered_with_one_result_an_order()
+        {
+            var data = await OutboundData.Create(host);
+            var (first, second, unknown) = (await data.CreateOrder(1), await data.CreateOrder(2), "SO" + data.Run);
+
+            var results = (JArray)await data.Post("ShippingAppService/BatchSaveShippingEquipmentDetails", new
+            {
+                shippingEquipmentDetails = new[] { (first, "EQ1"), (second, "EQ2"), (unknown, "EQ3") }.Select(e => new { SHIPPING_ORDER_ID = e.Item1, EQUIPMENT_NO = e.Item2 + data.Run, DRIVER_NAME = "driver" })
+            });
+            Assert.Equal(new[] { first + "|Y", second + "|Y", unknown + "|N" }, results.Select(r => (string)r["DATA_ID"] + "|" + (string)r["IS_OK"]));
+            Assert.Equal(new[] { first + "|EQ1" + data.Run + "|1", second + "|EQ2" + data.Run + "|1" },
+                InboundData.Rows("SELECT SHIPPING_ORDER_ID, EQUIPMENT_NO, LINE_ID FROM shipping_equipment_detail WHERE SHIPPING_ORDER_ID IN (@first, @second, @unknown) ORDER BY EQUIPMENT_NO", new { first, second, unknown })
+                    .Select(r => r["SHIPPING_ORDER_ID"] + "|" + r["EQUIPMENT_NO"] + "|" + StockData.Dec(r["LINE_ID"]).ToString("0")));
         }
 
         [Fact]

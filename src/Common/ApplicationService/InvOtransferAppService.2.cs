@@ -108,17 +108,22 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     UnitOfWorkWrap.ResetDetachedCommitted();
                 }
 
-                // The "Y" result is added before the header update. If UpdateOtranfer fails, only
-                // a log entry records it, and the "Y" stays in the result.
+                // The "Y" result is added before the header update. If UpdateOtranfer fails, it
+                // is turned into an "N" result for the order.
                 if (batchResult.TotalQty > 0)
                 {
-                    global.Add(new SyncResult
+                    var orderResult = new SyncResult
                     {
                         IS_OK = "Y",
                         DATA_ID = otransferId
-                    });
+                    };
+                    global.Add(orderResult);
                     if (!UpdateOtranfer(otransferId, batchResult.TotalQty, processor))
+                    {
+                        orderResult.IS_OK = "N";
+                        orderResult.ERROR_MSG = "更新主单[" + otransferId + "]失败";
                         return global;
+                    }
                 }
             }
 
@@ -186,6 +191,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     try
                     {
                         decimal batchQty;
+                        var processData = searcher.GetProcessData();
                         // Before each chunk, checks that no other operation holds the order's
                         // atomic cache entry (one retry). The scope closes before the chunk runs.
                         using (var atomicCacheManager = QuantumAtomicCacheManagerProxy.GetQuantumAtomicCacheManager<InvOperationDesc>(
@@ -200,7 +206,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
                         // Blocks commits while the chunk runs, so only the Commit below writes it.
                         UnitOfWorkWrap.ProhibitCommit();
-                        batchQty = batchProcessFunc.Invoke(searcher.GetProcessData());
+                        batchQty = batchProcessFunc.Invoke(processData);
                         this.Commit(operationDescri);
                         totalQty += batchQty;
                         // Checked after every committed chunk against the order lock's lifetime.

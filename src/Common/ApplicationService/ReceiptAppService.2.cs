@@ -234,6 +234,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 }
                 catch (Exception ex)
                 {
+                    UnitOfWorkWrap.Reset();
                     result.Add(new SyncResult
                     {
                         IS_OK = YORN.N.ToString(),
@@ -1218,15 +1219,17 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 {
                     // The header is updated only when some quantity was processed. With a zero
                     // total, no Y entry is added and the order is left as it was.
-                    result.Add(new SyncResult
+                    var orderResult = new SyncResult
                     {
                         IS_OK = YORN.Y.ToString(),
                         DATA_ID = receiptId,
-                    });
-                    // If the header update fails, UpdateReceipt only logs it. The Y entry above
-                    // stays in the result, and both paths return the same list.
+                    };
+                    result.Add(orderResult);
+                    // If the header update fails, the Y entry above is turned into an N entry.
                     if (!UpdateReceipt(receiptId, processRes.TotalQty, processor))
                     {
+                        orderResult.IS_OK = YORN.N.ToString();
+                        orderResult.ERROR_MSG = "更新主单[" + receiptId + "]失败";
                         return result;
                     }
                 }
@@ -1291,6 +1294,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 {
                     try
                     {
+                        var processData = batchTool.GetProcessData();
                         using (var lockManager = FunctionStatusProxyService.QuantumAtomicCacheManagerProxy.GetQuantumAtomicCacheManager<ReceiptOperationDesc>("ReceiptManualProcessingDescr", receiptId))
                         {
                             lockManager.SetWhId(CommonMethod.GetWhGid(unity));
@@ -1301,7 +1305,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                             lockManager.MakesureNoUsing(FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);//在循环中,引用计数增加
                         }
                         UnitOfWorkWrap.ProhibitCommit();
-                        var total = batchProcessFunc(batchTool.GetProcessData());//业务分组处理                
+                        var total = batchProcessFunc(processData);//业务分组处理                
                         AppServiceCommon.Commit(this, checkConcurrencyMsg);
                         totalQty += total;
                         // The time limit is checked only after a batch commits. Once the elapsed
