@@ -228,7 +228,7 @@ namespace SCM.WMS7.Service.Common.Processor
                     // The inner loop stops when the records run out or this line is filled. The
                     // outer break stops handing out once every record is assigned.
                     if (allocatedCursor == pickDetails.Count) break;
-                    else if (remainNoAllocateQty <= thisAllocateQty) break;
+                    else if (linkDetail != lastSummaryOrderDetail && remainNoAllocateQty <= thisAllocateQty) break;
                 }
 
                 if (allocatedCursor == pickDetails.Count) break;
