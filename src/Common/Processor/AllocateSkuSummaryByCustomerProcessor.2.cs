@@ -181,6 +181,12 @@ namespace SCM.WMS7.Service.Common.Processor
                     remainNoAllocateQty = (linkDetail.ORDER_QTY - linkDetail.ALLOCATED_QTY
                         - linkDetail.PICKED_QTY - linkDetail.SHIPPED_QTY).GetValueOrDefault();
 
+                    // A non-last line with nothing left to fill takes no record.
+                    if (linkDetail != lastSummaryOrderDetail && remainNoAllocateQty <= 0)
+                    {
+                        break;
+                    }
+
                     decimal thisAllocateQty = 0;
                     // The last line takes every remaining record whole and is never capped, so any
                     // surplus from the pooled allocation ends up on it.

@@ -267,6 +267,12 @@ namespace SCM.WMS7.Service.Common.Processor
                     var qty_last = (subOrderDetail.ORDER_QTY - subOrderDetail.ALLOCATED_QTY
                         - subOrderDetail.PICKED_QTY - subOrderDetail.SHIPPED_QTY) ?? 0;
 
+                    // A non-last line with nothing left to fill takes no pick.
+                    if (subOrderDetail != lastOrderDetail && qty_last <= 0)
+                    {
+                        break;
+                    }
+
                     // The last line takes every pick whole, so whatever the earlier lines could
                     // not absorb ends up on it.
                     if (subOrderDetail == lastOrderDetail)
