@@ -289,7 +289,7 @@ namespace SCM.WMS7.Service.Common.Processor
 
             if (this.CacheRuleInfo.GetAllocateRule(allocateRuleId) == null)
             {
-                throw new BusinessException(string.Format(C.R("{0}[{1}]不存在或已删除"), C.R("ALLOCATE_RULE_ID")));
+                throw new BusinessException(string.Format(C.R("{0}[{1}]不存在或已删除"), C.R("ALLOCATE_RULE_ID"), allocateRuleId));
             }
         }
 
@@ -300,7 +300,7 @@ namespace SCM.WMS7.Service.Common.Processor
 
             if (this.CacheRuleInfo.GetRatationRule(rotationRuleId) == null)
             {
-                throw new BusinessException(string.Format(C.R("{0}[{1}]不存在或已删除"), C.R("ROTATION_RULE_ID")));
+                throw new BusinessException(string.Format(C.R("{0}[{1}]不存在或已删除"), C.R("ROTATION_RULE_ID"), rotationRuleId));
             }
         }
 
@@ -757,7 +757,7 @@ namespace SCM.WMS7.Service.Common.Processor
                             //1. 按层级分配
                             if (ruleDetailSql.Key.PACKAGE_LEVEL_SC != "1")
                             {
-                                var pk = CommonMethod.GetDecValue(pack_deatil.PACK_QTY);
+                                var pk = pack_deatil != null ? CommonMethod.GetDecValue(pack_deatil.PACK_QTY) : 0m;
                                 if ((pack_deatil != null) && pk > 0)
                                 {
                                     var a = Math.Floor(availableQty / pk);
@@ -863,6 +863,8 @@ namespace SCM.WMS7.Service.Common.Processor
                                     }
                                     catch
                                     {
+                                        avaiable_qty_ = CommonMethod.GetDecPlus(avaiable_qty_, shippingPickDetail.ALLOCATED_QTY);
+                                        totalAllocatedQty = CommonMethod.GetDecReduce(totalAllocatedQty, shippingPickDetail.ALLOCATED_QTY);
                                         continue;
                                     }
 
@@ -1008,7 +1010,7 @@ namespace SCM.WMS7.Service.Common.Processor
                 if (_detail.ORDER_STATUS_SC == OrderStatus.Allocated)
                 {
                     CommonMethod.CheckAllocateControl(_detail.ALLOCATE_CONTROL, _detail.ALLOCATED_QTY.GetValueOrDefault(), _detail.ORDER_QTY.GetValueOrDefault());
-                    _detail.ORDER_QTY = _detail.ALLOCATED_QTY;
+                    _detail.ORDER_QTY = CommonMethod.GetDecPlus(_detail.ALLOCATED_QTY, _detail.PICKED_QTY, _detail.SHIPPED_QTY);
                 }
 
                 CommonMethod.ConvertNULL(_detail, true);
@@ -1257,7 +1259,7 @@ namespace SCM.WMS7.Service.Common.Processor
                         aiql,
                         "shipping_order",
                         new Dictionary<string, object>() { { "TOTAL_ORDER_QTY", orderQty } },
-                        new Dictionary<string, object>() { { "SHIPPING_ORDER_ID", shippingorderid }, { "TOTAL_ALLOCATED_QTY", Order.TOTAL_ALLOCATED_QTY }, { "TOTAL_PICKED_QTY", Order.TOTAL_PICKED_QTY } });
+                        Order == null ? new Dictionary<string, object>() { { "SHIPPING_ORDER_ID", shippingorderid } } : new Dictionary<string, object>() { { "SHIPPING_ORDER_ID", shippingorderid }, { "TOTAL_ALLOCATED_QTY", Order.TOTAL_ALLOCATED_QTY }, { "TOTAL_PICKED_QTY", Order.TOTAL_PICKED_QTY } });
             }
 
         }
