@@ -241,16 +241,16 @@ namespace SCM.WMS7.Service.Common.Processor.BillingPriceMethodGroup
             }
             else if (Utility.IsDateTime(prop.PropertyType))
             {
-                // A null date or decimal key throws here through .Value.
+                // A null date or decimal key becomes a null group key, as with string fields.
                 if (prop.PropertyType.IsGenericType)
-                    return list.GroupBy(del.GetExpression<DateTime?>().Compile()).Select(n => new GroupingWrapper<string, T>(n.Key.Value.ToString(timeFormat), n.ToList()));
+                    return list.GroupBy(del.GetExpression<DateTime?>().Compile()).Select(n => new GroupingWrapper<string, T>(n.Key?.ToString(timeFormat), n.ToList()));
                 else
                     return list.GroupBy(del.GetExpression<DateTime>().Compile()).Select(n => new GroupingWrapper<string, T>(n.Key.ToString(timeFormat), n.ToList()));
             }
             else if (Utility.IsDecimal(prop.PropertyType))
             {
                 if (prop.PropertyType.IsGenericType)
-                    return list.GroupBy(del.GetExpression<decimal?>().Compile()).Select(n => new GroupingWrapper<string, T>(n.Key.Value.ToString(SystemTypeSetting.DecimalMaxStringFormat), n.ToList()));
+                    return list.GroupBy(del.GetExpression<decimal?>().Compile()).Select(n => new GroupingWrapper<string, T>(n.Key?.ToString(SystemTypeSetting.DecimalMaxStringFormat), n.ToList()));
                 else
                     return list.GroupBy(del.GetExpression<decimal>().Compile()).Select(n => new GroupingWrapper<string, T>(n.Key.ToString(SystemTypeSetting.DecimalMaxStringFormat), n.ToList()));
             }
