@@ -104,9 +104,9 @@ namespace SCM.WMS7.Service.Common.Processor.BillingStatement
         /// <param name="needWorkUnit"></param>
         public void SetData(billing_rec_statement order, bool needWorkUnit = false)
         {
-            // The needWorkUnit argument is not stored here, so Save runs without a transaction
-            // unless _needWorkUnit is set elsewhere.
+            // The needWorkUnit argument is stored so Save knows whether to run in a transaction.
             _order = order;
+            _needWorkUnit = needWorkUnit;
         }
 
         /// <summary>
