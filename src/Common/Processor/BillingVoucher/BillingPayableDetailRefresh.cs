@@ -66,8 +66,11 @@ namespace SCM.WMS7.Service.Common.Processor.BillingVoucher
             this.Detail.TAX_CHARGE = billingChargeLine.TAX_CHARGE;
             this.Detail.LOW_CHARGE = this.VContractRate.LOW_CHARGE.GetValueOrDefault();
             this.Detail.AutoFillModelData(WorkContext, true, true);
-            // Only this line is updated; the order totals are left as they were.
+            // This line is updated and the order totals are recomputed from its lines.
             _repo.Update(this.Detail);//修改
+            this.Order.TOTAL_CONTRACT_CHARGE = this.DetailAll.Where(w => w.LINE_ID != this.Detail.LINE_ID).Sum(s => s.CONTRACT_CHARGE) + this.Detail.CONTRACT_CHARGE;
+            this.Order.TOTAL_RPAYABLE_CHARGE = this.DetailAll.Where(w => w.LINE_ID != this.Detail.LINE_ID).Sum(s => s.PAYABLE_CHARGE) + this.Detail.PAYABLE_CHARGE;
+            _repo.Update(this.Order);
 
             this.Commit();//提交
         }

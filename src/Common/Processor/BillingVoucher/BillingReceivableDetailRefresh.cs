@@ -70,6 +70,9 @@ namespace SCM.WMS7.Service.Common.Processor.BillingVoucher
             // Refreshes the audit fields before the line is saved.
             Detail.AutoFillModelData(_unity, true);
             _repo.Update(Detail);
+            Order.TOTAL_CONTRACT_CHARGE = DetailAll.Where(w => w.LINE_ID != Detail.LINE_ID).Sum(s => s.CONTRACT_CHARGE) + Detail.CONTRACT_CHARGE;
+            Order.TOTAL_RECEIVABLE_CHARGE = DetailAll.Where(w => w.LINE_ID != Detail.LINE_ID).Sum(s => s.RECEIVABLE_CHARGE) + Detail.RECEIVABLE_CHARGE;
+            _repo.Update(Order);
 
             Commit();
         }
