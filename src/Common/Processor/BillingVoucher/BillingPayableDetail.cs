@@ -209,11 +209,13 @@ namespace SCM.WMS7.Service.Common.Processor.BillingVoucher
         public void Init(billing_payable_detail detail)
         {
             // Switching to another detail drops the cached order, contract rate and rate detail,
-            // since each depends on the detail. The line lists stay cached.
+            // since each depends on the detail. The line lists are cleared as well.
             _detail = detail;
             _order = null;
             _vContactRate = null;
             _rateDetail = null;
+            _detailAll = null;
+            _detailAllFilter = null;
         }
 
         /// <inheritdoc/>

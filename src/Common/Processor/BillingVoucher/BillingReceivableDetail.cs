@@ -194,8 +194,7 @@ namespace SCM.WMS7.Service.Common.Processor.BillingVoucher
 
         /// <summary>
         /// Switching to another line clears the cached bill, contract rate and rate detail so they
-        /// are reloaded for it. The cached line list and rate filters are kept, though, and stay
-        /// tied to the first bill loaded.
+        /// are reloaded for it. The cached line list and rate filters are cleared as well.
         /// </summary>
         public void Init(billing_receivable_detail detail)
         {
@@ -203,6 +202,8 @@ namespace SCM.WMS7.Service.Common.Processor.BillingVoucher
             this._order = null;
             this._vContactRate = null;
             this._rateDetail = null;            //缓存模式详情
+            this._detailAll = null;
+            this._detailAllFilter = null;
 
         }
 
