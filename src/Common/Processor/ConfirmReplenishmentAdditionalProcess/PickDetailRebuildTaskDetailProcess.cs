@@ -162,9 +162,12 @@ namespace SCM.WMS7.Service.Common.Processor.ConfirmReplenishmentAdditionalProces
         {
             d.LOT = pick.LOT;
             d.PICK_LOC = pick.LOC;
-            // Task quantity is overwritten with the pick's allocated quantity, so several tasks on
-            // one pick each get the full pick quantity.
-            d.PICKED_QTY = pick.ALLOCATED_QTY;
+            // Task quantity is overwritten with the pick's allocated quantity only when the task is
+            // the pick's sole row; several tasks on one pick keep their own quantities.
+            if (taskDetails.Count(n => n.PICK_ID == pick.PICK_ID) == 1)
+            {
+                d.PICKED_QTY = pick.ALLOCATED_QTY;
+            }
             d.LPN_ID = pick.LPN_ID;
         }
     }
