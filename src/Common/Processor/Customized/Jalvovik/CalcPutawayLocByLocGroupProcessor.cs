@@ -98,14 +98,14 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
 
             // Groups holding stock of the same owner, item and external lot in active, OK
             // locations of the item's SKU_GROUP1 category.
-            var sql = $@"SELECT LOC_GROUP,MIN(PT_LOGICAL_LOC) MIN_LOC_SEQ,MAX(PT_LOGICAL_LOC) MAX_LOC_SEQ, MIN(`COLUMN`) AS ZONE, MIN(`LOC_LEVEL`) AS FLOOR
+            var sql = $@"SELECT LOC_GROUP,SUBSTRING_INDEX(GROUP_CONCAT(PT_LOGICAL_LOC ORDER BY CAST(PT_LOGICAL_LOC AS DECIMAL)), ',', 1) MIN_LOC_SEQ,SUBSTRING_INDEX(GROUP_CONCAT(PT_LOGICAL_LOC ORDER BY CAST(PT_LOGICAL_LOC AS DECIMAL) DESC), ',', 1) MAX_LOC_SEQ, MIN(`COLUMN`) AS ZONE, MIN(`LOC_LEVEL`) AS FLOOR
                                 FROM INV_LOT_LOC_LPN_CASE INV
                                 INNER JOIN LOT_ATTRIBUTE LOT ON INV.LOT = LOT.LOT
                                 INNER JOIN LOCATION  L ON INV.LOC = L.LOC
                                 WHERE INV.OWNER_ID = @OwnerId AND INV.SKU_ID = @SkuId AND  LOT.EXTERNAL_LOT = @ExternalLot AND L.IS_ACTIVE = 'Y' AND L.`STATUS` = 'OK' AND L.LOC_CATEGORY_SC = @SkuGroup1 AND INV.INV_QTY > 0
                                 GROUP BY LOC_GROUP";
             // Groups that are the target of moves with status 10, whatever their item or lot.
-            var sql2 = $@"SELECT L.LOC_GROUP,MIN(PT_LOGICAL_LOC) MIN_LOC_SEQ,MAX(PT_LOGICAL_LOC) MAX_LOC_SEQ, MIN(`COLUMN`) AS ZONE, MIN(`LOC_LEVEL`) AS FLOOR
+            var sql2 = $@"SELECT L.LOC_GROUP,SUBSTRING_INDEX(GROUP_CONCAT(PT_LOGICAL_LOC ORDER BY CAST(PT_LOGICAL_LOC AS DECIMAL)), ',', 1) MIN_LOC_SEQ,SUBSTRING_INDEX(GROUP_CONCAT(PT_LOGICAL_LOC ORDER BY CAST(PT_LOGICAL_LOC AS DECIMAL) DESC), ',', 1) MAX_LOC_SEQ, MIN(`COLUMN`) AS ZONE, MIN(`LOC_LEVEL`) AS FLOOR
                                 FROM INV_MOVE_PICK_DETAIL MOVE
                                 INNER JOIN LOCATION  L ON MOVE.TO_LOC = L.LOC 
                                 WHERE MOVE_STATUS_SC = 10 AND L.IS_ACTIVE = 'Y' AND L.`STATUS` = 'OK' AND L.LOC_CATEGORY_SC = @SkuGroup1

@@ -315,7 +315,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
         protected virtual List<PutawayTaskLocGroup> GetSameSkuLotLocGroups()
         {
             return crud.SqlQuery<PutawayTaskLocGroup>(
-                $@"SELECT LOC_GROUP,MIN(PT_LOGICAL_LOC) MIN_LOC_SEQ,MAX(PT_LOGICAL_LOC) MAX_LOC_SEQ, MIN(`COLUMN`) AS ZONE, MIN(`LOC_LEVEL`) AS FLOOR
+                $@"SELECT LOC_GROUP,SUBSTRING_INDEX(GROUP_CONCAT(PT_LOGICAL_LOC ORDER BY CAST(PT_LOGICAL_LOC AS DECIMAL)), ',', 1) MIN_LOC_SEQ,SUBSTRING_INDEX(GROUP_CONCAT(PT_LOGICAL_LOC ORDER BY CAST(PT_LOGICAL_LOC AS DECIMAL) DESC), ',', 1) MAX_LOC_SEQ, MIN(`COLUMN`) AS ZONE, MIN(`LOC_LEVEL`) AS FLOOR
                 FROM INV_LOT_LOC_LPN_CASE INV
                 INNER JOIN LOT_ATTRIBUTE LOT ON INV.LOT = LOT.LOT
                 INNER JOIN LOCATION  L ON INV.LOC = L.LOC
@@ -373,7 +373,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
                         FROM location
                         WHERE LOC_GROUP = @LocGroup{locLevelWhere}
                         #AND_PT_LOGICAL_LOC#
-                        ORDER BY  {sortLevelSql}PT_LOGICAL_LOC {orderFlag}
+                        ORDER BY  {sortLevelSql}CAST(PT_LOGICAL_LOC AS DECIMAL) {orderFlag}
                         LIMIT 1"
                 .Replace("#AND_PT_LOGICAL_LOC#", andPtLogicalLoc),
                 new
@@ -393,7 +393,8 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
         {
             var skuUdf = ownerInfo.GetSkuUdf(putawayLocInfo.OwnerId, putawayLocInfo.SkuId);
 
-            List<location> locations = crud.GetQueryableByQuery<location>(n => n.LOC_GROUP == locGroup, false).OrderBy(n => n.PT_LOGICAL_LOC).ToList();
+            List<location> locations = crud.GetQueryableByQuery<location>(n => n.LOC_GROUP == locGroup, false).ToList()
+                .OrderBy(n => ParseLocSeq(n.PT_LOGICAL_LOC)).ThenBy(n => n.PT_LOGICAL_LOC).ToList();
 
             if ("Y" == skuUdf?.SKU_UDF5)
             {
@@ -500,7 +501,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
             var skuRule = ownerInfo.GetSkuRule(putawayLocInfo.OwnerId, putawayLocInfo.SkuId);
             //找到库位组中有物料的
             var sql =
-                $@"SELECT L.LOC_GROUP,INV.OWNER_ID,INV.SKU_ID,LOT.EXTERNAL_LOT,MIN(PT_LOGICAL_LOC) MIN_LOC_SEQ,MAX(PT_LOGICAL_LOC) MAX_LOC_SEQ
+                $@"SELECT L.LOC_GROUP,INV.OWNER_ID,INV.SKU_ID,LOT.EXTERNAL_LOT,SUBSTRING_INDEX(GROUP_CONCAT(PT_LOGICAL_LOC ORDER BY CAST(PT_LOGICAL_LOC AS DECIMAL)), ',', 1) MIN_LOC_SEQ,SUBSTRING_INDEX(GROUP_CONCAT(PT_LOGICAL_LOC ORDER BY CAST(PT_LOGICAL_LOC AS DECIMAL) DESC), ',', 1) MAX_LOC_SEQ
                 FROM INV_LOT_LOC_LPN_CASE INV
                 INNER JOIN LOT_ATTRIBUTE LOT ON INV.LOT = LOT.LOT
                 INNER JOIN LOCATION  L ON INV.LOC = L.LOC
@@ -508,7 +509,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
                 GROUP BY L.LOC_GROUP,INV.OWNER_ID,INV.SKU_ID,LOT.EXTERNAL_LOT";
 
             //找到库位组中有移动的
-            var sql2 = $@"SELECT L.LOC_GROUP,MOVE.OWNER_ID,MOVE.SKU_ID,LOT.EXTERNAL_LOT,MIN(PT_LOGICAL_LOC) MIN_LOC_SEQ,MAX(PT_LOGICAL_LOC) MAX_LOC_SEQ
+            var sql2 = $@"SELECT L.LOC_GROUP,MOVE.OWNER_ID,MOVE.SKU_ID,LOT.EXTERNAL_LOT,SUBSTRING_INDEX(GROUP_CONCAT(PT_LOGICAL_LOC ORDER BY CAST(PT_LOGICAL_LOC AS DECIMAL)), ',', 1) MIN_LOC_SEQ,SUBSTRING_INDEX(GROUP_CONCAT(PT_LOGICAL_LOC ORDER BY CAST(PT_LOGICAL_LOC AS DECIMAL) DESC), ',', 1) MAX_LOC_SEQ
                 FROM INV_MOVE_PICK_DETAIL MOVE
                 INNER JOIN LOT_ATTRIBUTE LOT ON MOVE.LOT = LOT.LOT
                 INNER JOIN LOCATION  L ON MOVE.TO_LOC = L.LOC
@@ -566,6 +567,11 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
             }
 
             return locItem;
+        }
+
+        private static decimal ParseLocSeq(string seq)
+        {
+            return decimal.TryParse(seq, out var v) ? v : decimal.MaxValue;
         }
 
         private static bool IsTwowayZone(PutawayTaskLocGroup locGroup)
