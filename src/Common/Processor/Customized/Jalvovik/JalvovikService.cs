@@ -169,7 +169,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
                     }
                     skuItem.PRIORITY_NAME = prioritySetting.GetDetailName(skuItem.PRIORITY);
                     skuItem.STOCKUP_STATUS_CODE = skuProcessStatusSetting.GetDetailName(skuItem.STOCKUP_STATUS_SC);
-                    skuItem.ORDER_STATUS_SC_NAME = skuProcessStatusSetting.GetDetailName(skuItem.ORDER_STATUS_SC.ToString());
+                    skuItem.ORDER_STATUS_SC_NAME = stockupStatusSetting.GetDetailName(skuItem.ORDER_STATUS_SC.ToString());
 
                     // Quantities still to pick are split into whole packs and loose units. With
                     // STOCKUP_QTY 25, PICKED_QTY 7 and PACK_QTY 6, the remaining 18 gives 3 packs
@@ -238,6 +238,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
             // Allocation, pick, stock-up update, converge location and serial linking all run
             // inside this one transaction, so a failure anywhere rolls back every step.
             var tran = unitOfWork.DataContext.Database.BeginTransaction();
+            var committed = false;
             try
             {
                 decimal stockupPickedQty = 0;
@@ -334,6 +335,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
                 UpdateSkuSerial(_jalvovikOptions.DRUG_ADMINISTRATION_CODE,_shippingStockupDetail.SHIPPING_ORDER_ID);
                 unitOfWork.Commit();
                 tran.Commit();
+                committed = true;
                 TaskContext task = new TaskContext();
                 // The child container needs the warehouse config passed along, because the new
                 // scope does not inherit it.
@@ -377,7 +379,10 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
             }
             catch (Exception ex)
             {
-                tran.Rollback();
+                if (!committed)
+                {
+                    tran.Rollback();
+                }
                 throw ex;
             }
             finally
