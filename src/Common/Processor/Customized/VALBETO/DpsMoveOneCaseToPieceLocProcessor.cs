@@ -178,6 +178,10 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.VALBETO
                         }
                         surplusSplitQty -= (pick.ALLOCATED_QTY ?? 0);
                     }
+                    if (surplusSplitQty == decimal.Zero)
+                    {
+                        break;
+                    }
                 }
                 var nextPicks = this.GetNextPicks();
                 if (nextPicks == null)// 没有需要需要再拣的pick了
@@ -345,7 +349,6 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.VALBETO
                         canPick.PICK_UDF6 = canPick.LOC;
                         canPick.LOC = this.PieceLoc.LOC;
                         allocation.ManualExceutePickInfoOnly(canPick, canPickAllocatedQty);
-                        canPick.LOT = string.Empty;
                     }
                     // Earlier-split picks on the same lot are folded into the target pick and
                     // deleted so one pick holds the combined quantity.
@@ -490,7 +493,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.VALBETO
                 }
                 // Whatever still cannot be offset is taken from free stock of the target lot at
                 // the piece-picking area; too little of it fails the whole move.
-                if (adjustRestQty > decimal.Zero && this.GetDpsUsedInvQty() > decimal.Zero)
+                if (adjustRestQty > decimal.Zero)
                 {
                     var temp = this.DpsLotInv;
                     if (this.GetDpsUsedInvQty() < adjustRestQty)
