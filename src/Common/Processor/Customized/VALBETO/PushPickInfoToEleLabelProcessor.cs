@@ -374,7 +374,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.VALBETO
                 picks = trans.GetByQuery<shipping_pick_detail>(n => n.SHIPPING_ORDER_ID == order.SHIPPING_ORDER_ID
                     && n.ORDER_STATUS_SC == SCM.WMS7.DTO.Enum.OrderStatus.New && n.SKU_ID == firstItem.SKU_ID
                     && (n.LOC == skuRep.LOC || n.ALLOCATED_QTY < casePackDetail.PACK_QTY),
-                 isNoTracking: true);
+                 isNoTracking: false);
 
                 casePickLots = picks.Where(n => n.LOC != skuRep.LOC).ToList();
                 piecePickLots = picks.Where(n => n.LOC == skuRep.LOC).ToList();
@@ -516,7 +516,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.VALBETO
 
                     picks = trans.GetByQuery<shipping_pick_detail>(n => n.SHIPPING_ORDER_ID == order.SHIPPING_ORDER_ID
                      && n.ORDER_STATUS_SC == SCM.WMS7.DTO.Enum.OrderStatus.New && n.SKU_ID == firstItem.SKU_ID
-                     && (n.LOC == skuRep.LOC || n.ALLOCATED_QTY < casePackDetail.PACK_QTY), isNoTracking: true);
+                     && (n.LOC == skuRep.LOC || n.ALLOCATED_QTY < casePackDetail.PACK_QTY), isNoTracking: false);
                     casePickLots = picks.Where(n => n.LOC != skuRep.LOC).ToList();
 
                     piecePickLots = picks.Where(n => n.LOC == skuRep.LOC).ToList();
