@@ -104,11 +104,12 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
                                 INNER JOIN LOCATION  L ON INV.LOC = L.LOC
                                 WHERE INV.OWNER_ID = @OwnerId AND INV.SKU_ID = @SkuId AND  LOT.EXTERNAL_LOT = @ExternalLot AND L.IS_ACTIVE = 'Y' AND L.`STATUS` = 'OK' AND L.LOC_CATEGORY_SC = @SkuGroup1 AND INV.INV_QTY > 0
                                 GROUP BY LOC_GROUP";
-            // Groups that are the target of moves with status 10, whatever their item or lot.
+            // Groups that are the target of moves with status 10 of the same owner, item and lot.
             var sql2 = $@"SELECT L.LOC_GROUP,SUBSTRING_INDEX(GROUP_CONCAT(PT_LOGICAL_LOC ORDER BY CAST(PT_LOGICAL_LOC AS DECIMAL)), ',', 1) MIN_LOC_SEQ,SUBSTRING_INDEX(GROUP_CONCAT(PT_LOGICAL_LOC ORDER BY CAST(PT_LOGICAL_LOC AS DECIMAL) DESC), ',', 1) MAX_LOC_SEQ, MIN(`COLUMN`) AS ZONE, MIN(`LOC_LEVEL`) AS FLOOR
                                 FROM INV_MOVE_PICK_DETAIL MOVE
+                                INNER JOIN LOT_ATTRIBUTE LOT ON MOVE.LOT = LOT.LOT
                                 INNER JOIN LOCATION  L ON MOVE.TO_LOC = L.LOC 
-                                WHERE MOVE_STATUS_SC = 10 AND L.IS_ACTIVE = 'Y' AND L.`STATUS` = 'OK' AND L.LOC_CATEGORY_SC = @SkuGroup1
+                                WHERE MOVE_STATUS_SC = 10 AND MOVE.OWNER_ID = @OwnerId AND MOVE.SKU_ID = @SkuId AND LOT.EXTERNAL_LOT = @ExternalLot AND L.IS_ACTIVE = 'Y' AND L.`STATUS` = 'OK' AND L.LOC_CATEGORY_SC = @SkuGroup1
                                 GROUP BY LOC_GROUP";
             var parameters = new
             {

@@ -124,12 +124,13 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
                                 INNER JOIN LOCATION  L ON INV.LOC = L.LOC
                                 WHERE INV.OWNER_ID = @OwnerId AND INV.SKU_ID = @SkuId AND  LOT.EXTERNAL_LOT = @ExternalLot AND L.IS_ACTIVE = 'Y' AND L.`STATUS` = 'OK' AND L.LOC_CATEGORY_SC = @LocCategory AND INV.INV_QTY > 0
                                 GROUP BY LOC_GROUP";
-            // The second query takes planned moves in status 10 and filters by category only; it
-            // does not filter by owner, SKU or lot.
+            // The second query takes planned moves in status 10 of the same owner, SKU and lot,
+            // filtered by category.
             var putawayPlanInfo = $@"SELECT L.LOC_GROUP,MIN(PT_LOGICAL_LOC) MIN_LOC_SEQ,MAX(PT_LOGICAL_LOC) MAX_LOC_SEQ, MIN(`COLUMN`) AS ZONE, MIN(`LOC_LEVEL`) AS FLOOR
                                 FROM INV_MOVE_PICK_DETAIL MOVE
+                                INNER JOIN LOT_ATTRIBUTE LOT ON MOVE.LOT = LOT.LOT
                                 INNER JOIN LOCATION  L ON MOVE.TO_LOC = L.LOC 
-                                WHERE MOVE_STATUS_SC = 10 AND L.IS_ACTIVE = 'Y' AND L.`STATUS` = 'OK' AND L.LOC_CATEGORY_SC = @LocCategory
+                                WHERE MOVE_STATUS_SC = 10 AND MOVE.OWNER_ID = @OwnerId AND MOVE.SKU_ID = @SkuId AND LOT.EXTERNAL_LOT = @ExternalLot AND L.IS_ACTIVE = 'Y' AND L.`STATUS` = 'OK' AND L.LOC_CATEGORY_SC = @LocCategory
                                 GROUP BY LOC_GROUP";
             var sqlParams = new
             {
@@ -173,10 +174,10 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
         {
             //1.楼层过滤
             if (restrictFloorId != null)
-                return putawayTaskLocGroups.Where(n => restrictFloorId == n.Floor).ToList();
+                putawayTaskLocGroups = putawayTaskLocGroups.Where(n => restrictFloorId == n.Floor).ToList();
             // 2.库区过滤
             if (restrictZoneIds != null && restrictZoneIds.Count > 0)
-                return putawayTaskLocGroups.Where(n => restrictZoneIds.Contains(n.ZONE)).ToList();
+                putawayTaskLocGroups = putawayTaskLocGroups.Where(n => restrictZoneIds.Contains(n.ZONE)).ToList();
             //3.过滤无效库区,4.过滤被占库位
             return base.FilterSameSkuLotLocGroups(putawayTaskLocGroups);
         }
