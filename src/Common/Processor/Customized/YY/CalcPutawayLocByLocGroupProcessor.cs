@@ -118,7 +118,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
         {
             // SKU_GROUP1 of the SKU rule is used as the location category in both queries.
             var skuRule = OwnerInfo.GetSkuRule(PutawayLocInfo.OwnerId, PutawayLocInfo.SkuId);
-            var hasInvLotSqlmodel = $@"SELECT LOC_GROUP,MIN(PT_LOGICAL_LOC) MIN_LOC_SEQ,MAX(PT_LOGICAL_LOC) MAX_LOC_SEQ, MIN(`COLUMN`) AS ZONE, MIN(`LOC_LEVEL`) AS FLOOR
+            var hasInvLotSqlmodel = $@"SELECT LOC_GROUP,SUBSTRING_INDEX(GROUP_CONCAT(PT_LOGICAL_LOC ORDER BY CAST(PT_LOGICAL_LOC AS DECIMAL)), ',', 1) MIN_LOC_SEQ,SUBSTRING_INDEX(GROUP_CONCAT(PT_LOGICAL_LOC ORDER BY CAST(PT_LOGICAL_LOC AS DECIMAL) DESC), ',', 1) MAX_LOC_SEQ, MIN(`COLUMN`) AS ZONE, MIN(`LOC_LEVEL`) AS FLOOR
                                 FROM INV_LOT_LOC_LPN_CASE INV
                                 INNER JOIN LOT_ATTRIBUTE LOT ON INV.LOT = LOT.LOT
                                 INNER JOIN LOCATION  L ON INV.LOC = L.LOC
@@ -126,7 +126,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
                                 GROUP BY LOC_GROUP";
             // The second query takes planned moves in status 10 of the same owner, SKU and lot,
             // filtered by category.
-            var putawayPlanInfo = $@"SELECT L.LOC_GROUP,MIN(PT_LOGICAL_LOC) MIN_LOC_SEQ,MAX(PT_LOGICAL_LOC) MAX_LOC_SEQ, MIN(`COLUMN`) AS ZONE, MIN(`LOC_LEVEL`) AS FLOOR
+            var putawayPlanInfo = $@"SELECT L.LOC_GROUP,SUBSTRING_INDEX(GROUP_CONCAT(PT_LOGICAL_LOC ORDER BY CAST(PT_LOGICAL_LOC AS DECIMAL)), ',', 1) MIN_LOC_SEQ,SUBSTRING_INDEX(GROUP_CONCAT(PT_LOGICAL_LOC ORDER BY CAST(PT_LOGICAL_LOC AS DECIMAL) DESC), ',', 1) MAX_LOC_SEQ, MIN(`COLUMN`) AS ZONE, MIN(`LOC_LEVEL`) AS FLOOR
                                 FROM INV_MOVE_PICK_DETAIL MOVE
                                 INNER JOIN LOT_ATTRIBUTE LOT ON MOVE.LOT = LOT.LOT
                                 INNER JOIN LOCATION  L ON MOVE.TO_LOC = L.LOC 

@@ -752,7 +752,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
         protected virtual List<PutawayTaskLocGroup> GetSameSkuLotLocGroups()
         {
             var skuRule = ownerInfo.GetSkuRule(putawayLocInfo.OwnerId, putawayLocInfo.SkuId);
-            return crud.SqlQuery<PutawayTaskLocGroup>($@"SELECT LOC_GROUP,MIN(PT_LOGICAL_LOC) MIN_LOC_SEQ,MAX(PT_LOGICAL_LOC) MAX_LOC_SEQ, MIN(`COLUMN`) AS ZONE, MIN(`LOC_LEVEL`) AS FLOOR
+            return crud.SqlQuery<PutawayTaskLocGroup>($@"SELECT LOC_GROUP,SUBSTRING_INDEX(GROUP_CONCAT(PT_LOGICAL_LOC ORDER BY CAST(PT_LOGICAL_LOC AS DECIMAL)), ',', 1) MIN_LOC_SEQ,SUBSTRING_INDEX(GROUP_CONCAT(PT_LOGICAL_LOC ORDER BY CAST(PT_LOGICAL_LOC AS DECIMAL) DESC), ',', 1) MAX_LOC_SEQ, MIN(`COLUMN`) AS ZONE, MIN(`LOC_LEVEL`) AS FLOOR
                 FROM INV_LOT_LOC_LPN_CASE INV
                 INNER JOIN LOT_ATTRIBUTE LOT ON INV.LOT = LOT.LOT
                 INNER JOIN LOCATION  L ON INV.LOC = L.LOC
@@ -786,7 +786,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
                         FROM location
                         WHERE LOC_GROUP ='{EscapeSqlString(locGroup)}'
                         #AND_PT_LOGICAL_LOC#
-                        ORDER BY  PT_LOGICAL_LOC {sort}
+                        ORDER BY  CAST(PT_LOGICAL_LOC AS DECIMAL) {sort}
                         LIMIT 1";
 
             return crud.SqlQuery(sql.Replace("#AND_PT_LOGICAL_LOC#", andPtLogicalLoc)).FirstOrDefault();
@@ -801,7 +801,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
         /// <returns></returns>
         protected virtual LocGroupSeqNext GetLocGroupSeqNext(string locGroup, string minLocSeq, string maxLocSeq)
         {
-            var locations = crud.GetQueryableByQuery<location>(n => n.LOC_GROUP == locGroup, false).OrderBy(n => n.PT_LOGICAL_LOC).ToList();
+            var locations = crud.GetQueryableByQuery<location>(n => n.LOC_GROUP == locGroup, false).ToList().OrderBy(n => decimal.TryParse(n.PT_LOGICAL_LOC, out var seq) ? seq : decimal.MaxValue).ToList();
             if (locations.Count == 0)
                 return null;
 
@@ -817,7 +817,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
 
         protected virtual string GetOtherSkuLocMaxSeqInLocGroup(string locGroup, string ownerId, string skuId, LotAttributeDTO lot)
         {
-            var list = crud.SqlQuery($@"SELECT MAX(PT_LOGICAL_LOC)
+            var list = crud.SqlQuery($@"SELECT CAST(MAX(CAST(PT_LOGICAL_LOC AS DECIMAL)) AS CHAR)
                     FROM inv_lot_loc_lpn_case Inv
                     INNER JOIN LOCATION  l ON inv.LOC = l.LOC
                     INNER JOIN LOT_ATTRIBUTE Lot ON LOT.LOT = INV.`LOT`         
@@ -834,14 +834,14 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
         protected virtual List<CalcPutawayLocProcessor.LocGroupSkuExternalLot> GetLocGroupSkuExternalLotHasInventory(params string[] zoneIds)
         {
             var skuRule = ownerInfo.GetSkuRule(putawayLocInfo.OwnerId, putawayLocInfo.SkuId);
-            string sqlInv = $@"SELECT L.LOC_GROUP,INV.OWNER_ID,INV.SKU_ID,LOT.EXTERNAL_LOT,MIN(PT_LOGICAL_LOC) MIN_LOC_SEQ,MAX(PT_LOGICAL_LOC) MAX_LOC_SEQ
+            string sqlInv = $@"SELECT L.LOC_GROUP,INV.OWNER_ID,INV.SKU_ID,LOT.EXTERNAL_LOT,SUBSTRING_INDEX(GROUP_CONCAT(PT_LOGICAL_LOC ORDER BY CAST(PT_LOGICAL_LOC AS DECIMAL)), ',', 1) MIN_LOC_SEQ,SUBSTRING_INDEX(GROUP_CONCAT(PT_LOGICAL_LOC ORDER BY CAST(PT_LOGICAL_LOC AS DECIMAL) DESC), ',', 1) MAX_LOC_SEQ
                 FROM INV_LOT_LOC_LPN_CASE INV
                 INNER JOIN LOT_ATTRIBUTE LOT ON INV.LOT = LOT.LOT
                 INNER JOIN LOCATION  L ON INV.LOC = L.LOC
                 WHERE INV.INV_QTY > 0 AND L.IS_ACTIVE = 'Y' AND L.`STATUS` = 'OK' AND L.LOC_CATEGORY_SC = '{skuRule.SKU_GROUP1}'  AND L.`COLUMN` IN ('{CommonMethod.GetSqlIn(zoneIds)}')
                 GROUP BY L.LOC_GROUP,INV.OWNER_ID,INV.SKU_ID,LOT.EXTERNAL_LOT";
 
-            string sqlMove = $@"SELECT L.LOC_GROUP,MOVE.OWNER_ID,MOVE.SKU_ID,LOT.EXTERNAL_LOT,MIN(PT_LOGICAL_LOC) MIN_LOC_SEQ,MAX(PT_LOGICAL_LOC) MAX_LOC_SEQ
+            string sqlMove = $@"SELECT L.LOC_GROUP,MOVE.OWNER_ID,MOVE.SKU_ID,LOT.EXTERNAL_LOT,SUBSTRING_INDEX(GROUP_CONCAT(PT_LOGICAL_LOC ORDER BY CAST(PT_LOGICAL_LOC AS DECIMAL)), ',', 1) MIN_LOC_SEQ,SUBSTRING_INDEX(GROUP_CONCAT(PT_LOGICAL_LOC ORDER BY CAST(PT_LOGICAL_LOC AS DECIMAL) DESC), ',', 1) MAX_LOC_SEQ
                 FROM INV_MOVE_PICK_DETAIL MOVE
                 INNER JOIN LOT_ATTRIBUTE LOT ON MOVE.LOT = LOT.LOT
                 INNER JOIN LOCATION  L ON MOVE.TO_LOC = L.LOC
