@@ -105,6 +105,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
                                 INNER JOIN lot_attribute LOT ON INV.LOT = LOT.LOT
                                 WHERE INV.INV_QTY > 0  AND L.IS_ACTIVE = 'Y' AND L.`STATUS` = 'OK'  AND L.LOC_CATEGORY_SC = @locCategory AND `COLUMN` = @zone
                                 AND INV.`ALLOCATED_QTY` = 0 AND INV.`HOLD_QTY` = 0 AND INV.`PICKED_QTY`=0 AND INV.`PUTAWAY_QTY` = 0
+                                AND NOT EXISTS (SELECT 1 FROM `inv_lot_loc_lpn_case` R WHERE R.LOC = INV.LOC AND R.INV_QTY > 0 AND (R.`ALLOCATED_QTY` <> 0 OR R.`HOLD_QTY` <> 0 OR R.`PICKED_QTY` <> 0 OR R.`PUTAWAY_QTY` <> 0))
                                 GROUP BY L.LOC_GROUP,INV.SKU_ID,LOT.EXTERNAL_LOT
                                 ) AS LOC_GROUP_INV
                                 GROUP BY LOC_GROUP
