@@ -970,7 +970,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
                 var sysSetting = cs.GetSetting("SYS-YY-10001");
                 // An empty setting means zero extra hours, so only orders due by this order's ship
                 // date are included.
-                double hours = string.IsNullOrEmpty(sysSetting?.VALUE) ? 0 : Convert.ToDouble(sysSetting?.VALUE);
+                double hours = double.TryParse(sysSetting?.VALUE, out var parsedHours) ? parsedHours : 0;
                 var minDate = shippingOrder.REQUEST_SHIP_DATE.Value.AddHours(hours);
                 var queryList = baseRepository.GetByQuery<v_shipping_list>(p =>
                         p.REQUEST_SHIP_DATE <= minDate && new List<int>{(int)OrderStatus.New, (int)OrderStatus.PartPicked}.Contains(p.ORDER_STATUS_SC) &&
@@ -1279,6 +1279,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
                 }
 
                 saveToInv.AddRange(result);
+                break;
             }
             // If no line could take the scanned quantity, receiving is refused.
             if (!saveToInv.Any())
