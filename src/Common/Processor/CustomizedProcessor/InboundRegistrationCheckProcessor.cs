@@ -63,12 +63,12 @@ namespace SCM.WMS7.Service.Common.Processor.CustomizedProcessor
             if (orderProcess != null)
             {
                 orderProcess.PROCESS_STATUS = status;
-                // New clears the begin date; otherwise an existing end date is reused before
-                // falling back to now, so the begin date can take the old end date.
-                orderProcess.EXECUTE_B_DATE = status == 10 ? null : (orderProcess.EXECUTE_E_DATE ?? DateTime.Now);
-                // Only status 30 keeps an end date, using the begin date just set, so begin and
-                // end coincide when the step completes in one pass.
-                orderProcess.EXECUTE_E_DATE = status != 30 ? null : (orderProcess.EXECUTE_B_DATE ?? DateTime.Now);
+                // New clears the begin date; otherwise an existing begin date is kept before
+                // falling back to now.
+                orderProcess.EXECUTE_B_DATE = status == 10 ? null : (orderProcess.EXECUTE_B_DATE ?? DateTime.Now);
+                // Only status 30 keeps an end date, keeping an existing one before falling back
+                // to now.
+                orderProcess.EXECUTE_E_DATE = status != 30 ? null : (orderProcess.EXECUTE_E_DATE ?? DateTime.Now);
                 OrderProcess.RECEIPT_OPERATION_FLOW = CommonMethod.GetOperationFlowStatus(Order.RECEIPT_ID, OrderProcess.RECEIPT_OPERATION_FLOW, AllProcess, "IN");
             }
         }
