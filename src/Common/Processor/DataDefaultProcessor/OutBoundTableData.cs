@@ -83,7 +83,7 @@ namespace SCM.WMS7.Service.Common.Processor.DataDefaultProcessor
         {
             if (this.tableId == "wave_detail")
             {
-                return GetWavePrimaryKey();
+                return GetWaveDetailPrimaryKey();
             }
             return null;
         }
