@@ -77,9 +77,9 @@ namespace SCM.WMS7.Service.Common.Processor.DataDefaultRule
 
         private object GetSkuData<T>(T item, string tableName)
         {
-            // Data already cached under the "SKU" key is returned for every SKU table name,
-            // including SKU_RULE, SKU_UDF and SKU_ALIAS.
-            if (this.conditionProcessorData.ContainsKey("SKU"))
+            // Data already cached under the "SKU" key is returned only for the SKU table name,
+            // not for SKU_RULE, SKU_UDF or SKU_ALIAS.
+            if (tableName.ToUpper() == "SKU" && this.conditionProcessorData.ContainsKey("SKU"))
             {
                 return this.conditionProcessorData["SKU"];
             }
