@@ -123,9 +123,13 @@ namespace SCM.WMS7.Service.Common.Processor.DataDefaultRule
 
             #region 直接从Owner里面获取默认规则ID
             var owner = ownerInfo.GetOwner(ownerId, false);
-            // An unknown owner leaves ruleId from any previous owner in place, so HasSetting can
-            // still report the earlier rule.
-            if (owner == null) return;
+            // An unknown owner clears ruleId and the constraint type, so HasSetting becomes false.
+            if (owner == null)
+            {
+                this.ruleId = null;
+                this.constraintType = null;
+                return;
+            }
             this.ruleId = owner.DATA_DEFAULT_RULE_ID;
             #endregion
 
@@ -222,13 +226,13 @@ namespace SCM.WMS7.Service.Common.Processor.DataDefaultRule
             #endregion
 
             #region 按约束ID查询约束明细
-            // Cached details are used as they are, so they may still include details of
-            // constraints that were filtered out above; they are only matched by the rule line's
-            // own CONSTRAINT_ID.
+            // Details are limited to the surviving constraints and are then matched by the rule
+            // line's own CONSTRAINT_ID.
             if (constraintsDetailList == null || !constraintsDetailList.Any())
             {
                 constraintsDetailList = crud.GetByQuery<constraints_detail>(n => constraintIds.Contains(n.CONSTRAINT_ID));
             }
+            constraintsDetailList = constraintsDetailList.Where(n => constraintIds.Contains(n.CONSTRAINT_ID)).ToList();
             #endregion
 
 
