@@ -64,9 +64,9 @@ namespace SCM.WMS7.Service.Common.Processor.DataDefaultRule
             var fromGuid = taskDetail.FROM_GUID;
             switch (tableName.ToUpper())
             {
-                // Both RECEIPT and RECEIPT_ARRIVAL load a receipt_arrival record.
+                // RECEIPT loads the receipt header; RECEIPT_ARRIVAL loads a receipt_arrival record.
                 case "RECEIPT":
-                    return crud.GetByID<receipt_arrival>(receiptId);
+                    return crud.GetByID<receipt>(receiptId);
                 case "RECEIPT_ARRIVAL":
                     return crud.GetByID<receipt_arrival>(receiptId);
                 case "RECEIPT_TRANSPORT":
@@ -81,9 +81,8 @@ namespace SCM.WMS7.Service.Common.Processor.DataDefaultRule
                     return crud.GetByID<receipt_detail_udf>(receiptId, receiptLine);
                 case "RECEIPT_DETAIL_LOT":
                     return crud.GetByID<receipt_detail_lot>(receiptId, receiptLine);
-                // The name matched here is PUTAWAY_DETIAL, which is spelled differently from
-                // PUTAWAY_DETAIL in the constraint tables.
-                case "PUTAWAY_DETIAL":
+                // The name matched here is PUTAWAY_DETAIL, as in the constraint tables.
+                case "PUTAWAY_DETAIL":
                     return crud.GetByID<putaway_detail>(receiptId, receiptLine);
                 case "RECEIPT_DETAIL_HISTORY":
                     return crud.GetByID<receipt_detail_history>(fromGuid);
