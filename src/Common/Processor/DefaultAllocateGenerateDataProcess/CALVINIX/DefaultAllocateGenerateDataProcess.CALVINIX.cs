@@ -128,8 +128,8 @@ namespace SCM.WMS7.Service.Common.Processor.DefaultAllocateGenerateDataProcess.C
                 var g = editDTOs.FirstOrDefault(x => x.LINE_ID == detail.LINE_ID);
                 if (g == null) continue;
                 // The whole shipment is rejected if any serial-enabled line is not fully covered
-                // by allocated plus shipped quantity after this run.
-                if (g.ORDER_QTY > g.ALLOCATED_QTY + g.SHIPPED_QTY)
+                // by allocated, picked and shipped quantity after this run.
+                if (g.ORDER_QTY > g.ALLOCATED_QTY + (g.PICKED_QTY ?? 0) + g.SHIPPED_QTY)
                 {
                     throw new BusinessException($"批次明细{detail.LINE_ID}分配数量未满足订单行数量，无法发货,请检查!");
                 }
