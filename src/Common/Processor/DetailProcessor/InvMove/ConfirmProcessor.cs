@@ -111,16 +111,16 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor.InvMove
         }
         private void UpdateDetail(bool isCancel)
         {
-            // Cancelling flips the sign: the picked total goes back from confirmed into allocated
-            // instead of the other way round.
+            // Confirming moves the picked total from allocated into confirmed; cancelling only
+            // removes it from allocated.
             var number = isCancel ? -1 : 1;
             // MOVE_QTY is nullable; a null on any pick makes the sum null, and the arithmetic
             // below then leaves both quantities null.
             var qty = PickDetails.Sum(s => s.MOVE_QTY);
-            // Example: allocated 10, confirmed 0, picks summing to 4; a cancel gives allocated 14
-            // and confirmed -4, a confirm gives 6 and 4.
-            Detail.MOVE_ALLOCATED_QTY = Detail.MOVE_ALLOCATED_QTY - (qty * number);
-            Detail.MOVE_CONFIRM_QTY = Detail.MOVE_CONFIRM_QTY + (qty * number);
+            // Example: allocated 10, confirmed 0, picks summing to 4; a cancel gives allocated 6
+            // and confirmed 0, a confirm gives 6 and 4.
+            Detail.MOVE_ALLOCATED_QTY = Detail.MOVE_ALLOCATED_QTY - qty;
+            Detail.MOVE_CONFIRM_QTY = Detail.MOVE_CONFIRM_QTY + (isCancel ? 0 : qty);
             // The status is recomputed only after both quantities change, since it is passed the
             // updated detail.
             Detail.MOVE_STATUS_SC = _invCommonMethod.GetInvMoveDetailStatus(Detail.MOVE_ID, Detail.LINE_ID.ToString(), this._unity, this.Detail);
