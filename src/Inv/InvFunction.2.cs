@@ -214,7 +214,7 @@ namespace SCM.WMS7.Service.Inv
                         // Above the smallest level, only whole packs are moved: realQty =
                         // min(floor(available/pack), floor(needed/pack)) * pack. For example, pack
                         // 12, available 50 and needed 30 give 4 and 2 packs, so 24. If either
-                        // count is 1 or less, realQty stays 0 and the row is skipped below.
+                        // count is under 1, realQty stays 0 and the row is skipped below.
                         if (alloc.Key.PACKAGE_LEVEL_SC != "1")//不是最小单位，需要判断整除极值
                         {
                             decimal packQty = inv_transfer_DetailInfo.PACK_QTY.GetDecValue();
@@ -222,7 +222,7 @@ namespace SCM.WMS7.Service.Inv
                             {
                                 var danchuanNum = Math.Floor(availableQty / packQty);//单传数量
                                 var tansferNum = Math.Floor(invTransferQty.Value / packQty);//移动数量
-                                if (danchuanNum > 1 && tansferNum > 1)
+                                if (danchuanNum >= 1 && tansferNum >= 1)
                                 {
                                     if (danchuanNum > tansferNum)
                                     {

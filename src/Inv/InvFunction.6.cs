@@ -292,7 +292,7 @@ namespace SCM.WMS7.Service.Inv
                                 // For whole-pack rules the quantity is whole packs only, capped by
                                 // both the stock and the order. For example, 25 available with a
                                 // pack of 4 and 18 still open gives floor 6 and floor 4, so 16 is
-                                // allocated. When either count is 1 or less, allocateQty stays 0
+                                // allocated. When either count is under 1, allocateQty stays 0
                                 // and the row is skipped below.
                                 if (ruleDetail.Key.PACKAGE_LEVEL_SC != "1")//取整件 大于等于整托（箱）时，按包装数整除，否则， 后续分配如果超过数量则分配不成功，导致库存重复分配，使得库存锁定
                                 {
@@ -301,7 +301,7 @@ namespace SCM.WMS7.Service.Inv
                                     {
                                         var qty = Math.Floor(AVAILABLE_QTY / pickQty);
                                         var orderQty = Math.Floor(otransferQty / pickQty);
-                                        if (qty > 1 && orderQty > 1)
+                                        if (qty >= 1 && orderQty >= 1)
                                         {
                                             if (qty > orderQty)
                                             {

@@ -110,7 +110,7 @@ namespace SCM.WMS7.Tests.Jobs
 
         /// <summary>
         /// OneKeyConfirm creates the order and confirms it in one call (its steps, lines and picks read as it made them);
-        /// one over the stock is refused and leaves no order behind.
+        /// one over the stock on each line is refused and leaves no order behind.
         /// </summary>
         [Fact]
         public async Task N4_a_one_key_ownership_transfer_is_created_and_confirmed_at_once_and_one_over_the_stock_leaves_no_order()
@@ -124,7 +124,7 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { 6m, 5m }, new[] { Line(lot, from.Loc, lpn), Line(otherLot, from.Loc, otherLpn) }.Select(l => Dec(l["INV_QTY"])));
             Assert.Equal(new[] { (from.Sku, 4m), (from.Sku2, 3m) }, Moved(from, to));
 
-            Assert.False((await TryPost(host.Client, "InvOtransferAppService/OneKeyConfirm", new { invOtransferDto = order(40, 1) })).ok);
+            Assert.False((await TryPost(host.Client, "InvOtransferAppService/OneKeyConfirm", new { invOtransferDto = order(40, 40) })).ok);
             Assert.Equal(1L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM inv_otransfer WHERE OWNER_ID = @o", new { o = from.Owner })));
             Assert.Equal(6m, Dec(Line(lot, from.Loc, lpn)["INV_QTY"]));
         }
@@ -533,6 +533,22 @@ namespace SCM.WMS7.Tests.Jobs
                 var row = Assert.Single(Rows("SELECT INVCOUNT_TYPE_SC, UDF1, UDF2, CREATED_BY FROM invcompare WHERE INV_COUNT_NO = @no", new { compare.no }));
                 Assert.Equal((compare.type, compare.remark, compare.note, "admin"), ((string)row["INVCOUNT_TYPE_SC"], (string)row["UDF1"], (string)row["UDF2"], (string)row["CREATED_BY"]));
             }
+        }
+
+        /// <summary>
+        /// A one-key ownership transfer of one unit (one whole pack) on each line moves each unit to the new owner.
+        /// </summary>
+        [Fact]
+        public async Task N4_a_one_key_ownership_transfer_of_one_unit_on_each_line_moves_each_unit()
+        {
+            var (from, to, lot, lpn, otherLot, otherLpn, order) = await OtransferGoods();
+
+            await Post(host.Client, "InvOtransferAppService/OneKeyConfirm", new { invOtransferDto = order(1, 1) });
+
+            var id = (string)Assert.Single(Rows("SELECT OTRANSFER_ID FROM inv_otransfer WHERE OWNER_ID = @o AND OTRANSFER_STATUS_SC = 60", new { o = from.Owner }))["OTRANSFER_ID"];
+            Assert.Equal(new[] { 1m, 1m }, Rows("SELECT OTRANSFER_CONFIRM_QTY FROM inv_otransfer_detail WHERE OTRANSFER_ID = @id ORDER BY LINE_ID", new { id }).Select(l => Dec(l["OTRANSFER_CONFIRM_QTY"])));
+            Assert.Equal(new[] { 9m, 7m }, new[] { Line(lot, from.Loc, lpn), Line(otherLot, from.Loc, otherLpn) }.Select(l => Dec(l["INV_QTY"])));
+            Assert.Equal(new[] { (from.Sku, 1m), (from.Sku2, 1m) }, Moved(from, to).OrderBy(m => m.Item1 == from.Sku ? 0 : 1));
         }
     }
 }

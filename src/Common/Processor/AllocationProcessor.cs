@@ -762,7 +762,7 @@ namespace SCM.WMS7.Service.Common.Processor
                                 {
                                     var a = Math.Floor(availableQty / pk);
                                     var b = Math.Floor(avaiable_qty_ / pk);
-                                    if (a > 1 && b > 1)
+                                    if (a >= 1 && b >= 1)
                                     {
                                         if (a > b)
                                         {

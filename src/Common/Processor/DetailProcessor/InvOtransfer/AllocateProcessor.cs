@@ -421,13 +421,13 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor.InvOtransfer
                     decimal packQty = CommonMethod.GetDecValue(Detail.PACK_QTY);
                     if (Detail != null && packQty > 0)
                     {
-                        // Whole packs only, and both sides must hold more than one pack. Example:
+                        // Whole packs only, and both sides must hold at least one pack. Example:
                         // PACK_QTY 10, available 35, remaining 42 gives 3 and 4 packs, so 30 is
-                        // allocated. With available 15 (1 pack), or PACK_QTY 0 or missing, the
+                        // allocated. With available 5 (under 1 pack), or PACK_QTY 0 or missing, the
                         // result stays 0 and the caller skips this stock.
                         var avaPak = Math.Floor(availableQty / packQty);
                         var surPak = Math.Floor(surplus / packQty);
-                        if (avaPak > 1 && surPak > 1)
+                        if (avaPak >= 1 && surPak >= 1)
                         {
                             if (avaPak > surPak)
                             {
