@@ -483,7 +483,7 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor
             }
             else
             {
-                _repo.BatchInsertAsync(detailLpns.ToArray());
+                _repo.BatchInsertAsync(detailLpns.ToArray()).GetAwaiter().GetResult();
             }
             // An lpn record is written for each row. The insert ignores the LPN_ID key, so rows
             // sharing an LPN do not fail it.
@@ -631,7 +631,7 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor
                         // The temporary LPN_ID here is the pallet key, so all cases on one pallet
                         // share it. It is replaced further down by real LPN numbers, one per
                         // group.
-                        data.AddRange(GenerateRDL(i == packCaseNum && hasPackCaseQty > 0?hasPackCaseQty:PackCaseQty, customSecNumber.ToString().Substring(1), null, null, null, upperIdValue));
+                        data.AddRange(GenerateRDL(i == packCaseNum && processNum <= PackQty && hasPackCaseQty > 0?hasPackCaseQty:PackCaseQty, customSecNumber.ToString().Substring(1), null, null, null, upperIdValue));
                     }
                     // Only the remaining quantity moves forward. When it is already no more than a
                     // pallet, the loop has reached its last pass.
