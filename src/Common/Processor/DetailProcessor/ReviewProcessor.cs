@@ -104,7 +104,7 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor
         /// <param name="totalQty"></param>
         public void UpdateOrderInfo(decimal totalQty = 0)
         {
-            if (this.IsForward)
+            if (this.IsForward || this._unitOfWorkWrap != null)
             {
                 // With a unit-of-work wrapper the header total is changed by an additive SQL
                 // update instead of through the tracked entity.
@@ -129,8 +129,7 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor
             else
             {
                 var tmp = this.Order.TOTAL_REVIEWED_QTY;
-                // Cancelling always subtracts from the tracked entity, even when a unit-of-work
-                // wrapper is present.
+                // Without a unit-of-work wrapper, cancelling subtracts from the tracked entity.
                 this.Order.TOTAL_REVIEWED_QTY = tmp == null ? (decimal?)null : tmp - totalQty;
             }
 
@@ -302,11 +301,15 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor
         /// </summary>
         private void CheckCancelQty()
         {
-            // Only checks that something is being cancelled; the quantities are not compared with
-            // the reviewed amounts here.
+            // Checks that something is being cancelled and that no quantity exceeds the pick's
+            // reviewed amount.
             if (this.picks == null || this.picks.Count == 0)
             {
                 throw new BusinessException(C.R("复核数量必须大于0"));
+            }
+            if (this.picks.Any(n => (n.Key.REVIEWED_QTY - n.Value) < 0))
+            {
+                throw new BusinessException(C.R("取消复核数量大于已复核数量"));
             }
         }
 
