@@ -139,7 +139,7 @@ namespace SCM.WMS7.Service.Common.Processor.Distribute
             // share this one transaction. A failure anywhere undoes all of them.
             var trans = _unitofWork.DataContext.Database.BeginTransaction();
             var options = new ShippingOrderOptions() { IsNotReloadDetail = true };
-            var datas = (from n in detailReceives
+            var datas = (from n in detailReceives.OrderBy(n => n.SHIPPING_ORDER_ID).ThenBy(n => n.LINE_ID)
                          select new ReceiptDetailHistoryEditDTO
                          {
                              RECEIVED_QTY = n.DISTRIBUTE_QTY,
@@ -176,9 +176,8 @@ namespace SCM.WMS7.Service.Common.Processor.Distribute
                 foreach (var n in detailReceives.OrderBy(n => n.SHIPPING_ORDER_ID).ThenBy(n => n.LINE_ID))
                 {
                     // Each distribute line is paired with its receiving-history row by position.
-                    // The rows in datas were built from detailReceives in its original order, but
-                    // this loop walks the lines sorted by order and line, so the two only match
-                    // when the input already arrives in that order.
+                    // The rows in datas were built from detailReceives sorted by order and line,
+                    // the same order this loop walks, so each line meets its own row.
                     var d = datas[i++]
                               ;
                     ShippingOrderRelatedData shorRelated = null;
@@ -282,10 +281,10 @@ namespace SCM.WMS7.Service.Common.Processor.Distribute
                 //生成出货包裹
                 if (!string.IsNullOrEmpty(ShippingContainerId))
                 {
-                    // The customer is taken from the first entry of the unfiltered details.
-                    // CheckShippingContainerCustomer only checked the lines with a positive
-                    // quantity to be sure there is a single customer.
-                    _containerService.SetData(ShippingContainerId, details.First().CUSTOMER_ID);
+                    // The customer is taken from the first line with a positive quantity.
+                    // CheckShippingContainerCustomer checked those lines to be sure there is a
+                    // single customer.
+                    _containerService.SetData(ShippingContainerId, detailReceives.First().CUSTOMER_ID);
                     _containerService.Attached(PickDetails);
                 }
 
