@@ -152,7 +152,7 @@ namespace SCM.WMS7.Service.Common.Processor.Distribute
                 var detail = _details.FirstOrDefault(n => n.LINE_ID == receiptLineId);
                 if (detail != null)
                 {
-                    receiptHistoryDetails.AddRange(lines.Select(n => new ReceiptDetailHistoryEditDTO
+                    receiptHistoryDetails.AddRange(lines.OrderBy(n => n.SHIPPING_ORDER_ID).ThenBy(n => n.LINE_ID).Select(n => new ReceiptDetailHistoryEditDTO
                     {
                         RECEIPT_ID = detail.RECEIPT_ID,
                         RECEIPT_LINE_ID = detail.LINE_ID,
@@ -226,8 +226,8 @@ namespace SCM.WMS7.Service.Common.Processor.Distribute
                         {
                             var histories = receiptHistoryDetails.Where(n => n.RECEIPT_LINE_ID == receiptLineId).ToList();
                             // Items are walked in shipping order then order line sequence; history
-                            // rows for this receipt line were added in the group's original
-                            // enumeration order, so both orders must agree for hisIndex to line
+                            // rows for this receipt line were added in the same sorted order,
+                            // so both orders must agree for hisIndex to line
                             // up.
                             foreach (var item in receiveLine.OrderBy(n => n.SHIPPING_ORDER_ID).ThenBy(n => n.LINE_ID))
                             {
@@ -321,9 +321,9 @@ namespace SCM.WMS7.Service.Common.Processor.Distribute
                         {
                             ContainerValidation.Valid(PickDetails);
                         }
-                        // The customer is taken from the first detail of the unfiltered input;
-                        // CheckShippingContainerCustomer only checks the filtered lines.
-                        _containerService.SetData(ShippingContainerId, details.First().CUSTOMER_ID);
+                        // The customer is taken from the first filtered detail, the lines
+                        // CheckShippingContainerCustomer checks.
+                        _containerService.SetData(ShippingContainerId, detailReceives.First().CUSTOMER_ID);
                         _containerService.Attached(PickDetails, true);
                     }
                     trans.Commit();
