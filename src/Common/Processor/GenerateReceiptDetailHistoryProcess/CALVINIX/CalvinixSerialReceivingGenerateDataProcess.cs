@@ -108,6 +108,10 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess.
                 foreach (var item in receiptDetails)
                 {
                     var needQty = CommonMethod.GetDecReduce(item.EXPECTED_QTY, item.RECEIVED_QTY);
+                    if (isIncludeRejectedQty)
+                    {
+                        needQty = CommonMethod.GetDecReduce(needQty, item.REJECTED_QTY);
+                    }
                     if (needQty <= 0)
                     {
                         continue;
