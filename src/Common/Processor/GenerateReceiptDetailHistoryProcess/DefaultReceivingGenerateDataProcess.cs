@@ -428,11 +428,12 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateReceiptDetailHistoryProcess
                 if (surplusQty > 0)
                 {
                     // Leftover quantity is accepted only if one unreceived pallet matches it
-                    // exactly. This pallet is not marked IS_RECEIVED here.
+                    // exactly. This pallet is marked IS_RECEIVED here.
                     var lpn = detailLpns.FirstOrDefault(w => w.IS_RECEIVED != "Y" && w.PALLETIZED_QTY == surplusQty);
                     if (lpn != null)
                     {
                         resultMap.Add(lpn, surplusQty);
+                        lpn.IS_RECEIVED = "Y";
                         surplusQty = 0;
                     }
                 }
