@@ -414,9 +414,13 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateShippingStockupProcess
                 return null;
             }
 
-            // packId is taken from the line, but the cached packDetail is only built the first
-            // time. Later lines get that same detail even when their PACK_ID differs.
-            packId = stockup.Key.PACK_ID;
+            // packId is taken from the line, and the cached packDetail is rebuilt whenever the
+            // line's PACK_ID differs from the one it was built for.
+            if (packId != stockup.Key.PACK_ID)
+            {
+                packDetail = null;
+                packId = stockup.Key.PACK_ID;
+            }
 
             return PackDetailKey;
         }
