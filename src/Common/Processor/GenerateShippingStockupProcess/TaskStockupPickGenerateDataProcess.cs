@@ -117,8 +117,7 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateShippingStockupProcess
             foreach (var group in allOrderStockupCriteria)
             {
                 // Task lines that carry no STOCKUP_LINE_ID are not matched to any stockup. If no
-                // order has any linked line, no order condition is added, and only the SKU,
-                // location and status conditions apply.
+                // order has any linked line, no stockup is returned.
                 var stockupLineIds = group.Where(n => n.STOCKUP_LINE_ID != null).Select(n => n.STOCKUP_LINE_ID.Value).Distinct().ToArray();
 
                 if (stockupLineIds.Length == 0)
@@ -141,6 +140,11 @@ namespace SCM.WMS7.Service.Common.Processor.GenerateShippingStockupProcess
                     Value = stockupLineIds,
                     OrGroup = "Order," + group.Key
                 });
+            }
+
+            if (!query.Items.Any())
+            {
+                return new List<shipping_stockup_detail>();
             }
 
             // sku和loc
