@@ -41,8 +41,8 @@ namespace SCM.WMS7.Service.Common.Processor.Inbound
 
         #region 访问类成员
         /// <summary>
-        /// Loaded lazily from the current detail's RECEIPT_ID and cached; calling Init with another
-        /// detail does not reset it.
+        /// Loaded lazily from the current detail's RECEIPT_ID and cached; calling Init clears the
+        /// cached value.
         /// </summary>
         protected receipt Order
         {
@@ -135,6 +135,8 @@ namespace SCM.WMS7.Service.Common.Processor.Inbound
         public void Init(receipt_detail detail)
         {
             _detail = detail;
+            _order = null;
+            _udf = null;
         }
 
         /// <summary>
