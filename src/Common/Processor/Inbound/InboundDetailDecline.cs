@@ -97,12 +97,11 @@ namespace SCM.WMS7.Service.Common.Processor.Inbound
                     string[] types = udf.RD_UDF9.Split(',');
                     string[] values = udf.RD_UDF10.Split(',');
 
-                    // When the two lists differ in length the stored history is discarded and
-                    // difCodes stays empty, so only the stored remarks are lost and the new
-                    // declines are not added either.
-                    if (types.Length == values.Length)
+                    // When the two lists differ in length only the positions present in both
+                    // lists are kept, and the new declines are still added.
+                    if (types.Length > 0 && values.Length > 0)
                     {
-                        for (int i = 0; i < types.Length; i++)
+                        for (int i = 0; i < Math.Min(types.Length, values.Length); i++)
                         {
                             decimal declineQty = decimal.Zero;
                             // Unparseable or non-positive quantities are skipped, which shifts the
