@@ -237,6 +237,7 @@ namespace SCM.WMS7.Service.Common.Processor.Inbound
             List<ReceiptDetailQueryDTO> receiptDetailQuery;
             List<receipt_detail> _receiptDetails;
             List<ReceiptDetailLotQueryDTO> _receiptDetailLots;
+            HashSet<string> filteredKeys = null;
             if (this.Filter != null && this.Filter.Items != null && this.Filter.Items.Count>0)
             {
                 SearchParameters filterParameter =  CommonMethod.BuildSearchParameters(searchs);
@@ -257,12 +258,17 @@ namespace SCM.WMS7.Service.Common.Processor.Inbound
                     }
                 }
                 // Later queries are restricted to the lines that passed the extra filter.
+                filteredKeys = new HashSet<string>(vdetail.Select(n => CommonMethod.GenerateUniqueKey(n.RECEIPT_ID, n.LINE_ID.ToString())));
                 searchs.QueryModel.Items.Add(new ConditionItem { Field = "LINE_ID", Method = QueryMethod.IN, Value = vdetail.Select(n=>n.LINE_ID).ToArray() });
             }
             // The sort order by receipt and line decides which lines are filled first.
             searchs.PageInfo.SortField = "RECEIPT_ID,LINE_ID";
             receiptDetailQuery = _receiptService.SearchReceiptDetail(searchs);
             _receiptDetails = _receiptService.ReceiptDetailData;
+            if (filteredKeys != null)
+            {
+                _receiptDetails = _receiptDetails.Where(n => filteredKeys.Contains(CommonMethod.GenerateUniqueKey(n.RECEIPT_ID, n.LINE_ID.ToString()))).ToList();
+            }
             if (_receiptDetails.Count == 0)
             {
                 throw new BusinessException(string.Format(WebUI.C.R("Processor_Inbound_000009"), WebUI.C.R("RECEIPT_ID"), string.Join(",", receiptIds), skuId));
@@ -310,7 +316,7 @@ namespace SCM.WMS7.Service.Common.Processor.Inbound
                     {
                         receipts.Remove(results[i]);
                     }
-                    if (!filerManager.IsOnlyMatchOne)
+                    if (!filerManager.IsOnlyMatchOne || results.Count == 0)
                     {
                         break;
                     }
@@ -354,7 +360,7 @@ namespace SCM.WMS7.Service.Common.Processor.Inbound
                         {
                             receipts.Remove(results[i]);
                         }
-                        if (!filerManager.IsOnlyMatchOne)
+                        if (!filerManager.IsOnlyMatchOne || results.Count == 0)
                         {
                             break;
                         }
@@ -379,6 +385,7 @@ namespace SCM.WMS7.Service.Common.Processor.Inbound
                         }
                     }
                 }
+                valids = reality.Where(n => n.Item5 > 0).ToList();
             }
             if(this.Validation != null)
             {
