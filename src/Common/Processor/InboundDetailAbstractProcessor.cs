@@ -141,7 +141,7 @@ namespace SCM.WMS7.Service.Common.Processor
         public receipt_udf Udf { get => RelatedData.GetUdf(); }
 
         /// <summary>
-        /// Creates empty options when none were set, but Exceute reads _options directly.
+        /// Creates empty options when none were set.
         /// </summary>
         protected ReceiptOptions Options
         {
@@ -332,7 +332,7 @@ namespace SCM.WMS7.Service.Common.Processor
 
             // A null SyncUpdateOrder counts as true, so order-level updates run unless the options
             // set it to false.
-            if (_options.SyncUpdateOrder == null || _options.SyncUpdateOrder == true)
+            if (Options.SyncUpdateOrder == null || Options.SyncUpdateOrder == true)
             {
                 // Order status, process flow and the operation log depend on the line status set
                 // just above, so these calls must stay after UpdateDetail.
@@ -562,7 +562,7 @@ namespace SCM.WMS7.Service.Common.Processor
             string flowstr = null;
             foreach (string name in flownames)
             {
-                flowstr = list.FirstOrDefault(f => f.Contains($">{sourceflowname}<"));
+                flowstr = string.IsNullOrEmpty(name) ? null : list.FirstOrDefault(f => f.Contains($">{name}<"));
                 if (flowstr != null)
                 {
                     break;
