@@ -392,6 +392,7 @@ namespace SCM.WMS7.Service.Common.Processor
         public void Exceute(string id)
         {
             Init(id);
+            IsForward = this.IsCancel;
             //1.检查进程单存在
             CheckExist();
             //入库单状态可执行判断:不能是关闭或取消
@@ -697,8 +698,7 @@ namespace SCM.WMS7.Service.Common.Processor
             string flowname = !string.IsNullOrEmpty(dynamicFlowName) ? dynamicFlowName : sourceflowname;
 
             // Both the configured step name and the process description are candidates, to match
-            // flows saved under either name. The lookup below always searches for sourceflowname,
-            // so every pass finds the same link.
+            // flows saved under either name. The lookup below tries each candidate in turn.
             List<string> sFlowName = new List<string>() { dynamicFlowName };
             if (!sFlowName.Contains(sourceflowname))
             {
@@ -708,7 +708,7 @@ namespace SCM.WMS7.Service.Common.Processor
             string link = null;
             foreach (var sflowname in sFlowName)
             {
-                link = optionLinks.FirstOrDefault(f => f.Contains($">{sourceflowname}<"));
+                link = optionLinks.FirstOrDefault(f => !string.IsNullOrEmpty(sflowname) && f.Contains($">{sflowname}<"));
                 if (link != null)
                 {
                     break;

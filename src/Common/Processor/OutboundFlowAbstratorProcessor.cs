@@ -1438,9 +1438,8 @@ namespace SCM.WMS7.Service.Common.Processor
             string flow = null;
             foreach (string code in codes)
             {
-                // The lookup always matches on sourceflowname, not on the loop variable, so every
-                // pass searches for the same name.
-                flow = flows.FirstOrDefault(f => f.Contains(string.Format(">{0}<", sourceflowname)));
+                // Each pass searches for the current candidate name.
+                flow = flows.FirstOrDefault(f => !string.IsNullOrEmpty(code) && f.Contains(string.Format(">{0}<", code)));
                 if (flow != null)
                 {
                     break;
