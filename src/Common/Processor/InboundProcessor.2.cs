@@ -189,9 +189,9 @@ namespace SCM.WMS7.Service.Common.Processor
         }
 
         /// <summary>
-        /// Order, receipt cache and lot are replaced, and the lazy process caches cleared, only
+        /// Order and receipt cache are replaced, and the lazy process caches cleared, only
         /// when the line belongs to a different receipt. For another line of the same receipt the
-        /// earlier order and lot are kept.
+        /// earlier order is kept. The lot is replaced for every line.
         /// </summary>
         public void SetProcessData(receipt_detail detail, receipt_detail_lot detailLot = null, CacheReceiptInfo receiptInfo = null, bool syncUpdateOrder = true, bool needWorkUnit = false, bool changeUnity = false, bool reloadData = false, bool ismulexecsql = false, bool ismulexecsendMessage = false, bool reloadDataIsNoTracking = false)
         {
@@ -217,9 +217,9 @@ namespace SCM.WMS7.Service.Common.Processor
                     _cacheReceiptInfo = receiptInfo;
                     _order = receiptInfo.Receipt;
                 }
-                _detailLot = detailLot;
                 Reset();
             }
+            _detailLot = detailLot;
             _changeUnity = changeUnity;
 
             _ismulexecSql = ismulexecsql;
@@ -806,7 +806,7 @@ namespace SCM.WMS7.Service.Common.Processor
             string flow = null;
             foreach (var x in flownames)
             {
-                flow = flows.FirstOrDefault(f => f.Contains($">{sourceflowname}<"));
+                flow = flows.FirstOrDefault(f => !string.IsNullOrEmpty(x) && f.Contains($">{x}<"));
                 if (flow != null)
                 {
                     break;

@@ -1449,7 +1449,7 @@ namespace SCM.WMS7.Service.Common.Processor
             string contain = null;
             foreach (var name in allnames)
             {
-                contain = orderFlow.FirstOrDefault(f => f.Contains($">{sourceflowname}<"));
+                contain = orderFlow.FirstOrDefault(f => !string.IsNullOrEmpty(name) && f.Contains($">{name}<"));
                 if (contain != null) break;
             }
             if (contain != null)
