@@ -426,9 +426,8 @@ namespace SCM.WMS7.Service.Common.Processor
             string matchflow = null;
             foreach (var flowname in changeflows)
             {
-                // Every pass searches for sourceflowname, not for the loop variable, so each
-                // iteration uses the same lookup.
-                matchflow = allsteps.FirstOrDefault(f => f.Contains(string.Format(">{0}<", sourceflowname)));
+                // Each pass searches for the current name in changeflows.
+                matchflow = allsteps.FirstOrDefault(f => !string.IsNullOrEmpty(flowname) && f.Contains(string.Format(">{0}<", flowname)));
                 if (matchflow != null)
                 {
                     break;
