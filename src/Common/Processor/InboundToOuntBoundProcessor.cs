@@ -392,13 +392,15 @@ namespace SCM.WMS7.Service.Common.Processor
         /// <param name="receivingIds">guid</param>
         public void SetReceivingInfo(List<string> receivingIds)
         {
-            SetReceiving(GetReceiptDetailHistory(receivingIds));
+            List<receipt_detail_history> receivings = GetReceiptDetailHistory(receivingIds);
+            SetReceiving(receivings);
             // Only receipts and lines that actually have a selected receiving batch are kept, so
             // the order is built from those batches alone.
             Dictionary<string, List<receipt_detail_history>> histories = _receiptDetailHistories.GroupBy(s => s.RECEIPT_ID)
                 .ToDictionary(n => n.Key, n => n.ToList());
             _receiptids = histories.Keys.ToList();
             SetReceipt(GetReceipt(_receiptids));
+            SetReceiving(receivings);
             SetReceiptDetail(GetReceiptDetails());
             List<ReceiptDetailEditDTO> details = new List<ReceiptDetailEditDTO>();
             foreach (var item in histories)
