@@ -58,6 +58,7 @@ namespace SCM.WMS7.Service.Common.Processor.Inv.GenerateData.GenerateTransferInv
                 res.AVAILABLE_QTY = x.Sum(y => y.AVAILABLE_QTY);
                 return res;
             }).ToList();
+            Reset(vinvsReuslt);
             // With database paging, groups only merge rows within one page, so rows sharing a key
             // can still show up on two pages.
             if (!_isDbPaging)
@@ -79,8 +80,8 @@ namespace SCM.WMS7.Service.Common.Processor.Inv.GenerateData.GenerateTransferInv
         protected override string[] InvKeyFields => new string[] { "KEY_LOT" };
 
         /// <summary>
-        /// Grouped rows take LOT, LOC, LPN_ID and CASE_ID from one member only, which this clears;
-        /// GetProcessData never calls Reset, though.
+        /// Grouped rows take LOT, LOC, LPN_ID and CASE_ID from one member only, which this clears
+        /// after GetProcessData groups them.
         /// </summary>
         protected override void Reset(List<vinventory> invs)
         {
