@@ -174,7 +174,7 @@ namespace SCM.WMS7.Service.Common.Processor.Inv
                     detail.Extend(moveDetail.UDF, "MOVED_");
                 }
                 _detailDTOs.Add(detail);
-                detail.IS_SERIAL = IsSerialSku(invmove.ownerid, moveDetail.skuid) ? "Y" : "N";
+                detail.IS_SERIAL = IsSerialSku(moveDetail.ownerid, moveDetail.skuid) ? "Y" : "N";
                 detail.LINE_ID = num++;
             }
             
@@ -185,7 +185,10 @@ namespace SCM.WMS7.Service.Common.Processor.Inv
         }
 
         private void PreLoadData(InvMoveDTO invmove, List<InvMoveDetailDTO> details) {
-            cacheOwnerInfo.AddSkuRules(invmove.ownerid, details.Select(s => s.skuid).Distinct().ToArray());
+            foreach (var g in details.GroupBy(s => string.IsNullOrEmpty(invmove.ownerid) ? s.ownerid : invmove.ownerid))
+            {
+                cacheOwnerInfo.AddSkuRules(g.Key, g.Select(s => s.skuid).Distinct().ToArray());
+            }
         }
 
         public bool IsSerialSku(string ownerId,string skuId) {
@@ -338,8 +341,8 @@ namespace SCM.WMS7.Service.Common.Processor.Inv
 
                     WmsAutoMapper.Mapper.Map(inv, moveDetail);
                     // Each input line is filled on its own from its stock rows, up to its
-                    // quantity, and moveQty is never lowered here. If there is not enough stock,
-                    // no error is raised.
+                    // quantity, and moveQty is lowered as rows are taken. If there is not enough
+                    // stock, no error is raised.
                     decimal qty = moveQty >= inv.USABLE_QTY ? inv.USABLE_QTY : moveQty;
                     moveDetail.MOVE_QTY = qty;
                     moveDetail.MOVE_CONFIRM_QTY = isOnlyCreateOrder ? 0 : qty;
@@ -350,6 +353,11 @@ namespace SCM.WMS7.Service.Common.Processor.Inv
                     moveDetail.MOVE_ID = moveId;
                     _detailDTOs.Add(moveDetail);
                     moveDetail.LINE_ID = num++;
+                    moveQty -= qty;
+                    if (moveQty <= 0)
+                    {
+                        break;
+                    }
                 }
 
             }
