@@ -101,7 +101,7 @@ namespace SCM.WMS7.Service.Common.Processor.ManufacturePlanOrder
                     var lotTemplateDetails = onwerInfo.GetLotTemplateDetails(skuEntity.LOT_TEMPLATE_ID);
 
                     // Only the first lot row of the line is used. If the line has none, detailLot
-                    // is null and its lot attributes are read from null.
+                    // is null and its lot attributes are read as empty.
                     var detailLot = detailsLot.FirstOrDefault(n => n.LINE_ID == detail.LINE_ID);
                     var vasClasss = this.GetVasClassTypes(lotTemplateDetails, detailLot);
 
@@ -205,8 +205,12 @@ namespace SCM.WMS7.Service.Common.Processor.ManufacturePlanOrder
                 foreach (var detail in OrderDetialsSkus)
                 {
                     // If no Allocated order line matches the entry, detailsOrder is null and
-                    // reading its fields throws.
+                    // the entry is skipped.
                     var detailsOrder = details.Where(p => p.SHIPPING_ORDER_ID == detail.SHIPPING_ORDER_ID && p.LINE_ID.ToString() == detail.LINE_ID).FirstOrDefault();
+                    if (detailsOrder == null)
+                    {
+                        continue;
+                    }
                     results.Add(new ManufactureRequiredDTO
                     {
                         MANUFACTURE_REQUIRED_TYPE_SC = ManufactureRequiredOrderType.Outbound,
@@ -257,7 +261,7 @@ namespace SCM.WMS7.Service.Common.Processor.ManufacturePlanOrder
                         {
                             // A null attribute value becomes an empty string, so an unset
                             // attribute still has to match a step.
-                            string detailValue = Convert.ToString(propertyDetail.GetValue(detailLot)) ?? string.Empty;
+                            string detailValue = Convert.ToString(detailLot == null ? null : propertyDetail.GetValue(detailLot)) ?? string.Empty;
                             // Fields holding the same value collapse into one entry, and the first
                             // field is kept for the error message.
                             if (!lotAttrVals.ContainsKey(detailValue))
