@@ -159,9 +159,18 @@ namespace SCM.WMS7.Service.Common.Processor.MessageCenter
             {
                 decimal contentQty = ParseContentQty(content.MSG_CONTENT);
                 // Merging adds to the quantity already in the text, e.g. "3 CS" plus 2 more cases
-                // gives "5 CS". The string replace swaps every occurrence of the old number,
-                // including a match inside the id or SKU.
-                strContent = content.MSG_CONTENT.Replace(contentQty.ToString(), (contentQty + ConvertPackQty(record, pack)).ToString());
+                // gives "5 CS". Only the matched quantity part of the text is replaced.
+                Match match = Regex.Match(content.MSG_CONTENT, TemplatePattern);
+                if (match.Success)
+                {
+                    int start = match.Groups[1].Index;
+                    int end = match.Groups[2].Success ? match.Groups[2].Index + match.Groups[2].Length : match.Groups[1].Index + match.Groups[1].Length;
+                    strContent = content.MSG_CONTENT.Substring(0, start) + (contentQty + ConvertPackQty(record, pack)).ToString() + content.MSG_CONTENT.Substring(end);
+                }
+                else
+                {
+                    strContent = string.Format(CotentTemplate, record.Id, record.SkuId, ConvertPackQty(record, pack), pack.UOM_ID);
+                }
             }
             else
             {
