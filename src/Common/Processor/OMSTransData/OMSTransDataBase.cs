@@ -64,8 +64,8 @@ namespace SCM.WMS7.Service.Common.Processor.OMSTransData
         }
 
         /// <summary>
-        /// The batch stops at the first record with a source type that is not handled, and nothing
-        /// is inserted, even for records that matched before it.
+        /// Records with a source type that is not handled are skipped; the other records in the
+        /// batch are inserted.
         /// </summary>
         public void Insert(List<inv_trans> datas)
         {
@@ -73,7 +73,7 @@ namespace SCM.WMS7.Service.Common.Processor.OMSTransData
             var newDatas = new List<oms_trans_data>();
             foreach (var data in datas)
             {
-                if (!IsTransSourceType(data.SOURCE_TRANS_TYPE)) return;      //无需处理交易类型
+                if (!IsTransSourceType(data.SOURCE_TRANS_TYPE)) continue;      //无需处理交易类型
                 newDatas.Add(GenerateDate(data));
             }
             if (_newUnitofWork != null)
