@@ -138,9 +138,9 @@ namespace SCM.WMS7.Service
                     var nAlloRule = CommonMethod.CombinationSumMinLength(needLpnBomDatass.Values.ToArray(), nowAllocateQty);
                     foreach (var item in nAlloRule)
                     {
-                        // Pallets are matched back by their available value, so two pallets with
-                        // the same count both resolve to the first one found with that value.
-                        var needAlloDetail = needLpnBomDatass.First(w => w.Value == item).Key;
+                        // Pallets are matched back by their available value, taking the first
+                        // pallet not yet chosen with that value.
+                        var needAlloDetail = needLpnBomDatass.First(w => w.Value == item && !ToLpnBom.Contains(w.Key)).Key;
                         ToLpnBom.Add(needAlloDetail);
                         needLpnBomQueryList.Remove(needAlloDetail);
                     }

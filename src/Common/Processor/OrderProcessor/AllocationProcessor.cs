@@ -195,7 +195,8 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
             {
                 if (this.vshippingdetailList == null || !this.vshippingdetailList.Any() || this.vshippingdetailList.Where(w => lineIds.Contains(w.LINE_ID)).Count() != lineIds.Count)
                 {
-                    this.vshippingdetailList = this.Repo.GetByQueryAsync<v_shipping_detail_list>(q => q.SHIPPING_ORDER_ID == this.Order.SHIPPING_ORDER_ID && lineIds.Contains(q.LINE_ID)).Result;
+                    var bomRows = this.Repo.GetByQueryAsync<v_shipping_detail_list>(q => q.SHIPPING_ORDER_ID == this.Order.SHIPPING_ORDER_ID && lineIds.Contains(q.LINE_ID)).Result;
+                    this.vshippingdetailList = (this.vshippingdetailList ?? new List<v_shipping_detail_list>()).Where(w => !lineIds.Contains(w.LINE_ID)).Concat(bomRows).ToList();
                 }
             }
         }
@@ -358,16 +359,17 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
                 List<lpn_bom> newLpnBomDatas = new List<lpn_bom>(lpnBomDatas);
                 List<lpn_bom> canAllocateLpnBomDatas = new List<lpn_bom>();
                 decimal needAllocatedSetQty = CommonMethod.GetDecReduce(detail.ORDER_QTY, detail.ALLOCATED_QTY, detail.PICKED_QTY, detail.SHIPPED_QTY);
+                decimal needSetQty = Math.Ceiling(needAllocatedSetQty / bomDetail.BOM_QTY);
                 // When the LPNs hold more sets than needed, a shortest combination of LPN set
                 // counts reaching the need is picked. Only those LPNs are then used.
-                if (needAllocatedSetQty < lpnSetQty)
+                if (needSetQty < lpnSetQty)
                 {
-                    var putawayConverts = CommonMethod.CombinationSumMinLength(lpnDataDic.Values.ToArray(), needAllocatedSetQty);
+                    var putawayConverts = CommonMethod.CombinationSumMinLength(lpnDataDic.Values.ToArray(), needSetQty);
                     foreach (var item in putawayConverts)
                     {
-                        // Each chosen value is mapped back to the first LPN whose remaining set
-                        // count equals it.
-                        var lpnBomData = lpnDataDic.First(w => w.Value == item).Key;
+                        // Each chosen value is mapped back to the first LPN not yet chosen whose
+                        // remaining set count equals it.
+                        var lpnBomData = lpnDataDic.First(w => w.Value == item && !canAllocateLpnBomDatas.Contains(w.Key)).Key;
                         canAllocateLpnBomDatas.Add(lpnBomData);
                         newLpnBomDatas.Remove(lpnBomData);
                     }
