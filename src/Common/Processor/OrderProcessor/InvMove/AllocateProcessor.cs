@@ -61,6 +61,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvMove
             // Starts with an empty map. Processor adds to it for each line, so it must be reset
             // before a run.
             this.processData = new Dictionary<inv_move_detail, List<inv_move_pick_detail>>();
+            this.skuAllocatedInvs = null;
         }
 
         public void SetProcessData(List<inv_move_pick_detail> processData)
