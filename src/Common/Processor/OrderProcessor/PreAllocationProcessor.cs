@@ -168,6 +168,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
                         case "ConfigureRule":
 
                             //根据预分配策略，逐个分配。
+                            decimal qtyBefore = detail.PREALLOCATED_QTY ?? 0;
                             string str = outboundfunction.PreallocateByOrderDetail(detail, rule, unity, oldPreallocateDetails);
                             if (!string.IsNullOrEmpty(str)) throw new BusinessException(str);
 
@@ -176,7 +177,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
                             // PreallocateByOrderDetail receives each line's new preallocate
                             // details, so later lines in the same run see earlier reservations.
                             oldPreallocateDetails.AddRange(outboundfunction.GetPreallocateDetail());
-                            aiqd += detail.PREALLOCATED_QTY.Value;
+                            aiqd += (detail.PREALLOCATED_QTY ?? 0) - qtyBefore;
                             break;
                         case "CustomizedFunction":
 
