@@ -221,7 +221,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.Putaway
             Options.SyncUpdateOrder = false;
             foreach (var detail in ProcessDetails)
             {
-                if (processData == null || processData.ContainsKey(detail))
+                if (processData != null && processData.ContainsKey(detail))
                 {
                     detailProcessor.SetRelatedData(ReceiptInitPutawayPaper);
                     detailProcessor.Init(detail);
