@@ -188,6 +188,8 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
             if (!isSetProcessData)
             {
                 processDataDic = null;
+                processPickDataDic = null;
+                processCancelDataDic = null;
             }
             isSetProcessData = false;
             pickDetails = new Dictionary<shipping_order_detail, Dictionary<shipping_pick_detail, decimal>>();
@@ -400,11 +402,10 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
                         bomData.COMPLETE_SET_QTY = 0;
                     }
                 }
-                // If any record drops to zero on both counts, every matched record for this BOM is
-                // deleted, not just the empty one.
+                // Records that drop to zero on both counts are deleted.
                 if (lpnBomDatas.Any(a => a.COMPLETE_SET_QTY == 0 && a.PICKED_SET_QTY == 0))
                 {
-                    lpnBomDatas.ForEach(a => repo.Delete(a));
+                    lpnBomDatas.Where(a => a.COMPLETE_SET_QTY == 0 && a.PICKED_SET_QTY == 0).ToList().ForEach(a => repo.Delete(a));
                 }
             }
             else
