@@ -256,9 +256,9 @@ namespace SCM.WMS7.Service
                     // entry, and that entry is taken out of the unused list.
                     foreach (var item in minLpnBomQty)
                     {
-                        // Picks the first LPN-BOM whose free set count equals the chosen value, so
-                        // LPNs with equal counts map to the same key each time the value repeats.
-                        var lpnBom = lpnBomDict.First(w => w.Value == item).Key;
+                        // Picks the first LPN-BOM not yet chosen whose free set count equals the
+                        // chosen value.
+                        var lpnBom = lpnBomDict.First(w => w.Value == item && !usedLpnBomList.Contains(w.Key)).Key;
                         usedLpnBomList.Add(lpnBom);
                         //每找出一个，移除未使用LPN_BOM中该项
                         nowUnusedLpnBomList.Remove(lpnBom);

@@ -87,6 +87,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
             // totalQty builds up across lines in RecordDetailResult and must start from zero on
             // each run, or CheckAllocation could pass on quantities from an earlier run.
             totalQty = 0;
+            lineIdData = null;
         }
 
         public void SetProcessData(List<shipping_stockup_detail> processData)
@@ -212,12 +213,13 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
                 var orderQty = CommonMethod.GetDecReduce(detail.ORDER_QTY, detail.STOCKUP_QTY);
                 // Pallets are narrowed only when the free sets exceed what the line still needs.
                 // The subset comes from CombinationSumMinLength over the free set counts and the
-                // outstanding quantity.
-                if (orderQty < qty)
+                // outstanding quantity in sets.
+                var orderSetQty = Math.Ceiling((decimal)(orderQty / bomDetail.BOM_QTY));
+                if (orderSetQty < qty)
                 {
-                    foreach (var item in CommonMethod.CombinationSumMinLength(dataDic.Values.ToArray(), orderQty))
+                    foreach (var item in CommonMethod.CombinationSumMinLength(dataDic.Values.ToArray(), orderSetQty))
                     {
-                        var lpnBom = dataDic.First(w => w.Value == item).Key;
+                        var lpnBom = dataDic.First(w => w.Value == item && !lpnDics.Contains(w.Key)).Key;
                         lpnDics.Add(lpnBom);
                         lpnBoms.Remove(lpnBom);
                     }
@@ -367,7 +369,7 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor
             }
             // Only pallet-bound stock-up rows change a pallet's set counts. Lines without them
             // leave LpnBomDatas unchanged.
-            if (!stockupDetails[detail].Any(w => !w.LPN_ID.CheckIsNull()))
+            if (!stockupDetails.ContainsKey(detail) || !stockupDetails[detail].Any(w => !w.LPN_ID.CheckIsNull()))
             {
                 return;
             }
