@@ -65,9 +65,10 @@ namespace SCM.WMS7.Service.Common.Processor.OrderSkuSimilarity
             // Max throws on an empty sequence, so this needs at least one order with SKUs.
             var groupMaxSkuIdCount = ownerGroups.ToDictionary(n => n, n => n.Max(m => m.SkuIds.Count));
             var maxSkuIdCount = groupMaxSkuIdCount.Values.Max();
-            // Only owners whose largest order reaches the overall maximum SKU count can supply a
-            // benchmark. For example, with counts 5 and 3, only the owner with 5 is kept.
-            var ownerGroupInfo = ownerGroups.Where(n => groupMaxSkuIdCount[n] == maxSkuIdCount).ToDictionary(n => n,
+            // Without a given benchmark, only owners whose largest order reaches the overall maximum
+            // SKU count can supply a benchmark. For example, with counts 5 and 3, only the owner with 5 is kept.
+            // A given benchmark keeps every owner so its own owner's group can be found.
+            var ownerGroupInfo = ownerGroups.Where(n => benchmarkOrder != null || groupMaxSkuIdCount[n] == maxSkuIdCount).ToDictionary(n => n,
                 n => new OwnerOrderSkuSimilarityGroupSkuCountInfo()
                 {
                     SkuCount = maxSkuIdCount,
