@@ -241,12 +241,11 @@ namespace SCM.WMS7.Service.Common.Processor.Outbound
 
 
         /// <summary>
-        /// Uses _order directly, so Order must already be loaded; UpdateOrder does this through
-        /// Repo.Update(Order).
+        /// Goes through the Order getter, so the order is loaded on demand if needed.
         /// </summary>
         private void UpdateOrderStatus()
         {
-            _order.ORDER_STATUS_SC = _outcommonmethod.GetShippingOrderStatus(_detail.SHIPPING_ORDER_ID, _unity);
+            Order.ORDER_STATUS_SC = _outcommonmethod.GetShippingOrderStatus(_detail.SHIPPING_ORDER_ID, _unity);
         }
 
         private void UpdateOrderProcess()
