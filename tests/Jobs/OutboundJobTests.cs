@@ -1321,5 +1321,39 @@ namespace SCM.WMS7.Tests.Jobs
                 Assert.Equal(ratio, Convert.ToInt32(await data.Scalar("SELECT SAMPLING_RATIO_COEFFICIENT FROM sampling_ratio WHERE ID = @id AND LOGICAL_WH_ID = @wh", ("@id", id), ("@wh", wh))));
             }
         }
+
+        [Fact]
+        public async Task O14_a_whole_order_shipping_of_two_picked_orders_of_ordinary_size_ships_both()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(20);
+            var orders = new[] { await data.CreateOrder(2, 1), await data.CreateOrder(3, 4) };
+            foreach (var orderId in orders)
+            {
+                Assert.Contains((JArray)await data.Post("AllocationAppService/AutoAllocateAsPossible", new { shippingOrderId = orderId }), r => (string)r["IS_OK"] == "Y");
+                Assert.All((JArray)await data.Post("ShippingPickService/ConfirmPick", new { pickIds = data.Picks(orderId) }), r => Assert.Equal("Y", (string)r["IS_OK"]));
+            }
+
+            // Neither order has 100 lines, so both go in the batch of ordinary orders.
+            Assert.All((JArray)await data.Post("ShippingAppService/ShippingWholeOrder", new { shippingOrderIds = orders }), r => Assert.Equal("Y", (string)r["IS_OK"]));
+            foreach (var orderId in orders)
+                Assert.Equal(60, await Status(data, orderId));
+            Assert.Equal((2m, 1m, 3m, 4m), (data.Line(orders[0], 1, "SHIPPED_QTY"), data.Line(orders[0], 2, "SHIPPED_QTY"), data.Line(orders[1], 1, "SHIPPED_QTY"), data.Line(orders[1], 2, "SHIPPED_QTY")));
+        public async Task O18_a_pick_split_of_a_line_shipped_in_part_keeps_the_line_with_its_shipped_quantity()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            // Line 1 of 3: 2 of its picked units go back to stock, the third is shipped, so it holds 1 shipped and none picked.
+            var (orderId, picks) = await data.PickedOrder(3, 1);
+            await data.Post("ShippingPickService/CancelPickByIds", new { orderid = orderId, datas = new[] { new { PICK_ID = picks[0], PICKED_QTY = 2m } } });
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("ShippingAppService/BatchShipping", new { ids = new[] { orderId } }))["IS_OK"]);
+            Assert.Equal(1m, data.Line(orderId, 1, "SHIPPED_QTY"));
+            Assert.Equal(0m, data.Line(orderId, 1, "PICKED_QTY"));
+
+            // The split takes off the 2 units not picked or shipped; the line stays with its shipped unit.
+            await data.Post("OutboundInfoService/SplitShippingOrderDetail", new { shippingOrderId = orderId, lineIds = new[] { 1m }, step = 30 });
+            Assert.Equal(1m, data.Line(orderId, 1, "ORDER_QTY"));
+            Assert.Equal(1m, data.Line(orderId, 1, "SHIPPED_QTY"));
+        }
     }
 }

@@ -44,7 +44,7 @@ namespace SCM.WMS7.Service.Common.Processor.Outbound
 
         protected override decimal GetDetailQty()
         {
-            return Detail.PICKED_QTY.GetValueOrDefault();
+            return Detail.PICKED_QTY.GetValueOrDefault() + Detail.SHIPPED_QTY.GetValueOrDefault();
         }
 
 
