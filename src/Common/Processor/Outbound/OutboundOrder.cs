@@ -92,6 +92,7 @@ namespace SCM.WMS7.Service.Common.Processor.Outbound
 
         public void Init(string shippingOrderId)
         {
+            this.lineids = null;
             Init(_repo.GetByID<shipping_order>(shippingOrderId));
         }
 
