@@ -619,9 +619,9 @@ namespace SCM.WMS7.Service.Common.Processor
             string flag = null;
             foreach (var s in sourceflows)
             {
-                // The match is on the step description wrapped in '>' and '<'; for example, for
-                // "Pick" it finds the node holding ">Pick<".
-                flag = flowArr.FirstOrDefault(f => f.Contains($">{sourceflowname}<"));
+                // The match is on each non-empty candidate name wrapped in '>' and '<'; for
+                // example, for "Pick" it finds the node holding ">Pick<".
+                flag = string.IsNullOrEmpty(s) ? null : flowArr.FirstOrDefault(f => f.Contains($">{s}<"));
                 if (flag != null)
                 {
                     break;
@@ -676,9 +676,10 @@ namespace SCM.WMS7.Service.Common.Processor
                     if (isAllStep)
                     {
                         Order.ORDER_STATUS_SC = status.Status;
+                        return;
                     }
 
-                    // Any partial line status overrides the full status set just above; with no
+                    // Otherwise any partial line status sets the partial status; with no
                     // partial status, the order falls back to the previous step's status.
                     if (_stepManager.HasPartStatusStep(AllDetailStatus))
                     {
