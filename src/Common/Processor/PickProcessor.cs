@@ -495,6 +495,7 @@ namespace SCM.WMS7.Service.Common.Processor
                     if (invModel.ALLOCATED_QTY >= pick.ALLOCATED_QTY)
                     {
                         pcik_qty = pick.ALLOCATED_QTY.Value;
+                        invModel.ALLOCATED_QTY = CommonMethod.GetDecReduce(new decimal?[] { invModel.ALLOCATED_QTY, pcik_qty });
                     }
                     else
                     {
@@ -1007,7 +1008,7 @@ namespace SCM.WMS7.Service.Common.Processor
         private List<inv_serial> GetInvSerial(List<string> serialNos)
         {
             return _repository.GetByQuery<inv_serial>(n => n.SKU_ID == Detail.SKU_ID
-                && n.OWNER_ID == Detail.OWNER_ID, true, false);
+                && n.OWNER_ID == Detail.OWNER_ID && serialNos.Contains(n.SERIAL_NO), true, false);
         }
 
         /// <summary>
