@@ -148,10 +148,13 @@ namespace SCM.WMS7.Service.Common.Processor.PreProcess
                     //产生一条新收货明细，用于本次质检件数
                     var newRd = new receipt_detail_history();
                     SCM.WMS7.DTO.AutoMapper.Extend(newRd, rd);
-                    // The suffix is one past the highest "-n" suffix among the loaded rows, so a
-                    // first split of "A" gives "A-1". The number after the first '-' must parse as
-                    // an int, or Convert throws.
-                    newRd.GUID = string.Format("{0}-{1}", rd.GUID, rdhs.Where(n => n.GUID.Contains('-')).Select(n => Convert.ToInt32(n.GUID.Split('-')[1])).OrderByDescending(n => n).FirstOrDefault() + 1);
+                    // The suffix is one past the highest "-n" suffix among the stored rows and the
+                    // rows split in this run for the same receipt row, so a first split of "A"
+                    // gives "A-1". The number after the prefix must parse as an int, or Convert
+                    // throws.
+                    var prefix = rd.GUID + "-";
+                    var suffixes = _repo.GetByQuery<receipt_detail_history>(x => x.GUID.StartsWith(prefix), true, true).ToList().Select(n => n.GUID).Concat(tmpRdhs.Select(n => n.GUID)).Where(g => g.StartsWith(prefix)).Select(g => Convert.ToInt32(g.Substring(prefix.Length).Split('-')[0]));
+                    newRd.GUID = string.Format("{0}-{1}", rd.GUID, suffixes.OrderByDescending(n => n).FirstOrDefault() + 1);
                     newRd.RECEIVED_QTY = qdh.QC_QTY;
                     _unitOfWorkWrap.UnitOfWork.DataContext.receipt_detail_history.Add(newRd);
                     tmpRdhs.Add(newRd);
@@ -198,9 +201,9 @@ namespace SCM.WMS7.Service.Common.Processor.PreProcess
         {
             foreach (var qcDetail in QcDetails)
             {
-                // Histories are matched on line id only, not QC id, so lines sharing a LINE_ID
-                // across different QCs see each other's history rows.
-                qcDetail.QC_STATUS_SC = GetQcDetailStatus(qcDetail, CompleteQcDetailHistorys.Where(w => w.QC_LINE_ID == qcDetail.LINE_ID).ToList());
+                // Histories are matched on QC id and line id, so each line sees only its own
+                // history rows.
+                qcDetail.QC_STATUS_SC = GetQcDetailStatus(qcDetail, CompleteQcDetailHistorys.Where(w => w.QC_ID == qcDetail.QC_ID && w.QC_LINE_ID == qcDetail.LINE_ID).ToList());
             }
         }
 
