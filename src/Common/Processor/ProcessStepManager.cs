@@ -335,10 +335,13 @@ namespace SCM.WMS7.Service.Common.Processor
                 previousProcess = process.FirstOrDefault(x => x.SEQ_NO < seqNo && (x.EXECUTE_B_DATE.HasValue || x.EXECUTE_E_DATE.HasValue)) ?? process.LastOrDefault();
                 stepProcessStatus = _stepStatusMap.Find(x => x.Status == previousProcess.STATUS);
                 // Steps marked as ignored are skipped by repeating the search from that step. An
-                // ignored step that is also the fallback row leads to the same row again, so the
-                // loop never ends.
+                // ignored step that is also the fallback row would lead to the same row again, so
+                // it is refused as the first executed step.
                 if (!stepProcessStatus.IsIgnoneProcess) {
                     break;
+                }
+                if (previousProcess.STATUS == step) {
+                    throw new ArgumentException(C.R($"流程{step}是第一个已执行步骤"));
                 }
                 step = previousProcess.STATUS;
             }
@@ -371,6 +374,9 @@ namespace SCM.WMS7.Service.Common.Processor
                 if (!stepProcessStatus.IsIgnoneProcess) {
                     break;
                 }
+                if (previousProcess.EXECUTE_RPSTEP_SC == step) {
+                    throw new ArgumentException(C.R($"流程{step}是第一个已执行步骤"));
+                }
                 step = previousProcess.EXECUTE_RPSTEP_SC;
             }
             if (previousProcess.PROCESS_STATUS != ProcessStatus.Complete) {
@@ -401,6 +407,9 @@ namespace SCM.WMS7.Service.Common.Processor
                     // An owner step with no status configured is stepped over, and the search goes
                     // on from it.
                     if (string.IsNullOrWhiteSpace(ooPSetStatus)) {
+                        if (previousProcess.EXECUTE_OPSTEP_SC == step) {
+                            throw new ArgumentException(C.R($"流程{step}是第一个已执行步骤"));
+                        }
                         step = previousProcess.EXECUTE_OPSTEP_SC;
                         continue;
                     }
@@ -409,6 +418,9 @@ namespace SCM.WMS7.Service.Common.Processor
                 stepProcessStatus = _stepStatusMap.Find(x => x.ExecuteOpstepSc == previousProcess.EXECUTE_OPSTEP_SC);
                 if (!stepProcessStatus.IsIgnoneProcess) {
                     break;
+                }
+                if (previousProcess.EXECUTE_OPSTEP_SC == step) {
+                    throw new ArgumentException(C.R($"流程{step}是第一个已执行步骤"));
                 }
                 step = previousProcess.EXECUTE_OPSTEP_SC;
             }
