@@ -502,6 +502,7 @@ namespace SCM.WMS7.Service.Common.Processor
         }
 
         List<putaway_task_detail> taskdetaillist;
+        List<putaway_task_detail> confirmedTaskDetails = new List<putaway_task_detail>();
         public List<putaway_task_detail> PutawayTaskDetails
         {
             get
@@ -513,6 +514,7 @@ namespace SCM.WMS7.Service.Common.Processor
         private void Confirm()
         {
             taskdetaillist = GetPutawayTaskDetail();
+            confirmedTaskDetails = new List<putaway_task_detail>();
 
             if (!taskdetaillist.Any())
             {
@@ -608,6 +610,7 @@ namespace SCM.WMS7.Service.Common.Processor
                 // receipt reached still has its status updated before the combined message is
                 // raised below.
                 List<SyncResult> syncResult = _inboundFunction.ExecutePutawayLineConfirm(execPutawayTasks, _whModel);
+                confirmedTaskDetails.AddRange(noSelectTaskDetails);
 
                 if (syncResult.Any(f => f.IS_OK == "N"))
                 {
@@ -649,7 +652,7 @@ namespace SCM.WMS7.Service.Common.Processor
         {
             // Tasks are grouped by receipt, owner and SKU; the SKU owner takes precedence and
             // falls back to the line owner when blank.
-            var group = taskdetaillist.GroupBy(n => new gk<string, string, string>(n.RECEIPT_ID,
+            var group = confirmedTaskDetails.GroupBy(n => new gk<string, string, string>(n.RECEIPT_ID,
                 string.IsNullOrEmpty(n.SKU_OWNER_ID) ? n.OWNER_ID : n.SKU_OWNER_ID, n.SKU_ID));
             foreach (var groupItem in group)
             {
