@@ -334,9 +334,13 @@ namespace SCM.WMS7.Service.Common.Processor
                        .Sum(n => n.AVAILABLE_QTY) ?? 0;
                     foreach (var task in group)
                     {
-                        // One database transaction per task, so in per-task mode a failing task
-                        // rolls back alone and the tasks before it stay committed.
-                        tran = _unitofWork.DataContext.Database.BeginTransaction();
+                        // In per-task mode each task has its own database transaction, so a failing
+                        // task rolls back alone and the tasks before it stay committed; batch mode
+                        // shares one transaction for all tasks.
+                        if (_dealByEveryone || tran == null)
+                        {
+                            tran = _unitofWork.DataContext.Database.BeginTransaction();
+                        }
                         try
                         {
                             //正式开始业务操作
@@ -410,9 +414,8 @@ namespace SCM.WMS7.Service.Common.Processor
                                     DATA_ID = this.Order.RECEIPT_ID,
                                     DATA_LINE_ID = task.PT_LINE_ID.ToString()
                                 });
+                                tran.Commit();
                             }
-
-                            tran.Commit();
                         }
                         catch (Exception e)
                         {
@@ -435,20 +438,25 @@ namespace SCM.WMS7.Service.Common.Processor
                                 // Outside per-task mode the first error ends the whole call. Tasks
                                 // already handled have had their transactions rolled back, and the
                                 // final summary step never runs.
+                                tran.Dispose();
                                 throw e;
                             }
 
                         }
                         finally
                         {
-                            tran?.Dispose(); 
+                            if (_dealByEveryone)
+                            {
+                                tran?.Dispose(); 
+                            }
                         }
                     }
                 }
 
-                // Second phase: lines, receipt totals and the process step are written in their
-                // own transaction after all tasks are handled.
-                tran = _unitofWork.DataContext.Database.BeginTransaction();
+                // Second phase: lines, receipt totals and the process step are written after all
+                // tasks are handled, in their own transaction in per-task mode and in the shared
+                // batch transaction otherwise.
+                tran = _dealByEveryone ? _unitofWork.DataContext.Database.BeginTransaction() : tran;
                 try
                 {
                     // Batch mode commits everything only here, after every task has passed, and
@@ -1062,12 +1070,22 @@ namespace SCM.WMS7.Service.Common.Processor
             CheckPutawayDetailStatus(putawayDetailList);
             foreach (var detailItem in putawayDetailList)
             {
-                // The source row is found by the line's FROM_GUID; the next line dereferences it,
-                // so the source is expected to exist.
-                var receiptDetailHistory = _repo.Get<receipt_detail_history>(p => p.GUID == detailItem.FROM_GUID, false);
-                receiptDetailHistory.IS_GENERATE_PT = DIC_YORN.NO;
-                CommonMethod.AutoFillModelData(receiptDetailHistory, _unity);
-                _repo.Update(receiptDetailHistory);
+                // The source row is found by the line's FROM_GUID in the table named by FROM_TABLE;
+                // the source is expected to exist.
+                if (detailItem.FROM_TABLE == "QC_DETAIL_HISTORY")
+                {
+                    var qcDetailHistory = _repo.Get<qc_detail_history>(p => p.GUID == detailItem.FROM_GUID, false);
+                    qcDetailHistory.IS_GENERATE_PT = DIC_YORN.NO;
+                    CommonMethod.AutoFillModelData(qcDetailHistory, _unity);
+                    _repo.Update(qcDetailHistory);
+                }
+                else
+                {
+                    var receiptDetailHistory = _repo.Get<receipt_detail_history>(p => p.GUID == detailItem.FROM_GUID, false);
+                    receiptDetailHistory.IS_GENERATE_PT = DIC_YORN.NO;
+                    CommonMethod.AutoFillModelData(receiptDetailHistory, _unity);
+                    _repo.Update(receiptDetailHistory);
+                }
                 _repo.Delete(detailItem);
             }
 
@@ -1471,9 +1489,9 @@ namespace SCM.WMS7.Service.Common.Processor
 
             taskDetailList.ForEach(f =>
             {
-                // Rule fields are copied from the first line whose receipt matches the task's
-                // receipt.
-                var rule = datas.First(d => d.Key.RECEIPT_ID == f.RECEIPT_ID).Value.RuleDetail;
+                // Rule fields are copied from the line whose receipt and line id match the task's
+                // receipt and putaway line.
+                var rule = datas.First(d => d.Key.RECEIPT_ID == f.RECEIPT_ID && d.Key.LINE_ID == f.PT_LINE_ID).Value.RuleDetail;
                 f.PUTAWAY_RULE_ID = rule.PUTAWAY_RULE_ID;
                 f.PUTAWAY_RULE_LINE_ID = rule.LINE_ID;
                 f.IS_CREATE_DEVICE_TASK = rule.IS_GENERATE_DEVICE_TASK;
