@@ -247,6 +247,7 @@ namespace SCM.WMS7.Service.Common.Processor
             base.Reset();
             _hasPalletizedFlow = null;
             _putawayDetailList = null;
+            _putawayTaskDetailList = null;
 
         }
 
