@@ -75,6 +75,9 @@ namespace SCM.WMS7.Service.Common.Processor.Replenishment
         public void Init(List<string> skuIds, string ownerId)
         {
             Reset();
+            this.replenishmentInfosGroupSku = null;
+            this.replenishmentUniqueKeyMap = null;
+            this.replenishmentInvDetailMap = null;
             // ownerId must be set before the query, because GetUncompeletdReplenshmentSearch
             // filters on it.
             this.ownerId = ownerId;
