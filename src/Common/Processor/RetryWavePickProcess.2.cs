@@ -19,7 +19,8 @@ namespace SCM.WMS7.Service.Common.Processor
         CacheSysSetting _sysSetting;
         string _waveId;
         dynamic _param;
-        public WavePickOptions Options { get; set; }
+        WavePickOptions _options;
+        public WavePickOptions Options { get { return _options; } set { _options = value; _currProcess.Options = value; } }
         public RetryWavePickProcess(IWmsWorkContext unity)
         {
             _unity = unity;
