@@ -50,9 +50,9 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
             // first pick only.
             var ownerId = picks.First().OWNER_ID;
             List<inv_serial> allInvSerials = repo.GetQueryableByQuery<inv_serial>().Where(query).ToList();
-            // When the location holds no serial stock at all, nothing is produced and the
-            // existence check is skipped entirely.
-            if (allInvSerials.IsEmpty())
+            // When the location holds no serial stock at all and the existence check is off,
+            // nothing is produced.
+            if (allInvSerials.IsEmpty() && !options.CheckInvSerialIsExists)
             {
                 return res;
             }
