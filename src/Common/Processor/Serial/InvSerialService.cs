@@ -78,6 +78,7 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
         private void Reset()
         {
             _serialRules = null;
+            _serialRule = null;
             _invSerials = null;
             _analyzeSerials = null;
         }
@@ -244,8 +245,7 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
         {
             get
             {
-                // Cached once per instance and not cleared by Reset, so it keeps the first item's
-                // rule even after owner or item change.
+                // Cached until the next Reset clears it.
                 if (_serialRule == null)
                 {
                     _serialRule = _crud.GetByID<serial_rule>(SkuRule.SERIAL_RULE_ID);
