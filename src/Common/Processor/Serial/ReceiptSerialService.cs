@@ -301,7 +301,7 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
                 throw new BusinessException(string.Format(C.R("Processor_Serial_000025"), _receiptId, _skuId, string.Join(",", receivedSerialNos)));
             }
             //根据收货单头ID，序列号批量删除
-            _crud.BatchDelete<receipt_serial_detail_history>(n => analyzeSerials.Contains(n.SERIAL_NO));
+            _crud.BatchDelete<receipt_serial_detail_history>(n => n.RECEIPT_ID == _receiptId && analyzeSerials.Contains(n.SERIAL_NO));
             _unitofWork.Commit(true);
         }
 
@@ -748,9 +748,9 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
                         decimal? check = detail.EXPECTED_QTY.Value - detail.RECEIVED_QTY.Value - detail.REJECTED_QTY;
                         foreach (var item in serialdetailhistory.Where(n => "Y" != n.IS_EDI_SYNC_FLG).ToList())
                         {
-                            // Written as a negated comparison so that a null PACK_QTY, or a null
+                            // Written as a plain comparison so that a null PACK_QTY, or a null
                             // remaining amount, skips the serial.
-                            if (!(item.PACK_QTY > check))
+                            if (item.PACK_QTY <= check)
                             {
                                 item.RECEIPT_LINE_ID = detail.LINE_ID;
                                 item.SKU_NAME = detail.SKU_NAME;
