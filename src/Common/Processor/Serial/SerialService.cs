@@ -123,8 +123,7 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
             {
                 if (_serialRule == null)
                 {
-                    // Cached on first read; Reset does not clear it, so it carries over between
-                    // SetProcessData calls on one instance.
+                    // Cached on first read; Reset clears it for each SetProcessData call.
                     _serialRule = _crud.GetByID<serial_rule>(SkuRule.SERIAL_RULE_ID);
                 }
                 return _serialRule;
@@ -289,8 +288,8 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
             _checkType = checkType;
             _isNoCanRepeatScan = isNoCanRepeatScan;
 
-            // Must run before the order reads below; it clears the per-scan caches but keeps the
-            // cached order, rule and options.
+            // Must run before the order reads below; it clears the per-scan caches and cached
+            // rules, drops a cached order of another id, and keeps the options.
             Reset();
 
             RelatedData.Register(_orderId);
@@ -313,6 +312,12 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
             _groupField = null;
             _invGroupProp = null;
             _udf = null;
+            _serialRule = null;
+            _serialRuleShippingType = null;
+            if (_shippingOrder != null && _shippingOrder.SHIPPING_ORDER_ID != _orderId)
+            {
+                _shippingOrder = null;
+            }
         }
 
         protected bool IsSimulateSerial()
@@ -771,9 +776,9 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
             var lpnIds = InvSerials.Where(n => !string.IsNullOrEmpty(n.LPN_ID.GetRealString())).Select(n => n.LPN_ID).Distinct().ToList();
             if (lpnIds.Count > 0)
             {
-                var lpnPickIds = _crud.GetQueryableByQuery<shipping_pick_detail>(n => lpnIds.Contains(n.LPN_ID)).Select(n => n.LPN_ID).Distinct().ToList();
+                var lpnPickIds = _crud.GetQueryableByQuery<shipping_pick_detail>(n => n.SHIPPING_ORDER_ID == _orderId && lpnIds.Contains(n.LPN_ID)).Select(n => n.LPN_ID).Distinct().ToList();
 
-                // Each distinct LPN must appear on at least one pick line of any order; those that
+                // Each distinct LPN must appear on at least one pick line of this order; those that
                 // don't are listed in the error.
                 if (lpnPickIds.Count != lpnIds.Count)
                 {
