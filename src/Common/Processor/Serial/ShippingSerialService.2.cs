@@ -51,7 +51,11 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
             // SKUs are not shipped here.
             _pickDetails = _pickDetails.Where(n => serialSkuIds.Contains(n.SKU_ID)).ToList();
 
-            CheckScanSkuByShip();
+            string checkMsg = CheckScanSkuByShip();
+            if (!string.IsNullOrEmpty(checkMsg))
+            {
+                throw new BusinessException(checkMsg);
+            }
 
             var processor = _unity.Resolve<ShippingProcessor>();
 
