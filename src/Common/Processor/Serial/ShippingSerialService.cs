@@ -294,7 +294,7 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
             // _step is the status filter that GetSerials() uses when no list is passed.
             _step = ShippingOrderSerialStatus.New;
             _analyzeSerials = GetSerials(serialList);
-            CheckHasSerials(serialList);
+            CheckHasSerials(_analyzeSerials);
             _invSerialService.SetSerialsProcessData(_analyzeSerials, _ownerId, _skuId);
             _invSerials = _invSerialService.InvSerials;
             if (YNC.Y == isCheckInvSerial)
@@ -1349,8 +1349,8 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
                             // The stock serial returns to status 10 and its serial history row is
                             // deleted, so the serial is no longer tied to this order.
                             invSerial.SERIAL_STATUS = 10;
+                            _crud.Update(invSerial);
                         }
-                        _crud.Update(invSerial);
                         _crud.BatchDelete<shipping_serial_detail_history>(s => s.SERIAL_GUID == item.SERIAL_GUID);
                     }
 
