@@ -304,7 +304,7 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
                 // never covered twice.
                 occupiedQty = _processRedirectedPickDetails.Where(n => n.TO_PICK_ID == pick.PICK_ID).Sum(n => n.QTY) ?? 0;
                 allocatedQty = (pick.ALLOCATED_QTY - occupiedQty) ?? 0;
-                if (allocatedQty == 0)
+                if (allocatedQty <= 0)
                 {
                     continue;
                 }
