@@ -204,8 +204,8 @@ namespace SCM.WMS7.Service.Common.Processor
         public void Init(shipping_order order)
         {
             // The cached data is reloaded only when there is no current order or a different order
-            // id is given. Passing null once an order is set keeps the current order.
-            if (this._order == null || order != null && order.SHIPPING_ORDER_ID != this._order.SHIPPING_ORDER_ID)
+            // id is given. A null order replaces the current order so the existence check sees it.
+            if (this._order == null || order == null || order.SHIPPING_ORDER_ID != this._order.SHIPPING_ORDER_ID)
             {
                 this._order = order;
                 this.Reset();

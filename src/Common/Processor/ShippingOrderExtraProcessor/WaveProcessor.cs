@@ -186,9 +186,9 @@ namespace SCM.WMS7.Service.Common.Processor.ShippingOrderExtraProcessor
         }
         public void Init(shipping_order order)
         {
-            // Re-initialising with the same order keeps cached data; a null order is only stored
-            // when nothing is loaded yet, otherwise the previous order stays.
-            if (_order == null || order != null && order.SHIPPING_ORDER_ID != _order.SHIPPING_ORDER_ID)
+            // Re-initialising with the same order keeps cached data; a null order replaces the
+            // previous order so the existence check sees it.
+            if (_order == null || order == null || order.SHIPPING_ORDER_ID != _order.SHIPPING_ORDER_ID)
             {
                 _order = order;
                 Reset();
@@ -197,10 +197,7 @@ namespace SCM.WMS7.Service.Common.Processor.ShippingOrderExtraProcessor
 
         void Reset()
         {
-            // Reset also clears the duplicate tracking, so loading a new order turns prevention
-            // off again.
-            preventRepeat = false;
-            processedOrderIds = null;
+            // Reset keeps the duplicate tracking, so prevention stays on across orders.
             _details = null;
             _pickDetails = null;
             _process = null;
