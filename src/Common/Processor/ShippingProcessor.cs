@@ -330,12 +330,14 @@ namespace SCM.WMS7.Service.Common.Processor
 
                 if (_isUpdateOrder || _isAutoCommit)
                 {
+                    _unitOfWorkWrap.OnlyCommitToUnitOfWork();
                     _unitOfWork.Commit();
                 }
 
                 if (_isUpdateOrder)
                 {
                     UpdateOrder(true);
+                    _unitOfWorkWrap.OnlyCommitToUnitOfWork();
                     _unitOfWork.Commit();
                     _shippingNewService.DoSomethingAfterShipping(Order, whModel?.WH_GID, IsForward, true, false);
                 }
@@ -1289,7 +1291,10 @@ namespace SCM.WMS7.Service.Common.Processor
             }
             if (_options != null && _options.IsDealWhloleDetail)
             {
-                Order.TOTAL_PICKED_QTY = Order.TOTAL_PICKED_QTY + detailQty[nameof(shipping_order.TOTAL_PICKED_QTY)];
+                if (detailQty.ContainsKey(nameof(shipping_order.TOTAL_PICKED_QTY)))
+                {
+                    Order.TOTAL_PICKED_QTY = Order.TOTAL_PICKED_QTY + detailQty[nameof(shipping_order.TOTAL_PICKED_QTY)];
+                }
                 Order.TOTAL_SHIPPED_QTY = Order.TOTAL_SHIPPED_QTY + detailQty[nameof(shipping_order.TOTAL_SHIPPED_QTY)];
             }
             else
