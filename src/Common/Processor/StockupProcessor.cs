@@ -2494,6 +2494,7 @@ namespace SCM.WMS7.Service.Common.Processor
         public void SetInvAssign(IAssignInv assignInv)
         {
             this.assignInv = assignInv;
+            AssignInv = assignInv;
         }
 
         public void SetOptions(StockupOptions options)
