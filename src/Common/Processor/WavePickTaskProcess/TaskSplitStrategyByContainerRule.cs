@@ -257,8 +257,8 @@ namespace SCM.WMS7.Service.Common.Processor.WavePickTaskProcess
                 }
 
                 // Capacity is counted in units, each worth PackQty; e.g. 3 units of pack 12 allow
-                // 36 picked.
-                var availablePackQty = maxPutinQty * capacity.Capacity.PackQty;
+                // 36 picked. With no quantity bound (only a SKU-count limit) everything fits.
+                var availablePackQty = maxPutinQty == decimal.MaxValue ? decimal.MaxValue : maxPutinQty * capacity.Capacity.PackQty;
                 //一部分需要到下一个容器,需要生成新的任务记录存在后续处理
                 if (availablePackQty < d.PICKED_QTY)
                 {

@@ -128,7 +128,7 @@ namespace SCM.WMS7.Service.Common.Processor.WavePickTaskProcess.TaskSplitStrateg
             }
 
             // If no limit is enabled there is no bound to return, so the method throws.
-            if (maxQty == decimal.MaxValue)
+            if (Setting.VOLUME_LIMIT <= 0 && Setting.WEIGHT_LIMIT <= 0 && Setting.SKU_COUNT_LIMIT <= 0)
             {
                 throw new ArgumentException("容器ContainerSetting未设置任何限制");
             }
