@@ -322,9 +322,8 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor.ExceedAllocate
             if (usedInvs.Count>0)
             {
                 // When other replenishment targets already hold stock, the candidate list is
-                // rebuilt from all storage stock instead of only the location-usage match, and
-                // then their stock is removed from it.
-                tmpSkuRepInvs = new List<vinventory>(invs.Keys);
+                // copied from the location-usage match, and then their stock is removed from it.
+                tmpSkuRepInvs = new List<vinventory>(tmpSkuRepInvs);
                 tmpSkuRepInvs.RemoveAll(n => usedInvs.Contains(n));
             }
 
