@@ -172,9 +172,8 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor.ExceedAllocate
                 isHaveLpn = true;
                 trackings.Remove("LPN_ID");
             }
-            // The check compares counts, not names. For example, template fields SKU_ID,LOC,LOT01
-            // (3) against 2 lot fields gives true.
-            return trackings.Count > trackingLotFields.Length || ((isHaveLpn && !uniqueKeyFields.Contains("LPN_ID")));
+            // The check compares names. Any template field missing from the lot fields gives true.
+            return trackings.Except(trackingLotFields).Any() || ((isHaveLpn && !uniqueKeyFields.Contains("LPN_ID")));
         }
 
 
@@ -281,9 +280,8 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor.ExceedAllocate
                         if (repInvQtyDict.ContainsKey(grp.Key))
                             invTemp.AVAILABLE_QTY = invTemp.AVAILABLE_QTY - repInvQtyDict[grp.Key];
                         // The group can never take more than the remaining budget. If pending
-                        // quantity pushed the group below zero, the negative value is carried
-                        // forward.
-                        var tempQty = Math.Min(avaQty, invTemp.AVAILABLE_QTY.Value);
+                        // quantity pushed the group below zero, the group takes nothing.
+                        var tempQty = Math.Min(avaQty, Math.Max(0, invTemp.AVAILABLE_QTY.Value));
 
                         invTemp.AVAILABLE_QTY = tempQty;
                         avaQty = avaQty - tempQty;
