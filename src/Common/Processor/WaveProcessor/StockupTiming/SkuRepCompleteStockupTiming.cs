@@ -28,7 +28,7 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor.StockupTiming
             // on the same pallet; each replenishment's STOCKUP_DIFFERENT_FIELD adds its own
             // comma-separated fields.
             var repGrps = reps.GroupBy(n => n.GenerateUniqueKeyNew(
-                 GetRepTraceFields(lotAttrFields, stockups.First()),
+                 GetRepTraceFields(lotAttrFields, currentStockups.First()),
                  (string.IsNullOrEmpty(n.STOCKUP_DIFFERENT_FIELD) ? new string[] { } : n.STOCKUP_DIFFERENT_FIELD.Split(','))))
                 .ToDictionary(n => n.Key, n => n.ToList());
             var datas = new List<StockupTimingLotAttributeData>();

@@ -36,10 +36,9 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor.StockupTiming
                     }; ;
                 }
                 var currentStockupGrps = wavestockupGrp.Value.GroupBy(n => n.GenerateUniqueKey(GetStockupTraceFields(lotAttrFields, n)));
-                // Pallet tracing is decided by the first stock-up detail of the whole wave, not
-                // the detail in the current group.
+                // Pallet tracing is decided by the first stock-up detail of the current item.
                 var currentRepGrps = repGrps[wavestockupGrp.Key].GroupBy(n => n.GenerateUniqueKeyNew(
-                    GetRepTraceFields(lotAttrFields, stockups.First()),
+                    GetRepTraceFields(lotAttrFields, wavestockupGrp.Value.First()),
                     (string.IsNullOrEmpty(n.STOCKUP_DIFFERENT_FIELD) ? new string[] { } : n.STOCKUP_DIFFERENT_FIELD.Split(','))))
                     .ToDictionary(n => n.Key, n => n.ToList());
                 foreach (var stockupGrp in currentStockupGrps)
