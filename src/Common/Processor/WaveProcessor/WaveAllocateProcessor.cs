@@ -147,7 +147,11 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor
                         // DISTRIBUTED_QTY).
                         distributedQty = Math.Min(orderQty, orderInfo.ORDER_QTY - orderInfo.DISTRIBUTED_QTY);
                     }
-                    if (distributedQty <= 0) continue;
+                    if (distributedQty <= 0)
+                    {
+                        currentIndex++;
+                        continue;
+                    }
                     orderInfo.DISTRIBUTED_QTY += distributedQty;
                     orderQty -= distributedQty;
                     // The index moves on only after an order is completed, and never past the last

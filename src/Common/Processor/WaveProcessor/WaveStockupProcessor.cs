@@ -306,10 +306,10 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor
                         assignableQty = Math.Min(remainAllocateQty, assignInfo.ORDER_QTY - assignInfo.DISTRIBUTED_QTY);
                     }
 
-                    // A zero share leaves remainAllocateQty and assignIndex unchanged, so the loop
-                    // keeps retrying the same info.
+                    // A zero share moves the index on to the next info.
                     if (assignableQty <= 0)
                     {
+                        assignIndex++;
                         continue;
                     }
                     assignInfo.DISTRIBUTED_QTY += assignableQty;

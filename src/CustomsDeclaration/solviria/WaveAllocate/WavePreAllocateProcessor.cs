@@ -324,6 +324,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate
                     }
                     if (allocatedQty <= 0)
                     {
+                        orderIndex++;
                         continue;
                     }
 

@@ -95,10 +95,11 @@ namespace SCM.WMS7.Service.VAS.OrderStockupProcessor.Strategy
                     {
                         distributeQty = Math.Min(waitAllocateQty, assign.ORDER_QTY - assign.DISTRIBUTED_QTY);
                     }
-                    // A non-last line with nothing open yields zero here; the loop repeats with
-                    // the same values, relying on the index having advanced past completed lines.
+                    // A non-last line with nothing open yields zero here; the index moves on to
+                    // the next line.
                     if (distributeQty <= 0)
                     {
+                        assignIndex += 1;
                         continue;
                     }
                     assign.DISTRIBUTED_QTY += distributeQty;
