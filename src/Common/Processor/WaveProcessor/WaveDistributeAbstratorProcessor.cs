@@ -406,9 +406,12 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor
                     foreach (allocate_rule_detail rule in rules)
                     {
                         var infoGroups = provide.GetInvs(rule, skuIds).GroupBy(n => n.SKU_ID);
-                        // Add throws on a duplicate key. If a group spans several batches, the
-                        // second batch would try to add the same rule again.
-                        invGroups[group].Add(rule, new List<Tuple<string, List<vinventory>>>());
+                        // If a group spans several batches, the list for a rule is created once
+                        // and later batches add to it.
+                        if (!invGroups[group].ContainsKey(rule))
+                        {
+                            invGroups[group].Add(rule, new List<Tuple<string, List<vinventory>>>());
+                        }
                         foreach (var item in infoGroups)
                         {
                             invGroups[group][rule].Add(new Tuple<string, List<vinventory>>(item.Key, item.ToList()));
@@ -457,8 +460,12 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor
 
                             // Inventory is keyed by sku across all batches, but
                             // tempDistributeInfos holds only the current batch. A sku found in
-                            // another batch makes this lookup throw.
-                            List<WaveOrderDistributeInfo> infos = tempDistributeInfos[skuId];
+                            // another batch is skipped here.
+                            List<WaveOrderDistributeInfo> infos;
+                            if (!tempDistributeInfos.TryGetValue(skuId, out infos))
+                            {
+                                continue;
+                            }
                             this.CalcDistributeQty(skuId, infos, skuInvs, rule);
                             foreach (WaveOrderDistributeInfo data in infos)
                             {
