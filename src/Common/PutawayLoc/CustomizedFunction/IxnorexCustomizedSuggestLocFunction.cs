@@ -379,7 +379,7 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.CustomizedFunction
         }
 
         /// <summary>
-        /// 相邻货位按PASSAGE排序
+        /// 相邻货位按PT逻辑索引距离排序
         /// </summary>
         /// <param name="locations"></param>
         /// <param name="centerLoc"></param>
@@ -397,18 +397,15 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.CustomizedFunction
             // A missing centre or unparsable index counts as 0, so distance becomes the raw index.
             decimal.TryParse(centerLoc?.PT_LOGICAL_LOC, out centerPtLogicalLocIndex);
 
-            locations.ForEach(n =>
+            // OrderBy is stable, so equal distances keep their input order.
+            suggestLocs = locations.OrderBy(n =>
             {
                 decimal ptLogicalLocIndex;
                 decimal.TryParse(n.PT_LOGICAL_LOC, out ptLogicalLocIndex);
 
-                // PASSAGE on the entity is overwritten as the sort key, e.g. index 12 against
-                // centre 15 gives 3.
-                n.PASSAGE = Math.Abs(CommonMethod.GetDecReduce(ptLogicalLocIndex, centerPtLogicalLocIndex));
-            });
-
-            // OrderBy is stable, so equal distances keep their input order.
-            suggestLocs = locations.OrderBy(n => n.PASSAGE).ToList();
+                // The distance is the sort key, e.g. index 12 against centre 15 gives 3.
+                return Math.Abs(CommonMethod.GetDecReduce(ptLogicalLocIndex, centerPtLogicalLocIndex));
+            }).ToList();
 
             return suggestLocs;
         }
