@@ -43,6 +43,7 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.CustomizedFunction
 
         public PELRIRELPutawayStrategyFunction()
         {
+            outsideLocs = new List<string>();
         }
 
         private int MAX_SUGGEST_LOC_COUNT = 10;
