@@ -196,7 +196,10 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.CustomizedFunction
             {
                 var tempDcQty = CommonMethod.GetDecReduce(_putawayQty, sumAreaQty);
                 var tempRatio = Math.Round(tempDcQty / _putawayQty, 2);
-                datas.ForEach(f => { f.AREA_RATIO = Math.Round((f.AREA_RATIO + ((f.AREA_RATIO) / (tempRatio * (decimal.One - tempRatio)))), 2); f.AREA_QTY = Math.Ceiling(_putawayQty * f.AREA_RATIO); });
+                if (tempRatio != decimal.Zero)
+                {
+                    datas.ForEach(f => { f.AREA_RATIO = Math.Round((f.AREA_RATIO + ((f.AREA_RATIO) / (tempRatio * (decimal.One - tempRatio)))), 2); f.AREA_QTY = Math.Ceiling(_putawayQty * f.AREA_RATIO); });
+                }
             }
         }
 
@@ -263,7 +266,7 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.CustomizedFunction
                         if (filterDatas.Any())
                         {
                             this.MethodLocAllocate(areaItem, filterDatas);
-                            if (areaItem.AREA_QTY != decimal.Zero && _putawayQty <= decimal.Zero)
+                            if (areaItem.AREA_QTY == decimal.Zero || _putawayQty <= decimal.Zero)
                             {
                                 break;
                             }
@@ -298,6 +301,7 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.CustomizedFunction
                     {
                         this._putawayQty -= item.LOC_SURPLUS_LPN_QTY;
                     }
+                    break;
                 }
             }
         }
