@@ -352,7 +352,7 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.LocCollect
                 if (_isPackChange)
                 {
                     //按箱数传入存储过程
-                    pparams.Add(string.Format("p{0}", i++), _ptQty / _packQty);
+                    pparams.Add(string.Format("p{0}", i++), _packQty > 0 ? _ptQty / _packQty : _ptQty);
                 }
                 else
                 {
