@@ -9,6 +9,7 @@ namespace SCM.WMS7.Service.Common.QtyKindLimit
     {
         public override List<int> Calc(decimal[] qtys, decimal target)
         {
+            IsEnough = false;
             // Empty input gives an empty list and leaves IsEnough false.
             if (qtys.Length == 0)
             {
@@ -21,7 +22,7 @@ namespace SCM.WMS7.Service.Common.QtyKindLimit
             for (int i = 0; i < qtys.Length; i++)
             {
                 // Strictly greater, so among equal largest values the first index wins. IsEnough
-                // is only set here, so a target of zero or less is still not enough when no
+                // only becomes true here, so a target of zero or less is still not enough when no
                 // quantity is positive.
                 if (qtys[i] > max)
                 {

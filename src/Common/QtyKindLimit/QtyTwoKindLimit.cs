@@ -17,6 +17,7 @@ namespace SCM.WMS7.Service.Common.QtyKindLimit
 
         public override List<int> Calc(decimal[] qtys, decimal target)
         {
+            IsEnough = false;
             var r = prev.Calc(qtys, target);
             // With fewer than two quantities no pair exists, so the wrapped result stands.
             if (prev.IsEnough || qtys.Length < 2)
