@@ -22,6 +22,7 @@ namespace SCM.WMS7.Service.Common.QtyKindLimit
             // With fewer than two quantities no pair exists, so the wrapped result stands.
             if (prev.IsEnough || qtys.Length < 2)
             {
+                IsEnough = prev.IsEnough;
                 return r;
             }
 
