@@ -65,8 +65,8 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
 
                 decimal decUom;
                 // The limit is scaled by its unit factor. If the unit text does not parse,
-                // TryParse leaves decUom at zero, so the limit becomes zero.
-                var limitVal = CommonMethod.GetDecMultiply(lpnLocUsed.PALLET_LOAD_LIMIT_VAL, decimal.TryParse(lpnLocUsed.PALLET_LOAD_LIMIT_VAL_UOM, out decUom) ? decUom : decUom);
+                // a factor of one is used, so the limit stays as configured.
+                var limitVal = CommonMethod.GetDecMultiply(lpnLocUsed.PALLET_LOAD_LIMIT_VAL, decimal.TryParse(lpnLocUsed.PALLET_LOAD_LIMIT_VAL_UOM, out decUom) ? decUom : 1);
                 // Lines with no SKU owner fall back to the line owner, so stock and receipt lines
                 // for the same SKU land in the same key.
                 var skuQtys = lpnGrp.Value.GroupBy(p => new { OWNER_ID = string.IsNullOrWhiteSpace(p.SKU_OWNER_ID) ? p.OWNER_ID : p.SKU_OWNER_ID, p.SKU_ID })
