@@ -1266,7 +1266,7 @@ namespace SCM.WMS7.Service.Common.Processor
         {
             decimal ovRQty = 0; //超收数量
             var rtn = _inboundfunction.ReceivingRuleCheck(_unity, rdhs, _detail, _detailLot, _cacheReceiptInfo,
-                _cacheOwnerInfo, null, _para == null || _para.IsSkipShelfCheck, null, "Forbid", null);
+                _cacheOwnerInfo, null, _para == null || !_para.IsSkipShelfCheck, null, "Forbid", null);
             // The first failing rule result aborts the receipt; otherwise the first passing result
             // supplies the overage quantity.
             if (rtn.FirstOrDefault(f => f.IS_OK == IsTure.N) != null)

@@ -23,9 +23,9 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
         public override SCM.WMS7.DTO.Enum.ReceivingStrategy Strategy => SCM.WMS7.DTO.Enum.ReceivingStrategy.ShelfLifeCheck;
         public override void Check()
         {
-            // When a receiving parameter is supplied and IsSkipShelfCheck is false, the method
+            // When a receiving parameter is supplied and IsSkipShelfCheck is true, the method
             // stops here and no record is checked.
-            if (receivingPara != null && !receivingPara.IsSkipShelfCheck)
+            if (receivingPara != null && receivingPara.IsSkipShelfCheck)
             {
                 return;
             }
