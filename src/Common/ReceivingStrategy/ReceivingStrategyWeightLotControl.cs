@@ -63,9 +63,10 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
                 // LOT_ATTR03 holds the weight as text; empty counts as zero. E.g. history 40 + new
                 // 15 = 55 against an ordered 50 fails.
                 decimal totalLot = lst.Sum(a => string.IsNullOrEmpty(a.LOT_ATTR03) ? 0 : Convert.ToDecimal(a.LOT_ATTR03));
-                if (totalLot > Convert.ToDecimal(vdetail.LOT_ATTR03))
+                decimal orderedLot = string.IsNullOrEmpty(vdetail.LOT_ATTR03) ? 0 : Convert.ToDecimal(vdetail.LOT_ATTR03);
+                if (totalLot > orderedLot)
                 {
-                    throw new BusinessException(string.Format("入库单{0}行号{1}收货公斤数{2}大于明细公斤数{3},公斤数不允许超收", id, vdetail.LINE_ID, totalLot, Convert.ToDecimal(vdetail.LOT_ATTR03)));
+                    throw new BusinessException(string.Format("入库单{0}行号{1}收货公斤数{2}大于明细公斤数{3},公斤数不允许超收", id, vdetail.LINE_ID, totalLot, orderedLot));
                 }
             }
         }
