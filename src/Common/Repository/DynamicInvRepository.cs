@@ -45,7 +45,7 @@ namespace SCM.WMS7.Service.Common.Repository {
         public DynamicInvRepository(CrudRepositoryBase repo) {
             this.repo = repo;
             this.typeTableMap = new Dictionary<Type, TableDef>();
-            // Per-instance config that later calls grow (included tables, sort, grouping), so one
+            // Per-instance config that later calls grow (included tables, sort), so one
             // instance carries that state across calls.
             config2 = new RepositoryConditionConfig {
                 PrimaryTableDef = config.PrimaryTableDef,
@@ -110,8 +110,7 @@ namespace SCM.WMS7.Service.Common.Repository {
                         if (item.Item2.Contains(field)) {
                             isFind = true;
                             // A field repeated in the input list throws here, since Dictionary.Add
-                            // rejects a duplicate key; the condition overload passes every
-                            // condition's field, so two conditions on one field fail.
+                            // rejects a duplicate key, so callers pass distinct fields.
                             map.Add(field, item.Item1);
                             break;
                         }
@@ -158,7 +157,7 @@ namespace SCM.WMS7.Service.Common.Repository {
             PageInfo page = null) {
             //构建条件
             Dictionary<TableDef, List<ConditionItem>> tableConditions = new Dictionary<TableDef, List<ConditionItem>>();
-            var fields = conditions.Select(n => n.Field).ToList();
+            var fields = conditions.Select(n => n.Field).Distinct().ToList();
             var map = GetTableFieldMap(fields);
             foreach (var info in conditions) {
                 TableDef tableDef = map[info.Field];
@@ -202,11 +201,9 @@ namespace SCM.WMS7.Service.Common.Repository {
             if (page == null) {
                 page = new PageInfo { IsPaging = false };
             } else {
-                // The sort mapping is built only once per instance: after the first paged call
-                // fills SortFieldRelationTables, later calls ignore a different page.SortField.
-                // The null check also skips this when the static config carried a default sort.
-                if (config2.SortFieldRelationTables == null &&
-                    !string.IsNullOrEmpty(page.SortField)) {
+                // The sort mapping is rebuilt on each paged call that names a sort field,
+                // replacing any earlier or default sort.
+                if (!string.IsNullOrEmpty(page.SortField)) {
                     var list = CommonMethod.SplitSortField(page);
                     // Sort fields are resolved through the same field-to-table map as conditions,
                     // so a sort field on no included table throws ArgumentException before any
@@ -225,14 +222,18 @@ namespace SCM.WMS7.Service.Common.Repository {
                     }
                 }
             }
+            config2.IsGroup = config.IsGroup;
+            config2.ConstantFields = config.ConstantFields;
+            config2.SelectFieldRelationTables = config.SelectFieldRelationTables;
+            config2.SumFieldRelationTables = config.SumFieldRelationTables;
             if (groupSetting != null) {
                 var fields = config2.SelectFieldRelationTables;
                 var groupFields = groupSetting.GroupFields;
                 var sumFields = groupSetting.SumFields;
                 config2.IsGroup = true;
                 config2.ConstantFields = groupSetting.ConstantFields;
-                // Grouping overwrites this instance's select list with only the group fields, so a
-                // second grouped Search filters the already narrowed list. Group and sum fields
+                // Grouping narrows this call's select list to only the group fields, starting
+                // from the full base list each time. Group and sum fields
                 // must be primary-table columns; others are silently dropped.
                 config2.SelectFieldRelationTables = fields.Where(n => n.Table == config2.PrimaryTableDef.TableName && groupFields.Contains(n.Field)).ToList();
                 // SumFields may be null, meaning group without totals; GroupFields is used without

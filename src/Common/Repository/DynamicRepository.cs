@@ -129,9 +129,8 @@ namespace SCM.WMS7.Service.Common.Repository
             }
             else
             {
-                // Sort tables are resolved only once per instance; after the first paged search
-                // with a sort field, later sort fields are ignored.
-                if (config2.SortFieldRelationTables == null && !string.IsNullOrEmpty(page.SortField))
+                // Sort tables are resolved again on each paged search that names a sort field.
+                if (!string.IsNullOrEmpty(page.SortField))
                 {
                     //split sortfields
                     var sortFields = CommonMethod.SplitSortField(page);
@@ -151,14 +150,18 @@ namespace SCM.WMS7.Service.Common.Repository
                 }
             }
 
+            config2.IsGroup = config.IsGroup;
+            config2.ConstantFields = config.ConstantFields;
+            config2.SelectFieldRelationTables = config.SelectFieldRelationTables;
+            config2.SumFieldRelationTables = config.SumFieldRelationTables;
             if (groupSetting != null)
             {
                 //重置config里的table field。body和group有区别，只保留group field
                 var originSelectFieldRelationTables = config2.SelectFieldRelationTables;
                 var groupFields = groupSetting.GroupFields;
                 var sumFields = groupSetting.SumFields;
-                // This changes config2 for the instance, so later searches on the same repository
-                // stay grouped with these fields.
+                // This changes config2 for this search only; the next search starts again from
+                // the base settings.
                 config2.IsGroup = true;
                 config2.ConstantFields = groupSetting.ConstantFields;
                 // Under grouping only primary-table fields named as group fields stay selected, so

@@ -245,7 +245,7 @@ namespace SCM.WMS7.Service.Common.Repository
                     IsPaging = false,
                 };
             }
-            else if (config2.SortFieldRelationTables == null && !string.IsNullOrEmpty(page.SortField))
+            else if (!string.IsNullOrEmpty(page.SortField))
             {
                 var pages = page.SplitSortField();
                 // Distinct avoids the duplicate-key throw when the same field appears twice in the
@@ -266,10 +266,13 @@ namespace SCM.WMS7.Service.Common.Repository
             }
 
             //GroupBy和Select的配置
+            config2.IsGroup = config.IsGroup;
+            config2.ConstantFields = config.ConstantFields;
+            config2.SelectFieldRelationTables = config.SelectFieldRelationTables;
+            config2.SumFieldRelationTables = config.SumFieldRelationTables;
             if (groupSetting != null)
             {
-                // Captured before config2 is overwritten below, so a second grouped call on this
-                // instance filters the already narrowed list.
+                // Captured before config2 is narrowed below, from the full base list each call.
                 var selectFields = config2.SelectFieldRelationTables;
                 var groupFields = groupSetting.GroupFields;
                 var sumFields = groupSetting.SumFields;
