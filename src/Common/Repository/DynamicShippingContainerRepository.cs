@@ -203,8 +203,9 @@ namespace SCM.WMS7.Service.Common.Repository
         {
             //table-fields mapping
             var map = new Dictionary<TableDef, List<ConditionItem>>();
-            // Throws when conditions is null, even though the overload below accepts null.
-            var tableMap = GetTableFieldMap(conditions.Select(n => n.Field).ToList());
+            // A null conditions list is treated as empty, as the overload below does.
+            conditions = conditions ?? new List<ConditionItem>();
+            var tableMap = GetTableFieldMap(conditions.Select(n => n.Field).Distinct().ToList());
             foreach (var item in conditions)
             {
                 var table = tableMap[item.Field];
