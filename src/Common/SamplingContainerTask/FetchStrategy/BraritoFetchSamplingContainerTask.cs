@@ -181,6 +181,7 @@ namespace SCM.WMS7.Service.Common.SamplingContainerTask.FetchStrategy
                         ids = otherCurrentSampledContainers;
                         //根据比例系数向上取整
                         decimal samplingContainerQty = Math.Ceiling((ids.Count + sampled) * select_data.SAMPLING_RATIO_COEFFICIENT / 100) - taskedSampled;
+                        samplingContainerQty = Math.Min(samplingContainerQty, ids.Count);
 
                         //FetchRandom返回采样数据
                         var randomConainerIds = FetchRandom(ids, samplingContainerQty);
@@ -263,7 +264,7 @@ namespace SCM.WMS7.Service.Common.SamplingContainerTask.FetchStrategy
                                     INNER JOIN lot_attribute la ON la.LOT = spd.LOT
                                     INNER JOIN SAMPLING_RATIO sr ON sr.LOGICAL_WH_ID = la.LOT_ATTR01
                                     WHERE SAMPLING_CONTAINER_ID IN ('{0}')
-                                    GROUP BY sr.LOGICAL_WH_ID,sr.SAMPLING_RATIO_COEFFICIENT
+                                    GROUP BY sr.LOGICAL_WH_ID,sr.SAMPLING_RATIO_COEFFICIENT,scd.SAMPLING_CONTAINER_ID
                                     ORDER BY sr.SAMPLING_RATIO_COEFFICIENT DESC, sr.LOGICAL_WH_ID", samplingContainerIds.GetSqlIn());
             return crud.SqlQuery<BraritoSamplingLogic>(sql);
         }
