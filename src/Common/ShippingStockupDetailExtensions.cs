@@ -15,7 +15,7 @@ namespace SCM.WMS7.Service.Common
         /// <returns></returns>
         public static decimal GetCanPickQty(this shipping_stockup_detail stockup)
         {
-            return stockup.STOCKUP_QTY > stockup.PICKED_QTY ? stockup.STOCKUP_QTY.Value - stockup.PICKED_QTY.Value : 0;
+            return stockup.STOCKUP_QTY.GetValueOrDefault() > stockup.PICKED_QTY.GetValueOrDefault() ? stockup.STOCKUP_QTY.GetValueOrDefault() - stockup.PICKED_QTY.GetValueOrDefault() : 0;
         }
 
         #region 新增ShippingStockupDetailExtensions.cs扩展方法。

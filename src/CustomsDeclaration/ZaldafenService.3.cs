@@ -206,7 +206,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                     // PICKED_QTY, floored at 0. For example, 10 prepared and 4
                                     // picked gives 6, while 3 prepared and 5 picked gives 0
                                     // instead of -2.
-                                    return o.STOCKUP_QTY > o.PICKED_QTY ? o.STOCKUP_QTY - o.PICKED_QTY : 0;
+                                    return o.STOCKUP_QTY > (o.PICKED_QTY ?? 0) ? o.STOCKUP_QTY - (o.PICKED_QTY ?? 0) : 0;
                                 });
                                 // SKU_NAME is null when the item is inactive or missing, because
                                 // skus only holds active items.
