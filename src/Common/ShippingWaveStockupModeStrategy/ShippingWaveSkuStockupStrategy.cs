@@ -431,12 +431,12 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                     // Inbound replenishment to this location is added only when it exceeds what is
                     // left available plus the part of the open stockup that could not be covered.
                     // Example: AVAILABLE_QTY 0, needStockupQty still 4, needRepQty1 10: 10 > 4, so
-                    // INV_QTY and AVAILABLE_QTY both grow by 10.
+                    // INV_QTY grows by 10 and AVAILABLE_QTY by 6 (the uncovered stockup is kept back).
                     if (needRepQty1 > (m.AVAILABLE_QTY + needStockupQty))
                     {
                         m.INV_QTY += needRepQty1;
 
-                        m.AVAILABLE_QTY = (m.AVAILABLE_QTY ?? 0) + needRepQty1;
+                        m.AVAILABLE_QTY = (m.AVAILABLE_QTY ?? 0) + needRepQty1 - needStockupQty;
                     }
                 }
 
