@@ -248,7 +248,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
             Template.STORE_EXCUTE_PRIORITY = "";
             // The planned quantity is compared with the quantity of the level-4 pack detail of
             // packid.
-            var packQty = repo.GetQueryableByQuery<pack_detail>(x => x.PACK_LEVEL == "4" && x.PACK_ID == packid, false).FirstOrDefault().PACK_QTY;
+            var packQty = repo.GetQueryableByQuery<pack_detail>(x => x.PACK_LEVEL == "4" && x.PACK_ID == packid, false).FirstOrDefault()?.PACK_QTY;
             // The quantity covers at least one such pack, e.g. pack 12 and qty 30, or qty exactly
             // 12.
             if (packQty <= qty)
