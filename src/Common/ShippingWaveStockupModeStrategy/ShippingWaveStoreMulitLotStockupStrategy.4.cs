@@ -40,7 +40,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
             {
                 // Pool demand counts only lines not yet in a wave, not manually stocked up, and
                 // still short of their original quantity. It is grouped by customer and SKU, so
-                // one SKU can yield several entries and only the first is used below.
+                // one SKU can yield several entries and all of them are summed below.
                 skuUses = repo.GetQueryableByQuery<v_shipping_detail_list>(n => n.OWNER_ID == this.Owner.OWNER_ID && skuIds.Contains(n.SKU_ID) && !invalidStatus.Contains(n.ORDER_STATUS_SC) && n.IS_WAVE == "N" && n.IS_MANUAL_STOCKUP == "N" && n.ORIGINAL_QTY > n.STOCKUP_QTY, false)
                     .GroupBy(n => new
                     {
@@ -80,7 +80,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                     SkuUsed used = skuUses.FirstOrDefault(n => n.SKU_ID == skuId);
                     if (used != null)
                     {
-                        decimal stockupQty = GetValidStockupQty(used.STOCKUP_QTY, used.DISTRIBUTED_QTY);
+                        decimal stockupQty = skuUses.Where(n => n.SKU_ID == skuId).Sum(n => GetValidStockupQty(n.STOCKUP_QTY, n.DISTRIBUTED_QTY));
                         orderQty = orderQty + stockupQty;
                         // Every line of this SKU gets the same SKU-wide total added, not its own
                         // share. For example, lines needing 5 and 3 with 4 held in the pool each

@@ -272,7 +272,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                             var orderPoolInfo = orderPoolInfos.FirstOrDefault(n => n.SKU_ID == skuId);
                             if (orderPoolInfo != null)
                             {
-                                var orderPoolQty = GetValidStockupQty(orderPoolInfo.STOCKUP_QTY, orderPoolInfo.DISTRIBUTED_QTY);
+                                var orderPoolQty = orderPoolInfos.Where(n => n.SKU_ID == skuId).Sum(n => GetValidStockupQty(n.STOCKUP_QTY, n.DISTRIBUTED_QTY));
                                 orderQty = orderQty + orderPoolQty;
                                 skuQtyGroup.ForEach(s => { s.ORDERPOOL_QTY = CommonMethod.GetDecPlus(s.ORDERPOOL_QTY, orderQty); });
                             }

@@ -901,15 +901,14 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
 
                     if (groupByOrderskuGroupBySku != null && groupByOrderskuGroupBySku.Count > 0)
                     {
-                        // Only the first pool row for the SKU is used, even though pool rows are
-                        // grouped by customer and SKU.
+                        // Pool rows are grouped by customer and SKU; all rows of the SKU are summed.
                         var distrigroup = groupByOrderskuGroupBySku.FirstOrDefault(n => n.SKU_ID == skuId);
                         if (distrigroup != null)
                         {
                             // Order pool demand is its stockup quantity minus allocated, picked
                             // and shipped, never below zero. For example, 10 minus 4 gives 6,
                             // while 3 minus 5 gives 0.
-                            decimal distriVal = GetValidStockupQty(distrigroup.STOCKUP_QTY, distrigroup.DISTRIBUTED_QTY);
+                            decimal distriVal = groupByOrderskuGroupBySku.Where(n => n.SKU_ID == skuId).Sum(n => GetValidStockupQty(n.STOCKUP_QTY, n.DISTRIBUTED_QTY));
 
                             orderQty += distriVal;
 
