@@ -260,10 +260,10 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                     foreach (var osiitem in otherStockupInfo)
                     {
                         // Per order line and location, sums allocated, picked and shipped
-                        // quantities. The Sum over nullable decimals skips null terms, and a row
-                        // whose own terms include a null adds nothing. Example: allocated 2,
+                        // quantities. A null quantity in a row counts as zero, so the row's other
+                        // quantities still add up. Example: allocated 2,
                         // picked 3, shipped 1 gives 6 against that detail.
-                        var stockPickup = osuPicks.Where(w => w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID && w.LOC == osiitem.LOC).Sum(n => (n.ALLOCATED_QTY + n.PICKED_QTY) + n.SHIPPED_QTY);
+                        var stockPickup = osuPicks.Where(w => w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID && w.LOC == osiitem.LOC).Sum(n => ((n.ALLOCATED_QTY ?? 0) + (n.PICKED_QTY ?? 0)) + (n.SHIPPED_QTY ?? 0));
 
                         if (stockPickup != null)
                         {

@@ -63,9 +63,9 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                 {
                     foreach (var osiitem in otherStockupInfo)
                     {
-                        // A row with any null quantity adds nothing, and no match gives 0, leaving
+                        // A null quantity in a row counts as zero, and no match gives 0, leaving
                         // the record unchanged.
-                        var validQty = pick_detail.Where(w => w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID && w.LOC == osiitem.LOC).Sum(n => n.ALLOCATED_QTY + n.PICKED_QTY + n.SHIPPED_QTY);
+                        var validQty = pick_detail.Where(w => w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID && w.LOC == osiitem.LOC).Sum(n => (n.ALLOCATED_QTY ?? 0) + (n.PICKED_QTY ?? 0) + (n.SHIPPED_QTY ?? 0));
                         if (validQty != null)
                         {
                             // Clamps at zero: 10 stocked up less 6 allocated, picked or shipped

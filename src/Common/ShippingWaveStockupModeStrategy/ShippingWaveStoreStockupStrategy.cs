@@ -675,7 +675,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                     foreach (shipping_stockup_detail osiitem in otherStockupInfo)
                     {
                         var pickQty = shippingPickInfo.Where(w => w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID
-                                                     && w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID && w.LOC == osiitem.LOC).Sum(n => n.ALLOCATED_QTY + n.PICKED_QTY + n.SHIPPED_QTY);
+                                                     && w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID && w.LOC == osiitem.LOC).Sum(n => (n.ALLOCATED_QTY ?? 0) + (n.PICKED_QTY ?? 0) + (n.SHIPPED_QTY ?? 0));
                         if (pickQty != null)
                         {
                             if (pickQty > osiitem.STOCKUP_QTY)
