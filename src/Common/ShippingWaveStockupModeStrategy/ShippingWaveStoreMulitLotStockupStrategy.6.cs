@@ -236,9 +236,9 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                                 {
                                     // Fallback: take unused pallets whose quantity divides the
                                     // stock-up quantity. For example, 40 is covered by two pallets
-                                    // of 20. The divisibility test uses the full quantity, and the
-                                    // loop runs until the remainder reaches zero or below.
-                                    var exact = locInv.Value.FirstOrDefault(n => lpnQty % n.AVAILABLE_QTY == 0 && !stockupedLpns.Contains(n.LPN_ID) && !repLpns.Contains(n.LPN_ID));
+                                    // of 20. The divisibility test uses the remaining quantity, and
+                                    // the loop runs until the remainder reaches zero.
+                                    var exact = locInv.Value.FirstOrDefault(n => n.AVAILABLE_QTY > 0 && lLqty % n.AVAILABLE_QTY == 0 && !stockupedLpns.Contains(n.LPN_ID) && !repLpns.Contains(n.LPN_ID));
                                     if (exact == null)
                                     {
                                         // Throws when no combination of pallets fits. The whole
