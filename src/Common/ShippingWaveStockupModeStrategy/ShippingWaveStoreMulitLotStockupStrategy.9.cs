@@ -331,7 +331,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
             // The inventory-location condition is built first and then passed in when building the
             // lot-attribute condition.
             var resultStr = RenRepSearchWhere<inv_lot_loc_lpn_case>(field, valStr.ToString(), "");
-            resultStr += RenRepSearchWhere<lot_attribute>(field, val.ToString(), resultStr);
+            resultStr += RenRepSearchWhere<lot_attribute>(field, valStr, resultStr);
             return resultStr;
         }
 
@@ -344,11 +344,11 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
         {
             //单件小于一托
             Template.STORE_EXCUTE_PRIORITY = "";
-            // Reads the pack-level-4 quantity for the pack. FirstOrDefault returns null when no
-            // such row exists, and the PACK_QTY access then throws.
+            // Reads the pack-level-4 quantity for the pack. The quantity is null when no such row
+            // exists.
             var packqty = repo
                     .GetQueryableByQuery<pack_detail>(d => d.PACK_LEVEL == "4" && d.PACK_ID==packid, false)
-                    .FirstOrDefault().PACK_QTY;
+                    .FirstOrDefault()?.PACK_QTY;
             // When the quantity reaches at least one pack-level-4 unit, the priority is set only
             // if a first location is a piece or case pick location and none is a storage location;
             // otherwise it stays empty.
