@@ -458,12 +458,11 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                     // so replenishment sees what the location holds before any stock-up
                     // allocation.
                     replenishmentService.PickTriggerPreReplenishment(triggerInvs);
-
-                    // Commits are allowed again only after replenishment planning has finished. On
-                    // the path without exceeded allocations, the prohibition set above stays in
-                    // place.
-                    unitofWorkWrap.ResetCommit();
                 }
+
+                // Commits are allowed again only after replenishment planning, if any, has
+                // finished.
+                unitofWorkWrap.ResetCommit();
 
                 //其他操作
                 unitofWorkWrap.OnlyCommitToUnitOfWork();
