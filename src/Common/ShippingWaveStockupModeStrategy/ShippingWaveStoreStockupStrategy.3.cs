@@ -215,7 +215,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
             }
             // 条件Where
             var where = RenRepSearchWhere<inv_lot_loc_lpn_case>(field, sVal.ToString(), "");
-            where += RenRepSearchWhere<lot_attribute>(field, val.ToString(), where);
+            where += RenRepSearchWhere<lot_attribute>(field, sVal, where);
             return where;
         }
 

@@ -1178,7 +1178,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                 inventory_val = val.ToString();
             }
             var where = RenRepSearchWhere<inv_lot_loc_lpn_case>(field, inventory_val.ToString(), "");
-            where += RenRepSearchWhere<lot_attribute>(field, val.ToString(), where);
+            where += RenRepSearchWhere<lot_attribute>(field, inventory_val, where);
             return where;
         }
 
