@@ -850,7 +850,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                     else
                     {
                         #region 构建查询
-                        query = GetInvSearch(skuIds);
+                        query = GetInvSearch(new List<string>() { skuId });
                         vinventory vinv = new vinventory();
                         var isAny = false;
                         foreach (var filterColumn in filterColumns)
@@ -939,7 +939,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                     if (string.IsNullOrEmpty(group.Key))
                     {
                         IQueryable<vinventory> invQuery = null;
-                        var skuInvData = GetInvs(skuIds, ref invQuery);
+                        var skuInvData = GetInvs(group.Value.SKU_ID_LIST, ref invQuery);
                         if (skuRuleInfos.Count == 1)
                         {
                             skuInvs = skuInvData;
