@@ -875,7 +875,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                 valueStr = val.ToString();
             }
             var invWhere = this.RenRepSearchWhere<inv_lot_loc_lpn_case>(field, valueStr.ToString(), "");
-            invWhere += this.RenRepSearchWhere<lot_attribute>(field, val.ToString(), invWhere);
+            invWhere += this.RenRepSearchWhere<lot_attribute>(field, valueStr, invWhere);
             return invWhere;
         }
 

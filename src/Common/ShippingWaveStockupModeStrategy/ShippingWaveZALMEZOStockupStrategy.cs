@@ -680,6 +680,10 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                 // Equipment numbers come from receipt equipment rows whose receipt matches one of
                 // the SKU's inventory records. The same equipment can appear more than once here.
                 var invEquipment = receiptEquipmentDetails_query.Where(d => skuReceipt.Contains(d.RECEIPT_ID)).Select(d => d.EQUIPMENT_NO).ToList();
+                if (invEquipment.Count == 0)
+                {
+                    continue;
+                }
 
                 var stockupsqly = grd.Sum(d => d.STOCKUP_QTY);
                 // The remainder of the group total over the equipment count is handed out one unit
@@ -1048,8 +1052,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                 return true;
             }
             // The check fails when some values are null and others are not.
-            var firstNull = filterValues.FirstOrDefault(n => n == null);
-            if (firstNull != null)
+            if (filterValues.Any(n => n == null))
             {
                 return false; //同一个筛选字段部分为空部分不为空 默认是一个业务逻辑错误
             }
@@ -1107,7 +1110,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
 
             var invWhere = RenRepSearchWhere<inv_lot_loc_lpn_case>(field, strval.ToString());
 
-            invWhere += RenRepSearchWhere<lot_attribute>(field, val.ToString(), invWhere);
+            invWhere += RenRepSearchWhere<lot_attribute>(field, strval, invWhere);
 
             return invWhere;
 
