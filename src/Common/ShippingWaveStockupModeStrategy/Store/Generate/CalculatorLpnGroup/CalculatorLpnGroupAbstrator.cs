@@ -350,8 +350,10 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store.Generate
                         else
                         {
                             //计算托盘Case数
-                            var restrictCaseWeight = Math.Floor(palletSurplusCapacity.Weight / skuCapaity.Weight);
-                            var restrictCaseVolume = Math.Floor(palletSurplusCapacity.Volume / skuCapaity.Volume);
+                            var restrictCaseWeight = palletArrange.TotalCapacity.Weight > decimal.Zero ?
+                                (decimal?)Math.Floor(palletSurplusCapacity.Weight / skuCapaity.Weight) : null;
+                            var restrictCaseVolume = palletArrange.TotalCapacity.Volume > decimal.Zero ?
+                                (decimal?)Math.Floor(palletSurplusCapacity.Volume / skuCapaity.Volume) : null;
                             // A zero total quantity means there is no quantity limit, so that
                             // constraint becomes null and is ignored by GetMin.
                             var restrictCaseQty = palletArrange.TotalCapacity.Qty > decimal.Zero ?
@@ -367,8 +369,8 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store.Generate
                             //计算托盘散箱数,如果是捆绑托盘组则需要排除托盘组无法捆绑库存
                             if (palletArrange.AllowPutInSingle)
                             {
-                                var restrictSingleWeight = singleCapacity.Weight > decimal.Zero ? Math.Floor(palletSurplusCapacity.Weight / singleCapacity.Weight) : decimal.Zero;
-                                var restrictSingleVolume = singleCapacity.Volume > decimal.Zero ? Math.Floor(palletSurplusCapacity.Volume / singleCapacity.Volume) : decimal.Zero;
+                                var restrictSingleWeight = palletArrange.TotalCapacity.Weight <= decimal.Zero ? (decimal?)null : singleCapacity.Weight > decimal.Zero ? Math.Floor(palletSurplusCapacity.Weight / singleCapacity.Weight) : decimal.Zero;
+                                var restrictSingleVolume = palletArrange.TotalCapacity.Volume <= decimal.Zero ? (decimal?)null : singleCapacity.Volume > decimal.Zero ? Math.Floor(palletSurplusCapacity.Volume / singleCapacity.Volume) : decimal.Zero;
                                 var restrictSingleQty = palletArrange.TotalCapacity.Qty > decimal.Zero ?
                                     (decimal?)Math.Floor(palletSurplusCapacity.Qty / singleCapacity.Qty) : null;
                                 putinPalletSingleQty = GetMin(restrictSingleWeight, restrictSingleVolume, restrictSingleQty);
@@ -447,14 +449,15 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store.Generate
             // are scaled from the case by the ratio of pack quantity to case quantity.
             if (packDetail != null && packDetail.VOLUME > decimal.Zero && packDetail.TARE > decimal.Zero)
             {
-                currPackCapacity = new CapacityInfo() { Weight = packDetail.TARE.Value, Volume = packDetail.VOLUME.Value };
+                currPackCapacity = new CapacityInfo() { Weight = packDetail.TARE.Value, Volume = packDetail.VOLUME.Value, Qty = stockup.PACK_QTY.GetValueOrDefault() };
             }
             else
             {
                 currPackCapacity = new CapacityInfo()
                 {
                     Weight = Math.Round(caseCapacity.Weight * stockup.PACK_QTY.Value / skuPackService.CasePack.PACK_QTY.Value, 6),
-                    Volume = Math.Round(caseCapacity.Volume * stockup.PACK_QTY.Value / skuPackService.CasePack.PACK_QTY.Value, 6)
+                    Volume = Math.Round(caseCapacity.Volume * stockup.PACK_QTY.Value / skuPackService.CasePack.PACK_QTY.Value, 6),
+                    Qty = stockup.PACK_QTY.GetValueOrDefault()
                 };
             }
             var packCapacity = new CapacityInfo()
@@ -570,8 +573,8 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store.Generate
 
         private decimal CalcPutinSingleByPackQty(PalletArrange palletArrange, CapacityInfo singleCapacity, CapacityInfo palletSurplusCapacity, decimal packQty)
         {
-            var restrictSingleWeight = singleCapacity.Weight > decimal.Zero ? Math.Floor(palletSurplusCapacity.Weight / (singleCapacity.Weight * packQty)) : decimal.Zero;
-            var restrictSingleVolume = singleCapacity.Volume > decimal.Zero ? Math.Floor(palletSurplusCapacity.Volume / (singleCapacity.Volume * packQty)) : decimal.Zero;
+            var restrictSingleWeight = palletArrange.TotalCapacity.Weight <= decimal.Zero ? (decimal?)null : singleCapacity.Weight > decimal.Zero ? Math.Floor(palletSurplusCapacity.Weight / (singleCapacity.Weight * packQty)) : decimal.Zero;
+            var restrictSingleVolume = palletArrange.TotalCapacity.Volume <= decimal.Zero ? (decimal?)null : singleCapacity.Volume > decimal.Zero ? Math.Floor(palletSurplusCapacity.Volume / (singleCapacity.Volume * packQty)) : decimal.Zero;
             var restrictSingleQty = palletArrange.TotalCapacity.Qty > decimal.Zero ?
                 (decimal?)Math.Floor(palletSurplusCapacity.Qty / (singleCapacity.Qty * packQty)) : null;
             var putPallet = GetMin(restrictSingleWeight, restrictSingleVolume, restrictSingleQty);
@@ -591,8 +594,10 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store.Generate
 
         private decimal CalcPutinCaseQty(PalletArrange palletArrange, CapacityInfo caseCapacity, CapacityInfo palletSurplusCapacity)
         {
-            var restrictCaseWeight = Math.Floor(palletSurplusCapacity.Weight / caseCapacity.Weight);
-            var restrictCaseVolume = Math.Floor(palletSurplusCapacity.Volume / caseCapacity.Volume);
+            var restrictCaseWeight = palletArrange.TotalCapacity.Weight > decimal.Zero ?
+                (decimal?)Math.Floor(palletSurplusCapacity.Weight / caseCapacity.Weight) : null;
+            var restrictCaseVolume = palletArrange.TotalCapacity.Volume > decimal.Zero ?
+                (decimal?)Math.Floor(palletSurplusCapacity.Volume / caseCapacity.Volume) : null;
             var restrictCaseQty = palletArrange.TotalCapacity.Qty > decimal.Zero ?
                 (decimal?)Math.Floor(palletSurplusCapacity.Qty / caseCapacity.Qty) : null;
             return GetMin(restrictCaseWeight, restrictCaseVolume, restrictCaseQty);
@@ -600,8 +605,10 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store.Generate
 
         private decimal CalcPutinPackQty(PalletArrange palletArrange, CapacityInfo packCapacity, CapacityInfo palletSurplusCapacity)
         {
-            var restrictCaseWeight = Math.Floor(palletSurplusCapacity.Weight / packCapacity.Weight);
-            var restrictCaseVolume = Math.Floor(palletSurplusCapacity.Volume / packCapacity.Volume);
+            var restrictCaseWeight = palletArrange.TotalCapacity.Weight > decimal.Zero ?
+                (decimal?)Math.Floor(palletSurplusCapacity.Weight / packCapacity.Weight) : null;
+            var restrictCaseVolume = palletArrange.TotalCapacity.Volume > decimal.Zero ?
+                (decimal?)Math.Floor(palletSurplusCapacity.Volume / packCapacity.Volume) : null;
             var restrictCaseQty = palletArrange.TotalCapacity.Qty > decimal.Zero ?
                 (decimal?)Math.Floor(palletSurplusCapacity.Qty / packCapacity.Qty) : null;
             return GetMin(restrictCaseWeight, restrictCaseVolume, restrictCaseQty);
@@ -630,7 +637,9 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store.Generate
 
         private PalletArrange GetCurrentPallet(PalletArrange palletArrange)
         {
-            return lastPalletArrange != null ? lastPalletArrange : palletArrange;
+            var currentPallet = lastPalletArrange != null ? lastPalletArrange : palletArrange;
+            lastPalletArrange = null;
+            return currentPallet;
         }
 
         protected virtual decimal PackQtyPutIn(shipping_stockup_detail stockup)
