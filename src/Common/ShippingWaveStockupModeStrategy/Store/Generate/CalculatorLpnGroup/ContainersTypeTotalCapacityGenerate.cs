@@ -149,7 +149,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy.Store.Generate
                 return wMin;
             }
             // 如果重量都相等，取体积最小
-            if (wMin.Volume == wMax.Volume)
+            if (wMin.Weight == wMax.Weight)
             {
                 return vMin;
             }
