@@ -142,7 +142,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupProcessor.PackLevelGroup
             if (skuRep?.TO_LOC_USAGE != "CasePieceLoc")
             {
                 if (RepTemplate?.REPLENISHMENT_TYPE == "LPN" ||
-                        (skuRep.REPLENISHMEN_LEVEL.IsIn(SkuReplenishmenLevel.PalletLoc.OrdinalCode(), SkuReplenishmenLevel.CaseInPalletLoc.OrdinalCode()) && RepTemplate?.REPLENISHMENT_TYPE != "SkuRep"))
+                        (skuRep != null && skuRep.REPLENISHMEN_LEVEL.IsIn(SkuReplenishmenLevel.PalletLoc.OrdinalCode(), SkuReplenishmenLevel.CaseInPalletLoc.OrdinalCode()) && RepTemplate?.REPLENISHMENT_TYPE != "SkuRep"))
                 {
 
                     LpnInvs.Add(inv);
