@@ -257,12 +257,12 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupProcessor
                 foreach (var order in details)
                 {
                     // Evenly split version: each order line gets the distribute quantity left over
-                    // divided by the line count, rounded to a whole number with banker's rounding,
-                    // so the share shrinks as the remainder goes down. E.g. 10 over 3 lines gives
-                    // 3, then 7/3 rounds to 2, then 5/3 rounds to 2, with 3 not assigned.
-                    var singleOrderWaitingGenerReplenishQty = Math.Round(distributeNoGenerateQty / details.Count, 0);
+                    // divided by the number of lines not yet reached, rounded up, and capped by
+                    // the line's open quantity. E.g. 10 over 3 lines gives 4, then 3, then 3.
+                    var singleOrderWaitingGenerReplenishQty = Math.Ceiling(distributeNoGenerateQty / (details.Count - details.IndexOf(order)));
                     var currStokuped = (order.ALLOCATED_QTY + order.PICKED_QTY + order.SHIPPED_QTY).GetValueOrDefault();
                     currStokuped = order.STOCKUP_QTY.GetValueOrDefault() > currStokuped ? order.STOCKUP_QTY.GetValueOrDefault() : currStokuped;
+                    singleOrderWaitingGenerReplenishQty = Math.Min(singleOrderWaitingGenerReplenishQty, Math.Max(order.ORDER_QTY.GetValueOrDefault() - currStokuped, 0));
                     if (singleOrderWaitingGenerReplenishQty <= distributeNoGenerateQty)
                     {
                         distributeNoGenerateQty -= singleOrderWaitingGenerReplenishQty;
@@ -330,10 +330,10 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupProcessor
                     }
                 }
                 // Whatever is left after the loop, taken modulo the line count, is added to the
-                // last record's STOCKUP_QTY only. It is not added to generatedDistributeQty or to
-                // the order line.
+                // last record's STOCKUP_QTY only while the records' total stays within the
+                // quantity really allocated.
                 var avgRemain = distributeNoGenerateQty % details.Count;
-                if (avgRemain > 0 && CurrentStockups.Count > 0)
+                if (avgRemain > 0 && CurrentStockups.Count > 0 && generatedDistributeQty >= CurrentStockups.Sum(n => n.STOCKUP_QTY) + avgRemain)
                 {
                     CurrentStockups.Last().STOCKUP_QTY += avgRemain;
                     
