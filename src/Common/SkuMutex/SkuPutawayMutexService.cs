@@ -234,11 +234,11 @@ namespace SCM.WMS7.Service.Common.SkuMutex
             {
                 conditionItems.Add(new ConditionItem() { Field = "SKU_OWNER_ID", Value = ownerId });
                 // The mutex SKU ids are split into IN lists of at most 1000 entries each. All of
-                // them are added to the same condition list.
+                // them share one OrGroup, so they are OR'ed together.
                 var batch = new BatchProcess<string>(MutexSkuIds, 1000);
                 while (!batch.IsProcessEnd)
                 {
-                    conditionItems.Add(new ConditionItem() { Field = "SKU_ID", Method = QueryMethod.IN, Value = batch.GetProcessData() });
+                    conditionItems.Add(new ConditionItem() { Field = "SKU_ID", Method = QueryMethod.IN, Value = batch.GetProcessData(), OrGroup = "Sku" });
                 }
             }
             return conditionItems;
