@@ -77,7 +77,7 @@ namespace SCM.WMS7.Service.Common.SuggestCarton
         }
 
         /// <summary>
-        /// Loaded once per processor instance and not reset by Init.
+        /// Loaded once per order and reset by Init.
         /// </summary>
         private Dictionary<string, decimal> SkuQtyMap
         {
@@ -114,6 +114,8 @@ namespace SCM.WMS7.Service.Common.SuggestCarton
         public void Init(string orderId)
         {
             this.orderId = orderId;
+            skuQtyMap = null;
+            cartons = null;
             orderRelatedData.Register(orderId);
         }
 
@@ -291,9 +293,9 @@ namespace SCM.WMS7.Service.Common.SuggestCarton
             {
                 TotalVolume = skuGroup.Skus.Sum(x => x.VOLUME * skuGroup.SkuQtyMap[x.SKU_ID]).Value,
                 TotalWeight = skuGroup.Skus.Sum(x => x.GROSS_WGT * skuGroup.SkuQtyMap[x.SKU_ID]).Value,
-                MaxLength = skuGroup.Skus.Max(x => x.LENGTH).Value,
-                MaxWidth = skuGroup.Skus.Max(x => x.WIDTH).Value,
-                MaxHeight = skuGroup.Skus.Max(x => x.HEIGHT).Value,
+                MaxLength = skuGroup.Skus.Max(x => x.LENGTH).GetValueOrDefault(),
+                MaxWidth = skuGroup.Skus.Max(x => x.WIDTH).GetValueOrDefault(),
+                MaxHeight = skuGroup.Skus.Max(x => x.HEIGHT).GetValueOrDefault(),
             };
             return result;
         }
