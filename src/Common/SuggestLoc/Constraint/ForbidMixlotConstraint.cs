@@ -31,10 +31,10 @@ namespace SCM.WMS7.Service.Common.SuggestLoc.Constraint
                 return true;
             }
             var locInvInfo = this.locInvVaildition.LocInvInfo;
-            // If LocSkuVaild is null the first clause is false and the indexer on the next line
-            // still runs, so it must be present with an entry for the item.
+            // If LocSkuVaild is null both clauses are false; when present it must have an
+            // entry for the item.
             if ((locInvInfo.LocSkuVaild != null && locInvInfo.LocSkuVaild.Count > 1) ||
-                (locInvInfo.LocSkuVaild[request.SkuKey].KeyLots != null && locInvInfo.LocSkuVaild[request.SkuKey].KeyLots.Count > 1))
+                (locInvInfo.LocSkuVaild != null && locInvInfo.LocSkuVaild[request.SkuKey].KeyLots != null && locInvInfo.LocSkuVaild[request.SkuKey].KeyLots.Count > 1))
             {
                 this.SetInvaildMsg($"禁止批次混放：已有其它关键批次号");
                 return false;
