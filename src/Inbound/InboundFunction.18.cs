@@ -122,10 +122,14 @@ namespace SCM.WMS7.Service.Inbound
             foreach (putaway_rule_paras_detail model in putaway_rule_paras_detail)
             {
                 // PTBL序列值更改的时候重新赋值
-                old_parameter = model.PARAMETER;
+                if (string.IsNullOrEmpty(parameter))
+                {
+                    old_parameter = model.PARAMETER;
+                }
                 if (!string.IsNullOrEmpty(parameter) && !model.PARAMETER.Equals(old_parameter))
                 {
                     ptstrategy.STRATEGY_SQL = ptstrategy.STRATEGY_SQL.Replace(old_parameter, parameter);
+                    parameter = string.Empty;
                     old_parameter = model.PARAMETER;
                 }
                 string parame_value = string.Empty;

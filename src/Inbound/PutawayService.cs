@@ -1595,13 +1595,17 @@ namespace SCM.WMS7.Service.Inbound
             string strPar = string.Empty;
             foreach (var strPara in parms)
             {
-                strPar = strPara.PARAMETER;
+                if (string.IsNullOrEmpty(strPrePar))
+                {
+                    strPar = strPara.PARAMETER;
+                }
                 // When the placeholder changes, the clauses gathered so far replace the previous
                 // placeholder. The replacement is written into the cached strategy object, so
                 // later calls see the already substituted SQL.
                 if (!string.IsNullOrEmpty(strPrePar) && !strPara.PARAMETER.Equals(strPar))
                 {
                     ptstrategy.STRATEGY_SQL = ptstrategy.STRATEGY_SQL.Replace(strPar, strPrePar);
+                    strPrePar = string.Empty;
                     strPar = strPara.PARAMETER;
                 }
 

@@ -863,5 +863,26 @@ namespace SCM.WMS7.Tests.Jobs
             }));
             Assert.Equal((2m, 7m, "WB1"), ((decimal)found["SKU_COUNT"], (decimal)found["TOTAL_EXPECTED_QTY"], (string)found["WAYBILL_NO"]));
         }
+
+        [Fact]
+        public async Task I7_a_putaway_rule_whose_strategy_takes_two_parameters_fills_each_and_its_tasks_go_to_the_rules_location()
+        {
+            var goods = NewGoodsOfTwo();
+            PutawayRule(goods);
+            var rule = "PU" + goods.Sku;
+            Exec("UPDATE putaway_strategy SET STRATEGY_SQL = 'SELECT LOCATION.LOC FROM LOCATION WHERE 1 = 1 @PARAMETER1 @PARAMETER2 @RULE' WHERE PUTAWAY_STRATEGY_ID = @rule", new { rule });
+            // Each parameter keeps out a location named like the owner; the rule's own location (TO_LOC) passes both once both are filled.
+            foreach (var (line, parameter) in new[] { (1, "@PARAMETER1"), (2, "@PARAMETER2") })
+                Exec("INSERT INTO putaway_rule_paras_detail (PUTAWAY_RULE_ID, LINE_ID, PTD_LINE_ID, PARAMETER, TABLE_FIELD, OPERATOR, VALUE_TABLE, VALUE_FIELD, PUTAWAY_STRATEGY_ID, WH_ID) VALUES (@rule, @line, 1, @parameter, 'LOCATION.LOC', 'NOTIN', 'SKU', 'OWNER_ID', @rule, @wh)",
+                    new { rule, line, parameter, wh = Warehouse });
+            var receiptId = await ReceiveOnPallets(host.Client, goods);
+
+            var created = (JArray)await Post(host.Client, "ReceiptPutawayAppService/AutoPutawayAsPossible", new { receiptId });
+
+            Assert.True((string)Assert.Single(created)["IS_OK"] == "Y", (string)created[0]["ERROR_MSG"]);
+            var tasks = Rows("SELECT SUGGEST_LOC FROM putaway_task_detail WHERE RECEIPT_ID = @receiptId", new { receiptId });
+            Assert.Equal(4, tasks.Count());
+            Assert.All(tasks, t => Assert.Equal(goods.Loc, (string)t["SUGGEST_LOC"]));
+        }
     }
 }

@@ -72,10 +72,14 @@ namespace SCM.WMS7.Service.Common.SuggestLoc.PutawayStrategy
          && n.PTD_LINE_ID == Rule.LINE_ID).AsNoTracking().OrderBy(n => n.PARAMETER).ToList();
             foreach (var item in lstRuleParameter)
             {
-                columnName = item.PARAMETER;
+                if (string.IsNullOrEmpty(name))
+                {
+                    columnName = item.PARAMETER;
+                }
                 if (!string.IsNullOrEmpty(name) && !item.PARAMETER.Equals(columnName))
                 {
                     Strategy.STRATEGY_SQL = Strategy.STRATEGY_SQL.Replace(columnName, name);
+                    name = string.Empty;
                     columnName = item.PARAMETER;
                 }
 
