@@ -85,58 +85,60 @@ namespace SCM.WMS7.Service.Common.SuggestLoc.PutawayStrategy
         /// </summary>
         public putaway_strategy Strategy { get; set; }
 
+        private static string SqlText(string value) => value.Replace("\\", "\\\\").Replace("'", "''");
+
         protected string GetRuleCondition()
         {
             // 拼写 location 表的过滤条件
             string condition = string.Empty;
             if (!string.IsNullOrEmpty(Rule.TO_LOC))
             {
-                condition = condition + " AND LOCATION.LOC =  '" + Rule.TO_LOC + "'";
+                condition = condition + " AND LOCATION.LOC =  '" + SqlText(Rule.TO_LOC) + "'";
             }
 
             if (!string.IsNullOrEmpty(Rule.TO_ZONE_ID))
             {
-                condition = condition + "  AND LOCATION.ZONE_ID IN ('" + string.Join("','", Rule.TO_ZONE_ID.Split(',').ToList()) + "')";
+                condition = condition + "  AND LOCATION.ZONE_ID IN ('" + string.Join("','", SqlText(Rule.TO_ZONE_ID).Split(',').ToList()) + "')";
             }
 
             if (!string.IsNullOrEmpty(Rule.LOC_USAGE_SC))
             {
-                condition = condition + "  AND LOCATION.LOC_USAGE_SC = '" + Rule.LOC_USAGE_SC + "'";
+                condition = condition + "  AND LOCATION.LOC_USAGE_SC = '" + SqlText(Rule.LOC_USAGE_SC) + "'";
             }
 
             if (!string.IsNullOrEmpty(Rule.LOC_CATEGORY_SC))
             {
-                condition = condition + "  AND LOCATION.LOC_CATEGORY_SC = '" + Rule.LOC_CATEGORY_SC + "'";
+                condition = condition + "  AND LOCATION.LOC_CATEGORY_SC = '" + SqlText(Rule.LOC_CATEGORY_SC) + "'";
             }
 
             if (!string.IsNullOrEmpty(Rule.LOC_HANDLING_SC))
             {
-                condition = condition + "  AND LOCATION.LOC_HANDLING_SC = '" + Rule.LOC_HANDLING_SC + "'";
+                condition = condition + "  AND LOCATION.LOC_HANDLING_SC = '" + SqlText(Rule.LOC_HANDLING_SC) + "'";
             }
 
             if (!string.IsNullOrEmpty(Rule.LOC_ABC_SC))
             {
-                condition = condition + "  AND LOCATION.LOC_ABC_SC = '" + Rule.LOC_ABC_SC + "'";
+                condition = condition + "  AND LOCATION.LOC_ABC_SC = '" + SqlText(Rule.LOC_ABC_SC) + "'";
             }
 
             if (!string.IsNullOrEmpty(Rule.LOC_PROPERTY))
             {
-                condition = condition + "  AND LOCATION.LOC_FLAG = '" + Rule.LOC_PROPERTY + "'";
+                condition = condition + "  AND LOCATION.LOC_FLAG = '" + SqlText(Rule.LOC_PROPERTY) + "'";
             }
 
             if (!string.IsNullOrEmpty(Rule.LOC_GROUP))
             {
-                condition = condition + "  AND LOCATION.LOC_GROUP = '" + Rule.LOC_GROUP + "'";
+                condition = condition + "  AND LOCATION.LOC_GROUP = '" + SqlText(Rule.LOC_GROUP) + "'";
             }
 
             if (!string.IsNullOrEmpty(Rule.TO_AREA_ID))
             {
-                condition = condition + "  AND LOCATION.ZONE_ID IN (SELECT AREA_DETAIL.ZONE_ID FROM AREA_DETAIL AREA_DETAIL WHERE AREA_DETAIL.AREA_ID IN ('" + string.Join("','", Rule.TO_AREA_ID.Split(',').ToList()) + "'))";
+                condition = condition + "  AND LOCATION.ZONE_ID IN (SELECT AREA_DETAIL.ZONE_ID FROM AREA_DETAIL AREA_DETAIL WHERE AREA_DETAIL.AREA_ID IN ('" + string.Join("','", SqlText(Rule.TO_AREA_ID).Split(',').ToList()) + "'))";
             }
 
             if (!string.IsNullOrEmpty(Rule.LOC_FLOOR))
             {
-                condition = condition + "  AND LOCATION.LOC_FLOOR = '" + Rule.LOC_FLOOR + "'";
+                condition = condition + "  AND LOCATION.LOC_FLOOR = '" + SqlText(Rule.LOC_FLOOR) + "'";
             }
 
             if (Rule.LOC_LEVEL != null && Rule.LOC_LEVEL != 0)
