@@ -654,6 +654,7 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
                 }
                 else
                 {
+                    this.locIds = locIds;
                     GrayBoxLoadLpn(locIds.ToList());
                 }
             }
@@ -829,13 +830,14 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
                         }
                         else
                         {
-                            locInvInfo.LocSkuVaild[skuItem.Key].KeyLots = invKeyLots;
+                            locInvInfo.LocSkuVaild[skuItem.Key].KeyLots = new List<String>(invKeyLots);
                         }
                         // Key lots from locked virtual records are merged in as well, so two
                         // suggestions in one run are checked against each other.
-                        if (tempLocInvs != null && tempLocInvs.ContainsKey(skuItem.Key))
+                        var locTempInvs = tempInvs != null && tempInvs.ContainsKey(item.Key) ? tempInvs[item.Key] : null;
+                        if (locTempInvs != null && locTempInvs.ContainsKey(skuItem.Key))
                         {
-                            foreach (var tempLocInv in tempLocInvs[skuItem.Key].Where(n => !String.IsNullOrEmpty(n.KEY_LOT)).Select(n => n.KEY_LOT).Distinct().ToList())
+                            foreach (var tempLocInv in locTempInvs[skuItem.Key].Where(n => !String.IsNullOrEmpty(n.KEY_LOT)).Select(n => n.KEY_LOT).Distinct().ToList())
                             {
                                 if (!locInvInfo.LocSkuVaild[skuItem.Key].KeyLots.Contains(tempLocInv))
                                 {
@@ -984,6 +986,7 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
                 {
                     return;
                 }
+                var builtLocIds = locInvValidDic == null ? new HashSet<String>() : new HashSet<String>(locInvValidDic.Keys);
 
                 // With isOnlyBuildLoc set, the stock query is skipped and only the current
                 // location is added as an empty or virtual entry.
@@ -1073,9 +1076,8 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
 
 
 
-                // This runs over every cached location, not just LocId, so each call recomputes
-                // the incoming-goods figures for all entries. Set qty and the SKU before this is
-                // reached.
+                // This runs over the locations added by this call; locations cached earlier keep
+                // their incoming-goods figures. Set qty and the SKU before this is reached.
                 foreach (var item in locInvValidDic)
                 {
                     var locInvInfo = item.Value;
@@ -1083,9 +1085,12 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
 
                     if (tempInvs != null)
                     {
-                        // BuildLocInvSkuKeyLot reads tempLocInvs later, when the lazy key lots are
-                        // first touched, so it holds whichever location this loop visited last.
+                        // tempLocInvs holds whichever location this loop visited last.
                         tempLocInvs = tempInvs.ContainsKey(item.Key) ? tempInvs[item.Key] : null;
+                    }
+                    if (builtLocIds.Contains(item.Key))
+                    {
+                        continue;
                     }
 
                     // If a location holds none of the incoming SKU, a virtual entry is added so
@@ -1140,6 +1145,7 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
                 {
                     return;
                 }
+                var builtLocIds = locInvValidDic == null ? new HashSet<String>() : new HashSet<String>(locInvValidDic.Keys);
 
                 if (!isOnlyBuildLoc)
                 {
@@ -1224,6 +1230,10 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
                     if (tempInvs != null)
                     {
                         tempLocInvs = tempInvs.ContainsKey(item.Key) ? tempInvs[item.Key] : null;
+                    }
+                    if (builtLocIds.Contains(item.Key))
+                    {
+                        continue;
                     }
 
                     if (!locInvVaildDic.ContainsKey(attrKey))
