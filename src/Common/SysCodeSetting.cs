@@ -165,8 +165,8 @@ namespace SCM.WMS7.Service.Common
         /// <returns>返回系统编码集合</returns>
         public List<sys_code_detail> GetDetails(string type)
         {
-            // The type argument is not used; the result always reflects the type the instance
-            // already holds.
+            // The instance switches to the given type before the details are read.
+            SetType(type);
             return Details.ToList();
         }
 
