@@ -136,8 +136,8 @@ namespace SCM.WMS7.Service.Common.TaskAssign.Privide
 
         List<ConditionItem> AppendAssignedTaskIdsCondition(List<ConditionItem> additionalConditions)
         {
-            // If nothing has been assigned yet, the caller's list comes back unchanged and without
-            // the prefix.
+            // If nothing has been assigned yet, only the caller's conditions come back, with the
+            // prefix.
             if (assignedTaskIds.Count > 0)
             {
                 List<ConditionItem> conditions = new List<ConditionItem>();
@@ -161,6 +161,10 @@ namespace SCM.WMS7.Service.Common.TaskAssign.Privide
                     });
                 }
                 additionalConditions = conditions;
+            }
+            else if (additionalConditions != null)
+            {
+                additionalConditions = new List<ConditionItem>(additionalConditions.AppendPrefix());
             }
             return additionalConditions;
         }
