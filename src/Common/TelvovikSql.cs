@@ -29,7 +29,7 @@ namespace SCM.WMS7.Service.Common
             JOIN area_detail AS ad ON a.AREA_ID = ad.AREA_ID 
             JOIN ZONE AS z ON ad.ZONE_ID = z.ZONE_ID 
             JOIN location AS l ON ad.ZONE_ID = l.ZONE_ID AND l.STATUS = 'OK'
-            LEFT JOIN inv_lot_loc_lpn_case AS illlc ON illlc.LOC = l.LOC 
-            WHERE illlc.INV_QTY IS NULL OR illlc.INV_QTY = 0) AS A ORDER BY {2}";
+            LEFT JOIN inv_lot_loc_lpn_case AS illlc ON illlc.LOC = l.LOC AND illlc.INV_QTY > 0
+            WHERE illlc.INV_QTY IS NULL) AS A ORDER BY {2}";
     }
 }
