@@ -132,6 +132,23 @@ namespace SCM.WMS7.Service.Common
                 }
             }
 
+            // Reached only when there is no false group, so the regular orders are batched here.
+            BatchProcess<string> regularBatchProcess = new BatchProcess<string>(allOrderIds.Where(n => !largeLineCountOrderIds.Contains(n)));
+
+            while (true)
+            {
+                var list = regularBatchProcess.ImportDataListByBatch(index);
+
+                if (list.Count <= 0)
+                {
+                    yield break;
+                }
+
+                yield return list;
+
+                index++;
+            }
+
         }
     }
 }

@@ -1339,6 +1339,9 @@ namespace SCM.WMS7.Tests.Jobs
             foreach (var orderId in orders)
                 Assert.Equal(60, await Status(data, orderId));
             Assert.Equal((2m, 1m, 3m, 4m), (data.Line(orders[0], 1, "SHIPPED_QTY"), data.Line(orders[0], 2, "SHIPPED_QTY"), data.Line(orders[1], 1, "SHIPPED_QTY"), data.Line(orders[1], 2, "SHIPPED_QTY")));
+        }
+
+        [Fact]
         public async Task O18_a_pick_split_of_a_line_shipped_in_part_keeps_the_line_with_its_shipped_quantity()
         {
             var data = await OutboundData.Create(host);
@@ -1354,6 +1357,24 @@ namespace SCM.WMS7.Tests.Jobs
             await data.Post("OutboundInfoService/SplitShippingOrderDetail", new { shippingOrderId = orderId, lineIds = new[] { 1m }, step = 30 });
             Assert.Equal(1m, data.Line(orderId, 1, "ORDER_QTY"));
             Assert.Equal(1m, data.Line(orderId, 1, "SHIPPED_QTY"));
+        }
+
+        [Fact]
+        public async Task O3_a_whole_order_cancel_to_new_of_two_allocated_orders_gives_both_back_new_with_their_stock()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(20);
+            var orders = new[] { await data.AllocatedOrder(2, 1), await data.AllocatedOrder(3, 4) };
+
+            Assert.All((JArray)await data.Post("ShippingOrderAppService/WholeOrderCancelToNew", new { shippingOrderIds = orders }), r => Assert.Equal("Y", (string)r["IS_OK"]));
+            foreach (var orderId in orders)
+            {
+                Assert.Equal((10, 10), (await Status(data, orderId), data.Step(orderId, 20)));
+                Assert.Equal((0m, 0m, 0m), (data.Line(orderId, 1, "ALLOCATED_QTY"), data.Line(orderId, 2, "ALLOCATED_QTY"), data.Order(orderId, "TOTAL_ALLOCATED_QTY")));
+                Assert.Equal(10, Convert.ToInt32(await data.Scalar("SELECT MAX(ORDER_STATUS_SC) FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId))));
+                Assert.Equal(0L, await data.Scalar("SELECT COUNT(*) FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @id AND ALLOCATED_QTY > 0", ("@id", orderId)));
+            }
+            Assert.Equal((0m, 0m), (StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"]), StockData.Dec(data.StockLine2(data.Loc)["ALLOCATED_QTY"])));
         }
     }
 }

@@ -31,6 +31,12 @@ namespace SCM.WMS7.Service.Common.Processor.OutboundOrderFlowProcessor
         {
             var processor = CreateProcessor();
             InitProcess(processor);
+            // The allocation, the pick and the stock-up are cancelled by their rows: the whole order's allocated (picked)
+            // picks and its stock-up rows are handed on, as the order's own cancel (AllocationAppService.CancelAllocateAsPossible)
+            // hands on its picks.
+            (processor as OrderProcessor.AllocationProcessor)?.SetProcessData(RelatedData.GetPicks().Where(n => n.ALLOCATED_QTY > 0).ToList());
+            (processor as OrderProcessor.PickProcessor)?.SetProcessData(RelatedData.GetPicks().Where(n => n.PICKED_QTY > 0).ToList());
+            (processor as OrderProcessor.StockupProcessor)?.SetProcessData(RelatedData.GetStockupDetails());
             processor.Cancel(id);
         }
 
