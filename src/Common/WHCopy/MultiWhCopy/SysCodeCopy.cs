@@ -80,10 +80,9 @@ namespace SCM.WMS7.Service.Common.WHCopy.MultiWhCopy
                         // Turns off automatic change detection for bulk work on this context.
                         toDbContext.DataContext.ChangeTracker.AutoDetectChangesEnabled = false;
                         var toDataList = this.GetToWhData<SCM.WMS7.Model.Models.sys_code>(toWorkContext, fromDataList.Select(p => p.SYS_CODE_TYPE).Distinct().ToArray(), this.GetPrpertyInfo<SCM.WMS7.Model.Models.sys_code>("SYS_CODE_TYPE"));
-                        // Existing target details are loaded only for types the target marks
-                        // IS_NEW = "Y". For other types the detail list is empty, so source
-                        // details are inserted again instead of matched.
-                        var sysCodeTypes = toDataList.Where(p => !String.IsNullOrEmpty(p.IS_NEW) && p.IS_NEW == "Y").Select(p => p.SYS_CODE_TYPE).Distinct().ToList();
+                        // Existing target details are loaded for every type the target already has,
+                        // so source details are matched against them.
+                        var sysCodeTypes = toDataList.Select(p => p.SYS_CODE_TYPE).Distinct().ToList();
                         var toDetails = toUnity.GetByQuery<sys_code_detail>(p => sysCodeTypes.Contains(p.SYS_CODE_TYPE) && p.IS_ACTIVE.Equals("Y"), true, false);
                         // The same source entities are changed again on each pass, so later
                         // warehouses see audit fields set on earlier passes.
