@@ -109,10 +109,9 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
                 // entry carries an empty key.
                 List<GroupRepInv> skuRepInvs = repInvs[skuId];
                 GroupRepInv repInv = null;
-                // With no group key the first group entry is taken, which is the ungrouped one
-                // only when the SKU's first order detail was ungrouped.
+                // With no group key the ungrouped entry (empty key) is taken.
                 if (string.IsNullOrEmpty(groupKey))
-                    repInv = skuRepInvs.First();
+                    repInv = skuRepInvs.FirstOrDefault(n => string.IsNullOrEmpty(n.GroupKey));
                 else
                     repInv = skuRepInvs.FirstOrDefault(n => n.GroupKey == groupKey);
                 result = repInv?.RepInvs;
@@ -310,9 +309,9 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
                         // heads wait for a later round.
                         loopInvModes[follow].Calculator(follow);
                         // Stops the whole round-robin as soon as any one mode reports completion,
-                        // before its blocked-stock map is taken over.
-                        if (loopInvModes[follow].IsCalculatorCompleted) break;
+                        // after its blocked-stock map is taken over.
                         invNotAllowUsedMap = loopInvModes[follow].InvNotAllowUsedMap;
+                        if (loopInvModes[follow].IsCalculatorCompleted) break;
                     }
                 }
             }
