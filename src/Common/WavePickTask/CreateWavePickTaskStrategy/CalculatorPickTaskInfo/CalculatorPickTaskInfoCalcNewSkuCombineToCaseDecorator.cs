@@ -180,9 +180,10 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
                         }
                         varinfo.TaskQty = 1;
                     }
-                    // This returns from the whole method, so groups after one with no case pack
-                    // are never merged.
-                    return combineMap;
+                    // A group with no case pack keeps one piece per task; the remaining groups
+                    // are still merged.
+                    infos = new List<WavePickTaskInfo>();
+                    continue;
                 }
                 // 整件包装数量
                 var packQty = skuPackService.CasePack.PACK_QTY.GetValueOrDefault();
