@@ -41,7 +41,7 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
                 var hight = this.GetSettingValue("SYS-Garbetro-10006");
                 if (!string.IsNullOrEmpty(hight))
                 {
-                    this.highPriorityLocUsages = hight.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                    this.highPriorityLocUsages = hight.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Distinct().ToList();
                     // The standard storage, case and piece usages are not allowed as high-priority
                     // usages, so such a setting is rejected.
                     if (this.highPriorityLocUsages.Intersect(new string[] { "StorageLoc", "CaseLoc", "CasePieceLoc", "PieceLoc" }).Count() > 0)
