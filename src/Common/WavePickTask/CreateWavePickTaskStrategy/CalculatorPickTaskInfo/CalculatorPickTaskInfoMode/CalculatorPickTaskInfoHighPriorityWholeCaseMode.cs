@@ -40,7 +40,7 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
                 {
                     // The setting is split the same way as in the piece mode. It is read again
                     // after each Reset, so a new run starts from the first usage.
-                    this.highPriorityLocUsages = hight.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                    this.highPriorityLocUsages = hight.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Distinct().ToList();
                     if (this.highPriorityLocUsages.Intersect(new string[] { "StorageLoc", "CaseLoc", "CasePieceLoc", "PieceLoc" }).Count() > 0)
                     {
                         throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(Quantum.FrameWorkCore.WebUI.C.R("WavePickTask_CreateWavePickTaskStrategy_000030"));
