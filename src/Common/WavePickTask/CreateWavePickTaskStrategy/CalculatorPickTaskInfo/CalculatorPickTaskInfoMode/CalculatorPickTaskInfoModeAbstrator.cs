@@ -542,15 +542,15 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
                 taskId = this.GenerateTaskId();
             }
             // OrgVal is the number of whole pallets a stock row can give. For example, 25
-            // available with packQty 10 gives 2.5; it drops by 1 per pallet, and the row is
-            // removed only when it reaches exactly 0.
+            // available with packQty 10 gives 2; it drops by 1 per pallet, and the row is
+            // removed when it reaches 0.
             var invCase = new List<SCM.WMS7.DTO.Api.KeepOrgValDTO<vinventory>>();
             foreach (var item in invs)
             {
                 invCase.Add(new DTO.Api.KeepOrgValDTO<vinventory>()
                 {
                     Obj = item,
-                    OrgVal = (item.AVAILABLE_QTY ?? 0) / packQty
+                    OrgVal = Math.Floor((item.AVAILABLE_QTY ?? 0) / packQty)
                 });
             }
             // sums is the total case demand across all lines. It must be a multiple of packQty, so
@@ -632,9 +632,9 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
                         }
                         // The overflow of the line just split is carried as the first entry of the
                         // next pallet.
+                        tempWaitCaseMap.Clear();
                         if (keepSaveCase > decimal.Zero)
                         {
-                            tempWaitCaseMap.Clear();
                             tempWaitCaseMap.Add(itemCase.Key, packNeedCaseSum);
                         }
                     }
@@ -911,7 +911,7 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
             {
                 // True only when no replenishment rule targets CasePieceLoc or CaseLoc and the
                 // template's IS_ONLINE_PICK is "Y".
-                return !(SkuReplenishments?.Select(p => p.TO_LOC_USAGE).ToList()).Any(p => p == "CasePieceLoc" || p == "CaseLoc") && "Y" == Template.IS_ONLINE_PICK;
+                return !(SkuReplenishments?.Select(p => p.TO_LOC_USAGE).Any(p => p == "CasePieceLoc" || p == "CaseLoc") ?? false) && "Y" == Template.IS_ONLINE_PICK;
             }
         }
 
