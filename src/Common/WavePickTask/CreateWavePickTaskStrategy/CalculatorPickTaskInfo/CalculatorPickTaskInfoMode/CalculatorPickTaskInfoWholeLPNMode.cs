@@ -268,7 +268,8 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
             {
                 throw new BusinessException(string.Format(C.R("WavePickTask_CreateWavePickTaskStrategy_000041"), inv.SKU_ID, C.R("LOC"), inv.LOC, C.R("LOT"), inv.LOT, inv.PACK_ID, C.R("WavePickTask_CreateWavePickTaskStrategy_000043"), packDetail.PALLET_HI));
             }
-            return Math.Round(inv.AVAILABLE_QTY.GetValueOrDefault() / GetCaseQty(inv.PACK_ID) / ((decimal)packDetail.PALLET_TI * (decimal)packDetail.PALLET_HI), 2, MidpointRounding.AwayFromZero);
+            var availableQty = invLpnGroups.ContainsKey(inv) ? invLpnGroups[inv].Sum(n => n.AVAILABLE_QTY.GetValueOrDefault()) : inv.AVAILABLE_QTY.GetValueOrDefault();
+            return Math.Round(availableQty / GetCaseQty(inv.PACK_ID) / ((decimal)packDetail.PALLET_TI * (decimal)packDetail.PALLET_HI), 2, MidpointRounding.AwayFromZero);
         }
 
         public override void Calculator(vinventory inv)
@@ -427,13 +428,14 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
                 while (queue.Count > 0)
                 {
                     var lpnInv = queue.Dequeue();
-                    if ((lpnInv.AVAILABLE_QTY + remainder) >= caseQty)
+                    var looseQty = lpnInv.AVAILABLE_QTY.GetValueOrDefault() % caseQty;
+                    if ((looseQty + remainder) >= caseQty)
                     {
                         var akqty = caseQty - remainder;
                         invMap.Add(lpnInv, akqty);
                         AddWholeCasePickTaskToWaitList(wait, invMap, caseQty, taskId);
                         invMap.Clear();
-                        remainder = lpnInv.AVAILABLE_QTY.GetValueOrDefault() - akqty;
+                        remainder = looseQty - akqty;
                         if (remainder > 0)
                         {
                             invMap.Add(lpnInv, remainder);
@@ -441,8 +443,8 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
                     }
                     else
                     {
-                        invMap.Add(lpnInv, lpnInv.AVAILABLE_QTY.GetValueOrDefault());
-                        remainder += lpnInv.AVAILABLE_QTY.GetValueOrDefault();
+                        invMap.Add(lpnInv, looseQty);
+                        remainder += looseQty;
                     }
                 }
             }
