@@ -126,7 +126,7 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
       List<string> list2 = orgInvs.Select<vinventory, string>(n => n.LOT).Distinct<string>().ToList<string>();
       // Lots that the configured function gives the same key are treated as one lot for ordering.
       IEnumerable<IGrouping<string, lot_attribute>> source1 = from n in (IEnumerable<lot_attribute>) this.GetLots(list2)
-        group n by n == null ? CommonMethod.GenerateUniqueKey<lot_attribute>(n, "RECEIPT_DATE", "EXPIRE_DATE") : this.Configuration.WholeLpnModeGroupFunc(n, this.Sku);
+        group n by n == null || this.Configuration.WholeLpnModeGroupFunc == null ? CommonMethod.GenerateUniqueKey<lot_attribute>(n, "RECEIPT_DATE", "EXPIRE_DATE") : this.Configuration.WholeLpnModeGroupFunc(n, this.Sku);
       Dictionary<string, List<string>> dictionary = new Dictionary<string, List<string>>();
       foreach (IGrouping<string, lot_attribute> source2 in source1)
       {
@@ -178,8 +178,9 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
           List<location> list6 = sameTypeLocations.Where<location>(n => !list4.Contains(n) && !list5.Contains<location>(n)).ToList<location>();
           if (list6.Count > 0)
             vinventoryList.AddRange((IEnumerable<vinventory>) this.SortInvsByLpnFullLoadRatio(sameLotInvs, list6));
-          // Rows already emitted leave the work list. Without this the loop would not end.
+          // Rows of this lot group leave the work list. Without this the loop would not end.
           orgInvs.RemoveAll(vinventoryList);
+          orgInvs.RemoveAll(sameLotInvs);
         }
       }
       return vinventoryList;
