@@ -64,8 +64,8 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
             if (wait != null) {
                 string taskId = GenerateTaskId();
                 // Example: totalQty 100, caseQty 50 gives 2 case tasks; a fractional quotient such
-                // as 2.4 still loops 3 times because i is compared to the decimal.
-                decimal wholecase = totalQty / caseQty;
+                // as 2.4 is floored to 2 so only full cases are picked.
+                decimal wholecase = Math.Floor(totalQty / caseQty);
                 for (int i = 0; i < wholecase; i++) {
                     AddWholeCasePickTaskToWaitList(wait, inv, caseQty, taskId);
                 }
@@ -78,7 +78,7 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
             wait = waitList.FirstOrDefault(n => n.IsEA == false && n.SUPLURE_QTY > totalQty);
             if (wait != null) {
                 string taskId = GenerateTaskId();
-                decimal wholecase = totalQty / caseQty;
+                decimal wholecase = Math.Floor(totalQty / caseQty);
                 for (int i = 0; i < wholecase; i++) {
                     AddWholeCasePickTaskToWaitList(wait, inv, caseQty, taskId);
                 }
@@ -248,24 +248,25 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
                 Dictionary<vinventory,decimal> dic = new Dictionary<vinventory, decimal>();
                 while (queue.Count > 0) {
                     vinventory inv = queue.Dequeue();
+                    decimal looseQty = (inv.AVAILABLE_QTY ?? 0) % caseQty;
                     // Example: caseQty 50, carried 30, this pallet has 40 loose: take 20 to
                     // complete a case, carry 20 into the next one.
-                    if (inv.AVAILABLE_QTY + leftQty>= caseQty) {
+                    if (looseQty + leftQty>= caseQty) {
                         decimal count1 = caseQty - leftQty;
                         dic.Add(inv, count1);
                         //取整托
                         AddWholeCasePickTaskToWaitList(wait, dic, caseQty, taskId);
                         dic.Clear();
 
-                        leftQty = (inv.AVAILABLE_QTY ?? 0) - count1;
+                        leftQty = looseQty - count1;
                         if (leftQty > 0) {
                             dic.Add(inv, leftQty);
                         }
                     } else {
                         // Not enough for a case yet, so the whole remainder is carried; anything
                         // still carried after the queue empties makes no task.
-                        dic.Add(inv, inv.AVAILABLE_QTY ?? 0);
-                        leftQty += inv.AVAILABLE_QTY ?? 0;
+                        dic.Add(inv, looseQty);
+                        leftQty += looseQty;
                     }
                 }
             }
