@@ -170,6 +170,11 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
             // 针对某些波次模板，将需要装入多次单量的明细拆分为多行，将允许多个明细完全放入一个单量配置中进行计算
             if (AllowPutInSingle)
             {
+                if (container == null && IsAutoTurnNewContainer)
+                {
+                    this.NewCapacity();
+                }
+
                 decimal addQty = GetCapacityMaxCapacityQty(singleCapacity);
 
                 //当前容器已无可分配量
@@ -277,9 +282,12 @@ namespace SCM.WMS7.Service.Common.WavePickTask.CreateWavePickTaskStrategy.Calcul
 
                 if (singleCapacity.Volume != null)
                 {
-                    // Quantity is never added to the used total. Because of this, a quantity limit
-                    // only compares a single addition against the total.
                     container.UsedCapacity.Volume += singleCapacity.Volume * qty;
+                }
+
+                if (singleCapacity.Qty != null)
+                {
+                    container.UsedCapacity.Qty += singleCapacity.Qty * qty;
                 }
 
                 if (singleCapacity.Weight != null)
