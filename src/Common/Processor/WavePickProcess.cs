@@ -246,9 +246,8 @@ namespace SCM.WMS7.Service.Common.Processor
                             // component of its BOM. Other component lines change no lpn_bom rows.
                             if (bomDetails.Any(a => a.BOM_ID == allocationProc.Detail.BOM_SKU && a.IS_MAIN_CONPONENT == "Y" && a.COMPONENT_SKU_ID == allocationProc.Detail.SKU_ID))
                             {
-                                // allocatedDetails holds every pick line built so far for this
-                                // order, not only the lines for this order line.
-                                UpdatePickBomInfo(allocationProc.Detail, bomDetails, allocatedDetails, crud);
+                                // Only the pick lines built for this order line are passed on.
+                                UpdatePickBomInfo(allocationProc.Detail, bomDetails, pickProc.PickDetails, crud);
                             }
                         }
 
@@ -473,11 +472,13 @@ namespace SCM.WMS7.Service.Common.Processor
 
 
                 // Orders are taken from grouping the stock lines, and the processors' detail state
-                // is not reset between orders.
+                // is reset before each order.
                 foreach (var detail in stockups.GroupBy(n => n.SHIPPING_ORDER_ID))
                 {
                     decimal allocatedOrderQty = 0;
                     decimal pickedOrderQty = 0;
+                    allocationProc.ResetDetailInfo();
+                    pickProc.ResetDetailInfo();
                     var allocatedDetails = new List<shipping_pick_detail>();
                     foreach (var item in detail.GroupBy(g => new { SHIPPINGORDERID = g.SHIPPING_ORDER_ID, SHIPPINGORDERLINEID = g.ORDER_LINE_ID }))
                     {
