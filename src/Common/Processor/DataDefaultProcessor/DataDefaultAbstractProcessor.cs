@@ -134,7 +134,7 @@ namespace SCM.WMS7.Service.Common.Processor.DataDefaultProcessor
                             {
                                 // A failed conversion is ignored and the raw value is tried; a
                                 // SetValue failure is then logged.
-                                fieldValue = Convert.ChangeType(fieldValue, prop.PropertyType);
+                                fieldValue = Convert.ChangeType(fieldValue, Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType);
                             }
                             catch { }
 
