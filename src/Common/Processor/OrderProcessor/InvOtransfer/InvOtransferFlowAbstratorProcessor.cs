@@ -424,9 +424,9 @@ namespace SCM.WMS7.Service.Common.Processor.OrderProcessor.InvOtransfer
                 if (isPartStatus)
                 {
                     SysCodeSetting setting = new SysCodeSetting(SysCodeSetting.OTRANSFER_STATUS, unity);
-                    // When CostCheck is being undone, CostCheck is used as the ceiling instead of
-                    // the highest line status. Otherwise the highest line status drives the order
-                    // status.
+                    // When CostCheck runs forward (isForword is false), CostCheck is used as the
+                    // ceiling instead of the highest line status. Otherwise the highest line
+                    // status drives the order status.
                     int maxDetailStatus = Step == InvOtransferStatus.CostCheck && !isForword ? InvOtransferStatus.CostCheck : detailStatus.Max();
                     if (AllProcesses.Any(n => n.STATUS == maxDetailStatus))
                     {
