@@ -1321,5 +1321,60 @@ namespace SCM.WMS7.Tests.Jobs
                 Assert.Equal(ratio, Convert.ToInt32(await data.Scalar("SELECT SAMPLING_RATIO_COEFFICIENT FROM sampling_ratio WHERE ID = @id AND LOGICAL_WH_ID = @wh", ("@id", id), ("@wh", wh))));
             }
         }
+
+        [Fact]
+        public async Task O14_a_whole_order_shipping_of_two_picked_orders_of_ordinary_size_ships_both()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(20);
+            var orders = new[] { await data.CreateOrder(2, 1), await data.CreateOrder(3, 4) };
+            foreach (var orderId in orders)
+            {
+                Assert.Contains((JArray)await data.Post("AllocationAppService/AutoAllocateAsPossible", new { shippingOrderId = orderId }), r => (string)r["IS_OK"] == "Y");
+                Assert.All((JArray)await data.Post("ShippingPickService/ConfirmPick", new { pickIds = data.Picks(orderId) }), r => Assert.Equal("Y", (string)r["IS_OK"]));
+            }
+
+            // Neither order has 100 lines, so both go in the batch of ordinary orders.
+            Assert.All((JArray)await data.Post("ShippingAppService/ShippingWholeOrder", new { shippingOrderIds = orders }), r => Assert.Equal("Y", (string)r["IS_OK"]));
+            foreach (var orderId in orders)
+                Assert.Equal(60, await Status(data, orderId));
+            Assert.Equal((2m, 1m, 3m, 4m), (data.Line(orders[0], 1, "SHIPPED_QTY"), data.Line(orders[0], 2, "SHIPPED_QTY"), data.Line(orders[1], 1, "SHIPPED_QTY"), data.Line(orders[1], 2, "SHIPPED_QTY")));
+        }
+
+        [Fact]
+        public async Task O18_a_pick_split_of_a_line_shipped_in_part_keeps_the_line_with_its_shipped_quantity()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            // Line 1 of 3: 2 of its picked units go back to stock, the third is shipped, so it holds 1 shipped and none picked.
+            var (orderId, picks) = await data.PickedOrder(3, 1);
+            await data.Post("ShippingPickService/CancelPickByIds", new { orderid = orderId, datas = new[] { new { PICK_ID = picks[0], PICKED_QTY = 2m } } });
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("ShippingAppService/BatchShipping", new { ids = new[] { orderId } }))["IS_OK"]);
+            Assert.Equal(1m, data.Line(orderId, 1, "SHIPPED_QTY"));
+            Assert.Equal(0m, data.Line(orderId, 1, "PICKED_QTY"));
+
+            // The split takes off the 2 units not picked or shipped; the line stays with its shipped unit.
+            await data.Post("OutboundInfoService/SplitShippingOrderDetail", new { shippingOrderId = orderId, lineIds = new[] { 1m }, step = 30 });
+            Assert.Equal(1m, data.Line(orderId, 1, "ORDER_QTY"));
+            Assert.Equal(1m, data.Line(orderId, 1, "SHIPPED_QTY"));
+        }
+
+        [Fact]
+        public async Task O3_a_whole_order_cancel_to_new_of_two_allocated_orders_gives_both_back_new_with_their_stock()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(20);
+            var orders = new[] { await data.AllocatedOrder(2, 1), await data.AllocatedOrder(3, 4) };
+
+            Assert.All((JArray)await data.Post("ShippingOrderAppService/WholeOrderCancelToNew", new { shippingOrderIds = orders }), r => Assert.Equal("Y", (string)r["IS_OK"]));
+            foreach (var orderId in orders)
+            {
+                Assert.Equal((10, 10), (await Status(data, orderId), data.Step(orderId, 20)));
+                Assert.Equal((0m, 0m, 0m), (data.Line(orderId, 1, "ALLOCATED_QTY"), data.Line(orderId, 2, "ALLOCATED_QTY"), data.Order(orderId, "TOTAL_ALLOCATED_QTY")));
+                Assert.Equal(10, Convert.ToInt32(await data.Scalar("SELECT MAX(ORDER_STATUS_SC) FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId))));
+                Assert.Equal(0L, await data.Scalar("SELECT COUNT(*) FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @id AND ALLOCATED_QTY > 0", ("@id", orderId)));
+            }
+            Assert.Equal((0m, 0m), (StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"]), StockData.Dec(data.StockLine2(data.Loc)["ALLOCATED_QTY"])));
+        }
     }
 }

@@ -181,6 +181,12 @@ namespace SCM.WMS7.Service.Common.Processor
                     remainNoAllocateQty = (linkDetail.ORDER_QTY - linkDetail.ALLOCATED_QTY
                         - linkDetail.PICKED_QTY - linkDetail.SHIPPED_QTY).GetValueOrDefault();
 
+                    // A non-last line with nothing left to fill takes no record.
+                    if (linkDetail != lastSummaryOrderDetail && remainNoAllocateQty <= 0)
+                    {
+                        break;
+                    }
+
                     decimal thisAllocateQty = 0;
                     // The last line takes every remaining record whole and is never capped, so any
                     // surplus from the pooled allocation ends up on it.
@@ -228,7 +234,7 @@ namespace SCM.WMS7.Service.Common.Processor
                     // The inner loop stops when the records run out or this line is filled. The
                     // outer break stops handing out once every record is assigned.
                     if (allocatedCursor == pickDetails.Count) break;
-                    else if (remainNoAllocateQty <= thisAllocateQty) break;
+                    else if (linkDetail != lastSummaryOrderDetail && remainNoAllocateQty <= thisAllocateQty) break;
                 }
 
                 if (allocatedCursor == pickDetails.Count) break;

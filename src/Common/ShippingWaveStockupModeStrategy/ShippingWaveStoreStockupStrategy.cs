@@ -272,7 +272,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                             var orderPoolInfo = orderPoolInfos.FirstOrDefault(n => n.SKU_ID == skuId);
                             if (orderPoolInfo != null)
                             {
-                                var orderPoolQty = GetValidStockupQty(orderPoolInfo.STOCKUP_QTY, orderPoolInfo.DISTRIBUTED_QTY);
+                                var orderPoolQty = orderPoolInfos.Where(n => n.SKU_ID == skuId).Sum(n => GetValidStockupQty(n.STOCKUP_QTY, n.DISTRIBUTED_QTY));
                                 orderQty = orderQty + orderPoolQty;
                                 skuQtyGroup.ForEach(s => { s.ORDERPOOL_QTY = CommonMethod.GetDecPlus(s.ORDERPOOL_QTY, orderQty); });
                             }
@@ -675,7 +675,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                     foreach (shipping_stockup_detail osiitem in otherStockupInfo)
                     {
                         var pickQty = shippingPickInfo.Where(w => w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID
-                                                     && w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID && w.LOC == osiitem.LOC).Sum(n => n.ALLOCATED_QTY + n.PICKED_QTY + n.SHIPPED_QTY);
+                                                     && w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID && w.LOC == osiitem.LOC).Sum(n => (n.ALLOCATED_QTY ?? 0) + (n.PICKED_QTY ?? 0) + (n.SHIPPED_QTY ?? 0));
                         if (pickQty != null)
                         {
                             if (pickQty > osiitem.STOCKUP_QTY)
@@ -850,7 +850,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                     else
                     {
                         #region 构建查询
-                        query = GetInvSearch(skuIds);
+                        query = GetInvSearch(new List<string>() { skuId });
                         vinventory vinv = new vinventory();
                         var isAny = false;
                         foreach (var filterColumn in filterColumns)
@@ -939,7 +939,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                     if (string.IsNullOrEmpty(group.Key))
                     {
                         IQueryable<vinventory> invQuery = null;
-                        var skuInvData = GetInvs(skuIds, ref invQuery);
+                        var skuInvData = GetInvs(group.Value.SKU_ID_LIST, ref invQuery);
                         if (skuRuleInfos.Count == 1)
                         {
                             skuInvs = skuInvData;
@@ -1178,7 +1178,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                 inventory_val = val.ToString();
             }
             var where = RenRepSearchWhere<inv_lot_loc_lpn_case>(field, inventory_val.ToString(), "");
-            where += RenRepSearchWhere<lot_attribute>(field, val.ToString(), where);
+            where += RenRepSearchWhere<lot_attribute>(field, inventory_val, where);
             return where;
         }
 

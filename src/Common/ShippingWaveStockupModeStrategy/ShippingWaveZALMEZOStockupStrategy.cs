@@ -680,6 +680,10 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                 // Equipment numbers come from receipt equipment rows whose receipt matches one of
                 // the SKU's inventory records. The same equipment can appear more than once here.
                 var invEquipment = receiptEquipmentDetails_query.Where(d => skuReceipt.Contains(d.RECEIPT_ID)).Select(d => d.EQUIPMENT_NO).ToList();
+                if (invEquipment.Count == 0)
+                {
+                    continue;
+                }
 
                 var stockupsqly = grd.Sum(d => d.STOCKUP_QTY);
                 // The remainder of the group total over the equipment count is handed out one unit
@@ -901,15 +905,14 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
 
                     if (groupByOrderskuGroupBySku != null && groupByOrderskuGroupBySku.Count > 0)
                     {
-                        // Only the first pool row for the SKU is used, even though pool rows are
-                        // grouped by customer and SKU.
+                        // Pool rows are grouped by customer and SKU; all rows of the SKU are summed.
                         var distrigroup = groupByOrderskuGroupBySku.FirstOrDefault(n => n.SKU_ID == skuId);
                         if (distrigroup != null)
                         {
                             // Order pool demand is its stockup quantity minus allocated, picked
                             // and shipped, never below zero. For example, 10 minus 4 gives 6,
                             // while 3 minus 5 gives 0.
-                            decimal distriVal = GetValidStockupQty(distrigroup.STOCKUP_QTY, distrigroup.DISTRIBUTED_QTY);
+                            decimal distriVal = groupByOrderskuGroupBySku.Where(n => n.SKU_ID == skuId).Sum(n => GetValidStockupQty(n.STOCKUP_QTY, n.DISTRIBUTED_QTY));
 
                             orderQty += distriVal;
 
@@ -1049,8 +1052,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
                 return true;
             }
             // The check fails when some values are null and others are not.
-            var firstNull = filterValues.FirstOrDefault(n => n == null);
-            if (firstNull != null)
+            if (filterValues.Any(n => n == null))
             {
                 return false; //同一个筛选字段部分为空部分不为空 默认是一个业务逻辑错误
             }
@@ -1108,7 +1110,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
 
             var invWhere = RenRepSearchWhere<inv_lot_loc_lpn_case>(field, strval.ToString());
 
-            invWhere += RenRepSearchWhere<lot_attribute>(field, val.ToString(), invWhere);
+            invWhere += RenRepSearchWhere<lot_attribute>(field, strval, invWhere);
 
             return invWhere;
 
