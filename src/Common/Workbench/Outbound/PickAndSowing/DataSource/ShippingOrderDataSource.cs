@@ -62,7 +62,7 @@ namespace SCM.WMS7.Service.Common.Workbench.Outbound.PickAndSowing.DataSource
             // Share of quantity already picked or shipped, with missing totals counted as zero.
             // For example, picked 3, shipped 1 and allocated 4 give 4 / 8 = 0.5. When every total
             // is zero, decimal division throws DivideByZeroException.
-            return (order.TOTAL_PICKED_QTY + order.TOTAL_SHIPPED_QTY).GetValueOrDefault() / (order.TOTAL_ALLOCATED_QTY + order.TOTAL_PICKED_QTY + order.TOTAL_SHIPPED_QTY).GetValueOrDefault();
+            return (order.TOTAL_PICKED_QTY.GetValueOrDefault() + order.TOTAL_SHIPPED_QTY.GetValueOrDefault()) / (order.TOTAL_ALLOCATED_QTY.GetValueOrDefault() + order.TOTAL_PICKED_QTY.GetValueOrDefault() + order.TOTAL_SHIPPED_QTY.GetValueOrDefault());
         }
 
         public void SetOrderId(string orderId)
