@@ -93,9 +93,16 @@ namespace SCM.WMS7.Service.Component
             var oldId = component.Id;
             if (componentGuids.ContainsKey(oldId))
             {
-                // Already created: point this node at the existing id and skip the subtree to
-                // avoid recursing forever.
+                // Already created: point this node at the existing id; children are still walked
+                // so their ids are mapped too.
                 component.Id = componentGuids[oldId];
+                if (component.ChildComponents != null)
+                {
+                    foreach (var child in component.ChildComponents)
+                    {
+                        CreateComponent(child);
+                    }
+                }
                 return;
             }
 
