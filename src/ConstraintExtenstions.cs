@@ -320,8 +320,8 @@ namespace SCM.WMS7.Service
                 if (method.IsIn(QueryMethod.IsIn, QueryMethod.UnIn))
                 {
                     // IN values are stored as one comma-separated string and split here; a null
-                    // value would fail on Split.
-                    val = (val as string).Split(',');
+                    // value becomes a one-item list holding null.
+                    val = val == null ? new string[] { null } : (val as string).Split(',');
                 }
                 // Comparison with an empty string is widened to an IN/NOT IN over { "", null }, so
                 // empty and null values are treated alike.
