@@ -100,9 +100,14 @@ namespace SCM.WMS7.Service.Convention
         public void Edit(StandardOperatingTimeEditDTO dto)
         {
             CheckRequired(dto);
-            // Edit does not repeat the step and type duplicate check that Create runs.
+            // Rejects the edit when another header already has the same step and type.
             Init(dto.WSWH_ID);
             CheckExist();
+            var duplicate = _repo.GetByQuery<standard_working_hours>(a => a.WSWH_STEP == dto.WSWH_STEP && a.WSWH_TYPE == dto.WSWH_TYPE && a.WSWH_ID != dto.WSWH_ID, true).FirstOrDefault();
+            if (duplicate != null)
+            {
+                throw new BusinessException(string.Format(C.R(@"{0}[{1}]{2}[{3}]已存在"), C.R("WSWH_STEP"), dto.WSWH_STEP, C.R("WSWH_TYPE"), dto.WSWH_TYPE));
+            }
             Mapper.Map(dto, order);
             BaseService.AutoFillModelData(order);
             _repo.Update(order);
