@@ -52,7 +52,8 @@ namespace SCM.WMS7.Service
         /// <returns></returns>
         public object GetByID(params object[] keyValue)
         {
-            return GetType().GetMethod(nameof(GetByID))?.MakeGenericMethod(Type)?.Invoke(this, keyValue);
+            return GetType().GetMethods().FirstOrDefault(m => m.Name == nameof(GetByID) && m.IsGenericMethodDefinition)
+                ?.MakeGenericMethod(Type)?.Invoke(this, new object[] { keyValue });
         }
 
         /// <summary>
