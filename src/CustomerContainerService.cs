@@ -31,6 +31,7 @@ namespace SCM.WMS7.Service
         private readonly CrudRepositoryBase _dbContext;
         private readonly HashSet<string> customerCodes;
         private readonly HashSet<string> containerCodes;
+        private readonly Dictionary<string, sys_code_detail> containerDetails = new Dictionary<string, sys_code_detail>();
         public CustomerContainerService(UnitOfWork<scmwmsContext> unitofWork, CrudRepositoryBase dbContext)
         {
             _unitofWork = unitofWork;
@@ -250,11 +251,12 @@ namespace SCM.WMS7.Service
                 {
                     throw new ArgumentException("容器类型代码不存在");
                 }
-                // The description is set only on a cache miss. A second new link with the same
-                // code in one import keeps whatever description its DTO carried.
-                dto.CONTAINER_DESCRIPTION = sysDetail.SYS_CODE_DESCR_CH;
+                // The looked-up row is kept so that later links with the same code get the same
+                // description.
+                containerDetails[dto.CONTAINER_SYS_CODE] = sysDetail;
                 containerCodes.Add(dto.CONTAINER_SYS_CODE);
             }
+            dto.CONTAINER_DESCRIPTION = containerDetails[dto.CONTAINER_SYS_CODE].SYS_CODE_DESCR_CH;
         }
         /// <summary>
         /// 检测数据
