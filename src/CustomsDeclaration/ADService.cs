@@ -676,10 +676,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 var receiptHistorys = resp.GetByQuery(d => d.RECEIPT_ID == item.RECEIPT_ID && d.RECEIPT_LINE_ID == curpt.RECEIPT_LINE_ID);
                                 LogEx.LogInfo($"获取任务相关的收货数据");
                                 List<ReceiptDetailHistoryEditDTO> aedts = new List<ReceiptDetailHistoryEditDTO>();
-                                // Each history row of the receipt line is reduced by the leftover
-                                // quantity. A copy holding exactly that quantity is then inserted
-                                // for each row and cancelled below, which takes the unput quantity
+                                // The largest history row of the receipt line is reduced by the
+                                // leftover quantity. A copy holding exactly that quantity is then
+                                // inserted and cancelled below, which takes the unput quantity
                                 // out of receiving.
+                                receiptHistorys = receiptHistorys.OrderByDescending(d => d.RECEIVED_QTY).Take(1).ToList();
                                 receiptHistorys.ForEach(d =>
                                 {
                                     d.RECEIVED_QTY = d.RECEIVED_QTY - ptqnew.PUTAWAY_QTY;
@@ -710,7 +711,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 LogEx.LogInfo($"取消收货完成:{JsonConvert.JsonSerializer(optc)}");
                                 // The task carrying the reported quantity is the one confirmed.
                                 // Device and confirm info are then stamped on it.
-                                var ptp = ptqn.Find(d => d.PUTAWAY_QTY == item.PUTAWAY_QTY);
+                                var ptp = ptqn.Find(d => d.PUTAWAY_QTY == item.PUTAWAY_QTY && d.GUID != ptqnew.GUID);
                                 LogEx.LogInfo($"任务{ptp.GUID}确认上架");
                                 var optr = _inboundservice.PutawayConfirm(item.RECEIPT_ID, ptp.GUID, wh: null);
                                 LogEx.LogInfo($"任务{ptp.GUID}确认上架完成:{JsonConvert.JsonSerializer(optr)}");
@@ -790,7 +791,7 @@ WHERE DATE(RECEIPT_DATE) = CURDATE()";
 
 
             string sql3 = $@"SELECT SUM(TOTAL_RECEIVED_QTY) AS TOTAL_RECEIVED_QTY FROM RECEIPT
-WHERE DATE(RECEIPT_DATE) BETWEEN DATE_SUB(CURDATE()-1, INTERVAL 1 MONTH) AND DATE_SUB(CURDATE(), INTERVAL 1 DAY)
+WHERE DATE(RECEIPT_DATE) BETWEEN DATE_SUB(DATE_SUB(CURDATE(), INTERVAL 1 DAY), INTERVAL 1 MONTH) AND DATE_SUB(CURDATE(), INTERVAL 1 DAY)
 AND TOTAL_RECEIVED_QTY > 0";
 
             string sql4 = $@"SELECT COUNT(WAYBILL_NO) AS SHIPPING_QTY FROM carrier_waybill
@@ -798,7 +799,7 @@ WHERE DATE(CREATED_DATE) = CURDATE()";
 
 
             string sql5 = $@"SELECT COUNT(WAYBILL_NO) AS SHIPPING_SUM_QTY FROM carrier_waybill
-WHERE DATE(CREATED_DATE) BETWEEN DATE_SUB(CURDATE()-1, INTERVAL 1 MONTH) AND DATE_SUB(CURDATE(), INTERVAL 1 DAY)";
+WHERE DATE(CREATED_DATE) BETWEEN DATE_SUB(DATE_SUB(CURDATE(), INTERVAL 1 DAY), INTERVAL 1 MONTH) AND DATE_SUB(CURDATE(), INTERVAL 1 DAY)";
 
             ADElectronicScreen returnData = new ADElectronicScreen();
             List<ADElectronicScreen> sqlReturn = _unitofWork.DataContext.Database.SqlQuery<ADElectronicScreen>(sql, null).ToList();
@@ -833,17 +834,17 @@ WHERE DATE(CREATED_DATE) BETWEEN DATE_SUB(CURDATE()-1, INTERVAL 1 MONTH) AND DAT
                 // The daily series run from about one month back up to yesterday. Today is
                 // excluded and is shown by GetReceiptShippingData instead.
                 string sqlreceipt = $@"SELECT DATE(RECEIPT_DATE) AS DATE,SUM(TOTAL_RECEIVED_QTY) AS TOTAL_RECEIVED_QTY  FROM RECEIPT
-WHERE DATE(RECEIPT_DATE) BETWEEN DATE_SUB(CURDATE()-1, INTERVAL 1 MONTH) AND DATE_SUB(CURDATE(), INTERVAL 1 DAY)
+WHERE DATE(RECEIPT_DATE) BETWEEN DATE_SUB(DATE_SUB(CURDATE(), INTERVAL 1 DAY), INTERVAL 1 MONTH) AND DATE_SUB(CURDATE(), INTERVAL 1 DAY)
 AND TOTAL_RECEIVED_QTY > 0
 GROUP BY DATE
 ORDER BY DATE DESC;";
 
                 string sqlshipping = $@"SELECT DATE(CREATED_DATE) AS DATE,COUNT(WAYBILL_NO) AS SHIPPING_SUM_QTY FROM carrier_waybill
-WHERE DATE(CREATED_DATE) BETWEEN DATE_SUB(CURDATE()-1, INTERVAL 1 MONTH) AND DATE_SUB(CURDATE(), INTERVAL 1 DAY)
+WHERE DATE(CREATED_DATE) BETWEEN DATE_SUB(DATE_SUB(CURDATE(), INTERVAL 1 DAY), INTERVAL 1 MONTH) AND DATE_SUB(CURDATE(), INTERVAL 1 DAY)
 GROUP BY DATE
 ORDER BY DATE DESC;";
                 string sqlInvprice = $@"SELECT DATE(INV_CLOSE_DATE) AS DATE,SUM(INV_PRICE) AS INV_PRICE_SUM  FROM inventory_amount
-WHERE DATE(INV_CLOSE_DATE) BETWEEN DATE_SUB(CURDATE()-1, INTERVAL 1 MONTH) AND DATE_SUB(CURDATE(), INTERVAL 1 DAY)
+WHERE DATE(INV_CLOSE_DATE) BETWEEN DATE_SUB(DATE_SUB(CURDATE(), INTERVAL 1 DAY), INTERVAL 1 MONTH) AND DATE_SUB(CURDATE(), INTERVAL 1 DAY)
 GROUP BY DATE
 ORDER BY DATE DESC;";
                 List<ReturnReceivedList> ReceivedLists = new List<ReturnReceivedList>();
