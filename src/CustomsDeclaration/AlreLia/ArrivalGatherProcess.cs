@@ -169,9 +169,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
 
         private void CheckArrivalQty()
         {
-            // Only zero is rejected here; a negative arrival passes this test and the upper bound,
-            // and would lower ARRIVED_QTY.
-            if (arrivalqty == 0)
+            // Zero and negative arrivals are rejected here, so ARRIVED_QTY can only grow.
+            if (arrivalqty <= 0)
             {
                 throw new BusinessException(C.R("输入到货量必须大于0"));
             }
