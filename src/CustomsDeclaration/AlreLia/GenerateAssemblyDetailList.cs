@@ -202,10 +202,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
                 if (surplus > pickQty) AddManuPickData(skuManualPicks, details, pickQty, assemblyInfo);
 
                 foreach (var pick in skuPicks) {
-                    // Uses only the unassembled part of each pick, PICKED_QTY minus ASSEMBLED_QTY,
-                    // and never more than what is still needed; e.g. 10 picked, 4 assembled, 9
-                    // needed gives 6, leaving 3.
-                    decimal qty = Math.Min(pick.PICKED_QTY.GetValueOrDefault() - pick.ASSEMBLED_QTY.GetValueOrDefault(), surplus);
+                    // Uses only the unassembled part of each pick, PICKED_QTY (assembly moves it
+                    // to ASSEMBLED_QTY), and never more than what is still needed; e.g. 6 left
+                    // picked, 9 needed gives 6, leaving 3.
+                    decimal qty = Math.Min(pick.PICKED_QTY.GetValueOrDefault(), surplus);
                     surplus -= qty;
                     details.Add(pick, qty);
                     // Stops as soon as the request is covered; picks after that point are left out
