@@ -128,6 +128,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
             this.bomDetails = bomDetails;
             this.maxCaseSerialNo = 0;
             this.caseId = caseId;
+            this.details = null;
+            this.lpnDetails = null;
         }
 
         /// <summary>
