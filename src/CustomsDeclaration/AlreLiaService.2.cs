@@ -787,9 +787,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             detailLots.ForEach(n => n.Extend(lotAttribute));
 
-            repo.GetByQuery<receipt_serial_detail>(n => n.RECEIPT_ID == receiptId && detailLineIds.Contains((decimal)n.RECEIPT_LINE_ID));
+            var serialDetails = repo.GetByQuery<receipt_serial_detail>(n => n.RECEIPT_ID == receiptId && detailLineIds.Contains((decimal)n.RECEIPT_LINE_ID));
 
-            detailLots?.ForEach(n => n.Extend(lotAttribute));
+            serialDetails?.ForEach(n => n.Extend(lotAttribute));
 
 
             this.Commit();
@@ -886,7 +886,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // One sync runs per history GUID. A concurrent one for the same GUID does not wait.
             using (QuantumLockManagerProxy qlockmgr = QuantumLockManagerProxy.GetQuantumLockManager("ReceiptDetailHistoryAttchment", guid, lockCondition: QuantumLockManagerProxy.LockCondition.NoWait))
             {
-
+                qlockmgr.SetWhId(CommonMethod.GetWhGid(Unity));
+                qlockmgr.Lock();
                 ReceiptDetailHistoryAttchmentProcess process = this.Unity.Resolve<ReceiptDetailHistoryAttchmentProcess>();
                 process.Init(guid);
                 process.Exceute();
