@@ -376,7 +376,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             var serialDetails = repo.GetByQuery<receipt_serial_detail>(n => n.RECEIPT_ID == receiptId && detailLineIds.Contains(n.RECEIPT_LINE_ID.Value));
 
-            receiptDetailLots?.ForEach(n =>
+            serialDetails?.ForEach(n =>
             {
                 n.Extend(lotAttribute);
             });
