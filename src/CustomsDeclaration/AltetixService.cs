@@ -369,6 +369,10 @@ var whereCondition = _repo.GetQueryableByQuery<v_receipt_list>(c => c.R_UDF7 != 
             // 循环从每份里随机取箱码
             while (caseToBeShipping.Count < revalanCount)
             {
+                if (tempCaseIds.All(c => c.Value.Count == 0))
+                {
+                    throw new BusinessException("可取样的箱数不足");
+                }
                 foreach (var item in tempCaseIds)
                 {
                     if (item.Value.Count > 0)
@@ -725,8 +729,8 @@ var whereCondition = _repo.GetQueryableByQuery<v_receipt_list>(c => c.R_UDF7 != 
                         {
                             serachpara.QueryModel.Items.Add(new ConditionItem { Field = keyvalue[0].Replace("END_", ""), Method = QueryMethod.LessThanOrEqual, Value = keyvalue[1] });
                         }
-
-                        serachpara.QueryModel.Items.Add(new ConditionItem { Field = keyvalue[0].Trim(), Method = QueryMethod.Equal, Value = keyvalue[1] });
+                        else
+                            serachpara.QueryModel.Items.Add(new ConditionItem { Field = keyvalue[0].Trim(), Method = QueryMethod.Equal, Value = keyvalue[1] });
                     }
                 }
                 return serachpara;
