@@ -91,12 +91,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                 try
                 {
-                    if (Get(item) == null)
+                    var existing = Get(item);
+                    if (existing == null)
                     {
                         Create(item);
                     }
                     else
                     {
+                        item.AUCC_ID = existing.AUCC_ID;
                         Edit(item);
 
                     }
@@ -133,7 +135,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             CheckReqired(areaUseCartonSettingEditDTO);
             // Edit looks the row up by AUCC_ID, so the DTO must carry the existing id; BatchAdd
-            // reaching here with a matched province pair still depends on that id.
+            // sets it from the row matched by province pair.
             Init(areaUseCartonSettingEditDTO.AUCC_ID);
             CheckExist();
             // Maps onto the loaded entity, so fields missing from the DTO are handled by the

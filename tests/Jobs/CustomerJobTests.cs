@@ -933,6 +933,19 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K21_AreaUseCartonSetting_a_batch_import_of_a_saved_route_updates_that_route()
+        {
+            var (from, to) = (Key("F"), Key("T"));
+            object Route(string area, string packaging) => new { ORIGINATING_PROVINCE = from, DESTINATION_PROVINCE = to, AREA = area, DISTRIBUTION_PACKAGING_TYPE = packaging };
+            Assert.Equal("", (string)await Post("AreaUseCartonSettingService/BatchAdd", new[] { Route("East", "Carton") }));
+
+            Assert.Equal("", (string)await Post("AreaUseCartonSettingService/BatchAdd", new[] { Route("North", "Pallet") }));
+
+            var routes = Rows("SELECT AREA, DISTRIBUTION_PACKAGING_TYPE FROM area_use_carton_setting WHERE ORIGINATING_PROVINCE = @from AND DESTINATION_PROVINCE = @to", new { from, to });
+            Assert.Equal(new[] { ("North", "Pallet") }, routes.ConvertAll(r => ((string)r["AREA"], (string)r["DISTRIBUTION_PACKAGING_TYPE"])));
+        }
+
+        [Fact]
         public async Task K21_AD_an_orders_udf_edit_stores_its_header_and_each_lines_udfs_and_an_unknown_order_is_refused()
         {
             var external = Key("EXT");
