@@ -75,9 +75,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO
             var locationDatas = repo.GetByQueryAsync<location>(q => customerids.Contains(q.LOCATION_UDF2) && lotAttr01s.Contains(q.LOCATION_UDF3) && q.IS_ACTIVE == "Y").Result;
             foreach (var item in rDatas.GroupBy(g => new { g.RECEIPT_ID, g.LOT_ATTR01 }))
             {
-                // First is safe here only because groups whose receipt has no customer partner
-                // would throw; with several partners the first one found decides.
-                var customerid = receiptTradePartnerDatas.First(f => f.RECEIPT_ID == item.Key.RECEIPT_ID).CUSTOMER_ID;
+                // Groups whose receipt has no customer partner get a null id and match no
+                // location; with several partners the first one found decides.
+                var customerid = receiptTradePartnerDatas.FirstOrDefault(f => f.RECEIPT_ID == item.Key.RECEIPT_ID)?.CUSTOMER_ID;
                 var lotAttr01 = item.Key.LOT_ATTR01;
                 // If several locations match, the first returned wins; no match leaves the lines
                 // untouched.
