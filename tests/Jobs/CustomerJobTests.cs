@@ -572,6 +572,27 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K13_BRINEZO_inspection_receiving_of_a_case_again_deducts_what_was_posted_from_the_same_skus_carton_only()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            var receipt = NewReceipt(goods, 10, expected: 2, palletized: false);
+            AddReceiptLine(receipt, goods, 2, 3);
+            Exec("UPDATE receipt_detail SET SKU_ID = @sku2 WHERE RECEIPT_ID = @receipt AND LINE_ID = 2", new { receipt, sku2 = goods.Sku2 });
+            WithoutArrival(receipt);
+            var box = "C" + receipt;
+            await Post("BRINEZOService/ReceivingForInspect", new { ReceiptIds = new[] { receipt }, ReceivingInfos = new[] { new { CASE_ID = box, SKU_ID = goods.Sku, ReceivedQty = 2m } } });
+
+            // The whole case is scanned again: its carton of the second SKU comes first.
+            var cartons = new[] { new { CASE_ID = box, SKU_ID = goods.Sku2, ReceivedQty = 3m }, new { CASE_ID = box, SKU_ID = goods.Sku, ReceivedQty = 2m } };
+            await Post("BRINEZOService/ReceivingForInspect", new { ReceiptIds = new[] { receipt }, ReceivingInfos = cartons });
+
+            var lines = Rows("SELECT SKU_ID, RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receipt ORDER BY LINE_ID", new { receipt });
+            Assert.Equal((goods.Sku, 2m), ((string)lines[0]["SKU_ID"], (decimal)lines[0]["RECEIVED_QTY"]));
+            Assert.Equal((goods.Sku2, 3m), ((string)lines[1]["SKU_ID"], (decimal)lines[1]["RECEIVED_QTY"]));
+            Assert.Equal(40, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receipt", new { receipt })));
+        }
+
+        [Fact]
         public async Task K14_Mivirio_the_inventory_snapshot_rows_a_charge_was_billed_from_take_its_billing_id()
         {
             var key = Key("");

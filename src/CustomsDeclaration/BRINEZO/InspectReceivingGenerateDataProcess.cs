@@ -158,18 +158,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO
                 var itemInfos = _mulitPOReceiptInfos.Where(x => x.SKU_ID == item.SKU_ID);
                 if (!string.IsNullOrEmpty(item.LPN_ID.GetRealString()))
                 {
-                    itemInfos = _mulitPOReceiptInfos.Where(x => x.LPN_ID == item.LPN_ID).ToList();
+                    itemInfos = _mulitPOReceiptInfos.Where(x => x.SKU_ID == item.SKU_ID && x.LPN_ID == item.LPN_ID).ToList();
                 }
                 if(!string.IsNullOrEmpty(item.EXTERNAL_LOT.GetRealString()))
                 {
-                    itemInfos = _mulitPOReceiptInfos.Where(x => x.EXTERNAL_LOT == item.EXTERNAL_LOT).ToList();
+                    itemInfos = _mulitPOReceiptInfos.Where(x => x.SKU_ID == item.SKU_ID && x.EXTERNAL_LOT == item.EXTERNAL_LOT).ToList();
                 }
                 // The narrowing order means the case id wins over the external lot and the LPN
                 // when a history row carries all three; only the last non-empty key picks the
                 // cartons.
                 if(!string.IsNullOrEmpty(item.CASE_ID.GetRealString()))
                 {
-                    itemInfos = _mulitPOReceiptInfos.Where(x => x.CASE_ID == item.CASE_ID).ToList();
+                    itemInfos = _mulitPOReceiptInfos.Where(x => x.SKU_ID == item.SKU_ID && x.CASE_ID == item.CASE_ID).ToList();
                 }
                   
                 //先去匹配到 过账历史表里面对应的数据
