@@ -132,7 +132,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO.Outbound
             // open on the lines. If that comes out as zero or less, an error is raised.
             if (pickQty == 0 && stockups.Count > 0)
             {
-                pickQty = Math.Min(GetInvQty(), stockups.Sum(s => s.STOCKUP_QTY - s.PICKED_QTY) ?? 0);
+                pickQty = Math.Min(GetInvQty(), stockups.Sum(s => s.STOCKUP_QTY.GetValueOrDefault() - s.PICKED_QTY.GetValueOrDefault()));
 
                 CheckInventoryHasQty(pickQty);
             }
