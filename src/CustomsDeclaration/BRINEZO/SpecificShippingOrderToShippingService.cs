@@ -124,18 +124,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO
                         if (string.IsNullOrWhiteSpace(residualMaterialToLoc))
                         {
                             // A blank leftover location defaults to WIP2. The variable is
-                            // reassigned, so the default and the converted value carry over to
-                            // later orders in the loop.
+                            // reassigned, so the default carries over to later orders in the
+                            // loop.
                             residualMaterialToLoc = "WIP2";
                         }
 
                         if (waitingMoveProcessor.CheckResidualMaterialMove(residualMaterialToLoc))
                         {
                             // The configured code is converted to its database form only after the
-                            // check passes. Later orders then see the already converted value, not
-                            // the configured code.
-                            residualMaterialToLoc = residualMaterialToLoc.CoventLoc2DbValue(unityContainer);
-                            waitingMoveProcessor.ResidualMaterialMove(residualMaterialToLoc, subProcessor.Order.EXTERNAL_ORDER_ID);
+                            // check passes. Later orders still see the configured code.
+                            var residualMaterialDbLoc = residualMaterialToLoc.CoventLoc2DbValue(unityContainer);
+                            waitingMoveProcessor.ResidualMaterialMove(residualMaterialDbLoc, subProcessor.Order.EXTERNAL_ORDER_ID);
                         }
                         else
                         {
