@@ -369,19 +369,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO.SpecificShippingOrderToShi
 
             var ownerIds = orderDetailList.Select(s => s.OWNER_ID).Distinct().ToList();
             var skuIds = orderDetailList.Select(s => s.SKU_ID).Distinct().ToList();
-            // Null lots are dropped. If no line has a lot, the lot filter is skipped entirely
-            // rather than matching nothing.
+            // Null lots are dropped. If any line has a blank lot, the lot filter is skipped entirely
+            // so that line can draw on stock of any lot.
             var extLots = orderDetailList.Select(s => s.EXTERNAL_LOT).Distinct().RemoveNull().ToList();
             var lotAttr01s = orderDetailList.Select(s => s.LOT_ATTR01).Distinct().RemoveNull().ToList();
             var inventoryListQuery = repository.GetQueryableByQuery<vinventory>(
                 q => ownerIds.Contains(q.OWNER_ID) &&
                 skuIds.Contains(q.SKU_ID) &&
                  q.LOC == loc, true);
-            if (extLots.Any())
+            if (extLots.Any() && !orderDetailList.Any(a => string.IsNullOrWhiteSpace(a.EXTERNAL_LOT)))
             {
                 inventoryListQuery = inventoryListQuery.Where(w => extLots.Contains(w.EXTERNAL_LOT));
             }
-            if (lotAttr01s.Any())
+            if (lotAttr01s.Any() && !orderDetailList.Any(a => string.IsNullOrWhiteSpace(a.LOT_ATTR01)))
             {
                 inventoryListQuery = inventoryListQuery.Where(w => lotAttr01s.Contains(w.LOT_ATTR01));
             }
