@@ -93,9 +93,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         stockupRuleId = skuRule.STOCKUP_RULE_ID;
                     }
                 }
-                // Uses the first owner loaded for these orders, not the owner of the current
-                // order, when no item-level rule was found.
-                var owner = lstOwners.First();//为了兼容原来备货违反P-GE-034保存出库单时会保存默认货主的情况，从出库单取得货主
+                // Uses the owner of the current order when no item-level rule was found.
+                var owner = lstOwners.First(c => c.OWNER_ID == item.OWNER_ID);//为了兼容原来备货违反P-GE-034保存出库单时会保存默认货主的情况，从出库单取得货主
                 if (string.IsNullOrEmpty(stockupRuleId))
                 {
                     stockupRuleId = owner.STOCKUP_RULE_ID;
