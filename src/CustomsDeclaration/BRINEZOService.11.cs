@@ -105,7 +105,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     //生成贱项作业单
                     var itemQc = qcList.FirstOrDefault(c => c.QC_ID == itemDetail.Key);
                     if (itemQc == null) { continue; }
-                    var skuDetail = detail.Where(c => c.QC_ID == itemDetail.Key).ToList();
+                    var skuDetail = filterDetail.Where(c => c.QC_ID == itemDetail.Key).ToList();
                     var skuIds = skuDetail.Select(c => c.SKU_ID).Distinct().ToList();
 
                     var exLots = skuDetail.Select(c => c.EXTERNAL_LOT).Distinct().ToList();
