@@ -137,7 +137,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     STOCKUP_STATUS_SC = !detail.Any() ? DTO.Enum.OrderStockupStatus.Stockup.ToString() : item.Count() == detail.Count() ? detail.Max(m => m.STOCKUP_STATUS_SC).ToString() : DTO.Enum.OrderStockupStatus.PartStockup.ToString(),
                     SKU_NAME = cacheOwnerInfo.GetSku(string.IsNullOrEmpty(item.Key.SKU_OWNER_ID) ? item.Key.OWNER_ID : item.Key.SKU_OWNER_ID, item.Key.SKU_ID)?.SKU_NAME,
                     PK_LOGICAL_LOC = cacheLocationData.GetLocation(item.Key.LOC)?.PK_LOGICAL_LOC,
-                    ORIGINAL_QTY = shippingOrderDetails.Where(n => orderLineIds.Contains(n.LINE_ID) && n.SKU_ID == item.Key.SKU_ID).Sum(n => n.ORDER_QTY),
+                    ORIGINAL_QTY = shippingOrderDetails.Where(n => orderLineIds.Contains(n.LINE_ID) && item.Any(s => s.SHIPPING_ORDER_ID == n.SHIPPING_ORDER_ID && (s.ORDER_LINE_ID ?? 0) == n.LINE_ID) && n.SKU_ID == item.Key.SKU_ID).Sum(n => n.ORDER_QTY),
                     UOM_ID = uoms.FirstOrDefault(f1 => f1.UOM_ID == item.First().UOM_ID)?.UOM_NAME,
                     EXTERNAL_LOT = itemFirst.EXTERNAL_LOT,
                     SOD_UDF29 = listGq.Min(o => o.PRODUCT_LINE).ToString(),
