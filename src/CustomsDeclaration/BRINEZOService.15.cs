@@ -181,7 +181,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             if (sheipGasList.Any())
             {
                 var order = new shipping_transport();
-                order.Extend(editDTO, null, false, null, fields.ToArray());
+                order.Extend(editDTO, null, false, null, sheipGasList.ToArray());
                 UnitOfWorkWrap.BatchUpdate(new DynamicSearch.Model.QueryModel
                 {
                     Items = new List<DynamicSearch.Model.ConditionItem> { new DynamicSearch.Model.ConditionItem {
