@@ -73,9 +73,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             UnitOfWorkWrap.ExecuteBeforeSqlRaw($"DELETE FROM SHIPPING_DETAIL_UDF WHERE SHIPPING_ORDER_ID = '{sqlOrderId}' AND LINE_ID = {f.LINE_ID}; ");
                             UnitOfWorkWrap.ExecuteBeforeSqlRaw($"DELETE FROM SHIPPING_DETAIL_LOT WHERE SHIPPING_ORDER_ID = '{sqlOrderId}' AND LINE_ID = {f.LINE_ID}; ");
                             UnitOfWorkWrap.ExecuteBeforeSqlRaw($"DELETE FROM SHIPPING_ORDER_DETAIL WHERE SHIPPING_ORDER_ID = '{sqlOrderId}' AND LINE_ID = {f.LINE_ID}; ");
-                            // The total changes by each deleted line's own quantity, once per
+                            // The totals change by each deleted line's own quantities, once per
                             // matched line.
-                            UnitOfWorkWrap.ExecuteSqlRaw($"UPDATE SHIPPING_ORDER SET TOTAL_ORDER_QTY=TOTAL_ORDER_QTY + {coefficient * f.ORDER_QTY} WHERE SHIPPING_ORDER_ID = '{sqlOrderId}'; ");
+                            UnitOfWorkWrap.ExecuteSqlRaw($"UPDATE SHIPPING_ORDER SET TOTAL_ORIGINAL_QTY = TOTAL_ORIGINAL_QTY + {coefficient * (f.ORIGINAL_QTY ?? 0)},TOTAL_ORDER_QTY=TOTAL_ORDER_QTY + {coefficient * f.ORDER_QTY} WHERE SHIPPING_ORDER_ID = '{sqlOrderId}'; ");
                             LogEx.LogInfo($"订单：{relatedData.OrderId},行号：{f.LINE_ID}，删除订单明细");
                         }
                         else

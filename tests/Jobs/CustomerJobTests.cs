@@ -593,6 +593,27 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K13_BRINEZO_an_order_change_deleting_a_line_lowers_both_totals_and_writes_the_header_and_transport_fields()
+        {
+            var order = Key("SO");
+            var (erp, sku, sku2) = ("E" + order, "A" + order, "B" + order);
+            Exec("INSERT INTO shipping_order (SHIPPING_ORDER_ID, EXTERNAL_ORDER_ID2, ORDER_TYPE_SC, ORDER_STATUS_SC, TOTAL_ORDER_QTY, TOTAL_ORIGINAL_QTY) VALUES (@order, @erp, 'manufacture', 10, 9, 9)", new { order, erp });
+            Exec("INSERT INTO shipping_order_detail (SHIPPING_ORDER_ID, LINE_ID, SKU_ID, ORDER_QTY, ORIGINAL_QTY, ORDER_STATUS_SC, STOCKUP_STATUS_SC, GROSS_WGT, TOTAL_GROSS_WGT, VOLUME, WARNING_STATUS)"
+                 + " VALUES (@order, 1, @sku, 5, 5, 10, 0, 0, 0, 0, 0), (@order, 2, @sku2, 4, 4, 10, 0, 0, 0, 0, 0)", new { order, sku, sku2 });
+            Exec("INSERT INTO shipping_transport (SHIPPING_ORDER_ID, VEHICLE_NUMBER) VALUES (@order, 'V1')", new { order });
+
+            var result = await Post("BRINEZOService/UpdateShippingOrder", new { datas = new[] { new { EXTERNAL_ORDER_ID2 = erp, WORK_SHIFT = "N", VEHICLE_NUMBER = "V2", brinezoDetails = new[] { new { chooseWay = "update", SKU_ID = sku, ORDER_QTY = 0m } } } } });
+
+            var answer = Assert.Single((JArray)result);
+            Assert.True((string)answer["IS_OK"] == "Y", (string)answer["ERROR_MSG"]);
+            var totals = Rows("SELECT TOTAL_ORDER_QTY, TOTAL_ORIGINAL_QTY FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order })[0];
+            Assert.Equal((4m, 4m), ((decimal)totals["TOTAL_ORDER_QTY"], (decimal)totals["TOTAL_ORIGINAL_QTY"]));
+            Assert.Equal(sku2, Scalar("SELECT GROUP_CONCAT(SKU_ID) FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @order", new { order }));
+            Assert.Equal("N", Scalar("SELECT WORK_SHIFT FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order }));
+            Assert.Equal("V2", Scalar("SELECT VEHICLE_NUMBER FROM shipping_transport WHERE SHIPPING_ORDER_ID = @order", new { order }));
+        }
+
+        [Fact]
         public async Task K14_Mivirio_the_inventory_snapshot_rows_a_charge_was_billed_from_take_its_billing_id()
         {
             var key = Key("");
