@@ -169,7 +169,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     strInfo += $"{item.Name.R()},{"Outbound_000394".R()};";
                 }
             }
-            if (string.IsNullOrEmpty(strInfo))
+            if (!string.IsNullOrEmpty(strInfo))
             {
                 strInfo = $"{@"供应商物料批次".R()}{strInfo};";
             }
