@@ -194,13 +194,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private qc_detail AddNewQcDetailData(CacheReceiptRelatedData relatedData, qc_detail data, decimal splitQty, string newLpnId)
         {
             data.EXPECTED_QTY = data.EXPECTED_QTY - splitQty;
-            // QC, QCD, good and damage quantities are lowered only when they exceed the split
-            // quantity; an equal or smaller value is left as it is, while EXPECTED_QTY above is
+            var hasGood = data.GOOD_QTY > 0;
+            var hasDamage = data.DAMAGE_QTY > 0;
+            // QC, QCD, good and damage quantities are lowered by the split quantity when they
+            // exceed it; an equal or smaller value becomes zero, while EXPECTED_QTY above is
             // always lowered and can go negative.
-            data.QC_QTY = data.QC_QTY > splitQty ? data.QC_QTY - splitQty : data.QC_QTY;
-            data.QCD_QTY = data.QCD_QTY > splitQty ? data.QCD_QTY - splitQty : data.QCD_QTY;
-            data.GOOD_QTY = data.GOOD_QTY > splitQty ? data.GOOD_QTY - splitQty : data.GOOD_QTY;
-            data.DAMAGE_QTY = data.DAMAGE_QTY > splitQty ? data.DAMAGE_QTY - splitQty : data.DAMAGE_QTY;
+            data.QC_QTY = data.QC_QTY > splitQty ? data.QC_QTY - splitQty : 0;
+            data.QCD_QTY = data.QCD_QTY > splitQty ? data.QCD_QTY - splitQty : 0;
+            data.GOOD_QTY = data.GOOD_QTY > splitQty ? data.GOOD_QTY - splitQty : 0;
+            data.DAMAGE_QTY = data.DAMAGE_QTY > splitQty ? data.DAMAGE_QTY - splitQty : 0;
 
             var qcNewData = WmsAutoMapper.Mapper.Map<qc_detail, QcDetailEditDTO>(data);
             var newModel = WmsAutoMapper.Mapper.Map<QcDetailEditDTO, qc_detail>(qcNewData);
@@ -208,12 +210,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             newModel.EXPECTED_QTY = splitQty;
             newModel.QC_QTY = splitQty;
             newModel.QCD_QTY = splitQty;
-            // The new line takes the whole split as good when the old line still has good stock
-            // after the reduction, otherwise as damage if it has damage, otherwise neither is set
+            // The new line takes the whole split as good when the old line had good stock
+            // before the reduction, otherwise as damage if it had damage, otherwise neither is set
             // from the split.
-            if (data.GOOD_QTY > 0)
+            if (hasGood)
                 newModel.GOOD_QTY = splitQty;
-            else if (data.DAMAGE_QTY > 0)
+            else if (hasDamage)
                 newModel.DAMAGE_QTY = splitQty;
 
             var qcdDb = relatedData.GetQcDetail(q => true).ToList();
