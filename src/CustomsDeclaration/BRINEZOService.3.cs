@@ -100,9 +100,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             var skuIds = qcDetail.Select(c => c.SKU_ID).Distinct().ToList();
             var exLots = qcDetail.Select(c => c.EXTERNAL_LOT).Distinct().ToList();
-            // Matches on SKU and external lot as separate lists, not as pairs: with SKUs A, B and
-            // lots L1, L2 requested, a line for A with L2 is also selected.
-            var qcDetailList = allQcDetail.Where(c => exLots.Contains(c.EXTERNAL_LOT) && skuIds.Contains(c.SKU_ID));
+            // Matches each line against the requested SKU and external lot pairs, so a line
+            // combining one requested SKU with another requested lot is not selected.
+            var qcDetailList = allQcDetail.Where(c => exLots.Contains(c.EXTERNAL_LOT) && skuIds.Contains(c.SKU_ID) && qcDetail.Any(q => q.SKU_ID == c.SKU_ID && q.EXTERNAL_LOT == c.EXTERNAL_LOT));
             List<qc_detail> updateQcDetail = new List<qc_detail>();
             if (isQcApper)
             {
@@ -179,7 +179,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             var skuIds = qcDetail.Select(c => c.SKU_ID).Distinct().ToList();
             var exLots = qcDetail.Select(c => c.EXTERNAL_LOT).Distinct().ToList();
-            var qcDetailList = allQcDetail.Where(c => exLots.Contains(c.EXTERNAL_LOT) && skuIds.Contains(c.SKU_ID));
+            var qcDetailList = allQcDetail.Where(c => exLots.Contains(c.EXTERNAL_LOT) && skuIds.Contains(c.SKU_ID) && qcDetail.Any(q => q.SKU_ID == c.SKU_ID && q.EXTERNAL_LOT == c.EXTERNAL_LOT));
             List<qc_detail> updateQcDetail = new List<qc_detail>();
             if (isQcApper)
             {
