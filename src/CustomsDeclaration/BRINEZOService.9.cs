@@ -70,7 +70,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     OnclickShipping(item, ownerId, shippingTypes.FirstOrDefault(), itemLine?.PRODUCTION_LOC, extOrderIds);
                 }
                 // The move runs for every item, including when the quantities match exactly.
-                OnclickMove(item, ownerId, moveTypes.FirstOrDefault(), itemLine?.PRODUCTION_LOC, extOrderIds);
+                var moveRet = OnclickMove(item, ownerId, moveTypes.FirstOrDefault(), itemLine?.PRODUCTION_LOC, extOrderIds);
+                if (moveRet.Any(a => a.IS_OK == "N"))
+                {
+                    throw new BusinessException(moveRet.First(f => f.IS_OK == "N").ERROR_MSG);
+                }
             }
         }
 #endif
