@@ -298,10 +298,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private List<ReceiptDetailEditDTO> GenerateReceiptDetails(CacheReceiptRelatedData relatedData, List<shipping_detail_history> details, production_line productionData)
         {
             var receiptDetails = new List<ReceiptDetailEditDTO>();
-            // Line numbering for a fresh receipt starts at 1. For an existing one it starts at the
-            // value GetDetailMaxLineId returns and increments per line. For example, with 3
+            // Line numbering for a fresh receipt starts at 1. For an existing one it starts one
+            // past the value GetDetailMaxLineId returns and increments per line. For example, with 3
             // history rows on a new receipt, lines 1, 2 and 3 are used.
-            decimal lineId = !relatedData.IsRegistered ? 1 : relatedData.GetDetailMaxLineId();
+            decimal lineId = !relatedData.IsRegistered ? 1 : relatedData.GetDetailMaxLineId() + 1;
             foreach (var item in details)
             {
                 var detailEntity = new ReceiptDetailEditDTO();
