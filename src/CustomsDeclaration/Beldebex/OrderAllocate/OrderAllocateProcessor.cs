@@ -268,7 +268,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Beldebex.OrderAllocate
                     if (!outputs.ContainsKey(tempDetail))
                     {
                         outputs.Add(tempDetail, new List<ShippingPickDetailQueryDTO>());
-                        skuLineDetails.Add(skuidLineKey, tempDetail);
+                        skuLineDetails[skuidLineKey] = tempDetail;
                     }
                     outputs[tempDetail].AddRange(data);
                     remainingAllocatecQty -= allocateQty;
