@@ -514,6 +514,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     _qcRuleId = ownerInfo.QC_RULE_ID;
                 }
+                if (!string.IsNullOrEmpty(_qcRuleId))
+                {
+                    qcRuleDetail = _inboundCommonMethod.QcRuleDetailFilter(_unity, _repo.GetByQuery<qc_rule_detail>(d => d.QC_RULE_ID.Equals(_qcRuleId) && d.RECEIPT_TYPE_SC.Contains(receiptModel.RECEIPT_TYPE_SC) && d.IS_ACTIVE.Equals("Y") && d.IS_QC.Equals("Y") && d.MAX_SKU_QTY >= receiptDetail.EXPECTED_QTY && d.MIN_SKU_QTY <= receiptDetail.EXPECTED_QTY).ToList(), receiptEditDto, WmsAutoMapper.Mapper.Map<receipt_detail, ReceiptDetailEditDTO>(receiptDetail, new ReceiptDetailEditDTO()));
+                }
 
                 var qcdetailmodel = new qc_detail()
                 {
@@ -677,8 +681,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             var status = new List<int>() { CommonStatus.Cancelled, CommonStatus.Closed };
             // Picks the oldest open receipt line with this material name and supplier batch that
-            // is not cancelled or closed and still short of its expected quantity.
-            var model = _repo.GetQueryableByQuery<v_receipt_detail_list>(p => p.SKU_NAME == name && lotNO == p.LOT_ATTR02 && p.EXPECTED_QTY > p.RECEIVED_QTY && !status.Contains(p.RECEIPT_STATUS_SC)).OrderBy(p => p.CREATED_DATE).FirstOrDefault();
+            // is not cancelled or closed and still short of its expected quantity, preferring
+            // lines of the given supplier.
+            var model = _repo.GetQueryableByQuery<v_receipt_detail_list>(p => p.SKU_NAME == name && lotNO == p.LOT_ATTR02 && p.EXPECTED_QTY > p.RECEIVED_QTY && !status.Contains(p.RECEIPT_STATUS_SC)).OrderByDescending(p => p.VENDOR_NAME == provider).ThenBy(p => p.CREATED_DATE).FirstOrDefault();
 
             if (model == null)
             {
