@@ -82,6 +82,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Bratevio
                 }
                 snapshotSql = snapshotSql + " AND " + filterSearchConditionSql;
             }
+            else if (!string.IsNullOrEmpty(sqlWhere))
+            {
+                filterSearchConditionSql = sqlWhere;
+                snapshotSql = snapshotSql + " AND " + filterSearchConditionSql;
+            }
             LogEx.LogInfo("快照查询sql:" + snapshotSql);
             var invdayData =  repo.SqlQuery<inventory_history>(snapshotSql).ToList();
            inventoryHistoryList = WmsAutoMapper.Mapper.Map<List<inventory_history>, List<InventoryHistoryQueryDTO>>(invdayData);
