@@ -75,9 +75,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     if (!invmovedetailList.Any())
                     {
                         invmovemsg = C.R("InvInfoService_000415");
-                        // This return leaves the method without commit or rollback of the open
-                        // transaction, and any requests already processed in this call are not
-                        // committed.
+                        // This return rolls back the open transaction, so any requests already
+                        // processed in this call are not committed.
+                        ctran.Rollback();
                         return new SyncResult { ERROR_MSG = invmovemsg, IS_OK = "N" };
                     }
                     string moveID = NextNumGenService.GetInstance().GenNextNumStr("INV_MOVE", wh);
@@ -104,6 +104,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     };
                     decimal totalmoveqty = 0;
                     List<InvMoveDetailEditDTO> moveDetails = new List<InvMoveDetailEditDTO>();
+                    int linenum = 1;
                     InboundFunction serivalFun = unity.Resolve<InboundFunction>();
                     var locList = invmove.invmovedetailList.Select(n => n.toloc);
                     // Destination locations are loaded once per request so each line can be
@@ -226,9 +227,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             break;
                         }
 
-                        // Line numbers restart at 1 for every detail line, so two scanned lines in
-                        // one request can produce move details with the same LINE_ID.
-                        int linenum = 1;
+                        // Line numbers continue across detail lines, so every move detail in one
+                        // request gets its own LINE_ID.
                         foreach (var inv in invDTOList)
                         {
                             if (moveQty > 0)
@@ -293,10 +293,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         });
                     }
                     // The message set by a line check is reported only here, after strategy
-                    // checks, and this return also bypasses commit and rollback of the open
-                    // transaction.
+                    // checks, and this return rolls back the open transaction.
                     if (!string.IsNullOrEmpty(invmovemsg))
                     {
+                        ctran.Rollback();
                         dtoOutput.ERROR_MSG = invmovemsg;
                         dtoOutput.IS_OK = "N";
                         return dtoOutput;//直接返回
