@@ -55,8 +55,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             List<receipt_detail_history> receiptDetailHistories = _repo.GetByQuery<receipt_detail_history>(s => receiptIds.Contains(s.RECEIPT_ID) && skuIds.Contains(s.SKU_ID) && lotAttr01s.Contains(s.LOT_ATTR01));
             List<object> err = new List<object>();
             // Each row is isolated: a failure discards pending changes and records the row in the
-            // returned list, and the loop moves on. Changes from earlier successful rows are also
-            // pending in the same unit of work, so Reset here may drop them too.
+            // returned list, and the loop moves on. Each successful row is committed before the
+            // next row starts, so Reset here only drops the failing row's changes.
             lotAttributeSkuImportDTOs.ForEach(data =>
             {
                 try
@@ -113,6 +113,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                       C.R("InboundInfoService_000245"),
                       C.R(String.Format(C.R("InboundInfoService_000246"), inventory.LOT)),
                      _unity, this._unitofWork, null);
+                    _unitOfWorkWrap.ResetCommit();
+                    _unitOfWorkWrap.Commit();
                 }
                 catch (Exception ex)
                 {
@@ -120,9 +122,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     err.Add(new { DATA = data, Error = C.R(data.SKU_ID + "出错信息：" + ex.Message) });
                 }
             });
-            // One commit covers every row processed. If it throws, all pending changes are
-            // discarded and only per-row errors are returned, so callers cannot tell from the
-            // result that the commit failed.
+            // Final commit for anything still pending. If it throws, all pending changes are
+            // discarded and the exception is passed on to the caller.
             try
             {
                 _unitOfWorkWrap.ResetCommit();
@@ -131,6 +132,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             catch (Exception)
             {
                 _unitOfWorkWrap.Reset();
+                throw;
             }
             return err;
         }
