@@ -136,6 +136,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 List<putaway_task_detail> item = new List<putaway_task_detail>();
                 foreach (ReceiptSimplifyDTO s in ReceiptSimplifys)
                 {
+                    if (qty <= 0) break;
                     var shs = pds.Where(x => x.RECEIPT_ID == s.Receiptid && x.SKU_ID == s.Skuid).ToList();
                     if (shs != null && shs.Any())
                     {
@@ -174,7 +175,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     try
                     {
                         // pd 永远只有一个
-                        putaway_detail pd = pds.First(w => w.RECEIPT_ID == s.Key.RECEIPT_ID && w.RECEIPT_LINE_ID == s.Key.RECEIPT_LINE_ID);
+                        putaway_detail pd = pds.First(w => w.RECEIPT_ID == s.Key.RECEIPT_ID && w.RECEIPT_LINE_ID == s.Key.RECEIPT_LINE_ID && w.LINE_ID == s.Key.PT_LINE_ID);
                         _inboundFunction.ExecutePutawayTask(s.Key.RECEIPT_ID, pd, s.ToList(), user.UserID, wh);
                     }
                     catch (Exception e)
@@ -214,7 +215,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // list is empty when the task has no LPN.
                     if ("Y".Equals(_inboundFunction.checkSerailControl(container, taskDetail.OWNER_ID, taskDetail.SKU_ID)))
                     {
-                        _inboundFunction.ExecutePutawayTaskUpdateInvSerial(container, taskDetail.RECEIPT_ID, taskDetail.SKU_ID, string.IsNullOrEmpty(CommonMethod.GetRealString(taskDetail.LPN_ID)) ? new List<string>() : new List<string> { taskDetail.LPN_ID }, taskDetail.CASE_ID, taskDetail.TO_LOC, null);
+                        _inboundFunction.ExecutePutawayTaskUpdateInvSerial(container, taskDetail.RECEIPT_ID, taskDetail.SKU_ID, string.IsNullOrEmpty(CommonMethod.GetRealString(taskDetail.LPN_ID)) ? new List<string>() : new List<string> { taskDetail.LPN_ID }, taskDetail.CASE_ID, loc, null);
                     }
                 }
             }
