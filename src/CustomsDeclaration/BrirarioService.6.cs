@@ -184,7 +184,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 							// serial controlled; an empty LPN passes an empty list.
 							if ("Y".Equals(post.checkSerailControl(unity, item.OWNER_ID, item.SKU_ID)))
 							{//启用序列号管理的货品执行上架序列号管理
-								post.ExecutePutawayTaskUpdateInvSerial(unity, item.RECEIPT_ID, item.SKU_ID, string.IsNullOrEmpty(item.LPN_ID.GetRealString()) ? new List<string>() : new List<string> { item.LPN_ID }, item.CASE_ID, item.TO_LOC);
+								post.ExecutePutawayTaskUpdateInvSerial(unity, item.RECEIPT_ID, item.SKU_ID, string.IsNullOrEmpty(item.LPN_ID.GetRealString()) ? new List<string>() : new List<string> { item.LPN_ID }, item.CASE_ID, putloc1);
 							}
 						}
 					}
@@ -276,12 +276,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 		/// <param name="detailUdf"></param>
 		private void SendCancelAllocateMessage(IWmsWorkContext unity, List<shipping_detail_udf> detailUdf)
 		{
-			// All line IDs are joined into one comma-separated value shared by every message.
+			// All line IDs are joined into one comma-separated value.
 			var orderId = string.Join(",", detailUdf.Select(x => x.LINE_ID).ToList());
 			var whId = CommonMethod.GetWhGid(unity);
-			// One message is built per shipping order group, keyed by that order, but every
-			// payload carries the first row's order ID and all line IDs.
-			var allocateCancelMessage = detailUdf.GroupBy(n => n.SHIPPING_ORDER_ID).Select(n => new Tuple<string, string>(new mx<string, string, string>(detailUdf.FirstOrDefault()?.SHIPPING_ORDER_ID, orderId, whId).JsonSerializer(), n.Key)).ToList();
+			// One message is built per shipping order group, keyed by that order, and each
+			// payload carries that order's ID and its own line IDs.
+			var allocateCancelMessage = detailUdf.GroupBy(n => n.SHIPPING_ORDER_ID).Select(n => new Tuple<string, string>(new mx<string, string, string>(n.Key, string.Join(",", n.Select(x => x.LINE_ID)), whId).JsonSerializer(), n.Key)).ToList();
 			var reqNo = Utility.GetUserSessionID();
 			MessageTool.SaveEventLogs("WMS", "出库取消分配", allocateCancelMessage, LoginUser, reqNo, null, null, _whModel.WH_GID, _whModel);
 		}
