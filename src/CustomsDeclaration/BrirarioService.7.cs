@@ -171,11 +171,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 }
                                 else
                                 {
-                                    // Only the integer part of the line quantity is taken off the
-                                    // remainder, so a fractional quantity leaves a leftover that
-                                    // carries into the next line. For example, with 5.5 requested
-                                    // and a 2.5 line, the remainder becomes 3.5, not 3.
-                                    puwQty -= Convert.ToInt32(insert_pt_dtl_mdl.PUTAWAY_QTY);
+                                    // The whole line quantity, fractions included, is taken off the
+                                    // remainder before the next line is used. For example, with 5.5
+                                    // requested and a 2.5 line, the remainder becomes 3.
+                                    puwQty -= insert_pt_dtl_mdl.PUTAWAY_QTY.GetValueOrDefault();
                                 }
                                 insert_pt_dtl_all.Add(insert_pt_dtl_mdl);
                                 if(puwQty<=0)
@@ -204,7 +203,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     try
                     {
                         //4.上架任务关单
-                        var qry_puw_dtl = qry_puw_dtl_all.First(w => w.RECEIPT_ID == item.Key.RECEIPT_ID && w.RECEIPT_LINE_ID == item.Key.RECEIPT_LINE_ID);
+                        var qry_puw_dtl = qry_puw_dtl_all.First(w => w.RECEIPT_ID == item.Key.RECEIPT_ID && w.RECEIPT_LINE_ID == item.Key.RECEIPT_LINE_ID && w.LINE_ID == item.Key.PT_LINE_ID);
                         _inboundFunction.ExecutePutawayTask(item.Key.RECEIPT_ID, qry_puw_dtl,
                             item.ToList(), user.UserID, wh);//1.2 流水 2.3库存
                     }
@@ -246,7 +245,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         _inboundFunction.ExecutePutawayTaskUpdateInvSerial(workContext, dt.RECEIPT_ID, dt.SKU_ID,
                             !string.IsNullOrEmpty(dt.LPN_ID.GetRealString()) ? new List<string>() { dt.LPN_ID } : new List<string>(),
-                            dt.CASE_ID, dt.TO_LOC,null);
+                            dt.CASE_ID, loc,null);
                     }
                 }
             }
