@@ -69,19 +69,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 throw new Exception("货品不存在");
             }
 
-            // Only the first 1000 grouped rows are read, and paging then runs in memory on those
-            // rows. A page that starts past row 1000 comes back empty. The query has no ORDER BY,
-            // so the database's row order decides which rows land on each page.
-            var result = repo.SqlQuery<VInvSkuLocQueryDTO>(@"SELECT a.OWNER_ID,a.SKU_ID,a.LOC,SUM(INV_QTY) AS INV_QTY,SUM(ALLOCATED_QTY) AS ALLOCATED_QTY,b.ZONE_ID 
+            // All grouped rows are read and sorted in memory, and paging then runs on the sorted
+            // rows, so each page holds a stable slice of the full list.
+            var allRows = repo.SqlQuery<VInvSkuLocQueryDTO>(@"SELECT a.OWNER_ID,a.SKU_ID,a.LOC,SUM(INV_QTY) AS INV_QTY,SUM(ALLOCATED_QTY) AS ALLOCATED_QTY,b.ZONE_ID 
                             FROM inv_lot_loc_lpn_case AS a JOIN location AS b ON a.LOC = b.LOC
-                            WHERE a.INV_QTY > 0 AND a.SKU_ID = @SkuId AND b.ZONE_ID NOT IN ('9904','9906','9908','9910') AND b.LOC != 'PICKTO' GROUP BY a.OWNER_ID, a.SKU_ID, a.LOC, b.ZONE_ID LIMIT 1000", new { SkuId = sku.SKU_ID })
-                 .Skip(skipCount).Take(pageSize).ToList();
-            if (result != null && result.Any())
+                            WHERE a.INV_QTY > 0 AND a.SKU_ID = @SkuId AND b.ZONE_ID NOT IN ('9904','9906','9908','9910') AND b.LOC != 'PICKTO' GROUP BY a.OWNER_ID, a.SKU_ID, a.LOC, b.ZONE_ID", new { SkuId = sku.SKU_ID })
+                 .OrderBy(a => a.ZONE_ID).ThenByDescending(t => t.INV_QTY).ThenBy(t => t.LOC).ToList();
+            var result = allRows.Skip(skipCount).Take(pageSize).ToList();
+            if (allRows != null && allRows.Any())
             {
-                // These totals cover only the rows on the current page, not every location holding
-                // the product.
-                INV_QTY = result.Sum(x => x.INV_QTY);
-                ALLOCATED_QTY = result.Sum(x => x.ALLOCATED_QTY);
+                // These totals cover every location holding the product, not only the current page.
+                INV_QTY = allRows.Sum(x => x.INV_QTY);
+                ALLOCATED_QTY = allRows.Sum(x => x.ALLOCATED_QTY);
             }
 
             return new Tuple<object, List<VInvSkuLocQueryDTO>>(new
@@ -353,7 +352,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
    							// serial controlled; an empty LPN passes an empty list.
    							if ("Y".Equals(post.checkSerailControl(unity, item.OWNER_ID, item.SKU_ID)))
    							{//启用序列号管理的货品执行上架序列号管理
-   								post.ExecutePutawayTaskUpdateInvSerial(unity, item.RECEIPT_ID, item.SKU_ID, string.IsNullOrEmpty(item.LPN_ID.GetRealString()) ? new List<string>() : new List<string> { item.LPN_ID }, item.CASE_ID, item.TO_LOC);
+   								post.ExecutePutawayTaskUpdateInvSerial(unity, item.RECEIPT_ID, item.SKU_ID, string.IsNullOrEmpty(item.LPN_ID.GetRealString()) ? new List<string>() : new List<string> { item.LPN_ID }, item.CASE_ID, putloc1);
    							}
    						}
    					}
