@@ -98,9 +98,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             };
             _unity.Resolve<BaseInfoService>();
             // Same order already holds a status-10 pick at this location and lot: return it as is
-            // and change nothing. The SKU_ID term compares the column to itself, so the skuid
-            // parameter never narrows any of these queries.
-            v_shipping_pick_list_by_menu same_locDTO = _repo.GetByQuery<v_shipping_pick_list_by_menu>(s => s.SHIPPING_ORDER_ID.Equals(differentOrderSameLocAndSku.shippingorderid) && s.LOC.Equals(differentOrderSameLocAndSku.loc) && s.SKU_ID.Equals(s.SKU_ID) && s.ORDER_STATUS_SC == 10 && s.LOT_ATTR01.Equals(lotattr01)).FirstOrDefault();
+            // and change nothing. The SKU_ID term limits each of these queries to the requested
+            // skuid.
+            v_shipping_pick_list_by_menu same_locDTO = _repo.GetByQuery<v_shipping_pick_list_by_menu>(s => s.SHIPPING_ORDER_ID.Equals(differentOrderSameLocAndSku.shippingorderid) && s.LOC.Equals(differentOrderSameLocAndSku.loc) && s.SKU_ID.Equals(skuid) && s.ORDER_STATUS_SC == 10 && s.LOT_ATTR01.Equals(lotattr01)).FirstOrDefault();
             if (same_locDTO != null)
             {
                 return same_locDTO;
@@ -108,11 +108,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // Candidate donor: a status-10 pick on a different order at the same location and lot.
             // When one exists the two picks trade LOC, LOT, LPN_ID and CASE_ID instead of going
             // through reallocation.
-            differentOrderSameLocAndSku.fromShippingPickDetail = _repo.GetByQuery<v_shipping_pick_list_by_menu>(s => s.ORDER_STATUS_SC == 10 && !s.SHIPPING_ORDER_ID.Equals(differentOrderSameLocAndSku.shippingorderid) && s.LOC.Equals(differentOrderSameLocAndSku.loc) && s.SKU_ID.Equals(s.SKU_ID) && s.LOT_ATTR01.Equals(lotattr01)).FirstOrDefault();
+            differentOrderSameLocAndSku.fromShippingPickDetail = _repo.GetByQuery<v_shipping_pick_list_by_menu>(s => s.ORDER_STATUS_SC == 10 && !s.SHIPPING_ORDER_ID.Equals(differentOrderSameLocAndSku.shippingorderid) && s.LOC.Equals(differentOrderSameLocAndSku.loc) && s.SKU_ID.Equals(skuid) && s.LOT_ATTR01.Equals(lotattr01)).FirstOrDefault();
             // The target pick belongs to the requesting order at this location, with no lot
             // filter. Without one there is nothing to reassign, so the method fails before any
             // transaction is opened.
-            differentOrderSameLocAndSku.toShippingPickIdList = _repo.GetByQuery<shipping_pick_detail>(s => s.LOC.Equals(loc) && s.SKU_ID.Equals(s.SKU_ID) && s.ORDER_STATUS_SC == 10 && s.SHIPPING_ORDER_ID.Equals(shippingorderid)).FirstOrDefault();
+            differentOrderSameLocAndSku.toShippingPickIdList = _repo.GetByQuery<shipping_pick_detail>(s => s.LOC.Equals(loc) && s.SKU_ID.Equals(skuid) && s.ORDER_STATUS_SC == 10 && s.SHIPPING_ORDER_ID.Equals(shippingorderid)).FirstOrDefault();
             if (differentOrderSameLocAndSku.toShippingPickIdList == null)
             {
                 throw new Exception("订单无库存");
