@@ -160,7 +160,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CALDEFEN
                 // after QCD_QTY is overwritten.
                 decimal? entryOldQty = detail.QC_QTY;
                 decimal? entryOldConfirmQty = detail.QCD_QTY;
-                qc_detail_history history = new qc_detail_history();
+                qc_detail_history history = null;
 
                 detail.ExtendPrefixToOtherPrefix<qc_detail, QcDetailEditDTO>(dto, "QCD_UDF", "QCD_UDF");
                 detail.QCD_REMARK = dto.QCD_REMARK;
@@ -180,29 +180,33 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CALDEFEN
                 // the history built above.
                 if (0m < (detail.QC_SKIP_QTY - detail.QCD_SKIP_QTY))
                 {
+                    var entryOldSkipConfirmQty = detail.QCD_SKIP_QTY;
                     detail.QCD_SKIP_QTY = detail.QC_SKIP_QTY;
                     detail.GOOD_SKIP_QTY = detail.QC_SKIP_QTY;
 
                     history = WmsAutoMapper.Mapper.Map<qc_detail, qc_detail_history>(detail);
-                    history.QC_QTY = CommonMethod.GetDecReduce(detail.QC_SKIP_QTY, detail.QCD_SKIP_QTY);
+                    history.QC_QTY = CommonMethod.GetDecReduce(detail.QC_SKIP_QTY, entryOldSkipConfirmQty);
                 }
 
-                // Source and target positions are the same, since the stock does not move.
-                history.TO_CASE_ID = history.CASE_ID;
-                history.TO_KEY_LOT = history.KEY_LOT;
-                history.TO_LOC = history.LOC;
-                history.TO_LOT = history.LOT;
-                history.TO_LPN_ID = history.LPN_ID;
-                history.IS_SKIP_QC = "Y";
-                history.QC_BY = loginUser.UserID;
-                history.QC_DATE = DateTime.Now;
-                history.STATUS_SC = QcStatus.Processing;
-                history.QC_RESULT_SC = qcResult;
-                history.ConvertNULL(true);
-                // 审计字段
-                baseService.AutoFillModelData(history);
-                repo.Insert(history);
-                qcDetailHistoryList.Add(history);
+                if (history != null)
+                {
+                    // Source and target positions are the same, since the stock does not move.
+                    history.TO_CASE_ID = history.CASE_ID;
+                    history.TO_KEY_LOT = history.KEY_LOT;
+                    history.TO_LOC = history.LOC;
+                    history.TO_LOT = history.LOT;
+                    history.TO_LPN_ID = history.LPN_ID;
+                    history.IS_SKIP_QC = "Y";
+                    history.QC_BY = loginUser.UserID;
+                    history.QC_DATE = DateTime.Now;
+                    history.STATUS_SC = QcStatus.Processing;
+                    history.QC_RESULT_SC = qcResult;
+                    history.ConvertNULL(true);
+                    // 审计字段
+                    baseService.AutoFillModelData(history);
+                    repo.Insert(history);
+                    qcDetailHistoryList.Add(history);
+                }
                 // Status is recomputed from the updated detail.
                 detail.QC_STATUS_SC = inboundCommonMethod.GetQcDetailStatus(detail.QC_ID, detail.LINE_ID, unity, detail);
                 repo.Update(detail);
