@@ -53,7 +53,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CALVINIX
             // Validation runs in Init, so a bad count quantity or a repeated serial fails before
             // any database read.
             CheckCountQty(dto.CountQty);
-            CheckSerialNoDuplicate(dto.SerialDtos);
+            if (dto.SerialDtos != null)
+                CheckSerialNoDuplicate(dto.SerialDtos);
             this.nowSaveDetails = nowSaveDetails; //计算后行数据
         }
         /// <summary>
