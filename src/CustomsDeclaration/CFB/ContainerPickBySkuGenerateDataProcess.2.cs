@@ -23,7 +23,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
     /// updates wave tasks, pallet details and custom fields. Init must run first, because
     /// pickDetails is only loaded there.
     /// </summary>
-    public class ContainerPickBySkuGenerateDataProcess : IGenerateShippingPickDetailProcess, IPickAdditionProcess, IDataProcessor<shipping_pick_detail>
+    public partial class ContainerPickBySkuGenerateDataProcess : IGenerateShippingPickDetailProcess, IPickAdditionProcess, IDataProcessor<shipping_pick_detail>
     {
 
         private CacheShippingOrderRelatedData relatedData;
