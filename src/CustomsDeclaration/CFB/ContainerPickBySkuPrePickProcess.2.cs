@@ -17,7 +17,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
     /// Checks a pick request before any data is generated. Call Init, then Exceute;
     /// CreateShippingContainer is a separate call.
     /// </summary>
-    public class ContainerPickBySkuPrePickProcess
+    public partial class ContainerPickBySkuPrePickProcess
     {
 
         private IWmsWorkContext unity;
