@@ -138,6 +138,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
         /// </summary>
         private void UpdateOrderStatus(bool isComplete, shipping_container container, shipping_container_status currentProcess)
         {
+            if (currentProcess == null)
+            {
+                return;
+            }
             var loginUser = UserContext.GetLoginUser();
 
             if (String.IsNullOrEmpty(currentProcess.EXECUTE_BY))
