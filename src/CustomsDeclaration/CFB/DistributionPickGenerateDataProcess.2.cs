@@ -237,7 +237,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
 
             containerDetails.ForEach(a =>
             {
-                var packDetail = PackDetails.FirstOrDefault(g => g.PACK_ID == g.PACK_ID);
+                var packDetail = PackDetails.FirstOrDefault(g => g.PACK_ID == data.FirstOrDefault(p => p.PICK_ID == a.PICK_ID)?.PACK_ID);
                 if (packDetail != null && packDetail != null)
                 {
                     if (packDetail.PACK_QTY != null && packDetail.PACK_QTY > 0)
@@ -273,11 +273,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
             
             var tasks = taskPickDatas.GroupBy(a => a.TASK_ID)
                 .ToDictionary(n=>n.Key,n=>n.ToList());
+            // Each case quantity is spread once over all task details, then split by task.
+            var allPickData = PickByPickQty(taskPickDatas);
             
             foreach (var item in tasks)
             {
                 var taskId = item.Key;
-                var pickData=PickByPickQty(item.Value);
+                var pickData = allPickData.Where(a => a.Key.TASK_ID == taskId).ToDictionary(a => a.Key, a => a.Value);
                 // The task service is shared, so it must be re-initialised with each task id
                 // before Picked.
                 wavePickTaskService.Init(taskId);
