@@ -30,6 +30,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
         private CacheShippingOrderRelatedData relatedData;
         private IWavePickTaskService wavePickTaskService;
         private IWmsWorkContext unity;
+        private decimal[] taskRemainQtys;
 
 
         #region 背景信息
@@ -202,6 +203,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
                 return;
             }
 
+            taskRemainQtys = pickInfos.Select(n => n.QTY).ToArray();
+
             foreach (var taskPickDetails in wavePickTaskDetails.GroupBy(a => a.TASK_ID).ToDictionary(n => n.Key, n => n.ToList()))
             {
                 var taskId = taskPickDetails.Key;
@@ -222,11 +225,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
         private Dictionary<wave_pick_task_detail, decimal> PickByPickQty(List<wave_pick_task_detail> pickDatas)
         {
             var result = new Dictionary<wave_pick_task_detail, decimal>();
+            var index = 0;
             foreach (var item in pickInfos)
             {
                 var curpicks = pickDatas.Where(a => item.PICK_IDS.Contains(a.PICK_ID)).ToList();
 
-                var remainQty = item.QTY;//初始化剩余需要分拨的量
+                var remainQty = taskRemainQtys[index];//剩余需要分拨的量
 
                 foreach (var pick in curpicks)
                 {
@@ -240,6 +244,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB
                         break;
                     }
                 }
+
+                taskRemainQtys[index++] = remainQty;
             }
 
             return result;
