@@ -110,7 +110,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB.WaveAllocate
             nonPromptionDetails = new List<v_shipping_detail_list>();
 
             foreach (KeyValuePair<string, List<string>> orderKey in
-                kk.GroupBy((v_shipping_list n) => n.CUSTOMER_GROUP).ToDictionary((IGrouping<string, v_shipping_list> n) => GenerateOrderGroupKey(n.Key),
+                kk.GroupBy((v_shipping_list n) => GenerateOrderGroupKey(n.CUSTOMER_GROUP)).ToDictionary((IGrouping<string, v_shipping_list> n) => n.Key,
                     (IGrouping<string, v_shipping_list> n) => n.Select((v_shipping_list p) => p.SHIPPING_ORDER_ID).ToList()))
             {
                 nonPromptionDetails = salePrmptionDetails.Where(kp => orderKey.Value.Contains(kp.SHIPPING_ORDER_ID))?.ToList();
@@ -434,6 +434,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB.WaveAllocate
                         {
                             if (!originalInvs.Contains(original))
                             {
+                                originalInvs.Add(original);
                                 repKey.INV_QTY += kw.Key.INV_QTY;
                                 repKey.AVAILABLE_QTY = repKey.AVAILABLE_QTY + kw.Key.AVAILABLE_QTY;
                                 invMovePickInvs[repKey].Add(original);
@@ -570,7 +571,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB.WaveAllocate
             foreach (GroupLotVOrderDetailList group in groups)
             {
                 var newGinfo = waveGenerateProcessData.Generate(group.Items);
-                allDetails = group.Items;
+                allDetails = groups.SelectMany(g => g.Items).ToList();
                 ruleInvProvide.SetAllocateQtyDatas(newGinfo.GroupBy(n => n.SKU_ID).Select(n => new AllocationRuleInvProvideQtyData()
                 {
                     SkuId = n.Key,
@@ -589,7 +590,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB.WaveAllocate
                     var ruleDetailFirst = ruleDetails.First();
                     var ruleDetailSkuIds = ruleInvProvide.GetInvs(ruleDetailFirst, skuIds).GroupBy(n => n.SKU_ID);
 
-                    indexMap[group].Add(ruleDetailFirst, new List<Tuple<string, List<vinventory>>>());
+                    if (!indexMap[group].ContainsKey(ruleDetailFirst))
+                    {
+                        indexMap[group].Add(ruleDetailFirst, new List<Tuple<string, List<vinventory>>>());
+                    }
                     foreach (var ginkv in ruleDetailSkuIds)
                     {
                         var validInvs = GetValidInv(FirstOrderId, ginkv.ToList(), ginkv.Key, owner.OWNER_ID);
@@ -617,7 +621,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB.WaveAllocate
                     Dictionary<string, List<WaveOrderDistributeInfo>> processData = batchProcess.GetProcessData().ToDictionary(n => n.Key, n => n.ToList());
                     foreach (allocate_rule_detail ruleDetail in currInfo.Keys)
                     {
-                        foreach (Tuple<string, List<vinventory>> ginDetail in currInfo[ruleDetail])
+                        foreach (Tuple<string, List<vinventory>> ginDetail in currInfo[ruleDetail].Where(n => processData.ContainsKey(n.Item1)))
                         {
                             string skuid = ginDetail.Item1;
                             List<vinventory> invs = ginDetail.Item2;
@@ -648,7 +652,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB.WaveAllocate
                     List<string> skuIds = processData.Keys.ToList();
                     foreach (allocate_rule_detail ruleDetail in currInfo.Keys)
                     {
-                        foreach (var ginDetail in currInfo[ruleDetail])
+                        foreach (var ginDetail in currInfo[ruleDetail].Where(n => processData.ContainsKey(n.Item1)))
                         {
                             string skuid = ginDetail.Item1;
                             List<vinventory> invs = ginDetail.Item2;
@@ -719,8 +723,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.CFB.WaveAllocate
                             BatchProcess<string> batchProcess = new BatchProcess<string>(skuIds, BatchProcessSkuIdCount);
                             while (!batchProcess.IsProcessEnd)
                             {
-                                batchProcess.GetProcessData();
-                                foreach (var ginDetail in indexMap[group].SelectMany(n => n.Value))
+                                var batchSkuIds = batchProcess.GetProcessData();
+                                foreach (var ginDetail in indexMap[group].SelectMany(n => n.Value).Where(n => batchSkuIds.Contains(n.Item1)))
                                 {
                                     string skuid = ginDetail.Item1;
                                     List<vinventory> invs = ginDetail.Item2;
