@@ -127,7 +127,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public List<object> GetWhInfo(QueryModel orderFilter)
         {
             var whconfig = this.Resolve<WHConfigQueryDTO>();
-            var whlist = CommonMethod.GetWhconfigs().Where(n => { var list = new List<string>(); return list.Contains(n.WH_GID); }).ToList();
+            var whlist = CommonMethod.GetWhconfigs().ToList();
 
             var shippingSvc = this.Resolve<IShippingOrderService>();
             var ids = shippingSvc.SearcVIds(orderFilter);
