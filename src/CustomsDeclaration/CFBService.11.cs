@@ -69,7 +69,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     a.PICK_UDF5 = "复核";
                 });
-                if (LabelIsReviewComplete(item.Key.LABEL, item.Value.Select(a => a.PICK_ID).ToList()))
+                if (label != null && LabelIsReviewComplete(item.Key.LABEL, item.Value.Select(a => a.PICK_ID).ToList()))
                 {
                     label.LABEL_UDF2 = "复核";
                 }
@@ -92,7 +92,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             // Only New or PartPicked orders count; empty labels are dropped.
             List<string> labels = repo.GetByQuery<v_shipping_pick_list>(n => n.CUSTOMER_ID == customerId
-               && new List<int>() { OrderStatus.New, OrderStatus.PartPicked }.Contains(n.ORDER_STATUS_SC) && n.TO_LPN_ID.StartsWith("PICK")    //只配置PICK托盘和拣货复核异常的记录
+               && new List<int>() { OrderStatus.New, OrderStatus.PartPicked }.Contains(n.ORDER_STATUS_SC) && (n.TO_LPN_ID.StartsWith("PICK") || !string.IsNullOrEmpty(n.PICK_UDF2))    //只配置PICK托盘和拣货复核异常的记录
                && (!string.IsNullOrEmpty(n.TO_LPN_ID) || !string.IsNullOrEmpty(n.PICK_UDF2)), true, false).Select(n => GetPickLabel(n)).Distinct().Where(a => !string.IsNullOrEmpty(a)).ToList();
             //获取来源区域
             var queryModel = new QueryModel();
