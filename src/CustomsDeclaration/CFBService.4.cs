@@ -44,7 +44,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 return null;
 
             //指定拣货位 或者 单一商品 返回该拣货位拣货信息
-            if (!string.IsNullOrEmpty(loc))
+            if (!string.IsNullOrEmpty(loc) || !string.IsNullOrEmpty(skuId))
             {
                 // This match takes the first line whose location or item fits, in grouping order
                 // and not shelf order.
@@ -69,7 +69,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     AddInfo = GetTaskPickedSkuLotInfo(taskId, firstRoute.SKU_ID, firstRoute.PICK_LOC),
                 };
             }
-            // This runs only when no location is given; the lines are used for stepping to the
+            // This runs only when no location or item is given; the lines are used for stepping to the
             // next or previous one.
             list.FillCompletedItem((GoSkipSetting<string>)skipSetting, () => new PickInfo
             {
