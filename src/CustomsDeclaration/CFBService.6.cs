@@ -186,7 +186,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 						{
 							a.SHIPPING_ORDER_ID,a.SO_UDF4,a.SO_UDF5,a.SO_UDF6,a.SO_UDF7,a.OBSTRUCTOR,a.REVIEW_USER_CODE,a.REVIEW_USER_NAME
 						}).ToList(),
-						ReviewPicks=x.Value.Where(a => !skuIds.Contains(a.SKU_ID) || !ownerIds.Contains(a.OWNER_ID)).Select(a => new{a.SHIPPING_ORDER_ID,a.SKU_ID, a.OWNER_ID, a.PRIORITY, a.LOC,a.ALLOC_TIME,a.B_FORWORD_TIME, a.PACK_QTY, a.PACK_ID, a.ORIGINAL_PACK_QTY, a.PICK_REF5, a.SKU_QTY,a.SN_SET,a.PICK_ID,a.PACK_UNIT }).ToList(),
+						ReviewPicks=x.Value.Where(a => skus.Any(s => s.SKU_ID == a.SKU_ID && s.OWNER_ID == a.OWNER_ID)).Select(a => new{a.SHIPPING_ORDER_ID,a.SKU_ID, a.OWNER_ID, a.PRIORITY, a.LOC,a.ALLOC_TIME,a.B_FORWORD_TIME, a.PACK_QTY, a.PACK_ID, a.ORIGINAL_PACK_QTY, a.PICK_REF5, a.SKU_QTY,a.SN_SET,a.PICK_ID,a.PACK_UNIT }).ToList(),
 					};
 				}).ToList().Skip((Search.PageInfo.CurrentPage-1)*Search.PageInfo.PageSize).Take(Search.PageInfo.PageSize);
 			return ret.ToList();
