@@ -68,7 +68,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                 //判断拣没拣完
                 var detailsData = db.v_wave_pick_task_detail_list
-                                  .Where(s => (s.TASK_ID == taskId || ("," + s.TASK_ID).Contains("," + taskId) || (s.TASK_ID + ",").Contains(taskId + ",")))
+                                  .Where(s => (s.TASK_ID == taskId || ("," + s.TASK_ID + ",").Contains("," + taskId + ",")))
                                   .ToList();
                 var errPickData = detailsData.Where(d => d.PICK_STATUS == Convert.ToInt32(OrderStatus.New)).ToList();
                 var errPickData2 = detailsData.Where(d => d.PICK_STATUS == Convert.ToInt32(OrderStatus.InProgress)).ToList();
@@ -152,6 +152,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             .Select(m => new PickInfo()
                             {
                                 PICK_LOC = m.Key,
+                                PICK_STATUS = m.Max(n => n.PICK_STATUS),
                                 PICK_LOC_SEQ = m.Min(n => n.PICK_LOC_SEQ ?? 0)
                             })
                             .OrderByDescending(m => m.PICK_LOC_SEQ)
@@ -437,7 +438,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             using (var db = DbObject.Db())
             {
                 var detailsData = db.v_wave_pick_task_detail_list
-                            .Where(s => (s.TASK_ID == taskId || ("," + s.TASK_ID).Contains("," + taskId) || (s.TASK_ID + ",").Contains(taskId + ",")))
+                            .Where(s => (s.TASK_ID == taskId || ("," + s.TASK_ID + ",").Contains("," + taskId + ",")))
                             .ToList();
 
 
@@ -774,8 +775,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     var taskId = pickData.TASK_ID;
                     var loc = pickData.pickLocation;
                     // A numeric PICK_LOC_SEQ is zero-padded to 8 digits so the string sort matches
-                    // numeric order. For example, 42 becomes "00000042". PICK_LOC_SEQ.Value throws
-                    // on a null sequence.
+                    // numeric order. For example, 42 becomes "00000042". A null sequence is treated
+                    // as 0.
                     IEnumerable<SkipResult.SkipNextLocInfo> next = db.v_wave_pick_task_detail_list
                                     .Where(m => m.TASK_ID == taskId)
                                     .ToList()
@@ -784,8 +785,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                     {
                                         PICK_LOC = m.PICK_LOC,
                                         PICK_LOC_TYPE = "10",
-                                        PK_LOGICAL_LOC = Regex.IsMatch(m.PICK_LOC_SEQ.Value.ToString(), @"^[+]?\d*$") ?
-                                            m.PICK_LOC_SEQ.Value.ToString("D8") : m.PICK_LOC_SEQ.Value.ToString(),
+                                        PK_LOGICAL_LOC = Regex.IsMatch(m.PICK_LOC_SEQ.GetValueOrDefault().ToString(), @"^[+]?\d*$") ?
+                                            m.PICK_LOC_SEQ.GetValueOrDefault().ToString("D8") : m.PICK_LOC_SEQ.GetValueOrDefault().ToString(),
                                         PICK_STATUS = m.PICK_STATUS
                                     })
                                     .ToList()
@@ -845,8 +846,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 }
                             };
                         }
-                        // if the PICK_LOC is same && if SKU is same
-                        var nextLoc = db.v_wave_pick_task_detail_list.Where(d => d.TASK_ID == taskId && d.PICK_LOC == loc && (d.STATUS == Convert.ToInt32(OrderStatus.New) || d.STATUS == Convert.ToInt32(OrderStatus.InProgress)))
+                        // if SKU is same
+                        var nextLoc = db.v_wave_pick_task_detail_list.Where(d => d.TASK_ID == taskId && (d.STATUS == Convert.ToInt32(OrderStatus.New) || d.STATUS == Convert.ToInt32(OrderStatus.InProgress)))
                             .ToList()
                             .OrderBy(m => m.PK_LOGICAL_LOC)
                             .Select(m => new SkipResult.SkipNextLocInfo
@@ -857,7 +858,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             .FirstOrDefault();
 
 
-                        var nextSku = db.v_wave_pick_task_detail_list.Where(d => d.TASK_ID == taskId && d.PICK_LOC == loc && d.SKU_ID == skuId && (d.STATUS == Convert.ToInt32(OrderStatus.New) || d.STATUS == Convert.ToInt32(OrderStatus.InProgress)))
+                        var nextSku = db.v_wave_pick_task_detail_list.Where(d => d.TASK_ID == taskId && d.SKU_ID == skuId && (d.STATUS == Convert.ToInt32(OrderStatus.New) || d.STATUS == Convert.ToInt32(OrderStatus.InProgress)))
                             .ToList()
                             .OrderBy(m => m.PK_LOGICAL_LOC)
                             .Select(m => new SkipResult.SkipSkuInfo
