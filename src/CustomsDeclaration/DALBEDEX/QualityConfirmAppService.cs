@@ -113,7 +113,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DALBEDEX
         {
             var qService = unity.Resolve<IYLYNQualityService>();
           
-            // On failure, pending changes are reset and the exception is only logged, not
+            // On failure, pending changes are reset and the exception is logged and
             // rethrown. The unhold already committed in UnHold stays.
             try
             {
@@ -135,6 +135,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DALBEDEX
             {
                 UnitOfWorkWrap.Reset();
                 LogEx.LogInfo("QualityAppService.Create:"+ex.JsonSerializer(false));
+                throw;
             }
         }
         protected void ResetVinv()

@@ -85,7 +85,7 @@ namespace FENLARIA.WMS7.Service.CustomsDeclaration.DALBEDEX
         {
             var qService = unity.Resolve<SCM.WMS7.Service.IService.CustomsDeclaration.IYLYNQualityService>();
           
-            // On failure, pending changes are reset and the exception is only logged, not
+            // On failure, pending changes are reset and the exception is logged and
             // rethrown. The unhold already committed in UnHold stays.
             try
             {
@@ -107,6 +107,7 @@ namespace FENLARIA.WMS7.Service.CustomsDeclaration.DALBEDEX
             {
                 UnitOfWorkWrap.Reset();
                 Quantum.FrameWorkCore.Log.LogEx.LogInfo("QualityAppService.Create:"+Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(ex, false));
+                throw;
             }
         }
 

@@ -122,7 +122,7 @@ namespace FENLARIA.WMS7.Service.CustomsDeclaration.SOLTETOR
 
         /// <summary>
         /// As the DALBEDEX confirm service: moves the matched stock to the other lot status and sets the
-        /// notice and its lines to "20", committed once; a failure is reset and logged.
+        /// notice and its lines to "20", committed once; a failure is reset, logged and rethrown.
         /// </summary>
         protected void Confirm()
         {
@@ -147,6 +147,7 @@ namespace FENLARIA.WMS7.Service.CustomsDeclaration.SOLTETOR
             {
                 UnitOfWorkWrap.Reset();
                 Quantum.FrameWorkCore.Log.LogEx.LogInfo("QualityConfirmAppService.Confirm:" + Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(ex, false));
+                throw;
             }
         }
 
