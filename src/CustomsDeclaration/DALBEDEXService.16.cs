@@ -169,11 +169,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                             //备货已经走过的量
                             var nowpickQty = pickAllDatas.Where(a => a.SHIPPING_ORDER_ID == tempStockupData.SHIPPING_ORDER_ID
-                                      && a.ORDER_LINE_ID == tempStockupData.ORDER_LINE_ID && a.STOCKUP_LINE_ID == tempStockupData.LINE_ID).ToList().Sum(s => s.ALLOCATED_QTY);
+                                      && a.ORDER_LINE_ID == tempStockupData.ORDER_LINE_ID && a.STOCKUP_LINE_ID == tempStockupData.LINE_ID).ToList().Sum(s => (decimal?)s.ALLOCATED_QTY)
+                                + newPickDtailData.Where(a => a.SHIPPING_ORDER_ID == tempStockupData.SHIPPING_ORDER_ID
+                                      && a.ORDER_LINE_ID == tempStockupData.ORDER_LINE_ID && a.STOCKUP_LINE_ID == tempStockupData.LINE_ID).Sum(s => (decimal?)s.ALLOCATED_QTY);
 
 
                             // Quantity still open on this stockup row. Without presets it is
-                            // STOCKUP_QTY minus what existing pick rows already allocated against
+                            // STOCKUP_QTY minus what existing and newly built pick rows already allocated against
                             // this stockup line; with presets it is STOCKUP_QTY minus PICKED_QTY.
                             // Example: stockup 10, existing allocations 4 gives 6.
                             decimal tempQty = CommonMethod.GetDecReduce(tempStockupData.STOCKUP_QTY, nowpickQty);
