@@ -97,12 +97,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     decimal qtyAllctn = inv.AVAILABLE_QTY ?? 0;
                     ///加载备货库位的数据
                     var stockupList = stockups.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == item.LINE_ID && w.LOC == inv.LOC && w.STOCKUP_QTY > w.PICKED_QTY).ToList();
-                    // When allocating by stock-up, the first inventory row with no open stock-up
-                    // at its location ends the whole line, not just that row, so later locations
-                    // are never tried.
+                    // When allocating by stock-up, an inventory row with no open stock-up at its
+                    // location is skipped, and later locations are still tried.
                     if (isAllocationByStockup && !stockupList.Any())
                     {
-                        break;
+                        continue;
                     }
 
                     foreach (var stockup in stockupList)
