@@ -48,8 +48,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public List<object> ScanLpn(string Lpn, string skuid, DateTime productDate, string lotAttr03, string loc)
         {
             var beginTime = DateTime.Now;
-            // The num total is not reset between orders, so UpdateOrderInfo receives the running
-            // total across all orders processed so far.
+            // The num total is reset for each order, so UpdateOrderInfo receives only that
+            // order's picked quantity.
             decimal num = 0;
             var rstList = new List<object>();
             var processor = _unity.Resolve<PickProcessor>();
@@ -84,6 +84,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             // Detail state is cleared for each order so the previous order's lines
                             // do not carry over.
                             processor.ResetDetailInfo();
+                            num = 0;
+                            SqlStr.Clear();
                             var order = lstOrders.Where(a => a.SHIPPING_ORDER_ID == all.Key.SHIPPING_ORDER_ID).FirstOrDefault();
                             var lineIds = lstPicked.Where(w => w.SHIPPING_ORDER_ID == all.Key.SHIPPING_ORDER_ID).Select(s => s.ORDER_LINE_ID).Distinct().ToList();
                             var detailList = lstOrderDetails.Where(q => q.SHIPPING_ORDER_ID == all.Key.SHIPPING_ORDER_ID && lineIds.Contains(q.LINE_ID));
