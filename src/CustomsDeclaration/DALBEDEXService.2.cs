@@ -132,16 +132,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // When the SKU says its price already includes tax, the tax is divided out of
                     // UNIT_PRICE and the input becomes TAX_INCLUDED_PRICE; otherwise tax is
                     // multiplied in. With a price of 113 and a TAX_RATE of 0.13, the first case
-                    // gives 100 net and the second gives 127.69 gross. This reads sku directly, so
-                    // it needs the SKU master row that the earlier branches allow to be missing.
-                    if (sku.IS_TAX_INCLUDED == "Y")
+                    // gives 100 net and the second gives 127.69 gross. Without a SKU master row
+                    // the tax rate is taken as 0.
+                    if (sku != null && sku.IS_TAX_INCLUDED == "Y")
                     {
                         tax_included_price = price.unit_price;
                         price.unit_price = price.unit_price / (taxIncludedRatio + sku.TAX_RATE);
                     }
                     else
                     {
-                        tax_included_price = price.unit_price *(taxIncludedRatio+ sku.TAX_RATE);
+                        tax_included_price = price.unit_price *(taxIncludedRatio+ (sku?.TAX_RATE ?? 0));
                     }
                     decimal? tax_included_amount = 0;
                     // SKUs starting with "2" are priced by total gross weight in tons. All other
