@@ -96,6 +96,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 var pickList = orderPickItem.Value;
                 var pickIds = pickList.Select(p => p.PICK_ID).ToList();
+                var resultStart = results.Count;
                 try
                 {
                     var orderID = orderPickItem.Key;
@@ -207,9 +208,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // Failures from either cancel phase are only checked after both commits, so
                     // the move below is skipped but the cancellations already committed stay in
                     // place.
-                    if (results.Any(n => n.IS_OK == "N"))
+                    if (results.Skip(resultStart).Any(n => n.IS_OK == "N"))
                     {
-                        throw new BusinessException(string.Format(C.R("OutboundInfoService_000172"), string.Join(",", results.Where(n => n.IS_OK == "N").Select(p => p.ERROR_MSG).ToList())));
+                        throw new BusinessException(string.Format(C.R("OutboundInfoService_000172"), string.Join(",", results.Skip(resultStart).Where(n => n.IS_OK == "N").Select(p => p.ERROR_MSG).ToList())));
                     }
 
 
