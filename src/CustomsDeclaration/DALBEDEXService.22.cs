@@ -177,7 +177,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     CREATED_DATE = info.CREATED_DATE,
                     UPDATED_BY = info.UPDATED_BY,
                     UPDATED_DATE = info.UPDATED_DATE,
-                    EXPECTED_QTY = l?.Sum(d => d.RECEIVED_QTY),
+                    EXPECTED_QTY = l?.Sum(d => d.EXPECTED_QTY),
                     RECEIVED_QTY = l?.FindAll(d => d.CREATED_BY == LoginUser.UserID)?.Sum(d => d.RECEIVED_QTY)
                 },
                 result = result
