@@ -123,6 +123,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     //判断剩余数量是否大于0
                     if (dQty <= 0) break;
                     ids.Add(rd.LINE_ID);
+                    var lineQty = dQty >= rd.EXPECTED_QTY ? rd.EXPECTED_QTY : dQty;//本行分配数量
                     if (dQty >= rd.EXPECTED_QTY)//剩余入库库数量大于等于剩余数量
                     {
                         dQty -= rd.EXPECTED_QTY.Value;
@@ -141,7 +142,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     model_edit.RECEIPT_ID = rd.RECEIPT_ID;
                     model_edit.LOC = loc;
                     model_edit.RECEIPT_LINE_ID = rd.LINE_ID;
-                    model_edit.RECEIVED_QTY = rework_Lot_Transfer.QTY;
+                    model_edit.RECEIVED_QTY = lineQty;
 
                     var _inboundInfoService = _unity.Resolve<InboundInfoService>();
                     var msg = _inboundInfoService.ManualReceiving(_unity, model_edit, null,

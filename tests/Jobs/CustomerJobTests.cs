@@ -177,6 +177,27 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K3_DALBEDEX_a_returned_pallet_split_over_two_lines_receives_on_each_line_only_its_share()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            PutawayRule(goods);
+            ReceivedIntoPutaway(goods);
+            var receipt = NewReceipt(goods, status: 35, expected: 2m, palletized: false);
+            AddReceiptLine(receipt, goods, 2, 3m);
+            Exec("UPDATE receipt_detail SET RECEIPT_STATUS_SC = 35, ORIGINAL_LINE_ID = LINE_ID, ORIGINAL_QTY = EXPECTED_QTY WHERE RECEIPT_ID = @receipt", new { receipt });
+            Exec("INSERT INTO receipt_detail_lot (RECEIPT_ID, LINE_ID) VALUES (@receipt, 1), (@receipt, 2)", new { receipt });
+            var pallet = new { LPN_ID = Key("LR"), OWNER_ID = goods.Owner, SKU_ID = goods.Sku, SKU_NAME = goods.Sku, QTY = 4m, LOT_ATTR01 = "F1", WH_ID = Warehouse };
+            var receiving = new { rework_Lot_Transfer = pallet, receiptID = receipt, loc = goods.Dock };
+
+            Assert.Equal("", (string)await Post("DALBEDEXService/ReturnReceiptReceving", receiving));
+
+            var lines = Rows("SELECT RECEIPT_LINE_ID, SUM(RECEIVED_QTY) AS QTY FROM receipt_detail_history WHERE RECEIPT_ID = @receipt GROUP BY RECEIPT_LINE_ID ORDER BY RECEIPT_LINE_ID", new { receipt });
+            Assert.Equal(new[] { (1m, 2m), (2m, 2m) }, lines.ConvertAll(l => (Convert.ToDecimal(l["RECEIPT_LINE_ID"]), (decimal)l["QTY"])));
+            Assert.Equal(4m, Convert.ToDecimal(Scalar("SELECT SUM(INV_QTY) FROM inv_lot_loc_lpn_case WHERE LPN_ID = @lpn", new { lpn = pallet.LPN_ID })));
+            Assert.Equal("该托盘已进行过收货，请不要重复收货", await Refusal("DALBEDEXService/ReturnReceiptReceving", receiving));
+        }
+
+        [Fact]
         public async Task K3_DALBEDEX_a_quality_notice_lists_the_received_lots_of_its_period_and_its_confirm_transfers_them_to_qc()
         {
             var goods = NewGoodsOfTwo(palletized: false);
