@@ -248,7 +248,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         var skuinfo1 = arr1.FirstOrDefault();
                         //取上层包装数量
                         var utilResult = listlpnpack.FindAll(d => d.PACK_ID == skuinfo1.PACK_ID).Max(p => p.PACK_QTY);
-                        var pnum = Math.Ceiling(arr1.Sum(d => d.AVAILABLE_QTY.Value + d.HOLD_QTY) / (utilResult == 0 ? 1 : utilResult.Value));
+                        var pnum = Math.Ceiling(arr1.Sum(d => d.AVAILABLE_QTY.Value + d.HOLD_QTY) / (utilResult == null || utilResult == 0 ? 1 : utilResult.Value));
 
                         p1 += pnum;
                     }
