@@ -136,9 +136,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // Allocation creates no device tasks for this flow.
             var taskOptions = new ShippingOrderOptions { IsCreateDeviceTask = false };
 
-            // Keep only stock whose item code is contained in the line's ITEM_CODE; this is a
-            // substring test, not equality.
-            dtos = dtos.FindAll(p => item.ITEM_CODE.Contains(p.ITEM_CODE));
+            // Keep only stock whose item code equals the line's ITEM_CODE.
+            dtos = dtos.FindAll(p => p.ITEM_CODE == item.ITEM_CODE);
 
             LogEx.LogInfo("出库订单结果回传:循环分配");
             try
