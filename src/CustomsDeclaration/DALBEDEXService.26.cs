@@ -40,10 +40,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         listStr.Add(retStr);
                         continue;
                     }
-                    // Convert.ToDecimal throws on a non-numeric line number, and the catch
-                    // rethrows, so one bad line ends the whole batch instead of adding an error
-                    // message.
-                    decimal erpLin = Convert.ToDecimal(item.ExternalLineId);
+                    // A non-numeric line number adds an error message and the line is skipped.
+                    if (!decimal.TryParse(item.ExternalLineId, out decimal erpLin))
+                    {
+                        retStr = $"ERP订单行号【{item.ExternalLineId}】格式不正确";
+                        listStr.Add(retStr);
+                        continue;
+                    }
                     // Several pick rows can share one shipping order, so orders are taken distinct
                     // below to update each just once per ERP line.
                     var pickData = _repo.GetByQuery<v_shipping_detail_list>(s => s.EXTERNAL_ORDER_ID == item.ErpId && s.EXTERNAL_LINE_ID == erpLin
@@ -154,12 +157,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     receipt.ForEach(d =>
                     {
-                        // The match uses Contains on the whole text, so a SKU that is a substring
-                        // of one already listed, e.g. "A1" inside "A12", is wrongly taken as
-                        // present and left out.
+                        // The match compares each listed SKU whole, so a SKU that is a substring
+                        // of one already listed, e.g. "A1" inside "A12", is still added.
                         var detail = receiptIDs.FindAll(rd => rd.RECEIPT_ID == d.RECEIPT_ID)?.Select(rd => rd.SKU_ID).Distinct().ToList();
                         //找出存在的SKU，准备替换掉
-                        detail.RemoveAll(s => d.R_UDF20 != null && d.R_UDF20.Contains(s));
+                        detail.RemoveAll(s => d.R_UDF20 != null && d.R_UDF20.Split(':', '|').Contains(s));
 
                         d.R_UDF19 = "全局冻结";
                         //订单存在冻结
@@ -170,7 +172,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         var detail = orderList.FindAll(rd => rd.SHIPPING_ORDER_ID == d.SHIPPING_ORDER_ID)?.Select(rd => rd.SKU_ID).Distinct().ToList();
                         //找出存在的SKU，准备替换掉
-                        detail.RemoveAll(s => d.SO_UDF26 != null && d.SO_UDF26.Contains(s));
+                        detail.RemoveAll(s => d.SO_UDF26 != null && d.SO_UDF26.Split(':', '|').Contains(s));
 
                         d.SO_UDF25 = "全局冻结";
                         //订单存在冻结
