@@ -121,7 +121,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             // Collects waybills of orders at this location that fail the customer and trailer
             // match. Any such order blocks a whole pick.
-            var customerIDList = shippignOrder.Where(d => ValidWaybillMathcCustomer(CustomerID, TrailerNumber, d)).Select(d => d.WAYBILL_NO).Distinct();
+            var customerIDList = shippignOrder.Where(d => !ValidWaybillMathcCustomer(CustomerID, TrailerNumber, d)).Select(d => d.WAYBILL_NO).Distinct();
             
             var stockUpQTY = stockupDetailList.FindAll(d => ValidWaybillMathcCustomer(CustomerID, TrailerNumber, d)).Sum(d => d.STOCKUP_QTY);
             // With this setting on, quantity already picked counts as taken from the location.
