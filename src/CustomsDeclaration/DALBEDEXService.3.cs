@@ -153,18 +153,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
                 // TAX_RATE is a fraction. If the stored rate includes tax, it is divided by (1 +
                 // rate) to get the net rate, e.g. 113 at 0.13 gives 100. Otherwise the gross rate
-                // is net times (1 + rate), e.g. 100 gives 113. sku must exist here even though the
-                // lookups above check it for null.
+                // is net times (1 + rate), e.g. 100 gives 113. A line with no sku is treated as
+                // not tax-included with a rate of zero.
                 decimal? includePrice = 0;
                 //取单价计算含税
-                if (sku.IS_TAX_INCLUDED == "Y")
+                if (sku?.IS_TAX_INCLUDED == "Y")
                 {
                     includePrice = model.unit_price;
                     model.unit_price = model.unit_price / (taxNums + sku.TAX_RATE);
                 }
                 else
                 {
-                    includePrice = model.unit_price * (taxNums + sku.TAX_RATE);
+                    includePrice = model.unit_price * (taxNums + (sku?.TAX_RATE ?? 0));
                 }
                 //数量对应发货量 已经含税金额
                 decimal? includeAmountPrice = 0;
