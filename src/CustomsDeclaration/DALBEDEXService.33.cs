@@ -523,7 +523,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             skuinfo.SKU_NAME,
                             skuItem.Key.LINE_ID,
                             RECEIPT_ID = receiptId,
-                            EXPECTED_QTY = details?.FindAll(p => p.SKU_ID == skuinfo.SKU_ID && p.RECEIPT_ID == skuItem.Key.RECEIPT_ID)?.Sum(p => p.EXPECTED_QTY),
+                            EXPECTED_QTY = details?.FindAll(p => p.SKU_ID == skuinfo.SKU_ID && p.LINE_ID == skuItem.Key.LINE_ID && p.RECEIPT_ID == skuItem.Key.RECEIPT_ID)?.Sum(p => p.EXPECTED_QTY),
                             BOX_QTY = boxCount,
                             PALLETIZED_QTY = group.summary.mtdetails.FindAll(p => p.SKU_ID == skuItem.Key.SKU_ID && p.RECEIPT_ID == skuItem.Key.RECEIPT_ID).Sum(p => p.PALLETIZED_QTY)
                         });
