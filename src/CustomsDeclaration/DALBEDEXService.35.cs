@@ -50,8 +50,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     if (item.ORDRE_TYPE_SYS == "ReceiptType")
                     {
                         var sd = _repo.GetByQuery<receipt_detail_udf>(a => a.RECEIPT_ID == item.WMS_ORDER_ID && a.LINE_ID == item.WMS_LINE_ID).FirstOrDefault();
-                        sd.RD_UDF12 = "N";
-                        _repo.Update(sd);
+                        if (sd != null)
+                        {
+                            sd.RD_UDF12 = "N";
+                            _repo.Update(sd);
+                        }
                     }
 
                     if (item.ORDRE_TYPE_SYS == "ShippingOrderType")
