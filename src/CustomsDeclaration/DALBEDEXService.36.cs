@@ -82,7 +82,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     if (!notCheck.Contains(shippingOrderDetail.ORDER_STATUS_SC) && !IsAutoHold(resDto.LOT_ATTR04))
                     {
                         var lotPros = typeof(LotAttributeEditDTO).GetPropertyInfosFromCache().Select(p => p.Name).ToList();
-                        var shippingLotValue = CommonMethod.GenerateUniqueKey<ReceiptDetailEditYN>(resDto, lotPros.ToArray());
+                        var shippingLotValue = CommonMethod.GenerateUniqueKey<v_shipping_detail_list>(shippingOrderDetail, lotPros.ToArray());
                         var receiptLotValue = CommonMethod.GenerateUniqueKey<ReceiptDetailEditYN>(resDto, lotPros.ToArray());
                         if (shippingLotValue == receiptLotValue)
                         {
@@ -99,7 +99,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private bool IsAutoHold(string lotAttr4)
         {
             // Lots whose LOT_ATTR04 contains "MDY" are held, so they never fill an order.
-            return lotAttr4.Contains("MDY");
+            return lotAttr4 != null && lotAttr4.Contains("MDY");
         }
 
         #endregion
@@ -136,10 +136,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // makes this division throw, and CheckLocColumnLayer rejects such locations.
             var colnumn = (int)Math.Floor(lpnNum / loc.LOC_LEVEL.GetValueOrDefault()); ;
             var layer = (int)(lpnNum % loc.LOC_LEVEL.GetValueOrDefault());
-            if (colnumn == 0 || layer == 0)
-            {
-                colnumn++;
-            }
+            colnumn++;
             layer++;
             if (colnumn > Convert.ToInt32(loc.COLUMN))
             { throw new BusinessException($"计算列[{colnumn}]超过货位[{loc.LOC}]的最大列[{loc.COLUMN}],请检查!".R()); }
