@@ -264,7 +264,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private owner GetCurrenOwner(string ownerID)
         {
 
-            // A miss queries the database and caches the result even when it is null, so a
+            // A miss queries the database and caches the result only when it is found, so a
             // repeated unknown ID is queried again each time.
             var result = _ownerList?.FirstOrDefault(d => d.OWNER_ID == ownerID);
             if (result == null)
@@ -274,7 +274,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     _ownerList = new List<owner>();
                 }
                 var data = _repo.Get<owner>(d => d.OWNER_ID == ownerID);
-                _ownerList.Add(data);
+                if (data != null)
+                {
+                    _ownerList.Add(data);
+                }
                 return data;
             }
             return result;
