@@ -45,6 +45,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // to 9999 so one query brings back enough rows to filter in memory. Paging is
                 // applied again afterwards with the saved values.
                 searchParameters.PageInfo.PageSize = 9999;
+                searchParameters.PageInfo.CurrentPage = 1;
                 var res = _repo.GetByPage<v_receipt_list>(searchParameters).ToList();
 
                 DateTime lastTime = DateTime.Now.AddDays(-3);
@@ -144,7 +145,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     // Each line's ordered quantity is multiplied by the QTY of the SKU's level-4
                     // pack detail. For example, 3 ordered times 12 per pack adds 36 to the count.
-                    detailCount = detailCount + (int)(h.QTY_ORDERED * packDetails.Where(a => a.SKU_ID == h.SKU_ID).FirstOrDefault().QTY);
+                    detailCount = detailCount + (int)(h.QTY_ORDERED * (packDetails.Where(a => a.SKU_ID == h.SKU_ID).FirstOrDefault()?.QTY ?? 0));
                 });
                 // The print flag and owner code are read from the first row of the receipt. The
                 // owner code picks this receipt's entry from the warehouse config.
