@@ -174,7 +174,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             catch (Exception ex) 
             {
                 LogEx.LogInfo(C.R("货位利用率出错"+ ex.Message + ex.InnerException));
-                return middles;
+                return new List<inv_loc_middle>();
             }
         }
 
