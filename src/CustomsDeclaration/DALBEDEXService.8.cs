@@ -231,7 +231,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 LogEx.LogInfo(C.R("工单托盘判断满足订单则分配给订单"));
                 var shippingOrder = _repo.Get<v_shipping_list>(p => p.SHIPPING_ORDER_ID == receiptOrder.R_UDF10);
-                var shippingDetail = _repo.Get<v_shipping_detail_list>(p => p.SHIPPING_ORDER_ID == shippingOrder.SHIPPING_ORDER_ID
+                var shippingDetail = shippingOrder == null ? null : _repo.Get<v_shipping_detail_list>(p => p.SHIPPING_ORDER_ID == shippingOrder.SHIPPING_ORDER_ID
                 && p.OWNER_ID == vReceiptDetailModel.OWNER_ID && p.SKU_ID == vReceiptDetailModel.SKU_ID);
                 LogEx.LogInfo(C.R("工单托盘收货查询查询满足分配的发货单"));
                 if (IsFillOrder(receiptOrder, vReceiptDetailModel, shippingOrder, shippingDetail))
@@ -239,7 +239,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     result_.IS_FILL_ORDER = true;
                     result_.FILL_ORDER_TIPS = C.R($"该托盘[{result_.LPN_ID}]已用于客户[{shippingOrder.CUSTOMER_NAME}]车号[{shippingOrder.TRAILER_NUMBER}]的发货，请按照实际情况进行托盘收货上架!");
                 }
-                else
+                else if (shippingOrder != null)
                 {
                     // Remaining quantity still open on the shipping order. Example: ordered 100,
                     // allocated 30, picked 20, shipped 10 gives 40; a pallet received with 50 then
