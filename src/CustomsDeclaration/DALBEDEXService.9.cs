@@ -76,6 +76,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                     // R_UDF10 is used here as the outbound order's SHIPPING_ORDER_ID.
                     var shippingOrder = _repo.Get<v_shipping_list>(p=>p.SHIPPING_ORDER_ID == receiptOrder.R_UDF10, false);
+                    CheckShippingOrderExists(shippingOrder, receiptOrder.R_UDF10);
 
                     List<int> status = new List<int>()
                     {
@@ -90,6 +91,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         //只有出库单未关闭的状态查询才有意义,否则Res仍为null
                         var shippingOrderDetail = _repo.Get<v_shipping_detail_list>(p=>p.SHIPPING_ORDER_ID == receiptOrder.R_UDF10,
                             false);
+                        CheckShippingOrderDetailExists(shippingOrderDetail, receiptOrder.R_UDF10);
                         if (!status.Contains(shippingOrderDetail.ORDER_STATUS_SC))
                         {
                             //未关闭的场合
@@ -102,7 +104,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                             .Select(p => p.Name).ToList().ToArray());
                                 
                                 var shippingCompareStr =
-                                    CommonMethod.GenerateUniqueKey(resDto,
+                                    CommonMethod.GenerateUniqueKey(shippingOrderDetail,
                                         ReflectionTool.GetPropertyInfosFromCache(typeof(LotAttributeEditDTO))
                                             .Select(p => p.Name).ToList().ToArray());
 
@@ -130,7 +132,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             // The match is a case-sensitive substring test, so any LOT_ATTR04 containing "MDY"
             // anywhere counts.
-            return lotAttr4.Contains("MDY");
+            return lotAttr4 != null && lotAttr4.Contains("MDY");
         }
 
         /// <summary>
