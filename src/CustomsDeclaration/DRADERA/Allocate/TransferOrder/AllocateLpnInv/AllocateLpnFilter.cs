@@ -54,9 +54,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dradera.Allocate.TransferOrder.All
 
         public void SetProductLpnAllocated(vinventory inv)
         {
-            // Runs only once: after any key exists, the allowed set stays as the first pallet
+            // Runs only once: after any group key exists, the allowed set stays as the first pallet
             // decided.
-            if(skuProductLpnAllocated.Count > 0)
+            if(skuProductLpnAllocated.Keys.Any(k => k != "NULL"))
             {
                 return;
             }
