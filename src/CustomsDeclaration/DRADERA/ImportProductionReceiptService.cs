@@ -56,12 +56,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DRADERA
 
         protected override void RemoveOpenOrder()
         {
-            if (this._orderInfo.IsEmpty())
+            if (this._orderInfo.IsEmpty() || this._processDataDic.IsEmpty())
             {
                 return;
             }
+            var externalIds = this._processDataDic.Values.SelectMany(x => x).Select(x => x.EXTERNAL_RECEIPT_ID).Distinct().ToList();
             // Distinct IDs so a receipt matched by several rows is deleted once.
-            var orderIds = this._orderInfo.Select(x => x.RECEIPT_ID).Distinct().ToList();
+            var orderIds = this._orderInfo.Where(x => externalIds.Contains(x.EXTERNAL_RECEIPT_ID)).Select(x => x.RECEIPT_ID).Distinct().ToList();
             var resss = this._receiptAppService.BatchDeleteReceipt(orderIds, new BatchDeleteReceiptOptions());
             // Each failed delete is reported under its external receipt ID, looked up from the
             // cached order list by the returned data ID.
