@@ -59,8 +59,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DRADERA.Outbound.WavePick
 
         private decimal GetLossValue()
         {
-            // Uses OWNER_ID here, while the UDFs were cached under SKU_OWNER_ID.
-            var ownerId = this._picks.FirstOrDefault().OWNER_ID;
+            // Uses SKU_OWNER_ID, the owner the UDFs were cached under.
+            var ownerId = this._picks.FirstOrDefault().SKU_OWNER_ID;
             var skuId = this._picks.FirstOrDefault().SKU_ID;
             var skuLoss = this._cacheOwnerInfo.GetSkuUdf(ownerId, skuId);
             return CommonMethod.ConvertString2Decimal(skuLoss?.SKU_UDF1);
