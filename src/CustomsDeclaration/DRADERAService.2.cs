@@ -122,8 +122,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 // If R_UDF1 is missing or does not parse and stock of this SKU exists, the produce
                 // date comes from the earliest-received stock row. Otherwise it stays as parsed,
-                // or as the current time when R_UDF1 is blank and there is no stock.
-                if ((string.IsNullOrWhiteSpace(udf?.R_UDF1) || !DateTime.TryParse(udf.R_UDF1, out produceDate)) && invs.Any())
+                // or as the current time when R_UDF1 is missing or unparseable and there is no stock.
+                if ((string.IsNullOrWhiteSpace(udf?.R_UDF1) || !DateTime.TryParse(udf.R_UDF1, out var parsedProduceDate)) && invs.Any())
                 {
                     if (!string.IsNullOrWhiteSpace(extLot))
                     {
@@ -134,6 +134,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     var firstInv = invs.OrderBy(o => o.RECEIPT_DATE).FirstOrDefault();
                     if (firstInv?.PRODUCE_DATE != null)
                         produceDate = firstInv.PRODUCE_DATE.Value;
+                }
+                else if (!string.IsNullOrWhiteSpace(udf?.R_UDF1) && DateTime.TryParse(udf.R_UDF1, out var parsedUdfDate))
+                {
+                    produceDate = parsedUdfDate;
                 }
             }
             else
@@ -591,7 +595,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 skuSvc.Init(dto.PACK_ID);
                 // SHIPPED_QTY is converted to cases and rounded up. Example: 25 shipped with
                 // PACK_QTY 12 gives 3.
-                dto.SHIPPED_QTY = Math.Ceiling(dto.SHIPPED_QTY / skuSvc.CasePack?.PACK_QTY ?? 1);
+                dto.SHIPPED_QTY = Math.Ceiling(Convert.ToDecimal(dto.SHIPPED_QTY / (skuSvc.CasePack?.PACK_QTY ?? 1)));
             }
             return new ShippingToTmsDTO()
             {
