@@ -55,6 +55,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             if (isProduceReceipt && (string.IsNullOrWhiteSpace(receiptUdf?.R_UDF1) || !DateTime.TryParse(receiptUdf.R_UDF1, out produceDate)))
             {
+                produceDate = DateTime.Now;
                 if (invs.Any())
                 {
                     if (!string.IsNullOrWhiteSpace(extLot))
