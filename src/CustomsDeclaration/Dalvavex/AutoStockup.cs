@@ -92,6 +92,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex
 
         Dictionary<string, List<shipping_stockup_detail>> processData;
 
+        // 备货明细对应的库存及需求键
+        Dictionary<shipping_stockup_detail, (vinventory inv, string key)> stockupInvs = new Dictionary<shipping_stockup_detail, (vinventory inv, string key)>();
+
         string stockupRuleId;
 
         stockup_rule stockupRule;
@@ -265,10 +268,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex
 
                     if (toTdemandQty == 0)
                     {
-                        break;
+                        continue;
                     }
 
-                    var tempInvItems = tempInvs.Where(n => n.SKU_ID == detail.SKU_ID && n.AVAILABLE_QTY > 0);
+                    var tempInvItems = tempInvs.Where(n => n.SKU_ID == detail.SKU_ID && n.OWNER_ID == detail.OWNER_ID && n.AVAILABLE_QTY > 0);
                     foreach (var inv in tempInvItems)
                     {
                         var stockup = new shipping_stockup_detail()
@@ -305,6 +308,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex
                         stockup.Extend(inv, string.Empty, false, null, stockupTrackFields);
                         stockup.AutoFillModelData(unity);
                         processData[orderId].Add(stockup);
+                        stockupInvs[stockup] = (inv, detail.OWNER_ID + "|" + detail.SKU_ID);
 
                         stockupedMap[detail.OWNER_ID + "|" + detail.SKU_ID] -= stockup.STOCKUP_QTY.GetValueOrDefault();
 
@@ -323,11 +327,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex
 
                     if (toTdemandQty > 0)
                     {
-                        // The stock already taken for the removed lines stays deducted from
+                        // The stock already taken for the removed lines is given back to
                         // AVAILABLE_QTY and stockupedMap.
+                        foreach (var taken in processData[orderId])
+                        {
+                            if (stockupInvs.TryGetValue(taken, out var source))
+                            {
+                                stockupedMap[source.key] += taken.STOCKUP_QTY.GetValueOrDefault();
+                                source.inv.AVAILABLE_QTY += taken.STOCKUP_QTY;
+                            }
+                        }
                         processResult.Add(new SyncResult() { DATA_ID = orderId, IS_OK = "N", ERROR_MSG = "库存不足" });
                         processData.Remove(orderId);
-                        continue;
+                        break;
                     }
                 }
             }
@@ -361,15 +373,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex
                         processData.Add(orderId, new List<shipping_stockup_detail>());
                     }
 
-                    // Zero remaining on a line ends the work on this order.
+                    // Zero remaining on a line moves on to the order's next line.
                     var toTdemandQty = GetCanStockupQty(detail);
 
                     if (toTdemandQty == 0)
                     {
-                        break;
+                        continue;
                     }
 
-                    var tempInvItems = tempInvs.Where(n => n.SKU_ID == detail.SKU_ID && n.AVAILABLE_QTY > 0);
+                    var tempInvItems = tempInvs.Where(n => n.SKU_ID == detail.SKU_ID && n.OWNER_ID == detail.OWNER_ID && n.AVAILABLE_QTY > 0);
                     foreach (var inv in tempInvItems)
                     {
                         var stockup = new shipping_stockup_detail()
@@ -406,6 +418,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex
                         stockup.Extend(inv, string.Empty, false, null, stockupTrackFields);
                         stockup.AutoFillModelData(unity);
                         processData[orderId].Add(stockup);
+                        stockupInvs[stockup] = (inv, detail.OWNER_ID + "|" + detail.SKU_ID);
 
                         // The remaining demand is reduced here, so a later CheckInvs measures only
                         // what is still unallocated.
@@ -516,7 +529,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex
 
             if (temps != null && temps.Any())
             {
-                lineId = detail.LINE_ID * 10000 + 1 + temps.Max(n => n.LINE_ID);
+                lineId = temps.Max(n => n.LINE_ID) + 1;
             }
             return lineId;
         }
