@@ -67,6 +67,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex.InvMove
             foreach (var item in data)
             {
                 var detail = details.FirstOrDefault(x=>x.LINE_ID==item.LINE_ID);
+                if (detail == null)
+                {
+                    continue;
+                }
                 //超量用作出库操作人和出库时间
                 detail.MOVED_UDF3 = user.UserID;
                 detail.MOVED_UDF4 = now;
