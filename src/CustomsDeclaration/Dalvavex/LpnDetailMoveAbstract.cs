@@ -219,7 +219,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex
             var packQty = packDetail?.PALLET_TI;//层数
 
             //合盘目需标托盘的层级数量数量
-            var lpnCountDic = lpnDetail.GroupBy(n => n.LPN_DUDF2).ToDictionary(n => n.Key, n => (int)(packQty ?? 0));
+            var lpnCountDic = lpnDetail.Where(n => !string.IsNullOrEmpty(n.LPN_DUDF2)).GroupBy(n => n.LPN_DUDF2).ToDictionary(n => n.Key, n => (int)(packQty ?? 0));
             //各层级可以放置的箱数量
 
             List<LpnDetailLayer> list = new List<LpnDetailLayer>();
