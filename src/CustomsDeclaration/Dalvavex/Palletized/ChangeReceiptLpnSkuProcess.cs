@@ -269,8 +269,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex.Palletized
                 dto.RECEIPT_ID = _toReceiptId;
 
             }
-            // The mapped list above is not what this method returns.
-            return new List<ReceiptDetailHistoryEditDTO>();
+            // The mapped list above is what this method returns.
+            return newDtos;
         }
 
 
