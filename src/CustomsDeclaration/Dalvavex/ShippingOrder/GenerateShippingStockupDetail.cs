@@ -307,9 +307,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex.ShippingOrder
                 // 10, picked 4, pickQty 9 gives 6 and leaves 3 for the next line.
                 surplus = Math.Min((item.STOCKUP_QTY ?? 0) - (item.PICKED_QTY ?? 0), pickQty);
                 returnVal.Add(item, surplus);
-                // A null PICKED_QTY stays null after this addition, though the returned amount
-                // still holds the full share.
-                item.PICKED_QTY += surplus;
+                // A null PICKED_QTY counts as zero for this addition, matching the returned
+                // amount.
+                item.PICKED_QTY = (item.PICKED_QTY ?? 0) + surplus;
                 udfDatas.Add(new Tuple<shipping_stockup_detail, UDFSettingDTO>(item, new UDFSettingDTO()
                 {
                     UDF1 = this.scanData.PICK_UDF?.PICK_UDF1,
