@@ -727,9 +727,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     if (lastCanReceivedHistoryQty == 0)
                         break;
                 }
-                // Stops early once a history has been used up. Remaining histories are then not
-                // considered, even though later lines may still need quantity.
-                if (lastCanReceivedHistoryQty == 0)
+                // Stops early once every line has been filled. A used-up history moves on to the
+                // next one, so later lines still get quantity.
+                if (details.All(d => CommonMethod.GetDecReduce(d.ORDER_QTY, d.ALLOCATED_QTY, d.PICKED_QTY, d.SHIPPED_QTY, pickDetails.Where(n => n.ORDER_LINE_ID == d.LINE_ID)?.Sum(n => n.ALLOCATED_QTY)) <= 0))
                     break;
             }
             return pickDetails;

@@ -753,6 +753,46 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K16_Dorletix_lpn_receiving_receives_a_valid_order_after_an_order_with_an_unknown_lpn()
+        {
+            ReceivingRules();
+            var goods = NewGoods();
+            var (bad, good) = (NewReceipt(goods, 10, expected: 2, palletized: false), NewReceipt(goods, 35, expected: 3, received: 1, palletized: false));
+            foreach (var receipt in new[] { bad, good })
+            {
+                WithoutArrival(receipt);
+                Exec("UPDATE receipt SET EXTERNAL_RECEIPT_ID = @ext WHERE RECEIPT_ID = @receipt; UPDATE receipt_detail SET EXTERNAL_RECEIPT_ID = @ext, LPN_ID = @lpn WHERE RECEIPT_ID = @receipt", new { receipt, ext = "E" + receipt, lpn = "P" + receipt });
+            }
+
+            var result = (JArray)await Post("DorletixService/ReceivingForLpn", new { ReceivingImports = new[] { new { EXTERNAL_ID = "E" + bad, LPN_ID = "X" + bad }, new { EXTERNAL_ID = "E" + good, LPN_ID = "P" + good } } });
+
+            Assert.Equal(new[] { "X" + bad }, result.Select(r => (string)r["DATA_LINE_ID"]).ToArray());
+            Assert.Equal(0m, (decimal)Scalar("SELECT RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @bad", new { bad }));
+            Assert.Equal(2m, (decimal)Scalar("SELECT RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @good", new { good }));
+        }
+
+        [Fact]
+        public async Task K15_Dalvavex_a_cross_warehouse_delivery_of_two_lines_of_one_sku_ships_both_lines()
+        {
+            var data = await OutboundData.Create(host);
+            var order = "SO" + data.Run;
+            Assert.Equal(order, (string)await data.Post("ShippingOrderService/CreateOrder", new
+            {
+                SHIPPING_ORDER_ID = order, OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType,
+                ShippingOrderDetailList = new[] { new { SKU_ID = data.Sku, ORDER_QTY = 3m, INV_ATTR_01 = "A" }, new { SKU_ID = data.Sku, ORDER_QTY = 2m, INV_ATTR_01 = "B" } }
+            }));
+            var dock = CrossWarehouseReceiving(data);
+            InboundData.NumberRule("SHIPPING_PICK_DETAIL", "PK");
+
+            await Post("DalvavexService/CrossWarehouseDelivery", new { id = order });
+
+            Assert.Equal(new[] { (3m, 60), (2m, 60) }, Rows("SELECT SHIPPED_QTY, ORDER_STATUS_SC FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY LINE_ID", new { order })
+                .ConvertAll(l => ((decimal)l["SHIPPED_QTY"], Convert.ToInt32(l["ORDER_STATUS_SC"]))));
+            Assert.Equal(new[] { (dock, 3m), (dock, 2m) }, Rows("SELECT LOC, SHIPPED_QTY FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY ORDER_LINE_ID", new { order }).ConvertAll(p => ((string)p["LOC"], (decimal)p["SHIPPED_QTY"])));
+            Assert.Equal(60, Convert.ToInt32(Scalar("SELECT ORDER_STATUS_SC FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order })));
+        }
+
+        [Fact]
         public async Task K16_Dorletix_a_location_that_takes_no_mixed_lots_refuses_stock_of_two_lots_and_takes_one()
         {
             var goods = NewGoods();
