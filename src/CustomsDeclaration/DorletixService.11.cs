@@ -94,6 +94,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                 //处理库存数据
                 var stockups = orderEditDto.BatchDetails.Where(x => x.SHIPPING_ORDER_ID == id).ToList();
+                var allocRemaining = orderEditDto.IsAllocate == true ? orderEditDto.Qty : 0m;
                 foreach (var su in stockups)
                 {
                     var suEditDto = WmsAutoMapper.Mapper.Map<V_ShippingStockup, ShippingWaveStockupDTO>(su);
@@ -112,7 +113,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                     // With IsAllocate the requested Qty is spread across rows; otherwise each row
                     // allocates exactly its own open quantity.
-                    var nqty = orderEditDto.IsAllocate == true ? orderEditDto.Qty : notStockup;
+                    var nqty = orderEditDto.IsAllocate == true ? allocRemaining : notStockup;
 
                     var p = WmsAutoMapper.Mapper.Map<ShippingOrderDetailDTO, ShippingPickDetailQueryDTO>(detail);
                     p = SCM.WMS7.DTO.AutoMapper.Extend(p, orderEditDto, null, false, null,
@@ -137,6 +138,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         p.ALLOCATED_QTY = nqty;
                         nqty = 0m;
                     }
+                    if (orderEditDto.IsAllocate == true)
+                        allocRemaining = nqty;
 
                     p.EDI_SYNC_FLG = "N";
                     // Value throws if ORDER_LINE_ID is null, so every stock-up row must carry an
@@ -150,9 +153,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     p.STOCKUP_LINE_ID = su.LINE_ID;
                     shippingAllPicks.Add(p);
                     stockupAllDtoDatas.Add(suEditDto);
-                    // Stops once the requested quantity is used up, so later stock-up rows get no
-                    // pick.
-                    if (nqty <= 0)
+                    // With IsAllocate, stops once the requested quantity is used up, so later
+                    // stock-up rows get no pick.
+                    if (orderEditDto.IsAllocate == true && nqty <= 0)
                         break;
                 }
 
