@@ -67,7 +67,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var ints = lpn_ids.Select(c => Convert.ToDecimal(c)).ToList();
             // Only stock-up rows whose LINE_ID is among the filtered line ids are kept.
             stockups = stockups.Where(a => ints.Contains(a.LINE_ID)).ToList();
-            // Only picks that have actually picked something are counted, and Loc_count lists each
+            // Only picks that have actually picked something are kept, and Pick_lpns lists each
             // of their LPN ids once.
             var picks = _repo.GetByQuery<shipping_pick_detail>(a => a.SHIPPING_ORDER_ID == id
             && a.PICKED_QTY > 0, true, false);
@@ -82,9 +82,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 orderDto.TOTAL_ORDER_QTY,
                 orderDto.TOTAL_PICKED_QTY,
                 orderDto.REQUEST_SHIP_DATE,
-                Loc_count= picks.Select(a=>a.LPN_ID).Distinct().ToList(),
+                Loc_count= stockups.Select(a=>a.LOC).Distinct().Count(),
                 orderDto.LOC_CONVERGE,
-                Pick_lpns = stockups.Select(a => a.LOC).Distinct().ToList(),
+                Pick_lpns = picks.Select(a => a.LPN_ID).Distinct().ToList(),
                 Stockup_lpns = stockups.Select(a => new
                 {
                     a.LINE_ID,
