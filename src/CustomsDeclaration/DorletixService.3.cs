@@ -54,8 +54,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // pallet.
                 var num = inv.Where(x => x.LOC == item.LOC).Count();
                 // A MAX_LPN_QTY of 0 means no limit. Otherwise the location must not already be
-                // over capacity. A null MAX_LPN_QTY throws when .Value is read.
-                if (item.MAX_LPN_QTY.Value == 0 || item.MAX_LPN_QTY >= num)
+                // over capacity. A null MAX_LPN_QTY is treated like 0.
+                if ((item.MAX_LPN_QTY ?? 0) == 0 || item.MAX_LPN_QTY >= num)
                 {
                     list.Add(new SuggestLocQueryDTO()
                     {
@@ -195,6 +195,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                 #endregion
 
+                var invQtySnapshot = inventories.Select(n => n.AVAILABLE_QTY).ToList();
                 try
                 {
                     var allSkuFailed = false;
@@ -253,6 +254,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
 
                         //过滤出根据外部订单号查询到的库存并调整分配库存数量
+                        var remainingQty = detail.ORDER_QTY;
                         foreach (var inv in matchedInventories)
                         {
                             // Stock used up by earlier lines or orders is skipped.
@@ -270,15 +272,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             //计算分配数量：
                             //如果订单数大于等于库存数, 则分配全部库存
                             //否则分配订单数并减少库存
-                            if (detail.ORDER_QTY >= inv.AVAILABLE_QTY)
+                            if (remainingQty >= inv.AVAILABLE_QTY)
                             {
                                 pickDetailDto.ALLOCATED_QTY += (inv.AVAILABLE_QTY!.Value);
+                                remainingQty -= inv.AVAILABLE_QTY;
                                 inv.AVAILABLE_QTY = 0;
                             }
                             else
                             {
-                                pickDetailDto.ALLOCATED_QTY += (detail.ORDER_QTY!.Value);
-                                inv.AVAILABLE_QTY -= (detail.ORDER_QTY);
+                                pickDetailDto.ALLOCATED_QTY += (remainingQty!.Value);
+                                inv.AVAILABLE_QTY -= (remainingQty);
+                                remainingQty = 0;
                             }
 
                             pickDetailDto.EDI_SYNC_FLG = Common.DTFlag.N.ToString();
@@ -286,9 +290,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                             pickDetailQueryDtos.Add(pickDetailDto);
 
-                            // The loop stops only when this single pick line equals the line's
-                            // order quantity. ORDER_QTY itself is never reduced.
-                            if (detail.ORDER_QTY - pickDetailDto.ALLOCATED_QTY == 0) break;
+                            // The loop stops once the line's order quantity is fully allocated.
+                            // ORDER_QTY itself is never reduced.
+                            if (remainingQty == 0) break;
                         }
                     }
 
@@ -309,6 +313,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
                 catch (Exception ex)
                 {
+                    for (var i = 0; i < inventories.Count; i++)
+                    {
+                        inventories[i].AVAILABLE_QTY = invQtySnapshot[i];
+                    }
                     // Any error, not just business errors, marks every row of this order as failed
                     // with the message. Processing then continues with the next order.
                     foreach (var ordLine in dataRows)
