@@ -363,10 +363,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         public List<string> GetSkipNumberList(int backqty, string lot) {
 
-            // Takes the 4-digit sequence at characters 6–9 of each unused barcode in the batch.
+            // Takes the 4-digit sequence at characters 6–9 of each unused barcode in the batch
+            // with at least 14 characters.
             // The values are de-duplicated and sorted, then every gap is reported. Example: 0003,
             // 0004, 0007 returns 0005 and 0006.
-            List<int> number1 = _repo.GetByQuery<tt_dorletix_pack_barcode>(x => x.EDI_SYNC_FLG == "N" && x.B_UDF2 == lot, true).OrderBy(o => o.B_UDF3).Take(backqty).ToList()
+            List<int> number1 = _repo.GetByQuery<tt_dorletix_pack_barcode>(x => x.EDI_SYNC_FLG == "N" && x.BARCODE_ID.Length >= 14 && x.B_UDF2 == lot, true).OrderBy(o => o.B_UDF3).Take(backqty).ToList()
                 .Select(x => Convert.ToInt32(x.BARCODE_ID.Substring(6, 4))).ToList();
 
             number1 = number1.Distinct().OrderBy(x=>x).ToList();
