@@ -274,17 +274,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var groupDic = importList.GroupBy(c => c.ProcessOrder).ToDictionary(m => m.Key, n => n.ToList());
             foreach (var item in groupDic)
             {
-                // A limit of zero or less means one order per group. The parameter is overwritten
-                // with the first group's size, and later groups are then split by that size.
-                if (limitCount <= 0)
+                // A limit of zero or less means one order per group, sized by that group.
+                var groupLimit = limitCount;
+                if (groupLimit <= 0)
                 {
-                    limitCount = item.Value.Count;
+                    groupLimit = item.Value.Count;
                 }
-                BatchProcess<InvOtransferDetailImportDTO> batchProcess = new BatchProcess<InvOtransferDetailImportDTO>(item.Value, limitCount);
+                BatchProcess<InvOtransferDetailImportDTO> batchProcess = new BatchProcess<InvOtransferDetailImportDTO>(item.Value, groupLimit);
                 while (!batchProcess.IsProcessEnd)
                 {
                     var currentList = batchProcess.GetProcessData();
-                    var invOtransfer = GenerateInvOtransfer(currentList, limitCount);
+                    var invOtransfer = GenerateInvOtransfer(currentList, groupLimit);
                     invOtransfers.Add(invOtransfer);
                 }
             }
@@ -505,7 +505,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 string[] timeArray = d.ProductionDate.Split('.');
                 // The date is checked with the same rebuild used when generating, so rows that
                 // reach generation always parse.
-                var isParse = DateTime.TryParse(timeArray[2] + "-" + timeArray[1] + "-" + timeArray[0] + " " + d.DorletixTime, out produceDate);
+                var isParse = timeArray.Length >= 3 && DateTime.TryParse(timeArray[2] + "-" + timeArray[1] + "-" + timeArray[0] + " " + d.DorletixTime, out produceDate);
                 if (!isParse)
                 {
                     resSyncList.Add(new SyncResult { DATA_ID = lotAttr17, ERROR_MSG = "生产日期格式错误" });
