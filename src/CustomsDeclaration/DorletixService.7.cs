@@ -142,7 +142,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public void CheckIsPick(CacheShippingOrderRelatedData shippingReatedData, VInventoryQueryDTO inv)
         {
             // Open quantity per line is order minus shipped, picked and allocated. Only lines with
-            // a positive open quantity take part in the checks below.
+            // a positive open quantity take part in the SKU quantity checks below.
             var totalDetails = shippingReatedData.GetDetails().Where(a => (a.ORDER_QTY - a.SHIPPED_QTY - a.PICKED_QTY - a.ALLOCATED_QTY) > 0);
             decimal? ToatlSaleQty = totalDetails.Where(a => a.SKU_ID == inv.SKU_ID).Sum(a => (a.ORDER_QTY - a.SHIPPED_QTY - a.PICKED_QTY - a.ALLOCATED_QTY));
             var lpnIds = shippingReatedData.GetPicks().Select(a => a.LPN_ID).Distinct().ToList();
@@ -157,7 +157,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // LOT_ATTR12 is parsed as a decimal weight per pallet. Pallets with an empty value
             // were already filtered out by the query.
             var totalInvQty = invInfos.Sum(a => decimal.Parse(a.LOT_ATTR12));
-            var orderedQty = totalDetails.Sum(a => a.ORDER_QTY);
+            var orderedQty = shippingReatedData.GetDetails().Sum(a => a.ORDER_QTY);
             // This is the weight already picked, without the scanned pallet. It is used only for
             // the message. Example: ordered 1000, total including the scanned pallet 1050, scanned
             // pallet 80, so the message shows 1000 - 970 = 30.
@@ -281,42 +281,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             CheckPackageCode(PackageCode);
             List<int> status = new List<int>() { OrderStatus.New, OrderStatus.PartAllocated, OrderStatus.Allocated, OrderStatus.PartPicked };
             var lpnNo = PackageCode;
-            // Only the first matching detail for this pallet on the order is used.
-            var detail = _repo.GetByQuery<shipping_order_detail>(x => x.SHIPPING_ORDER_ID == OrderId && status.Contains(x.ORDER_STATUS_SC) && x.LPN_ID == lpnNo, true, false).FirstOrDefault();
-            if (detail == null)
-            {
-                throw new BusinessException(C.R("该条码未匹配到拣货任务，请重试!"));
-            }
-            CacheOwnerInfo cacheOwnerInfo = _unity.Resolve<CacheOwnerInfo>();
-            var allocateProcessor = _unity.Resolve<AllocationProcessor>();
-            var pickProcessor = _unity.Resolve<PickProcessor>();
-            var postProcessor = _unity.Resolve<OutboundInfoService>();
-            List<ShippingPickDetailQueryDTO> shippingPickeDetails = new List<ShippingPickDetailQueryDTO>();
-            // Remaining quantity for the line. Example: 100 ordered - 20 allocated - 30 picked - 0
-            // shipped = 50.
-            var orderQty = detail.ORDER_QTY - detail.ALLOCATED_QTY - detail.PICKED_QTY - detail.SHIPPED_QTY;
-            if (orderQty == 0)
-            {
-                throw new BusinessException(C.R("该条码已拣货完成"));
-            }
-            var invAllocateService = _unity.Resolve<InvAllocateService>();
-            invAllocateService.SetSku(cacheOwnerInfo.GetSku(detail.OWNER_ID, detail.SKU_ID));
-            var invs = invAllocateService.GetInvs(new InvKey { LPN_ID = detail.LPN_ID });
-            var allQty = invs.Sum(n => n.AVAILABLE_QTY);
-            // The whole pallet is picked at once, so its total available quantity must not exceed
-            // the remaining quantity. For example, 60 against 50 is rejected.
-            if (allQty > orderQty)
-            {
-                throw new BusinessException(C.R("库存可用量大于订单数量"));
-            }
-            // The inventory validity check is off for this allocation. The quantity check above is
-            // the one applied here.
-            allocateProcessor.SetIsCheckInvVaild(false);
-            shippingPickeDetails = allocateProcessor.GenerateShippingPickDetails(new List<shipping_order_detail> { detail }, invs, Convert.ToDecimal(orderQty), false);
-            if (!shippingPickeDetails.Any())
-            {
-                throw new BusinessException(C.R("该条码没有需要处理的数据"));
-            }
             // The order lock is taken before the pallet lock. Both are released on dispose, in
             // reverse order.
             using (var lockr = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Pick", OrderId))
@@ -327,6 +291,42 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     lockr1.SetWhId(CommonMethod.GetWhGid(_unity));
                     lockr1.Lock();
+                    // Only the first matching detail for this pallet on the order is used.
+                    var detail = _repo.GetByQuery<shipping_order_detail>(x => x.SHIPPING_ORDER_ID == OrderId && status.Contains(x.ORDER_STATUS_SC) && x.LPN_ID == lpnNo, true, false).FirstOrDefault();
+                    if (detail == null)
+                    {
+                        throw new BusinessException(C.R("该条码未匹配到拣货任务，请重试!"));
+                    }
+                    CacheOwnerInfo cacheOwnerInfo = _unity.Resolve<CacheOwnerInfo>();
+                    var allocateProcessor = _unity.Resolve<AllocationProcessor>();
+                    var pickProcessor = _unity.Resolve<PickProcessor>();
+                    var postProcessor = _unity.Resolve<OutboundInfoService>();
+                    List<ShippingPickDetailQueryDTO> shippingPickeDetails = new List<ShippingPickDetailQueryDTO>();
+                    // Remaining quantity for the line. Example: 100 ordered - 20 allocated - 30 picked - 0
+                    // shipped = 50.
+                    var orderQty = detail.ORDER_QTY - detail.ALLOCATED_QTY - detail.PICKED_QTY - detail.SHIPPED_QTY;
+                    if (orderQty == 0)
+                    {
+                        throw new BusinessException(C.R("该条码已拣货完成"));
+                    }
+                    var invAllocateService = _unity.Resolve<InvAllocateService>();
+                    invAllocateService.SetSku(cacheOwnerInfo.GetSku(detail.OWNER_ID, detail.SKU_ID));
+                    var invs = invAllocateService.GetInvs(new InvKey { LPN_ID = detail.LPN_ID });
+                    var allQty = invs.Sum(n => n.AVAILABLE_QTY);
+                    // The whole pallet is picked at once, so its total available quantity must not exceed
+                    // the remaining quantity. For example, 60 against 50 is rejected.
+                    if (allQty > orderQty)
+                    {
+                        throw new BusinessException(C.R("库存可用量大于订单数量"));
+                    }
+                    // The inventory validity check is off for this allocation. The quantity check above is
+                    // the one applied here.
+                    allocateProcessor.SetIsCheckInvVaild(false);
+                    shippingPickeDetails = allocateProcessor.GenerateShippingPickDetails(new List<shipping_order_detail> { detail }, invs, Convert.ToDecimal(orderQty), false);
+                    if (!shippingPickeDetails.Any())
+                    {
+                        throw new BusinessException(C.R("该条码没有需要处理的数据"));
+                    }
                     // The order's related data is loaded only after both locks are held, so it
                     // reflects any pick that finished while this call waited.
                     var shippingReatedData = _unity.Resolve<CacheShippingOrderRelatedData>();
@@ -450,7 +450,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var ints = lpn_ids.Select(c => Convert.ToDecimal(c)).ToList();
             // Only stock-up rows whose LINE_ID is among the filtered line ids are kept.
             stockups = stockups.Where(a => ints.Contains(a.LINE_ID)).ToList();
-            // Only picks that have actually picked something are counted, and Loc_count lists each
+            // Only picks that have actually picked something are kept, and Pick_lpns lists each
             // of their LPN ids once.
             var picks = _repo.GetByQuery<shipping_pick_detail>(a => a.SHIPPING_ORDER_ID == id
             && a.PICKED_QTY > 0, true, false);
@@ -465,9 +465,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 orderDto.TOTAL_ORDER_QTY,
                 orderDto.TOTAL_PICKED_QTY,
                 orderDto.REQUEST_SHIP_DATE,
-                Loc_count= picks.Select(a=>a.LPN_ID).Distinct().ToList(),
+                Loc_count= stockups.Select(a=>a.LOC).Distinct().Count(),
                 orderDto.LOC_CONVERGE,
-                Pick_lpns = stockups.Select(a => a.LOC).Distinct().ToList(),
+                Pick_lpns = picks.Select(a => a.LPN_ID).Distinct().ToList(),
                 Stockup_lpns = stockups.Select(a => new
                 {
                     a.LINE_ID,
