@@ -324,7 +324,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     UOM_ID = d.UOM_ID,
                     LINE_ID = d.LINE_ID,
                     //根据明细的所有拣货信息取总数量，单位吨
-                    PICK_QTY = pickDetailList.FindAll(p => p.ORDER_LINE_ID == d.LINE_ID).Sum(p => Convert.ToDecimal(p.LOT_ATTR12)) / 1000,
+                    PICK_QTY = pickDetailList.FindAll(p => p.ORDER_LINE_ID == d.LINE_ID).Sum(p => string.IsNullOrEmpty(p.LOT_ATTR12) ? 0M : Convert.ToDecimal(p.LOT_ATTR12)) / 1000,
                     PIECE_COUNT = pickDetailList.FindAll(p => p.ORDER_LINE_ID == d.LINE_ID).Select(p => p.LPN_ID).Distinct().Count(),
                     SOD_UDF1 = d.SOD_UDF1,
                     SOD_UDF2 = d.SOD_UDF2,
@@ -365,10 +365,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 var detail = new
                 {
-                    SHIPPING_ORDER_ID = d.SKU_ID,
+                    SHIPPING_ORDER_ID = d.SHIPPING_ORDER_ID,
                     SKU_NAME = skuAliasList.FirstOrDefault(s => s.SKU_ID == d.SKU_ID)?.VENDOR_ALIAS1,
                     //根据每条明细数量 = 数量（根据批次号属性取得）/1000
-                    PIECE_QTY = Convert.ToDecimal(d.LOT_ATTR12) / 1000,
+                    PIECE_QTY = (string.IsNullOrEmpty(d.LOT_ATTR12) ? 0M : Convert.ToDecimal(d.LOT_ATTR12)) / 1000,
                     //LPN是包号
                     LPN = d.LPN_ID,
                     PICK_ID = d.PICK_ID
