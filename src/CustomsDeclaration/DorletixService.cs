@@ -223,6 +223,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
                 else
                 {
+                    int errCount = mResult.Count;
                     foreach (var lpnitem in lpnids)
                     {
                         // Every LPN in the import must match an open line; duplicate LPN rows in
@@ -232,10 +233,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             mResult.Add(new SyncResult { DATA_ID = oitem.Key, DATA_LINE_ID = lpnitem, ERROR_MSG = "未匹配到符合状态的订单明细" });
                         }
                     }
-                    // mResult is shared across all orders, so one failed LPN check or one earlier
-                    // failed order stops receiving for every later order in the batch, not just
-                    // the current one.
-                    if (!mResult.Any())//数据校验没问题进行收货
+                    // mResult is shared across all orders, so only entries added for the current
+                    // order's LPN checks stop receiving for this order.
+                    if (mResult.Count == errCount)//数据校验没问题进行收货
                     { 
                         // Takes RECEIPT_ID from the first matching detail; this assumes every line
                         // of one EXTERNAL_RECEIPT_ID belongs to a single receipt.
