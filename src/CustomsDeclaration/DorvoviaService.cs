@@ -478,6 +478,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 dto.TO_LOC = detailDto.FROM_LOC;
                 dto.TO_SKU_PROPERTY = detailDto.TO_SKU_PROPERTY;
                 dto.TO_LOT_ATTR02 = detailDto.TO_LOT_ATTR02;
+                dto.TO_LOT_ATTR06 = detailDto.TO_LOT_ATTR06;
                 dto.TRD_UDF6 = detailDto.TRD_UDF6;
                 result.Add(dto);
             }
@@ -1251,7 +1252,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     CheckDetailExists(realDetails);
 
                     //先修改明细
-                    UpdateTransferDetails(dbDetails, details?.FirstOrDefault(), updateFileds);
+                    UpdateTransferDetails(realDetails, details ?? new List<InvTransferDetailEditDTO>(), true, updateFileds);
 
                     invTransferServiceNew.Init(transferId);
                     invTransferServiceNew.SetDetails(realDetails);
