@@ -568,9 +568,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     #region sku_pack
                     if (!string.IsNullOrEmpty(skuDto.PACK_ID))
                     {
-                        // The pack is matched by PACK_ID across all loaded sku_pack rows, not only
-                        // those of this item. When any row with STD exists, no sku_pack is added.
-                        var skuPack = _skuPackList.FirstOrDefault(s => s.PACK_ID == skuDto.PACK_ID);
+                        // The pack is matched by PACK_ID among the loaded sku_pack rows of this
+                        // item. When this item already has that pack, no sku_pack is added.
+                        var skuPack = _skuPackList.FirstOrDefault(s => s.PACK_ID == skuDto.PACK_ID && s.SKU_ID == skuDto.SKU_ID && s.OWNER_ID == skuDto.OWNER_ID);
                         var otherSkuPackList = _skuPackList.Where(p => p.SKU_ID == skuDto.SKU_ID && p.OWNER_ID == skuDto.OWNER_ID).ToList();
                         if (skuPack == null)
                         {
