@@ -75,7 +75,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             var data = waves.Select(n =>
             {
-                var taskTotalInfo = groupData.First(m => m.Key == n.TASK_ID);
+                var taskTotalInfo = new { Value = groupData.Where(m => m.Key == n.TASK_ID).Select(m => m.Value).FirstOrDefault() ?? new List<v_wave_pick_task_detail_list>() };
 
                 var traLocations = locations.Where(l => taskTotalInfo.Value.Select(a => a.PICK_LOC).Distinct().ToList().Contains(l.LOC)).ToList();
 
