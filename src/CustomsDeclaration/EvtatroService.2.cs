@@ -358,7 +358,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     shipPickDetail.ConvertNULL(true);
 
                     shippiongDetailPicks.Add(shipPickDetail);
-                    pathSql.Add(new Tuple<string, shipping_pick_detail>($@"UPDATE INV_LOT_LOC_LPN_CASE SET ALLOCATED_QTY = ALLOCATED_QTY + {shipPickDetail.ALLOCATED_QTY},UPDATED_BY = '{shipPickDetail.CREATED_BY}',UPDATED_DATE=NOW() WHERE LOT= '{shipPickDetail.LOT}' AND LOC = '{shipPickDetail.LOC}' AND LPN_ID = '{shipPickDetail.LPN_ID}' AND CASE_ID = '{shipPickDetail.CASE_ID}' AND (INV_QTY - ALLOCATED_QTY - PICKED_QTY - PUTAWAY_QTY - TAKEUP_QTY - HOLD_QTY) > {shipPickDetail.ALLOCATED_QTY} ", shipPickDetail));
+                    pathSql.Add(new Tuple<string, shipping_pick_detail>($@"UPDATE INV_LOT_LOC_LPN_CASE SET ALLOCATED_QTY = ALLOCATED_QTY + {shipPickDetail.ALLOCATED_QTY},UPDATED_BY = '{shipPickDetail.CREATED_BY}',UPDATED_DATE=NOW() WHERE LOT= '{shipPickDetail.LOT}' AND LOC = '{shipPickDetail.LOC}' AND LPN_ID = '{shipPickDetail.LPN_ID}' AND CASE_ID = '{shipPickDetail.CASE_ID}' AND (INV_QTY - ALLOCATED_QTY - PICKED_QTY - PUTAWAY_QTY - TAKEUP_QTY - HOLD_QTY) >= {shipPickDetail.ALLOCATED_QTY} ", shipPickDetail));
                     item.ALLOCATED_QTY = GetDecPlus(item.ALLOCATED_QTY, shipPickDetail.ALLOCATED_QTY);
                     if (pickQty == 0)
                     {
