@@ -401,6 +401,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     inboundToOuntBoundProcessor.SetCustomer(customers.First(n => n.CUSTOMER_ID == reciptdto.CUSTOMER_ID));
                 }
+                else
+                {
+                    inboundToOuntBoundProcessor.SetCustomer((customer)null);
+                }
                 inboundToOuntBoundProcessor.SetReceiptEditDto(WmsAutoMapper.Mapper.Map<v_receipt_list, ReceiptEditDTO>(reciptdto, new ReceiptEditDTO()));
 
                 var details = receiptDetailLists.Where(n => n.RECEIPT_ID == item.RECEIPT_ID).ToList();
