@@ -108,9 +108,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // AVAILABLEQTY, e.g. LOT_ATTR11 "2.5" with 4 available adds 10. A null AVAILABLEQTY
             // leaves that row out of the sum, and if no row gives a value the total falls back to
             // 0.
-            CostAccount = query.Sum(n => Convert.ToDecimal(n.LOT_ATTR11) * n.AVAILABLEQTY).GetValueOrDefault();
-            ReceiptAccount = query.Sum(n => Convert.ToDecimal(n.LOT_ATTR12) * n.AVAILABLEQTY).GetValueOrDefault();
-            SaleAccount = query.Sum(n => Convert.ToDecimal(n.LOT_ATTR13) * n.AVAILABLEQTY).GetValueOrDefault();
+            CostAccount = query.Sum(n => ToDecimalOrZero(n.LOT_ATTR11) * n.AVAILABLEQTY).GetValueOrDefault();
+            ReceiptAccount = query.Sum(n => ToDecimalOrZero(n.LOT_ATTR12) * n.AVAILABLEQTY).GetValueOrDefault();
+            SaleAccount = query.Sum(n => ToDecimalOrZero(n.LOT_ATTR13) * n.AVAILABLEQTY).GetValueOrDefault();
             // Paging runs in memory after grouping, so CurrentPage counts from 1. Page 3 with
             // PageSize 20 skips 40 groups and takes up to 20.
             list = list.Skip(queryparamsters.PageInfo.PageSize * (queryparamsters.PageInfo.CurrentPage - 1)).Take(queryparamsters.PageInfo.PageSize).ToList();
@@ -179,6 +179,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public decimal GetSaleAccount()
         {
             return this.SaleAccount;
+        }
+        private static decimal ToDecimalOrZero(string value)
+        {
+            decimal result;
+            return decimal.TryParse(value, out result) ? result : 0m;
         }
         /// <summary>
         /// Every detail line of the transfer gets the same submitted values, and all changes are
