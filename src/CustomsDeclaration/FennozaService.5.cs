@@ -204,7 +204,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 string currentReceiptId = string.Empty;
 
                 //根据货主和单据类型获取收货单
-                var receiptSingle = repo.GetAsync<receipt>(x => x.OWNER_ID == sku.OWNER_ID && x.RECEIPT_TYPE_SC == ReceiptType.Incubator.ToString()).Result;
+                var receiptSingle = repo.GetAsync<receipt>(x => x.OWNER_ID == sku.OWNER_ID && x.RECEIPT_TYPE_SC == ReceiptType.Incubator.ToString() && x.RECEIPT_STATUS_SC == ReceiptStatus.New).Result;
                 if (receiptSingle != null)
                 {
                     //存在新建的单据，领用该收货单
