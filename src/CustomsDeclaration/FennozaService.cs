@@ -212,7 +212,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                     putawayTaskDetails2.ForEach(x =>
                     {
-                        var location = suggestLocModels.Where(a => a.LOC == x.LOC).FirstOrDefault();
+                        var location = suggestLocModels.Where(a => a.LOC == x.SUGGEST_LOC).FirstOrDefault();
                         device_interactive_task_detail deviceTask = new device_interactive_task_detail();//商品与货位集合为容器的集合
                         deviceTask.DEVICE_TASK_TYPE = "0";
                         deviceTask.QTY = x.PUTAWAY_QTY;
@@ -267,7 +267,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         taskDetails.Add(new DeviceLpnTaskDetailDTO()
                         {
                             SrcLineNo = x.PTD_LINE_NO,
-                            Lpn = x.SUGGEST_LOC,
+                            Lpn = x.SUGGEST_LPN,
                             Qty = x.PUTAWAY_QTY,
                             Lot = x.LOT,
                             Loc = x.SUGGEST_LOC,
