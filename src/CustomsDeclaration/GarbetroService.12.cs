@@ -138,6 +138,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                         foreach (var origroup in OrderGroup)
                         {
+                            if (currentQty == 0)
+                                break;
                             // The group's total is capped at the quantity still to pick. The
                             // remainder is reduced by the same amount, so across all groups it
                             // reaches 0 exactly when the requested quantity is fully assigned.
