@@ -183,9 +183,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     if (mods.Any())
                     {
                         _repo.BatchInsert(mods.ToArray());
-                        // Task errors are looked up by TASK_ID, which is never set from the DTO,
-                        // so this query depends on the model's default for that column.
-                        var ids = mods.Select(r => r.TASK_ID).Distinct();
+                        // Task errors are looked up by the confirmation ID, which carries the
+                        // replenishment ID.
+                        var ids = mods.Select(r => r.ID).Distinct();
                         _repo.GetByQuery<replenishment>(r => ids.Contains(r.REPLENISHMENT_ID), true, false).ForEach(r =>
                         {
                             // Runs outside the transaction and may start before the commit below,
