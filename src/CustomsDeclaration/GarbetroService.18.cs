@@ -243,7 +243,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     ORDER_QTY = s.ORDER_QTY,
                     CUSTOMER_COUNT = s.CUSTOMER_COUNT,
                     CASE_COUNT = s.CASE_COUNT,
-                    DISTRIBUTE_QTY = s.DISTRIBUTE_QTY
+                    DISTRIBUTE_QTY = s.DISTRIBUTE_QTY,
+                    DISTRIBUTED_QTY = s.DISTRIBUTED_QTY
                 }).ToList().OrderBy(o => o.SEQ_NO).ToList();
             decimal Idx = 1;
             modles.ForEach(f =>
