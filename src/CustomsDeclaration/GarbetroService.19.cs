@@ -119,8 +119,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 if (isPreCustomer)
                 {
-                   // Positions on the customer's highest SEQ_NO, then takes every earlier row.
-                   decimal nowCustomerSeq = datas.Where(w => w.CUSTOMER_ID == customerid).Max(m => m.SEQ_NO);
+                   // Positions on the customer's lowest SEQ_NO, then takes every earlier row.
+                   decimal nowCustomerSeq = datas.Where(w => w.CUSTOMER_ID == customerid).Min(m => m.SEQ_NO);
                     var idatas = datas.Where(w => w.SEQ_NO < nowCustomerSeq).ToList();
 
                     if (idatas.Any())
