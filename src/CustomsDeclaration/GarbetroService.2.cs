@@ -327,8 +327,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             //存在没有包装的记录则先进行处理后再进行容器的分配
             if (hasUnPickTask.Count > 0)
             {
-                // Cartons that already have shipping containers are excluded from new assignment.
-                // Their existing records are added back after the transaction.
+                // Cartons that already have part-picked shipping containers are excluded from new
+                // assignment. Their existing records are added back after the transaction.
+                hasUnPickTask = hasUnPickTask.Where(n => n.STATUS == SCM.WMS7.DTO.Enum.ShippingContainerStatus.PartPick).ToList();
                 cartonNos = cartonNos.Except(hasUnPickTask.Select(n => n.SCONTAINER_UDF2)).ToList();
             }
             var tran = this._unitofWork.DataContext.Database.BeginTransaction();
@@ -411,9 +412,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             if (hasUnPickTask.Count > 0)
             {
                 // Only the partly picked containers are kept. Their tasks are looked up through
-                // SCONTAINER_UDF1.
+                // SCONTAINER_UDF1, which may hold several comma-joined task ids.
                 hasUnPickTask = hasUnPickTask.Where(n => n.STATUS == SCM.WMS7.DTO.Enum.ShippingContainerStatus.PartPick).ToList();
-                string[] taskIds = hasUnPickTask.Select(n => n.SCONTAINER_UDF1).ToArray();
+                string[] taskIds = hasUnPickTask.Where(n => n.SCONTAINER_UDF1 != null).SelectMany(n => n.SCONTAINER_UDF1.Split(',')).ToArray();
                 this._taskContainers.AddRange(hasUnPickTask);
                 updateTasks.AddRange(this._repo.GetQueryableByQuery<wave_pick_task>(n => taskIds.Contains(n.TASK_ID), false).AsNoTracking().ToList());
             }
