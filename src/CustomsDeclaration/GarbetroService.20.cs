@@ -198,7 +198,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         }
                     }
 
-                    _baseService.PickBindingContainer(pickDto.SearchDto, pickDto.SaveDto);
+                    var res = _baseService.PickBindingContainer(pickDto.SearchDto, pickDto.SaveDto);
+                    if (res.EXEC_RESULT == "N")
+                    {
+                        throw new Exception(res.ERROR_MSG);
+                    }
                     if (!string.IsNullOrEmpty(pickDto.SearchDto.TURNOVER_CASE_ID))
                     {
                         // The carton id is kept in UDF2, and the container is left in PartPick so
