@@ -136,11 +136,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             if (retList != null && retList.Any())
             {
                 decimal Idx = 1;
-                // Lines from different receipt lines are merged, so each owner, SKU, pack and
-                // customer combination appears once with the summed quantity.
-                retList = retList.GroupBy(g =>new { g.OWNER_ID, g.SKU_OWNER_ID, g.SKU_ID, g.SKU_NAME, g.PACK_ID, g.PACK_QTY, g.CUSTOMER_ID,g.CUSTOMER_NAME })
+                // Lines from different receipt lines are merged, so each owner, SKU, pack,
+                // customer and date combination appears once with the summed quantity.
+                retList = retList.GroupBy(g =>new { g.OWNER_ID, g.SKU_OWNER_ID, g.SKU_ID, g.SKU_NAME, g.PACK_ID, g.PACK_QTY, g.CUSTOMER_ID,g.CUSTOMER_NAME, g.PRODUCE_DATE, g.EXPIRE_DATE })
                                  .Select(s => new DTO.Query.ReceiptDistributeDTO() { DETAIL_ID = Idx.ToString().PadLeft(3,'0'),OWNER_ID = s.Key.OWNER_ID, SKU_OWNER_ID = s.Key.SKU_OWNER_ID, SKU_ID = s.Key.SKU_ID,SKU_NAME = s.Key.SKU_NAME,
-                                     PACK_ID = s.Key.PACK_ID,PACK_QTY= s.Key.PACK_QTY,CUSTOMER_ID = s.Key.CUSTOMER_ID,CUSTOMER_NAME = s.Key.CUSTOMER_NAME,DISTRIBUTE_QTY= s.Sum(d => d.DISTRIBUTE_QTY) }).ToList();
+                                     PACK_ID = s.Key.PACK_ID,PACK_QTY= s.Key.PACK_QTY,CUSTOMER_ID = s.Key.CUSTOMER_ID,CUSTOMER_NAME = s.Key.CUSTOMER_NAME,PRODUCE_DATE = s.Key.PRODUCE_DATE,EXPIRE_DATE = s.Key.EXPIRE_DATE,DISTRIBUTE_QTY= s.Sum(d => d.DISTRIBUTE_QTY) }).ToList();
             }
             return retList;
 
@@ -188,6 +188,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     }
 
                     var holdqty = qty;
+                    var receivedQtys = new Dictionary<Model.Models.receipt_detail, decimal>();
                     var lineids = details.Select(s => s.LINE_ID).ToList() ;
                     var lots = _repo.GetByQuery<Model.Models.receipt_detail_lot>(q => q.RECEIPT_ID == dto.RECEIPT_ID && lineids.Contains(q.LINE_ID), true);
                     foreach (var detail in details)
@@ -200,6 +201,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         // A line may take no more than the quantity still left to place. With qty
                         // 41 and outstanding lines of 30 and 20, the first line receives 30 and
                         // leaves 11; the second is capped at 11 and brings holdqty to 0.
+                        var lineQty = holdqty;
                         if(historyData.RECEIVED_QTY > holdqty)
                         {
                             historyData.RECEIVED_QTY = holdqty;
@@ -209,6 +211,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         {
                             holdqty = CommonMethod.GetDecReduce(holdqty, historyData.RECEIVED_QTY);
                         }
+                        receivedQtys[detail] = lineQty - holdqty;
                         // The dates entered at receiving override the ones taken from the receipt
                         // line.
                         historyData.PRODUCE_DATE = dto.PRODUCE_DATE;
@@ -220,9 +223,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             break;
                     }
                     _pickDetails = new List<Model.Models.shipping_pick_detail>();
-                    foreach (var detail in details)
+                    foreach (var detail in details.Where(w => receivedQtys.ContainsKey(w)))
                     {
-                        _distributeService.Init(detail, qty);
+                        _distributeService.Init(detail, receivedQtys[detail]);
                         _distributeService.SetCacheData(_cacheOwnerInfo, null);
                         _distributeService.SetShippingStep(OrderStatus.Picked);
                         _distributeService.SetDetailCondition(dto.CUSTOMER_ID);
