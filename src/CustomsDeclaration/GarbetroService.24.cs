@@ -252,13 +252,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                 // Counts the distinct tasks this user holds under the same rule whose lines are
                 // not yet recounted, counted, confirmed or closed.
-                var taskIds = _repo.GetQueryableByQuery<inv_count_detail>(p => p.TASK_ASSIGN_RULE_ID == _taskAssignRuleId && p.ASSIGN_BY == LoginUser.UserID && !invCountStatus.Contains(p.INVCOUNT_STATUS_SC), false)
-                    .Select(n => n.INVCOUNT_TASK_ID).Distinct().ToList();
+                var taskCounts = _repo.GetQueryableByQuery<inv_count_detail>(p => p.TASK_ASSIGN_RULE_ID == _taskAssignRuleId && p.ASSIGN_BY == LoginUser.UserID && !invCountStatus.Contains(p.INVCOUNT_STATUS_SC), false)
+                    .Select(n => new { n.INVCOUNT_TASK_ID, n.INVCOUNT_ID }).Distinct().ToList();
+                var countIds = taskCounts.Select(n => n.INVCOUNT_ID).Distinct().ToList();
 
-                // The task ids are compared against INVCOUNT_ID, and only those whose count is not
-                // Closed are kept.
-                taskIds = _repo.GetQueryableByQuery<inv_count>(p => taskIds.Contains(p.INVCOUNT_ID) && p.INVCOUNT_STATUS_SC != SCM.WMS7.DTO.Enum.InvCountStatus.Closed, false)
+                // Only the tasks whose count is not Closed are kept.
+                var openCountIds = _repo.GetQueryableByQuery<inv_count>(p => countIds.Contains(p.INVCOUNT_ID) && p.INVCOUNT_STATUS_SC != SCM.WMS7.DTO.Enum.InvCountStatus.Closed, false)
                     .Select(p => p.INVCOUNT_ID).ToList();
+                var taskIds = taskCounts.Where(n => openCountIds.Contains(n.INVCOUNT_ID)).Select(n => n.INVCOUNT_TASK_ID).Distinct().ToList();
 
                 // Throws once the user already holds the limit, e.g. with a limit of 3 and 3 open
                 // tasks the next lock is refused.
