@@ -133,9 +133,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         else if (searchLocDirection == "UP")
                         {
                             // UP wraps from the first location to the last. A curLoc missing from
-                            // the list gives -1, which falls through to -2 and throws on the next
-                            // index access.
-                            if (indexLoc == 0)
+                            // the list gives -1, and stepping up then starts at the last location.
+                            if (indexLoc <= 0)
                             {
                                 indexLoc = locList.Count - 1;
                             }
