@@ -153,9 +153,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // ids of another pick type are dropped.
             _currentTasks = _repo.GetByQuery<wave_pick_task>(q => taskIds.Contains(q.TASK_ID) && q.PICK_TASK_TYPE == _taskPickType);
             List<int?> containerStatus = new List<int?> { ShippingContainerStatus.New, ShippingContainerStatus.PartPick };
-            // Containers are linked through SCONTAINER_UDF1 holding a task id, and only those
-            // still New or PartPick are kept.
-            _taskContainers = _repo.GetByQuery<shipping_container>(q => taskIds.Contains(q.SCONTAINER_UDF1) && containerStatus.Contains(q.STATUS));
+            // Containers are linked through SCONTAINER_UDF1 holding one or more comma-joined task
+            // ids, and only those still New or PartPick are kept.
+            _taskContainers = _repo.GetByQuery<shipping_container>(q => q.SCONTAINER_UDF1 != null && containerStatus.Contains(q.STATUS))
+                .Where(q => q.SCONTAINER_UDF1.Split(',').Any(id => taskIds.Contains(id))).ToList();
         }
 
 
@@ -281,6 +282,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     if (nowTaskData != null && details.Any(a => a.SEQ_NO < nowTaskData.SEQ_NO))
                     {
                         details = details.Where(w => w.SEQ_NO < nowTaskData.SEQ_NO).ToList();
+                        SetOrderType(details);
+                        return details.OrderByDescending(o => o.SEQ_NO).ToList();
                     }
                     else
                     {
