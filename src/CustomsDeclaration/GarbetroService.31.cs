@@ -62,7 +62,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 using (var QuantumLockManager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("MulContainerDataMethod",container.SHIPPING_CONTAINER_ID, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
                 {
                     QuantumLockManager.SetWhId(_unity.GetWhGid());
-                    QuantumLockManager.Lock();
+                    try
+                    {
+                        QuantumLockManager.Lock();
+                    }
+                    catch (Exception e)
+                    {
+                        result.Add(new SyncResult {IS_OK = "N",ERROR_MSG = e.Message});
+                        continue;
+                    }
                     // One transaction per container: a failure rolls back only that container and
                     // the loop carries on with the rest.
                     using (var transaction = _unitofWork.DataContext.Database.BeginTransaction())
