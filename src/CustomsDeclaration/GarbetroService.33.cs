@@ -51,17 +51,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     // Processing only recolours a step still shown in the starting colour; a step
                     // already in another colour is left as is.
-                    operateList = operateList.Replace("color:#FF0000", "color:#EEC900");//黄
+                    operateList = operateList?.Replace("color:#FF0000", "color:#EEC900");//黄
                 }
                 else if (processStatus == ProcessStatus.Complete)
                 {
                     // Complete turns both the processing colour and the starting colour into the
                     // done colour, so a step may skip Processing.
-                    operateList = operateList.Replace("color:#EEC900", "color:#47961A").Replace("color:#FF0000", "color:#47961A");//绿
+                    operateList = operateList?.Replace("color:#EEC900", "color:#47961A").Replace("color:#FF0000", "color:#47961A");//绿
                 }
                 // Other steps are kept in place and in order; only the matched element is replaced
                 // before rejoining.
-                flow[setindex] = operateList;
+                if (setindex >= 0) flow[setindex] = operateList;
                 sqlParam = string.Join("-->", flow.ToArray());// fm = "10</font><br/>已新建-->30</font><br/>入库完成";
             }
             // Values go in as {0} and {1} parameters, not concatenated into the SQL text.
