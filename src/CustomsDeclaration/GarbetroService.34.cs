@@ -95,14 +95,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     // WHOLE_CASE_IN_LOC tasks are the whole-pallet tasks. Every other mode in
                     // waveTaskWholeCaseModes falls to the whole-case path. If more than one such
-                    // mode is present, the last group enumerated overwrites waveTaskSingleTaskIds.
+                    // mode is present, their task ids are combined in waveTaskSingleTaskIds.
                     if (items.Key == EnumExtensions.Ordinal(WavePickTaskMode.WHOLE_CASE_IN_LOC).ToString())
                     {
                         waveTaskAllTaskIds = items.Select(n => n.TASK_ID).ToList();
                     }
                     else
                     {
-                        waveTaskSingleTaskIds = items.Select(n => n.TASK_ID).ToList();
+                        waveTaskSingleTaskIds = (waveTaskSingleTaskIds ?? new List<string>()).Concat(items.Select(n => n.TASK_ID)).ToList();
                     }
                 }
                 // Maps each customer to its converge rows, keeping the cargo-order sort from
