@@ -78,13 +78,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             List<decimal> existsLineIds = existingRuleIds.Select(p => p.RECEIPT_LINE_ID).Distinct().ToList();
 
-            // Tally rule ids of the receipt lines the LPN already holds. Nulls are not removed
-            // here, unlike the other three lists, so a null rule on an existing line makes the
-            // counts differ.
+            // Tally rule ids of the receipt lines the LPN already holds, with nulls dropped as in
+            // the other three lists.
             List<string> lpnReceiptRuleGids = repo
                 .GetQueryableByQuery<SCM.WMS7.Model.Models.receipt_detail>(
                     p => p.RECEIPT_ID == existLpnModel.RECEIPT_ID && existsLineIds.Contains(p.LINE_ID), false)
-                .Select(p => p.TALLY_RULES_ID).Distinct().ToList();
+                .Select(p => p.TALLY_RULES_ID).Distinct().ToList().RemoveNull().ToList();
 
             //当前理货组
 
@@ -249,8 +248,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
                 catch (Exception ex)
                 {
-                    // The error is logged and the rollback is attempted, but nothing is rethrown,
-                    // so the caller cannot tell a failed cancel from a successful one.
+                    // The error is logged and the rollback is attempted, then the exception is
+                    // passed on to the caller.
                     LogEx.LogInfo(("取消容器明细拣货异常:拣货ID" + string.Join(",", pickIdList) + ",异常信息:" +
                                   JsonConvert.SerializeObject(ex)).R());
                     try
@@ -262,6 +261,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         LogEx.LogDebug(x.Message);
                     }
+
+                    throw;
                 }
             }
         }
@@ -550,6 +551,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     _unitofWork.Commit();
                     tran.Commit();
                 }
+                else
+                {
+                    _unitofWork.Reset();
+                    tran.Rollback();
+                }
             }
             catch (Exception ex)
             {
@@ -565,6 +571,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     LogEx.LogDebug(e.Message);
                 }
+            }
+            finally
+            {
+                tran.Dispose();
             }
             return result;
         }
@@ -617,6 +627,23 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     LogEx.LogDebug(e.Message);
                 }
                 throw;
+            }
+            catch (BusinessException)
+            {
+                try
+                {
+                    _unitofWork.Reset();
+                    tran.Rollback();
+                }
+                catch (Exception e)
+                {
+                    LogEx.LogDebug(e.Message);
+                }
+                throw;
+            }
+            finally
+            {
+                tran.Dispose();
             }
         }
     }
