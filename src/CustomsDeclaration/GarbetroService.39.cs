@@ -81,7 +81,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // The transaction starts only after every container in ids has passed validation,
                 // so a missing container, detail or status flow fails before anything is written.
                 // It covers inserting a new merged box and copying its status rows.
-                var trans = _unitofWork.DataContext.Database.BeginTransaction();
+                IDbContextTransaction trans = null;
                 //开启事务
                 var shippingContainerModel = _repo.Get<SCM.WMS7.Model.Models.shipping_container>(s => s.SCONTAINER_UDF2 == Boxcode && s.STATUS == 11 && s.CUSTOMER_ID == CustomerId && s.CONTAINER_BINDING_TYPE == "40");
 
@@ -129,6 +129,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         // when none exists.
                         if (shippingContainerModel == null)
                         {
+                            trans = _unitofWork.DataContext.Database.BeginTransaction();
                             // The new box and its status flow are copied from the first container
                             // of the wave.
                             shippingContainerModelNew = _repo.GetByID<SCM.WMS7.Model.Models.shipping_container>(item.Value.First().SHIPPING_CONTAINER_ID);
@@ -202,7 +203,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     }
                     finally
                     {
-                        if (trans != null) trans.Dispose();
+                        if (trans != null) { trans.Dispose(); trans = null; }
                     }
 
                     // For each source container in the wave, its carton number is reset, the given
