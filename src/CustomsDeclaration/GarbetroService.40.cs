@@ -34,6 +34,7 @@ using SCM.WMS7.Service.WMS_QCService;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -104,7 +105,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
             string nextColumn = string.Empty;
-            var originalColumn = currentColumn;
+            var originalColumn = columnList.Contains(currentColumn) ? currentColumn : columnList.LastOrDefault();
             while (true)
             {
                 // Rotation starts with the column after the marked one, so the marked column
@@ -435,9 +436,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 throw new BusinessException("当前路顺不存在该门店，请联系管理员");
             }
-            // "dddd" follows the current culture. The switch expects Chinese names such as 星期一, so
-            // under any other culture every day falls to default and is treated as Sunday (7).
-            var systemCurrentDay = DateTime.Now.ToString("dddd");
+            // "dddd" is formatted with the zh-CN culture so the switch gets Chinese names such as 星期一.
+            var systemCurrentDay = DateTime.Now.ToString("dddd", new CultureInfo("zh-CN"));
             #region 返回当前星期几
             var curday = 0;
             var currentDayStr = string.Empty;
