@@ -80,11 +80,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     if (zone != null)
                     {
                         LogEx.LogInfo(C.R("CustomsDeclaration_000036") + zone.GRID_PORT_ID);
-                        // The missing zone list is only logged, not returned, so the Split below
-                        // throws on null and the outer catch ends the whole batch, leaving later
-                        // devices unprocessed.
+                        // A missing zone list is logged and the device is skipped, so later
+                        // devices are still processed.
                         if (string.IsNullOrEmpty(zone.GRID_PORT_ZONE_ID))
+                        {
                             LogEx.LogError(C.R("CustomsDeclaration_000037"));
+                            return;
+                        }
                         // The zone field holds a comma-separated list; for "Z1,Z2" the locations
                         // of both zones are frozen and checked.
                         var zoneIds = zone.GRID_PORT_ZONE_ID.Split(',');
@@ -144,8 +146,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             catch (Exception e)
                             {
                                 unitofWork1.Rollback();
-                                // rsp is never filled, so this lookup finds nothing and a failure
-                                // here is only rolled back, not reported to the caller.
+                                // A failure here is rolled back and reported to the caller through
+                                // the returned result.
+                                msg.ERROR_MSG = e.Message;
+                                msg.ExceptionInfo = e;
                                 var value = rsp.FirstOrDefault(a => a.DATA_ID == r.ID);
                                 if (value != null)
                                 {
@@ -167,7 +171,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 msg.ERROR_MSG = e.Message;
                 msg.ExceptionInfo = e;
             }
-            // The returned result carries only an error from the outer catch; per-device success
+            // The returned result carries only the last error caught; per-device success
             // is not reported.
             return msg;
         }
@@ -289,7 +293,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     try
                     {
                         // Confirmations whose tasks were closed or marked fetched get no callback.
-                        var filterMods = mods.Where(n => !noProcessIds.Contains(n.ID)).ToList();
+                        var filterMods = mods.Where(n => !noProcessIds.Contains(n.REPLENISHMENT_ID)).ToList();
 
                         LogEx.LogInfo("补货回传noProcessIds:" + string.Join(",", noProcessIds));
                         LogEx.LogInfo("补货回传mods:" + string.Join(",", mods.Select(n => n.ID)));
