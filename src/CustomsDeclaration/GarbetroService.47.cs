@@ -117,7 +117,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 tran.Rollback();
                 LogEx.LogError(ex);
                 
-                return new SyncResult() { IS_OK = "N", DATA_ID = param.ID,ERROR_MSG = ex.Message};
+                return new SyncResult() { IS_OK = "N", DATA_ID = param?.ID,ERROR_MSG = ex.Message};
             }
             finally
             {
@@ -175,7 +175,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // before DetailAllocate runs for this line.
                     _unitofWork.Commit(true);
                     invMoveService.SetData(moveId);
-                    newInvMoveDetailList = invMoveService.DetailAllocate(new List<inv_move_detail> { invMoveDetail });
+                    newInvMoveDetailList.AddRange(invMoveService.DetailAllocate(new List<inv_move_detail> { invMoveDetail }));
                     _unitofWork.Commit(true);
                 }
                 //盘点不准确的原库位状态
