@@ -101,7 +101,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // later batch built from the same query.
             if (skipPickGroupIds.Count > 0)
             {
-                query.Items.Add(new ConditionItem { Field = "pickGroup", Method = QueryMethod.NotIn, Value = skipPickGroupIds });
+                query.Items.Add(new ConditionItem { Field = this.pickGroup, Method = QueryMethod.NotIn, Value = skipPickGroupIds });
             }
             // pickGroupFunc is a compiled delegate, so OrderBy binds to LINQ-to-objects: every row
             // matching the status and query filter is loaded, then sorted and cut to execCount in
@@ -233,11 +233,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             CheckTaskDetailsExist();
 
             List<string> taskIds = null;
-            // In order grouping the lock key is the group key itself, not the task ids of its
-            // lines.
+            // In order grouping the lock keys are the task ids of the group's lines as well.
             if (pickGroup == "SHIPPING_ORDER_ID")
             {
-                taskIds = new List<string> { currPickGroupKey };
+                taskIds = CanPickTaskDetails.Select(n => n.TASK_ID).Distinct().ToList();
             }
             else
             {
