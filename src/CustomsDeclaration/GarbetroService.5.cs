@@ -86,7 +86,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 returnInvSqls = new List<string>();
             }
-            var sql = $"UPDATE INV_LOT_LOC_LPN_CASE SET ALLOCATED_QTY = ALLOCATED_QTY - {taskDetail.PICKED_QTY} WHERE LOT = '{inv.LOT}' AND LOC = '{inv.LOC}' AND LPN_ID = '{inv.LPN_ID}' AND CASE_ID = '{inv.CASE_ID}' AND ALLOCATED_QTY >= {taskDetail.PICKED_QTY} ";
+            var sql = $"UPDATE INV_LOT_LOC_LPN_CASE SET ALLOCATED_QTY = ALLOCATED_QTY - {taskDetail.PICKED_QTY} WHERE LOT = '{EscapeSqlText(inv.LOT)}' AND LOC = '{EscapeSqlText(inv.LOC)}' AND LPN_ID = '{EscapeSqlText(inv.LPN_ID)}' AND CASE_ID = '{EscapeSqlText(inv.CASE_ID)}' AND ALLOCATED_QTY >= {taskDetail.PICKED_QTY} ";
             returnInvSqls.Add(sql);
 
             return inv;
@@ -142,7 +142,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         LPN_ID = f.Key.LPN_ID
                     });
                 }
-                execSqlList.Add($"UPDATE INV_LOT_LOC_LPN_CASE SET ALLOCATED_QTY = ALLOCATED_QTY - {f.Value} WHERE LOT = '{f.Key.LOT}' AND LOC = '{ f.Key.PICK_LOC}' AND LPN_ID = '{lpn}' AND CASE_ID = '{f.Key.CASE_ID }' AND ALLOCATED_QTY >= {f.Value} ");
+                execSqlList.Add($"UPDATE INV_LOT_LOC_LPN_CASE SET ALLOCATED_QTY = ALLOCATED_QTY - {f.Value} WHERE LOT = '{EscapeSqlText(f.Key.LOT)}' AND LOC = '{EscapeSqlText(f.Key.PICK_LOC)}' AND LPN_ID = '{EscapeSqlText(lpn)}' AND CASE_ID = '{EscapeSqlText(f.Key.CASE_ID)}' AND ALLOCATED_QTY >= {f.Value} ");
             });
             if (!isExec)
             {
