@@ -42,7 +42,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var sameLpnDetails = _repo.GetQueryableByQuery<receipt_detail_lpn>(p => p.RECEIPT_ID == existLpnModel.RECEIPT_ID && p.LPN_ID == existLpnModel.LPN_ID).Select(p => new { p.TALLY_GROUP_ID, p.RECEIPT_LINE_ID }).ToList();
             var existGroups = sameLpnDetails.Select(p => p.TALLY_GROUP_ID).Distinct().ToList().RemoveNull();
             var existsLineIds = sameLpnDetails.Select(p => p.RECEIPT_LINE_ID).Distinct().ToList();
-            var existRuleIds = _repo.GetQueryableByQuery<receipt_detail>(p => p.RECEIPT_ID == existLpnModel.RECEIPT_ID && existsLineIds.Contains(p.LINE_ID)).Select(p => p.TALLY_RULES_ID).Distinct().ToList();
+            var existRuleIds = _repo.GetQueryableByQuery<receipt_detail>(p => p.RECEIPT_ID == existLpnModel.RECEIPT_ID && existsLineIds.Contains(p.LINE_ID)).Select(p => p.TALLY_RULES_ID).Distinct().ToList().RemoveNull();
 
             var newGroupDetails = _repo.GetQueryableByQuery<receipt_detail>(p => p.RECEIPT_ID == receiptId && p.TALLY_GROUP_ID == groupId).Select(p => new { p.TALLY_GROUP_ID, p.TALLY_RULES_ID }).ToList();
             var newGroups = newGroupDetails.Select(p => p.TALLY_GROUP_ID).Distinct().ToList().RemoveNull();
@@ -128,6 +128,23 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
                 throw;
             }
+            catch (BusinessException)
+            {
+                try
+                {
+                    _unitofWork.Reset();
+                    tran.Rollback();
+                }
+                catch (Exception e)
+                {
+                    LogEx.LogDebug(e.Message);
+                }
+                throw;
+            }
+            finally
+            {
+                tran.Dispose();
+            }
         }
 
         public List<SyncResult> MoveOrderConfirmByLpn(string moveId, string lpnId, string skuId, string locStatus)
@@ -173,6 +190,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     _unitofWork.Commit();
                     tran.Commit();
                 }
+                else
+                {
+                    _unitofWork.Reset();
+                    tran.Rollback();
+                }
             }
             catch (Exception ex)
             {
@@ -188,6 +210,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     LogEx.LogDebug(e.Message);
                 }
+            }
+            finally
+            {
+                tran.Dispose();
             }
             return result;
         }
