@@ -78,7 +78,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var retParams = new List<System.Tuple<string, string, string>>();
 
                 //所有的补货任务任务单
-                var reps = _repo.GetByQuery<replenishment>(a => mods.Select(b => b.ID.Replace("1", "")).Contains(a.REPLENISHMENT_ID), false).ToList();
+                var repIds = mods.Select(b => b.ID.EndsWith("1") ? b.ID.Substring(0, b.ID.Length - 1) : b.ID).ToList();
+                var reps = _repo.GetByQuery<replenishment>(a => repIds.Contains(a.REPLENISHMENT_ID), false).ToList();
                 foreach (var x in reps)
                 {
                     //根据原库位 
