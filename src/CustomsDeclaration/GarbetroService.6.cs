@@ -101,6 +101,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     _allocationProc.ResetDetailInfo();
                     _pickProc.ResetDetailInfo();
+                    OrderAllocatedTotalQty = 0;
+                    OrderPickedTotalQty = 0;
                     //add allocation
                     List<shipping_pick_detail> spds = new List<shipping_pick_detail>();
                     // Allocation and picking run per order line, and every task detail of that
