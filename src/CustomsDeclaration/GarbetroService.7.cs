@@ -107,6 +107,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     _allocationProc.ResetDetailInfo();
                     _pickProc.ResetDetailInfo();
                     var pickDtlList = new List<shipping_pick_detail>();
+                    allocatedQty = 0M;
+                    pickedQty = 0M;
 
                     foreach (var wt in order.GroupBy(g => new { g.SHIPPING_ORDER_ID, g.ORDER_LINE_ID }))
                     {
@@ -186,9 +188,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                         _allocationProc.ManualExceute(query);
 
-                        // allocatedQty and pickedQty are declared outside the order loop and never
-                        // reset, so the totals passed to UpdateOrderInfo for a later order also
-                        // include quantities of every earlier order in the run.
+                        // allocatedQty and pickedQty are reset at the start of each order, so the
+                        // totals passed to UpdateOrderInfo cover only the current order.
                         allocatedQty += _allocationProc.PickDetails.Sum(s => s.ALLOCATED_QTY) ?? 0;
 
                         _pickProc.SetProcessData(_allocationProc.Order, _allocationProc.Detail, null, true, false, true, false, true, false);
