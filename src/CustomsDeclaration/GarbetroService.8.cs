@@ -166,7 +166,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     bool isExist = false;
                     var containerDatas = this.GenerateShippingContainer(customerInfos, (int)ShippingContainerStatus.Pick, ref isExist);
                     //大箱状态
-                    var containerStatusDatas = this.GenerateShippingContainerStatus(containerDatas, (int)ShippingContainerStatus.Pick, false);
+                    var containerStatusDatas = this.GenerateShippingContainerStatus(containerDatas, (int)ShippingContainerStatus.Pick, isExist);
 
                     var containerDetailDatas = this.GenerateShippingContainerDetails
                     (
@@ -200,8 +200,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                     // Containers are inserted before their status rows and contents, which refer
                     // to SHIPPING_CONTAINER_ID.
-                    _repo.BatchInsert(containerDatas.ToArray());
-                    _repo.BatchInsert(containerStatusDatas.ToArray());
+                    if (!isExist)
+                    {
+                        _repo.BatchInsert(containerDatas.ToArray());
+                        _repo.BatchInsert(containerStatusDatas.ToArray());
+                    }
                     _repo.BatchInsert(containerDetailDatas.ToArray());
 
 
