@@ -116,10 +116,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // First throws if a pick detail's order is missing from orders, so the caller
                     // must pass every referenced order.
                     var order = orders.First(o => o.SHIPPING_ORDER_ID == pickdetail.SHIPPING_ORDER_ID);
-                    // This takes the first detail line of the order, not the line matching the
-                    // SKU. Per-unit volume and weights therefore come from that line. Null values
-                    // count as 0.
-                    var orderdetail = orderDetails.First(d => d.SHIPPING_ORDER_ID == pickdetail.SHIPPING_ORDER_ID);
+                    // This takes the order's detail line matching the SKU, or the first detail
+                    // line of the order if none matches. Per-unit volume and weights therefore
+                    // come from that line. Null values count as 0.
+                    var orderdetail = orderDetails.FirstOrDefault(d => d.SHIPPING_ORDER_ID == pickdetail.SHIPPING_ORDER_ID && d.SKU_ID == pickdetail.SKU_ID)
+                        ?? orderDetails.First(d => d.SHIPPING_ORDER_ID == pickdetail.SHIPPING_ORDER_ID);
 
                     // The container quantity combines allocated, picked and shipped quantities
                     // through GetDecPlus. Volume and weights are per unit of the order line and
