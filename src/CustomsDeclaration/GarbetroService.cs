@@ -405,9 +405,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 					var inPackids = skuPackDto.PACK_DETAIL.Select(s => s.PACK_ID).ToList();
 					if (!string.IsNullOrEmpty(skuPackDto.PACK_ID))
 						inPackids.Add(skuPackDto.PACK_ID);
+					if (inPackids.Any(string.IsNullOrEmpty))
+						inPackids.Add(this.Sku.PACK_ID);
 					// Restricts PackDetails to the packs named in the request plus the header
-					// PACK_ID; this must happen before PackDetails is first read, because the list
-					// is cached after its first load.
+					// PACK_ID and, for rows without a pack, the SKU's default pack; this must
+					// happen before PackDetails is first read, because the list is cached after
+					// its first load.
 					this.SetPackid(inPackids.RemoveNull().Distinct().ToArray());
 
 					List<pack> packs = this._repo.GetByQuery<pack>(p => inPackids.Contains(p.PACK_ID), asNoTracking: true);

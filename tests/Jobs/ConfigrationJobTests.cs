@@ -136,5 +136,22 @@ namespace SCM.WMS7.Tests.Jobs
             var standard = Assert.Single(SuiteStore.All<ItemStandardQueryDTO>(), s => s.ItemGID == $"T1.PUBLIC.{goods.Owner}.{goods.Sku}");
             Assert.Equal((3.5m, 2.5m), (standard.GrossWGT, standard.Volume));
         }
+
+        [Fact]
+        public async Task K4_Garbetro_pack_rows_saved_with_and_without_a_pack_id_update_the_named_pack_and_the_skus_own_pack()
+        {
+            var goods = NewGoods();
+            var other = Key("P");
+            Exec("INSERT INTO pack (PACK_ID, PACK_NAME, WH_ID, IS_ACTIVE) VALUES (@p, @p, @wh, 'Y')", new { p = other, wh = Warehouse });
+            Exec("INSERT INTO pack_detail (PACK_ID, PACK_LEVEL, PACK_QTY, QTY, UOM_RATE, UOM_ID) VALUES (@p, '1', 1, 1, 1, 'EA')", new { p = other });
+
+            var result = await Post("GarbetroService/SaveSkuPackData", new { skuPackDto = new { OWNER_ID = goods.Owner, SKU_ID = goods.Sku, PACK_DETAIL = new object[] {
+                new { PACK_ID = other, PACK_LEVEL = "1", LENGTH = 7m, QTY = 1m, UOM_RATE = 1m },
+                new { PACK_LEVEL = "4", LENGTH = 9m, QTY = 2m, UOM_RATE = 2m } } }, isUpdateSkuVolumeWeight = false });
+
+            Assert.True((string)result["IS_OK"] == "Y", result.ToString());
+            Assert.Equal(7m, Scalar("SELECT LENGTH FROM pack_detail WHERE PACK_ID = @p AND PACK_LEVEL = '1'", new { p = other }));
+            Assert.Equal(9m, Scalar("SELECT LENGTH FROM pack_detail WHERE PACK_ID = @p AND PACK_LEVEL = '4'", new { p = goods.Pack }));
+        }
     }
 }
