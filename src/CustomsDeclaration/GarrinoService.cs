@@ -120,7 +120,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         #region 先处理已有的码盘数据
                         if (receiptDetailLpns.Any()) {
                             foreach (var detailLpnGroup in receiptDetailLpns.GroupBy(n => n.RECEIPT_LINE_ID)) {
-                                receiptDetail = receiptDetails.FirstOrDefault(n => n.RECEIPT_ID == receiptId && n.LINE_ID == detailLpnGroup.Key);
+                                receiptDetail = receiptDetails.FirstOrDefault(n => n.RECEIPT_ID == receiptId && n.LINE_ID == detailLpnGroup.Key)
+                                    ?? _repo.Get<receipt_detail>(n => n.RECEIPT_ID == receiptId && n.LINE_ID == detailLpnGroup.Key);
                                 // Undoing a previous palletizing of the same pallet: the
                                 // quantities it put on each receipt line are subtracted before the
                                 // new quantities are applied, so saving one pallet twice replaces
@@ -147,8 +148,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             // Re-reads every line of the receipt after the old pallet quantities
                             // were taken off, so the receipt status reflects the whole receipt,
                             // not only the SKUs on this pallet. A total of 0 here means nothing is
-                            // left open against expected quantity.
-                            var totalPalletizedQty = _repo.GetQueryableByQuery<receipt_detail>(n => n.RECEIPT_ID == receiptId).Sum(n => n.EXPECTED_QTY - n.PALLETIZED_QTY);
+                            // left palletized on the receipt.
+                            var totalPalletizedQty = _repo.GetQueryableByQuery<receipt_detail>(n => n.RECEIPT_ID == receiptId).Sum(n => n.PALLETIZED_QTY);
                             receipt.RECEIPT_STATUS_SC = receipt.RECEIPT_STATUS_SC > ReceiptStatus.Palletized ? receipt.RECEIPT_STATUS_SC :
                                  ((totalPalletizedQty == 0) ? receiptProcessLists.Where(n => n.EXECUTE_RPSTEP_SC < ReceiptStatus.Palletized).OrderByDescending(n => n.SEQ_NO).First().EXECUTE_RPSTEP_SC : ReceiptStatus.PartPalletized);
                         }
@@ -194,10 +195,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             overSku = CommonMethod.GetDecReduce(skuTotalPalletizedQty - (skuTotalReceiptQty ?? 0));
 
                             if (overSku > 0) {
-                                // The extra is booked onto the first fetched receipt line, which
-                                // is not filtered by this SKU, and is also added to the receipt
-                                // total further down.
-                                var firstReceiptDetail = receiptDetails.First();
+                                // The extra is booked onto the first fetched receipt line of this
+                                // SKU, and is also added to the receipt total further down.
+                                var firstReceiptDetail = receiptDetails.First(n => n.SKU_ID == skuGroup.Key);
 
                                 firstReceiptDetail.EXPECTED_QTY = firstReceiptDetail.EXPECTED_QTY + overSku;
 
@@ -235,7 +235,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                     if (onSkus == 0) break;
                                 }
 
-                                if (onSkus == 0) break;
+                                if (skuGroup.All(n => n.PALLETIZED_QTY == 0)) break;
                             }
                         }
 

@@ -845,6 +845,20 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K17_Garrino_a_pallet_of_one_sku_over_two_receipt_lines_fills_the_first_and_puts_the_rest_on_the_second()
+        {
+            var goods = NewGoodsOfTwo();
+            var receipt = await Arrived(host.Client, goods, (goods.Sku, 3m), (goods.Sku, 3m));
+            var lpn = Key("LP");
+
+            await Post("GarrinoService/SaveReceiptLpn", new { ReceiptDetailLpnDtos = new[] { new { RECEIPT_ID = receipt, LPN_ID = lpn, SKU_ID = goods.Sku, PALLETIZED_QTY = 5m } } });
+
+            var lines = Rows("SELECT PALLETIZED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receipt ORDER BY LINE_ID", new { receipt });
+            Assert.Equal(new[] { 3m, 2m }, lines.ConvertAll(l => (decimal)l["PALLETIZED_QTY"]));
+            Assert.NotNull(await Refusal("GarrinoService/SaveReceiptLpn", new { ReceiptDetailLpnDtos = new[] { new { RECEIPT_ID = receipt, LPN_ID = Key("LP"), SKU_ID = "X" + goods.Sku, PALLETIZED_QTY = 1m } } }));
+        }
+
+        [Fact]
         public async Task K17_ElroRen_a_sales_order_from_the_ims_is_stored_with_its_two_lines_and_an_unknown_owner_is_reported()
         {
             var data = await OutboundData.Create(host);
