@@ -1851,7 +1851,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.IXNOREX
                     pickedQty = CommonMethod.GetDecReduce(pickedQty, allocationSum);
                     pickQty = CommonMethod.GetDecReduce(pickQty, allocationSum);
                     allocatedPicks.AddRange(picks);
-                    if (pickedQty < 0)
+                    if (pickedQty <= 0)
                     {
                         break;
                     }
