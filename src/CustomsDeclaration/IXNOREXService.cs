@@ -310,10 +310,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 UnitOfWorkWrap.ProhibitCommit();
                 var waveIds = new List<string>();
                 var waveId = string.Empty;
-                // The owner is taken from the first order's first pick row and used for all
-                // orders. If the first order has no pick data, First() throws
+                // The owner is taken from the first pick row of the first order with pick data and
+                // used for all orders. If no order has pick data, First() throws
                 // InvalidOperationException.
-                var owner = mulOrderPickData.Values.First().Keys.First().OWNER_ID;
+                var owner = mulOrderPickData.Values.First(n => n.Any()).Keys.First().OWNER_ID;
                 // Inventory is read once for all orders. vinvs.ToList() below hands each
                 // allocation its own list.
                 var vinvs = GetAssignVinventory(owner, skuId, invFilter, isSavePickInfo);
@@ -451,10 +451,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // fetched with a page size 100 times larger so one page of waves gets their picks. For
             // example, page size 10 fetches 1000 pick rows, then keeps waves 11–20 for page 2.
             int first = Search.PageInfo.PageSize;
+            var page = Search.PageInfo.CurrentPage;
             Search.PageInfo.PageSize *= 100;
+            Search.PageInfo.CurrentPage = 1;
             var pickInfo = GetPicks(Search);
             var waveIds = pickInfo.Select(n => n.WAVE_ID).Distinct().ToList();
-            var waveInfo = _repo.GetQueryableByQuery<wave>(n => waveIds.Contains(n.WAVE_ID)).Skip(first * (Search.PageInfo.CurrentPage - 1)).Take(first).ToList();
+            var waveInfo = _repo.GetQueryableByQuery<wave>(n => waveIds.Contains(n.WAVE_ID)).Skip(first * (page - 1)).Take(first).ToList();
             waveIds = waveInfo.Select(n => n.WAVE_ID).ToList();
             // Pick rows are cut down to the waves on the current page.
             pickInfo = pickInfo.Where(n => waveIds.Contains(n.WAVE_ID)).ToList();
