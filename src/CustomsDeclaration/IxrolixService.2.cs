@@ -58,6 +58,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 LogEx.LogInfo("没有可执行的订单");
                 return new List<SyncResult>();
             }
+            allorderIds = allOrder.Select(o => o.SHIPPING_ORDER_ID).Distinct().ToList();
             var shippingOrders = this._repo.GetByQuery<shipping_order_detail>(q => allorderIds.Contains(q.SHIPPING_ORDER_ID) && new[] { (int)ProcessStatus.New, (int)ProcessStatus.Processing }.Contains((int)q.WARNING_STATUS)).ToList();
             if (shippingOrders.Count == 0)
             {
@@ -74,18 +75,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 //明细对应的库存信息 
                 List<shipping_stockup_detail> shippingStockupDetails;
-                // Open reservations are loaded once per SKU and the same list is shared by every
-                // later line with that SKU. The query filters on the first line's OWNER_ID, so
-                // later lines reuse that owner's rows.
-                if (!dicAllocDetail.ContainsKey(item.SKU_ID))
+                // Open reservations are loaded once per owner and SKU and the same list is shared
+                // by every later line with that owner and SKU.
+                var allocKey = item.OWNER_ID + "|" + item.SKU_ID;
+                if (!dicAllocDetail.ContainsKey(allocKey))
                 {
                     shippingStockupDetails =
                          this._repo.GetByQuery<shipping_stockup_detail>(q => q.OWNER_ID == item.OWNER_ID && q.SKU_ID == item.SKU_ID && new[] { 10, 20 }.Contains(q.STOCKUP_STATUS_SC) && q.STOCKUP_QTY - q.PICKED_QTY > 0).ToList();
-                    dicAllocDetail.Add(item.SKU_ID, shippingStockupDetails);
+                    dicAllocDetail.Add(allocKey, shippingStockupDetails);
                 }
                 else
                 {
-                    shippingStockupDetails = dicAllocDetail[item.SKU_ID];
+                    shippingStockupDetails = dicAllocDetail[allocKey];
                 }
 
                 //返回的日志
