@@ -59,6 +59,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         nowLoc = unfinishs.First().LOC;
                     }
+                    else
+                    {
+                        nowLoc = datas.FirstOrDefault(f => f.STOCKUP_QTY - f.PICKED_QTY > 0)?.LOC;
+                    }
                 }
                 else
                 {
