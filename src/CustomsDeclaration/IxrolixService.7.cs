@@ -73,6 +73,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             // Only inventory with positive available quantity is considered.
                             searchParameters.QueryModel.Items.Add(new ConditionItem("AVAILABLE_QTY", QueryMethod.Greater, 0));
                             List<vinventory> invItems = inventory.AsQueryable().Where(searchParameters.QueryModel, "").ToList();
+                            item.WARNING_STATUS = 0;
                             if (invItems != null && invItems.ToList().Count > 0)
                             {
                                 foreach (var invItem in invItems)
