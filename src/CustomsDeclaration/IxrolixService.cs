@@ -106,7 +106,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 return new List<SyncResult>() { new SyncResult { IS_OK = "N", ERROR_MSG = "没有符合条件的单子可执行1" } };
             }
             //某个步骤当前步骤该刷新订单,这步骤已经完成进行分配
-            var shippingProcessDic = shippingProcess.ToDictionary(k => k.ORDER_ID, v => v.STEP_CODE_SC);
+            var shippingProcessDic = shippingProcess.ToLookup(k => k.ORDER_ID, v => v.STEP_CODE_SC);
 
 
             var needExecOrderIds = new List<string>();
