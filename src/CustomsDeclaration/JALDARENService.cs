@@ -455,7 +455,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     outboundCommon.ShippingOrderOperationNew(closeOrder.SHIPPING_ORDER_ID, string.Empty, "OutboundInfoService_000019", string.Empty
                           , "OutboundInfoService_000278", Unity, uofw, null, null, "WAVE", null);
 
-                    closeOrder.SHIPPING_ORDER_ID = null;
+                    closeOrder.WAVE_ID = null;
                     CommonMethod.AutoFillModelData(closeOrder, Unity, true, true);
                 }
                 //处理备货单状态，将波次号置为空.

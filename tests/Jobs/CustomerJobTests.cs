@@ -880,6 +880,22 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K17_JALDAREN_a_closed_order_taken_off_its_wave_loses_its_wave_line_and_its_wave_link()
+        {
+            var wave = Key("W");
+            Exec("INSERT INTO wave (WAVE_ID, WAVE_STATUS_SC) VALUES (@wave, '10')", new { wave });
+            var closed = WaveOrder(wave, 1, Key("C"), 0m);
+            var open = WaveOrder(wave, 2, Key("C"), 0m);
+            Exec("UPDATE shipping_order SET ORDER_STATUS_SC = 150 WHERE SHIPPING_ORDER_ID = @closed", new { closed });
+
+            await Post("JALDARENService/DeleteWaveDetail", new { waveid = wave, shippingOrderList = new[] { closed } });
+
+            Assert.Equal(new[] { closed, open }, new[] { closed, open }.Select(o => (string)Scalar("SELECT SHIPPING_ORDER_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @o", new { o })));
+            Assert.Null(Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @closed", new { closed }));
+            Assert.Equal(open, Scalar("SELECT SHIPPING_ORDER_ID FROM wave_detail WHERE WAVE_ID = @wave", new { wave }));
+        }
+
+        [Fact]
         public async Task K17_SOLTETOR_a_shipping_reason_is_written_on_the_order_lines_it_names()
         {
             var order = ShippingOrder(2);
