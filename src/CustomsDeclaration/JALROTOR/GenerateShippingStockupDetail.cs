@@ -50,7 +50,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration.JALROTOR
 
         public void GetExtraMethod(List<Model.Models.shipping_pick_detail> pickDetails)
         {
-            throw null;
         }
 
         public DTO.Api.PackDetailDTO GetExtraPackDetail(Common.RepeatKeyValuePair<Model.Models.shipping_stockup_detail, decimal> stockup)
