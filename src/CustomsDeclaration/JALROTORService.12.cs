@@ -311,7 +311,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // earliest REQUEST_SHIP_DATE. For example, a group with orders due on the 5th and
                 // the 2nd shows only the order due on the 2nd. Those picks are then sorted by
                 // date.
-                return result.GroupBy(n => n.SO_UDF6).ToDictionary(n => n.Key).Select(n => n.Value.OrderBy(a => a.REQUEST_SHIP_DATE).First())
+                return result.GroupBy(n => n.SO_UDF6).Select(n => n.OrderBy(a => a.REQUEST_SHIP_DATE).First())
                     .OrderBy(n => n.REQUEST_SHIP_DATE).ToList();
             }
             else
