@@ -99,7 +99,7 @@ where spd.ORDER_STATUS_SC in (25,30)";
                             }
                         }
                     }
-                    item.CREATED_DATE = item.CREATE_DATE.ToString("yyyy-MM-dd hh:mm:ss");
+                    item.CREATED_DATE = item.CREATE_DATE.ToString("yyyy-MM-dd HH:mm:ss");
                 }
             }
             // Ascending TotalSeconds lists overdue lines first, then lines with no ship date (0),
@@ -312,6 +312,10 @@ ORDER BY CREATED_DATE desc";
             // This takes the first row with available stock for the pallet and splits its whole
             // available quantity into cases.
             var model = this._repo.GetByQuery<vinventory>(q => q.LPN_ID == LPN_ID && q.AVAILABLE_QTY > 0, true, true).FirstOrDefault();
+            if (model == null)
+            {
+                throw new BusinessException("未查询到可用库存信息，不能执行拆托操作");
+            }
             //获取箱信息
             decimal caseQty = 0;
             var packDetail = _repo.GetByID<Model.Models.pack_detail>(model.PACK_ID, "3");
