@@ -123,6 +123,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 catch (Exception)
                 {
                     trans.Rollback();
+                    throw;
                 }
             }
         }
