@@ -151,7 +151,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     if (string.IsNullOrEmpty(waveorder.Key))
                     {
                         LogEx.LogError($"订单波次单号为空");
-                        return;
+                        continue;
                     }
                     LogEx.LogInfo($"开始执行波次单{waveorder.Key}");
                     var currentPickIds = waveorder.Select(d => d.PICK_ID).Distinct().ToList();
@@ -231,7 +231,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
 
-            receiptDetails = _repo.GetByQuery<receipt_detail>(d => d.RECEIPT_ID == receiptDTO.RECEIPT_ID && d.RECEIPT_STATUS_SC == (int)ReceiptStatus.Received, true);
+            receiptDetails = _repo.GetByQuery<receipt_detail>(d => d.RECEIPT_ID == receiptDTO.RECEIPT_ID && d.RECEIPT_STATUS_SC != (int)ReceiptStatus.Received, true);
 
             if (receiptDetails != null && receiptDetails.Any())
             {
