@@ -120,7 +120,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                     if (results.Any(f => f.IS_OK == "Y"))
                     {
-                        var suggestLocResult = results.FirstOrDefault();
+                        var suggestLocResult = results.FirstOrDefault(f => f.IS_OK == "Y");
                         if (suggestLocResult != null)
                         {
                             suggestLoc = suggestLocResult.OTHER_INFO;
@@ -190,10 +190,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 }
                                 catch (Exception)
                                 {
-                                    // Discards the pending tracked changes, then rolls back and
-                                    // rethrows. The caller sees the original error.
+                                    // Discards the pending tracked changes, then rolls back if not
+                                    // yet committed and rethrows. The caller sees the original error.
                                     _unitofWork.Reset();
-                                    putTransaction.Rollback();
+                                    if (_unitofWork.DataContext.Database.CurrentTransaction != null)
+                                        putTransaction.Rollback();
                                     throw;
                                 }
                             }
