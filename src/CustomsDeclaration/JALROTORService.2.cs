@@ -163,7 +163,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 handleDTOs.Add(new DollyBusinessHandleDTO()
                 {
                     TASK_TYPE = taskType,
-                    PRODUCTION_LINE = orderUdf.SO_UDF5.Split('|')[0],
+                    PRODUCTION_LINE = (orderUdf.SO_UDF5 ?? "").Split('|')[0],
                     DOLLY_CODE = udf8,
                     TASK_ID = orderUdf.SHIPPING_ORDER_ID + "^" + udf8 + "^" + taskType
                 });
