@@ -115,7 +115,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             // Only New or PartPick containers for the current task and carton can be updated.
             // Otherwise CheckShippingContainer throws.
-            _shippingContainer = _repo.Get<shipping_container>(n => n.SCONTAINER_UDF1 == _canPickTaskData.TASK_ID
+            _shippingContainer = _repo.Get<shipping_container>(n => ("," + n.SCONTAINER_UDF1 + ",").Contains("," + _canPickTaskData.TASK_ID + ",")
                                                         && n.SCONTAINER_UDF2 == _cartonNo
                                                         && (n.STATUS == ShippingContainerStatus.New || n.STATUS == ShippingContainerStatus.PartPick));
 
