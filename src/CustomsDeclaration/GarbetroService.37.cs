@@ -210,7 +210,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // SCONTAINER_UDF1 and matched by tote barcode.
             var containerFrom = _repo.Get<shipping_container>(
                n => n.SCONTAINER_UDF2 == oldCartonNo &&
-                    n.SCONTAINER_UDF1 == _canPickTaskData.TASK_ID && n.STATUS == ShippingContainerStatus.PartPick);
+                    ("," + n.SCONTAINER_UDF1 + ",").Contains("," + _canPickTaskData.TASK_ID + ",") && n.STATUS == ShippingContainerStatus.PartPick);
             CheckShippingContainer(containerFrom, oldCartonNo);
 
             ShippingContainerService ss = new ShippingContainerService(_unity);
