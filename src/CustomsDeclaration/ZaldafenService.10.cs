@@ -166,12 +166,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     query = query.Where(p => p.ASSIGN_BY == LoginUser.UserID);
                 }
 
-                var taskIds = query.Select(n => n.INVCOUNT_TASK_ID).Distinct().ToList();
+                var taskCounts = query.Select(n => new { n.INVCOUNT_TASK_ID, n.INVCOUNT_ID }).Distinct().ToList();
+                var countIds = taskCounts.Select(n => n.INVCOUNT_ID).Distinct().ToList();
                 // Second pass drops tasks whose header is closed, since detail status alone may
                 // still be open.
-                taskIds = _repo.GetQueryableByQuery<inv_count>(
-                    p => taskIds.Contains(p.INVCOUNT_ID) && p.INVCOUNT_STATUS_SC != InvCountStatus.Closed,
+                var openCountIds = _repo.GetQueryableByQuery<inv_count>(
+                    p => countIds.Contains(p.INVCOUNT_ID) && p.INVCOUNT_STATUS_SC != InvCountStatus.Closed,
                     false).Select(p => p.INVCOUNT_ID).ToList();
+                var taskIds = taskCounts.Where(n => openCountIds.Contains(n.INVCOUNT_ID)).Select(n => n.INVCOUNT_TASK_ID).Distinct().ToList();
                 // Counts tasks already held, not those being claimed, so one request can pass with
                 // more tasks than the limit allows.
                 if (taskIds.Count >= taskRule.MAX_TASK_COUNT)
