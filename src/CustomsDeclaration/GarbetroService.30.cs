@@ -165,7 +165,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             List<string> pickTaskIds = null;
             if (pickGroup == nameof(wave_pick_task_detail.SHIPPING_ORDER_ID))
             {
-                pickTaskIds = new List<string>() { currPickGroupKey };
+                pickTaskIds = this.CanPickTaskDetails.Select(n => n.TASK_ID).Distinct().ToList();
             }
             else
             {
