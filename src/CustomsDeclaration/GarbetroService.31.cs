@@ -35,13 +35,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 return new List<SyncResult> {new SyncResult {IS_OK = "N", ERROR_MSG = "没有可处理的容器数据"}};;
             }
 
-            var taskIds = records.Select(s => s.SCONTAINER_UDF1).Distinct().ToList();
+            var taskIds = records.SelectMany(s => (s.SCONTAINER_UDF1 ?? "").Split(',')).Distinct().ToList();
             // 已经配货完成的任务
             var taskDatas = _repo
                 .GetByQuery<wave_pick_task>(w => taskIds.Contains(w.TASK_ID) &&
                                                  w.TASK_STATUS == WaveTaskStatus.Picked).ToList();
-            // Only tasks already in Picked status are handled; containers of other tasks are
-            // filtered out below and get no result entry.
+            // Only tasks already in Picked status are handled; a container with any other task is
+            // filtered out below and gets no result entry.
             if (taskDatas == null || !taskDatas.Any())
             {
                 return new List<SyncResult> {new SyncResult {IS_OK = "N", ERROR_MSG = "没有可处理的任务数据"}};
@@ -49,7 +49,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             taskIds = taskDatas.Select(s => s.TASK_ID).ToList();
             // 容器数据
-            records = records.Where(w => taskIds.Contains(w.SCONTAINER_UDF1)).ToList();
+            records = records.Where(w => (w.SCONTAINER_UDF1 ?? "").Split(',').All(taskIds.Contains)).ToList();
             // 容器数据ID
             var containerIds = records.Select(s => s.SHIPPING_CONTAINER_ID).ToList();
             // 容器明细
@@ -81,9 +81,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             if (string.IsNullOrEmpty(container.SORTING_PORT))
                             {
                                 // SetTaskData runs before each split so the sorting port is
-                                // assigned against this container's task; First cannot fail
-                                // because records were filtered to tasks in taskDatas.
-                                SetTaskData(taskDatas.First(f => f.TASK_ID == container.SCONTAINER_UDF1));
+                                // assigned against this container's task (all of a container's
+                                // tasks share one wave); First cannot fail because records
+                                // were filtered to tasks in taskDatas.
+                                SetTaskData(taskDatas.First(f => container.SCONTAINER_UDF1.Split(',').Contains(f.TASK_ID)));
                                 SplitGridPort(container);
                             }
                             // 只是推送的时候没有集货位则 自动集货位
@@ -94,7 +95,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 // this container fails while the others continue.
                                 if (!detials.Any())
                                     throw new BusinessException("没有容器明细不能集货位");
-                                SetTaskData(taskDatas.First(f => f.TASK_ID == container.SCONTAINER_UDF1));
+                                SetTaskData(taskDatas.First(f => container.SCONTAINER_UDF1.Split(',').Contains(f.TASK_ID)));
                                 SetPickLocConverge(container, detials);
                                 container.LOC_CONVERGE_STATUS =(decimal)ShippngContainerLocConvergeStatus.Completed.Ordinal();
                             }
