@@ -98,9 +98,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     showingList = _repo.GetByQuery<SCM.WMS7.Model.Models.shipping_container>(s => s.SCONTAINER_UDF2 == Palno && ids.Contains(s.SHIPPING_CONTAINER_ID) && s.CUSTOMER_ID == CustomerId);
                 }
                 //查询对应的播种信息（复核包装台对应）
-                List<string> udf1list = showingList.Select(x => x.SCONTAINER_UDF1).ToList();
-                // A container's SCONTAINER_UDF1 is matched against TASK_ID to find the wave pick
-                // task it came from. If nothing matches, the call fails here.
+                List<string> udf1list = showingList.SelectMany(x => (x.SCONTAINER_UDF1 ?? "").Split(',')).ToList();
+                // Each comma-joined task id in a container's SCONTAINER_UDF1 is matched against TASK_ID
+                // to find the wave pick tasks it came from. If nothing matches, the call fails here.
                 var packingBoardStatusModels = _repo.GetByQuery<SCM.WMS7.Model.Models.wave_pick_task>(x => udf1list.Contains(x.TASK_ID)).ToList();
 
                 if (packingBoardStatusModels == null || !packingBoardStatusModels.Any())
@@ -110,10 +110,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 //根据播种信息归类容器
                 Dictionary<string, List<shipping_container>> sowingDictionary = new Dictionary<string, List<shipping_container>>();
                 // Containers are grouped by WAVE_ID, so each wave produces one merged box. A
-                // container whose UDF1 matches no task is left out of every group.
+                // container whose UDF1 ids match no task is left out of every group.
                 foreach (var item in packingBoardStatusModels.GroupBy(x => x.WAVE_ID))
                 {
-                    var containerList = showingList.Where(x => item.Select(m => m.TASK_ID).Contains(x.SCONTAINER_UDF1)).ToList();
+                    var containerList = showingList.Where(x => (x.SCONTAINER_UDF1 ?? "").Split(',').Any(id => item.Select(m => m.TASK_ID).Contains(id))).ToList();
                     sowingDictionary.Add(item.Key, containerList);
 
                 }
