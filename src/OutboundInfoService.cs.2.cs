@@ -102,6 +102,7 @@ namespace SCM.WMS7.Service
                 var tran = unitWork.DataContext.Database.BeginTransaction();
                 var list = keyValue.Value;
                 var pickIds = list.Select(p => p.PICK_ID).ToList();
+                var resultStart = result.Count;
                 try
                 {
                     string soId = keyValue.Key;
@@ -172,9 +173,9 @@ namespace SCM.WMS7.Service
                     // The check runs only after the commit and the order-status update. A failed
                     // cancel or de-allocation still rolls the whole order back through the catch
                     // block, because the outer transaction has not been committed yet.
-                    if (result.Any(n => n.IS_OK == "N"))
+                    if (result.Skip(resultStart).Any(n => n.IS_OK == "N"))
                     {
-                        throw new BusinessException(string.Format(C.R("OutboundInfoService_000172"), string.Join(",", result.Where(n => n.IS_OK == "N").Select(p => p.ERROR_MSG).ToList())));
+                        throw new BusinessException(string.Format(C.R("OutboundInfoService_000172"), string.Join(",", result.Skip(resultStart).Where(n => n.IS_OK == "N").Select(p => p.ERROR_MSG).ToList())));
                     }
                     // The wrapper unit of work is barred from committing while the move runs, so
                     // the move's changes stay pending. They are then committed together below,
