@@ -642,8 +642,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var taskIds = taskList.Select(n => n.TASK_ID).ToArray();
                 // Pick lines are loaded once for all listed tasks and grouped by task, so the
                 // projection below reads them per task without further queries. A task with no
-                // open, non-cancelled line has no key here, and groupData[n.TASK_ID] then throws
-                // KeyNotFoundException.
+                // open, non-cancelled line has no key here and is shown with an empty order list.
                 var groupData = repo.GetByQuery<v_wave_pick_task_detail_list>(n => taskIds.Contains(n.TASK_ID) && n.PICK_STATUS != (int)CommonStatus.Cancelled && n.WAVE_PICK_TASK_DETAIL_UDF5 == "开放").GroupBy(n => n.TASK_ID).ToDictionary(n=>n.Key,n=>n.ToList());
                 var orderIds = groupData.SelectMany(n=>n.Value).Select(n=>n.SHIPPING_ORDER_ID).Distinct().ToArray();
                 var locs = groupData.SelectMany(n => n.Value).Select(n => n.PICK_LOC).Distinct().ToArray();
@@ -675,7 +674,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     n.TASK_UDF3,
                     statusName = sysStatus.GetDetailName(n.TASK_STATUS.ToString()),
                     typeName = sysType.GetDetailName(n.TASK_TYPE.ToString()),
-                    orders = groupData[n.TASK_ID].Select(x => new
+                    orders = groupData.GetValueOrDefault(n.TASK_ID, new List<v_wave_pick_task_detail_list>()).Select(x => new
                     {
                         x.SHIPPING_ORDER_ID,
                         x.WO_TYPE,
