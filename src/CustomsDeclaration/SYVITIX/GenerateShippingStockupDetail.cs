@@ -57,13 +57,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SYVITIX
             return null;
         }
 
-        /// <summary>
-        /// This member throws on every call (throw null raises NullReferenceException), so callers
-        /// must not invoke it.
-        /// </summary>
         public void GetExtraMethod(List<shipping_pick_detail> pickDetails)
         {
-            throw null;
         }
 
         public PackDetailDTO GetExtraPackDetail(RepeatKeyValuePair<shipping_stockup_detail, decimal> stockup)
