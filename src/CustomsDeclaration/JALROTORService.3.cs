@@ -91,9 +91,7 @@ where spd.ORDER_STATUS_SC in (25,30)";
                     }
                     
                     
-                    // The "hh" pattern is a 12-hour clock with no AM/PM marker, so 01:00 and 13:00
-                    // print the same.
-                    a.CREATED_DATE = a.CREATE_DATE.ToString("yyyy-MM-dd hh:mm:ss");
+                    a.CREATED_DATE = a.CREATE_DATE.ToString("yyyy-MM-dd HH:mm:ss");
 
                 }
                 
