@@ -57,12 +57,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DRADERA
 
         protected override void RemoveOpenOrder()
         {
-            if (this._orderInfo.IsEmpty())
+            if (this._orderInfo.IsEmpty() || this._processDataDic.IsEmpty())
             {
                 return;
             }
+            var externalIds = this._processDataDic.Values.SelectMany(x => x).Select(x => x.EXTERNAL_ORDER_ID).Distinct().ToList();
             // Distinct IDs so an order matched by several rows is deleted once.
-            var orderIds = this._orderInfo.Select(x => x.SHIPPING_ORDER_ID).Distinct().ToList();
+            var orderIds = this._orderInfo.Where(x => externalIds.Contains(x.EXTERNAL_ORDER_ID)).Select(x => x.SHIPPING_ORDER_ID).Distinct().ToList();
             var resss = this._shippingAppService.BatchDeleteOrder(orderIds, null);
             // Each failed delete is reported under its external order ID, looked up by the
             // returned data ID.
