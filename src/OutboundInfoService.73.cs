@@ -201,10 +201,9 @@ namespace SCM.WMS7.Service
                         string.Empty, "OutboundInfoService_000019", string.Empty, //状态调整
                                                                   "OutboundInfoService_000278", context, unitOfWork, operationType: "WAVE");  //取消出库单绑定波次
 
-                    // Once the status update for an order is logged, its key is cleared in memory
-                    // before the batch commit below, so nothing later in this method may look up
-                    // an order by SHIPPING_ORDER_ID from this list.
-                    shippingOrder.SHIPPING_ORDER_ID = null;
+                    // Once the status update for an order is logged, its wave link is cleared
+                    // before the batch commit below.
+                    shippingOrder.WAVE_ID = null;
                     AutoFillModelData(shippingOrder);
                 }
                 //修改月台变更单上的WAVE_ID为空
