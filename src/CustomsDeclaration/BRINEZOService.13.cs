@@ -140,7 +140,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     STOCKUP_STATUS_SC = item_inventory.Any() ? (item.Count() != item_inventory.Count() ? OrderStockupStatus.PartStockup.ToString() : item_inventory.Max(m => m.STOCKUP_STATUS_SC).ToString()) : OrderStockupStatus.Stockup.ToString(),
                     SKU_NAME = cacheSkuInfo.GetSku(string.IsNullOrEmpty(item.Key.SKU_OWNER_ID) ? item.Key.OWNER_ID : item.Key.SKU_OWNER_ID, item.Key.SKU_ID)?.SKU_NAME,
                     PK_LOGICAL_LOC = cacheLocation.GetLocation(item.Key.LOC)?.PK_LOGICAL_LOC,
-                    ORIGINAL_QTY = detaiCount.Where(n => orderLineIds.Contains(n.LINE_ID) && n.SKU_ID == item.Key.SKU_ID).Sum(n => n.ORDER_QTY),
+                    ORIGINAL_QTY = detaiCount.Where(n => orderLineIds.Contains(n.LINE_ID) && item.Any(s => s.SHIPPING_ORDER_ID == n.SHIPPING_ORDER_ID && s.ORDER_LINE_ID.GetValueOrDefault() == n.LINE_ID) && n.SKU_ID == item.Key.SKU_ID).Sum(n => n.ORDER_QTY),
                     UOM_ID = uoms.FirstOrDefault(f1 => f1.UOM_ID == item.First().UOM_ID)?.UOM_NAME,
                     LOT_ATTR01 = item.Key.LOT_ATTR01,
                     EXTERNAL_LOT= first_item.EXTERNAL_LOT,
