@@ -430,7 +430,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             if (search.RECEIPT_DATE.HasValue)
             {
                 //入库日期
-                sb.AppendLine("AND TIMESTAMPDIFF(DAY, r.RECEIPT_DATE, @RECEIPT_DATE) = 0");
+                sb.AppendLine("AND DATE(r.RECEIPT_DATE) = DATE(@RECEIPT_DATE)");
             }
             if (!string.IsNullOrWhiteSpace(search.CASE_ID))
             {
