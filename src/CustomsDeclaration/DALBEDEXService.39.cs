@@ -433,7 +433,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     CREATED_DATE = info.CREATED_DATE,
                     UPDATED_BY = info.UPDATED_BY,
                     UPDATED_DATE = info.UPDATED_DATE,
-                    EXPECTED_QTY = l?.Sum(d => d.RECEIVED_QTY),
+                    EXPECTED_QTY = l?.Sum(d => d.EXPECTED_QTY),
                     RECEIVED_QTY = l?.FindAll(d => d.CREATED_BY == LoginUser.UserID)?.Sum(d => d.RECEIVED_QTY)
                 },
                 result = result
@@ -505,6 +505,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 var pickList = orderPickItem.Value;
                 var pickIds = pickList.Select(p => p.PICK_ID).ToList();
+                var resultStart = results.Count;
                 try
                 {
                     var orderID = orderPickItem.Key;
@@ -616,9 +617,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // Failures from either cancel phase are only checked after both commits, so
                     // the move below is skipped but the cancellations already committed stay in
                     // place.
-                    if (results.Any(n => n.IS_OK == "N"))
+                    if (results.Skip(resultStart).Any(n => n.IS_OK == "N"))
                     {
-                        throw new BusinessException(string.Format(C.R("OutboundInfoService_000172"), string.Join(",", results.Where(n => n.IS_OK == "N").Select(p => p.ERROR_MSG).ToList())));
+                        throw new BusinessException(string.Format(C.R("OutboundInfoService_000172"), string.Join(",", results.Skip(resultStart).Where(n => n.IS_OK == "N").Select(p => p.ERROR_MSG).ToList())));
                     }
 
 

@@ -81,7 +81,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // The transaction starts only after every container in ids has passed validation,
                 // so a missing container, detail or status flow fails before anything is written.
                 // It covers inserting a new merged box and copying its status rows.
-                var trans = _unitofWork.DataContext.Database.BeginTransaction();
+                IDbContextTransaction trans = null;
                 //开启事务
                 var shippingContainerModel = _repo.Get<SCM.WMS7.Model.Models.shipping_container>(s => s.SCONTAINER_UDF2 == Boxcode && s.STATUS == 11 && s.CUSTOMER_ID == CustomerId && s.CONTAINER_BINDING_TYPE == "40");
 
@@ -98,9 +98,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     showingList = _repo.GetByQuery<SCM.WMS7.Model.Models.shipping_container>(s => s.SCONTAINER_UDF2 == Palno && ids.Contains(s.SHIPPING_CONTAINER_ID) && s.CUSTOMER_ID == CustomerId);
                 }
                 //查询对应的播种信息（复核包装台对应）
-                List<string> udf1list = showingList.Select(x => x.SCONTAINER_UDF1).ToList();
-                // A container's SCONTAINER_UDF1 is matched against TASK_ID to find the wave pick
-                // task it came from. If nothing matches, the call fails here.
+                List<string> udf1list = showingList.SelectMany(x => (x.SCONTAINER_UDF1 ?? "").Split(',')).ToList();
+                // Each comma-joined task id in a container's SCONTAINER_UDF1 is matched against TASK_ID
+                // to find the wave pick tasks it came from. If nothing matches, the call fails here.
                 var packingBoardStatusModels = _repo.GetByQuery<SCM.WMS7.Model.Models.wave_pick_task>(x => udf1list.Contains(x.TASK_ID)).ToList();
 
                 if (packingBoardStatusModels == null || !packingBoardStatusModels.Any())
@@ -110,10 +110,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 //根据播种信息归类容器
                 Dictionary<string, List<shipping_container>> sowingDictionary = new Dictionary<string, List<shipping_container>>();
                 // Containers are grouped by WAVE_ID, so each wave produces one merged box. A
-                // container whose UDF1 matches no task is left out of every group.
+                // container whose UDF1 ids match no task is left out of every group.
                 foreach (var item in packingBoardStatusModels.GroupBy(x => x.WAVE_ID))
                 {
-                    var containerList = showingList.Where(x => item.Select(m => m.TASK_ID).Contains(x.SCONTAINER_UDF1)).ToList();
+                    var containerList = showingList.Where(x => (x.SCONTAINER_UDF1 ?? "").Split(',').Any(id => item.Select(m => m.TASK_ID).Contains(id))).ToList();
                     sowingDictionary.Add(item.Key, containerList);
 
                 }
@@ -129,6 +129,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         // when none exists.
                         if (shippingContainerModel == null)
                         {
+                            trans = _unitofWork.DataContext.Database.BeginTransaction();
                             // The new box and its status flow are copied from the first container
                             // of the wave.
                             shippingContainerModelNew = _repo.GetByID<SCM.WMS7.Model.Models.shipping_container>(item.Value.First().SHIPPING_CONTAINER_ID);
@@ -202,7 +203,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     }
                     finally
                     {
-                        if (trans != null) trans.Dispose();
+                        if (trans != null) { trans.Dispose(); trans = null; }
                     }
 
                     // For each source container in the wave, its carton number is reset, the given

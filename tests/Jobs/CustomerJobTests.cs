@@ -177,6 +177,27 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K3_DALBEDEX_a_returned_pallet_split_over_two_lines_receives_on_each_line_only_its_share()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            PutawayRule(goods);
+            ReceivedIntoPutaway(goods);
+            var receipt = NewReceipt(goods, status: 35, expected: 2m, palletized: false);
+            AddReceiptLine(receipt, goods, 2, 3m);
+            Exec("UPDATE receipt_detail SET RECEIPT_STATUS_SC = 35, ORIGINAL_LINE_ID = LINE_ID, ORIGINAL_QTY = EXPECTED_QTY WHERE RECEIPT_ID = @receipt", new { receipt });
+            Exec("INSERT INTO receipt_detail_lot (RECEIPT_ID, LINE_ID) VALUES (@receipt, 1), (@receipt, 2)", new { receipt });
+            var pallet = new { LPN_ID = Key("LR"), OWNER_ID = goods.Owner, SKU_ID = goods.Sku, SKU_NAME = goods.Sku, QTY = 4m, LOT_ATTR01 = "F1", WH_ID = Warehouse };
+            var receiving = new { rework_Lot_Transfer = pallet, receiptID = receipt, loc = goods.Dock };
+
+            Assert.Equal("", (string)await Post("DALBEDEXService/ReturnReceiptReceving", receiving));
+
+            var lines = Rows("SELECT RECEIPT_LINE_ID, SUM(RECEIVED_QTY) AS QTY FROM receipt_detail_history WHERE RECEIPT_ID = @receipt GROUP BY RECEIPT_LINE_ID ORDER BY RECEIPT_LINE_ID", new { receipt });
+            Assert.Equal(new[] { (1m, 2m), (2m, 2m) }, lines.ConvertAll(l => (Convert.ToDecimal(l["RECEIPT_LINE_ID"]), (decimal)l["QTY"])));
+            Assert.Equal(4m, Convert.ToDecimal(Scalar("SELECT SUM(INV_QTY) FROM inv_lot_loc_lpn_case WHERE LPN_ID = @lpn", new { lpn = pallet.LPN_ID })));
+            Assert.Equal("该托盘已进行过收货，请不要重复收货", await Refusal("DALBEDEXService/ReturnReceiptReceving", receiving));
+        }
+
+        [Fact]
         public async Task K3_DALBEDEX_a_quality_notice_lists_the_received_lots_of_its_period_and_its_confirm_transfers_them_to_qc()
         {
             var goods = NewGoodsOfTwo(palletized: false);
@@ -572,6 +593,48 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K13_BRINEZO_inspection_receiving_of_a_case_again_deducts_what_was_posted_from_the_same_skus_carton_only()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            var receipt = NewReceipt(goods, 10, expected: 2, palletized: false);
+            AddReceiptLine(receipt, goods, 2, 3);
+            Exec("UPDATE receipt_detail SET SKU_ID = @sku2 WHERE RECEIPT_ID = @receipt AND LINE_ID = 2", new { receipt, sku2 = goods.Sku2 });
+            WithoutArrival(receipt);
+            var box = "C" + receipt;
+            await Post("BRINEZOService/ReceivingForInspect", new { ReceiptIds = new[] { receipt }, ReceivingInfos = new[] { new { CASE_ID = box, SKU_ID = goods.Sku, ReceivedQty = 2m } } });
+
+            // The whole case is scanned again: its carton of the second SKU comes first.
+            var cartons = new[] { new { CASE_ID = box, SKU_ID = goods.Sku2, ReceivedQty = 3m }, new { CASE_ID = box, SKU_ID = goods.Sku, ReceivedQty = 2m } };
+            await Post("BRINEZOService/ReceivingForInspect", new { ReceiptIds = new[] { receipt }, ReceivingInfos = cartons });
+
+            var lines = Rows("SELECT SKU_ID, RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receipt ORDER BY LINE_ID", new { receipt });
+            Assert.Equal((goods.Sku, 2m), ((string)lines[0]["SKU_ID"], (decimal)lines[0]["RECEIVED_QTY"]));
+            Assert.Equal((goods.Sku2, 3m), ((string)lines[1]["SKU_ID"], (decimal)lines[1]["RECEIVED_QTY"]));
+            Assert.Equal(40, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receipt", new { receipt })));
+        }
+
+        [Fact]
+        public async Task K13_BRINEZO_an_order_change_deleting_a_line_lowers_both_totals_and_writes_the_header_and_transport_fields()
+        {
+            var order = Key("SO");
+            var (erp, sku, sku2) = ("E" + order, "A" + order, "B" + order);
+            Exec("INSERT INTO shipping_order (SHIPPING_ORDER_ID, EXTERNAL_ORDER_ID2, ORDER_TYPE_SC, ORDER_STATUS_SC, TOTAL_ORDER_QTY, TOTAL_ORIGINAL_QTY) VALUES (@order, @erp, 'manufacture', 10, 9, 9)", new { order, erp });
+            Exec("INSERT INTO shipping_order_detail (SHIPPING_ORDER_ID, LINE_ID, SKU_ID, ORDER_QTY, ORIGINAL_QTY, ORDER_STATUS_SC, STOCKUP_STATUS_SC, GROSS_WGT, TOTAL_GROSS_WGT, VOLUME, WARNING_STATUS)"
+                 + " VALUES (@order, 1, @sku, 5, 5, 10, 0, 0, 0, 0, 0), (@order, 2, @sku2, 4, 4, 10, 0, 0, 0, 0, 0)", new { order, sku, sku2 });
+            Exec("INSERT INTO shipping_transport (SHIPPING_ORDER_ID, VEHICLE_NUMBER) VALUES (@order, 'V1')", new { order });
+
+            var result = await Post("BRINEZOService/UpdateShippingOrder", new { datas = new[] { new { EXTERNAL_ORDER_ID2 = erp, WORK_SHIFT = "N", VEHICLE_NUMBER = "V2", brinezoDetails = new[] { new { chooseWay = "update", SKU_ID = sku, ORDER_QTY = 0m } } } } });
+
+            var answer = Assert.Single((JArray)result);
+            Assert.True((string)answer["IS_OK"] == "Y", (string)answer["ERROR_MSG"]);
+            var totals = Rows("SELECT TOTAL_ORDER_QTY, TOTAL_ORIGINAL_QTY FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order })[0];
+            Assert.Equal((4m, 4m), ((decimal)totals["TOTAL_ORDER_QTY"], (decimal)totals["TOTAL_ORIGINAL_QTY"]));
+            Assert.Equal(sku2, Scalar("SELECT GROUP_CONCAT(SKU_ID) FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @order", new { order }));
+            Assert.Equal("N", Scalar("SELECT WORK_SHIFT FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order }));
+            Assert.Equal("V2", Scalar("SELECT VEHICLE_NUMBER FROM shipping_transport WHERE SHIPPING_ORDER_ID = @order", new { order }));
+        }
+
+        [Fact]
         public async Task K14_Mivirio_the_inventory_snapshot_rows_a_charge_was_billed_from_take_its_billing_id()
         {
             var key = Key("");
@@ -690,6 +753,46 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K16_Dorletix_lpn_receiving_receives_a_valid_order_after_an_order_with_an_unknown_lpn()
+        {
+            ReceivingRules();
+            var goods = NewGoods();
+            var (bad, good) = (NewReceipt(goods, 10, expected: 2, palletized: false), NewReceipt(goods, 35, expected: 3, received: 1, palletized: false));
+            foreach (var receipt in new[] { bad, good })
+            {
+                WithoutArrival(receipt);
+                Exec("UPDATE receipt SET EXTERNAL_RECEIPT_ID = @ext WHERE RECEIPT_ID = @receipt; UPDATE receipt_detail SET EXTERNAL_RECEIPT_ID = @ext, LPN_ID = @lpn WHERE RECEIPT_ID = @receipt", new { receipt, ext = "E" + receipt, lpn = "P" + receipt });
+            }
+
+            var result = (JArray)await Post("DorletixService/ReceivingForLpn", new { ReceivingImports = new[] { new { EXTERNAL_ID = "E" + bad, LPN_ID = "X" + bad }, new { EXTERNAL_ID = "E" + good, LPN_ID = "P" + good } } });
+
+            Assert.Equal(new[] { "X" + bad }, result.Select(r => (string)r["DATA_LINE_ID"]).ToArray());
+            Assert.Equal(0m, (decimal)Scalar("SELECT RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @bad", new { bad }));
+            Assert.Equal(2m, (decimal)Scalar("SELECT RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @good", new { good }));
+        }
+
+        [Fact]
+        public async Task K15_Dalvavex_a_cross_warehouse_delivery_of_two_lines_of_one_sku_ships_both_lines()
+        {
+            var data = await OutboundData.Create(host);
+            var order = "SO" + data.Run;
+            Assert.Equal(order, (string)await data.Post("ShippingOrderService/CreateOrder", new
+            {
+                SHIPPING_ORDER_ID = order, OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType,
+                ShippingOrderDetailList = new[] { new { SKU_ID = data.Sku, ORDER_QTY = 3m, INV_ATTR_01 = "A" }, new { SKU_ID = data.Sku, ORDER_QTY = 2m, INV_ATTR_01 = "B" } }
+            }));
+            var dock = CrossWarehouseReceiving(data);
+            InboundData.NumberRule("SHIPPING_PICK_DETAIL", "PK");
+
+            await Post("DalvavexService/CrossWarehouseDelivery", new { id = order });
+
+            Assert.Equal(new[] { (3m, 60), (2m, 60) }, Rows("SELECT SHIPPED_QTY, ORDER_STATUS_SC FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY LINE_ID", new { order })
+                .ConvertAll(l => ((decimal)l["SHIPPED_QTY"], Convert.ToInt32(l["ORDER_STATUS_SC"]))));
+            Assert.Equal(new[] { (dock, 3m), (dock, 2m) }, Rows("SELECT LOC, SHIPPED_QTY FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY ORDER_LINE_ID", new { order }).ConvertAll(p => ((string)p["LOC"], (decimal)p["SHIPPED_QTY"])));
+            Assert.Equal(60, Convert.ToInt32(Scalar("SELECT ORDER_STATUS_SC FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order })));
+        }
+
+        [Fact]
         public async Task K16_Dorletix_a_location_that_takes_no_mixed_lots_refuses_stock_of_two_lots_and_takes_one()
         {
             var goods = NewGoods();
@@ -742,6 +845,20 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K17_Garrino_a_pallet_of_one_sku_over_two_receipt_lines_fills_the_first_and_puts_the_rest_on_the_second()
+        {
+            var goods = NewGoodsOfTwo();
+            var receipt = await Arrived(host.Client, goods, (goods.Sku, 3m), (goods.Sku, 3m));
+            var lpn = Key("LP");
+
+            await Post("GarrinoService/SaveReceiptLpn", new { ReceiptDetailLpnDtos = new[] { new { RECEIPT_ID = receipt, LPN_ID = lpn, SKU_ID = goods.Sku, PALLETIZED_QTY = 5m } } });
+
+            var lines = Rows("SELECT PALLETIZED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receipt ORDER BY LINE_ID", new { receipt });
+            Assert.Equal(new[] { 3m, 2m }, lines.ConvertAll(l => (decimal)l["PALLETIZED_QTY"]));
+            Assert.NotNull(await Refusal("GarrinoService/SaveReceiptLpn", new { ReceiptDetailLpnDtos = new[] { new { RECEIPT_ID = receipt, LPN_ID = Key("LP"), SKU_ID = "X" + goods.Sku, PALLETIZED_QTY = 1m } } }));
+        }
+
+        [Fact]
         public async Task K17_ElroRen_a_sales_order_from_the_ims_is_stored_with_its_two_lines_and_an_unknown_owner_is_reported()
         {
             var data = await OutboundData.Create(host);
@@ -760,6 +877,22 @@ namespace SCM.WMS7.Tests.Jobs
                 (string)Scalar("SELECT OWNER_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order }), Convert.ToInt32(Scalar("SELECT ORDER_STATUS_SC FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order }))));
             var lines = Rows("SELECT SKU_ID, ORDER_QTY FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY LINE_ID", new { order });
             Assert.Equal(new[] { (data.Sku, 2m), (data.Sku2, 3m) }, lines.ConvertAll(l => ((string)l["SKU_ID"], (decimal)l["ORDER_QTY"])));
+        }
+
+        [Fact]
+        public async Task K17_JALDAREN_a_closed_order_taken_off_its_wave_loses_its_wave_line_and_its_wave_link()
+        {
+            var wave = Key("W");
+            Exec("INSERT INTO wave (WAVE_ID, WAVE_STATUS_SC) VALUES (@wave, '10')", new { wave });
+            var closed = WaveOrder(wave, 1, Key("C"), 0m);
+            var open = WaveOrder(wave, 2, Key("C"), 0m);
+            Exec("UPDATE shipping_order SET ORDER_STATUS_SC = 150 WHERE SHIPPING_ORDER_ID = @closed", new { closed });
+
+            await Post("JALDARENService/DeleteWaveDetail", new { waveid = wave, shippingOrderList = new[] { closed } });
+
+            Assert.Equal(new[] { closed, open }, new[] { closed, open }.Select(o => (string)Scalar("SELECT SHIPPING_ORDER_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @o", new { o })));
+            Assert.Null(Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @closed", new { closed }));
+            Assert.Equal(open, Scalar("SELECT SHIPPING_ORDER_ID FROM wave_detail WHERE WAVE_ID = @wave", new { wave }));
         }
 
         [Fact]
@@ -930,6 +1063,19 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(("North", "Pallet"), ((string)routes[1]["AREA"], (string)routes[1]["DISTRIBUTION_PACKAGING_TYPE"]));
             Assert.Equal("North", (string)(await Post("AreaUseCartonSettingService/Get", new { id = (string)routes[1]["AUCC_ID"] }))["AREA"]);
             Assert.Contains(to, await Refusal("AreaUseCartonSettingService/Create", Route(to, "West", "Box")));
+        }
+
+        [Fact]
+        public async Task K21_AreaUseCartonSetting_a_batch_import_of_a_saved_route_updates_that_route()
+        {
+            var (from, to) = (Key("F"), Key("T"));
+            object Route(string area, string packaging) => new { ORIGINATING_PROVINCE = from, DESTINATION_PROVINCE = to, AREA = area, DISTRIBUTION_PACKAGING_TYPE = packaging };
+            Assert.Equal("", (string)await Post("AreaUseCartonSettingService/BatchAdd", new[] { Route("East", "Carton") }));
+
+            Assert.Equal("", (string)await Post("AreaUseCartonSettingService/BatchAdd", new[] { Route("North", "Pallet") }));
+
+            var routes = Rows("SELECT AREA, DISTRIBUTION_PACKAGING_TYPE FROM area_use_carton_setting WHERE ORIGINATING_PROVINCE = @from AND DESTINATION_PROVINCE = @to", new { from, to });
+            Assert.Equal(new[] { ("North", "Pallet") }, routes.ConvertAll(r => ((string)r["AREA"], (string)r["DISTRIBUTION_PACKAGING_TYPE"])));
         }
 
         [Fact]
