@@ -38,8 +38,8 @@ where spd.ORDER_STATUS_SC in (25,30)";
                foreach(var a in result)
                {
 
-                    // An empty ship date is shown as zeros and flagged, but the checks below still
-                    // run and, for an empty value, overwrite these fields.
+                    // An empty ship date is shown as zeros and flagged, and the checks below are
+                    // skipped for it.
                     if (string.IsNullOrEmpty(a.SHIP_LAST_DATE))
                     {
                         a.SHIP_LAST_DATE = "00:00:00";
@@ -49,7 +49,7 @@ where spd.ORDER_STATUS_SC in (25,30)";
                     // These two literal values are compared as text, so they only match when the
                     // database value renders in exactly this format; the hours are taken as an
                     // absolute value.
-                    if (a.SHIP_LAST_DATE == "0001/1/1 0:00:00" || a.SHIP_LAST_DATE == "0001/1/1 0:00:01")
+                    else if (a.SHIP_LAST_DATE == "0001/1/1 0:00:00" || a.SHIP_LAST_DATE == "0001/1/1 0:00:01")
                     {
                         var time = Convert.ToDateTime(a.SHIP_LAST_DATE) - a.CREATE_DATE;
                         var h2 = Math.Abs(time.Days * 24 + time.Hours);
