@@ -87,7 +87,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // cases.
             var caseIds = invs.Where(a => !string.IsNullOrEmpty(a.CASE_ID) && a.CASE_ID != "N/A").ToList().Select(p => p.CASE_ID).Distinct().ToList();
             //分配计划
-            shippingOrderDetails = shippingOrderDetails.Where(a => { return a.ORDER_QTY == 0 ? true : ((a.ORDER_QTY - a.PICKED_QTY - a.SHIPPED_QTY) > 0) && ((a.ORDER_QTY - a.ALLOCATED_QTY - a.SHIPPED_QTY) > 0) && ((a.ORDER_QTY - a.ALLOCATED_QTY - a.PICKED_QTY) > 0); }).ToList();
+            shippingOrderDetails = shippingOrderDetails.Where(a => skuIds.Contains(a.SKU_ID)).Where(a => { return a.ORDER_QTY == 0 ? true : ((a.ORDER_QTY - a.PICKED_QTY - a.SHIPPED_QTY) > 0) && ((a.ORDER_QTY - a.ALLOCATED_QTY - a.SHIPPED_QTY) > 0) && ((a.ORDER_QTY - a.ALLOCATED_QTY - a.PICKED_QTY) > 0); }).ToList();
             // This uses the filtered lines. For example, order 10, allocated 3, picked 2, shipped
             // 1 gives 4. If the sum is null, .Value throws.
             var notPickQty = (shippingOrderDetails.Sum(a => a.ORDER_QTY) - shippingOrderDetails.Sum(a => a.ALLOCATED_QTY) - shippingOrderDetails.Sum(a => a.PICKED_QTY) - shippingOrderDetails.Sum(a => a.SHIPPED_QTY)).Value;
