@@ -101,6 +101,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         if (pickNum <= decimal.Zero) break;
                         decimal allocatedQty = 0;
                         var toPick = detail.ORDER_QTY - detail.ALLOCATED_QTY - detail.PICKED_QTY - detail.SHIPPED_QTY;
+                        if (toPick <= decimal.Zero) continue;
                         // The scan is split greedily in line order. With pickNum 7 and lines open
                         // for 4 and 5, the first line gets 4 and the second gets 3.
                         if (pickNum > toPick)

@@ -204,6 +204,25 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K17_JALROTOR_a_pick_after_the_first_line_of_the_sku_is_fully_picked_picks_the_next_line_of_the_sku()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            // Two lines of the SKU, 3 and 4: CreateOrder merges lines of one SKU unless an inventory attribute (INV_ATTR_xx, no lot attribute) tells them apart.
+            var orderId = "SO" + data.Run;
+            await Post("ShippingOrderService/CreateOrder", new { SHIPPING_ORDER_ID = orderId, OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType,
+                ShippingOrderDetailList = new[] { new { SKU_ID = data.Sku, ORDER_QTY = 3m, INV_ATTR_01 = "A" }, new { SKU_ID = data.Sku, ORDER_QTY = 4m, INV_ATTR_01 = "B" } } });
+            object Pick(decimal qty) => new { shippingOrderId = orderId, loc = data.Loc, lpnId = data.Lpn, caseId = (string)null, pickNum = qty };
+
+            await Post("JALROTORService/ShippingOrderPick", Pick(3));
+            await Post("JALROTORService/ShippingOrderPick", Pick(2));
+
+            Assert.Equal((3m, 2m), (data.Line(orderId, 1, "PICKED_QTY"), data.Line(orderId, 2, "PICKED_QTY")));
+            Assert.Equal(5m, data.Order(orderId, "TOTAL_PICKED_QTY"));
+            Assert.Equal("拣货数量大于该货品待拣量，拣货失败！", await Refusal("JALROTORService/ShippingOrderPick", Pick(3)));
+        }
+
+        [Fact]
         public async Task K18_Jalvavia_load_orders_are_flagged_synced_and_a_refusal_confirm_of_an_unrefused_order_is_refused()
         {
             var (loads, orders) = (new[] { Key("LD"), Key("LD") }, new[] { Key("SO"), Key("SO"), Key("SO") });
