@@ -77,9 +77,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                     List<shipping_detail_udf> soUDFList = _repo.GetByQuery<Model.Models.shipping_detail_udf>((s) => s.SHIPPING_ORDER_ID == shippingOrderId && lineIds.Contains(s.LINE_ID));
 
-                    // Only rows with available stock on the order's pallets. A pallet whose stock
-                    // is fully reserved has no rows, which makes the method return early below.
-                    List<vinventory_std> vinvs = _repo.GetByQuery<vinventory_std>((s) => s.OWNER_ID == shippingOrderModel.OWNER_ID && s.AVAILABLE_QTY > 0 && lpns.Contains(s.LPN_ID));
+                    // All rows on the order's pallets, reserved ones included. A pallet whose stock
+                    // is fully reserved has no available rows, which makes the method return early below.
+                    List<vinventory_std> vinvs = _repo.GetByQuery<vinventory_std>((s) => s.OWNER_ID == shippingOrderModel.OWNER_ID && lpns.Contains(s.LPN_ID));
 
                     var dics = FullStockDetail.GroupBy(g => new { g.OWNER_ID, g.SKU_ID, g.LPN_ID }).ToDictionary(s => s.Key, s => s.ToList());
 
@@ -97,7 +97,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                         List<vinventory_std> vinvList = vinvs.Where(l => l.LPN_ID == lpn).ToList();
 
-                        if (!vinvList.Any())
+                        if (!vinvList.Any(s => s.AVAILABLE_QTY > 0))
                             return "出库单备货明细中，当前lpn【" + lpn + "】下没有库存数据";
 
                         decimal invQty = vinvList.Sum(s => s.INV_QTY);
