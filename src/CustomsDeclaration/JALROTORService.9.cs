@@ -184,11 +184,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         // only computes a location, reported in OTHER_INFO of the first result.
                         // The tasks are built and saved below.
                         var taskResult = _inboundFunction.GeneratePutawayTask(taskInfo, false);
-                        // Any single Y result counts as success, but the location is still read
-                        // from the first result, which may not be that Y entry.
+                        // Any single Y result counts as success, and the location is read from
+                        // the first Y entry.
                         if (taskResult.Any(f => f.IS_OK == SyncStatus.Y.ToString()))
                         {
-                            var suggestLocInfo = taskResult.FirstOrDefault();
+                            var suggestLocInfo = taskResult.FirstOrDefault(f => f.IS_OK == SyncStatus.Y.ToString());
                             if (suggestLocInfo != null)
                             {
                                 suggestLoc = suggestLocInfo.OTHER_INFO;
