@@ -123,7 +123,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             if (!string.IsNullOrEmpty(caseId))
             {
-                where.Append("AND A.CASE_ID = @CaseId");
+                where.Append(" AND A.CASE_ID = @CaseId");
             }
 
             var strSql = string.Format(JALROTORSql.JALROTOR_SEARCH_RECEIPT_BY_LPN_CASE, where.ToString());
