@@ -75,17 +75,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Jalvavia
             {
                 Order.TOTAL_VOLUME = Order.TOTAL_VOLUME.GetValueOrDefault() - details.Sum(n => n.TOTAL_VOLUME);
             }
-            var detail = details.First();
-            string ownerId = detail.OWNER_ID;
-            string skuId = detail.SKU_ID;
-            string packId = repo.Get<sku>(n => n.OWNER_ID == ownerId && n.SKU_ID == skuId)?.PACK_ID;
-            // Volume comes from pack level "3" of the first detail's SKU and is applied to every
-            // detail.
-            var volume = repo.Get<pack_detail>(n => n.PACK_ID == packId && n.PACK_LEVEL == "3")?.VOLUME;
             try
             {
                 details.ForEach(n =>
                 {
+                    string ownerId = n.OWNER_ID;
+                    string skuId = n.SKU_ID;
+                    string packId = repo.Get<sku>(s => s.OWNER_ID == ownerId && s.SKU_ID == skuId)?.PACK_ID;
+                    // Volume comes from pack level "3" of each detail's own SKU.
+                    var volume = repo.Get<pack_detail>(p => p.PACK_ID == packId && p.PACK_LEVEL == "3")?.VOLUME;
                     n.TOTAL_VOLUME = new decimal?(CommonMethod.GetDecMultiply(volume, n.SCONTAINER_QTY));
                     // SCONTAINER_DUDF1 is used as a per-unit weight, defaulting to 1: "2.5" with
                     // quantity 4 gives a net weight of 10.
