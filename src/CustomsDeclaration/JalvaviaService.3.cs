@@ -273,6 +273,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 if (packDet.VOLUME == null || packDet.VOLUME <= 0)
                 {
                     var packDetSanXiang = CacheMethod.GetPackDetail(pickDetail.PACK_ID, "3", _unity);
+                    if (packDetSanXiang == null) return;
                     var packQtySanxiang = packDetSanXiang.PACK_QTY < 1 ? nJian : packDetSanXiang.PACK_QTY;
 
 
@@ -346,7 +347,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // When occupying, only active AVAILABLE slots in the same group count as
                 // candidates; when freeing, every slot in the group is kept so an OCCUPIED
                 // neighbour can be found.
-                lstOneStage = lstOneStage.Where(p => p.STATUS == LocationStatus.AVAILABLE.ToString() && p.IS_ACTIVE == YesOrNo.Y.ToString()).ToList();
+                lstOneStage = lstOneStage.Where(p => p.LOC == locCurrent.LOC || (p.STATUS == LocationStatus.AVAILABLE.ToString() && p.IS_ACTIVE == YesOrNo.Y.ToString())).ToList();
             }
 
             // COLUMN must parse as an integer for every location in the group, or Convert.ToInt32
