@@ -268,10 +268,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         throw new Exception("货品" + d.SKU_ID + "不存在!");
                     }
-                    // An existing row with the same SKU and production date rejects the new one
-                    // even when the incoming row carries that row's GUID, so edits that keep both
-                    // values fail.
-                    var temp = oldList?.FirstOrDefault(s => d.PRODUCE_DATE == s.PRODUCE_DATE && s.SKU_ID == d.SKU_ID);
+                    // An existing row with the same SKU and production date rejects the new one,
+                    // unless it is the row being edited (same GUID).
+                    var temp = oldList?.FirstOrDefault(s => d.PRODUCE_DATE == s.PRODUCE_DATE && s.SKU_ID == d.SKU_ID && s.GUID != d.GUID);
                     if (temp != null)
                     {
                         throw new Exception(string.Format("货品{0}生产日期{1}已存在!", d.SKU_ID, d.PRODUCE_DATE));
