@@ -274,7 +274,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         this._unitOfWorkWrap.Commit();
                         Quantum.FrameWorkCore.Log.LogEx.LogInfo($"Commit，耗时:{(DateTime.Now - dt).TotalMilliseconds}ms");
                         var locIds = stockupDetailDTOs.Select(n => n.LOC).Distinct().ToList();
-                        skuIds = stockupDetailDTOs.Select(n => n.SKU_ID).Distinct().ToList();
+                        var lpnSkuIds = stockupDetailDTOs.Select(n => n.SKU_ID).Distinct().ToList();
                         //异步任务
                         new TaskContextWithWh(_unity).RunAsync((state, task) =>
                         {
@@ -283,7 +283,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                              CommonMethod.CreateStockupUErp(sds.SHIPPING_ORDER_ID, this._unity);
                              
                             QuantumLockManagerProxy.BatchSendInventoryByLoc(locIds, _unity);
-                            QuantumLockManagerProxy.BatchSendInventoryBySku(skuIds, _unity);
+                            QuantumLockManagerProxy.BatchSendInventoryBySku(lpnSkuIds, _unity);
                             Logger.Info("end thread", "执行异步任务 WholeLpnStockupPick->RunAsync");
 						}, waveIds);
                         results.Add(new SyncResult
