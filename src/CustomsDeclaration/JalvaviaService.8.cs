@@ -134,10 +134,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         shippingUdfs.FirstOrDefault(n => n.SHIPPING_ORDER_ID == orderId));
 
 
-                    // The indexer throws KeyNotFoundException if this order has no detail line
-                    // left after the open-quantity filter, for example when every matching line is
-                    // closed or fully allocated.
-                    var orderLineIds = orderDetails[orderId].Select(n => n.LINE_ID).Distinct().ToList();
+                    // An order with no detail line left after the open-quantity filter, for example
+                    // when every matching line is closed or fully allocated, is skipped.
+                    if (!orderDetails.TryGetValue(orderId, out var openLines))
+                    {
+                        LogEx.LogInfo($"StockupPickByLpn跳过订单{orderId}");
+                        continue;
+                    }
+                    var orderLineIds = openLines.Select(n => n.LINE_ID).Distinct().ToList();
                     stockupProcessor.SetRelatedData(shippingOrderRelatedData);
                     // Reservations are limited to this order and to lines that are still open. The
                     // true argument is passed through to the stock-up processor.
