@@ -134,10 +134,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // are dropped, so neither saving path sees them.
                 if (receipt.RECEIPT_STATUS_SC == 60)
                 {
-                    // The results are built from every receiving row in the batch, not only the
-                    // rows of item.Key. So one completed receipt adds failure results for rows of
-                    // other receipts as well.
-                    renList.AddRange(receivingSerialDatas.Select(s => new SyncResult()
+                    // The results are built only from the receiving rows of item.Key.
+                    renList.AddRange(t99.Select(s => new SyncResult()
                         {DATA_ID = s.RECEIPT_SERIAL_UDF10, IS_OK = "N",ERROR_MSG = "入库单" + item.Key + "收货已完成"}));
                     _nowSerialDatas.RemoveAll(x => x.RECEIPT_ID == item.Key);
                 }
@@ -146,7 +144,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // receipt's rows. A receipt can therefore add two sets of results.
                 if (receiptDetailHistory.Where(x => Lpns.Contains(x.LPN_ID)).Any())
                 {
-                    renList.AddRange(receivingSerialDatas.Select(s => new SyncResult()
+                    renList.AddRange(t99.Select(s => new SyncResult()
                         {DATA_ID = s.RECEIPT_SERIAL_UDF10, IS_OK = "N",ERROR_MSG = "该LPN已进行收货，不允许收货"}));
                     _nowSerialDatas.RemoveAll(x => x.RECEIPT_ID == item.Key);
                 }
