@@ -285,6 +285,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     #endregion
                 }
 
+                if (temp > 0m) //还有多余没收完的
+                {
+                    if (data.Any())
+                    {
+                        data.First().receiptQty = data.First().receiptQty + temp;
+                    }
+                    else
+                    {
+                        data.Add(new TempReceptInfo() { detail = this._details.First(), receiptQty = temp });
+                    }
+                    temp = 0;
+                }
+
                 _dicReceiptDetail.Add(i, data);
             }
         }
