@@ -71,12 +71,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF.InvMove
         {
             List<inv_move_serial_detail> details = new List<inv_move_serial_detail>();
 
-            // Serials are shared out per SKU: within a SKU, each pick line takes the next MOVE_QTY
+            // Serials are shared out per SKU and source pallet: within a SKU and pallet, each pick line takes the next MOVE_QTY
             // serials after those already given to earlier lines, so no serial is used twice. For
             // example, lines moving 3 and 2 get serials 1–3 and 4–5.
-            foreach (var skuItems in datas.GroupBy(g => g.SKU_ID))
+            foreach (var skuItems in datas.GroupBy(g => new { g.SKU_ID, g.LPN_ID }))
             {
-                var skuSerials = serialDetails.Where(w => w.SKU_ID == skuItems.Key).ToList();
+                var skuSerials = serialDetails.Where(w => w.SKU_ID == skuItems.Key.SKU_ID && w.LPN_ID == skuItems.Key.LPN_ID).ToList();
 
                 int skip = 0;
                 foreach (var d in skuItems)
