@@ -200,7 +200,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF
                 {
                     OWNER_ID = x.OWNER_ID,
                     SKU_ID = x.SKU_ID,
-                    MOVE_QTY = x.INV_QTY,
+                    MOVE_QTY = x.AVAILABLE_QTY,
                     TO_LOC = x.LOC,
                     LPN_ID = x.LPN_ID,
                     CASE_ID = x.CASE_ID,
