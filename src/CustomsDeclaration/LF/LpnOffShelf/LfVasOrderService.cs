@@ -111,7 +111,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF.LpnOffShelf
                 .Take(dto.QTY)
                 .ToList();
 
-            workOrderDetails.ForEach(x => { x.ExtendPrefixToOtherPrefix(udfDTO, "", "VPD"); });
+            workOrderDetails.ForEach(x => { x.ExtendPrefixToOtherPrefix(udfDTO, "", "VPD_"); });
         }
         #endregion
     }
