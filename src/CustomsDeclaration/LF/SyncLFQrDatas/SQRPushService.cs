@@ -108,16 +108,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF.SyncLFQrDatas
                 var pieSerialNos = serialNos?.Skip(pageSize * toIndex)?.Take(pageSize)?.ToList();
                 param.QueryModel.Items.Clear();
                 param.QueryModel.Items.Add(new ConditionItem { Field = nameof(sku_tc_qr.QR_NUMBER), Method = QueryMethod.InArray, Value = pieSerialNos.ToArray() });
-
-                var nowDatas = GetQRDatas(param);
-                if (nowDatas == null || nowDatas.Any() == false)
+                if (pieSerialNos.Count == 0)
                 {
                     break;
                 }
-                this.nowPushDatas.AddRange(nowDatas);
-                // A slice shorter than the page size ends the loop, so a final full slice of
-                // exactly 1000 costs one extra query that returns empty.
-                if (nowDatas.Count() < pageSize)
+
+                var nowDatas = GetQRDatas(param);
+                if (nowDatas != null)
+                {
+                    this.nowPushDatas.AddRange(nowDatas);
+                }
+                // A serial slice shorter than the page size ends the loop; an empty slice ends it
+                // before any query is made.
+                if (pieSerialNos.Count < pageSize)
                 {
                     break;
                 }
