@@ -74,6 +74,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
                 var receipt = _repo.Get<receipt_detail>(d => d.RECEIPT_ID == lpnEditDTO.RECEIPT_ID
             && d.LINE_ID == lpnEditDTO.RECEIPT_LINE_ID);
+                if (receipt == null)
+                {
+                    throw new BusinessException($"收货单{lpnEditDTO.RECEIPT_ID}明细{lpnEditDTO.RECEIPT_LINE_ID}不存在".R());
+                }
                 //查询包装单位
                 var PackDetail = _repo.GetByQuery<pack_detail>(p => p.PACK_ID == receipt.PACK_ID && p.UOM_ID == lpnEditDTO.UOM_ID)?.First();
                 if (PackDetail == null)
@@ -169,7 +173,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // committed before the receiving call.
                 _unitofWork.Commit();
                 DTO_LOGIN_USER_INFO _userInfo = UserContext.GetLoginUser() as DTO_LOGIN_USER_INFO;
-                var Status = _inboundBll.PalletizedReceivingLines(lpnYs, _userInfo, _userInfo.UserID, null);
+                var Status = RunRestoringExpectedQty(() => _inboundBll.PalletizedReceivingLines(lpnYs, _userInfo, _userInfo.UserID, null), receipt, recQty);
 
                 //如果需要同步，则同时更新主表的数量
                 if (recQty > 0)
@@ -220,6 +224,27 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             catch (Exception ex)
             {
                 throw ex;
+            }
+        }
+
+        /// <summary>
+        /// Runs the receiving call; if it throws, the original expected quantity is written back.
+        /// </summary>
+        private T RunRestoringExpectedQty<T>(Func<T> action, receipt_detail receipt, decimal recQty)
+        {
+            try
+            {
+                return action();
+            }
+            catch
+            {
+                if (recQty > 0)
+                {
+                    receipt.EXPECTED_QTY = recQty;
+                    _repo.Update(receipt);
+                    _unitofWork.Commit();
+                }
+                throw;
             }
         }
     }
