@@ -226,7 +226,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         public List<object> SearchShippingOrderDetail(SearchParameters search, List<string> groupFields)
         {
-            ProcessSearch(search);
+            ProcessSearch(search ??= new SearchParameters());
             List<ShippingOrderDetailQueryDTO> dataset = new List<ShippingOrderDetailQueryDTO>();
             List<v_shipping_detail_list> tmp = _repo.GetByPage<v_shipping_detail_list>(search).ToList();
             // An empty page returns early, so no vendor lookup runs with an empty ID list.
@@ -273,7 +273,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         public List<object> SearchShippingStockupDetail(SearchParameters search, List<string> groupFields)
         {
-            ProcessSearch(search);
+            ProcessSearch(search ??= new SearchParameters());
             // Area and licence filters are added to the search only when area checking has been
             // turned on.
             if (_isCheckArea)
