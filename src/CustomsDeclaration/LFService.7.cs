@@ -57,9 +57,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 //查询数据
                 var param = new SearchParameters();
                 CommonMethod.GetSqlWhereByModel<ShippingPickDetailQueryDTO, shipping_pick_detail>(param, pickDto);
-                pickList.AsQueryable().Where(param.QueryModel).ToList();
+                var filterPickList = pickList.AsQueryable().Where(param.QueryModel).ToList();
                 //总数
-                var qty = pickList.Sum(s => s.PICKED_QTY).Value;
+                var qty = filterPickList.Sum(s => s.PICKED_QTY).Value;
 
                 //获取订单数据
                 var order = childRepo.GetByID<shipping_order>(orderId);
