@@ -182,7 +182,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                     }
                                     else
                                     {
-                                        sku_tc_qr other = new sku_tc_qr();
+                                        sku_tc_qr other = new_QR;
                                         foreach (var item in sku_tc_qr_list)
                                         {
                                             if (new_QR.QR_TYPE == item.QR_TYPE && new_QR.ROLL == item.ROLL)
