@@ -131,8 +131,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public void Create(LocLotPackageNumberEditDTO orderrInfo)
         {
             CheckReqired(orderrInfo);
-            // This lookup runs before SetDefault, so with an empty date it searches for an empty
-            // INVCOUNT_DATE rather than today's.
+            // The default date is filled in before this lookup, so an empty date searches for
+            // today's INVCOUNT_DATE.
+            SetDefault(orderrInfo);
             Init(orderrInfo.LOC, orderrInfo.LOT, orderrInfo.INVCOUNT_DATE);
             // Rejects a duplicate loc/lot/date before inserting.
             CheckAleadyExist();
@@ -176,10 +177,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public void Edit(LocLotPackageNumberEditDTO orderrInfo)
         {
             CheckReqired(orderrInfo);
+            SetDefault(orderrInfo);
             Init(orderrInfo.LOC, orderrInfo.LOT, orderrInfo.INVCOUNT_DATE);
             CheckExist();
 
-            SetDefault(orderrInfo);
             // The ID is copied from the stored row before mapping so the mapper does not overwrite
             // the key.
             orderrInfo.ID = this.orderrInfo.ID;

@@ -1107,5 +1107,19 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal("N", (string)refused["IS_OK"]);
             Assert.Contains("CustomsDeclaration_000123", (string)refused["ERROR_MSG"]);
         }
+
+        [Fact]
+        public async Task K21_LocLotPackageNumber_a_location_and_lot_counted_without_a_date_is_stored_once_for_today_and_then_edited_not_added_again()
+        {
+            var (loc, lot) = (Key("L"), Key("LOT"));
+            object Count(string number) => new { orderrInfo = new { LOC = loc, LOT = lot, PACKAGE_NUMBER = number } };
+
+            await Post("LocLotPackageNumberAppService/Create", Count("3"));
+            Assert.Contains("已存在", await Refusal("LocLotPackageNumberAppService/Create", Count("4")));
+            await Post("LocLotPackageNumberAppService/Edit", Count("5"));
+
+            var rows = Rows("SELECT INVCOUNT_DATE FROM tt_dorletix_loc_lot_package_number WHERE LOC = @loc AND LOT = @lot", new { loc, lot });
+            Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd"), (string)Assert.Single(rows)["INVCOUNT_DATE"]);
+        }
     }
 }
