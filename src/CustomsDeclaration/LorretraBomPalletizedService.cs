@@ -207,6 +207,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             foreach (var item in orderDetails)
                             {
                                 var palletizeQty = CalcUnPalletized(item);
+                                if (palletizeQty <= 0)
+                                {
+                                    continue;
+                                }
                                 // Recomputed for every main line because earlier lines have
                                 // already consumed component quantity through CalcPalletized.
                                 var lastDetails = childOrderDetails
