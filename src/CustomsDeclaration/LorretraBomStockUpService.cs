@@ -404,6 +404,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // Each order line gets what it still lacks; GenerateStockUpDetail takes stock
                     // row by row across the lines of one SKU in turn.
                     decimal canStockQty = CalcCanStockQty(detail);
+                    if (canStockQty <= 0) continue;
                     canStockQtyByDetail.Add(detail, canStockQty);
                 }
                 var stockUpDetails = GenerateStockUpDetail(this._order, canStockQtyByDetail, invs);
@@ -663,9 +664,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         result.Add(stockUpDetail);
 
                         inv.AVAILABLE_QTY = inv.AVAILABLE_QTY - stockUpQty;
-                        // ALLOCATED_QTY is raised on the view object so CalcCanStockQty on the
+                        // ALLOCATED_QTY and STOCKUP_QTY are raised on the view object so CalcCanStockQty on the
                         // same line afterwards sees the new shortfall.
                         detail.ALLOCATED_QTY = detail.ALLOCATED_QTY + stockUpQty;
+                        detail.STOCKUP_QTY = detail.STOCKUP_QTY + stockUpQty;
                         canStockQty -= stockUpQty;
                         if (canStockQty == 0) break;
                     }
