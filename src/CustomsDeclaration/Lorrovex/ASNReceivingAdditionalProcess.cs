@@ -140,7 +140,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
             if (c != null)
             {
                 // Copies the lot attributes from the history row into LOT.
-                SCM.WMS7.DTO.AutoMapper.Extend(c, result.LOT, null, false, null, Array.Empty<string>());
+                SCM.WMS7.DTO.AutoMapper.Extend(result.LOT, c, null, false, null, Array.Empty<string>());
                 result.INV = new InvKeyDTO(c.LOT, c.LOC, c.LPN_ID, c.CASE_ID);
                 result.INV.KEY_LOT = c.KEY_LOT;
             }
