@@ -119,8 +119,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration{
 
                         foreach (var detail in detailList) {
 
-                            var caseIdsFqc = packingActualDetails.Where(n => n.ORDER_LINE_ID == detail.LINE_ID).Select(s => s.CASE_ID).Distinct().ToList();
-                            var packingPlans = rootPackingList.Where(w => caseIds.Contains(w.CASE_ID)).ToList();
+                            var caseIdsFqc = packingActualDetails.Where(n => n.ORDER_LINE_ID == detail.LINE_ID).SelectMany(s => new[] { s.CASE_ID, s.CHILD_CASE_ID }).Distinct().ToList();
+                            var packingPlans = rootPackingList.Where(w => caseIdsFqc.Contains(w.CASE_ID)).ToList();
                             // Lines with no matching plans keep their current status.
                             if (!packingPlans.Any())
                                 continue;
@@ -152,8 +152,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration{
 
                         foreach (var detail in detailList) {
 
-                            var caseIdsWeigh = packingActualDetails.Where(n => n.ORDER_LINE_ID == detail.LINE_ID).Select(s => s.CASE_ID).Distinct().ToList();
-                            var packingPlans = rootPackingList.Where(w => caseIds.Contains(w.CASE_ID)).ToList();
+                            var caseIdsWeigh = packingActualDetails.Where(n => n.ORDER_LINE_ID == detail.LINE_ID).SelectMany(s => new[] { s.CASE_ID, s.CHILD_CASE_ID }).Distinct().ToList();
+                            var packingPlans = rootPackingList.Where(w => caseIdsWeigh.Contains(w.CASE_ID)).ToList();
                             if (!packingPlans.Any())
                                 continue;
 
