@@ -91,8 +91,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // their own quantity, and DeleteTallkedDetailInfo splits its input on that flag.
             List<object> pjList = new List<object>();
             var packingPlan = _repo.GetQueryableByQuery<tally_work_packing_plan>(x => x.CASE_ID == CASE_ID, true).FirstOrDefault(); 
-            // If no plan has this CASE_ID, FirstOrDefault returns null and this line throws
-            // NullReferenceException.
+            // If no plan has this CASE_ID, FirstOrDefault returns null and an empty list is
+            // returned.
+            if (packingPlan == null)
+            {
+                return pjList;
+            }
             if (packingPlan.IS_CHILD_CASE_ID == "N")
             { //说明是 大箱，里面有子箱的则全部查询，无子箱直接查 detail 表
               // Only child cases already marked as packed (IS_PACKING "Y") are listed. Unpacked
