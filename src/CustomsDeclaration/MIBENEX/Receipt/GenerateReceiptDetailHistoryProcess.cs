@@ -75,9 +75,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.Receipt
 
         private void CheckReceivingQty()
         {
-            // The sum of EXPECTED_QTY minus RECEIVED_QTY becomes null if any operand is null, so
-            // it is converted to a decimal before comparing.
-            if (Convert.ToDecimal(_relatedData.GetDetails().Sum(x => x.EXPECTED_QTY - x.RECEIVED_QTY)) < _receivingInfo.ReceivedQty)
+            // Each line's open quantity is taken the same way as in GetProcessData, and the sum is
+            // converted to a decimal before comparing.
+            if (Convert.ToDecimal(_relatedData.GetDetails().Sum(x => CommonMethod.GetDecReduce(x.EXPECTED_QTY, x.RECEIVED_QTY))) < _receivingInfo.ReceivedQty)
                 throw new BusinessException("收货量大于剩余订单量");
         }
 
