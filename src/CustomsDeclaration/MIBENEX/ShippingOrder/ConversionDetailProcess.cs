@@ -170,7 +170,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.ShippingOrder
                 {
                     throw new BusinessException(C.R("货品[" + remainDataDetail.SKU_ID + "]批次02[" + remainDataDetail.LOT_ATTR02 + "]批次03[" + remainDataDetail.LOT_ATTR03 + "]库存量不足"));
                 }
-                remainDataDetail.LOC = remainInvs.FirstOrDefault().LOC;
+                vinventory remainInv = remainInvs.FirstOrDefault((vinventory x) => x.AVAILABLE_QTY >= 1m) ?? remainInvs.First();
+                remainInv.AVAILABLE_QTY -= (decimal)minRemainStep;
+                remainDataDetail.LOC = remainInv.LOC;
                 newDetails.Add(remainDataDetail);
             }
             return newDetails;
