@@ -262,7 +262,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.ShippingOrder.CustomAlloca
                     x.SHIPPING_ORDER_ID,
                     x.LINE_ID,
                     x.LOC,
-                    x.ORDER_QTY
+                    x.ORDER_QTY,
+                    OPEN_QTY = x.ORDER_QTY - x.SHIPPED_QTY - x.ALLOCATED_QTY - x.PICKED_QTY
                 });
             var sodDatas = sods.ToList();
             if (sodDatas.IsEmpty())
@@ -278,8 +279,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.ShippingOrder.CustomAlloca
             LogEx.LogInfo("匹配到开放出库订单明细" + sodDatas.Select(x => $"{ x.SHIPPING_ORDER_ID }${ x.LINE_ID }").Plain("--"));
             foreach (var group in sodDatas.GroupBy(x => x.LOC))
             {
-                // The full ORDER_QTY is reserved, not only the outstanding part.
-                var qty = group.Sum(x => x.ORDER_QTY);
+                // Only the outstanding part of each line is reserved.
+                var qty = group.Sum(x => x.OPEN_QTY);
                 //按收货日期排序
                 foreach (var inv in invs.Where(x => x.LOC == group.Key).OrderBy(x => x.RECEIPT_DATE).ToList())
                 {
