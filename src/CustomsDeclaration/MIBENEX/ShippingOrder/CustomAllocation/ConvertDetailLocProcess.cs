@@ -54,6 +54,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.ShippingOrder.CustomAlloca
             ValidInv();
 
             var newDetails = BuildNewDetails();
+            if (StringHelper.IsEmpty(newDetails)) return;
 
             DeleteOldShippingOrderDetail();
 
@@ -112,7 +113,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.ShippingOrder.CustomAlloca
 
         private void CreateShippingOrderDetail(List<ShippingOrderDetailEditDTO> orderDetailDTOs)
         {
-            // An empty list creates nothing, but the old line has already been deleted by then.
+            // An empty list creates nothing.
             if (StringHelper.IsEmpty(orderDetailDTOs)) return;
             orderDetailDTOs.ForEach(x =>
             {
