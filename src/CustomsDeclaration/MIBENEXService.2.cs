@@ -519,7 +519,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         }
                         else
                         {
-                            detail.ORDER_QTY = CommonMethod.GetDecReduce(detail.ORDER_QTY, item.Sum(s => s.SHIPPED_QTY));
+                            detail.ORDER_QTY = CommonMethod.GetDecReduce(detail.ORDER_QTY, item.Where(s => (decimal)s.ORDER_LINE_ID == detail.LINE_ID).Sum(s => s.SHIPPED_QTY));
                         }
 
                     }

@@ -927,6 +927,29 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K17_MIBENEX_cancelling_the_shipped_history_of_two_lines_takes_off_a_kept_line_only_its_own_shipped_qty()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            // A second pallet of 2 of the SKU in the same location: the line of 12 is picked from both pallets.
+            var lpn = "X" + data.Run;
+            Exec("INSERT INTO inv_lot_loc_lpn_case (LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, INV_QTY, ALLOCATED_QTY, HOLD_QTY, PICKED_QTY, PUTAWAY_QTY, STOCKUP_QTY, TAKEUP_QTY, BATCH, STATUS, WH_ID, CREATED_DATE)"
+                 + " VALUES (@lot, CONCAT('K', @lot), @loc, @lpn, '*', @owner, @owner, @sku, 2, 0, 0, 0, 0, 0, 0, 0, 'OK', 'T1.W1', NOW()); UPDATE inv_lot SET INV_QTY = INV_QTY + 2 WHERE LOT = @lot",
+                new { lot = data.Lot, loc = data.Loc, lpn, owner = data.Owner, sku = data.Sku });
+            var (order, _) = await data.PickedOrder(12, 3);
+            // The second pallet's 2 of line 1 and the 3 of line 2 are shipped; line 1 keeps 10 picked.
+            var shipped = Rows("SELECT PICK_ID FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order AND LPN_ID IN (@lpn, @lpn2)", new { order, lpn, lpn2 = data.Lpn2 }).Select(r => (string)r["PICK_ID"]).ToArray();
+            await Post("ShippingPickService/Shipping", new { pickIds = shipped });
+            var histories = Rows("SELECT SHIPPING_HISTORY_ID FROM shipping_detail_history WHERE SHIPPING_ORDER_ID = @order", new { order }).Select(r => (string)r["SHIPPING_HISTORY_ID"]).ToArray();
+            Assert.Equal(2, histories.Length);
+
+            await Post("MIBENEXService/CancelShippingAndDelDetail", new { ids = histories });
+
+            Assert.Equal(10m, data.Line(order, 1, "ORDER_QTY"));
+            Assert.Null(Scalar("SELECT LINE_ID FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @order AND LINE_ID = 2", new { order }));
+        }
+
+        [Fact]
         public async Task K18_TELTETEC_two_pallets_moved_at_once_take_their_stock_to_their_new_location()
         {
             var data = await OutboundData.Create(host);
