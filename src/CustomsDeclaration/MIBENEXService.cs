@@ -190,9 +190,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     }
                     else
                     {
-                        // Otherwise the line shrinks by the shipped quantity summed over every
-                        // history row of this shipping order, not just this line.
-                        modelDetail.ORDER_QTY = CommonMethod.GetDecReduce(modelDetail.ORDER_QTY, item.Sum(s => s.SHIPPED_QTY));
+                        // Otherwise the line shrinks by the shipped quantity summed over the
+                        // cancelled history rows of this line.
+                        modelDetail.ORDER_QTY = CommonMethod.GetDecReduce(modelDetail.ORDER_QTY, item.Where(s => s.ORDER_LINE_ID == modelDetail.LINE_ID).Sum(s => s.SHIPPED_QTY));
                     }
                 }
                 var shipIds = item.Select(n=>n.SHIPPING_HISTORY_ID).Distinct().ToList();
