@@ -134,7 +134,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     var temppoIds = grps.Select(s => s.PO_ID).Distinct().ToList();
                     var temppolineIds = grps.Select(s => s.PO_LINE_ID).Distinct().ToList();
 
-                    var tempDetails = dbRecevingDetails.Where(w => temppoIds.Contains(w.PO_ID) && temppolineIds.Contains(w.PO_LINE_ID)).Select(s => new { s.RECEIPT_ID, s.LINE_ID }).ToList();
+                    var tempDetails = dbRecevingDetails.Where(w => grps.Any(g => g.PO_ID == w.PO_ID && g.PO_LINE_ID == w.PO_LINE_ID)).Select(s => new { s.RECEIPT_ID, s.LINE_ID }).ToList();
 
                     // Anonymous types compare by value, so Contains matches a history row only
                     // when both RECEIPT_ID and LINE_ID equal a detail's pair. This works only
