@@ -171,17 +171,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 WmsAutoMapper.Mapper.Map(transport, receipt);
             }
             var arrival = _repo.GetByID<receipt_arrival>(data.RECEIPT_ID);
-            if (transport != null)
+            if (arrival != null)
             {
                 WmsAutoMapper.Mapper.Map(arrival, receipt);
             }
             var tradePartner = _repo.GetByID<receipt_trade_partner>(data.RECEIPT_ID);
-            if (transport != null)
+            if (tradePartner != null)
             {
                 WmsAutoMapper.Mapper.Map(tradePartner, receipt);
             }
             var udf = _repo.GetByID<receipt_udf>(data.RECEIPT_ID);
-            if (transport != null)
+            if (udf != null)
             {
                 WmsAutoMapper.Mapper.Map(udf, receipt);
             }
