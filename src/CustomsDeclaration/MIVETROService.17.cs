@@ -177,7 +177,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // Only pick lines whose order is not yet shipped are taken, so shipped orders
                     // are never flagged or updated.
                     var pdatas = _repo.GetByQuery<shipping_pick_detail>(q => lotIds.Contains(q.LOT) && q.ORDER_STATUS_SC < OrderStatus.Shipped, true);
-                    if (!lots.Any())
+                    if (!pdatas.Any())
                     {
                         throw new BusinessException(C.R("没有可需要拦截的订单信息"));
                     }
