@@ -64,7 +64,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         LOT_ATTR01 = s.LOT_ATTR01,
                         LOT_ATTR02 = s.LOT_ATTR02,
                         PACK_ID = s.PACK_ID,
-                        QTY = s.EXPECTED_QTY - s.RECEIVED_QTY - s.REJECTED_QTY ?? 0
+                        QTY = s.EXPECTED_QTY - (s.RECEIVED_QTY ?? 0) - s.REJECTED_QTY ?? 0
                     }).ToList();
                 case "PALLETIZED_DETAIL":
                     // Both conditions share OrGroup "IS_RECEIVED", so they combine as IS_RECEIVED
@@ -125,12 +125,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var packDetails = _repo.GetByQuery<pack_detail>(n => packIds.Contains(n.PACK_ID) && n.PACK_LEVEL == "3",true,false);
                 pack_detail tempDetail = null;
                 detailDatas.ForEach(n => {
-                    // First throws if a pack has no level "3" detail. Lines whose PACK_ID is null
-                    // were left out of packIds, so those lines throw here as well.
-                    tempDetail = packDetails.First(p => p.PACK_ID == n.PACK_ID);
+                    // A pack with no level "3" detail finds no match here. Lines whose PACK_ID is
+                    // null were left out of packIds, so those lines find no match as well.
+                    tempDetail = packDetails.FirstOrDefault(p => p.PACK_ID == n.PACK_ID);
                     // A missing or zero level-3 pack quantity is stored as 1, so PACK_QTY is never
                     // zero.
-                    n.PACK_QTY = (tempDetail.PACK_QTY ?? 0) == 0 ? 1 : (tempDetail.PACK_QTY??0);
+                    n.PACK_QTY = (tempDetail?.PACK_QTY ?? 0) == 0 ? 1 : (tempDetail.PACK_QTY??0);
                 });
             }
             receiptSearchSuggestLoc.DETAILS = detailDatas;
