@@ -96,7 +96,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     quantumLockManager.Lock();
                     // Assignment runs inside the lock so the check and the write of ASSIGN_BY
                     // cannot interleave with another user.
-                    AssignTask();
+                    _unitofWork.DataContext.Entry(_canPickTaskData).Reload();
+                    CheckTaskData();
+                    if (string.IsNullOrEmpty(_canPickTaskData.ASSIGN_BY))
+                    {
+                        AssignTask();
+                    }
                 }
             }
 
@@ -286,6 +291,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             // The count cannot exceed the number of filtered pickable lines, e.g. 5 requested with
             // 3 lines left throws.
+            if (pickQty <= 0 || pickQty != decimal.Truncate(pickQty))
+            {
+                throw new BusinessException("拣货数量必须为正整数");
+            }
+
             if (pickQty > CanPickTaskDetails.Count)
             {
                 throw new BusinessException("拣货数量大于可拣货数量");
@@ -332,9 +342,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         _repo.Update(detail);
                         updatedDetails.Add(detail);
 
-                        // The count is the number of lines to mark, not a quantity; a zero or
-                        // negative or fractional value never equals 0 here, so every pickable line
-                        // is marked.
+                        // The count is the number of lines to mark, not a quantity; CheckPickQty
+                        // admits only a positive whole count, so it reaches 0 after that many lines.
                         pickQty--;
                         if (pickQty == 0)
                         {
