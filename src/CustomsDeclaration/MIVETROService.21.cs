@@ -246,6 +246,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             break;
           }
         }
+
+        if (_orignalPickQty > 0)
+        {
+          throw new BusinessException(C.R($"拣货异常,零拣任务数量不足,剩余零拣数量[{_orignalPickQty}]"));
+        }
       }
 
       return wavePickTaskDetailDone;
