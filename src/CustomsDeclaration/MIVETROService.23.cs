@@ -62,8 +62,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration {
                 var details = new List<shipping_order_detail>();
                 var pickDetails = new List<shipping_pick_detail>();
 
-                // This total is never reset between orders, so UpdateOrderInfo receives the
-                // running sum across every order handled so far, not one order's own quantity.
+                // This total is reset at the start of each order, so UpdateOrderInfo receives
+                // that order's own allocated quantity.
                 decimal totalAllocateQty = 0;
                 var taskDetailGroup = CanPickTaskDetails.GroupBy(g => g.SHIPPING_ORDER_ID);
                 _allocationProc.UsedCache = true;
@@ -72,6 +72,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration {
                 var groupPickLocal = new Dictionary<string, string>();
                 foreach (var item in taskDetailGroup)
                 {
+                    totalAllocateQty = 0;
                     List<shipping_process_list> processList = null;
                     List<shipping_order_detail> prepareDetails = null;
                     List<shipping_equipment_detail> prepareEquipmentDetails = null;
@@ -110,8 +111,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration {
                             // and LPN; the dto built below then fails on invReadData.PACK_ID.
                             var invReadData = GetInvReadData(task);
                             // Init prepares _skuPackService for this pack, and EAPack is read from
-                            // it below. PACK_QTY falls back to 1 when EAPack is null, but UOM_ID
-                            // and EA_UOM_ID dereference EAPack without a check.
+                            // it below. PACK_QTY falls back to 1 when EAPack is null, and UOM_ID
+                            // and EA_UOM_ID are left null in that case.
                             _skuPackService.Init(invReadData.PACK_ID);
                             task.PICK_ID = pickDetailIds.Dequeue();
                             ShippingPickDetailQueryDTO dto = new ShippingPickDetailQueryDTO()
@@ -126,8 +127,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration {
                                 ALLOCATED_QTY = allocateQty,
                                 PACK_ID = invReadData.PACK_ID,
                                 PACK_QTY = _skuPackService.EAPack == null ? 1 : _skuPackService.EAPack.PACK_QTY.GetValueOrDefault(),
-                                UOM_ID = _skuPackService.EAPack.UOM_ID,
-                                EA_UOM_ID = _skuPackService.EAPack.UOM_ID,
+                                UOM_ID = _skuPackService.EAPack?.UOM_ID,
+                                EA_UOM_ID = _skuPackService.EAPack?.UOM_ID,
                                 LOC = task.PICK_LOC,
                                 LOT = task.LOT,
                                 LPN_ID = invReadData.LPN_ID,
