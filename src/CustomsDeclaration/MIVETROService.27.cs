@@ -56,8 +56,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     OWNER_ID = invG.Key.OWNER_ID,
                     SKU_ID = invG.Key.SKU_ID,
                     LOC = invG.Select(s => s.LOC).Distinct().ToList(),
-                    LPN_ID = searchStockups.First().LPN_ID,
-                    CASE_ID = searchStockups.First().CASE_ID
+                    LPN_ID = invG.First().LPN_ID,
+                    CASE_ID = invG.First().CASE_ID
                 });
             }
 
