@@ -85,10 +85,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // 算系统可收货数量
                     var oddQty = new decimal?[] { item.Sum(s => s.QTY), new decimal?[] { model.EXPECTED_QTY, model.RECEIVED_QTY }.GetDecReduce() }.GetDecReduce();
 
-                    // The threshold is the smallest QTY across all receiving rows, not the
-                    // quantity of this group. A line is reported only when its computed figure
-                    // exceeds that minimum.
-                    if (oddQty > _receivingDatas.Min(m => m.QTY))
+                    // A line is reported only when its computed figure is greater than zero.
+                    if (oddQty > 0)
                     {
                         result.Add(new SyncResult
                         {
@@ -190,9 +188,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // 算系统可收货数量
                     var oddQty = new decimal?[] { item.Sum(s => s.QTY), new decimal?[] { model.EXPECTED_QTY, model.RECEIVED_QTY }.GetDecReduce() }.GetDecReduce();
 
-                    // Same comparison as in the whole-case branch: the figure is compared with the
-                    // smallest QTY among all receiving rows, not with this line's rows.
-                    if (oddQty > _receivingDatas.Min(m => m.QTY))
+                    // Same comparison as in the whole-case branch: the figure is compared with zero.
+                    if (oddQty > 0)
                     {
                         result.Add(new SyncResult
                         {
