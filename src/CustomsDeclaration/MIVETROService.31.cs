@@ -166,7 +166,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         LPN_ID = s.LPN_ID,
                         LOT_ATTR01 = s.LOT_ATTR01,
                         LOT_ATTR02 = s.LOT_ATTR02,
-                        QTY = (s.EXPECTED_QTY - s.RECEIVED_QTY - s.REJECTED_QTY).GetValueOrDefault(),
+                        QTY = s.EXPECTED_QTY.GetValueOrDefault() - s.RECEIVED_QTY.GetValueOrDefault() - s.REJECTED_QTY,
                         IS_RECEIVED = "N"
                     }).ToList();
                 case "PALLETIZED_DETAIL":
@@ -213,8 +213,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         }
                     });
                     // Each palletized line is enriched with its receipt header and its earliest
-                    // history row for the same owner, item and batch values. If either match is
-                    // missing, FirstOrDefault yields null and the property reads fail.
+                    // history row for the same owner, item and batch values. If the header is
+                    // missing, FirstOrDefault yields null and the property read fails; a missing
+                    // history row leaves the history fields unset.
                     result.ForEach(Detail =>
                     {
                         var receipt = receiptDatas.Where(w =>
@@ -231,6 +232,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                       ).OrderBy(o => o.HISTORY_ID).FirstOrDefault();
                         // RECEIVING_ON is used when it is set; otherwise the row's RECEIVING_DATE
                         // is used.
+                        if (receiptDetailData != null)
+                        {
                         Detail.RECEIVING_ON = receiptDetailData.RECEIVING_ON.HasValue ? receiptDetailData.RECEIVING_ON.Value : receiptDetailData.RECEIVING_DATE;
                         Detail.DN_NO = receiptDetailData.DN_NO;
                         Detail.ORGINBOUND_ORDER_ID = receiptDetailData.ORGINBOUND_ORDER_ID;
@@ -238,6 +241,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         Detail.REASON_DESCR = receiptDetailData.REASON_DESCR;
                         Detail.SKU_TYPE = receiptDetailData.SKU_TYPE;
                         Detail.COMPLETE_ON = receiptDetailData.COMPLETE_ON;
+                        }
                     });
                     return result;
             }
