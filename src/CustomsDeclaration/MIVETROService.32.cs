@@ -136,7 +136,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                     InvMoveDetailEditDTO.SKU_ID = InvlotLoc.FirstOrDefault().SKU_ID;
                                     InvMoveDetailEditDTO.SKU_NAME = InvlotLoc.FirstOrDefault().SKU_NAME;
                                     InvMoveDetailEditDTO.OWNER_ID = InvlotLoc.FirstOrDefault().OWNER_ID;
-                                    InvMoveDetailEditDTO.SKU_OWNER_ID = InvlotLoc.FirstOrDefault().OWNER_NAME;
+                                    InvMoveDetailEditDTO.SKU_OWNER_ID = InvlotLoc.FirstOrDefault().OWNER_ID;
                                   
                                     invMove.DETAILS.Add(InvMoveDetailEditDTO);
                                 }
