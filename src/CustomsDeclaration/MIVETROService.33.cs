@@ -88,6 +88,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                     var pickDetails = new List<ShippingPickDetailQueryDTO>();
                     var pickDetails2 = new List<ShippingPickDetailQueryDTO>();
+                    // Qty already taken from each inventory row by earlier lines of this order.
+                    var allocatedByInv = new Dictionary<string, decimal>();
                     LogEx.LogInfo(JsonConvert.SerializeObject(itemOrder.Value) + "开始执行");
 
                     // Loads this order's data into the shared cache. GetOrder and GetDetail below
@@ -172,6 +174,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                             var inventories = invs.ToList();
 
+                            foreach (var invRow in inventories)
+                            {
+                                if (allocatedByInv.TryGetValue(invRow.LOC + "|" + invRow.LOT + "|" + invRow.CASE_ID + "|" + invRow.KEY_LOT, out var allocatedQty))
+                                {
+                                    invRow.AVAILABLE_QTY = invRow.AVAILABLE_QTY - allocatedQty;
+                                }
+                            }
+                            inventories = inventories.Where(w => w.AVAILABLE_QTY > 0).ToList();
+
                             // Throwing here only fails this line. The other lines of the order
                             // continue.
                             if (!inventories.Any())
@@ -215,6 +226,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 pickDetailOne.LOT = inventory.LOT;
                                 pickDetailOne.TO_LPN_ID = toLpn;
                                 #endregion
+
+                                var invKey = inventory.LOC + "|" + inventory.LOT + "|" + inventory.CASE_ID + "|" + inventory.KEY_LOT;
+                                allocatedByInv[invKey] = (allocatedByInv.TryGetValue(invKey, out var prevQty) ? prevQty : 0) + Convert.ToDecimal(pickDetailOne.ALLOCATED_QTY);
 
                                 if (empty)
                                 {
