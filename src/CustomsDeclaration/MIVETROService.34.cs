@@ -229,14 +229,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
 
                                     var moonorday_ = moonorday.FirstOrDefault(x => x.Value);
-                                    // Monthly ordering sorts by production date first. Ties are
+                                    // Monthly ordering sorts by production year and month first. Ties are
                                     // broken by zone rank, then smaller inventory quantity first,
                                     // then LPN. Array.IndexOf returns -1 for a location whose zone
                                     // has no Z_UDF1, so those rows sort ahead of ranked zones.
                                     if (moonorday_.Key == "moon")
                                     {
                                         //添加备货 上架库区的 优先级
-                                        invtorySqlItem = invtorySqlItem.OrderBy(x => x.PRODUCE_DATE).ThenBy(x => x.PRODUCE_DATE.Value.Month).
+                                        invtorySqlItem = invtorySqlItem.OrderBy(x => x.PRODUCE_DATE.Value.Year).ThenBy(x => x.PRODUCE_DATE.Value.Month).
                                         ThenBy(x => Array.IndexOf(zoneidlist, locationlist.FirstOrDefault(l => l.LOC == x.LOC)?.ZONE_ID)).ThenBy(x => x.INV_QTY).ThenBy(x => x.LPN_ID).ToList();
                                     }
                                     else if (moonorday_.Key == "day")
@@ -264,14 +264,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                         lastskulist = mllyautostockup(invtorySqlItem, shippingitem, locationlist, localzonelist, moonorday_);
                                     }
                                     // Base for the LINE_ID of new stockup details. If the line
-                                    // already has open details, numbering continues after their
+                                    // already has open or newly created details, numbering continues after their
                                     // highest LINE_ID. Otherwise it is the order line number times
                                     // 100, so for line 3 the base is 300 and the first new detail
                                     // gets 301.
                                     decimal level = sizeWeight;
                                     if (sizeWeight > 0)
                                     {
-                                        var stockupmodel = stockupDetailList.Where(s => s.ORDER_LINE_ID == shippingitem.LINE_ID);
+                                        var stockupmodel = stockupDetailList.Concat(stockupdetaillist).Where(s => s.ORDER_LINE_ID == shippingitem.LINE_ID);
 
                                         if (stockupmodel != null && stockupmodel.Count() > 0)
                                         {
@@ -428,9 +428,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             var maxindex = 0;
                             foreach (var difflineitem in difflinelist)
                             {
-                                // Each member's remaining quantity subtracts the open stockup
-                                // quantity that was queried for the processed line.
-                                var remaindiffQty = CommonMethod.GetDecReduce(difflineitem.ORDER_QTY, difflineitem.ALLOCATED_QTY, difflineitem.PICKED_QTY, difflineitem.SHIPPED_QTY, stockupDetailList.Sum(p => p.STOCKUP_QTY - p.PICKED_QTY));//待备货数量
+                                // Each member's remaining quantity subtracts its own open stockup
+                                // quantity.
+                                var difflineStockupList = _repo.GetByQuery<shipping_stockup_detail>(p => p.SHIPPING_ORDER_ID == difflineitem.SHIPPING_ORDER_ID && p.ORDER_LINE_ID == difflineitem.LINE_ID && (p.STOCKUP_STATUS_SC == 10 || p.STOCKUP_STATUS_SC == 20) && p.STOCKUP_QTY - p.PICKED_QTY > 0);
+                                var remaindiffQty = CommonMethod.GetDecReduce(difflineitem.ORDER_QTY, difflineitem.ALLOCATED_QTY, difflineitem.PICKED_QTY, difflineitem.SHIPPED_QTY, difflineStockupList.Sum(p => p.STOCKUP_QTY - p.PICKED_QTY));//待备货数量
                                 #region "合并行生成备货多出来的明细处理"
 
                                 var sumstockqty = 0M;
