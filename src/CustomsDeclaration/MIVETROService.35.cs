@@ -155,10 +155,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             if (shipSkulist.Any()) // 发运库存里面有
                             {
                                 vinventory shipSku = shipSkulist.FirstOrDefault();
-                                // The candidate's own available quantity is used here, not the
-                                // inventory row's, and that candidate drops to zero.
-                                osiqty = osiqty - shipSku.AVAILABLE_QTY;
-                                shipSku.AVAILABLE_QTY = 0;
+                                // The inventory row's available quantity is used here, capped by
+                                // what the candidate still holds, and that quantity comes off it.
+                                var takeQty = shipSku.AVAILABLE_QTY < stoc.AVAILABLE_QTY ? shipSku.AVAILABLE_QTY : stoc.AVAILABLE_QTY;
+                                osiqty = osiqty - takeQty;
+                                shipSku.AVAILABLE_QTY = shipSku.AVAILABLE_QTY - takeQty;
                             }
                             else
                             {
