@@ -67,11 +67,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                             if (timetype.Key == "moon")
                             {
-                                if (vinvenroryList[m + k - 1].PRODUCE_DATE.Value.Year != skipdata.PRODUCE_DATE.Value.Year)
+                                if (vinvenroryList[m].PRODUCE_DATE.Value.Year != skipdata.PRODUCE_DATE.Value.Year)
                                 {
                                     continue;
                                 }
-                                if (vinvenroryList[m + k - 1].PRODUCE_DATE.Value.Month != skipdata.PRODUCE_DATE.Value.Month)
+                                if (vinvenroryList[m].PRODUCE_DATE.Value.Month != skipdata.PRODUCE_DATE.Value.Month)
                                 {
                                     continue;
                                 }
@@ -90,7 +90,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             }
                             else if (timetype.Key == "day")
                             {
-                                if (vinvenroryList[m + k - 1].PRODUCE_DATE.Value.Date == skipdata.PRODUCE_DATE.Value.Date)
+                                if (vinvenroryList[m].PRODUCE_DATE.Value.Date == skipdata.PRODUCE_DATE.Value.Date)
                                 {
                                     // As with the month grouping, lots in zone "A" are passed over
                                     // here.
@@ -117,9 +117,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             {
                                 var localmodel2 = locationlist.FirstOrDefault(x => x.LOC == item.LOC);
                                 var zonelocalmodel2 = zonelist.FirstOrDefault(x => x.ZONE_ID == localmodel2?.ZONE_ID);
-                                // Unlike the lookups above, this dereference has no null check.
-                                // Every remaining lot's location must map to a zone.
-                                if (zonelocalmodel2.Z_UDF1 != "A")//库位是立库的话直接取
+                                // As with the lookups above, a lot whose location maps to no zone
+                                // is treated as outside zone "A".
+                                if (zonelocalmodel2?.Z_UDF1 != "A")//库位是立库的话直接取
                                 {
                                     continue;
                                 }
@@ -148,7 +148,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             {
                                 var localmodel2 = locationlist.FirstOrDefault(x => x.LOC == item.LOC);
                                 var zonelocalmodel2 = zonelist.FirstOrDefault(x => x.ZONE_ID == localmodel2?.ZONE_ID);
-                                if (zonelocalmodel2.Z_UDF1 == "A")
+                                if (zonelocalmodel2?.Z_UDF1 == "A")
                                 {
                                     continue;
                                 }
@@ -168,7 +168,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 {
                                     var localmodel2 = locationlist.FirstOrDefault(x => x.LOC == item.LOC);
                                     var zonelocalmodel2 = zonelist.FirstOrDefault(x => x.ZONE_ID == localmodel2?.ZONE_ID);
-                                    if (zonelocalmodel2.Z_UDF1 != "A")//库位是立库的话直接取
+                                    if (zonelocalmodel2?.Z_UDF1 != "A")//库位是立库的话直接取
                                     {
                                         continue;
                                     }
