@@ -465,7 +465,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                                 shippingdslitem.ALLOCATED_QTY,
                                                 shippingdslitem.PICKED_QTY,
                                                 shippingdslitem.SHIPPED_QTY,
-                                                shippingssuplist.Sum(p => p.STOCKUP_QTY - p.PICKED_QTY)
+                                                _repo.GetByQuery<shipping_stockup_detail>(p => p.SHIPPING_ORDER_ID == shippingdslitem.SHIPPING_ORDER_ID && p.ORDER_LINE_ID == (decimal?)shippingdslitem.LINE_ID && new int[]
+                                                {
+                                                    10,
+                                                    20
+                                                }.Contains(p.STOCKUP_STATUS_SC) && p.STOCKUP_QTY - p.PICKED_QTY > 0).ToList().Sum(p => p.STOCKUP_QTY - p.PICKED_QTY)
                                             });
                                             decimal stockupQty = 0m;
                                             while (remainingQty > 0m && stockupDetailList.Count > detailIndex)
