@@ -98,7 +98,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 #endregion
 
                 #region 检查当前已存在的条码
-                var mod = await connection.FindSelectedColumnsAsyncEx<receipt_detail_lpn, string>
+                var mod = await connection.FindSelectedColumnsAsyncEx<receipt_udf, string>
                     (x => x.RECEIPT_ID == model.EXTERNAL_RECEIPT_ID,
                     x => x.LPN_ID);
                 // Starts as an empty list so the Contains check below works when the receipt has
@@ -112,7 +112,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var modw = new List<receipt_udf>();
                 foreach (var l in model.LPN_LIST)
                 {
-                    // Only LPNs already recorded in receipt_detail_lpn for this receipt are
+                    // Only LPNs already recorded in receipt_udf for this receipt are
                     // skipped; an LPN repeated in the input and not yet recorded is queued once
                     // per occurrence, since modw itself is not checked.
                     if (smod.Contains(l))
