@@ -41,7 +41,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 queryModel.Items.Add(new ConditionItem { Field = nameof(v_wave_pick_task_by_user.TASK_ID), Method = QueryMethod.In, Value = this._serviceOptions.WAVE_TASK_ID_LIST.ToArray() });
             }
-            var waveInfo = _repo.Get<wave>(p => p.WAVE_ID == _serviceOptions.WAVE_ID);
+            var waveInfo = this._serviceOptions == null ? null : _repo.Get<wave>(p => p.WAVE_ID == _serviceOptions.WAVE_ID);
 
             // 用于扫描条码
             if (searchParameters?.QueryModel?.Items != null
@@ -103,7 +103,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             // With no direction set, all locations are kept. Enum.Parse throws if IS_NEXT is not a
             // LocDirection name or number.
-            if (string.IsNullOrEmpty(_serviceOptions.IS_NEXT))
+            if (string.IsNullOrEmpty(_serviceOptions?.IS_NEXT))
                 return wavePickDetailList;
             List<string> nowLocIdList = wavePickDetailList.Select(n => n.PICK_LOC).Distinct().ToList();
             var locationService = _unity.Resolve<ILocationService>();
