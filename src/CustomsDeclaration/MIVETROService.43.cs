@@ -182,7 +182,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             // ExcessQty counts only the open quantity. For example, ORDER_QTY 10, ALLOCATED_QTY 2,
             // PICKED_QTY 3 and SHIPPED_QTY 0 leave 5 open, so a pick of 12 gives 7.
-            if (pick.PICKED_QTY > ordDetails.Sum(s => s.ORDER_QTY))
+            if (pick.PICKED_QTY > ordDetails.Sum(s => (s.ORDER_QTY - s.ALLOCATED_QTY) - s.PICKED_QTY - s.SHIPPED_QTY))
                 return new SyncResult() { IS_OK = "N", ExcessQty = (pick.PICKED_QTY - ordDetails.Sum(s => (s.ORDER_QTY - s.ALLOCATED_QTY) - s.PICKED_QTY - s.SHIPPED_QTY)).GetValueOrDefault() };
 
             return new SyncResult() { IS_OK = "Y", ExcessQty = 0 };
