@@ -303,10 +303,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         .Sum(r => r.PALLETIZED_QTY));
 
                 var tb = receiptDetailList.FirstOrDefault(r => r.LINE_ID == palletizedDTO.lineId);
-                var isReceiptPalletized = receipt.RECEIPT_STATUS_SC == ReceiptStep.Palletized;    //ASN
+                var isReceiptPalletized = receipt.RECEIPT_STATUS_SC == ReceiptStatus.Palletized;    //ASN
                 // tb is taken to be present, because the line was found at the start of the
                 // request.
-                var isReceiptLinePalletized = tb.RECEIPT_STATUS_SC == ReceiptStep.Palletized;  //ASN收货明细
+                var isReceiptLinePalletized = tb.RECEIPT_STATUS_SC == ReceiptStatus.Palletized;  //ASN收货明细
                 var palletizedQty = tb.PALLETIZED_QTY;                 //ASN收货明细上架数量
                 // With expected 100 and 90 palletized, this leaves 10. A null palletized quantity
                 // makes the result null.
