@@ -275,9 +275,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     continue;
                 }
 
-                // This checks every fetched detail across all orders in the batch, not only the
-                // details of this order.
-                if (!sysDetails.Any(a => a.ORDER_STATUS_SC == OrderStatus.New))
+                // This checks only the fetched details of this order.
+                if (!sysDetails.Any(a => a.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && a.ORDER_STATUS_SC == OrderStatus.New))
                 {
                     throw new BusinessException(string.Format(C.R("CustomsDeclaration_000177"), item.EXTERNAL_ORDER_ID, _shippingStatusCode.GetDetailName(item.ORDER_STATUS_SC.ToString())));
                 }
