@@ -118,9 +118,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private void SaveShippingDetails(List<ShippingOrderDetailEditDTO> datas, List<shipping_order_detail> sysDetails, List<shipping_detail_lot> sysDetailLots, List<shipping_detail_udf> sysDetailUdfs)
         {
             #region 删除的数据 关闭
-            // Closing only runs when the counts differ. An edit that swaps one line for another
-            // with the same count leaves the dropped line open.
-            if (sysDetails.Count != datas.Count)
+            // Closing runs whenever existing lines are present, so a line missing from the edit is
+            // closed even when the counts match.
+            if (sysDetails.Any())
             {
                 //新ordermatch系统中的交易key
                 var keys = datas.Select(s => new { s.EXTERNAL_ORDER_ID, s.EXTERNAL_LINE_ID }).Distinct().ToList();
