@@ -33,9 +33,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var firstData = picks.First();
             var stockupDetails = toStockupDetails.Where(o => o.SKU_ID == firstData.SKU_ID).ToList();
             var pickedQty = picks.Sum(o => o.PICKED_QTY);
-            // Total borrowed quantity may not exceed what the pallet holds for this SKU. Only the
-            // first pick's SKU is matched, so picks are expected to share one SKU.
-            if (pickedQty > stockupDetails.Sum(o => o.STOCKUP_QTY))
+            // Total borrowed quantity may not exceed what the pallet still has available for this
+            // SKU. Only the first pick's SKU is matched, so picks are expected to share one SKU.
+            if (pickedQty > stockupDetails.Sum(o => CommonMethod.GetDecReduce(o.STOCKUP_QTY, o.PICKED_QTY,
+                    o.SSD_UDF9.IsEmpty() ? 0 : Convert.ToDecimal(o.SSD_UDF9))))
             {
                 throw new BusinessException("拣货数量大于台板可拣货数量");
             }
@@ -117,6 +118,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         {
                             pQty = CommonMethod.GetDecReduce(pQty, data);
                             sd.SSD_UDF8 = data.ToString();
+                            sd.SSD_UDF9 = (CommonMethod.GetDecPlus(
+                                    sd.SSD_UDF9.IsEmpty() ? 0 : Convert.ToDecimal(sd.SSD_UDF9), data))
+                                .ToString();
+                            sd.SSD_UDF10 = "Y";
                         }
 
                         // The copy is what DoPick receives. When SSD_UDF8 holds this pick's share,
@@ -211,10 +216,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                         // The tracked row from stockupData is updated rather than sitem itself.
                         // The listed fields (LOC, LPN_ID, STOCKUP_QTY, PICKED_QTY) are passed to
-                        // Extend, and the row matched is the first one for this order and order
-                        // line.
+                        // Extend, and the row matched has the same order, order line and LINE_ID
+                        // as sitem.
                         var newSitem1 = stockupData.First(o =>
-                            o.SHIPPING_ORDER_ID == sitem.SHIPPING_ORDER_ID && o.ORDER_LINE_ID == sitem.ORDER_LINE_ID);
+                            o.SHIPPING_ORDER_ID == sitem.SHIPPING_ORDER_ID && o.ORDER_LINE_ID == sitem.ORDER_LINE_ID &&
+                            o.LINE_ID == sitem.LINE_ID);
                         SCM.WMS7.DTO.AutoMapper.Extend(newSitem1, sitem, null, false, null,
                             new List<string> { "LOC", "LPN_ID", "STOCKUP_QTY", "PICKED_QTY" }.ToArray());
                         _repo.Update(newSitem1);
