@@ -347,7 +347,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     _unitofWork.Commit(true);
                     transcation.Commit();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
                     try
                     {
@@ -358,6 +358,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         LogEx.LogDebug(e.Message);
                     }
+                    LogEx.LogError("异常:" + ex.Message + ex.StackTrace);
+                    results.ForEach(f => { f.IS_OK = "N"; });
+                    results.Add(new SyncResult() { IS_OK = "N", ERROR_MSG = ex.Message });
                 }
             }
             return results;
@@ -402,7 +405,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         {
                             // The external id is tried first and the internal id second. Only one
                             // of the two lists is filled, so only one of the lookups can match.
-                            var shippingModel = shippingOrders.FirstOrDefault(f => f.EXTERNAL_ORDER_ID == udfModel.EXTERNAL_ORDER_ID) ?? shippingOrders.FirstOrDefault(f => f.SHIPPING_ORDER_ID==udfModel.SHIPPING_ORDER_ID);
+                            var shippingModel = (string.IsNullOrEmpty(udfModel.EXTERNAL_ORDER_ID) ? null : shippingOrders.FirstOrDefault(f => f.EXTERNAL_ORDER_ID == udfModel.EXTERNAL_ORDER_ID)) ?? shippingOrders.FirstOrDefault(f => f.SHIPPING_ORDER_ID==udfModel.SHIPPING_ORDER_ID);
                             if (shippingModel == null || shippingModel.ORDER_STATUS_SC == OrderOptionStep.Cancelled)
                             {
                                 throw new BusinessException(string.Format(C.R("WMSMelritorController_000762"), udfModel.SHIPPING_ORDER_ID, udfModel.EXTERNAL_ORDER_ID));
@@ -455,8 +458,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     }
 
                     LogEx.LogError("异常:"+ex.Message+ex.StackTrace);
-                    // Unlike the line-level method, an unexpected error adds one extra result with
-                    // no DATA_ID, after any per-row results.
+                    // As in the line-level method, an unexpected error marks every row failed and
+                    // adds one extra result with no DATA_ID, after any per-row results.
+                    results.ForEach(f => { f.IS_OK = "N"; });
                     results.Add(new SyncResult() { IS_OK = "N", ERROR_MSG = ex.Message });
                 }
             }
