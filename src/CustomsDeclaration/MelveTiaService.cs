@@ -480,7 +480,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             CheckSendDate();
             // Adding the difference back to the current quantity gives the new quantity.
             _orgDelivery.CURRENT_SEND_QTY = _orgDelivery.CURRENT_SEND_QTY + _sendQty;
-            _orgDelivery.DELIVERED_DATE = sendDate;
+            _orgDelivery.APPOINTMENT_SEND_DATE = sendDate;
             _orgDelivery.UPDATED_DATE = DateTime.Now;
             _orgDelivery.UPDATED_BY = _loginUser.UserID;
             ProcessPurchaseContract();
@@ -762,14 +762,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
         /// <summary>
         /// A SKU is indivisible only when its level-3 pack quantity is positive and SKU_UDF2 holds
-        /// the marker text. The pack lookup dereferences the result directly, so a SKU with no
-        /// level-3 pack detail throws here.
+        /// the marker text. A SKU with no
+        /// level-3 pack detail is treated as divisible.
         /// </summary>
         private void SetIsNoCutting()
         {
             var skuModel = _repo.GetByID<sku>(_order.SKU_OWNER_ID, _skuId);
             var skuUdf = _repo.GetByID<sku_udf>(_order.SKU_OWNER_ID, _skuId);
-            var _packQty = _repo.Get<pack_detail>(n => n.PACK_ID == skuModel.PACK_ID && n.PACK_LEVEL == "3").PACK_QTY;
+            var _packQty = _repo.Get<pack_detail>(n => n.PACK_ID == skuModel.PACK_ID && n.PACK_LEVEL == "3")?.PACK_QTY;
             if (_packQty > 0 && skuUdf != null && skuUdf.SKU_UDF2 == "通用不可分割")
             {
                 _checkNoCutting = true;
@@ -1355,9 +1355,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     string ids = string.Join(",", oids.ToArray().Select(s => s));
                     LogEx.LogInfo("修复状态订单ID: " + ids);
                     var task = new TaskContextWithWh(_unity);
-                    // This task is started and not awaited, so the method returns before the
-                    // repair is done. Errors thrown inside the task are not seen by the catch
-                    // below.
+                    // This task is waited on before the next batch starts, so the method returns
+                    // after the repair is done. Errors thrown inside the task are logged and do
+                    // not stop the remaining batches.
                     System.Threading.Tasks.Task.Run(() =>
                     {
                         // The lock name includes the batch IDs, so two concurrent repairs of the
@@ -1385,7 +1385,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 }
                             }
                         }
-                    });
+                    }).ContinueWith(t => { if (t.IsFaulted) LogEx.LogInfo(t.Exception.InnerException?.Message); }).Wait();
                     // A batch shorter than 5 must be the last one, so there is no need for a
                     // further empty query.
                     if (oids.Count < 5)
