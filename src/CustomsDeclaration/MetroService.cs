@@ -764,6 +764,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 CONTAINER_UNREVIEW_QTY = detailList.Sum(p => p.CONTAINER_UNREVIEW_QTY),
             };
             var skuDetail = detailList.FirstOrDefault(p => p.SERIAL_NO == serialNo);
+            if (skuDetail == null)
+            {
+                return ret;
+            }
             ret.SKU_ID = skuDetail.SKU_ID;
             ret.SKU_NAME = skuDetail.SKU_NAME;
             ret.SERIAL_NO = skuDetail.SERIAL_NO;
