@@ -222,11 +222,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                 // Both the inner and the outer loop stop once pickQty reaches zero, so orders
                 // after that point get no entry and are neither locked nor processed. If the
-                // allocations run out first, the quantity left over is dropped without any error.
+                // allocations run out first, the quantity left over is rejected after the loop.
                 if (pickQty <= 0)
                 {
                     break;
                 }
+            }
+
+            if (pickQty > 0)
+            {
+                throw new BusinessException(C.R("拣货数量大于分配数量,请检查!"));
             }
 
             return result;
