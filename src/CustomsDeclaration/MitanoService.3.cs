@@ -122,7 +122,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var lpnInvQtyDic = lpnInvQtys.GroupBy(x => x.LPN_ID).ToDictionary(x => x.Key, x => x.Sum(n => n.INV_QTY));
                 // Lines with a null allocated quantity are left out, so an LPN whose lines are all
                 // unallocated never reaches the comparison below.
-                var lpnAllocedQtyDic = spds.Where(x => lpnInvQtyDic.ContainsKey(x.LPN_ID) && x.ALLOCATED_QTY.HasValue)
+                var lpnAllocedQtyDic = spds.Where(x => x.LPN_ID != null && lpnInvQtyDic.ContainsKey(x.LPN_ID) && x.ALLOCATED_QTY.HasValue)
                     .GroupBy(x => x.LPN_ID).ToDictionary(x => x.Key, x => x.Sum(m => m.ALLOCATED_QTY) ?? 0);
                 if (!lpnAllocedQtyDic.Any())
                 {
