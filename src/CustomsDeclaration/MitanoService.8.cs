@@ -151,7 +151,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 return result;
             }
-            var lastReceipts=_repo.GetByQuery<receipt_detail_history>(c => c.OWNER_ID == ownerId&& c.SKU_ID== skuId).OrderByDescending(c=>c.LOT_ATTR06).FirstOrDefault();
+            var lastReceipts=_repo.GetByQuery<receipt_detail_history>(c => c.OWNER_ID == ownerId&& c.SKU_ID== skuId).OrderByDescending(c=>c.LOT_ATTR06 == null ? -1 : c.LOT_ATTR06.Length).ThenByDescending(c=>c.LOT_ATTR06).FirstOrDefault();
             if(lastReceipts==null|| string.IsNullOrWhiteSpace(lastReceipts.LOT_ATTR06))
             {
                 return result;
@@ -168,7 +168,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // A lower version is a warning, not a rejection. flag stays true and data becomes
             // false, so the caller can ask whether to continue. An equal or higher version passes
             // unchanged.
-            if (Convert.ToInt32(version) < Convert.ToInt32(lastReceipts.LOT_ATTR06))
+            int inputVersion;
+            if (!int.TryParse(version, out inputVersion))
+            {
+                result.flag = false;
+                result.resultCode = 99;
+                result.msg = "版本号格式错误";
+                return result;
+            }
+            if (inputVersion < intTest)
             {
                 result.data = false;
                 result.msg = "版本号低于历史最新版本，是否继续收货";
