@@ -142,9 +142,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 return result;
             }            
 
-            // Ordering by LOT_ATTR06 compares the text, not the number, so "9" sorts above "10";
-            // the record picked is the greatest string, not always the highest version.
-            receipt_detail_history historyDetail = _repo.GetByQuery<receipt_detail_history>(c => c.OWNER_ID == ownerId && c.SKU_ID == skuId).OrderByDescending(c => c.LOT_ATTR06).FirstOrDefault();
+            // Ordering by LOT_ATTR06 length first and then by text keeps "10" above "9", so the
+            // record picked is the highest numeric version.
+            receipt_detail_history historyDetail = _repo.GetByQuery<receipt_detail_history>(c => c.OWNER_ID == ownerId && c.SKU_ID == skuId).OrderByDescending(c => (c.LOT_ATTR06 ?? string.Empty).Length).ThenByDescending(c => c.LOT_ATTR06).FirstOrDefault();
 
             if (historyDetail == null || String.IsNullOrWhiteSpace(historyDetail.LOT_ATTR06))
             {
@@ -163,9 +163,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 return result;
             }
 
-            // Only the stored version is checked before this; a non-numeric or empty-after-trim
-            // incoming version throws a format exception here rather than returning a result.
-            if (Convert.ToInt32(version)<Convert.ToInt32(historyDetail.LOT_ATTR06))
+            // A non-numeric incoming version blocks with code 99 as well.
+            int inputVersion = 0;
+            if (!Int32.TryParse(version, out inputVersion))
+            {
+                result.flag = false;
+                result.resultCode = 99;
+                result.msg = "版本号格式错误";
+                return result;
+            }
+
+            if (inputVersion < historyVersion)
             {
                 // flag stays true, so this is a warning: data false tells the caller to ask
                 // whether to continue receiving.
@@ -355,7 +363,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var errorLpnIds = lpnIds.Except(lpnIdList);
             if (errorLpnIds.Any())
             {
-                syncResult.Add(new SyncResult { IS_OK = "N", DATA_ID = string.Join(",", lpnIdList),ERROR_MSG= string.Join(",", errorLpnIds)+"不在库内" });
+                syncResult.Add(new SyncResult { IS_OK = "N", DATA_ID = string.Join(",", errorLpnIds),ERROR_MSG= string.Join(",", errorLpnIds)+"不在库内" });
             }
             return syncResult;
         }
