@@ -141,7 +141,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio.InvCount
             // 筛选下发货位
             badPassageIdList = repo.GetByQuery<passage>(x => x.STATUS != "OK").Select(x => x.PASSAGE_ID).ToList();
             //巷道问题导致货位不能使用
-            locations = mivirioCommonProcess.AllLocations.Where(x => x.IS_ACTIVE == "Y" && x.STATUS == "OK" && !string.IsNullOrEmpty(x.LOC_GROUP) && launchZoneId == x.ZONE_ID && !badPassageIdList.Contains(x.PASSAGE.Value)).ToList();
+            locations = mivirioCommonProcess.AllLocations.Where(x => x.IS_ACTIVE == "Y" && x.STATUS == "OK" && !string.IsNullOrEmpty(x.LOC_GROUP) && launchZoneId == x.ZONE_ID && (x.PASSAGE == null || !badPassageIdList.Contains(x.PASSAGE.Value))).ToList();
             // 筛选下发明细
 
             expectionLocGroupList = mivirioCommonProcess.AllLocations.Where(x => x.STATUS != "OK").Select(x => x.LOC_GROUP).Distinct().ToList();
