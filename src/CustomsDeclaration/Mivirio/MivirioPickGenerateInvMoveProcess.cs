@@ -49,8 +49,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
         {
             var detailList = new List<InvMoveDetailEditDTO>();
 
-            // Any exception is only logged, and the lines built so far for earlier groups are
-            // still returned.
+            // Any exception is logged and then passed on to the caller, so no partial list is
+            // returned.
             try
             {
                 // The putdown flag is reset and then set before SortLoc, so the sort order depends
@@ -96,6 +96,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
             catch (Exception ex)
             {
                 LogEx.LogError(ex);
+                throw;
             }
 
             return detailList;
