@@ -105,6 +105,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             List<string> invLocs = locGetParams.InvLocQuery.Where(x => filterLoc.Contains(x.LOC)).Select(c => c.LOC).Distinct().ToList();
             // Only locations without any inventory are kept.
             locationQuery = locationQuery.Where(x => !invLocs.Contains(x.LOC)).ToList();
+            if (locationQuery.IsEmpty())
+            {
+                throw new BusinessException("没有匹配到存放穿梭板临时货位");
+            }
             int indexColumn = Convert.ToInt32(currentLoc.COLUMN);
             int indexFloor = Convert.ToInt32(currentLoc.LOC_LEVEL);
             return locationQuery.Select(x => new TempLocationDTO()
