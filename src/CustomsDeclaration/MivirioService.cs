@@ -1085,8 +1085,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                 var currentZoneAreaIds = zoneAreaList.Where(n => n.ZONE_ID == item.ZONE_ID).Select(n => n.AREA_ID).ToList();
                 // An area count is reused from any earlier result whose comma-joined AREA_ID
-                // contains one of these area ids.
-                var matchModel = result.FirstOrDefault(n => currentZoneAreaIds.Contains(n.AREA_ID));
+                // equals these area ids joined the same way.
+                var matchModel = result.FirstOrDefault(n => n.AREA_ID == string.Join<string>(',', currentZoneAreaIds));
                 if (matchModel != null)
                 {
                     allAreaEmptyLocNum = matchModel.AREA_ENPTY_LOC_COUNT;
