@@ -504,11 +504,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         msg = _inboundInfoService.QcDetailHistorySave(item.QC_ID, item.LINE_ID.ToString(), isSkipQc == "Y" ? "0" : good.ToString(), damage.ToString(), isSkipQc, damagereason2, remark, null, null);
                     }
-                    // A non-empty message from the save ends the loop before confirmation, and it
-                    // is not returned. The method returns an empty string in every case.
+                    // A non-empty message from the save ends the method before confirmation and is
+                    // returned to the caller.
                     if (!string.IsNullOrEmpty(msg))
                     {
-                        break;
+                        return msg;
                     }
                     var dlineid = item.LINE_ID;
                     // Confirms only the history rows for this QC line that are still in Processing
@@ -582,13 +582,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     msg = _inboundInfoService.QcDetailHistorySave(item.QC_ID, item.LINE_ID.ToString(), isSkipQc == "Y" ? "0" : isGood.ToString(), isDamage.ToString(), isSkipQc, damagereason2, remark, null, null);
                 }
-                // A line is confirmed only when its save returned no message. A failed line is
-                // skipped and the loop continues.
+                // A line is confirmed only when its save returned no message. A failed line ends
+                // the method and its message is returned.
                 if (string.IsNullOrEmpty(msg))
                 {
                     var dlineid = item.LINE_ID;
                     var details = _repo.GetByQuery<qc_detail_history>(a => a.QC_ID == item.QC_ID && a.QC_LINE_ID == dlineid && a.STATUS_SC.Equals(QcStatus.Processing)).ToList();
                     _inboundInfoService.DetailQcConfirm(string.Join(",", details.Select(a => a.GUID).ToList()), item.QC_ID);
+                }
+                else
+                {
+                    return msg;
                 }
             }
             return "";
