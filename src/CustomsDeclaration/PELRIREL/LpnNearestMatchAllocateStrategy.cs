@@ -62,6 +62,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.PELRIREL
 
             //这里需要重新排序
             lpnQtyList = crud.FindBySql<vinventory>(allocateSql);
+            // The queried inventory rows, kept whole for the allocation results.
+            var allInvRows = lpnQtyList.ToList();
             // Rows without an LPN, as judged by CheckIsNull.
             var noLpnObj = lpnQtyList.Where(p => SCM.WMS7.Service.Common.CommonMethod.CheckIsNull(p.LPN_ID));
             // Rows whose available quantity equals the open quantity exactly. For example, with 40
@@ -105,7 +107,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.PELRIREL
                     options.AllocateInfoDic[shippingOrderId].Add(new InvAllocateResult()
                     {
                         srd = options.srd,
-                        InvArray = lpnQtyList.Where(p => p.LPN_ID == moreAllocateInv.LPN_ID).ToArray()
+                        InvArray = allInvRows.Where(p => p.LPN_ID == moreAllocateInv.LPN_ID).ToArray()
                     });
                     // The open quantity can go negative. For example, 30 open minus a 50 group
                     // leaves -20, which also ends the loop.
