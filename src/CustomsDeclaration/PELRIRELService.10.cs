@@ -169,9 +169,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 //获取出库明细
                 var details = _repo.GetByQuery<v_shipping_pick_list>(x => x.SHIPPING_ORDER_ID == biz.SHIPPING_ORDER_ID, true);
                 // A query result is a collection, so an order with no pick rows usually comes
-                // through as empty rather than null. An empty list still goes on to produce a
-                // receipt with no detail lines.
-                if (details == null)
+                // through as empty rather than null. An empty list is skipped the same way as null.
+                if (details == null || !details.Any())
                 {
                     LogEx.LogInfo($"{biz.SHIPPING_ORDER_ID}订单没有分配明细数据 跳过");
                     continue;
