@@ -80,7 +80,24 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             orderProcessor.SetIsAutoCommit(false);
             foreach (var item in receiptIds2)
             {
-                orderProcessor.Exceute(item);
+                try
+                {
+                    orderProcessor.Exceute(item);
+                }
+                catch (Exception ex)
+                {
+                    // The failed receipt may have left part of its changes pending, and the batch
+                    // is saved only as a whole, so nothing is saved and the batch is reported as
+                    // one "N" result, as a commit failure is.
+                    unitOfWorkWrap.Reset();
+                    results.Add(new SyncResult()
+                    {
+                        IS_OK = "N",
+                        DATA_ID = string.Join(',', receiptIds2),
+                        ERROR_MSG = item + ":" + ex.Message
+                    });
+                    return results;
+                }
             }
 
             using IDbContextTransaction transaction = _unitofWork.DataContext.Database.BeginTransaction();
