@@ -387,10 +387,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             #endregion
             #region 报文发送
             var moveMsg = new CYMoveMsgDTO();
-            // The location in the message comes from the first inventory row of the pallet.
+            // The location in the message comes from the first inventory row of the pallet, and is
+            // left empty when the pallet holds no stock.
             var invModel = _repo.GetByQuery<vinventory>(p => p.LPN_ID == lpn).FirstOrDefault();
-            moveMsg.LpnId = invModel.LPN_ID;
-            moveMsg.Loc = invModel.LOC;
+            moveMsg.LpnId = lpn;
+            moveMsg.Loc = invModel?.LOC;
             moveMsg.Outbound = outbound;
             moveMsg.WH_ID = whGid;
             moveMsg.UserName = loginUser.UserID;
