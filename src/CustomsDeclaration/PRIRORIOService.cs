@@ -245,6 +245,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             int pageSize = searchParameters.PageInfo.PageSize;
             int pageIndex = searchParameters.PageInfo.CurrentPage;
             searchParameters.PageInfo.PageSize = 9999;//手动取消分页
+            searchParameters.PageInfo.CurrentPage = 1;
 
             var searchConditions = searchParameters.QueryModel.Items;
 
@@ -345,13 +346,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                 if (!item.Key.PRODUCE_DATE.HasValue)
                 {
-                    pickdetailstockupqty = detailStockups.Where(a => (a.SKU_ID == item.Key.SKU_ID && a.LOC == item.Key.LOC) && !a.PRODUCE_DATE.HasValue).ToList().Sum(p => p.STOCKUP_QTY);
-                    pickdetailpickedqty = detailStockups.Where(a => (a.SKU_ID == item.Key.SKU_ID && a.LOC == item.Key.LOC) && !a.PRODUCE_DATE.HasValue).ToList().Sum(p => p.PICKED_QTY);
+                    pickdetailstockupqty = detailStockups.Where(a => (a.SKU_ID == item.Key.SKU_ID && a.LOC == item.Key.LOC && a.ORDER_LINE_ID == item.Key.ORDER_LINE_ID) && !a.PRODUCE_DATE.HasValue).ToList().Sum(p => p.STOCKUP_QTY);
+                    pickdetailpickedqty = detailStockups.Where(a => (a.SKU_ID == item.Key.SKU_ID && a.LOC == item.Key.LOC && a.ORDER_LINE_ID == item.Key.ORDER_LINE_ID) && !a.PRODUCE_DATE.HasValue).ToList().Sum(p => p.PICKED_QTY);
                 }
                 else
                 {
-                    pickdetailstockupqty = detailStockups.Where(a => (a.SKU_ID == item.Key.SKU_ID && a.LOC == item.Key.LOC) && (a.PRODUCE_DATE.HasValue && a.PRODUCE_DATE.Value.Date == item.Key.PRODUCE_DATE.Value.Date)).ToList().Sum(p => p.STOCKUP_QTY);
-                    pickdetailpickedqty = detailStockups.Where(a => (a.SKU_ID == item.Key.SKU_ID && a.LOC == item.Key.LOC) && (a.PRODUCE_DATE.HasValue && a.PRODUCE_DATE.Value.Date == item.Key.PRODUCE_DATE.Value.Date)).ToList().Sum(p => p.PICKED_QTY);
+                    pickdetailstockupqty = detailStockups.Where(a => (a.SKU_ID == item.Key.SKU_ID && a.LOC == item.Key.LOC && a.ORDER_LINE_ID == item.Key.ORDER_LINE_ID) && (a.PRODUCE_DATE.HasValue && a.PRODUCE_DATE.Value.Date == item.Key.PRODUCE_DATE.Value.Date)).ToList().Sum(p => p.STOCKUP_QTY);
+                    pickdetailpickedqty = detailStockups.Where(a => (a.SKU_ID == item.Key.SKU_ID && a.LOC == item.Key.LOC && a.ORDER_LINE_ID == item.Key.ORDER_LINE_ID) && (a.PRODUCE_DATE.HasValue && a.PRODUCE_DATE.Value.Date == item.Key.PRODUCE_DATE.Value.Date)).ToList().Sum(p => p.PICKED_QTY);
 
                 }
                 var shippingDetail = details.Where(a => a.LINE_ID == item.Key.ORDER_LINE_ID).FirstOrDefault();
