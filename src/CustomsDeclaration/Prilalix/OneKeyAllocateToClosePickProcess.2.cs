@@ -116,8 +116,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Prilalix
                 List<ShippingOrderDetailEditDTO> _detailDtoGrp = detailDtoGrp.Value;
                 // Setting SOD_UDF25 marks the line as written back. CheckParam rejects any line
                 // where it is already set.
-                udf.SOD_UDF25 = _detailDtoGrp.FirstOrDefault()?.SOD_UDF25;
-                CommonMethod.AutoFillModelData(udf, _unity);
+                if (udf != null)
+                {
+                    udf.SOD_UDF25 = _detailDtoGrp.FirstOrDefault()?.SOD_UDF25;
+                    CommonMethod.AutoFillModelData(udf, _unity);
+                }
 
                 List<shipping_pick_detail> pickDetails = new List<shipping_pick_detail>();
 
