@@ -73,7 +73,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Prilalix
         {
             var result = new Dictionary<receipt_detail, decimal>();
             var details = relatedData.GetDetails()
-                .Where(n => n.EXPECTED_QTY > (n.RECEIVED_QTY + n.REJECTED_QTY))
+                .Where(n => n.EXPECTED_QTY.GetValueOrDefault() > (n.RECEIVED_QTY.GetValueOrDefault() + n.REJECTED_QTY.GetValueOrDefault()))
                 .ToList();
             var tempQty = receivedQty;
             // Zero or negative received quantity yields no history at all.
