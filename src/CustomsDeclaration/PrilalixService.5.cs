@@ -62,19 +62,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var value = TDest.GetValue(extend);
 
                 // Default (null) values are skipped unless isNullSet is true. In that case a null
-                // reaches value.ToString() below.
+                // is written to the target as null.
                 if (value != default || isNullSet)
                 {
                     if (sourceProperty.CanWrite && sourceProperty.PropertyType == typeof(string) && TDest.PropertyType == typeof(string))
                     {
                         var oldValue = sourceProperty.GetValue(source)?.ToString();
 
-                        var newValue = value.ToString();
+                        var newValue = value?.ToString();
 
 
                         // An empty or whitespace target is overwritten outright instead of being
                         // appended to.
-                        if (!string.IsNullOrWhiteSpace(oldValue))
+                        if (newValue != null && !string.IsNullOrWhiteSpace(oldValue))
                         {
                             var infos = oldValue.Split(splitStr)?.ToList();
 
