@@ -146,7 +146,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // conditions the returned clause is empty and the warning filter is dropped.
                 if (!string.IsNullOrEmpty((invWarningStatus.Trim())))
                 {
-                    strWhere = strWhere + " AND " + invWarningStatus;
+                    strWhere = strWhere + " AND (" + invWarningStatus + ")";
                 }
 
             }
