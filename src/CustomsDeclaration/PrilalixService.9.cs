@@ -92,7 +92,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         }
                     });
 
-                    invs.GroupBy(t => t.SKU_ID).ToList().ForEach(l =>
+                    invs.GroupBy(t => t.LOT_ATTR04).ToList().ForEach(l =>
                     {
                         var result = new
                         {
