@@ -146,6 +146,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUALADOR
                 ProcessDeatail(data.Key, data.Value);
             }
 
+            allDetailStatus = null;
             UpdateInvCountStatus();
         }
 
@@ -164,8 +165,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUALADOR
 
         /// <summary>
         /// Statuses of this count's lines: those in the cache as held in memory, plus the database
-        /// values of the rest; cached once per instance, so edits made after the first read are not
-        /// seen.
+        /// values of the rest; cached per instance until the next confirm clears it.
         /// </summary>
         public List<int> AllDetailStatus
         {
