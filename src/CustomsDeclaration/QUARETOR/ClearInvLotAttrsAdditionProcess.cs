@@ -88,9 +88,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR
                 EXTERNAL_TRANSFER_ID = pick.MOVE_ID,
                 InvTransferDetails = invs.Select(n => new InvTransferDetailEditDTO
                 {
-                    SKU_ID = pick.SKU_ID,
-                    FROM_LOC = pick.TO_LOC,
-                    TO_LOC = pick.TO_LOC,
+                    SKU_ID = n.SKU_ID,
+                    FROM_LOC = n.LOC,
+                    TO_LOC = n.LOC,
                     FROM_LOT = n.LOT,
                     FROM_LPN_ID = n.LPN_ID,
                     FROM_CASE_ID = n.CASE_ID
