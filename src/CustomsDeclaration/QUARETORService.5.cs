@@ -104,7 +104,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // blank.
                 if (IsReviewedAllBindingContainer(locCache.Value, locCache.Key))
                 {
-                    return;
+                    continue;
                 }
 
                 Unity.Resolve<ILocationConvergeService>();
@@ -137,7 +137,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var locConverge = repo.GetByID<location_converge>(locCache);
                 if (locConverge == null || string.IsNullOrEmpty(locConverge.LOC_UDF2))
                 {
-                    return;
+                    continue;
                 }
 
                 var cacheShippingOrderRelated = unity.Resolve<CacheShippingOrderRelatedData>();
@@ -149,7 +149,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     || locConverge.LOC_UDF2 != cacheShippingOrderRelated.GetOrder().WAVE_ID
                     || !IsLocConvergeReviewCompeleted(cacheShippingOrderRelated.GetOrder().WAVE_ID, locCache))
                 {
-                    return;
+                    continue;
                 }
 
                 locConverge.LOC_UDF2 = null;
