@@ -146,7 +146,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.RALBENO
             if (invCompare.SKU_ID.IsNotNullOrEmpty())
             {
                 var sapSkuID = skuUdfList.FirstOrDefault(d => d.SKU_ID == invCompare.SKU_ID);
-                invCompare.SKU_ID = sapSkuID.SKU_UDF3;
+                invCompare.SKU_ID = sapSkuID?.SKU_UDF3 ?? invCompare.SKU_ID;
             } 
             var sapList = GetSapInvData(invCompare);
             // Both sides are grouped by material, plant, location and batch. The ERP fields MATNR,
@@ -156,7 +156,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.RALBENO
                     {d.SKU_ID, d.FACTORY_CODE, d.STORAGE_LOCATION, d.EXTERNAL_LOT});
             // ERP rows without MATNR are dropped so they form no empty-material key.
             var sapGroup = sapList.FindAll(d => !string.IsNullOrEmpty(d.MATNR)).GroupBy(d => new 
-                {SKU_ID = d.MATNR, FACTORY_CODE = d.WERKS, STORAGE_LOCATION = d.LGORT, EXTERNAL_LOT = d.CHARG});
+                {SKU_ID = skuUdfList.FirstOrDefault(s => s.SKU_UDF3 == d.MATNR)?.SKU_ID ?? d.MATNR, FACTORY_CODE = d.WERKS, STORAGE_LOCATION = d.LGORT, EXTERNAL_LOT = d.CHARG});
             var wmsKeys = wmsGroup.Select(d => d.Key);
             var sapKeys = sapGroup.Select(d => d.Key);
             // Union keeps each key once, so a batch held on one side only still gets a row. Its
@@ -167,9 +167,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.RALBENO
             {
                 //SKU转换
                 var sapSkuID = skuUdfList.FirstOrDefault(d => d.SKU_ID == key.SKU_ID || d.SKU_UDF3 == key.SKU_ID);
-                var wmsInvList = wmsList.FindAll(d => d.SKU_ID == sapSkuID.SKU_ID && d.FACTORY_CODE == key.FACTORY_CODE
+                var wmsInvList = wmsList.FindAll(d => d.SKU_ID == (sapSkuID?.SKU_ID ?? key.SKU_ID) && d.FACTORY_CODE == key.FACTORY_CODE
                                             && d.STORAGE_LOCATION == key.STORAGE_LOCATION  && d.EXTERNAL_LOT == key.EXTERNAL_LOT);
-                var sapInvList = sapList.FindAll(d => d.MATNR == sapSkuID.SKU_UDF3 && d.WERKS == key.FACTORY_CODE
+                var sapInvList = sapList.FindAll(d => d.MATNR == (sapSkuID?.SKU_UDF3 ?? key.SKU_ID) && d.WERKS == key.FACTORY_CODE
                                             && d.LGORT == key.STORAGE_LOCATION  && d.CHARG == key.EXTERNAL_LOT);
                 var invCompareDetail = new InvCompareDetail();
                 invCompareDetail.SKU_ID = key.SKU_ID;
