@@ -385,13 +385,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 pACK_QTY = item.PACK_QTY,
                 oWNER_ID = item.OWNER_ID,
                 skuId = item.SKU_ID,
-                gROSS_WGT = skuInfo.GROSS_WGT,
-                iS_SERIAL = skuInfo.IS_SERIAL,
-                sERIAL_RULE_ID = skuInfo.SERIAL_RULE_ID,
-                iS_WEIGHTED = skuInfo.IS_WEIGHTED,
-                iS_SHELF_LIFE = skuInfo.IS_SHELF_LIFE,
-                sHELF_LIFE_DAYS = skuInfo.SHELF_LIFE_DAYS,
-                zONE_ID = skuInfo.ZONE_ID,
+                gROSS_WGT = skuInfo?.GROSS_WGT,
+                iS_SERIAL = skuInfo?.IS_SERIAL,
+                sERIAL_RULE_ID = skuInfo?.SERIAL_RULE_ID,
+                iS_WEIGHTED = skuInfo?.IS_WEIGHTED,
+                iS_SHELF_LIFE = skuInfo?.IS_SHELF_LIFE,
+                sHELF_LIFE_DAYS = skuInfo?.SHELF_LIFE_DAYS,
+                zONE_ID = skuInfo?.ZONE_ID,
                 RECEIVED_QTY
             };
             return result;
