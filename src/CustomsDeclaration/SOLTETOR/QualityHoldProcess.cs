@@ -121,7 +121,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SOLTETOR
                 {
                     continue;
                 }
-                if (order.PRODUCE_DATE != null && order.PRODUCE_DATE.Value.ToString("yyyy-MM-dd") != row.PRODUCE_DATE.Value.ToString("yyyy-MM-dd"))
+                if (order.PRODUCE_DATE != null && order.PRODUCE_DATE.Value.ToString("yyyy-MM-dd") != row.PRODUCE_DATE?.ToString("yyyy-MM-dd"))
                 {
                     continue;
                 }
