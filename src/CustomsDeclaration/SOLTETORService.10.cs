@@ -193,10 +193,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     decimal pickedTotal = 0M;
 
                     var orderdetail = CanPickOrderDetail.First();
-                    // Subtracts PICKED_QTY twice, and the ?? 0 applies only when the whole chain
-                    // is null, so any null quantity yields zero and every positive qty is then
-                    // rejected.
-                    decimal unAllQty = orderdetail.ORDER_QTY - orderdetail.PICKED_QTY - orderdetail.PICKED_QTY - orderdetail.REVIEWED_QTY - orderdetail.SHIPPED_QTY ?? 0;
+                    // Quantity still to pick: ordered minus picked, reviewed and shipped; a null
+                    // quantity counts as zero.
+                    decimal unAllQty = Convert.ToDecimal(orderdetail.ORDER_QTY) - Convert.ToDecimal(orderdetail.PICKED_QTY) - Convert.ToDecimal(orderdetail.REVIEWED_QTY) - Convert.ToDecimal(orderdetail.SHIPPED_QTY);
 
                     if (qty > unAllQty)
                     {
