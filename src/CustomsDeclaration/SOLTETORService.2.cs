@@ -111,11 +111,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // and floored. Example: 25 ordered, 3 picked, 0 shipped, rule 10 gives 2
                     // pallets.
                     data.PALLET_QTY = Math.Floor(CommonMethod.GetDecDivide(CommonMethod.GetDecReduce(item.ORDER_QTY, item.PICKED_QTY, item.SHIPPED_QTY), data.PICK_BOTTOMING_QTY));
-                    // PALLET_QTY subtracts SHIPPED_QTY but this remainder does not, so the two can
-                    // disagree once anything has shipped. When PICK_BOTTOMING_QTY is 0 the divisor
+                    // This remainder uses the same open quantity as PALLET_QTY, with SHIPPED_QTY
+                    // subtracted. When PICK_BOTTOMING_QTY is 0 the divisor
                     // becomes 1, so the remainder is always 0 for whole quantities. Example:
                     // ORDER_QTY 25, PICKED_QTY 3, rule 10 gives ZERO_QTY 2.
-                    data.ZERO_QTY = (item.ORDER_QTY - item.PICKED_QTY) % (data.PICK_BOTTOMING_QTY == 0 ? zero : data.PICK_BOTTOMING_QTY);
+                    data.ZERO_QTY = CommonMethod.GetDecReduce(item.ORDER_QTY, item.PICKED_QTY, item.SHIPPED_QTY) % (data.PICK_BOTTOMING_QTY == 0 ? zero : data.PICK_BOTTOMING_QTY);
                     result.Add(data);
                 }
             }
