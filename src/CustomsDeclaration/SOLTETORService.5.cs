@@ -114,7 +114,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     detail.LINE_ID,
                     detail.PICKED_QTY,
-                    DUDF9QTY = string.IsNullOrEmpty(udfs.SOD_UDF9) ? 0 : Convert.ToDecimal(udfs.SOD_UDF9),
+                    DUDF9QTY = udfs == null || string.IsNullOrEmpty(udfs.SOD_UDF9) ? 0 : Convert.ToDecimal(udfs.SOD_UDF9),
                     LPN_ID = lpndetail == null ? "" : lpndetail.LPN_ID
                 });
             }
