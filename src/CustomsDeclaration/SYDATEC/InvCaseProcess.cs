@@ -59,7 +59,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SYDATEC
         {
             List<string> notExistIds = new List<string>(caseIds.Count());
 
-            foreach (var id in caseIds)
+            foreach (var id in caseIds.Distinct())
             {
                 if (!caseInnerCache.ContainsKey(id))
                 {
