@@ -286,7 +286,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SYDATEC
 			var allDetails = relatedData.GetDetails();
 			// Only lines still short of expected quantity, counting rejected quantity as handled,
 			// take part in the spread.
-			var details = allDetails.Where(n => n.EXPECTED_QTY > n.RECEIVED_QTY + n.REJECTED_QTY).ToList();
+			var details = allDetails.Where(n => n.EXPECTED_QTY.GetValueOrDefault() > n.RECEIVED_QTY.GetValueOrDefault() + n.REJECTED_QTY.GetValueOrDefault()).ToList();
 			decimal needLeftQty = receivedQty;
 			if (needLeftQty > 0)
 			{
