@@ -35,7 +35,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SYDATEC
         {
             // innerCaseId is passed from the field, which has not been set at this point, so
             // pallet picks carry no inner package.
-            Init(shippingOrderId, skuId, lot, loc, innerCaseId, udf);
+            base.Init(shippingOrderId, skuId, lot, loc, innerCaseId, udf);
             this.lpnId = lpnId;
         }
 
