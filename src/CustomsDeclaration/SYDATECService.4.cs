@@ -176,11 +176,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 if (pickDetail.Any(a => !string.IsNullOrEmpty(a.PICK_UDF3)))
                 {
-                    // Only the first row's inner pack is checked against the unselected rows, so a
-                    // selection spanning several packs in one box is judged by that pack alone.
-                    var innerCase = pickDetail.First().PICK_UDF3;
-                    if (details.Any(w => w.PICK_UDF3 == innerCase))
-                        throw new BusinessException($"明细取消拣货，内包装:{innerCase} 存在多条未选中");
+                    // Every inner pack of the selected rows is checked against the unselected rows.
+                    foreach (var innerCase in pickDetail.Where(a => !string.IsNullOrEmpty(a.PICK_UDF3)).Select(s => s.PICK_UDF3).Distinct())
+                        if (details.Any(w => w.PICK_UDF3 == innerCase))
+                            throw new BusinessException($"明细取消拣货，内包装:{innerCase} 存在多条未选中");
                 }
                 else
                 {
