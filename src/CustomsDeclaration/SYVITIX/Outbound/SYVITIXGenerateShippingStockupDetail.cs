@@ -146,8 +146,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SYVITIX.Outbound
             // quantity. Example: pick 15 over 4 and 8 gives 4 and 11.
             if (pickQty > 0)
             {
-                // If every line had no open quantity the dictionary is empty and Last() throws;
-                // CheckInventoryHasQty is never called to catch this.
+                // If every line had no open quantity the dictionary is empty; CheckInventoryHasQty
+                // reports the missing inventory before Last() is reached.
+                if (!processData.Any())
+                {
+                    CheckInventoryHasQty(0);
+                }
                 processData[processData.Last().Key] += pickQty;
             }
 
