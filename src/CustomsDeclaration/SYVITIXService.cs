@@ -797,12 +797,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 var tmpOwnerIds = item.Select(p => p.OWNER_ID).Distinct().ToList();
                 var tmpSkuIds = item.Select(p => p.SKU_ID).Distinct().ToList();
-                // Rows whose SKU has no sku_rule match no group and are left out of the result. A
-                // row can appear twice if its owner and SKU values match across groups.
-                var tmpData = data.Where(p => tmpOwnerIds.Contains(p.OWNER_ID) && tmpSkuIds.Contains(p.SKU_ID))
+                // Each row is placed once, in the first group holding a rule for its own owner and
+                // SKU pair. Rows whose SKU has no sku_rule are appended after all groups.
+                var tmpData = data.Where(p => tmpOwnerIds.Contains(p.OWNER_ID) && tmpSkuIds.Contains(p.SKU_ID)
+                                   && item.Any(r => r.OWNER_ID == p.OWNER_ID && r.SKU_ID == p.SKU_ID)
+                                   && !sortedData.Contains(p))
                                    .ToList();
                 sortedData.AddRange(tmpData);
             }
+            sortedData.AddRange(data.Where(p => !sortedData.Contains(p)).ToList());
             return sortedData;
 
         }
