@@ -125,7 +125,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             {
                 v_shipping_list order = _vOrders.FirstOrDefault(x => x.SHIPPING_ORDER_ID == orderId);
 
-                v_shipping_detail_list detail = details.FirstOrDefault();
+                v_shipping_detail_list detail = details.FirstOrDefault(x => x.SHIPPING_ORDER_ID == orderId);
                 if (detail == null)
                 {
                     continue;
@@ -299,8 +299,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         public void AgvPickCompleted()
         {
             List<LocConvergeInfo> locConvergeInfos = GetLocConvergeInfos();
-            // One request object is shared by every detail. Once set, Operation and UDF1 carry
-            // over to later details whose SO_UDF1 matches neither branch.
+            // One request object is shared by every detail. Operation is cleared for each detail,
+            // so a detail whose SO_UDF1 matches neither branch creates no task.
             var deviceInteractiveTaskRequestDTO = new DeviceInteractiveTaskRequestDTO
             {
                 Options = new DeviceInteractiveTaskOptions { DetailUdf = new UDFSettingDTO { UDF2 = "4", UDF3 = "F" } }
@@ -328,6 +328,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                 // IsAllOrdersCompleted compares VOYAGE with this same literal, so the two values
                 // must stay identical.
                 _shippingRelatedData.GetTransport().VOYAGE = "已分拣";
+                deviceInteractiveTaskRequestDTO.Operation = null;
                 // SO_UDF1 "1" ships by car to the location in SO_UDF2. "0" moves the LPN to a free
                 // consolidation spot. Any other value leaves Operation empty, so no task is
                 // created for that detail.
