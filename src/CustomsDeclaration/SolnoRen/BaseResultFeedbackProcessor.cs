@@ -256,7 +256,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                 throw new BusinessException($"行号【{detail.LineId}】未查找到质检明细");
             }
             // 已完成质检不允许再次质检
-            if (qcDetail.QCD_QTY > 0)
+            if (qcDetail.QCD_QTY > 0 && qcDetail.QCD_QTY >= qcDetail.QC_QTY)
             {
                 throw new BusinessException($"行号【{detail.LineId}】质检明细已质检完成");
             }
