@@ -22,9 +22,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.DeviceTaskEvent
 
         public OutBoundStockUpCompletedEvent(EventArgs args) : base(args)
         {
-            // The task type comes from the first detail's DITD_UDF1; with no details it is null
-            // and the setting lookup runs against a null type.
-            currentTaskType = task.Details.FirstOrDefault()?.DITD_UDF1;
+            // The task type comes from the detail the matcher qualified (DITD_UDF1 has a setting and
+            // DITD_UDF3 is "E"), else the first detail's DITD_UDF1; with no details it is null.
+            currentTaskType = task.Details.FirstOrDefault(d => d.DITD_UDF3 == "E" && DeviceTaskSetting.Get(s => s.TaskType == d.DITD_UDF1) != null)?.DITD_UDF1
+                ?? task.Details.FirstOrDefault()?.DITD_UDF1;
             deviceTaskOtherInfo = DeviceTaskSetting.Get(d => d.TaskType == currentTaskType);
         }
 
