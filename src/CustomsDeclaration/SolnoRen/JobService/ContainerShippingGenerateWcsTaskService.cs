@@ -75,6 +75,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
                     string fromLoc = shippingContainer.LOC_CONVERGE;
                     string toloc = shippingContainer.CUSTOMER_ID + udf?.SO_UDF8;
                     string taskField = "1";
+                    string udf20Flag = "Y";
                     string locUdf2 = locConverge?.LOC_UDF2 ?? null;
 
                     // udf is dereferenced here without a null check, although the toloc line above
@@ -92,16 +93,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
                     {
                         if (udf8Value.Contains(udf.SO_UDF8))
                         {
-                            // Containers are only queued here. Their UDF20 is written in one batch
-                            // after the loop. A container whose task creation throws is still
-                            // flagged, because it was added before CreateOutboundDeviceTask ran.
-                            _updateUdf20Dic["Y"].Add(shippingContainer.SHIPPING_CONTAINER_ID);
+                            // Containers are only queued once their device task is created. Their
+                            // UDF20 is written in one batch after the loop. A container whose task
+                            // creation throws is not flagged.
+                            udf20Flag = "Y";
                         }
                         else
                         {
                             toloc = request.BUFFER_ZONE_CODE;
                             taskField = "2";
-                            _updateUdf20Dic["T"].Add(shippingContainer.SHIPPING_CONTAINER_ID);
+                            udf20Flag = "T";
                         }
                     }
                     else
@@ -109,7 +110,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
                         taskField = "3";
                         fromLoc = request.BUFFER_ZONE_CODE;
 
-                        _updateUdf20Dic["Y"].Add(shippingContainer.SHIPPING_CONTAINER_ID);
+                        udf20Flag = "Y";
                     }
 
                     string result = CreateOutboundDeviceTask(
@@ -117,6 +118,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.JobService
                         , new List<DeviceTaskDetailDTO> { new DeviceTaskDetailDTO { LPN_ID = shippingContainer.LPN_NO, LOC = fromLoc, TO_LOC = toloc, TASK_QTY = containerShippingDetails.Where(x => x.SHIPPING_ORDER_ID == shippingOrderId).Sum(x => x.SCONTAINER_QTY) } }
                         , new DeviceInteractiveTaskRequestDTO { Operation = OutBoundDeviceInteractiveTask.Operate.DistributionLineNearby.ToString(), Options = new DeviceInteractiveTaskOptions { IsMatchTaskId = true, DetailUdf = new UDFSettingDTO { UDF1 = taskField, UDF2 = locConverge?.LOC_UDF1, UDF3 = locUdf2 } } }
                     );
+                    _updateUdf20Dic[udf20Flag].Add(shippingContainer.SHIPPING_CONTAINER_ID);
                     // result is the value returned by CreateOutboundDeviceTask and is recorded
                     // only for the log.
                     AddLog(C.R($"发货容器{shippingContainer.SHIPPING_CONTAINER_ID}生成设备任务{result}"));
