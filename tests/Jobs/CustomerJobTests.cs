@@ -128,6 +128,22 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K1_SolnoRen_a_maintenance_plan_import_naming_one_new_plan_on_two_rows_stores_the_plan_once_with_one_row_per_status()
+        {
+            await SysCodes(host.Client, "MaintenancePlanStatus", 10, 20);
+            var plan = Key("MP");
+            var statuses = Convert.ToInt32(Scalar("SELECT COUNT(*) FROM sys_code_detail WHERE SYS_CODE_TYPE = 'MaintenancePlanStatus'"));
+
+            var result = await Post("MaintenancePlanCustomService/SaveImportMaintenancePlan", new { ImporData = new[] { new { MAINTENANCE_PLAN_ID = plan }, new { MAINTENANCE_PLAN_ID = plan } } });
+
+            Assert.Empty((JArray)result);
+            Assert.Equal(10, Convert.ToInt32(Scalar("SELECT MP_STATUS_SC FROM tt_valvatra_maintenance_plan WHERE MAINTENANCE_PLAN_ID = @plan", new { plan })));
+            var rows = Rows("SELECT STATUS FROM maintenance_plan_status WHERE MAINTENANCE_PLAN_ID = @plan", new { plan });
+            Assert.Equal(statuses, rows.Count);
+            Assert.Equal(statuses, rows.Select(r => Convert.ToInt32(r["STATUS"])).Distinct().Count());
+        }
+
+        [Fact]
         public async Task K2_Lorrovex_fqc_check_confirms_a_weighed_case_and_its_tally_work_order_once()
         {
             var (order, plan) = WeighedTallyWorkOrder(5);

@@ -272,9 +272,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                 }
 
                 var planIdList = ImporData.Select(s => s.MAINTENANCE_PLAN_ID).Distinct().ToList();
-                // Existing plans are loaded in one query. Duplicate IDs in one file are not in
-                // that list, so a new ID repeated in the input is inserted twice.
+                // Existing plans are loaded in one query. Plans inserted earlier in this import
+                // are kept in insertedList, so a new ID repeated in the input is inserted once.
                 var originList = _maintenance_plan_Repository.GetByQuery(s => planIdList.Contains(s.MAINTENANCE_PLAN_ID));
+                var insertedList = new List<tt_valvatra_maintenance_plan>();
 
                 foreach (var importItem in ImporData)
                 {
@@ -289,6 +290,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                         continue;
                     }
                     tt_valvatra_maintenance_plan entity = originList.FirstOrDefault(n => n.MAINTENANCE_PLAN_ID.Equals(importItem.MAINTENANCE_PLAN_ID));
+                    var inserted = insertedList.FirstOrDefault(n => n.MAINTENANCE_PLAN_ID.Equals(importItem.MAINTENANCE_PLAN_ID));
+                    if (inserted != null)
+                    {
+                        WmsAutoMapper.Mapper.Map(importItem, inserted);
+                        inserted.MP_STATUS_SC = (int)OrderStatus.New;
+                        CommonMethod.AutoFillModelData(inserted, Unity);
+                        continue;
+                    }
                     if (entity == null)
                     {
                         entity = new tt_valvatra_maintenance_plan();
@@ -297,6 +306,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                         CommonMethod.AutoFillModelData(entity, Unity);
                         _maintenance_plan_Repository.Insert(entity);
                         InsertMpStatus(entity.MAINTENANCE_PLAN_ID);
+                        insertedList.Add(entity);
                     }
                     else
                     {
