@@ -14,7 +14,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
     /// Runs after picking and writes the available stock left at the source location into the move
     /// order's MOVE_UDF3.
     /// </summary>
-    public class MoveBySkuAdditionalProcess : IDataProcessor<inv_move_pick_detail>
+    public partial class MoveBySkuAdditionalProcess : IDataProcessor<inv_move_pick_detail>
     {
         protected UnitOfWorkWrap<scmwmsContext> unitofWorkWrap;
         CrudRepositoryBase repo;
