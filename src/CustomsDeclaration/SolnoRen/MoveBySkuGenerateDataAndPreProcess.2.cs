@@ -20,7 +20,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
     /// Exceute only validates. It reads invs, which GenerateAssignInvProvide fills, so that method
     /// must run first or CheckInv throws.
     /// </summary>
-    public class MoveBySkuGenerateDataAndPreProcess : ICommandProcessor
+    public partial class MoveBySkuGenerateDataAndPreProcess : ICommandProcessor
     {
         CrudRepositoryBase repo;
         IWmsWorkContext unity;
