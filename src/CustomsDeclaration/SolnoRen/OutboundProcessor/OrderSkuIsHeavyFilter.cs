@@ -38,8 +38,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.OutboundProcessor
         }
 
         /// <summary>
-        /// Details are loaded once on first access and then reused, so they reflect the order
-        /// registered before that first read.
+        /// Details are loaded on first access after each Init and then reused, so they reflect
+        /// the order most recently registered.
         /// </summary>
         private List<shipping_order_detail> Details
         {
@@ -58,6 +58,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.OutboundProcessor
             // Registers the order with the shared related-data cache; Details and IsAssignStrategy
             // read from it afterwards.
             relatedData.Register(shippingOrderId, null);
+            details = null;
         }
 
         public List<allocate_rule_detail> Exceute(List<allocate_rule_detail> data)
