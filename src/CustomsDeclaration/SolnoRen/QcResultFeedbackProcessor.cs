@@ -178,24 +178,38 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                 return;
             }
 
-            // Every transfer line comes from the first matching inventory row only, even when the
-            // quantity was checked against the sum of several rows.
-            var inv = invs.FirstOrDefault();
-            var td = new InvTransferDetailEditDTO()
+            // The quantity is spread over the matching inventory rows in order, each row giving
+            // at most what it has left after earlier transfer lines.
+            var remaining = transferQty;
+            foreach (var inv in invs)
             {
-                OWNER_ID = inv.OWNER_ID,
-                SKU_ID = inv.SKU_ID,
-                FROM_LOT = inv.LOT,
-                FROM_LOC = inv.LOC,
-                FROM_LPN_ID = inv.LPN_ID,
-                FROM_CASE_ID = inv.CASE_ID,
-                FROM_SKU_PROPERTY = inv.SKU_PROPERTY,
-                TO_SKU_PROPERTY = toSkuproperty,
-                TRANSFER_QTY = transferQty,
-                TRD_UDF1 = _qcDetail.LINE_ID.ToString(),
-            };
+                if (remaining <= 0)
+                {
+                    break;
+                }
+                var used = Convert.ToDecimal(_invTransfer.InvTransferDetails.Where(x => x.SKU_ID == inv.SKU_ID && x.FROM_LOT == inv.LOT && x.FROM_LOC == inv.LOC && x.FROM_LPN_ID == inv.LPN_ID && x.FROM_CASE_ID == inv.CASE_ID && x.FROM_SKU_PROPERTY == inv.SKU_PROPERTY).Sum(x => x.TRANSFER_QTY));
+                var qty = Math.Min(Convert.ToDecimal(inv.AVAILABLE_QTY) - used, remaining);
+                if (qty <= 0)
+                {
+                    continue;
+                }
+                var td = new InvTransferDetailEditDTO()
+                {
+                    OWNER_ID = inv.OWNER_ID,
+                    SKU_ID = inv.SKU_ID,
+                    FROM_LOT = inv.LOT,
+                    FROM_LOC = inv.LOC,
+                    FROM_LPN_ID = inv.LPN_ID,
+                    FROM_CASE_ID = inv.CASE_ID,
+                    FROM_SKU_PROPERTY = inv.SKU_PROPERTY,
+                    TO_SKU_PROPERTY = toSkuproperty,
+                    TRANSFER_QTY = qty,
+                    TRD_UDF1 = _qcDetail.LINE_ID.ToString(),
+                };
 
-            _invTransfer.InvTransferDetails.Add(td);
+                _invTransfer.InvTransferDetails.Add(td);
+                remaining -= qty;
+            }
         }
         
         private List<vinventory> GetInvWithQcDetail()
