@@ -66,7 +66,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         {
             BackgroundJobsMannger.Add(async (tx) =>
             {
-                var shippinglist = new List<v_shipping_list>();
+                var shippinglist = (List<v_shipping_list>)t.List;
                 var repo = tx.Unity.Resolve<CrudRepositoryBase>();
 
                 // 序列订单
@@ -78,8 +78,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                 {
                     foreach (var item in betrays)
                         dic[item.GUID.ToString()] = item.SYS_ATTR_VALUE.Equals(SysYesNum.A0001);
-                    // The order list is read from the task only when series-order attributes
-                    // exist; otherwise an empty list is passed to the sender.
+                    // The order list is read from the task whether or not series-order
+                    // attributes exist; flags are applied only when they do.
                     shippinglist = (List<v_shipping_list>)t.List;
                     shippinglist.ForEach(x =>
                     {
