@@ -103,7 +103,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                     OWNER_ID = stockupDetail.OWNER_ID,
                     LOC = stockupDetail.LOC,
                     ORDER_LINE_ID = stockupDetail.ORDER_LINE_ID ?? 0,
-                    PICKED_QTY = Math.Min(((stockupDetail.STOCKUP_QTY - stockupDetail.PICKED_QTY) ?? 0), surplusQty),
+                    PICKED_QTY = Math.Min(((stockupDetail.STOCKUP_QTY ?? 0) - (stockupDetail.PICKED_QTY ?? 0)), surplusQty),
                     SHIPPING_ORDER_ID = stockupDetail.SHIPPING_ORDER_ID,
                     LINE_ID = stockupDetail.LINE_ID,
                     SKU_ID = stockupDetail.SKU_ID,
