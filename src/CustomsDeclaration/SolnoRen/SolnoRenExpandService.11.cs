@@ -175,6 +175,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                 // The task detail is read again for every suggestion. Its LOC, QTY and identifiers
                 // become the stock row's values.
                 var detail = TransactionDAO.putaway_task_detailDAO.Get(f.taskdetailid);
+                if (detail == null) continue;
                 var receiptDetaill = receiptDetailList.FirstOrDefault(m => detail.RECEIPT_DETAIL_ID.Value == m.LINE_ID);
 
                 var zoomDetail = solnorenTaskDetailList.FirstOrDefault(m => m.TASK_DETAIL_ID == detail.LINE_ID);
@@ -469,11 +470,11 @@ WHERE task_locatin_item.rn = 1  ORDER BY TASK_ID DESC"
                 });
 
                 // The continuation runs once the query task finishes, then waits 300000 ms, which
-                // is five minutes, before calling Start on it.
+                // is five minutes, before initializing a new query task.
                 task.ContinueWith((task) =>
                 {
                     Thread.Sleep(300000);
-                    task.Start();
+                    taskInitialize();
                     try
                     {
                         WmsConfigReader.GetValueWithAutoCreate("SYS_BACKGROUND_STOP");
