@@ -234,6 +234,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             // The step matching the status sets the cut-off. Any step with a lower SEQ_NO that is
             // not Complete blocks execution.
             var Process = processlist.FirstOrDefault(x => x.EXECUTE_RPSTEP_SC == status);
+            if (Process == null && processlist.Any())
+            {
+                throw new BusinessException($"{orderId}未找到对应流程".R());
+            }
             if (processlist.Where(x => x.SEQ_NO < Process.SEQ_NO && x.PROCESS_STATUS != ProcessStatus.Complete).Any())
             {
                 throw new BusinessException($"{Process?.EXECUTE_RPSTEP_DESCR}流程前存在未执行完的流程".R());
