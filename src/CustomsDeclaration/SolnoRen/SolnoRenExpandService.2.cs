@@ -101,7 +101,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                     if (qty <= 0)
                         break;
 
-                    tmpqty = Math.Min(CommonMethod.GetDecReduce(detail.STOCKUP_QTY, detail.PICKED_QTY), qty.Value);
+                    tmpqty = qty.HasValue
+                        ? Math.Min(CommonMethod.GetDecReduce(detail.STOCKUP_QTY, detail.PICKED_QTY), qty.Value)
+                        : CommonMethod.GetDecReduce(detail.STOCKUP_QTY, detail.PICKED_QTY);
                     stockupDetailsWithPickedQty.Add(detail, tmpqty);
                     qty = qty - tmpqty;
                 }
