@@ -457,9 +457,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         public void ProcessExecutionBeforeCheck(string orderId,int status)
         {
             var processList = repo.GetByQuery<receipt_process_list>(x => x.RECEIPT_ID == orderId);
-            // If no step matches the given status, Process is null and the next line throws a
-            // NullReferenceException.
+            // If the receipt has steps but none matches the given status, a business error is raised;
+            // a receipt with no steps passes, as before.
             var Process = processList.FirstOrDefault(x=>x.EXECUTE_RPSTEP_SC== status);
+            if (Process == null && processList.Any())
+            {
+                throw new BusinessException(C.R("未找到对应的收货流程"));
+            }
             // Any earlier step by SEQ_NO that is not Complete blocks the requested step.
             var ProcessListXX = processList.Where(x => x.SEQ_NO < Process.SEQ_NO && x.PROCESS_STATUS != ProcessStatus.Complete);
             if (ProcessListXX.Any())
