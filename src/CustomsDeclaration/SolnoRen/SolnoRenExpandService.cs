@@ -308,11 +308,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                         });
                         List<shipping_order_detail> shipping_order_details = new List<shipping_order_detail>();
                         // The original order keeps only the lines that have no match by order id
-                        // and line id in the copied detail list. The copied list holds the
+                        // and line id in the list of lines moved to the new order. The copied list holds the
                         // original order id at this point, and the new id is applied only to the
                         // header above.
                         orderDetails.ForEach(d => {
-                            var testd = shippingOrderEditDTO.ShippingOrderDetailList.FirstOrDefault(new_d => new_d.SHIPPING_ORDER_ID == d.SHIPPING_ORDER_ID && new_d.LINE_ID == d.LINE_ID);
+                            var testd = newOrderDetails.FirstOrDefault(new_d => new_d.SHIPPING_ORDER_ID == d.SHIPPING_ORDER_ID && new_d.LINE_ID == d.LINE_ID);
                             if (testd == null)
                             {
                                 shipping_order_details.Add(d);
@@ -404,7 +404,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
 
         private ShippingWaveStockupDTO GetNeedPickStoupDetail(string lpnId, string skuId, decimal pickedQty, out List<shipping_stockup_detail> stockupDetails)
         {
-            ShippingWaveStockupDTO shippingWaveStockup = new ShippingWaveStockupDTO();
+            ShippingWaveStockupDTO shippingWaveStockup = null;
             var uncompletedStatus = new[]{ OrderStockupStatus.New, OrderStockupStatus.PartStockup };
             //先找未备货完成的
             stockupDetails = repo.GetByQuery<shipping_stockup_detail>(s => s.LPN_ID == lpnId && s.SKU_ID == skuId
@@ -417,18 +417,20 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             foreach (var stockupDetail in stockupDetails.OrderBy(o => o.CREATED_DATE))
             {
                 var beyondQty = stockupDetail.STOCKUP_QTY - stockupDetail.PICKED_QTY;
-                // Mapped before the quantity test, so if no line can cover the picked quantity,
-                // the DTO holds the last line's data without PICKED_QTY being set. The check below
-                // cannot catch this case, because the DTO is never null.
-                WmsAutoMapper.Mapper.Map(stockupDetail, shippingWaveStockup);
+                // Mapped before the quantity test into a candidate, which is kept only when the
+                // line can cover the picked quantity; otherwise the result stays null.
+                var candidate = new ShippingWaveStockupDTO();
+                WmsAutoMapper.Mapper.Map(stockupDetail, candidate);
 
                 if (beyondQty == pickedQty)
                 {
+                    shippingWaveStockup = candidate;
                     shippingWaveStockup.PICKED_QTY = pickedQty;
                     break;
                 }
                 if (beyondQty > pickedQty)
                 {
+                    shippingWaveStockup = candidate;
                     shippingWaveStockup.PICKED_QTY = pickedQty;
                     break;
                 }
