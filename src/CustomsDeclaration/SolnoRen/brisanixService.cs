@@ -203,6 +203,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
 
                 foreach (var item in orders)
                 {
+                    try
+                    {
                     relatedData.Register(item.SHIPPING_ORDER_ID);
                     // First() throws if the order has no detail lines. The lowest LINE_ID picks
                     // the rules for the allocation query and builds the TRANSACTION_ID below.
@@ -229,15 +231,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                                                 .Where(w => nowDetails.Contains(new { SKU_ID = w.Key.SKU_ID, ORDER_QTY = w.Sum(s1 => s1.INV_QTY) }))
                                                 .SelectMany(g => g.ToList()).ToList()
                                                 .GroupBy(g => g.LPN_ID);//再以LPN聚合，是不是分配到同一托盘，且数量要相底
-                    // An LPN is taken only when its count of kept inventory rows equals the number
-                    // of distinct SKUs in the order, so every SKU of the order sits on that pallet
+                    // An LPN is taken only when its kept inventory rows cover as many distinct SKUs
+                    // as the order has, so every SKU of the order sits on that pallet
                     // with exactly the ordered total. Example: the order needs A×5 and B×3; an LPN
-                    // holding A 5 and B 3 keeps 2 rows and matches, while an LPN holding only A 5
-                    // keeps 1 row and is skipped. Only the first matching LPN is used.
-                    if (filterLpnInvs.Any(w => w.Count() == nowDetails.Count))
+                    // holding A 5 and B 3 covers 2 SKUs and matches, while an LPN holding only A 5
+                    // covers 1 SKU and is skipped. Only the first matching LPN is used.
+                    if (filterLpnInvs.Any(w => w.Select(s => s.SKU_ID).Distinct().Count() == nowDetails.Count))
                     {
                         //筛选出产到了同一LPN上的
-                        var filterInvs = filterLpnInvs.First(f => f.Count() == nowDetails.Count).ToList();
+                        var filterInvs = filterLpnInvs.First(f => f.Select(s => s.SKU_ID).Distinct().Count() == nowDetails.Count).ToList();
 
                         //这里的LPN还有库存，先分配相应数量
                         var lstShippingStockupDetails = GenerateStockupDatas(relatedData, filterInvs, options);
@@ -258,8 +260,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                         LogEx.LogInfo($"{C.R("SHIPPING_ORDER_ID")}:{item.SHIPPING_ORDER_ID},{C.R("Outbound_000203")},没有匹配的托盘库存");
                         continue;
                     }
-                    try
-                    {
                         // Each order commits on its own, and the event log task runs only inside
                         // the commit callback. A failure is logged and the loop goes on with the
                         // next order; earlier orders stay committed.
@@ -273,6 +273,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                     }
                     catch (Exception ex)
                     {
+                        UnitOfWorkWrap.Reset();
                         LogEx.LogError(ex);
                         LogEx.LogError($"{C.R("SHIPPING_ORDER_ID")}:{item.SHIPPING_ORDER_ID},{C.R("备货")}{C.R("失败")}，{C.R("FAILED_INFO")}：{ex.Message}");
                     }
