@@ -56,7 +56,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.torsalio
         void CheckExist()
         {
             relatedData.GetOrder().CheckExists(Tips.SYSTEM19, "");
-            foreach (var item in datas)
+            foreach (var item in datas.Where(w => w.INVCOUNT_ID == orderId))
             {
                 if (!relatedData.GetDetails().Any(a => a.INVCOUNT_TASK_ID == item.INVCOUNT_TASK_ID))
                 {
