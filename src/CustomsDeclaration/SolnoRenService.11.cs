@@ -242,8 +242,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     }
                 }
                 //扫描的批次号 =NULL 分派的批次号
-                var exInv1_oth = stockupDetails.Where(o => Convert.ToDateTime(produceDate).ToString("yyyyMMdd")
-                   == Convert.ToDateTime(o.PRODUCE_DATE).ToString("yyyyMMdd")).ToList();
+                var exInv1_oth = stockupDetails.Where(o => o.PRODUCE_DATE == null && produceDate.HasValue).ToList();
                 foreach (var item in exInv1_oth)
                 {
                     ShippingWaveStockupDTO stockup = new ShippingWaveStockupDTO();
@@ -431,7 +430,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         {
                             var shipping_pick_details = new List<Model.Models.shipping_pick_detail>();
                             var pickDetailList = repo.GetQueryableByQuery<Model.Models.shipping_pick_detail>(n => n.SHIPPING_ORDER_ID == item.Key
-                              && n.SKU_ID == sKuId && n.LOC == loc && n.ORDER_STATUS_SC == OrderStatus.Picked && string.IsNullOrEmpty(n.PICK_UDF1)
+                              && n.SKU_ID == sKuId && (string.IsNullOrEmpty(loc) || n.LOC == loc) && n.ORDER_STATUS_SC == OrderStatus.Picked && string.IsNullOrEmpty(n.PICK_UDF1)
                             ).ToList();
 
                             if (pickDetailList.Any())
