@@ -49,6 +49,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var shipStockupData = shipStockupRepo
                 .GetQueryableByQuery(w => shippingOrderIds.Contains(w.SHIPPING_ORDER_ID) && w.DESIGNATE_BY == LoginUser.UserID && w.IS_DESIGNATE == "Y")
                 .ToList();
+            if (!string.IsNullOrWhiteSpace(loc))
+                shipStockupData = shipStockupData.Where(w => w.LOC == loc).ToList();
+            if (!string.IsNullOrWhiteSpace(skuId))
+                shipStockupData = shipStockupData.Where(w => w.SKU_ID == skuId).ToList();
+            if (procudeDate.HasValue)
+                shipStockupData = shipStockupData.Where(w => w.PRODUCE_DATE == procudeDate).ToList();
             // customerList is built from these customer ids but is not read later in this method.
             var cusList = shipStockupData.Select(o => o.CUSTOMER_ID).Distinct().ToList();
             var customerList = customerRepo.GetQueryableByQuery(o => cusList.Contains(o.CUSTOMER_ID) && o.IS_ACTIVE == "Y").ToList();
@@ -247,13 +253,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     PACK_QTY = data.PACK_QTY,
                     OWNER_ID = data.OWNER_ID,
                     SKU_ID = data.SKU_ID,
-                    GROSS_WGT = skuInfo.GROSS_WGT,
-                    IS_SERIAL = skuInfo.IS_SERIAL,
-                    SERIAL_RULE_ID = skuInfo.SERIAL_RULE_ID,
-                    IS_WEIGHTED = skuInfo.IS_WEIGHTED,
-                    IS_SHELF_LIFE = skuInfo.IS_SHELF_LIFE,
-                    SHELF_LIFE_DAYS = skuInfo.SHELF_LIFE_DAYS,
-                    ZONE_ID = skuInfo.ZONE_ID,
+                    GROSS_WGT = skuInfo?.GROSS_WGT,
+                    IS_SERIAL = skuInfo?.IS_SERIAL,
+                    SERIAL_RULE_ID = skuInfo?.SERIAL_RULE_ID,
+                    IS_WEIGHTED = skuInfo?.IS_WEIGHTED,
+                    IS_SHELF_LIFE = skuInfo?.IS_SHELF_LIFE,
+                    SHELF_LIFE_DAYS = skuInfo?.SHELF_LIFE_DAYS,
+                    ZONE_ID = skuInfo?.ZONE_ID,
                     EDI_SYNC_QTY = ediSyncQty,
                 };
             }
