@@ -66,6 +66,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 //  根据批次查询出待出库和未关闭的发运单数量
                 var vShippingDetail = repo.GetQueryableByQuery<v_shipping_detail_list>(d => d.LOT_ATTR01 == item.lotAttr01
                                                                                     && d.LOT_ATTR02 == item.lotAttr02
+                                                                                    && d.SKU_ID == item.skuId
+                                                                                    && d.OWNER_ID == ownerId
                                                                                     && !new int[] {
                                                                                         (int)OrderOptionStep.Shipping,
                                                                                         (int)OrderOptionStep.Cancelled,
@@ -231,7 +233,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             CreateDate = containerDetail.CREATED_DATE,
                             ContainerWeight = containerWgh,
                             CreateBy = createBy,
-                            LocConverge = shippingContainer.LOC_CONVERGE,
+                            LocConverge = shippingContainer?.LOC_CONVERGE,
                             PackingMaterials = shippingContainer?.CONTAINER_FLAG
                         });
                     }
