@@ -168,7 +168,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                 return new
                 {
-                    LOAD_ID = containers.First().LOAD_ID,
+                    LOAD_ID = loadId,
                     n.ORDER_TYPE_SC,
                     n.SO_UDF11,
                     n.SO_UDF19,
