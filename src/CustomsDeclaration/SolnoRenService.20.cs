@@ -285,7 +285,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // The delay is measured on the stock-up duration, not the pick duration that
                     // triggered the warning. Example: stock-up 01:15:00 with a 60-minute threshold
                     // gives 00:15:00.
-                    item.DELAY_TIME = item.STOCK_DURATION_TIME.Value.AddMinutes(-warnTime);
+                    item.DELAY_TIME = item.STOCK_DURATION_TIME.Value > DateTime.MinValue.AddMinutes(warnTime) ? item.STOCK_DURATION_TIME.Value.AddMinutes(-warnTime) : DateTime.MinValue;
                 }
                 else
                 {
@@ -336,7 +336,7 @@ INNER JOIN SHIPPING_TRANSPORT    AS ST
 ON SO.SHIPPING_ORDER_ID =ST.SHIPPING_ORDER_ID 
 INNER JOIN SHIPPING_STOCKUP_DETAIL SSD  
 ON SO.SHIPPING_ORDER_ID =SSD.SHIPPING_ORDER_ID 
-INNER  JOIN SHIPPING_PICK_DETAIL SPD  ON 
+INNER  JOIN (SELECT SHIPPING_ORDER_ID, MAX(PICKED_DATE) AS PICKED_DATE FROM SHIPPING_PICK_DETAIL GROUP BY SHIPPING_ORDER_ID) SPD  ON 
 SO.SHIPPING_ORDER_ID =SPD.SHIPPING_ORDER_ID 
 INNER JOIN SYS_CODE_DETAIL SCD  ON SO.ORDER_TYPE_SC =SCD.SYS_CODE 
 WHERE SSD.STOCKUP_QTY >0 AND  SO.ORDER_STATUS_SC  IN (20,25,55) AND  SYS_CODE_TYPE ='ShippingOrderType' 
