@@ -303,7 +303,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     var equipments = new List<equipment_management>();
                     foreach (var item in zoneIdList)
                     {
-                        var findlist = repo.GetByQuery<equipment_management>(o => o.EXECUTION_STORAGE_AREA.IndexOf(item) > 0);
+                        var findlist = repo.GetByQuery<equipment_management>(o => o.EXECUTION_STORAGE_AREA.IndexOf(item) >= 0);
                         equipments.AddRange(findlist);
                     }
                     var userSession = Utility.GetLoginUser();
