@@ -139,6 +139,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                     foreach (var receiptDetail in receiptModel.receipt_detail)
                     {
+                        if (receiptDetail.RECEIPT_STATUS_SC == CommonStatus.Cancelled)
+                        {
+                            continue;
+                        }
                         receiptDetail.RECEIPT_STATUS_SC = ReceiptStatus.New;
                         AutoFillModelData(receiptDetail);
                     }
