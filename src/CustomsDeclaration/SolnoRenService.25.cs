@@ -90,7 +90,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     if (entities1.Count > 0)
                     {
                         //检查订单是否已经在波次单或已复核或已交接中
-                        var operatesOrders = crudRepositoryBase.GetByQuery<v_wave_detail_list>(x => outboundItem.OrderIds.Contains(x.SHIPPING_ORDER_ID));
+                        var waveCheckIds = entities1.Select(c => c.SHIPPING_ORDER_ID).ToList();
+                        var operatesOrders = crudRepositoryBase.GetByQuery<v_wave_detail_list>(x => waveCheckIds.Contains(x.SHIPPING_ORDER_ID));
                         // Orders already reviewed or handed over block the cancellation, just as
                         // wave membership does.
                         var operatesOrders1 = entities1.Where(x => x.ORDER_STATUS_SC == (int)OrderOptionStep.ReviewCompleted || x.ORDER_STATUS_SC == (int)OrderOptionStep.ShippingHandovered);
@@ -302,7 +303,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             }
                             else
                             {
-                                tran.Dispose();
                                 throw new BusinessException(C.R(string.Format("订单已备货")));
                             }
                         }
@@ -322,7 +322,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         // Pending unit-of-work changes are saved before the surrounding
                         // transaction is committed.
                         workUnit.Commit(true);
-                        tran.Commit();
                     }
                     else
                     {
@@ -330,6 +329,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         throw new BusinessException(C.R(string.Format("订单状态为已取消或已关闭")));
                     }
                 }
+                tran.Commit();
             }
             catch (Exception ex)
             {
