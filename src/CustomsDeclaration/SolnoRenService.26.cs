@@ -177,15 +177,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // any SKU leaves nothing committed, including moves created for earlier SKUs.
             invMoveService.SetAutoCommit(false);
             // Each SKU takes one empty location, in order. When there are more short SKUs than
-            // locations, the extra SKUs are skipped silently, yet their orders are still marked
-            // handled below.
+            // locations, the whole run is aborted before commit.
             int locIndex = 0;
             var unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
             foreach (var locInv in locInvs)
             {
                 if (locIndex >= emptyLocIds.Length)
                 {
-                    break;
+                    throw new BusinessException("目标货位空货位不足");
                 }
                 //生成移动取货明细
                 var invLoc = emptyLocIds[locIndex++];
