@@ -250,8 +250,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {  
                         //查询明细的移动Gui  
                         guidIds = repo.GetByQuery<inv_move_pick_detail>(s => s.MOVE_ID == moveId && lineIds.Contains(s.LINE_ID.ToString()), true).Where(m => m.MOVE_ID == item.MOVE_ID && m.LINE_ID == item.LINE_ID).Select(s => s.GUID).ToList();  
-                        moveService.DetailConfirm(item.MOVE_ID, "", string.Join(",", guidIds));  
+                        var confirmTemp = moveService.DetailConfirm(item.MOVE_ID, "", string.Join(",", guidIds));  
                         result.AddRange(alltemp);  
+                        result.AddRange(confirmTemp);  
                     }  
                 }  
                 else  
