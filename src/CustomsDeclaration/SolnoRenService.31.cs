@@ -517,12 +517,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                 if (invMoves.Count > 0)
                 {
-                    // The gateway response is not checked. The method returns Success whenever
-                    // something was posted.
+                    // A rejected post is reported as Fail with the gateway's code and message.
                     var resopnse = await Post("/Customs/GoodsStockTransfer", new
                     {
                         invMoves
                     });
+                    if (!resopnse.IsValid)
+                    {
+                        Warn(resopnse.Message);
+                        return Fail(resopnse.Code, resopnse.Message);
+                    }
 
                     return Success();
                 }
