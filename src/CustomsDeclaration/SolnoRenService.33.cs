@@ -357,20 +357,24 @@ SELECT PICK.SHIPPING_ORDER_ID,PICK.EXTERNAL_ORDER_ID,PICK.ORDER_STATUS_SC,PICK.O
                 pickLock.SetWhId(CommonMethod.GetWhGid(unity));
                 pickLock.Lock();
 
+                // The order must be registered before any of its cached data is read. A
+                // missing or deleted order fails here, before the transaction starts.
+                shippingReatedData.Register(shippingOrderId);
+                CheckOrderExist(shippingReatedData);
+                if (string.IsNullOrEmpty(shippingContainerId))
+                {
+                    SetLoadId(loadOrderService, shippingReatedData, false);
+                }
+
                 using (var loadIdLock = QuantumLockManagerProxy.GetQuantumLockManager("ShippingContainerCreate", loadId, condition: QuantumLockManagerProxy.LockCondition.RetyThreeTimes))
                 {
                     loadIdLock.SetWhId(CommonMethod.GetWhGid(unity));
 
-                    // The order must be registered before any of its cached data is read. A
-                    // missing or deleted order fails here, before the transaction starts.
-                    shippingReatedData.Register(shippingOrderId);
-                    CheckOrderExist(shippingReatedData);
                     if (string.IsNullOrEmpty(shippingContainerId))
                     {
                         // The load is resolved, and the load lock taken, only when a new container
                         // has to be built. Scans into an existing container never create a load,
                         // so they hold just the pick lock.
-                        SetLoadId(loadOrderService, shippingReatedData, false);
                         loadIdLock.Lock();
                     }
 
