@@ -122,28 +122,28 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             shippingContainerService.CheckExist();
             shippingContainerService.CheckIsReviewed();
             var order = shippingContainerService.Order;
-            var locationConvergeEntity = repo.Get<location_converge>(n => n.LOC_CONVERGE == locConvergeId);
-            // The converge point must exist and be active ("Y").
-            if (locationConvergeEntity is null || locationConvergeEntity.IS_ACTIVE != "Y")
-            {
-                throw new BusinessException(string.Format(C.R("{0}[{1}]数据不存在或未启用"), C.R(nameof(location_converge.LOC_CONVERGE)), locConvergeId));
-            }
-            //是否需要判断对应汇聚点的空闲状态
-            if (CacheSysSetting.IsSettingSwitchOn(this.unity, "SYS-Solnoren-10025"))
-            {
-                // The free-status check only runs when the system setting is switched on.
-                if (locationConvergeEntity.LOC_CONVERGE_STATUS != LocConvergeStatus.Free)
-                {
-                    throw new BusinessException(string.Format(C.R("{0}[{1}]非空闲状态"), C.R(nameof(location_converge.LOC_CONVERGE)), locConvergeId));
-                }
-            }
             // The lock is held until the transaction below has committed or rolled back, so
             // concurrent binds that share this lock key run one after another.
-            using (var qlock = QuantumLockManagerProxy.GetQuantumLockManager<LocationConvergeOperationDesc>("LocationConvergeOccupy", order.LOC_CONVERGE))
+            using (var qlock = QuantumLockManagerProxy.GetQuantumLockManager<LocationConvergeOperationDesc>("LocationConvergeOccupy", locConvergeId))
             {
                 // The warehouse id is set before Lock is called.
                 qlock.SetWhId(CommonMethod.GetWhGid(this.unity));
                 qlock.Lock();
+                var locationConvergeEntity = repo.Get<location_converge>(n => n.LOC_CONVERGE == locConvergeId);
+                // The converge point must exist and be active ("Y").
+                if (locationConvergeEntity is null || locationConvergeEntity.IS_ACTIVE != "Y")
+                {
+                    throw new BusinessException(string.Format(C.R("{0}[{1}]数据不存在或未启用"), C.R(nameof(location_converge.LOC_CONVERGE)), locConvergeId));
+                }
+                //是否需要判断对应汇聚点的空闲状态
+                if (CacheSysSetting.IsSettingSwitchOn(this.unity, "SYS-Solnoren-10025"))
+                {
+                    // The free-status check only runs when the system setting is switched on.
+                    if (locationConvergeEntity.LOC_CONVERGE_STATUS != LocConvergeStatus.Free)
+                    {
+                        throw new BusinessException(string.Format(C.R("{0}[{1}]非空闲状态"), C.R(nameof(location_converge.LOC_CONVERGE)), locConvergeId));
+                    }
+                }
                 shippingContainerService.SetExtendInfo(new ShippingContainerEditDTO
                 {
                     LOC_CONVERGE = locConvergeId
