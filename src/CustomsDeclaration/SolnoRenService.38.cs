@@ -107,7 +107,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             else
             {
-                container = entities.First(n => n.STATUS == ShippingContainerStatus.PartPick || n.STATUS == ShippingContainerStatus.New);
+                container = entities.First(n => n.STATUS == ShippingContainerStatus.PartPick || n.STATUS == ShippingContainerStatus.New || n.STATUS == ShippingContainerStatus.Pick);
                 resultShippingContainerId = container.SHIPPING_CONTAINER_ID;
                 Service.Init(resultShippingContainerId, container.CUSTOMER_ID);
             }
