@@ -78,6 +78,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // IsLocUnique is set before the per-pallet checks that use this service.
             serviceInv.SetOptions(new InvOptions { IsLocUnique = true });
             Dictionary<string, Tuple<InvMoveEditDTO, List<InvMoveDetailEditDTO>>> dic = new();
+            Dictionary<string, List<InvMoveSkuInfoDTO>> moveSkus = new();
             foreach (var n in lpnSkuInfos)
             {
                 var lpnId = n.LPN_ID;
@@ -119,6 +120,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // Dictionary.Add throws on a repeated LPN_ID; that exception is caught below,
                     // so the duplicate gets an "N" result and the first entry is still moved.
                     dic.Add(lpnId, invMoveService.GenerateByLpn(inv, lpnSkus, key, uDFSettingDTO));
+                    moveSkus[lpnId] = skuInfos;
                 }
                 catch (Exception ex)
                 {
@@ -151,13 +153,22 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         lockManager.Init(null, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes, null, lockConditionStr);
                         lockManager.Lock();
                     }
-                    // The inventory rows read at the start are handed to the move service here, so
-                    // allocation and confirmation work from the same rows the checks used.
+                    // The inventory rows are read again once the locks are held and handed to the
+                    // move service, so allocation and confirmation work from the rows checked below.
+                    allLpnInvs = invService.VSearch(spSearch);
                     invMoveService.SetInvMoveInvs(allLpnInvs);
                     foreach (var ss in dic)
                     {
                         try
                         {
+                            var freshInvs = allLpnInvs.Where(x => x.LPN_ID == ss.Key).ToList();
+                            CheckFromInvsLocUnique(ss.Key, freshInvs);
+                            var moveSkuInfos = moveSkus[ss.Key];
+                            if (moveSkuInfos.Any(x => x.LOC != freshInvs.First().LOC))
+                            {
+                                throw new BusinessException(C.R($"来源托盘[{ss.Key}]货位已变化"));
+                            }
+                            CheckMoveQty(ss.Key, freshInvs, moveSkuInfos);
                             var move = string.Empty;
                             if (status == InvMoveStatus.Confirmed)
                             {
