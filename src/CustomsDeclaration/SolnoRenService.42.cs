@@ -82,8 +82,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         // repeated id throws before any task is sent for this group.
                         CheckTaskData(DeviceInteractiveTaskId);
                         invMoveDetailMoveOuts.AddRange(item.Value);
+                        var originalToLocs = invMoveDetailMoveOuts.Select(f => f.TO_LOC).ToList();
                         invMoveDetailMoveOuts.ForEach(f => { f.TO_LOC = f.LOC; });
                         deviceInteractiveTaskBase.SendTask("Outaway", invMoveMode.MOVE_ID, invMoveDetailMoveOuts);
+                        for (int i = 0; i < originalToLocs.Count; i++) invMoveDetailMoveOuts[i].TO_LOC = originalToLocs[i];
                         moveTaskIds.Add(deviceInteractiveTaskBase.DeviceInteractiveTaskId);
                         deviceInteractiveTaskBase.ResetToForNewTask();
                         deviceInteractiveTaskBase.Reset();
