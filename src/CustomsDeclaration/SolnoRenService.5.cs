@@ -288,11 +288,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var orderIds = loads.Select(n => n.LOAD_UDF4).ToList();
                 var partners = shippingReatedData.GetParter();
                 var transport = shippingReatedData.GetTransport();
-                // This reads the partner and transport without null checks, whereas the search
+                // This reads the partner and transport allowing either to be null, as the search
                 // above tolerates a null partner.
-                var customerAddess = partners.CUSTOMER_ADDRESS;
-                var carrierId = partners.CARRIER_ID;
-                var transportModeId = transport.TRANSPORT_MODE_ID;
+                var customerAddess = partners?.CUSTOMER_ADDRESS;
+                var carrierId = partners?.CARRIER_ID;
+                var transportModeId = transport?.TRANSPORT_MODE_ID;
 
                 orderIds = repo.GetQueryableByQuery<v_shipping_list>(n => orderIds.Contains(n.SHIPPING_ORDER_ID) && n.CARRIER_ID == carrierId && n.CUSTOMER_ADDRESS == customerAddess && n.TRANSPORT_MODE_ID == transportModeId, false)
                                .Select(n => n.SHIPPING_ORDER_ID).ToList();
