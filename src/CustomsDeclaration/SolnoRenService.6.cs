@@ -118,32 +118,32 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             if (constraintFidld.Contains("CUSTOMER_ID"))
             {
                 sql += @"AND (CUSTOMER_ID = @customerId OR CUSTOMER_ID IS NULL) ";
-                parameters.Add(new MySqlParameter("@customerId", (object)parter.CUSTOMER_ID ?? ""));
+                parameters.Add(new MySqlParameter("@customerId", (object)parter?.CUSTOMER_ID ?? ""));
             }
             if (constraintFidld.Contains("CARRIER_ID"))
             {
                 sql += @"AND (CARRIER_ID = @carrierId OR CARRIER_ID IS NULL) ";
-                parameters.Add(new MySqlParameter("@carrierId", (object)parter.CARRIER_ID ?? ""));
+                parameters.Add(new MySqlParameter("@carrierId", (object)parter?.CARRIER_ID ?? ""));
             }
             if (constraintFidld.Contains("CUSTOMER_ADDRESS"))
             {
                 sql += @"AND (CUSTOMER_ADDRESS = @customerAddress OR CUSTOMER_ADDRESS IS NULL) ";
-                parameters.Add(new MySqlParameter("@customerAddress", (object)parter.CUSTOMER_ADDRESS ?? ""));
+                parameters.Add(new MySqlParameter("@customerAddress", (object)parter?.CUSTOMER_ADDRESS ?? ""));
             }
             if (constraintFidld.Contains("TRANSPORT_MODE_ID"))
             {
                 sql += @"AND (TRANSPORT_MODE_ID = @transportModeId OR TRANSPORT_MODE_ID IS NULL) ";
-                parameters.Add(new MySqlParameter("@transportModeId", (object)transport.TRANSPORT_MODE_ID ?? ""));
+                parameters.Add(new MySqlParameter("@transportModeId", (object)transport?.TRANSPORT_MODE_ID ?? ""));
             }
             if (constraintFidld.Contains("CUSTOMER_CONTACT"))
             {
                 sql += @"AND (CUSTOMER_CONTACT = @customerContact OR CUSTOMER_CONTACT IS NULL)  ";
-                parameters.Add(new MySqlParameter("@customerContact", (object)parter.CUSTOMER_CONTACT ?? ""));
+                parameters.Add(new MySqlParameter("@customerContact", (object)parter?.CUSTOMER_CONTACT ?? ""));
             }
             if (constraintFidld.Contains("CUSTOMER_PHONE"))
             {
                 sql += @"AND (CUSTOMER_PHONE = @customerPhone OR CUSTOMER_PHONE IS NULL) ";
-                parameters.Add(new MySqlParameter("@customerPhone", (object)parter.CUSTOMER_PHONE ?? ""));
+                parameters.Add(new MySqlParameter("@customerPhone", (object)parter?.CUSTOMER_PHONE ?? ""));
             }
             return repo.SqlQuery(sql, parameters.ToArray());
         }
