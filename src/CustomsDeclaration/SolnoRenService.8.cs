@@ -115,7 +115,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // The SKU is looked up among active SKUs only, and this block runs only when
                     // at least one active SKU exists; a group whose SKU is inactive leaves sku
                     // null here.
-                    var lotColorDetail = lotDefine.Where(x => x.LOT_ATTR_NO == sku.LOT_ATTR01);
+                    var lotColorDetail = lotDefine.Where(x => sku != null && x.LOT_ATTR_NO == sku.LOT_ATTR01);
                     if (lotColorDetail.Any())
                     {
                         shippingStockupDetailDTO.LOT_ATTR_FIELD = lotColorDetail.FirstOrDefault().LOT_ATTR_FIELD;
@@ -128,10 +128,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         StockPickDetail stockPick = new StockPickDetail();
                         stockPick.CUSTOMER_NAME = partners.FirstOrDefault(o => o.SHIPPING_ORDER_ID == detail.SHIPPING_ORDER_ID)?.CUSTOMER_NAME;
-                        // Unlike the group total, nulls are not replaced here, so a line with no
-                        // picked quantity yields a null pick quantity rather than its full
-                        // stock-up quantity.
-                        stockPick.STOCK_PICK_QTY = detail.STOCKUP_QTY - detail.PICKED_QTY;
+                        // As in the group total, nulls are treated as zero, so a line with no
+                        // picked quantity yields its full stock-up quantity.
+                        stockPick.STOCK_PICK_QTY = (detail.STOCKUP_QTY ?? 0) - (detail.PICKED_QTY ?? 0);
                         stockPick.LINE_ID = Convert.ToDecimal(detail.LINE_ID);
                         stockPick.EXTERNAL_ORDER_ID = orders.FirstOrDefault(o => o.SHIPPING_ORDER_ID == detail.SHIPPING_ORDER_ID).EXTERNAL_ORDER_ID;
                         stockPick.OWNER_ID = detail.OWNER_ID;
