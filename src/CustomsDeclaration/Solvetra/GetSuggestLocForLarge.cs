@@ -74,7 +74,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Solvetra
                 var goodsInfo = _ownerInfo.GetSku(skuOwnerId, skuId, false);
 
 
-                int goodsWidth = (int)goodsInfo.WIDTH.Value;
+                decimal goodsWidth = (decimal)goodsInfo.WIDTH.Value;
                 if (goodsWidth == 0)
                 {
                     throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException("货品宽未维护");
