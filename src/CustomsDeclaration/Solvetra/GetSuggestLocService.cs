@@ -80,7 +80,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Solvetra
 
         /// <summary>
         /// The SKU checks throw directly. The location checks go through ExceptionProcess, so when
-        /// exceptions are not requested a missing or bad location is only logged.
+        /// exceptions are not requested a missing or bad location is logged and reported as invalid.
         /// </summary>
         public bool IsValidLoc(location loctionModel)
         {
@@ -90,7 +90,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Solvetra
 
             _loctionModel = loctionModel;
 
-            ExceptionProcess(CheckLoc);
+            var locChecked = false;
+            ExceptionProcess(() => { CheckLoc(); locChecked = true; });
+            if (!locChecked)
+            {
+                return false;
+            }
 
             ExceptionProcess(CheckLocInfo);
 
