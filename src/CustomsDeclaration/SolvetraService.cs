@@ -822,6 +822,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 //如果方法体中有异常发生则本次步骤标志为失败，需稍后重试
                                 receivingProcessor.DoNextAutoExecFlowSync();
                             });
+                            syncResults.Add(new SyncResult
+                            {
+                                DATA_ID = serialDetail.SERIAL_NO,
+                                IS_OK = "Y"
+                            });
 
                         }
                         catch (Exception ex)
@@ -977,7 +982,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// </summary>
         private void CheckAssetCodeExsit(string newAssetCode, shipping_serial_detail_history ssdhInfo)
         {
-            var assetModel = _repo.Get<shipping_serial_detail_history>(s => s.SSHD_UDF1 == newAssetCode && s.SHIPPING_ORDER_ID == ssdhInfo.SHIPPING_ORDER_ID);
+            var assetModel = _repo.Get<shipping_serial_detail_history>(s => s.SSHD_UDF1 == newAssetCode && s.SHIPPING_ORDER_ID == ssdhInfo.SHIPPING_ORDER_ID && s.SERIAL_GUID != ssdhInfo.SERIAL_GUID);
             if (assetModel != null)
             {
                 throw new BusinessException(C.R($"资产码:{newAssetCode}重复录入"));
@@ -1035,13 +1040,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             ssdhModel.FROM_SERIAL_NO = ssdhInfo.SERIAL_NO;
             if (!string.IsNullOrEmpty(newAssetCode) && oldAssetCode != newAssetCode)
             {
-                ssdhModel.SSHD_UDF10 += string.IsNullOrEmpty(ssdhInfo.SSHD_UDF10) ? ssdhInfo.SSHD_UDF1 : "," + ssdhInfo.SSHD_UDF1;
+                ssdhModel.SSHD_UDF10 = ssdhInfo.SSHD_UDF10 + (string.IsNullOrEmpty(ssdhInfo.SSHD_UDF10) ? ssdhInfo.SSHD_UDF1 : "," + ssdhInfo.SSHD_UDF1);
                 ssdhModel.SSHD_UDF8 = ssdhInfo.SSHD_UDF1;
                 ssdhModel.SSHD_UDF1 = newAssetCode;
             }
 
 
-            ssdhModel.SSHD_UDF9 += string.IsNullOrEmpty(ssdhInfo.SSHD_UDF9) ? ssdhInfo.SERIAL_NO : "," + ssdhInfo.SERIAL_NO;
+            ssdhModel.SSHD_UDF9 = ssdhInfo.SSHD_UDF9 + (string.IsNullOrEmpty(ssdhInfo.SSHD_UDF9) ? ssdhInfo.SERIAL_NO : "," + ssdhInfo.SERIAL_NO);
 
             new BaseService().AutoFillModelData(ssdhModel);
             _repo.Insert(ssdhModel);
@@ -1353,6 +1358,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     // The original exception message is appended after the order id and the target
                     // status description.
+                    _unitofWork.Reset();
                     sr.ERROR_MSG = item + string.Format(",{0}" + C.R("OutboundInfoService_000081") + ";", dcValue[StatusStr.ToString()].ToString()) + ex.Message;
                     errMsg.Add(sr);
                     continue;
