@@ -32,7 +32,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// <returns></returns>
         public List<object> SearchShippingPickDetail(SearchParameters search, List<string> groupFields)
         {
-            ProcessSearch(search);
+            ProcessSearch(search ??= new SearchParameters());
             // Area and licence restrictions are added to the caller's search only when area
             // checking is on.
             if (_isCheckArea)
@@ -80,7 +80,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public List<ShippingOrderQueryDTO> SearchShippingOrders(SearchParameters search)
         {
             var dto = new List<ShippingOrderQueryDTO>();
-            ProcessSearch(search);
+            ProcessSearch(search ??= new SearchParameters());
             var shippingOrderSearch = new SearchParameters();
             shippingOrderSearch.PageInfo.PageSize = 9999;
             if (_isCheckArea)
