@@ -32,13 +32,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// <param name="sysDetails">已存在的detail数据</param>
         private void SaveReceiptDetails(List<ReceiptDetailEditDTO> datas, List<receipt_detail> sysDetails, List<receipt_detail_lot> sysDetailLots, List<receipt_detail_udf> sysDetailUdfs)
         {
-            if (sysDetails.Count != datas.Count)
+            if (sysDetails.Any())
             {
                 //删除行处理
                 var keys = datas.Select(s => new { s.EXTERNAL_RECEIPT_ID, s.EXTERNAL_LINE_ID }).Distinct().ToList();
                 // Stored lines whose external receipt and line ids are no longer sent are closed,
-                // not deleted. This only runs when the counts differ, so a swap of lines with
-                // equal counts leaves old lines open.
+                // not deleted, even when the counts match.
                 sysDetails.Where(w => !keys.Contains(new { w.EXTERNAL_RECEIPT_ID, w.EXTERNAL_LINE_ID })).ToList().ForEach(f =>
                 {
                     f.RECEIPT_STATUS_SC = CommonStatus.Closed;

@@ -568,6 +568,24 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K11_MIVETRO_resending_a_receipt_that_swaps_one_line_for_another_closes_the_dropped_line_and_adds_the_new_one()
+        {
+            var goods = NewGoodsOfTwo();
+            var external = Key("EXT");
+            object Receipt(params (decimal line, string sku, decimal qty)[] lines) => new[] { new { EXTERNAL_RECEIPT_ID = external, OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual",
+                ReceiptDetailList = lines.Select(l => new { EXTERNAL_RECEIPT_ID = external, OWNER_ID = goods.Owner, EXTERNAL_LINE_ID = l.line, SKU_ID = l.sku, EXPECTED_QTY = l.qty, UOM_ID = "EA" }) } };
+
+            await Post("MIVETROService/BatchSaveReceipts", Receipt((1m, goods.Sku, 4m), (2m, goods.Sku2, 3m)));
+            var receipt = (string)Scalar("SELECT RECEIPT_ID FROM receipt WHERE EXTERNAL_RECEIPT_ID = @external", new { external });
+            // The same count of lines again, line 2 dropped and line 3 added.
+            await Post("MIVETROService/BatchSaveReceipts", Receipt((1m, goods.Sku, 4m), (3m, goods.Sku2, 5m)));
+
+            var lines = Rows("SELECT EXTERNAL_LINE_ID, SKU_ID, EXPECTED_QTY, RECEIPT_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receipt ORDER BY EXTERNAL_LINE_ID", new { receipt });
+            Assert.Equal(new[] { (1m, goods.Sku, 4m, 10), (2m, goods.Sku2, 3m, 150), (3m, goods.Sku2, 5m, 10) },
+                lines.Select(l => ((decimal)l["EXTERNAL_LINE_ID"], (string)l["SKU_ID"], (decimal)l["EXPECTED_QTY"], Convert.ToInt32(l["RECEIPT_STATUS_SC"]))));
+        }
+
+        [Fact]
         public async Task K12_CFB_a_picked_label_is_bound_to_a_collection_location_and_an_unpicked_one_is_refused()
         {
             var key = Key("");
