@@ -1723,6 +1723,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         throw;
                     }
+                    foreach (var entry in _unitofWork.DataContext.ChangeTracker.Entries()
+                        .Where(e => e.State != EntityState.Unchanged && e.State != EntityState.Detached).ToList())
+                    {
+                        if (entry.State == EntityState.Added)
+                        {
+                            entry.State = EntityState.Detached;
+                        }
+                        else
+                        {
+                            entry.CurrentValues.SetValues(entry.OriginalValues);
+                            entry.State = EntityState.Unchanged;
+                        }
+                    }
                     result.Add(new SyncResult { DATA_ID = $"{item.Key}", IS_OK = "N", ERROR_MSG = ex.Message });
                 }
             }
