@@ -135,7 +135,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // _sendQty comes from SetSendQty, computed from the requested quantity and the old
             // CURRENT_SEND_QTY.
             _orgDelivery.CURRENT_SEND_QTY = _orgDelivery.CURRENT_SEND_QTY + _sendQty;
-            _orgDelivery.DELIVERED_DATE = sendDate;
+            _orgDelivery.APPOINTMENT_SEND_DATE = sendDate;
             _orgDelivery.UPDATED_DATE = DateTime.Now;
             _orgDelivery.UPDATED_BY = _loginUser.UserID;
             ProcessPurchaseContract();
