@@ -73,7 +73,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Mivirio
 
 
             locQuery = mivirioCommonProcess.AllLocations
-                .Where(x => x.IS_ACTIVE == "Y" && x.STATUS == LocStatus.OK && x.LOC_USAGE_SC != "OutLoc" && !string.IsNullOrEmpty(x.LOC_GROUP) && !badPassageIdList.Contains(x.PASSAGE.Value)).AsQueryable();
+                .Where(x => x.IS_ACTIVE == "Y" && x.STATUS == LocStatus.OK && x.LOC_USAGE_SC != "OutLoc" && !string.IsNullOrEmpty(x.LOC_GROUP) && (x.PASSAGE == null || !badPassageIdList.Contains(x.PASSAGE.Value))).AsQueryable();
 
             if (locFilter != null)
             {
