@@ -629,6 +629,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // Only allocated details flagged PICK_UDF9 "Y" are shipped.
             var pickDetails = _repo.GetByQuery<shipping_pick_detail>(p => pickIds.Contains(p.PICK_ID) && p.ALLOCATED_QTY > 0 && p.PICK_UDF9 == "Y");
             pickDetails.CheckListExists(Tips.PICK_DATA_NOT_EXIST);
+            CheckPickQty(pickQty, pickDetails.Sum(p => p.ALLOCATED_QTY ?? 0));
 
             PickToShipped(pickDetails);
         }
