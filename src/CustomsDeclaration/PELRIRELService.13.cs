@@ -278,6 +278,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 catch (Exception ex)
                 {
                     LogEx.LogInfo($"托盘{gr.Key.LPN_ID}生成失败，错误原因：【{ex.JsonSerializer(false)}】");
+                    UnitOfWorkWrap.Reset();
                 }
             } 
         }
