@@ -430,9 +430,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // changes no rows but still reaches the commit.
             if (OrderType == "Receipt")
             {
-                // Receipts match when their external id contains ExternalId as a substring.
-                // Shipping orders below need an exact match.
-                var receiptIds = _repo.GetByQuery<receipt>(x => x.EXTERNAL_RECEIPT_ID.Contains(ExternalId), true).Select(x => x.RECEIPT_ID).ToList();
+                // Receipts match when their external id equals ExternalId.
+                // Shipping orders below also need an exact match.
+                var receiptIds = _repo.GetByQuery<receipt>(x => x.EXTERNAL_RECEIPT_ID == ExternalId, true).Select(x => x.RECEIPT_ID).ToList();
                 var receiptUdf = _repo.GetByQuery<receipt_udf>(x => receiptIds.Contains(x.RECEIPT_ID), true).ToList();
                 // The check counts UDF rows, so an order that has no UDF row is reported as not
                 // existing.

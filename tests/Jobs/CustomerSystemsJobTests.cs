@@ -98,6 +98,34 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K19_PELRIREL_the_erp_confirms_a_receipt_by_its_external_id_and_a_receipt_whose_id_only_contains_it_stays_unconfirmed()
+        {
+            var goods = NewGoodsOfTwo();
+            var external = Key("X");
+            var receipts = new List<string>();
+            foreach (var id in new[] { external, external + "2" })
+            {
+                var created = Assert.Single((JArray)await Post("ReceiptAppService/CreateReceiptAsPossible", new
+                {
+                    editDTOs = new[] { new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual", EXTERNAL_RECEIPT_ID = id,
+                        ReceiptDetailList = new[] { new { SKU_ID = goods.Sku, EXPECTED_QTY = 4m, UOM_ID = "EA" }, new { SKU_ID = goods.Sku2, EXPECTED_QTY = 3m, UOM_ID = "EA" } } } }
+                }));
+                Assert.True((string)created["IS_OK"] == "Y", (string)created["ERROR_MSG"]);
+                receipts.Add((string)created["DATA_ID"]);
+            }
+
+            await Post("PELRIRELService/OrderConfirm", new { OrderType = "Receipt", ExternalId = external, Remark = "ok" });
+
+            var udfs = Rows("SELECT RECEIPT_ID, R_UDF20, R_REMARK FROM receipt_udf WHERE RECEIPT_ID IN (@first, @second)", new { first = receipts[0], second = receipts[1] })
+                .ToDictionary(r => (string)r["RECEIPT_ID"]);
+            Assert.Equal("入库单已确认", udfs[receipts[0]]["R_UDF20"]);
+            Assert.Equal("ok", udfs[receipts[0]]["R_REMARK"]);
+            Assert.Null(udfs[receipts[1]]["R_UDF20"]);
+            Assert.Null(udfs[receipts[1]]["R_REMARK"]);
+            Assert.Contains("订单不存在", await Refusal("PELRIRELService/OrderConfirm", new { OrderType = "Receipt", ExternalId = external.Substring(0, 8), Remark = "typo" }));
+        }
+
+        [Fact]
         public async Task K20_Calvinix_receipts_of_one_external_order_are_posted_to_u9_and_mixed_orders_are_refused()
         {
             var (external, first, second, other) = (Key("U9"), Key("R"), Key("R"), Key("R"));
