@@ -605,6 +605,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // from it.
             cache.Fill(orderIds, new List<shipping_order>(), new List<shipping_process>(), new List<shipping_process_list>(), null, null, null, new List<shipping_udf>());
             var msg = BuildAuditMessage();
+            var failures = new List<string>();
             foreach (var id in orderIds)
             {
                 try
@@ -618,12 +619,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 catch (Exception exception)
                 {
                     // Reset drops the failed order's pending changes so they are not committed
-                    // with the next order. The loop then moves on, and only the stack trace is
-                    // logged.
+                    // with the next order. The loop then moves on after logging the stack trace,
+                    // and the failed orders are reported once the loop ends.
                     _unitofWork.Reset();
                     Quantum.FrameWorkCore.Log.LogEx.LogError(exception.StackTrace);
+                    failures.Add($"{id}:{exception.Message}");
                 }
             }
+            if (failures.Any())
+                throw new BusinessException(string.Join(";", failures));
         }
 
         public void ManualShipping(string orderId, string skuId, List<string> pickIds, decimal shippingQty)
