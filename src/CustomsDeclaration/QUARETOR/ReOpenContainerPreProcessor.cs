@@ -99,7 +99,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR
             {
                 if (IsReviewedAllBindingContainer(locCache.Value, locCache.Key))
                 {
-                    return;
+                    continue;
                 }
                 var locConverge = repo.GetByID<location_converge>(locCache.Key);
                 if (locConverge == null || string.IsNullOrEmpty(waveId) || locConverge.LOC_UDF2 != waveId)
