@@ -1540,7 +1540,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             hold.LOC = task.TO_LOC;
             // When no matching inventory row exists, the LPN falls back to the target location
             // value.
-            if (_repo.Get<vinventory>(p => p.LOC == task.TO_LOC && p.LOT == task.TO_LOT && p.LPN_ID == task.TO_LPN_ID && p.LOC == task.TO_CASE_ID) != null)
+            if (_repo.Get<vinventory>(p => p.LOC == task.TO_LOC && p.LOT == task.TO_LOT && p.LPN_ID == task.TO_LPN_ID && p.CASE_ID == task.TO_CASE_ID) != null)
             {
                 hold.LPN_ID = task.TO_LPN_ID;
             }

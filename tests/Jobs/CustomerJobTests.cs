@@ -1002,6 +1002,36 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K18_SYVITIX_a_putaway_confirm_hold_of_two_held_pallets_holds_each_pallets_stock_on_its_own_lpn()
+        {
+            var goods = NewGoodsOfTwo();
+            PutawayRule(goods);
+            var created = Assert.Single((JArray)await Post("ReceiptAppService/CreateReceiptAsPossible", new
+            {
+                editDTOs = new[] { new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual",
+                    ReceiptDetailList = new[] { new { SKU_ID = goods.Sku, EXPECTED_QTY = 4m, UOM_ID = "EA", SKU_PROPERTY = "HOLD" }, new { SKU_ID = goods.Sku2, EXPECTED_QTY = 3m, UOM_ID = "EA", SKU_PROPERTY = "HOLD" } } } }
+            }));
+            var receiptId = (string)created["DATA_ID"];
+            await Post("ArrivalService/BatchExecute", new { datas = new[] { new { RECEIPT_ID = receiptId } } });
+            await ReceiveOnPallets(host.Client, goods, receiptId);
+            foreach (var step in new[] { "ReceiptPutawayAppService/AutoPutawayAsPossible", "ReceiptPutawayAppService/AutoConfirmAsPossible" })
+                Assert.All((JArray)await Post(step, new { receiptId }), r => Assert.True((string)r["IS_OK"] == "Y", step + ": " + (string)r["ERROR_MSG"]));
+            // The first pallet of each SKU: Sku's pallet of 2 and Sku2's pallet of 2.
+            var tasks = Rows("SELECT GUID, SKU_ID, TO_LPN_ID, PUTAWAY_QTY FROM putaway_task_detail WHERE RECEIPT_ID = @receiptId AND PUTAWAY_QTY = 2 ORDER BY SKU_ID, TO_LPN_ID", new { receiptId })
+                .GroupBy(t => (string)t["SKU_ID"]).Select(g => g.First()).ToList();
+            Assert.Equal(2, tasks.Count);
+            NumberRule("INV_HOLD", "HD");
+
+            foreach (var task in tasks)
+                await Post("SYVITIXService/PutawayConfirmInvHold", new { guid = (string)task["GUID"] });
+
+            var holds = Rows("SELECT SKU_ID, LOC, LPN_ID, HOLD_QTY FROM inv_hold WHERE SKU_ID IN (@a, @b) ORDER BY SKU_ID", new { a = goods.Sku, b = goods.Sku2 });
+            Assert.Equal(tasks.Select(t => ((string)t["SKU_ID"], goods.Loc, (string)t["TO_LPN_ID"], 2m)), holds.Select(h => ((string)h["SKU_ID"], (string)h["LOC"], (string)h["LPN_ID"], (decimal)h["HOLD_QTY"])));
+            foreach (var task in tasks)
+                Assert.Equal(2m, (decimal)Scalar("SELECT HOLD_QTY FROM vinventory WHERE LOC = @loc AND LPN_ID = @lpn", new { loc = goods.Loc, lpn = (string)task["TO_LPN_ID"] }));
+        }
+
+        [Fact]
         public async Task K18_MelveTia_deleting_an_open_delivery_request_gives_its_qty_back_to_the_contract()
         {
             var key = Key("");
