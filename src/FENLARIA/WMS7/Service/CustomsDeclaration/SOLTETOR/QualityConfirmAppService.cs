@@ -228,7 +228,7 @@ namespace FENLARIA.WMS7.Service.CustomsDeclaration.SOLTETOR
                 {
                     continue;
                 }
-                if (order.PRODUCE_DATE != null && (order.PRODUCE_DATE.Value.ToString("yyyy-MM-dd") != inv.PRODUCE_DATE.Value.ToString("yyyy-MM-dd")))
+                if (order.PRODUCE_DATE != null && (order.PRODUCE_DATE.Value.ToString("yyyy-MM-dd") != inv.PRODUCE_DATE?.ToString("yyyy-MM-dd")))
                 {
                     continue;
                 }
