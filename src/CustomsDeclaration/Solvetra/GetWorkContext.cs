@@ -145,15 +145,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Solvetra
         public virtual decimal LocationOneRowTheoryInvQty(string ownerId, string skuId)
         {
             var skuUdf = _ownerInfo.GetSkuUdf(ownerId, skuId);
-            // Both lengths are truncated to whole units before dividing, so fractional sizes are
+            // Fractional lengths are kept; only the number of whole goods along the length is
             // rounded down.
-            var locLength = (int)_loctionModel.LENGTH.Value;
-            var goodsLen = (int)_ownerInfo.GetSku(ownerId, skuId, false).LENGTH.Value;
+            var locLength = _loctionModel.LENGTH.Value;
+            var goodsLen = _ownerInfo.GetSku(ownerId, skuId, false).LENGTH.Value;
             if (goodsLen == 0)
             {
                 throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException("货品长未维护");
             }
-            var lenNumber = locLength / goodsLen;
+            var lenNumber = Math.Floor(locLength / goodsLen);
             int.TryParse(skuUdf?.SKU_UDF6, out int udf6);
             if (udf6 == 0)
             {
