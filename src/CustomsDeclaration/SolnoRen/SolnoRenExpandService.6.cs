@@ -445,6 +445,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             foreach (var detail in details)
             {
                 var canBeReceived = CommonMethod.GetDecReduce(detail.EXPECTED_QTY, detail.RECEIVED_QTY);
+                if (canBeReceived <= 0)
+                    continue;
                 if (canBeReceived >= receivedQty)
                 {
                     rdh.AddRange(rProcessor.GenerateRDH(detail, receivedQty, null, null, null));
