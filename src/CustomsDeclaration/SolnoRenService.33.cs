@@ -799,9 +799,13 @@ SELECT PICK.SHIPPING_ORDER_ID,PICK.EXTERNAL_ORDER_ID,PICK.ORDER_STATUS_SC,PICK.O
         {
             List<ShippingOrderStockupDTO> TempReturn = new List<ShippingOrderStockupDTO>();
             SearchParameters parameters = new SearchParameters();
-            // Reads with a new, empty SearchParameters, not the caller's, so the stock-up page
-            // ignores the caller's filters and paging.
-            var shippingStockupsData = repo.GetByPage<shipping_stockup_detail>(parameters, "").ToList();
+            // Only designated rows assigned to the current user and still New or PartStockup are
+            // read; the caller's filters and paging apply to the order query below.
+            int[] uncompletedStatus = { OrderStockupStatus.New, OrderStockupStatus.PartStockup };
+            var shippingStockupsData = repo.GetQueryableByQuery<shipping_stockup_detail>(o => o.DESIGNATE_BY == LoginUser.UserID
+                                                             && o.IS_DESIGNATE == "Y"
+                                                             && uncompletedStatus.Contains(o.STOCKUP_STATUS_SC)
+                                                             , false).ToList();
 
             if (shippingStockupsData.Any())
             {
