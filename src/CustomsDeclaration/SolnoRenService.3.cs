@@ -175,8 +175,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         lock2.Init("LPN:" + lpn, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);
                         lock2.Lock();
                     }
-                    // The inventory rows read earlier are handed to the move service so it works
-                    // on the same snapshot that passed the checks.
+                    // The inventory rows are read again once the locks are held and checked again,
+                    // so the move service works from the current rows.
+                    invs = invSvc.VSearch(p);
+                    foreach (var l in list)
+                    {
+                        var fromInvs = invs.Where(n => n.LPN_ID == l.LPN_ID).ToList();
+                        CheckFromInvsLocUnique(l.LPN_ID, fromInvs);
+                        if (l.SKU_INFO_LIST.Any(x => x.LOC != fromInvs.First().LOC))
+                        {
+                            throw new BusinessException(R($"来源托盘[{l.LPN_ID}]货位已变化"));
+                        }
+                        CheckMoveQty(l.LPN_ID, fromInvs, l.SKU_INFO_LIST);
+                    }
                     svc.SetInvMoveInvs(invs);
                     if (status == InvMoveStatus.Confirmed)
                     {
