@@ -153,7 +153,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     stockPickDetails.Add(new StockPickDetail
                     {
-                        STOCK_PICK_QTY = detail.STOCKUP_QTY - detail.PICKED_QTY,
+                        STOCK_PICK_QTY = (detail.STOCKUP_QTY ?? 0) - (detail.PICKED_QTY ?? 0),
                         LINE_ID = Convert.ToDecimal(detail.LINE_ID),
                         OWNER_ID = detail.OWNER_ID,
                         SHIPPING_ORDER_ID = detail.SHIPPING_ORDER_ID
