@@ -170,6 +170,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 shippingOrderStockupDetail =
                     shippingOrderStockupDetail.Where(o => o.DESIGNATE_BY == LoginUser.UserID && o.IS_DESIGNATE == "Y");
             }
+            if (!string.IsNullOrWhiteSpace(loc))
+                shippingOrderStockupDetail = shippingOrderStockupDetail.Where(o => o.LOC == loc);
+            if (!string.IsNullOrWhiteSpace(skuId))
+                shippingOrderStockupDetail = shippingOrderStockupDetail.Where(o => o.SKU_ID == skuId);
+            if (procudeDate.HasValue)
+                shippingOrderStockupDetail = shippingOrderStockupDetail.Where(o => o.PRODUCE_DATE == procudeDate);
             var shippingOrderStockupDetailList = shippingOrderStockupDetail.ToList();
             var customerIds = shippingOrderStockupDetailList.Select(o => o.CUSTOMER_ID).Distinct().ToList();
 
