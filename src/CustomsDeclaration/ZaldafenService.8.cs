@@ -302,11 +302,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var orderIds = loadOrders.Select(n => n.LOAD_UDF4).ToList();
                 var parterNew = shippingReatedData.GetParter();
                 var transport = shippingReatedData.GetTransport();
-                // The partner and transport are dereferenced here without null checks, unlike the
-                // null-conditional use a few lines above.
-                var customerAddess = parterNew.CUSTOMER_ADDRESS;
-                var carrierId = parterNew.CARRIER_ID;
-                var transportModeId = transport.TRANSPORT_MODE_ID;
+                // The partner and transport may be null here, as in the null-conditional use a few
+                // lines above.
+                var customerAddess = parterNew?.CUSTOMER_ADDRESS;
+                var carrierId = parterNew?.CARRIER_ID;
+                var transportModeId = transport?.TRANSPORT_MODE_ID;
                 // Only loads whose originating order, the one stored in LOAD_UDF4, shares this
                 // order's carrier, customer address and transport mode are kept.
                 orderIds = _repo.GetQueryableByQuery<v_shipping_list>(n => orderIds.Contains(n.SHIPPING_ORDER_ID) &&
