@@ -108,27 +108,27 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 // Each filter also accepts NULL in the view column, so orders with that field
                 // unset still match.
-                sql = sql + "AND (CUSTOMER_ID = '" + EscapeSqlValue(partner.CUSTOMER_ID) + "' OR CUSTOMER_ID IS NULL) ";
+                sql = sql + "AND (CUSTOMER_ID = '" + EscapeSqlValue(partner?.CUSTOMER_ID) + "' OR CUSTOMER_ID IS NULL) ";
             }
             if (constraintFidld.Contains("CARRIER_ID"))
             {
-                sql = sql + "AND (CARRIER_ID = '" + EscapeSqlValue(partner.CARRIER_ID) + "' OR CARRIER_ID IS NULL) ";
+                sql = sql + "AND (CARRIER_ID = '" + EscapeSqlValue(partner?.CARRIER_ID) + "' OR CARRIER_ID IS NULL) ";
             }
             if (constraintFidld.Contains("CUSTOMER_ADDRESS"))
             {
-                sql = sql + "AND (CUSTOMER_ADDRESS = '" + EscapeSqlValue(partner.CUSTOMER_ADDRESS) + "' OR CUSTOMER_ADDRESS IS NULL) ";
+                sql = sql + "AND (CUSTOMER_ADDRESS = '" + EscapeSqlValue(partner?.CUSTOMER_ADDRESS) + "' OR CUSTOMER_ADDRESS IS NULL) ";
             }
             if (constraintFidld.Contains("TRANSPORT_MODE_ID"))
             {
-                sql = sql + "AND (TRANSPORT_MODE_ID = '" + EscapeSqlValue(tranport.TRANSPORT_MODE_ID) + "' OR TRANSPORT_MODE_ID IS NULL) ";
+                sql = sql + "AND (TRANSPORT_MODE_ID = '" + EscapeSqlValue(tranport?.TRANSPORT_MODE_ID) + "' OR TRANSPORT_MODE_ID IS NULL) ";
             }
             if (constraintFidld.Contains("CUSTOMER_CONTACT"))
             {
-                sql = sql + "AND (CUSTOMER_CONTACT = '" + EscapeSqlValue(partner.CUSTOMER_CONTACT) + "' OR CUSTOMER_CONTACT IS NULL)  ";
+                sql = sql + "AND (CUSTOMER_CONTACT = '" + EscapeSqlValue(partner?.CUSTOMER_CONTACT) + "' OR CUSTOMER_CONTACT IS NULL)  ";
             }
             if (constraintFidld.Contains("CUSTOMER_PHONE"))
             {
-                sql = sql + "AND (CUSTOMER_PHONE = '" + EscapeSqlValue(partner.CUSTOMER_PHONE) + "' OR CUSTOMER_PHONE IS NULL) ";
+                sql = sql + "AND (CUSTOMER_PHONE = '" + EscapeSqlValue(partner?.CUSTOMER_PHONE) + "' OR CUSTOMER_PHONE IS NULL) ";
             }
             return _repo.SqlQuery<string>(sql);
         }
