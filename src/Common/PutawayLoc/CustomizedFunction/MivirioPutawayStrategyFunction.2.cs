@@ -69,7 +69,7 @@ namespace SCM.WMS7.Service.Common.PutawayLoc.CustomizedFunction
             putawayZoneId = repo.GetByID<location>(putawayPort)?.ZONE_ID;
             badPassageIdList = repo.GetByQuery<passage>(x => x.STATUS != "OK").Select(x => x.PASSAGE_ID).ToList();
             // Candidate slots are limited to the port's zone and to passages whose status is "OK".
-            suggestLocProcess.Init(string.Empty, string.Empty, false, lpnHeight, d => d.ZONE_ID == putawayZoneId && !badPassageIdList.Contains(d.PASSAGE.Value));
+            suggestLocProcess.Init(string.Empty, string.Empty, false, lpnHeight, d => d.ZONE_ID == putawayZoneId && (d.PASSAGE == null || !badPassageIdList.Contains(d.PASSAGE.Value)));
             locQuery = suggestLocProcess.LocQuery;
             invLocQuery = suggestLocProcess.InvLocQuery;
         }
