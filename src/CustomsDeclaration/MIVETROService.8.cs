@@ -32,13 +32,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// <param name="sysDetails">已存在的detail数据</param>
         private void SaveReceiptDetails(List<ReceiptDetailEditDTO> datas, List<receipt_detail> sysDetails, List<receipt_detail_lot> sysDetailLots, List<receipt_detail_udf> sysDetailUdfs)
         {
-            if (sysDetails.Count != datas.Count)
+            if (sysDetails.Any())
             {
                 //删除行处理
                 var keys = datas.Select(s => new { s.EXTERNAL_RECEIPT_ID, s.EXTERNAL_LINE_ID }).Distinct().ToList();
                 // Stored lines whose external receipt and line ids are no longer sent are closed,
-                // not deleted. This only runs when the counts differ, so a swap of lines with
-                // equal counts leaves old lines open.
+                // not deleted, even when the counts match.
                 sysDetails.Where(w => !keys.Contains(new { w.EXTERNAL_RECEIPT_ID, w.EXTERNAL_LINE_ID })).ToList().ForEach(f =>
                 {
                     f.RECEIPT_STATUS_SC = CommonStatus.Closed;
@@ -275,9 +274,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     continue;
                 }
 
-                // This checks every fetched detail across all orders in the batch, not only the
-                // details of this order.
-                if (!sysDetails.Any(a => a.ORDER_STATUS_SC == OrderStatus.New))
+                // This checks only the fetched details of this order.
+                if (!sysDetails.Any(a => a.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && a.ORDER_STATUS_SC == OrderStatus.New))
                 {
                     throw new BusinessException(string.Format(C.R("CustomsDeclaration_000177"), item.EXTERNAL_ORDER_ID, _shippingStatusCode.GetDetailName(item.ORDER_STATUS_SC.ToString())));
                 }

@@ -135,7 +135,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // _sendQty comes from SetSendQty, computed from the requested quantity and the old
             // CURRENT_SEND_QTY.
             _orgDelivery.CURRENT_SEND_QTY = _orgDelivery.CURRENT_SEND_QTY + _sendQty;
-            _orgDelivery.DELIVERED_DATE = sendDate;
+            _orgDelivery.APPOINTMENT_SEND_DATE = sendDate;
             _orgDelivery.UPDATED_DATE = DateTime.Now;
             _orgDelivery.UPDATED_BY = _loginUser.UserID;
             ProcessPurchaseContract();
@@ -463,6 +463,19 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     catch (Exception)
                     {
                         throw;
+                    }
+                    foreach (var entry in _unitofWork.DataContext.ChangeTracker.Entries()
+                        .Where(e => e.State != EntityState.Unchanged && e.State != EntityState.Detached).ToList())
+                    {
+                        if (entry.State == EntityState.Added)
+                        {
+                            entry.State = EntityState.Detached;
+                        }
+                        else
+                        {
+                            entry.CurrentValues.SetValues(entry.OriginalValues);
+                            entry.State = EntityState.Unchanged;
+                        }
                     }
                     result.Add(new SyncResult { DATA_ID = $"{item.Key}", IS_OK = "N", ERROR_MSG = ex.Message });
                 }

@@ -80,7 +80,24 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             orderProcessor.SetIsAutoCommit(false);
             foreach (var item in receiptIds2)
             {
-                orderProcessor.Exceute(item);
+                try
+                {
+                    orderProcessor.Exceute(item);
+                }
+                catch (Exception ex)
+                {
+                    // The failed receipt may have left part of its changes pending, and the batch
+                    // is saved only as a whole, so nothing is saved and the batch is reported as
+                    // one "N" result, as a commit failure is.
+                    unitOfWorkWrap.Reset();
+                    results.Add(new SyncResult()
+                    {
+                        IS_OK = "N",
+                        DATA_ID = string.Join(',', receiptIds2),
+                        ERROR_MSG = item + ":" + ex.Message
+                    });
+                    return results;
+                }
             }
 
             using IDbContextTransaction transaction = _unitofWork.DataContext.Database.BeginTransaction();
@@ -413,9 +430,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // changes no rows but still reaches the commit.
             if (OrderType == "Receipt")
             {
-                // Receipts match when their external id contains ExternalId as a substring.
-                // Shipping orders below need an exact match.
-                var receiptIds = _repo.GetByQuery<receipt>(x => x.EXTERNAL_RECEIPT_ID.Contains(ExternalId), true).Select(x => x.RECEIPT_ID).ToList();
+                // Receipts match when their external id equals ExternalId.
+                // Shipping orders below also need an exact match.
+                var receiptIds = _repo.GetByQuery<receipt>(x => x.EXTERNAL_RECEIPT_ID == ExternalId, true).Select(x => x.RECEIPT_ID).ToList();
                 var receiptUdf = _repo.GetByQuery<receipt_udf>(x => receiptIds.Contains(x.RECEIPT_ID), true).ToList();
                 // The check counts UDF rows, so an order that has no UDF row is reported as not
                 // existing.

@@ -128,6 +128,22 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K1_SolnoRen_a_maintenance_plan_import_naming_one_new_plan_on_two_rows_stores_the_plan_once_with_one_row_per_status()
+        {
+            await SysCodes(host.Client, "MaintenancePlanStatus", 10, 20);
+            var plan = Key("MP");
+            var statuses = Convert.ToInt32(Scalar("SELECT COUNT(*) FROM sys_code_detail WHERE SYS_CODE_TYPE = 'MaintenancePlanStatus'"));
+
+            var result = await Post("MaintenancePlanCustomService/SaveImportMaintenancePlan", new { ImporData = new[] { new { MAINTENANCE_PLAN_ID = plan }, new { MAINTENANCE_PLAN_ID = plan } } });
+
+            Assert.Empty((JArray)result);
+            Assert.Equal(10, Convert.ToInt32(Scalar("SELECT MP_STATUS_SC FROM tt_valvatra_maintenance_plan WHERE MAINTENANCE_PLAN_ID = @plan", new { plan })));
+            var rows = Rows("SELECT STATUS FROM maintenance_plan_status WHERE MAINTENANCE_PLAN_ID = @plan", new { plan });
+            Assert.Equal(statuses, rows.Count);
+            Assert.Equal(statuses, rows.Select(r => Convert.ToInt32(r["STATUS"])).Distinct().Count());
+        }
+
+        [Fact]
         public async Task K2_Lorrovex_fqc_check_confirms_a_weighed_case_and_its_tally_work_order_once()
         {
             var (order, plan) = WeighedTallyWorkOrder(5);
@@ -552,6 +568,24 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K11_MIVETRO_resending_a_receipt_that_swaps_one_line_for_another_closes_the_dropped_line_and_adds_the_new_one()
+        {
+            var goods = NewGoodsOfTwo();
+            var external = Key("EXT");
+            object Receipt(params (decimal line, string sku, decimal qty)[] lines) => new[] { new { EXTERNAL_RECEIPT_ID = external, OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual",
+                ReceiptDetailList = lines.Select(l => new { EXTERNAL_RECEIPT_ID = external, OWNER_ID = goods.Owner, EXTERNAL_LINE_ID = l.line, SKU_ID = l.sku, EXPECTED_QTY = l.qty, UOM_ID = "EA" }) } };
+
+            await Post("MIVETROService/BatchSaveReceipts", Receipt((1m, goods.Sku, 4m), (2m, goods.Sku2, 3m)));
+            var receipt = (string)Scalar("SELECT RECEIPT_ID FROM receipt WHERE EXTERNAL_RECEIPT_ID = @external", new { external });
+            // The same count of lines again, line 2 dropped and line 3 added.
+            await Post("MIVETROService/BatchSaveReceipts", Receipt((1m, goods.Sku, 4m), (3m, goods.Sku2, 5m)));
+
+            var lines = Rows("SELECT EXTERNAL_LINE_ID, SKU_ID, EXPECTED_QTY, RECEIPT_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receipt ORDER BY EXTERNAL_LINE_ID", new { receipt });
+            Assert.Equal(new[] { (1m, goods.Sku, 4m, 10), (2m, goods.Sku2, 3m, 150), (3m, goods.Sku2, 5m, 10) },
+                lines.Select(l => ((decimal)l["EXTERNAL_LINE_ID"], (string)l["SKU_ID"], (decimal)l["EXPECTED_QTY"], Convert.ToInt32(l["RECEIPT_STATUS_SC"]))));
+        }
+
+        [Fact]
         public async Task K12_CFB_a_picked_label_is_bound_to_a_collection_location_and_an_unpicked_one_is_refused()
         {
             var key = Key("");
@@ -927,6 +961,29 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K17_MIBENEX_cancelling_the_shipped_history_of_two_lines_takes_off_a_kept_line_only_its_own_shipped_qty()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            // A second pallet of 2 of the SKU in the same location: the line of 12 is picked from both pallets.
+            var lpn = "X" + data.Run;
+            Exec("INSERT INTO inv_lot_loc_lpn_case (LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, INV_QTY, ALLOCATED_QTY, HOLD_QTY, PICKED_QTY, PUTAWAY_QTY, STOCKUP_QTY, TAKEUP_QTY, BATCH, STATUS, WH_ID, CREATED_DATE)"
+                 + " VALUES (@lot, CONCAT('K', @lot), @loc, @lpn, '*', @owner, @owner, @sku, 2, 0, 0, 0, 0, 0, 0, 0, 'OK', 'T1.W1', NOW()); UPDATE inv_lot SET INV_QTY = INV_QTY + 2 WHERE LOT = @lot",
+                new { lot = data.Lot, loc = data.Loc, lpn, owner = data.Owner, sku = data.Sku });
+            var (order, _) = await data.PickedOrder(12, 3);
+            // The second pallet's 2 of line 1 and the 3 of line 2 are shipped; line 1 keeps 10 picked.
+            var shipped = Rows("SELECT PICK_ID FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order AND LPN_ID IN (@lpn, @lpn2)", new { order, lpn, lpn2 = data.Lpn2 }).Select(r => (string)r["PICK_ID"]).ToArray();
+            await Post("ShippingPickService/Shipping", new { pickIds = shipped });
+            var histories = Rows("SELECT SHIPPING_HISTORY_ID FROM shipping_detail_history WHERE SHIPPING_ORDER_ID = @order", new { order }).Select(r => (string)r["SHIPPING_HISTORY_ID"]).ToArray();
+            Assert.Equal(2, histories.Length);
+
+            await Post("MIBENEXService/CancelShippingAndDelDetail", new { ids = histories });
+
+            Assert.Equal(10m, data.Line(order, 1, "ORDER_QTY"));
+            Assert.Null(Scalar("SELECT LINE_ID FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @order AND LINE_ID = 2", new { order }));
+        }
+
+        [Fact]
         public async Task K18_TELTETEC_two_pallets_moved_at_once_take_their_stock_to_their_new_location()
         {
             var data = await OutboundData.Create(host);
@@ -942,6 +999,36 @@ namespace SCM.WMS7.Tests.Jobs
             var stock = Rows("SELECT LPN_ID, LOC, INV_QTY FROM inv_lot_loc_lpn_case WHERE LPN_ID IN (@a, @b) AND INV_QTY > 0 ORDER BY LPN_ID", new { a = data.Lpn, b = data.Lpn2 });
             Assert.Equal(new[] { (data.Lpn2, to, 5m), (data.Lpn, to, 5m) }, stock.ConvertAll(r => ((string)r["LPN_ID"], (string)r["LOC"], (decimal)r["INV_QTY"])));
             Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM inv_move_detail WHERE LPN_ID IN (@a, @b) AND LOC = @from AND TO_LOC = @to", new { a = data.Lpn, b = data.Lpn2, from = data.Loc, to }));
+        }
+
+        [Fact]
+        public async Task K18_SYVITIX_a_putaway_confirm_hold_of_two_held_pallets_holds_each_pallets_stock_on_its_own_lpn()
+        {
+            var goods = NewGoodsOfTwo();
+            PutawayRule(goods);
+            var created = Assert.Single((JArray)await Post("ReceiptAppService/CreateReceiptAsPossible", new
+            {
+                editDTOs = new[] { new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual",
+                    ReceiptDetailList = new[] { new { SKU_ID = goods.Sku, EXPECTED_QTY = 4m, UOM_ID = "EA", SKU_PROPERTY = "HOLD" }, new { SKU_ID = goods.Sku2, EXPECTED_QTY = 3m, UOM_ID = "EA", SKU_PROPERTY = "HOLD" } } } }
+            }));
+            var receiptId = (string)created["DATA_ID"];
+            await Post("ArrivalService/BatchExecute", new { datas = new[] { new { RECEIPT_ID = receiptId } } });
+            await ReceiveOnPallets(host.Client, goods, receiptId);
+            foreach (var step in new[] { "ReceiptPutawayAppService/AutoPutawayAsPossible", "ReceiptPutawayAppService/AutoConfirmAsPossible" })
+                Assert.All((JArray)await Post(step, new { receiptId }), r => Assert.True((string)r["IS_OK"] == "Y", step + ": " + (string)r["ERROR_MSG"]));
+            // The first pallet of each SKU: Sku's pallet of 2 and Sku2's pallet of 2.
+            var tasks = Rows("SELECT GUID, SKU_ID, TO_LPN_ID, PUTAWAY_QTY FROM putaway_task_detail WHERE RECEIPT_ID = @receiptId AND PUTAWAY_QTY = 2 ORDER BY SKU_ID, TO_LPN_ID", new { receiptId })
+                .GroupBy(t => (string)t["SKU_ID"]).Select(g => g.First()).ToList();
+            Assert.Equal(2, tasks.Count);
+            NumberRule("INV_HOLD", "HD");
+
+            foreach (var task in tasks)
+                await Post("SYVITIXService/PutawayConfirmInvHold", new { guid = (string)task["GUID"] });
+
+            var holds = Rows("SELECT SKU_ID, LOC, LPN_ID, HOLD_QTY FROM inv_hold WHERE SKU_ID IN (@a, @b) ORDER BY SKU_ID", new { a = goods.Sku, b = goods.Sku2 });
+            Assert.Equal(tasks.Select(t => ((string)t["SKU_ID"], goods.Loc, (string)t["TO_LPN_ID"], 2m)), holds.Select(h => ((string)h["SKU_ID"], (string)h["LOC"], (string)h["LPN_ID"], (decimal)h["HOLD_QTY"])));
+            foreach (var task in tasks)
+                Assert.Equal(2m, (decimal)Scalar("SELECT HOLD_QTY FROM vinventory WHERE LOC = @loc AND LPN_ID = @lpn", new { loc = goods.Loc, lpn = (string)task["TO_LPN_ID"] }));
         }
 
         [Fact]
@@ -1106,6 +1193,20 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(goods.Sku, Scalar("SELECT SKU_ID FROM electronic_book WHERE EBOOK_ID = @id AND OWNER_ID = @owner AND EBOOK_SEQNO = '7'", new { id, owner = goods.Owner }));
             Assert.Equal("N", (string)refused["IS_OK"]);
             Assert.Contains("CustomsDeclaration_000123", (string)refused["ERROR_MSG"]);
+        }
+
+        [Fact]
+        public async Task K21_LocLotPackageNumber_a_location_and_lot_counted_without_a_date_is_stored_once_for_today_and_then_edited_not_added_again()
+        {
+            var (loc, lot) = (Key("L"), Key("LOT"));
+            object Count(string number) => new { orderrInfo = new { LOC = loc, LOT = lot, PACKAGE_NUMBER = number } };
+
+            await Post("LocLotPackageNumberAppService/Create", Count("3"));
+            Assert.Contains("已存在", await Refusal("LocLotPackageNumberAppService/Create", Count("4")));
+            await Post("LocLotPackageNumberAppService/Edit", Count("5"));
+
+            var rows = Rows("SELECT INVCOUNT_DATE FROM tt_dorletix_loc_lot_package_number WHERE LOC = @loc AND LOT = @lot", new { loc, lot });
+            Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd"), (string)Assert.Single(rows)["INVCOUNT_DATE"]);
         }
     }
 }
