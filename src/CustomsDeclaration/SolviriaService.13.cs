@@ -252,6 +252,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 });
             }
 
+            if (StringHelper.IsEmpty(query.Items))
+            {
+                return new List<ShippingStockupDetailQueryDTO>();
+            }
+
             var all = repo.GetQueryableByQuery<shipping_stockup_detail>().Where(query);
 
             if (filter != null)
