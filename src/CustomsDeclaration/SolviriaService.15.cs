@@ -124,7 +124,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 UDF1 = s.Key.WAYBILL_NO,
                 UDF2 = s.Key.AREA_ID,
 
-                DETAILS = s.SelectMany(s1 => s1.GRID_PORT_ID.Split(",", StringSplitOptions.RemoveEmptyEntries).Select(s2 => new MessageUdfDetailDTO { D_UDF1 = s2 })).ToList()
+                DETAILS = s.SelectMany(s1 => (s1.GRID_PORT_ID ?? string.Empty).Split(",", StringSplitOptions.RemoveEmptyEntries).Select(s2 => new MessageUdfDetailDTO { D_UDF1 = s2 })).ToList()
             }).ToList();
 
             var mesTool = Unity.Resolve<MessageTool>();
@@ -213,6 +213,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             // An unknown order yields a null waybill number.
             string waybillNo = repo.GetByID<shipping_order>(shippingOrderId)?.WAYBILL_NO;
+            if (string.IsNullOrEmpty(waybillNo))
+            {
+                return;
+            }
             //只要出库单全为新建状态，则判断为运单取消
             if (this.IsWaybillOrderCancelStockupComplete(waybillNo))
             {
