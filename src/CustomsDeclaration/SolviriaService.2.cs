@@ -53,9 +53,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             if (lot != null)
             {
-                // PRODUCE_DATE is excluded from the generic conditions because preallocations keep
-                // the produce date as a yyyy-MM-dd string in SPDL_UDF2.
-                var lotQueryModel = lot.BuildConditionItems(exclusionProperty: new string[] { "PRODUCE_DATE" });
+                // PRODUCE_DATE is kept in the generic conditions and redirected below because
+                // preallocations keep the produce date as a yyyy-MM-dd string in SPDL_UDF2.
+                var lotQueryModel = lot.BuildConditionItems(exclusionProperty: new string[0]);
                 if (lotQueryModel.Items.Any())
                 {
                     // Any PRODUCE_DATE condition still built is redirected to SPDL_UDF2 and its
