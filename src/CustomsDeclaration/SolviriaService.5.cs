@@ -157,13 +157,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         // Stock whose quantity is an exact multiple of the case size goes first,
                         // and partial-case stock is appended after it. For example, with a case
                         // size of 12, quantities 24 and 36 come before 30.
-                        var preSkuInvs = invDatas.Where(x => x.QTY % lpnPackQty == 0).OrderBy(x => x.INVENTORY_DATE).OrderBy(x => x.LPN_ID).ToList();
-                        preSkuInvs.AddRange(invDatas.Where(x => x.QTY % lpnPackQty != 0).OrderBy(x => x.INVENTORY_DATE).OrderBy(x => x.LPN_ID));
+                        var preSkuInvs = invDatas.Where(x => x.QTY % lpnPackQty == 0).OrderBy(x => x.INVENTORY_DATE).ThenBy(x => x.LPN_ID).ToList();
+                        preSkuInvs.AddRange(invDatas.Where(x => x.QTY % lpnPackQty != 0).OrderBy(x => x.INVENTORY_DATE).ThenBy(x => x.LPN_ID));
                         return preSkuInvs;
                     }
                 }
             }
-            return invDatas.OrderBy(x => x.INVENTORY_DATE).OrderBy(x => x.LPN_ID).ToList();
+            return invDatas.OrderBy(x => x.INVENTORY_DATE).ThenBy(x => x.LPN_ID).ToList();
             #endregion
         }
 
