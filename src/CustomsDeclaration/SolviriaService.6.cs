@@ -64,7 +64,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             // Only rows whose WPTCS_UDF1 is null, empty or "N" are deleted, and
                             // flagged rows stay. Backslashes and single quotes in each GUID are
                             // escaped because the list is spliced into raw SQL.
-                            UnitOfWorkWrap.ExecuteBeforeSqlRaw($@"DELETE FROM wave_pick_task_customer_split WHERE GUID IN ('{string.Join("','", gr.Where(s=>(s.WPTCS_UDF1 == null || s.WPTCS_UDF1=="" || s.WPTCS_UDF1=="N"))
+                            UnitOfWorkWrap.ExecuteBeforeSqlRaw($@"DELETE FROM wave_pick_task_customer_split WHERE GUID IN ('{string.Join("','", gr.Where(s=>s.GRID_PORT_ID == waveGid && (s.WPTCS_UDF1 == null || s.WPTCS_UDF1=="" || s.WPTCS_UDF1=="N"))
                                 .Select(s => s.GUID?.Replace("\\", "\\\\").Replace("'", "''")).ToArray())}');");
                         }
                         else
@@ -74,7 +74,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             {
                                 Items = new List<ConditionItem>()
                                 {
-                                    new ConditionItem(){Field = "GUID", Method = QueryMethod.StdIn, Value = gr.Where(g=>(g.WPTCS_UDF1 == null || g.WPTCS_UDF1 == "" || g.WPTCS_UDF1 == "N")).Select(s => s.GUID).ToArray()}
+                                    new ConditionItem(){Field = "GUID", Method = QueryMethod.StdIn, Value = gr.Where(g=>g.GRID_PORT_ID == waveGid && (g.WPTCS_UDF1 == null || g.WPTCS_UDF1 == "" || g.WPTCS_UDF1 == "N")).Select(s => s.GUID).ToArray()}
                                 }
                             }, a => new wave_pick_task_customer_split()
                             {
