@@ -170,7 +170,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         var task = SearchNoAssignGridPortTask(gridPortId);
                         if (task == null)
                         {
-                            return;
+                            continue;
                         }
                         List<WareHouseAndPlatformDTO> datas = BuildAssignGridPortData(task, gridPortId);
                         this.AssignPlatform(datas);
