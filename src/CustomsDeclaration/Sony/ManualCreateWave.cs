@@ -227,6 +227,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Sony
 
                 //在订单上锁的时候，取波次信息
                 waveTemplate = _repo.GetByID<wave_template>(waveTemplateId);
+                orders = _repo.GetByQuery<v_shipping_list>(n => orderIds.Contains(n.SHIPPING_ORDER_ID), true, true);
 
                 //检查波次
                 CheckWaveTemplate();
