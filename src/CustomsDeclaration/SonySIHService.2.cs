@@ -117,7 +117,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             // Lines with nothing open are skipped. Their ASYNC_STATUS and
                             // ASYNC_QTY are not changed, apart from the null-to-value
                             // normalisation above.
-                            if (CanReceiptQty != 0)
+                            if (CanReceiptQty > 0)
                             {
                                 // Each line takes the smaller of its open quantity and the
                                 // remaining scan quantity. For example, a line with 3 open and a
@@ -235,7 +235,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private void CheckReceiptSerialRule(string skuid, string owner, string receipt_type_sc)
         {
             var skumodel = _repo.GetByID<Model.Models.sku_rule>(owner, skuid);
-            if (!string.IsNullOrEmpty(skumodel.SERIAL_RULE_ID))
+            if (!string.IsNullOrEmpty(skumodel?.SERIAL_RULE_ID))
             {
                 var ruletyVarRule = _repo.GetByQuery<Model.Models.serial_rule_receipt_type>(x => x.RULE_ID == skumodel.SERIAL_RULE_ID && x.RECEIPT_TYPE_SC == receipt_type_sc).FirstOrDefault();
                 if (ruletyVarRule != null)
