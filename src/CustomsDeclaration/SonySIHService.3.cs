@@ -172,11 +172,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             // Each branch is checked in order and the first group that has rows decides. An exact
             // soId match whose rows are all Received returns true. If some of them are not yet
-            // Received, the check falls through to the soId1 group and then the trailing-character
-            // group instead of failing.
-            if (detailSO.Any() && detailSO.All(q => q.RECEIPT_STATUS_SC == ReceiptStatus.Received))
+            // Received, the check returns false without looking at the other groups.
+            if (detailSO.Any())
             {
-
+                return detailSO.All(q => q.RECEIPT_STATUS_SC == ReceiptStatus.Received);
             }
             else if (detailSO1.Any() && detailSO1.All(q => q.RECEIPT_STATUS_SC == ReceiptStatus.Received))
             {
