@@ -66,6 +66,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         // and reported without undoing orders already committed.
                         using (IDbContextTransaction _transaction = _unitofWork.DataContext.Database.BeginTransaction())
                         {
+                            int resCount = resResult.Count;
                             try
                             {
                                 //新单验证，存在新则更新，不存在则新增
@@ -104,6 +105,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                             // inside the same transaction, so a failed re-add also
                                             // restores the deleted rows.
                                             AddReceipt(resResult, data);
+                                            if (resResult.Last().IS_OK == "N")
+                                            {
+                                                _unitofWork.Reset();
+                                                _transaction.Rollback();
+                                                continue;
+                                            }
                                         }
                                         else//更新
                                         {
@@ -138,6 +145,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                     _unitofWork.Reset();
                                     _transaction.Rollback();
 
+                                    resResult.RemoveRange(resCount, resResult.Count - resCount);
                                     resResult.Add(new SyncResult { IS_OK = "N", DATA_ID = data.EXTERNAL_RECEIPT_ID, ERROR_MSG = ex.Message });
                                 }
                                 catch (Exception instance)
@@ -245,8 +253,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     }
 
                     // The total is summed over all loaded detail UDF rows of the receipts passed
-                    // in, including rows just changed in memory. A null RD_UDF1 converts to 0.
-                    udf.R_UDF3 = oldreceipt_detail_udfs.Sum(s => Convert.ToDecimal(s.RD_UDF1)).ToString();
+                    // in, including rows just changed in memory. A null or blank RD_UDF1 converts to 0.
+                    udf.R_UDF3 = oldreceipt_detail_udfs.Sum(s => Convert.ToDecimal(string.IsNullOrEmpty(s.RD_UDF1) ? "0" : s.RD_UDF1)).ToString();
                     _repo.Update(udf);
                 }
             }
@@ -287,6 +295,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         using (IDbContextTransaction _transaction = _unitofWork.DataContext.Database.BeginTransaction())
                         {
+                            int resCount = resResult.Count;
                             try
                             {
                                 //新单验证，存在新则更新，不存在则新增
@@ -320,6 +329,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                             _repo.ExecuteSqlCommand("DELETE FROM SHIPPING_ORDER WHERE SHIPPING_ORDER_ID = {0}", newReceipt.SHIPPING_ORDER_ID);
 
                                             AddShippingOrder(resResult, data);
+                                            if (resResult.Last().IS_OK == "N")
+                                            {
+                                                _unitofWork.Reset();
+                                                _transaction.Rollback();
+                                                continue;
+                                            }
                                         }
                                         else//更新
                                         {
@@ -352,6 +367,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                     _unitofWork.Reset();
                                     _transaction.Rollback();
 
+                                    resResult.RemoveRange(resCount, resResult.Count - resCount);
                                     resResult.Add(new SyncResult { IS_OK = "N", DATA_ID = data.EXTERNAL_ORDER_ID, ERROR_MSG = ex.Message });
                                 }
                                 catch (Exception instance)
