@@ -348,6 +348,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             else
             {
                 //只有存在更新的情况下，才需要上送，预期数量
+                if (receipt_detail_entity == null)
+                {
+                    throw new BusinessException(C.R("入库单号[" + serialReceivingDto.ReceiptId + "],货品[" + serialReceivingDto.SkuId + "]不存在,请检查!"));
+                }
                 receipt_detail_entity.EXPECTED_QTY = serialReceivingDto.ReceiptDetailEditDTO.EXPECTED_QTY;
                 AutoFillModelData(receipt_detail_entity);
                 _repo.Update(receipt_detail_entity);
