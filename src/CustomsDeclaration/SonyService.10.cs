@@ -160,6 +160,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         }
 
                         //refresh order
+                        UpdateOrderFlag(serialProcessor);
                         var oldOrderStatus = _order.ORDER_STATUS_SC;
                         // The order stays PartShipped if this batch's lines still owe quantity, or
                         // if the whole order still owes more than this scan ships. Example: lines
