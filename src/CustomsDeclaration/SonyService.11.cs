@@ -45,7 +45,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // explicit transaction below.
             shippingProcessor.SetIsAutoCommit(false);
             if (order is null) {
-                shippingProcessor.OnlyFlagExceute(orderId);
+                throw new BusinessException($"Shipping order {orderId} does not exist");
             }
 
             serialService.SetProcessData(orderId, null, null, skuId);
@@ -63,9 +63,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 quantumLock.Lock();
                 var invalidStatus = new int[] { CommonStatus.Cancelled, CommonStatus.Closed };
                 // Only rows that have a picked quantity and are not cancelled or closed are
-                // candidates. They are matched by owner and SKU, not by order id.
+                // candidates. They are matched by order, owner and SKU.
                 var orderPickDetails = _repo.GetByQuery<shipping_pick_detail>(
-                    n => n.OWNER_ID == order.OWNER_ID
+                    n => n.SHIPPING_ORDER_ID == orderId
+                    && n.OWNER_ID == order.OWNER_ID
                     && n.SKU_ID == skuId
                     && !invalidStatus.Contains(n.ORDER_STATUS_SC)
                     && n.PICKED_QTY > 0
