@@ -84,7 +84,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // Only picked lines with an empty PICK_UDF10 are taken.
                     List<shipping_pick_detail> pickDetails = _pickDetails.Where(n => n.SKU_ID == currentSkuBom.COMPONENT_SKU_ID && string.IsNullOrEmpty(n.PICK_UDF10) && n.PICKED_QTY > 0).ToList();
                     if (pickDetails.Any() == false)
-                        return;
+                        continue;
 
                     service.SetProcessData(_orderId, _order.ORDER_TYPE_SC, _ownerId, currentSkuBom.SKU_ID);
                     foreach (var shippingPickDetail in pickDetails)
@@ -230,8 +230,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var inv = invSerials.FirstOrDefault(n =>
                     n.SERIAL_NO == serial.SERIAL_NO && n.SKU_ID == _skuId &&
                     n.EXTERNAL_LOT == serial.EXTERNAL_LOT &&
-                    ((serial.EXPIRE_DATE != null && (n.EXPIRE_DATE != serial.EXPIRE_DATE)) ||
-                     (serial.EXPIRE_DATE == null && n.EXPIRE_DATE != null)) &&
+                    ((serial.EXPIRE_DATE != null && (n.EXPIRE_DATE == serial.EXPIRE_DATE)) ||
+                     (serial.EXPIRE_DATE == null && n.EXPIRE_DATE == null)) &&
                     n.CARTON_NUMBER == serial.CARTON_NO);
 
                 var serialHistory = new shipping_serial_detail_history();
