@@ -202,6 +202,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         // Only stock that came in on this receipt is offered for allocation. Stock
                         // held elsewhere in the warehouse is never used here.
                         var invs = _repo.GetByQuery<Model.Models.vinventory>(n => n.RECEIPT_ID == receiptId).ToList();
+                        var invQtys = invs.ToDictionary(n => n, n => n.AVAILABLE_QTY.GetValueOrDefault());
                         List<ShippingPickDetailQueryDTO> data = null;
                         List<shipping_pick_detail> retPickDetails = new List<shipping_pick_detail>();
                         foreach (var orderDetail in _currentOrderDetails)
@@ -209,13 +210,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             _allocationProc.SetProcessData(orderDetail.SHIPPING_ORDER_ID, orderDetail.LINE_ID, null, true, true, true, false, false, false);
                             _allocationProc.SetOptions(options);
                             data = new List<ShippingPickDetailQueryDTO>();
-                            // For each order line, every inventory row on the receipt with
-                            // available quantity above zero is offered as a candidate pick, using
-                            // its full AVAILABLE_QTY. invs is read once, before the line loop, so
-                            // the same rows are offered again for each later line. Each candidate
-                            // takes its own generated PICK_ID.
-                            foreach (var item1 in invs.Where(n => n.AVAILABLE_QTY > 0).ToList())
+                            // For each order line, inventory rows on the receipt with the same SKU
+                            // and quantity still left are offered as candidate picks, up to the
+                            // line's ORDER_QTY. Quantity taken by one line is not offered again to
+                            // later lines. Each candidate takes its own generated PICK_ID.
+                            var remainQty = orderDetail.ORDER_QTY.GetValueOrDefault();
+                            foreach (var item1 in invs.Where(n => n.SKU_ID == orderDetail.SKU_ID && invQtys[n] > 0).ToList())
                             {
+                                if (remainQty <= 0) break;
+                                var takeQty = Math.Min(remainQty, invQtys[item1]);
                                 var datum = new ShippingPickDetailQueryDTO
                                 {
                                     WH_ID = _whModel.WH_GID,
@@ -225,7 +228,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                     OWNER_ID = orderDetail.OWNER_ID,
                                     SKU_ID = orderDetail.SKU_ID,
                                     SKU_NAME = orderDetail.SKU_NAME,
-                                    ALLOCATED_QTY = item1.AVAILABLE_QTY.GetValueOrDefault(),
+                                    ALLOCATED_QTY = takeQty,
                                     PACK_ID = item1.PACK_ID,
                                     PACK_QTY = 1,
                                     UOM_ID = orderDetail.UOM_ID,
@@ -238,6 +241,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                     KEY_LOT = item1.KEY_LOT
                                 };
                                 data.Add(datum);
+                                invQtys[item1] -= takeQty;
+                                remainQty -= takeQty;
                             }
                             _allocationProc.ManualExceute(data);
                             _pickProc.SetProcessData(_allocationProc.Order, _allocationProc.Detail, null, true, false, true, false, true, false);
