@@ -250,13 +250,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         if (skuListEditDto.SKU_ID == _shippingPackingDetailListModel.SKU_ID)
                         {
                             // When the SKU is unchanged, the row quantity is overwritten, while
-                            // the carton and list totals have the new quantity added to them.
+                            // the carton and list totals move by the change in quantity.
+                            var oldQty = _shippingPackingDetailListModel.PACKING_QTY;
                             _shippingPackingDetailListModel.PACKING_QTY = skuListEditDto.PACKING_QTY;
                             AutoFillModelData(_shippingPackingDetailListModel);
                             _shippingPackingDetailModel.CARTON_QTY = _shippingPackingDetailModel.CARTON_QTY +
-                                                                     skuListEditDto.PACKING_QTY;
+                                                                     skuListEditDto.PACKING_QTY - oldQty;
                             _shippingPackingModel.TOTAL_PACKING_QTY = _shippingPackingModel.TOTAL_PACKING_QTY +
-                                                                      skuListEditDto.PACKING_QTY;
+                                                                      skuListEditDto.PACKING_QTY - oldQty;
                         }
                         else
                         {
@@ -266,12 +267,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 shippingPackingDetailList.FirstOrDefault(p => p.SKU_ID == skuListEditDto.SKU_ID);
                             if (shippingPackingDetail != null)
                             {
+                                var previousQty = shippingPackingDetail.PACKING_QTY;
                                 shippingPackingDetail.PACKING_QTY = skuListEditDto.PACKING_QTY;
                                 AutoFillModelData(shippingPackingDetail);
                                 _shippingPackingDetailModel.CARTON_QTY = _shippingPackingDetailModel.CARTON_QTY +
-                                                                         skuListEditDto.PACKING_QTY;
+                                                                         skuListEditDto.PACKING_QTY - previousQty;
                                 _shippingPackingModel.TOTAL_PACKING_QTY = _shippingPackingModel.TOTAL_PACKING_QTY +
-                                                                          skuListEditDto.PACKING_QTY;
+                                                                          skuListEditDto.PACKING_QTY - previousQty;
                             }
                             else
                             {
