@@ -296,9 +296,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         $"拣货标签{pickId},对应的出库订单{shippingPickDetail.SHIPPING_ORDER_ID},数据不存在或已删除");
                 }
 
-                // The process list is read untracked. It is passed to UpdateOrderProcess only to
+                // The process list is read tracked. It is passed to UpdateOrderProcess only to
                 // work out the status, and the changes are made on currentShippingProcess.
-                List<shipping_process_list> shippingProcessList = _repo.GetByQuery<shipping_process_list>(n => n.ORDER_ID == _orderId, asNoTracking: true);
+                List<shipping_process_list> shippingProcessList = _repo.GetByQuery<shipping_process_list>(n => n.ORDER_ID == _orderId, asNoTracking: false);
                 shipping_process_list currentShippingProcess = shippingProcessList.FirstOrDefault(n => n.EXECUTE_OPSTEP_DESCR == processStatusDescr);
                 if (currentShippingProcess == null)
                 {
