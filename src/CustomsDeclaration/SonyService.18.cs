@@ -367,9 +367,24 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 else
                 {
                     _loadOrder = loadOrder;
-                    // LoadOrderShipped rethrows on failure, so one failing load order stops the
-                    // batch and discards results already gathered.
-                    LoadOrderShipped(ref synRes);
+                    // LoadOrderShipped rethrows on failure; the failure is kept as a result row
+                    // and the remaining load orders are still shipped.
+                    try
+                    {
+                        LoadOrderShipped(ref synRes);
+                    }
+                    catch (Exception ex)
+                    {
+                        if (!synRes.Any(n => n.DATA_ID == loadId))
+                        {
+                            synRes.Add(new SyncResult()
+                            {
+                                DATA_ID = loadId,
+                                IS_OK = "N",
+                                ERROR_MSG = ex.Message ?? "",
+                            });
+                        }
+                    }
                 }
             }
             return synRes;
