@@ -250,7 +250,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // This reloads the wave and overwrites the cached _wave, so a later read of Wave
             // returns this wave rather than the one for _order.
             _wave = _repo.GetByID<wave>(waveId);
-            CheckWaveExist();
+            if (_wave == null)
+            {
+                throw new BusinessException(string.Format(C.R("CustomsDeclaration_000204"), waveId) + C.R("AssetsManager_000018"));
+            }
             // Only DTO members that match wave columns after the "WAVE_" prefix are copied onto
             // the wave.
             _wave.Extend(waveSettingUdf, "WAVE_");
