@@ -234,7 +234,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         item.FROM_SERIAL_NO = serialNo;
                     }
                     item.IS_EDI_SYNC_FLG = "N";
-                    item.SERIAL_NO = serial.SERIAL_NO;
+                    if (!_serialQuery.IsAllZero)
+                        item.SERIAL_NO = serial.SERIAL_NO;
                     item.SKU_ID = _skuId;
                     item.SKU_NAME = string.Empty;
                     item.CASE_ID = _caseId;
