@@ -78,6 +78,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // first commit.
                 transferDetails.ForEach(d => { d.TRANSFER_ID = TRANSFER_ID; });
                 var editInvList = new List<InvTransferDetailEditDTO>();
+                // Lots are read once per owner and SKU, and the quantity already taken from each
+                // lot is tracked, so repeated lines for the same SKU share the available stock.
+                var invListByKey = new Dictionary<string, List<vinventory>>();
+                var usedQtyByInv = new Dictionary<vinventory, decimal>();
 
                 //根据物料调拨出库,(并提交调拨单)
                 decimal detailIndex = 1;
@@ -92,7 +96,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // Only lots with stock left are candidates; a SKU with none fails the whole
                     // order below instead of producing a zero-quantity line.
                     searchInvPara.QueryModel.Items.Add(new ConditionItem() { Field = "AVAILABLE_QTY", Method = QueryMethod.GreaterThan, Value = 0 });
-                    var vInvList = _repo.GetByPage(searchInvPara, "").ToList();
+                    var invKey = m.OWNER_ID + "|" + m.SKU_ID;
+                    List<vinventory> vInvList;
+                    if (!invListByKey.TryGetValue(invKey, out vInvList))
+                    {
+                        vInvList = _repo.GetByPage(searchInvPara, "").ToList();
+                        invListByKey[invKey] = vInvList;
+                    }
 
                     //没有库存则直接返回
                     if (!vInvList.Any())
@@ -107,6 +117,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         //如果待调拨可用库存数量<0则跳出循环
                         if (m.TRANSFER_QTY <= 0)
                         { break; }
+                        decimal usedQty;
+                        usedQtyByInv.TryGetValue(vinv, out usedQty);
+                        var available = Convert.ToDecimal(vinv.AVAILABLE_QTY) - usedQty;
+                        if (available <= 0)
+                        { continue; }
                         //生成调拨单实体
                         var editInvModel = new InvTransferDetailEditDTO();
                         //复制来源库存相关字段到调拨单实体
@@ -130,7 +145,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         editInvModel.SKU_NAME = vinv.SKU_NAME;
 
                         //如果调拨数量小于等于可用数量
-                        if (m.TRANSFER_QTY <= vinv.AVAILABLE_QTY)
+                        if (m.TRANSFER_QTY <= available)
                         {
                             editInvModel.TRANSFER_QTY = m.TRANSFER_QTY;
                             // m.TRANSFER_QTY is used as the remaining amount and is changed in
@@ -139,9 +154,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         }
                         else
                         {
-                            editInvModel.TRANSFER_QTY = vinv.AVAILABLE_QTY;
-                            m.TRANSFER_QTY = m.TRANSFER_QTY - vinv.AVAILABLE_QTY;
+                            editInvModel.TRANSFER_QTY = available;
+                            m.TRANSFER_QTY = m.TRANSFER_QTY - available;
                         }
+                        usedQtyByInv[vinv] = usedQty + Convert.ToDecimal(editInvModel.TRANSFER_QTY);
 
                         editInvModel.PACK_QTY = 1;
                         editInvModel.UOM_ID = "EA";
