@@ -225,6 +225,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             {
                                 LogEx.LogDebug(rollbackex.Message);
                             }
+                            _unitofWork.DataContext.ChangeTracker.Clear();
 
                             // Each order reports its own outcome, so one failed order does not
                             // stop the ones after it.
