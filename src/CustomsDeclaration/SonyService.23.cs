@@ -212,6 +212,24 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             {
                                 LogEx.LogDebug(e.Message);
                             }
+                            try
+                            {
+                                foreach (var entry in _unitofWork.DataContext.ChangeTracker.Entries().Where(n => n.State != EntityState.Unchanged && n.State != EntityState.Detached).ToList())
+                                {
+                                    if (entry.State == EntityState.Added)
+                                    {
+                                        entry.State = EntityState.Detached;
+                                    }
+                                    else
+                                    {
+                                        entry.Reload();
+                                    }
+                                }
+                            }
+                            catch (Exception e)
+                            {
+                                LogEx.LogDebug(e.Message);
+                            }
                             result.Add(new SyncResult()
                             {
                                 IS_OK = "N",
