@@ -210,9 +210,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             _pickProc.UpdateOrderStatus2();
                             _pickProc.UpdateOrderInfo(kv.Value);
                             _unitofWork.Commit();
-                            // Each detail's changes are saved before the message for that order is
-                            // sent.
-                            _pickProc.SendMessageToOMS();
                         }
 
                         // Nothing becomes durable until this commit. Any exception before it rolls
@@ -239,6 +236,20 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // transaction.
                 if (isSuccssful)
                 {
+                    // Messages for each order are sent only once the transaction is committed.
+                    foreach (var kv in pickqtydic)
+                    {
+                        try
+                        {
+                            _pickProc.SkipStep = null;
+                            ((OutboundProcessor)_pickProc).SetProcessData(order, kv.Key, null, false, true, true, true, false, true);
+                            _pickProc.SendMessageToOMS();
+                        }
+                        catch (Exception ex)
+                        {
+                            LogEx.LogError(ex);
+                        }
+                    }
                     // This runs asynchronously, so the wave status may lag the result returned
                     // here.
                     _outboundCommonMethod.AsyncUpdateWaveStatus(WaveId, _whModel);
