@@ -107,6 +107,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 Data = item,
                                 Msg = $"类型值{item.MAINTENANCE_VALUE}不是有效的产品类型"
                             });
+                            continue;
                         }
                     }
                     else if (type.SYS_CODE == "20")
