@@ -216,10 +216,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         bomQty = 0;
                         break;
                     }
-                    // This check rounds each component's quotient up, while the split below rounds
-                    // down. A requested quantity can therefore pass here and still be only partly
-                    // covered by the rows built later.
-                    decimal qty = Math.Ceiling(CommonMethod.GetDecDivide(lot14sers.Sum(n => n.AVAILABLE_QTY), bomDetail.BOM_QTY));
+                    // This check rounds each component's quotient down, as the split below does,
+                    // so a requested quantity that passes here is fully covered by the rows built
+                    // later.
+                    decimal qty = Math.Truncate(CommonMethod.GetDecDivide(lot14sers.Sum(n => n.AVAILABLE_QTY), bomDetail.BOM_QTY));
                     bomQty = bomQty > qty ? qty : bomQty;
                 }
                 skuQty = CommonMethod.GetDecPlus(skuQty, bomQty);
