@@ -235,17 +235,24 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     SyncResult syncResult = new SyncResult();
                     var move = _repo.GetByID<inv_move>(moveId);
-                    // These two checks run outside the try, so a missing move or a move without
-                    // details throws out of the method and ends the loop, with no result returned
-                    // for any id.
+                    // These two checks run outside the try; a missing move or a move without
+                    // details is recorded as a failed result for that id and the loop goes on.
                     if(move == null)
                     {
-                        throw new BusinessException($"移动单{moveId}不存在!");
+                        syncResult.DATA_ID = moveId;
+                        syncResult.IS_OK = "N";
+                        syncResult.ERROR_MSG = $"移动单{moveId}不存在!";
+                        syncResults.Add(syncResult);
+                        continue;
                     }
                     var moveDetails = _repo.GetByQuery<inv_move_detail>(s => s.MOVE_ID == moveId, true);
                     if(!moveDetails.Any())
                     {
-                        throw new BusinessException($"移动单{moveId}没有明细!");
+                        syncResult.DATA_ID = moveId;
+                        syncResult.IS_OK = "N";
+                        syncResult.ERROR_MSG = $"移动单{moveId}没有明细!";
+                        syncResults.Add(syncResult);
+                        continue;
                     }
 
                     var service = _unity.Resolve<InvMoveService>();
