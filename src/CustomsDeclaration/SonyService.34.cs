@@ -151,6 +151,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             {
                                 throw new BusinessException("当前补货建议单" + newId + "是关闭状态，不允许编辑");
                             }
+                            var lastLine = 0;
                             foreach (var sub in modelList.GroupBy(s => new
                             {
                                 s.SKU_ID,
@@ -198,7 +199,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                     {
                                         line = Convert.ToInt32(lineList.First().LINE_ID);
                                     }
+                                    line = Math.Max(line, lastLine);
                                     line++;
+                                    lastLine = line;
                                     var insert = new replenishment_advice_order_detail();
                                     insert.WH_ID = whInfo.WH_GID;
                                     insert.REPLENISHMENT_ADVICE_ID = newId;
