@@ -526,14 +526,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
 
         /// <summary>
-        /// PRINT_RECORD is split on "1" into entries; the text before the first ":" in each entry
+        /// PRINT_RECORD is split on "|" into entries; the text before the first ":" in each entry
         /// is compared with printId.
         /// </summary>
         bool IsPrinted(string printRecord, string printId)
         {
             if (string.IsNullOrEmpty(printRecord)) return false;
             var result = false;
-            var printArray = printRecord.Split("1");
+            var printArray = printRecord.Split("|");
             foreach (var item in printArray)
             {
                 var temp = item.Split(":");
