@@ -123,7 +123,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 DeleteReceipt(receiptModel, unity, unitofWork);
                             }
                             #endregion
-                            _unitofWork.Commit(true);
+                            unitofWork.Commit(true);
                             transaction.Commit();
                         }
                         catch (Exception ex)
