@@ -134,7 +134,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             var sql = string.Format(uow.DataContext.Database.IsOracle()?DBSql.inv_InvHistoryIsBillingNOracle: DBSql.inv_InvHistoryIsBillingN, saveHisDay);
             var searchWhere = string.Empty;
-            if (hissearchParameters.QueryModel.Items.Any())
+            if (isFilterBySearchCondition && hissearchParameters.QueryModel.Items.Any())
             {
                 searchWhere = hissearchParameters.GetSqlWhereEnhanceGroup();
                 sql += $" AND {searchWhere}";
