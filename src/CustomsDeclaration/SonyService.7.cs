@@ -90,6 +90,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     foreach (var pick in pickWithCurrentDetail)
                     {
+                        pickQty = 0;
                         if (string.IsNullOrEmpty(pick.LOT_ATTR01) || (bomss.Any(n => n.COMPONENT_SKU_ID == detail.SKU_ID)))
                         {
                             decimal componentCount = pick.PICKED_QTY; //当前批次组装BOM的数量
@@ -135,9 +136,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         {
                             decimal.TryParse(pick.PICK_UDF2, out pickQty);
                         }
-                        // In the serial branch pickQty is never reset between pick lines, so it
-                        // holds the running total from the earlier serial lines of this detail.
-                        // That running total is added to sowingQty again on each pass.
+                        // In the serial branch pickQty is reset for each pick line, so it holds
+                        // only this pick line's quantity, which is added to sowingQty.
                         sowingQty += pickQty;
                     }
                 }
@@ -281,7 +281,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 serialDetailList = _repo.GetQueryableByQuery(predicateForSN.GetExpression()).ToList();
                 // A serial record with PACK_QTY 0 counts as one unit. Only serials still in New
                 // status, and (when given) only the scanned ones, add to this total.
-                var totalSerialQty = serialDetailList.Sum(n => n.PACK_QTY == 0 ? 1 : n.PACK_QTY).GetValueOrDefault();
+                var totalSerialQty = serialDetailList.Sum(n => n.PACK_QTY == 0 || n.PACK_QTY == null ? 1 : n.PACK_QTY).GetValueOrDefault();
                 if (needQty > totalSerialQty)
                 {
                     throw new BusinessException(("发货数量" + needQty.ToString("F0") + "不能大于已扫描序列号数量" + totalSerialQty.ToString("F0")).R());
