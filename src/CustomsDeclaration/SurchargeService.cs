@@ -183,10 +183,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         public void delete(string ids)
         {
-            // ids is a string, so Contains is a substring test: an id that appears anywhere inside
-            // the text is deleted, e.g. "S1" matches in "S10,S2". An empty ids string matches
-            // every id.
-            repo.Delete<surcharge>(d => ids.Contains(d.SURCHARGE_ID));
+            // ids is a comma-separated string; only ids that equal one of its entries are deleted.
+            // An empty ids string deletes nothing.
+            var idList = ids.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
+            repo.Delete<surcharge>(d => idList.Contains(d.SURCHARGE_ID));
             UnitOfWork.Commit();
         }
 
