@@ -105,7 +105,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALDEVAN.Fee
                 PAYABLE_UDF4 = receipt.RECEIPT_ID,
                 PAYMENT_MODE = "10",
 
-                TOTAL_RPAYABLE_CHARGE = list.Sum(x => Convert.ToDecimal(x.RDH_UDF5))
+                TOTAL_RPAYABLE_CHARGE = list.Sum(x => { decimal v; return decimal.TryParse(x.RDH_UDF5, out v) ? v : 0m; })
             };
 
             return dto;
@@ -128,7 +128,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALDEVAN.Fee
                     PAYABLE_DUDF1 = skus.FirstOrDefault(x => x.SKU_ID == item.SKU_ID && x.OWNER_ID == item.OWNER_ID)?.SKU_CLASS_ID,
                     PAYABLE_DUDF2 = item.SKU_ID,
                     PAYABLE_DUDF3 = item.SKU_NAME,
-                    PAYABLE_DUDF4 = Math.Ceiling(item.RECEIVED_QTY.Value / (item.PACK_QTY <= 0 ? 1 : item.PACK_QTY.Value)).ToString(),
+                    PAYABLE_DUDF4 = Math.Ceiling(item.RECEIVED_QTY.Value / (item.PACK_QTY == null || item.PACK_QTY <= 0 ? 1 : item.PACK_QTY.Value)).ToString(),
                     PAYABLE_DUDF5 = item.GUID,
                 };
 
