@@ -128,11 +128,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
                 var sku = skus.FirstOrDefault(s => s.OWNER_ID == skuInv.Key.OWNER_ID && s.SKU_ID == skuInv.Key.SKU_ID);
 
                 LogEx.LogInfo(string.Format("货主{0}货品{1}最小库存数量{2}最大库存数量{3}",
-                    ownerid, sku.SKU_ID, sku.MIN_INV_QTY, sku.MAX_INV_QTY));
+                    ownerid, skuInv.Key.SKU_ID, sku?.MIN_INV_QTY, sku?.MAX_INV_QTY));
                 //验证库存设置
                 if (CheckHasSkuInvSetting(sku) == false)
                 {
-                    LogEx.LogInfo("货主" + ownerid + "货品" + sku.SKU_ID + "未设置库存限制数量");
+                    LogEx.LogInfo("货主" + ownerid + "货品" + skuInv.Key.SKU_ID + "未设置库存限制数量");
                     continue;
                 }
 
