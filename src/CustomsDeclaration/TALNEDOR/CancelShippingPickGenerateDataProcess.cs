@@ -77,7 +77,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
 
             // Every selected line must already have a picked quantity; one unpicked line (null
             // counts too) rejects the whole cancel.
-            if (picks.Any(a => a.PICKED_QTY <= 0))
+            if (picks.Any(a => (a.PICKED_QTY ?? 0) <= 0))
             {
                 throw new BusinessException(string.Format(C.R("不是拣货、部分拣货状态不允许取消拣货")));
             }
