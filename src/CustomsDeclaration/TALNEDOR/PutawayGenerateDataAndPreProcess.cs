@@ -121,9 +121,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
             {
                 throw new BusinessException(C.R("上架数量必须大于0"));
             }
-            // A line with either quantity null counts as 0 here. GetProcessData instead treats
-            // each null side as 0, so such a line can still take quantity there.
-            if (putawayQty > details.Sum(a => (a.RECEIVED_QTY - a.PUTAWAY_QTY) ?? 0))
+            // Each null quantity counts as 0 here, as GetProcessData does, so the cap
+            // matches what GetProcessData can spread.
+            if (putawayQty > details.Sum(a => (a.RECEIVED_QTY ?? 0) - (a.PUTAWAY_QTY ?? 0)))
             {
                 throw new BusinessException(C.R("上架数量大于可上架数量"));
             }
