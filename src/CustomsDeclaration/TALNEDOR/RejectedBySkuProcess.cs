@@ -78,14 +78,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
                 }
                 if (leftQty <= thisdefaultqty)
                 {
-                    // If REJECTED_QTY is null, the sum stays null, even though the cap treats it
-                    // as 0.
-                    detail.REJECTED_QTY = detail.REJECTED_QTY + leftQty;
+                    // A null REJECTED_QTY counts as 0, as it does in the cap.
+                    detail.REJECTED_QTY = (detail.REJECTED_QTY ?? 0) + leftQty;
                     leftQty = 0;
                 }
                 else
                 {
-                    detail.REJECTED_QTY = detail.REJECTED_QTY + thisdefaultqty;
+                    detail.REJECTED_QTY = (detail.REJECTED_QTY ?? 0) + thisdefaultqty;
                     leftQty = leftQty - thisdefaultqty;
                 }
                 // The reason and remark are written only on lines that actually received quantity.
@@ -138,9 +137,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
             {
                 throw new BusinessException(string.Format(C.R("货品{0}拒收量必须大于0"), skuId));
             }
-            // Any null quantity makes that line's term null, and Sum skips nulls, so such lines
-            // add nothing to the allowed total.
-            if (rejectedQty > details.Sum(a => (a.EXPECTED_QTY - a.RECEIVED_QTY) - a.REJECTED_QTY))
+            // Any null quantity counts as 0, as in Process.
+            if (rejectedQty > details.Sum(a => ((a.EXPECTED_QTY ?? 0) - (a.RECEIVED_QTY ?? 0)) - (a.REJECTED_QTY ?? 0)))
             {
                 throw new BusinessException(string.Format(C.R("货品{0}拒收数量大于可拒收量"), skuId));
             }
