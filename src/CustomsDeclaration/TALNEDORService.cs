@@ -105,6 +105,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                     // If the receipt, its transport or its trade partner row is missing,
                     // FirstOrDefault gives null and this item ends up as a failed result.
+                    if (receipt == null || receipt_transport == null || receipt_trade_partner == null)
+                    {
+                        throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException("入库单" + item.RECEIPT_ID + "不存在");
+                    }
+
                     receipt.Extend<receipt, TALNEDORReceiptEditDTO>(item);
                     receipt_transport.Extend<receipt_transport, TALNEDORReceiptEditDTO>(item);
                     receipt_trade_partner.Extend<receipt_trade_partner, TALNEDORReceiptEditDTO>(item);
@@ -149,6 +154,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     shipping_order order = orders.FirstOrDefault(a => a.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID);
                     shipping_transport receipt_transport = order_transport.FirstOrDefault(a => a.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID);
                     shipping_trade_partner receipt_trade_partner = order_trade_partner.FirstOrDefault(a => a.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID);
+
+                    if (order == null || receipt_transport == null || receipt_trade_partner == null)
+                    {
+                        throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException("出库单" + item.SHIPPING_ORDER_ID + "不存在");
+                    }
 
                     order.Extend<shipping_order, TALNEDORShippingOrderEditDTO>(item);
                     receipt_transport.Extend<shipping_transport, TALNEDORShippingOrderEditDTO>(item);
