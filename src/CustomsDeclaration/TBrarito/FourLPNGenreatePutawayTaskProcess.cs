@@ -75,8 +75,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TBrarito
             {
                 return putawayDetails;
             }
-            // Every distinct LPN was placed, so nothing is left to pass on.
-            if (lpnIdList.Count == fourLpnIds.Count)
+            // Every distinct LPN was placed and no detail lacks an LPN, so nothing is left to pass on.
+            if (lpnIdList.Count == fourLpnIds.Count && !putawayDetails.Any(n => string.IsNullOrEmpty(n.LPN_ID.GetRealString())))
             {
                 return new List<putaway_detail>();
             }
