@@ -214,7 +214,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TBrarito
                             SHIPPING_CONTAINER_ID = _shippingContainer.SHIPPING_CONTAINER_ID,
                             CONTAINER_SYS_CODE = skulpn.LPN_CODE,
                             CONTAINER_DESCRIPTION = skulpn.LPN_NAME,
-                            SCONTAINER_QTY = (int)Math.Ceiling((pickQty / ((decimal)skulpn.STANDARD_NUMBER * (1 + skulpn.TOLERANCE_RATIO.Value / 100)))),
+                            SCONTAINER_QTY = (int)Math.Ceiling((pickQty / ((decimal)skulpn.STANDARD_NUMBER * (1 + skulpn.TOLERANCE_RATIO.GetValueOrDefault() / 100)))),
                         };
                         CommonMethod.AutoFillModelData(containerType, _unity);
                         containerTypes.Add(containerType);
