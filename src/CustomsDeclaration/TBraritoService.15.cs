@@ -223,7 +223,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                
                    var   skuRule = _repo.Get<sku_rule>(s =>
                        s.OWNER_ID == stockup.OWNER_ID && s.SKU_ID == stockup.SKU_ID, false);
-                   stockup.IS_WEIGHTED = skuRule.IS_WEIGHTED;
+                   if (skuRule != null)
+                   {
+                       stockup.IS_WEIGHTED = skuRule.IS_WEIGHTED;
+                   }
                    
             }
           
