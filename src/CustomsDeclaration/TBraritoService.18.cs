@@ -142,7 +142,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // The quantity fills open lines of the SKU in SEED_NO order. With Qty 10 and lines
                 // with 4 and 8 still open, it takes 4 from the first and 6 from the second.
                 // Anything beyond the total open quantity is dropped without error.
-                foreach (var detail in receiptDetails.Where(x => x.SKU_ID == item.SkuId).OrderBy(n => n.SEED_NO))
+                foreach (var detail in receiptDetails.Where(x => x.SKU_ID == item.SkuId && x.RECEIPT_ID == item.ReceiptId).OrderBy(n => n.SEED_NO))
                 {
                     var rcvQty = CommonMethod.GetDecReduce(detail.EXPECTED_QTY, detail.RECEIVED_QTY);
                     decimal currentQty = default;
