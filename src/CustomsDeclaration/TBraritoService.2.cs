@@ -98,8 +98,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var locs = bottomPicks.Select(n => n.LOC).Distinct().ToList();
             // Items, item rules and locations are registered before they are read back, so the
             // lookups below can find them.
-            ownerInfo.AddSkus(ownerId, skuIds);
-            ownerInfo.AddSkuRules(ownerId, skuIds);
+            foreach (var ownerGroup in bottomPicks.GroupBy(n => n.OWNER_ID))
+            {
+                var ownerSkuIds = ownerGroup.Select(n => n.SKU_ID).Distinct().ToArray();
+                ownerInfo.AddSkus(ownerGroup.Key, ownerSkuIds);
+                ownerInfo.AddSkuRules(ownerGroup.Key, ownerSkuIds);
+            }
             arr.RegisterIds(locs);
             //先按拣货是否满足拣货底限合并后，再按库位编号排序
             var groups = bottomPicks.GroupBy(n => n.STOCKUP_QTY >= ownerInfo.GetSkuRule(n.OWNER_ID, n.SKU_ID).PICK_BOTTOMING_QTY.GetValueOrDefault());
@@ -127,7 +131,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 list.AddRange(secondOrderList);
             foreach (var model in list)
             {
-                var sku = ownerInfo.GetSku(ownerId, model.SKU_ID, false);
+                var sku = ownerInfo.GetSku(model.OWNER_ID, model.SKU_ID, false);
                 // An item not found in the cache leaves the name null.
                 model.SKU_NAME = sku?.SKU_NAME;
                 // A line counts as complete once its lowest merged status is stock-up or closed.
