@@ -92,6 +92,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             using (var unitOfWorkLock = QuantumLockManagerProxy.GetQuantumLockManager(operationDesc, null, null, QuantumLockManagerProxy.LockCondition.RetryOneTimes, skuId))
             {
                 unitOfWorkLock.SetWhId(_unity.GetWhGid());
+                unitOfWorkLock.Lock();
                 foreach (var id in orderIds)
                 {
                     unitOfWorkLock.Init(id, null, QuantumLockManagerProxy.LockCondition.RetryOneTimes, skuId);
@@ -319,12 +320,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 var pallet = CacheMethod.GetPackDetail(pickDetail.PACK_ID, "3", _unity);
 
-                var packQty1 = (pallet.PACK_QTY ?? 1) < 1 ? packQty : pallet.PACK_QTY;
+                var packQty1 = (pallet?.PACK_QTY ?? 1) < 1 ? packQty : pallet?.PACK_QTY;
                 var packQty2 = packDetail.PACK_QTY;
 
                 // Without its own volume, the pack's volume is taken pro rata from level 3. With a
                 // level 3 volume of 60 for 120 units and a pack of 12, that is 60 / 120 * 12 = 6.
-                packVol = pallet.VOLUME / packQty1 * packQty2;
+                packVol = pallet?.VOLUME / packQty1 * packQty2;
             }
 
             var qtyRatio = pickDetail.ALLOCATED_QTY / packDetailQty;
