@@ -258,7 +258,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         {
                             pp.SetProcessData(key, false);
                             //取消预上架 - 取消接货区库存    
-                            var ptLineIdSumQtyList=waitingConfirmPutawayDetailList.GroupBy(p => p.PT_LINE_ID)
+                            var ptLineIdSumQtyList=dic[key].GroupBy(p => p.PT_LINE_ID)
                                 .ToDictionary(k => k.Key, v => v.ToList().Sum(p => p.PUTAWAY_QTY)).ToList();
                             // The pending put-away for this receipt is cancelled first, which
                             // releases the receiving-area stock. The per-line quantities are then
