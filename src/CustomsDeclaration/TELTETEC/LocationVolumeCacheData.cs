@@ -79,11 +79,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TELTETEC
         public void InitData(List<string> locIds)
         {
             // Clearing here also drops the volume and lots added by CacheLpnSuggestLoc since the
-            // last load. CacheLoc is not cleared, so its entries keep pointing at the old
-            // LocVolumeInfo objects.
+            // last load. CacheLoc is cleared too, so no entry keeps pointing at an old
+            // LocVolumeInfo object.
             if (_isReloadLocInfo)
             {
                 LocVolumeList.Clear();
+                CacheLoc.Clear();
             }
             //已初始化的货位
             List<string> existedLocIds = LocVolumeList.Select(x => x.LocId).ToList();
@@ -173,7 +174,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TELTETEC
             if (_lpnPositionValidation.IsCheckLpnPosition)
             {
                 //托盘id取巷道和货架
-                foreach (var item in lpns.GroupBy(x => x.PALLET_POSITION?.Split('-', StringSplitOptions.RemoveEmptyEntries)[0]))
+                foreach (var item in lpns.GroupBy(x => x.PALLET_POSITION?.Split('-', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()))
                 {
                     //取每一层最长托盘的长，每个托盘的高度相加
                     result += new decimal?[] { item.Max(x => x.LENGTH), width, item.Sum(x => x.HEIGHT) }.GetDecMultiply();
