@@ -92,9 +92,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TELTETEC.Putaway
 
             CheckReceiptDetailHistorys();
 
-            // A receipt id appears once for each task, so with several pallets on one receipt the
-            // loop runs more than once for it; on later passes the filtered lists are the same.
-            var receiptIds = _putawayTasks.Select(x => x.RECEIPT_ID).ToList();
+            // Each receipt id is taken once, so a receipt with several pallets is processed in a
+            // single pass that covers all of its tasks and history rows.
+            var receiptIds = _putawayTasks.Select(x => x.RECEIPT_ID).Distinct().ToList();
             _relatedData.Fill(receiptIds, null, null, null, null, null, new List<receipt_process>(), new List<receipt_process_list>(), new List<receipt_detail>(), null);
 
             foreach (var receiptId in receiptIds)
