@@ -299,9 +299,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TELTETEC.Search
         {
             // Receipts and shipments are read as two grouped halves joined by UNION. Each half
             // fills only its own columns with zeros in the other, so one SKU can come back as two
-            // rows, which FillData merges.
-            string sql = $"SELECT SKU_ID,COUNT(DISTINCT LPN_ID) AS RECEIVED_LPN_COUNT,SUM(PUTAWAY_QTY) AS RECEIVED_QTY,0 AS SHIPPED_LPN_COUNT,0 AS SHIPPED_QTY FROM putaway_task_detail WHERE PT_STATUS_SC = 30 AND CONFIRM_DATE >='{_searchFromDate}' AND CONFIRM_DATE < '{_searchEndDate}' #WHERE1# GROUP BY SKU_ID" +
-                       " UNION " + $"SELECT SKU_ID, 0 AS RECEIVED_LPN_COUNT,0 AS RECEIVED_QTY,COUNT(DISTINCT LPN_ID) AS SHIPPED_LPN_COUNT,SUM(SHIPPED_QTY) AS SHIPPED_QTY FROM shipping_detail_history WHERE SHIPPED_DATE >='{_searchFromDate}' AND SHIPPED_DATE < '{_searchEndDate}' #WHERE2# GROUP BY SKU_ID #LIMIT#";
+            // rows, which the outer query sums into one row per SKU before paging.
+            string sql = "SELECT SKU_ID,CAST(SUM(RECEIVED_LPN_COUNT) AS SIGNED) AS RECEIVED_LPN_COUNT,SUM(RECEIVED_QTY) AS RECEIVED_QTY,CAST(SUM(SHIPPED_LPN_COUNT) AS SIGNED) AS SHIPPED_LPN_COUNT,SUM(SHIPPED_QTY) AS SHIPPED_QTY FROM (" +
+                       $"SELECT SKU_ID,COUNT(DISTINCT LPN_ID) AS RECEIVED_LPN_COUNT,SUM(PUTAWAY_QTY) AS RECEIVED_QTY,0 AS SHIPPED_LPN_COUNT,0 AS SHIPPED_QTY FROM putaway_task_detail WHERE PT_STATUS_SC = 30 AND CONFIRM_DATE >='{_searchFromDate}' AND CONFIRM_DATE < '{_searchEndDate}' #WHERE1# GROUP BY SKU_ID" +
+                       " UNION " + $"SELECT SKU_ID, 0 AS RECEIVED_LPN_COUNT,0 AS RECEIVED_QTY,COUNT(DISTINCT LPN_ID) AS SHIPPED_LPN_COUNT,SUM(SHIPPED_QTY) AS SHIPPED_QTY FROM shipping_detail_history WHERE SHIPPED_DATE >='{_searchFromDate}' AND SHIPPED_DATE < '{_searchEndDate}' #WHERE2# GROUP BY SKU_ID" +
+                       ") t GROUP BY SKU_ID #LIMIT#";
 
             if (_skuId.IsNotNullOrEmpty())
             {
