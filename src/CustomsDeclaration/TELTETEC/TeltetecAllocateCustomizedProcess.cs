@@ -39,8 +39,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TELTETEC
                     break;
                 }
 
-                // A null AVAILABLE_QTY makes the comparison above false, so the row reaches this
-                // line and .Value throws.
+                // A null AVAILABLE_QTY makes the comparison above false, so such a row is skipped
+                // here.
+                if (!inventory.AVAILABLE_QTY.HasValue)
+                {
+                    continue;
+                }
                 _orderQty -= inventory.AVAILABLE_QTY.Value;
                 StockInInventories.Add(inventory);
             }
