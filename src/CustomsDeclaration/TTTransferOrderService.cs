@@ -192,16 +192,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public void delete(string ids)
         {
             this.CheckOrderStatus(ids);
-            // ids is one string and Contains is a substring match, so every order whose id appears
-            // inside it is deleted, e.g. "A1,A2" also matches "A".
-            this.repo.Delete<tt_transfer_order>(d => ids.Contains(d.TRANSFER_ORDER_ID));
+            // ids is a comma-separated list, e.g. "A1,A2"; only orders whose id equals one of
+            // its entries are deleted.
+            var idList = ids.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
+            this.repo.Delete<tt_transfer_order>(d => idList.Contains(d.TRANSFER_ORDER_ID));
             this.UnitOfWork.Commit();
         }
         private void CheckOrderStatus(string ids)
         {
             // Any matched order whose status is not "10" blocks the whole delete, so all orders in
             // the request must still be in status "10".
-            var shippingorders = this.repo.GetByQuery<tt_transfer_order>(d => ids.Contains(d.TRANSFER_ORDER_ID) && d.TRANSFER_STATUS_SC != "10", true,false);
+            var idList = ids.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
+            var shippingorders = this.repo.GetByQuery<tt_transfer_order>(d => idList.Contains(d.TRANSFER_ORDER_ID) && d.TRANSFER_STATUS_SC != "10", true,false);
             if (shippingorders != null && shippingorders.Count > 0)
             {
                 throw new Exception("审核状态不能删除!");
@@ -279,7 +281,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public void BatchCreateDetail(string orderID, List<TTTransferOrderDetailEditDTO> details)
         {
             // BatchCreateDetail hands out consecutive ids, but CreateDetail recomputes LINE_ID
-            // from the stored count and commits each line, so the stored ids come from that count.
+            // from the stored lines and commits each line, so the stored ids come from those lines.
             var lineID = this.GetNewLineiD(orderID);
             details.ForEach(d =>
             {
@@ -293,9 +295,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private decimal GetNewLineiD(string orderID)
         {
             var detailModels = this.SearchDetailByID(orderID);
-            // The next line number is the count of existing lines plus one, so with lines 1, 2 and
-            // 4 (after deleting 3) it returns 4 again.
-            return detailModels == null || detailModels.Count == 0 ? 1 : detailModels.Count + 1;
+            // The next line number is the highest existing line number plus one, so with lines 1,
+            // 2 and 4 (after deleting 3) it returns 5.
+            return detailModels == null || detailModels.Count == 0 ? 1 : detailModels.Max(d => d.LINE_ID) + 1;
         }
         public string CreateDetail(TTTransferOrderDetailEditDTO transferOrderDetailDTO)
         {
