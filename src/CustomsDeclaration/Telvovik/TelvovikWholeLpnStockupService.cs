@@ -140,12 +140,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Telvovik
             // GenerateInvSumData first met each grade decides which grade is used first.
             var userGrades = stockupGroupData.Keys.ToList();
             var sortedInvs = new List<vinventory>();
+            var remainAdded = false;
             for (int i = 0; i < userGrades.Count; i++)
             {
                 //1、只能分配前两类库存（剩余库存如果大于前2类库存，分配前2类库存下批次码生产日期最小的数据），（如果整箱lpn数量不为负数并且需要囤货的数量不为负数）           
                 if (i >= 2 || waitStockQty <= decimal.Zero || lpnCount <= decimal.Zero)//如果是订单分配完了，就分配剩余部分，终止其他操作
                 {
                     sortedInvs.AddRange(SortRemainLotInvs());
+                    remainAdded = true;
                     break;
                 }
                 //2、根据库存等级依次分配
@@ -225,7 +227,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Telvovik
             }
             //订单库存不够分配，整箱都分配掉了，只不过都是分配的同总箱数分组数据，如果总箱数不同，就只会分配前两组数据，剩余部分批次码下的库存
             //然后单独把余下的部分分配出来
-            if (userGrades.Count == 1)
+            if (!remainAdded)
             {
                 sortedInvs.AddRange(SortRemainLotInvs());
             }
