@@ -282,7 +282,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // Lots are consumed in EXTERNAL_LOT order, and a later lot is only touched
                     // after every row of the earlier lot has been used. This mirrors the grouping
                     // in SortInv, so the estimate follows the same order as the real allocation.
-                    foreach (var group in invEachSku.OrderBy(p => p.EXTERNAL_LOT).GroupBy(g => g.EXTERNAL_LOT).ToDictionary(k => k.Key, v => v.ToList()))
+                    foreach (var group in invEachSku.OrderBy(p => p.EXTERNAL_LOT).GroupBy(g => g.EXTERNAL_LOT).Select(g => new { g.Key, Value = g.ToList() }))
                     {
                         // Within a lot, rows are ordered by production date, then smaller
                         // quantity, then location. The zone ranking is applied last, so it decides
@@ -389,7 +389,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var res = new List<vinventory>();
             // The output is grouped by EXTERNAL_LOT in ascending order, so an earlier lot always
             // comes before a later one whatever the zone ranking.
-            foreach (var item in invList.OrderBy(p => p.EXTERNAL_LOT).GroupBy(g => g.EXTERNAL_LOT).ToDictionary(k => k.Key, v => v.ToList()))
+            foreach (var item in invList.OrderBy(p => p.EXTERNAL_LOT).GroupBy(g => g.EXTERNAL_LOT).Select(g => new { g.Key, Value = g.ToList() }))
             {
                 var invs = item.Value;
                 //生产日期升序排序、量少的优先分配、库位ID
