@@ -80,9 +80,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     receiptDetail.DISTRIBUTE_STATUS_SC = ProcessStatus.New;
 
                     // Turns the expected quantity into pack units. For example, 120 expected with
-                    // a pack quantity of 12 gives 10. A pack quantity of zero makes decimal
-                    // division throw DivideByZeroException.
-                    receiptDetail.EXPECTED_QTY = receiptDetail.EXPECTED_QTY / receiptDetail.PACK_QTY.GetDecValue();
+                    // a pack quantity of 12 gives 10. A pack quantity of zero or not set leaves
+                    // the expected quantity as it is.
+                    var packQty = receiptDetail.PACK_QTY.GetDecValue();
+                    if (packQty != decimal.Zero)
+                        receiptDetail.EXPECTED_QTY = receiptDetail.EXPECTED_QTY / packQty;
 
                     receiptDetailList.Add(receiptDetail);
                 }
