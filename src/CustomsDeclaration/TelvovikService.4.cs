@@ -139,7 +139,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         private static DataTable SearchInvData(ShippingPickDetailEditDTO ShippingPickDTO, shipping_order_detail shippingorderDetail, OutboundCommonMethod _commonMethod,string ownerId, string skuId, string strsqlwhere, IWmsWorkContext unity, UnitOfWork<scmwmsContext> _unitofWork)
         {
-            string skuPropertywhere = !string.IsNullOrEmpty(ShippingPickDTO.SKU_PROPERTY) ? ShippingPickDTO.SKU_PROPERTY : "";
+            string skuPropertywhere = !string.IsNullOrEmpty(ShippingPickDTO?.SKU_PROPERTY) ? ShippingPickDTO.SKU_PROPERTY : "";
             if (ShippingPickDTO != null)
             {
                 strsqlwhere += CommonMethod.GetDtoToSearchSqlWhere<ShippingPickDetailEditDTO, inv_lot_loc_lpn_case>(ShippingPickDTO, "INV_LOT_LOC_LPN_CASE", false);
@@ -187,7 +187,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 batchShippingListDTO.TOTAL_SHIPPED_QTY = shippingOrder.TOTAL_SHIPPED_QTY;
                 batchShippingListDTO.STOP = transportEntity.STOP;
                 batchShippingListDTO.IS_EDI_SYNC = shippingOrder.IS_EDI_SYNC;
-                var listDictionary = List.GroupBy(s => new { s.SKU_ID, s.SKU_NAME, s.EXTERNAL_LOT, s.PICKED_QTY }).ToDictionary(s => s.Key, s => s.ToList());
+                var listDictionary = List.GroupBy(s => new { s.SKU_ID, s.SKU_NAME, s.EXTERNAL_LOT }).ToDictionary(s => s.Key, s => s.ToList());
                 foreach (var dic in listDictionary)
                 {
                     var shippingDetail = dic.Value.First();
