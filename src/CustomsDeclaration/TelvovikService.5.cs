@@ -57,8 +57,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
              ReceivingFilterDetailManager receivingFilterDetail = null,
              ReceivingSkuDTO receivingInfo = null)
         {
-            // The services are resolved from unity before the null fallback below runs, so a null
-            // unity fails here and the fallback never applies to them.
+            // The null fallback runs before the services are resolved from unity.
+            unity = unity == null ? UnityTool.GetUnityContainer(ref wh) : unity;
             var crReceipt = unity.Resolve<CrudRepository<receipt>>();
             var ibCommonMethod = unity.Resolve<InboundCommonMethod>();
             var crReceiptDetail = unity.Resolve<CrudRepository<receipt_detail>>();
@@ -86,6 +86,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             if (receipt == null)
             {
                 message = C.R("InboundInfoService_000020");
+                return receivingResult;
             }
             receivingResult.Status = receipt?.RECEIPT_STATUS_SC.ToString();
             var sysCodes = CommonMethod.GetSysCodeDictonary("ReceiptStatus", unity, null);
@@ -97,11 +98,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 receivingResult.DetailStatus = receiptDetailData.ToDictionary(k => k.LINE_ID, v => v.RECEIPT_STATUS_SC);
             }
-            // Every message from here on is written to the local errorMsg, not to message. The
-            // caller only sees the early return, with the receipt status fields filled in.
+            // Every message from here on is written to the local errorMsg and copied to message
+            // before the early return, with the receipt status fields filled in.
             errorMsg = ibCommonMethod.ReceiptStatusValidate(receipt.RECEIPT_ID, unity, true, true);
             if (!string.IsNullOrEmpty(errorMsg))
             {
+                message = errorMsg;
                 return receivingResult;
             }
 
@@ -114,6 +116,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 if (receiptDetails.Count == 0)
                 {
                     errorMsg = C.R("InboundInfoService_000230") + ":" + skuid;
+                    message = errorMsg;
                     return receivingResult;
                 }
             }
@@ -136,6 +139,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             if (receiptDetails == null || receiptDetails.Count == 0)
             {
                 errorMsg = C.R("InboundInfoService_000213");
+                message = errorMsg;
                 return receivingResult;
             }
             // The filter only narrows the lines. If it matches nothing, the unfiltered set is
@@ -158,6 +162,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             catch (Exception ex)
             {
                 errorMsg = ex.Message;
+                message = errorMsg;
                 return receivingResult;
             }
             // Any single line in a blocked status stops the whole receipt before anything is
@@ -181,6 +186,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
                 if (!string.IsNullOrEmpty(errorMsg))
                 {
+                    message = errorMsg;
                     return receivingResult;
                 }
             }
@@ -217,7 +223,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 var configHis2017_2 = CacheMethod.GetSetting("SYS-10018", receipt.OWNER_ID, unity);
                 var configHis2100 = CacheMethod.GetSetting("SYS-10011", receipt.OWNER_ID, unity);
-                configHis2100.VALUE = configHis2100.VALUE ?? "";
+                if (configHis2100 != null)
+                {
+                    configHis2100.VALUE = configHis2100.VALUE ?? "";
+                }
 
                 // Quantity is spread over lines in LINE_ID order. Each line except the last takes
                 // at most its outstanding amount; whatever is left goes entirely to the last line,
@@ -249,7 +258,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         // If the line is already full or over-received, totalB is 0 or negative,
                         // so thisR is zero or below and the line is skipped further down.
                         thisR = qty >= totalB ? totalB : qty;
-                        qty = qty >= totalB ? qty - totalB : 0;
+                        qty = qty >= totalB ? qty - Math.Max(totalB, 0) : 0;
                     }
                     if (thisR <= 0)
                     {
@@ -274,10 +283,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // The literal text "null" from the caller is treated the same as no target
                     // location.
                     rdhEntity1.LOC = string.IsNullOrEmpty(tolocid) || tolocid.Equals("null") ? rdhEntity1.LOC : tolocid;   //如果前台有指定目标库位，则以目标库位为准
-                    // A source LPN or case id that is already set is replaced by an empty string,
-                    // and the order line's value is used only when the mapped value is empty.
-                    rdhEntity1.LPN_ID = string.IsNullOrEmpty(rdhEntity1.LPN_ID) ? item.LPN_ID : string.Empty;
-                    rdhEntity1.CASE_ID = string.IsNullOrEmpty(rdhEntity1.CASE_ID) ? item.CASE_ID : string.Empty;
+                    // A source LPN or case id that is already set is kept, and the order line's
+                    // value is used only when the mapped value is empty.
+                    rdhEntity1.LPN_ID = string.IsNullOrEmpty(rdhEntity1.LPN_ID) ? item.LPN_ID : rdhEntity1.LPN_ID;
+                    rdhEntity1.CASE_ID = string.IsNullOrEmpty(rdhEntity1.CASE_ID) ? item.CASE_ID : rdhEntity1.CASE_ID;
 
                     // When a weight or volume is supplied, only the unit value is set. The total
                     // is calculated from the line values only when nothing is supplied.
@@ -324,14 +333,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     rdhEntity1.WIDTH = rdEntity.WIDTH;
                     rdhEntity1.HEIGHT = rdEntity.HEIGHT;
 
-                    // Only LotAttributeUpdate checks for null here. The lot fields read below
-                    // dereference skulot without a check.
+                    // A missing skulot skips LotAttributeUpdate, and the lot fields read below
+                    // are then treated as empty.
                     if (skulot != null)
                     {
                         icfuc.LotAttributeUpdate(skulot, rdhEntity1);
                     }
                     //重写赋值效期1(外部Lot)
-                    if (string.IsNullOrEmpty(skulot.EXTERNAL_LOT))
+                    if (string.IsNullOrEmpty(skulot?.EXTERNAL_LOT))
                     {
                         rdhEntity1.EXTERNAL_LOT = "";
                     }
@@ -339,7 +348,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         rdhEntity1.EXTERNAL_LOT = skulot.EXTERNAL_LOT;
                     }
-                    if (string.IsNullOrEmpty(skulot.LOT_ATTR01))
+                    if (string.IsNullOrEmpty(skulot?.LOT_ATTR01))
                     {
                         rdhEntity1.LOT_ATTR01 = "";
                     }
@@ -347,7 +356,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         rdhEntity1.LOT_ATTR01 = skulot.LOT_ATTR01;
                     }
-                    if (string.IsNullOrEmpty(skulot.LOT_ATTR02))
+                    if (string.IsNullOrEmpty(skulot?.LOT_ATTR02))
                     {
                         rdhEntity1.LOT_ATTR02 = "";
                     }
@@ -355,7 +364,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         rdhEntity1.LOT_ATTR02 = skulot.LOT_ATTR02;
                     }
-                    if (string.IsNullOrEmpty(skulot.LOT_ATTR03))
+                    if (string.IsNullOrEmpty(skulot?.LOT_ATTR03))
                     {
                         rdhEntity1.LOT_ATTR03 = "";
                     }
@@ -363,7 +372,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         rdhEntity1.LOT_ATTR03 = skulot.LOT_ATTR03;
                     }
-                    if (skulot.PRODUCE_DATE == null)
+                    if (skulot?.PRODUCE_DATE == null)
                     {
                         rdhEntity1.PRODUCE_DATE = null;
                     }
@@ -372,7 +381,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         rdhEntity1.PRODUCE_DATE = skulot.PRODUCE_DATE;
                     }
                     //收货时间
-                    if (!string.IsNullOrEmpty(configHis2100.VALUE.Trim()))
+                    if (!string.IsNullOrEmpty(configHis2100?.VALUE?.Trim()))
                     {
                         try
                         {
@@ -393,7 +402,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         if (rdhEntity1.RECEIPT_DATE == null || rdhEntity1.RECEIPT_DATE == DateTime.MinValue)
                         {
-                            if (!string.IsNullOrEmpty(configHis2100.VALUE.Trim()))
+                            if (!string.IsNullOrEmpty(configHis2100?.VALUE?.Trim()))
                             {
                                 rdhEntity1.RECEIPT_DATE = DateTime.Parse(DateTime.Now.ToString(configHis2100.VALUE));
                             }
