@@ -266,11 +266,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // A null or empty dictionary deletes nothing.
             if (keyValues != null && keyValues.Count > 0)
             {
-                // Constraint IDs are taken from every line of the first order in the dictionary,
-                // not just the lines being deleted, and all of those constraints are removed.
-                var lotAttrContrainList = _repo.GetByQuery<shipping_order_detail>(p => p.SHIPPING_ORDER_ID == keyValues.FirstOrDefault().Key).Select(p => p.LOTATTR_CONSTRAINT_ID).ToArray();
                 foreach (var kv in keyValues)
                 {
+                    // Constraint IDs are taken only from the lines of this order that are being
+                    // deleted, and those constraints are removed.
+                    var lotAttrContrainList = _repo.GetByQuery<shipping_order_detail>(p => p.SHIPPING_ORDER_ID == kv.Key && kv.Value.Contains(p.LINE_ID)).Select(p => p.LOTATTR_CONSTRAINT_ID).ToArray();
                     // Children are deleted before the detail rows: constraints first, then lot and
                     // user-defined field rows, then the detail lines themselves.
                     _repo.BatchDelete<constraints_detail>(p => lotAttrContrainList.Contains(p.CONSTRAINT_ID));
