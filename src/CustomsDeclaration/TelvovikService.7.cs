@@ -57,9 +57,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                 List<decimal> orderLineIds = stockups.Select(n => n.ORDER_LINE_ID.Value).Distinct().ToList();
                 var relateData = _unity.Resolve<CacheShippingOrderRelatedData>();
-                // Only the order lines named in stockups are loaded into the related-data cache,
-                // and later queries read from that set.
-                relateData.Register(shippingOrderId, n => orderLineIds.Contains(n.LINE_ID));
+                // All order lines are loaded into the related-data cache, so the lines that remain
+                // can be read when the new status is decided.
+                relateData.Register(shippingOrderId, n => true);
 
                 var sku = cache.GetSku(ownerId, skuId);
                 if ("PALLET" != sku.SKU_CLASS_ID?.Trim()?.ToUpper()) throw new BusinessException("此接口不支持非托盘货品");
