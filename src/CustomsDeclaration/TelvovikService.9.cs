@@ -182,8 +182,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         foreach (var detail in details)
                         {
                             var relatedDataTask = worker.Resolve<CacheShippingOrderRelatedData>();
-                            var shipResult = DZeroOutWarehouseFinishRule(orderId, pickDetails, null, relatedData, null, user.UserId, ssid);
+                            var shipResult = DZeroOutWarehouseFinishRule(orderId, pickDetails, null, relatedDataTask, null, user.UserId, ssid);
                             shipResults.Add(shipResult);
+                            break;
                         }
                     }
                     #endregion
@@ -283,8 +284,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         break;
                 }
 
-                // Once the current history is fully assigned, later histories are not looked at.
-                if (oveRide == 0)
+                // When the current history cannot be fully assigned, no line has room left, so later histories are not looked at.
+                if (oveRide > 0)
                     break;
 
             }
