@@ -179,12 +179,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             ERROR_MSG = msgInfo
                         });
                     }
-                    result.Add(new SyncResult
+                    else
                     {
-                        DATA_ID = item.SHIPPING_ORDER_ID,
-                        DATA_LINE_ID = item.LINE_ID.ToString(),
-                        IS_OK = "Y"
-                    });
+                        result.Add(new SyncResult
+                        {
+                            DATA_ID = item.SHIPPING_ORDER_ID,
+                            DATA_LINE_ID = item.LINE_ID.ToString(),
+                            IS_OK = "Y"
+                        });
+                    }
                 }
                 #endregion
 
