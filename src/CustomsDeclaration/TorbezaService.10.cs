@@ -214,10 +214,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             AppServiceCommon.Commit(() =>
             {
-                // Allocations are removed before the binding checks run. The collected errors are
-                // thrown only after the commit block has run.
-                allocationProc.RemoveAllocated(pickIds);
-
+                // Allocations are removed only when the binding checks find no error. The collected
+                // errors are thrown only after the commit block has run.
                 oldPickData.ForEach(s =>
                 {
                     // Pick rows with EQUIPMENT_LOAD_CODE_ID "1000" skip the equipment binding
@@ -251,6 +249,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         }
                     }
                 });
+
+                if (!errors.Any())
+                {
+                    allocationProc.RemoveAllocated(pickIds);
+                }
             }, _unity.Resolve<SCM.WMS7.Service.Common.ApplicationService.AllocationAppService>());
 
             if (errors.Any())
