@@ -263,7 +263,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // Unbound means TALLYMAN is empty, or the person is linked elsewhere, not to this
                 // clerk, and allows repeat dispatch.
                 var noResult = WmsAutoMapper.Mapper.Map<List<personnel_manage>, List<PersonnelManageQueryDTO>>(
-                    queryStatus.Where(w => string.IsNullOrEmpty(w.TALLYMAN) || !w.TALLYMAN.Contains(tallyman) && w.IS_ALLOW_REPEAT_DISPATCH == "Y").ToList()
+                    queryStatus.Where(w => string.IsNullOrEmpty(w.TALLYMAN) || w.IS_ALLOW_REPEAT_DISPATCH == "Y").ToList()
                     .Where(w => string.IsNullOrEmpty(w.TALLYMAN) || (!w.TALLYMAN.Split(',').Contains(tallyman) && w.IS_ALLOW_REPEAT_DISPATCH == "Y"))
                     .OrderBy(o => o.POSITION).ThenBy(o => o.PERSONNEL_ID).ToList()
                     );
