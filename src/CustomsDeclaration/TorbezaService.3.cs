@@ -210,6 +210,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 throw new BusinessException("未查询到对应的拣货信息");
             }
 
+            if (pickLists.Any(s => !decimal.TryParse(s.LOT_ATTR02, out decimal lotUnit) || lotUnit == 0))
+                throw new BusinessException("拣货信息批次属性02为空或无效");
             decimal pickedQty = pickLists.Sum(s=> Math.Floor( (s.PICKED_QTY) / decimal.Parse(string.IsNullOrEmpty(s.LOT_ATTR02) ? "0" : s.LOT_ATTR02)));
             if (dto.QTY > pickedQty)
                 throw new BusinessException("复核量大于拣货量");
