@@ -141,6 +141,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     //执行发货
                     using (IDbContextTransaction transaction = _unitofWork.DataContext.Database.BeginTransaction())
                     {
+                        var committed = false;
                         try
                         {
                             var deliverOrders = new Dictionary<shipping_order, shipping_order_detail>();
@@ -180,6 +181,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             // committed, so its changes are written inside that transaction.
                             _unitofWork.Commit(true);
                             transaction.Commit();
+                            committed = true;
 
                             //业务提交后处理其他非回退的逻辑
                             foreach (var ofOrder in deliverOrders)
@@ -205,6 +207,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         }
                         catch (Exception ex)
                         {
+                            if (committed)
+                            {
+                                LogEx.LogDebug(ex.Message);
+                                return;
+                            }
                             try
                             {
                                 // The unit of work is reset before the rollback so that pending
@@ -277,7 +284,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             List<billing_contract_status> sourceCtrStatus = null;
 
             //在指定仓库查询数据
-            using (var child = UnityTool.GetCreateChildContainer(ckwsData.First(f => f.WH_ID == defWhID)))
+            using (var child = UnityTool.GetCreateChildContainer(ckwsData.First(f => f.WH_GID == defWhID)))
             {
                 var repository = child.Resolve<CrudRepositoryBase>();
                 //查询主表
@@ -407,6 +414,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                     // Child rows take the new contract's WH_ID so that they belong
                                     // to the target warehouse.
                                     f.WH_ID = newContract.WH_ID;
+                                    f.CONTRACT_ID = newContract.CONTRACT_ID;
                                     CommonMethod.ClearInDtoUserInfo<billing_contract_detail>(f);
                                     CommonMethod.AutoFillModelData<billing_contract_detail>(f, orgWhUinty);
                                 });
@@ -421,6 +429,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 newPayModes.ForEach(f =>
                                 {
                                     f.WH_ID = newContract.WH_ID;
+                                    f.CONTRACT_ID = newContract.CONTRACT_ID;
                                     CommonMethod.ClearInDtoUserInfo<billing_contract_payment_mode>(f);
                                     CommonMethod.AutoFillModelData<billing_contract_payment_mode>(f, orgWhUinty);
                                 });
@@ -433,6 +442,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 newStatus.ForEach(f =>
                                 {
                                     f.WH_ID = newContract.WH_ID;
+                                    f.CONTRACT_ID = newContract.CONTRACT_ID;
                                     CommonMethod.ClearInDtoUserInfo<billing_contract_status>(f);
                                     CommonMethod.AutoFillModelData<billing_contract_status>(f, orgWhUinty);
                                 });
