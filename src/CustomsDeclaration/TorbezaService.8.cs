@@ -143,12 +143,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         // Each pick row starts from a fresh copy of the order header, so values
                         // merged for one pick do not carry into the next.
                         var renDetailData = renData.QtCopy<v_shipping_equipment_detail>();
-                        renDetailData.SED_LINE_ID = Convert.ToDecimal(ditem.PICK_UDF3);
+                        renDetailData.SED_LINE_ID = ditem.SED_LINE_ID.Value;
 
                         // A row is produced only when an equipment record matches both the order
                         // and this SED_LINE_ID. This is how the line, equipment number and status
                         // filters above narrow the result.
-                        if (orderEquipmentDatas.Any(w => w.SHIPPING_ORDER_ID == ditem.SHIPPING_ORDER_ID && w.SED_LINE_ID == Convert.ToDecimal(ditem.PICK_UDF3)))
+                        if (orderEquipmentDatas.Any(w => w.SHIPPING_ORDER_ID == ditem.SHIPPING_ORDER_ID && w.SED_LINE_ID == ditem.SED_LINE_ID.Value))
                         {
                             renDetailData.Extend(ditem);
                             // First throws if the order has no detail line with the pick's
@@ -163,7 +163,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                             // Only the first equipment record for the order and line is merged.
                             // Further equipment on the same line adds no extra rows.
-                            renDetailData.Extend(orderEquipmentDatas.FirstOrDefault(w => w.SHIPPING_ORDER_ID == ditem.SHIPPING_ORDER_ID && w.SED_LINE_ID == Convert.ToDecimal(ditem.PICK_UDF3)));
+                            renDetailData.Extend(orderEquipmentDatas.FirstOrDefault(w => w.SHIPPING_ORDER_ID == ditem.SHIPPING_ORDER_ID && w.SED_LINE_ID == ditem.SED_LINE_ID.Value));
                             renDetailData.ACTUAL_SHIP_DATE = ditem.SHIPPED_DATE;
 
                             renDetailDataList.Add(renDetailData);
