@@ -99,7 +99,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         // (contract attachment) and any other related type to 3 (logistics). Every
                         // attachment of a missing type is added, not just one per contract.
                         var excludeData = ownerAttactDatas.Any(a => a.Item2 == item && a.Item1 == (ctitem.RELATED_TYPE == "Buslc" ? 1 : 3));//1为合同附件，3物流附件
-                        if (excludeData == false)
+                        if (excludeData)
                         {
                             rsview.Add(new Tuple<string, AttachmentQueryDTO>(item, ctitem));
                         }
