@@ -163,9 +163,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {                    
                     var sp = new SearchParameters();
 
-                    // FP_TITLE is preferred for the lookup, but the saved record always uses
-                    // FP_TITLE, so a lookup made by COMPANY_NAME saves a record with an empty
-                    // title.
+                    // FP_TITLE is preferred for the lookup and for the saved record, falling back
+                    // to COMPANY_NAME when it is empty.
                     string name = !string.IsNullOrEmpty(data.FP_TITLE) ? data.FP_TITLE : data.COMPANY_NAME;
 
                     sp.QueryModel.Items.Add(new ConditionItem { Field = "INVOICE_TITLE", Method = QueryMethod.Equal, Value = name});
@@ -174,7 +173,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         SCMConfigrationClinet.GetInstance().SaveBillingInfo(new BillingInfoEditDTO
                         {
-                            INVOICE_TITLE = data.FP_TITLE,
+                            INVOICE_TITLE = name,
                             TAX_NUMBER = data.FP_TAX_NO,
                             BANK_OF_DEPOSIT = data.FP_OPENING_BANK_ACCOUNT_NUMBER,
                             TAX_REGISTRATION_ADDRESS = data.FP_TAX_ADDRESS,
