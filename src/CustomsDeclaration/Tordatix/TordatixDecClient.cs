@@ -40,15 +40,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Tordatix
             where Request : class
         {
             CustomerApiResult<Response> ret = null;
+            string key = apiKey;
             if (!string.IsNullOrEmpty(apiKeyStrng))
             {
-                // A passed key replaces the stored key for this call and every later call on the
-                // same instance.
-                apiKey = apiKeyStrng;
+                // A passed key replaces the stored key for this call only.
+                key = apiKeyStrng;
             }
             try
             {
-                ret = SCM.WMS7.Proxy.ApiClient.Post2<CustomerApiResult<Response>, Request>(baseUrl, methodName + apiKey, request, null, false, false);
+                ret = SCM.WMS7.Proxy.ApiClient.Post2<CustomerApiResult<Response>, Request>(baseUrl, methodName + key, request, null, false, false);
             }
             catch (Exception ex)
             {
