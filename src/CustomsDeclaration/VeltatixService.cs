@@ -465,6 +465,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 DeleteDetail(deleteLineIds);
                 CreatedDetail(addDetails);
                 UpdateDetail(editDetails.Keys.ToList(), details);
+                order.TOTAL_ORDER_QTY = CommonMethod.GetDecPlus(order.TOTAL_ORDER_QTY, editDetails.Sum(n => n.Value));
                 this.Commit();
             }
 
@@ -532,7 +533,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         "传入订单和存在订单不一致，param error");
                 }
 
-                lockManager.Init(receiptId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait, null, null);
+                lockManager.Init(exist.RECEIPT_ID, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait, null, null);
                 lockManager.Lock();
 
                 UnitOfWorkWrap.ProhibitCommit();
@@ -842,7 +843,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 _order.GetValueIsNotNullFields<ShippingOrderEditDTO, shipping_order>(new[] { nameof(shipping_order.SHIPPING_ORDER_ID) });
             if (cells.Any())
             {
-                new shipping_order().Extend(_order, includeFields: cells.ToArray()); //少一个网关信息
+                _shippingRelatedData.GetOrder().Extend(_order, includeFields: cells.ToArray()); //少一个网关信息
             }
 
             var cellTransports =
