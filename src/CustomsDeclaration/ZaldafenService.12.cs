@@ -75,14 +75,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             unitOfWorkWrap.ProhibitCommit();
             var equipmentManagement = GetEquipmentManagement(deviceInteractiveRequest);
             using var tran = unitOfWorkWrap.UnitOfWork.DataContext.Database.BeginTransaction();
+            var heldLocks = new List<IDisposable>();
             try
             {
                 foreach (var orderId in orderIds)
                 {
-                    // Each order is locked on its own for the time it is handled, with one retry
+                    // Each order is locked on its own until the transaction ends, with one retry
                     // on contention, so two callers cannot send the same order's lines together.
-                    using(var quantumLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("ShippingContainerPick", orderId, null,
-                LockCondition.RetryOneTimes, skuId))
+                    var quantumLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("ShippingContainerPick", orderId, null,
+                LockCondition.RetryOneTimes, null);
+                    heldLocks.Add(quantumLock);
                     {
                         quantumLock.SetWhId(CommonMethod.GetWhGid(_unity));
                         quantumLock.Lock();
@@ -132,6 +134,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     throw;
                 }
                 throw;
+            }
+            finally
+            {
+                heldLocks.ForEach(l => l.Dispose());
             }
 
             // The event log is written only after the transaction has committed; it is never
