@@ -159,6 +159,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
                 var stockupRules = _unitofWork.DataContext.stockup_rule.Where(c => _stockRuleIds.Contains(c.STOCKUP_RULE_ID)).AsNoTracking().ToList();
                 var processDic = new Dictionary<string, List<shipping_stockup_detail>>();
+                var isAllStockuped = options.IsAllStockuped;
                 foreach (var shippingOrderId in shippingOrderIds)
                 {
                     //获取出库明细数据
@@ -200,12 +201,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             stockupRuleId = options?.StockupRuleId;
                         }
                         var stockupRule = stockupRules.FirstOrDefault(c => c.STOCKUP_RULE_ID == stockupRuleId);
-                        // Once IsAllStockuped becomes true for one order it stays true for every
-                        // later order in the loop, because the same options instance is reused and
-                        // this branch only runs while it is false. Example: if the first order's
-                        // rule has IS_WHOLE_ORDER_STOCK "Y", all following orders are stocked as
-                        // whole orders even when their owners' rules say otherwise.
-                        if (options != null && !options.IsAllStockuped)
+                        // IsAllStockuped is set for each order from its own rule, unless the caller
+                        // already requested whole-order stocking; the caller's value is restored
+                        // after the loop.
+                        if (options != null && !isAllStockuped)
                         {
                             options.IsAllStockuped = stockupRule != null && stockupRule.IS_WHOLE_ORDER_STOCK == "Y";
                         }
@@ -235,6 +234,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         processDic.Add(shippingOrderId, stockup.StockupDetails);
                     }
                 }
+                options.IsAllStockuped = isAllStockuped;
 
                 var stockProcessAfterService = _unity.Resolve<ShippingStockupService>();
 
