@@ -73,8 +73,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public List<inv_lpnDTO> GetReceiptDetailHistory(LoginInfoDTO login, QueryArgs args, InternalRepeat internalRepeat, string Receipt_id)
         {
             var order = WmsContext.receipt.Where(s => s.RECEIPT_ID == Receipt_id).FirstOrDefault();
+            if (order == null)
+                return new List<inv_lpnDTO>();
 
-            // When the receipt id does not exist, order is null and this line throws.
+            // When the receipt id does not exist, an empty list is returned above.
             var temp = WmsContext.putaway_detail.Where(a => a.RECEIPT_ID == order.RECEIPT_ID).ToList();
             // Keeps one putaway row for each location and SKU pair, so repeated putaways of the
             // same SKU to the same location show once with that first row's LPN, lot and quantity.
@@ -128,6 +130,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public List<inv_lpnDTO> GetReceiptDetailHistory1(LoginInfoDTO login, QueryArgs args, InternalRepeat internalRepeat, string Receipt_id)
         {
             var order = WmsContext.receipt.Where(s => s.RECEIPT_ID == Receipt_id).FirstOrDefault();
+            if (order == null)
+                return new List<inv_lpnDTO>();
 
             // Unlike the putaway query above, rows are not grouped here, so the review shows every
             // putaway row.
@@ -466,7 +470,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                      .SetField(p => p.STATUS).WithValue(OrderStatusConst.ID.COMPLETED_NOT_SEEDED)
                                      .Update();
 
-                    WmsContext.shipping_pick_detail.Add(Dilat);
+                    if (Dilat.PICK_QTY > 0)
+                        WmsContext.shipping_pick_detail.Add(Dilat);
                     // Stops as soon as the request is fully placed, so later lines sorted by
                     // PRODUCE_DATE are left untouched and the earliest produced stock is used
                     // first.
@@ -559,6 +564,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
                 if (query.SOURCE == ConstValue.ConstModuleType.INV_LPN)
                 {
+                    var fromLpn = moveList[0].LPN;
                     foreach (var o in moveList)
                     {
                         o.LPN = query.TO_LPN;
@@ -570,7 +576,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         query.TO_LPN = target_lpn.LPN;
                         query.LOC = WmsContext.Container.Where(s => s.LPN == target_lpn.LPN).Select(c => c.LOC).FirstOrDefault();
-                        query.LPN = WmsContext.Container.Where(s => s.LPN == moveList[0].LPN).Select(c => c.LPN).FirstOrDefault();
+                        query.LPN = WmsContext.Container.Where(s => s.LPN == fromLpn).Select(c => c.LPN).FirstOrDefault();
                         SendMessageToHostConvey(ConstValue.JavaInterface.NEWSPLIT, query);
                     }
 
@@ -585,10 +591,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     WmsContext.SaveChanges(false);
                     if (!query.isSeparate)
                     {
-                        // Both sides of the OR match on WAVE_ID against the text of
-                        // SHIPPING_ORDER_ID, and Contains here is a substring test, not an
+                        // The OR matches WAVE_ID or SHIPPING_ORDER_ID against the text of
+                        // query.SHIPPING_ORDER_ID, and Contains here is a substring test, not an
                         // equality check.
-                        var all_shipping_task = WmsContext.shipping_task.Where(p => query.SHIPPING_ORDER_ID.Contains(p.WAVE_ID) || query.SHIPPING_ORDER_ID.Contains(p.WAVE_ID)).Where(o => o.TASK_TYPE == TaskTypeConst.ID.PICK).ToList();
+                        var all_shipping_task = WmsContext.shipping_task.Where(p => query.SHIPPING_ORDER_ID.Contains(p.WAVE_ID) || query.SHIPPING_ORDER_ID.Contains(p.SHIPPING_ORDER_ID)).Where(o => o.TASK_TYPE == TaskTypeConst.ID.PICK).ToList();
                         if (all_shipping_task.Count == 0)
                             throw new WarnInfoException("没有多个出库单相关shipping_task数据");
                         List<LoadDetailDTO> list = new List<LoadDetailDTO>();
