@@ -168,7 +168,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 						// sides also matches.
 						var stockupDetails = orderStockupDetails.Where(o => o.PRODUCE_DATE == stockDetail.PRODUCE_DATE).ToList();
 						//其他stock
-						var otherStockIds = _stock.Where(o => o.QTY_ALLOCATED == 0 && o.SKU != stockDetail.SKU && o.STOCKUP_DETAIL_ID == "").ToList();
+						var otherStockIds = _stock.Where(o => o.QTY_ALLOCATED == 0 && o.SKU == stockDetail.SKU && o.STOCKUP_DETAIL_ID == "").ToList();
 						
 						foreach (var stock in availableStock) 
 						{
@@ -205,7 +205,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 								stockupDetail.MEMO = $"{containerId}板的料{stockDetail.SKU}分配库存中";
 							}
 							
-							stockupDetail.Update(opts => opts.Columns(col => new { col.QTY_ALLOCATED })); //新硫酸更新空配
+							stockupDetail.Update(opts => opts.Columns(col => new { col.QTY_ALLOCATED, col.LPN_ID, col.STATUS, col.MEMO })); //新硫酸更新空配
 						}
 						
 						// After reassigning, the remaining conditions for this detail are not
