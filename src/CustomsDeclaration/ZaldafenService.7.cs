@@ -232,11 +232,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                                     var tradePartner = shippingTradePartners.FirstOrDefault(n => n.SHIPPING_ORDER_ID == item.Key);
                                     // Whether a container is created is decided per order,
-                                    // overwriting the parameter. customerId is kept from the
-                                    // previous order when this one has no customer.
+                                    // overwriting the parameter. customerId is cleared when
+                                    // this order has no customer.
                                     if (tradePartner == null || string.IsNullOrEmpty(tradePartner?.CUSTOMER_ID))
                                     {
                                         IsCreatedShippingContainer = false;
+                                        customerId = string.Empty;
                                     }
                                     else
                                     {
