@@ -241,11 +241,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             //剩下的拣货量，需再拣一次
             if (waitingPickQty > 0)
             {
-                // The second pass inverts every condition with NotEqual and covers the rest of the
-                // stockup for any quantity the first pass left unpicked.
-                var queryMoldelExcept = OrganizeQueryLot(produceDate, lot, QueryMethod.NotEqual);
+                // The second pass takes every stockup row the first pass did not match and covers
+                // the rest of the stockup for any quantity the first pass left unpicked.
+                var queryMoldelExcept = outStockup;
 
-                outStockup = stockupDetails.AsQueryable().Where(queryMoldelExcept).ToList();
+                outStockup = stockupDetails.Except(queryMoldelExcept).ToList();
                 // Rows sharing the stockup rule's production date are moved to the front, so they
                 // are used before rows with other dates in the fallback pass.
                 var equalProduceDate = outStockup.Where(o => o.PRODUCE_DATE == stockDetail.PRODUCE_DATE).ToArray();
@@ -300,7 +300,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         pickProcessor.IsUsedNewUpdateOrder = true;
                         // Pick details are built per order line, because the stockup processor is
                         // set up with one order id and one line id at a time.
-                        var orderLineGroups = stockups.GroupBy(n => n.ORDER_LINE_ID);
+                        var orderLineGroups = stockups.Where(n => n.SHIPPING_ORDER_ID == signingOrderId).GroupBy(n => n.ORDER_LINE_ID);
 
                         //按行拣货
                         var totalPickDetails = new List<ShippingPickDetailQueryDTO>();
