@@ -267,24 +267,33 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     try
                     {
+                        var assigned = new HashSet<receipt_detail_history>();
                         foreach (var skuInfo in skuLot)
                         {
-                            // History rows and lot attributes are matched to a submitted entry
-                            // only by VENDOR_ID. Rows whose vendor matches no entry keep an empty
-                            // LOT_ATTR04, and two entries with the same vendor are both applied,
-                            // the later one overwriting the earlier.
-                            foreach (var rh in receiptHistories.Where(n => n.VENDOR_ID == skuInfo.SkuLot.VENDOR_ID)
+                            // Whole history rows of the entry's vendor are given to each submitted
+                            // entry until its quantity is covered; the lot attributes of those
+                            // rows' lots take the same values. Every row must end up in exactly
+                            // one entry and every entry must be covered exactly.
+                            var remain = (decimal?)skuInfo.ReceviedQty ?? 0;
+                            foreach (var rh in receiptHistories.Where(n => n.VENDOR_ID == skuInfo.SkuLot.VENDOR_ID && !assigned.Contains(n))
                                 .ToList())
                             {
+                                var qty = (decimal?)rh.RECEIVED_QTY ?? 0;
+                                if (remain <= 0 || qty > remain) continue;
+                                remain -= qty;
+                                assigned.Add(rh);
                                 rh.Extend(skuInfo.SkuLot);
+                                foreach (var lo in lotAttributes.Where(n => n.LOT == rh.LOT)
+                                    .ToList())
+                                {
+                                    lo.Extend(skuInfo.SkuLot);
+                                }
                             }
 
-                            foreach (var lo in lotAttributes.Where(n => n.VENDOR_ID == skuInfo.SkuLot.VENDOR_ID)
-                                .ToList())
-                            {
-                                lo.Extend(skuInfo.SkuLot);
-                            }
+                            if (remain != 0) throw new BusinessException("喷绘数量不匹配");
                         }
+
+                        if (assigned.Count != receiptHistories.Count) throw new BusinessException("喷绘数量不匹配");
 
                         // Pending entity changes are saved first and the database transaction is
                         // committed after that. Saving them the other way round would leave the
