@@ -240,7 +240,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                  x => new maintenance_plan
                  {
                      MP_STATUS_SC = status,
-                     MAINTENANCE_PLAN_NAME = "收回",
                      AUDITED_BY = userId,
                      AUDITED_DATE = DateTime.Now
                  }
