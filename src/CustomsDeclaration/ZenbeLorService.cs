@@ -354,6 +354,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             _repo.Insert(receiptUdf);
                         }
 
+                        _unitofWork.Commit(true);
                         tran.Commit();
 
                         #endregion
@@ -1398,7 +1399,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
                 // This throws on REJECT and on insufficient stock. A PROMPT result only sets the
                 // over-issue flag, and execution continues as over-issue.
-                CheckAllowOverStock(taskId, caseNo, skuId, sortNo, qty, invList);  //是否允许备货
+                if (CheckAllowOverStock(taskId, caseNo, skuId, sortNo, qty, invList) == "REJECT")  //是否允许备货
+                {
+                    throw new BusinessException(C.R($"输入数量[{qty}]大于备货需求数量且不允许超发,请检查!"));
+                }
                 FillResInfo(resDto, invList.First().SKU_ID, invList.First().SKU_NAME, invList.First().PACK_ID);
 
                 var stockUpDetailList = GetShippingStockupDetail(conditions);
@@ -1551,7 +1555,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         d.RECEIPT_ID == detailModel.RECEIPT_ID &&
                         d.LINE_ID == detailModel.RECEIPT_LINE_ID);
                     lotModel.SKU_PROPERTY = "FREE";
-                    _repo.Update(udfModel);
+                    if (udfModel != null)
+                    {
+                        _repo.Update(udfModel);
+                    }
                     _repo.Update(lotModel);
                     _unitofWork.Commit(true);
                     return "";
