@@ -57,7 +57,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
             // so the batch is assumed to hold one SKU.
             var sku = this._ownerInfo.GetSkuRule(datas.FirstOrDefault().OWNER_ID, datas.FirstOrDefault().SKU_ID);
             if (sku?.IS_SALE_PROMPTION == "Y") return;
-            foreach (var item in datas.GroupBy(x => x.TO_LPN_ID))
+            foreach (var item in datas.GroupBy(x => x.LPN_ID))
             {
                 //校验箱子数据是否存在
                 var lpnDetails = GetLpnDetailForLpn(item.Key);
