@@ -104,7 +104,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.GridPortAssign.Strategy
 
         protected void CheckPortQtyEnough(List<AssignGridPortResult> data)
         {
-            if(Rule.ASSIGN_PORT_RESULT == EnumExtensions.OrdinalCode(Wms7.DTO.Enum.AssignPortResult.阻断))
+            if(Rule.ASSIGN_PORT_RESULT == EnumExtensions.OrdinalCode(Wms7.DTO.Enum.AssignPortResult.强制放行))
             {
                 // Under this result setting the run fails only when no area got any port at all.
                 if (!data.Any(n => !string.IsNullOrEmpty(n.GridPortId)))
@@ -117,7 +117,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.GridPortAssign.Strategy
                             Rule.LINE_ID));
                 }
             }
-            if (Rule.ASSIGN_PORT_RESULT == EnumExtensions.OrdinalCode(Wms7.DTO.Enum.AssignPortResult.强制放行))
+            if (Rule.ASSIGN_PORT_RESULT == EnumExtensions.OrdinalCode(Wms7.DTO.Enum.AssignPortResult.阻断))
             {
                 // Under this result setting every area must have a port; the message shows how
                 // many got one out of the total.
