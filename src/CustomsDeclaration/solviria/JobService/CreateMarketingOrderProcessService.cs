@@ -198,10 +198,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.JobService
                     MarketingOrderDetails = details
                 };
 
-                // Throws if the supplying warehouse id is absent from the configs.
-                // GetMarketingOrderType returns empty in that case, but this lookup does not guard
-                // it.
+                // A supplying warehouse id absent from the configs produces no order.
+                // GetMarketingOrderType returns empty in that case as well.
                 var whconfig = allWhConfig.FirstOrDefault(c => c.WH_ID == item.Key);
+                if (whconfig == null)
+                    continue;
 
                 order.OrgShippingFactoryId = whconfig.WHCONFIGUDF10;//根据分仓和分厂的对应查询出分厂Id
                 order.ShippingFactoryId = whconfig.WHCONFIGUDF10;
