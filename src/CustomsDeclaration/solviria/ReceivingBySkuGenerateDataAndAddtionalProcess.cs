@@ -259,7 +259,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
             {
                 // Without case codes, the single record's running QTY plus this receipt must not
                 // exceed the pallet pack quantity.
-                if (LpnDetail.QTY + receivedQty > LpnPackQty)
+                if ((LpnDetail.QTY ?? 0) + receivedQty > LpnPackQty)
                 {
                     throw new BusinessException($"实收量【{receivedQty}】加已收量【{LpnDetail.QTY}】不能超过托盘箱数【{LpnPackQty}】");
                 }
