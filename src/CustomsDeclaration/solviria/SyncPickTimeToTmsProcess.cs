@@ -147,8 +147,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
         }
 
         /// <summary>
-        /// Both dates use the earliest picked date; with no dated picks Min gives null and
-        /// CheckRequired rejects the data.
+        /// The unload date uses the earliest picked date and the complete date the latest; with no
+        /// dated picks Min gives null and CheckRequired rejects the data.
         /// </summary>
         private SyncPickTimeData BuildData(AppointmentStatus status)
         {
@@ -159,7 +159,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
                 amsAoUdf2 = currentAreaId,
                 ppointmentDetailStatus = status.OrdinalCode(),
                 unloadDate = pickDetails.Min(c => c.PICKED_DATE),
-                completeDate = pickDetails.Min(c => c.PICKED_DATE),
+                completeDate = pickDetails.Max(c => c.PICKED_DATE),
             };
         }
 
@@ -208,9 +208,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
 
         private void FilterPickDetails()
         {
-            // Filters by every area of the order, not only the current one, so the dates cover all
-            // its areas' locations.
-            var locs = relatedData.Stocks.Where(c => currentOrderAreaIds.Contains(c.PICK_AREA)).Select(n => n.LOC);
+            // Filters by the current area only, so the dates cover that area's locations.
+            var locs = relatedData.Stocks.Where(c => c.PICK_AREA == currentAreaId).Select(n => n.LOC);
             pickDetails = relatedData.Picks.Where(c => locs.Contains(c.LOC) && c.PICKED_DATE.HasValue);
         }
     }
