@@ -154,7 +154,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
                 var sline = new ShipmentLine()
                 {
                     orderMovementId = order.SO_ID,
-                    items = preDetails.Select(c =>
+                    items = preDetails.Where(c => c.SHIPPING_ORDER_ID == order.SHIPPING_ORDER_ID).Select(c =>
                     {
                         // Get returns the area of the id registered just before it. If nothing is
                         // found, oliUdf2 is null.
