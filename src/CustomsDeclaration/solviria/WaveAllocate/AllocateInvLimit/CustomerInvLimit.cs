@@ -52,6 +52,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.AllocateInvL
 
             locationData.Register(inv.LOC);
 
+            // Undated stock carries no production-date limit.
+            if (!inv.PRODUCE_DATE.HasValue)
+                return data;
+
             // Reaching this line requires PRODUCE_DATE to have a value; .Value throws otherwise.
             DateTime productDate = inv.PRODUCE_DATE.Value;
             // The validity days come from the first assign entry's shipping order. If that list is
