@@ -76,7 +76,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.AllocateProc
 
                     CalcAllcateDatas(currResult, qtyData, tmpInvs, tmpOrderDatas);
 
-                    if (IsCalculatorResultComplete(tmpOrderDatas))
+                    if (IsCalculatorResultComplete(tmpOrderDatas) && tmpOrderDatas.All(n => n.WAIT_DISTRIBUTE_QTY == 0))
                         break;
                 }
             }
@@ -178,7 +178,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.AllocateProc
                     // exist, so one line is not paired with itself.
                     if (otherQty != qty || qtyData.Data[qty].Count > 1)  // 但有可能 此派工筆數相同 且 迭帶後與剩餘出貨剛好相同  
                     {                                                    // 例如：派工六筆 2 2 2 2 8 12  原庫存 means EX:14->10->6  則先找2,2;  
-                        return new List<WaveOrderDistributeInfo> { d, qtyData.Data[otherQty].First() };
+                        return new List<WaveOrderDistributeInfo> { d, qtyData.Data[otherQty].First(n => n != d) };
                     }
                 }
             }
