@@ -70,12 +70,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.AllocateProc
 
                     AddAllocateResult(currResult, inv, order, currAllocateQty);
 
-                    // A line filled by the last units of a lot is not added to results here, so
-                    // completion may only be seen later.
+                    // A line filled by the last units of a lot is recorded as completed before
+                    // the loop stops.
+                    if (order.WAIT_DISTRIBUTE_QTY == 0) AddCompletedResult(order);
                     if (inv.AVAILABLE_QTY == 0) break;
                     else if (order.WAIT_DISTRIBUTE_QTY == 0)
                     {
-                        AddCompletedResult(order);
                         idx++;
                         if (idx == orderDatas.Count) break;
                     }
