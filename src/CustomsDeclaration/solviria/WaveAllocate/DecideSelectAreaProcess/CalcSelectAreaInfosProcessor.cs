@@ -28,14 +28,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.DecideSelect
                 for(int i = 0; i < areaGroupResult.Count; i++)
                 {
                     string areaId1 = group.AreaIds[i];
-                    // Area ids are looked up in AreaInfos, and RemoveSkuIds can remove an emptied
-                    // area from it, so a later lookup of that id would throw.
-                    var area1 = group.AreaInfos[areaId1];
+                    // Area ids are looked up in AreaInfos, and RemoveSkuIds can replace an area with
+                    // a copy or remove an emptied area from it, so each lookup reads the current entry.
                     for (int m = i + 1; m < areaGroupResult.Count; m++)
                     {
+                        AreaAllocateInfo area1;
+                        if (!group.AreaInfos.TryGetValue(areaId1, out area1)) { break; }
                         //寻找最早日期
                         string areaId2 = group.AreaIds[m];
-                        var area2 = group.AreaInfos[areaId2];
+                        AreaAllocateInfo area2;
+                        if (!group.AreaInfos.TryGetValue(areaId2, out area2)) { continue; }
                         var sameSkuIds = area1.SkuIds.Intersect(area2.SkuIds).ToList();
                         if (sameSkuIds.Count > 0)
                         {
