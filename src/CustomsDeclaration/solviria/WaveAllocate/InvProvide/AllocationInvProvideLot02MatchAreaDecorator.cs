@@ -41,10 +41,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.InvProvide
                     // Register sets the location that GetArea reads next, so these two calls must
                     // stay together and in this order for each row.
                     locationData.Register(n.LOC);
+                    var area = locationData.GetArea();
+                    if (area == null)
+                    {
+                        return false;
+                    }
 
                     // Keeps stock only when its location's area id equals LOT_ATTR02, ignoring
                     // case, e.g. "a01" matches area "A01".
-                    return n.LOT_ATTR02.Equals(locationData.GetArea().AREA_ID, StringComparison.OrdinalIgnoreCase);
+                    return n.LOT_ATTR02.Equals(area.AREA_ID, StringComparison.OrdinalIgnoreCase);
                 }).ToList();
         }
     }
