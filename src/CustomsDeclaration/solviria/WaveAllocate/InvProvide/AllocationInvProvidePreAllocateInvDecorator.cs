@@ -48,9 +48,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.InvProvide
                 {
                     inv = skuInvs[preInv.SKU_ID][key];
                     inv.INV_QTY += preInv.INV_QTY;
-                    // A null running quantity is treated as zero, but a null incoming quantity
-                    // makes the sum null, and that row is then dropped by the positive filter.
-                    inv.AVAILABLE_QTY = preInv.AVAILABLE_QTY + (inv.AVAILABLE_QTY ?? 0);
+                    // A null running quantity or a null incoming quantity is treated as zero.
+                    inv.AVAILABLE_QTY = (preInv.AVAILABLE_QTY ?? 0) + (inv.AVAILABLE_QTY ?? 0);
                 }
                 else
                 {
