@@ -63,7 +63,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.PreAllocateP
 
             var salePromptionSkuIds = GetSalePromptionSkuIds(skuIds);
 
-            // Promoted SKUs skip the upper production-date bound. Non-promoted stock is loaded
+            // Promoted SKUs skip the earliest production-date bound. Non-promoted stock is loaded
             // first with the date window, then the condition is rebuilt without it for promoted
             // SKUs only.
             if (salePromptionSkuIds.Count > 0)
@@ -151,8 +151,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.PreAllocateP
         }
 
         /// <summary>
-        /// The lower bound is always today's date, so stock produced earlier is excluded. With no
-        /// maxProductDate only that lower bound applies.
+        /// Stock with a production date later than now is excluded, and with maxProductDate stock
+        /// produced before that earliest date too. With no maxProductDate only the first bound applies.
         /// </summary>
         private QueryModel GenerateInvLotCondition(List<GroupLotVOrderDetailList> groups, DateTime? maxProductDate = null)
         {
@@ -161,8 +161,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.PreAllocateP
             invLotAttrCondition.Items.Add(new ConditionItem
             {
                 Field = "PRODUCE_DATE",
-                Method = QueryMethod.GreaterThanOrEqual,
-                Value = DateTime.Now.Date
+                Method = QueryMethod.LessThanEqual,
+                Value = DateTime.Now
             });
 
             if (maxProductDate.HasValue)
@@ -170,7 +170,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.PreAllocateP
                 invLotAttrCondition.Items.Add(new ConditionItem
                 {
                     Field = "PRODUCE_DATE",
-                    Method = QueryMethod.LessThanEqual,
+                    Method = QueryMethod.GreaterThanOrEqual,
                     Value = maxProductDate.Value
                 });
             }
