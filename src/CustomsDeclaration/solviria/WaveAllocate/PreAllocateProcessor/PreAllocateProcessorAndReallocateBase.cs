@@ -67,8 +67,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria.WaveAllocate.PreAllocateP
             {
                 var reallocateSkuAreaIds = GetReallocateSkuAreaIds(item, areaIds);
 
-                // allocatedSkuAreaIds needs an entry for every stored SKU, or the indexer throws.
-                if (IsNeedRefresh(reallocateSkuAreaIds, allocatedSkuAreaIds[item]))
+                // A SKU with no allocation results counts as using no areas.
+                List<string> allocatedAreaIds;
+                if (!allocatedSkuAreaIds.TryGetValue(item, out allocatedAreaIds))
+                {
+                    allocatedAreaIds = new List<string>();
+                }
+                if (IsNeedRefresh(reallocateSkuAreaIds, allocatedAreaIds))
                 {
                     var processInfos = this.skuProcessDatas[item];
                     var areaInvDatas = skuAreaInvDatas[item].AreaData;
