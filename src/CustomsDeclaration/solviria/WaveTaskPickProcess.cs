@@ -177,7 +177,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
             List<shipping_preallocate_detail> nowPickPreDatas = new List<shipping_preallocate_detail>();
             preNewSplitDatas = new List<shipping_preallocate_detail>();
             // 自动拆分拣货任务
-            Dictionary<string, decimal> prePickQty = wavePickTaskDetails.Keys.GroupBy(g => g.PREALLOCATE_ID).ToDictionary(k => k.Key, v => v.Sum(s => wavePickTaskDetails[s]));
+            Dictionary<string, decimal> prePickQty = wavePickTaskDetails.Keys.Where(n => !string.IsNullOrWhiteSpace(n.PREALLOCATE_ID)).GroupBy(g => g.PREALLOCATE_ID).ToDictionary(k => k.Key, v => v.Sum(s => wavePickTaskDetails[s]));
             foreach (var item in prePickQty)
             {
                 shipping_preallocate_detail pre = preDatas.First(f => f.PREALLOCATE_ID == item.Key);
@@ -420,7 +420,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
                     preData.SPDL_UDF2 = ((LotAttributeEditDTO)pickData).PRODUCE_DATE.Value.ToString("yyyy-MM-dd");
                     if (shareQty <= 0)
                     {
-                        break;
+                        continue;
                     }
                 }
             }
