@@ -135,14 +135,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
             var invExist = repo.GetQueryableByQuery<inv_lot_loc_lpn_case>(x => x.LOC == this.toLoc && x.INV_QTY > 0
             ).Any();
               
-            // If the target location already holds stock, it is accepted without the status,
-            // active-flag and area checks below.
-            if (invExist)
-                return;
-
+            // If the target location already holds stock, it is accepted without the status
+            // check below; the active-flag and area checks still apply.
             var search = new SearchParameters();
             search.QueryModel.Items.Add(new ConditionItem() { Field = "LOC", Method = QueryMethod.EqualTo, Value = this.toLoc });
-            search.QueryModel.Items.Add(new ConditionItem() { Field = "STATUS", Method = QueryMethod.EqualTo, Value = LocationStatus.Available.Code() });
+            if (!invExist)
+                search.QueryModel.Items.Add(new ConditionItem() { Field = "STATUS", Method = QueryMethod.EqualTo, Value = LocationStatus.Available.Code() });
             search.QueryModel.Items.Add(new ConditionItem() { Field = "IS_ACTIVE", Method = QueryMethod.EqualTo, Value = "Y" });
             CommonMethod.SearchAddAuthAreaOrLoc<location>(search, CommonMethod.GetWh(unity));
             if (!repo.GetQueryableByQuery<location>().Where(search.QueryModel).Any())
