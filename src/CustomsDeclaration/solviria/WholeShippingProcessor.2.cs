@@ -16,7 +16,7 @@ using SCM.WMS7.Service.Common.Processor;
 
 namespace SCM.WMS7.Service.CustomsDeclaration.solviria
 {
-    public class WholeShippingProcessor
+    public partial class WholeShippingProcessor
     {
         IWmsWorkContext unity;
 
