@@ -188,7 +188,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
             // its own mapped copy, so one line can appear several times.
             var received = new Dictionary<receipt_detail, decimal>();
             var detail = GetDetails()
-                .Where(n => n.EXPECTED_QTY > (n.RECEIVED_QTY + (isIncludeRejectedQty ? n.REJECTED_QTY : default(decimal))))
+                .Where(n => n.EXPECTED_QTY > ((n.RECEIVED_QTY ?? 0) + (isIncludeRejectedQty ? n.REJECTED_QTY ?? 0 : default(decimal))))
                 .ToList();
             if (lineIds != null && lineIds.Any())
             {
@@ -320,8 +320,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
         protected void CheckHasReceivingDetails()
         {
             // Uses the same open-quantity rule as CalcReceivedQty; a null received or rejected
-            // quantity makes the sum null and the line is treated as not open.
-            if (GetDetails().Where(n => n.EXPECTED_QTY > (n.RECEIVED_QTY + (isIncludeRejectedQty ? n.REJECTED_QTY : default(decimal)))).ToList().Count == 0)
+            // quantity counts as zero.
+            if (GetDetails().Where(n => n.EXPECTED_QTY > ((n.RECEIVED_QTY ?? 0) + (isIncludeRejectedQty ? n.REJECTED_QTY ?? 0 : default(decimal)))).ToList().Count == 0)
             {
                 throw new BusinessException(C.R("没有可收货明细"));
             }
