@@ -23,7 +23,7 @@ namespace SCM.WMS7.Service
         /// <returns></returns>
         public static string ToDigit(this decimal d)
         {
-            return d.ToString("#");
+            return d.ToString("0");
         }
 
         /// <summary>
