@@ -203,6 +203,9 @@ namespace SCM.WMS7.Service
             }
 
             _unitofWork.Commit();
+            CacheMethod.ClearCache<distribute_rule>();
+            CacheMethod.ClearCache<distribute_rule_detail>();
+            CacheMethod.ClearCache<distribute_rule_relation>();
             return true;
         }
 
@@ -281,6 +284,9 @@ namespace SCM.WMS7.Service
                 _crud.Insert(item);
             }
             _unitofWork.Commit();
+            CacheMethod.ClearCache<distribute_rule>();
+            CacheMethod.ClearCache<distribute_rule_detail>();
+            CacheMethod.ClearCache<distribute_rule_relation>();
 
             return true;
         }
