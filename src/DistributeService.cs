@@ -855,7 +855,7 @@ namespace SCM.WMS7.Service
             string rid = string.Empty;
             string owner = string.Empty;
 
-            if (_isSearchMode)
+            if (_isSearchMode || DistributebySku)
             {
                 var spstr = new List<string>();
                 foreach (receipt_detail detail in _receiptDetails)
@@ -1470,7 +1470,7 @@ namespace SCM.WMS7.Service
                         // Splits into one pick per package, plus a last pick with the remainder.
                         // Example: allocated 25 with pack 10 gives picks of 10, 10 and 5. The full
                         // picks use PACK_QTY 10 and the package UOM; the last uses PACK_QTY 1 and
-                        // the EA UOM. If the pack quantity is 0 or less, this loop never ends.
+                        // the EA UOM. If the pack quantity is 0 or less, one EA pick takes it all.
                         while (allocatedQty > 0)
                         {
 
@@ -1483,10 +1483,10 @@ namespace SCM.WMS7.Service
                                 OWNER_ID = order.Detail.OWNER_ID,
                                 SKU_ID = order.Detail.SKU_ID,
                                 SKU_NAME = order.Detail.SKU_NAME,
-                                ALLOCATED_QTY = allocatedQty >= skuPackQty ? skuPackQty : allocatedQty,
+                                ALLOCATED_QTY = skuPackQty > 0 && allocatedQty >= skuPackQty ? skuPackQty : allocatedQty,
                                 PACK_ID = order.Detail.PACK_ID,
-                                PACK_QTY = allocatedQty >= skuPackQty ? skuPackQty : 1,
-                                UOM_ID = allocatedQty >= skuPackQty ? skuEaUomId: order.Detail.EA_UOM_ID,
+                                PACK_QTY = skuPackQty > 0 && allocatedQty >= skuPackQty ? skuPackQty : 1,
+                                UOM_ID = skuPackQty > 0 && allocatedQty >= skuPackQty ? skuEaUomId: order.Detail.EA_UOM_ID,
                                 EA_UOM_ID = order.Detail.EA_UOM_ID,
                                 LOC = h1.LOC,
                                 LOT = h1.LOT,
@@ -1498,7 +1498,7 @@ namespace SCM.WMS7.Service
                                 PICK_UDF3 = h1.RECEIPT_ID,
                                 PICK_UDF4 = h1.RECEIPT_LINE_ID.ToString()
                             });
-                            allocatedQty -= skuPackQty;
+                            allocatedQty -= skuPackQty > 0 ? skuPackQty : allocatedQty;
                         }
 
                         order.SetOptions(sOptions);
