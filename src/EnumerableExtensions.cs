@@ -109,9 +109,9 @@ namespace SCM.WMS7.Service
             Dictionary<TSortType, int> dictionaries) where T : class
         {
             // The property lookup is case-sensitive. When no property matches, the input is
-            // returned cast as IOrderedEnumerable without any sorting.
+            // returned as IOrderedEnumerable in its original order.
             var prop = typeof(T).GetProperty(sortField);
-            if (prop == null) return data as IOrderedEnumerable<T>;
+            if (prop == null) return data as IOrderedEnumerable<T> ?? data.OrderBy(n => 0);
             Type sortType = typeof(TSortType);
             return data.OrderBy(n =>
             {
