@@ -138,7 +138,7 @@ namespace SCM.WMS7.Service
                     entity = oldEquEntity;
                     gpsEqu.GUID = oldEquEntity.GUID;
                     WmsAutoMapper.Mapper.Map(gpsEqu, entity);
-                    new BaseService().AutoFillModelData(entity);
+                    AutoFillModelData(entity);
                     _crud.Update(entity);
                     entityId = entity.GUID;
                     
@@ -148,7 +148,7 @@ namespace SCM.WMS7.Service
                     gpsEqu.GUID = Guid.NewGuid().ToString("N");
 
                     WmsAutoMapper.Mapper.Map(gpsEqu, entity);
-                    new BaseService().AutoFillModelData(entity);
+                    AutoFillModelData(entity);
                     _crud.Insert(entity);
                     entityId = entity.GUID;
                 }
@@ -399,8 +399,8 @@ namespace SCM.WMS7.Service
 
 
                         // equList was loaded once before the loop. An entity inserted for an
-                        // earlier row is not in it, so a later row with the same GPS_ID goes down
-                        // the insert branch again.
+                        // earlier row is added to it, so a later row with the same GPS_ID takes
+                        // the update branch.
                         equEntity = equList.FirstOrDefault(n => n.GPS_ID == item.GPS_ID);
 
                         #region 验证手持
@@ -454,6 +454,7 @@ namespace SCM.WMS7.Service
 
                             CommonMethod.AutoFillModelData(equEntity, unity, true);
                             crudRepositoryBase.Insert(equEntity);
+                            equList.Add(equEntity);
                             #endregion
                         }
                         else
