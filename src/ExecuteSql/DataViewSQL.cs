@@ -50,6 +50,7 @@ namespace SCM.WMS7.Service.ExecuteSql
         private static List<ZJDATA> listzjinv = new List<ZJDATA>();
         private static List<Task> listT = new List<Task>();
         private static List<Task> listT1 = new List<Task>();
+        private static readonly object dataViewLock = new object();
 
         /// <summary>
         /// 库存视图数据
@@ -60,6 +61,8 @@ namespace SCM.WMS7.Service.ExecuteSql
         /// <returns></returns>
         public static object GetDataView(List<string> whs, string startdataTime, string enddataTime, int pageindex, int pagesize)
         {
+            lock (dataViewLock)
+            {
             //报表用的查白单证的预计数量=1 为求准确 乘以1
             int num = 1;
             // Results from the previous call must be dropped here, otherwise the sums below would
@@ -259,6 +262,7 @@ namespace SCM.WMS7.Service.ExecuteSql
                 listcount = datacount
             };
 
+            }
         }
 
         #endregion
@@ -271,6 +275,8 @@ namespace SCM.WMS7.Service.ExecuteSql
         /// <returns></returns>
         public static object GetDataLOCLPNView(List<string> whs)
         {
+            lock (dataViewLock)
+            {
 
 
             List<DTO_WMS_WAREHOUSE_INFO> whls = GetListWmsWareHouses();
@@ -316,6 +322,7 @@ namespace SCM.WMS7.Service.ExecuteSql
                 lpnwzCOUNT = LPNWZCOUNT
             };
 
+            }
         }
 
         #endregion
