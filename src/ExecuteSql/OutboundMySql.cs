@@ -63,7 +63,7 @@ shippingorder.ORDER_STATUS_SC, allocatedQty, StringUtil.ReplaceSQLInject(shippin
 
         public int InvTransferAllocateUpdateInvTransferDetail(inv_transfer_detail inv_transfer_detail, decimal allocatedQty, StringBuilder updateDetailSql = null)
         {
-            var sql = string.Format("UPDATE INV_TRANSFER_DETAIL SET TRANSFER_STATUS_SC='{0}',TRANSFER_ALLOCATED_QTY=TRANSFER_ALLOCATED_QTY+{1} where TRANSFER_ID='{2}' AND LINE_ID='{3}' AND TRANSFER_QTY >=TRANSFER_ALLOCATED_QTY "
+            var sql = string.Format("UPDATE INV_TRANSFER_DETAIL SET TRANSFER_STATUS_SC='{0}',TRANSFER_ALLOCATED_QTY=TRANSFER_ALLOCATED_QTY+{1} where TRANSFER_ID='{2}' AND LINE_ID='{3}' AND TRANSFER_QTY >=TRANSFER_ALLOCATED_QTY + {1} "
                 , inv_transfer_detail.TRANSFER_STATUS_SC, allocatedQty, StringUtil.ReplaceSQLInject(inv_transfer_detail.TRANSFER_ID), inv_transfer_detail.LINE_ID);
 
             return ProcessSql(sql, updateDetailSql);
@@ -71,7 +71,7 @@ shippingorder.ORDER_STATUS_SC, allocatedQty, StringUtil.ReplaceSQLInject(shippin
 
         public int InvTransferPickUpdateInvTransferDetail(inv_transfer_detail inv_transfer_detail, decimal pickQty, StringBuilder updateDetailSql = null)
         {
-            var sql = string.Format("UPDATE INV_TRANSFER_DETAIL SET TRANSFER_STATUS_SC='{0}',TRANSFER_ALLOCATED_QTY=TRANSFER_ALLOCATED_QTY- {1},TRANSFER_CONFIRM_QTY=TRANSFER_CONFIRM_QTY+{1} where TRANSFER_ID='{2}' AND LINE_ID='{3}' AND TRANSFER_ALLOCATED_QTY >=0 "
+            var sql = string.Format("UPDATE INV_TRANSFER_DETAIL SET TRANSFER_STATUS_SC='{0}',TRANSFER_ALLOCATED_QTY=TRANSFER_ALLOCATED_QTY- {1},TRANSFER_CONFIRM_QTY=TRANSFER_CONFIRM_QTY+{1} where TRANSFER_ID='{2}' AND LINE_ID='{3}' AND TRANSFER_ALLOCATED_QTY >= {1} "
     , inv_transfer_detail.TRANSFER_STATUS_SC, pickQty, StringUtil.ReplaceSQLInject(inv_transfer_detail.TRANSFER_ID), inv_transfer_detail.LINE_ID);
             LogEx.LogInfo("输出SQL：" + sql);
             return ProcessSql(sql, updateDetailSql);
@@ -79,7 +79,7 @@ shippingorder.ORDER_STATUS_SC, allocatedQty, StringUtil.ReplaceSQLInject(shippin
 
         public int InvMoveAllocateUpdateInvMoveDetail(inv_move_detail inv_move_detail, decimal allocatedQty, StringBuilder updateDetailSql = null)
         {
-            var sql = string.Format("UPDATE INV_MOVE_DETAIL SET MOVE_STATUS_SC='{0}',MOVE_ALLOCATED_QTY=MOVE_ALLOCATED_QTY+{1} where MOVE_ID='{2}' AND LINE_ID='{3}' AND MOVE_QTY >=MOVE_ALLOCATED_QTY "
+            var sql = string.Format("UPDATE INV_MOVE_DETAIL SET MOVE_STATUS_SC='{0}',MOVE_ALLOCATED_QTY=MOVE_ALLOCATED_QTY+{1} where MOVE_ID='{2}' AND LINE_ID='{3}' AND MOVE_QTY >=MOVE_ALLOCATED_QTY + {1} "
                 , inv_move_detail.MOVE_STATUS_SC, allocatedQty, StringUtil.ReplaceSQLInject(inv_move_detail.MOVE_ID), inv_move_detail.LINE_ID);
 
             return ProcessSql(sql, updateDetailSql);
@@ -100,7 +100,7 @@ shippingorder.ORDER_STATUS_SC, allocatedQty, StringUtil.ReplaceSQLInject(shippin
 
         public int InvMovePickUpdateInvMoveDetail(inv_move_detail inv_move_detail, decimal pickQty, StringBuilder updateDetailSql = null)
         {
-            var sql = string.Format("UPDATE INV_MOVE_DETAIL SET MOVE_STATUS_SC='{0}',MOVE_ALLOCATED_QTY=MOVE_ALLOCATED_QTY-{1},MOVE_CONFIRM_QTY=MOVE_CONFIRM_QTY+{1} where MOVE_ID='{2}' AND LINE_ID='{3}' AND MOVE_ALLOCATED_QTY >=0 "
+            var sql = string.Format("UPDATE INV_MOVE_DETAIL SET MOVE_STATUS_SC='{0}',MOVE_ALLOCATED_QTY=MOVE_ALLOCATED_QTY-{1},MOVE_CONFIRM_QTY=MOVE_CONFIRM_QTY+{1} where MOVE_ID='{2}' AND LINE_ID='{3}' AND MOVE_ALLOCATED_QTY >= {1} "
     , inv_move_detail.MOVE_STATUS_SC, pickQty, StringUtil.ReplaceSQLInject(inv_move_detail.MOVE_ID), inv_move_detail.LINE_ID);
             return ProcessSql(sql, updateDetailSql);
         }
@@ -288,7 +288,7 @@ shippingorder.ORDER_STATUS_SC, allocatedQty, StringUtil.ReplaceSQLInject(shippin
         /// <returns></returns>
         public int VasPickUpdateVasOrderDetail(vas_order_detail vas_order_detail, decimal pickQty)
         {
-            return _crud.ExecuteSqlCommand(string.Format("UPDATE VAS_ORDER_DETAIL SET VAS_STATUS_SC='{0}',VAS_ALLOCATED_QTY=VAS_ALLOCATED_QTY-{1},VAS_PICKED_QTY=VAS_PICKED_QTY+{1} where VAS_ORDER_ID='{2}' AND LINE_ID='{3}' AND VAS_ALLOCATED_QTY >=0 AND VAS_QTY >=VAS_PICKED_QTY + {1} "
+            return _crud.ExecuteSqlCommand(string.Format("UPDATE VAS_ORDER_DETAIL SET VAS_STATUS_SC='{0}',VAS_ALLOCATED_QTY=VAS_ALLOCATED_QTY-{1},VAS_PICKED_QTY=VAS_PICKED_QTY+{1} where VAS_ORDER_ID='{2}' AND LINE_ID='{3}' AND VAS_ALLOCATED_QTY >= {1} AND VAS_QTY >=VAS_PICKED_QTY + {1} "
                 , vas_order_detail.VAS_STATUS_SC, pickQty, StringUtil.ReplaceSQLInject(vas_order_detail.VAS_ORDER_ID), vas_order_detail.LINE_ID));
         }
         /// <summary>
@@ -299,7 +299,7 @@ shippingorder.ORDER_STATUS_SC, allocatedQty, StringUtil.ReplaceSQLInject(shippin
         /// <returns></returns>
         public int VasCancelPickUpdateVasOrderDetail(vas_order_detail vas_order_detail, decimal pickQty)
         {
-            return _crud.ExecuteSqlCommand(string.Format("UPDATE VAS_ORDER_DETAIL SET VAS_STATUS_SC='{0}',VAS_ALLOCATED_QTY=VAS_ALLOCATED_QTY+{1},VAS_PICKED_QTY=VAS_PICKED_QTY-{1} where VAS_ORDER_ID='{2}' AND LINE_ID='{3}' AND VAS_PICKED_QTY >=0 AND VAS_QTY >=VAS_ALLOCATED_QTY + {1} "
+            return _crud.ExecuteSqlCommand(string.Format("UPDATE VAS_ORDER_DETAIL SET VAS_STATUS_SC='{0}',VAS_ALLOCATED_QTY=VAS_ALLOCATED_QTY+{1},VAS_PICKED_QTY=VAS_PICKED_QTY-{1} where VAS_ORDER_ID='{2}' AND LINE_ID='{3}' AND VAS_PICKED_QTY >= {1} AND VAS_QTY >=VAS_ALLOCATED_QTY + {1} "
                 , vas_order_detail.VAS_STATUS_SC, pickQty, StringUtil.ReplaceSQLInject(vas_order_detail.VAS_ORDER_ID), vas_order_detail.LINE_ID));
         }
         /// <summary>
@@ -310,7 +310,7 @@ shippingorder.ORDER_STATUS_SC, allocatedQty, StringUtil.ReplaceSQLInject(shippin
         /// <returns></returns>
         public int VasFinishConfirmUpdateVasOrderDetail(vas_order_detail vas_order_detail, decimal pickQty)
         {
-            return _crud.ExecuteSqlCommand(string.Format("UPDATE VAS_ORDER_DETAIL SET VAS_STATUS_SC='{0}',VAS_PICKED_QTY=VAS_PICKED_QTY - {1},VASED_QTY=VASED_QTY +{1} where VAS_ORDER_ID='{2}' AND LINE_ID='{3}' AND VAS_PICKED_QTY >=0 "
+            return _crud.ExecuteSqlCommand(string.Format("UPDATE VAS_ORDER_DETAIL SET VAS_STATUS_SC='{0}',VAS_PICKED_QTY=VAS_PICKED_QTY - {1},VASED_QTY=VASED_QTY +{1} where VAS_ORDER_ID='{2}' AND LINE_ID='{3}' AND VAS_PICKED_QTY >= {1} "
                 , vas_order_detail.VAS_STATUS_SC, pickQty, StringUtil.ReplaceSQLInject(vas_order_detail.VAS_ORDER_ID), vas_order_detail.LINE_ID));
         }
 
@@ -322,7 +322,7 @@ shippingorder.ORDER_STATUS_SC, allocatedQty, StringUtil.ReplaceSQLInject(shippin
         /// <returns></returns>
         public int VasCancelFinishConfirmUpdateVasOrderDetail(vas_order_detail vas_order_detail, decimal pickQty)
         {
-            return _crud.ExecuteSqlCommand(string.Format("UPDATE VAS_ORDER_DETAIL SET VAS_STATUS_SC='{0}',VAS_PICKED_QTY=VAS_PICKED_QTY + {1},VASED_QTY=VASED_QTY - {1} where VAS_ORDER_ID='{2}' AND LINE_ID='{3}' AND VASED_QTY >=0 "
+            return _crud.ExecuteSqlCommand(string.Format("UPDATE VAS_ORDER_DETAIL SET VAS_STATUS_SC='{0}',VAS_PICKED_QTY=VAS_PICKED_QTY + {1},VASED_QTY=VASED_QTY - {1} where VAS_ORDER_ID='{2}' AND LINE_ID='{3}' AND VASED_QTY >= {1} "
                 , vas_order_detail.VAS_STATUS_SC, pickQty, StringUtil.ReplaceSQLInject(vas_order_detail.VAS_ORDER_ID), vas_order_detail.LINE_ID));
         }
 
