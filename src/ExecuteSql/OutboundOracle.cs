@@ -33,7 +33,7 @@ namespace SCM.WMS7.Service.ExecuteSql
         public int AllocateUpdateShippingDetail(shipping_order_detail shippingOrderDetail, decimal allocatedQty, decimal excessQty = 0, bool ischeckqty = true)
         {
             //更新分配数量和状态
-            string sql = string.Format(@"UPDATE SHIPPING_ORDER_DETAIL SET ORDER_STATUS_SC='{0}',ALLOCATED_QTY=ALLOCATED_QTY+{1},ORDER_QTY={2}  where SHIPPING_ORDER_ID='{3}' AND LINE_ID='{4}' ",
+            string sql = string.Format(@"UPDATE SHIPPING_ORDER_DETAIL SET ORDER_STATUS_SC='{0}',ALLOCATED_QTY=ALLOCATED_QTY+{1},ORDER_QTY={2}  where SHIPPING_ORDER_ID='{3}' AND LINE_ID='{4}' {5}",
                                                 shippingOrderDetail.ORDER_STATUS_SC,
                                                 allocatedQty,
                                                 shippingOrderDetail.ORDER_QTY,
@@ -427,8 +427,8 @@ namespace SCM.WMS7.Service.ExecuteSql
 
             sb.Append("UPDATE SHIPPING_PROCESS_LIST ");
             sb.Append("SET PROCESS_STATUS = 30, EXECUTE_B_DATE = SYSDATE, EXECUTE_E_DATE = SYSDATE ");
-            sb.Append($"WHERE ORDER_ID = '{orderId}' AND EXECUTE_OPSTEP_SC = {param.UpdatedStatus}; ");
-            return _crud.ExecuteSqlCommand(sb.ToString());
+            sb.Append($"WHERE ORDER_ID = '{orderId}' AND EXECUTE_OPSTEP_SC = {param.UpdatedStatus};");
+            return ExecuteStringBuild(sb);
         }
         #region 增值业务
 
