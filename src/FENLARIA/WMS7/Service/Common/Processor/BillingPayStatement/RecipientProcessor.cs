@@ -72,8 +72,8 @@ namespace FENLARIA.WMS7.Service.Common.Processor.BillingPayStatement
 
         private void CheckReceiveAmount(BillingStatementPaymentEditDTO dto)
         {
-            // A null amount counts as 0 and is rejected. Negative amounts still pass this check.
-            if (dto.PAYMENT_CHARGE.GetValueOrDefault() == 0)
+            // A null amount counts as 0 and is rejected. Negative amounts are rejected too.
+            if (dto.PAYMENT_CHARGE.GetValueOrDefault() <= 0)
             {
                 throw new BusinessException(C.R("Processor_BillingPayStatement_000013"));//本次付款金额不能为0
             }
