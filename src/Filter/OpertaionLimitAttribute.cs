@@ -290,8 +290,8 @@ namespace SCM.WMS7.Service.Filter
             else
             {
                 //如果没有指定，那设置为控制器名
-                var index = controllerType.Name.IndexOf("Controle");
-                return new ModuleAttribute(controllerType.Name.Substring(0, controllerType.Name.Length - index - 1));
+                var index = controllerType.Name.IndexOf("Controller");
+                return new ModuleAttribute(index < 0 ? controllerType.Name : controllerType.Name.Substring(0, index));
             }
         }
     }
