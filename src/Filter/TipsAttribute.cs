@@ -67,8 +67,8 @@ namespace SCM.WMS7.Service.Filter
                 CheckWarehouseExist(unity);
                 //生成实质提示数据源
                 GeneratetTipDataSource(context);
-                // An empty business id leaves tipDataSource as it was and the action runs without
-                // a new tip source.
+                // An empty business id stores no tip source for this request and the action runs
+                // without one.
                 if (tipDataSource == null)
                 {
                     return;
@@ -95,8 +95,15 @@ namespace SCM.WMS7.Service.Filter
                 {
                     return;
                 }
+                // With no tip source stored for this request (empty business id), the reply is
+                // left unchanged.
+                var requestTipDataSource = context.HttpContext.Items[typeof(TipsAttribute)] as TipDataSource;
+                if (requestTipDataSource == null)
+                {
+                    return;
+                }
                 //供Api控制器执行后调用
-                var tip = tipProcessor.GetTip(tipDataSource);
+                var tip = tipProcessor.GetTip(requestTipDataSource);
                 //生成新的提示结果
                 GenerateResponseResult(context, tip);
             }
@@ -170,7 +177,7 @@ namespace SCM.WMS7.Service.Filter
             {
                 return;
             }
-            this.tipDataSource = tipDataSource;
+            context.HttpContext.Items[typeof(TipsAttribute)] = tipDataSource;
         }
     }
 }
