@@ -262,46 +262,63 @@ namespace SCM.WMS7.Service
         /// <param name="dataIDs"></param>
         public void Run(string functionID, Action action, string dataIDs = null)
         {
-            // Re-reads the row on every call, so a lock taken by another caller since the last
-            // call is seen. Throws when no FUNCTION_STATUS row exists for the id, before anything
-            // is locked.
-            FunctionCurrentStatus = GetFunctionStatus(functionID);
-            // A null EXPIRE_SECOND falls back to 30 seconds, e.g. locked at 10:00:00 with no
-            // expiry set is treated as stale from 10:00:30.
-            int ExpireSecond = FunctionCurrentStatus.ExpireSecond.HasValue ? FunctionCurrentStatus.ExpireSecond.Value : 30;
-
-            if (FunctionCurrentStatus.IsLocked)
+            QuantumLockManager statusLock = new QuantumLockManager();
+            try
             {
-                // A null LOCKED_DATE converts to DateTime.MinValue, so a locked row with no date
-                // is always treated as expired and unlocked here.
-                DateTime currentExpireTime = Convert.ToDateTime(FunctionCurrentStatus.LockedDateTime).AddSeconds(ExpireSecond);
-                // Compares against the application server clock while LOCKED_DATE is written by
-                // the database clock, so a drift between the two shifts when a lock counts as
-                // stale.
-                if (DateTime.Now >= currentExpireTime)
+                if (statusLock.TryGetLockWithRenewal("FUNCTION_STATUS|" + UserContext.GetLoginUser()?.WHID + "|" + functionID, TimeSpan.Zero) == null)
                 {
-                    // Clears the stale lock in the database before taking a new one, so the
-                    // earlier holder's DATA_ID_LIST is dropped.
-                    UnLock(functionID);
-                    FunctionCurrentStatus.IsLocked = false;
+                    // Another caller is checking or locking this row right now, so it counts as busy.
+                    FunctionCurrentStatus = GetFunctionStatus(functionID);
+                    FunctionCurrentStatus.IsLocked = true;
+                }
+                else
+                {
+                    // Re-reads the row on every call, so a lock taken by another caller since the last
+                    // call is seen. Throws when no FUNCTION_STATUS row exists for the id, before anything
+                    // is locked.
+                    FunctionCurrentStatus = GetFunctionStatus(functionID);
+                    // A null EXPIRE_SECOND falls back to 30 seconds, e.g. locked at 10:00:00 with no
+                    // expiry set is treated as stale from 10:00:30.
+                    int ExpireSecond = FunctionCurrentStatus.ExpireSecond.HasValue ? FunctionCurrentStatus.ExpireSecond.Value : 30;
+
+                    if (FunctionCurrentStatus.IsLocked)
+                    {
+                        // A null LOCKED_DATE converts to DateTime.MinValue, so a locked row with no date
+                        // is always treated as expired and unlocked here.
+                        DateTime currentExpireTime = Convert.ToDateTime(FunctionCurrentStatus.LockedDateTime).AddSeconds(ExpireSecond);
+                        // Compares against the application server clock while LOCKED_DATE is written by
+                        // the database clock, so a drift between the two shifts when a lock counts as
+                        // stale.
+                        if (DateTime.Now >= currentExpireTime)
+                        {
+                            // Clears the stale lock in the database before taking a new one, so the
+                            // earlier holder's DATA_ID_LIST is dropped.
+                            UnLock(functionID);
+                            FunctionCurrentStatus.IsLocked = false;
+                        }
+                    }
+                }
+
+                if (FunctionCurrentStatus.IsLocked)
+                {
+                    // When IsTipWhenLock is false a busy function returns silently and the action is
+                    // never run, so callers cannot tell a skipped run from a finished one.
+                    if (IsTipWhenLock)
+                    {
+                        throw new BusinessException(string.Format(C.R("FunctionStatusProxyService_000018"), FunctionCurrentStatus.FunctionName));
+                    }
+                    return;
+                }
+                else
+                {
+                    // The check above and this update run while statusLock is held, so only one
+                    // caller at a time can see the row unlocked and lock it.
+                    Lock(functionID, dataIDs);
                 }
             }
-
-            if (FunctionCurrentStatus.IsLocked)
+            finally
             {
-                // When IsTipWhenLock is false a busy function returns silently and the action is
-                // never run, so callers cannot tell a skipped run from a finished one.
-                if (IsTipWhenLock)
-                {
-                    throw new BusinessException(string.Format(C.R("FunctionStatusProxyService_000018"), FunctionCurrentStatus.FunctionName));
-                }
-                return;
-            }
-            else
-            {
-                // The check above and this update are two separate statements with nothing holding
-                // the row between them, so two callers can both see it unlocked and both lock it.
-                Lock(functionID, dataIDs);
+                statusLock.Dispose();
             }
             try
             {
