@@ -282,10 +282,11 @@ namespace SCM.WMS7.Service
             CheckRelatedEquipmentExist(gridPortModel);
             // The mapper copies the DTO onto the tracked entity, so the changes are saved on
             // Commit without an explicit Update.
+            var oldGridPortId = _gridPort.GRID_PORT_ID;
             WmsAutoMapper.Mapper.Map<GridPortEditDTO, grid_port>(gridPortModel, _gridPort);
             AutoFillModelData(_gridPort);
             //工作区单号范围
-            _crud.Delete<grid_port_order_filter>(c => c.GRID_PORT_ID == gridPortModel.GRID_PORT_ID);
+            _crud.Delete<grid_port_order_filter>(c => c.GRID_PORT_ID == gridPortModel.GRID_PORT_ID || c.GRID_PORT_ID == oldGridPortId);
             if (gridPortModel.grid_port_order_filter != null && gridPortModel.grid_port_order_filter.Count > 0)
             {
                 var orderFilters = gridPortModel.grid_port_order_filter;
