@@ -289,9 +289,12 @@ namespace SCM.WMS7.Service.IService
         public bool DeleteDetails(string ruleId)
         {
             
+            _crud.Delete<operation_rule_order_filter>(d => d.OPERATION_RULE_ID == ruleId);
             _crud.Delete<operation_check_rule_detail>(d => d.OPERATION_RULE_ID == ruleId);
            
            _unitofWork.Commit();
+            CacheMethod.ClearCache<operation_check_rule_detail>();
+            CacheMethod.ClearCache<operation_rule_order_filter>();
             return true;
         }
         public OperationCheckRuleEditDTO Get(string ruleId)
@@ -481,7 +484,7 @@ namespace SCM.WMS7.Service.IService
                 CREATED_DATE = now,
                 UPDATED_DATE = now
             }).ToArray();
-            _crud.BatchInsertAsync<operation_check_rule_role>(operation_check_rule_rolelist);
+            _crud.BatchInsertAsync<operation_check_rule_role>(operation_check_rule_rolelist).GetAwaiter().GetResult();
             _unitofWork.Commit();
             return true;
         }
@@ -536,7 +539,7 @@ namespace SCM.WMS7.Service.IService
                 CREATED_DATE = now,
                 UPDATED_DATE = now
             }).ToArray();
-            _crud.BatchInsertAsync<operation_check_rule_user>(operation_check_rule_userlist);
+            _crud.BatchInsertAsync<operation_check_rule_user>(operation_check_rule_userlist).GetAwaiter().GetResult();
             _unitofWork.Commit();
             return true;
         }
