@@ -193,9 +193,8 @@ namespace SCM.WMS7.Service.Implement
                 throw new BusinessException(string.Format(C.R("货位:[{0}],未匹配到盘点明细无法跳转至下一货位"), loc));
             }
             // Status 10, 20 and 25 are the rows still eligible to be counted. Among the remaining
-            // rows the lowest LOC is taken, which overrides the rule order for what comes after
-            // the current location.
-            var nextLoc = details.Skip(index + 1).Where(s => s.INVCOUNT_STATUS_SC == 10 || s.INVCOUNT_STATUS_SC == 20 || s.INVCOUNT_STATUS_SC == 25).OrderBy(s => s.LOC).FirstOrDefault();
+            // rows the first in sorted order is taken.
+            var nextLoc = details.Skip(index + 1).Where(s => s.INVCOUNT_STATUS_SC == 10 || s.INVCOUNT_STATUS_SC == 20 || s.INVCOUNT_STATUS_SC == 25).FirstOrDefault();
             if (index + 1 < details.Count && nextLoc != null)
             {
                 return nextLoc.Map<inv_count_detail, InvCountDetailQueryDTO>();
