@@ -17,6 +17,7 @@ using SCM.WMS7.Service.IService;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 
 namespace SCM.WMS7.Service.Implement
 {
@@ -58,13 +59,11 @@ namespace SCM.WMS7.Service.Implement
             var dtoList = _sdhDataService.GetQueryModeList<ShippingSignDetailDTO>(seachParameters, "", "PC");
             if (dtoList.Any())
             {
-                // Pick and sign lookups use only the first row's order id, so rows belonging to
-                // any other order in the result get no allocation data and are treated as having
-                // nothing signed.
-                var orderId = dtoList[0].SHIPPING_ORDER_ID;
+                // Pick and sign lookups cover every order present in the result.
+                var orderIds = dtoList.Select(x => x.SHIPPING_ORDER_ID).Distinct().ToList();
 
-                var pickDetails = _shippingPickDetailCrud.GetByQuery(x => x.SHIPPING_ORDER_ID == orderId, true, true);
-                var signDetails = _shippingSignDetailCrud.GetByQuery(x => x.SHIPPING_ORDER_ID == orderId, true, true);
+                var pickDetails = _shippingPickDetailCrud.GetByQuery(x => orderIds.Contains(x.SHIPPING_ORDER_ID), true, true);
+                var signDetails = _shippingSignDetailCrud.GetByQuery(x => orderIds.Contains(x.SHIPPING_ORDER_ID), true, true);
 
                 // ToDictionary throws if two pick details share a PICK_ID.
                 Dictionary<string, shipping_pick_detail> pickDetailDic = pickDetails?.ToDictionary(x => x.PICK_ID, x => x);
@@ -94,9 +93,9 @@ namespace SCM.WMS7.Service.Implement
                        var signedQty = signDetailDic != null && signDetailDic.ContainsKey(x.SHIPPING_HISTORY_ID) ? signDetailDic[x.SHIPPING_HISTORY_ID] : 0;
                        // SIGN_QTY on the returned row is the quantity still open for signing, not
                        // what has been signed: shipped 10 with 4 already signed gives 6. The
-                       // signed sum is in raw sign-detail units while SHIPPED_QTY was just
-                       // converted to packs, so the two only agree when PACK_QTY is 0 or 1.
-                       x.SIGN_QTY = x.SHIPPED_QTY - signedQty;
+                       // signed sum is in raw sign-detail units, so it is converted to packs the
+                       // same way as SHIPPED_QTY.
+                       x.SIGN_QTY = x.SHIPPED_QTY - (x.PACK_QTY == 0 ? signedQty : signedQty / x.PACK_QTY);
                    });
 
             }
@@ -196,11 +195,12 @@ namespace SCM.WMS7.Service.Implement
                 order.SIGN_STATUS = OrderSignStatus.PartSigned;
             }
         }
+        private static int _signSeq;
         private static string GenerateSignNum()
         {
-            // Sign number is the current time to the second plus a value 0-99 from a random GUID
-            // hash, so two signs in the same second can collide.
-            return string.Format("{0:yyyyMMddHHmmss}{1}", DateTime.Now, Math.Abs(Guid.NewGuid().GetHashCode() % 100));
+            // Sign number is the current time to the second plus a rolling sequence value 0-99,
+            // so signs in the same second differ.
+            return string.Format("{0:yyyyMMddHHmmss}{1}", DateTime.Now, (Interlocked.Increment(ref _signSeq) & int.MaxValue) % 100);
         }
         public void BatchSign(List<ShippingSignDetailDTO> list)
         {
@@ -228,10 +228,10 @@ namespace SCM.WMS7.Service.Implement
                     decimal signedQty = 0;
                     if (detail.SIGN_STATUS > OrderSignStatus.Open)
                     {
-                        // Uses sign records loaded before the loop, so two batch items for the
-                        // same line both see the same earlier total; the line is updated in memory
-                        // but the second item overwrites SIGN_QTY rather than adding to it.
-                        signedQty = signDetails.Where(x => x.SHIPPING_HISTORY_ID == detail.SHIPPING_HISTORY_ID)?.Sum(x => x.SIGN_QTY) ?? 0;
+                        // Uses sign records loaded before the loop plus those already built in
+                        // this batch, so several items for the same line add up.
+                        signedQty = (signDetails.Where(x => x.SHIPPING_HISTORY_ID == detail.SHIPPING_HISTORY_ID)?.Sum(x => x.SIGN_QTY) ?? 0)
+                            + signs.Where(x => x.SHIPPING_HISTORY_ID == detail.SHIPPING_HISTORY_ID).Sum(x => x.SIGN_QTY);
                         shippedQty = shippedQty - signedQty;
                     }
 
@@ -250,6 +250,10 @@ namespace SCM.WMS7.Service.Implement
                     var signDetail = BuildShippingSignDetail(dto, detail);
                     signs.Add(signDetail);
                     #endregion
+                }
+                foreach (var orderId in details.Select(x => x.SHIPPING_ORDER_ID).Distinct().ToList())
+                {
+                    this.UpdateOrderSign(orderId, _shippingDetailHistoryCrud.GetByQuery(x => x.SHIPPING_ORDER_ID == orderId, true, false));
                 }
             }
             catch (Exception ex)
