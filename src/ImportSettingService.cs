@@ -207,7 +207,7 @@ namespace SCM.WMS7.Service
 
                             Detail.IMPORT_SUB_SHEET_NAME = maxsubtypeseq != null
                                         ? maxsubtypeseq.IMPORT_SUB_SHEET_NAME
-                                        : ImportTypes.Where(s => s.IMPORT_TEMPLATE_ID == item).First().IMPORT_SHEET_NAME;
+                                        : ImportTypes.Where(s => s.IMPORT_TEMPLATE_ID == item).FirstOrDefault()?.IMPORT_SHEET_NAME;
                             Detail.IMPORT_TYPE_SEQ_NO = maxsubtypeseq != null ? maxsubtypeseq.IMPORT_TYPE_SEQ_NO : SubTypeSeqNo;
                             Detail.IS_ALLOW_EDIT = "Y";
                             Detail.IS_IMPORT = "N";
@@ -538,6 +538,8 @@ namespace SCM.WMS7.Service
                                 // An existing target header is overwritten from the source. A
                                 // missing source header (null) maps nothing onto it.
                                 WmsAutoMapper.Mapper.Map(importlist, newimportsetting);
+                                newimportsetting.IMPORT_TEMPLATE_ID = impdata.newImportTemplateId;
+                                newimportsetting.WH_ID = wh.WH_GID;
                                 AutoFillModelData(newimportsetting);
                                 CommonMethod.ConvertNULL(newimportsetting);
                                 newimportsetting.import_setting_detail = new List<import_setting_detail>();
