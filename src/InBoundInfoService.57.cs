@@ -59,17 +59,19 @@ namespace SCM.WMS7.Service
                 listLots = lotsRepository.GetByQuery(n => idlist.Contains(n.RECEIPT_ID));
             }else
             {
-                // These parsed line IDs are never used below; the lines actually received come
-                // from the pallets still not received.
+                // The lines actually received are the requested lines that still have pallets not
+                // received.
                 var idEn = rdlLineids.Split(',').Where(s=>!string.IsNullOrEmpty(s)).Select(s => new decimal(Convert.ToInt32(s))).ToArray();
+                var receiptId = idlist.FirstOrDefault();
                 // Pallets marked "Y" are skipped, so a line whose pallets are all received drops
                 // out of the receipt here.
-                listLpns = lpnRepository.GetByQuery(n => n.RECEIPT_ID==ids && idlist.Contains(n.RECEIPT_ID) && n.IS_RECEIVED != "Y");
+                listLpns = lpnRepository.GetByQuery(n => n.RECEIPT_ID==receiptId && idlist.Contains(n.RECEIPT_ID) && n.IS_RECEIVED != "Y");
+                listLpns = listLpns.Where(n => idEn.Any(l => l == n.RECEIPT_LINE_ID)).ToList();
                 var lines = listLpns.Select(n=>n.RECEIPT_LINE_ID).Distinct().ToArray() ;
                 // Details and lots are narrowed to the lines that still have open pallets, so a
                 // batch cannot touch fully received lines.
-                listDetails = detailRepository.GetByQuery(d => d.RECEIPT_ID==ids && lines.Contains(d.LINE_ID));
-                listLots = lotsRepository.GetByQuery(d => d.RECEIPT_ID == ids && lines.Contains(d.LINE_ID));
+                listDetails = detailRepository.GetByQuery(d => d.RECEIPT_ID==receiptId && lines.Contains(d.LINE_ID));
+                listLots = lotsRepository.GetByQuery(d => d.RECEIPT_ID == receiptId && lines.Contains(d.LINE_ID));
             }
 
             // One failure entry is returned under the raw ids string, since there is no receipt
@@ -89,11 +91,11 @@ namespace SCM.WMS7.Service
             var cnts = listLpns.GroupBy(n => n.RECEIPT_ID);
             foreach (var group in cnts)
             {
-                // Every pallet history of a receipt is built against its first detail line and
-                // first lot, whatever line the pallet belongs to.
-                var detail = listDetails.FirstOrDefault(n => n.RECEIPT_ID == group.Key);
-                var detailLot = listLots.FirstOrDefault(n => n.RECEIPT_ID == group.Key);
-                receivingdetailhistorylist.AddRange( group.Select(n => inboundfunction.GenerateReceiptDetailHistory(detail,n,detailLot)));
+                // Every pallet history of a receipt is built against the detail line and lot of the
+                // line the pallet belongs to.
+                receivingdetailhistorylist.AddRange( group.Select(n => inboundfunction.GenerateReceiptDetailHistory(
+                    listDetails.FirstOrDefault(d => d.RECEIPT_ID == group.Key && d.LINE_ID == n.RECEIPT_LINE_ID), n,
+                    listLots.FirstOrDefault(d => d.RECEIPT_ID == group.Key && d.LINE_ID == n.RECEIPT_LINE_ID))));
              
             }
 
