@@ -650,12 +650,12 @@ namespace SCM.WMS7.Service.Inbound
                 {
                     throw new BusinessException($"{C.R("LINE_ID")}{detail.LINE_ID},不在{_order.RECEIPT_ID}中");
                 }
-                var overExpectedQty = currentReceiptDetail.EXPECTED_QTY < currentReceiptDetail.ARRIVED_QTY + detail.ARRIVED_QTY;
+                var overExpectedQty = currentReceiptDetail.EXPECTED_QTY < (currentReceiptDetail.ARRIVED_QTY ?? 0) + detail.ARRIVED_QTY;
                 if (overExpectedQty)
                 {
                     throw new BusinessException($"{C.R("LINE_ID")}{detail.LINE_ID},{C.R("ARRIVED_QTY")}不能超过{C.R("EXPECTED_QTY")}");
                 }
-                currentReceiptDetail.ARRIVED_QTY += detail.ARRIVED_QTY;
+                currentReceiptDetail.ARRIVED_QTY = (currentReceiptDetail.ARRIVED_QTY ?? 0) + detail.ARRIVED_QTY;
             }
             // The receipt total grows by the sum requested in this call, matching the per-line
             // increments above.
