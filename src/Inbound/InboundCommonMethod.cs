@@ -503,7 +503,7 @@ namespace SCM.WMS7.Service.Inbound
           {
             // The SQL path sums quantities per status group. Each returned row is a status group,
             // not a real line, so LINE_ID and per-line values are not present in this list.
-            detaillist = CrudRepostInstance.SqlQuery<receipt_detail>(@"SELECT SUM(EXPECTED_QTY) as EXPECTED_QTY,SUM(RECEIVED_QTY) as RECEIVED_QTY,SUM(REJECTED_QTY) as REJECTED_QTY,RECEIPT_STATUS_SC,MAX(RECEIPT_DATE) FROM RECEIPT_DETAIL WHERE RECEIPT_ID = @RECEIPT_ID GROUP BY RECEIPT_ID,RECEIPT_STATUS_SC", new { RECEIPT_ID = receiptid });
+            detaillist = CrudRepostInstance.SqlQuery<receipt_detail>(@"SELECT SUM(EXPECTED_QTY) as EXPECTED_QTY,SUM(RECEIVED_QTY) as RECEIVED_QTY,SUM(REJECTED_QTY) as REJECTED_QTY,RECEIPT_STATUS_SC,MAX(RECEIPT_DATE) as RECEIPT_DATE FROM RECEIPT_DETAIL WHERE RECEIPT_ID = @RECEIPT_ID GROUP BY RECEIPT_ID,RECEIPT_STATUS_SC", new { RECEIPT_ID = receiptid });
           }
           else
           {
@@ -1062,7 +1062,7 @@ namespace SCM.WMS7.Service.Inbound
         if (nowAddDetails != null && nowAddDetails.Any())
         {
           var tempStatus = GetReceiptStatus(receiptModel.RECEIPT_ID, unity, nowAddDetails);
-          receiptModel.RECEIPT_STATUS_SC = GetReceiptStatus(new List<int>() { receiptModel.RECEIPT_STATUS_SC, tempStatus });
+          receiptModel.RECEIPT_STATUS_SC = GetReceiptStatus(new List<int>() { receiptModel.RECEIPT_STATUS_SC, tempStatus }.Distinct().ToList());
         }
 
         AutoFillModelData(receiptModel);
