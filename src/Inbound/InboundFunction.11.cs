@@ -1132,7 +1132,7 @@ namespace SCM.WMS7.Service.Inbound
                                         if (putawayTaskInfo.IsGenerateTask && putawayTaskInfo.IsPartCommit)
                                         {
                                             PutawayDetailEditDTO putawayDetail = new PutawayDetailEditDTO();
-                                            putawaydetail.MapTo(putawayDetail);
+                                            currentPutawaydetail.MapTo(putawayDetail);
                                             putaway_detail pdSaveModel = new putaway_detail();
                                             putawayDetail.MapTo(pdSaveModel);
                                             pdSaveModel.putaway_task_detail = new List<putaway_task_detail>() { ptTaskSaveModel };
