@@ -99,8 +99,10 @@ namespace SCM.WMS7.Service.Inbound
             //完善要写到此处 2019/03/22=>内存中对象，禁止修改（快照）
             var skuList = unitOfWork.DataContext.skus.Where(d => d.OWNER_ID == ownerid && skuALl.Contains(d.SKU_ID))
                 .Include(x => x.sku_rule).AsNoTracking().ToList();
+            var callerPutawayRuleId = putawayRuleId;
             foreach (var putawaydetail in putawayList)
             {
+                putawayRuleId = callerPutawayRuleId;
                 var putawayTaskDetailModelList = new List<putaway_task_detail>();
 
                 var uuid = LogEx.GetTransactionId();
@@ -226,7 +228,7 @@ namespace SCM.WMS7.Service.Inbound
                     // The key combines rule, rule line and SKU, so caches built under it are
                     // reused only for the same SKU under the same rule line.
                     string rulekey = item.PUTAWAY_RULE_ID + item.LINE_ID + putawaydetail.SKU_ID;
-                    loc_PutawayOrderDic.Clear();
+                    loc_PutawayOrderDic = new Dictionary<string, string>();
 
                     // Rule lines already known to find no location for this SKU are skipped.
                     if (skuNoAssingedLocList.Contains(rulekey))
@@ -529,6 +531,7 @@ namespace SCM.WMS7.Service.Inbound
                                                 if (loc_PutawayDic.ContainsKey("IS_NULL_ZONE") && resPu.ZONE_LOCS != null && resPu.ZONE_LOCS.Any())
                                                 {
                                                     loc_NoPassDic.TryGetValue(rulekey, out ptnoassignmentlogs);
+                                                    ptnoassignmentlogs = ptnoassignmentlogs ?? new List<string>();
                                                     ptnoassignmentlogs.AddRange(resPu.ZONE_LOCS);
                                                     loc_NoPassDic[rulekey] = ptnoassignmentlogs.Distinct().ToList();
                                                     predectLocList.RemoveAll(predectLocList.Where(w => loc_NoPassDic[rulekey].Contains(w)).ToList());
