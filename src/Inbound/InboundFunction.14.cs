@@ -118,7 +118,7 @@ namespace SCM.WMS7.Service.Inbound
             var skuRuleDic = new Dictionary<string, SCM.WMS7.Model.Models.sku_rule>();
             // Products are loaded once per owner in a batch, not once per stock row. The
             // dictionaries are keyed by owner plus product id.
-            foreach (var item1 in _lotQueryRule.GroupBy(x => x.OWNER_ID))
+            foreach (var item1 in _lotQueryRule.GroupBy(x => x.SKU_OWNER_ID ?? x.OWNER_ID))
             {
                 var skuOwnerId = item1.Key;
                 var skuIds = item1.Select(x => x.SKU_ID).Distinct().ToList();
@@ -181,9 +181,8 @@ namespace SCM.WMS7.Service.Inbound
             {
                 locQty += item1.INV_QTY;
 
-                // Uses the product owner when set and the stock owner otherwise. The dictionaries
-                // were filled keyed by OWNER_ID, so rows whose SKU_OWNER_ID differs from OWNER_ID
-                // never match and add no weight, volume, class or group.
+                // Uses the product owner when set and the stock owner otherwise, the same owner
+                // the dictionaries were filled with.
                 var key = new string[] { item1.SKU_OWNER_ID ?? item1.OWNER_ID, item1.SKU_ID }.GenerateUniqueKey();
                 if (skuDic.ContainsKey(key))
                 {
