@@ -381,16 +381,16 @@ namespace SCM.WMS7.Service.Inbound
                         }
                         break;
                     case "LOT_TEMPLATE_ID":
-                        // Unlike the checks around it, this one has no null guard on skumodel or
-                        // its template id.
-                        if (!skumodel.LOT_TEMPLATE_ID.Equals(item.LOT_TEMPLATE_ID))
+                        // A missing SKU or template id is compared as null, so it counts as a
+                        // mismatch when the rule names a template.
+                        if (!string.Equals(skumodel?.LOT_TEMPLATE_ID, item.LOT_TEMPLATE_ID))
                         {
-                            dicLogBusinessList[buID].Add("批次模板:" + skumodel.LOT_TEMPLATE_ID + "和规则不匹配；规则批次模板：" + item.LOT_TEMPLATE_ID);
+                            dicLogBusinessList[buID].Add("批次模板:" + skumodel?.LOT_TEMPLATE_ID + "和规则不匹配；规则批次模板：" + item.LOT_TEMPLATE_ID);
                             isSubmit = true;
                         }
                         else
                         {
-                            dicLogBusinessList[buID].Add("批次模板:" + skumodel.LOT_TEMPLATE_ID + C.R("InboundReceivingFunction_Check21"));
+                            dicLogBusinessList[buID].Add("批次模板:" + skumodel?.LOT_TEMPLATE_ID + C.R("InboundReceivingFunction_Check21"));
                         }
                         break;
                     case "SKU_PROPERTY":
