@@ -252,7 +252,7 @@ namespace SCM.WMS7.Service.Inbound
 
                         break;
                     case "IS_SAME_SKUGOUP":
-                        if (locvalid.LOC_SKU_GROUP_LIST == null || (locvalid.LOC_SKU_GROUP_LIST != null && !locvalid.LOC_SKU_GROUP_LIST.Contains(skumodel.sku_rule.SKU_GROUP1)))
+                        if (locvalid.LOC_SKU_GROUP_LIST == null || locvalid.LOC_SKU_GROUP_LIST.Count == 0 || (locvalid.LOC_SKU_GROUP_LIST.Count > 0 && locvalid.LOC_SKU_GROUP_LIST.Contains(skumodel.sku_rule.SKU_GROUP1)))
                         {
                             b = false;
                         }
@@ -834,10 +834,10 @@ namespace SCM.WMS7.Service.Inbound
             // locvalid sees this putaway.
             if (!result)
             {
-                // Weight and volume are recomputed as the per-unit value times LOC_QTY, replacing
-                // the earlier figures. For example, a 2.5 kg unit with LOC_QTY 4 gives 10.
-                locvalid.LOC_WEIGHT = GetDecValue(skumodel.GROSS_WGT) * locvalid.LOC_QTY;
-                locvalid.LOC_VOLUME = GetDecValue(skumodel.VOLUME) * locvalid.LOC_QTY;
+                // The incoming weight and volume are added to the earlier figures, taken from
+                // assignPutInDimension when given, else the per-unit value times putawayQty.
+                locvalid.LOC_WEIGHT = locvalid.LOC_WEIGHT + (assignPutInDimension != null ? assignPutInDimension.Weight : GetDecValue(skumodel.GROSS_WGT) * (putawayQty ?? 0));
+                locvalid.LOC_VOLUME = locvalid.LOC_VOLUME + (assignPutInDimension != null ? assignPutInDimension.Volume : GetDecValue(skumodel.VOLUME) * (putawayQty ?? 0));
                 if (!string.IsNullOrEmpty(putawaydetail.LPN_ID) && putawaydetail.LPN_ID != DataNull.TheNull)
                 {
                     locvalid.LOC_LPN_COUNT = locvalid.LOC_LPN_COUNT + 1;
