@@ -64,7 +64,7 @@ namespace SCM.WMS7.Service.Inbound
             int receivingStatusindex = prolist.FindIndex(d => d.EXECUTE_RPSTEP_SC.Equals(_Enum.ReceiptStep.Putaway));
 
             //判断上一步骤是否允许不完结
-            if (!typeof(_Enum.ReceiptStep).GetFields().Select(s => s.GetValue(null)?.ToString()).ToList().Contains(prolist[receivingStatusindex - 1].EXECUTE_RPSTEP_SC.ToString()))
+            if (!prolist[receivingStatusindex - 1].EXECUTE_RPSTEP_SC.Equals(_Enum.ReceiptStep.Receiving))
             {
                 if (prolist[receivingStatusindex - 1].PROCESS_STATUS != _Enum.ProcessStatus.Complete)
                 {
