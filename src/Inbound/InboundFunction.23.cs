@@ -201,7 +201,7 @@ namespace SCM.WMS7.Service.Inbound
                 {
                     if (qc_rule_detail != null)
                     {
-                        qcqty = GetQcQtyByQcRule(qc_rule_detail, CommonMethod.GetDecValue(item.EXPECTED_QTY), skuRuleModel.IS_WEIGHTED);
+                        qcqty = GetQcQtyByQcRule(qc_rule_detail, CommonMethod.GetDecValue(item.EXPECTED_QTY), skuRuleModel?.IS_WEIGHTED);
                     }
                 }
 
