@@ -233,7 +233,7 @@ namespace SCM.WMS7.Service.Inbound
             // Uses the setting already recorded on the receipt's process row; otherwise one is
             // chosen from the owner's rules for this receipt type, matched against the receipt and
             // its related and UDF data.
-            var ownerProcessData = repository.Get<owner_rp_setting>(r => r.ORPS_GUID == processData.ORPS_GUID, false);
+            var ownerProcessData = processData == null ? null : repository.Get<owner_rp_setting>(r => r.ORPS_GUID == processData.ORPS_GUID, false);
             if (ownerProcessData == null)
             {
 
