@@ -89,6 +89,7 @@ namespace SCM.WMS7.Service.Inbound
 
             using (var ts = _unitofWork.DataContext.Database.BeginTransaction())
             {
+                var committed = false;
                 try
                 {
                     var lineids = putaway_detailList.Select(q => q.LINE_ID).ToList();
@@ -104,7 +105,7 @@ namespace SCM.WMS7.Service.Inbound
                         // it, so any changes it makes are picked up by ExecutePutawayTask.
                         _putawayProcessService.CreateTask(item, rcvdt, item.putaway_task_detail.ToList(), null);
 
-                        var ptdlist = ExecutePutawayTask(unity, _unitofWork, item, rcvdt, item.putaway_task_detail.ToList(), userID);
+                        var ptdlist = ExecutePutawayTask(unity, _unitofWork, item, rcvdt, item.putaway_task_detail.ToList(), userID, wh);
                         // Defaults are applied to the new rows before they are collected for the
                         // single batch insert.
                         _putawayProcessService.SetPutawayTaskDetailDefalut(item, ptdlist);
@@ -152,6 +153,7 @@ namespace SCM.WMS7.Service.Inbound
 
                     // 一次性Commit数据库事务 - 确保数据完全提交后再继续
                     ts.Commit();
+                    committed = true;
                     LogEx.LogInfo(WebUI.C.R($"GeneratePutawayTask-ExecutePutawayTask,耗时:{(DateTime.Now - _log_now).TotalMilliseconds}ms"));
 
                     var cacheSysSetting = unity.Resolve<CacheSysSetting>();
@@ -211,6 +213,10 @@ namespace SCM.WMS7.Service.Inbound
                 catch (Exception ex)
                 {
                     LogEx.LogError("ExecutePutawayTask", ex);
+                    if (committed)
+                    {
+                        return;
+                    }
                     //回滚缓存数据
                     _unitofWork.Reset();
                     //回滚数据库
@@ -238,6 +244,7 @@ namespace SCM.WMS7.Service.Inbound
             var _invtransRecord = unity.Resolve<InvTransRecord>();
             var _dao = unity.Resolve<CrudRepositoryBase>();
             var _locationInfo = unity.Resolve<ILocationService>();
+            decimal _booked = 0;
             foreach (putaway_task_detail ptdmodel in ptdlistmodel)
             {
                 decimal _qty = ptdmodel.PUTAWAY_QTY.GetDecValue();
@@ -250,9 +257,9 @@ namespace SCM.WMS7.Service.Inbound
                 // Clamp each task to what is still open on the receipt line. For example, with 10
                 // received, 6 already put away and a task asking for 7, 4 is booked and 3 stays in
                 // _qty. Nothing further in this method uses that remainder.
-                if (_qty > ptmodel.RECEIVED_QTY - ptmodel.PUTAWAY_QTY)
+                if (_qty > ptmodel.RECEIVED_QTY.GetDecValue() - ptmodel.PUTAWAY_QTY.GetDecValue() - _booked)
                 {
-                    _updateqty = ptmodel.RECEIVED_QTY.GetDecValue() - ptmodel.PUTAWAY_QTY.GetDecValue();
+                    _updateqty = ptmodel.RECEIVED_QTY.GetDecValue() - ptmodel.PUTAWAY_QTY.GetDecValue() - _booked;
                     _qty -= _updateqty;
                 }
                 else
@@ -260,6 +267,7 @@ namespace SCM.WMS7.Service.Inbound
                     _updateqty = _qty;
                     _qty = 0;
                 }
+                _booked += _updateqty;
 
                 // When nothing is left open on the line, stop. Any later task rows in ptdlistmodel
                 // get no row and no inventory booking.
