@@ -47,6 +47,7 @@ namespace SCM.WMS7.Service.Inbound
             var contextHasTransaction = _unitofWork.DataContext.Database.CurrentTransaction != null;
 
             var iscontinue = false;
+            var committed = false;
             Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction transaction = null;
             //是否已有事物
             if (!contextHasTransaction)
@@ -110,27 +111,26 @@ namespace SCM.WMS7.Service.Inbound
                 }
                 else if (rmodel.IS_RECEIPT_PUTAWAY == "Y")
                 {
-                    // The owner comes from the first QC line before the list is reloaded below.
-                    // This means qcdmodelList must already be passed in with at least one line,
-                    // even when qcid is given.
+                    if (!string.IsNullOrEmpty(qcid))
+                    {
+                        if (qcdmodelList == null || qcdmodelList.Count == 0)
+                        {
+                            var _qcdetailhisRepo = unity.Resolve<CrudRepository<qc_detail_history>>();
+                            if (string.IsNullOrEmpty(lineid))
+                                qcdmodelList = _qcdetailhisRepo.GetByQuery(q => q.QC_ID == qcid).ToList();
+                            else
+                            {
+                                var lineids = lineid.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(s => decimal.Parse(s)).ToList();
+                                qcdmodelList = _qcdetailhisRepo.GetByQuery(q => q.QC_ID == qcid && lineids.Contains(q.QC_LINE_ID)).ToList();
+                            }
+
+                        }
+                    }
+                    // The owner comes from the first QC line, after the list is loaded from qcid
+                    // when none is passed in.
                     var isopen = CacheMethod.GetSetting("SYS-10006", qcdmodelList.FirstOrDefault().OWNER_ID, unity);
                     if (isopen != null && isopen.VALUE == "Y")
                     {
-                        if (!string.IsNullOrEmpty(qcid))
-                        {
-                            if (qcdmodelList == null || qcdmodelList.Count == 0)
-                            {
-                                var _qcdetailhisRepo = unity.Resolve<CrudRepository<qc_detail_history>>();
-                                if (string.IsNullOrEmpty(lineid))
-                                    qcdmodelList = _qcdetailhisRepo.GetByQuery(q => q.QC_ID == qcid).ToList();
-                                else
-                                {
-                                    var lineids = lineid.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(s => decimal.Parse(s)).ToList();
-                                    qcdmodelList = _qcdetailhisRepo.GetByQuery(q => q.QC_ID == qcid && lineids.Contains(q.QC_LINE_ID)).ToList();
-                                }
-
-                            }
-                        }
                         // Only the first line's QC id and line id are passed as keys, together
                         // with the whole list.
                         var errmsg = CreatePutawayByQc(qcdmodelList.FirstOrDefault().QC_ID, qcdmodelList.FirstOrDefault().QC_LINE_ID.ToString(), unity, qcdmodelList);
@@ -151,18 +151,19 @@ namespace SCM.WMS7.Service.Inbound
                 if (!contextHasTransaction && transaction != null)
                 {
                     transaction.Commit();
+                    committed = true;
                 }
 
                 // Task generation runs only after the commit. Any exception it throws is still
                 // caught below and wrapped. By then our own transaction is already committed, so
-                // the rollback there has nothing left to undo.
+                // the rollback there is skipped.
                 PutawayProcessor _putawayProcessor = new PutawayProcessor(unity);
                 _putawayProcessor.SetProcessData(receiptid);
                 _putawayProcessor.AutoGeneratePutawayTask(putawaylst, null);
             }
             catch (Exception ce)
             {
-                if (!contextHasTransaction && transaction != null)
+                if (!contextHasTransaction && transaction != null && !committed)
                 {
                     transaction.Rollback();
                 }
@@ -255,7 +256,7 @@ namespace SCM.WMS7.Service.Inbound
             // The owner setting, when non-blank, overrides the default "yyyy-MM-dd HH:mm:ss"
             // format. An invalid custom format string is reported as a setting error instead of a
             // FormatException.
-            if (!string.IsNullOrWhiteSpace(dateSettingFormat.VALUE))
+            if (dateSettingFormat != null && !string.IsNullOrWhiteSpace(dateSettingFormat.VALUE))
             {
                 try
                 {
