@@ -300,7 +300,7 @@ namespace SCM.WMS7.Service.Inbound
             // _unitofWork parameter. Serial numbers are registered after receiving, so they are
             // committed together with it.
             var uow = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
-            SerialReceiving(_unity, new List<receipt_detail_history> { rdhmodel }, recData);
+            SerialReceiving(unity, new List<receipt_detail_history> { rdhmodel }, recData);
             uow.Commit();
         }
 
