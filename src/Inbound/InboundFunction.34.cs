@@ -60,8 +60,7 @@ namespace SCM.WMS7.Service.Inbound
                 //如果验证通过才会更新状态
                 receiptStatus = CommonFuns.GetReceiptDetailStatus(detailmodel.RECEIPT_ID, detailmodel.LINE_ID, unity, detailmodel, null, receivedQty);
                 // The status is computed even when validation failed, but the database is written
-                // only when msg is empty. The computed status is still assigned to the model
-                // below.
+                // only when msg is empty. Otherwise the message is raised as a business error.
                 if (string.IsNullOrEmpty(msg) && operationType == "In")
                 {
                     // Keep an existing receipt date and stamp the current time only when none was
@@ -81,6 +80,10 @@ namespace SCM.WMS7.Service.Inbound
                     {
                         throw new BusinessException(C.R("Processor_DetailProcessor_000022"));
                     }
+                }
+                else
+                {
+                    throw new BusinessException(msg);
                 }
             }
             if (operationType == "Cancel")
@@ -173,10 +176,10 @@ namespace SCM.WMS7.Service.Inbound
                             decimal? excessQty = (vinrulemodel.PERCENT_OVERAGE_ASN ?? 0) * detailmodel.EXPECTED_QTY;
                             decimal? ExpectedAddExcess = expectedQty + excessQty;
                             decimal? receivedQty = detailmodel.RECEIVED_QTY;
-                            if (ExpectedAddExcess > receivedQty)
+                            if (ExpectedAddExcess < receivedQty)
                             {
                                 // The message ends with the ceiling minus RECEIVED_QTY. For
-                                // example, a ceiling of 110 with 95 received reports 15.
+                                // example, a ceiling of 110 with 115 received reports -5.
                                 return C.R("RECEIPT_ID") + detailmodel.RECEIPT_ID + "," + C.R("SKU_ID") + detailmodel.SKU_ID + "," + C.R("Inbound_000033") + "：" + (detailmodel.EXPECTED_QTY + ((vinrulemodel.PERCENT_OVERAGE_ASN ?? 0) * detailmodel.EXPECTED_QTY) - detailmodel.RECEIVED_QTY);
                             }
                         }
