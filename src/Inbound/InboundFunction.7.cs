@@ -47,7 +47,7 @@ namespace SCM.WMS7.Service.Inbound
             // receipt.
             receiptCache.Register(rdhmodel.RECEIPT_ID, null, null, null);
             // The SKU owner takes precedence over the order owner when it is filled. The SKU
-            // branches further down look up by OWNER_ID instead.
+            // branches further down look up by this owner as well.
             var skuOwnerId = !string.IsNullOrEmpty(rdhmodel.SKU_OWNER_ID) ? rdhmodel.SKU_OWNER_ID : rdhmodel.OWNER_ID;
             var skumodel = ccod.GetSku(skuOwnerId, rdhmodel.SKU_ID, false);
             //先查询模板上是否维护了初始值，如果没有再从货主设置里面查询
@@ -122,27 +122,27 @@ namespace SCM.WMS7.Service.Inbound
                         break;
                     case "SKU":
                         var skupi = typeof(sku).GetProperty(oasmodel.tableField);
-                        SetLotValue(rdhmodel, oasmodel, ccod.GetSku(rdhmodel.OWNER_ID, rdhmodel.SKU_ID, false), skupi);
+                        SetLotValue(rdhmodel, oasmodel, ccod.GetSku(skuOwnerId, rdhmodel.SKU_ID, false), skupi);
                         break;
                     case "SKU_ALIAS":
                         var sku_aliaspi = typeof(sku_alias).GetProperty(oasmodel.tableField);
-                        SetLotValue(rdhmodel, oasmodel, ccod.GetSkuAlias(rdhmodel.OWNER_ID, rdhmodel.SKU_ID), sku_aliaspi);
+                        SetLotValue(rdhmodel, oasmodel, ccod.GetSkuAlias(skuOwnerId, rdhmodel.SKU_ID), sku_aliaspi);
                         break;
                     case "SKU_BARCODE":
                         var sku_barcodepi = typeof(sku_barcode).GetProperty(oasmodel.tableField);
-                        SetLotValue(rdhmodel, oasmodel, ccod.GetSkuBarcode(rdhmodel.OWNER_ID, rdhmodel.SKU_ID), sku_barcodepi);
+                        SetLotValue(rdhmodel, oasmodel, ccod.GetSkuBarcode(skuOwnerId, rdhmodel.SKU_ID), sku_barcodepi);
                         break;
                     case "SKU_LOC":
                         var sku_locpi = typeof(sku_loc).GetProperty(oasmodel.tableField);
-                        SetLotValue(rdhmodel, oasmodel, ccod.GetSkuLoc(rdhmodel.OWNER_ID, rdhmodel.SKU_ID), sku_locpi);
+                        SetLotValue(rdhmodel, oasmodel, ccod.GetSkuLoc(skuOwnerId, rdhmodel.SKU_ID), sku_locpi);
                         break;
                     case "SKU_RULE":
                         var sku_rulepi = typeof(sku_rule).GetProperty(oasmodel.tableField);
-                        SetLotValue(rdhmodel, oasmodel, ccod.GetSkuRule(rdhmodel.OWNER_ID, rdhmodel.SKU_ID), sku_rulepi);
+                        SetLotValue(rdhmodel, oasmodel, ccod.GetSkuRule(skuOwnerId, rdhmodel.SKU_ID), sku_rulepi);
                         break;
                     case "SKU_UDF":
                         var sku_udfpi = typeof(sku_udf).GetProperty(oasmodel.tableField);
-                        SetLotValue(rdhmodel, oasmodel, ccod.GetSkuUdf(rdhmodel.OWNER_ID, rdhmodel.SKU_ID), sku_udfpi);
+                        SetLotValue(rdhmodel, oasmodel, ccod.GetSkuUdf(skuOwnerId, rdhmodel.SKU_ID), sku_udfpi);
                         break;
                 }
             }
