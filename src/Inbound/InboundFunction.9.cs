@@ -284,11 +284,11 @@ namespace SCM.WMS7.Service.Inbound
                             var lifeCycleTypeCodeList = result.LIEF_CYCLE_NO_RECEIPT.Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
                             // Loads every SKU of the batch into the owner cache first, so the
                             // per-history GetSku below finds each one.
-                            _cacheOwnerInfo.AddSkus(detailHistories.First().OWNER_ID, detailHistories.Select(s => s.SKU_ID).Distinct().ToArray());
+                            _cacheOwnerInfo.AddSkus(skuOwnerId, detailHistories.Select(s => s.SKU_ID).Distinct().ToArray());
 
                             foreach (var history in detailHistories)
                             {
-                                string _lifeCycle = _cacheOwnerInfo.GetSku(history.OWNER_ID, history.SKU_ID).LIEF_CYCLE;
+                                string _lifeCycle = _cacheOwnerInfo.GetSku(skuOwnerId, history.SKU_ID).LIEF_CYCLE;
                                 if (!string.IsNullOrEmpty(_lifeCycle) && lifeCycleTypeCodeList.Contains(_lifeCycle))
                                 {
                                     // The dictionary only supplies a display name for the message.
