@@ -255,6 +255,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 // 以LPN库存的信息为准
                 pickInfo.SKU_ID = lpnInvs.First().SKU_ID;
+                pickLotInfo = GetPickLotInfo(pickInfo, caseLot);
                 return new
                 {
                     PickInfo = pickInfo,
