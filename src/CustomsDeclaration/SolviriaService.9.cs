@@ -328,7 +328,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var wavePIckTaskDetailSetProcess = Unity.Resolve<WavePickTaskDetailDataSetProcess>();
             // Task creation is not caught, so its exception propagates as is and no assignment
             // runs.
-            var generateTaskRuleDetailList = waveAppServic.CreateWavePickTask(waveId, null, wavePIckTaskDetailSetProcess);
+            var generateTaskRuleDetailList = waveAppServic.CreateWavePickTask(waveId, detailFilter, wavePIckTaskDetailSetProcess);
 
             string msg = string.Empty;
             // Picker and port assignment each sit in their own try, so a picker failure does not
