@@ -518,10 +518,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 {
                                     var data = new wave_pick_task_customer_split();
                                     data.GUID = Guid.NewGuid().ToString("N");
-                                    // This stores the whole comma-separated port list from the
-                                    // request, not the single port being looped, so every row
-                                    // built for one request item carries the same GRID_PORT_ID.
-                                    data.GRID_PORT_ID = item.GRID_PORT_ID;
+                                    // This stores the single port being looped, so each row
+                                    // carries its own GRID_PORT_ID.
+                                    data.GRID_PORT_ID = gridPortitem;
                                     data.WAVE_ID = witem.WAVE_ID;
                                     data.AREA_ID = aitem;
                                     data.CUSTOMER_ID = "";
