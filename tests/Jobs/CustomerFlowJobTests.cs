@@ -12,13 +12,15 @@ namespace SCM.WMS7.Tests.Jobs
     /// items, their stored rows read back with plain SQL.
     /// </summary>
     [Collection("host")]
-    public class CustomerFlowJobTests
+    public class CustomerFlowJobTests : IClassFixture<ProgramHostFixture>
     {
         private readonly HostFixture host;
+        private readonly ProgramHostFixture program;
 
-        public CustomerFlowJobTests(HostFixture host)
+        public CustomerFlowJobTests(HostFixture host, ProgramHostFixture program)
         {
             this.host = host;
+            this.program = program;
         }
 
         private Task<JToken> Post(string path, object body) => InboundData.Post(host.Client, path, body);
@@ -53,6 +55,36 @@ namespace SCM.WMS7.Tests.Jobs
                 Assert.Equal("N", split[0]["WPTCS_UDF1"]);
                 Assert.Equal(30, Convert.ToInt32(Scalar("SELECT STATUS FROM grid_port WHERE GRID_PORT_ID = @port", new { port = ports[i] })));
             }
+        }
+
+        [Fact]
+        public async Task K5_Solviria_a_freed_grid_port_listed_after_one_with_no_waiting_task_is_still_reassigned()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var template = await data.WaveTemplate();
+            var orderId = await data.CreateOrder(2, 3);
+            await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { orderId } });
+            var wave = (string)Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId });
+            // The wave's task rule and the stock location's area, as O7 sets them up.
+            await data.Exec("INSERT INTO generate_task_rule (GENERATE_TASK_RULE_ID, BILL_TYPE, EXCUTE_MODE) VALUES (@t, 'ShippingOrder', 'Allocated');" +
+                            "INSERT INTO generate_task_rule_detail (GENERATE_TASK_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE, TASK_DIMENSION, TASK_STATUS, PICK_TASK_TYPE) VALUES (@t, 1, 1, 'Y', 'OWNER_ID', '10', 'PIECE');" +
+                            "UPDATE wave_template SET GENERATE_TASK_RULE_ID = @t WHERE WAVE_TEMPLATE_ID = @t;" +
+                            "UPDATE location SET ZONE_ID = @t WHERE LOC = @l; INSERT INTO area_detail (AREA_ID, LINE_ID, ZONE_ID) VALUES (@t, 1, @t)", ("@t", template), ("@l", data.Loc));
+            NumberRule("WAVE_PICK_TASK", "WT");
+            await data.Post("WaveAppService/CreateWavePickTask", new { waveId = wave });
+            var task = Assert.Single(Rows("SELECT TASK_ID, PICK_AREA FROM wave_pick_task WHERE WAVE_ID = @wave", new { wave }));
+            var (idle, port) = (Key("GP"), Key("GP"));
+            // The first port's area has no waiting task; the second port's area holds the wave's task.
+            foreach (var (id, area) in new[] { (idle, "X" + idle), (port, (string)task["PICK_AREA"]) })
+                Assert.Equal("Y", (string)(await InboundData.Post(program.Client, "GridPortService/SaveGridPort", new { GRID_PORT_ID = id, GRID_PORT_TYPE = "50", GRID_PORT_AREA_ID = area }))["IS_OK"]);
+
+            // Through the started program, as its users call it.
+            await InboundData.Post(program.Client, "SolviriaService/ReAssignGirdPortToWavePickTask", new[] { idle, port });
+
+            Assert.Equal(port, Scalar("SELECT WAVE_PICK_TASK_UDF1 FROM wave_pick_task WHERE TASK_ID = @task", new { task = task["TASK_ID"] }));
+            Assert.Equal(port, Assert.Single(Rows("SELECT GRID_PORT_ID FROM wave_pick_task_customer_split WHERE WAVE_ID = @wave", new { wave }))["GRID_PORT_ID"]);
+            Assert.Equal((10, 30), (Convert.ToInt32(Scalar("SELECT STATUS FROM grid_port WHERE GRID_PORT_ID = @idle", new { idle })), Convert.ToInt32(Scalar("SELECT STATUS FROM grid_port WHERE GRID_PORT_ID = @port", new { port }))));
         }
 
         [Fact]
