@@ -281,7 +281,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private void CheckShippingSerialRule(string skuid, string owner, string order_type)
         {
             var skumodel = _repo.GetByID<Model.Models.sku_rule>(owner, skuid);
-            if (!string.IsNullOrEmpty(skumodel.SERIAL_RULE_ID))
+            if (!string.IsNullOrEmpty(skumodel?.SERIAL_RULE_ID))
             {
                 var ruletyVarRule = _repo.Get<Model.Models.serial_rule_shipping_type>(x => x.RULE_ID == skumodel.SERIAL_RULE_ID && x.ORDER_TYPE_SC == order_type);
                 if (ruletyVarRule != null)
