@@ -102,9 +102,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     /*!没有新增行*/
                     if (!limiDetailDatas.Any())
                     {
-                        // Convert.ToDecimal gives 0 for a null SOD_UDF14 but throws on text that
-                        // is not a number. The sum covers only this order's detail UDF rows.
-                        udfData.SO_UDF3 = dbdetailUdfDatas.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID).Sum(s => Convert.ToDecimal(s.SOD_UDF14)).ToString();
+                        // A null or blank SOD_UDF14 counts as 0; text that is not a number
+                        // throws. The sum covers only this order's detail UDF rows.
+                        udfData.SO_UDF3 = dbdetailUdfDatas.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID).Sum(s => Convert.ToDecimal(string.IsNullOrEmpty(s.SOD_UDF14) ? "0" : s.SOD_UDF14)).ToString();
                     }
                     else
                     {
@@ -123,7 +123,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         _outboundInfoService.SaveShippingOrderDetail("", limiDetailDatas.ToList<object>(), item, _unity, _unitofWork, (import_setting)null);
                         // New lines are added on top of the stored total: stored lines 10 and 5
                         // plus a new line of 3 give SO_UDF3 "18".
-                        udfData.SO_UDF3 = (dbdetailUdfDatas.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID).Sum(s => Convert.ToDecimal(s.SOD_UDF14)) + limiDetailDatas.Sum(s => Convert.ToDecimal(s.SOD_UDF14))).ToString();
+                        udfData.SO_UDF3 = (dbdetailUdfDatas.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID).Sum(s => Convert.ToDecimal(string.IsNullOrEmpty(s.SOD_UDF14) ? "0" : s.SOD_UDF14)) + limiDetailDatas.Sum(s => Convert.ToDecimal(string.IsNullOrEmpty(s.SOD_UDF14) ? "0" : s.SOD_UDF14))).ToString();
                     }
                     #endregion
                     _repo.Update(udfData);
