@@ -1329,8 +1329,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     if (saveDatas.Any())
                     {
                         #region 包装及货品
-                        // Only the first ten owners are searched when matching an owner.
-                        var owners = _repo.GetQueryableByQuery<owner>(q => true, false).Take(10).ToList();
+                        // All owners are searched when matching an owner.
+                        var owners = _repo.GetQueryableByQuery<owner>(q => true, false).ToList();
                         //获取参数配置的订单类型
                         var typeCode = new SysCodeSetting(SysCodeSetting.SHIPPING_ORDER_TYPE, _unity).Details.OrderBy(o => o.SEQ_NO).First();
                         LogEx.LogInfo($"typeCode:{typeCode}");
