@@ -1035,7 +1035,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 throw new BusinessException(C.R("只有开放、部分装车、装车状态的装车单才允许执行容器绑定操作"));
             }
             //校验箱型码
-            var containerIds = shippingContainerCartonTypeList.Select(n => n.CONTAINER_ID).Distinct().ToList();
+            var containerIds = shippingContainerCartonTypeList.Select(n => n.CONTAINER_ID).Where(n => !string.IsNullOrEmpty(n)).Distinct().ToList();
             if (containerIds.Count == 0)
             {
                 throw new BusinessException(C.R("箱型没有输入,不需要更新"));
