@@ -401,12 +401,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     continue;
                 }
 
-                // orderIds covers every order matched by the whole input list, so this marks
-                // SO_UDF34 = Y on the UDF rows of all those orders on each pass. It also happens
-                // before the shipped check, so orders later refused with "DO已发货" are marked as
-                // well.
-                shippingUDFs.Where(n => orderIds.Contains(n.SHIPPING_ORDER_ID))?.ToList().ForEach(n => { n.SO_UDF34 = IsYOrN.Y.ToString(); });
-
                 if (isCheckOrderStatus)
                 {
                     foreach (shipping_order order in shoppingOrders)
@@ -426,6 +420,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         continue;
                     }
                 }
+
+                // This marks SO_UDF34 = Y on the UDF rows of this external number's orders only,
+                // after they have passed the shipped check.
+                shippingUDFs.Where(n => shoppingOrders.Any(o => o.SHIPPING_ORDER_ID == n.SHIPPING_ORDER_ID))?.ToList().ForEach(n => { n.SO_UDF34 = IsYOrN.Y.ToString(); });
 
                 foreach (shipping_order order in shoppingOrders)
                 {
