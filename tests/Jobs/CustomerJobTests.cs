@@ -388,6 +388,23 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K8_SonySIH_a_full_cover_resave_that_the_save_refuses_keeps_the_stored_order_and_its_lines()
+        {
+            var data = await OutboundData.Create(host);
+            Exec("UPDATE owner_op_setting SET IS_SO = 'N', IS_OMS = 'N', IS_EDI = 'N', IS_IMPORT = 'N' WHERE OWNER_ID = @o", new { o = data.Owner });
+            NumberRule("SHIPPING_ORDER", "SO");
+            var (s, t) = ("S" + data.Run, "T" + data.Run);
+            object Order(string type) => new { EXTERNAL_ORDER_ID = "C" + data.Run, OWNER_ID = data.Owner, ORDER_TYPE_SC = type, ShippingOrderDetailList = new[] { new { SKU_ID = s, ORDER_QTY = 2m }, new { SKU_ID = t, ORDER_QTY = 3m } } };
+            Assert.Equal("Y", (string)Assert.Single((JArray)await Post("SonySIHService/BatchSaveShippingOrders", new { datas = new[] { Order(OutboundData.OrderType) } }))["IS_OK"]);
+
+            // The re-save has no order type, so the save reports an error rather than throwing.
+            Assert.Equal("N", (string)Assert.Single((JArray)await Post("SonySIHService/BatchSaveShippingOrders", new { datas = new[] { Order("") }, isCompleteCover = true }))["IS_OK"]);
+
+            Assert.Equal(new[] { (s, 2m), (t, 3m) }, Rows("SELECT d.SKU_ID, d.ORDER_QTY FROM shipping_order o JOIN shipping_order_detail d ON d.SHIPPING_ORDER_ID = o.SHIPPING_ORDER_ID WHERE o.OWNER_ID = @o ORDER BY d.LINE_ID", new { o = data.Owner })
+                .ConvertAll(l => ((string)l["SKU_ID"], (decimal)l["ORDER_QTY"])));
+        }
+
+        [Fact]
         public async Task K8_Sony_a_replenishment_advice_of_two_skus_is_moved_line_by_line_onto_its_pick_face()
         {
             NumberRule("REPLENISHMENT", "RP");
