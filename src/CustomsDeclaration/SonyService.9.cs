@@ -62,7 +62,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 shippingProcessor.SetIsAutoCommit(false);
                 if (order == null)
                 {
-                    shippingProcessor.OnlyFlagExceute(orderId);
+                    throw new BusinessException($"Shipping order {orderId} does not exist");
                 }
                 waveSerialShippedService.SetProcessData(orderId, null, null, skuId, null);
                 // The quantity to ship comes from the scanned frame code, not from a caller
