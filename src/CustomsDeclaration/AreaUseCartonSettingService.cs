@@ -192,9 +192,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         public void delete(string ids)
         {
-            // ids is one string, and Contains does a substring test, so every row whose AUCC_ID
-            // appears anywhere inside it is deleted.
-            repo.Delete<area_use_carton_setting>(d => ids.Contains(d.AUCC_ID));
+            // ids is a comma-separated string; only rows whose AUCC_ID equals one of its entries
+            // are deleted.
+            var idList = ids.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
+            repo.Delete<area_use_carton_setting>(d => idList.Contains(d.AUCC_ID));
             UnitOfWork.Commit();
         }
     }
