@@ -183,9 +183,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
         public void delete(string ids)
         {
-            // Same substring matching as the carton rule delete: any INV_COUNT_NO found within ids
-            // is removed.
-            repo.Delete<invcompare>(d => ids.Contains(d.INV_COUNT_NO));
+            // ids is a comma-separated string; only rows whose INV_COUNT_NO equals one of its entries
+            // are deleted.
+            var idList = ids.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
+            repo.Delete<invcompare>(d => idList.Contains(d.INV_COUNT_NO));
             UnitOfWork.Commit();
         }
 
