@@ -305,5 +305,18 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new object[] { "O2", "storage", "CCF", "R1", "20" }, new[] { rows[1]["OWNER_ID"], rows[1]["SURCHARGE_NAME"], rows[1]["SURCHARGE_TYPE"], rows[1]["RENT_ID"], rows[1]["SURCHARGE_STATUS_SC"] });
             Assert.Contains("RENT_ID", await Refusal("SurchargeService/Create", new { SURCHARGE_ID = Key("SC"), OWNER_ID = "O2", SURCHARGE_NAME = "storage", SURCHARGE_TYPE = "CCF" }));
         }
+
+        [Fact]
+        public async Task K21_Surcharge_deleting_two_surcharges_keeps_one_whose_id_is_part_of_theirs()
+        {
+            var kept = Key("SC");
+            foreach (var id in new[] { kept, kept + "1", kept + "2" })
+                await Post("SurchargeService/Create", new { SURCHARGE_ID = id, OWNER_ID = "O1", SURCHARGE_NAME = "forklift", SURCHARGE_TYPE = "BY" });
+
+            await Post("SurchargeService/delete", new { ids = kept + "1," + kept + "2" });
+
+            var left = Rows("SELECT SURCHARGE_ID FROM surcharge WHERE SURCHARGE_ID LIKE CONCAT(@kept, '%')", new { kept });
+            Assert.Equal(kept, Assert.Single(left)["SURCHARGE_ID"]);
+        }
     }
 }
