@@ -457,6 +457,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     var r = receipts.FirstOrDefault(a => a.RECEIPT_ID == item.RECEIPT_ID);
                     var i = receipt_transports.FirstOrDefault(a => a.RECEIPT_ID == item.RECEIPT_ID);
                     var j = receipt_trade_partners.FirstOrDefault(a => a.RECEIPT_ID == item.RECEIPT_ID);
+                    if (r == null || i == null || j == null)
+                    {
+                        throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException("入库单" + item.RECEIPT_ID + "不存在");
+                    }
 
                     r.Extend(item);
                     i.Extend(item);
@@ -504,6 +508,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     var r = orders.FirstOrDefault(a => a.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID);
                     var i = transports.FirstOrDefault(a => a.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID);
                     var j = tradePartners.FirstOrDefault(a => a.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID);
+                    if (r == null || i == null || j == null)
+                    {
+                        throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException("出库单" + item.SHIPPING_ORDER_ID + "不存在");
+                    }
 
                     r.Extend(item);
                     i.Extend(item);
