@@ -59,6 +59,16 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K21_Torbeza_an_invoice_submitted_with_only_a_company_name_records_that_name_as_the_title()
+        {
+            var (party, company) = (BillingParty(), Key("CO"));
+
+            await Post("TorbezaService/FPSubmit", new { COMPANY_NAME = company, FP_TAX_NO = "T" + company, RECEIVABLE_PAYABLE_ID = Key("RP"), BILLING_PARTY = party });
+
+            Assert.Contains(SuiteStore.All<BillingInfoEditDTO>(), t => t.INVOICE_TITLE == company && t.TAX_NUMBER == "T" + company);
+        }
+
+        [Fact]
         public async Task K21_Torbeza_an_invoice_is_cancelled_through_the_active_billing_party_only()
         {
             var (party, inactive) = (BillingParty(), BillingParty("N"));

@@ -1001,6 +1001,18 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K18_Telvovik_receiving_a_sku_without_lot_attributes_fills_its_first_line_and_puts_the_rest_on_the_second()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            var receipt = await Arrived(host.Client, goods, (goods.Sku, 3m), (goods.Sku, 2m));
+
+            await Post("TelvovikService/ReceivingBySku", new { receiptId = receipt, skuId = goods.Sku, toLoc = goods.Dock, qty = 5m });
+
+            Assert.Equal(new[] { 3m, 2m }, Rows("SELECT RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receipt ORDER BY LINE_ID", new { receipt })
+                .ConvertAll(l => (decimal)l["RECEIVED_QTY"]));
+        }
+
+        [Fact]
         public async Task K18_TELTETEC_two_pallets_moved_at_once_take_their_stock_to_their_new_location()
         {
             var data = await OutboundData.Create(host);
