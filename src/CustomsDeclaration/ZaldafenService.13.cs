@@ -508,7 +508,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 var s = sku.FirstOrDefault(n => n.OWNER_ID == dic.Key.OWNER_ID && n.SKU_ID == dic.Key.SKU_ID);
                 // A SKU with no master row or with zero gross weight adds nothing to the total.
-                if (s != null && s.GROSS_WGT != 0)
+                if (s != null && s.GROSS_WGT.GetValueOrDefault() != 0)
                 {
                     gross+= dic.Value * s.GROSS_WGT;
                 }
