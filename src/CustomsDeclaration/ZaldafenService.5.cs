@@ -81,7 +81,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         INVCOUNT_RULE_ID = currentInvCount.INVCOUNT_RULE_ID,
                         INVCOUNT_STATUS_SC = status,
                         INVCOUNT_STATUS_DESCR = _InvcountStatus.GetDetailName(status.ToString()),
-                        INVCOUNT_TYPE_CODE = currentInvCount.INVCOUNT_TYPE_SC == "FST" ? C.R("CustomsDeclaration_000090") : C.R("CustomsDeclaration_000091"),
+                        INVCOUNT_TYPE_CODE = _invcountDetailType == "FST" ? C.R("CustomsDeclaration_000090") : C.R("CustomsDeclaration_000091"),
                         INVCOUNT_TYPE_SC = currentInvCount.INVCOUNT_TYPE_SC,
                         INVCOUNT_DATE = currentInvCount.INVCOUNT_DATE,
                         OWNER_ID = currentInvCount.OWNER_ID,
