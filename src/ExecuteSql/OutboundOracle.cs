@@ -151,7 +151,7 @@ namespace SCM.WMS7.Service.ExecuteSql
 
         public int InvTransferPickUpdateInvTransferDetail(inv_transfer_detail inv_transfer_detail, decimal pickQty, StringBuilder updateDetailSql = null)
         {
-            string sql = string.Format(@"UPDATE INV_TRANSFER_DETAIL SET TRANSFER_STATUS_SC='{0}',TRANSFER_ALLOCATED_QTY=TRANSFER_ALLOCATED_QTY- {1},TRANSFER_CONFIRM_QTY=TRANSFER_CONFIRM_QTY+{1} where TRANSFER_ID='{2}' AND LINE_ID='{3}' AND TRANSFER_QTY >=TRANSFER_CONFIRM_QTY+{1} ",
+            string sql = string.Format(@"UPDATE INV_TRANSFER_DETAIL SET TRANSFER_STATUS_SC='{0}',TRANSFER_ALLOCATED_QTY=TRANSFER_ALLOCATED_QTY- {1},TRANSFER_CONFIRM_QTY=TRANSFER_CONFIRM_QTY+{1} where TRANSFER_ID='{2}' AND LINE_ID='{3}' AND TRANSFER_QTY >=TRANSFER_CONFIRM_QTY+{1} AND TRANSFER_ALLOCATED_QTY >= {1} ",
                                    inv_transfer_detail.TRANSFER_STATUS_SC,
                                    pickQty,
                                    StringUtil.ReplaceSQLInject(inv_transfer_detail.TRANSFER_ID),
@@ -185,7 +185,7 @@ namespace SCM.WMS7.Service.ExecuteSql
         }
         public int InvMovePickUpdateInvMoveDetail(inv_move_detail inv_move_detail, decimal pickQty, StringBuilder updateDetailSql = null)
         {
-            string sql = string.Format(@"UPDATE INV_MOVE_DETAIL SET MOVE_STATUS_SC='{0}',MOVE_ALLOCATED_QTY=MOVE_ALLOCATED_QTY-{1},MOVE_CONFIRM_QTY=MOVE_CONFIRM_QTY+{1} where MOVE_ID='{2}' AND LINE_ID='{3}' AND MOVE_QTY >=MOVE_CONFIRM_QTY+{1} ",
+            string sql = string.Format(@"UPDATE INV_MOVE_DETAIL SET MOVE_STATUS_SC='{0}',MOVE_ALLOCATED_QTY=MOVE_ALLOCATED_QTY-{1},MOVE_CONFIRM_QTY=MOVE_CONFIRM_QTY+{1} where MOVE_ID='{2}' AND LINE_ID='{3}' AND MOVE_QTY >=MOVE_CONFIRM_QTY+{1} AND MOVE_ALLOCATED_QTY >= {1} ",
                                     inv_move_detail.MOVE_STATUS_SC,
                                     pickQty,
                                     StringUtil.ReplaceSQLInject(inv_move_detail.MOVE_ID),
@@ -457,7 +457,7 @@ namespace SCM.WMS7.Service.ExecuteSql
         /// <returns></returns>
         public int VasPickUpdateVasOrderDetail(vas_order_detail vas_order_detail, decimal pickQty)
         {
-            string sql = string.Format(@"UPDATE VAS_ORDER_DETAIL SET VAS_STATUS_SC='{0}',VAS_ALLOCATED_QTY=VAS_ALLOCATED_QTY-{1},VAS_PICKED_QTY=VAS_PICKED_QTY+{1} where VAS_ORDER_ID='{2}' AND LINE_ID='{3}' AND VAS_ALLOCATED_QTY >=0 ",
+            string sql = string.Format(@"UPDATE VAS_ORDER_DETAIL SET VAS_STATUS_SC='{0}',VAS_ALLOCATED_QTY=VAS_ALLOCATED_QTY-{1},VAS_PICKED_QTY=VAS_PICKED_QTY+{1} where VAS_ORDER_ID='{2}' AND LINE_ID='{3}' AND VAS_ALLOCATED_QTY >= {1} ",
                                    vas_order_detail.VAS_STATUS_SC,
                                    pickQty,
                                    StringUtil.ReplaceSQLInject(vas_order_detail.VAS_ORDER_ID),
@@ -473,7 +473,7 @@ namespace SCM.WMS7.Service.ExecuteSql
         /// <returns></returns>
         public int VasCancelPickUpdateVasOrderDetail(vas_order_detail vas_order_detail, decimal pickQty)
         {
-            string sql = string.Format(@"UPDATE VAS_ORDER_DETAIL SET VAS_STATUS_SC='{0}',VAS_ALLOCATED_QTY=VAS_ALLOCATED_QTY+{1},VAS_PICKED_QTY=VAS_PICKED_QTY-{1} where VAS_ORDER_ID='{2}' AND LINE_ID='{3}' AND VAS_PICKED_QTY >=0 ",
+            string sql = string.Format(@"UPDATE VAS_ORDER_DETAIL SET VAS_STATUS_SC='{0}',VAS_ALLOCATED_QTY=VAS_ALLOCATED_QTY+{1},VAS_PICKED_QTY=VAS_PICKED_QTY-{1} where VAS_ORDER_ID='{2}' AND LINE_ID='{3}' AND VAS_PICKED_QTY >= {1} ",
                                                        vas_order_detail.VAS_STATUS_SC,
                                                        pickQty,
                                                        StringUtil.ReplaceSQLInject(vas_order_detail.VAS_ORDER_ID),
@@ -489,7 +489,7 @@ namespace SCM.WMS7.Service.ExecuteSql
         /// <returns></returns>
         public int VasFinishConfirmUpdateVasOrderDetail(vas_order_detail vas_order_detail, decimal pickQty)
         {
-            string sql = string.Format(@"UPDATE VAS_ORDER_DETAIL SET VAS_STATUS_SC='{0}',VAS_PICKED_QTY=VAS_PICKED_QTY - {1},VASED_QTY=VASED_QTY +{1} where VAS_ORDER_ID='{2}' AND LINE_ID='{3}' AND VAS_PICKED_QTY >=0 ",
+            string sql = string.Format(@"UPDATE VAS_ORDER_DETAIL SET VAS_STATUS_SC='{0}',VAS_PICKED_QTY=VAS_PICKED_QTY - {1},VASED_QTY=VASED_QTY +{1} where VAS_ORDER_ID='{2}' AND LINE_ID='{3}' AND VAS_PICKED_QTY >= {1} ",
                                    vas_order_detail.VAS_STATUS_SC,
                                    pickQty,
                                    StringUtil.ReplaceSQLInject(vas_order_detail.VAS_ORDER_ID),
@@ -505,7 +505,7 @@ namespace SCM.WMS7.Service.ExecuteSql
         /// <returns></returns>
         public int VasCancelFinishConfirmUpdateVasOrderDetail(vas_order_detail vas_order_detail, decimal pickQty)
         {
-            string sql = string.Format(@"UPDATE VAS_ORDER_DETAIL SET VAS_STATUS_SC='{0}',VAS_PICKED_QTY=VAS_PICKED_QTY + {1},VASED_QTY=VASED_QTY - {1} where VAS_ORDER_ID='{2}' AND LINE_ID='{3}' AND VASED_QTY >=0 ",
+            string sql = string.Format(@"UPDATE VAS_ORDER_DETAIL SET VAS_STATUS_SC='{0}',VAS_PICKED_QTY=VAS_PICKED_QTY + {1},VASED_QTY=VASED_QTY - {1} where VAS_ORDER_ID='{2}' AND LINE_ID='{3}' AND VASED_QTY >= {1} ",
                                    vas_order_detail.VAS_STATUS_SC,
                                    pickQty,
                                    StringUtil.ReplaceSQLInject(vas_order_detail.VAS_ORDER_ID),
