@@ -306,6 +306,7 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
                 }
                 List<stockup_rule> stockRules = unitOfWork.DataContext.stockup_rule.Where(c => _stockRuleIds.Contains(c.STOCKUP_RULE_ID)).AsNoTracking().ToList();
                 //处理备货
+                var isAllStockuped = options.IsAllStockuped;
                 foreach (var shippingOrderId in shippingOrderIds) {
                     var nowDetails = details.Where(n => n.SHIPPING_ORDER_ID == shippingOrderId).ToList();
                     relatedData.Register(shippingOrderId);
@@ -334,10 +335,10 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
                             stockupRuleId = options?.StockupRuleId;
                         }
                         stockup_rule setting = stockRules.FirstOrDefault(c => c.STOCKUP_RULE_ID == stockupRuleId);
-                        // This is only set while the flag is false. Because options is shared,
-                        // once any order's rule sets it to true, it stays true for the later
-                        // orders.
-                        if (options != null && options.IsAllStockuped == false) {
+                        // Set for each order from its own rule, unless the caller already
+                        // requested whole-order stocking; the caller's value is restored after
+                        // the loop.
+                        if (options != null && isAllStockuped == false) {
                             options.IsAllStockuped = setting != null && setting.IS_WHOLE_ORDER_STOCK == "Y";
                         }
                         stockupProcessor.SetOptions(options);
@@ -355,6 +356,7 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
                         }
                     }
                 }
+                options.IsAllStockuped = isAllStockuped;
 
 
                 //共用唯一工作包保存
