@@ -651,6 +651,23 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task I10_two_spraying_entries_of_one_vendor_each_mark_one_received_pallet_with_their_own_attribute()
+        {
+            // The receipt's first line received on its two pallets of 2; the entries are 2 "A" and 2 "B" of the same (no) vendor.
+            var goods = NewGoodsOfTwo();
+            var receiptId = await ReceiveOnPallets(host.Client, goods);
+
+            await Post(host.Client, "ZaldafenService/UpdateLotAttribute", new
+            {
+                receiptId, skuId = goods.Sku,
+                skuLot = new[] { ("A", 2m), ("B", 2m) }.Select(e => new { SkuLot = new { LOT_ATTR04 = e.Item1 }, ReceviedQty = e.Item2 })
+            });
+
+            var marked = Rows("SELECT LOT_ATTR04, RECEIVED_QTY FROM receipt_detail_history WHERE RECEIPT_ID = @receiptId AND SKU_ID = @sku ORDER BY LOT_ATTR04", new { receiptId, sku = goods.Sku });
+            Assert.Equal(new[] { ("A", 2m), ("B", 2m) }, marked.Select(r => ((string)r["LOT_ATTR04"], Dec(r["RECEIVED_QTY"]))));
+        }
+
+        [Fact]
         public async Task I11_a_receipt_of_two_lines_is_copied_and_a_part_received_one_is_split_into_the_received_part_and_a_new_receipt_for_the_rest()
         {
             var goods = NewGoodsOfTwo();
