@@ -152,7 +152,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     invCountDtoEx.INVCOUNT_STATUS_SC = status;
                     invCountDtoEx.INVCOUNT_STATUS_DESCR = _InvcountStatus.GetDetailName(status.ToString());
                     // Any type code other than "FST", including null, gets the second label.
-                    invCountDtoEx.INVCOUNT_TYPE_CODE = currentInvCount.INVCOUNT_TYPE_SC=="FST"? C.R("CustomsDeclaration_000090") : C.R("CustomsDeclaration_000091");
+                    invCountDtoEx.INVCOUNT_TYPE_CODE = _invcountDetailType == "FST"? C.R("CustomsDeclaration_000090") : C.R("CustomsDeclaration_000091");
                     invCountDtoEx.INVCOUNT_TYPE_SC = currentInvCount.INVCOUNT_TYPE_SC;
                     invCountDtoEx.INVCOUNT_DATE = currentInvCount.INVCOUNT_DATE;
                     invCountDtoEx.OWNER_ID = currentInvCount.OWNER_ID;
