@@ -127,7 +127,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     dto.INVCOUNT_STATUS_DESCR = _InvcountStatus.GetDetailName(invCountTaskStatus.ToString());
                     // Only type code FST maps to the first label; every other code, including
                     // null, maps to the second.
-                    dto.INVCOUNT_TYPE_CODE = currentInvCount.INVCOUNT_TYPE_SC == "FST" ? R("CustomsDeclaration_000090") : R("CustomsDeclaration_000091");
+                    dto.INVCOUNT_TYPE_CODE = _invcountDetailType == "FST" ? R("CustomsDeclaration_000090") : R("CustomsDeclaration_000091");
                     dto.INVCOUNT_TYPE_SC = currentInvCount.INVCOUNT_TYPE_SC;
                     dto.INVCOUNT_DATE = currentInvCount.INVCOUNT_DATE;
                     dto.OWNER_ID = currentInvCount.OWNER_ID;
