@@ -202,9 +202,8 @@ namespace FENLARIA.WMS7.Service.CustomsDeclaration.SOLTETOR
                 decimal oddQty = 0;
                 foreach (var inv in oddInvs)
                 {
-                    // Passing the full hold quantity, which is nonzero, takes the oddQty branch;
-                    // with oddQty at 0, the unhold quantity comes out as 0.
-                    unholds.Add(BuildUnHoldEdit(inv.HOLD_QTY, inv, ref oddQty));
+                    // Passing a qty of 0 releases the whole held quantity of each lot.
+                    unholds.Add(BuildUnHoldEdit(0, inv, ref oddQty));
                 }
                 if (unholds.Count > 0)
                 {
