@@ -57,12 +57,13 @@ namespace SCM.WMS7.Service
             else
             {
                 var rdlLineidArr = rdlLineids.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => new decimal(Convert.ToInt32(s))).ToArray();
-                // In this branch the lines to receive are the ones that still have unreceived
-                // pallets on this receipt; detail lines and lots are then narrowed to those lines.
-                details3 = dal3.GetByQuery(n => n.RECEIPT_ID == ids && idlist.Contains(n.RECEIPT_ID) && n.IS_RECEIVED != "Y");
+                // In this branch the lines to receive are the requested ones that still have
+                // unreceived pallets on this receipt; detail lines and lots are then narrowed to those lines.
+                var receiptId = idlist.FirstOrDefault();
+                details3 = dal3.GetByQuery(n => n.RECEIPT_ID == receiptId && n.IS_RECEIVED != "Y").Where(n => rdlLineidArr.Contains(n.RECEIPT_LINE_ID)).ToList();
                 var lines = details3.Select(n => n.RECEIPT_LINE_ID).Distinct().ToArray();
-                details1 = dal1.GetByQuery(d => d.RECEIPT_ID == ids && lines.Contains(d.LINE_ID));
-                details2 = dal2.GetByQuery(d => d.RECEIPT_ID == ids && lines.Contains(d.LINE_ID)); ;
+                details1 = dal1.GetByQuery(d => d.RECEIPT_ID == receiptId && lines.Contains(d.LINE_ID));
+                details2 = dal2.GetByQuery(d => d.RECEIPT_ID == receiptId && lines.Contains(d.LINE_ID)); ;
             }
 
             if (details1.Count == 0)
@@ -75,16 +76,15 @@ namespace SCM.WMS7.Service
             {
                 var function = unity.Resolve<InboundFunction>();
 
-                // One history entry per unreceived pallet. Each is paired with the first detail
-                // line and first lot of its receipt, not with the pallet's own line.
+                // One history entry per unreceived pallet, each paired with the detail line and
+                // lot of the pallet's own line.
                 var skusGroups = details3.GroupBy(n => n.RECEIPT_ID);
                 var gpls = new List<ReceiptDetailHistoryEditDTO>();
                 foreach (var group in skusGroups)
                 {
-                    var d1 = details1.FirstOrDefault(n => n.RECEIPT_ID == group.Key);
-                    var d2 = details2.FirstOrDefault(n => n.RECEIPT_ID == group.Key);
-
-                    gpls.AddRange(group.Select(n => function.GenerateReceiptDetailHistory(d1, n, d2)));
+                    gpls.AddRange(group.Select(n => function.GenerateReceiptDetailHistory(
+                        details1.FirstOrDefault(d => d.RECEIPT_ID == group.Key && d.LINE_ID == n.RECEIPT_LINE_ID), n,
+                        details2.FirstOrDefault(d => d.RECEIPT_ID == group.Key && d.LINE_ID == n.RECEIPT_LINE_ID))));
                 }
 
                 var receipts = details1.GroupBy(n => n.RECEIPT_ID);
