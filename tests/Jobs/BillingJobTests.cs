@@ -285,6 +285,40 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(22.4m, await data.Scalar("SELECT PAYABLE_AMOUNT FROM billing_pay_statement WHERE STATEMENT_ID = @id", ("@id", statement)));
         }
 
+        /// <summary>
+        /// A submitted and approved payment statement of two payables refuses a negative payment, its amounts and status
+        /// staying as approved; a payment of 30 then leaves 49.7 open in part payment (50).
+        /// </summary>
+        [Fact]
+        public async Task B4_a_negative_payment_on_an_approved_payment_statement_is_refused()
+        {
+            var data = await OutboundData.Create(host);
+            InboundData.NumberRule("BILLING_PAYABLE", "PY");
+            InboundData.NumberRule("BILLING_PAY_STATEMENT", "PS");
+            await InboundData.SysCodes(host.Client, "BillingPayStatementStatus", 10, 15, 20, 40, 50);
+            var payables = new System.Collections.Generic.List<string>();
+            foreach (var amount in new[] { 57.3m, 22.4m })
+                payables.Add((string)await data.Post("BillingService/SavePayableAjust", new { adjustDTO = new { CHARGE_OBJECT_ID = data.Owner, TOTAL_RPAYABLE_CHARGE = amount }, operation = "new" }));
+            await data.Post("BillingService/UpdatePayableStatus", new { Ids = payables, status = 20, forward = true });
+            var id = (string)await data.Post("PaymentStatementService/Create", new
+            {
+                dto = new { BILLING_OBJECT_ID = data.Owner, BILLING_OBJECT_NAME = data.Owner },
+                detailDtos = new[] { new { PAYABLE_ID = payables[0], PAYABLE_AMOUNT = 57.3m }, new { PAYABLE_ID = payables[1], PAYABLE_AMOUNT = 22.4m } }
+            });
+            foreach (var step in new[] { "Submit", "Approved" })
+                Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("PaymentStatementService/" + step, new { statementIds = new[] { id } }))["IS_OK"]);
+
+            var (ok, _) = await data.Try("StatementPaymentService/Payment", new { dto = new { STATEMENT_ID = id, PAYMENT_CHARGE = -10m } });
+
+            Assert.False(ok);
+            Assert.Equal(0L, Convert.ToInt64(await data.Scalar("SELECT COUNT(*) FROM billing_statement_payment WHERE STATEMENT_ID = @id", ("@id", id))));
+            Assert.Equal((20, 79.7m), (Convert.ToInt32(await data.Scalar("SELECT STATEMENT_STATUS FROM billing_pay_statement WHERE STATEMENT_ID = @id", ("@id", id))),
+                (decimal)await data.Scalar("SELECT UNPAYMENTED_AMOUNT FROM billing_pay_statement WHERE STATEMENT_ID = @id", ("@id", id))));
+            await data.Post("StatementPaymentService/Payment", new { dto = new { STATEMENT_ID = id, PAYMENT_CHARGE = 30m } });
+            Assert.Equal((50, 49.7m), (Convert.ToInt32(await data.Scalar("SELECT STATEMENT_STATUS FROM billing_pay_statement WHERE STATEMENT_ID = @id", ("@id", id))),
+                (decimal)await data.Scalar("SELECT UNPAYMENTED_AMOUNT FROM billing_pay_statement WHERE STATEMENT_ID = @id", ("@id", id))));
+        }
+
         [Fact]
         public async Task B3_new_receivables_are_sent_to_the_oms_with_their_charge_object_amount_and_charge_lines()
         {
