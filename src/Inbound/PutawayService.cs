@@ -902,14 +902,14 @@ namespace SCM.WMS7.Service.Inbound
                         break;
                     case "LOT_TEMPLATE_ID":
                         //不满足
-                        if (!skumodel.LOT_TEMPLATE_ID.Equals(item.LOT_TEMPLATE_ID))
+                        if (!string.Equals(skumodel?.LOT_TEMPLATE_ID, item.LOT_TEMPLATE_ID))
                         {
-                            dicLogBusinessList[buID].Add(C.R("Inbound_000078") + skumodel.LOT_TEMPLATE_ID + C.R("Inbound_000079") + item.LOT_TEMPLATE_ID);
+                            dicLogBusinessList[buID].Add(C.R("Inbound_000078") + skumodel?.LOT_TEMPLATE_ID + C.R("Inbound_000079") + item.LOT_TEMPLATE_ID);
                             isFalse = true;
                         }
                         else
                         {
-                            dicLogBusinessList[buID].Add(C.R("Inbound_000078") + skumodel.LOT_TEMPLATE_ID + C.R("Inbound_000075"));
+                            dicLogBusinessList[buID].Add(C.R("Inbound_000078") + skumodel?.LOT_TEMPLATE_ID + C.R("Inbound_000075"));
                         }
                         break;
                     case "SKU_PROPERTY":
