@@ -169,6 +169,7 @@ namespace SCM.WMS7.Service.Inbound
                         break;
                     case "SKU_RULE":
                         sku_rule sku_ruleModel = crudBase.GetByID<sku_rule>(sku.OWNER_ID, sku.SKU_ID);
+                        if (sku_ruleModel == null) break;
                         val = typeof(sku_rule).GetProperty(model.VALUE_FIELD).GetValue(sku_ruleModel);
                         if (val == null) break;
                         parame_value = val.ToString();
