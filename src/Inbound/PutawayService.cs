@@ -1666,6 +1666,10 @@ namespace SCM.WMS7.Service.Inbound
                         break;
                     case "SKU_RULE":
                         sku_rule sku_ruleModel = crudRepository.GetByID<sku_rule>(sku.OWNER_ID, sku.SKU_ID);
+                        if (sku_ruleModel == null)
+                        {
+                            break;
+                        }
                         pValue = typeof(sku_rule).GetProperty(strPara.VALUE_FIELD).GetValue(sku_ruleModel);
                         if (pValue == null)
                         {
