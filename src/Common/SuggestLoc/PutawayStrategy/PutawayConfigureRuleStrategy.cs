@@ -149,6 +149,7 @@ namespace SCM.WMS7.Service.Common.SuggestLoc.PutawayStrategy
                         break;
                     case "SKU_RULE":
                         var skuRule = aini.GetByID<sku_rule>(request.SkuOwnerId ?? request.OwnerId, request.SkuId);
+                        if (skuRule == null) break;
                         info = typeof(sku_rule).GetProperty(item.VALUE_FIELD);
                         infoValue = info.GetValue(skuRule);
                         if (infoValue != null)
