@@ -64,11 +64,10 @@ namespace SCM.WMS7.Service.Inbound
 
             int QCIndex = listmodel.FindIndex(x => x.EXECUTE_RPSTEP_SC.Equals(ReceiptStep.Putaway));
 
-            // Compares the step just before Putaway, as a string, against every field value of
-            // ReceiptStep. If that step is not a listed ReceiptStep value, it must be Complete;
-            // otherwise the step after Qc must be Putaway. QCIndex - 1 assumes Putaway exists and
-            // is not the first step.
-            if (!typeof(ReceiptStep).GetFields().Select(s => s.GetValue(null)?.ToString()).ToList().Contains(listmodel[QCIndex - 1].EXECUTE_RPSTEP_SC.ToString()))
+            // If the step just before Putaway is not Qc, it must be Complete; otherwise the step
+            // after Qc must be Putaway. QCIndex - 1 assumes Putaway exists and is not the first
+            // step.
+            if (!listmodel[QCIndex - 1].EXECUTE_RPSTEP_SC.Equals(ReceiptStep.Qc))
             {
                 if (listmodel[QCIndex - 1].PROCESS_STATUS != ProcessStatus.Complete)
                 {
