@@ -902,14 +902,14 @@ namespace SCM.WMS7.Service.Inbound
                         break;
                     case "LOT_TEMPLATE_ID":
                         //不满足
-                        if (!skumodel.LOT_TEMPLATE_ID.Equals(item.LOT_TEMPLATE_ID))
+                        if (!string.Equals(skumodel?.LOT_TEMPLATE_ID, item.LOT_TEMPLATE_ID))
                         {
-                            dicLogBusinessList[buID].Add(C.R("Inbound_000078") + skumodel.LOT_TEMPLATE_ID + C.R("Inbound_000079") + item.LOT_TEMPLATE_ID);
+                            dicLogBusinessList[buID].Add(C.R("Inbound_000078") + skumodel?.LOT_TEMPLATE_ID + C.R("Inbound_000079") + item.LOT_TEMPLATE_ID);
                             isFalse = true;
                         }
                         else
                         {
-                            dicLogBusinessList[buID].Add(C.R("Inbound_000078") + skumodel.LOT_TEMPLATE_ID + C.R("Inbound_000075"));
+                            dicLogBusinessList[buID].Add(C.R("Inbound_000078") + skumodel?.LOT_TEMPLATE_ID + C.R("Inbound_000075"));
                         }
                         break;
                     case "SKU_PROPERTY":
@@ -1666,6 +1666,10 @@ namespace SCM.WMS7.Service.Inbound
                         break;
                     case "SKU_RULE":
                         sku_rule sku_ruleModel = crudRepository.GetByID<sku_rule>(sku.OWNER_ID, sku.SKU_ID);
+                        if (sku_ruleModel == null)
+                        {
+                            break;
+                        }
                         pValue = typeof(sku_rule).GetProperty(strPara.VALUE_FIELD).GetValue(sku_ruleModel);
                         if (pValue == null)
                         {
