@@ -640,7 +640,6 @@ namespace SCM.WMS7.Service.Common.Processor
 
         private void Complete()
         {
-            RecordDetailResult();
             // With ProhibitUpdateOrder the caller updates the header once for all its lines
             // (ResetToUpdateOrder, then UpdateOrder), as the batch options (InitOption) say.
             if (orderOptions == null || !orderOptions.ProhibitUpdateOrder)

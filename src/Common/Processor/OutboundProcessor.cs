@@ -156,8 +156,8 @@ namespace SCM.WMS7.Service.Common.Processor
         protected CacheOwnerInfo _cacheOwnerInfo;
         private CacheRuleInfo _cacheRuleInfo;
 
-        /// <summary>The rule data set by SetRuleData.</summary>
-        protected CacheRuleInfo CacheRuleInfo => _cacheRuleInfo;
+        /// <summary>The rule data set by SetRuleData, else the work context's own (as _cacheOwnerInfo is).</summary>
+        protected CacheRuleInfo CacheRuleInfo => _cacheRuleInfo ??= _context.Resolve<CacheRuleInfo>();
         protected InvTransRecord _invTransRecord;
         protected bool _isCheckFlow;
         private IOrderInterceptionManager orderInterceptionManager;
