@@ -12973,7 +12973,10 @@ CREATE TABLE IF NOT EXISTS `tt_transfer_order` (
 
 CREATE TABLE IF NOT EXISTS `tt_transfer_order_detail` (
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
-  `TRANSFER_ORDER_ID` varchar(64) NULL
+  `LOT_ATTR02` varchar(255) NULL,
+  `ORDER_QTY` decimal(18,6) NULL,
+  `TRANSFER_ORDER_ID` varchar(64) NOT NULL,
+  PRIMARY KEY (`TRANSFER_ORDER_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `tt_valvatra_emergency_lack_material` (
