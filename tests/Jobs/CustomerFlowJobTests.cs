@@ -293,6 +293,24 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K21_TTTransfer_two_lines_of_a_transfer_order_keep_their_batch_and_qty_and_are_read_back_by_line_and_by_order()
+        {
+            const string service = "TTTransferOrderService/";
+            var order = Key("TT");
+            Assert.Equal(order, (string)await Post(service + "Create", new { transferOrderDTO = new { TRANSFER_ORDER_ID = order, TRANSFER_OUT_COMPANY = "OUT", TRANSFER_IN_COMPANY = "IN", TRANSFER_IN_DEPARTMENT = "D1" } }));
+
+            await Post(service + "CreateDetail", new { transferOrderDetailDTO = new { TRANSFER_ORDER_ID = order, LOT_ATTR02 = "B1", ORDER_QTY = 3.5m } });
+            await Post(service + "CreateDetail", new { transferOrderDetailDTO = new { TRANSFER_ORDER_ID = order, LOT_ATTR02 = "B2", ORDER_QTY = 7m } });
+
+            var rows = Rows("SELECT LINE_ID, LOT_ATTR02, ORDER_QTY FROM tt_transfer_order_detail WHERE TRANSFER_ORDER_ID = @order ORDER BY LINE_ID", new { order });
+            Assert.Equal(new[] { "1/B1/3.5", "2/B2/7" }, rows.Select(r => $"{(decimal)r["LINE_ID"]:0.##}/{r["LOT_ATTR02"]}/{(decimal)r["ORDER_QTY"]:0.##}"));
+            var line = await Post(service + "GetDetail", new { id = order, lineID = 2m });
+            Assert.Equal(("B2", 7m), ((string)line["LOT_ATTR02"], (decimal)line["ORDER_QTY"]));
+            Assert.Equal(new[] { "B1", "B2" }, ((JArray)await Post(service + "SearchDetailByID", new { Id = order })).Select(d => (string)d["LOT_ATTR02"]));
+            Assert.Contains("LOT_ATTR02", await Refusal(service + "CreateDetail", new { transferOrderDetailDTO = new { TRANSFER_ORDER_ID = order, LOT_ATTR02 = "", ORDER_QTY = 1m } }));
+        }
+
+        [Fact]
         public async Task K21_Surcharge_surcharges_keep_their_owner_name_type_and_rent_and_a_storage_one_needs_its_rent()
         {
             var (first, second) = (Key("SC"), Key("SC"));

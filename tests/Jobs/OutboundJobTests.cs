@@ -679,6 +679,24 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O6_two_orders_of_two_lines_stocked_up_whole_keep_each_lines_quantity_and_their_own_totals()
+        {
+            var data = await OutboundData.Create(host);
+            await data.StockupFlow();
+            await data.Stock(10);
+            var orders = new[] { await data.CreateOrder(4, 3), await data.CreateOrder(2, 5) };
+
+            var result = Assert.Single((JArray)await data.Post("OutboundInfoService/AutoStockup", new { shippingorderids = string.Join(",", orders), isWholeStockup = true }));
+            Assert.True((string)result["IS_OK"] == "Y", (string)result["ERROR_MSG"]);
+            foreach (var (orderId, qty1, qty2) in new[] { (orders[0], 4m, 3m), (orders[1], 2m, 5m) })
+            {
+                Assert.Equal((qty1, qty2), (data.Line(orderId, 1, "STOCKUP_QTY"), data.Line(orderId, 2, "STOCKUP_QTY")));
+                Assert.Equal(qty1 + qty2, StockData.Dec(InboundData.Scalar("SELECT SUM(STOCKUP_QTY) FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @orderId", new { orderId })));
+                Assert.Equal((qty1 + qty2, 30m), (data.Order(orderId, "TOTAL_STOCKUP_QTY"), data.Order(orderId, "STOCKUP_STATUS_SC")));
+            }
+        }
+
+        [Fact]
         public async Task O8_a_confirmed_pick_takes_the_stock_to_its_pick_location_and_a_cancelled_pick_puts_it_back()
         {
             var data = await OutboundData.Create(host);
