@@ -298,6 +298,8 @@ namespace SCM.WMS7.Tests.Jobs
             const string service = "TTTransferOrderService/";
             var order = Key("TT");
             Assert.Equal(order, (string)await Post(service + "Create", new { transferOrderDTO = new { TRANSFER_ORDER_ID = order, TRANSFER_OUT_COMPANY = "OUT", TRANSFER_IN_COMPANY = "IN", TRANSFER_IN_DEPARTMENT = "D1" } }));
+            var header = Assert.Single(Rows("SELECT TRANSFER_IN_COMPANY, TRANSFER_IN_DEPARTMENT FROM tt_transfer_order WHERE TRANSFER_ORDER_ID = @order", new { order }));
+            Assert.Equal(("IN", "D1"), ((string)header["TRANSFER_IN_COMPANY"], (string)header["TRANSFER_IN_DEPARTMENT"]));
 
             await Post(service + "CreateDetail", new { transferOrderDetailDTO = new { TRANSFER_ORDER_ID = order, LOT_ATTR02 = "B1", ORDER_QTY = 3.5m } });
             await Post(service + "CreateDetail", new { transferOrderDetailDTO = new { TRANSFER_ORDER_ID = order, LOT_ATTR02 = "B2", ORDER_QTY = 7m } });

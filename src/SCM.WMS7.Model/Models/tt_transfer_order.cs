@@ -12,6 +12,8 @@ namespace SCM.WMS7.Model.Models
     {
         public string APPROVER { get; set; }
         public DateTime? APPROVER_TIME { get; set; }
+        public string TRANSFER_IN_COMPANY { get; set; }
+        public string TRANSFER_IN_DEPARTMENT { get; set; }
         public string TRANSFER_ORDER_ID { get; set; }
         public string TRANSFER_OUT_COMPANY { get; set; }
         public string TRANSFER_STATUS_SC { get; set; }

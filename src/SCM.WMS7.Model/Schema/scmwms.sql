@@ -12965,6 +12965,8 @@ CREATE TABLE IF NOT EXISTS `tt_teldefen_statement_refund_line` (
 CREATE TABLE IF NOT EXISTS `tt_transfer_order` (
   `APPROVER` varchar(255) NULL,
   `APPROVER_TIME` datetime NULL,
+  `TRANSFER_IN_COMPANY` varchar(255) NULL,
+  `TRANSFER_IN_DEPARTMENT` varchar(255) NULL,
   `TRANSFER_ORDER_ID` varchar(64) NOT NULL,
   `TRANSFER_OUT_COMPANY` varchar(255) NULL,
   `TRANSFER_STATUS_SC` varchar(64) NULL,
