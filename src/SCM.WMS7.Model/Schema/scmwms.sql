@@ -12965,6 +12965,8 @@ CREATE TABLE IF NOT EXISTS `tt_teldefen_statement_refund_line` (
 CREATE TABLE IF NOT EXISTS `tt_transfer_order` (
   `APPROVER` varchar(255) NULL,
   `APPROVER_TIME` datetime NULL,
+  `TRANSFER_IN_COMPANY` varchar(255) NULL,
+  `TRANSFER_IN_DEPARTMENT` varchar(255) NULL,
   `TRANSFER_ORDER_ID` varchar(64) NOT NULL,
   `TRANSFER_OUT_COMPANY` varchar(255) NULL,
   `TRANSFER_STATUS_SC` varchar(64) NULL,
@@ -12973,7 +12975,10 @@ CREATE TABLE IF NOT EXISTS `tt_transfer_order` (
 
 CREATE TABLE IF NOT EXISTS `tt_transfer_order_detail` (
   `LINE_ID` decimal(18,6) NOT NULL DEFAULT 0,
-  `TRANSFER_ORDER_ID` varchar(64) NULL
+  `LOT_ATTR02` varchar(255) NULL,
+  `ORDER_QTY` decimal(18,6) NULL,
+  `TRANSFER_ORDER_ID` varchar(64) NOT NULL,
+  PRIMARY KEY (`TRANSFER_ORDER_ID`, `LINE_ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 ROW_FORMAT=DYNAMIC;
 
 CREATE TABLE IF NOT EXISTS `tt_valvatra_emergency_lack_material` (
