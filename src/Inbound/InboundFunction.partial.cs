@@ -45,7 +45,7 @@ namespace SCM.WMS7.Service.Inbound
             // {Receiving, Putaway, A, B, C}. It returns true without checking any status.
             if(sceplist.Except(yjresc).Count() == 3)    //只有驗收)
             {
-                var yjresclast = putawayModel.PROCESS_STATUS;
+                var yjresclast = putawayModel?.PROCESS_STATUS;
                 return true;
             }
             else if (sceplist.Except(yyresc).Count() == 3)   //有检品
