@@ -65,10 +65,10 @@ namespace SCM.WMS7.Service.Inbound
             //判断质检流程中是否勾选内检或PTQC
             var receiptprocessmodel = _receipt_processRepo.GetByID(id);
             // Needs-QC is refused only when IS_RECEIPT_QC is not "Y" and IS_RECEIPT_PTQC is
-            // non-empty and not "Y"; an empty or null PTQC flag lets the receipt through even with
-            // IS_RECEIPT_QC off. This reads the stored process flag, not the IS_RECEIPT_PTQC
+            // not "Y"; an empty or null PTQC flag counts as not "Y". This reads the stored
+            // process flag, not the IS_RECEIPT_PTQC
             // parameter.
-            if (!receiptprocessmodel.IS_RECEIPT_QC.Equals("Y") && !string.IsNullOrEmpty(receiptprocessmodel.IS_RECEIPT_PTQC) && !receiptprocessmodel.IS_RECEIPT_PTQC.Equals("Y"))
+            if (!receiptprocessmodel.IS_RECEIPT_QC.Equals("Y") && (string.IsNullOrEmpty(receiptprocessmodel.IS_RECEIPT_PTQC) || !receiptprocessmodel.IS_RECEIPT_PTQC.Equals("Y")))
             {
                 //不需要质检
                 throw new BusinessException(C.R("Inbound_000130"));
