@@ -59,6 +59,7 @@ namespace SCM.WMS7.Service.Inbound
         /// of this service.
         /// </summary>
         private static DataDefaultRulePutawayTaskDetailProcessor _dataDefaultRulePutawayTaskDetailProcessor;
+        private static readonly object _dataDefaultRuleLock = new object();
         public void SetDataDefaultRulePutawayTaskDetailProcessor(DataDefaultRulePutawayTaskDetailProcessor dataDefaultRulePutawayTaskDetailValueProcess)
         {
             _dataDefaultRulePutawayTaskDetailProcessor = dataDefaultRulePutawayTaskDetailValueProcess;
@@ -220,21 +221,24 @@ namespace SCM.WMS7.Service.Inbound
             }
 
             // Rules are loaded per owner. Nothing below runs unless that owner has settings.
-            _dataDefaultRulePutawayTaskDetailProcessor.Init(OrderDTO.OWNER_ID);
-            if (_dataDefaultRulePutawayTaskDetailProcessor.HasSetting)
+            lock (_dataDefaultRuleLock)
             {
-                _dataDefaultRulePutawayTaskDetailProcessor.SetPutawayDetailData(WmsAutoMapper.Mapper.Map(detail, new PutawayDetailEditDTO()));
-                _dataDefaultRulePutawayTaskDetailProcessor.SetReceiptData(OrderDTO);
-                ReceiptDetailEditDTO receiptDetailEditDTO = new ReceiptDetailEditDTO();
-                // The receipt line, its UDFs and its lot data are merged into one DTO by line id.
-                // A missing part maps from null and adds nothing.
-                WmsAutoMapper.Mapper.Map(relatedData.GetDetails().FirstOrDefault(n => n.LINE_ID == detail.RECEIPT_LINE_ID), receiptDetailEditDTO);
-                WmsAutoMapper.Mapper.Map(relatedData.GetDetailUdfs().FirstOrDefault(n => n.LINE_ID == detail.RECEIPT_LINE_ID), receiptDetailEditDTO);
-                WmsAutoMapper.Mapper.Map(relatedData.GetDetailLots().FirstOrDefault(n => n.LINE_ID == detail.RECEIPT_LINE_ID), receiptDetailEditDTO);
-                _dataDefaultRulePutawayTaskDetailProcessor.SetReceiptDetailData(receiptDetailEditDTO);
-                foreach (var putawayTaskDetail in putawayTaskDetails)
+                _dataDefaultRulePutawayTaskDetailProcessor.Init(OrderDTO.OWNER_ID);
+                if (_dataDefaultRulePutawayTaskDetailProcessor.HasSetting)
                 {
-                    _dataDefaultRulePutawayTaskDetailProcessor.SetDataDefault(putawayTaskDetail);
+                    _dataDefaultRulePutawayTaskDetailProcessor.SetPutawayDetailData(WmsAutoMapper.Mapper.Map(detail, new PutawayDetailEditDTO()));
+                    _dataDefaultRulePutawayTaskDetailProcessor.SetReceiptData(OrderDTO);
+                    ReceiptDetailEditDTO receiptDetailEditDTO = new ReceiptDetailEditDTO();
+                    // The receipt line, its UDFs and its lot data are merged into one DTO by line id.
+                    // A missing part maps from null and adds nothing.
+                    WmsAutoMapper.Mapper.Map(relatedData.GetDetails().FirstOrDefault(n => n.LINE_ID == detail.RECEIPT_LINE_ID), receiptDetailEditDTO);
+                    WmsAutoMapper.Mapper.Map(relatedData.GetDetailUdfs().FirstOrDefault(n => n.LINE_ID == detail.RECEIPT_LINE_ID), receiptDetailEditDTO);
+                    WmsAutoMapper.Mapper.Map(relatedData.GetDetailLots().FirstOrDefault(n => n.LINE_ID == detail.RECEIPT_LINE_ID), receiptDetailEditDTO);
+                    _dataDefaultRulePutawayTaskDetailProcessor.SetReceiptDetailData(receiptDetailEditDTO);
+                    foreach (var putawayTaskDetail in putawayTaskDetails)
+                    {
+                        _dataDefaultRulePutawayTaskDetailProcessor.SetDataDefault(putawayTaskDetail);
+                    }
                 }
             }
         }
@@ -327,10 +331,8 @@ namespace SCM.WMS7.Service.Inbound
                 string toLoc = !string.IsNullOrEmpty(task.TO_LOC) ? task.TO_LOC : task.LOC;
                 string sugGestLoc = !string.IsNullOrEmpty(task.SUGGEST_LOC) ? task.SUGGEST_LOC : toLoc;
                 decimal qty = 0;
-                // If either quantity on the detail is null, the lifted subtraction is null and
-                // this comparison is false, so the requested quantity goes to the else branch
-                // uncapped.
-                if (putawayQty > (detail.RECEIVED_QTY - detail.PUTAWAY_QTY))
+                // A missing quantity on the detail is read as 0 when working out the remainder.
+                if (putawayQty > (CommonMethod.GetDecValue(detail.RECEIVED_QTY) - CommonMethod.GetDecValue(detail.PUTAWAY_QTY)))
                 {
                     // Caps the task at the remaining quantity. Example: received 10, put away 4,
                     // requested 8 gives a task of 6, and 2 is left in putawayQty, which is not
@@ -399,7 +401,7 @@ namespace SCM.WMS7.Service.Inbound
             // Adds the total of all task lines to the detail in memory. This must run after
             // GenerateTasks has capped the lines.
             var putawayQty = Tasks.Sum(n => n.PUTAWAY_QTY);
-            detail.PUTAWAY_QTY += putawayQty;
+            detail.PUTAWAY_QTY = (detail.PUTAWAY_QTY ?? 0) + putawayQty;
             detail.PT_STATUS_SC = PutawayStatus.Processing;
             baseService.AutoFillModelData(detail);
         }
