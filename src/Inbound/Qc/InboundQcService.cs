@@ -297,6 +297,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
                     }
                     catch (Exception err)
                     {
+                        _repo.ReloadAll();
                         res.Add(new SyncResult { WH_ID = item.WH_ID, DATA_ID = item.QC_ID, DATA_LINE_ID = item.LINE_ID.ToString(), IS_OK = "N", ERROR_MSG = string.Format(C.R("InboundInfoService_000264"), item.QC_ID, item.LINE_ID.ToString(), err.Message) });
                     }
                 }
@@ -652,12 +653,13 @@ namespace SCM.WMS7.Service.Inbound.Qc
             var receiptidList = receiptids.Split(',', System.StringSplitOptions.RemoveEmptyEntries).ToList();
             try
             {
-                // Receipt ids are processed in batches of up to 5 in parallel, and each batch's
-                // error text is joined into one returned string.
-                var results = MultiTaskFactory.GetResult(receiptidList.ToList<object>().ThreadExecLimit<string>(false, 5), (item, index) =>
+                // Receipt ids are processed in batches of up to 5, one batch after another, and each
+                // batch's error text is joined into one returned string.
+                var results = new List<string>();
+                for (int i = 0; i < receiptidList.Count; i += 5)
                 {
-                    return new string[] { UpdateReceiptStatus(string.Join(",", item as List<string>), operationstatus, IsForward, wh) };
-                });
+                    results.Add(UpdateReceiptStatus(string.Join(",", receiptidList.Skip(i).Take(5)), operationstatus, IsForward, wh));
+                }
 
                 res = string.Join("", results);
             }
