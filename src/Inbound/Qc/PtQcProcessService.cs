@@ -50,15 +50,15 @@ namespace SCM.WMS7.Service.Inbound.Qc
                 exp = n => completedStatus.Contains(n.PT_STATUS_SC) && n.IS_GENERATE_QC == "Y";
 
             // With no tasks supplied, loads this receipt's matching tasks and then adds every
-            // other task of the receipt whose GUID is not already in the list.
+            // other matching task of the receipt whose GUID is not already in the list.
             if (tasks == null)
             {
                 tasks = Repo.GetQueryableByQuery<putaway_task_detail>(n => n.RECEIPT_ID == ReceiptId, false)
                                 .Where(exp).ToList();
 
                 // The added tasks come from GetQcPutTaskDetail, which does not apply the status or
-                // IS_GENERATE_QC filter.
-                tasks.AddRange(GetQcPutTaskDetail(ReceiptId, tasks.Select(s => s.GUID).ToList()));
+                // IS_GENERATE_QC filter, so it is applied here.
+                tasks.AddRange(GetQcPutTaskDetail(ReceiptId, tasks.Select(s => s.GUID).ToList()).Where(exp.Compile()));
             }
             else
                 tasks = tasks.Where(exp.Compile()).ToList();
