@@ -728,7 +728,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
                 {
                     Quantum.FrameWorkCore.Log.LogEx.LogDebug(exRollback.Message);
                 }
-
+                throw;
             }
             finally
             {
