@@ -95,8 +95,8 @@ namespace SCM.WMS7.Service.Inbound
             //设置月台预约状态默认值为新建
             data.APPOINTMENT_STATUS = AppointmentStatus.New.OrdinalCode();//默认为新建
             var model = AutoMapperTool.Map<ReceiptAppointmentDetailEditDTO, receipt_appointment_detail>(data, new receipt_appointment_detail());
-            data.ConvertNULL(autoConvertAllownull: true);
-            baseService.AutoFillModelData(data);
+            model.ConvertNULL(autoConvertAllownull: true);
+            baseService.AutoFillModelData(model);
             model.WH_ID = CommonMethod.GetWhGid(unity);
             model.LINE_ID = GenerateDetailMaxLineId(data.RECEIPT_ID);
             return model;
