@@ -186,7 +186,7 @@ namespace SCM.WMS7.Service.Inbound
                 statusModel.STATUS_NAME = single.Value;
                 statusModel.RECEIPT_ID = data.RECEIPT_ID;
                 statusModel.LINE_ID = data.LINE_ID;
-                baseService.AutoFillModelData(data);
+                baseService.AutoFillModelData(statusModel);
                 if (single.Key == "10")
                 {
                     statusModel.EXECUTE_BY = loginUserId;
