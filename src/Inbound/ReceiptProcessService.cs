@@ -117,9 +117,12 @@ namespace SCM.WMS7.Service.Inbound
         /// <param name="receiptId"></param>
         public void Init(string receiptId)
         {
-            // Init resets the per-receipt state. Fields such as step, isCancel, isDelete and the
+            // Init resets the per-receipt state, including step, isCancel and isDelete. The
             // cached LPNs are not reset here.
             this.ReceiptId = receiptId;
+            this.step = null;
+            this.isCancel = false;
+            this.isDelete = false;
             RelatedData.Register(receiptId);
             this.orderDTO = null;
             this.processDetails = new List<receipt_detail>();
@@ -1020,8 +1023,8 @@ namespace SCM.WMS7.Service.Inbound
             {
                 return;
             }
-            // The step field lives on the instance and is never cleared in Init. Once it is set,
-            // later receipts handled by the same instance reuse it.
+            // The step field lives on the instance and is cleared in Init, so each receipt works
+            // out its own step.
             if (step == null)
             {
                 // When step is null, it becomes the highest started step code whose status is not
@@ -1378,6 +1381,8 @@ namespace SCM.WMS7.Service.Inbound
             // The new lines are added to processDetails for the later SKU count and totals. The
             // commit has already happened, so those later updates go into a separate commit.
             processDetails?.AddRange(this.details);
+            // Their totals were already added above, so each new line is its own snapshot and adds no further difference.
+            this.details.ForEach(d => orgProcessDetailMap?.Add(d, d));
         }
 
         public void CreateSerialDetail(List<ReceiptSerialDetailEditDTO> detailSerials)
@@ -1516,7 +1521,7 @@ namespace SCM.WMS7.Service.Inbound
             detail.PACK_QTY = packQty;
             // A unit price of null or 0 falls back to the SKU rule's purchase price. A 0 price
             // given on purpose is therefore replaced.
-            detail.UNIT_PRICE = detail.UNIT_PRICE == null || detail.UNIT_PRICE == 0 ? skuRule.PO_PRICE : detail.UNIT_PRICE;
+            detail.UNIT_PRICE = detail.UNIT_PRICE == null || detail.UNIT_PRICE == 0 ? skuRule?.PO_PRICE : detail.UNIT_PRICE;
             // Expected and original quantities arrive in the chosen UOM and are turned into base
             // units here. Example: 3 cases with a PACK_QTY of 12 gives 36. Every later total
             // relies on this base-unit value.
@@ -1572,7 +1577,8 @@ namespace SCM.WMS7.Service.Inbound
             }
 
             //收货明细的内部LP 必需 field在repo_template 中不能为空
-            if (!CommonMethod.CheckIsNull(detail.LPN_ID) && !cacheLpns.ContainsKey(detail.LPN_ID) && isChange)
+            if (!CommonMethod.CheckIsNull(detail.LPN_ID) && !cacheLpns.ContainsKey(detail.LPN_ID) && isChange
+                && repo.Get<lpn>(l => l.LPN_ID == detail.LPN_ID, true) == null)
             {
                 lpn orderLpn = new lpn();
                 orderLpn.LPN_ID = detail.LPN_ID;
@@ -1753,10 +1759,10 @@ namespace SCM.WMS7.Service.Inbound
                 cacheLocationData.RegisterIds(loations);
             skuPackService.Register2(packIds);
             List<string> lpns = orderDetails.Where(w => !string.IsNullOrEmpty(w.LPN_ID)).Select(s => s.LPN_ID).Distinct().ToList();
+            cacheLpns = new Dictionary<string, lpn>();
             if (!StringHelper.IsEmpty(lpns))
             {
-                // cacheLpns is built only when lines carry LPN ids. If none do, it stays as it was
-                // before, possibly null.
+                // cacheLpns is filled only when lines carry LPN ids. If none do, it stays empty.
                 cacheLpns = repo.GetByQuery<lpn>(l => lpns.Contains(l.LPN_ID), true).ToDictionary(t => t.LPN_ID, v => v);
             }
         }
