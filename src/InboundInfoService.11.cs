@@ -123,7 +123,7 @@ namespace SCM.WMS7.Service {
                     // receipt_process row exists, it is allowed.
                     if (!string.IsNullOrEmpty(damageqty))
                     {
-                        if (qc_detail.QC_QTY < Convert.ToDecimal(damageqty))
+                        if (qc_detail.QC_QTY < Convert.ToDecimal(damageqty) * qc_detail.PACK_QTY)
                         {
                             var rp = receiptProcessCrud.GetByID(id);
                             if (rp != null)
@@ -218,7 +218,7 @@ namespace SCM.WMS7.Service {
                     }
 
                     // This block mirrors the OK block but records DAMAGE with the damage reason.
-                    if (Convert.ToDecimal(damageqty) > 0)
+                    if (!string.IsNullOrEmpty(damageqty) && Convert.ToDecimal(damageqty) > 0)
                     {
                         var history = new qc_detail_history();
                         history = WmsAutoMapper.Mapper.Map<qc_detail, qc_detail_history>(qc_detail);
@@ -339,14 +339,15 @@ namespace SCM.WMS7.Service {
 
                     // QCD_QTY counts only the inspected OK and damaged quantity in base units.
                     // Skipped quantity is tracked separately in QCD_SKIP_QTY.
-                    qc_detail.QCD_QTY = qc_detail.QCD_QTY + (Convert.ToDecimal(goodqty) + Convert.ToDecimal(damageqty)) * qc_detail.PACK_QTY;
+                    var qcd_before = qc_detail.QCD_QTY;
+                    qc_detail.QCD_QTY = qc_detail.QCD_QTY + (Convert.ToDecimal(goodqty) + dm_ea) * qc_detail.PACK_QTY;
 
-                    // When inspection exceeds the line's QC quantity, the surplus is taken from
-                    // the skip quantity. Example: QC_QTY 10 and QCD_QTY 12 reduce QC_SKIP_QTY by
-                    // 2. It is floored at 0.
+                    // When inspection exceeds the line's QC quantity, the surplus added by this
+                    // save is taken from the skip quantity. Example: QC_QTY 10 and QCD_QTY going
+                    // from 0 to 12 reduce QC_SKIP_QTY by 2. It is floored at 0.
                     if (qc_detail.QC_QTY < qc_detail.QCD_QTY)
                     {
-                        qc_detail.QC_SKIP_QTY = qc_detail.QC_SKIP_QTY - (qc_detail.QCD_QTY - qc_detail.QC_QTY);
+                        qc_detail.QC_SKIP_QTY = qc_detail.QC_SKIP_QTY - (qc_detail.QCD_QTY - (qc_detail.QC_QTY < qcd_before ? qcd_before : qc_detail.QC_QTY));
 
                         if (qc_detail.QC_SKIP_QTY < 0)
                         {
@@ -372,7 +373,8 @@ namespace SCM.WMS7.Service {
                     // receipt activity with an error code, and the message is returned to the
                     // caller instead of being thrown.
                     unitOfWork.Reset();
-                    ReceiptOperationNew(qc_detail_org.RECEIPT_ID, "InboundInfoService_000210", string.Empty, "QC_ENTRY", wh, "BaseInfoService_000216");
+                    if (qc_detail_org != null)
+                        ReceiptOperationNew(qc_detail_org.RECEIPT_ID, "InboundInfoService_000210", string.Empty, "QC_ENTRY", wh, "BaseInfoService_000216");
                     msg += ex.Message;
                 }
 
