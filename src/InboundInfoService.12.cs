@@ -327,10 +327,10 @@ namespace SCM.WMS7.Service
                         });
 
                         guids += newQcDetail.GUID + ",";
-                        // After this line QCD_SKIP_QTY equals QC_SKIP_QTY. The line below compares
-                        // against this updated value, so the two lines must stay in this order.
+                        // After this line QCD_SKIP_QTY equals QC_SKIP_QTY. The line below adds
+                        // only the quantity of this skip row.
                         qcDetail.QCD_SKIP_QTY = qcDetail.QCD_SKIP_QTY + (qcDetail.QC_SKIP_QTY - qcDetail.QCD_SKIP_QTY);
-                        qcDetail.GOOD_SKIP_QTY = qcDetail.GOOD_SKIP_QTY + (newQcDetail.QC_QTY==qcDetail.QCD_SKIP_QTY?newQcDetail.QC_QTY:qcDetail.QCD_SKIP_QTY);
+                        qcDetail.GOOD_SKIP_QTY = qcDetail.GOOD_SKIP_QTY + newQcDetail.QC_QTY;
                         qcDetail.GOOD_QTY = qcDetail.GOOD_QTY + (newQcDetail.QC_QTY);
                     }
                    
@@ -370,9 +370,12 @@ namespace SCM.WMS7.Service
             {
                 // The receipt operation is logged on failure too, with the extra failure key
                 // added.
-                ReceiptOperationNew(qcDetail.RECEIPT_ID, "InboundInfoService_000210", "QC_ENTRY", string.Empty,
-                    CommonMethod.GetWh(wh),
-                    "BaseInfoService_000216");
+                if (qcDetail != null)
+                {
+                    ReceiptOperationNew(qcDetail.RECEIPT_ID, "InboundInfoService_000210", "QC_ENTRY", string.Empty,
+                        CommonMethod.GetWh(wh),
+                        "BaseInfoService_000216");
+                }
                 result += ex.Message;
             }
 
