@@ -109,6 +109,7 @@ namespace SCM.WMS7.Service
                 foreach (var pull in pulls)
                 {
                     var receiptid = pull[0].ToString();
+                    int resultLengthBefore = result.Length;
                     // Checks the receipt's putaway status before any task is loaded.
                     inboundFunction.CheckReceiptStatus(unity, receiptid, ReceiptStep.Putaway, true);
                     List<putaway_task_detail> putawayTaskList = new List<putaway_task_detail>();
@@ -157,9 +158,8 @@ namespace SCM.WMS7.Service
                         inboundFunction.UpdateReceiptPTStatus(receipt.RECEIPT_ID, null);
                         //收货单状态更新
                         inboundCommonMethod.UpdateReceiptStatusAsync(receipt.RECEIPT_ID, ReceiptStep.Putaway, wh);
-                        // Commits only while no error text has built up. An error on an earlier
-                        // receipt also stops the commit for every later receipt in the same call.
-                        if (string.IsNullOrEmpty(result))
+                        // Commits only when this receipt added no error text.
+                        if (result.Length == resultLengthBefore)
                         {
                             AutoFillModelData(receipt);
                             inboundCommonMethod.ReceiptOperationNew(receiptid, string.Empty, "BaseInfoService_000064", "{1}{2},{3}", string.Join(",",
