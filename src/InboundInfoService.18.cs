@@ -222,7 +222,8 @@ namespace SCM.WMS7.Service
                             // Once receiving has started, expected quantity can only rise above
                             // what is already received. A value equal to RECEIVED_QTY closes the
                             // line as Received. A lower value leaves the quantity unchanged. Here
-                            // EXPECTED_QTY is applied as sent, without pack conversion.
+                            // EXPECTED_QTY is converted to base units with the line's unit.
+                            item.EXPECTED_QTY = item.EXPECTED_QTY * commeth.GetPackQty(targetitem.UOM_ID, CacheMethod.GetPackDetailList(targetitem.PACK_ID, unity).ToList());
                             if (targetitem.RECEIPT_STATUS_SC != ReceiptStatus.New)
                             {
                                 if (item.EXPECTED_QTY > targetitem.RECEIVED_QTY)
