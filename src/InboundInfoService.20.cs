@@ -251,12 +251,8 @@ namespace SCM.WMS7.Service
                     throw new BusinessException(C.R("InboundInfoService_000329")/*计费失败，请检查订单数量或者计费规则是否正确设置！*/);
                 }
                 costInfoEdit.CHECK_COMPLETE = "N";
-                costInfoEdit.COST_INFO_QUERY_LIST.ForEach(f =>
-                {
-                    // Assigning to the lambda parameter does not replace the list element, so the
-                    // converted objects are not stored in COST_INFO_QUERY_LIST.
-                    f = f.ToConvertValue<CostInfoQueryDTO>();
-                });
+                // Each element is replaced by its converted object in COST_INFO_QUERY_LIST.
+                costInfoEdit.COST_INFO_QUERY_LIST = costInfoEdit.COST_INFO_QUERY_LIST.Select(f => f.ToConvertValue<CostInfoQueryDTO>()).ToList();
                 costInfoEdit.OMS_ID = rec.INBOUND_ID;
                 // COST_QTY is the sum of BILLING_QTY over all detail lines, e.g. lines of 3 and 5
                 // give "8".
