@@ -188,7 +188,7 @@ namespace SCM.WMS7.Service
                                                 throw new BusinessException(LsReceiptIds[index] + "," + WebUI.C.R("InboundInfoService_000147") + WebUI.C.R("InboundInfoService_000148"));
                                             }
 
-                                            var rdLpnEntity = rdLpnInfo_Receipt.FirstOrDefault(t => t.RECEIPT_ID == lsreceiptId && t.LINE_ID == lslineId);
+                                            var rdLpnEntity = rdLpnInfo_Receipt.FirstOrDefault(t => t.RECEIPT_ID == lsreceiptId && t.RECEIPT_ID + "|" + t.LINE_ID == lslineId);
                                             // The same lock manager is re-initialised for each
                                             // pallet, so every LPN is locked in turn while its
                                             // line is copied.
@@ -509,8 +509,8 @@ namespace SCM.WMS7.Service
                                         {
                                             var newAttachment = CommonMethod.MapData(attachment, new AttachmentEditDTO());
                                             newAttachment.GUID = Guid.NewGuid().ToString("N");
-                                            newAttachment.RELATED_KEY = string.Format("{0}.{1}_{2}", whgid, receiptEq_Add.RECEIPT_ID, item.LINE_ID);
-                                            newAttachment.RELATED_ID = string.Format("{0}_{1}", receiptEq_Add.RECEIPT_ID, item.LINE_ID);
+                                            newAttachment.RELATED_KEY = string.Format("{0}.{1}_{2}", whgid, receiptEq_Add.RECEIPT_ID, receiptEq_Add.LINE_ID);
+                                            newAttachment.RELATED_ID = string.Format("{0}_{1}", receiptEq_Add.RECEIPT_ID, receiptEq_Add.LINE_ID);
                                             newAttachment.CREATED_DATE = DateTime.Now;
                                             newAttachment.TT_ID = user.TTID;
                                             newAttachment.CREATED_BY = user.UserID;
@@ -551,7 +551,7 @@ namespace SCM.WMS7.Service
                                 // All steps ordered before palletizing are marked complete. Their
                                 // dates are taken from the palletizing step, or from now when the
                                 // step has none.
-                                foreach (var item in processListAll.Where(o => o.SEQ_NO < rpmodel.SEQ_NO))
+                                foreach (var item in processListAll.Where(o => rpmodel != null && o.SEQ_NO < rpmodel.SEQ_NO))
                                 {
                                     item.PROCESS_STATUS = ProcessStatus.Complete;
                                     item.EXECUTE_B_DATE = rpmodel.EXECUTE_B_DATE == null ? DateTime.Now : rpmodel.EXECUTE_B_DATE;
