@@ -79,8 +79,8 @@ namespace SCM.WMS7.Service
                             continue;
                         }
 
-                        // This check uses the status sent by the device, not the stored line.
-                        if (item.QC_STATUS_SC == QcStatus.Complete)
+                        // This check uses the status of the stored line, not the one sent by the device.
+                        if (up.QC_STATUS_SC == QcStatus.Complete)
                         {
                             //质检单已完成
                             result.Add(new SyncResult { WH_ID = item.WH_ID, DATA_ID = item.QC_ID, DATA_LINE_ID = item.LINE_ID + "", IS_OK = "N", ERROR_MSG = string.Format("{0}-{1}," + C.R("InboundInfoService_000263"), item.QC_ID, item.LINE_ID) });
@@ -127,7 +127,7 @@ namespace SCM.WMS7.Service
                         qcDetailHistoryRepository.Insert(qcDetailHis);
 
                         // The line becomes complete straight away; a later reject for the same
-                        // line is refused because the item status is checked above.
+                        // line is refused because the stored status is checked above.
                         up.QC_STATUS_SC = QcStatus.Complete;
                         //update
                         qcDetailRepository.Update(up);
@@ -263,7 +263,7 @@ namespace SCM.WMS7.Service
                             qcDetailHis.TO_LOT = qcDetailHis.LOT;
                             qcDetailHis.TO_LPN_ID = qcDetailHis.LPN_ID;
 
-                            qcDetailHis.IS_SKIP_QC = "Y";
+                            qcDetailHis.IS_SKIP_QC = "N";
                             qcDetailHis.QC_BY = loginUser.UserID;
                             qcDetailHis.QC_DATE = DateTime.Now;
                             qcDetailHis.STATUS_SC = QcStatus.Processing;
