@@ -95,12 +95,14 @@ namespace SCM.WMS7.Service
             // of 10.
             var threadQueue = CommonMethod.ThreadExecLimit<ReceiptDetailHistoryEditDTO>(detailGroup, true, 10);
             var taskThreads = threadQueue.Select(s => s as List<ReceiptDetailHistoryEditDTO>);
+            var loginUser = UserContext.GetLoginUser();
+            var userSessionId = UserContext.GetUserSessionID();
             var results = MultiTaskFactory.GetResult<List<ReceiptDetailHistoryEditDTO>, SyncResult>(taskThreads.ToList(), (item, index) =>
                {
-                    // Login user and session are read here and passed in, so each batch gets the
-                    // caller's identity.
+                    // Login user and session are read on the calling thread and passed in, so each
+                    // batch gets the caller's identity.
                     return ThreadImportReceiving(item, receivingParm, allReceiptList, allDetails, allDetailLots, allowInsert, allowReceivingStatus, sysCodeSetting,
-                       UserContext.GetLoginUser(), UserContext.GetUserSessionID(), wh);
+                       loginUser, userSessionId, wh);
                }, null);
             var errorResults = new List<string>();
             var errorQueue = results.Where(w => w.IS_OK == "N");
