@@ -72,7 +72,7 @@ namespace SCM.WMS7.Service
                 List<ReceiptDetailHistoryEditDTO> receiptDetailHistorys = new List<ReceiptDetailHistoryEditDTO>();
 
                 List<ReceiptDetailHistoryEditDTO> newReceiptDetailHistorys = null;
-                Dictionary<ReceiptDetailHistoryEditDTO, List<ReceiptDetailHistoryEditDTO>> splitDetailHistorys = null;
+                Dictionary<ReceiptDetailHistoryEditDTO, List<ReceiptDetailHistoryEditDTO>> splitDetailHistorys = new Dictionary<ReceiptDetailHistoryEditDTO, List<ReceiptDetailHistoryEditDTO>>();
                 if (allowInsert)
                 {
                     // With allowInsert, records that are not new lines, or that have zero
@@ -84,7 +84,7 @@ namespace SCM.WMS7.Service
                 else
                 {
                     // Without allowInsert, only records of receiving type ATTR are processed, and
-                    // no new lines are created. The split map is created only in this branch.
+                    // no new lines are created. The split map is created anew in this branch.
                     receiptDetailHistorys = g.Where(t => t.RECEIVING_TYPE == "ATTR").ToList();//20180801,UPDATE【需求133_200行超限制改造】
                     newReceiptDetailHistorys = new List<ReceiptDetailHistoryEditDTO>();
                     splitDetailHistorys = new Dictionary<ReceiptDetailHistoryEditDTO, List<ReceiptDetailHistoryEditDTO>>();//20180410修改，全量导入后切分后数据无法落表问题
@@ -129,6 +129,10 @@ namespace SCM.WMS7.Service
                         // After this, allLinesDistinct holds only the ids that occur more than
                         // once. Any SKU group that touches one of them is rejected below.
                         allLinesDistinct.RemoveAll(t => lineDic[t] <= 1);//删除只存在一次的行号
+                    }
+                    else
+                    {
+                        allLinesDistinct.Clear();
                     }
                     // Each SKU's non-new records are spread over that SKU's receipt lines in list
                     // order. Both the lines and the records are walked front to back, and a record
@@ -231,6 +235,7 @@ namespace SCM.WMS7.Service
                             foreach (var history in allReceiveHistoryList)
                             {
                                 splitDetailHis.Remove(history);
+                                receiptDetailHistorys.Remove(history);
                                 resList.Add(new SyncResult
                                 {
                                     IS_OK = "N",
