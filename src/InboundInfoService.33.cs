@@ -123,11 +123,12 @@ namespace SCM.WMS7.Service
                 var key = receiptDetailHistorys.Key; //用作断点
                 // With insert enabled, rows flagged as existing follow the match-and-split path
                 // and the others follow the new-item path. Otherwise every row is matched and
-                // split. The split dictionary exists only in that second mode.
+                // split. Both modes use the split dictionary.
                 if (isInsertData)
                 {
                     receiptDetailHistorys1 = receiptDetailHistorys.Where(n => n.IsExists).ToList();
                     newReceiptDetailHistorys1 = receiptDetailHistorys.Where(n => n.IsExists == false).ToList();
+                    splitDetailHistorys1 = new Dictionary<ReceiptDetailHistoryEditDTO, List<ReceiptDetailHistoryEditDTO>>();
                 }
                 else
                 {
@@ -466,10 +467,14 @@ namespace SCM.WMS7.Service
                             var receiptDetailHistoryEdits1 = new List<ReceiptDetailHistoryEditDTO>();
                             foreach (var detailHistoryEdit in dtr)
                             {
-                                var receiptDetailLot = receiptDetailLots.FirstOrDefault(w => w.LINE_ID == detail.LINE_ID);
+                                var receiptDetailLot = receiptDetailLots.FirstOrDefault(w => w.LINE_ID == line);
 
                                 try
                                 {
+                                    if (detail == null)
+                                    {
+                                        throw new BusinessException(C.R("BaseInfoService_000085") + detailHistoryEdit.SKU_ID);
+                                    }
                                     //生成数据
                                     var temp = BuildImportReceiptDetailHistory(detailHistoryEdit, receiptDetailLot, detail, receiptStatusMaper, new List<int>() { split }, workContext);
                                     receiptDetailHistoryEdits1.Add(temp);
@@ -583,13 +588,13 @@ namespace SCM.WMS7.Service
             */
             if (errorList.Count > 0)
             {
-                // On any error, every imported row gets RECEIVED_QTY set back to the EXPECTED_QTY
+                // On any error, every imported row gets EXPECTED_QTY set back to the value
                 // it carried on entry. The values are keyed by row reference and were captured
                 // before any processing, so rows that were split or edited in place are restored
                 // too. Rows that succeeded are also reset, because the loop does not tell them
                 // apart.
                 foreach (var data in changeExpectedQty)
-                    data.Key.RECEIVED_QTY = data.Value;
+                    data.Key.EXPECTED_QTY = data.Value;
             }
             return errorList;
         }
