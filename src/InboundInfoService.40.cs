@@ -70,7 +70,7 @@ namespace SCM.WMS7.Service
             {
                 // The receipt is read again with the second argument false and without the status
                 // filter, so a closed or cancelled receipt is reported by the status check below.
-                receiptmodel = receiptRepository.Get(x => x.INBOUND_ID == inboundId && (x.RECEIPT_FROM_SC == "FromOms"),false);
+                receiptmodel = receiptRepository.Get(x => x.RECEIPT_ID == receiptid && x.INBOUND_ID == inboundId && (x.RECEIPT_FROM_SC == "FromOms"),false);
                 if (receiptmodel == null)
                 {
                     msg += inboundId + "," + FrameWorkCore.WebUI.C.R("InboundInfoService_000104");
