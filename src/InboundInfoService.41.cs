@@ -154,10 +154,8 @@ namespace SCM.WMS7.Service
             // receipt errors alone.
             try
             {
-                // The booking system is notified even when the commit above was skipped, so
-                // appointment ids gathered from receipts processed before a failure are still
-                // sent.
-                if (_appointment_ids.Count > 0)
+                // The booking system is notified only when the commit above ran.
+                if (_appointment_ids.Count > 0 && string.IsNullOrEmpty(resultStr))
                 {
                     var para = new SCM.WMS7.Proxy.ApiDataDTO.ChangeAmsOrderDetailStatusArgs()
                     {
