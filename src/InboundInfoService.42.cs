@@ -363,16 +363,6 @@ namespace SCM.WMS7.Service
                                 ReceiptOperationNew(receiptIdStr, "InboundInfoService_000129", string.Empty, "BaseInfoService_000066,InboundInfoService_000131,InboundInfoService_000132", wh);
                             }
                         }
-                        if (toStype == "20")
-                        {
-                            //提交消息  入库分派 - 入库单{0}：分派异常 {1}
-                            //提交消息  入库分派 - 入库单{0}{1}：取消分派异常 {2}
-                            ReceiptOperationNew(receiptIdStr, "InboundInfoService_000129", "{1}:{2}", "InboundInfoService_000131,InboundInfoService_000132", wh);
-                        }
-                        else if (toStype == "10")
-                        {
-                            ReceiptOperationNew(receiptIdStr, "InboundInfoService_000129", "{1}{2}:{3}", "BaseInfoService_000066,InboundInfoService_000131,InboundInfoService_000132", wh);
-                        }
 
                     }
                 }
