@@ -168,6 +168,7 @@ namespace SCM.WMS7.Service
             {
                 string receiptid = receiptitem.Key;
                 int faileCount = 0;
+                result = string.Empty;
                 receipt receiptmodel = receiptrep.GetByID(receiptid);
                 if (receiptmodel == null)
                 {
@@ -321,7 +322,7 @@ namespace SCM.WMS7.Service
                         unitOfWork.Commit(true);
 
                         //更新收货头表状态
-                        result += inboundCom.UpdateReceiptStatusAsync(ids, ReceiptStep.Palletized, wh);
+                        result += inboundCom.UpdateReceiptStatusAsync(receiptid, ReceiptStep.Palletized, wh);
 
                     }
                     else
@@ -339,8 +340,8 @@ namespace SCM.WMS7.Service
                     result += ex.Message;
                     faileCount = faileCount + 1;
                 }
-                // Any accumulated message marks this receipt as failed. Because the message text
-                // is shared across the loop, it can also include text from earlier receipts.
+                // Any accumulated message marks this receipt as failed. The message text is
+                // cleared at the start of each receipt, so it only holds text for this receipt.
                 if (!string.IsNullOrEmpty(result))
                 {
                     syncresultlist.Add(new SyncResult
