@@ -73,6 +73,7 @@ namespace SCM.WMS7.Service
                 {
 
                     var recid = strMap.Key;
+                    errormsg = string.Empty;
                     var faidecount = 0;
                     var receiptmodel = new receipt();
                     receiptmodel = receiptReopsitory.GetByID(recid);
@@ -221,7 +222,7 @@ namespace SCM.WMS7.Service
                             uw.Commit(true);
                             // Status is recalculated for the full ids string on every pass, not
                             // only for the current receipt.
-                            errormsg += inboundCommonMethod.UpdateReceiptStatusAsync(ids, ReceiptStep.Palletized, wh, true);
+                            errormsg += inboundCommonMethod.UpdateReceiptStatusAsync(recid, ReceiptStep.Palletized, wh, true);
                         }
                         else
                         {
@@ -238,8 +239,8 @@ namespace SCM.WMS7.Service
                         faidecount++;
                     }
 
-                    // errormsg is declared outside the loop and never reset. After one failure,
-                    // every later receipt is also reported as N and carries the earlier messages.
+                    // errormsg is cleared at the start of each receipt, so it holds only this
+                    // receipt's messages.
                     if (!string.IsNullOrEmpty(errormsg))
                     {
                         synclist.Add(new SyncResult()
