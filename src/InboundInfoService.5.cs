@@ -183,6 +183,7 @@ namespace SCM.WMS7.Service
                     {
                         // Any exception, including one raised while loading the detail, becomes an
                         // error result for this line, and the loop continues.
+                        uow.Reset();
                         results.Add(new SyncResult { WH_ID = i.WH_ID, DATA_ID = i.QC_ID, DATA_LINE_ID = i.QC_LINE_ID.ToString(), IS_OK = "N", ERROR_MSG = string.Format(C.R("InboundInfoService_000270"), i.QC_ID, i.QC_LINE_ID.ToString(), ex.Message) });
                     }
                 }
