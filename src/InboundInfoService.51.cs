@@ -288,6 +288,7 @@ namespace SCM.WMS7.Service
                     partitions.Add(lines);
                 }
                 var results = MultiTaskFactory.GetResult(CommonMethod.ThreadExecLimit<receipt_detail_history>(partitions), (item, index) => CancelReceivingLines(item, UserContext.GetLoginUser(), UserContext.GetUserSessionID(), cancelTasks, wh), null);
+                int receiptResultStart = syncR.Count;
                 syncR.AddRange(results);
 
                 //根据上架任务更新单据状态
@@ -300,9 +301,9 @@ namespace SCM.WMS7.Service
                 //根据收货更新单据状态
                 if (syncR.Count > 0)
                 {
-                    // syncR collects results from all receipts so far. A success from an earlier
-                    // receipt also satisfies this test for a later receipt.
-                    if (syncR.FirstOrDefault(s => s.IS_OK == "Y") != null)
+                    // syncR collects results from all receipts so far. Only this receipt's own
+                    // results are tested here.
+                    if (syncR.Skip(receiptResultStart).FirstOrDefault(s => s.IS_OK == "Y") != null)
                     {
                         _inboundCommon.UpdateReceiptStatusAsync(receiptid, ReceiptStep.Receiving, wh);
                         // In the list variant the log entry passes string.Empty where the
