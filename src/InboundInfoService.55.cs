@@ -334,6 +334,10 @@ namespace SCM.WMS7.Service
                             catch (Exception ex)
                             {
                                 transaction.Rollback();
+                                foreach (var entry in unitOfWork.DataContext.ChangeTracker.Entries().ToList())
+                                {
+                                    entry.State = Microsoft.EntityFrameworkCore.EntityState.Detached;
+                                }
                                 // On failure the message is returned rather than thrown, which
                                 // then writes a failure log entry below.
                                 result = ex.Message;
