@@ -136,9 +136,9 @@ namespace SCM.WMS7.Service
                     LogEx.LogInfo("有成功的行更新主表结束");
                     processor.SendReceivingMessage();
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-
+                    return e.Message;
                 }
                 LogEx.LogInfo("盘点是否需要自动执行下个流程开始");
                 var autoFlow = processor.NextAutoExecFlow;
@@ -204,6 +204,7 @@ namespace SCM.WMS7.Service
                 {
                     var nextFlowText = autoFlow == ReceiptStep.Qc ? C.R("InboundInfoService_000210") : C.R("BaseInfoService_000064");
                     var trans = default(IDbContextTransaction);
+                    var transCommitted = false;
                     // trans stays null when inTrans is true, so every Commit and Rollback on it is
                     // guarded by the same check.
                     if (!inTrans)
@@ -219,6 +220,7 @@ namespace SCM.WMS7.Service
                         if (!inTrans)
                         {
                             trans.Commit();
+                            transCommitted = true;
                         }
                         LogEx.LogInfo("AutoGeneratePutawayTask开始");
                         var puProcessor = new PutawayProcessor(unity);
@@ -237,7 +239,7 @@ namespace SCM.WMS7.Service
                     {
                         // Only a transaction begun here is rolled back; an outer transaction is
                         // left for its owner to handle.
-                        if (!inTrans)
+                        if (!inTrans && !transCommitted)
                         {
                             trans.Rollback();
                         }
@@ -285,9 +287,9 @@ namespace SCM.WMS7.Service
             // A null detail returns null, so it cannot be told apart from a successful receipt.
             if (detail == null)
                 return null;
-            // A single-line receipt passes null for para, no lot models and no cached receipt
+            // A single-line receipt passes the given para, no lot models and no cached receipt
             // info, and it asks for the work unit.
-            return Receiving(unity, detail.RECEIPT_ID, new Dictionary<receipt_detail, LotAttributeEditDTO>() { { detail, WmsAutoMapper.Mapper.Map<LotAttributeDTO, LotAttributeEditDTO>(lotAttrDTO) } }, new List<ReceiptDetailHistoryEditDTO>() { rdhDTO }, null, opertionName, null, null, true);
+            return Receiving(unity, detail.RECEIPT_ID, new Dictionary<receipt_detail, LotAttributeEditDTO>() { { detail, WmsAutoMapper.Mapper.Map<LotAttributeDTO, LotAttributeEditDTO>(lotAttrDTO) } }, new List<ReceiptDetailHistoryEditDTO>() { rdhDTO }, para, opertionName, null, null, true);
         }
     }
 }
