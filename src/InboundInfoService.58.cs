@@ -211,7 +211,7 @@ namespace SCM.WMS7.Service
                     {
                         if (mytotallist != null && mytotallist.Count > 0)
                         {
-                            var lines = mytotallist.Select(s => new { s.OWNER_ID, s.SKU_ID }).Distinct().ToList();
+                            var lines = mytotallist.Select(s => new { OWNER_ID = (string.IsNullOrEmpty(s.SKU_OWNER_ID) ? s.OWNER_ID : s.SKU_OWNER_ID), s.SKU_ID }).Distinct().ToList();
                             var runningstatus = new List<RecevingDelegate>();
                             var threadparam = new List<object>();
                             foreach (var item2 in lines)
