@@ -166,14 +166,14 @@ namespace SCM.WMS7.Service
                         var receiving_out_detail_lot = detailLotList != null && detailLotList.Count > 0 ?
                                                        detailLotList.Find(q => q.RECEIPT_ID == item.RECEIPT_ID && q.LINE_ID == item.LINE_ID) : new receipt_detail_lot();
 
-                        // Matching uses the line's own SKU_OWNER_ID, but the lists were loaded
-                        // with the fallback owner. A line with an empty SKU owner therefore finds
-                        // no SKU here.
-                        var skumodel = skulist.FirstOrDefault(f => f.OWNER_ID == item.SKU_OWNER_ID && f.SKU_ID == item.SKU_ID);
-                        var skurule = skurulelist.FirstOrDefault(f => f.OWNER_ID == item.SKU_OWNER_ID && f.SKU_ID == item.SKU_ID);
-                        var skuudf = skuudflist.FirstOrDefault(f => f.OWNER_ID == item.SKU_OWNER_ID && f.SKU_ID == item.SKU_ID);
-                        var skubarcode = skubarcodelist.FirstOrDefault(f => f.OWNER_ID == item.SKU_OWNER_ID && f.SKU_ID == item.SKU_ID);
-                        var skualias = skuaslist.FirstOrDefault(f => f.OWNER_ID == item.SKU_OWNER_ID && f.SKU_ID == item.SKU_ID);
+                        // Matching uses the line's own SKU_OWNER_ID; an empty one falls back to
+                        // the receipt owner, as when the lists were loaded.
+                        var itemSkuOwnerID = string.IsNullOrEmpty(item.SKU_OWNER_ID) ? OwnerID : item.SKU_OWNER_ID;
+                        var skumodel = skulist.FirstOrDefault(f => f.OWNER_ID == itemSkuOwnerID && f.SKU_ID == item.SKU_ID);
+                        var skurule = skurulelist.FirstOrDefault(f => f.OWNER_ID == itemSkuOwnerID && f.SKU_ID == item.SKU_ID);
+                        var skuudf = skuudflist.FirstOrDefault(f => f.OWNER_ID == itemSkuOwnerID && f.SKU_ID == item.SKU_ID);
+                        var skubarcode = skubarcodelist.FirstOrDefault(f => f.OWNER_ID == itemSkuOwnerID && f.SKU_ID == item.SKU_ID);
+                        var skualias = skuaslist.FirstOrDefault(f => f.OWNER_ID == itemSkuOwnerID && f.SKU_ID == item.SKU_ID);
 
                         SkuEditDTO skuEditDTO = new SkuEditDTO();
                         WmsAutoMapper.Mapper.Map<sku, SkuEditDTO>(skumodel, skuEditDTO);
@@ -204,7 +204,7 @@ namespace SCM.WMS7.Service
                         receiving.SetRecevingOptions(options);
                         receiving.Receiving(innerworkcontext, unitofwork2, receipt, item, receiving_out_detail_lot,
                                             owner, skumodel, skurule, lotTemplateDetails.Where(f => f.LOT_TEMPLATE_ID == skumodel.LOT_TEMPLATE_ID).ToList(),
-                                            null, allowreceivingoversku, skuloclist.FirstOrDefault(f => f.OWNER_ID == item.SKU_OWNER_ID && f.SKU_ID == item.SKU_ID),
+                                            null, allowreceivingoversku, skuloclist.FirstOrDefault(f => f.OWNER_ID == itemSkuOwnerID && f.SKU_ID == item.SKU_ID),
                                              sendwork, skuEditDTO, validationInRule, validationInRuleDetail, validationInRuleOFilter, validationInRuleSkuFilter, wh, receivingInfo, _lotAttributeInfo);
 
                         // The unit of work is saved before the database transaction commits.
