@@ -67,8 +67,8 @@ namespace SCM.WMS7.Service
 
             // 此处为了批量取消多个质检单而设，如果是批量取消多个质检单，则必须满足相同的入库单，才可以取消
             var firstQcId = qcidList.FirstOrDefault();
-            // Only the first ID's receipt is checked for finished inspection review; the remaining
-            // IDs are assumed to share that receipt. An empty or unknown first ID makes firstQc
+            // The first ID's receipt is checked here for the whole batch; each check's own receipt
+            // is checked again in the loop below. An empty or unknown first ID makes firstQc
             // null and throws here, outside the per-check error handling.
             var firstQc = qcRepository.GetByID(qcidList.FirstOrDefault());
             var receiptModel = receiptrepository.GetByID(firstQc.RECEIPT_ID);
@@ -148,6 +148,17 @@ namespace SCM.WMS7.Service
                     }
 
                     var receiptid = qc.RECEIPT_ID;
+                    var qcProcess = rpRepository.GetQueryableByQuery(r => r.RECEIPT_ID == receiptid).OrderByDescending(r => r.EXECUTE_E_DATE).FirstOrDefault();
+                    if (qcProcess != null && qcProcess.PROCESS_STATUS == ProcessStatus.Complete && qcProcess.EXECUTE_RPSTEP_SC > 160 && qcProcess.EXECUTE_RPSTEP_DESCR == C.R("质检检查"))
+                    {
+                        result.Add(new SyncResult
+                        {
+                            DATA_ID = qcid,
+                            IS_OK = "N",
+                            ERROR_MSG = C.R("InboundInfoService_000021") + C.R(":质检检查已完成，不允许取消质检"),
+                        });
+                        continue;
+                    }
                     // Deferred query over the loaded list; it is enumerated twice below, and both
                     // passes see the same tracked objects.
                     var qcdetails = qcds.Where(n => n.QC_ID == qcid);
