@@ -61,7 +61,7 @@ namespace SCM.WMS7.Service
             var _commonMethod = unity.Resolve<InboundCommonMethod>();
             var _receiptSerialSev = unity.Resolve<ReceiptSerialService>();
 
-            if (!string.IsNullOrEmpty(tolocid))
+            if (!string.IsNullOrEmpty(tolocid) && !tolocid.Equals("null"))
             {
                 // The scanned location is swapped for the stored LOC value, so history rows carry
                 // the location as it is kept in the table.
@@ -92,7 +92,7 @@ namespace SCM.WMS7.Service
             if (isOneKeyReceiving)//一键收货
             {
                 dts = _detailRepository.GetByQuery(q => q.RECEIPT_ID == asnid).ToList();
-                qty = decimal.Parse(dts.Sum(q => q.EXPECTED_QTY - q.RECEIVED_QTY).ToString());
+                qty = decimal.Parse(dts.Sum(q => convertPackQty ? (q.EXPECTED_QTY / CommonMethod.GetDecValue(q.PACK_QTY)) - (q.RECEIVED_QTY / CommonMethod.GetDecValue(q.PACK_QTY)) : q.EXPECTED_QTY - q.RECEIVED_QTY).ToString());
                 _operationDes = "InboundInfoService_000228";
             }
             if (!string.IsNullOrEmpty(fromskuid))
@@ -127,13 +127,13 @@ namespace SCM.WMS7.Service
                 dts = _detailRepository.GetByQuery(q => q.RECEIPT_ID == asnid && q.CASE_ID == fromcaseid).ToList();
                 // A case scan receives everything still outstanding on the matching lines, so any
                 // qty passed in is overwritten.
-                qty = decimal.Parse(dts.Sum(q => q.EXPECTED_QTY - q.RECEIVED_QTY).ToString());
+                qty = decimal.Parse(dts.Sum(q => convertPackQty ? (q.EXPECTED_QTY / CommonMethod.GetDecValue(q.PACK_QTY)) - (q.RECEIVED_QTY / CommonMethod.GetDecValue(q.PACK_QTY)) : q.EXPECTED_QTY - q.RECEIVED_QTY).ToString());
                 _operationDes = "InboundInfoService_000231";
             }
             if (!string.IsNullOrEmpty(fromlpnid))
             {
                 dts = _detailRepository.GetByQuery(q => q.RECEIPT_ID == asnid && q.LPN_ID == fromlpnid).ToList();
-                qty = decimal.Parse(dts.Sum(q => q.EXPECTED_QTY - q.RECEIVED_QTY).ToString());
+                qty = decimal.Parse(dts.Sum(q => convertPackQty ? (q.EXPECTED_QTY / CommonMethod.GetDecValue(q.PACK_QTY)) - (q.RECEIVED_QTY / CommonMethod.GetDecValue(q.PACK_QTY)) : q.EXPECTED_QTY - q.RECEIVED_QTY).ToString());
                 _operationDes = "InboundInfoService_000232";
             }
 
@@ -276,7 +276,7 @@ namespace SCM.WMS7.Service
                     else
                     {
                         receivingqty = qty >= _remainqty ? _remainqty : qty;
-                        qty = qty >= _remainqty ? qty - _remainqty : 0;
+                        qty = qty >= _remainqty ? qty - Math.Max(_remainqty, 0) : 0;
                     }
                     // Lines with nothing to receive, including those already at or over the
                     // expected quantity, produce no history row.
@@ -481,7 +481,7 @@ namespace SCM.WMS7.Service
                             }
                             _receiptSerialSev.SetProcessData(item.RECEIPT_ID, item.OWNER_ID, item.SKU_ID);
                             _receiptSerialSev.Options = new ReceiptSerialOptions { FromSerialNo = serialItem.SERIAL_QR_CODE, CartonNumber = serialItem.CARTON_NO };
-                            _receiptSerialSev.ScanSerial(serialNoInfo.SERIAL_NO_LIST, skulot.SKU_PROPERTY);
+                            _receiptSerialSev.ScanSerial(serialNoInfo.SERIAL_NO_LIST, skulot?.SKU_PROPERTY);
                             var rsdh = _baseRepository.Get<receipt_serial_detail_history>(n => n.RECEIPT_ID == item.RECEIPT_ID && n.SKU_ID == item.SKU_ID && n.OWNER_ID == item.OWNER_ID && n.SERIAL_NO == serialItem.SERIAL_NO);
                             // The pack quantity is read before SetParam, and that value is what
                             // ReceivingSerial receives.
@@ -561,6 +561,7 @@ namespace SCM.WMS7.Service
                 // the RF client, and a BusinessException can be handed back through receivingInfo
                 // when setException is set.
                 _unitofWork.Reset();
+                rList.Clear();
                 if (!flg)
                 {
                     transaction.Rollback();
