@@ -91,6 +91,7 @@ namespace SCM.WMS7.Service
             // returns need no rollback. An early return inside the try leaves it uncommitted, and
             // the finally block disposes it, which rolls it back in EF Core.
             var dbjob = unitofworkScm.DataContext.Database.BeginTransaction();
+            var committed = false;
             try
             {
                 if (!string.IsNullOrEmpty(fromskuid))
@@ -111,14 +112,14 @@ namespace SCM.WMS7.Service
                     // Receiving by case or by pallet ignores the quantity the caller passed. It
                     // uses the whole outstanding amount of the matching lines instead, e.g. lines
                     // with 5 and 3 left give qty 8.
-                    var modifyPackQtyQueryDecimal = query.Sum(q => q.EXPECTED_QTY - q.RECEIVED_QTY);
+                    var modifyPackQtyQueryDecimal = query.Sum(q => convertPackQty ? (q.EXPECTED_QTY / CommonMethod.GetDecValue(q.PACK_QTY)) - (q.RECEIVED_QTY / CommonMethod.GetDecValue(q.PACK_QTY)) - (q.REJECTED_QTY.GetValueOrDefault() / CommonMethod.GetDecValue(q.PACK_QTY)) : q.EXPECTED_QTY - q.RECEIVED_QTY - q.REJECTED_QTY.GetValueOrDefault());
                     qty = decimal.Parse(modifyPackQtyQueryDecimal.ToString());
                     modifyPackQty = "InboundInfoService_000231";
                 }
                 if (!string.IsNullOrEmpty(fromlpnid))
                 {
                     query = query.Where(q => q.LPN_ID == fromlpnid && q.RECEIPT_STATUS_SC != ReceiptStatus.Received).OrderBy(o => o.LINE_ID).ToList();
-                    var modifyPackQtyQueryDecimal = query.Sum(q => q.EXPECTED_QTY - q.RECEIVED_QTY);
+                    var modifyPackQtyQueryDecimal = query.Sum(q => convertPackQty ? (q.EXPECTED_QTY / CommonMethod.GetDecValue(q.PACK_QTY)) - (q.RECEIVED_QTY / CommonMethod.GetDecValue(q.PACK_QTY)) - (q.REJECTED_QTY.GetValueOrDefault() / CommonMethod.GetDecValue(q.PACK_QTY)) : q.EXPECTED_QTY - q.RECEIVED_QTY - q.REJECTED_QTY.GetValueOrDefault());
                     qty = decimal.Parse(modifyPackQtyQueryDecimal.ToString());
                     modifyPackQty = "InboundInfoService_000232";
                 }
@@ -375,7 +376,7 @@ namespace SCM.WMS7.Service
                 }
 
                 //执行库存计算
-                var totalQty = inHistory.Sum(s => s.RECEIVED_QTY);
+                var totalQty = convertPackQty ? inHistory.Sum(s => s.RECEIVED_QTY / CommonMethod.GetDecValue(s.PACK_QTY)) : inHistory.Sum(s => s.RECEIVED_QTY);
 
                 // The requested quantity may exceed the outstanding total only by the excess
                 // allowed for the last order that got one. For example, outstanding 80 plus excess
@@ -477,6 +478,7 @@ namespace SCM.WMS7.Service
                 // must succeed before any inspection or putaway is started.
                 unitofworkScm.Commit(true);
                 dbjob.Commit();
+                committed = true;
 
                 //自动添加质检或上架
                 foreach (var id in successAsnList)
@@ -491,8 +493,11 @@ namespace SCM.WMS7.Service
             }
             catch (Exception ex)
             {
-                dbjob.Rollback();
-                return new List<ReceivingResult>() { new ReceiptResult() { ResultStatus = "N", msg = ex.Message } };
+                if (!committed)
+                {
+                    dbjob.Rollback();
+                    return new List<ReceivingResult>() { new ReceiptResult() { ResultStatus = "N", msg = ex.Message } };
+                }
             }
             finally
             {
