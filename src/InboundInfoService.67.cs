@@ -47,6 +47,7 @@ namespace SCM.WMS7.Service
             // lines before it. Early returns inside the try leave through the finally block, which
             // disposes the transaction without committing it.
             var asndb = contextEF.DataContext.Database.BeginTransaction();
+            bool committed = false;
             try
             {
                 #region 将tolocid转化为库位明细
@@ -131,7 +132,6 @@ namespace SCM.WMS7.Service
                     rdh.LOC = string.IsNullOrEmpty(tolocid) || tolocid.Equals("null") ? rdh.LOC : tolocid;
                     rdh.LPN_ID = string.IsNullOrEmpty(tolpnid) ? item.LPN_ID : tolpnid;
                     rdh.CASE_ID = string.IsNullOrEmpty(tocaseid) ? item.CASE_ID : tocaseid;
-                    _asnDetailhistory.Insert(rdh);
                     #endregion
 
                     List<SyncResult> errorList = inboundPubFunction.ReceivingRuleCheck(
@@ -177,6 +177,7 @@ namespace SCM.WMS7.Service
                 // changes fall inside the transaction.
                 contextEF.Commit(true);
                 asndb.Commit();
+                committed = true;
                 // This runs only after the commit, so it sees the booked stock. Its message is
                 // appended to the return value.
                 rtnMessage += commonMethod.UpdateReceiptStatusAsync(asnid,
@@ -194,7 +195,7 @@ namespace SCM.WMS7.Service
             }
             catch (Exception ex)
             {
-                asndb.Rollback();
+                if (!committed) asndb.Rollback();
                 rtnMessage = ex.Message;
 
             }
