@@ -80,6 +80,7 @@ namespace SCM.WMS7.Service
             //描述入库模块的公用方法
             var inCommonMethod = container.Resolve<InboundCommonMethod>();
             var dbTransaction = uow.DataContext.Database.BeginTransaction();
+            bool committed = false;
             try
             {
                 //将库位转为前面的库位
@@ -170,8 +171,6 @@ namespace SCM.WMS7.Service
                     // a given one overrides it for every line.
                     history.LPN_ID = string.IsNullOrEmpty(tolpnid) ? item.LPN_ID : tolpnid;
                     history.CASE_ID = string.IsNullOrEmpty(tocaseid) ? item.CASE_ID : tocaseid;
-                    //插入历史记录
-                    historyRepository.Insert(history);
                     var syncResults = inboundFunction.ReceivingRuleCheck(container, history);
 
                     // The first failing rule aborts the whole receipt; the throw rolls back every
@@ -196,6 +195,7 @@ namespace SCM.WMS7.Service
                 // The unit of work is saved first and then the outer transaction commits, so both
                 // stay inside one database transaction.
                 dbTransaction.Commit();
+                committed = true;
                 result += inCommonMethod.UpdateReceiptStatusAsync(asnid, ReceiptStep.Receiving, wh, false);//更新收货单状态
 
                 // No QC or putaway is started when the receipt has no detail lines, because the
@@ -211,7 +211,10 @@ namespace SCM.WMS7.Service
             catch (Exception ex)
             {
                 //回滚事务
-                dbTransaction.Rollback();
+                if (!committed)
+                {
+                    dbTransaction.Rollback();
+                }
                 // On failure the result holds only the error message, replacing any text gathered
                 // earlier.
                 result = ex.Message;
