@@ -369,8 +369,8 @@ namespace SCM.WMS7.Service
                 {
                     LogEx.LogDebug(addEx.Message);
                 }
-                // Any "Y" entries added before the failure stay in the list, so callers see them
-                // even though their work was rolled back.
+                // Any "Y" entries added before the failure are removed, since their work was rolled back.
+                release.Clear();
                 release.Add(new SyncResult()
                 {
                     IS_OK = "N",
