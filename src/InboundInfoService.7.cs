@@ -205,7 +205,7 @@ namespace SCM.WMS7.Service
                     var vlpnCases = crudqc_lpn.GetByQuery(x => lots.Contains(x.LOT) && (x.INV_QTY > 0), true, true);
                     if (string.IsNullOrEmpty(guids))
                     {
-                        foreach (var qc_item in qcdetail.GroupBy(c => c.QC_ID))
+                        foreach (var qc_item in qcdetail.Where(c => c.STATUS_SC.Equals(QcStatus.Processing)).GroupBy(c => c.QC_ID))
                         {
                             try
                             {
