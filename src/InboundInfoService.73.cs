@@ -97,6 +97,10 @@ namespace SCM.WMS7.Service
                 {
                     realqty = ptdmodel.PUTAWAY_QTY.GetValueOrDefault();
                 }
+                if (realqty > ptdmodel.PUTAWAY_QTY.GetValueOrDefault())
+                {
+                    throw new BusinessException("数量不能大于上架任务数量");
+                }
 
                 var invTrans = unity.Resolve<InvTransRecord>();
                 // Reverses realqty at the task's current location while TO_LOC still holds the old
@@ -217,7 +221,11 @@ namespace SCM.WMS7.Service
                 // for the re-putaway.
                 WmsAutoMapper.Mapper.Map(ptdmodel, ptdcancel);
                 //取消指定上架任务同时恢复库存状态
-                this.CancelPutaway(ptdmodel.RECEIPT_ID, ptdmodel.GUID, "0");
+                result = this.CancelPutaway(ptdmodel.RECEIPT_ID, ptdmodel.GUID, "0");
+                if (!string.IsNullOrEmpty(result))
+                {
+                    return result;
+                }
                 if (ptdcancel.PUTAWAY_QTY == Convert.ToDecimal(qty))  //对应上架数等于修改数,直接上架
                 {
                     ptdcancel.TO_LOC = loc;
