@@ -254,7 +254,7 @@ namespace SCM.WMS7.Service
                 pd.PT_STATUS_SC = PutawayStatus.Closed;
                 pdRepository.Update(pd);
             }
-            if (!list1.Any(q => q.PT_STATUS_SC != PutawayStatus.New))
+            if (!list1.Any(q => q.PT_STATUS_SC != PutawayStatus.Closed))
                 receipt.PT_STATUS_SC = CommonStatus.Closed;
             var inboundCommon = unity.Resolve<InboundCommonMethod>();
             inboundCommon.ReceiptOperationNew(receiptid, string.Empty, "BaseInfoService_000064", string.Empty, "InboundInfoService_000297", unity, uow);
