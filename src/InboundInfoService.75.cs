@@ -72,6 +72,9 @@ namespace SCM.WMS7.Service
 
                     //修改单据并保存
                     receipt moidformodel = dbWrap.GetByID<receipt>(new object[] { receipt.RECEIPT_ID });
+                    receipt newreceiptmodel = new receipt();
+                    WmsAutoMapper.Mapper.Map(targetreceipt, newreceiptmodel);
+                    AutoMapper.ExtendEX(moidformodel, newreceiptmodel);
 
                     //修改明细
                     UpdateReceiptDetail(moidformodel, list, unity, isFullAmountUpdate);
