@@ -222,7 +222,7 @@ namespace SCM.WMS7.Service
                         rec_detail_hisotry.UPDATED_DATE = DateTime.Now;
 
                         keyUserService.ReceiptOperationNew(rec_detail_hisotry.RECEIPT_ID, "", "API_SYN_RESET", "{1} 【{2} {3}】",
-                            "API_SYN_RESET,LINE_ID," + rec_detail_hisotry.RECEIPT_LINE_ID.ToString(), unity, _unitOfWork);
+                            "API_SYN_RESET,LINE_ID," + rec_detail_hisotry.RECEIPT_LINE_ID.ToString(), unityContainer, _unitOfWork);
 
                         _unitOfWork.Commit();
                         transaction.Commit();
