@@ -238,7 +238,7 @@ namespace SCM.WMS7.Service
                 // IsUpdateSourceDetail is off, so only the pallet record is processed.
                 processor.Init(sourceReceiptId, sourceReceiptLineId);
                 processor.IsDeduct = IsDeduct;
-                processor.IsAppendQtyByLpn = true;
+                processor.IsAppendQtyByLpn = IsAppendQtyByLpn;
                 processor.IsUpdateSourceDetail = false;
                 processor.SetOptions(new ReceiptOptions { SyncUpdateOrder = true, Operate = C.R("InboundInfoService_000155") });
                 processor.SetProcessData(receiptDetailLpnEditDTOs);
