@@ -227,12 +227,13 @@ namespace SCM.WMS7.Service
                 else
                     hisQ = hisQ.Where(g => lineIds.Contains(g.QC_LINE_ID));
                 var his = hisQ.ToList();
-                result.AddRange(SaveQcConfirmInfo(his, UserContext.GetLoginUser()));
+                var confirmed = SaveQcConfirmInfo(his, UserContext.GetLoginUser());
+                result.AddRange(confirmed);
                 // The confirmed lines are kept so callers can read them through QcDetailHistory.
                 qcDetailHistory = his;
-                // This loop enumerates hisQ, which runs the query again after the save. Lines
-                // whose status left Processing during the save are no longer returned here.
-                foreach (var item in hisQ)
+                // This loop enumerates the lines loaded before the save that the save confirmed
+                // (one result per line, in order).
+                foreach (var item in his.Where((h, i) => confirmed[i].IS_OK == "Y"))
                 {
                     try
                     {
