@@ -88,7 +88,7 @@ namespace SCM.WMS7.Service
                 }
                 else
                 {
-                    if (item.EQIPMENT_STATUS != ReceiptStatus.New.ToString())
+                    if (Convert.ToString(currentEQ.EQIPMENT_STATUS) != ReceiptStatus.New.ToString())
                     {
                         ret.Add(new List<object> { item, Quantum.FrameWorkCore.WebUI.C.R("InboundInfoService_000083") });
                         continue;
@@ -108,7 +108,12 @@ namespace SCM.WMS7.Service
             }
 
             //状态表先删除再增加
-            CommonMethod.ExecuteDeleteSqlCommand(_unitofWork, "RECEIPT_EQUIPMENT_STATUS", "RECEIPT_ID", receiptmodel.RECEIPT_ID);
+            var newLineIds = ADDEQlist.Select(s => (decimal?)s.LINE_ID).ToList();
+            var oldStatusList = _receiptEquipmentStatusCrud.GetByQuery(x => x.RECEIPT_ID == receiptid && newLineIds.Contains(x.LINE_ID), true);
+            foreach (var oldStatus in oldStatusList)
+            {
+                _receiptEquipmentStatusCrud.Delete(oldStatus);
+            }
 
             List<receipt_equipment_status> ADDDatalist = new List<receipt_equipment_status>();
             //这里是新增单据头状态表。
@@ -199,7 +204,7 @@ namespace SCM.WMS7.Service
                 }
                 else
                 {
-                    if (item.SERIAL_STATUS != ReceiptStatus.New.ToString())
+                    if (Convert.ToString(currentEQ.SERIAL_STATUS) != ReceiptStatus.New.ToString())
                     {
                         ret.Add(new List<object> { item, Quantum.FrameWorkCore.WebUI.C.R("InboundInfoService_000084") });
                         continue;
@@ -275,8 +280,7 @@ namespace SCM.WMS7.Service
                         receiptList.Add(item);
                     }
                     //预约时用OMS号绑定了单据号,进行转换,以下的代码进行了单据号的判断,这是防止预约回传OMS的单据号
-                    var model = objectList.FirstOrDefault(w => w.INBOUND_ID == item.INBOUND_ID || w.INBOUND_ID == item.RECEIPT_ID);
-                    if (model != null)
+                    foreach (var model in objectList.Where(w => w.INBOUND_ID == item.INBOUND_ID || w.INBOUND_ID == item.RECEIPT_ID))
                     {
                         model.RECEIPT_ID = item.RECEIPT_ID;
                     }
@@ -311,11 +315,11 @@ namespace SCM.WMS7.Service
                 item.APPOINTMENT_STATUS = ReceiptStatus.New.ToString();
 
                 var tempcurrentAppointmentList = currentAppointmentList.Where(w => w.RECEIPT_ID == item.RECEIPT_ID).ToList();
-                // maxLINE_ID is reset from stored lines only when the item's receipt has some.
-                // Otherwise it keeps the value left by the previous item.
+                // maxLINE_ID is reset from stored and newly added lines only when the item's receipt
+                // has stored lines. Otherwise it keeps the value left by the previous item.
                 if (tempcurrentAppointmentList.Count > 0)
                 {
-                    maxLINE_ID = tempcurrentAppointmentList.Max(m => m.LINE_ID);
+                    maxLINE_ID = Math.Max(tempcurrentAppointmentList.Max(m => m.LINE_ID), ADDEQlist.Where(w => w.RECEIPT_ID == item.RECEIPT_ID).Select(m => m.LINE_ID).DefaultIfEmpty(0m).Max());
                 }
 
 
@@ -336,7 +340,7 @@ namespace SCM.WMS7.Service
                 }
                 else
                 {
-                    if (item.APPOINTMENT_STATUS != ReceiptStatus.New.ToString())
+                    if (currentEQ.APPOINTMENT_STATUS != ReceiptStatus.New)
                     {
                         ret.Add(new List<object> { item, Quantum.FrameWorkCore.WebUI.C.R("InboundInfoService_000086") });
                         continue;
