@@ -144,7 +144,7 @@ namespace SCM.WMS7.Service
             try
             {
                 //  如果撤销返回了就通知预约
-                if (_appointment_ids.Count > 0)
+                if (_appointment_ids.Count > 0 && string.IsNullOrEmpty(strerr))
                 {
 
                     var args = new SCM.WMS7.Proxy.ApiDataDTO.ChangeAmsOrderDetailStatusArgs()
@@ -199,7 +199,7 @@ namespace SCM.WMS7.Service
                 receipt receipt = repCrudBase.GetByID<receipt>(bill);
                 // A receipt whose flag already matches counts as success without writing a log
                 // entry.
-                if (receipt.IS_EDI_SYNC_FLG == status)
+                if (receipt?.IS_EDI_SYNC_FLG == status)
                 {
                     lstResult.Add(new SyncResult
                     {
@@ -229,6 +229,7 @@ namespace SCM.WMS7.Service
                 catch (Exception e)
                 {
                     tran.Rollback();
+                    unitOfWork.Reset();
                     lstResult.Add(new SyncResult
                     {
                         IS_OK = "N",
