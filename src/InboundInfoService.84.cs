@@ -228,6 +228,7 @@ namespace SCM.WMS7.Service
             var rowIdList = ids.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
             foreach (var rowId in rowIdList.Select(s => s).ToList())
             {
+                resultStr = string.Empty;
 
                 //锁定同一订单, 增加锁的超时时间
                 var l = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Palletized", rowId);
@@ -245,7 +246,7 @@ namespace SCM.WMS7.Service
                     {
                         resultStr += C.R("VAS_000007");
                         syncResults.Add(new SyncResult { IS_OK = "N", ERROR_MSG = C.R("VAS_000007") });
-                        return syncResults;
+                        continue;
                     }
                     // This "ID," prefix is the success marker. The comparison before the operation
                     // log only passes if nothing was appended or replaced.
@@ -261,7 +262,7 @@ namespace SCM.WMS7.Service
                         failIds += C.R("InboundInfoService_000153") + ";";
                         resultStr += failIds;
                         syncResults.Add(new SyncResult { DATA_ID = receiptmodel.RECEIPT_ID, IS_OK = "N", ERROR_MSG = resultStr });
-                        return syncResults;
+                        continue;
                     }
                     try
                     {
@@ -272,7 +273,7 @@ namespace SCM.WMS7.Service
                     {
                         resultStr += ex.Message;
                         syncResults.Add(new SyncResult { DATA_ID = receiptmodel.RECEIPT_ID, IS_OK = "N", ERROR_MSG = ex.Message });
-                        return syncResults;
+                        continue;
                     }
                     //判断该单据到货流程是否完成
                     if (receiptmodel.RECEIPT_STATUS_SC.Equals(ReceiptStatus.New) && receiptProcessModel.IS_RECEIPT_ARRIVAL.Equals("Y"))
@@ -280,7 +281,7 @@ namespace SCM.WMS7.Service
                         failIds += C.R("InboundInfoService_000156") + ";";
                         resultStr += failIds;
                         syncResults.Add(new SyncResult { DATA_ID = receiptmodel.RECEIPT_ID, IS_OK = "N", ERROR_MSG = resultStr });
-                        return syncResults;
+                        continue;
                     }
 
                     List<receipt_detail> receiptDetailModelList = new List<receipt_detail>();
@@ -296,7 +297,7 @@ namespace SCM.WMS7.Service
                         failIds += C.R("InboundInfoService_000154") + ";";
                         resultStr += failIds;
                         syncResults.Add(new SyncResult { DATA_ID = receiptmodel.RECEIPT_ID, IS_OK = "N", ERROR_MSG = resultStr });
-                        return syncResults;
+                        continue;
                     }
 
                     //检查SKU状态是否已停用
@@ -330,7 +331,7 @@ namespace SCM.WMS7.Service
                     }
                     // The status update runs whether or not palletizing failed. Its returned text
                     // is added to resultStr.
-                    resultStr += _inboundCommonMethod.UpdateReceiptStatusAsync(ids, ReceiptStep.Palletized, wh, false);
+                    resultStr += _inboundCommonMethod.UpdateReceiptStatusAsync(rowId, ReceiptStep.Palletized, wh, false);
                     // The commit comes after the log and the status update so they are saved
                     // together.
                     _unitWork.Commit();
