@@ -248,7 +248,7 @@ namespace SCM.WMS7.Service
                     UpdateRDH(unity, qcModel, detailHistoryModel, receiptDetailHistoryItem);
                 }
             }
-            else if ((!string.IsNullOrEmpty(ownerWorkSettingConfigurationStepMark)) && ownerWorkSettingConfigurationStepMark == "Y" && item.QC_RESULT_SC.Equals(ReceiptDetailSkuProperty.DAMAGE))
+            else if ((!string.IsNullOrEmpty(ownerWorkSettingConfigurationStepMark)) && ownerWorkSettingConfigurationStepMark == "Y" && string.Equals(item.QC_RESULT_SC, ReceiptDetailSkuProperty.DAMAGE))
             {
 
                 var skuModel = skuRuleRepository.GetByID(item.OWNER_ID, item.SKU_ID);
