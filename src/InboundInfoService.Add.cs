@@ -115,7 +115,7 @@ namespace SCM.WMS7.Service
                     dto.RECEIPT_ID = receiptId;
                     dto.WH_ID = receipt.WH_ID;
 
-                    if (options != null && options.AllowExpectedQtyZero && dto.EXPECTED_QTY <= 0) throw new BusinessException(C.R("InboundInfoService_000076"));
+                    if (options != null && !options.AllowExpectedQtyZero && dto.EXPECTED_QTY <= 0) throw new BusinessException(C.R("InboundInfoService_000076"));
 
 
                     dto.RECEIPT_STATUS_SC = ReceiptStatus.New.ToString(); //新收货单，无需验价，因为表格内有计算
