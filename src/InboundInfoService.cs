@@ -293,6 +293,7 @@ namespace SCM.WMS7.Service
             UnitOfWork<scmwmsContext> unitOfWork = unityContainer.Resolve<UnitOfWork<scmwmsContext>>();
             List<decimal> lineids = new List<decimal>();
             List<string> receivedids = new List<string>();
+            List<string> qcids = new List<string>();
             string qcid = string.Empty;
             string err = string.Empty;
             foreach (object[] key in keyValues)
@@ -310,10 +311,11 @@ namespace SCM.WMS7.Service
                 if (string.IsNullOrEmpty(itemErr))
                 {
                     // The second key value is the line id. The QC id is taken from the first value
-                    // and overwritten by each accepted key, so the deletes below use the QC id of
-                    // the last accepted key.
+                    // and kept beside each line id, so the deletes below match each line to its own
+                    // QC order.
                     lineids.Add(Convert.ToDecimal(key[1]));
                     qcid = key[0].ToString();
+                    qcids.Add(qcid);
                     receivedids.Add(item.RECEIVED_ID);
                 }
                 else
@@ -327,8 +329,12 @@ namespace SCM.WMS7.Service
             {
                 // QC_LINE_ID is cast to decimal so it can be compared with the line ids collected
                 // from the keys.
-                qcHistoryCrud.Delete(d => d.QC_ID.Equals(qcid) && lineids.Contains((decimal)d.QC_LINE_ID));
-                qcDetailcrud.Delete(d => d.QC_ID.Equals(qcid) && lineids.Contains(d.LINE_ID));
+                foreach (string id in qcids.Distinct().ToList())
+                {
+                    List<decimal> idLines = lineids.Where((l, i) => qcids[i] == id).ToList();
+                    qcHistoryCrud.Delete(d => d.QC_ID.Equals(id) && idLines.Contains((decimal)d.QC_LINE_ID));
+                    qcDetailcrud.Delete(d => d.QC_ID.Equals(id) && idLines.Contains(d.LINE_ID));
+                }
                 // Flags are reset only on history rows and putaway task lines whose GUID matches
                 // the RECEIVED_ID of the deleted lines. The receipt header and receipt_detail are
                 // not touched here.
@@ -341,18 +347,24 @@ namespace SCM.WMS7.Service
                     item.IS_GENERATE_QC = "N";
                 }
                 // The receipt id is read from a line still left on the order after the delete. The
-                // operation log and the commit run only when such a line remains.
-                var queryResult = qcDetailcrud.GetByQuery(n => n.QC_ID.Equals(qcid)).FirstOrDefault();
-                if (null != queryResult)
+                // operation log runs only when such a line remains; the commit always runs.
+                foreach (string id in qcids.Distinct().ToList())
                 {
-                    unityContainer.Resolve<InboundCommonMethod>()
-                       .ReceiptOperationNew(queryResult.RECEIPT_ID, string.Empty, "InboundInfoService_000210", string.Empty, "InboundInfoService_000257", unityContainer,
-                           unitOfWork);
-                    unitOfWork.Commit();
+                    var queryResult = qcDetailcrud.GetByQuery(n => n.QC_ID.Equals(id)).FirstOrDefault();
+                    if (null != queryResult)
+                    {
+                        unityContainer.Resolve<InboundCommonMethod>()
+                           .ReceiptOperationNew(queryResult.RECEIPT_ID, string.Empty, "InboundInfoService_000210", string.Empty, "InboundInfoService_000257", unityContainer,
+                               unitOfWork);
+                    }
                 }
+                unitOfWork.Commit();
                 // Messages returned by UpdateQcStatus are appended to the refusal list and raised
                 // with it.
-                err += _inboundFunction.UpdateQcStatus(qcid);
+                foreach (string id in qcids.Distinct().ToList())
+                {
+                    err += _inboundFunction.UpdateQcStatus(id);
+                }
             }
             if (!string.IsNullOrEmpty(err))
             {
