@@ -16,8 +16,8 @@ namespace SCM.WMS7.Service
         /// <returns></returns>
         public static string ToDigit(this int d)
         {
-            // Custom format "#" prints the integer without group separators.
-            return d.ToString("#");
+            // Custom format "0" prints the integer without group separators.
+            return d.ToString("0");
         }
 
         /// <summary>
