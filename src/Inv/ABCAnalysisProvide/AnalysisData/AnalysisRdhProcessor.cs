@@ -33,13 +33,13 @@ namespace SCM.WMS7.Service.Inv.ABCAnalysisProvide.AnalysisData
         }
 
         /// <summary>
-        /// When the receipt constraint yields receipts, only those are processed, in batches;
+        /// When the rule has a receipt constraint, only the receipts it yields are processed, in batches;
         /// otherwise all receipts are processed. Init must be called first.
         /// </summary>
         public Dictionary<string, AnalysisRdhDTO> Analysis()
         {
             var receiptIds = GetConstraintReceiptIds();
-            if (receiptIds.Any())
+            if (receiptIds?.Any() == true)
             {
                 var batch = new BatchProcess<string>(receiptIds);
                 while (!batch.IsProcessEnd)
@@ -48,7 +48,7 @@ namespace SCM.WMS7.Service.Inv.ABCAnalysisProvide.AnalysisData
                     AnalysisRdhs(data);
                 }
             }
-            else
+            else if (receiptIds == null)
             {
                 AnalysisRdhs(null);
             }
@@ -93,7 +93,7 @@ namespace SCM.WMS7.Service.Inv.ABCAnalysisProvide.AnalysisData
         }
 
         /// <summary>
-        /// Returns an empty list when the rule has no receipt constraint or it has no detail rows,
+        /// Returns null when the rule has no receipt constraint or it has no detail rows,
         /// which makes the analysis cover all receipts.
         /// </summary>
         private List<string> GetConstraintReceiptIds()
@@ -107,7 +107,7 @@ namespace SCM.WMS7.Service.Inv.ABCAnalysisProvide.AnalysisData
                     return repo.GetQueryableByQuery<v_receipt_list>().Where(receiptquery).Select(x => x.RECEIPT_ID).ToList();
                 }
             }
-            return new List<string>();
+            return null;
         }
     }
 
