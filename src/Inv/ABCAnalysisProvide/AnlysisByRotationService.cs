@@ -44,11 +44,11 @@ namespace SCM.WMS7.Service.Inv.ABCAnalysisProvide
             foreach (var d in details)
             {
                 //拣货频次百分比
-                d.PICK_FREQUENCY_PERCENT = Math.Floor((d.PICK_FREQUENCY ?? 0) * 10000 / (order.TOTAL_PICK_FREQUENCY ?? 0)) / 100;
+                d.PICK_FREQUENCY_PERCENT = order.TOTAL_PICK_FREQUENCY > 0 ? Math.Floor((d.PICK_FREQUENCY ?? 0) * 10000 / (order.TOTAL_PICK_FREQUENCY ?? 0)) / 100 : 0;
                 //出货数量百分比
-                d.SHIPPED_QTY_PERCENT = Math.Floor((d.SHIPPED_QTY ?? 0) * 10000 / (order.TOTAL_SHIPPED_QTY ?? 0)) / 100;
+                d.SHIPPED_QTY_PERCENT = order.TOTAL_SHIPPED_QTY > 0 ? Math.Floor((d.SHIPPED_QTY ?? 0) * 10000 / (order.TOTAL_SHIPPED_QTY ?? 0)) / 100 : 0;
                 //IK百分比
-                d.IK_PERCENT = Math.Floor((d.IK ?? 0) * 10000 / (order.TOTAL_IK ?? 0)) / 100;
+                d.IK_PERCENT = order.TOTAL_IK > 0 ? Math.Floor((d.IK ?? 0) * 10000 / (order.TOTAL_IK ?? 0)) / 100 : 0;
                 //补货频次百分比
                 d.REP_FREQUENCY_PERCENT = order.TOTAL_REP_FREQUENCY > 0 ? Math.Floor((d.REP_FREQUENCY ?? 0) * 10000 / (order.TOTAL_REP_FREQUENCY ?? 0)) / 100 : 0;
                 //加权百分比
