@@ -351,10 +351,11 @@ namespace SCM.WMS7.Service.Inv
             var seqNo = 0;
             foreach (var ruleDetail in ruleDetails)
             {
-                // The slice size is the level's percent of the total line count, rounded up. For
-                // example, 7 lines at 50 percent gives Math.Ceiling(3.5) = 4 lines.
+                // The level's cumulative percent of the total line count, rounded up, gives the lines
+                // covered up to and including this level; the slice is that count minus the lines
+                // already ranked. For example, 7 lines at 50 percent gives Math.Ceiling(3.5) = 4 lines.
                 var skuCount =
-                    Convert.ToInt32(Math.Ceiling(totalCount * (ruleDetail.ABC_ACCUMULATIVE_TOTAL_PERCENT.GetValueOrDefault() / 100)));
+                    Convert.ToInt32(Math.Ceiling(totalCount * (ruleDetail.ABC_ACCUMULATIVE_TOTAL_PERCENT.GetValueOrDefault() / 100))) - seqNo;
                 // Skip(seqNo) starts after the lines already ranked, so a level only gets the
                 // lines that earlier levels left. Once the lines run out, Take returns nothing.
                 foreach (var analysisDetail in details.Skip(seqNo).Take(skuCount).ToList())
