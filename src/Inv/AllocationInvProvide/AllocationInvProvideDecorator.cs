@@ -214,8 +214,8 @@ namespace SCM.WMS7.Service.Inv.AllocationInvProvide
                 {
                     inv = dicInvs[item.SKU_ID][invKey];
                     inv.INV_QTY += item.INV_QTY;
-                    // A null available quantity on the merged row counts as 0.
-                    inv.AVAILABLE_QTY = item.AVAILABLE_QTY + (inv.AVAILABLE_QTY ?? 0);
+                    // A null available quantity on either row counts as 0.
+                    inv.AVAILABLE_QTY = (item.AVAILABLE_QTY ?? 0) + (inv.AVAILABLE_QTY ?? 0);
                 }
                 else
                 {
@@ -288,7 +288,7 @@ namespace SCM.WMS7.Service.Inv.AllocationInvProvide
         {
             // Only SKUs not yet cached are queried. The cache is never cleared, so stock that
             // changes later is not seen by this instance.
-            var querySkuIds = skuIds.Where(n => !this.cached.ContainsKey(n)).ToList();
+            var querySkuIds = skuIds.Where(n => !this.cached.ContainsKey(n)).Distinct().ToList();
             if (querySkuIds.Count > 0)
             {
                 // Assumes the inner provider is set; this class has no null guard.
