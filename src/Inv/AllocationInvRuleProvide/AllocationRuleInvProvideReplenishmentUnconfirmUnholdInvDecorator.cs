@@ -60,7 +60,7 @@ namespace SCM.WMS7.Service.Inv.AllocationInvRuleProvide
 
             // The stock-up source receives the same inventory list that is returned, so its
             // quantities reflect the current candidates.
-            skuStockupInv.SetInvs(invs);
+            skuStockupInv?.SetInvs(invs);
 
             return invs;
         }
