@@ -242,9 +242,9 @@ namespace SCM.WMS7.Service.Inv
                 var adjD = BuildDetail(inv, dqd);
                 ls.Add(adjD);
             }
-            // The cached Details list is replaced by only the lines just built. The totals below
-            // therefore count this batch alone, not lines inserted earlier.
-            Details = ls;
+            // The lines just built are added to the cached Details list. The totals below
+            // therefore count both earlier lines and this batch.
+            Details.AddRange(ls);
             repo.BatchInsert(ls.ToArray());
             order.TOTAL_ADJ_QTY = Details.Sum(d => d.ADJ_QTY);
             order.TOTAL_SKU_CLASS_COUNT = Details.Select(d => d.SKU_ID).Distinct().Count();
