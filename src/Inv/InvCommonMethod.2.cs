@@ -755,7 +755,7 @@ namespace SCM.WMS7.Service.Inv
 
                 }
             }
-            if (strWhere.LastIndexOf("&") == strWhere.Length - 1)
+            if (strWhere.Length > 0 && strWhere.LastIndexOf("&") == strWhere.Length - 1)
             {
                 strWhere = strWhere.Substring(0, strWhere.LastIndexOf("&")).Replace("&", "and");
             }
@@ -798,7 +798,7 @@ namespace SCM.WMS7.Service.Inv
                     {
                         continue;
                     }
-                    if (value.GetType() == typeof(decimal) || value.GetType() == typeof(decimal?))
+                    if (value.GetType() == typeof(DateTime) || value.GetType() == typeof(DateTime?))
                     {
                         if (it.Name.Contains("PRODUCE_DATE"))
                         {
@@ -808,6 +808,7 @@ namespace SCM.WMS7.Service.Inv
                                 Method = QueryMethod.GreaterThanOrEqual,
                                 Value = Convert.ToDateTime(value.ToString())
                             });
+                            continue;
                         }
                         if (it.Name.Contains("EXPIRE_DATE"))
                         {
@@ -817,6 +818,7 @@ namespace SCM.WMS7.Service.Inv
                                 Method = QueryMethod.LessThanOrEqual,
                                 Value = Convert.ToDateTime(value.ToString())
                             });
+                            continue;
                         }
                     }
                     if (value != null && !string.IsNullOrEmpty(value.ToString()))
@@ -2037,7 +2039,7 @@ namespace SCM.WMS7.Service.Inv
                         {
                             if (databaseType.Equals(ResolveName.ExecuteSql_Oracle))
                             {
-                                LogForce.Append($" AND (LOT_ATTRIBUTE.PRODUCE_DATE = 'to_date('{DateTime.MinValue}','yyyy/MM/dd HH24:mi:ss')' OR LOT_ATTRIBUTE.PRODUCE_DATE IS NULL)");
+                                LogForce.Append($" AND (LOT_ATTRIBUTE.PRODUCE_DATE = to_date('{DateTime.MinValue}','yyyy/MM/dd HH24:mi:ss') OR LOT_ATTRIBUTE.PRODUCE_DATE IS NULL)");
                             }
                             else
                             {
@@ -2049,7 +2051,7 @@ namespace SCM.WMS7.Service.Inv
                         {
                             if (databaseType.Equals(ResolveName.ExecuteSql_Oracle))
                             {
-                                LogForce.Append($" AND (LOT_ATTRIBUTE.EXPIRE_DATE = 'to_date('{DateTime.MinValue}','yyyy/MM/dd HH24:mi:ss')' OR LOT_ATTRIBUTE.EXPIRE_DATE IS NULL)");
+                                LogForce.Append($" AND (LOT_ATTRIBUTE.EXPIRE_DATE = to_date('{DateTime.MinValue}','yyyy/MM/dd HH24:mi:ss') OR LOT_ATTRIBUTE.EXPIRE_DATE IS NULL)");
                             }
                             else
                             {
@@ -2110,7 +2112,7 @@ namespace SCM.WMS7.Service.Inv
                 }
                 if (!string.IsNullOrEmpty(detailModel.IS_MIXSKU))
                 {
-                    condition += $" AND LOCATION.IS_MIXLOT = '{EscapeSqlValue(detailModel.IS_MIXSKU)}' ";
+                    condition += $" AND LOCATION.IS_MIXSKU = '{EscapeSqlValue(detailModel.IS_MIXSKU)}' ";
                     LogWretch.Append(string.Format(C.R("Inv_000062"), detailModel.IS_MIXSKU));
                 }
                 dicLogBusinessList[busID].Add(LogWretch.ToString());
