@@ -363,7 +363,7 @@ namespace SCM.WMS7.Service.Inv
             var type = typeof(T);
             foreach (var property in type.GetProperties())
             {
-                // Make string like this  Acetab = '2111' & City = 'IL' & ....   Column Names = Whatever Database/Entity's Column Names.
+                // Make string like this  Acetab = '2111' and City = 'IL' and ....   Column Names = Whatever Database/Entity's Column Names.
                 var v = property.GetValue(model, null);
                 if (v == null)
                     continue;
@@ -372,20 +372,20 @@ namespace SCM.WMS7.Service.Inv
                 {//数据型
                     // Decimal values are written without quotes so they compare as numbers; every
                     // other type is quoted and escaped.
-                    sql += string.Format(" {0}.{1} = {2} &", prefix, property.Name, v.ToString());
+                    sql += string.Format(" {0}.{1} = {2} and", prefix, property.Name, v.ToString());
                 }
                 else
                 {
-                    sql += string.Format(" {0}.{1} = '{2}' &", prefix, property.Name, EscapeSqlValue(v.ToString()));
+                    sql += string.Format(" {0}.{1} = '{2}' and", prefix, property.Name, EscapeSqlValue(v.ToString()));
                 }
             }
 
-            // Each condition ends with " &"; the trailing one is dropped and the rest become
-            // "and". Example: " t.A = '1' & t.B = 2 &" becomes " t.A = '1' and t.B = 2 ". A null
+            // Each condition ends with " and"; the trailing one is dropped. Example:
+            // " t.A = '1' and t.B = 2 and" becomes " t.A = '1' and t.B = 2 ". A null
             // model, or one with all properties null, gives an empty string.
-            if (sql.LastIndexOf("&") == sql.Length - 1)
+            if (sql.EndsWith("and"))
             {
-                sql = sql.Substring(0, sql.LastIndexOf("&")).Replace("&", "and");
+                sql = sql.Substring(0, sql.Length - 3);
             }
 
             return sql;
@@ -435,7 +435,7 @@ namespace SCM.WMS7.Service.Inv
                 }
 
                 //这里是过滤日期的情况
-                if ((propertyVal.GetType() == typeof(decimal)) || propertyVal.GetType() == typeof(decimal?))
+                if (propertyVal.GetType() == typeof(DateTime))
                 {//数据型
                     if (property.Name.Contains("PRODUCE_DATE"))
                     {
@@ -445,6 +445,7 @@ namespace SCM.WMS7.Service.Inv
                             Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.GreaterOrEqual,
                             Value = Convert.ToDateTime(propertyVal.ToString())
                         });
+                        continue;
                     }
 
                     if (property.Name.Contains("EXPIRE_DATE"))
@@ -455,6 +456,7 @@ namespace SCM.WMS7.Service.Inv
                             Method = Quantum.FrameWorkCore.EFEx.DynamicSearch.Model.QueryMethod.LessOrEqual,
                             Value = Convert.ToDateTime(propertyVal.ToString())
                         });
+                        continue;
                     }
                 }
 
@@ -990,7 +992,7 @@ namespace SCM.WMS7.Service.Inv
                 }
                 if (!String.IsNullOrEmpty(ardModel.IS_MIXSKU))
                 {
-                    loc_condition += string.Format(" AND LOCATION.IS_MIXLOT = '{0}' ", EscapeSqlValue(ardModel.IS_MIXSKU));
+                    loc_condition += string.Format(" AND LOCATION.IS_MIXSKU = '{0}' ", EscapeSqlValue(ardModel.IS_MIXSKU));
                     ForcedConditionNameSQL.Append(string.Format(C.R("Inv_000062"), ardModel.IS_MIXSKU));
                 }
                 dicLogBusinessList[busID].Add(ForcedConditionNameSQL.ToString());
@@ -1025,13 +1027,13 @@ namespace SCM.WMS7.Service.Inv
                     allocate_strategy allocateStrategyModel = CacheMethod.GetAllocateStrategy(ardModel.ALLOCATE_STRATEGY_ID,unity);
                     if (allocateStrategyModel != null && !string.IsNullOrEmpty(allocateStrategyModel.ORDER_BY))
                     {
-                        if (allocateStrategyModel.ORDER_BY.Contains("@ALLOCATEDQTY"))
-                        {
-                            // @ALLOCATEDQTY is replaced with the remaining quantity; this changes
-                            // the cached strategy object, so later calls see the replaced text.
-                            allocateStrategyModel.ORDER_BY = allocateStrategyModel.ORDER_BY.Replace("@ALLOCATEDQTY", allocatedQty.ToString());
-                        }
                         allocateOrderInfo = allocateStrategyModel.ORDER_BY;
+                        if (allocateOrderInfo.Contains("@ALLOCATEDQTY"))
+                        {
+                            // @ALLOCATEDQTY is replaced with the remaining quantity in a local
+                            // copy; the cached strategy object keeps its original text.
+                            allocateOrderInfo = allocateOrderInfo.Replace("@ALLOCATEDQTY", allocatedQty.ToString());
+                        }
                     }
 
                     //增加策略的过滤条件
