@@ -381,20 +381,20 @@ namespace SCM.WMS7.Service.Inv
 
         private int GetInvcountStatus()
         {
+            var allTypes = string.IsNullOrWhiteSpace(_detailType);
             var status = _crud
                 .GetByQuery<inv_count_detail>(n =>
-                    n.INVCOUNT_ID == _invcountId && n.INVCOUNT_DETAIL_TYPE == _detailType)
+                    n.INVCOUNT_ID == _invcountId && (allTypes || n.INVCOUNT_DETAIL_TYPE == _detailType))
                 .Select(n => n.INVCOUNT_STATUS_SC).Distinct().ToList();
 
-            // Default 10 only survives when the query returns no rows; an empty list still reaches
-            // the else branch, where Max throws InvalidOperationException.
+            // Default 10 only survives when the query returns no rows.
             int countStatus = 10;
             // When every detail line shares one status, the header takes that status as it is.
             if (status.Count == 1)
             {
                 countStatus = status.First();
             }
-            else
+            else if (status.Count > 1)
             {
                 //已释放作业状态=10
                 countStatus = status.Max(n => n) - 5;
