@@ -129,8 +129,15 @@ namespace SCM.WMS7.Service.Inv
                         {
                             detailMoveEntity.LOC = moveDetail.LOC;
                         }
-                        // LPN_ID always comes from the move detail, never from the stock row.
-                        detailMoveEntity.LPN_ID = moveDetail.LPN_ID;
+                        // LPN_ID is taken from the stock row only when the move detail leaves it empty.
+                        if (string.IsNullOrEmpty(moveDetail.LPN_ID))
+                        {
+                            detailMoveEntity.LPN_ID = inv.LPN_ID;
+                        }
+                        else
+                        {
+                            detailMoveEntity.LPN_ID = moveDetail.LPN_ID;
+                        }
                         if (moveDetail.CASE_ID.CheckIsNull())
                         {
                             detailMoveEntity.CASE_ID = inv.CASE_ID;
@@ -352,6 +359,10 @@ namespace SCM.WMS7.Service.Inv
             }
 
             var updateDetail = WMSCrudRepository.GetByID<inv_move_pick_detail>(item.GUID);
+            if (updateDetail.MOVE_STATUS_SC == InvMoveStatus.Confirmed)
+            {
+                throw new BusinessException(C.R("Inv_000095"));
+            }
             // The pick quantity moves from allocated to confirmed. The value is kept in
             // tempMoveQty for the database update below.
             detail.MOVE_ALLOCATED_QTY = detail.MOVE_ALLOCATED_QTY - item.MOVE_QTY;
