@@ -110,7 +110,8 @@ namespace SCM.WMS7.Service.Inv
             allocateRuleID = "";
 
             // 获取计划可移动数量
-            var invTransferQty = item.TRANSFER_QTY;
+            var invTransferQty = (decimal?)Math.Min(item.TRANSFER_QTY.GetDecValue(), inv_transfer_DetailInfo.TRANSFER_QTY.GetDecValue() -
+                 inv_transfer_DetailInfo.TRANSFER_ALLOCATED_QTY.GetDecValue() - inv_transfer_DetailInfo.TRANSFER_CONFIRM_QTY.GetDecValue());
             // This sums everything allocated in this call and is handed to the detail update SQL
             // at the end of the rule-based path.
             var AllocStockupQty = 0m;
