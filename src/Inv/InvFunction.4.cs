@@ -325,7 +325,7 @@ namespace SCM.WMS7.Service.Inv
             var properties = ReflectionTool.GetPropertyInfosFromCache(typeof(inv_transfer_detail)).Where(w => w.Name.StartsWith("TO_")).ToList();
             foreach (var item in properties)
             {
-                if (IsNull(item.GetValue(from), item.PropertyType) != IsNull(item.GetValue(to), item.PropertyType))
+                if (!object.Equals(IsNull(item.GetValue(from), item.PropertyType), IsNull(item.GetValue(to), item.PropertyType)))
                 {
                     return false;
                 }
