@@ -74,7 +74,7 @@ namespace SCM.WMS7.Service.Inv
             if (invModel == null) throw new BusinessException(C.R("Inv_000107")/*执行异常，未找到有效库存信息*/);
             // The requested amount is compared with the HOLD_QTY on the inventory row, not with
             // any single hold record.
-            if (CommonMethod.GetDecValue(item.HOLD_QTY) > CommonMethod.GetDecValue(invModel.HOLD_QTY)) throw new BusinessException(C.R("Inv_000109")/*UNHOLD数量不得大于实际HOLD的数量*/);
+            if (CommonMethod.GetDecValue(item.UNHOLD_QTY) > CommonMethod.GetDecValue(invModel.HOLD_QTY)) throw new BusinessException(C.R("Inv_000109")/*UNHOLD数量不得大于实际HOLD的数量*/);
 
             //kpi仓库信息
             var whModel = CommonMethod.GetWh(unity);
@@ -97,6 +97,7 @@ namespace SCM.WMS7.Service.Inv
 
                 ///保证库存时，取实际HOLD 数量大于0的那条数据进行操作
                 var invHoldData = _holdRepo.GetByQuery(q => q.LOT == item.LOT && q.KEY_LOT == item.KEY_LOT && q.LOC == item.LOC && q.LPN_ID == item.LPN_ID && q.CASE_ID == item.CASE_ID && q.SKU_ID == item.SKU_ID && q.OWNER_ID == item.OWNER_ID && q.HOLD_QTY > 0);
+                if (CommonMethod.GetDecValue(item.UNHOLD_QTY) > invHoldData.Sum(h => CommonMethod.GetDecValue(h.HOLD_QTY))) throw new BusinessException(C.R("Inv_000109")/*UNHOLD数量不得大于实际HOLD的数量*/);
                 if (invHoldData.Count > 0)
                 {
                     var num = item.UNHOLD_QTY;//接收操作数量
@@ -142,8 +143,8 @@ namespace SCM.WMS7.Service.Inv
                         _holdRepo.Update(hold);
                         _service.SaveInvHoldDetail(sendData, isAutoCommit);
                         // Stops once the requested amount is used up, so later holds stay
-                        // untouched. If the amount exceeds all open holds, the loop simply ends
-                        // with num above zero.
+                        // untouched. The amount never exceeds all open holds, as checked
+                        // before the loop.
                         if (num == 0)
                         {
                             break;
@@ -181,8 +182,8 @@ namespace SCM.WMS7.Service.Inv
                 {
                     item.UNHOLD_QTY = detailModel.HOLD_QTY;
                 }
-                // No check here that UNHOLD_QTY stays within this record's HOLD_QTY; only the
-                // stock-level check above bounds it, and CheckQty runs after the update.
+                // UNHOLD_QTY must stay within this record's HOLD_QTY; CheckQty runs after the update.
+                if (CommonMethod.GetDecValue(item.UNHOLD_QTY) > CommonMethod.GetDecValue(detailModel.HOLD_QTY)) throw new BusinessException(C.R("Inv_000109")/*UNHOLD数量不得大于实际HOLD的数量*/);
                 detailModel.UNHOLD_QTY = detailModel.UNHOLD_QTY + item.UNHOLD_QTY;
                 detailModel.HOLD_QTY = detailModel.HOLD_QTY - item.UNHOLD_QTY;
                 sendData.UNHOLD_QTY = item.UNHOLD_QTY;
