@@ -134,9 +134,8 @@ namespace SCM.WMS7.Service.Inv
                     //1.补货模式为订单面向    相同货主的补货数量是同一个库，取最小值
                     if (invRepResult.Count >= orderRepResult.Count)//库存面向数据大于订单面向
                     {
-                        // Order rows are added once for every inventory row with the same OWNER_ID
-                        // and SKU_ID. For example, two inventory rows for owner A / SKU X and one
-                        // order row for A / X put that order row in the result twice.
+                        // Order rows with an inventory row of the same OWNER_ID and SKU_ID are
+                        // added once, even when several inventory rows share that owner and SKU.
                         invRepResult.ForEach(a =>
                         {
                             var resultInvOrder = orderRepResult.Where(x => x.OWNER_ID == a.OWNER_ID && x.SKU_ID == a.SKU_ID).ToList();
@@ -144,7 +143,8 @@ namespace SCM.WMS7.Service.Inv
                             {
                                 foreach (var b in resultInvOrder)
                                 {
-                                    RepResult.Add(b);
+                                    if (!RepResult.Contains(b))
+                                        RepResult.Add(b);
                                 }
                             }
                         });
