@@ -291,7 +291,7 @@ namespace SCM.WMS7.Service.Inv
 
             List<vinventory> invDetailAllocateList = new List<vinventory>();
             //是否已经全部分配了
-            var movePickRemainAllocateQty = item.MOVE_QTY.GetDecReduce(item.MOVE_ALLOCATED_QTY, item.MOVE_CONFIRM_QTY);
+            var movePickRemainAllocateQty = dbMoveDetail.MOVE_QTY.GetDecReduce(dbMoveDetail.MOVE_ALLOCATED_QTY, dbMoveDetail.MOVE_CONFIRM_QTY);
             var movePickDetailList = new List<inv_move_pick_detail>();
             #region 取到当前库存,并处理规则
             // The detail is mapped onto a vinventory so that matching field names become search
