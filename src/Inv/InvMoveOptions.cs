@@ -99,7 +99,7 @@ namespace SCM.WMS7.Service.Inv
         /// 0处理：只创建，不确认
         /// -1处理：详细-》确认
         /// </summary>
-        public int ProcessStep { get; set; }
+        public int ProcessStep { get; set; } = 1;
         /// <summary>
         /// 忽略移库状态
         /// 走sp移库时，传true 其它的默认 false
