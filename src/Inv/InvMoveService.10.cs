@@ -84,7 +84,10 @@ namespace SCM.WMS7.Service.Inv
                         }
                         // Resetting the line to New comes before the status check, so a fully
                         // unallocated line can pass it even if it was Allocated before.
-                        item.MOVE_STATUS_SC = InvMoveStatus.New;
+                        if (!_repo.GetByQuery<inv_move_pick_detail>(q => q.MOVE_ID == _order.MOVE_ID && q.LINE_ID == item.LINE_ID && q.MOVE_STATUS_SC != InvMoveStatus.New, true).Any())
+                        {
+                            item.MOVE_STATUS_SC = InvMoveStatus.New;
+                        }
                     }
 
                     // A line that is still not New aborts the whole call and rolls back every line
