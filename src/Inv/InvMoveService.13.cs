@@ -67,9 +67,12 @@ namespace SCM.WMS7.Service.Inv
                 order.MOVE_STATUS_SC = InvMoveStatus.New;
             }
             order.AutoFillModelData(_unity);
-            // The move date is taken from the creation time filled in just above, so this must
-            // follow AutoFillModelData.
-            order.MOVE_DATE = order.CREATED_DATE;
+            // When no move date is set, it falls back to the creation time filled in just above, so
+            // this must follow AutoFillModelData.
+            if (order.MOVE_DATE == null || order.MOVE_DATE == DateTime.MinValue)
+            {
+                order.MOVE_DATE = order.CREATED_DATE;
+            }
 
             _repo.Insert(order);//保存 
             // User and session are read here, before the background log task runs.
