@@ -232,11 +232,12 @@ namespace SCM.WMS7.Service.Inv
             }
 
             // A barcode that resolves to more than one SKU is rejected. If nothing resolves,
-            // First() throws.
+            // SKU_ID is left as given.
             if (skuList.Any() && skuList.Count > 1)
                 throw new BusinessException(C.R("InvMoveService_00004"));
 
-            pickDto.SKU_ID = skuList.First();
+            if (skuList.Any())
+                pickDto.SKU_ID = skuList.First();
 
             return DetailsConfirmMain(pickDto, lotList);
         }
