@@ -237,9 +237,9 @@ namespace SCM.WMS7.Service.Inv
 
                         if (moveqty <= 0) break;
                     }
-                    // okinvmcpick holds picks from all lines so far. Because of that, this check
-                    // and the failure below can only fire for the first line processed.
-                    if (okinvmcpick.Count > 0)
+                    // Only the quantity allocated to this line is checked, so any line that got
+                    // nothing fails below.
+                    if (allocatedQty > 0)
                     {
                         //处理单据行的相关数据
                         var reInv = _unity.Resolve<IOutboundSql>(db_type);
@@ -293,7 +293,7 @@ namespace SCM.WMS7.Service.Inv
 
             }
             //加入处理
-            if (!string.IsNullOrEmpty(okinvmcpick.FirstOrDefault().MOVE_ID))
+            if (!string.IsNullOrEmpty(okinvmcpick.FirstOrDefault()?.MOVE_ID))
                 WMSCrudRepo.BatchInsert(okinvmcpick.ToArray());
 
 
