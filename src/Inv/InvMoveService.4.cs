@@ -78,9 +78,9 @@ namespace SCM.WMS7.Service.Inv
                     });
                     continue;
                 }
-                // Equals is called on item.OWNER_ID, so a line with a null OWNER_ID throws here
-                // rather than producing an error row.
-                if (!item.OWNER_ID.Equals(owner_id)) //货主不一致
+                // A line whose OWNER_ID differs from the order's, including a null one, produces
+                // an error row.
+                if (!string.Equals(item.OWNER_ID, owner_id)) //货主不一致
                 {
                     result.Add(new SyncResult
                     {
@@ -239,8 +239,8 @@ namespace SCM.WMS7.Service.Inv
                 {
                     _pickservice.Init(item.PACK_ID);
                     pack_detail pack_detail = null;
-                    // With no UOM the EA pack is used. When a pack is found, UOM_ID and EA_UOM_ID
-                    // both take that pack's UOM.
+                    // With no UOM the EA pack is used. When a pack is found, UOM_ID takes that
+                    // pack's UOM and EA_UOM_ID takes the EA pack's UOM.
                     if (string.IsNullOrEmpty(item.UOM_ID))
                     {
                         pack_detail = _pickservice.EAPack;
@@ -252,7 +252,7 @@ namespace SCM.WMS7.Service.Inv
                     if (pack_detail != null)
                     {
                         item.UOM_ID = pack_detail.UOM_ID;
-                        item.EA_UOM_ID = pack_detail.UOM_ID;
+                        item.EA_UOM_ID = _pickservice.EAPack?.UOM_ID ?? item.EA_UOM_ID;
                         item.PACK_QTY = pack_detail.PACK_QTY;
                     }
                 }
