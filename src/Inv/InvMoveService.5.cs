@@ -64,11 +64,11 @@ namespace SCM.WMS7.Service.Inv {
             });
             foreach (var itemGroup in InvMoveDetail.GroupBy(n => new { n.CASE_ID, n.LOC, n.LPN_ID }).ToDictionary(n => n.Key, n => n.ToList()))
             {
-                // The filter calls Equals on the stock row's LOC, LPN_ID and CASE_ID, so a null in
-                // any of those fields on a stock row throws here.
-                List<InvSerialEditDTO> sertiarDTOLPN = serialinvDTO.Where(n => n.SERIAL_UDF10 == "N" && n.LOC.Equals(itemGroup.Key.LOC)
-                        && n.LPN_ID.Equals(itemGroup.Key.LPN_ID)
-                        && n.CASE_ID.Equals(itemGroup.Key.CASE_ID)).ToList();
+                // The filter compares the stock row's LOC, LPN_ID and CASE_ID with the static
+                // string.Equals, so a null in any of those fields on a stock row does not throw.
+                List<InvSerialEditDTO> sertiarDTOLPN = serialinvDTO.Where(n => n.SERIAL_UDF10 == "N" && string.Equals(n.LOC, itemGroup.Key.LOC)
+                        && string.Equals(n.LPN_ID, itemGroup.Key.LPN_ID)
+                        && string.Equals(n.CASE_ID, itemGroup.Key.CASE_ID)).ToList();
                 if (StringHelper.IsEmpty(sertiarDTOLPN))
                 {
                     throw new BusinessException(C.R("InvInfoService_000414"));
