@@ -230,15 +230,15 @@ namespace SCM.WMS7.Service.Inv
             string hasusegroup = "";//已经用过的分组
             foreach (var re in filters)
             {
-                // A rule with an empty FILTER_VALUE is skipped entirely. It does not advance i and
+                // A rule with an empty FILTER_VALUE is skipped. It still advances i but
                 // contributes no condition.
                 var FILTER_VALUE = propertieRules.FirstOrDefault(f => f.Name == "FILTER_VALUE").GetValue(re)?.ToString();
                 if (!string.IsNullOrEmpty(FILTER_VALUE))
                 {
                     var FILTER_FIELD = propertieRules.FirstOrDefault(f => f.Name == "FILTER_FIELD").GetValue(re)?.ToString();
                     var propertie = properties.FirstOrDefault(f => f.Name == FILTER_FIELD);
-                    // A rule whose FILTER_FIELD matches no property of T is also skipped without
-                    // advancing i.
+                    // A rule whose FILTER_FIELD matches no property of T is also skipped, though
+                    // i still advances.
                     if (propertie != null)
                     {
                         var LOGIC = propertieRules.FirstOrDefault(f => f.Name == "LOGIC").GetValue(re)?.ToString().ToUpper();
@@ -246,7 +246,7 @@ namespace SCM.WMS7.Service.Inv
                         bool _logic;
                         // Only "AND" in any letter case means AND. Any other LOGIC value is
                         // treated as OR.
-                        if (LOGIC.ToUpper().Equals("AND"))//字符串忽略大小写比较
+                        if (LOGIC != null && LOGIC.ToUpper().Equals("AND"))//字符串忽略大小写比较
                         {
                             _logic = true;
                         }
@@ -327,9 +327,9 @@ namespace SCM.WMS7.Service.Inv
                                     {
                                         nextrue = filters[i + 1];
                                     }
-                                    // filters[i + 1] indexes the full list, while i counts only
-                                    // the rules that were applied.
-                                    if (i != filters.Count - 1 && nextrue != null && propertieRules.FirstOrDefault(f => f.Name == "GROUP").GetValue(nextrue).ToString().Contains(item))
+                                    // filters[i + 1] indexes the full list, and i follows the
+                                    // position in that list.
+                                    if (i != filters.Count - 1 && nextrue != null && propertieRules.FirstOrDefault(f => f.Name == "GROUP").GetValue(nextrue)?.ToString().Contains(item) == true)
                                     {
 
                                     }
@@ -347,9 +347,9 @@ namespace SCM.WMS7.Service.Inv
                             // using their own LOGIC.
                             expression = CommonMethod.ExpreLogic<T>(expression, exp, _logic);
                         }
-                        i++;
                     }
                 }
+                i++;
             }
             //4、多个逻辑表达式如果存在逻辑或则使用逻辑或取“或”之间的逻辑表达式中间部分（暂且不包含两个“或”之间的部分），例如上述逻辑最后得到逻辑1下面的逻辑：分组1 and 规则3 和逻辑7 、逻辑8，因为分组1 and 规则3 为前提，所以得到（分组1 and 规则3）or 逻辑7 or 逻辑8
             //最后过滤，2种方式，Expression的OR 方式和 linq where  && 方式
@@ -360,7 +360,7 @@ namespace SCM.WMS7.Service.Inv
                     return false;
                 }
             }
-            else
+            else if (exp != null)
             {
                 if (!models.Where(exp.Compile()).Any())
                 {
