@@ -176,10 +176,10 @@ namespace SCM.WMS7.Service.Inv
                         }
                         break;
                     case PutawayLocRule.IS_SAME_SKUGOUP:
-                        // Only a list that holds the item's first group sets IsPass, and that case
-                        // is logged under the failure list; a null list, or one without the group,
-                        // passes. The same message is used for both outcomes.
-                        if (locvalid.LOC_SKU_GROUP_LIST == null || (locvalid.LOC_SKU_GROUP_LIST != null && !locvalid.LOC_SKU_GROUP_LIST.Contains(skumodel.sku_rule.SKU_GROUP1)))
+                        // Inverted like the item rule: a null or empty list, or one that holds the
+                        // item's first group, passes; a non-empty list without the group fails.
+                        // The same message is used for both outcomes.
+                        if (locvalid.LOC_SKU_GROUP_LIST == null || locvalid.LOC_SKU_GROUP_LIST.Count == 0 || locvalid.LOC_SKU_GROUP_LIST.Contains(skumodel.sku_rule.SKU_GROUP1))
                         {
                             IsPass = false;
                         }
@@ -416,10 +416,10 @@ namespace SCM.WMS7.Service.Inv
                     case PutawayLocRule.IS_VOLUME_CHECK:
                         var epxLocVolume = locvalid.LOC_VOLUME; //当前容积
                         var epxLocCapacityVolume = CommonMethod.GetDecValue(locvalid.location.CAPACITY_VOLUME);
-                        // Volume and weight compare the stored current value with a strict
-                        // greater-than, so a location exactly at capacity still passes. Both
-                        // values are recalculated only when a location passes.
-                        if (epxLocCapacityVolume > 0 && epxLocVolume > epxLocCapacityVolume)
+                        // Volume fails once the stored current value reaches capacity; weight
+                        // uses a strict greater-than, so a location exactly at weight capacity
+                        // still passes. Both values are recalculated only when a location passes.
+                        if (epxLocCapacityVolume > 0 && epxLocVolume >= epxLocCapacityVolume)
                         {
                             IsPass = false;
                         }
