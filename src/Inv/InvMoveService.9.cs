@@ -102,7 +102,7 @@ namespace SCM.WMS7.Service.Inv
                         //CLASS
                         if (locSku.SKU_CLASS_ID != skumodel.SKU_CLASS_ID && !skuClassId.Contains(locSku.SKU_CLASS_ID)) skuClassId.Add(locSku.SKU_CLASS_ID);
                         //GROUP1
-                        if (locSku.sku_rule is not null && locSku.sku_rule.SKU_GROUP1 != skumodel.sku_rule.SKU_GROUP1 && !skuGroup1.Contains(locSku.sku_rule.SKU_GROUP1)) skuGroup1.Add(locSku.sku_rule.SKU_GROUP1);
+                        if (locSku.sku_rule is not null && locSku.sku_rule.SKU_GROUP1 != skumodel.sku_rule?.SKU_GROUP1 && !skuGroup1.Contains(locSku.sku_rule.SKU_GROUP1)) skuGroup1.Add(locSku.sku_rule.SKU_GROUP1);
                     }
                 }
                 model.LOC_SKU_CLASS_LIST = skuClassId;
