@@ -417,7 +417,7 @@ namespace SCM.WMS7.Service.Inv
                         // With no destination warehouse, a pick line whose source location, LPN
                         // and case all equal the move line's target would move stock onto itself,
                         // so it is rejected before insertion.
-                        if (string.IsNullOrEmpty(_order.DEST_WH_GID) && move_pick_detail.LOC.GetRealString() == thisDetail.TO_LOC.GetRealString() && move_pick_detail.LPN_ID.GetRealString() == thisDetail.TO_LPN_ID.GetRealString() && move_pick_detail.CASE_ID.GetRealString() == thisDetail.TO_CASE_ID.GetRealString())
+                        if (string.IsNullOrEmpty(_order.DEST_WH_GID) && pickDetail.LOC.GetRealString() == thisDetail.TO_LOC.GetRealString() && pickDetail.LPN_ID.GetRealString() == thisDetail.TO_LPN_ID.GetRealString() && pickDetail.CASE_ID.GetRealString() == thisDetail.TO_CASE_ID.GetRealString())
                         {
                             throw new BusinessException(R("InvMoveService_00002"));
                         }
