@@ -271,7 +271,7 @@ namespace SCM.WMS7.Service.Inv
             };
 
             var dimensionDTO = new DimensionDTO();
-            var sku = ownerInfo.GetSku(data.OWNER_ID, detail.SKU_ID, false);
+            var sku = ownerInfo.GetSku(data.SKU_OWNER_ID, detail.SKU_ID, false);
             if (sku == null)
             {
                 throw new BusinessException(StringExtensions.FormatStr(C.R("InvMoveServiceNew_00002"), data.OWNER_ID, detail.SKU_ID));
@@ -376,12 +376,9 @@ namespace SCM.WMS7.Service.Inv
 
 
 
-            // Only the create path updates the order row here. The order was inserted by Create
-            // before its lines existed, so its totals are saved now.
-            if (isCreate)
-            {
-                repo.Update(order);
-            }
+            // The order row is updated here so its totals match the lines. On create, the order
+            // was inserted by Create before its lines existed.
+            repo.Update(order);
             Operation(Operation.NewDetail);
             // These lines are exposed through InsertDetails after the commit.
             newDetails = addList;
