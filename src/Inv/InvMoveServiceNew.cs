@@ -745,7 +745,7 @@ namespace SCM.WMS7.Service.Inv
                 this.FillPick(move_pick_model);    
                 decimal? availableQty = i.AVAILABLE_QTY;
                 // Quantity that options.OccupyInvs reserves under the same inventory key is taken
-                // away first. A row is skipped only when exactly nothing remains.
+                // away first. A row is skipped when nothing remains.
                 if (options != null && options.OccupyInvs != null)
                 {
                     var key = CommonMethod.GenerateUniqueKey(new InvKey() { LOT = i.LOT, LOC = i.LOC, LPN_ID = i.LPN_ID, CASE_ID = i.CASE_ID });
@@ -753,7 +753,7 @@ namespace SCM.WMS7.Service.Inv
                     {
                         availableQty = availableQty - options.OccupyInvs[key];
                     }
-                    if (availableQty == 0)
+                    if (availableQty <= 0)
                     {
                         continue;
                     }
