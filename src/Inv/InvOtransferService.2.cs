@@ -73,9 +73,9 @@ namespace SCM.WMS7.Service.Inv
             var ownerId = otransferDto.OWNER_ID;
             var toOwnerId = otransferDto.TO_OWNER_ID;
             var packIds = details.Select(s => s.PACK_ID).Distinct().RemoveNull().ToList();
-            // Packs are loaded once, but only for the source PACK_IDs supplied by the caller. Pack
-            // IDs filled in later from the SKU, and every TO_PACK_ID, are looked up in this same
-            // list, so a pack not in it throws as not found.
+            // Packs are preloaded for the source PACK_IDs supplied by the caller. A pack not in
+            // this list, such as one filled in later from the SKU or a TO_PACK_ID, is loaded on
+            // lookup.
             var packs = _repo.GetByQuery<SCM.WMS7.Model.Models.pack>(q => packIds.Contains(q.PACK_ID), true, false).ToList();
 			
 			List<SCM.WMS7.Model.Models.inv_otransfer_detail> detailss = new List<SCM.WMS7.Model.Models.inv_otransfer_detail>();
@@ -169,7 +169,7 @@ namespace SCM.WMS7.Service.Inv
                 }
                 if (!string.IsNullOrEmpty(item.PACK_ID))
                 {
-                    SCM.WMS7.Model.Models.pack pack = packs.FirstOrDefault(f => f.PACK_ID == item.PACK_ID);
+                    SCM.WMS7.Model.Models.pack pack = packs.FirstOrDefault(f => f.PACK_ID == item.PACK_ID) ?? _repo.GetByQuery<SCM.WMS7.Model.Models.pack>(q => q.PACK_ID == item.PACK_ID, true, false).FirstOrDefault();
                     if (pack != null)
                     {
                         List<SCM.WMS7.Model.Models.pack_detail> packDetail = pack.pack_detail.ToList();
@@ -207,7 +207,7 @@ namespace SCM.WMS7.Service.Inv
                 }
                 if (!string.IsNullOrEmpty(item.TO_PACK_ID))
                 {
-                    SCM.WMS7.Model.Models.pack pack = packs.FirstOrDefault(f => f.PACK_ID == item.TO_PACK_ID);
+                    SCM.WMS7.Model.Models.pack pack = packs.FirstOrDefault(f => f.PACK_ID == item.TO_PACK_ID) ?? _repo.GetByQuery<SCM.WMS7.Model.Models.pack>(q => q.PACK_ID == item.TO_PACK_ID, true, false).FirstOrDefault();
                     if (pack == null)
                     {
                         throw new BusinessException(string.Format("{0},{1},{2},{3},{4}", item.OTRANSFER_ID, item.LINE_ID.ToString(), item.SKU_ID, C.R("Inv_000187"), C.R("Inv_000166")));
