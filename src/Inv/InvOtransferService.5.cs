@@ -283,7 +283,7 @@ namespace SCM.WMS7.Service.Inv
                         }
                     }
                     #region 统计 QTY_MATCH
-                    detail.OTRANSFER_STATUS_SC = detailGroup.Sum(n => n.OTRANSFER_QTY) == detail.OTRANSFER_QTY
+                    detail.OTRANSFER_STATUS_SC = detail.OTRANSFER_CONFIRM_QTY == detail.OTRANSFER_QTY
                         ? InvOtransferStatus.Confirmed : InvOtransferStatus.PartConfirmed;
                     // The update must touch exactly one row. Any other count means the line
                     // changed elsewhere, and the line fails.
