@@ -159,8 +159,15 @@ namespace SCM.WMS7.Service.Inv
                 AllocateMain();
                 transaction.Commit();
                 // The message is sent only after the commit, so it never announces an allocation
-                // that was not saved.
-                SendAllocateMessage();
+                // that was not saved. A send failure is only logged, as the allocation is saved.
+                try
+                {
+                    SendAllocateMessage();
+                }
+                catch (Exception sendEx)
+                {
+                    LogEx.LogInfo(sendEx.Message);
+                }
             }
             catch (Exception ex)
             {
