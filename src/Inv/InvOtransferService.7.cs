@@ -90,7 +90,7 @@ namespace SCM.WMS7.Service.Inv
             foreach (var item in details)
             {
                 decimal cnt = CommonMethod.GetDecReduce(item.OTRANSFER_QTY, item.OTRANSFER_ALLOCATED_QTY, item.OTRANSFER_CONFIRM_QTY);
-                string ruleid = list.FirstOrDefault(f => f.SKU_ID == item.SKU_ID).ALLOCATE_RULE_ID;
+                string ruleid = list.FirstOrDefault(f => f.SKU_ID == item.SKU_ID)?.ALLOCATE_RULE_ID;
                 Dictionary<allocate_rule_detail, string> pickresdic = _invcommonMethod.PublicAllocateFunc(ruleid, item, cnt, _unity, _unitofWork, UserInfo.UserID) as Dictionary<allocate_rule_detail, string>;
                 if (pickresdic.Count != 0)
                 {
@@ -235,11 +235,11 @@ namespace SCM.WMS7.Service.Inv
                                             decimal thisinvpackmin = Math.Floor(syblqty / packqty);
                                             //赋值最小包装数量
                                             decimal qtypackmin = Math.Floor(qty / packqty);
-                                            // Both pack counts must exceed 1. Otherwise pedict
+                                            // Both pack counts must be at least 1. Otherwise pedict
                                             // stays 0 and the stock row is skipped below, so a
-                                            // need of 1 to 19 with packqty 10 allocates nothing
+                                            // need of 1 to 9 with packqty 10 allocates nothing
                                             // here.
-                                            if (thisinvpackmin > 1 && qtypackmin > 1)
+                                            if (thisinvpackmin >= 1 && qtypackmin >= 1)
                                             {
                                                 if (thisinvpackmin > qtypackmin)
                                                 {
@@ -361,9 +361,9 @@ namespace SCM.WMS7.Service.Inv
                                     else
                                     {
                                         // Without the difference check, control 10 stops as soon
-                                        // as this pick would reach the ordered quantity. This pick
+                                        // as this pick would exceed the ordered quantity. This pick
                                         // itself is not recorded.
-                                        if (pickdeobj.ALLOCATE_CONTROL == "10" && CommonMethod.GetDecReduce(CommonMethod.GetDecPlus(pickdeobj.OTRANSFER_ALLOCATED_QTY, pickde.OTRANSFER_QTY), pickdeobj.OTRANSFER_QTY) >= 0)
+                                        if (pickdeobj.ALLOCATE_CONTROL == "10" && CommonMethod.GetDecReduce(CommonMethod.GetDecPlus(pickdeobj.OTRANSFER_ALLOCATED_QTY, pickde.OTRANSFER_QTY), pickdeobj.OTRANSFER_QTY) > 0)
                                         {
                                             this.ModifyQtyByPack(pickdeobj);
                                             pickdeobj.OTRANSFER_STATUS_SC = InvOtransferStatus.Allocated;
@@ -418,9 +418,11 @@ namespace SCM.WMS7.Service.Inv
                                         else if (diffqty2 < 0)
                                         {
                                             // Over-allocation beyond the tolerance skips the rest
-                                            // of the handling for this pick. The allocated
-                                            // quantity already includes it, and no pick line or
+                                            // of the handling for this pick. The pick's quantity
+                                            // is taken back out, and no pick line or
                                             // stock movement is written for it.
+                                            pickdeobj.OTRANSFER_ALLOCATED_QTY = pickdeobj.OTRANSFER_ALLOCATED_QTY - pickde.OTRANSFER_QTY;
+                                            qty = CommonMethod.GetDecPlus(qty, pickde.OTRANSFER_QTY);
                                             continue;
                                         }
                                     }
@@ -547,9 +549,9 @@ namespace SCM.WMS7.Service.Inv
                 }
             }
             //添加相关数据
-            if (!string.IsNullOrEmpty(pdetails.FirstOrDefault().OTRANSFER_ID))
+            if (pdetails.Any(w => !string.IsNullOrEmpty(w.OTRANSFER_ID)))
             {
-                _unitofWork.DataContext.inv_otransfer_opick_detail.AddRange(pdetails);
+                _unitofWork.DataContext.inv_otransfer_opick_detail.AddRange(pdetails.Where(w => !string.IsNullOrEmpty(w.OTRANSFER_ID)));
             }
             //提交所有插入数据
             if (sbupdate.Length > 0)
