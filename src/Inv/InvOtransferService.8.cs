@@ -112,6 +112,7 @@ namespace SCM.WMS7.Service.Inv
             var payMethods = CommonMethod.GetSysCodeDictonary("OTransferStatus", _unity);
             var paymethodprov = ConvertValueRegister.ResolveConvertValue<IPrivateSysCodeConvert>();
             var payMethodConvert = paymethodprov.GetConvertDictionary("PayMethod");
+            var deducted = false;
             using (var tran = _unitofWork.DataContext.Database.BeginTransaction())
             {
                 try
@@ -207,7 +208,7 @@ namespace SCM.WMS7.Service.Inv
                                 // OTR_UDF8 = "Y" marks that the balance deduction already
                                 // succeeded. It guards against a second deduction if the cost
                                 // check runs again after a later step failed. The flag is set on
-                                // _order, so it is saved only when the transaction commits.
+                                // _order, and it is also saved on its own after a rollback.
                                 if (_order.OTR_UDF8 != "Y")
                                 {
                                     // The deduction event is sent to an outside service. A
@@ -257,6 +258,7 @@ namespace SCM.WMS7.Service.Inv
                                         else
                                         {
                                             _order.OTR_UDF8 = "Y";
+                                            deducted = true;
                                         _operationLogProcessor.Log(new OperationInfo()
                                         {
                                             BussnessId = _order.OTRANSFER_ID,
@@ -438,6 +440,22 @@ namespace SCM.WMS7.Service.Inv
                     catch (Exception ec)
                     {
                         LogEx.LogDebug(ec.Message);
+                    }
+
+                    // The remote deduction is not reversed by the rollback, so its flag is kept.
+                    if (deducted)
+                    {
+                        try
+                        {
+                            _repo.Reload(_order);
+                            _order.OTR_UDF8 = "Y";
+                            _repo.Update(_order);
+                            _unitofWork.Commit(true);
+                        }
+                        catch (Exception ef)
+                        {
+                            LogEx.LogDebug(ef.Message);
+                        }
                     }
 
                     // The failure is logged with IsCommit = true, so it is kept after the
