@@ -122,7 +122,7 @@ namespace SCM.WMS7.Service.Inv
                 // Key fields that are null or blank on the incoming DTO are left out of the
                 // filter. With every key field blank, the filter only excludes cancelled and
                 // voided orders, so any live order counts as a match.
-                var value = item.GetValue(_invOtransferEditDTO, null);
+                var value = typeof(InvOtransferEditDTO).GetProperty(item.Name)?.GetValue(_invOtransferEditDTO, null);
                 if (value != null && !value.ToString().CheckIsNull())
                 {
                     exp.Append(item.Name, value);
@@ -493,8 +493,7 @@ namespace SCM.WMS7.Service.Inv
             detail.TO_SKU_OWNER_ID = _invOtransfer.TO_SKU_OWNER_ID;
             detail.TO_OWNER_ID = _invOtransfer.TO_OWNER_ID;
 
-            // The target SKU is also looked up under the source goods owner SKU_OWNER_ID, not
-            // TO_SKU_OWNER_ID.
+            // The target SKU is looked up under the target goods owner TO_SKU_OWNER_ID.
             var sku = ownerInfo.GetSku(detail.SKU_OWNER_ID, detail.SKU_ID, false);
             if (sku != null)
             {
@@ -502,7 +501,7 @@ namespace SCM.WMS7.Service.Inv
                 if (string.IsNullOrEmpty(detail.PACK_ID))
                     detail.PACK_ID = sku.PACK_ID;
             }
-            sku = ownerInfo.GetSku(detail.SKU_OWNER_ID, detail.TO_SKU_ID, false);
+            sku = ownerInfo.GetSku(detail.TO_SKU_OWNER_ID, detail.TO_SKU_ID, false);
             if (sku != null)
             {
                 detail.TO_SKU_NAME = sku.SKU_NAME;
@@ -598,7 +597,7 @@ namespace SCM.WMS7.Service.Inv
                 }
                 // Moving the same SKU to the same owner is rejected unless the options allow it.
                 // When no options have been set, the check always applies.
-                if (detail.OWNER_ID == detail.TO_OWNER_ID && detail.SKU_ID == detail.TO_SKU_ID)
+                if ((string.IsNullOrEmpty(detail.OWNER_ID) ? ownerId : detail.OWNER_ID) == (string.IsNullOrEmpty(detail.TO_OWNER_ID) ? toOwnerId : detail.TO_OWNER_ID) && detail.SKU_ID == detail.TO_SKU_ID)
                 {
                     if (options == null || !options.IsNotCheckSaveOwnerSku)
                     {
