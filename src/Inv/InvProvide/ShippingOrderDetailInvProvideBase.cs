@@ -429,7 +429,7 @@ namespace SCM.WMS7.Service.Inv.InvProvide
 
             // When isAllocateInv is false, the records carry no quantity and the surplus stays the
             // same, assuming AllocatedQty defaults to zero.
-            surplusQty = surplusQty - allocateInvs.Sum(n => n.AllocatedQty);
+            surplusQty = surplusQty - Math.Round(allocateInvs.Sum(n => n.AllocatedQty) * (allocationInfo?.ReplaceSkuRatio ?? 1m) / (allocationInfo?.SkuRatio ?? 1m), 6, MidpointRounding.AwayFromZero);
 
             return vinvenroryList;
 
