@@ -143,10 +143,11 @@ namespace SCM.WMS7.Service.Inv
                             // 不等0的数据
                             if (sumQty != decimal.Zero)
                             {
-                                // Each movement of the key is mapped to its own row, so one new
-                                // location can produce several rows whose INV_QTY values are
-                                // summed later when empty keys are filtered.
-                                newInvDatas.AddRange(AutoMapperTool.Map<List<inv_trans>, List<inventory_history>>(item.Value));
+                                // The first movement of the key is mapped to a single row that
+                                // carries the summed quantity of all its movements.
+                                var newRow = AutoMapperTool.Map<inv_trans, inventory_history>(item.Value.First());
+                                newRow.INV_QTY = sumQty;
+                                newInvDatas.Add(newRow);
                             }
                         }
                         LogEx.LogInfo($"生成新的库存快照信息结束");
@@ -207,13 +208,13 @@ namespace SCM.WMS7.Service.Inv
                         // adjusted; other rows keep yesterday's INV_QTY unchanged.
                         foreach (var item in invHistoryGrpDatas.Where(w => invTransGrpDatas.Keys.Contains(w.Key)))
                         {
-                            invDatas.AddRange(item.Value);
+                            invDatas.Add(item.Value.First());
                         }
 
                         invDatas.ForEach(f =>
                         {
-                            // Every row sharing a key receives the full summed movement for that
-                            // key, so a key with two snapshot rows gets the movement added twice.
+                            // Only the first row of each key receives the full summed movement for
+                            // that key, so the movement is added once per key.
                             f.INV_QTY = f.INV_QTY + invTransGrpDatas[CommonMethod.GenerateUniqueKey(f.LOT, f.LOC, f.LPN_ID, f.CASE_ID)].Sum(s => s.TRANS_QTY);
                         });
                         LogEx.LogInfo($"循环修改交易大于0的库存快照库存量结束");
