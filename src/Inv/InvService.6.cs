@@ -272,7 +272,7 @@ namespace SCM.WMS7.Service.Inv
                     incomeInv.Remove(item);
                 }
             }
-            return incomeInv;
+            return incomeInv.Where(n => ownerids.Contains(n.OWNER_ID)).ToList();
         }
 
         
