@@ -56,6 +56,7 @@ namespace SCM.WMS7.Service.Inv
                 new FieldRelationTable{Table = ReplenishmentTableDefs.to_inv,Field="ALLOCATED_QTY",Prefix="TO_"},
                 new FieldRelationTable{Table = ReplenishmentTableDefs.to_inv,Field="PICKED_QTY",Prefix="TO_"},
                 new FieldRelationTable{Table = ReplenishmentTableDefs.to_inv,Field = "PUTAWAY_QTY",Prefix="TO_"},
+                new FieldRelationTable{Table = ReplenishmentTableDefs.to_inv,Field = "HOLD_QTY",Prefix="TO_"},
                 new FieldRelationTable { Table = ReplenishmentTableDefs.to_inv, Field = "TAKEUP_QTY", Prefix = "TO_" },
                 new FieldRelationTable{Table = ReplenishmentTableDefs.to_loc,Field = "LOC_GROUP"},
                 new FieldRelationTable{Table = ReplenishmentTableDefs.sku_replenishment,Field = "FROM_LOC_USAGE"},
