@@ -185,7 +185,7 @@ namespace SCM.WMS7.Service.Inv
                         //计算LOT和KEYLOT
                         lot_attribute newLotAttrModel = null;
                         // The lot and key lot are computed in a child container. If that
-                        // computation throws, only the child's unit of work is reset.
+                        // computation throws, the child's unit of work is reset and the error is passed on.
                         using (var childScop = UnityTool.GetCreateChildContainer(whc))
                         {
                             var eleObj = childScop.WorkContext as IWmsWorkContext;
@@ -196,6 +196,7 @@ namespace SCM.WMS7.Service.Inv
                             catch (Exception)
                             {
                                 eleObj.Resolve<UnitOfWork<scmwmsContext>>().Reset();
+                                throw;
                             }
 
                             #region 1.更新inv_pick_detail的LOT和KEYLOT
