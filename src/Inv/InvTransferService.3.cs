@@ -287,6 +287,7 @@ namespace SCM.WMS7.Service.Inv
             // A new transaction is opened only when the caller has none. Otherwise the caller's
             // transaction owns commit and rollback.
             IDbContextTransaction tran = null;
+            bool committed = false;
             //启动事务处理，需要区分本身是否已有事务
             if (_unitofWork.DataContext.Database.CurrentTransaction == null)
             {
@@ -407,10 +408,11 @@ namespace SCM.WMS7.Service.Inv
                 if (tran != null)
                 {
                     tran.Commit();
+                    committed = true;
                 }
 
-                // Downstream messages are sent only after the commit. If they fail, the catch
-                // rolls back a transaction that is already committed and reports "N".
+                // Downstream messages are sent only after the commit. If they fail after a local
+                // commit, the catch logs the error and still reports "Y".
                 SendOMSMessage();
 
                 result.Add(new SyncResult
@@ -428,6 +430,12 @@ namespace SCM.WMS7.Service.Inv
             catch (Exception ex)
             {
                 LogEx.LogError("ConfirmEx:", ex);
+                if (committed)
+                {
+                    if (!result.Any(r => r.IS_OK == "Y"))
+                        result.Add(new SyncResult { IS_OK = "Y", DATA_ID = _order.TRANSFER_ID });
+                    return result;
+                }
                 if (tran != null)
                 {
                     // Rollback happens only for a transaction opened here. An outer transaction is
