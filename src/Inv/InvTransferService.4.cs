@@ -246,7 +246,7 @@ namespace SCM.WMS7.Service.Inv
                                 WhId = pick.WH_ID,
                                 Guid = pick.GUID,
                                 TransferOrderId = detail.OMS_TRANSFER_ID,
-                                LineId = detail.OMS_TRANSFER_LINE_ID.Value,
+                                LineId = detail.OMS_TRANSFER_LINE_ID.GetValueOrDefault(),
                                 WmsId = pick.TRANSFER_ID,
                                 WmsLineId = pick.LINE_ID,
                                 TransferStatusSc = pick.TRANSFER_STATUS_SC,
