@@ -123,7 +123,7 @@ namespace SCM.WMS7.Service.Inv
 
             // Existing pick rows still in New status are loaded once, before the loop. They are
             // passed to location validation as the quantities already headed for target locations.
-            // Rows inserted later in this call are not added to this list.
+            // Rows inserted later in this call are added to this list as they are inserted.
             var pickDetails = inv_transfer_pick_detail.GetByQuery(x => x.TRANSFER_ID == transferid && x.TRANSFER_STATUS_SC == InvMoveStatus.New)
                 .Select(s => new LocStrategyData()
                 {
@@ -244,6 +244,17 @@ namespace SCM.WMS7.Service.Inv
                             OrderId = pickDetail.TRANSFER_ID
                         }, pickDetails);
                     inv_transfer_pick_detail.Insert(pickDetail);
+                    pickDetails.Add(new LocStrategyData()
+                    {
+                        Qty = pickDetail.TRANSFER_QTY,
+                        LpnId = pickDetail.TO_LPN_ID,
+                        CaseId = pickDetail.TO_CASE_ID,
+                        SkuId = pickDetail.SKU_ID,
+                        OwnerId = pickDetail.OWNER_ID,
+                        Loc = pickDetail.TO_LOC,
+                        KeyLot = pickDetail.KEY_LOT,
+                        OrderId = pickDetail.TRANSFER_ID
+                    });
 
                     //修改库存
                     invTransRecord.ExecuteSpInventory(_unitofWork, pickDetail, RefTable.TRANSFER_PICK_DETAIL,
