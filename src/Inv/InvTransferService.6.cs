@@ -158,6 +158,7 @@ namespace SCM.WMS7.Service.Inv
                     #endregion 如果找不到商品设定的周转规则，就找到货主设定周转规则
                     var invItems = new List<vinventory>();
                     var arr = 0m;
+                    var pdtCountBefore = pdt.Count;
                     //分配列表数量
                     var availableQty = CommonMethod.GetDecReduce(item.TRANSFER_QTY, item.TRANSFER_ALLOCATED_QTY, item.TRANSFER_CONFIRM_QTY);
                     var pickDetail = new vinventory();
@@ -510,9 +511,9 @@ namespace SCM.WMS7.Service.Inv
                             break;
                         }
                     }
-                    // pdt accumulates across all lines, so this branch is judged on the whole
-                    // order so far, not only on the current line.
-                    if (pdt.Count > 0)
+                    // pdt accumulates across all lines, so this branch compares it with its size
+                    // before this line to judge only the current line's picks.
+                    if (pdt.Count > pdtCountBefore)
                     {
                         // The line update must affect exactly one row; any other count aborts the
                         // allocation.
