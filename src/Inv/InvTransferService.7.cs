@@ -199,6 +199,14 @@ namespace SCM.WMS7.Service.Inv
                     
                     foreach (var item in invInfos)
                     {                                                                           
+                        if (transQty == 0)
+                        {
+                            break;
+                        }
+                        if (item.USABLE_QTY <= 0)
+                        {
+                            continue;
+                        }
                         // lineID is shared across all input lines, so numbering keeps increasing
                         // over the whole request, and it is written to the input line rather than
                         // the new detail.
