@@ -156,6 +156,7 @@ namespace SCM.WMS7.Service.Inv
                 {
                     //重置UOW.
                     container.Resolve<UnitOfWork<scmwmsContext>>().Reset();
+                    throw;
                 }
                 #endregion
 
@@ -166,9 +167,8 @@ namespace SCM.WMS7.Service.Inv
                 invTransRecord.ExecuteSpInventory(_unitofWork, transferPickModel, "inv_transfer_pick_detail", "N",
                     InvOperationType.TransferAllocate, transferPickModel.TRANSFER_QTY.GetDecValue(), null, false, transferSqlString);
 
-                // att stays null when GetCheckLotAndKeyLot throws, because the catch only resets
-                // the child unit of work. Reading att.KEY_LOT then throws a
-                // NullReferenceException, not the Inv_000106 business error.
+                // When GetCheckLotAndKeyLot throws, the catch resets the child unit of work and
+                // rethrows, so att is set whenever this point is reached.
                 transferPickModel.TO_KEY_LOT = att.KEY_LOT;
                 transferPickModel.TO_LOT = att.LOT;
 
@@ -204,7 +204,7 @@ namespace SCM.WMS7.Service.Inv
                     SkuId = transferPickModel.SKU_ID,
                     OwnerId = transferPickModel.OWNER_ID,
                     Loc = transferPickModel.TO_LOC,
-                    KeyLot = transferPickModel.KEY_LOT,
+                    KeyLot = transferPickModel.TO_KEY_LOT,
                     OrderId = transferPickModel.TRANSFER_ID
                 });
                 transferPickModel.AutoFillModelData(_unity);
