@@ -126,9 +126,9 @@ namespace SCM.WMS7.Service.Inv
                     result = RFTransferNoTran(data, isAllTransfer, autoCreateID, IsAllowedPart);
 
 
-                    // The transaction is committed only if at least one line succeeded; otherwise
-                    // leaving the using block disposes it uncommitted and nothing is saved.
-                    if (!result.Any(x => x.IS_OK == "Y"))
+                    // The transaction is committed if there were no line results or at least one line
+                    // succeeded; otherwise leaving the using block disposes it uncommitted and nothing is saved.
+                    if (result.Any() && !result.Any(x => x.IS_OK == "Y"))
                         return result;
 
                     tran.Commit();
