@@ -200,13 +200,13 @@ namespace SCM.WMS7.Service.Inv
             if (!string.IsNullOrEmpty(detail.PACK_ID))
             {
                 this.skuPackService.Init(detail.PACK_ID);
-                // An empty UOM takes the EA pack. Both UOM_ID and EA_UOM_ID are set to the
-                // resolved pack's UOM.
+                // An empty UOM takes the EA pack. UOM_ID is set to the resolved pack's UOM and
+                // EA_UOM_ID to the EA pack's UOM.
                 var pack = detail.UOM_ID.IsEmpty() ? this.skuPackService.EAPack : this.skuPackService.GetPackByUom(detail.UOM_ID);
                 if (pack != null)
                 {
                     detail.UOM_ID = pack.UOM_ID;
-                    detail.EA_UOM_ID = pack.UOM_ID;
+                    detail.EA_UOM_ID = this.skuPackService.EAPack?.UOM_ID ?? pack.UOM_ID;
                     detail.PACK_QTY = pack.PACK_QTY.GetValueOrDefault();
                 }
             }
@@ -273,8 +273,9 @@ namespace SCM.WMS7.Service.Inv
             this.ownerInfo.AddSkuRules(!string.IsNullOrWhiteSpace(order.SKU_OWNER_ID)
                 ? order.SKU_OWNER_ID : this.order.OWNER_ID, skuIds);
 
-            // Lot template details are loaded for every template used by the owner's loaded SKUs.
-            var lotTemplateIds = this.ownerInfo.GetSkus(order.OWNER_ID).Select(n => n.LOT_TEMPLATE_ID).Distinct().ToArray();
+            // Lot template details are loaded for every template used by the SKU owner's loaded SKUs.
+            var lotTemplateIds = this.ownerInfo.GetSkus(!string.IsNullOrWhiteSpace(order.SKU_OWNER_ID)
+                ? order.SKU_OWNER_ID : this.order.OWNER_ID).Select(n => n.LOT_TEMPLATE_ID).Distinct().ToArray();
             this.ownerInfo.AddLotTemplateDetails(lotTemplateIds);
 
             IsLoadData = true;
