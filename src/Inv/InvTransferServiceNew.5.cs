@@ -377,7 +377,7 @@ namespace SCM.WMS7.Service.Inv
 			allStatus.AddRange(Details.Where(n => !InvalidStatus.Contains(n.TRANSFER_STATUS_SC)).Select(x => x.TRANSFER_STATUS_SC));
 			// When every remaining status is the same, that status is returned as it is. An empty
 			// list returns 0.
-			if (allStatus.Distinct().Count() == 1)
+			if (allStatus.Distinct().Count() <= 1)
 			{
 				return allStatus.FirstOrDefault();
 			}
