@@ -441,11 +441,12 @@ namespace SCM.WMS7.Service.Inv
                     confirmedQty += qty;
                     totalConfirmedQty += qty;
                     // A partial confirmation leaves the rest as a new pick in status New. Unlike
-                    // cancellation, the confirmed original is kept, with its full TRANSFER_QTY.
+                    // cancellation, the confirmed original is kept, reduced to the confirmed quantity.
                     if (qty < (item.TRANSFER_QTY ?? 0))
                     {
                         var newTransfer = Split(item, CommonMethod.GetDecReduce(item.TRANSFER_QTY, qty));
                         unitofWork.Insert(newTransfer);
+                        item.TRANSFER_QTY = qty;
                     }
                     //转移单确认的消息发送
                     invFunction.SendInvTransferConfirmMessage(item, unity, false);
