@@ -187,7 +187,7 @@ namespace SCM.WMS7.Service.Inv
                     LogEx.LogInfo(R(string.Format("RegenerateInventoryHistory:Commit:耗时:{0}", stopwatch.ElapsedMilliseconds)));
                     stopwatch.Restart();
 
-                    resMsg = $"[{nowDateStr}]{R("重新生成库存快照成功")};";
+                    resMsg += $"[{nowDateStr}]{R("重新生成库存快照成功")};";
                     if (syncResult.IS_OK != ConstCode.YN_N)
                         syncResult.IS_OK = ConstCode.YN_Y;
                 }
@@ -204,7 +204,7 @@ namespace SCM.WMS7.Service.Inv
                     }
 
                     syncResult.IS_OK = ConstCode.YN_N;
-                    resMsg = $"[{nowDateStr}]{e.Message};";
+                    resMsg += $"[{nowDateStr}]{e.Message};";
                 }
                 queryDate = queryDate.AddDays(1);
             }
@@ -350,6 +350,8 @@ namespace SCM.WMS7.Service.Inv
                 var res = InsertInventoryHistory(index, item as List<inventory_history>, UserContext.GetLoginUser(), UserContext.GetUserSessionID(), _whModel);
                 return res;
             });
+            if (dataRes.Any(f => f.IS_OK == ConstCode.YN_N))
+                throw new BusinessException(string.Join(";", dataRes.Where(f => f.IS_OK == ConstCode.YN_N).Select(f => f.ERROR_MSG)));
         }
 
         private void FillInvDayNew(inventory_history inventoryHistory)
@@ -496,6 +498,8 @@ namespace SCM.WMS7.Service.Inv
                 var res = DelInventoryHistory(index, item as List<string>, UserContext.GetLoginUser(), UserContext.GetUserSessionID(), _whModel);
                 return res;
             });
+            if (dataRes.Any(f => f.IS_OK == ConstCode.YN_N))
+                throw new BusinessException(string.Join(";", dataRes.Where(f => f.IS_OK == ConstCode.YN_N).Select(f => f.ERROR_MSG)));
         }
 
         /// <summary>
