@@ -163,7 +163,7 @@ namespace SCM.WMS7.Service.Inv
                     {
                         if (authorityWhereSql.Contains(check))
                         {
-                            authorityWhereSql = authorityWhereSql.Replace(check, $"{item.Key}.{check}");
+                            authorityWhereSql = Regex.Replace(authorityWhereSql, $@"(?<![\w.]){Regex.Escape(check)}(?![\w.])", $"{item.Key}.{check}");
                         }
                     }
                 }
