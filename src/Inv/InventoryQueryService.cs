@@ -27,6 +27,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Linq.Dynamic.Core;
+using System.Text.RegularExpressions;
 
 namespace SCM.WMS7.Service.Inv
 {
@@ -94,7 +95,7 @@ namespace SCM.WMS7.Service.Inv
                     {
                         if (sql_.Contains(field))
                         {
-                            sql_ = sql_.Replace(field, string.Format("{0}.{1}", kvp.Key, field));
+                            sql_ = Regex.Replace(sql_, @"(?<![\w.])" + Regex.Escape(field) + @"(?![\w.])", string.Format("{0}.{1}", kvp.Key, field));
                         }
                     }
                 }
