@@ -200,7 +200,7 @@ namespace SCM.WMS7.Service.Inv
             var minCompleteQty = bomDetails.Select(x =>
             {
                 var skuQty = inventorys.Where(y => y.SKU_ID == x.COMPONENT_SKU_ID).Sum(a => a.AVAILABLE_QTY);
-                return CommonMethod.GetDecDivide(skuQty, x.BOM_QTY);
+                return Math.Floor(CommonMethod.GetDecDivide(skuQty, x.BOM_QTY));
             }).Min();
 
             //不足齐套数调减库存
