@@ -78,6 +78,8 @@ namespace SCM.WMS7.Service.Inv
                 // Only the first record matching lot, location, LPN and case is moved; quantity is
                 // left unchanged.
                 inv.LOC = pickDetail.TO_LOC;
+                inv.LPN_ID = pickDetail.TO_LPN_ID;
+                inv.CASE_ID = pickDetail.TO_CASE_ID;
             }
 
             return detail;
