@@ -135,15 +135,20 @@ namespace SCM.WMS7.Service.Inv.ReplenishmentTemplate
             }
 
             // One query per owner covers all its SKUs; the first row's rule stands in for the
-            // whole group, which the checks above allow. First throws if that row had no matching
-            // rule.
+            // whole group, which the checks above allow. Caching is abandoned if that row had no
+            // matching rule.
             foreach (var repDtos in repDtos.GroupBy(n => n.OWNER_ID))
             {
                 var ownerId = repDtos.Key;
 
                 var firstDto = repDtos.First();
 
-                var skuRep = skuReps.First(n => n.OWNER_ID == firstDto.OWNER_ID && n.SKU_ID == firstDto.SKU_ID && n.LINE_ID == firstDto.SKU_REP_LINE_ID);
+                var skuRep = GetSkuReplenishment(firstDto);
+                if (skuRep == null)
+                {
+                    isPrepareInvs = false;
+                    return;
+                }
 
                 var repInvs = invInfoService.GetRepInvs(new List<string>(), unity, null, null, null, null, firstDto, template, skuRep, templateWhere, repDtos.Select(n => n.SKU_ID).ToList());
                 var dic = repInvs.GroupBy(n => n.SKU_ID).ToDictionary(n => n.Key, n => n.ToList());
