@@ -153,9 +153,14 @@ namespace SCM.WMS7.Service.Inv.ReplenishmentTemplate
                 var skuId = repDtos.Key.SKU_ID;
                 var firstDto = repDtos.First();
 
-                // Matches on the group's OWNER_ID, not SKU_OWNER_ID, so a row whose rule came from
-                // a SKU owner may find nothing and First throws.
-                var skuRep = skuReps.First(n => n.OWNER_ID == ownerId && n.SKU_ID == skuId && n.LINE_ID == firstDto.SKU_REP_LINE_ID);
+                // The rule is resolved the same way as above, SKU owner first; without a rule no
+                // shared cache is built.
+                var skuRep = GetSkuReplenishment(firstDto);
+                if (skuRep == null)
+                {
+                    isPrepareInvs = false;
+                    return;
+                }
                 var repInvs = invInfoService.GetRepInvs(new List<string>(), unity, null, null, null, null, firstDto, template, skuRep, templateWhere, new List<string> { skuId });
                 var dic = repInvs.GroupBy(n => n.SKU_ID).ToDictionary(n => n.Key, n => n.ToList());
 
