@@ -30,7 +30,7 @@ namespace SCM.WMS7.Service.Inv.SortStrategy
         {
             // Rows with full or unmeasurable LPNs come first, under-filled LPNs next, and rows
             // without an LPN last. OrderBy is stable, so order within each tier is kept.
-            return invs.GroupBy(x => x.LPN_ID).OrderBy(n => (string.IsNullOrEmpty(n.Key.GetRealString()) ? int.MaxValue : (this.IsBelowLpnUtilizationRate(n) ? 0 : 1))).SelectMany(n=>n).ToList();
+            return invs.GroupBy(x => x.LPN_ID).OrderBy(n => (string.IsNullOrEmpty(n.Key.GetRealString()) ? int.MaxValue : (this.IsBelowLpnUtilizationRate(n) ? 1 : 0))).SelectMany(n=>n).ToList();
         }
 
         private bool IsBelowLpnUtilizationRate(IGrouping<string, vinventory> n)
