@@ -47,10 +47,12 @@ namespace SCM.WMS7.Service.Inv.UnholdInventory
             // STOCKUP_DIFFERENT_FIELD is a comma list of lot fields left out of the match, so a
             // task can hold stock whose values in those fields differ.
             var excludeFields = string.IsNullOrEmpty(replenishment.STOCKUP_DIFFERENT_FIELD) ? new List<string>() : replenishment.STOCKUP_DIFFERENT_FIELD.Split(',').ToList();
+            var lotFields = replenishment.GetValueFields(false, typeof(LotAttributeEditDTO).GetProperties().Where(n => !excludeFields.Contains(n.Name)).Select(n => n.Name).ToArray());
             var holdInvAvailableQty = new LotAttributeHoldInvAvailableQty()
             {
                 LpnId = replenishment.FROM_LPN_ID,
-                LotFields = replenishment.GetValueFields(false, typeof(LotAttributeEditDTO).GetProperties().Where(n => !excludeFields.Contains(n.Name)).Select(n => n.Name).ToArray()),
+                LotFields = lotFields,
+                UniqueKey = lotFields.Count > 0 ? CommonMethod.GenerateUniqueKey(replenishment, lotFields.ToArray()) : null,
                 OrgAvailableQty = replenishment.REP_TASK_QTY.GetValueOrDefault(),
                 AvailableQty = replenishment.REP_TASK_QTY.GetValueOrDefault()
             };
@@ -81,8 +83,8 @@ namespace SCM.WMS7.Service.Inv.UnholdInventory
                     return overhauLotAttributeHoldInvAvailableQtys;
                 }
             }
-            // UniqueKey is never set in this class, so every hold that still has quantity counts
-            // as a match here.
+            // A hold with no UniqueKey matches any lot; otherwise the row's lot fields must match
+            // the task's.
             overhauLotAttributeHoldInvAvailableQtys = this.holdInvs[inv.SKU_ID][inv.LOC].Where(n => n.AvailableQty > 0 && (string.IsNullOrEmpty(n.UniqueKey) || n.UniqueKey == CommonMethod.GenerateUniqueKey(inv, n.LotFields.ToArray()))).ToList();
             return overhauLotAttributeHoldInvAvailableQtys;
         }
