@@ -145,7 +145,7 @@ namespace SCM.WMS7.Service
                 grpFieldSql = string.Concat(",", string.Join(",", tempGrpFieldList.ToArray()));
             }
 
-            string sortField = seachParameters.PageInfo.SortField;
+            string sortField = seachParameters?.PageInfo?.SortField;
             var outvlist = domainrep.SqlQuery(string.Format(DBSql.GetSqlByDB(_uow.DataContext, "GrpByLocSkuOrLotAttr"), grpFieldSql, grpseachsql) + (string.IsNullOrEmpty(sortField) || !Regex.IsMatch(sortField, @"^[\w.,\s]+$") ? "" : $" ORDER BY {sortField}")).ToList();
             int idx = 1;
             outvlist.ForEach(f =>
