@@ -176,8 +176,8 @@ namespace SCM.WMS7.Service
             }
 
             // For this method a "N" result can only come from the catch block, so the operation
-            // log is written only when the cancel failed.
-            if (syncResults.FirstOrDefault(f => f.IS_OK == "N") != null)
+            // log is written only when the cancel succeeded.
+            if (syncResults.FirstOrDefault(f => f.IS_OK == "N") == null)
             {
                 // This replaces the shared pubunity field, so later calls on this instance resolve
                 // from the new container.
