@@ -137,7 +137,7 @@ namespace SCM.WMS7.Service
                                 var shippingOrder = shippingOrderRep.GetByID(shippingOrderDetail.SHIPPING_ORDER_ID);
                                 //计算出的补货量
                                 decimal repQty =
-                                    CommonMethod.GetDecReduce(shippingOrderDetail.STOCKUP_QTY, item.REP_TASK_QTY);
+                                    CommonMethod.GetDecReduce(shippingOrderDetail.REP_QTY, item.REP_TASK_QTY);
                                 if (repQty < 0) repQty = 0;
 
                                 //更新出库单、出库单明细 中的补货量字段
