@@ -424,6 +424,18 @@ namespace SCM.WMS7.Service
                                         unitOfWork.Commit();
                                         uowWrap.Commit();
                                         tran.Commit();
+                                        foreach (var rep in ownerReplenishments.Value)
+                                        {
+                                            sprepids.Add(rep.REPLENISHMENT_ID);
+                                            ResList.Add(new SyncResult
+                                            {
+                                                WH_ID = "",
+                                                DATA_ID = rep.REPLENISHMENT_ID,
+                                                DATA_LINE_ID = "",
+                                                IS_OK = "Y",
+                                                ERROR_MSG = C.R("InvInfoService_000650")
+                                            });
+                                        }
                                         foreach (var invMoveDTO in invMoveList)
                                         {
                                             ScopedTask.Run(taskUnity =>
