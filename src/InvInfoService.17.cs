@@ -229,10 +229,10 @@ namespace SCM.WMS7.Service
                     // A wave pick task is marked Completed only when every other restocking-linked
                     // line is already Completed. A task with no such lines left is completed
                     // straight away.
-                    if (taskDetails.Count != 0 && !taskDetails.All(d => d.REPLENISHMENT_STATUS == WavePickTaskReplenishmentTaskStatus.Completed))
+                    if (taskDetails.Count != 0 && !taskDetails.All(d => d.REPLENISHMENT_STATUS == WavePickTaskReplenishmentTaskStatus.Completed.ToString()))
                         continue;
 
-                    wavePickTask.REPLENISHMENT_STATUS = WavePickTaskReplenishmentTaskStatus.Completed;
+                    wavePickTask.REPLENISHMENT_STATUS = WavePickTaskReplenishmentTaskStatus.Completed.ToString();
                     AutoFillModelData<wave_pick_task>(wavePickTask, true);
                     repo.Update(wavePickTask);
                 }
