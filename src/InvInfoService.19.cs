@@ -201,7 +201,7 @@ namespace SCM.WMS7.Service
                         var efunitpublic = Quantum.Framework.WorkContextCoreResloveExtensions.Resolve<UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>>(pubunity);
                         var shippingOrder = repository.GetByID<SCM.WMS7.Model.Models.shipping_order>(item.Key);
                         shippingOrder.IS_EDI_SYNC = "Y";
-                        efcrudrepo.Update(shippingOrder);
+                        repository.Update(shippingOrder);
                         // The public unit of work commits before the warehouse transaction does,
                         // so the order can be marked synced even if the later commit fails.
                         efunitpublic.Commit(true);
@@ -238,18 +238,21 @@ namespace SCM.WMS7.Service
                                 $"当前同步仓库{Fromwh?.WH_ID}-{Fromwh?.WH_GID}");
                     // The exception is rethrown after rollback, so the caller never receives the
                     // partial list of ids.
+                    if (windsorContainer != null && isCreateChild)
+                    {
+                        windsorContainer.Dispose();
+                    }
                     throw;
                 }
                 finally
                 {
                     tran.Dispose();
-                    // Only a child container this method created is disposed. That happens in the
-                    // finally of the first order, though later orders still resolve from it.
-                    if (windsorContainer != null && isCreateChild)
-                    {
-                        windsorContainer.Dispose();
-                    }
                 }
+            }
+            // Only a child container this method created is disposed, once every order is done.
+            if (windsorContainer != null && isCreateChild)
+            {
+                windsorContainer.Dispose();
             }
             return sjcgids;
         }
