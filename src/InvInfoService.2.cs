@@ -130,12 +130,11 @@ namespace SCM.WMS7.Service
                                 OWNER_ID = x.Key.OWNER_ID,
                                 HOLD_QTY = x.Sum(p => p.HOLD_QTY)
                             }).ToList();
-                            int zz = pageData.Count;
+                            int zz = pageData.AsQueryable().Where(seachParameters_hold_status.QueryModel).Count();
                             // The hold condition runs in memory on summed HOLD_QTY, after grouping
                             // by owner and item.
                             var listData = pageData.AsQueryable().Where(seachParameters_hold_status.QueryModel).Sort(seachParameters_hold_status.PageInfo);
-                            // TotalCount is the number of groups counted before the condition on
-                            // line 119 is applied.
+                            // TotalCount is the number of groups that meet the hold condition.
                             seachParameters.PageInfo.TotalCount = zz;
                             foreach (var item in listData.ToList())
                             {
@@ -148,6 +147,7 @@ namespace SCM.WMS7.Service
                                 var xdata = qData.Where(c => c.SKU_ID == item.SKU_ID && c.OWNER_ID == item.OWNER_ID).GroupBy(c => new
                                 {
                                     c.OWNER_ID,
+                                    c.OWNER_NAME,
                                     c.SKU_ID,
                                     c.SKU_NAME,
                                     c.SKU_NAME2,
@@ -181,7 +181,8 @@ namespace SCM.WMS7.Service
                                     HOLD_QTY = 0,
                                     PACK_NAME = x.Key.PACK_NAME,
                                     UOM_ID = x.Key.UOM_ID,
-                                    UOM_NAME = x.Key.UOM_NAME
+                                    UOM_NAME = x.Key.UOM_NAME,
+                                    OWNER_NAME = x.Key.OWNER_NAME
                                 }).FirstOrDefault();
                                 //计算CASE
                                 if (xdata != null)
@@ -198,7 +199,7 @@ namespace SCM.WMS7.Service
                                     item.CASE_PACK_QTY = xdata.CASE_PACK_QTY;
                                     // Full cases are on-hand quantity divided by case pack
                                     // quantity, for example 240 / 24 = 10.
-                                    item.INVENTORY_CASE = xdata.INV_QTY / xdata.CASE_PACK_QTY;
+                                    item.INVENTORY_CASE = xdata.CASE_PACK_QTY == 0 ? 0 : xdata.INV_QTY / xdata.CASE_PACK_QTY;
                                     item.PACK_NAME = xdata.PACK_NAME;
                                     item.UOM_ID = xdata.UOM_ID;
                                     item.UOM_NAME = xdata.UOM_NAME;
@@ -208,7 +209,8 @@ namespace SCM.WMS7.Service
                                     item.PICKED_QTY = xdata.PICKED_QTY;
                                     item.PUTAWAY_QTY = xdata.PUTAWAY_QTY;
 
-                                    result.Add(item);
+                                    if (new List<VInvSkuQueryDTO> { item }.AsQueryable().Where(seachParameters_qty.QueryModel).Any())
+                                        result.Add(item);
                                 }
                             }
                         }
@@ -254,12 +256,11 @@ namespace SCM.WMS7.Service
                                 OWNER_NAME = x.First().OWNER_NAME,
                                 UOM_NAME = x.Key.UOM_NAME
                             }).ToList();
-                            int zz = pageData.Count;
+                            int zz = pageData.AsQueryable().Where(seachParameters_qty.QueryModel).Count();
                             // Quantity conditions moved out above are applied here to the summed
                             // totals.
                             var listData = pageData.AsQueryable().Where(seachParameters_qty.QueryModel).Sort(seachParameters_qty.PageInfo);
-                            // TotalCount is the number of groups counted before the quantity
-                            // conditions are applied.
+                            // TotalCount is the number of groups that meet the quantity conditions.
                             seachParameters.PageInfo.TotalCount = zz;
                             foreach (var item in listData.ToList())
                             {
@@ -275,7 +276,7 @@ namespace SCM.WMS7.Service
                                 if (xdata is not null) item.HOLD_QTY = xdata.HOLD_QTY;
                                 // Full cases are worked out the same way as on line 175, from the
                                 // summed on-hand quantity.
-                                item.INVENTORY_CASE = item.INV_QTY / item.CASE_PACK_QTY;
+                                item.INVENTORY_CASE = item.CASE_PACK_QTY == 0 ? 0 : item.INV_QTY / item.CASE_PACK_QTY;
                                 result.Add(item);
                             }
                         }
