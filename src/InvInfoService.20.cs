@@ -93,6 +93,7 @@ namespace SCM.WMS7.Service
             var yTemplateDatas = WmsAutoMapper.Mapper.Map<List<lot_template_detail>, List<LotTemplateDetailQueryDTO>>(YtemplateDatas);
 
             var listInvtransferDetail = new List<InvTransferDetailEditDTO>();
+            var serialSourceRows = new Dictionary<inv_serial, vinv_lot_loc_lpn_case>();
             foreach (var _serial in serialList)
             {
                 // Prefer a row with the same LOT and SKU. Otherwise take any row of the same SKU
@@ -133,6 +134,7 @@ namespace SCM.WMS7.Service
                     }
                 }
                 listInvtransferDetail.Add(t);
+                serialSourceRows[_serial] = invDataDetail;
                 // Decrement the in-memory quantity so later serials in this loop skip used-up
                 // rows. For example, a row with INV_QTY 2 serves two serials, and a third serial
                 // of that SKU must find another row or throw.
@@ -171,9 +173,9 @@ namespace SCM.WMS7.Service
 
                     foreach (var serial in serialList)
                     {
-                        // A serial's new LOT is the TO_LOT of the processed row whose LOT matches.
-                        // It becomes null when no row matches.
-                        serial.LOT = data1.FirstOrDefault(x => x.LOT == serial.LOT)?.TO_LOT;
+                        // A serial's new LOT is the TO_LOT of the processed row whose LOT matches
+                        // the stock row the serial was taken from. It becomes null when no row matches.
+                        serial.LOT = data1.FirstOrDefault(x => x.LOT == serialSourceRows[serial].LOT)?.TO_LOT;
                         serial.KEY_LOT = invtransferPickDetial.TO_KEY_LOT;
 
                         foreach (var p in yTemplateDatas)
