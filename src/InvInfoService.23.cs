@@ -49,6 +49,8 @@ namespace SCM.WMS7.Service
             bool allowPartRep = true, bool allowLpnPartAvailable = false, IReplenishmentTemplateExec exec = null)
         {
             List<SyncResult> resultList = new List<SyncResult>();
+            List<vinventory> origApointInvs = apointInvs;
+            var reducedStockups = new HashSet<shipping_stockup_detail>();
             InvCommonMethod _ref_method = unity.Resolve<InvCommonMethod>();
             //循环所有符合条件的货主，货品设置
             InvFunction _func = unity.Resolve<InvFunction>();
@@ -126,11 +128,14 @@ namespace SCM.WMS7.Service
                         //拆包重新获取库存
                         if (item.ASSIGN_INVS != null)
                         {
-                            // Assigned stock on the plan overwrites the apointInvs parameter, and
-                            // the value carries over to every later plan in the loop. After the
-                            // first plan with ASSIGN_INVS, the following plans also take the
-                            // assigned-stock branch.
+                            // Assigned stock on the plan replaces the apointInvs parameter for
+                            // this plan only. Plans without ASSIGN_INVS go back to the value
+                            // passed in.
                             apointInvs = item.ASSIGN_INVS;
+                        }
+                        else
+                        {
+                            apointInvs = origApointInvs;
                         }
 
                         if (apointInvs != null)
@@ -213,13 +218,13 @@ namespace SCM.WMS7.Service
                                         foreach (var osiitem in osItems)
                                         {
                                             var tmpPickList = pickIds.Where(w => w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID);
-                                            if (tmpPickList != null && tmpPickList.ToList().Count > 0)
+                                            if (tmpPickList != null && tmpPickList.ToList().Count > 0 && reducedStockups.Add(osiitem))
                                             {
                                                 // Quantity already allocated on pick lines is taken
                                                 // off the stock-up quantity, so it is not reserved
                                                 // twice. Example: stock-up 10 with 4 allocated
-                                                // leaves 6 to reserve. The change is made on the
-                                                // cached list and lasts for later plans.
+                                                // leaves 6 to reserve. The change is made once on
+                                                // the cached list and lasts for later plans.
                                                 osiitem.STOCKUP_QTY = CommonMethod.GetDecReduceOnce(deducted, osiitem.SHIPPING_ORDER_ID + "|" + osiitem.ORDER_LINE_ID, osiitem.STOCKUP_QTY, tmpPickList.Sum(s => s.ALLOCATED_QTY));
                                             }
                                         }
