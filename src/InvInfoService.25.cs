@@ -83,13 +83,12 @@ namespace SCM.WMS7.Service
             // 计算库存
             list.ForEach(ICS =>
             {
-                // This sum filters on SKU only, while the production sum below also matches
-                // OWNER_ID, so stock-up lines from any owner in the batch with the same SKU are
-                // included.
-                ICS.STOCKUP_QTY = stockdetail.Where(w => ICS.SKU_ID == w.SKU_ID).Sum(p => p.STOCKUP_QTY - p.PICKED_QTY);
+                // This sum filters on SKU and OWNER_ID, like the production sum below, so only
+                // stock-up lines of the same owner are included.
+                ICS.STOCKUP_QTY = stockdetail.Where(w => ICS.SKU_ID == w.SKU_ID && ICS.OWNER_ID == w.OWNER_ID).Sum(p => p.STOCKUP_QTY - p.PICKED_QTY);
                 // Computed after the pick allocation has been subtracted, so SO_PLAN_QTY is the
                 // stock-up quantity net of allocated picks, not the original order quantity.
-                ICS.SO_PLAN_QTY = stockdetail.Where(w => ICS.SKU_ID == w.SKU_ID).Sum(p => p.STOCKUP_QTY);
+                ICS.SO_PLAN_QTY = stockdetail.Where(w => ICS.SKU_ID == w.SKU_ID && ICS.OWNER_ID == w.OWNER_ID).Sum(p => p.STOCKUP_QTY);
                 ICS.PRODUCTION_REQUISITION_QTY = productionStockups.Where(p=>p.SKU_ID==ICS.SKU_ID && p.OWNER_ID==ICS.OWNER_ID).Sum(s => s.STOCKUP_QTY - s.PICKED_QTY);
             });
         }
