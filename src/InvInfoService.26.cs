@@ -132,13 +132,14 @@ namespace SCM.WMS7.Service
                     List<string> lotIds = vinvinfolist.Select(s => s.LOT).Distinct().ToList();
 
                     var lotAttrs = _repository.GetByQuery<lot_attribute>(q => lotIds.Contains(q.LOT), true, true);
+                    bool isTargetQty = invdd.DIFF_QTY == 0 && invdd.ADJ_QTY != 0;
                     //根据sku,loc,lpn,库存sn过滤完成的inv信息集合
                     foreach (var vinvinfo in vinvinfolist)//循环库存明细
                     {
                         // Once the line's remaining change reaches zero, later stock records are
                         // not touched, so the order by LOT decides which records absorb the change
                         // first.
-                        if (Math.Abs(invdd.DIFF_QTY) <= 0) break;
+                        if (!isTargetQty && Math.Abs(invdd.DIFF_QTY) <= 0) break;
                         var dto = new InventoryAdjQueryDTO();
                         dto.Extend(vinvinfo);
                         // First() throws if a LOT has no lot_attribute row. That exception rolls
@@ -193,7 +194,7 @@ namespace SCM.WMS7.Service
                         // with 4 and 8 available takes -4 from the first and -6 from the second. A
                         // positive change is taken whole by the first record it meets, which sets
                         // the remainder to 0.
-                        invdd.DIFF_QTY = invdd.DIFF_QTY - dto.DIFF_QTY;
+                        if (!isTargetQty) invdd.DIFF_QTY = invdd.DIFF_QTY - dto.DIFF_QTY;
                     }
 
                 }
@@ -201,8 +202,8 @@ namespace SCM.WMS7.Service
                     throw new BusinessException(string.Join(",", _invInfoNullMsg.ToArray()));
                 var _inv_adj_detailLst = WmsAutoMapper.Mapper.Map<List<InventoryAdjQueryDTO>, List<inv_adj_detail>>(dictPool);
                 List<inv_adj_detail> existadjList = _inv_adj_detailRepository.GetByQuery(q => q.ADJ_ID == id);
-                // Numbering continues from the highest existing LINE_ID. Note that the first new
-                // line reuses that maximum value, or 0 when the order has no lines.
+                // Numbering continues from the highest existing LINE_ID plus one, or 1 when the
+                // order has no lines.
                 // Convert.ToInt16 throws once the maximum exceeds 32767.
                 var lineID = existadjList.Count > 0 ? Convert.ToInt16(existadjList.Max(a => a.LINE_ID).ToString()) : 0;
                 _inv_adj_detailLst.ForEach(a =>
