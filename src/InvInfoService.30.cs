@@ -526,6 +526,8 @@ namespace SCM.WMS7.Service
                     var ruleOrderSql = CommonMethod.RotationRuleList2Sql(inv_ruleJudge_details);
                     countSql = countSql.Replace("@ORDERBY@", string.Format(" ORDER BY {0} ", ruleOrderSql));
                 }
+                else
+                    countSql = countSql.Replace("@ORDERBY@", string.Empty);
             }
             else
             {
