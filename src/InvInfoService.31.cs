@@ -226,11 +226,11 @@ namespace SCM.WMS7.Service
             // set" and adds no condition.
             if (invCountModel.LOT_ATTR26 != null && invCountModel.LOT_ATTR26 != Convert.ToDateTime(null))
             {
-                condWhereSql.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR26 = '{0}'", invCountModel.LOT_ATTR26);
+                condWhereSql.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR26 = {0}", StrUtils.DB_ToDate(invCountModel.LOT_ATTR26, context));
             }
             if (invCountModel.LOT_ATTR27 != null && invCountModel.LOT_ATTR27 != Convert.ToDateTime(null))
             {
-                condWhereSql.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR27 = '{0}'", invCountModel.LOT_ATTR27);
+                condWhereSql.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR27 = {0}", StrUtils.DB_ToDate(invCountModel.LOT_ATTR27, context));
             }
             // Zero or negative numeric attributes are treated as "not set" and add no condition.
             if (invCountModel.LOT_ATTR28 != null && invCountModel.LOT_ATTR28 > 0)
@@ -537,22 +537,26 @@ namespace SCM.WMS7.Service
             {
                 return;
             }
-            // Only the first detail's SKU_OWNER_ID is used, and there is no fallback to OWNER_ID.
-            // All details are looked up under that one owner.
-            var ownerId = details.First().SKU_OWNER_ID;
+            // Each detail uses SKU_OWNER_ID when it is set and falls back to OWNER_ID, and is
+            // looked up under that owner.
+            var ownerSkus = details.Select(n => new { OwnerId = string.IsNullOrEmpty(n.SKU_OWNER_ID) ? n.OWNER_ID : n.SKU_OWNER_ID, n.SKU_ID }).Distinct().ToList();
             var skuIds = details.Select(n => n.SKU_ID).Distinct().ToList();
-            ownerInfo.AddSkus(ownerId, skuIds.ToArray());
+            foreach (var ownerId in ownerSkus.Select(n => n.OwnerId).Distinct())
+            {
+                ownerInfo.AddSkus(ownerId, skuIds.ToArray());
+            }
 
             var dic = ((IConvertValue)ConvertValueRegister.ResolveConvertValue<IPrivateSysCodeConvert>()).GetConvertDictionary("LifeCycleType");
 
-            // Each distinct SKU is checked once. The first excluded one stops the whole check with
+            // Each distinct owner and SKU pair is checked once. The first excluded one stops the whole check with
             // a business error coded INVCOUNT000001, which holds the SKU id and the lifecycle's
             // display name.
-            foreach (var skuId in skuIds)
+            foreach (var ownerSku in ownerSkus)
             {
-                var skuModel = ownerInfo.GetSku(ownerId, skuId, false);
+                var skuId = ownerSku.SKU_ID;
+                var skuModel = ownerInfo.GetSku(ownerSku.OwnerId, skuId, false);
                 // A SKU with no lifecycle is never treated as excluded.
-                if (string.IsNullOrEmpty(skuModel.LIEF_CYCLE))
+                if (skuModel == null || string.IsNullOrEmpty(skuModel.LIEF_CYCLE))
                 {
                     continue;
                 }
