@@ -726,20 +726,20 @@ namespace SCM.WMS7.Service
                 }
                 if (item.LOT_ATTR26 != null && item.LOT_ATTR26 != DateTime.MinValue)
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR26='{0}'", item.LOT_ATTR26);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR26={0}", StrUtils.DB_ToDate(item.LOT_ATTR26, dbFactory.GetDBContext( )));
                 }
                 else if (invCountModel.LOT_ATTR26 != null && invCountModel.LOT_ATTR26 != DateTime.MinValue)
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR26='{0}'", invCountModel.LOT_ATTR26);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR26={0}", StrUtils.DB_ToDate(invCountModel.LOT_ATTR26, dbFactory.GetDBContext( )));
                 }
 
                 if (item.LOT_ATTR27 != null && item.LOT_ATTR27 != DateTime.MinValue)
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR27='{0}'", item.LOT_ATTR27);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR27={0}", StrUtils.DB_ToDate(item.LOT_ATTR27, dbFactory.GetDBContext( )));
                 }
                 else if (invCountModel.LOT_ATTR27 != null && invCountModel.LOT_ATTR27 != DateTime.MinValue)
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR27='{0}'", invCountModel.LOT_ATTR27);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR27={0}", StrUtils.DB_ToDate(invCountModel.LOT_ATTR27, dbFactory.GetDBContext( )));
                 }
 
                 if (item.LOT_ATTR28 != null && item.LOT_ATTR28 > 0)
@@ -880,7 +880,7 @@ namespace SCM.WMS7.Service
             CheckInvCountDetailCanRCounting( secInventroyByInvcountList );
             firstCountDetails = GetGenerateRECDetails( secInventroyByInvcountList, log );
             SetRECGenerated( firstCountDetails );
-            foreach ( var item in secInventroyByInvcountList )
+            foreach ( var item in firstCountDetails )
                 {
                 decimal packCaseQty = CommonMethod.GetPackQtyByPackLevel( packrep , item.PACK_ID , "3" );
                 inv_count_detail countDetails = GenerateRecDetail( invCountModel , lpn , item );
