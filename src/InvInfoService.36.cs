@@ -284,16 +284,16 @@ namespace SCM.WMS7.Service
                 }
 
                 //不生成出入库，全部调整
-                if (invCountModel.IS_GEN_OUTBOUND == "N" && invCountModel.IS_GEN_INBOUND == "N" && x.ToList().Count > 0)
+                var openDetailList = x.ToList().FindAll(q => q.INVCOUNT_STATUS_SC != InvCountStatus.Confirmed);
+                if (invCountModel.IS_GEN_OUTBOUND == "N" && invCountModel.IS_GEN_INBOUND == "N" && openDetailList.Count > 0)
                 {
-                    // If neither order type is generated, every line of the owner goes to
-                    // adjustment, including lines with no difference and lines already confirmed,
-                    // because x is not filtered here.
+                    // If neither order type is generated, every unconfirmed line of the owner goes
+                    // to adjustment, including lines with no difference.
                     var resultListAdj = new List<object>();
                     if (invCountModel.ADJUST_TYPE == "20")
                     {
                         //按照差异原因,跑调整
-                        var group = x.ToList().GroupBy(p => p.INV_COUNT_DIFF_REASON);
+                        var group = openDetailList.GroupBy(p => p.INV_COUNT_DIFF_REASON);
                         sucCount = group.Count();
                         foreach (var g in group)
                         {
@@ -307,7 +307,7 @@ namespace SCM.WMS7.Service
                     }
                     else
                     {
-                        var adjCommonList = GenAdjByCount(x.ToList(), null);
+                        var adjCommonList = GenAdjByCount(openDetailList, null);
                         if (adjCommonList.Any())
                         {
                             resultListAdj.AddRange(adjCommonList);
@@ -332,9 +332,9 @@ namespace SCM.WMS7.Service
                     }
                     else
                     {
-                        // Success marks every line of this owner confirmed, whatever its
-                        // difference quantity.
-                        successLineIds.AddRange(x.ToList().Select(s => s.LINE_ID).ToList());
+                        // Success marks every unconfirmed line of this owner confirmed, whatever
+                        // its difference quantity.
+                        successLineIds.AddRange(openDetailList.Select(s => s.LINE_ID).ToList());
                         lstResult.Add(new SyncResult
                         {
                             DATA_ID = "ADJ",
