@@ -74,9 +74,9 @@ namespace SCM.WMS7.Service
                       decimal val = Math.Min(qty, invItem.INV_QTY - (invItem.AVAILABLE_QTY ?? 0));
                       if (val >0)
                       {
-                          // If AVAILABLE_QTY is null, this lifted addition keeps it null even
-                          // though the room was worked out with 0.
-                          invItem.AVAILABLE_QTY += val;
+                          // If AVAILABLE_QTY is null, it is counted as 0 here, as when the room
+                          // was worked out.
+                          invItem.AVAILABLE_QTY = (invItem.AVAILABLE_QTY ?? 0) + val;
                           qty = qty - val;
                           if (qty <= 0) break;
                       }
@@ -157,7 +157,7 @@ namespace SCM.WMS7.Service
 
           var maxLineId = detailDtos.Max(m => m.LINE_ID);
 
-          if (nextLineId < maxLineId)
+          if (nextLineId <= maxLineId)
           {
               nextLineId = maxLineId + 1;
           }
