@@ -131,9 +131,8 @@ namespace SCM.WMS7.Service
                     // A line absent from the count had no stock on record, so the whole counted
                     // quantity is the difference.
                     detailModel.DIFF_QTY = detailModel.COUNT_QTY;
-                    // Unlike the update branch, this case quantity is not truncated, so it can
-                    // hold a fraction.
-                    detailModel.ADJ_CASE_QTY = CommonMethod.GetDecDivide(detailModel.DIFF_QTY, detailModel.CASE_LEVEL_QTY);
+                    // As in the update branch, this case quantity is truncated to whole cases.
+                    detailModel.ADJ_CASE_QTY = Math.Truncate(CommonMethod.GetDecDivide(detailModel.DIFF_QTY, detailModel.CASE_LEVEL_QTY));
                     detailModel.IS_ADD = "Y";
                     detailModel.IS_DIFF = "Y";
                     detailModel.IS_WITHOUT_OVERAGE = "Y";
