@@ -99,8 +99,8 @@ namespace SCM.WMS7.Service
                 else
                 {
                     // The search needs a scan object, so an empty one is used when none is given.
-                    // The UDF loop further down also reads scanInfo, so a null value there is
-                    // avoided only on this path.
+                    // The UDF loop further down also reads scanInfo and skips the UDF copy when
+                    // no scan object is given.
                     scanInfo ??= new DTO.Other.InvCountScanPara();
                     invCountDetail = SearchInvCountDetails(invCountId, type, loc, scanInfo, invCountDetailDbSet, invCount, invCountTaskId);
                     //如果根据库位库存交集sku找不到数据,则去选择匹配零库存的盘点详情
@@ -232,7 +232,7 @@ namespace SCM.WMS7.Service
 
                 foreach (Model.Models.inv_count_detail m in invCountDetail)
                 {
-                    if (scanInfo.Udf != null)
+                    if (scanInfo?.Udf != null)
                     {
                         DTO.AutoMapper.Extend(m, scanInfo.Udf, "IC_D");//盘点单详情UDF
                         DTO.AutoMapper.Extend(m, scanInfo.Udf, "IC_", false, null, new string[] { "REMARK" });//盘点单UDF
