@@ -120,11 +120,11 @@ namespace SCM.WMS7.Service
             {
                 overageLocExpBase.Append(n => n.LPN_ID == scanInfo.lpnId);
             }
-            // Case ID is compared against LPN_ID, the same column as the pallet filter; when both
-            // are scanned both conditions must hold on that column.
+            // Case ID is compared against CASE_ID; when both pallet and case are scanned both
+            // conditions must hold.
             if (!string.IsNullOrEmpty(scanInfo.caseid))
             {
-                overageLocExpBase.Append(n => n.LPN_ID == scanInfo.caseid);
+                overageLocExpBase.Append(n => n.CASE_ID == scanInfo.caseid);
             }
 
             // First candidate is taken before the dimension filter is appended below; for
