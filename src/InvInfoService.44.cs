@@ -125,6 +125,16 @@ namespace SCM.WMS7.Service
             #endregion
             #region 保存部分
             var serialNoList = serialList.Select(q => q.SERIAL_NO);
+            // 导入列表内同一SKU的序列号重复
+            var inputDupList = invMoveSerialDetailList.GroupBy(q => new { q.SKU_ID, q.SERIAL_NO }).Where(g => g.Count() > 1).SelectMany(g => g).ToList();
+            if (inputDupList.Any())
+            {
+                foreach (var item in inputDupList)
+                {
+                    resultList.Add(new List<object>() { item, string.Format(C.R("InvInfoService_000369"), item.SERIAL_NO) });
+                }
+                return resultList;
+            }
             // 判断是否有重复的序列号出现
             var dbSerialList = invMoveSerialDetailRepository.GetByQuery(q => q.MOVE_ID.Equals(id) && serialNoList.Contains(q.SERIAL_NO));
             if (dbSerialList.Any())
