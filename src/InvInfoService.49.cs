@@ -262,6 +262,7 @@ namespace SCM.WMS7.Service
                                 {
                                     return results;
                                 }
+                                continue;
                             }
 
                             // Lines are grouped by SKU so that all lines for one SKU go to the
@@ -277,16 +278,17 @@ namespace SCM.WMS7.Service
                                 dqList.Add(move_);
                             }
                             // Each SKU group is allocated in parallel under the current user and
-                            // session, and the returned line results replace the list.
-                            results = MultiTaskFactory
+                            // session, and the returned line results are added to the list.
+                            var lineResults = MultiTaskFactory
                                 .GetResult<object, SyncResult>(CommonMethod.ThreadExecLimit<inv_move_detail>(dqList), (item, index) =>
                                 {
                                     return (IEnumerable<SyncResult>)SaveAllocate(item, UserContext.GetLoginUser(), UserContext.GetUserSessionID(), wh);
                                 });
+                            results.AddRange(lineResults);
 
                             // An empty result list means no SKU group produced an outcome, so the
                             // order is reported as having nothing to allocate.
-                            if (results.Count == 0)
+                            if (lineResults.Count == 0)
                             {
                                 results.Add(new SyncResult
                                 {
@@ -312,7 +314,7 @@ namespace SCM.WMS7.Service
                                         BussnessId = moveid,
                                         Status = OperationStatus.Success,
                                         OperationModule = OperationModule.MOVE,
-                                        OperationLog = $"#整单分配#:#成功#:{results.Where(w => w.IS_OK == "Y").Count()},#失败#:{results.Where(w => w.IS_OK == "N").Count()}",
+                                        OperationLog = $"#整单分配#:#成功#:{lineResults.Where(w => w.IS_OK == "Y").Count()},#失败#:{lineResults.Where(w => w.IS_OK == "N").Count()}",
                                         IsCommit = true
                                     });
                                 }
@@ -325,7 +327,7 @@ namespace SCM.WMS7.Service
 
                             // Only orders with at least one successful line get an allocation
                             // event.
-                            if (results.Any(n => n.IS_OK == "Y"))
+                            if (lineResults.Any(n => n.IS_OK == "Y"))
                             {
                                 successList.Add(moveid);
                             }
