@@ -188,14 +188,15 @@ namespace SCM.WMS7.Service
                         }
                         // The current login user and session id are passed to each SKU group's
                         // cancel call.
-                        res = ThreadExecLimit<inv_move_pick_detail>(detailLists, true, 0).GetResult((item, index) => SaveCancelAllocate(item, Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser(), Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID(), wh, true));
-                        if (res.Count == 0)
+                        List<SyncResult> moveRes = ThreadExecLimit<inv_move_pick_detail>(detailLists, true, 0).GetResult((item, index) => SaveCancelAllocate(item, Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser(), Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID(), wh, true));
+                        res.AddRange(moveRes);
+                        if (moveRes.Count == 0)
                         {
                             res.Add(new SyncResult { WH_ID = "", DATA_ID = moveid, DATA_LINE_ID = "", IS_OK = "N", ERROR_MSG = C.R("VAS_000283") });
                             // A move with nothing to cancel skips the log and the status update.
                             continue;
                         }
-                        work.Resolve<IOperationLogProcessor>().UdfLog(new UdfOperationInfo { BussnessId = moveid, Status = OperationStatus.Success, OperationModule = OperationModule.MOVE, OperationLog = $"#整单取消分配#:#成功#:{res.Where(w => w.IS_OK == "Y").Count()},#失败#:{res.Where(w => w.IS_OK == "N").Count()}", IsCommit = true });
+                        work.Resolve<IOperationLogProcessor>().UdfLog(new UdfOperationInfo { BussnessId = moveid, Status = OperationStatus.Success, OperationModule = OperationModule.MOVE, OperationLog = $"#整单取消分配#:#成功#:{moveRes.Where(w => w.IS_OK == "Y").Count()},#失败#:{moveRes.Where(w => w.IS_OK == "N").Count()}", IsCommit = true });
                         var invMoveStatus = invFuntion.UpdateInvMoveStatus(moveid, InvMoveStatus.Allocated, true);
                         if (!string.IsNullOrEmpty(invMoveStatus))
                         {
