@@ -133,13 +133,14 @@ namespace SCM.WMS7.Service
                         var errormsg = string.Empty;
                         if (isDeleteTask)
                         { errormsg = invFun.UpdateTaskStatus(moveid, taskParam); }
+                        if (!string.IsNullOrEmpty(errormsg))
+                            return entityDetails.Select(line => new SyncResult { WH_ID = line.WH_ID, DATA_ID = line.MOVE_ID, DATA_LINE_ID = line.LINE_ID.ToString(), IS_OK = "N", ERROR_MSG = errormsg }).ToList();
 
                         //异常相关仓库及波次集合
                         List<Exception> lstex = new List<Exception>();
 
                         // The selected lines are set back to NotAllocated. A non-empty return is
-                        // only collected into lstex and does not stop the task or change the
-                        // reported result.
+                        // collected into lstex and reported as a failure for the selected lines.
                         var instk_result = invFun.UpdateInvMoveStatusBatch(moveid,
                                                      (from cl in celIds select new SCM.WMS7.DTO.Enum.InvMoveLineStatusBatch { LINE_ID = cl, STATUS = SCM.WMS7.DTO.Enum.InvMoveStatusEnum2.NotAllocated }).ToList(),
                                                      wh, isOneDetail);
@@ -147,6 +148,7 @@ namespace SCM.WMS7.Service
                         if (!string.IsNullOrEmpty(instk_result))
                         {
                             lstex.Add(new Exception($"{moveid}{moveid}唯一性检查：{instk_result}"));
+                            return entityDetails.Select(line => new SyncResult { WH_ID = line.WH_ID, DATA_ID = line.MOVE_ID, DATA_LINE_ID = line.LINE_ID.ToString(), IS_OK = "N", ERROR_MSG = instk_result }).ToList();
                         }
 
                         if (isOneDetail)
