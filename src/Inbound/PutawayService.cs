@@ -1077,11 +1077,11 @@ namespace SCM.WMS7.Service.Inbound
                         break;
                     case "IS_SAME_SKU":
                         //储位内存在其它SKU，不满足
-                        if ((locvalid.LOC_SKU_LIST == null) || ((locvalid.LOC_SKU_LIST.Count == 0) || ((locvalid.LOC_SKU_LIST.Count > 0) && ((!locvalid.LOC_SKU_LIST.Contains(detail.SKU_ID))))))
+                        if ((locvalid.LOC_SKU_LIST != null) && locvalid.LOC_SKU_LIST.Any(s => s != detail.SKU_ID))
                         {
                             locValid = false;
                         }
-                        if (locValid)
+                        if (!locValid)
                         {
                             successlog.AppendFormat(C.R("Inbound_000096"), rowsuccess);
                             rowsuccess++;
@@ -1095,7 +1095,7 @@ namespace SCM.WMS7.Service.Inbound
                     case "IS_SAME_LOT":
 
                         //储位内存在其它SKU LOT，不满足
-                        if ((locvalid.LOC_KEY_LOT_LIST == null) || ((locvalid.LOC_KEY_LOT_LIST.Count == 0) || ((locvalid.LOC_KEY_LOT_LIST.Count > 0) && ((!locvalid.LOC_KEY_LOT_LIST.Contains(detail.KEY_LOT))))))
+                        if ((locvalid.LOC_KEY_LOT_LIST != null) && locvalid.LOC_KEY_LOT_LIST.Any(l => l != detail.KEY_LOT))
                         {
                             locValid = false;
                         }
@@ -1593,6 +1593,7 @@ namespace SCM.WMS7.Service.Inbound
             _unitOfWork.DataContext.ChangeTracker.AutoDetectChangesEnabled = false;
             string strPrePar = string.Empty;
             string strPar = string.Empty;
+            string strategySql = ptstrategy.STRATEGY_SQL;
             foreach (var strPara in parms)
             {
                 if (string.IsNullOrEmpty(strPrePar))
@@ -1600,11 +1601,11 @@ namespace SCM.WMS7.Service.Inbound
                     strPar = strPara.PARAMETER;
                 }
                 // When the placeholder changes, the clauses gathered so far replace the previous
-                // placeholder. The replacement is written into the cached strategy object, so
-                // later calls see the already substituted SQL.
+                // placeholder. The replacement is written into a local copy of the strategy SQL,
+                // so the cached strategy object keeps its placeholders.
                 if (!string.IsNullOrEmpty(strPrePar) && !strPara.PARAMETER.Equals(strPar))
                 {
-                    ptstrategy.STRATEGY_SQL = ptstrategy.STRATEGY_SQL.Replace(strPar, strPrePar);
+                    strategySql = strategySql.Replace(strPar, strPrePar);
                     strPrePar = string.Empty;
                     strPar = strPara.PARAMETER;
                 }
@@ -1686,7 +1687,7 @@ namespace SCM.WMS7.Service.Inbound
             }
             if (!string.IsNullOrEmpty(strPrePar))
             {
-                ptstrategy.STRATEGY_SQL = ptstrategy.STRATEGY_SQL.Replace(strPar, strPrePar);
+                strategySql = strategySql.Replace(strPar, strPrePar);
             }
             string strTem = rulecondition;
 
@@ -1706,7 +1707,7 @@ namespace SCM.WMS7.Service.Inbound
             List<string> returnLocList = new List<string>();
             try
             {
-                ptstrategy.STRATEGY_SQL = ptstrategy.STRATEGY_SQL.Replace(ptstrategy.RULE_PARAMETER, strTem);
+                strategySql = strategySql.Replace(ptstrategy.RULE_PARAMETER, strTem);
                 var strSorts = _putawayStrantegySortDatas.Where(o => o.PUTAWAY_STRATEGY_ID == ptstrategy.PUTAWAY_STRATEGY_ID && o.IS_ACTIVE == "Y").ToList();
                 if (strSorts.Count > 0)
                 {
@@ -1715,13 +1716,13 @@ namespace SCM.WMS7.Service.Inbound
                     // DISTINCT is removed before ORDER BY columns are appended, and duplicates are
                     // removed afterwards by Distinct, which keeps the first occurrence and so the
                     // sort order.
-                    if (ptstrategy.STRATEGY_SQL.Contains("DISTINCT"))
+                    if (strategySql.Contains("DISTINCT"))
                     {
-                        ptstrategy.STRATEGY_SQL = ptstrategy.STRATEGY_SQL.Replace("DISTINCT", "");
+                        strategySql = strategySql.Replace("DISTINCT", "");
                     }
-                    ptstrategy.STRATEGY_SQL = ptstrategy.STRATEGY_SQL + sort;
+                    strategySql = strategySql + sort;
                 }
-                DataTable dt = CommonMethod.GetDataDt(_unitOfWork.DataContext, ptstrategy.STRATEGY_SQL);
+                DataTable dt = CommonMethod.GetDataDt(_unitOfWork.DataContext, strategySql);
                 if (locInvalidList == null)
                 {
                     locInvalidList = new List<string>();
