@@ -901,5 +901,24 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(4, tasks.Count());
             Assert.All(tasks, t => Assert.Equal(goods.Loc, (string)t["SUGGEST_LOC"]));
         }
+
+        /// <summary>
+        /// ReceiptAppointmentDetailService.Create, the dock appointments of a receipt, stores each of its two lines with who
+        /// made it and when (the audit fields are filled on the rows inserted, not on the input).
+        /// </summary>
+        [Fact]
+        public async Task I2_two_dock_appointments_created_for_a_receipt_are_stored_with_their_creator_and_date()
+        {
+            var goods = NewGoodsOfTwo();
+            var receiptId = await CreateReceipt(host.Client, goods);
+
+            await Post(host.Client, "ReceiptAppointmentDetailService/Create", new
+            {
+                datas = new[] { new { RECEIPT_ID = receiptId, DOCK_ID = "D1", APPOINTMENT_QTY = 4m }, new { RECEIPT_ID = receiptId, DOCK_ID = "D2", APPOINTMENT_QTY = 3m } }
+            });
+
+            var booked = Rows("SELECT DOCK_ID, CREATED_BY, CREATED_DATE FROM receipt_appointment_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId });
+            Assert.Equal(new[] { ("D1", "admin", true), ("D2", "admin", true) }, booked.Select(b => ((string)b["DOCK_ID"], (string)b["CREATED_BY"], b["CREATED_DATE"] != null)));
+        }
     }
 }
