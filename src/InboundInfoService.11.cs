@@ -159,9 +159,8 @@ namespace SCM.WMS7.Service {
                     //检查货品是否可用.
                     CheckSkuStatesEnabel(new List<string>() { qc_detail.SKU_ID }, qc_detail.OWNER_ID);
 
-                    // Convert.ToDecimal returns 0 for a null string but throws on an empty one.
-                    // That exception is caught below and the unit of work is reset.
-                    if (Convert.ToDecimal(goodqty) > 0)
+                    // An empty quantity counts as 0, like a null one, and writes no history row.
+                    if (!string.IsNullOrEmpty(goodqty) && Convert.ToDecimal(goodqty) > 0)
                     {
                         var history = new qc_detail_history();
                         // The history row starts as a copy of the line. The TO_* fields are set
@@ -323,24 +322,20 @@ namespace SCM.WMS7.Service {
 
                             history_guids += history.GUID + ",";
 
-                            // After this line, QCD_SKIP_QTY equals QC_SKIP_QTY. The two lines
-                            // below compare against that new value.
+                            // After this line, QCD_SKIP_QTY equals QC_SKIP_QTY.
                             qc_detail.QCD_SKIP_QTY = qc_detail.QCD_SKIP_QTY + (qc_detail.QC_SKIP_QTY - qc_detail.QCD_SKIP_QTY);
 
-                            // When the processed skip quantity started at 0, the history quantity
-                            // equals the new QCD_SKIP_QTY. In that case GOOD_SKIP_QTY gains the
-                            // whole amount and GOOD_QTY below gains nothing. Example: skip 10,
-                            // done 0 gives a history row of 10, and GOOD_SKIP_QTY increases by 10.
-                            qc_detail.GOOD_SKIP_QTY = qc_detail.GOOD_SKIP_QTY + (history.QC_QTY == qc_detail.QCD_SKIP_QTY ? history.QC_QTY : qc_detail.QCD_SKIP_QTY);
-
-                            qc_detail.GOOD_QTY = qc_detail.GOOD_QTY + (history.QC_QTY == qc_detail.QCD_SKIP_QTY ? 0 : history.QC_QTY - qc_detail.QCD_SKIP_QTY);
+                            // GOOD_SKIP_QTY gains only the quantity of this skip row, and GOOD_QTY
+                            // gains nothing. Example: skip 10, done 4 gives a history row of 6,
+                            // and GOOD_SKIP_QTY increases by 6.
+                            qc_detail.GOOD_SKIP_QTY = qc_detail.GOOD_SKIP_QTY + history.QC_QTY;
                         }
                     }
 
                     // QCD_QTY counts only the inspected OK and damaged quantity in base units.
                     // Skipped quantity is tracked separately in QCD_SKIP_QTY.
                     var qcd_before = qc_detail.QCD_QTY;
-                    qc_detail.QCD_QTY = qc_detail.QCD_QTY + (Convert.ToDecimal(goodqty) + dm_ea) * qc_detail.PACK_QTY;
+                    qc_detail.QCD_QTY = qc_detail.QCD_QTY + (gc_ea + dm_ea) * qc_detail.PACK_QTY;
 
                     // When inspection exceeds the line's QC quantity, the surplus added by this
                     // save is taken from the skip quantity. Example: QC_QTY 10 and QCD_QTY going
