@@ -88,7 +88,7 @@ namespace SCM.WMS7.Service
                 // the save goes on.
                 if (!string.IsNullOrEmpty(damageqty))
                 {
-                    if (qcDetail.QC_QTY < Convert.ToDecimal(damageqty))
+                    if (qcDetail.QC_QTY < Convert.ToDecimal(damageqty) * qcDetail.PACK_QTY)
                     {
                         var receiptProcess = receiptProcessRepo.GetByID(id);
                         if (receiptProcess != null)
@@ -339,13 +339,15 @@ namespace SCM.WMS7.Service
                 // QCD_QTY is counted in base units. Good 2, damage 1 and concession 1 with
                 // PACK_QTY 12 add (2+1)*12 + 1*12 = 48. Skipped quantity is left out of this sum,
                 // because it is tracked in QCD_SKIP_QTY instead.
+                var qcdBefore = qcDetail.QCD_QTY;
                 qcDetail.QCD_QTY = qcDetail.QCD_QTY + ((Convert.ToDecimal(goodqty) + Convert.ToDecimal(damageqty))*qcDetail.PACK_QTY + Convert.ToDecimal(concessionQty) * qcDetail.PACK_QTY);
-                // If the inspected total goes past QC_QTY, the excess comes off the skip
-                // allowance. With QC_QTY 40, QCD_QTY 48 and QC_SKIP_QTY 10, the allowance becomes
-                // 10 - 8 = 2. If the excess is larger than the allowance, it is clamped to 0.
+                // If the inspected total goes past QC_QTY, the excess added by this save comes off
+                // the skip allowance. With QC_QTY 40, QCD_QTY going from 0 to 48 and QC_SKIP_QTY
+                // 10, the allowance becomes 10 - 8 = 2. If the excess is larger than the
+                // allowance, it is clamped to 0.
                 if (qcDetail.QC_QTY < qcDetail.QCD_QTY)
                 {
-                    qcDetail.QC_SKIP_QTY = qcDetail.QC_SKIP_QTY - (qcDetail.QCD_QTY - qcDetail.QC_QTY);
+                    qcDetail.QC_SKIP_QTY = qcDetail.QC_SKIP_QTY - (qcDetail.QCD_QTY - (qcDetail.QC_QTY < qcdBefore ? qcdBefore : qcDetail.QC_QTY));
 
                     if(qcDetail.QC_SKIP_QTY < 0)
                     {
