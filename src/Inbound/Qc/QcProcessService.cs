@@ -605,15 +605,15 @@ namespace SCM.WMS7.Service.Inbound.Qc
                     detail.GOOD_QTY = detail.GOOD_QTY + statistics.QC_QTY;
                 }
                 // The remaining skipped quantity is recorded once as a skip history, and
-                // QCD_SKIP_QTY then equals QC_SKIP_QTY. On the first entry both are the same, so
-                // GOOD_SKIP_QTY grows by the whole skip.
+                // QCD_SKIP_QTY then equals QC_SKIP_QTY. GOOD_SKIP_QTY grows by the quantity of
+                // this skip history.
                 var skipQty = detail.QC_SKIP_QTY - detail.QCD_SKIP_QTY;
                 if (skipQty > 0)
                 {
                     historyModel.IS_SKIP_QC = "Y";
                     historyModel.QC_QTY = CommonMethod.GetDecReduce(detail.QC_SKIP_QTY, detail.QCD_SKIP_QTY);
                     detail.QCD_SKIP_QTY = detail.QCD_SKIP_QTY + CommonMethod.GetDecReduce(detail.QC_SKIP_QTY, detail.QCD_SKIP_QTY);
-                    detail.GOOD_SKIP_QTY = detail.GOOD_SKIP_QTY + (historyModel.QC_QTY == detail.QCD_SKIP_QTY ? historyModel.QC_QTY : detail.QCD_SKIP_QTY);
+                    detail.GOOD_SKIP_QTY = detail.GOOD_SKIP_QTY + historyModel.QC_QTY;
 
                     historyModel.ConvertNULL();
                     historyModel.AutoFillModelData(unity);
