@@ -509,14 +509,14 @@ namespace SCM.WMS7.Service.Common.Processor
 
             _detail.GOOD_QTY += okQty;
             _detail.DAMAGE_QTY += damageQty;
+            var qcdBefore = _detail.QCD_QTY;
             _detail.QCD_QTY = _detail.QCD_QTY + (okQty + damageQty);
             _detail.QCD_SKIP_QTY = _detail.QCD_SKIP_QTY + (_detail.QC_SKIP_QTY - _detail.QCD_SKIP_QTY);
-            _detail.GOOD_SKIP_QTY = _detail.GOOD_SKIP_QTY + (skipQty == _detail.QCD_SKIP_QTY ? skipQty : _detail.QCD_SKIP_QTY);
-            _detail.GOOD_QTY = _detail.GOOD_QTY + (skipQty == _detail.QCD_SKIP_QTY ? 0 : skipQty - _detail.QCD_SKIP_QTY);
+            _detail.GOOD_SKIP_QTY = _detail.GOOD_SKIP_QTY + skipQty;
             //如果实际数量 小于完成数量的时候  剔除 为跳过数量
             if (_detail.QC_QTY < _detail.QCD_QTY)
             {
-                _detail.QC_SKIP_QTY = _detail.QC_SKIP_QTY - (_detail.QCD_QTY - _detail.QC_QTY);
+                _detail.QC_SKIP_QTY = _detail.QC_SKIP_QTY - (_detail.QCD_QTY - (_detail.QC_QTY < qcdBefore ? qcdBefore : _detail.QC_QTY));
                 if (_detail.QC_SKIP_QTY < 0)
                 {
                     _detail.QC_SKIP_QTY = 0;
