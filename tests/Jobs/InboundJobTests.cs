@@ -920,5 +920,30 @@ namespace SCM.WMS7.Tests.Jobs
             var booked = Rows("SELECT DOCK_ID, CREATED_BY, CREATED_DATE FROM receipt_appointment_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId });
             Assert.Equal(new[] { ("D1", "admin", true), ("D2", "admin", true) }, booked.Select(b => ((string)b["DOCK_ID"], (string)b["CREATED_BY"], b["CREATED_DATE"] != null)));
         }
+
+        [Fact]
+        public async Task I6_qc_results_saved_on_two_pallets_one_with_its_damage_left_blank_are_each_stored_on_their_line()
+        {
+            var goods = NewGoodsOfTwo();
+            NumberRule("QC", "QC");
+            var rule = "QR" + goods.Sku;
+            Exec("INSERT INTO qc_rule (QC_RULE_ID, IS_ACTIVE, WH_ID) VALUES (@rule, 'Y', @wh)", new { rule, wh = Warehouse });
+            Exec("INSERT INTO qc_rule_detail (QC_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE, IS_QC, RECEIPT_TYPE_SC, MIN_SKU_QTY, MAX_SKU_QTY, QC_PERCENTAGE, WH_ID) VALUES (@rule, 1, 1, 'Y', 'Y', 'PO', 0, 999999, 100, @wh)", new { rule, wh = Warehouse });
+            Exec("UPDATE sku_rule SET IS_QC = 'Y', QC_RULE_ID = @rule WHERE OWNER_ID = @o", new { rule, o = goods.Owner });
+            var receiptId = await ReceiveOnPallets(host.Client, goods);
+            await Post(host.Client, "ReceiptQcAppService/CreateRecivedQcDetails", new { receiptId });
+            var qcId = (string)Scalar("SELECT QC_ID FROM qc WHERE RECEIPT_ID = @receiptId", new { receiptId });
+            decimal Pallet(string sku) => Dec(Rows("SELECT LINE_ID FROM qc_detail WHERE QC_ID = @qcId AND SKU_ID = @sku AND QC_QTY = 2 ORDER BY LINE_ID", new { qcId, sku })[0]["LINE_ID"]);
+            var (first, second) = (Pallet(goods.Sku), Pallet(goods.Sku2));
+
+            // 2 good with the damage field left empty, and 1 good and 1 damaged.
+            await Post(host.Client, "InboundInfoService/QcDetailHistorySave", new { id = qcId, lineid = first.ToString(), goodqty = "2", damageqty = "", IS_SKIP_QC = "", damagereason = "", remark = "" });
+            await Post(host.Client, "InboundInfoService/QcDetailHistorySave", new { id = qcId, lineid = second.ToString(), goodqty = "1", damageqty = "1", IS_SKIP_QC = "", damagereason = "D1", remark = "" });
+
+            var results = Rows("SELECT QC_LINE_ID, QC_RESULT_SC, QC_QTY FROM qc_detail_history WHERE QC_ID = @qcId ORDER BY QC_LINE_ID, QC_RESULT_SC", new { qcId });
+            Assert.Equal(new[] { (first, "OK", 2m), (second, "DAMAGE", 1m), (second, "OK", 1m) }.OrderBy(r => r.Item1).ThenBy(r => r.Item2), results.Select(r => (Dec(r["QC_LINE_ID"]), (string)r["QC_RESULT_SC"], Dec(r["QC_QTY"]))));
+            var lines = Rows("SELECT LINE_ID, GOOD_QTY, DAMAGE_QTY, QCD_QTY FROM qc_detail WHERE QC_ID = @qcId AND LINE_ID IN (@first, @second) ORDER BY LINE_ID", new { qcId, first, second });
+            Assert.Equal(new[] { (first, 2m, 0m, 2m), (second, 1m, 1m, 2m) }.OrderBy(l => l.Item1), lines.Select(l => (Dec(l["LINE_ID"]), Dec(l["GOOD_QTY"]), Dec(l["DAMAGE_QTY"]), Dec(l["QCD_QTY"]))));
+        }
     }
 }
