@@ -945,5 +945,25 @@ namespace SCM.WMS7.Tests.Jobs
             var lines = Rows("SELECT LINE_ID, GOOD_QTY, DAMAGE_QTY, QCD_QTY FROM qc_detail WHERE QC_ID = @qcId AND LINE_ID IN (@first, @second) ORDER BY LINE_ID", new { qcId, first, second });
             Assert.Equal(new[] { (first, 2m, 0m, 2m), (second, 1m, 1m, 2m) }.OrderBy(l => l.Item1), lines.Select(l => (Dec(l["LINE_ID"]), Dec(l["GOOD_QTY"]), Dec(l["DAMAGE_QTY"]), Dec(l["QCD_QTY"]))));
         }
+
+        [Fact]
+        public async Task I2_two_more_appointments_saved_to_a_receipt_that_has_two_get_lines_of_their_own()
+        {
+            var goods = NewGoodsOfTwo();
+            var receiptId = await CreateReceipt(host.Client, goods);
+            foreach (var (first, second) in new[] { (1, 2), (3, 4) })
+                Assert.Empty((JArray)await Post(host.Client, "SCM.WMS7.Service.InboundInfoService/SaveAppointmentDetail", new
+                {
+                    objectList = new[]
+                    {
+                        new { RECEIPT_ID = receiptId, APPOINTMENT_ID = receiptId + "-" + first, DOCK_ID = "D1", APPOINTMENT_QTY = 4m },
+                        new { RECEIPT_ID = receiptId, APPOINTMENT_ID = receiptId + "-" + second, DOCK_ID = "D2", APPOINTMENT_QTY = 3m }
+                    }
+                }));
+
+            var booked = Rows("SELECT LINE_ID, APPOINTMENT_ID FROM receipt_appointment_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId });
+            Assert.Equal(new[] { (1m, receiptId + "-1"), (2m, receiptId + "-2"), (3m, receiptId + "-3"), (4m, receiptId + "-4") },
+                booked.Select(b => (Dec(b["LINE_ID"]), (string)b["APPOINTMENT_ID"])));
+        }
     }
 }
