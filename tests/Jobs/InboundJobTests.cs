@@ -965,5 +965,18 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { (1m, receiptId + "-1"), (2m, receiptId + "-2"), (3m, receiptId + "-3"), (4m, receiptId + "-4") },
                 booked.Select(b => (Dec(b["LINE_ID"]), (string)b["APPOINTMENT_ID"])));
         }
+
+        [Fact]
+        public async Task I3_auto_palletizing_an_unknown_id_and_an_arrived_receipt_refuses_the_one_and_palletizes_the_other()
+        {
+            var goods = NewGoodsOfTwo();
+            var receiptId = await Arrived(host.Client, goods);
+
+            var results = (JArray)await Post(host.Client, "InboundInfoService/AutoPalletized", new { ids = "X" + receiptId + "," + receiptId });
+
+            Assert.Equal(new[] { ("N", (string)null), ("Y", receiptId) }, results.Select(r => ((string)r["IS_OK"], (string)r["DATA_ID"])));
+            Assert.Equal(30, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+            Assert.Equal(new[] { 30, 30 }, Rows("SELECT RECEIPT_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId }).Select(l => Convert.ToInt32(l["RECEIPT_STATUS_SC"])));
+        }
     }
 }
