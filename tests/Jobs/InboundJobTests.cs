@@ -978,5 +978,19 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(30, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
             Assert.Equal(new[] { 30, 30 }, Rows("SELECT RECEIPT_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId }).Select(l => Convert.ToInt32(l["RECEIPT_STATUS_SC"])));
         }
+
+
+        [Fact]
+        public async Task I4_blind_receiving_an_arrived_receipt_of_two_lines_receives_each_line_in_full()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            var receiptId = await Arrived(host.Client, goods);
+
+            Assert.Equal("", (string)await Post(host.Client, "InboundInfoService/ReceivingByBlind", new { asnid = receiptId }));
+
+            Assert.Equal(new[] { (4m, 40), (3m, 40) }, Lines(receiptId, "RECEIVED_QTY"));
+            Assert.Equal(7m, Dec(Scalar("SELECT SUM(RECEIVED_QTY) FROM receipt_detail_history WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+            Assert.Equal(40, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+        }
     }
 }
