@@ -470,6 +470,8 @@ namespace SCM.WMS7.Service.Inv
                                         }
                                         else if (openQty < 0)
                                         {
+                                            details.OTRANSFER_ALLOCATED_QTY -= copy_item.OTRANSFER_QTY;
+                                            otransferQty = CommonMethod.GetDecPlus(otransferQty, copy_item.OTRANSFER_QTY);
                                             continue;
                                         }
                                     }
