@@ -897,8 +897,9 @@ namespace SCM.WMS7.Service.Inv
                     else
                     {
                         // For "40" and sales-ratio lines the whole row counts as allocated. The
-                        // pick line quantity is left as copied from the mapping.
+                        // pick line quantity is the whole row.
                         details.OTRANSFER_ALLOCATED_QTY += newInventory.AVAILABLE_QTY;
+                        copy_item.OTRANSFER_QTY = newInventory.AVAILABLE_QTY;
                     }
 
                     copy_item.TO_OTRANSFER_QTY = details.PACK_FACTOR > 0 ? copy_item.OTRANSFER_QTY * details.PACK_FACTOR : details.TO_OTRANSFER_QTY;
