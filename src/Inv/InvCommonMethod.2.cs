@@ -746,18 +746,18 @@ namespace SCM.WMS7.Service.Inv
                 {
                     if (it.PropertyType == typeof(decimal?) || it.PropertyType == typeof(decimal))
                     {
-                        strWhere += string.Format(" {0}.{1} = {2} &", prefix, it.Name, value.ToString());
+                        strWhere += string.Format(" {0}.{1} = {2} and", prefix, it.Name, value.ToString());
                     }
                     else
                     {
-                        strWhere += string.Format(" {0}.{1} = '{2}' &", prefix, it.Name, EscapeSqlValue(value.ToString()));
+                        strWhere += string.Format(" {0}.{1} = '{2}' and", prefix, it.Name, EscapeSqlValue(value.ToString()));
                     }
 
                 }
             }
-            if (strWhere.Length > 0 && strWhere.LastIndexOf("&") == strWhere.Length - 1)
+            if (strWhere.EndsWith("and"))
             {
-                strWhere = strWhere.Substring(0, strWhere.LastIndexOf("&")).Replace("&", "and");
+                strWhere = strWhere.Substring(0, strWhere.Length - 3);
             }
             return strWhere;
         }
