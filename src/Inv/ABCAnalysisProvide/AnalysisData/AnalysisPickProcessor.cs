@@ -38,14 +38,14 @@ namespace SCM.WMS7.Service.Inv.ABCAnalysisProvide.AnalysisData
         }
 
         /// <summary>
-        /// When the rule's order constraint yields orders, only those orders are counted, fed in
+        /// When the rule has an order constraint, only the orders it yields are counted, fed in
         /// batches; otherwise every order matching the filter is counted. A constraint that matches
-        /// no orders therefore falls back to counting all orders.
+        /// no orders therefore counts none.
         /// </summary>
         public List<AnalysisPickDTO> Analysis()
         {
             var orderIds = GetConstraintOrderIds();
-            if (orderIds.Any())
+            if (orderIds?.Any() == true)
             {
                 var batch = new BatchProcess<string>(orderIds);
                 while (!batch.IsProcessEnd)
@@ -54,7 +54,7 @@ namespace SCM.WMS7.Service.Inv.ABCAnalysisProvide.AnalysisData
                     AnalysisPicks(data);
                 }
             }
-            else
+            else if (orderIds == null)
             {
                 AnalysisPicks();
             }
@@ -126,7 +126,7 @@ namespace SCM.WMS7.Service.Inv.ABCAnalysisProvide.AnalysisData
         }
 
         /// <summary>
-        /// Returns an empty list when the rule has no order constraint or the constraint has no
+        /// Returns null when the rule has no order constraint or the constraint has no
         /// detail rows.
         /// </summary>
         private List<string> GetConstraintOrderIds()
@@ -140,7 +140,7 @@ namespace SCM.WMS7.Service.Inv.ABCAnalysisProvide.AnalysisData
                     return repo.GetQueryableByQuery<v_shipping_list>().Where(orderquery).Select(x => x.SHIPPING_ORDER_ID).ToList();
                 }
             }
-            return new List<string>();
+            return null;
         }
     }
 
