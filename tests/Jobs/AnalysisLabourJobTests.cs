@@ -567,6 +567,40 @@ namespace SCM.WMS7.Tests.Jobs
                 Assert.Equal(2L, await Scalar("SELECT COUNT(*) FROM terminal_operate_record WHERE ORDER_NUMBER = @o AND IS_STATISTICS = 'Y'", ("@o", order)));
             }
         }
+
+        /// <summary>Cumulative levels 30, 60 and 100 over three ranked SKUs give each level one SKU.</summary>
+        [Fact]
+        public async Task A4_an_abc_analysis_gives_each_cumulative_level_only_its_own_share_of_the_ranked_skus()
+        {
+            var id = Key("AB");
+            await host.Client.Post("ABCRuleService/Create", new
+            {
+                ABC_RULE_ID = id, ABC_RULE_NAME = "abc " + id, IS_ACTIVE = "Y", ABC_PICK_FREQUENCY_WEIGHT = 100,
+                ReceiptOrderConstraintDetails = new object[0], ShippingOrderConstraintDetails = new object[0]
+            });
+            foreach (var (level, percent) in new[] { (1m, 30m), (2m, 60m), (3m, 100m) })
+                await host.Client.Post("ABCRuleService/CreateDetail", new { ABC_RULE_ID = id, ABC_LEVEL = level, ABC_ACCUMULATIVE_TOTAL_PERCENT = percent });
+            var owner = Key("O");
+            var skuClass = Key("K");
+            foreach (var (sku, picks) in new[] { ("S1", 3), ("S2", 2), ("S3", 1) })
+            {
+                await Execute("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, WH_ID, IS_ACTIVE, GROSS_WEIGHT, NET_WEIGHT, SKU_UDF3, SKU_UDF9, STD_GROSS_WGT, STD_NET_WGT, TARE_WGT, TARE_WGT_UOM, SKU_CLASS_ID) VALUES (@o, @s, @s, 'P', 'T1.W1', 'Y', 0, 0, 0, 0, 0, 0, 0, 0, @c);"
+                    + "INSERT INTO sku_rule (OWNER_ID, SKU_ID) VALUES (@o, @s)", ("@o", owner), ("@s", sku), ("@c", skuClass));
+                for (var i = 0; i < picks; i++)
+                    await Execute("INSERT INTO shipping_pick_detail (PICK_ID, OWNER_ID, SKU_OWNER_ID, SKU_ID, SHIPPING_ORDER_ID, PICKED_QTY, SHIPPED_QTY, PICKED_DATE) VALUES (@p, @o, @o, @s, @so, 1, 1, NOW() - INTERVAL 2 DAY)",
+                        ("@p", Key("PK")), ("@o", owner), ("@s", sku), ("@so", Key("SO")));
+            }
+            var analysis = (string)await host.Client.Post("ABCAnalysisAppService/Create", new
+            {
+                ABC_RULE_ID = id, OWNER_ID = owner, SKU_CLASS_INCLUDES = skuClass,
+                ABC_ANALYSIS_START_DATE = System.DateTime.Today.AddDays(-7), ABC_ANALYSIS_END_DATE = System.DateTime.Today
+            });
+            await host.Client.Post("ABCAnalysisAppService/Analysis", new { id = analysis });
+
+            const string levelOf = "SELECT ABC_ANALYSIS_LEVEL FROM abc_analysis_detail WHERE ABC_ANALYSIS_ID = @a AND OWNER_ID = @o AND SKU_ID = @s";
+            foreach (var (sku, expected) in new[] { ("S1", 1m), ("S2", 2m), ("S3", 3m) })
+                Assert.Equal(expected, System.Convert.ToDecimal(await Scalar(levelOf, ("@a", analysis), ("@o", owner), ("@s", sku))));
+        }
     }
 
     /// <summary>A2's calculation as the program runs it: a KPI rule's job at its timer (ProgramHostFixture's EVERY2S).</summary>
