@@ -334,7 +334,7 @@ public partial class OutboundCommonMethod : BaseService
             }
             if (!string.IsNullOrEmpty((item.IS_MIXSKU)))
             {
-                whereext += string.Format(" AND LOCATION.IS_MIXLOT = '{0}' ", item.IS_MIXSKU);
+                whereext += string.Format(" AND LOCATION.IS_MIXSKU = '{0}' ", item.IS_MIXSKU);
                 ruleLogData.Append(string.Format(C.R("Outbound_000150"), item.IS_MIXSKU));
             }
             if (!string.IsNullOrEmpty(item.LPN_INV_STATUS))
