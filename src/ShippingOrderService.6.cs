@@ -610,10 +610,10 @@ namespace SCM.WMS7.Service
             }
 
             shipping_order shippingOrderForTask = relatedData.GetOrder();
-            // The new replenishment quantity is the line's STOCKUP_QTY minus the cancelled task
-            // quantity, clamped at zero; for example STOCKUP_QTY 10 with REP_TASK_QTY 4 gives
+            // The new replenishment quantity is the line's REP_QTY minus the cancelled task
+            // quantity, clamped at zero; for example REP_QTY 10 with REP_TASK_QTY 4 gives
             // REP_QTY 6, and REP_TASK_QTY 12 gives 0.
-            decimal repQtyTemp = CommonMethod.GetDecReduce(orderDetail.STOCKUP_QTY, replenishment.REP_TASK_QTY);
+            decimal repQtyTemp = CommonMethod.GetDecReduce(orderDetail.REP_QTY, replenishment.REP_TASK_QTY);
             orderDetail.REP_QTY = repQtyTemp < 0 ? 0 : repQtyTemp;
             _crud.Update(orderDetail);
 
