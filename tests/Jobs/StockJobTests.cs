@@ -295,7 +295,8 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.InRange(Dec(tasks[1]["REP_QTY"]), 6m, 15m);
 
             // Confirmed, the first task in full and the second short by 2, each moves what is confirmed onto the pick face
-            // (its move confirmed in the background) and is completed with that quantity confirmed and no difference left.
+            // (its move confirmed in the background) and is completed with that quantity confirmed and no difference left;
+            // the short one's unconfirmed 2 is split into a new assigned task.
             var ids = Rows("SELECT REPLENISHMENT_ID FROM replenishment WHERE REPLENISHMENT_TEMPLATE_ID = @template ORDER BY SKU_ID", new { template }).Select(t => t["REPLENISHMENT_ID"]).ToList();
             var confirmed = new[] { Dec(tasks[0]["REP_QTY"]), Dec(tasks[1]["REP_QTY"]) - 2 };
             await Post(host.Client, "SCM.WMS7.Service.InvInfoService/ReplenishmentConfirm", new { keyValues = new[] { ids[0] } });
@@ -303,7 +304,7 @@ namespace SCM.WMS7.Tests.Jobs
             for (var i = 0; i < 50 && OnLoc(goods.Sku, goods.Dock) + OnLoc(goods.Sku2, goods.Dock) < confirmed.Sum(); i++)
                 await Task.Delay(200);
             Assert.Equal(confirmed, new[] { OnLoc(goods.Sku, goods.Dock), OnLoc(goods.Sku2, goods.Dock) });
-            Assert.Equal(confirmed.Select(q => (q, q, 0m, "40", "admin")), Rows("SELECT REP_QTY, REP_CONFIRM_QTY, COMPLETED_DIFFERENCE, REPLENISHMENT_STATUS_SC, EXECUTE_BY FROM replenishment WHERE REPLENISHMENT_TEMPLATE_ID = @template ORDER BY SKU_ID", new { template })
+            Assert.Equal(confirmed.Select(q => (q, q, 0m, "40", "admin")).Append((2m, 0m, 0m, "20", "admin")), Rows("SELECT REP_QTY, REP_CONFIRM_QTY, COMPLETED_DIFFERENCE, REPLENISHMENT_STATUS_SC, EXECUTE_BY FROM replenishment WHERE REPLENISHMENT_TEMPLATE_ID = @template ORDER BY SKU_ID, REPLENISHMENT_ID", new { template })
                 .Select(t => (Dec(t["REP_QTY"]), Dec(t["REP_CONFIRM_QTY"]), Dec(t["COMPLETED_DIFFERENCE"]), (string)t["REPLENISHMENT_STATUS_SC"], (string)t["EXECUTE_BY"])));
         }
 
@@ -431,5 +432,6 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { (goods.Sku, goods.Pack, "R" + lot, "V" + lot), (goods.Sku2, goods.Pack, "R" + lot2, "V" + lot2) },
                 lines.Select(l => ((string)l["SKU_ID"], (string)l["PACK_ID"], (string)l["RECEIPT_ID"], (string)l["VENDOR_ID"])));
         }
+
     }
 }
