@@ -433,5 +433,28 @@ namespace SCM.WMS7.Tests.Jobs
                 lines.Select(l => ((string)l["SKU_ID"], (string)l["PACK_ID"], (string)l["RECEIPT_ID"], (string)l["VENDOR_ID"])));
         }
 
+        [Fact]
+        public async Task N2_two_move_orders_allocated_in_one_call_answer_each_orders_line_and_are_both_allocated()
+        {
+            NumberRule("INV_MOVE", "MV");
+            await SysCodes(host.Client, "MoveStatus", 10, 20, 30, 40, 50, 60, 70, 150);
+            var goods = NewGoodsOfTwo(palletized: false);
+            await Post(host.Client, "ReceiptReceivingAppService/Receiving", new { receiptId = await Arrived(host.Client, goods, (goods.Sku, 10m), (goods.Sku2, 4m)) });
+            var stock = Rows("SELECT SKU_ID, LOT, LPN_ID, CASE_ID FROM inv_lot_loc_lpn_case WHERE OWNER_ID = @o ORDER BY SKU_ID", new { o = goods.Owner });
+            // One move order a SKU, of one line each.
+            var moveIds = stock.Select(_ => Key("MV")).ToList();
+            foreach (var (l, moveId) in stock.Zip(moveIds))
+                await Post(host.Client, "InvMoveServiceNew", new object[] { new { method = "Create", args = new { dto = new { MOVE_ID = moveId, OWNER_ID = goods.Owner } } },
+                    new { method = "CreateDetails", args = new { dtos = new[] { new { OWNER_ID = goods.Owner, SKU_ID = l["SKU_ID"], LOT = l["LOT"], LOC = goods.Dock, LPN_ID = l["LPN_ID"], CASE_ID = l["CASE_ID"], TO_LOC = goods.Loc, MOVE_QTY = l["SKU_ID"].Equals(goods.Sku) ? 6m : 4m } } } } });
+
+            var results = (JArray)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/Allocate", new { moveids = moveIds });
+
+            // Each order's line is answered, not only the last order's.
+            Assert.All(results, r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal(moveIds, results.Where(r => !string.IsNullOrEmpty((string)r["DATA_LINE_ID"])).Select(r => (string)r["DATA_ID"]).OrderBy(m => moveIds.IndexOf(m)));
+            Assert.All(moveIds, moveId => Assert.Equal(20, Convert.ToInt32(Scalar("SELECT MOVE_STATUS_SC FROM inv_move WHERE MOVE_ID = @moveId", new { moveId }))));
+            Assert.Equal(new[] { 6m, 4m }, Rows("SELECT ALLOCATED_QTY FROM inv_lot_loc_lpn_case WHERE OWNER_ID = @o ORDER BY SKU_ID", new { o = goods.Owner }).Select(l => Dec(l["ALLOCATED_QTY"])));
+        }
+
     }
 }
