@@ -2446,7 +2446,7 @@ namespace SCM.WMS7.Service.Inv
             };
 
             var dimensionDTO = new DimensionDTO();
-            var sku = ownerInfo.GetSku(data.OWNER_ID, detail.SKU_ID, false);
+            var sku = ownerInfo.GetSku(data.SKU_OWNER_ID, detail.SKU_ID, false);
             if (sku == null)
             {
                 throw new BusinessException(StringExtensions.FormatStr(C.R("InvMoveServiceNew_00002"), data.OWNER_ID, detail.SKU_ID));
