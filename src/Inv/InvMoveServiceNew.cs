@@ -2661,8 +2661,8 @@ namespace SCM.WMS7.Service.Inv
             if (pack != null)
             {
                 detail.UOM_ID = pack.UOM_ID;
-                // EA_UOM_ID is set to the same UOM as UOM_ID.
-                detail.EA_UOM_ID = pack.UOM_ID;
+                // EA_UOM_ID is set to the base (EA) UOM of the pack.
+                detail.EA_UOM_ID = skuPack.EAPack?.UOM_ID ?? pack.UOM_ID;
                 detail.PACK_QTY = pack.PACK_QTY;
             }
             AutoFillModelData(detail);
