@@ -2862,8 +2862,8 @@ namespace SCM.WMS7.Service.Inv
             invSerialService.CheckInvSerial();
             var invSerialList = invSerialService.GetInvSerials();
             // Available quantity is summed per LOT + LOC + FROM_LPN_ID key, e.g. two rows with 3
-            // and 2 available give 5 for that key. Each serial is then compared against its key's
-            // total.
+            // and 2 available give 5 for that key. Each serial is then compared against what
+            // remains of its key's total.
             var vinvDic = GetVInvsBySerialNos(invSerialList)
                 .GroupBy(g => g.GenerateUniqueKey(invKeyFields))
                 .ToDictionary(t => t.Key, v => v.Sum(s=>s.AVAILABLE_QTY));
@@ -2881,6 +2881,7 @@ namespace SCM.WMS7.Service.Inv
                     moveQty = qty;
                 if (moveQty > availableQty)
                     throw new BusinessException(Quantum.FrameWorkCore.WebUI.C.R("InvMoveServiceNew_00023").FormatStr(item.SERIAL_NO, key, moveQty, availableQty));
+                vinvDic[key] = availableQty - moveQty;
             }
         }
     }
