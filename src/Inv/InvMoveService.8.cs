@@ -179,7 +179,7 @@ namespace SCM.WMS7.Service.Inv
                         // Inverted like the item rule: a null or empty list, or one that holds the
                         // item's first group, passes; a non-empty list without the group fails.
                         // The same message is used for both outcomes.
-                        if (locvalid.LOC_SKU_GROUP_LIST == null || locvalid.LOC_SKU_GROUP_LIST.Count == 0 || locvalid.LOC_SKU_GROUP_LIST.Contains(skumodel.sku_rule.SKU_GROUP1))
+                        if (locvalid.LOC_SKU_GROUP_LIST == null || locvalid.LOC_SKU_GROUP_LIST.Count == 0 || locvalid.LOC_SKU_GROUP_LIST.Contains(skumodel.sku_rule?.SKU_GROUP1))
                         {
                             IsPass = false;
                         }
@@ -511,9 +511,9 @@ namespace SCM.WMS7.Service.Inv
                 {
                     locvalid.LOC_SKU_CLASS_LIST.Add(skumodel.SKU_CLASS_ID);
                 }
-                if (!locvalid.LOC_SKU_GROUP_LIST.Contains(skumodel.sku_rule.SKU_GROUP1))
+                if (!locvalid.LOC_SKU_GROUP_LIST.Contains(skumodel.sku_rule?.SKU_GROUP1))
                 {
-                    locvalid.LOC_SKU_GROUP_LIST.Add(skumodel.sku_rule.SKU_GROUP1);
+                    locvalid.LOC_SKU_GROUP_LIST.Add(skumodel.sku_rule?.SKU_GROUP1);
                 }
             }
             if (!isnotpassmsgempty)//不通过条件集合不为空
