@@ -72,8 +72,10 @@ namespace SCM.WMS7.Service.Inv
                     throw new BusinessException(C.R("没有查找到上架任务对应的库存信息"));
                 }
 
-                // Moves the in-memory stock record to the putaway location.
+                // Moves the in-memory stock record to the putaway location, LPN and case.
                 inv.LOC = pickDetail.TO_LOC;
+                inv.LPN_ID = pickDetail.TO_LPN_ID;
+                inv.CASE_ID = pickDetail.TO_CASE_ID;
             }
 
             return detail;
