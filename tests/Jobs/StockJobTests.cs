@@ -456,5 +456,59 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { 6m, 4m }, Rows("SELECT ALLOCATED_QTY FROM inv_lot_loc_lpn_case WHERE OWNER_ID = @o ORDER BY SKU_ID", new { o = goods.Owner }).Select(l => Dec(l["ALLOCATED_QTY"])));
         }
 
+
+        /// <summary>
+        /// InvMoveServiceNew.CreateDetails keeps a line's unit and pack quantity and stores the pack's each (EA) as its
+        /// base unit: a line given in pallets (PL, 2 each) and one in eaches both have EA as their base unit.
+        /// </summary>
+        [Fact]
+        public async Task N2_move_lines_given_in_pallets_and_in_eaches_both_keep_the_each_as_their_base_unit()
+        {
+            NumberRule("INV_MOVE", "MV");
+            await SysCodes(host.Client, "MoveStatus", 10, 20, 30, 40, 50, 60, 70, 150);
+            var goods = NewGoodsOfTwo();
+            var moveId = Key("MV");
+            object MoveLine(string sku, string uom, decimal qty) => new { OWNER_ID = goods.Owner, SKU_ID = sku, PACK_ID = goods.Pack, UOM_ID = uom, LOC = goods.Loc, TO_LOC = goods.Dock, MOVE_QTY = qty };
+
+            await Post(host.Client, "InvMoveServiceNew", new object[] { new { method = "Create", args = new { dto = new { MOVE_ID = moveId, OWNER_ID = goods.Owner } } },
+                new { method = "CreateDetails", args = new { dtos = new[] { MoveLine(goods.Sku, "PL", 4m), MoveLine(goods.Sku2, "EA", 3m) } } } });
+
+            Assert.Equal(new[] { (goods.Sku, "PL", "EA", 2m), (goods.Sku2, "EA", "EA", 1m) }, Rows("SELECT SKU_ID, UOM_ID, EA_UOM_ID, PACK_QTY FROM inv_move_detail WHERE MOVE_ID = @moveId ORDER BY LINE_ID", new { moveId })
+                .Select(l => ((string)l["SKU_ID"], (string)l["UOM_ID"], (string)l["EA_UOM_ID"], Dec(l["PACK_QTY"]))));
+        }
+
+        /// <summary>
+        /// InvMoveService.ManualAllocate refuses stock that already sits on the line's target location, LPN and case (it
+        /// would move onto itself), and allocates the line from stock elsewhere: a pick of 4 from the dock to the target.
+        /// </summary>
+        [Fact]
+        public async Task N2_a_manual_move_allocation_of_stock_already_on_the_lines_target_is_refused_and_stock_elsewhere_is_allocated()
+        {
+            NumberRule("INV_MOVE", "MV");
+            await SysCodes(host.Client, "MoveStatus", 10, 20, 30, 40, 50, 60, 70, 150);
+            var (goods, lot, lpn) = NewStockLine(10);
+            var dockLpn = Key("LPN");
+            var dockLot = NewStock(new Goods { Owner = goods.Owner, Sku = goods.Sku, Pack = goods.Pack, Loc = goods.Dock }, 5, dockLpn);
+            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/SaveInvMove", new { InvModelDto = new { OWNER_ID = goods.Owner, SKU_OWNER_ID = goods.Owner, MOVE_TYPE_SC = "Normal" } });
+            var moveId = (string)Scalar("SELECT MOVE_ID FROM inv_move WHERE OWNER_ID = @o", new { o = goods.Owner });
+            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/SaveInvMoveInfo", new
+            {
+                operation = "New", allocation = "N",
+                invMoveDetailList = new[] { new { MOVE_ID = moveId, OWNER_ID = goods.Owner, SKU_OWNER_ID = goods.Owner, SKU_ID = goods.Sku, PACK_ID = goods.Pack, LOC = goods.Dock, LPN_ID = dockLpn, CASE_ID = "*", LOT = dockLot, KEY_LOT = "K" + dockLot, MOVE_QTY = 4, TO_LOC = goods.Loc, TO_LPN_ID = lpn, TO_CASE_ID = "*" } }
+            });
+            async Task<JToken> Allocate(string l, string loc, string p) => Assert.Single((JArray)await Post(host.Client, "InvMoveService", new object[] { new { method = "SetData", args = new { moveid = moveId } },
+                new { method = "ManualAllocate", args = new { moveid = moveId, lineid = "1", pickList = new[] { new { OWNER_ID = goods.Owner, SKU_ID = goods.Sku, LOT = l, KEY_LOT = "K" + l, LOC = loc, LPN_ID = p, CASE_ID = "*", ALLOCATED_QTY = 4m } } } } }));
+
+            var refused = await Allocate(lot, goods.Loc, lpn);
+
+            Assert.Equal(("N", "InvMoveService_00002"), ((string)refused["IS_OK"], (string)refused["ERROR_MSG"]));
+            Assert.Equal(0, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM inv_move_pick_detail WHERE MOVE_ID = @moveId", new { moveId })));
+            Assert.Equal(0m, Dec(Line(lot, goods.Loc, lpn)["ALLOCATED_QTY"]));
+            var allocated = await Allocate(dockLot, goods.Dock, dockLpn);
+            Assert.True((string)allocated["IS_OK"] == "Y", (string)allocated["ERROR_MSG"]);
+            Assert.Equal((goods.Dock, dockLpn, goods.Loc, lpn, 4m), Rows("SELECT LOC, LPN_ID, TO_LOC, TO_LPN_ID, MOVE_QTY FROM inv_move_pick_detail WHERE MOVE_ID = @moveId", new { moveId })
+                .Select(p => ((string)p["LOC"], (string)p["LPN_ID"], (string)p["TO_LOC"], (string)p["TO_LPN_ID"], Dec(p["MOVE_QTY"]))).Single());
+            Assert.Equal(4m, Dec(Line(dockLot, goods.Dock, dockLpn)["ALLOCATED_QTY"]));
+        }
     }
 }
