@@ -252,7 +252,7 @@ namespace SCM.WMS7.Service.Inbound
 
                         break;
                     case "IS_SAME_SKUGOUP":
-                        if (locvalid.LOC_SKU_GROUP_LIST == null || locvalid.LOC_SKU_GROUP_LIST.Count == 0 || (locvalid.LOC_SKU_GROUP_LIST.Count > 0 && locvalid.LOC_SKU_GROUP_LIST.Contains(skumodel.sku_rule.SKU_GROUP1)))
+                        if (locvalid.LOC_SKU_GROUP_LIST == null || locvalid.LOC_SKU_GROUP_LIST.Count == 0 || (locvalid.LOC_SKU_GROUP_LIST.Count > 0 && locvalid.LOC_SKU_GROUP_LIST.Contains(skumodel.sku_rule?.SKU_GROUP1)))
                         {
                             b = false;
                         }
@@ -864,9 +864,9 @@ namespace SCM.WMS7.Service.Inbound
                     locvalid.LOC_SKU_CLASS_LIST.Add(skumodel.SKU_CLASS_ID);
                 }
 
-                if (!(locvalid.LOC_SKU_GROUP_LIST.Contains(skumodel.sku_rule.SKU_GROUP1)))
+                if (!(locvalid.LOC_SKU_GROUP_LIST.Contains(skumodel.sku_rule?.SKU_GROUP1)))
                 {
-                    locvalid.LOC_SKU_GROUP_LIST.Add(skumodel.sku_rule.SKU_GROUP1);
+                    locvalid.LOC_SKU_GROUP_LIST.Add(skumodel.sku_rule?.SKU_GROUP1);
                 }
             }
 
