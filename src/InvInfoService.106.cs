@@ -212,7 +212,7 @@ namespace SCM.WMS7.Service
             {
                 invOtransferService.SetData(otransferid, InvOtransferStatus.CostCheck);
                 // The returned result is added as it stands. The transaction still commits when
-                // its IS_OK is "N", and that result still triggers the operation log below.
+                // its IS_OK is "N", but then no operation log is written below.
                 syncResults.Add(invOtransferService.CancelCostCheck());
 
                 transaction.Commit();
@@ -240,9 +240,9 @@ namespace SCM.WMS7.Service
                 transaction.Dispose();
             }
 
-            // Any "N" result, whether returned by CancelCostCheck or built in catch, writes one
-            // log entry for this transfer.
-            if (syncResults.FirstOrDefault(f => f.IS_OK == "N") != null)
+            // Only when no result is "N", neither returned by CancelCostCheck nor built in catch,
+            // is one log entry written for this transfer.
+            if (syncResults.FirstOrDefault(f => f.IS_OK == "N") == null)
             {
                 pubunity = UnityTool.GetUnityContainer();
                 _operationLogProcessor.Log(new OperationInfo
