@@ -68,9 +68,8 @@ namespace SCM.WMS7.Service.Outbound.Inv
                 {
                     mergeInv = mergedInvs[orgInv.SKU_ID][invKey];
                     mergeInv.INV_QTY += orgInv.INV_QTY;
-                    // A null available quantity on the merged row counts as 0; if the incoming
-                    // row's value is null, the lifted sum is null.
-                    mergeInv.AVAILABLE_QTY = orgInv.AVAILABLE_QTY + (mergeInv.AVAILABLE_QTY ?? 0);
+                    // A null available quantity on either row counts as 0.
+                    mergeInv.AVAILABLE_QTY = (orgInv.AVAILABLE_QTY ?? 0) + (mergeInv.AVAILABLE_QTY ?? 0);
                 }
                 else
                 {
