@@ -70,10 +70,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                 {
                     mergeInv = mergeInvDic[inv.SKU_ID][invKey];
                     mergeInv.INV_QTY += inv.INV_QTY;
-                    // A null AVAILABLE_QTY on the row being accumulated counts as 0. If the
-                    // incoming row's AVAILABLE_QTY is null, the lifted addition makes the merged
-                    // total null.
-                    mergeInv.AVAILABLE_QTY = inv.AVAILABLE_QTY + (mergeInv.AVAILABLE_QTY ?? 0);
+                    // A null AVAILABLE_QTY on either row counts as 0.
+                    mergeInv.AVAILABLE_QTY = (inv.AVAILABLE_QTY ?? 0) + (mergeInv.AVAILABLE_QTY ?? 0);
                 }
                 else
                 {
