@@ -268,7 +268,7 @@ namespace SCM.WMS7.Service
                         invList.Remove(inv);
                     }
                 }
-                return invList;
+                return invList.Where(n => ownerids.Contains(n.OWNER_ID)).ToList();
             }
 
             return new List<inv_lot_loc_lpn_case>();
