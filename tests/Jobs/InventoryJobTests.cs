@@ -550,5 +550,30 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { 9m, 7m }, new[] { Line(lot, from.Loc, lpn), Line(otherLot, from.Loc, otherLpn) }.Select(l => Dec(l["INV_QTY"])));
             Assert.Equal(new[] { (from.Sku, 1m), (from.Sku2, 1m) }, Moved(from, to).OrderBy(m => m.Item1 == from.Sku ? 0 : 1));
         }
+
+        /// <summary>
+        /// The stock by SKU of two received SKUs (their SKU master naming the owner) lists each with its owner's name and
+        /// its quantity; under a hold condition it lists only the SKU with held stock, with its owner's name and its held
+        /// and on-hand quantities.
+        /// </summary>
+        [Fact]
+        public async Task N1_the_stock_by_sku_lists_each_sku_with_its_owner_name_and_a_hold_condition_lists_the_held_one()
+        {
+            NumberRule("INV_HOLD", "HD");
+            var goods = NewGoodsOfTwo(palletized: false);
+            Exec("UPDATE sku SET OWNER_NAME = @o WHERE OWNER_ID = @o", new { o = goods.Owner });
+            await Post(host.Client, "ReceiptReceivingAppService/Receiving", new { receiptId = await Arrived(host.Client, goods, (goods.Sku, 10m), (goods.Sku2, 4m)) });
+            var stock = Rows("SELECT LOT, KEY_LOT, LPN_ID, CASE_ID FROM inv_lot_loc_lpn_case WHERE OWNER_ID = @o AND SKU_ID = @s", new { o = goods.Owner, s = goods.Sku })[0];
+            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/ExecuteHold", new { invHoldList = new[] { new { OWNER_ID = goods.Owner, SKU_OWNER_ID = goods.Owner, SKU_ID = goods.Sku, LOT = stock["LOT"], KEY_LOT = stock["KEY_LOT"], LOC = goods.Dock, LPN_ID = stock["LPN_ID"], CASE_ID = stock["CASE_ID"], HOLD_QTY = 3, HOLD_REASON_SC = "QC" } } });
+            object Search(params object[] items) => new { seachParameters = new { QueryModel = new { Items = items }, PageInfo = new { CurrentPage = 1, PageSize = 10, SortField = "SKU_ID", SortDirection = "ASC" } } };
+            var ofOwner = new { Field = "OWNER_ID", Method = "Equal", Value = goods.Owner };
+
+            var all = (JArray)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/GetInvSkuQueryDTOList", Search(ofOwner));
+
+            Assert.Equal(new[] { (goods.Sku, 10m, 3m), (goods.Sku2, 4m, 0m) }, all.Select(r => ((string)r["SKU_ID"], (decimal)r["INV_QTY"], (decimal)r["HOLD_QTY"])));
+            Assert.All(all, r => Assert.Equal(goods.Owner, (string)r["OWNER_NAME"]));
+            var held = Assert.Single((JArray)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/GetInvSkuQueryDTOList", Search(ofOwner, new { Field = "HOLD_QTY", Method = "GreaterThan", Value = 0 })));
+            Assert.Equal((goods.Sku, 10m, 3m, goods.Owner), ((string)held["SKU_ID"], (decimal)held["INV_QTY"], (decimal)held["HOLD_QTY"], (string)held["OWNER_NAME"]));
+        }
     }
 }
