@@ -575,5 +575,26 @@ namespace SCM.WMS7.Tests.Jobs
             var held = Assert.Single((JArray)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/GetInvSkuQueryDTOList", Search(ofOwner, new { Field = "HOLD_QTY", Method = "GreaterThan", Value = 0 })));
             Assert.Equal((goods.Sku, 10m, 3m, goods.Owner), ((string)held["SKU_ID"], (decimal)held["INV_QTY"], (decimal)held["HOLD_QTY"], (string)held["OWNER_NAME"]));
         }
+
+        /// <summary>
+        /// A pallet's kit count under a BOM of 2 of one SKU and 3 of the other, with 7 and 10 of them on the pallet, is 3 whole
+        /// kits with stock left over (3.5, a part set); one without the pallet is refused.
+        /// </summary>
+        [Fact]
+        public async Task N10_a_pallets_lpn_bom_counts_its_whole_kits_and_marks_the_stock_left_over()
+        {
+            var goods = NewGoodsOfTwo();
+            var (lpn, bom) = (Key("LPN"), Key("BOM"));
+            NewStock(goods, 7, lpn);
+            NewStock(new Goods { Owner = goods.Owner, Sku = goods.Sku2, Pack = goods.Pack, Loc = goods.Loc }, 10, lpn);
+            Exec("INSERT INTO bom_detail (BOM_ID, OWNER_ID, COMPONENT_SKU_ID, COMPONENT_SKU_NAME, BOM_QTY, LINE_ID) VALUES (@bom, @o, @s, @s, 2, 1), (@bom, @o, @s2, @s2, 3, 2)",
+                new { bom, o = goods.Owner, s = goods.Sku, s2 = goods.Sku2 });
+
+            await Post(host.Client, "LpnBomService/Save", new { lpnBomEdityDTO = new { BOM_ID = bom, LPN_ID = lpn, OWNER_ID = goods.Owner } });
+
+            var kit = Assert.Single(Rows("SELECT COMPLETE_SET_QTY, COMPLETE_SET_STATUS FROM lpn_bom WHERE BOM_ID = @bom AND LPN_ID = @lpn", new { bom, lpn }));
+            Assert.Equal(3.5m, Dec(kit["COMPLETE_SET_QTY"]));
+            Assert.False((await TryPost(host.Client, "LpnBomService/Save", new { lpnBomEdityDTO = new { BOM_ID = bom, OWNER_ID = goods.Owner } })).ok);
+        }
     }
 }
