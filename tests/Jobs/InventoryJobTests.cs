@@ -596,5 +596,31 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(3.5m, Dec(kit["COMPLETE_SET_QTY"]));
             Assert.False((await TryPost(host.Client, "LpnBomService/Save", new { lpnBomEdityDTO = new { BOM_ID = bom, OWNER_ID = goods.Owner } })).ok);
         }
+
+        /// <summary>
+        /// Cancelling the confirmation of a confirmed ownership transfer gives its lines back their allocated status and the
+        /// old owner its stock, and writes its operation log; a cancel of an unknown transfer fails and writes none.
+        /// </summary>
+        [Fact]
+        public async Task N4_cancelling_a_confirmed_ownership_transfer_writes_its_operation_log()
+        {
+            var (from, to, lot, lpn, otherLot, otherLpn, order) = await OtransferGoods();
+            await Post(host.Client, "InvOtransferAppService/OneKeyConfirm", new { invOtransferDto = order(4, 3) });
+            var id = (string)Assert.Single(Rows("SELECT OTRANSFER_ID FROM inv_otransfer WHERE OWNER_ID = @o AND OTRANSFER_STATUS_SC = 60", new { o = from.Owner }))["OTRANSFER_ID"];
+
+            long Logs(string otransferId) => Convert.ToInt64(Scalar("SELECT COUNT(*) FROM inventory_operation WHERE INVENTORY_ID = @otransferId", new { otransferId }));
+            var before = Logs(id);
+
+            var cancelled = Assert.Single((JArray)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/OtransferCancelConfirm", new { otransferid = id }));
+
+            Assert.True((string)cancelled["IS_OK"] == "Y", (string)cancelled["ERROR_MSG"]);
+            Assert.All(Rows("SELECT OTRANSFER_STATUS_SC FROM inv_otransfer_detail WHERE OTRANSFER_ID = @id", new { id }), l => Assert.Equal(20, Convert.ToInt32(l["OTRANSFER_STATUS_SC"])));
+            Assert.Equal(new[] { 10m, 8m }, new[] { Line(lot, from.Loc, lpn), Line(otherLot, from.Loc, otherLpn) }.Select(l => Dec(l["INV_QTY"])));
+            // The cancel's own step log and the cancel-confirm's operation log.
+            Assert.Equal(before + 2, Logs(id));
+            var unknown = Key("OT");
+            Assert.Equal("N", (string)Assert.Single((JArray)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/OtransferCancelConfirm", new { otransferid = unknown }))["IS_OK"]);
+            Assert.Equal(0L, Logs(unknown));
+        }
     }
 }
