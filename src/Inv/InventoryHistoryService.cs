@@ -269,10 +269,10 @@ namespace SCM.WMS7.Service.Inv
                 var checkItems = new List<inventory_history>();
                 foreach (var g in invHistoryGrpDatas.Where(w => invTransGrpDatas.Keys.Contains(w.Key)))
                 {
-                    checkItems.AddRange(g.Value);
+                    checkItems.Add(g.Value.First());
                 }
-                // Existing rows receive the net quantity of their key's movements. For example, 10
-                // on hand plus movements of +5 and -3 gives 12.
+                // The first existing row of each key receives the net quantity of its key's
+                // movements. For example, 10 on hand plus movements of +5 and -3 gives 12.
                 checkItems.ForEach(f => f.INV_QTY += invTransGrpDatas[CommonMethod.GenerateUniqueKey(f.LOT, f.LOC, f.LPN_ID, f.CASE_ID)].Sum(s => s.TRANS_QTY));
 
                 // Rows are regrouped by the same key so duplicates from several movements, or from
