@@ -157,11 +157,14 @@ namespace SCM.WMS7.Service.Inv
 							var invHistoryDatas = invHistoryData.GroupBy(g => CommonMethod.GenerateUniqueKey(new[] { g.LOT, g.LOC, g.LPN_ID, g.CASE_ID })).ToDictionary(k => k.Key, v => v.ToList());//生成的历史分组
 							var listInvHistory = new List<inventory_history>();
 							// Movements whose lot/location/LPN/case key has no carried-forward row
-							// become new rows. Keys whose movements net to zero are skipped.
+							// become one new row with their summed quantity. Keys whose movements
+							// net to zero are skipped.
 							foreach (var i in invTransDatas.Where(w => !invHistoryDatas.Keys.Contains(w.Key)))//比较新生成的库存事务，如果生成的库存事务不包含这个数据也需要生成
 							{
 								if (i.Value.Sum(s => s.TRANS_QTY) == 0) { continue; }
-								listInvHistory.AddRange(AutoMapperTool.Map<List<inv_trans>, List<inventory_history>>(i.Value));
+								var newRow = AutoMapperTool.Map<inv_trans, inventory_history>(i.Value.First());
+								newRow.INV_QTY = i.Value.Sum(s => s.TRANS_QTY);
+								listInvHistory.Add(newRow);
 							}
 
 							// The SKU owner is used when it is set, otherwise the owner. Loading
@@ -191,10 +194,11 @@ namespace SCM.WMS7.Service.Inv
 							//从昨天的历史重新计算今天的数量
 							var invHistoryDataNext = new List<inventory_history>();
 							// These are the same objects that are in invHistoryData, so adding to
-							// INV_QTY here changes the list that is written out.
+							// INV_QTY here changes the list that is written out. Only the first row
+							// of each key takes the movements, so they are added once per key.
 							foreach (var vs in invHistoryDatas.Where(w => invTransDatas.Keys.Contains(w.Key)))
 							{
-								invHistoryDataNext.AddRange(vs.Value);
+								invHistoryDataNext.Add(vs.Value.First());
 							}
 							invHistoryDataNext.ForEach(f =>
 							{
