@@ -271,10 +271,18 @@ namespace SCM.WMS7.Service.Inv
             {
                 AllocateMain();
 
-                // The allocation messages are sent only after the commit.
+                // The allocation messages are sent only after the commit. A send failure is only
+                // logged, as the allocation is saved.
                 trans.Commit();
 
-                SendAllocateMessage();
+                try
+                {
+                    SendAllocateMessage();
+                }
+                catch (Exception sendEx)
+                {
+                    LogEx.LogInfo(sendEx.Message);
+                }
             }
             catch (Exception ex)
             {
