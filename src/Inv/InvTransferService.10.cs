@@ -243,7 +243,7 @@ namespace SCM.WMS7.Service.Inv
                                 SkuId = pickModel.SKU_ID,
                                 OwnerId = pickModel.OWNER_ID,
                                 Loc = pickModel.TO_LOC,
-                                KeyLot = pickModel.KEY_LOT,
+                                KeyLot = pickModel.TO_KEY_LOT,
                                 OrderId = pickModel.TRANSFER_ID
                             });
 
