@@ -242,7 +242,7 @@ namespace SCM.WMS7.Service.Inv
                                 SkuId = pick.SKU_ID,
                                 OwnerId = pick.OWNER_ID,
                                 Loc = pick.TO_LOC,
-                                KeyLot = pick.KEY_LOT,
+                                KeyLot = pick.TO_KEY_LOT,
                                 OrderId = pick.TRANSFER_ID,
                             });
 
