@@ -685,7 +685,7 @@ namespace SCM.WMS7.Service.Common.Processor.Inv
                                 SkuId = pickInfo.SKU_ID,
                                 OwnerId = pickInfo.OWNER_ID,
                                 Loc = pickInfo.TO_LOC,
-                                KeyLot = pickInfo.KEY_LOT,
+                                KeyLot = pickInfo.TO_KEY_LOT,
                                 OrderId = pickInfo.TRANSFER_ID
                             });
 
@@ -1079,9 +1079,7 @@ namespace SCM.WMS7.Service.Common.Processor.Inv
                             pickItem.WhId = pick.WH_ID;
                             pickItem.Guid = pick.GUID;
                             pickItem.TransferOrderId = detail.OMS_TRANSFER_ID;
-                            // This cast throws if the line has no OMS line ID, and the catch below
-                            // then swallows it, so the event is silently not saved.
-                            pickItem.LineId = (decimal)detail.OMS_TRANSFER_LINE_ID;
+                            pickItem.LineId = detail.OMS_TRANSFER_LINE_ID ?? 0;
                             pickItem.WmsId = pick.TRANSFER_ID;
                             pickItem.WmsLineId = pick.LINE_ID;
                             pickItem.TransferStatusSc = pick.TRANSFER_STATUS_SC;
