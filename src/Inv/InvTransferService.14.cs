@@ -367,7 +367,7 @@ namespace SCM.WMS7.Service.Inv
             var inTrans = _unity.Resolve<InvTransRecord>();
             var locService = _unity.Resolve<ILocationService>();
             // Destination data for this order's existing New picks is passed to each location
-            // check. Picks built in this loop are not added to it.
+            // check. Picks built in this loop are added to it as they are built.
             var canUseStrategies = _repo.GetByQuery<inv_transfer_pick_detail>(q => q.TRANSFER_ID == _order.TRANSFER_ID && q.TRANSFER_STATUS_SC == InvTransferStatus.New, true, true)
                 .Select(s => new LocStrategyData
                 {
@@ -428,6 +428,17 @@ namespace SCM.WMS7.Service.Inv
                         OrderId = pick.TRANSFER_ID
                     }, canUseStrategies);
                 picks.Add(pick);
+                canUseStrategies.Add(new LocStrategyData
+                {
+                    Qty = pick.TRANSFER_QTY,
+                    LpnId = pick.TO_LPN_ID,
+                    CaseId = pick.TO_CASE_ID,
+                    SkuId = pick.SKU_ID,
+                    OwnerId = pick.OWNER_ID,
+                    Loc = pick.TO_LOC,
+                    KeyLot = pick.KEY_LOT,
+                    OrderId = pick.TRANSFER_ID
+                });
                 // The whole line quantity is allocated at once, and the line moves to Allocated.
                 detail.TRANSFER_ALLOCATED_QTY = pick.TRANSFER_QTY;
                 detail.TRANSFER_STATUS_SC = InvTransferStatus.Allocated;
