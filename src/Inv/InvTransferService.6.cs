@@ -548,7 +548,7 @@ namespace SCM.WMS7.Service.Inv
             try
             {
                 // Existing unprocessed pick lines for this order, read from the store, serve as
-                // context for the location checks; the new picks in pdt are not yet added.
+                // context for the location checks; each new pick in pdt is added once checked.
                 var ldt = _repo.GetByQuery<inv_transfer_pick_detail>(q => q.TRANSFER_ID == _order.TRANSFER_ID && q.TRANSFER_STATUS_SC == InvTransferStatus.New).Select(s => new LocStrategyData
                 {
                     Qty = s.TRANSFER_QTY,
@@ -567,7 +567,7 @@ namespace SCM.WMS7.Service.Inv
                 {
                     // Any target location that fails validation throws, which rolls back the whole
                     // batch.
-                    _locationService.LocValidateCheck(item.TO_LOC, LocStrategyOperationType.TransferTo, LocStrategyBusinessType.TransferOrder, new LocStrategyData
+                    var locStrategyData = new LocStrategyData
                     {
                         Qty = item.TRANSFER_QTY,
                         LpnId = item.TO_LPN_ID,
@@ -577,7 +577,9 @@ namespace SCM.WMS7.Service.Inv
                         Loc = item.TO_LOC,
                         KeyLot = item.KEY_LOT,
                         OrderId = item.TRANSFER_ID
-                    }, ldt);
+                    };
+                    _locationService.LocValidateCheck(item.TO_LOC, LocStrategyOperationType.TransferTo, LocStrategyBusinessType.TransferOrder, locStrategyData, ldt);
+                    ldt.Add(locStrategyData);
                 }
                 // pdt is non-empty here, because reaching this point requires at least one pick.
                 if (!string.IsNullOrEmpty(pdt.FirstOrDefault().TRANSFER_ID))
