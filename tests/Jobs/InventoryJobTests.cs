@@ -622,5 +622,32 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal("N", (string)Assert.Single((JArray)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/OtransferCancelConfirm", new { otransferid = unknown }))["IS_OK"]);
             Assert.Equal(0L, Logs(unknown));
         }
+
+        /// <summary>
+        /// An ownership transfer whose two lines name only their goods owners (same SKU on both sides) takes the header's
+        /// owners, names each line's target goods from the new owner's SKU, and moves the stock to the new owner.
+        /// </summary>
+        [Fact]
+        public async Task N4_an_ownership_transfer_whose_lines_leave_the_owners_blank_takes_the_headers_owners_and_the_new_owners_sku_names()
+        {
+            var (from, to, lot, lpn, otherLot, otherLpn, order) = await OtransferGoods();
+            Exec("UPDATE sku SET SKU_NAME = CONCAT('new ', SKU_NAME) WHERE OWNER_ID = @to", new { to = to.Owner });
+            object Blank(string sku, string l, string p, decimal qty) => new
+            {
+                SKU_OWNER_ID = from.Owner, SKU_ID = sku, LOT = l, LOC = from.Loc, LPN_ID = p, CASE_ID = "*", OTRANSFER_QTY = qty, PACK_ID = from.Pack,
+                TO_SKU_OWNER_ID = to.Owner, TO_SKU_ID = sku, TO_OTRANSFER_QTY = qty, TO_PACK_ID = from.Pack, TO_LOC = from.Dock
+            };
+
+            var id = (string)await Post(host.Client, "InvOtransferAppService/Create", new { data = new { OWNER_ID = from.Owner, SKU_OWNER_ID = from.Owner, TO_OWNER_ID = to.Owner, TO_SKU_OWNER_ID = to.Owner,
+                detailList = new[] { Blank(from.Sku, lot, lpn, 4), Blank(from.Sku2, otherLot, otherLpn, 3) } } });
+
+            var lines = Rows("SELECT OWNER_ID, TO_OWNER_ID, SKU_NAME, TO_SKU_NAME FROM inv_otransfer_detail WHERE OTRANSFER_ID = @id ORDER BY LINE_ID", new { id });
+            Assert.Equal(2, lines.Count);
+            Assert.All(lines, l => Assert.Equal((from.Owner, to.Owner), ((string)l["OWNER_ID"], (string)l["TO_OWNER_ID"])));
+            Assert.All(lines, l => Assert.Equal("new " + (string)l["SKU_NAME"], (string)l["TO_SKU_NAME"]));
+            Assert.All(await Post(host.Client, "InvOtransferAppService/AutoAllocateAsPossible", new { otransferId = id }), r => Assert.Equal("Y", (string)r["IS_OK"]));
+            Assert.All(await Post(host.Client, "InvOtransferAppService/AutoConfirmAsPossible", new { otransferId = id }), r => Assert.Equal("Y", (string)r["IS_OK"]));
+            Assert.Equal(new[] { (from.Sku, 4m), (from.Sku2, 3m) }, Moved(from, to));
+        }
     }
 }
