@@ -649,5 +649,24 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.All(await Post(host.Client, "InvOtransferAppService/AutoConfirmAsPossible", new { otransferId = id }), r => Assert.Equal("Y", (string)r["IS_OK"]));
             Assert.Equal(new[] { (from.Sku, 4m), (from.Sku2, 3m) }, Moved(from, to));
         }
+
+        /// <summary>
+        /// The ownership transfer service's own allocation of an order whose two SKUs have no SKU rule, and so no allocation
+        /// rule, is refused with the allocation's message and leaves the order New and the stock free.
+        /// </summary>
+        [Fact]
+        public async Task N4_allocating_an_ownership_transfer_whose_skus_have_no_allocation_rule_is_refused_and_leaves_it_new()
+        {
+            var (from, to, lot, lpn, otherLot, otherLpn, order) = await OtransferGoods();
+            Exec("DELETE FROM sku_rule WHERE OWNER_ID = @o", new { o = from.Owner });
+            var id = (string)await Post(host.Client, "InvOtransferAppService/Create", new { data = order(4, 3) });
+
+            var result = await Post(host.Client, "BaseInfoService/InvOtransferAllocate", new { otransferId = id, wh = new { WH_GID = Warehouse, WH_ID = "W1" } });
+
+            Assert.Equal("N", (string)result["IS_OK"]);
+            Assert.Contains("Inv_000035", (string)result["ERROR_MSG"]);
+            Assert.Equal(10, Convert.ToInt32(Scalar("SELECT OTRANSFER_STATUS_SC FROM inv_otransfer WHERE OTRANSFER_ID = @id", new { id })));
+            Assert.Equal(new[] { 0m, 0m }, new[] { Line(lot, from.Loc, lpn), Line(otherLot, from.Loc, otherLpn) }.Select(l => Dec(l["ALLOCATED_QTY"])));
+        }
     }
 }
