@@ -518,7 +518,7 @@ namespace SCM.WMS7.Service.Inv
                 if (pack != null)
                 {
                     detail.UOM_ID = pack.UOM_ID;
-                    detail.EA_UOM_ID = pack.UOM_ID;
+                    detail.EA_UOM_ID = skuPackService.EAPack?.UOM_ID ?? pack.UOM_ID;
                     detail.PACK_QTY = pack.PACK_QTY;
                 }
             }
@@ -532,7 +532,7 @@ namespace SCM.WMS7.Service.Inv
                 if (pack != null)
                 {
                     detail.UOM_ID = pack.UOM_ID;
-                    detail.EA_UOM_ID = pack.UOM_ID;
+                    detail.EA_UOM_ID = skuPackService.EAPack?.UOM_ID ?? pack.UOM_ID;
                     detail.PACK_QTY = pack.PACK_QTY;
                 }
             }
