@@ -1112,7 +1112,7 @@ namespace SCM.WMS7.Service.Inbound
                         break;
                     case "IS_SAME_SKUCALSS":
                         //储位内存在其它SKU类别，不满足
-                        if ((locvalid.LOC_SKU_CLASS_LIST == null) || ((locvalid.LOC_SKU_CLASS_LIST.Count == 0) || ((locvalid.LOC_SKU_CLASS_LIST.Count > 0) && ((!locvalid.LOC_SKU_CLASS_LIST.Contains(skumodel.SKU_CLASS_ID))))))
+                        if ((locvalid.LOC_SKU_CLASS_LIST != null) && locvalid.LOC_SKU_CLASS_LIST.Any(c => c != skumodel.SKU_CLASS_ID))
                         {
                             locValid = false;
                         }
@@ -1129,7 +1129,7 @@ namespace SCM.WMS7.Service.Inbound
                         break;
                     case "IS_SAME_SKUGOUP":
                         //储位内存在其它SKU分组，不满足
-                        if ((locvalid.LOC_SKU_GROUP_LIST == null) || (locvalid.LOC_SKU_GROUP_LIST != null && (!locvalid.LOC_SKU_GROUP_LIST.Contains(skumodel.sku_rule.SKU_GROUP1))))
+                        if ((locvalid.LOC_SKU_GROUP_LIST != null) && locvalid.LOC_SKU_GROUP_LIST.Any(g => g != skumodel.sku_rule.SKU_GROUP1))
                         {
                             locValid = false;
                         }
