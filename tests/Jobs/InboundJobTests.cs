@@ -992,5 +992,34 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(7m, Dec(Scalar("SELECT SUM(RECEIVED_QTY) FROM receipt_detail_history WHERE RECEIPT_ID = @receiptId", new { receiptId })));
             Assert.Equal(40, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
         }
+
+        /// <summary>
+        /// MIVETROService.SkuPutawayRuleDetail (PutawayService.CalculationAdviseLoc), the move-putaway suggestion, under a
+        /// rule line that keeps goods of one SKU class and one SKU group together: the rule's location, which holds put-away
+        /// stock of the first SKU, is suggested for the second SKU of the same class and group.
+        /// </summary>
+        [Fact]
+        public async Task I7_a_move_putaway_suggestion_under_the_same_class_and_group_rule_gives_the_location_holding_that_class_and_group()
+        {
+            var goods = NewGoodsOfTwo();
+            PutawayRule(goods);
+            var rule = "MV" + goods.Sku;
+            Exec("UPDATE sku SET SKU_CLASS_ID = 'C1' WHERE OWNER_ID = @o; UPDATE sku_rule SET SKU_GROUP1 = 'G1', MOVE_PUTAWAY_RULE_ID = @rule WHERE OWNER_ID = @o", new { o = goods.Owner, rule });
+            await PutAwayStock(host.Client, goods, (goods.Sku, 2m));
+            await Post(host.Client, "PutawayRuleService/SavePutawayRule", new { PutawayRuleDto = new { PUTAWAY_RULE_ID = rule, IS_ACTIVE = "Y", WH_ID = Warehouse } });
+            Assert.All((JArray)await Post(host.Client, "PutawayRuleService/SavePutawayRuleDetail", new
+            {
+                putawayRuleDetailEditDTO = new { PUTAWAY_RULE_ID = rule, LINE_ID = 1, SEQ_NO = 1, IS_ACTIVE = "Y", PUTAWAY_STRATEGY_ID = "PU" + goods.Sku, TO_LOC = goods.Loc, LOC_GROUP_MODE = "NoneLocGroup", IS_SAME_SKUCALSS = "Y", IS_SAME_SKUGOUP = "Y", WH_ID = Warehouse }
+            }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            var receiptId = await CreateReceipt(host.Client, goods);
+
+            var suggested = await Post(host.Client, "MIVETROService/SkuPutawayRuleDetail", new
+            {
+                datas = new[] { new { RECEIPT_ID = receiptId, OWNER_ID = goods.Owner, SKU_ID = goods.Sku2, QTY = 3m } },
+                locs = new[] { goods.Dock, goods.Loc }
+            });
+
+            Assert.Equal(goods.Loc, (string)suggested);
+        }
     }
 }
