@@ -123,7 +123,7 @@ namespace SCM.WMS7.Service {
                     // receipt_process row exists, it is allowed.
                     if (!string.IsNullOrEmpty(damageqty))
                     {
-                        if (qc_detail.QC_QTY < Convert.ToDecimal(damageqty))
+                        if (qc_detail.QC_QTY < Convert.ToDecimal(damageqty) * qc_detail.PACK_QTY)
                         {
                             var rp = receiptProcessCrud.GetByID(id);
                             if (rp != null)
@@ -159,9 +159,8 @@ namespace SCM.WMS7.Service {
                     //检查货品是否可用.
                     CheckSkuStatesEnabel(new List<string>() { qc_detail.SKU_ID }, qc_detail.OWNER_ID);
 
-                    // Convert.ToDecimal returns 0 for a null string but throws on an empty one.
-                    // That exception is caught below and the unit of work is reset.
-                    if (Convert.ToDecimal(goodqty) > 0)
+                    // An empty quantity counts as 0, like a null one, and writes no history row.
+                    if (!string.IsNullOrEmpty(goodqty) && Convert.ToDecimal(goodqty) > 0)
                     {
                         var history = new qc_detail_history();
                         // The history row starts as a copy of the line. The TO_* fields are set
@@ -218,7 +217,7 @@ namespace SCM.WMS7.Service {
                     }
 
                     // This block mirrors the OK block but records DAMAGE with the damage reason.
-                    if (Convert.ToDecimal(damageqty) > 0)
+                    if (!string.IsNullOrEmpty(damageqty) && Convert.ToDecimal(damageqty) > 0)
                     {
                         var history = new qc_detail_history();
                         history = WmsAutoMapper.Mapper.Map<qc_detail, qc_detail_history>(qc_detail);
@@ -323,30 +322,27 @@ namespace SCM.WMS7.Service {
 
                             history_guids += history.GUID + ",";
 
-                            // After this line, QCD_SKIP_QTY equals QC_SKIP_QTY. The two lines
-                            // below compare against that new value.
+                            // After this line, QCD_SKIP_QTY equals QC_SKIP_QTY.
                             qc_detail.QCD_SKIP_QTY = qc_detail.QCD_SKIP_QTY + (qc_detail.QC_SKIP_QTY - qc_detail.QCD_SKIP_QTY);
 
-                            // When the processed skip quantity started at 0, the history quantity
-                            // equals the new QCD_SKIP_QTY. In that case GOOD_SKIP_QTY gains the
-                            // whole amount and GOOD_QTY below gains nothing. Example: skip 10,
-                            // done 0 gives a history row of 10, and GOOD_SKIP_QTY increases by 10.
-                            qc_detail.GOOD_SKIP_QTY = qc_detail.GOOD_SKIP_QTY + (history.QC_QTY == qc_detail.QCD_SKIP_QTY ? history.QC_QTY : qc_detail.QCD_SKIP_QTY);
-
-                            qc_detail.GOOD_QTY = qc_detail.GOOD_QTY + (history.QC_QTY == qc_detail.QCD_SKIP_QTY ? 0 : history.QC_QTY - qc_detail.QCD_SKIP_QTY);
+                            // GOOD_SKIP_QTY gains only the quantity of this skip row, and GOOD_QTY
+                            // gains nothing. Example: skip 10, done 4 gives a history row of 6,
+                            // and GOOD_SKIP_QTY increases by 6.
+                            qc_detail.GOOD_SKIP_QTY = qc_detail.GOOD_SKIP_QTY + history.QC_QTY;
                         }
                     }
 
                     // QCD_QTY counts only the inspected OK and damaged quantity in base units.
                     // Skipped quantity is tracked separately in QCD_SKIP_QTY.
-                    qc_detail.QCD_QTY = qc_detail.QCD_QTY + (Convert.ToDecimal(goodqty) + Convert.ToDecimal(damageqty)) * qc_detail.PACK_QTY;
+                    var qcd_before = qc_detail.QCD_QTY;
+                    qc_detail.QCD_QTY = qc_detail.QCD_QTY + (gc_ea + dm_ea) * qc_detail.PACK_QTY;
 
-                    // When inspection exceeds the line's QC quantity, the surplus is taken from
-                    // the skip quantity. Example: QC_QTY 10 and QCD_QTY 12 reduce QC_SKIP_QTY by
-                    // 2. It is floored at 0.
+                    // When inspection exceeds the line's QC quantity, the surplus added by this
+                    // save is taken from the skip quantity. Example: QC_QTY 10 and QCD_QTY going
+                    // from 0 to 12 reduce QC_SKIP_QTY by 2. It is floored at 0.
                     if (qc_detail.QC_QTY < qc_detail.QCD_QTY)
                     {
-                        qc_detail.QC_SKIP_QTY = qc_detail.QC_SKIP_QTY - (qc_detail.QCD_QTY - qc_detail.QC_QTY);
+                        qc_detail.QC_SKIP_QTY = qc_detail.QC_SKIP_QTY - (qc_detail.QCD_QTY - (qc_detail.QC_QTY < qcd_before ? qcd_before : qc_detail.QC_QTY));
 
                         if (qc_detail.QC_SKIP_QTY < 0)
                         {
@@ -372,7 +368,8 @@ namespace SCM.WMS7.Service {
                     // receipt activity with an error code, and the message is returned to the
                     // caller instead of being thrown.
                     unitOfWork.Reset();
-                    ReceiptOperationNew(qc_detail_org.RECEIPT_ID, "InboundInfoService_000210", string.Empty, "QC_ENTRY", wh, "BaseInfoService_000216");
+                    if (qc_detail_org != null)
+                        ReceiptOperationNew(qc_detail_org.RECEIPT_ID, "InboundInfoService_000210", string.Empty, "QC_ENTRY", wh, "BaseInfoService_000216");
                     msg += ex.Message;
                 }
 

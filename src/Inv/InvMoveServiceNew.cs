@@ -745,7 +745,7 @@ namespace SCM.WMS7.Service.Inv
                 this.FillPick(move_pick_model);    
                 decimal? availableQty = i.AVAILABLE_QTY;
                 // Quantity that options.OccupyInvs reserves under the same inventory key is taken
-                // away first. A row is skipped only when exactly nothing remains.
+                // away first. A row is skipped when nothing remains.
                 if (options != null && options.OccupyInvs != null)
                 {
                     var key = CommonMethod.GenerateUniqueKey(new InvKey() { LOT = i.LOT, LOC = i.LOC, LPN_ID = i.LPN_ID, CASE_ID = i.CASE_ID });
@@ -753,7 +753,7 @@ namespace SCM.WMS7.Service.Inv
                     {
                         availableQty = availableQty - options.OccupyInvs[key];
                     }
-                    if (availableQty == 0)
+                    if (availableQty <= 0)
                     {
                         continue;
                     }
@@ -2446,7 +2446,7 @@ namespace SCM.WMS7.Service.Inv
             };
 
             var dimensionDTO = new DimensionDTO();
-            var sku = ownerInfo.GetSku(data.OWNER_ID, detail.SKU_ID, false);
+            var sku = ownerInfo.GetSku(data.SKU_OWNER_ID, detail.SKU_ID, false);
             if (sku == null)
             {
                 throw new BusinessException(StringExtensions.FormatStr(C.R("InvMoveServiceNew_00002"), data.OWNER_ID, detail.SKU_ID));
@@ -2661,8 +2661,8 @@ namespace SCM.WMS7.Service.Inv
             if (pack != null)
             {
                 detail.UOM_ID = pack.UOM_ID;
-                // EA_UOM_ID is set to the same UOM as UOM_ID.
-                detail.EA_UOM_ID = pack.UOM_ID;
+                // EA_UOM_ID is set to the base (EA) UOM of the pack.
+                detail.EA_UOM_ID = skuPack.EAPack?.UOM_ID ?? pack.UOM_ID;
                 detail.PACK_QTY = pack.PACK_QTY;
             }
             AutoFillModelData(detail);
@@ -2862,8 +2862,8 @@ namespace SCM.WMS7.Service.Inv
             invSerialService.CheckInvSerial();
             var invSerialList = invSerialService.GetInvSerials();
             // Available quantity is summed per LOT + LOC + FROM_LPN_ID key, e.g. two rows with 3
-            // and 2 available give 5 for that key. Each serial is then compared against its key's
-            // total.
+            // and 2 available give 5 for that key. Each serial is then compared against what
+            // remains of its key's total.
             var vinvDic = GetVInvsBySerialNos(invSerialList)
                 .GroupBy(g => g.GenerateUniqueKey(invKeyFields))
                 .ToDictionary(t => t.Key, v => v.Sum(s=>s.AVAILABLE_QTY));
@@ -2881,6 +2881,7 @@ namespace SCM.WMS7.Service.Inv
                     moveQty = qty;
                 if (moveQty > availableQty)
                     throw new BusinessException(Quantum.FrameWorkCore.WebUI.C.R("InvMoveServiceNew_00023").FormatStr(item.SERIAL_NO, key, moveQty, availableQty));
+                vinvDic[key] = availableQty - moveQty;
             }
         }
     }

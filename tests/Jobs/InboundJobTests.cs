@@ -901,5 +901,125 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(4, tasks.Count());
             Assert.All(tasks, t => Assert.Equal(goods.Loc, (string)t["SUGGEST_LOC"]));
         }
+
+        /// <summary>
+        /// ReceiptAppointmentDetailService.Create, the dock appointments of a receipt, stores each of its two lines with who
+        /// made it and when (the audit fields are filled on the rows inserted, not on the input).
+        /// </summary>
+        [Fact]
+        public async Task I2_two_dock_appointments_created_for_a_receipt_are_stored_with_their_creator_and_date()
+        {
+            var goods = NewGoodsOfTwo();
+            var receiptId = await CreateReceipt(host.Client, goods);
+
+            await Post(host.Client, "ReceiptAppointmentDetailService/Create", new
+            {
+                datas = new[] { new { RECEIPT_ID = receiptId, DOCK_ID = "D1", APPOINTMENT_QTY = 4m }, new { RECEIPT_ID = receiptId, DOCK_ID = "D2", APPOINTMENT_QTY = 3m } }
+            });
+
+            var booked = Rows("SELECT DOCK_ID, CREATED_BY, CREATED_DATE FROM receipt_appointment_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId });
+            Assert.Equal(new[] { ("D1", "admin", true), ("D2", "admin", true) }, booked.Select(b => ((string)b["DOCK_ID"], (string)b["CREATED_BY"], b["CREATED_DATE"] != null)));
+        }
+
+        [Fact]
+        public async Task I6_qc_results_saved_on_two_pallets_one_with_its_damage_left_blank_are_each_stored_on_their_line()
+        {
+            var goods = NewGoodsOfTwo();
+            NumberRule("QC", "QC");
+            var rule = "QR" + goods.Sku;
+            Exec("INSERT INTO qc_rule (QC_RULE_ID, IS_ACTIVE, WH_ID) VALUES (@rule, 'Y', @wh)", new { rule, wh = Warehouse });
+            Exec("INSERT INTO qc_rule_detail (QC_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE, IS_QC, RECEIPT_TYPE_SC, MIN_SKU_QTY, MAX_SKU_QTY, QC_PERCENTAGE, WH_ID) VALUES (@rule, 1, 1, 'Y', 'Y', 'PO', 0, 999999, 100, @wh)", new { rule, wh = Warehouse });
+            Exec("UPDATE sku_rule SET IS_QC = 'Y', QC_RULE_ID = @rule WHERE OWNER_ID = @o", new { rule, o = goods.Owner });
+            var receiptId = await ReceiveOnPallets(host.Client, goods);
+            await Post(host.Client, "ReceiptQcAppService/CreateRecivedQcDetails", new { receiptId });
+            var qcId = (string)Scalar("SELECT QC_ID FROM qc WHERE RECEIPT_ID = @receiptId", new { receiptId });
+            decimal Pallet(string sku) => Dec(Rows("SELECT LINE_ID FROM qc_detail WHERE QC_ID = @qcId AND SKU_ID = @sku AND QC_QTY = 2 ORDER BY LINE_ID", new { qcId, sku })[0]["LINE_ID"]);
+            var (first, second) = (Pallet(goods.Sku), Pallet(goods.Sku2));
+
+            // 2 good with the damage field left empty, and 1 good and 1 damaged.
+            await Post(host.Client, "InboundInfoService/QcDetailHistorySave", new { id = qcId, lineid = first.ToString(), goodqty = "2", damageqty = "", IS_SKIP_QC = "", damagereason = "", remark = "" });
+            await Post(host.Client, "InboundInfoService/QcDetailHistorySave", new { id = qcId, lineid = second.ToString(), goodqty = "1", damageqty = "1", IS_SKIP_QC = "", damagereason = "D1", remark = "" });
+
+            var results = Rows("SELECT QC_LINE_ID, QC_RESULT_SC, QC_QTY FROM qc_detail_history WHERE QC_ID = @qcId ORDER BY QC_LINE_ID, QC_RESULT_SC", new { qcId });
+            Assert.Equal(new[] { (first, "OK", 2m), (second, "DAMAGE", 1m), (second, "OK", 1m) }.OrderBy(r => r.Item1).ThenBy(r => r.Item2), results.Select(r => (Dec(r["QC_LINE_ID"]), (string)r["QC_RESULT_SC"], Dec(r["QC_QTY"]))));
+            var lines = Rows("SELECT LINE_ID, GOOD_QTY, DAMAGE_QTY, QCD_QTY FROM qc_detail WHERE QC_ID = @qcId AND LINE_ID IN (@first, @second) ORDER BY LINE_ID", new { qcId, first, second });
+            Assert.Equal(new[] { (first, 2m, 0m, 2m), (second, 1m, 1m, 2m) }.OrderBy(l => l.Item1), lines.Select(l => (Dec(l["LINE_ID"]), Dec(l["GOOD_QTY"]), Dec(l["DAMAGE_QTY"]), Dec(l["QCD_QTY"]))));
+        }
+
+        [Fact]
+        public async Task I2_two_more_appointments_saved_to_a_receipt_that_has_two_get_lines_of_their_own()
+        {
+            var goods = NewGoodsOfTwo();
+            var receiptId = await CreateReceipt(host.Client, goods);
+            foreach (var (first, second) in new[] { (1, 2), (3, 4) })
+                Assert.Empty((JArray)await Post(host.Client, "SCM.WMS7.Service.InboundInfoService/SaveAppointmentDetail", new
+                {
+                    objectList = new[]
+                    {
+                        new { RECEIPT_ID = receiptId, APPOINTMENT_ID = receiptId + "-" + first, DOCK_ID = "D1", APPOINTMENT_QTY = 4m },
+                        new { RECEIPT_ID = receiptId, APPOINTMENT_ID = receiptId + "-" + second, DOCK_ID = "D2", APPOINTMENT_QTY = 3m }
+                    }
+                }));
+
+            var booked = Rows("SELECT LINE_ID, APPOINTMENT_ID FROM receipt_appointment_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId });
+            Assert.Equal(new[] { (1m, receiptId + "-1"), (2m, receiptId + "-2"), (3m, receiptId + "-3"), (4m, receiptId + "-4") },
+                booked.Select(b => (Dec(b["LINE_ID"]), (string)b["APPOINTMENT_ID"])));
+        }
+
+        [Fact]
+        public async Task I3_auto_palletizing_an_unknown_id_and_an_arrived_receipt_refuses_the_one_and_palletizes_the_other()
+        {
+            var goods = NewGoodsOfTwo();
+            var receiptId = await Arrived(host.Client, goods);
+
+            var results = (JArray)await Post(host.Client, "InboundInfoService/AutoPalletized", new { ids = "X" + receiptId + "," + receiptId });
+
+            Assert.Equal(new[] { ("N", (string)null), ("Y", receiptId) }, results.Select(r => ((string)r["IS_OK"], (string)r["DATA_ID"])));
+            Assert.Equal(30, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+            Assert.Equal(new[] { 30, 30 }, Rows("SELECT RECEIPT_STATUS_SC FROM receipt_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId }).Select(l => Convert.ToInt32(l["RECEIPT_STATUS_SC"])));
+        }
+
+
+        [Fact]
+        public async Task I4_blind_receiving_an_arrived_receipt_of_two_lines_receives_each_line_in_full()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            var receiptId = await Arrived(host.Client, goods);
+
+            Assert.Equal("", (string)await Post(host.Client, "InboundInfoService/ReceivingByBlind", new { asnid = receiptId }));
+
+            Assert.Equal(new[] { (4m, 40), (3m, 40) }, Lines(receiptId, "RECEIVED_QTY"));
+            Assert.Equal(7m, Dec(Scalar("SELECT SUM(RECEIVED_QTY) FROM receipt_detail_history WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+            Assert.Equal(40, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @receiptId", new { receiptId })));
+        }
+
+        /// <summary>
+        /// MIVETROService.SkuPutawayRuleDetail (PutawayService.CalculationAdviseLoc), the move-putaway suggestion, under a
+        /// rule line that keeps goods of one SKU class and one SKU group together: the rule's location, which holds put-away
+        /// stock of the first SKU, is suggested for the second SKU of the same class and group.
+        /// </summary>
+        [Fact]
+        public async Task I7_a_move_putaway_suggestion_under_the_same_class_and_group_rule_gives_the_location_holding_that_class_and_group()
+        {
+            var goods = NewGoodsOfTwo();
+            PutawayRule(goods);
+            var rule = "MV" + goods.Sku;
+            Exec("UPDATE sku SET SKU_CLASS_ID = 'C1' WHERE OWNER_ID = @o; UPDATE sku_rule SET SKU_GROUP1 = 'G1', MOVE_PUTAWAY_RULE_ID = @rule WHERE OWNER_ID = @o", new { o = goods.Owner, rule });
+            await PutAwayStock(host.Client, goods, (goods.Sku, 2m));
+            await Post(host.Client, "PutawayRuleService/SavePutawayRule", new { PutawayRuleDto = new { PUTAWAY_RULE_ID = rule, IS_ACTIVE = "Y", WH_ID = Warehouse } });
+            Assert.All((JArray)await Post(host.Client, "PutawayRuleService/SavePutawayRuleDetail", new
+            {
+                putawayRuleDetailEditDTO = new { PUTAWAY_RULE_ID = rule, LINE_ID = 1, SEQ_NO = 1, IS_ACTIVE = "Y", PUTAWAY_STRATEGY_ID = "PU" + goods.Sku, TO_LOC = goods.Loc, LOC_GROUP_MODE = "NoneLocGroup", IS_SAME_SKUCALSS = "Y", IS_SAME_SKUGOUP = "Y", WH_ID = Warehouse }
+            }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            var receiptId = await CreateReceipt(host.Client, goods);
+
+            var suggested = await Post(host.Client, "MIVETROService/SkuPutawayRuleDetail", new
+            {
+                datas = new[] { new { RECEIPT_ID = receiptId, OWNER_ID = goods.Owner, SKU_ID = goods.Sku2, QTY = 3m } },
+                locs = new[] { goods.Dock, goods.Loc }
+            });
+
+            Assert.Equal(goods.Loc, (string)suggested);
+        }
     }
 }

@@ -550,5 +550,123 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { 9m, 7m }, new[] { Line(lot, from.Loc, lpn), Line(otherLot, from.Loc, otherLpn) }.Select(l => Dec(l["INV_QTY"])));
             Assert.Equal(new[] { (from.Sku, 1m), (from.Sku2, 1m) }, Moved(from, to).OrderBy(m => m.Item1 == from.Sku ? 0 : 1));
         }
+
+        /// <summary>
+        /// The stock by SKU of two received SKUs (their SKU master naming the owner) lists each with its owner's name and
+        /// its quantity; under a hold condition it lists only the SKU with held stock, with its owner's name and its held
+        /// and on-hand quantities.
+        /// </summary>
+        [Fact]
+        public async Task N1_the_stock_by_sku_lists_each_sku_with_its_owner_name_and_a_hold_condition_lists_the_held_one()
+        {
+            NumberRule("INV_HOLD", "HD");
+            var goods = NewGoodsOfTwo(palletized: false);
+            Exec("UPDATE sku SET OWNER_NAME = @o WHERE OWNER_ID = @o", new { o = goods.Owner });
+            await Post(host.Client, "ReceiptReceivingAppService/Receiving", new { receiptId = await Arrived(host.Client, goods, (goods.Sku, 10m), (goods.Sku2, 4m)) });
+            var stock = Rows("SELECT LOT, KEY_LOT, LPN_ID, CASE_ID FROM inv_lot_loc_lpn_case WHERE OWNER_ID = @o AND SKU_ID = @s", new { o = goods.Owner, s = goods.Sku })[0];
+            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/ExecuteHold", new { invHoldList = new[] { new { OWNER_ID = goods.Owner, SKU_OWNER_ID = goods.Owner, SKU_ID = goods.Sku, LOT = stock["LOT"], KEY_LOT = stock["KEY_LOT"], LOC = goods.Dock, LPN_ID = stock["LPN_ID"], CASE_ID = stock["CASE_ID"], HOLD_QTY = 3, HOLD_REASON_SC = "QC" } } });
+            object Search(params object[] items) => new { seachParameters = new { QueryModel = new { Items = items }, PageInfo = new { CurrentPage = 1, PageSize = 10, SortField = "SKU_ID", SortDirection = "ASC" } } };
+            var ofOwner = new { Field = "OWNER_ID", Method = "Equal", Value = goods.Owner };
+
+            var all = (JArray)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/GetInvSkuQueryDTOList", Search(ofOwner));
+
+            Assert.Equal(new[] { (goods.Sku, 10m, 3m), (goods.Sku2, 4m, 0m) }, all.Select(r => ((string)r["SKU_ID"], (decimal)r["INV_QTY"], (decimal)r["HOLD_QTY"])));
+            Assert.All(all, r => Assert.Equal(goods.Owner, (string)r["OWNER_NAME"]));
+            var held = Assert.Single((JArray)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/GetInvSkuQueryDTOList", Search(ofOwner, new { Field = "HOLD_QTY", Method = "GreaterThan", Value = 0 })));
+            Assert.Equal((goods.Sku, 10m, 3m, goods.Owner), ((string)held["SKU_ID"], (decimal)held["INV_QTY"], (decimal)held["HOLD_QTY"], (string)held["OWNER_NAME"]));
+        }
+
+        /// <summary>
+        /// A pallet's kit count under a BOM of 2 of one SKU and 3 of the other, with 7 and 10 of them on the pallet, is 3 whole
+        /// kits with stock left over (3.5, a part set); one without the pallet is refused.
+        /// </summary>
+        [Fact]
+        public async Task N10_a_pallets_lpn_bom_counts_its_whole_kits_and_marks_the_stock_left_over()
+        {
+            var goods = NewGoodsOfTwo();
+            var (lpn, bom) = (Key("LPN"), Key("BOM"));
+            NewStock(goods, 7, lpn);
+            NewStock(new Goods { Owner = goods.Owner, Sku = goods.Sku2, Pack = goods.Pack, Loc = goods.Loc }, 10, lpn);
+            Exec("INSERT INTO bom_detail (BOM_ID, OWNER_ID, COMPONENT_SKU_ID, COMPONENT_SKU_NAME, BOM_QTY, LINE_ID) VALUES (@bom, @o, @s, @s, 2, 1), (@bom, @o, @s2, @s2, 3, 2)",
+                new { bom, o = goods.Owner, s = goods.Sku, s2 = goods.Sku2 });
+
+            await Post(host.Client, "LpnBomService/Save", new { lpnBomEdityDTO = new { BOM_ID = bom, LPN_ID = lpn, OWNER_ID = goods.Owner } });
+
+            var kit = Assert.Single(Rows("SELECT COMPLETE_SET_QTY, COMPLETE_SET_STATUS FROM lpn_bom WHERE BOM_ID = @bom AND LPN_ID = @lpn", new { bom, lpn }));
+            Assert.Equal(3.5m, Dec(kit["COMPLETE_SET_QTY"]));
+            Assert.False((await TryPost(host.Client, "LpnBomService/Save", new { lpnBomEdityDTO = new { BOM_ID = bom, OWNER_ID = goods.Owner } })).ok);
+        }
+
+        /// <summary>
+        /// Cancelling the confirmation of a confirmed ownership transfer gives its lines back their allocated status and the
+        /// old owner its stock, and writes its operation log; a cancel of an unknown transfer fails and writes none.
+        /// </summary>
+        [Fact]
+        public async Task N4_cancelling_a_confirmed_ownership_transfer_writes_its_operation_log()
+        {
+            var (from, to, lot, lpn, otherLot, otherLpn, order) = await OtransferGoods();
+            await Post(host.Client, "InvOtransferAppService/OneKeyConfirm", new { invOtransferDto = order(4, 3) });
+            var id = (string)Assert.Single(Rows("SELECT OTRANSFER_ID FROM inv_otransfer WHERE OWNER_ID = @o AND OTRANSFER_STATUS_SC = 60", new { o = from.Owner }))["OTRANSFER_ID"];
+
+            long Logs(string otransferId) => Convert.ToInt64(Scalar("SELECT COUNT(*) FROM inventory_operation WHERE INVENTORY_ID = @otransferId", new { otransferId }));
+            var before = Logs(id);
+
+            var cancelled = Assert.Single((JArray)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/OtransferCancelConfirm", new { otransferid = id }));
+
+            Assert.True((string)cancelled["IS_OK"] == "Y", (string)cancelled["ERROR_MSG"]);
+            Assert.All(Rows("SELECT OTRANSFER_STATUS_SC FROM inv_otransfer_detail WHERE OTRANSFER_ID = @id", new { id }), l => Assert.Equal(20, Convert.ToInt32(l["OTRANSFER_STATUS_SC"])));
+            Assert.Equal(new[] { 10m, 8m }, new[] { Line(lot, from.Loc, lpn), Line(otherLot, from.Loc, otherLpn) }.Select(l => Dec(l["INV_QTY"])));
+            // The cancel's own step log and the cancel-confirm's operation log.
+            Assert.Equal(before + 2, Logs(id));
+            var unknown = Key("OT");
+            Assert.Equal("N", (string)Assert.Single((JArray)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/OtransferCancelConfirm", new { otransferid = unknown }))["IS_OK"]);
+            Assert.Equal(0L, Logs(unknown));
+        }
+
+        /// <summary>
+        /// An ownership transfer whose two lines name only their goods owners (same SKU on both sides) takes the header's
+        /// owners, names each line's target goods from the new owner's SKU, and moves the stock to the new owner.
+        /// </summary>
+        [Fact]
+        public async Task N4_an_ownership_transfer_whose_lines_leave_the_owners_blank_takes_the_headers_owners_and_the_new_owners_sku_names()
+        {
+            var (from, to, lot, lpn, otherLot, otherLpn, order) = await OtransferGoods();
+            Exec("UPDATE sku SET SKU_NAME = CONCAT('new ', SKU_NAME) WHERE OWNER_ID = @to", new { to = to.Owner });
+            object Blank(string sku, string l, string p, decimal qty) => new
+            {
+                SKU_OWNER_ID = from.Owner, SKU_ID = sku, LOT = l, LOC = from.Loc, LPN_ID = p, CASE_ID = "*", OTRANSFER_QTY = qty, PACK_ID = from.Pack,
+                TO_SKU_OWNER_ID = to.Owner, TO_SKU_ID = sku, TO_OTRANSFER_QTY = qty, TO_PACK_ID = from.Pack, TO_LOC = from.Dock
+            };
+
+            var id = (string)await Post(host.Client, "InvOtransferAppService/Create", new { data = new { OWNER_ID = from.Owner, SKU_OWNER_ID = from.Owner, TO_OWNER_ID = to.Owner, TO_SKU_OWNER_ID = to.Owner,
+                detailList = new[] { Blank(from.Sku, lot, lpn, 4), Blank(from.Sku2, otherLot, otherLpn, 3) } } });
+
+            var lines = Rows("SELECT OWNER_ID, TO_OWNER_ID, SKU_NAME, TO_SKU_NAME FROM inv_otransfer_detail WHERE OTRANSFER_ID = @id ORDER BY LINE_ID", new { id });
+            Assert.Equal(2, lines.Count);
+            Assert.All(lines, l => Assert.Equal((from.Owner, to.Owner), ((string)l["OWNER_ID"], (string)l["TO_OWNER_ID"])));
+            Assert.All(lines, l => Assert.Equal("new " + (string)l["SKU_NAME"], (string)l["TO_SKU_NAME"]));
+            Assert.All(await Post(host.Client, "InvOtransferAppService/AutoAllocateAsPossible", new { otransferId = id }), r => Assert.Equal("Y", (string)r["IS_OK"]));
+            Assert.All(await Post(host.Client, "InvOtransferAppService/AutoConfirmAsPossible", new { otransferId = id }), r => Assert.Equal("Y", (string)r["IS_OK"]));
+            Assert.Equal(new[] { (from.Sku, 4m), (from.Sku2, 3m) }, Moved(from, to));
+        }
+
+        /// <summary>
+        /// The ownership transfer service's own allocation of an order whose two SKUs have no SKU rule, and so no allocation
+        /// rule, is refused with the allocation's message and leaves the order New and the stock free.
+        /// </summary>
+        [Fact]
+        public async Task N4_allocating_an_ownership_transfer_whose_skus_have_no_allocation_rule_is_refused_and_leaves_it_new()
+        {
+            var (from, to, lot, lpn, otherLot, otherLpn, order) = await OtransferGoods();
+            Exec("DELETE FROM sku_rule WHERE OWNER_ID = @o", new { o = from.Owner });
+            var id = (string)await Post(host.Client, "InvOtransferAppService/Create", new { data = order(4, 3) });
+
+            var result = await Post(host.Client, "BaseInfoService/InvOtransferAllocate", new { otransferId = id, wh = new { WH_GID = Warehouse, WH_ID = "W1" } });
+
+            Assert.Equal("N", (string)result["IS_OK"]);
+            Assert.Contains("Inv_000035", (string)result["ERROR_MSG"]);
+            Assert.Equal(10, Convert.ToInt32(Scalar("SELECT OTRANSFER_STATUS_SC FROM inv_otransfer WHERE OTRANSFER_ID = @id", new { id })));
+            Assert.Equal(new[] { 0m, 0m }, new[] { Line(lot, from.Loc, lpn), Line(otherLot, from.Loc, otherLpn) }.Select(l => Dec(l["ALLOCATED_QTY"])));
+        }
     }
 }
