@@ -72,9 +72,8 @@ namespace SCM.WMS7.Service
                         if (pickDetList == null || pickDetList.Count == 0)
                         {
                             rlist.Add(new SyncResult() { WH_ID = "", DATA_ID = moveid, DATA_LINE_ID = "", IS_OK = "N", ERROR_MSG = C.R("InvInfoService_000400") });
-                            // This returns at once, so later move ids in the list are not
-                            // processed and SendMessage is not reached.
-                            return rlist;
+                            // This moves on to the next move id in the list.
+                            continue;
                         }
 
                         // Only pick lines with status 10 go on to confirmation; the rest are
@@ -143,17 +142,18 @@ namespace SCM.WMS7.Service
                             pickDetData.Add(groupArray);
                         }
 
-                        // This assigns rlist a new list, so results gathered for earlier move ids
-                        // in this call are not returned.
-                        rlist = pickDetData.ThreadExecLimit<inv_move_pick_detail>(true, 0).GetResult<object, SyncResult>((item, index) =>
+                        // The results for this move are added to those gathered for earlier
+                        // move ids in this call.
+                        var moveResult = pickDetData.ThreadExecLimit<inv_move_pick_detail>(true, 0).GetResult<object, SyncResult>((item, index) =>
                         {
                             // SaveConfirm runs once per SKU group, in parallel. The user and
                             // session are read inside the lambda on each run.
                             return SaveConfirm(item, UserContext.GetLoginUser(), UserContext.GetUserSessionID(), wh);
                         });
+                        rlist.AddRange(moveResult);
                         // An empty result means no group produced a result, so the status update
                         // and transfer creation are skipped for this move.
-                        if (rlist.Count == 0)
+                        if (moveResult.Count == 0)
                         {
                             rlist.Add(new SyncResult() { WH_ID = "", DATA_ID = moveid, DATA_LINE_ID = "", IS_OK = "N", ERROR_MSG = C.R("VAS_000283") });
                             continue;
@@ -168,7 +168,7 @@ namespace SCM.WMS7.Service
                                 BussnessId = moveid,
                                 Status = OperationLog.OperationStatus.Success,
                                 OperationModule = OperationLog.OperationModule.MOVE,
-                                OperationLog = string.Format("#整单确认#:#成功#:{0},#失败#:{1}", rlist.Where(w => w.IS_OK == "Y").Count(), rlist.Where(w => w.IS_OK == "N").Count()),
+                                OperationLog = string.Format("#整单确认#:#成功#:{0},#失败#:{1}", moveResult.Where(w => w.IS_OK == "Y").Count(), moveResult.Where(w => w.IS_OK == "N").Count()),
                                 IsCommit = true
                             });
                         }
