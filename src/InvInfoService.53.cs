@@ -125,13 +125,13 @@ namespace SCM.WMS7.Service
                         vinventoryList = vinventoryList.OrderBy(s => s.AVAILABLE_QTY).ThenBy(q => q.PRODUCE_DATE).ToList();
 
                         //移位数
-                        var moveSurQty = item.MOVE_QTY;
+                        var moveSurQty = item.MOVE_QTY - CommonMethod.GetDecValue(item.MOVE_ALLOCATED_QTY) - CommonMethod.GetDecValue(item.MOVE_CONFIRM_QTY);
                         List<inv_move_pick_detail> ipdList = new List<inv_move_pick_detail>();
                         foreach (var vinventoryDetail in vinventoryList)
                         {
                             // The query already requires AVAILABLE_QTY > 0, so this check only
                             // matters if the view changes between the query and the loop.
-                            if (!(vinventoryDetail.AVAILABLE_QTY == 0))
+                            if (!(vinventoryDetail.AVAILABLE_QTY == 0) && moveSurQty > 0)
                             {
                                 inv_move_pick_detail ipdModel = CommonMethod.MapData<inv_move_detail, inv_move_pick_detail>(item, new inv_move_pick_detail());
                                 // Fields left empty on the move line are filled from the matched
@@ -215,12 +215,12 @@ namespace SCM.WMS7.Service
                                 ipdModel.GUID = Guid.NewGuid().ToString().Replace(@"-", @"");
 
 
-                                item.MOVE_ALLOCATED_QTY = item.MOVE_ALLOCATED_QTY + vinventoryDetail.AVAILABLE_QTY;
-                                // Each pick line takes the whole available quantity of its
-                                // inventory row, not just what is still needed. This is why the
-                                // surplus trim below is required.
-                                ipdModel.MOVE_QTY = vinventoryDetail.AVAILABLE_QTY;
-                                moveSurQty = moveSurQty - vinventoryDetail.AVAILABLE_QTY;
+                                decimal takeQty = Math.Min(CommonMethod.GetDecValue(vinventoryDetail.AVAILABLE_QTY), CommonMethod.GetDecValue(moveSurQty));
+                                item.MOVE_ALLOCATED_QTY = item.MOVE_ALLOCATED_QTY + takeQty;
+                                // Each pick line takes the available quantity of its inventory
+                                // row, but no more than what is still needed.
+                                ipdModel.MOVE_QTY = takeQty;
+                                moveSurQty = moveSurQty - takeQty;
                                 totalAllocQty += ipdModel.MOVE_QTY.Value;
 
                                 CommonMethod.ConvertNULL<inv_move_pick_detail>(ipdModel);
@@ -228,8 +228,8 @@ namespace SCM.WMS7.Service
 
                                 ipdList.Add(ipdModel);
 
-                                // moveSurQty can go negative here when the last row covers more
-                                // than is left.
+                                // moveSurQty reaches zero here when the last row covers what is
+                                // left.
                                 if (moveSurQty <= 0)
                                 {
                                     break;
