@@ -318,11 +318,14 @@ namespace SCM.WMS7.Service
                     var lpn1 = repos.GetByID<lpn>(lpnid);
                     // Reload shows the source pallet's quantity after the move, so the empty check
                     // below sees the real remaining stock.
-                    repos.Reload(lpn1);
+                    if (lpn1 != null)
+                    {
+                        repos.Reload(lpn1);
+                    }
                     if (isInit)
                     {
                         var toLpn2 = repos.GetByID<lpn>(tolpnid);
-                        if (toLpn2 != null)
+                        if (toLpn2 != null && lpn1 != null)
                         {
                             // The target pallet takes over the source's position before the source
                             // may be cleared. Reversing the order would copy an empty value.
