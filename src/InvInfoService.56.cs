@@ -217,7 +217,7 @@ namespace SCM.WMS7.Service
 
                 var inv = new InvMoveEditDTO
                 {
-                    WH_ID = wh.WH_GID,
+                    WH_ID = wh?.WH_GID ?? whgid,
                     OWNER_ID = ownerid,
                     MOVE_STATUS_SC = isConfirm == "Y" ? InvMoveStatus.Confirmed : InvMoveStatus.Allocated,
                     MOVE_MODE_SC = options?.MoveModeSC ?? "RFMove",
@@ -292,7 +292,7 @@ namespace SCM.WMS7.Service
                     if (lpnHaveSeted)
                     {
                         var newlpn = _repo.GetByID<lpn>(tolpnid);
-                        if (newlpn != null)
+                        if (newlpn != null && oldlpn != null)
                         {
                             newlpn.PALLET_POSITION = oldlpn.PALLET_POSITION;
                             _repo.Update(newlpn);
