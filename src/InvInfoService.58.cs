@@ -49,6 +49,7 @@ namespace SCM.WMS7.Service
         /// <returns></returns>
         public SyncResult MoveListForRF(InvMoveDTO invmove, IWmsWorkContext unity, WHConfigQueryDTO wh = null, string IsOnlyCreateOrder = "N", string IsToCaseInv = "N", bool isClearToCaseId = false)
         {
+            SCM.WMS7.Service.Tools.UnityTool.GetUnityContainer(ref wh);
             // Builds an inventory move from handheld lines: each line is checked, matched to
             // usable stock and split across stock records, then saved in one transaction as New
             // when IsOnlyCreateOrder is "Y", otherwise as Confirmed. Validation failures inside
@@ -396,9 +397,11 @@ namespace SCM.WMS7.Service
                     response.ERROR_MSG = e.Message;
                 }
 
-                // This runs even after a rollback. In that case it receives whatever the list
-                // holds at that point.
-                GenralInvTransfer(inv_Move_Pick_Details);
+                // This runs only when the move was saved successfully.
+                if (response.IS_OK == SyncResult.IS_OK_Y)
+                {
+                    GenralInvTransfer(inv_Move_Pick_Details);
+                }
             }
 
             return response;
