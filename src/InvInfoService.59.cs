@@ -354,12 +354,12 @@ namespace SCM.WMS7.Service
 
                     // When serials were listed explicitly, a line's quantity is the number of its
                     // serials that sit on that owner/SKU/location/pallet. The remaining quantity
-                    // is then reset to that count instead of being reduced.
+                    // is then the number of listed serials not yet given a line.
                     if (serialDto.SERIAL_NO_LIST != null && serialDto.SERIAL_NO_LIST.Count > 0)
                     {
                         tempInv.MOVE_QTY = scanserials.Count;
                         tempInv.MOVE_CONFIRM_QTY = scanserials.Count;
-                        moveQty = scanserials.Count;
+                        moveQty = serialDto.MOVE_QTY - serialdetailsmove.Count - scanserials.Count;
                     }
 
                     // The line is added before LINE_ID is set, but it is the same object, so the
@@ -392,9 +392,8 @@ namespace SCM.WMS7.Service
                 }
             }
             var uowObj = unity.Resolve<UnitOfWork<SCM.WMS7.Model.Models.scmwmsContext>>();
-            // Refuses the order when no line changes location, pallet or case. Equals throws if a
-            // source LOC, LPN_ID or CASE_ID is null.
-            if (!listmovedetaildto.Where(n => !n.LOC.Equals(n.TO_LOC) || !n.LPN_ID.Equals(n.TO_LPN_ID) || !n.CASE_ID.Equals(n.TO_CASE_ID)).ToList().Any())
+            // Refuses the order when no line changes location, pallet or case.
+            if (!listmovedetaildto.Where(n => !string.Equals(n.LOC, n.TO_LOC) || !string.Equals(n.LPN_ID, n.TO_LPN_ID) || !string.Equals(n.CASE_ID, n.TO_CASE_ID)).ToList().Any())
             {
                 throw new BusinessException(Quantum.FrameWorkCore.WebUI.C.R("InvInfoService_000376"));
             }
