@@ -186,7 +186,7 @@ namespace SCM.WMS7.Service
                         // quantities are worked out.
                         invMap = new Dictionary<ReplenishmentRenturnInv, vinventory>();
                         repInvs = apointInvs.Where(n => n.AVAILABLE_QTY > decimal.Zero)
-                            .Select(n => new ReplenishmentRenturnInv(n)).ToList();
+                            .Select(n => { var r = new ReplenishmentRenturnInv(n); invMap[r] = n; return r; }).ToList();
                     }
                     else
                     {
@@ -450,7 +450,7 @@ namespace SCM.WMS7.Service
                             DATA_ID = repTemplate.REPLENISHMENT_TEMPLATE_ID,
                             DATA_LINE_ID = "",
                             IS_OK = "N",
-                            ERROR_MSG = string.Format(C.R("InvInfoService_000611") + ex.Message, item.OWNER_ID, item.SKU_ID)
+                            ERROR_MSG = string.Format(C.R("InvInfoService_000611"), item.OWNER_ID, item.SKU_ID) + ex.Message
                         }
                         );
                     CommonMethod.InsertLog(LogList, C.R("InvInfoService_000613"), true, ex.Message);
