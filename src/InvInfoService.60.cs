@@ -181,7 +181,7 @@ namespace SCM.WMS7.Service
                     {
                         detailDto.MOVE_QTY = matchedSerials.Count;
                         detailDto.MOVE_CONFIRM_QTY = matchedSerials.Count;
-                        remainQty = matchedSerials.Count;
+                        remainQty = remainQty + moveQty - matchedSerials.Count;
                     }
                     details.Add(detailDto);
                     // LINE_ID is set before the serial rows are built, because each serial row
