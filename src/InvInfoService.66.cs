@@ -244,10 +244,10 @@ namespace SCM.WMS7.Service
                         transferItem.ConvertNULL();
 
                         InvTransferDetailEdit.Add(transferItem);
-                        // Writes the reduced quantity back to the cache. On a first use the record
-                        // object itself is stored; its AVAILABLE_QTY is the figure after this call
-                        // only if something changed it, since nothing here subtracts the allocated
-                        // amount from invitem.
+                        // Writes the reduced quantity back to the cache. The allocated amount is
+                        // first subtracted from invitem; on a first use the record object itself
+                        // is stored.
+                        invitem.AVAILABLE_QTY = invitem.AVAILABLE_QTY - transferItem.TRANSFER_QTY;
                         var currentInv = cacheInvList.FirstOrDefault(f => f.LOT == invitem.LOT 
                         && f.LOC == invitem.LOC && f.LPN_ID == invitem.LPN_ID && f.CASE_ID == invitem.CASE_ID);
                         if (currentInv != null)
