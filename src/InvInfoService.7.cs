@@ -226,13 +226,13 @@ namespace SCM.WMS7.Service
 
             if (constraintsList == null)
             {
-                if (string.IsNullOrEmpty(skurep.ROTATION_RULE_ID))
+                if (string.IsNullOrEmpty(skurep.CONSTRAINT_ID))
                 {
                     constraintsList = new List<constraints_detail>();
                 }
                 else
                 {
-                    constraintsList = repository.GetByQuery<constraints_detail>(q => q.CONSTRAINT_ID == skurep.ROTATION_RULE_ID);
+                    constraintsList = repository.GetByQuery<constraints_detail>(q => q.CONSTRAINT_ID == skurep.CONSTRAINT_ID);
                 }
             }
             // 先查补货模板配置的库存查询SQL
