@@ -87,6 +87,7 @@ namespace SCM.WMS7.Service
             var user = UserContext.GetLoginUser();
             var userssid = UserContext.GetUserSessionID();
             #endregion
+            QuantumLockManagerProxy quantumLockManager = null;
 
             try
             {
@@ -150,7 +151,7 @@ namespace SCM.WMS7.Service
                     // comma-separated list of DTO fields to lock on. The lock only applies when
                     // EXTERNAL_OTRANSFER_ID is filled.
                     var ownerConfig = cacheSys.Get("SYS-10208");
-                    QuantumLockManagerProxy quantumLockManager = QuantumLockManagerProxy.GetQuantumLockManager("InvOtransferCreate");
+                    quantumLockManager = QuantumLockManagerProxy.GetQuantumLockManager("InvOtransferCreate");
                     try
                     {
                         quantumLockManager.SetWhId(CommonMethod.GetWhGid(unitContext));
@@ -397,8 +398,7 @@ namespace SCM.WMS7.Service
                     }
                     finally
                     {
-                        //解除锁定对象，避免持续占用，影响其他人员操作。
-                        quantumLockManager?.Dispose();
+                        // The lock is released after Commit, in the outer finally block.
                     }
 
                 }
@@ -415,6 +415,11 @@ namespace SCM.WMS7.Service
                 // empty result means the save succeeded.
                 msg += string.Format(C.R("InvInfoService_000544"), InvModelDto.OTRANSFER_ID, e.Message);
                 return msg;
+            }
+            finally
+            {
+                //解除锁定对象，避免持续占用，影响其他人员操作。
+                quantumLockManager?.Dispose();
             }
             return msg;
         }
