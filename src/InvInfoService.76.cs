@@ -62,10 +62,12 @@ namespace SCM.WMS7.Service
             var crudRepo = wms.Resolve<CrudRepositoryBase>();
             var userssid = UserContext.GetUserSessionID();//用户
 
-            var detailListTemp = InvOTransferDtoList.SelectMany(n => n.detailList);
+            var detailListTemp = InvOTransferDtoList.Where(n => n.detailList != null).SelectMany(n => n.detailList);
             //获取SKU对应的owner
             List<string> skuIdList = InvOTransferDtoList.Select(n => n.OWNER_ID).ToList();
             skuIdList.AddRange(InvOTransferDtoList.Select(n => n.TO_OWNER_ID));
+            skuIdList.AddRange(detailListTemp.Select(n => n.OWNER_ID).Where(id => !string.IsNullOrEmpty(id)));
+            skuIdList.AddRange(detailListTemp.Select(n => n.TO_OWNER_ID).Where(id => !string.IsNullOrEmpty(id)));
             // Every OWNER_ID and TO_OWNER_ID in the batch must appear as a key in this map, or the
             // indexer lookups below throw and stop the whole import, not just the one order.
             Dictionary<string, string> ownerSkuMap = CommonMethod.GetSkuOwnerMap(skuIdList.Distinct().ToList(), wms);
