@@ -89,6 +89,7 @@ namespace SCM.WMS7.Service
             int i = 1;
             string ownerid = "";
             string toownerid = "";
+            string skuOwnerid = "";
             inv_otransfer inventory = null;
             List<sku> skuList = new List<sku>();
             List<pack> packList = new List<pack>();
@@ -176,7 +177,7 @@ namespace SCM.WMS7.Service
                 // The header's own SKU owner wins. Without one, the owner record's SKU_OWNER_ID is
                 // used, and failing that the owner id itself. The same rule applies to the
                 // receiving side below.
-                var skuOwnerid = !string.IsNullOrEmpty(ent.SKU_OWNER_ID)
+                skuOwnerid = !string.IsNullOrEmpty(ent.SKU_OWNER_ID)
                     ? ent.SKU_OWNER_ID
                     : owners.FirstOrDefault(n => n.OWNER_ID == ownerid)?.SKU_OWNER_ID ?? ownerid;
                 var toSkuOwnerid = !string.IsNullOrEmpty(ent.TO_SKU_OWNER_ID)
@@ -315,10 +316,10 @@ namespace SCM.WMS7.Service
 
                     if (!string.IsNullOrEmpty(item.SKU_ID))
                     {
-                        // SKU lookup uses the line's SKU owner, or falls back to the line's owner
-                        // when that is blank. The matched SKU supplies the name and, when none was
+                        // SKU lookup uses the line's SKU owner, or falls back to the resolved SKU
+                        // owner when that is blank. The matched SKU supplies the name and, when none was
                         // given, the default pack.
-                        var skuownerid = string.IsNullOrEmpty(item.SKU_OWNER_ID) ? item.OWNER_ID : item.SKU_OWNER_ID;
+                        var skuownerid = string.IsNullOrEmpty(item.SKU_OWNER_ID) ? skuOwnerid : item.SKU_OWNER_ID;
                         var skuinfo = skuList.FirstOrDefault(f => f.OWNER_ID == skuownerid && f.SKU_ID == item.SKU_ID);
                         if (skuinfo != null)
                         {
@@ -541,8 +542,8 @@ namespace SCM.WMS7.Service
                     }
                     // Each line is committed on its own. A line that fails later does not undo
                     // lines already saved, and a commit failure is reported only for that line.
-                    allOtransferProductQty.Add(detailent.LINE_ID);
                     _unitofWork.Commit();
+                    allOtransferProductQty.Add(detailent.LINE_ID);
 
                     result.Add(new SyncResult
                     {
@@ -555,6 +556,7 @@ namespace SCM.WMS7.Service
                 }
                 catch (Exception ex)
                 {
+                    _unitofWork.Reset();
                     result.Add(new SyncResult
                     {
                        WH_ID= wareHouseInfo != null ? wareHouseInfo.WH_GID : string.Empty,
