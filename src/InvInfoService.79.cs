@@ -171,12 +171,12 @@ namespace SCM.WMS7.Service
                     string OTRANSFER_ID = invotransferEdit.OTRANSFER_ID;
                     LogEx.LogInfo("达能定制逻辑开始，对应需求号：RQ211128006");
                     // The pallet-owner branch runs only after the header is saved, because it
-                    // needs the generated OTRANSFER_ID. Here fromWhid is matched against WH_GID,
-                    // while the customization branch above matches it against WH_ID.
+                    // needs the generated OTRANSFER_ID. Here fromWhid is matched against WH_GID
+                    // or WH_ID, while the customization branch above matches it against WH_ID.
                     if (isPalletOwner && !string.IsNullOrEmpty(shippingOrderId2) && !string.IsNullOrEmpty(fromWhid))
                     {
                         var currUser2 = UserContext.GetLoginUser();
-                        var wareInfoquery = UserInfoServiceProxy.GetInstance().GetWmsWareHouses(currUser2.UserID).Where(w => w.WH_GID == fromWhid).ToList();
+                        var wareInfoquery = UserInfoServiceProxy.GetInstance().GetWmsWareHouses(currUser2.UserID).Where(w => w.WH_GID == fromWhid || w.WH_ID == fromWhid).ToList();
                         var wareInfo = wareInfoquery?.FirstOrDefault();
                         using (var scope = UnityTool.GetCreateChildContainer(wareInfo))
                         {
@@ -188,9 +188,9 @@ namespace SCM.WMS7.Service
                             // because it was saved by SaveInvOtransfer in the current context.
                             var otransfer = _repo.GetByID<inv_otransfer>(OTRANSFER_ID);
                             //货权转移单生成时修改其UDF1和UDF2
-                            otransfer.OTR_UDF1 = Convert.ToDateTime(shippingUdf.SO_UDF11).ToString("yyyy-MM-dd");
+                            otransfer.OTR_UDF1 = Convert.ToDateTime(shippingUdf?.SO_UDF11).ToString("yyyy-MM-dd");
                             otransfer.OTR_UDF2 = otransfer.CREATED_DATE.Value.ToString("yyyy-MM-dd");
-                            scopeRepo.Update(otransfer);
+                            _repo.Update(otransfer);
                             //生成的货权转移单至货主若是STD，则修改其来源仓库的SO的UDF15为11
                             if (invotransferEdit.TO_OWNER_ID == "STD")
                             {
@@ -213,7 +213,7 @@ namespace SCM.WMS7.Service
                                 LogEx.LogInfo("货权转移单" + OTRANSFER_ID + "的至货主为托盘货主【" + invotransferEdit.TO_OWNER_ID + "】，开始校验一下逻辑：");
                                 LogEx.LogInfo("生成“至货主”为“托盘货主”的货权转移单后，校验货权转移单上UDF2与UDF1记录的日期是否一致，若不一致");
                                 LogEx.LogInfo("则删除该托盘仓下（从签收日期第二天至货权转移单生成当天之内的时间）Telvovik2 货主的库存快照");
-                                if (otr_udf1 != otrder_udf2)
+                                if (otr_udf1 != otrder_udf2 && otr_udf1 != DateTime.MinValue)
                                 {
                                     // The deletion window runs from the day after UDF1 through the
                                     // day before UDF2. Example: UDF1 on the 1st and UDF2 on the
