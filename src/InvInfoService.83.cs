@@ -211,6 +211,12 @@ namespace SCM.WMS7.Service
                     return ret;
                 }
 
+                if (repleDTO.Count == 0)
+                {
+                    ret.error("补货模板规则不存在");
+                    return ret;
+                }
+
                 //快速调拨接口
                 InvTransferBatchOneStepPara transferPara = new InvTransferBatchOneStepPara();
                 //作业单据类型
@@ -1169,8 +1175,8 @@ VALUES (@MOVE_ID,
                     var data3 = queryData1.Where(p => queryRow.MOVE_TYPE_SC == p.LOC_USAGE_SC
                                                       && p.SKU_ID == queryRow.SKU_ID
                                                       && p.STATUS_SC == queryRow.SKU_CHARACTERISTICS_SC
-                                                      && p.LOC != null).First().LOC;
-                    var shippStartDataRow = shippStartData.FirstOrDefault(shi => shi.LOC == data3);
+                                                      && p.LOC != null).FirstOrDefault()?.LOC;
+                    var shippStartDataRow = shippStartData.FirstOrDefault(shi => data3 != null && shi.LOC == data3);
                     if (shippStartDataRow != null)
                     {
                         var queryDataRow = new ReplenishmentRenturnInv();
@@ -1199,9 +1205,12 @@ VALUES (@MOVE_ID,
                         //3、当库内的库存大于订单订货可用量时，也不推荐生成补货任务（交付总量只与单个订单相关，不计同物料的总量）；
                         var queryDataQty = queryData1.Where(p => queryRow.OWNER_ID == p.OWNER_ID && queryRow.SKU_ID == p.SKU_ID
                                                                                                   && queryRow.LOC == p.LOC
-                                                                                                  && queryRow.SKU_CHARACTERISTICS_SC == p.STATUS_SC).First();
-                        queryRow.INV_ATTR = queryDataQty.INV_ATTR;
-                        queryRow.AVAILABLE_QTY = queryDataQty.INV_QTY;
+                                                                                                  && queryRow.SKU_CHARACTERISTICS_SC == p.STATUS_SC).FirstOrDefault();
+                        if (queryDataQty != null)
+                        {
+                            queryRow.INV_ATTR = queryDataQty.INV_ATTR;
+                            queryRow.AVAILABLE_QTY = queryDataQty.INV_QTY;
+                        }
                         var queryDataInv = queryRow.Clone<ReplenishmentRenturn, ReplenishmentRenturnInv>();
                         queryDataInv.SHIPPING_ORDER_ID = queryRow.SHIPPING_ORDER_ID;
                         queryDataInv.ORDER_LINE_ID = queryRow.ORDER_LINE_ID;
