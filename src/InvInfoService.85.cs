@@ -192,6 +192,10 @@ namespace SCM.WMS7.Service
                 catch (Exception ex)
                 {
                     tran.Rollback();
+                    foreach (var entry in uow.DataContext.ChangeTracker.Entries().ToList())
+                    {
+                        entry.State = EntityState.Detached;
+                    }
                     returnlist.Add(new SyncResult()
                     {
                         WH_ID = model != null ? model.WH_GID : string.Empty,
@@ -354,6 +358,10 @@ namespace SCM.WMS7.Service
                 catch (Exception ex)
                 {
                     tran.Rollback();
+                    foreach (var entry in uow.DataContext.ChangeTracker.Entries().ToList())
+                    {
+                        entry.State = EntityState.Detached;
+                    }
                     returnlist.Add(new SyncResult()
                     {
                         WH_ID = invUnHoldInfo.WH_ID,
@@ -369,12 +377,16 @@ namespace SCM.WMS7.Service
             {
                 //发送消息
                 var messageData = updateHoldList.First();
-                // The first input DTO is reused as the log payload, and its LOT is overwritten.
+                // The first input DTO is reused as the log payload, and its LOT is replaced only
+                // while the payload is serialized.
                 // For example, lots A and B succeeding give "A,B".
+                var firstLot = messageData.LOT;
                 messageData.LOT = string.Join(",", lotList);
+                var messageJson = JsonConvert.JsonSerializer(messageData);
+                messageData.LOT = firstLot;
                 ScopedTask.Run(taskUnity =>
                 {
-                    MessageTool.SaveEventLog("WMS", C.R("伊利液奶库存解冻"), JsonConvert.JsonSerializer(messageData), user, userssid, null, null, null, null, CommonMethod.GetWh(taskUnity));
+                    MessageTool.SaveEventLog("WMS", C.R("伊利液奶库存解冻"), messageJson, user, userssid, null, null, null, null, CommonMethod.GetWh(taskUnity));
                 });
             }
 
