@@ -134,6 +134,7 @@ namespace SCM.WMS7.Service
                     var invTransRecord = unity.Resolve<InvTransRecord>();
                     var unitofWork = unity.Resolve<WMSUnitOfWork>();
                     var tran = unitofWork.DataContext.Database.BeginTransaction();
+                    var committed = false;
                     #endregion 事务必须写这里
 
                     try
@@ -145,6 +146,7 @@ namespace SCM.WMS7.Service
                         // open, so they commit or roll back with it.
                         unitofWork.Commit();
                         tran.Commit();
+                        committed = true;
 
                         // The move is already committed at this point. The property adjustment
                         // below is not covered by this line's transaction, so a failure there
@@ -168,6 +170,12 @@ namespace SCM.WMS7.Service
                     }
                     catch (Exception ex)
                     {
+                        if (committed)
+                        {
+                            LogEx.LogError(C.R("移动单明细" + item.MOVE_ID + "-" + item.LINE_ID + "属性调整失败," + ex.JsonSerializer()));
+                            continue;
+                        }
+
                         // Kept separate so that a failure while logging, resetting or rolling back
                         // still lets the line's error result be recorded.
                         try
