@@ -88,7 +88,14 @@ namespace SCM.WMS7.Service
                     {
                         msgResult.Clear();
                         //k,验证货主
-                        CheckOwner(allSkuEntity, model.OWNER_ID);
+                        try
+                        {
+                            CheckOwner(allSkuEntity, model.OWNER_ID);
+                        }
+                        catch (Exception ex)
+                        {
+                            msgResult.Add(ex.Message);
+                        }
                         foreach (var ownerItem in _owner)
                         {
 
@@ -115,6 +122,7 @@ namespace SCM.WMS7.Service
                                 }
                                 var tempList = new List<SerialInterceptEditDTO>();
                                 var invalidList = new List<string>();
+                                var tempResult = new List<SyncResult>();
                                 foreach (var serialNo in _validSerials)
                                 {
                                     var tempImportDataItem = new SerialInterceptEditDTO();
@@ -126,7 +134,7 @@ namespace SCM.WMS7.Service
                                 && n.OWNER_ID == tempImportDataItem.OWNER_ID))
                                     {
                                         tempList.Add(tempImportDataItem);
-                                        result.Add(new SyncResult
+                                        tempResult.Add(new SyncResult
                                         {
                                             IS_OK = "Y",
                                             DATA = model
@@ -142,6 +150,7 @@ namespace SCM.WMS7.Service
                                     throw new BusinessException(string.Format(QuantumFrameworkString.R("InvSerialManagerService_000002"), _skuRule.OWNER_ID, model.SKU_ID, _serialInterceptType.GetDetailName(model.INTERCEPT_TYPE_SC), string.Join(", ", invalidList)));
                                 }
                                 validSerialIntercept.AddRange(tempList);
+                                result.AddRange(tempResult);
                                 this.SuccessCountNum = result.Where(x => x.IS_OK == "Y").ToList().Count;
                             }
                             catch (Exception ex)
@@ -329,9 +338,8 @@ namespace SCM.WMS7.Service
         {
             Regex rex = new Regex(@"^\d+$");
             result = -1;
-            if (rex.IsMatch(message))
+            if (rex.IsMatch(message) && Int64.TryParse(message, out result))
             {
-                result = Int64.Parse(message);
                 return true;
             }
             return false;
