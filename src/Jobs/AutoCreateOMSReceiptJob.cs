@@ -235,7 +235,7 @@ namespace SCM.WMS7.Service.Jobs
                 receiptOrderDTOs.Add(sendReceipt);
             }
             if (receiptOrderDTOs.Count == 0)
-            { LogEx.LogInfo("没有符合条件的发送订单。"); return; }
+            { LogEx.LogInfo("没有符合条件的发送订单。"); unitOfWork.Commit(true); return; }
             LogEx.LogInfo($"正在给OMS发送订单{receiptOrderDTOs.Count}个。");
             var result = SendOrdersToOms(receiptOrderDTOs, ttid);
             // An empty or null result, for example when the request failed, leaves every sent
