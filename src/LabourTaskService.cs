@@ -487,14 +487,15 @@ namespace SCM.WMS7.Service
                     {
                         l.LABOUR_USER_NAME = users.FirstOrDefault(p => p.UserID == l.LABOUR_USER_ID)?.UserName;
                     }
-                    // SaveLabourTaskDetail catches its own errors and returns IS_OK "N", but this
-                    // line reports every item as "Y" and copies only DATA_ID from it, so a failed
-                    // save shows up here as a success with an empty id.
+                    // SaveLabourTaskDetail catches its own errors and returns IS_OK "N"; its
+                    // status and message are passed on here, with the item for a failed save.
                     var r = SaveLabourTaskDetail(l);
                     result.Add(new SyncResult()
                     {
-                        IS_OK = "Y",
-                        DATA_ID = r.DATA_ID
+                        IS_OK = r.IS_OK,
+                        DATA_ID = r.DATA_ID,
+                        DATA = r.IS_OK == "Y" ? null : l,
+                        ERROR_MSG = r.ERROR_MSG
                     });
                 }
                 catch (Exception e)
