@@ -68,14 +68,13 @@ public class ChatGptLargeLanguageModel : LargeLanguageModelBase
     }
 
     /// <summary>
-    /// Takes the first choice's message text; a reply without that path makes SelectToken return
-    /// null and ToString throw.
+    /// Takes the first choice's message text; a reply without that path leaves Content null.
     /// </summary>
     protected override CallResponse BuildResult(object result)
     {
         return new CallResponse()
         {
-            Content = ((JToken)(result as JObject)).SelectToken("choices[0].message.content").ToString()
+            Content = ((JToken)(result as JObject))?.SelectToken("choices[0].message.content")?.ToString()
         };
     }
 }
