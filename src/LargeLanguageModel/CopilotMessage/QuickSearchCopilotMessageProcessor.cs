@@ -93,7 +93,7 @@ public class QuickSearchCopilotMessageProcessor : ICopilotMessageProcessor,IGene
             {
                 role = "system",
                 content =
-                    "用户如输入编辑则0peration为Edit,输入创建则为Create,输入查询或打开则为Search"
+                    "用户如输入编辑则0peration为Edit,输入创建则为Created,输入查询或打开则为Search"
             },
             new ScmCopilotMessageRequest()
             {
