@@ -81,6 +81,12 @@ public class ParseQuickSearchBase : ParseBase
                 return true;
             }
 
+            if (w.Value is System.Collections.IEnumerable list && w.Value is not string)
+            {
+                var items = list.Cast<object>().ToList();
+                return items.Count > 0 && items.All(i => i != null && useMsg.Contains(i.ToString()));
+            }
+
             return w.Value != null && useMsg.Contains(w.Value.ToString());
         }).ToList();
     }
