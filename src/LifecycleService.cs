@@ -148,7 +148,7 @@ namespace SCM.WMS7.Service
         {
             var paramConditions = GenParameterConditionList(() =>
             {
-                var list = seachParameters.QueryModel?.Items?.CreateModelItems<LifeCycleDTO>(unity);
+                var list = seachParameters.QueryModel?.Items?.CreateModelItems<LifeCycleDTO>(unity) ?? new List<ConditionItem>();
                 if (!string.IsNullOrEmpty(process_id))
                 {
                     list.Add(new ConditionItem() { Field = LifeCycleDTO.PROCESS_ID, Method = QueryMethod.Equal, Value = process_id, Unity = unity });
@@ -243,7 +243,7 @@ namespace SCM.WMS7.Service
         {
             var paramConditions = GenParameterConditionList(() =>
             {
-                var list = seachParameters.QueryModel?.Items?.CreateModelItems<LifeCycleDTO>(unity);
+                var list = seachParameters.QueryModel?.Items?.CreateModelItems<Lifecycle_DetailDTO>(unity) ?? new List<ConditionItem>();
                 if (!string.IsNullOrEmpty(process_id))
                 {
                     list.Add(new ConditionItem() { Field = LifeCycleDTO.PROCESS_ID, Method = QueryMethod.Equal, Value = process_id, Unity = unity });
