@@ -64,11 +64,14 @@ namespace SCM.WMS7.Service
                         if (odDto != null && odDto.Any())
                         {
                             var dtoModel = odDto.Find(x => x.PICK_ID == pickId);
-                            detailModel.LOD_UDF1 = dtoModel.LOD_UDF1;
-                            detailModel.LOD_UDF2 = dtoModel.LOD_UDF2;
-                            detailModel.LOD_UDF3 = dtoModel.LOD_UDF3;
-                            detailModel.LOD_UDF4 = dtoModel.LOD_UDF4;
-                            detailModel.EXTERNAL_ORDER_ID = dtoModel.EXTERNAL_ORDER_ID;
+                            if (dtoModel != null)
+                            {
+                                detailModel.LOD_UDF1 = dtoModel.LOD_UDF1;
+                                detailModel.LOD_UDF2 = dtoModel.LOD_UDF2;
+                                detailModel.LOD_UDF3 = dtoModel.LOD_UDF3;
+                                detailModel.LOD_UDF4 = dtoModel.LOD_UDF4;
+                                detailModel.EXTERNAL_ORDER_ID = dtoModel.EXTERNAL_ORDER_ID;
+                            }
                         }
                     }
                     if (isCompleteLoad)
@@ -96,7 +99,7 @@ namespace SCM.WMS7.Service
                     detailModel.PACK_ID = pickModel.PACK_ID;
                     detailModel.PACK_QTY = pickModel.PACK_QTY;
                     var so = soGroupList.FirstOrDefault(s => s.SHIPPING_ORDER_ID == pickModel.SHIPPING_ORDER_ID);
-                    detailModel.EXTERNAL_ORDER_ID = so?.EXTERNAL_ORDER_ID;
+                    detailModel.EXTERNAL_ORDER_ID = detailModel.EXTERNAL_ORDER_ID ?? so?.EXTERNAL_ORDER_ID;
                     var lotD = lotDatas.FirstOrDefault(p => p.LOT == pickModel.LOT);
                     // Totals are the picked quantity times the lot's per-unit figure. For example,
                     // 12 picked at a net weight of 0.5 gives 6. If the lot is not found, all three
