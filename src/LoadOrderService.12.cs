@@ -144,7 +144,7 @@ namespace SCM.WMS7.Service
                 if (containerDetailModelList != null && containerDetailModelList.Count > 0)
                 {
                     // 检查这个托盘下的挑拣明细是否都已经装车，如以装完。那么装车单上不用再生成这个托盘上挑拣明细的装车明细了，加人报错
-                    var existsDetails = existDetails.Where(p => p.SHIPPING_CONTAINER_ID == containerId).ToList();
+                    var existsDetails = LoadOrderDetails.Where(p => p.SHIPPING_CONTAINER_ID == containerId).ToList();
                     // A pallet counts as fully loaded when its existing load lines equal its
                     // pallet detail rows in number. It is then rejected instead of being silently
                     // skipped.
