@@ -94,7 +94,7 @@ namespace SCM.WMS7.Service
                 IEnumerable<string> sealids1 = listloadsealAdd.Select(d => d.SEAL_ID);
                 replaceStr.AddRange(sealids);
                 replaceStr.AddRange(sealids1);
-                this.BuildLoadSeal(listloadsealAdd, replaceStr, "0", SlaveCount, LoadID, dydata, maxIndex, repSealIds);
+                this.BuildLoadSeal(listloadsealAdd, replaceStr, "0", SlaveCount, LoadID, dydata, maxIndex + listloadsealAdd.Count, repSealIds);
                 UpdateTmsSeal();
             }
             // If no seal could be found for either type, nothing is inserted and no event is
