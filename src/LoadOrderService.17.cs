@@ -87,6 +87,11 @@ namespace SCM.WMS7.Service
 
 
 
+            if (loadstatus == null)
+            {
+                return;
+            }
+
             //刷新装载单状态明细
             loadstatus.EXECUTE_BY = loginInfo.UserID;
             loadstatus.UPDATED_DATE = DateTime.Now;
