@@ -48,6 +48,8 @@ namespace SCM.WMS7.Service
             // initialised, and other lines must match its details or the lookup below throws.
             var loadId = loadDetailList.First().LOAD_ID;
 
+            using (IDbContextTransaction transaction = _unitofWork.DataContext.Database.CurrentTransaction == null ? _unitofWork.DataContext.Database.BeginTransaction() : null)
+            {
             try
             {
                 Init(loadId);
@@ -115,7 +117,7 @@ namespace SCM.WMS7.Service
                                 process.UpdateShippingOrderDetailStatus();
                             }
                             var cancelDetails = processDetails.Where(n => n.LOAD_QTY == 0).ToList();
-                            // Updates so far are committed before any cancellation runs.
+                            // Updates so far are saved within the transaction before any cancellation runs.
                             _unitofWork.Commit(true); 
                             foreach (var g in cancelDetails.GroupBy(n => n.SHIPPING_ORDER_ID))
                             {
@@ -134,6 +136,7 @@ namespace SCM.WMS7.Service
                     UpdateLoadOrderStatus(false);
 
                     _unitofWork.Commit(true);
+                    transaction?.Commit();
 
             }
             catch (Exception ex)
@@ -141,7 +144,9 @@ namespace SCM.WMS7.Service
                 // Pending changes are discarded, and the failure is rethrown with only its message
                 // kept.
                 _unitofWork.Reset();
+                transaction?.Rollback();
                 throw new BusinessException(string.Format(C.R("Outbound_000084"), ex.Message));
+            }
             }
         }
 
