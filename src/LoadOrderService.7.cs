@@ -98,15 +98,23 @@ namespace SCM.WMS7.Service
                     var LockID = loadIds[i];
                     // A "LoadShiped" lock is held per load order for the whole iteration; NoWait
                     // means a second caller on the same order fails in Lock() instead of waiting,
-                    // and that failure lands in the catch blocks only when Lock() sits inside try
-                    // (the non-transactional variant does not).
+                    // and that failure becomes a failed result for the order.
                     using (var lockManager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("LoadShiped", LockID, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait, null, null, null))
                     {
                         lockManager.SetWhId(CommonMethod.GetWhGid(_unity));
                         // Expiry is 3,600,000 ms, i.e. one hour, so a lock left behind by a
                         // crashed process clears itself after that time.
                         lockManager.SetExpireTime(3600000);
-                        lockManager.Lock();
+                        try
+                        {
+                            lockManager.Lock();
+                        }
+                        catch (Exception lockEx)
+                        {
+                            LogEx.LogError(lockEx);
+                            Results.Add(new SyncResult() { WH_ID = "", DATA_ID = LockID, DATA_LINE_ID = "0", IS_OK = "N", ERROR_MSG = string.Format("Outbound_000070".R(), LockID, lockEx.Message), ERROR_MSG_CODE = (lockEx as BusinessException)?.MesssageCode });
+                            continue;
+                        }
                         // Each load order gets its own ReadCommitted transaction, so one failing
                         // order is rolled back without undoing orders already committed earlier in
                         // the loop.
@@ -164,17 +172,27 @@ namespace SCM.WMS7.Service
                             catch (BusinessException ex)
                             {
                                 LogEx.LogError(ex);
-                                // Code LO000001 still persists LOAD_UDF9 = "Y" inside this
-                                // transaction before rollback; this flag marks the order as
+                                // Code LO000001 still persists LOAD_UDF9 = "Y" after the order's
+                                // changes are rolled back; this flag marks the order as
                                 // already sent to the third party so it is not sent twice.
                                 if (ex.MesssageCode == "LO000001")
                                 {
+                                    try
+                                    {
+                                        tran.Rollback();
+                                    }
+                                    catch (Exception rollbackEx)
+                                    {
+                                        LogEx.LogDebug(rollbackEx.Message);
+                                    }
+                                    _unitofWork.Reset();
+                                    _repo.ReloadAll();
                                     //UDF9表示已传第三方，不能重复传给第三方，避免超提
-                                    _loadOrder.LOAD_UDF9 = "Y";
-                                    this.AutoFillModelData(_loadOrder);
-                                    _repo.Update<load_order>(_loadOrder);
+                                    var sentOrder = _repo.GetByQuery<load_order>(n => n.LOAD_ID == LockID).FirstOrDefault();
+                                    sentOrder.LOAD_UDF9 = "Y";
+                                    this.AutoFillModelData(sentOrder);
+                                    _repo.Update<load_order>(sentOrder);
                                     _unitofWork.Commit(isUseTransaction: true);
-                                    tran.Commit();
                                 }
                                 // Reset and ReloadAll drop tracked changes from the failed order
                                 // so they are not saved with the next order in the loop.
@@ -270,12 +288,9 @@ namespace SCM.WMS7.Service
                     {
                         lockManager.SetWhId(CommonMethod.GetWhGid(_unity));
                         lockManager.SetExpireTime(3600000);
-                        lockManager.Lock();
-                        // The try starts after Lock(), so a lock that cannot be taken throws out
-                        // of this method and stops the remaining orders instead of producing a
-                        // failure row.
                         try
                         {
+                            lockManager.Lock();
                             Action act = Shiped(LockID,
                             UserSessionID,
                             shippingProcessor,
