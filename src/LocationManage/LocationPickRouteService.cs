@@ -38,6 +38,7 @@ namespace SCM.WMS7.Service.LocationManage
         //======缓存用户ID和用户名
         //<货位组ID，<POST用户，用户名称>>
         private static readonly Dictionary<string, Dictionary<string, string>> TemporaryUserInfo = new Dictionary<string, Dictionary<string, string>>();
+        private static readonly object TemporaryUserInfoLock = new object();
         private UDFSettingDTO udf;
         //缓存分拣单位
         private Dictionary<string, string> PackageLevel;
@@ -118,7 +119,13 @@ namespace SCM.WMS7.Service.LocationManage
 	    public List<LocationPickRouteAuthorizationQueryDTO> QueryAuthorization(SearchParameters searchParameters, string pickRouteId)
 	    {
 	        var result  = new List<LocationPickRouteAuthorizationQueryDTO>();
-            var userId = this.GetUserId(pickRouteId);
+            string[] userId;
+            Dictionary<string, string> userNames;
+            lock (TemporaryUserInfoLock)
+            {
+                userId = this.GetUserId(pickRouteId);
+                userNames = userId == null ? null : TemporaryUserInfo[pickRouteId];
+            }
 	        if (userId == null)
 	        {
 	            return result;
@@ -143,7 +150,7 @@ namespace SCM.WMS7.Service.LocationManage
 	            var dto = new LocationPickRouteAuthorizationQueryDTO()
 	            {
 	                USER_ID = warehouse.USER_ID,
-	                USER_NAME = TemporaryUserInfo[pickRouteId][warehouse.USER_ID],
+	                USER_NAME = userNames[warehouse.USER_ID],
                     PICK_ROUTE_ID =  pickRouteId,
                     ROLE_ID = warehouse.ROLE_ID,
                      IS_AUTHORIZATION = userAuth.Contains(warehouse.USER_ID) ? "Y" : "N" 
