@@ -361,13 +361,13 @@ namespace SCM.WMS7.Service.LocationManage
             string sep = (string.IsNullOrEmpty(dataArray[0]) || dataArray[0] == "empty") ? "" : dataArray[0];
 
             // Each segment spec is split on '#'; index 1 is the type ("数字" or "字符"), 2 the width,
-            // 3 the start value and 4 the end value. A blank segment becomes null, and the later
-            // Count checks dereference these lists without a null test.
-            List<string> Field1Data = (string.IsNullOrEmpty(dataArray[1]) || dataArray[1] == "empty") ? null : GetDataListBySeperation(dataArray[1], '#');
-            List<string> Field2Data = (string.IsNullOrEmpty(dataArray[2]) || dataArray[2] == "empty") ? null : GetDataListBySeperation(dataArray[2], '#');
-            List<string> Field3Data = (string.IsNullOrEmpty(dataArray[3]) || dataArray[3] == "empty") ? null : GetDataListBySeperation(dataArray[3], '#');
-            List<string> Field4Data = (string.IsNullOrEmpty(dataArray[4]) || dataArray[4] == "empty") ? null : GetDataListBySeperation(dataArray[4], '#');
-            List<string> Field5Data = (string.IsNullOrEmpty(dataArray[5]) || dataArray[5] == "empty") ? null : GetDataListBySeperation(dataArray[5], '#');
+            // 3 the start value and 4 the end value. A blank segment becomes a list of empty
+            // values, so the later checks treat it as not specified.
+            List<string> Field1Data = (string.IsNullOrEmpty(dataArray[1]) || dataArray[1] == "empty") ? new List<string> { "", "", "", "", "" } : GetDataListBySeperation(dataArray[1], '#');
+            List<string> Field2Data = (string.IsNullOrEmpty(dataArray[2]) || dataArray[2] == "empty") ? new List<string> { "", "", "", "", "" } : GetDataListBySeperation(dataArray[2], '#');
+            List<string> Field3Data = (string.IsNullOrEmpty(dataArray[3]) || dataArray[3] == "empty") ? new List<string> { "", "", "", "", "" } : GetDataListBySeperation(dataArray[3], '#');
+            List<string> Field4Data = (string.IsNullOrEmpty(dataArray[4]) || dataArray[4] == "empty") ? new List<string> { "", "", "", "", "" } : GetDataListBySeperation(dataArray[4], '#');
+            List<string> Field5Data = (string.IsNullOrEmpty(dataArray[5]) || dataArray[5] == "empty") ? new List<string> { "", "", "", "", "" } : GetDataListBySeperation(dataArray[5], '#');
 
             decimal NewField2Length;
             NewField2Length = default(decimal);
@@ -1641,10 +1641,11 @@ namespace SCM.WMS7.Service.LocationManage
             var locIds = _crud.GetQueryableByQuery<location>(x => x.ZONE_ID == zoneId && x.IS_ACTIVE != activeValue).Select(x => x.LOC).ToList();
             while (locIds.Count > 0)
             {
-                // The batch size is 1000, but the condition added passes the whole remaining list,
-                // and each pass adds another condition to the same query model.
+                // The batch size is 1000; each pass uses a fresh query model holding only the
+                // next batch of codes.
                 int count = locIds.Count >= 1000 ? 1000 : locIds.Count;
-                queryModel.Items.Add(new ConditionItem() { Field = "LOC", Method = QueryMethod.In, Value = locIds });
+                queryModel = new QueryModel();
+                queryModel.Items.Add(new ConditionItem() { Field = "LOC", Method = QueryMethod.In, Value = locIds.GetRange(0, count) });
                 unitOfWorkWrap.BatchUpdate<location>(queryModel, n => new location { IS_ACTIVE = activeValue });
                 locIds.RemoveRange(0, count);
             }
