@@ -85,6 +85,10 @@ namespace SCM.WMS7.Service.LocationManage
 
         public void Init(string zoneId)
         {
+            if (ZoneId != zoneId)
+            {
+                _zone = null;
+            }
             ZoneId = zoneId;
         }
 
