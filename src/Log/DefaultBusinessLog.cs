@@ -65,7 +65,7 @@ namespace SCM.WMS7.Service.Log
         /// <param name="message">消息文本</param>
         public void Append(string message)
         {
-            AppendFormat(message);
+            AppendFormat("{0}", message);
         }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace SCM.WMS7.Service.Log
         /// <param name="message">执行时间</param>
         public void AppendExecuteDate(string message)
         {
-            AppendExecuteDateFormat(message);
+            AppendExecuteDateFormat("{0}", message);
         }
 
         /// <summary>
