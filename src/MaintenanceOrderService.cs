@@ -291,8 +291,14 @@ namespace SCM.WMS7.Service
                         {
                             if (lineids.Count == 1 && lineids.First() == 0)
                             {
+                                lineids = Detailmodels.Select(s => s.LINE_ID).ToList();
                                 Detailmodels.ForEach(f =>
                                 {
+                                    //表头维护单量补充
+                                    if (f.MAINTENANCE_ORDER_STATUS_SC < 30)
+                                    {
+                                        maintenanceOrderModel.ACTUAL_MAINTENANCE_QTY = maintenanceOrderModel.ACTUAL_MAINTENANCE_QTY + f.MAINTENANCE_QTY;
+                                    }
                                     f.MAINTENANCE_ORDER_STATUS_SC = 30;
                                     AutoFillModelData(f);
                                 });
