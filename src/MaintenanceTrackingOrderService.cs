@@ -683,10 +683,23 @@ namespace SCM.WMS7.Service
                 this._orderId = loopId;
                 // The tracking service must be given the current order before its existence and
                 // status checks run.
-                _tranckingService.SetParam(_orderId, CurrentOrder);
-                _tranckingService.CheckOrderExist();
-                _tranckingService.CheckOrderStatus();
-                this.CheckDetail();
+                try
+                {
+                    _tranckingService.SetParam(_orderId, CurrentOrder);
+                    _tranckingService.CheckOrderExist();
+                    _tranckingService.CheckOrderStatus();
+                    this.CheckDetail();
+                }
+                catch (Exception ex)
+                {
+                    syncResults.Add(new SyncResult()
+                    {
+                        DATA_ID = _orderId,
+                        IS_OK = StaticStrKey.N,
+                        ERROR_MSG = ex.Message ?? ""
+                    });
+                    continue;
+                }
 
                 // The transaction is opened before the lock, so the receipt, the shipping order
                 // and the tracking update are committed or rolled back together.
@@ -1118,6 +1131,7 @@ namespace SCM.WMS7.Service
             decimal historyQty = 0;
             decimal needAllicateQty = 0;
             decimal minQty = 0;
+            var lotRemainQtys = new Dictionary<receipt_detail_history, decimal>();
             var hisKeyGroupByLoc = histories.GroupBy(n => n.SKU_ID);
             foreach (var history in hisKeyGroupByLoc)
             {
@@ -1142,9 +1156,13 @@ namespace SCM.WMS7.Service
                     }
                     foreach (var lot in history)
                     {
-                        // Each history row starts from its full received quantity. What was taken
-                        // for an earlier order line is not carried over between lines.
-                        historyQty = lot.RECEIVED_QTY ?? 0;
+                        // Each history row starts from what earlier order lines left of its
+                        // received quantity. An exhausted row is skipped.
+                        historyQty = lotRemainQtys.ContainsKey(lot) ? lotRemainQtys[lot] : lot.RECEIVED_QTY ?? 0;
+                        if (historyQty == 0)
+                        {
+                            continue;
+                        }
                         ShippingPickDetailQueryDTO newPickDetail = new ShippingPickDetailQueryDTO();
                         // A lot gives the smaller of what it holds and what the line still needs.
                         // A lot of 5 against a need of 8 gives 5 and leaves 3 for the next lot.
@@ -1165,18 +1183,19 @@ namespace SCM.WMS7.Service
                         allPickDetails.Add(newPickDetail);
 
                         historyQty = CommonMethod.GetDecReduce(historyQty, minQty);
+                        lotRemainQtys[lot] = historyQty;
                         needAllicateQty = CommonMethod.GetDecReduce(needAllicateQty, minQty);
 
-                        // An exhausted lot ends the lot loop for this line.
-                        if (historyQty == 0)
+                        // A fully covered line ends the lot loop for this line.
+                        if (needAllicateQty == 0)
                         {
                             break;
                         }
                     }
-                    // Once a line is fully covered, the remaining lines of this SKU are skipped.
+                    // Once a line is fully covered, the next line of this SKU is processed.
                     if (needAllicateQty == 0)
                     {
-                        break;
+                        continue;
                     }
 
                     #endregion
