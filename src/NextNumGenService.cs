@@ -445,10 +445,15 @@ namespace SCM.WMS7.Service
                         childWorkContextAlias = childWorkContext.WorkContext as IWmsWorkContext;
                     }
                 }
+                else
+                {
+                    childWorkContext = UnityTool.GetCreateChildContainer();
+                    childWorkContextAlias = childWorkContext.WorkContext as IWmsWorkContext;
+                }
             }
 
-            // If neither wh nor the session yields a container, childWorkContextAlias stays null,
-            // and the following log line and the database path will fail.
+            // If neither wh nor the session yields a container, the default child container is
+            // used, as in the single-number path.
             if (wh == null && childWorkContextAlias != null)
             {
                 wh = childWorkContextAlias.Resolve<WHConfigQueryDTO>();
