@@ -203,6 +203,7 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.GenerateProcessor
         public List<ShippingPickDetailQueryDTO> GetProcessData()
         {
             var allResultDatas = new List<AllocateResultData>();
+            var pickDetails = new List<ShippingPickDetailQueryDTO>();
 
             var details = GetProcessDetails();
 
@@ -229,6 +230,7 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.GenerateProcessor
                 // ResultDatas is replaced with a new list for each line, so results are copied out
                 // before the next line overwrites them.
                 allResultDatas.AddRange(this.allocateInfo.ResultDatas);
+                pickDetails.AddRange(allocationProcessor.GenerateShippingPickDetails(this.allocateInfo.OrderInfos, this.allocateInfo.ResultDatas));
             }
             
             // Throws only when no line produced any result. Partial success across lines is
@@ -236,9 +238,7 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.GenerateProcessor
             CheckHasAllocateResult(allResultDatas);
             
             
-            // Uses the OrderInfos of the last processed line only, while the results come from all
-            // lines.
-            return allocationProcessor.GenerateShippingPickDetails(allocateInfo.OrderInfos, allResultDatas);
+            return pickDetails;
 
         }
 
@@ -284,8 +284,8 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.GenerateProcessor
             // Reset for each line so an over-allocation amount from a previous line does not carry
             // over.
             allocateInfo.ExceedAllocateQty = decimal.Zero;
-            // When the line has no lot kinds quantity, the previous line's LotKindsQty is left as
-            // it was.
+            // When the line has no lot kinds quantity, LotKindsQty is reset to its default value.
+            allocateInfo.LotKindsQty = default;
             if (detail.SHIPPING_LOT_KINDS_QTY.HasValue)
             {
                 // Convert.ToInt32 rounds the decimal to the nearest whole number, with halves
