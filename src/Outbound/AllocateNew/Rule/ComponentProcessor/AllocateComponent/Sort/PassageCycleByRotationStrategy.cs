@@ -93,9 +93,10 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.Allocate
             // everything after it are left to the cycle itself.
             int index = rotations.FindIndex(n => 
                 n.ROTATION_FIELD.IsIn("PASSAGE_ID", "PASSAGE"));
-            // If the aisle field is missing (-1) or comes first (0), no truncation is done and all
-            // fields are returned.
-            if (index <= 0) return rotations;
+            // If the aisle field is missing (-1), no truncation is done and all fields are
+            // returned. If it comes first (0), no field precedes it and the key list is empty.
+            if (index < 0) return rotations;
+            if (index == 0) return new List<rotation_rule_detail>();
             return rotations.Range(0, index - 1);
         }
 
