@@ -73,9 +73,8 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor {
         protected void SetShareAllocateResultDatas(List<AllocateResultData> allocateResultDatas) {
             orgAllocateResultDatas = ShareData.AllocateResultDatas;
             ShareData.AllocateResultDatas = allocateResultDatas;
-            // Results are appended on every call and not removed by recovery, so a replayed node
-            // adds its rows again.
-            AllocateInfo.ResultDatas.AddRange(allocateResultDatas);
+            // A replayed node republishes its rows; only rows not yet in the results are appended.
+            AllocateInfo.ResultDatas.AddRange(allocateResultDatas.Where(n => !AllocateInfo.ResultDatas.Contains(n)).ToList());
         }
 
         protected void RecoverShareInvData() {
