@@ -77,6 +77,10 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.PrePostC
 
                 if (list.Count > 0)
                 {
+                    if (allocateResultData.AllocatedQty > 0)
+                    {
+                        list.Add(allocateResultData);
+                    }
                     dictionary.Add(allocateResultData, list);
                 }
             }
@@ -202,7 +206,7 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.PrePostC
                 // full.
                 pendingCaseQtys.Add(detail, takenQty);
                 // The flag is assigned only when a case is completely filled; a partial tail stays
-                // in pendingCaseQtys, and no result line is created for it.
+                // in pendingCaseQtys and keeps the source line's flag after the loop.
                 if (caseQty == 0M)
                 {
                     caseQty = packRatio;
@@ -220,6 +224,10 @@ namespace SCM.WMS7.Service.Outbound.AllocateNew.Rule.ComponentProcessor.PrePostC
                 {
                     unCaseQtyDetails.Remove(detail);
                 }
+            }
+            foreach (KeyValuePair<AllocateResultData, decimal> pair in pendingCaseQtys)
+            {
+                dictionary[pair.Key].Add(GenerateNewResultData(pair.Key, pair.Key.WholeCaseFlag, pair.Value));
             }
             return dictionary;
         }
