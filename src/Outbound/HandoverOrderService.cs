@@ -383,9 +383,10 @@ namespace SCM.WMS7.Service.Outbound
                     return syncResult;
                 }
 
-                var shorderidss = _repo.GetByQuery<handover_order_detail>(s => orderIds.Contains(s.HANDOVER_ID)).Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
-                // Ships every order on the requested sheets, including sheets skipped by the
-                // status filter. Sheets are marked Shipped only when no order fails.
+                var shippableIds = handoverOrderList.Select(h => h.HANDOVER_ID).ToList();
+                var shorderidss = _repo.GetByQuery<handover_order_detail>(s => shippableIds.Contains(s.HANDOVER_ID)).Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
+                // Ships every order on the sheets that passed the status filter. Sheets are
+                // marked Shipped only when no order fails.
                 var shippingResult = _outboundService.Shipping(string.Join(",", shorderidss), whConfig, "SHIPPING_ORDER");
                 string messages = string.Empty;
                 if (shippingResult.Count > 0)
@@ -695,7 +696,7 @@ namespace SCM.WMS7.Service.Outbound
                     throw new BusinessException(C.R(string.Format(C.R("Outbound_000033"), string.Join(",", shippingOrderList1.Select(s => s.SHIPPING_ORDER_ID).ToArray()))));
                 }
 
-                List<shipping_order> ordersList = shippingOrderList1.Where(s => !string.IsNullOrEmpty(s.DISEASE_TYPE_SC) && s.DISEASE_TYPE_SC.ToUpper() == "HANDOVER").ToList();
+                List<shipping_order> ordersList = shippingOrderList.Where(s => !string.IsNullOrEmpty(s.DISEASE_TYPE_SC) && s.DISEASE_TYPE_SC.ToUpper() == "HANDOVER").ToList();
                 if (ordersList != null && ordersList.Count > 0)
                 {
                     throw new BusinessException(C.R(string.Format(C.R("Outbound_000034"), string.Join(",", ordersList.Select(s => s.SHIPPING_ORDER_ID).ToArray()))));
@@ -977,9 +978,9 @@ namespace SCM.WMS7.Service.Outbound
             }
             else
             {
-                // Here the orders come from the remaining details, so only cartons of this waybill
-                // that belong to those orders are reset.
-                List<string> shippingOrderIds = hDetailsTemp.Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
+                // Here the orders come from the removed waybill's details, so only cartons of this
+                // waybill that belong to those orders are reset.
+                List<string> shippingOrderIds = hDetails.Where(x => x.WAYBILL_NO == waybillNo).Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
                 List<shipping_packing_detail> spDetailList = _repo.GetByQuery<shipping_packing_detail>(x => shippingOrderIds.Contains(x.SHIPPING_ORDER_ID) && x.WAYBILL_NO == waybillNo);
                 handover.HANDOVER_STATUS = HandoverStatus.PartHandover.ToString();
                 handover.HANDOVER_BY = _user.UserID;
@@ -1305,9 +1306,8 @@ namespace SCM.WMS7.Service.Outbound
             }
 
             handover.TOTAL_SKU_COUNT = handoverOrderDetailList.Sum(s => s.TOTAL_ORDER_QTY);//货品数量
-            // TOTAL_WEIGHT is set from the cartons passed in this call only, not from the whole
-            // sheet.
-            handover.TOTAL_WEIGHT = spdetailList.Sum(s => s.CARTON_WEIGHT);//实际重量
+            // TOTAL_WEIGHT is the weight of the cartons of every waybill on the sheet.
+            handover.TOTAL_WEIGHT = shippingPaingdetailList.Sum(s => s.CARTON_WEIGHT);//实际重量
             if (string.IsNullOrWhiteSpace(handover.H_UDF1))
             {
                 handover.H_UDF1 = handoverType; ;
