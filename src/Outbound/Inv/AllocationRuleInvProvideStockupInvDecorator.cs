@@ -128,7 +128,7 @@ namespace SCM.WMS7.Service.Outbound.Inv
                     allInvMaps.Add(item.Key, item.Value);
                     foreach (var inv in srcOrgInvs)
                     {
-                        allRevesedInvMaps.Add(inv,item.Key);
+                        allRevesedInvMaps[inv] = item.Key;
                     }
                 }
             }
