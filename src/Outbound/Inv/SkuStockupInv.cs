@@ -239,7 +239,7 @@ namespace SCM.WMS7.Service.Outbound.Inv
             //按skuId聚合波次备货记录
             var skuStockups = waveStockups.GroupBy(n => n.SKU_ID).ToDictionary(n => n.Key, n => n.ToList());
 
-            // Replenishment keys are built from TO_LOC and FROM_LPN_ID where stockup keys use LOC
+            // Replenishment keys are built from FROM_LOC and FROM_LPN_ID where stockup keys use LOC
             // and LPN_ID, so the two key sets can match.
             var repTraceFields = this.GetRepTraceFields();
 
@@ -363,7 +363,7 @@ namespace SCM.WMS7.Service.Outbound.Inv
             {
                 if (repTraceFields[i] == SCM.WMS7.Contract.Common.ColNames.LOC)
                 {
-                    repTraceFields[i] = SCM.WMS7.Contract.Common.ColNames.TO_LOC;
+                    repTraceFields[i] = "FROM_LOC";
                 }
                 else if (repTraceFields[i] == SCM.WMS7.Contract.Common.ColNames.LPN_ID)
                 {
