@@ -270,8 +270,11 @@ namespace SCM.WMS7.Service.Outbound.LoadOrder
             this.Order.TOTAL_LOAD_QTY = this.Order.TOTAL_LOAD_QTY - details.Sum(p => p.PLAN_LOAD_QTY);
 
             List<string> shippingOrderIds = details.Select(n => n.SHIPPING_ORDER_ID).Distinct().ToList();
-            // Cutout removes the external ids of every shipping order in the removed details, even
-            // if other details still on the load reference the same shipping order.
+            var loadId = this.Order.LOAD_ID;
+            var loadedDetails = repo.GetByQuery<load_order_detail>(p => p.LOAD_ID == loadId && shippingOrderIds.Contains(p.SHIPPING_ORDER_ID), true, false);
+            shippingOrderIds = shippingOrderIds.Where(id => (loadedDetails?.Count(p => p.SHIPPING_ORDER_ID == id) ?? 0) <= details.Count(p => p.SHIPPING_ORDER_ID == id)).ToList();
+            // Cutout removes the external ids only of shipping orders that have no other details
+            // left on the load.
             this.Order.ORDER_EXTERNAL_ID = this.Order.ORDER_EXTERNAL_ID.Cutout(this.GetExtIds(shippingOrderIds), ',');
             // This runs after the totals are reduced, so LOAD_DATE and LOAD_BY are cleared only
             // when the last loaded quantity has been removed. Together with the null check in
