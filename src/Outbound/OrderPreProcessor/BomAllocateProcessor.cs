@@ -40,8 +40,8 @@ namespace SCM.WMS7.Service.Outbound.OrderPreProcessor
         {
             get
             {
-                // Computed once and cached. Init resets the flag to false, so after Init this
-                // getter returns true without querying.
+                // Computed once and cached. Init clears the flag, so after Init this
+                // getter queries again.
                 if (!isBomAllocate.HasValue)
                 {
                     isBomAllocate = IsBomAllocate(this.orderId);
@@ -73,7 +73,7 @@ namespace SCM.WMS7.Service.Outbound.OrderPreProcessor
 
         private void Reset()
         {
-            isBomAllocate = false;
+            isBomAllocate = null;
             ruleDetail = null;
         }
 
