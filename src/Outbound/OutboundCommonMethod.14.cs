@@ -86,13 +86,13 @@ namespace SCM.WMS7.Service.Outbound
             var sqlDemo = string.Empty;
             if (dbType.Equals(ResolveName.ExecuteSql_Oracle))
             {
-                sqlDemo = @"  AND ({0} = 'to_date('{DateTime.MinValue}','yyyy/MM/dd HH24:mi:ss')' OR {0} IS NULL) ";
+                sqlDemo = @"  AND ({0} = to_date('{1}','yyyy/MM/dd HH24:mi:ss') OR {0} IS NULL) ";
             }
             else
             {
-                sqlDemo = @" AND ({0} = '{DateTime.MinValue}' OR {0} IS NULL) ";
+                sqlDemo = @" AND ({0} = '{1}' OR {0} IS NULL) ";
             }
-            sqlDemo = string.Format(sqlDemo, alphaprefix + "." + fieldName);
+            sqlDemo = string.Format(sqlDemo, alphaprefix + "." + fieldName, DateTime.MinValue.ToString("yyyy/MM/dd HH:mm:ss"));
             return sqlDemo;
         }
 
@@ -138,7 +138,7 @@ namespace SCM.WMS7.Service.Outbound
                 // 匹配逻辑是值为空或者值为null(在进行调整这里时相绕的利用了日期为空时是1753/01/01这个特性)
                 if (propertyInfo.PropertyType == typeof(DateTime) || propertyInfo.PropertyType == typeof(DateTime?))
                 {
-                    ProcessDatetimeTypeForcedMatchingLotAttribute(itemCondition, "LOT_ATTRIBUTE", dbType);
+                    sb.Append(ProcessDatetimeTypeForcedMatchingLotAttribute(itemCondition, "LOT_ATTRIBUTE", dbType));
                 }
                 else
                 {
@@ -147,7 +147,7 @@ namespace SCM.WMS7.Service.Outbound
                     sb.Append(" AND (LOT_ATTRIBUTE." + itemCondition + " = '' OR LOT_ATTRIBUTE." + itemCondition + " IS NULL)");
                 }
                 //用于比较batch_ref
-                strCondition.Append("LOT_ATTRIBUTE." + itemCondition + " is null");
+                strCondition?.Append("LOT_ATTRIBUTE." + itemCondition + " is null");
             }
             return sb;
         }
@@ -211,10 +211,11 @@ namespace SCM.WMS7.Service.Outbound
             foreach (var item in shippingPickDetailList)
             {
                 packTemp = CacheMethod.GetPack(item.PACK_ID, unity);
-                packTemp.pack_detail = packTemp == null ? null : CacheMethod.GetPackDetailList(item.PACK_ID, unity).ToList();
+                if (packTemp != null)
+                    packTemp.pack_detail = CacheMethod.GetPackDetailList(item.PACK_ID, unity).ToList();
                 // The PACK_QTY of the level "3" pack detail row is used as the full-carton
                 // quantity.
-                var wholepackPackQty = packTemp.pack_detail == null ? oo : packTemp.pack_detail.FirstOrDefault(q => q.PACK_LEVEL == "3").PACK_QTY;
+                var wholepackPackQty = packTemp?.pack_detail?.FirstOrDefault(q => q.PACK_LEVEL == "3") == null ? oo : packTemp.pack_detail.FirstOrDefault(q => q.PACK_LEVEL == "3").PACK_QTY;
                 // Only whole cartons are packed. Floor drops the remainder, and a null quotient
                 // counts as 0 cartons. For example, with PICKED_QTY 25 and a carton size of 12: 2
                 // cartons, 24 packed, 1 left unpacked.
