@@ -189,9 +189,10 @@ namespace SCM.WMS7.Service.Outbound
             }
             else
             {
-                // With a cache, only the filters of the first setting are loaded, and an empty
-                // opsettinglist makes First() throw.
-                oopsfilterlst = ownerInfo.GetOwnerOpSettingFilters(opsettinglist.First().OOPS_GUID);
+                // With a cache, the filters of every setting are loaded from it.
+                oopsfilterlst = opsettinglist
+                    .SelectMany(s => ownerInfo.GetOwnerOpSettingFilters(s.OOPS_GUID) ?? new List<owner_op_setting_filter>())
+                    .ToList();
             }
 
             if (oopsfilterlst == null || oopsfilterlst.Count == 0)
