@@ -110,13 +110,13 @@ namespace SCM.WMS7.Service.Outbound
 
             if (dbType.Equals(ResolveName.ExecuteSql_Oracle))
             {
-                strDateTimeCond = "  AND ({0} = 'to_date('{DateTime.MinValue}','yyyy/MM/dd HH24:mi:ss')' OR {0} IS NULL) ";
+                strDateTimeCond = "  AND ({0} = to_date('{1}','yyyy/MM/dd HH24:mi:ss') OR {0} IS NULL) ";
             }
             else
             {
-                strDateTimeCond = " AND ({0} = '{DateTime.MinValue}' OR {0} IS NULL) ";
+                strDateTimeCond = " AND ({0} = '{1}' OR {0} IS NULL) ";
             }
-            strDateTimeCond = string.Format(strDateTimeCond, alphaprefix + "." + fieldName);
+            strDateTimeCond = string.Format(strDateTimeCond, alphaprefix + "." + fieldName, DateTime.MinValue.ToString("yyyy/MM/dd HH:mm:ss"));
             return strDateTimeCond;
         }
 
@@ -155,7 +155,7 @@ namespace SCM.WMS7.Service.Outbound
                         if (itemProperty.PropertyType == typeof(DateTime) ||
                             itemProperty.PropertyType == typeof(DateTime?))
                         {
-                            ProcessDatetimeTypeForcedMatchingLotAttribute(itemCondition, "LOT_ATTRIBUTE", dbType);
+                            strBuilder.Append(ProcessDatetimeTypeForcedMatchingLotAttribute(itemCondition, "LOT_ATTRIBUTE", dbType));
                         }
                         else
                         {
