@@ -126,10 +126,10 @@ namespace SCM.WMS7.Service.Outbound
                         List<shipping_process_list> lists = _shippingProcessListCrud.GetByQuery(q => q.ORDER_ID == shippingorderid).ToList();
                         var weightdata = lists.FirstOrDefault(f => f.EXECUTE_OPSTEP_SC == OrderOptionStep.Weight);
                         var reviewdata = lists.FirstOrDefault(f => f.EXECUTE_OPSTEP_SC == OrderOptionStep.Review);
-                        // Unlike the no-step path further down, this branch only reports weighing
-                        // while the review process is not yet complete; once review is complete it
+                        // As in the no-step path further down, this branch only reports weighing
+                        // once the review process is complete; otherwise it
                         // falls through to New.
-                        if (weightdata != null && reviewdata != null && reviewdata.PROCESS_STATUS != ProcessStatus.Complete)
+                        if (weightdata != null && reviewdata != null && reviewdata.PROCESS_STATUS == ProcessStatus.Complete)
                         {
                             if (weightdata.PROCESS_STATUS == ProcessStatus.Complete)
                             {
