@@ -122,7 +122,7 @@ namespace SCM.WMS7.Service.Outbound
                         var review = processList.FirstOrDefault(f => f.EXECUTE_OPSTEP_SC == OrderOptionStep.Review);
                         // Both the weighing and review records must exist. A missing record, or a
                         // status other than Complete or Processing, gives New.
-                        if (weight != null && review != null && review.PROCESS_STATUS != ProcessStatus.Complete)
+                        if (weight != null && review != null && review.PROCESS_STATUS == ProcessStatus.Complete)
                         {
                             if (weight.PROCESS_STATUS == ProcessStatus.Complete)
                             {
@@ -224,8 +224,8 @@ namespace SCM.WMS7.Service.Outbound
                     var process = relatedData.GetAllProcess();
                     var weight = process.FirstOrDefault(f => f.EXECUTE_OPSTEP_SC == OrderOptionStep.Weight);//重量复核 Weight90
                     var review = process.FirstOrDefault(f => f.EXECUTE_OPSTEP_SC == OrderOptionStep.Review);//Review40
-                    // Weighing applies here only once review is complete. In the ExecStep 90
-                    // branch it applies only while review is not complete.
+                    // Weighing applies here only once review is complete. The ExecStep 90
+                    // branch uses the same rule.
                     if (weight != null && review != null && review.PROCESS_STATUS == ProcessStatus.Complete)
                     {
                         if (weight.PROCESS_STATUS == ProcessStatus.Complete)
