@@ -194,12 +194,12 @@ namespace SCM.WMS7.Service.Outbound
                     // is taken from the owner setting of the step before it, using COMPLETE_STATUS
                     // if that step is Complete and PART_STATUS if it is Processing. Steps listed
                     // in the ExecuteOpStep dictionary are skipped here.
-                    if (processModel.PROCESS_STATUS == ProcessStatus.New)
+                    if (processModel.PROCESS_STATUS == ProcessStatus.New && shippingProcessList[0].EXECUTE_OPSTEP_SC != processModel.EXECUTE_OPSTEP_SC)
                     {
                         // Finds the position of the target step, then steps back one to read the
                         // step before it. Example: with steps at positions 0, 1, 2 and the target
-                        // at 2, seq ends at 1. If the target is the first step, seq becomes -1 and
-                        // the index throws.
+                        // at 2, seq ends at 1. A target that is the first step has no step before
+                        // it and is not handled here.
                         int seq = -1;
                         foreach (var item in shippingProcessList)
                         {
@@ -238,7 +238,7 @@ namespace SCM.WMS7.Service.Outbound
                 {
                     var nextProcess = shippingProcessList.FirstOrDefault(q => q.SEQ_NO == processModel.SEQ_NO + 10);
                     string autoNextProcess = IsUdfAutoNextProcess(unity, shippingorderid, shippingProcess, shippingProcessList, processModel, IsForward);
-                    if (!string.IsNullOrEmpty(autoNextProcess) && autoNextProcess == "AutoPackingOfWholePackage" && operationstatus == OrderStatus.Picked)
+                    if (!string.IsNullOrEmpty(autoNextProcess) && autoNextProcess == "AutoPackingOfWholePackage" && operationstatus == OrderStatus.Picked && nextProcess != null)
                     {
                         AutoPackingOfWholePackage(unity, shippingorderid, nextProcess.EXECUTE_OPSTEP_SC);
                     }
@@ -390,13 +390,13 @@ namespace SCM.WMS7.Service.Outbound
                             item.EXECUTE_B_DATE = null;
                             item.EXECUTE_E_DATE = null;
                         }
-                        else if (status == OrderStatus.PartAllocated || status == OrderStatus.PartPicked || status == OrderStatus.PartReviewed || status == OrderStatus.PartHands || status == OrderStatus.PartShipped)
+                        else if (status == OrderStatus.PartAllocated || status == OrderStatus.PartPicked || status == OrderStatus.PartReviewed || status == OrderStatus.PartHands || status == OrderStatus.PartOrderLoading || status == OrderStatus.PartShipped)
                         {
                             item.PROCESS_STATUS = ProcessStatus.Processing;
                             item.EXECUTE_B_DATE = item.EXECUTE_B_DATE ?? DateTime.Now;
                             item.EXECUTE_E_DATE = null;
                         }
-                        else if (status != OrderStatus.PartAllocated && status != OrderStatus.PartPicked && status != OrderStatus.PartReviewed && status != OrderStatus.PartHands && status != OrderStatus.PartShipped)
+                        else if (status != OrderStatus.PartAllocated && status != OrderStatus.PartPicked && status != OrderStatus.PartReviewed && status != OrderStatus.PartHands && status != OrderStatus.PartOrderLoading && status != OrderStatus.PartShipped)
                         {
                             item.PROCESS_STATUS = ProcessStatus.Complete;
                             item.EXECUTE_E_DATE = item.EXECUTE_E_DATE ?? DateTime.Now;
