@@ -87,11 +87,11 @@ namespace SCM.WMS7.Service.Outbound
             sku_rule skurule = null;
 
             // Without cached owner info, the SKU and its rule are looked up by
-            // detaildata.OWNER_ID. The cached path uses SKU_OWNER_ID.
+            // SKU_OWNER_ID, the same as the cached path.
             if (ownerInfo == null)
             {
-                sku = crudRepo.GetByID<sku>(detaildata.OWNER_ID, detaildata.SKU_ID);
-                skurule = crudRepo.GetByID<sku_rule>(detaildata.OWNER_ID, detaildata.SKU_ID);
+                sku = crudRepo.GetByID<sku>(owner, detaildata.SKU_ID);
+                skurule = crudRepo.GetByID<sku_rule>(owner, detaildata.SKU_ID);
             }
             else
             {
