@@ -99,10 +99,10 @@ namespace SCM.WMS7.Service.Outbound
                         // below come from the detail lines.
                         waveModel.TOTAL_ORDER_QTY = shippingList.Sum(s => s.TOTAL_ORDER_QTY);
                         waveModel.SKU_COUNT = itemlist.Select(n => n.SKU_ID).Distinct().Count();
-                        // Case and LPN totals are always reset to zero here, even though CASE_ID
-                        // and LPN_ID are loaded with each detail row.
-                        waveModel.TOTAL_CASE_COUNT = 0;
-                        waveModel.TOTAL_LPN_COUNT = 0;
+                        // Case and LPN totals count the distinct CASE_ID and LPN_ID values of the
+                        // detail rows other than empty and N/A, as the wave's creation does.
+                        waveModel.TOTAL_CASE_COUNT = itemlist.Where(n => !string.IsNullOrEmpty(n.CASE_ID) && n.CASE_ID != "N/A").Select(n => n.CASE_ID).Distinct().Count();
+                        waveModel.TOTAL_LPN_COUNT = itemlist.Where(n => !string.IsNullOrEmpty(n.LPN_ID) && n.LPN_ID != "N/A").Select(n => n.LPN_ID).Distinct().Count();
                         waveModel.TOTAL_ALLOCATED_QTY = itemlist.Sum(s => s.ALLOCATED_QTY);
                         waveModel.TOTAL_PICKED_QTY = itemlist.Sum(s => s.PICKED_QTY);
                         waveModel.TOTAL_REVIEWED_QTY = itemlist.Sum(s => s.REVIEWED_QTY);
