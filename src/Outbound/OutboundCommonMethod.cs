@@ -145,9 +145,13 @@ namespace SCM.WMS7.Service.Outbound
                             {
                                 myField.SetValue(t, int.Parse(myDataRow[colName].ToString()));
                             }
-                            else
+                            else if (myField.PropertyType.IsAssignableFrom(typeof(string)))
                             {
                                 myField.SetValue(t, myDataRow[colName].ToString());
+                            }
+                            else
+                            {
+                                myField.SetValue(t, Convert.ChangeType(myDataRow[colName], Nullable.GetUnderlyingType(myField.PropertyType) ?? myField.PropertyType));
                             }
                         }
                         else
