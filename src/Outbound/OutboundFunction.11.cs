@@ -46,8 +46,8 @@ namespace SCM.WMS7.Service.Outbound
             {
                 /* 获得其他出货单明细中预配未关闭的相关数据 */
                 var shippingpreallocate_detailList = shippingpreallocate_detailRepository.GetByQuery(q => q.PREALLOCATED_STATUS_SC != CommonStatus.Closed
-                    && q.SKU_ID == shippingDetailmodel.SKU_ID && q.SHIPPING_ORDER_ID != shippingDetailmodel.SHIPPING_ORDER_ID
-                    && q.ORDER_LINE_ID != shippingDetailmodel.LINE_ID);
+                    && q.SKU_ID == shippingDetailmodel.SKU_ID && (q.SHIPPING_ORDER_ID != shippingDetailmodel.SHIPPING_ORDER_ID
+                    || q.ORDER_LINE_ID != shippingDetailmodel.LINE_ID));
                 /* 查询预配规则取得预配规则ID */
                 string rulsId = shippingDetailmodel.PREALLOCATE_RULE_ID;
                 // The rule comes from the line first, then from the owner's SKU rule, then from
@@ -84,9 +84,9 @@ namespace SCM.WMS7.Service.Outbound
                             // quantity.
                             var totalQty = shippingpreallocate_detailList
                                 .Where(b => b.SKU_ID == shippingDetailmodel.SKU_ID
-                                            && b.SHIPPING_ORDER_ID !=
+                                            && (b.SHIPPING_ORDER_ID !=
                                             shippingDetailmodel.SHIPPING_ORDER_ID
-                                            && b.ORDER_LINE_ID != shippingDetailmodel.LINE_ID
+                                            || b.ORDER_LINE_ID != shippingDetailmodel.LINE_ID)
                                 ).ToList().Sum(s => s.PREALLOCATED_QTY * s.PACK_QTY);
                             // Every log message goes into the list under busID, so that key has to
                             // be present before this method runs. Convert.ToInt32 rounds the
