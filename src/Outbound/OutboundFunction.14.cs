@@ -297,8 +297,8 @@ namespace SCM.WMS7.Service.Outbound
                             {
                                 var shippingProcessList = crudRepository.GetByQuery<shipping_process_list>(n => n.ORDER_ID == shippingorderid);
                                 decimal? endSeqNo = shippingProcessList.FirstOrDefault(n => n.EXECUTE_OPSTEP_SC == ExecStep)?.SEQ_NO;
-                                var executeOpstepSc = shippingProcessList.OrderBy(o => o.SEQ_NO).Where(w=>w.SEQ_NO < endSeqNo).Last().EXECUTE_OPSTEP_SC;
-                                var ownerOpSettingUdf = crudRepository.Get<owner_op_setting_udf>(n => n.OOPS_GUID == shippingProcess.OOPS_GUID && n.EXECUTE_STEP_CODE == executeOpstepSc.ToString());
+                                var executeOpstepSc = shippingProcessList.OrderBy(o => o.SEQ_NO).Where(w=>w.SEQ_NO < endSeqNo).LastOrDefault()?.EXECUTE_OPSTEP_SC;
+                                var ownerOpSettingUdf = executeOpstepSc == null ? null : crudRepository.Get<owner_op_setting_udf>(n => n.OOPS_GUID == shippingProcess.OOPS_GUID && n.EXECUTE_STEP_CODE == executeOpstepSc.ToString());
                                 if (ownerOpSettingUdf != null)
                                 {
                                     int.TryParse(ownerOpSettingUdf.COMPLETE_STATUS, out var tempOdrStatus);
