@@ -179,16 +179,16 @@ namespace SCM.WMS7.Service.Outbound
                     // On a forward step whose computed status differs from ExecStep minus 5, the
                     // owner setting for the step just before ExecStep in the process list may
                     // override the status. This requires a process list row for ExecStep with at
-                    // least one earlier row. Otherwise Last() throws and the outer catch records a
-                    // retry event.
+                    // least one earlier row. Otherwise no setting is looked up and the computed
+                    // status stays.
                     if (IsForward && orderStatus != ExecStep - 5)
                     {
                         var processDetailList = commonRepository.GetByQuery<shipping_process_list>(n => n.ORDER_ID == orderId, true, false);
                         var processDetail = processDetailList.FirstOrDefault(n => n.EXECUTE_OPSTEP_SC == ExecStep);
                         var endSeqNo = processDetail?.SEQ_NO;
                         var executeOpstepSc = processDetailList.OrderBy(o => o.SEQ_NO).Where(w => w.SEQ_NO < endSeqNo).ToList()
-                            .Last().EXECUTE_OPSTEP_SC;
-                        var owneropsetting = commonRepository.Get<owner_op_setting_udf>(n => n.OOPS_GUID == shippingProcess.OOPS_GUID && n.EXECUTE_STEP_CODE == executeOpstepSc.ToString(), false);
+                            .LastOrDefault()?.EXECUTE_OPSTEP_SC;
+                        var owneropsetting = executeOpstepSc == null ? null : commonRepository.Get<owner_op_setting_udf>(n => n.OOPS_GUID == shippingProcess.OOPS_GUID && n.EXECUTE_STEP_CODE == executeOpstepSc.ToString(), false);
                         if (owneropsetting != null)
                         {
                             int newOrderStateus;
