@@ -205,7 +205,7 @@ namespace SCM.WMS7.Service.Outbound
                         // unset.
                         if (ExecStep == OrderStatus.ShippingContainer)
                         {
-                            order.ORDER_STATUS_SC = options.OrderStatus.GetValueOrDefault();
+                            order.ORDER_STATUS_SC = (options?.OrderStatus).GetValueOrDefault();
                         }
                         else
                         {
