@@ -223,16 +223,22 @@ namespace SCM.WMS7.Service.Outbound
                 }
             }
 
-            // The close row is copied from the existing one, or built empty when none exists, and
-            // always goes after the last chosen step. olist.Max throws on an empty list, so at
-            // least one step must be switched on.
+            // The close row is copied from the existing one, or built for this order when none
+            // exists, and always goes after the last chosen step. olist.Max throws on an empty
+            // list, so at least one step must be switched on.
             var cType = CommonMethod.MapData(items.Where(f => f.EXECUTE_OPSTEP_SC == OrderOptionStep.Closed).FirstOrDefault(), new shipping_process_list());
+            cType.ORDER_ID = ShipingProcessDTO.ORDER_ID;
+            cType.WH_ID = ShipingProcessDTO.WH_ID;
+            cType.EXECUTE_OPSTEP_SC = OrderOptionStep.Closed;
 
             cType.SEQ_NO = olist.Max(m => m.SEQ_NO) + add;
             cType.GUID = System.Guid.NewGuid().ToString("N");
             olist.Add(cType);
 
             var rType = CommonMethod.MapData(items.Where(f => f.EXECUTE_OPSTEP_SC == OrderOptionStep.Cancelled).FirstOrDefault(), new shipping_process_list());
+            rType.ORDER_ID = ShipingProcessDTO.ORDER_ID;
+            rType.WH_ID = ShipingProcessDTO.WH_ID;
+            rType.EXECUTE_OPSTEP_SC = OrderOptionStep.Cancelled;
 
             // Cancel goes after close. For example, with chosen steps at 10 and 20, close gets 30
             // and cancel gets 40.
