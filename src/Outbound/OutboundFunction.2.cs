@@ -161,7 +161,7 @@ namespace SCM.WMS7.Service.Outbound
                 }
                
                 LogEx.LogInfo(C.R("自动分配:多线程-单条明细" + uid + "分配-验证分配规则"));
-                var skuModel = skuRepository.GetByID(item.SKU_OWNER_ID, item.SKU_ID);
+                var skuModel = skuRepository.GetByID(item.SKU_OWNER_ID == null ? item.OWNER_ID : item.SKU_OWNER_ID, item.SKU_ID);
                 // Rule lookup order: the line's own rule, then the SKU rule, then the owner rule.
                 // If none is set, the line fails.
                 if (string.IsNullOrEmpty(vShippingDetail.ALLOCATE_RULE_ID))
@@ -493,6 +493,8 @@ namespace SCM.WMS7.Service.Outbound
                                                 // Under control "10", a failed control check skips
                                                 // this inventory row, so nothing is created or
                                                 // reserved for it.
+                                                nowOrderQty = CommonMethod.GetDecPlus(nowOrderQty, pickWays);
+                                                allocatedQty = CommonMethod.GetDecReduce(allocatedQty, pickWays);
                                                 continue;
                                             }
                                             var diffQty = CommonMethod.GetDecValue(allocateInv.Rule.ALLOCATE_DIFF_QTY);
@@ -528,6 +530,7 @@ namespace SCM.WMS7.Service.Outbound
                                                     shippingOrdermodel.ORDER_STATUS_SC = OrderStatus.Allocated;
                                                 }
 
+                                                allocatedQty = CommonMethod.GetDecReduce(allocatedQty, pickWays);
                                                 nowOrderQty = 0;
                                                 dicLogBusinessList[uid].Add(C.R("Outbound_000182"));
                                                 isZeroInv = true;
