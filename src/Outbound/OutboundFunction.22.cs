@@ -98,6 +98,7 @@ namespace SCM.WMS7.Service.Outbound
                 }
                 //都过滤 作废订单
                 sql += " AND (SHIPPING_ORDER.IS_CANCEL = 'N' OR SHIPPING_ORDER.IS_CANCEL IS NULL) ";
+                sql += AddOrderSearchWhere(wave_template_model);
                 sql += ZALMEZOAddOrderSearchWhere();
                 CommonMethod.InsertLog(LogList, C.R("Outbound_000257"), false, sql);
 
