@@ -63,12 +63,12 @@ namespace SCM.WMS7.Service.Outbound
 
                 if (adViSum > 0 && item.VOLUME <= adViSum && item.ORIGINAL_QTY > od)
                 {
-                    // The amount taken off grows with i. For example, VOLUME 10 and adViSum 25
-                    // give 15 after i=1 and -5 after i=2, which ends the loop.
+                    // One unit volume is taken off per step. For example, VOLUME 10 and adViSum 25
+                    // give 15 after i=1, 5 after i=2 and -5 after i=3, which ends the loop.
                     for (int i = 1; i <= item.ORIGINAL_QTY; i++)
                     {
-                        adViSum -= CommonMethod.GetDecValue(item.VOLUME * i);
-                        item.SVOLUME -= CommonMethod.GetDecValue(item.VOLUME * i);
+                        adViSum -= CommonMethod.GetDecValue(item.VOLUME);
+                        item.SVOLUME -= CommonMethod.GetDecValue(item.VOLUME);
                         if (adViSum <= 0)
                         {
                             break;
@@ -130,9 +130,9 @@ namespace SCM.WMS7.Service.Outbound
                                     adviseCarton.CARTON_ID = carton.CARTON_ID;
                                     adviseCarton.CARTON_QTY = QTY;
                                     adViSum = 0;
-                                    // Whenever QTY is 1 or more, this takes the weight to zero or
-                                    // below, so the check after the loop stops the carton search.
-                                    item.SGROSS_WGT -= item.SGROSS_WGT * QTY;
+                                    // This leaves the weight the advised cartons cannot carry, so
+                                    // the next carton is tried for it.
+                                    item.SGROSS_WGT -= carton.WEIGHT_LIMIT * QTY;
                                     sumVol -= carton.WEIGHT_LIMIT * QTY;
                                     adviseCartonInfos.Add(adviseCarton);
                                 }
@@ -166,9 +166,9 @@ namespace SCM.WMS7.Service.Outbound
                             adviseCarton.SHIPPING_ORDER_ID = orderId;
                             adviseCarton.CARTON_ID = carton.CARTON_ID;
                             adviseCarton.CARTON_QTY = bzQty;
-                            item.SVOLUME -= bzQty * item.VOLUME;
+                            item.SVOLUME -= bzQty * adViSum;
+                            sumVol -= bzQty * adViSum;
                             adViSum = 0;
-                            sumVol -= bzQty * item.VOLUME;
                             adviseCartonInfos.Add(adviseCarton);
                         }
                     }
