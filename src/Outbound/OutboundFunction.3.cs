@@ -147,13 +147,13 @@ namespace SCM.WMS7.Service.Outbound
                     // Recurse with the smaller remainder to look for the next lot.
                     DGinv(invgr, Surplus);
                     // Keep this branch only if the target is covered afterwards. Otherwise drop
-                    // the last added entry and recompute the remainder from what is still
+                    // this lot's rows and recompute the remainder from what is still
                     // selected.
                     if (listinv.Count > 0 && listinv.Sum(d => d.AVAILABLE_QTY) >= stockqty)
                     {
                         continue;
                     }
-                    listinv.RemoveLast();
+                    listinv.RemoveAll(d => d.KEY_LOT == inv.Key);
                     Surplus = stockqty - listinv.Sum(d => d.AVAILABLE_QTY).Value;
                 }
             }
