@@ -147,12 +147,12 @@ namespace SCM.WMS7.Service.Outbound
             if (!string.IsNullOrEmpty(wavetemplateModel.WAVE_FUNCTION) && wavetemplateModel.WAVE_FUNCTION == "10")
             {
                 // ---- 分单方式：相似波次 ---
-                return waveTemplateService.SplitSimilarToWave(resultdata, execdatas, wh);
+                return waveTemplateService.SplitSimilarToWave(closeData, execdatas, wh);
             }
             else
             {
                 // ---- 分单方式：其他 ---
-                return waveTemplateService.SplitToWave(resultdata, execdatas, wh);
+                return waveTemplateService.SplitToWave(closeData, execdatas, wh);
             }
         }
         #endregion
