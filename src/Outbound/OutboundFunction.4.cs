@@ -198,6 +198,7 @@ namespace SCM.WMS7.Service.Outbound
                                 var gridmodel = availablevojb.FirstOrDefault();
                                 gridmodel.AVAILABLE_QTY = gridmodel.AVAILABLE_QTY - needqty;
                             }
+                            stoc.AVAILABLE_QTY = stoc.AVAILABLE_QTY - needqty;
                             needqty = 0;
                             break;
                         }
@@ -228,6 +229,7 @@ namespace SCM.WMS7.Service.Outbound
                                 // twice.
                                 needqty = needqty - stoc.AVAILABLE_QTY;
                             }
+                            stoc.AVAILABLE_QTY = 0;
                         }
                         if (needqty <= 0)
                             break;
