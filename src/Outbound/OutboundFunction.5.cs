@@ -215,7 +215,7 @@ namespace SCM.WMS7.Service.Outbound
                 if (allocationInfo != null && allocationInfo.SkuId != item.SKU_ID)
                 {
                     skuId = allocationInfo.SkuId;
-                    allocateRuleID = _sku_ruleRepository.GetByID(item.SKU_OWNER_ID ?? item.OWNER_ID, allocationInfo.SkuId).ALLOCATE_RULE_ID;
+                    allocateRuleID = _sku_ruleRepository.GetByID(item.SKU_OWNER_ID ?? item.OWNER_ID, allocationInfo.SkuId)?.ALLOCATE_RULE_ID;
                     packId = allocationInfo.PackId;
                 }
 
@@ -412,7 +412,7 @@ namespace SCM.WMS7.Service.Outbound
                         decimal stockupLineId = 10000;
 
                         // 获取最大的行ID
-                        var stockDetails2 = stockDetails.Where(s => s.SHIPPING_ORDER_ID == shippingDetailmodel.SHIPPING_ORDER_ID &&
+                        var stockDetails2 = stockDetails.Concat(returnStatus).Where(s => s.SHIPPING_ORDER_ID == shippingDetailmodel.SHIPPING_ORDER_ID &&
                                         s.ORDER_LINE_ID == shippingDetailmodel.LINE_ID);
                         if (stockDetails2 != null && stockDetails2.Count() > 0)
                         {
@@ -464,12 +464,15 @@ namespace SCM.WMS7.Service.Outbound
                         // being partly stocked.
                         if (skuLotAttr != null && skuLotAttr.VALUE == "Y")
                         {
-                            if (tmpInvdata.Sum(d => d.AVAILABLE_QTY.Value) < needAllocQty)
+                            var needInvQty = allocationInfo != null && allocationInfo.SkuId != item.SKU_ID
+                                ? allocationInfo.GetOtherReplaceQty(needAllocQty)
+                                : needAllocQty;
+                            if (tmpInvdata.Sum(d => d.AVAILABLE_QTY.Value) < needInvQty)
                             {
                                 throw new BusinessException(C.R("可分配量不足,请检查!"));
                             }
                             //批属性Key未设置导致的LOT数据不全，需求数量被额外分配
-                            tmpInvdata = GetInvWithNo3KeyLot(tmpInvdata, needAllocQty);
+                            tmpInvdata = GetInvWithNo3KeyLot(tmpInvdata, needInvQty);
                         }
 
                         //由箱获取包装明细
