@@ -183,7 +183,7 @@ namespace SCM.WMS7.Service.Outbound
 
             LogEx.LogInfo(C.R("确认拣货:" + item.PICK_ID + "更新备货信息"));
             //循环放到此处，因为修改拣货数量后排序会不一样了
-            decimal? curpickqty = newPickmodel.PICKED_QTY;
+            decimal? curpickqty = curPickQty;
             decimal? stockupLineId = null;
             if (stockupList.Any())
             {
