@@ -75,7 +75,7 @@ namespace SCM.WMS7.Service.Outbound
 
                             var invgroup = _repInventory.GetByQuery(q => q.SKU_ID == shippingDetailmodel.SKU_ID && q.OWNER_ID == shippingDetailmodel.OWNER_ID &&
                                 (q.lot_attribute.SKU_PROPERTY == SkuPro || SkuPro == "") &&
-                                (q.INV_QTY - q.ALLOCATED_QTY - q.HOLD_QTY - q.PICKED_QTY - q.TAKEUP_QTY) > 0, true).GroupBy(a => new { a.SKU_ID, a.OWNER_ID, a.lot_attribute.SKU_PROPERTY }).Select(g => new
+                                (q.INV_QTY - q.ALLOCATED_QTY - q.HOLD_QTY - q.PICKED_QTY - q.TAKEUP_QTY) > 0, true).GroupBy(a => new { a.SKU_ID, a.OWNER_ID }).Select(g => new
                                 {
                                     INV_QTY = g.Sum(s => s.INV_QTY),
                                     ALLOCATED_QTY = g.Sum(s => s.ALLOCATED_QTY),
@@ -116,7 +116,7 @@ namespace SCM.WMS7.Service.Outbound
                         break;
                     case "ByKeyLot":
                         {
-                            if (preallocateDetails.FirstOrDefault(q => q.ORDER_LINE_ID == shippingDetailmodel.LINE_ID) != null)
+                            if (preallocateDetails.FirstOrDefault(q => q.ORDER_LINE_ID == shippingDetailmodel.LINE_ID && q.SHIPPING_ORDER_ID == shippingDetailmodel.SHIPPING_ORDER_ID) != null)
                             {
                                 result += string.Format("Outbound_000225".R(), shippingDetailmodel.SKU_ID);
                                 return result;
@@ -219,6 +219,10 @@ namespace SCM.WMS7.Service.Outbound
                                                     if (!lotsDic.ContainsKey(KeyLotID))
                                                     {
                                                         lotsDic.Add(KeyLotID, preAllocatedQty);
+                                                    }
+                                                    else
+                                                    {
+                                                        lotsDic[KeyLotID] += preAllocatedQty;
                                                     }
 
                                                     if (preQty <= 0) break;
