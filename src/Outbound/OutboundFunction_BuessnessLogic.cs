@@ -146,6 +146,12 @@ string shippingorderids
                                         item.SHIPPED_DATE = null;
                                     }
                                 }
+                                else
+                                {
+                                    item.SHIPPED_QTY = 0;
+                                    item.SHIPPED_BY = null;
+                                    item.SHIPPED_DATE = null;
+                                }
                                
                                 // Order matters here because shipped states win over picked ones.
                                 // When shipped, picked and allocated are all 0, no branch matches
