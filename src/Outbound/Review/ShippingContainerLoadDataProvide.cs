@@ -76,6 +76,7 @@ namespace SCM.WMS7.Service.Outbound.Review
             shippingContainerId = orderIdInfo.OrderId;
             // Cleared so cartons cached for an earlier container are not reused.
             cartonNos = null;
+            relatedData.Register(ShippingOrderId);
         }
 
         public override bool LoadOrder(string orderId)
