@@ -78,9 +78,10 @@ namespace SCM.WMS7.Service.Outbound
         /// <returns></returns>
         public List<SealEditDTO> GetSealEditDTOByIds(string SealIds)
         {
-            // SealIds is a single string, so this is a substring test: "S1,S2" matches the IDs
-            // "S1" and "S2", and also "S" or ",".
-            var items = _crud.GetByQuery<Model.Models.seal>(d=>SealIds.Contains(d.SEAL_ID));           
+            // SealIds is a comma-joined string; it is split so that "S1,S2" matches only the IDs
+            // "S1" and "S2".
+            var sealIdList = SealIds.Split(',').ToList();
+            var items = _crud.GetByQuery<Model.Models.seal>(d=>sealIdList.Contains(d.SEAL_ID));           
             var result = WmsAutoMapper.Mapper.Map<List<WMS7.Model.Models.seal>, List<SealEditDTO>>(items, new List<SealEditDTO>());
             return result;
         }
