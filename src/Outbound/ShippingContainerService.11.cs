@@ -102,6 +102,7 @@ namespace SCM.WMS7.Service.Outbound
                 // The requested quantity is turned into base units using the pack level's
                 // PACK_QTY. For example, 2 at a level of 12 gives 24. A missing PACK_QTY gives 0.
                 pickSku.Qty = pickSku.Qty * sku_pack.PACK_QTY.GetValueOrDefault();
+                skus[0].Qty = pickSku.Qty;
             }
 
             // 检查分配数量是否小于已分配数量
