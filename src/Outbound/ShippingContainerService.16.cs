@@ -330,12 +330,12 @@ namespace SCM.WMS7.Service.Outbound
 
                     var utility = _unity.Resolve<OutboundUtility>();
 
-                    utility.UtilitysBean.SendOrderStatusToOMS(resList.Where(w => w.ERROR_MSG == "Outbound_000367").Select(
+                    utility.UtilitysBean.SendOrderStatusToOMS(resList.Where(w => w.ERROR_MSG == "Outbound_000367").SelectMany(w => ((System.Collections.IEnumerable)w.DATA).Cast<object>()).Select(
                    s => new ShippingOrderStatusReqDTO
                    {
                        OWNER = _unity.WhOwner,
                        WHNO = _unity.WarehouseCode,
-                       ORDERNO = s.DATA_ID,
+                       ORDERNO = s.ToString(),
                        STATUS = loginuser.WAREHOUSE_SETTING.WMS_OUTBOUND_COMPLETION_NODE == 40 ? "40" : "50",
                    }).ToList());
                 });
