@@ -66,6 +66,7 @@ namespace SCM.WMS7.Service.Outbound
                 {
                     decimal allocatedqty = 0;
                     decimal pickedqty = 0;
+                    addpicklist = new List<shipping_pick_detail>();
 
                     using (var transaction = uow.DataContext.Database.BeginTransaction())
                     {
@@ -153,9 +154,8 @@ namespace SCM.WMS7.Service.Outbound
                             {
                                 uow.DataContext.Database.ExecuteSqlRaw(pickProcessor.ExecSqlStr);
                             }
-                            // addpicklist is declared outside the order loop and never cleared, so
-                            // each later order adds again the pick rows of every earlier order,
-                            // and the success result's DATA carries them too.
+                            // addpicklist is renewed at the start of each order, so it holds only
+                            // this order's pick rows, and the success result's DATA carries them too.
                             if (addpicklist.Any())
                             {
                                 uow.DataContext.shipping_pick_detail.AddRange(addpicklist);
@@ -173,9 +173,16 @@ namespace SCM.WMS7.Service.Outbound
                             uow.Commit();
                             transaction.Commit();
                             // The order system is notified only after the database transaction has
-                            // committed. If the send throws, the catch still rolls back the
-                            // committed transaction and retries the order.
-                            pickProcessor.SendMessageToOMS();
+                            // committed. If the send throws, the error is logged and the saved
+                            // order is still reported as done.
+                            try
+                            {
+                                pickProcessor.SendMessageToOMS();
+                            }
+                            catch (Exception exSend)
+                            {
+                                LogEx.LogDebug(exSend.Message);
+                            }
 
                             result.Add(new SyncResult
                             {
