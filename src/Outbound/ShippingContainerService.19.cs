@@ -257,7 +257,7 @@ namespace SCM.WMS7.Service.Outbound
                         q.TO_LPN_ID == lpnid, true);
 
                 //自动拣选
-                if (dtos.First().ACTUAL_CASE_PICK_QTY >= 0)
+                if (dtos.First().ACTUAL_CASE_PICK_QTY > 0)
                 {
                     #region 自动
                     foreach (ShippingContainerPickQueryDTO item in dtos)
