@@ -347,6 +347,7 @@ namespace SCM.WMS7.Service.Outbound
 
             //新增同时 自动写入状态
             SysCodeSetting setting = new SysCodeSetting(SysCodeSetting.SHIPPING_CONTAINER_STATUS);
+            if (record == null)
             foreach (var syscode in setting.Details.OrderBy(n => n.SEQ_NO))
             {
                 if ("Y".Equals(syscode.IS_ACTIVE))
