@@ -44,9 +44,10 @@ namespace SCM.WMS7.Service.Outbound
                 // runs inside ScopedTask.
                 var userInfo = UserContext.GetLoginUser();
                 var sessionId = UserContext.GetUserSessionID();
-                // Uses the warehouse GID from whModel, or looks it up when that is blank. The
-                // cancel message sends WH_ID from the warehouse config instead.
+                // Uses the warehouse GID from whModel, or looks it up when that is blank, and sends
+                // WH_ID from the warehouse config, as the cancel message does.
                 string whGid = string.IsNullOrWhiteSpace(whModel.WH_GID) ? CommonMethod.GetWhGid(_unity) : whModel.WH_GID;
+                var whId = CommonMethod.GetWHConfigByWHGID(whGid)?.WH_ID;
                 ScopedTask.Run((taskUnity) =>
                 {
                     //容器复核消息建议过滤状态："已复核"触发消息
@@ -54,7 +55,7 @@ namespace SCM.WMS7.Service.Outbound
                     foreach (var item in sendDatas)
                     {
                         var sendData = WmsAutoMapper.Mapper.Map<shipping_container, ShippingContainerEditDTO>(item);
-                        sendData.WH_ID = whGid;
+                        sendData.WH_ID = whId;
                         MessageTool.SaveEventLog("WMS", C.R("容器复核创建"), sendData.JsonSerializer(), userInfo, sessionId,
                     null, null, sendData.SHIPPING_CONTAINER_ID, sendData.SHIPPING_CONTAINER_ID);
                     }
