@@ -274,12 +274,12 @@ namespace SCM.WMS7.Service.Outbound
                 // _order is set only when a new container is inserted.
                 _order = order;
             }
-            // Status steps are added whether the container was found or inserted. Only New is
+            // Status steps are added only when the container was inserted. Only New is
             // stamped here, and dto.STATUS is not applied.
             var sysCode = new SysCodeSetting(SysCodeSetting.SHIPPING_CONTAINER_STATUS);
             foreach (var sys in sysCode.Details.OrderBy(n => n.SEQ_NO))
             {
-                if ("Y".Equals(sys.IS_ACTIVE))
+                if (existOrder == null && "Y".Equals(sys.IS_ACTIVE))
                 {
                     int status = Convert.ToInt32(sys.SYS_CODE);
                     if (!notIncludeProcess.Contains(status))
