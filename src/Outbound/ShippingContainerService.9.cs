@@ -338,9 +338,13 @@ namespace SCM.WMS7.Service.Outbound
 					foreach (var subItem in item)
 					{
 						if (sku == null)
-							sku = new ShippingContainerReviewSkuDTO() { SkuId = subItem.SkuId, IsPLU = subItem.IsPLU, Qty = subItem.Qty };
+							sku = new ShippingContainerReviewSkuDTO() { SkuId = subItem.SkuId, IsPLU = subItem.IsPLU, Qty = subItem.Qty, CaseQty = subItem.CaseQty };
 						else
+						{
 							sku.Qty += subItem.Qty;
+							if (subItem.CaseQty != null)
+								sku.CaseQty = (sku.CaseQty ?? 0) + subItem.CaseQty;
+						}
 					}
 					skuList.Add(sku);
 				}
