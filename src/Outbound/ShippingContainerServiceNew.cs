@@ -479,8 +479,8 @@ namespace SCM.WMS7.Service.Outbound
         /// <param name="picks"></param>
         public bool DeleteDetails(Dictionary<shipping_container_detail, decimal> details, List<shipping_pick_detail> picks = null)
         {
-            // A container created in this same instance has no stored details yet, so there is
-            // nothing to remove.
+            // A container created in this same instance with no details added yet has no stored
+            // details, so there is nothing to remove.
             if (isNewOrder)
             {
                 return true;
@@ -658,6 +658,7 @@ namespace SCM.WMS7.Service.Outbound
             UpdateOrderTotalQty(createdDetails);
             UpdatePickDetails(pickDetails);
             unitOfWork.Commit();
+            isNewOrder = false;
         }
 
         void CheckCustomer(List<string> shippingOrderIds)
