@@ -72,9 +72,12 @@ namespace SCM.WMS7.Service.Outbound
             }
             else
             {
-                // On update only the quantity, UDF1-5 and updater fields are copied; container
-                // number, code and description of the stored row stay as they were.
+                // On update the container number, code and description, the quantity, UDF1-5 and
+                // updater fields are copied.
                 AutoFillModelData(data);
+                model.SHIPPING_CONTAINER_ID = data.SHIPPING_CONTAINER_ID;
+                model.CONTAINER_SYS_CODE = data.CONTAINER_SYS_CODE;
+                model.CONTAINER_DESCRIPTION = data.CONTAINER_DESCRIPTION;
                 model.SCONTAINER_QTY = data.SCONTAINER_QTY;
                 model.UDF1 = data.UDF1;
                 model.UDF2 = data.UDF2;
@@ -114,13 +117,13 @@ namespace SCM.WMS7.Service.Outbound
                 throw new ArgumentException(string.Format(C.R("Outbound_001257"), data.CONTAINER_SYS_CODE));
             }
             data.CONTAINER_DESCRIPTION = containersType[data.CONTAINER_SYS_CODE];
-            // ID 0 means a new record; any other ID looks up the existing row by container number
-            // plus code, not by ID, and a miss falls back to insert.
+            // ID 0 means a new record; any other ID looks up the existing row by ID, and a miss
+            // falls back to insert.
             if (data.ID == 0)
             {
                 return null;
             }
-            return _dbContext.Get<shipping_container_type>(x => x.SHIPPING_CONTAINER_ID == data.SHIPPING_CONTAINER_ID && x.CONTAINER_SYS_CODE == data.CONTAINER_SYS_CODE, false);
+            return _dbContext.Get<shipping_container_type>(x => x.ID == data.ID, false);
         }
 
         /// <summary>
