@@ -216,7 +216,7 @@ namespace SCM.WMS7.Service.Outbound
                 }
                 // Whatever the lines did not need goes to the line with the largest ORDER_QTY, so
                 // the full total is always allocated.
-                if (availQty > 0m)
+                while (availQty > 0m)
                 {
                     shipping_order_detail maxDetail = _shippingOrderDetails.OrderByDescending((shipping_order_detail n) => n.ORDER_QTY).First();
                     if (!distribution.ContainsKey(maxDetail))
@@ -233,6 +233,12 @@ namespace SCM.WMS7.Service.Outbound
                     else
                     {
                         invQtys.Add(inv, availQty);
+                    }
+                    availQty = 0m;
+                    if (surplusQty > 0m)
+                    {
+                        invIndex++;
+                        surplusQty = GetInv(invList, surplusQty, invIndex, ref availQty, ref inv);
                     }
                 }
                 foreach (KeyValuePair<shipping_order_detail, Dictionary<vinv_lot_loc_lpn_case, decimal>> item in distribution)
