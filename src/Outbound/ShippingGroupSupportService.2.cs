@@ -100,7 +100,7 @@ namespace SCM.WMS7.Service.Outbound
                 // Case size comes from the owner's volume formula; when that yields 0 it falls
                 // back to the pack's stored VOLUME, and when that is also 0 it uses 1, so a later
                 // grouping or division by this value never sees 0.
-                item.ALLOCATED_QTY = (volume == 0 ? packDetail.VOLUME == 0 ? start : packDetail.VOLUME : volume) ?? 0;
+                item.ALLOCATED_QTY = (volume == 0 ? packDetail.VOLUME == null || packDetail.VOLUME == 0 ? start : packDetail.VOLUME : volume) ?? 0;
                 // A missing or non-positive PACK_QTY becomes 1, so dividing PICKED_QTY by PACK_QTY
                 // never divides by zero.
                 item.PACK_QTY = (packDetail.PACK_QTY ?? 0) > default(decimal) ? packDetail.PACK_QTY.Value : 1;
