@@ -62,6 +62,7 @@ namespace SCM.WMS7.Service.Outbound
                     newOneStrategy.CONTAINER_ID = containerModel.CONTAINER_ID;
                     newOneStrategy.CONTAINER_TYPE = containerModel.CONTAINER_TYPE;
                     newOneStrategy.packingdetaillist = new List<ShippingPackingDetailListEditDTO>();
+                    var partialPickDetails = new HashSet<shipping_pick_detail>();
                     foreach (var itemPickDetail in skuPickDetails)
                     {
                         // Cases are the picked quantity divided by the pack quantity, rounded up,
@@ -90,9 +91,14 @@ namespace SCM.WMS7.Service.Outbound
                             UPDATED_BY = _loginUser.UserID,
                             PACKING_QTY = caseQty > allocatedQtyCeiling ? allocatedQtyCeiling : caseQty
                         });
+                        if (caseQty > allocatedQtyCeiling)
+                        {
+                            itemPickDetail.PICKED_QTY = itemPickDetail.PICKED_QTY - allocatedQtyCeiling * itemPickDetail.PACK_QTY;
+                            partialPickDetails.Add(itemPickDetail);
+                        }
 
                     }
-                    var pickIds = skuPickDetails.Select(n => n.PICK_ID).ToList();
+                    var pickIds = skuPickDetails.Where(n => !partialPickDetails.Contains(n)).Select(n => n.PICK_ID).ToList();
                     // Packed lines are dropped from _pickDetails by PICK_ID. Later checks and the
                     // tail pallet then see only unpacked lines. _processData is not rebuilt while
                     // the loop runs.
