@@ -110,22 +110,33 @@ namespace SCM.WMS7.Service.Outbound
 
                     // Details with the largest allocation, then the largest picked quantity, are
                     // reduced first.
+                    decimal remain = need * pickModel.PACK_QTY ?? 0;
                     foreach (var item in OrderByPickDetail(tempPick))
                     {
+                        if (remain == 0)
+                        {
+                            break;
+                        }
                         decimal? qty1 = item.PICKED_QTY / item.PACK_QTY; 
                         decimal pickQty = qty1 * item.ALLOCATED_QTY ?? 0;
+                        decimal take = Math.Min(remain, item.PICKED_QTY ?? 0);
+                        remain -= take;
                         // When the detail's whole remaining space fits, its picked quantity is cut
                         // by the packed units. Otherwise it keeps only the part that did not fit,
                         // and the pallet counts as full.
                         if (actionCapacity > pickQty)
                         {
-                            actionCapacity = CommonMethod.GetDecReduce(actionCapacity, need * item.ALLOCATED_QTY);
-                            item.PICKED_QTY = CommonMethod.GetDecReduce(item.PICKED_QTY - need * item.PACK_QTY);
+                            actionCapacity = CommonMethod.GetDecReduce(actionCapacity, Math.Ceiling((take / item.PACK_QTY) ?? 0) * item.ALLOCATED_QTY);
+                            item.PICKED_QTY = CommonMethod.GetDecReduce(item.PICKED_QTY - take);
                         }
                         else
                         {
-                            item.PICKED_QTY = CommonMethod.GetDecMultiply(CommonMethod.GetDecDivide(CommonMethod.GetDecReduce(pickQty, (actionCapacityTemp * capacityPerObject)), item.ALLOCATED_QTY), item.PACK_QTY);
+                            item.PICKED_QTY = CommonMethod.GetDecReduce(item.PICKED_QTY - take);
                             actionCapacity = 0;
+                        }
+                        if (item.PICKED_QTY < 0)
+                        {
+                            item.PICKED_QTY = 0;
                         }
                     }
                     // Details packed down to zero drop out here. The loops below and the callers
@@ -224,21 +235,32 @@ namespace SCM.WMS7.Service.Outbound
                     SPDL_UDF2 = (num > actionCapacityTemp ? (actionCapacityTemp * pickModel.PACK_QTY).GetValueOrDefault().ToString("F2") : tempPick.Sum(n => n.PICKED_QTY).GetValueOrDefault().ToString("F2"))
                 });
 
+                decimal remain = need * pickModel.PACK_QTY ?? 0;
                 foreach (var item in OrderByPickDetail(tempPick))
                 {
+                    if (remain == 0)
+                    {
+                        break;
+                    }
                     decimal? qty1 = item.PICKED_QTY / item.PACK_QTY;
                     decimal pickQty = qty1 * item.ALLOCATED_QTY ?? 0;
+                    decimal take = Math.Min(remain, item.PICKED_QTY ?? 0);
+                    remain -= take;
                     // A detail that fits fully is reduced by the packed units. Otherwise only the
                     // overflow remains, and the container is full.
                     if (actionCapacity > pickQty)
                     {
-                        actionCapacity = CommonMethod.GetDecReduce(actionCapacity, need * item.ALLOCATED_QTY);
-                        item.PICKED_QTY = CommonMethod.GetDecReduce(item.PICKED_QTY - need * item.PACK_QTY);
+                        actionCapacity = CommonMethod.GetDecReduce(actionCapacity, Math.Ceiling((take / item.PACK_QTY) ?? 0) * item.ALLOCATED_QTY);
+                        item.PICKED_QTY = CommonMethod.GetDecReduce(item.PICKED_QTY - take);
                     }
                     else
                     {
-                        item.PICKED_QTY = CommonMethod.GetDecMultiply(CommonMethod.GetDecDivide(CommonMethod.GetDecReduce(pickQty, (actionCapacityTemp * item.ALLOCATED_QTY)), item.ALLOCATED_QTY), item.PACK_QTY);
+                        item.PICKED_QTY = CommonMethod.GetDecReduce(item.PICKED_QTY - take);
                         actionCapacity = 0;
+                    }
+                    if (item.PICKED_QTY < 0)
+                    {
+                        item.PICKED_QTY = 0;
                     }
                 }
                 // Packed-out details are removed. The calling loop ends once this list is empty.
@@ -287,7 +309,12 @@ namespace SCM.WMS7.Service.Outbound
             // ends only when every pick detail has reached zero.
             while (this._pickDetails.Any())
             {
+                decimal? pickedBefore = this._pickDetails.Sum(n => n.PICKED_QTY);
                 ProcessMixPattalData(containerModel);
+                if (this._pickDetails.Any() && this._pickDetails.Sum(n => n.PICKED_QTY) == pickedBefore)
+                {
+                    throw new BusinessException(Quantum.FrameWorkCore.WebUI.C.R($"出库订单{this._order.SHIPPING_ORDER_ID},组托时,剩余货物无法装入组托容器"));
+                }
                 if (this._pickDetails.Any())
                 {
                     // A new container is opened only if something is still left to pack.
