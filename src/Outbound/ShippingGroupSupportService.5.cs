@@ -39,6 +39,7 @@ namespace SCM.WMS7.Service.Outbound
             var haveReduceQty = palletQty;
             for (int i = 0; i < palletCount; i++)
             {
+                haveReduceQty = palletQty;
                 ShippingPackingDetailEditDTO cartonContainer = new ShippingPackingDetailEditDTO();
                 cartonContainer.SHIPPING_ORDER_ID = _orderId;
                 cartonContainer.CONTAINER_ID = containerId;
@@ -55,8 +56,11 @@ namespace SCM.WMS7.Service.Outbound
                     // Rounds a part unit up to a whole one. For example, 2.3 units needs 3 on the
                     // pallet.
                     reduceQty = Math.Ceiling(groupPickedQty ?? 0);
-                    // haveReduceQty is set once before the pallet loop and is never reset. Once it
-                    // reaches 0, every later pallet stops after its first SKU.
+                    if (reduceQty == 0)
+                    {
+                        continue;
+                    }
+                    // haveReduceQty is reset to palletQty at the start of each pallet.
                     if (haveReduceQty > reduceQty)
                     {
                         haveReduceQty = CommonMethod.GetDecReduce(haveReduceQty, reduceQty);
