@@ -107,7 +107,7 @@ namespace SCM.WMS7.Service.Outbound
                 CheckMixContainer(containerModel);
             // Groups on PICK_UDF5. Lines with a null or empty collection container are still
             // grouped together under that key.
-            _processData = _pickDetails.GroupBy(n => n.PICK_UDF5).ToDictionary(n => n.Key, n => n.ToList());
+            _processData = _pickDetails.GroupBy(n => n.PICK_UDF5 ?? string.Empty).ToDictionary(n => n.Key, n => n.ToList());
             foreach (var item in _processData)
             {
                 ShippingPackingDetailEditDTO packingdetail = new ShippingPackingDetailEditDTO();
@@ -293,8 +293,8 @@ namespace SCM.WMS7.Service.Outbound
                     decimal calcNumber = Math.Truncate(itemVolume / containerPatllVolume);
                     // The per-layer figure uses ALLOCATED_QTY from the first line only.
                     decimal bottomingQty = Math.Ceiling(CommonMethod.GetDecDivide(containerPatllVolume / allocatedQty));
-                    // Here the remainder is taken from the pack count, not from itemVolume.
-                    if (isProcessSurplusCaseQty && (palletItemNumber % containerPatllVolume) >= minPatllVolume)
+                    // Here the remainder is taken from itemVolume.
+                    if (isProcessSurplusCaseQty && (itemVolume % containerPatllVolume) >= minPatllVolume)
                     {
                         calcNumber = calcNumber + 1;
                     }
