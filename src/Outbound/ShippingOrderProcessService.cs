@@ -283,12 +283,12 @@ namespace SCM.WMS7.Service.Outbound
                     // property of ShippingOrderEditDTO; in that case any matching live order with
                     // a different ID raises the unknown-field message instead of the duplicate
                     // message.
-                    if (!string.IsNullOrEmpty(unExistsFields) && entity.SHIPPING_ORDER_ID != editDTO.SHIPPING_ORDER_ID)
+                    if (!string.IsNullOrEmpty(unExistsFields) && entity != null && entity.SHIPPING_ORDER_ID != editDTO.SHIPPING_ORDER_ID)
                     {
                         throw new BusinessException(string.Format(C.R("OutboundInfoService_000009"), unExistsFields));
                     }
                     ShippingOrderEditDTO result = null;
-                    if (result == null)
+                    if (result == null && entity != null)
                     {
                         result = entity.Map<v_shipping_list, ShippingOrderEditDTO>();
                     }
@@ -623,8 +623,8 @@ namespace SCM.WMS7.Service.Outbound
                 foreach (shipping_order_detail item in this.relatedData.GetDetails())
                 {
                     ShippingOrderDetailEditDTO detailDTO = item.Map<shipping_order_detail, ShippingOrderDetailEditDTO>();
-                    this.relatedData.GetDetailLot(item.LINE_ID).Map<shipping_detail_lot, ShippingOrderDetailEditDTO>();
-                    this.relatedData.GetDetailUdf(item.LINE_ID).Map<shipping_detail_udf, ShippingOrderDetailEditDTO>();
+                    this.relatedData.GetDetailLot(item.LINE_ID).Map<shipping_detail_lot, ShippingOrderDetailEditDTO>(detailDTO);
+                    this.relatedData.GetDetailUdf(item.LINE_ID).Map<shipping_detail_udf, ShippingOrderDetailEditDTO>(detailDTO);
                     details.Add(detailDTO);
                 }
                 dto.ShippingOrderDetailList = details;
@@ -747,10 +747,11 @@ namespace SCM.WMS7.Service.Outbound
                 otherDetails = otherDetails.Where(n => !batchLineIds.Contains(n.LINE_ID));
             }
 
-            // A SKU that is both in a stored line and in a process line is counted twice.
-            orderSkuCount = otherDetails.Select(n => n.SKU_ID).Distinct().Count();
+            // A SKU that is both in a stored line and in a process line is counted once.
+            var otherSkuIds = otherDetails.Select(n => n.SKU_ID).Distinct().ToList();
+            orderSkuCount = otherSkuIds.Count;
 
-            orderSkuCount += this.processDetails.Select(n => n.SKU_ID).Distinct().Count();
+            orderSkuCount += this.processDetails.Select(n => n.SKU_ID).Distinct().Count(n => !otherSkuIds.Contains(n));
 
             this.Order.SKU_COUNT = orderSkuCount;
 
