@@ -71,7 +71,7 @@ namespace SCM.WMS7.Service.Outbound
         public shipping_packing Order { get; private set; }
 
         /// <summary>
-        /// Loaded lazily on first read: from the related-data cache when one is set, otherwise by
+        /// Loaded lazily on first read: from the related-data cache when one is set for this order, otherwise by
         /// querying the order id plus carton number. A null result is not cached, so the next read
         /// tries again.
         /// </summary>
@@ -81,7 +81,7 @@ namespace SCM.WMS7.Service.Outbound
             {
                 if (detail == null)
                 {
-                    if (shippingPackingRelatedData != null)
+                    if (shippingPackingRelatedData != null && shippingPackingRelatedData.ShippingPackingId == this.shippingPackingId)
                     {
                         this.detail = shippingPackingRelatedData.GetDetails().FirstOrDefault(n => n.CARTON_NO == this.cartonNo);
                     }
