@@ -170,7 +170,7 @@ namespace SCM.WMS7.Service.Outbound
             #region 选出需要拣货的订单
             Func<string> GetSqlPickOrder = () =>
             {
-                using (var conn = _unity.Resolve<DbContext>().Database.GetDbConnection())
+                var conn = _unity.Resolve<DbContext>().Database.GetDbConnection();
                 {
                     // With neither wave nor order given, both filters would be off and every fully
                     // picked line would match, so the lookup returns null instead.
@@ -200,7 +200,7 @@ namespace SCM.WMS7.Service.Outbound
             #region 过滤需要拣货的订单
             Func<List<shipping_stockup_detail>> GetStockUpInfo = () =>
             {
-                using (var conn = _unity.Resolve<DbContext>().Database.GetDbConnection())
+                var conn = _unity.Resolve<DbContext>().Database.GetDbConnection();
                 {
                     // Stockup rows are looked up only by wave; without a wave id the result is
                     // null.
