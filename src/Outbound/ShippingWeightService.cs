@@ -152,7 +152,7 @@ namespace SCM.WMS7.Service.Outbound
             {
                 throw new NotImplementedException();
             }
-            if (Order.PACKING_STATUS_SC >= OrderStatus.Weighted)
+            if (Order.PACKING_STATUS_SC > OrderStatus.Weighted)
             {
                 return;
             }
