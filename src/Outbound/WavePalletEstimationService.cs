@@ -287,7 +287,7 @@ namespace SCM.WMS7.Service.Outbound
                     SplitSkuToPallet(palletArrange, item, Convert.ToDecimal(unitWeight), Convert.ToDecimal(unitVolume));
                     // If nothing fit on an empty pallet, the store's limits cannot hold even one
                     // unit. Starting another pallet would loop forever, so this throws.
-                    if (palletArrange.PALLET_WEIGHT <= 0)
+                    if (palletArrange.PALLET_WEIGHT <= 0 && palletArrange.PALLET_VOLUME <= 0)
                     {
                         throw new BusinessException(("门店" + customer.CUSTOMER_ID + "设定的重量限制或者体积限制太小").R());
                     }
@@ -320,8 +320,8 @@ namespace SCM.WMS7.Service.Outbound
             // Each result is the count of whole units (one unit = PACK_QTY items at unitWeight and
             // unitVolume) that still fit the pallet's remaining weight and volume, cut down to a
             // whole number. With 100 kg left and 30 kg per unit, 3.33 becomes 3.
-            var unitWeightVol = Math.Truncate(Convert.ToDecimal(pallet.PALLET_SURPLUS_WEIGHT / unitWeight));
-            var unitVolumeVol = Math.Truncate(Convert.ToDecimal(pallet.PALLET_SURPLUS_VOLUME / unitVolume));
+            var unitWeightVol = unitWeight == 0 ? decimal.MaxValue : Math.Truncate(Convert.ToDecimal(pallet.PALLET_SURPLUS_WEIGHT / unitWeight));
+            var unitVolumeVol = unitVolume == 0 ? decimal.MaxValue : Math.Truncate(Convert.ToDecimal(pallet.PALLET_SURPLUS_VOLUME / unitVolume));
             // The pallet takes the smaller of the two counts, so that neither limit is passed.
             var unit = unitWeightVol > unitVolumeVol ? unitVolumeVol : unitWeightVol;
             if (unit > 0)
