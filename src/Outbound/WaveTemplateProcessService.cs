@@ -247,6 +247,11 @@ namespace SCM.WMS7.Service.Outbound
         {
             CheckWaveTemplateExist();
 
+            if (WaveTemplate.IS_ACTIVE == "Y")
+            {
+                throw new BusinessException("启用状态下的数据不允许删除".R());
+            }
+
             var query = GetQueryModel();
 
             // Filter rows are deleted first, then the template and its rotation rows. All four
@@ -605,13 +610,12 @@ namespace SCM.WMS7.Service.Outbound
 
             if (skuFilter == null)
             {
-                // Cached fields are not narrowed to the required set here, unlike the branch
-                // below. Extra cached fields therefore count toward the total.
-                filedValues = waveTemplateData.GetWaveTemplateSkuFilter().Select(s => s.WAVE_FILTER_FIELD).ToList();
+                // Cached fields are narrowed to the required set here, as in the branch below.
+                filedValues = waveTemplateData.GetWaveTemplateSkuFilter().Where(n => filterFields.Contains(n.WAVE_FILTER_FIELD)).Select(s => s.WAVE_FILTER_FIELD).Distinct().ToList();
             }
             else
             {
-                filedValues = skuFilter.Where(n => filterFields.Contains( n.WAVE_FILTER_FIELD)).Select(s => s.WAVE_FILTER_FIELD).ToList();
+                filedValues = skuFilter.Where(n => filterFields.Contains( n.WAVE_FILTER_FIELD)).Select(s => s.WAVE_FILTER_FIELD).Distinct().ToList();
             }
 
 
