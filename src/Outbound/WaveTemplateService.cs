@@ -702,12 +702,13 @@ namespace SCM.WMS7.Service.Outbound
                         waveid++;
                         break;
                     }
-                    var currentSKUs = firstOrder.orderdetail?.Select(p => CommonMethod.GenerateUniqueKey(p.OWNER_ID, p.SKU_ID)).ToList();
+                    var currentSKUs = (firstOrder.orderdetail ?? new List<ShippingOrderDetailQueryDTO>()).Select(p => CommonMethod.GenerateUniqueKey(p.OWNER_ID, p.SKU_ID)).ToList();
                     foreach (var node in tempDatas)
                     {
-                        var tempSKUs = node.orderdetail.Select(p => CommonMethod.GenerateUniqueKey(p.OWNER_ID, p.SKU_ID)).ToList();
+                        var tempSKUs = (node.orderdetail ?? new List<ShippingOrderDetailQueryDTO>()).Select(p => CommonMethod.GenerateUniqueKey(p.OWNER_ID, p.SKU_ID)).ToList();
                         var interSect = currentSKUs.Intersect(tempSKUs).Count();
-                        node.SAME_SKU_RATE = interSect / Convert.ToDecimal(currentSKUs.Count() + tempSKUs.Count());
+                        var skuTotal = currentSKUs.Count() + tempSKUs.Count();
+                        node.SAME_SKU_RATE = skuTotal == 0 ? 0 : interSect / Convert.ToDecimal(skuTotal);
                     }
                     var order = tempDatas.OrderByDescending(o => o.SAME_SKU_RATE).ThenBy(s => s.SKU_COUNT).First();
                     List<WavePreViewDTO> currentOrders = wavedata[waveid.ToString()].Concat(new List<WavePreViewDTO> { order }).ToList();
