@@ -228,37 +228,40 @@ namespace SCM.WMS7.Service
             #region 出库单 - udf信息
             // The thirty user-defined fields and the remark are copied one to one from the
             // shipping order's udf row.
-            receiptRevrsalOrderData.R_UDF1 = ShippingOrder.shipping_udf.SO_UDF1;
-            receiptRevrsalOrderData.R_UDF2 = ShippingOrder.shipping_udf.SO_UDF2;
-            receiptRevrsalOrderData.R_UDF3 = ShippingOrder.shipping_udf.SO_UDF3;
-            receiptRevrsalOrderData.R_UDF4 = ShippingOrder.shipping_udf.SO_UDF4;
-            receiptRevrsalOrderData.R_UDF5 = ShippingOrder.shipping_udf.SO_UDF5;
-            receiptRevrsalOrderData.R_UDF6 = ShippingOrder.shipping_udf.SO_UDF6;
-            receiptRevrsalOrderData.R_UDF7 = ShippingOrder.shipping_udf.SO_UDF7;
-            receiptRevrsalOrderData.R_UDF8 = ShippingOrder.shipping_udf.SO_UDF8;
-            receiptRevrsalOrderData.R_UDF9 = ShippingOrder.shipping_udf.SO_UDF9;
-            receiptRevrsalOrderData.R_UDF10 = ShippingOrder.shipping_udf.SO_UDF10;
-            receiptRevrsalOrderData.R_UDF11 = ShippingOrder.shipping_udf.SO_UDF11;
-            receiptRevrsalOrderData.R_UDF12 = ShippingOrder.shipping_udf.SO_UDF12;
-            receiptRevrsalOrderData.R_UDF13 = ShippingOrder.shipping_udf.SO_UDF13;
-            receiptRevrsalOrderData.R_UDF14 = ShippingOrder.shipping_udf.SO_UDF14;
-            receiptRevrsalOrderData.R_UDF15 = ShippingOrder.shipping_udf.SO_UDF15;
-            receiptRevrsalOrderData.R_UDF16 = ShippingOrder.shipping_udf.SO_UDF16;
-            receiptRevrsalOrderData.R_UDF17 = ShippingOrder.shipping_udf.SO_UDF17;
-            receiptRevrsalOrderData.R_UDF18 = ShippingOrder.shipping_udf.SO_UDF18;
-            receiptRevrsalOrderData.R_UDF19 = ShippingOrder.shipping_udf.SO_UDF19;
-            receiptRevrsalOrderData.R_UDF20 = ShippingOrder.shipping_udf.SO_UDF20;
-            receiptRevrsalOrderData.R_UDF21 = ShippingOrder.shipping_udf.SO_UDF21;
-            receiptRevrsalOrderData.R_UDF22 = ShippingOrder.shipping_udf.SO_UDF22;
-            receiptRevrsalOrderData.R_UDF23 = ShippingOrder.shipping_udf.SO_UDF23;
-            receiptRevrsalOrderData.R_UDF24 = ShippingOrder.shipping_udf.SO_UDF24;
-            receiptRevrsalOrderData.R_UDF25 = ShippingOrder.shipping_udf.SO_UDF25;
-            receiptRevrsalOrderData.R_UDF26 = ShippingOrder.shipping_udf.SO_UDF26;
-            receiptRevrsalOrderData.R_UDF27 = ShippingOrder.shipping_udf.SO_UDF27;
-            receiptRevrsalOrderData.R_UDF28 = ShippingOrder.shipping_udf.SO_UDF28;
-            receiptRevrsalOrderData.R_UDF29 = ShippingOrder.shipping_udf.SO_UDF29;
-            receiptRevrsalOrderData.R_UDF30 = ShippingOrder.shipping_udf.SO_UDF30;
-            receiptRevrsalOrderData.R_REMARK = ShippingOrder.shipping_udf.SO_REMARK;
+            if (ShippingOrder.shipping_udf != null)
+            {
+                receiptRevrsalOrderData.R_UDF1 = ShippingOrder.shipping_udf.SO_UDF1;
+                receiptRevrsalOrderData.R_UDF2 = ShippingOrder.shipping_udf.SO_UDF2;
+                receiptRevrsalOrderData.R_UDF3 = ShippingOrder.shipping_udf.SO_UDF3;
+                receiptRevrsalOrderData.R_UDF4 = ShippingOrder.shipping_udf.SO_UDF4;
+                receiptRevrsalOrderData.R_UDF5 = ShippingOrder.shipping_udf.SO_UDF5;
+                receiptRevrsalOrderData.R_UDF6 = ShippingOrder.shipping_udf.SO_UDF6;
+                receiptRevrsalOrderData.R_UDF7 = ShippingOrder.shipping_udf.SO_UDF7;
+                receiptRevrsalOrderData.R_UDF8 = ShippingOrder.shipping_udf.SO_UDF8;
+                receiptRevrsalOrderData.R_UDF9 = ShippingOrder.shipping_udf.SO_UDF9;
+                receiptRevrsalOrderData.R_UDF10 = ShippingOrder.shipping_udf.SO_UDF10;
+                receiptRevrsalOrderData.R_UDF11 = ShippingOrder.shipping_udf.SO_UDF11;
+                receiptRevrsalOrderData.R_UDF12 = ShippingOrder.shipping_udf.SO_UDF12;
+                receiptRevrsalOrderData.R_UDF13 = ShippingOrder.shipping_udf.SO_UDF13;
+                receiptRevrsalOrderData.R_UDF14 = ShippingOrder.shipping_udf.SO_UDF14;
+                receiptRevrsalOrderData.R_UDF15 = ShippingOrder.shipping_udf.SO_UDF15;
+                receiptRevrsalOrderData.R_UDF16 = ShippingOrder.shipping_udf.SO_UDF16;
+                receiptRevrsalOrderData.R_UDF17 = ShippingOrder.shipping_udf.SO_UDF17;
+                receiptRevrsalOrderData.R_UDF18 = ShippingOrder.shipping_udf.SO_UDF18;
+                receiptRevrsalOrderData.R_UDF19 = ShippingOrder.shipping_udf.SO_UDF19;
+                receiptRevrsalOrderData.R_UDF20 = ShippingOrder.shipping_udf.SO_UDF20;
+                receiptRevrsalOrderData.R_UDF21 = ShippingOrder.shipping_udf.SO_UDF21;
+                receiptRevrsalOrderData.R_UDF22 = ShippingOrder.shipping_udf.SO_UDF22;
+                receiptRevrsalOrderData.R_UDF23 = ShippingOrder.shipping_udf.SO_UDF23;
+                receiptRevrsalOrderData.R_UDF24 = ShippingOrder.shipping_udf.SO_UDF24;
+                receiptRevrsalOrderData.R_UDF25 = ShippingOrder.shipping_udf.SO_UDF25;
+                receiptRevrsalOrderData.R_UDF26 = ShippingOrder.shipping_udf.SO_UDF26;
+                receiptRevrsalOrderData.R_UDF27 = ShippingOrder.shipping_udf.SO_UDF27;
+                receiptRevrsalOrderData.R_UDF28 = ShippingOrder.shipping_udf.SO_UDF28;
+                receiptRevrsalOrderData.R_UDF29 = ShippingOrder.shipping_udf.SO_UDF29;
+                receiptRevrsalOrderData.R_UDF30 = ShippingOrder.shipping_udf.SO_UDF30;
+                receiptRevrsalOrderData.R_REMARK = ShippingOrder.shipping_udf.SO_REMARK;
+            }
             #endregion
 
             dataList.Add(receiptRevrsalOrderData);
