@@ -271,7 +271,7 @@ namespace SCM.WMS7.Service
             string sessionID = UserContext.GetUserSessionID();
 
             // The filter starts as match-all and each non-blank TMS key narrows it. If both
-            // ORDER_ID and SHIPMENT_ID are blank, FirstOrDefault picks an arbitrary order.
+            // ORDER_ID and SHIPMENT_ID are blank, no order is looked up.
             DefaultLambdaExpression<shipping_order> findExpre = new DefaultLambdaExpression<shipping_order>(n => true);
             if (!string.IsNullOrWhiteSpace(tmsOrder.ORDER_ID))
             {
@@ -282,7 +282,9 @@ namespace SCM.WMS7.Service
                 findExpre.Append(n => n.TMS_SHIPMENT_ID == tmsOrder.SHIPMENT_ID);
             }
 
-            shipping_order orderModel = crud.GetByQuery(findExpre.GetExpression()).FirstOrDefault();
+            shipping_order orderModel = (string.IsNullOrWhiteSpace(tmsOrder.ORDER_ID) && string.IsNullOrWhiteSpace(tmsOrder.SHIPMENT_ID))
+                ? null
+                : crud.GetByQuery(findExpre.GetExpression()).FirstOrDefault();
             SyncResult result = new SyncResult();
             result.IS_OK = "Y";
             //存在的情况下才进行下面操作 取消明细，取消中间表，取消流程，取消订单 
