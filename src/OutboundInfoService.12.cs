@@ -49,10 +49,17 @@ namespace SCM.WMS7.Service
                 {
                     if (!string.IsNullOrEmpty(item.INCO_TERMS_SC))
                     {
-                        // The indexer throws KeyNotFoundException when the code is not in the
-                        // IncoTerms dictionary. The outer catch then aborts the whole import and
-                        // returns a single result with null DATA.
-                        var incoterVal = incoTermsScDict[item.INCO_TERMS_SC];
+                        // A code that is not in the IncoTerms dictionary rejects only its own row.
+                        if (!incoTermsScDict.TryGetValue(item.INCO_TERMS_SC, out var incoterVal))
+                        {
+                            syncResult.Add(new SyncResult
+                            {
+                                IS_OK = "N",
+                                DATA = item,
+                                ERROR_MSG = C.R("贸易条款" + item.INCO_TERMS_SC + "不存在！")
+                            });
+                            continue;
+                        }
                         //判断导入的数据是否符合SC服务号相同，Error消息相同的情况
                         if (duplicateIncoTermsGroups.Contains(item.INCO_TERMS_SC))
                         {
@@ -330,6 +337,11 @@ namespace SCM.WMS7.Service
                     // Otherwise the quantity comes from the first pack detail with the line's UOM
                     // at any level.
                     var packDetailsItemModel = packDetailsRepository.Get(c => c.UOM_ID == shippingOrderDetailModel.UOM_ID && c.PACK_ID == packModel.PACK_ID,false);
+                    if (packDetailsItemModel == null)
+                    {
+                        result.Add(new SyncResult { IS_OK = "N", ERROR_MSG = C.R("出库单" + item.OrderId + "明细行号为" + lineId + "数据的包装明细不存在！") });
+                        continue;
+                    }
                     shippingOrderDetailModel.PACK_QTY = packDetailsItemModel.PACK_QTY;//更改箱信息里面的QTY
                     shippingOrderDetailRepository.Update(shippingOrderDetailModel);
                     // Each line is committed on its own, so lines updated before a later failure
