@@ -132,10 +132,9 @@ namespace SCM.WMS7.Service
                         {
                             throw new BusinessException(C.R($"订单[{oldShippingOrderModel.SHIPPING_ORDER_ID}]数量({Math.Round(oldQty, 2)})与[{currentId}]数量({Math.Round(historyQty, 2)})不匹配，请检查!"));
                         }
-                        // This takes the first line of the whole old order, not of the current key
-                        // group, so every history row of every group receives the same external
-                        // line id and UDF values.
-                        var model = oldOrderDetails.FirstOrDefault();
+                        // This takes the first line of the current key group, so the history rows
+                        // of each group receive that group's external line id and UDF values.
+                        var model = oldDetailGrp.FirstOrDefault();
                         foreach (var historyModel in historyGrp.Value)
                         {
                             historyModel.SDH_UDF1 = model != null ? model.EXTERNAL_LINE_ID.ToString() : null;
