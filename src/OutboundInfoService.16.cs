@@ -141,14 +141,16 @@ namespace SCM.WMS7.Service
                                     // makes this and every later line skip being marked Complete.
                                     // A single failure therefore stops totals from growing for the
                                     // rest of the loop.
+                                    var qtyBeforePreallocate = item.PREALLOCATED_QTY;
                                     msg += outboundFunction.PreallocateByOrderDetail(item, queryPreallocate, context);
                                     if (!string.IsNullOrEmpty(msg))
                                     {
                                        continue;
                                     }
                                     item.PREALLOCATED_STATUS_SC = PreallocateStatus.Complete;
-                                    queryShipping.TOTAL_PREALLOCATED_QTY = queryShipping.TOTAL_PREALLOCATED_QTY + item.PREALLOCATED_QTY;
-                                    decTotalPreNum = CommonMethod.GetDecPlus(decTotalPreNum, item.PREALLOCATED_QTY);
+                                    var qtyAddedNow = CommonMethod.GetDecReduce(item.PREALLOCATED_QTY, qtyBeforePreallocate);
+                                    queryShipping.TOTAL_PREALLOCATED_QTY = queryShipping.TOTAL_PREALLOCATED_QTY + qtyAddedNow;
+                                    decTotalPreNum = CommonMethod.GetDecPlus(decTotalPreNum, qtyAddedNow);
                                     break;
                                 case "CustomizedFunction":
                                     break;
