@@ -423,7 +423,7 @@ namespace SCM.WMS7.Service
 
                                         if (!string.IsNullOrWhiteSpace(item.BOM_SKU) && bomDetails.Any())
                                         {
-                                            if (!isParent)
+                                            if (!isParent && orderPickDetails.Any())
                                             {
                                                 //此节点为子节点
                                                 //获取预配数量
@@ -433,9 +433,9 @@ namespace SCM.WMS7.Service
                                                 // allocated quantity by the ratio of the BOM
                                                 // quantities. For example, 6 parent units with a
                                                 // main BOM_QTY of 2 and a child BOM_QTY of 3 gives 6
-                                                // / 2 * 3 = 9 child units. A null mainBomData at
-                                                // this point would throw, and the error is recorded
-                                                // as a line failure.
+                                                // / 2 * 3 = 9 child units. Scaling applies only when
+                                                // the parent's pick details are reused, since the
+                                                // fallback already carries the child's own quantity.
                                                 num = num / mainBomData.BOM_QTY * comBomData.BOM_QTY;
                                             }
 
