@@ -301,10 +301,11 @@ namespace SCM.WMS7.Service
                                             transaction.Commit();
                                             // The success result is added only after the
                                             // transaction commits. A failure while sending the
-                                            // message or starting the log after this point still
-                                            // falls to the catch, which then adds a second result
-                                            // for the same line.
+                                            // message or starting the log after this point is
+                                            // only logged, so the line keeps its single result.
                                             returnSyncResultList.Add(new SyncResult { WH_ID = item.WH_ID, DATA_ID = item.SHIPPING_ORDER_ID, DATA_LINE_ID = item.LINE_ID.ToString(), IS_OK = "Y", ERROR_MSG = "" });
+                                            try
+                                            {
                                             LogEx.LogInfo(C.R($"按门店自动分配:单线程-订单{busID}分配消息发送"));
 
 
@@ -321,6 +322,11 @@ namespace SCM.WMS7.Service
                                             {
                                                 UpdateBusinessLog(item, busID, user, userSessionId, wh);
                                             });
+                                            }
+                                            catch (Exception postEx)
+                                            {
+                                                LogEx.LogError(postEx);
+                                            }
 
                                         }
                                         catch (Exception ex)
