@@ -199,10 +199,11 @@ namespace SCM.WMS7.Service
                                             // component. Its earlier allocations become the target
                                             // for the current component, so the main line must
                                             // come before the other components in details.
-                                            var mainOrderDetail = details.First(f => f.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID
+                                            var mainOrderDetail = details.FirstOrDefault(f => f.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID
                                                                      && f.BOM_SKU == item.BOM_SKU && f.SKU_ID == mainBomData.COMPONENT_SKU_ID);
 
-                                            mainPickDetails = pickDetails.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == mainOrderDetail.LINE_ID).ToList();
+                                            if (mainOrderDetail != null)
+                                                mainPickDetails = pickDetails.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == mainOrderDetail.LINE_ID).ToList();
                                         }
                                         //如果指定了库存 --步骤2
                                         List<shipping_pick_detail> checkPickDetails = new List<shipping_pick_detail>();
@@ -238,7 +239,7 @@ namespace SCM.WMS7.Service
 
                                             if (isBomSKu && bomDetails.Any())
                                             {
-                                                if (!isMainLine)
+                                                if (!isMainLine && mainPickDetails.Any())
                                                 {
                                                     var bomDetail = bomDetails.First(a => (a.BOM_ID) == (item.BOM_SKU) && a.COMPONENT_SKU_ID == (item.SKU_ID));
 
@@ -247,7 +248,7 @@ namespace SCM.WMS7.Service
                                                 }
 
                                                 //贴标信息 --步骤4
-                                                CheckMathCaseAllocate(item, vShipping, bomDetails, lpnBoms, details, checkPickDetail.First(), vStockUps.Where(w =>
+                                                CheckMathCaseAllocate(item, vShipping, bomDetails, lpnBoms, shippingOrderDetails.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID).ToList(), checkPickDetail.First(), vStockUps.Where(w =>
                                                 w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == item.LINE_ID).ToList(), ref totalWantAllocateLayQty);
                                             }
 
