@@ -123,12 +123,12 @@ namespace SCM.WMS7.Service
                         threadData.Add(dataPD);
                         listSaveDelegate.Add(del);
                     }
-                    // Runs SaveCancelAllocate once per SKU group with limited concurrency. result
-                    // is replaced by the per-group results.
-                    result = MultiTaskFactory.GetResult(CommonMethod.ThreadExecLimit<shipping_pick_detail>(threadData, true), (item, index) =>
+                    // Runs SaveCancelAllocate once per SKU group with limited concurrency. The
+                    // per-group results are appended to result.
+                    result.AddRange(MultiTaskFactory.GetResult(CommonMethod.ThreadExecLimit<shipping_pick_detail>(threadData, true), (item, index) =>
                     {
                         return SaveCancelAllocate(item, UserContext.GetLoginUser(), UserContext.GetUserSessionID(), wh);
-                    });
+                    }));
                 }
 
                 // No results means nothing was processed. The status recalculation is skipped in
