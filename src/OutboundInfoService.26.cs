@@ -82,6 +82,7 @@ namespace SCM.WMS7.Service
                         var waveService = unity.Resolve<WavePickTaskService>();
                         var repository = unity.Resolve<Quantum.FrameWorkCore.EFEx.CrudRepositoryBase>();
                         var trans = uow.DataContext.Database.BeginTransaction(IsolationLevel.ReadCommitted);
+                        string deletedWaveId = null;
                         try
                         {
                             //先解除波次
@@ -92,12 +93,12 @@ namespace SCM.WMS7.Service
                                 {
                                     outboundFunction.SetWholeCancel();
                                     // This list spans the whole call, so a wave shared by several
-                                    // lines is deleted only once, by the first line that reaches
-                                    // it.
+                                    // lines is deleted only once, by the first line whose delete
+                                    // is committed.
                                     if (!shippingWaveIds1.Contains(waveId))
                                     {
                                         waveService.DeleteByWaveId(waveId);
-                                        shippingWaveIds1.Add(waveId);
+                                        deletedWaveId = waveId;
                                     }
                                 }
                             }
@@ -127,6 +128,10 @@ namespace SCM.WMS7.Service
                             uow.Commit(true);
                             uowWrap.Commit();
                             trans.Commit();
+                            if (deletedWaveId != null)
+                            {
+                                shippingWaveIds1.Add(deletedWaveId);
+                            }
 
                             list.Add(res);
                         }
