@@ -285,7 +285,7 @@ namespace SCM.WMS7.Service
                                 // (4 left), line 5 is cut to 4 (0 left), and line 4 is removed.
                                 for (int k = shippingpicklist.Count - 1; k > -1; k--)
                                 {
-                                    if (remainAllocateQty == 0)
+                                    if (remainAllocateQty <= 0)
                                     {
                                         shippingpicklist.RemoveAt(k);
                                     }
@@ -355,7 +355,7 @@ namespace SCM.WMS7.Service
                                                 // edited is never the one being indexed.
                                                 for (int k = removeitem.Count - 1; k > -1; k--)
                                                 {
-                                                    if (remainLotAllocateQty == 0)
+                                                    if (remainLotAllocateQty <= 0)
                                                     {
                                                         shippingpicklist.Remove(removeitem[k]);
                                                     }
@@ -403,6 +403,7 @@ namespace SCM.WMS7.Service
 
             //开启事务
             var transaction = unitofwork.DataContext.Database.BeginTransaction(IsolationLevel.ReadCommitted);
+            var committed = false;
 
             //出库单分配错误信息
             try
@@ -635,6 +636,7 @@ namespace SCM.WMS7.Service
                         unitofwork.Commit();
 
                         transaction.Commit();
+                        committed = true;
 
                         //库存试算校验
                         AllocateInvCheck(shippingOrderDetail.SKU_OWNER_ID, shippingOrderDetail.SKU_ID);
@@ -802,8 +804,11 @@ namespace SCM.WMS7.Service
             }
             catch (Exception ex)
             {
-                transaction.Rollback();
-                errMsg = ex.Message;
+                if (!committed)
+                {
+                    transaction.Rollback();
+                    errMsg = ex.Message;
+                }
                 // Business errors are expected outcomes and are returned without logging. All
                 // other exceptions are logged.
                 if (!(ex is BusinessException))
