@@ -95,6 +95,8 @@ namespace SCM.WMS7.Service
                             // Blanking the order-only fields before building the filter keeps them
                             // out of the stock query, so matching relies on the remaining shared
                             // fields such as SKU and lot attributes.
+                            var orderId = item.SHIPPING_ORDER_ID;
+                            var lineId = item.LINE_ID;
                             item.ClearProperties(mapperfield.ToArray());
                             CommonMethod.GetSqlWhereByModel<v_shipping_detail_list, vinventory>(search, item, "", false, false, false, true, null);
                             // Stock with nothing available cannot be allocated, so it must not
@@ -158,13 +160,13 @@ namespace SCM.WMS7.Service
                                         {
                                             Field = "SHIPPING_ORDER_ID",
                                             Method = QueryMethod.Equal,
-                                            Value=item.SHIPPING_ORDER_ID
+                                            Value=orderId
                                         },
                                         new ConditionItem
                                         {
                                             Field = "LINE_ID",
                                             Method = QueryMethod.Equal,
-                                            Value=item.LINE_ID
+                                            Value=lineId
                                         }
                                     }
                                 },
@@ -384,9 +386,9 @@ namespace SCM.WMS7.Service
                     {
                         item.ROW = loc.ROW;
                         item.COLUMN = loc.COLUMN;
-                        // LOC_LEVEL is read with .Value, so a location row with a null level
-                        // throws and, through the catch below, empties the whole result.
-                        item.LOC_LEVEL = loc.LOC_LEVEL.Value;
+                        // LOC_LEVEL is copied only when the location row has a level set.
+                        if (loc.LOC_LEVEL.HasValue)
+                            item.LOC_LEVEL = loc.LOC_LEVEL.Value;
                     }
                     item.TO_LPN_ID = item.LPN_ID;
                     seq_no += 1;
