@@ -66,6 +66,8 @@ namespace SCM.WMS7.Service
             // Collects rejected orders. An empty list on return means every order was applied and
             // committed.
             List<ShippingResult> ListErro = new List<ShippingResult>();
+            // Remote appointment cancels, run only after the local changes are committed.
+            List<Action> appointmentCancels = new List<Action>();
             var shippingRepository = unity.Resolve<CrudRepository<shipping_order>>();
             var shipDetailRepository = unity.Resolve<CrudRepository<shipping_order_detail>>();
             var stockDetailRepository = unity.Resolve<CrudRepository<shipping_stockup_detail>>();
@@ -207,8 +209,10 @@ namespace SCM.WMS7.Service
                         // Logs the operation through the shared unit of work, so the log entry
                         // commits or is discarded together with the order changes.
                         operationCommonMethod.ShippingOrderOperationNew(shippingOrderid, string.Empty, "Outbound_000112", "{1}" + Getstatus[StatusStr.ToString()].ToString(), "OutboundInfoService_000053", unity, uow);
-                        // Appointment cancellation is done on a best-effort basis. Any exception
-                        // is only logged, so a failed remote call never blocks the order cancel.
+                        // Appointment cancellation is done on a best-effort basis after the commit.
+                        // Any exception is only logged, so a failed remote call never blocks the order cancel.
+                        appointmentCancels.Add(() =>
+                        {
                         try
                         {
                             if (!string.IsNullOrEmpty(shippingOrdermodel.APPOINTMENT_ORDER_ID))
@@ -235,6 +239,7 @@ namespace SCM.WMS7.Service
                         {
                             LogEx.LogInfo(R("OutboundInfoService_000076") + ex.Message);
                         }
+                        });
 
                         // The edit DTO is built after all field changes, so it carries the new
                         // status. The OMS notification after the branches reads it.
@@ -409,12 +414,12 @@ namespace SCM.WMS7.Service
                     }
                 }
             }
-            // Commits only when no order failed. Otherwise every pending change is dropped,
-            // although the remote appointment cancels have already been sent and cannot be rolled
-            // back.
+            // Commits only when no order failed. Otherwise every pending change is dropped, and
+            // no remote appointment cancel is sent.
             if (ListErro.Count == 0)
             {
                 uow.Commit(true);       //因为取消wmscommonsoa会有独立事物状态不是一个所以无法回滚
+                appointmentCancels.ForEach(cancel => cancel());
                 // Queued messages are sent only after a successful commit, so no notification goes
                 // out for changes that were rolled back.
                 SendMessage(Unity);
