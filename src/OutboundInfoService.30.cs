@@ -490,7 +490,7 @@ namespace SCM.WMS7.Service
                                 // A match on the same SHIPPING_ORDER_ID is the order itself being
                                 // edited, not a duplicate. A duplicate message lists each field
                                 // and value, then the existing order id.
-                                if (sorda1 != null && ttpr1.SHIPPING_ORDER_ID != item1.SHIPPING_ORDER_ID)
+                                if (sorda1 != null && sorda1.SHIPPING_ORDER_ID != item1.SHIPPING_ORDER_ID)
                                 {
                                     var lastCheckInfo=string.Empty;
                                     foreach (var data in dic)
@@ -566,7 +566,7 @@ namespace SCM.WMS7.Service
 
 
                             //设置主键
-                            item1.SHIPPING_ORDER_ID = isImport || string.IsNullOrEmpty(item1.SHIPPING_ORDER_ID) ? (onr.SO_ALPHA_PREFIX + NextNumGenService.GetInstance().GenNextNumStr("SHIPPING_ORDER", wh)) : item1.SHIPPING_ORDER_ID;
+                            item1.SHIPPING_ORDER_ID = isImport || string.IsNullOrEmpty(item1.SHIPPING_ORDER_ID) ? ((onr ?? cacheOwnerInfo.GetOwner(item1.OWNER_ID, false)).SO_ALPHA_PREFIX + NextNumGenService.GetInstance().GenNextNumStr("SHIPPING_ORDER", wh)) : item1.SHIPPING_ORDER_ID;
 
                             // Default rules for the owner and the customer's data fill fields the
                             // caller left empty.
@@ -921,6 +921,7 @@ namespace SCM.WMS7.Service
                             if (eio.Count > 0)
                             {
                                 sdmlist.Add(new List<object>() { item1, string.Join(";", eio.Select(p => (p as List<object>)[1].ToString()).ToList()) });
+                                if (!repeatOr1) new object[] { sor, itt1, ttpr, usr1 }.ToList().ForEach(e => uow.DataContext.Entry(e).State = EntityState.Detached);
                                 continue;
                             }
                         }
@@ -970,6 +971,7 @@ namespace SCM.WMS7.Service
                             if (apply.Count > 0)
                             {
                                 sdmlist.Add(new List<object>() { item1, (apply.LastOrDefault() as List<object>).LastOrDefault() });
+                                if (!repeatOr1) new object[] { sor, itt1, ttpr, usr1 }.ToList().ForEach(e => uow.DataContext.Entry(e).State = EntityState.Detached);
                                 continue;
                             }
                         }
