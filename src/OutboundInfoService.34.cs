@@ -172,7 +172,15 @@ namespace SCM.WMS7.Service
             for (int i = 0; i < keyValues.Count; i++)
             {
                 sys_Ids.Add(keyValues[i][0].ToString());
-                DeleteShippingOrderCommand(keyValues, i);
+                try
+                {
+                    DeleteShippingOrderCommand(keyValues, i);
+                }
+                catch (Exception ex)
+                {
+                    resultList.Add(new SyncResult { WH_ID = "", DATA_ID = keyValues[i][0].ToString(), IS_OK = "N", ERROR_MSG = ex.Message });
+                    removeList.RemoveAll(o => o.SHIPPING_ORDER_ID == keyValues[i][0].ToString());
+                }
             }
 
             //释放波次
@@ -246,6 +254,7 @@ namespace SCM.WMS7.Service
                 {
                     //回滚
                     tran.Rollback();
+                    throw;
                 }
 
             }
