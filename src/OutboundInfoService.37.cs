@@ -172,10 +172,10 @@ namespace SCM.WMS7.Service
                         save.Add(saveDe);
                     }
 
-                    // Each SKU group is saved as its own task, and the per-group results become
-                    // the returned list. The login user and session ID are read inside the
+                    // Each SKU group is saved as its own task, and the per-group results are
+                    // added to the returned list. The login user and session ID are read inside the
                     // delegate and passed on explicitly, so each save gets them as arguments.
-                    scRe = MultiTaskFactory.GetResult<object, SyncResult>(CommonMethod.ThreadExecLimit<shipping_pick_detail>(pickListParm, true, 0),
+                    var saveRe = MultiTaskFactory.GetResult<object, SyncResult>(CommonMethod.ThreadExecLimit<shipping_pick_detail>(pickListParm, true, 0),
                     delegate (object item, int index)
                     {
                         return SavePickInfo(item, UserContext.GetLoginUser(), UserContext.GetUserSessionID(), wh);
@@ -184,7 +184,7 @@ namespace SCM.WMS7.Service
                     LogEx.LogInfo(C.R("确认拣货:" + shippingorderids + "更新订单状态"));
                     // An empty result list means nothing was saved. The whole batch is reported as
                     // one failure under the original ID string.
-                    if (scRe.Count == 0)
+                    if (saveRe.Count == 0)
                     {
                         scRe.Add(new SyncResult { WH_ID = string.Empty, DATA_ID = shippingorderids, DATA_LINE_ID = string.Empty, IS_OK = "N", ERROR_MSG = C.R("OutboundInfoService_000151") });
                         return scRe;
@@ -192,7 +192,8 @@ namespace SCM.WMS7.Service
 
                     // Order status is updated only for orders that passed validation. The save
                     // results are passed in as well.
-                    var errorReason = fistProcess.UpdateOrderStatus(string.Join(",", orderList.ToArray()), OrderOptionStep.Pick, false, scRe, wh);
+                    var errorReason = fistProcess.UpdateOrderStatus(string.Join(",", orderList.ToArray()), OrderOptionStep.Pick, false, saveRe, wh);
+                    scRe.AddRange(saveRe);
 
                     // A failed status update is added to the results as an error, and the steps
                     // after it still run.
