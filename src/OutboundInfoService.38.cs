@@ -234,9 +234,8 @@ namespace SCM.WMS7.Service
                 unitOfWork.Commit(true);
 
 
-                // Waybill numbers are built for every requested order id, not only for the valid
-                // ones.
-                PickBuildWayBillNO(orderIds, wh);
+                // Waybill numbers are built only for the valid order ids.
+                PickBuildWayBillNO(validOrderIds, wh);
 
                 ///发送消息,下游根据消息触发下发给WCS
                 var login_user = UserContext.GetLoginUser();
