@@ -391,7 +391,7 @@ namespace SCM.WMS7.Service
                 }
                 var pickList = crudShippingPick.GetByQuery(q => q.SHIPPING_ORDER_ID == inputOrder.shippingorderid);
                 //拣货明细表
-                var pickListleft = pickList.ToList().Where(f => { return string.IsNullOrEmpty(f.PICK_UDF3) || string.IsNullOrEmpty(f.PICK_UDF4); }).ToList();
+                var pickListleft = pickList.ToList().Where(f => { return (string.IsNullOrEmpty(f.PICK_UDF3) || string.IsNullOrEmpty(f.PICK_UDF4)) && (listKey.Count == 0 || listKey.Contains(f.PICK_ID)); }).ToList();
                 //商品包装已经被操作过
                 var pickListleft1 = pickListleft.ToList().Where(s => (s.PICK_UDF3 != null && s.PICK_UDF3 != "")).ToList();
                 if (pickListleft1 != null && pickListleft1.Count() > 0)
@@ -412,8 +412,8 @@ namespace SCM.WMS7.Service
                     {
                         f.PICK_UDF3 = lineidstr;
                         f.PICK_UDF4 = shipeqNo;
-                        // Every remaining pick line of the order goes onto the one equipment line
-                        // given, not only the ids listed in pickids.
+                        // Every remaining pick line listed in pickids goes onto the one equipment
+                        // line given.
                         f.IS_LOAD = "Y";
                         crudShippingPick.Update(f);
                     });
