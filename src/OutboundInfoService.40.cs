@@ -218,18 +218,17 @@ namespace SCM.WMS7.Service
                     }
 
                     #region 多线程
-                    // The multi-task result replaces, not extends, the list, so any wave, status
-                    // or check failures collected for skipped orders are dropped once at least one
-                    // order goes on to be reversed.
-                    result = MultiTaskFactory.GetResult<object, SyncResult>(CommonMethod.ThreadExecLimit<shipping_pick_detail>(parameterlist, true, 0), (item, index) =>
+                    // The multi-task result extends the list, so any wave, status or check
+                    // failures collected for skipped orders are kept alongside it.
+                    result.AddRange(MultiTaskFactory.GetResult<object, SyncResult>(CommonMethod.ThreadExecLimit<shipping_pick_detail>(parameterlist, true, 0), (item, index) =>
                     {
                         return SaveCancelPick(item, UserContext.GetLoginUser(), UserContext.GetUserSessionID(), wh);
-                    }, null);
+                    }, null));
                     #endregion
                 }
 
-                // Empty only when no orders matched the ids, or orders were accepted but no task
-                // returned a result.
+                // Empty only when no orders matched the ids, or orders were accepted, none were
+                // rejected and no task returned a result.
                 if (result.Count == 0)
                 {
                     result.Add(new SyncResult
