@@ -149,11 +149,11 @@ namespace SCM.WMS7.Service
                     // Each SKU's pick list is saved as a separate task. Picks for one SKU stay in
                     // one task, and different SKUs run in parallel. The login user and session are
                     // passed in explicitly for each task.
-                    resultList = MultiTaskFactory.GetResult(SCM.WMS7.Service.Common.CommonMethod.ThreadExecLimit<shipping_pick_detail>
+                    resultList.AddRange(MultiTaskFactory.GetResult(SCM.WMS7.Service.Common.CommonMethod.ThreadExecLimit<shipping_pick_detail>
                         (paramList, true, 0), (item, index) =>
                     {
                         return SaveCancelPick(item, UserContext.GetLoginUser(), UserContext.GetUserSessionID(), wh);
-                    }, null);
+                    }, null));
                 }
 
                 // An empty result means nothing was cancelled. The requested ids are then reported
