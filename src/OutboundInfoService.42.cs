@@ -213,13 +213,13 @@ namespace SCM.WMS7.Service
                     if (nn.Count > 0)
                     {
                         // A reviewed quantity on any container line of this pick blocks cancelling
-                        // it. The throw comes before the try, so it is not recorded per line and
-                        // leaves SaveCancelPick, and later lines of this SKU batch are not
-                        // processed.
+                        // it. It is recorded as a failure for this line, and later lines of this
+                        // SKU batch are still processed.
                         bool pickQty = nn.Any(n => n.REVIEW_QTY > 0);
                         if (pickQty)
                         {
-                            throw new BusinessException(C.R("OutboundInfoService_000162"));
+                            synclist.Add(new SyncResult() { WH_ID = item.WH_ID, DATA_ID = item.SHIPPING_ORDER_ID, DATA_LINE_ID = item.ORDER_LINE_ID.ToString(), IS_OK = "N", ERROR_MSG = C.R("OutboundInfoService_000162") });
+                            continue;
                         }
                     }
                     var unitOfWork = context.Resolve<UnitOfWork<scmwmsContext>>();
