@@ -60,6 +60,7 @@ namespace SCM.WMS7.Service
             // comma-only input leaves no keys, and the result list stays empty.
             var listKey = shippingorderids.Split(',', StringSplitOptions.RemoveEmptyEntries).ToList();
             var orderlist = new List<string>();
+            var rejected = new List<SyncResult>();
             try
             {
 
@@ -252,8 +253,10 @@ namespace SCM.WMS7.Service
                             }
 
                             // From here the result list holds only what the per-SKU save tasks
-                            // return. The rejection entries gathered above are not carried into
-                            // it.
+                            // return. The rejection entries gathered above are kept aside and
+                            // added back to the returned results.
+                            rejected = res;
+                            res = new List<SyncResult>();
                             res = MultiTaskFactory.GetResult<object, SyncResult>(CommonMethod.ThreadExecLimit<shipping_detail_history>(dellist, true), (cur, index) =>
                             {
                                 return (IEnumerable<SyncResult>)cur;
@@ -278,7 +281,7 @@ namespace SCM.WMS7.Service
                             IS_OK = "N",
                             ERROR_MSG = C.R("OutboundInfoService_000182")
                         });
-                        return res;
+                        return rejected.Concat(res).ToList();
                     }
 
                     #region 更新orderstatus表
@@ -322,7 +325,7 @@ namespace SCM.WMS7.Service
             {
                 res.Add(new SyncResult { WH_ID = "", DATA_ID = shippingorderids, DATA_LINE_ID = "", IS_OK = "N", ERROR_MSG = C.R("VAS_000274") + ":" + ex.Message });
             }
-            return res;
+            return rejected.Concat(res).ToList();
         }
 
         /// <summary>
