@@ -61,6 +61,7 @@ namespace SCM.WMS7.Service
                     orderIds.Remove(inTransitOrderId);
                 }
                 var validOrderIds = new List<string>();
+                var skippedResults = new List<SyncResult>();
                 if (orderIds.Count > 0)
                 {
                     //提高速率，改成根据一个订单一把锁去锁，又不会影响业务规则。
@@ -220,7 +221,8 @@ namespace SCM.WMS7.Service
                             // ThreadExecLimit runs these groups in parallel, so a SKU is only ever
                             // reversed by one worker. This assignment replaces result, so the skip
                             // messages gathered above for in-transit, cancelled, closed, missing
-                            // or failed orders are not in the returned list.
+                            // or failed orders are kept aside and added back to the returned list.
+                            skippedResults = result;
                             result = MultiTaskFactory.GetResult<object, SyncResult>(CommonMethod.ThreadExecLimit<shipping_detail_history>(votes, true, 0), (v, value) => SaveCancelShippingCallBack(container, value, v, wh), null);
                         }
                     }
@@ -228,6 +230,7 @@ namespace SCM.WMS7.Service
                     // the case where no shipped lines matched the requested line ids.
                     if (result.Count == 0)
                     {
+                        result.AddRange(skippedResults);
                         result.Add(new SyncResult
                         {
                             WH_ID = "",
@@ -256,6 +259,8 @@ namespace SCM.WMS7.Service
                             ERROR_MSG = $"{C.R("VAS_000273")},{C.R("VAS_000274")}:{checkTaskInTransit}"
                         });
                     }
+
+                    result.InsertRange(0, skippedResults);
 
                     // Exception monitoring runs as a background task with its own scoped
                     // container. The request's container is not used inside it, and its cache is
