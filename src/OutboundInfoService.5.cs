@@ -143,19 +143,34 @@ namespace SCM.WMS7.Service
                         picks.AddRange(otherPicks);
                         // Only the requested picks are unbound and marked not loaded; the other
                         // picks are left as they are.
-                        foreach (var p in itemLine)
+                        var loads = itemLine.ToDictionary(n => n, n => n.IS_LOAD);
+                        try
                         {
-                            p.PICK_UDF3 = string.Empty;
-                            p.PICK_UDF4 = string.Empty;
-                            p.IS_LOAD = "N";
-                            eiRep.Update(p);
+                            foreach (var p in itemLine)
+                            {
+                                p.PICK_UDF3 = string.Empty;
+                                p.PICK_UDF4 = string.Empty;
+                                p.IS_LOAD = "N";
+                                eiRep.Update(p);
+                            }
+                            // The recalculation runs after the binding is cleared and before the
+                            // commit, so the recalculated equipment and the cleared picks go out in
+                            // the same commit.
+                            CalculationUpdateEquipment(unity, equDetail, picks);
+                            // 统一提交
+                            unit.Commit();
                         }
-                        // The recalculation runs after the binding is cleared and before the
-                        // commit, so the recalculated equipment and the cleared picks go out in
-                        // the same commit.
-                        CalculationUpdateEquipment(unity, equDetail, picks);
-                        // 统一提交
-                        unit.Commit();
+                        catch
+                        {
+                            foreach (var p in itemLine)
+                            {
+                                p.PICK_UDF3 = itemLine.Key;
+                                p.PICK_UDF4 = equNo;
+                                p.IS_LOAD = loads[p];
+                                eiRep.Update(p);
+                            }
+                            throw;
+                        }
                         syncResult.Add(new SyncResult()
                         {
                             WH_ID = "",
