@@ -189,15 +189,16 @@ namespace SCM.WMS7.Service
                 }
 
                 // Each grouped order list runs through SaveCancelShipping, with parallelism capped
-                // by ThreadExecLimit. The collected per-line results replace everything gathered
-                // earlier, including the rejections from the validation loop above.
-                result = MultiTaskFactory.GetResult<object, SyncResult>(
+                // by ThreadExecLimit. The collected per-line results are appended after the
+                // rejections from the validation loop above.
+                var lineResults = MultiTaskFactory.GetResult<object, SyncResult>(
                     CommonMethod.ThreadExecLimit<shipping_detail_history>(parameterList), (o, i) =>
               {
                   return SaveCancelShipping(o, user, userssid, wh);
               }, null);
+                result.AddRange(lineResults);
                 // An empty result here means no line produced any outcome.
-                if (result.Count == 0)
+                if (lineResults.Count == 0)
                 {
                     throw new BusinessException(C.R("OutboundInfoService_000182"));
                 }
@@ -206,7 +207,7 @@ namespace SCM.WMS7.Service
                 // refresh takes the per-line results as input. A non-empty return value is a
                 // failure message, which is added as one extra result covering all the orders.
                 var UpdateStatusResult = shippingFun.UpdateOrderStatus(ShippingOrderIds, OrderOptionStep.Shipping,
-                    true, result);
+                    true, lineResults);
                 if (!string.IsNullOrEmpty(UpdateStatusResult))
                 {
                     result.Add(new SyncResult
