@@ -255,8 +255,9 @@ namespace SCM.WMS7.Service
                     catch (Exception ex)
                     {
                         transaction.Rollback();
-                        // The unit of work is not reset here, so pending changes from a failed
-                        // order may remain tracked when the next order is processed.
+                        uw.Reset();
+                        // The unit of work is reset here, so pending changes from a failed
+                        // order do not remain tracked when the next order is processed.
                         results.Add(new SyncResult() { WH_ID = "", DATA_ID = orderid, DATA_LINE_ID = "", IS_OK = "N", ERROR_MSG = "OutboundInfoService_000081".R() + ":" + ex.Message });
                     }
                 }
