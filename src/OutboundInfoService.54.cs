@@ -80,7 +80,7 @@ namespace SCM.WMS7.Service
                         // are not processed.
                         if (!intransitMain.INTRANSIT_STATUS.Equals(IntransitStatus.Submit))
                         {
-                            res.Add(new SyncResult() { WH_ID = intransitMain.WH_ID, DATA_ID = intransitid, DATA_LINE_ID = "", IS_OK = "N", ERROR_MSG = string.Format("{0}," + C.R("OutboundInfoService_000215"), intransitid) });
+                            res.Add(new SyncResult() { WH_ID = intransitMain.WH_ID, DATA_ID = intransitid1, DATA_LINE_ID = "", IS_OK = "N", ERROR_MSG = string.Format("{0}," + C.R("OutboundInfoService_000215"), intransitid1) });
                             return res;
                         }
                         //删除收货单
@@ -140,17 +140,17 @@ namespace SCM.WMS7.Service
                         outboundCommonMethod.ShippingOrderOperationNew(intransitMain.SHIPPING_ORDER_ID, string.Empty, "OutboundInfoService_000001", string.Empty, "OutboundInfoService_000217", workContext, unitOfWork);
                     }
                     // 修改出库任务状态
-                    outboundCommonMethod.UpdateShippingIntransitProcess(intransitid, Int32.Parse(IntransitStatus.Submit), workContext, true);
+                    outboundCommonMethod.UpdateShippingIntransitProcess(intransitid1, Int32.Parse(IntransitStatus.Submit), workContext, true);
                     // There is one commit per task, after the header, lines, shipping order and
                     // process updates, so they are saved together.
                     unitOfWork.Commit();
-                    res.Add(new SyncResult() { WH_ID = "", DATA_ID = intransitid, DATA_LINE_ID = "", IS_OK = "Y", ERROR_MSG = C.R("OutboundInfoService_000218") });
+                    res.Add(new SyncResult() { WH_ID = "", DATA_ID = intransitid1, DATA_LINE_ID = "", IS_OK = "Y", ERROR_MSG = C.R("OutboundInfoService_000218") });
                 }
                 catch (Exception ex)
                 {
                     // A failure on one task is recorded as an N result and the loop continues with
                     // the next id.
-                    res.Add(new SyncResult() { WH_ID = "", DATA_ID = intransitid, DATA_LINE_ID = "", IS_OK = "N", ERROR_MSG = ex.Message });
+                    res.Add(new SyncResult() { WH_ID = "", DATA_ID = intransitid1, DATA_LINE_ID = "", IS_OK = "N", ERROR_MSG = ex.Message });
                 }
             }
             return res;
