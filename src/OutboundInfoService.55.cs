@@ -287,10 +287,6 @@ namespace SCM.WMS7.Service
             {
                 stockupDetailList.Add(stockupSumdata[keys]);
             });
-            stockupSumdataTemp.Values.ToList().ForEach(v =>
-            {
-                basictRepository.Update(v);
-            });
 
             List<PropertyInfo> stockupfieldListNum = typeof(shipping_stockup_detail).GetProperties()
                                            .Where(w => w.PropertyType.Equals(typeof(string)))
