@@ -226,7 +226,7 @@ namespace SCM.WMS7.Service
                             if (resultKvp.Key.Contains(detailKvp.Value))
                             {
                                 var pickingQty = CommonMethod.GetDecReduce(pickingObj.STOCKUP_QTY, pickingObj.PICKED_QTY);
-                                resultDic[detailKvp.Value].AVAILABLE_QTY -= pickingQty;
+                                resultKvp.Value.AVAILABLE_QTY -= pickingQty;
                             }
                         }
                     }
