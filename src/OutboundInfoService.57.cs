@@ -139,9 +139,14 @@ namespace SCM.WMS7.Service
             var dtoResListHash = new Dictionary<string, ShippingWhDetailQueryDTO>();
             var list = wavestockup_service.SerStockuoDetail(new List<string>() { ShippingStockDTO.OWNER_ID }, new List<string>() { ShippingStockDTO.SKU_ID });
             var dd = typeof(shipping_stockup_detail).GetProperties();
+            var keyFields = StockKeyFields.Where(f => dd.Any(p => p.Name == f) && typeof(ShippingWhDetailQueryDTO).GetProperty(f) != null).ToList();
+            for (var i = 0; i < dtoResList.Count; i++)
+            {
+                dtoResListHash[BuildStockKey(dtoResList[i], keyFields) + i] = dtoResList[i];
+            }
             foreach (var item in list)
             {
-                var itemResult = string.Empty;
+                var itemResult = BuildStockKey(item, keyFields);
                 foreach (KeyValuePair<string, ShippingWhDetailQueryDTO> dtoItem in dtoResListHash)
                 {
                     if (dtoItem.Key.Contains(itemResult))
@@ -189,6 +194,14 @@ namespace SCM.WMS7.Service
                 sequence++;
             }
             return dtoResListALL;
+        }
+
+        private static readonly string[] StockKeyFields = { "OWNER_ID", "SKU_ID", "LOT_NUM", "LOC", "LPN_ID", "CASE_ID" };
+
+        private static string BuildStockKey(object source, List<string> fields)
+        {
+            var type = source.GetType();
+            return "|" + string.Join("|", fields.Select(f => Convert.ToString(type.GetProperty(f)?.GetValue(source)))) + "|";
         }
 
         private static string ToReceiptStatusInList(string values)
