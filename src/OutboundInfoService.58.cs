@@ -239,6 +239,7 @@ namespace SCM.WMS7.Service
 
                 // The transaction spans both unit-of-work commits and the replenishment step, so a
                 // failure anywhere after this point rolls all of them back together.
+                var committed = false;
                 using (var trans = wmsUnitOfWork.DataContext.Database.BeginTransaction(System.Data.IsolationLevel.ReadCommitted))
                 {
                     try
@@ -373,6 +374,7 @@ namespace SCM.WMS7.Service
                         }
 
                         trans.Commit();
+                        committed = true;
 
                         // The stock-up notice is sent on a background task after the commit, so a
                         // failure in sending cannot undo the stock-up.
@@ -391,10 +393,10 @@ namespace SCM.WMS7.Service
                     }
                 }
 
-                // Pick tasks are created after the transaction block and even when it rolled back,
+                // Pick tasks are created after the transaction block, only when it committed,
                 // using the records built before it; this runs only when the caller asks for it
                 // through the options.
-                if (options != null && options.IsGeneratePickTask)
+                if (committed && options != null && options.IsGeneratePickTask)
                 {
                     CreatePickTask(unity, shippingStockupDetails);
                 }
