@@ -70,6 +70,7 @@ namespace SCM.WMS7.Service
             var repTemplate = repTemplateRepo.GetByQuery(s => s.IS_ORDER_REP_DEFAULT == "Y").FirstOrDefault();
             List<shipping_stockup_detail> arrangedStockupDetail = new List<shipping_stockup_detail>();
             List<shipping_stockup_detail> stockupDetails = null;
+            var isCommitted = false;
             var unitOfWork = unity.Resolve<WMSUnitOfWork>();
             using (var transaction = unitOfWork.DataContext.Database.BeginTransaction())
             {
@@ -100,6 +101,8 @@ namespace SCM.WMS7.Service
                                 errorMessage = C.R("VAS_000007");
                                 throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(errorMessage);
                             }
+                            wave = null;
+                            replenishmentTemplate = null;
                             waveId = order.WAVE_ID;
                             if (!string.IsNullOrEmpty(waveId))
                             {
@@ -114,9 +117,8 @@ namespace SCM.WMS7.Service
                                 }
                             }
                             // replenishmentTemplate and wave are declared outside the order loop
-                            // and never reset, so an order with no wave or no wave template keeps
-                            // the values of the previous order and only falls back to the default
-                            // template when nothing has been set yet.
+                            // and reset for each order, so an order with no wave or no wave
+                            // template falls back to the default template.
                             if (replenishmentTemplate == null)
                             {
                                 replenishmentTemplate = repTemplate;
@@ -263,18 +265,20 @@ namespace SCM.WMS7.Service
                         }
                     }
 
-                    // A wave total is the sum over the orders loaded in this batch, so orders in
-                    // the same wave that are not in this batch are not counted.
+                    // A wave total is the sum over the orders loaded in this batch plus the other
+                    // orders of the same wave read from the database.
                     waves.ForEach(f =>
                     {
                         // 计算波次备货总数
-                        f.TOTAL_STOCKUP_QTY = orders.Where(w => w.WAVE_ID == f.WAVE_ID).Sum(s => s.TOTAL_STOCKUP_QTY);
+                        var otherWaveOrders = repository.GetByQuery<shipping_order>(w => w.WAVE_ID == f.WAVE_ID && !orderIds.Contains(w.SHIPPING_ORDER_ID));
+                        f.TOTAL_STOCKUP_QTY = orders.Where(w => w.WAVE_ID == f.WAVE_ID).Sum(s => s.TOTAL_STOCKUP_QTY) + otherWaveOrders.Sum(s => s.TOTAL_STOCKUP_QTY);
                         repository.Update(f);
                     });
                     unitOfWork.Commit();
                     // Both commits must happen before the background refresh below; otherwise the
                     // refresh could read wave and order rows that are not yet committed.
                     transaction.Commit();
+                    isCommitted = true;
 
                     #region 事务提交后，异步刷新波次状态，跳过锁更新波次状态
                     // The task context is captured on the request thread so the background task
@@ -314,10 +318,8 @@ namespace SCM.WMS7.Service
                 }
             }
 
-            // Pick tasks are created after the transaction ends, even when it rolled back;
-            // arrangedStockupDetail may then hold stock-up lines from orders that were never
-            // saved.
-            if (options != null && options.IsGeneratePickTask)
+            // Pick tasks are created after the transaction ends, only when it was committed.
+            if (isCommitted && options != null && options.IsGeneratePickTask)
             {
                 CreatePickTask(unity, arrangedStockupDetail);
             }
