@@ -250,7 +250,7 @@ namespace SCM.WMS7.Service
                     costInfoDto.ORDER_ID = billingreceMode.BILLING_ORDER_ID;
                     costInfoDto.BILL_ID = billingreceMode.RECEIVABLE_ID;
                     costInfoDto.BILL_TYPE = parm.ReceivableType;
-                    costInfoDto.BILL_TYPE_DESCR = parm.ReceivableType == ReceivableType.Receivable ? C.R("应付") : C.R("应收");
+                    costInfoDto.BILL_TYPE_DESCR = parm.ReceivableType == ReceivableType.Receivable ? C.R("应收") : C.R("应付");
                     costInfoDto.PAYMENT_MODE = billingreceMode.PAYMENT_MODE;
                     var d = ConvertValueRegister.ResolveConvertValue<SCM.Contract.ConvertValue.Configration.IPrivateSysCodeConvert>().GetConvertDictionary("PayMethod");
                     costInfoDto.PAYMENT_MODE_DESCR = d.ContainsKey(billingreceMode.PAYMENT_MODE) ? d[billingreceMode.PAYMENT_MODE] : billingreceMode.PAYMENT_MODE;
