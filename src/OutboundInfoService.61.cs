@@ -61,7 +61,8 @@ namespace SCM.WMS7.Service
                     return;
                 // Owner ids are first mapped to SKU-owner ids, so the SKU lookup can match a
                 // different owner key than the stock query, which filters on the raw ownerids.
-                var skuOwnerIds = CommonMethod.GetSkuOwnerMap(ownerids, unity).Values.ToList();
+                var skuOwnerMap = CommonMethod.GetSkuOwnerMap(ownerids, unity);
+                var skuOwnerIds = skuOwnerMap.Values.ToList();
                 List<sku> skuList = skuRepository.GetByQuery(s => skuOwnerIds.Contains(s.OWNER_ID) && skuids.Contains(s.SKU_ID)).ToList();
 
                 List<ReplenishmentPreViewDTO> previewList = new List<ReplenishmentPreViewDTO>();
@@ -69,9 +70,9 @@ namespace SCM.WMS7.Service
 
                 // 补货预览的库存剔除已创建未完成拣货任务的的拣货任务占用库存
                 var skuCalQtys = wvcService.SerStockuoDetail(ownerids, skuids, pickLocList, null, null);
-                // With no stock rows at these picking locations, no preview is built, even where
-                // the location's minimum is above zero.
-                if (lotloclpn_List != null && lotloclpn_List.Count > 0)
+                // With no stock rows at these picking locations, the stock sum is zero and the
+                // minimum check still applies.
+                if (lotloclpn_List != null)
                 {
                     for (int i = 0; i < skurepList.Count; i++)
                     {
@@ -111,7 +112,8 @@ namespace SCM.WMS7.Service
                             {
                                 // The SKU is assumed present; FirstOrDefault returning null would
                                 // throw on the next lines and end the whole run through the catch.
-                                var sku = skuList.Where(s => s.OWNER_ID == _ownerid && s.SKU_ID == _skuid).FirstOrDefault();
+                                var _skuOwnerId = skuOwnerMap.ContainsKey(_ownerid) ? skuOwnerMap[_ownerid] : _ownerid;
+                                var sku = skuList.Where(s => s.OWNER_ID == _skuOwnerId && s.SKU_ID == _skuid).FirstOrDefault();
                                 ReplenishmentPreViewDTO preViewDTO = new ReplenishmentPreViewDTO();
                                 preViewDTO.WAVE_ID = waveId;
                                 preViewDTO.OWNER_ID = _ownerid;
