@@ -166,7 +166,7 @@ namespace SCM.WMS7.Service
                 {
                     decimal stockupQty = group.Sum(s => s.STOCKUP_QTY) ?? 0;
                     //备货要按照BOM定义比例进行备货
-                    if (isBom && bomDetailList.Any())
+                    if (isBom && mainBomData != null)
                     {
                         if (!isMainComponent)
                         {
@@ -243,9 +243,8 @@ namespace SCM.WMS7.Service
                         var stockupDetails = new List<shipping_stockup_detail>();
                         foreach (var allocationInfo in allocationInfoList)
                         {
-                            // If this query throws, the key is never added, and the indexer on the
-                            // next line then throws KeyNotFoundException. That exception is not
-                            // inside the per-SKU catch, so it leaves the method.
+                            // If this query throws, the key is never added, and this substitute
+                            // SKU is skipped.
                             if (!stockupDetailHash.ContainsKey(allocationInfo.SkuId))
                             {
                                 try
@@ -260,6 +259,7 @@ namespace SCM.WMS7.Service
                                 {
                                     LogEx.LogInfo("其他备货信息查询错误");
                                     LogEx.LogError(exs);
+                                    continue;
                                 }
                             }
 
