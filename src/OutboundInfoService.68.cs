@@ -224,9 +224,9 @@ namespace SCM.WMS7.Service
                     {
                         var shippingWaveStockupDTO = new ShippingWaveStockupDTO();
                         // The submitted line is matched by LINE_ID within the order. If no stored
-                        // line matches, _shippingOrder is null and the property reads below throw
-                        // outside the try block, ending the whole call.
+                        // line matches, the submitted line is skipped.
                         var _shippingOrder = shippingStockupPickedRecords.FirstOrDefault(o => o.LINE_ID == item.LINE_ID && o.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID);
+                        if (_shippingOrder == null) continue;
                         shippingWaveStockupDTO.Extend(_shippingOrder);
                         shippingWaveStockupDTO.LINE_ID = Convert.ToDecimal(_shippingOrder.LINE_ID);
                         shippingWaveStockupDTO.OWNER_ID = _shippingOrder.OWNER_ID;
