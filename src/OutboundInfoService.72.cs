@@ -208,6 +208,7 @@ namespace SCM.WMS7.Service
             var orderRepo = unityContainer.Resolve<CrudRepository<shipping_order>>();
             var unitOfWork = unityContainer.Resolve<UnitOfWork<scmwmsContext>>();
             var tran = unitOfWork.DataContext.Database.BeginTransaction();
+            var tranCommitted = false;
             try
             {
                 #region 波次
@@ -319,9 +320,9 @@ namespace SCM.WMS7.Service
                     unitOfWork.DataContext.wave_detail.AddRange(waveDetails);
                     unitOfWork.Commit(true);
                     // The commit comes before UpdateWaveExecRes and UpdateWaveStatus, so those run
-                    // after the transaction and a failure in them triggers a rollback on an
-                    // already committed transaction.
+                    // after the transaction and a failure in them does not roll it back.
                     tran.Commit();
+                    tranCommitted = true;
 
                     outboundFunction.UpdateWaveExecRes(act_id);
                     // Runs for every input id, including ones that were skipped above.
@@ -349,7 +350,8 @@ namespace SCM.WMS7.Service
             }
             catch (Exception e)
             {
-                tran.Rollback();
+                if (!tranCommitted)
+                    tran.Rollback();
                 res.Add(new SyncResult
                 {
                     WH_ID = "",
