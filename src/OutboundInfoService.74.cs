@@ -52,7 +52,8 @@ namespace SCM.WMS7.Service
             string owenrId_SIESH = "SIESH";
             // Barcodes are loaded only for owner SIESH, because alternative codes are reported
             // only for that owner.
-            var skuIds_SIESH = detailList.Where(n => n.SKU_OWNER_ID == owenrId_SIESH).Select(n => n.SKU_ID).Distinct().ToList();
+            var skuIds_SIESH = detailList.Where(n => n.SKU_OWNER_ID == owenrId_SIESH).Select(n => n.SKU_ID)
+                .Concat(detailList.Where(n => n.SKU_OWNER_ID == owenrId_SIESH && !string.IsNullOrEmpty(n.LOT_ATTR01)).Select(n => n.LOT_ATTR01)).Distinct().ToList();
 
             var skubarcodeList_SIESH = repo.GetByQuery<sku_barcode>(n => skuIds_SIESH.Contains(n.SKU_ID) && n.OWNER_ID == owenrId_SIESH, true, false);
 
