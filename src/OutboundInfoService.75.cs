@@ -142,14 +142,15 @@ namespace SCM.WMS7.Service
                 // Each wave gets its own transaction. A failure rolls back only the current wave,
                 // while waves already committed stay committed.
                 var transation = unitOfwork.DataContext.Database.BeginTransaction();
+                var heldLocks = new List<IDisposable>();
                 try
                 {
                     foreach (string shipid in wavedetailids)
                     {
                         // The "Pick" lock is keyed by shipping order id and retries once. It is
-                        // released when the using block ends, which is before the wave's
-                        // transaction commits.
-                        using (var redisService = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Pick", shipid, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes))
+                        // held until the wave's transaction has ended.
+                        var redisService = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Pick", shipid, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes);
+                        heldLocks.Add(redisService);
                         {
                             // The warehouse id is set before Lock so that the lock is scoped to
                             // the current warehouse.
@@ -178,12 +179,11 @@ namespace SCM.WMS7.Service
                             }
                         }
                     }
-                    // The commit happens before the wave status update. If UpdateWaveStatus
-                    // throws, the catch calls Rollback on a transaction that has already been
-                    // committed.
-                    transation.Commit();
+                    // The wave status update runs inside the wave transaction, before the
+                    // commit.
                     //执行完 更改波次单状态
                     outboundCommonMethod.UpdateWaveStatus(null, waveitem, null, wmsworkContext, true);
+                    transation.Commit();
                 }
                 catch (Exception ex)
                 {
@@ -198,6 +198,7 @@ namespace SCM.WMS7.Service
                 {
                     // The transaction is disposed on every path, both success and failure.
                     transation.Dispose();
+                    heldLocks.ForEach(x => x.Dispose());
                 }
             }
         }
