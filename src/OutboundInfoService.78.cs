@@ -70,6 +70,10 @@ namespace SCM.WMS7.Service
                         resultList.Add(new ShippingResult() { SHIPPING_ORDER_ID = order.SHIPPING_ORDER_ID, ERROR_MSG = string.Format(C.R("Outbound_000240"), order.SHIPPING_ORDER_ID, ex.Message) });
                     }
                 }
+                else
+                {
+                    resultList.Add(new ShippingResult() { SHIPPING_ORDER_ID = order.SHIPPING_ORDER_ID, ERROR_MSG = string.Format(C.R("Outbound_000240"), order.SHIPPING_ORDER_ID, syncResult.ERROR_MSG) });
+                }
             }
             // Holds failed orders only.
             return resultList;
