@@ -427,7 +427,7 @@ namespace SCM.WMS7.Service
                             DATA_ID = repTemplate.REPLENISHMENT_TEMPLATE_ID,
                             DATA_LINE_ID = "",
                             IS_OK = "N",
-                            ERROR_MSG = string.Format(C.R("InvInfoService_000611") + ex.Message, item.OWNER_ID, item.SKU_ID)
+                            ERROR_MSG = string.Format(C.R("InvInfoService_000611"), item.OWNER_ID, item.SKU_ID) + ex.Message
                         });
                         CommonMethod.InsertLog(LogList, C.R("InvInfoService_000613"), true, ex.Message);
                     }
