@@ -668,5 +668,27 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(10, Convert.ToInt32(Scalar("SELECT OTRANSFER_STATUS_SC FROM inv_otransfer WHERE OTRANSFER_ID = @id", new { id })));
             Assert.Equal(new[] { 0m, 0m }, new[] { Line(lot, from.Loc, lpn), Line(otherLot, from.Loc, otherLpn) }.Select(l => Dec(l["ALLOCATED_QTY"])));
         }
+
+        /// <summary>
+        /// Serial intercepts imported for two serial-managed SKUs, each one all-digit serial of 20 digits, are both stored.
+        /// </summary>
+        [Fact]
+        public async Task N10_two_serial_intercepts_of_twenty_digit_serials_are_both_stored()
+        {
+            var goods = NewGoodsOfTwo();
+            var rule = Key("SR");
+            Exec("INSERT INTO serial_rule (SERIAL_RULE_ID, SERIAL_RULE_NAME, SERIAL_BUSINESS, WH_ID) VALUES (@rule, @rule, '10', @wh)", new { rule, wh = Warehouse });
+            Exec("UPDATE sku_rule SET IS_SERIAL = 'Y', SERIAL_RULE_ID = @rule WHERE OWNER_ID = @o", new { rule, o = goods.Owner });
+            var serials = new[] { (sku: goods.Sku, no: "12345678901234567890"), (sku: goods.Sku2, no: "98765432109876543210") };
+
+            var results = (JArray)await Post(host.Client, "InvSerialManagerService/BatchProcessDataSerialIntercept", new
+            {
+                serialInterceptList = serials.Select(s => new { OWNER_ID = goods.Owner, SKU_ID = s.sku, BEGIN_SERIAL_NO = s.no, END_SERIAL_NO = s.no, INTERCEPT_TYPE_SC = "10" })
+            });
+
+            Assert.All(results, r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal(serials, Rows("SELECT SKU_ID, SERIAL_NO FROM serial_intercept WHERE OWNER_ID = @o ORDER BY SKU_ID", new { o = goods.Owner })
+                .Select(r => ((string)r["SKU_ID"], (string)r["SERIAL_NO"])));
+        }
     }
 }
