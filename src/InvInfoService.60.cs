@@ -217,7 +217,7 @@ namespace SCM.WMS7.Service
             // request is rejected. This check and the location strategy checks run before the
             // transaction, and a failure throws to the caller instead of returning a failed
             // result.
-            if (details.Where(n => n.LOC.Equals(n.TO_LOC) && n.LPN_ID.Equals(n.TO_LPN_ID) && n.CASE_ID.Equals(n.TO_CASE_ID)).ToList().Any())
+            if (details.Where(n => string.Equals(n.LOC, n.TO_LOC) && string.Equals(n.LPN_ID, n.TO_LPN_ID) && string.Equals(n.CASE_ID, n.TO_CASE_ID)).ToList().Any())
             {
                 throw new BusinessException(C.R("InvInfoService_000376"));
             }
