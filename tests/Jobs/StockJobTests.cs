@@ -510,5 +510,31 @@ namespace SCM.WMS7.Tests.Jobs
                 .Select(p => ((string)p["LOC"], (string)p["LPN_ID"], (string)p["TO_LOC"], (string)p["TO_LPN_ID"], Dec(p["MOVE_QTY"]))).Single());
             Assert.Equal(4m, Dec(Line(dockLot, goods.Dock, dockLpn)["ALLOCATED_QTY"]));
         }
+
+        /// <summary>
+        /// Two allocated move orders confirmed in one call (InvInfoService.Confirm) answer each order's line, not only the
+        /// last order's, and both are confirmed onto their target location.
+        /// </summary>
+        [Fact]
+        public async Task N2_two_move_orders_confirmed_in_one_call_answer_each_orders_line_and_are_both_confirmed()
+        {
+            NumberRule("INV_MOVE", "MV");
+            await SysCodes(host.Client, "MoveStatus", 10, 20, 30, 40, 50, 60, 70, 150);
+            var goods = NewGoodsOfTwo(palletized: false);
+            await Post(host.Client, "ReceiptReceivingAppService/Receiving", new { receiptId = await Arrived(host.Client, goods, (goods.Sku, 10m), (goods.Sku2, 4m)) });
+            var stock = Rows("SELECT SKU_ID, LOT, LPN_ID, CASE_ID FROM inv_lot_loc_lpn_case WHERE OWNER_ID = @o ORDER BY SKU_ID", new { o = goods.Owner });
+            var moveIds = stock.Select(_ => Key("MV")).ToList();
+            foreach (var (l, moveId) in stock.Zip(moveIds))
+                await Post(host.Client, "InvMoveServiceNew", new object[] { new { method = "Create", args = new { dto = new { MOVE_ID = moveId, OWNER_ID = goods.Owner } } },
+                    new { method = "CreateDetails", args = new { dtos = new[] { new { OWNER_ID = goods.Owner, SKU_ID = l["SKU_ID"], LOT = l["LOT"], LOC = goods.Dock, LPN_ID = l["LPN_ID"], CASE_ID = l["CASE_ID"], TO_LOC = goods.Loc, MOVE_QTY = l["SKU_ID"].Equals(goods.Sku) ? 6m : 4m } } } } });
+            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/Allocate", new { moveids = moveIds });
+
+            var results = (JArray)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/Confirm", new { moveids = moveIds });
+
+            Assert.All(results, r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            Assert.Equal(moveIds, results.Select(r => (string)r["DATA_ID"]).Distinct().OrderBy(m => moveIds.IndexOf(m)));
+            Assert.All(moveIds, moveId => Assert.Equal(60, Convert.ToInt32(Scalar("SELECT MOVE_STATUS_SC FROM inv_move WHERE MOVE_ID = @moveId", new { moveId }))));
+            Assert.Equal(new[] { 6m, 4m }, new[] { OnLoc(goods.Sku, goods.Loc), OnLoc(goods.Sku2, goods.Loc) });
+        }
     }
 }
