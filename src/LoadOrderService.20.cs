@@ -302,6 +302,10 @@ namespace SCM.WMS7.Service
                     ? LoadOrderStatus.PartShipped.ToString()
                     : LoadOrderStatus.Load.ToString();
             _repo.Update(LoadData);
+            if (status == null)
+            {
+                return;
+            }
             status.EXECUTE_BY = uses.UserID;
             status.UPDATED_DATE = DateTime.Now;
             status.UPDATED_BY = uses.UserID;
