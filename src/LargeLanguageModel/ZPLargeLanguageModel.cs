@@ -126,7 +126,7 @@ public class ZPLargeLanguageModel : LargeLanguageModelBase
     {
         return new CallResponse()
         {
-            Content = ((JToken)(result as JObject)).SelectToken("choices[0].message.content").ToString()
+            Content = ((JToken)(result as JObject))?.SelectToken("choices[0].message.content")?.ToString()
         };
     }
 }
