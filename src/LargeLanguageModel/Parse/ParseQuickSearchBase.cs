@@ -32,7 +32,7 @@ public class ParseQuickSearchBase : ParseBase
     protected override object DoParse(string useMsg, string content)
     {
         //提取{}之内数据转换成JSON字符串返回
-        var result = content.ToExtractJsonObject<QuickJumpModule>();
+        var result = content?.ToExtractJsonObject<QuickJumpModule>();
         // Throws when the model reports no match, before any conditions or modules are used.
         CheckFlag(result);
         ClearErrConditionVal(useMsg, result);
@@ -103,9 +103,9 @@ public class ParseQuickSearchBase : ParseBase
 
     private void CheckFlag(QuickJumpModule moduleResult)
     {
-        if (moduleResult.Flag != true)
+        if (moduleResult?.Flag != true)
         {
-            LogEx.LogInfo("模块解析失败:" + moduleResult.Msg);
+            LogEx.LogInfo("模块解析失败:" + moduleResult?.Msg);
             // Sends the user to the quick search module; a missing translation falls back to an
             // empty message.
             throw new BusinessException(C.R("请前往快速检索模块处理") ?? "");
