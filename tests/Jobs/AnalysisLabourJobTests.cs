@@ -601,6 +601,20 @@ namespace SCM.WMS7.Tests.Jobs
             foreach (var (sku, expected) in new[] { ("S1", 1m), ("S2", 2m), ("S3", 3m) })
                 Assert.Equal(expected, System.Convert.ToDecimal(await Scalar(levelOf, ("@a", analysis), ("@o", owner), ("@s", sku))));
         }
+
+        [Fact]
+        public async Task L2_a_batch_of_two_tasks_for_one_worker_saves_the_first_and_returns_the_second_as_failed()
+        {
+            var user = Key("LU");
+            var task = new { LABOUR_USER_ID = user, LABOUR_USER_NAME = "worker " + user, LABOUR_TYPE_SC = "PK" };
+            var results = (JArray)await host.Client.Post("LabourTaskService/BatchSaveLabourTaskDetailList", new { labourTaskDetailList = new[] { task, task } });
+            Assert.Equal(1L, await Scalar("SELECT COUNT(*) FROM labour_task_detail WHERE LABOUR_USER_ID = @u", ("@u", user)));
+            var taskNo = await Scalar("SELECT LABOUR_TASK_NO FROM labour_task_detail WHERE LABOUR_USER_ID = @u", ("@u", user));
+            Assert.Equal(("Y", taskNo.ToString()), ((string)results[0]["IS_OK"], (string)results[0]["DATA_ID"]));
+            Assert.Equal("N", (string)results[1]["IS_OK"]);
+            Assert.Contains("TaskPerformance_000820", (string)results[1]["ERROR_MSG"]);
+            Assert.Equal(user, (string)results[1]["DATA"]["LABOUR_USER_ID"]);
+        }
     }
 
     /// <summary>A2's calculation as the program runs it: a KPI rule's job at its timer (ProgramHostFixture's EVERY2S).</summary>
