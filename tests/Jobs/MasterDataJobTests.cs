@@ -658,5 +658,21 @@ namespace SCM.WMS7.Tests.Jobs
                 Assert.Equal((group, alias), ((string)rule["SKU_GROUP1"], (string)rule["CUSTOMER_ALIAS1"]));
             }
         }
+
+        [Fact]
+        public async Task M7_locations_are_built_from_two_segments_when_the_later_segments_are_left_blank()
+        {
+            var client = host.Client;
+            var zone = Key("ZN");
+            Assert.True((bool)await client.Post("ZoneService/SaveZone", new { ZONE_ID = zone, ZONE_NAME = "cold room" }));
+            var prefix = (Math.Abs(Guid.NewGuid().GetHashCode()) % 900000000 + 100000000).ToString();
+            var built = (JArray)await client.Post("LocationService/SaveBuildLocation", new
+            {
+                dataList = $"-|x#数字#9#{prefix}#{prefix}|x#数字#2#1#2|empty||empty",
+                locInfo = new { LOC_TEMPLATE_ID = "T1", ZONE_ID = zone }
+            });
+            Assert.Equal("Y", (string)Assert.Single(built)["IS_OK"]);
+            Assert.Equal(new[] { prefix + "-01", prefix + "-02" }, await Rows("SELECT LOC FROM location WHERE ZONE_ID = @zone ORDER BY LOC", ("@zone", zone)));
+        }
     }
 }
