@@ -1394,5 +1394,19 @@ namespace SCM.WMS7.Tests.Jobs
             }
             Assert.Equal((0m, 0m), (StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"]), StockData.Dec(data.StockLine2(data.Loc)["ALLOCATED_QTY"])));
         }
+
+        [Fact]
+        public async Task O13_a_main_and_a_side_seal_allocated_to_a_load_order_take_their_own_line_numbers()
+        {
+            var data = await OutboundData.Create(host);
+            await data.LoadFlow();
+            await data.Exec("INSERT INTO seal (SEAL_ID, STATUS) VALUES (CONCAT('SA', @r), 10), (CONCAT('SB', @r), 10)", ("@r", data.Run));
+            var load = (string)await data.Post("LoadOrderService/AddLoadOrder", new { LOAD_MODE = "20" });
+
+            var allocated = Assert.Single((JArray)await data.Post("LoadOrderService/Allocation", new { LoadID = load, dydata = new { SEAL_MAIN = 1, SEAL_SIDE = 1, CREATED_WHO = "admin" } }));
+            Assert.Equal("Y", (string)allocated["IS_OK"]);
+            Assert.Equal(new[] { "1|10", "2|20" }, InboundData.Rows("SELECT LINE_ID, SEAL_TYPE FROM load_seal WHERE LOAD_ID = @load ORDER BY LINE_ID, SEAL_TYPE", new { load })
+                .Select(r => StockData.Dec(r["LINE_ID"]).ToString("0") + "|" + r["SEAL_TYPE"]).ToArray());
+        }
     }
 }
