@@ -65,9 +65,9 @@ namespace SCM.WMS7.Service
                     // The lock expires after 3600000 ms (one hour), so a crashed holder cannot
                     // block this load indefinitely.
                     locker.SetExpireTime(3600000);
-                    locker.Lock();
                     try
                     {
+                        locker.Lock();
                         // 得到装车单
                         _loadOrder = _repo.Get<load_order>(n => n.LOAD_ID == loadId);
                        
