@@ -217,7 +217,7 @@ namespace SCM.WMS7.Service
 
                     LogEx.LogInfo(C.R("确认拣货:" + shippingorderids + "获取运单号"));
 
-                    PickBuildWayBillNO(strList, wh);
+                    PickBuildWayBillNO(orderList, wh);
 
                     var loginUser = UserContext.GetLoginUser();
                     var sessionId = UserContext.GetUserSessionID();
