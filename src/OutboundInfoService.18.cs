@@ -516,12 +516,18 @@ namespace SCM.WMS7.Service
                                             });
                                             LogEx.LogInfo(C.R("自动分配:单线程-订单" + busID + "分配消息发送"));
                                             // The message and the business log are produced after
-                                            // the commit, so an exception raised by them lands in
-                                            // the catch block after the transaction has already
-                                            // committed.
-                                            SendOrderDetailAllocatedMessage(workContext, item.WH_ID,
-                                                item.SHIPPING_ORDER_ID,
-                                                item.LINE_ID.ToString());
+                                            // the commit; a failure in sending the message is only
+                                            // logged, so the line keeps its single result.
+                                            try
+                                            {
+                                                SendOrderDetailAllocatedMessage(workContext, item.WH_ID,
+                                                    item.SHIPPING_ORDER_ID,
+                                                    item.LINE_ID.ToString());
+                                            }
+                                            catch (Exception postEx)
+                                            {
+                                                LogEx.LogError(postEx);
+                                            }
                                             LogEx.LogInfo(C.R("自动分配:单线程-订单" + busID + "分配日志写入"));
                                             
                                             // The business log runs in a background task using the
