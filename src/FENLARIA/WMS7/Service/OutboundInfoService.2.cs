@@ -324,8 +324,15 @@ namespace FENLARIA.WMS7.Service
                                     LogEx.LogInfo(C.R("自动分配:多线程-单条明细" + businessId + "发送分配消息"));
                                     // The allocated message is sent only after the commit, so
                                     // receivers never see an allocation that could still roll
-                                    // back.
-                                    childUnity.Resolve<SCM.WMS7.Service.OutboundInfoService>().SendOrderDetailAllocatedMessage(childUnity, item.WH_ID, item.SHIPPING_ORDER_ID, item.LINE_ID.ToString());
+                                    // back; a failure in sending it is only logged.
+                                    try
+                                    {
+                                        childUnity.Resolve<SCM.WMS7.Service.OutboundInfoService>().SendOrderDetailAllocatedMessage(childUnity, item.WH_ID, item.SHIPPING_ORDER_ID, item.LINE_ID.ToString());
+                                    }
+                                    catch (Exception postEx)
+                                    {
+                                        LogEx.LogError(postEx);
+                                    }
                                 }
                                 catch (Exception ex)
                                 {
