@@ -388,7 +388,7 @@ namespace SCM.WMS7.Service
                                     // line.
                                     if (!string.IsNullOrWhiteSpace(item.BOM_SKU) && mainBomData != null)
                                     {
-                                        var mainOrderDetail = orderDetailList.First(f =>
+                                        var mainOrderDetail = shippingOrderDetails.First(f =>
                                             f.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && f.BOM_SKU == item.BOM_SKU &&
                                             f.SKU_ID == mainBomData.COMPONENT_SKU_ID);
                                         orderPickDetails = orderPickDetailsResult.Where(w =>
@@ -442,7 +442,7 @@ namespace SCM.WMS7.Service
                                             // CheckMathCaseAllocate may change num through ref
                                             // before it is passed on to allocation.
                                             CheckMathCaseAllocate(item, detail, bomDetails, lpnBomDetails,
-                                                orderDetailList,
+                                                shippingOrderDetails.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID).ToList(),
                                                 group.First(),
                                                 stockUpDetails.Where(w =>
                                                         w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID &&
