@@ -1408,5 +1408,84 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { "1|10", "2|20" }, InboundData.Rows("SELECT LINE_ID, SEAL_TYPE FROM load_seal WHERE LOAD_ID = @load ORDER BY LINE_ID, SEAL_TYPE", new { load })
                 .Select(r => StockData.Dec(r["LINE_ID"]).ToString("0") + "|" + r["SEAL_TYPE"]).ToArray());
         }
+
+        [Fact]
+        public async Task O1_an_order_update_refused_for_an_unknown_sku_keeps_the_orders_stored_header_transport_and_udf()
+        {
+            var data = await OutboundData.Create(host);
+            var orderId = await data.CreateOrder(3, 4);
+            var update = new[] { new { SHIPPING_ORDER_ID = orderId, OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType, EXTERNAL_ORDER_ID2 = "E2" + data.Run, ROUTE = "R" + data.Run, SO_UDF1 = "U" + data.Run,
+                ShippingOrderDetailList = new[] { new { SKU_ID = "X" + data.Run, ORDER_QTY = 1m } } } };
+
+            var answer = await data.Post("BaseInfoService/SaveJsonAndOutDetail", new { operation = "SHIPPING_ORDER", objlistjson = Newtonsoft.Json.JsonConvert.SerializeObject(update) });
+            Assert.Contains("X" + data.Run, (string)answer["result"]);
+            Assert.Null(await data.Scalar("SELECT EXTERNAL_ORDER_ID2 FROM shipping_order WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId)));
+            Assert.Null(await data.Scalar("SELECT ROUTE FROM shipping_transport WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId)));
+            Assert.Null(await data.Scalar("SELECT SO_UDF1 FROM shipping_udf WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId)));
+        }
+
+        [Fact]
+        public async Task O3_a_line_pre_allocated_again_adds_only_its_new_reservation_to_the_order_total()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            await data.Exec("INSERT INTO preallocate_rule (PREALLOCATE_RULE_ID, IS_ACTIVE, PREALLOCATE_LEVEL_SC) VALUES (@o, 'Y', 'BySku');" +
+                            "INSERT INTO preallocate_rule_detail (PREALLOCATE_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, PACKAGE_LEVEL_SC) VALUES (@o, 1, 1, '1');" +
+                            "UPDATE sku_rule SET PREALLOCATE_RULE_ID = @o WHERE OWNER_ID = @o;", ("@o", data.Owner));
+            InboundData.NumberRule("SHIPPING_PREALLOCATE_DETAIL", "PA");
+            var orderId = await data.CreateOrder(2, 3);
+
+            // Line 1 first, then both lines: line 1 is reserved again in the second call.
+            Assert.Equal("", (string)await data.Post("OutboundInfoService/Preallocate", new { shippingorderid = orderId, lineids = "1" }));
+            Assert.Equal("", (string)await data.Post("OutboundInfoService/Preallocate", new { shippingorderid = orderId, lineids = "1,2" }));
+            Assert.Equal(3m, data.Line(orderId, 2, "PREALLOCATED_QTY"));
+            Assert.Equal(data.Line(orderId, 1, "PREALLOCATED_QTY") + data.Line(orderId, 2, "PREALLOCATED_QTY"), data.Order(orderId, "TOTAL_PREALLOCATED_QTY"));
+        }
+
+        [Fact]
+        public async Task O13_goods_packing_of_one_pick_of_an_order_onto_an_equipment_line_binds_that_pick_only()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var orderId = await data.AllocatedOrder(4, 6);
+            var picks = data.Picks(orderId);
+            string Binding(string pick) => string.Join("|", InboundData.Rows("SELECT PICK_UDF3, PICK_UDF4, IS_LOAD FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick })
+                .Select(r => r["PICK_UDF3"] + "," + r["PICK_UDF4"] + "," + r["IS_LOAD"]));
+
+            var answer = Assert.Single((JArray)await data.Post("OutboundInfoService/AllocateShippingEquitmentPack", new { shippingorderid = orderId, pickids = picks[0], shequipmentNo = "EQ" + data.Run + "|1", transportModeGId = "", transportModeId = "" }));
+            Assert.Equal("Y", (string)answer["IS_OK"]);
+            Assert.Equal("1,EQ" + data.Run + ",Y", Binding(picks[0]));
+            Assert.Equal(",,N", Binding(picks[1]));
+        }
+
+        [Fact]
+        public async Task O1_a_transport_import_with_a_trade_term_not_in_the_codes_refuses_that_row_and_updates_the_other_order()
+        {
+            var data = await OutboundData.Create(host);
+            var orders = new[] { await data.CreateOrder(1), await data.CreateOrder(2) };
+            for (var i = 0; i < 2; i++)
+                await data.Exec("UPDATE shipping_order SET EXTERNAL_ORDER_ID = @e WHERE SHIPPING_ORDER_ID = @id", ("@e", "E" + i + data.Run), ("@id", orders[i]));
+            var term = "F" + data.Run;
+            Assert.True((bool)await data.Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "IncoTerms", SYS_CODE = term, SYS_CODE_DESCR = term, IS_ACTIVE = "Y" }));
+
+            var answer = (JArray)await data.Post("OutboundInfoService/UpdateShippingTransport", new { dataList = new[] { new { EXTERNAL_ORDER_ID = "E0" + data.Run, INCO_TERMS_SC = "X" + data.Run }, new { EXTERNAL_ORDER_ID = "E1" + data.Run, INCO_TERMS_SC = term } } });
+            Assert.All(answer, r => Assert.Equal("E0" + data.Run, (string)r["DATA"]["EXTERNAL_ORDER_ID"]));
+            Assert.Null(await data.Scalar("SELECT INCO_TERMS_SC FROM shipping_transport WHERE SHIPPING_ORDER_ID = @id", ("@id", orders[0])));
+            Assert.Equal(term, await data.Scalar("SELECT INCO_TERMS_SC FROM shipping_transport WHERE SHIPPING_ORDER_ID = @id", ("@id", orders[1])));
+        }
+
+        [Fact]
+        public async Task O8_a_cancel_pick_of_a_picked_order_with_an_order_not_picked_cancels_the_first_and_answers_the_refusal_of_the_second()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var (picked, _) = await data.PickedOrder(4, 6);
+            var fresh = await data.CreateOrder(1);
+
+            var answer = (JArray)await data.Post("OutboundInfoService/CancelPick", new { shippingorderids = picked + "," + fresh });
+            Assert.Contains(answer, r => (string)r["DATA_ID"] == fresh && (string)r["IS_OK"] == "N");
+            Assert.All(answer.Where(r => (string)r["DATA_ID"] == picked), r => Assert.Equal("Y", (string)r["IS_OK"]));
+            Assert.Equal((0m, 20), (data.Order(picked, "TOTAL_PICKED_QTY"), await Status(data, picked)));
+        }
     }
 }
