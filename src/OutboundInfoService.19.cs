@@ -218,10 +218,9 @@ namespace SCM.WMS7.Service
                                 var mainPickDetails = new List<shipping_pick_detail>();
                                 if (hasBomSku && mainBomData != null)
                                 {
-                                    // First() throws if the main component line is not in
-                                    // allocateData. The outer catch then reports the whole batch
-                                    // as failed instead of only this line.
-                                    var mainOrderDetail = allocateData.First(f => f.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && f.BOM_SKU == item.BOM_SKU && f.SKU_ID == mainBomData.COMPONENT_SKU_ID);
+                                    // The line of the same order and kit that holds its main
+                                    // component.
+                                    var mainOrderDetail = shippingOrderDetails.First(f => f.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && f.BOM_SKU == item.BOM_SKU && f.SKU_ID == mainBomData.COMPONENT_SKU_ID);
                                     mainPickDetails = pickDetailRecord.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == mainOrderDetail.LINE_ID).ToList();
                                 }
                                 // By default one group holds the line's own open quantity (order
@@ -250,7 +249,7 @@ namespace SCM.WMS7.Service
                                             bomMainPackQty = (bomMainPackQty / (mainBomData.BOM_QTY) * (currentBomData.BOM_QTY));
                                         }
                                         // 拆组不影响下游
-                                        CheckMathCaseAllocate(item, currentDetail, bomDatas, lpnBoms, allocateData, groupLot.First(), stockupDetail.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == item.LINE_ID).ToList(), ref bomMainPackQty);
+                                        CheckMathCaseAllocate(item, currentDetail, bomDatas, lpnBoms, shippingOrderDetails.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID).ToList(), groupLot.First(), stockupDetail.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == item.LINE_ID).ToList(), ref bomMainPackQty);
                                     }
                                     var dicLogBusinessList = new Dictionary<string, List<string>>();
                                     string busID = string.Format("{0}-{1}", item.SHIPPING_ORDER_ID, item.LINE_ID);
