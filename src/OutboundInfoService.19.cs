@@ -238,7 +238,7 @@ namespace SCM.WMS7.Service
                                     decimal bomMainPackQty = groupLot.Sum(s => s.ALLOCATED_QTY).GetValueOrDefault();
                                     if (hasBomSku && bomDatas.Any())
                                     {
-                                        if (!isBomMainSku)
+                                        if (!isBomMainSku && mainPickDetails.Any())
                                         {
                                             var currentBomData = bomDatas.First(a => a.BOM_ID == item.BOM_SKU && a.COMPONENT_SKU_ID == item.SKU_ID);
                                             // A component line's quantity is scaled from the main
