@@ -184,7 +184,7 @@ namespace FENLARIA.WMS7.Service
                         {
                             //子母商品，取子商品的数量，按比例折算成父商品的数量
 
-                            if (!isMain)
+                            if (!isMain && lstShippingPickDetail.Any())
                             {
                                 var bomData = lstBomData.First(a => a.BOM_ID == item.BOM_SKU && a.COMPONENT_SKU_ID == item.SKU_ID);
                                 // Component quantity is converted through the main component's
