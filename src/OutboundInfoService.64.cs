@@ -246,10 +246,10 @@ namespace SCM.WMS7.Service
                 var nowUnusedLpnBomList = new List<SCM.WMS7.Model.Models.lpn_bom>(availableLpnList);
 
                 //总备货数量小于所有可用LPN_BOM数量
-                if (nowStockupQty < sumLpnBomQty)
+                if (nowStockupQty < sumLpnBomQty * nowBomDetail.BOM_QTY)
                 {
                     //组合出所有可用LPN_BOM的最小数量总和 5 7 9 11 这里是按照货物的 最小箱数 来进行备货的
-                    var minLpnBomQty = CommonMethod.CombinationSumMinLength(lpnBomDict.Values.ToArray(), nowStockupQty);
+                    var minLpnBomQty = CommonMethod.CombinationSumMinLength(lpnBomDict.Values.ToArray(), Math.Ceiling(nowStockupQty / nowBomDetail.BOM_QTY));
                     //判断可用LPN-BOM与备货数量差值如果为0则不创建备货任务
                     var usedLpnBomList = new List<SCM.WMS7.Model.Models.lpn_bom>();
                     // Each value returned by the combination search is mapped back to an LPN-BOM
