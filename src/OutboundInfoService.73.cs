@@ -52,6 +52,11 @@ namespace SCM.WMS7.Service
             Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction transaction = unitOfWork.DataContext.Database.BeginTransaction(System.Data.IsolationLevel.ReadCommitted);
             try
             {
+                // Only orders in a removable status are handled below.
+                shippingOrderIds = shippingOrderRep.GetByQuery(q => shippingOrderIds.Contains(q.SHIPPING_ORDER_ID)).ToList()
+                    .Where(w => w.ORDER_STATUS_SC == CommonStatus.New || w.ORDER_STATUS_SC == CommonStatus.Cancelled || w.ORDER_STATUS_SC == CommonStatus.Closed)
+                    .Select(s => { return s.SHIPPING_ORDER_ID; }).ToList();
+
                 var waveTaskList = waveTaskRep.GetByQuery(q => q.WAVE_ID == waveid).ToList();
 
                 var taskIds = waveTaskList.Select(n => { return n.TASK_ID; }).ToList();
