@@ -1487,5 +1487,22 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.All(answer.Where(r => (string)r["DATA_ID"] == picked), r => Assert.Equal("Y", (string)r["IS_OK"]));
             Assert.Equal((0m, 20), (data.Order(picked, "TOTAL_PICKED_QTY"), await Status(data, picked)));
         }
+
+        [Fact]
+        public async Task O14_a_cancel_of_the_shipped_lines_of_an_order_and_of_an_unknown_order_puts_the_picks_back_and_answers_the_unknown_one()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var (orderId, _) = await data.PickedOrder(2, 3);
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("ShippingAppService/BatchShipping", new { ids = new[] { orderId } }))["IS_OK"]);
+            var history = InboundData.Rows("SELECT * FROM shipping_detail_history WHERE SHIPPING_ORDER_ID = @orderId", new { orderId });
+            var unknown = new System.Collections.Generic.Dictionary<string, object>(history[0]) { ["SHIPPING_ORDER_ID"] = "NO" + data.Run };
+
+            var results = (JArray)await data.Post("ShippingPickService/CancelShipping", new { pickDetailList = history.Append(unknown) });
+            Assert.Contains(results, r => (string)r["DATA_ID"] == "NO" + data.Run && (string)r["IS_OK"] == "N");
+            Assert.Equal((0m, 0m), (data.Line(orderId, 1, "SHIPPED_QTY"), data.Line(orderId, 2, "SHIPPED_QTY")));
+            Assert.Equal((2m, 3m), (data.Line(orderId, 1, "PICKED_QTY"), data.Line(orderId, 2, "PICKED_QTY")));
+            Assert.Equal(30, await Status(data, orderId));
+        }
     }
 }
