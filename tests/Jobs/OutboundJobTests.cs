@@ -1504,5 +1504,28 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal((2m, 3m), (data.Line(orderId, 1, "PICKED_QTY"), data.Line(orderId, 2, "PICKED_QTY")));
             Assert.Equal(30, await Status(data, orderId));
         }
+
+        [Fact]
+        public async Task O6_the_manual_stock_up_search_of_an_order_line_answers_the_free_stock_of_its_sku_and_leaves_it_free()
+        {
+            var data = await OutboundData.Create(host);
+            var show = new[] { "LOC", "LOT" }.Select(f => new { FIELD_ID = f, IS_STOCKUP_TRACKING = "Y", IS_STOCKUP_SCAN = "N", IS_STOCKUP_SHOW = "Y", IS_STOCKUP_LOTATTR = "N" }).ToArray();
+            Assert.True((bool)await data.Post("StockupRuleService/SaveStockupRule", new { STOCKUP_RULE_ID = "SR" + data.Run, IS_ACTIVE = "Y", StockupRuleDetailList = show }));
+            await data.Exec("UPDATE owner SET STOCKUP_RULE_ID = @r WHERE OWNER_ID = @o", ("@r", "SR" + data.Run), ("@o", data.Owner));
+            await data.Stock(10);
+            await data.Exec("UPDATE location SET LOC_LEVEL = 1 WHERE LOC = @l", ("@l", data.Loc));
+            var orderId = await data.CreateOrder(4, 3);
+
+            var rows = (JArray)await data.Post("OutboundInfoService/GetManualStockUpData", new
+            {
+                shippingorderid = orderId,
+                lined = "1",
+                ShippingStockDTO = new { OWNER_ID = data.Owner, SKU_ID = data.Sku },
+                seachParameters = new { QueryModel = new { Items = new object[0] }, PageInfo = new { CurrentPage = 1, PageSize = 10 } }
+            });
+            var row = Assert.Single(rows);
+            Assert.Equal((data.Loc, data.Lot, 10m, orderId), ((string)row["LOC"], (string)row["LOT"], (decimal)row["AVAILABLE_QTY"], (string)row["SHIPPING_ORDER_ID"]));
+            Assert.Equal((10m, 0m), (StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]), StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"])));
+        }
     }
 }
