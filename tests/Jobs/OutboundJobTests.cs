@@ -1527,5 +1527,33 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal((data.Loc, data.Lot, 10m, orderId), ((string)row["LOC"], (string)row["LOT"], (decimal)row["AVAILABLE_QTY"], (string)row["SHIPPING_ORDER_ID"]));
             Assert.Equal((10m, 0m), (StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]), StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"])));
         }
+
+        [Fact]
+        public async Task O4_removing_a_new_and_an_allocated_order_from_their_wave_removes_the_new_one_and_leaves_the_allocated_one_with_its_pick_task()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var template = await data.WaveTemplate();
+            var (allocated, reopened) = (await data.CreateOrder(2, 3), await data.CreateOrder(1, 1));
+            await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { allocated, reopened } });
+            var waveId = (string)InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @allocated", new { allocated });
+            await data.Post("AllocationAppService/CancelAllocateAsPossible", new { shippingOrderId = reopened });
+            Assert.Equal((20, 10), (await Status(data, allocated), await Status(data, reopened)));
+            await data.Exec("INSERT INTO generate_task_rule (GENERATE_TASK_RULE_ID, BILL_TYPE, EXCUTE_MODE) VALUES (@t, 'ShippingOrder', 'Allocated');" +
+                            "INSERT INTO generate_task_rule_detail (GENERATE_TASK_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE, TASK_DIMENSION, TASK_STATUS, PICK_TASK_TYPE) VALUES (@t, 1, 1, 'Y', 'OWNER_ID', '10', 'PIECE');" +
+                            "UPDATE wave_template SET GENERATE_TASK_RULE_ID = @t WHERE WAVE_TEMPLATE_ID = @t;" +
+                            "UPDATE location SET ZONE_ID = @t WHERE LOC = @l; INSERT INTO area_detail (AREA_ID, LINE_ID, ZONE_ID) VALUES (@t, 1, @t)", ("@t", template), ("@l", data.Loc));
+            InboundData.NumberRule("WAVE_PICK_TASK", "WT");
+            await data.Post("WaveAppService/CreateWavePickTask", new { waveId });
+            var task = (string)InboundData.Scalar("SELECT TASK_ID FROM wave_pick_task WHERE WAVE_ID = @waveId", new { waveId });
+            Assert.Empty((JArray)await data.Post("WavePickTaskService/Distribute", new { ids = new[] { task } }));
+
+            Assert.Contains((JArray)await data.Post("WaveAppService/DeleteWaveDetail", new { waveId, shippingOrderIdList = new[] { allocated, reopened } }), r => (string)r["IS_OK"] == "Y");
+            Assert.Equal(new[] { allocated }, InboundData.Rows("SELECT SHIPPING_ORDER_ID FROM wave_detail WHERE WAVE_ID = @waveId", new { waveId }).Select(r => (string)r["SHIPPING_ORDER_ID"]));
+            Assert.Equal(5m, StockData.Dec(InboundData.Scalar("SELECT SUM(PICKED_QTY) FROM wave_pick_task_detail WHERE TASK_ID = @task AND SHIPPING_ORDER_ID = @allocated", new { task, allocated })));
+            Assert.Equal("20", InboundData.Scalar("SELECT TASK_STATUS FROM wave_pick_task WHERE TASK_ID = @task", new { task }));
+            Assert.Equal(waveId, InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @allocated", new { allocated }));
+            Assert.True(string.IsNullOrEmpty(InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @reopened", new { reopened }) as string));
+        }
     }
 }
