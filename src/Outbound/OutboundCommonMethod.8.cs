@@ -123,9 +123,8 @@ namespace SCM.WMS7.Service.Outbound
                         // SKUs are counted once across all order lines. For example, lines with
                         // SKUs A, A and B give 2.
                         waveModel.SKU_COUNT = orderDeatailModel.Select(n => n.SKU_ID).Distinct().Count();
-                        // Case and LPN counts are always reset to zero here.
-                        waveModel.TOTAL_CASE_COUNT = 0;
-                        waveModel.TOTAL_LPN_COUNT = 0;
+                        waveModel.TOTAL_CASE_COUNT = orderDeatailModel.Where(n => !string.IsNullOrEmpty(n.CASE_ID) && n.CASE_ID != "N/A").Select(n => n.CASE_ID).Distinct().Count();
+                        waveModel.TOTAL_LPN_COUNT = orderDeatailModel.Where(n => !string.IsNullOrEmpty(n.LPN_ID) && n.LPN_ID != "N/A").Select(n => n.LPN_ID).Distinct().Count();
 
                         // The quantity totals are summed over every detail line of every order in
                         // the wave.
