@@ -318,9 +318,8 @@ namespace SCM.WMS7.Service.Outbound
                 // SKU_COUNT counts distinct SKUs across all owner, LPN and case groups. For
                 // example, SKU A under two LPNs plus SKU B gives 2.
                 waveModel.SKU_COUNT = dtos.Select(n => n.SKU_ID).Distinct().Count();// 波次释放时貌似没计算该信息，需要重新计算
-                // Case and LPN counts are always reset to zero here, even when orders exist.
-                waveModel.TOTAL_CASE_COUNT = 0;
-                waveModel.TOTAL_LPN_COUNT = 0;
+                waveModel.TOTAL_CASE_COUNT = dtos.Where(n => !string.IsNullOrEmpty(n.CASE_ID) && n.CASE_ID != "N/A").Select(n => n.CASE_ID).Distinct().Count();
+                waveModel.TOTAL_LPN_COUNT = dtos.Where(n => !string.IsNullOrEmpty(n.LPN_ID) && n.LPN_ID != "N/A").Select(n => n.LPN_ID).Distinct().Count();
                 waveModel.TOTAL_ALLOCATED_QTY = dtos.Sum(s => s.ALLOCATED_QTY);
                 waveModel.TOTAL_PICKED_QTY = dtos.Sum(s => s.PICKED_QTY);
                 waveModel.TOTAL_REVIEWED_QTY = dtos.Sum(s => s.REVIEWED_QTY);
