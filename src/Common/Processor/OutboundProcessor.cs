@@ -977,10 +977,8 @@ namespace SCM.WMS7.Service.Common.Processor
                     wave.TOTAL_ORDER_QTY = ArrOrderDetails.Sum(s => s.ORDER_QTY);
                     wave.SKU_COUNT = ArrOrderDetails.Select(n => n.SKU_ID).Distinct().Count();
 
-                    // The case and LPN totals are set to zero here and are not derived from the
-                    // lines.
-                    wave.TOTAL_CASE_COUNT = 0;
-                    wave.TOTAL_LPN_COUNT = 0;
+                    wave.TOTAL_CASE_COUNT = ArrOrderDetails.Where(n => !string.IsNullOrEmpty(n.CASE_ID) && n.CASE_ID != "N/A").Select(n => n.CASE_ID).Distinct().Count();
+                    wave.TOTAL_LPN_COUNT = ArrOrderDetails.Where(n => !string.IsNullOrEmpty(n.LPN_ID) && n.LPN_ID != "N/A").Select(n => n.LPN_ID).Distinct().Count();
                     wave.TOTAL_ALLOCATED_QTY = ArrOrderDetails.Sum(s => s.ALLOCATED_QTY);
                     wave.TOTAL_PICKED_QTY = ArrOrderDetails.Sum(s => s.PICKED_QTY);
                     wave.TOTAL_REVIEWED_QTY = ArrOrderDetails.Sum(s => s.REVIEWED_QTY);
