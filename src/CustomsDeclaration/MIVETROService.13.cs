@@ -97,8 +97,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     waveModel.ORDER_COUNT = orderidlist.Count;
                     waveModel.TOTAL_ORDER_QTY = orderlist.Sum(s => s.TOTAL_ORDER_QTY);
                     waveModel.SKU_COUNT = orderdetaillist.Select(n => n.SKU_ID).Distinct().Count();
-                    // Case and LPN counts are reset to zero here rather than recalculated.
-                    waveModel.TOTAL_CASE_COUNT = waveModel.TOTAL_LPN_COUNT = 0;
+                    waveModel.TOTAL_CASE_COUNT = orderdetaillist.Where(n => !string.IsNullOrEmpty(n.CASE_ID) && n.CASE_ID != "N/A").Select(n => n.CASE_ID).Distinct().Count();
+                    waveModel.TOTAL_LPN_COUNT = orderdetaillist.Where(n => !string.IsNullOrEmpty(n.LPN_ID) && n.LPN_ID != "N/A").Select(n => n.LPN_ID).Distinct().Count();
                     waveModel.TOTAL_ALLOCATED_QTY = orderdetaillist.Sum(s => s.ALLOCATED_QTY);
                     waveModel.TOTAL_PICKED_QTY = orderdetaillist.Sum(s => s.PICKED_QTY);
                     waveModel.TOTAL_REVIEWED_QTY = orderdetaillist.Sum(s => s.REVIEWED_QTY);
