@@ -406,10 +406,11 @@ namespace SCM.WMS7.Service.Outbound
             foreach (var item in shippingPickDetailList)
             {
                 packTemp = CacheMethod.GetPack(item.PACK_ID, unity);
-                packTemp.pack_detail = packTemp == null ? null : CacheMethod.GetPackDetailList(item.PACK_ID, unity).ToList();
+                if (packTemp != null)
+                    packTemp.pack_detail = CacheMethod.GetPackDetailList(item.PACK_ID, unity).ToList();
                 // The PACK_QTY of the level "3" pack detail row is used as the full-carton
                 // quantity.
-                var wholepackPackQty = packTemp.pack_detail == null ? oo : packTemp.pack_detail.FirstOrDefault(q => q.PACK_LEVEL == "3").PACK_QTY;
+                var wholepackPackQty = packTemp?.pack_detail?.FirstOrDefault(q => q.PACK_LEVEL == "3") == null ? oo : packTemp.pack_detail.FirstOrDefault(q => q.PACK_LEVEL == "3").PACK_QTY;
                 // Only whole cartons are packed. Floor drops the remainder, and a null quotient
                 // counts as 0 cartons. For example, with PICKED_QTY 25 and a carton size of 12: 2
                 // cartons, 24 packed, 1 left unpacked.
