@@ -121,12 +121,13 @@ namespace SCM.WMS7.Service.Outbound
                             {
                                 pro.SetValue(entity, int.Parse(row[value].ToString()));
                             }
+                            else if (pro.PropertyType.IsAssignableFrom(typeof(string)))
+                            {
+                                pro.SetValue(entity, row[value].ToString());
+                            }
                             else
                             {
-                                // Any other property type receives the cell's string form, so
-                                // properties outside DateTime, decimal and int must be string for
-                                // SetValue to accept it.
-                                pro.SetValue(entity, row[value].ToString());
+                                pro.SetValue(entity, Convert.ChangeType(row[value], Nullable.GetUnderlyingType(pro.PropertyType) ?? pro.PropertyType));
                             }
 
                         }
