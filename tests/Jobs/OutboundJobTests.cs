@@ -1555,5 +1555,46 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(waveId, InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @allocated", new { allocated }));
             Assert.True(string.IsNullOrEmpty(InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @reopened", new { reopened }) as string));
         }
+
+        [Fact]
+        public async Task O3_a_rule_forcing_the_empty_expiry_date_of_the_lines_allocates_the_line_whose_stock_has_none_and_not_the_one_whose_stock_has_one()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            await data.Exec("UPDATE allocate_rule_detail SET FORCED_MATCHING = 'EXPIRE_DATE' WHERE ALLOCATE_RULE_ID = @o; UPDATE lot_attribute SET EXPIRE_DATE = '2030-01-01' WHERE LOT = @lot2",
+                ("@o", data.Owner), ("@lot2", data.Lot2));
+            var orderId = await data.CreateOrder(2, 3);
+
+            await data.Post("AllocationAppService/AutoAllocateAsPossible", new { shippingOrderId = orderId });
+            Assert.Equal((2m, 0m), (data.Line(orderId, 1, "ALLOCATED_QTY"), data.Line(orderId, 2, "ALLOCATED_QTY")));
+            Assert.Equal((2m, 0m), (StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"]), StockData.Dec(data.StockLine2(data.Loc)["ALLOCATED_QTY"])));
+        }
+
+        [Fact]
+        public async Task O15_a_handover_order_of_two_scanned_waybills_weighs_the_cartons_of_both_before_and_after_its_confirm()
+        {
+            var data = await OutboundData.Create(host);
+            await data.HandoverFlow();
+            await data.Stock(10);
+            var handoverId = (string)await data.Post("HandoverOrderService/AddHandoverOrder", new { CARRIER_ID = data.Carrier, HANDOVER_STATUS = "10" });
+            foreach (var (n, qty, weight) in new[] { (1, 2m, 1.5m), (2, 3m, 2.5m) })
+            {
+                var orderId = await data.AllocatedOrder(qty);
+                await data.Post("ShippingPickService/ConfirmPick", new { pickIds = data.Picks(orderId) });
+                await data.Exec("UPDATE shipping_trade_partner SET CARRIER_ID = @c WHERE SHIPPING_ORDER_ID = @id", ("@c", data.Carrier), ("@id", orderId));
+                var (carton, waybill) = ("CN" + n + data.Run, "WB" + n + data.Run);
+                await data.Post("ShippingPackingService/AddPacking", new
+                {
+                    SHIPPING_PACKING_ID = "PL" + n + data.Run,
+                    SHIPPING_ORDER_ID = orderId,
+                    packingdetail = new[] { new { CARTON_NO = carton, WAYBILL_NO = waybill, SHIPPING_ORDER_ID = orderId, CARTON_WEIGHT = weight, packingdetaillist = new[] { new { SHIPPING_ORDER_ID = orderId, CARTON_NO = carton, SKU_ID = data.Sku, PACKING_QTY = qty } } } }
+                });
+                Assert.Equal("Y", (string)(await data.Post("HandoverOrderService/ExecuteScanHandover", new { handoverId, waybillNo = waybill, caseNo = "" }))["IS_OK"]);
+            }
+            Assert.Equal(4m, StockData.Dec(InboundData.Scalar("SELECT TOTAL_WEIGHT FROM handover_order WHERE HANDOVER_ID = @handoverId", new { handoverId })));
+
+            Assert.Equal("Y", (string)(await data.Post("HandoverOrderService/HandoverConfirm", new { handoverId, HandoverType = "WaybillNo" }))["IS_OK"]);
+            Assert.Equal(4m, StockData.Dec(InboundData.Scalar("SELECT TOTAL_WEIGHT FROM handover_order WHERE HANDOVER_ID = @handoverId", new { handoverId })));
+        }
     }
 }
