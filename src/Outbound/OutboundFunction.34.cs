@@ -397,8 +397,7 @@ namespace SCM.WMS7.Service.Outbound
                         waveModel.WAVE_TEMPLATE_NAME = wavetemplateModel.WAVE_TEMPLATE_NAME;
                         waveModel.WAVE_TYPE = wavetemplateModel.WAVE_TYPE;
                         // The header prefers the passed-in warehouse and falls back to the session
-                        // one. Detail and status rows use only the session warehouse, so the two
-                        // can differ when wh is given.
+                        // one. Detail and status rows take the same warehouse id as the header.
                         waveModel.WH_ID = wh?.WH_GID ?? warehouse?.WH_GID ?? string.Empty;
                         waveModel.IS_ALLOCATE_WAYBILL = wavetemplateModel.IS_ALLOCATE_WAYBILL;
                         waveModel.IS_PRINT_ORDERDETAIL = wavetemplateModel.IS_PRINT_ORDERDETAIL;
@@ -448,7 +447,7 @@ namespace SCM.WMS7.Service.Outbound
                         foreach (var eachWavePreView in dict.FirstOrDefault().Value)
                         {
                             var waveDetailModel = new wave_detail();
-                            waveDetailModel.WH_ID = warehouse?.WH_GID ?? string.Empty;
+                            waveDetailModel.WH_ID = waveModel.WH_ID;
                             waveDetailModel.WAVE_ID = waveModel.WAVE_ID;
                             waveDetailModel.SHIPPING_ORDER_ID = eachWavePreView.SHIPPING_ORDER_ID;
                             // Line numbers start at 1 and follow preview order. The list is new
@@ -559,7 +558,7 @@ namespace SCM.WMS7.Service.Outbound
                                     stockupWaveStatusModel.STATUS = 20;
                                     stockupWaveStatusModel.STATUS_NAME = Hint("Outbound_000280");
                                     stockupWaveStatusModel.WAVE_ID = waveModel.WAVE_ID;
-                                    stockupWaveStatusModel.WH_ID = warehouse?.WH_GID ?? string.Empty;
+                                    stockupWaveStatusModel.WH_ID = waveModel.WH_ID;
                                     //备货完成的订单才填充日期
                                     if (shippingOrders.Any())
                                     {
@@ -605,7 +604,7 @@ namespace SCM.WMS7.Service.Outbound
                                 eachWaveStatusModel.STATUS = int.Parse(waveStatusDict.Key);
                                 eachWaveStatusModel.STATUS_NAME = waveStatusDict.Value;
                                 eachWaveStatusModel.WAVE_ID = waveModel.WAVE_ID;
-                                eachWaveStatusModel.WH_ID = warehouse?.WH_GID ?? string.Empty;
+                                eachWaveStatusModel.WH_ID = waveModel.WH_ID;
                                 if (waveStatusDict.Key == ((int)OrderOptionStep.Created).ToString())
                                 {
                                     eachWaveStatusModel.EXECUTE_BY = loginUser.UserID;
