@@ -1596,5 +1596,24 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal("Y", (string)(await data.Post("HandoverOrderService/HandoverConfirm", new { handoverId, HandoverType = "WaybillNo" }))["IS_OK"]);
             Assert.Equal(4m, StockData.Dec(InboundData.Scalar("SELECT TOTAL_WEIGHT FROM handover_order WHERE HANDOVER_ID = @handoverId", new { handoverId })));
         }
+
+        [Fact]
+        public async Task O3_an_allocation_leaves_the_stock_pre_allocated_on_the_same_line_number_of_another_order()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            await data.Exec("INSERT INTO preallocate_rule (PREALLOCATE_RULE_ID, IS_ACTIVE, PREALLOCATE_LEVEL_SC) VALUES (@o, 'Y', 'BySku');" +
+                            "INSERT INTO preallocate_rule_detail (PREALLOCATE_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, PACKAGE_LEVEL_SC) VALUES (@o, 1, 1, '1');" +
+                            "UPDATE sku_rule SET PREALLOCATE_RULE_ID = @o WHERE OWNER_ID = @o;", ("@o", data.Owner));
+            InboundData.NumberRule("SHIPPING_PREALLOCATE_DETAIL", "PA");
+            var reserved = await data.CreateOrder(6, 2);
+            Assert.Contains((JArray)await data.Post("PreAllocationAppService/AutoProAllocateAsPossible", new { shippingOrderId = reserved }), r => (string)r["IS_OK"] == "Y");
+
+            // Line 1 of the other order finds only the 4 units that line 1 of the first order did not reserve.
+            var orderId = await data.CreateOrder(6, 2);
+            await data.Post("OutboundInfoService/AutoAllocate", new { shippingorderids = orderId });
+            Assert.Equal((4m, 2m), (data.Line(orderId, 1, "ALLOCATED_QTY"), data.Line(orderId, 2, "ALLOCATED_QTY")));
+            Assert.Equal(4m, StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"]));
+        }
     }
 }
