@@ -506,7 +506,8 @@ namespace SCM.WMS7.Service.Outbound
                 // none.
                 int reviewQty = Convert.ToInt32(detailsGroup.Sum(n => n.REVIEW_QTY));
 
-                var list = historyList.Where(n => n.SHIPPING_ORDER_ID == key.SHIPPING_ORDER_ID
+                var list = historyList.Where(n => n.SSHD_UDF1 == key.SHIPPING_CONTAINER_ID
+                    && n.SHIPPING_ORDER_ID == key.SHIPPING_ORDER_ID
                     && n.OWNER_ID == key.OWNER_ID
                     && n.SKU_ID == key.SKU_ID).Take(reviewQty);
                 // The list is already limited to one order, so this loop runs at most once.
