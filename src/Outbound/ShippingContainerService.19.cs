@@ -143,7 +143,14 @@ namespace SCM.WMS7.Service.Outbound
                     _dbunitofWork.Commit(true);
                     tran.Commit();
 
-                    pickProcessor.SendMessageToOMS();
+                    try
+                    {
+                        pickProcessor.SendMessageToOMS();
+                    }
+                    catch (Exception exSend)
+                    {
+                        LogEx.LogDebug(exSend.Message);
+                    }
 
                     _lst.Add(new SyncResult() { IS_OK = "Y", DATA_ID = orderid, DATA = _pickList, ERROR_MSG = C.R("Outbound_000367") });
                 }
