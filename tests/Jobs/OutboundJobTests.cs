@@ -1615,5 +1615,27 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal((4m, 2m), (data.Line(orderId, 1, "ALLOCATED_QTY"), data.Line(orderId, 2, "ALLOCATED_QTY")));
             Assert.Equal(4m, StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"]));
         }
+
+        [Fact]
+        public async Task O12_two_containers_created_again_by_their_ids_keep_one_status_history_each_and_take_the_new_udf3()
+        {
+            var data = await OutboundData.Create(host);
+            var customer = "CU" + data.Run;
+            await data.Exec("INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@c, @c, 0, 0)", ("@c", customer));
+            await InboundData.SysCodes(host.Client, "ShippingContainerStatus", 10, 25, 30, 40, 50, 60);
+            var containers = new[] { "CA" + data.Run, "CB" + data.Run };
+            foreach (var container in containers)
+                Assert.Equal(container, (string)await data.Post("ShippingContainerService/CreateWithContainerId", new { dto = new { SHIPPING_CONTAINER_ID = container, CUSTOMER_ID = customer, CONTAINER_CREATION_MODE = "10" } }));
+            var steps = Convert.ToInt32(await data.Scalar("SELECT COUNT(*) FROM shipping_container_status WHERE ORDER_ID = @c", ("@c", containers[0])));
+            Assert.True(steps > 0);
+
+            foreach (var container in containers)
+                Assert.Equal(container, (string)await data.Post("ShippingContainerService/CreateWithContainerId", new { dto = new { SHIPPING_CONTAINER_ID = container, CUSTOMER_ID = customer, CONTAINER_CREATION_MODE = "10", SCONTAINER_UDF3 = "U" + container } }));
+            foreach (var container in containers)
+            {
+                Assert.Equal(steps, Convert.ToInt32(await data.Scalar("SELECT COUNT(*) FROM shipping_container_status WHERE ORDER_ID = @c", ("@c", container))));
+                Assert.Equal("U" + container, await data.Scalar("SELECT SCONTAINER_UDF3 FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @c", ("@c", container)));
+            }
+        }
     }
 }
