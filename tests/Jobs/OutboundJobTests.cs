@@ -1637,5 +1637,24 @@ namespace SCM.WMS7.Tests.Jobs
                 Assert.Equal("U" + container, await data.Scalar("SELECT SCONTAINER_UDF3 FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @c", ("@c", container)));
             }
         }
+
+        [Fact]
+        public async Task O12_a_container_closed_with_no_case_picked_is_zero_picked_and_one_closed_with_two_cases_picked_is_picked()
+        {
+            var data = await OutboundData.Create(host);
+            var customer = "CU" + data.Run;
+            await data.Exec("INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@c, @c, 0, 0)", ("@c", customer));
+            await InboundData.SysCodes(host.Client, "ShippingContainerStatus", 10, 25, 30, 40, 50, 60);
+            var (zero, two) = ("CZ" + data.Run, "CT" + data.Run);
+            foreach (var (container, cases) in new[] { (zero, 0m), (two, 2m) })
+            {
+                await data.Post("ShippingContainerService/CreateWithContainerId", new { dto = new { SHIPPING_CONTAINER_ID = container, CUSTOMER_ID = customer, CONTAINER_CREATION_MODE = "10" } });
+                var closed = await data.Post("ShippingContainerService/CloseContainer", new { dtos = new[] { new { SHIPPING_CONTAINER_ID = container, ACTUAL_CASE_PICK_QTY = cases } } });
+                Assert.Equal("Y", (string)Assert.Single((JArray)closed)["IS_OK"]);
+            }
+
+            Assert.Equal(150, Convert.ToInt32(await data.Scalar("SELECT STATUS FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @c", ("@c", zero))));
+            Assert.Equal(12, Convert.ToInt32(await data.Scalar("SELECT STATUS FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @c", ("@c", two))));
+        }
     }
 }
