@@ -1656,5 +1656,17 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(150, Convert.ToInt32(await data.Scalar("SELECT STATUS FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @c", ("@c", zero))));
             Assert.Equal(12, Convert.ToInt32(await data.Scalar("SELECT STATUS FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @c", ("@c", two))));
         }
+
+        [Fact]
+        public async Task O13_two_seals_asked_for_by_their_ids_are_answered_without_the_seal_whose_id_is_part_of_one_of_them()
+        {
+            var data = await OutboundData.Create(host);
+            var (one, twelve, two) = ("Q" + data.Run + "1", "Q" + data.Run + "12", "Q" + data.Run + "2");
+            Assert.True((bool)await data.Post("SealService/BatchInsert", new { SealDtos = new[] { new { SEAL_ID = one, STATUS = 10 }, new { SEAL_ID = twelve, STATUS = 10 }, new { SEAL_ID = two, STATUS = 10 } } }));
+
+            var seals = (JArray)await data.Post("SealService/GetSealEditDTOByIds", new { SealIds = twelve + "," + two });
+            Assert.Equal(new[] { twelve, two }.OrderBy(id => id), seals.Select(s => (string)s["SEAL_ID"]).OrderBy(id => id));
+            Assert.All(seals, s => Assert.Equal(10, (int)s["STATUS"]));
+        }
     }
 }
