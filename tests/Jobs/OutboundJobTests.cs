@@ -1668,5 +1668,25 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { twelve, two }.OrderBy(id => id), seals.Select(s => (string)s["SEAL_ID"]).OrderBy(id => id));
             Assert.All(seals, s => Assert.Equal(10, (int)s["STATUS"]));
         }
+
+        [Fact]
+        public async Task O12_two_container_types_edited_by_their_ids_take_their_new_container_number_code_and_quantity()
+        {
+            var data = await OutboundData.Create(host);
+            foreach (var code in new[] { "BX" + data.Run, "PL" + data.Run })
+                Assert.True((bool)await data.Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "ContainersType", SYS_CODE = code, SYS_CODE_DESCR_CH = "D" + code, IS_ACTIVE = "Y" }));
+            var containers = new[] { "CA" + data.Run, "CB" + data.Run };
+            foreach (var container in containers)
+                Assert.True((bool)(await data.Post("ShippingContainerTypeService/SaveContainerType", new { data = new { ID = 0, SHIPPING_CONTAINER_ID = container, CONTAINER_SYS_CODE = "BX" + data.Run, SCONTAINER_QTY = 2m } }))["Flag"]);
+            var types = await Task.WhenAll(containers.Select(async container => (Convert.ToInt32(await data.Scalar("SELECT ID FROM shipping_container_type WHERE SHIPPING_CONTAINER_ID = @c", ("@c", container))), container)));
+
+            foreach (var (typeId, container) in types)
+                Assert.True((bool)(await data.Post("ShippingContainerTypeService/SaveContainerType", new { data = new { ID = typeId, SHIPPING_CONTAINER_ID = container + "X", CONTAINER_SYS_CODE = "PL" + data.Run, SCONTAINER_QTY = 5m } }))["Flag"]);
+            foreach (var (typeId, container) in types)
+            {
+                var row = (await data.Scalar("SELECT CONCAT(SHIPPING_CONTAINER_ID, ' ', CONTAINER_SYS_CODE, ' ', CONTAINER_DESCRIPTION, ' ', FORMAT(SCONTAINER_QTY, 0)) FROM shipping_container_type WHERE ID = @id", ("@id", typeId)));
+                Assert.Equal($"{container}X PL{data.Run} DPL{data.Run} 5", row);
+            }
+        }
     }
 }
