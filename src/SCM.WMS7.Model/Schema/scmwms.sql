@@ -9703,7 +9703,7 @@ CREATE TABLE IF NOT EXISTS `shipping_container_type` (
   `CONTAINER_SYS_CODE` varchar(64) NULL,
   `CREATED_BY` varchar(255) NULL,
   `CREATED_DATE` datetime NULL,
-  `ID` int NOT NULL DEFAULT 0,
+  `ID` int NOT NULL AUTO_INCREMENT,
   `SCONTAINER_QTY` decimal(18,6) NULL,
   `SHIPPING_CONTAINER_ID` varchar(64) NULL,
   `UDF1` varchar(255) NULL,
