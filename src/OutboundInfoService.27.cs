@@ -816,8 +816,9 @@ namespace SCM.WMS7.Service
                     LogEx.LogError(ex);
                 }
             }
-            // Pick tasks are generated from the collected ids only when the options ask for them.
-            if (options != null && options.IsGeneratePickTask)
+            // Pick tasks are generated from the collected ids only when the transaction committed
+            // and the options ask for them.
+            if (committed && options != null && options.IsGeneratePickTask)
             {
                 //生成拣货作业
                 CreatePickTask(unity, pickids);
