@@ -388,7 +388,7 @@ namespace SCM.WMS7.Service
                                     // line.
                                     if (!string.IsNullOrWhiteSpace(item.BOM_SKU) && mainBomData != null)
                                     {
-                                        var mainOrderDetail = orderDetailList.First(f =>
+                                        var mainOrderDetail = shippingOrderDetails.First(f =>
                                             f.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && f.BOM_SKU == item.BOM_SKU &&
                                             f.SKU_ID == mainBomData.COMPONENT_SKU_ID);
                                         orderPickDetails = orderPickDetailsResult.Where(w =>
@@ -423,7 +423,7 @@ namespace SCM.WMS7.Service
 
                                         if (!string.IsNullOrWhiteSpace(item.BOM_SKU) && bomDetails.Any())
                                         {
-                                            if (!isParent)
+                                            if (!isParent && orderPickDetails.Any())
                                             {
                                                 //此节点为子节点
                                                 //获取预配数量
@@ -433,16 +433,16 @@ namespace SCM.WMS7.Service
                                                 // allocated quantity by the ratio of the BOM
                                                 // quantities. For example, 6 parent units with a
                                                 // main BOM_QTY of 2 and a child BOM_QTY of 3 gives 6
-                                                // / 2 * 3 = 9 child units. A null mainBomData at
-                                                // this point would throw, and the error is recorded
-                                                // as a line failure.
+                                                // / 2 * 3 = 9 child units. Scaling applies only when
+                                                // the parent's pick details are reused, since the
+                                                // fallback already carries the child's own quantity.
                                                 num = num / mainBomData.BOM_QTY * comBomData.BOM_QTY;
                                             }
 
                                             // CheckMathCaseAllocate may change num through ref
                                             // before it is passed on to allocation.
                                             CheckMathCaseAllocate(item, detail, bomDetails, lpnBomDetails,
-                                                orderDetailList,
+                                                shippingOrderDetails.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID).ToList(),
                                                 group.First(),
                                                 stockUpDetails.Where(w =>
                                                         w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID &&
@@ -516,12 +516,18 @@ namespace SCM.WMS7.Service
                                             });
                                             LogEx.LogInfo(C.R("自动分配:单线程-订单" + busID + "分配消息发送"));
                                             // The message and the business log are produced after
-                                            // the commit, so an exception raised by them lands in
-                                            // the catch block after the transaction has already
-                                            // committed.
-                                            SendOrderDetailAllocatedMessage(workContext, item.WH_ID,
-                                                item.SHIPPING_ORDER_ID,
-                                                item.LINE_ID.ToString());
+                                            // the commit; a failure in sending the message is only
+                                            // logged, so the line keeps its single result.
+                                            try
+                                            {
+                                                SendOrderDetailAllocatedMessage(workContext, item.WH_ID,
+                                                    item.SHIPPING_ORDER_ID,
+                                                    item.LINE_ID.ToString());
+                                            }
+                                            catch (Exception postEx)
+                                            {
+                                                LogEx.LogError(postEx);
+                                            }
                                             LogEx.LogInfo(C.R("自动分配:单线程-订单" + busID + "分配日志写入"));
                                             
                                             // The business log runs in a background task using the

@@ -218,10 +218,9 @@ namespace SCM.WMS7.Service
                                 var mainPickDetails = new List<shipping_pick_detail>();
                                 if (hasBomSku && mainBomData != null)
                                 {
-                                    // First() throws if the main component line is not in
-                                    // allocateData. The outer catch then reports the whole batch
-                                    // as failed instead of only this line.
-                                    var mainOrderDetail = allocateData.First(f => f.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && f.BOM_SKU == item.BOM_SKU && f.SKU_ID == mainBomData.COMPONENT_SKU_ID);
+                                    // The line of the same order and kit that holds its main
+                                    // component.
+                                    var mainOrderDetail = shippingOrderDetails.First(f => f.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && f.BOM_SKU == item.BOM_SKU && f.SKU_ID == mainBomData.COMPONENT_SKU_ID);
                                     mainPickDetails = pickDetailRecord.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == mainOrderDetail.LINE_ID).ToList();
                                 }
                                 // By default one group holds the line's own open quantity (order
@@ -239,7 +238,7 @@ namespace SCM.WMS7.Service
                                     decimal bomMainPackQty = groupLot.Sum(s => s.ALLOCATED_QTY).GetValueOrDefault();
                                     if (hasBomSku && bomDatas.Any())
                                     {
-                                        if (!isBomMainSku)
+                                        if (!isBomMainSku && mainPickDetails.Any())
                                         {
                                             var currentBomData = bomDatas.First(a => a.BOM_ID == item.BOM_SKU && a.COMPONENT_SKU_ID == item.SKU_ID);
                                             // A component line's quantity is scaled from the main
@@ -250,7 +249,7 @@ namespace SCM.WMS7.Service
                                             bomMainPackQty = (bomMainPackQty / (mainBomData.BOM_QTY) * (currentBomData.BOM_QTY));
                                         }
                                         // 拆组不影响下游
-                                        CheckMathCaseAllocate(item, currentDetail, bomDatas, lpnBoms, allocateData, groupLot.First(), stockupDetail.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == item.LINE_ID).ToList(), ref bomMainPackQty);
+                                        CheckMathCaseAllocate(item, currentDetail, bomDatas, lpnBoms, shippingOrderDetails.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID).ToList(), groupLot.First(), stockupDetail.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == item.LINE_ID).ToList(), ref bomMainPackQty);
                                     }
                                     var dicLogBusinessList = new Dictionary<string, List<string>>();
                                     string busID = string.Format("{0}-{1}", item.SHIPPING_ORDER_ID, item.LINE_ID);
@@ -301,10 +300,11 @@ namespace SCM.WMS7.Service
                                             transaction.Commit();
                                             // The success result is added only after the
                                             // transaction commits. A failure while sending the
-                                            // message or starting the log after this point still
-                                            // falls to the catch, which then adds a second result
-                                            // for the same line.
+                                            // message or starting the log after this point is
+                                            // only logged, so the line keeps its single result.
                                             returnSyncResultList.Add(new SyncResult { WH_ID = item.WH_ID, DATA_ID = item.SHIPPING_ORDER_ID, DATA_LINE_ID = item.LINE_ID.ToString(), IS_OK = "Y", ERROR_MSG = "" });
+                                            try
+                                            {
                                             LogEx.LogInfo(C.R($"按门店自动分配:单线程-订单{busID}分配消息发送"));
 
 
@@ -321,6 +321,11 @@ namespace SCM.WMS7.Service
                                             {
                                                 UpdateBusinessLog(item, busID, user, userSessionId, wh);
                                             });
+                                            }
+                                            catch (Exception postEx)
+                                            {
+                                                LogEx.LogError(postEx);
+                                            }
 
                                         }
                                         catch (Exception ex)

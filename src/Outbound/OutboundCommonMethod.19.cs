@@ -110,13 +110,13 @@ namespace SCM.WMS7.Service.Outbound
 
             if (dbType.Equals(ResolveName.ExecuteSql_Oracle))
             {
-                strDateTimeCond = "  AND ({0} = 'to_date('{DateTime.MinValue}','yyyy/MM/dd HH24:mi:ss')' OR {0} IS NULL) ";
+                strDateTimeCond = "  AND ({0} = to_date('{1}','yyyy/MM/dd HH24:mi:ss') OR {0} IS NULL) ";
             }
             else
             {
-                strDateTimeCond = " AND ({0} = '{DateTime.MinValue}' OR {0} IS NULL) ";
+                strDateTimeCond = " AND ({0} = '{1}' OR {0} IS NULL) ";
             }
-            strDateTimeCond = string.Format(strDateTimeCond, alphaprefix + "." + fieldName);
+            strDateTimeCond = string.Format(strDateTimeCond, alphaprefix + "." + fieldName, DateTime.MinValue.ToString("yyyy/MM/dd HH:mm:ss"));
             return strDateTimeCond;
         }
 
@@ -155,7 +155,7 @@ namespace SCM.WMS7.Service.Outbound
                         if (itemProperty.PropertyType == typeof(DateTime) ||
                             itemProperty.PropertyType == typeof(DateTime?))
                         {
-                            ProcessDatetimeTypeForcedMatchingLotAttribute(itemCondition, "LOT_ATTRIBUTE", dbType);
+                            strBuilder.Append(ProcessDatetimeTypeForcedMatchingLotAttribute(itemCondition, "LOT_ATTRIBUTE", dbType));
                         }
                         else
                         {
@@ -406,10 +406,11 @@ namespace SCM.WMS7.Service.Outbound
             foreach (var item in shippingPickDetailList)
             {
                 packTemp = CacheMethod.GetPack(item.PACK_ID, unity);
-                packTemp.pack_detail = packTemp == null ? null : CacheMethod.GetPackDetailList(item.PACK_ID, unity).ToList();
+                if (packTemp != null)
+                    packTemp.pack_detail = CacheMethod.GetPackDetailList(item.PACK_ID, unity).ToList();
                 // The PACK_QTY of the level "3" pack detail row is used as the full-carton
                 // quantity.
-                var wholepackPackQty = packTemp.pack_detail == null ? oo : packTemp.pack_detail.FirstOrDefault(q => q.PACK_LEVEL == "3").PACK_QTY;
+                var wholepackPackQty = packTemp?.pack_detail?.FirstOrDefault(q => q.PACK_LEVEL == "3") == null ? oo : packTemp.pack_detail.FirstOrDefault(q => q.PACK_LEVEL == "3").PACK_QTY;
                 // Only whole cartons are packed. Floor drops the remainder, and a null quotient
                 // counts as 0 cartons. For example, with PICKED_QTY 25 and a carton size of 12: 2
                 // cartons, 24 packed, 1 left unpacked.

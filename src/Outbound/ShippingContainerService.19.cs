@@ -143,7 +143,14 @@ namespace SCM.WMS7.Service.Outbound
                     _dbunitofWork.Commit(true);
                     tran.Commit();
 
-                    pickProcessor.SendMessageToOMS();
+                    try
+                    {
+                        pickProcessor.SendMessageToOMS();
+                    }
+                    catch (Exception exSend)
+                    {
+                        LogEx.LogDebug(exSend.Message);
+                    }
 
                     _lst.Add(new SyncResult() { IS_OK = "Y", DATA_ID = orderid, DATA = _pickList, ERROR_MSG = C.R("Outbound_000367") });
                 }
@@ -257,7 +264,7 @@ namespace SCM.WMS7.Service.Outbound
                         q.TO_LPN_ID == lpnid, true);
 
                 //自动拣选
-                if (dtos.First().ACTUAL_CASE_PICK_QTY >= 0)
+                if (dtos.First().ACTUAL_CASE_PICK_QTY > 0)
                 {
                     #region 自动
                     foreach (ShippingContainerPickQueryDTO item in dtos)

@@ -1394,5 +1394,299 @@ namespace SCM.WMS7.Tests.Jobs
             }
             Assert.Equal((0m, 0m), (StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"]), StockData.Dec(data.StockLine2(data.Loc)["ALLOCATED_QTY"])));
         }
+
+        [Fact]
+        public async Task O13_a_main_and_a_side_seal_allocated_to_a_load_order_take_their_own_line_numbers()
+        {
+            var data = await OutboundData.Create(host);
+            await data.LoadFlow();
+            await data.Exec("INSERT INTO seal (SEAL_ID, STATUS) VALUES (CONCAT('SA', @r), 10), (CONCAT('SB', @r), 10)", ("@r", data.Run));
+            var load = (string)await data.Post("LoadOrderService/AddLoadOrder", new { LOAD_MODE = "20" });
+
+            var allocated = Assert.Single((JArray)await data.Post("LoadOrderService/Allocation", new { LoadID = load, dydata = new { SEAL_MAIN = 1, SEAL_SIDE = 1, CREATED_WHO = "admin" } }));
+            Assert.Equal("Y", (string)allocated["IS_OK"]);
+            Assert.Equal(new[] { "1|10", "2|20" }, InboundData.Rows("SELECT LINE_ID, SEAL_TYPE FROM load_seal WHERE LOAD_ID = @load ORDER BY LINE_ID, SEAL_TYPE", new { load })
+                .Select(r => StockData.Dec(r["LINE_ID"]).ToString("0") + "|" + r["SEAL_TYPE"]).ToArray());
+        }
+
+        [Fact]
+        public async Task O1_an_order_update_refused_for_an_unknown_sku_keeps_the_orders_stored_header_transport_and_udf()
+        {
+            var data = await OutboundData.Create(host);
+            var orderId = await data.CreateOrder(3, 4);
+            var update = new[] { new { SHIPPING_ORDER_ID = orderId, OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType, EXTERNAL_ORDER_ID2 = "E2" + data.Run, ROUTE = "R" + data.Run, SO_UDF1 = "U" + data.Run,
+                ShippingOrderDetailList = new[] { new { SKU_ID = "X" + data.Run, ORDER_QTY = 1m } } } };
+
+            var answer = await data.Post("BaseInfoService/SaveJsonAndOutDetail", new { operation = "SHIPPING_ORDER", objlistjson = Newtonsoft.Json.JsonConvert.SerializeObject(update) });
+            Assert.Contains("X" + data.Run, (string)answer["result"]);
+            Assert.Null(await data.Scalar("SELECT EXTERNAL_ORDER_ID2 FROM shipping_order WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId)));
+            Assert.Null(await data.Scalar("SELECT ROUTE FROM shipping_transport WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId)));
+            Assert.Null(await data.Scalar("SELECT SO_UDF1 FROM shipping_udf WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId)));
+        }
+
+        [Fact]
+        public async Task O3_a_line_pre_allocated_again_adds_only_its_new_reservation_to_the_order_total()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            await data.Exec("INSERT INTO preallocate_rule (PREALLOCATE_RULE_ID, IS_ACTIVE, PREALLOCATE_LEVEL_SC) VALUES (@o, 'Y', 'BySku');" +
+                            "INSERT INTO preallocate_rule_detail (PREALLOCATE_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, PACKAGE_LEVEL_SC) VALUES (@o, 1, 1, '1');" +
+                            "UPDATE sku_rule SET PREALLOCATE_RULE_ID = @o WHERE OWNER_ID = @o;", ("@o", data.Owner));
+            InboundData.NumberRule("SHIPPING_PREALLOCATE_DETAIL", "PA");
+            var orderId = await data.CreateOrder(2, 3);
+
+            // Line 1 first, then both lines: line 1 is reserved again in the second call.
+            Assert.Equal("", (string)await data.Post("OutboundInfoService/Preallocate", new { shippingorderid = orderId, lineids = "1" }));
+            Assert.Equal("", (string)await data.Post("OutboundInfoService/Preallocate", new { shippingorderid = orderId, lineids = "1,2" }));
+            Assert.Equal(3m, data.Line(orderId, 2, "PREALLOCATED_QTY"));
+            Assert.Equal(data.Line(orderId, 1, "PREALLOCATED_QTY") + data.Line(orderId, 2, "PREALLOCATED_QTY"), data.Order(orderId, "TOTAL_PREALLOCATED_QTY"));
+        }
+
+        [Fact]
+        public async Task O13_goods_packing_of_one_pick_of_an_order_onto_an_equipment_line_binds_that_pick_only()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var orderId = await data.AllocatedOrder(4, 6);
+            var picks = data.Picks(orderId);
+            string Binding(string pick) => string.Join("|", InboundData.Rows("SELECT PICK_UDF3, PICK_UDF4, IS_LOAD FROM shipping_pick_detail WHERE PICK_ID = @pick", new { pick })
+                .Select(r => r["PICK_UDF3"] + "," + r["PICK_UDF4"] + "," + r["IS_LOAD"]));
+
+            var answer = Assert.Single((JArray)await data.Post("OutboundInfoService/AllocateShippingEquitmentPack", new { shippingorderid = orderId, pickids = picks[0], shequipmentNo = "EQ" + data.Run + "|1", transportModeGId = "", transportModeId = "" }));
+            Assert.Equal("Y", (string)answer["IS_OK"]);
+            Assert.Equal("1,EQ" + data.Run + ",Y", Binding(picks[0]));
+            Assert.Equal(",,N", Binding(picks[1]));
+        }
+
+        [Fact]
+        public async Task O1_a_transport_import_with_a_trade_term_not_in_the_codes_refuses_that_row_and_updates_the_other_order()
+        {
+            var data = await OutboundData.Create(host);
+            var orders = new[] { await data.CreateOrder(1), await data.CreateOrder(2) };
+            for (var i = 0; i < 2; i++)
+                await data.Exec("UPDATE shipping_order SET EXTERNAL_ORDER_ID = @e WHERE SHIPPING_ORDER_ID = @id", ("@e", "E" + i + data.Run), ("@id", orders[i]));
+            var term = "F" + data.Run;
+            Assert.True((bool)await data.Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "IncoTerms", SYS_CODE = term, SYS_CODE_DESCR = term, IS_ACTIVE = "Y" }));
+
+            var answer = (JArray)await data.Post("OutboundInfoService/UpdateShippingTransport", new { dataList = new[] { new { EXTERNAL_ORDER_ID = "E0" + data.Run, INCO_TERMS_SC = "X" + data.Run }, new { EXTERNAL_ORDER_ID = "E1" + data.Run, INCO_TERMS_SC = term } } });
+            Assert.All(answer, r => Assert.Equal("E0" + data.Run, (string)r["DATA"]["EXTERNAL_ORDER_ID"]));
+            Assert.Null(await data.Scalar("SELECT INCO_TERMS_SC FROM shipping_transport WHERE SHIPPING_ORDER_ID = @id", ("@id", orders[0])));
+            Assert.Equal(term, await data.Scalar("SELECT INCO_TERMS_SC FROM shipping_transport WHERE SHIPPING_ORDER_ID = @id", ("@id", orders[1])));
+        }
+
+        [Fact]
+        public async Task O8_a_cancel_pick_of_a_picked_order_with_an_order_not_picked_cancels_the_first_and_answers_the_refusal_of_the_second()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var (picked, _) = await data.PickedOrder(4, 6);
+            var fresh = await data.CreateOrder(1);
+
+            var answer = (JArray)await data.Post("OutboundInfoService/CancelPick", new { shippingorderids = picked + "," + fresh });
+            Assert.Contains(answer, r => (string)r["DATA_ID"] == fresh && (string)r["IS_OK"] == "N");
+            Assert.All(answer.Where(r => (string)r["DATA_ID"] == picked), r => Assert.Equal("Y", (string)r["IS_OK"]));
+            Assert.Equal((0m, 20), (data.Order(picked, "TOTAL_PICKED_QTY"), await Status(data, picked)));
+        }
+
+        [Fact]
+        public async Task O14_a_cancel_of_the_shipped_lines_of_an_order_and_of_an_unknown_order_puts_the_picks_back_and_answers_the_unknown_one()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var (orderId, _) = await data.PickedOrder(2, 3);
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("ShippingAppService/BatchShipping", new { ids = new[] { orderId } }))["IS_OK"]);
+            var history = InboundData.Rows("SELECT * FROM shipping_detail_history WHERE SHIPPING_ORDER_ID = @orderId", new { orderId });
+            var unknown = new System.Collections.Generic.Dictionary<string, object>(history[0]) { ["SHIPPING_ORDER_ID"] = "NO" + data.Run };
+
+            var results = (JArray)await data.Post("ShippingPickService/CancelShipping", new { pickDetailList = history.Append(unknown) });
+            Assert.Contains(results, r => (string)r["DATA_ID"] == "NO" + data.Run && (string)r["IS_OK"] == "N");
+            Assert.Equal((0m, 0m), (data.Line(orderId, 1, "SHIPPED_QTY"), data.Line(orderId, 2, "SHIPPED_QTY")));
+            Assert.Equal((2m, 3m), (data.Line(orderId, 1, "PICKED_QTY"), data.Line(orderId, 2, "PICKED_QTY")));
+            Assert.Equal(30, await Status(data, orderId));
+        }
+
+        [Fact]
+        public async Task O6_the_manual_stock_up_search_of_an_order_line_answers_the_free_stock_of_its_sku_and_leaves_it_free()
+        {
+            var data = await OutboundData.Create(host);
+            var show = new[] { "LOC", "LOT" }.Select(f => new { FIELD_ID = f, IS_STOCKUP_TRACKING = "Y", IS_STOCKUP_SCAN = "N", IS_STOCKUP_SHOW = "Y", IS_STOCKUP_LOTATTR = "N" }).ToArray();
+            Assert.True((bool)await data.Post("StockupRuleService/SaveStockupRule", new { STOCKUP_RULE_ID = "SR" + data.Run, IS_ACTIVE = "Y", StockupRuleDetailList = show }));
+            await data.Exec("UPDATE owner SET STOCKUP_RULE_ID = @r WHERE OWNER_ID = @o", ("@r", "SR" + data.Run), ("@o", data.Owner));
+            await data.Stock(10);
+            await data.Exec("UPDATE location SET LOC_LEVEL = 1 WHERE LOC = @l", ("@l", data.Loc));
+            var orderId = await data.CreateOrder(4, 3);
+
+            var rows = (JArray)await data.Post("OutboundInfoService/GetManualStockUpData", new
+            {
+                shippingorderid = orderId,
+                lined = "1",
+                ShippingStockDTO = new { OWNER_ID = data.Owner, SKU_ID = data.Sku },
+                seachParameters = new { QueryModel = new { Items = new object[0] }, PageInfo = new { CurrentPage = 1, PageSize = 10 } }
+            });
+            var row = Assert.Single(rows);
+            Assert.Equal((data.Loc, data.Lot, 10m, orderId), ((string)row["LOC"], (string)row["LOT"], (decimal)row["AVAILABLE_QTY"], (string)row["SHIPPING_ORDER_ID"]));
+            Assert.Equal((10m, 0m), (StockData.Dec(data.StockLine(data.Loc)["INV_QTY"]), StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"])));
+        }
+
+        [Fact]
+        public async Task O4_removing_a_new_and_an_allocated_order_from_their_wave_removes_the_new_one_and_leaves_the_allocated_one_with_its_pick_task()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var template = await data.WaveTemplate();
+            var (allocated, reopened) = (await data.CreateOrder(2, 3), await data.CreateOrder(1, 1));
+            await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { allocated, reopened } });
+            var waveId = (string)InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @allocated", new { allocated });
+            await data.Post("AllocationAppService/CancelAllocateAsPossible", new { shippingOrderId = reopened });
+            Assert.Equal((20, 10), (await Status(data, allocated), await Status(data, reopened)));
+            await data.Exec("INSERT INTO generate_task_rule (GENERATE_TASK_RULE_ID, BILL_TYPE, EXCUTE_MODE) VALUES (@t, 'ShippingOrder', 'Allocated');" +
+                            "INSERT INTO generate_task_rule_detail (GENERATE_TASK_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE, TASK_DIMENSION, TASK_STATUS, PICK_TASK_TYPE) VALUES (@t, 1, 1, 'Y', 'OWNER_ID', '10', 'PIECE');" +
+                            "UPDATE wave_template SET GENERATE_TASK_RULE_ID = @t WHERE WAVE_TEMPLATE_ID = @t;" +
+                            "UPDATE location SET ZONE_ID = @t WHERE LOC = @l; INSERT INTO area_detail (AREA_ID, LINE_ID, ZONE_ID) VALUES (@t, 1, @t)", ("@t", template), ("@l", data.Loc));
+            InboundData.NumberRule("WAVE_PICK_TASK", "WT");
+            await data.Post("WaveAppService/CreateWavePickTask", new { waveId });
+            var task = (string)InboundData.Scalar("SELECT TASK_ID FROM wave_pick_task WHERE WAVE_ID = @waveId", new { waveId });
+            Assert.Empty((JArray)await data.Post("WavePickTaskService/Distribute", new { ids = new[] { task } }));
+
+            Assert.Contains((JArray)await data.Post("WaveAppService/DeleteWaveDetail", new { waveId, shippingOrderIdList = new[] { allocated, reopened } }), r => (string)r["IS_OK"] == "Y");
+            Assert.Equal(new[] { allocated }, InboundData.Rows("SELECT SHIPPING_ORDER_ID FROM wave_detail WHERE WAVE_ID = @waveId", new { waveId }).Select(r => (string)r["SHIPPING_ORDER_ID"]));
+            Assert.Equal(5m, StockData.Dec(InboundData.Scalar("SELECT SUM(PICKED_QTY) FROM wave_pick_task_detail WHERE TASK_ID = @task AND SHIPPING_ORDER_ID = @allocated", new { task, allocated })));
+            Assert.Equal("20", InboundData.Scalar("SELECT TASK_STATUS FROM wave_pick_task WHERE TASK_ID = @task", new { task }));
+            Assert.Equal(waveId, InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @allocated", new { allocated }));
+            Assert.True(string.IsNullOrEmpty(InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @reopened", new { reopened }) as string));
+        }
+
+        [Fact]
+        public async Task O3_a_rule_forcing_the_empty_expiry_date_of_the_lines_allocates_the_line_whose_stock_has_none_and_not_the_one_whose_stock_has_one()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            await data.Exec("UPDATE allocate_rule_detail SET FORCED_MATCHING = 'EXPIRE_DATE' WHERE ALLOCATE_RULE_ID = @o; UPDATE lot_attribute SET EXPIRE_DATE = '2030-01-01' WHERE LOT = @lot2",
+                ("@o", data.Owner), ("@lot2", data.Lot2));
+            var orderId = await data.CreateOrder(2, 3);
+
+            await data.Post("AllocationAppService/AutoAllocateAsPossible", new { shippingOrderId = orderId });
+            Assert.Equal((2m, 0m), (data.Line(orderId, 1, "ALLOCATED_QTY"), data.Line(orderId, 2, "ALLOCATED_QTY")));
+            Assert.Equal((2m, 0m), (StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"]), StockData.Dec(data.StockLine2(data.Loc)["ALLOCATED_QTY"])));
+        }
+
+        [Fact]
+        public async Task O15_a_handover_order_of_two_scanned_waybills_weighs_the_cartons_of_both_before_and_after_its_confirm()
+        {
+            var data = await OutboundData.Create(host);
+            await data.HandoverFlow();
+            await data.Stock(10);
+            var handoverId = (string)await data.Post("HandoverOrderService/AddHandoverOrder", new { CARRIER_ID = data.Carrier, HANDOVER_STATUS = "10" });
+            foreach (var (n, qty, weight) in new[] { (1, 2m, 1.5m), (2, 3m, 2.5m) })
+            {
+                var orderId = await data.AllocatedOrder(qty);
+                await data.Post("ShippingPickService/ConfirmPick", new { pickIds = data.Picks(orderId) });
+                await data.Exec("UPDATE shipping_trade_partner SET CARRIER_ID = @c WHERE SHIPPING_ORDER_ID = @id", ("@c", data.Carrier), ("@id", orderId));
+                var (carton, waybill) = ("CN" + n + data.Run, "WB" + n + data.Run);
+                await data.Post("ShippingPackingService/AddPacking", new
+                {
+                    SHIPPING_PACKING_ID = "PL" + n + data.Run,
+                    SHIPPING_ORDER_ID = orderId,
+                    packingdetail = new[] { new { CARTON_NO = carton, WAYBILL_NO = waybill, SHIPPING_ORDER_ID = orderId, CARTON_WEIGHT = weight, packingdetaillist = new[] { new { SHIPPING_ORDER_ID = orderId, CARTON_NO = carton, SKU_ID = data.Sku, PACKING_QTY = qty } } } }
+                });
+                Assert.Equal("Y", (string)(await data.Post("HandoverOrderService/ExecuteScanHandover", new { handoverId, waybillNo = waybill, caseNo = "" }))["IS_OK"]);
+            }
+            Assert.Equal(4m, StockData.Dec(InboundData.Scalar("SELECT TOTAL_WEIGHT FROM handover_order WHERE HANDOVER_ID = @handoverId", new { handoverId })));
+
+            Assert.Equal("Y", (string)(await data.Post("HandoverOrderService/HandoverConfirm", new { handoverId, HandoverType = "WaybillNo" }))["IS_OK"]);
+            Assert.Equal(4m, StockData.Dec(InboundData.Scalar("SELECT TOTAL_WEIGHT FROM handover_order WHERE HANDOVER_ID = @handoverId", new { handoverId })));
+        }
+
+        [Fact]
+        public async Task O3_an_allocation_leaves_the_stock_pre_allocated_on_the_same_line_number_of_another_order()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            await data.Exec("INSERT INTO preallocate_rule (PREALLOCATE_RULE_ID, IS_ACTIVE, PREALLOCATE_LEVEL_SC) VALUES (@o, 'Y', 'BySku');" +
+                            "INSERT INTO preallocate_rule_detail (PREALLOCATE_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, PACKAGE_LEVEL_SC) VALUES (@o, 1, 1, '1');" +
+                            "UPDATE sku_rule SET PREALLOCATE_RULE_ID = @o WHERE OWNER_ID = @o;", ("@o", data.Owner));
+            InboundData.NumberRule("SHIPPING_PREALLOCATE_DETAIL", "PA");
+            var reserved = await data.CreateOrder(6, 2);
+            Assert.Contains((JArray)await data.Post("PreAllocationAppService/AutoProAllocateAsPossible", new { shippingOrderId = reserved }), r => (string)r["IS_OK"] == "Y");
+
+            // Line 1 of the other order finds only the 4 units that line 1 of the first order did not reserve.
+            var orderId = await data.CreateOrder(6, 2);
+            await data.Post("OutboundInfoService/AutoAllocate", new { shippingorderids = orderId });
+            Assert.Equal((4m, 2m), (data.Line(orderId, 1, "ALLOCATED_QTY"), data.Line(orderId, 2, "ALLOCATED_QTY")));
+            Assert.Equal(4m, StockData.Dec(data.StockLine(data.Loc)["ALLOCATED_QTY"]));
+        }
+
+        [Fact]
+        public async Task O12_two_containers_created_again_by_their_ids_keep_one_status_history_each_and_take_the_new_udf3()
+        {
+            var data = await OutboundData.Create(host);
+            var customer = "CU" + data.Run;
+            await data.Exec("INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@c, @c, 0, 0)", ("@c", customer));
+            await InboundData.SysCodes(host.Client, "ShippingContainerStatus", 10, 25, 30, 40, 50, 60);
+            var containers = new[] { "CA" + data.Run, "CB" + data.Run };
+            foreach (var container in containers)
+                Assert.Equal(container, (string)await data.Post("ShippingContainerService/CreateWithContainerId", new { dto = new { SHIPPING_CONTAINER_ID = container, CUSTOMER_ID = customer, CONTAINER_CREATION_MODE = "10" } }));
+            var steps = Convert.ToInt32(await data.Scalar("SELECT COUNT(*) FROM shipping_container_status WHERE ORDER_ID = @c", ("@c", containers[0])));
+            Assert.True(steps > 0);
+
+            foreach (var container in containers)
+                Assert.Equal(container, (string)await data.Post("ShippingContainerService/CreateWithContainerId", new { dto = new { SHIPPING_CONTAINER_ID = container, CUSTOMER_ID = customer, CONTAINER_CREATION_MODE = "10", SCONTAINER_UDF3 = "U" + container } }));
+            foreach (var container in containers)
+            {
+                Assert.Equal(steps, Convert.ToInt32(await data.Scalar("SELECT COUNT(*) FROM shipping_container_status WHERE ORDER_ID = @c", ("@c", container))));
+                Assert.Equal("U" + container, await data.Scalar("SELECT SCONTAINER_UDF3 FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @c", ("@c", container)));
+            }
+        }
+
+        [Fact]
+        public async Task O12_a_container_closed_with_no_case_picked_is_zero_picked_and_one_closed_with_two_cases_picked_is_picked()
+        {
+            var data = await OutboundData.Create(host);
+            var customer = "CU" + data.Run;
+            await data.Exec("INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@c, @c, 0, 0)", ("@c", customer));
+            await InboundData.SysCodes(host.Client, "ShippingContainerStatus", 10, 25, 30, 40, 50, 60);
+            var (zero, two) = ("CZ" + data.Run, "CT" + data.Run);
+            foreach (var (container, cases) in new[] { (zero, 0m), (two, 2m) })
+            {
+                await data.Post("ShippingContainerService/CreateWithContainerId", new { dto = new { SHIPPING_CONTAINER_ID = container, CUSTOMER_ID = customer, CONTAINER_CREATION_MODE = "10" } });
+                var closed = await data.Post("ShippingContainerService/CloseContainer", new { dtos = new[] { new { SHIPPING_CONTAINER_ID = container, ACTUAL_CASE_PICK_QTY = cases } } });
+                Assert.Equal("Y", (string)Assert.Single((JArray)closed)["IS_OK"]);
+            }
+
+            Assert.Equal(150, Convert.ToInt32(await data.Scalar("SELECT STATUS FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @c", ("@c", zero))));
+            Assert.Equal(12, Convert.ToInt32(await data.Scalar("SELECT STATUS FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @c", ("@c", two))));
+        }
+
+        [Fact]
+        public async Task O13_two_seals_asked_for_by_their_ids_are_answered_without_the_seal_whose_id_is_part_of_one_of_them()
+        {
+            var data = await OutboundData.Create(host);
+            var (one, twelve, two) = ("Q" + data.Run + "1", "Q" + data.Run + "12", "Q" + data.Run + "2");
+            Assert.True((bool)await data.Post("SealService/BatchInsert", new { SealDtos = new[] { new { SEAL_ID = one, STATUS = 10 }, new { SEAL_ID = twelve, STATUS = 10 }, new { SEAL_ID = two, STATUS = 10 } } }));
+
+            var seals = (JArray)await data.Post("SealService/GetSealEditDTOByIds", new { SealIds = twelve + "," + two });
+            Assert.Equal(new[] { twelve, two }.OrderBy(id => id), seals.Select(s => (string)s["SEAL_ID"]).OrderBy(id => id));
+            Assert.All(seals, s => Assert.Equal(10, (int)s["STATUS"]));
+        }
+
+        [Fact]
+        public async Task O12_two_container_types_edited_by_their_ids_take_their_new_container_number_code_and_quantity()
+        {
+            var data = await OutboundData.Create(host);
+            foreach (var code in new[] { "BX" + data.Run, "PL" + data.Run })
+                Assert.True((bool)await data.Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "ContainersType", SYS_CODE = code, SYS_CODE_DESCR_CH = "D" + code, IS_ACTIVE = "Y" }));
+            var containers = new[] { "CA" + data.Run, "CB" + data.Run };
+            foreach (var container in containers)
+                Assert.True((bool)(await data.Post("ShippingContainerTypeService/SaveContainerType", new { data = new { ID = 0, SHIPPING_CONTAINER_ID = container, CONTAINER_SYS_CODE = "BX" + data.Run, SCONTAINER_QTY = 2m } }))["Flag"]);
+            var types = await Task.WhenAll(containers.Select(async container => (Convert.ToInt32(await data.Scalar("SELECT ID FROM shipping_container_type WHERE SHIPPING_CONTAINER_ID = @c", ("@c", container))), container)));
+
+            foreach (var (typeId, container) in types)
+                Assert.True((bool)(await data.Post("ShippingContainerTypeService/SaveContainerType", new { data = new { ID = typeId, SHIPPING_CONTAINER_ID = container + "X", CONTAINER_SYS_CODE = "PL" + data.Run, SCONTAINER_QTY = 5m } }))["Flag"]);
+            foreach (var (typeId, container) in types)
+            {
+                var row = (await data.Scalar("SELECT CONCAT(SHIPPING_CONTAINER_ID, ' ', CONTAINER_SYS_CODE, ' ', CONTAINER_DESCRIPTION, ' ', FORMAT(SCONTAINER_QTY, 0)) FROM shipping_container_type WHERE ID = @id", ("@id", typeId)));
+                Assert.Equal($"{container}X PL{data.Run} DPL{data.Run} 5", row);
+            }
+        }
     }
 }

@@ -184,7 +184,7 @@ namespace FENLARIA.WMS7.Service
                         {
                             //子母商品，取子商品的数量，按比例折算成父商品的数量
 
-                            if (!isMain)
+                            if (!isMain && lstShippingPickDetail.Any())
                             {
                                 var bomData = lstBomData.First(a => a.BOM_ID == item.BOM_SKU && a.COMPONENT_SKU_ID == item.SKU_ID);
                                 // Component quantity is converted through the main component's
@@ -324,8 +324,15 @@ namespace FENLARIA.WMS7.Service
                                     LogEx.LogInfo(C.R("自动分配:多线程-单条明细" + businessId + "发送分配消息"));
                                     // The allocated message is sent only after the commit, so
                                     // receivers never see an allocation that could still roll
-                                    // back.
-                                    childUnity.Resolve<SCM.WMS7.Service.OutboundInfoService>().SendOrderDetailAllocatedMessage(childUnity, item.WH_ID, item.SHIPPING_ORDER_ID, item.LINE_ID.ToString());
+                                    // back; a failure in sending it is only logged.
+                                    try
+                                    {
+                                        childUnity.Resolve<SCM.WMS7.Service.OutboundInfoService>().SendOrderDetailAllocatedMessage(childUnity, item.WH_ID, item.SHIPPING_ORDER_ID, item.LINE_ID.ToString());
+                                    }
+                                    catch (Exception postEx)
+                                    {
+                                        LogEx.LogError(postEx);
+                                    }
                                 }
                                 catch (Exception ex)
                                 {
