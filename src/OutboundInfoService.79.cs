@@ -90,8 +90,11 @@ namespace SCM.WMS7.Service
                     var brreceivable = crudBillReceivable.GetByID(equmentInfo.SHIPPING_EQUIPMENT_UDF1);
                     // The receivable is reloaded so the checks below see the stored row, including
                     // one inserted and committed above.
-                    crudBillReceivable.Reload(brreceivable);
-                    if (!String.IsNullOrEmpty(brreceivable.PAYMENT_MODE))
+                    if (brreceivable != null)
+                    {
+                        crudBillReceivable.Reload(brreceivable);
+                    }
+                    if (brreceivable != null && !String.IsNullOrEmpty(brreceivable.PAYMENT_MODE))
                     {
                         decimal status = brreceivable.STATUS;
                         // Only payment mode S100 notifies the payment system. A failed reply is
@@ -210,6 +213,9 @@ namespace SCM.WMS7.Service
 
             foreach (var item in shippingEquipmentDetailLst)
             {
+                var oldStatus = item.EQIPMENT_STATUS;
+                var oldReviewBy = item.EQUIPMENT_REVIEW_BY;
+                var oldReviewDate = item.EQUIPMENT_REVIEW_DATE;
                 try
                 {
                     // Only equipment in CostCheck can be reviewed. Other equipment is reported as
@@ -241,6 +247,9 @@ namespace SCM.WMS7.Service
                 }
                 catch (Exception ex)
                 {
+                    item.EQIPMENT_STATUS = oldStatus;
+                    item.EQUIPMENT_REVIEW_BY = oldReviewBy;
+                    item.EQUIPMENT_REVIEW_DATE = oldReviewDate;
                     syncResult.Add(new SyncResult
                     {
                         WH_ID = "",
@@ -282,6 +291,9 @@ namespace SCM.WMS7.Service
 
             foreach (var item in shippingEquipmentDetailLst)
             {
+                var oldStatus = item.EQIPMENT_STATUS;
+                var oldReviewBy = item.EQUIPMENT_REVIEW_BY;
+                var oldReviewDate = item.EQUIPMENT_REVIEW_DATE;
                 try
                 {
                     // Only reviewed equipment can be reverted to CostCheck, and its reviewer and
@@ -313,6 +325,9 @@ namespace SCM.WMS7.Service
                 }
                 catch (Exception ex)
                 {
+                    item.EQIPMENT_STATUS = oldStatus;
+                    item.EQUIPMENT_REVIEW_BY = oldReviewBy;
+                    item.EQUIPMENT_REVIEW_DATE = oldReviewDate;
                     syncResult.Add(new SyncResult
                     {
                         WH_ID = "",
