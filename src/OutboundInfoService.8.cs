@@ -60,7 +60,8 @@ namespace SCM.WMS7.Service
             var _shippingProcessCrud = unity.Resolve<CrudRepository<shipping_process>>();
             var _shippingProcessListCrud = unity.Resolve<CrudRepository<shipping_process_list>>();
 
-            List<shipping_order> lstShippingOrders = _crudShipping.GetByQuery(d => orderIDs.Contains(d.SHIPPING_ORDER_ID));
+            List<string> idList = orderIDs.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).ToList();
+            List<shipping_order> lstShippingOrders = _crudShipping.GetByQuery(d => idList.Contains(d.SHIPPING_ORDER_ID));
             if (lstShippingOrders == null || !(lstShippingOrders.Any()))
             {
                 throw new Exception("IDS为:" + orderIDs + "的订单信息不存在,请检查");
@@ -68,8 +69,8 @@ namespace SCM.WMS7.Service
 
 
 
-            List<shipping_process> lstProcess = _shippingProcessCrud.GetByQuery(d => orderIDs.Contains(d.ORDER_ID));
-            List<shipping_process_list> lstProcessList = _shippingProcessListCrud.GetByQuery(d => orderIDs.Contains(d.ORDER_ID));
+            List<shipping_process> lstProcess = _shippingProcessCrud.GetByQuery(d => idList.Contains(d.ORDER_ID));
+            List<shipping_process_list> lstProcessList = _shippingProcessListCrud.GetByQuery(d => idList.Contains(d.ORDER_ID));
 
 
             LogEx.LogInfo(("部分分配拆单:订单" + orderIDs + "开始拆分").R());
@@ -104,10 +105,10 @@ namespace SCM.WMS7.Service
                         // of stacking suffixes.
                         ordernum = newOrder.SHIPPING_ORDER_ID.Split('-')[0];
                     }
-                    // Matching uses Contains on the base number, not equality, so every earlier
-                    // split of this order (base-01, base-02, …) is found. The descending sort then
-                    // puts the highest suffix first.
-                    var calcNewOrder = _crudShipping.GetByQuery(x => x.SHIPPING_ORDER_ID.Contains(ordernum));
+                    // Matching takes the base number itself and every id starting with the base
+                    // number and '-', so every earlier split of this order (base-01, base-02, …)
+                    // is found. The descending sort then puts the highest suffix first.
+                    var calcNewOrder = _crudShipping.GetByQuery(x => x.SHIPPING_ORDER_ID == ordernum || x.SHIPPING_ORDER_ID.StartsWith(ordernum + "-"));
                     var newfind = calcNewOrder?.OrderByDescending(d => d.SHIPPING_ORDER_ID)?.FirstOrDefault();
                     if (newfind != null && newfind.SHIPPING_ORDER_ID.Contains("-"))
                     {
@@ -142,7 +143,7 @@ namespace SCM.WMS7.Service
                         //更新旧单
                         foreach (var item in orderDetails)
                         {
-                            if (d.SHIPPING_ORDER_DETAIL_ID == item.SHIPPING_ORDER_DETAIL_ID)
+                            if (d.LINE_ID == item.LINE_ID)
                             {
                                 // The new order's line carries the quantity that moves off the
                                 // original. Subtracting it here leaves the original line holding
@@ -150,7 +151,7 @@ namespace SCM.WMS7.Service
                                 item.ORDER_QTY = item.ORDER_QTY - d.ORDER_QTY;
                                 item.ALLOCATED_QTY = item.ALLOCATED_QTY - d.ALLOCATED_QTY;
                                 item.NORMAL_ALLOC_QTY = item.NORMAL_ALLOC_QTY - d.NORMAL_ALLOC_QTY;
-                                item.ORIGINAL_ORDER_QTY = item.ORIGINAL_ORDER_QTY - d.ORDER_QTY;
+                                item.ORIGINAL_ORDER_QTY = item.ORIGINAL_ORDER_QTY - d.ORIGINAL_ORDER_QTY;
                                 item.CONSIGN_QTY = item.CONSIGN_QTY - d.CONSIGN_QTY;
                                 // When subtraction would leave ORIGINAL_QTY at exactly 0, it is
                                 // set to 1 instead. Every other quantity is reduced as computed.
@@ -161,10 +162,9 @@ namespace SCM.WMS7.Service
                     });
 
 
-                    // Every current detail row of the original is marked for delete first. Reduced
-                    // copies of the moved lines are reattached to the order below, and lines that
-                    // did not move are not reattached.
-                    orderDetails.ForEach(d => _shippingOrderDerailCrud.Delete(d));
+                    // The moved lines keep their reduced quantities and the lines that did not
+                    // move stay as they are; both stay on the original order below.
+                    shipping_order_details.AddRange(orderDetails.Where(d => !shipping_order_details.Contains(d)));
 
 
 
@@ -186,9 +186,8 @@ namespace SCM.WMS7.Service
 
                     order.ORDER_STATUS_SC = OrderStatus.Allocated;
                     order.SKU_COUNT = shipping_order_details.Select(d => d.SKU_ID).Distinct().Count();
-                    // From here the original's details are only the reduced lines. The SKU count
-                    // and totals below are computed over this list, not over the full original
-                    // detail set.
+                    // From here the original's details are the reduced lines plus the lines that
+                    // did not move. The SKU count and totals below are computed over this list.
                     order.shipping_order_detail = shipping_order_details;
 
                     order.TOTAL_ORIGINAL_QTY = shipping_order_details.Sum(d => d.ORIGINAL_QTY);
