@@ -172,6 +172,7 @@ namespace SCM.WMS7.Service
                 {
                     // The message is prefixed with the order and line IDs so the caller can tell
                     // which line failed.
+                    uow.ResetAndReload();
                     results.Add(new SyncResult() { IS_OK = "N", ERROR_MSG = $"{string.Format(C.R("OutboundInfoService_000356"), item.SHIPPING_ORDER_ID, item.LINE_ID)}{ex.Message}" });
                 }
             }
@@ -210,6 +211,7 @@ namespace SCM.WMS7.Service
                 {
                     // Unlike the detail save, the message holds only the exception text, without
                     // the order ID.
+                    uow.ResetAndReload();
                     results.Add(new SyncResult() { IS_OK = "N", ERROR_MSG = ex.Message });
                 }
             }
