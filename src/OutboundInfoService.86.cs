@@ -181,7 +181,11 @@ namespace SCM.WMS7.Service
       }
 
       // An empty operation never contains "DTO", so no import setting is applied to these lines.
-      SaveShippingOrderDetail("", list);
+      var saveResult = SaveShippingOrderDetail("", list);
+      if (saveResult != null && saveResult.Count > 0)
+      {
+        throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Join(";", saveResult.Select(p => (p as List<object>)[1].ToString())));
+      }
 
       //推送
       ShippingOrderOperationNew(id, "OutboundInfoService_000032", "", "OutboundInfoService_000033", "SHIPPING_ORDER");
