@@ -165,7 +165,7 @@ namespace SCM.WMS7.Service
                 }
                 else
                 {
-                    if (model.EQIPMENT_STATUS != ReceiptStatus.New.ToString())
+                    if (querysingle.EQIPMENT_STATUS != ReceiptStatus.New.ToString())
                     {
                         // A rejected item is returned as a pair of the input model and its
                         // message.
