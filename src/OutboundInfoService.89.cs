@@ -167,8 +167,8 @@ namespace SCM.WMS7.Service
             // quantity decimals. For example, 3.75 becomes 3.8 with one decimal.
             return new List<string>() {
               shipOrderIds.Count().ToString(),//订单总数
-              shippingTradePartner.CARRIER_ID,//承运商编码
-              shippingTradePartner.CARRIER_NAME,//承运商名称
+              shippingTradePartner?.CARRIER_ID,//承运商编码
+              shippingTradePartner?.CARRIER_NAME,//承运商名称
               Math.Round(v_shipping_pick_lists.Sum(s=>s.ALLOCATED_QTY+s.PICKED_QTY), Convert.ToInt32(CommonMethod.QtFormatSetting.Quantity)).ToString()//总数量
             };
         }
