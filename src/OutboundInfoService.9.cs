@@ -49,10 +49,10 @@ namespace SCM.WMS7.Service
                 ordernum = orderId.Split('-')[0];
             }
 
-            // Matches with Contains, not StartsWith, so any stored id that holds the base anywhere
-            // in it can be picked as the maximum. Ordering is by string, so "-10" sorts below
+            // Matches only the base itself or ids that start with the base followed by '-'.
+            // Ordering is by string, so "-10" sorts below
             // "-09" and the next suffix after ten splits is taken from the wrong row.
-            shipping_order max = _repo.GetByQuery<shipping_order>(x => x.SHIPPING_ORDER_ID.Contains(ordernum), true)?.OrderByDescending(d => d.SHIPPING_ORDER_ID)?.FirstOrDefault();
+            shipping_order max = _repo.GetByQuery<shipping_order>(x => x.SHIPPING_ORDER_ID == ordernum || x.SHIPPING_ORDER_ID.StartsWith(ordernum + "-"), true)?.OrderByDescending(d => d.SHIPPING_ORDER_ID)?.FirstOrDefault();
             if (max != null && max.SHIPPING_ORDER_ID.Contains("-"))
             {
                 string num = max.SHIPPING_ORDER_ID.Split('-')[1];
@@ -221,9 +221,9 @@ namespace SCM.WMS7.Service
             WmsAutoMapper.Mapper.Map(ShippingOrder.shipping_udf, SpOrderEditDto);
             owner owner = ownerRepo.GetByID(ShippingOrder.OWNER_ID);
             sys_code_detail sysCodeTypeDetailModel = sysCodeTypeDetailRepo.Get(s => s.SYS_CODE_TYPE == "ShippingOrderType" && s.SYS_CODE == ShippingOrder.ORDER_TYPE_SC);
-            // When the source type has no sys_code entry, the else branch below still runs and
-            // throws a NullReferenceException on sysCodeTypeDetailModel.
-            if (sysCodeTypeDetailModel != null && string.IsNullOrEmpty(sysCodeTypeDetailModel.SCD_UDF1))
+            // When the source type has no sys_code entry or no mapped type, a business error is
+            // raised.
+            if (sysCodeTypeDetailModel == null || string.IsNullOrEmpty(sysCodeTypeDetailModel.SCD_UDF1))
             {
                 throw new BusinessException($@"来源订单类型不能为空，请维护原始订单{id}出库类型！".R());
             }
