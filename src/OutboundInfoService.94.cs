@@ -387,9 +387,9 @@ namespace SCM.WMS7.Service
                 {
                     skuFilter = skuFilter.Where(n=>filterFields.Contains(n.WAVE_FILTER_FIELD)).ToList();
                 }
-                // Fewer matching filter rows than listed fields means a listed field has no filter
-                // row. The message names the missing fields.
-                if (skuFilter.Count<filterFields.Count)
+                // A listed field with no matching filter row fails the check. The message names
+                // the missing fields.
+                if (filterFields.Except(skuFilter.Select(n => n.WAVE_FILTER_FIELD)).Any())
                 {
                     var selectFieldes = skuFilter.Select(n => n.WAVE_FILTER_FIELD).ToList();
                     var except = filterFields.Except(selectFieldes).ToList();
