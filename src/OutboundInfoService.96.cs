@@ -54,6 +54,7 @@ namespace SCM.WMS7.Service
             // Details for all requested waves are loaded in one query before the loop. Each wave
             // then takes its rows from this in-memory list.
             var readydatas = WaveDetailRepository.GetByQuery(q => listKey.Contains(q.WAVE_ID), true).ToList();
+            List<string> committedWaveIds = new List<string>();
             foreach (var waveid in listKey)
             {
                 var wavermodel = WaveRepository.GetByID(waveid);
@@ -85,6 +86,7 @@ namespace SCM.WMS7.Service
                         // these writes outside it.
                         unitOfWork.Commit(true);
                         transaction.Commit();
+                        committedWaveIds.Add(waveid);
                         // Each wave adds exactly one entry: the first failing result from
                         // allocation, or a single success entry.
                         if (tempresv.FirstOrDefault(f => f.IS_OK == "N") != null)
@@ -129,7 +131,7 @@ namespace SCM.WMS7.Service
             var basefunc = wmswrokContext.Resolve<Outbound.OutboundCommonMethod>();
             {
                 //更新出库单状态
-                foreach (var orderId in readydatas.Select(c => c.SHIPPING_ORDER_ID).ToList())
+                foreach (var orderId in readydatas.Where(c => committedWaveIds.Contains(c.WAVE_ID)).Select(c => c.SHIPPING_ORDER_ID).ToList())
                 {
                     // Called once per loaded detail row, so an order that appears in several
                     // detail rows is updated once for each of them.
@@ -296,7 +298,7 @@ namespace SCM.WMS7.Service
             }
             // The process record is looked up by the shipping order id.
             var shippingOrderProcess = crud.GetByID<shipping_process>(shippingOrderId);
-            if (shippingOrderProcess.IS_ORDER_WAVE_AFTER_ALLOCATE != waveTemplate.IS_WAVE_AFTER_ALLOCATE)
+            if (shippingOrderProcess == null || shippingOrderProcess.IS_ORDER_WAVE_AFTER_ALLOCATE != waveTemplate.IS_WAVE_AFTER_ALLOCATE)
             {
                 resv.Add(new SyncResult()
                 {
