@@ -104,7 +104,7 @@ namespace SCM.WMS7.Service
                     }
                 }
                 #endregion
-                if (shippingOrdermodel.shipping_order_detail != null || shippingOrdermodel.shipping_order_detail.Count > 0)
+                if (shippingOrdermodel.shipping_order_detail == null || shippingOrdermodel.shipping_order_detail.Count >= 0)
                 {
                     var order_detailQu = orderDetailRepository.GetByQuery(x => x.SHIPPING_ORDER_ID == shippingOrderid);
                     if (order_detailQu == null || order_detailQu.Count == 0)
@@ -439,7 +439,7 @@ namespace SCM.WMS7.Service
                         if (settingValue != null && !string.IsNullOrEmpty(settingValue.Trim()))
                         {
                             var statusList = settingValue.Trim().Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Where(w => new int[] { OrderStatus.PartAllocated, OrderStatus.Allocated, OrderStatus.PartPicked, OrderStatus.Picked, OrderStatus.PartShipped, OrderStatus.Shipped }.Contains(int.Parse(w))).Select(s => int.Parse(s)).ToList();
-                            if (statusList.Contains(shippingOrdermodel.ORDER_STATUS_SC) && shippingOrdermodel.ORDER_STATUS_SC != OrderStatus.New)
+                            if (!statusList.Contains(shippingOrdermodel.ORDER_STATUS_SC) && shippingOrdermodel.ORDER_STATUS_SC != OrderStatus.New)
                             {
                                 throw new BusinessException(shippingOrderid + C.R("OutboundInfoService_000046"));
                             }
@@ -632,8 +632,8 @@ namespace SCM.WMS7.Service
                             // line. This must happen before the line is mapped onto the entity,
                             // otherwise old and new would be equal.
                             UpdateShippingOrderTotalQTY(unity, shippingOrdermodel, shipping_orderdetailmodel, WmsAutoMapper.Mapper.Map(item, new shipping_order_detail()), "update");
-                            WmsAutoMapper.Mapper.Map(item, shipping_orderdetailmodel);
                         }
+                        WmsAutoMapper.Mapper.Map(item, shipping_orderdetailmodel);
 
                         AutoFillModelData(shipping_orderdetailmodel);
 
