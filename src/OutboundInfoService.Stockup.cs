@@ -195,10 +195,9 @@ namespace SCM.WMS7.Service
             // duplicates in the joined string.
             foreach (KeyValuePair<string, List<string>> item in shippingStockupDetailList.GroupBy(s => s.SHIPPING_ORDER_ID).ToDictionary(s => s.Key, s => s.Select(i => i.LINE_ID.ToString()).ToList()))
             {
-                // The third argument is the warehouse config, and it is null here, so each call
-                // resolves its own context. The last argument is false, so the IDs are matched
-                // against detail LINE_ID, not ORDER_LINE_ID.
-                lstResult.AddRange(DetailCancelStockup(item.Key, string.Join(',', item.Value), null, false));
+                // The third argument passes on the caller's warehouse config. The last argument
+                // is false, so the IDs are matched against detail LINE_ID, not ORDER_LINE_ID.
+                lstResult.AddRange(DetailCancelStockup(item.Key, string.Join(',', item.Value), wh, false));
             }
 
             return lstResult;
