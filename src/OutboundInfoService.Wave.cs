@@ -215,6 +215,11 @@ namespace SCM.WMS7.Service
                     }
                 }
                 _repLocationFilter.Delete(d => d.WAVE_TEMPLATE_ID == waveDto.WAVE_TEMPLATE_ID);
+                string locKey = $"{TempwhModel?.WH_GID}_{waveDto.WAVE_TEMPLATE_ID}";
+                if (_cache.Get<List<wave_template_location_filter>>(locKey) != null)
+                {
+                    _cache.Remove(locKey);
+                }
                 if (!string.IsNullOrEmpty(locationfilters))
                 {
                     List<ConstraintSetValue> locationFilter = JsonConvert.DeserializeObject<List<ConstraintSetValue>>(locationfilters);
@@ -277,9 +282,9 @@ namespace SCM.WMS7.Service
 
         private static void SetLocCache(WaveTemplateEditDTO waveDto, ICache cache, DTO_WMS_WAREHOUSE_INFO TempwhModel, List<wave_template_location_filter> locationFilterModelList)
         {
-            // Key is warehouse GID and template id, e.g. "WH01_T5"; a null TempwhModel throws
-            // here.
-            string key = $"{TempwhModel.WH_GID}_{waveDto.WAVE_TEMPLATE_ID}";
+            // Key is warehouse GID and template id, e.g. "WH01_T5"; a null TempwhModel gives an
+            // empty warehouse part.
+            string key = $"{TempwhModel?.WH_GID}_{waveDto.WAVE_TEMPLATE_ID}";
             // An existing entry is removed before Set so the new list fully replaces it.
             if (cache.Get<List<wave_template_location_filter>>(key) != null)
             {
