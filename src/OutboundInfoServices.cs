@@ -168,7 +168,7 @@ namespace SCM.WMS7.Service
                         {
                             outboundFunction.CancelShippingOrderIsWave(detailshippidList, workContext);
                         }
-                        else if (configValue != null && configValue.VALUE == "Y" && detailList.Count > 0)
+                        else if (detailList.Count > 0)
                         {
                             if (item.WAVE_STATUS_SC == WaveStatus.PartStockup.ToString() || item.WAVE_STATUS_SC == WaveStatus.Stockup.ToString())
                             {
@@ -228,6 +228,10 @@ namespace SCM.WMS7.Service
                     // Any unexpected error undoes every delete in the batch and is reported as one
                     // "N" for the whole input.
                     trans.Rollback();
+                    foreach (var entry in unitOfWork.DataContext.ChangeTracker.Entries().ToList())
+                    {
+                        entry.State = EntityState.Detached;
+                    }
                     outResult.Add(new SyncResult()
                     {
                         WH_ID = "",
