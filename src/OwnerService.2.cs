@@ -453,8 +453,8 @@ AND shipping_process.OOPS_GUID = " + paramPrefix + "guid";
             CacheMethod.ClearCache<owner_rp_setting>(true);
             CacheMethod.ClearCache<owner_rp_setting_list>(true);
             //公共数据 更新wh表
-            var pubitem = rpItemlst.FirstOrDefault(f => f.OWNER_ID == "PUBLIC");
-            if(pubitem != null)
+            var pubitems = rpItemlst.Where(f => f.OWNER_ID == "PUBLIC").ToList();
+            if(pubitems.Count > 0)
             {
                 var user = UserContext.GetLoginUser();
                 var userssid = UserContext.GetUserSessionID();
@@ -462,7 +462,11 @@ AND shipping_process.OOPS_GUID = " + paramPrefix + "guid";
                 {
                     ScopedTask.Run<bool>(taskUnity =>
                     {
-                        return DeleteOwneRpSetting(pubitem.ORPS_GUID, item, user, userssid);
+                        foreach (var pubitem in pubitems)
+                        {
+                            DeleteOwneRpSetting(pubitem.ORPS_GUID, item, user, userssid);
+                        }
+                        return true;
                     });
                 }
             }
