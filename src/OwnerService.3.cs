@@ -49,6 +49,7 @@ namespace SCM.WMS7.Service
                     }
                     else
                     {
+                        WmsAutoMapper.Mapper.Map(item, model);
                         AutoFillModelData(model);
                         CommonMethod.ConvertNULL(model);
                     }
@@ -149,6 +150,7 @@ namespace SCM.WMS7.Service
                         }
                         else
                         {
+                            WmsAutoMapper.Mapper.Map(item, model);
                             AutoFillModelData(model);
                             CommonMethod.ConvertNULL(model);
                         }
