@@ -97,10 +97,10 @@ namespace SCM.WMS7.Service
                 if (wmscurrent != null)
                 {
                     var seqno = wmscurrent.SEQ_NO;
-                    // Every step at or after the anchor's SEQ_NO moves down by 10, which frees the
+                    // Every step after the anchor's SEQ_NO moves down by 10, which frees the
                     // slot seqno + 10. For example, with the anchor at 20 and later steps at 30
-                    // and 40, these become 30, 40 and 50, and the new step takes 30.
-                    foreach (var item in list.Where(q => q.SEQ_NO >= seqno).ToList())
+                    // and 40, these become 40 and 50, and the new step takes 30.
+                    foreach (var item in list.Where(q => q.SEQ_NO > seqno).ToList())
                     {
                         item.SEQ_NO = item.SEQ_NO + step;
                         _crud1.Update(item);
@@ -130,9 +130,9 @@ namespace SCM.WMS7.Service
                 var owner_settingModel = _crud1.GetByID<owner_rp_setting>(orpsguid);
                 if (owner_settingModel != null)
                 {
-                    // Only steps with codes from 180 to 190 go into RECEIPT_OPERATION_FLOW,
+                    // All steps except New, Closed and Cancelled go into RECEIPT_OPERATION_FLOW,
                     // ordered by SEQ_NO.
-                    var setseq = list.Where(q => 180 <= q.EXECUTE_STEP_SC && q.EXECUTE_STEP_SC <= 190).OrderBy(o => o.SEQ_NO).ToList();
+                    var setseq = list.Where(q => q.EXECUTE_STEP_SC != ReceiptStep.New && q.EXECUTE_STEP_SC != CommonStatus.Closed && q.EXECUTE_STEP_SC != CommonStatus.Cancelled).OrderBy(o => o.SEQ_NO).ToList();
                     owner_settingModel.RECEIPT_OPERATION_FLOW = setseq.Select(s => new FlowJsonDTO()
                     {
                         STEP = s.EXECUTE_STEP_SC,
@@ -183,8 +183,8 @@ namespace SCM.WMS7.Service
                     if (owner_settingModel != null)
                     {
                         // The flow is rebuilt from all remaining steps except New, Closed and
-                        // Cancelled, ordered by SEQ_NO. This filter differs from the 180–190 range
-                        // used when saving.
+                        // Cancelled, ordered by SEQ_NO. This filter matches the one used when
+                        // saving.
                         var setseq = _crud.GetByQuery<owner_rp_setting_list>(q => q.ORPS_GUID == udfModel.ORPS_GUID && q.EXECUTE_STEP_SC != ReceiptStep.New && q.EXECUTE_STEP_SC != CommonStatus.Closed && q.EXECUTE_STEP_SC != CommonStatus.Cancelled).OrderBy(o => o.SEQ_NO).ToList();
                         owner_settingModel.RECEIPT_OPERATION_FLOW = setseq.Select(s => new FlowJsonDTO()
                         {
