@@ -100,10 +100,10 @@ namespace SCM.WMS7.Service
                 udfsettingModel.WH_ID = whModel.WH_GID;
                 AutoFillModelData(udfsettingModel);
 
-                // The step is inserted right after the list entry whose step code equals the new
-                // code. If no entry has that code, the save fails with TradePartner_000010, and
-                // the deletes done above are not committed.
-                var seqInfo = list.FirstOrDefault(q => q.EXECUTE_STEP_SC == int.Parse(udfsettingModel.EXECUTE_STEP_CODE));
+                // The step is placed at the list entry with the highest SEQ_NO, the one the new
+                // code was derived from. If there is no such entry, the save fails with
+                // TradePartner_000010, and the deletes done above are not committed.
+                var seqInfo = list.OrderByDescending(q => q.SEQ_NO).FirstOrDefault();
                 if (seqInfo != null)
                 {
                     var seqno = seqInfo.SEQ_NO;
