@@ -113,9 +113,9 @@ namespace SCM.WMS7.Service
                 if (settingModel != null)
                 {
                     var seqno = settingModel.SEQ_NO;
-                    // Every row at or above the matched SEQ_NO moves up by 10, and the new row
+                    // Every row above the matched SEQ_NO moves up by 10, and the new row
                     // takes the matched SEQ_NO plus 10.
-                    foreach (var item in settingLtModel.Where(s => s.SEQ_NO >= seqno).ToList())
+                    foreach (var item in settingLtModel.Where(s => s.SEQ_NO > seqno).ToList())
                     {
                         item.SEQ_NO = item.SEQ_NO + steps;
                         _crud.Update(item);
@@ -144,6 +144,8 @@ namespace SCM.WMS7.Service
                     return C.R("TradePartner_000010");
                 }
 
+                _unitofWork.Commit();
+
                 //表头记录列表
                 var settingModelParent = _crud.GetByID<owner_inv_setting>(invpsguid);
                 if (settingModelParent != null)
@@ -158,8 +160,7 @@ namespace SCM.WMS7.Service
                     _crud.Update(settingModelParent);
                 }
 
-                // Deletes, renumbering, inserts and the header update are saved together in this
-                // one commit.
+                // The header update is saved in this commit.
                 _unitofWork.Commit();
 
                 return string.Empty;
@@ -194,6 +195,7 @@ namespace SCM.WMS7.Service
                             _crud.Delete(model);
                         }
                         _crud.Delete(udfModel);
+                        _unitofWork.Commit();
                     }
 
                     //重新排序头和身的FLOW
