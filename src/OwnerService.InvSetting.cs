@@ -351,13 +351,18 @@ namespace SCM.WMS7.Service
             {
                 var user = UserContext.GetLoginUser();
                 string userssid = UserContext.GetUserSessionID();
+                var settingLists = _crud.GetByQuery<owner_inv_setting_list>(q => q.INV_PS_GUID == invpsguid).OrderBy(o => o.SEQ_NO).ToList();
+                var settingFilters = _crud.GetByQuery<owner_inv_setting_filter>(q => q.INV_PS_GUID == invpsguid).ToList();
                 foreach (var whitem in GetWhList())
                 {
                     ScopedTask.Run(scopelist =>
                    {
-                       // The DTO carries only WH_ID and OWNER_ID, so INV_PS_GUID and the lists are
-                       // empty when SaveOwnerInvFlow reads them.
-                       var ownerInvSettingDTO = new OwnerInvSettingEditDTO();
+                       // The DTO carries the setting with its steps and filters, plus the warehouse's
+                       // WH_ID and OWNER_ID.
+                       var ownerInvSettingDTO = CommonMethod.MapData<owner_inv_setting, OwnerInvSettingEditDTO>(invOwner, new OwnerInvSettingEditDTO(), null, "");
+                       ownerInvSettingDTO.INV_PS_GUID = invpsguid;
+                       ownerInvSettingDTO.InvSettingList = settingLists.Select(s => CommonMethod.MapData<owner_inv_setting_list, OwnerInvSettingListEditDTO>(s, new OwnerInvSettingListEditDTO(), null, "")).ToList();
+                       ownerInvSettingDTO.InvSettingFilter = settingFilters.Select(s => CommonMethod.MapData<owner_inv_setting_filter, OwnerInvSettingFilterEditDTO>(s, new OwnerInvSettingFilterEditDTO(), null, "")).ToList();
                        ownerInvSettingDTO.WH_ID = whitem.WH_ID;
                        ownerInvSettingDTO.OWNER_ID = invOwner.OWNER_ID;
 
