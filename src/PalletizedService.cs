@@ -203,11 +203,12 @@ namespace SCM.WMS7.Service
         }
 
         /// <summary>
-        /// This clears only the receipt-level caches. _allProcess is not cleared here, so process
-        /// rows loaded for an earlier receipt stay cached.
+        /// This clears the receipt-level caches, including the cached process rows, so they are
+        /// reloaded for the current receipt.
         /// </summary>
         private void Reset()
         {
+            _allProcess = null;
             _udf = null;
             _details = null;
             _detailLots = null;
@@ -612,7 +613,7 @@ namespace SCM.WMS7.Service
                         {
 
                             receipt_detail_lpn lpnCreate = null;
-                            var lot = detail_lots.FirstOrDefault(q => q.RECEIPT_ID == item.RECEIPT_ID && q.LINE_ID == item.RECEIPT_LINE_ID);
+                            var lot = detail_lots.FirstOrDefault(q => q.RECEIPT_ID == item.RECEIPT_ID && q.LINE_ID == ct.LINE_ID);
                             if (lot != null)
                             {
                                 lpnCreate = CommonMethod.MapData<receipt_detail_lot, receipt_detail_lpn>(lot, new receipt_detail_lpn());
@@ -625,12 +626,12 @@ namespace SCM.WMS7.Service
 
                             CommonMethod.SetLotAttrDefault(_unity, lpnCreate, "IN", lpnCreate.SKU_OWNER_ID, lpnCreate.OWNER_ID, lpnCreate.SKU_ID);
 
-                            lpnCreate.LINE_ID = item.LINE_ID;//赋值流水号
+                            lpnCreate.LINE_ID = ct == detailOne ? item.LINE_ID : null;//赋值流水号
                             decimal num = 0;
                             // A blank or numeric-zero line id gets a new number from the
-                            // RECEIPT_DETAIL_LPN sequence. Writing it back to the item means later
-                            // receipt lines of the same item reuse this id instead of drawing a
-                            // new one.
+                            // RECEIPT_DETAIL_LPN sequence. Only the first receipt line takes the
+                            // item's line id; later receipt lines of the same item draw a new
+                            // one.
                             lpnCreate.LINE_ID = (string.IsNullOrEmpty(lpnCreate.LINE_ID) || (decimal.TryParse(lpnCreate.LINE_ID, out num) && num == 0)) ? NextNumGenService.GetInstance().GenNextNumStr("RECEIPT_DETAIL_LPN", _whModel) : lpnCreate.LINE_ID;
                             item.LINE_ID = lpnCreate.LINE_ID;
 
@@ -768,10 +769,12 @@ namespace SCM.WMS7.Service
                     if (lpns.Any())
                     {
                         _repo.BatchInsert(lpns.ToArray());
+                        lpns.Clear();
                     }
                     if (detail_lpns.Any())
                     {
                         _repo.BatchInsert(detail_lpns.ToArray());
+                        detail_lpns.Clear();
                     }
                     /*修改订单状态*/
                     receiptModel.RECEIPT_STATUS_SC = _incommonmethod.GetReceiptStatus(gitem.Key, _unity, details.Where(w => w.RECEIPT_ID == gitem.Key).ToList());
