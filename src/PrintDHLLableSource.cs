@@ -193,8 +193,8 @@ namespace SCM.WMS7.Service
         }
         /// <summary>
         /// Sums quantity times unit price over the carton's packing lines, e.g. 2 x 10.00 + 1 x
-        /// 5.50 = 25.50. Any error is logged and the amount becomes 0 with no rethrow, so a label
-        /// can carry a zero COD amount.
+        /// 5.50 = 25.50. Any error is logged and rethrown, so the label fails instead of carrying
+        /// a zero COD amount.
         /// </summary>
         public decimal GetOrderAmount(PrintLableQueryDTO printLableQueryDTO, string OwnerID)
         {
@@ -213,6 +213,7 @@ namespace SCM.WMS7.Service
             catch (Exception ex)
             {
                 LogEx.LogError(C.R("Print_000558") + ex.Message);
+                throw;
             }
             return orderAmount;
         }
