@@ -62,6 +62,7 @@ namespace SCM.WMS7.Service
             }
             // The header rows go last, after every child row for the listed ids has been removed.
             _baseDataEx.Delete<putaway_strategy>(PutawayStrategyIDs);
+            CacheMethod.ClearCache<putaway_strategy>(true);
 
             return true;
         }
