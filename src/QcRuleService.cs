@@ -63,14 +63,18 @@ namespace SCM.WMS7.Service
             {
                 ids.Add(keyValues[i][0].ToString());
             }
-            // Detail rows are deleted before their rule headers, and both deletes are committed
-            // together by the single commit below.
+            // Filter rows and detail rows are deleted before their rule headers, and all deletes are
+            // committed together by the single commit below.
+            _crud.Delete<qc_rule_receipt_filter>(d => ids.Contains(d.QC_RULE_ID));
+            _crud.Delete<qc_rule_detail_filter>(d => ids.Contains(d.QC_RULE_ID));
             _crud.Delete<qc_rule_detail>(d => ids.Contains(d.QC_RULE_ID));
             _crud.Delete<qc_rule>(d => ids.Contains(d.QC_RULE_ID));
             _unitofWork.Commit();
             // Caches are cleared after the commit, so a failed commit leaves cached data in place.
             CacheMethod.ClearCache<qc_rule>(true);
             CacheMethod.ClearCache<qc_rule_detail>(true);
+            CacheMethod.ClearCache<qc_rule_receipt_filter>(true);
+            CacheMethod.ClearCache<qc_rule_detail_filter>(true);
             return true;
         }
 
