@@ -27,7 +27,7 @@ namespace SCM.WMS7.Service.QtGridExtensions
        
             // The second type argument is string because the ordering key built by BuildExpression
             // returns string.
-            return qtGridMethod.MakeGenericMethod(new Type[] { type, typeof(string) }).Invoke(null, new object[] { search, datas, expression, "", true });
+            return qtGridMethod.MakeGenericMethod(new Type[] { type, typeof(string) }).Invoke(null, new object[] { search, datas, expression, udfDisplayForqueryGuid, renderHidenCloumn });
         }
 
         /// <summary>
