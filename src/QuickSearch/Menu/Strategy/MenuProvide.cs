@@ -90,7 +90,7 @@ namespace SCM.WMS7.Service.QuickSearch.Menu.Strategy
         private void BuildMenuPath(List<string> menuPath, MenuRole menuRole, ref string fatherMenuId)
         {
             // "0" marks a root. The walk recurses first, so after it returns fatherMenuId holds
-            // the menu's own id, since the last assignment is at the leaf.
+            // the id of the topmost menu, the same one that gives the module name.
             if (menuRole.ParentID != "0")
             {
                 var parent = MenuRoles.Find(x => x.MenuID == menuRole.ParentID);
@@ -99,7 +99,10 @@ namespace SCM.WMS7.Service.QuickSearch.Menu.Strategy
                     BuildMenuPath(menuPath, parent, ref fatherMenuId);
                 }
             }
-            fatherMenuId = menuRole.MenuID;
+            if (string.IsNullOrEmpty(fatherMenuId))
+            {
+                fatherMenuId = menuRole.MenuID;
+            }
             menuPath.Add(menuRole.MenuName);
         }
 
