@@ -201,14 +201,18 @@ namespace SCM.WMS7.Service
                     _repo.Update(inv);
                 }
             }
-            // Lot records are matched on lot alone, not receipt; the First below then needs a
-            // received line with the same receipt and lot, or it throws.
+            // Lot records are matched on lot alone, not receipt; records with no received line of
+            // the same receipt and lot are skipped below.
             var lotmodels = _repo.GetByQuery<lot_attribute>(s => lotIds.Contains(s.LOT)).ToList();
             if (lotmodels != null && lotmodels.Any())
             {
                 foreach (var lotmode in lotmodels)
                 {
-                    var recData = datas.First(f => f.RECEIPT_ID == lotmode.RECEIPT_ID && f.LOT == lotmode.LOT);
+                    var recData = datas.FirstOrDefault(f => f.RECEIPT_ID == lotmode.RECEIPT_ID && f.LOT == lotmode.LOT);
+                    if (recData == null)
+                    {
+                        continue;
+                    }
                     lotmode.Extend(recData, null, false, null, lotAttrFileds.ToArray());
                     lotmode.UPDATED_BY = loginuser.UserID;
                     lotmode.UPDATED_DATE = DateTime.Now;
