@@ -81,7 +81,7 @@ namespace SCM.WMS7.Service
                 // RECEIVED_QTY is reused to carry the quantity still to receive (expected 10,
                 // received 3 gives 7). The rows are loaded untracked, so this value only feeds
                 // GenerateRDH.
-                f.RECEIVED_QTY = f.EXPECTED_QTY - f.RECEIVED_QTY;
+                f.RECEIVED_QTY = f.EXPECTED_QTY - f.REJECTED_QTY - f.RECEIVED_QTY;
             });
 
             var rdh = GenerateRDH(receipts, loc: toSaveDto.LOC);
