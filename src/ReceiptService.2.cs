@@ -153,13 +153,12 @@ namespace SCM.WMS7.Service
                 if (!string.IsNullOrEmpty(resReceipt))
                 {
                     // The expected quantities were already committed before receiving, so a failed
-                    // receipt has to be undone in a separate unit of work. The two GetByID calls
-                    // discard their results; the rollback edits the receipt and receiptDetail
-                    // objects loaded earlier.
+                    // receipt has to be undone in a separate unit of work. The receipt and
+                    // receiptDetail are reloaded so the rollback edits objects of that unit of work.
                     _repo = _unity.Resolve<WMSCrudRepository>();
                     var post_unitofWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
-                    _repo.GetByID<receipt>(receiptid);
-                    _repo.GetByID<receipt_detail>(receiptid, lineidDec);
+                    receipt = _repo.GetByID<receipt>(receiptid);
+                    receiptDetail = _repo.GetByID<receipt_detail>(receiptid, lineidDec);
                     if (receipt != null && receiptDetail != null)
                     {
                         // Subtracts the same amount added before receiving. Example:
@@ -293,9 +292,9 @@ namespace SCM.WMS7.Service
                 var spds = _repo.GetByQuery<shipping_pick_detail>(q => pickids.Contains(q.PICK_ID));
 
                 ShippingContainerService csCService = new ShippingContainerService(_unity);
-                // Customer ids are not made distinct, so a customer that appears on several
-                // distribution lines is packed again for each of its lines.
-                var sots = list.Select(s => s.CUSTOMER_ID).ToList();
+                // Customer ids are made distinct, so a customer that appears on several
+                // distribution lines is packed once for all of its lines.
+                var sots = list.Select(s => s.CUSTOMER_ID).Distinct().ToList();
                 List<string> containerIds = new List<string>();
 
                 foreach (var st in sots)
