@@ -113,10 +113,9 @@ namespace SCM.WMS7.Service
                 }
                 if (!string.IsNullOrEmpty(item.VENDOR_ID))
                 {
-                    // The value is copied from the receipt itself, so this filter always matches.
-                    // A setting's VENDOR_ID therefore only makes the setting a candidate; it does
-                    // not restrict it to that vendor.
-                    curSettingFilters.Add(new owner_rp_setting_filter { ORPS_GUID = item.ORPS_GUID, FILTER_TABLE = "RECEIPT", FILTER_FIELD = "VENDOR_ID", OPERATOR = "==", FILTER_VALUE = receiptEditDTO.VENDOR_ID });
+                    // The value is taken from the setting, so a setting's VENDOR_ID restricts it
+                    // to receipts from that vendor.
+                    curSettingFilters.Add(new owner_rp_setting_filter { ORPS_GUID = item.ORPS_GUID, FILTER_TABLE = "RECEIPT", FILTER_FIELD = "VENDOR_ID", OPERATOR = "==", FILTER_VALUE = item.VENDOR_ID });
                 }
 
                 if (curSettingFilters.Any())
@@ -137,10 +136,10 @@ namespace SCM.WMS7.Service
             }
             if (tempSettingFilters.Count > 0)
             {
-                // Candidates are ordered by MaxInt descending, which is the setting's position in
-                // the owner list, so the last matching setting in list order wins; EXECUTE_SEQ_NO
-                // only breaks ties, and those cannot occur because each position is unique.
-                TempSettingFilter<owner_rp_setting> filter = tempSettingFilters.AsEnumerable().OrderByDescending(o => o.MaxInt).ThenBy(t => t.ExecSeqNO).FirstOrDefault();
+                // Candidates are ordered by EXECUTE_SEQ_NO ascending, so the matching setting with
+                // the lowest sequence number wins; MaxInt, the setting's position in the owner
+                // list, only breaks ties, and then the last one in list order wins.
+                TempSettingFilter<owner_rp_setting> filter = tempSettingFilters.AsEnumerable().OrderBy(t => t.ExecSeqNO).ThenByDescending(o => o.MaxInt).FirstOrDefault();
                 if (filter != null)
                 {
                     return filter.SettingModel;
@@ -256,11 +255,12 @@ namespace SCM.WMS7.Service
                 }
             }
 
-            receipt receipt = _repo.GetQueryableByQuery<receipt>(expression.GetExpression(), false).FirstOrDefault();
+            string selfReceiptId = _order.RECEIPT_ID;
+            receipt receipt = _repo.GetQueryableByQuery<receipt>(expression.GetExpression(), false).Where(r => r.RECEIPT_ID != selfReceiptId).FirstOrDefault();
             if (receipt != null)
             {
                 // Finding the order itself is not a duplicate. The check compares both RECEIPT_ID
-                // and the external id, because a saved order is also found by this query.
+                // and the external id; the query above already leaves the order itself out.
                 if (_order != null && _order.RECEIPT_ID == receipt.RECEIPT_ID && _order.EXTERNAL_RECEIPT_ID == receipt.EXTERNAL_RECEIPT_ID)
                     return;
                 // _order is replaced by the conflicting receipt before the exception is thrown, so
