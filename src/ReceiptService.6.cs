@@ -322,6 +322,7 @@ namespace SCM.WMS7.Service
                                 // and then the exception is thrown.
                                 if (omsreserr != null)
                                 {
+                                    _unitofWork.ResetAndReload();
                                     // Only statuses above 10 are reset, so the invoice status rows
                                     // that already ran can run again.
                                     foreach (var iseb in _repo.GetByQuery<billing_invoice_status>(n => receivableIds.Contains(n.INVOICE_ID) && n.INVOICE_TYPE == SCM.WMS7.DTO.Enum.InvoiceType.Receivable).Where(w => w.STATUS > 10))
