@@ -49,15 +49,28 @@ namespace SCM.WMS7.Service
                 var exeernalReceiptIds = new List<string>();//清除多余数据
                 var repeatIds = new List<string>();//清除重复数据
                 var repeatToCValueDataIds = new List<string>();
+                var rejectedRows = new List<ReceiptToVirtualReturnDTO>();
                 foreach (var toCValue in imporData)
                 {
                     //获取装卸类型描述
+                    if (!string.IsNullOrEmpty(toCValue.LOADING_TYPE_SC) && !loadingTypeDict.ContainsKey(toCValue.LOADING_TYPE_SC))
+                    {
+                        rejectedRows.Add(toCValue);
+                        syncResults.Add(new SyncResult
+                        {
+                            IS_OK = "N",
+                            DATA = toCValue,
+                            ERROR_MSG = C.R("Inbound_000226")
+                        });
+                        continue;
+                    }
                     var ltVal = string.IsNullOrEmpty(toCValue.LOADING_TYPE_SC) ? null : loadingTypeDict[toCValue.LOADING_TYPE_SC];
                     // A loading type code already found to share its description with another code
                     // is rejected again here without recounting, so every row carrying it fails
                     // with the same message.
                     if (repeatToCValueDataIds.Contains(toCValue.LOADING_TYPE_SC))
                     {
+                        rejectedRows.Add(toCValue);
                         //错误信息集合
                         syncResults.Add(new SyncResult
                         {
@@ -77,6 +90,7 @@ namespace SCM.WMS7.Service
                         if (count > 1)
                         {
                             repeatToCValueDataIds.Add(toCValue.LOADING_TYPE_SC);
+                            rejectedRows.Add(toCValue);
                             //错误信息集合
                             syncResults.Add(new SyncResult
                             {
@@ -103,6 +117,8 @@ namespace SCM.WMS7.Service
                     }
 
                 }
+
+                imporData = imporData.Except(rejectedRows).ToList();
 
                 // Every row whose number repeats is rejected, including its first occurrence.
                 // Afterwards imporData keeps one row per number, which the FirstOrDefault lookups
