@@ -322,9 +322,10 @@ namespace SCM.WMS7.Service
 
             var receiptIds = allReceiptDetails.Select(g => g.RECEIPT_ID).Distinct().ToList();
             var lienIds = allReceiptDetails.Select(g => g.LINE_ID).Distinct().ToList();
-            // Matching is done separately on receipt ids and line ids, so with several receipts
-            // this can also load lines whose pair never appeared in the view result.
-            var Details = _repo.GetQueryableByQuery<receipt_detail>(x => receiptIds.Contains(x.RECEIPT_ID) && lienIds.Contains(x.LINE_ID)).ToList();
+            // Matching is done separately on receipt ids and line ids, then narrowed to the
+            // receipt and line pairs that appeared in the view result.
+            var Details = _repo.GetQueryableByQuery<receipt_detail>(x => receiptIds.Contains(x.RECEIPT_ID) && lienIds.Contains(x.LINE_ID)).ToList()
+                .Where(d => allReceiptDetails.Any(a => a.RECEIPT_ID == d.RECEIPT_ID && a.LINE_ID == d.LINE_ID)).ToList();
             var Lots = _repo.GetQueryableByQuery<receipt_detail_lot>(x => receiptIds.Contains(x.RECEIPT_ID) && lienIds.Contains(x.LINE_ID)).ToList();
 
             var result = new List<ReceiptDetailHistoryEditDTO>();
