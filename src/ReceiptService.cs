@@ -147,7 +147,16 @@ namespace SCM.WMS7.Service
                     return result;
                 }
             }
-			// receiptModel is dereferenced here even when the lookup above found nothing.
+            else
+            {
+                result.Add(new SyncResult()
+                {
+                    IS_OK = "N",
+                    ERROR_MSG = C.R("RECEIPT_NOT_EXIST_OR_DELETED")
+                });
+                return result;
+            }
+			// receiptModel is known to exist here.
 			var receiptProcessModel = _repo.Get<receipt_process>(q => q.RECEIPT_ID == receiptModel.RECEIPT_ID);
 			var receiptDate = _repo.GetByQuery<receipt_detail>(q => q.RECEIPT_ID == receiptid);
             // A receipt with no lines is only reset to New. No commit runs on this path, and the
