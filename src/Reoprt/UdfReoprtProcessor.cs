@@ -114,9 +114,13 @@ namespace SCM.WMS7.Service.Reoprt
             // Key matching ignores case, so "sku_gid" fills SKU_GID.
             if (o.TryGetValue(field, StringComparison.OrdinalIgnoreCase, out JToken jt))
             {
-                // Convert.ChangeType has no path to Nullable<T>, so it throws for nullable
-                // property types; a JSON null also throws for value types.
-                return Convert.ChangeType(jt.Value<object>(), t);
+                // Nullable property types are converted through their underlying type; a JSON
+                // null yields null.
+                if (jt.Type == JTokenType.Null)
+                {
+                    return null;
+                }
+                return Convert.ChangeType(jt.Value<object>(), Nullable.GetUnderlyingType(t) ?? t);
             }
             return null;
         }
