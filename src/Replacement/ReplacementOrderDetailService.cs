@@ -381,6 +381,7 @@ namespace SCM.WMS7.Service.Replacement
             if (_receiptType.Contains(_editDto.REPLACEMENT_TYPE))
             {
                 SetReceipt();
+                _order = null;
                 return;
             }
             SetShippingOrder();
