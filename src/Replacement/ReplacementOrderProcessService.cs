@@ -289,7 +289,7 @@ namespace SCM.WMS7.Service.Replacement
                         }
 
                         //重新获取替代订单明细
-                        SearchReplacementOrderDetail(replacementIds);
+                        SearchReplacementOrderDetail(new List<string>() { _replacementId });
 
                         //生成出库单
                         if (replacementShippingSkuDetailList.Any())
