@@ -15,8 +15,8 @@ namespace SCM.WMS7.Service.Review
     public class BarCodeSingle
     {
         /// <summary>
-        /// Guards only the creation of the single instance; the dictionaries below are never
-        /// locked, so concurrent adds and reads from different requests are not synchronized.
+        /// Guards the creation of the single instance and every access to the dictionaries
+        /// below, so concurrent adds and reads from different requests are serialized.
         /// </summary>
         static readonly object LockObj = new object();
 
@@ -105,6 +105,7 @@ namespace SCM.WMS7.Service.Review
 
             // Replaces any earlier scan list for the key, so the latest call wins and the stored
             // list is the caller's own list instance.
+            lock (LockObj)
             if (!barCodeDic.ContainsKey(key))
             {
                 barCodeDic.Add(key, value);
@@ -132,6 +133,7 @@ namespace SCM.WMS7.Service.Review
 
             // Returns null, not an empty list, when nothing was stored for the key.
             List<string> value = null;
+            lock (LockObj)
             if (barCodeDic.ContainsKey(key))
             {
                 barCodeDic.TryGetValue(key, out value);
@@ -155,6 +157,7 @@ namespace SCM.WMS7.Service.Review
             key = ((wh != null) ? wh.WH_GID : string.Empty) + key;
             // Unlike the other add methods this one keeps the first value: a later add for the
             // same key is ignored until RemoveOrder clears it.
+            lock (LockObj)
             if (!orderDic.ContainsKey(key))
             {
                 orderDic.Add(key, value);
@@ -180,6 +183,7 @@ namespace SCM.WMS7.Service.Review
 
             }
 
+            lock (LockObj)
             if (orderDic.ContainsKey(key))
             {
                 orderDic.Remove(key);
@@ -197,6 +201,7 @@ namespace SCM.WMS7.Service.Review
             var wh = CommonHelper.GetWarehouseFromSession();
             key = ((wh != null) ? wh.WH_GID : string.Empty) + key;
             ShippingOrderEditDTO value = null;
+            lock (LockObj)
             if (orderDic.ContainsKey(key))
             {
                 orderDic.TryGetValue(key, out value);
@@ -220,6 +225,7 @@ namespace SCM.WMS7.Service.Review
             var wh = CommonHelper.GetWarehouseFromSession();
             key = ((wh != null) ? wh.WH_GID : string.Empty) + key;
             // Overwrites any earlier order lines stored for the key.
+            lock (LockObj)
             if (!orderDetailDic.ContainsKey(key))
             {
                 orderDetailDic.Add(key, value);
@@ -241,6 +247,7 @@ namespace SCM.WMS7.Service.Review
             var wh = CommonHelper.GetWarehouseFromSession();
             key = ((wh != null) ? wh.WH_GID : string.Empty) + key;
             // Removing a missing key does nothing.
+            lock (LockObj)
             if (orderDetailDic.ContainsKey(key))
             {
                 orderDetailDic.Remove(key);
@@ -258,6 +265,7 @@ namespace SCM.WMS7.Service.Review
             var wh = CommonHelper.GetWarehouseFromSession();
             key = ((wh != null) ? wh.WH_GID : string.Empty) + key;
             List<shipping_order_detail> value = null;
+            lock (LockObj)
             if (orderDetailDic.ContainsKey(key))
             {
                 orderDetailDic.TryGetValue(key, out value);
@@ -281,6 +289,7 @@ namespace SCM.WMS7.Service.Review
             key = ((wh != null) ? wh.WH_GID : string.Empty) + key;
 
             // Overwrites any earlier owner stored for the key.
+            lock (LockObj)
             if (!ownerDic.ContainsKey(key))
             {
                 ownerDic.Add(key, value);
@@ -304,6 +313,7 @@ namespace SCM.WMS7.Service.Review
 
             key = ((wh != null) ? wh.WH_GID : string.Empty) + key;
 
+            lock (LockObj)
             if (ownerDic.ContainsKey(key))
             {
                 ownerDic.Remove(key);
@@ -325,6 +335,7 @@ namespace SCM.WMS7.Service.Review
             // Null when no owner is stored for the key.
             owner owner = null;
 
+            lock (LockObj)
             if (ownerDic.ContainsKey(key))
             {
                 ownerDic.TryGetValue(key, out owner);
@@ -347,6 +358,7 @@ namespace SCM.WMS7.Service.Review
             key = ((wh != null) ? wh.WH_GID : string.Empty) + key;
             // Keeps the first wave list for a key and ignores later adds. No method shown removes
             // from dicWaveDetail, so the first list stays for the life of the process.
+            lock (LockObj)
             if (!dicWaveDetail.ContainsKey(key))
             {
                 dicWaveDetail.Add(key, waveList);
@@ -364,6 +376,7 @@ namespace SCM.WMS7.Service.Review
             var wh = CommonHelper.GetWarehouseFromSession();
             key = ((wh != null) ? wh.WH_GID : string.Empty) + key;
             List<WaveDetailQueryDTO> waveList = null;
+            lock (LockObj)
             if (dicWaveDetail.ContainsKey(key))
             {
                 dicWaveDetail.TryGetValue(key, out waveList);
@@ -383,6 +396,7 @@ namespace SCM.WMS7.Service.Review
             var wh = CommonHelper.GetWarehouseFromSession();
             key = ((wh != null) ? wh.WH_GID : string.Empty) + key;
             // Overwrites any earlier pick lines stored for the key.
+            lock (LockObj)
             if (!dicPickDetail.ContainsKey(key))
             {
                 dicPickDetail.Add(key, value);
@@ -405,6 +419,7 @@ namespace SCM.WMS7.Service.Review
             var wh = CommonHelper.GetWarehouseFromSession();
             key = ((wh != null) ? wh.WH_GID : string.Empty) + key;
             List<shipping_pick_detail> pickDetailList = null;
+            lock (LockObj)
             if (dicPickDetail.ContainsKey(key))
             {
                 dicPickDetail.TryGetValue(key, out pickDetailList);
@@ -429,6 +444,7 @@ namespace SCM.WMS7.Service.Review
             // Shares dicWaveDetail with AddWaveOrderDic but overwrites instead of keeping the
             // first value, so whichever method ran last decides what both getters return for the
             // same key.
+            lock (LockObj)
             if (!dicWaveDetail.ContainsKey(key))
             {
                 dicWaveDetail.Add(key, waveList);
@@ -453,6 +469,7 @@ namespace SCM.WMS7.Service.Review
             // Reads the same dictionary as GetWaveOrder, so for one key both getters return the
             // same list.
             List<WaveDetailQueryDTO> waveList = null;
+            lock (LockObj)
             if (dicWaveDetail.ContainsKey(key))
             {
                 dicWaveDetail.TryGetValue(key, out waveList);
