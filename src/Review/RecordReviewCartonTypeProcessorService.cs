@@ -51,13 +51,14 @@ namespace SCM.WMS7.Service.Review
             this.cacheShippingOrderRelatedData.Register(orderId, null);
             this.cartonNo = cartonNo;
             // Clears the lazily cached order and packing data so a reused instance reloads it for
-            // the newly registered ids; the order partner is not cleared here.
+            // the newly registered ids; the order partner is cleared as well.
             Reset();
         }
 
         private void Reset()
         {
             this.order = null;
+            this.orderParter = null;
             this.shippingPacking = null;
             this.shippingPackingDetails = null;
             this.shippingPackingDetailLists = null;
@@ -105,12 +106,15 @@ namespace SCM.WMS7.Service.Review
 
         public void Process()
         {
-            // ShippingPacking is dereferenced here before the null check below, so a missing
-            // packing record fails at this line rather than returning.
+            // A missing order or packing record returns before the packing service is initialised.
+            if (Order == null || ShippingPacking == null)
+            {
+                return;
+            }
             packingService.Init(ShippingPacking.SHIPPING_PACKING_ID);
             // Nothing is recorded until the whole packing is reviewed, so a partial review writes
             // no counts.
-            if (Order == null || ShippingPacking == null || !packingService.IsReviewedCompleted)
+            if (!packingService.IsReviewedCompleted)
             {
                 return;
             }
