@@ -342,7 +342,7 @@ namespace SCM.WMS7.Service.Review
             //处理task表
             var samplingContainerTask =
                 _sampling_container_taskRepository.Get(n =>
-                    samplingContainerId.Contains(n.SAMPLING_CONTAINER_ID) && n.IS_VALUABLE == "N");
+                    samplingContainerId.Equals(n.SAMPLING_CONTAINER_ID) && n.IS_VALUABLE == "N");
             //检查抽检任务状态
             checkTaskStatus(samplingContainerTask);
 
