@@ -1341,9 +1341,10 @@ namespace SCM.WMS7.Service.Review
                             return C.R("Review_000609");
                         }
 
-                        // The total is increased by the quantities the view rows held when read.
+                        // The total is increased by the gap between the expected quantities and the
+                        // quantities the view rows held when read.
                         // The lines are then set to their full expected quantity.
-                        samplingContainer.TOTAL_SAMPLING_QTY = samplingContainer.TOTAL_SAMPLING_QTY + details.Sum(d => d.SAMPLING_SKU_QTY);
+                        samplingContainer.TOTAL_SAMPLING_QTY = samplingContainer.TOTAL_SAMPLING_QTY + (details.Sum(d => d.SCONTAINER_QTY) - details.Sum(d => d.SAMPLING_SKU_QTY));
                         _sampling_container_Repository.Update(samplingContainer);
 
                         foreach (var detail in details)
