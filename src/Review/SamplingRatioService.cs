@@ -159,8 +159,8 @@ namespace SCM.WMS7.Service.Review
             {
                 try
                 {
-                    // Duplicates are checked only against rows that existed before the import
-                    // began, because the lookup list is not refreshed as items are inserted.
+                    // Duplicates are checked against rows that existed before the import began
+                    // and rows inserted earlier in this import.
                     if (lwhIds.FirstOrDefault(e => e.LOGICAL_WH_ID == item.LOGICAL_WH_ID) != null)
                     {
                         throw new Exception(string.Format(C.R("Review_000628"),C.R("LOGICAL_WH_ID"),item.LOGICAL_WH_ID));
@@ -183,6 +183,7 @@ namespace SCM.WMS7.Service.Review
                     _samplingRatioRepository.Insert(itemModel);
                     // The commit runs per item, so valid rows are kept even when later rows fail.
                     _punitOfWork.Commit();
+                    lwhIds.Add(itemModel);
                 }
                 catch (Exception e)
                 {
