@@ -96,9 +96,13 @@ namespace SCM.WMS7.Service
                 lots = lots.Where(s => s.EXTERNAL_LOT == extLot).ToList();
             }
             var extlotLotId = lots.Select(s => s.LOT).ToList();
-            // Filtering by external lot happens after the over-review check, so that check counts
-            // lines of every lot while the allocation below only uses lines of the scanned lot.
+            // Filtering by external lot happens after the first over-review check, so the check is
+            // repeated on the lines of the scanned lot that the allocation below uses.
             pickDetails = pickDetails.Where(s => extlotLotId.Contains(s.LOT)).ToList();
+            reviewTotal = pickDetails.Sum(s => s.REVIEWED_QTY);
+            pickTotal = pickDetails.Sum(s => s.PICKED_QTY);
+            if (reviewTotal + _packqty > pickTotal)
+                return C.R("ReviewService_000052");
             HashSet<string> udReviewOrderIds = new HashSet<string>();
             foreach (var item in pickDetails)
             {
