@@ -222,6 +222,7 @@ namespace SCM.WMS7.Service
                     // gives "10". From 100 on they grow to three digits, since nothing caps the
                     // counter.
                     int mt = 1;
+                    List<string> orderIds = id ?? new List<string>();
                     foreach (var item in surepickList)
                     {
                         string marking = string.Empty;
@@ -235,7 +236,7 @@ namespace SCM.WMS7.Service
                         }
                         //根据订单和渠道 设置唛头
                         var tradList = _unity.CR<CrudRepository<shipping_trade_partner>>(
-                            _shippingTradePartnerCrud).GetByQuery(s => id.Contains(s.SHIPPING_ORDER_ID) && s.CUSTOMER_ID == item.CUSTOMER_ID).ToList();
+                            _shippingTradePartnerCrud).GetByQuery(s => orderIds.Contains(s.SHIPPING_ORDER_ID) && s.CUSTOMER_ID == item.CUSTOMER_ID).ToList();
                         if (tradList != null && tradList.Count > 0)
                         {
                             List<string> _oId =
