@@ -411,10 +411,12 @@ namespace SCM.WMS7.Service
                     l.EXECUTE_B_DATE = DateTime.Now;
                     l.EXECUTE_E_DATE = DateTime.Now;
                 }
+                _unity.CR(_shippingProcessListCrud).Update(l);
                 shipping_process inbound_process = _unity.CR(_shippingProcessCrud).GetByID(_requestDto.SHIPPING_ORDER_ID);
                 // The operation flow is rebuilt from the process list in sequence order, using the
                 // "OT" type.
                 inbound_process.ORDER_OPERATION_FLOW = CommonMethod.GetOperationFlowStatus(_requestDto.SHIPPING_ORDER_ID, inbound_process.ORDER_OPERATION_FLOW, lists, "OT");
+                _unity.CR(_shippingProcessCrud).Update(inbound_process);
             }
         }
 
