@@ -266,10 +266,9 @@ namespace SCM.WMS7.Service
                         {
                             orderPickDetailModel.IS_LOAD = "Y";
                         }
-                        // After a successful bind, serialModelList still holds Reviewed rows, so
-                        // the loop continues. Otherwise earlier errors are discarded and the loop
-                        // ends.
-                        if (serialModelList.Any(a => a.SHIPPING_SERIAL_STATUS == (int)SSHD_SERIAL_STATUS.Reviewed))
+                        // If no serial was bound, the loop continues with the next pick. After a
+                        // successful bind, earlier errors are discarded and the loop ends.
+                        if (!serialNOList.Any())
                         {
                             continue;
                         }
