@@ -135,22 +135,26 @@ namespace SCM.WMS7.Service
                     if (!string.IsNullOrEmpty(printInfo))
                     {
                         var printTemplateList = printInfo.Split("*").ToList();
+                        var templateIndex = 0;
                         // 新面单号单据已增加但未提交就获取原先的运单号信息
                         foreach (var item in printTemplateList)
                         {
                             // Each print template is paired with the waybill at the same position:
-                            // with "A,B" and "T1*T2", T1 goes to A and T2 to B. IndexOf returns
-                            // the first match, so two identical templates both land on the first
-                            // waybill. If there are more templates than waybills, the index runs
-                            // past waybillNos and throws.
-                            var carrierWayBill = _repo.Get<carrier_waybill>(p => p.CARRIER_ID == keys.carrierId && p.WAYBILL_NO == waybillNos[printTemplateList.IndexOf(item)], false);
+                            // with "A,B" and "T1*T2", T1 goes to A and T2 to B. Templates beyond
+                            // the number of waybills are not recorded.
+                            if (templateIndex >= waybillNos.Length)
+                            {
+                                break;
+                            }
+                            var waybillNo = waybillNos[templateIndex++];
+                            var carrierWayBill = _repo.Get<carrier_waybill>(p => p.CARRIER_ID == keys.carrierId && p.WAYBILL_NO == waybillNo, false);
                             var iinsert = false;
                             if (carrierWayBill == null)
                             {
                                 carrierWayBill = new carrier_waybill();
 
                                 carrierWayBill.CARRIER_ID = keys.carrierId;
-                                carrierWayBill.WAYBILL_NO = waybillNos[printTemplateList.IndexOf(item)];
+                                carrierWayBill.WAYBILL_NO = waybillNo;
                                 carrierWayBill.SUB_ORDER = udfSetting?.SUB_ORDER;
 
                                 iinsert = true;
