@@ -102,9 +102,9 @@ namespace SCM.WMS7.Service
                 if (scanSuitCont.Count > 0)
                 {
                     // A kit is complete only as far as its scarcest component allows, so the
-                    // smallest ratio wins: ratios of 3.5 and 2 give 2. The result is not rounded,
-                    // so partial kits appear as fractions.
-                    return scanSuitCont.Min();
+                    // smallest ratio wins: ratios of 3.5 and 2 give 2. The result is rounded down,
+                    // so partial kits are not counted.
+                    return Math.Floor(scanSuitCont.Min());
                 }
             }
             catch (Exception ex)
