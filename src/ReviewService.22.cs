@@ -157,6 +157,7 @@ namespace SCM.WMS7.Service
                 //出库打包头
                 shipping_packing packingModel = _repo.GetByID<shipping_packing>(shippingPackingId);
                 decimal packingQty = reviewQty;
+                decimal scanQty = reviewQty;
 
                 // Scan is called once for each distinct SKU, before the transaction opens, so a
                 // carton-order rejection throws before anything is written.
@@ -234,7 +235,7 @@ namespace SCM.WMS7.Service
                                     // already reviewed.
                                     var canReviewQty = CommonMethod.GetDecReduce(pickModel.PICKED_QTY, pickModel.REVIEWED_QTY);
                                     var qty = canReviewQty >= reviewQty ? reviewQty : canReviewQty;
-                                    UpdatePickDetialStatusAsync(detailModel.SHIPPING_ORDER_ID, pickModel.PICK_ID, reviewQty, LoginUserInfo, UserContext.GetUserSessionID(), _unity, 40, null, detailModel.LINE_ID);
+                                    UpdatePickDetialStatusAsync(detailModel.SHIPPING_ORDER_ID, pickModel.PICK_ID, qty, LoginUserInfo, UserContext.GetUserSessionID(), _unity, 40, null, detailModel.LINE_ID);
                                     reviewQty = CommonMethod.GetDecReduce(reviewQty, qty);
                                     if (reviewQty == 0)
                                         break;
@@ -255,7 +256,7 @@ namespace SCM.WMS7.Service
                             packingDetailModel.CARTON_STATUS = CartonStatus.Processing;
                             // Theoretical weight grows by gross weight times quantity. For
                             // example, 2.5 times 4 adds 10 to the current weight.
-                            packingDetailModel.THEORY_WEIGHT = CommonMethod.GetDecValue(packingDetailModel.THEORY_WEIGHT) + CommonMethod.GetDecValue(gross) * reviewQty;
+                            packingDetailModel.THEORY_WEIGHT = CommonMethod.GetDecValue(packingDetailModel.THEORY_WEIGHT) + CommonMethod.GetDecValue(gross) * scanQty;
                             packingDetailModel.REVIEW_BY = LoginUserInfo.UserID;
                             packingDetailModel.REVIEW_DATE = DateTime.Now;
                             AutoFillModelData(packingDetailModel);
@@ -273,7 +274,7 @@ namespace SCM.WMS7.Service
                             packingDetailModel.CARTON_QTY = packingQty;
                             packingDetailModel.IS_ACTIVE = "Y";//新增状态 1 可用
                             packingDetailModel.CARTON_STATUS = CartonStatus.Processing; //工作中)
-                            packingDetailModel.THEORY_WEIGHT = CommonMethod.GetDecValue(packingDetailModel.THEORY_WEIGHT) + CommonMethod.GetDecValue(gross) * reviewQty;
+                            packingDetailModel.THEORY_WEIGHT = CommonMethod.GetDecValue(packingDetailModel.THEORY_WEIGHT) + CommonMethod.GetDecValue(gross) * scanQty;
                             packingDetailModel.REVIEW_BY = LoginUserInfo.UserID;
                             packingDetailModel.REVIEW_DATE = DateTime.Now;
                             AutoFillModelData(packingDetailModel);
