@@ -90,10 +90,10 @@ namespace SCM.WMS7.Service
           var otherBomDetial = bomList.Where(w => w.IS_MAIN_CONPONENT == "N").ToList();
           foreach (var bomItem in otherBomDetial)
           {
-            // Each other component's amount is reviewQty times its own BOM_QTY. For example,
-            // reviewQty 2 and BOM_QTY 3 give 6. It is added to sumPackingQty as well as to the
-            // carton.
-            decimal score = reviewQty * bomItem.BOM_QTY;//计算当前的非主要子件应复核量
+            // Each other component's amount is the number of sets just finished times its own
+            // BOM_QTY. For example, 2 sets and BOM_QTY 3 give 6. It is added to sumPackingQty as
+            // well as to the carton.
+            decimal score = (packinglast - picklast) * bomItem.BOM_QTY;//计算当前的非主要子件应复核量
             sumPackingQty += score;
             var itemPicks = pickDetials.Where(p => p.SKU_ID == bomItem.COMPONENT_SKU_ID).ToList();
             if (itemPicks != null && itemPicks.Any())
