@@ -86,10 +86,10 @@ namespace SCM.WMS7.Service
                     throw new BusinessException(string.Concat(C.R("ReviewService_000007"), ":", cartonnos));
                 }
 
-                // Deletes loop over every requested carton number, not only the matched ones, so
-                // an unmatched or foreign number still gets a delete attempt with no effect on
-                // totals.
-                foreach (var cartonno in cartonnoarry)  
+                // Deletes loop over the matched carton numbers only, so the cartons removed are
+                // the same ones that are subtracted from the totals and from the picks.
+                pickDetailList = pickDetailList.Where(q => selectshippingPackingDetailEntityList.Any(u => u.CARTON_NO == q.CARTON_NO)).ToList();
+                foreach (var cartonno in selectshippingPackingDetailEntityList.Select(u => u.CARTON_NO).Distinct().ToList())  
                 {
                     //删除箱子和箱子明细
                     CommonMethod.ExecuteDeleteSqlCommand(uow, "SHIPPING_PACKING_DETAIL_LIST", new List<string>() { nameof(shipping_packing_detail_list.SHIPPING_PACKING_ID), nameof(shipping_packing_detail_list.CARTON_NO) }, new List<string>() { packingModel.SHIPPING_PACKING_ID, cartonno });
@@ -98,9 +98,8 @@ namespace SCM.WMS7.Service
 
                 //总件数
                 var reviewitemqty = selectshippingPackingDetailEntityList.Sum(m => Convert.ToDecimal(m.PACKING_QTY));
-                // The sum and count come from the selected rows only, so cartons that were
-                // filtered out by creator are deleted below but are not subtracted from the
-                // totals.
+                // The sum and count come from the selected rows only, matching the cartons
+                // deleted above.
                 if (reviewitemqty < 0) reviewitemqty = 0;
                 //总箱数
                 var reviewboxqty = selectshippingPackingDetailEntityList.Count;
@@ -174,8 +173,8 @@ namespace SCM.WMS7.Service
                             UpdatePickDetialStatusAsync(item.SHIPPING_ORDER_ID, item.PICK_ID, (reviewedQty ?? 0), user, sessionId, null, OrderStatus.Picked, wh, 0, false);
 
                             // When this line covers the rest, it absorbs the whole remainder and
-                            // the loop stops. Example: line 5, remaining 3, the pick is set to 3
-                            // and the local value becomes 2.
+                            // the loop stops. Example: line 5, remaining 3, the pick is reduced by
+                            // 3 and the local value becomes 2.
                             item.REVIEWED_QTY = CommonMethod.GetDecReduce(item.REVIEWED_QTY, reviewedQty);
                             break;
                         }
