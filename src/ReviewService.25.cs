@@ -228,10 +228,9 @@ namespace SCM.WMS7.Service
                                         return new WebApiResult { EXEC_RESULT = "N", ERROR_MSG = C.R("ReviewService_000012") };
                                     }
 
-                                    // This check runs against the stored reviewed quantity only.
-                                    // Earlier items in the same request are not subtracted, so two
-                                    // scans of the same SKU can each pass on their own.
-                                    if (CommonMethod.GetDecReduce(availableqty, skuitem.PACKING_QTY) < 0)
+                                    // This check runs against the stored reviewed quantity less
+                                    // the earlier items of the same SKU in this request.
+                                    if (CommonMethod.GetDecReduce(CommonMethod.GetDecReduce(availableqty, detailbjlist.Where(p => p.BARCODE == skuitem.BARCODE && p.UOM_ID == skuitem.UOM_ID && p.SKU_ID == skuitem.SKU_ID && p.OWNER_ID == skuitem.OWNER_ID).Sum(p => p.PACKING_QTY)), skuitem.PACKING_QTY) < 0)
                                     {
                                         return new WebApiResult { EXEC_RESULT = "N", ERROR_MSG = C.R("ReviewService_000013") };
                                     }
@@ -309,7 +308,7 @@ namespace SCM.WMS7.Service
                                         return new WebApiResult { EXEC_RESULT = "N", ERROR_MSG = C.R("ReviewService_000012") };
                                     }
 
-                                    if (CommonMethod.GetDecReduce(availableqty, skuitem.PACKING_QTY) < 0)
+                                    if (CommonMethod.GetDecReduce(CommonMethod.GetDecReduce(availableqty, detailbjlist.Where(p => p.BARCODE == skuitem.BARCODE && p.UOM_ID == skuitem.UOM_ID && p.SKU_ID == skuitem.SKU_ID && p.OWNER_ID == skuitem.OWNER_ID).Sum(p => p.PACKING_QTY)), skuitem.PACKING_QTY) < 0)
                                     {
                                         return new WebApiResult { EXEC_RESULT = "N", ERROR_MSG = C.R("ReviewService_000013") };
                                     }
@@ -379,7 +378,7 @@ namespace SCM.WMS7.Service
                                 // compared lot attribute and CLIENT_VALUES all match. Null and
                                 // empty CLIENT_VALUES count as equal. Any other difference creates
                                 // a new row.
-                                var spdlmodel=addsppdlmodel.FirstOrDefault(q => q.OWNER_ID == item.OWNER_ID && q.SKU_ID == item.SKU_ID && q.UOM_ID == item.UOM_ID && q.LOT_ATTR01 == item.LOT_ATTR01 && q.LOT_ATTR03 == item.LOT_ATTR03 && q.LOT_ATTR04 == item.LOT_ATTR04 && q.LOT_ATTR06 == item.LOT_ATTR06 && q.LOT_ATTR07 == item.LOT_ATTR07 && q.LOT_ATTR08 == item.LOT_ATTR08 && q.LOT_ATTR09 == item.LOT_ATTR09 && q.LOT_ATTR10 == item.LOT_ATTR10 && q.LOT_ATTR11 == item.LOT_ATTR11 && q.LOT_ATTR12 == item.LOT_ATTR12 && (q.CLIENT_VALUES ?? "") == (item.CLIENT_VALUES ?? ""));
+                                var spdlmodel=addsppdlmodel.FirstOrDefault(q => q.CARTON_NO == item.CARTON_NO && q.OWNER_ID == item.OWNER_ID && q.SKU_ID == item.SKU_ID && q.UOM_ID == item.UOM_ID && q.LOT_ATTR01 == item.LOT_ATTR01 && q.LOT_ATTR03 == item.LOT_ATTR03 && q.LOT_ATTR04 == item.LOT_ATTR04 && q.LOT_ATTR06 == item.LOT_ATTR06 && q.LOT_ATTR07 == item.LOT_ATTR07 && q.LOT_ATTR08 == item.LOT_ATTR08 && q.LOT_ATTR09 == item.LOT_ATTR09 && q.LOT_ATTR10 == item.LOT_ATTR10 && q.LOT_ATTR11 == item.LOT_ATTR11 && q.LOT_ATTR12 == item.LOT_ATTR12 && (q.CLIENT_VALUES ?? "") == (item.CLIENT_VALUES ?? ""));
                                 if (spdlmodel != null)
                                 {
                                     item.GUID = spdlmodel.GUID;
