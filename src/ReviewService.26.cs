@@ -182,13 +182,14 @@ namespace SCM.WMS7.Service
                                 {
                                     // The pick lines were loaded with AsNoTracking, so these
                                     // assignments only change the in-memory values used for the
-                                    // comparisons. Those values are put into pack units here,
-                                    // before they are compared with reviewedqtyQQ.
-                                    data.REVIEWED_QTY = data.REVIEWED_QTY / data.PACK_QTY;
-                                    if (data.REVIEWED_QTY >= reviewedqtyQQ)
+                                    // comparisons. Those values are put into pack units in locals
+                                    // here, before they are compared with reviewedqtyQQ.
+                                    var datapackqty = (data.PACK_QTY == 0 ? 1 : data.PACK_QTY);
+                                    var datareviewedqty = data.REVIEWED_QTY / datapackqty;
+                                    if (datareviewedqty >= reviewedqtyQQ)
                                     {
                                         UpdatePickDetialStatusAsync(data.SHIPPING_ORDER_ID, data.PICK_ID, reviewedqtyQQ, user, userSessionid, null, OrderStatus.Picked, wh, 0, false, true);
-                                        data.REVIEWED_QTY = CommonMethod.GetDecReduce(data.REVIEWED_QTY, reviewedqtyQQ);
+                                        data.REVIEWED_QTY = CommonMethod.GetDecReduce(data.REVIEWED_QTY, reviewedqtyQQ * datapackqty);
                                         break;
                                     }
                                     else
@@ -196,8 +197,8 @@ namespace SCM.WMS7.Service
                                         // This line cannot take the full decrease, so all of its
                                         // reviewed quantity is released and the rest carries on to
                                         // the next line.
-                                        reviewedqtyQQ = CommonMethod.GetDecReduce(reviewedqtyQQ, data.REVIEWED_QTY);
-                                        UpdatePickDetialStatusAsync(data.SHIPPING_ORDER_ID, data.PICK_ID, data.REVIEWED_QTY.Value, user, userSessionid, null, OrderStatus.Picked, wh, 0, false, true);
+                                        reviewedqtyQQ = CommonMethod.GetDecReduce(reviewedqtyQQ, datareviewedqty);
+                                        UpdatePickDetialStatusAsync(data.SHIPPING_ORDER_ID, data.PICK_ID, datareviewedqty.Value, user, userSessionid, null, OrderStatus.Picked, wh, 0, false, true);
                                         data.REVIEWED_QTY = 0;
                                     }
                                 }
@@ -208,20 +209,21 @@ namespace SCM.WMS7.Service
                                 // increase.
                                 if (CommonMethod.GetDecReduce(data.PICKED_QTY, data.REVIEWED_QTY) > 0)
                                 {
-                                    data.REVIEWED_QTY = data.REVIEWED_QTY/data.PACK_QTY;
-                                    data.PICKED_QTY = data.PICKED_QTY / data.PACK_QTY;
-                                    if (CommonMethod.GetDecReduce(data.PICKED_QTY, data.REVIEWED_QTY) >= reviewedqtyQQ)
+                                    var datapackqty = (data.PACK_QTY == 0 ? 1 : data.PACK_QTY);
+                                    var datareviewedqty = data.REVIEWED_QTY / datapackqty;
+                                    var datapickedqty = data.PICKED_QTY / datapackqty;
+                                    if (CommonMethod.GetDecReduce(datapickedqty, datareviewedqty) >= reviewedqtyQQ)
                                     {
                                         UpdatePickDetialStatusAsync(data.SHIPPING_ORDER_ID, data.PICK_ID, reviewedqtyQQ, user, userSessionid, null, OrderStatus.Reviewed, wh, 0, false, true);
-                                        data.REVIEWED_QTY = CommonMethod.GetDecPlus(data.REVIEWED_QTY, reviewedqtyQQ);
+                                        data.REVIEWED_QTY = CommonMethod.GetDecPlus(data.REVIEWED_QTY, reviewedqtyQQ * datapackqty);
                                         break;
                                     }
                                     else
                                     {
                                         // This line can take only its unreviewed balance. The
                                         // remainder carries on to the next line.
-                                        reviewedqtyQQ = CommonMethod.GetDecReduce(reviewedqtyQQ, CommonMethod.GetDecReduce(data.PICKED_QTY, data.REVIEWED_QTY));
-                                        UpdatePickDetialStatusAsync(data.SHIPPING_ORDER_ID, data.PICK_ID, CommonMethod.GetDecReduce(data.PICKED_QTY, data.REVIEWED_QTY), user, userSessionid, null, OrderStatus.Reviewed, wh, 0, false, true);
+                                        reviewedqtyQQ = CommonMethod.GetDecReduce(reviewedqtyQQ, CommonMethod.GetDecReduce(datapickedqty, datareviewedqty));
+                                        UpdatePickDetialStatusAsync(data.SHIPPING_ORDER_ID, data.PICK_ID, CommonMethod.GetDecReduce(datapickedqty, datareviewedqty), user, userSessionid, null, OrderStatus.Reviewed, wh, 0, false, true);
                                         data.REVIEWED_QTY = data.PICKED_QTY;
                                     }
                                 }
