@@ -70,6 +70,7 @@ namespace SCM.WMS7.Service
             // Everything up to the commit runs in one transaction. Early returns inside the try
             // skip the commit, and the finally disposes the transaction without committing it.
             var warwork = _unitOfWork.DataContext.Database.BeginTransaction();
+            var committed = false;
             try
             {
                 // The order must be at the review step before anything is read or changed.
@@ -270,7 +271,7 @@ namespace SCM.WMS7.Service
                     packdetaillistModel.EA_UOM_ID = detailModel.EA_UOM_ID;
                     packdetaillistModel.PACK_QTY = detailModel.PACK_QTY;
                     packdetaillistModel.BARCODE = detailModel.SKU_ID;
-                    packdetaillistModel.PACKING_QTY = detailModel.PICKED_QTY;
+                    packdetaillistModel.PACKING_QTY = detailModel.PICKED_QTY - detailModel.REVIEWED_QTY;
                     // models is built from the same filtered list, so a match always exists here.
                     packdetaillistModel.SPDL_UDF10 = models.FirstOrDefault(f => f.PICK_ID == detailModel.PICK_ID).LOC;
                     AutoFillModelData(packdetaillistModel);
@@ -316,6 +317,7 @@ namespace SCM.WMS7.Service
                 // writes land together.
                 _unitOfWork.Commit(true);
                 warwork.Commit();
+                committed = true;
                 // The message is sent only after the commit, so it never reports data that could
                 // still be rolled back.
                 SendMessage(unity);
@@ -357,12 +359,15 @@ namespace SCM.WMS7.Service
             }
             catch (System.Exception ex)
             {
-                warwork.Rollback();
-                return new WebApiResult()
+                if (!committed)
                 {
-                    EXEC_RESULT = "N",
-                    ERROR_MSG = ex.Message
-                };
+                    warwork.Rollback();
+                    return new WebApiResult()
+                    {
+                        EXEC_RESULT = "N",
+                        ERROR_MSG = ex.Message
+                    };
+                }
             }
             finally
             {
