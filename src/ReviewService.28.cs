@@ -339,10 +339,10 @@ namespace SCM.WMS7.Service
                                     foreach (var pickDetailQty in pickDetailListTemp)
                                     {
                                         ///计算出复核转换出来的数量
-                                        pickDetailQty.REVIEWED_QTY = pickDetailQty.REVIEWED_QTY / pickDetailQty.PACK_QTY;
+                                        var reviewedPackQty = pickDetailQty.REVIEWED_QTY / pickDetailQty.PACK_QTY;
 
                                         ///将拣货数量转成复核包装
-                                        pickDetailQty.PICKED_QTY = pickDetailQty.PICKED_QTY / pickDetailQty.PACK_QTY;
+                                        var pickedPackQty = pickDetailQty.PICKED_QTY / pickDetailQty.PACK_QTY;
 
                                         // If this pick line's remaining quantity covers what is
                                         // still to be reviewed, the whole rest goes to it and the
@@ -350,7 +350,7 @@ namespace SCM.WMS7.Service
                                         // and the rest carries to the next line. For example, a
                                         // review of 5 over lines with 3 and 4 left gives 3 to the
                                         // first line and 2 to the second.
-                                        if (CommonMethod.GetDecReduce(pickDetailQty.PICKED_QTY, pickDetailQty.REVIEWED_QTY) >= skuReviewerQty)
+                                        if (CommonMethod.GetDecReduce(pickedPackQty, reviewedPackQty) >= skuReviewerQty)
                                         {
                                             UpdatePickDetialStatusAsync
                                                 (pickDetailQty.SHIPPING_ORDER_ID, pickDetailQty.PICK_ID, skuReviewerQty, LoginUser,
@@ -359,11 +359,11 @@ namespace SCM.WMS7.Service
                                         }
                                         else
                                         {
-                                            skuReviewerQty = CommonMethod.GetDecReduce(skuReviewerQty, CommonMethod.GetDecReduce(pickDetailQty.PICKED_QTY,
-                                                                                         pickDetailQty.REVIEWED_QTY));
+                                            skuReviewerQty = CommonMethod.GetDecReduce(skuReviewerQty, CommonMethod.GetDecReduce(pickedPackQty,
+                                                                                         reviewedPackQty));
 
-                                            UpdatePickDetialStatusAsync(pickDetailQty.SHIPPING_ORDER_ID, pickDetailQty.PICK_ID, CommonMethod.GetDecReduce(pickDetailQty.PICKED_QTY,
-                                                                                         pickDetailQty.REVIEWED_QTY), LoginUser, UserSSID, _unity, OrderStatus.Reviewed, null, 0, false, true);
+                                            UpdatePickDetialStatusAsync(pickDetailQty.SHIPPING_ORDER_ID, pickDetailQty.PICK_ID, CommonMethod.GetDecReduce(pickedPackQty,
+                                                                                         reviewedPackQty), LoginUser, UserSSID, _unity, OrderStatus.Reviewed, null, 0, false, true);
                                             // Marks the line as fully reviewed, so it no longer
                                             // has anything left to take.
                                             pickDetailQty.REVIEWED_QTY = pickDetailQty.PICKED_QTY;
