@@ -164,6 +164,7 @@ namespace SCM.WMS7.Service
                 string skiId = Convert.ToString(info.skuID);
                 string ShippingConterID = Convert.ToString(info.ShippingConterID);
                 string shippingOrderID = Convert.ToString(info.shippingOrderID);
+                var removedQty = GetShipping_Container_Fbdetails(ShippingConterID, shippingOrderID).Count(d => d.SKU_ID == skiId);
                 DeleteSCFBDetail(ShippingConterID, shippingOrderID, skiId);
 
                 // After the delete, the remaining links on the container are reread so the counts
@@ -177,6 +178,10 @@ namespace SCM.WMS7.Service
                     // call in AddFB.
                     var qty = group.ToList().Count;
                     UpdateShippingOrderDetailFBQTY(group.Key.SHIPPING_ORDER_ID, group.Key.SKU_ID, qty, true);
+                }
+                if (!groups.Any(g => g.Key.SHIPPING_ORDER_ID == shippingOrderID && g.Key.SKU_ID == skiId))
+                {
+                    UpdateShippingOrderDetailFBQTY(shippingOrderID, skiId, removedQty, true);
                 }
                 _unitOfWork.Commit(true);
                 return C.R("操作成功");
