@@ -56,7 +56,7 @@ namespace SCM.WMS7.Service
             var orders = _repo.GetQueryableByQuery<shipping_order>(q => true).Where(searchParam.QueryModel).ToList();
             var shippingOrderIds = orders.Select(s => s.SHIPPING_ORDER_ID).ToList();
             var search1 = new SearchParameters();
-            search1.QueryModel.Items.Add(new ConditionItem() { Field = nameof(shipping_process.SHIPPING_ORDER_ID), Method = QueryMethod.InArray, Value = shippingOrderIds.ToArray() });
+            search1.QueryModel.Items.Add(new ConditionItem() { Field = nameof(shipping_process.ORDER_ID), Method = QueryMethod.InArray, Value = shippingOrderIds.ToArray() });
             var processOrders = _repo.GetQueryableByQuery<shipping_process>(q => true).Where(search1.QueryModel).ToList();
             shippingOrderIds = processOrders.Where(w => w.IS_ORDER_REVIEW == "Y").Select(s => s.ORDER_ID).ToList();
             orders = orders.Where(q => shippingOrderIds.Contains(q.SHIPPING_ORDER_ID)).ToList();
