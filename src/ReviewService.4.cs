@@ -176,6 +176,7 @@ namespace SCM.WMS7.Service
                 // one.
                 var packingDetailList = _repo.GetByQuery<shipping_packing_detail_list>(q => q.SHIPPING_PACKING_ID == shippingPackingId && q.CARTON_NO == cartonNo && q.OWNER_ID == ownerId && q.SKU_ID == skuId);
                 List<shipping_packing_detail> reviewModelList = new List<shipping_packing_detail>();
+                shipping_packing_detail_list insertedDetailListModel = null;
                 //从库存中分配库位
                 var packingDetailQty = packqty;
                 // The scanned quantity is spread over the pick lines in order. Each line takes at
@@ -200,7 +201,12 @@ namespace SCM.WMS7.Service
                         packingDetailQty = 0;
                     }
 
-                    if (packingDetailList.Count > 0)
+                    if (insertedDetailListModel != null)
+                    {
+                        insertedDetailListModel.PACKING_QTY = insertedDetailListModel.PACKING_QTY.Value + subQty;
+                        reviewedQty = insertedDetailListModel.PACKING_QTY.Value;
+                    }
+                    else if (packingDetailList.Count > 0)
                     {
                         var packingDetailListModel = packingDetailList.First();
                         this.UpdatePackingDetailListQty(packingDetailListModel, subQty);
@@ -228,6 +234,7 @@ namespace SCM.WMS7.Service
                         packingDetailListModel.PACKING_QTY = subQty;
                         this.AutoFillModelData(packingDetailListModel);
                         this._repo.Insert(packingDetailListModel);
+                        insertedDetailListModel = packingDetailListModel;
                         reviewedQty = packingDetailListModel.PACKING_QTY.Value;
                     }
 
@@ -284,10 +291,9 @@ namespace SCM.WMS7.Service
                         {
                             reviewModel.EXTERNAL_ORDER_ID = orderModel.EXTERNAL_ORDER_ID;
                         }
-                        // Theoretical weight grows by the order's gross weight times the whole
-                        // packqty, not times subQty. When the scan is split over several lines,
-                        // this addition is repeated once per line.
-                        packDetailModel.THEORY_WEIGHT = SCM.WMS7.Service.Common.CommonMethod.GetDecValue(packDetailModel.THEORY_WEIGHT) + SCM.WMS7.Service.Common.CommonMethod.GetDecValue(orderModel.GROSS_WGT) * packqty;
+                        // Theoretical weight grows by the order's gross weight times this line's
+                        // subQty, so a scan split over several lines adds its quantity once.
+                        packDetailModel.THEORY_WEIGHT = SCM.WMS7.Service.Common.CommonMethod.GetDecValue(packDetailModel.THEORY_WEIGHT) + SCM.WMS7.Service.Common.CommonMethod.GetDecValue(orderModel.GROSS_WGT) * subQty;
                     }
 
                     // Stops as soon as the scan quantity is fully placed, so the remaining lines
