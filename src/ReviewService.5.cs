@@ -166,7 +166,7 @@ namespace SCM.WMS7.Service
                         {
                             // Pick rows with nothing reviewed are skipped so they do not absorb
                             // any of the quantity being returned.
-                            if (pickDetailModel.REVIEWED_QTY != 0  )
+                            if (pickDetailModel.REVIEWED_QTY != 0 && reviewQty != 0)
                             {
                                 decimal pickQty;
                                 // If this row's reviewed quantity fits within what remains to
@@ -199,8 +199,8 @@ namespace SCM.WMS7.Service
                                 {
                                     // The rest is smaller than this row's reviewed quantity, so it
                                     // is taken off as a negative delta and the row stays partly
-                                    // reviewed. Nothing is left to return after this, so the loop
-                                    // ends here.
+                                    // reviewed. Nothing is left to return after this, so the
+                                    // remaining rows are skipped.
                                     pickQty = reviewQty;
                                     UpdatePickDetialStatusAsync(
                                         packingDetailModel.SHIPPING_ORDER_ID,
@@ -213,7 +213,7 @@ namespace SCM.WMS7.Service
                                         whConfigQueryDTO,
                                         0, true, true);
 
-                                    break;
+                                    reviewQty = 0;
                                 }
 
                                 // The order line linked to the pick row supplies the unit gross
@@ -234,7 +234,10 @@ namespace SCM.WMS7.Service
                                 packingDetailModel.REVIEW_DATE = DateTime.Now;
 
                                 AutoFillModelData(packingDetailModel);
-                                shippingPackingDetailRep.Update(packingDetailModel);
+                                if (CommonMethod.GetDecValue(packingDetailModel.CARTON_QTY) != 0)
+                                {
+                                    shippingPackingDetailRep.Update(packingDetailModel);
+                                }
                             }
                         }
                     }
