@@ -160,6 +160,7 @@ namespace SCM.WMS7.Service
 							syncResultListCancelPick = outboundInfoService.CancelPick(orderModel.SHIPPING_ORDER_ID, configQueryDto, childCon);
 						}
 						LogEx.LogInfo(string.Format(C.R("ReviewService_000032"), JsonConvert.JsonSerializer(syncResultListCancelPick)));
+						list.AddRange(syncResultListCancelPick.Where(s => s.IS_OK == Constant.DEF_N));
 						var syncResultListCancelAllocate = new List<SyncResult>();
 						// Allocation is cancelled only if CancelPick returned results and none of
 						// them failed. An empty result leaves syncResultListCancelAllocate empty,
@@ -176,6 +177,7 @@ namespace SCM.WMS7.Service
 							}
 						}
 						LogEx.LogInfo(string.Format(C.R("ReviewService_000033"), JsonConvert.JsonSerializer(syncResultListCancelAllocate)));
+						list.AddRange(syncResultListCancelAllocate.Where(s => s.IS_OK == Constant.DEF_N));
 						var isCancel = false;
 						// The order is cancelled only after both undo steps succeed. isCancel is
 						// true only when CancelOrder returns no error message.
@@ -190,6 +192,17 @@ namespace SCM.WMS7.Service
 								var errMessage = outboundInfoService.CancelOrder(new List<object[]> { new object[] { orderModel.SHIPPING_ORDER_ID } }, container, true);
 								LogEx.LogInfo(string.Format(C.R("ReviewService_000034"), errMessage));
 								isCancel = string.IsNullOrEmpty(errMessage);
+								if (!isCancel)
+								{
+									list.Add(new SyncResult
+									{
+										WH_ID = wh,
+										DATA_ID = orderModel.SHIPPING_ORDER_ID,
+										DATA_LINE_ID = "",
+										IS_OK = Constant.DEF_N,
+										ERROR_MSG = errMessage
+									});
+								}
 							}
 						}
 						if (isCancel)
@@ -203,9 +216,10 @@ namespace SCM.WMS7.Service
 						{
 							var lineIds = new List<string>();
 							// An empty or whitespace result from SaveInvMove means the header was
-							// saved. Any other text is an error, and the order is then skipped
-							// silently.
-							if (string.IsNullOrWhiteSpace(invInfoService.SaveInvMove(invMoveDTO)))
+							// saved. Any other text is an error, and it is returned for the
+							// order.
+							var saveMsg = invInfoService.SaveInvMove(invMoveDTO);
+							if (string.IsNullOrWhiteSpace(saveMsg))
 							{
 								var detailList = SetInvMoveDetailInfo(shippingPickDetailList, invMoveDTO.MOVE_ID, toLoc, container, out lineIds);
 								var syncResultList = invInfoService.SaveInvMoveInfo("", detailList);
@@ -233,15 +247,25 @@ namespace SCM.WMS7.Service
 											invInfoService.DetailConfirm(invMoveDTO.MOVE_ID, lineId, guid);
 										}
 									}
-									// The returned list is replaced by this order's move results.
-									// With several orders, the returned list reflects only the
-									// last one whose move reached this point.
-									list = invInfoService.Allocate(invMoveDTO.MOVE_ID);
+									// This order's move results are added to the returned list.
+									var moveResultList = invInfoService.Allocate(invMoveDTO.MOVE_ID);
 									if (isConfirm)
 									{
-										list = invInfoService.Confirm(invMoveDTO.MOVE_ID);
+										moveResultList = invInfoService.Confirm(invMoveDTO.MOVE_ID);
 									}
+									list.AddRange(moveResultList);
 								}
+							}
+							else
+							{
+								list.Add(new SyncResult
+								{
+									WH_ID = wh,
+									DATA_ID = orderModel.SHIPPING_ORDER_ID,
+									DATA_LINE_ID = "",
+									IS_OK = Constant.DEF_N,
+									ERROR_MSG = saveMsg
+								});
 							}
 						}
 					}
