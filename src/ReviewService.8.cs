@@ -179,12 +179,17 @@ namespace SCM.WMS7.Service
             var odrInfo = BarCodeSingle.GetInstance().GetOrder(shippingOrderId);
             if (odrInfo == null)
             {
-                // On a cache miss, SKU_OWNER_ID is taken as stored and is not converted from
-                // OWNER_ID as on a hit. An empty value there means no SKU is resolved for this
-                // scan.
+                // On a cache miss, an empty SKU_OWNER_ID is converted from OWNER_ID as on a hit.
                 var orderHead = unity.CR(_shippingOrderCrud).GetByID(shippingOrderId);
                 storerKey = orderHead.OWNER_ID;
-                skuOwnerId = orderHead.SKU_OWNER_ID;
+                if (string.IsNullOrEmpty(orderHead.SKU_OWNER_ID))
+                {
+                    skuOwnerId = CommonMethod.ConvertSkuOwner(orderHead.OWNER_ID, unity);
+                }
+                else
+                {
+                    skuOwnerId = orderHead.SKU_OWNER_ID;
+                }
                 BarCodeSingle.GetInstance().AddOrderDic(shippingOrderId, WmsAutoMapper.Mapper.Map<shipping_order, ShippingOrderEditDTO>(orderHead));
             }
             else
@@ -260,17 +265,18 @@ namespace SCM.WMS7.Service
             // added. Undoing with a quantity of 0 removes the line's whole reviewed quantity.
             if (reviewStatus == OrderStatus.Picked)//撤销标识
             {
+                decimal? undoQty = reviewQty * shippingOrderDetail.PACK_QTY;
                 if (reviewQty == 0)//全部复核 复核数量为0
                 {
                     //撤销的时候：检查数量未0则设置为原始复核数量
-                    reviewQty = shippingOrderDetail.REVIEWED_QTY ?? 0;
+                    undoQty = shippingOrderDetail.REVIEWED_QTY ?? 0;
                 }
                 // Quantities are in scanned units; multiplying by PACK_QTY converts to base units.
                 // For example, 3 scanned with PACK_QTY 12 takes 36 off REVIEWED_QTY and off the
                 // order's TOTAL_REVIEWED_QTY.
-                shippingOrderDetail.REVIEWED_QTY = (CommonMethod.GetDecReduce(new[] { shippingOrderDetail.REVIEWED_QTY, reviewQty * shippingOrderDetail.PACK_QTY }));
+                shippingOrderDetail.REVIEWED_QTY = (CommonMethod.GetDecReduce(new[] { shippingOrderDetail.REVIEWED_QTY, undoQty }));
                 //更新检查数量
-                shippingOrderHead.TOTAL_REVIEWED_QTY = (CommonMethod.GetDecReduce(new[] { shippingOrderHead.TOTAL_REVIEWED_QTY, reviewQty * shippingOrderDetail.PACK_QTY }));
+                shippingOrderHead.TOTAL_REVIEWED_QTY = (CommonMethod.GetDecReduce(new[] { shippingOrderHead.TOTAL_REVIEWED_QTY, undoQty }));
             }
             else
             {
