@@ -181,9 +181,9 @@ namespace SCM.WMS7.Proxy.ThirdParty
                 });
             HttpHelper helper = new HttpHelper();
             var result = helper.GetHtml(item);
-            // The error message includes the base URL and the token text.
+            // The error message includes the base URL.
             if (result.StatusCode != System.Net.HttpStatusCode.OK)
-                throw new BusinessException("url" + _baseUrl + "token:" + _token + "状态码:" + result.StatusCode + ";说明:" + result.StatusDescription);
+                throw new BusinessException("url" + _baseUrl + "状态码:" + result.StatusCode + ";说明:" + result.StatusDescription);
 
             RessultArgs<TR> argsResult = null;
             try
@@ -204,10 +204,11 @@ namespace SCM.WMS7.Proxy.ThirdParty
                 return argsResult.v;
             else if (argsResult.c == 505.ToString())
             {
-                // A 505 reloads _token, but from the cache, which still holds the old token, so
-                // the same value comes back. The call still throws, and a retry is up to the
-                // caller.
-                GetToken();
+                // A 505 requests a new token from the service and stores it in the cache.
+                // The call still throws, and a retry is up to the caller.
+                _token = null;
+                _token = GetCallService();
+                SetToCache();
                 throw new BusinessException("状态码:" + argsResult.c + ";说明:" + argsResult.msg)
                    ;
             }
@@ -241,7 +242,7 @@ namespace SCM.WMS7.Proxy.ThirdParty
             HttpHelper helper = new HttpHelper();
             var result = helper.GetHtml(item);
             if (result.StatusCode != System.Net.HttpStatusCode.OK)
-                throw new BusinessException("url" + _baseUrl + "token:" + _token + "状态码:" + result.StatusCode + ";说明:" + result.StatusDescription)
+                throw new BusinessException("url" + _baseUrl + "状态码:" + result.StatusCode + ";说明:" + result.StatusDescription)
                     ;
 
             RessultArgs<T> argsResult = null;
@@ -259,7 +260,9 @@ namespace SCM.WMS7.Proxy.ThirdParty
                 return argsResult.v;
             else if (argsResult.c == 505.ToString())
             {
-                GetToken();
+                _token = null;
+                _token = GetCallService();
+                SetToCache();
                 throw new BusinessException("状态码:" + argsResult.c + ";说明:" + argsResult.msg)
                    ;
             }
