@@ -103,12 +103,16 @@ namespace SCM.WebWork.Jobs.Core.WMS
             try
             {
               
-                // Passing false removes "allowzerodatetime=True;" from the connection string for
-                // good, not just for this call. The match is exact and case-sensitive.
+                // Passing false runs this call on a separate connection that does not allow zero
+                // dates; the helper's own connection keeps its string.
                 if (!allowZeroDatetime)
                 {
-                    // The connection string can only be changed while the connection is closed.
-                    dbConnection.ConnectionString=dbConnection.ConnectionString.Replace("allowzerodatetime=True;", "");
+                    // The string of an open connection can't be changed, and it no longer shows the
+                    // password; CloneWith keeps the password.
+                    using (var zeroDateConnection = ((MySqlConnection)dbConnection).CloneWith(dbConnection.ConnectionString + ";AllowZeroDateTime=False"))
+                    {
+                        return zeroDateConnection.QueryFirstOrDefault<T>(sql, param, transaction);
+                    }
                 }
                 return dbConnection.QueryFirstOrDefault<T>(sql, param, transaction);
             }
