@@ -50,7 +50,7 @@ namespace SCM.WMS7.Service
             {
                 // Only an exact upper-case "Y" counts as mandatory parsing; null, blank or any
                 // other value means false.
-                return !string.IsNullOrWhiteSpace(_serialModel.IS_MUST_PARSED) && "Y" == _serialModel.IS_MUST_PARSED;
+                return !string.IsNullOrWhiteSpace(_serialModel?.IS_MUST_PARSED) && "Y" == _serialModel?.IS_MUST_PARSED;
             }
         }
         public SerialRuleService(BaseDataServiceEx baseDataEx, CrudRepositoryBase crud, UnitOfWork<Model.Models.scmwmsContext> unitOfWork, IWmsWorkContext unity)
@@ -625,9 +625,9 @@ namespace SCM.WMS7.Service
                                 if ("Y" == serialModel.IS_CHECK)
                                 {
                                     // Length priority: the SKU rule's length when above 0, then
-                                    // the detail's SERIAL_LENGTH, then 7; the 7 is also used when
+                                    // the first of the detail's SERIAL_LENGTH values, then 7; the 7 is also used when
                                     // IS_CHECK is not "Y".
-                                    length = _skuRule.SERIAL_LENGTH > 0 ? _skuRule.SERIAL_LENGTH.GetValueOrDefault() : !string.IsNullOrEmpty(serialModel.SERIAL_LENGTH) ? Convert.ToDecimal(serialModel.SERIAL_LENGTH) : 7;
+                                    length = _skuRule != null && _skuRule.SERIAL_LENGTH > 0 ? _skuRule.SERIAL_LENGTH.GetValueOrDefault() : !string.IsNullOrEmpty(serialModel.SERIAL_LENGTH) && decimal.TryParse(serialModel.SERIAL_LENGTH.Split(',')[0], out var detailLength) ? detailLength : 7;
                                 }
                                 // The placeholders @p0 and @p1 match the parameter names
                                 // QueryDataTable builds from the value array's positions.
