@@ -178,6 +178,8 @@ namespace SCM.WMS7.Service.Setting
         /// <param name="rule"></param>
         void GenerateConstraint(ABCRuleEditDTO rule)
         {
+            receiptConstaintId = null;
+            shippingOrderConstrantId = null;
             // Each list is read through Count, so the DTO must carry both lists, even when empty;
             // an empty list creates no constraint.
             if (rule.ReceiptOrderConstraintDetails.Count > 0)
