@@ -230,6 +230,7 @@ namespace SCM.WMS7.Service.Setting.ConsumablesMatchRule
         {
             Init(id);
             CheckExists();
+            CheckDetailExists(guid);
             detailRepository.Delete(guid);
             // Settings are linked by DETAIL_GUID, so deleting a detail also drops its settings.
             settingRepository.BatchDelete(a => a.DETAIL_GUID == guid); //删除明细对应的设置项
@@ -240,6 +241,7 @@ namespace SCM.WMS7.Service.Setting.ConsumablesMatchRule
         {
             Init(id);
             CheckExists();
+            CheckSettingExists(guid);
             settingRepository.Delete(guid);
             unitOfWorkWrap.Commit();
         }
