@@ -147,6 +147,7 @@ namespace SCM.WMS7.Service.Setting.CustomDataSource
             CheckExists();
             CheckOrderStatusIsAudit();
             _order.STATUS = CustomDataSourceStatus.开放.Ordinal();
+            _unitOfWorkWrap.Update(Order);
         }
 
         private void SetDefault(CustomDataSourceEditDTO entity)
