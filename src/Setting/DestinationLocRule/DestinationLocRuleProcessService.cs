@@ -41,8 +41,8 @@ namespace SCM.WMS7.Service.Setting.DestinationLocRule
         #region Attribute
 
         /// <summary>
-        /// Computed once per service instance and then cached in _maxLineId, so a second
-        /// CreateDetail on the same instance reuses the same number instead of advancing it.
+        /// Computed on first read and cached in _maxLineId until Init registers another rule;
+        /// CreateDetail moves it on by one, so the next detail of the same rule gets the next number.
         /// </summary>
         public decimal MaxLineId
         {
@@ -66,6 +66,8 @@ namespace SCM.WMS7.Service.Setting.DestinationLocRule
         /// </summary>
         public void Init(string ruleId)
         {
+            if (ruleId != _relatedData.RuleId)
+                _maxLineId = null;
             _relatedData.Register(ruleId, null);
         }
 
@@ -214,6 +216,7 @@ namespace SCM.WMS7.Service.Setting.DestinationLocRule
             data.GUID = CommonMethod.GenerateGUID();
             // Must be read after Init so GenerateLineId sees the details of this rule.
             data.LINE_ID = MaxLineId;
+            _maxLineId = data.LINE_ID + 1;
             data.ResetRecordInfo();
             _detailRepository.Insert(data);
             return data.GUID;
