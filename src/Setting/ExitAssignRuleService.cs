@@ -291,7 +291,7 @@ namespace SCM.WMS7.Service.Setting
             ruleDetail.LINE_ID = GenerateDetailMaxLineId();
             ruleDetail.GUID = CommonMethod.GenerateGUID();
             detail = WmsAutoMapper.Mapper.Map<ExitAssignRuleDetailEditDTO, exit_assign_rule_detail>(ruleDetail);
-            CommonMethod.ConvertNULL(this.rule, true);
+            CommonMethod.ConvertNULL(this.detail, true);
             BaseService.AutoFillModelData(detail);
             this.repo.Insert(detail);
             UnitofWorkWrap.Commit();
@@ -327,7 +327,7 @@ namespace SCM.WMS7.Service.Setting
             this.SetDefault(ruleDetail);
             // Maps onto the loaded detail so unmapped columns keep their stored values.
             WmsAutoMapper.Mapper.Map<ExitAssignRuleDetailEditDTO, exit_assign_rule_detail>(ruleDetail, detail);
-            CommonMethod.ConvertNULL(this.rule, true);
+            CommonMethod.ConvertNULL(this.detail, true);
             BaseService.AutoFillModelData(this.detail);
             repo.Update(this.detail);
             UnitofWorkWrap.Commit();
