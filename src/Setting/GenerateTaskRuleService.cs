@@ -133,6 +133,7 @@ namespace SCM.WMS7.Service.Setting
             //非空
             CheckDetailRequire(data);            
             Init(data.GENERATE_TASK_RULE_ID);
+            CheckDataExist();
             SetDefault(data);
             // Defaults and auto-fill are applied to the DTO before mapping, so they are copied
             // onto the entity.
