@@ -129,12 +129,12 @@ namespace SCM.WMS7.Service.Setting
 
 
         /// <summary>
-        /// This checks the loaded rule, not the loaded strategy. While a rule is set, adding a
-        /// strategy throws the rule-exists error.
+        /// This checks the loaded strategy, not the loaded rule. While a strategy is set, adding a
+        /// strategy throws the strategy-exists error.
         /// </summary>
         public string CreateStrategy(GroupSupportStrategyEditDTO editStrategyModel)
         {
-            CheckExist();
+            CheckStrategyExist();
             _groupSupportStrategy = new group_support_strategy();
             _crud.Insert(WmsAutoMapper.Mapper.Map(editStrategyModel, _groupSupportStrategy));
             
