@@ -212,7 +212,7 @@ namespace SCM.WMS7.Service.Setting
             ruleDetail.LINE_ID = GenerateDetailMaxLineId();
             ruleDetail.GUID = CommonMethod.GenerateGUID();
             detail = WmsAutoMapper.Mapper.Map<LocationConvergeRuleDetailEditDTO, location_converge_rule_detail>(ruleDetail);
-            rule.ConvertNULL(true);
+            detail.ConvertNULL(true);
             BaseService.AutoFillModelData(detail);
             repo.Insert(detail);
             UnitofWorkWrap.Commit();
@@ -240,7 +240,7 @@ namespace SCM.WMS7.Service.Setting
             CheckDetailExist();
             SetDefault(ruleDetail);
             WmsAutoMapper.Mapper.Map(ruleDetail, detail);
-            rule.ConvertNULL(true);
+            detail.ConvertNULL(true);
             BaseService.AutoFillModelData(detail);
             repo.Update(detail);
             UnitofWorkWrap.Commit();
