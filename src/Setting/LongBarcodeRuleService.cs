@@ -199,14 +199,14 @@ namespace SCM.WMS7.Service.Setting
         {
             return details.Where(n =>
             {
-                if (string.IsNullOrEmpty(n.MATCH_REGEX))
+                if (string.IsNullOrEmpty(n.MATCH_REGEX) || longBarcode == null)
                 {
                     return true;
                 }
 
                 // An invalid MATCH_REGEX stops the whole lookup with a business error naming the
-                // rule and line, rather than skipping that line. When longBarcode is null and a
-                // pattern is set, IsMatch throws, and that also ends up here.
+                // rule and line, rather than skipping that line. When longBarcode is null the
+                // pattern is not applied.
                 try
                 {
                     var regex = new Regex(n.MATCH_REGEX);
@@ -287,6 +287,10 @@ namespace SCM.WMS7.Service.Setting
 
                 foreach (var r in breakdowns)
                 {
+                    if (!r.START_INDEX.HasValue || !r.LAST_INDEX.HasValue)
+                    {
+                        continue;
+                    }
                     // START_INDEX and LAST_INDEX are 1-based and inclusive, so START_INDEX 3 and
                     // LAST_INDEX 8 take six characters from index 2. CheckAnalysis has already
                     // rejected any LAST_INDEX past the barcode end.
