@@ -189,7 +189,7 @@ namespace SCM.WMS7.Service.Setting
             ruleDetail.LINE_ID = GenerateDetailMaxLineId();
             ruleDetail.GUID = CommonMethod.GenerateGUID();
             detail = WmsAutoMapper.Mapper.Map<RelayRuleSetDetailEditDTO, relay_rule_set_detail>(ruleDetail);
-            rule.ConvertNULL(true);
+            detail.ConvertNULL(true);
             detail.AutoFillModelData(unity);
             repo.Insert(detail);
             UnitOfWork.Commit();
@@ -219,7 +219,7 @@ namespace SCM.WMS7.Service.Setting
             SetDefault(ruleDetail);
 
             WmsAutoMapper.Mapper.Map<RelayRuleSetDetailEditDTO, relay_rule_set_detail>(ruleDetail, detail);
-            rule.ConvertNULL(true);
+            detail.ConvertNULL(true);
             detail.AutoFillModelData(unity, false);
             repo.Update(detail);
             UnitOfWork.Commit();
