@@ -221,7 +221,7 @@ namespace SCM.WMS7.Service.Setting
             ruleDetail.GUID = CommonMethod.GenerateGUID();
             detail = WmsAutoMapper.Mapper.Map<TaskAssignRuleSetDetailEditDTO, task_assign_rule_set_detail>(ruleDetail);
             //设置前端传值的空字符为Null，避免设置默认值的时候，把null字符设置为默认值
-            rule.ConvertNULL(true);
+            detail.ConvertNULL(true);
             BaseService.AutoFillModelData(detail);
             repo.Insert(detail);
             UnitofWorkWrap.Commit();
@@ -243,7 +243,7 @@ namespace SCM.WMS7.Service.Setting
             SetDefault(ruleDetail);
             WmsAutoMapper.Mapper.Map(ruleDetail, detail);
             //设置前端传值的空字符为Null，避免设置默认值的时候，把null字符设置为默认值
-            rule.ConvertNULL(true);
+            detail.ConvertNULL(true);
             BaseService.AutoFillModelData(detail);
             repo.Update(detail);
             UnitofWorkWrap.Commit();
