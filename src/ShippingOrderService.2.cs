@@ -230,7 +230,12 @@ namespace SCM.WMS7.Service
             detail.UOM_ID = string.IsNullOrEmpty(detail.UOM_ID) ? eaUOM : detail.UOM_ID;
             detail.EA_UOM_ID = eaUOM;
 
-            decimal? packQTY = skuPackService.GetPackByUom(detail.UOM_ID).PACK_QTY;
+            var pack = skuPackService.GetPackByUom(detail.UOM_ID);
+            if (pack == null)
+            {
+                throw new BusinessException(C.R("货品") + "[" + detail.SKU_ID + "]" + C.R("包装") + "[" + detail.PACK_ID + "]" + C.R("不存在") + C.R("单位") + "[" + detail.UOM_ID + "]");
+            }
+            decimal? packQTY = pack.PACK_QTY;
             //PACK_QTY存储EA和包装单位直接的转换
             detail.PACK_QTY = (decimal)packQTY;
             //把计划量由包装规格转为EA
