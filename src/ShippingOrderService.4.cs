@@ -56,6 +56,8 @@ namespace SCM.WMS7.Service
             isForward = true;
             _sDate = DateTime.Now;
             this._processOrder = order;
+            // An order sent without a line list is saved with its header only.
+            this._processOrder.ShippingOrderDetailList ??= new List<ShippingOrderDetailEditDTO>();
             this.Reset();
             FullSkuOwnerId();
             RegisterSysSetting();
