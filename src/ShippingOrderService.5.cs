@@ -550,10 +550,8 @@ namespace SCM.WMS7.Service
 
                 DetailSkuGroup.TryGetValue(sku, out detailData);
                 // Available stock is inventory minus the quantity already on other lines for this
-                // SKU. If DetailSkuGroup has no entry, detailData is null. The nullable
-                // subtraction then gives null, and the comparison below is false, so the check
-                // passes.
-                var availableQty = avaInv - detailData;
+                // SKU. If DetailSkuGroup has no entry, detailData is null and counts as zero.
+                var availableQty = avaInv - (detailData ?? 0);
                 var qty = group.Sum(n => n.ORDER_QTY);
                 if (availableQty < qty)
                 {
@@ -580,7 +578,7 @@ namespace SCM.WMS7.Service
             decimal? avaInv = InvSkuGroup[sku];
             decimal? detailData;
             DetailSkuGroup.TryGetValue(sku, out detailData);
-            var availableQty = avaInv - detailData;
+            var availableQty = avaInv - (detailData ?? 0);
             // For an existing line, only the increase over its stored quantity is checked. A
             // reduction gives a negative qty and always passes.
             var qty = detail.ORDER_QTY - (detailModel == null ? 0 : detailModel.ORDER_QTY);
