@@ -456,7 +456,7 @@ namespace SCM.WMS7.Service
         private bool IsAppointment(ShippingOrderEditDTO shippingOrderEditDto)
         {
             //OMS不能自动预约
-            if (shippingOrderEditDto.ORDER_FROM_SC == "OMS")
+            if (shippingOrderEditDto.ORDER_FROM_SC == "FromOms" || shippingOrderEditDto.ORDER_FROM_SC == "OMS")
             {
                 return false;
             }
