@@ -311,12 +311,13 @@ namespace SCM.WMS7.Service
                         {
                             // REVIEWED_QTY is divided by PACK_QTY before being compared with the
                             // packing quantity; for example 24 reviewed with a pack of 12 gives 2.
-                            pd.REVIEWED_QTY = pd.REVIEWED_QTY / pd.PACK_QTY;
+                            var reviewedQty = pd.REVIEWED_QTY;
+                            reviewedQty = reviewedQty / pd.PACK_QTY;
 
                             // Review is released pick line by pick line until pQty is used up: a
                             // line holding at least the remainder takes it all and the loop stops,
                             // otherwise its whole amount is released and subtracted.
-                            if (pd.REVIEWED_QTY >= pQty)
+                            if (reviewedQty >= pQty)
                             {
                                 reviewService.UpdatePickDetialStatusAsync(pd.SHIPPING_ORDER_ID, pd.PICK_ID, pQty.GetValueOrDefault(), user, userssid, null, DTO.Enum.OrderStatus.Picked, wh, 0, false, true);
                                 break;
@@ -326,7 +327,7 @@ namespace SCM.WMS7.Service
                                 // The remainder is carried to the next pick line of the same SKU;
                                 // for example pQty 5 against lines of 3 and 4 releases all 3, then
                                 // 2 of the 4.
-                                pQty = CommonMethod.GetDecReduce(pQty, pd.REVIEWED_QTY);
+                                pQty = CommonMethod.GetDecReduce(pQty, reviewedQty);
                                 reviewService.UpdatePickDetialStatusAsync(pd.SHIPPING_ORDER_ID, pd.PICK_ID, 0, user, userssid, null, DTO.Enum.OrderStatus.Picked, wh, 0, false, true);
                             }
                         }
@@ -1111,6 +1112,7 @@ namespace SCM.WMS7.Service
             else
             {
                 // An existing carton keeps its quantity and gains the new lines' quantity.
+                totalCartonCount = 0;
                 _shippingPackingDetail.CARTON_QTY = _shippingPackingDetail.CARTON_QTY + eidtDto.CARTON_QTY;
                 _shippingPackingDetail.CARTON_STATUS = eidtDto.CARTON_STATUS;
                 _shippingPackingDetail.REVIEW_BY = eidtDto.REVIEW_BY;
@@ -1121,9 +1123,8 @@ namespace SCM.WMS7.Service
             }
 
             _shippingPackingOrder.TOTAL_PACKING_QTY = _shippingPackingOrder.TOTAL_PACKING_QTY + eidtDto.CARTON_QTY;
-            // The carton count is set to 1, not incremented, whether the carton is new or
-            // existing.
-            _shippingPackingOrder.TOTAL_CARTON_COUNT = totalCartonCount;
+            // The carton count grows by one only when the carton is new.
+            _shippingPackingOrder.TOTAL_CARTON_COUNT = _shippingPackingOrder.TOTAL_CARTON_COUNT + totalCartonCount;
 
             _unitofWork.Commit();
             return eidtDto.SHIPPING_PACKING_ID;
