@@ -126,22 +126,9 @@ namespace SCM.WMS7.Service
                     {
                         if (!ret.Any(n => n.IS_OK == "N"))
                         {
-                            shipping_container containerItem = dataModel.Where(s => s.SHIPPING_CONTAINER_ID == item.Key.SHIPPING_CONTAINER_ID).FirstOrDefault();
-                            containerItem.STATUS = OrderStatus.Shipped;
-                            _baseDataEx.AutoFillModelData(containerItem);
-                            crudRepository.Update(containerItem);
-                            data.Add(new SyncResult() { IS_OK = "Y", DATA_ID = item.Key.SHIPPING_CONTAINER_ID, ERROR_MSG = C.R("容器") + "：" + item.Key.SHIPPING_CONTAINER_ID + C.R("DeliverGoodsSuccess") });
-
-                            // IsCheckStatus is cleared so Shipped() runs without its own status
-                            // check, because the status was validated above.
-                            _shippingcontainerservice.SetData(item.Key.SHIPPING_CONTAINER_ID, null, OrderStatus.Shipped, null, null, null, null);
-                            _shippingcontainerservice.IsCheckStatus = false;
-                            _shippingcontainerservice.Shipped();
-                            _outboundCommonMethod.ShippingOrderOperationNew(item.Key.SHIPPING_CONTAINER_ID,string.Empty, "Outbound_000381", string.Empty, "OutboundInfoService_000377", this._unity, _unitOfWork, null, null, "SHIPPING_CONTAINER", null);
-                            // The container has already been updated, logged and reported as
-                            // success before this step, so a failure here cancels pick shipping
-                            // and adds a second "N" entry for the same container without restoring
-                            // the container status.
+                            // The consolidation locations are updated before the container is
+                            // marked shipped, so a failure here cancels pick shipping and skips
+                            // the container.
                             if (isUpdateLocation)
                             {
                                 try
@@ -162,14 +149,28 @@ namespace SCM.WMS7.Service
                                     {
                                         data.Add(new SyncResult() { IS_OK = "N", DATA_ID = item.Key.SHIPPING_CONTAINER_ID, ERROR_MSG = item.Key.SHIPPING_CONTAINER_ID + "发货失败，未匹配到集货位修改" });
                                         outboundInfoService.DetailCancelShipping(lstPickId, _unity);
+                                        continue;
                                     }
                                 }
                                 catch (Exception e)
                                 {
                                     data.Add(new SyncResult() { IS_OK = "N", DATA_ID = item.Key.SHIPPING_CONTAINER_ID, ERROR_MSG = item.Key.SHIPPING_CONTAINER_ID + "发货失败，提示：" + e.Message + "异常" + e.StackTrace });
                                     outboundInfoService.DetailCancelShipping(lstPickId, _unity);
+                                    continue;
                                 }
                             }
+                            shipping_container containerItem = dataModel.Where(s => s.SHIPPING_CONTAINER_ID == item.Key.SHIPPING_CONTAINER_ID).FirstOrDefault();
+                            containerItem.STATUS = OrderStatus.Shipped;
+                            _baseDataEx.AutoFillModelData(containerItem);
+                            crudRepository.Update(containerItem);
+                            data.Add(new SyncResult() { IS_OK = "Y", DATA_ID = item.Key.SHIPPING_CONTAINER_ID, ERROR_MSG = C.R("容器") + "：" + item.Key.SHIPPING_CONTAINER_ID + C.R("DeliverGoodsSuccess") });
+
+                            // IsCheckStatus is cleared so Shipped() runs without its own status
+                            // check, because the status was validated above.
+                            _shippingcontainerservice.SetData(item.Key.SHIPPING_CONTAINER_ID, null, OrderStatus.Shipped, null, null, null, null);
+                            _shippingcontainerservice.IsCheckStatus = false;
+                            _shippingcontainerservice.Shipped();
+                            _outboundCommonMethod.ShippingOrderOperationNew(item.Key.SHIPPING_CONTAINER_ID,string.Empty, "Outbound_000381", string.Empty, "OutboundInfoService_000377", this._unity, _unitOfWork, null, null, "SHIPPING_CONTAINER", null);
                             // Skips the partial and all-failed branches below once the container
                             // has been handled.
                             continue;
