@@ -95,7 +95,7 @@ namespace SCM.WMS7.Service
                                 {
                                     // If an order names several containers, only the first one
                                     // found in the import data is used.
-                                    var shContId = ImporData.Where(s => s.SHIPPING_ORDER_ID == shid).Select(q => q.SHIPPING_CONTAINER_ID).FirstOrDefault();
+                                    var shContId = conlist.Where(s => s.SHIPPING_ORDER_ID == shid && !string.IsNullOrEmpty(s.SHIPPING_CONTAINER_ID)).Select(q => q.SHIPPING_CONTAINER_ID).FirstOrDefault();
                                     pickIds = pickdataList.Where(s => s.SHIPPING_ORDER_ID == shid).Select(q => q.PICK_ID).Distinct().ToList();
                                     ss.SetData(shContId, cust.Key, null, "X");
                                     ss.Attached(pickIds);
@@ -120,8 +120,8 @@ namespace SCM.WMS7.Service
                 {
                     transaction.Rollback();
                      
-                        // Each import row of the failing group gets the same exception message.
-                        foreach (var item in dataList)
+                        // Each import row of every group gets the same exception message, since all of them are rolled back.
+                        foreach (var item in ImporData.Where(s => dicCustOrder.Values.Any(v => v.Contains(s.SHIPPING_ORDER_ID))))
                         {
                             errorList.Add(new List<object>() { item, e.Message.ToString() });
                         }
@@ -209,9 +209,9 @@ namespace SCM.WMS7.Service
                             var RESIDUALLTY = RESIDUAL_QTY - shipingdetail.SHIPPED_QTY;//未发货量
                             if (RESIDUALLTY > shQty)
                             {
-                                shipingdetail.ORDER_QTY = shipingdetail.ORDER_QTY - RESIDUALLTY + item.SHIPPED_QTY;
-                                shQty -= CommonMethod.GetDecValue(RESIDUALLTY);
+                                shipingdetail.ORDER_QTY = shipingdetail.ORDER_QTY - RESIDUALLTY + shQty;
                             }
+                            shQty -= CommonMethod.GetDecValue(RESIDUALLTY);
                             shipingdetail = CommonMethod.MapData<ShippingOrderDetailImportDTO, v_shipping_detail_list>(item, shipingdetail, null, "", false, false, false, false);
                             shipingdetail.SHIPPED_QTY = SHIPPED_QTY;
                             newList.Add(shipingdetail);
