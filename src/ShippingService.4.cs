@@ -18,29 +18,28 @@ namespace SCM.WMS7.Service
             System.Collections.Generic.List<SCM.WMS7.Model.Models.pack_detail> reuslt = _crud.GetByQuery<SCM.WMS7.Model.Models.pack_detail>(q => skupackids.Contains(q.PACK_ID));
             foreach (SCM.WMS7.DTO.Other.ShippingOrderDetailImportDTO item in ImporData)
             {
-                // Matches on SKU_ID alone, although skuinfos was loaded for several owners; the
-                // first matching row wins whatever its owner.
-                SCM.WMS7.Model.Models.sku skumode = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Where(skuinfos, s => s.SKU_ID == item.SKU_ID));
+                // Matches on both SKU_ID and OWNER_ID, since skuinfos was loaded for several owners.
+                SCM.WMS7.Model.Models.sku skumode = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Where(skuinfos, s => s.SKU_ID == item.SKU_ID && s.OWNER_ID == item.OWNER_ID));
                 // Level "1" is the default pack level. Both this lookup and the ones below go
                 // through skumode, so a SKU_ID missing from skuinfos, or a SKU with no matching
-                // pack level, makes skumode or packoneinfo null, and a positive quantity then
-                // dereferences it.
-                SCM.WMS7.Model.Models.pack_detail packoneinfo = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Where(reuslt, q => q.PACK_ID == skumode.PACK_ID && q.PACK_LEVEL == "1"));
+                // pack level, makes skumode or packoneinfo null, and the line is then reported
+                // as an error.
+                SCM.WMS7.Model.Models.pack_detail packoneinfo = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Where(reuslt, q => skumode != null && q.PACK_ID == skumode.PACK_ID && q.PACK_LEVEL == "1"));
                 // Only the two recognised unit names switch the pack level; any other non-empty
                 // PACK_ID keeps level "1".
                 if (!string.IsNullOrEmpty(item.PACK_ID))
                 {
                     if (item.PACK_ID.Trim() == Quantum.FrameWorkCore.WebUI.C.R("Outbound_000415"))
                     {
-                        packoneinfo = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Where(reuslt, q => q.PACK_ID == skumode.PACK_ID && q.PACK_LEVEL == "3"));
+                        packoneinfo = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Where(reuslt, q => skumode != null && q.PACK_ID == skumode.PACK_ID && q.PACK_LEVEL == "3"));
                     }
                     else if (item.PACK_ID.Trim() == Quantum.FrameWorkCore.WebUI.C.R("Outbound_000416"))
                     {
-                        packoneinfo = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Where(reuslt, q => q.PACK_ID == skumode.PACK_ID && q.PACK_LEVEL == "4"));
+                        packoneinfo = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Where(reuslt, q => skumode != null && q.PACK_ID == skumode.PACK_ID && q.PACK_LEVEL == "4"));
                     }
                 }
 
-                if (item.SHIPPED_QTY > 0)
+                if (item.SHIPPED_QTY > 0 && packoneinfo != null)
                 {
                     // Converts the imported quantity in place into base units: quantity times the
                     // matched pack level's PACK_QTY. For example, 3 at a level with PACK_QTY 12
