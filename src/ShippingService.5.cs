@@ -48,7 +48,7 @@ namespace SCM.WMS7.Service
                 {
                     // The lot record belongs to a detail line through order id plus LINE_ID. Only
                     // the first match is used.
-                    var attr = lotattrList.Where(q => q.SHIPPING_ORDER_ID == od.SHIPPING_ORDER_ID && q.LINE_ID == od.LINE_ID).FirstOrDefault();
+                    var attr = lotattrList.Where(q => q.SHIPPING_ORDER_ID == od.SHIPPING_ORDER_ID && q.LINE_ID == od.LINE_ID).FirstOrDefault() ?? new shipping_detail_lot();
                     if (!string.IsNullOrEmpty(od.LOC) && !string.IsNullOrEmpty(item.LOC) && od.LOC != item.LOC)
                     {
                         errorList.Add(new List<object>() { item, string.Format(C.R("Outbound_000425"), item.SHIPPING_ORDER_ID, item.SKU_ID, item.LOC) });
@@ -175,7 +175,7 @@ namespace SCM.WMS7.Service
                 // Allowed ceiling is the ordered quantity plus its surplus share, e.g. 100 ordered
                 // with SURPLUS_FACTOR 0.1 gives 110. A null factor counts as 0, so the ceiling is
                 // just the ordered quantity.
-                decimal? OverQty = OrderQty + OrderQty * sku.SURPLUS_FACTOR.GetValueOrDefault();
+                decimal? OverQty = OrderQty + OrderQty * (sku?.SURPLUS_FACTOR).GetValueOrDefault();
                 // Per line this is ALLOCATED_QTY - PICKED_QTY - SHIPPED_QTY, summed over all lines
                 // of this order and SKU. It is taken off the ceiling, so with 110 as the ceiling
                 // and 20 here, MaxQty is 90.
