@@ -120,10 +120,9 @@ namespace SCM.WMS7.Service
                             doNext = true;
                             break;
                         }
-                        // Throws DivideByZeroException when PICKED_QTY is 0; the exception is not
-                        // caught here and ends the whole batch. Example: SOD_UDF9 = 3, PICKED_QTY
+                        // A PICKED_QTY of 0 fails the check for this order only. Example: SOD_UDF9 = 3, PICKED_QTY
                         // = 60 gives 3 / 60 * 100 = 5, so a SKU_UDF2 of 5 passes and 6 fails.
-                        if (!((sod_udf9 / detail.PICKED_QTY * piecePerBigBox) >= sku_udf2))
+                        if (detail.PICKED_QTY == 0 || !((sod_udf9 / detail.PICKED_QTY * piecePerBigBox) >= sku_udf2))
                         {
                             list.Add(new SyncResult() { IS_OK = "N", ERROR_MSG = string.Format(C.R("Outbound_000474"), item, detail.LINE_ID) });
                             doNext = true;
@@ -270,9 +269,9 @@ namespace SCM.WMS7.Service
             List<decimal?> lineIds = paramDto.StockupDetailList.Select(p => p.LINE_ID).Distinct().ToList();//出入库单明细表行号
             List<shipping_stockup_detail> details = _crud.GetByQuery<shipping_stockup_detail>(p => shippingIds.Contains(p.SHIPPING_ORDER_ID) && lineIds.Contains(p.LINE_ID), true);
             // Unlike the save path, this walks the loaded rows, so a requested pair with no row
-            // gives no result, and any row matching one of the order ids and one of the line ids
-            // is cancelled, even if that pair was not requested.
-            foreach (var item in details)
+            // gives no result; only rows whose order id and line id pair was requested are
+            // cancelled.
+            foreach (var item in details.Where(d => paramDto.StockupDetailList.Any(s => s.SHIPPING_ORDER_ID == d.SHIPPING_ORDER_ID && s.LINE_ID == d.LINE_ID)))
             {
                 try
                 {
