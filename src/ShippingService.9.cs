@@ -227,13 +227,15 @@ namespace SCM.WMS7.Service
                             //如果拆分的明细等于明细总数，行ID不能重复再利用,因为那样可能会报重
                             //所以一开始得到相应行ID全部+10000（时间日期也行），既避免和原来行ID重复，又能避免唯一性重复
                             //如果原来的这行数据被删除了，那么最后保存的时候会被回收(MergeDataDetail)
+                            // Component lines without an ID take IDs after the highest offset ID.
+                            var nextLineId = 10000 + so.Max(m => m.LINE_ID) + 1;
                             so.ForEach(newDetail =>
                             {
                                 // When every line is split, none remain to take a max from, so new
                                 // line IDs are offset by 10000 from their source IDs. This keeps
                                 // them clear of the deleted IDs and of the uniqueness constraint
                                 // on detail rows. For example, line 3 becomes 10003.
-                                newDetail.LINE_ID = 10000 + newDetail.LINE_ID;
+                                newDetail.LINE_ID = newDetail.LINE_ID == 0 ? nextLineId++ : 10000 + newDetail.LINE_ID;
                             });
                         }
                         var needHeadRefresh = _outboundInfoService.SaveShippingOrderDetail("", so.ToList<object>()
