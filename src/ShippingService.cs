@@ -473,11 +473,14 @@ namespace SCM.WMS7.Service
                     {
                         shippingOrder.ORDER_STATUS_SC = CommonStatus.Closed;
                         shippingOrder.AutoFillModelData(_unity, true, true);
-                        shippingProcess.PROCESS_STATUS = 30;
-                        shippingProcess.EXECUTE_E_DATE = DateTime.Now;
+                        if (shippingProcess != null)
+                        {
+                            shippingProcess.PROCESS_STATUS = 30;
+                            shippingProcess.EXECUTE_E_DATE = DateTime.Now;
+                        }
                     }
                 }
-                shippingProcess.AutoFillModelData(_unity, true, true);
+                shippingProcess?.AutoFillModelData(_unity, true, true);
                 if (_isCommit)
                 {
                     _unitofWork.Commit();
