@@ -553,7 +553,7 @@ namespace SCM.WMS7.Service
 
             if (pickDetails.Any(a => !string.IsNullOrEmpty(a.SHIPPING_CONTAINER_ID)))
             {
-                foreach (var g in pickDetails.GroupBy(g => g.SHIPPING_CONTAINER_ID))
+                foreach (var g in pickDetails.Where(w => !string.IsNullOrEmpty(w.SHIPPING_CONTAINER_ID)).GroupBy(g => g.SHIPPING_CONTAINER_ID))
                 {
                     containerService.SetData(g.Key, tradePartner.CUSTOMER_ID);
 
@@ -571,7 +571,7 @@ namespace SCM.WMS7.Service
                 // are shipped.
                 if (pickDetails.Any(a => !string.IsNullOrEmpty(a.SHIPPING_CONTAINER_ID)))
                 {
-                    foreach (var g in pickDetails.GroupBy(g => g.SHIPPING_CONTAINER_ID))
+                    foreach (var g in pickDetails.Where(w => !string.IsNullOrEmpty(w.SHIPPING_CONTAINER_ID)).GroupBy(g => g.SHIPPING_CONTAINER_ID))
                     {
                         containerService.Init(g.Key).AllPcReview("N", "Y", "Y", true, true);
                     }
@@ -733,6 +733,7 @@ namespace SCM.WMS7.Service
             var itemSearchField = typeof(StockupParamDTO).GetProperties();
 
 
+            var takenQty = new Dictionary<string, decimal>();
             foreach (var item in this._searchDatas)
             {
                 // A fresh GUID per scan row links the stockup lines built from it back to that row
@@ -808,15 +809,19 @@ namespace SCM.WMS7.Service
                     // picked; e.g. 10 stocked up with 4 picked leaves 6 to take from the scanned
                     // quantity.
                     var max_moqty = CommonMethod.GetDecReduce(stockupitem.STOCKUP_QTY, stockupitem.PICKED_QTY);
+                    var takenKey = stockupitem.SHIPPING_ORDER_ID + "|" + stockupitem.LINE_ID;
+                    takenQty.TryGetValue(takenKey, out var takenBefore);
+                    max_moqty -= takenBefore;
+                    if (max_moqty <= 0) continue;
                     // The scanned quantity is spread over matching lines in sorted order: each
                     // line takes up to its remaining need, so a scan of 8 against needs 6 and 5
                     // yields lines of 6 and 2.
                     if (qty >= max_moqty)
                     {
                         stockup_detail.PICKED_QTY = max_moqty;
-                        // The source row's PICKED_QTY is raised in memory so a later scan in the
-                        // same call sees the reduced remaining need and does not fill the same
-                        // line twice.
+                        // The mapped row's PICKED_QTY is raised in memory; quantity taken by
+                        // earlier scans in the same call is tracked per line in takenQty so the
+                        // same line is not filled twice.
                         stockupitem.PICKED_QTY += max_moqty;
                         qty -= max_moqty;
                         max_moqty = 0;
@@ -827,6 +832,7 @@ namespace SCM.WMS7.Service
                         stockupitem.PICKED_QTY += qty;
                         qty = 0;
                     }
+                    takenQty[takenKey] = takenBefore + Convert.ToDecimal(stockup_detail.PICKED_QTY);
                     // SSD_UDF9 carries the GUID of the scan row that produced this line;
                     // GeneratePickDetails uses it to find that row again and copy its target
                     // location, LPN, case and container onto the pick.
@@ -853,21 +859,19 @@ namespace SCM.WMS7.Service
                     if (qty == 0) break;
                 }
                 // Any quantity left after every matching line is full is added to the last line
-                // built, so the whole scan is always recorded; this can push that line above its
-                // original remaining need.
-                if (qty > 0)
+                // built from this scan; this can push that line above its original remaining
+                // need. A scan whose lines were all filled by earlier scans gets no line, as it
+                // would in a later call.
+                if (qty > 0 && details.LastOrDefault()?.SSD_UDF9 == item.GUID)
                 {
-                    // details.Last() is the last line of the whole run, which is a line of this
-                    // scan only because the loop above added at least one line before reaching
-                    // here.
                     details.Last().STOCKUP_QTY += qty;
                     details.Last().PICKED_QTY += qty;
                 }
 
-                // lineIds covers every line built so far, not just this scan's, so earlier lines
-                // are registered again under this scan's key as well.
-                var lineIds = details.Select(n => n.LINE_ID).ToList();
-                this.BuildUpdateStockupData(item, this._stockupDatas.Where(n => lineIds.Contains(n.LINE_ID)).ToList());
+                // lineIds covers only the lines built from this scan, registered under this
+                // scan's key.
+                var lineIds = details.Where(n => n.SSD_UDF9 == item.GUID).Select(n => n.SHIPPING_ORDER_ID + "|" + n.LINE_ID).ToList();
+                this.BuildUpdateStockupData(item, this._stockupDatas.Where(n => lineIds.Contains(n.SHIPPING_ORDER_ID + "|" + n.LINE_ID)).ToList());
             }
             _stockupExecDatas = details;
         }
