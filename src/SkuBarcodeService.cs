@@ -79,6 +79,7 @@ namespace SCM.WMS7.Service
                 // found, not per id passed in.
                 foreach (var guidItem in list)
                 {
+                    var blanked = new List<(System.Reflection.PropertyInfo Prop, sku_barcode Row, object Val)>();
                     var transaction = _unitofWork.DataContext.Database.BeginTransaction();
                     try
                     {
@@ -97,6 +98,7 @@ namespace SCM.WMS7.Service
                                     // several matching slots are all cleared.
                                     if (val != null && val.ToString() == guidItem.BARCODE)
                                     {
+                                        blanked.Add((item, culumnNo, val));
                                         item.SetValue(culumnNo, string.Empty);
                                     }
                                 }
@@ -118,6 +120,7 @@ namespace SCM.WMS7.Service
                     catch (Exception e)
                     {
                         transaction.Rollback();
+                        foreach (var b in blanked) b.Prop.SetValue(b.Row, b.Val);
                         syncResults.Add(new SyncResult() { IS_OK = "N", ERROR_MSG = e.Message });
                     }
                     finally
@@ -136,9 +139,8 @@ namespace SCM.WMS7.Service
         /// </summary>
         public string DeleteByList(List<SkuBarcodeListQueryDTO> list)
         {
-            // Owner, product and barcode are matched as three independent sets, so a row is caught
-            // when its values each appear somewhere in the input, even if not in the same input
-            // item; for example owner A with product 2 matches when the input holds A/1 and B/2.
+            // Owner, product and barcode sets narrow the query; a row is then kept only when its
+            // owner, product and barcode all match the same input item.
             var skuIds = list.Select(n => n.SKU_ID);
             var ownerIds = list.Select(n => n.OWNER_ID);
             var skuBarcodeList = list.Select(n => n.BARCODE);
@@ -149,7 +151,8 @@ namespace SCM.WMS7.Service
                 List<System.Reflection.PropertyInfo> property = typeof(sku_barcode).GetProperties()?.Where(w => !new string[] { "WH_ID", "OWNER_ID", "SKU_ID", "CREATED_BY", "CREATED_DATE", "UPDATED_BY", "UPDATED_DATE", "sku" }.Contains(w.Name)).ToList();
                 // Slots are blanked for every matched row flagged "Y"; rows flagged otherwise are
                 // read here but left untouched.
-                foreach (var skuBarcodeListItem in _crud.GetByQuery<sku_barcode_list>(q => skuIds.Contains(q.SKU_ID) && ownerIds.Contains(q.OWNER_ID) && skuBarcodeList.Contains(q.BARCODE)))
+                var matchedRows = _crud.GetByQuery<sku_barcode_list>(q => skuIds.Contains(q.SKU_ID) && ownerIds.Contains(q.OWNER_ID) && skuBarcodeList.Contains(q.BARCODE)).Where(r => list.Any(n => n.OWNER_ID == r.OWNER_ID && n.SKU_ID == r.SKU_ID && n.BARCODE == r.BARCODE)).ToList();
+                foreach (var skuBarcodeListItem in matchedRows)
                 {
                     if (skuBarcodeListItem.IS_SKU_BARCODE == "Y")
                     {
@@ -170,7 +173,8 @@ namespace SCM.WMS7.Service
 
                 // The bulk delete keeps only rows flagged "Y", so matching rows with any other
                 // flag stay in the list table.
-                _crud.BatchDelete<sku_barcode_list>(q => skuIds.Contains(q.SKU_ID) && ownerIds.Contains(q.OWNER_ID) && skuBarcodeList.Contains(q.BARCODE) && q.IS_SKU_BARCODE == "Y");
+                var matchedGuids = matchedRows.Where(r => r.IS_SKU_BARCODE == "Y").Select(r => r.GUID).ToList();
+                _crud.BatchDelete<sku_barcode_list>(q => matchedGuids.Contains(q.GUID));
                 _unitofWork.Commit();
 
             }
@@ -522,8 +526,8 @@ namespace SCM.WMS7.Service
                 }
             }
 
-            // Both inserts and the tracked edits commit together; on failure all are rolled back
-            // and only logged, while the results already returned still report "Y".
+            // Both inserts and the tracked edits commit together; on failure all are rolled back,
+            // logged, and every result that reported "Y" is marked as failed.
             using var tran = this._unitofWork.DataContext.Database.BeginTransaction(IsolationLevel.ReadCommitted);
             try
             {
@@ -546,6 +550,7 @@ namespace SCM.WMS7.Service
                 this._unitofWork.Reset();
                 tran.Rollback();
                 LogEx.LogError(e.StackTrace);
+                returnResultList.Where(r => r.IS_OK == "Y").ToList().ForEach(r => { r.IS_OK = "N"; r.ERROR_MSG = e.Message; });
             }
 
             return returnResultList;
