@@ -81,11 +81,11 @@ namespace SCM.WMS7.Service.SkuManage.PFEP
             // data.
             CheckExist(data);
             CheckRequire(data);
+            CheckSkuExist(data.OWNER_ID, data.SKU_ID);
             SetDefault(data);
             // SKU_GID is built from OWNER_ID and SKU_ID. This gives one PFEP row per owner and SKU
             // pair, and the same value is the key that Get uses.
             data.SKU_GID = CommonMethod.GenerateUniqueKey<PFEPEditDTO>(data, new string[] { "OWNER_ID", "SKU_ID" });
-            CheckSkuExist(data.OWNER_ID, data.SKU_ID);
             // Looks up the generated SKU_GID as a primary key. An existing row stops the insert
             // with a BusinessException.
             CheckAlreadyExist(data);//已经存在不允许重复新增
@@ -169,7 +169,7 @@ namespace SCM.WMS7.Service.SkuManage.PFEP
         {
             CheckExist(data);
             CheckRequire(data);
-            // Unlike Create, this checks that the SKU exists before SetDefault reads it.
+            // As in Create, this checks that the SKU exists before SetDefault reads it.
             CheckSkuExist(data.OWNER_ID, data.SKU_ID);
             SetDefault(data);
 
