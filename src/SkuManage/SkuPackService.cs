@@ -326,6 +326,7 @@ namespace SCM.WMS7.Service.SkuManage
         public void Init(string packId)
         {
             _packId = packId;
+            _defaultEAPack = null;
             // The cache lives for this instance, so each pack ID is fetched from CacheMethod at
             // most once.
             if (this._allPackDetails == null)
