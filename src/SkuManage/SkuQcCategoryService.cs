@@ -319,6 +319,7 @@ namespace SCM.WMS7.Service.SkuManage
                 else
                 {
                     skuQcCategory = WmsAutoMapper.Mapper.Map<sku_qc_category>(masterDTO);
+                    skuQcCategory.ID = Guid.NewGuid().ToString("N");
                     AutoFillModelData(skuQcCategory);
                     skuQcCategory.WH_ID = masterDTO.WH_ID;
                     repository.Insert(skuQcCategory);
