@@ -80,12 +80,15 @@ namespace SCM.WMS7.Service.SkuManage
         /// <param name="ids"></param>
         public void Delete(List<string> ids)
         {
-            // SKU_ID values are read before the settings are deleted, because the detail lines are
-            // linked by SKU_ID and cannot be found once the settings are gone.
-            var skuids = _repo.GetQueryableByQuery<sku_qc_setting>(x => ids.Contains(x.ID)).Select(x => x.SKU_ID).ToList();
-            // Detail lines are matched by SKU_ID only, without OWNER_ID, so lines for that SKU
-            // under any owner are removed.
-            _repo.BatchDelete<sku_qc_category_detail>(x => skuids.Contains(x.SKU_ID));
+            // OWNER_ID and SKU_ID values are read before the settings are deleted, because the detail
+            // lines are linked by them and cannot be found once the settings are gone.
+            var skuids = _repo.GetQueryableByQuery<sku_qc_setting>(x => ids.Contains(x.ID)).Select(x => new { x.OWNER_ID, x.SKU_ID }).ToList();
+            // Detail lines are matched by both OWNER_ID and SKU_ID, so only the lines of the
+            // deleted settings' owners are removed.
+            foreach (var s in skuids)
+            {
+                _repo.BatchDelete<sku_qc_category_detail>(x => x.OWNER_ID == s.OWNER_ID && x.SKU_ID == s.SKU_ID);
+            }
             _repo.BatchDelete<sku_qc_setting>(x => ids.Contains(x.ID));
             _unitofWork.Commit();
 
