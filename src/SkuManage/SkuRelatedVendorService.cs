@@ -114,7 +114,7 @@ namespace SCM.WMS7.Service.SkuManage
                     queryModel.Items.Add(new ConditionItem() { Field = "VENDOR_ID", Method = QueryMethod.Equals, Value = item.VENDOR_ID, OrGroup = "x," + i.ToString() });
                     i += 1;
                 }
-                List<sku_related_vendor> items = _repo.GetQueryableByQuery<sku_related_vendor>(p => true).Where(queryModel).ToList();
+                List<sku_related_vendor> items = queryModel.Items.Any() ? _repo.GetQueryableByQuery<sku_related_vendor>(p => true).Where(queryModel).ToList() : null;
                 // An empty input list or no matches ends here with a single "N" result, and
                 // nothing is deleted.
                 if (items == null || items.Any() == false)
