@@ -620,7 +620,7 @@ namespace SCM.WMS7.Service
                     {
                         continue;
                     }
-                    if (!string.IsNullOrEmpty(assignReplaceSkuId) && assignReplaceSkuId != skuRatioInfo.SkuId)
+                    if ((!string.IsNullOrEmpty(assignReplaceSkuId) && assignReplaceSkuId != skuRatioInfo.SkuId) || !replaceSkuIdList2.Contains(skuRatioInfo.SkuId))
                     {
                         continue;
                     }
