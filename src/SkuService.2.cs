@@ -685,6 +685,11 @@ namespace SCM.WMS7.Service
                     // Only the message is kept. The error entry has the same shape as a validation
                     // error: the item, then the text.
                     errorLogList.Add(new List<object>() { objectItem, ex.Message });
+                    // Pending changes from this item are dropped so the next item starts clean.
+                    foreach (var entry in _unitofWork.DataContext.ChangeTracker.Entries().ToList())
+                    {
+                        entry.State = Microsoft.EntityFrameworkCore.EntityState.Detached;
+                    }
                 }
             }
 
