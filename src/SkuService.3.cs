@@ -161,7 +161,7 @@ namespace SCM.WMS7.Service
                     var ownerModel = owners.FirstOrDefault(p => p.OWNER_ID == item.OWNER_ID);
                     CheckOwnerExists(ownerModel, item.OWNER_ID);
 
-                    var sku = skus.FirstOrDefault(p => p.SKU_ID == item.SKU_ID);
+                    var sku = skus.FirstOrDefault(p => p.SKU_ID == item.SKU_ID && p.OWNER_ID == item.OWNER_ID);
                     CheckSkuExists(sku, item.SKU_ID);
 
                     // Owner, SKU and pack are checked before anything is written, so a bad item
