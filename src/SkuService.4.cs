@@ -125,12 +125,12 @@ namespace SCM.WMS7.Service
                         // whose IS_MIXSKU is "N"; a blank IS_MIXSKU is treated as "N".
                         var templocs = loc.Where(w => !string.IsNullOrEmpty(w.LOC_VAILDATION) && w.LOC_VAILDATION.Contains("10") && ((string.IsNullOrEmpty(w.IS_MIXSKU) ? "N" : w.IS_MIXSKU) == "N")).Select(s => s.LOC).ToList();
 
-                        // The lookup covers every replenishment row on a single-SKU location of
-                        // the target usage, not only rows on item.LOC. The next filter keeps a row
-                        // only when both its owner and its SKU differ from this item, so a row
-                        // with the same SKU under another owner does not block.
-                        var tempSkuRep = _unitofWork.DataContext.sku_replenishment.AsNoTracking().Where(w => templocs.Contains(w.LOC)).ToList();
-                        tempSkuRep = tempSkuRep.Where(w => w.OWNER_ID != item.OWNER_ID && w.SKU_ID != item.SKU_ID).ToList();
+                        // The lookup covers replenishment rows on item.LOC when it is a single-SKU
+                        // location of the target usage. The next filter keeps a row when its owner
+                        // or its SKU differs from this item, so a row with the same SKU under
+                        // another owner also blocks.
+                        var tempSkuRep = _unitofWork.DataContext.sku_replenishment.AsNoTracking().Where(w => w.LOC == item.LOC && templocs.Contains(w.LOC)).ToList();
+                        tempSkuRep = tempSkuRep.Where(w => w.OWNER_ID != item.OWNER_ID || w.SKU_ID != item.SKU_ID).ToList();
                         if (tempSkuRep.Any())
                         {
                             returnList.Add(new List<object> { item, string.Format(C.R("SkuManage_000736"), item.LOC, tempSkuRep.First().OWNER_ID, tempSkuRep.First().SKU_ID) });
