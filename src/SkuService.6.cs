@@ -367,9 +367,9 @@ namespace SCM.WMS7.Service
             List<string> newownerids = new List<string>();
             skus.Select(s => s.OWNER_ID).Distinct().ToList().ForEach(f =>
             {
-                // Owners are matched by substring, so an input owner "A1" also picks up stored
-                // owners such as "A10" and "XA1".
-                newownerids = newownerids.Union(owners.Where(w => w.OWNER_ID.Contains(f)).Select(s => s.OWNER_ID).Distinct().ToList()).ToList();
+                // Owners are matched by exact id, so an input owner "A1" picks up only the stored
+                // owner "A1".
+                newownerids = newownerids.Union(owners.Where(w => w.OWNER_ID == f).Select(s => s.OWNER_ID).Distinct().ToList()).ToList();
             });
             // The chosen UDF columns are cleared for all matched owners before the new values are
             // written.
