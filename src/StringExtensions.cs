@@ -115,9 +115,9 @@ namespace SCM.WMS7.Service
         /// </summary>
         public static bool IsTimeFormat(this string str)
         {
-            // The pattern is not anchored, so any text containing something like "9:30" passes,
-            // for example "abc 12:45 xyz".
-            return Regex.IsMatch(str, @"(?:[01]?\d|2[0-3]):[0-5]\d");
+            // The pattern is anchored, so the whole text must be a time like "9:30"; for example
+            // "abc 12:45 xyz" fails.
+            return Regex.IsMatch(str, @"^(?:[01]?\d|2[0-3]):[0-5]\d$");
         }
 
         /// <summary>
@@ -356,9 +356,9 @@ namespace SCM.WMS7.Service
         /// <param name="text">text</param>
         public static bool IsJson(this string text)
         {
-            // Only checks outer brackets, not validity; "." does not cross newlines, so multi-line
-            // JSON fails the match.
-            return Regex.IsMatch(text.Trim(), @"^(\{.*\}|\[.*\])$");
+            // Only checks outer brackets, not validity; "." also crosses newlines, so multi-line
+            // JSON is matched.
+            return Regex.IsMatch(text.Trim(), @"^(\{.*\}|\[.*\])$", RegexOptions.Singleline);
         }
 
         /// <summary>
