@@ -401,7 +401,7 @@ namespace SCM.WMS7.Service
 			{
 				seqno = details.Max(n => n.SEQ_NO) + 10;
 			}
-			var detail = details != null ? details.FirstOrDefault(n => n.SYS_CODE == code) : null;
+			var detail = details != null ? details.FirstOrDefault(n => n.SYS_CODE_TYPE == codetype && n.SYS_CODE == code) : null;
 			if (detail != null)
 			{
 				syscodedetail.SYS_CODE_DESCR_EN = detail.SYS_CODE_DESCR_EN;
