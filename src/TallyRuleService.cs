@@ -96,15 +96,15 @@ namespace SCM.WMS7.Service
                 .OrderByDescending(p => p.SEQ_NO).ToList();
             foreach (var code in codeList)
             {
-                if (code.SYS_CODE == type)
-                {
-                    value = true;
-                }
-
                 if (value)
                 {
                     tallyClass = code.SYS_CODE;
                     break;
+                }
+
+                if (code.SYS_CODE == type)
+                {
+                    value = true;
                 }
             }
 
@@ -710,7 +710,7 @@ namespace SCM.WMS7.Service
             tempList.AddRange(locs);
             foreach (var key in locs)
             {
-                var tallyRuleDetail = ruleDetailList.Where(x => x.CLASSIFICATION_TYPE == "货位" && !string.IsNullOrEmpty(x.TYPE_VALUE) &&
+                var tallyRuleDetail = ruleDetailList.Where(x => x.CLASSIFICATION_TYPE == C.R("货位") && !string.IsNullOrEmpty(x.TYPE_VALUE) &&
                                                                                                 x.TYPE_VALUE.Split(',').Contains(key)).FirstOrDefault();
                 if (tallyRuleDetail != null)
                 {
@@ -722,7 +722,7 @@ namespace SCM.WMS7.Service
             var tempListZone = new List<string>();
             foreach (var item in tempList)
             {
-                var tallyRuleDetail = ruleDetailList.Where(x => x.CLASSIFICATION_TYPE == "储区" && !string.IsNullOrEmpty(x.TYPE_VALUE) &&
+                var tallyRuleDetail = ruleDetailList.Where(x => x.CLASSIFICATION_TYPE == C.R("储区") && !string.IsNullOrEmpty(x.TYPE_VALUE) &&
                 x.TYPE_VALUE.Split(',').Contains(item)).FirstOrDefault();
 
                 if (tallyRuleDetail != null)
@@ -740,7 +740,7 @@ namespace SCM.WMS7.Service
 
             foreach (var item in tempLocs)
             {
-                var tallyRuleDetail = ruleDetailList.Where(x => x.CLASSIFICATION_TYPE == "储区" && !string.IsNullOrEmpty(x.TYPE_VALUE) &&
+                var tallyRuleDetail = ruleDetailList.Where(x => x.CLASSIFICATION_TYPE == C.R("储区") && !string.IsNullOrEmpty(x.TYPE_VALUE) &&
                 x.TYPE_VALUE.Split(',').Contains(item.ZONE_ID)).FirstOrDefault();
 
                 if (tallyRuleDetail != null)
@@ -762,7 +762,7 @@ namespace SCM.WMS7.Service
                 var areaDetails = crud.GetByQuery<area_detail>(z => unionResult.Contains(z.ZONE_ID)).ToList();
                 foreach (var item in areaDetails)
                 {
-                    var tallyRuleDetail = ruleDetailList.Where(x => x.CLASSIFICATION_TYPE == "区域" && !string.IsNullOrEmpty(x.TYPE_VALUE) &&
+                    var tallyRuleDetail = ruleDetailList.Where(x => x.CLASSIFICATION_TYPE == C.R("区域") && !string.IsNullOrEmpty(x.TYPE_VALUE) &&
                 x.TYPE_VALUE.Split(',').Contains(item.AREA_ID)).FirstOrDefault();
 
                     if (tallyRuleDetail != null)
@@ -783,7 +783,7 @@ namespace SCM.WMS7.Service
             locs = new List<string>();
             foreach (var item in tempList)
             {
-                var tallyRuleDetail = ruleDetailList.Where(x => x.CLASSIFICATION_TYPE == "区域" && !string.IsNullOrEmpty(x.TYPE_VALUE) &&
+                var tallyRuleDetail = ruleDetailList.Where(x => x.CLASSIFICATION_TYPE == C.R("区域") && !string.IsNullOrEmpty(x.TYPE_VALUE) &&
                 x.TYPE_VALUE.Split(',').Contains(item)).FirstOrDefault();
 
                 if (tallyRuleDetail != null)
