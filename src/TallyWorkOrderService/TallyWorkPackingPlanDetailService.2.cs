@@ -170,9 +170,9 @@ namespace SCM.WMS7.Service.TallyWorkOrderService
 
         private void Set(string guid)
         {
-            // Loads by guid only when nothing is already held. A record set beforehand by the
-            // batch loop or SetParam is the one deleted.
-            if (_tallyPackingPlanDetail == null)
+            // Loads by guid unless the record already held has that guid. A matching record set
+            // beforehand by the batch loop or SetParam is the one deleted.
+            if (_tallyPackingPlanDetail == null || _tallyPackingPlanDetail.GUID != guid)
             {
                 _tallyPackingPlanDetail = _crud.GetByID<tally_packing_plan_detail>(guid);
             }
