@@ -112,12 +112,12 @@ namespace SCM.WMS7.Service.TallyWorkOrderService
         }
 
         /// <summary>
-        /// Only loads by ID when the field is empty; if the field already holds a row, such as one
-        /// given through SetParam, the guid argument is ignored.
+        /// Only loads by ID when the field is empty or holds a different row; a row already held
+        /// with the same GUID, such as one given through SetParam, is kept.
         /// </summary>
         private void Set(string guid)
         {
-            if (_tallyPackingPlanDetail == null)
+            if (_tallyPackingPlanDetail == null || _tallyPackingPlanDetail.GUID != guid)
             {
                 _tallyPackingPlanDetail = _crud.GetByID<tally_packing_plan_detail>(guid);
             }
