@@ -704,13 +704,11 @@ namespace SCM.WMS7.Service
             // Every completed GUID must exist in the cached details.
             var completedDetails = completedtaskDatas as device_interactive_task_detail[];
 
-            // The total grows by the task quantity of the passed rows, not by what each detail
-            // still lacked.
-            this._task.TOTAL_EXECUTE_QTY += completedDetails.Sum(x => x.GetTaskQty());
-
+            // The total grows by what each completed detail still lacked.
             foreach (device_interactive_task_detail completedTaskDetail in completedDetails)
             {
                 var detail = this.Details.FirstOrDefault(x => x.GUID == completedTaskDetail.GUID);
+                this._task.TOTAL_EXECUTE_QTY += detail.TASK_QTY - detail.EXECUTE_QTY;
                 detail.EXECUTE_QTY = detail.TASK_QTY;
                 detail.EXECUTE_STATUS = DeviceExcuteStatus.Succeed.Ordinal();
 
