@@ -219,6 +219,8 @@ namespace SCM.WMS7.Service
 
             CheckExist();
 
+            CheckRuleUsed(id);
+
             unitofWorkWrap.Delete(master);
             unitofWorkWrap.Commit();
         }
