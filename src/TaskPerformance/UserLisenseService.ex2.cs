@@ -260,6 +260,7 @@ namespace SCM.WMS7.Service.TaskPerformance
             {
                 int minTaskCount = int.MaxValue;
                 string minTaskCountUserId = null;
+                LisenceRuleData minTaskCountRule = null;
 
                 // The group's tasks are set once before the candidate loop, so every candidate is
                 // measured against the same tasks.
@@ -299,6 +300,7 @@ namespace SCM.WMS7.Service.TaskPerformance
                             {
                                 minTaskCount = taskCount;
                                 minTaskCountUserId = lisenceRuleData.Value.UserId;
+                                minTaskCountRule = lisenceRuleData.Key;
                             }
                         }
                     }
@@ -334,6 +336,7 @@ namespace SCM.WMS7.Service.TaskPerformance
                 // it.
                 if (orderAssignStrategy == TaskAssignStrategy.TaskEvenly && !string.IsNullOrEmpty(minTaskCountUserId))
                 {
+                    taskAssignRuleService.Init(WmsAutoMapper.Mapper.Map<LisenceRuleData, task_assign_rule_detail>(minTaskCountRule));
                     taskAssignRuleService.SetUserId(minTaskCountUserId);
                     taskAssignRuleService.AssignTask(TaskAssignOrderType.StockUp.Ordinal().ToString());
                 }
