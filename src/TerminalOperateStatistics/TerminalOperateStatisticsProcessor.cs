@@ -110,7 +110,7 @@ namespace SCM.WMS7.Service.TerminalOperateStatistics
                 if (records[i].START_SIGN == "Y" && strat == null)
                     strat = records[i];
 
-                if (records[i].END_SIGN == "Y")
+                if (records[i].END_SIGN == "Y" && strat != null)
                     end = records[i];
 
                 currenrGroupRecords.Add(records[i]);
