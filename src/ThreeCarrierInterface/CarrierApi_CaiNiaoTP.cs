@@ -160,8 +160,8 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
         protected override CarrierInterfaceResponse BuildResponse(string wayBill)
         {
             // This splits the value packed by ParseWebResponse. Item 0 is the mail number and item
-            // 1 is the print data. Empty entries are dropped by the split.
-            List<string> list = wayBill.Split(new string[] { "@AND@" }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            // 1 is the print data. Empty entries are kept by the split.
+            List<string> list = wayBill.Split(new string[] { "@AND@" }, StringSplitOptions.None).ToList();
             return new CarrierInterfaceResponse()
             {
                 CarrierInterfaceId = "CAINIAO_TP",
