@@ -380,8 +380,6 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
 
             DWPrintReponse printResponseDto = JsonEx.JsonConvert.DeserializeObject<DWPrintReponse>(printResponse);
             CheckResponse(printResponseDto, printResponse);
-
-            printResponseDto.data.pdf_url = "https://files.example/waybill/pdf/sample_label.pdf";
             
             resResponse.PrintInfo = JsonEx.JsonConvert.JsonSerializer(printResponseDto.data, false);
             
