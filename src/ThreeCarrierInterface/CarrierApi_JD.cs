@@ -265,7 +265,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
 
             LogEx.LogInfo(carrierInterfaceName + "接口地址:【" + url + "】接口参数:【" + logParamStr.ToString() + "】");
             string resultStr = HttpRequestHelper.GetWebResponse(url, dic, args.HttpInfo.Method == HttpMethod.Post, args.HttpInfo.NeedEncodeURI, contentType);
-            LogEx.LogInfo(carrierInterfaceName + "接口返回数据:" + resultStr);
+            LogEx.LogInfo(carrierInterfaceName + "接口返回数据:" + (param == null ? resultStr : "***"));
 
             LogEx.LogInfo("订单[" + orderCache?.GetOrder()?.SHIPPING_ORDER_ID + "]获取" + tips + "结束");
             return resultStr;
