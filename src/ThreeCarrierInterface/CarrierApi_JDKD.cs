@@ -625,7 +625,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
                 // If ProductAttrsJson is null (possible for carriers other than JDKD),
                 // string.Replace removes the "#ProductAttrsJson" placeholder.
                 orgData = orgData.Replace("#weight", Request.multiPackageInfo.weight.ToString())
-                    .Replace("#productName", Request.multiPackageInfo.productName.ToString())
+                    .Replace("#productName", Request.multiPackageInfo.productName?.ToString())
                     .Replace("#volume", Request.multiPackageInfo.volume.ToString())
                     .Replace("#quantity", Request.multiPackageInfo.multiPackageQty.ToString())
                     .Replace("#ProductAttrsJson", Request.ProductAttrsJson);
