@@ -155,8 +155,8 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
                 //设置表单POST数据
                 Dictionary<string, string> dicString1 = new Dictionary<string, string>();
                 dicString1.Add("waybillCode", wayBillNo);
-                // Sent as a fixed value whatever _carrier.CARRIER_ID is.
-                dicString1.Add("providerCode", "ZTO");
+                // Sent as the carrier's own ID.
+                dicString1.Add("providerCode", _carrier.CARRIER_ID);
                 dicString1.Add("v", "2.0");//API协议版本，可选值:2.0。
                 dicString1.Add("method", "jingdong.ldop.alpha.vendor.bigshot.query");//API接口名称。
                 dicString1.Add("access_token", "YOUR_ACCESS_TOKEN");//（32位）
@@ -362,7 +362,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
             string ret = string.Empty;
             // If the response names no charset, UTF-8 is used.
-            using (StreamReader strResponse = new StreamReader(response.GetResponseStream(), response.CharacterSet == null ? System.Text.Encoding.UTF8 : System.Text.Encoding.GetEncoding(response.CharacterSet)))
+            using (StreamReader strResponse = new StreamReader(response.GetResponseStream(), string.IsNullOrEmpty(response.CharacterSet) ? System.Text.Encoding.UTF8 : System.Text.Encoding.GetEncoding(response.CharacterSet)))
             {
                 ret = strResponse.ReadToEnd();
                 strResponse.Close();
