@@ -165,8 +165,8 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
                 }
 
                 // Only the first routeResp is read, which matches the single tracking number sent.
-                // If routes is absent for that waybill, this dereferences null and throws.
-                foreach (var route in resultData.msgData.routeResps.FirstOrDefault().routes)
+                // If routes is absent for that waybill, an empty list is used instead.
+                foreach (var route in resultData.msgData.routeResps.FirstOrDefault()?.routes ?? new List<Route>())
                 {
                     var routeItem = new RouteItem { Time = route.acceptTime, Content = route.remark };
                     routeList.Add(routeItem);
@@ -246,13 +246,13 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
                 {
                     if (i > 0)
                     {
-                        // Values are joined without form-encoding, so any '&', '=' or '+' in
-                        // msgData or msgDigest reaches the server unescaped.
-                        buffer.AppendFormat("&{0}={1}", key, TempParames[key]);
+                        // Values are form-encoded, so any '&', '=' or '+' in msgData or
+                        // msgDigest reaches the server escaped.
+                        buffer.AppendFormat("&{0}={1}", key, System.Web.HttpUtility.UrlEncode(TempParames[key], Encoding.UTF8));
                     }
                     else
                     {
-                        buffer.AppendFormat("{0}={1}", key, TempParames[key]);
+                        buffer.AppendFormat("{0}={1}", key, System.Web.HttpUtility.UrlEncode(TempParames[key], Encoding.UTF8));
                     }
                     i++;
                 }
