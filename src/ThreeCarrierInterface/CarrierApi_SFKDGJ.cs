@@ -324,13 +324,14 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
 
             var query = list.Where(x => x.SUB_ORDER != null).FirstOrDefault();
             // CW_UDF10 holds the sequence number of each stored waybill; the highest plus one
-            // numbers the next sub-waybill. Max compares these as strings, so "9" ranks above
-            // "10", and a null or non-numeric value makes int.Parse throw.
-            var number = int.Parse(list.Max(x => x.CW_UDF10));
+            // numbers the next sub-waybill. Values are compared as numbers, null values are
+            // skipped, and a non-numeric value makes int.Parse throw.
+            var number = list.Where(x => x.CW_UDF10 != null).Max(x => int.Parse(x.CW_UDF10));
             //查到母单
             var saveString = JsonConvert.DeserializeObject<msgData>(query.SUB_ORDER);
-            // The last entry of the saved waybill list is used as the sub-waybill number.
-            var waybillno = saveString.waybillNoInfoList1[saveString.waybillNoInfoList1.Count - 1].waybillNo;
+            // The entry of the saved waybill list at the next sequence position is used as the
+            // sub-waybill number.
+            var waybillno = saveString.waybillNoInfoList1[number].waybillNo;
             if (_udfSettingDto == null)
             {
                 _udfSettingDto = new UDFSettingDTO();
