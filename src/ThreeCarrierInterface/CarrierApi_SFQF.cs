@@ -259,13 +259,13 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
             var waybillList = _repo.GetByQuery<carrier_waybill>(x => x.CARRIER_ID == _carrier.CARRIER_ID && x.SHIPPING_ORDER_ID == _order.SHIPPING_ORDER_ID);
             var waybillInfo = waybillList.Where(x => x.SUB_ORDER != null).FirstOrDefault();
 
-            // CW_UDF10 is text, so Max compares strings: with "1".."10" stored, "9" is chosen over
-            // "10". int.Parse throws if the top value is null or not numeric.
-            var maxWayBillNo = int.Parse(waybillList.Max(x => x.CW_UDF10));
+            // CW_UDF10 is text, so each stored value is parsed before taking the highest one.
+            // int.Parse throws if a stored value is not numeric.
+            var maxWayBillNo = waybillList.AsEnumerable().Where(x => x.CW_UDF10 != null).Max(x => int.Parse(x.CW_UDF10));
             var msgData = JsonConvert.DeserializeObject<msgData>(waybillInfo.SUB_ORDER);
-            // Always takes the last waybill in the list, so each call returns the same follow-on
-            // number; which parcel it stands for is shown only by the count in UDF7.
-            var waybillNo = msgData.waybillNoInfoList[msgData.waybillNoInfoList.Count - 1].waybillNo;
+            // Takes the waybill at this parcel's sequence position, the master being first in the
+            // list; the count in UDF7 shows which parcel it stands for.
+            var waybillNo = msgData.waybillNoInfoList[maxWayBillNo].waybillNo;
 
             if (_udfSettingDto == null)
             {
@@ -323,7 +323,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
                 }
                 else
                 {
-                    builder.Append(ch);
+                    builder.Append(encoded);
                 }
             }
             return builder.ToString();
