@@ -453,7 +453,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
                 {
                     errorTimes += 1;
                     RefreshToken();
-                    var tmp = GetData(service, method, busiParams);
+                    result = GetData(service, method, busiParams);
                 }
             }
             catch (Exception e)
