@@ -333,11 +333,11 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
                 //如果是JArray类型的  
                 else if (pair.Value is JArray)
                 {
-                    //那么依次对该数组中的每个元素处理，每个元素是一个JObject  
-                    SortedDictionary<string, object>[] values = new SortedDictionary<string, object>[pair.Value.Count()];
+                    //那么依次对该数组中的每个元素处理，JObject元素按Key排序，其它元素原样保留  
+                    object[] values = new object[pair.Value.Count()];
                     for (int i = 0; i < pair.Value.Count(); i++)
                     {
-                        values[i] = KeySort((JObject)pair.Value[i]);
+                        values[i] = pair.Value[i] is JObject ? (object)KeySort((JObject)pair.Value[i]) : pair.Value[i];
                     }
                     dic.Add(pair.Key, values);
                 }
