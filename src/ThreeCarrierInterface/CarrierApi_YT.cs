@@ -112,7 +112,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
         protected override string MakeSign()
         {
             string data = GetOriginalSignStr(args);
-            Quantum.FrameWorkCore.Log.LogEx.LogInfo("获取运单签名原报文:" + data);
+            Quantum.FrameWorkCore.Log.LogEx.LogInfo("获取运单签名原报文:" + args.Data + method + args.Common.Version);
 
             return Convert.ToBase64String(SignBuilder.CreateEncrypt(EncryptType).Encrypt(data));
         }
