@@ -194,10 +194,10 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface.ExpandCustomize
         private IList GetData(IDynamicRepository repo)
         {
             // Rows are always limited to this order id under the module's key column. Only 出货 and
-            // 入货 have an entry here, and any other module makes the indexer throw.
+            // 入货 have an entry here, and any other module uses SHIPPING_ORDER_ID.
             var filters = new List<ConditionItem>
             {
-                new ConditionItem { Field = _businessPrintDictionary[_buinessModule] ?? "SHIPPING_ORDER_ID", Value = _id }
+                new ConditionItem { Field = _businessPrintDictionary.TryGetValue(_buinessModule, out var keyField) ? keyField : "SHIPPING_ORDER_ID", Value = _id }
             };
 
             if (!_filter.IsEmpty())
