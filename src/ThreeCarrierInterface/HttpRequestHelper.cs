@@ -75,7 +75,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
             string text = string.Empty;
             // Decodes with the declared response charset, or UTF-8 when none is given.
             using (StreamReader sr = new StreamReader(response.GetResponseStream(),
-                response.CharacterSet == null ? System.Text.Encoding.UTF8 : System.Text.Encoding.GetEncoding(response.CharacterSet)))
+                string.IsNullOrEmpty(response.CharacterSet) ? System.Text.Encoding.UTF8 : System.Text.Encoding.GetEncoding(response.CharacterSet)))
             {
                 text = sr.ReadToEnd();
                 sr.Close();
@@ -166,7 +166,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
             {
                 webClient.Encoding = Encoding.UTF8;
                 webClient.Headers.Add("Content-Type", contentType);
-                return webClient.UploadString(url, isPost ? "POST" : "GET", strData);
+                return isPost ? webClient.UploadString(url, "POST", strData) : webClient.DownloadString(url + "?" + strData);
             }
         }
 
@@ -333,7 +333,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
             // The declared charset goes straight to Encoding.GetEncoding, so an unrecognised name
             // throws.
-            Encoding code = Encoding.GetEncoding(response.CharacterSet);
+            Encoding code = string.IsNullOrEmpty(response.CharacterSet) ? Encoding.UTF8 : Encoding.GetEncoding(response.CharacterSet);
 
             Stream receiveStream = null;
             StreamReader readStream = null;
