@@ -287,12 +287,15 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
         }
 
         /// <summary>
-        /// The order-line list, the multi-platform match and the print detail are not cleared here,
-        /// so they carry over between calls.
+        /// The print detail is not cleared here, so it carries over between calls.
         /// </summary>
         private void Reset()
         {
             _udfSettingDto = null;
+            _shippingDetailList = null;
+            matchMultiPlatform = null;
+            _reportValueInfo = null;
+            _interfaceModel = null;
             _carrier = null;
             _order = null;
             _packingDetail = null;
@@ -725,7 +728,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
                 {
                     // Marks the kuaidi100 case, so that the recording step keeps comma-joined
                     // waybill numbers whole.
-                    bool? deletNCwaybillno = _carrierInterface?.PLATFORM_INTERFACE_ID.Equals("kuaidi100");
+                    bool? deletNCwaybillno = "kuaidi100".Equals(_carrierInterface?.PLATFORM_INTERFACE_ID);
                     response = new CarrierInterfaceResponse
                     {
                         WayBill = result.data,
