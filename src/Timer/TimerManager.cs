@@ -37,6 +37,7 @@ namespace SCM.WMS7.Service.Timer
         public void Init(string timerId)
         {
             this.timerId = timerId;
+            this.triggerSetting = null;
         }
 
         public QrtzTriggersEditDTO GenerateJobTrigger()
