@@ -759,10 +759,9 @@ namespace SCM.WMS7.Service.Tools
             }
             catch (Exception e)
             {
-                // Only the first record of the batch is logged by id and written to the local
-                // table when the central call fails; the other records in the batch are not stored
-                // here. The list is never empty at this point, because empty input returns at the
-                // top.
+                // Only the first record of the batch is logged by id when the central call fails;
+                // every record in the batch is written to the local table. The list is never empty
+                // at this point, because empty input returns at the top.
                 var eventLog = eventLogs.First();
                 if (dtoEventLogs == null)
                 {
@@ -783,7 +782,10 @@ namespace SCM.WMS7.Service.Tools
                     {
                         var eventlogRepository = container.Resolve<CrudRepository<event_log>>();
                         var unitOfWork = container.Resolve<UnitOfWork<scmwmsContext>>();
-                        eventlogRepository.Insert(eventLog);
+                        foreach (var item in eventLogs)
+                        {
+                            eventlogRepository.Insert(item);
+                        }
                         unitOfWork.Commit(true);
                     }
                 }
