@@ -126,23 +126,16 @@ namespace SCM.WMS7.Service.Tools
             }
             if (context.Database.IsSqlServer())
             {
-                // The whole statement is upper-cased, including string literals. Every "SELECT",
-                // including ones in subqueries, gets TOP 1.
-                limitSql = strSql.ToUpper().Replace("SELECT", "SELECT TOP 1 ");
+                // The statement keeps its original case. Only the first "SELECT" gets TOP 1.
+                int selectIndex = strSql.IndexOf("SELECT", StringComparison.OrdinalIgnoreCase);
+                limitSql = selectIndex < 0 ? strSql : strSql.Insert(selectIndex + 6, " TOP 1");
             }
             else
             if (context.Database.IsOracle())
             {
-                // Contains is case-sensitive, so only an upper-case "WHERE" anywhere in the text
-                // selects the AND form.
-                if (strSql.Contains("WHERE"))
-                {
-                    limitSql = strSql + " AND ROWNUM <= 1";
-                }
-                else
-                {
-                    limitSql = strSql + " WHERE ROWNUM <= 1";
-                }
+                // The statement is wrapped as an inline view so that ROWNUM applies after any
+                // WHERE or ORDER BY in it.
+                limitSql = "SELECT * FROM (" + strSql + ") WHERE ROWNUM <= 1";
 
             }
           
