@@ -51,8 +51,9 @@ namespace SCM.WMS7.Service.Tools
          }
          catch (Exception ex)
          {
-            // Failures are only logged. The commit then goes ahead with WH_ID left unstamped.
+            // Failures are logged and rethrown so the commit does not go ahead with WH_ID left unstamped.
             LogEx.LogError("SystemListener_Save_WHGID", ex);
+            throw;
          }
 
       }
