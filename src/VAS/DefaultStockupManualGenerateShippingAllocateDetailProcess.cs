@@ -184,7 +184,7 @@ namespace SCM.WMS7.Service.VAS
                         // SKU continue from what earlier lines left.
                         vin.AVAILABLE_QTY -= useableQty;
                         tmp.Add(vin, useableQty);
-                        if (vin.AVAILABLE_QTY <= 0)
+                        if ((vin.AVAILABLE_QTY ?? 0) <= 0)
                         {
                             count++;
                         }
