@@ -581,6 +581,9 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Class
                 signDertail.ASSEMBLY_PICK_ID = _nextNumGenService.GenNextNumStr("ASSEMBLY_PICK_DETAIL", _whModel);
 
                 pick.ALLOCATED_QTY = 0;
+                pick.PICKED_QTY = 0;
+                pick.ASSEMBLED_QTY = 0;
+                pick.HAVDOVER_QTY = 0;
                 signDertail.ASSEMBLY_STATUS = DTO.Enum.AssemblyOrderStatus.Picked.ToString();
                 _newPickDetails.Add(signDertail);
             }
