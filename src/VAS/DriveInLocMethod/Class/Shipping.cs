@@ -656,6 +656,7 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Class
 
                 // Every line visited is saved, even if it was not changed.
                 _nowPickDetails.Add(needReplacePickDetail);
+                _orgPickIds.Add(needReplacePickDetail.PICK_ID);
 
 
                 // Once all replacement quantity is used, the remaining lines are left as they are.
@@ -686,7 +687,8 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Class
                 _shippingPickDetail.PICK_ID = _nextNumGenService.GenNextNumStr("SHIPPING_PICK_DETAIL", _whModel);
 
                 // 修改原出库箱档数量 2017/3/29
-                pick.ALLOCATED_QTY = 0;
+                pick.PICKED_QTY = 0;
+                pick.SHIPPED_QTY = 0;
                 _shippingPickDetail.ORDER_STATUS_SC = OrderStatus.Picked;
                 _newPickDetails.Add(_shippingPickDetail);
             }
