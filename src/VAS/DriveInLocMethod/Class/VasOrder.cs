@@ -690,14 +690,16 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Class
         {
             // A line that has any picked, VAS-processed or handed-over quantity keeps that
             // processed part on a new copy with allocated quantity 0 and status Picked. The
-            // original line stays as the open part that is reworked, and its allocated quantity is
-            // cleared here, so callers must have read it beforehand.
+            // original line stays as the open part that is reworked, and its processed quantities
+            // are cleared here.
             if (pick.PICKED_QTY > 0 || pick.VASED_QTY > 0 || pick.HAVDOVER_QTY > 0)
             {
                 var pclc = WmsAutoMapper.Mapper.Map<vas_pick_detail, vas_pick_detail>(pick);
                 pclc.ALLOCATED_QTY = 0;
                 pclc.VAS_PICK_GUID = Guid.NewGuid().ToString("N");
-                pick.ALLOCATED_QTY = 0;
+                pick.PICKED_QTY = 0;
+                pick.VASED_QTY = 0;
+                pick.HAVDOVER_QTY = 0;
 
                 pclc.VAS_STATUS_SC = VasStatus.Picked;
 
