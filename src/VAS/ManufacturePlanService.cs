@@ -168,7 +168,7 @@ namespace SCM.WMS7.Service.VAS
             _baseService.AutoFillModelData(_plan);
             _repo.Insert(_plan);
             _unitOfWork.Commit();
-            return _plan.MANUFACTURE_REQUIRED_ID;
+            return _plan.MANUFACTURE_PLAN_ID;
         }
 
         /// <summary>
@@ -433,8 +433,11 @@ namespace SCM.WMS7.Service.VAS
                 else
                 {
                     // With nothing allocated and the order not fully covered, the line goes back
-                    // to New whatever its current status is.
-                    shippingOrderDetailModel.ORDER_STATUS_SC = OrderStatus.New;
+                    // to New, but only when its status is at or below Allocated.
+                    if (shippingOrderDetailModel.ORDER_STATUS_SC <= OrderStatus.Allocated)
+                    {
+                        shippingOrderDetailModel.ORDER_STATUS_SC = OrderStatus.New;
+                    }
                 }
 
             }
@@ -638,7 +641,8 @@ namespace SCM.WMS7.Service.VAS
         /// </summary>
         private void CheckRequirementExist(string manufacturePlanId)
         {
-            if (Requirement == null)
+            _requirement = _repo.GetByID<manufacture_required>(manufacturePlanId);
+            if (_requirement == null)
             {
                 throw new BusinessException(string.Format(C.R("VAS_000191"), C.R("MANUFACTURE_REQUIRED_ID"), manufacturePlanId));
             }
