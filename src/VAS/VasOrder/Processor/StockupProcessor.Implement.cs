@@ -271,9 +271,9 @@ namespace SCM.WMS7.Service.VAS.VasOrder.Processor
             {
                 throw new BusinessException(string.Format(C.R("{0}[{1}]备货量必须大于0"), C.R("VAS_ORDER_ID"), Order.VAS_ORDER_ID));
             }
-            if (data.WAIT_DISTRIBUTE_QTY > (detail.VAS_QTY - detail.STOCKUP_QTY))
+            if (data.WAIT_DISTRIBUTE_QTY > (detail.VAS_QTY - (detail.STOCKUP_QTY ?? 0)))
             {
-                throw new BusinessException(string.Format(C.R("{0}[{1}]备货量[{2}]大于可备货量[{3}]"), C.R("VAS_ORDER_ID"), Order.VAS_ORDER_ID, data.WAIT_DISTRIBUTE_QTY, (detail.VAS_QTY - detail.STOCKUP_QTY) < 0 ? 0 : (detail.VAS_QTY - detail.STOCKUP_QTY)));
+                throw new BusinessException(string.Format(C.R("{0}[{1}]备货量[{2}]大于可备货量[{3}]"), C.R("VAS_ORDER_ID"), Order.VAS_ORDER_ID, data.WAIT_DISTRIBUTE_QTY, (detail.VAS_QTY - (detail.STOCKUP_QTY ?? 0)) < 0 ? 0 : (detail.VAS_QTY - (detail.STOCKUP_QTY ?? 0))));
             }
         }
 
@@ -297,8 +297,8 @@ namespace SCM.WMS7.Service.VAS.VasOrder.Processor
 
         /// <summary>
         /// True while any processed line is short. When only part of the order was processed, the
-        /// remaining lines are checked too. A line with a null quantity compares as false and
-        /// counts as complete.
+        /// remaining lines are checked too. A line with a null quantity counts as nothing stocked
+        /// up.
         /// </summary>
         protected override bool IsStepInCompleted()
         {
@@ -308,7 +308,7 @@ namespace SCM.WMS7.Service.VAS.VasOrder.Processor
             }
             if (AllOrderDetails.Count > ProcessOrderDetails.Count)
             {
-                if (AllOrderDetails.Any(n => n.STOCKUP_QTY < n.VAS_QTY))
+                if (AllOrderDetails.Any(n => (n.STOCKUP_QTY ?? 0) < n.VAS_QTY))
                 {
                     return true;
                 }
