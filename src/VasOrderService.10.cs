@@ -88,14 +88,13 @@ namespace SCM.WMS7.Service
             List<vinventory> modelList = new List<vinventory>();
             decimal? VAS_QTY = detailModel.VAS_QTY;
             decimal? VAS_ALLOCATED_QTY = detailModel.VAS_ALLOCATED_QTY;
-            // Same remaining quantity, but with lifted nullable arithmetic: if any of the four
-            // fields is null, nullable3 becomes null, and the later nullable3.Value on the rule
-            // path would throw.
-            decimal? nullable1 = VAS_QTY.HasValue & VAS_ALLOCATED_QTY.HasValue ? VAS_QTY.GetValueOrDefault() - VAS_ALLOCATED_QTY.GetValueOrDefault() : new decimal?();
+            // Same remaining quantity, with each of the four fields read so that a null counts
+            // as zero, so nullable3 always has a value.
+            decimal? nullable1 = VAS_QTY.GetValueOrDefault() - VAS_ALLOCATED_QTY.GetValueOrDefault();
             decimal? nullable = detailModel.VAS_PICKED_QTY;
-            decimal? nullable2 = nullable1.HasValue & nullable.HasValue ? nullable1.GetValueOrDefault() - nullable.GetValueOrDefault() : new decimal?();
+            decimal? nullable2 = nullable1.GetValueOrDefault() - nullable.GetValueOrDefault();
             nullable = detailModel.VASED_QTY;
-            decimal? nullable3 = nullable2.HasValue & nullable.HasValue ? nullable2.GetValueOrDefault() - nullable.GetValueOrDefault() : new decimal?();
+            decimal? nullable3 = nullable2.GetValueOrDefault() - nullable.GetValueOrDefault();
             var ownerModel = ownerCrudRepository.GetByID(vasOrderHeaderModel.OWNER_ID);
             // The order's own allocation rule takes precedence; the owner's rule applies only when
             // the order's rule is null or whitespace. ownerModel is dereferenced here, so the
