@@ -203,8 +203,8 @@ namespace SCM.WMS7.Service
             // The stockup rule comes from the SKU rule first and falls back to the owner. The
             // result is null when neither one sets it.
             string stockupRuleId = null;
-            sku_rule skuRule = ownerInfo.GetSkuRule(detail.SKU_OWNER_ID, detail.SKU_ID);
-            owner ownerModel = ownerInfo.GetOwner(detail.SKU_OWNER_ID, false);
+            sku_rule skuRule = ownerInfo.GetSkuRule(detail.SKU_OWNER_ID ?? detail.OWNER_ID, detail.SKU_ID);
+            owner ownerModel = ownerInfo.GetOwner(detail.SKU_OWNER_ID ?? detail.OWNER_ID, false);
             if (skuRule != null && !string.IsNullOrEmpty(skuRule.STOCKUP_RULE_ID))
             {
                 stockupRuleId = skuRule.STOCKUP_RULE_ID;
