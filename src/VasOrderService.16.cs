@@ -351,10 +351,13 @@ namespace SCM.WMS7.Service
         /// <returns></returns>
         public List<SyncResult> VasOrderConfirm(string vasOrderId)
         {
-            // Release is allowed only from "New"; the release runs once for each order line that
-            // passes the checks in SetSyncResultStatus.
+            // Release is allowed only from "New"; the release runs once, for the first order line
+            // that passes the checks in SetSyncResultStatus.
+            var released = false;
             return VasOrderCommonProcess(vasOrderId, new string[] { "New" }, false, (pick) =>
             {
+                if (released) return;
+                released = true;
                 ReleaseVasOrder(vasOrderId);
             });
         }
@@ -601,8 +604,8 @@ namespace SCM.WMS7.Service
             var order =_crud.DapperContext.QueryFirstOrDefault<vas_order>(sqlServer,new { vasorderid });
             if (order == null || string.IsNullOrWhiteSpace(order.VAS_ORDER_ID))
                 return new SyncResult() { DATA = vasorderid, IS_OK = "Y", ERROR_MSG = "OrderNo not found" };
-            // Release requires the order to be Submitted; any other status throws.
-            CheckSubmittedStatus(order.VAS_STATUS);
+            // Release requires the order to be Submitted or New; any other status throws.
+            CheckSubmittedAndNewStatus(order.VAS_STATUS);
             // An order whose quantity and cancel quantity are both zero is returned as IS_OK "Y"
             // with a mismatch message, and no release is made.
             if(order.CANCEL_QTY == 0 && order.QTY == 0)
