@@ -163,16 +163,17 @@ namespace SCM.WMS7.Service
             }).ToList();
             //待出库明细队列
             List<vas_finish_detail> finishDetailList = new List<vas_finish_detail>();
-            // Each result adds exactly one entry, which is null when its DATA is not a
-            // vas_finish_detail. The allocation below reads fields from every entry.
+            // Only results whose DATA is a vas_finish_detail add an entry. The allocation below
+            // reads fields from every entry.
             resList?.ForEach(p =>
             {
-                finishDetailList.Add(p.DATA as vas_finish_detail);
+                if (p.DATA is vas_finish_detail finishDetail) finishDetailList.Add(finishDetail);
             });
             // Outbound allocation runs before the reloads, the summary log and the order save. If
             // it throws, none of those happen, though the per-line work above has already been
             // done.
-            AutoAllocatePickToShipp(finishDetailList);
+            if (finishDetailList.Count > 0)
+                AutoAllocatePickToShipp(finishDetailList);
 
             //记录vap完工结果
             resList?.Select(p => p.DATA as Model.Models.vas_order_detail)
@@ -350,15 +351,15 @@ namespace SCM.WMS7.Service
             }).ToList();
             //待出库明细队列
             List<vas_finish_detail> finishDetailList = new List<vas_finish_detail>();
-            // As on confirmation, each result adds one entry, which is null when DATA is not a
-            // vas_finish_detail.
+            // As on confirmation, only results whose DATA is a vas_finish_detail add an entry.
             resList?.ForEach(p =>
             {
-                finishDetailList.Add(p.DATA as vas_finish_detail);
+                if (p.DATA is vas_finish_detail finishDetail) finishDetailList.Add(finishDetail);
             });
             // Allocation is reversed before the reload, log and order save; an exception here
             // stops all three. This is the only cancel path that reverses allocation.
-            CancelAutoAllocatePickToShipp(finishDetailList);
+            if (finishDetailList.Count > 0)
+                CancelAutoAllocatePickToShipp(finishDetailList);
 
             //记录vap完工取消结果
             resList?.Select(p => p.DATA as vas_order_detail)
