@@ -215,7 +215,7 @@ namespace SCM.WMS7.Service
             // each order.
             foreach (var item in shippingStockupDetailList.GroupBy(s => s.SHIPPING_ORDER_ID).ToDictionary(s => s.Key, s => s.Select(i => i.LINE_ID.ToString()).ToList()))
             {
-                lstResult.AddRange(DeleteStockup(item.Key, string.Join(',', item.Value)));
+                lstResult.AddRange(DeleteStockup(item.Key, string.Join(',', item.Value), wh));
             }
             return lstResult;
         }
