@@ -377,7 +377,7 @@ namespace SCM.WMS7.Service.Implement
         {
             var ordernum = orderId.Split('-')[0];
             var partOrder = "-01";
-            var max = _shippingOrderCrud.GetByQuery(x => x.SHIPPING_ORDER_ID.Contains(ordernum), true)?.OrderByDescending(d => d.SHIPPING_ORDER_ID)?.FirstOrDefault();
+            var max = _shippingOrderCrud.GetByQuery(x => x.SHIPPING_ORDER_ID == ordernum || x.SHIPPING_ORDER_ID.StartsWith(ordernum + "-"), true)?.OrderByDescending(d => d.SHIPPING_ORDER_ID)?.FirstOrDefault();
             if (max != null && max.SHIPPING_ORDER_ID.Contains("-"))
             {
                 var num = Convert.ToInt32(max.SHIPPING_ORDER_ID.Split('-')[1]) + 1;
