@@ -553,7 +553,7 @@ namespace SCM.WMS7.Service
         {
             string ordernum = orderId.Split('-')[0];
             string partOrder = "-01";
-            receipt max = _repo.GetByQuery<receipt>(x => x.RECEIPT_ID.Contains(ordernum), true)?.OrderByDescending(d => d.RECEIPT_ID)?.FirstOrDefault();
+            receipt max = _repo.GetByQuery<receipt>(x => x.RECEIPT_ID == ordernum || x.RECEIPT_ID.StartsWith(ordernum + "-"), true)?.OrderByDescending(d => d.RECEIPT_ID)?.FirstOrDefault();
             if (max != null && max.RECEIPT_ID.Contains("-"))
             {
                 int num = Convert.ToInt32(max.RECEIPT_ID.Split('-')[1]);
