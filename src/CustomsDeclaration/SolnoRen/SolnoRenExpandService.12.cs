@@ -390,9 +390,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         {
             // The base number is the text before the first '-': "SO100-01" gives "SO100".
             string ordernum = newOrder.SHIPPING_ORDER_ID.Contains("-") == true ? newOrder.SHIPPING_ORDER_ID.Split('-')[0] : newOrder.SHIPPING_ORDER_ID;
-            // The suffix is the number of orders whose id contains the base number, padded to two
-            // digits: 3 matches give "SO100-03". From 100 on, the suffix has three digits.
-            string splitno = unity.Resolve<CrudRepository<SCM.WMS7.Model.Models.shipping_order>>().GetQueryableByQuery(x => x.SHIPPING_ORDER_ID.Contains(ordernum)).Count().ToString("00");
+            // The suffix is the number of orders whose id is the base number or starts with it and
+            // '-', padded to two digits: 3 matches give "SO100-03". From 100 on, the suffix has three
+            // digits.
+            string splitno = unity.Resolve<CrudRepository<SCM.WMS7.Model.Models.shipping_order>>().GetQueryableByQuery(x => x.SHIPPING_ORDER_ID == ordernum || x.SHIPPING_ORDER_ID.StartsWith(ordernum + "-")).Count().ToString("00");
             return ordernum + "-" + splitno;
         }
 
