@@ -1688,5 +1688,24 @@ namespace SCM.WMS7.Tests.Jobs
                 Assert.Equal($"{container}X PL{data.Run} DPL{data.Run} 5", row);
             }
         }
+
+        [Fact]
+        public async Task O1_a_part_allocated_split_keeps_the_allocated_line_on_the_order_and_moves_the_new_line_to_the_next_id_of_its_own()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var orderId = await data.AllocatedOrder(4, 15);
+            // Another order whose id holds this one's id is not one of its splits.
+            await data.CreateOrder(1, "X" + orderId + "-07");
+            // The new order is saved from this one's header: its flow takes every source.
+            await data.Exec("UPDATE owner_op_setting SET IS_SO = 'Y', IS_OMS = 'Y', IS_EDI = 'Y', IS_IMPORT = 'Y' WHERE OOPS_GUID = @o", ("@o", data.Owner));
+            Assert.Equal(15, await Status(data, orderId));
+
+            Assert.Equal("", (string)await data.Post("OutboundInfoService/SplitPartAllocateOrder", new { orderIDs = orderId }));
+            Assert.Equal((4m, 4m, 20m), (data.Line(orderId, 1, "ORDER_QTY"), data.Line(orderId, 1, "ALLOCATED_QTY"), data.Line(orderId, 1, "ORDER_STATUS_SC")));
+            Assert.Equal((20, 4m, 4m), (await Status(data, orderId), data.Order(orderId, "TOTAL_ORDER_QTY"), data.Order(orderId, "TOTAL_ALLOCATED_QTY")));
+            Assert.Equal((15m, 0m), (data.Line(orderId + "-01", 2, "ORDER_QTY"), data.Line(orderId + "-01", 2, "ALLOCATED_QTY")));
+        }
+
     }
 }
