@@ -1707,5 +1707,21 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal((15m, 0m), (data.Line(orderId + "-01", 2, "ORDER_QTY"), data.Line(orderId + "-01", 2, "ALLOCATED_QTY")));
         }
 
+        [Fact]
+        public async Task O14_an_equipment_charged_without_a_receivable_goes_to_cost_check_and_is_then_reviewed()
+        {
+            var data = await OutboundData.Create(host);
+            var (orderId, equipment) = (await data.CreateOrder(1), "EQ" + data.Run);
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("ShippingAppService/BatchSaveShippingEquipmentDetails", new
+            {
+                shippingEquipmentDetails = new[] { new { SHIPPING_ORDER_ID = orderId, EQUIPMENT_NO = equipment, DRIVER_NAME = "driver" } }
+            }))["IS_OK"]);
+            var guid = (string)await data.Scalar("SELECT GUID FROM shipping_equipment_detail WHERE EQUIPMENT_NO = @e", ("@e", equipment));
+
+            Assert.Equal("", (string)await data.Post("OutboundInfoService/Performcharge", new { guid, invoiceNo = "INV" + data.Run }));
+            Assert.Equal(20, Convert.ToInt32(await data.Scalar("SELECT EQIPMENT_STATUS FROM shipping_equipment_detail WHERE GUID = @g", ("@g", guid))));
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("OutboundInfoService/EquipmentReview", new { equGuids = new[] { guid } }))["IS_OK"]);
+            Assert.Equal(30, Convert.ToInt32(await data.Scalar("SELECT EQIPMENT_STATUS FROM shipping_equipment_detail WHERE GUID = @g", ("@g", guid))));
+        }
     }
 }
