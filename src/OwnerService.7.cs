@@ -187,6 +187,7 @@ namespace SCM.WMS7.Service
 
                         //删除step费用
                         _crud.Delete(udfModel);
+                        _unitofWork.Commit(true);
                     }
 
                     //更新费用配置json
@@ -244,6 +245,7 @@ namespace SCM.WMS7.Service
                     // public setting keeps the same OOPS_GUID.
                     _crud.Delete<owner_op_setting_udf>(d => d.OOPS_GUID == udfModel.OOPS_GUID && d.EXECUTE_STEP_DESCR == udfModel.EXECUTE_STEP_DESCR);
                     _crud.Delete<owner_op_setting_list>(d => d.OOPS_GUID == udfModel.OOPS_GUID && d.EXECUTE_STEP_DESCR == udfModel.EXECUTE_STEP_DESCR);
+                    unitofWork.Commit(true);
 
                     //更新费用配置json
                     var ownerOp = _crud.GetByID<owner_op_setting>(udfModel.OOPS_GUID);
