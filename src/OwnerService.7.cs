@@ -109,11 +109,10 @@ namespace SCM.WMS7.Service
                     var seqno = seqInfo.SEQ_NO;
 
                     //更新对应的顺序号
-                    foreach (var method in list.Where(q => q.SEQ_NO >= seqno).ToList())
+                    foreach (var method in list.Where(q => q.SEQ_NO > seqno).ToList())
                     {
-                        // Every step at or after the anchor moves down by 10. The new row then
-                        // takes the anchor's old SEQ_NO plus 10, which is the slot the anchor now
-                        // holds; it does not take the gap left behind the anchor.
+                        // Every step after the anchor moves down by 10. The new row then takes
+                        // the anchor's SEQ_NO plus 10, the slot freed right after the anchor.
                         method.SEQ_NO = method.SEQ_NO + interval;
                         _crud.Update(method);
                     }
@@ -310,14 +309,21 @@ namespace SCM.WMS7.Service
             CacheMethod.ClearCache<owner_inv_setting_filter>(true);
 
             //若为公共库龄设置，则同步删除其他从库中对应的库龄
-            var pubItem = pubModelList.FirstOrDefault(f => f.OWNER_ID == "PUBLIC");
-            if (pubItem != null)
+            var pubItems = pubModelList.Where(f => f.OWNER_ID == "PUBLIC").ToList();
+            if (pubItems.Count > 0)
             {
                 var user = UserContext.GetLoginUser();
                 var ssid = UserContext.GetUserSessionID();
                 foreach (var whitem in GetWhList())
                 {
-                    var result = ScopedTask.Run(taskUnity => DeleteOwnerInvSetting(pubItem.INV_PS_GUID, whitem, user, ssid));
+                    var result = ScopedTask.Run(taskUnity =>
+                    {
+                        foreach (var pubItem in pubItems)
+                        {
+                            DeleteOwnerInvSetting(pubItem.INV_PS_GUID, whitem, user, ssid);
+                        }
+                        return true;
+                    });
                 }
             }
             return true;
