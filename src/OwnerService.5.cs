@@ -306,16 +306,22 @@ namespace SCM.WMS7.Service
             _unitofWork.Commit(true);
             CacheMethod.ClearCache<owner_op_setting>(true);
             CacheMethod.ClearCache<owner_op_setting_list>(true);
-            // Only the first PUBLIC setup in the selection is copied out to the warehouses. Any
-            // other PUBLIC setups selected with it are deleted only locally.
-            var pubitem = ownerOpSetting.FirstOrDefault(f => f.OWNER_ID == "PUBLIC");
-            if (pubitem != null)
+            // Every PUBLIC setup in the selection is deleted in the warehouses too.
+            var pubitems = ownerOpSetting.Where(f => f.OWNER_ID == "PUBLIC").ToList();
+            if (pubitems.Count > 0)
             {
                 var user = UserContext.GetLoginUser();
                 var userssid = UserContext.GetUserSessionID();
                 foreach (var item in GetWhList())
                 {
-                    ScopedTask.Run(taskUnity => DeleteOwnerOpSetting(pubitem.OOPS_GUID, item, user, userssid));
+                    ScopedTask.Run(taskUnity =>
+                    {
+                        foreach (var pubitem in pubitems)
+                        {
+                            DeleteOwnerOpSetting(pubitem.OOPS_GUID, item, user, userssid);
+                        }
+                        return true;
+                    });
                 }
             }
             return true;
