@@ -176,6 +176,7 @@ namespace SCM.WMS7.Service
                             _crud.Delete(item);
                         }
                         _crud.Delete(udfModel);
+                        _unitofWork.Commit(true);
                     }
                     // If the id was not found, udfModel is null and this line throws. That id is
                     // then reported through the catch as a failed result.
@@ -240,6 +241,7 @@ namespace SCM.WMS7.Service
                     // for the setup in this warehouse.
                     _crud1.Delete<owner_rp_setting_udf>(q => q.ORPS_GUID == item.ORPS_GUID && q.EXECUTE_STEP_DESCR == item.EXECUTE_STEP_DESCR);
                     _crud1.Delete<owner_rp_setting_list>(q => q.ORPS_GUID == item.ORPS_GUID && q.EXECUTE_STEP_DESCR == item.EXECUTE_STEP_DESCR);
+                    _unitofWork1.Commit(true);
 
                     var owner_settingModel = _crud1.GetByID<owner_rp_setting>(item.ORPS_GUID);
                     if (owner_settingModel != null)
