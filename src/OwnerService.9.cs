@@ -277,6 +277,7 @@ namespace SCM.WMS7.Service
                             _crud.Delete(model);
                         }
                         _crud.Delete(udfModel);
+                        _unitofWork.Commit();
                     }
 
                     //重新排序头和身的FLOW
