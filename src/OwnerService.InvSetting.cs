@@ -335,6 +335,8 @@ namespace SCM.WMS7.Service
                 }
             }
 
+            _unitofWork.Commit();
+
             var invOwner = _crud.GetByID<owner_inv_setting>(invpsguid);
             if (invOwner != null)
             {
