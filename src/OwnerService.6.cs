@@ -46,8 +46,7 @@ namespace SCM.WMS7.Service
                     }
                     else
                     {
-                        // An existing header keeps its stored values; only the auto-filled fields
-                        // are refreshed, and the incoming DTO values are not mapped onto it.
+                        WmsAutoMapper.Mapper.Map(item, ownerOpSetting);
                         AutoFillModelData(ownerOpSetting);
                         Common.CommonMethod.ConvertNULL(ownerOpSetting);
                     }
