@@ -1763,8 +1763,8 @@ namespace SCM.WMS7.Service.Inbound
     }
 
     /// <summary>
-    /// The owner receipt setting whose filters the receipt satisfies (the last such setting in list order);
-    /// with none, the setting with the lowest EXECUTE_SEQ_NO.
+    /// The owner receipt setting whose filters the receipt satisfies (the one with the lowest EXECUTE_SEQ_NO,
+    /// then the last in list order); with none, the setting with the lowest EXECUTE_SEQ_NO.
     /// </summary>
     public owner_rp_setting ReturnSettngFilter<T>(IWmsWorkContext unity, T model, List<owner_rp_setting> rpsettinglist) where T : class
     {
@@ -1790,7 +1790,7 @@ namespace SCM.WMS7.Service.Inbound
       }
       if (templist.Count > 0)
       {
-        return templist.OrderByDescending(o => o.MaxInt).ThenBy(t => t.ExecSeqNO).First().SettingModel;
+        return templist.OrderBy(t => t.ExecSeqNO).ThenByDescending(o => o.MaxInt).First().SettingModel;
       }
       return rpsettinglist.OrderBy(o => o.EXECUTE_SEQ_NO).FirstOrDefault();
     }
