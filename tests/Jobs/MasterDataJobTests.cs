@@ -674,5 +674,56 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal("Y", (string)Assert.Single(built)["IS_OK"]);
             Assert.Equal(new[] { prefix + "-01", prefix + "-02" }, await Rows("SELECT LOC FROM location WHERE ZONE_ID = @zone ORDER BY LOC", ("@zone", zone)));
         }
+        [Fact]
+        public async Task M5_a_custom_order_step_is_saved_after_the_last_step_and_its_delete_leaves_the_flow_summary()
+        {
+            var client = host.Client;
+            var owner = await Owner(client);
+            var order = Key("OP");
+            Assert.True((bool)await client.Post("OwnerService/SaveOwnerOpFlow", new
+            {
+                OOPS_GUID = order,
+                OWNER_ID = owner,
+                WH_ID = "W1",
+                ORDER_TYPE_SC = "SO",
+                ORDER_TYPE_DESCR = "sales",
+                OpSettingList = new[]
+                {
+                    new { OOPS_GUID = order, EXECUTE_STEP_SC = 20, EXECUTE_STEP_DESCR = "allocate", SEQ_NO = 10m },
+                    new { OOPS_GUID = order, EXECUTE_STEP_SC = 60, EXECUTE_STEP_DESCR = "pick", SEQ_NO = 20m }
+                }
+            }));
+            Assert.Equal("", (string)await client.Post("OwnerService/SaveOpSettingUdf", new { OOPS_GUID = order, EXECUTE_STEP_DESCR = "weigh", BUTTON_NAME = "btnWeigh" }));
+            Assert.Equal(new[] { "20|allocate|10", "60|pick|20", "170|weigh|30" }, await Rows("SELECT EXECUTE_STEP_SC, EXECUTE_STEP_DESCR, SEQ_NO FROM owner_op_setting_list WHERE OOPS_GUID = @id ORDER BY SEQ_NO", ("@id", order)));
+            Assert.Contains("weigh", (string)await Scalar("SELECT ORDER_OPERATION_FLOW FROM owner_op_setting WHERE OOPS_GUID = @id", ("@id", order)));
+
+            var udf = (string)await Scalar("SELECT GUID FROM owner_op_setting_udf WHERE OOPS_GUID = @id", ("@id", order));
+            Assert.Equal("Y", (string)Assert.Single((JArray)await client.Post("OwnerService/DeleteOpSettingUdf", new { guids = udf }))["IS_OK"]);
+            Assert.Equal(new[] { "20|allocate|10", "60|pick|20" }, await Rows("SELECT EXECUTE_STEP_SC, EXECUTE_STEP_DESCR, SEQ_NO FROM owner_op_setting_list WHERE OOPS_GUID = @id ORDER BY SEQ_NO", ("@id", order)));
+            Assert.DoesNotContain("weigh", (string)await Scalar("SELECT ORDER_OPERATION_FLOW FROM owner_op_setting WHERE OOPS_GUID = @id", ("@id", order)));
+        }
+
+        [Fact]
+        public async Task M5_a_receipt_setting_saved_again_with_a_new_description_stores_the_new_description()
+        {
+            var client = host.Client;
+            var owner = await Owner(client);
+            var flow = Key("RP");
+            object Setting(string descr) => new[]
+            {
+                new
+                {
+                    ORPS_GUID = flow,
+                    OWNER_ID = owner,
+                    WH_ID = "W1",
+                    RECEIPT_TYPE_SC = "PO",
+                    RECEIPT_TYPE_DESCR = descr,
+                    RpSettingList = new[] { new { ORPS_GUID = flow, EXECUTE_STEP_SC = 40, EXECUTE_STEP_DESCR = "receiving", SEQ_NO = 1m } }
+                }
+            };
+            Assert.Empty((JArray)await client.Post("OwnerService/SaveRpSetting", Setting("purchase")));
+            Assert.Empty((JArray)await client.Post("OwnerService/SaveRpSetting", Setting("purchase order")));
+            Assert.Equal("PO|purchase order", Assert.Single(await Rows("SELECT RECEIPT_TYPE_SC, RECEIPT_TYPE_DESCR FROM owner_rp_setting WHERE ORPS_GUID = @id", ("@id", flow))));
+        }
     }
 }
