@@ -303,10 +303,9 @@ namespace SCM.WMS7.Service
 
                 // 在此步的前后，做相应动作联动：1是Edit界面独立编辑，如有流程插入特殊步骤后（与publicconst-userdefinebutton的插入逻辑不同！）；2是与步骤下发的联动！
                 decimal? seqno;
-                // The code just assigned is parsed back from the mapped string, and the preceding
-                // step is looked up by that value; if none is found the method returns the
-                // missing-step message and nothing is inserted.
-                var frontStepSeqNo = step_dataElement.FirstOrDefault(f => f.EXECUTE_STEP_SC == int.Parse(udfsettingModel.EXECUTE_STEP_CODE));
+                // The preceding step is the one with the highest SEQ_NO; if there is none the
+                // method returns the missing-step message and nothing is inserted.
+                var frontStepSeqNo = step_dataElement.OrderByDescending(f => f.SEQ_NO).FirstOrDefault();
                 if (frontStepSeqNo != null)
                 {
                     seqno = frontStepSeqNo.SEQ_NO;
