@@ -415,7 +415,7 @@ namespace SCM.WMS7.Service.Review
             //处理task表
             var samplingContainerTask =
                 _sampling_container_taskRepository.Get(n =>
-                    samplingContainerId.Contains(n.SAMPLING_CONTAINER_ID) && n.IS_VALUABLE == "Y");
+                    samplingContainerId.Equals(n.SAMPLING_CONTAINER_ID) && n.IS_VALUABLE == "Y");
             //检查抽检任务状态
             checkTaskStatus(samplingContainerTask);
 
