@@ -43,10 +43,9 @@ namespace SCM.WMS7.Service
 
             var oldSowingQty = pickDetailQuery.Sum(s => s.SOWING_QTY);
             var oldPickedQty = pickDetailQuery.Sum(s => s.PICKED_QTY);
-            // The check runs on the sum over all lines for the barcode, before the lot and case
-            // filters, so it can pass while the filtered lines hold less room than the pack
-            // quantity. For example, picked 10 and sown 8 gives a pack of 2 room for 2, a pack of
-            // 3 is refused.
+            // The check runs first on the sum over all lines for the barcode and is repeated
+            // below on the lines left after the lot and case filters. For example, picked 10 and
+            // sown 8 gives a pack of 2 room for 2, a pack of 3 is refused.
             if ((oldSowingQty + _packqty) > oldPickedQty)
             {
                 return C.R("ReviewService_000053");
@@ -70,10 +69,14 @@ namespace SCM.WMS7.Service
             // marking matches the carton are sown; a line under another carton is skipped even if
             // it has room.
             pickDetailQuery = pickDetailQuery.Where(s => extlotLotId.Contains(s.LOT) && s.CASE_MARKING == CaseMar).ToList();
+            if ((pickDetailQuery.Sum(s => s.SOWING_QTY) + _packqty) > pickDetailQuery.Sum(s => s.PICKED_QTY))
+            {
+                return C.R("ReviewService_000053");
+            }
 
             // The pack quantity is spread over the lines in order, each taking at most its own
             // picked minus sown. For example, a pack of 5 over lines with room 3 and 4 sows 3 then
-            // 2. Whatever cannot be placed is left unsown and no error is returned.
+            // 2.
             foreach (var pickdetail in pickDetailQuery)
             {
                 if (_packqty <= 0)
