@@ -1723,5 +1723,15 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("OutboundInfoService/EquipmentReview", new { equGuids = new[] { guid } }))["IS_OK"]);
             Assert.Equal(30, Convert.ToInt32(await data.Scalar("SELECT EQIPMENT_STATUS FROM shipping_equipment_detail WHERE GUID = @g", ("@g", guid))));
         }
+
+        [Fact]
+        public async Task O10_an_import_of_two_ratios_for_one_logical_warehouse_stores_the_first_and_refuses_the_second()
+        {
+            var data = await OutboundData.Create(host);
+            var wh = "LW" + data.Run;
+            var errors = (JArray)await data.Post("SamplingRatioService/SaveImport", new { samplingRatioList = new[] { new { LOGICAL_WH_ID = wh, SAMPLING_RATIO_COEFFICIENT = 30 }, new { LOGICAL_WH_ID = wh, SAMPLING_RATIO_COEFFICIENT = 60 } } });
+            Assert.Contains("Review_000628", errors.Single().Last().ToString());
+            Assert.Equal("1 30", await data.Scalar("SELECT CONCAT(COUNT(*), ' ', FORMAT(MIN(SAMPLING_RATIO_COEFFICIENT), 0)) FROM sampling_ratio WHERE LOGICAL_WH_ID = @wh", ("@wh", wh)));
+        }
     }
 }
