@@ -1733,5 +1733,20 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Contains("Review_000628", errors.Single().Last().ToString());
             Assert.Equal("1 30", await data.Scalar("SELECT CONCAT(COUNT(*), ' ', FORMAT(MIN(SAMPLING_RATIO_COEFFICIENT), 0)) FROM sampling_ratio WHERE LOGICAL_WH_ID = @wh", ("@wh", wh)));
         }
+
+        [Fact]
+        public async Task O10_the_print_statistics_count_todays_orders_whose_flow_has_a_review()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Exec("UPDATE owner_op_setting SET IS_REVIEW = 'Y' WHERE OOPS_GUID = @o", ("@o", data.Owner));
+            await data.CreateOrder(2, 3);
+            await data.CreateOrder(1, 1);
+
+            var sum = await data.Post("ReviewService/GetOrderPrintStatistics", new { isRefresh = false });
+            var expected = Convert.ToInt32(await data.Scalar("SELECT COUNT(*) FROM shipping_order o JOIN shipping_process p ON p.ORDER_ID = o.SHIPPING_ORDER_ID " +
+                "WHERE p.IS_ORDER_REVIEW = 'Y' AND o.CREATED_DATE >= CURDATE() AND o.CREATED_DATE < CURDATE() + INTERVAL 1 DAY"));
+            Assert.True(expected >= 2);
+            Assert.Equal(expected, (int)sum["TotalOrderQty"]);
+        }
     }
 }
