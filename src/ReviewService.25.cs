@@ -460,8 +460,8 @@ namespace SCM.WMS7.Service
                     }
                 }
 
-                // Pick lines are read again untracked. The quantity scaling in the loops below
-                // then stays on these copies and is not saved.
+                // Pick lines are read again untracked. The reviewed quantities the loops below
+                // move on then stay on these copies and are not saved.
                 var reviewPickDetailList = _unitOfWork.DataContext.shipping_pick_detail.AsNoTracking().Where(q => q.SHIPPING_ORDER_ID == packingdto.SHIPPING_ORDER_ID).ToList();
                 if (reviewPickDetailList.Count > 0)
                     reviewPickDetailList = CommonMethod.ExecAddAuthAreaOrLoc<shipping_pick_detail>(reviewPickDetailList, wh, areaidlist);
@@ -481,19 +481,18 @@ namespace SCM.WMS7.Service
                     foreach (var tempdetailModel in reviewPickDetailList.Where(p => (p.COMPONENT_SKU_ID ?? p.SKU_ID) == item.BARCODE && p.UOM_ID == item.UOM_ID && p.SKU_ID == item.SKU_ID
                       && (p.OWNER_ID ?? item.OWNER_ID) == item.OWNER_ID).ToList())
                     {
-                        // REVIEWED_QTY and PICKED_QTY are divided by PACK_QTY only on this
-                        // untracked copy, so the remaining quantity compares in packs against
-                        // moditemqty. The stored rows change only through
-                        // UpdatePickDetialStatusAsync.
-                        tempdetailModel.REVIEWED_QTY = tempdetailModel.REVIEWED_QTY / tempdetailModel.PACK_QTY;
-                        tempdetailModel.PICKED_QTY = tempdetailModel.PICKED_QTY / tempdetailModel.PACK_QTY;
+                        // REVIEWED_QTY and PICKED_QTY are divided by PACK_QTY into locals, so
+                        // the remaining quantity compares in packs against moditemqty. The stored
+                        // rows change only through UpdatePickDetialStatusAsync.
+                        var reviewedPackQty = tempdetailModel.REVIEWED_QTY / tempdetailModel.PACK_QTY;
+                        var pickedPackQty = tempdetailModel.PICKED_QTY / tempdetailModel.PACK_QTY;
                         // If this pick line alone has room for the rest, it takes all of it and
                         // the loop stops. Otherwise it takes what it has left and the rest moves
                         // on to the next matching line.
-                        if (CommonMethod.GetDecReduce(tempdetailModel.PICKED_QTY, tempdetailModel.REVIEWED_QTY) >= moditemqty)
+                        if (CommonMethod.GetDecReduce(pickedPackQty, reviewedPackQty) >= moditemqty)
                         {
                             UpdatePickDetialStatusAsync(tempdetailModel.SHIPPING_ORDER_ID, tempdetailModel.PICK_ID, moditemqty, user, session, null, OrderStatus.Reviewed, wh, 0, false, true);
-                            tempdetailModel.REVIEWED_QTY = CommonMethod.GetDecPlus(tempdetailModel.REVIEWED_QTY, moditemqty);
+                            tempdetailModel.REVIEWED_QTY = CommonMethod.GetDecPlus(tempdetailModel.REVIEWED_QTY, moditemqty * tempdetailModel.PACK_QTY);
                             break;
                         }
                         else
@@ -501,8 +500,8 @@ namespace SCM.WMS7.Service
                             // The remaining pack count shrinks by this line's unreviewed quantity
                             // before the call that reviews exactly that amount. For example, 5
                             // needed and 3 left on this line leaves 2 for the next line.
-                            moditemqty = CommonMethod.GetDecReduce(moditemqty, CommonMethod.GetDecReduce(tempdetailModel.PICKED_QTY, tempdetailModel.REVIEWED_QTY));
-                            UpdatePickDetialStatusAsync(tempdetailModel.SHIPPING_ORDER_ID, tempdetailModel.PICK_ID, CommonMethod.GetDecReduce(tempdetailModel.PICKED_QTY, tempdetailModel.REVIEWED_QTY), user, session, null, OrderStatus.Reviewed, wh, 0, false, true);
+                            moditemqty = CommonMethod.GetDecReduce(moditemqty, CommonMethod.GetDecReduce(pickedPackQty, reviewedPackQty));
+                            UpdatePickDetialStatusAsync(tempdetailModel.SHIPPING_ORDER_ID, tempdetailModel.PICK_ID, CommonMethod.GetDecReduce(pickedPackQty, reviewedPackQty), user, session, null, OrderStatus.Reviewed, wh, 0, false, true);
                             tempdetailModel.REVIEWED_QTY = tempdetailModel.PICKED_QTY;
                         }
                     }
@@ -520,18 +519,18 @@ namespace SCM.WMS7.Service
                     foreach (var tempdetailModel in reviewPickDetailList.Where(p => p.COMPONENT_SKU_ID == item.Value.COMPONENT_SKU_ID && p.UOM_ID == item.Value.UOM_ID && p.SKU_ID == item.Value.SKU_ID
                                    && p.OWNER_ID == item.Value.OWNER_ID).ToList())
                     {
-                        tempdetailModel.REVIEWED_QTY = tempdetailModel.REVIEWED_QTY / tempdetailModel.PACK_QTY;
-                        tempdetailModel.PICKED_QTY = tempdetailModel.PICKED_QTY / tempdetailModel.PACK_QTY;
-                        if (CommonMethod.GetDecReduce(tempdetailModel.PICKED_QTY, tempdetailModel.REVIEWED_QTY) >= moditemqty)
+                        var reviewedPackQty = tempdetailModel.REVIEWED_QTY / tempdetailModel.PACK_QTY;
+                        var pickedPackQty = tempdetailModel.PICKED_QTY / tempdetailModel.PACK_QTY;
+                        if (CommonMethod.GetDecReduce(pickedPackQty, reviewedPackQty) >= moditemqty)
                         {
                             UpdatePickDetialStatusAsync(tempdetailModel.SHIPPING_ORDER_ID, tempdetailModel.PICK_ID, moditemqty, user, session, null, OrderStatus.Reviewed, wh, 0, false,true);
-                            tempdetailModel.REVIEWED_QTY = CommonMethod.GetDecPlus(tempdetailModel.REVIEWED_QTY, moditemqty);
+                            tempdetailModel.REVIEWED_QTY = CommonMethod.GetDecPlus(tempdetailModel.REVIEWED_QTY, moditemqty * tempdetailModel.PACK_QTY);
                             break;
                         }
                         else
                         {
-                            moditemqty = CommonMethod.GetDecReduce(moditemqty, CommonMethod.GetDecReduce(tempdetailModel.PICKED_QTY, tempdetailModel.REVIEWED_QTY));
-                            UpdatePickDetialStatusAsync(tempdetailModel.SHIPPING_ORDER_ID, tempdetailModel.PICK_ID, CommonMethod.GetDecReduce(tempdetailModel.PICKED_QTY, tempdetailModel.REVIEWED_QTY), user, session, null, OrderStatus.Reviewed, wh, 0, false, true);
+                            moditemqty = CommonMethod.GetDecReduce(moditemqty, CommonMethod.GetDecReduce(pickedPackQty, reviewedPackQty));
+                            UpdatePickDetialStatusAsync(tempdetailModel.SHIPPING_ORDER_ID, tempdetailModel.PICK_ID, CommonMethod.GetDecReduce(pickedPackQty, reviewedPackQty), user, session, null, OrderStatus.Reviewed, wh, 0, false, true);
                             tempdetailModel.REVIEWED_QTY = tempdetailModel.PICKED_QTY;
                         }
                     }
