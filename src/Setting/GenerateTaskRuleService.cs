@@ -155,6 +155,7 @@ namespace SCM.WMS7.Service.Setting
         {
             //填充数据
             Init(data.GENERATE_TASK_RULE_ID);
+            CheckDataExist();
             // The detail is looked up under the rule loaded just above, using the line number sent
             // by the caller.
             InitDetail((decimal)data.LINE_ID);
@@ -178,6 +179,7 @@ namespace SCM.WMS7.Service.Setting
         public void DeleteDetail(string id, decimal line)
         {
             Init(id);
+            CheckDataExist();
             // Init must come first because InitDetail reads the loaded rule's id.
             InitDetail(line);
             CheckExistDetail();
