@@ -267,6 +267,7 @@ namespace SCM.WMS7.Service.Setting.ConsumablesMatchRule
             CheckRequired(entity);
             Init(entity.CONSUMABLES_MATCH_RULE_ID);
             CheckExists();
+            CheckDetailExists(entity.GUID);
             SetDefault(entity);
 
             // Looks up the row by GUID among the registered rule's details only.
@@ -283,6 +284,7 @@ namespace SCM.WMS7.Service.Setting.ConsumablesMatchRule
             CheckExists();
             CheckDetailExists(entity.DETAIL_GUID);
             CheckIsConsumables(entity);
+            CheckSettingExists(entity.GUID);
 
             SetDefault(entity);
 
