@@ -354,5 +354,29 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(skus, listed.Select(l => (string)l["SKU_ID"]));
             Assert.All(listed, l => Assert.Equal((owner, line), ((string)l["OWNER_ID"], (int)l["LINE_ID"])));
         }
+
+        /// <summary>
+        /// ConsumablesMatchRuleService.DeleteDetail deletes the detail of the rule it is given and refuses the detail of
+        /// another rule, which keeps it.
+        /// </summary>
+        [Fact]
+        public async Task S5_a_consumables_rule_deletes_its_own_detail_and_refuses_the_detail_of_another_rule()
+        {
+            var client = host.Client;
+            var (rule, other) = (Key("CM"), Key("CM"));
+            var details = new List<string>();
+            foreach (var id in new[] { rule, other })
+            {
+                await client.Post("ConsumablesMatchRuleService/Create", new { entity = new { CONSUMABLES_MATCH_RULE_ID = id, CONSUMABLES_MATCH_RULE_NAME = "cartons " + id } });
+                details.Add((string)await client.Post("ConsumablesMatchRuleService/CreateDetail", new { entity = new { CONSUMABLES_MATCH_RULE_ID = id, CONSUMABLES_REGIRST_PROCESS = "PACK", CONSUMABLES_REGIRST_TYPE = "BOX" } }));
+            }
+
+            var (ok, _) = await client.TryPost("ConsumablesMatchRuleService/DeleteDetail", new { id = rule, guid = details[1] });
+            Assert.False(ok);
+            await client.Post("ConsumablesMatchRuleService/DeleteDetail", new { id = rule, guid = details[0] });
+
+            Assert.Equal(new[] { $"{other}|{details[1]}|PACK|BOX" },
+                await Rows("SELECT CONSUMABLES_MATCH_RULE_ID, GUID, CONSUMABLES_REGIRST_PROCESS, CONSUMABLES_REGIRST_TYPE FROM consumables_match_rule_detail WHERE CONSUMABLES_MATCH_RULE_ID IN (@a, @b)", ("@a", rule), ("@b", other)));
+        }
     }
 }
