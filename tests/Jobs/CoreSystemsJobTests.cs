@@ -162,5 +162,28 @@ namespace SCM.WMS7.Tests.Jobs
 
             Assert.Equal(new[] { first, second }, serials.Select(s => (string)s));
         }
+
+        /// <summary>
+        /// BaseInfoService.GetSerialByBarcode with the owner's serial rule whose checked line parses through a stored
+        /// procedure (CustomizedProc, given a length under SYS-Sony-10005) and lists two lengths gives the serial the
+        /// procedure cut at the first of them.
+        /// </summary>
+        [Fact]
+        public async Task S4_a_scan_is_cut_by_the_rule_procedure_at_the_first_of_its_line_lengths()
+        {
+            var goods = NewGoods();
+            var (rule, function) = (Key("SR"), Key("FN"));
+            Exec("CREATE OR REPLACE PROCEDURE serial_cut(IN scan VARCHAR(200), IN len DECIMAL(10,0)) SELECT LEFT(scan, len)");
+            Exec("INSERT INTO sys_setting (SYS_SETTING_ID, IS_AUTHORIZE_ROLE, VALUE) VALUES ('SYS-Sony-10005', 'N', 'Y') ON DUPLICATE KEY UPDATE VALUE = 'Y'");
+            Exec("INSERT INTO customized_function (FUNCTION_CODE, CALL_NAME, CALL_TABLE, IS_ACTIVE) VALUES (@function, 'serial_cut', 'SERIAL_RULE', 'Y')", new { function });
+            Exec("INSERT INTO serial_rule (SERIAL_RULE_ID, SERIAL_RULE_NAME, SERIAL_BUSINESS, WH_ID) VALUES (@rule, @rule, '10', @wh)", new { rule, wh = Warehouse });
+            Exec("INSERT INTO serial_rule_detail (SERIAL_RULE_ID, LINE_ID, IS_ACTIVE, IS_PARSED, IS_CHECK, PROCESS_LOGIC_SC, RULE_CALL_NAME, SERIAL_LENGTH) VALUES (@rule, 1, 'Y', 'Y', 'Y', 'CustomizedProc', @function, '10,12')", new { rule, function });
+            Exec("UPDATE owner SET SERIAL_RULE_ID = @rule WHERE OWNER_ID = @o", new { rule, o = goods.Owner });
+            var scan = Key("SN") + "XYZ";
+
+            var parsed = await host.Client.GetAsync($"/api/SCM.WMS7.Service.BaseInfoService/GetSerialByBarcode?ownerId={goods.Owner}&skuId={goods.Sku}&barcode={scan}");
+
+            Assert.Equal(new[] { scan.Substring(0, 10) }, JObject.Parse(await parsed.Content.ReadAsStringAsync())["SERIAL_NO_LIST"].Select(s => (string)s));
+        }
     }
 }
