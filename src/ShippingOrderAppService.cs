@@ -458,6 +458,11 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
                 stockupProcessor.SetRuleData(cacheRuleInfo);
                 var stockupeds = GetStockupeds(unity, details);
                 List<shipping_stockup_detail> stockups = new List<shipping_stockup_detail>();
+                // Each thread works on its own copy of the shared options, and each order resolves
+                // its rule and flag from the values passed in.
+                options = Newtonsoft.Json.JsonConvert.DeserializeObject<StockupOptions>(Newtonsoft.Json.JsonConvert.SerializeObject(options));
+                string optionsStockupRuleId = options?.StockupRuleId;
+                bool isAllStockuped = options?.IsAllStockuped == true;
                 foreach (var item in group) {
                     relatedData.Register(item.Key);
                     var order = orders.FirstOrDefault(n => n.SHIPPING_ORDER_ID == item.Key);
@@ -468,18 +473,18 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
                     if (owner != null) {
                         stockupRuleId = owner.STOCKUP_RULE_ID;
                     }
-                    if (!string.IsNullOrWhiteSpace(options?.StockupRuleId)) {
-                        stockupRuleId = options?.StockupRuleId;
+                    if (!string.IsNullOrWhiteSpace(optionsStockupRuleId)) {
+                        stockupRuleId = optionsStockupRuleId;
                     }
                     stockup_rule setting;
                     if (!string.IsNullOrWhiteSpace(stockupRuleId)) {
                         setting = cacheRuleInfo.GetStockupRule(stockupRuleId);
-                        if (options != null && options.IsAllStockuped == false) {
+                        if (options != null && isAllStockuped == false) {
                             options.IsAllStockuped = setting != null && setting.IS_WHOLE_ORDER_STOCK == "Y";
                         }
                     }
-                    // This writes the resolved rule back into the shared options object, so later
-                    // orders see it when they have no rule of their own.
+                    // This writes the resolved rule into this thread's copy of options for the
+                    // processor.
                     options.StockupRuleId = stockupRuleId;
                     stockupProcessor.SetOptions(options);
                     stockupProcessor.SetRelatedData(relatedData);
