@@ -725,5 +725,38 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Empty((JArray)await client.Post("OwnerService/SaveRpSetting", Setting("purchase order")));
             Assert.Equal("PO|purchase order", Assert.Single(await Rows("SELECT RECEIPT_TYPE_SC, RECEIPT_TYPE_DESCR FROM owner_rp_setting WHERE ORPS_GUID = @id", ("@id", flow))));
         }
+    
+
+        [Fact]
+        public async Task M1_deleting_barcodes_by_list_removes_only_the_requested_owner_sku_and_barcode_rows()
+        {
+            var client = host.Client;
+            var (ownerA, ownerB) = (await Owner(client), await Owner(client));
+            var pack = await Pack(client);
+            var sku = Key("SK");
+            Assert.Empty((JArray)await client.Post("SkuService/SaveSku", new[]
+            {
+                new { OWNER_ID = ownerA, SKU_ID = sku, SKU_NAME = "sku " + sku, PACK_ID = pack, WH_ID = "W1" },
+                new { OWNER_ID = ownerB, SKU_ID = sku, SKU_NAME = "sku " + sku, PACK_ID = pack, WH_ID = "W1" }
+            }));
+            var (x, y) = (Key("BC"), Key("BC"));
+            Assert.All((JArray)await client.Post("SkuBarcodeService/BatchSaveSkuBarcode", new
+            {
+                barcodeList = new[]
+                {
+                    new { OWNER_ID = ownerA, SKU_ID = sku, SkuBarcodeList = new[] { new { OWNER_ID = ownerA, SKU_ID = sku, BARCODE = x }, new { OWNER_ID = ownerA, SKU_ID = sku, BARCODE = y } } },
+                    new { OWNER_ID = ownerB, SKU_ID = sku, SkuBarcodeList = new[] { new { OWNER_ID = ownerB, SKU_ID = sku, BARCODE = y } } }
+                },
+                isUpdate = false
+            }), r => Assert.Equal("Y", (string)r["IS_OK"]));
+
+            Assert.Equal("", (string)await client.Post("SkuBarcodeService/DeleteByList", new
+            {
+                list = new[] { new { OWNER_ID = ownerA, SKU_ID = sku, BARCODE = x }, new { OWNER_ID = ownerB, SKU_ID = sku, BARCODE = y } }
+            }));
+            // Owner A's barcode y was not asked for and stays, beside each owner's own SKU code.
+            Assert.Equal(new[] { ownerA + "|" + sku, ownerA + "|" + y, ownerB + "|" + sku }.OrderBy(r => r),
+                await Rows("SELECT OWNER_ID, BARCODE FROM sku_barcode_list WHERE SKU_ID = @sku ORDER BY OWNER_ID, BARCODE", ("@sku", sku)));
+        }
     }
 }
