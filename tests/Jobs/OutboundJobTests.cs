@@ -1748,5 +1748,17 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.True(expected >= 2);
             Assert.Equal(expected, (int)sum["TotalOrderQty"]);
         }
+
+        [Fact]
+        public async Task O1_an_order_sent_with_no_line_list_is_saved_as_a_new_order_with_its_header_only()
+        {
+            var data = await OutboundData.Create(host);
+            var orderId = "SO" + data.Run;
+            Assert.Equal(orderId, (string)await data.Post("ShippingOrderService/CreateOrder", new { SHIPPING_ORDER_ID = orderId, OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType, ShippingOrderDetailList = (object[])null }));
+
+            Assert.Equal(data.Owner + " 10 0", await data.Scalar("SELECT CONCAT(OWNER_ID, ' ', ORDER_STATUS_SC, ' ', FORMAT(TOTAL_ORDER_QTY, 0)) FROM shipping_order WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId)));
+            Assert.Equal(0L, await data.Scalar("SELECT COUNT(*) FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId)));
+            Assert.Equal(1L, await data.Scalar("SELECT COUNT(*) FROM shipping_process WHERE ORDER_ID = @id", ("@id", orderId)));
+        }
     }
 }
