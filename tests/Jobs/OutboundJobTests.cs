@@ -1760,5 +1760,17 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(0L, await data.Scalar("SELECT COUNT(*) FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId)));
             Assert.Equal(1L, await data.Scalar("SELECT COUNT(*) FROM shipping_process WHERE ORDER_ID = @id", ("@id", orderId)));
         }
+
+        [Fact]
+        public async Task O1_closing_every_line_of_an_order_whose_flow_has_no_closed_step_closes_the_order()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Exec("DELETE FROM owner_op_setting_list WHERE OOPS_GUID = @o AND EXECUTE_STEP_SC = 150", ("@o", data.Owner));
+            var orderId = await data.CreateOrder(3m, 4m);
+
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("ShippingService/CloseDetail", new { shippingorderid = orderId, lineids = "1,2" }))["IS_OK"]);
+            Assert.Equal(150, Convert.ToInt32(await data.Scalar("SELECT ORDER_STATUS_SC FROM shipping_order WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId))));
+            Assert.Equal(2L, await data.Scalar("SELECT COUNT(*) FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @id AND ORDER_STATUS_SC = 150", ("@id", orderId)));
+        }
     }
 }
