@@ -89,18 +89,18 @@ namespace SCM.WMS7.Service
                     CommonMethod.AutoFillModelData(orderHeaderOpsteps, _unity);
 
                     //工序状态
-                    if (orderDetailLst.Count == 1 || (orderDetailLst.Count > 1 && !orderDetailOpstep噢截.Contains(OrderStatus.Closed)))
+                    if (process != null && (orderDetailLst.Count == 1 || (orderDetailLst.Count > 1 && !orderDetailOpstep噢截.Contains(OrderStatus.Closed))))
                     {
                         process.PROCESS_STATUS = ProcessStatus.Processing;
                         process.EXECUTE_B_DATE = null;
                         process.EXECUTE_E_DATE = null;
                     }
-                    else
+                    else if (process != null)
                     {
                         process.PROCESS_STATUS = ProcessStatus.Complete;
                         process.EXECUTE_E_DATE = null;
                     }
-                    CommonMethod.AutoFillModelData(process, _unity);
+                    if (process != null) CommonMethod.AutoFillModelData(process, _unity);
 
                     // One commit covers the lines, stockup rows, header and close step together.
                     _unitofWork.Commit();
