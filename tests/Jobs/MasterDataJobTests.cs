@@ -758,5 +758,67 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { ownerA + "|" + sku, ownerA + "|" + y, ownerB + "|" + sku }.OrderBy(r => r),
                 await Rows("SELECT OWNER_ID, BARCODE FROM sku_barcode_list WHERE SKU_ID = @sku ORDER BY OWNER_ID, BARCODE", ("@sku", sku)));
         }
+
+        [Fact]
+        public async Task M3_deleting_one_owners_qc_setting_of_a_sku_keeps_the_other_owners_lines_of_that_sku()
+        {
+            var client = host.Client;
+            var (owner, other) = (await Owner(client), await Owner(client));
+            var sku = await Sku(client, owner);
+            Assert.Empty((JArray)await client.Post("SkuService/SaveSku", new[] { new { OWNER_ID = other, SKU_ID = sku, SKU_NAME = "sku " + sku, PACK_ID = await Pack(client), WH_ID = "W1" } }));
+            var ids = new List<string>();
+            foreach (var o in new[] { owner, other })
+            {
+                ids.Add((string)(await client.Post("SkuQcSettingService/Save", new { OWNER_ID = o, SKU_ID = sku }))["ID"]);
+                await client.Post("SkuQcSettingService/SvaeDetail", new { OWNER_ID = o, SKU_ID = sku, CATEGORY_ID = "C-" + o });
+            }
+
+            await client.Post("SkuQcSettingService/Delete", new { ids = new[] { ids[0] } });
+            Assert.Equal(new[] { other }, await Rows("SELECT OWNER_ID FROM sku_qc_setting WHERE SKU_ID = @sku", ("@sku", sku)));
+            Assert.Equal(new[] { $"{other}|C-{other}" }, await Rows("SELECT OWNER_ID, CATEGORY_ID FROM sku_qc_category_detail WHERE SKU_ID = @sku", ("@sku", sku)));
+        }
+
+        [Fact]
+        public async Task M3_deleting_sku_vendor_links_by_an_empty_list_deletes_none()
+        {
+            var client = host.Client;
+            var owner = await Owner(client);
+            var sku = await Sku(client, owner);
+            var vendor = Key("VE");
+            await client.Post("SkuRelatedVendorService/SaveSkuRelateVendor", new { skuVendorDTO = new { OWNER_ID = owner, SKU_ID = sku, VENDOR_ID = vendor, VENDOR_NAME = "maker " + vendor } });
+
+            var answer = (JArray)await client.Post("SkuRelatedVendorService/DeteleSkuRelatedVendors", new object[0]);
+            Assert.Equal("N", (string)Assert.Single(answer)["IS_OK"]);
+            Assert.Equal(new[] { $"{owner}|{sku}|maker {vendor}" }, await Rows("SELECT OWNER_ID, SKU_ID, VENDOR_NAME FROM sku_related_vendor WHERE VENDOR_ID = @v", ("@v", vendor)));
+        }
+
+        [Fact]
+        public async Task M3_a_qc_category_synced_for_the_first_time_is_stored_with_its_lines()
+        {
+            var client = host.Client;
+            var category = Key("QC");
+            var result = await client.Post("SkuQcCategoryService/SyncSkuQcCategory", new
+            {
+                data = new { CATEGORY_ID = category, WH_ID = "W1", Details = new[] { "S1", "S2" }.Select(s => new { CATEGORY_ID = category, OWNER_ID = "O1", SKU_ID = s, LINE_ID = s == "S1" ? 1m : 2m }) }
+            });
+            Assert.Equal("Y", (string)result["IS_OK"]);
+            Assert.Equal(32, ((string)await Scalar("SELECT ID FROM sku_qc_category WHERE CATEGORY_ID = @c", ("@c", category))).Length);
+            Assert.Equal(new[] { "O1|S1|1", "O1|S2|2" }, await Rows("SELECT OWNER_ID, SKU_ID, LINE_ID FROM sku_qc_category_detail WHERE CATEGORY_ID = @c ORDER BY LINE_ID", ("@c", category)));
+        }
+
+        [Fact]
+        public async Task M1_a_batch_udf_edit_of_one_owners_sku_keeps_the_udf_of_an_owner_whose_id_contains_that_owners_id()
+        {
+            var client = host.Client;
+            var owner = await Owner(client);
+            var sku = await Sku(client, owner);
+            var other = "X" + owner;
+            Assert.True((bool)await client.Post("OwnerService/SaveOwnerAndLotAttr", new { OWNER_ID = other, OWNER_NAME = "owner " + other, WH_ID = "W1", PACK_ID = await Pack(client),
+                LOT_TEMPLATE_ID = await Scalar("SELECT LOT_TEMPLATE_ID FROM owner WHERE OWNER_ID = @o", ("@o", owner)) }));
+            Assert.Empty((JArray)await client.Post("SkuService/SaveSku", new[] { new { OWNER_ID = other, SKU_ID = sku, SKU_NAME = "sku " + sku, PACK_ID = await Pack(client), WH_ID = "W1", SKU_UDF1 = "kept" } }));
+
+            Assert.Empty((JArray)await client.Post("SkuService/BatchEditSku", new[] { new { OWNER_ID = owner, SKU_ID = sku, SKU_UDF1 = "new" } }));
+            Assert.Equal(new[] { $"{owner}|new", $"{other}|kept" }, await Rows("SELECT OWNER_ID, SKU_UDF1 FROM sku_udf WHERE SKU_ID = @sku ORDER BY OWNER_ID", ("@sku", sku)));
+        }
     }
 }
