@@ -675,6 +675,7 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Class
                 }
 
                 _nowPickDetails.Add(needReplacePickDetail);
+                _orgPickIds.Add(needReplacePickDetail.VAS_PICK_GUID);
 
                 // Once all supplied quantity has been used up, the remaining lines keep their
                 // stock.
