@@ -558,6 +558,7 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Class
                 }
 
                 _nowPickDetails.Add(needReplacePickDetail);
+                _orgPickIds.Add(needReplacePickDetail.ASSEMBLY_PICK_ID);
                 // Stops once every source quantity is used, so the remaining lines keep their
                 // allocation.
                 if(equBeReplacePickDatas.Sum(s=>s.QTY)==0)
@@ -569,8 +570,8 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Class
 
         /// <summary>
         /// A line with picked, assembled or handed-over quantity keeps that history on a copy with
-        /// a new ID, zero allocation and Picked status. The original's allocation is set to 0 and
-        /// callers then give it its new allocation.
+        /// a new ID, zero allocation and Picked status. The original keeps its allocation and its
+        /// progress quantities are cleared.
         /// </summary>
         private void IsPickSplit(assembly_pick_detail pick)
         {
@@ -580,7 +581,6 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Class
                 signDertail.ALLOCATED_QTY = 0;
                 signDertail.ASSEMBLY_PICK_ID = _nextNumGenService.GenNextNumStr("ASSEMBLY_PICK_DETAIL", _whModel);
 
-                pick.ALLOCATED_QTY = 0;
                 pick.PICKED_QTY = 0;
                 pick.ASSEMBLED_QTY = 0;
                 pick.HAVDOVER_QTY = 0;
