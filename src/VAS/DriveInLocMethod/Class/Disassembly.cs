@@ -612,6 +612,7 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Class
                     }
                 }
                 _nowPickDetails.Add(needReplacePickDetail);
+                _orgPickIds.Add(needReplacePickDetail.DISASSEMBLY_PICK_ID);
                 // Stop once every offered replacement quantity is used; lines not reached are not
                 // added to _nowPickDetails and so are not saved.
                 if (pickReplaceDatas.Sum(s => s.QTY) == 0)
