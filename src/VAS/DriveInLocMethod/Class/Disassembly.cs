@@ -375,8 +375,8 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Class
         {
             //是否须拆分
             IsPickSplit(item);
-            // The copy is taken after IsPickSplit, so it starts with ALLOCATED_QTY 0 when the
-            // source line was split.
+            // The copy is taken after IsPickSplit, so it carries no picked, disassembled or
+            // handed-over quantity when the source line was split.
             var newDisassemblyPickDetail = WmsAutoMapper.Mapper.Map<disassembly_pick_detail>(item);
 
             newDisassemblyPickDetail.LOT = invItem.LOT;
@@ -478,7 +478,9 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Class
                 var newPick = WmsAutoMapper.Mapper.Map<disassembly_pick_detail>(pick);
                 newPick.ALLOCATED_QTY = 0;
                 newPick.DISASSEMBLY_PICK_ID = _nextNumGenService.GenNextNumStr("DISASSEMBLY_PICK_DETAIL", _whModel);
-                pick.ALLOCATED_QTY = 0;
+                pick.PICKED_QTY = 0;
+                pick.DISASSEMBLED_QTY = 0;
+                pick.HAVDOVER_QTY = 0;
                 newPick.DISASSEMBLY_STATUS = DisassemblyOrderStatus.Picked.ToString();//留下已拣货的数据
 
                 _newPickDetails.Add(newPick);
@@ -568,7 +570,7 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Class
 
             foreach (var needReplacePickDetail in NeedReplacePickDetails)
             {
-                // Runs before pickQty is read, so a line that was split counts as zero still to
+                // Runs before pickQty is read; a line that was split keeps its allocation to
                 // replace.
                 IsPickSplit(needReplacePickDetail);
                 var pickQty = needReplacePickDetail.ALLOCATED_QTY;
