@@ -340,5 +340,27 @@ namespace SCM.WMS7.Tests.Jobs
                 StockData.Dec(InboundData.Scalar("SELECT SUM(DISASSEMBLED_QTY) FROM disassembly_pick_detail WHERE DISASSEMBLY_ID = @id", new { id }))));
             Assert.Equal((0m, 2m, 4m), (StockData.OnLoc(kit, goods.Dock), StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Dock)));
         }
+
+        [Fact]
+        public async Task V4_a_plan_made_for_the_second_of_two_requirements_answers_its_own_id()
+        {
+            var goods = InboundData.NewGoodsOfTwo();
+            InboundData.NumberRule("MANUFACTURE_REQUIRED", "MR");
+            InboundData.NumberRule("MANUFACTURE_PLAN", "MP");
+            // Two requirements of the owner (3 of each SKU), of the Outbound type.
+            var required = new System.Collections.Generic.List<string>();
+            foreach (var sku in new[] { goods.Sku, goods.Sku2 })
+                required.Add((string)await InboundData.Post(host.Client, "BaseInfoService/CreateManufactureRequired", new { model = new { MANUFACTURE_REQUIRED_TYPE_SC = "Outbound", MANUFACTURE_REQUIRED_FROM_SC = "FromManual", OWNER_ID = goods.Owner, SKU_ID = sku, REQUIREMENT_QTY = 3m } }));
+            var line = "PL" + goods.Owner;
+            Assert.Empty((JArray)await InboundData.Post(host.Client, "BaseInfoService/SaveProductLine", new
+            {
+                objectList = new[] { new JObject { ["$type"] = "ProductionLineEditDTO", ["PRODUCTION_LINE_ID"] = line, ["PRODUCTION_LOC"] = goods.Loc, ["COMPLETE_LOC"] = goods.Dock, ["PERWEEK_WORK_DAYS"] = 5 } }
+            }));
+
+            var plan = (string)await InboundData.Post(host.Client, "ManufacturePlanService/Create", new { model = new { MANUFACTURE_REQUIRED_ID = required[1], PLAN_DAY_QTY = 2m, PRODUCTION_LINE_ID = line, MANUFACTURE_PLAN_BEGIN_DATE = DateTime.Today.AddDays(1), MANUFACTURE_PROCESSES = "PACK" } });
+
+            var stored = Assert.Single(InboundData.Rows("SELECT MANUFACTURE_REQUIRED_ID, PLAN_DAY_QTY, PRODUCTION_LINE_ID, MANUFACTURE_PLAN_STATUS_SC FROM manufacture_plan WHERE MANUFACTURE_PLAN_ID = @plan", new { plan }));
+            Assert.Equal((required[1], 2m, line, 10), ((string)stored["MANUFACTURE_REQUIRED_ID"], StockData.Dec(stored["PLAN_DAY_QTY"]), (string)stored["PRODUCTION_LINE_ID"], Convert.ToInt32(stored["MANUFACTURE_PLAN_STATUS_SC"])));
+        }
     }
 }
