@@ -23,8 +23,9 @@ namespace SCM.WMS7.Service
         public static void Reset(this UnitOfWork<scmwmsContext> unitOfWork)
         {
             // Detached Added entries are dropped; Modified and Deleted ones stop being saved, and
-            // their entities are no longer tracked.
-            foreach (var entry in unitOfWork.DataContext.ChangeTracker.Entries())
+            // their entities are no longer tracked. ToArray takes a snapshot, because detaching
+            // changes the tracker while it is being enumerated.
+            foreach (var entry in unitOfWork.DataContext.ChangeTracker.Entries().ToArray())
             {
                 if (entry.State == EntityState.Added || entry.State == EntityState.Modified || entry.State == EntityState.Deleted)
                 {
