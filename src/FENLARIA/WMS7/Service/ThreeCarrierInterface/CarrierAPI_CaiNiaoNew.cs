@@ -201,24 +201,23 @@ namespace FENLARIA.WMS7.Service.ThreeCarrierInterface
             return null;
         }
         /// <summary>
-        /// Index 0 is the waybill and index 1 the print data; empty pieces are removed by the
-        /// split, so a missing waybill code shifts the print data to index 0 and index 1 then
-        /// throws.
+        /// Index 0 is the waybill and index 1 the print data; empty pieces are kept by the
+        /// split, so a missing waybill code or print data leaves its index empty.
         /// </summary>
         protected override CarrierInterfaceResponse BuildResponse(string wayBill)
         {
             var carrierInterfaceResponse = new CarrierInterfaceResponse
             {
                 CarrierInterfaceId = "CAINIAO",
-                WayBill = wayBill.Split(new string[] { "@AND@" }, StringSplitOptions.RemoveEmptyEntries).ToList()[0],
+                WayBill = wayBill.Split(new string[] { "@AND@" }, StringSplitOptions.None).ToList()[0],
                 UdfSetingDto = Request.ReportValueInfo,
                 WayBillResult = new Result<string>
                 {
                     flag = true,
-                    data = wayBill.Split(new string[] { "@AND@" }, StringSplitOptions.RemoveEmptyEntries).ToList()[0],
-                    msg = wayBill.Split(new string[] { "@AND@" }, StringSplitOptions.RemoveEmptyEntries).ToList()[1]
+                    data = wayBill.Split(new string[] { "@AND@" }, StringSplitOptions.None).ToList()[0],
+                    msg = wayBill.Split(new string[] { "@AND@" }, StringSplitOptions.None).ToList()[1]
                 },
-                PrintInfo = wayBill.Split(new string[] { "@AND@" }, StringSplitOptions.RemoveEmptyEntries).ToList()[1],
+                PrintInfo = wayBill.Split(new string[] { "@AND@" }, StringSplitOptions.None).ToList()[1],
             };
             return carrierInterfaceResponse;
         }
