@@ -294,7 +294,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
                 }
                 else
                 {
-                    builder.Append(c);
+                    builder.Append(System.Web.HttpUtility.UrlEncode(c.ToString()));
                 }
             }
             return builder.ToString();
