@@ -328,15 +328,15 @@ namespace SCM.WMS7.Service
             foreach (char c in str)
             {
                 // A character whose encoding is longer than one character gets escaped in upper
-                // case, for example "/" becomes "%2F". Characters left as they are get appended as
-                // the original char.
+                // case, for example "/" becomes "%2F". Other characters get appended as the encoder
+                // gives them, so a space becomes "+".
                 if (HttpUtility.UrlEncode(c.ToString()).Length > 1)
                 {
                     builder.Append(HttpUtility.UrlEncode(c.ToString()).ToString().ToUpper());
                 }
                 else
                 {
-                    builder.Append(c);
+                    builder.Append(HttpUtility.UrlEncode(c.ToString()));
                 }
             }
             string url = builder.ToString();
