@@ -341,12 +341,11 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
                 else if (item.Value is JObject) { _content.Add(item.Key, KeySort((JObject)item.Value)); }
                 else if (item.Value is JArray)
                 {
-                    var _temp = new SortedDictionary<string, object>[item.Value.Count()];
+                    var _temp = new object[item.Value.Count()];
                     for (int i = 0; i < item.Value.Count(); i++)
                     {
-                        // Every array element is cast to JObject, so an array of plain values
-                        // throws InvalidCastException.
-                        _temp[i] = KeySort((JObject)item.Value[i]);
+                        // JObject elements are sorted by key; other elements are kept as they are.
+                        _temp[i] = item.Value[i] is JObject ? (object)KeySort((JObject)item.Value[i]) : item.Value[i];
                     }
                     _content.Add(item.Key, _temp);
                 }
