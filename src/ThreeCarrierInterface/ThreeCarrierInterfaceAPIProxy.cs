@@ -494,7 +494,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
             // The signature source text is built by the concrete carrier from the finished args,
             // then encrypted and encoded by the types that carrier selects.
             var originSign = GetOriginalSignStr(args);
-            LogEx.LogInfo("获取运单签名原报文:" + originSign);
+            LogEx.LogInfo("获取运单签名原报文:" + (string.IsNullOrEmpty(args.Common?.AppSecret) ? originSign : originSign?.Replace(args.Common.AppSecret, "***")));
             var encrypt = SignBuilder.CreateEncrypt(EncryptType);
             var encode = SignBuilder.CreateEncode(EncodeType);
 
