@@ -329,7 +329,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
             LogEx.LogInfo(CARRIER_INTERFACE_NAME + "接口地址:【" + postUrl_Method + "】接口参数:【" + stringBuilder.ToString() + "】");
 
             string xmlBody = HttpRequestHelper.GetWebResponse(postUrl_Method, sPara, isPost, args.HttpInfo.NeedEncodeURI, contentType);
-            LogEx.LogInfo(CARRIER_INTERFACE_NAME + "接口返回数据:" + xmlBody);
+            LogEx.LogInfo(CARRIER_INTERFACE_NAME + "接口返回数据:***");
             LogEx.LogInfo("订单[" + orderCache?.GetOrder()?.SHIPPING_ORDER_ID + "]获取" + tips + "结束");
             return xmlBody;
         }
