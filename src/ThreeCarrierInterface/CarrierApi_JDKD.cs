@@ -226,7 +226,7 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
             }
             LogEx.LogInfo(carrierName + "接口地址:【" + operation + "】接口参数:【" + requestDataBuffer.ToString() + "】");
             var responseData = HttpRequestHelper.GetWebResponse(operation, postPara, isPost, args.HttpInfo.NeedEncodeURI, contentType);
-            LogEx.LogInfo(carrierName + "接口返回数据:" + responseData);
+            LogEx.LogInfo(carrierName + "接口返回数据:***");
             LogEx.LogInfo("订单[" + orderCache?.GetOrder()?.SHIPPING_ORDER_ID + "]获取" + tips + "结束");
             return responseData;
         }
