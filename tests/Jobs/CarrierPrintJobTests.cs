@@ -106,5 +106,21 @@ namespace SCM.WMS7.Tests.Jobs
                 "UPDATE carrier SET INTERFACE_URL = @u WHERE CARRIER_ID = @c",
                 ("@p", platform), ("@u", url), ("@s", setting), ("@r", request), ("@q", print ?? printRequest), ("@i", data.CarrierInterface), ("@c", data.Carrier));
         }
+
+        /// <summary>DW's express sheet is stored as the platform gave it: it gave no PDF address, so the label has none.</summary>
+        [Fact]
+        public async Task C1_the_dw_label_carries_no_pdf_address_but_the_platforms()
+        {
+            var data = await CarrierData.Create(host);
+            await UsePlatform(data, "DW");
+            var carton = "CT" + data.Outbound.Run;
+
+            var (ok, response) = await data.GetWayBill(carton);
+            Assert.True(ok, response?.ToString());
+            var sheet = JObject.Parse((string)await data.Outbound.Scalar("SELECT PRINT_TEMPLATE FROM carrier_waybill WHERE CARRIER_ID = @c AND CARTON_NO = @t",
+                ("@c", data.Carrier), ("@t", carton)));
+            Assert.Equal(data.Order, (string)sheet["mask_order_no"]);
+            Assert.Null((string)sheet["pdf_url"]);
+        }
     }
 }
