@@ -109,5 +109,21 @@ namespace SCM.WMS7.Tests.Jobs
                 ("@w", data.Outbound.Owner), ("@t", data.Outbound.Run), ("@o", data.Order));
             return data;
         }
+
+        /// <summary>A carrier interface that names no platform gets its number from the default client (KuaiDiNiao).</summary>
+        [Fact]
+        public async Task C1_an_interface_without_a_platform_records_the_default_clients_number()
+        {
+            var data = await Create("kuaidiniao");
+            await data.Outbound.Exec("UPDATE carrier_interface SET PLATFORM_INTERFACE_ID = NULL WHERE CARRIER_INTERFACE_ID = @i", ("@i", data.CarrierInterface));
+            var carton = "CT" + data.Outbound.Run;
+
+            var (ok, response) = await data.GetWayBill(carton);
+            Assert.True(ok, response?.ToString());
+            var wayBill = (string)response["WayBill"];
+            Assert.StartsWith("KN", wayBill);
+            Assert.Equal(wayBill, await data.Outbound.Scalar("SELECT WAYBILL_NO FROM carrier_waybill WHERE CARRIER_ID = @c AND CARTON_NO = @t AND SHIPPING_ORDER_ID = @o",
+                ("@c", data.Carrier), ("@t", carton), ("@o", data.Order)));
+        }
     }
 }
