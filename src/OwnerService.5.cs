@@ -97,10 +97,10 @@ namespace SCM.WMS7.Service
                 if (wmscurrent != null)
                 {
                     var seqno = wmscurrent.SEQ_NO;
-                    // Every step at or after the anchor's SEQ_NO moves down by 10, which frees the
+                    // Every step after the anchor's SEQ_NO moves down by 10, which frees the
                     // slot seqno + 10. For example, with the anchor at 20 and later steps at 30
-                    // and 40, these become 30, 40 and 50, and the new step takes 30.
-                    foreach (var item in list.Where(q => q.SEQ_NO >= seqno).ToList())
+                    // and 40, these become 40 and 50, and the new step takes 30.
+                    foreach (var item in list.Where(q => q.SEQ_NO > seqno).ToList())
                     {
                         item.SEQ_NO = item.SEQ_NO + step;
                         _crud1.Update(item);
@@ -130,9 +130,9 @@ namespace SCM.WMS7.Service
                 var owner_settingModel = _crud1.GetByID<owner_rp_setting>(orpsguid);
                 if (owner_settingModel != null)
                 {
-                    // Only steps with codes from 180 to 190 go into RECEIPT_OPERATION_FLOW,
+                    // All steps except New, Closed and Cancelled go into RECEIPT_OPERATION_FLOW,
                     // ordered by SEQ_NO.
-                    var setseq = list.Where(q => 180 <= q.EXECUTE_STEP_SC && q.EXECUTE_STEP_SC <= 190).OrderBy(o => o.SEQ_NO).ToList();
+                    var setseq = list.Where(q => q.EXECUTE_STEP_SC != ReceiptStep.New && q.EXECUTE_STEP_SC != CommonStatus.Closed && q.EXECUTE_STEP_SC != CommonStatus.Cancelled).OrderBy(o => o.SEQ_NO).ToList();
                     owner_settingModel.RECEIPT_OPERATION_FLOW = setseq.Select(s => new FlowJsonDTO()
                     {
                         STEP = s.EXECUTE_STEP_SC,
@@ -176,6 +176,7 @@ namespace SCM.WMS7.Service
                             _crud.Delete(item);
                         }
                         _crud.Delete(udfModel);
+                        _unitofWork.Commit(true);
                     }
                     // If the id was not found, udfModel is null and this line throws. That id is
                     // then reported through the catch as a failed result.
@@ -183,8 +184,8 @@ namespace SCM.WMS7.Service
                     if (owner_settingModel != null)
                     {
                         // The flow is rebuilt from all remaining steps except New, Closed and
-                        // Cancelled, ordered by SEQ_NO. This filter differs from the 180–190 range
-                        // used when saving.
+                        // Cancelled, ordered by SEQ_NO. This filter matches the one used when
+                        // saving.
                         var setseq = _crud.GetByQuery<owner_rp_setting_list>(q => q.ORPS_GUID == udfModel.ORPS_GUID && q.EXECUTE_STEP_SC != ReceiptStep.New && q.EXECUTE_STEP_SC != CommonStatus.Closed && q.EXECUTE_STEP_SC != CommonStatus.Cancelled).OrderBy(o => o.SEQ_NO).ToList();
                         owner_settingModel.RECEIPT_OPERATION_FLOW = setseq.Select(s => new FlowJsonDTO()
                         {
@@ -240,6 +241,7 @@ namespace SCM.WMS7.Service
                     // for the setup in this warehouse.
                     _crud1.Delete<owner_rp_setting_udf>(q => q.ORPS_GUID == item.ORPS_GUID && q.EXECUTE_STEP_DESCR == item.EXECUTE_STEP_DESCR);
                     _crud1.Delete<owner_rp_setting_list>(q => q.ORPS_GUID == item.ORPS_GUID && q.EXECUTE_STEP_DESCR == item.EXECUTE_STEP_DESCR);
+                    _unitofWork1.Commit(true);
 
                     var owner_settingModel = _crud1.GetByID<owner_rp_setting>(item.ORPS_GUID);
                     if (owner_settingModel != null)
@@ -306,16 +308,22 @@ namespace SCM.WMS7.Service
             _unitofWork.Commit(true);
             CacheMethod.ClearCache<owner_op_setting>(true);
             CacheMethod.ClearCache<owner_op_setting_list>(true);
-            // Only the first PUBLIC setup in the selection is copied out to the warehouses. Any
-            // other PUBLIC setups selected with it are deleted only locally.
-            var pubitem = ownerOpSetting.FirstOrDefault(f => f.OWNER_ID == "PUBLIC");
-            if (pubitem != null)
+            // Every PUBLIC setup in the selection is deleted in the warehouses too.
+            var pubitems = ownerOpSetting.Where(f => f.OWNER_ID == "PUBLIC").ToList();
+            if (pubitems.Count > 0)
             {
                 var user = UserContext.GetLoginUser();
                 var userssid = UserContext.GetUserSessionID();
                 foreach (var item in GetWhList())
                 {
-                    ScopedTask.Run(taskUnity => DeleteOwnerOpSetting(pubitem.OOPS_GUID, item, user, userssid));
+                    ScopedTask.Run(taskUnity =>
+                    {
+                        foreach (var pubitem in pubitems)
+                        {
+                            DeleteOwnerOpSetting(pubitem.OOPS_GUID, item, user, userssid);
+                        }
+                        return true;
+                    });
                 }
             }
             return true;

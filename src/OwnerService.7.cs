@@ -100,20 +100,19 @@ namespace SCM.WMS7.Service
                 udfsettingModel.WH_ID = whModel.WH_GID;
                 AutoFillModelData(udfsettingModel);
 
-                // The step is inserted right after the list entry whose step code equals the new
-                // code. If no entry has that code, the save fails with TradePartner_000010, and
-                // the deletes done above are not committed.
-                var seqInfo = list.FirstOrDefault(q => q.EXECUTE_STEP_SC == int.Parse(udfsettingModel.EXECUTE_STEP_CODE));
+                // The step is placed at the list entry with the highest SEQ_NO, the one the new
+                // code was derived from. If there is no such entry, the save fails with
+                // TradePartner_000010, and the deletes done above are not committed.
+                var seqInfo = list.OrderByDescending(q => q.SEQ_NO).FirstOrDefault();
                 if (seqInfo != null)
                 {
                     var seqno = seqInfo.SEQ_NO;
 
                     //更新对应的顺序号
-                    foreach (var method in list.Where(q => q.SEQ_NO >= seqno).ToList())
+                    foreach (var method in list.Where(q => q.SEQ_NO > seqno).ToList())
                     {
-                        // Every step at or after the anchor moves down by 10. The new row then
-                        // takes the anchor's old SEQ_NO plus 10, which is the slot the anchor now
-                        // holds; it does not take the gap left behind the anchor.
+                        // Every step after the anchor moves down by 10. The new row then takes
+                        // the anchor's SEQ_NO plus 10, the slot freed right after the anchor.
                         method.SEQ_NO = method.SEQ_NO + interval;
                         _crud.Update(method);
                     }
@@ -187,6 +186,7 @@ namespace SCM.WMS7.Service
 
                         //删除step费用
                         _crud.Delete(udfModel);
+                        _unitofWork.Commit(true);
                     }
 
                     //更新费用配置json
@@ -244,6 +244,7 @@ namespace SCM.WMS7.Service
                     // public setting keeps the same OOPS_GUID.
                     _crud.Delete<owner_op_setting_udf>(d => d.OOPS_GUID == udfModel.OOPS_GUID && d.EXECUTE_STEP_DESCR == udfModel.EXECUTE_STEP_DESCR);
                     _crud.Delete<owner_op_setting_list>(d => d.OOPS_GUID == udfModel.OOPS_GUID && d.EXECUTE_STEP_DESCR == udfModel.EXECUTE_STEP_DESCR);
+                    unitofWork.Commit(true);
 
                     //更新费用配置json
                     var ownerOp = _crud.GetByID<owner_op_setting>(udfModel.OOPS_GUID);
@@ -308,14 +309,21 @@ namespace SCM.WMS7.Service
             CacheMethod.ClearCache<owner_inv_setting_filter>(true);
 
             //若为公共库龄设置，则同步删除其他从库中对应的库龄
-            var pubItem = pubModelList.FirstOrDefault(f => f.OWNER_ID == "PUBLIC");
-            if (pubItem != null)
+            var pubItems = pubModelList.Where(f => f.OWNER_ID == "PUBLIC").ToList();
+            if (pubItems.Count > 0)
             {
                 var user = UserContext.GetLoginUser();
                 var ssid = UserContext.GetUserSessionID();
                 foreach (var whitem in GetWhList())
                 {
-                    var result = ScopedTask.Run(taskUnity => DeleteOwnerInvSetting(pubItem.INV_PS_GUID, whitem, user, ssid));
+                    var result = ScopedTask.Run(taskUnity =>
+                    {
+                        foreach (var pubItem in pubItems)
+                        {
+                            DeleteOwnerInvSetting(pubItem.INV_PS_GUID, whitem, user, ssid);
+                        }
+                        return true;
+                    });
                 }
             }
             return true;

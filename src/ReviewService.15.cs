@@ -43,10 +43,9 @@ namespace SCM.WMS7.Service
 
             var oldSowingQty = pickDetailQuery.Sum(s => s.SOWING_QTY);
             var oldPickedQty = pickDetailQuery.Sum(s => s.PICKED_QTY);
-            // The check runs on the sum over all lines for the barcode, before the lot and case
-            // filters, so it can pass while the filtered lines hold less room than the pack
-            // quantity. For example, picked 10 and sown 8 gives a pack of 2 room for 2, a pack of
-            // 3 is refused.
+            // The check runs first on the sum over all lines for the barcode and is repeated
+            // below on the lines left after the lot and case filters. For example, picked 10 and
+            // sown 8 gives a pack of 2 room for 2, a pack of 3 is refused.
             if ((oldSowingQty + _packqty) > oldPickedQty)
             {
                 return C.R("ReviewService_000053");
@@ -70,10 +69,14 @@ namespace SCM.WMS7.Service
             // marking matches the carton are sown; a line under another carton is skipped even if
             // it has room.
             pickDetailQuery = pickDetailQuery.Where(s => extlotLotId.Contains(s.LOT) && s.CASE_MARKING == CaseMar).ToList();
+            if ((pickDetailQuery.Sum(s => s.SOWING_QTY) + _packqty) > pickDetailQuery.Sum(s => s.PICKED_QTY))
+            {
+                return C.R("ReviewService_000053");
+            }
 
             // The pack quantity is spread over the lines in order, each taking at most its own
             // picked minus sown. For example, a pack of 5 over lines with room 3 and 4 sows 3 then
-            // 2. Whatever cannot be placed is left unsown and no error is returned.
+            // 2.
             foreach (var pickdetail in pickDetailQuery)
             {
                 if (_packqty <= 0)
@@ -411,10 +414,12 @@ namespace SCM.WMS7.Service
                     l.EXECUTE_B_DATE = DateTime.Now;
                     l.EXECUTE_E_DATE = DateTime.Now;
                 }
+                _unity.CR(_shippingProcessListCrud).Update(l);
                 shipping_process inbound_process = _unity.CR(_shippingProcessCrud).GetByID(_requestDto.SHIPPING_ORDER_ID);
                 // The operation flow is rebuilt from the process list in sequence order, using the
                 // "OT" type.
                 inbound_process.ORDER_OPERATION_FLOW = CommonMethod.GetOperationFlowStatus(_requestDto.SHIPPING_ORDER_ID, inbound_process.ORDER_OPERATION_FLOW, lists, "OT");
+                _unity.CR(_shippingProcessCrud).Update(inbound_process);
             }
         }
 

@@ -228,10 +228,9 @@ namespace SCM.WMS7.Service
                                         return new WebApiResult { EXEC_RESULT = "N", ERROR_MSG = C.R("ReviewService_000012") };
                                     }
 
-                                    // This check runs against the stored reviewed quantity only.
-                                    // Earlier items in the same request are not subtracted, so two
-                                    // scans of the same SKU can each pass on their own.
-                                    if (CommonMethod.GetDecReduce(availableqty, skuitem.PACKING_QTY) < 0)
+                                    // This check runs against the stored reviewed quantity less
+                                    // the earlier items of the same SKU in this request.
+                                    if (CommonMethod.GetDecReduce(CommonMethod.GetDecReduce(availableqty, detailbjlist.Where(p => p.BARCODE == skuitem.BARCODE && p.UOM_ID == skuitem.UOM_ID && p.SKU_ID == skuitem.SKU_ID && p.OWNER_ID == skuitem.OWNER_ID).Sum(p => p.PACKING_QTY)), skuitem.PACKING_QTY) < 0)
                                     {
                                         return new WebApiResult { EXEC_RESULT = "N", ERROR_MSG = C.R("ReviewService_000013") };
                                     }
@@ -309,7 +308,7 @@ namespace SCM.WMS7.Service
                                         return new WebApiResult { EXEC_RESULT = "N", ERROR_MSG = C.R("ReviewService_000012") };
                                     }
 
-                                    if (CommonMethod.GetDecReduce(availableqty, skuitem.PACKING_QTY) < 0)
+                                    if (CommonMethod.GetDecReduce(CommonMethod.GetDecReduce(availableqty, detailbjlist.Where(p => p.BARCODE == skuitem.BARCODE && p.UOM_ID == skuitem.UOM_ID && p.SKU_ID == skuitem.SKU_ID && p.OWNER_ID == skuitem.OWNER_ID).Sum(p => p.PACKING_QTY)), skuitem.PACKING_QTY) < 0)
                                     {
                                         return new WebApiResult { EXEC_RESULT = "N", ERROR_MSG = C.R("ReviewService_000013") };
                                     }
@@ -379,7 +378,7 @@ namespace SCM.WMS7.Service
                                 // compared lot attribute and CLIENT_VALUES all match. Null and
                                 // empty CLIENT_VALUES count as equal. Any other difference creates
                                 // a new row.
-                                var spdlmodel=addsppdlmodel.FirstOrDefault(q => q.OWNER_ID == item.OWNER_ID && q.SKU_ID == item.SKU_ID && q.UOM_ID == item.UOM_ID && q.LOT_ATTR01 == item.LOT_ATTR01 && q.LOT_ATTR03 == item.LOT_ATTR03 && q.LOT_ATTR04 == item.LOT_ATTR04 && q.LOT_ATTR06 == item.LOT_ATTR06 && q.LOT_ATTR07 == item.LOT_ATTR07 && q.LOT_ATTR08 == item.LOT_ATTR08 && q.LOT_ATTR09 == item.LOT_ATTR09 && q.LOT_ATTR10 == item.LOT_ATTR10 && q.LOT_ATTR11 == item.LOT_ATTR11 && q.LOT_ATTR12 == item.LOT_ATTR12 && (q.CLIENT_VALUES ?? "") == (item.CLIENT_VALUES ?? ""));
+                                var spdlmodel=addsppdlmodel.FirstOrDefault(q => q.CARTON_NO == item.CARTON_NO && q.OWNER_ID == item.OWNER_ID && q.SKU_ID == item.SKU_ID && q.UOM_ID == item.UOM_ID && q.LOT_ATTR01 == item.LOT_ATTR01 && q.LOT_ATTR03 == item.LOT_ATTR03 && q.LOT_ATTR04 == item.LOT_ATTR04 && q.LOT_ATTR06 == item.LOT_ATTR06 && q.LOT_ATTR07 == item.LOT_ATTR07 && q.LOT_ATTR08 == item.LOT_ATTR08 && q.LOT_ATTR09 == item.LOT_ATTR09 && q.LOT_ATTR10 == item.LOT_ATTR10 && q.LOT_ATTR11 == item.LOT_ATTR11 && q.LOT_ATTR12 == item.LOT_ATTR12 && (q.CLIENT_VALUES ?? "") == (item.CLIENT_VALUES ?? ""));
                                 if (spdlmodel != null)
                                 {
                                     item.GUID = spdlmodel.GUID;
@@ -461,8 +460,8 @@ namespace SCM.WMS7.Service
                     }
                 }
 
-                // Pick lines are read again untracked. The quantity scaling in the loops below
-                // then stays on these copies and is not saved.
+                // Pick lines are read again untracked. The reviewed quantities the loops below
+                // move on then stay on these copies and are not saved.
                 var reviewPickDetailList = _unitOfWork.DataContext.shipping_pick_detail.AsNoTracking().Where(q => q.SHIPPING_ORDER_ID == packingdto.SHIPPING_ORDER_ID).ToList();
                 if (reviewPickDetailList.Count > 0)
                     reviewPickDetailList = CommonMethod.ExecAddAuthAreaOrLoc<shipping_pick_detail>(reviewPickDetailList, wh, areaidlist);
@@ -482,19 +481,18 @@ namespace SCM.WMS7.Service
                     foreach (var tempdetailModel in reviewPickDetailList.Where(p => (p.COMPONENT_SKU_ID ?? p.SKU_ID) == item.BARCODE && p.UOM_ID == item.UOM_ID && p.SKU_ID == item.SKU_ID
                       && (p.OWNER_ID ?? item.OWNER_ID) == item.OWNER_ID).ToList())
                     {
-                        // REVIEWED_QTY and PICKED_QTY are divided by PACK_QTY only on this
-                        // untracked copy, so the remaining quantity compares in packs against
-                        // moditemqty. The stored rows change only through
-                        // UpdatePickDetialStatusAsync.
-                        tempdetailModel.REVIEWED_QTY = tempdetailModel.REVIEWED_QTY / tempdetailModel.PACK_QTY;
-                        tempdetailModel.PICKED_QTY = tempdetailModel.PICKED_QTY / tempdetailModel.PACK_QTY;
+                        // REVIEWED_QTY and PICKED_QTY are divided by PACK_QTY into locals, so
+                        // the remaining quantity compares in packs against moditemqty. The stored
+                        // rows change only through UpdatePickDetialStatusAsync.
+                        var reviewedPackQty = tempdetailModel.REVIEWED_QTY / tempdetailModel.PACK_QTY;
+                        var pickedPackQty = tempdetailModel.PICKED_QTY / tempdetailModel.PACK_QTY;
                         // If this pick line alone has room for the rest, it takes all of it and
                         // the loop stops. Otherwise it takes what it has left and the rest moves
                         // on to the next matching line.
-                        if (CommonMethod.GetDecReduce(tempdetailModel.PICKED_QTY, tempdetailModel.REVIEWED_QTY) >= moditemqty)
+                        if (CommonMethod.GetDecReduce(pickedPackQty, reviewedPackQty) >= moditemqty)
                         {
                             UpdatePickDetialStatusAsync(tempdetailModel.SHIPPING_ORDER_ID, tempdetailModel.PICK_ID, moditemqty, user, session, null, OrderStatus.Reviewed, wh, 0, false, true);
-                            tempdetailModel.REVIEWED_QTY = CommonMethod.GetDecPlus(tempdetailModel.REVIEWED_QTY, moditemqty);
+                            tempdetailModel.REVIEWED_QTY = CommonMethod.GetDecPlus(tempdetailModel.REVIEWED_QTY, moditemqty * tempdetailModel.PACK_QTY);
                             break;
                         }
                         else
@@ -502,8 +500,8 @@ namespace SCM.WMS7.Service
                             // The remaining pack count shrinks by this line's unreviewed quantity
                             // before the call that reviews exactly that amount. For example, 5
                             // needed and 3 left on this line leaves 2 for the next line.
-                            moditemqty = CommonMethod.GetDecReduce(moditemqty, CommonMethod.GetDecReduce(tempdetailModel.PICKED_QTY, tempdetailModel.REVIEWED_QTY));
-                            UpdatePickDetialStatusAsync(tempdetailModel.SHIPPING_ORDER_ID, tempdetailModel.PICK_ID, CommonMethod.GetDecReduce(tempdetailModel.PICKED_QTY, tempdetailModel.REVIEWED_QTY), user, session, null, OrderStatus.Reviewed, wh, 0, false, true);
+                            moditemqty = CommonMethod.GetDecReduce(moditemqty, CommonMethod.GetDecReduce(pickedPackQty, reviewedPackQty));
+                            UpdatePickDetialStatusAsync(tempdetailModel.SHIPPING_ORDER_ID, tempdetailModel.PICK_ID, CommonMethod.GetDecReduce(pickedPackQty, reviewedPackQty), user, session, null, OrderStatus.Reviewed, wh, 0, false, true);
                             tempdetailModel.REVIEWED_QTY = tempdetailModel.PICKED_QTY;
                         }
                     }
@@ -521,18 +519,18 @@ namespace SCM.WMS7.Service
                     foreach (var tempdetailModel in reviewPickDetailList.Where(p => p.COMPONENT_SKU_ID == item.Value.COMPONENT_SKU_ID && p.UOM_ID == item.Value.UOM_ID && p.SKU_ID == item.Value.SKU_ID
                                    && p.OWNER_ID == item.Value.OWNER_ID).ToList())
                     {
-                        tempdetailModel.REVIEWED_QTY = tempdetailModel.REVIEWED_QTY / tempdetailModel.PACK_QTY;
-                        tempdetailModel.PICKED_QTY = tempdetailModel.PICKED_QTY / tempdetailModel.PACK_QTY;
-                        if (CommonMethod.GetDecReduce(tempdetailModel.PICKED_QTY, tempdetailModel.REVIEWED_QTY) >= moditemqty)
+                        var reviewedPackQty = tempdetailModel.REVIEWED_QTY / tempdetailModel.PACK_QTY;
+                        var pickedPackQty = tempdetailModel.PICKED_QTY / tempdetailModel.PACK_QTY;
+                        if (CommonMethod.GetDecReduce(pickedPackQty, reviewedPackQty) >= moditemqty)
                         {
                             UpdatePickDetialStatusAsync(tempdetailModel.SHIPPING_ORDER_ID, tempdetailModel.PICK_ID, moditemqty, user, session, null, OrderStatus.Reviewed, wh, 0, false,true);
-                            tempdetailModel.REVIEWED_QTY = CommonMethod.GetDecPlus(tempdetailModel.REVIEWED_QTY, moditemqty);
+                            tempdetailModel.REVIEWED_QTY = CommonMethod.GetDecPlus(tempdetailModel.REVIEWED_QTY, moditemqty * tempdetailModel.PACK_QTY);
                             break;
                         }
                         else
                         {
-                            moditemqty = CommonMethod.GetDecReduce(moditemqty, CommonMethod.GetDecReduce(tempdetailModel.PICKED_QTY, tempdetailModel.REVIEWED_QTY));
-                            UpdatePickDetialStatusAsync(tempdetailModel.SHIPPING_ORDER_ID, tempdetailModel.PICK_ID, CommonMethod.GetDecReduce(tempdetailModel.PICKED_QTY, tempdetailModel.REVIEWED_QTY), user, session, null, OrderStatus.Reviewed, wh, 0, false, true);
+                            moditemqty = CommonMethod.GetDecReduce(moditemqty, CommonMethod.GetDecReduce(pickedPackQty, reviewedPackQty));
+                            UpdatePickDetialStatusAsync(tempdetailModel.SHIPPING_ORDER_ID, tempdetailModel.PICK_ID, CommonMethod.GetDecReduce(pickedPackQty, reviewedPackQty), user, session, null, OrderStatus.Reviewed, wh, 0, false, true);
                             tempdetailModel.REVIEWED_QTY = tempdetailModel.PICKED_QTY;
                         }
                     }

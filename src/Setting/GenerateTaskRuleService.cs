@@ -133,6 +133,7 @@ namespace SCM.WMS7.Service.Setting
             //非空
             CheckDetailRequire(data);            
             Init(data.GENERATE_TASK_RULE_ID);
+            CheckDataExist();
             SetDefault(data);
             // Defaults and auto-fill are applied to the DTO before mapping, so they are copied
             // onto the entity.
@@ -154,6 +155,7 @@ namespace SCM.WMS7.Service.Setting
         {
             //填充数据
             Init(data.GENERATE_TASK_RULE_ID);
+            CheckDataExist();
             // The detail is looked up under the rule loaded just above, using the line number sent
             // by the caller.
             InitDetail((decimal)data.LINE_ID);
@@ -177,6 +179,7 @@ namespace SCM.WMS7.Service.Setting
         public void DeleteDetail(string id, decimal line)
         {
             Init(id);
+            CheckDataExist();
             // Init must come first because InitDetail reads the loaded rule's id.
             InitDetail(line);
             CheckExistDetail();

@@ -674,5 +674,151 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal("Y", (string)Assert.Single(built)["IS_OK"]);
             Assert.Equal(new[] { prefix + "-01", prefix + "-02" }, await Rows("SELECT LOC FROM location WHERE ZONE_ID = @zone ORDER BY LOC", ("@zone", zone)));
         }
+        [Fact]
+        public async Task M5_a_custom_order_step_is_saved_after_the_last_step_and_its_delete_leaves_the_flow_summary()
+        {
+            var client = host.Client;
+            var owner = await Owner(client);
+            var order = Key("OP");
+            Assert.True((bool)await client.Post("OwnerService/SaveOwnerOpFlow", new
+            {
+                OOPS_GUID = order,
+                OWNER_ID = owner,
+                WH_ID = "W1",
+                ORDER_TYPE_SC = "SO",
+                ORDER_TYPE_DESCR = "sales",
+                OpSettingList = new[]
+                {
+                    new { OOPS_GUID = order, EXECUTE_STEP_SC = 20, EXECUTE_STEP_DESCR = "allocate", SEQ_NO = 10m },
+                    new { OOPS_GUID = order, EXECUTE_STEP_SC = 60, EXECUTE_STEP_DESCR = "pick", SEQ_NO = 20m }
+                }
+            }));
+            Assert.Equal("", (string)await client.Post("OwnerService/SaveOpSettingUdf", new { OOPS_GUID = order, EXECUTE_STEP_DESCR = "weigh", BUTTON_NAME = "btnWeigh" }));
+            Assert.Equal(new[] { "20|allocate|10", "60|pick|20", "170|weigh|30" }, await Rows("SELECT EXECUTE_STEP_SC, EXECUTE_STEP_DESCR, SEQ_NO FROM owner_op_setting_list WHERE OOPS_GUID = @id ORDER BY SEQ_NO", ("@id", order)));
+            Assert.Contains("weigh", (string)await Scalar("SELECT ORDER_OPERATION_FLOW FROM owner_op_setting WHERE OOPS_GUID = @id", ("@id", order)));
+
+            var udf = (string)await Scalar("SELECT GUID FROM owner_op_setting_udf WHERE OOPS_GUID = @id", ("@id", order));
+            Assert.Equal("Y", (string)Assert.Single((JArray)await client.Post("OwnerService/DeleteOpSettingUdf", new { guids = udf }))["IS_OK"]);
+            Assert.Equal(new[] { "20|allocate|10", "60|pick|20" }, await Rows("SELECT EXECUTE_STEP_SC, EXECUTE_STEP_DESCR, SEQ_NO FROM owner_op_setting_list WHERE OOPS_GUID = @id ORDER BY SEQ_NO", ("@id", order)));
+            Assert.DoesNotContain("weigh", (string)await Scalar("SELECT ORDER_OPERATION_FLOW FROM owner_op_setting WHERE OOPS_GUID = @id", ("@id", order)));
+        }
+
+        [Fact]
+        public async Task M5_a_receipt_setting_saved_again_with_a_new_description_stores_the_new_description()
+        {
+            var client = host.Client;
+            var owner = await Owner(client);
+            var flow = Key("RP");
+            object Setting(string descr) => new[]
+            {
+                new
+                {
+                    ORPS_GUID = flow,
+                    OWNER_ID = owner,
+                    WH_ID = "W1",
+                    RECEIPT_TYPE_SC = "PO",
+                    RECEIPT_TYPE_DESCR = descr,
+                    RpSettingList = new[] { new { ORPS_GUID = flow, EXECUTE_STEP_SC = 40, EXECUTE_STEP_DESCR = "receiving", SEQ_NO = 1m } }
+                }
+            };
+            Assert.Empty((JArray)await client.Post("OwnerService/SaveRpSetting", Setting("purchase")));
+            Assert.Empty((JArray)await client.Post("OwnerService/SaveRpSetting", Setting("purchase order")));
+            Assert.Equal("PO|purchase order", Assert.Single(await Rows("SELECT RECEIPT_TYPE_SC, RECEIPT_TYPE_DESCR FROM owner_rp_setting WHERE ORPS_GUID = @id", ("@id", flow))));
+        }
+    
+
+        [Fact]
+        public async Task M1_deleting_barcodes_by_list_removes_only_the_requested_owner_sku_and_barcode_rows()
+        {
+            var client = host.Client;
+            var (ownerA, ownerB) = (await Owner(client), await Owner(client));
+            var pack = await Pack(client);
+            var sku = Key("SK");
+            Assert.Empty((JArray)await client.Post("SkuService/SaveSku", new[]
+            {
+                new { OWNER_ID = ownerA, SKU_ID = sku, SKU_NAME = "sku " + sku, PACK_ID = pack, WH_ID = "W1" },
+                new { OWNER_ID = ownerB, SKU_ID = sku, SKU_NAME = "sku " + sku, PACK_ID = pack, WH_ID = "W1" }
+            }));
+            var (x, y) = (Key("BC"), Key("BC"));
+            Assert.All((JArray)await client.Post("SkuBarcodeService/BatchSaveSkuBarcode", new
+            {
+                barcodeList = new[]
+                {
+                    new { OWNER_ID = ownerA, SKU_ID = sku, SkuBarcodeList = new[] { new { OWNER_ID = ownerA, SKU_ID = sku, BARCODE = x }, new { OWNER_ID = ownerA, SKU_ID = sku, BARCODE = y } } },
+                    new { OWNER_ID = ownerB, SKU_ID = sku, SkuBarcodeList = new[] { new { OWNER_ID = ownerB, SKU_ID = sku, BARCODE = y } } }
+                },
+                isUpdate = false
+            }), r => Assert.Equal("Y", (string)r["IS_OK"]));
+
+            Assert.Equal("", (string)await client.Post("SkuBarcodeService/DeleteByList", new
+            {
+                list = new[] { new { OWNER_ID = ownerA, SKU_ID = sku, BARCODE = x }, new { OWNER_ID = ownerB, SKU_ID = sku, BARCODE = y } }
+            }));
+            // Owner A's barcode y was not asked for and stays, beside each owner's own SKU code.
+            Assert.Equal(new[] { ownerA + "|" + sku, ownerA + "|" + y, ownerB + "|" + sku }.OrderBy(r => r),
+                await Rows("SELECT OWNER_ID, BARCODE FROM sku_barcode_list WHERE SKU_ID = @sku ORDER BY OWNER_ID, BARCODE", ("@sku", sku)));
+        }
+
+        [Fact]
+        public async Task M3_deleting_one_owners_qc_setting_of_a_sku_keeps_the_other_owners_lines_of_that_sku()
+        {
+            var client = host.Client;
+            var (owner, other) = (await Owner(client), await Owner(client));
+            var sku = await Sku(client, owner);
+            Assert.Empty((JArray)await client.Post("SkuService/SaveSku", new[] { new { OWNER_ID = other, SKU_ID = sku, SKU_NAME = "sku " + sku, PACK_ID = await Pack(client), WH_ID = "W1" } }));
+            var ids = new List<string>();
+            foreach (var o in new[] { owner, other })
+            {
+                ids.Add((string)(await client.Post("SkuQcSettingService/Save", new { OWNER_ID = o, SKU_ID = sku }))["ID"]);
+                await client.Post("SkuQcSettingService/SvaeDetail", new { OWNER_ID = o, SKU_ID = sku, CATEGORY_ID = "C-" + o });
+            }
+
+            await client.Post("SkuQcSettingService/Delete", new { ids = new[] { ids[0] } });
+            Assert.Equal(new[] { other }, await Rows("SELECT OWNER_ID FROM sku_qc_setting WHERE SKU_ID = @sku", ("@sku", sku)));
+            Assert.Equal(new[] { $"{other}|C-{other}" }, await Rows("SELECT OWNER_ID, CATEGORY_ID FROM sku_qc_category_detail WHERE SKU_ID = @sku", ("@sku", sku)));
+        }
+
+        [Fact]
+        public async Task M3_deleting_sku_vendor_links_by_an_empty_list_deletes_none()
+        {
+            var client = host.Client;
+            var owner = await Owner(client);
+            var sku = await Sku(client, owner);
+            var vendor = Key("VE");
+            await client.Post("SkuRelatedVendorService/SaveSkuRelateVendor", new { skuVendorDTO = new { OWNER_ID = owner, SKU_ID = sku, VENDOR_ID = vendor, VENDOR_NAME = "maker " + vendor } });
+
+            var answer = (JArray)await client.Post("SkuRelatedVendorService/DeteleSkuRelatedVendors", new object[0]);
+            Assert.Equal("N", (string)Assert.Single(answer)["IS_OK"]);
+            Assert.Equal(new[] { $"{owner}|{sku}|maker {vendor}" }, await Rows("SELECT OWNER_ID, SKU_ID, VENDOR_NAME FROM sku_related_vendor WHERE VENDOR_ID = @v", ("@v", vendor)));
+        }
+
+        [Fact]
+        public async Task M3_a_qc_category_synced_for_the_first_time_is_stored_with_its_lines()
+        {
+            var client = host.Client;
+            var category = Key("QC");
+            var result = await client.Post("SkuQcCategoryService/SyncSkuQcCategory", new
+            {
+                data = new { CATEGORY_ID = category, WH_ID = "W1", Details = new[] { "S1", "S2" }.Select(s => new { CATEGORY_ID = category, OWNER_ID = "O1", SKU_ID = s, LINE_ID = s == "S1" ? 1m : 2m }) }
+            });
+            Assert.Equal("Y", (string)result["IS_OK"]);
+            Assert.Equal(32, ((string)await Scalar("SELECT ID FROM sku_qc_category WHERE CATEGORY_ID = @c", ("@c", category))).Length);
+            Assert.Equal(new[] { "O1|S1|1", "O1|S2|2" }, await Rows("SELECT OWNER_ID, SKU_ID, LINE_ID FROM sku_qc_category_detail WHERE CATEGORY_ID = @c ORDER BY LINE_ID", ("@c", category)));
+        }
+
+        [Fact]
+        public async Task M1_a_batch_udf_edit_of_one_owners_sku_keeps_the_udf_of_an_owner_whose_id_contains_that_owners_id()
+        {
+            var client = host.Client;
+            var owner = await Owner(client);
+            var sku = await Sku(client, owner);
+            var other = "X" + owner;
+            Assert.True((bool)await client.Post("OwnerService/SaveOwnerAndLotAttr", new { OWNER_ID = other, OWNER_NAME = "owner " + other, WH_ID = "W1", PACK_ID = await Pack(client),
+                LOT_TEMPLATE_ID = await Scalar("SELECT LOT_TEMPLATE_ID FROM owner WHERE OWNER_ID = @o", ("@o", owner)) }));
+            Assert.Empty((JArray)await client.Post("SkuService/SaveSku", new[] { new { OWNER_ID = other, SKU_ID = sku, SKU_NAME = "sku " + sku, PACK_ID = await Pack(client), WH_ID = "W1", SKU_UDF1 = "kept" } }));
+
+            Assert.Empty((JArray)await client.Post("SkuService/BatchEditSku", new[] { new { OWNER_ID = owner, SKU_ID = sku, SKU_UDF1 = "new" } }));
+            Assert.Equal(new[] { $"{owner}|new", $"{other}|kept" }, await Rows("SELECT OWNER_ID, SKU_UDF1 FROM sku_udf WHERE SKU_ID = @sku ORDER BY OWNER_ID", ("@sku", sku)));
+        }
     }
 }

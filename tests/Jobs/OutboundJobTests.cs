@@ -1688,5 +1688,89 @@ namespace SCM.WMS7.Tests.Jobs
                 Assert.Equal($"{container}X PL{data.Run} DPL{data.Run} 5", row);
             }
         }
+
+        [Fact]
+        public async Task O1_a_part_allocated_split_keeps_the_allocated_line_on_the_order_and_moves_the_new_line_to_the_next_id_of_its_own()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var orderId = await data.AllocatedOrder(4, 15);
+            // Another order whose id holds this one's id is not one of its splits.
+            await data.CreateOrder(1, "X" + orderId + "-07");
+            // The new order is saved from this one's header: its flow takes every source.
+            await data.Exec("UPDATE owner_op_setting SET IS_SO = 'Y', IS_OMS = 'Y', IS_EDI = 'Y', IS_IMPORT = 'Y' WHERE OOPS_GUID = @o", ("@o", data.Owner));
+            Assert.Equal(15, await Status(data, orderId));
+
+            Assert.Equal("", (string)await data.Post("OutboundInfoService/SplitPartAllocateOrder", new { orderIDs = orderId }));
+            Assert.Equal((4m, 4m, 20m), (data.Line(orderId, 1, "ORDER_QTY"), data.Line(orderId, 1, "ALLOCATED_QTY"), data.Line(orderId, 1, "ORDER_STATUS_SC")));
+            Assert.Equal((20, 4m, 4m), (await Status(data, orderId), data.Order(orderId, "TOTAL_ORDER_QTY"), data.Order(orderId, "TOTAL_ALLOCATED_QTY")));
+            Assert.Equal((15m, 0m), (data.Line(orderId + "-01", 2, "ORDER_QTY"), data.Line(orderId + "-01", 2, "ALLOCATED_QTY")));
+        }
+
+        [Fact]
+        public async Task O14_an_equipment_charged_without_a_receivable_goes_to_cost_check_and_is_then_reviewed()
+        {
+            var data = await OutboundData.Create(host);
+            var (orderId, equipment) = (await data.CreateOrder(1), "EQ" + data.Run);
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("ShippingAppService/BatchSaveShippingEquipmentDetails", new
+            {
+                shippingEquipmentDetails = new[] { new { SHIPPING_ORDER_ID = orderId, EQUIPMENT_NO = equipment, DRIVER_NAME = "driver" } }
+            }))["IS_OK"]);
+            var guid = (string)await data.Scalar("SELECT GUID FROM shipping_equipment_detail WHERE EQUIPMENT_NO = @e", ("@e", equipment));
+
+            Assert.Equal("", (string)await data.Post("OutboundInfoService/Performcharge", new { guid, invoiceNo = "INV" + data.Run }));
+            Assert.Equal(20, Convert.ToInt32(await data.Scalar("SELECT EQIPMENT_STATUS FROM shipping_equipment_detail WHERE GUID = @g", ("@g", guid))));
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("OutboundInfoService/EquipmentReview", new { equGuids = new[] { guid } }))["IS_OK"]);
+            Assert.Equal(30, Convert.ToInt32(await data.Scalar("SELECT EQIPMENT_STATUS FROM shipping_equipment_detail WHERE GUID = @g", ("@g", guid))));
+        }
+
+        [Fact]
+        public async Task O10_an_import_of_two_ratios_for_one_logical_warehouse_stores_the_first_and_refuses_the_second()
+        {
+            var data = await OutboundData.Create(host);
+            var wh = "LW" + data.Run;
+            var errors = (JArray)await data.Post("SamplingRatioService/SaveImport", new { samplingRatioList = new[] { new { LOGICAL_WH_ID = wh, SAMPLING_RATIO_COEFFICIENT = 30 }, new { LOGICAL_WH_ID = wh, SAMPLING_RATIO_COEFFICIENT = 60 } } });
+            Assert.Contains("Review_000628", errors.Single().Last().ToString());
+            Assert.Equal("1 30", await data.Scalar("SELECT CONCAT(COUNT(*), ' ', FORMAT(MIN(SAMPLING_RATIO_COEFFICIENT), 0)) FROM sampling_ratio WHERE LOGICAL_WH_ID = @wh", ("@wh", wh)));
+        }
+
+        [Fact]
+        public async Task O10_the_print_statistics_count_todays_orders_whose_flow_has_a_review()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Exec("UPDATE owner_op_setting SET IS_REVIEW = 'Y' WHERE OOPS_GUID = @o", ("@o", data.Owner));
+            await data.CreateOrder(2, 3);
+            await data.CreateOrder(1, 1);
+
+            var sum = await data.Post("ReviewService/GetOrderPrintStatistics", new { isRefresh = false });
+            var expected = Convert.ToInt32(await data.Scalar("SELECT COUNT(*) FROM shipping_order o JOIN shipping_process p ON p.ORDER_ID = o.SHIPPING_ORDER_ID " +
+                "WHERE p.IS_ORDER_REVIEW = 'Y' AND o.CREATED_DATE >= CURDATE() AND o.CREATED_DATE < CURDATE() + INTERVAL 1 DAY"));
+            Assert.True(expected >= 2);
+            Assert.Equal(expected, (int)sum["TotalOrderQty"]);
+        }
+
+        [Fact]
+        public async Task O1_an_order_sent_with_no_line_list_is_saved_as_a_new_order_with_its_header_only()
+        {
+            var data = await OutboundData.Create(host);
+            var orderId = "SO" + data.Run;
+            Assert.Equal(orderId, (string)await data.Post("ShippingOrderService/CreateOrder", new { SHIPPING_ORDER_ID = orderId, OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType, ShippingOrderDetailList = (object[])null }));
+
+            Assert.Equal(data.Owner + " 10 0", await data.Scalar("SELECT CONCAT(OWNER_ID, ' ', ORDER_STATUS_SC, ' ', FORMAT(TOTAL_ORDER_QTY, 0)) FROM shipping_order WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId)));
+            Assert.Equal(0L, await data.Scalar("SELECT COUNT(*) FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId)));
+            Assert.Equal(1L, await data.Scalar("SELECT COUNT(*) FROM shipping_process WHERE ORDER_ID = @id", ("@id", orderId)));
+        }
+
+        [Fact]
+        public async Task O1_closing_every_line_of_an_order_whose_flow_has_no_closed_step_closes_the_order()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Exec("DELETE FROM owner_op_setting_list WHERE OOPS_GUID = @o AND EXECUTE_STEP_SC = 150", ("@o", data.Owner));
+            var orderId = await data.CreateOrder(3m, 4m);
+
+            Assert.Equal("Y", (string)Assert.Single((JArray)await data.Post("ShippingService/CloseDetail", new { shippingorderid = orderId, lineids = "1,2" }))["IS_OK"]);
+            Assert.Equal(150, Convert.ToInt32(await data.Scalar("SELECT ORDER_STATUS_SC FROM shipping_order WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId))));
+            Assert.Equal(2L, await data.Scalar("SELECT COUNT(*) FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @id AND ORDER_STATUS_SC = 150", ("@id", orderId)));
+        }
     }
 }

@@ -230,6 +230,7 @@ namespace SCM.WMS7.Service.Setting.ConsumablesMatchRule
         {
             Init(id);
             CheckExists();
+            CheckDetailExists(guid);
             detailRepository.Delete(guid);
             // Settings are linked by DETAIL_GUID, so deleting a detail also drops its settings.
             settingRepository.BatchDelete(a => a.DETAIL_GUID == guid); //删除明细对应的设置项
@@ -240,6 +241,7 @@ namespace SCM.WMS7.Service.Setting.ConsumablesMatchRule
         {
             Init(id);
             CheckExists();
+            CheckSettingExists(guid);
             settingRepository.Delete(guid);
             unitOfWorkWrap.Commit();
         }
@@ -265,6 +267,7 @@ namespace SCM.WMS7.Service.Setting.ConsumablesMatchRule
             CheckRequired(entity);
             Init(entity.CONSUMABLES_MATCH_RULE_ID);
             CheckExists();
+            CheckDetailExists(entity.GUID);
             SetDefault(entity);
 
             // Looks up the row by GUID among the registered rule's details only.
@@ -281,6 +284,7 @@ namespace SCM.WMS7.Service.Setting.ConsumablesMatchRule
             CheckExists();
             CheckDetailExists(entity.DETAIL_GUID);
             CheckIsConsumables(entity);
+            CheckSettingExists(entity.GUID);
 
             SetDefault(entity);
 
