@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Recomputes the csproj's group of files that do not compile yet (issue 2).
+"""Recomputes the csproj's group of files that do not compile yet.
 
 Builds everything but the repeated copies (-p:IncludeAll=true), puts every file with an error into
 the group, then builds normally and adds the files that still fail, until the build passes.

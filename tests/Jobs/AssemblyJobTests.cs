@@ -8,7 +8,7 @@ namespace SCM.WMS7.Tests.Jobs
 {
     /// <summary>
     /// What the user gives the assembly, disassembly and scrap jobs (JOBS.md V2-V4) is stored and answered back over
-    /// HTTP: the lines' searches answer their columns and the lines' edit forms save them (issue 23).
+    /// HTTP: the lines' searches answer their columns and the lines' edit forms save them.
     /// </summary>
     [Collection("host")]
     public class AssemblyJobTests

@@ -9,7 +9,7 @@ namespace SCM.WMS7.Tests.Jobs
     /// <summary>
     /// The stock-up of an assembly order (JOBS.md V2) and of a disassembly order (V3) over HTTP, on orders batch-created as
     /// the OMS creates them and stock the inbound jobs put away: the components, or the kits, are stocked up by the owner's
-    /// allocation rule and picked from the stock-up to the order's location (issues 28, 34).
+    /// allocation rule and picked from the stock-up to the order's location.
     /// </summary>
     [Collection("host")]
     public class AssemblyStockupJobTests

@@ -8,7 +8,7 @@ using static SCM.WMS7.Tests.Jobs.StockData;
 namespace SCM.WMS7.Tests.Jobs
 {
     /// <summary>
-    /// Jobs whose statuses are the codes that the code stores and compares (issue 24): the status a job
+    /// Jobs whose statuses are the codes that the code stores and compares: the status a job
     /// writes is read back as the code the next step of the job tests for.
     /// </summary>
     [Collection("host")]

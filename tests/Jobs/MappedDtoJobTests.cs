@@ -8,7 +8,7 @@ using static SCM.WMS7.Tests.Jobs.InboundData;
 namespace SCM.WMS7.Tests.Jobs
 {
     /// <summary>
-    /// Jobs whose input or answer passes through a DTO that the code maps a row onto (issue 23): each test reads
+    /// Jobs whose input or answer passes through a DTO that the code maps a row onto: each test reads
     /// back the values it gave, which the DTO dropped while it lacked the row's columns.
     /// </summary>
     [Collection("host")]

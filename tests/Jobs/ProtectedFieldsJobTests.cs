@@ -9,7 +9,7 @@ using static SCM.WMS7.Tests.Jobs.StockData;
 namespace SCM.WMS7.Tests.Jobs
 {
     /// <summary>
-    /// Jobs that stopped on a protected or public field nothing set (issue 33), over HTTP on data the
+    /// Jobs that stopped on a protected or public field nothing set, over HTTP on data the
     /// program made; each test reads the job's stored result back.
     /// </summary>
     [Collection("host")]

@@ -8,7 +8,7 @@ using static SCM.WMS7.Tests.Jobs.InboundData;
 namespace SCM.WMS7.Tests.Jobs
 {
     /// <summary>
-    /// Jobs that read or clear a table or view that had no columns in the schema (issue #23), over HTTP; each test
+    /// Jobs that read or clear a table or view that had no columns in the schema, over HTTP; each test
     /// reads the job's effect back from the warehouse database.
     /// </summary>
     [Collection("host")]
