@@ -419,7 +419,7 @@ namespace SCM.WMS7.Service.Common.Processor
                 pickDetails = picks.ToDictionary(n => n, n => n.PICKED_QTY.GetValueOrDefault());
             }
 
-            //2019-04-19 issue 26584 优化 跳步直接进拣货/发货
+            //2019-04-19 优化 跳步直接进拣货/发货
             if (_options == null || _options.IsCheckOrderStatus)
             {
                 CheckShippingOrderStatus(IsForward);
