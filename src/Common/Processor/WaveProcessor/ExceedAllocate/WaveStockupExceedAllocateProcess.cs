@@ -229,7 +229,7 @@ namespace SCM.WMS7.Service.Common.Processor.WaveProcessor.ExceedAllocate
             fields.AddRange(diffFields);
             string[] repFields = fields.ToArray();
             Dictionary<string, decimal> repInvQtyDict;
-            //兼容bug 22819(给补货拣货库存加上待取消和待确认库存)
+            //兼容：给补货拣货库存加上待取消和待确认库存
             //问题：拣货库存信息被预占了，无法触发补货
             if (invs.Count > 0)
             {
