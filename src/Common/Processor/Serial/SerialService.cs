@@ -477,7 +477,7 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
                     {
                         if ((caseModle?.PACK_QTY ?? 0) > 0)
                         {
-                            caseQty = (decimal)(caseModle?.PACK_QTY ?? 0);
+                            caseQty = caseModle?.PACK_QTY ?? 0;
                         }
                     }
                     foreach (var pickInfo in _pickDetails)
