@@ -519,12 +519,12 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
                         decimal pickQty = CommonMethod.GetDecValue(pickInfo.PICKED_QTY);
                         if (shipQty >= pickQty)
                         {
-                            shipQty = (decimal)CommonMethod.GetDecReduce(shipQty, pickQty);
+                            shipQty = CommonMethod.GetDecReduce(shipQty, pickQty);
                         }
                         else
                         {
                             pickQty = shipQty;
-                            shipQty = (decimal)CommonMethod.GetDecReduce(shipQty, pickQty);
+                            shipQty = CommonMethod.GetDecReduce(shipQty, pickQty);
                         }
                         dictionary.Add(pickInfo, pickQty);
 
