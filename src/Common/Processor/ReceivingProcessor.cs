@@ -578,7 +578,7 @@ namespace SCM.WMS7.Service.Common.Processor
                                 // A null tolerance counts as 0, so capacity is the bare standard
                                 // number.
                                 palletDetails.PALLET_QTY = Math.Ceiling((decimal)(rdhmodel
-                                    .RECEIVED_QTY / ((decimal)skuLpnSetting
+                                    .RECEIVED_QTY / (skuLpnSetting
                                         .STANDARD_NUMBER * (1 + (skuLpnSetting.TOLERANCE_RATIO ?? 0) / 100))));
                                 palletDetails.CREATED_BY = rdhmodel.CREATED_BY;
                                 palletDetails.CREATED_DATE = rdhmodel.CREATED_DATE;
@@ -610,7 +610,7 @@ namespace SCM.WMS7.Service.Common.Processor
                                 palletDetails.LPN_CODE = skuLpnSetting.LPN_CODE;
                                 palletDetails.LPN_NAME = skuLpnSetting.LPN_NAME;
                                 palletDetails.PALLET_QTY = Math.Ceiling((decimal)(rdhmodel
-                                    .RECEIVED_QTY / ((decimal)skuLpnSetting
+                                    .RECEIVED_QTY / (skuLpnSetting
                                         .STANDARD_NUMBER * (1 + (skuLpnSetting.TOLERANCE_RATIO ?? 0) / 100))));
                                 palletDetails.CREATED_BY = rdhmodel.CREATED_BY;
                                 palletDetails.CREATED_DATE = rdhmodel.CREATED_DATE;
