@@ -371,7 +371,7 @@ namespace SCM.WMS7.Service.Common.Processor.BillingVoucher
                 throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(string.Format(Quantum.FrameWorkCore.WebUI.C.R("扣款失败:{0}"), result2.Msg));
             }
             //扣款时也同时更新已确认结果的状态
-            var invoiceStatusList = _repo.GetQueryableByQuery<SCM.WMS7.Model.Models.billing_invoice_status>(q => q.INVOICE_ID == Order.RECEIVABLE_ID && q.INVOICE_TYPE == "10").OrderBy(o => o.SEQ_NO).ToList();
+            var invoiceStatusList = _repo.GetQueryableByQuery<SCM.WMS7.Model.Models.billing_invoice_status>(q => q.INVOICE_ID == Order.RECEIVABLE_ID && q.INVOICE_TYPE == InvoiceType.Receivable).OrderBy(o => o.SEQ_NO).ToList();
             // If no row qualifies, the voucher keeps its current status.
             decimal newStatus = Order.STATUS;
             if (invoiceStatusList != null && invoiceStatusList.Count > 0)
