@@ -404,10 +404,8 @@ namespace SCM.WMS7.Service.Common.Processor.BillingVoucher
             {
                 throw new BusinessException(string.Format(C.R("Processor_BillingVoucher_000022"), jsonData.Msg));
             }
-            // This filters INVOICE_TYPE by the literal "10", while CancelChargeback filters by
-            // InvoiceType.Receivable, so both queries match the same rows only if that constant
-            // equals "10".
-            var list = _repo.GetByQuery<billing_invoice_status>(q => q.INVOICE_ID == Order.RECEIVABLE_ID && q.INVOICE_TYPE == "10", true);
+            // This filters INVOICE_TYPE by InvoiceType.Receivable, as CancelChargeback does.
+            var list = _repo.GetByQuery<billing_invoice_status>(q => q.INVOICE_ID == Order.RECEIVABLE_ID && q.INVOICE_TYPE == InvoiceType.Receivable, true);
             int status = 10;
             if (list != null && list.Count > 0)
             {
