@@ -544,10 +544,10 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
                 return result;
             }
             string[] ticketWarningJB = meaningJB.Split(',');
-            var parry = itemts.SKU_ID;
-            var itm = baseRepository.GetByQuery<sku>(p => p.SKU_ID == parry).Select(p => p.SKU_CLASS_ID).Distinct();
-            var itm1 = itm.Intersect(ticketWarningJB);
-            if(itm1.Count()>0)
+            var skuId = itemts.SKU_ID;
+            var skuClassIds = baseRepository.GetByQuery<sku>(p => p.SKU_ID == skuId).Select(p => p.SKU_CLASS_ID).Distinct();
+            var flaggedClassIds = skuClassIds.Intersect(ticketWarningJB);
+            if(flaggedClassIds.Count()>0)
             {
                 receiptDto receiptDtoitm = new receiptDto();
                 receiptDtoitm.SKU_ID = itemts.SKU_ID;
@@ -865,15 +865,15 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.YY
                 return result;
             }
             string[] ticketWarningJB = meaningJB.Split(',');
-            var parry = invlist.Select(s => s.SKU_ID).Distinct();
-            var skulist = baseRepository.GetByQuery<sku>(p => parry.Contains(p.SKU_ID));
-            var itm1 = skulist.Select(p => p.SKU_CLASS_ID).Distinct().Intersect(ticketWarningJB);
-            if (itm1.Count() > 0)
+            var skuIds = invlist.Select(s => s.SKU_ID).Distinct();
+            var skulist = baseRepository.GetByQuery<sku>(p => skuIds.Contains(p.SKU_ID));
+            var flaggedClassIds = skulist.Select(p => p.SKU_CLASS_ID).Distinct().Intersect(ticketWarningJB);
+            if (flaggedClassIds.Count() > 0)
             {
                 foreach (var item in invlist)
                 {
                     // Iteration stops at the first record whose SKU class is not flagged.
-                    if (!itm1.Contains(skulist.FirstOrDefault(p => p.SKU_ID == item.SKU_ID)?.SKU_CLASS_ID))
+                    if (!flaggedClassIds.Contains(skulist.FirstOrDefault(p => p.SKU_ID == item.SKU_ID)?.SKU_CLASS_ID))
                     {
                         break;
                     }
