@@ -333,8 +333,8 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
                 var locIdList = info.LOC_LIST.Split('|');
                 foreach (var item in locIdList)
                 {
-                    var aa = item.Split(',').ToList();
-                    if (aa.Count <= 15)
+                    var comboLocIds = item.Split(',').ToList();
+                    if (comboLocIds.Count <= 15)
                     {
                         return true;
                     }
@@ -381,19 +381,19 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.Jalvovik
                         // first listed stays in locIds.
                         foreach (var item in locIdList)
                         {
-                            var bb = item.Split(',').ToList();
+                            var comboLocIds = item.Split(',').ToList();
                             if (locIds == null)
                             {
-                                locIds = bb;
+                                locIds = comboLocIds;
                             }
-                            else if (locIds.Count > bb.Count)
+                            else if (locIds.Count > comboLocIds.Count)
                             {
                                 otherSkuLotLocIds = locIds;
-                                locIds = bb;
+                                locIds = comboLocIds;
                             }
                             else
                             {
-                                otherSkuLotLocIds = bb;
+                                otherSkuLotLocIds = comboLocIds;
                             }
                         }
 
