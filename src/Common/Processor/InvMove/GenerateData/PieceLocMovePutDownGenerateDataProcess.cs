@@ -54,8 +54,7 @@ namespace SCM.WMS7.Service.Common.Processor.InvMove.GenerateData
             pickDetails.CheckListExists(Tips.NO_CAN_MOVE_DETAIL);
 
             // A missing MOVE_QTY counts as zero.
-            var result = pickDetails.ToDictionary(x => x, x => x.MOVE_QTY.GetValueOrDefault());
-            return result;
+            return pickDetails.ToDictionary(x => x, x => x.MOVE_QTY.GetValueOrDefault());
 
         }
 
