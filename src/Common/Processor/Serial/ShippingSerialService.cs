@@ -1623,8 +1623,7 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
             // Every SDH_GUID must have a shipping_detail_history row, otherwise First throws.
             var cancelledShippingHistoryDetails = shippedBatchGuids.ToDictionary(k => shippingHistoryDetails.First(f => f.SHIPPING_HISTORY_ID == k.Key), v => v.Value);
 
-            var result = CancelShippingBySerialQty(cancelledShippingHistoryDetails);
-            return result;
+            return CancelShippingBySerialQty(cancelledShippingHistoryDetails);
         }
 
         /// <summary>
