@@ -345,10 +345,10 @@ namespace SCM.WMS7.Service.Common.Processor
                                 // Extend copies the row onto the serial record, so its original
                                 // creator and creation date are saved first and put back
                                 // afterwards.
-                                var sudn = cr.CREATED_BY;
+                                var createdBy = cr.CREATED_BY;
                                 var date = cr.CREATED_DATE;
                                 cr.Extend(im, "", false);
-                                cr.CREATED_BY = sudn;
+                                cr.CREATED_BY = createdBy;
                                 cr.CREATED_DATE = date;
                                 cr.RECEIPT_SERIAL_STATUS = ReceiptSerialStatus.Received;
                                 cr.RDH_GUID = im.GUID;
