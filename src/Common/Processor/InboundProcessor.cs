@@ -251,24 +251,24 @@ namespace SCM.WMS7.Service.Common.Processor
                 }
             }
             var newstatus = 0;
-            var daaaa = details.Where(w => !new[] { CommonStatus.Cancelled, CommonStatus.Closed }.Contains(w.RECEIPT_STATUS_SC)).Select(s => s.RECEIPT_STATUS_SC).Distinct().ToList();
+            var openStatuses = details.Where(w => !new[] { CommonStatus.Cancelled, CommonStatus.Closed }.Contains(w.RECEIPT_STATUS_SC)).Select(s => s.RECEIPT_STATUS_SC).Distinct().ToList();
 
-            if (daaaa.Count == 0)
+            if (openStatuses.Count == 0)
             {
                 // If every line is cancelled or closed, the first line's status is used. An empty
                 // list gives New.
                 newstatus = details.Count > 0 ? details.First().RECEIPT_STATUS_SC : ReceiptStatus.New;
             }
-            else if (daaaa.Count == 1)
+            else if (openStatuses.Count == 1)
             {
-                newstatus = daaaa.First();
+                newstatus = openStatuses.First();
             }
             else
             {
                 // Takes the highest status code even though the variable is named minStatus. For
                 // example, Received mixed with New gives PartReceived when Received is the highest
                 // code.
-                var minStatus = daaaa.Max();
+                var minStatus = openStatuses.Max();
                 if (minStatus == ReceiptStatus.Received || minStatus == ReceiptStatus.PartReceived)
                 {
                     newstatus = ReceiptStatus.PartReceived;
