@@ -981,8 +981,7 @@ namespace SCM.WMS7.Service.Common
                 }
                 else
                 {
-                    IEnumerable<PropertyInfo> temp = new List<PropertyInfo>();
-                    return temp;
+                    return new List<PropertyInfo>();
                 }
 
             }
