@@ -369,8 +369,7 @@ namespace SCM.WMS7.Service.Common
         /// <returns></returns>
         public static string Flatted(IEnumerable<string> s, string separator)
         {            
-            string temp = string.Join(separator, s);
-            return temp;
+            return string.Join(separator, s);
         }
 
         /// <summary>
