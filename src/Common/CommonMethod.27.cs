@@ -201,8 +201,7 @@ namespace SCM.WMS7.Service.Common
                 var val = t.GetProperty(field).GetValue(data);
                 param.Add(val == null ? "" : val.ToString());
             }
-            var ret = param.Plain("|");
-            return ret;
+            return param.Plain("|");
         }
 
         public static string GetStackTraceModelName()
