@@ -221,8 +221,7 @@ namespace SCM.WMS7.Service.Common
         private static T GetCacheData<T>(string cacheName)
         {
             ICache Client = CacheManager.GetCache();
-            var data = SessionEx.NewInstanceEachCall.GetSession<T>(cacheName);
-            return data;
+            return SessionEx.NewInstanceEachCall.GetSession<T>(cacheName);
         }
         #endregion
 
