@@ -187,8 +187,7 @@ namespace SCM.WMS7.Service.Common
             string pattern = @"(?<province>[^省]+自治区|.*?省|.*?行政区|.*?市)?(?<city>[^市]+自治州|.*?地区|.*?行政单位|.+盟|市辖区|.*?市|.*?县)?(?<county>[^县]+县|.+区|.+市|.+旗|.+海域|.+岛)?(?<town>[^区]+区|.+镇)?(?<village>.*)";
             // Returns an empty string, not null, when no province part is found. A null address
             // throws in Regex.Match.
-            string resArr = Regex.Match(address, pattern, RegexOptions.IgnoreCase).Groups["province"].Value;
-            return resArr;
+            return Regex.Match(address, pattern, RegexOptions.IgnoreCase).Groups["province"].Value;
         }
         #region 缓存
         /// <summary>
