@@ -470,8 +470,7 @@ namespace SCM.WMS7.Service.Common
             // digits, so the length varies.
             var left = str.ToByteArray().Aggregate(1L,
                 (current, b) => current * (b + 1));
-            var restr = string.Format("{0:x}", (left - DateTime.Now.Ticks));
-            return restr;
+            return string.Format("{0:x}", (left - DateTime.Now.Ticks));
         }
 
         public static void InsertTxt(string info, string path = "", bool checkappsetting = false)
