@@ -472,8 +472,7 @@ namespace SCM.WMS7.Service.Common
                 execsql.Append(sql + ";");
                 return 1;
             }
-            int val = _unitofWork.DataContext.Database.ExecuteSqlRaw(sql);
-            return val;
+            return _unitofWork.DataContext.Database.ExecuteSqlRaw(sql);
         }
 
         public static int ExecuteDeleteSqlCommand(CrudRepositoryBase repo, string tableName, string fieldID, string id, StringBuilder execsql = null)
@@ -485,8 +484,7 @@ namespace SCM.WMS7.Service.Common
                 execsql.Append(sql + ";");
                 return 1;
             }
-            int val = repo.ExecuteSqlCommand(sql);
-            return val;
+            return repo.ExecuteSqlCommand(sql);
         }
     }
 }
