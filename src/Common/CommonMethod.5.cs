@@ -333,8 +333,7 @@ namespace SCM.WMS7.Service.Common
             {
                 throw new ArgumentNullException("pageInfo", "分页信息为空".R());
             }
-            var query = search.Skip<T>(pageInfo.PageSize * (pageInfo.CurrentPage - 1)).Take<T>(pageInfo.PageSize).ToList();
-            return query;
+            return search.Skip<T>(pageInfo.PageSize * (pageInfo.CurrentPage - 1)).Take<T>(pageInfo.PageSize).ToList();
         }
 
         /// <summary>
