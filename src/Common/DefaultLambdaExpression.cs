@@ -317,8 +317,7 @@ namespace SCM.WMS7.Service.Common
 			// The constant is typed as the property type so nullable properties compare without a
 			// type mismatch.
 			ConstantExpression right = Expression.Constant(val, prop.PropertyType);
-			BinaryExpression exp = Expression.Equal(left, right);
-			return exp;
+			return Expression.Equal(left, right);
 		}
 
 		private MemberExpression GenerateProperty(string propName)
