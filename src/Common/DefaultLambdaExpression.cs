@@ -322,8 +322,7 @@ namespace SCM.WMS7.Service.Common
 
 		private MemberExpression GenerateProperty(string propName)
 		{
-			MemberExpression left = Expression.Property(parameter, propName);
-			return left;
+			return Expression.Property(parameter, propName);
 		}
 
 	}
