@@ -474,8 +474,7 @@ namespace SCM.WMS7.Service.Common.Repository.WavePickTaskRepository
             if (t == null) throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException($"类{typeName}不存在");
             // The type must derive from WavePickTaskRepositoryBase; otherwise the "as" cast gives
             // null.
-            var instnace = Activator.CreateInstance(t, new object[] { unity }) as WavePickTaskRepositoryBase;
-            return instnace;
+            return Activator.CreateInstance(t, new object[] { unity }) as WavePickTaskRepositoryBase;
         }
     }
 }
