@@ -340,8 +340,7 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
 
         public bool HasValue(string key)
         {
-            var results = LpnCorrespondingLocDic.TryGetValue(key, out _);
-            return results;
+            return LpnCorrespondingLocDic.TryGetValue(key, out _);
         }
         private string GetSuggestLoc(string key)
         {
