@@ -232,9 +232,9 @@ namespace SCM.WMS7.Service.Common
                 {
                     // Property lookup is by the exact field name on the runtime type. Fields
                     // without a matching property are ignored.
-                    var proion = DataInfo.GetType().GetProperty(f.FieldName);
+                    var prop = DataInfo.GetType().GetProperty(f.FieldName);
 
-                    if (proion != null)
+                    if (prop != null)
                     {
                         // An APPEND rule needs a non-empty SPLIT_CHAR and matches the field by
                         // FIELD_ID or FIELD_NAME. With old "A", new "B" and "," it sets "A,B".
@@ -245,7 +245,7 @@ namespace SCM.WMS7.Service.Common
                         if (fieldInfo != null)
                         {
                             string newValue = string.IsNullOrEmpty(f.OldValue) ? f.NewValue : f.OldValue + fieldInfo.SPLIT_CHAR + f.NewValue;
-                            proion.SetValue(DataInfo, newValue);
+                            prop.SetValue(DataInfo, newValue);
                         }
 
                         // Any other rule only acts when the new value is blank and the old value
@@ -259,7 +259,7 @@ namespace SCM.WMS7.Service.Common
                             if (string.IsNullOrEmpty(f.NewValue) && !string.IsNullOrEmpty(f.OldValue))
                             {
                                 //替换
-                                proion.SetValue(DataInfo, f.NewValue);
+                                prop.SetValue(DataInfo, f.NewValue);
                             }
                         }
                     }
