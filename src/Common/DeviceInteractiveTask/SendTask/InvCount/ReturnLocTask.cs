@@ -57,8 +57,8 @@ namespace SCM.WMS7.Service.Common.DeviceInteractiveTask.SendTask.InvCount
             if (d.Count == 0)
                 return new List<device_interactive_task_detail>();
             var loc = d.First().LOC;
-            var tooc = d.First().TO_LOC;
-            var portloc = locationService.GetPutdownPortLoc(tooc);
+            var toLoc = d.First().TO_LOC;
+            var portloc = locationService.GetPutdownPortLoc(toLoc);
             // If the port lookup returns null, the first line's own LOC is kept.
             loc = portloc ?? loc;
             return d.Select(n => new device_interactive_task_detail
