@@ -76,9 +76,9 @@ namespace SCM.WMS7.Service.Common.ReceivingStrategy
         /// </summary>
         protected void BuildExcludeLocs(string ownerId)
         {
-            var iwtm = new CacheSysSetting(unity);
-            iwtm.Register(ownerId, "SYS-10239");
-            var setting = iwtm.GetSettingValue("SYS-10239");
+            var sysSetting = new CacheSysSetting(unity);
+            sysSetting.Register(ownerId, "SYS-10239");
+            var setting = sysSetting.GetSettingValue("SYS-10239");
             if (string.IsNullOrEmpty(setting))
             {
                 setting = "PICKTO";
