@@ -1309,8 +1309,8 @@ namespace SCM.WMS7.Service.Common {
 
         private void AddValidationRuleSkuFilters(string validationInRuleId) {
             if(!_validationRuleSkuFilters.ContainsKey(validationInRuleId)) {
-                var resl = _unity.Resolve<CrudRepositoryBase>();
-                _validationRuleSkuFilters.Add(validationInRuleId, resl.GetByQuery<validation_in_rule_sku_filter>(n => n.VALIDATION_IN_RULE_ID == validationInRuleId, true));
+                var repo = _unity.Resolve<CrudRepositoryBase>();
+                _validationRuleSkuFilters.Add(validationInRuleId, repo.GetByQuery<validation_in_rule_sku_filter>(n => n.VALIDATION_IN_RULE_ID == validationInRuleId, true));
             }
         }
         #endregion
