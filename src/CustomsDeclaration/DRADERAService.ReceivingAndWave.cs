@@ -399,7 +399,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             var options = allocSvc.InitOptions();
             options.IsRecordAlreadyAllocateInvs = false;
-            options.IsDealWhloleDetail = true;// 转库取整件（BUG93490）
+            options.IsDealWhloleDetail = true;// 转库取整件
             allocSvc.Prepare(options);
             allocSvc.SetProcessData(spds);
             allocSvc.Exceute(shippingOrderId);
