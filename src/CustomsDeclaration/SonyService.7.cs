@@ -342,7 +342,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     {
                         transactionProcessor.SetProcessData(orderId, (decimal)shippingProcess.Key, true, true);
                         transactionProcessor.Exceute(shippingProcess.Value);
-                        //Ticket 6219 返修品主件编码上传OA更新，序列号出库更新
+                        //返修品主件编码上传OA更新，序列号出库更新
                         if (!isNotNeedCheckSerial && skuRule != null && "Y" == skuRule.IS_SERIAL)
                         {
                             // This uses the histories just written for this line, so it must run
@@ -422,7 +422,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
 
         /// <summary>
-        /// Ticket:6272 MCS2.0--sony--系统全包材表条码更新-产品感应编号-关闭对应发货单 ，增加异常发货单
+        /// MCS2.0--sony--系统全包材表条码更新-产品感应编号-关闭对应发货单 ，增加异常发货单
         /// 
         /// 1.异常发货单增加逻辑：
         ///MCS2.0--sony--系统增加字段：80101. 异常发货单（SO_UDF23）,val_code=IS_FULLCHANGE_ORDER
