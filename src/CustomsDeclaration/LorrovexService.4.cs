@@ -38,7 +38,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // The check applies only when an earlier receipt stored at least one of the two
             // fields. A label with neither recorded accepts any values here, and SaveLpnUdf then
             // records them.
-            if (orgLpnData != default(lpn) && (!string.IsNullOrWhiteSpace((string)orgLpnData.LPN_UDF1) || !string.IsNullOrWhiteSpace((string)orgLpnData.LPN_UDF2)))//判断标签UDF1与UDF2是否已经做过收货操作
+            if (orgLpnData != default(lpn) && (!string.IsNullOrWhiteSpace(orgLpnData.LPN_UDF1) || !string.IsNullOrWhiteSpace(orgLpnData.LPN_UDF2)))//判断标签UDF1与UDF2是否已经做过收货操作
             {
                 //废料类别与材料成分类别(标签UDF1与UDF2)
                 var codeTypeArray = new string[] { "ScrapCategory", "MaterialCompositionCategories" };
@@ -62,17 +62,17 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // UDF1 is checked first and throws on a mismatch, so a UDF2 mismatch is reported
                 // only after UDF1 agrees. A blank incoming value counts as a mismatch against a
                 // recorded one.
-                if (!string.IsNullOrWhiteSpace((string)orgLpnData.LPN_UDF1)//已做过标签UDF1的收货操作,并且UDF1的值与系统不一致
-                    && (string)orgLpnData.LPN_UDF1 != lpnData.LPN_UDF1)
+                if (!string.IsNullOrWhiteSpace(orgLpnData.LPN_UDF1)//已做过标签UDF1的收货操作,并且UDF1的值与系统不一致
+                    && orgLpnData.LPN_UDF1 != lpnData.LPN_UDF1)
                 {
-                    var AirUDF1 = sysCodeList.FirstOrDefault(n => n.CodeType == "ScrapCategory" && n.CodeID == (string)orgLpnData.LPN_UDF1);
+                    var AirUDF1 = sysCodeList.FirstOrDefault(n => n.CodeType == "ScrapCategory" && n.CodeID == orgLpnData.LPN_UDF1);
 
                     var SeaUDF1 = sysCodeList.FirstOrDefault(n => n.CodeType == "ScrapCategory" && n.CodeID == lpnData.LPN_UDF1);
                     // Display name fallback order: a resource translation is used only when one
                     // exists, meaning the lookup returned something other than the key itself.
                     // Otherwise CodeNameEN is used for an English user and CodeName for anyone
                     // else. An unknown code shows the raw stored value.
-                    string airUDF1Str = AirUDF1 == null ? (string)orgLpnData.LPN_UDF1 :
+                    string airUDF1Str = AirUDF1 == null ? orgLpnData.LPN_UDF1 :
                                                                     (!string.IsNullOrWhiteSpace(AirUDF1.RESOURCE_KEY) && C.R(AirUDF1.RESOURCE_KEY) != AirUDF1.RESOURCE_KEY)
                                                                         ? C.R(AirUDF1.RESOURCE_KEY) : (UserContext.GetUserLanguages()?.Contains("en") == true ? AirUDF1.CodeNameEN : AirUDF1.CodeName);
                     string seaUDF1Str = SeaUDF1 == null ? lpnData.LPN_UDF1 :
@@ -83,13 +83,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // recorded one, so the message resource must keep that argument order.
                     throw new BusinessException(string.Format(C.R("CJB_RECEIVING_LPN_UDF1_CHECK_MES"), seaUDF1Str, airUDF1Str));
                 }
-                else if (!string.IsNullOrWhiteSpace((string)orgLpnData.LPN_UDF2)//已做过标签UDF2的收货操作,并且UDF2的值与系统不一致
-                    && (string)orgLpnData.LPN_UDF2 != lpnData.LPN_UDF2)
+                else if (!string.IsNullOrWhiteSpace(orgLpnData.LPN_UDF2)//已做过标签UDF2的收货操作,并且UDF2的值与系统不一致
+                    && orgLpnData.LPN_UDF2 != lpnData.LPN_UDF2)
                 {
-                    var AirUDF2 = sysCodeList.FirstOrDefault(n => n.CodeType == "MaterialCompositionCategories" && n.CodeID == (string)orgLpnData.LPN_UDF2);
+                    var AirUDF2 = sysCodeList.FirstOrDefault(n => n.CodeType == "MaterialCompositionCategories" && n.CodeID == orgLpnData.LPN_UDF2);
 
                     var SeaUDF2 = sysCodeList.FirstOrDefault(n => n.CodeType == "MaterialCompositionCategories" && n.CodeID == lpnData.LPN_UDF2);
-                    string airUDF2Str = AirUDF2 == null ? (string)orgLpnData.LPN_UDF2 :
+                    string airUDF2Str = AirUDF2 == null ? orgLpnData.LPN_UDF2 :
                                                                    (!string.IsNullOrWhiteSpace(AirUDF2.RESOURCE_KEY) && C.R(AirUDF2.RESOURCE_KEY) != AirUDF2.RESOURCE_KEY)
                                                                        ? C.R(AirUDF2.RESOURCE_KEY) : (UserContext.GetUserLanguages()?.Contains("en") == true ? AirUDF2.CodeNameEN : AirUDF2.CodeName);
                     string seaUDF2Str = SeaUDF2 == null ? lpnData.LPN_UDF2 :
