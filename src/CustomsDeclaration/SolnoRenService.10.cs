@@ -93,18 +93,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         {
                             dire = "F";
                             CacheOwnerInfo cacheOwner = unity.Resolve<CacheOwnerInfo>();
-                            containerType = cacheOwner.GetSkuUdf((string)sdetail.OWNER_ID, (string)sdetail.SKU_ID)?.SKU_UDF5;
+                            containerType = cacheOwner.GetSkuUdf(sdetail.OWNER_ID, sdetail.SKU_ID)?.SKU_UDF5;
                         }
                         else
                         {
                             dire = "E";
-                            containerType = this.GetConType((string)sdetail.SKU_ID, udf.SO_UDF2);
+                            containerType = this.GetConType(sdetail.SKU_ID, udf.SO_UDF2);
                         }
                     }
                     else
                     {
                         dire = "E";
-                        containerType = this.GetConType((string)sdetail.SKU_ID, udf.SO_UDF2);
+                        containerType = this.GetConType(sdetail.SKU_ID, udf.SO_UDF2);
                     }
                     convergeList = ZoneFilter(convergeList, dire);
 
