@@ -43,7 +43,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var ids = svc.SearcVIds(orderFilter);
                 // Only pick tasks still New and marked "开放" count; detailFilter then narrows them
                 // further, and only their task ids are kept.
-                var taskIds = repo.GetQueryableByQuery<v_wave_pick_task_detail_list>(n => ids.Contains(n.SHIPPING_ORDER_ID) && n.PICK_STATUS == (int)OrderStatus.New && n.WAVE_PICK_TASK_DETAIL_UDF5 == "开放").Where(detailFilter, "").Select(n => n.TASK_ID).ToList();
+                var taskIds = repo.GetQueryableByQuery<v_wave_pick_task_detail_list>(n => ids.Contains(n.SHIPPING_ORDER_ID) && n.PICK_STATUS == OrderStatus.New && n.WAVE_PICK_TASK_DETAIL_UDF5 == "开放").Where(detailFilter, "").Select(n => n.TASK_ID).ToList();
                 // Areas come from a second query over every detail row of the kept tasks, so an
                 // area is listed if any row of a matching task picks there.
                 var areaIds = repo.GetQueryableByQuery<v_wave_pick_task_detail_list>(a => taskIds.Contains(a.TASK_ID)).Select(a => a.PICK_AREA).Distinct().ToList();
@@ -80,7 +80,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             if (orderFilter != null)
             {
                 var ids = svc.SearcVIds(orderFilter);
-                var pickTasks = repo.GetQueryableByQuery<v_wave_pick_task_detail_list>(n => ids.Contains(n.SHIPPING_ORDER_ID) && n.PICK_STATUS == (int)OrderStatus.New && n.WAVE_PICK_TASK_DETAIL_UDF5 == "开放").Where(detailFilter, "");
+                var pickTasks = repo.GetQueryableByQuery<v_wave_pick_task_detail_list>(n => ids.Contains(n.SHIPPING_ORDER_ID) && n.PICK_STATUS == OrderStatus.New && n.WAVE_PICK_TASK_DETAIL_UDF5 == "开放").Where(detailFilter, "");
                 var locs = pickTasks.Select(n => n.PICK_LOC).ToList();
                 // The task view gives the pick location, not the zone, so zones are looked up
                 // through the location table.
@@ -111,7 +111,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             var shippingSvc = this.Resolve<IShippingOrderService>();
             var ids = shippingSvc.SearcVIds(orderFilter);
-            var shippingOrderIds = repo.GetQueryableByQuery<v_wave_pick_task_detail_list>(n => ids.Contains(n.SHIPPING_ORDER_ID) && n.PICK_STATUS == (int)OrderStatus.New && n.WAVE_PICK_TASK_DETAIL_UDF5 == "开放")
+            var shippingOrderIds = repo.GetQueryableByQuery<v_wave_pick_task_detail_list>(n => ids.Contains(n.SHIPPING_ORDER_ID) && n.PICK_STATUS == OrderStatus.New && n.WAVE_PICK_TASK_DETAIL_UDF5 == "开放")
               .Select(n => n.SHIPPING_ORDER_ID).ToList();
             // Any type other than "route" returns SO_UDF5; null and empty values are dropped after
             // Distinct.
@@ -131,7 +131,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             var shippingSvc = this.Resolve<IShippingOrderService>();
             var ids = shippingSvc.SearcVIds(orderFilter);
-            var shippingOrderIds = repo.GetQueryableByQuery<v_wave_pick_task_detail_list>(n => ids.Contains(n.SHIPPING_ORDER_ID) && n.PICK_STATUS == (int)OrderStatus.New && n.WAVE_PICK_TASK_DETAIL_UDF5 == "开放")
+            var shippingOrderIds = repo.GetQueryableByQuery<v_wave_pick_task_detail_list>(n => ids.Contains(n.SHIPPING_ORDER_ID) && n.PICK_STATUS == OrderStatus.New && n.WAVE_PICK_TASK_DETAIL_UDF5 == "开放")
               .Select(n => n.SHIPPING_ORDER_ID).Distinct().ToList();
             // Orders without a destination warehouse are left out.
             return repo.GetQueryableByQuery<shipping_order>().Where(a => shippingOrderIds.Contains(a.SHIPPING_ORDER_ID) && !string.IsNullOrEmpty(a.DEST_WH_ID))
