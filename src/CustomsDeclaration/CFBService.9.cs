@@ -617,7 +617,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // Only new lines marked "开放" on the matched orders are considered, so tasks whose
                 // lines are all picked or closed drop out of the result.
                 var orderDatas = repo.GetQueryableByQuery<v_wave_pick_task_detail_list>(n => ids.Contains(n.SHIPPING_ORDER_ID)
-                && n.PICK_STATUS == (int)OrderStatus.New && n.WAVE_PICK_TASK_DETAIL_UDF5 == "开放");
+                && n.PICK_STATUS == OrderStatus.New && n.WAVE_PICK_TASK_DETAIL_UDF5 == "开放");
                 var toDoOrderTaskIds = orderDatas.Select(x => x.TASK_ID).ToList();
                 // zoneIds is read only when an order condition is given, and it must then be
                 // non-null. An empty list skips zone filtering.
@@ -643,7 +643,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // Pick lines are loaded once for all listed tasks and grouped by task, so the
                 // projection below reads them per task without further queries. A task with no
                 // open, non-cancelled line has no key here and is shown with an empty order list.
-                var groupData = repo.GetByQuery<v_wave_pick_task_detail_list>(n => taskIds.Contains(n.TASK_ID) && n.PICK_STATUS != (int)CommonStatus.Cancelled && n.WAVE_PICK_TASK_DETAIL_UDF5 == "开放").GroupBy(n => n.TASK_ID).ToDictionary(n=>n.Key,n=>n.ToList());
+                var groupData = repo.GetByQuery<v_wave_pick_task_detail_list>(n => taskIds.Contains(n.TASK_ID) && n.PICK_STATUS != CommonStatus.Cancelled && n.WAVE_PICK_TASK_DETAIL_UDF5 == "开放").GroupBy(n => n.TASK_ID).ToDictionary(n=>n.Key,n=>n.ToList());
                 var orderIds = groupData.SelectMany(n=>n.Value).Select(n=>n.SHIPPING_ORDER_ID).Distinct().ToArray();
                 var locs = groupData.SelectMany(n => n.Value).Select(n => n.PICK_LOC).Distinct().ToArray();
                 var orders = repo.GetByQuery<v_shipping_list>(n => orderIds.Contains(n.SHIPPING_ORDER_ID));
