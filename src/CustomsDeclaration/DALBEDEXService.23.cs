@@ -73,7 +73,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 throw new Exception("该托盘已进行过收货，请不要重复收货");
 
             var listRD = _repo.GetByQuery<v_receipt_detail_list>(d => d.RECEIPT_ID == receiptID &&
-            (d.RECEIPT_STATUS_SC == (int)ReceiptStep.Receiving || d.RECEIPT_STATUS_SC == (int)ReceiptStep.PartReceive)
+            (d.RECEIPT_STATUS_SC == ReceiptStep.Receiving || d.RECEIPT_STATUS_SC == ReceiptStep.PartReceive)
              && d.SKU_ID == rework_Lot_Transfer.SKU_ID).ToList();
 
             if (listRD == null || !listRD.Any())
