@@ -148,13 +148,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         }
 
                         stockupProcessor.SetRelatedData(shippingReatedData);
-                        allocationProc.SkipStep = (int)OrderOptionStep.Pick;
+                        allocationProc.SkipStep = OrderOptionStep.Pick;
                         allocationProc.IsUsedNewUpdateOrder = true;
                         allocationProc.DisabledAutoCommit();
 
                         pickProc.SetRelatedData(shippingReatedData);
                         pickProc.SetOptions(new ShippingOrderOptions() { IsNotReloadDetail = true });
-                        pickProc.SkipStep = (int)OrderOptionStep.Pick;
+                        pickProc.SkipStep = OrderOptionStep.Pick;
                         pickProc.SetIsProcessIgnoreStatus(true);
                         pickProc.IsUsedNewUpdateOrder = true;
                         pickProc.DisabledAutoCommit();
