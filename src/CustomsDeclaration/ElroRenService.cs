@@ -390,7 +390,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             // Lookup order is LPN, carton, case, then serial number. The first hit decides
             // BarcodeType.
-            List<inv_serial> invSerialList = _repo.GetByQuery<inv_serial>(x => x.LPN_ID == Lpn_Case_SerialNo && x.SKU_ID == SkuId && x.SERIAL_STATUS == (int)InvSerialStatus.New).ToList();
+            List<inv_serial> invSerialList = _repo.GetByQuery<inv_serial>(x => x.LPN_ID == Lpn_Case_SerialNo && x.SKU_ID == SkuId && x.SERIAL_STATUS == InvSerialStatus.New).ToList();
             if (invSerialList.Any())
             {
                 CheckNormalStatus(invSerialList);
@@ -398,7 +398,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 return WmsAutoMapper.Mapper.Map<List<inv_serial>, List<InvSerialQueryDTO>>
                     (invSerialList);
             }
-            invSerialList = _repo.GetByQuery<inv_serial>(x => x.CARTON_NUMBER == Lpn_Case_SerialNo && x.SKU_ID == SkuId && x.SERIAL_STATUS == (int)InvSerialStatus.New).ToList();
+            invSerialList = _repo.GetByQuery<inv_serial>(x => x.CARTON_NUMBER == Lpn_Case_SerialNo && x.SKU_ID == SkuId && x.SERIAL_STATUS == InvSerialStatus.New).ToList();
             if (invSerialList.Any())
             {
                 CheckNormalStatus(invSerialList);
@@ -406,7 +406,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 return WmsAutoMapper.Mapper.Map<List<inv_serial>, List<InvSerialQueryDTO>>
                     (invSerialList);
             }
-            invSerialList = _repo.GetByQuery<inv_serial>(x => x.CASE_ID == Lpn_Case_SerialNo && x.SKU_ID == SkuId && x.SERIAL_STATUS == (int)InvSerialStatus.New).ToList();
+            invSerialList = _repo.GetByQuery<inv_serial>(x => x.CASE_ID == Lpn_Case_SerialNo && x.SKU_ID == SkuId && x.SERIAL_STATUS == InvSerialStatus.New).ToList();
             if (invSerialList.Any())
             {
                 CheckNormalStatus(invSerialList);
@@ -414,7 +414,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 return WmsAutoMapper.Mapper.Map<List<inv_serial>, List<InvSerialQueryDTO>>
                     (invSerialList);
             }
-            invSerialList = _repo.GetByQuery<inv_serial>(x => x.SERIAL_NO == Lpn_Case_SerialNo && x.SKU_ID == SkuId && x.SERIAL_STATUS == (int)InvSerialStatus.New).ToList();
+            invSerialList = _repo.GetByQuery<inv_serial>(x => x.SERIAL_NO == Lpn_Case_SerialNo && x.SKU_ID == SkuId && x.SERIAL_STATUS == InvSerialStatus.New).ToList();
             if (invSerialList.Any())
             {
                 CheckNormalStatus(invSerialList);
@@ -431,7 +431,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// </summary>
         public void CheckNormalStatus(List<inv_serial> invserials)
         {
-            if (invserials.Any(x => x.SERIAL_STATUS != (int)InvSerialStatus.New))
+            if (invserials.Any(x => x.SERIAL_STATUS != InvSerialStatus.New))
             {
                 throw new BusinessException(C.R("该会员码非正常状态，不允许拣货！"));
             }
@@ -793,7 +793,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// </summary>
         public void CheckInvSerialStatus(List<inv_serial> InvSerialQueryDTOs)
         {
-            if (InvSerialQueryDTOs.Any(x => x.SERIAL_STATUS > (int)InvSerialStatus.New))
+            if (InvSerialQueryDTOs.Any(x => x.SERIAL_STATUS > InvSerialStatus.New))
             {
                 throw new BusinessException(C.R("该会员码不是待收货、正常状态，不允许收货！"));
             }
@@ -881,7 +881,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 serialData.LOT_ATTR01 = receiving.LOT_ATTR01;
                 serialData.UPDATED_BY = Utility.GetLoginUser().UserID;
                 serialData.UPDATED_DATE = DateTime.Now;
-                serialData.SERIAL_STATUS = (int)InvSerialStatus.New; //下个状态正常
+                serialData.SERIAL_STATUS = InvSerialStatus.New; //下个状态正常
                 _repo.Update(serialData);
             }
             receiving.Extend(skuItem);
