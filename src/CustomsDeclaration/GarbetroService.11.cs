@@ -44,7 +44,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var orderRelatedData = _unity.Resolve<CacheShippingOrderRelatedData>();
             var allOrderDetails = new List<shipping_order_detail>();
             var tlineids = CanPickTaskDetails.Select(p => p.ORDER_LINE_ID).Distinct().ToList();
-            var tinStatus = new[] { (int)CommonStatus.Cancelled, (int)CommonStatus.Closed };
+            var tinStatus = new[] { CommonStatus.Cancelled, CommonStatus.Closed };
             // Only order lines named by the pickable task lines are loaded, and only those still
             // short of ORDER_QTY once allocated, picked and shipped are added up and that are
             // neither cancelled nor closed.
@@ -67,8 +67,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var options = InitOptions();
             options.IsExecuteDetailTimestamp = false;
             options.ProhibitUpdateOrder = false;
-            allocProc.SkipStep = (int)OrderOptionStep.Pick;
-            pickProc.SkipStep = (int)OrderOptionStep.Pick;
+            allocProc.SkipStep = OrderOptionStep.Pick;
+            pickProc.SkipStep = OrderOptionStep.Pick;
             pickProc.SetIsProcessIgnoreStatus(true);
             InitProcess(allocProc, new ShippingOrderAllocationOptions()
             {
@@ -118,7 +118,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         // A pick number is given to every line that is picked, including lines
                         // that were cut down.
                         s.PICK_ID = _nextNumberGenService.GenNextNumStr("SHIPPING_PICK_DETAIL", _whModel);
-                        s.PICK_STATUS = (int)OrderStatus.Picked;
+                        s.PICK_STATUS = OrderStatus.Picked;
                         var detail = orderRelatedData.GetDetails()?.FirstOrDefault(p => p.SHIPPING_ORDER_ID == item.Key.SHIPPING_ORDER_ID && p.LINE_ID == item.Key.ORDER_LINE_ID);
                         var nowAlloc = OrgPickDto(s, nowPickQty, invdata, detail);
                         alloc.Add(nowAlloc);
