@@ -103,7 +103,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // Confirms every Processing detail on the same LPN, not just the one named by guid.
             // The whole pallet is finished together, even when it spans several receipts;
             // receiptId is only used in the message.
-            var taskDetails = _repo.GetByQuery<putaway_task_detail>(d => d.LPN_ID.Equals(taskModel.LPN_ID) && d.PT_STATUS_SC == (int)PutawayStatus.Processing);
+            var taskDetails = _repo.GetByQuery<putaway_task_detail>(d => d.LPN_ID.Equals(taskModel.LPN_ID) && d.PT_STATUS_SC == PutawayStatus.Processing);
             if (taskDetails == null || !taskDetails.Any())
             {
                 throw new BusinessException($"入库单号[{receiptId}],上架任务[{guid}],托盘号[{lpnNo}]已上架完成");
@@ -180,7 +180,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // A scanned id may be the crate code in SCONTAINER_UDF2, which only counts while
                 // the container is not yet partly loaded, or the container id itself, which has no
                 // status filter.
-                var boxList = tempCrud.GetByQuery<shipping_container>(q => shippingContainerIdList.Contains(q.SCONTAINER_UDF2) && q.STATUS < (int)ShippingContainerStatus.PartLoad);
+                var boxList = tempCrud.GetByQuery<shipping_container>(q => shippingContainerIdList.Contains(q.SCONTAINER_UDF2) && q.STATUS < ShippingContainerStatus.PartLoad);
                 var boxList2 = tempCrud.GetByQuery<shipping_container>(q => shippingContainerIdList.Contains(q.SHIPPING_CONTAINER_ID));
                 #endregion
                 #region 赋值
@@ -301,7 +301,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             CheckCarton();
 
             //按波次时,周转箱可以退回状态
-            _toShippingContainer = _repo.Get<shipping_container>(n => n.SCONTAINER_UDF2 == _cartonNo && n.STATUS < (int)ShippingContainerStatus.PartLoad);
+            _toShippingContainer = _repo.Get<shipping_container>(n => n.SCONTAINER_UDF2 == _cartonNo && n.STATUS < ShippingContainerStatus.PartLoad);
             CheckContainerStatus();
             if (_toShippingContainer != null)
             {
