@@ -258,7 +258,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // Status is recomputed with the pick step skipped on the allocation side, and
                     // its detail statuses are then handed to the pick processor, so the pick
                     // processor must update second.
-                    _allocationProc.SkipStep = (int)DTO.Enum.OrderOptionStep.Pick;
+                    _allocationProc.SkipStep = DTO.Enum.OrderOptionStep.Pick;
 
                     _allocationProc.UpdateOrderStatus2();
 
