@@ -164,9 +164,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                    });
 
                     bool isExist = false;
-                    var containerDatas = this.GenerateShippingContainer(customerInfos, (int)ShippingContainerStatus.Pick, ref isExist);
+                    var containerDatas = this.GenerateShippingContainer(customerInfos, ShippingContainerStatus.Pick, ref isExist);
                     //大箱状态
-                    var containerStatusDatas = this.GenerateShippingContainerStatus(containerDatas, (int)ShippingContainerStatus.Pick, isExist);
+                    var containerStatusDatas = this.GenerateShippingContainerStatus(containerDatas, ShippingContainerStatus.Pick, isExist);
 
                     var containerDetailDatas = this.GenerateShippingContainerDetails
                     (
