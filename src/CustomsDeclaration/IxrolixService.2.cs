@@ -50,7 +50,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
 
             //筛选出需要执行的订单号
-            var allOrder = this._repo.GetByQuery<shipping_order>(q => allorderIds.Contains(q.SHIPPING_ORDER_ID) && new[] { (int)ProcessStatus.New, (int)ProcessStatus.Processing }.Contains(q.STOCKUP_STATUS_SC)).ToList();
+            var allOrder = this._repo.GetByQuery<shipping_order>(q => allorderIds.Contains(q.SHIPPING_ORDER_ID) && new[] { ProcessStatus.New, ProcessStatus.Processing }.Contains(q.STOCKUP_STATUS_SC)).ToList();
             // Returns an empty result, without updating any status, when no order or detail is
             // eligible.
             if (allOrder.Count == 0)
@@ -59,7 +59,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 return new List<SyncResult>();
             }
             allorderIds = allOrder.Select(o => o.SHIPPING_ORDER_ID).Distinct().ToList();
-            var shippingOrders = this._repo.GetByQuery<shipping_order_detail>(q => allorderIds.Contains(q.SHIPPING_ORDER_ID) && new[] { (int)ProcessStatus.New, (int)ProcessStatus.Processing }.Contains((int)q.WARNING_STATUS)).ToList();
+            var shippingOrders = this._repo.GetByQuery<shipping_order_detail>(q => allorderIds.Contains(q.SHIPPING_ORDER_ID) && new[] { ProcessStatus.New, ProcessStatus.Processing }.Contains((int)q.WARNING_STATUS)).ToList();
             if (shippingOrders.Count == 0)
             {
                 LogEx.LogInfo("没有可执行的订单明细");
