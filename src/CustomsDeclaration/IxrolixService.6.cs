@@ -109,7 +109,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             // A pick line counts as unprinted when PICK_UDF1 is null, empty or "N"; cancelled
             // orders are left out.
-            var pickDetailList = _repo.GetByQuery<shipping_pick_detail>(x => shippingOrderIds.Contains(x.SHIPPING_ORDER_ID) && (x.PICK_UDF1 == null || x.PICK_UDF1 == "" || x.PICK_UDF1 == "N") && x.ORDER_STATUS_SC != (int)OrderStatus.Canceled, true);
+            var pickDetailList = _repo.GetByQuery<shipping_pick_detail>(x => shippingOrderIds.Contains(x.SHIPPING_ORDER_ID) && (x.PICK_UDF1 == null || x.PICK_UDF1 == "" || x.PICK_UDF1 == "N") && x.ORDER_STATUS_SC != OrderStatus.Canceled, true);
 
             if (pickDetailList == null || !pickDetailList.Any())
             {
