@@ -231,7 +231,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 }
             }
 
-            receiptDetails = _repo.GetByQuery<receipt_detail>(d => d.RECEIPT_ID == receiptDTO.RECEIPT_ID && d.RECEIPT_STATUS_SC != (int)ReceiptStatus.Received, true);
+            receiptDetails = _repo.GetByQuery<receipt_detail>(d => d.RECEIPT_ID == receiptDTO.RECEIPT_ID && d.RECEIPT_STATUS_SC != ReceiptStatus.Received, true);
 
             if (receiptDetails != null && receiptDetails.Any())
             {
