@@ -86,11 +86,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var pickProcessor = _unity.Resolve<PickProcessor>();
 
                 allProcessor.SetRelatedData(cacheMgr);
-                allProcessor.SkipStep = (int)OrderOptionStep.Pick;
+                allProcessor.SkipStep = OrderOptionStep.Pick;
                 allProcessor.IsUsedNewUpdateOrder = true;
                 pickProcessor.SetRelatedData(cacheMgr);
                 pickProcessor.SetOptions(new ShippingOrderOptions { IsNotReloadDetail =true});
-                pickProcessor.SkipStep = (int)OrderOptionStep.Pick;
+                pickProcessor.SkipStep = OrderOptionStep.Pick;
                 pickProcessor.SetIsProcessIgnoreStatus(true);
                 pickProcessor.IsUsedNewUpdateOrder = true;
                 var orderDetails = stockupDetails.GroupBy(n => n.ORDER_LINE_ID);
