@@ -204,18 +204,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 try
                 {
                     //1、更新当前装箱明细状态为“ FQC”
-                    UpdatePlanFQCStatus(tallyWorkPackingPlan, (int)TallyWorkStatus.FQC);
+                    UpdatePlanFQCStatus(tallyWorkPackingPlan, TallyWorkStatus.FQC);
                     //2、更新下级件装箱明细状态为 FQC
                     if (tallyWorkPackingPlan.IS_CHILD_CASE_ID == "N")
                     {
                         //更新子级装箱单状态
-                        UpdateChildPlanFQCStatus(tallyWorkPackingPlan, (int)TallyWorkStatus.FQC);
+                        UpdateChildPlanFQCStatus(tallyWorkPackingPlan, TallyWorkStatus.FQC);
                     }
                     _unitofWork.Commit();
                     //3、更新当前工单详细状态为“部分FQC ”Or “ FQC”
-                    UpdateOrderDetailStatus(workOrderId, (int)TallyWorkStatus.FQC);
+                    UpdateOrderDetailStatus(workOrderId, TallyWorkStatus.FQC);
                     //4、更新工单状态为“ FQC”Or “部分FQC ”
-                    UpdateOrderStatus(this.TallyWorkOrder, (int)TallyWorkStatus.FQC);
+                    UpdateOrderStatus(this.TallyWorkOrder, TallyWorkStatus.FQC);
                     this.AddTallyWorkOrderOperation(workOrderId, "{1}{2}:" + tallyWorkPackingPlan.CASE_ID, TallyWorkOrderOperation.Tally_Work_Order_FQC + ",CASE_ID", "", true, "", true);
                     //发送消息
                     SendMessage(workOrderId, C.R(""), TallyWorkStatus.FQC);
@@ -298,9 +298,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     decimal? qty = PackingPlanDetails.Sum(x => x.PACKING_QTY);
                     if (isFQC)
-                        item.WORK_STATUS = item.ORDER_QTY > qty ? (int)TallyWorkStatus.PartFQC : (int)TallyWorkStatus.FQC;
+                        item.WORK_STATUS = item.ORDER_QTY > qty ? TallyWorkStatus.PartFQC : TallyWorkStatus.FQC;
                     else
-                        item.WORK_STATUS = item.ORDER_QTY > qty ? (int)TallyWorkStatus.PartWeigh : (int)TallyWorkStatus.Weigh;
+                        item.WORK_STATUS = item.ORDER_QTY > qty ? TallyWorkStatus.PartWeigh : TallyWorkStatus.Weigh;
                 }
                 AutoFillModelData(item);
                 _repo.Update(item);
