@@ -27,7 +27,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var loadOrders = _repo.GetByIDs<load_order>(c => c.LOAD_ID, loadIds);
             var isLocDistrLocSupport = CacheSysSetting.IsSettingSwitchOn(_unity, "SYS-10125");
             var distinctCustomerIds = planDetails.Select(s => s.CUSTOMER_ID).Distinct().ToList();
-            var sql = $"select CUSTOMER_ID,LOC_CONVERGE from shipping_container where CUSTOMER_ID in @CustomerIds and STATUS={(int)ShippingContainerStatus.Review} GROUP BY CUSTOMER_ID,LOC_CONVERGE";
+            var sql = $"select CUSTOMER_ID,LOC_CONVERGE from shipping_container where CUSTOMER_ID in @CustomerIds and STATUS={ShippingContainerStatus.Review} GROUP BY CUSTOMER_ID,LOC_CONVERGE";
             var customerContainerDicts = _repo.SqlQuery<ShippingContainerQueryDTO>(sql, new { CustomerIds = distinctCustomerIds }).GroupBy(g => g.CUSTOMER_ID).ToDictionary(n => n.Key, n => n.Select(p => p.LOC_CONVERGE).Distinct().ToList());
 
             foreach (var item in planDetails)
