@@ -385,7 +385,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     allocationProcessor.SetRelatedData(cacheShippingOrderRelatedData);
                     allocationProcessor.SetIsProcessIgnoreStatus(true);
                     allocationProcessor.SetOptions(new ShippingOrderOptions() { IsNotReloadDetail = true });
-                    allocationProcessor.SkipStep = (int)OrderOptionStep.Pick;
+                    allocationProcessor.SkipStep = OrderOptionStep.Pick;
                     allocationProcessor.IsUsedNewUpdateOrder = true;
                     // Allocation asks for the full ORDER_QTY of every attached line. ToDictionary
                     // throws if two process details share a LINE_ID.
@@ -397,7 +397,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                     pickProcessor.IsUsedNewUpdateOrder = true;
                     pickProcessor.SetRelatedData(cacheShippingOrderRelatedData);
-                    pickProcessor.SkipStep = (int)OrderOptionStep.Pick;
+                    pickProcessor.SkipStep = OrderOptionStep.Pick;
                     pickProcessor.SetOptions(new ShippingOrderOptions() { IsNotReloadDetail = true });
                     pickProcessor.DisabledAutoCommit();
                     pickProcessor.SetIsProcessIgnoreStatus(true);
@@ -482,7 +482,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     shippingProcessor.Cancel(item.Key);
 
                     pickProcessor.SetRelatedData(cacheShippingOrderRelatedData);
-                    pickProcessor.SkipStep = (int)OrderOptionStep.Pick;
+                    pickProcessor.SkipStep = OrderOptionStep.Pick;
                     pickProcessor.SetOptions(new ShippingOrderOptions() { IsNotReloadDetail = true });
                     pickProcessor.IsUsedNewUpdateOrder = true;
                     pickProcessor.DisabledAutoCommit();
@@ -493,7 +493,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     allocationProcessor.SetRelatedData(cacheShippingOrderRelatedData);
                     allocationProcessor.SetIsProcessIgnoreStatus(true);
                     allocationProcessor.SetOptions(new ShippingOrderOptions() { IsNotReloadDetail = true });
-                    allocationProcessor.SkipStep = (int)OrderOptionStep.Pick;
+                    allocationProcessor.SkipStep = OrderOptionStep.Pick;
                     allocationProcessor.IsUsedNewUpdateOrder = true;
                     allocationProcessor.SetProcessData(pickProcessor.PickDetails);
                     allocationProcessor.DisabledAutoCommit();
