@@ -61,7 +61,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var wavePickTaskIdList = wavePickUserList.Select(p => p.TASK_ID).Distinct().ToList();
             // Lines already Picked are left out. Partly picked lines remain, and their PICKED_QTY
             // is summed below.
-            var orderStatus = new[] { (int)OrderStatus.Picked };
+            var orderStatus = new[] { OrderStatus.Picked };
 
             var wavePickDetailList = _repo.GetByQuery<v_wave_pick_task_detail_list>(p =>
             wavePickTaskIdList.Contains(p.TASK_ID) && !orderStatus.Contains((int)p.PICK_STATUS.Value), true, false);
