@@ -113,8 +113,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // from the one CheckShippingOrder accepts.
             var statusList = new List<int>
                 {
-                  (int) OrderStatus.New,
-                  (int) OrderStatus.PartPicked
+                  OrderStatus.New,
+                  OrderStatus.PartPicked
                 };
             var shippingPickService = _unity.Resolve<IShippingPickService>();
             var parameters = new Quantum.FrameWorkCore.EFEx.DynamicSearch.SearchParameters();
