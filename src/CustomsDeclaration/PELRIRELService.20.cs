@@ -219,7 +219,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             // Only released lines not yet flagged ("Y") and carrying an LPN other than "N/A" are
             // flagged. This keeps repeat calls from flagging a line twice.
-            picks = picks.Where(s => s.ORDER_STATUS_SC == (int)OrderStatus.RELEASED
+            picks = picks.Where(s => s.ORDER_STATUS_SC == OrderStatus.RELEASED
                 && s.PICK_UDF2 != "Y" && !string.IsNullOrEmpty(s.LPN_ID) && s.LPN_ID != "N/A").ToList();
 
             UpdateWcsFlag(picks);
