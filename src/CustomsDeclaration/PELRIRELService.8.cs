@@ -397,7 +397,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         }
         public void CheckGridPort(string gridPortId)
         {
-            var NGrid = _repo.Get<grid_port>(g => g.GRID_PORT_ID == gridPortId && g.STATUS == (int)GridPortStatus.Open, false);
+            var NGrid = _repo.Get<grid_port>(g => g.GRID_PORT_ID == gridPortId && g.STATUS == GridPortStatus.Open, false);
             if (NGrid == null)
             {
                 throw new BusinessException("【" + gridPortId + "】非开放状态的格口！");
@@ -433,7 +433,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             List<SyncResult> result = new List<SyncResult>();
             //查询入库单(盘点单)
-            List<int> inCountStatus = new List<int> { (int)ReceiptStatus.Received, (int)CommonStatus.Closed, (int)CommonStatus.Cancelled };
+            List<int> inCountStatus = new List<int> { ReceiptStatus.Received, CommonStatus.Closed, CommonStatus.Cancelled };
             var receipt = _repo.GetByQuery<receipt>(p => p.RECEIPT_TYPE_SC == "InvCount" && p.EXTERNAL_RECEIPT_ID == invCountId && !inCountStatus.Contains(p.RECEIPT_STATUS_SC), true);
             if (receipt != null && receipt.Any())
             {
@@ -442,7 +442,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 result.AddRange(ret);
             }
             //查询出库单(盘点单)
-            List<int> outCountStatus = new List<int> { (int)OrderStatus.Shipped, (int)CommonStatus.Closed, (int)CommonStatus.Cancelled };
+            List<int> outCountStatus = new List<int> { OrderStatus.Shipped, CommonStatus.Closed, CommonStatus.Cancelled };
             var shipping = _repo.GetByQuery<shipping_order>(p => p.ORDER_TYPE_SC == "InvCount" && p.EXTERNAL_ORDER_ID == invCountId && !outCountStatus.Contains(p.ORDER_STATUS_SC), true);
             if (shipping != null && shipping.Any())
             {
