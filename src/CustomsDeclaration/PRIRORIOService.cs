@@ -1085,7 +1085,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             shippingorder.TOTAL_NET_WGT = stockUpDetails.Sum(s => s.TOTAL_NET_WGT);
             shippingorder.SKU_COUNT = stockUpDetails.Select(a => a.SKU_ID).Distinct().Count();
             shippingorder.TOTAL_ORIGINAL_QTY = stockUpDetails.Sum(s => s.ORIGINAL_QTY);
-            List<shipping_process_list> newProcessLists = GenerateShippingProcessList(_shippingorderEditDTO.SHIPPING_ORDER_ID, _repo, opSetting, (int)OrderStatus.New);
+            List<shipping_process_list> newProcessLists = GenerateShippingProcessList(_shippingorderEditDTO.SHIPPING_ORDER_ID, _repo, opSetting, OrderStatus.New);
             //订单流程
             shipping_process newShippingProcess = GenerateShippingProcess(_shippingorderEditDTO.SHIPPING_ORDER_ID, opSetting, newProcessLists);
             using (var dbContextTransaction = _unitofWork.DataContext.Database.BeginTransaction(IsolationLevel.ReadCommitted))
