@@ -69,9 +69,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                                                                     && d.SKU_ID == item.skuId
                                                                                     && d.OWNER_ID == ownerId
                                                                                     && !new int[] {
-                                                                                        (int)OrderOptionStep.Shipping,
-                                                                                        (int)OrderOptionStep.Cancelled,
-                                                                                        (int)OrderOptionStep.Closed }
+                                                                                        OrderOptionStep.Shipping,
+                                                                                        OrderOptionStep.Cancelled,
+                                                                                        OrderOptionStep.Closed }
                                                                                         .Contains(d.ORDER_STATUS_SC)).AsNoTracking().ToList();
                 string uom = "";
                 decimal sumShip = 0;
