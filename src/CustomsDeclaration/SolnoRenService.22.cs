@@ -27,7 +27,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// <returns></returns>
         public List<string> SendStockupDetail(List<string> orderIds, DeviceInteractiveTaskRequestDTO deviceInteractiveRequest)
         {
-            var completedStatus = new[] { (int)OrderStockupStatus.Stockup, (int)OrderStockupStatus.Closed };
+            var completedStatus = new[] { OrderStockupStatus.Stockup, OrderStockupStatus.Closed };
             // Only lines assigned to the current user, in Stockup or Closed status, with quantity
             // still to pick and not yet sent (SSD_UDF10 not "Y") are pushed.
             var stockup_detail = repo.GetQueryableByQuery<shipping_stockup_detail>(o =>
