@@ -389,11 +389,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         // Both processors get the same cached order data that was registered
                         // above.
                         allocationProcessor.SetRelatedData(cacheShippingOrderRelatedData);
-                        allocationProcessor.SkipStep = (int)OrderOptionStep.Pick;
+                        allocationProcessor.SkipStep = OrderOptionStep.Pick;
                         allocationProcessor.IsUsedNewUpdateOrder = true;
                         pickProcessor.SetRelatedData(cacheShippingOrderRelatedData);
                         pickProcessor.SetOptions(new ShippingOrderOptions { IsNotReloadDetail = true });
-                        pickProcessor.SkipStep = (int)OrderOptionStep.Pick;
+                        pickProcessor.SkipStep = OrderOptionStep.Pick;
                         pickProcessor.SetIsProcessIgnoreStatus(true);
                         pickProcessor.IsUsedNewUpdateOrder = true;
 
