@@ -203,8 +203,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         Field = "STATUS",
                         Method = QueryMethod.In,
                         Value = new[]{
-                            (int)DTO.Enum.ShippingContainerStatus.New,
-                            (int)DTO.Enum.ShippingContainerStatus.Review
+                            DTO.Enum.ShippingContainerStatus.New,
+                            DTO.Enum.ShippingContainerStatus.Review
                         }
                     },
                     new ConditionItem
