@@ -250,7 +250,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             // Null and "" are included so that lines never given a picking status are listed too.
             var udf10List = new string[] { null, "", "未领料", "领料中", "已领料" };
-            var RECEIPT_STATUS = new int[] { (int)ReceiptStatus.New, (int)ReceiptStatus.PartReceived };
+            var RECEIPT_STATUS = new int[] { ReceiptStatus.New, ReceiptStatus.PartReceived };
 
             // This selects receipts of type TI03 that are New or PartReceived. The detail query
             // below narrows them to New only.
@@ -266,7 +266,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             //v_receipt_detail_list 视图是根据收货单状态的来进行过滤的;此处需要进行预加载
             var receiptDetails = repo.GetQueryableByQuery<v_receipt_detail_list>(d =>//外部理货单
                     receiptIds.Contains(d.RECEIPT_ID)
-                    && d.RECEIPT_STATUS_SC == (int)ReceiptStatus.New //外部理货单状态为已创建
+                    && d.RECEIPT_STATUS_SC == ReceiptStatus.New //外部理货单状态为已创建
                     && udf10List.Contains(d.RD_UDF10)//领料状态为未领料和领料中
             , false).AsNoTracking();
 
