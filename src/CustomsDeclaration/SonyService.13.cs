@@ -238,7 +238,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 if (inv != null)
                 {
 
-                    inv.SERIAL_STATUS = (int)SerialStatus.Shipped;
+                    inv.SERIAL_STATUS = SerialStatus.Shipped;
                     WmsAutoMapper.Mapper.Map(inv, serialHistory);
                     invList.Add(inv);
                 }
