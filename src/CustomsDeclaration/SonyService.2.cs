@@ -77,11 +77,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             details.ForEach(f =>
             {
                 f.ALLOCATED_QTY = default(decimal);
-                f.ORDER_STATUS_SC = (int)OrderStatus.New;
+                f.ORDER_STATUS_SC = OrderStatus.New;
                 _repo.Update(f);
             });
             order.TOTAL_ALLOCATED_QTY = default(decimal);
-            order.ORDER_STATUS_SC = (int)OrderStatus.New;
+            order.ORDER_STATUS_SC = OrderStatus.New;
             _repo.Update(order);
 
             // Only the Allocate step is reset to New with its begin and end times cleared; other
