@@ -231,7 +231,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
             allocProcessor.SetRelatedData(outData);
             allocProcessor.BatchOperations();
-            allocProcessor.SkipStep = (int)OrderOptionStep.Allocate;
+            allocProcessor.SkipStep = OrderOptionStep.Allocate;
             allocProcessor.IsUsedNewUpdateOrder = true;
             // The lock manager is disposed at the end of the method, so the per-order locks taken
             // below are held through the transaction and the wave update call.
