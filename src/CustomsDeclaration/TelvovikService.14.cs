@@ -244,20 +244,20 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // example, order 10 with allocated 2, picked 0 and shipped 0 gives 8.
             sequenceNOInPicking = details.GroupBy(n => n.LINE_ID).ToDictionary(n => n.Key, n => n.Sum(a => a.ORDER_QTY - a.ALLOCATED_QTY - a.PICKED_QTY - a.SHIPPED_QTY));
             allocationProcessor.SetRelatedData(shippingRelatedData);
-            allocationProcessor.SkipStep = (int)OrderOptionStep.Pick;
+            allocationProcessor.SkipStep = OrderOptionStep.Pick;
             allocationProcessor.IsUsedNewUpdateOrder = true;
             ((OutboundFlowAbstratorProcessor)allocationProcessor).SetOptions(new ShippingOrderOptions() { IsCheckOrderStatus=false});
 
             pickProcessor.SetRelatedData(shippingRelatedData);
             // Picking and shipping work from the shared related data without reloading details.
             pickProcessor.SetOptions(new ShippingOrderOptions() { IsNotReloadDetail = true, IsCheckOrderStatus = false });
-            pickProcessor.SkipStep = (int)OrderOptionStep.Pick;
+            pickProcessor.SkipStep = OrderOptionStep.Pick;
             pickProcessor.SetIsProcessIgnoreStatus(true);
             pickProcessor.IsUsedNewUpdateOrder = true;
 
             shippingProcessor.SetRelatedData(shippingRelatedData);
             shippingProcessor.SetOptions(new ShippingOrderOptions() { IsNotReloadDetail = true, IsCheckOrderStatus = false });
-            shippingProcessor.SkipStep = (int)OrderOptionStep.Shipping;
+            shippingProcessor.SkipStep = OrderOptionStep.Shipping;
             shippingProcessor.SetIsProcessIgnoreStatus(true);
             shippingProcessor.IsUsedNewUpdateOrder = true;
 
