@@ -120,7 +120,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     }
                 }
                 // Converts the values of the list according to configuration before returning.
-                waveList = (List<ApiWaveQueryDTO>)waveList.ToConvertValue<List<ApiWaveQueryDTO>>(true);//按配置，来进行转化
+                waveList = waveList.ToConvertValue<List<ApiWaveQueryDTO>>(true);//按配置，来进行转化
                 return waveList;
             }
             return new List<ApiWaveQueryDTO>();
