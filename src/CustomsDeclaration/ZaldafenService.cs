@@ -278,7 +278,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             foreach (var rh in receiptHistories.Where(n => n.VENDOR_ID == skuInfo.SkuLot.VENDOR_ID && !assigned.Contains(n))
                                 .ToList())
                             {
-                                var qty = (decimal?)rh.RECEIVED_QTY ?? 0;
+                                var qty = rh.RECEIVED_QTY ?? 0;
                                 if (remain <= 0 || qty > remain) continue;
                                 remain -= qty;
                                 assigned.Add(rh);
