@@ -329,7 +329,7 @@ ORDER BY CREATED_DATE desc";
                 throw new BusinessException("不能执行拆托操作，请先维护箱级包装信息");
             }
             //获取要生成的箱数量
-            int caseNum = Convert.ToInt32(Math.Ceiling((decimal)(model.AVAILABLE_QTY.Value / caseQty)));
+            int caseNum = Convert.ToInt32(Math.Ceiling(model.AVAILABLE_QTY.Value / caseQty));
             //整箱数量（最后一箱不是整箱）
             decimal lastCaseQty = model.AVAILABLE_QTY.Value % caseQty;
             //获取要生成的箱ID用于箱列表ID
