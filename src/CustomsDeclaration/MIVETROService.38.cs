@@ -455,7 +455,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                     if (summaryDetails != null && summaryDetails.Count > 0 && summaryDetails.ContainsKey(shippingitem))
                                     {
                                         var lineIds = summaryDetails[shippingitem].Select(n => n.LINE_ID).ToArray();
-                                        var shippingorders = _repo.GetByQuery<shipping_order_detail>(n => n.SHIPPING_ORDER_ID == shippingitem.SHIPPING_ORDER_ID && lineIds.Contains((decimal)n.LINE_ID)).ToList();
+                                        var shippingorders = _repo.GetByQuery<shipping_order_detail>(n => n.SHIPPING_ORDER_ID == shippingitem.SHIPPING_ORDER_ID && lineIds.Contains(n.LINE_ID)).ToList();
                                         int detailIndex = 0;
                                         foreach (var shippingdslitem in shippingorders)
                                         {
