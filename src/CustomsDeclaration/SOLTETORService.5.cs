@@ -55,7 +55,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     // since one SKU can span several lines.
                     var totalQty = orderDetail.Sum(d => d.PICKED_QTY);
                     var lineIDs = orderDetail.Select(d => d.LINE_ID);
-                    var shippingDetailUdfList = shippingDetailUdfs.FindAll(d => lineIDs.Contains((decimal)d.LINE_ID));
+                    var shippingDetailUdfList = shippingDetailUdfs.FindAll(d => lineIDs.Contains(d.LINE_ID));
                     decimal qty = 0;
                     if (shippingDetailUdfList != null && shippingDetailUdfList.Count > 0)
                     {
@@ -105,7 +105,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // Only the first record supplies LPN_ID for every pickQty row.
             var lpndetail = WmsAutoMapper.Mapper.Map<List<lpn_detail>, List<LpnDetailQueryDTO>>(lpnDetails).FirstOrDefault();
             var lines = orderDetail.Select(d => d.LINE_ID);
-            var detailList =    shippingDetailUdfs.FindAll(d => lines.Contains((decimal)d.LINE_ID));
+            var detailList =    shippingDetailUdfs.FindAll(d => lines.Contains(d.LINE_ID));
             var list = new List<dynamic>();
             foreach (var detail in orderDetail)
             {             
