@@ -117,7 +117,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             else
             {
                 queryOrderPickDetail.Append(n => n.SHIPPING_ORDER_ID == _orderId);
-                queryOrderPickDetail.Append(n => (decimal?)n.PICKED_QTY > 0);
+                queryOrderPickDetail.Append(n => n.PICKED_QTY > 0);
             }
 
             _pickDetails = _repo.GetQueryableByQuery(queryOrderPickDetail.GetExpression()).ToList();
