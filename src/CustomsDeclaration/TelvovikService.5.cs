@@ -411,7 +411,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 rdhEntity1.RECEIPT_DATE = DateTime.Now;
                             }
                         }
-                        DateTime lngReceiptDate = Convert.ToDateTime(((DateTime)CommonMethod.GetDateTimeValue(rdhEntity1.RECEIPT_DATE)).ToString("yyyy-MM-dd"));
+                        DateTime lngReceiptDate = Convert.ToDateTime(CommonMethod.GetDateTimeValue(rdhEntity1.RECEIPT_DATE).ToString("yyyy-MM-dd"));
                         DateTime lngNowDate = Convert.ToDateTime(DateTime.Now.ToString("yyyy-MM-dd"));
                         if (lngReceiptDate < lngNowDate)
                         {
