@@ -289,12 +289,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 throw new Exception("盘点单不是初盘或者提交状态不能驳回!");
             }
-            if (head.INVCOUNT_STATUS_SC > 60)
+            if (head.INVCOUNT_STATUS_SC > InvCountStatus.Confirmed)
             {
                 throw new Exception("盘点单已经关闭不能驳回!");
             }
             //更新状态
-            if (head.INVCOUNT_STATUS_SC == 60 || head.INVCOUNT_STATUS_SC == 55)
+            if (head.INVCOUNT_STATUS_SC == InvCountStatus.Confirmed || head.INVCOUNT_STATUS_SC == InvCountStatus.PartConfirmed)
             {
                 if (head.IS_GEN_INBOUND == "Y")//需要移除自动入库单
                 {
@@ -318,7 +318,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     _invInfoService.DeleteInvAdj(new List<object[]> { new object[] { adj.ADJ_ID } });
                 }
-                head.INVCOUNT_STATUS_SC = head.INVCOUNT_STATUS_SC == 60 ? InvCountStatus.Counted : InvCountStatus.InCounting;
+                head.INVCOUNT_STATUS_SC = head.INVCOUNT_STATUS_SC == InvCountStatus.Confirmed ? InvCountStatus.Counted : InvCountStatus.InCounting;
                 // This expects a Confirmed status row for the count; if there is none, indexing
                 // [0] throws.
                 var status = _repo.GetByQuery<inv_count_status>(q => q.ORDER_ID == InvCountId && q.STATUS == InvCountStatus.Confirmed).ToList()[0];
@@ -341,7 +341,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 d.IC_DUDF6 = date.ToString("yyyy-MM-dd HH:mm:ss");
                 // Lines beyond status 30 fall back to Counted. Lines at or below 30 keep their
                 // status.
-                if (d.INVCOUNT_STATUS_SC > 30)
+                if (d.INVCOUNT_STATUS_SC > InvCountStatus.Counted)
                 {
                     d.INVCOUNT_STATUS_SC = InvCountStatus.Counted;
                 }
