@@ -481,7 +481,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 var pickItem = shippingProcessList.First(n => n.EXECUTE_OPSTEP_SC == 30);
 
                 // 更新出库订单状态
-                _order.ORDER_STATUS_SC = pickItem.PROCESS_STATUS == 20 ? OrderStatus.PartPicked : OrderStatus.Picked;
+                _order.ORDER_STATUS_SC = pickItem.PROCESS_STATUS == ProcessStatus.Processing ? OrderStatus.PartPicked : OrderStatus.Picked;
 
                 // 修改流程执行状态
                 currentShippingProcess.EXECUTE_B_DATE = null;
