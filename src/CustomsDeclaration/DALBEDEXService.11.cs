@@ -327,9 +327,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
 
             // Only receipts with status 10 can be edited; with no match the mapper gets null.
-            var rmv = _repo.GetByQuery<v_receipt_detail_list>(d => d.LPN_ID == LPN && d.RECEIPT_ID == receiptID && d.RECEIPT_STATUS_SC == 10).FirstOrDefault();
+            var receiptDetail = _repo.GetByQuery<v_receipt_detail_list>(d => d.LPN_ID == LPN && d.RECEIPT_ID == receiptID && d.RECEIPT_STATUS_SC == 10).FirstOrDefault();
 
-            var rrr = WmsAutoMapper.Mapper.Map<v_receipt_detail_list, ReceiptDetailEditDTO>(rmv);
+            var rrr = WmsAutoMapper.Mapper.Map<v_receipt_detail_list, ReceiptDetailEditDTO>(receiptDetail);
 
             return rrr;
         }
@@ -342,38 +342,38 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// <param name="receiptID"></param>
         public object GetReceiptDetail(string LPN, string receiptID)
         {
-            // Runs the edit check before the lookup; if no row matches, reading rmv below throws.
+            // Runs the edit check before the lookup; if no row matches, reading receiptDetail below throws.
             CheckEditReceiptDetail(LPN, receiptID);
-            var rmv = _repo.GetByQuery<v_receipt_detail_list>(d => d.LPN_ID == LPN && d.RECEIPT_ID == receiptID).FirstOrDefault();
+            var receiptDetail = _repo.GetByQuery<v_receipt_detail_list>(d => d.LPN_ID == LPN && d.RECEIPT_ID == receiptID).FirstOrDefault();
 
             return new
             {
-                rmv.RECEIPT_ID,
-                rmv.RECEIPT_STATUS_SC,
-                rmv.LINE_ID,
-                rmv.OWNER_ID,
-                rmv.SKU_ID,
-                rmv.SKU_NAME,
-                rmv.PACK_ID,
-                rmv.UOM_ID,
-                rmv.LPN_ID,
-                rmv.LOT_ATTR01,
-                rmv.LOT_ATTR02,
-                rmv.LOT_ATTR03,
-                rmv.LOT_ATTR04,
-                rmv.LOT_ATTR05,
-                rmv.LOT_ATTR06,
-                rmv.LOT_ATTR07,
-                rmv.LOT_ATTR08,
-                rmv.LOT_ATTR09,
-                rmv.LOT_ATTR10,
-                rmv.LOT_ATTR11,
-                rmv.LOT_ATTR12,
-                rmv.LOT_ATTR13,
-                rmv.LOT_ATTR14,
-                rmv.LOT_ATTR15,
-                rmv.RD_UDF1,
-                rmv.SKU_PROPERTY
+                receiptDetail.RECEIPT_ID,
+                receiptDetail.RECEIPT_STATUS_SC,
+                receiptDetail.LINE_ID,
+                receiptDetail.OWNER_ID,
+                receiptDetail.SKU_ID,
+                receiptDetail.SKU_NAME,
+                receiptDetail.PACK_ID,
+                receiptDetail.UOM_ID,
+                receiptDetail.LPN_ID,
+                receiptDetail.LOT_ATTR01,
+                receiptDetail.LOT_ATTR02,
+                receiptDetail.LOT_ATTR03,
+                receiptDetail.LOT_ATTR04,
+                receiptDetail.LOT_ATTR05,
+                receiptDetail.LOT_ATTR06,
+                receiptDetail.LOT_ATTR07,
+                receiptDetail.LOT_ATTR08,
+                receiptDetail.LOT_ATTR09,
+                receiptDetail.LOT_ATTR10,
+                receiptDetail.LOT_ATTR11,
+                receiptDetail.LOT_ATTR12,
+                receiptDetail.LOT_ATTR13,
+                receiptDetail.LOT_ATTR14,
+                receiptDetail.LOT_ATTR15,
+                receiptDetail.RD_UDF1,
+                receiptDetail.SKU_PROPERTY
             };
 
         }
