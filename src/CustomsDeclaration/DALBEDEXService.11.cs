@@ -329,9 +329,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // Only receipts with status 10 can be edited; with no match the mapper gets null.
             var receiptDetail = _repo.GetByQuery<v_receipt_detail_list>(d => d.LPN_ID == LPN && d.RECEIPT_ID == receiptID && d.RECEIPT_STATUS_SC == 10).FirstOrDefault();
 
-            var rrr = WmsAutoMapper.Mapper.Map<v_receipt_detail_list, ReceiptDetailEditDTO>(receiptDetail);
-
-            return rrr;
+            return WmsAutoMapper.Mapper.Map<v_receipt_detail_list, ReceiptDetailEditDTO>(receiptDetail);
         }
 
 
