@@ -272,11 +272,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// <param name="receipt"></param>
         public List<lpn_detail> GetLpnDetailByReceiptID(string receipt)
         {
-            var rrr = _repo.GetByQuery<lpn_detail>(d => d.RECEIPT_ID == receipt);
-
-
-
-            return rrr;
+            return _repo.GetByQuery<lpn_detail>(d => d.RECEIPT_ID == receipt);
         }
 
         /// <summary>
@@ -287,9 +283,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public List<receipt_detail_lpn> GetReceiptLpnDetailByReceiptID(string keyword)
         {
             // The keyword may be either a carton number or a receipt id.
-            var rrr = _repo.GetByQuery<receipt_detail_lpn>(d => d.LPN_ID == keyword || d.RECEIPT_ID == keyword);
-
-            return rrr;
+            return _repo.GetByQuery<receipt_detail_lpn>(d => d.LPN_ID == keyword || d.RECEIPT_ID == keyword);
         }
 
 
@@ -300,9 +294,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public List<receipt_detail_lpn> GetReceiptDetailByReceiptID(string LPN)
         {
 
-            var rrr = _repo.GetByQuery<receipt_detail_lpn>(d => d.LPN_ID == LPN);
-
-            return rrr;
+            return _repo.GetByQuery<receipt_detail_lpn>(d => d.LPN_ID == LPN);
 
         }
 
@@ -312,8 +304,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// <param name="LPN"></param>
         public List<v_receipt_detail_list> GetReceiptDetailByLpn(string LPN)
         {
-            var rrr = _repo.GetByQuery<v_receipt_detail_list>(d => d.LPN_ID == LPN);
-            return rrr;
+            return _repo.GetByQuery<v_receipt_detail_list>(d => d.LPN_ID == LPN);
         }
 
 
