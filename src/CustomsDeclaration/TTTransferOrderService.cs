@@ -262,8 +262,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // The list is limited to active warehouses of the logged-in user's TTID, so results
             // depend on the caller's session.
             sp.QueryModel.Items.Add(new ConditionItem() { Field = "TTID", Method = QueryMethod.Equal, Value = UserContext.GetLoginUser().TTID });
-            var r = SCM.WMS7.Proxy.ThirdParty.SCMRoleManageClinet.GetInstance().GetWHConfigData(sp, "").ToList();
-            return r;
+            return SCM.WMS7.Proxy.ThirdParty.SCMRoleManageClinet.GetInstance().GetWHConfigData(sp, "").ToList();
         }
         public List<tt_transfer_order_detail> SearchDetail(SearchParameters searchParameters)
         {
