@@ -62,7 +62,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DRADERA
 
             // ExternalIdField is read by reflection on T, so it must name a property of T whose
             // value is not null, or ToString throws.
-            List<string> externalIds = datas.Select(x => (string)typeof(T).GetProperty(ExternalIdField).GetValue(x).ToString()).ToList();
+            List<string> externalIds = datas.Select(x => typeof(T).GetProperty(ExternalIdField).GetValue(x).ToString()).ToList();
 
             List<string> vendorIds = datas.Select(x => x.VENDOR_ID).RemoveNull().ToList();
 
@@ -258,7 +258,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.DRADERA
                     // Assumes keys begin with the external id followed by "|"; otherwise no group
                     // is removed.
                     filterKeys.AddRange(_processDataDic.Keys.Where(x => x.StartsWith(externalId + "|")).ToList());
-                    var processDatas = _processDataDic.SelectMany(x => x.Value).Where(x => (string)typeof(T).GetProperty(ExternalIdField).GetValue(x).ToString() == externalId).ToList();
+                    var processDatas = _processDataDic.SelectMany(x => x.Value).Where(x => typeof(T).GetProperty(ExternalIdField).GetValue(x).ToString() == externalId).ToList();
                     AddErrorResults(processDatas, result.ERROR_MSG);
                 }
             }
