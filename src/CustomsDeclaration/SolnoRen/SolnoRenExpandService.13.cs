@@ -136,7 +136,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                 // and 8 pays 6, then 4, and the loop stops.
                 if (pickData.SHIPPED_QTY >= payQty)
                 {
-                    pickData.SHIPPED_QTY = (decimal)CommonMethod.GetDecReduce(pickData.SHIPPED_QTY, payQty);
+                    pickData.SHIPPED_QTY = CommonMethod.GetDecReduce(pickData.SHIPPED_QTY, payQty);
                 }
                 else
                 {
