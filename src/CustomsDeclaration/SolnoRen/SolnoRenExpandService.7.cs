@@ -227,7 +227,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
 				}
 				// Available quantity for one pick line is PICKED_QTY + SHIPPED_QTY - SOWING_QTY.
 				// With picked 10, shipped 0 and sowing 4, 6 can still be allocated.
-				var pickCanQTY = (decimal)CommonMethod.GetDecReduce(CommonMethod.GetDecPlus(detail.PICKED_QTY, detail.SHIPPED_QTY), detail.SOWING_QTY);
+				var pickCanQTY = CommonMethod.GetDecReduce(CommonMethod.GetDecPlus(detail.PICKED_QTY, detail.SHIPPED_QTY), detail.SOWING_QTY);
 				// A line that can cover the whole remainder takes it and ends the loop. Otherwise
 				// the line is drained and the rest carries over. Example: qty 8 over lines with 5
 				// and 6 gives 5 and 3.
