@@ -217,7 +217,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Solvetra
             ExceptionProcess(CheckTheoryInvQty);
 
 
-            var result = (decimal)_locationTheoryInvQty >= (qty + _putawayQty);
+            var result = _locationTheoryInvQty >= (qty + _putawayQty);
             return result;
         }
     }
