@@ -102,8 +102,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.BRINEZO
             // SetStockQty means "all that is still open" and is replaced here.
             _stockQty = GetCanStockupQty();
             CheckStockQty();
-            var result = CreateDetails();
-            return result;
+            return CreateDetails();
         }
         private stockup_rule rule;
 
