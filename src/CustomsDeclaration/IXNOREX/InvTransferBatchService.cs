@@ -703,8 +703,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.IXNOREX
         private string GenerateId()
         {
             NextNumGenService nextNumGenService = NextNumGenService.GetInstance();
-            var result = nextNumGenService.GenNextNumStr("INV_TRANSFER_BATCH", CommonMethod.GetWh(unity));
-            return result;
+            return nextNumGenService.GenNextNumStr("INV_TRANSFER_BATCH", CommonMethod.GetWh(unity));
         }
 
         private void GenerateOrder(InvTransferBatchEditDTO dto)
