@@ -88,8 +88,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             agvsv.Init(shippingOrderDic, null);
             agvsv.SetVOrders(vshippinglist);
             var allorders = agvsv.GetAgvOrders();
-            var data = allorders.Skip(skip).Take(take).Cast<object>().ToList();
-            return data;
+            return allorders.Skip(skip).Take(take).Cast<object>().ToList();
         }
 
 
@@ -185,8 +184,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
                 null, null, null);
             var sv = _unity.Resolve<AgvPickProcess>();
             sv.Init(shippingOrderDic, datas, fromlpn);
-            var result = sv.GetAgvPickData();
-            return result;
+            return sv.GetAgvPickData();
         }
         #endregion
 
