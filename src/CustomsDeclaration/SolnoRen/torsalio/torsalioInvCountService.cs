@@ -527,8 +527,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen.torsalio
             });
             // Searches only active users of the current tenant, with a cap of 9999 rows.
             SearchParameters searchParameters = CommonMethod.BuildSearchParameters(9999, para.ToArray());
-            var result = SCM.WMS7.Proxy.ThirdParty.SCMRoleManageClinet.GetInstance().SeachPageEntity(searchParameters);
-            return result;
+            return SCM.WMS7.Proxy.ThirdParty.SCMRoleManageClinet.GetInstance().SeachPageEntity(searchParameters);
         }
 
         /*每个计划任务的详情  转成设备任务*/
