@@ -217,8 +217,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Solvetra
             ExceptionProcess(CheckTheoryInvQty);
 
 
-            var result = _locationTheoryInvQty >= (qty + _putawayQty);
-            return result;
+            return _locationTheoryInvQty >= (qty + _putawayQty);
         }
     }
 
