@@ -74,8 +74,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.solviria
             SearchParameters search = new SearchParameters();
             search.QueryModel = detailFilter;
             SetAuthAreaCondition(search);
-            var result = Mapper.Map<List<ShippingPickDetailQueryDTO>>(repo.GetQueryableByQuery<shipping_pick_detail>(search).ToList());
-            return result;
+            return Mapper.Map<List<ShippingPickDetailQueryDTO>>(repo.GetQueryableByQuery<shipping_pick_detail>(search).ToList());
         }
 
         private SearchParameters BuildDetailSearch(QueryModel orderFilter, QueryModel detailFilter)
