@@ -88,8 +88,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
                 // The cache is re-registered for each pick, so GetLot returns the lot of the
                 // current pick only.
                 lotData.Register(n.LOT);
-                var l = lotData.GetLot();
-                return l;
+                return lotData.GetLot();
             }).Where(n => n != null && n.PRODUCE_DATE != null)
                 .OrderBy(n => n.PRODUCE_DATE).Select(n => n.PRODUCE_DATE)
                 .FirstOrDefault();
@@ -100,8 +99,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
             return picks.Select(n =>
             {
                 lotData.Register(n.LOT);
-                var l = lotData.GetLot();
-                return l;
+                return lotData.GetLot();
             }).Where(n => n != null && n.EXPIRE_DATE != null)
                 .OrderBy(n => n.EXPIRE_DATE).Select(n => n.EXPIRE_DATE)
                 .FirstOrDefault();
