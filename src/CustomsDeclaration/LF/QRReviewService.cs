@@ -216,8 +216,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.LF
             // The f.Value > 0 test skips keys already used up within this batch.
             if (vPickReviewQty.Any(f => f.Key.SKU_ID == invS.SKU_ID && f.Key.LOT_ATTR05 == invS.LOT_ATTR06 && f.Key.LOT_ATTR06 == invS.LOT_ATTR07 && f.Key.EXTERNAL_LOT == invS.EXTERNAL_LOT && f.Key.PRODUCE_DATE == invS.PRODUCE_DATE && f.Value > 0))
             {
-                var v = vPickReviewQty.First(f => f.Key.SKU_ID == invS.SKU_ID && f.Key.LOT_ATTR05 == invS.LOT_ATTR06 && f.Key.LOT_ATTR06 == invS.LOT_ATTR07 && f.Key.EXTERNAL_LOT == invS.EXTERNAL_LOT && f.Key.PRODUCE_DATE == invS.PRODUCE_DATE && f.Value > 0).Key;
-                return v;
+                return vPickReviewQty.First(f => f.Key.SKU_ID == invS.SKU_ID && f.Key.LOT_ATTR05 == invS.LOT_ATTR06 && f.Key.LOT_ATTR06 == invS.LOT_ATTR07 && f.Key.EXTERNAL_LOT == invS.EXTERNAL_LOT && f.Key.PRODUCE_DATE == invS.PRODUCE_DATE && f.Value > 0).Key;
             }
             return null;
         }
