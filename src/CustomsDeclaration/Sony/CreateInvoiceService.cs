@@ -1215,8 +1215,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Sony
                 }
                 // For the types billed in the child container, this block still runs after that
                 // scope is disposed. Their report text is returned from here too.
-                string result = strResult.ToString();
-                return result;
+                return strResult.ToString();
             }
         }
     }
