@@ -165,8 +165,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.TALNEDOR
 
         private lot_attribute GetKeyLot(string keyLot)
         {
-            var item = this.repo.Get<lot_attribute>(a => a.KEY_LOT == keyLot);
-            return item;
+            return this.repo.Get<lot_attribute>(a => a.KEY_LOT == keyLot);
         }
 
         private SCM.WMS7.Service.Outbound.Inv.ISkuStockupInv GenerateSkuStockupInv()
