@@ -273,7 +273,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         {
             try
             {
-                container container= (container)repo.GetByID<container>(id);
+                container container= repo.GetByID<container>(id);
                 return container;
             }
             catch (Exception e)
