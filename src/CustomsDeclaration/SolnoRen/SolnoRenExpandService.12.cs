@@ -273,8 +273,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         {
             try
             {
-                container container= repo.GetByID<container>(id);
-                return container;
+                return repo.GetByID<container>(id);
             }
             catch (Exception e)
             {
