@@ -177,8 +177,7 @@ namespace SCM.WMS7.Service
                         var orderId = orderDetailPick.Key;
                         var shippingOrder = orders.FirstOrDefault(n => n.SHIPPING_ORDER_ID == orderId);
 
-                        //BUG:5679956
-                        //issue:发货单数量拆行，发货单单行出库时，导致序列号分配错误
+                        //发货单数量拆行，发货单单行出库时，导致序列号分配错误
                         var Order_300 = CacheSysSetting.GetSettingValue(_unity, "SYS-10128", shippingOrder.OWNER_ID, false);
                         // Serial-count checks are skipped for order types listed in the owner's
                         // SYS-10128 setting, a comma-separated list of ORDER_TYPE_SC values.
