@@ -130,7 +130,7 @@ namespace SCM.WMS7.Service
             return PuntDetails;
 
         }
-        // 需求191 查询putaway_task_detail函数（不解析描述列，容灾切换使用）
+        // 查询putaway_task_detail函数（不解析描述列，容灾切换使用）
         public List<PutawayTaskDetailQueryDTO> GetPutawayTaskDetailListByQueryNOConvert(SearchParameters queryparameters, WHConfigQueryDTO wh)
         {
             string strError = string.Empty;
