@@ -68,7 +68,6 @@ namespace SCM.WMS7.Service
             var user = UserContext.GetLoginUser();
             var userssid = UserContext.GetUserSessionID();
 
-            //wms7.bug_2507
             using (var qlock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(KeyType.Receiving.ToString()))
             {
                 qlock.SetWhId(wh?.WH_GID);
@@ -101,7 +100,7 @@ namespace SCM.WMS7.Service
                     };
                 }
 
-                #region 根据 id 得到 idlist wms7.bug_3817 #341
+                #region 根据 id 得到 idlist
                 // Narrow idlist to receipts that exist, so ids not found in the database get no
                 // result entry at all.
                 idlist = rglist.Select(s => s.RECEIPT_ID).ToList();
@@ -132,7 +131,7 @@ namespace SCM.WMS7.Service
                     rdplist = rdpservice.GetByQuery(d => idlist.Contains(d.RECEIPT_ID) && linelist.Contains(d.LINE_ID));
                 }
 
-                #region SKU状态判断 wms7.bug_2955 需求 #344
+                #region SKU状态判断
                 // Any inactive SKU on any lot row rejects the whole batch before anything is
                 // received. DATA_ID then holds the inactive SKU ids as JSON.
                 var vs = new List<string>();
@@ -239,7 +238,7 @@ namespace SCM.WMS7.Service
                         //有收货成功的就 更改单据状态
                         if (skus.FirstOrDefault(s => s.IS_OK == "Y") != null)
                         {
-                            #region 收货完成后，自动创建上架和收货质检待办任务 wms7.bug_3375 需求 #213
+                            #region 收货完成后，自动创建上架和收货质检待办任务
                             common.UpdateReceiptStatusAsync(item.RECEIPT_ID, ReceiptStep.Receiving, wh);
 
                             string processName = string.Empty;
@@ -285,7 +284,7 @@ namespace SCM.WMS7.Service
                                             putawayUOW.Commit(true);
                                             #endregion
 
-                                            #region 发MQ 收货质检任务和上架任务的创建 wms7.bug_3816 #345
+                                            #region 发MQ 收货质检任务和上架任务的创建
                                             // Task events are sent only after both commits.
                                             putawayUnity.Resolve<MessageTool>().SendEventLog(putawayUnity);
                                             #endregion
@@ -342,7 +341,7 @@ namespace SCM.WMS7.Service
                                                 putawayUOW.Commit(true);
                                                 #endregion
 
-                                                #region 发MQ收货质检任务和上架任务的创建 wms7.bug_3816 #345
+                                                #region 发MQ收货质检任务和上架任务的创建
                                                 putawayUnity.Resolve<MessageTool>().SendEventLog(putawayUnity);
                                                 #endregion
                                             }
