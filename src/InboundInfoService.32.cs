@@ -78,14 +78,14 @@ namespace SCM.WMS7.Service
                     // With allowInsert, records that are not new lines, or that have zero
                     // quantity, are matched to existing lines. New lines that carry a quantity are
                     // created as receipt lines.
-                    receiptDetailHistorys = g.Where(t => !t.NEW_LINE_FLAG || (t.RECEIVED_QTY ?? 0) == 0).ToList();//20180801,UPDATE【需求133_200行超限制改造】
-                    newReceiptDetailHistorys = g.Where(t => t.NEW_LINE_FLAG && (t.RECEIVED_QTY ?? 0) != 0).ToList();//20180801,UPDATE【需求133_200行超限制改造】
+                    receiptDetailHistorys = g.Where(t => !t.NEW_LINE_FLAG || (t.RECEIVED_QTY ?? 0) == 0).ToList();//200行超限制改造
+                    newReceiptDetailHistorys = g.Where(t => t.NEW_LINE_FLAG && (t.RECEIVED_QTY ?? 0) != 0).ToList();//200行超限制改造
                 }
                 else
                 {
                     // Without allowInsert, only records of receiving type ATTR are processed, and
                     // no new lines are created. The split map is created anew in this branch.
-                    receiptDetailHistorys = g.Where(t => t.RECEIVING_TYPE == "ATTR").ToList();//20180801,UPDATE【需求133_200行超限制改造】
+                    receiptDetailHistorys = g.Where(t => t.RECEIVING_TYPE == "ATTR").ToList();//200行超限制改造
                     newReceiptDetailHistorys = new List<ReceiptDetailHistoryEditDTO>();
                     splitDetailHistorys = new Dictionary<ReceiptDetailHistoryEditDTO, List<ReceiptDetailHistoryEditDTO>>();//20180410修改，全量导入后切分后数据无法落表问题
                 }
@@ -220,7 +220,7 @@ namespace SCM.WMS7.Service
                                         }
                                         counterReceivedQty = 0;
                                     }
-                                    //20180808,UPDATE【需求133_200行超限制改造】，行号使用收货记录表中的行号
+                                    //200行超限制改造，行号使用收货记录表中的行号
                                     change.RECEIPT_LINE_ID = d.LINE_ID;
                                 }
                             }
@@ -254,7 +254,7 @@ namespace SCM.WMS7.Service
                         if (currentReceiveHisIndex < allReceiveHistoryList.Count)
                         {
                             //执行到这里说明本次入库超出原始单据范围
-                            //20180808,UPDATE【需求133_200行超限制改造】
+                            //200行超限制改造
                             decimal lastLine = allReceiveHistoryList.Last().RECEIPT_LINE_ID;
                             if (lastLine <= 0)
                             {
