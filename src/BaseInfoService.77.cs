@@ -235,12 +235,12 @@ namespace SCM.WMS7.Service {
 						// If any candidate order has a ROUTE, only routed orders remain, highest
 						// ROUTE first as a string sort; otherwise all candidates are sorted by
 						// SHIPPING_ORDER_ID.
-						var dsfd = shippingPickQueryable.Where(q => !string.IsNullOrEmpty(q.ROUTE)).ToList();
-						if (dsfd.Count > 0)
+						var routedOrders = shippingPickQueryable.Where(q => !string.IsNullOrEmpty(q.ROUTE)).ToList();
+						if (routedOrders.Count > 0)
 						{
-							shippingPickQueryable = dsfd.OrderByDescending(q => q.ROUTE);
+							shippingPickQueryable = routedOrders.OrderByDescending(q => q.ROUTE);
 						}
-						if (dsfd.Count == 0)
+						if (routedOrders.Count == 0)
 						{
 							shippingPickQueryable = shippingPickQueryable.OrderBy(q => q.SHIPPING_ORDER_ID);
 						}
