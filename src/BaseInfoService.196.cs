@@ -153,8 +153,8 @@ namespace SCM.WMS7.Service
                             // Entries are keyed by QC_ID plus LINE_ID. A later input line for the
                             // same detail replaces the earlier quantities and reason/remark rather
                             // than adding to them.
-                            var haqqqcdetail = allcoetails.FirstOrDefault(f => f.QC_ID == tempdetailModel.QC_ID && f.LINE_ID == tempdetailModel.LINE_ID);
-                            if (haqqqcdetail == null)
+                            var existingDetail = allcoetails.FirstOrDefault(f => f.QC_ID == tempdetailModel.QC_ID && f.LINE_ID == tempdetailModel.LINE_ID);
+                            if (existingDetail == null)
                             {
                                 // Empty GOOD_QTY or DAMAGE_QTY counts as 0. A non-numeric value
                                 // makes Convert.ToDecimal throw, which aborts the batch.
@@ -179,7 +179,7 @@ namespace SCM.WMS7.Service
                                 // The existing entry is dropped so the freshly mapped copy with
                                 // the new quantities takes its place. A reason/remark entry is
                                 // overwritten only if one already exists.
-                                allcoetails.Remove(haqqqcdetail);
+                                allcoetails.Remove(existingDetail);
                                 tempdetailModel.GOOD_QTY =Convert.ToDecimal((string.IsNullOrEmpty(item.GOOD_QTY) ? "0" : item.GOOD_QTY));
                                 tempdetailModel.DAMAGE_QTY = Convert.ToDecimal((string.IsNullOrEmpty(item.DAMAGE_QTY) ? "0" : item.DAMAGE_QTY));
                                 allcoetails.Add(tempdetailModel);
