@@ -177,8 +177,8 @@ namespace SCM.WMS7.Service
 						List<PropertyInfo> dtoProperties = DDLHelper.GetDtoColumns(outboundTable.TableName);
 						// Each key becomes the field value and each display text becomes the field
 						// name. The type is resolved from the DTO properties.
-						var fieldsssss = columnAndNameDict.Select(n => new ConstraintField() { FieldValue = n.Key, FieldName = n.Value, FieldType = DDLHelper.GetFieldType(n.Key, dtoProperties).ToString() });
-						outboundTable.Columns = fieldsssss.ToList();
+						var columnFields = columnAndNameDict.Select(n => new ConstraintField() { FieldValue = n.Key, FieldName = n.Value, FieldType = DDLHelper.GetFieldType(n.Key, dtoProperties).ToString() });
+						outboundTable.Columns = columnFields.ToList();
 						// The business table comes first in the list and the value table second,
 						// each tagged with its constraint type.
 						cList.Add(new BillingRateConstraintTable() { ConstraintType = BillingRateConstraintType.BillingRate, Table = outboundTable });
