@@ -224,13 +224,13 @@ namespace SCM.WMS7.Service
 			{
 				// Fields are split on commas with no trimming. "A, B" yields "A" and " B", and the
 				// second name keeps its leading space when its type is looked up.
-				string[] fieldsss = billingPriceMethod.RATE_CONSTRAINT_FIELD.Split(',');
+				string[] constraintFields = billingPriceMethod.RATE_CONSTRAINT_FIELD.Split(',');
 				var fieldProps = DDLHelper.GetTableColumns(billingPriceMethod.VALUE_TABLE);
 				detailTable = new ConstraintTable()
 				{
 					TableName = billingPriceMethod.VALUE_TABLE,
 					TableDescription = billingPriceMethod.VALUE_TABLE.R(),
-					Columns = fieldsss.Select(n => new ConstraintField() { FieldValue = n, FieldName = n.R(), FieldType = DDLHelper.GetFieldType(n, fieldProps).ToString() }).ToList()
+					Columns = constraintFields.Select(n => new ConstraintField() { FieldValue = n, FieldName = n.R(), FieldType = DDLHelper.GetFieldType(n, fieldProps).ToString() }).ToList()
 				};
 			}
 			return detailTable;
