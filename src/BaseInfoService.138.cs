@@ -164,10 +164,10 @@ namespace SCM.WMS7.Service
                         decimal orderline = Convert.ToDecimal(lineid);
                         List<string> stcodelist = new List<string>() { OrderStatus.PartShipped.ToString(), OrderStatus.Shipped.ToString() };
                         //查该订单的所有已发货的托盘
-                        var cmsd = unity.Resolve<TorbezaService>();
+                        var torbezaService = unity.Resolve<TorbezaService>();
                         // This looks up all equipment already part-shipped or shipped on this
                         // order line, not only the unit shipped by this call.
-                        var otherdatalist = cmsd.GetVshippingEquipmentList(new List<string> { shippingorderid }, new List<decimal> { orderline }, null, stcodelist);
+                        var otherdatalist = torbezaService.GetVshippingEquipmentList(new List<string> { shippingorderid }, new List<decimal> { orderline }, null, stcodelist);
                         // This keeps one record per order and equipment number: the one with the
                         // latest actual ship date.
                         otherdatalist = otherdatalist.GroupBy(g => new { g.SHIPPING_ORDER_ID, g.EQUIPMENT_NO }).Select(s => s.OrderByDescending(o => o.ACTUAL_SHIP_DATE).First()).ToList();
