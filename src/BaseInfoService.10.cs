@@ -441,8 +441,8 @@ namespace SCM.WMS7.Service
                     break;
                 case "TaskAssignRuleEditDTO":
                     var bservice = wmscontext.Resolve<TaskAssignRuleService>();
-                    var tbll = thread.Select(t => t as TaskAssignRuleEditDTO).ToList();
-                    foreach (var item in bservice.ImportData(tbll).Where(n => n.IS_OK == "N"))
+                    var taskAssignRules = thread.Select(t => t as TaskAssignRuleEditDTO).ToList();
+                    foreach (var item in bservice.ImportData(taskAssignRules).Where(n => n.IS_OK == "N"))
                     {
                         result.Add(new List<object>() { item.DATA, item.ERROR_MSG });
                     }
