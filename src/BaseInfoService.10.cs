@@ -642,8 +642,8 @@ namespace SCM.WMS7.Service
                     result = UnityTool.GetUnityContainer().Resolve<IContainerSettingsService>().SkuLpnSettingImport(thread.OfType<SkuLpnSettingNewEditDTO>().ToList(), UserContext.GetLoginUser());
                     break;
                 case "ImportShippingSerialHistoryDTO":
-                    var wmsf = UnityTool.GetUnityContainer();
-                    foreach (var item in (ImportShippingSerialHistory(operation, thread, id, wmsf)).Where(n => n.IS_OK == "N"))
+                    var unityContainer = UnityTool.GetUnityContainer();
+                    foreach (var item in (ImportShippingSerialHistory(operation, thread, id, unityContainer)).Where(n => n.IS_OK == "N"))
                     {
                         result.Add(new List<object>() { item.DATA, item.ERROR_MSG });
                     }
