@@ -104,9 +104,9 @@ namespace SCM.WMS7.Service
                 // Selected rows of one stock group, split by TO_LOC. Example: three rows of the
                 // same lot and location with quantities 2, 3 and 5, where the first two go to A
                 // and the last to B, give two lines: A with 5 and B with 5.
-                var ldgs = moveDatals.Where(q => guIds.Contains(q.Guid)).GroupBy(q => q.TO_LOC).ToList();
+                var toLocGroups = moveDatals.Where(q => guIds.Contains(q.Guid)).GroupBy(q => q.TO_LOC).ToList();
 
-                foreach (var item2 in ldgs)
+                foreach (var item2 in toLocGroups)
                 {
 
                     InvQueryDTO invQuery = new InvQueryDTO();
