@@ -160,9 +160,9 @@ namespace SCM.WMS7.Service
             foreach (var item in idata)
             {
 
-                var pkdttap = getpackdetail.FirstOrDefault(q => q.PACK_ID == item.PACK_ID);
+                var packDetail = getpackdetail.FirstOrDefault(q => q.PACK_ID == item.PACK_ID);
 
-                item.UOM_ID = pkdttap?.UOM_ID;
+                item.UOM_ID = packDetail?.UOM_ID;
 
                 // The base unit is set to the same level-1 UOM. Both stay null when no pack detail
                 // matches.
