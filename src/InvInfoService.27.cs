@@ -164,8 +164,8 @@ namespace SCM.WMS7.Service
                     // as a value.
                     if (sku != null && !string.IsNullOrWhiteSpace(sku.LIEF_CYCLE) && !string.IsNullOrWhiteSpace(lifeSetting))
                     {
-                        var lcss = lifeSetting.Split(',');
-                        foreach (var liefCycle in lcss)
+                        var lifeCycles = lifeSetting.Split(',');
+                        foreach (var liefCycle in lifeCycles)
                         {
                             var conKeyValue = convertValue.FirstOrDefault(x => x.Value == liefCycle);
                             if (convertValue.ContainsKey(liefCycle))
