@@ -121,8 +121,8 @@ namespace SCM.WMS7.Service
 
                 crudRepositoryBase.GetByQuery<pack_detail>(q => packids.Contains(q.PACK_ID));
 
-                var spkr = pubunity.Resolve<ISkuPackService>();
-                spkr.Register2(packids);
+                var skuPackService = pubunity.Resolve<ISkuPackService>();
+                skuPackService.Register2(packids);
 
 
                 // Existing detail rows are only looked up when this call adds to a plan (scan,
@@ -156,9 +156,9 @@ namespace SCM.WMS7.Service
                     invCountDetailModel = new inv_count_detail();
                     WmsAutoMapper.Mapper.Map(invInfo, invCountDetailModel);
                     decimal PackQty = decimal.Zero;
-                    spkr.Init(invCountDetailModel.PACK_ID);
+                    skuPackService.Init(invCountDetailModel.PACK_ID);
 
-                    var CasePack = spkr.CasePack;
+                    var CasePack = skuPackService.CasePack;
                     if (CasePack != null)
                     {
                         PackQty = CasePack.PACK_QTY.GetDecValue();
@@ -177,7 +177,7 @@ namespace SCM.WMS7.Service
                     invCountDetailModel.AVAILABLE_QTY = invInfo.AVAILABLE_QTY;
                     invCountDetailModel.INVCOUNT_STATUS_SC = CommonStatus.New;
                     invCountDetailModel.INVCOUNT_DETAIL_TYPE = "FST";
-                    var EAPack = spkr.EAPack;
+                    var EAPack = skuPackService.EAPack;
                     if (EAPack != null && !string.IsNullOrEmpty(EAPack.UOM_ID))
                     {
                         invCountDetailModel.UOM_ID = EAPack.UOM_ID;
