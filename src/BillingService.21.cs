@@ -96,7 +96,7 @@ namespace SCM.WMS7.Service
                 }
             }
 
-            var sbbc = new StringBuilder();
+            var strLog = new StringBuilder();
             var listrateId = new List<string>();
             var serviceTypes = new List<string>();
             var uofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
@@ -134,7 +134,7 @@ namespace SCM.WMS7.Service
                             // This is reassigned for each built parameter, so it only holds the
                             // contract ids of the current rate type.
                             listrateId = rateList.Select(q => q.CONTRACT_ID).Distinct().ToList();
-                            sbbc.AppendLine($"{WebUI.C.R(instance.PrimaryField)}:{instance.PrimaryValue},{WebUI.C.R("BillingService_000064"/*匹配到.*/)}{WebUI.C.R(item.RateType.TypeSC)}[{item.RateType.ObjectId}]{WebUI.C.R("BillingService_000065"/*序列的费率:*/)}{listrateId.Count}{WebUI.C.R("BillingService_000066")/*个.*/}{WebUI.C.R("BaseInfoService_000303")}.");
+                            strLog.AppendLine($"{WebUI.C.R(instance.PrimaryField)}:{instance.PrimaryValue},{WebUI.C.R("BillingService_000064"/*匹配到.*/)}{WebUI.C.R(item.RateType.TypeSC)}[{item.RateType.ObjectId}]{WebUI.C.R("BillingService_000065"/*序列的费率:*/)}{listrateId.Count}{WebUI.C.R("BillingService_000066")/*个.*/}{WebUI.C.R("BaseInfoService_000303")}.");
                             foreach (var contractId in listrateId)
                             {
                                 // priceMethod refers to the same object for every contract in this
@@ -194,7 +194,7 @@ namespace SCM.WMS7.Service
                                     }
                                 }
 
-                                CalculationBillCharge(sbbc, unity, instance.BusinessType, rateListSub, serviceTypes, priceMethod, editDTO.EXTERNAL_ORDER_ID, bcParam, whconfig);
+                                CalculationBillCharge(strLog, unity, instance.BusinessType, rateListSub, serviceTypes, priceMethod, editDTO.EXTERNAL_ORDER_ID, bcParam, whconfig);
                             }
                         }
                         // The key is "TypeSC,ObjectId". Matched rate ids are collected under it
@@ -210,9 +210,9 @@ namespace SCM.WMS7.Service
                     // fails.
                     if (!bcParam.IsBuildRate)
                     {
-                        sbbc.AppendLine(WebUI.C.R("BillingService_000067:") + objTypeList.JsonSerializer());
-                        sbbc.AppendLine(WebUI.C.R("BillingService_000068:") + editDTO.JsonSerializer());
-                        LogEx.LogInfo(sbbc.ToString());
+                        strLog.AppendLine(WebUI.C.R("BillingService_000067:") + objTypeList.JsonSerializer());
+                        strLog.AppendLine(WebUI.C.R("BillingService_000068:") + editDTO.JsonSerializer());
+                        LogEx.LogInfo(strLog.ToString());
                         throw new BusinessException(WebUI.C.R("BillingService_000069"/*没有匹配到任何费率*/));
                     }
                     else
@@ -240,7 +240,7 @@ namespace SCM.WMS7.Service
                     // The transaction is committed here, together with sending any pending
                     // messages; any exception before this point rolls everything back.
                     TranCommitAndSendMessage(unity, trans);
-                    return sbbc.ToString();
+                    return strLog.ToString();
                 }
                 catch (Exception eximp)
                 {
@@ -307,7 +307,7 @@ namespace SCM.WMS7.Service
                     throw new BusinessException(WebUI.C.R("BillingService_000063"/*需要计费的出库单已计费*/));
                 }
             }
-            var sbbc = new StringBuilder();
+            var strLog = new StringBuilder();
             var listrateId = new List<string>();
             var objTypeList = new Dictionary<string, List<string>>();
             var uofWork = unity.Resolve<UnitOfWork<scmwmsContext>>();
@@ -323,7 +323,7 @@ namespace SCM.WMS7.Service
                         if (rateList != null && rateList.Count > 0)
                         {
                             listrateId = rateList.Select(q => q.CONTRACT_ID).Distinct().ToList();
-                            sbbc.AppendLine($"{WebUI.C.R(instance.PrimaryField)}:{instance.PrimaryValue},{WebUI.C.R("BillingService_000064"/*匹配到.*/)}{WebUI.C.R(item.RateType.TypeSC)}[{item.RateType.ObjectId}]{WebUI.C.R("BillingService_000065"/*序列的费率:*/)}{listrateId.Count}{WebUI.C.R("BillingService_000066")/*个.*/}{WebUI.C.R("BaseInfoService_000303"/*.*/)}.");
+                            strLog.AppendLine($"{WebUI.C.R(instance.PrimaryField)}:{instance.PrimaryValue},{WebUI.C.R("BillingService_000064"/*匹配到.*/)}{WebUI.C.R(item.RateType.TypeSC)}[{item.RateType.ObjectId}]{WebUI.C.R("BillingService_000065"/*序列的费率:*/)}{listrateId.Count}{WebUI.C.R("BillingService_000066")/*个.*/}{WebUI.C.R("BaseInfoService_000303"/*.*/)}.");
                             foreach (var contractId in listrateId)
                             {
                                 // The same PriceMethodPara object is shared by all contracts of
@@ -374,7 +374,7 @@ namespace SCM.WMS7.Service
                                 }
                                 // No service types are passed for load orders, unlike shipping
                                 // orders.
-                                CalculationBillCharge(sbbc, unity, instance.BusinessType, rateListSub, null, priceMethod, editDTO.EXTERNAL_ORDER_ID, bcParam, whconfig);
+                                CalculationBillCharge(strLog, unity, instance.BusinessType, rateListSub, null, priceMethod, editDTO.EXTERNAL_ORDER_ID, bcParam, whconfig);
                             }
 
                             // Here rate ids are recorded only when rates matched, so the no-rate
@@ -391,9 +391,9 @@ namespace SCM.WMS7.Service
                     // call fails with no rate matched.
                     if (!bcParam.IsBuildRate)
                     {
-                        sbbc.AppendLine(WebUI.C.R("BillingService_000067:") + objTypeList.JsonSerializer());
-                        sbbc.AppendLine(WebUI.C.R("BillingService_000068:") + editDTO.JsonSerializer());
-                        LogEx.LogInfo(sbbc.ToString());
+                        strLog.AppendLine(WebUI.C.R("BillingService_000067:") + objTypeList.JsonSerializer());
+                        strLog.AppendLine(WebUI.C.R("BillingService_000068:") + editDTO.JsonSerializer());
+                        LogEx.LogInfo(strLog.ToString());
                         throw new BusinessException(WebUI.C.R("BillingService_000069"/*没有匹配到任何费率*/));
                     }
                     else
@@ -407,7 +407,7 @@ namespace SCM.WMS7.Service
                         }
                     }
                     TranCommitAndSendMessage(unity, trans);
-                    return sbbc.ToString();
+                    return strLog.ToString();
                 }
                 catch (Exception eximp)
                 {
