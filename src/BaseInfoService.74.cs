@@ -312,10 +312,10 @@ namespace SCM.WMS7.Service
 								var detailWhereSql = string.Format(" AND {0} IN ('{1}') ", parKey.Trim(), string.Join("','", parIds.Select(x => x.Replace("\\", "\\\\").Replace("'", "''")).ToArray()));
 								var excDetailSql = string.Format(@" SELECT * FROM  {0}  WHERE 1=1 {1} ", tables[1], detailWhereSql);
 								commonMethod.ShippingOrderOperationNew(parIds.FirstOrDefault() ?? string.Empty, string.Empty, "CustomizationWebApiService_000100", "{0}" + string.Format("excDetailSql:{0}", excDetailSql), "CustomizationWebApiService_000100", scopeUnity, unitOfWork, null, null, "SHIPPING_ORDER");
-								var dtql = CommonMethod.GetDataDt(unitOfWork.DataContext, excDetailSql);
-								commonMethod.ShippingOrderOperationNew(parIds.FirstOrDefault() ?? string.Empty, string.Empty, "CustomizationWebApiService_000100", "{0}" + string.Format("resDetailData:{0}", dtql.Rows.Count), "CustomizationWebApiService_000100", scopeUnity, unitOfWork, null, null, "SHIPPING_ORDER");
-								dtql.TableName = tables[1];
-								resultList.Add(dtql);
+								var detailTable = CommonMethod.GetDataDt(unitOfWork.DataContext, excDetailSql);
+								commonMethod.ShippingOrderOperationNew(parIds.FirstOrDefault() ?? string.Empty, string.Empty, "CustomizationWebApiService_000100", "{0}" + string.Format("resDetailData:{0}", detailTable.Rows.Count), "CustomizationWebApiService_000100", scopeUnity, unitOfWork, null, null, "SHIPPING_ORDER");
+								detailTable.TableName = tables[1];
+								resultList.Add(detailTable);
 							}
 							unitOfWork.Commit();
 						}
