@@ -46,12 +46,12 @@ namespace SCM.WMS7.Service
             _orderId = orderId;
             _whConfig = unity.Resolve<WHConfigQueryDTO>();
             var crud = unity.Resolve<CrudRepositoryBase>();
-            var sbsrv = unity.Resolve<OutboundInfoService>();
+            var outboundService = unity.Resolve<OutboundInfoService>();
             // An external ID is used only when no order ID is given; the first matching order is
             // taken.
             if (string.IsNullOrEmpty(orderId) && !string.IsNullOrEmpty(externalid))
             {
-                orderId = sbsrv.GetIdByExtID(unity, externalid).FirstOrDefault();
+                orderId = outboundService.GetIdByExtID(unity, externalid).FirstOrDefault();
                 _orderId = orderId;
             }
             var order = crud.GetByID<shipping_order>(orderId);
