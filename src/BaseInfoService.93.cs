@@ -153,8 +153,8 @@ namespace SCM.WMS7.Service
             // unit-of-work instances.
             unity = UnityTool.GetUnityContainer();
             var oopslistcrud = unity.CR(_ownerOpSettingListCrud);
-            var ooopscrud = unity.CR(_ownerOpSettingCrud);
-            var oops = ooopscrud.GetByID(oopsguid);
+            var oopscrud = unity.CR(_ownerOpSettingCrud);
+            var oops = oopscrud.GetByID(oopsguid);
             //生成新操作流程
             if (oops != null)
             {
@@ -166,7 +166,7 @@ namespace SCM.WMS7.Service
                    && q.EXECUTE_STEP_SC != OrderOptionStep.Cancelled
                    && q.EXECUTE_STEP_SC != OrderOptionStep.Closed, true).OrderBy(p => p.SEQ_NO).ToList();                
                 oops.ORDER_OPERATION_FLOW = string.Join("-->", list.Select(p => p.EXECUTE_STEP_DESCR).ToArray());
-                ooopscrud.Update(oops);
+                oopscrud.Update(oops);
             }
             // The second commit saves only the rebuilt flow text; if it fails, the step changes
             // from the first commit stay.
