@@ -79,10 +79,10 @@ namespace SCM.WMS7.Service
                 // One history entry per unreceived pallet, each paired with the detail line and
                 // lot of the pallet's own line.
                 var skusGroups = details3.GroupBy(n => n.RECEIPT_ID);
-                var gpls = new List<ReceiptDetailHistoryEditDTO>();
+                var histories = new List<ReceiptDetailHistoryEditDTO>();
                 foreach (var group in skusGroups)
                 {
-                    gpls.AddRange(group.Select(n => function.GenerateReceiptDetailHistory(
+                    histories.AddRange(group.Select(n => function.GenerateReceiptDetailHistory(
                         details1.FirstOrDefault(d => d.RECEIPT_ID == group.Key && d.LINE_ID == n.RECEIPT_LINE_ID), n,
                         details2.FirstOrDefault(d => d.RECEIPT_ID == group.Key && d.LINE_ID == n.RECEIPT_LINE_ID))));
                 }
@@ -123,7 +123,7 @@ namespace SCM.WMS7.Service
                     cacheReceiptInfo.Set(group.Key);
                     var result = this.Receiving(unity, group.Key,
                          group.ToList().ToDictionary(n => n, n => (LotAttributeEditDTO)null),
-                         gpls.Where(n => n.RECEIPT_ID == group.Key).ToList(), null, C.R("InboundInfoService_000214"),
+                         histories.Where(n => n.RECEIPT_ID == group.Key).ToList(), null, C.R("InboundInfoService_000214"),
                          details2.Where(n => n.RECEIPT_ID == group.Key).ToList(), cacheReceiptInfo, true);
                     // An empty or null message from Receiving means success.
                     if (string.IsNullOrEmpty(result))
