@@ -137,11 +137,11 @@ namespace SCM.WMS7.Service
                     // OWNER_ID.
                     var ownerid = !string.IsNullOrEmpty(item.Key.SKU_OWNER_ID)? item.Key.SKU_OWNER_ID : item.Key.OWNER_ID;
 
-                    var getpkskukvs = getskudt.FirstOrDefault(q => q.OWNER_ID == ownerid && q.SKU_ID == item.Key.SKU_ID)?.PACK_ID;
+                    var skuPackId = getskudt.FirstOrDefault(q => q.OWNER_ID == ownerid && q.SKU_ID == item.Key.SKU_ID)?.PACK_ID;
 
                     // The pack from the stock row wins; the sku master pack is used only when the
                     // row had none.
-                    invQuery.PACK_ID = string.IsNullOrEmpty(invQuery.PACK_ID) ? getpkskukvs : invQuery.PACK_ID;
+                    invQuery.PACK_ID = string.IsNullOrEmpty(invQuery.PACK_ID) ? skuPackId : invQuery.PACK_ID;
 
                     invLQdto.Add(invQuery);
 
