@@ -217,24 +217,24 @@ namespace SCM.WMS7.Service
                 if (!bottomingInsertLast && lpns != null && lpns.Count > 0)
                 {
                     var nShippingPicks = new List<ShippingPickByLPNDTO>();
-                    var nn = shippingPicks.GroupBy(n => n.CUSTOMER_ID);
-                    var lpcs = new Dictionary<string, int>();
+                    var customerGroups = shippingPicks.GroupBy(n => n.CUSTOMER_ID);
+                    var lpnPositions = new Dictionary<string, int>();
                     for (var i = 0; i < lpns.Count; i++)
                     {
                         // The scanned LPNs must be distinct, because Dictionary.Add throws on a
                         // duplicate.
-                        lpcs.Add(lpns[i], i + 1);
+                        lpnPositions.Add(lpns[i], i + 1);
                     }
-                    foreach (var item in nn)
+                    foreach (var item in customerGroups)
                     {
-                        var aa = new List<KeyValuePair<ShippingPickByLPNDTO, int>>();
+                        var picksWithPosition = new List<KeyValuePair<ShippingPickByLPNDTO, int>>();
                         foreach (var item2 in item)
                         {
                             // Every row's LPN_ID has to be in the scanned list, or the lookup
                             // throws KeyNotFoundException.
-                            aa.Add(new KeyValuePair<ShippingPickByLPNDTO, int>(item2, lpcs[item2.LPN_ID]));
+                            picksWithPosition.Add(new KeyValuePair<ShippingPickByLPNDTO, int>(item2, lpnPositions[item2.LPN_ID]));
                         }
-                        nShippingPicks.AddRange(aa.OrderBy(n => n.Value).Select(n => n.Key));
+                        nShippingPicks.AddRange(picksWithPosition.OrderBy(n => n.Value).Select(n => n.Key));
 
                     }
 
@@ -243,22 +243,22 @@ namespace SCM.WMS7.Service
                 else if (!bottomingInsertLast && tolpns != null && tolpns.Count > 0)
                 {
                     var nShippingPicks = new List<ShippingPickByLPNDTO>();
-                    var nn = shippingPicks.GroupBy(n => n.CUSTOMER_ID);
-                    var lpcs = new Dictionary<string, int>();
+                    var customerGroups = shippingPicks.GroupBy(n => n.CUSTOMER_ID);
+                    var lpnPositions = new Dictionary<string, int>();
                     for (var i = 0; i < tolpns.Count; i++)
                     {
-                        lpcs.Add(tolpns[i], i + 1);
+                        lpnPositions.Add(tolpns[i], i + 1);
                     }
-                    foreach (var item in nn)
+                    foreach (var item in customerGroups)
                     {
-                        var aa = new List<KeyValuePair<ShippingPickByLPNDTO, int>>();
+                        var picksWithPosition = new List<KeyValuePair<ShippingPickByLPNDTO, int>>();
                         foreach (var item2 in item)
                         {
                             // Every row's TO_LPN_ID has to be in the target list, or the lookup
                             // throws KeyNotFoundException.
-                            aa.Add(new KeyValuePair<ShippingPickByLPNDTO, int>(item2, lpcs[item2.TO_LPN_ID]));
+                            picksWithPosition.Add(new KeyValuePair<ShippingPickByLPNDTO, int>(item2, lpnPositions[item2.TO_LPN_ID]));
                         }
-                        nShippingPicks.AddRange(aa.OrderBy(n => n.Value).Select(n => n.Key));
+                        nShippingPicks.AddRange(picksWithPosition.OrderBy(n => n.Value).Select(n => n.Key));
 
                     }
 
