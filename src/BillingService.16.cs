@@ -199,8 +199,8 @@ namespace SCM.WMS7.Service
 							TableDescription = (lang.ToUpper() != "ZH-CN" && lang.ToUpper() != "ZH-TW") ? tableNameInfo.TABLE_NAME_EN : tableNameInfo.TABLE_NAME
 						};
 						List<PropertyInfo> tableFileds = DDLHelper.GetTableColumns(billingPriceMethod.VALUE_TABLE);
-						var aa = tableFileds.Select(x => new ConstraintField() { FieldValue = x.Name, FieldName = x.Name.R(), FieldType = DDLHelper.GetFieldType(x.Name, tableFileds).ToString() });
-						valueTable.Columns = aa.ToList();
+						var valueFields = tableFileds.Select(x => new ConstraintField() { FieldValue = x.Name, FieldName = x.Name.R(), FieldType = DDLHelper.GetFieldType(x.Name, tableFileds).ToString() });
+						valueTable.Columns = valueFields.ToList();
 						cList.Add(new BillingRateConstraintTable() { ConstraintType = BillingRateConstraintType.ResultValueSelect, Table = valueTable });
 					}
 				}
