@@ -56,17 +56,17 @@ namespace SCM.WMS7.Service
             var skus = receiptDetailEditDTOs.Select(s => s.SKU_ID);
             // Only boms whose SPLIT_CONTORL contains "10" are split. Lines for other SKUs pass
             // through untouched.
-            List<bom> aa = _repo.GetByQuery<bom>(p => skus.Contains(p.SKU_ID) && p.SPLIT_CONTORL.Contains("10"));
+            List<bom> splitBoms = _repo.GetByQuery<bom>(p => skus.Contains(p.SKU_ID) && p.SPLIT_CONTORL.Contains("10"));
 
-            if (aa == null || aa.Count == 0)
+            if (splitBoms == null || splitBoms.Count == 0)
             {
                 return receiptDetailEditDTOs;
             }
-            var bomIDList = aa.Select(d => d.BOM_ID);
+            var bomIDList = splitBoms.Select(d => d.BOM_ID);
             List<bom_detail> bomDetailList = _repo.GetByQuery<bom_detail>(p => bomIDList.Contains(p.BOM_ID));
 
             List<ReceiptDetailEditDTO> newreceiptDetailEditDTOs = new List<ReceiptDetailEditDTO>();
-            var bomsku = aa.Select(d => d.SKU_ID); //主sku的bom列表
+            var bomsku = splitBoms.Select(d => d.SKU_ID); //主sku的bom列表
                                                    //是组合的订单
             var newReceiptDetails = receiptDetailEditDTOs.FindAll(d => !bomsku.Contains(d.SKU_ID));
             if (newReceiptDetails != null && newReceiptDetails.Any())
@@ -74,7 +74,7 @@ namespace SCM.WMS7.Service
                 newreceiptDetailEditDTOs.AddRange(newReceiptDetails);
             }
             //根据bom创建子级单据行
-            aa.ForEach(d =>
+            splitBoms.ForEach(d =>
             {
 
                 // A kit SKU may appear on several receipt lines. Each of those lines is split on
