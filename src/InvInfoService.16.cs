@@ -162,9 +162,9 @@ namespace SCM.WMS7.Service
                         // notification is sent, and the method returns early.
                         if (!string.IsNullOrEmpty(IsAvaInv) && IsAvaInv.ToUpper() == "AVA")
                         {
-                            var aa = unitOfWork.DataContext.replenishment.AsNoTracking().Where(searchParameters.QueryModel, "");
+                            var replenishmentQuery = unitOfWork.DataContext.replenishment.AsNoTracking().Where(searchParameters.QueryModel, "");
 
-                            var rep = aa.OrderBy(o => o.REPLENISHMENT_ID).FirstOrDefault();
+                            var rep = replenishmentQuery.OrderBy(o => o.REPLENISHMENT_ID).FirstOrDefault();
                             CheckEditSetting(unity, rep, toloc, options);
                             decimal actualRepQty = repqty;
                             if (uomid != null && !string.IsNullOrWhiteSpace(uomid))
