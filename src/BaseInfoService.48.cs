@@ -252,10 +252,10 @@ namespace SCM.WMS7.Service
 
         public List<InventoryHistoryQueryDTO> GetInventoryHistoryList(WHConfigQueryDTO whconfig, string invDay = null)
         {
-            var cc = UnityTool.GetUnityContainer(ref whconfig).Resolve<CrudRepository<Model.Models.inventory_history>>();
+            var historyRepo = UnityTool.GetUnityContainer(ref whconfig).Resolve<CrudRepository<Model.Models.inventory_history>>();
             // All unbilled rows are returned. Unlike the other lists, this is neither ordered nor
             // capped.
-            List<Model.Models.inventory_history> query = cc.GetByQuery(q => q.IS_BILLING == "N");
+            List<Model.Models.inventory_history> query = historyRepo.GetByQuery(q => q.IS_BILLING == "N");
             List<InventoryHistoryQueryDTO> dtos = new List<InventoryHistoryQueryDTO>();
             Mapper.Map(query, dtos);
             return dtos;
