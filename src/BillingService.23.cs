@@ -216,8 +216,8 @@ namespace SCM.WMS7.Service
                                     if (!string.IsNullOrEmpty(paras.BILL_DATE) && queryRateBillDate.Count > 0)
                                     {
                                         var rateData = queryRateBillDate.FirstOrDefault();
-                                        List<string> abc = new List<string>() { "Storage", "Rental" };
-                                        if (!abc.Contains(rateData.BILLING_BUSINESS_TYPE_SC))
+                                        List<string> storageRentalTypes = new List<string>() { "Storage", "Rental" };
+                                        if (!storageRentalTypes.Contains(rateData.BILLING_BUSINESS_TYPE_SC))
                                         {
                                             DateTime dt;
                                             if (rateData.EFFECTIVE_DATE != null && rateData.EFFECTIVE_DATE != DateTime.MinValue)
@@ -328,8 +328,8 @@ namespace SCM.WMS7.Service
                                     if (!string.IsNullOrEmpty(priceMethodPara2.BILL_DATE) && queryRateBillDate.Count > 0)
                                     {
                                         var rateData = queryRateBillDate.FirstOrDefault();
-                                        List<string> abc = new List<string>() { "Storage", "Rental" };
-                                        if (!abc.Contains(rateData.BILLING_BUSINESS_TYPE_SC))
+                                        List<string> storageRentalTypes = new List<string>() { "Storage", "Rental" };
+                                        if (!storageRentalTypes.Contains(rateData.BILLING_BUSINESS_TYPE_SC))
                                         {
                                             DateTime dt;
                                             if (rateData.EFFECTIVE_DATE != null && rateData.EFFECTIVE_DATE != DateTime.MinValue)
