@@ -130,12 +130,12 @@ namespace SCM.WMS7.Service
                                 OWNER_ID = x.Key.OWNER_ID,
                                 HOLD_QTY = x.Sum(p => p.HOLD_QTY)
                             }).ToList();
-                            int zz = pageData.AsQueryable().Where(seachParameters_hold_status.QueryModel).Count();
+                            int totalCount = pageData.AsQueryable().Where(seachParameters_hold_status.QueryModel).Count();
                             // The hold condition runs in memory on summed HOLD_QTY, after grouping
                             // by owner and item.
                             var listData = pageData.AsQueryable().Where(seachParameters_hold_status.QueryModel).Sort(seachParameters_hold_status.PageInfo);
                             // TotalCount is the number of groups that meet the hold condition.
-                            seachParameters.PageInfo.TotalCount = zz;
+                            seachParameters.PageInfo.TotalCount = totalCount;
                             foreach (var item in listData.ToList())
                             {
                                 // A new id is made on every call, so ids are not stable between
@@ -256,12 +256,12 @@ namespace SCM.WMS7.Service
                                 OWNER_NAME = x.First().OWNER_NAME,
                                 UOM_NAME = x.Key.UOM_NAME
                             }).ToList();
-                            int zz = pageData.AsQueryable().Where(seachParameters_qty.QueryModel).Count();
+                            int totalCount = pageData.AsQueryable().Where(seachParameters_qty.QueryModel).Count();
                             // Quantity conditions moved out above are applied here to the summed
                             // totals.
                             var listData = pageData.AsQueryable().Where(seachParameters_qty.QueryModel).Sort(seachParameters_qty.PageInfo);
                             // TotalCount is the number of groups that meet the quantity conditions.
-                            seachParameters.PageInfo.TotalCount = zz;
+                            seachParameters.PageInfo.TotalCount = totalCount;
                             foreach (var item in listData.ToList())
                             {
                                 item.GUID = Guid.NewGuid().ToString();
