@@ -108,10 +108,10 @@ namespace SCM.WMS7.Service {
                 // Standard orders can be edited only while New. Dynamic orders stay editable
                 // through PartAssemlby.
                 if(IsStandardAssembly) {
-                    CheckOrderStatus((int)AssemblyOrderStatus.New);
+                    CheckOrderStatus(AssemblyOrderStatus.New);
                 }
                 else {
-                    CheckOrderStatus((int)AssemblyOrderStatus.New, (int)AssemblyOrderStatus.PartAllocated, (int)AssemblyOrderStatus.Allocated, (int)AssemblyOrderStatus.PartPicked, (int)AssemblyOrderStatus.Picked, (int)AssemblyOrderStatus.Moved, (int)AssemblyOrderStatus.PartAssemlby);
+                    CheckOrderStatus(AssemblyOrderStatus.New, AssemblyOrderStatus.PartAllocated, AssemblyOrderStatus.Allocated, AssemblyOrderStatus.PartPicked, AssemblyOrderStatus.Picked, AssemblyOrderStatus.Moved, AssemblyOrderStatus.PartAssemlby);
                 }
 
                 // A dynamic order may not be switched back to standard mode.
@@ -124,7 +124,7 @@ namespace SCM.WMS7.Service {
                 adto.ToModel(assemblyorder);
                 // A status of zero or below from the DTO is reset to New.
                 if(assemblyorder.ASSEMBLY_STATUS <= 0) {
-                    assemblyorder.ASSEMBLY_STATUS = (int)AssemblyOrderStatus.New;
+                    assemblyorder.ASSEMBLY_STATUS = AssemblyOrderStatus.New;
                 }
 
                 assemblyorder.AutoFillModelData(_unity, true);
