@@ -50,7 +50,7 @@ namespace SCM.WMS7.Service
       detail.LINE_ID = allocateInfo.ORDER_LINE_ID;
       detail.ALLOCATED_QTY = allocateInfo.ALLOCATED_QTY;
       detail.ASSEMBLY_STATUS = "10";
-      detail.HANDOVER_STATUS_SC = (int)HandOverStatusEnum.New;
+      detail.HANDOVER_STATUS_SC = HandOverStatusEnum.New;
       AutoFillModelData(detail);
 
       var details = new List<assembly_pick_detail>();
