@@ -205,7 +205,7 @@ namespace SCM.WMS7.Service
                         {
                             throw new BusinessException("WebApiService_000133".R());
                         }
-                        if (container.STATUS != (int)ShippingContainerStatus.New)
+                        if (container.STATUS != ShippingContainerStatus.New)
                         {
                             throw new BusinessException("WebApiService_000134".R());
                         }
