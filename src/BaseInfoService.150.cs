@@ -227,7 +227,7 @@ namespace SCM.WMS7.Service
                     };
                     // Both processors are told to skip the Pick option step and to use single-row
                     // order updates.
-                    allocationProc.SkipStep = (int)DTO.Enum.OrderOptionStep.Pick;
+                    allocationProc.SkipStep = DTO.Enum.OrderOptionStep.Pick;
                     // Both processors have auto-commit disabled so neither commits its own part;
                     // the shared wrap commits them together after picking succeeds.
                     allocationProc.DisabledAutoCommit();
@@ -239,7 +239,7 @@ namespace SCM.WMS7.Service
                     pickProc.DisabledAutoCommit();
                     pickProc.SetRelatedData(cacheShpData);
                     pickProc.SetOptions(allocOption);
-                    pickProc.SkipStep = (int)DTO.Enum.OrderOptionStep.Pick;
+                    pickProc.SkipStep = DTO.Enum.OrderOptionStep.Pick;
                     // Pick ignores the usual status check, since allocation in the same
                     // transaction has just changed the line status.
                     pickProc.SetIsProcessIgnoreStatus(true);
