@@ -32,7 +32,7 @@ namespace SCM.WMS7.Service
                     sod.STOCKUP_QTY = pickQty;
                     // Zero resets the line to New; otherwise the status follows STOCKUP_QTY
                     // against ORDER_QTY.
-                    sod.STOCKUP_STATUS_SC = sod.STOCKUP_QTY == 0m ? (int)OrderStockupStatus.New : (sod.STOCKUP_QTY >= sod.ORDER_QTY ? (int)OrderStockupStatus.Stockup : (int)OrderStockupStatus.PartStockup);
+                    sod.STOCKUP_STATUS_SC = sod.STOCKUP_QTY == 0m ? OrderStockupStatus.New : (sod.STOCKUP_QTY >= sod.ORDER_QTY ? OrderStockupStatus.Stockup : OrderStockupStatus.PartStockup);
                     _repo.Update(sod);
 
                     var susd = _repo.Get<SCM.WMS7.Model.Models.shipping_stockup_detail>(s => s.SHIPPING_ORDER_ID == orderIds && s.SKU_ID == skuId);
