@@ -281,7 +281,7 @@ namespace SCM.WMS7.Service
                 {
                     // Success means every container that was found is in Review. Ids with no
                     // matching row are not checked.
-                    if (item.STATUS != (int)ShippingContainerStatus.Review)
+                    if (item.STATUS != ShippingContainerStatus.Review)
                     {
                         notSuccessiedContainers = true;
                         LogEx.LogInfo($"示例客户语音拣货,更新容器失败 容器id:{item}");
