@@ -86,7 +86,7 @@ namespace SCM.WMS7.Service
                                     switch (item.PROCESS_STATUS)
                                     {
                                         //执行中
-                                        case (int)DTO.Enum.ProcessStatus.Executing:
+                                        case DTO.Enum.ProcessStatus.Executing:
                                             // GetValueOrDefault turns a null begin date into
                                             // DateTime.MinValue. An executing step with no begin
                                             // date therefore shows "0001/01/01 00:00:00", not a
@@ -96,14 +96,14 @@ namespace SCM.WMS7.Service
                                             processStartDate = item.EXECUTE_B_DATE.GetValueOrDefault().ToString("yyyy/MM/dd HH:mm:ss");
                                             break;
                                         //已結案
-                                        case (int)DTO.Enum.ProcessStatus.Finish:
+                                        case DTO.Enum.ProcessStatus.Finish:
                                             // A finished step gets both times. A null in either
                                             // column shows as the MinValue text described above.
                                             processStartDate = item.EXECUTE_B_DATE.GetValueOrDefault().ToString("yyyy/MM/dd HH:mm:ss");
                                             processEndDate = item.EXECUTE_E_DATE.GetValueOrDefault().ToString("yyyy/MM/dd HH:mm:ss");
                                             break;
                                         //未开始
-                                        case (int)DTO.Enum.ProcessStatus.NotStart:
+                                        case DTO.Enum.ProcessStatus.NotStart:
                                         // NotStart falls through to default, so both times stay as
                                         // empty strings.
                                         default:
@@ -209,16 +209,16 @@ namespace SCM.WMS7.Service
                                     switch (item.PROCESS_STATUS)
                                     {
                                         //执行中
-                                        case (int)DTO.Enum.ProcessStatus.Executing:
+                                        case DTO.Enum.ProcessStatus.Executing:
                                             processStartDate = item.EXECUTE_B_DATE.GetValueOrDefault().ToString("yyyy/MM/dd HH:mm:ss");
                                             break;
                                         //已結案
-                                        case (int)DTO.Enum.ProcessStatus.Finish:
+                                        case DTO.Enum.ProcessStatus.Finish:
                                             processStartDate = item.EXECUTE_B_DATE.GetValueOrDefault().ToString("yyyy/MM/dd HH:mm:ss");
                                             processEndDate = item.EXECUTE_E_DATE.GetValueOrDefault().ToString("yyyy/MM/dd HH:mm:ss");
                                             break;
                                         //未开始
-                                        case (int)DTO.Enum.ProcessStatus.NotStart:
+                                        case DTO.Enum.ProcessStatus.NotStart:
                                         default:
                                             break;
                                     }
@@ -822,16 +822,16 @@ namespace SCM.WMS7.Service
                                     switch (item.PROCESS_STATUS)
                                     {
                                         //执行中
-                                        case (int)SCM.WMS7.DTO.Enum.ProcessStatus.Executing:
+                                        case SCM.WMS7.DTO.Enum.ProcessStatus.Executing:
                                             startDate = item.EXECUTE_B_DATE.GetValueOrDefault().ToString("yyyy/MM/dd HH:mm:ss");
                                             break;
                                         //已結案
-                                        case (int)SCM.WMS7.DTO.Enum.ProcessStatus.Finish:
+                                        case SCM.WMS7.DTO.Enum.ProcessStatus.Finish:
                                             startDate = item.EXECUTE_B_DATE.GetValueOrDefault().ToString("yyyy/MM/dd HH:mm:ss");
                                             endDate = item.EXECUTE_E_DATE.GetValueOrDefault().ToString("yyyy/MM/dd HH:mm:ss");
                                             break;
                                         //未开始
-                                        case (int)SCM.WMS7.DTO.Enum.ProcessStatus.NotStart:
+                                        case SCM.WMS7.DTO.Enum.ProcessStatus.NotStart:
                                         default:
                                             break;
                                     }
@@ -873,16 +873,16 @@ namespace SCM.WMS7.Service
                                     switch (item.PROCESS_STATUS)
                                     {
                                         //执行中
-                                        case (int)SCM.WMS7.DTO.Enum.ProcessStatus.Executing:
+                                        case SCM.WMS7.DTO.Enum.ProcessStatus.Executing:
                                             startDate = item.EXECUTE_B_DATE.GetValueOrDefault().ToString("yyyy/MM/dd HH:mm:ss");
                                             break;
                                         //已結案
-                                        case (int)SCM.WMS7.DTO.Enum.ProcessStatus.Finish:
+                                        case SCM.WMS7.DTO.Enum.ProcessStatus.Finish:
                                             startDate = item.EXECUTE_B_DATE.GetValueOrDefault().ToString("yyyy/MM/dd HH:mm:ss");
                                             endDate = item.EXECUTE_E_DATE.GetValueOrDefault().ToString("yyyy/MM/dd HH:mm:ss");
                                             break;
                                         //未开始
-                                        case (int)SCM.WMS7.DTO.Enum.ProcessStatus.NotStart:
+                                        case SCM.WMS7.DTO.Enum.ProcessStatus.NotStart:
                                         default:
                                             break;
                                     }
