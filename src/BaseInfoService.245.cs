@@ -51,24 +51,24 @@ namespace SCM.WMS7.Service
 
                     decimal? sumqty = cnlis.Sum(s => { return s.STOCKUP_QTY; });
                     decimal? pickedqty = cnlis.Sum(s => { return s.PICKED_QTY; });
-                    int cnstatus = (int)ShippingContainerStatus.PartPick;
+                    int cnstatus = ShippingContainerStatus.PartPick;
                     if (pickedqty == sumqty)
                     {
-                        cnstatus = (int)ShippingContainerStatus.Pick;
+                        cnstatus = ShippingContainerStatus.Pick;
                     }
                     else
-                        cnstatus = (int)ShippingContainerStatus.PartPick;
+                        cnstatus = ShippingContainerStatus.PartPick;
                     if (Iscompel == "Y")
                     {
-                        cnstatus = (int)ShippingContainerStatus.Pick;
+                        cnstatus = ShippingContainerStatus.Pick;
                     }
-                    var cns = cnsrepo.GetByQuery(s => s.ORDER_ID == shippcontainer.SHIPPING_CONTAINER_ID && s.STATUS == (int)ShippingContainerStatus.Pick).FirstOrDefault();
+                    var cns = cnsrepo.GetByQuery(s => s.ORDER_ID == shippcontainer.SHIPPING_CONTAINER_ID && s.STATUS == ShippingContainerStatus.Pick).FirstOrDefault();
                     if (cns != null)
                     {
                         if (IsUpdateContainerStatus)
                         {
                         
-                            if (cnstatus == (int)ShippingContainerStatus.PartPick)
+                            if (cnstatus == ShippingContainerStatus.PartPick)
                             {
                           
                                 cns.EXECUTE_B_DATE = DateTime.Now;
@@ -91,7 +91,7 @@ namespace SCM.WMS7.Service
                             shippcontainer.STATUS = cnstatus;
                             cnrepo.Update(shippcontainer);
                         }
-                        if (cnstatus == (int)ShippingContainerStatus.Pick)
+                        if (cnstatus == ShippingContainerStatus.Pick)
                         {
                             foreach (var detail in cnlis)
                             {
