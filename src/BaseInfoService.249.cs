@@ -185,7 +185,7 @@ namespace SCM.WMS7.Service
                 WaveQueryDTO waveModel = waveList.First();
                 // Only orders past New are included, and cancelled or closed orders are excluded.
                 // The page size of 9999 bounds how many orders are read.
-                var shippingods = shippingService.Search(CommonMethod.BuildSearchParameters(9999, new ConditionItem() { Field = "WAVE_ID", Value = waveId }, new ConditionItem() { Field = "ORDER_STATUS_SC", Value = new int[] { (int)OrderStatus.New, (int)CommonStatus.Cancelled, (int)CommonStatus.Closed }, Method = QueryMethod.NOTIN }));
+                var shippingods = shippingService.Search(CommonMethod.BuildSearchParameters(9999, new ConditionItem() { Field = "WAVE_ID", Value = waveId }, new ConditionItem() { Field = "ORDER_STATUS_SC", Value = new int[] { OrderStatus.New, (int)CommonStatus.Cancelled, (int)CommonStatus.Closed }, Method = QueryMethod.NOTIN }));
                 List<string> shippingOrderIds = shippingods.Select(n => n.SHIPPING_ORDER_ID).ToList();
                 if (shippingOrderIds.Count > 0)
                 {
