@@ -132,7 +132,7 @@ namespace SCM.WMS7.Service
                 LPN_NO = lpnId,
                 SHIPPING_CONTAINER_TYPE = containerType,
                 PICK_MODE = pickMode,
-                STATUS = (int)SCM.WMS7.DTO.Enum.ShippingContainerStatus.New,
+                STATUS = SCM.WMS7.DTO.Enum.ShippingContainerStatus.New,
                 CONTAINER_CREATION_MODE=SCM.WMS7.DTO.Enum.ShippingContainerCreateMode.EDI
             };
 
@@ -317,8 +317,8 @@ namespace SCM.WMS7.Service
                     Method = QueryMethod.In,
                     Value = new int[]
                     {
-                        (int)SCM.WMS7.DTO.Enum.ShippingContainerStatus.New,
-                        (int)SCM.WMS7.DTO.Enum.ShippingContainerStatus.Pick
+                        SCM.WMS7.DTO.Enum.ShippingContainerStatus.New,
+                        SCM.WMS7.DTO.Enum.ShippingContainerStatus.Pick
                     }
                 });
             }
