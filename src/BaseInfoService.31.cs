@@ -162,14 +162,14 @@ namespace SCM.WMS7.Service
                   && q.EXPIRATION_DATE >= DateTime.Now
                   && ((q.RATE_EFFECTIVE_DATE <= DateTime.Now || q.RATE_EFFECTIVE_DATE == null)
                   && (q.RATE_EXPIRATION_DATE >= DateTime.Now || q.RATE_EXPIRATION_DATE == null))
-                  && q.STATUS == ((int)ContractStatus.Active), false);
+                  && q.STATUS == (ContractStatus.Active), false);
 
                 var contractDataSql2 =  dts.GetQueryableByQuery(q => q.BILLING_BUSINESS_TYPE_SC == BillBusinessType.Storage
                  && q.EFFECTIVE_DATE <= DateTime.Now
                  && q.EXPIRATION_DATE >= DateTime.Now
                  && ((q.RATE_EFFECTIVE_DATE <= DateTime.Now || q.RATE_EFFECTIVE_DATE == null)
                  && (q.RATE_EXPIRATION_DATE >= DateTime.Now || q.RATE_EXPIRATION_DATE == null))
-                 && q.STATUS == ((int)ContractStatus.Active), false);
+                 && q.STATUS == (ContractStatus.Active), false);
 
 
                 List<v_contract_rate_charge> v_contract_rate_charge000 = new List<v_contract_rate_charge>();
