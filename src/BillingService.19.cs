@@ -107,7 +107,7 @@ namespace SCM.WMS7.Service
                                              q.RATE_EFFECTIVE_DATE == null)
                                          && (q.RATE_EXPIRATION_DATE >= DateTime.Now ||
                                              q.RATE_EXPIRATION_DATE == null)
-                                         && q.STATUS == (int)ContractStatus.Active, true, false);
+                                         && q.STATUS == ContractStatus.Active, true, false);
 
                 var rates2 = chargeRepository2
                         .GetByQuery(q => q.BILLING_BUSINESS_TYPE_SC == BillBusinessType.Storage
@@ -117,7 +117,7 @@ namespace SCM.WMS7.Service
                                              q.RATE_EFFECTIVE_DATE == null)
                                          && (q.RATE_EXPIRATION_DATE >= DateTime.Now ||
                                              q.RATE_EXPIRATION_DATE == null)
-                                         && q.STATUS == (int)ContractStatus.Active, true, false);
+                                         && q.STATUS == ContractStatus.Active, true, false);
                 rates.AddRange(WmsAutoMapper.Mapper.Map<List<v_contract_rate_charge2>, List<v_contract_rate_charge>>(rates2));
                 //对计费方案进行过滤
                 rates = CommonMethod.UnionRate(rates);
