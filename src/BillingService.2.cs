@@ -484,11 +484,11 @@ namespace SCM.WMS7.Service
                 billing_invoice_status invoiceStatus = statusIO.FirstOrDefault(f => f.STATUS == status);
                 if (forward)
                 {
-                    if (status == (int)ProcessStatus.Processing && receivable.STATUS != (decimal)ProcessStatus.New)
+                    if (status == ProcessStatus.Processing && receivable.STATUS != (decimal)ProcessStatus.New)
                     {
                         throw new Exception(receivable.RECEIVABLE_ID + "," + C.R("BillingService_000006"));
                     }
-                    else if (status == (int)ProcessStatus.Complete && receivable.STATUS != (decimal)ProcessStatus.Processing)
+                    else if (status == ProcessStatus.Complete && receivable.STATUS != (decimal)ProcessStatus.Processing)
                     {
                         throw new Exception(receivable.RECEIVABLE_ID + "," + C.R("BillingService_000010"));
                     }
@@ -500,7 +500,7 @@ namespace SCM.WMS7.Service
                 {
                     // Rolling back to New is only allowed from Processing or from 15, the status a
                     // failed remote withdrawal leaves behind, so a failed rollback can be retried.
-                    if (status == (int)ProcessStatus.New && receivable.STATUS != (decimal)ProcessStatus.Processing && receivable.STATUS != 15)
+                    if (status == ProcessStatus.New && receivable.STATUS != (decimal)ProcessStatus.Processing && receivable.STATUS != 15)
                     {
                         throw new Exception(receivable.RECEIVABLE_ID + "," + C.R("BillingService_000053"));
                     }
