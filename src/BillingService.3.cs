@@ -72,11 +72,11 @@ namespace SCM.WMS7.Service
                 {
                     // Forward moves are only New to Processing and Processing to Complete; other
                     // target statuses pass without a state check.
-                    if (status == (int)ProcessStatus.Processing && payable.STATUS != (int)ProcessStatus.New)
+                    if (status == ProcessStatus.Processing && payable.STATUS != ProcessStatus.New)
                     {
                         throw new Exception($"{payable.PAYABLE_ID + "," + C.R("BillingService_000006")}");
                     }
-                    if (status == (int)ProcessStatus.Complete && payable.STATUS != (int)ProcessStatus.Processing)
+                    if (status == ProcessStatus.Complete && payable.STATUS != ProcessStatus.Processing)
                     {
                         throw new Exception($"{payable.PAYABLE_ID + "," + C.R("BillingService_000010")}");
                     }
@@ -88,7 +88,7 @@ namespace SCM.WMS7.Service
                 {
                     // Going back to New requires the bill to be Processing. The row that gets its
                     // execute stamp cleared is the one for status + 10, the step being undone.
-                    if (status == (int)ProcessStatus.New && payable.STATUS != (int)ProcessStatus.Processing)
+                    if (status == ProcessStatus.New && payable.STATUS != ProcessStatus.Processing)
                     {
                         throw new Exception($"{payable.PAYABLE_ID + "," + C.R("BillingService_000010")}");
                     }
