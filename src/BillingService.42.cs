@@ -100,7 +100,7 @@ namespace SCM.WMS7.Service
             // expiration dates.
             return crudRepo.GetByQuery<billing_contract>(n => n.CONTRACT_TYPE_SC == type
                                                               && n.CHARGE_OBJECT_ID == objectId
-                                                              && n.STATUS == (int)ContractStatus.Active
+                                                              && n.STATUS == ContractStatus.Active
                                                               && n.EFFECTIVE_DATE <= DateTime.Now
                                                               && n.EXPIRATION_DATE >= DateTime.Now, true);
         }
