@@ -447,7 +447,7 @@ namespace SCM.WMS7.Service
                     // Processing to Complete; any other target status passes without a check.
                     if (status == ProcessStatus.Processing)
                     {
-                        if (rent.STATUS != (int)ProcessStatus.New)
+                        if (rent.STATUS != ProcessStatus.New)
                         {
                             throw new Exception(rent.RENT_ID + "," + C.R("BillingService_000006"));
                         }
@@ -455,7 +455,7 @@ namespace SCM.WMS7.Service
                     }
                     if (status == ProcessStatus.Complete)
                     {
-                        if (rent.STATUS != (int)ProcessStatus.Processing)
+                        if (rent.STATUS != ProcessStatus.Processing)
                         {
                             throw new Exception(rent.RENT_ID + "," + C.R("BillingService_000010"));
                         }
@@ -472,14 +472,14 @@ namespace SCM.WMS7.Service
                     // back to Processing.
                     if (status == ProcessStatus.New)
                     {
-                        if (rent.STATUS != (int)ProcessStatus.Processing)
+                        if (rent.STATUS != ProcessStatus.Processing)
                         {
                             throw new Exception(rent.RENT_ID + "," + C.R("BillingService_000010"));
                         }
                     }
                     if (status == ProcessStatus.Processing)
                     {
-                        if (rent.STATUS != (int)ProcessStatus.Complete)
+                        if (rent.STATUS != ProcessStatus.Complete)
                         {
                             throw new Exception(rent.RENT_ID + "," + C.R("BillingService_000011"));
                         }
