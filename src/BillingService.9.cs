@@ -88,16 +88,16 @@ namespace SCM.WMS7.Service
                     // passes these checks without a check.
                     if (forward)
                     {
-                        if (status == (int)ProcessStatus.Processing)
+                        if (status == ProcessStatus.Processing)
                         {
-                            if (rent.STATUS != (int)ProcessStatus.New)
+                            if (rent.STATUS != ProcessStatus.New)
                             {
                                 throw new Exception(rent.RENT_ID + "," + C.R("BillingService_000006"));
                             }
                         }
-                        if (status == (int)ProcessStatus.Complete)
+                        if (status == ProcessStatus.Complete)
                         {
-                            if (rent.STATUS != (int)ProcessStatus.Processing)
+                            if (rent.STATUS != ProcessStatus.Processing)
                             {
                                 throw new Exception(rent.RENT_ID + "," + C.R("BillingService_000010"));
                             }
@@ -106,16 +106,16 @@ namespace SCM.WMS7.Service
                     }
                     else
                     {
-                        if (status == (int)ProcessStatus.New)
+                        if (status == ProcessStatus.New)
                         {
-                            if (rent.STATUS != (int)ProcessStatus.Processing)
+                            if (rent.STATUS != ProcessStatus.Processing)
                             {
                                 throw new Exception(rent.RENT_ID + "," + C.R("BillingService_000010"));
                             }
                         }
-                        if (status == (int)ProcessStatus.Processing)
+                        if (status == ProcessStatus.Processing)
                         {
-                            if (rent.STATUS != (int)ProcessStatus.Complete)
+                            if (rent.STATUS != ProcessStatus.Complete)
                             {
                                 throw new Exception(rent.RENT_ID + "," + C.R("BillingService_000011"));
                             }
@@ -301,7 +301,7 @@ namespace SCM.WMS7.Service
                                 // overwritten and reset to New.
                                 if (!string.IsNullOrEmpty(operation))
                                 {
-                                    if (model.STATUS != (int)ProcessStatus.New)
+                                    if (model.STATUS != ProcessStatus.New)
                                     {
                                         resultList.Add(new List<object> { item, string.Format("{0},{1}，{2}!", item.CONTRACT_ID, C.R("BillingService_000006"), C.R("BillingService_000017")) });
                                         continue;
@@ -342,7 +342,7 @@ namespace SCM.WMS7.Service
                                 WmsAutoMapper.Mapper.Map(item, model);
                                 // Every import leaves the contract in New, whatever status the
                                 // mapped item held.
-                                model.STATUS = (int)ProcessStatus.New;
+                                model.STATUS = ProcessStatus.New;
                                 AutoFillModelData(model);
                                 operationLogProcessor.Log(new OperationInfo { BussnessId = model.CONTRACT_ID, OperationModule = OperationModule.CONTRACT, Operation = Operation.Edit });
                             }
@@ -366,7 +366,7 @@ namespace SCM.WMS7.Service
                                 model = new billing_contract();
                                 WmsAutoMapper.Mapper.Map(item, model);
                                 AutoFillModelData(model);
-                                model.STATUS = (int)ProcessStatus.New;
+                                model.STATUS = ProcessStatus.New;
                                 billingContractModel.Insert(model);
                                 operationLogProcessor.Log(new OperationInfo { BussnessId = model.CONTRACT_ID, OperationModule = OperationModule.CONTRACT, Operation = Operation.New });
 
