@@ -272,13 +272,13 @@ namespace SCM.WMS7.Service
                                 // cleared.
                                 if (r1.EXECUTE_RPSTEP_SC == (int)DTO.Enum.CommonStatus.Cancelled || r1.EXECUTE_RPSTEP_SC == (int)DTO.Enum.CommonStatus.New)
                                 {
-                                    r1.PROCESS_STATUS = (int)DTO.Enum.ProcessStatus.Complete;
+                                    r1.PROCESS_STATUS = DTO.Enum.ProcessStatus.Complete;
                                     r1.EXECUTE_B_DATE = r1.EXECUTE_B_DATE != null && r1.EXECUTE_B_DATE != DateTime.MinValue ? r1.EXECUTE_B_DATE : DateTime.Now;
                                     r1.EXECUTE_E_DATE = r1.EXECUTE_E_DATE != null && r1.EXECUTE_E_DATE != DateTime.MinValue ? r1.EXECUTE_E_DATE : DateTime.Now;
                                 }
                                 else
                                 {
-                                    r1.PROCESS_STATUS = (int)DTO.Enum.ProcessStatus.New;
+                                    r1.PROCESS_STATUS = DTO.Enum.ProcessStatus.New;
                                     r1.EXECUTE_B_DATE = null;
                                     r1.EXECUTE_E_DATE = null;
                                 }
