@@ -857,7 +857,7 @@ namespace SCM.WMS7.Service
                 foreach (var step in processList)
                 {
                     var isDone = step.EXECUTE_RPSTEP_SC == (int)DTO.Enum.CommonStatus.Cancelled || step.EXECUTE_RPSTEP_SC == (int)DTO.Enum.CommonStatus.New;
-                    step.PROCESS_STATUS = isDone ? (int)DTO.Enum.ProcessStatus.Complete : (int)DTO.Enum.ProcessStatus.New;
+                    step.PROCESS_STATUS = isDone ? DTO.Enum.ProcessStatus.Complete : DTO.Enum.ProcessStatus.New;
                     step.EXECUTE_B_DATE = isDone ? step.EXECUTE_B_DATE ?? DateTime.Now : null;
                     step.EXECUTE_E_DATE = isDone ? step.EXECUTE_E_DATE ?? DateTime.Now : null;
                     crud.Update(step);
