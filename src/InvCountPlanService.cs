@@ -74,7 +74,7 @@ namespace SCM.WMS7.Service
         {
             if (entity.STATUS == 0)
             {
-                entity.STATUS =(int)ProcessStatus.New;
+                entity.STATUS =ProcessStatus.New;
             }
             CommonMethod.ConvertNULL(entity, true);
         }
