@@ -268,7 +268,7 @@ namespace SCM.WMS7.Service
         public List<DTO.Query.LotTemplateDetailQueryDTO> InvSerialMovePreCheck(List<string> serialId)
         {
             var serialList = _repo.GetByIDsAsync<inv_serial>(c => c.SERIAL_GUID, serialId).Result;
-            if (serialList.Any(c => c.SERIAL_STATUS != (int)EnumOrder.InvSerialStatus.Normal))
+            if (serialList.Any(c => c.SERIAL_STATUS != EnumOrder.InvSerialStatus.Normal))
             {
                 throw new BusinessException(C.R("请选择正常状态的序列号转移"));
             }
