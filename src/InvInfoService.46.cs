@@ -66,7 +66,7 @@ namespace SCM.WMS7.Service
             // rejected.
             switch (modelmove.MOVE_STATUS_SC)
             {
-                case (int)InvMoveStatus.New:
+                case InvMoveStatus.New:
                     break;
                 default:
                     throw new BusinessException(moveid + "," + C.R("InvInfoService_000382"));
@@ -204,7 +204,7 @@ namespace SCM.WMS7.Service
                 }
                 if (detail.MOVE_STATUS_SC == default(int))
                 {
-                    detail.MOVE_STATUS_SC = (int)InvMoveStatus.New;
+                    detail.MOVE_STATUS_SC = InvMoveStatus.New;
                 }
 
                 // Each detail is validated before any insert. The first invalid line aborts the
