@@ -439,15 +439,15 @@ namespace SCM.WMS7.Service
         private void UnHolodWhenTransferConfirm(int step, InvHoldService invHoldService, inv_count invCount, List<decimal> detailLines=null)
         {
             // Steps other than Editted, Closed and Confirmed leave holds untouched.
-            if (!step.IsIn((int)InvCountStatus.Editted, (int)InvCountStatus.Closed, (int)InvCountStatus.Confirmed))
+            if (!step.IsIn(InvCountStatus.Editted, InvCountStatus.Closed, InvCountStatus.Confirmed))
             {
                 return;
             }
             switch (step)
             {
-                case (int)InvCountStatus.Editted:
-                case (int)InvCountStatus.Confirmed:
-                    if (step == (int)InvCountStatus.Confirmed)
+                case InvCountStatus.Editted:
+                case InvCountStatus.Confirmed:
+                    if (step == InvCountStatus.Confirmed)
                     {
                         // Once a Count adjustment exists for this count, confirming leaves its
                         // holds in place.
@@ -466,7 +466,7 @@ namespace SCM.WMS7.Service
                    
                     this.UnHolodInvs(invHoldService, invCount.INVCOUNT_ID, details);
                     break;
-                case (int)InvCountStatus.Closed:
+                case InvCountStatus.Closed:
                     // Closing releases only the lines FilterDiffLineIds returns. If it returns
                     // none, nothing is released.
                     var diffLines = this.FilterDiffLineIds(invCount, detailLines);
