@@ -352,7 +352,7 @@ namespace SCM.WMS7.Service
 
             //若还存在发运容器没有完成装车，那么不允许装车完成
             var sClist = _repo.GetByQuery<shipping_container>(p => customerIds.Contains(p.CUSTOMER_ID)
-                && p.STATUS < (int)ShippingContainerStatus.Load);
+                && p.STATUS < ShippingContainerStatus.Load);
             foreach (var customerId in customerIds)
             {
                 var sContainers = sClist.Where(p => p.CUSTOMER_ID == customerId).ToList();
@@ -375,7 +375,7 @@ namespace SCM.WMS7.Service
                 {
                     var locationConvergeIds = _repo.GetQueryableByQuery<shipping_container>(s => scontainerIds.Contains(s.SHIPPING_CONTAINER_ID) && !string.IsNullOrEmpty(s.LOC_CONVERGE)).Select(n => n.LOC_CONVERGE).Distinct().ToList();
 
-                    int?[] loadShipedStatus = new int?[] { (int)ShippingContainerStatus.Load, (int)ShippingContainerStatus.Shipped };
+                    int?[] loadShipedStatus = new int?[] { ShippingContainerStatus.Load, ShippingContainerStatus.Shipped };
                     // This finds consolidation locations that still hold some other container not
                     // yet loaded or shipped. Such a location must stay occupied.
                     var shipingids = _repo.GetQueryableByQuery<shipping_container>(s => locationConvergeIds.Contains(s.LOC_CONVERGE) && !scontainerIds.Contains(s.SHIPPING_CONTAINER_ID)
