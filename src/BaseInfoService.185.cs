@@ -127,7 +127,7 @@ namespace SCM.WMS7.Service
             {
                 // The map is keyed by LINE_ID and holds each line's status as an int. It stays
                 // null when the receipt has no lines.
-                result.DetailStatus = detailList.ToDictionary(k => k.LINE_ID, v => (int)v.RECEIPT_STATUS_SC);
+                result.DetailStatus = detailList.ToDictionary(k => k.LINE_ID, v => v.RECEIPT_STATUS_SC);
             }
 
             //插入用户表现
