@@ -313,7 +313,7 @@ namespace SCM.WMS7.Service
                 {
                     // Only receipts still below Arrival status are moved forward, so receipts
                     // already at or beyond Arrival are not stepped back.
-                    var unfinishids = repReceipt.GetByQuery<receipt>(q => execStatus.Contains(q.RECEIPT_ID) && (int)q.RECEIPT_STATUS_SC < DTO.Enum.ReceiptStatus.Arrival).Select(d => d.RECEIPT_ID).ToList();
+                    var unfinishids = repReceipt.GetByQuery<receipt>(q => execStatus.Contains(q.RECEIPT_ID) && q.RECEIPT_STATUS_SC < DTO.Enum.ReceiptStatus.Arrival).Select(d => d.RECEIPT_ID).ToList();
                     if (unfinishids.Any())
                     {
                         inboundCommonMethod.UpdateReceiptStatusAsync(string.Join(",", unfinishids.ToArray()), ReceiptStep.Arrival,wh,false);
