@@ -311,7 +311,7 @@ namespace SCM.WMS7.Service
             {
                 // The lines updated in the loop above are in list1, so their new statuses take
                 // part here.
-                var receiptstatus = list1.Where(q => q.PT_STATUS_SC != PutawayStatus.New && q.PT_STATUS_SC != PutawayStatus.Complete).Select(q => (int) q.PT_STATUS_SC);
+                var receiptstatus = list1.Where(q => q.PT_STATUS_SC != PutawayStatus.New && q.PT_STATUS_SC != PutawayStatus.Complete).Select(q => q.PT_STATUS_SC);
                 var receiptstatuscount = receiptstatus.Distinct().ToList();
                 receipt.PT_STATUS_SC = receiptstatuscount.Count > 1 ? PutawayStatus.Processing : receiptstatuscount.First();
             }
