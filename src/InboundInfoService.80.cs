@@ -80,7 +80,7 @@ namespace SCM.WMS7.Service
             }
 
             //2.通知单状态只有为“新建”状态才允许继续操作
-            if (receipt.RECEIPT_STATUS_SC != (Int32)ReceiptStatus.New)
+            if (receipt.RECEIPT_STATUS_SC != ReceiptStatus.New)
             {
                 throw new BusinessException(id + C.R("InboundInfoService_000048"));
             }
