@@ -357,7 +357,7 @@ namespace SCM.WMS7.Service
                                         STATUS_NAME = item.Value,
                                     };
                                     orderStatus.WH_ID = InvModelDto.WH_ID;
-                                    if ((int)orderStatus.STATUS == InvOtransferStatus.New)
+                                    if (orderStatus.STATUS == InvOtransferStatus.New)
                                     {
                                         orderStatus.EXECUTE_BY = user.UserID;
                                         orderStatus.EXECUTE_B_DATE = DateTime.Now;
