@@ -238,7 +238,7 @@ namespace SCM.WMS7.Service
             var detailRepertory = unity.Resolve<CrudRepository<inv_otransfer_detail>>();
             var skuRuleRepertory = unity.Resolve<CrudRepository<sku_rule>>();
             var skuRepertory = unity.Resolve<CrudRepository<owner>>();
-            var unitwork = (UnitOfWork<scmwmsContext>)unity.Resolve<UnitOfWork<scmwmsContext>>();
+            var unitwork = unity.Resolve<UnitOfWork<scmwmsContext>>();
             var orderInterceptionManager = unity.Resolve<IOrderInterceptionManager>();
             var provide = unity.Resolve<IInvOtransferProcessDataProvide>();
             //调用接口
