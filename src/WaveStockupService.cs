@@ -209,7 +209,7 @@ namespace SCM.WMS7.Service
                                 // A wave that was fully stocked up drops to part stock-up when
                                 // some process row is still at status 20; every other case resets
                                 // the wave to New.
-                                if (nowprocessList.Where(w => w.PROCESS_STATUS == 20).ToList().Count > 0 && item.WAVE_STATUS_SC == SCM.WMS7.DTO.Enum.WaveStatus.Stockup.ToString())
+                                if (nowprocessList.Where(w => w.PROCESS_STATUS == ProcessStatus.Processing).ToList().Count > 0 && item.WAVE_STATUS_SC == SCM.WMS7.DTO.Enum.WaveStatus.Stockup.ToString())
                                 {
                                     //部分备货
                                     item.WAVE_STATUS_SC = SCM.WMS7.DTO.Enum.WaveStatus.PartStockup.ToString();
