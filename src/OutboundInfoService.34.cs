@@ -143,12 +143,12 @@ namespace SCM.WMS7.Service
                 }
                 if (!string.IsNullOrEmpty(order.LOC_CONVERGE))
                 {
-                    var location_converge = location_convergeRepository.GetByQuery(l => l.LOC_CONVERGE == order.LOC_CONVERGE && l.LOC_CONVERGE_STATUS == (int)LocConvergeStatus.Full, true).FirstOrDefault();
+                    var location_converge = location_convergeRepository.GetByQuery(l => l.LOC_CONVERGE == order.LOC_CONVERGE && l.LOC_CONVERGE_STATUS == LocConvergeStatus.Full, true).FirstOrDefault();
                     if (location_converge != null)
                     {
                         // A full converge location is reset to Start because the order that filled
                         // it is being removed. The change is saved by the commit on line 253.
-                        location_converge.LOC_CONVERGE_STATUS = (int)LocConvergeStatus.Start;
+                        location_converge.LOC_CONVERGE_STATUS = LocConvergeStatus.Start;
                     }
                 }
 
