@@ -106,7 +106,7 @@ namespace SCM.WMS7.Service
                         // Example: total 10 with lines 4 and 6 gives 10 - (4 + 6) = 0, and each
                         // line is then zeroed. Orders past New keep their total and line
                         // quantities.
-                        if (orderModel.ORDER_STATUS_SC == (int)OrderStatus.New)
+                        if (orderModel.ORDER_STATUS_SC == OrderStatus.New)
                         {
                             orderModel.TOTAL_ORDER_QTY = orderModel.TOTAL_ORDER_QTY - orderDetails.Sum(n => n.ORDER_QTY);
                             orderDetails.ForEach(f =>
@@ -119,10 +119,10 @@ namespace SCM.WMS7.Service
                         // cancel.
                         orderDetails.ForEach(f =>
                         {
-                            f.ORDER_STATUS_SC = (int)CommonStatus.Cancelled;
+                            f.ORDER_STATUS_SC = CommonStatus.Cancelled;
                         });
                         //订单状态信息
-                        orderModel.ORDER_STATUS_SC = (int)CommonStatus.Cancelled;
+                        orderModel.ORDER_STATUS_SC = CommonStatus.Cancelled;
                         orderModel.IS_CANCEL = "Y";
                         //启用订单关联库存续期
                         _shippingOrderProcessService.ProhibitShippingAllowed(orderModel.SHIPPING_ORDER_ID);
@@ -147,13 +147,13 @@ namespace SCM.WMS7.Service
                         orderDetails.ToList().ForEach(f =>
                         {
                             orderModel.TOTAL_ORDER_QTY = orderModel.TOTAL_ORDER_QTY - f.ORDER_QTY;
-                            f.ORDER_STATUS_SC = (int)CommonStatus.Cancelled;
+                            f.ORDER_STATUS_SC = CommonStatus.Cancelled;
                             f.ORDER_QTY = 0;
                         });
                         //检查是否全部明细行都取消，若是，更新订单状态为取消
-                        if (CheckOrderDetailStatus(_shippingOrderDetailCrud, orderModel.SHIPPING_ORDER_ID, (int)CommonStatus.Cancelled))
+                        if (CheckOrderDetailStatus(_shippingOrderDetailCrud, orderModel.SHIPPING_ORDER_ID, CommonStatus.Cancelled))
                         {
-                            orderModel.ORDER_STATUS_SC = (int)CommonStatus.Cancelled;
+                            orderModel.ORDER_STATUS_SC = CommonStatus.Cancelled;
                             orderModel.IS_CANCEL = "Y";
                             //启用订单关联库存续期
                             _shippingOrderProcessService.ProhibitShippingAllowed(orderModel.SHIPPING_ORDER_ID);
@@ -178,10 +178,10 @@ namespace SCM.WMS7.Service
                         AutoFillModelData(orderModel);
                         // Only the first process entry with the Cancelled step is completed. Its
                         // start and end times are set to the same moment.
-                        shipping_process_list shippingProcessList = unity.Resolve<CrudRepository<shipping_process_list>>().GetByQuery(d => d.ORDER_ID == orderModel.SHIPPING_ORDER_ID && d.EXECUTE_OPSTEP_SC == (int)CommonStatus.Cancelled).FirstOrDefault();
+                        shipping_process_list shippingProcessList = unity.Resolve<CrudRepository<shipping_process_list>>().GetByQuery(d => d.ORDER_ID == orderModel.SHIPPING_ORDER_ID && d.EXECUTE_OPSTEP_SC == CommonStatus.Cancelled).FirstOrDefault();
                         if (shippingProcessList != null)
                         {
-                            shippingProcessList.PROCESS_STATUS = (int)ProcessStatus.Complete;
+                            shippingProcessList.PROCESS_STATUS = ProcessStatus.Complete;
                             shippingProcessList.EXECUTE_B_DATE = DateTime.Now;
                             shippingProcessList.EXECUTE_E_DATE = DateTime.Now;
                         }
@@ -294,13 +294,13 @@ namespace SCM.WMS7.Service
         {
             // Already cancelled or closed orders are rejected first, with a message naming which
             // of the two applies.
-            if (orderModel.ORDER_STATUS_SC == (int)CommonStatus.Cancelled || orderModel.ORDER_STATUS_SC == (int)CommonStatus.Closed)
+            if (orderModel.ORDER_STATUS_SC == CommonStatus.Cancelled || orderModel.ORDER_STATUS_SC == CommonStatus.Closed)
             {
-                var status = orderModel.ORDER_STATUS_SC == (int)CommonStatus.Cancelled ? C.R("BaseInfoService_000066") : C.R("BaseInfoService_000065");
+                var status = orderModel.ORDER_STATUS_SC == CommonStatus.Cancelled ? C.R("BaseInfoService_000066") : C.R("BaseInfoService_000065");
                 throw new Exception(string.Format(C.R("OutboundInfoService_000088"), orderModel.SHIPPING_ORDER_ID, status));
             }
             // Orders whose status is at or past PartHands cannot be cancelled.
-            if (orderModel.ORDER_STATUS_SC >= (int)OrderStatus.PartHands)
+            if (orderModel.ORDER_STATUS_SC >= OrderStatus.PartHands)
                 throw new Exception(string.Format(C.R("OutboundInfoService_000089"), orderModel.SHIPPING_ORDER_ID));
 
 
@@ -316,7 +316,7 @@ namespace SCM.WMS7.Service
             {
                 // A whole cancel requires every passed line to be New. The error lists the
                 // LINE_IDs of the lines that are not.
-                cancelOrderDetails = cancelOrderDetails.Where(n => !n.ORDER_STATUS_SC.Equals((int)CommonStatus.New)).ToList();
+                cancelOrderDetails = cancelOrderDetails.Where(n => !n.ORDER_STATUS_SC.Equals(CommonStatus.New)).ToList();
                 if (cancelOrderDetails.Count > 0)
                 {
                     throw new Exception(string.Format(C.R("OutboundInfoService_000091"), orderModel.SHIPPING_ORDER_ID, string.Join(", ", cancelOrderDetails.Select(n => n.LINE_ID).ToList())));
@@ -484,7 +484,7 @@ namespace SCM.WMS7.Service
             }
             // EQIPMENT_STATUS is stored as text, so it is compared against the PartPicked and
             // Picked enum values converted to strings.
-            if (shippingEquDetail.EQIPMENT_STATUS != ((int)OrderStatus.PartPicked).ToString() && shippingEquDetail.EQIPMENT_STATUS != ((int)OrderStatus.Picked).ToString())
+            if (shippingEquDetail.EQIPMENT_STATUS != OrderStatus.PartPicked.ToString() && shippingEquDetail.EQIPMENT_STATUS != OrderStatus.Picked.ToString())
             {
                 throw new BusinessException(C.R("OutboundInfoService_000288"));
             }
