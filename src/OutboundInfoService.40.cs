@@ -158,7 +158,7 @@ namespace SCM.WMS7.Service
                         continue;
                     }
 
-                    if (model.ORDER_STATUS_SC == (int)DTO.Enum.CommonStatus.Cancelled || model.ORDER_STATUS_SC == (int)DTO.Enum.CommonStatus.Closed)
+                    if (model.ORDER_STATUS_SC == DTO.Enum.CommonStatus.Cancelled || model.ORDER_STATUS_SC == DTO.Enum.CommonStatus.Closed)
                     {
                         result.Add(new SyncResult
                         {
