@@ -126,7 +126,7 @@ namespace SCM.WMS7.Service
                                         });
                                         continue;
                                     }
-                                    if (order.ORDER_STATUS_SC == (int)CommonStatus.Cancelled || order.ORDER_STATUS_SC == (int)CommonStatus.Closed)
+                                    if (order.ORDER_STATUS_SC == CommonStatus.Cancelled || order.ORDER_STATUS_SC == CommonStatus.Closed)
                                     {
                                         res.Add(new SyncResult
                                         {
@@ -213,7 +213,7 @@ namespace SCM.WMS7.Service
                             var details = shippinghistoryRespository.GetByQuery(q => orderlist.Contains(q.SHIPPING_ORDER_ID) && q.SHIPPED_QTY > (int)0).ToList();
                             details.ForEach(x =>
                             {
-                                if (x.SIGN_STATUS == (int)OrderSignStatus.PartSigned || x.SIGN_STATUS == (int)OrderSignStatus.Signed)
+                                if (x.SIGN_STATUS == OrderSignStatus.PartSigned || x.SIGN_STATUS == OrderSignStatus.Signed)
                                 {
                                     throw new Quantum.FrameWorkCore.ExceptionEx.BusinessException(C.R($"发货明细:{x.SHIPPING_HISTORY_ID}签收状态不是未签收，不允许进行取消发货"));
                                 }
