@@ -109,7 +109,7 @@ namespace SCM.WMS7.Service
                 // rejected ones.
                 shippingOrderIds = shippingOrders.Select(n => n.SHIPPING_ORDER_ID).ToList();
 
-                var neededStockStatus = new int[] { (int)OrderStockupStatus.New, (int)OrderStockupStatus.PartStockup };
+                var neededStockStatus = new int[] { OrderStockupStatus.New, OrderStockupStatus.PartStockup };
                 // Only detail lines still New or PartStockup are picked, so lines already fully
                 // handled are skipped. An order with no such lines gets no group here and
                 // therefore no result entry at all.
