@@ -153,9 +153,9 @@ namespace SCM.WMS7.Service
             var iWaveStatus = wavestatusrepo.GetByQuery(s => s.WAVE_ID == Waveid && s.STATUS == 80).FirstOrDefault();
             List<int> listWaveStatus = new List<int>()
             {
-                (int)WaveStatus.New,
-                (int)WaveStatus.PartStockup,
-                (int)WaveStatus.Stockup
+                WaveStatus.New,
+                WaveStatus.PartStockup,
+                WaveStatus.Stockup
             };
             // WAVE_STATUS_SC is parsed as an integer, so it must hold a numeric value. Waves
             // outside New, PartStockup and Stockup are left unchanged.
