@@ -153,7 +153,7 @@ namespace SCM.WMS7.Service
                     // Rebuild the header's flow JSON from the stored rows, ordered by SEQ_NO. Rows
                     // whose step code equals New, Cancelled or Closed are left out of the flow.
                     var ltdto = _crud.GetByQuery<owner_inv_setting_list>(q => (q.INV_PS_GUID == invpsguid)
-                        && (q.EXECUTE_STEP_SC != (int)CommonStatus.New && q.EXECUTE_STEP_SC != (int)CommonStatus.Cancelled && q.EXECUTE_STEP_SC != (int)CommonStatus.Closed), true, false)
+                        && (q.EXECUTE_STEP_SC != CommonStatus.New && q.EXECUTE_STEP_SC != CommonStatus.Cancelled && q.EXECUTE_STEP_SC != CommonStatus.Closed), true, false)
                         .OrderBy(o => o.SEQ_NO).ToList();
 
                     settingModelParent.INV_OPERATION_FLOW = (ltdto.Select(s => new FlowJsonDTO { STEP = s.EXECUTE_STEP_SC, STEP_NAME = s.EXECUTE_STEP_DESCR, SEQ_NO = s.SEQ_NO }).ToList()).JsonSerializer(false);
@@ -203,7 +203,7 @@ namespace SCM.WMS7.Service
                     if (settingModelParent != null)
                     {
                         var ltdto = _crud.GetByQuery<owner_inv_setting_list>(q => (q.INV_PS_GUID == udfModel.INV_PS_GUID)
-                            && (q.EXECUTE_STEP_SC != (int)CommonStatus.New && q.EXECUTE_STEP_SC != (int)CommonStatus.Cancelled && q.EXECUTE_STEP_SC != (int)CommonStatus.Closed)
+                            && (q.EXECUTE_STEP_SC != CommonStatus.New && q.EXECUTE_STEP_SC != CommonStatus.Cancelled && q.EXECUTE_STEP_SC != CommonStatus.Closed)
                             , true, false)
                             .OrderBy(o => o.SEQ_NO).ToList();
 
@@ -285,7 +285,7 @@ namespace SCM.WMS7.Service
                     if (settingModelParent != null)
                     {
                         var ltdto = _crud.GetByQuery<owner_inv_setting_list>(q => (q.INV_PS_GUID == udfModel.INV_PS_GUID)
-                            && (q.EXECUTE_STEP_SC != (int)CommonStatus.New && q.EXECUTE_STEP_SC != (int)CommonStatus.Cancelled && q.EXECUTE_STEP_SC != (int)CommonStatus.Closed)
+                            && (q.EXECUTE_STEP_SC != CommonStatus.New && q.EXECUTE_STEP_SC != CommonStatus.Cancelled && q.EXECUTE_STEP_SC != CommonStatus.Closed)
                             , true, false)
                             .OrderBy(o => o.SEQ_NO).ToList();
 
