@@ -86,7 +86,7 @@ namespace SCM.WMS7.Service
                     // Non-OK lines lose only their still-New putaway lines that were built as OK
                     // stock; putaway lines already in progress are kept.
                     _repo.BatchDelete<putaway_detail>(
-                        q => q.FROM_GUID == data.GUID && q.PT_STATUS_SC == (int)PutawayStatus.New && q.SKU_PROPERTY == WorkContextCommon.WMS_OK);
+                        q => q.FROM_GUID == data.GUID && q.PT_STATUS_SC == PutawayStatus.New && q.SKU_PROPERTY == WorkContextCommon.WMS_OK);
                     guidlist.Add(data.GUID);
                 }
             }
