@@ -121,7 +121,7 @@ namespace SCM.WMS7.Service
                 {
                     // Appended to the same batch so both statements share the @packingId parameter
                     // and run in one ExecSql call.
-                    packingupdatesql += $"UPDATE SHIPPING_PACKING SET PACKING_STATUS_SC = {(int)OrderStatus.PartReviewed} WHERE SHIPPING_PACKING_ID = @packingId;";
+                    packingupdatesql += $"UPDATE SHIPPING_PACKING SET PACKING_STATUS_SC = {OrderStatus.PartReviewed} WHERE SHIPPING_PACKING_ID = @packingId;";
                 }
                 // Runs even after the delete above. It is harmless there because no row with that
                 // id remains.
