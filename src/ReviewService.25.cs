@@ -173,7 +173,7 @@ namespace SCM.WMS7.Service
                             // Any other carton leads to a new one.
                             if (!string.IsNullOrEmpty(ischeckuser) && ischeckuser == "Y")
                             {
-                                packingDetailModel = packingDetailModels.Where(p => (p.SPD_UDF3 == C.R("ReviewService_000014") || p.SPD_UDF3 == C.R("ReviewService_000015")) && p.CARTON_STATUS == (int)CartonStatus.Processing && p.REVIEW_BY == user.UserID).OrderBy(o=>o.IS_ACTIVE).FirstOrDefault();
+                                packingDetailModel = packingDetailModels.Where(p => (p.SPD_UDF3 == C.R("ReviewService_000014") || p.SPD_UDF3 == C.R("ReviewService_000015")) && p.CARTON_STATUS == CartonStatus.Processing && p.REVIEW_BY == user.UserID).OrderBy(o=>o.IS_ACTIVE).FirstOrDefault();
                             }
                             else
                             {
@@ -189,7 +189,7 @@ namespace SCM.WMS7.Service
                             {
                                 // CARTON_STATUS装箱当时状态
                                 
-                                if (packingDetailModel.CARTON_STATUS == (int)CartonStatus.Complete)
+                                if (packingDetailModel.CARTON_STATUS == CartonStatus.Complete)
                                 {
                                     return new WebApiResult { EXEC_RESULT = "N", ERROR_MSG = C.R("ReviewService_000011") };
                                 }
