@@ -73,7 +73,7 @@ namespace SCM.WMS7.Service
             }
 
             //计算出整板已拣货未出库数量
-            var stockupStatus = new int[] { OrderStatus.New, (int)WaveStatus.PartStockup, (int)WaveStatus.Stockup };
+            var stockupStatus = new int[] { OrderStatus.New, WaveStatus.PartStockup, WaveStatus.Stockup };
             // Picked but unshipped quantity comes from every open line of the same owner and SKU,
             // including the requested line itself.
             var stockupList = _repo.GetByQuery<shipping_order_detail>(n => stockupStatus.Contains(n.ORDER_STATUS_SC) && n.OWNER_ID == orderDetail.OWNER_ID && n.SKU_ID == orderDetail.SKU_ID && n.STOCKUP_QTY > 0, true).ToList();
