@@ -51,7 +51,7 @@ namespace SCM.WMS7.Service
                     stockup.STOCKUP_QTY = stockuptotal;
                     // A line counts as fully stocked up only when its stock-up quantity reaches
                     // the ordered quantity, otherwise it is partial.
-                    stockup.STOCKUP_STATUS_SC = (stockup.STOCKUP_QTY >= stockup.ORDER_QTY ? (int)OrderStockupStatus.Stockup : (int)OrderStockupStatus.PartStockup);
+                    stockup.STOCKUP_STATUS_SC = (stockup.STOCKUP_QTY >= stockup.ORDER_QTY ? OrderStockupStatus.Stockup : OrderStockupStatus.PartStockup);
                     _repo.Update<shipping_order_detail>(stockup);
                 }
 
@@ -88,7 +88,7 @@ namespace SCM.WMS7.Service
         {
             //因为定义了SC_STATUS的不同流程，因此在此处将状态改回来
             //分拣任务完成
-            var Waves = _repo.GetByQuery<wave_status>(s => s.WAVE_ID == Waveid && s.STATUS == (int)WaveStatus.Picked, true).FirstOrDefault();
+            var Waves = _repo.GetByQuery<wave_status>(s => s.WAVE_ID == Waveid && s.STATUS == WaveStatus.Picked, true).FirstOrDefault();
             var ordertotalqty = _repo.GetByQuery<shipping_order>(s => orderids.Contains(s.SHIPPING_ORDER_ID), true).Sum(q => q.TOTAL_STOCKUP_QTY);
             if (ordertotalqty >= _wave.TOTAL_ORDER_QTY)
             {
