@@ -521,7 +521,7 @@ namespace SCM.WMS7.Service
                                 }
                                 // Orders whose waybill assignment failed go back through
                                 // WaveUpdateActionID with an empty action id.
-                                outboundFunction.WaveUpdateActionID(wayBillAllocateResultFail.Select(s => (string)s.DATA_ID).ToList(), "",
+                                outboundFunction.WaveUpdateActionID(wayBillAllocateResultFail.Select(s => s.DATA_ID).ToList(), "",
                                     null, wh);
                             }
                             else
@@ -581,8 +581,8 @@ namespace SCM.WMS7.Service
                                     MessageTool.SaveEventLog("WMS", 
                                         "生成波次拣货任务",
                                         Quantum.FrameWorkCore.JsonEx.JsonConvert.JsonSerializer(
-                                            new string[]{wavetemplateModel.WH_ID,(string)successItem.DATA_ID}, false),
-                                            loginUser, userssid, null, null, wavetemplateModel.WH_ID, (string)successItem.DATA_ID);
+                                            new string[]{wavetemplateModel.WH_ID,successItem.DATA_ID}, false),
+                                            loginUser, userssid, null, null, wavetemplateModel.WH_ID, successItem.DATA_ID);
                                 });
                             }
                         }
@@ -603,7 +603,7 @@ namespace SCM.WMS7.Service
                     // expected to fill it; the checks below depend on its contents after that
                     // call.
                     var successordids = new List<string>();
-                    var successordidList = x.Where(w => w.IS_OK == "Y").Select(s => (string)s.DATA_ID).ToList();
+                    var successordidList = x.Where(w => w.IS_OK == "Y").Select(s => s.DATA_ID).ToList();
                     var recoveryRuleMark = outboundFunction.UpdateWaveExecRes(wave, successordids, wh, successordidList);
                     UpdateWaveTemplateExeOrderErrorMsg(allocateResultFail, unity, unitofWork);
 
