@@ -311,12 +311,12 @@ namespace SCM.WMS7.Service
             }
 
             #region     加入单据操作记录
-            var successList = syncResult.Where(w => w.IS_OK == "Y" && !string.IsNullOrEmpty((string)w.DATA_ID)).ToList();
+            var successList = syncResult.Where(w => w.IS_OK == "Y" && !string.IsNullOrEmpty(w.DATA_ID)).ToList();
             // Operation records are written only when no order failed. If one order in a batch
             // fails, the method returns early and the orders that did succeed get no record.
             foreach (var item in successList)
             {
-                ShippingOrderOperationNew((string)item.DATA_ID, "Outbound_000112", "{1} {2}", "OutboundInfoService_000053,OutboundInfoService_000054", "SHIPPING_ORDER");
+                ShippingOrderOperationNew(item.DATA_ID, "Outbound_000112", "{1} {2}", "OutboundInfoService_000053,OutboundInfoService_000054", "SHIPPING_ORDER");
             }
             #endregion
 
