@@ -92,8 +92,7 @@ namespace SCM.WMS7.Service
 
         public static NextNumGenService GetInstance()
         {
-            var result = Context.CurrentWorkContext.ServiceProvider.GetRequiredService<NextNumGenService>();
-            return result;
+            return Context.CurrentWorkContext.ServiceProvider.GetRequiredService<NextNumGenService>();
         }
 
         private void CheckSetWhInfo(ref WHConfigQueryDTO wh, IWmsWorkContext unity)
@@ -965,8 +964,7 @@ namespace SCM.WMS7.Service
         public static string int10Convert16(int number)
         {
             //uppercase is [X]; lowercase is [x]
-            string str = number.ToString("X");
-            return str;
+            return number.ToString("X");
         }
 
 
