@@ -195,8 +195,7 @@ namespace SCM.WMS7.Service
         {
             // Forwards to the overload with null for its fourth argument, so the parallel task
             // factory can call it with a fixed signature.
-            var result = SaveAllocateInfo(obj, loginUser, userssid, null,wh);
-            return result;
+            return SaveAllocateInfo(obj, loginUser, userssid, null,wh);
         }
 
         /// <summary>
