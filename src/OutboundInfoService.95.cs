@@ -364,8 +364,7 @@ namespace SCM.WMS7.Service
                     orderby = WorkSetting.VALUE;
                 }
             }
-            var list = repository.DataContext.v_shipping_pick_list.AsNoTracking().Where(query).OrderBy(orderby).ToList();
-            return list;
+            return repository.DataContext.v_shipping_pick_list.AsNoTracking().Where(query).OrderBy(orderby).ToList();
         }
 
 
