@@ -219,8 +219,7 @@ namespace SCM.WMS7.Service
 
         public OwnerInvSettingUdfEditDTO GetOwnerInvSettingUdfById(string guid)
         {
-            var result = _baseDataEx.GetEditModel<owner_inv_setting_udf, OwnerInvSettingUdfEditDTO>(guid);
-            return result;
+            return _baseDataEx.GetEditModel<owner_inv_setting_udf, OwnerInvSettingUdfEditDTO>(guid);
 
         }
 
@@ -368,8 +367,7 @@ namespace SCM.WMS7.Service
                        ownerInvSettingDTO.WH_ID = whitem.WH_ID;
                        ownerInvSettingDTO.OWNER_ID = invOwner.OWNER_ID;
 
-                       var res = SaveOwnerInvFlow(ownerInvSettingDTO, whitem, user, userssid);
-                       return res;
+                       return SaveOwnerInvFlow(ownerInvSettingDTO, whitem, user, userssid);
                    });
                 }
             }
