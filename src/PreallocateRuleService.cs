@@ -50,13 +50,11 @@ namespace SCM.WMS7.Service
         {
             // Both query methods pass the same "PC" argument, and an empty string where a further
             // argument is expected.
-            var list = _baseDataEx.GetQueryModeList<preallocate_rule, PreallocateRuleQueryDTO>(seachParameters, "", null, "PC");
-            return list;
+            return _baseDataEx.GetQueryModeList<preallocate_rule, PreallocateRuleQueryDTO>(seachParameters, "", null, "PC");
         }
         public List<PreallocateRuleDetailQueryDTO> GetPreallocateRuleDetailQueryDTOByParam(SearchParameters seachParameters)
         {
-            var list = _baseDataEx.GetQueryModeList<preallocate_rule_detail, PreallocateRuleDetailQueryDTO>(seachParameters, "", null, "PC");
-            return list;
+            return _baseDataEx.GetQueryModeList<preallocate_rule_detail, PreallocateRuleDetailQueryDTO>(seachParameters, "", null, "PC");
         }
         #endregion
 
