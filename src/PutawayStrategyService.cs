@@ -82,8 +82,7 @@ namespace SCM.WMS7.Service
         /// <returns></returns>
         public List<PutawayStrategyQueryDTO> GetPutawayStrategyQueryDTOByParam(SearchParameters seachParameters)
         {
-            var list = _baseDataEx.GetQueryModeList<putaway_strategy, PutawayStrategyQueryDTO>(seachParameters);
-            return list;
+            return _baseDataEx.GetQueryModeList<putaway_strategy, PutawayStrategyQueryDTO>(seachParameters);
         }
         /// <summary>
         /// 根据查询参数 获取Table列表 查询dto
@@ -91,8 +90,7 @@ namespace SCM.WMS7.Service
         /// <returns></returns>
         public List<PutawayStrategyDetailQueryDTO> GetPutawayStrategyDetailQueryDTOByParam(SearchParameters seachParameters)
         {
-            var list = _baseDataEx.GetQueryModeList<putaway_strategy_detail, PutawayStrategyDetailQueryDTO>(seachParameters);
-            return list;
+            return _baseDataEx.GetQueryModeList<putaway_strategy_detail, PutawayStrategyDetailQueryDTO>(seachParameters);
         }
         /// <summary>
         /// 根据查询参数 获取Table列表 编辑Dto
@@ -100,8 +98,7 @@ namespace SCM.WMS7.Service
         /// <returns></returns>
         public List<PutawayStrategySqlEditDTO> GetPutawayStrategySqlEditDTOByParam(SearchParameters seachParameters)
         {
-            var list = _baseDataEx.GetQueryModeList<putaway_strategy_sql, PutawayStrategySqlEditDTO>(seachParameters);
-            return list;
+            return _baseDataEx.GetQueryModeList<putaway_strategy_sql, PutawayStrategySqlEditDTO>(seachParameters);
         }
 
         /// <summary>
