@@ -102,8 +102,7 @@ namespace SCM.WMS7.Service
         /// <returns></returns>
         public List<QcRuleQueryDTO> GetQcRuleQueryDTOByParam(SearchParameters seachParameters)
         {
-            var list = _baseDataEx.GetQueryModeList<qc_rule, QcRuleQueryDTO>(seachParameters);
-            return list;
+            return _baseDataEx.GetQueryModeList<qc_rule, QcRuleQueryDTO>(seachParameters);
         }
         /// <summary>
         /// 根据查询参数 获取List列表 查询dto
@@ -111,8 +110,7 @@ namespace SCM.WMS7.Service
         /// <returns></returns>
         public List<QcRuleDetailFilterQueryDTO> GetQcRuleDetailFilterQueryByParam(SearchParameters seachParameters)
         {
-            var list = _baseDataEx.GetQueryModeList<qc_rule_detail_filter, QcRuleDetailFilterQueryDTO>(seachParameters);
-            return list;
+            return _baseDataEx.GetQueryModeList<qc_rule_detail_filter, QcRuleDetailFilterQueryDTO>(seachParameters);
         }
         /// <summary>
         /// 根据查询参数 获取List列表 查询dto
@@ -120,8 +118,7 @@ namespace SCM.WMS7.Service
         /// <returns></returns>
         public List<QcRuleReceiptFilterQueryDTO> GetQcRuleReceiptFilterQueryByParam(SearchParameters seachParameters)
         {
-            var list = _baseDataEx.GetQueryModeList<qc_rule_receipt_filter, QcRuleReceiptFilterQueryDTO>(seachParameters);
-            return list;
+            return _baseDataEx.GetQueryModeList<qc_rule_receipt_filter, QcRuleReceiptFilterQueryDTO>(seachParameters);
         }
         /// <summary>
         /// 根据查询参数 获取qc_rule_detail列表 查询dto
@@ -129,8 +126,7 @@ namespace SCM.WMS7.Service
         /// <returns></returns>
         public List<QcRuleDetailQueryDTO> GetQcRuleDetailQueryByParam(SearchParameters seachParameters)
         {
-            var list = _baseDataEx.GetQueryModeList<qc_rule_detail, QcRuleDetailQueryDTO>(seachParameters);
-            return list;
+            return _baseDataEx.GetQueryModeList<qc_rule_detail, QcRuleDetailQueryDTO>(seachParameters);
         }
         /// <summary>
         /// 根据主表ids
