@@ -147,14 +147,12 @@ namespace SCM.WMS7.Service
 
         private List<review_packing_effect_filter> GetPackingEffectFilters()
         {
-            var data = _repo.GetQueryableByQuery<review_packing_effect_filter>(q => q.REVIEW_PACKING_RULE_ID == _ruleData.REVIEW_PACKING_RULE_ID).OrderBy(o => o.SEQ_NO).ToList();
-            return data;
+            return _repo.GetQueryableByQuery<review_packing_effect_filter>(q => q.REVIEW_PACKING_RULE_ID == _ruleData.REVIEW_PACKING_RULE_ID).OrderBy(o => o.SEQ_NO).ToList();
         }
 
         private List<review_pack_constraint_filter> GetPackingConstraintFilters()
         {
-            var data = _repo.GetQueryableByQuery<review_pack_constraint_filter>(q => q.REVIEW_PACKING_RULE_ID == _ruleData.REVIEW_PACKING_RULE_ID).OrderBy(o => o.SEQ_NO).ToList();
-            return data;
+            return _repo.GetQueryableByQuery<review_pack_constraint_filter>(q => q.REVIEW_PACKING_RULE_ID == _ruleData.REVIEW_PACKING_RULE_ID).OrderBy(o => o.SEQ_NO).ToList();
         }
 
         public string GetEffectFilterRuleStr()
