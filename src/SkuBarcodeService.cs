@@ -255,8 +255,7 @@ namespace SCM.WMS7.Service
 
         public List<SyncResult> ApiSaveSkuBarcode(List<SkuBarcodeApiEditDTO> barcodeList, WHConfigQueryDTO wh)
         {
-            var resultList = SaveSkuBarcodeList(barcodeList, wh);
-            return resultList;
+            return SaveSkuBarcodeList(barcodeList, wh);
         }
         /// <summary>
         /// Returns one result per rejected or added row; rows with an empty owner or product id, or
