@@ -508,8 +508,7 @@ namespace SCM.WMS7.Service
 
         public List<SkuRelatedVendorQueryDTO> GetSkuRelatedVendorList(SearchParameters seachParameters)
         {
-            var result = _baseDataEx.GetQueryModeList<sku_related_vendor, SkuRelatedVendorQueryDTO>(seachParameters, "", null, "PC");
-            return result;
+            return _baseDataEx.GetQueryModeList<sku_related_vendor, SkuRelatedVendorQueryDTO>(seachParameters, "", null, "PC");
         }
 
         public List<SyncResult> DeteleSkuRelatedVendor(SkuRelatedVendorQueryDTO srchDto)
