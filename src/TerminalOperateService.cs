@@ -190,8 +190,7 @@ namespace SCM.WMS7.Service
         /// <returns></returns>
         public List<terminal_operate_record> QuerySearch(QueryModel search)
         {
-            var query = repo.GetQueryableByQuery<terminal_operate_record>().Where(search).ToList();
-            return query;
+            return repo.GetQueryableByQuery<terminal_operate_record>().Where(search).ToList();
         }
 
         /// <summary>
