@@ -171,8 +171,7 @@ namespace SCM.WMS7.Service
         /// <returns></returns>
         public List<VasPickDetailQueryDTO> GetVasPickDetail(SearchParameters searchParameters)
         {
-            var dtoLst = _baseDataEx.GetQueryModeList<vas_pick_detail, VasPickDetailQueryDTO>(searchParameters, "", null, "PC");
-            return dtoLst;
+            return _baseDataEx.GetQueryModeList<vas_pick_detail, VasPickDetailQueryDTO>(searchParameters, "", null, "PC");
         }
 
         /// <summary>
