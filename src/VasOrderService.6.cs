@@ -289,8 +289,7 @@ namespace SCM.WMS7.Service
             }
             // The format string receives only fixed clauses; the values themselves go in as
             // parameters.
-            var result = _repo.SqlQuery<VasFinishDetailGrpLpnSkuQueryDTO>(string.Format(DBCustomizationSql.VAS_FINISH_DETAIL_GRP_LPN_SKU, sb.ToString()), new { query.VAS_ORDER_ID, query.SKU_ID, query.TO_LPN_ID });
-            return result;
+            return _repo.SqlQuery<VasFinishDetailGrpLpnSkuQueryDTO>(string.Format(DBCustomizationSql.VAS_FINISH_DETAIL_GRP_LPN_SKU, sb.ToString()), new { query.VAS_ORDER_ID, query.SKU_ID, query.TO_LPN_ID });
         }
         #endregion
         /// <summary>
