@@ -202,7 +202,7 @@ namespace SCM.WMS7.Service
                     // the withdrawn order lines, which are matched on ORDER_LINE_ID.
                     var orderDetailLineIds = lineids.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                         .Select(s => decimal.Parse(s)).ToList();
-                    //wms-2392 出库订单在撤回时删除出库备货信息表
+                    //出库订单在撤回时删除出库备货信息表
                     baseRepository.BatchDelete<shipping_stockup_detail>(x =>
                         x.SHIPPING_ORDER_ID == id &&
                         orderDetailLineIds.Contains((decimal)x.ORDER_LINE_ID));
