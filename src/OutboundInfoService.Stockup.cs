@@ -276,7 +276,7 @@ namespace SCM.WMS7.Service
                 }
                 else
                 {
-                    list = detailRepo.GetByQuery(q => q.SHIPPING_ORDER_ID == shippingorderid && listKey.Contains((decimal)q.LINE_ID) && q.STOCKUP_STATUS_SC == OrderStockupStatus.New);
+                    list = detailRepo.GetByQuery(q => q.SHIPPING_ORDER_ID == shippingorderid && listKey.Contains(q.LINE_ID) && q.STOCKUP_STATUS_SC == OrderStockupStatus.New);
                 }
 
 
