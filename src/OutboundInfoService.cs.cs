@@ -409,7 +409,7 @@ namespace SCM.WMS7.Service
                     LogEx.LogInfo("自动分配:处理波次整单分配".R());
                     int[] status = { OrderStatus.New, OrderStatus.PartAllocated };
                     //处理波次整单分配
-                    var partShippingOrderList = repoShippingOrder.GetByQuery(p => listKey.Contains(p.SHIPPING_ORDER_ID) && status.Contains((int)p.ORDER_STATUS_SC)).Select(s => s.SHIPPING_ORDER_ID).ToList();
+                    var partShippingOrderList = repoShippingOrder.GetByQuery(p => listKey.Contains(p.SHIPPING_ORDER_ID) && status.Contains(p.ORDER_STATUS_SC)).Select(s => s.SHIPPING_ORDER_ID).ToList();
                     if (partShippingOrderList != null && partShippingOrderList.Any())
                     {
                         //处理波次整单取消分配
