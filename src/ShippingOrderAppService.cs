@@ -813,7 +813,7 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
                 shippingProc.DisabledAutoCommit();
                 // With SkipStep set to Pick, allocation creates pick data for the pick processor
                 // without doing the pick itself.
-                allocationProc.SkipStep = (int)OrderOptionStep.Pick;
+                allocationProc.SkipStep = OrderOptionStep.Pick;
                 allocationProc.IsUsedNewUpdateOrder = true;
                 ((OutboundFlowAbstratorProcessor)allocationProc).SetOptions(new ShippingOrderOptions {
                     IsCheckOrderStatus = false
@@ -824,7 +824,7 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
                     IsNotReloadDetail = true,
                     IsCheckOrderStatus = false
                 });
-                pickProc.SkipStep = (int)OrderOptionStep.Pick;
+                pickProc.SkipStep = OrderOptionStep.Pick;
                 pickProc.SetIsProcessIgnoreStatus(true);
                 pickProc.IsUsedNewUpdateOrder = true;
                 shippingProc.SetRelatedData(shippingOrderRelatedData);
@@ -832,7 +832,7 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
                     IsNotReloadDetail = true,
                     IsCheckOrderStatus = false
                 });
-                shippingProc.SkipStep = (int)OrderOptionStep.Shipping;
+                shippingProc.SkipStep = OrderOptionStep.Shipping;
                 shippingProc.SetIsProcessIgnoreStatus(true);
                 shippingProc.IsUsedNewUpdateOrder = true;
                 allocationProc.SetProcessData(processData);
@@ -1090,7 +1090,7 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
                 allocationProc.DisabledAutoCommit();
                 pickProc.DisabledAutoCommit();
                 shippingProc.DisabledAutoCommit();
-                allocationProc.SkipStep = (int)OrderOptionStep.Pick;
+                allocationProc.SkipStep = OrderOptionStep.Pick;
                 allocationProc.IsUsedNewUpdateOrder = true;
                 allocationProc.SetWavePickTask(isWavePickTask);
                 // Allocation may be partial, and inventory already reserved during stockup is
@@ -1105,7 +1105,7 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
                     IsNotReloadDetail = true,
                     IsCheckOrderStatus = false
                 });
-                shippingProc.SkipStep = (int)OrderOptionStep.Shipping;
+                shippingProc.SkipStep = OrderOptionStep.Shipping;
                 shippingProc.SetIsProcessIgnoreStatus(true);
                 shippingProc.IsUsedNewUpdateOrder = true;
 
@@ -1123,7 +1123,7 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
                         IsNotReloadDetail = true,
                         IsCheckOrderStatus = false
                     });
-                    pickProc.SkipStep = (int)OrderOptionStep.Pick;
+                    pickProc.SkipStep = OrderOptionStep.Pick;
                     pickProc.SetIsProcessIgnoreStatus(true);
                     pickProc.IsUsedNewUpdateOrder = true;
                     pickProc.SetProcessData(allocationProc.PickDetails);
@@ -1723,14 +1723,14 @@ using System.Web;using SCM.WMS7.Service.Common.Processor.OrderProcessor.Shipping
                 relatedData.Register(shippingOrderId);
                 stockupProcessor.SetRelatedData(relatedData);
                 allocationProc.SetRelatedData(relatedData);
-                allocationProc.SkipStep = (int)OrderOptionStep.Pick;
+                allocationProc.SkipStep = OrderOptionStep.Pick;
                 allocationProc.IsUsedNewUpdateOrder = true;
                 pickProc.SetRelatedData(relatedData);
                 pickProc.SetOptions(new ShippingOrderOptions()
                 {
                     IsNotReloadDetail = true,
                 });
-                pickProc.SkipStep = (int)OrderOptionStep.Pick;
+                pickProc.SkipStep = OrderOptionStep.Pick;
                 pickProc.SetIsProcessIgnoreStatus(true);
                 pickProc.IsUsedNewUpdateOrder = true;
                 // Pick details are built outside the commit. Allocation then picking run inside a
