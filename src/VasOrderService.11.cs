@@ -150,7 +150,7 @@ namespace SCM.WMS7.Service
                                     singlePick.TO_LOC = orderModel.VAS_LOC;
                                     singlePick.TO_LPN_ID = singlePick.LPN_ID;
                                     singlePick.TO_CASE_ID = singlePick.CASE_ID;
-                                    singlePick.HANDOVER_STATUS_SC = (int)HandOverStatusEnum.New;
+                                    singlePick.HANDOVER_STATUS_SC = HandOverStatusEnum.New;
                                     singlePick.PICKED_QTY = 0;
                                     singlePick.VASED_QTY = 0;
                                     // allocatedQty sums the quantities of all pick lines created
