@@ -105,7 +105,7 @@ namespace SCM.WMS7.Service
                         newPicklist.PICKED_QTY = 0;
                         newPicklist.VASED_QTY = 0;
                         newPicklist.TO_LOC = vasOrder.VAS_LOC;
-                        newPicklist.HANDOVER_STATUS_SC = (int)HandOverStatusEnum.New;
+                        newPicklist.HANDOVER_STATUS_SC = HandOverStatusEnum.New;
 
                         newPicklist.PACK_ID = vasOrderdetail.PACK_ID;
                         newPicklist.PACK_QTY = vasOrderdetail.PACK_QTY;
