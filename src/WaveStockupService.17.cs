@@ -53,12 +53,12 @@ namespace SCM.WMS7.Service
                             GUID = CommonMethod.GenerateGUID(),
                             ORDER_ID = ShippingContainer.SHIPPING_CONTAINER_ID,
                             SEQ_NO = item.SEQ_NO,
-                            STATUS = (int) key,
+                            STATUS = key,
                             STATUS_NAME = item.SYS_CODE_DESCR_CH
                         };
                         // The New status counts as done at creation time, so its start and end
                         // times are both set to now.
-                        if (status.STATUS == (int) ShippingContainerStatus.New)
+                        if (status.STATUS == ShippingContainerStatus.New)
                         {
                             status.EXECUTE_B_DATE = DateTime.Now;
                             status.EXECUTE_E_DATE = DateTime.Now;
