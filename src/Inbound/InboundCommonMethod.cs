@@ -865,7 +865,7 @@ namespace SCM.WMS7.Service.Inbound
         {
           if (IsForward)
           {
-            //#6096 反向更新状态时，收货审核日志丢失
+            //反向更新状态时，收货审核日志丢失
             processModel.PROCESS_STATUS = ProcessStatus.New;
             processModel.EXECUTE_E_DATE = null;
             processModel.EXECUTE_B_DATE = null;
@@ -886,7 +886,7 @@ namespace SCM.WMS7.Service.Inbound
             }
             else if (!(receiptstatus == ReceiptStatus.PartPalletized || receiptstatus == ReceiptStatus.PartReceived))
             {
-              if (receiptstatus == operationstatus)//#4255 删除收货单状态回退异常 - 收货任务明细后前进操作流程状态不显示完成,如果要进行调整，那么后面程序要通过ReceiptStatus.PartReceived来区分，因为新加了反向时间顺序为-10
+              if (receiptstatus == operationstatus)//删除收货单状态回退异常 - 收货任务明细后前进操作流程状态不显示完成,如果要进行调整，那么后面程序要通过ReceiptStatus.PartReceived来区分，因为新加了反向时间顺序为-10
               {
                 processModel.PROCESS_STATUS = ProcessStatus.Complete;
                 processModel.EXECUTE_E_DATE = processModel.EXECUTE_E_DATE ?? DateTime.Now;
@@ -950,7 +950,7 @@ namespace SCM.WMS7.Service.Inbound
         }
         // After a forward step completes, the owner's settings can start a follow-up action.
         // "QcConfrimCheck" is the only one handled here.
-        if (processModel?.PROCESS_STATUS == ProcessStatus.Complete && !IsForward)//#5816-【wms3.0】配置流程，完成一个收货状态指定条件回滚状态
+        if (processModel?.PROCESS_STATUS == ProcessStatus.Complete && !IsForward)//【wms3.0】配置流程，完成一个收货状态指定条件回滚状态
         {
           var currentReceiptProcess = _receipt_processCrud.GetQueryableByQuery(r => r.RECEIPT_ID == receiptid).FirstOrDefault();
           var result = IsUdfAutoNextProcess(unity, currentReceiptProcess, processList, processModel, IsForward);
@@ -1627,7 +1627,7 @@ namespace SCM.WMS7.Service.Inbound
           sendList.Add("");
         }
         sendList.Add(IsApiSyncTransData.ToString());
-        sendList.Add(receiptmodel.RECEIPT_ID);//#3249  服务器-代销4.2-WMS-收货-更新OMS状态新增REF_DOC字段送wms单号
+        sendList.Add(receiptmodel.RECEIPT_ID);//服务器-代销4.2-WMS-收货-更新OMS状态新增REF_DOC字段送wms单号
 
         #region 发送OMS状态及udf
         var loginUser = UserContext.GetLoginUser();
