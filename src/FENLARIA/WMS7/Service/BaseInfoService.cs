@@ -177,7 +177,7 @@ namespace FENLARIA.WMS7.Service
                     GUID = Guid.NewGuid().ToString("N"),
                     ORDER_ID = pRODUCTION_STATISTICAL_ID,
                     STATUS = Int32.Parse(sys_Code_Detail.SYS_CODE),
-                    STATUS_NAME = (string)sys_Code_Detail.SYS_CODE_DESCR_CH,
+                    STATUS_NAME = sys_Code_Detail.SYS_CODE_DESCR_CH,
                     SEQ_NO = Convert.ToInt16(sys_Code_Detail.SEQ_NO)
                 };
                 if (sys_Code_Detail.SYS_CODE == "10")
