@@ -367,7 +367,7 @@ namespace SCM.WMS7.Service.Inbound
             {
                 RECEIPT_ID = detailmodel.RECEIPT_ID,
                 RECEIPT_LINE_ID = detailmodel.LINE_ID,
-                RDL_LINE_ID = (string)null,
+                RDL_LINE_ID = null,
                 OWNER_ID = detailmodel.OWNER_ID,
                 SKU_OWNER_ID = detailmodel.SKU_OWNER_ID,
                 SKU_ID = detailmodel.SKU_ID,
