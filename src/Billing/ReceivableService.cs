@@ -863,8 +863,8 @@ namespace SCM.WMS7.Service.Billing
         {
             // First pass: contracts active now, matched by the current time (timing "10" or
             // unset), with the contract and rate date windows open at this moment.
-            int active = (int)ContractStatus.Active;
-            int active2 = (int)ContractStatus.Active2;
+            int active = ContractStatus.Active;
+            int active2 = ContractStatus.Active2;
             var searchParameters = new SearchParameters
             {
                 PageInfo = new PageInfo
@@ -970,8 +970,8 @@ namespace SCM.WMS7.Service.Billing
         /// <returns></returns>
         private List<billing_contract> GetContract(string type, string objectId, DateTime billDate)
         {
-            int active = (int)ContractStatus.Active;
-            int active2 = (int)ContractStatus.Active2;
+            int active = ContractStatus.Active;
+            int active2 = ContractStatus.Active2;
             var searchParameters = new SearchParameters
             {
                 PageInfo = new PageInfo
