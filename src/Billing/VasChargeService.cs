@@ -108,7 +108,7 @@ namespace SCM.WMS7.Service.Billing
         /// </summary>
         public string SaveVasCharge(List<VasChargeEditDTO> vasChargs,bool IsExamine)
         {
-            int processStateNew = (int)ProcessStatus.New;
+            int processStateNew = ProcessStatus.New;
             string result = string.Empty;
             List<SyncResult> error = new List<SyncResult>();
             var config = this._unity.Resolve<WHConfigQueryDTO>();
