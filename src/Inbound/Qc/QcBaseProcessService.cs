@@ -445,7 +445,7 @@ namespace SCM.WMS7.Service.Inbound.Qc
                 && order.QC_STATUS_SC == QcStatus.Complete)
             {
                 order.QC_STATUS_SC = QcStatus.Processing;
-                var process = this.RelatedData.GetProcess((int)this.Step);
+                var process = this.RelatedData.GetProcess(this.Step);
                 process.PROCESS_STATUS = ProcessStatus.Processing;//QC中
                 process.EXECUTE_E_DATE = null;
                 UpdateOrderFlow();
