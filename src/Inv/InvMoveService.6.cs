@@ -501,7 +501,7 @@ namespace SCM.WMS7.Service.Inv
             _unitofWork.Commit();
 
             #region 更新状态表
-            var inv_move_status = Processes.FirstOrDefault(f => f.ORDER_ID == this._order.MOVE_ID && f.STATUS == (int)InvMoveStatus.Allocated);
+            var inv_move_status = Processes.FirstOrDefault(f => f.ORDER_ID == this._order.MOVE_ID && f.STATUS == InvMoveStatus.Allocated);
             if (inv_move_status != null)
             {
                 inv_move_status.EXECUTE_BY = this.loginUser.UserID;
