@@ -187,12 +187,12 @@ namespace SCM.WMS7.Service.Inv
         public List<SyncResult> Confirm()
         {
             List<SyncResult> result = new List<SyncResult>();
-            var step = (int)InvOtransferStatus.Confirmed;
+            var step = InvOtransferStatus.Confirmed;
             try
             {
                 // Validation failures return a single "N" result without opening a transaction.
                 CheckExist();
-                CheckOrderStatus((int)InvOtransferStatus.PartAllocated, (int)InvOtransferStatus.Allocated, (int)InvOtransferStatus.CostCheck, (int)InvOtransferStatus.PartConfirmed);
+                CheckOrderStatus(InvOtransferStatus.PartAllocated, InvOtransferStatus.Allocated, InvOtransferStatus.CostCheck, InvOtransferStatus.PartConfirmed);
                 CheckFlow(step, false);
 
                 //检查锁定行为
