@@ -45,14 +45,14 @@ namespace SCM.WMS7.Service.Inv
             // failure in the per-line loop stops the whole confirm and returns what has been
             // collected so far. The order status changes only after all lines have been processed.
             List<SyncResult> result = new List<SyncResult>();
-            int setStatus = (int)InvTransferStatus.Confirmed;
+            int setStatus = InvTransferStatus.Confirmed;
             //基础检查
             CheckExist();
             var InvCommonMethod = _unity.Resolve<InvCommonMethod>();
 
             var locService = _unity.Resolve<ILocationService>();
             //检查状态流转
-            CheckFlow((int)setStatus);
+            CheckFlow(setStatus);
             //检查操作标识
             CheckAfterFlag();
 
@@ -230,7 +230,7 @@ namespace SCM.WMS7.Service.Inv
                             // deleteStr instead of running them now.
                             invTransRecord.ExecuteSpInventory(_unitofWork, pick, "inv_transfer_pick_detail", "Y", InvOperationType.TransferConfirm, pick.TRANSFER_QTY.GetDecValue(), null, false, deleteStr, null, InventoryExecuteType.Sql);
                             invTransRecord.SaveTransferInvTrans(_unity, _unitofWork, pick, newLot, 0, ilvTrans, null);
-                            pick.TRANSFER_STATUS_SC = (int)InvTransferStatus.Confirmed;
+                            pick.TRANSFER_STATUS_SC = InvTransferStatus.Confirmed;
 
                             // The target location is checked only after the pick has been posted.
                             // An exception here aborts the whole confirm through the outer catch.
