@@ -284,7 +284,7 @@ namespace SCM.WMS7.Service.Inv
                     // The line is Confirmed only when earlier confirmations plus this run's total
                     // equal MOVE_QTY exactly; e.g. MOVE_QTY 10, confirmed 4, total 6 gives
                     // Confirmed, total 5 gives PartConfirmed.
-                    detail.MOVE_STATUS_SC = detail.MOVE_QTY == detail.MOVE_CONFIRM_QTY + total ? (int)InvMoveStatus.Confirmed : (int)InvMoveStatus.PartConfirmed;
+                    detail.MOVE_STATUS_SC = detail.MOVE_QTY == detail.MOVE_CONFIRM_QTY + total ? InvMoveStatus.Confirmed : InvMoveStatus.PartConfirmed;
 
                     // 批次化修改明细状态
                     if (_outSql.InvMovePickUpdateInvMoveDetail(detail, total, batchSql) != 1)
