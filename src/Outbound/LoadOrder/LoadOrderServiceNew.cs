@@ -241,7 +241,7 @@ namespace SCM.WMS7.Service.Outbound.LoadOrder
             {
                 return;
             }
-            var status = (int)LoadOrderStatus.Load;
+            var status = LoadOrderStatus.Load;
             var step = relatedData.GetStatus(status);
             if (details.Any(n => n.LOAD_QTY > 0))
             {
@@ -292,7 +292,7 @@ namespace SCM.WMS7.Service.Outbound.LoadOrder
             {
                 return;
             }
-            var status = (int)LoadOrderStatus.Load;
+            var status = LoadOrderStatus.Load;
             var step = relatedData.GetStatus(status);
             // HasDetail reads TOTAL_LOAD_QTY, which UpdateCancelOrderInfo has already lowered, so
             // this step must run after it. The order returns to New only when the quantity reaches
@@ -422,7 +422,7 @@ namespace SCM.WMS7.Service.Outbound.LoadOrder
                     l.WH_ID = model.WH_ID;
                     // This compares SEQ_NO, not STATUS, with New, so a step is only stamped as
                     // executed at creation when its sequence number equals the New value.
-                    if (l.SEQ_NO == (int)LoadOrderStatus.New)
+                    if (l.SEQ_NO == LoadOrderStatus.New)
                     {
                         l.EXECUTE_B_DATE = System.DateTime.Now;
                         l.EXECUTE_E_DATE = System.DateTime.Now;
@@ -547,7 +547,7 @@ namespace SCM.WMS7.Service.Outbound.LoadOrder
                     statusModel.UPDATED_BY = useId;
 
                     containerModel.LOAD_ID = this.Order.LOAD_ID;
-                    containerModel.STATUS = (int)ShippingContainerStatus.Load;
+                    containerModel.STATUS = ShippingContainerStatus.Load;
                     containerModel.UPDATED_DATE = currentTime;
                     containerModel.UPDATED_BY = useId;
                 }
