@@ -241,7 +241,7 @@ namespace SCM.WMS7.Service.Outbound
                     }
                 }
                 // The cast is redundant since the list already holds ints.
-                return (int)getStatuslist.FirstOrDefault();
+                return getStatuslist.FirstOrDefault();
             }
 
             //如果下属明细状态有【发运】，则返回部分发运状态
