@@ -187,7 +187,7 @@ namespace SCM.WMS7.Service.Outbound
                                 // The container is released from load status "20" back to "10"
                                 // only when every one of its orders is Shipped. A single unshipped
                                 // order keeps it loaded.
-                                if (orderstatuslist.Count == 1 && orderstatuslist.First() == (int)OrderStatus.Shipped && item.CONTAINER_LOAD_STATUS_SC == "20")
+                                if (orderstatuslist.Count == 1 && orderstatuslist.First() == OrderStatus.Shipped && item.CONTAINER_LOAD_STATUS_SC == "20")
                                 {
                                     item.CONTAINER_LOAD_STATUS_SC = "10";
                                     _repo.Update(item);
