@@ -81,28 +81,28 @@ namespace SCM.WMS7.Service.Outbound
                     // with both 0 gives Shipped.
                     if ((listPickItem.Sum(s => s.SHIPPED_QTY) > 0 && (listPickItem.Sum(s => s.ALLOCATED_QTY) > 0 || listPickItem.Sum(s => s.PICKED_QTY) > 0)))
                     {
-                        item.EQIPMENT_STATUS = ((int)OrderStatus.PartShipped).ToString();
+                        item.EQIPMENT_STATUS = OrderStatus.PartShipped.ToString();
                     }
                     else if (listPickItem.Sum(s => s.SHIPPED_QTY) > 0 && listPickItem.Sum(s => s.ALLOCATED_QTY) == 0 && listPickItem.Sum(s => s.PICKED_QTY) == 0)
                     {
-                        item.EQIPMENT_STATUS = ((int)OrderStatus.Shipped).ToString();
+                        item.EQIPMENT_STATUS = OrderStatus.Shipped.ToString();
                     }
                     else if ((listPickItem.Sum(s => s.PICKED_QTY) > 0 && listPickItem.Sum(s => s.ALLOCATED_QTY) > 0))
                     {
-                        item.EQIPMENT_STATUS = ((int)OrderStatus.PartPicked).ToString();
+                        item.EQIPMENT_STATUS = OrderStatus.PartPicked.ToString();
                     }
                     else if (listPickItem.Sum(s => s.PICKED_QTY) > 0 && listPickItem.Sum(s => s.ALLOCATED_QTY) == 0)
                     {
-                        item.EQIPMENT_STATUS = ((int)OrderStatus.Picked).ToString();
+                        item.EQIPMENT_STATUS = OrderStatus.Picked.ToString();
                     }
-                    else if (listPickItem.Sum(s => s.ALLOCATED_QTY) > 0 && listPickItem.Sum(s => s.PICKED_QTY) == 0 && Convert.ToInt32(item.EQIPMENT_STATUS) >= (int)OrderStatus.PartPicked)
+                    else if (listPickItem.Sum(s => s.ALLOCATED_QTY) > 0 && listPickItem.Sum(s => s.PICKED_QTY) == 0 && Convert.ToInt32(item.EQIPMENT_STATUS) >= OrderStatus.PartPicked)
                     {
                         item.EQIPMENT_STATUS = ShippingEquipmentStatus.Review;
                     }
                     shippingEquipmentCrud.Update(item);
                     // Only equipment set to shipped or part shipped in this run is collected, and
                     // only it gets an event log below.
-                    if (item.EQIPMENT_STATUS== ((int)OrderStatus.Shipped).ToString() ||item.EQIPMENT_STATUS == ((int)OrderStatus.PartShipped).ToString())
+                    if (item.EQIPMENT_STATUS== OrderStatus.Shipped.ToString() ||item.EQIPMENT_STATUS == OrderStatus.PartShipped.ToString())
                     {
                         updatePickEquiList.Add(item);
                     }
