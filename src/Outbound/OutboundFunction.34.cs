@@ -546,7 +546,7 @@ namespace SCM.WMS7.Service.Outbound
                                 // second Stockup row is added further down. A wave can therefore
                                 // hold two status rows for the same step, this one carrying STATUS
                                 // 20 and the stock-up dates.
-                                if (waveStatusDict.Key == ((int)OrderOptionStep.Stockup).ToString())
+                                if (waveStatusDict.Key == OrderOptionStep.Stockup.ToString())
                                 {
                                     var stockupWaveStatusModel = new wave_status();
                                     stockupWaveStatusModel.GUID = Guid.NewGuid().ToString("N");
@@ -583,9 +583,9 @@ namespace SCM.WMS7.Service.Outbound
                                     waveStatusLst.Add(stockupWaveStatusModel);
                                 }
                             }
-                            var checkWaveStatusKey = new[] {((int) OrderOptionStep.Created).ToString(), ((int) OrderOptionStep.Stockup)
-                                .ToString(), ((int) OrderOptionStep.PickedDone).ToString(), ((int) OrderOptionStep.CheckDone).ToString(),
-                                ((int) OrderOptionStep.PackDone).ToString() , ((int) OrderOptionStep.WaveFinished).ToString()};
+                            var checkWaveStatusKey = new[] {OrderOptionStep.Created.ToString(), OrderOptionStep.Stockup
+                                .ToString(), OrderOptionStep.PickedDone.ToString(), OrderOptionStep.CheckDone.ToString(),
+                                OrderOptionStep.PackDone.ToString() , OrderOptionStep.WaveFinished.ToString()};
                             if (waveModel.WAVE_TYPE == WaveType.LargeSales)
                             {
                                 // Large-sales waves get status rows only for Created, Stockup,
@@ -593,8 +593,8 @@ namespace SCM.WMS7.Service.Outbound
                                 // Hands process steps are deleted above, so no check or pack
                                 // status is tracked for them.
                                 checkWaveStatusKey = new[] {
-                                    ((int) OrderOptionStep.Created).ToString(), ((int) OrderOptionStep.Stockup).ToString(),
-                                     ((int) OrderOptionStep.PickedDone).ToString(),((int) OrderOptionStep.WaveFinished).ToString()};
+                                    OrderOptionStep.Created.ToString(), OrderOptionStep.Stockup.ToString(),
+                                     OrderOptionStep.PickedDone.ToString(),OrderOptionStep.WaveFinished.ToString()};
                             }
                             if (checkWaveStatusKey.Contains(waveStatusDict.Key))
                             {
@@ -605,7 +605,7 @@ namespace SCM.WMS7.Service.Outbound
                                 eachWaveStatusModel.STATUS_NAME = waveStatusDict.Value;
                                 eachWaveStatusModel.WAVE_ID = waveModel.WAVE_ID;
                                 eachWaveStatusModel.WH_ID = waveModel.WH_ID;
-                                if (waveStatusDict.Key == ((int)OrderOptionStep.Created).ToString())
+                                if (waveStatusDict.Key == OrderOptionStep.Created.ToString())
                                 {
                                     eachWaveStatusModel.EXECUTE_BY = loginUser.UserID;
                                     eachWaveStatusModel.EXECUTE_B_DATE = DateTime.Now;
