@@ -156,7 +156,7 @@ namespace SCM.WMS7.Service.Outbound
                     var stockedupInfo = _baseRepository
                         .GetByQuery<shipping_stockup_detail>(p => p.SHIPPING_ORDER_ID ==
                         shippingDetailmodel.SHIPPING_ORDER_ID && p.ORDER_LINE_ID == shippingDetailmodel.LINE_ID &&
-                        (new int[] { (int)OrderStockupStatus.New, (int)OrderStockupStatus.Processing })
+                        (new int[] { OrderStockupStatus.New, OrderStockupStatus.Processing })
                         .Contains(p.STOCKUP_STATUS_SC) && p.STOCKUP_QTY - p.PICKED_QTY > 0);
 
                     // Quantity still to stock up is the ordered quantity minus what is already
