@@ -696,7 +696,7 @@ namespace SCM.WMS7.Service.Outbound
                             STATUS_NAME = sys.SYS_CODE_DESCR_CH
                         };
                         // The New step is stamped as done when the container is created.
-                        if (process.STATUS == (int)ShippingContainerStatus.New)
+                        if (process.STATUS == ShippingContainerStatus.New)
                         {
                             process.EXECUTE_B_DATE = DateTime.Now;
                             process.EXECUTE_E_DATE = DateTime.Now;
