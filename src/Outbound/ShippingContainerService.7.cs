@@ -124,7 +124,7 @@ namespace SCM.WMS7.Service.Outbound
             // With no status list given, deletion is only allowed while the container is New.
             if (StringHelper.IsEmpty(status))
             {
-                CheckOrderStatus((int)ShippingContainerStatus.New);
+                CheckOrderStatus(ShippingContainerStatus.New);
             }
             else
             {
