@@ -701,7 +701,7 @@ namespace SCM.WMS7.Service.Outbound
                         }
                         // Order lines are attached to the event payload only when the order had
                         // already reached Shipped or beyond.
-                        if (orderStatusSc >= (int)OrderStatus.Shipped)
+                        if (orderStatusSc >= OrderStatus.Shipped)
                         {
                             shippingDto.ShippingOrderDetailList = shippingOrderDetailList.Where(w => w.SHIPPING_ORDER_ID == f.SHIPPING_ORDER_ID).ToList().Map<List<shipping_order_detail>, List<ShippingOrderDetailEditDTO>>();
 
