@@ -213,11 +213,11 @@ namespace SCM.WMS7.Service.Outbound
         /// </summary>
         private void CreateStatus(string templateId, List<string> shippingOrderIds)
         {
-            var steps = new List<int> { (int)OrderOptionStep.Created, (int)OrderOptionStep.Stockup, (int)OrderOptionStep.PickedDone, (int)OrderOptionStep.CheckDone, (int)OrderOptionStep.PackDone, (int)OrderOptionStep.WaveFinished };
+            var steps = new List<int> { OrderOptionStep.Created, OrderOptionStep.Stockup, OrderOptionStep.PickedDone, OrderOptionStep.CheckDone, OrderOptionStep.PackDone, OrderOptionStep.WaveFinished };
             if (order.WAVE_TYPE == WaveType.LargeSales)
             {
-                steps.Remove((int)OrderOptionStep.CheckDone);
-                steps.Remove((int)OrderOptionStep.PackDone);
+                steps.Remove(OrderOptionStep.CheckDone);
+                steps.Remove(OrderOptionStep.PackDone);
             }
             var names = CommonMethod.GetSysCodeDictonary("OrderStatus", unity);
             foreach (var step in steps)
@@ -231,7 +231,7 @@ namespace SCM.WMS7.Service.Outbound
                     WAVE_ID = order.WAVE_ID,
                     WH_ID = order.WH_ID
                 };
-                if (step == (int)OrderOptionStep.Created)
+                if (step == OrderOptionStep.Created)
                 {
                     status.EXECUTE_BY = LoginUser?.UserID;
                     status.EXECUTE_B_DATE = DateTime.Now;
