@@ -131,7 +131,7 @@ namespace SCM.WMS7.Service.VAS.DisassemblyOrder.Processor
             pick.SKU_OWNER_ID = Order.SKU_OWNER_ID;
             pick.LINE_ID = ++MaxLineId;
             pick.DISASSEMBLY_STATUS = AssemblyOrderStatus.New.ToString();
-            pick.HANDOVER_STATUS_SC = (int)HandOverStatusEnum.New;
+            pick.HANDOVER_STATUS_SC = HandOverStatusEnum.New;
             pick.HAVDOVER_QTY = 0;
             pick.PICKED_QTY = 0;
             pick.DISASSEMBLED_QTY = 0;
