@@ -125,7 +125,7 @@ namespace SCM.WMS7.Service.VAS.VasOrder.Processor
             // key that matches the pick to its order line.
             pick.LINE_ID = item.ORDER_LINE_ID.GetValueOrDefault().ToIntNum();
             pick.VAS_STATUS_SC = DisassemblyOrderStatus.New;
-            pick.HANDOVER_STATUS_SC = (int)HandOverStatusEnum.New;
+            pick.HANDOVER_STATUS_SC = HandOverStatusEnum.New;
             // A new pick starts with nothing handed over, picked or serviced; only ALLOCATED_QTY
             // carries over from the DTO.
             pick.HAVDOVER_QTY = 0;
