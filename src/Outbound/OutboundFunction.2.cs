@@ -484,8 +484,8 @@ namespace SCM.WMS7.Service.Outbound
                                                 if (shippingDetailmodel.ALLOCATE_CONTROL == "10")
                                                 {
                                                     CommonMethod.CheckAllocateControl(
-                                                        shippingDetailmodel.ALLOCATE_CONTROL, (decimal)(shippingDetailmodel.ALLOCATED_QTY ?? 0),
-                                                        (decimal)(shippingDetailmodel.ORDER_QTY ?? 0));
+                                                        shippingDetailmodel.ALLOCATE_CONTROL, shippingDetailmodel.ALLOCATED_QTY ?? 0,
+                                                        shippingDetailmodel.ORDER_QTY ?? 0);
                                                 }
                                             }
                                             catch
@@ -632,7 +632,7 @@ namespace SCM.WMS7.Service.Outbound
                                     {
                                         LogEx.LogInfo(C.R("自动分配:多线程-单条明细" + uid + "分配-验证不可超发和足量分配"));
                                         CommonMethod.CheckAllocateControl(shippingDetailmodel.ALLOCATE_CONTROL,
-                                         (decimal)(shippingDetailmodel.ALLOCATED_QTY ?? 0), (decimal)(shippingDetailmodel.ORDER_QTY ?? 0));
+                                         shippingDetailmodel.ALLOCATED_QTY ?? 0, shippingDetailmodel.ORDER_QTY ?? 0);
                                     }
                                     catch
                                     {
@@ -893,7 +893,7 @@ namespace SCM.WMS7.Service.Outbound
                         // If the control check fails, the line fails. If it passes, ORDER_QTY is
                         // set equal to ALLOCATED_QTY.
                         CommonMethod.CheckAllocateControl(shippingDetailmodel.ALLOCATE_CONTROL,
-                                                              (decimal)(shippingDetailmodel.ALLOCATED_QTY ?? 0), (decimal)(shippingDetailmodel.ORDER_QTY ?? 0));
+                                                              shippingDetailmodel.ALLOCATED_QTY ?? 0, shippingDetailmodel.ORDER_QTY ?? 0);
                         shippingDetailmodel.ORDER_QTY = shippingDetailmodel.ALLOCATED_QTY;
                     }
 
