@@ -330,10 +330,10 @@ namespace SCM.WMS7.Service.TaskPerformance
             {
                 // Rows are matched by LINE_ID; stored lines missing from the list keep their
                 // SORT_ID, and list rows with no stored line are ignored.
-                var roadOrderDetail = list.FirstOrDefault(l => (decimal)l.LINE_ID == f.LINE_ID);
+                var roadOrderDetail = list.FirstOrDefault(l => l.LINE_ID == f.LINE_ID);
                 if (roadOrderDetail != null)
                 {
-                    f.SORT_ID = (decimal)roadOrderDetail.SORT_ID;
+                    f.SORT_ID = roadOrderDetail.SORT_ID;
                     AutoFillModelData(f);
                     _crud.Update<road_order_detail>(f);
                 }
