@@ -1260,8 +1260,8 @@ namespace SCM.WMS7.Service.Inbound
 
       // Loads all filters for the given rules and lines in two queries, then matches them in
       // memory for each rule.
-      var qcRuleReceiptFilterList = qcRuleReceiptFilterCrud.GetByQuery(q => ruleids.Contains(q.QC_RULE_ID) && lineids.Contains((decimal)q.LINE_ID)).ToList();
-      var qcRuleDetailFilterList = qcRuleDetailFilterCrud.GetByQuery(q => ruleids.Contains(q.QC_RULE_ID) && lineids.Contains((decimal)q.LINE_ID)).ToList();
+      var qcRuleReceiptFilterList = qcRuleReceiptFilterCrud.GetByQuery(q => ruleids.Contains(q.QC_RULE_ID) && lineids.Contains(q.LINE_ID)).ToList();
+      var qcRuleDetailFilterList = qcRuleDetailFilterCrud.GetByQuery(q => ruleids.Contains(q.QC_RULE_ID) && lineids.Contains(q.LINE_ID)).ToList();
 
       foreach (var qcruleModel in qcRuleList.OrderBy(o => o.EXECUTE_SEQ_NO).ToList())
       {
