@@ -320,14 +320,14 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Class
                                 {
                                     if (sQty > item.ALLOCATED_QTY) //组装单分配量>库存分配量
                                     {
-                                        AddPickMethodList(assemblyPickDetail, (decimal)item.ALLOCATED_QTY, 3, equPickData);
+                                        AddPickMethodList(assemblyPickDetail, item.ALLOCATED_QTY, 3, equPickData);
                                         equPickData.ALLOCATED_QTY = CommonMethod.GetDecPlus(equPickData.ALLOCATED_QTY, item.ALLOCATED_QTY); // 组装单分配量
                                         sQty = CommonMethod.GetDecReduce(sQty, item.ALLOCATED_QTY);
                                         item.ALLOCATED_QTY = 0;
                                     }
                                     else  //组装单分配量<=库存分配量
                                     {
-                                        AddPickMethodList(assemblyPickDetail, (decimal)sQty, 3, equPickData);
+                                        AddPickMethodList(assemblyPickDetail, sQty, 3, equPickData);
                                         equPickData.ALLOCATED_QTY = CommonMethod.GetDecPlus(equPickData.ALLOCATED_QTY, sQty);
                                         item.ALLOCATED_QTY = CommonMethod.GetDecReduce(item.ALLOCATED_QTY, sQty);
                                         sQty = 0;
