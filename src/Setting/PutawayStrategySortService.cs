@@ -54,7 +54,7 @@ namespace SCM.WMS7.Service.Setting
 
         public void Edit(PutawayStrategySortEditDTO editDto)
         {
-            SetPutawayStrategySort(editDto.PUTAWAY_STRATEGY_ID, (decimal)editDto.LINE_ID);
+            SetPutawayStrategySort(editDto.PUTAWAY_STRATEGY_ID, editDto.LINE_ID);
             CheckNoExist();
             WmsAutoMapper.Mapper.Map<PutawayStrategySortEditDTO, putaway_strategy_sort>(editDto, _putawayStrategySort);
             CommonMethod.AutoFillModelData(_putawayStrategySort, _unity);
