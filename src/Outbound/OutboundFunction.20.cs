@@ -37,10 +37,10 @@ namespace SCM.WMS7.Service.Outbound
             var historyRepository = unity.Resolve<CrudRepository<shipping_serial_detail_history>>();
             var user = UserContext.GetLoginUser();
             var userCache = CacheManager.GetCache();
-            shipping_order shippingOrder = (shipping_order)shippingRepository.GetByID(shippingorderid);
-            shipping_udf udf = (shipping_udf)udfRepository.GetByID(shippingorderid);
-            shipping_trade_partner tradePartner = (shipping_trade_partner )partnerRepository.GetByID(shippingorderid);
-            shipping_transport shippingTransPort = (shipping_transport)transportRepository.GetByID(shippingorderid);
+            shipping_order shippingOrder = shippingRepository.GetByID(shippingorderid);
+            shipping_udf udf = udfRepository.GetByID(shippingorderid);
+            shipping_trade_partner tradePartner = partnerRepository.GetByID(shippingorderid);
+            shipping_transport shippingTransPort = transportRepository.GetByID(shippingorderid);
             // In-transit lines are selected by intransitid only, not by shipping order. The same
             // intransitid is also stored as the receipt PO_ID and each line's PO_ID.
             List < shipping_intransit_detail > inDetails = detailRepository.GetByQuery(q=>q.INTRANSIT_ID == intransitid).ToList();
