@@ -255,7 +255,7 @@ namespace SCM.WMS7.Service.Outbound
 
             // Handover counts as complete only when the status is 30 and a real end time is
             // recorded. A null end time or DateTime.MinValue counts as not finished.
-            if (shippingPackInfoProcess.PROCESS_STATUS != 30
+            if (shippingPackInfoProcess.PROCESS_STATUS != ProcessStatus.Complete
                 || shippingPackInfoProcess.EXECUTE_E_DATE == null
                 || shippingPackInfoProcess.EXECUTE_E_DATE == DateTime.MinValue
             )
