@@ -65,13 +65,13 @@ namespace SCM.WMS7.Service.Inv
                                     // On an OMS refusal, invoice statuses above 10 for every
                                     // receivable of this order get their execute date and user
                                     // cleared so the bill can be acted on again.
-                                    foreach (var bojj in _repo.GetByQuery<billing_invoice_status>(n => receivableIds.Contains(n.INVOICE_ID) && n.INVOICE_TYPE == SCM.WMS7.DTO.Enum.InvoiceType.Receivable).Where(w => w.STATUS > 10))
+                                    foreach (var invoiceStatus in _repo.GetByQuery<billing_invoice_status>(n => receivableIds.Contains(n.INVOICE_ID) && n.INVOICE_TYPE == SCM.WMS7.DTO.Enum.InvoiceType.Receivable).Where(w => w.STATUS > 10))
                                     {
                                         //执行时间和执行人
-                                        bojj.EXECUTE_DATE = null;
-                                        bojj.EXECUTE_BY = null;
-                                        bojj.AutoFillModelData(_unity, true, true);
-                                        _repo.Update(bojj);
+                                        invoiceStatus.EXECUTE_DATE = null;
+                                        invoiceStatus.EXECUTE_BY = null;
+                                        invoiceStatus.AutoFillModelData(_unity, true, true);
+                                        _repo.Update(invoiceStatus);
                                     }
                                     // The OMS message is kept on the receivable and its status set
                                     // to 15; this is committed before the throw so the failure
