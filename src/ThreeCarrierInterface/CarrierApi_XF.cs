@@ -98,11 +98,11 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
                
                 // The signature is the MD5 of the exact serialized JSON followed by app id and
                 // key, so the body must be encoded from this same content string.
-                var ggg = GetMd5(content + param.VAPPID + param.VAPPKey); 
+                var sign = GetMd5(content + param.VAPPID + param.VAPPKey); 
                 //固定写法
                 var body = System.Web.HttpUtility.UrlEncode(content, Encoding.UTF8);
                 //固定写法
-                string postData = "key=" + ggg + "&body=" + body;
+                string postData = "key=" + sign + "&body=" + body;
                 // The raw response text is returned as success; the carrier's own error content is
                 // not examined here.
                 return Result<string>.CreateSuccess(Post(xpOpenApiResponse.InterfaceUrl, postData));
