@@ -257,7 +257,7 @@ namespace FENLARIA.WMS7.Service
                             {
                                 try
                                 {
-                                    var ssss = childUnity.Resolve<WHConfigQueryDTO>();
+                                    var whConfig = childUnity.Resolve<WHConfigQueryDTO>();
                                     // Commits are suppressed while allocation runs so that nested
                                     // calls cannot commit partial work; ResetCommit re-enables
                                     // them before the explicit commit sequence.
@@ -272,7 +272,7 @@ namespace FENLARIA.WMS7.Service
                                     LogEx.LogInfo(C.R("自动分配:多线程-单条明细" + businessId + "分配开始"));
                                     List<shipping_pick_detail> lstPickDetail = null;
                                     outboundFunction.ExecuteAllocateInfo(childUnity, childUnitOfWork, dicLogBusinessList, item, loginUser.UserID,
-                                        ssss.WH_DATABASE_TYPE, out lstPickDetail, unitOfWorkOther, qty, orderDetail);
+                                        whConfig.WH_DATABASE_TYPE, out lstPickDetail, unitOfWorkOther, qty, orderDetail);
                                     //10.24新增
                                     if (allocateSummaryProcessorOther != null)
                                     {
