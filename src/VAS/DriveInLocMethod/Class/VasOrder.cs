@@ -220,27 +220,27 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Class
                 var nowCanPickDetails = nowPickDetails.Where(w => !_orgPickIds.Contains(w.VAS_PICK_GUID)).ToList();
 
                 /*过滤批相同的来进行匹配*/
-                var anddd = nowCanPickDetails.Where(a => IsMustMatchLotField ? invKeys.Contains(
+                var lotMatchedDetails = nowCanPickDetails.Where(a => IsMustMatchLotField ? invKeys.Contains(
                     CommonMethod.GenerateUniqueKey(a, _lotMustMatchFields.ToArray())) : true).ToList();
 
                 // Order of preference: first a lot-matching line whose quantity equals the rest
                 // exactly, then the other lot-matching lines, then the remaining lines. An exact
                 // match is moved to the front so that one line covers the pick without a split.
-                if (anddd.Any())
+                if (lotMatchedDetails.Any())
                 {
-                    if (anddd.Any(a => a.ALLOCATED_QTY == _pickQty))
+                    if (lotMatchedDetails.Any(a => a.ALLOCATED_QTY == _pickQty))
                     {
-                        var exsit = anddd.First(f => f.ALLOCATED_QTY == _pickQty);
+                        var exsit = lotMatchedDetails.First(f => f.ALLOCATED_QTY == _pickQty);
                         nowCanPickDetails.Remove(exsit);
                         nowCanPickDetails.Insert(0, exsit);
                     }
                     else
                     {
-                        anddd.ForEach(f =>
+                        lotMatchedDetails.ForEach(f =>
                         {
                             nowCanPickDetails.Remove(f);
                         });
-                        nowCanPickDetails.InsertRange(0, anddd);
+                        nowCanPickDetails.InsertRange(0, lotMatchedDetails);
                     }
                 }
                 else
