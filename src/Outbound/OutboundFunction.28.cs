@@ -116,8 +116,8 @@ namespace SCM.WMS7.Service.Outbound
                 {
                     // This is a deferred query over the same tracked objects, so the count at 116
                     // sees the LOAD_STATUS values set in the loop below.
-                    var detailsss = detailsList.Where(w => w.LOAD_ID == item.LOAD_ID);
-                    foreach (var detailitem in detailsss)
+                    var loadDetails = detailsList.Where(w => w.LOAD_ID == item.LOAD_ID);
+                    foreach (var detailitem in loadDetails)
                     {
                         // Only picks of the current order are searched. Details from other orders
                         // on the same load, or picks that are only PartShipped, keep their
@@ -128,10 +128,10 @@ namespace SCM.WMS7.Service.Outbound
                             detailitem.LOAD_STATUS = LoadOrderStatus.Shipped.ToString();
                         }
                     }
-                    var applydescdetailslist = detailsss.Where(w => w.LOAD_STATUS == LoadOrderStatus.Shipped.ToString()).ToList();
+                    var applydescdetailslist = loadDetails.Where(w => w.LOAD_STATUS == LoadOrderStatus.Shipped.ToString()).ToList();
                     // If a load has no details, 0 equals 0 and the load is marked Shipped. If no
                     // detail is shipped, the load status and ship date stay as they were.
-                    if (applydescdetailslist.Count== detailsss.Count())
+                    if (applydescdetailslist.Count== loadDetails.Count())
                     {
                         item.LOAD_STATUS = LoadOrderStatus.Shipped.ToString();
                         item.ACTUAL_SHIP_DATE = DateTime.Now;
@@ -165,7 +165,7 @@ namespace SCM.WMS7.Service.Outbound
 
                     // An operation is logged for every shipping order on this load, not only the
                     // current one.
-                    var orderlist = detailsss.Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
+                    var orderlist = loadDetails.Select(s => s.SHIPPING_ORDER_ID).Distinct().ToList();
                     foreach (var orderid in orderlist)
                     {
                         commonMethod.ShippingOrderOperationNew(orderid, string.Empty, "Outbound_000306", string.Empty, "Outbound_000307", unity, unitWrap.UnitOfWork, null, null, "SHIPPING_ORDER", unitWrap);
@@ -174,7 +174,7 @@ namespace SCM.WMS7.Service.Outbound
                     // Container records are updated only for loads whose LOAD_MODE is "10".
                     if (item.LOAD_MODE == "10")
                     {
-                        List<string> shippingcontainerids = detailsss.Select(s => s.SHIPPING_CONTAINER_ID).Distinct().ToList();
+                        List<string> shippingcontainerids = loadDetails.Select(s => s.SHIPPING_CONTAINER_ID).Distinct().ToList();
                         if (shippingcontainerids != null && shippingcontainerids.Count > 0)
                         {
                             for (int i = 0; i < shippingcontainerids.Count; i++)
