@@ -81,18 +81,18 @@ namespace SCM.WMS7.Service.Billing
             // with no record produce no result row, and an empty list returns an empty result.
             var data = _repo.GetByQuery<billing_statement_payment>(n => receiptGuids.Contains(n.GUID)).GroupBy(n => n.STATEMENT_ID);
 
-            foreach (var scrs in data)
+            foreach (var statementGroup in data)
             {
                 // Failures are caught per statement, so one failing statement does not stop the
                 // rest. Each row is keyed by statement id, not by GUID.
                 try
                 {
                     // One processor serves every group, so SetData must run before each Cancel.
-                    processor.SetData(scrs.Key);
-                    processor.Cancel(scrs.Select(n=>n.GUID).ToList());
+                    processor.SetData(statementGroup.Key);
+                    processor.Cancel(statementGroup.Select(n=>n.GUID).ToList());
                     resultReultList.Add(new SyncResult()
                     {
-                        DATA_ID = scrs.Key,
+                        DATA_ID = statementGroup.Key,
                         IS_OK = "Y"
                     });
                 }
@@ -100,7 +100,7 @@ namespace SCM.WMS7.Service.Billing
                 {
                     resultReultList.Add(new SyncResult()
                     {
-                        DATA_ID = scrs.Key,
+                        DATA_ID = statementGroup.Key,
                         IS_OK = "N",
                         ERROR_MSG = ex.Message
                     });
