@@ -203,12 +203,12 @@ namespace SCM.WMS7.Service.Inbound
             //格式化接受日期
             unity.Resolve<CacheOwnerInfo>();
             unity.Resolve<CacheReceiptInfo>();
-            var ss = unity.Resolve<CacheSysSetting>();
+            var sysSetting = unity.Resolve<CacheSysSetting>();
             // Both settings are registered before they are read from the cache.
-            ss.Register(rdhmodel.OWNER_ID, "SYS-10011", "SYS-10018");
+            sysSetting.Register(rdhmodel.OWNER_ID, "SYS-10011", "SYS-10018");
 
             //获取用户输入的时间格式系统参数
-            var _receiptDFormat = ss.Get(rdhmodel.OWNER_ID, "SYS-10011");
+            var _receiptDFormat = sysSetting.Get(rdhmodel.OWNER_ID, "SYS-10011");
             //有输入则按照对应的格式保存到receiptdate中
             _receiptDFormat.VALUE = _receiptDFormat.VALUE == null ? "" : _receiptDFormat.VALUE;
             if (!string.IsNullOrEmpty(_receiptDFormat.VALUE.Trim()))
@@ -231,7 +231,7 @@ namespace SCM.WMS7.Service.Inbound
             {
                 rdhmodel.RECEIPT_DATE = (rdhmodel.RECEIPT_DATE != null) ? rdhmodel.RECEIPT_DATE : DateTime.Now;
             }
-            var futurereceipt = ss.GetSetting(rdhmodel.OWNER_ID, "SYS-10018");
+            var futurereceipt = sysSetting.GetSetting(rdhmodel.OWNER_ID, "SYS-10018");
 
             if (futurereceipt != null && futurereceipt.VALUE == "Y")
             {
