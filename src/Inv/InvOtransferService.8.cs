@@ -286,10 +286,10 @@ namespace SCM.WMS7.Service.Inv
                                 // status. For example, steps 10, 15 and 20, none executed, in mode
                                 // "10" give 20. In mode "30" the same steps give 10, because 20
                                 // and 30 are skipped there. Step 15 is always skipped.
-                                var ss = billingPara.ReceivableInfo.Status.OrderBy(o => o.SEQ_NO).Where(s => s.STATUS <= 30).ToList();
-                                if (ss != null && ss.Count > 0)
+                                var statusSteps = billingPara.ReceivableInfo.Status.OrderBy(o => o.SEQ_NO).Where(s => s.STATUS <= 30).ToList();
+                                if (statusSteps != null && statusSteps.Count > 0)
                                 {
-                                    foreach (var item in ss)
+                                    foreach (var item in statusSteps)
                                     {
                                         if (item.STATUS == 15)
                                             continue;
