@@ -193,10 +193,10 @@ namespace SCM.WMS7.Service.Inv
                         _cacheOwnerInfo.AddSkuUdfs(owner, skuids);
                         _cacheOwnerInfo.AddSkuAlias(owner, skuids);
 
-                        var dd = _cacheOwnerInfo.GetSkus(owner, skuids);
+                        var ownerSkus = _cacheOwnerInfo.GetSkus(owner, skuids);
                         // Pack ids are only de-duplicated within one owner group, so a pack shared
                         // by several owners or pages is passed to Register2 more than once.
-                        SetPackDatas(dd.Select(s => s.PACK_ID).Distinct().ToList());
+                        SetPackDatas(ownerSkus.Select(s => s.PACK_ID).Distinct().ToList());
                     }
                     page++;
                 }
@@ -214,8 +214,8 @@ namespace SCM.WMS7.Service.Inv
                     _cacheOwnerInfo.AddSkuUdfs(owner, skuids);
                     _cacheOwnerInfo.AddSkuAlias(owner, skuids);
 
-                    var dd = _cacheOwnerInfo.GetSkus(owner, skuids);
-                    SetPackDatas(dd.Select(s => s.PACK_ID).Distinct().ToList());
+                    var ownerSkus = _cacheOwnerInfo.GetSkus(owner, skuids);
+                    SetPackDatas(ownerSkus.Select(s => s.PACK_ID).Distinct().ToList());
                 }
             }
         }
