@@ -467,14 +467,14 @@ namespace SCM.WMS7.Service.Outbound
                     }
                     // The distinct flags are taken from the same tracked objects that were changed
                     // above, so they already include the lines just set to "Y".
-                    var ss = shippingOrderDetailList.Select(s => s.IS_EDI_SYNC_FLG).Distinct();
+                    var syncFlags = shippingOrderDetailList.Select(s => s.IS_EDI_SYNC_FLG).Distinct();
 
                     if (isUpdateMain)
                     {
                         // The header is flagged only when every line of the order is now "Y". For
                         // example, line flags Y, Y and N give two distinct values, so the header
                         // is left unchanged.
-                        if (ss.Count() == 1 && ss.FirstOrDefault().Equals("Y"))
+                        if (syncFlags.Count() == 1 && syncFlags.FirstOrDefault().Equals("Y"))
                         {
                             var shippingOrderModel = orderCrud.GetByID(shippingorderid);
                             if (shippingOrderModel != null)
