@@ -53,13 +53,13 @@ namespace SCM.WMS7.Service.Outbound
                     var deducted = new Dictionary<string, decimal>();
                     foreach (var osiitem in storageorderlist)
                     {
-                        var dd = olist.Where(w => w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID);
-                        if (dd != null && dd.ToList().Count > 0)
+                        var linePicks = olist.Where(w => w.SHIPPING_ORDER_ID == osiitem.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == osiitem.ORDER_LINE_ID);
+                        if (linePicks != null && linePicks.ToList().Count > 0)
                         {
                             // Reservations are loaded with AsNoTracking, so this reduction changes
                             // only the in-memory copy used below. Example: reserved 10 with 4
                             // allocated leaves 6 to hold back.
-                            osiitem.STOCKUP_QTY = CommonMethod.GetDecReduceOnce(deducted, osiitem.SHIPPING_ORDER_ID + "|" + osiitem.ORDER_LINE_ID, osiitem.STOCKUP_QTY, dd.Sum(s => s.ALLOCATED_QTY));
+                            osiitem.STOCKUP_QTY = CommonMethod.GetDecReduceOnce(deducted, osiitem.SHIPPING_ORDER_ID + "|" + osiitem.ORDER_LINE_ID, osiitem.STOCKUP_QTY, linePicks.Sum(s => s.ALLOCATED_QTY));
                         }
                     }
                 }
