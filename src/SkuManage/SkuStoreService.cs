@@ -131,12 +131,12 @@ namespace SCM.WMS7.Service.SkuManage
             {
                 try
                 {
-                    // If an item is not a SkuStoreEditDTO, dd is null and the next line throws.
+                    // If an item is not a SkuStoreEditDTO, skuStore is null and the next line throws.
                     // That row is then reported as failed instead of stopping the import.
-                    var dd = d as SkuStoreEditDTO;
-                    var existing = _repo.Get<sku_store>(g => g.OWNER_ID == dd.OWNER_ID && g.SKU_ID == dd.SKU_ID && g.CUSTOMER_ID == dd.CUSTOMER_ID);
-                    if (existing != null) { dd.GUID = existing.GUID; }
-                    SaveSkuStore(dd);
+                    var skuStore = d as SkuStoreEditDTO;
+                    var existing = _repo.Get<sku_store>(g => g.OWNER_ID == skuStore.OWNER_ID && g.SKU_ID == skuStore.SKU_ID && g.CUSTOMER_ID == skuStore.CUSTOMER_ID);
+                    if (existing != null) { skuStore.GUID = existing.GUID; }
+                    SaveSkuStore(skuStore);
 
                 }
                 catch (Exception ex)
