@@ -570,9 +570,9 @@ namespace SCM.WMS7.Service.ThreeCarrierInterface
             List<string> strList = new List<string>();
             Regex rg = new Regex("(?<=(" + s + "))[.\\s\\S]*?(?=(" + e + "))", RegexOptions.Multiline | RegexOptions.Singleline);
             string rlt = string.Empty;
-            foreach (var ss in rg.Matches(str))
+            foreach (var match in rg.Matches(str))
             {
-                rlt = ss.ToString();
+                rlt = match.ToString();
                 // IndexOf > 0 drops tokens that have no dot or that start with one.
                 if (rlt.IndexOf('.') > 0)
                 {
