@@ -247,9 +247,9 @@ namespace SCM.WMS7.Service.VAS.DriveInLocMethod.Class
                 {
                     if (nowCanPickDetails.Any(a => a.ALLOCATED_QTY == _pickQty))
                     {
-                        var ss = nowCanPickDetails.First(f => f.ALLOCATED_QTY == _pickQty);
-                        nowCanPickDetails.Remove(ss);
-                        nowCanPickDetails.Insert(0, ss);
+                        var exactMatch = nowCanPickDetails.First(f => f.ALLOCATED_QTY == _pickQty);
+                        nowCanPickDetails.Remove(exactMatch);
+                        nowCanPickDetails.Insert(0, exactMatch);
                     }
                 }
 
