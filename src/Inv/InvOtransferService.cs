@@ -242,8 +242,7 @@ namespace SCM.WMS7.Service.Inv
 
         public List<inv_otransfer> Search(SearchParameters searchParam)
         {
-            var res = _repo.GetByPage<inv_otransfer>(searchParam).ToList();
-            return res;
+            return _repo.GetByPage<inv_otransfer>(searchParam).ToList();
         }
 
         /// <summary>
