@@ -347,8 +347,7 @@ namespace SCM.WMS7.Service.Inv
             {
                 // The user, session and warehouse model are captured here on the calling thread
                 // and passed in, because the worker tasks set up their own logical login user.
-                var res = InsertInventoryHistory(index, item as List<inventory_history>, UserContext.GetLoginUser(), UserContext.GetUserSessionID(), _whModel);
-                return res;
+                return InsertInventoryHistory(index, item as List<inventory_history>, UserContext.GetLoginUser(), UserContext.GetUserSessionID(), _whModel);
             });
             if (dataRes.Any(f => f.IS_OK == ConstCode.YN_N))
                 throw new BusinessException(string.Join(";", dataRes.Where(f => f.IS_OK == ConstCode.YN_N).Select(f => f.ERROR_MSG)));
@@ -495,8 +494,7 @@ namespace SCM.WMS7.Service.Inv
 
             var dataRes = MultiTaskFactory.GetResult<object, SyncResult>(dataDivide, (item, index) =>
             {
-                var res = DelInventoryHistory(index, item as List<string>, UserContext.GetLoginUser(), UserContext.GetUserSessionID(), _whModel);
-                return res;
+                return DelInventoryHistory(index, item as List<string>, UserContext.GetLoginUser(), UserContext.GetUserSessionID(), _whModel);
             });
             if (dataRes.Any(f => f.IS_OK == ConstCode.YN_N))
                 throw new BusinessException(string.Join(";", dataRes.Where(f => f.IS_OK == ConstCode.YN_N).Select(f => f.ERROR_MSG)));
