@@ -15,8 +15,7 @@ namespace SCM.WMS7
         public static bool IsRegistered<TService>(this IWmsWorkContext serviceProvider, object registKey = null)
         {
             // registKey null checks the default registration; a value checks the named one.
-            var obj = serviceProvider.ServiceProvider.IsRegistered(typeof(TService), registKey);
-            return obj;
+            return serviceProvider.ServiceProvider.IsRegistered(typeof(TService), registKey);
         }
 
         /// <summary>
