@@ -42,8 +42,7 @@ namespace SCM.WMS7.Service.SkuManage
         public SkuLpnSettingNewEditDTO GetSkuLpnSettingEditDTO(string id)
         {
             var model = _crud.Get<sku_lpn_setting>(x => x.ID == id);
-            var ret = model.Map<sku_lpn_setting, SkuLpnSettingNewEditDTO>();
-            return ret;
+            return model.Map<sku_lpn_setting, SkuLpnSettingNewEditDTO>();
         }
 
         /// <summary>
