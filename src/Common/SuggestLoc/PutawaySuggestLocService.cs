@@ -140,7 +140,7 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
                 return new List<string> { GetSuggestLoc(request.LpnId) };
             }
             string ownerId = request.SkuOwnerId ?? request.OwnerId;
-            var tasks = ainh.GetQueryableByQuery<putaway_task_detail>().Where(x => x.OWNER_ID == ownerId && x.LPN_ID == request.LpnId && x.PT_STATUS_SC == PutawayStatus.Processing).AsNoTracking().ToList();
+            var tasks = repository.GetQueryableByQuery<putaway_task_detail>().Where(x => x.OWNER_ID == ownerId && x.LPN_ID == request.LpnId && x.PT_STATUS_SC == PutawayStatus.Processing).AsNoTracking().ToList();
             if (tasks == null || !tasks.Any())
             {
                 // A second lookup runs only when the untracked query finds nothing, presumably to
@@ -164,7 +164,7 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
             relatedData.Register(request.ReceiptId);
             // Only an active strategy counts; an inactive or missing one raises a business error
             // instead of returning no locations.
-            var putawayStrategy = ainh.GetQueryableByQuery<putaway_strategy>().AsNoTracking()
+            var putawayStrategy = repository.GetQueryableByQuery<putaway_strategy>().AsNoTracking()
                 .FirstOrDefault(f => f.PUTAWAY_STRATEGY_ID == Rule.PUTAWAY_STRATEGY_ID && f.IS_ACTIVE == ConstMessage.Y);
             CheckPutawayStrategyExist(putawayStrategy);
             var putawayStrategyInstance = PutawayStrategyFactory.CreateInstace(unity, Rule, putawayStrategy, relatedData, locGroupProvider);

@@ -24,7 +24,7 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
     public abstract partial class SuggestLocBaseService
     {
         protected IWmsWorkContext unity;
-        protected CrudRepositoryBase ainh;
+        protected CrudRepositoryBase repository;
         protected CacheOwnerInfo ownerInfo;
         private CacheLocationData locData;
         private SuggestLocOptions options = null;
@@ -37,7 +37,7 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
         protected SuggestLocBaseService(IWmsWorkContext unity)
         {
             this.unity = unity;
-            this.ainh = unity.Resolve<CrudRepositoryBase>();
+            this.repository = unity.Resolve<CrudRepositoryBase>();
             this.ownerInfo = unity.Resolve<CacheOwnerInfo>();
             this.locData = unity.Resolve<CacheLocationData>();
             this.unitofWorkWrap = unity.Resolve<UnitOfWorkWrap<scmwmsContext>>();
@@ -557,7 +557,7 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
             searchParameters.QueryModel.Items.Add(new ConditionItem() { Field = "SKU_ID", Method = QueryMethod.Equal, Value = request.SkuId });
             // Only the first match is read (page size 1). With no match, DataNull.TheNull is
             // returned, never null.
-            return ainh.GetByPage<lot_key_attribute>(searchParameters, "", false).ToList().FirstOrDefault()?.KEY_LOT ?? DataNull.TheNull;
+            return repository.GetByPage<lot_key_attribute>(searchParameters, "", false).ToList().FirstOrDefault()?.KEY_LOT ?? DataNull.TheNull;
         }
 
         private partial class SuggestLocLocInvVailditionDataServiceProvide : ILocInvVailditionProvide
@@ -635,7 +635,7 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
             {
                 // A replenishment task is unfinished unless its status is complete or closed.
                 var completedStatus = new String[] { ReplenishmentStatus.Conmplete.ToString(), ReplenishmentStatus.Closed.ToString() };
-                return parent.ainh.GetQueryableByQuery<replenishment>(n => !completedStatus.Contains(n.REPLENISHMENT_STATUS_SC) && String.IsNullOrEmpty(n.MOVE_ID), false).Select(n => n.TO_LOC).Distinct().ToList();
+                return parent.repository.GetQueryableByQuery<replenishment>(n => !completedStatus.Contains(n.REPLENISHMENT_STATUS_SC) && String.IsNullOrEmpty(n.MOVE_ID), false).Select(n => n.TO_LOC).Distinct().ToList();
             }
 
             public void Init(IEnumerable<String> locIds)
@@ -695,7 +695,7 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
                 // Processing put-away tasks with a real LPN mark pallets already headed to these
                 // locations. They are taken first, so they win over pallets currently standing
                 // there.
-                var putawayOnhandAllocateLoc = parent.ainh.GetByQuery<putaway_task_detail>(x => locs.Contains(x.SUGGEST_LOC) && x.PT_STATUS_SC == PutawayStatus.Processing && !String.IsNullOrEmpty(x.LPN_ID) && x.LPN_ID != "N/A",true, false);
+                var putawayOnhandAllocateLoc = parent.repository.GetByQuery<putaway_task_detail>(x => locs.Contains(x.SUGGEST_LOC) && x.PT_STATUS_SC == PutawayStatus.Processing && !String.IsNullOrEmpty(x.LPN_ID) && x.LPN_ID != "N/A",true, false);
                 putawayOnhandAllocateLoc.GroupBy(g => g.SUGGEST_LOC).ToList().ForEach(f =>
                 {
                     if (!grayBoxLpnDic.ContainsKey(f.Key))
@@ -705,7 +705,7 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
                 });
                 // Pallets standing at each location fill in only the locations that have no
                 // in-flight pallets.
-                var lpns = parent.ainh.GetByQuery<lpn>(x => locs.Contains(x.PALLET_POSITION), true, false);
+                var lpns = parent.repository.GetByQuery<lpn>(x => locs.Contains(x.PALLET_POSITION), true, false);
                 lpns.GroupBy(g => g.PALLET_POSITION).ToList().ForEach(f =>
                 {
                     if (!grayBoxLpnDic.ContainsKey(f.Key))
@@ -717,7 +717,7 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
                 // LPN records for the in-flight pallets are loaded too, so the pallet-position
                 // grouping used later can find them. When an LPN is duplicated, lpnDic keeps the
                 // first one.
-                lpns.AddRange(parent.ainh.GetByQuery<lpn>(x => processingLpnIds.Contains(x.LPN_ID), true, false));
+                lpns.AddRange(parent.repository.GetByQuery<lpn>(x => processingLpnIds.Contains(x.LPN_ID), true, false));
                 lpns.ForEach(f =>
                 {
                     if (!lpnDic.ContainsKey(f.LPN_ID))
@@ -802,7 +802,7 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
                 // Each LPN is fetched once and cached. A null result is cached as well.
                 if (!lpnDic.ContainsKey(lpnId))
                 {
-                    lpnDic.Add(lpnId, parent.ainh.Get<lpn>(n => n.LPN_ID == lpnId));
+                    lpnDic.Add(lpnId, parent.repository.Get<lpn>(n => n.LPN_ID == lpnId));
                 }
                 return lpnDic[lpnId];
             }
@@ -811,7 +811,7 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
                 // Distinct key lots per location and SKU, for locations whose key lots have not
                 // been loaded yet. The locInvValidDic indexer assumes every location returned is
                 // already cached.
-                var sql = parent.ainh.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => locIds.Contains(n.LOC) && n.INV_QTY > decimal.Zero, false).GroupBy(n => new { n.LOC, n.OWNER_ID, n.SKU_ID, n.KEY_LOT }).Select(n => new { n.Key.LOC, n.Key.OWNER_ID, n.Key.SKU_ID, n.Key.KEY_LOT }).ToList().GroupBy(n => n.LOC).ToList();
+                var sql = parent.repository.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => locIds.Contains(n.LOC) && n.INV_QTY > decimal.Zero, false).GroupBy(n => new { n.LOC, n.OWNER_ID, n.SKU_ID, n.KEY_LOT }).Select(n => new { n.Key.LOC, n.Key.OWNER_ID, n.Key.SKU_ID, n.Key.KEY_LOT }).ToList().GroupBy(n => n.LOC).ToList();
                 foreach (var item in sql)
                 {
                     var locInvInfo = locInvValidDic[item.Key];
@@ -858,12 +858,12 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
                 if (!IsGrayBox)
                 {
                     var locs = locInvValidDic.Keys.ToList();
-                    return parent.ainh.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => locs.Contains(n.LOC) && n.INV_QTY > decimal.Zero, false)
+                    return parent.repository.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => locs.Contains(n.LOC) && n.INV_QTY > decimal.Zero, false)
                         .Select(n => new { n.LOC, n.SKU_ID }).Distinct().ToList()
                         .GroupBy(n => n.LOC).ToDictionary(n => n.Key, n => n.Select(m => m.SKU_ID).Distinct().ToList());
                 }
                 var lpns = grayBoxLpnDic.Values.SelectMany(n => n).Distinct().ToList();
-                return parent.ainh.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => lpns.Contains(n.LPN_ID) && n.INV_QTY > decimal.Zero && n.LOC != "STAGE", false)
+                return parent.repository.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => lpns.Contains(n.LPN_ID) && n.INV_QTY > decimal.Zero && n.LOC != "STAGE", false)
                     .Select(n => new { n.LPN_ID, n.SKU_ID }).Distinct().ToList()
                     .Where(n => lpnDic.ContainsKey(n.LPN_ID) && lpnDic[n.LPN_ID] != null)
                     .GroupBy(n => lpnDic[n.LPN_ID].PALLET_POSITION).ToDictionary(n => n.Key, n => n.Select(m => m.SKU_ID).Distinct().ToList());
@@ -896,7 +896,7 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
             /// <summary>The item groups (sku_rule.SKU_GROUP1, as LocStrategySkuGroupCountLimit reads them) per location.</summary>
             private void BuildLocInvSummarySkuGroupId()
             {
-                SetLocInvSkuValues(ids => parent.ainh.GetQueryableByQuery<sku_rule>(n => ids.Contains(n.SKU_ID), false).Select(n => new { n.SKU_ID, n.SKU_GROUP1 }).ToList()
+                SetLocInvSkuValues(ids => parent.repository.GetQueryableByQuery<sku_rule>(n => ids.Contains(n.SKU_ID), false).Select(n => new { n.SKU_ID, n.SKU_GROUP1 }).ToList()
                         .GroupBy(n => n.SKU_ID).ToDictionary(n => n.Key, n => n.First().SKU_GROUP1),
                     (summary, v) => summary.InvSkuGroupIds = v, (summary, v) => summary.SkuGroupIds = v);
             }
@@ -904,7 +904,7 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
             /// <summary>The item classes (sku.SKU_CLASS_ID, as LocStrategySkuTypeCountLimit reads them) per location.</summary>
             private void BuildLocInvSummarySkuClassId()
             {
-                SetLocInvSkuValues(ids => parent.ainh.GetQueryableByQuery<sku>(n => ids.Contains(n.SKU_ID), false).Select(n => new { n.SKU_ID, n.SKU_CLASS_ID }).ToList()
+                SetLocInvSkuValues(ids => parent.repository.GetQueryableByQuery<sku>(n => ids.Contains(n.SKU_ID), false).Select(n => new { n.SKU_ID, n.SKU_CLASS_ID }).ToList()
                         .GroupBy(n => n.SKU_ID).ToDictionary(n => n.Key, n => n.First().SKU_CLASS_ID),
                     (summary, v) => summary.InvSkuClassIds = v, (summary, v) => summary.SkuClassIds = v);
             }
@@ -927,14 +927,14 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
                 else if (IsGrayBox)
                 {
                     var lpns = grayBoxLpnDic.Values.SelectMany(n => n).Distinct().ToList();
-                    byLoc = parent.ainh.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => lpns.Contains(n.LPN_ID) && n.INV_QTY > decimal.Zero && n.LOC != "STAGE", false).ToList()
+                    byLoc = parent.repository.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => lpns.Contains(n.LPN_ID) && n.INV_QTY > decimal.Zero && n.LOC != "STAGE", false).ToList()
                         .Where(n => lpnDic.ContainsKey(n.LPN_ID) && lpnDic[n.LPN_ID] != null)
                         .GroupBy(n => lpnDic[n.LPN_ID].PALLET_POSITION).ToDictionary(n => n.Key, n => n.Select(field).ToList());
                 }
                 else
                 {
                     var locs = locInvValidDic.Keys.ToList();
-                    byLoc = parent.ainh.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => locs.Contains(n.LOC) && n.INV_QTY > decimal.Zero, false).ToList()
+                    byLoc = parent.repository.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => locs.Contains(n.LOC) && n.INV_QTY > decimal.Zero, false).ToList()
                         .GroupBy(n => n.LOC).ToDictionary(n => n.Key, n => n.Select(field).ToList());
                 }
                 foreach (var item in locInvValidDic)
@@ -955,7 +955,7 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
             private void GrayBoxBuildLocInvSkuKeyLot()
             {
                 var lpns = grayBoxLpnDic.Values.SelectMany(n => n).Distinct().ToList();
-                var rows = parent.ainh.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => lpns.Contains(n.LPN_ID) && n.INV_QTY > decimal.Zero && n.LOC != "STAGE", false)
+                var rows = parent.repository.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => lpns.Contains(n.LPN_ID) && n.INV_QTY > decimal.Zero && n.LOC != "STAGE", false)
                     .Select(n => new { n.LPN_ID, n.OWNER_ID, n.SKU_ID, n.KEY_LOT }).Distinct().ToList()
                     .Where(n => lpnDic.ContainsKey(n.LPN_ID) && lpnDic[n.LPN_ID] != null)
                     .GroupBy(n => lpnDic[n.LPN_ID].PALLET_POSITION);
@@ -1001,7 +1001,7 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
                         newLocIds = locIds.Except(locInvValidDic.Keys).ToArray();
                     }
 
-                    var sql = parent.ainh.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => newLocIds.Contains(n.LOC) && n.INV_QTY > decimal.Zero, false).GroupBy(n => new { n.LOC, n.OWNER_ID, n.SKU_OWNER_ID, n.SKU_ID }).Select(n => new { n.Key.LOC, n.Key.OWNER_ID, n.Key.SKU_OWNER_ID, n.Key.SKU_ID, INV_QTY = n.Sum(m => m.INV_QTY) }).ToList().GroupBy(n => n.LOC).ToDictionary(n => n.Key, n =>
+                    var sql = parent.repository.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => newLocIds.Contains(n.LOC) && n.INV_QTY > decimal.Zero, false).GroupBy(n => new { n.LOC, n.OWNER_ID, n.SKU_OWNER_ID, n.SKU_ID }).Select(n => new { n.Key.LOC, n.Key.OWNER_ID, n.Key.SKU_OWNER_ID, n.Key.SKU_ID, INV_QTY = n.Sum(m => m.INV_QTY) }).ToList().GroupBy(n => n.LOC).ToDictionary(n => n.Key, n =>
                     {
                         Func<decimal> repUnconfirmQtyFunc = null;
                         // The open replenishment quantity is read from temporary inserted data
@@ -1160,7 +1160,7 @@ namespace SCM.WMS7.Service.Common.SuggestLoc
                     // In pallet-tracking mode, stock is found by LPN and grouped under the LPN's
                     // pallet position instead of the stock row's LOC. Rows in STAGE are left out.
                     // Every LPN here must already be in lpnDic, or the indexer throws.
-                    var sql = parent.ainh.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => newlpnIds.Contains(n.LPN_ID) && n.INV_QTY > decimal.Zero && n.LOC != "STAGE", false).GroupBy(n => new { n.LPN_ID, n.OWNER_ID, n.SKU_OWNER_ID, n.SKU_ID }).Select(n => new { n.Key.LPN_ID, n.Key.OWNER_ID, n.Key.SKU_OWNER_ID, n.Key.SKU_ID, INV_QTY = n.Sum(m => m.INV_QTY) }).ToList().GroupBy(n => lpnDic[n.LPN_ID].PALLET_POSITION).ToDictionary(n => n.Key, n =>
+                    var sql = parent.repository.GetQueryableByQuery<inv_lot_loc_lpn_case>(n => newlpnIds.Contains(n.LPN_ID) && n.INV_QTY > decimal.Zero && n.LOC != "STAGE", false).GroupBy(n => new { n.LPN_ID, n.OWNER_ID, n.SKU_OWNER_ID, n.SKU_ID }).Select(n => new { n.Key.LPN_ID, n.Key.OWNER_ID, n.Key.SKU_OWNER_ID, n.Key.SKU_ID, INV_QTY = n.Sum(m => m.INV_QTY) }).ToList().GroupBy(n => lpnDic[n.LPN_ID].PALLET_POSITION).ToDictionary(n => n.Key, n =>
                     {
                         Func<decimal> repUnconfirmQtyFunc = null;
                         if (IsKeepLocInvData)
