@@ -61,17 +61,17 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 UnitOfWorkWrap.ProhibitCommit();
 
 
-                IPutawayTaskDetailWorkbenchService OptI = GetService();
+                IPutawayTaskDetailWorkbenchService service = GetService();
                 // Init must run before any order is set, because each Launch works against the
                 // workbench chosen here.
-                OptI.Init(workbench);
-                OptI.SetOptions(options);
+                service.Init(workbench);
+                service.SetOptions(options);
                 // One service instance is reused for every id; SetOrderId retargets it, so an
                 // empty list launches nothing but still commits.
                 foreach (var guId in guIds)
                 {
-                    OptI.SetOrderId(guId);
-                    OptI.Launch();
+                    service.SetOrderId(guId);
+                    service.Launch();
                 }
 
                 this.Commit();
@@ -96,16 +96,16 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 quantumLockManagerProxy.Lock();
                 UnitOfWorkWrap.ProhibitCommit();
 
-                IPutawayTaskDetailWorkbenchService OptI = GetService();
-                OptI.Init(workbench);
-                OptI.SetOptions(options);
+                IPutawayTaskDetailWorkbenchService service = GetService();
+                service.Init(workbench);
+                service.SetOptions(options);
 
                 // The allocation computed by the putaway task process is handed over whole before
                 // Confirm, which relies on it being set first.
                 var dict = generatePutawayTaskProcess.GetProcessData();
-                OptI.SetProcessData(dict);
+                service.SetProcessData(dict);
 
-                OptI.Confirm();
+                service.Confirm();
                 // Reached only if Confirm does not throw; the lock is released on dispose either
                 // way.
                 this.Commit();
