@@ -47,21 +47,21 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 quantumLockManagerProxy.SetWhId(CommonMethod.GetWhGid(this.unity));
                 quantumLockManagerProxy.Lock();
 
-                var OptI = GetService();
+                var service = GetService();
                 // Options are set before Init here, the reverse of the putaway task service, and
                 // every method in this class keeps that order.
-                OptI.SetOptions(options);
-                OptI.Init(workbench);
+                service.SetOptions(options);
+                service.Init(workbench);
                 // Runs before the waiting orders are read, so a failed check stops the call before
                 // any order is enqueued.
-                OptI.CheckExist();
+                service.CheckExist();
                 // Only orders waiting to enqueue are picked up; if none are waiting, nothing is
                 // enqueued and the commit has nothing of it to save.
-                var orderIds =OptI.GetWaitingEnqueueOrderIds();
+                var orderIds =service.GetWaitingEnqueueOrderIds();
                 foreach (var orderId in orderIds)
                 {
-                    OptI.SetOrderId(orderId);
-                    OptI.Enqueue();
+                    service.SetOrderId(orderId);
+                    service.Enqueue();
                 }
                 // Unlike the putaway task service, commits are not prohibited here, so changes
                 // saved inside the service calls are not held back for this final commit.
@@ -83,11 +83,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
                 // The cast narrows the service to the general workbench interface, which is enough
                 // for Pending, Restart and Delete.
-                var OptI = (IWorkbenchService)GetService();
-                OptI.SetOptions(options);
-                OptI.Init(workbench);
-                OptI.SetOrderId(receiptId);
-                OptI.Pending();
+                var service = (IWorkbenchService)GetService();
+                service.SetOptions(options);
+                service.Init(workbench);
+                service.SetOrderId(receiptId);
+                service.Pending();
 
                 this.Commit();
             }
@@ -103,11 +103,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 quantumLockManagerProxy.SetWhId(CommonMethod.GetWhGid(this.unity));
                 quantumLockManagerProxy.Lock();
 
-                var OptI = (IWorkbenchService)GetService();
-                OptI.SetOptions(options);
-                OptI.Init(workbench);
-                OptI.SetOrderId(receiptId);
-                OptI.Restart();
+                var service = (IWorkbenchService)GetService();
+                service.SetOptions(options);
+                service.Init(workbench);
+                service.SetOrderId(receiptId);
+                service.Restart();
 
                 this.Commit();
             }
@@ -123,11 +123,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 quantumLockManagerProxy.SetWhId(CommonMethod.GetWhGid(this.unity));
                 quantumLockManagerProxy.Lock();
 
-                var OptI = (IWorkbenchService)GetService();
-                OptI.SetOptions(options);
-                OptI.Init(workbench);
-                OptI.SetOrderId(receiptId);
-                OptI.Delete();
+                var service = (IWorkbenchService)GetService();
+                service.SetOptions(options);
+                service.Init(workbench);
+                service.SetOrderId(receiptId);
+                service.Delete();
 
                 this.Commit();
             }
@@ -145,15 +145,15 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 quantumLockManagerProxy.SetWhId(CommonMethod.GetWhGid(this.unity));
                 quantumLockManagerProxy.Lock();
 
-                var OptI = GetService();
-                OptI.SetOptions(options);
-                OptI.Init(workbench);
+                var service = GetService();
+                service.SetOptions(options);
+                service.Init(workbench);
                 foreach (var receiptId in receiptIds)
                 {
-                    OptI.SetOrderId(receiptId);
+                    service.SetOrderId(receiptId);
                     // Called once per receipt with the same location group, so the group applies
                     // to every receipt in the list.
-                    OptI.PartReturnLocation(locGroup);
+                    service.PartReturnLocation(locGroup);
                 }
                 this.Commit();
             }
@@ -174,11 +174,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 quantumLockManagerProxy.SetWhId(CommonMethod.GetWhGid(this.unity));
                 quantumLockManagerProxy.Lock();
 
-                var OptI = GetService();
-                OptI.SetOptions(options);
-                OptI.Init(workbench);
-                OptI.SetOrderId(receiptId);
-                OptI.Complete();
+                var service = GetService();
+                service.SetOptions(options);
+                service.Init(workbench);
+                service.SetOrderId(receiptId);
+                service.Complete();
 
                 this.Commit();
             }
