@@ -901,11 +901,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             unitOfWorkWrap.ProhibitCommit();
 
             taskService.Init(deviceInteractiveTaskId);
-            var taskT = taskService.Task;
+            var task = taskService.Task;
             var taskDetails = taskService.GetDetails(deviceInteractiveTaskId);
             // ORDER_ID holds comma-separated shipping order ids. Empty entries are dropped, so
             // "O1,,O2" gives two ids.
-            var Ids = taskT.ORDER_ID.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            var Ids = task.ORDER_ID.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
             var lpnIds = taskDetails.Select(x => x.LPN_ID).ToList();
             var Skuids = taskDetails.Select(x => x.SKU_ID).ToList();
             // Only pick details still in Stockup status, whose SKU and LPN appear among this
