@@ -563,7 +563,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             Action<List<T>> batchProcessFillAction, Func<List<T>, decimal> batchProcessFunc, InvMoveFlowAbstratorProcessor processor,
             bool isWholeOrderProcess = false, bool isDetached = false)
         {
-            var retSR = new List<SyncResult>(); //返回信息
+            var results = new List<SyncResult>(); //返回信息
             var lockManager = QuantumLockManagerProxy.GetQuantumLockManager("MoveProcessing", moveId);
             try
             {
@@ -584,13 +584,13 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 // or any header update runs.
                 if (!processLineIds.Any())
                 {
-                    retSR.Add(new SyncResult()
+                    results.Add(new SyncResult()
                     {
                         IS_OK = "N",
                         DATA_ID = moveId,
                         ERROR_MSG = "没有需要处理的信息"
                     });
-                    return retSR;
+                    return results;
                 }
 
                 //初始化处理过程
@@ -603,7 +603,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     // instead of the line count.
                     UnitOfWorkWrap.SetDetachedCommitted(isDetached); //暂时关闭分离式提交(本身就是长事务) 使用分离式提交
                     processResult = BatchProcessWholeOrder(moveId, processLineIds, processGroupFunc, batchProcessFillAction, batchProcessFunc, cacheManager, lockManager.ExpireSecondTime);
-                    retSR.AddRange(processResult.ProcessResult);
+                    results.AddRange(processResult.ProcessResult);
                 }
                 else
                 {
@@ -611,7 +611,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     // normal commit behaviour.
                     UnitOfWorkWrap.SetDetachedCommitted(processLineIds.Count > 200);
                     processResult = BatchProcess(moveId, processLineIds, processGroupFunc, batchProcessFillAction, batchProcessFunc, cacheManager, lockManager.ExpireSecondTime);
-                    retSR.AddRange(processResult.ProcessResult);
+                    results.AddRange(processResult.ProcessResult);
                     UnitOfWorkWrap.ResetDetachedCommitted(); //恢复分离式提交
                 }
 
@@ -621,13 +621,13 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 {
                     //成功
                     var orderResult = new SyncResult() { IS_OK = "Y", DATA_ID = moveId };
-                    retSR.Add(orderResult);
+                    results.Add(orderResult);
                     //更新订单
                     if (!UpdateMove(moveId, processResult.TotalQty, processor))
                     {
                         orderResult.IS_OK = "N";
                         orderResult.ERROR_MSG = "更新主单[" + moveId + "]失败";
-                        return retSR;
+                        return results;
                     }
                 }
             }
@@ -635,7 +635,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             {
                 lockManager?.Dispose();
             }
-            return retSR;
+            return results;
 
         }
 
