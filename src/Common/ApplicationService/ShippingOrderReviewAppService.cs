@@ -576,13 +576,13 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     .GroupBy(n => n.ORDER_LINE_ID.GetValueOrDefault()).ToDictionary(
                         n => n.Key,
                         n => n.ToList());
-                var processData_1 =
+                var detailPickReviewedQtys =
                     details.Where(n => processLineIds.Contains(n.LINE_ID) && pickGroups.ContainsKey(n.LINE_ID))
                         .ToDictionary(n => n,
                             n => pickGroups[n.LINE_ID].ToDictionary(m => m, m =>
                                 m.REVIEWED_QTY.GetValueOrDefault()));
                 var tempData = 0.0M;
-                foreach (var deal in processData_1)
+                foreach (var deal in detailPickReviewedQtys)
                 {
                     var processor = new List<IProcessor>() {
                         shippingRelatedData.Enqueue(new ShippingOrderDetailCacheTestData(result.ShippingOrderId,deal.Key.LINE_ID,
