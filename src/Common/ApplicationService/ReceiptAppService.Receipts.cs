@@ -1438,8 +1438,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             {
                 holder = holder.Where(query);
             }
-            var result = holder.Select(selectFilter).Distinct().ToList();
-            return result;
+            return holder.Select(selectFilter).Distinct().ToList();
         }
 
 
