@@ -700,8 +700,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
         private replenishment GetReplenishment(string replenishmentId)
         {
-            var item = repo.GetByID<replenishment>(replenishmentId);
-            return item;
+            return repo.GetByID<replenishment>(replenishmentId);
         }
 
         private List<string> GetWaves(string skuId, string ownerId)
