@@ -100,8 +100,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             var completedStatus = new int[] { DeviceExcuteStatus.DeviceTaskExcuteCompleted.Ordinal(), DeviceExcuteStatus.TryconductFailed.Ordinal() };
             var moudules = new string[] { Module.IBOUND.Code(), Module.OUTBOUND.Code(), Module.INVENTORY.Code() };
             var taskIds = repository.GetQueryableByQuery<device_interactive_task_detail>(n => n.LPN_ID == lpnId && !completedStatus.Contains(n.EXECUTE_STATUS)).Select(n => n.DEVICE_INTERACTIVE_TASK_ID).Distinct().ToList();
-            var response = repository.GetQueryableByQuery<device_interactive_task>(n => moudules.Contains(n.MODULE) && taskIds.Contains(n.DEVICE_INTERACTIVE_TASK_ID)).Select(n => n.DEVICE_INTERACTIVE_TASK_ID).ToList();
-            return response;
+            return repository.GetQueryableByQuery<device_interactive_task>(n => moudules.Contains(n.MODULE) && taskIds.Contains(n.DEVICE_INTERACTIVE_TASK_ID)).Select(n => n.DEVICE_INTERACTIVE_TASK_ID).ToList();
         }
 
         /// <summary>
@@ -115,8 +114,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             var moudules = new string[] { Module.IBOUND.Code(), Module.OUTBOUND.Code(), Module.INVENTORY.Code() };
             // This module list must match the one in GetLpnReturnLocTaskIds. Execution status is
             // not checked here.
-            var response = repository.GetQueryableByQuery<device_interactive_task>(n => moudules.Contains(n.MODULE) && n.DEVICE_INTERACTIVE_TASK_ID == deviceInteractiveTaskId).Any();
-            return response;
+            return repository.GetQueryableByQuery<device_interactive_task>(n => moudules.Contains(n.MODULE) && n.DEVICE_INTERACTIVE_TASK_ID == deviceInteractiveTaskId).Any();
         }
 
         /// <summary>
@@ -354,8 +352,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             int[] status = new int[] { DeviceExcuteStatus.HaveInExcuted.Ordinal(), DeviceExcuteStatus.WaitingInShelf.Ordinal() };
             // Only tasks that are HaveInExcuted or WaitingInShelf at this putaway port are
             // returned.
-            var response = repository.GetQueryableByQuery<device_interactive_task>(n => n.PUTAWAY_PORT_LOC == containerCode && status.Contains(n.EXECUTE_STATUS)).Select(n => n.DEVICE_INTERACTIVE_TASK_ID).Distinct().ToList();
-            return response;
+            return repository.GetQueryableByQuery<device_interactive_task>(n => n.PUTAWAY_PORT_LOC == containerCode && status.Contains(n.EXECUTE_STATUS)).Select(n => n.DEVICE_INTERACTIVE_TASK_ID).Distinct().ToList();
         }
 
         /// <summary>
@@ -370,8 +367,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             // A task is returned only if at least one of its details matches detailSearch. Tasks
             // with no details are never returned.
             var taskIds = query.GetQueryableByQuery<device_interactive_task_detail>().Where(detailSearch).Select(n => n.DEVICE_INTERACTIVE_TASK_ID).Distinct().ToList();
-            var response = query.GetQueryableByQuery<device_interactive_task>(n => taskIds.Contains(n.DEVICE_INTERACTIVE_TASK_ID)).Where(search).Distinct().Select(n => n.DEVICE_INTERACTIVE_TASK_ID).ToList();
-            return response;
+            return query.GetQueryableByQuery<device_interactive_task>(n => taskIds.Contains(n.DEVICE_INTERACTIVE_TASK_ID)).Where(search).Distinct().Select(n => n.DEVICE_INTERACTIVE_TASK_ID).ToList();
         }
     }
 }
