@@ -362,11 +362,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         {
             // GetValueOrDefault maps a missing line id to 0, so both null and non-positive line
             // ids count as unlinked. Every such serial number is listed in one error.
-            var intv = receiptSerialDetails.Where(n => n.RECEIPT_LINE_ID.GetValueOrDefault() <= 0.00M).Select(n => n.SERIAL_NO).ToList();
+            var unlinkedSerialNos = receiptSerialDetails.Where(n => n.RECEIPT_LINE_ID.GetValueOrDefault() <= 0.00M).Select(n => n.SERIAL_NO).ToList();
 
-            if (intv.Count > 0)
+            if (unlinkedSerialNos.Count > 0)
             {
-                throw new BusinessException($"{string.Format(C.R("入库单[{0}]序列号[{1}]没有对应的入库明细"), receiptId, intv.Plain())}");
+                throw new BusinessException($"{string.Format(C.R("入库单[{0}]序列号[{1}]没有对应的入库明细"), receiptId, unlinkedSerialNos.Plain())}");
             }
         }
 
