@@ -395,19 +395,19 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     CarrierExceptionCode.EXTERNAL_ORDER_CODE_IS_EMPTY);
             }
 
-            var flag1 = true;
-            var flag2 = true;
-            var flag3 = true;
+            var skuIdMatches = true;
+            var internalSkuCodeMatches = true;
+            var upcCodeMatches = true;
             // The given sku id may match SKU_ID, INTERNAL_SKU_CODE or UPC_CODE on any remaining
             // line. Empty codes never match, so an empty skuId cannot pass through an empty
             // column.
-            foreach (var llt in shippingOrderDetail)
+            foreach (var detail in shippingOrderDetail)
             {
-                flag1 = StringHelper.IsEmpty(llt.SKU_ID) ? false : (llt.SKU_ID == skuId);
-                flag2 = StringHelper.IsEmpty(llt.INTERNAL_SKU_CODE) ? false : (llt.INTERNAL_SKU_CODE == skuId);
-                flag3 = StringHelper.IsEmpty(llt.UPC_CODE) ? false : (llt.UPC_CODE==skuId);
+                skuIdMatches = StringHelper.IsEmpty(detail.SKU_ID) ? false : (detail.SKU_ID == skuId);
+                internalSkuCodeMatches = StringHelper.IsEmpty(detail.INTERNAL_SKU_CODE) ? false : (detail.INTERNAL_SKU_CODE == skuId);
+                upcCodeMatches = StringHelper.IsEmpty(detail.UPC_CODE) ? false : (detail.UPC_CODE==skuId);
 
-                if (flag1 || flag2|| flag3)
+                if (skuIdMatches || internalSkuCodeMatches|| upcCodeMatches)
                 {
                     return;
                 }
