@@ -430,22 +430,22 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             // Quantities are summed across all lines of the sku, matched by SKU_ID, then UPC_CODE,
             // then INTERNAL_SKU_CODE.
             var sku = GetSkuQuery(result.ShippingOrderId, result.SkuId, false).ToList();
-            var a1 = sku.Sum(n => n.ORDER_QTY);
+            var orderQty = sku.Sum(n => n.ORDER_QTY);
             // Over-reviewed: Qty becomes the negative excess and Reviewed becomes false. Example:
             // ordered 10, reviewed 13 gives Qty -3.
-            if (sku.Sum(n => n.REVIEWED_QTY) > a1)
+            if (sku.Sum(n => n.REVIEWED_QTY) > orderQty)
             {
                 result.Reviewed = false;
-                result.Qty = -(sku.Sum(n => n.REVIEWED_QTY) - a1) ?? 0;
+                result.Qty = -(sku.Sum(n => n.REVIEWED_QTY) - orderQty) ?? 0;
             }
 
             // Under-reviewed: Qty becomes the remaining amount and Reviewed becomes true. Example:
             // ordered 10, reviewed 7 gives Qty 3. When the sums are equal neither branch runs and
             // result is left unchanged.
-            if (sku.Sum(n => n.REVIEWED_QTY) < a1)
+            if (sku.Sum(n => n.REVIEWED_QTY) < orderQty)
             {
                 result.Reviewed = true;
-                result.Qty = a1 - sku.Sum(n => n.REVIEWED_QTY) ?? 0;
+                result.Qty = orderQty - sku.Sum(n => n.REVIEWED_QTY) ?? 0;
             }
         }
 
