@@ -213,11 +213,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             var unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<Model.Models.scmwmsContext>>();
             var moduleNames = typeof(Module).GetEnumValues();
             var isNotInException = true;
-            foreach (var mm in moduleNames)
+            foreach (var moduleName in moduleNames)
             {
                 // The module name must equal an enum name exactly, case included. The Parse below
                 // ignores case, but it is only reached after this stricter check passes.
-                if (mm.ToString() == taskData.MODULE)
+                if (moduleName.ToString() == taskData.MODULE)
                 {
                     isNotInException = false;
                     break;
