@@ -143,8 +143,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         DeleteConstraints(new List<string> { taskDispatchService.Detail.CONSTRAINTS_ID });
 
                     // Sort rows of this line are removed together with it.
-                    foreach (var tsk in taskDetialSorts)
-                        taskDispatchService.DeleteDetailSort(tsk.GUID);
+                    foreach (var sort in taskDetialSorts)
+                        taskDispatchService.DeleteDetailSort(sort.GUID);
 
                     this.Commit();
                     if (!success)
