@@ -33,9 +33,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         /// </summary>
         public void CreateDetailAsPossible(TaskDispatchRuleDetailEditDTO data)
         {
-            using var oSLock = GetQuantumLockManager("TaskDispatchRuleAddDetail", data.TASK_DISPATCH_RULE_ID);
-            oSLock.SetWhId(CommonMethod.GetWhGid(this.Unity));
-            oSLock.Lock();
+            using var lockManager = GetQuantumLockManager("TaskDispatchRuleAddDetail", data.TASK_DISPATCH_RULE_ID);
+            lockManager.SetWhId(CommonMethod.GetWhGid(this.Unity));
+            lockManager.Lock();
             var taskDispatchService = this.Unity.Resolve<SCM.WMS7.Service.Setting.TaskDispatchRuleService>();
             var contraintService = this.Unity.Resolve<ConstraintService>();
 
@@ -209,9 +209,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         /// </summary>
         public void CreateDetailSort(TaskDispatchRuleDetailSortEditDTO data)
         {
-            using var oSLock = GetQuantumLockManager("TaskDispatchRuleAddDetailSort", data.TASK_DISPATCH_RULE_ID, data.LINE_ID);
-            oSLock.SetWhId(CommonMethod.GetWhGid(this.Unity));
-            oSLock.Lock();
+            using var lockManager = GetQuantumLockManager("TaskDispatchRuleAddDetailSort", data.TASK_DISPATCH_RULE_ID, data.LINE_ID);
+            lockManager.SetWhId(CommonMethod.GetWhGid(this.Unity));
+            lockManager.Lock();
             var contraintService = this.Unity.Resolve<ConstraintService>();
             var taskDispatchService = this.Unity.Resolve<SCM.WMS7.Service.Setting.TaskDispatchRuleService>();
 
