@@ -83,21 +83,21 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                 var qcProcessor = Unity.Resolve<QcDetailSplitProcess>();
                 var generateProcessor = Unity.Resolve<QcGenerateShippingOrderDetailProcess>();
                 qcProcessor.Init(orderIdInfo.OrderId, orderIdInfo.LineIds, orderQty, uomId);
-                var tmp = qcProcessor.GetShippingOrderId();
+                var shippingOrderId = qcProcessor.GetShippingOrderId();
                 // The lambda reads SplitQcDetails when the generator invokes it rather than now,
                 // so it sees the details the split processor produces during the shipping run.
-                generateProcessor.Init(tmp, orderIdInfo.OrderId, () => qcProcessor.SplitQcDetails, uomId);
+                generateProcessor.Init(shippingOrderId, orderIdInfo.OrderId, () => qcProcessor.SplitQcDetails, uomId);
                 shippingAppService.SetAdditionalProcess(qcProcessor);
                 shippingAppService.SetGenerateProcess(generateProcessor);
                 // An empty shipping order id leads to a new shipping order; otherwise the split
                 // details are added to the existing order.
-                if (string.IsNullOrEmpty(tmp))
+                if (string.IsNullOrEmpty(shippingOrderId))
                 {
                     shippingAppService.CreateAutoProcess();
                     return;
                 }
 
-                shippingAppService.CreateDetailAutoProcess(tmp);
+                shippingAppService.CreateDetailAutoProcess(shippingOrderId);
 
             }
         }
