@@ -1099,9 +1099,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                             n => n.Key, n => n.Sum(p => p.ORDER_QTY - p.ALLOCATED_QTY - p.PICKED_QTY - p.SHIPPED_QTY)));
                         allocationProc.Exceute(shippingOrderId);
 
-                        var tmp = allocationProc.GetProcessResult();
-                        result.AddRange(tmp);
-                        if (!tmp.Any(n => n.IS_OK == "N"))
+                        var processResult = allocationProc.GetProcessResult();
+                        result.AddRange(processResult);
+                        if (!processResult.Any(n => n.IS_OK == "N"))
                         {
                             // The commit prohibition is lifted only for this successful order,
                             // just before its commit.
