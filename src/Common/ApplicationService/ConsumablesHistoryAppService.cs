@@ -70,13 +70,13 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         {
             var result = new CommandResponse();
 
-            var tmp = repo.FindByID<consumables_history>(key);
+            var history = repo.FindByID<consumables_history>(key);
 
-            if (tmp != null)
+            if (history != null)
             {
                 // Deletion saves straight on the repository context, outside the work context
                 // commit.
-                repo.Context.Remove(tmp);
+                repo.Context.Remove(history);
                 repo.Context.SaveChanges();
                 result.ReturnCode = (int)enumRequestState.Success;
             }
