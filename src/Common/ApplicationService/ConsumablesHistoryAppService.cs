@@ -28,9 +28,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         {
             // The search result is returned as a plain object, so callers must know its runtime
             // shape.
-            var ret = repo.Search(seachParameters);
-
-            return ret;
+            return repo.Search(seachParameters);
         }
         /// <summary>
         /// 编辑
