@@ -244,14 +244,14 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     // A fresh options object is built for every line. Caller options are applied
                     // first, then the processor's current options, and recording already-allocated
                     // inventory is always forced on.
-                    var tmp = new ShippingOrderAllocationOptions();
+                    var lineOptions = new ShippingOrderAllocationOptions();
                     if (allocationOptions != null)
                     {
-                        tmp.Extend(allocationOptions);
+                        lineOptions.Extend(allocationOptions);
                     }
-                    tmp.Extend(allocationProc.Options);
-                    tmp.IsRecordAlreadyAllocateInvs = true;
-                    allocationProc.SetOptions(tmp);
+                    lineOptions.Extend(allocationProc.Options);
+                    lineOptions.IsRecordAlreadyAllocateInvs = true;
+                    allocationProc.SetOptions(lineOptions);
                     if (generateProcess != null)
                     {
                         // A line-aware generator is pointed at the current line, so its source
