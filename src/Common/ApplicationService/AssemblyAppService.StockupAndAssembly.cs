@@ -636,7 +636,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             assemblyPickDataProvide.SetProcessData(assemblyPickDetailList);
             assemblyOrderProcessService.Pick();
             Dictionary<assembly_pick_detail, List<AssemblySerialDetailEditDTO>> source = this.generateAssemblySerialDetailProcessor?.GenerateDatas(assemblyPickDetailList);
-            List<assembly_serial_detail> assemblySerialDetailList = (List<assembly_serial_detail>) null;
+            List<assembly_serial_detail> assemblySerialDetailList = null;
             if (!StringHelper.IsEmpty((IDictionary) source))
             {
               serialProcessor.SetProcessData(source);
