@@ -7,7 +7,7 @@ namespace SCM.WMS7.DTO.Enum
     /// Stockup is the stock-up step, which is not the allocation step 20 (UpdateShippingOrderProcess and ProcessStepManager
     /// treat it apart): 80, the step the stock-up processor stamps (StockupProcessor.Step is WaveStatus.Stockup), a wave's
     /// stock-up row in wave_status (OutboundInfoService.85.cs) and the step whose start lets stock-up lines be assigned
-    /// (LorrovexService.40.cs, EXECUTE_OPSTEP_SC == 80). Wave, ShippingHandovered, Entering, OT, Preallocate, CheckDone,
+    /// (LorrovexService.TallyWorkOrderAndSkuAnalysis.cs, EXECUTE_OPSTEP_SC == 80). Wave, ShippingHandovered, Entering, OT, Preallocate, CheckDone,
     /// PickedDone, WaveFinished and PackDone have no code on that scale and take distinct values from 200.
     /// </summary>
     public static class OrderOptionStep

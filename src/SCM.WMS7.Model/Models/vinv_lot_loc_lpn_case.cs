@@ -18,7 +18,7 @@ namespace SCM.WMS7.Model.Models
         public string EXTERNAL_LOT { get; set; }
         public decimal HOLD_QTY { get; set; }
         public decimal INV_QTY { get; set; }
-        /// <summary>The stock age band of the lot (10: up to 90 days since receipt, 100: 180, 110: 365, 120: older), as the first commit's view SQL (Common/DBSql.5.cs) gives it.</summary>
+        /// <summary>The stock age band of the lot (10: up to 90 days since receipt, 100: 180, 110: 365, 120: older), as the first commit's view SQL (Common/DBSql.PrilalixVinvLotLocLpnCaseSql.cs) gives it.</summary>
         public string INV_WARNING_CODE { get; set; }
         public string KEY_LOT { get; set; }
         public string LOC { get; set; }

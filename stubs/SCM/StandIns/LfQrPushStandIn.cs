@@ -1,5 +1,5 @@
 // Stand-in for an outside server: LF's QR-code platform, which takes the electronic-tag (TC QR) states the WMS
-// pushes and which can't be had. Its caller is src/CustomsDeclaration/LF/SyncLFQrDatas/SyncLFQRPushService.2.cs
+// pushes and which can't be had. Its caller is src/CustomsDeclaration/LF/SyncLFQrDatas/SyncLFQRPushService.PushDatas.cs
 // SendDataAsync (from LFService.SyncPoQrDataAndSerialHistory, served as BaseInfoService.SyncPoQrDataAndSerialHistory),
 // which posts { token, data: [ { qr, qr_status, sku_id, ... }, ... ] } as JSON to the job's Url (data the job is
 // given, so the test points it at this host's /LF/QrPush) and counts only status "00" as taken. It keeps no
