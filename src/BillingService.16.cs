@@ -177,8 +177,8 @@ namespace SCM.WMS7.Service
 						List<PropertyInfo> dtoProperties = DDLHelper.GetDtoColumns(outboundTable.TableName);
 						// Each key becomes the field value and each display text becomes the field
 						// name. The type is resolved from the DTO properties.
-						var fieldsssss = columnAndNameDict.Select(n => new ConstraintField() { FieldValue = n.Key, FieldName = n.Value, FieldType = DDLHelper.GetFieldType(n.Key, dtoProperties).ToString() });
-						outboundTable.Columns = fieldsssss.ToList();
+						var columnFields = columnAndNameDict.Select(n => new ConstraintField() { FieldValue = n.Key, FieldName = n.Value, FieldType = DDLHelper.GetFieldType(n.Key, dtoProperties).ToString() });
+						outboundTable.Columns = columnFields.ToList();
 						// The business table comes first in the list and the value table second,
 						// each tagged with its constraint type.
 						cList.Add(new BillingRateConstraintTable() { ConstraintType = BillingRateConstraintType.BillingRate, Table = outboundTable });
@@ -199,8 +199,8 @@ namespace SCM.WMS7.Service
 							TableDescription = (lang.ToUpper() != "ZH-CN" && lang.ToUpper() != "ZH-TW") ? tableNameInfo.TABLE_NAME_EN : tableNameInfo.TABLE_NAME
 						};
 						List<PropertyInfo> tableFileds = DDLHelper.GetTableColumns(billingPriceMethod.VALUE_TABLE);
-						var aa = tableFileds.Select(x => new ConstraintField() { FieldValue = x.Name, FieldName = x.Name.R(), FieldType = DDLHelper.GetFieldType(x.Name, tableFileds).ToString() });
-						valueTable.Columns = aa.ToList();
+						var valueFields = tableFileds.Select(x => new ConstraintField() { FieldValue = x.Name, FieldName = x.Name.R(), FieldType = DDLHelper.GetFieldType(x.Name, tableFileds).ToString() });
+						valueTable.Columns = valueFields.ToList();
 						cList.Add(new BillingRateConstraintTable() { ConstraintType = BillingRateConstraintType.ResultValueSelect, Table = valueTable });
 					}
 				}
@@ -224,13 +224,13 @@ namespace SCM.WMS7.Service
 			{
 				// Fields are split on commas with no trimming. "A, B" yields "A" and " B", and the
 				// second name keeps its leading space when its type is looked up.
-				string[] fieldsss = billingPriceMethod.RATE_CONSTRAINT_FIELD.Split(',');
+				string[] constraintFields = billingPriceMethod.RATE_CONSTRAINT_FIELD.Split(',');
 				var fieldProps = DDLHelper.GetTableColumns(billingPriceMethod.VALUE_TABLE);
 				detailTable = new ConstraintTable()
 				{
 					TableName = billingPriceMethod.VALUE_TABLE,
 					TableDescription = billingPriceMethod.VALUE_TABLE.R(),
-					Columns = fieldsss.Select(n => new ConstraintField() { FieldValue = n, FieldName = n.R(), FieldType = DDLHelper.GetFieldType(n, fieldProps).ToString() }).ToList()
+					Columns = constraintFields.Select(n => new ConstraintField() { FieldValue = n, FieldName = n.R(), FieldType = DDLHelper.GetFieldType(n, fieldProps).ToString() }).ToList()
 				};
 			}
 			return detailTable;

@@ -104,9 +104,9 @@ namespace SCM.WMS7.Service
                 // Selected rows of one stock group, split by TO_LOC. Example: three rows of the
                 // same lot and location with quantities 2, 3 and 5, where the first two go to A
                 // and the last to B, give two lines: A with 5 and B with 5.
-                var ldgs = moveDatals.Where(q => guIds.Contains(q.Guid)).GroupBy(q => q.TO_LOC).ToList();
+                var toLocGroups = moveDatals.Where(q => guIds.Contains(q.Guid)).GroupBy(q => q.TO_LOC).ToList();
 
-                foreach (var item2 in ldgs)
+                foreach (var item2 in toLocGroups)
                 {
 
                     InvQueryDTO invQuery = new InvQueryDTO();
@@ -137,11 +137,11 @@ namespace SCM.WMS7.Service
                     // OWNER_ID.
                     var ownerid = !string.IsNullOrEmpty(item.Key.SKU_OWNER_ID)? item.Key.SKU_OWNER_ID : item.Key.OWNER_ID;
 
-                    var getpkskukvs = getskudt.FirstOrDefault(q => q.OWNER_ID == ownerid && q.SKU_ID == item.Key.SKU_ID)?.PACK_ID;
+                    var skuPackId = getskudt.FirstOrDefault(q => q.OWNER_ID == ownerid && q.SKU_ID == item.Key.SKU_ID)?.PACK_ID;
 
                     // The pack from the stock row wins; the sku master pack is used only when the
                     // row had none.
-                    invQuery.PACK_ID = string.IsNullOrEmpty(invQuery.PACK_ID) ? getpkskukvs : invQuery.PACK_ID;
+                    invQuery.PACK_ID = string.IsNullOrEmpty(invQuery.PACK_ID) ? skuPackId : invQuery.PACK_ID;
 
                     invLQdto.Add(invQuery);
 
@@ -160,9 +160,9 @@ namespace SCM.WMS7.Service
             foreach (var item in idata)
             {
 
-                var pkdttap = getpackdetail.FirstOrDefault(q => q.PACK_ID == item.PACK_ID);
+                var packDetail = getpackdetail.FirstOrDefault(q => q.PACK_ID == item.PACK_ID);
 
-                item.UOM_ID = pkdttap?.UOM_ID;
+                item.UOM_ID = packDetail?.UOM_ID;
 
                 // The base unit is set to the same level-1 UOM. Both stay null when no pack detail
                 // matches.

@@ -333,8 +333,7 @@ namespace SCM.WMS7.Service.Common
             {
                 throw new ArgumentNullException("pageInfo", "分页信息为空".R());
             }
-            var query = search.Skip<T>(pageInfo.PageSize * (pageInfo.CurrentPage - 1)).Take<T>(pageInfo.PageSize).ToList();
-            return query;
+            return search.Skip<T>(pageInfo.PageSize * (pageInfo.CurrentPage - 1)).Take<T>(pageInfo.PageSize).ToList();
         }
 
         /// <summary>
@@ -472,8 +471,7 @@ namespace SCM.WMS7.Service.Common
                 execsql.Append(sql + ";");
                 return 1;
             }
-            int val = _unitofWork.DataContext.Database.ExecuteSqlRaw(sql);
-            return val;
+            return _unitofWork.DataContext.Database.ExecuteSqlRaw(sql);
         }
 
         public static int ExecuteDeleteSqlCommand(CrudRepositoryBase repo, string tableName, string fieldID, string id, StringBuilder execsql = null)
@@ -485,8 +483,7 @@ namespace SCM.WMS7.Service.Common
                 execsql.Append(sql + ";");
                 return 1;
             }
-            int val = repo.ExecuteSqlCommand(sql);
-            return val;
+            return repo.ExecuteSqlCommand(sql);
         }
     }
 }

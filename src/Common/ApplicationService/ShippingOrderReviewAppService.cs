@@ -395,19 +395,19 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     CarrierExceptionCode.EXTERNAL_ORDER_CODE_IS_EMPTY);
             }
 
-            var flag1 = true;
-            var flag2 = true;
-            var flag3 = true;
+            var skuIdMatches = true;
+            var internalSkuCodeMatches = true;
+            var upcCodeMatches = true;
             // The given sku id may match SKU_ID, INTERNAL_SKU_CODE or UPC_CODE on any remaining
             // line. Empty codes never match, so an empty skuId cannot pass through an empty
             // column.
-            foreach (var llt in shippingOrderDetail)
+            foreach (var detail in shippingOrderDetail)
             {
-                flag1 = StringHelper.IsEmpty(llt.SKU_ID) ? false : (llt.SKU_ID == skuId);
-                flag2 = StringHelper.IsEmpty(llt.INTERNAL_SKU_CODE) ? false : (llt.INTERNAL_SKU_CODE == skuId);
-                flag3 = StringHelper.IsEmpty(llt.UPC_CODE) ? false : (llt.UPC_CODE==skuId);
+                skuIdMatches = StringHelper.IsEmpty(detail.SKU_ID) ? false : (detail.SKU_ID == skuId);
+                internalSkuCodeMatches = StringHelper.IsEmpty(detail.INTERNAL_SKU_CODE) ? false : (detail.INTERNAL_SKU_CODE == skuId);
+                upcCodeMatches = StringHelper.IsEmpty(detail.UPC_CODE) ? false : (detail.UPC_CODE==skuId);
 
-                if (flag1 || flag2|| flag3)
+                if (skuIdMatches || internalSkuCodeMatches|| upcCodeMatches)
                 {
                     return;
                 }
@@ -430,22 +430,22 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             // Quantities are summed across all lines of the sku, matched by SKU_ID, then UPC_CODE,
             // then INTERNAL_SKU_CODE.
             var sku = GetSkuQuery(result.ShippingOrderId, result.SkuId, false).ToList();
-            var a1 = sku.Sum(n => n.ORDER_QTY);
+            var orderQty = sku.Sum(n => n.ORDER_QTY);
             // Over-reviewed: Qty becomes the negative excess and Reviewed becomes false. Example:
             // ordered 10, reviewed 13 gives Qty -3.
-            if (sku.Sum(n => n.REVIEWED_QTY) > a1)
+            if (sku.Sum(n => n.REVIEWED_QTY) > orderQty)
             {
                 result.Reviewed = false;
-                result.Qty = -(sku.Sum(n => n.REVIEWED_QTY) - a1) ?? 0;
+                result.Qty = -(sku.Sum(n => n.REVIEWED_QTY) - orderQty) ?? 0;
             }
 
             // Under-reviewed: Qty becomes the remaining amount and Reviewed becomes true. Example:
             // ordered 10, reviewed 7 gives Qty 3. When the sums are equal neither branch runs and
             // result is left unchanged.
-            if (sku.Sum(n => n.REVIEWED_QTY) < a1)
+            if (sku.Sum(n => n.REVIEWED_QTY) < orderQty)
             {
                 result.Reviewed = true;
-                result.Qty = a1 - sku.Sum(n => n.REVIEWED_QTY) ?? 0;
+                result.Qty = orderQty - sku.Sum(n => n.REVIEWED_QTY) ?? 0;
             }
         }
 
@@ -576,13 +576,13 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     .GroupBy(n => n.ORDER_LINE_ID.GetValueOrDefault()).ToDictionary(
                         n => n.Key,
                         n => n.ToList());
-                var processData_1 =
+                var detailPickReviewedQtys =
                     details.Where(n => processLineIds.Contains(n.LINE_ID) && pickGroups.ContainsKey(n.LINE_ID))
                         .ToDictionary(n => n,
                             n => pickGroups[n.LINE_ID].ToDictionary(m => m, m =>
                                 m.REVIEWED_QTY.GetValueOrDefault()));
                 var tempData = 0.0M;
-                foreach (var deal in processData_1)
+                foreach (var deal in detailPickReviewedQtys)
                 {
                     var processor = new List<IProcessor>() {
                         shippingRelatedData.Enqueue(new ShippingOrderDetailCacheTestData(result.ShippingOrderId,deal.Key.LINE_ID,

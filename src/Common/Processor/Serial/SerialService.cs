@@ -477,7 +477,7 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
                     {
                         if ((caseModle?.PACK_QTY ?? 0) > 0)
                         {
-                            caseQty = (decimal)(caseModle?.PACK_QTY ?? 0);
+                            caseQty = caseModle?.PACK_QTY ?? 0;
                         }
                     }
                     foreach (var pickInfo in _pickDetails)
@@ -519,12 +519,12 @@ namespace SCM.WMS7.Service.Common.Processor.Serial
                         decimal pickQty = CommonMethod.GetDecValue(pickInfo.PICKED_QTY);
                         if (shipQty >= pickQty)
                         {
-                            shipQty = (decimal)CommonMethod.GetDecReduce(shipQty, pickQty);
+                            shipQty = CommonMethod.GetDecReduce(shipQty, pickQty);
                         }
                         else
                         {
                             pickQty = shipQty;
-                            shipQty = (decimal)CommonMethod.GetDecReduce(shipQty, pickQty);
+                            shipQty = CommonMethod.GetDecReduce(shipQty, pickQty);
                         }
                         dictionary.Add(pickInfo, pickQty);
 

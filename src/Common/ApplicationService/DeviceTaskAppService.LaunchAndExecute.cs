@@ -213,11 +213,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             var unitOfWorkWrap = unity.Resolve<UnitOfWorkWrap<Model.Models.scmwmsContext>>();
             var moduleNames = typeof(Module).GetEnumValues();
             var isNotInException = true;
-            foreach (var mm in moduleNames)
+            foreach (var moduleName in moduleNames)
             {
                 // The module name must equal an enum name exactly, case included. The Parse below
                 // ignores case, but it is only reached after this stricter check passes.
-                if (mm.ToString() == taskData.MODULE)
+                if (moduleName.ToString() == taskData.MODULE)
                 {
                     isNotInException = false;
                     break;
@@ -901,11 +901,11 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             unitOfWorkWrap.ProhibitCommit();
 
             taskService.Init(deviceInteractiveTaskId);
-            var taskT = taskService.Task;
+            var task = taskService.Task;
             var taskDetails = taskService.GetDetails(deviceInteractiveTaskId);
             // ORDER_ID holds comma-separated shipping order ids. Empty entries are dropped, so
             // "O1,,O2" gives two ids.
-            var Ids = taskT.ORDER_ID.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            var Ids = task.ORDER_ID.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
             var lpnIds = taskDetails.Select(x => x.LPN_ID).ToList();
             var Skuids = taskDetails.Select(x => x.SKU_ID).ToList();
             // Only pick details still in Stockup status, whose SKU and LPN appear among this

@@ -33,9 +33,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         /// </summary>
         public void CreateDetailAsPossible(TaskDispatchRuleDetailEditDTO data)
         {
-            using var oSLock = GetQuantumLockManager("TaskDispatchRuleAddDetail", data.TASK_DISPATCH_RULE_ID);
-            oSLock.SetWhId(CommonMethod.GetWhGid(this.Unity));
-            oSLock.Lock();
+            using var lockManager = GetQuantumLockManager("TaskDispatchRuleAddDetail", data.TASK_DISPATCH_RULE_ID);
+            lockManager.SetWhId(CommonMethod.GetWhGid(this.Unity));
+            lockManager.Lock();
             var taskDispatchService = this.Unity.Resolve<SCM.WMS7.Service.Setting.TaskDispatchRuleService>();
             var contraintService = this.Unity.Resolve<ConstraintService>();
 
@@ -143,8 +143,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                         DeleteConstraints(new List<string> { taskDispatchService.Detail.CONSTRAINTS_ID });
 
                     // Sort rows of this line are removed together with it.
-                    foreach (var tsk in taskDetialSorts)
-                        taskDispatchService.DeleteDetailSort(tsk.GUID);
+                    foreach (var sort in taskDetialSorts)
+                        taskDispatchService.DeleteDetailSort(sort.GUID);
 
                     this.Commit();
                     if (!success)
@@ -209,9 +209,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
         /// </summary>
         public void CreateDetailSort(TaskDispatchRuleDetailSortEditDTO data)
         {
-            using var oSLock = GetQuantumLockManager("TaskDispatchRuleAddDetailSort", data.TASK_DISPATCH_RULE_ID, data.LINE_ID);
-            oSLock.SetWhId(CommonMethod.GetWhGid(this.Unity));
-            oSLock.Lock();
+            using var lockManager = GetQuantumLockManager("TaskDispatchRuleAddDetailSort", data.TASK_DISPATCH_RULE_ID, data.LINE_ID);
+            lockManager.SetWhId(CommonMethod.GetWhGid(this.Unity));
+            lockManager.Lock();
             var contraintService = this.Unity.Resolve<ConstraintService>();
             var taskDispatchService = this.Unity.Resolve<SCM.WMS7.Service.Setting.TaskDispatchRuleService>();
 

@@ -244,14 +244,14 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                     // A fresh options object is built for every line. Caller options are applied
                     // first, then the processor's current options, and recording already-allocated
                     // inventory is always forced on.
-                    var tmp = new ShippingOrderAllocationOptions();
+                    var lineOptions = new ShippingOrderAllocationOptions();
                     if (allocationOptions != null)
                     {
-                        tmp.Extend(allocationOptions);
+                        lineOptions.Extend(allocationOptions);
                     }
-                    tmp.Extend(allocationProc.Options);
-                    tmp.IsRecordAlreadyAllocateInvs = true;
-                    allocationProc.SetOptions(tmp);
+                    lineOptions.Extend(allocationProc.Options);
+                    lineOptions.IsRecordAlreadyAllocateInvs = true;
+                    allocationProc.SetOptions(lineOptions);
                     if (generateProcess != null)
                     {
                         // A line-aware generator is pointed at the current line, so its source
@@ -1099,9 +1099,9 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                             n => n.Key, n => n.Sum(p => p.ORDER_QTY - p.ALLOCATED_QTY - p.PICKED_QTY - p.SHIPPED_QTY)));
                         allocationProc.Exceute(shippingOrderId);
 
-                        var tmp = allocationProc.GetProcessResult();
-                        result.AddRange(tmp);
-                        if (!tmp.Any(n => n.IS_OK == "N"))
+                        var processResult = allocationProc.GetProcessResult();
+                        result.AddRange(processResult);
+                        if (!processResult.Any(n => n.IS_OK == "N"))
                         {
                             // The commit prohibition is lifted only for this successful order,
                             // just before its commit.
