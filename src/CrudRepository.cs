@@ -66,7 +66,8 @@ namespace SCM.WMS7.Service
         {
             List<PrintData> list = new List<PrintData>();
 
-            DataTable dt = CommonMethod.GetDataDt(Context, string.Format(sql, parameters), false);
+            // The values are bound as parameters where the template writes {0} (or '{0}'); an empty template reads no rows.
+            DataTable dt = string.IsNullOrEmpty(sql) ? new DataTable() : ExecuteDataTable(sql, parameters);
 
             Dictionary<string, DataColumn> dictCol = new Dictionary<string, DataColumn>();
 

@@ -590,6 +590,22 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task M13_a_print_template_prints_the_owner_whose_id_holds_a_quote()
+        {
+            var client = host.Client;
+            var owner = Key("O'N");
+            Assert.True((bool)await client.Post("OwnerService/SaveOwnerAndLotAttr", new { OWNER_ID = owner, OWNER_NAME = "owner " + owner }));
+            // No served method saves print templates: the template is test data.
+            var template = Key("PT");
+            await Execute("INSERT INTO print_template (PRINT_TEMPLATE_ID, HEADER_CONTENT, DETAIL_CONTENT, UDF4) VALUES (@t, " +
+                          "'SELECT OWNER_ID, OWNER_NAME FROM owner WHERE OWNER_ID = ''{0}''', 'SELECT OWNER_ID FROM owner WHERE OWNER_ID = ''{0}''', 'OWNER_ID|OWNER_NAME')", ("@t", template));
+
+            var data = await client.Post("BaseInfoService/GetPrintData", new { templateId = template, id = owner });
+            Assert.Equal(new[] { "OWNER_ID:" + owner, "OWNER_NAME:owner " + owner }, data["Header"].Select(c => (string)c["Name"] + ":" + string.Join(",", c["Data"].Select(d => (string)d))));
+            Assert.Equal(new[] { owner }, data["Details"].Single()["Data"].Select(d => (string)d));
+        }
+
+        [Fact]
         public async Task M8_grid_ports_are_created_refused_twice_edited_and_released()
         {
             var client = host.Client;
