@@ -1,3 +1,4 @@
+using System.Linq;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 
@@ -212,19 +213,19 @@ namespace SCM.WMS7.Service.Common
                                             (SELECT SKU_ID 
                                             FROM SHIPPING_ORDER_DETAIL WHERE SHIPPING_ORDER_DETAIL.SHIPPING_ORDER_ID 
                                             IN ('{0}')
-                                            GROUP BY SKU_ID) A", Para);
+                                            GROUP BY SKU_ID) A", string.Join("','", Para.Select(EscapeSqlLiteral)));
                 case "TOTAL_CASE_COUNT":
                     return string.Format(@"SELECT COUNT(CASE_ID) TOTAL_CASE_COUNT FROM 
                                             (SELECT CASE_ID 
                                             FROM SHIPPING_ORDER_DETAIL WHERE SHIPPING_ORDER_DETAIL.SHIPPING_ORDER_ID 
                                             IN ('{0}') AND CASE_ID <> 'N/A' AND CASE_ID <> '' AND CASE_ID IS NOT NULL
-                                            GROUP BY CASE_ID) A", Para);
+                                            GROUP BY CASE_ID) A", string.Join("','", Para.Select(EscapeSqlLiteral)));
                 case "TOTAL_LPN_COUNT":
                     return string.Format(@"SELECT COUNT(LPN_ID) TOTAL_LPN_COUNT FROM 
                                             (SELECT LPN_ID 
                                             FROM SHIPPING_ORDER_DETAIL WHERE SHIPPING_ORDER_DETAIL.SHIPPING_ORDER_ID 
                                             IN ('{0}')  AND LPN_ID <> 'N/A' AND LPN_ID <> '' AND LPN_ID IS NOT NULL
-                                            GROUP BY LPN_ID) A", Para);
+                                            GROUP BY LPN_ID) A", string.Join("','", Para.Select(EscapeSqlLiteral)));
                 #region cartlist
                 case "CARTONSKUL":
                     return string.Format(@"SELECT sku.SKU_ID,sku.LENGTH,sku.WIDTH,sku.HEIGHT,sku.GROSS_WGT,sku.NET_WGT,sku.TARE_WGT,sod.ORIGINAL_QTY
@@ -232,7 +233,7 @@ namespace SCM.WMS7.Service.Common
                                         FROM shipping_order_detail sod
                                         LEFT JOIN sku sku ON sku.OWNER_ID=sod.OWNER_ID AND sku.SKU_ID=sod.SKU_ID
                                         WHERE sod.SHIPPING_ORDER_ID='{0}'
-                                        GROUP BY sku.SKU_ID,sku.OWNER_ID, sku.LENGTH,sku.WIDTH,sku.HEIGHT,sku.GROSS_WGT,sku.NET_WGT,sku.TARE_WGT, sod.ORIGINAL_QTY ", Para);
+                                        GROUP BY sku.SKU_ID,sku.OWNER_ID, sku.LENGTH,sku.WIDTH,sku.HEIGHT,sku.GROSS_WGT,sku.NET_WGT,sku.TARE_WGT, sod.ORIGINAL_QTY ", EscapeSqlLiteral(Para[0]));
                 #endregion
             }
             return "";

@@ -171,8 +171,8 @@ namespace SCM.WMS7.Service.Outbound
                                 .ToString("yyyy-MM-dd HH:mm:ss");
                         }
                         //归类到波次波次
-                        var orderidsList = string.Join("','", waveModelBulk.Select(ss => ss.SHIPPING_ORDER_ID).ToArray());
-                        string skuCount = CommonMethod.GetSqlValueByName(unitofWork.DataContext, "SKU_COUNT", new[] { orderidsList });
+                        var orderidsList = waveModelBulk.Select(ss => ss.SHIPPING_ORDER_ID).ToArray();
+                        string skuCount = CommonMethod.GetSqlValueByName(unitofWork.DataContext, "SKU_COUNT", orderidsList);
                         if (!String.IsNullOrEmpty(skuCount))
                         {
                             // decimal.Parse throws on text that is not a number. That failure is
@@ -180,12 +180,12 @@ namespace SCM.WMS7.Service.Outbound
                             // saved.
                             waveModel.SKU_COUNT = decimal.Parse(skuCount);
                         }
-                        string totalCaseCount = CommonMethod.GetSqlValueByName(unitofWork.DataContext, "TOTAL_CASE_COUNT", new[] { orderidsList });
+                        string totalCaseCount = CommonMethod.GetSqlValueByName(unitofWork.DataContext, "TOTAL_CASE_COUNT", orderidsList);
                         if (!String.IsNullOrEmpty(totalCaseCount))
                         {
                             waveModel.TOTAL_CASE_COUNT = decimal.Parse(totalCaseCount);
                         }
-                        string totalLpnCount = CommonMethod.GetSqlValueByName(unitofWork.DataContext, "TOTAL_LPN_COUNT", new[] { orderidsList });
+                        string totalLpnCount = CommonMethod.GetSqlValueByName(unitofWork.DataContext, "TOTAL_LPN_COUNT", orderidsList);
                         if (!String.IsNullOrEmpty(totalLpnCount))
                         {
                             waveModel.TOTAL_LPN_COUNT = decimal.Parse(totalLpnCount);

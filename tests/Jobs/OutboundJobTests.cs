@@ -381,6 +381,22 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O4_a_wave_run_on_two_orders_one_of_an_id_with_a_quote_counts_the_skus_of_both()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var template = await data.WaveTemplate();
+            var orders = new[] { await data.CreateOrder(4, "SO'" + data.Run), await data.CreateOrder(3, 2) };
+
+            var run = Assert.Single(((JArray)await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = orders }))
+                .Where(r => (string)r["NEW_ID"] != null));
+            Assert.Equal("Y", (string)run["IS_OK"]);
+            var waveId = (string)run["NEW_ID"];
+            Assert.Equal(new[] { waveId, waveId }, orders.Select(orderId => (string)InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId })));
+            Assert.Equal(2m, StockData.Dec(InboundData.Scalar("SELECT SKU_COUNT FROM wave WHERE WAVE_ID = @waveId", new { waveId })));
+        }
+
+        [Fact]
         public async Task O4_a_templates_own_run_binds_its_two_orders_to_one_new_wave_and_marks_their_wave_step_once()
         {
             var data = await OutboundData.Create(host);
