@@ -438,6 +438,7 @@ namespace SCM.WMS7.Service
             secInventroyByInvcountSql = new List<string>();
             bool isInHoldInv = IsHoldInv(rule);
 
+            var context = dbFactory.GetDBContext( ) as scmwmsContext;
             for(int i = 0; i < firstCountDetails.Count; i++)
             {
                 inv_count_detail item = firstCountDetails[i];
@@ -445,55 +446,55 @@ namespace SCM.WMS7.Service
                 whereInCommonRule.Clear();
                 if (!string.IsNullOrEmpty(item.OWNER_ID))
                 {
-                    whereInCommonRule.AppendFormat(" AND INV_LOT_LOC_LPN_CASE.OWNER_ID='{0}'", item.OWNER_ID);
+                    whereInCommonRule.AppendFormat(" AND INV_LOT_LOC_LPN_CASE.OWNER_ID='{0}'", EscapeSqlValue(item.OWNER_ID, context));
                 }
                 if (!string.IsNullOrEmpty(item.SKU_ID))
                 {
-                    whereInCommonRule.AppendFormat(" AND INV_LOT_LOC_LPN_CASE.SKU_ID='{0}'", item.SKU_ID);
+                    whereInCommonRule.AppendFormat(" AND INV_LOT_LOC_LPN_CASE.SKU_ID='{0}'", EscapeSqlValue(item.SKU_ID, context));
                 }
                 if (!string.IsNullOrEmpty(item.LOC))
                 {
-                    whereInCommonRule.AppendFormat(" AND INV_LOT_LOC_LPN_CASE.LOC='{0}'", item.LOC);
+                    whereInCommonRule.AppendFormat(" AND INV_LOT_LOC_LPN_CASE.LOC='{0}'", EscapeSqlValue(item.LOC, context));
                 }
                 if (!CommonMethod.CheckIsNull(item.LPN_ID))
                 {
-                    whereInCommonRule.AppendFormat(" AND INV_LOT_LOC_LPN_CASE.LPN_ID='{0}'", item.LPN_ID);
+                    whereInCommonRule.AppendFormat(" AND INV_LOT_LOC_LPN_CASE.LPN_ID='{0}'", EscapeSqlValue(item.LPN_ID, context));
                 }
                 if (!CommonMethod.CheckIsNull(item.CASE_ID))
                 {
-                    whereInCommonRule.AppendFormat(" AND INV_LOT_LOC_LPN_CASE.CASE_ID='{0}'", item.CASE_ID);
+                    whereInCommonRule.AppendFormat(" AND INV_LOT_LOC_LPN_CASE.CASE_ID='{0}'", EscapeSqlValue(item.CASE_ID, context));
                 }
                 //批次属性
                 if (!string.IsNullOrEmpty(item.EXTERNAL_LOT))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.EXTERNAL_LOT='{0}'", item.EXTERNAL_LOT);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.EXTERNAL_LOT='{0}'", EscapeSqlValue(item.EXTERNAL_LOT, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.EXTERNAL_LOT))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.EXTERNAL_LOT='{0}'", invCountModel.EXTERNAL_LOT);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.EXTERNAL_LOT='{0}'", EscapeSqlValue(invCountModel.EXTERNAL_LOT, context));
                 }
 
                 if (!string.IsNullOrEmpty(item.VENDOR_ID))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.VENDOR_ID='{0}'", item.VENDOR_ID);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.VENDOR_ID='{0}'", EscapeSqlValue(item.VENDOR_ID, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.VENDOR_ID))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.VENDOR_ID='{0}'", invCountModel.VENDOR_ID);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.VENDOR_ID='{0}'", EscapeSqlValue(invCountModel.VENDOR_ID, context));
                 }
 
                 if (!string.IsNullOrEmpty(item.RECEIPT_ID))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.RECEIPT_ID='{0}'", item.RECEIPT_ID);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.RECEIPT_ID='{0}'", EscapeSqlValue(item.RECEIPT_ID, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.RECEIPT_ID))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.RECEIPT_ID='{0}'", invCountModel.RECEIPT_ID);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.RECEIPT_ID='{0}'", EscapeSqlValue(invCountModel.RECEIPT_ID, context));
                 }
 
                 if (!string.IsNullOrEmpty(item.SKU_PROPERTY))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.SKU_PROPERTY='{0}'", item.SKU_PROPERTY);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.SKU_PROPERTY='{0}'", EscapeSqlValue(item.SKU_PROPERTY, context));
 
                 }
                 if (item.PRODUCE_DATE != null && item.PRODUCE_DATE != DateTime.MinValue)
@@ -515,214 +516,214 @@ namespace SCM.WMS7.Service
                 }
 				if (!string.IsNullOrEmpty(item.LOT_ATTR01))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR01='{0}'", item.LOT_ATTR01);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR01='{0}'", EscapeSqlValue(item.LOT_ATTR01, context));
                 }
                 else if(!string.IsNullOrEmpty(invCountModel.LOT_ATTR01))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR01='{0}'", invCountModel.LOT_ATTR01);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR01='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR01, context));
                 }
 
                 if (!string.IsNullOrEmpty(item.LOT_ATTR02))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR02='{0}'", item.LOT_ATTR02);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR02='{0}'", EscapeSqlValue(item.LOT_ATTR02, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR02))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR02='{0}'", invCountModel.LOT_ATTR02);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR02='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR02, context));
                 }
 
                 if (!string.IsNullOrEmpty(item.LOT_ATTR03))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR03='{0}'", item.LOT_ATTR03);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR03='{0}'", EscapeSqlValue(item.LOT_ATTR03, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR03))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR03='{0}'", invCountModel.LOT_ATTR03);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR03='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR03, context));
                 }
                 if (!string.IsNullOrEmpty(item.LOT_ATTR04))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR04='{0}'", item.LOT_ATTR04);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR04='{0}'", EscapeSqlValue(item.LOT_ATTR04, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR04))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR04='{0}'", invCountModel.LOT_ATTR04);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR04='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR04, context));
                 }
 
                 if (!string.IsNullOrEmpty(item.LOT_ATTR05))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR05='{0}'", item.LOT_ATTR05);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR05='{0}'", EscapeSqlValue(item.LOT_ATTR05, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR05))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR05='{0}'", invCountModel.LOT_ATTR05);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR05='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR05, context));
                 }
 
                 if (!string.IsNullOrEmpty(item.LOT_ATTR06))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR06='{0}'", item.LOT_ATTR06);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR06='{0}'", EscapeSqlValue(item.LOT_ATTR06, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR06))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR06='{0}'", invCountModel.LOT_ATTR06);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR06='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR06, context));
                 }
                 if (!string.IsNullOrEmpty(item.LOT_ATTR07))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR07='{0}'", item.LOT_ATTR07);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR07='{0}'", EscapeSqlValue(item.LOT_ATTR07, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR07))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR07='{0}'", invCountModel.LOT_ATTR07);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR07='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR07, context));
                 }
 
                 if (!string.IsNullOrEmpty(item.LOT_ATTR08))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR08='{0}'", item.LOT_ATTR08);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR08='{0}'", EscapeSqlValue(item.LOT_ATTR08, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR08))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR08='{0}'", invCountModel.LOT_ATTR08);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR08='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR08, context));
                 }
 
                 if (!string.IsNullOrEmpty(item.LOT_ATTR09))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR09='{0}'", item.LOT_ATTR09);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR09='{0}'", EscapeSqlValue(item.LOT_ATTR09, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR09))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR09='{0}'", invCountModel.LOT_ATTR09);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR09='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR09, context));
                 }
 
                 if (!string.IsNullOrEmpty(item.LOT_ATTR10))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR10='{0}'", item.LOT_ATTR10);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR10='{0}'", EscapeSqlValue(item.LOT_ATTR10, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR10))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR10='{0}'", invCountModel.LOT_ATTR10);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR10='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR10, context));
                 }
                 if (!string.IsNullOrEmpty(item.LOT_ATTR11))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR11='{0}'", item.LOT_ATTR11);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR11='{0}'", EscapeSqlValue(item.LOT_ATTR11, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR11))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR11='{0}'", invCountModel.LOT_ATTR11);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR11='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR11, context));
                 }
 
                 if (!string.IsNullOrEmpty(item.LOT_ATTR12))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR12='{0}'", item.LOT_ATTR12);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR12='{0}'", EscapeSqlValue(item.LOT_ATTR12, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR12))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR12='{0}'", invCountModel.LOT_ATTR12);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR12='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR12, context));
                 }
 
                 if (!string.IsNullOrEmpty(item.LOT_ATTR13))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR13='{0}'", item.LOT_ATTR13);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR13='{0}'", EscapeSqlValue(item.LOT_ATTR13, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR13))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR13='{0}'", invCountModel.LOT_ATTR13);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR13='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR13, context));
                 }
 
                 if (!string.IsNullOrEmpty(item.LOT_ATTR14))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR14='{0}'", item.LOT_ATTR14);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR14='{0}'", EscapeSqlValue(item.LOT_ATTR14, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR14))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR14='{0}'", invCountModel.LOT_ATTR14);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR14='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR14, context));
                 }
 
                 if (!string.IsNullOrEmpty(item.LOT_ATTR15))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR15='{0}'", item.LOT_ATTR15);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR15='{0}'", EscapeSqlValue(item.LOT_ATTR15, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR15))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR15='{0}'", invCountModel.LOT_ATTR15);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR15='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR15, context));
                 }
                 if (!string.IsNullOrEmpty(item.LOT_ATTR16))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR16='{0}'", item.LOT_ATTR16);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR16='{0}'", EscapeSqlValue(item.LOT_ATTR16, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR16))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR16='{0}'", invCountModel.LOT_ATTR16);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR16='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR16, context));
                 }
                 if (!string.IsNullOrEmpty(item.LOT_ATTR17))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR17='{0}'", item.LOT_ATTR17);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR17='{0}'", EscapeSqlValue(item.LOT_ATTR17, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR17))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR17='{0}'", invCountModel.LOT_ATTR17);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR17='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR17, context));
                 }
                 if (!string.IsNullOrEmpty(item.LOT_ATTR18))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR18='{0}'", item.LOT_ATTR18);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR18='{0}'", EscapeSqlValue(item.LOT_ATTR18, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR18))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR18='{0}'", invCountModel.LOT_ATTR18);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR18='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR18, context));
                 }
                 if (!string.IsNullOrEmpty(item.LOT_ATTR19))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR19='{0}'", item.LOT_ATTR19);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR19='{0}'", EscapeSqlValue(item.LOT_ATTR19, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR19))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR19='{0}'", invCountModel.LOT_ATTR19);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR19='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR19, context));
                 }
                 if (!string.IsNullOrEmpty(item.LOT_ATTR20))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR20='{0}'", item.LOT_ATTR20);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR20='{0}'", EscapeSqlValue(item.LOT_ATTR20, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR20))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR20='{0}'", invCountModel.LOT_ATTR20);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR20='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR20, context));
                 }
                 if (!string.IsNullOrEmpty(item.LOT_ATTR21))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR21='{0}'", item.LOT_ATTR21);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR21='{0}'", EscapeSqlValue(item.LOT_ATTR21, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR21))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR21='{0}'", invCountModel.LOT_ATTR21);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR21='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR21, context));
                 }
                 if (!string.IsNullOrEmpty(item.LOT_ATTR22))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR22='{0}'", item.LOT_ATTR22);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR22='{0}'", EscapeSqlValue(item.LOT_ATTR22, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR22))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR22='{0}'", invCountModel.LOT_ATTR22);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR22='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR22, context));
                 }
                 if (!string.IsNullOrEmpty(item.LOT_ATTR23))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR23='{0}'", item.LOT_ATTR23);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR23='{0}'", EscapeSqlValue(item.LOT_ATTR23, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR23))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR23='{0}'", invCountModel.LOT_ATTR23);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR23='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR23, context));
                 }
                 if (!string.IsNullOrEmpty(item.LOT_ATTR24))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR24='{0}'", item.LOT_ATTR24);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR24='{0}'", EscapeSqlValue(item.LOT_ATTR24, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR24))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR24='{0}'", invCountModel.LOT_ATTR24);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR24='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR24, context));
                 }
                 if (!string.IsNullOrEmpty(item.LOT_ATTR25))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR25='{0}'", item.LOT_ATTR25);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR25='{0}'", EscapeSqlValue(item.LOT_ATTR25, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.LOT_ATTR25))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR25='{0}'", invCountModel.LOT_ATTR25);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.LOT_ATTR25='{0}'", EscapeSqlValue(invCountModel.LOT_ATTR25, context));
                 }
                 if (item.LOT_ATTR26 != null && item.LOT_ATTR26 != DateTime.MinValue)
                 {
@@ -772,23 +773,23 @@ namespace SCM.WMS7.Service
                 //增加工厂跟库存地点作为匹配条件
                 if (!string.IsNullOrEmpty(item.FACTORY_CODE))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.FACTORY_CODE='{0}'", item.FACTORY_CODE);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.FACTORY_CODE='{0}'", EscapeSqlValue(item.FACTORY_CODE, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.FACTORY_CODE))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.FACTORY_CODE='{0}'", invCountModel.FACTORY_CODE);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.FACTORY_CODE='{0}'", EscapeSqlValue(invCountModel.FACTORY_CODE, context));
                 }
                 if (!string.IsNullOrEmpty(item.STORAGE_LOCATION))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.STORAGE_LOCATION='{0}'", item.STORAGE_LOCATION);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.STORAGE_LOCATION='{0}'", EscapeSqlValue(item.STORAGE_LOCATION, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.STORAGE_LOCATION))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.STORAGE_LOCATION='{0}'", invCountModel.STORAGE_LOCATION);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.STORAGE_LOCATION='{0}'", EscapeSqlValue(invCountModel.STORAGE_LOCATION, context));
                 }
                 else if (!string.IsNullOrEmpty(invCountModel.VENDOR_ID))
                 {
-                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.VENDOR_ID='{0}'",invCountModel.VENDOR_ID);
+                    whereInCommonRule.AppendFormat(" AND LOT_ATTRIBUTE.VENDOR_ID='{0}'",EscapeSqlValue(invCountModel.VENDOR_ID, context));
                 }
                 countQuerySql = countQuerySql.Replace("@ORDERBY@", string.Empty);
                 if (invCountModel.IS_INV_INVENTORY != "Y")

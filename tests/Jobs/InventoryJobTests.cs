@@ -247,6 +247,42 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         /// <summary>
+        /// A recount (GenSecondCountDetailNew) of a count whose short-counted pallet's id holds a quote makes that pallet's
+        /// recount line from its book stock, and the count is released for recounting.
+        /// </summary>
+        [Fact]
+        public async Task N7_a_recount_of_a_short_counted_pallet_whose_id_holds_a_quote_makes_its_recount_line_from_the_book_stock()
+        {
+            NumberRule("INV_COUNT", "CT");
+            await SysCodes(host.Client, "InvCountStatus", 10, 15, 25, 30, 40, 50, 60, 70, 150);
+            var goods = NewGoods();
+            SkuRule(goods);
+            var (lpn, otherLpn) = (Key("LPN") + "'A", Key("LPN"));
+            NewStock(goods, 10, lpn);
+            NewStock(goods, 6, otherLpn);
+            var rule = Key("CR");
+            Exec("INSERT INTO inv_count_rule (INVCOUNT_RULE_ID, INV_COUNT_MODE_SC, IS_ACTIVE, IS_REC_COUNT, WH_ID) VALUES (@rule, 'Blind', 'Y', 'Y', @wh)", new { rule, wh = Warehouse });
+            Exec("INSERT INTO inv_count_rule_detail (INVCOUNT_RULE_ID, SEQ_NO, FIELD_ID, IS_FST_COUNT_TRACKING, IS_REC_COUNT_TRACKING, WH_ID) VALUES (@rule, 1, 'LPN_ID', 'Y', 'Y', @wh)", new { rule, wh = Warehouse });
+            var countId = (string)await Post(host.Client, "SCM.WMS7.Service.InvInfoService/CreateInvCount", new
+            {
+                invCountDTO = new { OWNER_ID = goods.Owner, INVCOUNT_RULE_ID = rule, INVCOUNT_TYPE_SC = "PhysicalCount", INVCOUNT_PATTERN_SC = "10", IS_REC_COUNT = "Y" },
+                constraintList = new object[0],
+                isUsingAllRule = true
+            });
+            await Post(host.Client, "InvCountAppService/GenFirstCountDetail", new { invCountId = countId });
+            // The pallet whose id holds the quote is counted one short, the other in full.
+            var counted = Rows("SELECT LINE_ID, SKU_ID, LOC, LPN_ID, INV_QTY FROM inv_count_detail WHERE INVCOUNT_ID = @countId", new { countId })
+                .Select(l => new { INVCOUNT_ID = countId, LINE_ID = l["LINE_ID"], SKU_ID = l["SKU_ID"], LOC = l["LOC"], LPN_ID = l["LPN_ID"], OWNER_ID = goods.Owner, COUNT_QTY = Convert.ToDecimal(l["INV_QTY"]) - ((string)l["LPN_ID"] == lpn ? 1 : 0) });
+            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/SaveInvCountDetails", new { invCountId = countId, type = "FST", detailDtos = counted });
+
+            await Post(host.Client, "SCM.WMS7.Service.InvInfoService/GenSecondCountDetailNew", new { invCountId = countId });
+
+            var recount = Assert.Single(Rows("SELECT LPN_ID, INV_QTY FROM inv_count_detail WHERE INVCOUNT_ID = @countId AND INVCOUNT_DETAIL_TYPE = 'REC'", new { countId }));
+            Assert.Equal((lpn, 10m), ((string)recount["LPN_ID"], Convert.ToDecimal(recount["INV_QTY"])));
+            Assert.Equal(25, Convert.ToInt32(Scalar("SELECT INVCOUNT_STATUS_SC FROM inv_count WHERE INVCOUNT_ID = @countId", new { countId })));
+        }
+
+        /// <summary>
         /// InvCompareAppService.Compare sets the warehouse stock, grouped as the compare set says (owner and SKU), beside the
         /// stock the ERP answered for the pull; a compare that ran is not run again.
         /// </summary>
