@@ -19,6 +19,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
+using System.Text.RegularExpressions;
 
 namespace SCM.WMS7.Service
 {
@@ -36,7 +37,7 @@ namespace SCM.WMS7.Service
         public List<TorbezaInvCountQuery> ZCGetInvCountDetail(string invcountid, string type, string orderby)
         {
             var repository = pubunity.Resolve<WMSCrudRepository>();
-            if (string.IsNullOrEmpty(orderby))
+            if (string.IsNullOrEmpty(orderby) || !Regex.IsMatch(orderby, @"^[\w.,\s]+$"))
             {
                 orderby = "L.PK_LOGICAL_LOC";
             }
@@ -99,9 +100,9 @@ namespace SCM.WMS7.Service
             }
 
             var inventorySql = unity.ResolveByName<IInventorySql>(sqlType);
-            string sql = string.Format(inventorySql.GetInvCardMain(), ownerid, where, $" ORDER BY {seachParameters.PageInfo.SortField}", QTYwhere);
+            string sql = string.Format(inventorySql.GetInvCardMain(), "{0}", where, string.IsNullOrEmpty(seachParameters.PageInfo.SortField) || !Regex.IsMatch(seachParameters.PageInfo.SortField, @"^[\w.,\s]+$") ? "" : $" ORDER BY {seachParameters.PageInfo.SortField}", QTYwhere);
 
-            return repository.SqlQuery<VInvGrpCardOrLocQueryDTO>(sql, null);
+            return repository.SqlQuery<VInvGrpCardOrLocQueryDTO>(sql, ownerid);
         }
         /// <summary>
         /// 获取明细库位数据

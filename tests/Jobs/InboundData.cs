@@ -47,10 +47,10 @@ namespace SCM.WMS7.Tests.Jobs
             return prefix + Guid.NewGuid().ToString("N").Substring(0, 12).ToUpperInvariant();
         }
 
-        public static Goods NewGoods()
+        public static Goods NewGoods(string ownerPrefix = "O")
         {
             var key = Key("");
-            var goods = new Goods { Owner = "O" + key, Sku = "S" + key, Pack = "P" + key, Loc = "L" + key, Dock = "D" + key };
+            var goods = new Goods { Owner = ownerPrefix + key, Sku = "S" + key, Pack = "P" + key, Loc = "L" + key, Dock = "D" + key };
             var flow = "G" + key;
             Exec("INSERT INTO palletized_rule (PALLETIZED_RULE_ID, PALLETIZED_MODE_SC, PALLETIZED_FIELD_SC, IS_HANDLE_MANTISSA) VALUES (@r, 'Pallet', 'LPN_ID', 'Y')", new { r = "PR" + key });
             Exec("INSERT INTO owner (OWNER_ID, OWNER_NAME, SKU_OWNER_ID, PALLETIZED_RULE_ID, IN_LOC, WH_ID, IS_ACTIVE) VALUES (@o, @o, @o, @r, @d, @wh, 'Y')", new { o = goods.Owner, r = "PR" + key, d = goods.Dock, wh = Warehouse });

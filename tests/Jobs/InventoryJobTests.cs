@@ -283,6 +283,25 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         /// <summary>
+        /// The count card (InvInfoService.GetInvCardData) of an owner whose id holds a quote, asked for one SKU, lists that
+        /// SKU's stock on its location as one line.
+        /// </summary>
+        [Fact]
+        public async Task N7_the_count_card_of_an_owner_whose_id_holds_a_quote_lists_its_skus_stock_on_the_location_as_one_line()
+        {
+            var goods = NewGoods("O'");
+            NewStock(goods, 10, Key("LPN"));
+            NewStock(goods, 6, Key("LPN"));
+
+            var card = (JArray)await Post(host.Client, "InvInfoService/GetInvCardData", new
+            {
+                seachParameters = new { QueryModel = new { Items = new[] { new { Field = "SKU_ID", Method = "Equal", Value = goods.Sku } } }, PageInfo = new { SortField = "LOC" } },
+                ownerid = goods.Owner
+            });
+            Assert.Single(card);
+        }
+
+        /// <summary>
         /// InvCompareAppService.Compare sets the warehouse stock, grouped as the compare set says (owner and SKU), beside the
         /// stock the ERP answered for the pull; a compare that ran is not run again.
         /// </summary>
