@@ -130,9 +130,9 @@ namespace SCM.WMS7.Service
             }
 
             var inventorySql = unity.ResolveByName<IInventorySql>(sqlType);
-            string sql = string.Format(inventorySql.GetInvCardDetail(), ownerid, skuid, loc, where + " ORDER BY " + seachParameters.PageInfo.SortField);
+            string sql = string.Format(inventorySql.GetInvCardDetail(), "{0}", "{1}", "{2}", where + (string.IsNullOrEmpty(seachParameters.PageInfo.SortField) || !Regex.IsMatch(seachParameters.PageInfo.SortField, @"^[\w.,\s]+$") ? "" : " ORDER BY " + seachParameters.PageInfo.SortField));
 
-            return repository.SqlQuery<VInvGrpCardOrLocDetailQueryDTO>(sql, null);
+            return repository.SqlQuery<VInvGrpCardOrLocDetailQueryDTO>(sql, ownerid, skuid, loc);
         }
 
         string GetSearchSqlWhere(List<Type> types, SearchParameters seachParameters)

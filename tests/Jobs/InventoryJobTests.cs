@@ -302,6 +302,27 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         /// <summary>
+        /// The count card's detail (InvInfoService.GetInvCardDetailData) of an owner whose id holds a quote lists each of
+        /// the two pallets of its SKU on the location.
+        /// </summary>
+        [Fact]
+        public async Task N7_the_count_card_detail_of_an_owner_whose_id_holds_a_quote_lists_each_pallet_of_its_sku_on_the_location()
+        {
+            var goods = NewGoods("O'");
+            NewStock(goods, 10, Key("LPN"));
+            NewStock(goods, 6, Key("LPN"));
+
+            var detail = (JArray)await Post(host.Client, "InvInfoService/GetInvCardDetailData", new
+            {
+                seachParameters = new { PageInfo = new { SortField = "LPN_ID" } },
+                ownerid = goods.Owner,
+                skuid = goods.Sku,
+                loc = goods.Loc
+            });
+            Assert.Equal(2, detail.Count);
+        }
+
+        /// <summary>
         /// InvCompareAppService.Compare sets the warehouse stock, grouped as the compare set says (owner and SKU), beside the
         /// stock the ERP answered for the pull; a compare that ran is not run again.
         /// </summary>
