@@ -117,12 +117,11 @@ namespace SCM.WMS7.Service
                     if (!StringHelper.IsEmpty(stockupSkuDetails))
                     {
                         List<string> skuIds = stockupSkuDetails.Select(n => n.SKU_ID).Distinct().ToList();
-                        // The SKU lookup is filtered by the owner of the first line only. When
-                        // pick lines span several owners, lines of other owners find no SKU and
-                        // keep their empty name and pack fields.
-                        string ownerId = stockupDetails.First().SKU_OWNER_ID;
+                        // The SKUs are looked up for the owners of all lines, so lines of several
+                        // owners each find their own SKU.
+                        List<string> ownerIds = stockupDetails.Select(n => n.SKU_OWNER_ID).Distinct().ToList();
 
-                        List<sku> skuList = _skuCrud.GetByQuery(n => n.OWNER_ID == ownerId && skuIds.Contains(n.SKU_ID), true);
+                        List<sku> skuList = _skuCrud.GetByQuery(n => ownerIds.Contains(n.OWNER_ID) && skuIds.Contains(n.SKU_ID), true);
 
                         // The class match here is case-sensitive "Pallet".
                         // GetStockupShippingOrderList compares trimmed, upper-cased "PALLET"

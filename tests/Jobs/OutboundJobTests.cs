@@ -713,6 +713,26 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O6_the_stock_up_pick_list_of_two_owners_orders_gives_each_line_the_case_unit_of_its_own_sku()
+        {
+            var owners = new[] { await OutboundData.Create(host), await OutboundData.Create(host) };
+            var orders = new string[2];
+            for (var i = 0; i < 2; i++)
+            {
+                await owners[i].StockupFlow();
+                await owners[i].Stock(10);
+                orders[i] = await owners[i].CreateOrder(4, 3);
+                Assert.DoesNotContain((JArray)await owners[i].Post("OutboundInfoService/AutoStockup", new { shippingorderids = orders[i] }), r => (string)r["IS_OK"] == "N");
+            }
+
+            // Pack level 3 is the owners' case of 10: every line, of either owner, is given in cases.
+            var lines = (JArray)await owners[0].Post("BaseInfoService/GetShippingStockupDetail", new { orderIds = orders, nextLoc = "", packLevel = "3", pickLoc = "", skuid = "", locUsages = new string[0] });
+            Assert.Equal(4, lines.Count);
+            Assert.All(lines, l => Assert.Equal(("CS", 10m), ((string)l["UOM_ID"], (decimal)l["PACK_QTY"])));
+            Assert.Equal(new[] { owners[0].Pack, owners[0].Pack, owners[1].Pack, owners[1].Pack }, lines.OrderBy(l => (string)l["OWNER_ID"] == owners[0].Owner ? 0 : 1).Select(l => (string)l["PACK_ID"]));
+        }
+
+        [Fact]
         public async Task O8_a_confirmed_pick_takes_the_stock_to_its_pick_location_and_a_cancelled_pick_puts_it_back()
         {
             var data = await OutboundData.Create(host);
