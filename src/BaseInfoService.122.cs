@@ -116,6 +116,8 @@ namespace SCM.WMS7.Service
             List<PrivateSysCodeQueryDTO> piclList = SCMConfigrationClinet.GetInstance().GetQueryPrivateSysCodeList(ref paras);
             foreach (var item in data)
             {
+                // Changes already pending belong to earlier items; a failing item takes back only its own.
+                var pending = uof.DataContext.ChangeTracker.Entries().Where(e => e.State != Microsoft.EntityFrameworkCore.EntityState.Unchanged).Select(e => e.Entity).ToList();
                 try
                 {
                     shipping_order shippingOrder = null;
@@ -139,7 +141,7 @@ namespace SCM.WMS7.Service
                         ext.Update<shipping_order>(shippingOrder);
 
                         // An unknown customer group fails only this item. The date update already
-                        // staged above stays tracked in the unit of work.
+                        // staged above is taken back by the catch below.
                         var pic = piclList.FirstOrDefault(x => x.CODE == item.customerGroup);
                         if (pic == null)
                         {
@@ -266,8 +268,13 @@ namespace SCM.WMS7.Service
                 }
                 catch (System.Exception ex)
                 {
-                    // A failing item is recorded with IS_OK "N" and its message. Processing then
+                    // A failing item is recorded with IS_OK "N" and its message, and the changes it
+                    // staged are dropped, so the final commit does not save them. Processing then
                     // moves on to the next item.
+                    foreach (var entry in uof.DataContext.ChangeTracker.Entries().Where(e => e.State != Microsoft.EntityFrameworkCore.EntityState.Unchanged && !pending.Contains(e.Entity)).ToList())
+                    {
+                        entry.State = Microsoft.EntityFrameworkCore.EntityState.Detached;
+                    }
                     returns.Add(new SyncResult { DATA = item, DATA_ID = item.externalOrderId, IS_OK = "N", ERROR_MSG = ex.Message });
                     continue;
                 }

@@ -47,6 +47,28 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         /// <summary>
+        /// TMS: BaseInfoService.UpdateShippingOrderByCustomerGroup takes the TMS's dates and customer group onto the order
+        /// of each external order id; an item whose customer group the settings do not hold is refused and leaves its
+        /// order's dates as they were.
+        /// </summary>
+        [Fact]
+        public async Task TMS_a_customer_group_update_of_an_unknown_group_is_refused_and_leaves_the_orders_dates()
+        {
+            var data = await OutboundData.Create(host);
+            var (order, external, group) = ("SO" + data.Run, "EX" + data.Run, "G" + data.Run);
+            await data.Post("ShippingOrderService/CreateOrder", new { SHIPPING_ORDER_ID = order, EXTERNAL_ORDER_ID = external, OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType, ShippingOrderDetailList = new[] { new { SKU_ID = data.Sku, ORDER_QTY = 2m } } });
+
+            var result = Assert.Single((JArray)await data.Post("BaseInfoService/UpdateShippingOrderByCustomerGroup", new
+            {
+                data = new[] { new { externalOrderId = external, customerGroup = group, orderDate = "2027-01-05T00:00:00", requireArriveTime = "2027-01-06T00:00:00" } }
+            }));
+            Assert.Equal("N", (string)result["IS_OK"]);
+            Assert.StartsWith(group, (string)result["ERROR_MSG"]);
+            Assert.Null(await data.Scalar("SELECT REQUEST_SHIP_DATE FROM shipping_order WHERE SHIPPING_ORDER_ID = @o", ("@o", order)));
+            Assert.Null(await data.Scalar("SELECT REQUEST_ARRIVAL_DATE FROM shipping_order WHERE SHIPPING_ORDER_ID = @o", ("@o", order)));
+        }
+
+        /// <summary>
         /// X3: BaseInfoService.CancelReceiptAndShippingOrderForTMS cancels, for a TMS shipment, the receipt whose transport
         /// carries it as waybill and the shipping order of the shipment (each with its lines), one at a time; a receipt that
         /// has arrived is refused and kept.
