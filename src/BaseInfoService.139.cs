@@ -90,9 +90,12 @@ namespace SCM.WMS7.Service {
                 #endregion 用户评估区域权限
             }
             List<shipping_stockup_detail> list2 = null;
-            // The full result is loaded only when PageInfo is present and IsPaging is false. A
-            // null PageInfo takes the paged path.
-            if (stockupparameters.PageInfo != null && !stockupparameters.PageInfo.IsPaging) {
+            // With a customer, SKU attribute or ship date condition the page is cut after those
+            // conditions are applied in memory below, so every matching row is loaded here.
+            bool pageAfterFilter = stockupparameters.PageInfo != null && stockupparameters.PageInfo.IsPaging && !string.IsNullOrEmpty(CUSTOMER_ID + SKU_UDF1 + REQUEST_SHIP_DATE);
+            // The full result is loaded only when PageInfo is present and IsPaging is false (or
+            // the page is cut later). A null PageInfo takes the paged path.
+            if (stockupparameters.PageInfo != null && (!stockupparameters.PageInfo.IsPaging || pageAfterFilter)) {
                 list2 = RepositoryBase.GetQueryableByQuery<shipping_stockup_detail>().Where(stockupparameters.QueryModel).ToList();
             } else {
                 list2 = RepositoryBase.GetByPage<shipping_stockup_detail>(stockupparameters).ToList();
@@ -149,6 +152,10 @@ namespace SCM.WMS7.Service {
                 }
                 return false;
             }).ToList();
+            if (pageAfterFilter) {
+                // The page of the filtered rows, in the search's sort, with their count as its total.
+                result = RepositoryBase.GetByPage(result.AsQueryable(), stockupparameters.PageInfo, out _).ToList();
+            }
 
             if (isSortByPKLogical) {
                 var locs = result.Select(s => s.LOC).ToList();
