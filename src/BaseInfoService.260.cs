@@ -86,10 +86,11 @@ namespace SCM.WMS7.Service
             var item = queryparameters.QueryModel.Items.FirstOrDefault(f => f.Field == "EXTERNAL_RECEIPT_ID");
             if (item != null)
             {
-                // The lookup carries only the matching conditions, but it reuses the caller's
-                // PageInfo, so only one page of receipts is turned into RECEIPT_ID values.
+                // The lookup carries only the matching conditions and is not paged, so every
+                // matching receipt is turned into a RECEIPT_ID value; the caller's paging applies
+                // to the history rows only.
                 var searchParameters = new SearchParameters();
-                searchParameters.PageInfo = queryparameters.PageInfo;
+                searchParameters.PageInfo.IsPaging = false;
                 var tempitems = queryparameters.QueryModel.Items.Where(s => s.Field == "EXTERNAL_RECEIPT_ID").ToList();
                 searchParameters.QueryModel.Items.AddRange(tempitems);
                 var dbReceipts = _crudRepositoryReceipt.GetByPage(searchParameters).ToList();
@@ -117,7 +118,7 @@ namespace SCM.WMS7.Service
             if (item2 != null)
             {
                 var searchParameters = new SearchParameters();
-                searchParameters.PageInfo = queryparameters.PageInfo;
+                searchParameters.PageInfo.IsPaging = false;
                 var tempitems = queryparameters.QueryModel.Items.Where(s => s.Field == "EXTERNAL_RECEIPT_ID2").ToList();
                 searchParameters.QueryModel.Items.AddRange(tempitems);
                 var dbReceipts = _crudRepositoryReceipt.GetByPage(searchParameters).ToList();
@@ -139,7 +140,7 @@ namespace SCM.WMS7.Service
             if (item3 != null)
             {
                 var searchParameters = new SearchParameters();
-                searchParameters.PageInfo = queryparameters.PageInfo;
+                searchParameters.PageInfo.IsPaging = false;
                 var tempitems = queryparameters.QueryModel.Items.Where(s => s.Field == "INBOUND_ID").ToList();
                 searchParameters.QueryModel.Items.AddRange(tempitems);
                 var dbReceipts = _crudRepositoryReceipt.GetByPage(searchParameters).ToList();

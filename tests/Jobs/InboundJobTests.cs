@@ -284,6 +284,41 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task I4_the_second_page_of_a_received_receipts_history_is_found_by_its_external_id()
+        {
+            var goods = NewGoodsOfTwo();
+            var external = Key("EX");
+            var created = Assert.Single((JArray)await Post(host.Client, "ReceiptAppService/CreateReceiptAsPossible", new
+            {
+                editDTOs = new[]
+                {
+                    new
+                    {
+                        OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual", EXTERNAL_RECEIPT_ID = external,
+                        ReceiptDetailList = new[] { new { SKU_ID = goods.Sku, EXPECTED_QTY = 4m, UOM_ID = "EA" }, new { SKU_ID = goods.Sku2, EXPECTED_QTY = 3m, UOM_ID = "EA" } }
+                    }
+                }
+            }));
+            var receiptId = (string)created["DATA_ID"];
+            await Post(host.Client, "ArrivalService/BatchExecute", new { datas = new[] { new { RECEIPT_ID = receiptId } } });
+            await ReceiveOnPallets(host.Client, goods, receiptId);
+            var history = Rows("SELECT GUID FROM receipt_detail_history WHERE RECEIPT_ID = @receiptId ORDER BY GUID", new { receiptId }).Select(h => (string)h["GUID"]).ToList();
+            Assert.True(history.Count > 2);
+
+            // The external id is a receipt's field: the receipt is found whatever page of its history is asked.
+            var page = (JArray)await Post(host.Client, "BaseInfoService/GetReceiptDetailHistoryQuery", new
+            {
+                queryparameters = new
+                {
+                    QueryModel = new { Items = new[] { new { Field = "EXTERNAL_RECEIPT_ID", Method = "Equal", Value = external } } },
+                    PageInfo = new { CurrentPage = 2, PageSize = 2, SortField = "GUID", SortDirection = "ASC" }
+                }
+            });
+            Assert.Equal(history.Skip(2).Take(2), page.Select(h => (string)h["GUID"]));
+            Assert.All(page, h => Assert.Equal(receiptId, (string)h["RECEIPT_ID"]));
+        }
+
+        [Fact]
         public async Task I4_a_case_scan_and_an_lpn_scan_receive_their_two_lines_on_the_schemas_own_settings()
         {
             // The receipt date's format (SYS-10011) that case and pallet receiving read comes with the schema; no test sets it.
