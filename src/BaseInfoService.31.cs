@@ -206,11 +206,11 @@ namespace SCM.WMS7.Service
                 var rateDataFilter = _crud.GetByQuery<billing_rate_data_filter>(q => rateids.Contains(q.RATE_ID), true).ToList();
                 List<string> ignoreRateIds = new List<string>();
                 if (rateFilter.Any()) {
-                    ignoreRateIds.AddRange(rateFilter.Select(x => x.RATE_ID).Distinct().ToList());
+                    ignoreRateIds.AddRange(rateFilter.Select(x => x.FILTER_FIELD).Distinct().ToList());
                 }
                 if (rateDataFilter.Any())
                 {
-                    ignoreRateIds.AddRange(rateDataFilter.Select(x => x.RATE_ID).Distinct().ToList());
+                    ignoreRateIds.AddRange(rateDataFilter.Select(x => x.FILTER_FIELD).Distinct().ToList());
                 }
                 ignoreRateIds = ignoreRateIds.Distinct().ToList();
                 // A rate is treated at owner level when either INV_LEVEL or RATE_APPLY_LEVEL is
