@@ -456,16 +456,16 @@ namespace SCM.WMS7.Service
                                         List<sku_barcode_list> originIsSkuBarcodeListList = null;
                                         if (barcodeFieldName == "Y")
                                         {
-                                            originIsSkuBarcodeListList = skuBarcodeListList.Where(n => n.GUID != barcodedataList[0].GUID && n.IS_SKU_BARCODE == "Y").ToList();
+                                            originIsSkuBarcodeListList = skuBarcodeListList.Where(n => n.GUID != barcodedataList[0].GUID && n.OWNER_ID == barcodedataList[0].OWNER_ID && n.SKU_ID == barcodedataList[0].SKU_ID && n.IS_SKU_BARCODE == "Y").ToList();
 
                                         }
                                         else if (barcodeFieldName == "Z")
                                         {
-                                            originIsSkuBarcodeListList = skuBarcodeListList.Where(n => n.GUID != barcodedataList[0].GUID && n.IS_SKU_BARCODE == "Y").ToList();
+                                            originIsSkuBarcodeListList = skuBarcodeListList.Where(n => n.GUID != barcodedataList[0].GUID && n.OWNER_ID == barcodedataList[0].OWNER_ID && n.SKU_ID == barcodedataList[0].SKU_ID && n.IS_SKU_BARCODE == "Y").ToList();
                                         }
                                         if (originIsSkuBarcodeListList != null && originIsSkuBarcodeListList.Count > 0)
                                         {
-                                            var barcodeList = originIsSkuBarcodeListList.Select(n => n.BARCODE).Distinct().ToList();
+                                            var barcodeList = originIsSkuBarcodeListList.Select(n => n.GUID).Distinct().ToList();
                                             foreach (var barcodeItem in barcodeList)
                                             {
                                                 deleteSkuBarcodeList.AddRange(barcodeList);
@@ -559,16 +559,16 @@ namespace SCM.WMS7.Service
                                     List<sku_barcode_list> originIsSkuBarcodeList = null;
                                     if (barcodeFieldName == "Y")
                                     {
-                                        originIsSkuBarcodeList = skuBarcodeListList.Where(m => m.GUID != barcodedataList[0].GUID && m.IS_SKU_BARCODE == "Y").ToList();
+                                        originIsSkuBarcodeList = skuBarcodeListList.Where(m => m.GUID != barcodedataList[0].GUID && m.OWNER_ID == barcodedataList[0].OWNER_ID && m.SKU_ID == barcodedataList[0].SKU_ID && m.IS_SKU_BARCODE == "Y").ToList();
                                         
                                     }
                                     else if (barcodeFieldName == "Z")
                                     {
-                                        originIsSkuBarcodeList = skuBarcodeListList.Where(m => m.GUID != barcodedataList[0].GUID && m.IS_SKU_BARCODE == "Y").ToList();
+                                        originIsSkuBarcodeList = skuBarcodeListList.Where(m => m.GUID != barcodedataList[0].GUID && m.OWNER_ID == barcodedataList[0].OWNER_ID && m.SKU_ID == barcodedataList[0].SKU_ID && m.IS_SKU_BARCODE == "Y").ToList();
                                     }
                                     if (originIsSkuBarcodeList != null && originIsSkuBarcodeList.Count > 0)
                                     {
-                                        var barcodeList = originIsSkuBarcodeList.Select(n => n.BARCODE).Distinct().ToList();
+                                        var barcodeList = originIsSkuBarcodeList.Select(n => n.GUID).Distinct().ToList();
                                         foreach (var barcodeItem in barcodeList)
                                         {
                                             deleteSkuBarcodeList.AddRange(barcodeList);
