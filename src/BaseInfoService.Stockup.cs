@@ -223,10 +223,9 @@ namespace SCM.WMS7.Service
                     }
                     foreach (var pitem in tobedelete)
                     {
-                        // This is a substring test rather than equality, so an empty key or a key
-                        // that is part of a longer one matches several stock groups and adds their
-                        // quantities.
-                        if (pitem.Key.Contains(key))
+                        // The line takes the stock group whose key equals its own; keys are built
+                        // from the same name-sorted fields on both sides.
+                        if (pitem.Key == key)
                         {
                             var existmodel = updateModels.FirstOrDefault(f => f.LINE_ID == shippingstockupModel.LINE_ID);
                             if (existmodel == null)
@@ -240,7 +239,7 @@ namespace SCM.WMS7.Service
                             }
                             else
                             {
-                                // A line that matches more stock groups adds each group's
+                                // A line already taken (same LINE_ID) adds this group's
                                 // quantity, e.g. "8" plus 4 gives "12".
                                 existmodel.WH_ID = (Convert.ToDecimal(existmodel.WH_ID) + pitem.Value.FirstOrDefault().Value).ToString();
                             }
