@@ -225,7 +225,9 @@ namespace SCM.WMS7.Service
             }
             catch (Exception)
             {
-                dbtran.Rollback();
+                // Rolls back only a transaction still open: once it is committed above there is
+                // nothing left to undo, and the original error is rethrown.
+                crud.RollbackTransaction();
                 throw;
             }
             return resultList;
