@@ -122,7 +122,10 @@ namespace SCM.WMS7.Service
                 catch (Exception ex)
                 {
                     // Each failure is stored as a two-item list of the DTO and the exception
-                    // message. An empty return means every template was saved.
+                    // message. An empty return means every template was saved. The failed
+                    // template's staged rows are dropped, so the next template's commit does not
+                    // save them.
+                    unitofWork.DataContext.ChangeTracker.Clear();
                     saveObjectErrorList.Add(new List<object>() { dto, ex.Message });
                 }
             }

@@ -277,6 +277,29 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { "C1|red", "C2|blue" }, await Rows("SELECT CODE_ID, CODE_NAME FROM lot_attribute_code WHERE GROUP_ID = @id ORDER BY CODE_ID", ("@id", group)));
         }
 
+        /// <summary>
+        /// The facade (BaseInfoService.SaveLotTemplate) saves each template on its own: one whose detail line has no
+        /// attribute field is refused, and the next template of the batch is saved and answered as saved, while the
+        /// refused one leaves no header behind.
+        /// </summary>
+        [Fact]
+        public async Task M10_the_facade_refuses_a_template_whose_detail_line_has_no_field_and_still_saves_the_next_one()
+        {
+            var client = host.Client;
+            var (refused, saved) = (Key("LT"), Key("LT"));
+            JObject Template(string id, string field)
+            {
+                var line = new JObject { ["LOT_TEMPLATE_ID"] = id, ["LOT_ATTR_LABEL"] = "batch" };
+                if (field != null) line["LOT_ATTR_FIELD"] = field;
+                return new JObject { ["$type"] = "LotTemplateEditDTO", ["LOT_TEMPLATE_ID"] = id, ["IS_ACTIVE"] = "Y", ["LotTemplateDetailList"] = new JArray(line) };
+            }
+            var failed = (JArray)await client.Post("BaseInfoService/SaveLotTemplate", new { operation = "", objectList = new[] { Template(refused, null), Template(saved, "LOT_ATTR02") } });
+            Assert.Equal(refused, (string)Assert.Single(failed)[0]["LOT_TEMPLATE_ID"]);
+            Assert.Equal(new[] { saved + "|Y" }, await Rows("SELECT LOT_TEMPLATE_ID, IS_ACTIVE FROM lot_template WHERE LOT_TEMPLATE_ID IN (@a, @b)", ("@a", refused), ("@b", saved)));
+            Assert.Equal(new[] { saved + "|LOT_ATTR02|batch" },
+                await Rows("SELECT LOT_TEMPLATE_ID, LOT_ATTR_FIELD, LOT_ATTR_LABEL FROM lot_template_detail WHERE LOT_TEMPLATE_ID IN (@a, @b)", ("@a", refused), ("@b", saved)));
+        }
+
         [Fact]
         public async Task M10_lot_template_attributes_fill_the_received_lot_from_the_receipt_and_the_sku()
         {
