@@ -214,10 +214,10 @@ namespace SCM.WMS7.Service
             {
                 ExcuteTrans(res, () => { planService.ConfirmAllocation(manufacturePlanId); }
                     , manufacturePlanId);
-                // This checks every result so far, not just this plan's, so once any earlier plan
-                // has failed, no later plan gets AutoAllication either. Each ExcuteTrans call adds
-                // one entry, so a plan that gets that far yields two entries.
-                if (res.Where(p => p.IS_OK == "N").Count() <= 0)
+                // Each ExcuteTrans call adds one entry, so the last one is this plan's
+                // confirmation: only a plan confirmed here gets AutoAllication, whatever earlier
+                // plans did, and a plan that gets that far yields two entries.
+                if (res.Last().IS_OK != "N")
                 {
                     ExcuteTrans(res, () => { planService.AutoAllication(manufacturePlanId); }
                         , manufacturePlanId);

@@ -341,6 +341,51 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal((0m, 2m, 4m), (StockData.OnLoc(kit, goods.Dock), StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Dock)));
         }
 
+        /// <summary>
+        /// CofirPlanAllocation of two plans whose first is refused (an unknown id): the second is still confirmed into its
+        /// VAS order and then goes on to its auto allocation (AutoAllication), which answers for the plan on its own; here
+        /// it refuses with VAS_000370, as no pick of the allocated order carries a lot change of the plan's processes.
+        /// </summary>
+        [Fact]
+        public async Task V4_a_plan_confirmed_after_a_refused_one_still_goes_on_to_its_auto_allocation()
+        {
+            var client = host.Client;
+            var goods = InboundData.NewGoodsOfTwo();
+            InboundData.Exec("INSERT INTO lot_template_detail (LOT_TEMPLATE_ID, LOT_ATTR_FIELD, LOT_ATTR_NO, LOT_ATTR_SEQNO, IS_ACTIVE, LOT_ATTR_WEB_VISIBLE, LOT_ATTR_TYPE, LOT_ATTR_VALUE) "
+                             + "SELECT LOT_TEMPLATE_ID, 'LOT_ATTR02', '02', 2, 'Y', 'Y', '40', 'G2' FROM sku WHERE OWNER_ID = @o AND SKU_ID = @s", new { o = goods.Owner, s = goods.Sku });
+            await InboundData.SalesOrderFlow(client, goods);
+            InboundData.PutawayRule(goods);
+            await InboundData.PutAwayStock(client, goods, (goods.Sku, 5m));
+            await InboundData.SysCodes(client, "VasStatus", 10, 30, 50, 70, 90, 150);
+            InboundData.NumberRule("MANUFACTURE_REQUIRED", "MR");
+            InboundData.NumberRule("MANUFACTURE_PLAN", "MP");
+            InboundData.NumberRule("VAS_ORDER", "VO");
+            var order = "SO" + goods.Owner;
+            await InboundData.Post(client, "ShippingOrderService/CreateOrder", new
+            {
+                SHIPPING_ORDER_ID = order, OWNER_ID = goods.Owner, ORDER_TYPE_SC = "SO",
+                ShippingOrderDetailList = new[] { new { SKU_ID = goods.Sku, ORDER_QTY = 3m } }
+            });
+            Assert.Equal("Y", (string)((JArray)await InboundData.Post(client, "BaseInfoService/SubmitManufactureRequirement", new { shippingOrderIds = new[] { order } })).Single()["IS_OK"]);
+            Assert.Contains((JArray)await InboundData.Post(client, "AllocationAppService/AutoAllocateAsPossible", new { shippingOrderId = order }), r => (string)r["IS_OK"] == "Y");
+            var line = "PL" + goods.Owner;
+            Assert.Empty((JArray)await InboundData.Post(client, "BaseInfoService/SaveProductLine", new
+            {
+                objectList = new[] { new JObject { ["$type"] = "ProductionLineEditDTO", ["PRODUCTION_LINE_ID"] = line, ["PRODUCTION_LOC"] = goods.Loc, ["COMPLETE_LOC"] = goods.Dock, ["PERWEEK_WORK_DAYS"] = 5 } }
+            }));
+            var requirement = (string)InboundData.Scalar("SELECT MANUFACTURE_REQUIRED_ID FROM manufacture_required WHERE SHIPPING_ORDER_ID = @order", new { order });
+            var plan = (string)await InboundData.Post(client, "ManufacturePlanService/Create", new { model = new { MANUFACTURE_REQUIRED_ID = requirement, PLAN_DAY_QTY = 3m, PRODUCTION_LINE_ID = line, MANUFACTURE_PLAN_BEGIN_DATE = DateTime.Today.AddDays(1), MANUFACTURE_PROCESSES = "PACK" } });
+
+            var unknown = InboundData.Key("MP");
+            var results = (JArray)await InboundData.Post(client, "BaseInfoService/CofirPlanAllocation", new { manufacturePlanIds = new[] { unknown, plan } });
+
+            Assert.Equal(new[] { (unknown, "N", "VAS_000007"), (plan, "Y", null), (plan, "N", "VAS_000370") },
+                results.Select(r => ((string)r["DATA_ID"], (string)r["IS_OK"], (string)r["ERROR_MSG"])));
+            var vas = (string)InboundData.Scalar("SELECT MANUFACTURE_ORDER_ID FROM manufacture_plan WHERE MANUFACTURE_PLAN_ID = @plan AND MANUFACTURE_PLAN_STATUS_SC = 20", new { plan });
+            Assert.Equal((goods.Sku, 3m), InboundData.Rows("SELECT SKU_ID, VAS_QTY FROM vas_order_detail WHERE VAS_ORDER_ID = @vas", new { vas })
+                .Select(r => ((string)r["SKU_ID"], (decimal)r["VAS_QTY"])).Single());
+        }
+
         [Fact]
         public async Task V4_a_plan_made_for_the_second_of_two_requirements_answers_its_own_id()
         {
