@@ -37,7 +37,7 @@ namespace SCM.WMS7.Service.Outbound
         /// <param name="dtos"></param>
         private void ContainerStockupExec(shipping_container containerModel, List<ShippingContainerPickQueryDTO> dtos)
         {
-            var containerDis = _repo.SqlQuery<ContainerStockupExecQuery>(string.Format(BraritoSql.CONTAINER_STOCKUP_EXEC_REN_ORDER_ID, containerModel.CUSTOMER_ID, containerModel.SHIPPING_CONTAINER_ID));
+            var containerDis = _repo.SqlQuery<ContainerStockupExecQuery>(BraritoSql.CONTAINER_STOCKUP_EXEC_REN_ORDER_ID, containerModel.CUSTOMER_ID, containerModel.SHIPPING_CONTAINER_ID);
             if (!containerDis.Any())
             {
                 throw new BusinessException(C.R("Outbound_000364"));

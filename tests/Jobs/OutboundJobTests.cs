@@ -1705,6 +1705,22 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.All(seals, s => Assert.Equal(10, (int)s["STATUS"]));
         }
 
+        /// <summary>The pick check of two containers with nothing to stock up, one of a customer with a quote, is refused with the code's own message for each.</summary>
+        [Fact]
+        public async Task O12_the_pick_check_of_containers_with_nothing_to_stock_up_is_refused_also_for_a_customer_with_a_quote()
+        {
+            var data = await OutboundData.Create(host);
+            await InboundData.SysCodes(host.Client, "ShippingContainerStatus", 10, 25, 30, 40, 50, 60);
+            foreach (var (container, customer) in new[] { ("CQ" + data.Run, "O'Neil " + data.Run), ("CP" + data.Run, "CU" + data.Run) })
+            {
+                await data.Exec("INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@c, @c, 0, 0)", ("@c", customer));
+                await data.Post("ShippingContainerService/CreateWithContainerId", new { dto = new { SHIPPING_CONTAINER_ID = container, CUSTOMER_ID = customer, CONTAINER_CREATION_MODE = "10" } });
+                var result = Assert.Single((JArray)await data.Post("ShippingContainerService/BatchConfirmPick", new { dtos = new[] { new { SHIPPING_CONTAINER_ID = container } } }));
+                Assert.Equal(("N", "Outbound_000364"), ((string)result["IS_OK"], (string)result["ERROR_MSG"]));
+                Assert.Equal(customer, await data.Scalar("SELECT CUSTOMER_ID FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @c", ("@c", container)));
+            }
+        }
+
         [Fact]
         public async Task O12_two_container_types_edited_by_their_ids_take_their_new_container_number_code_and_quantity()
         {
