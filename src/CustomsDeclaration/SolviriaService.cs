@@ -89,6 +89,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
         private void CheckHasUserZoneAuth(string loc)
         {
+            // The location's zone must be one of the zones of the areas granted to the user (user_area, area_detail).
+            var zoneId = repo.GetByID<location>(loc)?.ZONE_ID;
+            var loginUser = Quantum.FrameWorkCore.UserSession.UserContext.GetLoginUser();
+            if (!CommonMethod.GetAuthorizationZones(loginUser, Quantum.FrameWorkCore.UserSession.UserContext.GetUserSessionID(), CommonMethod.GetWh(unity), unity: unity).Contains(zoneId))
+            {
+                throw new BusinessException(C.R($"{C.R("USER_ID")}[{loginUser?.UserID}]没有{C.R("ZONE_ID")}[{zoneId}]的权限"));
+            }
         }
 
         /// <summary>

@@ -87,6 +87,35 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal((10, 30), (Convert.ToInt32(Scalar("SELECT STATUS FROM grid_port WHERE GRID_PORT_ID = @idle", new { idle })), Convert.ToInt32(Scalar("SELECT STATUS FROM grid_port WHERE GRID_PORT_ID = @port", new { port }))));
         }
 
+        /// <summary>
+        /// The picks of a pallet are listed only to a user granted (UserLisenseService.AreaSetAuthorization) the area of the
+        /// zone they were picked in: refused before the grant, each pallet's line after it.
+        /// </summary>
+        [Fact]
+        public async Task K5_Solviria_a_pallets_picks_are_listed_only_to_a_user_granted_the_area_of_their_zone()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            await data.PickedOrder(3, 2);
+            var (zone, area) = (Key("Z"), Key("AR"));
+            await data.Exec("UPDATE location SET ZONE_ID = @z WHERE LOC = @l; INSERT INTO area_detail (AREA_ID, LINE_ID, ZONE_ID) VALUES (@a, 1, @z)", ("@z", zone), ("@a", area), ("@l", data.Loc));
+
+            Assert.Contains(zone, await Refusal("SolviriaService/CheckAndGetPickDetailByLpn", new { lpnId = data.Lpn }));
+            await Post("UserLisenseService/AreaSetAuthorization", new { saveList = new[] { new { USER_ID = "admin", AREA_ID = area } }, userid = "admin" });
+            try
+            {
+                foreach (var (lpn, sku, qty) in new[] { (data.Lpn, data.Sku, 3m), (data.Lpn2, data.Sku2, 2m) })
+                {
+                    var line = Assert.Single((JArray)await Post("SolviriaService/CheckAndGetPickDetailByLpn", new { lpnId = lpn }));
+                    Assert.Equal((sku, qty), ((string)line["SKU_ID"], (decimal)line["PICKED_QTY"]));
+                }
+            }
+            finally
+            {
+                await Post("UserLisenseService/AreaCancelAuthorization", new { areaids = new[] { area }, userid = "admin" });
+            }
+        }
+
         [Fact]
         public async Task K5_Solviria_pallets_received_by_its_sale_return_receiving_ship_whole_with_the_order_picked_from_them()
         {
