@@ -830,11 +830,11 @@ namespace SCM.WMS7.Service
                     return dictGroup.Select(x =>
                     {
                         var keys = x.Key.Split(',');
-                        return string.Format(sql, tallyRulesId, x.Value, keys[0], keys[1]);
+                        return new object[] { tallyRulesId, x.Value, keys[0], keys[1] };
                     });
                 });
 
-                var batchActionResult = new BatchProcess<string>(actionResult, 500);
+                var batchActionResult = new BatchProcess<object[]>(actionResult, 500);
                 using (var trans = _unitofWork.DataContext.Database.BeginTransaction())
                 {
                     try
@@ -842,7 +842,8 @@ namespace SCM.WMS7.Service
                         while (!batchActionResult.IsProcessEnd)
                         {
                             var actionBatch = batchActionResult.GetProcessData();
-                            _crud.ExecuteSqlCommand(String.Join(";", actionBatch));
+                            // Each update runs with its values as parameters of the statement's places.
+                            foreach (var values in actionBatch) _crud.ExecuteSqlCommand(sql, values);
                         }
                         _unitofWork.Commit(true);
                         trans.Commit();

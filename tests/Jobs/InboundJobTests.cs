@@ -730,6 +730,24 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal((40, 10), (Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @original", new { original })), Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @rest", new { rest }))));
         }
 
+        /// <summary>The two lines of a created receipt take a tally rules id with a quote and their group.</summary>
+        [Fact]
+        public async Task I12_a_receipts_two_lines_take_a_tally_rules_id_with_a_quote_and_their_tally_group()
+        {
+            var goods = NewGoodsOfTwo();
+            var receiptId = await CreateReceipt(host.Client, goods);
+            var rules = "TR O'Neil " + goods.Sku;
+
+            await Post(host.Client, "TallyRuleService/GetGroupIdsUpdateDetail", new
+            {
+                detailList = new[] { (goods.Sku, 1), (goods.Sku2, 2) }.Select(l => new { RECEIPT_ID = receiptId, LINE_ID = l.Item2, OWNER_ID = goods.Owner, SKU_ID = l.Item1 }),
+                ruleDetailList = new object[0], tallyRulesId = rules, wh = new { WH_ID = Warehouse, WH_GID = Warehouse }
+            });
+
+            Assert.Equal(new[] { (rules, "Y1"), (rules, "Y1") }, Rows("SELECT TALLY_RULES_ID, TALLY_GROUP_ID FROM receipt_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId })
+                .Select(l => ((string)l["TALLY_RULES_ID"], (string)l["TALLY_GROUP_ID"])));
+        }
+
         [Fact]
         public async Task I12_a_tally_work_order_of_two_lines_is_edited_and_packed_into_a_case_of_its_carton_and_over_packing_is_refused()
         {
