@@ -127,8 +127,8 @@ namespace SCM.WMS7.Service
                         //将模型映射
                         WmsAutoMapper.Mapper.Map(receipt_detail_lotmodel, lotAttribute);
                         // If no lot row exists for the external lot, receipt_detail_lotmodel is
-                        // null and reading its RECEIPT_ID throws here.
-                        var receiptModel = receiptCrud.GetByQuery(x => x.RECEIPT_ID == receipt_detail_lotmodel.RECEIPT_ID)?.FirstOrDefault();
+                        // null and the serial is left out of the result like one whose receipt is not found.
+                        var receiptModel = receipt_detail_lotmodel == null ? null : receiptCrud.GetByQuery(x => x.RECEIPT_ID == receipt_detail_lotmodel.RECEIPT_ID)?.FirstOrDefault();
                         if (receiptModel != null)
                         {
                             //将对应的栈板号，坐标，货主code，外部批次号

@@ -1013,6 +1013,36 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task K18_Jalvovik_two_serials_pushed_one_of_a_lot_no_receipt_line_has_are_both_stored_and_the_others_receipt_is_answered()
+        {
+            var goods = NewGoodsOfTwo();
+            var lot = Key("XL");
+            var created = Assert.Single((JArray)await Post("ReceiptAppService/CreateReceiptAsPossible", new
+            {
+                editDTOs = new[] { new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual", ReceiptDetailList = new[] { new { SKU_ID = goods.Sku, EXPECTED_QTY = 4m, UOM_ID = "EA", EXTERNAL_LOT = lot } } } }
+            }));
+            var receipt = (string)created["DATA_ID"];
+            var (known, unknown) = (Key("SG"), Key("SG"));
+
+            // The second serial names its receipt, but its external lot is on none of the receipt's lines.
+            var answer = (JArray)await Post("BaseInfoService/JALVOVIKAddReceiptSerial", new
+            {
+                args = new object[]
+                {
+                    new { SERIAL_GUID = known, SERIAL_NO = known, EXTERNAL_LOT = lot, SKU_ID = goods.Sku, LPN_ID = "LPA", LOC = goods.Dock, RECEIPT_SERIAL_UDF3 = "2", WH_ID = Warehouse },
+                    new { SERIAL_GUID = unknown, SERIAL_NO = unknown, EXTERNAL_LOT = lot + "X", RECEIPT_ID = receipt, SKU_ID = goods.Sku, LPN_ID = "LPB", LOC = goods.Loc, RECEIPT_SERIAL_UDF3 = "3", WH_ID = Warehouse }
+                },
+                lotAttributeDTOs = new object[0]
+            });
+
+            var summary = Assert.Single(answer);
+            Assert.Equal((receipt, goods.Dock, lot, 2m), ((string)summary["RECEIPT_ID"], (string)summary["DOMAIN_NAME"], (string)summary["EXTERNAL_RECEIPT_ID2"], (decimal)summary["TOTAL_EXPECTED_QTY"]));
+            var serials = Rows("SELECT SERIAL_GUID, RECEIPT_ID, RECEIPT_LINE_ID FROM receipt_serial_detail WHERE SERIAL_GUID IN (@known, @unknown)", new { known, unknown });
+            Assert.Equal(new[] { (known, receipt, (decimal?)1m), (unknown, receipt, null) }.OrderBy(s => s.Item1),
+                serials.Select(s => ((string)s["SERIAL_GUID"], (string)s["RECEIPT_ID"], (decimal?)s["RECEIPT_LINE_ID"])).OrderBy(s => s.Item1));
+        }
+
+        [Fact]
         public async Task K18_TELTETEC_two_pallets_moved_at_once_take_their_stock_to_their_new_location()
         {
             var data = await OutboundData.Create(host);
