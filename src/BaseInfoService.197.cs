@@ -48,9 +48,9 @@ namespace SCM.WMS7.Service
             var _qcDetailRepository = unity.Resolve<CrudRepository<qc_detail>>();
             var inboundFunction = unity.Resolve<InboundFunction>();
             var _uowWms = unity.Resolve<UnitOfWork<scmwmsContext>>();
-            // The qcid argument is matched against RECEIPT_ID here, and lines already marked
+            // The qcid argument is matched against QC_ID here, and lines already marked
             // Complete are skipped, so calling this again only picks up lines still open.
-            var sharyinfo = _qcDetailRepository.GetByQuery(s => s.RECEIPT_ID == qcid && s.QC_STATUS_SC !=  QcStatus.Complete, true, false);
+            var sharyinfo = _qcDetailRepository.GetByQuery(s => s.QC_ID == qcid && s.QC_STATUS_SC !=  QcStatus.Complete, true, false);
             if (!sharyinfo.Any())
             {
                 throw new BusinessException("没有质检信息");
@@ -61,7 +61,7 @@ namespace SCM.WMS7.Service
             var whgid = CommonMethod.GetWhGid(unity);
             var sku_idlist = sharyinfo.Select(s => s.SKU_ID).Distinct().ToList();
             // The SKU check uses the owner of the first line for every SKU, so all lines of the
-            // receipt are treated as one owner.
+            // QC order are treated as one owner.
             CheckSkuStatesEnabel(sku_idlist, sharyinfo.FirstOrDefault()?.OWNER_ID);
             // 收货暂存做上架处理
             var moveQcRules = new Dictionary<string, object[]>();
@@ -69,8 +69,8 @@ namespace SCM.WMS7.Service
             var putawayPlan = new List<qc_detail_history>();
             var results_Result = new List<SyncResult>();
             string receiptId = sharyinfo.FirstOrDefault().RECEIPT_ID;
-            // From here on qcid holds the QC_ID of the first line. The event log, the status
-            // update and the final completeness check all use this value, not the argument.
+            // From here on qcid holds the QC_ID of the first line, the same QC order as the
+            // argument. The event log, the status update and the final completeness check use it.
             qcid = sharyinfo.FirstOrDefault().QC_ID;
             var transaction = _uowWms.DataContext.Database.BeginTransaction();
             try

@@ -1000,6 +1000,30 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task I6_a_qc_order_confirmed_in_one_batch_by_its_qc_number_passes_each_line_and_completes_the_order()
+        {
+            var goods = NewGoodsOfTwo();
+            NumberRule("QC", "QC");
+            var rule = "QR" + goods.Sku;
+            Exec("INSERT INTO qc_rule (QC_RULE_ID, IS_ACTIVE, WH_ID) VALUES (@rule, 'Y', @wh)", new { rule, wh = Warehouse });
+            Exec("INSERT INTO qc_rule_detail (QC_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE, IS_QC, RECEIPT_TYPE_SC, MIN_SKU_QTY, MAX_SKU_QTY, QC_PERCENTAGE, WH_ID) VALUES (@rule, 1, 1, 'Y', 'Y', 'PO', 0, 999999, 100, @wh)", new { rule, wh = Warehouse });
+            Exec("UPDATE sku_rule SET IS_QC = 'Y', QC_RULE_ID = @rule WHERE OWNER_ID = @o", new { rule, o = goods.Owner });
+            // The owner's PO flow has a QC step (250) after receiving, which the batch confirm checks.
+            Exec("INSERT INTO owner_rp_setting_list (GUID, ORPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) SELECT CONCAT(ORPS_GUID, '-250'), ORPS_GUID, 250, 45, WH_ID FROM owner_rp_setting WHERE OWNER_ID = @o", new { o = goods.Owner });
+            var receiptId = await ReceiveOnPallets(host.Client, goods);
+            await Post(host.Client, "ReceiptQcAppService/CreateRecivedQcDetails", new { receiptId });
+            var qcId = (string)Scalar("SELECT QC_ID FROM qc WHERE RECEIPT_ID = @receiptId", new { receiptId });
+
+            var answer = JObject.Parse((string)await Post(host.Client, "BaseInfoService/BatchQcConfirmAll", new { qcid = qcId, qcresult = "Y" }));
+
+            Assert.Equal(("Y", "Y"), ((string)answer["EXEC_RESULT"], (string)answer["STATUS"]));
+            var lines = Rows("SELECT QC_QTY, GOOD_QTY, DAMAGE_QTY, QC_STATUS_SC FROM qc_detail WHERE QC_ID = @qcId", new { qcId });
+            Assert.Equal(4, lines.Count);
+            Assert.All(lines, l => Assert.Equal((Dec(l["QC_QTY"]), 0m, 30), (Dec(l["GOOD_QTY"]), Dec(l["DAMAGE_QTY"]), Convert.ToInt32(l["QC_STATUS_SC"]))));
+            Assert.Equal(30, Convert.ToInt32(Scalar("SELECT QC_STATUS_SC FROM qc WHERE QC_ID = @qcId", new { qcId })));
+        }
+
+        [Fact]
         public async Task I2_two_more_appointments_saved_to_a_receipt_that_has_two_get_lines_of_their_own()
         {
             var goods = NewGoodsOfTwo();
