@@ -622,10 +622,9 @@ namespace SCM.WMS7.Service
                                         // side.
                                         receiptDetailHistory.GUID = Guid.NewGuid().ToString("N");// 随机数
                                         receiptDetailHistory.LOC = orderDetail.LOC;
-                                        // Every history row of the shipped line gets the whole
-                                        // line's SHIPPED_QTY, not the quantity of that history
-                                        // row. A missing shipped quantity becomes 0.
-                                        receiptDetailHistory.RECEIVED_QTY = orderDetail.SHIPPED_QTY.GetValueOrDefault();
+                                        // Each history row is received with the quantity shipped
+                                        // on that row. A missing shipped quantity becomes 0.
+                                        receiptDetailHistory.RECEIVED_QTY = hisItem.SHIPPED_QTY.GetValueOrDefault();
                                         receiptDetailHistory.RECEIPT_DATE = DateTime.Now;
                                         // Clears the user fields copied from the shipping history
                                         // so AutoFillModelData fills them for the current
