@@ -70,7 +70,7 @@ namespace SCM.WMS7.Service
                         new ConditionItem
                         {
                             Field = "LOAD_ID",
-                            Method = QueryMethod.EQ,
+                            Method = QueryMethod.NotEqual,
                             Value = loadId
                         });
 
@@ -88,8 +88,8 @@ namespace SCM.WMS7.Service
                 }
 
                 // Each stripped id is added as its own IN condition in the same OrGroup, so a
-                // detail row matches any one of them. The LOAD_ID condition on the target load is
-                // kept alongside these.
+                // detail row matches any one of them. The LOAD_ID condition keeps out the target
+                // load's own details, so only details on other loads are found.
                 load_search_parameter.QueryModel.Items.AddRange(load_container_condition_items);
                 var load_order_details = new List<load_order_detail>();
                 // Pages are read until one comes back shorter than PageSize. A result that fills
