@@ -137,7 +137,7 @@ namespace SCM.WMS7.Service
 
             var tuningTypeList = new List<string>
             {
-                C.R("BaseInfoService_000012"), C.R("BaseInfoService_000013"), C.R("BaseInfoService_000014")
+                C.R("区域"), C.R("储区"), C.R("货位")
             };
             var context = UnityTool.GetUnityContainer();
             var repo = context.Resolve<CrudRepositoryBase>();
@@ -152,6 +152,13 @@ namespace SCM.WMS7.Service
                 var tallyRule = tallyRuleDetails == null ? null : tallyRuleDetails.FirstOrDefault(l => l.GROUP_NUMBER == item.GROUP_NUMBER);
                 try
                 {
+                    // The type is checked before the row is created or updated, so a refused row
+                    // is not stored.
+                    if (!tuningTypeList.Contains(item.CLASSIFICATION_TYPE))
+                    {
+                        throw new Exception(
+                            $"{C.R("CLASSIFICATION_TYPE")}{C.R("BaseInfoService_000015")}:{string.Join(",", tuningTypeList)}{C.R("BaseInfoService_000016")}");
+                    }
                     item.TALLY_RULES_ID = id;
                     if (tallyRule == null)
                     {
@@ -166,12 +173,6 @@ namespace SCM.WMS7.Service
                         item.CREATED_BY = tallyRule.CREATED_BY;
                         item.CREATED_DATE = tallyRule.CREATED_DATE;
                         _iService.UpdateDetail(item);
-                    }
-
-                    if (!tuningTypeList.Contains(item.CLASSIFICATION_TYPE))
-                    {
-                        throw new Exception(
-                            $"{C.R("CLASSIFICATION_TYPE")}{C.R("BaseInfoService_000015")}:{string.Join(",", tuningTypeList)}{C.R("BaseInfoService_000016")}");
                     }
                 }
                 catch (Exception ex)

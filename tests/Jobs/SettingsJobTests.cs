@@ -67,6 +67,29 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task S1_imported_tally_rule_lines_are_stored_when_their_type_is_allowed_and_a_refused_line_is_not()
+        {
+            var client = host.Client;
+            // A root tally rule (its class is the first TallyClass code) allows areas, zones and locations.
+            Assert.True((bool)await client.Post("SysCodeService/SaveSysCodeDetail", new { SYS_CODE_TYPE = "TallyClass", SYS_CODE = "ROOT", IS_ACTIVE = "Y" }));
+            var rule = Key("TR");
+            await client.Post("TallyRuleService/Create", new { edit = new { TALLY_RULES_ID = rule, TALLY_RULE_ID = rule, IS_ACTIVE = "Y", TALLY_CLASS = "ROOT" } });
+
+            var failed = (JArray)await client.Post("BaseInfoService/ThreadImport", new
+            {
+                id = rule,
+                operation = "TallyRuleDetailEditDTO",
+                objectList = new[] { (1, "区域", "A1"), (2, "储区", "Z1"), (3, "Bogus", "X1") }
+                    .Select(l => new Dictionary<string, object> { ["$type"] = "TallyRuleDetailEditDTO", ["GROUP_NUMBER"] = l.Item1, ["CLASSIFICATION_TYPE"] = l.Item2, ["TYPE_VALUE"] = l.Item3 })
+            });
+
+            // Only the line of a type no rule allows is reported, and only the two others are stored.
+            Assert.Equal("Bogus", (string)((JArray)Assert.Single(failed))[0]["CLASSIFICATION_TYPE"]);
+            Assert.Equal(new[] { "1|区域|A1", "2|储区|Z1" },
+                await Rows("SELECT GROUP_NUMBER, CLASSIFICATION_TYPE, TYPE_VALUE FROM tally_rule_detail WHERE TALLY_RULES_ID = @id ORDER BY GROUP_NUMBER", ("@id", rule)));
+        }
+
+        [Fact]
         public async Task S1_putaway_strategy_sort_lines_are_numbered_in_order_and_keep_their_fields()
         {
             var client = host.Client;
