@@ -733,6 +733,36 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O6_a_paged_search_of_stock_up_lines_for_one_customer_gives_a_full_page_of_that_customers_lines()
+        {
+            var data = await OutboundData.Create(host);
+            await data.StockupFlow();
+            await data.Stock(20);
+            var customers = new[] { "CA" + data.Run, "CB" + data.Run };
+            var orders = new System.Collections.Generic.List<string>();
+            foreach (var customer in customers)
+            {
+                orders.Add(await data.CreateOrder(4, 3, customer));
+                Assert.DoesNotContain((JArray)await data.Post("OutboundInfoService/AutoStockup", new { shippingorderids = orders.Last() }), r => (string)r["IS_OK"] == "N");
+            }
+
+            // A page of 2 of the customer whose order sorts last: its two lines, not the other order's page filtered away.
+            var last = orders.Max(StringComparer.Ordinal);
+            var lines = (JArray)await data.Post("BaseInfoService/SearchShippingStockupDetails", new
+            {
+                stockupparameters = new
+                {
+                    QueryModel = new { Items = new object[] { new { Field = "SHIPPING_ORDER_ID", Method = "In", Value = orders }, new { Field = "CUSTOMER_ID", Method = "Equal", Value = new[] { customers[orders.IndexOf(last)] } } } },
+                    PageInfo = new { CurrentPage = 1, PageSize = 2, IsPaging = true, SortField = "SHIPPING_ORDER_ID", SortDirection = "ASC" }
+                },
+                useUserLisense = false,
+                isSortByPKLogical = false
+            });
+            Assert.Equal(2, lines.Count);
+            Assert.All(lines, l => Assert.Equal((last, customers[orders.IndexOf(last)]), ((string)l["SHIPPING_ORDER_ID"], (string)l["CUSTOMER_ID"])));
+        }
+
+        [Fact]
         public async Task O8_a_confirmed_pick_takes_the_stock_to_its_pick_location_and_a_cancelled_pick_puts_it_back()
         {
             var data = await OutboundData.Create(host);

@@ -1,4 +1,5 @@
 // Stand-in for the maker's framework (Quantum.FrameWorkCore.EFEx.DynamicSearch.Model), which can't be had: declared from its uses in src/.
+using System.Linq;
 namespace Quantum.FrameWorkCore.EFEx.DynamicSearch.Model
 {
     /// <summary>
@@ -53,7 +54,14 @@ namespace Quantum.FrameWorkCore.EFEx.DynamicSearch.Model
 
         public QueryMethod Method { get; set; }
 
-        public object Value { get; set; }
+        private object value;
+
+        /// <summary>The value; a list of plain values sent as JSON is kept as a string array, the form the callers read.</summary>
+        public object Value
+        {
+            get { return value; }
+            set { this.value = value is global::Newtonsoft.Json.Linq.JArray array && array.All(t => t is global::Newtonsoft.Json.Linq.JValue) ? array.ToObject<string[]>() : value; }
+        }
 
         public string OrGroup { get; set; }
 
