@@ -298,7 +298,8 @@ namespace SCM.WMS7.Tests.Jobs
                 seachParameters = new { QueryModel = new { Items = new[] { new { Field = "SKU_ID", Method = "Equal", Value = goods.Sku } } }, PageInfo = new { SortField = "LOC" } },
                 ownerid = goods.Owner
             });
-            Assert.Single(card);
+            var line = Assert.Single(card);
+            Assert.Equal((goods.Owner, goods.Sku, goods.Loc, 16m), ((string)line["OWNER_ID"], (string)line["SKU_ID"], (string)line["LOC"], (decimal)line["INV_QTY"]));
         }
 
         /// <summary>
@@ -319,7 +320,7 @@ namespace SCM.WMS7.Tests.Jobs
                 skuid = goods.Sku,
                 loc = goods.Loc
             });
-            Assert.Equal(2, detail.Count);
+            Assert.Equal(new[] { 6m, 10m }, detail.Select(d => (decimal)d["INV_QTY"]).OrderBy(q => q));
         }
 
         /// <summary>
