@@ -284,6 +284,41 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task I4_the_second_page_of_a_received_receipts_history_is_found_by_its_external_id()
+        {
+            var goods = NewGoodsOfTwo();
+            var external = Key("EX");
+            var created = Assert.Single((JArray)await Post(host.Client, "ReceiptAppService/CreateReceiptAsPossible", new
+            {
+                editDTOs = new[]
+                {
+                    new
+                    {
+                        OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual", EXTERNAL_RECEIPT_ID = external,
+                        ReceiptDetailList = new[] { new { SKU_ID = goods.Sku, EXPECTED_QTY = 4m, UOM_ID = "EA" }, new { SKU_ID = goods.Sku2, EXPECTED_QTY = 3m, UOM_ID = "EA" } }
+                    }
+                }
+            }));
+            var receiptId = (string)created["DATA_ID"];
+            await Post(host.Client, "ArrivalService/BatchExecute", new { datas = new[] { new { RECEIPT_ID = receiptId } } });
+            await ReceiveOnPallets(host.Client, goods, receiptId);
+            var history = Rows("SELECT GUID FROM receipt_detail_history WHERE RECEIPT_ID = @receiptId ORDER BY GUID", new { receiptId }).Select(h => (string)h["GUID"]).ToList();
+            Assert.True(history.Count > 2);
+
+            // The external id is a receipt's field: the receipt is found whatever page of its history is asked.
+            var page = (JArray)await Post(host.Client, "BaseInfoService/GetReceiptDetailHistoryQuery", new
+            {
+                queryparameters = new
+                {
+                    QueryModel = new { Items = new[] { new { Field = "EXTERNAL_RECEIPT_ID", Method = "Equal", Value = external } } },
+                    PageInfo = new { CurrentPage = 2, PageSize = 2, SortField = "GUID", SortDirection = "ASC" }
+                }
+            });
+            Assert.Equal(history.Skip(2).Take(2), page.Select(h => (string)h["GUID"]));
+            Assert.All(page, h => Assert.Equal(receiptId, (string)h["RECEIPT_ID"]));
+        }
+
+        [Fact]
         public async Task I4_a_case_scan_and_an_lpn_scan_receive_their_two_lines_on_the_schemas_own_settings()
         {
             // The receipt date's format (SYS-10011) that case and pallet receiving read comes with the schema; no test sets it.
@@ -695,6 +730,24 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal((40, 10), (Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @original", new { original })), Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @rest", new { rest }))));
         }
 
+        /// <summary>The two lines of a created receipt take a tally rules id with a quote and their group.</summary>
+        [Fact]
+        public async Task I12_a_receipts_two_lines_take_a_tally_rules_id_with_a_quote_and_their_tally_group()
+        {
+            var goods = NewGoodsOfTwo();
+            var receiptId = await CreateReceipt(host.Client, goods);
+            var rules = "TR O'Neil " + goods.Sku;
+
+            await Post(host.Client, "TallyRuleService/GetGroupIdsUpdateDetail", new
+            {
+                detailList = new[] { (goods.Sku, 1), (goods.Sku2, 2) }.Select(l => new { RECEIPT_ID = receiptId, LINE_ID = l.Item2, OWNER_ID = goods.Owner, SKU_ID = l.Item1 }),
+                ruleDetailList = new object[0], tallyRulesId = rules, wh = new { WH_ID = Warehouse, WH_GID = Warehouse }
+            });
+
+            Assert.Equal(new[] { (rules, "Y1"), (rules, "Y1") }, Rows("SELECT TALLY_RULES_ID, TALLY_GROUP_ID FROM receipt_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId })
+                .Select(l => ((string)l["TALLY_RULES_ID"], (string)l["TALLY_GROUP_ID"])));
+        }
+
         [Fact]
         public async Task I12_a_tally_work_order_of_two_lines_is_edited_and_packed_into_a_case_of_its_carton_and_over_packing_is_refused()
         {
@@ -944,6 +997,30 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { (first, "OK", 2m), (second, "DAMAGE", 1m), (second, "OK", 1m) }.OrderBy(r => r.Item1).ThenBy(r => r.Item2), results.Select(r => (Dec(r["QC_LINE_ID"]), (string)r["QC_RESULT_SC"], Dec(r["QC_QTY"]))));
             var lines = Rows("SELECT LINE_ID, GOOD_QTY, DAMAGE_QTY, QCD_QTY FROM qc_detail WHERE QC_ID = @qcId AND LINE_ID IN (@first, @second) ORDER BY LINE_ID", new { qcId, first, second });
             Assert.Equal(new[] { (first, 2m, 0m, 2m), (second, 1m, 1m, 2m) }.OrderBy(l => l.Item1), lines.Select(l => (Dec(l["LINE_ID"]), Dec(l["GOOD_QTY"]), Dec(l["DAMAGE_QTY"]), Dec(l["QCD_QTY"]))));
+        }
+
+        [Fact]
+        public async Task I6_a_qc_order_confirmed_in_one_batch_by_its_qc_number_passes_each_line_and_completes_the_order()
+        {
+            var goods = NewGoodsOfTwo();
+            NumberRule("QC", "QC");
+            var rule = "QR" + goods.Sku;
+            Exec("INSERT INTO qc_rule (QC_RULE_ID, IS_ACTIVE, WH_ID) VALUES (@rule, 'Y', @wh)", new { rule, wh = Warehouse });
+            Exec("INSERT INTO qc_rule_detail (QC_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE, IS_QC, RECEIPT_TYPE_SC, MIN_SKU_QTY, MAX_SKU_QTY, QC_PERCENTAGE, WH_ID) VALUES (@rule, 1, 1, 'Y', 'Y', 'PO', 0, 999999, 100, @wh)", new { rule, wh = Warehouse });
+            Exec("UPDATE sku_rule SET IS_QC = 'Y', QC_RULE_ID = @rule WHERE OWNER_ID = @o", new { rule, o = goods.Owner });
+            // The owner's PO flow has a QC step (250) after receiving, which the batch confirm checks.
+            Exec("INSERT INTO owner_rp_setting_list (GUID, ORPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) SELECT CONCAT(ORPS_GUID, '-250'), ORPS_GUID, 250, 45, WH_ID FROM owner_rp_setting WHERE OWNER_ID = @o", new { o = goods.Owner });
+            var receiptId = await ReceiveOnPallets(host.Client, goods);
+            await Post(host.Client, "ReceiptQcAppService/CreateRecivedQcDetails", new { receiptId });
+            var qcId = (string)Scalar("SELECT QC_ID FROM qc WHERE RECEIPT_ID = @receiptId", new { receiptId });
+
+            var answer = JObject.Parse((string)await Post(host.Client, "BaseInfoService/BatchQcConfirmAll", new { qcid = qcId, qcresult = "Y" }));
+
+            Assert.Equal(("Y", "Y"), ((string)answer["EXEC_RESULT"], (string)answer["STATUS"]));
+            var lines = Rows("SELECT QC_QTY, GOOD_QTY, DAMAGE_QTY, QC_STATUS_SC FROM qc_detail WHERE QC_ID = @qcId", new { qcId });
+            Assert.Equal(4, lines.Count);
+            Assert.All(lines, l => Assert.Equal((Dec(l["QC_QTY"]), 0m, 30), (Dec(l["GOOD_QTY"]), Dec(l["DAMAGE_QTY"]), Convert.ToInt32(l["QC_STATUS_SC"]))));
+            Assert.Equal(30, Convert.ToInt32(Scalar("SELECT QC_STATUS_SC FROM qc WHERE QC_ID = @qcId", new { qcId })));
         }
 
         [Fact]

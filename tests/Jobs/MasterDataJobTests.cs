@@ -277,6 +277,29 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { "C1|red", "C2|blue" }, await Rows("SELECT CODE_ID, CODE_NAME FROM lot_attribute_code WHERE GROUP_ID = @id ORDER BY CODE_ID", ("@id", group)));
         }
 
+        /// <summary>
+        /// The facade (BaseInfoService.SaveLotTemplate) saves each template on its own: one whose detail line has no
+        /// attribute field is refused, and the next template of the batch is saved and answered as saved, while the
+        /// refused one leaves no header behind.
+        /// </summary>
+        [Fact]
+        public async Task M10_the_facade_refuses_a_template_whose_detail_line_has_no_field_and_still_saves_the_next_one()
+        {
+            var client = host.Client;
+            var (refused, saved) = (Key("LT"), Key("LT"));
+            JObject Template(string id, string field)
+            {
+                var line = new JObject { ["LOT_TEMPLATE_ID"] = id, ["LOT_ATTR_LABEL"] = "batch" };
+                if (field != null) line["LOT_ATTR_FIELD"] = field;
+                return new JObject { ["$type"] = "LotTemplateEditDTO", ["LOT_TEMPLATE_ID"] = id, ["IS_ACTIVE"] = "Y", ["LotTemplateDetailList"] = new JArray(line) };
+            }
+            var failed = (JArray)await client.Post("BaseInfoService/SaveLotTemplate", new { operation = "", objectList = new[] { Template(refused, null), Template(saved, "LOT_ATTR02") } });
+            Assert.Equal(refused, (string)Assert.Single(failed)[0]["LOT_TEMPLATE_ID"]);
+            Assert.Equal(new[] { saved + "|Y" }, await Rows("SELECT LOT_TEMPLATE_ID, IS_ACTIVE FROM lot_template WHERE LOT_TEMPLATE_ID IN (@a, @b)", ("@a", refused), ("@b", saved)));
+            Assert.Equal(new[] { saved + "|LOT_ATTR02|batch" },
+                await Rows("SELECT LOT_TEMPLATE_ID, LOT_ATTR_FIELD, LOT_ATTR_LABEL FROM lot_template_detail WHERE LOT_TEMPLATE_ID IN (@a, @b)", ("@a", refused), ("@b", saved)));
+        }
+
         [Fact]
         public async Task M10_lot_template_attributes_fill_the_received_lot_from_the_receipt_and_the_sku()
         {
@@ -587,6 +610,22 @@ namespace SCM.WMS7.Tests.Jobs
             var order = new { SO_UDF9 = "Y", CUSTOMER_ID = customer, SO_UDF7 = "B2C" };
             Assert.Equal(light, (string)await client.Post("LabelPrintingSettingsService/GetLabelPrintingSettingPrintID", new { shippingOrderQueryDto = order, weight = 3m }));
             Assert.Equal(heavy, (string)await client.Post("LabelPrintingSettingsService/GetLabelPrintingSettingPrintID", new { shippingOrderQueryDto = order, weight = 8m }));
+        }
+
+        [Fact]
+        public async Task M13_a_print_template_prints_the_owner_whose_id_holds_a_quote()
+        {
+            var client = host.Client;
+            var owner = Key("O'N");
+            Assert.True((bool)await client.Post("OwnerService/SaveOwnerAndLotAttr", new { OWNER_ID = owner, OWNER_NAME = "owner " + owner }));
+            // No served method saves print templates: the template is test data.
+            var template = Key("PT");
+            await Execute("INSERT INTO print_template (PRINT_TEMPLATE_ID, HEADER_CONTENT, DETAIL_CONTENT, UDF4) VALUES (@t, " +
+                          "'SELECT OWNER_ID, OWNER_NAME FROM owner WHERE OWNER_ID = ''{0}''', 'SELECT OWNER_ID FROM owner WHERE OWNER_ID = ''{0}''', 'OWNER_ID|OWNER_NAME')", ("@t", template));
+
+            var data = await client.Post("BaseInfoService/GetPrintData", new { templateId = template, id = owner });
+            Assert.Equal(new[] { "OWNER_ID:" + owner, "OWNER_NAME:owner " + owner }, data["Header"].Select(c => (string)c["Name"] + ":" + string.Join(",", c["Data"].Select(d => (string)d))));
+            Assert.Equal(new[] { owner }, data["Details"].Single()["Data"].Select(d => (string)d));
         }
 
         [Fact]

@@ -381,6 +381,22 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
+        public async Task O4_a_wave_run_on_two_orders_one_of_an_id_with_a_quote_counts_the_skus_of_both()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var template = await data.WaveTemplate();
+            var orders = new[] { await data.CreateOrder(4, "SO'" + data.Run), await data.CreateOrder(3, 2) };
+
+            var run = Assert.Single(((JArray)await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = orders }))
+                .Where(r => (string)r["NEW_ID"] != null));
+            Assert.Equal("Y", (string)run["IS_OK"]);
+            var waveId = (string)run["NEW_ID"];
+            Assert.Equal(new[] { waveId, waveId }, orders.Select(orderId => (string)InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId })));
+            Assert.Equal(2m, StockData.Dec(InboundData.Scalar("SELECT SKU_COUNT FROM wave WHERE WAVE_ID = @waveId", new { waveId })));
+        }
+
+        [Fact]
         public async Task O4_a_templates_own_run_binds_its_two_orders_to_one_new_wave_and_marks_their_wave_step_once()
         {
             var data = await OutboundData.Create(host);
@@ -694,6 +710,56 @@ namespace SCM.WMS7.Tests.Jobs
                 Assert.Equal(qty1 + qty2, StockData.Dec(InboundData.Scalar("SELECT SUM(STOCKUP_QTY) FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @orderId", new { orderId })));
                 Assert.Equal((qty1 + qty2, 30m), (data.Order(orderId, "TOTAL_STOCKUP_QTY"), data.Order(orderId, "STOCKUP_STATUS_SC")));
             }
+        }
+
+        [Fact]
+        public async Task O6_the_stock_up_pick_list_of_two_owners_orders_gives_each_line_the_case_unit_of_its_own_sku()
+        {
+            var owners = new[] { await OutboundData.Create(host), await OutboundData.Create(host) };
+            var orders = new string[2];
+            for (var i = 0; i < 2; i++)
+            {
+                await owners[i].StockupFlow();
+                await owners[i].Stock(10);
+                orders[i] = await owners[i].CreateOrder(4, 3);
+                Assert.DoesNotContain((JArray)await owners[i].Post("OutboundInfoService/AutoStockup", new { shippingorderids = orders[i] }), r => (string)r["IS_OK"] == "N");
+            }
+
+            // Pack level 3 is the owners' case of 10: every line, of either owner, is given in cases.
+            var lines = (JArray)await owners[0].Post("BaseInfoService/GetShippingStockupDetail", new { orderIds = orders, nextLoc = "", packLevel = "3", pickLoc = "", skuid = "", locUsages = new string[0] });
+            Assert.Equal(4, lines.Count);
+            Assert.All(lines, l => Assert.Equal(("CS", 10m), ((string)l["UOM_ID"], (decimal)l["PACK_QTY"])));
+            Assert.Equal(new[] { owners[0].Pack, owners[0].Pack, owners[1].Pack, owners[1].Pack }, lines.OrderBy(l => (string)l["OWNER_ID"] == owners[0].Owner ? 0 : 1).Select(l => (string)l["PACK_ID"]));
+        }
+
+        [Fact]
+        public async Task O6_a_paged_search_of_stock_up_lines_for_one_customer_gives_a_full_page_of_that_customers_lines()
+        {
+            var data = await OutboundData.Create(host);
+            await data.StockupFlow();
+            await data.Stock(20);
+            var customers = new[] { "CA" + data.Run, "CB" + data.Run };
+            var orders = new System.Collections.Generic.List<string>();
+            foreach (var customer in customers)
+            {
+                orders.Add(await data.CreateOrder(4, 3, customer));
+                Assert.DoesNotContain((JArray)await data.Post("OutboundInfoService/AutoStockup", new { shippingorderids = orders.Last() }), r => (string)r["IS_OK"] == "N");
+            }
+
+            // A page of 2 of the customer whose order sorts last: its two lines, not the other order's page filtered away.
+            var last = orders.Max(StringComparer.Ordinal);
+            var lines = (JArray)await data.Post("BaseInfoService/SearchShippingStockupDetails", new
+            {
+                stockupparameters = new
+                {
+                    QueryModel = new { Items = new object[] { new { Field = "SHIPPING_ORDER_ID", Method = "In", Value = orders }, new { Field = "CUSTOMER_ID", Method = "Equal", Value = new[] { customers[orders.IndexOf(last)] } } } },
+                    PageInfo = new { CurrentPage = 1, PageSize = 2, IsPaging = true, SortField = "SHIPPING_ORDER_ID", SortDirection = "ASC" }
+                },
+                useUserLisense = false,
+                isSortByPKLogical = false
+            });
+            Assert.Equal(2, lines.Count);
+            Assert.All(lines, l => Assert.Equal((last, customers[orders.IndexOf(last)]), ((string)l["SHIPPING_ORDER_ID"], (string)l["CUSTOMER_ID"])));
         }
 
         [Fact]
@@ -1667,6 +1733,22 @@ namespace SCM.WMS7.Tests.Jobs
             var seals = (JArray)await data.Post("SealService/GetSealEditDTOByIds", new { SealIds = twelve + "," + two });
             Assert.Equal(new[] { twelve, two }.OrderBy(id => id), seals.Select(s => (string)s["SEAL_ID"]).OrderBy(id => id));
             Assert.All(seals, s => Assert.Equal(10, (int)s["STATUS"]));
+        }
+
+        /// <summary>The pick check of two containers with nothing to stock up, one of a customer with a quote, is refused with the code's own message for each.</summary>
+        [Fact]
+        public async Task O12_the_pick_check_of_containers_with_nothing_to_stock_up_is_refused_also_for_a_customer_with_a_quote()
+        {
+            var data = await OutboundData.Create(host);
+            await InboundData.SysCodes(host.Client, "ShippingContainerStatus", 10, 25, 30, 40, 50, 60);
+            foreach (var (container, customer) in new[] { ("CQ" + data.Run, "O'Neil " + data.Run), ("CP" + data.Run, "CU" + data.Run) })
+            {
+                await data.Exec("INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@c, @c, 0, 0)", ("@c", customer));
+                await data.Post("ShippingContainerService/CreateWithContainerId", new { dto = new { SHIPPING_CONTAINER_ID = container, CUSTOMER_ID = customer, CONTAINER_CREATION_MODE = "10" } });
+                var result = Assert.Single((JArray)await data.Post("ShippingContainerService/BatchConfirmPick", new { dtos = new[] { new { SHIPPING_CONTAINER_ID = container } } }));
+                Assert.Equal(("N", "Outbound_000364"), ((string)result["IS_OK"], (string)result["ERROR_MSG"]));
+                Assert.Equal(customer, await data.Scalar("SELECT CUSTOMER_ID FROM shipping_container WHERE SHIPPING_CONTAINER_ID = @c", ("@c", container)));
+            }
         }
 
         [Fact]
