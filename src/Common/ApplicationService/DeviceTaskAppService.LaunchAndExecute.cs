@@ -920,16 +920,16 @@ namespace SCM.WMS7.Service.Common.ApplicationService
 
             var pickDetailGroup = pickDetails.GroupBy(n => n.SHIPPING_ORDER_ID).ToArray();
             var orderIds = pickDetailGroup.Select(n => n.Key).ToList();
-            using (FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Shipping", null, null,
+            using (var shippingLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Shipping", null, null,
                 FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
             {
-                lockManager.SetWhId(CommonMethod.GetWhGid(unity));
+                shippingLock.SetWhId(CommonMethod.GetWhGid(unity));
                 // All orders are locked before the first one is processed, so a lock failure
                 // throws before any order is shipped.
                 orderIds.ForEach(orderId =>
                 {
-                    lockManager.Init(orderId, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait);
-                    lockManager.Lock();
+                    shippingLock.Init(orderId, condition: FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait);
+                    shippingLock.Lock();
                 });
                 // 因为出库单只有一个，所以一个一个的来处理
                 foreach (var groupDetail in pickDetailGroup)
