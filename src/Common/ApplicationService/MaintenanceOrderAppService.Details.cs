@@ -299,6 +299,7 @@ namespace SCM.WMS7.Service.Common.ApplicationService
             {
                 try
                 {
+                    UnitOfWorkWrap.ProhibitCommit();
                     var dto = orderDetail.FirstOrDefault(a => a.MAINTENANCE_ORDER_ID == detailEditDto.MAINTENANCE_ORDER_ID && a.LINE_ID == detailEditDto.LINE_ID);
                     CkeckDetailExist(dto, detailEditDto);
                     CkeckIsAreadyConfirmOrClose(dto);
