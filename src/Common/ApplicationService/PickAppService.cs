@@ -888,7 +888,8 @@ namespace SCM.WMS7.Service.Common.ApplicationService
                                 {
                                     //序列号管理的拣货需要生成OutboundSerialDetail
                                     var pickSkuQty = (int)picks.Sum(n => n.Value);
-                                    var inputSerialEntities = serialEntities.Where(n => !usedSerialNos.Contains(n.SERIAL_NO)).Take(pickSkuQty);
+                                    var takenQty = 0m;
+                                    var inputSerialEntities = serialEntities.Where(n => !usedSerialNos.Contains(n.SERIAL_NO)).TakeWhile(n => (takenQty += n.PACK_QTY ?? 0) <= pickSkuQty);
                                     var serialSkuData = inputSerialEntities.GroupBy(n => n.SERIAL_NO).ToDictionary(n => n.Key, n => n.Sum(p => p.PACK_QTY ?? 0));
                                     var outboundSerialDetails = options.IsNotCheckInvSerialStatus ? serialService.GenerateDetailsNoInvSerial(shippingOrderId, picks, serialSkuData, null) : serialService.
                                         GenerateOrderDetails(shippingOrderId, picks, serialSkuData, options.SerialLotMatchFields ?? new List<string> { }, null);
