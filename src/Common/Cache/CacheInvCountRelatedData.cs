@@ -183,12 +183,11 @@ namespace SCM.WMS7.Service.Common.Cache
         /// <returns></returns>
         public List<inv_count_detail> GetDetails(string invCountId)
         {
-            // A hit replaces the cached details of the registered order with that order's
-            // pre-filled list, so later detail calls for the current order return it.
-            if (this.allDetails != null && this.allDetails.TryGetValue(invCountId, out this.details))
+            // A hit returns that order's pre-filled list; the cached details of the registered
+            // order are left as they are.
+            if (this.allDetails != null && this.allDetails.TryGetValue(invCountId, out var orderDetails))
             {
-                // The parameterless overload now just returns the list just assigned.
-                return this.GetDetails();
+                return orderDetails;
             }
             return new List<inv_count_detail>();
         }
