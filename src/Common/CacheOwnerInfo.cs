@@ -910,7 +910,7 @@ namespace SCM.WMS7.Service.Common
         {
             if (!_ownerInvSettingLists.ContainsKey(invpsGuid))
             {
-                AddOwnerOpSettingLists(new List<string> { invpsGuid }.ToArray());
+                AddOwnerInvSettingLists(new List<string> { invpsGuid }.ToArray());
             }
             return _ownerInvSettingLists[invpsGuid];
         }
