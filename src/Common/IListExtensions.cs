@@ -66,8 +66,9 @@ namespace SCM.WMS7.Service.Common
             {
                 // When the joined string is too long, it is cut back to the last separator inside
                 // the first totalLength characters, so no item is left half shown. If no separator
-                // falls in that window, LastIndexOf gives -1 and Substring throws.
-                result = result.Substring(0, result.Substring(0, totalLength.Value).LastIndexOf(separator));
+                // falls in that window (the first item alone is too long), it is cut at totalLength.
+                int cut = result.Substring(0, totalLength.Value).LastIndexOf(separator);
+                result = result.Substring(0, cut < 0 ? totalLength.Value : cut);
             }
             return result;
         }

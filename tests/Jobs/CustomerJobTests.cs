@@ -1267,5 +1267,20 @@ namespace SCM.WMS7.Tests.Jobs
             var rows = Rows("SELECT INVCOUNT_DATE FROM tt_dorletix_loc_lot_package_number WHERE LOC = @loc AND LOT = @lot", new { loc, lot });
             Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd"), (string)Assert.Single(rows)["INVCOUNT_DATE"]);
         }
+
+        [Fact]
+        public async Task K21_DRADERA_a_production_receipt_naming_an_unknown_customer_by_a_long_id_is_answered_refused_and_not_stored()
+        {
+            var goods = NewGoods();
+            var external = Key("E");
+            var customer = Key("C") + "-NORTH-CHINA-REGIONAL-DISTRIBUTION-CENTER-OF-THE-HOUSEHOLD-APPLIANCES-DIVISION";
+
+            var result = (JArray)await Post("DRADERAService/SaveProductionReceipt", new { ReceiptDtos = new[] { new { SKU_ID = goods.Sku, CUSTOMER_ID = customer, EXTERNAL_RECEIPT_ID = external, EXPECTED_QTY = 2m } } });
+
+            var row = Assert.Single(result);
+            Assert.Equal("N", (string)row["IS_OK"]);
+            Assert.Equal(("客户[" + customer + "]在系统中不存在或未启用").Substring(0, 100), (string)row["ERROR_MSG"]);
+            Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM receipt WHERE EXTERNAL_RECEIPT_ID = @external", new { external })));
+        }
     }
 }
