@@ -362,16 +362,16 @@ namespace SCM.WMS7.Service.Common
                         listSyncResult.Add(new SyncResult { IS_OK = "N", ERROR_MSG = ex.Message });
                     }
                 }
+            }
 
-                if (listSyncResult.Count == 0)
-                {
-                    throw new Exception(C.R("Processor_BillingPayStatement_000008"));
-                }
+            if (listSyncResult.Count == 0)
+            {
+                throw new Exception(C.R("Processor_BillingPayStatement_000008"));
+            }
 
-                if (listSyncResult.FirstOrDefault(f => f.IS_OK == "N") != null)
-                {
-                    throw new Exception(listSyncResult.FirstOrDefault(f => f.IS_OK == "N").ERROR_MSG);
-                }
+            if (listSyncResult.FirstOrDefault(f => f.IS_OK == "N") != null)
+            {
+                throw new Exception(listSyncResult.FirstOrDefault(f => f.IS_OK == "N").ERROR_MSG);
             }
 
             // Returns the message of the first successful item.
