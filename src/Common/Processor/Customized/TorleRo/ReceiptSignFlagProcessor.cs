@@ -121,7 +121,7 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.TorleRo
         private void DecomposeFlag()
         {
             flagInfos=new List<Udf9FlagInfo>();
-            if (string.IsNullOrEmpty(ReceiptUdf.R_UDF9))
+            if (string.IsNullOrEmpty(ReceiptUdf?.R_UDF9))
                 return;
             if (!relatedData.IsRegistered)
                 return;
@@ -179,8 +179,8 @@ namespace SCM.WMS7.Service.Common.Processor.Customized.TorleRo
         }
 
         private void CheckExist() { 
-            if(!relatedData.IsRegistered)
-                throw new BusinessException(string.Format(C.R("Processor_Customized_Jalvovik_000005"), C.R("RECEIPT_ID"), Receipt.RECEIPT_ID));
+            if(Receipt == null)
+                throw new BusinessException(string.Format(C.R("Processor_Customized_Jalvovik_000005"), C.R("RECEIPT_ID"), relatedData.OrderId));
         }
         private void CheckFlag()
         {
