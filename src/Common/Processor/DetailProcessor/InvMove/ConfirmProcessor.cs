@@ -133,12 +133,11 @@ namespace SCM.WMS7.Service.Common.Processor.DetailProcessor.InvMove
             {
                 // A null MOVE_QTY becomes its decimal value here, and the sign follows isCancel.
                 var qty = CommonMethod.GetDecValue(pick.MOVE_QTY) * number;
-                // The Third execution type posts the unsigned pick quantity under the detail table
-                // name with the Move operation, so a cancel does not reverse the sign on this
-                // branch.
+                // The Third execution type posts the signed pick quantity under the detail table
+                // name with the Move operation, so a cancel reverses the move on this branch too.
                 if (inventoryExecuteType == InventoryExecuteType.Third)
                 {
-                    _invTransRecord.ExecuteSpInventory(_unitofWorkWrap.UnitOfWork, pick, "inv_move_detail", "Y", InvOperationType.Move, CommonMethod.GetDecValue(pick.MOVE_QTY));
+                    _invTransRecord.ExecuteSpInventory(_unitofWorkWrap.UnitOfWork, pick, "inv_move_detail", "Y", InvOperationType.Move, qty);
                 }
                 else
                 {
