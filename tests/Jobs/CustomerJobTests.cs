@@ -1282,5 +1282,28 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(("客户[" + customer + "]在系统中不存在或未启用").Substring(0, 100), (string)row["ERROR_MSG"]);
             Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM receipt WHERE EXTERNAL_RECEIPT_ID = @external", new { external })));
         }
+
+        [Fact]
+        public async Task K9_AlreLia_scanned_serials_take_the_produce_date_of_the_last_receiving_of_their_external_lot_that_had_one()
+        {
+            var goods = NewGoodsOfTwo();
+            var lot = Key("EL");
+            async Task Received(DateTime? produced)
+            {
+                var created = Assert.Single((JArray)await Post("ReceiptAppService/CreateReceiptAsPossible", new { editDTOs = new[] { new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual",
+                    ReceiptDetailList = new[] { new { SKU_ID = goods.Sku, EXPECTED_QTY = 2m, UOM_ID = "EA", EXTERNAL_LOT = lot, PRODUCE_DATE = produced } } } } }));
+                await Post("ArrivalService/BatchExecute", new { datas = new[] { new { RECEIPT_ID = (string)created["DATA_ID"] } } });
+                await ReceiveOnPallets(host.Client, goods, (string)created["DATA_ID"]);
+            }
+            await Received(new DateTime(2026, 3, 1));
+            await Task.Delay(1100);
+            await Received(null);
+            var receipt = await Arrived(host.Client, goods, (goods.Sku, 4m));
+            Exec("UPDATE receipt_detail_udf SET RD_UDF10 = @lot WHERE RECEIPT_ID = @receipt; UPDATE sku_rule SET IS_SERIAL = 'Y' WHERE OWNER_ID = @o AND SKU_ID = @s", new { lot, receipt, o = goods.Owner, s = goods.Sku });
+
+            await Post("AlreLiaService/QSCreateReceiptSerialDetails", new { receiptId = receipt, specs = lot, externalLot = lot, details = new[] { new { SERIAL_NO = lot + "1" } } });
+
+            Assert.Equal(new DateTime(2026, 3, 1), Scalar("SELECT PRODUCE_DATE FROM receipt_serial_detail WHERE RECEIPT_ID = @receipt AND SERIAL_NO = @serial", new { receipt, serial = lot + "1" }));
+        }
     }
 }

@@ -448,10 +448,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration.AlreLia
         /// </summary>
         private void FillProduceDate()
         {
-            // This takes the most recent history row with the same external lot. With no match,
-            // the produce date and LOT_ATTR18 are cleared, but the expire date keeps its incoming
-            // value.
-            var detail = repo.GetQueryableByQuery<receipt_detail_history>(x => x.EXTERNAL_LOT == externalLot, false)
+            // This takes the most recent history row with the same external lot and a produce date.
+            // With no match, the produce date and LOT_ATTR18 are cleared, but the expire date keeps
+            // its incoming value.
+            var detail = repo.GetQueryableByQuery<receipt_detail_history>(x => x.EXTERNAL_LOT == externalLot && x.PRODUCE_DATE != null, false)
                 .OrderByDescending(x => x.CREATED_DATE)
                 .FirstOrDefault();
             foreach (var item in serialDetails)
