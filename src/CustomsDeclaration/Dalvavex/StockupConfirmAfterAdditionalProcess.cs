@@ -109,16 +109,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Dalvavex
             }
 
 
-            // The lookup happens before the lock is taken, so the existing load order is found by
-            // waybill number outside the lock.
-            loadOrderId = repo.Get<load_order>(n => n.EXTERNAL_ORDER_ID == vorder.WAYBILL_NO, false)?.LOAD_ID;
-
             // Locks per waybill number within the warehouse so that concurrent confirmations do
             // not build load orders for the same waybill at once.
             using (var loadOrderLock = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("ContainerLoad", vorder.WAYBILL_NO))
             {
                 loadOrderLock.SetWhId(unity.GetWhGid());
                 loadOrderLock.Lock();
+
+                // The existing load order is looked up by waybill number under the lock.
+                loadOrderId = repo.Get<load_order>(n => n.EXTERNAL_ORDER_ID == vorder.WAYBILL_NO, false)?.LOAD_ID;
 
                 // A new load order is numbered from the LOAD_ORDER sequence for the current
                 // warehouse; an existing one is registered so that Builder can read its order and
