@@ -752,7 +752,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         }
                         foreach (var skuitem in item.GroupBy(g => g.SKU_ID))
                         {
-                            var details = receiptDetails.Where(w => w.SKU_ID == skuitem.Key).ToList();
+                            var details = receiptDetails.Where(w => w.RECEIPT_ID == item.Key && w.SKU_ID == skuitem.Key).ToList();
                             //执行具体的单条收货信息
                             if (details.Any())
                             {

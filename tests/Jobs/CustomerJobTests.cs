@@ -1305,5 +1305,19 @@ namespace SCM.WMS7.Tests.Jobs
 
             Assert.Equal(new DateTime(2026, 3, 1), Scalar("SELECT PRODUCE_DATE FROM receipt_serial_detail WHERE RECEIPT_ID = @receipt AND SERIAL_NO = @serial", new { receipt, serial = lot + "1" }));
         }
+
+        [Fact]
+        public async Task K17_ElroRen_one_receiving_batch_of_two_receipts_sharing_a_sku_receives_each_scan_on_its_own_receipt()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            var first = await Arrived(host.Client, goods, (goods.Sku2, 1m), (goods.Sku, 3m));
+            var second = await Arrived(host.Client, goods, (goods.Sku, 2m));
+            object Scan(string receipt, decimal qty) => new { RECEIPT_ID = receipt, SKU_ID = goods.Sku, LOC = goods.Dock, SERIAL_NO = Key("SN"), LPN_ID = Key("LP"), RECEIVED_QTY = qty };
+
+            await Post("ElroRenService", new object[] { new { method = "SetReceivingDatas", args = new { datas = new[] { Scan(first, 3m), Scan(second, 2m) } } }, new { method = "ExecuteReceiving" } });
+
+            var lines = Rows("SELECT RECEIPT_ID, RECEIVED_QTY FROM receipt_detail WHERE SKU_ID = @sku AND RECEIPT_ID IN (@first, @second)", new { sku = goods.Sku, first, second });
+            Assert.Equal(new[] { (first, 3m), (second, 2m) }.OrderBy(l => l.Item1), lines.ConvertAll(l => ((string)l["RECEIPT_ID"], (decimal)l["RECEIVED_QTY"])).OrderBy(l => l.Item1));
+        }
     }
 }
