@@ -316,7 +316,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
             var whCode = CommonMethod.GetWh(unity);
             var receiptType = new SysCodeSetting(SysCodeSetting.RECEIPT_TYPE, unity);
 
-            var taskClient = unity.Resolve<DeviceInteractiveTaskBase>(Module.InBound.ToString());
+            var taskClient = unity.Resolve<DeviceInteractiveTaskBase>(Module.Inbound.ToString());
 
             LogEx.LogInfo("PutawayByLpnBindLocOrSendLpnInBoundWcsTask-SendPutawayWcsTask发送WCS任务2");
             whCode = CommonMethod.GetWh(unity);
