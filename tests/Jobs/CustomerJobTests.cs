@@ -1319,5 +1319,20 @@ namespace SCM.WMS7.Tests.Jobs
             var lines = Rows("SELECT RECEIPT_ID, RECEIVED_QTY FROM receipt_detail WHERE SKU_ID = @sku AND RECEIPT_ID IN (@first, @second)", new { sku = goods.Sku, first, second });
             Assert.Equal(new[] { (first, 3m), (second, 2m) }.OrderBy(l => l.Item1), lines.ConvertAll(l => ((string)l["RECEIPT_ID"], (decimal)l["RECEIVED_QTY"])).OrderBy(l => l.Item1));
         }
+
+        [Fact]
+        public async Task K4_Garbetro_a_pallets_distribution_counts_the_order_quantity_of_each_of_a_customers_two_equal_orders()
+        {
+            // Two orders of one customer, each of 3 of the SKU allocated from its pallet.
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var customer = "CU" + data.Run;
+            Exec("INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@customer, @customer, 0, 0)", new { customer });
+            foreach (var i in new[] { 0, 1 })
+                await data.AllocatedOrder(3, 2, customer);
+
+            var row = Assert.Single((JArray)await Post("GarbetroService/SearchShippingDistributeDatas", new { lpnIds = new[] { data.Lpn } }));
+            Assert.Equal((customer, 6m, 6m), ((string)row["CUSTOMER_ID"], (decimal)row["ORDER_QTY"], (decimal)row["DISTRIBUTE_QTY"]));
+        }
     }
 }
