@@ -1357,7 +1357,7 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
             if (LocUsages != null && LocUsages.Count > 0)
             {
                 re = unitofWork.DataContext.vinventory.AsNoTracking()
-                              .Where(s => s.OWNER_ID == Owner.OWNER_ID && skuIds.Contains(s.SKU_ID) && LocUsages.Contains(s.LOC) && s.AVAILABLE_QTY > 0 && s.SKU_PROPERTY == "OK");
+                              .Where(s => s.OWNER_ID == Owner.OWNER_ID && skuIds.Contains(s.SKU_ID) && unitofWork.DataContext.location.Any(l => l.LOC == s.LOC && LocUsages.Contains(l.LOC_USAGE_SC)) && s.AVAILABLE_QTY > 0 && s.SKU_PROPERTY == "OK");
             }
             else
             {
