@@ -1854,5 +1854,35 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(150, Convert.ToInt32(await data.Scalar("SELECT ORDER_STATUS_SC FROM shipping_order WHERE SHIPPING_ORDER_ID = @id", ("@id", orderId))));
             Assert.Equal(2L, await data.Scalar("SELECT COUNT(*) FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @id AND ORDER_STATUS_SC = 150", ("@id", orderId)));
         }
+            [Fact]
+        public async Task O7_a_provided_wave_pick_task_is_assigned_by_a_rule_whose_order_constraint_filters_on_the_order_lines()
+        {
+            // A wave's pick task generated and provided as in O7 above.
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var template = await data.WaveTemplate();
+            var orderId = await data.CreateOrder(2, 3);
+            await data.Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { orderId } });
+            var waveId = (string)InboundData.Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @orderId", new { orderId });
+            await data.Exec("INSERT INTO generate_task_rule (GENERATE_TASK_RULE_ID, BILL_TYPE, EXCUTE_MODE) VALUES (@t, 'ShippingOrder', 'Allocated');" +
+                            "INSERT INTO generate_task_rule_detail (GENERATE_TASK_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE, TASK_DIMENSION, TASK_STATUS, PICK_TASK_TYPE) VALUES (@t, 1, 1, 'Y', 'OWNER_ID', '10', 'PIECE');" +
+                            "UPDATE wave_template SET GENERATE_TASK_RULE_ID = @t WHERE WAVE_TEMPLATE_ID = @t;" +
+                            "UPDATE location SET ZONE_ID = @t WHERE LOC = @l; INSERT INTO area_detail (AREA_ID, LINE_ID, ZONE_ID) VALUES (@t, 1, @t)", ("@t", template), ("@l", data.Loc));
+            InboundData.NumberRule("WAVE_PICK_TASK", "WT");
+            await data.Post("WaveAppService/CreateWavePickTask", new { waveId });
+            var task = (string)InboundData.Scalar("SELECT TASK_ID FROM wave_pick_task WHERE WAVE_ID = @waveId", new { waveId });
+            Assert.Empty((JArray)await data.Post("WavePickTaskService/Distribute", new { ids = new[] { task } }));
+
+            // A wave task rule whose order constraint asks for order lines of the owner, and a user licensed by it.
+            var (rule, constraint, user) = ("TR" + data.Run, "CN" + data.Run, "U" + data.Run);
+            await data.Post("ConstraintService/CreateDetails", new { detailDtos = new[] { new { CONSTRAINT_ID = constraint, LINE_ID = 1m, TABLE_NAME_SC = "SHIPPING_ORDER_DETAIL", TABLE_FIELD = "OWNER_ID", OPERATOR = "=", VALUE = data.Owner, CONDITIONS = "AND" } } });
+            await data.Post("TaskAssignRuleSettingService/Create", new { TASK_ASSIGN_RULE_ID = rule, TASK_ASSIGN_RULE_NAME = rule, TASK_ASSIGN_TYPE = "Wave", IS_ACTIVE = "Y" });
+            await data.Post("TaskAssignRuleSettingService/CreateDetail", new { TASK_ASSIGN_RULE_ID = rule, TASK_ASSIGN_MODE = "Assgin", IS_ACTIVE = "Y", ORDER_CONSTRAINT_ID = constraint });
+            await data.Post("UserLisenseService/SaveUserLisense", new { model = new { USER_ID = user, IS_ACTIVE = "Y" } });
+            await data.Post("UserLisenseService/SaveUserLisenseDetail", new { model = new { GUID = "G" + data.Run, USER_ID = user, TASK_ASSIGN_RULE_ID = rule, TASK_ASSIGN_RULE_LINE_ID = 1m, TASK_ASSIGN_SEQUENCE = 1m } });
+
+            await data.Post("WaveAppService/AssignWavePickTask", new { ruleId = rule });
+            Assert.Equal(user, InboundData.Scalar("SELECT ASSIGN_BY FROM wave_pick_task WHERE TASK_ID = @task", new { task }));
+        }
     }
 }

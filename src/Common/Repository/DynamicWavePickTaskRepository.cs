@@ -57,10 +57,10 @@ namespace SCM.WMS7.Service.Common.Repository
             //排序的字段
             config.SortFieldRelationTables = BuildOrderBy();
 
-            // DetailTables is never read, so adding those names on their own joins nothing.
             if (tables != null)
             {
                 IncludeOrder(tables.OrderTables.ToList());
+                IncludeOrderDetail(tables.DetailTables.ToList());
                 IncludeSku(tables.SkuTables.ToList());
                 if (tables.LocationTables.Count > 0)
                 {
@@ -170,6 +170,24 @@ namespace SCM.WMS7.Service.Common.Repository
                         }
                     },
             });
+        }
+
+        void IncludeOrderDetail(List<Type> types)
+        {
+            foreach (var t in types)
+            {
+                IncludeDetail();
+                // An order line table joins the task line it belongs to: order id plus line id.
+                RepositoryConditionUtil.IncludeTable(config, new TableDef
+                {
+                    TableName = t.Name,
+                    Relations = new List<TableRelation>
+                    {
+                        new TableRelation { Field = "SHIPPING_ORDER_ID", RelationTableName = "wave_pick_task_detail", RelationField = "SHIPPING_ORDER_ID" },
+                        new TableRelation { Field = "LINE_ID", RelationTableName = "wave_pick_task_detail", RelationField = "ORDER_LINE_ID" },
+                    },
+                });
+            }
         }
 
         void IncludeSku(List<Type> types)
