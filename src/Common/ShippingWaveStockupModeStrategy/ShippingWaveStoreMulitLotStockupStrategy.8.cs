@@ -324,7 +324,8 @@ namespace SCM.WMS7.Service.Common.ShippingWaveStockupModeStrategy
             IQueryable<vinventory> search;
             if (locUsages != null && locUsages.Count > 0)
             {
-                search = repo.GetQueryableByQuery<vinventory>(s => s.OWNER_ID == ownerId && skuIds.Contains(s.SKU_ID) && locUsages.Contains(s.LOC) && s.AVAILABLE_QTY > 0 && s.SKU_PROPERTY == "OK", false);
+                var usageLocs = repo.GetQueryableByQuery<location>(l => locUsages.Contains(l.LOC_USAGE_SC), false).Select(l => l.LOC);
+                search = repo.GetQueryableByQuery<vinventory>(s => s.OWNER_ID == ownerId && skuIds.Contains(s.SKU_ID) && usageLocs.Contains(s.LOC) && s.AVAILABLE_QTY > 0 && s.SKU_PROPERTY == "OK", false);
             }
             else
             {
