@@ -1656,6 +1656,7 @@ namespace SCM.WMS7.Service.Outbound
             _unitofWork = _unity.Resolve<UnitOfWork<scmwmsContext>>();
             _ownerInfo = _unity.Resolve<CacheOwnerInfo>();
             _sonyService = _unity.Resolve<SonyService>();
+            _templateService = _unity.Resolve<WaveTemplateService>();
             _wh = _unity.GetWh();
         }
 
