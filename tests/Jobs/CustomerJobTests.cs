@@ -1267,5 +1267,72 @@ namespace SCM.WMS7.Tests.Jobs
             var rows = Rows("SELECT INVCOUNT_DATE FROM tt_dorletix_loc_lot_package_number WHERE LOC = @loc AND LOT = @lot", new { loc, lot });
             Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd"), (string)Assert.Single(rows)["INVCOUNT_DATE"]);
         }
+
+        [Fact]
+        public async Task K21_DRADERA_a_production_receipt_naming_an_unknown_customer_by_a_long_id_is_answered_refused_and_not_stored()
+        {
+            var goods = NewGoods();
+            var external = Key("E");
+            var customer = Key("C") + "-NORTH-CHINA-REGIONAL-DISTRIBUTION-CENTER-OF-THE-HOUSEHOLD-APPLIANCES-DIVISION";
+
+            var result = (JArray)await Post("DRADERAService/SaveProductionReceipt", new { ReceiptDtos = new[] { new { SKU_ID = goods.Sku, CUSTOMER_ID = customer, EXTERNAL_RECEIPT_ID = external, EXPECTED_QTY = 2m } } });
+
+            var row = Assert.Single(result);
+            Assert.Equal("N", (string)row["IS_OK"]);
+            Assert.Equal(("客户[" + customer + "]在系统中不存在或未启用").Substring(0, 100), (string)row["ERROR_MSG"]);
+            Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM receipt WHERE EXTERNAL_RECEIPT_ID = @external", new { external })));
+        }
+
+        [Fact]
+        public async Task K9_AlreLia_scanned_serials_take_the_produce_date_of_the_last_receiving_of_their_external_lot_that_had_one()
+        {
+            var goods = NewGoodsOfTwo();
+            var lot = Key("EL");
+            async Task Received(DateTime? produced)
+            {
+                var created = Assert.Single((JArray)await Post("ReceiptAppService/CreateReceiptAsPossible", new { editDTOs = new[] { new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual",
+                    ReceiptDetailList = new[] { new { SKU_ID = goods.Sku, EXPECTED_QTY = 2m, UOM_ID = "EA", EXTERNAL_LOT = lot, PRODUCE_DATE = produced } } } } }));
+                await Post("ArrivalService/BatchExecute", new { datas = new[] { new { RECEIPT_ID = (string)created["DATA_ID"] } } });
+                await ReceiveOnPallets(host.Client, goods, (string)created["DATA_ID"]);
+            }
+            await Received(new DateTime(2026, 3, 1));
+            await Task.Delay(1100);
+            await Received(null);
+            var receipt = await Arrived(host.Client, goods, (goods.Sku, 4m));
+            Exec("UPDATE receipt_detail_udf SET RD_UDF10 = @lot WHERE RECEIPT_ID = @receipt; UPDATE sku_rule SET IS_SERIAL = 'Y' WHERE OWNER_ID = @o AND SKU_ID = @s", new { lot, receipt, o = goods.Owner, s = goods.Sku });
+
+            await Post("AlreLiaService/QSCreateReceiptSerialDetails", new { receiptId = receipt, specs = lot, externalLot = lot, details = new[] { new { SERIAL_NO = lot + "1" } } });
+
+            Assert.Equal(new DateTime(2026, 3, 1), Scalar("SELECT PRODUCE_DATE FROM receipt_serial_detail WHERE RECEIPT_ID = @receipt AND SERIAL_NO = @serial", new { receipt, serial = lot + "1" }));
+        }
+
+        [Fact]
+        public async Task K17_ElroRen_one_receiving_batch_of_two_receipts_sharing_a_sku_receives_each_scan_on_its_own_receipt()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            var first = await Arrived(host.Client, goods, (goods.Sku2, 1m), (goods.Sku, 3m));
+            var second = await Arrived(host.Client, goods, (goods.Sku, 2m));
+            object Scan(string receipt, decimal qty) => new { RECEIPT_ID = receipt, SKU_ID = goods.Sku, LOC = goods.Dock, SERIAL_NO = Key("SN"), LPN_ID = Key("LP"), RECEIVED_QTY = qty };
+
+            await Post("ElroRenService", new object[] { new { method = "SetReceivingDatas", args = new { datas = new[] { Scan(first, 3m), Scan(second, 2m) } } }, new { method = "ExecuteReceiving" } });
+
+            var lines = Rows("SELECT RECEIPT_ID, RECEIVED_QTY FROM receipt_detail WHERE SKU_ID = @sku AND RECEIPT_ID IN (@first, @second)", new { sku = goods.Sku, first, second });
+            Assert.Equal(new[] { (first, 3m), (second, 2m) }.OrderBy(l => l.Item1), lines.ConvertAll(l => ((string)l["RECEIPT_ID"], (decimal)l["RECEIVED_QTY"])).OrderBy(l => l.Item1));
+        }
+
+        [Fact]
+        public async Task K4_Garbetro_a_pallets_distribution_counts_the_order_quantity_of_each_of_a_customers_two_equal_orders()
+        {
+            // Two orders of one customer, each of 3 of the SKU allocated from its pallet.
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var customer = "CU" + data.Run;
+            Exec("INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@customer, @customer, 0, 0)", new { customer });
+            foreach (var i in new[] { 0, 1 })
+                await data.AllocatedOrder(3, 2, customer);
+
+            var row = Assert.Single((JArray)await Post("GarbetroService/SearchShippingDistributeDatas", new { lpnIds = new[] { data.Lpn } }));
+            Assert.Equal((customer, 6m, 6m), ((string)row["CUSTOMER_ID"], (decimal)row["ORDER_QTY"], (decimal)row["DISTRIBUTE_QTY"]));
+        }
     }
 }
