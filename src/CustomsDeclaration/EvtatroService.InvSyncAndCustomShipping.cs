@@ -49,20 +49,20 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 try
                 {
                     //数量不同则更新
-                    sqlArray.Add($@"UPDATE INV_LOT AS A JOIN (SELECT LOT,SUM(INV_QTY) AS INV_QTY,SUM(ALLOCATED_QTY) AS ALLOCATED_QTY, SUM(PICKED_QTY) AS PICKED_QTY FROM INV_LOT_LOC_LPN_CASE WHERE UPDATED_DATE > DATE_SUB(NOW(), INTERVAL {days} DAY) GROUP BY LOT) AS B ON A.LOT = B.LOT
+                    sqlArray.Add($@"UPDATE INV_LOT AS A JOIN (SELECT LOT,SUM(INV_QTY) AS INV_QTY,SUM(ALLOCATED_QTY) AS ALLOCATED_QTY, SUM(PICKED_QTY) AS PICKED_QTY FROM INV_LOT_LOC_LPN_CASE WHERE LOT IN (SELECT LOT FROM INV_LOT_LOC_LPN_CASE WHERE UPDATED_DATE > DATE_SUB(NOW(), INTERVAL {days} DAY)) GROUP BY LOT) AS B ON A.LOT = B.LOT
                 SET A.INV_QTY = B.INV_QTY,A.ALLOCATED_QTY = B.ALLOCATED_QTY,A.PICKED_QTY = B.PICKED_QTY  WHERE A.INV_QTY != B.INV_QTY OR A.ALLOCATED_QTY != B.ALLOCATED_QTY OR A.PICKED_QTY != B.PICKED_QTY");
-                    // Like the lot update, each sum covers only detail rows whose UPDATED_DATE
-                    // falls inside the window. A location row is rewritten only when one of the
-                    // three quantities differs.
-                    sqlArray.Add($@"UPDATE INV_SKU_LOC AS A JOIN (SELECT OWNER_ID, SKU_ID, LOC,SUM(INV_QTY) AS INV_QTY,SUM(ALLOCATED_QTY) AS ALLOCATED_QTY, SUM(PICKED_QTY) AS PICKED_QTY FROM INV_LOT_LOC_LPN_CASE WHERE UPDATED_DATE > DATE_SUB(NOW(), INTERVAL {days} DAY) GROUP BY OWNER_ID, SKU_ID, LOC) AS B ON A.OWNER_ID = B.OWNER_ID AND A.SKU_ID = B.SKU_ID AND A.LOC = B.LOC
+                    // Like the lot update, a location is summed over all its detail rows when one
+                    // of them was updated inside the window. A location row is rewritten only when
+                    // one of the three quantities differs.
+                    sqlArray.Add($@"UPDATE INV_SKU_LOC AS A JOIN (SELECT OWNER_ID, SKU_ID, LOC,SUM(INV_QTY) AS INV_QTY,SUM(ALLOCATED_QTY) AS ALLOCATED_QTY, SUM(PICKED_QTY) AS PICKED_QTY FROM INV_LOT_LOC_LPN_CASE WHERE (OWNER_ID, SKU_ID, LOC) IN (SELECT OWNER_ID, SKU_ID, LOC FROM INV_LOT_LOC_LPN_CASE WHERE UPDATED_DATE > DATE_SUB(NOW(), INTERVAL {days} DAY)) GROUP BY OWNER_ID, SKU_ID, LOC) AS B ON A.OWNER_ID = B.OWNER_ID AND A.SKU_ID = B.SKU_ID AND A.LOC = B.LOC
                 SET A.INV_QTY = B.INV_QTY,A.ALLOCATED_QTY = B.ALLOCATED_QTY,A.PICKED_QTY = B.PICKED_QTY  WHERE A.INV_QTY != B.INV_QTY OR A.ALLOCATED_QTY != B.ALLOCATED_QTY OR A.PICKED_QTY != B.PICKED_QTY");
                     // Only INV_QTY is aligned for key lots and pallets. Their other quantity
                     // columns are left as they are.
-                    sqlArray.Add($@"UPDATE INV_KEY_LOT AS A JOIN (SELECT KEY_LOT,SUM(INV_QTY) AS INV_QTY FROM INV_LOT_LOC_LPN_CASE WHERE UPDATED_DATE > DATE_SUB(NOW(), INTERVAL {days} DAY) GROUP BY KEY_LOT) AS B ON A.KEY_LOT = B.KEY_LOT AND A.INV_QTY != B.INV_QTY
+                    sqlArray.Add($@"UPDATE INV_KEY_LOT AS A JOIN (SELECT KEY_LOT,SUM(INV_QTY) AS INV_QTY FROM INV_LOT_LOC_LPN_CASE WHERE KEY_LOT IN (SELECT KEY_LOT FROM INV_LOT_LOC_LPN_CASE WHERE UPDATED_DATE > DATE_SUB(NOW(), INTERVAL {days} DAY)) GROUP BY KEY_LOT) AS B ON A.KEY_LOT = B.KEY_LOT AND A.INV_QTY != B.INV_QTY
                 SET A.INV_QTY = B.INV_QTY");
                     // Detail rows with LPN_ID 'N/A' are not on a pallet and are excluded from both
                     // the pallet update and the pallet insert.
-                    sqlArray.Add($@"UPDATE LPN AS A JOIN (SELECT LPN_ID,SUM(INV_QTY) AS INV_QTY FROM INV_LOT_LOC_LPN_CASE WHERE LPN_ID != 'N/A' AND UPDATED_DATE > DATE_SUB(NOW(), INTERVAL {days} DAY) GROUP BY LPN_ID) AS B ON A.LPN_ID = B.LPN_ID AND A.INV_QTY != B.INV_QTY
+                    sqlArray.Add($@"UPDATE LPN AS A JOIN (SELECT LPN_ID,SUM(INV_QTY) AS INV_QTY FROM INV_LOT_LOC_LPN_CASE WHERE LPN_ID != 'N/A' AND LPN_ID IN (SELECT LPN_ID FROM INV_LOT_LOC_LPN_CASE WHERE UPDATED_DATE > DATE_SUB(NOW(), INTERVAL {days} DAY)) GROUP BY LPN_ID) AS B ON A.LPN_ID = B.LPN_ID AND A.INV_QTY != B.INV_QTY
                 SET A.INV_QTY = B.INV_QTY");
                     // 主表新增补充
                     sqlArray.Add($@"INSERT INTO INV_LOT
@@ -70,18 +70,18 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             SUM(INV_QTY) AS INV_QTY, SUM(ALLOCATED_QTY) AS ALLOCATED_QTY, SUM(PICKED_QTY) AS PICKED_QTY,
             SUM(HOLD_QTY) AS HOLD_QTY, SUM(TAKEUP_QTY) AS TAKEUP_QTY, MIN(KEY_LOT) AS KEY_LOT,'OK' AS STATUS,0 AS VOLUME,0 AS GROSS_WGT,0 AS NET_WGT,0 AS UNIT_PRICE,
             MIN(CREATED_BY) AS CREATED_BY, MIN(CREATED_DATE) AS CREATED_DATE, MIN(UPDATED_BY) AS UPDATED_BY, MIN(UPDATED_DATE) AS UPDATED_DATE, MIN(SKU_OWNER_ID) AS SKU_OWNER_ID
-            FROM INV_LOT_LOC_LPN_CASE WHERE UPDATED_DATE > DATE_SUB(NOW(), INTERVAL {days} DAY) GROUP BY LOT LIMIT 1000) AS A LEFT JOIN INV_LOT AS B ON A.LOT=B.LOT 
+            FROM INV_LOT_LOC_LPN_CASE WHERE LOT IN (SELECT LOT FROM INV_LOT_LOC_LPN_CASE WHERE UPDATED_DATE > DATE_SUB(NOW(), INTERVAL {days} DAY)) GROUP BY LOT LIMIT 1000) AS A LEFT JOIN INV_LOT AS B ON A.LOT=B.LOT 
             WHERE B.LOT IS NULL");
                     // LIMIT 1000 applies to the grouped rows before the LEFT JOIN. Groups that
                     // already exist count toward the 1000, so a large window may add fewer than
-                    // 1000 new rows. The rest are added by later runs while their detail rows stay
-                    // inside the window.
+                    // 1000 new rows. The rest are added by later runs while one of their detail
+                    // rows stays inside the window.
                     sqlArray.Add($@"INSERT INTO INV_SKU_LOC
             SELECT A.* FROM (SELECT MIN(WH_ID) AS WH_ID, OWNER_ID, SKU_ID, LOC,
             SUM(INV_QTY) AS INV_QTY, SUM(ALLOCATED_QTY) AS ALLOCATED_QTY, SUM(PICKED_QTY) AS PICKED_QTY,
             SUM(HOLD_QTY) AS HOLD_QTY, SUM(TAKEUP_QTY) AS TAKEUP_QTY,
             MIN(CREATED_BY) AS CREATED_BY, MIN(CREATED_DATE) AS CREATED_DATE, MIN(UPDATED_BY) AS UPDATED_BY, MIN(UPDATED_DATE) AS UPDATED_DATE, MIN(SKU_OWNER_ID) AS SKU_OWNER_ID
-            FROM INV_LOT_LOC_LPN_CASE WHERE UPDATED_DATE > DATE_SUB(NOW(), INTERVAL {days} DAY) GROUP BY OWNER_ID,SKU_ID,LOC LIMIT 1000) AS A LEFT JOIN INV_SKU_LOC AS B ON A.OWNER_ID = B.OWNER_ID AND A.SKU_ID = B.SKU_ID AND A.LOC = B.LOC
+            FROM INV_LOT_LOC_LPN_CASE WHERE (OWNER_ID, SKU_ID, LOC) IN (SELECT OWNER_ID, SKU_ID, LOC FROM INV_LOT_LOC_LPN_CASE WHERE UPDATED_DATE > DATE_SUB(NOW(), INTERVAL {days} DAY)) GROUP BY OWNER_ID,SKU_ID,LOC LIMIT 1000) AS A LEFT JOIN INV_SKU_LOC AS B ON A.OWNER_ID = B.OWNER_ID AND A.SKU_ID = B.SKU_ID AND A.LOC = B.LOC
             WHERE B.OWNER_ID IS NULL");
                     // SELECT A.* without a column list depends on the derived columns matching the
                     // table's column order exactly. Adding or reordering a table column breaks
@@ -91,7 +91,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             SUM(INV_QTY) AS INV_QTY,
             SUM(TAKEUP_QTY) AS TAKEUP_QTY, SUM(HOLD_QTY) AS HOLD_QTY,
             MIN(CREATED_BY) AS CREATED_BY, MIN(CREATED_DATE) AS CREATED_DATE, MIN(UPDATED_BY) AS UPDATED_BY, MIN(UPDATED_DATE) AS UPDATED_DATE, MIN(SKU_OWNER_ID) AS SKU_OWNER_ID
-            FROM INV_LOT_LOC_LPN_CASE WHERE UPDATED_DATE > DATE_SUB(NOW(), INTERVAL {days} DAY) GROUP BY KEY_LOT LIMIT 1000) AS A LEFT JOIN INV_KEY_LOT AS B ON A.KEY_LOT = B.KEY_LOT
+            FROM INV_LOT_LOC_LPN_CASE WHERE KEY_LOT IN (SELECT KEY_LOT FROM INV_LOT_LOC_LPN_CASE WHERE UPDATED_DATE > DATE_SUB(NOW(), INTERVAL {days} DAY)) GROUP BY KEY_LOT LIMIT 1000) AS A LEFT JOIN INV_KEY_LOT AS B ON A.KEY_LOT = B.KEY_LOT
             WHERE B.KEY_LOT IS NULL");
                     // Here the target columns are listed, so only the column order inside the
                     // derived table has to match this list.
@@ -99,7 +99,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             SELECT A.* FROM (SELECT MIN(WH_ID) AS WH_ID, LPN_ID,
             SUM(INV_QTY) AS INV_QTY,'OK' AS STATUS,'Y' AS IS_ACTIVE,
             MIN(CREATED_BY) AS CREATED_BY, MIN(CREATED_DATE) AS CREATED_DATE, MIN(UPDATED_BY) AS UPDATED_BY, MIN(UPDATED_DATE) AS UPDATED_DATE
-            FROM INV_LOT_LOC_LPN_CASE WHERE LPN_ID != 'N/A' AND UPDATED_DATE > DATE_SUB(NOW(), INTERVAL {days} DAY) GROUP BY LPN_ID LIMIT 1000) AS A LEFT JOIN LPN AS B ON A.LPN_ID = B.LPN_ID
+            FROM INV_LOT_LOC_LPN_CASE WHERE LPN_ID != 'N/A' AND LPN_ID IN (SELECT LPN_ID FROM INV_LOT_LOC_LPN_CASE WHERE UPDATED_DATE > DATE_SUB(NOW(), INTERVAL {days} DAY)) GROUP BY LPN_ID LIMIT 1000) AS A LEFT JOIN LPN AS B ON A.LPN_ID = B.LPN_ID
             WHERE B.LPN_ID IS NULL");
                     // The updates run before the inserts. Rows the inserts add are already built
                     // from the same sums, so they never need a second update in this run.
