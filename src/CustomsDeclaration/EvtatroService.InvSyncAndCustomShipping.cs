@@ -112,8 +112,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 catch (Exception ex)
                 {
                     // A failed rollback is logged only at debug level so it does not hide the
-                    // original error, which is logged next. Nothing is rethrown, so callers cannot
-                    // tell a failed sync from a successful one.
+                    // original error, which is logged next and rethrown, so callers see the failed
+                    // sync.
                     try
                     {
                         tran.Rollback();
@@ -123,6 +123,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         LogEx.LogDebug(ex2.Message);
                     }
                     LogEx.LogError(ex);
+                    throw;
                 }
             }
         }
