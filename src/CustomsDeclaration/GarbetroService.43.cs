@@ -144,9 +144,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// <returns></returns>
         public List<shipping_order> GetAllMultiSkuOrders(QueryModel queryModel)
         {
-            // Starts from every shipping order; with a null queryModel nothing is filtered and the
-            // whole table is loaded.
-            IQueryable<shipping_order> query = _repo.GetQueryableByQuery<shipping_order>(p => true);
+            // Starts from every shipping order of more than one SKU; with a null queryModel nothing
+            // else is filtered and all of them are loaded.
+            IQueryable<shipping_order> query = _repo.GetQueryableByQuery<shipping_order>(p => p.SKU_COUNT > 1);
             if (queryModel != null)
             {
                 //解析传入的动态查询条件

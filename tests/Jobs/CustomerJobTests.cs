@@ -1334,5 +1334,19 @@ namespace SCM.WMS7.Tests.Jobs
             var row = Assert.Single((JArray)await Post("GarbetroService/SearchShippingDistributeDatas", new { lpnIds = new[] { data.Lpn } }));
             Assert.Equal((customer, 6m, 6m), ((string)row["CUSTOMER_ID"], (decimal)row["ORDER_QTY"], (decimal)row["DISTRIBUTE_QTY"]));
         }
+
+        [Fact]
+        public async Task K4_Garbetro_the_multi_sku_listing_of_a_wave_of_a_one_sku_and_a_two_sku_order_gives_the_two_sku_order_only()
+        {
+            var data = await OutboundData.Create(host);
+            var template = await data.WaveTemplate();
+            await data.TemplateRun(template);
+            await data.CreateOrder(2);
+            var multi = await data.CreateOrder(4, 3);
+            var waveId = (string)Assert.Single((JArray)await Post("WaveTemplateAppService/CreateWaves", new { ids = new[] { template } }))["NEW_ID"];
+
+            var listed = (JArray)await Post("GarbetroService/GetAllMultiSkuOrders", new { queryModel = new { Items = new[] { new { Field = "WAVE_ID", Method = "Equal", Value = waveId } } } });
+            Assert.Equal(multi, (string)Assert.Single(listed)["SHIPPING_ORDER_ID"]);
+        }
     }
 }
