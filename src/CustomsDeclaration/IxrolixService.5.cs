@@ -212,7 +212,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                             repstockupOffset.Add(new Tuple<shipping_stockup_detail, shipping_stockup_detail, decimal>(skuStockup,
                                 stockup, skuStockFirst.PICKED_QTY.GetValueOrDefault()));
-                            if (pickQty == 0 || mustStock == 0)
+                            if (pickQty == 0)
                             {
                                 break;
                             }
