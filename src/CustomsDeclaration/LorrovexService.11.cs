@@ -46,6 +46,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             decimal pickTotalQty = 0;
             using (var lkm = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager(FunctionEnum.FunctionStatusMenu.Pick.ToString(), orderId, null, FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes, skuId))
             {
+                lkm.SetWhId(CommonMethod.GetWhGid(_unity));
+                lkm.Lock();
                 var stockupDatas = SearchShippingDetailStockUp(orderId, skuId, loc);
                
                 if (!string.IsNullOrEmpty(lpnId) && stockupDatas.Count > 0)
@@ -76,8 +78,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                 //获取拣货明细
                 var stockupDetails = GenerateStockupPickDetails(stockupDatas, pickQty, lpnId, caseId);
-                lkm.SetWhId(CommonMethod.GetWhGid(_unity));
-                lkm.Lock();
                 var cacheMgr = _unity.Resolve<CacheShippingOrderRelatedData>();
                 cacheMgr.Register(orderId);
 

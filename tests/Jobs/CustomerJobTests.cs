@@ -1348,5 +1348,24 @@ namespace SCM.WMS7.Tests.Jobs
             var listed = (JArray)await Post("GarbetroService/GetAllMultiSkuOrders", new { queryModel = new { Items = new[] { new { Field = "WAVE_ID", Method = "Equal", Value = waveId } } } });
             Assert.Equal(multi, (string)Assert.Single(listed)["SHIPPING_ORDER_ID"]);
         }
+
+        [Fact]
+        public async Task K2_Lorrovex_two_stockup_picks_of_one_line_at_once_leave_its_stockup_line_picked_as_much_as_its_pick_lines()
+        {
+            var data = await OutboundData.Create(host);
+            await data.StockupFlow();
+            await data.Stock(10);
+            var order = await data.CreateOrder(4, 3);
+            Assert.DoesNotContain((JArray)await data.Post("OutboundInfoService/AutoStockup", new { shippingorderids = order }), r => (string)r["IS_OK"] == "N");
+            Assert.All((JArray)await Post("LorrovexService/SaveTaskAssignment", new { taskAssignmentDto = new { ASSIGN_BY = "admin", ASSIGN_DATE = DateTime.Now, StockupDetailList = new[] { new { SHIPPING_ORDER_ID = order } } } }),
+                r => Assert.Equal("Y", (string)r["IS_OK"]));
+            var pick = new { orderId = order, loc = data.Loc, lpnId = data.Lpn, caseId = "*", skuId = data.Sku, pickQty = 2m };
+
+            await Task.WhenAll(TryPost(host.Client, "LorrovexService/StockupPick", pick), TryPost(host.Client, "LorrovexService/StockupPick", pick));
+
+            var picked = Convert.ToDecimal(Scalar("SELECT SUM(PICKED_QTY) FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order AND ORDER_LINE_ID = 1", new { order }));
+            Assert.True(picked > 0);
+            Assert.Equal(picked, Convert.ToDecimal(Scalar("SELECT PICKED_QTY FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @order AND ORDER_LINE_ID = 1", new { order })));
+        }
     }
 }
