@@ -105,7 +105,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             {
                                 throw new BusinessException(string.Format(R("S01-2020921-error8"), item.SERIAL_NO));
                             }
-                            if (pickdetail.PICKED_QTY < QTY)
+                            if (pickdetail.PICKED_QTY < QTY + (pickdetailDic.ContainsKey(pickdetail) ? pickdetailDic[pickdetail] : 0))
                             {
                                 throw new BusinessException(string.Format(R("S01-2020921-repeat"), pickdetail.PICK_ID));
                             }

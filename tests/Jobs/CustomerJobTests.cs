@@ -1367,5 +1367,37 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.True(picked > 0);
             Assert.Equal(picked, Convert.ToDecimal(Scalar("SELECT PICKED_QTY FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @order AND ORDER_LINE_ID = 1", new { order })));
         }
+
+        [Fact]
+        public async Task K2_Lorrovex_cancelling_three_picked_serials_of_a_pick_of_two_is_refused_by_its_pick_check_and_keeps_them()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            await data.InterceptData();
+            var (order, _) = await data.PickedOrder(2, 1);
+            var serials = new[] { "1", "2", "3" }.Select(n => "N" + n + data.Run).ToArray();
+            foreach (var serial in serials)
+                Exec("INSERT INTO inv_serial (SERIAL_GUID, SERIAL_NO, OWNER_ID, SKU_ID, LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, PACK_QTY, SERIAL_STATUS, DATA_STATUS, RECEIPT_LINE_ID, SHIPPING_ORDER_ID, ORDER_LINE_ID, WH_ID)"
+                     + " VALUES (@serial, @serial, @owner, @sku, @lot, CONCAT('K', @lot), 'PICKTO', @lpn, '*', 1, 30, 0, 0, @order, 1, 'T1.W1');"
+                     + " INSERT INTO shipping_serial_detail_history (SDH_GUID, SERIAL_GUID, SERIAL_NO, SHIPPING_ORDER_ID, SHIPPING_ORDER_LINE, OWNER_ID, SKU_ID, LPN_ID, CASE_ID) VALUES (@serial, @serial, @serial, @order, 1, @owner, @sku, @lpn, '*')",
+                    new { serial, owner = data.Owner, sku = data.Sku, lot = data.Lot, lpn = data.Lpn, order });
+            // The outbound cancel location (SYS-10014) that cancelled serials go to, set for this case only.
+            var cancelLoc = "C" + data.Loc;
+            Exec("INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, VOLUME, Y_COORD) VALUES (@cancelLoc, @cancelLoc, 'Y', 'OK', 0, 0);"
+                 + " INSERT INTO sys_setting (SYS_SETTING_ID, IS_AUTHORIZE_ROLE, VALUE) VALUES ('SYS-10014', 'N', @cancelLoc)", new { cancelLoc });
+            try
+            {
+                Assert.Contains("S01-2020921-repeat", await Refusal("LorrovexService/CancelPick", new { SerialCancelPicks = serials.Select(s => new { SERIAL_GUID = s, SERIAL_NO = s }) }));
+            }
+            finally
+            {
+                Exec("DELETE FROM sys_setting WHERE SYS_SETTING_ID = 'SYS-10014'");
+            }
+
+            var kept = Rows("SELECT SERIAL_STATUS, SHIPPING_ORDER_ID FROM inv_serial WHERE SERIAL_NO IN (@a, @b, @c)", new { a = serials[0], b = serials[1], c = serials[2] });
+            Assert.Equal(3, kept.Count);
+            Assert.All(kept, s => Assert.Equal((30, order), (Convert.ToInt32(s["SERIAL_STATUS"]), (string)s["SHIPPING_ORDER_ID"])));
+            Assert.Equal(2m, Convert.ToDecimal(Scalar("SELECT PICKED_QTY FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order AND ORDER_LINE_ID = 1", new { order })));
+        }
     }
 }
