@@ -81,7 +81,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                                 }
                                 else if (review > 0 && review != detail.ORDER_QTY)
                                 {
-                                    detail.WORK_STATUS = TallyWorkStatus.PartWeigh;
+                                    detail.WORK_STATUS = TallyWorkStatus.PartReview;
                                 }
                                 else
                                 {
