@@ -36,15 +36,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {//没有获取到待装子单
                 throw new BusinessException(C.R("不存在此装车单"));
             }
-            var firstLoadOrder = result.First();
-            string loadId = firstLoadOrder.LOAD_ID;
-           
-           
-           var loadOrder = _loadOrderService.GetLoadOrderEditDTOById(loadId);//装车单
-
             CheckLoadLocConverge(loadIds);
 
-            if (loadOrder.LOAD_STATUS != LoadOrderStatus.Load.ToString())
+            //已装车的装车单不再处理
+            loadIds = loadIds.Where(id => _loadOrderService.GetLoadOrderEditDTOById(id)?.LOAD_STATUS != LoadOrderStatus.Load.ToString()).ToList();
+            if (loadIds.Count > 0)
             {
                 #region 自动调整部分装完成及装车状态变化
 

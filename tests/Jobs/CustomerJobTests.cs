@@ -1427,5 +1427,27 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(35, Convert.ToInt32(Scalar("SELECT WORK_STATUS FROM tally_work_order_detail WHERE WORK_ORDER_ID = @workOrder", new { workOrder })));
             Assert.Equal(35, Convert.ToInt32(Scalar("SELECT WORK_STATUS FROM tally_work_order WHERE WORK_ORDER_ID = @workOrder", new { workOrder })));
         }
+
+        [Fact]
+        public async Task K2_Lorrovex_completing_the_loading_of_a_loaded_and_a_part_loaded_load_completes_the_part_loaded_one()
+        {
+            var data = await OutboundData.Create(host);
+            await data.LoadFlow();
+            await data.Stock(10);
+            var loads = new List<string>();
+            foreach (var qty in new[] { 1m, 2m })
+            {
+                var (_, picks) = await data.PickedOrder(qty, qty);
+                var load = (string)await data.Post("LoadOrderService/AddLoadOrder", new { LOAD_MODE = "20" });
+                await data.Post("LoadOrderService/AddLoadOrderDetails", new { odDto = picks.Select(p => new { LOAD_ID = load, PICK_ID = p }).ToArray(), isCompleteLoad = true });
+                loads.Add(load);
+            }
+            await data.Post("LoadOrderService/LoadCompleteById", new { loadIds = new[] { loads[0] }, loadStatus = "30" });
+
+            Assert.Equal("", (string)await Post("LorrovexService/LoadOrderCompleted", new { loadIds = loads, loadStatus = "30" }));
+
+            Assert.Equal(new[] { "30", "30" }, loads.Select(load => (string)Scalar("SELECT LOAD_STATUS FROM load_order WHERE LOAD_ID = @load", new { load })));
+            Assert.NotNull(Scalar("SELECT EXECUTE_E_DATE FROM load_status WHERE ORDER_ID = @load AND STATUS = 30", new { load = loads[1] }));
+        }
     }
 }
