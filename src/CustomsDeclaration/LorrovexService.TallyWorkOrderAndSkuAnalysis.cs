@@ -97,7 +97,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 CASE_SKU_TOTLA = xuanqus.Where(s => !string.IsNullOrEmpty(s.EQUIPMENT_UDF7)).Select(s => s.EQUIPMENT_UDF7).Distinct().Count(),
                 CASE_BAO_COUNT = caseBaoCount,
                 CASE_INSPECTED_COUNT = xuanqus.Where(s => !string.IsNullOrEmpty(s.EQUIPMENT_UDF3)).Select(s => s.EQUIPMENT_UDF3).Distinct().Count(),
-                NOT_EXEMPT = !exist
+                NOT_EXEMPT = exist
             };
             #endregion
         }

@@ -1449,5 +1449,20 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { "30", "30" }, loads.Select(load => (string)Scalar("SELECT LOAD_STATUS FROM load_order WHERE LOAD_ID = @load", new { load })));
             Assert.NotNull(Scalar("SELECT EXECUTE_E_DATE FROM load_status WHERE ORDER_ID = @load AND STATUS = 30", new { load = loads[1] }));
         }
+
+        [Fact]
+        public async Task K2_Lorrovex_a_scanned_lpn_of_a_line_to_inspect_is_not_exempt_and_one_of_an_exempt_line_is()
+        {
+            var receipt = ReceiptWithUdfs(("SA", 2m), ("SB", 3m));
+            var (inspected, exempt) = (Key("LP"), Key("LP"));
+            Exec("UPDATE receipt_detail SET LPN_ID = IF(LINE_ID = 1, @inspected, @exempt) WHERE RECEIPT_ID = @receipt; UPDATE receipt_detail_udf SET RD_UDF12 = '免检' WHERE RECEIPT_ID = @receipt AND LINE_ID = 2",
+                new { receipt, inspected, exempt });
+
+            var scanned = await Post("LorrovexService/SeachScanLpnCaseTotalQty", new { receiptId = receipt, lpnId = inspected, caseId = "" });
+            var scannedExempt = await Post("LorrovexService/SeachScanLpnCaseTotalQty", new { receiptId = receipt, lpnId = exempt, caseId = "" });
+
+            Assert.True((bool)scanned["NOT_EXEMPT"]);
+            Assert.False((bool)scannedExempt["NOT_EXEMPT"]);
+        }
     }
 }
