@@ -67,8 +67,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             {
                 if (string.IsNullOrEmpty(dto.WORK_ORDER_ID))
                 {
-                    Create(dto);
-                    AddTallyWorkOrderOperation(dto.WORK_ORDER_ID, string.Empty, TallyWorkOrderOperation.Tally_Work_Create, "");
+                    var workOrderId = Create(dto);
+                    AddTallyWorkOrderOperation(workOrderId, string.Empty, TallyWorkOrderOperation.Tally_Work_Create, "");
                 }
                 else
                 {
@@ -86,7 +86,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             }
             return result;
         }
-        void Create(TallyWorkOrderEditDTO dto)
+        string Create(TallyWorkOrderEditDTO dto)
         {
             var model = new tally_work_order();
             WmsAutoMapper.Mapper.Map(dto, model);
@@ -94,6 +94,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             model.WORK_STATUS = CommonStatus.New;
             base.AutoFillModelData(model);
             _repo.Insert(model);
+            return model.WORK_ORDER_ID;
         }
 
         void Update(TallyWorkOrderEditDTO dto, bool IsOnlySaveUdf = false)

@@ -1464,5 +1464,20 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.True((bool)scanned["NOT_EXEMPT"]);
             Assert.False((bool)scannedExempt["NOT_EXEMPT"]);
         }
+
+        [Fact]
+        public async Task K2_Lorrovex_saving_a_new_tally_work_order_logs_its_creation_under_its_new_id()
+        {
+            var order = Key("SO");
+            Exec("INSERT INTO shipping_order (SHIPPING_ORDER_ID, ORDER_STATUS_SC) VALUES (@order, 10)", new { order });
+            Exec("INSERT IGNORE INTO next_number_gen (KEY_NAME, ALPHA_PREFIX, BUFFER_SIZE, IS_DATE_BASED, IS_GUID, IS_INCREASE_LENGTH, IS_REF_TO_TABLE, IS_RESET_MONTH, IS_RESET_YEAR, LEADING_ZEROS, NEXT_NUMBER, TOTAL_LENGTH, WH_ID)"
+                 + " VALUES ('WORK_ORDER_ID', 'TW', 1, 'N', 'N', 'Y', 'N', 'N', 'N', 'Y', 0, 8, @wh)", new { wh = Warehouse });
+
+            Assert.Equal("Y", (string)(await Post("LorrovexService/SaveTallyOrder", new { dto = new { SHIPPING_ORDER_ID = order, CUSTOMER_NAME = "New tally" }, IsOnlySaveUdf = false }))["IS_OK"]);
+
+            var workOrder = (string)Scalar("SELECT WORK_ORDER_ID FROM tally_work_order WHERE SHIPPING_ORDER_ID = @order", new { order });
+            var logged = Assert.Single(Rows("SELECT OPERATION_STATUS, OPERATION_PAR FROM inventory_operation WHERE INVENTORY_ID = @workOrder", new { workOrder }));
+            Assert.Equal(("Success", "理货加工单执行新建"), ((string)logged["OPERATION_STATUS"], (string)logged["OPERATION_PAR"]));
+        }
     }
 }
