@@ -167,7 +167,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             var needuse = SerialNos;
                             if (mesDetailDataOfOne != null)
                             {
-                                needuse = mesDetailDataOfOne.Where(w => w.wip_no == item.Key).Select(s => s.serial_no).Distinct().ToList();
+                                needuse = mesDetailDataOfOne.Where(w => w.wip_no == receipts.First(r => r.RECEIPT_ID == item.Key).EXTERNAL_RECEIPT_ID).Select(s => s.serial_no).Distinct().ToList();
                             }
 
                             var receivedqty = receivingProcessor.Data.Sum(n => n.RECEIVED_QTY);
