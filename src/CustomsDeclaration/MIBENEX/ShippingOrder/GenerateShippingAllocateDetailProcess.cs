@@ -41,8 +41,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration.MIBENEX.ShippingOrder
         public List<ShippingPickDetailQueryDTO> GetProcessData()
         {
             _detail = _relatedData.GetDetail(_allocatePickInfo.LineId);
-            _detailLot = _relatedData.GetDetailLot(_detail.LINE_ID);
             CheckDetail();
+            _detailLot = _relatedData.GetDetailLot(_detail.LINE_ID);
             CheckDetailLot(_detailLot);
             List<vinventory> invs = GetOrderDetailInvs(_detailLot, _detail.SKU_ID, IsFilterOrderDetailInv: false);
             CheckInvQty(invs);
