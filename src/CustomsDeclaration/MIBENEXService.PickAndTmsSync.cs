@@ -177,6 +177,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var sgspdpe = Unity.Resolve<AdditionalShippingAllocateDetailProcess>();
             sgspdp.Init(allocatePickDTO);
             shippingPickAppService.SetGenerateShippingPickDetailProcess(sgspdp);
+            shippingPickAppService.SetAdditionalProcess(sgspdpe);
             shippingPickAppService.ManualAllcationAndPick(allocatePickDTO.ShippingOrderId, allocatePickDTO.SkuId);
             return sgspdpe.PickIds;
         }
