@@ -231,11 +231,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 searchParam.QueryModel.Items.Add(new ConditionItem(nameof(v_shipping_pick_list.LOC), QueryMethod.In, zoneLocs));
             }
 
-            // Rows are grouped by order, LOC and SKU, so five times the page size is fetched and
-            // Take(ps) trims the groups back. For example, page size 20 reads 100 rows and returns
-            // at most 20 groups.
+            // Rows are grouped by order, LOC and SKU, so five times the page size is fetched for
+            // each page up to this one, from the first row, and Skip/Take cut out this page's
+            // groups. For example, page 2 of size 20 reads 200 rows and returns groups 21 to 40.
             int ps = searchParam.PageInfo.PageSize;
-            searchParam.PageInfo.PageSize *= 5;
+            int skip = (searchParam.PageInfo.CurrentPage - 1) * ps;
+            searchParam.PageInfo.PageSize = (skip + ps) * 5;
+            searchParam.PageInfo.CurrentPage = 1;
             var picts = _repo.GetByPage<v_shipping_pick_list>(searchParam).ToList();
             var dicInv = InitDicInv(picts);
             var res = picts.GroupBy(n => new { n.SHIPPING_ORDER_ID, n.LOC, n.SKU_ID })
@@ -265,6 +267,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         AVAILABLE_QTY = availableQty
                     };
                 })
+                .Skip(skip)
                 .Take(ps)
                 .ToList<object>();
             return res;

@@ -99,10 +99,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 searchParam.QueryModel.Items.Add(new ConditionItem(nameof(v_shipping_pick_list.LOC), QueryMethod.In, locArr));
             }
             var pageSize = searchParam.PageInfo.PageSize;
-            // The raw page is five times the requested size because several rows collapse into one
-            // group. For example, a page size of 20 reads 100 rows, and the Take below returns at
-            // most 20 groups.
-            searchParam.PageInfo.PageSize *= 5;
+            // The raw page is five times the requested size for each page up to this one, read from
+            // the first row, because several rows collapse into one group. For example, page 2 of
+            // size 20 reads 200 rows, and the Skip and Take below return groups 21 to 40.
+            var skip = (searchParam.PageInfo.CurrentPage - 1) * pageSize;
+            searchParam.PageInfo.PageSize = (skip + pageSize) * 5;
+            searchParam.PageInfo.CurrentPage = 1;
             var picks = _repo.GetByPage<v_shipping_pick_list>(searchParam).ToList();
             var dicInv = InitDicInv(picks);
             // One output row for each order, location and SKU, with allocated, picked and shipped
@@ -120,7 +122,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 // location InitDicInv returned for that SKU. A SKU with no stock row reports 0.
                 decimal? availableInvQty = !dicInv.ContainsKey(g.Key.SKU_ID) ? 0 : dicInv[g.Key.SKU_ID];
                 return new { shippingOrderId, loc, skuId, skuName, allocatedQy, pickedQty, shippedQty, availableInvQty };
-            }).Take(pageSize).ToList();
+            }).Skip(skip).Take(pageSize).ToList();
             return result.Cast<dynamic>().ToList();
         }
 
