@@ -1479,5 +1479,64 @@ namespace SCM.WMS7.Tests.Jobs
             var logged = Assert.Single(Rows("SELECT OPERATION_STATUS, OPERATION_PAR FROM inventory_operation WHERE INVENTORY_ID = @workOrder", new { workOrder }));
             Assert.Equal(("Success", "理货加工单执行新建"), ((string)logged["OPERATION_STATUS"], (string)logged["OPERATION_PAR"]));
         }
+
+        [Fact]
+        /// <summary>
+        /// A MIBENEX order of 4 of the SKU (lot attributes B1, unit size 1) converted by MIBENEXService.AutoAllocate onto the
+        /// stock's location: its line 1 is deleted and line 2 takes the 4 there. The line's lot attributes are set in SQL, as
+        /// the order's creation and the conversion keep none of them.
+        /// </summary>
+        private async Task<(OutboundData data, string order)> MibenexConvertedOrder()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            Exec("UPDATE lot_attribute SET LOT_ATTR02 = 'B1', LOT_ATTR03 = '1.00', LOT_ATTR04 = '1.00', LOT_ATTR28 = 0, LOT_ATTR29 = 0, LOT_ATTR30 = 0 WHERE LOT = @lot", new { lot = data.Lot });
+            var order = await data.CreateOrder(4m);
+            const string lot = "UPDATE shipping_detail_lot SET LOT_ATTR02 = 'B1', LOT_ATTR03 = '1.00', LOT_ATTR04 = '1.00' WHERE SHIPPING_ORDER_ID = @order";
+            Exec(lot, new { order });
+            await Post("MIBENEXService/AutoAllocate", new { shippingOrderId = order });
+            Exec(lot, new { order });
+            Assert.Equal(2m, (decimal)Scalar("SELECT LINE_ID FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @order", new { order }));
+            return (data, order);
+        }
+
+        [Fact]
+        public async Task K17_MIBENEX_one_key_allocate_and_pick_of_the_line_its_conversion_deleted_is_refused_as_a_missing_line()
+        {
+            var (data, order) = await MibenexConvertedOrder();
+
+            Assert.Equal("明细不存在或已删除", await Refusal("MIBENEXService/OneKeyAllocatePick",
+                new { allocatePickDTO = new { ShippingOrderId = order, LineId = 1m, SkuId = data.Sku, Loc = data.Loc, LpnId = data.Lpn, PickQty = 2m } }));
+        }
+
+        [Fact]
+        public async Task K17_MIBENEX_one_key_allocate_and_pick_answers_the_pick_it_stored()
+        {
+            var (data, order) = await MibenexConvertedOrder();
+
+            var answer = (JArray)await Post("MIBENEXService/OneKeyAllocatePick",
+                new { allocatePickDTO = new { ShippingOrderId = order, LineId = 2m, SkuId = data.Sku, Loc = data.Loc, LpnId = data.Lpn, PickQty = 2m } });
+
+            var pick = Assert.Single(Rows("SELECT PICK_ID, LPN_ID, PICKED_QTY FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order", new { order }));
+            Assert.Equal((data.Lpn, 2m), ((string)pick["LPN_ID"], (decimal)pick["PICKED_QTY"]));
+            Assert.Equal(new[] { (string)pick["PICK_ID"] }, answer?.Select(p => (string)p));
+        }
+
+        [Fact]
+        public async Task K19_PELRIREL_page_2_of_the_pick_info_list_shows_the_groups_after_page_1()
+        {
+            // Two orders of two lines, each line one pick of its own: four groups of one row.
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var first = await data.AllocatedOrder(1m, 1m);
+            var second = await data.AllocatedOrder(2m, 2m);
+            object Page(int page) => new { searchParam = new { QueryModel = new { Items = new[] { new { Field = "OWNER_ID", Method = "Equal", Value = data.Owner } } },
+                PageInfo = new { CurrentPage = page, PageSize = 2, SortField = "PICK_ID", SortDirection = "ASC" } } };
+
+            var pages = new List<JArray> { (JArray)await Post("PELRIRELService/SearchPickInfo", Page(1)), (JArray)await Post("PELRIRELService/SearchPickInfo", Page(2)) };
+
+            Assert.Equal(new[] { (first, data.Sku, 1m), (first, data.Sku2, 1m), (second, data.Sku, 2m), (second, data.Sku2, 2m) },
+                pages.SelectMany(p => p).Select(g => ((string)g["SHIPPING_ORDER_ID"], (string)g["SKU_ID"], (decimal)g["ALLOCATED_QTY"])));
+        }
     }
 }
