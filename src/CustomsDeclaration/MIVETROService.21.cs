@@ -275,8 +275,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         caseQty = caseOrLpnPickItem.PACK_QTY.Value;
         CheckCaseQty(caseQty, caseOrLpnPickItem.PACK_ID);
 
-        //剩余零拣小于箱包装数量
-        if (Math.Floor(_orignalPickQty / caseQty) == 0)
+        //剩余零拣小于箱包装数量或任务数量
+        if (Math.Floor(_orignalPickQty / caseQty) == 0 || _orignalPickQty < caseOrLpnPickItem.PICKED_QTY.Value)
         {
           //先不拣箱或者L 直接匹配零拣
           continue;
@@ -287,8 +287,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 p => p.GUID == caseOrLpnPickItem.GUID);
 
         wavePickTaskDetailDone.Add(wavePickTaskDetail);
-        // The task's own PICKED_QTY is deducted, not the pack size, so the remainder can go
-        // negative. The piece pass then returns at once because of its check for zero or less.
+        // The task's own PICKED_QTY is deducted, not the pack size. A task is taken only when the
+        // remainder covers it whole, so the remainder never goes below zero.
         _orignalPickQty -= caseOrLpnPickItem.PICKED_QTY.Value;
 
         if (_orignalPickQty <= 0)

@@ -1538,5 +1538,33 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { (first, data.Sku, 1m), (first, data.Sku2, 1m), (second, data.Sku, 2m), (second, data.Sku2, 2m) },
                 pages.SelectMany(p => p).Select(g => ((string)g["SHIPPING_ORDER_ID"], (string)g["SKU_ID"], (decimal)g["ALLOCATED_QTY"])));
         }
+
+        [Fact]
+        public async Task K11_MIVETRO_a_wave_total_pick_confirms_only_the_case_task_lines_its_quantity_covers_whole()
+        {
+            // A wave of one order (4 of the SKU, 3 of the second), its picks in one case task (WavePickTaskMode.Case).
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            Exec("UPDATE sku SET VOLUME = 0 WHERE OWNER_ID = @o", new { o = data.Owner });
+            var template = await data.WaveTemplate();
+            var order = await data.CreateOrder(4, 3);
+            await Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { order } });
+            var wave = (string)Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order });
+            Exec("INSERT INTO generate_task_rule (GENERATE_TASK_RULE_ID, BILL_TYPE, EXCUTE_MODE) VALUES (@t, 'ShippingOrder', 'Allocated');"
+                 + "INSERT INTO generate_task_rule_detail (GENERATE_TASK_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE, TASK_DIMENSION, TASK_STATUS, PICK_TASK_TYPE) VALUES (@t, 1, 1, 'Y', 'OWNER_ID', '10', '50');"
+                 + "UPDATE wave_template SET GENERATE_TASK_RULE_ID = @t WHERE WAVE_TEMPLATE_ID = @t;"
+                 + "UPDATE location SET ZONE_ID = @t WHERE LOC = @l; INSERT INTO area_detail (AREA_ID, LINE_ID, ZONE_ID) VALUES (@t, 1, @t)", new { t = template, l = data.Loc });
+            NumberRule("WAVE_PICK_TASK", "WT");
+            await Post("WaveAppService/CreateWavePickTask", new { waveId = wave });
+            var guids = Rows("SELECT d.GUID FROM wave_pick_task_detail d JOIN wave_pick_task t ON t.TASK_ID = d.TASK_ID WHERE t.WAVE_ID = @wave", new { wave }).Select(r => (string)r["GUID"]).ToArray();
+            object Pick(decimal qty) => new object[] { new { method = "SetMivetroServiceOptions", args = new { mivetroServiceOptions = new { WAVE_ID = wave, WAVE_PICK_DETAIL_GUIDS = guids, SKU_ID = data.Sku, PICKED_QTY = qty } } }, new { method = "WaveTogetherPick" } };
+
+            // 2 covers neither line whole and there is no piece task: refused, nothing picked.
+            Assert.Contains("没有零拣任务", await Refusal("MIVETROService", Pick(2)));
+            await Post("MIVETROService", Pick(3));
+
+            Assert.Equal(new[] { (data.Sku, 10m), (data.Sku2, 30m) }, Rows("SELECT d.SKU_ID, d.PICK_STATUS FROM wave_pick_task_detail d JOIN wave_pick_task t ON t.TASK_ID = d.TASK_ID WHERE t.WAVE_ID = @wave ORDER BY d.SKU_ID", new { wave })
+                .Select(r => ((string)r["SKU_ID"], StockData.Dec(r["PICK_STATUS"]))));
+        }
     }
 }
