@@ -121,13 +121,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         /// <param name="wavePickTaskIdList"></param>
         public void AssignWavePickTasksByTaskIds(List<string> wavePickTaskIdList)
         {
-            List<wave_pick_task> wavePickTaskList = _repo.GetByQuery<wave_pick_task>(p => wavePickTaskIdList.Contains(p.TASK_ID));
-
-            //查找指定的任务中，ASSIGN_BY 不为空，且 ASSIGN_BY 不等于准备领取任务的用户
-            var assignTaskIds = wavePickTaskList.Where(p => !string.IsNullOrEmpty(p.ASSIGN_BY) && p.ASSIGN_BY != LoginUser.UserID).Select(p => p.TASK_ID).ToList().Distinct().ToList();
-
-            // The conflict check is made on data read before the lock is taken, so the lock only
-            // serialises the writes below, per warehouse.
+            // The tasks are read and checked after the lock is taken, per warehouse, so two users
+            // claiming the same task at once cannot both pass the check below.
             QuantumLockManagerProxy quantumLockManager = QuantumLockManagerProxy.GetQuantumLockManager("AssignPickTask");
             //统一加锁防止数据不一致
             try
@@ -135,6 +130,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 //设置lockmanager仓库主键
                 quantumLockManager.SetWhId(CommonMethod.GetWhGid(_unity));
                 quantumLockManager.Lock();
+
+                List<wave_pick_task> wavePickTaskList = _repo.GetByQuery<wave_pick_task>(p => wavePickTaskIdList.Contains(p.TASK_ID));
+
+                //查找指定的任务中，ASSIGN_BY 不为空，且 ASSIGN_BY 不等于准备领取任务的用户
+                var assignTaskIds = wavePickTaskList.Where(p => !string.IsNullOrEmpty(p.ASSIGN_BY) && p.ASSIGN_BY != LoginUser.UserID).Select(p => p.TASK_ID).ToList().Distinct().ToList();
 
                 //领取的任务不能已被其他人领取
                 if (assignTaskIds != null && assignTaskIds.Any())
