@@ -135,15 +135,15 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             serCaseIdList.QueryModel.Items.Add(new ConditionItem
             {
                 Field = "CASE_ID",
-                Method = QueryMethod.Equal,
-                Value = case_id,
+                Method = QueryMethod.In,
+                Value = case_id_array,
             });
             //查询LPN_ID条件
             serCaseIdList.QueryModel.Items.Add(new ConditionItem
             {
                 Field = "LPN_ID",
-                Method = QueryMethod.In,
-                Value = case_id_array,
+                Method = QueryMethod.Equal,
+                Value = lpn_id,
             });
 
             using (var transaction = _unitofWork.DataContext.Database.BeginTransaction())
@@ -155,14 +155,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     if (_recevingType == "PALLETIZED_DETAIL")
                     {
                         receiptIdList = baseInfoService.GetPalletizedDetailGeneral(serCaseIdList, _whModel, true, null)
-                          .Select(x => x.RECEIPT_ID).ToList();
+                          .Select(x => x.RECEIPT_ID).Distinct().ToList();
                     }
                     else
                     {
                         receiptIdList = baseInfoService.GetReceiptDetailListByQuery(serCaseIdList, _whModel).Select(x => x.RECEIPT_ID)
-                            .ToList();
+                            .Distinct().ToList();
                     }
-                    // Each case is tried against every receipt found, not only its own. For
+                    // Each case is tried against every receipt found, each once, not only its own. For
                     // example, 2 cases and 3 receipt ids make 6 ReceivingByCase calls. The case id
                     // is passed both as the case and as the fourth argument.
                     foreach (var _caseId in case_id_array)
