@@ -252,10 +252,10 @@ namespace SCM.WMS7.Service
             // rather than querying per line.
             List<receipt_detail_lot> rdlList = baseRepository.GetByQuery<receipt_detail_lot>(n => n.RECEIPT_ID == receipt.RECEIPT_ID && lineIds.Contains(n.LINE_ID));
             cr.SetData(receipt, null, null, cr.ReceiptTransport, cr.ReceiptTradePartner, cr.ReceiptUdf);
-            // All history rows, line updates and the receipt status are committed together. Any
-            // exception rolls all of them back and records the failure through a separate child
-            // container.
-            using (var tran = uow.DataContext.Database.BeginTransaction(IsolationLevel.ReadCommitted))
+            // All history rows, line updates and the receipt status are committed together, in the
+            // caller's transaction when one is open. Any exception rolls all of them back and
+            // records the failure through a separate child container.
+            using (var tran = uow.DataContext.Database.CurrentTransaction != null ? null : uow.DataContext.Database.BeginTransaction(IsolationLevel.ReadCommitted))
             {
                 try
                 {
@@ -552,7 +552,7 @@ namespace SCM.WMS7.Service
                     // The unit of work is flushed before the database transaction commits, so
                     // pending changes are written inside it.
                     uow.Commit(true);
-                    tran.Commit();
+                    tran?.Commit();
                     // Runs after commit, so a failure here still reaches the catch block, but the
                     // rollback no longer undoes the receipt.
                     inboundCommonMethod.UpdateReceiptStatus(asnid, ReceiptStep.Receiving, false, loginUser, sessionId, wh);
@@ -575,7 +575,7 @@ namespace SCM.WMS7.Service
                 {
                     LogEx.LogError(ex);
                     uow.Reset();
-                    tran.Rollback();
+                    tran?.Rollback();
                     backvalue = ex.Message;
                     // The error record is written through a child container because the main
                     // context has just been reset and rolled back.
@@ -589,7 +589,7 @@ namespace SCM.WMS7.Service
                 }
                 finally
                 {
-                    tran.Dispose();
+                    tran?.Dispose();
                 }
             }
             return backvalue;
