@@ -1469,9 +1469,7 @@ namespace SCM.WMS7.Tests.Jobs
         public async Task K2_Lorrovex_saving_a_new_tally_work_order_logs_its_creation_under_its_new_id()
         {
             var order = Key("SO");
-            Exec("INSERT INTO shipping_order (SHIPPING_ORDER_ID, ORDER_STATUS_SC) VALUES (@order, 10)", new { order });
-            Exec("INSERT IGNORE INTO next_number_gen (KEY_NAME, ALPHA_PREFIX, BUFFER_SIZE, IS_DATE_BASED, IS_GUID, IS_INCREASE_LENGTH, IS_REF_TO_TABLE, IS_RESET_MONTH, IS_RESET_YEAR, LEADING_ZEROS, NEXT_NUMBER, TOTAL_LENGTH, WH_ID)"
-                 + " VALUES ('WORK_ORDER_ID', 'TW', 1, 'N', 'N', 'Y', 'N', 'N', 'N', 'Y', 0, 8, @wh)", new { wh = Warehouse });
+            NumberRule("WORK_ORDER_ID", "TW");
 
             Assert.Equal("Y", (string)(await Post("LorrovexService/SaveTallyOrder", new { dto = new { SHIPPING_ORDER_ID = order, CUSTOMER_NAME = "New tally" }, IsOnlySaveUdf = false }))["IS_OK"]);
 
@@ -1565,6 +1563,23 @@ namespace SCM.WMS7.Tests.Jobs
 
             Assert.Equal(new[] { (data.Sku, 10m), (data.Sku2, 30m) }, Rows("SELECT d.SKU_ID, d.PICK_STATUS FROM wave_pick_task_detail d JOIN wave_pick_task t ON t.TASK_ID = d.TASK_ID WHERE t.WAVE_ID = @wave ORDER BY d.SKU_ID", new { wave })
                 .Select(r => ((string)r["SKU_ID"], StockData.Dec(r["PICK_STATUS"]))));
+        }
+
+        [Fact]
+        public async Task K11_MIVETRO_batch_receiving_two_cases_of_a_pallet_receives_both_lines()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            var pallet = "PL" + goods.Sku;
+            var receiptId = (string)Assert.Single((JArray)await Post("ReceiptAppService/CreateReceiptAsPossible", new
+            {
+                editDTOs = new[] { new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual", ReceiptDetailList = new object[]
+                    { new { SKU_ID = goods.Sku, EXPECTED_QTY = 4m, UOM_ID = "EA", CASE_ID = "C" + goods.Sku, LPN_ID = pallet }, new { SKU_ID = goods.Sku2, EXPECTED_QTY = 3m, UOM_ID = "EA", CASE_ID = "C" + goods.Sku2, LPN_ID = pallet } } } }
+            }))["DATA_ID"];
+            await Post("ArrivalService/BatchExecute", new { datas = new[] { new { RECEIPT_ID = receiptId } } });
+
+            await Post("MIVETROService/BatchReceivingBycase", new { case_id = "C" + goods.Sku + ",C" + goods.Sku2, lpn_id = pallet, loc = goods.Dock });
+
+            Assert.Equal(new[] { 4m, 3m }, Rows("SELECT RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId }).Select(l => StockData.Dec(l["RECEIVED_QTY"])));
         }
     }
 }
