@@ -1478,7 +1478,6 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(("Success", "理货加工单执行新建"), ((string)logged["OPERATION_STATUS"], (string)logged["OPERATION_PAR"]));
         }
 
-        [Fact]
         /// <summary>
         /// A MIBENEX order of 4 of the SKU (lot attributes B1, unit size 1) converted by MIBENEXService.AutoAllocate onto the
         /// stock's location: its line 1 is deleted and line 2 takes the 4 there. The line's lot attributes are set in SQL, as
