@@ -281,10 +281,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     itemTallyWorkStatus.EXECUTE_BY = LoginUser.UserID;
                     itemTallyWorkStatus.EXECUTE_B_DATE = DateTime.Now;
                     itemTallyWorkStatus.EXECUTE_E_DATE = DateTime.Now;
-                }
 
-                AutoFillModelData(itemTallyWorkStatus);
-                _repo.Update(itemTallyWorkStatus);
+                    AutoFillModelData(itemTallyWorkStatus);
+                    _repo.Update(itemTallyWorkStatus);
+                }
 
                 // 新增操作日志
                 AddTallyWorkOrderOperation(tallyWorkId, string.Empty, TallyWorkOrderOperation.Tally_Work_Order_Close);
@@ -331,10 +331,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     itemTallyWorkStatus.EXECUTE_BY = null;
                     itemTallyWorkStatus.EXECUTE_B_DATE = null;
                     itemTallyWorkStatus.EXECUTE_E_DATE = null;
-                }
 
-                AutoFillModelData(itemTallyWorkStatus);
-                _repo.Update(itemTallyWorkStatus);
+                    AutoFillModelData(itemTallyWorkStatus);
+                    _repo.Update(itemTallyWorkStatus);
+                }
 
                 // 新增操作日志
                 AddTallyWorkOrderOperation(tallyWorkId, string.Empty, TallyWorkOrderOperation.Revoke_Tally_Work_Order_Close);
