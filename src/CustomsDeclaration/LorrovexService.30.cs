@@ -125,6 +125,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var packingPlanGuids = plans.Select(n => n.GUID).ToList();
             var packingPlanDetails = _repo.GetByQuery<tally_packing_plan_detail>(n => packingPlanGuids.Contains(n.PACKING_PLAN_GUID));
             var cartTypes = plans.Select(n => n.CASE_TYPE).Distinct().ToList();
+            var workOrderId = plans.First().WORK_ORDER_ID;
             if (packingPlanDetails.Any())
             {
                 DeletePlanDetail(packingPlanDetails);
@@ -134,7 +135,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             //提交包装计划删除
             _unitofWork.Commit(true);
             //重新排序
-            var workPlans = _repo.GetByQuery<tally_work_packing_plan>(n => cartTypes.Contains(n.CASE_TYPE));
+            var workPlans = _repo.GetByQuery<tally_work_packing_plan>(n => n.WORK_ORDER_ID == workOrderId && cartTypes.Contains(n.CASE_TYPE));
             var seqNo = 0;
             foreach (var caseType in cartTypes)
             {
