@@ -230,7 +230,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             tally_work_packing_plan parentPlan = null;
             foreach (var plan in plans.Where(n => n.IS_CHILD_CASE_ID == "Y").GroupBy(n => n.PARENT_ID))
             {
-                parentPlan = plans.FirstOrDefault(n => n.CASE_ID == plan.Key);
+                parentPlan = plans.FirstOrDefault(n => n.GUID == plan.Key);
                 plan.ToList().ForEach(n => n.PARENT_CASE_ID = parentPlan?.CASE_ID);
             }
         }
