@@ -73,7 +73,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             var details = caseDetails.Where(n => n.PACKING_PLAN_GUID == plan.GUID).ToList();
                             foreach (var detail in details)
                             {
-                                if (plan.IS_CHILD_CASE_ID == "Y") //母箱
+                                if (plan.IS_CHILD_CASE_ID == "N") //母箱
                                 {
                                     detail.CASE_ID = plan.CASE_ID;
                                 }
