@@ -1580,5 +1580,72 @@ namespace SCM.WMS7.Tests.Jobs
 
             Assert.Equal(new[] { 4m, 3m }, Rows("SELECT RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId }).Select(l => StockData.Dec(l["RECEIVED_QTY"])));
         }
+
+        [Fact]
+        /// <summary>A tally work order made by CreateTallyWorkOrder from a new shipping order of one line per quantity.</summary>
+        private async Task<string> NewTallyWorkOrder(params decimal[] qtys)
+        {
+            var order = Key("SO");
+            Exec("INSERT INTO shipping_order (SHIPPING_ORDER_ID, ORDER_STATUS_SC, TOTAL_ORDER_QTY) VALUES (@order, 10, @total)", new { order, total = qtys.Sum() });
+            for (var line = 1; line <= qtys.Length; line++)
+                Exec("INSERT INTO shipping_order_detail (SHIPPING_ORDER_ID, LINE_ID, SKU_ID, ORDER_QTY, UOM_ID, ORDER_STATUS_SC) VALUES (@order, @line, @sku, @qty, 'EA', 10)", new { order, line, sku = "S" + line, qty = qtys[line - 1] });
+            NumberRule("WORK_ORDER_ID", "TW");
+            await Post("LorrovexService/CreateTallyWorkOrder", new { shippingOrderId = order });
+            return (string)Scalar("SELECT WORK_ORDER_ID FROM tally_work_order WHERE SHIPPING_ORDER_ID = @order", new { order });
+        }
+
+        [Fact]
+        public async Task K2_Lorrovex_a_tally_work_order_without_a_closed_step_record_is_closed_and_a_cancel_reopens_it()
+        {
+            var workOrder = await NewTallyWorkOrder(4m, 6m);
+
+            Assert.Equal("Y", (string)(await Post("LorrovexService/CloseTallyWorkOrder", new { tallyWorkId = workOrder }))["IS_OK"]);
+            Assert.Equal(150, Convert.ToInt32(Scalar("SELECT WORK_STATUS FROM tally_work_order WHERE WORK_ORDER_ID = @workOrder", new { workOrder })));
+            Assert.Equal("Y", (string)(await Post("LorrovexService/CancelCloseTallyWorkOrder", new { tallyWorkId = workOrder }))["IS_OK"]);
+            Assert.Equal(10, Convert.ToInt32(Scalar("SELECT WORK_STATUS FROM tally_work_order WHERE WORK_ORDER_ID = @workOrder", new { workOrder })));
+        }
+
+        [Fact]
+        public async Task K2_Lorrovex_deleting_a_packing_plan_renumbers_its_own_work_orders_cases_and_leaves_another_orders_cases_of_the_type()
+        {
+            var carton = Key("CT");
+            Exec("INSERT INTO carton (CARTON_ID, IS_ACTIVE, LENGTH, WIDTH, HEIGHT, VOLUME, GROSS_WGT, NET_WGT, TARE_WGT) VALUES (@carton, 'Y', 10, 20, 30, 0, 0, 0, 1.5)", new { carton });
+            var (first, second) = (await NewTallyWorkOrder(4m), await NewTallyWorkOrder(6m));
+            async Task<string> Plan(string workOrder) => (string)((JArray)await Post("LorrovexService/CreateTallyPackingPlan", new { packingPlan = new { WORK_ORDER_ID = workOrder, CASE_TYPE = carton, CREATE_MODE = "SPU", IS_CHILD_CASE_ID = "N" }, count = 1 }))[0];
+            var deleted = await Plan(first);
+            await Plan(first);
+            foreach (var i in new[] { 1, 2, 3 })
+                await Plan(second);
+
+            await Post("LorrovexService/DeleteTallyPackingPlan", new { packingPlanGuids = new[] { deleted } });
+
+            decimal[] Seqs(string workOrder) => Rows("SELECT SEQ_NO FROM tally_work_packing_plan WHERE WORK_ORDER_ID = @workOrder ORDER BY SEQ_NO", new { workOrder }).Select(r => StockData.Dec(r["SEQ_NO"])).ToArray();
+            Assert.Equal(new[] { 1m }, Seqs(first));
+            Assert.Equal(new[] { 1m, 2m, 3m }, Seqs(second));
+        }
+
+        [Fact]
+        public async Task K2_Lorrovex_generating_case_ids_gives_each_parent_case_the_sum_of_its_own_child_cases_and_their_lines_the_parent_case()
+        {
+            var (carton, small) = (Key("CT"), Key("CT"));
+            Exec("INSERT INTO carton (CARTON_ID, IS_ACTIVE, LENGTH, WIDTH, HEIGHT, VOLUME, GROSS_WGT, NET_WGT, TARE_WGT) VALUES (@carton, 'Y', 10, 20, 30, 0, 0, 0, 1.5), (@small, 'Y', 5, 5, 5, 0, 0, 0, 0.5)", new { carton, small });
+            NumberRule("TALLY_WORK_PACKING_PLAN_SPU", "SPU");
+            NumberRule("TALLY_WORK_PACKING_PLAN_SKU", "SKU");
+            var workOrder = await NewTallyWorkOrder(5m, 7m);
+            async Task<string> Plan(string parent) => (string)((JArray)await Post("LorrovexService/CreateTallyPackingPlan", new { packingPlan = new { WORK_ORDER_ID = workOrder, CASE_TYPE = parent == null ? carton : small,
+                CREATE_MODE = parent == null ? "SPU" : "SKU", IS_CHILD_CASE_ID = parent == null ? "N" : "Y", PARENT_ID = parent }, count = 1 }))[0];
+            var (big1, big2) = (await Plan(null), await Plan(null));
+            foreach (var (parent, line, qty) in new[] { (big1, 1m, 2m), (big1, 1m, 2m), (big2, 2m, 6m) })
+                await Post("LorrovexService/CreateTallyPackingPlanDetail", new { tallyWorkOrderDetail = new { WORK_ORDER_ID = workOrder, LINE_ID = line, SKU_ID = "S" + line }, packingPlanGuid = await Plan(parent), packingQty = qty });
+
+            await Post("LorrovexService/TallyPackingPlanGeneralCaseId", new { workOrderId = workOrder });
+
+            var cases = Rows("SELECT GUID, CASE_ID, PLAN_QTY FROM tally_work_packing_plan WHERE WORK_ORDER_ID = @workOrder AND IS_CHILD_CASE_ID = 'N'", new { workOrder }).ToDictionary(r => (string)r["GUID"]);
+            Assert.Equal((4m, 6m), (StockData.Dec(cases[big1]["PLAN_QTY"]), StockData.Dec(cases[big2]["PLAN_QTY"])));
+            var lines = Rows("SELECT d.CASE_ID, d.CHILD_CASE_ID, d.CHILD_CASE_TYPE, p.PARENT_ID, p.PARENT_CASE_ID, p.CASE_ID AS OWN FROM tally_packing_plan_detail d JOIN tally_work_packing_plan p ON p.GUID = d.PACKING_PLAN_GUID WHERE d.WORK_ORDER_ID = @workOrder", new { workOrder });
+            Assert.Equal(3, lines.Count);
+            Assert.All(lines, l => Assert.Equal(((string)cases[(string)l["PARENT_ID"]]["CASE_ID"], (string)cases[(string)l["PARENT_ID"]]["CASE_ID"], (string)l["OWN"], small),
+                ((string)l["PARENT_CASE_ID"], (string)l["CASE_ID"], (string)l["CHILD_CASE_ID"], (string)l["CHILD_CASE_TYPE"])));
+        }
     }
 }
