@@ -89,7 +89,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             plan.PLAN_QTY = details.Sum(n => n.PACKING_QTY);
                         }
                         //母箱的数量更新回去
-                        plans.Where(n => n.IS_CHILD_CASE_ID == "N").ToList().ForEach(n => { n.PLAN_QTY = plans.Where(a => a.PARENT_CASE_ID == n.CASE_ID).Sum(b => b.PLAN_QTY); });
+                        plans.Where(n => n.IS_CHILD_CASE_ID == "N").ToList().ForEach(n => { n.PLAN_QTY += plans.Where(a => a.PARENT_CASE_ID == n.CASE_ID).Sum(b => b.PLAN_QTY); });
 
 
                         //修改明细的状态
