@@ -96,7 +96,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         workdetails.ForEach(n =>
                         {
                             n.WORK_STATUS = n.ORDER_QTY == n.COMPLETE_PACKING_QTY ? TallyWorkStatus.Order :
-                            (n.CAN_PACKING_QTY == 0 ? TallyWorkStatus.New : TallyWorkStatus.PartOrder);
+                            (n.COMPLETE_PACKING_QTY == 0 ? TallyWorkStatus.New : TallyWorkStatus.PartOrder);
                         });
                         OrderUpdateWorkOrder(workOrderId);
 
