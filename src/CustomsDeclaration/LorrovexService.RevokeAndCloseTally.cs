@@ -443,7 +443,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _tallyWorkOrder.UPDATED_DATE = updateDate;
 
             // 更新工单状态记录
-            var details = _tallyWorkStatus;
+            var details = TallyWorkStatuss;
             var itemStatus = details.FirstOrDefault(c => c.STATUS == workStatus);
 
             if (itemStatus != null)
