@@ -1625,27 +1625,30 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task K2_Lorrovex_generating_case_ids_gives_each_parent_case_the_sum_of_its_own_child_cases_and_their_lines_the_parent_case()
+        public async Task K2_Lorrovex_generating_case_ids_gives_each_parent_case_its_own_lines_and_its_child_cases_and_their_lines_the_parent_case()
         {
             var (carton, small) = (Key("CT"), Key("CT"));
             Exec("INSERT INTO carton (CARTON_ID, IS_ACTIVE, LENGTH, WIDTH, HEIGHT, VOLUME, GROSS_WGT, NET_WGT, TARE_WGT) VALUES (@carton, 'Y', 10, 20, 30, 0, 0, 0, 1.5), (@small, 'Y', 5, 5, 5, 0, 0, 0, 0.5)", new { carton, small });
             NumberRule("TALLY_WORK_PACKING_PLAN_SPU", "SPU");
             NumberRule("TALLY_WORK_PACKING_PLAN_SKU", "SKU");
-            var workOrder = await NewTallyWorkOrder(5m, 7m);
+            var workOrder = await NewTallyWorkOrder(5m, 7m, 3m);
             async Task<string> Plan(string parent) => (string)((JArray)await Post("LorrovexService/CreateTallyPackingPlan", new { packingPlan = new { WORK_ORDER_ID = workOrder, CASE_TYPE = parent == null ? carton : small,
                 CREATE_MODE = parent == null ? "SPU" : "SKU", IS_CHILD_CASE_ID = parent == null ? "N" : "Y", PARENT_ID = parent }, count = 1 }))[0];
-            var (big1, big2) = (await Plan(null), await Plan(null));
+            var (big1, big2, big3) = (await Plan(null), await Plan(null), await Plan(null));
+            async Task Pack(string plan, decimal line, decimal qty) => await Post("LorrovexService/CreateTallyPackingPlanDetail", new { tallyWorkOrderDetail = new { WORK_ORDER_ID = workOrder, LINE_ID = line, SKU_ID = "S" + line }, packingPlanGuid = plan, packingQty = qty });
             foreach (var (parent, line, qty) in new[] { (big1, 1m, 2m), (big1, 1m, 2m), (big2, 2m, 6m) })
-                await Post("LorrovexService/CreateTallyPackingPlanDetail", new { tallyWorkOrderDetail = new { WORK_ORDER_ID = workOrder, LINE_ID = line, SKU_ID = "S" + line }, packingPlanGuid = await Plan(parent), packingQty = qty });
+                await Pack(await Plan(parent), line, qty);
+            await Pack(big3, 1m, 1m);
 
             await Post("LorrovexService/TallyPackingPlanGeneralCaseId", new { workOrderId = workOrder });
 
             var cases = Rows("SELECT GUID, CASE_ID, PLAN_QTY FROM tally_work_packing_plan WHERE WORK_ORDER_ID = @workOrder AND IS_CHILD_CASE_ID = 'N'", new { workOrder }).ToDictionary(r => (string)r["GUID"]);
-            Assert.Equal((4m, 6m), (StockData.Dec(cases[big1]["PLAN_QTY"]), StockData.Dec(cases[big2]["PLAN_QTY"])));
-            var lines = Rows("SELECT d.CASE_ID, d.CHILD_CASE_ID, d.CHILD_CASE_TYPE, p.PARENT_ID, p.PARENT_CASE_ID, p.CASE_ID AS OWN FROM tally_packing_plan_detail d JOIN tally_work_packing_plan p ON p.GUID = d.PACKING_PLAN_GUID WHERE d.WORK_ORDER_ID = @workOrder", new { workOrder });
+            Assert.Equal((4m, 6m, 1m), (StockData.Dec(cases[big1]["PLAN_QTY"]), StockData.Dec(cases[big2]["PLAN_QTY"]), StockData.Dec(cases[big3]["PLAN_QTY"])));
+            var lines = Rows("SELECT d.CASE_ID, d.CHILD_CASE_ID, d.CHILD_CASE_TYPE, p.PARENT_ID, p.PARENT_CASE_ID, p.CASE_ID AS OWN FROM tally_packing_plan_detail d JOIN tally_work_packing_plan p ON p.GUID = d.PACKING_PLAN_GUID WHERE d.WORK_ORDER_ID = @workOrder AND p.IS_CHILD_CASE_ID = 'Y'", new { workOrder });
             Assert.Equal(3, lines.Count);
             Assert.All(lines, l => Assert.Equal(((string)cases[(string)l["PARENT_ID"]]["CASE_ID"], (string)cases[(string)l["PARENT_ID"]]["CASE_ID"], (string)l["OWN"], small),
                 ((string)l["PARENT_CASE_ID"], (string)l["CASE_ID"], (string)l["CHILD_CASE_ID"], (string)l["CHILD_CASE_TYPE"])));
+            Assert.Equal(new[] { 20, 15, 10 }, Rows("SELECT WORK_STATUS FROM tally_work_order_detail WHERE WORK_ORDER_ID = @workOrder ORDER BY LINE_ID", new { workOrder }).Select(r => Convert.ToInt32(r["WORK_STATUS"])));
         }
     }
 }
