@@ -107,7 +107,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     try
                     {
-                        _repo.Delete<receipt_equipment_detail>(c => c.RECEIPT_ID == receiptId && caseIds.Contains(c.EQUIPMENT_UDF3));
+                        _repo.Delete<receipt_equipment_detail>(c => c.RECEIPT_ID == receiptId && details.Select(d => d.CASE_ID).Contains(c.EQUIPMENT_UDF3));
                         _repo.Delete<receipt_equipment_status>(c => c.RECEIPT_ID == receiptId && lineIds.Contains(c.LINE_ID.Value));
                         _unitofWork.Commit(true);
                         _inboundInfoService.DeleteReceiptDetail(sqlparams);

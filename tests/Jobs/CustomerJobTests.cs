@@ -1650,5 +1650,23 @@ namespace SCM.WMS7.Tests.Jobs
                 ((string)l["PARENT_CASE_ID"], (string)l["CASE_ID"], (string)l["CHILD_CASE_ID"], (string)l["CHILD_CASE_TYPE"])));
             Assert.Equal(new[] { 20, 15, 10 }, Rows("SELECT WORK_STATUS FROM tally_work_order_detail WHERE WORK_ORDER_ID = @workOrder ORDER BY LINE_ID", new { workOrder }).Select(r => Convert.ToInt32(r["WORK_STATUS"])));
         }
+
+        [Fact]
+        public async Task K2_Lorrovex_deleting_two_cases_keeps_the_equipment_of_the_case_whose_line_is_no_longer_new()
+        {
+            var receipt = Key("R");
+            var (open, received) = ("C1" + receipt, "C2" + receipt);
+            Exec("INSERT INTO receipt (RECEIPT_ID, RECEIPT_STATUS_SC) VALUES (@receipt, 10); INSERT INTO receipt_detail (RECEIPT_ID, LINE_ID, SKU_ID, CASE_ID, EXPECTED_QTY, REJECTED_QTY, RECEIPT_STATUS_SC)"
+                 + " VALUES (@receipt, 1, 'SA', @open, 2, 0, 10), (@receipt, 2, 'SB', @received, 3, 0, 40)", new { receipt, open, received });
+            foreach (var box in new[] { open, received })
+                await Post("ReceiptEquipmentDetailService", new object[] { new { method = "Init", args = new { receiptId = receipt, equipmentId = "E" + box } },
+                    new { method = "Create", args = new { data = new { RECEIPT_ID = receipt, EQUIPMENT_NO = "E" + box, EQUIPMENT_UDF3 = box } } } });
+
+            var results = (JArray)await Post("LorrovexService/DeleteReceiptDetailByCaseId", new { receiptId = receipt, caseId = open + "," + received });
+
+            Assert.Equal(new[] { (open, "Y"), (received, "N") }, results.Select(r => ((string)r["DATA_ID"], (string)r["IS_OK"])));
+            Assert.Equal(new[] { received }, Rows("SELECT CASE_ID FROM receipt_detail WHERE RECEIPT_ID = @receipt", new { receipt }).Select(r => (string)r["CASE_ID"]));
+            Assert.Equal(new[] { received }, Rows("SELECT EQUIPMENT_UDF3 FROM receipt_equipment_detail WHERE RECEIPT_ID = @receipt", new { receipt }).Select(r => (string)r["EQUIPMENT_UDF3"]));
+        }
     }
 }
