@@ -226,7 +226,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                         // 删除计划和计划明细
                         guids = childPlanDetails.Select(n => n.GUID).ToList();
-                        _repo.BatchDelete<tally_packing_plan_detail>(n => guids.Contains(n.PACKING_PLAN_GUID));
+                        _repo.BatchDelete<tally_packing_plan_detail>(n => guids.Contains(n.GUID));
                         if ("Y" == plan.IS_CHILD_CASE_ID)
                         {
                             _repo.Delete(plan);

@@ -1668,5 +1668,37 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { received }, Rows("SELECT CASE_ID FROM receipt_detail WHERE RECEIPT_ID = @receipt", new { receipt }).Select(r => (string)r["CASE_ID"]));
             Assert.Equal(new[] { received }, Rows("SELECT EQUIPMENT_UDF3 FROM receipt_equipment_detail WHERE RECEIPT_ID = @receipt", new { receipt }).Select(r => (string)r["EQUIPMENT_UDF3"]));
         }
+
+        [Fact]
+        public async Task K2_Lorrovex_revoking_a_child_case_deletes_its_plan_lines_as_their_qty_goes_back_to_the_order()
+        {
+            var key = Key("");
+            var (order, carton, parent, first, second) = ("SO" + key, "CT" + key, "P" + key, "A" + key, "B" + key);
+            Exec("INSERT INTO shipping_order (SHIPPING_ORDER_ID, ORDER_STATUS_SC, TOTAL_ORDER_QTY) VALUES (@order, 10, 10);"
+                 + " INSERT INTO shipping_order_detail (SHIPPING_ORDER_ID, LINE_ID, SKU_ID, ORDER_QTY, UOM_ID, ORDER_STATUS_SC) VALUES (@order, 1, 'SA', 4, 'EA', 10), (@order, 2, 'SB', 6, 'EA', 10);"
+                 + " INSERT INTO carton (CARTON_ID, IS_ACTIVE, LENGTH, WIDTH, HEIGHT, VOLUME, GROSS_WGT, NET_WGT, TARE_WGT) VALUES (@carton, 'Y', 10, 20, 30, 0, 0, 0, 1.5);"
+                 + " INSERT IGNORE INTO next_number_gen (KEY_NAME, ALPHA_PREFIX, BUFFER_SIZE, IS_DATE_BASED, IS_GUID, IS_INCREASE_LENGTH, IS_REF_TO_TABLE, IS_RESET_MONTH, IS_RESET_YEAR, LEADING_ZEROS, NEXT_NUMBER, TOTAL_LENGTH, WH_ID)"
+                 + " VALUES ('WORK_ORDER_ID', 'TW', 1, 'N', 'N', 'Y', 'N', 'N', 'N', 'Y', 0, 8, @wh)", new { order, carton, wh = Warehouse });
+            await Post("LorrovexService/CreateTallyWorkOrder", new { shippingOrderId = order });
+            var workOrder = (string)Scalar("SELECT WORK_ORDER_ID FROM tally_work_order WHERE SHIPPING_ORDER_ID = @order", new { order });
+            // A pallet of two child cases: line 1 (2) in the first, line 2 (3) in the second.
+            await Post("TallyWorkPackingPlanService/BatchCreate", new
+            {
+                editDtos = new object[]
+                {
+                    new { GUID = "G" + parent, WORK_ORDER_ID = workOrder, CASE_ID = parent, CASE_TYPE = carton, CREATE_MODE = "SPU", IS_CHILD_CASE_ID = "N", SEQ_NO = 1, PLAN_QTY = 5m },
+                    new { GUID = "G" + first, WORK_ORDER_ID = workOrder, CASE_ID = first, CASE_TYPE = carton, CREATE_MODE = "SKU", IS_CHILD_CASE_ID = "Y", PARENT_ID = "G" + parent, PARENT_CASE_ID = parent, SEQ_NO = 1 },
+                    new { GUID = "G" + second, WORK_ORDER_ID = workOrder, CASE_ID = second, CASE_TYPE = carton, CREATE_MODE = "SKU", IS_CHILD_CASE_ID = "Y", PARENT_ID = "G" + parent, PARENT_CASE_ID = parent, SEQ_NO = 2 }
+                },
+                datas = new[] { new { PACKING_PLAN_GUID = "G" + first, WORK_ORDER_ID = workOrder, ORDER_LINE_ID = 1, PACKING_QTY = 2 }, new { PACKING_PLAN_GUID = "G" + second, WORK_ORDER_ID = workOrder, ORDER_LINE_ID = 2, PACKING_QTY = 3 } },
+                isAllMak = false
+            });
+
+            await Post("LorrovexService/RevokeOrderByCase", new { caseIds = new[] { first } });
+
+            Assert.Equal(new[] { "G" + second }, Rows("SELECT PACKING_PLAN_GUID FROM tally_packing_plan_detail WHERE WORK_ORDER_ID = @workOrder", new { workOrder }).Select(r => (string)r["PACKING_PLAN_GUID"]));
+            var lines = Rows("SELECT CAN_PACKING_QTY, COMPLETE_PACKING_QTY FROM tally_work_order_detail WHERE WORK_ORDER_ID = @workOrder ORDER BY LINE_ID", new { workOrder });
+            Assert.Equal(new[] { (4m, 0m), (3m, 3m) }, lines.Select(l => ((decimal)l["CAN_PACKING_QTY"], (decimal)l["COMPLETE_PACKING_QTY"])));
+        }
     }
 }
