@@ -101,6 +101,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             List<decimal> lineIds = details.Select(c => c.LINE_ID).ToList();
             List<object[]> sqlparams = lineIds.Select(s => new object[] { receiptId, Convert.ToDecimal(s) }).ToList();
             List<receipt_equipment_detail> allEquimentDetails = _repo.GetByQuery<receipt_equipment_detail>(c => c.RECEIPT_ID == receiptId && caseIds.Contains(c.EQUIPMENT_UDF3),true,false);
+            List<decimal> equipmentLineIds = allEquimentDetails.Where(c => details.Select(d => d.CASE_ID).Contains(c.EQUIPMENT_UDF3)).Select(c => c.LINE_ID).ToList();
             if (details.Count > 0)
             {
                 using (var transaction = _unitofWork.DataContext.Database.BeginTransaction(System.Data.IsolationLevel.ReadCommitted))
@@ -108,7 +109,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     try
                     {
                         _repo.Delete<receipt_equipment_detail>(c => c.RECEIPT_ID == receiptId && details.Select(d => d.CASE_ID).Contains(c.EQUIPMENT_UDF3));
-                        _repo.Delete<receipt_equipment_status>(c => c.RECEIPT_ID == receiptId && lineIds.Contains(c.LINE_ID.Value));
+                        _repo.Delete<receipt_equipment_status>(c => c.RECEIPT_ID == receiptId && equipmentLineIds.Contains(c.LINE_ID.Value));
                         _unitofWork.Commit(true);
                         _inboundInfoService.DeleteReceiptDetail(sqlparams);
                         transaction.Commit();

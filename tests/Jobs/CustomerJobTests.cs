@@ -1658,7 +1658,9 @@ namespace SCM.WMS7.Tests.Jobs
             var (open, received) = ("C1" + receipt, "C2" + receipt);
             Exec("INSERT INTO receipt (RECEIPT_ID, RECEIPT_STATUS_SC) VALUES (@receipt, 10); INSERT INTO receipt_detail (RECEIPT_ID, LINE_ID, SKU_ID, CASE_ID, EXPECTED_QTY, REJECTED_QTY, RECEIPT_STATUS_SC)"
                  + " VALUES (@receipt, 1, 'SA', @open, 2, 0, 10), (@receipt, 2, 'SB', @received, 3, 0, 40)", new { receipt, open, received });
-            foreach (var box in new[] { open, received })
+            await SysCodes(host.Client, "EquipmentStatus", 10, 20);
+            // The received case's equipment is entered first: its equipment line is 1, the open case's is 2.
+            foreach (var box in new[] { received, open })
                 await Post("ReceiptEquipmentDetailService", new object[] { new { method = "Init", args = new { receiptId = receipt, equipmentId = "E" + box } },
                     new { method = "Create", args = new { data = new { RECEIPT_ID = receipt, EQUIPMENT_NO = "E" + box, EQUIPMENT_UDF3 = box } } } });
 
@@ -1667,6 +1669,7 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { (open, "Y"), (received, "N") }, results.Select(r => ((string)r["DATA_ID"], (string)r["IS_OK"])));
             Assert.Equal(new[] { received }, Rows("SELECT CASE_ID FROM receipt_detail WHERE RECEIPT_ID = @receipt", new { receipt }).Select(r => (string)r["CASE_ID"]));
             Assert.Equal(new[] { received }, Rows("SELECT EQUIPMENT_UDF3 FROM receipt_equipment_detail WHERE RECEIPT_ID = @receipt", new { receipt }).Select(r => (string)r["EQUIPMENT_UDF3"]));
+            Assert.Equal(new[] { 1m, 1m }, Rows("SELECT LINE_ID FROM receipt_equipment_status WHERE RECEIPT_ID = @receipt", new { receipt }).Select(r => (decimal)r["LINE_ID"]));
         }
 
         [Fact]
