@@ -1581,7 +1581,6 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { 4m, 3m }, Rows("SELECT RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId }).Select(l => StockData.Dec(l["RECEIVED_QTY"])));
         }
 
-        [Fact]
         /// <summary>A tally work order made by CreateTallyWorkOrder from a new shipping order of one line per quantity.</summary>
         private async Task<string> NewTallyWorkOrder(params decimal[] qtys)
         {
