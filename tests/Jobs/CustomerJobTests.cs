@@ -1702,5 +1702,18 @@ namespace SCM.WMS7.Tests.Jobs
             var lines = Rows("SELECT CAN_PACKING_QTY, COMPLETE_PACKING_QTY FROM tally_work_order_detail WHERE WORK_ORDER_ID = @workOrder ORDER BY LINE_ID", new { workOrder });
             Assert.Equal(new[] { (4m, 0m), (3m, 3m) }, lines.Select(l => ((decimal)l["CAN_PACKING_QTY"], (decimal)l["COMPLETE_PACKING_QTY"])));
         }
+
+        [Fact]
+        public async Task K2_Lorrovex_an_asn_received_by_lpn_gives_each_lines_history_the_sku_property_of_its_own_lot_line()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            var receipt = await Arrived(host.Client, goods, (goods.Sku, 4m), (goods.Sku2, 3m));
+            Exec("UPDATE receipt_detail_lot SET SKU_PROPERTY = CONCAT('P-', SKU_ID) WHERE RECEIPT_ID = @receipt", new { receipt });
+
+            await Post("LorrovexService/ReceiveByLpnAndCase", new { receiveType = "lpn", lpnId = Key("LP"), list = new[] { new { SKU_ID = goods.Sku }, new { SKU_ID = goods.Sku2 } }, Loc = goods.Dock, receiptId = receipt, serialFrom = "" });
+
+            var stored = Rows("SELECT SKU_ID, SKU_PROPERTY FROM receipt_detail_history WHERE RECEIPT_ID = @receipt ORDER BY SKU_ID", new { receipt });
+            Assert.Equal(new[] { (goods.Sku, "P-" + goods.Sku), (goods.Sku2, "P-" + goods.Sku2) }, stored.ConvertAll(r => ((string)r["SKU_ID"], (string)r["SKU_PROPERTY"])));
+        }
     }
 }

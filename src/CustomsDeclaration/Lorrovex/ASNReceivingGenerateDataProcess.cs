@@ -313,7 +313,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
                 }
                 detailHistory.LOC = loc;
                 detailHistory.SKU_PROPERTY = relatedDataExt.GetLotDetails()
-                    .FirstOrDefault(c => c.LINE_ID == c.LINE_ID)?.SKU_PROPERTY;
+                    .FirstOrDefault(c => c.LINE_ID == detailHistory.RECEIPT_LINE_ID)?.SKU_PROPERTY;
                 SetRdhLotAttr05(detailHistory);
                 SetRdhProduceDate(detailHistory);
             }
