@@ -318,7 +318,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
                 }
                 catch (Exception e)
                 {
-                    var errorList = inDetails.Where(x => x.TO_SKU_ID == itemKey.TO_SKU_ID && x.TO_LOT_ATTR07 == itemKey.TO_LOT_ATTR07);
+                    var errorList = inDetails.Where(x => x.TO_SKU_ID == itemKey.TO_SKU_ID && x.TO_LOT_ATTR01 == itemKey.TO_LOT_ATTR01 && x.TO_LOT_ATTR07 == itemKey.TO_LOT_ATTR07);
 
                     //添加异常信息
                     ResList.AddRange(BuildSyncResult(errorList, e.Message));
