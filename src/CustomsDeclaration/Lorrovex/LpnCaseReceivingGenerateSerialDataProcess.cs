@@ -272,9 +272,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
                     throw new BusinessException(string.Format(C.R("收货单中存在多条相同箱号{0}的数据，无法继续进行匹配型收货!"), caseNo));
                 }
 
-                if (receivingQty > skuList[skuId])
+                if (receivingQty > skuList.GetValueOrDefault(skuId, 0))
                 {
-                    throw new BusinessException(string.Format(C.R("箱号{0}中匹配物料{1}实际数量{2}大于预计数量{3}, 无法继续进行匹配型收货！"), caseNo, skuId, receivingQty, skuList[skuId]));
+                    throw new BusinessException(string.Format(C.R("箱号{0}中匹配物料{1}实际数量{2}大于预计数量{3}, 无法继续进行匹配型收货！"), caseNo, skuId, receivingQty, skuList.GetValueOrDefault(skuId, 0)));
                 }
             }
         }
