@@ -1715,5 +1715,17 @@ namespace SCM.WMS7.Tests.Jobs
             var stored = Rows("SELECT SKU_ID, SKU_PROPERTY FROM receipt_detail_history WHERE RECEIPT_ID = @receipt ORDER BY SKU_ID", new { receipt });
             Assert.Equal(new[] { (goods.Sku, "P-" + goods.Sku), (goods.Sku2, "P-" + goods.Sku2) }, stored.ConvertAll(r => ((string)r["SKU_ID"], (string)r["SKU_PROPERTY"])));
         }
+
+        [Fact]
+        public async Task K2_Lorrovex_an_asn_line_part_received_by_a_scan_is_received_by_lpn_for_its_remaining_qty_only()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            var receipt = await Arrived(host.Client, goods);
+            await Post("ElroRenService", new object[] { new { method = "SetReceivingDatas", args = new { datas = new[] { new { RECEIPT_ID = receipt, SKU_ID = goods.Sku, LOC = goods.Dock, SERIAL_NO = Key("SN"), LPN_ID = Key("LP"), RECEIVED_QTY = 1m } } } }, new { method = "ExecuteReceiving" } });
+
+            await Post("LorrovexService/ReceiveByLpnAndCase", new { receiveType = "lpn", lpnId = Key("LP"), list = new[] { new { SKU_ID = goods.Sku } }, Loc = goods.Dock, receiptId = receipt, serialFrom = "" });
+
+            Assert.Equal(4m, (decimal)Scalar("SELECT RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receipt AND SKU_ID = @sku", new { receipt, sku = goods.Sku }));
+        }
     }
 }

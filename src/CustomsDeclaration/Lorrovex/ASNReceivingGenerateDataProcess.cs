@@ -107,7 +107,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
 
             foreach (var itemDetail in relatedDataExt.GetDetails().Where(c => !skuIds.Contains(c.SKU_ID)))
             {
-                retList.AddRange(processor.GenerateRDH(itemDetail, itemDetail.EXPECTED_QTY));
+                retList.AddRange(processor.GenerateRDH(itemDetail, CommonMethod.GetDecReduce(itemDetail.EXPECTED_QTY, itemDetail.RECEIVED_QTY)));
             }
             //校验批属性5
             CheckeRdhLotAttr05(retList);
