@@ -1581,13 +1581,18 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { 4m, 3m }, Rows("SELECT RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId }).Select(l => StockData.Dec(l["RECEIVED_QTY"])));
         }
 
-        /// <summary>A tally work order made by CreateTallyWorkOrder from a new shipping order of one line per quantity.</summary>
+        /// <summary>
+        /// A tally work order made by CreateTallyWorkOrder from a new shipping order (ShippingOrderService.CreateOrder) of one
+        /// line per quantity (up to three), each of a SKU of its own: the owner's two and a third made like the first.
+        /// </summary>
         private async Task<string> NewTallyWorkOrder(params decimal[] qtys)
         {
-            var order = Key("SO");
-            Exec("INSERT INTO shipping_order (SHIPPING_ORDER_ID, ORDER_STATUS_SC, TOTAL_ORDER_QTY) VALUES (@order, 10, @total)", new { order, total = qtys.Sum() });
-            for (var line = 1; line <= qtys.Length; line++)
-                Exec("INSERT INTO shipping_order_detail (SHIPPING_ORDER_ID, LINE_ID, SKU_ID, ORDER_QTY, UOM_ID, ORDER_STATUS_SC) VALUES (@order, @line, @sku, @qty, 'EA', 10)", new { order, line, sku = "S" + line, qty = qtys[line - 1] });
+            var data = await OutboundData.Create(host);
+            var (order, skus) = ("SO" + data.Run, new[] { data.Sku, data.Sku2, "U" + data.Run });
+            Exec("INSERT INTO sku (OWNER_ID, SKU_ID, PACK_ID, IS_ACTIVE, WH_ID, SKU_NAME) SELECT OWNER_ID, @third, PACK_ID, IS_ACTIVE, WH_ID, @third FROM sku WHERE SKU_ID = @sku;"
+                 + " INSERT INTO sku_rule (OWNER_ID, SKU_ID, ALLOCATE_RULE_ID) SELECT OWNER_ID, @third, ALLOCATE_RULE_ID FROM sku_rule WHERE SKU_ID = @sku", new { third = skus[2], sku = data.Sku });
+            Assert.Equal(order, (string)await Post("ShippingOrderService/CreateOrder", new { SHIPPING_ORDER_ID = order, OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType,
+                ShippingOrderDetailList = qtys.Select((qty, i) => new { SKU_ID = skus[i], ORDER_QTY = qty }) }));
             NumberRule("WORK_ORDER_ID", "TW");
             await Post("LorrovexService/CreateTallyWorkOrder", new { shippingOrderId = order });
             return (string)Scalar("SELECT WORK_ORDER_ID FROM tally_work_order WHERE SHIPPING_ORDER_ID = @order", new { order });
@@ -1634,7 +1639,8 @@ namespace SCM.WMS7.Tests.Jobs
             async Task<string> Plan(string parent) => (string)((JArray)await Post("LorrovexService/CreateTallyPackingPlan", new { packingPlan = new { WORK_ORDER_ID = workOrder, CASE_TYPE = parent == null ? carton : small,
                 CREATE_MODE = parent == null ? "SPU" : "SKU", IS_CHILD_CASE_ID = parent == null ? "N" : "Y", PARENT_ID = parent }, count = 1 }))[0];
             var (big1, big2, big3) = (await Plan(null), await Plan(null), await Plan(null));
-            async Task Pack(string plan, decimal line, decimal qty) => await Post("LorrovexService/CreateTallyPackingPlanDetail", new { tallyWorkOrderDetail = new { WORK_ORDER_ID = workOrder, LINE_ID = line, SKU_ID = "S" + line }, packingPlanGuid = plan, packingQty = qty });
+            async Task Pack(string plan, decimal line, decimal qty) => await Post("LorrovexService/CreateTallyPackingPlanDetail", new { tallyWorkOrderDetail = new { WORK_ORDER_ID = workOrder, LINE_ID = line,
+                SKU_ID = Scalar("SELECT SKU_ID FROM tally_work_order_detail WHERE WORK_ORDER_ID = @workOrder AND LINE_ID = @line", new { workOrder, line }) }, packingPlanGuid = plan, packingQty = qty });
             foreach (var (parent, line, qty) in new[] { (big1, 1m, 2m), (big1, 1m, 2m), (big2, 2m, 6m) })
                 await Pack(await Plan(parent), line, qty);
             await Pack(big3, 1m, 1m);
@@ -1675,14 +1681,9 @@ namespace SCM.WMS7.Tests.Jobs
         public async Task K2_Lorrovex_revoking_a_child_case_deletes_its_plan_lines_as_their_qty_goes_back_to_the_order()
         {
             var key = Key("");
-            var (order, carton, parent, first, second) = ("SO" + key, "CT" + key, "P" + key, "A" + key, "B" + key);
-            Exec("INSERT INTO shipping_order (SHIPPING_ORDER_ID, ORDER_STATUS_SC, TOTAL_ORDER_QTY) VALUES (@order, 10, 10);"
-                 + " INSERT INTO shipping_order_detail (SHIPPING_ORDER_ID, LINE_ID, SKU_ID, ORDER_QTY, UOM_ID, ORDER_STATUS_SC) VALUES (@order, 1, 'SA', 4, 'EA', 10), (@order, 2, 'SB', 6, 'EA', 10);"
-                 + " INSERT INTO carton (CARTON_ID, IS_ACTIVE, LENGTH, WIDTH, HEIGHT, VOLUME, GROSS_WGT, NET_WGT, TARE_WGT) VALUES (@carton, 'Y', 10, 20, 30, 0, 0, 0, 1.5);"
-                 + " INSERT IGNORE INTO next_number_gen (KEY_NAME, ALPHA_PREFIX, BUFFER_SIZE, IS_DATE_BASED, IS_GUID, IS_INCREASE_LENGTH, IS_REF_TO_TABLE, IS_RESET_MONTH, IS_RESET_YEAR, LEADING_ZEROS, NEXT_NUMBER, TOTAL_LENGTH, WH_ID)"
-                 + " VALUES ('WORK_ORDER_ID', 'TW', 1, 'N', 'N', 'Y', 'N', 'N', 'N', 'Y', 0, 8, @wh)", new { order, carton, wh = Warehouse });
-            await Post("LorrovexService/CreateTallyWorkOrder", new { shippingOrderId = order });
-            var workOrder = (string)Scalar("SELECT WORK_ORDER_ID FROM tally_work_order WHERE SHIPPING_ORDER_ID = @order", new { order });
+            var (carton, parent, first, second) = ("CT" + key, "P" + key, "A" + key, "B" + key);
+            Exec("INSERT INTO carton (CARTON_ID, IS_ACTIVE, LENGTH, WIDTH, HEIGHT, VOLUME, GROSS_WGT, NET_WGT, TARE_WGT) VALUES (@carton, 'Y', 10, 20, 30, 0, 0, 0, 1.5)", new { carton });
+            var workOrder = await NewTallyWorkOrder(4m, 6m);
             // A pallet of two child cases: line 1 (2) in the first, line 2 (3) in the second.
             await Post("TallyWorkPackingPlanService/BatchCreate", new
             {
