@@ -1659,10 +1659,14 @@ namespace SCM.WMS7.Tests.Jobs
         [Fact]
         public async Task K2_Lorrovex_deleting_two_cases_keeps_the_equipment_of_the_case_whose_line_is_no_longer_new()
         {
-            var receipt = Key("R");
-            var (open, received) = ("C1" + receipt, "C2" + receipt);
-            Exec("INSERT INTO receipt (RECEIPT_ID, RECEIPT_STATUS_SC) VALUES (@receipt, 10); INSERT INTO receipt_detail (RECEIPT_ID, LINE_ID, SKU_ID, CASE_ID, EXPECTED_QTY, REJECTED_QTY, RECEIPT_STATUS_SC)"
-                 + " VALUES (@receipt, 1, 'SA', @open, 2, 0, 10), (@receipt, 2, 'SB', @received, 3, 0, 40)", new { receipt, open, received });
+            var goods = NewGoodsOfTwo(palletized: false);
+            var (open, received) = ("C" + goods.Sku, "C" + goods.Sku2);
+            // The owner's PO flow without its arrival step, so a line of a new receipt is received as it is.
+            Exec("DELETE l FROM owner_rp_setting_list l JOIN owner_rp_setting s ON s.ORPS_GUID = l.ORPS_GUID WHERE s.OWNER_ID = @o AND l.EXECUTE_STEP_SC = 20; UPDATE owner_rp_setting SET IS_ARRIVAL = 'N' WHERE OWNER_ID = @o", new { o = goods.Owner });
+            var receipt = (string)Assert.Single((JArray)await Post("ReceiptAppService/CreateReceiptAsPossible", new { editDTOs = new[] { new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual",
+                ReceiptDetailList = new[] { new { SKU_ID = goods.Sku, EXPECTED_QTY = 2m, UOM_ID = "EA", CASE_ID = open }, new { SKU_ID = goods.Sku2, EXPECTED_QTY = 3m, UOM_ID = "EA", CASE_ID = received } } } } }))["DATA_ID"];
+            // Only the second case's line is received (40): the first stays New.
+            Assert.Equal("Y", (string)Assert.Single((JArray)await Post("ReceiptReceivingAppService/AutoReceivingAsPossible", new { receiptId = receipt, lineIds = new[] { 2m } }))["IS_OK"]);
             await SysCodes(host.Client, "EquipmentStatus", 10, 20);
             // The received case's equipment is entered first: its equipment line is 1, the open case's is 2.
             foreach (var box in new[] { received, open })
