@@ -1403,24 +1403,29 @@ namespace SCM.WMS7.Tests.Jobs
         [Fact]
         public async Task K2_Lorrovex_refreshing_a_work_order_whose_line_is_partly_reviewed_stores_the_line_and_order_as_part_reviewed()
         {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var order = await data.AllocatedOrder(5m);
+            await Post("ShippingPickService/ConfirmPick", new { pickIds = data.Picks(order) });
             await SysCodes(host.Client, "TallyWorkStatus", 10, 20, 30, 40, 50, 60);
             NumberRule("WORK_ORDER_ID", "TW");
-            var (order, carton) = (Key("SO"), Key("CT"));
-            Exec("INSERT INTO shipping_order (SHIPPING_ORDER_ID, ORDER_STATUS_SC, TOTAL_ORDER_QTY) VALUES (@order, 10, 5);"
-                 + " INSERT INTO shipping_order_detail (SHIPPING_ORDER_ID, LINE_ID, SKU_ID, ORDER_QTY, UOM_ID, ORDER_STATUS_SC) VALUES (@order, 1, 'SA', 5, 'EA', 10);"
-                 + " INSERT INTO carton (CARTON_ID, IS_ACTIVE, LENGTH, WIDTH, HEIGHT, VOLUME, GROSS_WGT, NET_WGT, TARE_WGT) VALUES (@carton, 'Y', 10, 20, 30, 0, 0, 0, 1.5)", new { order, carton });
+            var carton = Key("CT");
+            Exec("INSERT INTO carton (CARTON_ID, IS_ACTIVE, LENGTH, WIDTH, HEIGHT, VOLUME, GROSS_WGT, NET_WGT, TARE_WGT) VALUES (@carton, 'Y', 10, 20, 30, 0, 0, 0, 1.5)", new { carton });
             await Post("LorrovexService/CreateTallyWorkOrder", new { shippingOrderId = order });
             var workOrder = (string)Scalar("SELECT WORK_ORDER_ID FROM tally_work_order WHERE SHIPPING_ORDER_ID = @order", new { order });
+            var box = workOrder + "-1";
             await Post("TallyWorkPackingPlanService/BatchCreate", new
             {
-                editDtos = new[] { new { WORK_ORDER_ID = workOrder, CASE_ID = workOrder + "-1", CASE_TYPE = carton, CREATE_MODE = "SPU", IS_CHILD_CASE_ID = "N", SEQ_NO = 1 } },
-                datas = new[] { new { WORK_ORDER_ID = workOrder, ORDER_LINE_ID = 1, PACKING_QTY = 5 } },
+                editDtos = new[] { new { WORK_ORDER_ID = workOrder, SHIPPING_ORDER_ID = order, CASE_ID = box, CASE_TYPE = carton, CREATE_MODE = "SPU", IS_CHILD_CASE_ID = "N", SEQ_NO = 1 } },
+                datas = new[] { new { WORK_ORDER_ID = workOrder, ORDER_LINE_ID = 1, SKU_ID = data.Sku, PACKING_QTY = 5m } },
                 isAllMak = true
             });
-            // The case is tallied in full (5) and 3 of it reviewed.
-            Exec("INSERT INTO tally_packing_actual_detail (GUID, WORK_ORDER_ID, CASE_ID, ORDER_LINE_ID, SKU_ID, PACKING_QTY, REVIEW_QTY, PACKING_PLAN_GUID)"
-                 + " SELECT CONCAT(GUID, '-A'), WORK_ORDER_ID, CASE_ID, 1, 'SA', 5, 3, GUID FROM tally_work_packing_plan WHERE WORK_ORDER_ID = @workOrder;"
-                 + " UPDATE tally_work_packing_plan SET WORK_STATUS = 35 WHERE WORK_ORDER_ID = @workOrder", new { workOrder });
+            // The plan line is stored with no tally quantity (null), which the tally scan does not take for 0.
+            Exec("UPDATE tally_packing_plan_detail SET TALLY_QTY = 0 WHERE WORK_ORDER_ID = @workOrder", new { workOrder });
+            // The case is tallied in full by five serials and three of them are reviewed.
+            var serials = Enumerable.Range(1, 5).Select(n => "N" + n + data.Run).ToList();
+            await Post("LorrovexService/TallyConfirmNew", new { ScanningInfos = serials.Select(sn => new { CASE_ID = box, SKU_ID = data.Sku, SN = sn, SN_TYPE = "SERIAL_NO", SCANNING_QTY = 1m }), CaseId = box, OrderId = workOrder });
+            await Post("LorrovexService/PackingPlanReviewBySn", new { caseId = box, sn = "", reviewQty = 0m, serialNos = serials.Take(3), reveiewType = "SERIAL_NO" });
 
             await Post("LorrovexService/RefreshOrderStatus", new { tallyWorkId = workOrder });
 
