@@ -1372,15 +1372,21 @@ namespace SCM.WMS7.Tests.Jobs
         public async Task K2_Lorrovex_cancelling_three_picked_serials_of_a_pick_of_two_is_refused_by_its_pick_check_and_keeps_them()
         {
             var data = await OutboundData.Create(host);
+            await data.StockupFlow();
             await data.Stock(10);
             await data.InterceptData();
-            var (order, _) = await data.PickedOrder(2, 1);
+            Exec("UPDATE sku_rule SET IS_SERIAL = 'Y' WHERE OWNER_ID = @owner AND SKU_ID = @sku", new { owner = data.Owner, sku = data.Sku });
+            // Three serials of the SKU in stock on its LPN.
             var serials = new[] { "1", "2", "3" }.Select(n => "N" + n + data.Run).ToArray();
             foreach (var serial in serials)
-                Exec("INSERT INTO inv_serial (SERIAL_GUID, SERIAL_NO, OWNER_ID, SKU_ID, LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, PACK_QTY, SERIAL_STATUS, DATA_STATUS, RECEIPT_LINE_ID, SHIPPING_ORDER_ID, ORDER_LINE_ID, WH_ID)"
-                     + " VALUES (@serial, @serial, @owner, @sku, @lot, CONCAT('K', @lot), 'PICKTO', @lpn, '*', 1, 30, 0, 0, @order, 1, 'T1.W1');"
-                     + " INSERT INTO shipping_serial_detail_history (SDH_GUID, SERIAL_GUID, SERIAL_NO, SHIPPING_ORDER_ID, SHIPPING_ORDER_LINE, OWNER_ID, SKU_ID, LPN_ID, CASE_ID) VALUES (@serial, @serial, @serial, @order, 1, @owner, @sku, @lpn, '*')",
-                    new { serial, owner = data.Owner, sku = data.Sku, lot = data.Lot, lpn = data.Lpn, order });
+                Exec("INSERT INTO inv_serial (SERIAL_GUID, SERIAL_NO, OWNER_ID, SKU_ID, LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, PACK_QTY, SERIAL_STATUS, DATA_STATUS, RECEIPT_LINE_ID)"
+                     + " VALUES (@serial, @serial, @owner, @sku, @lot, CONCAT('K', @lot), @loc, @lpn, '*', 1, 10, 0, 0)", new { serial, owner = data.Owner, sku = data.Sku, lot = data.Lot, loc = data.Loc, lpn = data.Lpn });
+            var order = await data.CreateOrder(4, 3);
+            Assert.DoesNotContain((JArray)await data.Post("OutboundInfoService/AutoStockup", new { shippingorderids = order }), r => (string)r["IS_OK"] == "N");
+            await Post("LorrovexService/SaveTaskAssignment", new { taskAssignmentDto = new { ASSIGN_BY = "admin", ASSIGN_DATE = DateTime.Now, StockupDetailList = new[] { new { SHIPPING_ORDER_ID = order } } } });
+            // Two picks of line 1: one of 2 with the first two serials, one of 1 with the third.
+            foreach (var (qty, picked) in new[] { (2m, serials[..2]), (1m, serials[2..]) })
+                await Post("LorrovexService/StockupPick", new { orderId = order, loc = data.Loc, lpnId = data.Lpn, caseId = "*", skuId = data.Sku, pickQty = qty, serials = picked });
             // The outbound cancel location (SYS-10014) that cancelled serials go to, set for this case only.
             var cancelLoc = "C" + data.Loc;
             Exec("INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, VOLUME, Y_COORD) VALUES (@cancelLoc, @cancelLoc, 'Y', 'OK', 0, 0);"
@@ -1397,7 +1403,7 @@ namespace SCM.WMS7.Tests.Jobs
             var kept = Rows("SELECT SERIAL_STATUS, SHIPPING_ORDER_ID FROM inv_serial WHERE SERIAL_NO IN (@a, @b, @c)", new { a = serials[0], b = serials[1], c = serials[2] });
             Assert.Equal(3, kept.Count);
             Assert.All(kept, s => Assert.Equal((30, order), (Convert.ToInt32(s["SERIAL_STATUS"]), (string)s["SHIPPING_ORDER_ID"])));
-            Assert.Equal(2m, Convert.ToDecimal(Scalar("SELECT PICKED_QTY FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order AND ORDER_LINE_ID = 1", new { order })));
+            Assert.Equal(3m, Convert.ToDecimal(Scalar("SELECT SUM(PICKED_QTY) FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order AND ORDER_LINE_ID = 1", new { order })));
         }
 
         [Fact]
