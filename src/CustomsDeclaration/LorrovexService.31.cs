@@ -73,7 +73,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             var details = caseDetails.Where(n => n.PACKING_PLAN_GUID == plan.GUID).ToList();
                             foreach (var detail in details)
                             {
-                                if (plan.IS_CHILD_CASE_ID == "Y") //母箱
+                                if (plan.IS_CHILD_CASE_ID == "N") //母箱
                                 {
                                     detail.CASE_ID = plan.CASE_ID;
                                 }
@@ -89,14 +89,14 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             plan.PLAN_QTY = details.Sum(n => n.PACKING_QTY);
                         }
                         //母箱的数量更新回去
-                        plans.Where(n => n.IS_CHILD_CASE_ID == "N").ToList().ForEach(n => { n.PLAN_QTY = plans.Where(a => a.PARENT_CASE_ID == a.CASE_ID).Sum(b => b.PLAN_QTY); });
+                        plans.Where(n => n.IS_CHILD_CASE_ID == "N").ToList().ForEach(n => { n.PLAN_QTY += plans.Where(a => a.PARENT_CASE_ID == n.CASE_ID).Sum(b => b.PLAN_QTY); });
 
 
                         //修改明细的状态
                         workdetails.ForEach(n =>
                         {
                             n.WORK_STATUS = n.ORDER_QTY == n.COMPLETE_PACKING_QTY ? TallyWorkStatus.Order :
-                            (n.CAN_PACKING_QTY == 0 ? TallyWorkStatus.New : TallyWorkStatus.PartOrder);
+                            (n.COMPLETE_PACKING_QTY == 0 ? TallyWorkStatus.New : TallyWorkStatus.PartOrder);
                         });
                         OrderUpdateWorkOrder(workOrderId);
 

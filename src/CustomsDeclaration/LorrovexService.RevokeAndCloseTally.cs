@@ -281,10 +281,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     itemTallyWorkStatus.EXECUTE_BY = LoginUser.UserID;
                     itemTallyWorkStatus.EXECUTE_B_DATE = DateTime.Now;
                     itemTallyWorkStatus.EXECUTE_E_DATE = DateTime.Now;
-                }
 
-                AutoFillModelData(itemTallyWorkStatus);
-                _repo.Update(itemTallyWorkStatus);
+                    AutoFillModelData(itemTallyWorkStatus);
+                    _repo.Update(itemTallyWorkStatus);
+                }
 
                 // 新增操作日志
                 AddTallyWorkOrderOperation(tallyWorkId, string.Empty, TallyWorkOrderOperation.Tally_Work_Order_Close);
@@ -331,10 +331,10 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     itemTallyWorkStatus.EXECUTE_BY = null;
                     itemTallyWorkStatus.EXECUTE_B_DATE = null;
                     itemTallyWorkStatus.EXECUTE_E_DATE = null;
-                }
 
-                AutoFillModelData(itemTallyWorkStatus);
-                _repo.Update(itemTallyWorkStatus);
+                    AutoFillModelData(itemTallyWorkStatus);
+                    _repo.Update(itemTallyWorkStatus);
+                }
 
                 // 新增操作日志
                 AddTallyWorkOrderOperation(tallyWorkId, string.Empty, TallyWorkOrderOperation.Revoke_Tally_Work_Order_Close);
@@ -443,7 +443,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             _tallyWorkOrder.UPDATED_DATE = updateDate;
 
             // 更新工单状态记录
-            var details = _tallyWorkStatus;
+            var details = TallyWorkStatuss;
             var itemStatus = details.FirstOrDefault(c => c.STATUS == workStatus);
 
             if (itemStatus != null)

@@ -1334,5 +1334,414 @@ namespace SCM.WMS7.Tests.Jobs
             var row = Assert.Single((JArray)await Post("GarbetroService/SearchShippingDistributeDatas", new { lpnIds = new[] { data.Lpn } }));
             Assert.Equal((customer, 6m, 6m), ((string)row["CUSTOMER_ID"], (decimal)row["ORDER_QTY"], (decimal)row["DISTRIBUTE_QTY"]));
         }
+
+        [Fact]
+        public async Task K4_Garbetro_the_multi_sku_listing_of_a_wave_of_a_one_sku_and_a_two_sku_order_gives_the_two_sku_order_only()
+        {
+            var data = await OutboundData.Create(host);
+            var template = await data.WaveTemplate();
+            await data.TemplateRun(template);
+            await data.CreateOrder(2);
+            var multi = await data.CreateOrder(4, 3);
+            var waveId = (string)Assert.Single((JArray)await Post("WaveTemplateAppService/CreateWaves", new { ids = new[] { template } }))["NEW_ID"];
+
+            var listed = (JArray)await Post("GarbetroService/GetAllMultiSkuOrders", new { queryModel = new { Items = new[] { new { Field = "WAVE_ID", Method = "Equal", Value = waveId } } } });
+            Assert.Equal(multi, (string)Assert.Single(listed)["SHIPPING_ORDER_ID"]);
+        }
+
+        [Fact]
+        public async Task K2_Lorrovex_two_stockup_picks_of_one_line_at_once_leave_its_stockup_line_picked_as_much_as_its_pick_lines()
+        {
+            var data = await OutboundData.Create(host);
+            await data.StockupFlow();
+            await data.Stock(10);
+            var order = await data.CreateOrder(4, 3);
+            Assert.DoesNotContain((JArray)await data.Post("OutboundInfoService/AutoStockup", new { shippingorderids = order }), r => (string)r["IS_OK"] == "N");
+            Assert.All((JArray)await Post("LorrovexService/SaveTaskAssignment", new { taskAssignmentDto = new { ASSIGN_BY = "admin", ASSIGN_DATE = DateTime.Now, StockupDetailList = new[] { new { SHIPPING_ORDER_ID = order } } } }),
+                r => Assert.Equal("Y", (string)r["IS_OK"]));
+            var pick = new { orderId = order, loc = data.Loc, lpnId = data.Lpn, caseId = "*", skuId = data.Sku, pickQty = 2m };
+
+            await Task.WhenAll(TryPost(host.Client, "LorrovexService/StockupPick", pick), TryPost(host.Client, "LorrovexService/StockupPick", pick));
+
+            var picked = Convert.ToDecimal(Scalar("SELECT SUM(PICKED_QTY) FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order AND ORDER_LINE_ID = 1", new { order }));
+            Assert.True(picked > 0);
+            Assert.Equal(picked, Convert.ToDecimal(Scalar("SELECT PICKED_QTY FROM shipping_stockup_detail WHERE SHIPPING_ORDER_ID = @order AND ORDER_LINE_ID = 1", new { order })));
+        }
+
+        [Fact]
+        public async Task K2_Lorrovex_cancelling_three_picked_serials_of_a_pick_of_two_is_refused_by_its_pick_check_and_keeps_them()
+        {
+            var data = await OutboundData.Create(host);
+            await data.StockupFlow();
+            await data.Stock(10);
+            await data.InterceptData();
+            Exec("UPDATE sku_rule SET IS_SERIAL = 'Y' WHERE OWNER_ID = @owner AND SKU_ID = @sku", new { owner = data.Owner, sku = data.Sku });
+            // Three serials of the SKU in stock on its LPN.
+            var serials = new[] { "1", "2", "3" }.Select(n => "N" + n + data.Run).ToArray();
+            foreach (var serial in serials)
+                Exec("INSERT INTO inv_serial (SERIAL_GUID, SERIAL_NO, OWNER_ID, SKU_ID, LOT, KEY_LOT, LOC, LPN_ID, CASE_ID, PACK_QTY, SERIAL_STATUS, DATA_STATUS, RECEIPT_LINE_ID)"
+                     + " VALUES (@serial, @serial, @owner, @sku, @lot, CONCAT('K', @lot), @loc, @lpn, '*', 1, 10, 0, 0)", new { serial, owner = data.Owner, sku = data.Sku, lot = data.Lot, loc = data.Loc, lpn = data.Lpn });
+            var order = await data.CreateOrder(4, 3);
+            Assert.DoesNotContain((JArray)await data.Post("OutboundInfoService/AutoStockup", new { shippingorderids = order }), r => (string)r["IS_OK"] == "N");
+            await Post("LorrovexService/SaveTaskAssignment", new { taskAssignmentDto = new { ASSIGN_BY = "admin", ASSIGN_DATE = DateTime.Now, StockupDetailList = new[] { new { SHIPPING_ORDER_ID = order } } } });
+            // Two picks of line 1: one of 2 with the first two serials, one of 1 with the third.
+            foreach (var (qty, picked) in new[] { (2m, serials[..2]), (1m, serials[2..]) })
+                await Post("LorrovexService/StockupPick", new { orderId = order, loc = data.Loc, lpnId = data.Lpn, caseId = "*", skuId = data.Sku, pickQty = qty, serials = picked });
+            // The outbound cancel location (SYS-10014) that cancelled serials go to, set for this case only.
+            var cancelLoc = "C" + data.Loc;
+            Exec("INSERT INTO location (LOC, LOC_NAME, IS_ACTIVE, STATUS, VOLUME, Y_COORD) VALUES (@cancelLoc, @cancelLoc, 'Y', 'OK', 0, 0);"
+                 + " INSERT INTO sys_setting (SYS_SETTING_ID, IS_AUTHORIZE_ROLE, VALUE) VALUES ('SYS-10014', 'N', @cancelLoc)", new { cancelLoc });
+            try
+            {
+                Assert.Contains("S01-2020921-repeat", await Refusal("LorrovexService/CancelPick", new { SerialCancelPicks = serials.Select(s => new { SERIAL_GUID = s, SERIAL_NO = s }) }));
+            }
+            finally
+            {
+                Exec("DELETE FROM sys_setting WHERE SYS_SETTING_ID = 'SYS-10014'");
+            }
+
+            var kept = Rows("SELECT SERIAL_STATUS, SHIPPING_ORDER_ID FROM inv_serial WHERE SERIAL_NO IN (@a, @b, @c)", new { a = serials[0], b = serials[1], c = serials[2] });
+            Assert.Equal(3, kept.Count);
+            Assert.All(kept, s => Assert.Equal((30, order), (Convert.ToInt32(s["SERIAL_STATUS"]), (string)s["SHIPPING_ORDER_ID"])));
+            Assert.Equal(3m, Convert.ToDecimal(Scalar("SELECT SUM(PICKED_QTY) FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order AND ORDER_LINE_ID = 1", new { order })));
+        }
+
+        [Fact]
+        public async Task K2_Lorrovex_refreshing_a_work_order_whose_line_is_partly_reviewed_stores_the_line_and_order_as_part_reviewed()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var order = await data.AllocatedOrder(5m);
+            await Post("ShippingPickService/ConfirmPick", new { pickIds = data.Picks(order) });
+            await SysCodes(host.Client, "TallyWorkStatus", 10, 20, 30, 40, 50, 60);
+            NumberRule("WORK_ORDER_ID", "TW");
+            var carton = Key("CT");
+            Exec("INSERT INTO carton (CARTON_ID, IS_ACTIVE, LENGTH, WIDTH, HEIGHT, VOLUME, GROSS_WGT, NET_WGT, TARE_WGT) VALUES (@carton, 'Y', 10, 20, 30, 0, 0, 0, 1.5)", new { carton });
+            await Post("LorrovexService/CreateTallyWorkOrder", new { shippingOrderId = order });
+            var workOrder = (string)Scalar("SELECT WORK_ORDER_ID FROM tally_work_order WHERE SHIPPING_ORDER_ID = @order", new { order });
+            var box = workOrder + "-1";
+            await Post("TallyWorkPackingPlanService/BatchCreate", new
+            {
+                editDtos = new[] { new { WORK_ORDER_ID = workOrder, SHIPPING_ORDER_ID = order, CASE_ID = box, CASE_TYPE = carton, CREATE_MODE = "SPU", IS_CHILD_CASE_ID = "N", SEQ_NO = 1 } },
+                datas = new[] { new { WORK_ORDER_ID = workOrder, ORDER_LINE_ID = 1, SKU_ID = data.Sku, PACKING_QTY = 5m } },
+                isAllMak = true
+            });
+            // The plan line is stored with no tally quantity (null), which the tally scan does not take for 0.
+            Exec("UPDATE tally_packing_plan_detail SET TALLY_QTY = 0 WHERE WORK_ORDER_ID = @workOrder", new { workOrder });
+            // The case is tallied in full by five serials and three of them are reviewed.
+            var serials = Enumerable.Range(1, 5).Select(n => "N" + n + data.Run).ToList();
+            await Post("LorrovexService/TallyConfirmNew", new { ScanningInfos = serials.Select(sn => new { CASE_ID = box, SKU_ID = data.Sku, SN = sn, SN_TYPE = "SERIAL_NO", SCANNING_QTY = 1m }), CaseId = box, OrderId = workOrder });
+            await Post("LorrovexService/PackingPlanReviewBySn", new { caseId = box, sn = "", reviewQty = 0m, serialNos = serials.Take(3), reveiewType = "SERIAL_NO" });
+
+            await Post("LorrovexService/RefreshOrderStatus", new { tallyWorkId = workOrder });
+
+            Assert.Equal(35, Convert.ToInt32(Scalar("SELECT WORK_STATUS FROM tally_work_order_detail WHERE WORK_ORDER_ID = @workOrder", new { workOrder })));
+            Assert.Equal(35, Convert.ToInt32(Scalar("SELECT WORK_STATUS FROM tally_work_order WHERE WORK_ORDER_ID = @workOrder", new { workOrder })));
+        }
+
+        [Fact]
+        public async Task K2_Lorrovex_completing_the_loading_of_a_loaded_and_a_part_loaded_load_completes_the_part_loaded_one()
+        {
+            var data = await OutboundData.Create(host);
+            await data.LoadFlow();
+            await data.Stock(10);
+            var loads = new List<string>();
+            foreach (var qty in new[] { 1m, 2m })
+            {
+                var (_, picks) = await data.PickedOrder(qty, qty);
+                var load = (string)await data.Post("LoadOrderService/AddLoadOrder", new { LOAD_MODE = "20" });
+                await data.Post("LoadOrderService/AddLoadOrderDetails", new { odDto = picks.Select(p => new { LOAD_ID = load, PICK_ID = p }).ToArray(), isCompleteLoad = true });
+                loads.Add(load);
+            }
+            await data.Post("LoadOrderService/LoadCompleteById", new { loadIds = new[] { loads[0] }, loadStatus = "30" });
+
+            Assert.Equal("", (string)await Post("LorrovexService/LoadOrderCompleted", new { loadIds = loads, loadStatus = "30" }));
+
+            Assert.Equal(new[] { "30", "30" }, loads.Select(load => (string)Scalar("SELECT LOAD_STATUS FROM load_order WHERE LOAD_ID = @load", new { load })));
+            Assert.NotNull(Scalar("SELECT EXECUTE_E_DATE FROM load_status WHERE ORDER_ID = @load AND STATUS = 30", new { load = loads[1] }));
+        }
+
+        [Fact]
+        public async Task K2_Lorrovex_a_scanned_lpn_of_a_line_to_inspect_is_not_exempt_and_one_of_an_exempt_line_is()
+        {
+            var receipt = ReceiptWithUdfs(("SA", 2m), ("SB", 3m));
+            var (inspected, exempt) = (Key("LP"), Key("LP"));
+            Exec("UPDATE receipt_detail SET LPN_ID = IF(LINE_ID = 1, @inspected, @exempt) WHERE RECEIPT_ID = @receipt; UPDATE receipt_detail_udf SET RD_UDF12 = '免检' WHERE RECEIPT_ID = @receipt AND LINE_ID = 2",
+                new { receipt, inspected, exempt });
+
+            var scanned = await Post("LorrovexService/SeachScanLpnCaseTotalQty", new { receiptId = receipt, lpnId = inspected, caseId = "" });
+            var scannedExempt = await Post("LorrovexService/SeachScanLpnCaseTotalQty", new { receiptId = receipt, lpnId = exempt, caseId = "" });
+
+            Assert.True((bool)scanned["NOT_EXEMPT"]);
+            Assert.False((bool)scannedExempt["NOT_EXEMPT"]);
+        }
+
+        [Fact]
+        public async Task K2_Lorrovex_saving_a_new_tally_work_order_logs_its_creation_under_its_new_id()
+        {
+            var order = Key("SO");
+            NumberRule("WORK_ORDER_ID", "TW");
+
+            Assert.Equal("Y", (string)(await Post("LorrovexService/SaveTallyOrder", new { dto = new { SHIPPING_ORDER_ID = order, CUSTOMER_NAME = "New tally" }, IsOnlySaveUdf = false }))["IS_OK"]);
+
+            var workOrder = (string)Scalar("SELECT WORK_ORDER_ID FROM tally_work_order WHERE SHIPPING_ORDER_ID = @order", new { order });
+            var logged = Assert.Single(Rows("SELECT OPERATION_STATUS, OPERATION_PAR FROM inventory_operation WHERE INVENTORY_ID = @workOrder", new { workOrder }));
+            Assert.Equal(("Success", "理货加工单执行新建"), ((string)logged["OPERATION_STATUS"], (string)logged["OPERATION_PAR"]));
+        }
+
+        /// <summary>
+        /// A MIBENEX order of 4 of the SKU (lot attributes B1, unit size 1) converted by MIBENEXService.AutoAllocate onto the
+        /// stock's location: its line 1 is deleted and line 2 takes the 4 there. The line's lot attributes are set in SQL, as
+        /// the order's creation and the conversion keep none of them.
+        /// </summary>
+        private async Task<(OutboundData data, string order)> MibenexConvertedOrder()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            Exec("UPDATE lot_attribute SET LOT_ATTR02 = 'B1', LOT_ATTR03 = '1.00', LOT_ATTR04 = '1.00', LOT_ATTR28 = 0, LOT_ATTR29 = 0, LOT_ATTR30 = 0 WHERE LOT = @lot", new { lot = data.Lot });
+            var order = await data.CreateOrder(4m);
+            const string lot = "UPDATE shipping_detail_lot SET LOT_ATTR02 = 'B1', LOT_ATTR03 = '1.00', LOT_ATTR04 = '1.00' WHERE SHIPPING_ORDER_ID = @order";
+            Exec(lot, new { order });
+            await Post("MIBENEXService/AutoAllocate", new { shippingOrderId = order });
+            Exec(lot, new { order });
+            Assert.Equal(2m, (decimal)Scalar("SELECT LINE_ID FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @order", new { order }));
+            return (data, order);
+        }
+
+        [Fact]
+        public async Task K17_MIBENEX_one_key_allocate_and_pick_of_the_line_its_conversion_deleted_is_refused_as_a_missing_line()
+        {
+            var (data, order) = await MibenexConvertedOrder();
+
+            Assert.Equal("明细不存在或已删除", await Refusal("MIBENEXService/OneKeyAllocatePick",
+                new { allocatePickDTO = new { ShippingOrderId = order, LineId = 1m, SkuId = data.Sku, Loc = data.Loc, LpnId = data.Lpn, PickQty = 2m } }));
+        }
+
+        [Fact]
+        public async Task K17_MIBENEX_one_key_allocate_and_pick_answers_the_pick_it_stored()
+        {
+            var (data, order) = await MibenexConvertedOrder();
+
+            var answer = (JArray)await Post("MIBENEXService/OneKeyAllocatePick",
+                new { allocatePickDTO = new { ShippingOrderId = order, LineId = 2m, SkuId = data.Sku, Loc = data.Loc, LpnId = data.Lpn, PickQty = 2m } });
+
+            var pick = Assert.Single(Rows("SELECT PICK_ID, LPN_ID, PICKED_QTY FROM shipping_pick_detail WHERE SHIPPING_ORDER_ID = @order", new { order }));
+            Assert.Equal((data.Lpn, 2m), ((string)pick["LPN_ID"], (decimal)pick["PICKED_QTY"]));
+            Assert.Equal(new[] { (string)pick["PICK_ID"] }, answer?.Select(p => (string)p));
+        }
+
+        [Fact]
+        public async Task K19_PELRIREL_page_2_of_the_pick_info_list_shows_the_groups_after_page_1()
+        {
+            // Two orders of two lines, each line one pick of its own: four groups of one row.
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var first = await data.AllocatedOrder(1m, 1m);
+            var second = await data.AllocatedOrder(2m, 2m);
+            object Page(int page) => new { searchParam = new { QueryModel = new { Items = new[] { new { Field = "OWNER_ID", Method = "Equal", Value = data.Owner } } },
+                PageInfo = new { CurrentPage = page, PageSize = 2, SortField = "PICK_ID", SortDirection = "ASC" } } };
+
+            var pages = new List<JArray> { (JArray)await Post("PELRIRELService/SearchPickInfo", Page(1)), (JArray)await Post("PELRIRELService/SearchPickInfo", Page(2)) };
+
+            Assert.Equal(new[] { (first, data.Sku, 1m), (first, data.Sku2, 1m), (second, data.Sku, 2m), (second, data.Sku2, 2m) },
+                pages.SelectMany(p => p).Select(g => ((string)g["SHIPPING_ORDER_ID"], (string)g["SKU_ID"], (decimal)g["ALLOCATED_QTY"])));
+        }
+
+        [Fact]
+        public async Task K11_MIVETRO_a_wave_total_pick_confirms_only_the_case_task_lines_its_quantity_covers_whole()
+        {
+            // A wave of one order (4 of the SKU, 3 of the second), its picks in one case task (WavePickTaskMode.Case).
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            Exec("UPDATE sku SET VOLUME = 0 WHERE OWNER_ID = @o", new { o = data.Owner });
+            var template = await data.WaveTemplate();
+            var order = await data.CreateOrder(4, 3);
+            await Post("OutboundInfoService/RunWave", new { waveTemplateId = template, shippingOrderIds = new[] { order } });
+            var wave = (string)Scalar("SELECT WAVE_ID FROM shipping_order WHERE SHIPPING_ORDER_ID = @order", new { order });
+            Exec("INSERT INTO generate_task_rule (GENERATE_TASK_RULE_ID, BILL_TYPE, EXCUTE_MODE) VALUES (@t, 'ShippingOrder', 'Allocated');"
+                 + "INSERT INTO generate_task_rule_detail (GENERATE_TASK_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE, TASK_DIMENSION, TASK_STATUS, PICK_TASK_TYPE) VALUES (@t, 1, 1, 'Y', 'OWNER_ID', '10', '50');"
+                 + "UPDATE wave_template SET GENERATE_TASK_RULE_ID = @t WHERE WAVE_TEMPLATE_ID = @t;"
+                 + "UPDATE location SET ZONE_ID = @t WHERE LOC = @l; INSERT INTO area_detail (AREA_ID, LINE_ID, ZONE_ID) VALUES (@t, 1, @t)", new { t = template, l = data.Loc });
+            NumberRule("WAVE_PICK_TASK", "WT");
+            await Post("WaveAppService/CreateWavePickTask", new { waveId = wave });
+            var guids = Rows("SELECT d.GUID FROM wave_pick_task_detail d JOIN wave_pick_task t ON t.TASK_ID = d.TASK_ID WHERE t.WAVE_ID = @wave", new { wave }).Select(r => (string)r["GUID"]).ToArray();
+            object Pick(decimal qty) => new object[] { new { method = "SetMivetroServiceOptions", args = new { mivetroServiceOptions = new { WAVE_ID = wave, WAVE_PICK_DETAIL_GUIDS = guids, SKU_ID = data.Sku, PICKED_QTY = qty } } }, new { method = "WaveTogetherPick" } };
+
+            // 2 covers neither line whole and there is no piece task: refused, nothing picked.
+            Assert.Contains("没有零拣任务", await Refusal("MIVETROService", Pick(2)));
+            await Post("MIVETROService", Pick(3));
+
+            Assert.Equal(new[] { (data.Sku, 10m), (data.Sku2, 30m) }, Rows("SELECT d.SKU_ID, d.PICK_STATUS FROM wave_pick_task_detail d JOIN wave_pick_task t ON t.TASK_ID = d.TASK_ID WHERE t.WAVE_ID = @wave ORDER BY d.SKU_ID", new { wave })
+                .Select(r => ((string)r["SKU_ID"], StockData.Dec(r["PICK_STATUS"]))));
+        }
+
+        [Fact]
+        public async Task K11_MIVETRO_batch_receiving_two_cases_of_a_pallet_receives_both_lines()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            var pallet = "PL" + goods.Sku;
+            var receiptId = (string)Assert.Single((JArray)await Post("ReceiptAppService/CreateReceiptAsPossible", new
+            {
+                editDTOs = new[] { new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual", ReceiptDetailList = new object[]
+                    { new { SKU_ID = goods.Sku, EXPECTED_QTY = 4m, UOM_ID = "EA", CASE_ID = "C" + goods.Sku, LPN_ID = pallet }, new { SKU_ID = goods.Sku2, EXPECTED_QTY = 3m, UOM_ID = "EA", CASE_ID = "C" + goods.Sku2, LPN_ID = pallet } } } }
+            }))["DATA_ID"];
+            await Post("ArrivalService/BatchExecute", new { datas = new[] { new { RECEIPT_ID = receiptId } } });
+
+            await Post("MIVETROService/BatchReceivingBycase", new { case_id = "C" + goods.Sku + ",C" + goods.Sku2, lpn_id = pallet, loc = goods.Dock });
+
+            Assert.Equal(new[] { 4m, 3m }, Rows("SELECT RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receiptId ORDER BY LINE_ID", new { receiptId }).Select(l => StockData.Dec(l["RECEIVED_QTY"])));
+        }
+
+        /// <summary>
+        /// A tally work order made by CreateTallyWorkOrder from a new shipping order (ShippingOrderService.CreateOrder) of one
+        /// line per quantity (up to three), each of a SKU of its own: the owner's two and a third made like the first.
+        /// </summary>
+        private async Task<string> NewTallyWorkOrder(params decimal[] qtys)
+        {
+            var data = await OutboundData.Create(host);
+            var (order, skus) = ("SO" + data.Run, new[] { data.Sku, data.Sku2, "U" + data.Run });
+            Exec("INSERT INTO sku (OWNER_ID, SKU_ID, PACK_ID, IS_ACTIVE, WH_ID, SKU_NAME) SELECT OWNER_ID, @third, PACK_ID, IS_ACTIVE, WH_ID, @third FROM sku WHERE SKU_ID = @sku;"
+                 + " INSERT INTO sku_rule (OWNER_ID, SKU_ID, ALLOCATE_RULE_ID) SELECT OWNER_ID, @third, ALLOCATE_RULE_ID FROM sku_rule WHERE SKU_ID = @sku", new { third = skus[2], sku = data.Sku });
+            Assert.Equal(order, (string)await Post("ShippingOrderService/CreateOrder", new { SHIPPING_ORDER_ID = order, OWNER_ID = data.Owner, ORDER_TYPE_SC = OutboundData.OrderType,
+                ShippingOrderDetailList = qtys.Select((qty, i) => new { SKU_ID = skus[i], ORDER_QTY = qty }) }));
+            NumberRule("WORK_ORDER_ID", "TW");
+            await Post("LorrovexService/CreateTallyWorkOrder", new { shippingOrderId = order });
+            return (string)Scalar("SELECT WORK_ORDER_ID FROM tally_work_order WHERE SHIPPING_ORDER_ID = @order", new { order });
+        }
+
+        [Fact]
+        public async Task K2_Lorrovex_a_tally_work_order_without_a_closed_step_record_is_closed_and_a_cancel_reopens_it()
+        {
+            var workOrder = await NewTallyWorkOrder(4m, 6m);
+
+            Assert.Equal("Y", (string)(await Post("LorrovexService/CloseTallyWorkOrder", new { tallyWorkId = workOrder }))["IS_OK"]);
+            Assert.Equal(150, Convert.ToInt32(Scalar("SELECT WORK_STATUS FROM tally_work_order WHERE WORK_ORDER_ID = @workOrder", new { workOrder })));
+            Assert.Equal("Y", (string)(await Post("LorrovexService/CancelCloseTallyWorkOrder", new { tallyWorkId = workOrder }))["IS_OK"]);
+            Assert.Equal(10, Convert.ToInt32(Scalar("SELECT WORK_STATUS FROM tally_work_order WHERE WORK_ORDER_ID = @workOrder", new { workOrder })));
+        }
+
+        [Fact]
+        public async Task K2_Lorrovex_deleting_a_packing_plan_renumbers_its_own_work_orders_cases_and_leaves_another_orders_cases_of_the_type()
+        {
+            var carton = Key("CT");
+            Exec("INSERT INTO carton (CARTON_ID, IS_ACTIVE, LENGTH, WIDTH, HEIGHT, VOLUME, GROSS_WGT, NET_WGT, TARE_WGT) VALUES (@carton, 'Y', 10, 20, 30, 0, 0, 0, 1.5)", new { carton });
+            var (first, second) = (await NewTallyWorkOrder(4m), await NewTallyWorkOrder(6m));
+            async Task<string> Plan(string workOrder) => (string)((JArray)await Post("LorrovexService/CreateTallyPackingPlan", new { packingPlan = new { WORK_ORDER_ID = workOrder, CASE_TYPE = carton, CREATE_MODE = "SPU", IS_CHILD_CASE_ID = "N" }, count = 1 }))[0];
+            var deleted = await Plan(first);
+            await Plan(first);
+            foreach (var i in new[] { 1, 2, 3 })
+                await Plan(second);
+
+            await Post("LorrovexService/DeleteTallyPackingPlan", new { packingPlanGuids = new[] { deleted } });
+
+            decimal[] Seqs(string workOrder) => Rows("SELECT SEQ_NO FROM tally_work_packing_plan WHERE WORK_ORDER_ID = @workOrder ORDER BY SEQ_NO", new { workOrder }).Select(r => StockData.Dec(r["SEQ_NO"])).ToArray();
+            Assert.Equal(new[] { 1m }, Seqs(first));
+            Assert.Equal(new[] { 1m, 2m, 3m }, Seqs(second));
+        }
+
+        [Fact]
+        public async Task K2_Lorrovex_generating_case_ids_gives_each_parent_case_its_own_lines_and_its_child_cases_and_their_lines_the_parent_case()
+        {
+            var (carton, small) = (Key("CT"), Key("CT"));
+            Exec("INSERT INTO carton (CARTON_ID, IS_ACTIVE, LENGTH, WIDTH, HEIGHT, VOLUME, GROSS_WGT, NET_WGT, TARE_WGT) VALUES (@carton, 'Y', 10, 20, 30, 0, 0, 0, 1.5), (@small, 'Y', 5, 5, 5, 0, 0, 0, 0.5)", new { carton, small });
+            NumberRule("TALLY_WORK_PACKING_PLAN_SPU", "SPU");
+            NumberRule("TALLY_WORK_PACKING_PLAN_SKU", "SKU");
+            var workOrder = await NewTallyWorkOrder(5m, 7m, 3m);
+            async Task<string> Plan(string parent) => (string)((JArray)await Post("LorrovexService/CreateTallyPackingPlan", new { packingPlan = new { WORK_ORDER_ID = workOrder, CASE_TYPE = parent == null ? carton : small,
+                CREATE_MODE = parent == null ? "SPU" : "SKU", IS_CHILD_CASE_ID = parent == null ? "N" : "Y", PARENT_ID = parent }, count = 1 }))[0];
+            var (big1, big2, big3) = (await Plan(null), await Plan(null), await Plan(null));
+            async Task Pack(string plan, decimal line, decimal qty) => await Post("LorrovexService/CreateTallyPackingPlanDetail", new { tallyWorkOrderDetail = new { WORK_ORDER_ID = workOrder, LINE_ID = line,
+                SKU_ID = Scalar("SELECT SKU_ID FROM tally_work_order_detail WHERE WORK_ORDER_ID = @workOrder AND LINE_ID = @line", new { workOrder, line }) }, packingPlanGuid = plan, packingQty = qty });
+            foreach (var (parent, line, qty) in new[] { (big1, 1m, 2m), (big1, 1m, 2m), (big2, 2m, 6m) })
+                await Pack(await Plan(parent), line, qty);
+            await Pack(big3, 1m, 1m);
+
+            await Post("LorrovexService/TallyPackingPlanGeneralCaseId", new { workOrderId = workOrder });
+
+            var cases = Rows("SELECT GUID, CASE_ID, PLAN_QTY FROM tally_work_packing_plan WHERE WORK_ORDER_ID = @workOrder AND IS_CHILD_CASE_ID = 'N'", new { workOrder }).ToDictionary(r => (string)r["GUID"]);
+            Assert.Equal((4m, 6m, 1m), (StockData.Dec(cases[big1]["PLAN_QTY"]), StockData.Dec(cases[big2]["PLAN_QTY"]), StockData.Dec(cases[big3]["PLAN_QTY"])));
+            var lines = Rows("SELECT d.CASE_ID, d.CHILD_CASE_ID, d.CHILD_CASE_TYPE, p.PARENT_ID, p.PARENT_CASE_ID, p.CASE_ID AS OWN FROM tally_packing_plan_detail d JOIN tally_work_packing_plan p ON p.GUID = d.PACKING_PLAN_GUID WHERE d.WORK_ORDER_ID = @workOrder AND p.IS_CHILD_CASE_ID = 'Y'", new { workOrder });
+            Assert.Equal(3, lines.Count);
+            Assert.All(lines, l => Assert.Equal(((string)cases[(string)l["PARENT_ID"]]["CASE_ID"], (string)cases[(string)l["PARENT_ID"]]["CASE_ID"], (string)l["OWN"], small),
+                ((string)l["PARENT_CASE_ID"], (string)l["CASE_ID"], (string)l["CHILD_CASE_ID"], (string)l["CHILD_CASE_TYPE"])));
+            Assert.Equal(new[] { 20, 15, 10 }, Rows("SELECT WORK_STATUS FROM tally_work_order_detail WHERE WORK_ORDER_ID = @workOrder ORDER BY LINE_ID", new { workOrder }).Select(r => Convert.ToInt32(r["WORK_STATUS"])));
+        }
+
+        [Fact]
+        public async Task K2_Lorrovex_deleting_two_cases_keeps_the_equipment_of_the_case_whose_line_is_no_longer_new()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            var (open, received) = ("C" + goods.Sku, "C" + goods.Sku2);
+            // The owner's PO flow without its arrival step, so a line of a new receipt is received as it is.
+            Exec("DELETE l FROM owner_rp_setting_list l JOIN owner_rp_setting s ON s.ORPS_GUID = l.ORPS_GUID WHERE s.OWNER_ID = @o AND l.EXECUTE_STEP_SC = 20; UPDATE owner_rp_setting SET IS_ARRIVAL = 'N' WHERE OWNER_ID = @o", new { o = goods.Owner });
+            var receipt = (string)Assert.Single((JArray)await Post("ReceiptAppService/CreateReceiptAsPossible", new { editDTOs = new[] { new { OWNER_ID = goods.Owner, RECEIPT_TYPE_SC = "PO", RECEIPT_FROM_SC = "FromManual",
+                ReceiptDetailList = new[] { new { SKU_ID = goods.Sku, EXPECTED_QTY = 2m, UOM_ID = "EA", CASE_ID = open }, new { SKU_ID = goods.Sku2, EXPECTED_QTY = 3m, UOM_ID = "EA", CASE_ID = received } } } } }))["DATA_ID"];
+            // Only the second case's line is received (40): the first stays New.
+            Assert.Equal("Y", (string)Assert.Single((JArray)await Post("ReceiptReceivingAppService/AutoReceivingAsPossible", new { receiptId = receipt, lineIds = new[] { 2m } }))["IS_OK"]);
+            await SysCodes(host.Client, "EquipmentStatus", 10, 20);
+            // The received case's equipment is entered first: its equipment line is 1, the open case's is 2.
+            foreach (var box in new[] { received, open })
+                await Post("ReceiptEquipmentDetailService", new object[] { new { method = "Init", args = new { receiptId = receipt, equipmentId = "E" + box } },
+                    new { method = "Create", args = new { data = new { RECEIPT_ID = receipt, EQUIPMENT_NO = "E" + box, EQUIPMENT_UDF3 = box } } } });
+
+            var results = (JArray)await Post("LorrovexService/DeleteReceiptDetailByCaseId", new { receiptId = receipt, caseId = open + "," + received });
+
+            Assert.Equal(new[] { (open, "Y"), (received, "N") }, results.Select(r => ((string)r["DATA_ID"], (string)r["IS_OK"])));
+            Assert.Equal(new[] { received }, Rows("SELECT CASE_ID FROM receipt_detail WHERE RECEIPT_ID = @receipt", new { receipt }).Select(r => (string)r["CASE_ID"]));
+            Assert.Equal(new[] { received }, Rows("SELECT EQUIPMENT_UDF3 FROM receipt_equipment_detail WHERE RECEIPT_ID = @receipt", new { receipt }).Select(r => (string)r["EQUIPMENT_UDF3"]));
+            Assert.Equal(new[] { 1m, 1m }, Rows("SELECT LINE_ID FROM receipt_equipment_status WHERE RECEIPT_ID = @receipt", new { receipt }).Select(r => (decimal)r["LINE_ID"]));
+        }
+
+        [Fact]
+        public async Task K2_Lorrovex_revoking_a_child_case_deletes_its_plan_lines_as_their_qty_goes_back_to_the_order()
+        {
+            var key = Key("");
+            var (carton, parent, first, second) = ("CT" + key, "P" + key, "A" + key, "B" + key);
+            Exec("INSERT INTO carton (CARTON_ID, IS_ACTIVE, LENGTH, WIDTH, HEIGHT, VOLUME, GROSS_WGT, NET_WGT, TARE_WGT) VALUES (@carton, 'Y', 10, 20, 30, 0, 0, 0, 1.5)", new { carton });
+            var workOrder = await NewTallyWorkOrder(4m, 6m);
+            // A pallet of two child cases: line 1 (2) in the first, line 2 (3) in the second.
+            await Post("TallyWorkPackingPlanService/BatchCreate", new
+            {
+                editDtos = new object[]
+                {
+                    new { GUID = "G" + parent, WORK_ORDER_ID = workOrder, CASE_ID = parent, CASE_TYPE = carton, CREATE_MODE = "SPU", IS_CHILD_CASE_ID = "N", SEQ_NO = 1, PLAN_QTY = 5m },
+                    new { GUID = "G" + first, WORK_ORDER_ID = workOrder, CASE_ID = first, CASE_TYPE = carton, CREATE_MODE = "SKU", IS_CHILD_CASE_ID = "Y", PARENT_ID = "G" + parent, PARENT_CASE_ID = parent, SEQ_NO = 1 },
+                    new { GUID = "G" + second, WORK_ORDER_ID = workOrder, CASE_ID = second, CASE_TYPE = carton, CREATE_MODE = "SKU", IS_CHILD_CASE_ID = "Y", PARENT_ID = "G" + parent, PARENT_CASE_ID = parent, SEQ_NO = 2 }
+                },
+                datas = new[] { new { PACKING_PLAN_GUID = "G" + first, WORK_ORDER_ID = workOrder, ORDER_LINE_ID = 1, PACKING_QTY = 2 }, new { PACKING_PLAN_GUID = "G" + second, WORK_ORDER_ID = workOrder, ORDER_LINE_ID = 2, PACKING_QTY = 3 } },
+                isAllMak = false
+            });
+
+            await Post("LorrovexService/RevokeOrderByCase", new { caseIds = new[] { first } });
+
+            Assert.Equal(new[] { "G" + second }, Rows("SELECT PACKING_PLAN_GUID FROM tally_packing_plan_detail WHERE WORK_ORDER_ID = @workOrder", new { workOrder }).Select(r => (string)r["PACKING_PLAN_GUID"]));
+            var lines = Rows("SELECT CAN_PACKING_QTY, COMPLETE_PACKING_QTY FROM tally_work_order_detail WHERE WORK_ORDER_ID = @workOrder ORDER BY LINE_ID", new { workOrder });
+            Assert.Equal(new[] { (4m, 0m), (3m, 3m) }, lines.Select(l => ((decimal)l["CAN_PACKING_QTY"], (decimal)l["COMPLETE_PACKING_QTY"])));
+        }
+
+        [Fact]
+        public async Task K2_Lorrovex_an_asn_received_by_lpn_gives_each_lines_history_the_sku_property_of_its_own_lot_line()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            var receipt = await Arrived(host.Client, goods, (goods.Sku, 4m), (goods.Sku2, 3m));
+            Exec("UPDATE receipt_detail_lot SET SKU_PROPERTY = CONCAT('P-', SKU_ID) WHERE RECEIPT_ID = @receipt", new { receipt });
+
+            await Post("LorrovexService/ReceiveByLpnAndCase", new { receiveType = "lpn", lpnId = Key("LP"), list = new[] { new { SKU_ID = goods.Sku }, new { SKU_ID = goods.Sku2 } }, Loc = goods.Dock, receiptId = receipt, serialFrom = "" });
+
+            var stored = Rows("SELECT SKU_ID, SKU_PROPERTY FROM receipt_detail_history WHERE RECEIPT_ID = @receipt ORDER BY SKU_ID", new { receipt });
+            Assert.Equal(new[] { (goods.Sku, "P-" + goods.Sku), (goods.Sku2, "P-" + goods.Sku2) }, stored.ConvertAll(r => ((string)r["SKU_ID"], (string)r["SKU_PROPERTY"])));
+        }
+
+        [Fact]
+        public async Task K2_Lorrovex_an_asn_line_part_received_by_a_scan_is_received_by_lpn_for_its_remaining_qty_only()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            var receipt = await Arrived(host.Client, goods);
+            await Post("ElroRenService", new object[] { new { method = "SetReceivingDatas", args = new { datas = new[] { new { RECEIPT_ID = receipt, SKU_ID = goods.Sku, LOC = goods.Dock, SERIAL_NO = Key("SN"), LPN_ID = Key("LP"), RECEIVED_QTY = 1m } } } }, new { method = "ExecuteReceiving" } });
+
+            await Post("LorrovexService/ReceiveByLpnAndCase", new { receiveType = "lpn", lpnId = Key("LP"), list = new[] { new { SKU_ID = goods.Sku } }, Loc = goods.Dock, receiptId = receipt, serialFrom = "" });
+
+            Assert.Equal(4m, (decimal)Scalar("SELECT RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receipt AND SKU_ID = @sku", new { receipt, sku = goods.Sku }));
+        }
     }
 }

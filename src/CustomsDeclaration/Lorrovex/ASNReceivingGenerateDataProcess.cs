@@ -107,7 +107,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
 
             foreach (var itemDetail in relatedDataExt.GetDetails().Where(c => !skuIds.Contains(c.SKU_ID)))
             {
-                retList.AddRange(processor.GenerateRDH(itemDetail, itemDetail.EXPECTED_QTY));
+                retList.AddRange(processor.GenerateRDH(itemDetail, CommonMethod.GetDecReduce(itemDetail.EXPECTED_QTY, itemDetail.RECEIVED_QTY)));
             }
             //校验批属性5
             CheckeRdhLotAttr05(retList);
@@ -313,7 +313,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.Lorrovex
                 }
                 detailHistory.LOC = loc;
                 detailHistory.SKU_PROPERTY = relatedDataExt.GetLotDetails()
-                    .FirstOrDefault(c => c.LINE_ID == c.LINE_ID)?.SKU_PROPERTY;
+                    .FirstOrDefault(c => c.LINE_ID == detailHistory.RECEIPT_LINE_ID)?.SKU_PROPERTY;
                 SetRdhLotAttr05(detailHistory);
                 SetRdhProduceDate(detailHistory);
             }
