@@ -87,9 +87,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         moveTypeSc = options?.MoveTypeSC ?? "Normal",
                         moveReasonSc = options?.MoveReasonSC ?? "Optimize"
                     };
-                    // All available stock at the location is moved, not just the requested
-                    // quantity. The remainder of the request is then taken from pending tasks.
-                    var result = service.GenerateByInvs(Temp, invs, new InvKey { LOC = toLoc }, udf: udf, moveQty: invQty);
+                    // The requested quantity is moved, at most the stock available at the
+                    // location. The remainder of the request is then taken from pending tasks.
+                    var result = service.GenerateByInvs(Temp, invs, new InvKey { LOC = toLoc }, udf: udf, moveQty: qty < invQty ? qty : invQty);
                     var invResult = service.CreateAndOneClickConfirm(result.Item1, result.Item2);
                     syncResult.Add(new SyncResult { IS_OK = "Y", DATA_ID = invResult, OTHER_INFO = "移动" });
                     // For example, a request of 10 with 4 available at the location leaves 6 to

@@ -1743,5 +1743,20 @@ namespace SCM.WMS7.Tests.Jobs
 
             Assert.Equal(4m, (decimal)Scalar("SELECT RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receipt AND SKU_ID = @sku", new { receipt, sku = goods.Sku }));
         }
+
+        [Fact]
+        public async Task K17_Prilalix_a_manual_putaway_of_less_than_the_stock_on_the_location_moves_only_the_requested_qty()
+        {
+            NumberRule("INV_MOVE", "MV");
+            await SysCodes(host.Client, "MoveStatus", 10, 20, 30, 40, 50, 60, 70, 150);
+            var goods = NewGoodsOfTwo();
+            PutawayRule(goods);
+            await PutAwayStock(host.Client, goods, (goods.Sku, 4m), (goods.Sku2, 3m));
+
+            await Post("PrilalixService/WrjPutawayIn", new { ownerId = goods.Owner, skuId = goods.Sku, loc = goods.Loc, toLoc = goods.Dock, qty = 3m, receiptTypes = new[] { "PO" } });
+            await Post("PrilalixService/WrjPutawayIn", new { ownerId = goods.Owner, skuId = goods.Sku2, loc = goods.Loc, toLoc = goods.Dock, qty = 1m, receiptTypes = new[] { "PO" } });
+
+            Assert.Equal(new[] { 3m, 1m, 1m, 2m }, new[] { StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku, goods.Loc), StockData.OnLoc(goods.Sku2, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Loc) });
+        }
     }
 }
