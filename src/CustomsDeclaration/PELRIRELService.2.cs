@@ -158,19 +158,16 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                             _allocationProcessor.Exceute();
                         }
                         _unitofWork.Commit(true);
-                        // The database transaction is committed here, before the pick details are
-                        // read; a failure after this point still reaches the catch, but by then
-                        // the rollback has nothing left to undo.
-                        dbTran.Commit();
 
                         //由分配运行 ==》拣货列表不为空
 
                         var shippingPickDetails = _repo.GetByQuery<shipping_pick_detail>(c => c.SHIPPING_ORDER_ID == shippingOrderEditDTO.SHIPPING_ORDER_ID && c.ORDER_STATUS_SC == OrderStatus.New && c.ORDER_LINE_ID == detailEditDTO.LINE_ID,true,false).ToList();
                         var shippingPickDetailQueryDTO = new ShippingPickDetailQueryDTO();
                         // First() throws when allocation produced no pick detail for this line, so
-                        // an order with nothing to allocate ends in an exception after its rows
-                        // are already committed.
+                        // an order with nothing to allocate ends in an exception before the
+                        // database transaction is committed, and the rollback below undoes it.
                         WmsAutoMapper.Mapper.Map(shippingPickDetails.First(), shippingPickDetailQueryDTO);
+                        dbTran.Commit();
                         LogEx.LogInfo(C.R("自动分配:发送分配消息"));
                         // The background task only computes the bill type, JSON and event id from
                         // a copy made before it starts; it sends nothing and returns nothing to
