@@ -87,7 +87,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                             var allocateDto = new List<ShippingPickDetailQueryDTO>(); //记录本次分配的待拣配数据
                             //当前明细满足整数倍的拣货量
-                            decimal remainingQty = item.ORDER_QTY - item.PICKED_QTY - item.PICKED_QTY - item.REVIEWED_QTY - item.SHIPPED_QTY ?? 0;
+                            decimal remainingQty = item.ORDER_QTY - item.PICKED_QTY - item.REVIEWED_QTY - item.SHIPPED_QTY ?? 0;
                             foreach (var spi in _pickInfo.Where(p => p.SKU_ID == item.SKU_ID)) //遍历外部传入拣配信息数据
                             {
                                 var pickQty = spi.PICK_QTY; // 当前拣配指令的实际拣配数量，不知道发生几次明细拆分匹配到哪个行项目
