@@ -124,41 +124,41 @@ namespace SCM.WMS7.Service.CustomsDeclaration.SolnoRen
         public object WavePickAndAddshippingContainer(List<WavePickDTO> WavePickDtos, string waveId, string lpn, string skuId, decimal pickedQty, string PickToLoc)
         {
             var OrderIds = WavePickDtos.Select(x => x.SHIPPING_ORDER_ID).ToList();
-            var stockupDetails = repo.GetQueryableByQuery<shipping_stockup_detail>(x => OrderIds.Contains(x.SHIPPING_ORDER_ID) && x.LPN_ID == lpn && x.SKU_ID == skuId, false).ToList();
-            // The total remaining across the matched lines must cover the pick, so the per-order
-            // split cannot run short.
-            if (stockupDetails.Sum(n => n.STOCKUP_QTY - n.PICKED_QTY) < pickedQty)
-            {
-                throw new BusinessException(string.Format(C.R("拣货量[{0}]大于备货量[{1}]"), pickedQty, stockupDetails.Sum(n => n.STOCKUP_QTY - n.PICKED_QTY)));
-            }
-            List<ShippingWaveStockupDTO> stockups = new List<ShippingWaveStockupDTO>();
-            // Orders with the smallest remaining quantity (stocked-up minus picked) come first, so
-            // the pick is spent on them before larger ones. Example: remaining 2 and 5 with a pick
-            // of 4 gives 2 to the first and 2 to the second.
-            OrderIds = stockupDetails.GroupBy(x => x.SHIPPING_ORDER_ID).OrderBy(y => y.Sum(n => n.STOCKUP_QTY - n.PICKED_QTY)).Select(x => x.Key).ToList();
-            foreach (var OrderId in OrderIds)
-            {
-                var container = WavePickDtos.FirstOrDefault(x => x.SHIPPING_ORDER_ID == OrderId);
-                // Each order with stocked-up lines for this LPN and SKU must appear in
-                // WavePickDtos, which supplies its target container.
-                if (container == null)
-                {
-                    throw new BusinessException(C.R("出库单" + OrderId + "存在未绑定容器的出库单"));
-                }
-                var detailstocks = stockupDetails.Where(x => x.SHIPPING_ORDER_ID == OrderId).ToList();
-                // pickedQty is passed by ref and reduced for each order, so the loop order decides
-                // how the pick is shared out.
-                stockups.AddRange(GenerateStockupPickDetails(lpn, container.LPN_NO, detailstocks, ref pickedQty));
-            }
             using (var lockmanager = QuantumLockManagerProxy.GetQuantumLockManager("Pick"))
             {
                 lockmanager.SetWhId(CommonMethod.GetWhGid(unity));
                 foreach (var orderId in OrderIds)
                 {
-                    // NoWait is passed, and locking happens per order with the SKU as a qualifier;
-                    // the stockup list is built before any lock is held.
+                    // NoWait is passed, and locking happens per picked order with the SKU as a qualifier;
+                    // the locks are held before the stockup lines are read and split.
                     lockmanager.Init(orderId, condition: QuantumLockManagerProxy.LockCondition.NoWait, otherInfoStr: skuId);
                     lockmanager.Lock();
+                }
+                var stockupDetails = repo.GetQueryableByQuery<shipping_stockup_detail>(x => OrderIds.Contains(x.SHIPPING_ORDER_ID) && x.LPN_ID == lpn && x.SKU_ID == skuId, false).ToList();
+                // The total remaining across the matched lines must cover the pick, so the per-order
+                // split cannot run short.
+                if (stockupDetails.Sum(n => n.STOCKUP_QTY - n.PICKED_QTY) < pickedQty)
+                {
+                    throw new BusinessException(string.Format(C.R("拣货量[{0}]大于备货量[{1}]"), pickedQty, stockupDetails.Sum(n => n.STOCKUP_QTY - n.PICKED_QTY)));
+                }
+                List<ShippingWaveStockupDTO> stockups = new List<ShippingWaveStockupDTO>();
+                // Orders with the smallest remaining quantity (stocked-up minus picked) come first, so
+                // the pick is spent on them before larger ones. Example: remaining 2 and 5 with a pick
+                // of 4 gives 2 to the first and 2 to the second.
+                OrderIds = stockupDetails.GroupBy(x => x.SHIPPING_ORDER_ID).OrderBy(y => y.Sum(n => n.STOCKUP_QTY - n.PICKED_QTY)).Select(x => x.Key).ToList();
+                foreach (var OrderId in OrderIds)
+                {
+                    var container = WavePickDtos.FirstOrDefault(x => x.SHIPPING_ORDER_ID == OrderId);
+                    // Each order with stocked-up lines for this LPN and SKU must appear in
+                    // WavePickDtos, which supplies its target container.
+                    if (container == null)
+                    {
+                        throw new BusinessException(C.R("出库单" + OrderId + "存在未绑定容器的出库单"));
+                    }
+                    var detailstocks = stockupDetails.Where(x => x.SHIPPING_ORDER_ID == OrderId).ToList();
+                    // pickedQty is passed by ref and reduced for each order, so the loop order decides
+                    // how the pick is shared out.
+                    stockups.AddRange(GenerateStockupPickDetails(lpn, container.LPN_NO, detailstocks, ref pickedQty));
                 }
                 //拣货锁库存
                 AppServiceCommon.Commit(() =>
