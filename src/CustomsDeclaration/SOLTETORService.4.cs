@@ -72,13 +72,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         IsNotReloadDetail = true
                     };
 
-                    // Declared outside the order loop, so these totals keep growing across orders
-                    // and each UpdateOrderInfo call receives the running sum of all orders handled
-                    // so far, not just the current one.
-                    decimal allocatedSum = 0;
-                    decimal pickedSum = 0;
                     foreach (var item1 in CanPickOrderDetail.GroupBy(g => g.SHIPPING_ORDER_ID))
                     {
+                        // Declared per order, so each UpdateOrderInfo call receives the totals of
+                        // the current order only.
+                        decimal allocatedSum = 0;
+                        decimal pickedSum = 0;
                         var tempStockupDetail = new List<shipping_pick_detail>();
                         foreach (var item in item1)
                         {
@@ -253,11 +252,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         IsNotReloadDetail = true
                     };
 
-                    decimal allocatedSum = 0;
-                    decimal pickedSum = 0;
                     foreach (var item1 in CanPickOrderDetail.GroupBy(g => g.SHIPPING_ORDER_ID))
                     {
 
+                        decimal allocatedSum = 0;
+                        decimal pickedSum = 0;
                         var tempStockupDetail = new List<shipping_pick_detail>();
 
                         foreach (var item in item1)
