@@ -1743,5 +1743,28 @@ namespace SCM.WMS7.Tests.Jobs
 
             Assert.Equal(4m, (decimal)Scalar("SELECT RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receipt AND SKU_ID = @sku", new { receipt, sku = goods.Sku }));
         }
+
+        [Fact]
+        public async Task K7_QUARETOR_merging_a_small_item_container_into_an_empty_normal_asset_container_moves_its_lines_onto_a_new_target()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var (customer, from, to) = ("CU" + data.Run, "F" + data.Run, "E" + data.Run);
+            Exec("INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@customer, @customer, 0, 0)", new { customer });
+            NumberRule("SHIPPING_CONTAINER", "SC");
+            var (order, picks) = await data.PickedOrder(2, 3, customer);
+            await Post("ShippingContainerService/Attached", new { pickIds = picks });
+            // The picks are small items, packed into a picking container on the source cart; the target is an asset container, normal and empty in the warehouse.
+            Exec("UPDATE shipping_container SET STATUS = 30, LPN_NO = @from WHERE SHIPPING_CONTAINER_ID IN (SELECT SHIPPING_CONTAINER_ID FROM shipping_container_detail WHERE SHIPPING_ORDER_ID = @order);"
+                 + " UPDATE shipping_pick_detail SET PICK_UDF1 = '小件' WHERE SHIPPING_ORDER_ID = @order;"
+                 + " INSERT INTO container (CONTAINER_ID, CONTAINER_LOAD_STATUS_SC, CONTAINER_USE_STATUS_SC) VALUES (@to, '10', '10')", new { from, order, to });
+
+            await Post("QUARETORService/MergeContainer", new { fromContainerId = from, toContainerId = to });
+
+            var moved = Rows("SELECT c.STATUS, d.SKU_ID, d.SCONTAINER_QTY FROM shipping_container c JOIN shipping_container_detail d ON d.SHIPPING_CONTAINER_ID = c.SHIPPING_CONTAINER_ID WHERE c.LPN_NO = @to ORDER BY d.SKU_ID", new { to });
+            Assert.Equal(new[] { (30, data.Sku, 2m), (30, data.Sku2, 3m) }, moved.Select(r => (Convert.ToInt32(r["STATUS"]), (string)r["SKU_ID"], StockData.Dec(r["SCONTAINER_QTY"]))));
+            Assert.Equal(150, Convert.ToInt32(Scalar("SELECT STATUS FROM shipping_container WHERE LPN_NO = @from", new { from })));
+            Assert.Equal("1040", Scalar("SELECT CONTAINER_LOAD_STATUS_SC FROM container WHERE CONTAINER_ID = @to", new { to }));
+        }
     }
 }

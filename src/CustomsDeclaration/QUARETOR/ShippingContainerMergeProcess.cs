@@ -322,7 +322,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR {
     {
       // Both the load status and the use status must match; either one alone failing rejects the
       // target.
-      if (AssetContainer.CONTAINER_LOAD_STATUS_SC != ContainerLoadStatus.Rectackling.OrdinalCode() || AssetContainer.CONTAINER_USE_STATUS_SC != ContainerUseStatus.InWarehouse.OrdinalCode()) {
+      if (AssetContainer.CONTAINER_LOAD_STATUS_SC != "10" || AssetContainer.CONTAINER_USE_STATUS_SC != ContainerUseStatus.Normal.OrdinalCode()) {
         throw new BusinessException("目标容器不是正常、在库空载状态");
       }
     }
