@@ -1763,6 +1763,7 @@ namespace SCM.WMS7.Tests.Jobs
 
             var moved = Rows("SELECT c.STATUS, d.SKU_ID, d.SCONTAINER_QTY FROM shipping_container c JOIN shipping_container_detail d ON d.SHIPPING_CONTAINER_ID = c.SHIPPING_CONTAINER_ID WHERE c.LPN_NO = @to ORDER BY d.SKU_ID", new { to });
             Assert.Equal(new[] { (30, data.Sku, 2m), (30, data.Sku2, 3m) }, moved.Select(r => (Convert.ToInt32(r["STATUS"]), (string)r["SKU_ID"], StockData.Dec(r["SCONTAINER_QTY"]))));
+            Assert.Equal(5m, StockData.Dec(Scalar("SELECT TOTAL_QTY FROM shipping_container WHERE LPN_NO = @to", new { to })));
             Assert.Equal(150, Convert.ToInt32(Scalar("SELECT STATUS FROM shipping_container WHERE LPN_NO = @from", new { from })));
             Assert.Equal("1040", Scalar("SELECT CONTAINER_LOAD_STATUS_SC FROM container WHERE CONTAINER_ID = @to", new { to }));
         }

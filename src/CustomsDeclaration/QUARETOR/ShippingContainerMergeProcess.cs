@@ -171,7 +171,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR {
         .Select(x => x.LPN_NO).Distinct().ToList();
     }
 
-    /// <summary>The target shipping container on asset container _toContainerId: the source's header (IShippingContainerServiceNew.Create) without its weights, in Pick status like the source.</summary>
+    /// <summary>The target shipping container on asset container _toContainerId: the source's header (IShippingContainerServiceNew.Create) without its weights and totals, in Pick status like the source.</summary>
     private void CreateToContainer()
     {
       var dto = WmsAutoMapper.Mapper.Map<shipping_container, SCM.WMS7.DTO.Edit.ShippingContainerEditDTO>(FromContainer);
@@ -180,6 +180,9 @@ namespace SCM.WMS7.Service.CustomsDeclaration.QUARETOR {
       dto.TOTAL_GROSS_WGT = null;
       dto.TOTAL_NET_WGT = null;
       dto.CONTAINER_WGT = null;
+      dto.TOTAL_QTY = null;
+      dto.TOTAL_VOLUME = null;
+      dto.TOTAL_CASE_QTY = null;
       var service = _unity.Resolve<SCM.WMS7.Service.IService.IShippingContainerServiceNew>();
       service.Create(dto);
       _toContainer = _repo.GetByID<shipping_container>(service.Order.SHIPPING_CONTAINER_ID);
