@@ -72,13 +72,12 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         IsNotReloadDetail = true
                     };
 
-                    // Declared outside the order loop, so these totals keep growing across orders
-                    // and each UpdateOrderInfo call receives the running sum of all orders handled
-                    // so far, not just the current one.
-                    decimal allocatedSum = 0;
-                    decimal pickedSum = 0;
                     foreach (var item1 in CanPickOrderDetail.GroupBy(g => g.SHIPPING_ORDER_ID))
                     {
+                        // Declared per order, so each UpdateOrderInfo call receives the totals of
+                        // the current order only.
+                        decimal allocatedSum = 0;
+                        decimal pickedSum = 0;
                         var tempStockupDetail = new List<shipping_pick_detail>();
                         foreach (var item in item1)
                         {
@@ -87,7 +86,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
 
                             var allocateDto = new List<ShippingPickDetailQueryDTO>(); //记录本次分配的待拣配数据
                             //当前明细满足整数倍的拣货量
-                            decimal remainingQty = item.ORDER_QTY - item.PICKED_QTY - item.PICKED_QTY - item.REVIEWED_QTY - item.SHIPPED_QTY ?? 0;
+                            decimal remainingQty = item.ORDER_QTY - item.PICKED_QTY - item.REVIEWED_QTY - item.SHIPPED_QTY ?? 0;
                             foreach (var spi in _pickInfo.Where(p => p.SKU_ID == item.SKU_ID)) //遍历外部传入拣配信息数据
                             {
                                 var pickQty = spi.PICK_QTY; // 当前拣配指令的实际拣配数量，不知道发生几次明细拆分匹配到哪个行项目
@@ -253,11 +252,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                         IsNotReloadDetail = true
                     };
 
-                    decimal allocatedSum = 0;
-                    decimal pickedSum = 0;
                     foreach (var item1 in CanPickOrderDetail.GroupBy(g => g.SHIPPING_ORDER_ID))
                     {
 
+                        decimal allocatedSum = 0;
+                        decimal pickedSum = 0;
                         var tempStockupDetail = new List<shipping_pick_detail>();
 
                         foreach (var item in item1)
