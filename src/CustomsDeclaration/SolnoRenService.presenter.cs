@@ -50,6 +50,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         {
             if (pickedQty <= 0) throw new BusinessException(R("拣货量必须大于0"));
             var completedStatus = new int[] { OrderStockupStatus.Stockup, OrderStockupStatus.Closed };
+            // Locks the order under the "Pick" key with NoWait, so two picks on the same order
+            // cannot allocate the same stockup quantity at once.
+            using (var quantumLockManager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Pick", shippingOrderId, null,
+                FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
+            {
+                quantumLockManager.SetWhId(CommonMethod.GetWhGid(unity));
+                quantumLockManager.Lock();
             // Only open lines that still have stockup quantity left, for this location and SKU,
             // designated to the current user. Ordering by ORDER_LINE_ID fills the lowest lines
             // first.
@@ -105,13 +112,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             var owner = first.OWNER_ID;
             // When the SKU rule's SKU_GROUP4 is "是", pick details get the UDF1 setting below.
             var isF225 = ownerInfo.GetSkuRule(owner, first.SKU_ID)?.SKU_GROUP4 == "是";
-            // Locks the order under the "Pick" key with NoWait, so two picks on the same order
-            // cannot allocate the same stockup quantity at once.
-            using (var quantumLockManager = FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("Pick", shippingOrderId, null,
-                FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.NoWait))
-            {
-                quantumLockManager.SetWhId(CommonMethod.GetWhGid(unity));
-                quantumLockManager.Lock();
                 using (var quantumLockManagerProxy =
                     FunctionStatusProxyService.QuantumLockManagerProxy.GetQuantumLockManager("ShippingContainerCreate", lpnNo, null,
                         FunctionStatusProxyService.QuantumLockManagerProxy.LockCondition.RetryOneTimes))
