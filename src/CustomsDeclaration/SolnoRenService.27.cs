@@ -66,6 +66,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             int currentPage = 1;
             List<vinventory> invs = new List<vinventory>();
             List<vinventory> data;
+            Dictionary<string, List<string>> dic = new Dictionary<string, List<string>>();
 
             do
             {
@@ -82,7 +83,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 List<string> lpnIds = data.Where(n => n.LPN_ID != DataNull.TheNull && n.SKU_ID == skuInfo.SKU_ID).Select(n => n.LPN_ID).Distinct().ToList();
                 List<vinventory> alldata = repo.GetQueryableByQuery<vinventory>(n => lpnIds.Contains(n.LPN_ID)).AsNoTracking().OrderBy(n => n.LOC).ToList();
                 List<vinventory> temp = new List<vinventory>();
-                Dictionary<string, List<string>> dic = new Dictionary<string, List<string>>();
                 // A pallet counts once per location; its rows are summed from alldata, not from
                 // this page.
                 foreach (var inv in data)
