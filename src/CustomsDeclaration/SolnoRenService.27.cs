@@ -39,7 +39,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         private List<vinventory> GetDZoneInvs(string ownerId, CacheOwnerInfo cacheOwnerInfo, DynamicInvRepository invRepo, RotationRuleRepositoryCondition rotationOrderBy, dynamic skuInfo
             , out decimal surplusQty)
         {
-            surplusQty = skuInfo.OUT_OF_STOCK_QTY;
+            surplusQty = skuInfo.NEED_QTY;
             var skuRule = cacheOwnerInfo.GetSkuRule(ownerId, skuInfo.SKU_ID);
             var ruleId = skuRule?.ROTATION_RULE_ID;
             // An empty SKU-level rule falls back to the owner's rule; with neither, pages are read
