@@ -153,7 +153,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             List<receipt_detail> receiptDetails = _repo.GetByQuery<receipt_detail>(x => x.RECEIPT_ID == receiptId, asNoTracking: false);
             // An existing QC order for this receipt is reused rather than a second one created.
             // New lines attach to its QC_ID.
-            qc qcModel = _repo.Get<qc>(d => d.RECEIPT_ID == receiptModel.RECEIPT_ID, isNoTracking: true);
+            qc qcModel = _repo.Get<qc>(d => d.RECEIPT_ID == receiptModel.RECEIPT_ID, isNoTracking: false);
             var receiptLot = _repo.GetByQuery<receipt_detail_lot>(x => x.RECEIPT_ID == receiptId, asNoTracking: false);
             List<string> skuIds = receiptDetails.Select(d => d.SKU_ID).Distinct().ToList();
             List<sku_rule> skuRules = _repo.GetByQuery<sku_rule>(x => x.OWNER_ID == receiptModel.SKU_OWNER_ID && skuIds.Contains(x.SKU_ID), asNoTracking: false);
@@ -359,7 +359,7 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 {
                     qcModel.QC_STATUS_SC = QcStatus.Processing;
                     //质检步骤开始执行
-                    receipt_process_list receiptProcessList = _repo.Get<receipt_process_list>(n => n.RECEIPT_ID == receiptId && n.EXECUTE_RPSTEP_SC == 45, isNoTracking: true);
+                    receipt_process_list receiptProcessList = _repo.Get<receipt_process_list>(n => n.RECEIPT_ID == receiptId && n.EXECUTE_RPSTEP_SC == 45, isNoTracking: false);
                     // The end date is cleared because the step is running again.
                     receiptProcessList.EXECUTE_E_DATE = null;
                     receiptProcessList.PROCESS_STATUS = ProcessStatus.Processing;
