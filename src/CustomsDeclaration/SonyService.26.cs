@@ -39,6 +39,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
         public string WavePickCaseByLocNew(List<string> pickIds, string fromloc, string qty, string pickpackuom)
         {
             string result = string.Empty;
+            //2021-6-16 第一次拣货，先转换储位编码
+            if (!string.IsNullOrEmpty(fromloc))
+            {
+                fromloc = CommonMethod.CoventLoc2DbValue(fromloc, _unity);
+            }
 
             #region 查询波次的集合
             //波次集合
@@ -73,11 +78,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                     throw new BusinessException(C.R("没有需要处理的数据"));
                 }
 
-                //2021-6-16 第一次拣货，先转换储位编码
-                if (!string.IsNullOrEmpty(fromloc))
-                {
-                    fromloc = CommonMethod.CoventLoc2DbValue(fromloc, _unity);
-                }
                 // qty must be a decimal string; anything else throws here, after the locks are
                 // taken, and the using block still releases them.
                 var processQty = decimal.Parse(qty);
