@@ -1743,5 +1743,60 @@ namespace SCM.WMS7.Tests.Jobs
 
             Assert.Equal(4m, (decimal)Scalar("SELECT RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receipt AND SKU_ID = @sku", new { receipt, sku = goods.Sku }));
         }
+
+        [Fact]
+        public async Task K8_Sony_a_failed_collision_transfer_leaves_no_transfer_order_and_the_edi_receipt_open()
+        {
+            var goods = NewGoodsOfTwo();
+            await SalesOrderFlow(host.Client, goods);
+            NumberRule("INV_TRANSFER", "IT");
+            var manual = await ReceiveOnPallets(host.Client, goods);
+            // The second SKU's received stock is taken by an allocated order; the collision's transfer is refused.
+            var order = (string)await Post("ShippingOrderService/CreateOrder", new { SHIPPING_ORDER_ID = Key("SO"), OWNER_ID = goods.Owner, ORDER_TYPE_SC = "SO", ShippingOrderDetailList = new[] { new { SKU_ID = goods.Sku2, ORDER_QTY = 3m } } });
+            Assert.Contains((JArray)await Post("AllocationAppService/AutoAllocateAsPossible", new { shippingOrderId = order }), r => (string)r["IS_OK"] == "Y");
+            var edi = NewReceipt(goods);
+            Exec("UPDATE receipt SET RECEIPT_FROM_SC = 'FromEdi', RECEIPT_TYPE_SC = 'EDI', EXTERNAL_RECEIPT_ID = @edi WHERE RECEIPT_ID = @edi;"
+                 + "INSERT INTO receipt_udf (RECEIPT_ID, WH_ID) VALUES (@edi, @wh); INSERT INTO receipt_trade_partner (RECEIPT_ID) VALUES (@edi); INSERT INTO receipt_arrival (RECEIPT_ID, WH_ID) VALUES (@edi, @wh)", new { edi, wh = Warehouse });
+
+            Assert.Contains("碰撞失败", await Refusal("SonyService/ReceiptUpdateCollision", new { id = edi + "," + manual, wh = new { WH_GID = Warehouse } }));
+
+            Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM inv_transfer WHERE TR_UDF1 = @manual", new { manual })));
+            Assert.Equal(10, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @edi", new { edi })));
+        }
+
+        [Fact]
+        public async Task K8_Sony_picking_at_a_location_entered_by_its_logic_code_picks_the_lines_allocated_there()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var order = await data.AllocatedOrder(4, 3);
+            Exec("UPDATE location SET LOGIC_LOC = @logic WHERE LOC = @loc", new { logic = "G" + data.Loc, loc = data.Loc });
+
+            await Post("SonyService/WavePickCaseByLocNew", new { pickIds = data.Picks(order), fromloc = "G" + data.Loc, qty = "7", pickpackuom = "EA" });
+
+            Assert.Equal(new[] { 4m, 3m }, Rows("SELECT PICKED_QTY FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY LINE_ID", new { order }).Select(r => (decimal)r["PICKED_QTY"]));
+        }
+
+        [Fact]
+        public async Task K17_Solrilio_pre_qc_lines_of_a_later_arrival_reopen_the_completed_qc_order_and_its_qc_step()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            NumberRule("QC", "QC");
+            Exec("UPDATE owner_rp_setting SET IS_PREQC = 'Y' WHERE OWNER_ID = @o;"
+                 + "INSERT INTO owner_rp_setting_list (GUID, ORPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) SELECT CONCAT(ORPS_GUID, '-45'), ORPS_GUID, 45, 25, WH_ID FROM owner_rp_setting WHERE OWNER_ID = @o", new { o = goods.Owner });
+            var receipt = await CreateReceipt(host.Client, goods);
+            object[] Arrive(decimal line, decimal qty) => new object[] { new { method = "Init", args = new { receiptid = receipt } }, new { method = "PartArrival", args = new { details = new[] { new { LINE_ID = line, ARRIVED_QTY = qty } } } } };
+            await Post("ArrivalService", Arrive(1, 4));
+            await Post("SolrilioService/CreatePreQc", new { receiptId = receipt });
+            var qcId = (string)Scalar("SELECT QC_ID FROM qc WHERE RECEIPT_ID = @receipt", new { receipt });
+            // The QC order is done with its line and its QC step (the one-key confirm refuses pre-QC lines).
+            Exec("UPDATE qc SET QC_STATUS_SC = 30 WHERE QC_ID = @qcId; UPDATE qc_detail SET QC_STATUS_SC = 30 WHERE QC_ID = @qcId; UPDATE receipt_process_list SET PROCESS_STATUS = 30 WHERE RECEIPT_ID = @receipt AND EXECUTE_RPSTEP_SC = 45", new { qcId, receipt });
+
+            await Post("ArrivalService", Arrive(2, 3));
+            await Post("SolrilioService/CreatePreQc", new { receiptId = receipt });
+
+            Assert.Equal(20, Convert.ToInt32(Scalar("SELECT QC_STATUS_SC FROM qc WHERE QC_ID = @qcId", new { qcId })));
+            Assert.Equal(20, Convert.ToInt32(Scalar("SELECT PROCESS_STATUS FROM receipt_process_list WHERE RECEIPT_ID = @receipt AND EXECUTE_RPSTEP_SC = 45", new { receipt })));
+        }
     }
 }
