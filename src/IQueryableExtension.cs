@@ -14,11 +14,13 @@ namespace SCM.WMS7.Service
             if (search != null && ids != null && ids.Any())
             {
                 BatchProcess<string> batch = new BatchProcess<string>(ids,1000);
+                Expression<Func<T, bool>> filter = null;
                 while (!batch.IsProcessEnd)
                 {
                     List<string> batchData = batch.GetProcessData();
-                    search = search.Where(exp.Invoke(batchData));
+                    filter = CommonMethod.ExpreLogic(filter, exp.Invoke(batchData), false);
                 }
+                search = search.Where(filter);
             }
             return search;
         }
