@@ -121,14 +121,14 @@ namespace SCM.WMS7.Service.Inbound
                     // ValidationInqcrdhFilter instead.
                     if (!string.IsNullOrEmpty(putawayautovalue) && putawayautovalue.Equals(YesNo.Yes))
                     {
-                        // lineid "0" or empty means all lines of the QC. Otherwise the match is
-                        // lineid.Contains(QC_LINE_ID as text), a substring test, so lineid "12"
-                        // also selects lines 1 and 2.
+                        // lineid "0" or empty means all lines of the QC. Otherwise lineid is a
+                        // comma-separated list of line ids and only those lines are selected, so
+                        // lineid "12" selects line 12 alone.
                         if (lineid != "0" && !string.IsNullOrEmpty(lineid))
                         {
                             // IS_GENERATE_PT != "Y" skips lines already turned into putaway lines,
                             // so a repeated call does not duplicate them.
-                            qdhmodelList = qdhhistoryScrepository.GetByQuery(d => d.QC_ID == qcid && lineid.Contains(d.QC_LINE_ID.ToString()) && d.IS_GENERATE_PT != "Y" && d.STATUS_SC.Equals(QcStatus.Complete) && d.QC_RESULT_SC == "OK").ToList();
+                            qdhmodelList = qdhhistoryScrepository.GetByQuery(d => d.QC_ID == qcid && lineid.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(s => decimal.Parse(s)).Contains(d.QC_LINE_ID) && d.IS_GENERATE_PT != "Y" && d.STATUS_SC.Equals(QcStatus.Complete) && d.QC_RESULT_SC == "OK").ToList();
                         }
                         else
                         {
@@ -142,7 +142,7 @@ namespace SCM.WMS7.Service.Inbound
                     {
                         if (lineid != "0" && !string.IsNullOrEmpty(lineid))
                         {
-                            qdhmodelList = qdhhistoryScrepository.GetByQuery(d => d.QC_ID == qcid && lineid.Contains(d.QC_LINE_ID.ToString())
+                            qdhmodelList = qdhhistoryScrepository.GetByQuery(d => d.QC_ID == qcid && lineid.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(s => decimal.Parse(s)).Contains(d.QC_LINE_ID)
                             && d.IS_GENERATE_PT != "Y" && d.STATUS_SC.Equals(QcStatus.Complete)).ToList();
                         }
                         else

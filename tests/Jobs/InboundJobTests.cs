@@ -1098,5 +1098,29 @@ namespace SCM.WMS7.Tests.Jobs
 
             Assert.Equal(goods.Loc, (string)suggested);
         }
+
+        [Fact]
+        public async Task I6_putaway_made_from_qc_line_twelve_of_a_qc_order_takes_that_line_alone()
+        {
+            var goods = NewGoodsOfTwo();
+            NumberRule("QC", "QC");
+            var rule = "QR" + goods.Sku;
+            Exec("INSERT INTO qc_rule (QC_RULE_ID, IS_ACTIVE, WH_ID) VALUES (@rule, 'Y', @wh)", new { rule, wh = Warehouse });
+            Exec("INSERT INTO qc_rule_detail (QC_RULE_ID, LINE_ID, EXECUTE_SEQ_NO, IS_ACTIVE, IS_QC, RECEIPT_TYPE_SC, MIN_SKU_QTY, MAX_SKU_QTY, QC_PERCENTAGE, WH_ID) VALUES (@rule, 1, 1, 'Y', 'Y', 'PO', 0, 999999, 100, @wh)", new { rule, wh = Warehouse });
+            Exec("UPDATE sku_rule SET IS_QC = 'Y', QC_RULE_ID = @rule WHERE OWNER_ID = @o", new { rule, o = goods.Owner });
+            // Twelve pallets of two, eleven of the first SKU and one of the second, give twelve QC lines.
+            var receiptId = await ReceiveOnPallets(host.Client, goods, await Arrived(host.Client, goods, (goods.Sku, 22m), (goods.Sku2, 2m)));
+            await Post(host.Client, "ReceiptQcAppService/CreateRecivedQcDetails", new { receiptId });
+            var qcId = (string)Scalar("SELECT QC_ID FROM qc WHERE RECEIPT_ID = @receiptId", new { receiptId });
+            var lineIds = Rows("SELECT LINE_ID FROM qc_detail WHERE QC_ID = @qcId ORDER BY LINE_ID", new { qcId }).Select(d => Dec(d["LINE_ID"])).ToList();
+            Assert.Equal(12, lineIds.Count);
+            await Post(host.Client, "QcAppService/DetailOnekeyConfirm", new { orderIdInfo = new { OrderId = qcId, LineIds = lineIds }, isGood = true, qcResultSc = "OK" });
+
+            Assert.Equal("", (string)await Post(host.Client, "InboundInfoService/CreatePutawayByQc", new { id = qcId, lineid = lineIds[11].ToString() }));
+
+            Assert.Equal(new[] { 12m }, Rows("SELECT QC_LINE_ID FROM qc_detail_history WHERE QC_ID = @qcId AND IS_GENERATE_PT = 'Y'", new { qcId }).Select(r => Dec(r["QC_LINE_ID"])));
+            var made = Assert.Single(Rows("SELECT p.SKU_ID, p.RECEIVED_QTY FROM putaway_detail p JOIN qc_detail_history h ON h.GUID = p.FROM_GUID WHERE h.QC_ID = @qcId", new { qcId }));
+            Assert.Equal((Scalar("SELECT SKU_ID FROM qc_detail WHERE QC_ID = @qcId AND LINE_ID = 12", new { qcId }), 2m), (made["SKU_ID"], Dec(made["RECEIVED_QTY"])));
+        }
     }
 }
