@@ -401,5 +401,28 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(new[] { $"{other}|{details[1]}|PACK|BOX" },
                 await Rows("SELECT CONSUMABLES_MATCH_RULE_ID, GUID, CONSUMABLES_REGIRST_PROCESS, CONSUMABLES_REGIRST_TYPE FROM consumables_match_rule_detail WHERE CONSUMABLES_MATCH_RULE_ID IN (@a, @b)", ("@a", rule), ("@b", other)));
         }
+
+        /// <summary>
+        /// BarcodeRuleService.GetBarcodeCheckAnalysis with the owner's barcode rule whose line parses through the stored
+        /// Cat#/Lot# parser (TordatixBarcodeAnalysis): each of two scans gives the owner and SKU of its factory code and its lot.
+        /// </summary>
+        [Fact]
+        public async Task S4_cat_lot_barcodes_scanned_under_the_owners_customized_rule_give_the_sku_of_their_factory_code()
+        {
+            var client = host.Client;
+            var owner = await Owner(client);
+            var skus = new[] { await Sku(client, owner), await Sku(client, owner) };
+            var (rule, function) = (Key("BR"), Key("CF"));
+            Assert.True((bool)await client.Post("BarcodeRuleService/SaveBarcodeRule", new { BarcodeRuleDto = new { BARCODE_RULE_ID = rule, IS_ACTIVE = "Y", IS_DEFAULT = "N" } }));
+            Assert.True((bool)await client.Post("BarcodeRuleService/SaveBarcodeRuleDetail", new { DetailDto = new { BARCODE_RULE_ID = rule, BARCODE_FIELD = "SKU_ID", IS_ACTIVE = "Y", PROCESS_LOGIC_SC = "CustomizedFunction", RULE_CALL_NAME = function } }));
+            await Execute("INSERT INTO customized_function (FUNCTION_CODE, CALL_NAME, CALL_TABLE, FUNCTION_TYPE, IS_ACTIVE) VALUES (@f, 'TordatixBarcodeAnalysis', 'BARCODE_RULE_DETAIL', 'CustomizedFunction', 'Y')", ("@f", function));
+            await Execute("UPDATE owner SET BARCODE_RULE_ID = @r WHERE OWNER_ID = @o; UPDATE sku SET FACTORY_ID = CONCAT('F', SKU_ID) WHERE OWNER_ID = @o", ("@r", rule), ("@o", owner));
+
+            foreach (var (sku, lot) in new[] { (skus[0], "L1"), (skus[1], "L2") })
+            {
+                var parsed = await client.Post("BarcodeRuleService/GetBarcodeCheckAnalysis", new { ownerid = owner, barcodetype = "SKU_ID", businesstype = "", barcode = $"Cat#F{sku}Lot#{lot}Exp2030" });
+                Assert.Equal((owner, sku, lot), ((string)parsed["OWNER_ID"], (string)parsed["SKU_ID"], (string)parsed["LOT"]));
+            }
+        }
     }
 }

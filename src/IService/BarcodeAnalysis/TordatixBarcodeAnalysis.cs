@@ -16,10 +16,10 @@ namespace SCM.WMS7.Service.IService.BarcodeAnalysis
     {
         private CrudRepositoryBase repo;
 
-        /// <summary>The services its fields hold, from the container (no constructor set them).</summary>
-        public TordatixBarcodeAnalysis(CrudRepositoryBase repo)
+        /// <summary>The repository its field holds, from the work context it is made with.</summary>
+        public TordatixBarcodeAnalysis(Quantum.Framework.IWmsWorkContext unity)
         {
-            this.repo = repo;
+            this.repo = unity.Resolve<CrudRepositoryBase>();
         }
 
         /// <summary>
