@@ -42,9 +42,9 @@ namespace SCM.WMS7.Service.Inbound
                 switch (rule1.Key)
                 {
                     case "ORDER_TYPE_SC":
-                        // The order type is compared only when a receiving history row exists;
-                        // with rdhmodel null this key never rejects the line.
-                        if (rdhmodel != null)
+                        // The order type is compared only when a receipt is given; with
+                        // receiptmodel null this key never rejects the line.
+                        if (receiptmodel != null)
                         {
                             if (!receiptmodel.RECEIPT_TYPE_SC.Equals(item.ORDER_TYPE_SC))
                             {
