@@ -126,6 +126,16 @@ namespace SCM.WMS7.Service.Implement
                 // the task does not have to query through the unit of work.
                 var group = _function.GetShippingOrderOMSStatusGroup(unity, shippingDto.SHIPPING_ORDER_ID);
                 var isApiSyncTransData = CommonMethod.IsApiSyncTransData(unity, shippingDto.OWNER_ID);
+                var msgDataObj = new ShippingOrderMessageDTO();
+                // The entity is mapped before the background task starts, so the task does not
+                // read the tracked order while the caller goes on using the context.
+                AutoMapperTool.Map(shippingOrdermodel, msgDataObj);
+                if (transPort != null)
+                    AutoMapperTool.Map(transPort, msgDataObj);
+                if (tradePartner != null)
+                    AutoMapperTool.Map(tradePartner, msgDataObj);
+                if (orderudf != null)
+                    AutoMapperTool.Map(orderudf, msgDataObj);
                 new ScopedTask(() =>
                 {
                     // The list order is positional: source, OMS status "30", outbound id, WMS
@@ -136,16 +146,6 @@ namespace SCM.WMS7.Service.Implement
                     MessageTool.SaveEventLog("OMS", C.R("OMS订单状态更新"),
                         JsonConvert.JsonSerializer(jsonObj, false), user, userssid, null, null, group, shippingDto.OUTBOUND_ID, null, true, false);
 
-                    var msgDataObj = new ShippingOrderMessageDTO();
-                    // The entity is mapped inside the background task, after Close has returned,
-                    // so it picks up any changes the caller makes to the order in the meantime.
-                    AutoMapperTool.Map(shippingOrdermodel, msgDataObj);
-                    if (transPort != null)
-                        AutoMapperTool.Map(transPort, msgDataObj);
-                    if (tradePartner != null)
-                        AutoMapperTool.Map(tradePartner, msgDataObj);
-                    if (orderudf != null)
-                        AutoMapperTool.Map(orderudf, msgDataObj);
                     msgDataObj.OPERATION_TYPE = "O";
                     msgDataObj.OMS_ORDER_STATUS = "30";
                     msgDataObj.USER_ID = user.UserID;
