@@ -59,17 +59,17 @@ namespace SCM.WMS7.Service
                 // Example: confirmed 6, running total 14, so 8 is available. With a remaining
                 // quantity of 5, this line takes 5 and the loop ends; with 10, this line takes 8
                 // and 2 is carried to the next pick.
-                if (remainsDisQty <= (totalBomDetailOfEachPick - bomDetail.DISASSEMBLY_CONFIRM_QTY)) //拆装单商品剩余量小于当前生成的拆装单商品数量
+                if (remainsDisQty <= (totalBomDetailOfEachPick - bomDetail.DISASSEMBLY_CONFIRM_QTY - (disQty - remainsDisQty))) //拆装单商品剩余量小于当前生成的拆装单商品数量
                 {
                     currentGenQty = remainsDisQty; //当前项生成等于 拆装剩余量
                     remainsDisQty = 0; //剩余量清零
                 }
                 else
                 {
-                    // DISASSEMBLY_CONFIRM_QTY is read here but never updated in this loop. The
-                    // next pick therefore measures its available amount against the same confirmed
-                    // value, using the growing running total.
-                    currentGenQty = totalBomDetailOfEachPick - bomDetail.DISASSEMBLY_CONFIRM_QTY.GetValueOrDefault();//不清零循环下一项 （当前拣货总量-拆装明细已经生成量）= 当前拆装明细生成量
+                    // DISASSEMBLY_CONFIRM_QTY is not updated in this loop, so what the earlier picks
+                    // took in this call (disQty - remainsDisQty) is taken off the running total too,
+                    // and each pick gives no more than it holds.
+                    currentGenQty = totalBomDetailOfEachPick - bomDetail.DISASSEMBLY_CONFIRM_QTY.GetValueOrDefault() - (disQty - remainsDisQty);//不清零循环下一项 （当前拣货总量-拆装明细已经生成量）= 当前拆装明细生成量
                     remainsDisQty -= currentGenQty;
                 }
                 // Lot attributes can be absent for a lot, so lot_att may be null when it is passed
