@@ -102,8 +102,8 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 sode.SHIPPING_ORDER_ID = orderId;
                 sode.LINE_ID = orderDetailPositionIndex;
                 sode.ORDER_STATUS_SC = OrderStatus.New.ToString();
-                sode.ORIGINAL_QTY = receivingDZeroOutWarehouseParam.qty;
-                sode.ORDER_QTY = receivingDZeroOutWarehouseParam.qty;
+                sode.ORIGINAL_QTY = receiptDetailHistory.RECEIVED_QTY;
+                sode.ORDER_QTY = receiptDetailHistory.RECEIVED_QTY;
                 receivingDZeroOutWarehouseParam.orderEditDto.ShippingOrderDetailList.Add(sode);
                 orderDetailPositionIndex++;
             }
