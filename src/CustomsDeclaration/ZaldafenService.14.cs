@@ -50,6 +50,13 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // Throws before any task is sent if any source location already has an unfinished WCS
             // task, so a partial batch is never dispatched.
             CheckTaskData(detailByLocale.Keys.ToList(), equmentCode);
+            // Destinations that are also sources are skipped: that location gets its task in the
+            // first loop. For example, moves A→B and B→C send pick-ups for A and B, but only a
+            // drop-off for C.
+            List<string> fromLocs = invDetailModels.Select(n => n.LOC).Distinct().ToList();
+            // Null TO_LOC values group under "", same as the source grouping.
+            var detailByLoc = invDetailModels.Where(n => !fromLocs.Contains(n.TO_LOC)).GroupBy(a => a.TO_LOC ?? "").ToDictionary(p => p.Key, p => p.ToList());
+            CheckTaskData(detailByLoc.Keys.ToList(), equmentCode);
             // Pick-up tasks get priority 6 and drop-off tasks priority 5, so the source side is
             // always registered first within this call.
             int priority = 6;
@@ -82,13 +89,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 deviceInteractiveTask.Reset();
             }
 
-            // Destinations that are also sources are skipped: that location already got a task in
-            // the first loop. For example, moves A→B and B→C send pick-ups for A and B, but only a
-            // drop-off for C.
-            List<string> fromLocs = invDetailModels.Select(n => n.LOC).Distinct().ToList();
-            // Null TO_LOC values group under "", same as the source grouping.
-            var detailByLoc = invDetailModels.Where(n => !fromLocs.Contains(n.TO_LOC)).GroupBy(a => a.TO_LOC ?? "").ToDictionary(p => p.Key, p => p.ToList());
-            CheckTaskData(detailByLoc.Keys.ToList(), equmentCode);
             int deciPriority = 5;
             foreach (var detal in detailByLoc)
             {
@@ -136,6 +136,11 @@ namespace SCM.WMS7.Service.CustomsDeclaration
             // under "".
             var detailByLpns = invDetailModels.GroupBy(a => a.LPN_ID ?? "").ToDictionary(p => p.Key, p => p.ToList());
             CheckTaskData(detailByLpns.Keys.ToList(), equmentCode);
+            // Target pallets that are also source pallets get their task in the first loop and are
+            // excluded.
+            List<string> fromLpns = invDetailModels.Select(n => n.LPN_ID).Distinct().ToList();
+            var detailByLpn = invDetailModels.Where(n => !fromLpns.Contains(n.TO_LPN_ID)).GroupBy(a => a.TO_LPN_ID ?? "").ToDictionary(p => p.Key, p => p.ToList());
+            CheckTaskData(detailByLpn.Keys.ToList(), equmentCode);
             int priority = 6;
             foreach (var detal in detailByLpns)
             {
@@ -160,11 +165,6 @@ namespace SCM.WMS7.Service.CustomsDeclaration
                 deviceInteractiveTask.Reset();
             }
 
-            // Target pallets that are also source pallets already got a task above and are
-            // excluded.
-            List<string> fromLpns = invDetailModels.Select(n => n.LPN_ID).Distinct().ToList();
-            var detailByLpn = invDetailModels.Where(n => !fromLpns.Contains(n.TO_LPN_ID)).GroupBy(a => a.TO_LPN_ID ?? "").ToDictionary(p => p.Key, p => p.ToList());
-            CheckTaskData(detailByLpn.Keys.ToList(), equmentCode);
             int deciPriority = 5;
             foreach (var detal in detailByLpn)
             {
