@@ -156,10 +156,10 @@ namespace FENLARIA.WMS7.Service
                         // For a kit line, the picks already made for the main component of the
                         // same order and kit are reused, so this component follows the same LPN,
                         // case and location. This only works if the main component's line is
-                        // processed earlier in models; otherwise the list is empty and the line's
-                        // own remaining quantity is used.
-                        var mainOrderDetail = models.First(f => f.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && f.BOM_SKU == item.BOM_SKU && f.SKU_ID == mainBomData.COMPONENT_SKU_ID);
-                        lstShippingPickDetail = lstOutsideShippingPickDetail.Where(w => w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == mainOrderDetail.LINE_ID).ToList();
+                        // processed earlier in models; otherwise, or when it is not in models at
+                        // all, the list is empty and the line's own remaining quantity is used.
+                        var mainOrderDetail = models.FirstOrDefault(f => f.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && f.BOM_SKU == item.BOM_SKU && f.SKU_ID == mainBomData.COMPONENT_SKU_ID);
+                        lstShippingPickDetail = lstOutsideShippingPickDetail.Where(w => mainOrderDetail != null && w.SHIPPING_ORDER_ID == item.SHIPPING_ORDER_ID && w.ORDER_LINE_ID == mainOrderDetail.LINE_ID).ToList();
                     }
 
                     IEnumerable<IGrouping<fz<string, string, string>, shipping_pick_detail>> picks;
