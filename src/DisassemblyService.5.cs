@@ -216,20 +216,21 @@ namespace SCM.WMS7.Service
 
                         lot_attribute currentLotAttribute = null;
 
-                        // Whatever lies beyond the confirmed quantity is the room left. For
-                        // example, confirmed 10 and total 20 leave 10. A received quantity of 6
-                        // fits entirely; a received quantity of 15 puts 10 here and carries 5
-                        // forward.
-                        if (receivedQty <= currentTotalPickQty - disassemblyBomDetail.DISASSEMBLY_CONFIRM_QTY) //剩余数量在本次可分配范围内则全部确认
+                        // Whatever lies beyond the confirmed quantity and what the earlier pick
+                        // lines took in this call is the room left. For example, confirmed 10 and
+                        // total 20 leave 10. A received quantity of 6 fits entirely; a received
+                        // quantity of 15 puts 10 here and carries 5 forward.
+                        if (receivedQty <= currentTotalPickQty - disassemblyBomDetail.DISASSEMBLY_CONFIRM_QTY - (received.DISASSEMBLY_QTY - receivedQty)) //剩余数量在本次可分配范围内则全部确认
                         {
                             quantity = receivedQty;
                             receivedQty = 0;
                         }
                         else
                         {
-                            // The confirmed quantity is not raised here, so each later pick line
-                            // offers its room relative to the same confirmed figure.
-                            quantity = currentTotalPickQty - disassemblyBomDetail.DISASSEMBLY_CONFIRM_QTY.GetValueOrDefault();
+                            // The confirmed quantity is not raised here, so what the earlier pick
+                            // lines took in this call is taken off the running total too, and each
+                            // pick line gives no more than it holds.
+                            quantity = currentTotalPickQty - disassemblyBomDetail.DISASSEMBLY_CONFIRM_QTY.GetValueOrDefault() - (received.DISASSEMBLY_QTY - receivedQty);
                             receivedQty -= quantity;
                         }
 

@@ -444,5 +444,36 @@ namespace SCM.WMS7.Tests.Jobs
             Assert.Equal(10m, lines.Sum(l => StockData.Dec(l["QTY"])));
             Assert.All(lines, l => Assert.Equal(2 * StockData.Dec(l["PICKED_QTY"]), StockData.Dec(l["QTY"])));
         }
+
+        [Fact]
+        public async Task V3_the_rf_form_without_lot_checking_spreads_a_component_over_three_kit_picks_each_by_what_it_holds()
+        {
+            var goods = InboundData.NewGoodsOfTwo();
+            var kit = "K" + goods.Sku.Substring(1);
+            InboundData.Exec("INSERT INTO sku (OWNER_ID, SKU_ID, SKU_NAME, PACK_ID, LOT_TEMPLATE_ID, WH_ID, IS_ACTIVE) SELECT OWNER_ID, @k, @k, PACK_ID, LOT_TEMPLATE_ID, WH_ID, 'Y' FROM sku WHERE OWNER_ID = @o AND SKU_ID = @s;"
+                             + "INSERT INTO bom (BOM_ID, OWNER_ID, SKU_ID, IS_ACTIVE) VALUES (@k, @o, @k, 'Y');"
+                             + "INSERT INTO bom_detail (BOM_ID, COMPONENT_SKU_ID, COMPONENT_SKU_NAME, BOM_QTY, LINE_ID) VALUES (@k, @s, @s, 1, 1), (@k, @s2, @s2, 2, 2)",
+                new { k = kit, o = goods.Owner, s = goods.Sku, s2 = goods.Sku2 });
+            InboundData.PutawayRule(goods, kit);
+            // Five kits on three pallets (2, 2 and 1), so the order of five is picked in three pick lines.
+            await InboundData.PutAwayStock(host.Client, goods, (kit, 5m));
+            InboundData.NumberRule("DISASSEMBLY_ORDER", "DS");
+            InboundData.NumberRule("DISASSEMBLY_PICK_DETAIL", "DP");
+            await InboundData.SysCodes(host.Client, "DisassemblyStatus", 10, 30, 50, 70, 90, 150, 160);
+            var id = (string)await InboundData.Post(host.Client, "DisassemblyService/AddDisassemblyOrder", new
+            {
+                dto = new { OWNER_ID = goods.Owner, SKU_ID = kit, DISASSEMBLY_QTY = 5m, DISASSEMBLY_MODE = "Standard", DISASSEMBLY_LOC = goods.Dock },
+                param = new { IsSaveBomDetail = true }
+            });
+            Assert.All((JArray)await InboundData.Post(host.Client, "DisassemblyService/AutoAllocate", new { disassemblyId = id }), r => Assert.True((string)r["IS_OK"] == "Y", (string)r["ERROR_MSG"]));
+            await InboundData.Post(host.Client, "DisassemblyService/DisassemblyConfirmPick", new { disassemblyIds = new[] { id } });
+
+            await InboundData.Post(host.Client, "DisassemblyService/ExeDisassemblyOrder", new { disassemblyId = id, receiveds = new[] { new { SKU_ID = goods.Sku2, DISASSEMBLY_QTY = 10m } } });
+
+            // Each of the three pick lines gives two of Sku2 a kit, no more.
+            var lines = InboundData.Rows("SELECT p.PICKED_QTY + p.DISASSEMBLED_QTY AS KITS, SUM(d.DISASSEMBLY_QTY) AS QTY FROM disassembly_pick_detail p JOIN disassembly_detail d ON d.DISASSEMBLY_PICK_ID = p.DISASSEMBLY_PICK_ID WHERE p.DISASSEMBLY_ID = @id GROUP BY p.DISASSEMBLY_PICK_ID, p.PICKED_QTY, p.DISASSEMBLED_QTY", new { id });
+            Assert.Equal(3, lines.Count);
+            Assert.All(lines, l => Assert.Equal(2 * StockData.Dec(l["KITS"]), StockData.Dec(l["QTY"])));
+        }
     }
 }
