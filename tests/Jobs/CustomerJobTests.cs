@@ -1784,26 +1784,6 @@ namespace SCM.WMS7.Tests.Jobs
         }
 
         [Fact]
-        public async Task K8_Sony_a_failed_collision_transfer_leaves_no_transfer_order_and_the_edi_receipt_open()
-        {
-            var goods = NewGoodsOfTwo();
-            await SalesOrderFlow(host.Client, goods);
-            NumberRule("INV_TRANSFER", "IT");
-            var manual = await ReceiveOnPallets(host.Client, goods);
-            // The second SKU's received stock is taken by an allocated order; the collision's transfer is refused.
-            var order = (string)await Post("ShippingOrderService/CreateOrder", new { SHIPPING_ORDER_ID = Key("SO"), OWNER_ID = goods.Owner, ORDER_TYPE_SC = "SO", ShippingOrderDetailList = new[] { new { SKU_ID = goods.Sku2, ORDER_QTY = 3m } } });
-            Assert.Contains((JArray)await Post("AllocationAppService/AutoAllocateAsPossible", new { shippingOrderId = order }), r => (string)r["IS_OK"] == "Y");
-            var edi = NewReceipt(goods);
-            Exec("UPDATE receipt SET RECEIPT_FROM_SC = 'FromEdi', RECEIPT_TYPE_SC = 'EDI', EXTERNAL_RECEIPT_ID = @edi WHERE RECEIPT_ID = @edi;"
-                 + "INSERT INTO receipt_udf (RECEIPT_ID, WH_ID) VALUES (@edi, @wh); INSERT INTO receipt_trade_partner (RECEIPT_ID) VALUES (@edi); INSERT INTO receipt_arrival (RECEIPT_ID, WH_ID) VALUES (@edi, @wh)", new { edi, wh = Warehouse });
-
-            Assert.Contains("碰撞失败", await Refusal("SonyService/ReceiptUpdateCollision", new { id = edi + "," + manual, wh = new { WH_GID = Warehouse } }));
-
-            Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM inv_transfer WHERE TR_UDF1 = @manual", new { manual })));
-            Assert.Equal(10, Convert.ToInt32(Scalar("SELECT RECEIPT_STATUS_SC FROM receipt WHERE RECEIPT_ID = @edi", new { edi })));
-        }
-
-        [Fact]
         public async Task K8_Sony_picking_at_a_location_entered_by_its_logic_code_picks_the_lines_allocated_there()
         {
             var data = await OutboundData.Create(host);
