@@ -1743,5 +1743,79 @@ namespace SCM.WMS7.Tests.Jobs
 
             Assert.Equal(4m, (decimal)Scalar("SELECT RECEIVED_QTY FROM receipt_detail WHERE RECEIPT_ID = @receipt AND SKU_ID = @sku", new { receipt, sku = goods.Sku }));
         }
+
+        [Fact]
+        public async Task K17_Prilalix_a_manual_putaway_of_less_than_the_stock_on_the_location_moves_only_the_requested_qty()
+        {
+            NumberRule("INV_MOVE", "MV");
+            await SysCodes(host.Client, "MoveStatus", 10, 20, 30, 40, 50, 60, 70, 150);
+            var goods = NewGoodsOfTwo();
+            PutawayRule(goods);
+            await PutAwayStock(host.Client, goods, (goods.Sku, 4m), (goods.Sku2, 3m));
+
+            await Post("PrilalixService/WrjPutawayIn", new { ownerId = goods.Owner, skuId = goods.Sku, loc = goods.Loc, toLoc = goods.Dock, qty = 3m, receiptTypes = new[] { "PO" } });
+            await Post("PrilalixService/WrjPutawayIn", new { ownerId = goods.Owner, skuId = goods.Sku2, loc = goods.Loc, toLoc = goods.Dock, qty = 1m, receiptTypes = new[] { "PO" } });
+
+            Assert.Equal(new[] { 3m, 1m, 1m, 2m }, new[] { StockData.OnLoc(goods.Sku, goods.Dock), StockData.OnLoc(goods.Sku, goods.Loc), StockData.OnLoc(goods.Sku2, goods.Dock), StockData.OnLoc(goods.Sku2, goods.Loc) });
+        }
+
+        [Fact]
+        public async Task K7_QUARETOR_merging_a_small_item_container_into_an_empty_normal_asset_container_moves_its_lines_onto_a_new_target()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var (customer, from, to) = ("CU" + data.Run, "F" + data.Run, "E" + data.Run);
+            Exec("INSERT INTO customer (CUSTOMER_ID, CUSTOMER_NAME, PALLET_VOLUME_LIMIT, PALLET_WEIGHT_LIMIT) VALUES (@customer, @customer, 0, 0)", new { customer });
+            NumberRule("SHIPPING_CONTAINER", "SC");
+            var (order, picks) = await data.PickedOrder(2, 3, customer);
+            await Post("ShippingContainerService/Attached", new { pickIds = picks });
+            // The picks are small items, packed into a picking container on the source cart; the target is an asset container, normal and empty in the warehouse.
+            Exec("UPDATE shipping_container SET STATUS = 30, LPN_NO = @from WHERE SHIPPING_CONTAINER_ID IN (SELECT SHIPPING_CONTAINER_ID FROM shipping_container_detail WHERE SHIPPING_ORDER_ID = @order);"
+                 + " UPDATE shipping_pick_detail SET PICK_UDF1 = '小件' WHERE SHIPPING_ORDER_ID = @order;"
+                 + " INSERT INTO container (CONTAINER_ID, CONTAINER_LOAD_STATUS_SC, CONTAINER_USE_STATUS_SC) VALUES (@to, '10', '10')", new { from, order, to });
+
+            await Post("QUARETORService/MergeContainer", new { fromContainerId = from, toContainerId = to });
+
+            var moved = Rows("SELECT c.STATUS, d.SKU_ID, d.SCONTAINER_QTY FROM shipping_container c JOIN shipping_container_detail d ON d.SHIPPING_CONTAINER_ID = c.SHIPPING_CONTAINER_ID WHERE c.LPN_NO = @to ORDER BY d.SKU_ID", new { to });
+            Assert.Equal(new[] { (30, data.Sku, 2m), (30, data.Sku2, 3m) }, moved.Select(r => (Convert.ToInt32(r["STATUS"]), (string)r["SKU_ID"], StockData.Dec(r["SCONTAINER_QTY"]))));
+            Assert.Equal(5m, StockData.Dec(Scalar("SELECT TOTAL_QTY FROM shipping_container WHERE LPN_NO = @to", new { to })));
+            Assert.Equal(150, Convert.ToInt32(Scalar("SELECT STATUS FROM shipping_container WHERE LPN_NO = @from", new { from })));
+            Assert.Equal("1040", Scalar("SELECT CONTAINER_LOAD_STATUS_SC FROM container WHERE CONTAINER_ID = @to", new { to }));
+        }
+
+        [Fact]
+        public async Task K8_Sony_picking_at_a_location_entered_by_its_logic_code_picks_the_lines_allocated_there()
+        {
+            var data = await OutboundData.Create(host);
+            await data.Stock(10);
+            var order = await data.AllocatedOrder(4, 3);
+            Exec("UPDATE location SET LOGIC_LOC = @logic WHERE LOC = @loc", new { logic = "G" + data.Loc, loc = data.Loc });
+
+            await Post("SonyService/WavePickCaseByLocNew", new { pickIds = data.Picks(order), fromloc = "G" + data.Loc, qty = "7", pickpackuom = "EA" });
+
+            Assert.Equal(new[] { 4m, 3m }, Rows("SELECT PICKED_QTY FROM shipping_order_detail WHERE SHIPPING_ORDER_ID = @order ORDER BY LINE_ID", new { order }).Select(r => (decimal)r["PICKED_QTY"]));
+        }
+
+        [Fact]
+        public async Task K17_Solrilio_pre_qc_lines_of_a_later_arrival_reopen_the_completed_qc_order_and_its_qc_step()
+        {
+            var goods = NewGoodsOfTwo(palletized: false);
+            NumberRule("QC", "QC");
+            Exec("UPDATE owner_rp_setting SET IS_PREQC = 'Y' WHERE OWNER_ID = @o;"
+                 + "INSERT INTO owner_rp_setting_list (GUID, ORPS_GUID, EXECUTE_STEP_SC, SEQ_NO, WH_ID) SELECT CONCAT(ORPS_GUID, '-45'), ORPS_GUID, 45, 25, WH_ID FROM owner_rp_setting WHERE OWNER_ID = @o", new { o = goods.Owner });
+            var receipt = await CreateReceipt(host.Client, goods);
+            object[] Arrive(decimal line, decimal qty) => new object[] { new { method = "Init", args = new { receiptid = receipt } }, new { method = "PartArrival", args = new { details = new[] { new { LINE_ID = line, ARRIVED_QTY = qty } } } } };
+            await Post("ArrivalService", Arrive(1, 4));
+            await Post("SolrilioService/CreatePreQc", new { receiptId = receipt });
+            var qcId = (string)Scalar("SELECT QC_ID FROM qc WHERE RECEIPT_ID = @receipt", new { receipt });
+            // The QC order is done with its line and its QC step (the one-key confirm refuses pre-QC lines).
+            Exec("UPDATE qc SET QC_STATUS_SC = 30 WHERE QC_ID = @qcId; UPDATE qc_detail SET QC_STATUS_SC = 30 WHERE QC_ID = @qcId; UPDATE receipt_process_list SET PROCESS_STATUS = 30 WHERE RECEIPT_ID = @receipt AND EXECUTE_RPSTEP_SC = 45", new { qcId, receipt });
+
+            await Post("ArrivalService", Arrive(2, 3));
+            await Post("SolrilioService/CreatePreQc", new { receiptId = receipt });
+
+            Assert.Equal(20, Convert.ToInt32(Scalar("SELECT QC_STATUS_SC FROM qc WHERE QC_ID = @qcId", new { qcId })));
+            Assert.Equal(20, Convert.ToInt32(Scalar("SELECT PROCESS_STATUS FROM receipt_process_list WHERE RECEIPT_ID = @receipt AND EXECUTE_RPSTEP_SC = 45", new { receipt })));
+        }
     }
 }
